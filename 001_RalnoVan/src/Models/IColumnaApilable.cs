@@ -1,0 +1,26 @@
+/*
+ * IColumnaApilable exposes a read-only MainBarType, a settable IsTopColumn flag, a bar bottom
+ * offset in feet and the OlvidarSeccionManual action.
+ */
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
+using Autodesk.Revit.UI;
+using Autodesk.Revit.UI.Selection;
+using RalnoVan.Handlers;
+using RalnoVan.Helpers;
+using RalnoVan.Services;
+using RalnoVan.Services.Export;
+using RalnoVan.Metrics;
+using RalnoVan.UI.Views;
+
+#nullable enable
+namespace RalnoVan.Models
+{
+    public interface IColumnaApilable
+    {
+        string MainBarType { get; }
+        bool IsTopColumn { get; set; }
+        double BarBottomOffsetFt { get; set; }
+        void OlvidarSeccionManual();
+    }
+}

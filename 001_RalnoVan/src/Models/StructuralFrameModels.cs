@@ -1,0 +1,39 @@
+/*
+ * PartitionSource names four ways to split elements: by level, sector parameter, host parameter or
+ * workset. OrigenNivel has Ninguno as its zero value, so an unset field reads as Ninguno.
+ */
+using System.Windows;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
+using Autodesk.Revit.UI;
+using Autodesk.Revit.UI.Selection;
+using RalnoVan.Helpers;
+using RalnoVan.Localization;
+using RalnoVan.Metrics;
+using RalnoVan.Models;
+using RalnoVan.Models.Settings;
+using RalnoVan.Constants;
+using RalnoVan.Services;
+
+#nullable enable
+namespace RalnoVan.Models
+{
+        public enum PartitionSource {
+
+        ByLevel,
+
+        BySectorParameter,
+
+        ByHostParameter,
+
+        ByWorkset
+        }
+
+    public enum OrigenNivel
+    {
+        Ninguno,
+        Parametro,
+        Anfitrion,
+        Elevacion
+    }
+}

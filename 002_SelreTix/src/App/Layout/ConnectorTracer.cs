@@ -1,0 +1,95 @@
+/*
+ * Follows a fixture's drain path through Revit connectors. It records the visited points in meters
+ * and the elements it crosses, so the run's shape can be measured. The helpers read connectors
+ * from family instances or MEP curves, and they absorb exceptions from Revit calls.
+ */
+#nullable enable
+using System;
+using System.Collections.Generic;
+using App.Text;
+using Autodesk.Revit.DB;
+using DrainVent;
+
+namespace App.Layout
+{
+    public static partial class ConnectorTracer
+    {
+        private const string MODULO = "SelreTix";
+        private const double SELLO_SOLIDO_MAX_M = 0.3;
+
+        public static readonly BuiltInCategory[] Categorias = new BuiltInCategory[] { BuiltInCategory.OST_PlumbingFixtures };
+
+        /// <summary>
+        /// Each step enters the next element through NextConnector, leaves it by the opposite
+        /// connector, and adds both origins to recorrido. Only the distance across each element
+        /// counts toward largo. The walk stops after 60 steps, at a dead end, or once largo reaches
+        /// recorridoMaxM.
+        /// </summary>
+        private static void Walk(Document doc, Connector inicio, double recorridoMaxM, HashSet<long> visitados, List<Point3> recorrido, List<Element> elementos)
+        {
+            Connector actual = inicio;
+            double largo = 0d;
+            recorrido.Add(ToPoint(actual.Origin));
+            for (int paso = 0; paso < 60; paso++)
+            {
+                Connector siguiente = NextConnector(actual, visitados);
+                if (siguiente == null) return;
+                Element dueno = siguiente.Owner;
+                if (dueno == null) return;
+                elementos.Add(dueno);
+                Connector salida = OppositeConnector(dueno, siguiente);
+                if (salida == null) return;
+                largo += ToMeters(siguiente.Origin.DistanceTo(salida.Origin));
+                recorrido.Add(ToPoint(siguiente.Origin));
+                recorrido.Add(ToPoint(salida.Origin));
+                if (largo >= recorridoMaxM) return;
+                actual = salida;
+            }
+        }
+
+        private static IEnumerable<Connector> Connectors(Element? elemento)
+        {
+            // Family instances expose their connectors through their MEP model, and MEP curves
+            // through their own manager. Any other element yields no connectors.
+            ConnectorManager? gestor = (elemento as FamilyInstance)?.MEPModel?.ConnectorManager
+                                       ?? (elemento as MEPCurve)?.ConnectorManager;
+            if (gestor?.Connectors == null) yield break;
+            foreach (Connector conector in gestor.Connectors)
+                yield return conector;
+        }
+
+        private static bool IsConnected(Connector conector)
+        {
+            try
+            {
+                return conector.IsConnected;
+            }
+            catch (Exception)
+            {
+                // If Revit throws while this is read, the connector is treated as not connected.
+                return false;
+            }
+        }
+
+        private static string LevelName(Document doc, Element elemento)
+        {
+            try
+            {
+                // Falls back to the same StringTable text when the element has no level or the
+                // lookup throws.
+                return (doc.GetElement(elemento.LevelId) as Level)?.Name ?? StringTable.GetString56();
+            }
+            catch (Exception)
+            {
+                return StringTable.GetString56();
+            }
+        }
+
+        private static Point3 ToPoint(XYZ punto) => new Point3(ToMeters(punto.X), ToMeters(punto.Y), ToMeters(punto.Z));
+
+        /// <summary>
+        /// Revit keeps lengths in feet internally, so 1.0 becomes 0.3048 m.
+        /// </summary>
+        private static double ToMeters(double valor) => UnitUtils.ConvertFromInternalUnits(valor, UnitTypeId.Meters);
+    }
+}

@@ -1,0 +1,376 @@
+/*
+ * Collects what obstructs each wall panel in a Revit document. Openings read from each host wall
+ * become spans along every panel with a small margin, and furniture or casework close to a panel
+ * becomes a span as well. Walls, inserts, furniture and columns are also gathered as plan outlines
+ * in metres into one shared list. Panels keep their own obstacle lists, which the adding methods
+ * append to. Every plan coordinate is converted from internal units to metres before it is
+ * projected onto a panel. A separate check counts selected fixtures that have no host, sit on
+ * another level or lie outside a footprint.
+ */
+using App.Text;
+using Autodesk.Revit.DB;
+using CompletenessCheck;
+using Electrical.Catalog;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace App.Layout
+{
+    public static partial class WallObstacleScanner
+    {
+        // === Categorías que SON ESTORBOS — "lo que NO es la pila" ===
+        private static readonly BuiltInCategory[] CategoriasMobiliario = new[]
+        {
+            BuiltInCategory.OST_Furniture,           // Muebles sueltos
+            BuiltInCategory.OST_Casework,            // Muebles empotrados
+            BuiltInCategory.OST_PlumbingFixtures,    // Aparatos sanitarios
+            BuiltInCategory.OST_SpecialityEquipment, // Equipos especiales
+        };
+
+        private static readonly BuiltInCategory[] CategoriasEstructura = new[]
+        {
+            BuiltInCategory.OST_StructuralColumns,  // Columnas estructurales
+            BuiltInCategory.OST_Columns,            // Columnas arquitectónicas
+        };
+
+        private const string MODULO = "SelreTix";
+        /// <summary>
+        /// Distances below are in metres and are compared against coordinates already converted
+        /// with AMetros; DENTRO_DEL_MURO_M is converted back to internal units before use.
+        /// </summary>
+        private const double PEGADO_AL_MURO_M = 0.35;
+        private const double MARGEN_VANO_M = 0.05;
+        private const double PANO_DESPRECIABLE_M = 0.20;
+        private const double DENTRO_DEL_MURO_M = 0.02;
+
+        /// <summary>Último resultado revisado.</summary>
+        public static LevelOptions? Revisado { get; private set; }
+
+        /// <summary>
+        /// Only the three listed placement types are supported, and any other family placement
+        /// type, such as curve-based or view-based, maps to NoSoportado.
+        /// </summary>
+        private static PlacementMode ModoDeColocacion(FamilyPlacementType a) => a switch
+        {
+            FamilyPlacementType.OneLevelBased => PlacementMode.PorNivel,
+            FamilyPlacementType.WorkPlaneBased => PlacementMode.PorCara,
+            FamilyPlacementType.OneLevelBasedHosted => PlacementMode.PorAnfitrion,
+            _ => PlacementMode.NoSoportado
+        };
+
+        // La normal del segmento AB. Si hay contorno, se queda con la que apunta hacia dentro de él,
+        // probando un punto a 0.1 m del centro del segmento.
+        private static Point2D NormalHaciaAfuera(Point2D a, Point2D c, Footprint? contorno)
+        {
+            double largo = a.DistanceTo(c);
+            // A segment shorter than 1e-9 has no direction, so a fixed normal pointing to +Y is
+            // returned instead of dividing by zero.
+            if (largo < 1e-9) return new Point2D(0.0, 1.0);
+            Point2D direccion = new Point2D((c.X - a.X) / largo, (c.Y - a.Y) / largo);
+            // Rotating the direction 90 degrees counterclockwise gives the left-hand normal; for
+            // a=(0,0), c=(2,0) it is (0,1).
+            Point2D normal = new Point2D(-direccion.Y, direccion.X);
+            if (contorno == null) return normal;
+            Point2D medio = new Point2D((a.X + c.X) / 2.0, (a.Y + c.Y) / 2.0);
+            Point2D prueba = new Point2D(medio.X + normal.X * 0.1, medio.Y + normal.Y * 0.1);
+            // In that example the probe is (1, 0.1); if the contour holds it, (0,1) is kept,
+            // otherwise the right-hand normal (0,-1) is returned.
+            return contorno.ContainsPoint(prueba) ? normal : new Point2D(direccion.Y, -direccion.X);
+        }
+
+        // Los vanos de cada muro se leen una sola vez y se marcan sobre cada paño con un margen.
+        private static void AgregarVanos(Document a, List<Wall2> panos)
+        {
+            // Several panels can belong to the same wall, so openings are cached by wall id and
+            // VanosDelMuro runs once per wall.
+            Dictionary<long, List<(Point2D, Point2D, string)>> vanosPorMuro = new Dictionary<long, List<(Point2D, Point2D, string)>>();
+            foreach (Wall2 pano in panos)
+            {
+                if (!vanosPorMuro.TryGetValue(pano.MuroId, out List<(Point2D, Point2D, string)> vanos))
+                {
+                    vanos = VanosDelMuro(a, pano.MuroId);
+                    vanosPorMuro[pano.MuroId] = vanos;
+                }
+                foreach ((Point2D inicio, Point2D fin, string nombre) in vanos)
+                {
+                    // Openings whose projection onto this panel has no length are skipped.
+                    if (!ProyectarSobrePano(pano, inicio, fin, out double desde, out double hasta)) continue;
+                    // The margin widens the span on both sides and is not clamped, so an opening
+                    // projecting to 1.20–2.10 m becomes a zone from 1.15 to 2.15 m.
+                    pano.Estorbos.Add(new Zone
+                    {
+                        Clase = ObstacleKind.Vano,
+                        Nombre = nombre,
+                        Desde = desde - MARGEN_VANO_M,
+                        Hasta = hasta + MARGEN_VANO_M
+                    });
+                }
+            }
+        }
+
+        private static void AgregarMuros(Document a, List<Wall2>? panos, Options opciones, List<Solid2> contornos)
+        {
+            if (panos == null) return;
+            // Distinct ids stop a wall that is split into several panels from adding duplicate
+            // outlines.
+            foreach (long muroId in panos.Select(A => A.MuroId).Distinct())
+            {
+                Element muro = a.GetElement(ElementIdConverter.ToElementId(muroId));
+                // Walls that no longer resolve, or that yield no outline, are skipped without
+                // error.
+                if (muro == null) continue;
+                Solid2? contorno = ContornoDeGeometria(muro, opciones);
+                if (contorno == null) continue;
+                contorno.Clase = SolidClass.Muro;
+                contornos.Add(contorno);
+            }
+        }
+
+        // Lo que está insertado en los muros de los paños (puertas, ventanas, aberturas), una vez cada uno.
+        private static void AgregarInsertos(Document a, List<Wall2>? panos, Options opciones, List<Solid2> contornos)
+        {
+            if (panos == null) return;
+            // The same insert can be found from more than one wall, so ids already seen are
+            // skipped and each outline is added once.
+            HashSet<long> vistos = new HashSet<long>();
+            foreach (long muroId in panos.Select(A => A.MuroId).Distinct())
+            {
+                Wall muro = a.GetElement(ElementIdConverter.ToElementId(muroId)) as Wall;
+                if (muro == null) continue;
+                // The arguments include rectangular openings, exclude shadows, and include
+                // embedded walls and shared embedded inserts.
+                foreach (ElementId inserto in muro.FindInserts(true, false, true, true))
+                {
+                    if (!vistos.Add(RevitExtensions.GetElementIdLong(inserto))) continue;
+                    Element objeto = a.GetElement(inserto);
+                    if (objeto == null) continue;
+                    Solid2? contorno = ContornoDeGeometria(objeto, opciones) ?? ContornoDeRespaldo(objeto, opciones);
+                    if (contorno == null) continue;
+                    contorno.Clase = SolidClass.Vano;
+                    contornos.Add(contorno);
+                }
+            }
+        }
+
+        // La lógica común del mobiliario y la estructura: todo lo que cae dentro de la caja se dibuja, y
+        // sólo el mobiliario pegado a un paño se marca además como estorbo sobre ese paño.
+        private static void AgregarEstorbos(Document a, BoundingBoxXYZ B, BuiltInCategory[] C, List<Wall2>? panos, Options E, List<Solid2> D, bool careInboard)
+        {
+            // Instances in the given categories are collected from the whole document, and the box
+            // test below narrows them down.
+            ElementMulticategoryFilter arg = new ElementMulticategoryFilter(C.ToList());
+            IList<Element> elementos = new FilteredElementCollector(a)
+                .WhereElementIsNotElementType()
+                .WherePasses(arg)
+                .ToElements();
+
+            foreach (Element el in elementos)
+            {
+                BoundingBoxXYZ panasCaja = el.get_BoundingBox(null);
+                if (panasCaja == null) continue;
+                // Each axis is an interval-overlap test: an element is dropped only when it lies
+                // wholly beyond the box on that axis, so boxes that merely touch are kept.
+                if (panasCaja.Max.Z < B.Min.Z || panasCaja.Min.Z > B.Max.Z) continue;
+                if (panasCaja.Max.X < B.Min.X || panasCaja.Min.X > B.Max.X) continue;
+                if (panasCaja.Max.Y < B.Min.Y || panasCaja.Min.Y > B.Max.Y) continue;
+
+                // With careInboard false every element is classed as structure and only drawn;
+                // otherwise EsMeson separates counters from other furniture.
+                SolidClass tipo = !careInboard ? SolidClass.Estructura : EsMeson(el) ? SolidClass.Meson : SolidClass.Mueble;
+                Solid2? pana = ContornoDeGeometria(el, E) ?? ContornoDeRespaldo(el, E);
+                if (pana == null) continue;
+                pana.Clase = tipo;
+                D.Add(pana);
+                // Structure, and furniture when no panels are given, stop here once added to the
+                // drawn outlines.
+                if (!careInboard || panos == null) continue;
+
+                // Spans use the axis-aligned bounding rectangle of the outline, not its exact
+                // shape.
+                Point2D esquinaMenor = new Point2D(pana.Exterior.Min(XY => XY.X), pana.Exterior.Min(XY => XY.Y));
+                Point2D esquinaMayor = new Point2D(pana.Exterior.Max(XY => XY.X), pana.Exterior.Max(XY => XY.Y));
+                Point2D centro = new Point2D((esquinaMenor.X + esquinaMayor.X) / 2.0, (esquinaMenor.Y + esquinaMayor.Y) / 2.0);
+
+                foreach (Wall2 A in panos)
+                {
+                    // A piece counts as near when its centre lies within 0.35 m plus half its
+                    // diagonal. A 0.6 by 0.8 m piece has a 1.0 m diagonal, so its centre must be
+                    // within 0.85 m.
+                    if (A.DistanceFromPoint(centro) > PEGADO_AL_MURO_M + MediaDiagonal(esquinaMenor, esquinaMayor)) continue;
+                    // The same piece is marked on every panel it is near, once on each.
+                    if (!ProyectarSobrePano(A, esquinaMenor, esquinaMayor, out double desde, out double hasta)) continue;
+                    A.Estorbos.Add(new Zone
+                    {
+                        Clase = tipo == SolidClass.Meson ? ObstacleKind.Meson : ObstacleKind.Mueble,
+                        Nombre = pana.Nombre,
+                        Desde = desde,
+                        Hasta = hasta
+                    });
+                }
+            }
+        }
+
+        // El contorno de respaldo: el rectángulo en planta de la caja del elemento, en metros.
+        private static Solid2? ContornoDeCaja(Element a)
+        {
+            BoundingBoxXYZ caja = a.get_BoundingBox(null);
+            // Elements without a bounding box give null.
+            if (caja == null) return null;
+            double minX = AMetros(caja.Min.X);
+            double minY = AMetros(caja.Min.Y);
+            double maxX = AMetros(caja.Max.X);
+            double maxY = AMetros(caja.Max.Y);
+            // The rectangle runs counterclockwise from the minimum corner and ignores rotation, so
+            // a rotated element gets the larger axis-aligned box.
+            return new Solid2
+            {
+                Nombre = NombreDe(a),
+                Exterior = new List<Point2D>
+                {
+                    new Point2D(minX, minY),
+                    new Point2D(maxX, minY),
+                    new Point2D(maxX, maxY),
+                    new Point2D(minX, maxY)
+                }
+            };
+        }
+
+        /// <summary>
+        /// Solids with no faces are dropped, and geometry instances are searched recursively
+        /// through GetInstanceGeometry, so nested family geometry is included at its placed
+        /// position.
+        /// </summary>
+        private static IEnumerable<Solid> Solidos(GeometryElement A)
+        {
+            GeometryElement geo = A;
+            foreach (GeometryObject geo2 in geo)
+            {
+                Solid solid = geo2 as Solid;
+                if (solid != null && solid.Faces.Size > 0)
+                {
+                    yield return solid;
+                }
+                GeometryInstance geometryInstance = geo2 as GeometryInstance;
+                if (geometryInstance != null)
+                {
+                    foreach (Solid solid2 in Solidos(geometryInstance.GetInstanceGeometry()))
+                    {
+                        yield return solid2;
+                    }
+                }
+            }
+            yield break;
+        }
+
+        // El perímetro en planta de un lazo de curvas, en metros, sin puntos repetidos.
+        private static List<Point2D> Perimetro(CurveLoop A)
+        {
+            List<Point2D> list = new List<Point2D>();
+            foreach (Curve curve in A)
+            {
+                IList<XYZ> list2 = curve.Tessellate();
+                // The last tessellated point of each curve is skipped because the next curve
+                // starts there, so for a closed loop the list never repeats its first point.
+                for (int num = 0; num < list2.Count - 1; num++)
+                {
+                    Point2D punto = new Point2D(AMetros(list2[num].X), AMetros(list2[num].Y));
+                    // Points within 0.0001 m of the previous one are dropped, which removes
+                    // duplicates at curve joins and very short segments.
+                    if (list.Count > 0 && list[list.Count - 1].DistanceTo(punto) < 0.0001)
+                    {
+                        continue;
+                    }
+                    list.Add(punto);
+                }
+            }
+            return list;
+        }
+
+        /// <summary>
+        /// This is the area of the points' axis-aligned bounding box, not of the polygon; an empty
+        /// list makes Min throw.
+        /// </summary>
+        private static double AreaDeCaja(List<Point2D> A)
+        {
+            double num = A.Min((Point2D B) => B.X);
+            double num2 = A.Max((Point2D B) => B.X);
+            double num3 = A.Min((Point2D B) => B.Y);
+            double num4 = A.Max((Point2D B) => B.Y);
+            return (num2 - num) * (num4 - num3);
+        }
+
+        // La mitad de la distancia entre las puntas.
+        private static double MediaDiagonal(Point2D A, Point2D B)
+        {
+            // For corners (0,0) and (0.6,0.8) this gives 0.5.
+            return Math.Sqrt(Math.Pow(B.X - A.X, 2.0) + Math.Pow(B.Y - A.Y, 2.0)) / 2.0;
+        }
+
+        // El tramo que ocupan sobre el paño las cuatro esquinas del rectángulo BC.
+        private static bool ProyectarSobrePano(Wall2 A, Point2D B, Point2D C, out double D, out double E)
+        {
+            // Both remaining corners are rebuilt from the two opposite points, so the whole
+            // rectangle is projected whatever the panel's angle.
+            Point2D[] source = new Point2D[]
+            {
+                new Point2D(B.X, B.Y),
+                new Point2D(C.X, B.Y),
+                new Point2D(C.X, C.Y),
+                new Point2D(B.X, C.Y)
+            };
+            // The span is the minimum and maximum Project value over the corners. If Project gives
+            // the distance along a panel running +X from the origin, then (0,0)-(1,0.5) yields 0,
+            // 1, 1, 0, so the span is 0 to 1.
+            D = source.Min((Point2D corner) => A.Project(corner));
+            E = source.Max((Point2D corner) => A.Project(corner));
+            // Spans of 0.0001 or less report false, and callers then ignore them.
+            return E - D > 0.0001;
+        }
+
+        private static LevelOptions RevisarSeleccion(Document a, List<ElementId> seleccion, Level? nivel, Footprint? contorno)
+        {
+            // With no level, the name comes from StringTable and the level check below is skipped.
+            LevelOptions revision = new LevelOptions
+            {
+                Nivel = nivel?.Name ?? StringTable.GetString56()
+            };
+            foreach (ElementId id in seleccion)
+            {
+                FamilyInstance pana = a.GetElement(id) as FamilyInstance;
+                // Selected elements that are not family instances are ignored.
+                if (pana == null) continue;
+                if (pana.Host == null) revision.SinAnfitrion = true;
+                // The flags become true as soon as any instance fails, while FueraDelAmbiente
+                // counts every outside instance.
+                if (nivel != null && pana.LevelId != nivel.Id) revision.OtroNivel = true;
+                if (contorno == null) continue;
+                LocationPoint lugar = pana.Location as LocationPoint;
+                if (lugar == null || lugar.Point == null) continue;
+                Point2D punto = new Point2D(AMetros(lugar.Point.X), AMetros(lugar.Point.Y));
+                // An instance counts as outside only when it is both outside the footprint and
+                // more than 0.3 m from its edge, so points just past the edge still pass;
+                // instances without a location point are never counted.
+                if (contorno.DistanceToEdge(punto) > 0.3 && !contorno.ContainsPoint(punto)) revision.FueraDelAmbiente++;
+            }
+            return revision;
+        }
+
+        // Mueve el punto DENTRO_DEL_MURO_M en sentido contrario a la normal.
+        private static XYZ HaciaDentroDelMuro(XYZ a, Point2D normal)
+        {
+            // Conversion is needed because the point is in Revit coordinates; with normal (0,1)
+            // the point moves 0.02 m toward -Y and keeps its height.
+            double distancia = DesdeMetros(DENTRO_DEL_MURO_M);
+            return new XYZ(a.X - normal.X * distancia, a.Y - normal.Y * distancia, a.Z);
+        }
+
+        /// <summary>
+        /// Revit stores lengths in internal units (feet); this and DesdeMetros convert to and from
+        /// metres.
+        /// </summary>
+        private static double AMetros(double a) => UnitUtils.ConvertFromInternalUnits(a, UnitTypeId.Meters);
+
+        private static double DesdeMetros(double a) => UnitUtils.ConvertToInternalUnits(a, UnitTypeId.Meters);
+    }
+}

@@ -1,0 +1,137 @@
+/*
+ * Orders plan elements for numbering and supplies the default category rules behind that
+ * numbering. OrderElements splits elements into those with a center point and those without. It
+ * hands the located ones either to a greedy nearest-neighbor walk or to a serpentine sweep over
+ * horizontal bands of Y, then appends the unlocated ones at the end. ToBuiltInCategories turns the
+ * rule list into a category filter holding only the active rules.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.DB;
+using App.Text;
+using SelreTix.Localization;
+
+namespace Electrical.Catalog
+{
+    public static partial class ElementRouteOrdering
+    {
+        private const string MODULO = "SelreTix";
+        // Ancho de banda sobre el eje Y, en pies (unos 3 m)
+        private const double BANDA_PIES = 9.8;
+
+        /// <summary>Categorías por defecto.</summary>
+        public static List<CategoryLabelSetting> DefaultCategoryRules() => new List<CategoryLabelSetting>
+        {
+            new CategoryLabelSetting { Categoria = BuiltInCategory.OST_ElectricalFixtures, Etiqueta = Lang.Get(StringTable.CachedString615()), Prefijo = StringTable.CachedString616() },
+            new CategoryLabelSetting { Categoria = BuiltInCategory.OST_LightingFixtures, Etiqueta = Lang.Get(StringTable.CachedString617()), Prefijo = StringTable.CachedString618() },
+            new CategoryLabelSetting { Categoria = BuiltInCategory.OST_LightingDevices, Etiqueta = Lang.Get(StringTable.CachedString619()), Prefijo = StringTable.CachedString620() },
+            new CategoryLabelSetting { Categoria = BuiltInCategory.OST_DataDevices, Etiqueta = Lang.Get(StringTable.CachedString621()), Prefijo = StringTable.CachedString622() },
+            new CategoryLabelSetting { Categoria = BuiltInCategory.OST_CommunicationDevices, Etiqueta = Lang.Get(StringTable.CachedString623()), Prefijo = StringTable.GetString302() },
+            new CategoryLabelSetting { Categoria = BuiltInCategory.OST_FireAlarmDevices, Etiqueta = Lang.Get(StringTable.CachedString624()), Prefijo = StringTable.GetString300() },
+            new CategoryLabelSetting { Categoria = BuiltInCategory.OST_SecurityDevices, Etiqueta = Lang.Get(StringTable.CachedString625()), Prefijo = StringTable.CachedString626() },
+        };
+
+        /// <summary>
+        /// Keeps only active rules, in their given order; duplicate categories are not merged, and
+        /// an empty or all-inactive list gives an empty array.
+        /// </summary>
+        public static BuiltInCategory[] ToBuiltInCategories(IEnumerable<CategoryLabelSetting> a)
+        {
+            return a.Where(c => c.Activo).Select(c => c.Categoria).ToArray();
+        }
+
+        /// <summary>
+        /// Ordena los elementos por recorrido (vecino más cercano) o por bandas sobre Y.
+        /// Los elementos sin punto de ubicación quedan al final, en su orden original.
+        /// </summary>
+        private static List<Element> OrderElements(List<Element> a, RouteOrder c)
+        {
+            // Elements whose center is null are dropped here and gathered by the next statement in
+            // their original order, so each element lands in exactly one of the two lists.
+            List<(Element, XYZ)> d = a.Select(x => (x, GetCenterPoint(x))).Where(x => x.Item2 != null).ToList();
+            List<Element> e = a.Where(x => GetCenterPoint(x) == null).ToList();
+            // Any order other than Recorrido falls through to the band sweep.
+            List<Element> f = c == RouteOrder.Recorrido ? OrderByNearestNeighbor(d) : OrderInBands(d);
+            f.AddRange(e);
+            return f;
+        }
+
+        /// <summary>
+        /// Math.Floor keeps negative Y in a band of its own: with 9.8 ft bands, Y = 10 gives band
+        /// 1, Y = 5 gives band 0 and Y = -1 gives band -1, where truncation toward zero would have
+        /// merged -1 into band 0.
+        /// </summary>
+        private static List<Element> OrderInBands(List<(Element elem, XYZ centro)> puntos)
+        {
+            List<Element> a = new List<Element>();
+
+            // Bandas de mayor a menor Y; dentro de cada banda se alterna el sentido sobre X.
+            List<IGrouping<int, (Element elem, XYZ centro)>> bandas =
+                puntos.GroupBy(x => (int)Math.Floor(x.centro.Y / BANDA_PIES))
+                      .OrderByDescending(g => g.Key)
+                      .ToList();
+
+            // The topmost band runs toward increasing X and each following band flips direction,
+            // giving a serpentine path; elements that share a band and an X keep their input order
+            // because OrderBy is stable.
+            bool p = true;
+            foreach (IGrouping<int, (Element elem, XYZ centro)> banda in bandas)
+            {
+                IOrderedEnumerable<(Element elem, XYZ centro)> o = p
+                    ? banda.OrderBy(x => x.centro.X)
+                    : banda.OrderByDescending(x => x.centro.X);
+                a.AddRange(o.Select(x => x.elem));
+                p = !p;
+            }
+            return a;
+        }
+
+        /// <summary>
+        /// Starts at the point with the smallest X + Y and repeatedly jumps to the closest
+        /// unvisited point, which takes quadratic time in the number of points.
+        /// </summary>
+        private static List<Element> OrderByNearestNeighbor(List<(Element elem, XYZ centro)> puntos)
+        {
+            List<Element> a = new List<Element>();
+            if (puntos.Count == 0) return a;
+
+            // Works on a copy so the removals below leave the caller's list untouched.
+            List<(Element elem, XYZ centro)> c = new List<(Element, XYZ)>(puntos);
+
+            int d = 0;
+            for (int g = 1; g < c.Count; g++)
+            {
+                // Strict less-than makes the earliest point win a tie on X + Y.
+                if (c[g].centro.X + c[g].centro.Y < c[d].centro.X + c[d].centro.Y)
+                    d = g;
+            }
+
+            var e = c[d];
+            a.Add(e.elem);
+            c.RemoveAt(d);
+
+            while (c.Count > 0)
+            {
+                int m = 0;
+                double n = double.MaxValue;
+                for (int o = 0; o < c.Count; o++)
+                {
+                    // DistanceTo measures in 3D, so a difference in Z also counts; ties go to the
+                    // earliest remaining point.
+                    double p = e.centro.DistanceTo(c[o].centro);
+                    if (p < n)
+                    {
+                        n = p;
+                        m = o;
+                    }
+                }
+                e = c[m];
+                a.Add(e.elem);
+                c.RemoveAt(m);
+            }
+
+            return a;
+        }
+    }
+}

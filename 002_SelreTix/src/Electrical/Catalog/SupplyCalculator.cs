@@ -1,0 +1,168 @@
+/*
+ * Scores catalogue fixtures against a Revit family name using keyword tests on normalised text,
+ * and keeps the best one only if it earns at least two points. Flow units are summed per segment
+ * id across every run that passes through that segment, then written back to each segment. A
+ * segment shared by several runs therefore carries the total of all their fixtures. Pipe labels
+ * fall back from the system-type parameter to the type name, and to StringTable.GetString56() on
+ * any exception. Material names are gathered from every segment of every run, deduplicated and
+ * sorted case-insensitively under the current culture.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using App.Text;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.ExtensibleStorage;
+using Autodesk.Revit.DB.Plumbing;
+using CompletenessCheck;
+
+namespace Electrical.Catalog
+{
+    /// <summary>Cálculos de suministro sobre tramos de tubería y aparatos.</summary>
+    public static class SupplyCalculator
+    {
+        /// <summary>Nombre del módulo.</summary>
+        private const string MODULO = "SelreTix";
+
+        private const int PASOS_MAX = 4000;
+
+        /// <summary>
+        /// Busca en el catálogo el aparato que corresponde a un nombre de familia Revit, por palabras clave.
+        /// Devuelve null si nada encaja con claridad.
+        /// </summary>
+        public static FixtureLoad MatchFixture(string a, IList<FixtureLoad> catalogo)
+        {
+            // A null or blank name, or a null catalogue, returns null before any scoring.
+            if (string.IsNullOrWhiteSpace(a) || catalogo == null) return null;
+            string asNorm = NormalizeText(a);
+            FixtureLoad mejor = null;
+            int mejorScore = 0;
+            foreach (FixtureLoad ap in catalogo)
+            {
+                int score = 0;
+                // A family-name hit is worth 2 points, and the Tipo tests add 2, 2 and 1, so a
+                // fixture can score at most 7.
+                if (TextOps.anl(asNorm, NormalizeText(ap.Aparato), StringComparison.Ordinal)) score += 2;
+                if (!string.IsNullOrEmpty(ap.Tipo))
+                {
+                    if (TextOps.anl(NormalizeText(ap.Tipo), StringTable.CachedString510(), StringComparison.Ordinal) && (TextOps.anl(asNorm, StringTable.CachedString510(), StringComparison.Ordinal) || TextOps.anl(asNorm, StringTable.CachedString511(), StringComparison.Ordinal))) score += 2;
+                    if (TextOps.anl(NormalizeText(ap.Tipo), StringTable.CachedString512(), StringComparison.Ordinal) && TextOps.anl(asNorm, StringTable.CachedString512(), StringComparison.Ordinal)) score += 2;
+                    if (TextOps.anl(NormalizeText(ap.Tipo), StringTable.CachedString513(), StringComparison.Ordinal) && TextOps.anl(asNorm, StringTable.CachedString514(), StringComparison.Ordinal)) score += 1;
+                }
+                // Strict greater-than keeps the earliest fixture in catalogue order when scores
+                // tie.
+                if (score > mejorScore) { mejorScore = score; mejor = ap; }
+            }
+            // With a threshold of 2, the one-point Tipo test alone can never select a fixture: a
+            // best score of 1 returns null, while 2 returns the match.
+            return mejorScore >= 2 ? mejor : null;
+        }
+
+        private static string NormalizeText(string a)
+        {
+            // FormD splits accented letters into a base letter plus a combining mark, and the
+            // NonSpacingMark filter below drops the marks, so "Ó" ends up as "o".
+            string b = a.Normalize(System.Text.NormalizationForm.FormD);
+            var sb = new System.Text.StringBuilder(b.Length);
+            foreach (char c in b)
+            {
+                // Periods are removed entirely, so "W.C." and "wc" normalise to the same text.
+                if (c == '.') continue;
+                if (System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.NonSpacingMark)
+                    sb.Append(char.ToLowerInvariant(c));
+            }
+            return sb.ToString();
+        }
+
+        private static IEnumerable<Connector> GetConnectors(Element e)
+        {
+            // Family instances expose connectors through MEPModel and MEP curves expose them
+            // directly; any other element, or a missing manager, yields an empty sequence.
+            ConnectorManager cm = (e as FamilyInstance)?.MEPModel?.ConnectorManager
+                                ?? (e as MEPCurve)?.ConnectorManager;
+            if (cm?.Connectors == null) yield break;
+            foreach (Connector c in cm.Connectors) yield return c;
+        }
+
+        /// <summary>Sistema de tuberías del tramo o, si no consta, el nombre de su tipo.</summary>
+        public static string GetPipeLabel(Document a, Pipe c)
+        {
+            try
+            {
+                Parameter d = c.get_Parameter(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM);
+                // AsValueString gives the displayed system name; if it is blank, the element type
+                // name is used instead.
+                string e = d?.AsValueString();
+                if (!string.IsNullOrWhiteSpace(e)) return e;
+                return (a.GetElement(c.GetTypeId()) as ElementType)?.Name ?? StringTable.GetString56();
+            }
+            catch (Exception) { return StringTable.GetString56(); }
+        }
+
+        /// <summary>
+        /// Materiales distintos de los tramos, sin vacíos, ordenados alfabéticamente sin distinguir
+        /// mayúsculas y minúsculas.
+        /// </summary>
+        public static List<string> GetMaterialNames(IEnumerable<PipeRun2> rutas) =>
+            (rutas ?? Enumerable.Empty<PipeRun2>())
+            .SelectMany(r => r.Tramos)
+            .Select(t => t.Material ?? StringTable.GetString56())
+            .Where(m => m.Length > 0)
+            .Distinct(StringComparer.CurrentCultureIgnoreCase)
+            .OrderBy(m => m, StringComparer.CurrentCultureIgnoreCase)
+            .ToList();
+
+        /// <summary>Unidades de gasto acumuladas por tramo, sumando los aparatos de todas las rutas que lo recorren.</summary>
+        public static void DistributeFlowUnits(IList<PipeRun2> a)
+        {
+            // A null list does nothing, and segments keep whatever UnidadesAcumuladas they already
+            // had.
+            if (a == null) return;
+            // Totals are keyed by segment id rather than by object, so the same segment listed in
+            // several runs accumulates into one entry.
+            var c = new Dictionary<long, double>();
+            foreach (PipeRun2 r in a)
+            {
+                // A run with no fixture adds 0, but its segments still get an entry and end up
+                // with a defined total.
+                double unidades = r.Aparato?.UnidadesGasto ?? 0;
+                foreach (PipeSegment t in r.Tramos)
+                {
+                    // On first sight TryGetValue leaves def at 0. For example, segment 7 in two
+                    // runs carrying 1.5 and 2 units totals 3.5.
+                    c.TryGetValue(t.Id, out double def);
+                    c[t.Id] = def + unidades;
+                }
+            }
+            // This second pass runs only after every sum is complete, so every occurrence of a
+            // segment gets the final total rather than a partial one.
+            foreach (PipeRun2 r in a)
+                foreach (PipeSegment t in r.Tramos)
+                    t.UnidadesAcumuladas = c.TryGetValue(t.Id, out double ac) ? ac : 0;
+        }
+
+        private static double GetDiameter(Pipe a)
+        {
+            // Any exception while reading Diameter yields 0.
+            try { return a.Diameter; } catch (Exception) { return 0; }
+        }
+
+        private static double ToMeters(double a) =>
+            UnitUtils.ConvertFromInternalUnits(a, UnitTypeId.Meters);
+
+        /// <summary>
+        /// Revit stores lengths internally in feet; for example, 0.5 converts to 0.1524 m and then
+        /// to 152.4 mm.
+        /// </summary>
+        private static double ToMillimeters(double a) => ToMeters(a) * 1000.0;
+
+        /// <summary>
+        /// These are the domestic cold and hot water classifications.
+        /// </summary>
+        public static readonly MEPSystemClassification[] SistemasAgua = new MEPSystemClassification[]
+        {
+            MEPSystemClassification.DomesticColdWater,
+            MEPSystemClassification.DomesticHotWater
+        };
+    }
+}

@@ -1,0 +1,317 @@
+/*
+ * Reads and writes JSON settings files through static helpers that share one pattern: make sure
+ * the parent folder exists, serialize with indented formatting, and report each step through
+ * ErrorLogger with messages taken from StringTable. The writers (SaveJsonIfMissing, SaveJson,
+ * SetJsonProperty) log a failure and then rethrow it wrapped with the file path. The readers
+ * (ReadJson, LoadJson, FileExists) log it and return null or false instead. SetJsonProperty builds
+ * on SaveJson: it loads the whole file as a JObject, changes one key and hands the object to
+ * SaveJson for a full rewrite, so it gets that method's folder creation and error wrapping.
+ */
+#nullable enable
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using App.Resources;
+using Diagnostics2;
+
+namespace Addin.BrickPlacement
+{
+    /// <summary>
+    /// Every member is static and works only on the path it is given, so no set-up or call order is
+    /// needed.
+    /// </summary>
+    public class JsonFileHelper
+    {
+        /// <summary>
+        /// Writes b as indented JSON to path a only when no file exists there yet; an existing file
+        /// is left untouched and only logged, so values already on disk are kept.
+        /// </summary>
+        public static void SaveJsonIfMissing<T>(string a, T b)
+        {
+            try
+            {
+                // For a bare name such as "settings.json" GetDirectoryName returns an empty
+                // string, so no folder is created and the write goes to the current working
+                // directory.
+                string c = Path.GetDirectoryName(a);
+                if (!string.IsNullOrEmpty(c) && !Directory.Exists(c))
+                {
+                    Directory.CreateDirectory(c);
+                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5720() + c);
+                }
+
+                if (!File.Exists(a))
+                {
+                    string d = JsonConvert.SerializeObject(b, Formatting.Indented);
+                    File.WriteAllText(a, d);
+                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5721() + a);
+                }
+                else
+                {
+                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5722() + a);
+                }
+            }
+            catch (UnauthorizedAccessException b3)
+            {
+                // Each handler logs the original message, then throws a new exception of the same
+                // type carrying the path, with the original as inner exception so its stack trace
+                // is kept.
+                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5723(), StringTable.PooledString5724() + b3.Message, b3);
+                throw new UnauthorizedAccessException(StringTable.PooledString5725() + a, b3);
+            }
+            catch (DirectoryNotFoundException b2)
+            {
+                // DirectoryNotFoundException derives from IOException, so this handler must come
+                // before the IOException one or it would never be reached.
+                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5723(), StringTable.PooledString5726() + b2.Message, b2);
+                throw new DirectoryNotFoundException(StringTable.PooledString5727() + a, b2);
+            }
+            catch (IOException b1)
+            {
+                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5723(), StringTable.PooledString5728() + b1.Message, b1);
+                throw new IOException(StringTable.PooledString5729() + a, b1);
+            }
+            catch (Exception ex)
+            {
+                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5723(), StringTable.PooledString5730() + ex.Message, ex);
+                // Any other failure, for example from the serializer, is rethrown as
+                // InvalidOperationException.
+                throw new InvalidOperationException(StringTable.PooledString5731() + ex.Message, ex);
+            }
+        }
+        /// <summary>
+        /// Always overwrites a with the serialized b. It has no handler for
+        /// DirectoryNotFoundException, so that exception falls into the IOException branch.
+        /// </summary>
+        public static void SaveJson<T>(string a, T b)
+        {
+            try
+            {
+                string c = Path.GetDirectoryName(a);
+                if (!string.IsNullOrEmpty(c) && !Directory.Exists(c))
+                {
+                    Directory.CreateDirectory(c);
+                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5720() + c);
+                }
+
+                // Serializing before writing means a serializer failure leaves the existing file
+                // as it was.
+                string d = JsonConvert.SerializeObject(b, Formatting.Indented);
+                File.WriteAllText(a, d);
+                ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5732() + a);
+            }
+            catch (UnauthorizedAccessException b2)
+            {
+                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5733(), StringTable.PooledString5734() + b2.Message, b2);
+                throw new UnauthorizedAccessException(StringTable.PooledString5735() + a, b2);
+            }
+            catch (IOException b1)
+            {
+                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5733(), StringTable.PooledString5736() + b1.Message, b1);
+                throw new IOException(StringTable.PooledString5729() + a, b1);
+            }
+            catch (Exception ex)
+            {
+                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5733(), StringTable.PooledString5737() + ex.Message, ex);
+                throw new InvalidOperationException(StringTable.PooledString5738() + ex.Message, ex);
+            }
+        }
+
+        /// <summary>
+        /// Returns the value stored under top-level key b in file a. It returns null when the file
+        /// is missing or blank, holds the literal null, lacks the key, or cannot be read or parsed;
+        /// errors are logged rather than thrown.
+        /// </summary>
+        public static object? ReadJson(string a, string b)
+        {
+            try
+            {
+                if (!File.Exists(a))
+                {
+                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5739() + a);
+                    return null;
+                }
+
+                string c = File.ReadAllText(a);
+                if (string.IsNullOrWhiteSpace(c))
+                {
+                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5740() + a);
+                    return null;
+                }
+
+                // Deserializing to dynamic yields a Json.NET token (a JObject for an object root),
+                // so the indexer below looks up b as a property name; for {"Rows": 4} and b =
+                // "Rows" the result is a token wrapping 4 rather than a plain int.
+                var result = JsonConvert.DeserializeObject<dynamic>(c);
+
+                if (result == null)
+                {
+                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5741());
+                    return null;
+                }
+
+                var value = result[b];
+                // A missing key is only logged; null is still returned by the next statement.
+                if (value == null)
+                {
+                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5742() + b);
+                }
+
+                return value;
+            }
+            catch (FileNotFoundException ex)
+            {
+                // This can still happen if the file disappears between the Exists check and the
+                // read.
+                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5743(), StringTable.PooledString5739() + ex.Message, ex);
+                return null!;
+            }
+            catch (JsonException ex)
+            {
+                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5743(), StringTable.PooledString5744() + ex.Message, ex);
+                return null!;
+            }
+            catch (IOException ex)
+            {
+                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5743(), StringTable.PooledString5745() + ex.Message, ex);
+                return null!;
+            }
+            catch (Exception ex)
+            {
+                // The key is part of this message because the indexer on result is among the calls
+                // that can fail in this method.
+                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5743(), StringTable.PooledString5746() + b + StringTable.DecodedString368() + ex.Message, ex);
+                return null!;
+            }
+        }
+
+        /// <summary>
+        /// Sets top-level key b to c in file a. When the file is missing it is created with just
+        /// that key; otherwise the key is replaced or added and all other properties are kept.
+        /// </summary>
+        public static void SetJsonProperty(string a, string b, object c)
+        {
+            try
+            {
+                if (!File.Exists(a))
+                {
+                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5747() + a);
+                    JObject d = new JObject();
+                    // A sequence of strings, such as a List<string>, is stored as a JSON array;
+                    // any other value goes through JToken.FromObject, so numbers, bools and
+                    // objects keep their JSON types. For c = new[] {"A", "B"} the key gets ["A",
+                    // "B"].
+                    if (c is IEnumerable<string> && !(c is string))
+                    {
+                        d[b] = JArray.FromObject(c);
+                    }
+                    else
+                    {
+                        d[b] = JToken.FromObject(c);
+                    }
+
+                    // SaveJson creates any missing folder. The early return skips the success log
+                    // further down; the missing-file message logged above is the only log entry
+                    // for this path.
+                    SaveJson(a, d);
+                    return;
+                }
+
+                string e = File.ReadAllText(a);
+                // JObject.Parse throws JsonReaderException for empty text, malformed JSON or a
+                // root that is not an object, and the JsonException handler rethrows it with the
+                // path.
+                JObject f = JObject.Parse(e);
+
+                if (c is IEnumerable<string> && !(c is string))
+                {
+                    f[b] = JArray.FromObject(c);
+                }
+                else
+                {
+                    f[b] = JToken.FromObject(c);
+                }
+
+                // The whole file is rewritten, so its original formatting is replaced by indented
+                // output.
+                SaveJson(a, f);
+                ErrorLogger.LogException(StringTable.DecodedString268(), string.Format(StringTable.PooledString5748(), b, c));
+            }
+            catch (JsonException ex)
+            {
+                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5749(), StringTable.PooledString5744() + ex.Message, ex);
+                throw new JsonException(StringTable.PooledString5750() + a, ex);
+            }
+            catch (IOException ex)
+            {
+                // Failures inside SaveJson arrive already wrapped: its IOException lands here and
+                // its InvalidOperationException in the last handler, so each is wrapped a second
+                // time.
+                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5749(), StringTable.PooledString5751() + ex.Message, ex);
+                throw new IOException(StringTable.PooledString5752() + a, ex);
+            }
+            catch (Exception ex)
+            {
+                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5749(), StringTable.PooledString5753() + b + StringTable.DecodedString368() + ex.Message, ex);
+                throw new InvalidOperationException(StringTable.PooledString5754() + ex.Message, ex);
+            }
+        }
+
+        /// <summary>
+        /// Returns false instead of throwing; File.Exists itself also reports false for null, empty
+        /// or inaccessible paths.
+        /// </summary>
+        public static bool FileExists(string a)
+        {
+            try
+            {
+                return File.Exists(a);
+            }
+            catch (Exception ex)
+            {
+                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5755(), StringTable.PooledString5756() + ex.Message, ex);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Deserializes the whole file a into T0. It returns null when the file is missing or
+        /// blank, contains the literal null, or does not fit T0; failures are logged, never thrown.
+        /// The class constraint is what makes default mean null here.
+        /// </summary>
+        public static T0? LoadJson<T0>(string a) where T0 : class
+        {
+            try
+            {
+                if (!File.Exists(a))
+                {
+                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5739() + a);
+                    return default!;
+                }
+
+                string b = File.ReadAllText(a);
+                if (string.IsNullOrWhiteSpace(b))
+                {
+                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5740() + a);
+                    return default!;
+                }
+
+                // A type mismatch, for example an array where T0 expects an object, raises
+                // JsonSerializationException, which is caught by the JsonException handler below.
+                return JsonConvert.DeserializeObject<T0>(b);
+            }
+            catch (JsonException ex)
+            {
+                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5757(), StringTable.PooledString5758() + ex.Message, ex);
+                return default!;
+            }
+            catch (Exception ex)
+            {
+                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5757(), StringTable.PooledString5759() + ex.Message, ex);
+                return default!;
+            }
+        }
+    }
+}

@@ -1,0 +1,208 @@
+/*
+ * Records terrain provenance on individual model elements and a single project-stage value on the
+ * project information element, both through Revit extensible storage. It also fills title-block
+ * settings from the company profile in the configuration. Each storage setter builds its schema on
+ * first use, and each reader returns empty or null until that has happened. CreateDefault reads
+ * the configuration first, then applies its fallbacks, and finally sets the tax-ID label by
+ * country through GetTaxIdLabel.
+ */
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using App.Resources;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.ExtensibleStorage;
+using Diagnostics2;
+
+namespace Budgeting
+{
+    internal static class ProjectStorage
+    {
+        /// <summary>
+        /// Fixed schema GUIDs tie this code to data already saved in models, because a saved
+        /// schema's fields cannot change under the same GUID.
+        /// </summary>
+        private static readonly Guid GuidTerreno = new Guid(StringTable.GetString2432());
+        private static readonly Guid GuidProyecto = new Guid(StringTable.GetString2433());
+
+        public static IEnumerable<Element> GetTerrainElements(Document doc)
+        {
+            // Schema.Lookup returns null until some SetTerrainInfo call has built the schema, so a
+            // model with no terrain data yields an empty sequence instead of reaching the filter.
+            var s = Schema.Lookup(GuidTerreno);
+            if (s == null) return Enumerable.Empty<Element>();
+            // Only instances that carry an entity of the terrain schema pass the
+            // ExtensibleStorageFilter; element types are excluded before the filter runs.
+            return new FilteredElementCollector(doc).WhereElementIsNotElementType().WherePasses(new ExtensibleStorageFilter(GuidTerreno)).ToElements();
+        }
+
+        public static SurfaceSource? GetTerrainKind(Element e)
+        {
+            var s = Schema.Lookup(GuidTerreno);
+            if (s == null) return null;
+            var ent = e.GetEntity(s);
+            if (ent == null || !ent.IsValid()) return null;
+            // Returns null if the entity is missing or invalid, or if the stored origin text fails
+            // to parse as a SurfaceSource name.
+            return Enum.TryParse<SurfaceSource>(ent.Get<string>(StringTable.GetString435()), out var o) ? o : (SurfaceSource?)null;
+        }
+
+        public static void SetTerrainInfo(Element e, ImportRequest t, string tipo)
+        {
+            // The field names set below must match the list in SchemaTerreno exactly, because
+            // Entity.Set throws for a field the schema lacks.
+            var ent = new Entity(SchemaTerreno());
+            ent.Set<string>(StringTable.GetString435(), t.Origen.ToString());
+            ent.Set<string>(StringTable.GetString2427(), t.Fuente ?? StringTable.DecodedString195());
+            ent.Set<string>(StringTable.GetString2428(), tipo ?? StringTable.DecodedString195());
+            ent.Set<string>(StringTable.GetString2429(), t.Archivo ?? StringTable.DecodedString195());
+            // The invariant culture keeps the stored timestamp the same whatever the user's
+            // regional settings are.
+            ent.Set<string>(StringTable.DecodedString132(), DateTime.Now.ToString(StringTable.GetCachedString1156(), CultureInfo.InvariantCulture));
+            // SetEntity replaces any earlier terrain entity on the element, and like any model
+            // change it needs an open transaction.
+            e.SetEntity(ent);
+        }
+
+        public static Finishes.ProjectStage? GetProjectStage(Document doc)
+        {
+            var s = Schema.Lookup(GuidProyecto);
+            if (s == null) return null;
+            var ent = doc.ProjectInformation.GetEntity(s);
+            if (ent == null || !ent.IsValid()) return null;
+            // Reads the same field name that the terrain schema uses for its type, but from the
+            // separate project schema, so the two values never mix.
+            return Finishes.ProjectStage.TryParse(ent.Get<string>(StringTable.GetString2428()), out var k) ? k : (Finishes.ProjectStage?)null;
+        }
+
+        public static void SetProjectStage(Document doc, Finishes.ProjectStage k)
+        {
+            var ent = new Entity(SchemaProyecto());
+            ent.Set<string>(StringTable.GetString2428(), k.ToString());
+            // There is only one project-stage value per document, because it is stored on
+            // ProjectInformation and each call overwrites it.
+            doc.ProjectInformation.SetEntity(ent);
+        }
+
+        private static Schema SchemaTerreno()
+        {
+            var s = Schema.Lookup(GuidTerreno);
+            if (s != null) return s;
+            // Builds the schema once per session; later calls return the registered schema from
+            // Lookup.
+            var b = new SchemaBuilder(GuidTerreno);
+            b.SetSchemaName(StringTable.GetString2430());
+            b.SetReadAccessLevel(AccessLevel.Public);
+            b.SetWriteAccessLevel(AccessLevel.Public);
+            // All five fields are strings, so the origin enum and the date are stored as text and
+            // parsed again on read.
+            foreach (var f in new[] { StringTable.GetString435(), StringTable.GetString2427(), StringTable.GetString2428(), StringTable.GetString2429(), StringTable.DecodedString132() })
+                b.AddSimpleField(f, typeof(string));
+            return b.Finish();
+        }
+
+        private static Schema SchemaProyecto()
+        {
+            var s = Schema.Lookup(GuidProyecto);
+            if (s != null) return s;
+            var b = new SchemaBuilder(GuidProyecto);
+            b.SetSchemaName(StringTable.GetString2431());
+            b.SetReadAccessLevel(AccessLevel.Public);
+            b.SetWriteAccessLevel(AccessLevel.Public);
+            b.AddSimpleField(StringTable.GetString2428(), typeof(string));
+            return b.Finish();
+        }
+    }
+
+    public sealed class TitleBlockSettings
+    {
+        public string Empresa { get; set; } = StringTable.DecodedString195();
+        public string EtiquetaIdFiscal { get; set; } = StringTable.GetString2453();
+        public string IdFiscal { get; set; } = StringTable.DecodedString195();
+        public string Direccion { get; set; } = StringTable.DecodedString195();
+        public string Telefono { get; set; } = StringTable.DecodedString195();
+        public string Email { get; set; } = StringTable.DecodedString195();
+        public string Web { get; set; } = StringTable.DecodedString195();
+        public string Eslogan { get; set; } = StringTable.DecodedString195();
+        public string LogoPath { get; set; }
+        public string TituloDocumento { get; set; } = StringTable.DecodedString195();
+        public string Proyecto { get; set; } = StringTable.DecodedString195();
+        public string Codigo { get; set; } = StringTable.DecodedString195();
+        public string Revision { get; set; } = StringTable.GetCachedString939();
+        public string Fecha { get; set; } = StringTable.DecodedString195();
+        public string LblPagina { get; set; } = StringTable.LookupString1762();
+        public string LblDe { get; set; } = StringTable.DecodedString409();
+        public string LblCodigo { get; set; } = StringTable.GetCachedString1008();
+        public string LblRevision { get; set; } = StringTable.GetString1576();
+        public string Acento { get; set; } = StringTable.GetString2463();
+
+        /// <summary>
+        /// Any failure while reading the configuration is logged and the property defaults are
+        /// kept, so this method always returns settings.
+        /// </summary>
+        public static TitleBlockSettings CreateDefault(string tituloDocumento = null, string rutaLogo = null, string pais = null)
+        {
+            var m = new TitleBlockSettings();
+            try
+            {
+                var e = new ConfigManager().GetConfig().Empresa;
+                m.Empresa = e.Nombre?.Trim() ?? StringTable.DecodedString195();
+                m.IdFiscal = e.RUC?.Trim() ?? StringTable.DecodedString195();
+                m.Direccion = e.Direccion?.Trim() ?? StringTable.DecodedString195();
+                m.Telefono = e.Telefono?.Trim() ?? StringTable.DecodedString195();
+                m.Email = e.Email?.Trim() ?? StringTable.DecodedString195();
+                m.Web = e.Web?.Trim() ?? StringTable.DecodedString195();
+                m.Eslogan = e.Eslogan?.Trim() ?? StringTable.DecodedString195();
+                // A configured logo is used only if the file exists at call time.
+                if (!string.IsNullOrWhiteSpace(e.LogoPath) && File.Exists(e.LogoPath)) m.LogoPath = e.LogoPath;
+            }
+            catch (Exception ex)
+            {
+                ErrorLogger.LogException(StringTable.GetString2434(), StringTable.GetString2435(), ex);
+            }
+            // Because && binds tighter than ||, the profile counts as empty when the company name
+            // is blank, or when it matches the GetString164 value and no tax ID was found.
+            var vacio = string.IsNullOrWhiteSpace(m.Empresa) || string.Equals(m.Empresa, StringTable.DecodedString164(), StringComparison.OrdinalIgnoreCase) && m.IdFiscal.Length == 0;
+            // With an empty profile, the document title stands in as the company name unless it
+            // equals the GetString564 value.
+            if (vacio && !string.IsNullOrWhiteSpace(tituloDocumento) && tituloDocumento != StringTable.GetString564()) m.Empresa = tituloDocumento.Trim();
+            // An existing rutaLogo file takes precedence over the configured logo.
+            if (!string.IsNullOrWhiteSpace(rutaLogo) && File.Exists(rutaLogo)) m.LogoPath = rutaLogo;
+            if (vacio && m.Eslogan == StringTable.GetString2436()) m.Eslogan = StringTable.DecodedString195();
+            // The label is always recomputed from pais, so the property default is overwritten
+            // here.
+            m.EtiquetaIdFiscal = GetTaxIdLabel(pais);
+            return m;
+        }
+
+        public static string GetTaxIdLabel(string pais)
+        {
+            // Trimming and upper-casing first makes the comparisons insensitive to case and
+            // padding, so " pe " and "PE" match the same branch.
+            var p = (pais ?? StringTable.DecodedString195()).Trim().ToUpperInvariant();
+            if (p.Length == 0 || p == StringTable.GetString436() || p == StringTable.GetString2437() || p == StringTable.GetString2448())
+                return StringTable.GetString2453();
+            if (p == StringTable.GetString2438())
+                return StringTable.GetString2454();
+            if (p == StringTable.GetString2439() || p == StringTable.GetString2440() || p == StringTable.GetString2441()
+                || p == StringTable.GetString2442() || p == StringTable.GetString2443() || p == StringTable.GetString2444())
+                return StringTable.GetString2455();
+            if (p == StringTable.GetString2445())
+                return StringTable.GetString2456();
+            if (p == StringTable.GetString2446() || p == StringTable.GetString2447())
+                return StringTable.GetString2457();
+            if (p == StringTable.GetString2449())
+                return StringTable.GetString2458();
+            if (p == StringTable.GetString2450())
+                return StringTable.GetString2459();
+            if (p == StringTable.GetString2451())
+                return StringTable.GetString2460();
+            if (p == StringTable.GetString2452())
+                return StringTable.GetString2461();
+            // Any country not matched above falls through to this generic label.
+            return StringTable.GetString2462();
+        }
+    }
+}

@@ -1,0 +1,85 @@
+/*
+ * Opens the model-purge window, either from this button's Execute or from any caller holding a
+ * UIApplication, through the static OpenFromUiApp. The suite service is checked first, then an
+ * already-open window is brought forward, and only after that is an open model required.
+ * ShowDialog shows the window modally, so the call returns only after the window closes. The
+ * static field and its Closed handler stop a second window from being created.
+ */
+using System;
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using ContractDocuments;
+using MelmeBex.Localization;
+using MelmeBex.UI.Views;
+using Diagnostics2;
+using ViewTemplateDefaults;
+
+namespace MelmeBex.Commands.PurgaModelo
+{
+    [Transaction(TransactionMode.Manual)]
+    [Regeneration(RegenerationOption.Manual)]
+    internal class PushButton : IExternalCommand
+    {
+        // Referencia a la ventana para evitar duplicados
+        private static PurgaModeloWindow _currentWindow;
+
+        public Result Execute(ExternalCommandData commandData, ref string message, Autodesk.Revit.DB.ElementSet elements)
+        {
+            using (BusyIndicator.Begin2(Lang.Get("Busy_Working"), ""))
+            {
+            Result result = OpenFromUiApp(commandData.Application, out string msg);
+            // An empty message from OpenFromUiApp leaves the host's message unchanged.
+            if (!string.IsNullOrEmpty(msg)) message = msg;
+            return result;
+            }
+        }
+
+        public static Result OpenFromUiApp(UIApplication uiApp, out string message)
+        {
+            message = string.Empty;
+            try
+            {
+                if (!SuiteServiceHost.IsServiceActive)
+                {
+                    SuiteServiceHost.ShowPortal();
+                    if (!SuiteServiceHost.IsServiceActive)
+                    {
+                        return Result.Cancelled;
+                    }
+                }
+
+                // Si la ventana ya existe, traerla al frente
+                if (_currentWindow != null && _currentWindow.IsLoaded)
+                {
+                    _currentWindow.Activate();
+                    if (_currentWindow.WindowState == System.Windows.WindowState.Minimized) 
+                        _currentWindow.WindowState = System.Windows.WindowState.Normal;
+                    return Result.Succeeded;
+                }
+                
+                // This document check comes after the existing-window check, so a live window is
+                // reused even when no model is open.
+                if (uiApp.ActiveUIDocument?.Document == null)
+                {
+                    Dialogs.Show("Evvilin", Lang.Get("Common_NoDocument"), null);
+                    return Result.Cancelled;
+                }
+
+                _currentWindow = new PurgaModeloWindow(uiApp);
+                _currentWindow.Closed += (s, e) => _currentWindow = null;
+                _currentWindow.ShowDialog();
+
+                return Result.Succeeded;
+            }
+            catch (Exception ex)
+            {
+                // The catch covers both building the window and its modal run, and returns Failed
+                // with the exception text in message.
+                message = ex.Message;
+                Dialogs.Show("Error", "Error:\n" + ex.Message, null);
+                return Result.Failed;
+            }
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace MelmeBex.UI.Views
+{
+    public partial class ChatWindow : Window
+    {
+    }
+}

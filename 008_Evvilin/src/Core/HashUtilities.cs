@@ -1,0 +1,20 @@
+using System;
+using System.Security.Cryptography;
+
+namespace Core
+{
+    internal static class HashUtilities
+    {
+        public static byte[] ComputeSha256(byte[] data)
+        {
+            byte[] hash = SHA256.HashData(data);
+            return hash;
+        }
+
+        public static string ToHexString(byte[] data)
+        {
+            string hex = Convert.ToHexString(data);
+            return hex;
+        }
+    }
+}
