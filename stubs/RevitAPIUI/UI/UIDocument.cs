@@ -1,0 +1,11 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+using Autodesk.Revit.DB;
+
+namespace Autodesk.Revit.UI
+{
+    public class UIDocument
+    {
+        public UIDocument(Document document) { Document = document; }
+        public Document Document { get; }
+    }
+}
