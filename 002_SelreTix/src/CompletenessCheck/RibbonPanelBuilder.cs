@@ -19,6 +19,32 @@ namespace CompletenessCheck
 			= new System.Collections.Generic.Dictionary<string, System.Collections.Generic.HashSet<string>>();
 		static string _modulo = string.Empty;
 
+		/// <summary>
+		/// Creates the tab (an existing tab is reused) and one panel per table, whose columns are
+		/// placed in order. The module key names the pending wiring that the idling handler waits
+		/// for.
+		/// </summary>
+		internal static void Build(UIControlledApplication app, string tabName, System.Collections.Generic.IEnumerable<ReportTable> paneles, string modulo)
+		{
+			_modulo = modulo ?? string.Empty;
+			try { app.CreateRibbonTab(tabName); }
+			catch (Autodesk.Revit.Exceptions.ArgumentException) { /* la pestaña ya existe */ }
+			foreach (var tabla in paneles)
+			{
+				var panel = app.CreateRibbonPanel(tabName, tabla.Titulo);
+				foreach (var columna in tabla.Columnas) AddColumn(panel, columna);
+			}
+			if (!IsWiringReady() && !_esperando)
+			{
+				_esperando = true;
+				app.Idling += OnIdling;
+			}
+		}
+
+		/// <summary>True when nothing is pending for the module being built.</summary>
+		private static bool IsWiringReady() =>
+			!Pendientes.TryGetValue(_modulo, out var pendientes) || pendientes.Count == 0;
+
 		static void AddColumn(Autodesk.Revit.UI.RibbonPanel panel, RibbonItemSource[] columna)
 		{
 			if (columna.Length == 1)

@@ -46,8 +46,13 @@ namespace SelreTix
         /// still records the status but queues no rebuild.
         /// </summary>
         private static Dispatcher _uiDispatcher;
+        /// <summary>Núcleo de licencia compartido; null hasta que arranca el complemento.</summary>
+        private static SystemCore _systemCore;
+        /// <summary>Cinta y pestaña creadas al arrancar, para reconstruirla cuando cambia la licencia.</summary>
+        private static UIControlledApplication _uiControlledApp;
+        private static string _tabName;
         /// <summary>True si la licencia está activa.</summary>
-        public static bool IsServiceActive => _systemCore != null && !IntegrityChecker.IsTamperedCached() && _systemCore.__nc5cb5352b02412a2fb74f71c();
+        public static bool IsServiceActive => _systemCore != null && !IntegrityChecker.IsTamperedCached() && _systemCore.ChecksOk();
 
         public static CheckResult ServiceStatus
         {
@@ -70,7 +75,7 @@ namespace SelreTix
             ServiceStatus = result;
             // Any exception from the core call is logged as a warning and swallowed, so the ribbon
             // rebuild below is still queued.
-            try { _systemCore?.__n21c067dc6baf8054608a6d16(StringTable.GetString71()); } catch (Exception ex) { Log.Warn(StringTable.GetString72() + ex.Message); }
+            try { _systemCore?.Log(StringTable.GetString71()); } catch (Exception ex) { Log.Warn(StringTable.GetString72() + ex.Message); }
             // BeginInvoke queues the rebuild and returns at once. The rebuild then runs on the
             // thread that owns the dispatcher, which WPF requires for UI changes.
             _uiDispatcher?.BeginInvoke(new Action(delegate
@@ -79,6 +84,60 @@ namespace SelreTix
             }));
         }
         
+        public Result OnStartup(UIControlledApplication application)
+        {
+            try
+            {
+                Lang.Init(application.ControlledApplication.Language);
+                _uiDispatcher = Dispatcher.CurrentDispatcher;
+                _uiControlledApp = application;
+                _tabName = Lang.Get("Tab_Name");
+
+                // La comprobación de licencia bloquea el arranque fuera del hilo de la interfaz; si
+                // falla, los comandos abren el portal de servicio (IsServiceActive es false).
+                _systemCore = new SystemCore(MODULE_NAME);
+                try { ServiceStatus = System.Threading.Tasks.Task.Run(() => _systemCore.CheckAsync()).Result; }
+                catch (Exception ex) { Log.Warn("OnStartup: comprobación de licencia fallida: " + ex.Message); }
+
+                ConstruirRibbon(application, _tabName, Assembly.GetExecutingAssembly().Location);
+                Log.Info("OnStartup: cinta creada, versión " + VersionString);
+                return Result.Succeeded;
+            }
+            catch (Exception ex)
+            {
+                Log.Error("OnStartup", ex);
+                return Result.Failed;
+            }
+        }
+
+        public Result OnShutdown(UIControlledApplication application) => Result.Succeeded;
+
+        /// <summary>Abre el portal de servicio (inicio de sesión y licencia) y guarda su resultado.</summary>
+        public static void ShowServicePortal()
+        {
+            try
+            {
+                var portal = new ServicePortal(_systemCore, MODULE_NAME);
+                portal.ShowDialog();
+                if (portal.Result != null) ServiceStatus = portal.Result;
+            }
+            catch (Exception ex) { Log.Warn("ShowServicePortal: " + ex.Message); }
+        }
+
+        /// <summary>
+        /// Revit no quita paneles ya creados: la cinta refleja el estado de la licencia
+        /// habilitando o deshabilitando los paneles de la pestaña.
+        /// </summary>
+        private static void TryRebuildRibbonForStatus()
+        {
+            try
+            {
+                if (_uiControlledApp == null) return;
+                foreach (var panel in _uiControlledApp.GetRibbonPanels(_tabName)) panel.Enabled = IsServiceActive;
+            }
+            catch (Exception ex) { Log.Warn("TryRebuildRibbonForStatus: " + ex.Message); }
+        }
+
         /// <summary>
         /// Construye la cinta con el panel del núcleo, el panel MEP y los paneles de disciplinas.
         /// </summary>

@@ -1,4 +1,5 @@
 // Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+using System.Collections.Generic;
 using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI
@@ -7,5 +8,9 @@ namespace Autodesk.Revit.UI
     {
         public UIDocument(Document document) { Document = document; }
         public Document Document { get; }
+        public Autodesk.Revit.UI.Selection.Selection Selection { get; } = new Autodesk.Revit.UI.Selection.Selection();
+
+        /// <summary>Brings the elements into view; there is no view here.</summary>
+        public void ShowElements(ICollection<ElementId> elementIds) { }
     }
 }
