@@ -174,8 +174,8 @@ namespace SelreTix
             // both using the numeracion_puntos icon.
             void PopulateListMenuB(PulldownButton lista)
             {
-                lista.AddPushButton(CreatePushButton("EvdeNor_NumeradoPuntosRapido", "Cmd_NumeradoPuntosRapido", "NumeradoPuntosCommand", "numeracion_puntos"));
-                lista.AddPushButton(CreatePushButton("EvdeNor_NumeradoPuntosAvanzado", "Cmd_NumeradoPuntosAvanzado", "NumeradoPuntosAvanzadoCommand", "numeracion_puntos"));
+                lista.AddPushButton(CreatePushButton("EvdeNor_NumeradoPuntosRapido", "Cmd_NumeradoPuntosRapido", "Electrico.CmdAutoNumeradoPuntos", "numeracion_puntos"));
+                lista.AddPushButton(CreatePushButton("EvdeNor_NumeradoPuntosAvanzado", "Cmd_NumeradoPuntosAvanzado", "Electrico.CmdAutoNumeradoPuntos", "numeracion_puntos"));
             }
 
             // Each ReportTable pairs a localized panel title with an array of item groups, and
@@ -223,7 +223,7 @@ namespace SelreTix
                     {
                         CreateButtonItem("EvdeNor_TapaLavamanos", "Cmd_TapaLavamanos", "TapaLavamanosCommand", "HID_TapaLavamanos"),
                         CreateButtonItem("EvdeNor_ConLabDes", "Cmd_ConLabDes", "ConLabDesCommand", "HID_Desague"),
-                        CreateButtonItem("EvdeNor_PendDesaguesHorizontales", "Cmd_PendDesaguesHorizontales", "PendDesaguesHorizontalesCommand", "HID_Pendiente"),
+                        CreateButtonItem("EvdeNor_PendDesaguesHorizontales", "Cmd_PendDesaguesHorizontales", "Sanitario.CmdVerificarPendientes", "HID_Pendiente"),
                     },
                 }),
                 new ReportTable(Lang.Get("Panel_Electrica"), new[]

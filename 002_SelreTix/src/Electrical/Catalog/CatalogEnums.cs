@@ -1,0 +1,35 @@
+/*
+ * Enumerations whose members the files of this namespace use by name.
+ */
+namespace Electrical.Catalog
+{
+    public enum LoadUsage { Iluminacion, Tomacorrientes }
+
+    public enum SupplyKind { Tanque, Valvula }
+
+    public enum UsageKind { Privado, Publico }
+
+    public enum SprinklerClass { Ligero, Ordinario, Alto }
+
+    public enum RouteOrder { Recorrido, Serpentina }
+
+    public enum LoadScope { Ambas, Iluminacion, Tomacorrientes }
+
+    public enum RegionCategory { Americano, Europeo }
+
+    public enum PlacementState { Enposicion, Desplazada, MuyJunta, Bloqueada, SinAnfitrion }
+
+    public enum PendingVerdict { Correcta, Insuficiente, SinPendiente, NoAplica }
+
+    public enum ParameterAction { Agregar, Quitar, Revisar }
+
+    public enum FaceSide { Arriba, Frente, Lado }
+
+    public enum DuctVerdict { Correcto, VelocidadAlta, Subdimensionado, Ambos, SinCaudal }
+
+    public enum DuctShape { Redondo }
+
+    public enum CeilingKind { Falso }
+
+    public enum PlacementMode { PorAnfitrion, PorCara, PorNivel, NoSoportado }
+}
