@@ -55,6 +55,22 @@ namespace CompletenessCheck
                 true);
         }
 
+        /// <summary>
+        /// The first .ico packed in this assembly, decoded once; null when the assembly packs none.
+        /// </summary>
+        private static ImageSource? IconoDelEnsamblado()
+        {
+            var ensamblado = typeof(WindowIconManager).Assembly;
+            var nombre = ensamblado.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith(".ico", StringComparison.OrdinalIgnoreCase));
+            if (nombre == null) return null;
+            using (var flujo = ensamblado.GetManifestResourceStream(nombre))
+            {
+                var marco = System.Windows.Media.Imaging.BitmapDecoder.Create(flujo, System.Windows.Media.Imaging.BitmapCreateOptions.None, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad).Frames[0];
+                marco.Freeze();
+                return marco;
+            }
+        }
+
         private static void OnWindowSizeChanged(object origen, System.Windows.SizeChangedEventArgs evento)
         {
             if (origen is Window ventana)

@@ -100,6 +100,7 @@ namespace SelreTix
                 catch (Exception ex) { Log.Warn("OnStartup: comprobación de licencia fallida: " + ex.Message); }
 
                 ConstruirRibbon(application, _tabName, Assembly.GetExecutingAssembly().Location);
+                WindowIconManager.Initialize();
                 Log.Info("OnStartup: cinta creada, versión " + VersionString);
                 return Result.Succeeded;
             }
