@@ -1,8 +1,13 @@
 /*
  * Enumerations whose members the files of this namespace use by name.
  */
+global using Region = Electrical.Catalog.ProjectRegion;
+
 namespace Electrical.Catalog
 {
+    /// <summary>The standard a project follows; the files also call it Region.</summary>
+    public enum ProjectRegion { Peru, EstadosUnidos, Europa, CentroamericaRD, Personalizado }
+
     public enum LoadUsage { Iluminacion, Tomacorrientes }
 
     public enum SupplyKind { Tanque, Valvula }

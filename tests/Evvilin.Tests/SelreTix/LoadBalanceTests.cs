@@ -1,0 +1,31 @@
+using CompletenessCheck;
+using Xunit;
+
+namespace Evvilin.Tests.SelreTix
+{
+    // Load balancing: a panel's imbalance is the largest deviation of a phase from the mean.
+    public class LoadBalanceTests
+    {
+        [Fact]
+        public void UnevenPanelFailsTheLimitAndNamesItsPhases()
+        {
+            var panel = new Panel { LimitePct = 10.0 };
+            panel.PorFase[0] = 1000; panel.PorFase[1] = 1200; panel.PorFase[2] = 800;
+
+            Assert.Equal(20.0, panel.DesbalancePct, 6);
+            Assert.False(panel.Cumple);
+            Assert.Equal(1, panel.FaseMasCargada);
+            Assert.Equal(2, panel.FaseMenosCargada);
+        }
+
+        [Fact]
+        public void PanelWithoutLoadHasNoImbalance()
+        {
+            var panel = new Panel();
+            Assert.True(panel.SinCarga);
+            Assert.Equal(0.0, panel.DesbalancePct);
+            Assert.True(panel.Cumple);
+            Assert.Equal(0.0, panel.PhaseShare(0));
+        }
+    }
+}
