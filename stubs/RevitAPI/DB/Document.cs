@@ -1,0 +1,42 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+using System.Collections.Generic;
+using Autodesk.Revit.ApplicationServices;
+
+namespace Autodesk.Revit.DB
+{
+    /// <summary>A model: holds its elements in memory (stand-in: callers and tests add them with Add).</summary>
+    public class Document
+    {
+        private readonly Dictionary<long, Element> _elements = new Dictionary<long, Element>();
+        private long _nextId = 1000;
+
+        public Application Application { get; set; } = new Application();
+        public string Title { get; set; } = "Stand-in";
+        public string PathName { get; set; } = string.Empty;
+        public bool IsFamilyDocument { get; set; }
+        public bool IsReadOnly { get; set; }
+        public bool IsModifiable { get; set; }
+
+        /// <summary>Elements in the order they were added.</summary>
+        internal IEnumerable<Element> Elements => _elements.Values;
+
+        /// <summary>Stand-in: puts an element into the model and gives it a fresh id.</summary>
+        public T Add<T>(T element) where T : Element
+        {
+            element.Id = new ElementId(_nextId++);
+            element.Document = this;
+            _elements[element.Id.Value] = element;
+            return element;
+        }
+
+        public Element GetElement(ElementId id) =>
+            id != null && _elements.TryGetValue(id.Value, out var e) ? e : null;
+
+        public ICollection<ElementId> Delete(ElementId id)
+        {
+            var deleted = new List<ElementId>();
+            if (id != null && _elements.Remove(id.Value)) deleted.Add(id);
+            return deleted;
+        }
+    }
+}

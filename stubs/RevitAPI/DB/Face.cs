@@ -1,0 +1,12 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+using System.Collections.Generic;
+
+namespace Autodesk.Revit.DB
+{
+    public class Face : GeometryObject
+    {
+        public double Area { get; set; }
+        public IList<CurveLoop> EdgeLoops { get; set; } = new List<CurveLoop>();
+        public IList<CurveLoop> GetEdgesAsCurveLoops() => EdgeLoops;
+    }
+}

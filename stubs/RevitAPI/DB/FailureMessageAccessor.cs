@@ -1,0 +1,13 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+namespace Autodesk.Revit.DB
+{
+    public class FailureMessageAccessor
+    {
+        public FailureSeverity Severity { get; set; }
+        public string Description { get; set; } = string.Empty;
+        public bool Resolvable { get; set; }
+        public FailureSeverity GetSeverity() => Severity;
+        public string GetDescriptionText() => Description;
+        public bool HasResolutions() => Resolvable;
+    }
+}

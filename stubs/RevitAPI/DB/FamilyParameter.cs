@@ -1,0 +1,11 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+namespace Autodesk.Revit.DB
+{
+    public class FamilyParameter
+    {
+        public FamilyParameter(string name, ForgeTypeId specTypeId, bool isInstance) { Definition = new Definition { Name = name }; SpecTypeId = specTypeId; IsInstance = isInstance; }
+        public Definition Definition { get; }
+        public ForgeTypeId SpecTypeId { get; }
+        public bool IsInstance { get; }
+    }
+}

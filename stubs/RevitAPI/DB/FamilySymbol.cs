@@ -1,0 +1,9 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+namespace Autodesk.Revit.DB
+{
+    public class FamilySymbol : ElementType
+    {
+        public bool IsActive { get; set; } = true;
+        public void Activate() { IsActive = true; }
+    }
+}

@@ -1,0 +1,21 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+using System.Collections.Generic;
+
+namespace Autodesk.Revit.DB
+{
+    public class Floor : Element
+    {
+        public ElementId FloorTypeId { get; set; } = ElementId.InvalidElementId;
+        public IList<CurveLoop> Profile { get; private set; } = new List<CurveLoop>();
+    
+        /// <summary>Stand-in: puts a floor holding its profile into the document.</summary>
+        public static Floor Create(Document document, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId)
+        {
+            var floor = document.Add(new Floor { Profile = profile, FloorTypeId = floorTypeId, LevelId = levelId });
+            floor.Category = new Category { Id = new ElementId(BuiltInCategory.OST_Floors) };
+            return floor;
+        }
+    
+        public SlabShapeEditor GetSlabShapeEditor() => new SlabShapeEditor();
+    }
+}

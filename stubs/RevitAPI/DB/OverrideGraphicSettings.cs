@@ -1,0 +1,22 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+namespace Autodesk.Revit.DB
+{
+    public class OverrideGraphicSettings
+    {
+        public Color ProjectionLineColor { get; private set; }
+        public Color SurfaceForegroundPatternColor { get; private set; }
+        public ElementId SurfaceForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
+        public Color CutForegroundPatternColor { get; private set; }
+        public ElementId CutForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
+        public Color CutLineColor { get; private set; }
+        public bool Halftone { get; private set; }
+    
+        public OverrideGraphicSettings SetProjectionLineColor(Color color) { ProjectionLineColor = color; return this; }
+        public OverrideGraphicSettings SetSurfaceForegroundPatternColor(Color color) { SurfaceForegroundPatternColor = color; return this; }
+        public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId id) { SurfaceForegroundPatternId = id; return this; }
+        public OverrideGraphicSettings SetCutForegroundPatternColor(Color color) { CutForegroundPatternColor = color; return this; }
+        public OverrideGraphicSettings SetCutForegroundPatternId(ElementId id) { CutForegroundPatternId = id; return this; }
+        public OverrideGraphicSettings SetCutLineColor(Color color) { CutLineColor = color; return this; }
+        public OverrideGraphicSettings SetHalftone(bool halftone) { Halftone = halftone; return this; }
+    }
+}

@@ -1,0 +1,12 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+namespace Autodesk.Revit.DB
+{
+    public enum StorageType
+    {
+        None,
+        Integer,
+        Double,
+        String,
+        ElementId,
+    }
+}

@@ -1,0 +1,50 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.DB;
+
+namespace Autodesk.Revit.DB.Structure
+{
+    /// <summary>A bar set; the stand-in keeps the curves it was made from and puts itself into the document.</summary>
+    public class Rebar : Element
+    {
+        public ElementId HostId { get; set; } = ElementId.InvalidElementId;
+        public RebarStyle Style { get; set; }
+        public IList<Curve> Curves { get; set; } = new List<Curve>();
+        public int Quantity { get; set; } = 1;
+        public int NumberOfBarPositions => Quantity;
+        public double TotalLength { get; set; }
+        public RebarTerminationOrientation TerminationOrientationAtStart { get; set; }
+        public RebarTerminationOrientation TerminationOrientationAtEnd { get; set; }
+    
+        public ElementId GetHostId() => HostId;
+        public RebarTerminationOrientation GetTerminationOrientation(int end) => end == 0 ? TerminationOrientationAtStart : TerminationOrientationAtEnd;
+    
+        private static Rebar Place(Document document, RebarBarType barType, Element host, RebarStyle style, IList<Curve> curves, BarTerminationsData data)
+        {
+            var rebar = document.Add(new Rebar
+            {
+                HostId = host?.Id ?? ElementId.InvalidElementId,
+                Style = style,
+                Curves = curves,
+                TotalLength = curves.Sum(c => c.Length),
+                TerminationOrientationAtStart = data?.TerminationOrientationAtStart ?? RebarTerminationOrientation.Left,
+                TerminationOrientationAtEnd = data?.TerminationOrientationAtEnd ?? RebarTerminationOrientation.Left,
+            });
+            rebar.Category = new Category { Id = new ElementId(BuiltInCategory.OST_Rebar) };
+            rebar.TypeId = barType?.Id ?? ElementId.InvalidElementId;
+            return rebar;
+        }
+    
+        public static Rebar CreateFromCurves(Document doc, RebarStyle style, RebarBarType barType, Element host, XYZ norm, IList<Curve> curves,
+            BarTerminationsData barTerminationsData, bool useExistingShapeIfPossible, bool createNewShape) =>
+            Place(doc, barType, host, style, curves, barTerminationsData);
+    
+        public static Rebar CreateFromCurvesAndShape(Document doc, RebarShape rebarShape, RebarBarType barType, Element host, XYZ norm, IList<Curve> curves,
+            BarTerminationsData barTerminationsData) =>
+            Place(doc, barType, host, RebarStyle.Standard, curves, barTerminationsData);
+    
+        public static RebarFreeFormCreationResult CreateFreeForm(Document doc, RebarBarType barType, Element host, IList<CurveLoop> curves, RebarStyle style) =>
+            new RebarFreeFormCreationResult { Rebar = Place(doc, barType, host, style, curves.SelectMany(l => l).ToList(), null) };
+    }
+}

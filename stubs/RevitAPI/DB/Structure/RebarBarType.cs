@@ -1,0 +1,11 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+using Autodesk.Revit.DB;
+
+namespace Autodesk.Revit.DB.Structure
+{
+    public class RebarBarType : ElementType
+    {
+        public double BarModelDiameter { get; set; }
+        public double BarNominalDiameter { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+using Autodesk.Revit.DB;
+
+namespace Autodesk.Revit.DB.Structure
+{
+    public class RebarHookType : ElementType
+    {
+    }
+}

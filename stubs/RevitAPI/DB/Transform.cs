@@ -1,0 +1,46 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+namespace Autodesk.Revit.DB
+{
+    /// <summary>A rigid transform (origin plus three basis vectors); applies itself to points and vectors.</summary>
+    public class Transform
+    {
+        public Transform() { }
+        public Transform(Transform source)
+        {
+            Origin = source.Origin; BasisX = source.BasisX; BasisY = source.BasisY; BasisZ = source.BasisZ;
+        }
+    
+        public static Transform Identity => new Transform();
+        public XYZ Origin { get; set; } = XYZ.Zero;
+        public XYZ BasisX { get; set; } = XYZ.BasisX;
+        public XYZ BasisY { get; set; } = XYZ.BasisY;
+        public XYZ BasisZ { get; set; } = XYZ.BasisZ;
+        public bool IsIdentity => Origin.IsZeroLength() && BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
+    
+        public static Transform CreateTranslation(XYZ vector) => new Transform { Origin = vector };
+    
+        public XYZ OfPoint(XYZ p) => Origin + OfVector(p);
+        public XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
+        public Transform Inverse
+        {
+            get
+            {
+                // Orthonormal basis: the inverse rotation is the transpose.
+                var bx = new XYZ(BasisX.X, BasisY.X, BasisZ.X);
+                var by = new XYZ(BasisX.Y, BasisY.Y, BasisZ.Y);
+                var bz = new XYZ(BasisX.Z, BasisY.Z, BasisZ.Z);
+                var t = new Transform { BasisX = bx, BasisY = by, BasisZ = bz };
+                t.Origin = t.OfVector(Origin).Negate();
+                return t;
+            }
+        }
+        public Transform Multiply(Transform right) => new Transform
+        {
+            Origin = OfPoint(right.Origin),
+            BasisX = OfVector(right.BasisX),
+            BasisY = OfVector(right.BasisY),
+            BasisZ = OfVector(right.BasisZ)
+        };
+        public static Transform operator *(Transform left, Transform right) => left.Multiply(right);
+    }
+}

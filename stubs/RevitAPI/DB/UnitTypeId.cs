@@ -1,0 +1,11 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+namespace Autodesk.Revit.DB
+{
+    public static class UnitTypeId
+    {
+        public static ForgeTypeId Feet => new ForgeTypeId("autodesk.unit.unit:feet-1.0.1");
+        public static ForgeTypeId Meters => new ForgeTypeId("autodesk.unit.unit:meters-1.0.1");
+        public static ForgeTypeId Centimeters => new ForgeTypeId("autodesk.unit.unit:centimeters-1.0.1");
+        public static ForgeTypeId Millimeters => new ForgeTypeId("autodesk.unit.unit:millimeters-1.0.1");
+    }
+}

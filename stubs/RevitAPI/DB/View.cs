@@ -1,0 +1,19 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+using System.Collections.Generic;
+
+namespace Autodesk.Revit.DB
+{
+    public class View : Element
+    {
+        private readonly Dictionary<ElementId, OverrideGraphicSettings> _overrides = new Dictionary<ElementId, OverrideGraphicSettings>();
+    
+        public bool IsTemplate { get; set; }
+        public ViewType ViewType { get; set; }
+        public bool AreGraphicsOverridesAllowed() => !IsTemplate;
+    
+        public OverrideGraphicSettings GetElementOverrides(ElementId elementId) =>
+            _overrides.TryGetValue(elementId, out var o) ? o : new OverrideGraphicSettings();
+        public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings) =>
+            _overrides[elementId] = overrideGraphicSettings;
+    }
+}

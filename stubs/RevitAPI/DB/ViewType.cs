@@ -1,0 +1,13 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+namespace Autodesk.Revit.DB
+{
+    public enum ViewType
+    {
+        Undefined = 0,
+        FloorPlan = 1,
+        CeilingPlan = 2,
+        Elevation = 3,
+        ThreeD = 4,
+        Section = 117,
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+namespace Autodesk.Revit.UI
+{
+    public interface IExternalApplication
+    {
+        Result OnStartup(UIControlledApplication application);
+        Result OnShutdown(UIControlledApplication application);
+    }
+}

@@ -1,0 +1,16 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+using System;
+using Autodesk.Revit.UI.Events;
+
+namespace Autodesk.Revit.UI
+{
+    /// <summary>The host session as a command sees it.</summary>
+    public class UIApplication
+    {
+        public UIApplication(Autodesk.Revit.ApplicationServices.Application application) { Application = application; }
+        public Autodesk.Revit.ApplicationServices.Application Application { get; }
+        public UIDocument ActiveUIDocument { get; set; }
+        public IntPtr MainWindowHandle => IntPtr.Zero;
+        public event EventHandler<IdlingEventArgs> Idling;
+    }
+}

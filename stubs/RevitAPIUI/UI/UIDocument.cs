@@ -1,0 +1,14 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+using Autodesk.Revit.DB;
+
+namespace Autodesk.Revit.UI
+{
+    public class UIDocument
+    {
+        public UIDocument(Document document) { Document = document; }
+        public Document Document { get; }
+        public Autodesk.Revit.UI.Selection.Selection Selection { get; } = new Autodesk.Revit.UI.Selection.Selection();
+        public void RefreshActiveView() { }
+        public View ActiveView { get; set; }
+    }
+}
