@@ -3,10 +3,9 @@ namespace Autodesk.Revit.DB
 {
     public class Category
     {
-        public Category(BuiltInCategory builtInCategory, string name) { BuiltInCategory = builtInCategory; Name = name; Id = new ElementId(builtInCategory); }
-
-        public ElementId Id { get; }
-        public string Name { get; }
-        public BuiltInCategory BuiltInCategory { get; }
+        public ElementId Id { get; set; } = ElementId.InvalidElementId;
+        public string Name { get; set; } = string.Empty;
+        public BuiltInCategory BuiltInCategory => (BuiltInCategory)Id.Value;
+        public Material Material { get; set; }
     }
 }

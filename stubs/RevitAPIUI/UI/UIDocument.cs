@@ -9,6 +9,8 @@ namespace Autodesk.Revit.UI
         public UIDocument(Document document) { Document = document; }
         public Document Document { get; }
         public Autodesk.Revit.UI.Selection.Selection Selection { get; } = new Autodesk.Revit.UI.Selection.Selection();
+        public void RefreshActiveView() { }
+        public View ActiveView { get; set; }
 
         /// <summary>Brings the elements into view; there is no view here.</summary>
         public void ShowElements(ICollection<ElementId> elementIds) { }

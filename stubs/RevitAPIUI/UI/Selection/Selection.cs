@@ -4,13 +4,13 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI.Selection
 {
-    /// <summary>The user's selection; nobody picks here, so it holds what code sets.</summary>
+    /// <summary>The current selection; picking is the user's work in the host, so the stand-in's pick is cancelled.</summary>
     public class Selection
     {
         private List<ElementId> _ids = new List<ElementId>();
-
         public ICollection<ElementId> GetElementIds() => new List<ElementId>(_ids);
-
         public void SetElementIds(ICollection<ElementId> elementIds) => _ids = new List<ElementId>(elementIds);
+        public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt) =>
+            throw new Autodesk.Revit.Exceptions.OperationCanceledException();
     }
 }
