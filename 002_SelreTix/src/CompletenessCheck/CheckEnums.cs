@@ -5,8 +5,6 @@ namespace CompletenessCheck
 {
     public enum ScopeKind { Modelo, VistaActiva, Seleccion, TodoModelo }
 
-    public enum EndpointKind { AguaPotable, Desague, Ventilacion, ContraIncendios, Mecanico, Electrico, Otro }
-
     public enum Prioridad { Critico, Alto, Medio, Bajo }
 
     public enum ObstacleVerdict { Libre, Enposicion, Bloqueado }

@@ -8,5 +8,6 @@ namespace Autodesk.Revit.DB
         public Structure.StructuralType StructuralType { get; set; }
         public Transform Transform { get; set; } = Transform.Identity;
         public Transform GetTransform() => Transform;
+        public MEPModel MEPModel { get; set; }
     }
 }

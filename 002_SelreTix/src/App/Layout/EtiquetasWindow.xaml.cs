@@ -60,8 +60,25 @@ namespace App.Layout
             return f;
         }
 
+        /// <summary>
+        /// Lee el libro de precios configurado; cuando cambia de ruta o de fecha de guardado
+        /// vuelve a poner los precios en las partidas. El total se repinta siempre.
+        /// </summary>
+        private void Refresh()
+        {
+            Licensing.Budget libro = Licensing.WorkbookReader.LoadPriceBook();
+            if (libro.Ruta != _ruta || libro.Guardado != _guardado)
+            {
+                _ruta = libro.Ruta;
+                _guardado = libro.Guardado;
+                ApplyPrices(_partidas.Invoke(), libro);
+                _lista.Items.Refresh();
+            }
+            ShowTotals(libro);
+        }
+
         /// <summary>Asigna a cada partida el precio de su código y la moneda del catálogo.</summary>
-        public static void ApplyPrices(IEnumerable<BudgetLine> a, PriceSource.PriceQuote c)
+        public static void ApplyPrices(IEnumerable<BudgetLine> a, Licensing.Budget c)
         {
             // Every line is overwritten, including codes the catalog has no price for, which get
             // whatever GetPrice returns for them.
@@ -72,7 +89,7 @@ namespace App.Layout
             }
         }
 
-        private void ShowTotals(PriceSource.PriceQuote a)
+        private void ShowTotals(Licensing.Budget a)
         {
             List<BudgetLine> c = _partidas.Invoke();
             // With no catalog available, the text shows the placeholder for an empty list or a

@@ -8,6 +8,8 @@ namespace Electrical.Catalog
     /// <summary>The standard a project follows; the files also call it Region.</summary>
     public enum ProjectRegion { Peru, EstadosUnidos, Europa, CentroamericaRD, Personalizado }
 
+    public enum EndpointKind { AguaPotable, Desague, Ventilacion, ContraIncendios, Mecanico, Electrico, Otro }
+
     public enum LoadUsage { Iluminacion, Tomacorrientes }
 
     public enum SupplyKind { Tanque, Valvula }

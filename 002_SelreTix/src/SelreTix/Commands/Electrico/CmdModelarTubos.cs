@@ -22,6 +22,10 @@ namespace SelreTix.Commands.Electrico
     /// <summary>Filtro para elegir el equipo desde el que arranca el tubo.</summary>
     public sealed partial class FiltroEquipoMep : ISelectionFilter
     {
+        /// <summary>Solo equipos con conectores MEP: de ahí puede salir un tubo.</summary>
+        public bool AllowElement(Element elem) =>
+            elem is FamilyInstance fi && fi.MEPModel?.ConnectorManager != null && !fi.MEPModel.ConnectorManager.Connectors.IsEmpty;
+
         /// <summary>
         /// Always false, so no sub-element reference passes. For the ObjectType.Element pick in
         /// Arrancar, acceptance rests on AllowElement.

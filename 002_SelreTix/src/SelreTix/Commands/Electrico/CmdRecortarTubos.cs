@@ -38,6 +38,9 @@ namespace SelreTix.Commands.Electrico
             BuiltInCategory.OST_FlexDuctCurves
         };
 
+        public bool AllowElement(Element elem) =>
+            elem?.Category != null && Array.IndexOf(Admitidas, (BuiltInCategory)elem.Category.Id.IntegerValue) >= 0;
+
         /// <summary>
         /// Always false, so this filter never accepts a sub-element reference.
         /// </summary>

@@ -13,6 +13,7 @@ using System.Windows;
 using System.Windows.Media;
 using CompletenessCheck;
 using Electrical.Catalog;
+using Zone = Electrical.Catalog.Zone;
 
 namespace SelreTix.UI.Controls
 {

@@ -16,6 +16,7 @@ using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
 using CompletenessCheck;
 using Electrical.Catalog;
+using Zone = Electrical.Catalog.Zone;
 using SelreTix.Helpers;
 using SelreTix.Localization;
 

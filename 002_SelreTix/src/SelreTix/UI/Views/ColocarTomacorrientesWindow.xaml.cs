@@ -16,6 +16,7 @@ using SelreTix.Helpers;
 using SelreTix.Localization;
 using SelreTix.UI.Controls;
 using Electrical.Catalog;
+using UndoHistory = App.Layout.UndoHistory;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

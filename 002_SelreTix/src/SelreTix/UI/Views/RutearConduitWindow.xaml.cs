@@ -19,6 +19,7 @@ using CompletenessCheck;
 using SelreTix.Helpers;
 using SelreTix.UI.Controls;
 using Electrical.Catalog;
+using Zone = Electrical.Catalog.Zone;
 
 namespace SelreTix.UI.Views;
 

@@ -19,6 +19,9 @@ using DrainVent;
 using Electrical.Catalog;
 using SelreTix.Helpers;
 using SelreTix.Localization;
+using PlanState = DrainVent.VentStatus;
+using SetbackOrigin = DrainVent.OpeningCategory;
+using Fixture = DrainVent.Fixture;
 
 namespace SelreTix.UI.Views
 {
