@@ -17,7 +17,7 @@ using Evvilin.Structural.Models.StructuralIntelligence;
 
 namespace Core;
 
-public sealed class ReportExportService : IReportExportService
+public sealed partial class ReportExportService : IReportExportService
 {
     /// <summary>
     /// Read-only after construction; only NombreProyecto is used, so reports can still be built

@@ -30,14 +30,14 @@ public sealed class RevitDocumentService : IRevitDocumentService
 
     public void Initialize(ExternalCommandData commandData)
     {
-        ArgumentNullException.ThrowIfNull(commandData, ResourceStrings.GetString453());
+        if (commandData == null) throw new ArgumentNullException(ResourceStrings.GetString453());
         // Both entry points end in the UIApplication overload.
         Initialize(commandData.Application);
     }
 
     public void Initialize(UIApplication uiApp)
     {
-        ArgumentNullException.ThrowIfNull(uiApp, ResourceStrings.GetString454());
+        if (uiApp == null) throw new ArgumentNullException(ResourceStrings.GetString454());
         _uiApplication = uiApp;
         // Fields are assigned before the null check, so a failed call still leaves the
         // application, and any UI document, replaced.

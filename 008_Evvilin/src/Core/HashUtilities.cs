@@ -7,13 +7,13 @@ namespace Core
     {
         public static byte[] ComputeSha256(byte[] data)
         {
-            byte[] hash = SHA256.HashData(data);
+            byte[] hash = SHA256.Create().ComputeHash(data);
             return hash;
         }
 
         public static string ToHexString(byte[] data)
         {
-            string hex = Convert.ToHexString(data);
+            string hex = BitConverter.ToString(data).Replace("-", string.Empty);
             return hex;
         }
     }

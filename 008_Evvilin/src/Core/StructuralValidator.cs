@@ -8,6 +8,9 @@
  * converted to metres through PiesAMetros. Any exception during the run is logged and returned as
  * a failed result instead of propagating.
  */
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using App.Resources;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;

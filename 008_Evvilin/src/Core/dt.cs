@@ -127,6 +127,16 @@ namespace Core
         /// <summary>
         /// Sin try/catch: un fallo de disco debe verse, no tragarse.
         /// </summary>
+        /// <summary>
+        /// The saved setups, or an empty set when the file does not exist yet.
+        /// </summary>
+        public static Dictionary<string, ColorConfig> LoadConfigs()
+        {
+            if (!File.Exists(ConfigFile)) return new Dictionary<string, ColorConfig>();
+            return JsonSerializer.Deserialize<Dictionary<string, ColorConfig>>(File.ReadAllText(ConfigFile), Opciones)
+                   ?? new Dictionary<string, ColorConfig>();
+        }
+
         public static void SaveConfigs(Dictionary<string, ColorConfig> configs)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile)!);

@@ -8,5 +8,22 @@ namespace Autodesk.Revit.DB
         public Structure.StructuralType StructuralType { get; set; }
         public Transform Transform { get; set; } = Transform.Identity;
         public Transform GetTransform() => Transform;
+    public Transform GetTotalTransform() => Transform;
+
+    public bool CanSplit { get; set; } = true;
+
+    /// <summary>Stand-in: cuts the instance at a ratio of its height; the lower piece becomes a new instance of the same type, whose id is returned.</summary>
+    public ElementId Split(double param)
+    {
+        var lower = Document.Add(new FamilyInstance { Symbol = Symbol, Category = Category, LevelId = LevelId, TypeId = TypeId, Name = Name, StructuralType = StructuralType });
+        foreach (var p in Parameters) lower.Parameters.Add(p.Copy());
+        if (BoundingBox != null)
+        {
+            double cutZ = BoundingBox.Min.Z + (BoundingBox.Max.Z - BoundingBox.Min.Z) * param;
+            lower.BoundingBox = new BoundingBoxXYZ { Min = BoundingBox.Min, Max = new XYZ(BoundingBox.Max.X, BoundingBox.Max.Y, cutZ) };
+            BoundingBox = new BoundingBoxXYZ { Min = new XYZ(BoundingBox.Min.X, BoundingBox.Min.Y, cutZ), Max = BoundingBox.Max };
+        }
+        return lower.Id;
+    }
     }
 }

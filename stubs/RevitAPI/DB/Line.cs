@@ -19,6 +19,8 @@ namespace Autodesk.Revit.DB
         public XYZ Direction => (_p1 - _p0).Normalize();
         public XYZ Origin => _p0;
         public override XYZ GetEndPoint(int index) => index == 0 ? _p0 : _p1;
+    public XYZ Evaluate(double parameter, bool normalized) =>
+        normalized ? _p0 + (_p1 - _p0) * parameter : _p0 + Direction * parameter;
         public override Curve CreateTransformed(Transform transform) => new Line(transform.OfPoint(_p0), transform.OfPoint(_p1));
         public override Curve CreateReversed() => new Line(_p1, _p0);
     }

@@ -14,6 +14,8 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; set; } = ElementId.InvalidElementId;
     
         private object _value;
+
+    internal Parameter Copy() => new Parameter { Definition = Definition, StorageType = StorageType, IsReadOnly = IsReadOnly, Id = Id, _value = _value };
     
         public double AsDouble() => _value is double d ? d : 0.0;
         public int AsInteger() => _value is int i ? i : 0;

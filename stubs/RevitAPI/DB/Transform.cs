@@ -18,6 +18,19 @@ namespace Autodesk.Revit.DB
         public bool IsIdentity => Origin.IsZeroLength() && BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
     
         public static Transform CreateTranslation(XYZ vector) => new Transform { Origin = vector };
+
+    /// <summary>Rotation about an axis through a point (only the Z axis is worked out; other axes give the identity rotation).</summary>
+    public static Transform CreateRotationAtPoint(XYZ axis, double angle, XYZ origin)
+    {
+        var t = new Transform();
+        if (axis.Normalize().IsAlmostEqualTo(XYZ.BasisZ, 1e-9))
+        {
+            t.BasisX = new XYZ(System.Math.Cos(angle), System.Math.Sin(angle), 0);
+            t.BasisY = new XYZ(-System.Math.Sin(angle), System.Math.Cos(angle), 0);
+        }
+        t.Origin = origin - t.OfVector(origin);
+        return t;
+    }
     
         public XYZ OfPoint(XYZ p) => Origin + OfVector(p);
         public XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;

@@ -20,6 +20,8 @@ namespace Evvilin.Structural
 
         public static bool IsServiceActive => Gate();
 
+        public static void ShowServicePortal() => _showPortal?.Invoke();
+
         private static bool Gate()
         {
             try

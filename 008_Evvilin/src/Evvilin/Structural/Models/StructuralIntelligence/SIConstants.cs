@@ -36,6 +36,7 @@ namespace Evvilin.Structural.Models.StructuralIntelligence
         public const double LongitudMinimaElementoM = 0.05;
         public const double DiferenciaNivelAdvertenciaM = 0.02;
         public const string TxCorrecion = "SI - Corrección Automática";
+        public const string ParametroRebarBarDiameter = "Bar Diameter";
 
         // Peso por metro (kg/m) según diámetro (mm) - Densidad acero = 7.85 t/m³
         public static readonly Dictionary<double, double> PesoAceroPorDiametro = new()

@@ -16,7 +16,6 @@ using System.Windows.Media;
 using Core;
 using Evvilin.Structural;
 using Evvilin.Structural.Models.StructuralIntelligence;
-using Evvilin.Structural.Services.StructuralIntelligence;
 using Evvilin.Structural.Localization;
 using UDB = Autodesk.Revit.DB;
 using UAPP = Autodesk.Revit.UI;
