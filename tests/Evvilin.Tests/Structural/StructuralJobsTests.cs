@@ -1,0 +1,140 @@
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
+using Core;
+using Evvilin.Structural.Helpers.Zapata;
+using Evvilin.Structural.Models.StructuralIntelligence;
+using Xunit;
+
+namespace Evvilin.Tests.Structural
+{
+    /// <summary>One test per job, each run as the program runs it (through the hub where the window does).</summary>
+    [Collection("StructuralHub")]
+    public class StructuralJobsTests
+    {
+        [Fact]
+        public void Validation_finds_the_column_that_stands_on_no_footing()
+        {
+            var m = new Modelo();
+            var n1 = m.Nivel("N1", 0);
+            var conZapata = m.Columna(0, 0, 0, 10, n1);
+            var sinZapata = m.Columna(20, 0, 0, 10, n1);
+            m.Zapata(0, 0, 4, 4, 2, 0, n1);
+            var hub = m.Hub();
+
+            var elementos = hub.ElementService.ObtenerElementosEstructurales().Value;
+            var resultado = hub.ValidationService.Validar(elementos, new ConfiguracionValidacionDto());
+
+            Assert.True(resultado.IsSuccess);
+            var faltas = resultado.Value.Hallazgos.Where(h => h.TipoValidacion == TipoValidacion.ColumnasSinFundacion).ToList();
+            var falta = Assert.Single(faltas);
+            Assert.Equal(SeveridadValidacion.Error, falta.Severidad);
+            Assert.Equal(sinZapata.Id.Value, falta.ElementoId);
+            Assert.NotEqual(conZapata.Id.Value, falta.ElementoId);
+        }
+
+        [Fact]
+        public void Correction_pulls_a_beam_end_that_runs_into_a_column_back_to_its_face()
+        {
+            var m = new Modelo();
+            m.Columna(10, 0, 0, 10);
+            var viga = m.Viga(new XYZ(0, 0, 10), new XYZ(10.2, 0, 10));
+            var hub = m.Hub();
+
+            var elementos = hub.ElementService.ObtenerElementosEstructurales().Value;
+            var resultado = hub.CorrectionService.EjecutarCorreccionInteligente(elementos);
+
+            Assert.True(resultado.IsSuccess);
+            var fin = ((LocationCurve)viga.Location).Curve.GetEndPoint(1);
+            Assert.Equal(9.5, fin.X, 6);
+            Assert.Equal(10, fin.Z, 6);
+            Assert.Contains(resultado.Value.Correcciones, c => c.ElementoId == viga.Id.Value && c.Exitosa);
+            Assert.True(resultado.Value.TotalCorregidos >= 1);
+        }
+
+        [Fact]
+        public void Reinforcement_summary_groups_bars_by_diameter_and_host()
+        {
+            var m = new Modelo();
+            var columna = m.Columna(0, 0, 0, 10);
+            var viga = m.Viga(new XYZ(0, 0, 10), new XYZ(10, 0, 10));
+            var d12 = m.Barra(12);
+            var d16 = m.Barra(16);
+            Barras(m, columna, d12, 4, 10 / 0.3048 * 4);   // 4 bars of 10 m
+            Barras(m, viga, d12, 2, 5 / 0.3048 * 2);       // 2 bars of 5 m
+            Barras(m, viga, d16, 3, 6 / 0.3048 * 3);       // 3 bars of 6 m
+            var hub = m.Hub();
+
+            var servicio = hub.ReinforcementService;
+            var armaduras = servicio.ExtraerArmaduras().Value;
+            var porDiametro = servicio.GenerarResumenPorDiametro(armaduras);
+            var porHost = servicio.GenerarResumenPorHost(armaduras);
+
+            Assert.Equal(new[] { 12.0, 16.0 }, porDiametro.Select(r => r.DiametroMm));
+            var r12 = porDiametro[0];
+            Assert.Equal(6, r12.CantidadBarras);
+            Assert.Equal(50, r12.LongitudTotalM, 6);
+            Assert.Equal(0.888 * 50, r12.PesoTotalKg, 6);
+            Assert.Equal(0.888 * 50 + 1.578 * 18, servicio.CalcularPesoTotal(armaduras), 6);
+            Assert.Equal(new[] { "C", "V" }, porHost.Select(h => h.NombreHost));
+            Assert.Equal(5, porHost[1].CantidadBarras);
+        }
+
+        private static void Barras(Modelo m, Element host, RebarBarType tipo, int cantidad, double largoTotalFt)
+        {
+            var r = m.Doc.Add(new Rebar { HostId = host.Id, Quantity = cantidad, TotalLength = largoTotalFt, TypeId = tipo.Id });
+            r.Category = new Category { Id = new ElementId(BuiltInCategory.OST_Rebar) };
+        }
+
+        [Fact]
+        public void Footing_is_read_and_its_bottom_mesh_placed_inside_the_cover()
+        {
+            var m = new Modelo();
+            var zapata = m.Zapata(0, 0, 200 / 30.48, 150 / 30.48, 60 / 30.48);
+            var d12 = m.Barra(12);
+
+            var geometria = RevitUtils.AnalyzeFootingGeometry(zapata);
+            Assert.Equal(200, geometria.LengthCm, 3);
+            Assert.Equal(150, geometria.WidthCm, 3);
+            Assert.Equal(60, geometria.HeightCm, 3);
+
+            var resultado = RevitUtils.PlaceRebarInFooting(m.Doc, geometria,
+                new RevitUtils.RebarParameters { BarType = d12, CoverCm = 7.5, SpacingXCm = 20, SpacingYCm = 20, IncludeHooks = false });
+
+            Assert.True(resultado.Success, resultado.ErrorMessage);
+            // Usable 183.8 × 133.8 cm at 20 cm: ceil(133.8/20)+1 = 8 bars along, ceil(183.8/20)+1 = 11 across.
+            Assert.Equal(8, resultado.BarsPlacedXBottom);
+            Assert.Equal(11, resultado.BarsPlacedYBottom);
+            var barras = resultado.CreatedRebarIds.Select(id => (Rebar)m.Doc.GetElement(id)).ToList();
+            Assert.All(barras, b => Assert.Equal(zapata.Id, b.GetHostId()));
+            double borde = (7.5 + 0.6) / 30.48;
+            Assert.All(barras.SelectMany(b => b.Curves).SelectMany(c => new[] { c.GetEndPoint(0), c.GetEndPoint(1) }),
+                p => Assert.True(System.Math.Abs(p.X) <= 100 / 30.48 - borde + 1e-6 && System.Math.Abs(p.Y) <= 75 / 30.48 - borde + 1e-6));
+        }
+
+        [Fact]
+        public void Column_is_recut_where_the_lowest_beam_meets_it()
+        {
+            var m = new Modelo();
+            var columna = m.Columna(0, 0, 0, 10);
+            columna.Parameters.Add(new Parameter("SPLIT COLUMN", StorageType.String));
+            m.Viga(new XYZ(-5, 0, 8), new XYZ(5, 0, 8));      // underside at 7
+            m.Viga(new XYZ(0, -5, 9.5), new XYZ(0, 5, 9.5));  // underside at 8.5
+            var splitter = new ColumnSplitter(m.UiApp.ActiveUIDocument) { ParamSplitColumn = "SPLIT COLUMN", SplitValue = "Nudo" };
+
+            var infos = splitter.BuildColumnInfos(splitter.GetColumns());
+            var info = Assert.Single(infos);
+            Assert.True(info.CanSplit);
+            Assert.Equal(0.7, info.SplitRatio, 6);
+            Assert.Equal(2, info.IntersectingBeams.Count);
+
+            var resultado = splitter.SplitColumns(infos);
+
+            Assert.Equal(1, resultado.ColumnasCortadas);
+            var inferior = (FamilyInstance)m.Doc.GetElement(Assert.Single(resultado.NewElementIds));
+            Assert.Equal(7, inferior.get_BoundingBox(null).Max.Z, 6);
+            Assert.Equal(7, columna.get_BoundingBox(null).Min.Z, 6);
+            Assert.Equal("Nudo", inferior.LookupParameter("SPLIT COLUMN").AsString());
+        }
+    }
+}
