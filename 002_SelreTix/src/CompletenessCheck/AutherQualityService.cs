@@ -144,8 +144,8 @@ namespace CompletenessCheck
 
             var resultado = new CompletenessReport
             {
-                SinSistema = SinSistema(doc, grupo),
-                SinConexion = SinConexion(doc, grupo),
+                SinSistema = ElementosSinSistema(doc, grupo),
+                SinConexion = ElementosSinConexion(doc, grupo),
                 ParametrosVacios = ParametrosVacios(doc, grupo),
                 TotalElementos = grupo.Count
             };

@@ -31,7 +31,7 @@ public static class CableRouting
 
 	public static List<SystemPairRule> LoadCircuits()
 	{
-		return SizingTables.GetPipeSeparations(SizingTables.cid());
+		return SizingTables.GetPipeSeparations(SizingTables.ActiveStandard());
 	}
 
 	public static string ToLabel(EndpointKind kind)

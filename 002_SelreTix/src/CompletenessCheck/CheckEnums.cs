@@ -17,5 +17,5 @@ namespace CompletenessCheck
 
     public enum AirVerdict { Equilibrado, EnPresion, EnDepresion, SinAire }
 
-    public enum IssueSeverity { Aviso, Error }
+    public enum IssueSeverity { Aviso, Error, Info }
 }

@@ -8,5 +8,6 @@ namespace Autodesk.Revit.ApplicationServices
         public string VersionName { get; set; } = "Autodesk Revit 2024";
         public string Username { get; set; } = string.Empty;
         public LanguageType Language { get; set; } = LanguageType.English_USA;
+        public string SharedParametersFilename { get; set; } = string.Empty;
     }
 }

@@ -8,5 +8,7 @@ namespace Autodesk.Revit.DB
         public double Area { get; set; }
         public IList<CurveLoop> EdgeLoops { get; set; } = new List<CurveLoop>();
         public IList<CurveLoop> GetEdgesAsCurveLoops() => EdgeLoops;
+        /// <summary>Tessellation is the host's work: an empty mesh.</summary>
+        public Mesh Triangulate() => new Mesh();
     }
 }

@@ -28,6 +28,11 @@ namespace Autodesk.Revit.DB
             _items = _items.Where(e => type.IsInstanceOfType(e));
             return this;
         }
+        public FilteredElementCollector WherePasses(ElementFilter filter)
+        {
+            _items = _items.Where(filter.PassesElement);
+            return this;
+        }
         public FilteredElementCollector WhereElementIsNotElementType()
         {
             _items = _items.Where(e => !(e is ElementType));

@@ -8,5 +8,6 @@ namespace Autodesk.Revit.DB
         public double Diameter { get; set; }
         public double Width { get; set; }
         public double Height { get; set; }
+        public MEPSystem MEPSystem { get; set; }
     }
 }

@@ -9,5 +9,8 @@ namespace Autodesk.Revit.DB
         Elevation = 3,
         ThreeD = 4,
         Section = 117,
+        EngineeringPlan = 115,
+        AreaPlan = 116,
+        Detail = 118,
     }
 }

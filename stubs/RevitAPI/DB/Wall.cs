@@ -8,5 +8,9 @@ namespace Autodesk.Revit.DB
         public WallType WallType { get; set; }
         public StructuralWallUsage StructuralUsage { get; set; }
         public double Width => WallType?.Width ?? 0;
+
+        /// <summary>Doors, windows and openings hosted by the wall; the stand-in finds the family instances whose Host is it.</summary>
+        public System.Collections.Generic.IList<ElementId> FindInserts(bool addRectOpenings, bool includeShadows, bool includeEmbeddedWalls, bool includeSharedEmbeddedInserts) =>
+            System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(new FilteredElementCollector(Document).OfClass(typeof(FamilyInstance)), e => ((FamilyInstance)e).Host == this), e => e.Id));
     }
 }

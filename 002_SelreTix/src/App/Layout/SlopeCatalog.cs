@@ -16,7 +16,7 @@ namespace App.Layout
         private const string MODULO = "SelreTix";
 
         /// <summary>Tabla de pendientes mínimas por diámetro.</summary>
-        public static List<DrainSlopeRule> GetSlopeTable() => SizingTables.GetSlopeRules(SizingTables.LoadSettings());
+        public static List<DrainSlopeRule> GetSlopeTable() => SizingTables.GetSlopeRules(SizingTables.ActiveStandard());
 
         /// <summary>Pendiente mínima para un diámetro: la del primer tramo que lo cubre; si ninguno lo cubre, la del último.</summary>
         private static double GetMinimumSlope(IList<DrainSlopeRule> a, double c)

@@ -16,7 +16,7 @@ namespace Electrical.Catalog
 
     public enum UsageKind { Privado, Publico }
 
-    public enum SprinklerClass { Ligero, Ordinario, Alto }
+    public enum SprinklerClass { Ligero, Ordinario, Alto, Extra = Alto }
 
     public enum RouteOrder { Recorrido, Serpentina }
 

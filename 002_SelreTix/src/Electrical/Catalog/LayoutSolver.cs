@@ -19,6 +19,22 @@ namespace Electrical.Catalog
     /// </summary>
     public static partial class LayoutSolver
     {
+        /// <summary>Caja del contorno recortada por el margen en cada lado; null si no queda área.</summary>
+        private static BoundingBox AreaDe(Footprint contorno, double margenM)
+        {
+            var area = new BoundingBox { MinX = contorno.MinX + margenM, MinY = contorno.MinY + margenM, MaxX = contorno.MaxX - margenM, MaxY = contorno.MaxY - margenM };
+            return area.Ancho > 0 && area.Alto > 0 ? area : null;
+        }
+
+        /// <summary>Índice del primer techo cuyo contorno contiene el punto; -1 si ninguno.</summary>
+        public static int FindRoomAt(IReadOnlyList<Room2> techos, Point2D punto)
+        {
+            if (techos == null) return -1;
+            for (int i = 0; i < techos.Count; i++)
+                if (techos[i] != null && techos[i].ContainsPoint(punto)) return i;
+            return -1;
+        }
+
         private const string MODULO = "SelreTix";
 
         private const int CELDAS_LADO = 140;

@@ -63,7 +63,7 @@ namespace Electrical.Catalog
         /// Reads the region again on every call, so a region change is picked up the next time
         /// rules are loaded.
         /// </summary>
-        public static List<ClearanceRule> LoadElements() => SizingTables.GetSpaceClearances(SizingTables.GetCurrentRegion());
+        public static List<ClearanceRule> LoadElements() => SizingTables.GetSpaceClearances(SizingTables.ActiveStandard());
 
         /// <summary>
         /// Categories whose elements are checked for clearance.

@@ -18,6 +18,8 @@ using App.Layout;
 using App.Text;
 using SelreTix.Localization;
 using DrainVent;
+using PipeService = Electrical.Catalog.EndpointKind;
+using ClearanceClass = Electrical.Catalog.SprinklerClass;
 
 /// <summary>
 /// Tablas técnicas MEP de referencia por región (Perú, Estados Unidos, Europa).
@@ -32,6 +34,9 @@ public static class SizingTables
     /// localized through Lang.Get on each call, so a language change shows up the next time the
     /// list is built.
     /// </summary>
+    /// <summary>Norma que sigue el proyecto mientras el usuario no elija otra en la ventana.</summary>
+    public static ProjectRegion ActiveStandard() => ProjectRegion.Peru;
+
     public static List<RegionEntry> GetRegionOptions() => new()
     {
         new() { Region = ProjectRegion.Peru, Nombre = Lang.Get(StringTable.CachedString575()) },
@@ -293,10 +298,10 @@ public static class SizingTables
         // Does not depend on region; the four factors rise from 0.5 to 1.2 and keep that order.
         return new List<LabeledValue>
         {
-            new() { Etiqueta = Lang.Get(StringTable.CachedString602()), Value = 0.5, Fuente = StringTable.GetString56() },
-            new() { Etiqueta = Lang.Get(StringTable.CachedString603()), Value = 0.7, Fuente = StringTable.GetString56() },
-            new() { Etiqueta = Lang.Get(StringTable.CachedString604()), Value = 1.0, Fuente = StringTable.GetString56() },
-            new() { Etiqueta = Lang.Get(StringTable.CachedString605()), Value = 1.2, Fuente = StringTable.GetString56() }
+            new() { Etiqueta = Lang.Get(StringTable.CachedString602()), K = 0.5, Fuente = StringTable.GetString56() },
+            new() { Etiqueta = Lang.Get(StringTable.CachedString603()), K = 0.7, Fuente = StringTable.GetString56() },
+            new() { Etiqueta = Lang.Get(StringTable.CachedString604()), K = 1.0, Fuente = StringTable.GetString56() },
+            new() { Etiqueta = Lang.Get(StringTable.CachedString605()), K = 1.2, Fuente = StringTable.GetString56() }
         };
     }
 

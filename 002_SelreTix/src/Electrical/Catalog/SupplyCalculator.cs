@@ -42,12 +42,12 @@ namespace Electrical.Catalog
                 int score = 0;
                 // A family-name hit is worth 2 points, and the Tipo tests add 2, 2 and 1, so a
                 // fixture can score at most 7.
-                if (TextOps.anl(asNorm, NormalizeText(ap.Aparato), StringComparison.Ordinal)) score += 2;
+                if (asNorm.IndexOf(NormalizeText(ap.Aparato), StringComparison.Ordinal) >= 0) score += 2;
                 if (!string.IsNullOrEmpty(ap.Tipo))
                 {
-                    if (TextOps.anl(NormalizeText(ap.Tipo), StringTable.CachedString510(), StringComparison.Ordinal) && (TextOps.anl(asNorm, StringTable.CachedString510(), StringComparison.Ordinal) || TextOps.anl(asNorm, StringTable.CachedString511(), StringComparison.Ordinal))) score += 2;
-                    if (TextOps.anl(NormalizeText(ap.Tipo), StringTable.CachedString512(), StringComparison.Ordinal) && TextOps.anl(asNorm, StringTable.CachedString512(), StringComparison.Ordinal)) score += 2;
-                    if (TextOps.anl(NormalizeText(ap.Tipo), StringTable.CachedString513(), StringComparison.Ordinal) && TextOps.anl(asNorm, StringTable.CachedString514(), StringComparison.Ordinal)) score += 1;
+                    if ((NormalizeText(ap.Tipo)).IndexOf(StringTable.CachedString510(), StringComparison.Ordinal) >= 0 && (asNorm.IndexOf(StringTable.CachedString510(), StringComparison.Ordinal) >= 0 || asNorm.IndexOf(StringTable.CachedString511(), StringComparison.Ordinal) >= 0)) score += 2;
+                    if ((NormalizeText(ap.Tipo)).IndexOf(StringTable.CachedString512(), StringComparison.Ordinal) >= 0 && asNorm.IndexOf(StringTable.CachedString512(), StringComparison.Ordinal) >= 0) score += 2;
+                    if ((NormalizeText(ap.Tipo)).IndexOf(StringTable.CachedString513(), StringComparison.Ordinal) >= 0 && asNorm.IndexOf(StringTable.CachedString514(), StringComparison.Ordinal) >= 0) score += 1;
                 }
                 // Strict greater-than keeps the earliest fixture in catalogue order when scores
                 // tie.

@@ -1,7 +1,8 @@
 // Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
 namespace Autodesk.Revit.DB.Electrical
 {
-    public class ElectricalSystem : Element
+    public class ElectricalSystem : MEPSystem
     {
+        public string PanelName { get; set; } = string.Empty;
     }
 }

@@ -80,11 +80,11 @@ namespace SelreTix.UI.Views
             // First throws if no entry matches the selected region, so the option list must
             // contain it.
             CmbNorma.SelectedItem = _normas.First(x =>
-                x.Region == SizingTables.GetSelectedRegion());
+                x.Region == SizingTables.ActiveStandard());
             _cargandoNorma = false;
 
             // Called directly because the guarded selection above did not reach Norma_Cambiada.
-            AplicarRegion(SizingTables.GetSelectedRegion());
+            AplicarRegion(SizingTables.ActiveStandard());
             Cargar();
         }
 

@@ -68,7 +68,7 @@ namespace SelreTix.UI.Views
             CmbNorma.ItemsSource = _normas;
             // First throws if no entry matches the current region, so the options list must
             // contain it.
-            CmbNorma.SelectedItem = _normas.First(x => x.Region == SizingTables.CurrentRegion());
+            CmbNorma.SelectedItem = _normas.First(x => x.Region == SizingTables.ActiveStandard());
             _cargandoNorma = false;
 
             LstCriterios.ItemsSource = _criterios;

@@ -130,12 +130,12 @@ namespace SelreTix.UI.Views
 
             _cargandoNorma = true;
             CmbNorma.ItemsSource = _normas;
-            CmbNorma.SelectedItem = _normas.First(x => x.Region == SizingTables.CurrentRegion());
+            CmbNorma.SelectedItem = _normas.First(x => x.Region == SizingTables.ActiveStandard());
             _cargandoNorma = false;
 
             // Called directly because the flag kept Norma_Cambiada from loading the rules when the
             // standard was selected above.
-            AplicarRegion(SizingTables.CurrentRegion());
+            AplicarRegion(SizingTables.ActiveStandard());
             Cargar();
         }
 

@@ -120,7 +120,7 @@ namespace SelreTix.UI.Views
             CmbNorma.ItemsSource = SizingTables.GetRegionOptions();
 
             // Se preselecciona la norma propia; si no está en la lista, la primera.
-            Region propia = SizingTables.Propia();
+            Region propia = SizingTables.ActiveStandard();
             CmbNorma.SelectedItem = SizingTables.GetRegionOptions().FirstOrDefault(n => n.Region == propia)
                 ?? CmbNorma.Items[0];
         }

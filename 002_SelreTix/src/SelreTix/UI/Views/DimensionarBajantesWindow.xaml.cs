@@ -144,7 +144,7 @@ public partial class DimensionarBajantesWindow : Window
         _cargandoNorma = true;
         CmbNorma.ItemsSource   = _normas;
         // First throws if no entry matches the active region, so the options list must contain it.
-        CmbNorma.SelectedItem  = _normas.First(x => x.Region == SizingTables.GetActiveRegion());
+        CmbNorma.SelectedItem  = _normas.First(x => x.Region == SizingTables.ActiveStandard());
         _cargandoNorma = false;
 
         CmbSistema.ItemsSource = SizingTables.GetNoteTexts();
@@ -155,7 +155,7 @@ public partial class DimensionarBajantesWindow : Window
         LstFactorK.ItemsSource = _factores;
 
         // Called directly because the flag kept Norma_Cambiada from doing it above.
-        AplicarRegion(SizingTables.GetActiveRegion());
+        AplicarRegion(SizingTables.ActiveStandard());
         Cargar();
     }
 

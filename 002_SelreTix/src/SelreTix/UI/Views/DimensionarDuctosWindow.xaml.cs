@@ -142,11 +142,11 @@ public partial class DimensionarDuctosWindow : Window
         _cargandoNorma = true;
         CmbNorma.ItemsSource  = _normas;
         // First throws if no entry matches the active region.
-        CmbNorma.SelectedItem = _normas.First(x => x.Region == SizingTables.GetActiveRegion());
+        CmbNorma.SelectedItem = _normas.First(x => x.Region == SizingTables.ActiveStandard());
         _cargandoNorma = false;
 
         // Called directly because the flag kept Norma_Cambiada from doing it.
-        AplicarRegion(SizingTables.GetActiveRegion());
+        AplicarRegion(SizingTables.ActiveStandard());
         Cargar();
     }
 

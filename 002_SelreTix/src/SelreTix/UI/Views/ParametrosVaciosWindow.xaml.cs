@@ -42,5 +42,5 @@ public partial class ParametrosVaciosWindow : VentanaAuditoriaBase
     protected override bool AgruparPorGrupo => true;
 
     protected override IReadOnlyList<ValidationFinding> Analizar(Document doc, IList<Element> elementos)
-        => CompletenessChecker.Vacios(doc, elementos);
+        => CompletenessChecker.ParametrosVacios(doc, elementos);
 }

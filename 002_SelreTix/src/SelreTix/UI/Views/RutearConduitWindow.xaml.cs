@@ -64,7 +64,7 @@ public partial class RutearConduitWindow : Window
         // Read after _doc is set, so the title and level label below can use it.
         _nivel = NivelActivo();
 
-        _llenado = SizingTables.GetUnitSettings(SizingTables.CurrentStandard());
+        _llenado = SizingTables.GetUnitSettings(SizingTables.ActiveStandard());
         TxtTitulo.Text = string.Format(SelreTix.Localization.Lang.Get("Con_TituloNivel"), _nivel?.Name ?? "—");
         TxtNivel.Text = _nivel?.Name ?? "—";
 

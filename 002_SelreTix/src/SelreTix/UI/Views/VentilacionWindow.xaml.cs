@@ -66,7 +66,7 @@ namespace SelreTix.UI.Views
 
             var normas = SizingTables.GetRegionOptions();
             CmbNorma.ItemsSource = normas.Select(n => n.Nombre).ToList();
-            Region por = SizingTables.PorDefecto();
+            Region por = SizingTables.ActiveStandard();
             // If the default region is not among the options, FindIndex returns -1 and the first
             // option is selected instead.
             int indice = normas.FindIndex(n => n.Region == por);
