@@ -13,7 +13,7 @@ namespace DrainVent
 
     public enum VentStatus { YaVentilado, ConectaAStack, VenteoPropio, DescargaIndirecta, NoResoluble }
 
-    public enum ReasonCode { Ninguno }
+    public enum ReasonCode { Ninguno, SinDiametro, SinRecorrido }
 
     public enum MoveResult { Nada, Rumbo, Vertical, Volteo }
 

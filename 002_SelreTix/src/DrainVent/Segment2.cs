@@ -241,6 +241,73 @@ public static class SegmentMath
     /// <summary>
     /// La clase según el tamaño de los dos.
     /// </summary>
+    /// <summary>
+    /// La propuesta de integrar la nueva en la referencia: el ángulo entre ambas; el traslado
+    /// perpendicular que lleva la nueva al eje de la referencia; el hueco (o traslape) entre las dos
+    /// a lo largo del eje y el tramo que la unión ocupa; cuánto se desvía cada unión vecina con el
+    /// traslado o con el estirado de la referencia; y la clase de unión que resulta.
+    /// </summary>
+    public static Transition Propose(Segment2 referencia, Segment2 nueva, IList<Neighbor> vecinasMovil, bool yaConectadas,
+        Tolerances opciones, IList<Neighbor> vecinasReferencia)
+    {
+        opciones ??= new Tolerances();
+        var propuesta = new Transition
+        {
+            Referencia = referencia,
+            Movil = nueva,
+            MovilFinal = nueva,
+            GapAvisoM = opciones.GapFusionableM,
+            CambioPendienteAvisoPct = opciones.CambioPendienteAvisoPct
+        };
+        if (referencia == null || nueva == null || referencia.LargoM < EPS || nueva.LargoM < EPS)
+            return propuesta;
+
+        propuesta.AnguloGrados = AngleDeg(referencia, nueva);
+        propuesta.PendienteReferenciaPct = referencia.PendientePct;
+        propuesta.PendienteMovilPct = nueva.PendientePct;
+        if (propuesta.AnguloGrados > opciones.AnguloToleranciaGrados)
+        {
+            propuesta.Motivo = FailReason.NoParalelo;
+            return propuesta;
+        }
+
+        propuesta.Traslado = PerpendicularOffset(referencia, nueva);
+        propuesta.MovilFinal = nueva.Translate(propuesta.Traslado);
+        propuesta.ResiduoM = MaxOffset(referencia, propuesta.MovilFinal);
+        propuesta.GapM = OverlapGap(referencia, propuesta.MovilFinal);
+        var (inicio, fin) = ProjectionRange(referencia, propuesta.MovilFinal);
+        propuesta.DesdeM = System.Math.Min(0.0, inicio);
+        propuesta.HastaM = System.Math.Max(referencia.LargoM, fin);
+
+        foreach (Neighbor vecina in vecinasMovil ?? new List<Neighbor>())
+        {
+            EvaluateNeighbor(vecina, propuesta.TrasladoM, opciones);
+            propuesta.Vecinas.Add(vecina);
+        }
+        foreach (Neighbor vecina in vecinasReferencia ?? new List<Neighbor>())
+        {
+            EvaluateNeighbor(vecina, ReachDistance(referencia, vecina, propuesta), opciones);
+            propuesta.Vecinas.Add(vecina);
+        }
+
+        if (yaConectadas && propuesta.TrasladoM <= opciones.EpsConexionM)
+        {
+            propuesta.Clase = JoinClass.YaUnidos;
+            propuesta.Motivo = FailReason.Ninguno;
+            return propuesta;
+        }
+        if (propuesta.Conflictos > 0)
+        {
+            propuesta.Clase = JoinClass.NoResoluble;
+            propuesta.Motivo = FailReason.VecinoLejos;
+            return propuesta;
+        }
+        var (clase, motivo) = Classify(referencia, propuesta, opciones);
+        propuesta.Clase = clase;
+        propuesta.Motivo = motivo;
+        return propuesta;
+    }
+
     private static (JoinClass, FailReason) Classify(Segment2 nueva, Transition propuesta, Tolerances opciones)
     {
         // The checks run in order. Equal sizes win first; any rectangular section with a differing
@@ -342,6 +409,55 @@ public static partial class RevitBridge
             FindConnection(documento, referencia, nueva),
             opciones,
             FindNeighbors(documento, referencia, nueva, JoinSide.Referencia));
+    }
+
+    /// <summary>Un tramo recto del modelo en metros; null si el elemento no es un tramo con curva.</summary>
+    private static Segment2? ReadSegment(Autodesk.Revit.DB.Document documento, Autodesk.Revit.DB.ElementId id)
+    {
+        var tramo = documento.GetElement(id) as Autodesk.Revit.DB.MEPCurve;
+        var curva = (tramo?.Location as Autodesk.Revit.DB.LocationCurve)?.Curve;
+        if (tramo == null || curva == null) return null;
+        return new Segment2
+        {
+            Id = id.Value,
+            Nombre = tramo.Name,
+            A = ToPoint(curva.GetEndPoint(0)),
+            B = ToPoint(curva.GetEndPoint(1)),
+            DiametroM = ToMeters(tramo.Diameter),
+            AnchoM = ToMeters(tramo.Width),
+            AltoM = ToMeters(tramo.Height)
+        };
+    }
+
+    private static IEnumerable<Autodesk.Revit.DB.Connector> Conectores(Autodesk.Revit.DB.Document documento, Autodesk.Revit.DB.ElementId id)
+    {
+        Autodesk.Revit.DB.Element e = documento.GetElement(id);
+        var gestor = (e as Autodesk.Revit.DB.MEPCurve)?.ConnectorManager ?? (e as Autodesk.Revit.DB.FamilyInstance)?.MEPModel?.ConnectorManager;
+        if (gestor == null) yield break;
+        foreach (Autodesk.Revit.DB.Connector c in gestor.Connectors) yield return c;
+    }
+
+    /// <summary>Las uniones del tramo con otros elementos que no son el otro tramo de la propuesta.</summary>
+    private static List<Neighbor> FindNeighbors(Autodesk.Revit.DB.Document documento, Autodesk.Revit.DB.ElementId id, Autodesk.Revit.DB.ElementId otro, JoinSide lado)
+    {
+        var vecinas = new List<Neighbor>();
+        foreach (Autodesk.Revit.DB.Connector c in Conectores(documento, id))
+            foreach (Autodesk.Revit.DB.Connector r in c.AllRefs)
+            {
+                Autodesk.Revit.DB.Element dueno = r.Owner;
+                if (dueno == null || dueno.Id == id || dueno.Id == otro) continue;
+                vecinas.Add(new Neighbor { IdVecino = dueno.Id.Value, Nombre = dueno.Name, Lado = lado, Punto = ToPoint(c.Origin) });
+            }
+        return vecinas;
+    }
+
+    /// <summary>¿Están ya unidos los dos tramos por algún conector?</summary>
+    private static bool FindConnection(Autodesk.Revit.DB.Document documento, Autodesk.Revit.DB.ElementId a, Autodesk.Revit.DB.ElementId b)
+    {
+        foreach (Autodesk.Revit.DB.Connector c in Conectores(documento, a))
+            foreach (Autodesk.Revit.DB.Connector r in c.AllRefs)
+                if (r.Owner != null && r.Owner.Id == b) return true;
+        return false;
     }
 
     /// <summary>

@@ -210,6 +210,52 @@ public static partial class VentSizing
     }
 
     /// <summary>
+    /// El plan de un aparato: ya ventilado; si no, a la montante de menor recorrido cuando ese
+    /// recorrido no pasa la distancia máxima de la tabla para su desagüe; si no, venteo propio hasta
+    /// la cubierta con su diámetro comercial y las alturas que piden cubierta y aberturas. Sin
+    /// diámetro de desagüe, o sin montante al alcance ni cubierta, queda sin resolver.
+    /// </summary>
+    private static VentPlan PlanDe(Fixture aparato, IReadOnlyList<Stack> stacks, VentSettings? criterio)
+    {
+        criterio ??= new VentSettings();
+        var plan = new VentPlan { Aparato = aparato };
+        if (aparato.TieneVenteo)
+        {
+            plan.Estado = VentStatus.YaVentilado;
+            return plan;
+        }
+        if (aparato.DiametroDesagueMm <= EPS)
+        {
+            plan.Motivo = ReasonCode.SinDiametro;
+            return plan;
+        }
+        var fila = FilaCriterio(criterio.Distancias, aparato.DiametroDesagueMm);
+        if (fila != null)
+        {
+            plan.DistanciaMaxM = fila.DistanciaMaxM;
+            plan.Fuente = fila.Fuente;
+        }
+        var cercano = stacks.Where(s => s != null).OrderBy(s => s.RecorridoM).FirstOrDefault();
+        if (fila != null && cercano != null && cercano.RecorridoM <= fila.DistanciaMaxM + EPS)
+        {
+            plan.Estado = VentStatus.ConectaAStack;
+            plan.Stack = cercano;
+            plan.RecorridoM = cercano.RecorridoM;
+            return plan;
+        }
+        if (!aparato.HayCubierta)
+        {
+            plan.Motivo = ReasonCode.SinRecorrido;
+            return plan;
+        }
+        plan.Estado = VentStatus.VenteoPropio;
+        plan.DiametroVenteoMm = PickCommercialDiameter(aparato.DiametroDesagueMm, criterio);
+        plan.DiametroFueraDeTabla = !AnyRuleCovers(criterio.Distancias, aparato.DiametroDesagueMm);
+        ApplyRoofAndOpeningLimits(plan, aparato, criterio);
+        return plan;
+    }
+
+    /// <summary>
     /// Resuelve el plan de cada aparato: recibe los aparatos, una función que
     /// da los stacks de cada uno con su recorrido ya medido, y el criterio.
     /// Una colección o unos stacks nulos se toman como vacíos.

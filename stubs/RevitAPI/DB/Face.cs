@@ -6,6 +6,7 @@ namespace Autodesk.Revit.DB
     public class Face : GeometryObject
     {
         public double Area { get; set; }
+        public Reference Reference { get; set; }
         public IList<CurveLoop> EdgeLoops { get; set; } = new List<CurveLoop>();
         public IList<CurveLoop> GetEdgesAsCurveLoops() => EdgeLoops;
         /// <summary>Tessellation is the host's work: an empty mesh.</summary>

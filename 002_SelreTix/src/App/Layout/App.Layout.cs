@@ -95,14 +95,14 @@ namespace App.Layout
         /// axis-aligned box. A point inside a box gets 0. With no obstacles it returns
         /// double.MaxValue, which makes every point tie in FindFixturePosition.
         /// </summary>
-        public static double DistanceToObstacles(Point2D punto, IReadOnlyList<Zone>? obstaculos)
+        public static double DistanceToObstacles(Point2D punto, IReadOnlyList<Electrical.Catalog.Zone>? obstaculos)
         {
             if (obstaculos == null || obstaculos.Count == 0)
             {
                 return double.MaxValue;
             }
             double num = double.MaxValue;
-            foreach (Zone item in obstaculos)
+            foreach (Electrical.Catalog.Zone item in obstaculos)
             {
                 BoundingBox caja = item.Caja;
                 // Gap along X: positive left of the box, positive right of it, and 0 when the
@@ -162,7 +162,7 @@ namespace App.Layout
         /// is returned as EsquinaLibre. Otherwise the best scorer overall is returned as
         /// CentroLibre, and null if no point qualifies. Ties keep the first point in scan order.
         /// </summary>
-        public static (Point2D, PlacementOrigin resultado, double score)? FindFixturePosition(Footprint? contorno, IReadOnlyList<Zone>? obstaculos, ClearanceSettings criterio)
+        public static (Point2D, PlacementOrigin resultado, double score)? FindFixturePosition(Footprint? contorno, IReadOnlyList<Electrical.Catalog.Zone>? obstaculos, ClearanceSettings criterio)
         {
             if (contorno == null)
             {
@@ -224,6 +224,44 @@ namespace App.Layout
                 return (item2, PlacementOrigin.CentroLibre, num3);
             }
             return null;
+        }
+
+        /// <summary>Desnivel del piso desde el que se considera que tiene pendiente (5 mm).</summary>
+        private const double DESNIVEL_MINIMO_M = 0.005;
+
+        /// <summary>
+        /// Sumidero de un ambiente: en el punto más bajo del piso si el piso tiene pendiente; si es
+        /// plano, en la esquina libre (o el centro libre) más lejos de los aparatos. Sin contorno no
+        /// se coloca; en el punto bajo, caer junto a un aparato queda como aviso.
+        /// </summary>
+        private static PlacementCandidate BuildPlan(FloorArea ambiente, ClearanceSettings? criterio)
+        {
+            criterio ??= new ClearanceSettings();
+            var plan = new PlacementCandidate { Ambiente = ambiente, CotaM = ambiente.CotaPisoM };
+            if (ambiente.Contorno == null)
+            {
+                plan.Motivo = PlacementReason.SinContorno;
+                return plan;
+            }
+            plan.DesnivelM = ElevationSpan(ambiente.VerticesPiso);
+            Point3? bajo = plan.DesnivelM >= DESNIVEL_MINIMO_M ? LowestPointWithin(ambiente.Contorno, ambiente.VerticesPiso) : null;
+            if (bajo.HasValue)
+            {
+                plan.Punto = new Point2D(bajo.Value.X, bajo.Value.Y);
+                plan.CotaM = bajo.Value.Z;
+                plan.Origen = PlacementOrigin.PuntoBajo;
+            }
+            else
+            {
+                var libre = FindFixturePosition(ambiente.Contorno, ambiente.Obstaculos, criterio);
+                if (!libre.HasValue) return plan;
+                plan.Punto = libre.Value.Item1;
+                plan.Origen = libre.Value.resultado;
+            }
+            plan.HolguraMuroM = ambiente.Contorno.DistanceToEdge(plan.Punto);
+            plan.DistanciaAparatoM = DistanceToObstacles(plan.Punto, ambiente.Obstaculos);
+            if (plan.DistanciaAparatoM < criterio.HolguraAparatoM) plan.Motivo = PlacementReason.ChocaConAparato;
+            return plan;
         }
 
         /// <summary>
@@ -429,6 +467,20 @@ namespace App.Layout
                         yield return face;
                     }
                 }
+            }
+        }
+
+        /// <summary>Sube o baja la instancia; false si Revit no deja moverla.</summary>
+        private static bool MoveVertically(FamilyInstance instancia, double deltaPies)
+        {
+            try
+            {
+                ElementTransformUtils.MoveElement(instancia.Document, instancia.Id, new XYZ(0, 0, deltaPies));
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
             }
         }
 

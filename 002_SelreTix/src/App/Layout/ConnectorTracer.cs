@@ -47,6 +47,37 @@ namespace App.Layout
             }
         }
 
+        /// <summary>
+        /// The connector joined to actual that belongs to an element not yet walked (its owner is
+        /// then marked as walked); null at a dead end.
+        /// </summary>
+        private static Connector? NextConnector(Connector actual, HashSet<long> visitados)
+        {
+            if (!IsConnected(actual)) return null;
+            foreach (Connector otro in actual.AllRefs)
+            {
+                Element? dueno = otro.Owner;
+                if (dueno == null || dueno.Id == actual.Owner?.Id) continue;
+                if (!visitados.Add(dueno.Id.Value)) continue;
+                return otro;
+            }
+            return null;
+        }
+
+        /// <summary>The element's connector farthest from the one it was entered by; null if it has no other.</summary>
+        private static Connector? OppositeConnector(Element elemento, Connector entrada)
+        {
+            Connector? salida = null;
+            double lejos = -1;
+            foreach (Connector c in Connectors(elemento))
+            {
+                if (ReferenceEquals(c, entrada)) continue;
+                double d = c.Origin.DistanceTo(entrada.Origin);
+                if (d > lejos) { lejos = d; salida = c; }
+            }
+            return salida;
+        }
+
         private static IEnumerable<Connector> Connectors(Element? elemento)
         {
             // Family instances expose their connectors through their MEP model, and MEP curves

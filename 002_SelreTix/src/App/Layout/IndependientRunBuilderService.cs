@@ -404,8 +404,8 @@ namespace App.Layout
 
             // Connector lookup runs for each element separately. If either one has no usable
             // connector, the selection is rejected before any geometry is read.
-            Autodesk.Revit.DB.Connector first = GetConnector(elements[0]);
-            Autodesk.Revit.DB.Connector second = GetConnector(elements[1]);
+            Autodesk.Revit.DB.Connector first = Conector(elements[0]);
+            Autodesk.Revit.DB.Connector second = Conector(elements[1]);
 
             if (first == null || second == null)
             {
@@ -517,6 +517,55 @@ namespace App.Layout
         /// Adds a leg only when it is at least MINIMO_M long. A leg exactly at the minimum is kept,
         /// because only a strictly shorter distance is skipped.
         /// </summary>
+        /// <summary>The element's first free connector, or its first one when all are joined; null if it has none.</summary>
+        internal static Connector Conector(Element elemento)
+        {
+            List<Connector> todos = Conectores(elemento);
+            return todos.FirstOrDefault(c => !c.IsConnected) ?? todos.FirstOrDefault();
+        }
+
+        /// <summary>The run's connector nearest to the point; null if it has none.</summary>
+        internal static Connector Conector(MEPCurve tramo, XYZ punto) =>
+            Conectores(tramo).OrderBy(c => c.Origin.DistanceTo(punto)).FirstOrDefault();
+
+        private static List<Connector> Conectores(Element elemento)
+        {
+            ConnectorManager gestor = (elemento as MEPCurve)?.ConnectorManager ?? (elemento as FamilyInstance)?.MEPModel?.ConnectorManager;
+            return gestor?.Connectors.Cast<Connector>().ToList() ?? new List<Connector>();
+        }
+
+        /// <summary>Direction in which a run leaves the connector: its Z axis.</summary>
+        private static XYZ GetOutwardDirection(Connector conector) => conector.CoordinateSystem?.BasisZ ?? XYZ.BasisZ;
+
+        private static System.Double GetRadius(Connector conector)
+        {
+            try { return conector.Radius; }
+            catch (Exception) { return 0; }
+        }
+
+        /// <summary>System type of the connector's system, which the new runs take; invalid when it has none.</summary>
+        private static ElementId GetSystemId(Document doc, Connector conector, Element elemento, RouteDomain dominio)
+        {
+            MEPSystem sistema = conector.MEPSystem ?? (elemento as MEPCurve)?.MEPSystem;
+            return sistema?.GetTypeId() ?? ElementId.InvalidElementId;
+        }
+
+        /// <summary>The element's level, or the lowest level of the model when it has none.</summary>
+        private static ElementId GetLevelId(Document doc, Element elemento)
+        {
+            if (elemento.LevelId != null && elemento.LevelId != ElementId.InvalidElementId) return elemento.LevelId;
+            Level nivel = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation).FirstOrDefault();
+            return nivel?.Id ?? ElementId.InvalidElementId;
+        }
+
+        /// <summary>Pipe types for piping, flexible duct types for ducts, ordered by name.</summary>
+        private static IEnumerable<TypeOption> GetTypeOptions(Document doc, RouteDomain dominio)
+        {
+            System.Type clase = dominio == RouteDomain.Piping ? typeof(Autodesk.Revit.DB.Plumbing.PipeType) : typeof(Autodesk.Revit.DB.Mechanical.FlexDuctType);
+            return new FilteredElementCollector(doc).OfClass(clase).OrderBy(t => t.Name, StringComparer.CurrentCultureIgnoreCase)
+                .Select(t => new TypeOption { Id = t.Id, Nombre = t.Name });
+        }
+
         private static void AddSegment(System.Collections.Generic.List<RouteSegment> segments, Autodesk.Revit.DB.XYZ from, Autodesk.Revit.DB.XYZ to)
         {
             // The threshold is converted to feet on each call so it can be compared with
@@ -748,6 +797,12 @@ namespace App.Layout
             }
 
             return sb.ToString();
+        }
+
+        private static System.Double GetLengthMeters(Element elemento)
+        {
+            Curve curva = (elemento.Location as LocationCurve)?.Curve;
+            return curva == null ? 0 : UnitUtils.ConvertFromInternalUnits(curva.Length, UnitTypeId.Meters);
         }
 
         private static void AddElement(SectorSummary summary, Autodesk.Revit.DB.Element element)

@@ -32,7 +32,7 @@ namespace App.Layout
         public double AreaM2 => Contorno?.GetArea() ?? 0;
 
         public List<Point3> VerticesPiso { get; set; } = new List<Point3>();
-        public List<Zone> Obstaculos { get; set; } = new List<Zone>();
+        public List<Electrical.Catalog.Zone> Obstaculos { get; set; } = new List<Electrical.Catalog.Zone>();
         public double CotaPisoM { get; set; } = 0;
         #endregion
     }

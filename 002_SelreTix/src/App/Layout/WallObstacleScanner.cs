@@ -142,7 +142,7 @@ namespace App.Layout
                 // embedded walls and shared embedded inserts.
                 foreach (ElementId inserto in muro.FindInserts(true, false, true, true))
                 {
-                    if (!vistos.Add(RevitExtensions.GetElementIdLong(inserto))) continue;
+                    if (!vistos.Add(ElementIdConverter.ToLongId(inserto))) continue;
                     Element objeto = a.GetElement(inserto);
                     if (objeto == null) continue;
                     Solid2? contorno = ContornoDeGeometria(objeto, opciones) ?? ContornoDeRespaldo(objeto, opciones);

@@ -36,7 +36,7 @@ namespace Electrical.Catalog
 
     public enum DuctShape { Redondo }
 
-    public enum CeilingKind { Falso }
+    public enum CeilingKind { Falso, Losa }
 
     public enum PlacementMode { PorAnfitrion, PorCara, PorNivel, NoSoportado }
 }

@@ -38,9 +38,9 @@ namespace Electrical.Catalog
         private static Circuit2 CircuitoDe(ElectricalSystem a, LoadUsage uso)
             => new Circuit2
             {
-                Id = RevitExtensions.GetElementIdLong(a.Id) * 2L
+                Id = ElementIdConverter.ToLongId(a.Id) * 2L
                      + (int)uso,
-                SistemaId = RevitExtensions.GetElementIdLong(a.Id),
+                SistemaId = ElementIdConverter.ToLongId(a.Id),
                 Panel = a.PanelName ?? StringTable.GetString56(),
                 Nombre = a.Name ?? StringTable.GetString56(),
                 Awg = 12,

@@ -45,6 +45,18 @@ namespace Electrical.Catalog
         /// Ordena los elementos por recorrido (vecino más cercano) o por bandas sobre Y.
         /// Los elementos sin punto de ubicación quedan al final, en su orden original.
         /// </summary>
+        /// <summary>
+        /// Punto de ubicación del elemento: su punto, el centro de su curva o el centro de su caja;
+        /// null si no tiene ninguno.
+        /// </summary>
+        private static XYZ GetCenterPoint(Element e)
+        {
+            if (e?.Location is LocationPoint lp && lp.Point != null) return lp.Point;
+            if (e?.Location is LocationCurve lc && lc.Curve != null) return (lc.Curve.GetEndPoint(0) + lc.Curve.GetEndPoint(1)) / 2.0;
+            BoundingBoxXYZ caja = e?.get_BoundingBox(null);
+            return caja == null ? null : (caja.Min + caja.Max) / 2.0;
+        }
+
         private static List<Element> OrderElements(List<Element> a, RouteOrder c)
         {
             // Elements whose center is null are dropped here and gathered by the next statement in

@@ -103,6 +103,50 @@ namespace Electrical.Catalog
             return (nx1 - nx0) * (ny1 - ny0);
         }
 
+        // Altura de la sala en metros; la de reserva si Revit no la da, y nunca mas que el tope.
+        private static double AlturaSalaM(Room sala)
+        {
+            double alto = sala == null ? 0 : PiesAMetros(sala.UnboundedHeight);
+            if (alto <= 0) return ALTURA_RESERVA_M;
+            return Math.Min(alto, ALTURA_TOPE_M);
+        }
+
+        // Techos, losas y cubiertas encima de la sala hasta ALTURA_BUSQUEDA_M sobre su nivel: de
+        // cada solido, las caras planas que miran hacia abajo por encima del nivel, con su contorno
+        // en planta. Quedan ordenados de menor a mayor altura.
+        private static CeilingSet DetectarTechos(Document doc, BoundingBoxXYZ caja, double cotaNivel)
+        {
+            CeilingSet techos = new CeilingSet();
+            double tope = cotaNivel + MetrosAPies(ALTURA_BUSQUEDA_M);
+            var filtro = new ElementMulticategoryFilter(CategoriasAnfitrionas);
+            foreach (Element e in new FilteredElementCollector(doc).WhereElementIsNotElementType().WherePasses(filtro))
+            {
+                BoundingBoxXYZ b = e.get_BoundingBox(null);
+                if (b == null || b.Max.X < caja.Min.X || b.Min.X > caja.Max.X || b.Max.Y < caja.Min.Y || b.Min.Y > caja.Max.Y) continue;
+                if (b.Min.Z > tope || b.Max.Z <= cotaNivel) continue;
+                GeometryElement geo = e.get_Geometry(new Options { ComputeReferences = true });
+                if (geo == null) continue;
+                CeilingKind clase = e.Category != null && e.Category.Id.IntegerValue == (int)BuiltInCategory.OST_Ceilings ? CeilingKind.Falso : CeilingKind.Losa;
+                foreach (Solid solido in Solidos(geo))
+                    foreach (Face cara in solido.Faces)
+                    {
+                        if (!(cara is PlanarFace plana) || plana.FaceNormal.Z > -0.5) continue;
+                        double cota = plana.Origin.Z;
+                        if (cota <= cotaNivel || cota > tope) continue;
+                        foreach (CurveLoop contorno in plana.GetEdgesAsCurveLoops())
+                        {
+                            List<Point2D> vertices = VerticesDe(contorno);
+                            if (vertices.Count < 3 || SuperficieRect(vertices) <= 0) continue;
+                            var planta = new Room2 { Nombre = e.Name, Clase = clase, AlturaM = PiesAMetros(cota - cotaNivel), Exterior = vertices };
+                            techos.Add(planta, plana.Reference, e.Id, cota);
+                            break;
+                        }
+                    }
+            }
+            techos.SortByHeight();
+            return techos;
+        }
+
         // Separacion a partir de la altura libre sobre el plano de
         // trabajo, acotada a los minimos y maximos del programa.
         public static double GetClearance(Room sala)

@@ -223,6 +223,26 @@ namespace Electrical.Catalog
             }
             return metodo;
         }
+
+        /// <summary>
+        /// Calls the facade method with the arguments and returns its result as T; default when
+        /// the method is missing, throws, or answers with another type, with the reason in warn.
+        /// </summary>
+        private static T Invocar<T>(string nombre, object[] argumentos, out string warn)
+        {
+            MethodInfo metodo = Invocar(nombre, out warn);
+            if (metodo == null) return default;
+            try
+            {
+                return metodo.Invoke(null, argumentos) is T valor ? valor : default;
+            }
+            catch (TargetInvocationException ex)
+            {
+                warn = (ex.InnerException ?? ex).Message;
+                Log.Error("MetradoMepFacade." + nombre, ex.InnerException ?? ex);
+                return default;
+            }
+        }
     }
 
     public sealed class RegionEntry

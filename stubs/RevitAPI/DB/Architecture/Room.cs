@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB.Architecture
 {
     public class Room : SpatialElement
     {
+        public double UnboundedHeight { get; set; }
     }
 }

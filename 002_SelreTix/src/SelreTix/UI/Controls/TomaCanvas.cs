@@ -929,7 +929,7 @@ namespace SelreTix.UI.Controls
             };
             // The preselection is set before SelectionChanged is subscribed, so it does not count
             // as a user choice.
-            combo.SelectedItem = Enumerable.FirstOrDefault(Tipos, (FamilyTypeEntry t) => RevitExtensions.GetElementIdLong(t.Id) == num);
+            combo.SelectedItem = Enumerable.FirstOrDefault(Tipos, (FamilyTypeEntry t) => ElementIdConverter.ToLongId(t.Id) == num);
             Situar(combo, pantalla, 230.0, 24.0);
             combo.SelectionChanged += delegate
             {
@@ -942,7 +942,7 @@ namespace SelreTix.UI.Controls
                 Cambiando?.Invoke(this, EventArgs.Empty);
                 // The index is taken from _elegida when the choice is made; Cambiado is raised
                 // after closing the list whatever SetFixtureType returns.
-                WallPlanner.SetFixtureType(_datos, elegida, RevitExtensions.GetElementIdLong(familiaToma.Id));
+                WallPlanner.SetFixtureType(_datos, elegida, ElementIdConverter.ToLongId(familiaToma.Id));
                 CerrarEditor();
                 Cambiado?.Invoke(this, EventArgs.Empty);
             };

@@ -209,7 +209,7 @@ namespace SelreTix.UI.Views
             Lienzo.Tipos = _tipos;
             // 0 means no family is selected; TipoDe treats a point with TipoId 0 as using the
             // current selection.
-            Lienzo.TipoPorDefecto = TipoActual == null ? 0L : RevitExtensions.GetElementIdLong(TipoActual.Id);
+            Lienzo.TipoPorDefecto = TipoActual == null ? 0L : ElementIdConverter.ToLongId(TipoActual.Id);
             Lienzo.Pintar(_preview);
             Contadores(_preview);
             Resumen(_preview);
@@ -279,7 +279,7 @@ namespace SelreTix.UI.Views
             if (p.TipoId == 0) return TipoActual;
             // Compares the long form of each element id; an id missing from the loaded list, for
             // example after a reload, falls back to the current selection.
-            return _tipos.FirstOrDefault(t => RevitExtensions.GetElementIdLong(t.Id) == p.TipoId) ?? TipoActual;
+            return _tipos.FirstOrDefault(t => ElementIdConverter.ToLongId(t.Id) == p.TipoId) ?? TipoActual;
         }
 
         private void Contadores(LayoutPlan p)

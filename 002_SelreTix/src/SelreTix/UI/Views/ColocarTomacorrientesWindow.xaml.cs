@@ -164,7 +164,7 @@ namespace SelreTix.UI.Views
             {
                 // The saved id is compared as a long; if that family is no longer loaded the
                 // current selection stays.
-                FamilyTypeEntry tipo = _tipos.FirstOrDefault(t => RevitExtensions.GetElementIdLong(t.Id) == guardada.TipoId);
+                FamilyTypeEntry tipo = _tipos.FirstOrDefault(t => ElementIdConverter.ToLongId(t.Id) == guardada.TipoId);
                 if (tipo != null) CmbFamilia.SelectedItem = tipo;
             }
         }
@@ -231,7 +231,7 @@ namespace SelreTix.UI.Views
 
             Lienzo.Tipos = _tipos;
             // 0 tells the canvas there is no default type.
-            Lienzo.TipoPorDefecto = TipoActual == null ? 0 : RevitExtensions.GetElementIdLong(TipoActual.Id);
+            Lienzo.TipoPorDefecto = TipoActual == null ? 0 : ElementIdConverter.ToLongId(TipoActual.Id);
             Lienzo.Pintar(_preview);
 
             Contadores(_preview);
@@ -346,7 +346,7 @@ namespace SelreTix.UI.Views
 
             // The family id is saved with the height, 0 when none is selected; AplicarPreferencia
             // reads both back.
-            PreferenciasTomas.Guardar(_tipo, altura, TipoActual == null ? 0 : RevitExtensions.GetElementIdLong(TipoActual.Id));
+            PreferenciasTomas.Guardar(_tipo, altura, TipoActual == null ? 0 : ElementIdConverter.ToLongId(TipoActual.Id));
         }
 
         // ---------------------------------------------------------------- controles

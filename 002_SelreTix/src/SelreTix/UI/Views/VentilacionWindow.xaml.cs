@@ -22,6 +22,7 @@ using SelreTix.Localization;
 using PlanState = DrainVent.VentStatus;
 using SetbackOrigin = DrainVent.OpeningCategory;
 using Fixture = DrainVent.Fixture;
+using UnresolvedReason = DrainVent.ReasonCode;
 
 namespace SelreTix.UI.Views
 {
