@@ -7,6 +7,8 @@
  * into the RouteResult it receives. The remaining helpers convert between Revit's internal feet
  * and the metre-based Point3.
  */
+using System;
+using System.Linq;
 using System.Collections.Generic;
 using System.Globalization;
 using App.Layout;
@@ -137,6 +139,66 @@ namespace DrainVent
             List<PipeSize> salida = new List<PipeSize>();
             foreach (double v in medidas) salida.Add(new PipeSize { Mm = v });
             return salida;
+        }
+
+        /// <summary>Medidas (mm) de los tramos del modelo que son de ese tipo.</summary>
+        private static void MedidasDeLosTipos(Document doc, ElementId sistemaId, SortedSet<double> medidas)
+        {
+            if (doc == null || sistemaId == null || sistemaId == ElementId.InvalidElementId) return;
+            foreach (MEPCurve tramo in new FilteredElementCollector(doc).OfClass(typeof(MEPCurve)).Cast<MEPCurve>())
+                if (tramo.GetTypeId() == sistemaId) AgregarMedida(tramo, medidas);
+        }
+
+        /// <summary>Medidas (mm) de todos los tramos dibujados en el modelo.</summary>
+        private static void SistemasDePlano(Document doc, SortedSet<double> medidas)
+        {
+            if (doc == null) return;
+            foreach (MEPCurve tramo in new FilteredElementCollector(doc).OfClass(typeof(MEPCurve)).Cast<MEPCurve>())
+                AgregarMedida(tramo, medidas);
+        }
+
+        private static void AgregarMedida(MEPCurve tramo, SortedSet<double> medidas)
+        {
+            double pies = tramo.Diameter > 0 ? tramo.Diameter : tramo.Width;
+            if (pies > 0) medidas.Add(Math.Round(MmDe(pies), 1));
+        }
+
+        /// <summary>Un codo entre los dos conectores; false si Revit no lo puede poner.</summary>
+        private static bool ConectarCodo(Document doc, Connector ce, Connector cn)
+        {
+            try
+            {
+                return doc.Create.NewElbowFitting(ce, cn) != null;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Una caja de derivación en el punto compartido. Sin familia de caja cargada queda marcado
+        /// SinCaja; false si no se pudo colocar.
+        /// </summary>
+        private static bool ConectarConCaja(Document doc, XYZ punto, Level level, FamilySymbol caja, RouteResult r)
+        {
+            if (caja == null)
+            {
+                r.SinCaja = true;
+                return false;
+            }
+            try
+            {
+                if (!caja.IsActive) caja.Activate();
+                FamilyInstance instancia = doc.Create.NewFamilyInstance(punto, caja, level, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+                r.Nuevos.Add(instancia.Id);
+                r.Caja = true;
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         private static double MmDe(double ft)

@@ -127,6 +127,35 @@ namespace DrainVent
             return nodo.Hijos.Count == 0 ? y - PASO_Y_M : yHijo + PASO_Y_M;
         }
 
+        /// <summary>La caja de un equipo: un rectángulo desde (x, y) hacia abajo y a la derecha y su resumen dentro.</summary>
+        private static void DibujarCaja(Document doc, View vista, double x, double y, LoadNode nodo, ViewReport informe, ElementId tipoTextoId)
+        {
+            XYZ a = new XYZ(Pies(x), Pies(y), 0), b = new XYZ(Pies(x + CAJA_ANCHO_M), Pies(y), 0);
+            XYZ c = new XYZ(Pies(x + CAJA_ANCHO_M), Pies(y - CAJA_ALTO_M), 0), d = new XYZ(Pies(x), Pies(y - CAJA_ALTO_M), 0);
+            DibujarLinea(doc, vista, a, b, informe);
+            DibujarLinea(doc, vista, b, c, informe);
+            DibujarLinea(doc, vista, c, d, informe);
+            DibujarLinea(doc, vista, d, a, informe);
+            try
+            {
+                TextNote.Create(doc, vista.Id, new XYZ(Pies(x + 0.1), Pies(y - 0.1), 0), nodo.Resumen, tipoTextoId);
+                informe.Textos++;
+            }
+            catch (Exception ex) { informe.Errores.Add(nodo.Nombre + ": " + ex.Message); }
+            informe.Tableros++;
+        }
+
+        /// <summary>Una línea de detalle en la vista; un fallo queda en los errores del informe.</summary>
+        private static void DibujarLinea(Document doc, View vista, XYZ desde, XYZ hasta, ViewReport informe)
+        {
+            try
+            {
+                doc.Create.NewDetailCurve(vista, Line.CreateBound(desde, hasta));
+                informe.Lineas++;
+            }
+            catch (Exception ex) { informe.Errores.Add(ex.Message); }
+        }
+
         private static string NombreVistaLibre(Document doc, string deseado)
         {
             // A blank requested name is replaced by the localized default before checking for

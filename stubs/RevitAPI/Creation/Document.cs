@@ -1,8 +1,29 @@
 // Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+using Autodesk.Revit.DB;
+
 namespace Autodesk.Revit.Creation
 {
-    /// <summary>The host's element factory; nothing is created here.</summary>
+    /// <summary>The host's element factory: detail curves go into the document; fittings are the host's work (none here).</summary>
     public class Document
     {
+        private readonly Autodesk.Revit.DB.Document _document;
+
+        public Document(Autodesk.Revit.DB.Document document) { _document = document; }
+
+        public DetailCurve NewDetailCurve(View view, Curve geometryCurve) =>
+            _document.Add(new DetailCurve { GeometryCurve = geometryCurve, OwnerViewId = view?.Id ?? ElementId.InvalidElementId });
+
+        /// <summary>Places an instance of the type at the point on the level.</summary>
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, Autodesk.Revit.DB.Structure.StructuralType structuralType)
+        {
+            var instance = _document.Add(new FamilyInstance { Symbol = symbol, TypeId = symbol?.Id ?? ElementId.InvalidElementId, LevelId = level?.Id ?? ElementId.InvalidElementId, StructuralType = structuralType });
+            instance.Location = new LocationPoint(location);
+            instance.Category = symbol?.Category;
+            return instance;
+        }
+
+        /// <summary>Routing a fitting between connectors is the host's work: the stand-in makes none.</summary>
+        public FamilyInstance NewElbowFitting(Connector connector1, Connector connector2) =>
+            throw new Autodesk.Revit.Exceptions.InvalidOperationException("No fitting can be routed here.");
     }
 }

@@ -12,6 +12,7 @@ namespace Autodesk.Revit.DB
 
         public Application Application { get; set; } = new Application();
         public string Title { get; set; } = "Stand-in";
+        public Autodesk.Revit.Creation.Document Create => new Autodesk.Revit.Creation.Document(this);
         public string PathName { get; set; } = string.Empty;
         public bool IsFamilyDocument { get; set; }
         public bool IsReadOnly { get; set; }

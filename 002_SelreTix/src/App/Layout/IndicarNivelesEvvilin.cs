@@ -196,6 +196,51 @@ namespace App.Layout
         }
 
         /// <summary>
+        /// Cada nivel del vínculo, buscado aquí por nombre: igual si la cota (llevada por la
+        /// transformación del vínculo) coincide dentro de la tolerancia, difiere si no, falta si no
+        /// existe aquí.
+        /// </summary>
+        private static void CompararNiveles(Document doc, Document vinculado, Transform t, List<LinkedClearanceItem> dif)
+        {
+            Dictionary<string, Level> aqui = IndexarNiveles(doc);
+            foreach (Level otro in IndexarNiveles(vinculado).Values)
+            {
+                double cotaVinculo = Metros(t.OfPoint(new XYZ(0, 0, otro.Elevation)).Z);
+                var item = new LinkedClearanceItem { Tipo = ElementKind.Nivel, Nombre = otro.Name, CotaVinculo = cotaVinculo, Estado = MatchStatus.Falta };
+                if (aqui.TryGetValue(otro.Name, out Level nivel))
+                {
+                    item.IdAqui = nivel.Id;
+                    item.CotaAqui = Metros(nivel.Elevation);
+                    item.Estado = Math.Abs(item.CotaAqui.Value - cotaVinculo) <= TOLERANCIA_M ? MatchStatus.Igual : MatchStatus.Difiere;
+                }
+                dif.Add(item);
+            }
+        }
+
+        /// <summary>
+        /// Cada eje del vínculo, buscado aquí por nombre: igual si sus extremos (llevados por la
+        /// transformación) coinciden dentro de la tolerancia, difiere si no, falta si no existe aquí.
+        /// </summary>
+        private static void CompararEjes(Document doc, Document vinculado, Transform t, List<LinkedClearanceItem> dif)
+        {
+            Dictionary<string, Grid> aqui = IndexarEjes(doc);
+            foreach (Grid otro in IndexarEjes(vinculado).Values)
+            {
+                Curve curva = otro.Curve?.CreateTransformed(t);
+                var item = new LinkedClearanceItem { Tipo = ElementKind.Eje, Nombre = otro.Name, CurvaVinculo = curva, Estado = MatchStatus.Falta };
+                if (aqui.TryGetValue(otro.Name, out Grid eje))
+                {
+                    item.IdAqui = eje.Id;
+                    bool igual = curva != null && eje.Curve != null
+                        && Metros(curva.GetEndPoint(0).DistanceTo(eje.Curve.GetEndPoint(0))) <= TOLERANCIA_M
+                        && Metros(curva.GetEndPoint(1).DistanceTo(eje.Curve.GetEndPoint(1))) <= TOLERANCIA_M;
+                    item.Estado = igual ? MatchStatus.Igual : MatchStatus.Difiere;
+                }
+                dif.Add(item);
+            }
+        }
+
+        /// <summary>
         /// Niveles del documento, indexados por nombre (insensible a mayúsculas).
         /// </summary>
         private static Dictionary<string, Level> IndexarNiveles(Document doc)

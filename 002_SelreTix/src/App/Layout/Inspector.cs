@@ -65,6 +65,32 @@ namespace App.Layout
             return subida < SUBIDA_MINIMA_M ? (double?)null : subida;
         }
 
+        /// <summary>
+        /// Veredicto de un punto: sin desagüe no se puede verificar; con desagüe sin conectar, sin
+        /// conexión; con un sello medido, verificado si está entre el mínimo y el máximo y fuera de
+        /// norma si no; con una trampa identificada pero sin medida, trampa sin medida.
+        /// </summary>
+        public static Finding Evaluate(PlumbingConnection punto, SealRecord evidencia, SealSettings? criterio)
+        {
+            criterio ??= new SealSettings();
+            var hallazgo = new Finding
+            {
+                Punto = punto,
+                Evidencia = evidencia ?? new SealRecord(),
+                SelloMinM = criterio.SelloMinM,
+                SelloMaxM = criterio.SelloMaxM,
+                Fuente = criterio.Fuente
+            };
+            if (punto == null || !punto.TieneDesague) hallazgo.Veredicto = Verdict2.NoVerificable;
+            else if (!punto.Conectado) hallazgo.Veredicto = Verdict2.SinConexion;
+            else if (hallazgo.Evidencia.Medible)
+                hallazgo.Veredicto = hallazgo.Evidencia.SelloM >= criterio.SelloMinM - EPS && hallazgo.Evidencia.SelloM <= criterio.SelloMaxM + EPS
+                    ? Verdict2.SelloVerificado
+                    : Verdict2.SelloFueraDeNorma;
+            else hallazgo.Veredicto = ContainsTrapWord(hallazgo.Evidencia.Elemento) ? Verdict2.TrampaSinMedida : Verdict2.NoVerificable;
+            return hallazgo;
+        }
+
         public static Report Evaluate(IEnumerable<PlumbingConnection>? puntos, Func<PlumbingConnection, SealRecord>? evidenciaDe, SealSettings? criterio)
         {
             var informe = new Report();

@@ -5,6 +5,7 @@
  * batch, from which such a filter can be chosen.
  */
 using App.Text;
+using SelreTix.Localization;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,6 +31,36 @@ namespace App.Layout {
                 .Distinct(StringComparer.CurrentCultureIgnoreCase)
                 .OrderBy(tipo => tipo, StringComparer.CurrentCultureIgnoreCase)
                 .ToList();
+
+        /// <summary>
+        /// Plan de corte de un tubo: piezas de la longitud pedida desde su inicio y el sobrante al
+        /// final, tal cual. Un sobrante por debajo del mínimo se marca pero se corta igual. Un tubo
+        /// curvo, de una familia sin corte o sin longitud pedida no se corta; uno que no pasa de la
+        /// medida queda igual.
+        /// </summary>
+        private static CutPlan PlanCut(PipeRunInfo tubo, CutSettings opciones)
+        {
+            opciones ??= new CutSettings();
+            CutPlan plan = new CutPlan { Tubo = tubo, SobranteM = tubo.LargoM };
+            if (!tubo.EsRecto) return NoCortable(plan, "Rec_MotivoCurvo");
+            if (tubo.Familia == PipeFamily.Otra) return NoCortable(plan, "Rec_MotivoFamilia");
+            if (opciones.LongitudM <= EPS) return NoCortable(plan, "Rec_MotivoLargo");
+            if (tubo.LargoM < opciones.LongitudM - EPS) { plan.Motivo = Lang.Get("Rec_MotivoCorto"); return plan; }
+            if (tubo.LargoM <= opciones.LongitudM + EPS) { plan.Motivo = Lang.Get("Rec_MotivoExacto"); return plan; }
+            for (double corte = opciones.LongitudM; corte < tubo.LargoM - EPS; corte += opciones.LongitudM)
+                plan.Cortes.Add(corte);
+            plan.SobranteM = tubo.LargoM - plan.Cortes[plan.Cortes.Count - 1];
+            plan.SobranteCorto = plan.SobranteM < opciones.SobranteMinimoM - EPS;
+            plan.Estado = CutState.Cortar;
+            return plan;
+        }
+
+        private static CutPlan NoCortable(CutPlan plan, string motivo)
+        {
+            plan.Estado = CutState.NoCortable;
+            plan.Motivo = Lang.Get(motivo);
+            return plan;
+        }
 
         /// <summary>Plan de corte del lote, por tipo si se indica.</summary>
         public static CutSummary PlanCuts(IEnumerable<PipeRunInfo> tubos,

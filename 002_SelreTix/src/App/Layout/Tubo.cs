@@ -15,6 +15,27 @@ namespace App.Layout {
         private const string MODULO = "SelreTix";
         private const double PEGADO_PIES = 0.01;
 
+        /// <summary>
+        /// Un tubo o una bandeja del modelo: nombre, tipo, largo en metros y si es recto; null si
+        /// el elemento no es un tramo con curva.
+        /// </summary>
+        private static PipeRunInfo ReadConduit(Document doc, ElementId id) {
+            MEPCurve tramo = doc.GetElement(id) as MEPCurve;
+            Curve curva = (tramo?.Location as LocationCurve)?.Curve;
+            if (tramo == null || curva == null) return null;
+            BuiltInCategory categoria = tramo.Category == null ? BuiltInCategory.INVALID : (BuiltInCategory)tramo.Category.Id.IntegerValue;
+            return new PipeRunInfo {
+                Id = id.Value,
+                Nombre = tramo.Name,
+                Tipo = doc.GetElement(tramo.GetTypeId())?.Name ?? tramo.Name,
+                Familia = categoria == BuiltInCategory.OST_CableTray ? PipeFamily.Bandeja
+                        : categoria == BuiltInCategory.OST_Conduit || categoria == BuiltInCategory.OST_PipeCurves ? PipeFamily.Tuberia
+                        : PipeFamily.Otra,
+                LargoM = AMetros(curva.Length),
+                EsRecto = curva is Line
+            };
+        }
+
         public static List<PipeRunInfo> ReadConduits(Document doc, IEnumerable<ElementId> ids) {
             List<PipeRunInfo> resultado = new List<PipeRunInfo>();
             if (doc == null || ids == null) return resultado;

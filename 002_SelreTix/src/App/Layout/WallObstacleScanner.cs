@@ -145,7 +145,7 @@ namespace App.Layout
                     if (!vistos.Add(ElementIdConverter.ToLongId(inserto))) continue;
                     Element objeto = a.GetElement(inserto);
                     if (objeto == null) continue;
-                    Solid2? contorno = ContornoDeGeometria(objeto, opciones) ?? ContornoDeRespaldo(objeto, opciones);
+                    Solid2? contorno = ContornoDeGeometria(objeto, opciones) ?? ContornoDeCaja(objeto);
                     if (contorno == null) continue;
                     contorno.Clase = SolidClass.Vano;
                     contornos.Add(contorno);
@@ -178,7 +178,7 @@ namespace App.Layout
                 // With careInboard false every element is classed as structure and only drawn;
                 // otherwise EsMeson separates counters from other furniture.
                 SolidClass tipo = !careInboard ? SolidClass.Estructura : EsMeson(el) ? SolidClass.Meson : SolidClass.Mueble;
-                Solid2? pana = ContornoDeGeometria(el, E) ?? ContornoDeRespaldo(el, E);
+                Solid2? pana = ContornoDeGeometria(el, E) ?? ContornoDeCaja(el);
                 if (pana == null) continue;
                 pana.Clase = tipo;
                 D.Add(pana);
@@ -210,6 +210,68 @@ namespace App.Layout
                 }
             }
         }
+
+        // Puertas, ventanas y aberturas del muro: los dos extremos en planta de su caja, en metros, y su nombre.
+        private static List<(Point2D, Point2D, string)> VanosDelMuro(Document a, long muroId)
+        {
+            List<(Point2D, Point2D, string)> vanos = new List<(Point2D, Point2D, string)>();
+            if (!(a.GetElement(ElementIdConverter.ToElementId(muroId)) is Wall muro)) return vanos;
+            foreach (ElementId id in muro.FindInserts(true, false, false, false))
+            {
+                Element vano = a.GetElement(id);
+                BoundingBoxXYZ caja = vano?.get_BoundingBox(null);
+                if (caja == null) continue;
+                vanos.Add((new Point2D(AMetros(caja.Min.X), AMetros(caja.Min.Y)), new Point2D(AMetros(caja.Max.X), AMetros(caja.Max.Y)), NombreDe(vano)));
+            }
+            return vanos;
+        }
+
+        // El contorno en planta de la geometría del elemento: la envolvente convexa de sus vértices, en metros.
+        private static Solid2? ContornoDeGeometria(Element a, Options opciones)
+        {
+            GeometryElement geometria = a.get_Geometry(opciones);
+            if (geometria == null) return null;
+            List<Point2D> puntos = new List<Point2D>();
+            AcumularVertices(geometria, puntos);
+            List<Point2D> envolvente = Envolvente(puntos);
+            if (envolvente.Count < 3) return null;
+            return new Solid2 { Nombre = NombreDe(a), Exterior = envolvente };
+        }
+
+        private static void AcumularVertices(GeometryElement geometria, List<Point2D> puntos)
+        {
+            foreach (GeometryObject objeto in geometria)
+            {
+                if (objeto is GeometryInstance instancia) { AcumularVertices(instancia.GetInstanceGeometry(), puntos); continue; }
+                if (!(objeto is Solid solido)) continue;
+                foreach (Face cara in solido.Faces)
+                    foreach (CurveLoop contorno in cara.GetEdgesAsCurveLoops())
+                        foreach (Curve curva in contorno)
+                            foreach (XYZ p in curva.Tessellate())
+                                puntos.Add(new Point2D(AMetros(p.X), AMetros(p.Y)));
+            }
+        }
+
+        // Envolvente convexa (cadena monótona), en sentido antihorario.
+        private static List<Point2D> Envolvente(List<Point2D> puntos)
+        {
+            List<Point2D> p = puntos.OrderBy(q => q.X).ThenBy(q => q.Y).ToList();
+            if (p.Count < 3) return p;
+            double Cruz(Point2D o, Point2D u, Point2D v) => (u.X - o.X) * (v.Y - o.Y) - (u.Y - o.Y) * (v.X - o.X);
+            List<Point2D> h = new List<Point2D>();
+            foreach (Point2D q in p) { while (h.Count >= 2 && Cruz(h[h.Count - 2], h[h.Count - 1], q) <= 1e-12) h.RemoveAt(h.Count - 1); h.Add(q); }
+            int inferior = h.Count + 1;
+            for (int i = p.Count - 2; i >= 0; i--) { while (h.Count >= inferior && Cruz(h[h.Count - 2], h[h.Count - 1], p[i]) <= 1e-12) h.RemoveAt(h.Count - 1); h.Add(p[i]); }
+            h.RemoveAt(h.Count - 1);
+            return h;
+        }
+
+        // Los mesones son muebles de obra (categoría Casework).
+        private static bool EsMeson(Element a) => a.Category != null && a.Category.Id.IntegerValue == (int)BuiltInCategory.OST_Casework;
+
+        // Nombre para la lista: el del elemento o, si no tiene, el de su categoría.
+        private static string NombreDe(Element a) =>
+            !string.IsNullOrWhiteSpace(a.Name) ? a.Name : a.Category?.Name ?? StringTable.GetString56();
 
         // El contorno de respaldo: el rectángulo en planta de la caja del elemento, en metros.
         private static Solid2? ContornoDeCaja(Element a)

@@ -49,6 +49,12 @@ namespace App.Layout
             return RoomKind.Generico;
         }
 
+        /// <summary>¿El nombre del estorbo es el de un lavatorio?</summary>
+        private static bool EsLavatorio(string nombre) => PalabrasLavatorio.Any(ExtractWords(nombre).Contains);
+
+        /// <summary>¿El nombre del estorbo es el de una cama?</summary>
+        private static bool EsCama(string nombre) => PalabrasCama.Any(ExtractWords(nombre).Contains);
+
         /// <summary>Nombre → tokens: quita la marca diacrítica (NFD), pasa a minúsculas y
         /// convierte todo lo que no es letra o dígito en separador.</summary>
         public static HashSet<string> ExtractWords(string nombre)
