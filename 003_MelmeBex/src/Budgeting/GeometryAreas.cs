@@ -72,7 +72,7 @@ namespace Budgeting
                 // Any exception is logged with the element id and absorbed, so callers get Vacio
                 // rather than an exception; elemento cannot be null here because of the earlier
                 // guard.
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetString2384(),
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetString2384(),
                     string.Format(StringTable.GetString2385(), elemento.Id, ex.Message), ex);
                 return MarginValues.Vacio;
             }
@@ -106,7 +106,7 @@ namespace Budgeting
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetString2386(),
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetString2386(),
                     string.Format(StringTable.GetString2387(), elemento?.Id, ex.Message), ex);
                 return 0m;
             }

@@ -561,7 +561,7 @@ namespace Budgeting
                 {
                     // Build or measuring failures are logged with the category and element id. The
                     // element is then returned only if it already has a positive area or volume.
-                    ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetString9129(),
+                    ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetString9129(),
                         string.Format(StringTable.GetString9128(), categoria, e.Id, ex.Message), ex);
                 }
                 // Elements with neither a positive area nor a positive volume are dropped.
@@ -590,7 +590,7 @@ namespace Budgeting
                     }
                     catch (Exception ex)
                     {
-                        ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetString9127(),
+                        ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetString9127(),
                             string.Format(StringTable.GetString9128(), cat, e.Id, ex.Message), ex);
                     }
                     if (er != null) yield return er;

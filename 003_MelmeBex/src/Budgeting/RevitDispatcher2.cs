@@ -60,7 +60,7 @@ namespace Budgeting
                 {
                     // A failure is logged and the loop goes on, so one bad job never leaves the
                     // jobs behind it stuck in the queue.
-                    ErrorLogger.ErrorLogger(StringTable.GetString2396(), StringTable.GetString2405(), ex.Message, ex);
+                    ErrorLogger.LogException(StringTable.GetString2396(), StringTable.GetString2405(), ex.Message, ex);
                 }
             }
         }

@@ -62,7 +62,7 @@ namespace Budgeting
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetStringSlot2877(), $"Error inicializando almacenamiento: {ex.Message}", ex);
+                Diagnostics2.ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetStringSlot2877(), $"Error inicializando almacenamiento: {ex.Message}", ex);
                 // On this route the catalogue starts empty rather than with defaults, and whether
                 // later saves write anything depends on this string-table value passing
                 // SaveSupplies' IsNullOrEmpty check.
@@ -108,7 +108,7 @@ namespace Budgeting
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetStringSlot2880(), $"Error cargando insumos: {ex.Message}", ex);
+                Diagnostics2.ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetStringSlot2880(), $"Error cargando insumos: {ex.Message}", ex);
                 // Unlike the missing-file branch, defaults are not saved here, so the unreadable
                 // file stays on disk until the next add, update or remove overwrites it.
                 _insumos = CargarItemsPredeterminados();
@@ -134,7 +134,7 @@ namespace Budgeting
             {
                 // Errors are logged and swallowed. Callers get no exception, and the in-memory
                 // change they just made stays in place even though the file was not updated.
-                Diagnostics2.ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetStringSlot2882(), $"Error guardando insumos: {ex.Message}", ex);
+                Diagnostics2.ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetStringSlot2882(), $"Error guardando insumos: {ex.Message}", ex);
             }
         }
 
@@ -293,7 +293,7 @@ namespace Budgeting
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetStringSlot2891(), "No se pudo cargar pack de costos regional; fallback a embebido: " + ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetStringSlot2891(), "No se pudo cargar pack de costos regional; fallback a embebido: " + ex.Message, ex);
             }
 
             // The bundled file is used only when it yields at least one item; otherwise the
@@ -330,7 +330,7 @@ namespace Budgeting
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetStringSlot2894(), "Costos JSON incorporado inválido; fallback a embebido: " + ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetStringSlot2894(), "Costos JSON incorporado inválido; fallback a embebido: " + ex.Message, ex);
                 return null;
             }
         }

@@ -269,7 +269,7 @@ public static class TagFamilyLocator
         }
         catch (Exception ex)
         {
-            ErrorLogger.ErrorLogger(StringTable.DecodedString282(), StringTable.GetString2392(), ex.Message, ex);
+            ErrorLogger.LogException(StringTable.DecodedString282(), StringTable.GetString2392(), ex.Message, ex);
             return null;
         }
         finally

@@ -53,7 +53,7 @@ namespace ContractDocuments
             {
                 // The log entry carries the relative path and the exception message, while the
                 // caller still receives only null.
-                Diagnostics2.ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.CachedText3361(),
+                Diagnostics2.ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.CachedText3361(),
                     StringTable.CachedText3362() + relativo + StringTable.DecodedString180() + ex.Message, ex);
                 return null;
             }
@@ -85,7 +85,7 @@ namespace ContractDocuments
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.CachedText3365(),
+                Diagnostics2.ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.CachedText3365(),
                     StringTable.CachedText3366() + ex.Message, ex);
             }
         }

@@ -143,7 +143,7 @@ namespace Budgeting
             {
                 // Logs under a fixed source name with a message, a looked-up prefix joined to the
                 // exception text, and the exception itself.
-                Diagnostics2.ErrorLogger.ErrorLogger("Evvilin.PartidasCatalog", "No se pudo leer el recurso integrado de partidas.", string.Concat(StringTable.GetStringSlot3031(), ex.Message), ex);
+                Diagnostics2.ErrorLogger.LogException("Evvilin.PartidasCatalog", "No se pudo leer el recurso integrado de partidas.", string.Concat(StringTable.GetStringSlot3031(), ex.Message), ex);
                 return null;
             }
         }

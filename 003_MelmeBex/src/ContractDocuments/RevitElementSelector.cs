@@ -39,7 +39,7 @@ namespace ContractDocuments
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger(App.Resources.StringTable.DecodedString210(), App.Resources.StringTable.CachedText3353(), App.Resources.StringTable.CachedText3354() + ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException(App.Resources.StringTable.DecodedString210(), App.Resources.StringTable.CachedText3353(), App.Resources.StringTable.CachedText3354() + ex.Message, ex);
             }
         }
 
@@ -55,7 +55,7 @@ namespace ContractDocuments
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger(App.Resources.StringTable.DecodedString210(), App.Resources.StringTable.CachedText3355(), App.Resources.StringTable.CachedText3356() + ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException(App.Resources.StringTable.DecodedString210(), App.Resources.StringTable.CachedText3355(), App.Resources.StringTable.CachedText3356() + ex.Message, ex);
             }
         }
 
@@ -87,7 +87,7 @@ namespace ContractDocuments
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger(App.Resources.StringTable.DecodedString210(), App.Resources.StringTable.CachedText3358(), App.Resources.StringTable.CachedText3359() + ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException(App.Resources.StringTable.DecodedString210(), App.Resources.StringTable.CachedText3358(), App.Resources.StringTable.CachedText3359() + ex.Message, ex);
             }
         }
 

@@ -103,7 +103,7 @@ public sealed class ThemeService : INotifyPropertyChanged, IDisposable
         }
         catch (Exception ex)
         {
-            Diagnostics2.ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetCachedString4150(), StringTable.GetCachedString4151() + ex.Message, ex);
+            Diagnostics2.ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString4150(), StringTable.GetCachedString4151() + ex.Message, ex);
         }
     }
 
@@ -147,7 +147,7 @@ public sealed class ThemeService : INotifyPropertyChanged, IDisposable
         }
         catch (Exception ex)
         {
-            Diagnostics2.ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetCachedString4162(), StringTable.GetCachedString4163() + ex.Message, ex);
+            Diagnostics2.ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString4162(), StringTable.GetCachedString4163() + ex.Message, ex);
             Diagnostics2.ErrorLogger.LogMessage(StringTable.GetCachedString4156(), StringTable.GetCachedString4164() + ex.Message);
         }
     }
@@ -191,7 +191,7 @@ public sealed class ThemeService : INotifyPropertyChanged, IDisposable
         }
         catch (Exception ex)
         {
-            Diagnostics2.ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetCachedString4167(), StringTable.GetCachedString4168() + ex.Message, ex);
+            Diagnostics2.ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString4167(), StringTable.GetCachedString4168() + ex.Message, ex);
         }
     }
 
@@ -213,7 +213,7 @@ public sealed class ThemeService : INotifyPropertyChanged, IDisposable
         }
         catch (Exception ex)
         {
-            Diagnostics2.ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetCachedString4169(), StringTable.GetCachedString4170() + ex.Message, ex);
+            Diagnostics2.ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString4169(), StringTable.GetCachedString4170() + ex.Message, ex);
         }
     }
 

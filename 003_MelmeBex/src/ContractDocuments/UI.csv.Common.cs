@@ -168,7 +168,7 @@ namespace ContractDocuments
             {
                 // Any failure leaves whatever part of the letterhead was already written and is
                 // only logged.
-                ErrorLogger.ErrorLogger("ExcelExport", "Membrete omitido", StringTable.CachedText3331() + ex.Message, ex);
+                ErrorLogger.LogException("ExcelExport", "Membrete omitido", StringTable.CachedText3331() + ex.Message, ex);
             }
             // Always 6, even after an error, so the caller's row layout does not depend on whether
             // the header succeeded.
@@ -304,7 +304,7 @@ namespace ContractDocuments
             {
                 // Settings applied before the failure stay in place; the sheet is still saved
                 // without the rest.
-                ErrorLogger.ErrorLogger("ExcelExport", "Configuración de impresión incompleta", StringTable.CachedText3335() + ex.Message, ex);
+                ErrorLogger.LogException("ExcelExport", "Configuración de impresión incompleta", StringTable.CachedText3335() + ex.Message, ex);
             }
         }
 

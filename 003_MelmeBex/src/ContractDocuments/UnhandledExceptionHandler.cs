@@ -43,7 +43,7 @@ internal static class UnhandledExceptionHandler
     {
         try
         {
-            Diagnostics2.ErrorLogger.ErrorLogger(StringTable.DecodedString208(), StringTable.GetCachedString4145(), e.Exception);
+            Diagnostics2.ErrorLogger.LogException(StringTable.DecodedString208(), StringTable.GetCachedString4145(), e.Exception);
             // Errors not recognised by IsOwnException are logged but left unhandled, so the host
             // processes them as usual.
             if (!IsOwnException(e.Exception))
@@ -62,7 +62,7 @@ internal static class UnhandledExceptionHandler
             // ExceptionObject may be null or not an Exception at all, so it is wrapped to give the
             // logger a real Exception every time.
             Exception ex = e.ExceptionObject as Exception ?? new Exception(e.ExceptionObject?.ToString() ?? StringTable.GetCachedString4147());
-            Diagnostics2.ErrorLogger.ErrorLogger(StringTable.DecodedString208(), string.Format(StringTable.GetCachedString4146(), (object)e.IsTerminating), ex);
+            Diagnostics2.ErrorLogger.LogException(StringTable.DecodedString208(), string.Format(StringTable.GetCachedString4146(), (object)e.IsTerminating), ex);
         }
         catch
         {
@@ -73,7 +73,7 @@ internal static class UnhandledExceptionHandler
     {
         try
         {
-            Diagnostics2.ErrorLogger.ErrorLogger(StringTable.DecodedString208(), StringTable.GetCachedString4148(), e.Exception);
+            Diagnostics2.ErrorLogger.LogException(StringTable.DecodedString208(), StringTable.GetCachedString4148(), e.Exception);
             // Marks the task exception as observed after logging, so the runtime does not treat it
             // as unobserved.
             e.SetObserved();

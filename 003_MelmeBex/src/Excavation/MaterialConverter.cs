@@ -284,7 +284,7 @@ namespace Excavation {
                 // appearance.
                 m.AppearanceAssetId = apa.Id;
                 m.UseRenderAppearanceForShading = true;
-            } catch (Exception err) { ErrorLogger.ErrorLogger(StringTable.DecodedString239(), StringTable.ResourceString2189(), StringTable.ResourceString2190() + c + StringTable.DecodedString180() + err.Message, err); }
+            } catch (Exception err) { ErrorLogger.LogException(StringTable.DecodedString239(), StringTable.ResourceString2189(), StringTable.ResourceString2190() + c + StringTable.DecodedString180() + err.Message, err); }
             return m;
         }
 

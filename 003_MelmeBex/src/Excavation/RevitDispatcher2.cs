@@ -38,7 +38,7 @@ namespace Excavation
                 }
                 catch (Exception ex)
                 {
-                    Diagnostics2.ErrorLogger.ErrorLogger(StringTable.GetCachedString1192(), StringTable.GetCachedString1221(), ex.Message, ex);
+                    Diagnostics2.ErrorLogger.LogException(StringTable.GetCachedString1192(), StringTable.GetCachedString1221(), ex.Message, ex);
                 }
             }
         }

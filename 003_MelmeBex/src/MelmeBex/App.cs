@@ -100,7 +100,7 @@ namespace MelmeBex
                 // exception lands in the catch below and is logged.
                 _licenseWatcher.Start();
             }
-            catch (Exception ex) { ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.DecodedString216(), StringTable.DecodedString217() + ex.Message, ex); }
+            catch (Exception ex) { ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.DecodedString216(), StringTable.DecodedString217() + ex.Message, ex); }
         }
 
         /// <summary>La licencia se ha revocado en caliente: deja la suite en modo bloqueado, detiene la cabina MCP
@@ -151,7 +151,7 @@ namespace MelmeBex
                 // original exception.
                 try { ErrorLogger.Log(StringTable.DecodedString208(), StringTable.DecodedString221() + what + StringTable.DecodedString222() + ex.Message); }
                 catch (Exception ex2) { ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.DecodedString223(), ex2); }
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.DecodedString223(), StringTable.DecodedString224() + what + StringTable.DecodedString225() + ex.Message, ex);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.DecodedString223(), StringTable.DecodedString224() + what + StringTable.DecodedString225() + ex.Message, ex);
             }
         }
 
@@ -168,7 +168,7 @@ namespace MelmeBex
             dispatcher.BeginInvoke((Action)(() =>
             {
                 try { RibbonDevelopers.AplicarPestanas(uiApp); }
-                catch (Exception ex) { ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.CachedStringAt7348(), StringTable.CachedStringAt7349() + ex.Message, ex); }
+                catch (Exception ex) { ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.CachedStringAt7348(), StringTable.CachedStringAt7349() + ex.Message, ex); }
             }), DispatcherPriority.Background);
         }
 
@@ -390,7 +390,7 @@ namespace MelmeBex
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.DecodedString310(), StringTable.DecodedString311() + ex.Message, ex);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.DecodedString310(), StringTable.DecodedString311() + ex.Message, ex);
             }
         }
 
@@ -498,7 +498,7 @@ namespace MelmeBex
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.DecodedString350(), StringTable.DecodedString351() + ex.Message, ex);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.DecodedString350(), StringTable.DecodedString351() + ex.Message, ex);
             }
         }
 
@@ -516,7 +516,7 @@ namespace MelmeBex
             try { init(); }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.DecodedString353(), StringTable.DecodedString354() + name + StringTable.DecodedString355() + ex.Message, ex);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.DecodedString353(), StringTable.DecodedString354() + name + StringTable.DecodedString355() + ex.Message, ex);
             }
         }
 
@@ -535,7 +535,7 @@ namespace MelmeBex
             try { build(GetOrCreatePanelNativo(application, name)); }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.DecodedString356(), StringTable.DecodedString357() + name + StringTable.DecodedString180() + ex.Message, ex);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.DecodedString356(), StringTable.DecodedString357() + name + StringTable.DecodedString180() + ex.Message, ex);
             }
         }
 
@@ -567,7 +567,7 @@ namespace MelmeBex
                 // Errors in the first source are logged and then fall through to the file and
                 // resource-manager sources, so a broken embedded resource does not hide the other
                 // fallbacks.
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.DecodedString361(), StringTable.DecodedString362() + assemblyName + StringTable.DecodedString359() + resourceName + StringTable.DecodedString180() + ex.Message, ex);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.DecodedString361(), StringTable.DecodedString362() + assemblyName + StringTable.DecodedString359() + resourceName + StringTable.DecodedString180() + ex.Message, ex);
             }
 
             try
@@ -591,7 +591,7 @@ namespace MelmeBex
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.DecodedString361(), StringTable.DecodedString364() + assemblyName + StringTable.DecodedString359() + resourceName + StringTable.DecodedString180() + ex.Message, ex);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.DecodedString361(), StringTable.DecodedString364() + assemblyName + StringTable.DecodedString359() + resourceName + StringTable.DecodedString180() + ex.Message, ex);
             }
 
             try
@@ -606,7 +606,7 @@ namespace MelmeBex
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.DecodedString361(), StringTable.DecodedString366() + resourceName + StringTable.DecodedString367() + assemblyName + StringTable.DecodedString368() + ex.Message, ex);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.DecodedString361(), StringTable.DecodedString366() + resourceName + StringTable.DecodedString367() + assemblyName + StringTable.DecodedString368() + ex.Message, ex);
                 return null;
             }
         }

@@ -133,7 +133,7 @@ internal static class PuenteDocumentacion
 			}
 			catch (Exception ex)
 			{
-				Diagnostics2.ErrorLogger.ErrorLogger("MelmeBex", "PuenteDocumentacion.Vista", "[Puente] " + item.Name + ": " + ex.Message, ex);
+				Diagnostics2.ErrorLogger.LogException("MelmeBex", "PuenteDocumentacion.Vista", "[Puente] " + item.Name + ": " + ex.Message, ex);
 			}
 		}
 		// Sheets are read in a second pass. The IsTemplate filter keeps only real sheets, and a
@@ -148,7 +148,7 @@ internal static class PuenteDocumentacion
 			}
 			catch (Exception ex2)
 			{
-				Diagnostics2.ErrorLogger.ErrorLogger("MelmeBex", "PuenteDocumentacion.Plano", "[Puente] " + item2.SheetNumber + ": " + ex2.Message, ex2);
+				Diagnostics2.ErrorLogger.LogException("MelmeBex", "PuenteDocumentacion.Plano", "[Puente] " + item2.SheetNumber + ": " + ex2.Message, ex2);
 			}
 		}
 		// Scans every instance element in the document. Only view-specific elements owned by an

@@ -94,7 +94,7 @@ namespace MelmeBex.Commands.PuenteVersiones
                 {
                     // A failed read is logged and leaves no entry in paq.Cabezas, so Preparar
                     // never sees that head; the loop moves on to the next type.
-                    ErrorLogger.ErrorLogger(
+                    ErrorLogger.LogException(
                         "MelmeBex", "PuenteCabezas.Leer",
                         "[Puente] cabeza " + fs.FamilyName + ": " + e.Message, e);
                 }

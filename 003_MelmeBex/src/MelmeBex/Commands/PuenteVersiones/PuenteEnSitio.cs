@@ -43,7 +43,7 @@ public static class PuenteEnSitio
             var fam = fi.Symbol?.Family; if (fam == null || paq.Definiciones.ContainsKey(fam.Name)) continue;
             // A failure in one family is logged and the loop carries on with the next element.
             try { var def = Definicion(doc, fi, fam); if (def != null) paq.Definiciones[fam.Name] = def; }
-            catch (Exception e) { Diagnostics2.ErrorLogger.ErrorLogger("MelmeBex", "PuenteEnSitio", "[Puente] " + fam.Name + ": " + e.Message, e); }
+            catch (Exception e) { Diagnostics2.ErrorLogger.LogException("MelmeBex", "PuenteEnSitio", "[Puente] " + fam.Name + ": " + e.Message, e); }
         }
     }
 

@@ -178,7 +178,7 @@ namespace MelmeBex.Commands.PuenteVersiones
                     }
                     catch (Exception ex)
                     {
-                        Diagnostics2.ErrorLogger.ErrorLogger("MelmeBex", "Puente.PrepararDefiniciones", $"[Puente] Parámetro '{p.Name}': {ex.Message}", ex);
+                        Diagnostics2.ErrorLogger.LogException("MelmeBex", "Puente.PrepararDefiniciones", $"[Puente] Parámetro '{p.Name}': {ex.Message}", ex);
                     }
                 }
             }

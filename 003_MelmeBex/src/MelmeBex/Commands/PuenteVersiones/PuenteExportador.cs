@@ -172,7 +172,7 @@ namespace MelmeBex.Commands.PuenteVersiones
             // Phase names only, in the document's phase order.
             foreach (Phase f in doc.Phases) paq.Fases.Add(f.Name);
             try { paq.ParametrosProyecto = PuenteLecturaParametros.Vinculos(doc); }
-            catch (Exception ex) { ErrorLogger.ErrorLogger("MelmeBex", "PuenteExportador.Vinculos", "[Puente] " + ex.Message, ex); }
+            catch (Exception ex) { ErrorLogger.LogException("MelmeBex", "PuenteExportador.Vinculos", "[Puente] " + ex.Message, ex); }
             Unidades(doc, paq);
 
             // Types met during this export, keyed by type id; written into the package and the
@@ -239,7 +239,7 @@ namespace MelmeBex.Commands.PuenteVersiones
                     // A failing element is counted under its category, or "?", and logged; the
                     // loop goes on with the next element.
                     Contar(omitidos, e.Category?.Name ?? "?");
-                    ErrorLogger.ErrorLogger("MelmeBex", "PuenteExportador.Elemento", $"[Puente] {e.Id}: {ex.Message}", ex);
+                    ErrorLogger.LogException("MelmeBex", "PuenteExportador.Elemento", $"[Puente] {e.Id}: {ex.Message}", ex);
                 }
             }
             // Family definitions are read only when asked for and only while the document is not
@@ -253,13 +253,13 @@ namespace MelmeBex.Commands.PuenteVersiones
                             select fi?.Symbol?.Family into f where f != null && !f.IsInPlace
                             group f by f.Id into g select g.First()).ToList();
                 try { PuenteLectorFamilias.Leer(doc, fams, paq.Definiciones); }
-                catch (Exception ex) { ErrorLogger.ErrorLogger("MelmeBex", "PuenteExportador.Definiciones", "[Puente] " + ex.Message, ex); }
+                catch (Exception ex) { ErrorLogger.LogException("MelmeBex", "PuenteExportador.Definiciones", "[Puente] " + ex.Message, ex); }
             }
             // Each later reader is wrapped on its own, so a failure in one is logged and leaves
             // the rest of the package intact.
-            if (definiciones) { try { PuenteEnSitio.Leer(doc, paq); } catch (Exception ex) { ErrorLogger.ErrorLogger("MelmeBex", "PuenteExportador.EnSitio", "[Puente] " + ex.Message, ex); } }
-            try { PuenteCabezas.Leer(doc, paq); } catch (Exception ex) { ErrorLogger.ErrorLogger("MelmeBex", "PuenteExportador.Cabezas", "[Puente] " + ex.Message, ex); }
-            try { PuenteDocumentacion.Leer(doc, paq); } catch (Exception ex) { ErrorLogger.ErrorLogger("MelmeBex", "PuenteExportador.Documentacion", "[Puente] " + ex.Message, ex); }
+            if (definiciones) { try { PuenteEnSitio.Leer(doc, paq); } catch (Exception ex) { ErrorLogger.LogException("MelmeBex", "PuenteExportador.EnSitio", "[Puente] " + ex.Message, ex); } }
+            try { PuenteCabezas.Leer(doc, paq); } catch (Exception ex) { ErrorLogger.LogException("MelmeBex", "PuenteExportador.Cabezas", "[Puente] " + ex.Message, ex); }
+            try { PuenteDocumentacion.Leer(doc, paq); } catch (Exception ex) { ErrorLogger.LogException("MelmeBex", "PuenteExportador.Documentacion", "[Puente] " + ex.Message, ex); }
             paq.Tipos = tipos.Values.ToList();
             paq.Omitidos = omitidos.Select(kv => $"{kv.Key}: {kv.Value}").ToList();
 

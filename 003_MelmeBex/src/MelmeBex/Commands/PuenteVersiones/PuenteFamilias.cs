@@ -134,7 +134,7 @@ namespace MelmeBex.Commands.PuenteVersiones
                 catch (Exception ex)
                 {
                     Detalle.Add($"Familia {g.Key}: {ex.Message}");
-                    ErrorLogger.ErrorLogger("MelmeBex", "PuenteFamilias.Construir",
+                    ErrorLogger.LogException("MelmeBex", "PuenteFamilias.Construir",
                         $"[Puente] {g.Key}: {ex.Message}", ex);
                 }
             }
@@ -743,7 +743,7 @@ namespace MelmeBex.Commands.PuenteVersiones
                 // Rolls back only a transaction still open. The failure is logged and null
                 // returned.
                 if (tx.HasStarted() && !tx.HasEnded()) tx.RollBack();
-                ErrorLogger.ErrorLogger("MelmeBex", "PuenteFamilias.Cargar",
+                ErrorLogger.LogException("MelmeBex", "PuenteFamilias.Cargar",
                     $"[Puente] {System.IO.Path.GetFileName(ruta)}: {ex.Message}", ex);
                 return null;
             }

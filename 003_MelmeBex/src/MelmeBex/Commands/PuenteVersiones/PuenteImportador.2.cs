@@ -246,7 +246,7 @@ namespace MelmeBex.Commands.PuenteVersiones
                     if (tr.HasStarted() && !tr.HasEnded()) tr.RollBack();
                     Restaurar(antes);
                     if (informar) result.Detalle.Add("[" + nombre + "] " + ex.Message);
-                    Diagnostics2.ErrorLogger.ErrorLogger("MelmeBex", "PuenteImportador.Paso", "[Puente] " + nombre + ": " + ex.Message, ex);
+                    Diagnostics2.ErrorLogger.LogException("MelmeBex", "PuenteImportador.Paso", "[Puente] " + nombre + ": " + ex.Message, ex);
                     return false;
                 }
             }

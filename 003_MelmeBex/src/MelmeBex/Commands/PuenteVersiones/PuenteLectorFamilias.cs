@@ -126,7 +126,7 @@ namespace MelmeBex.Commands.PuenteVersiones
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", "PuenteLectorFamilias", "[Puente] " + f.Name + ": " + ex.Message, ex);
+                ErrorLogger.LogException("MelmeBex", "PuenteLectorFamilias", "[Puente] " + f.Name + ": " + ex.Message, ex);
                 return null;
             }
             finally

@@ -172,7 +172,7 @@ namespace MelmeBex.Commands.PuenteVersiones
                         return null;
                 }
             }
-            catch (Exception ex) { ErrorLogger.ErrorLogger("MelmeBex", "PuenteSistemas.Leer", $"[Puente] {e.Id}: {ex.Message}", ex); }
+            catch (Exception ex) { ErrorLogger.LogException("MelmeBex", "PuenteSistemas.Leer", $"[Puente] {e.Id}: {ex.Message}", ex); }
             // Reached when no case matched or after a logged exception.
             return null;
         }

@@ -53,7 +53,7 @@ namespace MelmeBex.Commands.Utilidades
             {
                 // If enumeration fails partway, the rows gathered so far are still returned,
                 // sorted, so the caller gets a partial table rather than an exception.
-                Diagnostics2.ErrorLogger.ErrorLogger("MelmeBex", "CmdManageKeynotes.Read", "[Keynotes] read: " + ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException("MelmeBex", "CmdManageKeynotes.Read", "[Keynotes] read: " + ex.Message, ex);
             }
             return Sort(rows);
         }
@@ -99,7 +99,7 @@ namespace MelmeBex.Commands.Utilidades
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger("MelmeBex", "CmdManageKeynotes.FilePath", "[Keynotes] path: " + ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException("MelmeBex", "CmdManageKeynotes.FilePath", "[Keynotes] path: " + ex.Message, ex);
                 return "";
             }
         }
@@ -250,7 +250,7 @@ namespace MelmeBex.Commands.Utilidades
                 {
                     UIApplication uiapp = commandData.Application;
                     UIDocument uidoc = uiapp.ActiveUIDocument; Document doc = uidoc?.Document;
-                    if (doc == null) { Diagnostics2.Dialogs.MessageIcon("Evvilin", MelmeBex.Localization.Lang.Get("Common_NoDocument")); return Result.Cancelled; }
+                    if (doc == null) { Diagnostics2.Dialogs.ShowInfo("Evvilin", MelmeBex.Localization.Lang.Get("Common_NoDocument")); return Result.Cancelled; }
                     View view = doc.ActiveView;
                     // The merge runs on whatever view is active, and its counters fill the result
                     // rows below.

@@ -63,7 +63,7 @@ namespace MelmeBex.Commands.Utilidades
                         // A sheet that fails is logged and skipped, so done counts only the sheets
                         // that exported, and error stays empty.
                         try { doc.Export(cfg.Folder, new List<ElementId> { sheet.Id }, o); done++; }
-                        catch (Exception ex) { Diagnostics2.ErrorLogger.ErrorLogger("MelmeBex", "CmdPrintSheets.Export", "[PrintSheets] " + sheet.SheetNumber + ": " + ex.Message, ex); }
+                        catch (Exception ex) { Diagnostics2.ErrorLogger.LogException("MelmeBex", "CmdPrintSheets.Export", "[PrintSheets] " + sheet.SheetNumber + ": " + ex.Message, ex); }
                     }
                 }
             }
@@ -144,7 +144,7 @@ namespace MelmeBex.Commands.Utilidades
                 if (mejorColumna >= 0) for (int r = data.FirstRowNumber; r <= data.LastRowNumber; r++)
                     { if (porNumero.TryGetValue(CeldaTexto(schedule, r, mejorColumna), out ViewSheet s) && usados.Add(s.Id)) ordered.Add(s); }
             }
-            catch (Exception ex) { Diagnostics2.ErrorLogger.ErrorLogger("MelmeBex", "CmdPrintSheets.OrderBySchedule", "[PrintSheets] esquema: " + ex.Message, ex); }
+            catch (Exception ex) { Diagnostics2.ErrorLogger.LogException("MelmeBex", "CmdPrintSheets.OrderBySchedule", "[PrintSheets] esquema: " + ex.Message, ex); }
             // Sheets the schedule did not place follow in sheet-number order. Example: a schedule
             // listing A-102 then A-101, with sheets, gives,
             //

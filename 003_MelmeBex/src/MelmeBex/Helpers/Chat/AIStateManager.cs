@@ -162,7 +162,7 @@ namespace MelmeBex.Helpers.Chat
             catch (Exception ex)
             {
                 // Log the error for diagnostics
-                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "AIStateManager.LoadState", $"Error loading state: {ex.Message}", ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "AIStateManager.LoadState", $"Error loading state: {ex.Message}", ex);
                 _currentState = new AIState();
             }
         }
@@ -190,7 +190,7 @@ namespace MelmeBex.Helpers.Chat
             catch (Exception ex)
             {
                 // Log the error for diagnostics
-                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "AIStateManager.SaveState", $"Error saving state: {ex.Message}", ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "AIStateManager.SaveState", $"Error saving state: {ex.Message}", ex);
             }
         }
 

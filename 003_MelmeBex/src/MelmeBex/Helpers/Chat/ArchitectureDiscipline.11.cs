@@ -164,7 +164,7 @@ namespace MelmeBex.Helpers.Chat
                                             // and the loop continues. Ceilings already made for
                                             // other rooms stay in the open transaction and are
                                             // committed with the rest.
-                                            Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.CreateCeilingsAsync", "Error creando techo en habitación " + room.Number + ": " + roomEx.Message, roomEx);
+                                            Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.CreateCeilingsAsync", "Error creando techo en habitación " + room.Number + ": " + roomEx.Message, roomEx);
                                         }
                                     }
 
@@ -289,7 +289,7 @@ namespace MelmeBex.Helpers.Chat
                                       "• Asegúrate de estar en una vista de plano\n" +
                                       "• Verifica que haya habitaciones con contornos cerrados\n" +
                                       "• O selecciona dos puntos para un techo rectangular";
-                                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.CreateCeilingsAsync", "ERROR CreateCeilings: " + ex.Message + "\n" + ex.StackTrace, ex);
+                                Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.CreateCeilingsAsync", "ERROR CreateCeilings: " + ex.Message + "\n" + ex.StackTrace, ex);
                                 trans.RollBack();
                             }
                         }
@@ -306,7 +306,7 @@ namespace MelmeBex.Helpers.Chat
             {
                 // Reached only by exceptions thrown outside the transaction's own try, for example
                 // while the action is being dispatched or awaited.
-                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.CreateCeilingsAsync", "ERROR EXTERNO CreateCeilingsAsync: " + ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.CreateCeilingsAsync", "ERROR EXTERNO CreateCeilingsAsync: " + ex.Message, ex);
                 return CommandResult.Fail("Error al crear techos: " + ex.Message, ex);
             }
         }
@@ -435,7 +435,7 @@ namespace MelmeBex.Helpers.Chat
                                             // Logs the failure with the room number and continues.
                                             // Floors already created stay in the transaction and
                                             // are committed together.
-                                            Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.CreateFloorsAsync", "Error creando piso en habitación " + room.Number + ": " + roomEx.Message, roomEx);
+                                            Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.CreateFloorsAsync", "Error creando piso en habitación " + room.Number + ": " + roomEx.Message, roomEx);
                                         }
                                     }
 
@@ -551,7 +551,7 @@ namespace MelmeBex.Helpers.Chat
                                       " Asegurate de estar en una vista de plano\n" +
                                       " Verifica que haya habitaciones con contornos cerrados\n" +
                                       " O selecciona dos puntos para un piso rectangular";
-                                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.CreateFloorsAsync", "ERROR CreateFloors: " + ex.Message + "\n" + ex.StackTrace, ex);
+                                Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.CreateFloorsAsync", "ERROR CreateFloors: " + ex.Message + "\n" + ex.StackTrace, ex);
                                 trans.RollBack();
                             }
                         }
@@ -565,7 +565,7 @@ namespace MelmeBex.Helpers.Chat
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.CreateFloorsAsync", "ERROR EXTERNO CreateFloorsAsync: " + ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.CreateFloorsAsync", "ERROR EXTERNO CreateFloorsAsync: " + ex.Message, ex);
                 // Reached only when an exception escapes the lambda or its dispatch. This is the
                 // only path that returns Fail.
                 return CommandResult.Fail("Error al crear pisos: " + ex.Message, ex);

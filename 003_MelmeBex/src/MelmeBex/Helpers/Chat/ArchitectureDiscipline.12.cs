@@ -129,7 +129,7 @@ namespace MelmeBex.Helpers.Chat
                                 // so no partial level stays in the model; control then falls
                                 // through to the return below.
                                 resultInfo = $"Error: {ex.Message}\n\nDetalles técnicos:\n{ex.StackTrace}";
-                                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.CreateLevelsAsync", $"ERROR en CreateLevelsAsync: {ex.Message}", ex);
+                                Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.CreateLevelsAsync", $"ERROR en CreateLevelsAsync: {ex.Message}", ex);
                                 trans.RollBack();
                             }
                         }
@@ -147,7 +147,7 @@ namespace MelmeBex.Helpers.Chat
                 // or starting the transaction, as far as ExecuteRevitActionAsync passes them on,
                 // plus failures of the helper call itself; only these become a failed
                 // CommandResult.
-                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.CreateLevelsAsync", $"ERROR EXTERNO en CreateLevelsAsync: {ex.Message}", ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.CreateLevelsAsync", $"ERROR EXTERNO en CreateLevelsAsync: {ex.Message}", ex);
                 return CommandResult.Fail($"Error al crear niveles: {ex.Message}", ex);
             }
         }
@@ -262,7 +262,7 @@ namespace MelmeBex.Helpers.Chat
                             // Errors are logged and returned as report text; nothing needs rolling
                             // back because the model was not changed.
                             resultInfo = $"Error al obtener información de escaleras:\n\n{ex.Message}";
-                            Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.CreateStairsAsync", $"ERROR CreateStairs: {ex.Message}\n{ex.StackTrace}", ex);
+                            Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.CreateStairsAsync", $"ERROR CreateStairs: {ex.Message}\n{ex.StackTrace}", ex);
                         }
                         return resultInfo;
                     });
@@ -273,7 +273,7 @@ namespace MelmeBex.Helpers.Chat
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.CreateStairsAsync", $"ERROR EXTERNO CreateStairsAsync: {ex.Message}", ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.CreateStairsAsync", $"ERROR EXTERNO CreateStairsAsync: {ex.Message}", ex);
                 return CommandResult.Fail($"Error: {ex.Message}", ex);
             }
         }

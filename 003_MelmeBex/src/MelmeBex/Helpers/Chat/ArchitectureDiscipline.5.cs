@@ -259,7 +259,7 @@ namespace MelmeBex.Helpers.Chat
                             catch (Exception ex)
                             {
                                 // Un muro aislado no debe abortar el resto del acotado; se deja constancia.
-                                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.DimensionWallsAsync",
+                                Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.DimensionWallsAsync",
                                     "[ArchitectureDiscipline] No se pudo crear la cota de un muro; se omite: " + ex.Message, ex);
                             }
                         }
@@ -281,7 +281,7 @@ namespace MelmeBex.Helpers.Chat
                             {
                                 // Same rule as the horizontal loop: one failing wall is logged and
                                 // skipped while the rest continue.
-                                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.DimensionWallsAsync",
+                                Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.DimensionWallsAsync",
                                     "[ArchitectureDiscipline] No se pudo crear la cota de un muro; se omite: " + ex.Message, ex);
                             }
                         }
@@ -377,7 +377,7 @@ namespace MelmeBex.Helpers.Chat
                         {
                             // A failing room is logged and skipped, so the remaining rooms still
                             // get their dimensions.
-                            Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.DimensionRoomsAsync",
+                            Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.DimensionRoomsAsync",
                                 "[ArchitectureDiscipline] No se pudieron crear las cotas de un ambiente; se omite: " + ex.Message, ex);
                         }
                     }
@@ -464,7 +464,7 @@ namespace MelmeBex.Helpers.Chat
                         {
                             // A failing wall is logged and skipped without stopping the remaining
                             // walls or the grids.
-                            Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.DimensionWallsAndGridsAsync",
+                            Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.DimensionWallsAndGridsAsync",
                                 "[ArchitectureDiscipline] No se pudo crear la cota de un muro; se omite: " + ex.Message, ex);
                         }
                     }

@@ -161,7 +161,7 @@ namespace MelmeBex.Helpers.Chat
                     // Unlike the other actions, the returned text includes the stack trace, and
                     // the error is logged before rolling back.
                     resultado = $"Error: {ex.Message}\n\nDetalles técnicos:\n{ex.StackTrace}";
-                    Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.CreateLevelsAsync",
+                    Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.CreateLevelsAsync",
                         $"ERROR en CreateLevelsAsync: {ex.Message}", ex);
                     trans.RollBack();
                 }
@@ -261,7 +261,7 @@ namespace MelmeBex.Helpers.Chat
             {
                 // Any failure returns only the message text and is logged with its stack trace.
                 resultado = $"Error al obtener información de escaleras:\n\n{ex.Message}";
-                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.CreateStairsAsync", $"ERROR CreateStairs: {ex.Message}\n{ex.StackTrace}", ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.CreateStairsAsync", $"ERROR CreateStairs: {ex.Message}\n{ex.StackTrace}", ex);
             }
 
             return resultado;

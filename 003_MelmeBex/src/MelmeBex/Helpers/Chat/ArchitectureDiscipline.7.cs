@@ -158,7 +158,7 @@ namespace MelmeBex.Helpers.Chat
                                 catch (Exception ex) { 
                                     // The log line carries the room number so the failing room can
                                     // be found; the loop then moves to the next room.
-                                    Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.CreateCeilingsAsync", $"Error creando techo en habitación {room.Number}: {ex.Message}", ex);
+                                    Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.CreateCeilingsAsync", $"Error creando techo en habitación {room.Number}: {ex.Message}", ex);
                                 }
                             }
                             
@@ -295,7 +295,7 @@ namespace MelmeBex.Helpers.Chat
                                $"• Asegúrate de estar en una vista de plano\n" +
                                $"• Verifica que haya habitaciones con contornos cerrados\n" +
                                $"• O selecciona dos puntos para un techo rectangular";
-                        Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.CreateCeilingsAsync", $"ERROR CreateCeilings: {ex.Message}\n{ex.StackTrace}", ex);
+                        Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.CreateCeilingsAsync", $"ERROR CreateCeilings: {ex.Message}\n{ex.StackTrace}", ex);
                         trans.RollBack();
                     }
                 }
@@ -402,7 +402,7 @@ namespace MelmeBex.Helpers.Chat
                                     }
                                 }
                                 catch (Exception ex) { 
-                                    Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.CreateFloorsAsync", $"Error creando piso en habitación {room.Number}: {ex.Message}", ex);
+                                    Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.CreateFloorsAsync", $"Error creando piso en habitación {room.Number}: {ex.Message}", ex);
                                 }
                             }
                             
@@ -513,7 +513,7 @@ namespace MelmeBex.Helpers.Chat
                                $" Asegurate de estar en una vista de plano\n" +
                                $" Verifica que haya habitaciones con contornos cerrados\n" +
                                $" O selecciona dos puntos para un piso rectangular";
-                        Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.CreateFloorsAsync", $"ERROR CreateFloors: {ex.Message}\n{ex.StackTrace}", ex);
+                        Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.CreateFloorsAsync", $"ERROR CreateFloors: {ex.Message}\n{ex.StackTrace}", ex);
                         trans.RollBack();
                     }
                 }
@@ -575,7 +575,7 @@ namespace MelmeBex.Helpers.Chat
                                 }
                             }
                             catch (Exception ex) { 
-                                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.TagRoomsAsync", $"[ArchitectureDiscipline] No se pudo etiquetar un ambiente; se omite: {ex.Message}", ex); }
+                                Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.TagRoomsAsync", $"[ArchitectureDiscipline] No se pudo etiquetar un ambiente; se omite: {ex.Message}", ex); }
                         }
                         
                         // The total is the number of rooms collected, not tags, so any gap between
@@ -647,7 +647,7 @@ namespace MelmeBex.Helpers.Chat
                                 }
                             }
                             catch (Exception ex) { 
-                                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.TagDoorsAsync", $"[ArchitectureDiscipline] No se pudo etiquetar una puerta; se omite: {ex.Message}", ex); }
+                                Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.TagDoorsAsync", $"[ArchitectureDiscipline] No se pudo etiquetar una puerta; se omite: {ex.Message}", ex); }
                         }
                         
                         // As with rooms, the total counts the doors collected, so doors with no
@@ -703,7 +703,7 @@ namespace MelmeBex.Helpers.Chat
                                 vistasCreadas++;
                             }
                             catch (Exception ex) { 
-                                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.CreateViewsAsync", $"[ArchitectureDiscipline] No se pudo crear la vista de techo del nivel; se omite: {ex.Message}", ex); }
+                                Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.CreateViewsAsync", $"[ArchitectureDiscipline] No se pudo crear la vista de techo del nivel; se omite: {ex.Message}", ex); }
                         }
                         
                         // The number of levels processed includes levels whose views failed.
@@ -774,7 +774,7 @@ namespace MelmeBex.Helpers.Chat
                                 }
                             }
                             catch (Exception ex) { 
-                                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.CreateViewsByLevelAsync", $"[ArchitectureDiscipline] No se pudo crear una vista; se omite: {ex.Message}", ex); }
+                                Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.CreateViewsByLevelAsync", $"[ArchitectureDiscipline] No se pudo crear una vista; se omite: {ex.Message}", ex); }
                         }
                         
                         // Nuevas vistas counts only views created in this call. A level whose

@@ -267,7 +267,7 @@ namespace MelmeBex.Helpers.Chat
                             }
                             catch (Exception ex)
                             {
-                                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.ExecuteAutoFixVisualAsync", "[ArchitectureDiscipline] No se pudo marcar visualmente un elemento; se omite: " + ex.Message, ex);
+                                Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.ExecuteAutoFixVisualAsync", "[ArchitectureDiscipline] No se pudo marcar visualmente un elemento; se omite: " + ex.Message, ex);
                             }
                         }
 
@@ -285,7 +285,7 @@ namespace MelmeBex.Helpers.Chat
                             }
                             catch (Exception ex)
                             {
-                                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.ExecuteAutoFixVisualAsync", "[ArchitectureDiscipline] No se pudo eliminar una vista problemática; se omite: " + ex.Message, ex);
+                                Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.ExecuteAutoFixVisualAsync", "[ArchitectureDiscipline] No se pudo eliminar una vista problemática; se omite: " + ex.Message, ex);
                             }
                         }
 
@@ -386,7 +386,7 @@ namespace MelmeBex.Helpers.Chat
                             }
                             catch (Exception ex)
                             {
-                                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.CreateSheetsByLevelAsync", "[ArchitectureDiscipline] No se pudo crear una hoja; se omite: " + ex.Message, ex);
+                                Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.CreateSheetsByLevelAsync", "[ArchitectureDiscipline] No se pudo crear una hoja; se omite: " + ex.Message, ex);
                             }
                         }
 
@@ -481,7 +481,7 @@ namespace MelmeBex.Helpers.Chat
                                 }
                                 catch (Exception ex)
                                 {
-                                    Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.AdjustHeightsAsync", "[ArchitectureDiscipline] No se pudo modificar un elemento; se omite: " + ex.Message, ex);
+                                    Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.AdjustHeightsAsync", "[ArchitectureDiscipline] No se pudo modificar un elemento; se omite: " + ex.Message, ex);
                                 }
                             }
 
@@ -517,7 +517,7 @@ namespace MelmeBex.Helpers.Chat
                                     }
                                     catch (Exception ex)
                                     {
-                                        Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.AdjustHeightsAsync", "[ArchitectureDiscipline] No se pudo modificar un elemento; se omite: " + ex.Message, ex);
+                                        Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.AdjustHeightsAsync", "[ArchitectureDiscipline] No se pudo modificar un elemento; se omite: " + ex.Message, ex);
                                     }
                                 }
                             }

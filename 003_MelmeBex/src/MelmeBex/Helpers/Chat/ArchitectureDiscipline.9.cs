@@ -138,7 +138,7 @@ namespace MelmeBex.Helpers.Chat
                                     // A failure on one element is logged and the loop continues.
                                     // Only errors outside this inner try reach the outer catch,
                                     // which discards every change made so far.
-                                    Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.ChangeMaterialsAsync", $"[ArchitectureDiscipline] No se pudo modificar un elemento; se omite: {elemEx.Message}", elemEx);
+                                    Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.ChangeMaterialsAsync", $"[ArchitectureDiscipline] No se pudo modificar un elemento; se omite: {elemEx.Message}", elemEx);
                                 }
                             }
                         }
@@ -240,7 +240,7 @@ namespace MelmeBex.Helpers.Chat
                             }
                             catch (Exception delEx)
                             {
-                                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.DeleteElementsAsync", $"[ArchitectureDiscipline] No se pudo eliminar un elemento; se omite: {delEx.Message}", delEx);
+                                Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.DeleteElementsAsync", $"[ArchitectureDiscipline] No se pudo eliminar un elemento; se omite: {delEx.Message}", delEx);
                             }
                         }
 
@@ -344,7 +344,7 @@ namespace MelmeBex.Helpers.Chat
                             }
                             catch (Exception tagEx)
                             {
-                                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.TagWallsAsync", $"[ArchitectureDiscipline] No se pudo etiquetar un muro; se omite: {tagEx.Message}", tagEx);
+                                Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.TagWallsAsync", $"[ArchitectureDiscipline] No se pudo etiquetar un muro; se omite: {tagEx.Message}", tagEx);
                             }
                         }
 
@@ -425,7 +425,7 @@ namespace MelmeBex.Helpers.Chat
                             }
                             catch (Exception tagEx)
                             {
-                                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.TagWindowsAsync", $"[ArchitectureDiscipline] No se pudo etiquetar una ventana; se omite: {tagEx.Message}", tagEx);
+                                Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.TagWindowsAsync", $"[ArchitectureDiscipline] No se pudo etiquetar una ventana; se omite: {tagEx.Message}", tagEx);
                             }
                         }
 
@@ -517,7 +517,7 @@ namespace MelmeBex.Helpers.Chat
                         {
                             // A per-element failure is logged and skipped. There is no outer catch
                             // here, so a failing Commit would propagate to the caller.
-                            Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.DuplicateElementsAsync", $"[ArchitectureDiscipline] No se pudo duplicar un elemento; se omite: {dupEx.Message}", dupEx);
+                            Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.DuplicateElementsAsync", $"[ArchitectureDiscipline] No se pudo duplicar un elemento; se omite: {dupEx.Message}", dupEx);
                         }
                     }
 
@@ -669,7 +669,7 @@ namespace MelmeBex.Helpers.Chat
                             {
                                 // A failure on one panel is logged and the loop moves to the next
                                 // panel.
-                                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.TagCurtainPanelsAsync", $"[ArchitectureDiscipline] No se pudo etiquetar un panel; se omite: {ex.Message}", ex);
+                                Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.TagCurtainPanelsAsync", $"[ArchitectureDiscipline] No se pudo etiquetar un panel; se omite: {ex.Message}", ex);
                             }
                         }
 
@@ -801,7 +801,7 @@ namespace MelmeBex.Helpers.Chat
                     {
                         // A wall whose area cannot be read is logged and left out of the sum, and
                         // the remaining walls are still added.
-                        Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ArchitectureDiscipline.CalculateWallAreaAsync", $"[ArchitectureDiscipline] No se pudo leer el área de un muro; se omite del total: {ex.Message}", ex);
+                        Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.CalculateWallAreaAsync", $"[ArchitectureDiscipline] No se pudo leer el área de un muro; se omite del total: {ex.Message}", ex);
                     }
                 }
 

@@ -84,7 +84,7 @@ namespace MelmeBex.Helpers.Chat
                 }
                 catch (Exception ex)
                 {
-                    ErrorLogger.ErrorLogger("Chat", "ChatMemoryStore.Append", $"[ChatMemory] Append error: {ex.Message}", ex);
+                    ErrorLogger.LogException("Chat", "ChatMemoryStore.Append", $"[ChatMemory] Append error: {ex.Message}", ex);
                 }
             }
         }
@@ -122,7 +122,7 @@ namespace MelmeBex.Helpers.Chat
                 }
                 catch (Exception ex)
                 {
-                    ErrorLogger.ErrorLogger("Chat", "ChatMemoryStore.LoadRecent", $"[ChatMemory] Load error: {ex.Message}", ex);
+                    ErrorLogger.LogException("Chat", "ChatMemoryStore.LoadRecent", $"[ChatMemory] Load error: {ex.Message}", ex);
                     return new List<Entry>();
                 }
             }
@@ -138,7 +138,7 @@ namespace MelmeBex.Helpers.Chat
                 }
                 catch (Exception ex)
                 {
-                    ErrorLogger.ErrorLogger("Chat", "ChatMemoryStore.Clear", $"[ChatMemory] Clear error: {ex.Message}", ex);
+                    ErrorLogger.LogException("Chat", "ChatMemoryStore.Clear", $"[ChatMemory] Clear error: {ex.Message}", ex);
                 }
             }
         }

@@ -695,7 +695,7 @@ namespace MelmeBex.Helpers.Chat
                                                                         // Failures are logged and swallowed one element at a
                                                                         // time, so one bad fixture does not roll back the
                                                                         // tags already made in this transaction.
-                                                                        Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ElectricalDiscipline.TagFixturesAsync", $"[ElectricalDiscipline] No se pudo etiquetar un elemento eléctrico; se omite: {ex.Message}", ex);
+                                                                        Diagnostics2.ErrorLogger.LogException("Chat", "ElectricalDiscipline.TagFixturesAsync", $"[ElectricalDiscipline] No se pudo etiquetar un elemento eléctrico; se omite: {ex.Message}", ex);
                                                                 }
                                                         }
                                                         // The total counts every fixture in the view,
@@ -750,7 +750,7 @@ namespace MelmeBex.Helpers.Chat
                                                                 }
                                                                 catch (System.Exception ex)
                                                                 {
-                                                                        Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ElectricalDiscipline.TagPanelsAsync", $"[ElectricalDiscipline] No se pudo etiquetar un elemento eléctrico; se omite: {ex.Message}", ex);
+                                                                        Diagnostics2.ErrorLogger.LogException("Chat", "ElectricalDiscipline.TagPanelsAsync", $"[ElectricalDiscipline] No se pudo etiquetar un elemento eléctrico; se omite: {ex.Message}", ex);
                                                                 }
                                                         }
                                                         message = $"Tableros etiquetados: {tagged}\n" +
@@ -802,7 +802,7 @@ namespace MelmeBex.Helpers.Chat
                                                                 }
                                                                 catch (System.Exception ex)
                                                                 {
-                                                                        Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ElectricalDiscipline.TagElectricalFixturesAsync", $"[ElectricalDiscipline] No se pudo etiquetar un elemento eléctrico; se omite: {ex.Message}", ex);
+                                                                        Diagnostics2.ErrorLogger.LogException("Chat", "ElectricalDiscipline.TagElectricalFixturesAsync", $"[ElectricalDiscipline] No se pudo etiquetar un elemento eléctrico; se omite: {ex.Message}", ex);
                                                                 }
                                                         }
                                                         message = $"Tomacorrientes etiquetados: {tagged}\n" +
@@ -854,7 +854,7 @@ namespace MelmeBex.Helpers.Chat
                                                                 }
                                                                 catch (System.Exception ex)
                                                                 {
-                                                                        Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ElectricalDiscipline.TagSwitchesAsync", $"[ElectricalDiscipline] No se pudo etiquetar un elemento eléctrico; se omite: {ex.Message}", ex);
+                                                                        Diagnostics2.ErrorLogger.LogException("Chat", "ElectricalDiscipline.TagSwitchesAsync", $"[ElectricalDiscipline] No se pudo etiquetar un elemento eléctrico; se omite: {ex.Message}", ex);
                                                                 }
                                                         }
                                                         message = $"Interruptores etiquetados: {tagged}\n" +
@@ -946,7 +946,7 @@ namespace MelmeBex.Helpers.Chat
                                                                         try { var reference = new Reference(fixture.Element); refArray.Append(reference); }
                                                                         catch (System.Exception ex)
                                                                         {
-                                                                                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ElectricalDiscipline.DimensionLightingAsync", $"[ElectricalDiscipline] No se pudo agregar una referencia para la cota; se omite: {ex.Message}", ex);
+                                                                                Diagnostics2.ErrorLogger.LogException("Chat", "ElectricalDiscipline.DimensionLightingAsync", $"[ElectricalDiscipline] No se pudo agregar una referencia para la cota; se omite: {ex.Message}", ex);
                                                                         }
                                                                 }
                                                                 if (refArray.Size < 2) continue;
@@ -966,7 +966,7 @@ namespace MelmeBex.Helpers.Chat
                                                                 }
                                                                 catch (System.Exception ex)
                                                                 {
-                                                                        Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ElectricalDiscipline.DimensionLightingAsync", $"[ElectricalDiscipline] No se pudo crear una cota; se omite: {ex.Message}", ex);
+                                                                        Diagnostics2.ErrorLogger.LogException("Chat", "ElectricalDiscipline.DimensionLightingAsync", $"[ElectricalDiscipline] No se pudo crear una cota; se omite: {ex.Message}", ex);
                                                                 }
                                                         }
 
@@ -1372,7 +1372,7 @@ namespace MelmeBex.Helpers.Chat
                                                                 }
                                                                 catch (System.Exception ex)
                                                                 {
-                                                                        Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ElectricalDiscipline.CreateElectricalViewsAsync", $"[ElectricalDiscipline] No se pudo crear una vista; se omite: {ex.Message}", ex);
+                                                                        Diagnostics2.ErrorLogger.LogException("Chat", "ElectricalDiscipline.CreateElectricalViewsAsync", $"[ElectricalDiscipline] No se pudo crear una vista; se omite: {ex.Message}", ex);
                                                                 }
                                                         }
                                                         message = $"Vistas eléctricas creadas: {created}\n\nNiveles procesados: {levels.Count}\nDisciplina: Eléctrica";
@@ -1425,7 +1425,7 @@ namespace MelmeBex.Helpers.Chat
                                                                 try { definition.AddField(field); fieldsAdded++; }
                                                                 catch (System.Exception ex)
                                                                 {
-                                                                        Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ElectricalDiscipline.CreateCircuitSchedulesAsync", $"[ElectricalDiscipline] No se pudo agregar un campo al schedule; se omite: {ex.Message}", ex);
+                                                                        Diagnostics2.ErrorLogger.LogException("Chat", "ElectricalDiscipline.CreateCircuitSchedulesAsync", $"[ElectricalDiscipline] No se pudo agregar un campo al schedule; se omite: {ex.Message}", ex);
                                                                 }
                                                         }
                                                         // The circuit count covers the whole document,
@@ -1631,7 +1631,7 @@ namespace MelmeBex.Helpers.Chat
                                                         try { doc.Delete(id); deleted++; }
                                                         catch (System.Exception ex)
                                                         {
-                                                                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ElectricalDiscipline.DeleteElementsAsync", $"[ElectricalDiscipline] No se pudo eliminar un elemento; se omite: {ex.Message}", ex);
+                                                                Diagnostics2.ErrorLogger.LogException("Chat", "ElectricalDiscipline.DeleteElementsAsync", $"[ElectricalDiscipline] No se pudo eliminar un elemento; se omite: {ex.Message}", ex);
                                                         }
                                                 }
                                                 // The lambda has no catch around the transaction, so

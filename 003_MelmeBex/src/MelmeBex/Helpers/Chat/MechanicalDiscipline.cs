@@ -673,7 +673,7 @@ namespace MelmeBex.Helpers.Chat
                                             taggedCount++;
                                         }
                                     }
-                                    catch (System.Exception ex) { Diagnostics2.ErrorLogger.ErrorLogger("Chat", "MechanicalDiscipline.TagEquipmentAsync", "[MechanicalDiscipline] No se pudo etiquetar un elemento mecánico; se omite: " + ex.Message, ex); }
+                                    catch (System.Exception ex) { Diagnostics2.ErrorLogger.LogException("Chat", "MechanicalDiscipline.TagEquipmentAsync", "[MechanicalDiscipline] No se pudo etiquetar un elemento mecánico; se omite: " + ex.Message, ex); }
                                 }
 
                                 // Tagged and total counts are shown side by side so skipped
@@ -756,7 +756,7 @@ namespace MelmeBex.Helpers.Chat
                                             taggedCount++;
                                         }
                                     }
-                                    catch (System.Exception ex) { Diagnostics2.ErrorLogger.ErrorLogger("Chat", "MechanicalDiscipline.TagDiffusersAsync", "[MechanicalDiscipline] No se pudo etiquetar un elemento mecánico; se omite: " + ex.Message, ex); }
+                                    catch (System.Exception ex) { Diagnostics2.ErrorLogger.LogException("Chat", "MechanicalDiscipline.TagDiffusersAsync", "[MechanicalDiscipline] No se pudo etiquetar un elemento mecánico; se omite: " + ex.Message, ex); }
                                 }
 
                                 // The difference between the two counts shows how many terminals
@@ -1105,7 +1105,7 @@ namespace MelmeBex.Helpers.Chat
                                     doc.Delete(id);
                                     deletedCount++;
                                 }
-                                catch (System.Exception ex) { Diagnostics2.ErrorLogger.ErrorLogger("Chat", "MechanicalDiscipline.DeleteElementsAsync", "[MechanicalDiscipline] No se pudo eliminar un elemento; se omite: " + ex.Message, ex); }
+                                catch (System.Exception ex) { Diagnostics2.ErrorLogger.LogException("Chat", "MechanicalDiscipline.DeleteElementsAsync", "[MechanicalDiscipline] No se pudo eliminar un elemento; se omite: " + ex.Message, ex); }
                             }
 
                             // Committed even when some deletions failed, so partial results are
@@ -1350,7 +1350,7 @@ namespace MelmeBex.Helpers.Chat
                                             viewsPlaced++;
                                         }
                                     }
-                                    catch (System.Exception ex) { Diagnostics2.ErrorLogger.ErrorLogger("Chat", "MechanicalDiscipline.CreateSheetsAsync", "[MechanicalDiscipline] No se pudo colocar una vista; se omite: " + ex.Message, ex); }
+                                    catch (System.Exception ex) { Diagnostics2.ErrorLogger.LogException("Chat", "MechanicalDiscipline.CreateSheetsAsync", "[MechanicalDiscipline] No se pudo colocar una vista; se omite: " + ex.Message, ex); }
                                 }
 
                                 result = $"Hoja HVAC creada exitosamente\n\nNombre: {sheet.Name}\nNúmero: {sheet.SheetNumber}\nVistas colocadas: {viewsPlaced}";
@@ -1463,7 +1463,7 @@ namespace MelmeBex.Helpers.Chat
 
                                         viewsCreated++;
                                     }
-                                    catch (System.Exception ex) { Diagnostics2.ErrorLogger.ErrorLogger("Chat", "MechanicalDiscipline.CreateMechanicalViewsAsync", "[MechanicalDiscipline] No se pudo crear una vista; se omite: " + ex.Message, ex); }
+                                    catch (System.Exception ex) { Diagnostics2.ErrorLogger.LogException("Chat", "MechanicalDiscipline.CreateMechanicalViewsAsync", "[MechanicalDiscipline] No se pudo crear una vista; se omite: " + ex.Message, ex); }
                                 }
 
                                 // "Niveles procesados" counts every level, including ones skipped
@@ -1542,7 +1542,7 @@ namespace MelmeBex.Helpers.Chat
                                             definition.AddField(field);
                                             fieldsAdded++;
                                         }
-                                        catch (System.Exception ex) { Diagnostics2.ErrorLogger.ErrorLogger("Chat", "MechanicalDiscipline.CreateDuctSchedulesAsync", "[MechanicalDiscipline] No se pudo agregar un campo al schedule; se omite: " + ex.Message, ex); }
+                                        catch (System.Exception ex) { Diagnostics2.ErrorLogger.LogException("Chat", "MechanicalDiscipline.CreateDuctSchedulesAsync", "[MechanicalDiscipline] No se pudo agregar un campo al schedule; se omite: " + ex.Message, ex); }
                                     }
                                 }
 

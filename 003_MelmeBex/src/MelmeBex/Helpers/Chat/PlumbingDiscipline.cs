@@ -584,7 +584,7 @@ namespace MelmeBex.Helpers.Chat
                                     {
                                         // The exception is logged and the loop goes on, so one bad
                                         // fixture does not undo tags already placed on the others.
-                                        Diagnostics2.ErrorLogger.ErrorLogger("Chat", "PlumbingDiscipline.TagEquipmentAsync", "[PlumbingDiscipline] No se pudo etiquetar un aparato sanitario; se omite: " + tagEx.Message, tagEx);
+                                        Diagnostics2.ErrorLogger.LogException("Chat", "PlumbingDiscipline.TagEquipmentAsync", "[PlumbingDiscipline] No se pudo etiquetar un aparato sanitario; se omite: " + tagEx.Message, tagEx);
                                     }
                                 }
 
@@ -744,7 +744,7 @@ namespace MelmeBex.Helpers.Chat
                                         }
                                         catch (Exception dimEx)
                                         {
-                                            Diagnostics2.ErrorLogger.ErrorLogger("Chat", "PlumbingDiscipline.DimensionPlumbingAsync", "[PlumbingDiscipline] No se pudo crear una cota; se omite: " + dimEx.Message, dimEx);
+                                            Diagnostics2.ErrorLogger.LogException("Chat", "PlumbingDiscipline.DimensionPlumbingAsync", "[PlumbingDiscipline] No se pudo crear una cota; se omite: " + dimEx.Message, dimEx);
                                         }
                                     }
                                 }
@@ -1422,7 +1422,7 @@ namespace MelmeBex.Helpers.Chat
                                     }
                                     catch (Exception viewEx)
                                     {
-                                        Diagnostics2.ErrorLogger.ErrorLogger("Chat", "PlumbingDiscipline.CreatePlumbingViewsAsync", "[PlumbingDiscipline] No se pudo crear una vista; se omite: " + viewEx.Message, viewEx);
+                                        Diagnostics2.ErrorLogger.LogException("Chat", "PlumbingDiscipline.CreatePlumbingViewsAsync", "[PlumbingDiscipline] No se pudo crear una vista; se omite: " + viewEx.Message, viewEx);
                                     }
                                 }
 
@@ -1497,7 +1497,7 @@ namespace MelmeBex.Helpers.Chat
                                     }
                                     catch (Exception fieldEx)
                                     {
-                                        Diagnostics2.ErrorLogger.ErrorLogger("Chat", "PlumbingDiscipline.CreatePipeSchedulesAsync", "[PlumbingDiscipline] No se pudo agregar un campo al schedule; se omite: " + fieldEx.Message, fieldEx);
+                                        Diagnostics2.ErrorLogger.LogException("Chat", "PlumbingDiscipline.CreatePipeSchedulesAsync", "[PlumbingDiscipline] No se pudo agregar un campo al schedule; se omite: " + fieldEx.Message, fieldEx);
                                     }
                                 }
 
@@ -2047,7 +2047,7 @@ namespace MelmeBex.Helpers.Chat
                                 }
                                 catch (Exception delEx)
                                 {
-                                    Diagnostics2.ErrorLogger.ErrorLogger("Chat", "PlumbingDiscipline.DeleteElementsAsync", "[PlumbingDiscipline] No se pudo eliminar un elemento; se omite: " + delEx.Message, delEx);
+                                    Diagnostics2.ErrorLogger.LogException("Chat", "PlumbingDiscipline.DeleteElementsAsync", "[PlumbingDiscipline] No se pudo eliminar un elemento; se omite: " + delEx.Message, delEx);
                                 }
                             }
                             

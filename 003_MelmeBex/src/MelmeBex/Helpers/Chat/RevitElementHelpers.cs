@@ -156,8 +156,8 @@ namespace MelmeBex.Helpers.Chat
             catch (Exception ex)
             {
                 // The message and the stack trace are logged as two separate entries.
-                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "RevitElementHelpers.GetAllLevels", $"? ERROR en GetAllLevels: {ex.Message}", ex);
-                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "RevitElementHelpers.GetAllLevels", $"Stack: {ex.StackTrace}", ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "RevitElementHelpers.GetAllLevels", $"? ERROR en GetAllLevels: {ex.Message}", ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "RevitElementHelpers.GetAllLevels", $"Stack: {ex.StackTrace}", ex);
                 return new List<Level>();
             }
         }

@@ -168,7 +168,7 @@ namespace MelmeBex.Helpers.Chat
                         {
                             // A failure here is logged and skipped without raising dimCount, so
                             // the vertical chain and the commit still proceed.
-                            Diagnostics2.ErrorLogger.ErrorLogger("Chat", "StructureDiscipline.DimensionColumnsAsync", $"[StructureDiscipline] No se pudo crear una cota estructural; se omite: {ex.Message}", ex);
+                            Diagnostics2.ErrorLogger.LogException("Chat", "StructureDiscipline.DimensionColumnsAsync", $"[StructureDiscipline] No se pudo crear una cota estructural; se omite: {ex.Message}", ex);
                         }
                     }
 
@@ -210,7 +210,7 @@ namespace MelmeBex.Helpers.Chat
                         {
                             // A failure in this chain is logged and skipped the same way, so a
                             // horizontal chain that was already placed is kept.
-                            Diagnostics2.ErrorLogger.ErrorLogger("Chat", "StructureDiscipline.DimensionColumnsAsync", $"[StructureDiscipline] No se pudo crear una cota estructural; se omite: {ex.Message}", ex);
+                            Diagnostics2.ErrorLogger.LogException("Chat", "StructureDiscipline.DimensionColumnsAsync", $"[StructureDiscipline] No se pudo crear una cota estructural; se omite: {ex.Message}", ex);
                         }
                     }
 
@@ -341,7 +341,7 @@ namespace MelmeBex.Helpers.Chat
                         {
                             // A failed chain is logged and skipped. dimCount stays unchanged and
                             // the second chain is still attempted.
-                            Diagnostics2.ErrorLogger.ErrorLogger("Chat", "StructureDiscipline.DimensionGridsAsync", $"[StructureDiscipline] No se pudo crear una cota estructural; se omite: {ex.Message}", ex);
+                            Diagnostics2.ErrorLogger.LogException("Chat", "StructureDiscipline.DimensionGridsAsync", $"[StructureDiscipline] No se pudo crear una cota estructural; se omite: {ex.Message}", ex);
                         }
                     }
 
@@ -377,7 +377,7 @@ namespace MelmeBex.Helpers.Chat
                         }
                         catch (Exception ex)
                         {
-                            Diagnostics2.ErrorLogger.ErrorLogger("Chat", "StructureDiscipline.DimensionGridsAsync", $"[StructureDiscipline] No se pudo crear una cota estructural; se omite: {ex.Message}", ex);
+                            Diagnostics2.ErrorLogger.LogException("Chat", "StructureDiscipline.DimensionGridsAsync", $"[StructureDiscipline] No se pudo crear una cota estructural; se omite: {ex.Message}", ex);
                         }
                     }
 

@@ -183,7 +183,7 @@ namespace MelmeBex.Helpers.Chat
                                 catch (Exception exRoom)
                                 {
                                         // Registrar fallo por habitación y continuar con las demás
-                                        Diagnostics2.ErrorLogger.ErrorLogger("Chat", "StructureDiscipline.CreateSlabsAsync", $"Error creando losa en habitación {room.Number}: {exRoom.Message}", exRoom);
+                                        Diagnostics2.ErrorLogger.LogException("Chat", "StructureDiscipline.CreateSlabsAsync", $"Error creando losa en habitación {room.Number}: {exRoom.Message}", exRoom);
                                 }
                             }
 
@@ -337,7 +337,7 @@ namespace MelmeBex.Helpers.Chat
                                 "• O selecciona dos puntos para una losa rectangular";
                         // Other failures give the user advice and are logged with the stack trace
                         // before the rollback discards any slabs made in this call.
-                        Diagnostics2.ErrorLogger.ErrorLogger("Chat", "StructureDiscipline.CreateSlabsAsync", $"ERROR CreateSlabs: {ex.Message}\n{ex.StackTrace}", ex);
+                        Diagnostics2.ErrorLogger.LogException("Chat", "StructureDiscipline.CreateSlabsAsync", $"ERROR CreateSlabs: {ex.Message}\n{ex.StackTrace}", ex);
                         trans.RollBack();
                     }
                 }
@@ -681,7 +681,7 @@ namespace MelmeBex.Helpers.Chat
                             catch (Exception exView)
                             {
                                     // Registrar error por vista pero continuar con las demás
-                                    Diagnostics2.ErrorLogger.ErrorLogger("Chat", "StructureDiscipline.CreateStructuralPlansAsync", $"[StructureDiscipline] No se pudo crear una vista estructural; se omite: {exView.Message}", exView);
+                                    Diagnostics2.ErrorLogger.LogException("Chat", "StructureDiscipline.CreateStructuralPlansAsync", $"[StructureDiscipline] No se pudo crear una vista estructural; se omite: {exView.Message}", exView);
                             }
                         }
 

@@ -117,7 +117,7 @@ namespace MelmeBex.Helpers.Chat
             catch (Exception ex)
             {
                 // The error is logged before being turned into a failed result for the chat.
-                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "StructureDiscipline.CalculateSteelAsync", "ERROR EXTERNO CalculateSteelAsync: " + ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "StructureDiscipline.CalculateSteelAsync", "ERROR EXTERNO CalculateSteelAsync: " + ex.Message, ex);
                 return CommandResult.Fail("Error al calcular acero: " + ex.Message, ex);
             }
         }
@@ -162,7 +162,7 @@ namespace MelmeBex.Helpers.Chat
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "StructureDiscipline.CreateSlabsAsync", "ERROR EXTERNO CreateSlabsAsync: " + ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "StructureDiscipline.CreateSlabsAsync", "ERROR EXTERNO CreateSlabsAsync: " + ex.Message, ex);
                 return CommandResult.Fail("Error al crear losas: " + ex.Message, ex);
             }
         }

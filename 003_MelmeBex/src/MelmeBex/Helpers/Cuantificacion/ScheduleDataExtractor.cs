@@ -81,7 +81,7 @@ namespace MelmeBex.Helpers.Cuantificacion
                     catch (Exception ex)
                     {
                         categoria.Filas.Clear();
-                        Diagnostics2.ErrorLogger.ErrorLogger("Cuantificacion", "ScheduleDataExtractor.PopulateScheduleData", "No se pudieron leer los elementos de «" + categoria.Nombre + "»: " + ex.Message, ex);
+                        Diagnostics2.ErrorLogger.LogException("Cuantificacion", "ScheduleDataExtractor.PopulateScheduleData", "No se pudieron leer los elementos de «" + categoria.Nombre + "»: " + ex.Message, ex);
                     }
                 }
             }

@@ -1608,7 +1608,7 @@ namespace MelmeBex.Helpers.Encofra
             {
                 // Exceptions are passed to Diagnostics2.ErrorLogger.ErrorLogger, and the result is
                 // null.
-                Diagnostics2.ErrorLogger.ErrorLogger("MelmeBex", "EncofradoUtils.CrearCilindroTessellated",
+                Diagnostics2.ErrorLogger.LogException("MelmeBex", "EncofradoUtils.CrearCilindroTessellated",
                     "[EncofradoUtils] No se pudo extraer el sólido de la geometría; se devuelve null: " + ex.Message, ex);
             }
             return null;
@@ -1671,7 +1671,7 @@ namespace MelmeBex.Helpers.Encofra
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger("MelmeBex", "EncofradoUtils.CrearFrustumTessellated",
+                Diagnostics2.ErrorLogger.LogException("MelmeBex", "EncofradoUtils.CrearFrustumTessellated",
                     "[EncofradoUtils] No se pudo extraer el sólido de la geometría; se devuelve null: " + ex.Message, ex);
             }
             return null;

@@ -57,7 +57,7 @@ namespace MelmeBex.Helpers.EncofraMetal
             {
                 // The exception is caught here rather than left to leave the handler; it is logged
                 // and then shown as a generic error.
-                ErrorLogger.ErrorLogger("EncofraMetal", "ManejadorMetal.Execute", ex.Message, ex);
+                ErrorLogger.LogException("EncofraMetal", "ManejadorMetal.Execute", ex.Message, ex);
                 Dialogs.Show(Titulo, string.Format(Localization.Lang.Get("Encofra_GenericErrorFmt"), ex.Message), Dialogs.MessageIcon.Error);
             }
         }

@@ -79,7 +79,7 @@ namespace MelmeBex.Helpers.EncofraModelado
                     // Todos los elementos del fallo son paneles propios: se descartan y el resto del lote continúa.
                     if (ids.Count > 0 && ids.All(EsPropio))
                     {
-                        ErrorLogger.ErrorLogger("EncofraModelado", "EncofraFallos.PreprocessFailures", "Revit descarta un panel: " + Texto(fallo), null);
+                        ErrorLogger.LogException("EncofraModelado", "EncofraFallos.PreprocessFailures", "Revit descarta un panel: " + Texto(fallo), null);
                         // Deleting the failing panels settles the error while the rest of the
                         // batch still commits. For example, failing ids {5, 7}, both in the own
                         // set, are deleted and added to Descartados as 5 and 7.
@@ -102,7 +102,7 @@ namespace MelmeBex.Helpers.EncofraModelado
                     // Any other error causes a rollback, and its text is recorded in Motivo.
                     ErrorAjeno = true;
                     Motivo = Texto(fallo);
-                    ErrorLogger.ErrorLogger("EncofraModelado", "EncofraFallos.PreprocessFailures", "Revit no deja confirmar: " + Motivo, null);
+                    ErrorLogger.LogException("EncofraModelado", "EncofraFallos.PreprocessFailures", "Revit no deja confirmar: " + Motivo, null);
                     // Returning here leaves any later messages unexamined.
                     return FailureProcessingResult.ProceedWithRollBack;
                 }

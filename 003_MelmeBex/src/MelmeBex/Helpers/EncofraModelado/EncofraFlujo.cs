@@ -85,7 +85,7 @@ namespace MelmeBex.Helpers.EncofraModelado
                 if (_eventoMantenimiento == null) _eventoMantenimiento = ExternalEvent.Create(ManejadorMantenimiento);
             }
             catch (Exception ex)
-            { ErrorLogger.ErrorLogger("EncofraModelado", "EncofraFlujo.Preparar", ex.Message, ex); }
+            { ErrorLogger.LogException("EncofraModelado", "EncofraFlujo.Preparar", ex.Message, ex); }
 
             // Without an active document, the previous type lists are kept.
             Document doc = uiApp?.ActiveUIDocument?.Document;
@@ -109,7 +109,7 @@ namespace MelmeBex.Helpers.EncofraModelado
             // logged.
             try { evento?.Raise(); }
             catch (Exception ex)
-            { ErrorLogger.ErrorLogger("EncofraModelado", "EncofraFlujo.Lanzar", ex.Message, ex); }
+            { ErrorLogger.LogException("EncofraModelado", "EncofraFlujo.Lanzar", ex.Message, ex); }
         }
 
         public static void LanzarModelado() { Lanzar(_eventoModelado); }

@@ -274,7 +274,7 @@ namespace MelmeBex.Helpers.EncofraModelado
                 {
                     // A failed Delete is logged and leaves borradas at 0, but the transaction is
                     // still passed to Cerrar.
-                    ErrorLogger.ErrorLogger("EncofraModelado", "EncofraMantenimiento.Borrar", ex.Message, ex);
+                    ErrorLogger.LogException("EncofraModelado", "EncofraMantenimiento.Borrar", ex.Message, ex);
                 }
                 if (!EncofraTransaccion.Cerrar(t, "EncofraMantenimiento.Borrar"))
                 {
@@ -345,7 +345,7 @@ namespace MelmeBex.Helpers.EncofraModelado
             {
                 // A failure is logged and swallowed, so the instance writes made by Enviar still
                 // reach Cerrar.
-                ErrorLogger.ErrorLogger("EncofraModelado", "EncofraMantenimiento.SellarUnidadEnTipos", ex.Message, ex);
+                ErrorLogger.LogException("EncofraModelado", "EncofraMantenimiento.SellarUnidadEnTipos", ex.Message, ex);
             }
         }
 
@@ -526,7 +526,7 @@ namespace MelmeBex.Helpers.EncofraModelado
             {
                 // Errors are logged and not rethrown, so Enviar goes on with whatever parameters
                 // already exist.
-                ErrorLogger.ErrorLogger("EncofraModelado", "EncofraMantenimiento.AsegurarCuantificacion", ex.Message, ex);
+                ErrorLogger.LogException("EncofraModelado", "EncofraMantenimiento.AsegurarCuantificacion", ex.Message, ex);
             }
         }
     }

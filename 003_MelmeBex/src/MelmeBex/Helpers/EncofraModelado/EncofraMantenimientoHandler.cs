@@ -59,7 +59,7 @@ namespace MelmeBex.Helpers.EncofraModelado
                 // The exception text becomes the message, so AlTerminar is still invoked with
                 // something to show after a failure.
                 mensaje = ex.Message;
-                ErrorLogger.ErrorLogger("EncofraModelado", "EncofraMantenimientoHandler.Execute", ex.Message, ex);
+                ErrorLogger.LogException("EncofraModelado", "EncofraMantenimientoHandler.Execute", ex.Message, ex);
             }
 
             // Recargar, enviar y borrar mueven L/V/A de las piezas — Encofra deja la vista

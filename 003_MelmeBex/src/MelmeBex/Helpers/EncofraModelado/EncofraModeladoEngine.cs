@@ -193,7 +193,7 @@ namespace MelmeBex.Helpers.EncofraModelado
                         // An exception on one face only counts that face as omitted; the rest
                         // continue in the same transaction.
                         try { Procesar(c, s, obstaculos, existentes, r); }
-                        catch (Exception ex) { r.CarasOmitidas++; ErrorLogger.ErrorLogger("EncofraModelado", "EncofraModeladoEngine.Procesar", ex.Message, ex); }
+                        catch (Exception ex) { r.CarasOmitidas++; ErrorLogger.LogException("EncofraModelado", "EncofraModeladoEngine.Procesar", ex.Message, ex); }
                     }
                     // Clashes are resolved once all panels exist, since only then can every pair
                     // be compared.
@@ -275,7 +275,7 @@ namespace MelmeBex.Helpers.EncofraModelado
                 {
                     // Only this transaction is undone; the panels committed by Ejecutar are kept.
                     if (t.HasStarted() && !t.HasEnded()) t.RollBack();
-                    ErrorLogger.ErrorLogger("EncofraModelado", "EncofraModeladoEngine.SellarVolumenes", ex.Message, ex);
+                    ErrorLogger.LogException("EncofraModelado", "EncofraModeladoEngine.SellarVolumenes", ex.Message, ex);
                 }
             }
         }
@@ -755,7 +755,7 @@ namespace MelmeBex.Helpers.EncofraModelado
             // 0.003 allows ±0.009 ft³.
             bool coincide = Math.Abs(volumen - objetivo) <= Math.Max(objetivo * tolerancia, VOLUMEN_CHOQUE) && desvio <= holguraCaja;
             if (!coincide)
-                ErrorLogger.ErrorLogger("EncofraModelado", "EncofraModeladoEngine.Coincide",
+                ErrorLogger.LogException("EncofraModelado", "EncofraModeladoEngine.Coincide",
                     string.Format(CultureInfo.InvariantCulture, "{0} no coincide con el panel: volumen {1:0.0000}/{2:0.0000} pie3, caja {3:0.000} pie",
                         nuevos[0].GetType().Name, volumen, objetivo, desvio), null);
             return coincide;
@@ -1176,7 +1176,7 @@ namespace MelmeBex.Helpers.EncofraModelado
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("EncofraModelado", "EncofraModeladoEngine.Generico", ex.Message, ex);
+                ErrorLogger.LogException("EncofraModelado", "EncofraModeladoEngine.Generico", ex.Message, ex);
             }
             return creados;
         }

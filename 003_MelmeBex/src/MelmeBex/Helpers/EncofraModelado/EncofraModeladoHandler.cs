@@ -71,7 +71,7 @@ namespace MelmeBex.Helpers.EncofraModelado
             {
                 resultado.Exito = false;
                 resultado.Mensaje = ex.Message;
-                ErrorLogger.ErrorLogger("EncofraModelado", "EncofraModeladoHandler.Execute", ex.Message, ex);
+                ErrorLogger.LogException("EncofraModelado", "EncofraModeladoHandler.Execute", ex.Message, ex);
             }
             finally
             {

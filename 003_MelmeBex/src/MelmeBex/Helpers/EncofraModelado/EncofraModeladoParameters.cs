@@ -47,7 +47,7 @@ namespace MelmeBex.Helpers.EncofraModelado
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("EncofraModelado", "EncofraModeladoParameters.Asegurar", ex.Message, ex);
+                ErrorLogger.LogException("EncofraModelado", "EncofraModeladoParameters.Asegurar", ex.Message, ex);
                 return false;
             }
         }

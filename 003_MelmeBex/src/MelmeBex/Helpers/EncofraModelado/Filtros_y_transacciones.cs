@@ -80,13 +80,13 @@ namespace MelmeBex.Helpers.EncofraModelado
                 // Any other status, such as RolledBack, means the changes were discarded, so it is
                 // logged and reported as failure.
                 if (estado == TransactionStatus.Committed) return true;
-                ErrorLogger.ErrorLogger("EncofraModelado", donde,
+                ErrorLogger.LogException("EncofraModelado", donde,
                     "La transaccion termino en " + estado + ": no se guardo nada.", null);
                 return false;
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("EncofraModelado", donde, ex.Message, ex);
+                ErrorLogger.LogException("EncofraModelado", donde, ex.Message, ex);
                 // Rollback is attempted only on a transaction that started and has not ended; if
                 // it fails, that error is logged and the result is still false.
                 try { if (transaccion.HasStarted() && !transaccion.HasEnded()) transaccion.RollBack(); }

@@ -328,7 +328,7 @@ namespace MelmeBex.Helpers.RGNavigator
                 // Any failure empties the queue, so one bad intent is not retried on every later
                 // tick.
                 Drain();
-                Diagnostics2.ErrorLogger.ErrorLogger(
+                Diagnostics2.ErrorLogger.LogException(
                     "MelmeBex",
                     "CameraNavigator.Execute",
                     "[RGNavigator] No se pudo mover la cámara: " + ex.Message, ex);
@@ -705,7 +705,7 @@ namespace MelmeBex.Helpers.RGNavigator
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger("MelmeBex", "CameraNavigator.GuardarPuntoDeVista", "[RGNavigator] No se pudo guardar el punto de vista: " + ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException("MelmeBex", "CameraNavigator.GuardarPuntoDeVista", "[RGNavigator] No se pudo guardar el punto de vista: " + ex.Message, ex);
             }
         }
 
@@ -800,7 +800,7 @@ namespace MelmeBex.Helpers.RGNavigator
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger("MelmeBex", "CameraNavigator.PonerRayosX", "[RGNavigator] No se pudieron aplicar los rayos X: " + ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException("MelmeBex", "CameraNavigator.PonerRayosX", "[RGNavigator] No se pudieron aplicar los rayos X: " + ex.Message, ex);
             }
         }
 
@@ -845,7 +845,7 @@ namespace MelmeBex.Helpers.RGNavigator
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger("MelmeBex", "CameraNavigator.QuitarRayosX", "[RGNavigator] No se pudieron quitar los rayos X: " + ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException("MelmeBex", "CameraNavigator.QuitarRayosX", "[RGNavigator] No se pudieron quitar los rayos X: " + ex.Message, ex);
             }
         }
 
@@ -902,7 +902,7 @@ namespace MelmeBex.Helpers.RGNavigator
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger("MelmeBex", "CameraNavigator.AplicarDisciplina", "[RGNavigator] No se pudo aplicar la disciplina: " + ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException("MelmeBex", "CameraNavigator.AplicarDisciplina", "[RGNavigator] No se pudo aplicar la disciplina: " + ex.Message, ex);
             }
         }
 
@@ -938,7 +938,7 @@ namespace MelmeBex.Helpers.RGNavigator
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger("MelmeBex", "CameraNavigator.Restaurar", "[RGNavigator] No se pudo restaurar la vista: " + ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException("MelmeBex", "CameraNavigator.Restaurar", "[RGNavigator] No se pudo restaurar la vista: " + ex.Message, ex);
             }
         }
 

@@ -817,7 +817,7 @@ namespace MelmeBex.Helpers.RevitETABS
             NuevosEnCsi = dif.NuevosEnCsi.Count;
             if (dif.Total == 0)
             {
-                Dialogs.MessageIcon(string.Format(Lang.Get("CSI_DifNinguna"), Producto.Nombre), Titulo, null);
+                Dialogs.ShowInfo(string.Format(Lang.Get("CSI_DifNinguna"), Producto.Nombre), Titulo, null);
                 return;
             }
 
@@ -1013,7 +1013,7 @@ namespace MelmeBex.Helpers.RevitETABS
                 string ruta = ResultadosEtabs.Guardar(documento, envolvente);
                 AddEvent(SyncSeverity.Info, string.Format(Lang.Get("CSI_MsgRebar"), envolvente.Elementos.Count, envolvente.Combinaciones));
                 RevitETABSLogger.Info("Resultados para Rebar: " + ruta);
-                Dialogs.MessageIcon(string.Format(Lang.Get("CSI_MsgRebarExito"), envolvente.Elementos.Count, envolvente.Combinaciones, Producto.Nombre), Titulo, null);
+                Dialogs.ShowInfo(string.Format(Lang.Get("CSI_MsgRebarExito"), envolvente.Elementos.Count, envolvente.Combinaciones, Producto.Nombre), Titulo, null);
             }
             catch (Exception ex) { AddEvent(SyncSeverity.Error, ex.Message); }
             finally { IsSyncing = false; }

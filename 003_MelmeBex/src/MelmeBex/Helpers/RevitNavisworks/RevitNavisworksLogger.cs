@@ -34,7 +34,7 @@ namespace MelmeBex.Helpers.RevitNavisworks
                                   retainedFileCountLimit: 10)
                     .CreateLogger();
             }
-            catch (Exception ex) { Diagnostics2.ErrorLogger.ErrorLogger("MelmeBex", "RevitNavisworksLogger.Initialize", "[RevitNavisworks] Logger init failed: " + ex.Message, ex); }
+            catch (Exception ex) { Diagnostics2.ErrorLogger.LogException("MelmeBex", "RevitNavisworksLogger.Initialize", "[RevitNavisworks] Logger init failed: " + ex.Message, ex); }
         }
 
         /// <summary>

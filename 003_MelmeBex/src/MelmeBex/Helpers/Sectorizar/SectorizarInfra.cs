@@ -48,7 +48,7 @@ namespace MelmeBex.Helpers.Sectorizar
 					// Each action is guarded separately, so one failure is logged and the actions
 					// queued after it still run.
 					try { action(app); }
-					catch (Exception ex) { ErrorLogger.ErrorLogger("Sectorizar", "SectorizarEventHandler.Execute", ex); }
+					catch (Exception ex) { ErrorLogger.LogException("Sectorizar", "SectorizarEventHandler.Execute", ex); }
 				}
 			}
 		}

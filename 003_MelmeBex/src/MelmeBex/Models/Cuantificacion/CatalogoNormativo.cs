@@ -156,7 +156,7 @@ namespace MelmeBex.Models.Cuantificacion
                 catch (Exception ex)
                 {
                     // A failing candidate is logged and the search moves on.
-                    ErrorLogger.ErrorLogger("MelmeBex", "CatalogoNormativo.LeerLineas",
+                    ErrorLogger.LogException("MelmeBex", "CatalogoNormativo.LeerLineas",
                         "No se pudo leer el catalogo en " + ruta + ": " + ex.Message, ex);
                 }
             }
@@ -179,7 +179,7 @@ namespace MelmeBex.Models.Cuantificacion
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", "CatalogoNormativo.LeerLineas",
+                ErrorLogger.LogException("MelmeBex", "CatalogoNormativo.LeerLineas",
                     "No se pudo leer el catalogo empotrado: " + ex.Message, ex);
             }
 

@@ -115,7 +115,7 @@ namespace MelmeBex.Services.Chat
             {
                 // Any unexpected exception is logged and reported as no action, so the chat
                 // carries on and treats the text as ordinary input.
-                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "AIActionExecutor.TryExecuteAsync", $"Error en AIActionExecutor: {ex.Message}", ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "AIActionExecutor.TryExecuteAsync", $"Error en AIActionExecutor: {ex.Message}", ex);
                 return (false, string.Empty);
             }
         }
@@ -141,7 +141,7 @@ namespace MelmeBex.Services.Chat
             {
                 // Errors are reported as handled actions instead of being rethrown, so
                 // TryExecuteAsync stops at this matcher rather than trying the rest.
-                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "AIActionExecutor.ExecuteCommand", $"Error ejecutando {commandType}: {ex.Message}", ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "AIActionExecutor.ExecuteCommand", $"Error ejecutando {commandType}: {ex.Message}", ex);
                 return (true, $"Hubo un error: {ex.Message}");
             }
         }

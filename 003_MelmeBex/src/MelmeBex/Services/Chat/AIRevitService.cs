@@ -957,7 +957,7 @@ ductos/ducts/canales de aire -> ductos");
                 {
                     // The failure is logged before the fallback runs, so it is recorded even when
                     // the fallback then succeeds.
-                    Diagnostics2.ErrorLogger.ErrorLogger("Chat", "AIRevitService.ChatAsync", $"[AIRevit] Function calling falló, texto plano: {ex.Message}", ex);
+                    Diagnostics2.ErrorLogger.LogException("Chat", "AIRevitService.ChatAsync", $"[AIRevit] Function calling falló, texto plano: {ex.Message}", ex);
                     // This reply goes through the text route below and can still gain an inferred
                     // tool there.
                     responseText = await CallGeminiAsync(systemPrompt, userInput);

@@ -70,7 +70,7 @@ namespace MelmeBex.Services.Chat
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "AzureSpeechRestService.Initialize", $"[AzureREST] Error: {ex.Message}", ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "AzureSpeechRestService.Initialize", $"[AzureREST] Error: {ex.Message}", ex);
                 SpeechError?.Invoke(this, ex.Message);
                 return false;
             }
@@ -139,7 +139,7 @@ namespace MelmeBex.Services.Chat
             catch (Exception ex)
             {
                 // Exceptions here are logged only; SpeechError is not raised.
-                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "AzureSpeechRestService.RecognizeSpeechAsync", $"[AzureREST-STT] Exception: {ex.Message}", ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "AzureSpeechRestService.RecognizeSpeechAsync", $"[AzureREST-STT] Exception: {ex.Message}", ex);
             }
             return string.Empty;
         }

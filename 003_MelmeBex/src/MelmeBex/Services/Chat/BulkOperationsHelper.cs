@@ -39,7 +39,7 @@ namespace MelmeBex.Services.Chat
                 }
                 catch (Exception ex)
                 {
-                    ErrorLogger.ErrorLogger("Chat", "BulkOperationsHelper.CreateFloorPlansByLevels", "Error creando vista para nivel " + level.Name + ": " + ex.Message, ex);
+                    ErrorLogger.LogException("Chat", "BulkOperationsHelper.CreateFloorPlansByLevels", "Error creando vista para nivel " + level.Name + ": " + ex.Message, ex);
                 }
             }
             return list;
@@ -63,7 +63,7 @@ namespace MelmeBex.Services.Chat
                 }
                 catch (Exception ex)
                 {
-                    ErrorLogger.ErrorLogger("Chat", "BulkOperationsHelper.CreateCeilingPlansByLevels", "Error creando techo para nivel " + level.Name + ": " + ex.Message, ex);
+                    ErrorLogger.LogException("Chat", "BulkOperationsHelper.CreateCeilingPlansByLevels", "Error creando techo para nivel " + level.Name + ": " + ex.Message, ex);
                 }
             }
             return list;
@@ -92,7 +92,7 @@ namespace MelmeBex.Services.Chat
                 }
                 catch (Exception ex)
                 {
-                    ErrorLogger.ErrorLogger("Chat", "BulkOperationsHelper.CreateSheetsByLevels", "Error creando hoja para nivel " + level.Name + ": " + ex.Message, ex);
+                    ErrorLogger.LogException("Chat", "BulkOperationsHelper.CreateSheetsByLevels", "Error creando hoja para nivel " + level.Name + ": " + ex.Message, ex);
                 }
             }
             return list;
@@ -130,7 +130,7 @@ namespace MelmeBex.Services.Chat
                 }
                 catch (Exception ex)
                 {
-                    ErrorLogger.ErrorLogger("Chat", "BulkOperationsHelper.CreateSheetsByCategory", "Error creando hoja por categoria: " + ex.Message, ex);
+                    ErrorLogger.LogException("Chat", "BulkOperationsHelper.CreateSheetsByCategory", "Error creando hoja por categoria: " + ex.Message, ex);
                 }
             }
             return list;
@@ -165,7 +165,7 @@ namespace MelmeBex.Services.Chat
                         }
                         catch (Exception ex)
                         {
-                            ErrorLogger.ErrorLogger("Chat", "BulkOperationsHelper.DimensionElementsByCategory", "[BulkOps] No se pudo agregar una referencia para la cota; se omite: " + ex.Message, ex);
+                            ErrorLogger.LogException("Chat", "BulkOperationsHelper.DimensionElementsByCategory", "[BulkOps] No se pudo agregar una referencia para la cota; se omite: " + ex.Message, ex);
                         }
                     }
                     // A dimension needs at least two references, so a type with zero or one
@@ -184,7 +184,7 @@ namespace MelmeBex.Services.Chat
                     }
                     catch (Exception ex)
                     {
-                        ErrorLogger.ErrorLogger("Chat", "BulkOperationsHelper.DimensionElementsByCategory", "[BulkOps] No se pudo crear una cota; se omite: " + ex.Message, ex);
+                        ErrorLogger.LogException("Chat", "BulkOperationsHelper.DimensionElementsByCategory", "[BulkOps] No se pudo crear una cota; se omite: " + ex.Message, ex);
                     }
                 }
             }
@@ -192,7 +192,7 @@ namespace MelmeBex.Services.Chat
             {
                 // Reached only for failures outside the per-group handlers, such as in the
                 // collector; dimensions already made stay in the returned list.
-                ErrorLogger.ErrorLogger("Chat", "BulkOperationsHelper.DimensionElementsByCategory", "Error acotando categoria: " + ex.Message, ex);
+                ErrorLogger.LogException("Chat", "BulkOperationsHelper.DimensionElementsByCategory", "Error acotando categoria: " + ex.Message, ex);
             }
             return list;
         }
@@ -225,13 +225,13 @@ namespace MelmeBex.Services.Chat
                     }
                     catch (Exception ex)
                     {
-                        ErrorLogger.ErrorLogger("Chat", "BulkOperationsHelper.TagElementsByCategory", "[BulkOps] No se pudo crear una etiqueta; se omite: " + ex.Message, ex);
+                        ErrorLogger.LogException("Chat", "BulkOperationsHelper.TagElementsByCategory", "[BulkOps] No se pudo crear una etiqueta; se omite: " + ex.Message, ex);
                     }
                 }
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("Chat", "BulkOperationsHelper.TagElementsByCategory", "Error etiquetando categoria: " + ex.Message, ex);
+                ErrorLogger.LogException("Chat", "BulkOperationsHelper.TagElementsByCategory", "Error etiquetando categoria: " + ex.Message, ex);
             }
             return list;
         }
@@ -289,7 +289,7 @@ namespace MelmeBex.Services.Chat
                 }
                 catch (Exception ex)
                 {
-                    ErrorLogger.ErrorLogger("Chat", "BulkOperationsHelper.PlaceViewsOnSheets", "Error colocando vista en hoja: " + ex.Message, ex);
+                    ErrorLogger.LogException("Chat", "BulkOperationsHelper.PlaceViewsOnSheets", "Error colocando vista en hoja: " + ex.Message, ex);
                 }
             }
             return num;
@@ -336,7 +336,7 @@ namespace MelmeBex.Services.Chat
                     }
                     catch (Exception ex)
                     {
-                        ErrorLogger.ErrorLogger("Chat", "BulkOperationsHelper.CreateViewsByScopeBoxes", "Error creando vista para scope box: " + ex.Message, ex);
+                        ErrorLogger.LogException("Chat", "BulkOperationsHelper.CreateViewsByScopeBoxes", "Error creando vista para scope box: " + ex.Message, ex);
                     }
                 }
             }
@@ -380,7 +380,7 @@ namespace MelmeBex.Services.Chat
                 }
                 catch (Exception ex)
                 {
-                    ErrorLogger.ErrorLogger("Chat", "BulkOperationsHelper.CreateViewsByRooms", "Error creando vista para habitacion: " + ex.Message, ex);
+                    ErrorLogger.LogException("Chat", "BulkOperationsHelper.CreateViewsByRooms", "Error creando vista para habitacion: " + ex.Message, ex);
                 }
             }
             return list;

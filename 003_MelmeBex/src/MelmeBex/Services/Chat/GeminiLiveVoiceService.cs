@@ -209,7 +209,7 @@ namespace MelmeBex.Services.Chat
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "GeminiLiveVoiceService.StreamPcmAsync", $"[GeminiLive] Conexión falló: {ex.Message}", ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "GeminiLiveVoiceService.StreamPcmAsync", $"[GeminiLive] Conexión falló: {ex.Message}", ex);
                 throw;
             }
 

@@ -130,7 +130,7 @@ namespace MelmeBex.Services.Chat
             {
                 // Most checks swallow their own errors, so this handler logs and rethrows only
                 // what escapes them, such as a failure while generating suggestions.
-                ErrorLogger.ErrorLogger("Chat", "ModelAnalyzer.AnalyzeModelAsync", $"Error en analisis: {ex.Message}", ex);
+                ErrorLogger.LogException("Chat", "ModelAnalyzer.AnalyzeModelAsync", $"Error en analisis: {ex.Message}", ex);
                 throw;
             }
         }
@@ -213,7 +213,7 @@ namespace MelmeBex.Services.Chat
             {
                 // Logged and swallowed, so the analysis goes on with whatever statistics were
                 // already set.
-                ErrorLogger.ErrorLogger("Chat", "ModelAnalyzer.CollectModelStatistics", $"Error recopilando estadisticas: {ex.Message}", ex);
+                ErrorLogger.LogException("Chat", "ModelAnalyzer.CollectModelStatistics", $"Error recopilando estadisticas: {ex.Message}", ex);
             }
             
             return stats;
@@ -253,7 +253,7 @@ namespace MelmeBex.Services.Chat
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("Chat", "ModelAnalyzer.AnalyzeWarnings", $"Error analizando warnings: {ex.Message}", ex);
+                ErrorLogger.LogException("Chat", "ModelAnalyzer.AnalyzeWarnings", $"Error analizando warnings: {ex.Message}", ex);
             }
             
             return issues;
@@ -386,7 +386,7 @@ namespace MelmeBex.Services.Chat
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("Chat", "ModelAnalyzer.AnalyzePerformance", $"Error analizando rendimiento: {ex.Message}", ex);
+                ErrorLogger.LogException("Chat", "ModelAnalyzer.AnalyzePerformance", $"Error analizando rendimiento: {ex.Message}", ex);
             }
             
             return issues;
@@ -481,7 +481,7 @@ namespace MelmeBex.Services.Chat
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("Chat", "ModelAnalyzer.FindComplexGeometry", $"Error buscando geometria compleja: {ex.Message}", ex);
+                ErrorLogger.LogException("Chat", "ModelAnalyzer.FindComplexGeometry", $"Error buscando geometria compleja: {ex.Message}", ex);
             }
             
             return complexElements;
@@ -534,7 +534,7 @@ namespace MelmeBex.Services.Chat
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("Chat", "ModelAnalyzer.FindUnusedFamilies", $"Error buscando familias no utilizadas: {ex.Message}", ex);
+                ErrorLogger.LogException("Chat", "ModelAnalyzer.FindUnusedFamilies", $"Error buscando familias no utilizadas: {ex.Message}", ex);
             }
             
             return unusedFamilies;
@@ -577,7 +577,7 @@ namespace MelmeBex.Services.Chat
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("Chat", "ModelAnalyzer.AnalyzeStandards", $"Error analizando estandares: {ex.Message}", ex);
+                ErrorLogger.LogException("Chat", "ModelAnalyzer.AnalyzeStandards", $"Error analizando estandares: {ex.Message}", ex);
             }
             
             return issues;
@@ -613,7 +613,7 @@ namespace MelmeBex.Services.Chat
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("Chat", "ModelAnalyzer.FindBadViewNames", $"Error verificando nombres de vistas: {ex.Message}", ex);
+                ErrorLogger.LogException("Chat", "ModelAnalyzer.FindBadViewNames", $"Error verificando nombres de vistas: {ex.Message}", ex);
             }
             
             return badNames;
@@ -786,7 +786,7 @@ namespace MelmeBex.Services.Chat
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("Chat", "ModelAnalyzer.DetectCollisions", $"Error detectando colisiones: {ex.Message}", ex);
+                ErrorLogger.LogException("Chat", "ModelAnalyzer.DetectCollisions", $"Error detectando colisiones: {ex.Message}", ex);
             }
             
             return issues;

@@ -144,7 +144,7 @@ namespace MelmeBex.Services.Chat
         private void OnSpeechRejected(object? sender, SpeechRecognitionRejectedEventArgs e)
         {
             // Rejected audio is only logged; it adds no text and leaves the silence timer running.
-            Diagnostics2.ErrorLogger.ErrorLogger("Chat", "SpeechToTextService.OnSpeechRejected", "Audio rechazado por baja confianza", null);
+            Diagnostics2.ErrorLogger.LogException("Chat", "SpeechToTextService.OnSpeechRejected", "Audio rechazado por baja confianza", null);
         }
 
         private void OnAudioLevelUpdated(object? sender, AudioLevelUpdatedEventArgs e)

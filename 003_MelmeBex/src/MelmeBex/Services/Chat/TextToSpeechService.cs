@@ -131,7 +131,7 @@ namespace MelmeBex.Services.Chat
             {
                 // Covers failures outside the per-voice catch, such as in listing installed voices
                 // or in the fallback SelectVoice.
-                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "TextToSpeechService.ConfigureSpanishVoice", $"Error configurando voz: {ex.Message}", ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "TextToSpeechService.ConfigureSpanishVoice", $"Error configurando voz: {ex.Message}", ex);
             }
         }
         
@@ -173,7 +173,7 @@ namespace MelmeBex.Services.Chat
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "TextToSpeechService.SpeakAsync", $"Error en sintesis de voz asincrona: {ex.Message}", ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "TextToSpeechService.SpeakAsync", $"Error en sintesis de voz asincrona: {ex.Message}", ex);
             }
         }
         

@@ -81,7 +81,7 @@ namespace MelmeBex.Services.Chat
                 {
                     // Logged and swallowed, leaving the flag false so the next InitializeAsync
                     // tries again while initialization itself carries on.
-                    Diagnostics2.ErrorLogger.ErrorLogger("Chat", "VoskVoiceService.EnsureNativeLibraryLoaded", $"[Vosk] EnsureNativeLibraryLoaded error: {nativeEx.Message}", nativeEx);
+                    Diagnostics2.ErrorLogger.LogException("Chat", "VoskVoiceService.EnsureNativeLibraryLoaded", $"[Vosk] EnsureNativeLibraryLoaded error: {nativeEx.Message}", nativeEx);
                 }
             }
         }
@@ -126,7 +126,7 @@ namespace MelmeBex.Services.Chat
                 catch (Exception ex)
                 {
                     LastError = $"{ex.GetType().Name}: {ex.Message}";
-                    Diagnostics2.ErrorLogger.ErrorLogger("Chat", "VoskVoiceService.InitializeAsync", $"[Vosk] Init error: {LastError}\n{ex}", ex);
+                    Diagnostics2.ErrorLogger.LogException("Chat", "VoskVoiceService.InitializeAsync", $"[Vosk] Init error: {LastError}\n{ex}", ex);
                     return false;
                 }
             });
@@ -203,7 +203,7 @@ namespace MelmeBex.Services.Chat
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "VoskVoiceService.DownloadModelAsync", $"[Vosk] Download error: {ex.Message}", ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "VoskVoiceService.DownloadModelAsync", $"[Vosk] Download error: {ex.Message}", ex);
                 // zip is null only when the failure came before the archive path was set, such as
                 // while creating the base folder.
                 if (zip != null)
@@ -256,7 +256,7 @@ namespace MelmeBex.Services.Chat
                 }
                 catch (Exception ex)
                 {
-                    Diagnostics2.ErrorLogger.ErrorLogger("Chat", "VoskVoiceService.TranscribirBufferAsync", "No se pudo transcribir el audio recibido", ex);
+                    Diagnostics2.ErrorLogger.LogException("Chat", "VoskVoiceService.TranscribirBufferAsync", "No se pudo transcribir el audio recibido", ex);
                     return null;
                 }
                 finally
@@ -346,7 +346,7 @@ namespace MelmeBex.Services.Chat
                             }
                             catch (Exception ex)
                             {
-                                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "VoskVoiceService.RecognizeOnceAsync", $"[Vosk] DataAvailable error: {ex.Message}", ex);
+                                Diagnostics2.ErrorLogger.LogException("Chat", "VoskVoiceService.RecognizeOnceAsync", $"[Vosk] DataAvailable error: {ex.Message}", ex);
                                 // Any error while handling a block ends the wait, yet the text
                                 // gathered so far is still returned.
                                 done.Set();
@@ -411,7 +411,7 @@ namespace MelmeBex.Services.Chat
                 catch (Exception ex)
                 {
                     LastError = $"{ex.GetType().Name}: {ex.Message}";
-                    Diagnostics2.ErrorLogger.ErrorLogger("Chat", "VoskVoiceService.RecognizeOnceAsync", $"[Vosk] Recognize error: {LastError}\n{ex}", ex);
+                    Diagnostics2.ErrorLogger.LogException("Chat", "VoskVoiceService.RecognizeOnceAsync", $"[Vosk] Recognize error: {LastError}\n{ex}", ex);
                     return null;
                 }
                 finally

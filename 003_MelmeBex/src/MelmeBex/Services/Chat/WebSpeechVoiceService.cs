@@ -202,7 +202,7 @@ namespace MelmeBex.Services.Chat
                         // Stored for diagnostics and the shared task is failed at once, so callers
                         // do not sit out the full timeout.
                         LastError = $"{initEx.GetType().Name}: {initEx.Message}";
-                        global::Diagnostics2.ErrorLogger.ErrorLogger("Chat", "WebSpeechVoiceService.InitializeAsync",
+                        global::Diagnostics2.ErrorLogger.LogException("Chat", "WebSpeechVoiceService.InitializeAsync",
                             $"[WebSpeech] Init error: {LastError}\n{initEx}", initEx);
                         tcs.TrySetResult(false);
                     }
@@ -224,7 +224,7 @@ namespace MelmeBex.Services.Chat
                 // Exceptions from scheduling the dispatcher work or from the wait end here, and
                 // the shared task is failed for any other waiters.
                 LastError = $"{ex.GetType().Name}: {ex.Message}";
-                global::Diagnostics2.ErrorLogger.ErrorLogger("Chat", "WebSpeechVoiceService.InitializeAsync",
+                global::Diagnostics2.ErrorLogger.LogException("Chat", "WebSpeechVoiceService.InitializeAsync",
                     $"[WebSpeech] InitializeAsync exception: {LastError}\n{ex}", ex);
                 tcs.TrySetResult(false);
                 return false;
@@ -258,7 +258,7 @@ namespace MelmeBex.Services.Chat
                 }
                 catch (Exception ex) 
                 { 
-                    global::Diagnostics2.ErrorLogger.ErrorLogger("Chat", "WebSpeechVoiceService.RecognizeOnceAsync", 
+                    global::Diagnostics2.ErrorLogger.LogException("Chat", "WebSpeechVoiceService.RecognizeOnceAsync", 
                         $"[WebSpeech] startRecognition error: {ex.Message}", ex); 
                     // A start failure on this side completes this call with null right away.
                     tcs.TrySetResult(null); 
@@ -363,7 +363,7 @@ namespace MelmeBex.Services.Chat
             }
             catch (Exception ex) 
             { 
-                global::Diagnostics2.ErrorLogger.ErrorLogger("Chat", "WebSpeechVoiceService.OnWebMessageReceived", 
+                global::Diagnostics2.ErrorLogger.LogException("Chat", "WebSpeechVoiceService.OnWebMessageReceived", 
                     $"[WebSpeech] OnWebMessage error: {ex.Message}", ex); 
             }
         }

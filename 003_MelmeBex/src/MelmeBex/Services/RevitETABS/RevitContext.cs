@@ -150,7 +150,7 @@ namespace MelmeBex.Services.RevitETABS
                 {
                     // Both the product name and the operation name go into the log so failures
                     // from different products can be told apart.
-                    ErrorLogger.ErrorLogger("MelmeBex", "RevitContext.Transaccion", $"[{Producto.Nombre}] {nombre}: {ex.Message}", ex);
+                    ErrorLogger.LogException("MelmeBex", "RevitContext.Transaccion", $"[{Producto.Nombre}] {nombre}: {ex.Message}", ex);
                     // Rollback is attempted only on a transaction that started and has not already
                     // committed or rolled back, so an exception thrown by Start itself is not
                     // followed by a second failing call.

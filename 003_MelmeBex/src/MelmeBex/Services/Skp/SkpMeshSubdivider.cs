@@ -60,7 +60,7 @@ namespace MelmeBex.Services.Skp
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger("MelmeBex", "SkpMeshSubdivider.Process",
+                Diagnostics2.ErrorLogger.LogException("MelmeBex", "SkpMeshSubdivider.Process",
                     "[SkpMeshSubdivider] " + ex.Message, ex);
                 return mesh; // fall back to the faceted mesh
             }

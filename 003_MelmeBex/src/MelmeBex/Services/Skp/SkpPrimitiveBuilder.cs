@@ -39,7 +39,7 @@ namespace MelmeBex.Services.Skp
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger("MelmeBex", "SkpPrimitiveBuilder.Build",
+                Diagnostics2.ErrorLogger.LogException("MelmeBex", "SkpPrimitiveBuilder.Build",
                     string.Format("[SkpPrimitiveBuilder] {0}: {1}", prim.Kind, ex.Message), ex);
             }
             return null;

@@ -50,7 +50,7 @@ namespace MelmeBex.Services.SoffIA
 
                     Log?.Invoke((secure ? "[TLS] " : "[claro] ") + req.Method + " " + req.Path.Split('?')[0]);
                     if (!secure)
-                        ErrorLogger.ErrorLogger("SoffIA", "SoffIABridgeServer.HandleConnectionAsync",
+                        ErrorLogger.LogException("SoffIA", "SoffIABridgeServer.HandleConnectionAsync",
                             "Conexion sin cifrar desde el movil: la contrasena y el token viajan legibles", null);
 
                     // CORS preflight
@@ -119,7 +119,7 @@ namespace MelmeBex.Services.SoffIA
                 catch (Exception ex)
                 {
                     Log?.Invoke("ERR " + ex.Message);
-                    ErrorLogger.ErrorLogger("SoffIA", "SoffIABridgeServer.HandleConnectionAsync", "Fallo atendiendo al movil", ex);
+                    ErrorLogger.LogException("SoffIA", "SoffIABridgeServer.HandleConnectionAsync", "Fallo atendiendo al movil", ex);
                     try { await WriteResponseAsync(stream, 500, "text/plain", Encoding.UTF8.GetBytes("internal error")); }
                     catch (Exception ex2) { ErrorLogger.LogException("SoffIA", "SoffIABridgeServer.HandleConnectionAsync", ex2); }
                 }

@@ -45,7 +45,7 @@ namespace MelmeBex.Services.SoffIA
             }
 
             Log?.Invoke("WebSocket no disponible en esta version de Revit (requiere 2025+)");
-            ErrorLogger.ErrorLogger("SoffIA", "SoffIABridgeServer.HandleWebSocketAsync",
+            ErrorLogger.LogException("SoffIA", "SoffIABridgeServer.HandleWebSocketAsync",
                 "El movil pidio canal en vivo y esta version de Revit no lo soporta; usara /api/chat sin recibir avisos del asistente",
                 null);
             await WriteResponseAsync(stream, 501, "application/json",

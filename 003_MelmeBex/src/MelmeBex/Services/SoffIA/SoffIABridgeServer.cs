@@ -59,7 +59,7 @@ namespace MelmeBex.Services.SoffIA
             catch (Exception ex)
             {
                 _certificado = null;
-                ErrorLogger.ErrorLogger("SoffIA", "SoffIABridgeServer.Start",
+                ErrorLogger.LogException("SoffIA", "SoffIABridgeServer.Start",
                     "Sin certificado: el puente solo aceptara conexiones en claro", ex);
                 Log?.Invoke("AVISO: sin TLS (" + ex.Message + ")");
             }

@@ -102,7 +102,7 @@ internal static class SoffIACertificate
             // Any failure, such as a corrupt file or a PFX that does not open with CLAVE_PFX,
             // leads the caller to generate a new certificate. The new certificate has a different
             // fingerprint, so apps that pinned the old one must pair again.
-            Diagnostics2.ErrorLogger.ErrorLogger("SoffIA", "SoffIACertificate.Cargar", "No se pudo leer el certificado guardado; se generará otro", ex);
+            Diagnostics2.ErrorLogger.LogException("SoffIA", "SoffIACertificate.Cargar", "No se pudo leer el certificado guardado; se generará otro", ex);
             return null;
         }
     }
@@ -146,7 +146,7 @@ internal static class SoffIACertificate
                 {
                     // Non-fatal: the certificate still works for this session, it will
                     // just be regenerated (and the fingerprint changed) on the next run.
-                    Diagnostics2.ErrorLogger.ErrorLogger("SoffIA", "SoffIACertificate.Crear", "El certificado no se pudo guardar; se regenerará en cada arranque", ex);
+                    Diagnostics2.ErrorLogger.LogException("SoffIA", "SoffIACertificate.Crear", "El certificado no se pudo guardar; se regenerará en cada arranque", ex);
                 }
 
                 // Returns a fresh import rather than signed, which the using block disposes. Its

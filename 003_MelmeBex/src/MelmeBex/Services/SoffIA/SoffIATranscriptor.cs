@@ -108,7 +108,7 @@ namespace MelmeBex.Services.SoffIA
             }
             catch (Exception exc)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger(
+                Diagnostics2.ErrorLogger.LogException(
                     "SoffIA",
                     "SoffIATranscriptor.TranscribirAsync",
                     "No se pudo transcribir el audio del movil", exc);

@@ -116,7 +116,7 @@ namespace MelmeBex.UI.Views
                     {
                         // A failure on one view is logged and skipped, so the rest of the loop
                         // still runs.
-                        ErrorLogger.ErrorLogger("Chat", "ChatView.Commands.PlaceViewsOnSheetsInternal",
+                        ErrorLogger.LogException("Chat", "ChatView.Commands.PlaceViewsOnSheetsInternal",
                             $"[ChatView.Commands] No se pudo colocar un elemento; se omite: {ex.Message}", ex);
                     }
                 }

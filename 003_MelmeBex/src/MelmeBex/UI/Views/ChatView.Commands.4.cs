@@ -327,7 +327,7 @@ namespace MelmeBex.UI.Views
                         catch (Exception ex)
                         {
                             // Una vista que rechaza el cambio se omite sin invalidar la operación entera.
-                            Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ChatView.Commands.DesignOptionSwitchInternal",
+                            Diagnostics2.ErrorLogger.LogException("Chat", "ChatView.Commands.DesignOptionSwitchInternal",
                                 $"[ChatView.Commands] No se pudo intercambiar un elemento/tipo; se omite: {ex.Message}", ex);
                         }
                     }

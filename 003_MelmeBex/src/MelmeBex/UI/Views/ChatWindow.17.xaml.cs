@@ -308,7 +308,7 @@ public partial class ChatWindow : Window
         }
         catch (Exception ex)
         {
-            Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ChatWindow.Voice.StartPythonVoiceRecording", $"[Voice] Error en thread de grabación: {ex.Message}", ex);
+            Diagnostics2.ErrorLogger.LogException("Chat", "ChatWindow.Voice.StartPythonVoiceRecording", $"[Voice] Error en thread de grabación: {ex.Message}", ex);
             // The catch may run off the UI thread, so cleanup of the timer and indicators is
             // queued on the dispatcher.
             Dispatcher.BeginInvoke(new Action(() =>

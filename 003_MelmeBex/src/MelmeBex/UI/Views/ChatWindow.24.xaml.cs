@@ -75,7 +75,7 @@ namespace MelmeBex.UI.Views
             {
                 // Any failure from the router or the speech step ends here. The user still hears a
                 // fallback reply instead of silence, but the exception is logged first.
-                ErrorLogger.ErrorLogger(
+                ErrorLogger.LogException(
                     "Chat",
                     "ChatWindow.Voice.ProcessVoiceConversationOnlyForCall",
                     $"[VoiceCall] Error en ProcessVoiceConversationOnlyForCall: {ex}",
@@ -141,7 +141,7 @@ namespace MelmeBex.UI.Views
             {
                 // A failure in the welcome is only logged, so the window still opens without the
                 // greeting.
-                ErrorLogger.ErrorLogger("Chat",
+                ErrorLogger.LogException("Chat",
                               "ChatWindow.Voice.ShowWelcomeMessageAsync",
                               $"Error en mensaje de bienvenida: {ex.Message}",
                               ex);
@@ -257,7 +257,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("Chat", "ChatWindow.Commands.SpeakWithFallbackAsync", $"[Voice] Gemini Live falló, probando Python local: {ex.Message}", ex);
+                ErrorLogger.LogException("Chat", "ChatWindow.Commands.SpeakWithFallbackAsync", $"[Voice] Gemini Live falló, probando Python local: {ex.Message}", ex);
             }
 
             try
@@ -283,7 +283,7 @@ namespace MelmeBex.UI.Views
             {
                 // If both engines are skipped or fail, the method returns without speaking, and
                 // only the failures are logged.
-                ErrorLogger.ErrorLogger("Chat", "ChatWindow.Commands.SpeakWithFallbackAsync", $"[Voice] Python Coqui no disponible: {ex.Message}", ex);
+                ErrorLogger.LogException("Chat", "ChatWindow.Commands.SpeakWithFallbackAsync", $"[Voice] Python Coqui no disponible: {ex.Message}", ex);
             }
         }
     }

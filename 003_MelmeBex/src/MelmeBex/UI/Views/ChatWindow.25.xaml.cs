@@ -145,7 +145,7 @@ namespace MelmeBex.UI.Views
                 {
                     // Other errors are logged and the loop retries after a short pause, so one
                     // failed pass does not end the call.
-                    Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ChatWindow.Voice.VoiceCallLoopAsync", "[VoiceCall] Error en loop: " + ex.Message, ex);
+                    Diagnostics2.ErrorLogger.LogException("Chat", "ChatWindow.Voice.VoiceCallLoopAsync", "[VoiceCall] Error en loop: " + ex.Message, ex);
                     // Si hay un error, esperamos un poco y reintentamos
                     await Task.Delay(500, ct);
                 }

@@ -696,7 +696,7 @@ namespace MelmeBex.UI.Views
                     {
                         // A failure on one wall is logged and the loop continues with the next
                         // wall, so a single bad wall does not end the call.
-                        Diagnostics2.ErrorLogger.ErrorLogger(
+                        Diagnostics2.ErrorLogger.LogException(
                             "Chat",
                             "ChatView.Commands.DimensionWallsInternal",
                             $"[ChatView.Commands] No se pudo crear una cota; se omite: {ex.Message}",

@@ -429,7 +429,7 @@ namespace MelmeBex.UI.Views
                         {
                             // A single failed write is logged and skipped, so the remaining
                             // parameters and targets still proceed.
-                            Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ChatView.Commands.SyncParametersInternal", "[ChatView.Commands] No se pudo sincronizar un parámetro; se omite: " + ex.Message, ex);
+                            Diagnostics2.ErrorLogger.LogException("Chat", "ChatView.Commands.SyncParametersInternal", "[ChatView.Commands] No se pudo sincronizar un parámetro; se omite: " + ex.Message, ex);
                         }
                     }
 

@@ -206,7 +206,7 @@ namespace MelmeBex.UI.Views
                 {
                     // The error is logged and the method continues, so the context keeps whatever
                     // keys were set before the exception.
-                    ErrorLogger.ErrorLogger("Chat", "ChatWindow.Base.GetCurrentRevitContext", $"[Context] Error enriqueciendo contexto: {ex.Message}", ex);
+                    ErrorLogger.LogException("Chat", "ChatWindow.Base.GetCurrentRevitContext", $"[Context] Error enriqueciendo contexto: {ex.Message}", ex);
                     // No fallar si el enriquecimiento falla
                 }
 

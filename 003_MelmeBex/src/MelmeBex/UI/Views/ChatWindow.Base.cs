@@ -184,7 +184,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("Chat", "ChatWindow.Base.RegisterTasksBundles", "Error registrando bundles: " + ex.Message, ex);
+                ErrorLogger.LogException("Chat", "ChatWindow.Base.RegisterTasksBundles", "Error registrando bundles: " + ex.Message, ex);
             }
         }
 
@@ -203,7 +203,7 @@ namespace MelmeBex.UI.Views
                 // On failure the field is nulled and _voiceEnabled is set false, so later code
                 // that checks either one skips spoken output.
                 _ttsService = null; // evita uso con instancia parcial/rota
-                ErrorLogger.ErrorLogger("Chat", "ChatWindow.Base.InitializeTTSServiceAsync", "TTS no disponible: " + ttsEx.Message, ttsEx);
+                ErrorLogger.LogException("Chat", "ChatWindow.Base.InitializeTTSServiceAsync", "TTS no disponible: " + ttsEx.Message, ttsEx);
                 UpdateTitleInternal("TTS: deshabilitado");
                 _voiceEnabled = false; // No hay TTS disponible
             }
@@ -232,7 +232,7 @@ namespace MelmeBex.UI.Views
             catch (Exception sttEx)
             {
                 _sttService = null; // evita uso con instancia parcial/rota
-                ErrorLogger.ErrorLogger("Chat", "ChatWindow.Base.InitializeSTTServiceAsync", "STT no disponible: " + sttEx.Message, sttEx);
+                ErrorLogger.LogException("Chat", "ChatWindow.Base.InitializeSTTServiceAsync", "STT no disponible: " + sttEx.Message, sttEx);
                 UpdateTitleInternal("STT: deshabilitado");
             }
 
@@ -251,7 +251,7 @@ namespace MelmeBex.UI.Views
             catch (Exception ex)
             {
                 _neuralVoiceService = null;
-                ErrorLogger.ErrorLogger("Chat", "ChatWindow.Base.InitializeNeuralVoiceService",
+                ErrorLogger.LogException("Chat", "ChatWindow.Base.InitializeNeuralVoiceService",
                     "[Voice] GeminiLiveVoiceService no disponible: " + ex.Message, ex);
             }
         }
@@ -311,7 +311,7 @@ namespace MelmeBex.UI.Views
             catch (Exception ex)
             {
                 _azureSpeechService = null;
-                ErrorLogger.ErrorLogger("Chat", "ChatWindow.Base.InitializeAzureRestSpeechServiceAsync", "[AzureREST] Error init: " + ex.Message, ex);
+                ErrorLogger.LogException("Chat", "ChatWindow.Base.InitializeAzureRestSpeechServiceAsync", "[AzureREST] Error init: " + ex.Message, ex);
             }
 
             return Task.CompletedTask;
@@ -445,7 +445,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("Chat", "ChatWindow.Base.StopPythonVoiceServer", "[VoicePython] Error deteniendo servidor: " + ex.Message, ex);
+                ErrorLogger.LogException("Chat", "ChatWindow.Base.StopPythonVoiceServer", "[VoicePython] Error deteniendo servidor: " + ex.Message, ex);
             }
             finally
             {
@@ -473,7 +473,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("Chat", "ChatWindow.Base.ChatView_Unloaded", "Error al liberar: " + ex.Message, ex);
+                ErrorLogger.LogException("Chat", "ChatWindow.Base.ChatView_Unloaded", "Error al liberar: " + ex.Message, ex);
             }
         }
 
@@ -498,7 +498,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("Chat", "ChatWindow.Base.TitleBar_MouseLeftButtonDown", "Error en TitleBar_MouseLeftButtonDown: " + ex.Message, ex);
+                ErrorLogger.LogException("Chat", "ChatWindow.Base.TitleBar_MouseLeftButtonDown", "Error en TitleBar_MouseLeftButtonDown: " + ex.Message, ex);
             }
         }
 
@@ -513,7 +513,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("Chat", "ChatWindow.Base.CerrarVentana_Click", "Error al cerrar ventana: " + ex.Message, ex);
+                ErrorLogger.LogException("Chat", "ChatWindow.Base.CerrarVentana_Click", "Error al cerrar ventana: " + ex.Message, ex);
                 try { this.Hide(); } catch (Exception hEx) { ErrorLogger.LogException("Chat", "ChatWindow.Base.CerrarVentana_Click", hEx); }
             }
         }

@@ -701,7 +701,7 @@ namespace MelmeBex.UI.Views
             {
                 // Any exception is logged and swallowed; callers carry on and must check _router
                 // for null themselves.
-                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ChatWindow.Commands.EnsureRouterInitializedWithStoredKey", $"[EnsureRouter] Error: {ex.Message}", ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "ChatWindow.Commands.EnsureRouterInitializedWithStoredKey", $"[EnsureRouter] Error: {ex.Message}", ex);
             }
         }
 

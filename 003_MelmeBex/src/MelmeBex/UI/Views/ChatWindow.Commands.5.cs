@@ -356,7 +356,7 @@ namespace MelmeBex.UI.Views
 
                     // The full exception is logged before the user sees a generic rephrase
                     // request.
-                    Diagnostics2.ErrorLogger.ErrorLogger("Chat",
+                    Diagnostics2.ErrorLogger.LogException("Chat",
                         "ChatWindow.Commands.ProcessUserInput",
                         $"[ProcessUserInput] Error: {ex.Message}", ex);
 
@@ -373,7 +373,7 @@ namespace MelmeBex.UI.Views
                 {
                     // Last-resort path that logs without the exception and still tries to hide the
                     // bar.
-                    Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ChatWindow.Commands.ProcessUserInput",
+                    Diagnostics2.ErrorLogger.LogException("Chat", "ChatWindow.Commands.ProcessUserInput",
                            "[ProcessUserInput] Error critico manejado silenciosamente", null);
 
                     HideProgressBar();

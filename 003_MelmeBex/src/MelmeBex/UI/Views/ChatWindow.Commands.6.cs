@@ -37,7 +37,7 @@ namespace MelmeBex.UI.Views
                 var (hasAction, propertyName) = await _actionExecutor.TryExecuteAsync(input);
                 return (hasAction, propertyName);
             }
-            catch (Exception ex) { ErrorLogger.ErrorLogger("Chat", "ChatWindow.Commands.TryExecuteRevitAction", $"Error en TryExecuteRevitAction: {ex.Message}", ex); }
+            catch (Exception ex) { ErrorLogger.LogException("Chat", "ChatWindow.Commands.TryExecuteRevitAction", $"Error en TryExecuteRevitAction: {ex.Message}", ex); }
             // Reached only after an exception, so the caller treats the input as having no action.
             return (false, string.Empty);
         }
@@ -90,7 +90,7 @@ namespace MelmeBex.UI.Views
                         await OpenModuleAndAwaitCloseAsync(module);
                     }
                 }
-                catch (Exception ex) { ErrorLogger.ErrorLogger("Chat", "ChatWindow.Commands.TryExecuteSuiteChainAsync", $"[Chain] {chain.Item2}: {ex.Message}", ex); }
+                catch (Exception ex) { ErrorLogger.LogException("Chat", "ChatWindow.Commands.TryExecuteSuiteChainAsync", $"[Chain] {chain.Item2}: {ex.Message}", ex); }
                 finally
                 {
                     Show();
@@ -160,7 +160,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("Chat", "ChatWindow.Commands.TryStreamInformationalAsync", $"[Stream] Error: {ex.Message}", ex);
+                ErrorLogger.LogException("Chat", "ChatWindow.Commands.TryStreamInformationalAsync", $"[Stream] Error: {ex.Message}", ex);
                 // Partial text that was already shown is kept and counts as handled. Only an empty
                 // bubble is removed before falling back.
                 if (!appendedAny)
@@ -179,7 +179,7 @@ namespace MelmeBex.UI.Views
             // The handler is async void, so exceptions are caught here because none can reach a
             // caller. Only the Return key starts a search.
             try { if (e.Key == Key.Return) await SearchMapLocation(); }
-            catch (Exception ex) { ErrorLogger.ErrorLogger("Chat", "ChatWindow.TxtMapSearch_KeyDown", $"[ChatWindow] TxtMapSearch: {ex.Message}", ex); }
+            catch (Exception ex) { ErrorLogger.LogException("Chat", "ChatWindow.TxtMapSearch_KeyDown", $"[ChatWindow] TxtMapSearch: {ex.Message}", ex); }
         }
 
         /// <summary>
@@ -189,7 +189,7 @@ namespace MelmeBex.UI.Views
         private async void TxtYouTubeSearch_KeyDown(object sender, KeyEventArgs e)
         {
             try { if (e.Key == Key.Return) await SearchYouTube(); }
-            catch (Exception ex) { ErrorLogger.ErrorLogger("Chat", "ChatWindow.TxtYouTubeSearch_KeyDown", $"[ChatWindow] TxtYouTubeSearch: {ex.Message}", ex); }
+            catch (Exception ex) { ErrorLogger.LogException("Chat", "ChatWindow.TxtYouTubeSearch_KeyDown", $"[ChatWindow] TxtYouTubeSearch: {ex.Message}", ex); }
         }
     }
 }

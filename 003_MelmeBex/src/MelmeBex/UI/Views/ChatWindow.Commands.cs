@@ -343,7 +343,7 @@ namespace MelmeBex.UI.Views
                     catch (Exception ex)
                     {
                         // Una categoría que falla se registra y se omite sin sumarle al total.
-                        ErrorLogger.ErrorLogger("Chat", "ChatView.Commands.CountElementsByCategoryInternal", $"[ChatView.Commands] Fallo al acumular un conteo; el total puede quedar incompleto: {ex.Message}", ex);
+                        ErrorLogger.LogException("Chat", "ChatView.Commands.CountElementsByCategoryInternal", $"[ChatView.Commands] Fallo al acumular un conteo; el total puede quedar incompleto: {ex.Message}", ex);
                     }
                 }
 

@@ -44,7 +44,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger("MelmeBex", "ChatWindow.BtnCallEnd_Click", ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException("MelmeBex", "ChatWindow.BtnCallEnd_Click", ex.Message, ex);
             }
         }
 
@@ -62,7 +62,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ChatWindow.BtnEvvilinChannel_Click", "[ChatWindow] BtnEvvilinChannel: " + ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "ChatWindow.BtnEvvilinChannel_Click", "[ChatWindow] BtnEvvilinChannel: " + ex.Message, ex);
             }
         }
 
@@ -75,7 +75,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ChatWindow.BtnEnviar_Click", "[ChatWindow] BtnEnviar: " + ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "ChatWindow.BtnEnviar_Click", "[ChatWindow] BtnEnviar: " + ex.Message, ex);
             }
         }
 
@@ -87,7 +87,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ChatWindow.BtnMapSearch_Click", "[ChatWindow] BtnMapSearch: " + ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "ChatWindow.BtnMapSearch_Click", "[ChatWindow] BtnMapSearch: " + ex.Message, ex);
             }
         }
 
@@ -149,7 +149,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ChatWindow.Voice.BtnMicrophone_Click", "[Voice] Error crítico en micrófono: " + ex.Message + "\n" + ex.StackTrace, ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "ChatWindow.Voice.BtnMicrophone_Click", "[Voice] Error crítico en micrófono: " + ex.Message + "\n" + ex.StackTrace, ex);
                 // On failure the voice controls are reset and the error is shown in the chat, and
                 // focus returns to the text box so the user can type instead.
                 CleanupVoiceUI();
@@ -176,7 +176,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ChatWindow.BtnMyLocation_Click", "[ChatWindow] BtnMyLocation: " + ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "ChatWindow.BtnMyLocation_Click", "[ChatWindow] BtnMyLocation: " + ex.Message, ex);
             }
         }
 
@@ -221,7 +221,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ChatWindow.Voice.BtnVoiceCharacter_Click", "[Voice] Error cambiando personaje: " + ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "ChatWindow.Voice.BtnVoiceCharacter_Click", "[Voice] Error cambiando personaje: " + ex.Message, ex);
             }
         }
     }

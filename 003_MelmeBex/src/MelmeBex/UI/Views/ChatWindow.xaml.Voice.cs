@@ -71,7 +71,7 @@ namespace MelmeBex.UI.Views
                 // This catch only covers failures while subscribing to the events or scheduling
                 // the task.
                 var endEx = ex;
-                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ChatWindow.Voice.StartPythonVoiceRecording", "[Voice] Error iniciando grabación Python: " + endEx.Message, endEx);
+                Diagnostics2.ErrorLogger.LogException("Chat", "ChatWindow.Voice.StartPythonVoiceRecording", "[Voice] Error iniciando grabación Python: " + endEx.Message, endEx);
                 RemoveListeningIndicator();
                 _isRecordingVoice = false;
                 StopRecordingTimer();
@@ -114,7 +114,7 @@ namespace MelmeBex.UI.Views
                 catch (Exception ex)
                 {
                     var voskEx = ex;
-                    Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ChatWindow.Voice.StartSingleShotRecording", "[Voice] Vosk error: " + voskEx.Message, voskEx);
+                    Diagnostics2.ErrorLogger.LogException("Chat", "ChatWindow.Voice.StartSingleShotRecording", "[Voice] Vosk error: " + voskEx.Message, voskEx);
                 }
                 // This is read as soon as recognition returns. A false flag means
                 // StopVoiceRecording ran during the await, so an empty result counts as the user
@@ -148,7 +148,7 @@ namespace MelmeBex.UI.Views
                 catch (Exception ex)
                 {
                     var wsEx = ex;
-                    Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ChatWindow.Voice.StartSingleShotRecording", "[Voice] WebSpeech error: " + wsEx.Message, wsEx);
+                    Diagnostics2.ErrorLogger.LogException("Chat", "ChatWindow.Voice.StartSingleShotRecording", "[Voice] WebSpeech error: " + wsEx.Message, wsEx);
                 }
                 bool wasManuallyStopped = !_isRecordingVoice;
                 CleanupVoiceUI();
@@ -317,7 +317,7 @@ namespace MelmeBex.UI.Views
                 // An exception here leaves iaActivadaEnLlamada at whatever it last held, so the
                 // local-mode greeting is used unless activation was already confirmed.
                 var callEx = ex;
-                Diagnostics2.ErrorLogger.ErrorLogger("Chat", "ChatWindow.Voice.StartVoiceCallMode", "[VoiceCall] Error activando IA: " + callEx.Message, callEx);
+                Diagnostics2.ErrorLogger.LogException("Chat", "ChatWindow.Voice.StartVoiceCallMode", "[VoiceCall] Error activando IA: " + callEx.Message, callEx);
             }
 
             ShowCallOverlay(true);

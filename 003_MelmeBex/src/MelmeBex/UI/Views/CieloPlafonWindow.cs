@@ -281,7 +281,7 @@ namespace MelmeBex.UI.Views
             try { _resultado = CeilingBuilder.Generate(_diseno, _techo.Recinto, _p); }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", nameof(CieloPlafonWindow) + ".Recalcular", ex.Message, ex);
+                ErrorLogger.LogException("MelmeBex", nameof(CieloPlafonWindow) + ".Recalcular", ex.Message, ex);
                 _resultado = null;
             }
 
@@ -351,7 +351,7 @@ namespace MelmeBex.UI.Views
                     // Omitted pieces are reported only when there are any, appended after a
                     // separator.
                     if (r.Omitidas > 0) msg += "  ·  " + string.Format(CultureInfo.CurrentCulture, Lang.Get("PM_Omitted"), r.Omitidas);
-                    Dialogs.MessageIcon(msg, Title);
+                    Dialogs.ShowInfo(msg, Title);
                     try { _uiApp.ActiveUIDocument?.RefreshActiveView(); } catch (Exception ex) { ErrorLogger.LogException("MelmeBex", nameof(CieloPlafonWindow) + ".BtnGenerar_Click", ex); }
                 }
                 else
@@ -383,7 +383,7 @@ namespace MelmeBex.UI.Views
                 // The returned count decides the feedback: a message when something was removed,
                 // otherwise a lighter toast.
                 int quitados = CeilingBuilder2.DeleteShapesOfElement(doc, _techo.Id);
-                if (quitados > 0) Dialogs.MessageIcon(Lang.Get("CP_Removed"), Title);
+                if (quitados > 0) Dialogs.ShowInfo(Lang.Get("CP_Removed"), Title);
                 else Dialogs.Toast(Lang.Get("CP_NothingToRemove"), Title);
                 ActualizarRetirar();
                 try { _uiApp.ActiveUIDocument?.RefreshActiveView(); } catch (Exception ex) { ErrorLogger.LogException("MelmeBex", nameof(CieloPlafonWindow) + ".BtnRetirar_Click", ex); }

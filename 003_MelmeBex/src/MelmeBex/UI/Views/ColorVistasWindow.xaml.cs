@@ -403,7 +403,7 @@ namespace MelmeBex.UI.Views
                     // after the finally block.
                     if (r.Ok) _pendiente = false;
                     if (!r.Ok || r.TemplateBlocked) Diagnostics2.Dialogs.Warn(texto, Title, null);
-                    else Diagnostics2.Dialogs.MessageIcon(texto, Title, null);
+                    else Diagnostics2.Dialogs.ShowInfo(texto, Title, null);
                     // Recomputed after the apply, since the view may now hold overrides that can
                     // be restored.
                     BtnRestore.IsEnabled = ViewGraphicsOverrides.HasOverridesFor(doc, view);
@@ -412,7 +412,7 @@ namespace MelmeBex.UI.Views
                 {
                     // Logged and shown to the user; the exception does not propagate out of the
                     // handler.
-                    Diagnostics2.ErrorLogger.ErrorLogger("ColorVistas", "ColorVistasWindow.Aplicar", ex);
+                    Diagnostics2.ErrorLogger.LogException("ColorVistas", "ColorVistasWindow.Aplicar", ex);
                     Diagnostics2.Dialogs.Error(ex.Message, Title, null);
                 }
                 finally
@@ -447,7 +447,7 @@ namespace MelmeBex.UI.Views
                 // confirmation message.
                 int quitados = ViewGraphicsOverrides.RevertView(ui.Document, ui.ActiveView);
                 if (quitados > 0)
-                    Diagnostics2.Dialogs.MessageIcon(string.Format(Lang.Get("CV_Restored"), ui.ActiveView.Name), Title, null);
+                    Diagnostics2.Dialogs.ShowInfo(string.Format(Lang.Get("CV_Restored"), ui.ActiveView.Name), Title, null);
                 else
                     Diagnostics2.Dialogs.Toast(Lang.Get("CV_NothingRestore"), Title, null);
                 // Recomputed from the view after reverting instead of simply disabled.
@@ -458,7 +458,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger("ColorVistas", "ColorVistasWindow.Restaurar", ex);
+                Diagnostics2.ErrorLogger.LogException("ColorVistas", "ColorVistasWindow.Restaurar", ex);
                 Diagnostics2.Dialogs.Error(ex.Message, Title, null);
             }
         }

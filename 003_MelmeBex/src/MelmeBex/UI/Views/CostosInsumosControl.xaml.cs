@@ -67,7 +67,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", "CostosInsumosControl.CostosInsumosControl", "Error en constructor CostosInsumosControl: " + ex.Message, ex);
+                ErrorLogger.LogException("MelmeBex", "CostosInsumosControl.CostosInsumosControl", "Error en constructor CostosInsumosControl: " + ex.Message, ex);
             }
         }
 
@@ -86,7 +86,7 @@ namespace MelmeBex.UI.Views
                 }
                 catch (Exception ex)
                 {
-                    ErrorLogger.ErrorLogger("MelmeBex", "CostosInsumosControl.InsumosControl_Loaded", "Error en Loaded: " + ex.Message, ex);
+                    ErrorLogger.LogException("MelmeBex", "CostosInsumosControl.InsumosControl_Loaded", "Error en Loaded: " + ex.Message, ex);
                     Dialogs.Show(Lang.Get("Common_Error"), string.Format(Lang.Get("Costos_InsumosLoadError"), ex.Message), Dialogs.MessageIcon.Warning);
                 }
             }
@@ -110,7 +110,7 @@ namespace MelmeBex.UI.Views
                 }
                 catch (Exception ex)
                 {
-                    ErrorLogger.ErrorLogger("MelmeBex", "CostosInsumosControl.CargarDatos", "Error cargando datos: " + ex.Message, ex);
+                    ErrorLogger.LogException("MelmeBex", "CostosInsumosControl.CargarDatos", "Error cargando datos: " + ex.Message, ex);
                     _todosInsumos = new List<Insumo>();
                     _insumosFiltrados = new List<Insumo>();
                 }
@@ -157,7 +157,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", "CostosInsumosControl.AplicarFiltros", "Error aplicando filtros: " + ex.Message, ex);
+                ErrorLogger.LogException("MelmeBex", "CostosInsumosControl.AplicarFiltros", "Error aplicando filtros: " + ex.Message, ex);
             }
         }
 
@@ -183,7 +183,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", "CostosInsumosControl.ActualizarEstadisticas", "Error actualizando estadísticas: " + ex.Message, ex);
+                ErrorLogger.LogException("MelmeBex", "CostosInsumosControl.ActualizarEstadisticas", "Error actualizando estadísticas: " + ex.Message, ex);
             }
         }
 
@@ -199,7 +199,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", "CostosInsumosControl.CmbTipo_SelectionChanged", "Error en filtro tipo: " + ex.Message, ex);
+                ErrorLogger.LogException("MelmeBex", "CostosInsumosControl.CmbTipo_SelectionChanged", "Error en filtro tipo: " + ex.Message, ex);
             }
         }
 
@@ -213,7 +213,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", "CostosInsumosControl.TxtBuscar_TextChanged", "Error en búsqueda: " + ex.Message, ex);
+                ErrorLogger.LogException("MelmeBex", "CostosInsumosControl.TxtBuscar_TextChanged", "Error en búsqueda: " + ex.Message, ex);
             }
         }
 
@@ -307,7 +307,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", "CostosInsumosControl.DgInsumos_MouseDoubleClick", "Error en doble clic: " + ex.Message, ex);
+                ErrorLogger.LogException("MelmeBex", "CostosInsumosControl.DgInsumos_MouseDoubleClick", "Error en doble clic: " + ex.Message, ex);
             }
         }
 

@@ -259,7 +259,7 @@ namespace MelmeBex.UI.Views
             // A full success shows the applied count; otherwise the warning shows both the applied
             // and the skipped counts.
             if (skipped == 0)
-                Diagnostics2.Dialogs.MessageIcon(string.Format(Lang.Get("DN_Done"), applied), Title);
+                Diagnostics2.Dialogs.ShowInfo(string.Format(Lang.Get("DN_Done"), applied), Title);
             else
                 Diagnostics2.Dialogs.Warn(string.Format(Lang.Get("DN_DonePartial"), applied, skipped), Title);
         }

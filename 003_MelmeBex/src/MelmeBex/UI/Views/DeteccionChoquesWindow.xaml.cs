@@ -223,7 +223,7 @@ namespace MelmeBex.UI.Views
                 _clashes = new List<ClashItem>();
                 LstClashes.ItemsSource = null;
                 Diagnostics2.Dialogs.ShowError(string.Format(Lang.Get("DC_Failed"), ex.Message), Title);
-                Diagnostics2.ErrorLogger.ErrorLogger("DeteccionChoques", "DeteccionChoquesWindow.Analizar", ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException("DeteccionChoques", "DeteccionChoquesWindow.Analizar", ex.Message, ex);
             }
             finally
             {
@@ -289,7 +289,7 @@ namespace MelmeBex.UI.Views
                 sw.WriteLine($"{c.Index},{c.Severity}," +
                              $"\"{c.CategoryA}: {c.NameA} [{c.ElementIdA}]\",\"{c.LevelA}\"," +
                              $"\"{c.CategoryB}: {c.NameB} [{c.ElementIdB}]\",\"{c.LevelB}\",{c.Distance}");
-            Diagnostics2.Dialogs.MessageIcon(string.Format(Lang.Get("DC_Exported"), dlg.FileName), Title);
+            Diagnostics2.Dialogs.ShowInfo(string.Format(Lang.Get("DC_Exported"), dlg.FileName), Title);
         }
 
         private void TitleBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)

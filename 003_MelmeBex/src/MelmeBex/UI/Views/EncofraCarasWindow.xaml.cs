@@ -98,7 +98,7 @@ namespace MelmeBex.UI.Views
             catch (Autodesk.Revit.Exceptions.OperationCanceledException) { seleccion = null; }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger("EncofraModelado", "EncofraCarasWindow.BtnCaras_Click", ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException("EncofraModelado", "EncofraCarasWindow.BtnCaras_Click", ex.Message, ex);
             }
             finally { Show(); Activate(); }
 

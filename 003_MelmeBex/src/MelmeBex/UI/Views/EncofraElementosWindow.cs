@@ -208,7 +208,7 @@ namespace MelmeBex.UI.Views
                 }
                 catch (Exception ex)
                 {
-                    Diagnostics2.ErrorLogger.ErrorLogger("EncofraModelado", "EncofraElementosWindow.BtnAceptar_Click", ex.Message, ex);
+                    Diagnostics2.ErrorLogger.LogException("EncofraModelado", "EncofraElementosWindow.BtnAceptar_Click", ex.Message, ex);
                 }
                 finally
                 {

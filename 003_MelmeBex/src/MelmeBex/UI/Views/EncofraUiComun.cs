@@ -52,7 +52,7 @@ namespace MelmeBex.UI.Views
             // A null result shows nothing; a successful one gets the information dialog, any other
             // the warning dialog.
             if (r == null) return;
-            if (r.Exito) MessageIcon(Resumen(r), titulo);
+            if (r.Exito) ShowInfo(Resumen(r), titulo);
             else Warning(Resumen(r), titulo);
         }
 

@@ -292,7 +292,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", "GridN8Window.InitializeWindow", $"Error en InitializeWindow: {ex.Message}", ex);
+                ErrorLogger.LogException("MelmeBex", "GridN8Window.InitializeWindow", $"Error en InitializeWindow: {ex.Message}", ex);
             }
         }
 
@@ -304,7 +304,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", "GridN8Window.SetRevitAsOwner", $"No se pudo establecer Revit como Owner: {ex.Message}", ex);
+                ErrorLogger.LogException("MelmeBex", "GridN8Window.SetRevitAsOwner", $"No se pudo establecer Revit como Owner: {ex.Message}", ex);
             }
         }
 
@@ -336,13 +336,13 @@ namespace MelmeBex.UI.Views
                     {
                         // A failure here is only logged, leaving the combo boxes empty or
                         // unselected.
-                        ErrorLogger.ErrorLogger("MelmeBex", "GridN8Window.LoadSavedConfiguration", $"Error en carga diferida: {ex.Message}", ex);
+                        ErrorLogger.LogException("MelmeBex", "GridN8Window.LoadSavedConfiguration", $"Error en carga diferida: {ex.Message}", ex);
                     }
                 }));
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", "GridN8Window.LoadSavedConfiguration", $"Error al cargar configuración: {ex.Message}", ex);
+                ErrorLogger.LogException("MelmeBex", "GridN8Window.LoadSavedConfiguration", $"Error al cargar configuración: {ex.Message}", ex);
             }
         }
         /// <summary>
@@ -395,7 +395,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", "GridN8Window.LoadCategories", $"Error al cargar categorías: {ex.Message}", ex);
+                ErrorLogger.LogException("MelmeBex", "GridN8Window.LoadCategories", $"Error al cargar categorías: {ex.Message}", ex);
             }
         }
 
@@ -444,7 +444,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", "GridN8Window.LoadParameterConfiguration", $"Error al cargar configuración de parámetros: {ex.Message}", ex);
+                ErrorLogger.LogException("MelmeBex", "GridN8Window.LoadParameterConfiguration", $"Error al cargar configuración de parámetros: {ex.Message}", ex);
             }
         }
 
@@ -472,7 +472,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", "GridN8Window.RestoreComboBoxSelections", $"Error al restaurar selecciones: {ex.Message}", ex);
+                ErrorLogger.LogException("MelmeBex", "GridN8Window.RestoreComboBoxSelections", $"Error al restaurar selecciones: {ex.Message}", ex);
             }
         }
 
@@ -501,7 +501,7 @@ namespace MelmeBex.UI.Views
             catch (Exception ex)
             {
                 tbx_Longitud.Text = "30";
-                ErrorLogger.ErrorLogger("MelmeBex", "GridN8Window.LoadColumnLength", $"Error al cargar longitud: {ex.Message}", ex);
+                ErrorLogger.LogException("MelmeBex", "GridN8Window.LoadColumnLength", $"Error al cargar longitud: {ex.Message}", ex);
             }
         }
 
@@ -531,7 +531,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", "GridN8Window.Window_MouseMove", $"Error en DragMove: {ex.Message}", ex);
+                ErrorLogger.LogException("MelmeBex", "GridN8Window.Window_MouseMove", $"Error en DragMove: {ex.Message}", ex);
             }
         }
 
@@ -548,7 +548,7 @@ namespace MelmeBex.UI.Views
             catch (Exception ex)
             {
                 this.WindowState = WindowState.Minimized;
-                ErrorLogger.ErrorLogger("MelmeBex", "GridN8Window.Btn_Minimize_Click", $"Error al minimizar: {ex.Message}", ex);
+                ErrorLogger.LogException("MelmeBex", "GridN8Window.Btn_Minimize_Click", $"Error al minimizar: {ex.Message}", ex);
             }
         }
 
@@ -565,7 +565,7 @@ namespace MelmeBex.UI.Views
             catch (Exception ex)
             {
                 this.Close();
-                ErrorLogger.ErrorLogger("MelmeBex", "GridN8Window.Btn_Exist_Click", $"Error al cerrar: {ex.Message}", ex);
+                ErrorLogger.LogException("MelmeBex", "GridN8Window.Btn_Exist_Click", $"Error al cerrar: {ex.Message}", ex);
             }
         }
 
@@ -694,7 +694,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", "GridN8Window.SaveSelectedCategories", $"Error al guardar categorías: {ex.Message}", ex);
+                ErrorLogger.LogException("MelmeBex", "GridN8Window.SaveSelectedCategories", $"Error al guardar categorías: {ex.Message}", ex);
             }
         }
 
@@ -747,7 +747,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", "GridN8Window.BuildParametersCache", $"Error al construir caché: {ex.Message}", ex);
+                ErrorLogger.LogException("MelmeBex", "GridN8Window.BuildParametersCache", $"Error al construir caché: {ex.Message}", ex);
             }
         }
 
@@ -855,7 +855,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", "GridN8Window.RefreshComboBoxes", $"Error al actualizar ComboBoxes: {ex.Message}", ex);
+                ErrorLogger.LogException("MelmeBex", "GridN8Window.RefreshComboBoxes", $"Error al actualizar ComboBoxes: {ex.Message}", ex);
             }
         }
 
@@ -954,7 +954,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", "GridN8Window.SaveParameterConfiguration", $"Error al guardar configuración: {ex.Message}", ex);
+                ErrorLogger.LogException("MelmeBex", "GridN8Window.SaveParameterConfiguration", $"Error al guardar configuración: {ex.Message}", ex);
             }
         }
 
@@ -974,7 +974,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", "GridN8Window.cmb_OneParameter_SelectionChanged", $"Error al guardar CB_HV: {ex.Message}", ex);
+                ErrorLogger.LogException("MelmeBex", "GridN8Window.cmb_OneParameter_SelectionChanged", $"Error al guardar CB_HV: {ex.Message}", ex);
             }
         }
 
@@ -992,7 +992,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", "GridN8Window.cmb_TPEjeHorizontal_SelectionChanged", $"Error al guardar CB_H: {ex.Message}", ex);
+                ErrorLogger.LogException("MelmeBex", "GridN8Window.cmb_TPEjeHorizontal_SelectionChanged", $"Error al guardar CB_H: {ex.Message}", ex);
             }
         }
 
@@ -1010,7 +1010,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", "GridN8Window.cmb_TPEjeVertical_SelectionChanged", $"Error al guardar CB_V: {ex.Message}", ex);
+                ErrorLogger.LogException("MelmeBex", "GridN8Window.cmb_TPEjeVertical_SelectionChanged", $"Error al guardar CB_V: {ex.Message}", ex);
             }
         }
 
@@ -1050,7 +1050,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", "GridN8Window.tbx_Longitud_TextChanged", $"Error al guardar longitud: {ex.Message}", ex);
+                ErrorLogger.LogException("MelmeBex", "GridN8Window.tbx_Longitud_TextChanged", $"Error al guardar longitud: {ex.Message}", ex);
             }
         }
 
@@ -1075,7 +1075,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", "GridN8Window.btn_Mas_Click", $"Error al incrementar: {ex.Message}", ex);
+                ErrorLogger.LogException("MelmeBex", "GridN8Window.btn_Mas_Click", $"Error al incrementar: {ex.Message}", ex);
             }
         }
 
@@ -1099,7 +1099,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", "GridN8Window.btn_Menos_Click", $"Error al decrementar: {ex.Message}", ex);
+                ErrorLogger.LogException("MelmeBex", "GridN8Window.btn_Menos_Click", $"Error al decrementar: {ex.Message}", ex);
             }
         }
 
@@ -1224,7 +1224,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", "GridN8Window.UpdateExecuteButtonState", $"Error al actualizar estado del botón: {ex.Message}", ex);
+                ErrorLogger.LogException("MelmeBex", "GridN8Window.UpdateExecuteButtonState", $"Error al actualizar estado del botón: {ex.Message}", ex);
             }
         }
 
@@ -1321,7 +1321,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", "GridN8Window.AnimateWindowEntry", $"Error en animación de entrada: {ex.Message}", ex);
+                ErrorLogger.LogException("MelmeBex", "GridN8Window.AnimateWindowEntry", $"Error en animación de entrada: {ex.Message}", ex);
             }
         }
 
@@ -1347,7 +1347,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", "GridN8Window.AnimateWindowExit", $"Error en animación de salida: {ex.Message}", ex);
+                ErrorLogger.LogException("MelmeBex", "GridN8Window.AnimateWindowExit", $"Error en animación de salida: {ex.Message}", ex);
                 callback?.Invoke();
             }
         }
@@ -1394,7 +1394,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", "GridN8Window.ExecuteWithAnimation", $"Error en animación de botón: {ex.Message}", ex);
+                ErrorLogger.LogException("MelmeBex", "GridN8Window.ExecuteWithAnimation", $"Error en animación de botón: {ex.Message}", ex);
                 action?.Invoke();
             }
         }
@@ -1451,7 +1451,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("MelmeBex", "GridN8Window.OnClosed", $"Error al cerrar ventana: {ex.Message}", ex);
+                ErrorLogger.LogException("MelmeBex", "GridN8Window.OnClosed", $"Error al cerrar ventana: {ex.Message}", ex);
             }
         }
 

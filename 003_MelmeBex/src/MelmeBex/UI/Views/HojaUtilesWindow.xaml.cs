@@ -214,7 +214,7 @@ namespace MelmeBex.UI.Views
                             // the element.
                             try { s.SheetNumber = selectedItems[i].Number; }
                             catch (Exception exRestore) { ErrorLogger.LogException("Views", "HojaUtilesWindow.BtnRenumber_Click", exRestore); }
-                            ErrorLogger.ErrorLogger("MelmeBex", "HojaUtilesWindow.BtnRenumber_Click",
+                            ErrorLogger.LogException("MelmeBex", "HojaUtilesWindow.BtnRenumber_Click",
                                 "[HojaUtiles] No se pudo renumerar: " + exNum.Message, exNum);
                         }
                     }
@@ -232,7 +232,7 @@ namespace MelmeBex.UI.Views
             }
             // Reloads before the message so the list already shows the new numbers.
             LoadSheets();
-            Dialogs.MessageIcon(
+            Dialogs.ShowInfo(
                 string.Format(MelmeBex.Localization.Lang.Get("HU_Renumbered"), cambiadas, nuevos.First()), Title);
             }
         }
@@ -300,7 +300,7 @@ namespace MelmeBex.UI.Views
                                 // still goes on to the next sheet.
                                 try { sub.RollBack(); }
                                 catch (Exception exRb) { ErrorLogger.LogException("Views", "HojaUtilesWindow.BtnDuplicate_Click", exRb); }
-                                ErrorLogger.ErrorLogger("MelmeBex", "HojaUtilesWindow.BtnDuplicate_Click",
+                                ErrorLogger.LogException("MelmeBex", "HojaUtilesWindow.BtnDuplicate_Click",
                                     $"[HojaUtiles] No se pudo duplicar la hoja {item.Number}: {exSub.Message}", exSub);
                             }
                         }
@@ -316,7 +316,7 @@ namespace MelmeBex.UI.Views
             }
             LoadSheets();
             // Reports how many copies were made, not how many sheets were selected.
-            Dialogs.MessageIcon(string.Format(MelmeBex.Localization.Lang.Get("HU_Duplicated"), duplicadas), Title);
+            Dialogs.ShowInfo(string.Format(MelmeBex.Localization.Lang.Get("HU_Duplicated"), duplicadas), Title);
             }
         }
 
@@ -351,7 +351,7 @@ namespace MelmeBex.UI.Views
                     if (nuevaVp.GetTypeId() != vp.GetTypeId())
                         nuevaVp.ChangeTypeId(vp.GetTypeId());
                 }
-                catch (Exception ex) { ErrorLogger.ErrorLogger("MelmeBex", "HojaUtilesWindow.DuplicarVistas", $"[HojaUtiles] {ex.Message}", ex); }
+                catch (Exception ex) { ErrorLogger.LogException("MelmeBex", "HojaUtilesWindow.DuplicarVistas", $"[HojaUtiles] {ex.Message}", ex); }
             }
             // Planificaciones colocadas en la hoja (las del cajetín de revisiones no se copian).
             var tablas = new FilteredElementCollector(_doc, origen.Id)
@@ -369,7 +369,7 @@ namespace MelmeBex.UI.Views
                         ? plan.Duplicate(ViewDuplicateOption.Duplicate) : plan.Id;
                     ScheduleSheetInstance.Create(_doc, destino.Id, nuevaPlanId, tabla.Point);
                 }
-                catch (Exception ex) { ErrorLogger.ErrorLogger("MelmeBex", "HojaUtilesWindow.DuplicarTablas", $"[HojaUtiles] {ex.Message}", ex); }
+                catch (Exception ex) { ErrorLogger.LogException("MelmeBex", "HojaUtilesWindow.DuplicarTablas", $"[HojaUtiles] {ex.Message}", ex); }
             }
         }
 
@@ -421,7 +421,7 @@ namespace MelmeBex.UI.Views
                         // Por hoja protegida: una que no se pueda borrar se omite en lugar
                         // de abortar todo el lote.
                         try { _doc.Delete(item.Id); eliminadas++; }
-                        catch (Exception exS) { ErrorLogger.ErrorLogger("MelmeBex", "HojaUtilesWindow.BtnDelete_Click", $"[HojaUtiles] No se pudo eliminar un elemento; se omite: {exS.Message}", exS); }
+                        catch (Exception exS) { ErrorLogger.LogException("MelmeBex", "HojaUtilesWindow.BtnDelete_Click", $"[HojaUtiles] No se pudo eliminar un elemento; se omite: {exS.Message}", exS); }
                     }
                     // Commits the sheets that were deleted, even when some were skipped.
                     tx.Commit();
@@ -435,7 +435,7 @@ namespace MelmeBex.UI.Views
 
             // Reloads before the message so the deleted rows disappear from the list.
             LoadSheets();
-            Dialogs.MessageIcon(
+            Dialogs.ShowInfo(
                 string.Format(MelmeBex.Localization.Lang.Get("HU_Deleted"), eliminadas), Title);
             }
         }

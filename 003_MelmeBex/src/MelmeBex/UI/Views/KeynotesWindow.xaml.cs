@@ -144,12 +144,12 @@ namespace MelmeBex.UI.Views
                 {
                     existing.Text = text;
                     existing.ParentKey = parent;
-                    Diagnostics2.Dialogs.MessageIcon(string.Format(Lang.Get("Util_KN_Updated"), key), Title);
+                    Diagnostics2.Dialogs.ShowInfo(string.Format(Lang.Get("Util_KN_Updated"), key), Title);
                 }
                 else
                 {
                     _rows.Add(new KeynoteRow { Key = key, Text = text, ParentKey = parent });
-                    Diagnostics2.Dialogs.MessageIcon(string.Format(Lang.Get("Util_KN_Added"), key), Title);
+                    Diagnostics2.Dialogs.ShowInfo(string.Format(Lang.Get("Util_KN_Added"), key), Title);
                 }
                 _dirty = true;
                 Refresh();
@@ -172,7 +172,7 @@ namespace MelmeBex.UI.Views
                 _dirty = true;
                 TxtKey.Text = ""; TxtText.Text = "";
                 Refresh();
-                Diagnostics2.Dialogs.MessageIcon(string.Format(Lang.Get("Util_KN_Deleted"), key), Title);
+                Diagnostics2.Dialogs.ShowInfo(string.Format(Lang.Get("Util_KN_Deleted"), key), Title);
             }
         }
 
@@ -188,7 +188,7 @@ namespace MelmeBex.UI.Views
                     // the list.
                     foreach (var r in _rows) r.Usage = counts.TryGetValue(r.Key, out int c) ? c : 0;
                     Refresh();
-                    Diagnostics2.Dialogs.MessageIcon(string.Format(Lang.Get("Util_KN_UsageDone"), counts.Values.Sum()), Title);
+                    Diagnostics2.Dialogs.ShowInfo(string.Format(Lang.Get("Util_KN_UsageDone"), counts.Values.Sum()), Title);
                 }
                 catch (Exception ex) { Diagnostics2.Dialogs.Error(string.Format(Lang.Get("Util_CL_Error"), ex.Message), Title); }
             }
@@ -209,7 +209,7 @@ namespace MelmeBex.UI.Views
                     // Returns how many elements took the key and reports the rest through skipped;
                     // both go into the message.
                     int ok = KeynoteStore.AssignTo(_doc, ids, key, out int skipped);
-                    Diagnostics2.Dialogs.MessageIcon(string.Format(Lang.Get("Util_KN_Assigned"), ok, skipped), Title);
+                    Diagnostics2.Dialogs.ShowInfo(string.Format(Lang.Get("Util_KN_Assigned"), ok, skipped), Title);
                 }
                 catch (Exception ex) { Diagnostics2.Dialogs.Error(string.Format(Lang.Get("Util_CL_Error"), ex.Message), Title); }
             }
@@ -264,7 +264,7 @@ namespace MelmeBex.UI.Views
                     Refresh();
                     // The saved count leaves out category rows.
                     int count = _rows.Count(r => !r.IsCategory);
-                    Diagnostics2.Dialogs.MessageIcon(string.Format(Lang.Get("Util_KN_Saved"), count), Title);
+                    Diagnostics2.Dialogs.ShowInfo(string.Format(Lang.Get("Util_KN_Saved"), count), Title);
                 }
                 catch (System.UnauthorizedAccessException) { Diagnostics2.Dialogs.Error(Lang.Get("Util_KN_ReadOnly"), Title); }
                 catch (Exception ex) { Diagnostics2.Dialogs.Error(string.Format(Lang.Get("Util_CL_Error"), ex.Message), Title); }

@@ -140,7 +140,7 @@ namespace MelmeBex.UI.Views
                 if (skipped > 0)
                     Dialogs.ShowWarning(string.Format(L.Get("Util_PAT_DonePartial"), grids.Count, skipped), Title);
                 else
-                    Dialogs.MessageIcon(string.Format(L.Get("Util_PAT_Done"), grids.Count), Title);
+                    Dialogs.ShowInfo(string.Format(L.Get("Util_PAT_Done"), grids.Count), Title);
             }
         }
 

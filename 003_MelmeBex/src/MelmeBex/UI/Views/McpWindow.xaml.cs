@@ -103,7 +103,7 @@ namespace MelmeBex.UI.Views
             {
                 // On failure, TryIniciarServidor's error text is shown as a warning.
                 if (App.TryIniciarServidor(out string error))
-                    Dialogs.MessageIcon(string.Format(L.Get("Mcp_ToastActivo"), McpService.Puerto), Title);
+                    Dialogs.ShowInfo(string.Format(L.Get("Mcp_ToastActivo"), McpService.Puerto), Title);
                 else
                     Dialogs.ShowWarning(error, Title);
             }
@@ -133,7 +133,7 @@ namespace MelmeBex.UI.Views
 
             try
             {
-                Dialogs.MessageIcon(L.Get("Mcp_DesktopOk"), Title);
+                Dialogs.ShowInfo(L.Get("Mcp_DesktopOk"), Title);
             }
             catch (Exception ex)
             {
@@ -168,7 +168,7 @@ namespace MelmeBex.UI.Views
                 // Asegurar returns false when nothing had to be written, which is reported as
                 // already configured.
                 bool escrito = McpCodex.Asegurar(ruta, out string aviso);
-                Dialogs.MessageIcon(L.Get(escrito ? "Mcp_CodexOk" : "Mcp_CodexYaEstaba"), Title);
+                Dialogs.ShowInfo(L.Get(escrito ? "Mcp_CodexOk" : "Mcp_CodexYaEstaba"), Title);
             }
             catch (Exception ex)
             {
@@ -236,7 +236,7 @@ namespace MelmeBex.UI.Views
                 // clipboard. The catch only logs at debug level, so the user then sees no
                 // confirmation.
                 Clipboard.SetText(texto);
-                Dialogs.MessageIcon(L.Get("Mcp_Copiado"), Title);
+                Dialogs.ShowInfo(L.Get("Mcp_Copiado"), Title);
             }
             catch (Exception ex)
             {

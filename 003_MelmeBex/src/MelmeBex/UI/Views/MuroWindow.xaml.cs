@@ -374,7 +374,7 @@ namespace MelmeBex.UI.Views
             {
                 BtnGenerar.IsEnabled = true;
                 if (string.IsNullOrWhiteSpace(result.Message)) return;
-                if (result.Success) Dialogs.MessageIcon(result.Message, Title, null);
+                if (result.Success) Dialogs.ShowInfo(result.Message, Title, null);
                 else Dialogs.ShowWarning(result.Message, Title, null);
             });
         }

@@ -77,7 +77,7 @@ namespace MelmeBex.UI.Views
                 }
                 catch (Exception ex)
                 {
-                    Diagnostics2.ErrorLogger.ErrorLogger("MelmeBex", "PasteStateWindow.BuildViews", "[PasteState] " + ex.Message, ex);
+                    Diagnostics2.ErrorLogger.LogException("MelmeBex", "PasteStateWindow.BuildViews", "[PasteState] " + ex.Message, ex);
                 }
                 // This is set after the catch, so when collection fails the list binds to whatever
                 // views were added, possibly none.
@@ -132,7 +132,7 @@ namespace MelmeBex.UI.Views
                             View v = _doc.GetElement(vi.Id) as View;
                             if (v == null) { fail++; continue; }
                             try { ViewStateApplier.Apply(_doc, v, _snap, flags); ok++; }
-                            catch (Exception ex) { fail++; Diagnostics2.ErrorLogger.ErrorLogger("MelmeBex", "PasteStateWindow.BtnApply_Click", "[PasteState] " + ex.Message, ex); }
+                            catch (Exception ex) { fail++; Diagnostics2.ErrorLogger.LogException("MelmeBex", "PasteStateWindow.BtnApply_Click", "[PasteState] " + ex.Message, ex); }
                         }
                         t.Commit();
                     }
@@ -148,7 +148,7 @@ namespace MelmeBex.UI.Views
                 // With 5 targets and 1 failure, the partial message gets ok = 4 and fail = 1. The
                 // zoom count appears only in the full-success message.
                 if (fail > 0) Diagnostics2.Dialogs.ShowWarning(string.Format(Lang.Get("Util_PS_DonePartial"), ok, fail), Title);
-                else Diagnostics2.Dialogs.MessageIcon(string.Format(Lang.Get("Util_PS_Done"), ok, zAll), Title);
+                else Diagnostics2.Dialogs.ShowInfo(string.Format(Lang.Get("Util_PS_Done"), ok, zAll), Title);
             }
         }
 

@@ -216,7 +216,7 @@ namespace MelmeBex.UI.Views
                         CmbMaterial.Items.Add(m.Name);
                     }
                 }
-                catch (Exception ex) { Diagnostics2.ErrorLogger.ErrorLogger("MelmeBex", "PatronMuroWindow.LlenarMateriales", ex.Message, ex); }
+                catch (Exception ex) { Diagnostics2.ErrorLogger.LogException("MelmeBex", "PatronMuroWindow.LlenarMateriales", ex.Message, ex); }
 
                 CmbMaterial.SelectedIndex = aplicar;
                 // Recalcular enables it again whenever the mode is Solidos.
@@ -683,7 +683,7 @@ namespace MelmeBex.UI.Views
             catch (Exception ex)
             {
                 // On any failure the previous image stays in place.
-                Diagnostics2.ErrorLogger.ErrorLogger("MelmeBex", "PatronMuroWindow.BtnImagen_Click", ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException("MelmeBex", "PatronMuroWindow.BtnImagen_Click", ex.Message, ex);
                 Diagnostics2.Dialogs.Error(Lang.Get("PM_ImageError"), Title);
             }
         }
@@ -726,7 +726,7 @@ namespace MelmeBex.UI.Views
                     };
                     if (res.Omitidas > 0) partes.Add(string.Format(CultureInfo.CurrentCulture, Lang.Get("PM_Omitted"), res.Omitidas));
                     if (res.Reintentado) partes.Add(Lang.Get("PM_DoneSafe"));
-                    Diagnostics2.Dialogs.MessageIcon(string.Join("  ·  ", partes), Title);
+                    Diagnostics2.Dialogs.ShowInfo(string.Join("  ·  ", partes), Title);
                     // A failed refresh is only logged; the success message has already been shown.
                     try { _uiApp.ActiveUIDocument?.RefreshActiveView(); }
                     catch (Exception ex) { Diagnostics2.ErrorLogger.LogException("MelmeBex", "PatronMuroWindow.BtnGenerar_Click", ex); }
@@ -748,7 +748,7 @@ namespace MelmeBex.UI.Views
                 // Returns how many were removed. Zero means there was nothing to take off, and
                 // only an info message is shown.
                 int retirados = WallPatternBuilder.RemoveWallPatternFamily(_muro.Document, _muro);
-                if (retirados > 0) Diagnostics2.Dialogs.MessageIcon(Lang.Get("PM_Removed"), Title);
+                if (retirados > 0) Diagnostics2.Dialogs.ShowInfo(Lang.Get("PM_Removed"), Title);
                 else Diagnostics2.Dialogs.Info(Lang.Get("PM_NothingToRemove"), Title);
 
                 ActualizarRetirar();

@@ -207,7 +207,7 @@ namespace MelmeBex.UI.Views
                 {
                     // On failure the lists keep whatever was added before the exception, and the
                     // selection falls back to the elegido found so far.
-                    ErrorLogger.ErrorLogger("MelmeBex", "PerfilMuroWindow.LlenarMateriales", ex.Message, ex);
+                    ErrorLogger.LogException("MelmeBex", "PerfilMuroWindow.LlenarMateriales", ex.Message, ex);
                 }
 
                 CmbMaterial.SelectedIndex = elegido;
@@ -608,7 +608,7 @@ namespace MelmeBex.UI.Views
                     // A second part reports how many fins were left out, if any.
                     if (res.Omitidas > 0)
                         partes.Add(string.Format(CultureInfo.CurrentCulture, Lang.Get("PM_Omitted"), res.Omitidas));
-                    Dialogs.MessageIcon(string.Join("  ·  ", partes), Title);
+                    Dialogs.ShowInfo(string.Join("  ·  ", partes), Title);
                     // A failure to refresh the view is only logged; the fins have already been
                     // built.
                     try { _uiApp.ActiveUIDocument?.RefreshActiveView(); }
@@ -635,7 +635,7 @@ namespace MelmeBex.UI.Views
                 // The returned count decides which message is shown.
                 var borradas = WallFinBuilder.DeleteWallFins(_muro.Document, _muro);
                 if (borradas > 0)
-                    Dialogs.MessageIcon(Lang.Get("PF_Removed"), Title);
+                    Dialogs.ShowInfo(Lang.Get("PF_Removed"), Title);
                 else
                     Dialogs.ShowInfo(Lang.Get("PF_NothingToRemove"), Title);
                 ActualizarRetirar();

@@ -124,7 +124,7 @@ namespace MelmeBex.UI.Views
                     .OrderBy(v => v.Name, StringComparer.OrdinalIgnoreCase);
                 foreach (var v in scheds) _orders.Add(new OrderItem { Name = string.Format(Lang.Get("Util_PRN_OrderBySchedule"), v.Name), Schedule = v });
             }
-            catch (Exception ex) { Diagnostics2.ErrorLogger.ErrorLogger("MelmeBex", "PrintSheetsWindow.LoadOrders", "[PrintSheets] " + ex.Message, ex); }
+            catch (Exception ex) { Diagnostics2.ErrorLogger.LogException("MelmeBex", "PrintSheetsWindow.LoadOrders", "[PrintSheets] " + ex.Message, ex); }
             CmbOrder.ItemsSource = _orders;
             CmbOrder.SelectedIndex = 0;
         }
@@ -240,7 +240,7 @@ namespace MelmeBex.UI.Views
                 }
                 else
                 {
-                    Diagnostics2.Dialogs.MessageIcon(string.Format(Lang.Get("Util_PRN_Done"), count, folder), Title);
+                    Diagnostics2.Dialogs.ShowInfo(string.Format(Lang.Get("Util_PRN_Done"), count, folder), Title);
                     // Only the folder and the flags are kept; the file name is rebuilt from the
                     // document title each time the window opens.
                     new ExportSettings { Folder = folder, Combine = opt.Combine, ColorOutput = opt.ColorOutput, FitToPage = opt.FitToPage,

@@ -67,7 +67,7 @@ namespace MelmeBex.UI.Views
                 {
                     _todos = new List<PurgeItem>();
                     Dialogs.ShowError(Localization.Lang.Get("PM_AnalyzeFailed") + ": " + ex.Message, Title);
-                    ErrorLogger.ErrorLogger("PurgaModelo", "PurgaModeloWindow.BtnAnalyze_Click", "No se pudo analizar el modelo: " + ex.Message, ex);
+                    ErrorLogger.LogException("PurgaModelo", "PurgaModeloWindow.BtnAnalyze_Click", "No se pudo analizar el modelo: " + ex.Message, ex);
                 }
 
                 // Views and view templates share one counter; items of any other kind appear only
@@ -170,7 +170,7 @@ namespace MelmeBex.UI.Views
             catch (Exception ex)
             {
                 Dialogs.ShowWarning(Localization.Lang.Get("PM_NothingToShow"), Title);
-                ErrorLogger.ErrorLogger("PurgaModelo", "PurgaModeloWindow.BtnShowInRevit_Click", "No se pudo resaltar la selección: " + ex.Message, ex);
+                ErrorLogger.LogException("PurgaModelo", "PurgaModeloWindow.BtnShowInRevit_Click", "No se pudo resaltar la selección: " + ex.Message, ex);
             }
         }
 
@@ -192,7 +192,7 @@ namespace MelmeBex.UI.Views
                 // The returned pair gives how many ids were removed and how many remain, both
                 // shown in the result message.
                 var (borrados, quedan) = UnusedElementFinder.DeleteElements(_doc, sel.Select(i => i.Id).ToList());
-                Dialogs.MessageIcon(string.Format(Localization.Lang.Get("PM_PurgeResult"), borrados, quedan), Title);
+                Dialogs.ShowInfo(string.Format(Localization.Lang.Get("PM_PurgeResult"), borrados, quedan), Title);
                 // The new analysis is queued at Background priority instead of called directly, so
                 // it runs after this handler and its busy scope have finished; it rereads the
                 // current checkboxes.

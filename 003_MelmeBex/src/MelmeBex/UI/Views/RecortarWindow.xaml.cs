@@ -180,7 +180,7 @@ namespace MelmeBex.UI.Views
             if (res.SkipReasons.Count > 6) sb.AppendLine("…");
             TxtSummary.Text = sb.ToString().TrimEnd();
             SummaryCard.Visibility = Visibility.Visible;
-            Diagnostics2.Dialogs.MessageIcon(string.Format(Lang.Get("RC_Done"), res.CutsMade, res.WallsCut), Title);
+            Diagnostics2.Dialogs.ShowInfo(string.Format(Lang.Get("RC_Done"), res.CutsMade, res.WallsCut), Title);
         }
 
         private void Fail(string msg)

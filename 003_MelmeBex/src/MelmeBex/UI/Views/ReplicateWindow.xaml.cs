@@ -124,14 +124,14 @@ namespace MelmeBex.UI.Views
                     }
                     catch (Exception ex)
                     {
-                        Diagnostics2.ErrorLogger.ErrorLogger("MelmeBex", "ReplicateWindow.BtnReplicate_Click", $"[Replicate] {ex.Message}", ex);
+                        Diagnostics2.ErrorLogger.LogException("MelmeBex", "ReplicateWindow.BtnReplicate_Click", $"[Replicate] {ex.Message}", ex);
                     }
                 }
                 t.Commit();
             }
             // Reports that sum together with the number of ticked levels, including any levels
             // whose copy failed.
-            Diagnostics2.Dialogs.MessageIcon(string.Format(MelmeBex.Localization.Lang.Get("Util_ReplicateDone"), copied, targets.Count), Title);
+            Diagnostics2.Dialogs.ShowInfo(string.Format(MelmeBex.Localization.Lang.Get("Util_ReplicateDone"), copied, targets.Count), Title);
         }
 
         private void TitleBar_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)

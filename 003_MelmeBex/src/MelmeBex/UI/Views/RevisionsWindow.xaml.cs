@@ -65,7 +65,7 @@ namespace MelmeBex.UI.Views
                     });
                 }
             }
-            catch (Exception ex) { Diagnostics2.ErrorLogger.ErrorLogger("MelmeBex", "RevisionsWindow.LoadRevisions", "[Revisions] " + ex.Message, ex); }
+            catch (Exception ex) { Diagnostics2.ErrorLogger.LogException("MelmeBex", "RevisionsWindow.LoadRevisions", "[Revisions] " + ex.Message, ex); }
             CmbRevision.ItemsSource = _revisions;
             // Selecting the last item picks the highest sequence number. This fires
             // SelectionChanged, whose RefreshStates runs over a still-empty sheet list.
@@ -92,7 +92,7 @@ namespace MelmeBex.UI.Views
                         Id = s.Id,
                     });
             }
-            catch (Exception ex) { Diagnostics2.ErrorLogger.ErrorLogger("MelmeBex", "RevisionsWindow.LoadSheets", "[Revisions] " + ex.Message, ex); }
+            catch (Exception ex) { Diagnostics2.ErrorLogger.LogException("MelmeBex", "RevisionsWindow.LoadSheets", "[Revisions] " + ex.Message, ex); }
             LstSheets.ItemsSource = _sheets;
             // Needed here because the refresh triggered from LoadRevisions ran before any sheets
             // existed.
@@ -193,7 +193,7 @@ namespace MelmeBex.UI.Views
                             sheet.SetAdditionalRevisionIds(list);
                             done++;
                         }
-                        catch (Exception ex) { skipped++; Diagnostics2.ErrorLogger.ErrorLogger("MelmeBex", "RevisionsWindow.Apply", "[Revisions] " + ex.Message, ex); }
+                        catch (Exception ex) { skipped++; Diagnostics2.ErrorLogger.LogException("MelmeBex", "RevisionsWindow.Apply", "[Revisions] " + ex.Message, ex); }
                     }
                     tx.Commit();
                 }
@@ -207,7 +207,7 @@ namespace MelmeBex.UI.Views
             }
 
             RefreshStates(); // refresca ⚡/🚩 tras el cambio
-            Diagnostics2.Dialogs.MessageIcon(string.Format(Lang.Get(assign ? "Util_REV_Assigned" : "Util_REV_Removed"), done, skipped), Title, null);
+            Diagnostics2.Dialogs.ShowInfo(string.Format(Lang.Get(assign ? "Util_REV_Assigned" : "Util_REV_Removed"), done, skipped), Title, null);
         }
 
         // ========== Parte común ==========

@@ -199,7 +199,7 @@ namespace MelmeBex.UI.Views
             {
                 // Tabulador: se pega directo en Excel.
                 Clipboard.SetText(Texto('\t'));
-                Dialogs.MessageIcon(Lang.Get("Util_Copiado"), TxtTitle.Text);
+                Dialogs.ShowInfo(Lang.Get("Util_Copiado"), TxtTitle.Text);
             }
             catch (Exception ex)
             {
@@ -226,7 +226,7 @@ namespace MelmeBex.UI.Views
                 System.IO.File.WriteAllText(dlg.FileName, Texto(';'),
                     new UTF8Encoding(true));
                 // The count reported is the filtered row count, the same rows that Texto wrote.
-                Dialogs.MessageIcon(string.Format(CultureInfo.CurrentCulture,
+                Dialogs.ShowInfo(string.Format(CultureInfo.CurrentCulture,
                     Lang.Get("Util_ExportadoFmt"), _visibles.Count), TxtTitle.Text);
             }
             catch (Exception ex)

@@ -244,7 +244,7 @@ namespace MelmeBex.UI.Views.BIM
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger("EarBim", "EarBimWindow.InitWebView", ex.Message, ex);
+                ErrorLogger.LogException("EarBim", "EarBimWindow.InitWebView", ex.Message, ex);
                 // Ocupar also checks this visibility, so BtnImport stays disabled for the life of
                 // the window once the map has failed.
                 FallbackMsg.Visibility = Visibility.Visible;
@@ -431,7 +431,7 @@ namespace MelmeBex.UI.Views.BIM
                 await ExecJs(string.Format("setResolution({0});", r));
                 ActualizarEstimado();
             }
-            catch (Exception ex) { ErrorLogger.ErrorLogger("MelmeBex", "EarBimWindow.CmbResolution_Changed", $"[EarBim] CmbResolution: {ex.Message}", ex); }
+            catch (Exception ex) { ErrorLogger.LogException("MelmeBex", "EarBimWindow.CmbResolution_Changed", $"[EarBim] CmbResolution: {ex.Message}", ex); }
         }
 
         /// <summary>
@@ -447,7 +447,7 @@ namespace MelmeBex.UI.Views.BIM
                 BtnImport.IsEnabled = false;
                 await ExecJs("clearSelection();");
             }
-            catch (Exception ex) { ErrorLogger.ErrorLogger("MelmeBex", "EarBimWindow.BtnClear_Click", $"[EarBim] BtnClear: {ex.Message}", ex); }
+            catch (Exception ex) { ErrorLogger.LogException("MelmeBex", "EarBimWindow.BtnClear_Click", $"[EarBim] BtnClear: {ex.Message}", ex); }
         }
 
         private async void BtnImport_Click(object sender, RoutedEventArgs e)
@@ -867,7 +867,7 @@ namespace MelmeBex.UI.Views.BIM
                 _webView?.Dispose();
                 _webView = null;
             }
-            catch (Exception ex) { ErrorLogger.ErrorLogger("MelmeBex", "EarBimWindow.OnClosed", $"[EarBim] OnClosed dispose: {ex.Message}", ex); }
+            catch (Exception ex) { ErrorLogger.LogException("MelmeBex", "EarBimWindow.OnClosed", $"[EarBim] OnClosed dispose: {ex.Message}", ex); }
             base.OnClosed(e);
         }
     }

@@ -425,7 +425,7 @@ namespace MelmeBex.UI.Views.LiveSync
                     PluginInstaller.Install(det);
                     nombres.Add(det.Nombre);
                 }
-                Dialogs.MessageIcon(string.Format(Lang.Get("LiveSync_InstaladaEn"), string.Join(", ", nombres)), Title);
+                Dialogs.ShowInfo(string.Format(Lang.Get("LiveSync_InstaladaEn"), string.Join(", ", nombres)), Title);
             }
             catch (Exception ex)
             {

@@ -1,0 +1,12 @@
+/*
+ * French interface texts looked up by Lang. The texts themselves are not in the repository, so the
+ * table is empty and Lang.Get answers with the bracketed key.
+ */
+using System.Collections.Generic;
+
+namespace MelmeBex.Localization;
+
+public static class LangFr
+{
+    public static Dictionary<string, string> Strings { get; } = new();
+}
