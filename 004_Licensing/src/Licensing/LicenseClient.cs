@@ -424,7 +424,7 @@ namespace Licensing
 
         /// <summary>
         /// Re-verifies the token instead of relying on the gate verdict, since the gate may be up
-        /// to 30 seconds old. The key is the Base64 value in the payload's Rk and must decode to
+        /// to 30 seconds old. The key is the Base64 value in the payload's RefreshKey and must decode to
         /// exactly 32 bytes. A non-empty kid must match the payload's Kid, so payloads sealed under
         /// another key ID return null.
         /// </summary>
@@ -435,11 +435,11 @@ namespace Licensing
             var ev = VerifyLicenseToken(c.LicenseToken, MachineFingerprint.GetMachineId());
             if (ev == null || !ev.Valid || ev.Payload == null) return null;
             if (!string.Equals(ev.Payload.Uid, c.Uid, StringComparison.Ordinal)) return null;
-            if (InputChecks.IsNullOrEmpty(ev.Payload.Rk)) return null;
+            if (InputChecks.IsNullOrEmpty(ev.Payload.RefreshKey)) return null;
             if (!string.IsNullOrEmpty(kid) && !string.Equals(ev.Payload.Kid, kid, StringComparison.Ordinal)) return null;
             try
             {
-                byte[] key = Convert.FromBase64String(ev.Payload.Rk);
+                byte[] key = Convert.FromBase64String(ev.Payload.RefreshKey);
                 return key.Length == 32 ? key : null;
             }
             catch
@@ -1312,7 +1312,7 @@ namespace Licensing
                         return new CheckResult { Valid = false, NeedsAuth = true, State = ServiceState.Removed, Msg = StringTable.StringAt1179() };
                     }
                 }
-                if (state != CloudRefreshState.Ok || _cache == null) return null;
+                if (state != CloudRefreshState.Restored || _cache == null) return null;
 
                 string machineId = MachineFingerprint.GetMachineId();
                 ValidationResult status = await _cloud.ValidateLicenseAsync(_cache.Uid, machineId, default(CancellationToken)).ConfigureAwait(false);
