@@ -47,7 +47,7 @@ namespace SelreTix
         /// </summary>
         private static Dispatcher _uiDispatcher;
         /// <summary>True si la licencia está activa.</summary>
-        public static bool IsServiceActive => _systemCore != null && !IntegrityChecker.IsTamperedCached() && _systemCore.__nc5cb5352b02412a2fb74f71c();
+        public static bool IsServiceActive => _systemCore != null && !IntegrityChecker.IsTamperedCached() && _systemCore.IsGateOpen();
 
         public static CheckResult ServiceStatus
         {
@@ -70,7 +70,7 @@ namespace SelreTix
             ServiceStatus = result;
             // Any exception from the core call is logged as a warning and swallowed, so the ribbon
             // rebuild below is still queued.
-            try { _systemCore?.__n21c067dc6baf8054608a6d16(StringTable.GetString71()); } catch (Exception ex) { Log.Warn(StringTable.GetString72() + ex.Message); }
+            try { _systemCore?.Log(StringTable.GetString71()); } catch (Exception ex) { Log.Warn(StringTable.GetString72() + ex.Message); }
             // BeginInvoke queues the rebuild and returns at once. The rebuild then runs on the
             // thread that owns the dispatcher, which WPF requires for UI changes.
             _uiDispatcher?.BeginInvoke(new Action(delegate

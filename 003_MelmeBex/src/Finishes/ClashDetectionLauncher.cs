@@ -31,7 +31,7 @@ namespace Finishes
         /// <summary>
         /// Indica si el servicio esta activo (no caducado)
         /// </summary>
-        public static bool IsServiceActive => _systemCore?.__nc5cb5352b02412a2fb74f71c() ?? false;
+        public static bool IsServiceActive => _systemCore?.IsGateOpen() ?? false;
 
         /// <summary>
         /// Resultado de la validacion del servicio

@@ -471,7 +471,7 @@ namespace Finishes
 			{
 				if (_systemCore != null)
 				{
-					return _systemCore.__nc5cb5352b02412a2fb74f71c();
+					return _systemCore.IsGateOpen();
 				}
 				return false;
 			}

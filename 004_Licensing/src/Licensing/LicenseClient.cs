@@ -618,7 +618,7 @@ namespace Licensing
             {
                 try
                 {
-                    UsageTracker.TrackAction(StringTable.StringAt732(), new Dictionary<string, string>
+                    UsageTracker.SendSecurityEvent(StringTable.StringAt732(), new Dictionary<string, string>
                     {
                         { StringTable.StringAt733(), _module ?? StringTable.GetString320() },
                         { StringTable.StringAt734(), joined },

@@ -27,7 +27,7 @@ namespace MelmeBex.Helpers.Cuantificacion
         /// <summary>
         /// Indica si el servicio está activo (no caducado)
         /// </summary>
-        public static bool IsServiceActive => _systemCore?.__nc5cb5352b02412a2fb74f71c() ?? false;
+        public static bool IsServiceActive => _systemCore?.IsGateOpen() ?? false;
 
         /// <summary>
         /// Resultado de la validación del servicio
