@@ -16,9 +16,12 @@ namespace Licensing
         {
             if (_postponed || !(expired || endDate.HasValue)) return;
             _postponed = true;
-            string title = isDemo ? "Demo finalizada" : "Licencia vencida";
-            string msg = endDate.HasValue ? "Venció el " + endDate.Value.ToLocalTime().ToString("d") + "." : "";
-            ToastNotifier.Show(title, msg);
+            string title = !expired ? "Licencia no activa" : isDemo ? "Demo finalizada" : "Licencia vencida";
+            string msg = endDate.HasValue ? "Fecha de fin: " + endDate.Value.ToLocalTime().ToString("d") : "";
+            ShowToast(title, msg);
         }
+
+        // Kept apart so that only a reminder actually shown loads the WPF toast.
+        private static void ShowToast(string title, string msg) => ToastNotifier.Show(title, msg);
     }
 }
