@@ -143,7 +143,7 @@ namespace Evvilin.Bridge
         /// <summary>Tramo de la viga (fracciones t1..t2 de su eje) que queda bajo un tabique casi
         /// paralelo a ella y cuyo centro cae a no m&aacute;s de <paramref name="distanciaMaxM"/> del eje;
         /// <c>null</c> si no hay tal tramo o mide menos de 10 cm.</summary>
-        public static (double T1, double T2)? TramoSobreViga(
+        public static (double Desde, double Hasta)? TramoSobreViga(
             double vx1, double vy1, double vx2, double vy2,
             double tx1, double ty1, double tx2, double ty2,
             double distanciaMaxM, double angMaxGrados = 10)
