@@ -1,0 +1,27 @@
+// Stand-in for the ETABS/SAP2000 host API, CSiAPIv1 (see README, 'Stand-ins'): only what the plug-ins call.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace CSiAPIv1
+{
+    /// <summary>The model's load patterns, by name, with their type.</summary>
+    public class cLoadPatterns
+    {
+        internal readonly Dictionary<string, eLoadPatternType> Items = new Dictionary<string, eLoadPatternType>(StringComparer.OrdinalIgnoreCase);
+
+        public int GetNameList(ref int NumberNames, ref string[] MyName)
+        {
+            MyName = Items.Keys.ToArray();
+            NumberNames = MyName.Length;
+            return 0;
+        }
+
+        public int Add(string Name, eLoadPatternType MyType, double SelfWTMultiplier = 0, bool AddAnalysisCase = true)
+        {
+            if (string.IsNullOrEmpty(Name) || Items.ContainsKey(Name)) return 1;
+            Items[Name] = MyType;
+            return 0;
+        }
+    }
+}
