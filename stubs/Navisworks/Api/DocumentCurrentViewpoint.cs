@@ -1,0 +1,8 @@
+// Stand-in for the Navisworks host API (see README, 'Stand-ins'): only what the plug-in calls.
+namespace Autodesk.Navisworks.Api
+{
+    public class DocumentCurrentViewpoint
+    {
+        public Viewpoint Value { get; set; } = new Viewpoint();
+    }
+}
