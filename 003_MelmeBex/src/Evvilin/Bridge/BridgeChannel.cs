@@ -623,9 +623,10 @@ namespace Evvilin.Bridge
                     if (open >= 0 && close > open)
                     {
                         string body = json.Substring(open + 1, close - open - 1);
-                        // Splits the body into pair segments on the separators SerializeCommand
-                        // places between pairs.
-                        foreach (string segmento in body.Split(new char[] { ',', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries))
+                        // SerializeCommand puts each pair on its own line and Esc escapes line
+                        // breaks, so splitting at line breaks keeps values with commas whole (a
+                        // list of element ids like "11,12,13"); the trailing comma is trimmed below.
+                        foreach (string segmento in body.Split(new char[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries))
                         {
                             // Splits at the first `":`, the end of the quoted key, with a limit of
                             // 2 so colons in the value stay. Example: `"ruta": "C:\\x"` gives the
