@@ -85,7 +85,7 @@ namespace CSiAPIv1
             return 0;
         }
 
-        public int SetSelected(string Name, bool Selected)
+        public int SetSelected(string Name, bool Selected, eItemType ItemType = eItemType.Objects)
         {
             if (Name == null || !Items.TryGetValue(Name, out var a)) return 1;
             a.Selected = Selected;

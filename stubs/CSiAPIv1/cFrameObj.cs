@@ -123,7 +123,7 @@ namespace CSiAPIv1
             return 0;
         }
 
-        public int SetSelected(string Name, bool Selected)
+        public int SetSelected(string Name, bool Selected, eItemType ItemType = eItemType.Objects)
         {
             if (Name == null || !Items.TryGetValue(Name, out var b)) return 1;
             b.Selected = Selected;

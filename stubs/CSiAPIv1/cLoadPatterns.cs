@@ -10,6 +10,9 @@ namespace CSiAPIv1
     {
         internal readonly Dictionary<string, eLoadPatternType> Items = new Dictionary<string, eLoadPatternType>(StringComparer.OrdinalIgnoreCase);
 
+        /// <summary>The analysis cases added with their patterns.</summary>
+        internal readonly List<string> Cases = new List<string>();
+
         public int GetNameList(ref int NumberNames, ref string[] MyName)
         {
             MyName = Items.Keys.ToArray();
@@ -21,6 +24,7 @@ namespace CSiAPIv1
         {
             if (string.IsNullOrEmpty(Name) || Items.ContainsKey(Name)) return 1;
             Items[Name] = MyType;
+            if (AddAnalysisCase) Cases.Add(Name);
             return 0;
         }
     }

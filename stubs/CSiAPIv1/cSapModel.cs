@@ -20,6 +20,8 @@ namespace CSiAPIv1
             EditArea = new cEditArea(this);
             SelectObj = new cSelect(this);
             File = new cFile(this);
+            Analyze = new cAnalyze(this);
+            LoadCases = new cLoadCases(this);
         }
 
         /// <summary>True once a model is open (InitializeNewModel then File.NewBlank).</summary>
@@ -43,6 +45,10 @@ namespace CSiAPIv1
         public cPropArea PropArea { get; } = new cPropArea();
         public cLoadPatterns LoadPatterns { get; } = new cLoadPatterns();
         public cView View { get; } = new cView();
+        public cAnalyze Analyze { get; }
+        public cLoadCases LoadCases { get; }
+        public cCombo RespCombo { get; } = new cCombo();
+        public cAnalysisResults Results { get; } = new cAnalysisResults();
 
         public int InitializeNewModel(eUnits Units = eUnits.kN_m_C)
         {
