@@ -20,26 +20,18 @@ namespace CSiAPIv1
         }
 
         private readonly cSapModel _model;
-        internal readonly Dictionary<string, Area> Items = new Dictionary<string, Area>(StringComparer.OrdinalIgnoreCase);
-        private int _next = 1;
+        internal readonly Catalogo<Area> Items = new Catalogo<Area>();
 
         internal cAreaObj(cSapModel model) { _model = model; }
 
-        internal void Clear() { Items.Clear(); _next = 1; }
-
-        private string NewName()
-        {
-            string n;
-            do { n = (_next++).ToString(System.Globalization.CultureInfo.InvariantCulture); } while (Items.ContainsKey(n));
-            return n;
-        }
+        internal void Clear() => Items.Clear();
 
         public int AddByCoord(int NumberPoints, ref double[] x, ref double[] y, ref double[] z, ref string Name, string PropName = "Default", string UserName = "", string CSys = "Global")
         {
             if (!_model.Open || NumberPoints < 3 || x == null || y == null || z == null) return 1;
             var a = new Area
             {
-                Name = !string.IsNullOrEmpty(UserName) && !Items.ContainsKey(UserName) ? UserName : NewName(),
+                Name = Items.Nombre(UserName),
                 Property = PropName ?? string.Empty
             };
             a.Points = new string[NumberPoints];

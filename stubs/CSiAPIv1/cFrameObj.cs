@@ -20,26 +20,18 @@ namespace CSiAPIv1
         }
 
         private readonly cSapModel _model;
-        internal readonly Dictionary<string, Barra> Items = new Dictionary<string, Barra>(StringComparer.OrdinalIgnoreCase);
-        private int _next = 1;
+        internal readonly Catalogo<Barra> Items = new Catalogo<Barra>();
 
         internal cFrameObj(cSapModel model) { _model = model; }
 
-        internal void Clear() { Items.Clear(); _next = 1; }
-
-        private string NewName()
-        {
-            string n;
-            do { n = (_next++).ToString(System.Globalization.CultureInfo.InvariantCulture); } while (Items.ContainsKey(n));
-            return n;
-        }
+        internal void Clear() => Items.Clear();
 
         public int AddByCoord(double xi, double yi, double zi, double xj, double yj, double zj, ref string Name, string PropName = "Default", string UserName = "", string CSys = "Global")
         {
             if (!_model.Open) return 1;
             var b = new Barra
             {
-                Name = !string.IsNullOrEmpty(UserName) && !Items.ContainsKey(UserName) ? UserName : NewName(),
+                Name = Items.Nombre(UserName),
                 Point1 = _model.PointObj.At(xi, yi, zi),
                 Point2 = _model.PointObj.At(xj, yj, zj),
                 Section = PropName ?? string.Empty

@@ -19,17 +19,9 @@ namespace CSiAPIv1
         /// <summary>Two joints closer than this on every axis are merged.</summary>
         private const double MergeTolerance = 1e-4;
 
-        internal readonly Dictionary<string, Punto> Items = new Dictionary<string, Punto>(StringComparer.OrdinalIgnoreCase);
-        private int _next = 1;
+        internal readonly Catalogo<Punto> Items = new Catalogo<Punto>();
 
-        internal void Clear() { Items.Clear(); _next = 1; }
-
-        internal string NewName()
-        {
-            string n;
-            do { n = (_next++).ToString(System.Globalization.CultureInfo.InvariantCulture); } while (Items.ContainsKey(n));
-            return n;
-        }
+        internal void Clear() => Items.Clear();
 
         /// <summary>The joint at these coordinates, or a new one when none is there (or MergeOff).</summary>
         internal string At(double x, double y, double z, string userName = "", bool mergeOff = false)
@@ -39,7 +31,7 @@ namespace CSiAPIv1
                 var hay = Items.Values.FirstOrDefault(p => Math.Abs(p.X - x) <= MergeTolerance && Math.Abs(p.Y - y) <= MergeTolerance && Math.Abs(p.Z - z) <= MergeTolerance);
                 if (hay != null) return hay.Name;
             }
-            string name = !string.IsNullOrEmpty(userName) && !Items.ContainsKey(userName) ? userName : NewName();
+            string name = Items.Nombre(userName);
             Items[name] = new Punto { Name = name, X = x, Y = y, Z = z };
             return name;
         }
