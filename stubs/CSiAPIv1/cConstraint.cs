@@ -15,5 +15,8 @@ namespace CSiAPIv1
             Diaphragms[Name] = Axis;
             return 0;
         }
+
+        // Late-bound callers (003's ETABS link) pass enum values as plain numbers, as the COM host accepts.
+        public int SetDiaphragm(string Name, int Axis, string CSys = "Global") => SetDiaphragm(Name, (eConstraintAxis)Axis, CSys);
     }
 }

@@ -27,5 +27,9 @@ namespace CSiAPIv1
             if (AddAnalysisCase) Cases.Add(Name);
             return 0;
         }
+
+        // Late-bound callers (003's ETABS link) pass enum values as plain numbers, as the COM host accepts.
+        public int Add(string Name, int MyType, double SelfWTMultiplier = 0, bool AddAnalysisCase = true)
+            => Add(Name, (eLoadPatternType)MyType, SelfWTMultiplier, AddAnalysisCase);
     }
 }

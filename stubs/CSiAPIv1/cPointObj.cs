@@ -63,14 +63,14 @@ namespace CSiAPIv1
             return 0;
         }
 
-        public int SetRestraint(string Name, ref bool[] Value)
+        public int SetRestraint(string Name, ref bool[] Value, eItemType ItemType = eItemType.Objects)
         {
             if (Name == null || Value == null || Value.Length < 6 || !Items.TryGetValue(Name, out var p)) return 1;
             p.Restraint = Value.Take(6).ToArray();
             return 0;
         }
 
-        public int SetConstraint(string Name, ref string ConstraintName)
+        public int SetConstraint(string Name, ref string ConstraintName, eItemType ItemType = eItemType.Objects, bool Replace = true)
         {
             if (Name == null || !Items.TryGetValue(Name, out var p)) return 1;
             p.Constraint = ConstraintName ?? string.Empty;

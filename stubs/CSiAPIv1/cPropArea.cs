@@ -26,6 +26,13 @@ namespace CSiAPIv1
         public int SetSlab(string Name, eSlabType SlabType, eShellType ShellType, string MatProp, double Thickness,
             int color = -1, string notes = "", string GUID = "") => Poner(Name, Thickness);
 
+        // Late-bound callers (003's ETABS link) pass enum values as plain numbers, as the COM host accepts.
+        public int SetWall(string Name, int WallPropType, int ShellType, string MatProp, double Thickness)
+            => SetWall(Name, (eWallPropType)WallPropType, (eShellType)ShellType, MatProp, Thickness);
+
+        public int SetSlab(string Name, int SlabType, int ShellType, string MatProp, double Thickness)
+            => SetSlab(Name, (eSlabType)SlabType, (eShellType)ShellType, MatProp, Thickness);
+
         private int Poner(string Name, double Thickness)
         {
             if (string.IsNullOrEmpty(Name) || Thickness <= 0) return 1;

@@ -35,6 +35,11 @@ namespace CSiAPIv1
         public int SetOConcrete_1(string Name, double Fc, bool IsLightweight, double FcsFactor, int SSType, int SSHysType,
             double StrainAtFc, double StrainUltimate, double FinalSlope, double FrictionAngle = 0, double DilatationalAngle = 0, double Temp = 0) => Existe(Name);
 
+        // Late-bound callers (003's ETABS link) pass enum values as plain numbers, as the COM host accepts.
+        public int GetNameList(ref int NumberNames, ref string[] MyName, int MatType) => GetNameList(ref NumberNames, ref MyName, (eMatType)MatType);
+
+        public int SetMaterial(string Name, int MatType) => SetMaterial(Name, (eMatType)MatType);
+
         private int Existe(string Name) => Name != null && Items.ContainsKey(Name) ? 0 : 1;
     }
 }

@@ -63,6 +63,11 @@ namespace CSiAPIv1
 
         public eUnits GetPresentUnits() => _units;
 
+        // Late-bound callers (003's ETABS link) pass enum values as plain numbers, as the COM host accepts.
+        public int InitializeNewModel(int Units) => InitializeNewModel((eUnits)Units);
+
+        public int SetPresentUnits(int Units) => SetPresentUnits((eUnits)Units);
+
         public int SetPresentUnits(eUnits Units)
         {
             _units = Units;
