@@ -29,14 +29,15 @@ namespace Evvilin.Tests.Bridge
         [Fact]
         public void SelectionSentFromNavisworksReachesRevitAndItsResultComesBack()
         {
-            var (doc, geometria) = Documento(4711);
+            long idRevit = new Random().Next(100000, 999999);
+            var (doc, geometria) = Documento(idRevit);
             doc.CurrentSelection.CopyFrom(new[] { geometria });
 
             // Navisworks side: "Mostrar en Revit" sends the Revit ids of the selection.
             Assert.Equal(1, NavisPuente.EnviarSeleccionARevit(doc, enfocar: true));
 
             // Revit side: picks up its commands and answers.
-            var cmd = BridgeChannel.Receive(BridgeApp.Revit).Single(c => c.Payload.TryGetValue("elementIds", out var ids) && ids == "4711");
+            var cmd = BridgeChannel.Receive(BridgeApp.Revit).Single(c => c.Payload.TryGetValue("elementIds", out var ids) && ids == idRevit.ToString());
             Assert.Equal(BridgeApp.Navisworks, cmd.Source);
             Assert.Equal(BridgeVerb.SelectElements, cmd.Verb);
             Assert.Equal("focus", cmd.Payload["mode"]);
