@@ -26,7 +26,7 @@ namespace Evvilin.Structural
         {
             try
             {
-                if (Core.AssemblyIntegrityChecker.IsTampered()) return false;     // signed-file tamper check
+                if (global::Core.AssemblyIntegrityChecker.IsTampered()) return false;     // signed-file tamper check
                 return _isActive?.Invoke() ?? false;
             }
             catch { return false; }
