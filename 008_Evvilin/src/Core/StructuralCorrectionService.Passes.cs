@@ -2,9 +2,9 @@
  * The correction passes that run after the beam-column trimming pass, and the barrier search it
  * uses. ProyectarRayoABarreraDireccional casts a plan ray from a beam end and returns the nearest
  * column box or wall line it meets at that height, with the barrier's name as the action text.
- * The level pass records level findings as manual work, the penetration pass pulls beam ends that
- * run into a column back to the column's face, and the vertical pass records columns standing on
- * top of each other at one plan position as manual work.
+ * The level pass records level findings as manual work, the centring pass moves beam ends that
+ * reach a column off its centre onto it, and the vertical pass records columns standing on top of
+ * each other at one plan position as manual work.
  */
 using System;
 using System.Collections.Generic;
@@ -57,7 +57,11 @@ namespace Core
             }
         }
 
-        /// <summary>Beam ends that run into a column are pulled back to the face the beam enters through.</summary>
+        /// <summary>
+        /// A beam end that reaches a column's plan box (or stops within 0.1 ft of it) but lies
+        /// farther from the column's centre than the connection tolerance is moved onto that
+        /// centre, at the end's own height, which is where the connection check looks for it.
+        /// </summary>
         private void EjecutarCorreccionDireccional(
             Document doc, List<ElementoEstructural> vigas, List<ElementoEstructural> columnas, ResultadoCorreccion resultado)
         {
@@ -66,15 +70,15 @@ namespace Core
             {
                 if (!(viga.ElementoRevit?.Location is LocationCurve lc) || lc.Curve == null) continue;
                 XYZ inicio = lc.Curve.GetEndPoint(0), fin = lc.Curve.GetEndPoint(1);
-                if (DistanciaXY(inicio, fin) < 0.01) continue;
                 string? accion = null;
-                foreach (var columna in columnas.Where(c => c.BoundingBox != null))
+                foreach (var columna in columnas.Where(c => c.BoundingBox != null && c.CentroGeometrico != null))
                 {
                     var bb = columna.BoundingBox!;
-                    XYZ? nuevoFin = CaraDeEntrada(inicio, fin, bb);
-                    if (nuevoFin != null) { fin = nuevoFin; accion = columna.Nombre; }
-                    XYZ? nuevoInicio = CaraDeEntrada(fin, inicio, bb);
+                    var centro = columna.CentroGeometrico!;
+                    XYZ? nuevoInicio = AlCentro(inicio, bb, centro);
                     if (nuevoInicio != null) { inicio = nuevoInicio; accion = columna.Nombre; }
+                    XYZ? nuevoFin = AlCentro(fin, bb, centro);
+                    if (nuevoFin != null) { fin = nuevoFin; accion = columna.Nombre; }
                 }
                 if (accion != null && inicio.DistanceTo(fin) >= 0.164042) cambios.Add((viga, lc, inicio, fin, accion));
             }
@@ -103,19 +107,13 @@ namespace Core
             }
         }
 
-        /// <summary>
-        /// When the end lies inside the column's plan box at its height while the other end lies
-        /// outside, returns the point where the beam enters the box (the end's Z kept); else null.
-        /// </summary>
-        private static XYZ? CaraDeEntrada(XYZ otro, XYZ extremo, BoundingBoxXYZ bb)
+        /// <summary>The column centre (in plan, the end's Z kept) for an end that reaches the box off centre; else null.</summary>
+        private static XYZ? AlCentro(XYZ extremo, BoundingBoxXYZ bb, XYZ centro)
         {
-            bool dentro(XYZ p) => p.X > bb.Min.X && p.X < bb.Max.X && p.Y > bb.Min.Y && p.Y < bb.Max.Y;
-            if (!dentro(extremo) || dentro(otro) || !ZCoincideConBB(bb, extremo.Z)) return null;
-            var d = new XYZ(extremo.X - otro.X, extremo.Y - otro.Y, 0).Normalize();
-            double? t = IntersectarRayoConBBSlab(otro, d, bb);
-            if (t == null) return null;
-            var cara = new XYZ(otro.X + d.X * t.Value, otro.Y + d.Y * t.Value, extremo.Z);
-            return DistanciaXY(cara, extremo) > 0.01 ? cara : null;
+            if (!ZCoincideConBB(bb, extremo.Z)) return null;
+            if (DistanciaXY(ClampPuntoAXYBox(extremo, bb), extremo) > 0.1) return null;
+            if (DistanciaXY(extremo, centro) <= SIConstants.ToleranciaConexionFt) return null;
+            return new XYZ(centro.X, centro.Y, extremo.Z);
         }
 
         /// <summary>Columns standing on top of each other at one plan position are recorded as manual work.</summary>

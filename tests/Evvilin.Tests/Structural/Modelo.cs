@@ -39,11 +39,11 @@ namespace Evvilin.Tests.Structural
             return e;
         }
 
-        /// <summary>A 1 ft square column centred on (x, y) from z0 to z1, placed at its base.</summary>
-        public FamilyInstance Columna(double x, double y, double z0, double z1, Level nivel = null)
+        /// <summary>A square column (1 ft unless given) centred on (x, y) from z0 to z1, placed at its base.</summary>
+        public FamilyInstance Columna(double x, double y, double z0, double z1, Level nivel = null, double lado = 1)
         {
             var c = Poner(new FamilyInstance { Name = "C", StructuralType = StructuralType.Column }, BuiltInCategory.OST_StructuralColumns,
-                Caja(x - 0.5, y - 0.5, z0, x + 0.5, y + 0.5, z1), nivel);
+                Caja(x - lado / 2, y - lado / 2, z0, x + lado / 2, y + lado / 2, z1), nivel);
             c.Location = new LocationPoint(new XYZ(x, y, z0));
             return c;
         }

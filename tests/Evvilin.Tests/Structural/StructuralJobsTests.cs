@@ -34,23 +34,29 @@ namespace Evvilin.Tests.Structural
         }
 
         [Fact]
-        public void Correction_pulls_a_beam_end_that_runs_into_a_column_back_to_its_face()
+        public void Correction_moves_a_beam_end_that_reaches_a_column_off_centre_onto_it()
         {
             var m = new Modelo();
-            m.Columna(10, 0, 0, 10);
-            var viga = m.Viga(new XYZ(0, 0, 10), new XYZ(10.2, 0, 10));
+            m.Columna(10, 0, 0, 10, lado: 2);
+            var viga = m.Viga(new XYZ(0, 0, 10), new XYZ(9.2, 0, 10));
             var hub = m.Hub();
-
             var elementos = hub.ElementService.ObtenerElementosEstructurales().Value;
+            int sueltosAntes = Sueltos(hub, elementos);
+
             var resultado = hub.CorrectionService.EjecutarCorreccionInteligente(elementos);
 
             Assert.True(resultado.IsSuccess);
             var fin = ((LocationCurve)viga.Location).Curve.GetEndPoint(1);
-            Assert.Equal(9.5, fin.X, 6);
-            Assert.Equal(10, fin.Z, 6);
+            Assert.Equal(10, fin.X, 9);
+            Assert.Equal(10, fin.Z, 9);
             Assert.Contains(resultado.Value.Correcciones, c => c.ElementoId == viga.Id.Value && c.Exitosa);
-            Assert.True(resultado.Value.TotalCorregidos >= 1);
+            hub = m.Hub();
+            Assert.Equal(sueltosAntes - 1, Sueltos(hub, hub.ElementService.ObtenerElementosEstructurales().Value));
         }
+
+        private static int Sueltos(StructuralServiceHub hub, System.Collections.Generic.List<ElementoEstructural> elementos) =>
+            hub.ValidationService.Validar(elementos, new ConfiguracionValidacionDto()).Value.Hallazgos
+                .Count(h => h.TipoValidacion == TipoValidacion.ConexionVigaColumna && h.Severidad == SeveridadValidacion.Error);
 
         [Fact]
         public void Reinforcement_summary_groups_bars_by_diameter_and_host()
