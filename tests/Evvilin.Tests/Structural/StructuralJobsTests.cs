@@ -59,6 +59,40 @@ namespace Evvilin.Tests.Structural
                 .Count(h => h.TipoValidacion == TipoValidacion.ConexionVigaColumna && h.Severidad == SeveridadValidacion.Error);
 
         [Fact]
+        public void Quality_check_warns_of_a_family_without_an_allowed_prefix()
+        {
+            var m = new Modelo();
+            m.Columna(0, 0, 0, 10).Symbol = new FamilySymbol { FamilyName = "Col-Rect", Name = "30x30" };
+            m.Columna(20, 0, 0, 10).Symbol = new FamilySymbol { FamilyName = "STR_Columna", Name = "30x30" };
+            var hub = m.Hub();
+
+            var resultado = hub.BimQualityService.VerificarCalidad(hub.ElementService.ObtenerElementosEstructurales().Value, new ConfiguracionQADto());
+
+            Assert.True(resultado.IsSuccess);
+            var aviso = Assert.Single(resultado.Value.Hallazgos, h => h.TipoQA == TipoCheckQA.NamingConvention && h.Severidad == SeveridadValidacion.Advertencia);
+            Assert.Equal("Col-Rect", aviso.NombreElemento);
+        }
+
+        [Fact]
+        public void Validation_report_is_written_as_csv_with_one_row_per_finding()
+        {
+            var m = new Modelo();
+            m.Columna(0, 0, 0, 10);
+            var hub = m.Hub();
+            var validacion = hub.ValidationService.Validar(hub.ElementService.ObtenerElementosEstructurales().Value, new ConfiguracionValidacionDto()).Value;
+            string ruta = System.IO.Path.GetTempFileName();
+
+            var exportado = hub.ReportService.ExportarValidacion(validacion, FormatoReporte.CSV, ruta);
+
+            Assert.True(exportado.IsSuccess);
+            Assert.Equal(ruta, exportado.Value);
+            var filas = System.IO.File.ReadAllLines(ruta);
+            Assert.Equal(1 + validacion.Hallazgos.Count, filas.Length);
+            Assert.All(validacion.Hallazgos.Zip(filas.Skip(1), (h, f) => (h, f)), x => Assert.StartsWith(x.h.Severidad.ToString(), x.f));
+            System.IO.File.Delete(ruta);
+        }
+
+        [Fact]
         public void Reinforcement_summary_groups_bars_by_diameter_and_host()
         {
             var m = new Modelo();
