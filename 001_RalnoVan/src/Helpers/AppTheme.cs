@@ -5,9 +5,7 @@ using System.Runtime.CompilerServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RalnoVan.Helpers;
-using RalnoVan.Metrics;
 using RalnoVan.Models;
-using RalnoVan.Models.Settings;
 using RalnoVan.Services;
 using RalnoVan.Localization;
 

@@ -15,7 +15,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.DB.Structure;
 using RalnoVan.Localization;
-using RalnoVan.UI.Views;
 
 namespace RalnoVan.Helpers
 {

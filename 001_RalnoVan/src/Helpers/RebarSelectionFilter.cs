@@ -67,6 +67,9 @@ namespace RalnoVan.Helpers
                    id == new ElementId(BuiltInCategory.OST_StructuralFoundation) ||
                    id == new ElementId(BuiltInCategory.OST_Walls);
         }
+
+        /// <summary>Any face of an allowed host may be picked as its top face.</summary>
+        public bool AllowReference(Reference reference, XYZ position) => true;
     }
 
     /// <summary>
@@ -99,6 +102,9 @@ namespace RalnoVan.Helpers
     /// </summary>
     public class StairHostSelectionFilter : ISelectionFilter
     {
+        public bool AllowElement(Element elem) =>
+            elem?.Category != null && elem.Category.Id == new ElementId(BuiltInCategory.OST_Stairs);
+
         public bool AllowReference(Reference reference, XYZ position) => false;
     }
 
@@ -107,6 +113,9 @@ namespace RalnoVan.Helpers
     /// </summary>
     public class RampSelectionFilter : ISelectionFilter
     {
+        public bool AllowElement(Element elem) =>
+            elem?.Category != null && elem.Category.Id == new ElementId(BuiltInCategory.OST_Ramps);
+
         public bool AllowReference(Reference reference, XYZ position) => false;
     }
 

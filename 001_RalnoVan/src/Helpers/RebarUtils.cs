@@ -53,21 +53,21 @@ public static class RebarUtils
         // first and the result is converted back at the end.
         double barDiaMm = barDiaFt * FtToMm;
         // The splice is always Class B; topBar picks the casting-position factor, and true selects
-        // TopOrOther.
+        // Top.
         double lapMm = Aci318.TensionLapSplice(
-            barDiaMm, fyMpa: fyMpa, fcMpa: fcMpa,
-            spliceClass: TensionSpliceClass.B,
-            position: topBar ? CastingPosition.TopOrOther : CastingPosition.BottomOrTopFormed);
+            barDiaMm, fy: fyMpa, fc: fcMpa,
+            cls: TensionSpliceClass.B,
+            pos: topBar ? CastingPosition.Top : CastingPosition.Other);
         return lapMm * MmToFt;
     }
 
     /// <inheritdoc cref="TensionLapSpliceFt"/>
     public static double TensionLapSpliceM(double barDiaMm, bool topBar = false,
                                            double fcMpa = 21, double fyMpa = 420)
-        => Aci318.TensionLapSplice(barDiaMm, fyMpa: fyMpa, fcMpa: fcMpa,
-                                   spliceClass: TensionSpliceClass.B,
-                                   position: topBar ? CastingPosition.TopOrOther
-                                                    : CastingPosition.BottomOrTopFormed) / 1000.0;
+        => Aci318.TensionLapSplice(barDiaMm, fy: fyMpa, fc: fcMpa,
+                                   cls: TensionSpliceClass.B,
+                                   pos: topBar ? CastingPosition.Top
+                                               : CastingPosition.Other) / 1000.0;
 
     /// <summary>
     /// ParseBarDiameterFt divides inch values by this constant, and its value of 12.0 makes that an
@@ -605,6 +605,9 @@ public static class RebarUtils
         // Fallback: return first type sorted by diameter (smallest)
         return allTypes.OrderBy(bt => bt.BarDiameterFt()).First();
     }
+
+    /// <summary>Nominal diameter of a bar type, in feet.</summary>
+    public static double BarDiameterFt(this RebarBarType barType) => barType.BarNominalDiameter;
 
     /// <summary>
     /// Extrae el diámetro nominal de una barra desde su nombre imperial o métrico:

@@ -8,7 +8,6 @@ using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using RalnoVan.Helpers;
-using RalnoVan.Metrics;
 using RalnoVan.Models;
 
 #nullable enable

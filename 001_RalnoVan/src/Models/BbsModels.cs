@@ -9,9 +9,6 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using RalnoVan.Helpers;
 using RalnoVan.Services;
-using RalnoVan.Metrics;
-using RalnoVan.Models.Settings;
-using RalnoVan.Services.Export;
 using RalnoVan.Localization;
 
 #nullable enable

@@ -7,9 +7,6 @@ using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using RalnoVan.Helpers;
 using RalnoVan.Services;
-using RalnoVan.Models.Settings;
-using RalnoVan.Exceptions;
-using RalnoVan.Metrics;
 
 #nullable enable
 namespace RalnoVan.Models

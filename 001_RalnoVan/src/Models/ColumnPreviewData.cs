@@ -49,9 +49,9 @@ namespace RalnoVan.Models
         /// </summary>
         public bool DrawVerticalBars { get; set; } = true;
 
-        public List<ColumnPlacer.Pt2> BarBounds { get; set; } = new List<ColumnPlacer.Pt2>();
-        public List<ColumnPlacer.Pt2> Bars { get; set; } = new List<ColumnPlacer.Pt2>();
-        public List<ColumnPlacer.Pt2> Axis { get; set; } = new List<ColumnPlacer.Pt2>();
+        public List<Pt2> BarBounds { get; set; } = new List<Pt2>();
+        public List<Pt2> Bars { get; set; } = new List<Pt2>();
+        public List<Pt2> Axis { get; set; } = new List<Pt2>();
 
         /// <summary>
         /// Nombre de tipo de rebar por barra.
@@ -66,7 +66,7 @@ namespace RalnoVan.Models
         /// <summary>
         /// Dirección del gancho de cada barra.
         /// </summary>
-        public List<ColumnPlacer.Pt2> HookDirs { get; set; } = new List<ColumnPlacer.Pt2>();
+        public List<Pt2> HookDirs { get; set; } = new List<Pt2>();
 
         /// <summary>
         /// Nombre del elemento destino.

@@ -8,10 +8,7 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using RalnoVan.Helpers;
 using RalnoVan.Localization;
-using RalnoVan.Metrics;
-using RalnoVan.Models.Settings;
 using RalnoVan.Services;
-using RalnoVan.Services.Export;
 
 #nullable enable
 namespace RalnoVan.Models

@@ -5,7 +5,6 @@
 using Autodesk.Revit.DB;
 using RalnoVan.Helpers;
 using RalnoVan.Services;
-using RalnoVan.Services.Export;
 using RalnoVan.Services.IngEstruc;
 using RalnoVan.Localization;
 

@@ -8,7 +8,6 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using RalnoVan.Helpers;
 using RalnoVan.Localization;
-using RalnoVan.Metrics;
 
 #nullable enable
 namespace RalnoVan.Models

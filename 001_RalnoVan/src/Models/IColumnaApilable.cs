@@ -6,12 +6,8 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
-using RalnoVan.Handlers;
 using RalnoVan.Helpers;
 using RalnoVan.Services;
-using RalnoVan.Services.Export;
-using RalnoVan.Metrics;
-using RalnoVan.UI.Views;
 
 #nullable enable
 namespace RalnoVan.Models

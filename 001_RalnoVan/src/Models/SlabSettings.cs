@@ -7,9 +7,7 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using RalnoVan.Helpers;
 using RalnoVan.Localization;
-using RalnoVan.Metrics;
 using RalnoVan.Services;
-using RalnoVan.Services.Export;
 
 #nullable enable
 namespace RalnoVan.Models

@@ -10,9 +10,6 @@ using Autodesk.Revit.UI.Selection;
 using RalnoVan.Helpers;
 using RalnoVan.Services;
 using RalnoVan.Localization;
-using RalnoVan.Services.Export;
-using RalnoVan.Exceptions;
-using RalnoVan.Metrics;
 
 #nullable enable
 namespace RalnoVan.Models

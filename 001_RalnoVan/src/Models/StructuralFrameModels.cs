@@ -9,10 +9,7 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using RalnoVan.Helpers;
 using RalnoVan.Localization;
-using RalnoVan.Metrics;
 using RalnoVan.Models;
-using RalnoVan.Models.Settings;
-using RalnoVan.Constants;
 using RalnoVan.Services;
 
 #nullable enable

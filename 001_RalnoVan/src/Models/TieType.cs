@@ -7,9 +7,6 @@ using Autodesk.Revit.DB.Structure;
 using RalnoVan.Helpers;
 using RalnoVan.Helpers.ColumnPlacer;
 using RalnoVan.Localization;
-using Evvilin.Geom.Micropilotes;
-using RalnoVan.Metrics;
-using RalnoVan.Models.Settings;
 
 #nullable enable
 namespace RalnoVan.Models

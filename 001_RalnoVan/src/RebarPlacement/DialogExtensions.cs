@@ -234,7 +234,7 @@ namespace RebarPlacement
             // '@', a positive spacing in invariant number format, and either a positive integer
             // count or the unlimited token.
             var segments = config.Split(
-                new[] { ',' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var segment in segments)
             {
                 var parts = segment.Split(new[] { '@' });

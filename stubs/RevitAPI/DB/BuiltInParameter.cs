@@ -14,5 +14,7 @@ namespace Autodesk.Revit.DB
         INSTANCE_REFERENCE_LEVEL_PARAM,
         INSTANCE_SCHEDULE_ONLY_LEVEL_PARAM,
         SYMBOL_ID_PARAM,
+        REBAR_SHAPE_LENGTH = -2,
+        REBAR_HOOK_ANGLE = -3,
     }
 }

@@ -8,6 +8,18 @@ namespace Autodesk.Revit.DB
         public virtual bool IsBound => true;
         public abstract Curve CreateTransformed(Transform transform);
         public virtual Curve CreateReversed() => this;
+        /// <summary>Point at a parameter; the stand-in runs straight from end 0 to end 1 (Arc overrides).</summary>
+        public virtual XYZ Evaluate(double parameter, bool normalized)
+        {
+            double t = normalized ? parameter : (Length > 0 ? parameter / Length : 0);
+            return GetEndPoint(0) + (GetEndPoint(1) - GetEndPoint(0)) * t;
+        }
+        public virtual Transform ComputeDerivatives(double parameter, bool normalized)
+        {
+            var t = Transform.CreateTranslation(Evaluate(parameter, normalized));
+            t.BasisX = (GetEndPoint(1) - GetEndPoint(0)).Normalize();
+            return t;
+        }
     public virtual System.Collections.Generic.IList<XYZ> Tessellate() => new System.Collections.Generic.List<XYZ> { GetEndPoint(0), GetEndPoint(1) };
     /// <summary>Stand-in: curve intersection is the host's work; reports no contact.</summary>
     public CurveIntersectResult Intersect(Curve curve, CurveIntersectResultOption resultOption) =>

@@ -38,5 +38,6 @@ namespace Autodesk.Revit.DB
             if (id != null && _elements.Remove(id.Value)) deleted.Add(id);
             return deleted;
         }
+        public View ActiveView { get; set; }
     }
 }

@@ -6,7 +6,8 @@ namespace Autodesk.Revit.DB
     public class Face : GeometryObject
     {
         public double Area { get; set; }
-        public IList<CurveLoop> EdgeLoops { get; set; } = new List<CurveLoop>();
-        public IList<CurveLoop> GetEdgesAsCurveLoops() => EdgeLoops;
+        public IList<CurveLoop> CurveLoops { get; set; } = new List<CurveLoop>();
+        public EdgeArrayArray EdgeLoops { get; } = new EdgeArrayArray();
+        public IList<CurveLoop> GetEdgesAsCurveLoops() => CurveLoops;
     }
 }

@@ -46,5 +46,10 @@ namespace Autodesk.Revit.DB
     
         public IEnumerator<Element> GetEnumerator() => _items.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public FilteredElementCollector WherePasses(ElementFilter filter)
+        {
+            _items = _items.Where(filter.PassesFilter);
+            return this;
+        }
     }
 }

@@ -8,5 +8,8 @@ namespace Autodesk.Revit.DB
         public FaceArray Faces { get; } = new FaceArray();
         public BoundingBoxXYZ BoundingBox { get; set; } = new BoundingBoxXYZ();
         public BoundingBoxXYZ GetBoundingBox() => BoundingBox;
+        public EdgeArray Edges { get; } = new EdgeArray();
+        /// <summary>Stand-in: geometry booleans are the host's work; reports no segments inside.</summary>
+        public SolidCurveIntersection IntersectWithCurve(Curve curve, SolidCurveIntersectionOptions options) => new SolidCurveIntersection();
     }
 }

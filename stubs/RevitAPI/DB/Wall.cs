@@ -8,5 +8,6 @@ namespace Autodesk.Revit.DB
         public WallType WallType { get; set; }
         public StructuralWallUsage StructuralUsage { get; set; }
         public double Width => WallType?.Width ?? 0;
+        public XYZ Orientation { get; set; } = XYZ.BasisY;
     }
 }

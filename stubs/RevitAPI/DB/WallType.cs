@@ -5,5 +5,7 @@ namespace Autodesk.Revit.DB
     {
         public WallKind Kind { get; set; } = WallKind.Basic;
         public double Width { get; set; }
+        public CompoundStructure CompoundStructure { get; set; }
+        public CompoundStructure GetCompoundStructure() => CompoundStructure;
     }
 }

@@ -13,7 +13,6 @@ using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.UI;
 using RalnoVan.Helpers;
 using RalnoVan.Localization;
-using RalnoVan.Services.Nudos;
 using RalnoVan.UI.Views;
 
 namespace RalnoVan.Commands.GenerateRebar

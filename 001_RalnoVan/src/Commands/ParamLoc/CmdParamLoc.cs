@@ -17,7 +17,6 @@ using Autodesk.Revit.UI;
 using RalnoVan.Helpers;
 using RalnoVan.Localization;
 using RalnoVan.Models;
-using RalnoVan.Services.ParamLoc;
 using RalnoVan.UI.ViewModels;
 using RalnoVan.UI.Views;
 

@@ -13,11 +13,9 @@ using System.Linq;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using RalnoVan.Commands.RebarOrientation;
 using RalnoVan.Helpers;
 using RalnoVan.Helpers.ColumnPlacer;
 using RalnoVan.Localization;
-using RalnoVan.Services.Colocacion;
 using RalnoVan.UI.ViewModels;
 using RalnoVan.UI.Views;
 

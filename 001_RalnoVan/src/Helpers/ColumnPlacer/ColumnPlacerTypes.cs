@@ -3,9 +3,6 @@
  */
 using RalnoVan.Services.IngEstruc;
 using Autodesk.Revit.DB;
-using Evvilin.Geom.Columnas;
-using Evvilin.Geom.Muros;
-using Evvilin.Geom.Fundaciones;
 
 namespace RalnoVan.Helpers.ColumnPlacer
 {

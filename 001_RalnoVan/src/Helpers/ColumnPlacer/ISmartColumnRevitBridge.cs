@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using RalnoVan.Models;
 using RalnoVan.Services.IngEstruc;
-using Evvilin.Geom.Columnas;
 
 #nullable enable
 namespace RalnoVan.Helpers.ColumnPlacer

@@ -3,7 +3,6 @@
  * defaults to Existente and VistaNivel to Planta.
  */
 using Autodesk.Revit.DB;
-using Evvilin.Geom.Rejillas;
 
 namespace RalnoVan.Helpers.NivelesRejillas
 {
@@ -50,6 +49,10 @@ namespace RalnoVan.Helpers.NivelesRejillas
         Adopcion,
         Derivada,
         Vacia,
+        PropiosConservados,
+        AjenosConservados,
+        SoloDescolgar,
+        ConvertirLaOtra,
     }
 
     public enum VistaNivel

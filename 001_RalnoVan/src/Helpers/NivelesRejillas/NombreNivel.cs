@@ -64,21 +64,4 @@ namespace RalnoVan.Helpers.NivelesRejillas
         public List<FilaPropuesta> Filas { get; } = new List<FilaPropuesta>();
         public List<string> Ajenos { get; } = new List<string>();
     }
-
-    /// <summary>De dónde parte la propuesta.</summary>
-    public enum OrigenPropuesta
-    {
-        Vacio,
-        Existentes
-    }
-
-    public enum EstadoNivel
-    {
-        Valido,      // existe en el modelo tal cual se va a escribir: se reutiliza
-        Nuevo,       // no existe: se crea
-        Renombrar,   // existe con otro nombre pero cota idéntica: se renombra in-place
-        Conflicto,   // existe con OTRA cota ya ocupada: se respeta, nunca se mueve
-        Duplicado,   // dos o más niveles en el mismo cm
-        Inválido     // nombre vacío
-    }
 }

@@ -8,7 +8,6 @@
  */
 using System;
 using System.Collections.Generic;
-using Evvilin.Structural;
 
 namespace RalnoVan.Models.IngEstruc
 {

@@ -3,7 +3,6 @@
  */
 using System.Windows;
 using Autodesk.Revit.DB;
-using Evvilin.Geom.Ingenieria;
 
 namespace RalnoVan.Models.IngEstruc
 {

@@ -11,7 +11,6 @@ using System.Windows;
 using System.Windows.Controls;
 using RalnoVan.Localization;
 using RalnoVan.Services;
-using RalnoVan.Support;
 
 namespace RalnoVan.UI.Controls
 {

@@ -7,7 +7,6 @@
  */
 using System.Globalization;
 using RalnoVan.Localization;
-using RalnoVan.Structural;
 
 namespace RalnoVan.UI.Controls;
 

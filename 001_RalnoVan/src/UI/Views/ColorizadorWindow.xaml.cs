@@ -18,7 +18,6 @@ using System.Windows.Input;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 using Autodesk.Revit.DB;
-using RalnoVan.Core.Coloreado;
 using RalnoVan.Localization;
 using AppCor = RalnoVan.Core.Coloreado.Coloreador;
 using AlcanceCor = RalnoVan.Core.Coloreado.AlcanceColoreado;

@@ -13,8 +13,6 @@ using System.Collections.Generic;
 using System.Linq;
 using RalnoVan.Helpers;
 using RalnoVan.Services;
-using RalnoVan.Utils;
-using RalnoVan.UI.Dialogs;
 using RalnoVan.Localization;
 using Lang = RalnoVan.Localization.Lang;
 

@@ -27,7 +27,6 @@ using Autodesk.Revit.UI;
 using RalnoVan.Helpers;
 using RalnoVan.Localization;
 using RalnoVan.Models;
-using RalnoVan.Services.Revit;
 
 namespace RalnoVan.UI.Views
 {

@@ -21,7 +21,6 @@ using RalnoVan.Localization;
 using RalnoVan.Models;
 using RalnoVan.UI.Controls;
 using RevitService;
-using RalnoVan.Templates.Elements;
 
 namespace RalnoVan.UI.Views
 {

@@ -20,7 +20,6 @@ using RalnoVan.Models;
 using RalnoVan.UI.Controls;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
-using RalnoVan.Engine.Placement;
 
 namespace RalnoVan.UI.Views
 {

@@ -23,7 +23,6 @@ using Autodesk.Revit.UI;
 using RalnoVan.Helpers;
 using RalnoVan.Localization;
 using RalnoVan.Models;
-using RalnoVan.Preferences;
 
 namespace RalnoVan.UI.Views;
 

@@ -16,7 +16,6 @@ using Autodesk.Revit.UI;
 using RalnoVan.VelteTec.Models;
 using RalnoVan.VelteTec.Services;
 using System.Collections.ObjectModel;
-using RalnoVan.VelteTec.Commands;
 using Evvilin.Core.Services.Commands;
 
 namespace RalnoVan.VelteTec.ViewModels

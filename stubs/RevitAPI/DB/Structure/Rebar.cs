@@ -46,5 +46,10 @@ namespace Autodesk.Revit.DB.Structure
     
         public static RebarFreeFormCreationResult CreateFreeForm(Document doc, RebarBarType barType, Element host, IList<CurveLoop> curves, RebarStyle style) =>
             new RebarFreeFormCreationResult { Rebar = Place(doc, barType, host, style, curves.SelectMany(l => l).ToList(), null) };
+        public ElementId ShapeId { get; set; } = ElementId.InvalidElementId;
+        public ElementId GetShapeId() => ShapeId;
+        public RebarShapeDrivenAccessor ShapeDrivenAccessor { get; } = new RebarShapeDrivenAccessor();
+        public bool IsRebarShapeDriven() => true;
+        public RebarShapeDrivenAccessor GetShapeDrivenAccessor() => ShapeDrivenAccessor;
     }
 }

@@ -1,0 +1,15 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+namespace Autodesk.Revit.DB
+{
+    /// <summary>Layers of a wall, floor or roof type; the stand-in holds their widths.</summary>
+    public class CompoundStructure
+    {
+        public System.Collections.Generic.List<double> LayerWidths { get; } = new System.Collections.Generic.List<double>();
+        public int LayerCount => LayerWidths.Count;
+        public int CoreFirst { get; set; }
+        public int CoreLast { get; set; }
+        public int GetFirstCoreLayerIndex() => CoreFirst;
+        public int GetLastCoreLayerIndex() => CoreLast;
+        public double GetLayerWidth(int layerIdx) => LayerWidths[layerIdx];
+    }
+}

@@ -1,0 +1,12 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+namespace Autodesk.Revit.DB
+{
+    /// <summary>An edge of a face; the stand-in holds its curve.</summary>
+    public class Edge : GeometryObject
+    {
+        public Curve Curve { get; set; }
+        public Curve AsCurve() => Curve;
+        public double ApproximateLength => Curve?.Length ?? 0;
+        public System.Collections.Generic.IList<XYZ> Tessellate() => Curve?.Tessellate() ?? new System.Collections.Generic.List<XYZ>();
+    }
+}
