@@ -27,6 +27,11 @@ namespace RalnoVan
         public static bool IsActivated { get; private set; } = false;
 
         /// <summary>
+        /// The commands ask for the licence state under this name; it is the same state as IsActivated.
+        /// </summary>
+        public static bool IsServiceActive => IsActivated;
+
+        /// <summary>
         /// 最近一次许可证检查结果。
         /// </summary>
         public static CheckResult GetLastCheckResult { get; private set; } = null;
@@ -119,7 +124,7 @@ namespace RalnoVan
                 var panelAtlas = app.CreateRibbonPanel(tabName, T("UI_RibbonPanel_Atlas"));
                 // The button name is the ribbon item's identity and must be unique within its
                 // panel; the text is localised separately.
-                AddLarge(panelAtlas, "AtlasGenerate",   T("UI_RibbonBtn_GenerateRebar"),    "RebarAtlasHost.Commands.GenerateRebarCmd",        asmPath, StringTable.GetStringResource16());
+                AddLarge(panelAtlas, "AtlasGenerate",   T("UI_RibbonBtn_GenerateRebar"),    "RalnoVan.Commands.GenerateRebar.CmdArmadoAutomatico", asmPath, StringTable.GetStringResource16());
                 AddLarge(panelAtlas, "SectionNaming",   T("UI_RibbonBtn_SectionNaming"),    "RebarAtlasHost.Commands.SectionNamingCmd",        asmPath, StringTable.GetStringResource20());
                 // This large button and the stacked SectionArrowFlip button run the same command
                 // class.
@@ -141,14 +146,14 @@ namespace RalnoVan
 
                 // ── 2. 配筋表 ──────────────────────────────────────
                 var panelSchedule = app.CreateRibbonPanel(tabName, T("UI_RibbonPanel_Schedule"));
-                AddLarge(panelSchedule, "ScheduleGenerate",    T("UI_RibbonBtn_ScheduleGenerate"),    "RebarAtlasHost.Commands.ScheduleGenerateCmd",    asmPath, StringTable.GetStringResource61());
+                AddLarge(panelSchedule, "ScheduleGenerate",    T("UI_RibbonBtn_ScheduleGenerate"),    "RalnoVan.Commands.RebarDetailing.CmdBbs",          asmPath, StringTable.GetStringResource61());
                 panelSchedule.AddSeparator();
                 panelSchedule.AddStackedItems(
                     Btn("ScheduleReorder", T("UI_RibbonBtn_ScheduleReorder"), "RebarAtlasHost.Commands.ScheduleReorderCmd", asmPath, StringTable.GetStringResource65()),
                     Btn("ScheduleEdit",    T("UI_RibbonBtn_ScheduleEdit"),    "RebarAtlasHost.Commands.ScheduleEditCmd",    asmPath, StringTable.GetStringResource69()),
                     Btn("ScheduleDelete",  T("UI_RibbonBtn_ScheduleDelete"),  "RebarAtlasHost.Commands.ScheduleDeleteCmd",  asmPath, StringTable.GetStringResource73()));
                 panelSchedule.AddStackedItems(
-                    Btn("ScheduleTable",   T("UI_RibbonBtn_ScheduleTable"),   "RebarAtlasHost.Commands.ScheduleTableCmd",   asmPath, StringTable.GetStringResource77()),
+                    Btn("ScheduleTable",   T("UI_RibbonBtn_ScheduleTable"),   "RalnoVan.Commands.RebarAnalysis.CmdBBS",      asmPath, StringTable.GetStringResource77()),
                     Btn("ScheduleLevel",   T("UI_RibbonBtn_ScheduleLevel"),   "RebarAtlasHost.Commands.ScheduleLevelCmd",   asmPath, StringTable.GetStringResource81()));
 
                 // ── 3. 生成工具 ──────────────────────────────────
@@ -162,8 +167,8 @@ namespace RalnoVan
                 var panelAudit = app.CreateRibbonPanel(tabName, T("UI_RibbonPanel_Audit"));
                 panelAudit.AddStackedItems(
                     Btn("MarkChange", T("UI_RibbonBtn_MarkChange"), "RalnoVan.GenManager.Audit.MarkChangeCmd", asmPath, StringTable.GetStringResource99()),
-                    Btn("ExportAudit", T("UI_RibbonBtn_ExportAudit"), "RalnoVan.GenManager.Audit.ExportAuditCmd", asmPath, StringTable.GetStringResource103()),
-                    Btn("AToB",        T("UI_RibbonBtn_AToB"),        "RalnoVan.GenManager.Audit.AToBCmd",        asmPath, StringTable.GetStringResource107()));
+                    Btn("ExportAudit", T("UI_RibbonBtn_ExportAudit"), "RalnoVan.Commands.RebarAnalysis.CmdRevisionArmadura", asmPath, StringTable.GetStringResource103()),
+                    Btn("AToB",        T("UI_RibbonBtn_AToB"),        "RalnoVan.Commands.ModifyRebar.CmdReplicarArmado", asmPath, StringTable.GetStringResource107()));
 
                 // ── 5. 视图工具 ──────────────────────────────────
                 var panelView = app.CreateRibbonPanel(tabName, T("UI_RibbonPanel_View"));
@@ -177,8 +182,8 @@ namespace RalnoVan
                 AddLarge(panelElement, "ElementEditing", T("UI_RibbonBtn_ElementEditing"), "RebarAtlasHost.Commands.ElementEditingCmd", asmPath, StringTable.GetStringResource125());
                 panelElement.AddSeparator();
                 panelElement.AddStackedItems(
-                    Btn("AddRebar",      T("UI_RibbonBtn_AddRebar"),      "RebarAtlasHost.Commands.AddRebarCmd",      asmPath, StringTable.GetStringResource129()),
-                    Btn("ExplodeRebar",  T("UI_RibbonBtn_ExplodeRebar"),  "RebarAtlasHost.Commands.ExplodeRebarCmd",  asmPath, StringTable.GetStringResource133()),
+                    Btn("AddRebar",      T("UI_RibbonBtn_AddRebar"),      "RalnoVan.Commands.ModifyRebar.CmdQuickRebar",   asmPath, StringTable.GetStringResource129()),
+                    Btn("ExplodeRebar",  T("UI_RibbonBtn_ExplodeRebar"),  "RalnoVan.Commands.RebarDetailing.CmdExplodeRebarSet",asmPath, StringTable.GetStringResource133()),
                     Btn("CopyElement",   T("UI_RibbonBtn_CopyElement"),   "RebarAtlasHost.Commands.CopyElementCmd",   asmPath, StringTable.GetStringResource137()));
                 panelElement.AddStackedItems(
                     Btn("DeleteElement", T("UI_RibbonBtn_DeleteElement"), "RebarAtlasHost.Commands.DeleteElementCmd", asmPath, StringTable.GetStringResource141()),
