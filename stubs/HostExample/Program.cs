@@ -1,7 +1,8 @@
 /*
- * The start: does the host's part for an add-in and no more. Revit mode reads a .addin manifest,
+ * The start: does the host's part for an add-in or plug-in and no more. Revit mode reads a .addin manifest,
  * creates the named IExternalApplication, calls OnStartup with the stand-in UIControlledApplication,
  * prints the tabs, panels and buttons it made, and with --run runs one command on a stand-in document.
+ * --navisworks and --etabs do the same for the Navisworks and ETABS plug-ins.
  */
 using System;
 
@@ -11,9 +12,11 @@ namespace HostExample
     {
         private static int Main(string[] args)
         {
+            if (args.Length >= 2 && args[0] == "--navisworks") return NavisworksHost.Run(args[1], args.Length > 2 ? args[2] : null);
+            if (args.Length >= 2 && args[0] == "--etabs") return EtabsHost.Run(args[1]);
             if (args.Length == 0)
             {
-                Console.WriteLine("usage: HostExample <file.addin> [--run <CommandClass>]");
+                Console.WriteLine("usage: HostExample <file.addin> [--run <CommandClass>] | --navisworks <plug-in.dll> [command id] | --etabs <plug-in.dll>");
                 return 2;
             }
             string target = args[0];

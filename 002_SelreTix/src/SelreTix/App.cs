@@ -52,7 +52,7 @@ namespace SelreTix
         private static UIControlledApplication _uiControlledApp;
         private static string _tabName;
         /// <summary>True si la licencia está activa.</summary>
-        public static bool IsServiceActive => _systemCore != null && !IntegrityChecker.IsTamperedCached() && _systemCore.ChecksOk();
+        public static bool IsServiceActive => _systemCore != null && !IntegrityChecker.IsTamperedCached() && _systemCore.IsGateOpen();
 
         public static CheckResult ServiceStatus
         {

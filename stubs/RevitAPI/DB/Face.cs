@@ -7,8 +7,9 @@ namespace Autodesk.Revit.DB
     {
         public double Area { get; set; }
         public Reference Reference { get; set; }
-        public IList<CurveLoop> EdgeLoops { get; set; } = new List<CurveLoop>();
-        public IList<CurveLoop> GetEdgesAsCurveLoops() => EdgeLoops;
+        public IList<CurveLoop> CurveLoops { get; set; } = new List<CurveLoop>();
+        public EdgeArrayArray EdgeLoops { get; } = new EdgeArrayArray();
+        public IList<CurveLoop> GetEdgesAsCurveLoops() => CurveLoops;
         /// <summary>Tessellation is the host's work: an empty mesh.</summary>
         public Mesh Triangulate() => new Mesh();
     }

@@ -28,11 +28,6 @@ namespace Autodesk.Revit.DB
             _items = _items.Where(e => type.IsInstanceOfType(e));
             return this;
         }
-        public FilteredElementCollector WherePasses(ElementFilter filter)
-        {
-            _items = _items.Where(filter.PassesElement);
-            return this;
-        }
         public FilteredElementCollector WhereElementIsNotElementType()
         {
             _items = _items.Where(e => !(e is ElementType));
@@ -51,5 +46,10 @@ namespace Autodesk.Revit.DB
     
         public IEnumerator<Element> GetEnumerator() => _items.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public FilteredElementCollector WherePasses(ElementFilter filter)
+        {
+            _items = _items.Where(filter.PassesFilter);
+            return this;
+        }
     }
 }
