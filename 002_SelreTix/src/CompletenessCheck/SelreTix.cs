@@ -130,6 +130,35 @@ namespace CompletenessCheck
         private const double AVISO = 0.9;
 
         /// <summary>
+        /// Caída de tensión de un circuito: ΔV = k·ρ·L·I·cosφ / S, con k = √3 en trifásico y 2 en
+        /// monofásico. Fija el límite de su tipo (alimentador o derivado), la caída en % de la
+        /// tensión, la sección comercial mínima que la deja dentro del límite y el veredicto: excede
+        /// sobre el límite, al límite desde el 90 %, cumple por debajo. Sin tensión, corriente,
+        /// longitud o sección, sin datos.
+        /// </summary>
+        public static void Evaluate(CableCheck circuito, double resistividad, double cosFi, IList<FeederSetting> limites, IList<double> secciones)
+        {
+            FeederSetting limite = limites?.FirstOrDefault(l => l.EsAlimentador == circuito.EsAlimentador);
+            circuito.LimitePct = limite?.MaxPct ?? 0;
+            if (circuito.Voltios <= 0 || circuito.Amperios <= 0 || circuito.LongitudM <= 0 || circuito.SeccionMm2 <= 0 || resistividad <= 0)
+            {
+                circuito.Veredicto = Veredicto.SinDatos;
+                return;
+            }
+            double k = circuito.Polos >= 3 ? Math.Sqrt(3.0) : 2.0;
+            double numerador = k * resistividad * circuito.LongitudM * circuito.Amperios * cosFi;
+            circuito.CaidaVoltios = numerador / circuito.SeccionMm2;
+            circuito.CaidaPct = circuito.CaidaVoltios / circuito.Voltios * 100.0;
+            circuito.SeccionMinimaMm2 = circuito.LimitePct > 0
+                ? SeccionComercial(numerador / (circuito.LimitePct / 100.0 * circuito.Voltios), secciones)
+                : circuito.SeccionMm2;
+            circuito.Veredicto = circuito.LimitePct <= 0 ? Veredicto.SinDatos
+                : circuito.CaidaPct > circuito.LimitePct ? Veredicto.Excede
+                : circuito.CaidaPct >= AVISO * circuito.LimitePct ? Veredicto.AlLimite
+                : Veredicto.Cumple;
+        }
+
+        /// <summary>
         /// Devuelve la primera seccion de la tabla que alcanza la requerida;
         /// si ninguna alcanza, la mayor de la tabla.
         /// </summary>
