@@ -128,6 +128,36 @@ namespace SelreTix.UI.Views
             _cargandoNorma = false;
         }
 
+        /// <summary>Reúne los tubos del alcance elegido y los verifica.</summary>
+        private void Cargar()
+        {
+            _elementos = _doc == null
+                ? new List<Element>()
+                : CompletenessChecker.CollectElements(_doc, _uiApp.ActiveUIDocument, SlopeCatalog.Categorias, AlcanceActual);
+            Verificar();
+        }
+
+        /// <summary>Juzga los tubos reunidos con los criterios de la lista y pinta filas y contadores.</summary>
+        private void Verificar()
+        {
+            SellarNorma();
+            List<SlopeCheckRow> filas = SlopeCatalog.Check(_doc, _elementos, _criterios);
+            LstResultados.ItemsSource = filas.Select(FilaPendiente.De).ToList();
+            Contar(filas);
+        }
+
+        private void BtnVerificar_Click(object sender, RoutedEventArgs e)
+        {
+            using (BusyOverlay.Show(Lang.Get("Busy_Working"))) Verificar();
+        }
+
+        /// <summary>Doble clic en una fila: selecciona el tubo y lleva la vista hasta él.</summary>
+        private void Resultado_DobleClic(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            if (LstResultados.SelectedItem is FilaPendiente fila && fila.Id != ElementId.InvalidElementId)
+                VentanaRevit.Enfocar(_uiApp, new List<ElementId> { fila.Id });
+        }
+
         private void BtnRecargar_Click(object sender, RoutedEventArgs e) => Cargar();
 
         private void Alcance_Checked(object sender, RoutedEventArgs e)
