@@ -46,6 +46,58 @@ namespace Electrical.Catalog
         /// Los elementos sin punto de ubicación quedan al final, en su orden original.
         /// </summary>
         /// <summary>
+        /// La propuesta de numeración: por cada grupo activo, sus elementos en el orden pedido
+        /// (y por nivel, reiniciando el contador, si se pide), numerados como prefijo + separador +
+        /// número con los dígitos pedidos desde el inicial. La marca actual se guarda al lado para
+        /// ver qué cambia y qué se pisa.
+        /// </summary>
+        public static List<ParameterUpdate> Propose(Document doc, IEnumerable<Element> elementos, IEnumerable<CategoryLabelSetting> grupos,
+            string separador, int digitos, int desde, bool porNivel, RouteOrder orden)
+        {
+            var propuesta = new List<ParameterUpdate>();
+            List<Element> todos = (elementos ?? Enumerable.Empty<Element>()).Where(e => e?.Category != null).ToList();
+            string formato = new string('0', Math.Max(1, digitos));
+            foreach (CategoryLabelSetting grupo in (grupos ?? Enumerable.Empty<CategoryLabelSetting>()).Where(g => g.Activo))
+            {
+                List<Element> delGrupo = todos.Where(e => e.Category.Id.IntegerValue == (int)grupo.Categoria).ToList();
+                IEnumerable<IGrouping<long, Element>> tandas = porNivel
+                    ? delGrupo.GroupBy(e => e.LevelId?.Value ?? -1L).OrderBy(g => (doc?.GetElement(new ElementId(g.Key)) as Level)?.Elevation ?? double.MinValue)
+                    : delGrupo.GroupBy(e => 0L);
+                foreach (IGrouping<long, Element> tanda in tandas)
+                {
+                    int numero = desde;
+                    foreach (Element e in OrderElements(tanda.ToList(), orden))
+                    {
+                        propuesta.Add(new ParameterUpdate
+                        {
+                            TargetId = e.Id,
+                            Nombre = e.Name,
+                            Categoria = e.Category.Name,
+                            Nivel = (doc?.GetElement(e.LevelId) as Level)?.Name ?? StringTable.GetString56(),
+                            Actual = e.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString() ?? string.Empty,
+                            Nuevo = grupo.Prefijo + separador + numero.ToString(formato, System.Globalization.CultureInfo.InvariantCulture)
+                        });
+                        numero++;
+                    }
+                }
+            }
+            return propuesta;
+        }
+
+        /// <summary>Escribe la marca nueva de cada elemento que cambia; cuenta los que no se pudo.</summary>
+        public static ApplyResult Apply(Document doc, IEnumerable<ParameterUpdate> propuesta)
+        {
+            var resultado = new ApplyResult();
+            foreach (ParameterUpdate p in (propuesta ?? Enumerable.Empty<ParameterUpdate>()).Where(p => p.Cambia))
+            {
+                Parameter marca = doc.GetElement(p.TargetId)?.get_Parameter(BuiltInParameter.ALL_MODEL_MARK);
+                if (marca != null && !marca.IsReadOnly && marca.Set(p.Nuevo)) resultado.Agregados++;
+                else { resultado.Fallidos++; resultado.Errores.Add(p.Nombre); }
+            }
+            return resultado;
+        }
+
+        /// <summary>
         /// Punto de ubicación del elemento: su punto, el centro de su curva o el centro de su caja;
         /// null si no tiene ninguno.
         /// </summary>

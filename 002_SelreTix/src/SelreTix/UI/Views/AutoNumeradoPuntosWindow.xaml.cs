@@ -143,6 +143,42 @@ namespace SelreTix.UI.Views
             }
         }
 
+        /// <summary>Reúne los elementos del alcance y arma la propuesta con la receta de la pantalla.</summary>
+        private void BtnPrevisualizar_Click(object sender, RoutedEventArgs e)
+        {
+            if (_doc == null) return;
+            using (BusyOverlay.Show(Lang.Get("Busy_Working")))
+            {
+                List<Element> elementos = CompletenessChecker.CollectElements(_doc, _uiApp.ActiveUIDocument,
+                    ElementRouteOrdering.ToBuiltInCategories(_grupos), AlcanceActual);
+                _propuesta = ElementRouteOrdering.Propose(_doc, elementos, _grupos, Separador, Digitos, Desde, ChkPorNivel.IsChecked == true, OrdenActual);
+                LstPreview.ItemsSource = _propuesta.Select(FilaPunto.De).ToList();
+                Marcar();
+                BtnEjecutar.IsEnabled = _propuesta.Any(p => p.Cambia);
+            }
+        }
+
+        /// <summary>Escribe la propuesta en el modelo, en una sola transacción, y la descarta.</summary>
+        private void BtnEjecutar_Click(object sender, RoutedEventArgs e)
+        {
+            if (_doc == null || _propuesta.Count == 0) return;
+            using (var t = new Transaction(_doc, Lang.Get("AutoNumeradoPuntos_Title")))
+            {
+                t.Start();
+                ApplyResult resultado = ElementRouteOrdering.Apply(_doc, _propuesta);
+                t.Commit();
+                Log.Info("AutoNumeradoPuntos: " + resultado.Agregados + " numerados, " + resultado.Fallidos + " fallidos");
+            }
+            Invalidar();
+        }
+
+        /// <summary>Doble clic en una fila: selecciona el elemento y lleva la vista hasta él.</summary>
+        private void Punto_DobleClic(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            if (LstPreview.SelectedItem is FilaPunto fila && fila.Id != ElementId.InvalidElementId)
+                VentanaRevit.Enfocar(_uiApp, new List<ElementId> { fila.Id });
+        }
+
         private void BtnRecargar_Click(object sender, RoutedEventArgs e) => Invalidar();
 
         private void Alcance_Cambiado(object sender, SelectionChangedEventArgs e)

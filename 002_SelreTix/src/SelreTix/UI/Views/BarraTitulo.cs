@@ -21,6 +21,11 @@ namespace SelreTix.UI.Views
         }
     }
 
+    public partial class AutoNumeradoPuntosWindow
+    {
+        private void TitleBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) => BarraTitulo.Arrastrar(this, e);
+    }
+
     public partial class VerificarPendientesWindow
     {
         private void TitleBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) => BarraTitulo.Arrastrar(this, e);
