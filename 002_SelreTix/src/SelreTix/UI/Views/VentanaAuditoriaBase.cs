@@ -103,6 +103,39 @@ namespace SelreTix.UI.Views
         /// <summary>Si la vista agrupa sus filas por grupo.</summary>
         protected virtual bool AgruparPorGrupo => false;
 
+        /// <summary>
+        /// Reúne los elementos de las categorías de la ventana en el alcance elegido; el análisis
+        /// anterior deja de valer y la tabla se vacía hasta volver a buscar.
+        /// </summary>
+        protected void CargarElementos()
+        {
+            Elementos = Doc == null
+                ? new List<Element>()
+                : CompletenessChecker.CollectElements(Doc, UiApp?.ActiveUIDocument, Categorias, AlcanceActual);
+            Analizado = false;
+            Lista.ItemsSource = null;
+        }
+
+        /// <summary>Botón de acción: analiza los elementos reunidos y publica los hallazgos.</summary>
+        protected void BtnEjecutar_Click(object sender, RoutedEventArgs e)
+        {
+            if (Doc == null) return;
+            using (SelreTix.Helpers.BusyOverlay.Show(SelreTix.Localization.Lang.Get("Busy_Working")))
+            {
+                MostrarHallazgos(Analizar(Doc, Elementos));
+                Analizado = true;
+            }
+        }
+
+        /// <summary>Doble clic en una fila: selecciona el elemento y lleva la vista hasta él.</summary>
+        protected void Lista_DobleClic(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            if (Lista.SelectedItem is ValidationIssue fila && fila.ElementId != null && fila.ElementId != ElementId.InvalidElementId)
+                SelreTix.Helpers.VentanaRevit.Enfocar(UiApp, new List<ElementId> { fila.ElementId });
+        }
+
+        protected void TitleBar_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) => BarraTitulo.Arrastrar(this, e);
+
         /// <summary>Botón "recargar": vuelve a reunir los elementos.</summary>
         protected void BtnRecargar_Click(object sender, RoutedEventArgs e) => CargarElementos();
 
