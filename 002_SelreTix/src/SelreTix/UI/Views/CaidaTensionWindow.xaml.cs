@@ -267,6 +267,70 @@ namespace SelreTix.UI.Views
             _cargandoNorma = false;
         }
 
+        /// <summary>
+        /// Lee los circuitos eléctricos del modelo (alimentador si alimenta un tablero), les pone
+        /// la sección base y los evalúa con la norma y los parámetros de la pantalla.
+        /// </summary>
+        private void Cargar()
+        {
+            _circuitos = new List<CableCheck>();
+            if (_doc != null)
+            {
+                double seccion = SeccionBase;
+                foreach (ElectricalSystem sistema in new FilteredElementCollector(_doc).OfClass(typeof(ElectricalSystem)).Cast<ElectricalSystem>())
+                {
+                    _circuitos.Add(new CableCheck
+                    {
+                        Id = sistema.Id,
+                        Panel = sistema.PanelName,
+                        Circuito = string.IsNullOrEmpty(sistema.CircuitNumber) ? sistema.Name : sistema.CircuitNumber,
+                        EsAlimentador = sistema.Elements.Any(el => el.Category != null && el.Category.Id.IntegerValue == (int)BuiltInCategory.OST_ElectricalEquipment),
+                        Voltios = sistema.Voltage,
+                        Polos = sistema.PolesNumber,
+                        Amperios = sistema.ApparentCurrent,
+                        LongitudM = UnitUtils.ConvertFromInternalUnits(sistema.Length, UnitTypeId.Meters),
+                        SeccionMm2 = seccion
+                    });
+                }
+            }
+            Evaluar();
+        }
+
+        /// <summary>Evalúa cada circuito con los valores de la pantalla y pinta el resumen y la tabla.</summary>
+        private void Evaluar()
+        {
+            foreach (var c in _circuitos) SectionSizing.Evaluate(c, Rho, CosFi, _limites, _serie);
+            TxtExceden.Text = _circuitos.Count(c => c.Veredicto == Veredicto.Excede).ToString(CultureInfo.CurrentCulture);
+            TxtAlLimite.Text = _circuitos.Count(c => c.Veredicto == Veredicto.AlLimite).ToString(CultureInfo.CurrentCulture);
+            TxtSinDatos.Text = _circuitos.Count(c => c.Veredicto == Veredicto.SinDatos).ToString(CultureInfo.CurrentCulture);
+            var peor = _circuitos.Where(c => c.Veredicto != Veredicto.SinDatos).OrderByDescending(c => c.CaidaPct).FirstOrDefault();
+            TxtPeor.Text = peor == null ? "—" : peor.Circuito + " · " + peor.CaidaPctTexto;
+            LstCircuitos.ItemsSource = _circuitos.Select(FilaCircuito.FromCircuito).ToList();
+        }
+
+        private void BtnEjecutar_Click(object sender, RoutedEventArgs e)
+        {
+            using (BusyOverlay.Show(Lang.Get("Busy_Working"))) Evaluar();
+        }
+
+        /// <summary>Copia la tabla al portapapeles, separada por tabuladores, para pegarla en una hoja.</summary>
+        private void BtnCopiar_Click(object sender, RoutedEventArgs e)
+        {
+            var texto = new System.Text.StringBuilder();
+            foreach (var c in _circuitos)
+                texto.AppendLine(string.Join("\t", c.Panel, c.Circuito, c.TipoTexto, c.FasesTexto, c.AmperiosTexto, c.LongitudTexto,
+                    c.SeccionTexto, c.CaidaPctTexto, c.LimiteTexto, c.SeccionMinimaTexto, c.VeredictoTexto));
+            Clipboard.SetText(texto.ToString());
+        }
+
+        private void Circuito_DobleClic(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            if (LstCircuitos.SelectedItem is FilaCircuito fila && fila.Id != ElementId.InvalidElementId)
+                VentanaRevit.Enfocar(_uiApp, new List<ElementId> { fila.Id });
+        }
+
+        private void TitleBar_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) => BarraTitulo.Arrastrar(this, e);
+
         private void BtnRecargar_Click(object sender, RoutedEventArgs e) => Cargar();
         private void CloseButton_Click(object sender, RoutedEventArgs e) => Close();
         private void MinimizeButton_Click(object sender, RoutedEventArgs e) => WindowState = WindowState.Minimized;
