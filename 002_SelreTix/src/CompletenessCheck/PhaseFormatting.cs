@@ -28,6 +28,33 @@ namespace CompletenessCheck
             }
         }
 
+        /// <summary>
+        /// One circuit of a panel: its slot is the number its name starts with, and it takes the
+        /// phases of that slot and of the following poles.
+        /// </summary>
+        public static Circuit ToCircuit(Autodesk.Revit.DB.ElementId id, string numero, int polos, double cargaVA, int phases)
+        {
+            var circuito = new Circuit { Id = id, Circuito = numero ?? string.Empty, Slot = LeadingNumber(numero), Polos = Math.Max(1, polos), CargaVA = cargaVA };
+            if (circuito.Slot > 0)
+                for (int i = 0; i < circuito.Polos; i++)
+                {
+                    int fase = PhaseForSlot(circuito.Slot + 2 * i, phases);
+                    if (!circuito.Fases.Contains(fase)) circuito.Fases.Add(fase);
+                }
+            return circuito;
+        }
+
+        /// <summary>Spreads each circuit's load evenly over its phases into the panel's per-phase totals.</summary>
+        public static void Distribute(Panel panel)
+        {
+            for (int i = 0; i < panel.PorFase.Length; i++) panel.PorFase[i] = 0;
+            foreach (Circuit c in panel.Circuitos)
+            {
+                if (c.Fases.Count == 0) continue;
+                foreach (int fase in c.Fases) panel.PorFase[fase] += c.CargaVA / c.Fases.Count;
+            }
+        }
+
         private static int PhaseForSlot(int slot, int phases)
         {
             // Slots are paired before phases rotate. With 3 phases, slots 1–2 give 0, 3–4 give 1,

@@ -19,6 +19,20 @@ namespace Evvilin.Tests.SelreTix
         }
 
         [Fact]
+        public void CircuitLoadsAreSpreadOverThePhasesOfTheirSlots()
+        {
+            var panel = new Panel();
+            panel.Circuitos.Add(PhaseFormatting.ToCircuit(Autodesk.Revit.DB.ElementId.InvalidElementId, "1", 1, 900, 3));
+            panel.Circuitos.Add(PhaseFormatting.ToCircuit(Autodesk.Revit.DB.ElementId.InvalidElementId, "3A", 2, 1200, 3));
+
+            PhaseFormatting.Distribute(panel);
+
+            Assert.Equal(3, panel.Circuitos[1].Slot);
+            Assert.Equal(new[] { 1, 2 }, panel.Circuitos[1].Fases);
+            Assert.Equal(new[] { 900.0, 600.0, 600.0 }, panel.PorFase);
+        }
+
+        [Fact]
         public void PanelWithoutLoadHasNoImbalance()
         {
             var panel = new Panel();

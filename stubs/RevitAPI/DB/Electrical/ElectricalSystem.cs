@@ -9,6 +9,7 @@ namespace Autodesk.Revit.DB.Electrical
         public double Voltage { get; set; }
         public int PolesNumber { get; set; } = 1;
         public double ApparentCurrent { get; set; }
+        public double ApparentLoad { get; set; }
         public double Length { get; set; }
         public FamilyInstance BaseEquipment { get; set; }
         public ElementSet Elements { get; } = new ElementSet();

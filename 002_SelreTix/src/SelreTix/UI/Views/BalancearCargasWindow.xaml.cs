@@ -82,6 +82,46 @@ namespace SelreTix.UI.Views
         }
 
 
+        /// <summary>
+        /// Lee los tableros del modelo con los circuitos que salen de cada uno, reparte sus cargas
+        /// entre fases y los lista con su desbalance frente al límite.
+        /// </summary>
+        private void BtnEjecutar_Click(object sender, RoutedEventArgs e)
+        {
+            if (_doc == null) return;
+            using (SelreTix.Helpers.BusyOverlay.Show(Localization.Lang.Get("Busy_Working")))
+            {
+                var porTablero = new Dictionary<long, Panel>();
+                foreach (var sistema in new FilteredElementCollector(_doc).OfClass(typeof(Autodesk.Revit.DB.Electrical.ElectricalSystem)).Cast<Autodesk.Revit.DB.Electrical.ElectricalSystem>())
+                {
+                    Element equipo = sistema.BaseEquipment;
+                    if (equipo == null) continue;
+                    if (!porTablero.TryGetValue(equipo.Id.Value, out Panel tablero))
+                        porTablero[equipo.Id.Value] = tablero = new Panel { Id = equipo.Id, Nombre = equipo.Name, LimitePct = Limite };
+                    tablero.Circuitos.Add(PhaseFormatting.ToCircuit(sistema.Id, sistema.CircuitNumber, sistema.PolesNumber, sistema.ApparentLoad, tablero.NumeroDeFases));
+                }
+                _tableros = porTablero.Values.OrderBy(t => t.Nombre, StringComparer.CurrentCultureIgnoreCase).ToList();
+                foreach (Panel t in _tableros) PhaseFormatting.Distribute(t);
+                LstTableros.ItemsSource = _tableros.Select(FilaTablero.De).ToList();
+                TxtDesbalanceados.Text = _tableros.Count(t => !t.SinCarga && !t.Cumple).ToString();
+                TxtEquilibrados.Text = _tableros.Count(t => !t.SinCarga && t.Cumple).ToString();
+            }
+        }
+
+        private void Tablero_DobleClic(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            if (LstTableros.SelectedItem is FilaTablero fila && fila.Origen.Id != ElementId.InvalidElementId)
+                SelreTix.Helpers.VentanaRevit.Enfocar(_uiApp, new List<ElementId> { fila.Origen.Id });
+        }
+
+        private void Circuito_DobleClic(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            if (LstCircuitos.SelectedItem is Circuit circuito && circuito.Id != ElementId.InvalidElementId)
+                SelreTix.Helpers.VentanaRevit.Enfocar(_uiApp, new List<ElementId> { circuito.Id });
+        }
+
+        private void TitleBar_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) => BarraTitulo.Arrastrar(this, e);
+
         private void BtnRecargar_Click(object sender, RoutedEventArgs e)
         {
             // A new list replaces the old one instead of clearing it, so any earlier reference to
