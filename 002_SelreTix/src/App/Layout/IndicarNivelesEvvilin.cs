@@ -196,6 +196,42 @@ namespace App.Layout
         }
 
         /// <summary>
+        /// Trae del vínculo lo elegido: crea los niveles y ejes que faltan aquí, con su nombre, y
+        /// lleva a su cota los niveles que difieren. Cada fallo queda contado con su mensaje.
+        /// </summary>
+        public static ImportSummary ApplyLinkClearances(Document doc, IEnumerable<LinkedClearanceItem> elegidos)
+        {
+            var resumen = new ImportSummary();
+            foreach (LinkedClearanceItem item in elegidos ?? Enumerable.Empty<LinkedClearanceItem>())
+            {
+                try
+                {
+                    if (item.Tipo == ElementKind.Nivel && item.CotaVinculo.HasValue && item.Estado == MatchStatus.Falta)
+                    {
+                        Level.Create(doc, Pies(item.CotaVinculo.Value)).Name = item.Nombre;
+                        resumen.NivelesCreados++;
+                    }
+                    else if (item.Tipo == ElementKind.Nivel && item.CotaVinculo.HasValue && item.Estado == MatchStatus.Difiere && doc.GetElement(item.IdAqui) is Level nivel)
+                    {
+                        nivel.Elevation = Pies(item.CotaVinculo.Value);
+                        resumen.NivelesAjustados++;
+                    }
+                    else if (item.Tipo == ElementKind.Eje && item.Estado == MatchStatus.Falta && item.CurvaVinculo is Line linea)
+                    {
+                        Grid.Create(doc, linea).Name = item.Nombre;
+                        resumen.EjesCreados++;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    resumen.Fallidos++;
+                    resumen.Errores.Add(item.Nombre + ": " + ex.Message);
+                }
+            }
+            return resumen;
+        }
+
+        /// <summary>
         /// Cada nivel del vínculo, buscado aquí por nombre: igual si la cota (llevada por la
         /// transformación del vínculo) coincide dentro de la tolerancia, difiere si no, falta si no
         /// existe aquí.

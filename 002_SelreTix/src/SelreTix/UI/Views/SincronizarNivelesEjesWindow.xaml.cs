@@ -108,6 +108,46 @@ namespace SelreTix.UI.Views
             Comparar();
         }
 
+        /// <summary>Lista los vínculos del modelo en el desplegable y compara con el primero.</summary>
+        private void Cargar()
+        {
+            List<ElementChoice> vinculos = _doc == null
+                ? new List<ElementChoice>()
+                : new FilteredElementCollector(_doc).OfClass(typeof(RevitLinkInstance))
+                    .Select(v => new ElementChoice { Id = v.Id, Nombre = v.Name }).ToList();
+            CmbVinculo.ItemsSource = vinculos;
+            CmbVinculo.SelectedIndex = vinculos.Count > 0 ? 0 : -1;
+            Comparar();
+        }
+
+        /// <summary>Niveles y ejes del vínculo elegido frente a los de aquí.</summary>
+        private void Comparar()
+        {
+            _filas = _doc != null && CmbVinculo.SelectedItem is ElementChoice vinculo
+                ? LinkClearanceCollector.CollectLinkClearances(_doc, vinculo.Id).Select(i => new FilaDiff(i)).ToList()
+                : new List<FilaDiff>();
+            Refrescar();
+            Marcar();
+        }
+
+        /// <summary>Trae lo elegido en una transacción y vuelve a comparar.</summary>
+        private void BtnEjecutar_Click(object sender, RoutedEventArgs e)
+        {
+            if (_doc == null) return;
+            ImportSummary resumen;
+            using (var t = new Transaction(_doc, Localization.Lang.Get("SincronizarNivelesEjes_Title")))
+            {
+                t.Start();
+                resumen = LinkClearanceCollector.ApplyLinkClearances(_doc, _filas.Where(f => f.Elegido && f.SePuedeArreglar).Select(f => f.Origen));
+                t.Commit();
+            }
+            Log.Info("SincronizarNivelesEjes: " + resumen.NivelesCreados + " niveles creados, " + resumen.NivelesAjustados + " ajustados, "
+                     + resumen.EjesCreados + " ejes creados, " + resumen.Fallidos + " fallidos");
+            Comparar();
+        }
+
+        private void TitleBar_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) => BarraTitulo.Arrastrar(this, e);
+
         private void BtnRecargar_Click(object sender, RoutedEventArgs e)
         {
             Cargar();
