@@ -78,6 +78,56 @@ namespace App.Layout
             return salida;
         }
 
+        /// <summary>
+        /// El punto de desagüe de un aparato: si tiene conector de tubería y si ese conector está
+        /// conectado a algo.
+        /// </summary>
+        public static PlumbingConnection Read(Document doc, Element aparato)
+        {
+            Connector? desague = DrainConnector(aparato);
+            return new PlumbingConnection
+            {
+                Id = aparato.Id.Value,
+                Nombre = aparato.Name,
+                Tipo = doc.GetElement(aparato.GetTypeId())?.Name ?? aparato.Name,
+                Categoria = aparato.Category?.Name ?? StringTable.GetString56(),
+                Nivel = LevelName(doc, aparato),
+                TieneDesague = desague != null,
+                Conectado = desague != null && IsConnected(desague)
+            };
+        }
+
+        /// <summary>
+        /// La evidencia del sello: se recorre el desagüe desde el aparato hasta recorridoMaxM y se
+        /// mide cuánto sube tras su punto más bajo; el primer elemento del recorrido con nombre de
+        /// trampa queda como referencia.
+        /// </summary>
+        public static SealRecord Trace(Document doc, Element aparato, double recorridoMaxM)
+        {
+            var evidencia = new SealRecord();
+            Connector? desague = DrainConnector(aparato);
+            if (desague == null || !IsConnected(desague)) return evidencia;
+            var recorrido = new List<Point3>();
+            var elementos = new List<Element>();
+            Walk(doc, desague, recorridoMaxM, new HashSet<long> { aparato.Id.Value }, recorrido, elementos);
+            Element? trampa = elementos.Find(e => Inspector.ContainsTrapWord(e.Name));
+            if (trampa != null) evidencia.Elemento = trampa.Name;
+            double? subida = Inspector.MeasureRise(recorrido);
+            if (subida.HasValue && subida.Value <= SELLO_SOLIDO_MAX_M)
+            {
+                evidencia.Nivel = ObstacleLevel.Recorrido;
+                evidencia.SelloM = subida.Value;
+            }
+            return evidencia;
+        }
+
+        private static Connector? DrainConnector(Element aparato)
+        {
+            foreach (Connector c in Connectors(aparato))
+                if (c.Domain == Domain.DomainPiping) return c;
+            return null;
+        }
+
         private static IEnumerable<Connector> Connectors(Element? elemento)
         {
             // Family instances expose their connectors through their MEP model, and MEP curves

@@ -27,7 +27,7 @@ namespace App.Layout
 
     public enum OrphanReason { SinSistema, SinAparato, SinAparatoNiSistema }
 
-    public enum ObstacleLevel { Ninguna, Recorrido, SolidoAccesorio }
+    public enum ObstacleLevel { Ninguna, Recorrido, SolidoAccesorio, Nombre }
 
     public enum FixtureVerdict { Correcto, DemasiadoJuntos, SeparacionExcesiva, AreaExcedida, SinVecinos }
 

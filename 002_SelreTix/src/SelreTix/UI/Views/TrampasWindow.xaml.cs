@@ -16,6 +16,8 @@ using Autodesk.Revit.DB;
 using App.Layout;
 using SelreTix.Helpers;
 using SelreTix.Localization;
+using VeredictoTrampa = App.Layout.Verdict2;
+using NivelMedida = App.Layout.ObstacleLevel;
 
 namespace SelreTix.UI.Views
 {
@@ -138,6 +140,29 @@ namespace SelreTix.UI.Views
             (metros * 1000).ToString("0", CultureInfo.CurrentCulture) + " mm";
 
         // ---- orden y foco ---------------------------------------------------------------------
+
+        /// <summary>Lee los aparatos sanitarios, mide el sello de cada desagüe y pinta el informe.</summary>
+        private void Revisar()
+        {
+            _indice.Clear();
+            var aparatos = _doc == null
+                ? new List<Element>()
+                : new FilteredElementCollector(_doc).WhereElementIsNotElementType()
+                    .WherePasses(new ElementMulticategoryFilter(ConnectorTracer.Categorias)).ToList();
+            var criterio = new SealSettings();
+            var porPunto = new Dictionary<PlumbingConnection, Element>();
+            foreach (Element aparato in aparatos)
+            {
+                PlumbingConnection punto = ConnectorTracer.Read(_doc, aparato);
+                porPunto[punto] = aparato;
+                _indice[punto.Id] = aparato.Id;
+            }
+            using (BusyOverlay.Show(Lang.Get("Busy_Working")))
+                _preview = Inspector.Evaluate(porPunto.Keys, p => ConnectorTracer.Trace(_doc, porPunto[p], criterio.RecorridoMaxM), criterio);
+            Refrescar();
+        }
+
+        private void TitleBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) => BarraTitulo.Arrastrar(this, e);
 
         private void BtnRevisar_Click(object sender, RoutedEventArgs e) => Revisar();
 
