@@ -256,7 +256,7 @@ namespace Licensing
             }))
             {
                 StringBuilder texto = null;   // <si> en curso; null = fuera de un <si>
-                // Set while a non-empty <r> is open and cleared at its end tag; a <t> is appended
+                // Set while a non-empty phonetic run (<rPh>) is open and cleared at its end tag; a <t> is appended
                 // only when an <si> is open and this is false.
                 bool dentroDeT = false;
 

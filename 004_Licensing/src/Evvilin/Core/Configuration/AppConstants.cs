@@ -6,11 +6,12 @@ namespace Evvilin.Core.Configuration
 {
     public static class AppConstants
     {
-        // %AppData%\Evvilin\Config\DocumentConfiguration.json, key "RutaArchivo".
+        // The suite's cost settings, where Costs links the price workbook (003 Budgeting.ConfigManager):
+        // %AppData%\Evvilin\Basic\configuracion.json, key RutaLibroPrecios.
         public const string CarpetaAppData = "Evvilin";
-        public const string SubcarpetaConfig = "Config";
-        public const string ArchivoDocumentConfiguration = "DocumentConfiguration.json";
-        public const string CampoDocumentConfigRutaArchivo = "RutaArchivo";
+        public const string SubcarpetaConfig = "Basic";
+        public const string ArchivoDocumentConfiguration = "configuracion.json";
+        public const string CampoDocumentConfigRutaArchivo = "RutaLibroPrecios";
 
         // Sheets of the price workbook (same names as WorkbookReader.HojaPartidas/HojaInsumos).
         public const string XlsxHojaPartidas = "Partidas";
@@ -29,7 +30,8 @@ namespace Evvilin.Core.Configuration
         public const string XlsxElementoRelationship = "Relationship";
         public const string XlsxElementoSi = "si";
         public const string XlsxElementoT = "t";
-        public const string XlsxElementoR = "r";
+        // Phonetic run: its <t> is a reading aid, not part of the cell text.
+        public const string XlsxElementoR = "rPh";
         public const string XlsxElementoRow = "row";
         public const string XlsxElementoC = "c";
         public const string XlsxElementoV = "v";
