@@ -18,7 +18,7 @@ namespace Diagnostics2
         public bool ServiceValidationPassed() => IsGateOpen();
         public bool IsSubscriptionActive() => IsGateOpen();
         public bool IsServiceActive() => IsGateOpen();
-        /// <summary>The gate already covers the core's module; the caller's module name is only logged on refusal.</summary>
-        public bool IsServiceActive(string module) => IsGateOpen();
+        /// <summary>The gate, and the licence's module list must also name the caller's module.</summary>
+        public bool IsServiceActive(string module) => IsGateOpen() && HasModule(module);
     }
 }

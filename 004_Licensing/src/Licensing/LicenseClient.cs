@@ -1453,10 +1453,12 @@ namespace Licensing
             }
         }
 
-        private bool HasModule()
+        private bool HasModule() => HasModule(_module);
+
+        internal bool HasModule(string module)
         {
             if (_cache == null) return false;
-            return ModuleMatches(_cache.Modules, _module);
+            return ModuleMatches(_cache.Modules, module);
         }
 
         /// <summary>
