@@ -20,6 +20,28 @@ namespace Evvilin.Tests.Structural
                 BoundingBox = new BoundingBoxXYZ { Min = new XYZ(0, 0, z0), Max = new XYZ(ancho, ancho, z0 + alto) }
             };
 
+        // ---- licence gate of the four commands ----
+
+        [Fact]
+        public void Command_gate_follows_the_hosts_licence_check_and_opens_its_portal()
+        {
+            int portales = 0;
+            try
+            {
+                Evvilin.Structural.LicenseGate.Configure(() => false, () => portales++);
+                Assert.False(Evvilin.Structural.LicenseGate.IsServiceActive);
+                Evvilin.Structural.LicenseGate.ShowServicePortal();
+                Assert.Equal(1, portales);
+
+                Evvilin.Structural.LicenseGate.Configure(() => throw new System.InvalidOperationException(), () => { });
+                Assert.False(Evvilin.Structural.LicenseGate.IsServiceActive);
+            }
+            finally
+            {
+                Evvilin.Structural.LicenseGate.Configure(() => false, () => { });
+            }
+        }
+
         // ---- structural validation ----
 
         [Fact]
