@@ -93,6 +93,37 @@ namespace Evvilin.Tests.Structural
         }
 
         [Fact]
+        public void Stirrups_are_placed_along_a_beam_from_both_ends_inward()
+        {
+            var m = new Modelo();
+            var viga = m.Viga(new XYZ(0, 0, 10), new XYZ(10, 0, 10));
+            var handler = new Evvilin.Structural.Helpers.Viga.StirrupPlacementHandler(m.UiApp.ActiveUIDocument);
+            handler.SetParameters(new Evvilin.Structural.Helpers.Viga.StirrupPlacementHandler.StirrupParameters
+            {
+                SelectedBeams = new System.Collections.Generic.List<Element> { viga },
+                Recubrimiento = 0.05,
+                ZonasEspaciado = { (5, 0.10) },
+                RestoEspaciado = 0.20,
+                TipoBarra = m.Barra(8),
+                AmbosSentidos = true
+            });
+            (bool ok, string detalle) informe = (false, null);
+            handler.OnOperationComplete += (ok, detalle) => informe = (ok, detalle);
+
+            handler.Execute(m.UiApp);
+
+            var estribos = new FilteredElementCollector(m.Doc).OfCategory(BuiltInCategory.OST_Rebar).Cast<Rebar>().ToList();
+            Assert.True(informe.ok);
+            Assert.Equal(estribos.Count.ToString(), informe.detalle);
+            Assert.All(estribos, e => { Assert.Equal(RebarStyle.StirrupTie, e.Style); Assert.Equal(viga.Id, e.GetHostId()); });
+            var xs = estribos.Select(e => e.Curves[0].GetEndPoint(0).X).OrderBy(x => x).ToList();
+            Assert.Equal(19, xs.Count);                            // 5 from each end at 10 cm, 9 between at about 21 cm
+            Assert.Equal(0.05 * 3.28084, xs.First(), 6);           // cover from the start
+            Assert.Equal(10 - 0.05 * 3.28084, xs.Last(), 6);       // and from the end
+            Assert.Equal(0.10 * 3.28084, xs[1] - xs[0], 6);
+        }
+
+        [Fact]
         public void Reinforcement_summary_groups_bars_by_diameter_and_host()
         {
             var m = new Modelo();
