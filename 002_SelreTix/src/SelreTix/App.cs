@@ -46,6 +46,11 @@ namespace SelreTix
         /// still records the status but queues no rebuild.
         /// </summary>
         private static Dispatcher _uiDispatcher;
+        /// <summary>Núcleo de licencia compartido; null hasta que arranca el complemento.</summary>
+        private static SystemCore _systemCore;
+        /// <summary>Cinta y pestaña creadas al arrancar, para reconstruirla cuando cambia la licencia.</summary>
+        private static UIControlledApplication _uiControlledApp;
+        private static string _tabName;
         /// <summary>True si la licencia está activa.</summary>
         public static bool IsServiceActive => _systemCore != null && !IntegrityChecker.IsTamperedCached() && _systemCore.IsGateOpen();
 
@@ -79,6 +84,61 @@ namespace SelreTix
             }));
         }
         
+        public Result OnStartup(UIControlledApplication application)
+        {
+            try
+            {
+                Lang.Init(application.ControlledApplication.Language);
+                _uiDispatcher = Dispatcher.CurrentDispatcher;
+                _uiControlledApp = application;
+                _tabName = Lang.Get("Tab_Name");
+
+                // La comprobación de licencia bloquea el arranque fuera del hilo de la interfaz; si
+                // falla, los comandos abren el portal de servicio (IsServiceActive es false).
+                _systemCore = new SystemCore(MODULE_NAME);
+                try { ServiceStatus = System.Threading.Tasks.Task.Run(() => _systemCore.CheckAsync()).Result; }
+                catch (Exception ex) { Log.Warn("OnStartup: comprobación de licencia fallida: " + ex.Message); }
+
+                ConstruirRibbon(application, _tabName, Assembly.GetExecutingAssembly().Location);
+                WindowIconManager.Initialize();
+                Log.Info("OnStartup: cinta creada, versión " + VersionString);
+                return Result.Succeeded;
+            }
+            catch (Exception ex)
+            {
+                Log.Error("OnStartup", ex);
+                return Result.Failed;
+            }
+        }
+
+        public Result OnShutdown(UIControlledApplication application) => Result.Succeeded;
+
+        /// <summary>Abre el portal de servicio (inicio de sesión y licencia) y guarda su resultado.</summary>
+        public static void ShowServicePortal()
+        {
+            try
+            {
+                var portal = new ServicePortal(_systemCore, MODULE_NAME);
+                portal.ShowDialog();
+                if (portal.Result != null) ServiceStatus = portal.Result;
+            }
+            catch (Exception ex) { Log.Warn("ShowServicePortal: " + ex.Message); }
+        }
+
+        /// <summary>
+        /// Revit no quita paneles ya creados: la cinta refleja el estado de la licencia
+        /// habilitando o deshabilitando los paneles de la pestaña.
+        /// </summary>
+        private static void TryRebuildRibbonForStatus()
+        {
+            try
+            {
+                if (_uiControlledApp == null) return;
+                foreach (var panel in _uiControlledApp.GetRibbonPanels(_tabName)) panel.Enabled = IsServiceActive;
+            }
+            catch (Exception ex) { Log.Warn("TryRebuildRibbonForStatus: " + ex.Message); }
+        }
+
         /// <summary>
         /// Construye la cinta con el panel del núcleo, el panel MEP y los paneles de disciplinas.
         /// </summary>
@@ -115,8 +175,8 @@ namespace SelreTix
             // both using the numeracion_puntos icon.
             void PopulateListMenuB(PulldownButton lista)
             {
-                lista.AddPushButton(CreatePushButton("EvdeNor_NumeradoPuntosRapido", "Cmd_NumeradoPuntosRapido", "NumeradoPuntosCommand", "numeracion_puntos"));
-                lista.AddPushButton(CreatePushButton("EvdeNor_NumeradoPuntosAvanzado", "Cmd_NumeradoPuntosAvanzado", "NumeradoPuntosAvanzadoCommand", "numeracion_puntos"));
+                lista.AddPushButton(CreatePushButton("EvdeNor_NumeradoPuntosRapido", "Cmd_NumeradoPuntosRapido", "Electrico.CmdAutoNumeradoPuntos", "numeracion_puntos"));
+                lista.AddPushButton(CreatePushButton("EvdeNor_NumeradoPuntosAvanzado", "Cmd_NumeradoPuntosAvanzado", "Electrico.CmdAutoNumeradoPuntos", "numeracion_puntos"));
             }
 
             // Each ReportTable pairs a localized panel title with an array of item groups, and
@@ -164,7 +224,7 @@ namespace SelreTix
                     {
                         CreateButtonItem("EvdeNor_TapaLavamanos", "Cmd_TapaLavamanos", "TapaLavamanosCommand", "HID_TapaLavamanos"),
                         CreateButtonItem("EvdeNor_ConLabDes", "Cmd_ConLabDes", "ConLabDesCommand", "HID_Desague"),
-                        CreateButtonItem("EvdeNor_PendDesaguesHorizontales", "Cmd_PendDesaguesHorizontales", "PendDesaguesHorizontalesCommand", "HID_Pendiente"),
+                        CreateButtonItem("EvdeNor_PendDesaguesHorizontales", "Cmd_PendDesaguesHorizontales", "Sanitario.CmdVerificarPendientes", "HID_Pendiente"),
                     },
                 }),
                 new ReportTable(Lang.Get("Panel_Electrica"), new[]
