@@ -92,6 +92,74 @@ namespace DrainVent
         private const double PASO_X_M = 3.6;
         private const double PASO_Y_M = 1.4;
 
+        /// <summary>
+        /// El árbol de distribución del modelo: un nodo por equipo del que salen circuitos, con
+        /// sus circuitos, su carga y su tensión, y como hijos los equipos que esos circuitos
+        /// alimentan. Las raíces son los que nadie alimenta, por nombre.
+        /// </summary>
+        public static List<LoadNode> ReadTree(Document doc)
+        {
+            var nodos = new Dictionary<long, LoadNode>();
+            var alimentados = new HashSet<long>();
+            LoadNode Nodo(Element e)
+            {
+                if (!nodos.TryGetValue(e.Id.Value, out LoadNode n)) nodos[e.Id.Value] = n = new LoadNode { Id = e.Id, Nombre = e.Name };
+                return n;
+            }
+            foreach (var sistema in new FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Electrical.ElectricalSystem)).Cast<Autodesk.Revit.DB.Electrical.ElectricalSystem>())
+            {
+                if (sistema.BaseEquipment == null) continue;
+                LoadNode tablero = Nodo(sistema.BaseEquipment);
+                tablero.Circuitos++;
+                tablero.CargaVA += sistema.ApparentLoad;
+                if (sistema.Voltage > 0) tablero.Tension = sistema.Voltage.ToString("0", CultureInfo.CurrentCulture) + " V";
+                foreach (Element e in sistema.Elements)
+                {
+                    if (e.Category == null || e.Category.Id.IntegerValue != (int)BuiltInCategory.OST_ElectricalEquipment || e.Id == sistema.BaseEquipment.Id) continue;
+                    LoadNode hijo = Nodo(e);
+                    if (!tablero.Hijos.Contains(hijo)) tablero.Hijos.Add(hijo);
+                    alimentados.Add(e.Id.Value);
+                }
+            }
+            return nodos.Values.Where(n => !alimentados.Contains(n.Id.Value)).OrderBy(n => n.Nombre, StringComparer.CurrentCultureIgnoreCase).ToList();
+        }
+
+        /// <summary>
+        /// Dibuja los árboles elegidos en una vista de borrador nueva, con nombre libre y la escala
+        /// pedida: una columna por profundidad y los árboles uno debajo de otro.
+        /// </summary>
+        public static ViewReport Draw(Document doc, IEnumerable<LoadNode> raices, string nombre, int escala)
+        {
+            var informe = new ViewReport();
+            ElementId tipoVista = new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>()
+                .FirstOrDefault(t => t.ViewFamily == ViewFamily.Drafting)?.Id;
+            if (tipoVista == null) { informe.Errores.Add(Lang.Get("Uni_SinTipoVista")); return informe; }
+            Element tipoTexto = new FilteredElementCollector(doc).OfClass(typeof(TextNoteType)).FirstElement();
+            if (tipoTexto == null) { informe.Errores.Add(Lang.Get("Uni_SinTipoTexto")); return informe; }
+            ViewDrafting vista;
+            try
+            {
+                vista = ViewDrafting.Create(doc, tipoVista);
+                vista.Name = NombreVistaLibre(doc, nombre);
+                vista.Scale = escala;
+            }
+            catch (Exception ex)
+            {
+                informe.Errores.Add(Lang.Get("Uni_NoCreoVista") + ": " + ex.Message);
+                return informe;
+            }
+            informe.VistaId = vista.Id;
+            informe.NombreVista = vista.Name;
+            double y = 0;
+            var vistos = new HashSet<ElementId>();
+            foreach (LoadNode raiz in raices ?? Enumerable.Empty<LoadNode>())
+            {
+                AsignarNiveles(raiz, 0, vistos);
+                y = DibujarRama(doc, vista, raiz, y, informe, tipoTexto.Id) - PASO_Y_M;
+            }
+            return informe;
+        }
+
         private static void AsignarNiveles(LoadNode nodo, int nivel, HashSet<ElementId> vistos)
         {
             // Add returns false for an id already seen, so a node reached twice keeps its first

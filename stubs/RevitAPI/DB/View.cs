@@ -8,6 +8,7 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<ElementId, OverrideGraphicSettings> _overrides = new Dictionary<ElementId, OverrideGraphicSettings>();
     
         public bool IsTemplate { get; set; }
+        public int Scale { get; set; } = 100;
         public ViewType ViewType { get; set; }
         public bool AreGraphicsOverridesAllowed() => !IsTemplate;
     

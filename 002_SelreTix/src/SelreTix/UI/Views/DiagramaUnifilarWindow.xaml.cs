@@ -80,6 +80,44 @@ namespace SelreTix.UI.Views
             BtnEjecutar.IsEnabled = marcadas > 0;
         }
 
+        /// <summary>Lee el árbol de distribución del modelo y lo muestra con todas las raíces marcadas.</summary>
+        private void Cargar()
+        {
+            _raices = _doc == null ? new List<LoadNode>() : PanelDrawing.ReadTree(_doc);
+            _elegibles = _raices.Select(r => new RaizElegible(r)).ToList();
+            TrvTableros.ItemsSource = _raices;
+            LstRaices.ItemsSource = _elegibles;
+            TxtCuenta.Text = _raices.Sum(r => r.Cuenta).ToString(CultureInfo.CurrentCulture);
+            BtnEjecutar.IsEnabled = _elegibles.Count > 0;
+        }
+
+        /// <summary>Dibuja las raíces marcadas en una vista de borrador nueva y la abre.</summary>
+        private void BtnEjecutar_Click(object sender, RoutedEventArgs e)
+        {
+            if (_doc == null) return;
+            var elegidas = _elegibles.Where(x => x.Elegida).Select(x => x.Nodo).ToList();
+            if (elegidas.Count == 0) { VentanaRevit.Preguntar(Lang.Get("DiagramaUnifilar_Title"), Lang.Get("Uni_NadaMarcado")); return; }
+            ViewReport informe;
+            using (var t = new Transaction(_doc, Lang.Get("Uni_TxDibujar")))
+            {
+                t.Start();
+                informe = PanelDrawing.Draw(_doc, elegidas, TxtNombre.Text, Escala);
+                if (informe.VistaId == ElementId.InvalidElementId) t.RollBack(); else t.Commit();
+            }
+            foreach (string error in informe.Errores) Log.Warn("DiagramaUnifilar: " + error);
+            if (informe.VistaId != ElementId.InvalidElementId && _doc.GetElement(informe.VistaId) is View vista && _uiApp.ActiveUIDocument != null)
+                _uiApp.ActiveUIDocument.ActiveView = vista;
+            Log.Info(string.Format(Lang.Get("Uni_Dibujado"), informe.Tableros, informe.NombreVista));
+        }
+
+        private void Tablero_DobleClic(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            if (TrvTableros.SelectedItem is LoadNode nodo && nodo.Id != ElementId.InvalidElementId)
+                VentanaRevit.Enfocar(_uiApp, new List<ElementId> { nodo.Id });
+        }
+
+        private void TitleBar_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) => BarraTitulo.Arrastrar(this, e);
+
         private void BtnRecargar_Click(object sender, RoutedEventArgs e) => Cargar();
         private void CloseButton_Click(object sender, RoutedEventArgs e) => Close();
         private void MinimizeButton_Click(object sender, RoutedEventArgs e) => WindowState = WindowState.Minimized;
