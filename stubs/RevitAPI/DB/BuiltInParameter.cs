@@ -4,6 +4,7 @@ namespace Autodesk.Revit.DB
     public enum BuiltInParameter
     {
         INVALID = -1,
+        RBS_DUCT_FLOW_PARAM,
         ALL_MODEL_INSTANCE_COMMENTS,
         ALL_MODEL_MARK,
         ALL_MODEL_TYPE_MARK,

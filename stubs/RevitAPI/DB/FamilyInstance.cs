@@ -9,6 +9,8 @@ namespace Autodesk.Revit.DB
         public Transform Transform { get; set; } = Transform.Identity;
         public Transform GetTransform() => Transform;
         public MEPModel MEPModel { get; set; }
+        public Autodesk.Revit.DB.Mechanical.Space Space { get; set; }
+        public Autodesk.Revit.DB.Architecture.Room Room { get; set; }
     public Transform GetTotalTransform() => Transform;
 
     public bool CanSplit { get; set; } = true;

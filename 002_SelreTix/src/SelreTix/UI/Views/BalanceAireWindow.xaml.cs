@@ -85,6 +85,47 @@ namespace SelreTix.UI.Views
             }
         }
 
+        /// <summary>Reúne los terminales de aire del alcance y calcula el balance.</summary>
+        private void Cargar()
+        {
+            _elementos = _doc == null
+                ? new List<Element>()
+                : CompletenessChecker.CollectElements(_doc, _uiApp.ActiveUIDocument, BalanceOrdering.Categorias, AlcanceActual);
+            Calcular();
+        }
+
+        /// <summary>Balance por espacio con la tolerancia de la pantalla; pinta filas y contadores.</summary>
+        private void Calcular()
+        {
+            _espacios = BalanceOrdering.Balance(_doc, _elementos, Tolerancia);
+            LstEspacios.ItemsSource = _espacios.Select(FilaEspacio.De).ToList();
+            TxtOk.Text = _espacios.Count(r => r.Veredicto == AirVerdict.Equilibrado).ToString();
+            TxtFuera.Text = _espacios.Count(r => r.Veredicto == AirVerdict.EnPresion || r.Veredicto == AirVerdict.EnDepresion).ToString();
+            TxtSinEspacio.Text = _elementos.OfType<FamilyInstance>().Count(t => t.Space == null && t.Room == null).ToString();
+        }
+
+        private void BtnEjecutar_Click(object sender, RoutedEventArgs e)
+        {
+            using (BusyOverlay.Show(Localization.Lang.Get("Busy_Working"))) Calcular();
+        }
+
+        /// <summary>Copia el balance al portapapeles, separado por tabuladores.</summary>
+        private void BtnCopiar_Click(object sender, RoutedEventArgs e)
+        {
+            var texto = new System.Text.StringBuilder();
+            foreach (BalanceEntry r in _espacios)
+                texto.AppendLine(string.Join("\t", r.Nombre, r.Nivel, r.ImpulsionTexto, r.RetornoTexto, r.ExtraccionTexto, r.DiferenciaTexto, r.PorcentajeTexto, r.VeredictoTexto));
+            Clipboard.SetText(texto.ToString());
+        }
+
+        private void Espacio_DobleClic(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            if (LstEspacios.SelectedItem is FilaEspacio fila && fila.Id != ElementId.InvalidElementId)
+                VentanaRevit.Enfocar(_uiApp, new List<ElementId> { fila.Id });
+        }
+
+        private void TitleBar_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) => BarraTitulo.Arrastrar(this, e);
+
         private void BtnRecargar_Click(object sender, RoutedEventArgs e) => Cargar();
 
         private void Alcance_Cambiado(object sender, SelectionChangedEventArgs e)
