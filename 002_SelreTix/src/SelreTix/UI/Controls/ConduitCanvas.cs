@@ -182,7 +182,7 @@ namespace SelreTix.UI.Controls
                     }
                     if (c1.Origen != null)
                     {
-                        puntos.Add(c1.Origen.P);
+                        puntos.Add(c1.Origen.Position);
                     }
                 }
 
@@ -273,7 +273,7 @@ namespace SelreTix.UI.Controls
                     }
                     if (c1.Origen != null)
                     {
-                        Point origen = AlLienzo(c1.Origen.P);
+                        Point origen = AlLienzo(c1.Origen.Position);
                         // An 8 by 8 pixel square centred on the panel, with no outline, drawn
                         // after the circuit's nodes so it stays visible over them.
                         dc.DrawRectangle(Tablero, null, new Rect(origen.X - 4d, origen.Y - 4d, 8d, 8d));

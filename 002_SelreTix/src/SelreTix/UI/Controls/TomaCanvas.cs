@@ -19,6 +19,8 @@ using CompletenessCheck;
 using Electrical.Catalog;
 using WpfBrushes = System.Windows.Media.Brushes;
 using WpfCanvas = System.Windows.Controls.Canvas;
+using Zone = App.Layout.Zone;
+using Outlet = App.Layout.Outlet;
 
 namespace SelreTix.UI.Controls
 {
@@ -597,7 +599,7 @@ namespace SelreTix.UI.Controls
             }
             finally
             {
-                streamGeometryContext?.Dispose();
+                streamGeometryContext?.Close();
             }
             streamGeometry.Freeze();
             return streamGeometry;

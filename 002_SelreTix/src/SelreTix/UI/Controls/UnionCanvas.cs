@@ -139,8 +139,8 @@ namespace SelreTix.UI.Controls
                 // a floor of 0.02, so the box holds the drawn thickness. Example: thickness 0.1
                 // from (0,0) to (2,0) adds (0,-0.05) and (2,0.05).
                 var r = Math.Max(t.Grueso, 0.02) / 2;
-                var a = vista.ToLocal(t.Start);
-                var b = vista.ToLocal(t.End);
+                var a = vista.ToLocal(t.A);
+                var b = vista.ToLocal(t.B);
                 puntos.Add(new Point2D(a.X, a.Y - r));
                 puntos.Add(new Point2D(b.X, b.Y + r));
             }
@@ -207,8 +207,8 @@ namespace SelreTix.UI.Controls
 
         private void DibujarEje(DrawingContext dc, DrainVent.Frame vista, Transition d)
         {
-            var p1 = AlLienzo(vista.ToLocal(d.Referencia!.Start));
-            var p2 = AlLienzo(vista.ToLocal(d.Referencia.End));
+            var p1 = AlLienzo(vista.ToLocal(d.Referencia!.A));
+            var p2 = AlLienzo(vista.ToLocal(d.Referencia.B));
             var y = (p1.Y + p2.Y) / 2;
             // The axis spans the canvas width minus half a margin on each side, at the mean screen
             // Y of the reference's two ends.
@@ -221,8 +221,8 @@ namespace SelreTix.UI.Controls
         /// </summary>
         private void Tubo(DrawingContext dc, DrainVent.Frame vista, Segment2 t, Brush relleno, Pen pluma)
         {
-            var a = vista.ToLocal(t.Start);
-            var b = vista.ToLocal(t.End);
+            var a = vista.ToLocal(t.A);
+            var b = vista.ToLocal(t.B);
             var mediaAltura = t.Grueso / 2;
 
             // The box comes from the min and max of the ends plus half the thickness. After the Y
@@ -265,7 +265,7 @@ namespace SelreTix.UI.Controls
                 return;
 
             var dir = d.Referencia!.Eje;
-            var origen = d.Referencia.Start;
+            var origen = d.Referencia.A;
 
             var (finR, proyR) = SegmentMath.ProjectionRange(d.Referencia, d.Referencia);
             var (finM, proyM) = SegmentMath.ProjectionRange(d.Referencia, d.MovilFinal);
