@@ -4,6 +4,8 @@ namespace Autodesk.Revit.DB
     public class FamilySymbol : ElementType
     {
         public bool IsActive { get; set; } = true;
+        public Family Family { get; set; } = new Family();
+        public string FamilyName => Family?.Name ?? string.Empty;
         public void Activate() { IsActive = true; }
     }
 }

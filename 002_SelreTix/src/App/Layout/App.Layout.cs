@@ -359,6 +359,115 @@ namespace App.Layout
             return PalabrasSumidero.Any((string p) => loweredInput.Contains(p));
         }
 
+        /// <summary>
+        /// Los ambientes del modelo como áreas de piso: contorno en planta, vértices del piso que
+        /// tienen debajo (con el piso elegido en pisos), aparatos y muebles como obstáculos, y
+        /// marcados los que tienen nombre de ambiente húmedo.
+        /// </summary>
+        public static List<FloorArea> ReadAreas(Document documento, Dictionary<long, Room> ambientes, Dictionary<long, FloorInfo> pisos)
+        {
+            var areas = new List<FloorArea>();
+            foreach (Room ambiente in new FilteredElementCollector(documento).OfClass(typeof(Room)).Cast<Room>())
+            {
+                Footprint? contorno = ContornoDe(ambiente);
+                double cota = ambiente.Level?.Elevation ?? 0;
+                var area = new FloorArea
+                {
+                    Id = ambiente.Id.Value,
+                    Nombre = ambiente.Name,
+                    Numero = ambiente.Number,
+                    Nivel = ambiente.Level?.Name ?? StringTable.GetString56(),
+                    Marcado = FixtureLayout.IsWetName(ambiente.Name),
+                    Contorno = contorno,
+                    CotaPisoM = ToMeters(cota)
+                };
+                if (contorno != null)
+                {
+                    var puntos = new List<Point3>();
+                    FloorInfo? piso = FindFloorUnderRoom(documento, ambiente, contorno, cota, puntos);
+                    if (piso != null) { pisos[area.Id] = piso; area.VerticesPiso = puntos; area.CotaPisoM = ToMeters(piso.CotaSuperiorPies); }
+                    area.Obstaculos = ObstaculosEn(documento, contorno);
+                }
+                ambientes[area.Id] = ambiente;
+                areas.Add(area);
+            }
+            return areas;
+        }
+
+        /// <summary>Tipos de familia que pueden ser sumidero: los que lo parecen por el nombre van primero.</summary>
+        public static List<FamilyTypeInfo> ListTypes(Document documento) =>
+            new FilteredElementCollector(documento).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>()
+                .Where(t => t.Category != null && CategoriasFamilia.Contains((BuiltInCategory)t.Category.Id.IntegerValue))
+                .Select(t => new FamilyTypeInfo
+                {
+                    Id = t.Id,
+                    Familia = t.FamilyName,
+                    Tipo = t.Name,
+                    Modo = ModeFor(t.Family?.FamilyPlacementType ?? FamilyPlacementType.Invalid),
+                    ModoRevit = (t.Family?.FamilyPlacementType ?? FamilyPlacementType.Invalid).ToString(),
+                    PareceSumidero = IsSinkName(t.FamilyName) || IsSinkName(t.Name)
+                })
+                .OrderByDescending(t => t.PareceSumidero).ThenBy(t => t.Familia).ThenBy(t => t.Tipo)
+                .ToList();
+
+        /// <summary>
+        /// Coloca un sumidero del tipo en cada plan que tiene punto, a la cota del piso en ese punto,
+        /// y devuelve lo colocado.
+        /// </summary>
+        public static global::Electrical.Catalog.PlacementReport Place(Document documento, FamilyTypeInfo tipo, IEnumerable<PlacementCandidate> planes)
+        {
+            var reporte = new global::Electrical.Catalog.PlacementReport();
+            var colocados = new List<PlacementCandidate>();
+            if (!(documento.GetElement(tipo.Id) is FamilySymbol simbolo)) { reporte.Error = tipo.ToString(); return reporte; }
+            if (!simbolo.IsActive) simbolo.Activate();
+            foreach (PlacementCandidate plan in planes.Where(p => p.Coloca))
+            {
+                try
+                {
+                    Level? nivel = new FilteredElementCollector(documento).OfClass(typeof(Level)).Cast<Level>()
+                        .FirstOrDefault(l => l.Name == plan.Ambiente.Nivel);
+                    FamilyInstance instancia = documento.Create.NewFamilyInstance(new XYZ(ToFeet(plan.Punto.X), ToFeet(plan.Punto.Y), ToFeet(plan.CotaM)),
+                        simbolo, nivel, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+                    reporte.Nuevas.Add(instancia.Id);
+                    colocados.Add(plan);
+                    reporte.Colocadas++;
+                }
+                catch (Exception ex)
+                {
+                    reporte.Fallidas++;
+                    reporte.Error = ex.Message;
+                }
+            }
+            AdjustElevations(reporte, documento, colocados);
+            return reporte;
+        }
+
+        private static Footprint? ContornoDe(Room ambiente)
+        {
+            IList<IList<BoundarySegment>> lazos = ambiente.GetBoundarySegments(new SpatialElementBoundaryOptions());
+            if (lazos == null || lazos.Count == 0) return null;
+            List<Point2D> Puntos(IList<BoundarySegment> lazo) =>
+                lazo.Select(s => s.GetCurve().GetEndPoint(0)).Select(p => new Point2D(ToMeters(p.X), ToMeters(p.Y))).ToList();
+            return Footprint.Create(Puntos(lazos[0]), lazos.Skip(1).Select(Puntos).ToList());
+        }
+
+        private static List<global::Electrical.Catalog.Zone> ObstaculosEn(Document documento, Footprint contorno)
+        {
+            var zonas = new List<global::Electrical.Catalog.Zone>();
+            foreach (Element e in new FilteredElementCollector(documento).WhereElementIsNotElementType().WherePasses(new ElementMulticategoryFilter(CategoriasObstaculo)))
+            {
+                BoundingBoxXYZ? caja = e.get_BoundingBox(null);
+                if (caja == null) continue;
+                var zona = new global::Electrical.Catalog.Zone
+                {
+                    Nombre = e.Name,
+                    Caja = new BoundingBox { MinX = ToMeters(caja.Min.X) - MARGEN_APARATO_M, MinY = ToMeters(caja.Min.Y) - MARGEN_APARATO_M, MaxX = ToMeters(caja.Max.X) + MARGEN_APARATO_M, MaxY = ToMeters(caja.Max.Y) + MARGEN_APARATO_M }
+                };
+                if (contorno.ContainsPoint(zona.Caja.Centro)) zonas.Add(zona);
+            }
+            return zonas;
+        }
+
         private static PlacementMode ModeFor(FamilyPlacementType tipo)
         {
             return tipo switch

@@ -84,7 +84,7 @@ namespace SelreTix.UI.Views
         private void Calcular()
         {
             if (!_listo) return;
-            _preview = FixtureLayout.Planificar(_lista, Criterio());
+            _preview = FixtureLayout.BuildPlans(_lista, Criterio());
             Refrescar();
         }
 
@@ -197,6 +197,38 @@ namespace SelreTix.UI.Views
         private void LstAmbientes_SelectionChanged(object sender, SelectionChangedEventArgs e)
             => BtnZoom.IsEnabled = LstAmbientes.SelectedItem is FilaSumidero;
         private void BtnZoom_Click(object sender, RoutedEventArgs e) => Enfocar();
+
+        /// <summary>Lee los ambientes, sus pisos y los tipos de sumidero del modelo.</summary>
+        private void Cargar()
+        {
+            _ambientes.Clear();
+            _pisos.Clear();
+            using (BusyOverlay.Show(Localization.Lang.Get("Busy_Working")))
+            {
+                _lista = DrainLocator.ReadAreas(_doc, _ambientes, _pisos);
+                _tipos = DrainLocator.ListTypes(_doc);
+            }
+            CmbFamilia.ItemsSource = _tipos;
+            CmbFamilia.SelectedIndex = _tipos.Count > 0 ? 0 : -1;
+        }
+
+        /// <summary>Coloca los sumideros del plan en una transacción, los selecciona y recalcula.</summary>
+        private void BtnColocar_Click(object sender, RoutedEventArgs e)
+        {
+            if (_preview == null || TipoActual == null) return;
+            Electrical.Catalog.PlacementReport reporte;
+            using (var t = new Transaction(_doc, Localization.Lang.Get("Sum_Title")))
+            {
+                t.Start();
+                reporte = DrainLocator.Place(_doc, TipoActual, _preview.Planes);
+                t.Commit();
+            }
+            Log.Info("CmdColocarSumideros: " + reporte.Colocadas + " colocados, " + reporte.Fallidas + " fallidos");
+            VentanaRevit.Seleccionar(_uiApp, reporte.Nuevas);
+            Calcular();
+        }
+
+        private void TitleBar_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) => BarraTitulo.Arrastrar(this, e);
 
         private void Enfocar()
         {
