@@ -411,6 +411,64 @@ public static partial class RevitBridge
             FindNeighbors(documento, referencia, nueva, JoinSide.Referencia));
     }
 
+    /// <summary>
+    /// Aplica la propuesta: traslada la nueva al eje de la referencia; si se fusionan, estira la
+    /// referencia hasta cubrir las dos, pasa a ella las uniones de la nueva y la borra; si va una
+    /// reducción, la pone entre los extremos más cercanos. Lo que falla queda en Error.
+    /// </summary>
+    public static Outcome Apply(Autodesk.Revit.DB.Document documento, Transition propuesta)
+    {
+        var resultado = new Outcome { Error = string.Empty };
+        Reset(resultado);
+        if (propuesta == null || !propuesta.Aplicable || propuesta.Clase == JoinClass.YaUnidos) return resultado;
+        var referencia = ElementIdDe(propuesta.Referencia);
+        var nueva = ElementIdDe(propuesta.Movil);
+        try
+        {
+            if (propuesta.TrasladoM > MINIMO_M)
+            {
+                Autodesk.Revit.DB.ElementTransformUtils.MoveElement(documento, nueva, ToXyz(propuesta.Traslado));
+                resultado.Tocados.Add(nueva);
+            }
+            if (propuesta.Clase == JoinClass.Fusionar)
+            {
+                var tramo = (Autodesk.Revit.DB.MEPCurve)documento.GetElement(referencia);
+                Segment2 r = propuesta.Referencia;
+                ((Autodesk.Revit.DB.LocationCurve)tramo.Location).Curve = Autodesk.Revit.DB.Line.CreateBound(
+                    ToXyz(r.A + r.Eje * propuesta.DesdeM), ToXyz(r.A + r.Eje * propuesta.HastaM));
+                foreach (Autodesk.Revit.DB.Connector c in Conectores(documento, nueva))
+                    foreach (Autodesk.Revit.DB.Connector otro in new List<Autodesk.Revit.DB.Connector>(c.AllRefs))
+                    {
+                        if (otro.Owner == null || otro.Owner.Id == referencia) continue;
+                        Autodesk.Revit.DB.Connector propio = global::App.Layout.RouteBuilder.Conector(tramo, otro.Origin);
+                        if (propio == null) continue;
+                        propio.ConnectTo(otro);
+                        resultado.Reconectados++;
+                    }
+                documento.Delete(nueva);
+                resultado.Tocados.Add(referencia);
+                resultado.Fusionado = true;
+            }
+            else
+            {
+                var (principal, movil) = ClosestEnds(propuesta);
+                var ca = global::App.Layout.RouteBuilder.Conector((Autodesk.Revit.DB.MEPCurve)documento.GetElement(referencia), ToXyz(principal));
+                var cb = global::App.Layout.RouteBuilder.Conector((Autodesk.Revit.DB.MEPCurve)documento.GetElement(nueva), ToXyz(movil));
+                Autodesk.Revit.DB.FamilyInstance reduccion = documento.Create.NewTransitionFitting(ca, cb);
+                resultado.Nuevos.Add(reduccion.Id);
+                resultado.Accesorios++;
+                resultado.Reducido = true;
+            }
+        }
+        catch (Exception ex)
+        {
+            resultado.Error = ex.Message;
+        }
+        return resultado;
+    }
+
+    private static Autodesk.Revit.DB.ElementId ElementIdDe(Segment2 tramo) => new Autodesk.Revit.DB.ElementId(tramo.Id);
+
     /// <summary>Un tramo recto del modelo en metros; null si el elemento no es un tramo con curva.</summary>
     private static Segment2? ReadSegment(Autodesk.Revit.DB.Document documento, Autodesk.Revit.DB.ElementId id)
     {

@@ -22,6 +22,10 @@ namespace Autodesk.Revit.Creation
             return instance;
         }
 
+        /// <summary>A reducer between two connectors is the host's work: the stand-in makes none.</summary>
+        public FamilyInstance NewTransitionFitting(Connector connector1, Connector connector2) =>
+            throw new Autodesk.Revit.Exceptions.InvalidOperationException("No fitting can be routed here.");
+
         /// <summary>Routing a fitting between connectors is the host's work: the stand-in makes none.</summary>
         public FamilyInstance NewElbowFitting(Connector connector1, Connector connector2) =>
             throw new Autodesk.Revit.Exceptions.InvalidOperationException("No fitting can be routed here.");

@@ -10,6 +10,8 @@ namespace Autodesk.Revit.UI.Selection
         private List<ElementId> _ids = new List<ElementId>();
         public ICollection<ElementId> GetElementIds() => new List<ElementId>(_ids);
         public void SetElementIds(ICollection<ElementId> elementIds) => _ids = new List<ElementId>(elementIds);
+        public Reference PickObject(ObjectType objectType, string statusPrompt) =>
+            throw new Autodesk.Revit.Exceptions.OperationCanceledException();
         public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt) =>
             throw new Autodesk.Revit.Exceptions.OperationCanceledException();
         public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt) =>

@@ -37,6 +37,22 @@ namespace SelreTix.Commands.Electrico
             return r;
         }
 
+        /// <summary>Si la ventana ya está abierta la trae al frente en lugar de abrir otra.</summary>
+        private static bool Reusar()
+        {
+            if (_ventana == null) return false;
+            if (_ventana.WindowState == System.Windows.WindowState.Minimized) _ventana.WindowState = System.Windows.WindowState.Normal;
+            _ventana.Activate();
+            return true;
+        }
+
+        /// <summary>La ventana flota sobre Revit: su dueño es la ventana principal de Revit.</summary>
+        private static void Anclar(System.Windows.Window ventana)
+        {
+            try { new System.Windows.Interop.WindowInteropHelper(ventana).Owner = System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle; }
+            catch (Exception ex) { Log.Debug("CmdUnion: sin dueño: " + ex.Message); }
+        }
+
         public static Result OpenFromUiApp(UIApplication uiApp, out string message)
         {
             message = string.Empty;

@@ -80,6 +80,42 @@ namespace SelreTix.UI.Views
             }
         }
 
+        /// <summary>Pide a Revit la operación: la ventana propone, la hebra de la API la ejecuta.</summary>
+        public void Pedir(OpUnion op)
+        {
+            _op = op;
+            _evento.Raise();
+        }
+
+        /// <summary>Pide los dos tramos (primero la referencia, luego el que se mueve) y los analiza.</summary>
+        private void Seleccionar(Autodesk.Revit.UI.UIApplication app)
+        {
+            var uiDoc = app.ActiveUIDocument;
+            if (uiDoc == null) return;
+            _referencia = uiDoc.Selection.PickObject(Autodesk.Revit.UI.Selection.ObjectType.Element, Lang.Get("Emp_PideReferencia")).ElementId;
+            _movil = uiDoc.Selection.PickObject(Autodesk.Revit.UI.Selection.ObjectType.Element, Lang.Get("Emp_PideMovil")).ElementId;
+            Analizar(app);
+        }
+
+        /// <summary>Aplica la propuesta en una transacción y vuelve a analizar lo que queda.</summary>
+        private void Aplicar(Autodesk.Revit.UI.UIApplication app)
+        {
+            var doc = app.ActiveUIDocument?.Document;
+            if (doc == null || _preview == null) return;
+            Outcome resultado;
+            using (var t = new Transaction(doc, Lang.Get("Emp_Title")))
+            {
+                t.Start();
+                resultado = RevitBridge.Apply(doc, _preview);
+                if (resultado.Hecho) t.Commit(); else t.RollBack();
+            }
+            if (!resultado.Hecho) Log.Warn("Union: " + resultado.Error);
+            if (resultado.Fusionado) _movil = null;
+            Analizar(app);
+        }
+
+        private void TitleBar_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) => BarraTitulo.Arrastrar(this, e);
+
         private void Analizar(Autodesk.Revit.UI.UIApplication app)
         {
             var doc = app.ActiveUIDocument?.Document;
