@@ -125,6 +125,39 @@ namespace SelreTix.UI.Views
             BtnSeleccionar.IsEnabled = LstConflictos.SelectedItem is FilaConflicto;
         }
 
+        /// <summary>Reúne los tramos del alcance y busca los que no guardan su separación.</summary>
+        private void Cargar()
+        {
+            _elementos = _doc == null
+                ? new List<Element>()
+                : CompletenessChecker.CollectElements(_doc, _uiApp.ActiveUIDocument, CableRouting.Categorias, AlcanceActual);
+            Verificar();
+        }
+
+        private void Verificar()
+        {
+            SellarNorma();
+            List<ServiceClearance> conflictos = _doc == null ? new List<ServiceClearance>() : CableRouting.Check(_doc, _elementos, _reglas);
+            LstConflictos.ItemsSource = conflictos.Select(FilaConflicto.De).ToList();
+            TxtContactos.Text = conflictos.Count(c => c.SeTocan).ToString();
+            TxtJustos.Text = conflictos.Count(c => !c.SeTocan).ToString();
+            BtnSeleccionar.IsEnabled = false;
+        }
+
+        private void BtnEjecutar_Click(object sender, RoutedEventArgs e)
+        {
+            using (BusyOverlay.Show(Lang.Get("Busy_Working"))) Verificar();
+        }
+
+        /// <summary>Selecciona los dos elementos del conflicto elegido y lleva la vista hasta ellos.</summary>
+        private void BtnSeleccionar_Click(object sender, RoutedEventArgs e)
+        {
+            if (LstConflictos.SelectedItem is FilaConflicto fila)
+                VentanaRevit.Enfocar(_uiApp, new List<ElementId> { fila.IdA, fila.IdB });
+        }
+
+        private void TitleBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) => BarraTitulo.Arrastrar(this, e);
+
         private void BtnRecargar_Click(object sender, RoutedEventArgs e) => Cargar();
 
         private void Alcance_Checked(object sender, RoutedEventArgs e)
