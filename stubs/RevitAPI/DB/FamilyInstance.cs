@@ -9,6 +9,7 @@ namespace Autodesk.Revit.DB
         public Transform Transform { get; set; } = Transform.Identity;
         public Transform GetTransform() => Transform;
         public MEPModel MEPModel { get; set; }
+        public XYZ FacingOrientation { get; set; } = XYZ.BasisY;
         public Autodesk.Revit.DB.Mechanical.Space Space { get; set; }
         public Autodesk.Revit.DB.Architecture.Room Room { get; set; }
     public Transform GetTotalTransform() => Transform;

@@ -75,6 +75,78 @@ namespace Electrical.Catalog
             BuiltInCategory.OST_PlumbingFixtures
         };
 
+        /// <summary>
+        /// El espacio de servicio de cada equipo con criterio para su categoría: delante (hacia
+        /// donde mira), a los lados y encima, con las distancias del criterio. Todo elemento
+        /// estorbo cuya caja entra en alguno de esos espacios lo invade por esa cara.
+        /// </summary>
+        public static List<ElementClearance> Check(Document doc, IEnumerable<Element> equipos, IList<ClearanceRule> criterios)
+        {
+            var resultado = new List<ElementClearance>();
+            List<Element> estorbos = new FilteredElementCollector(doc).WhereElementIsNotElementType()
+                .WherePasses(new ElementMulticategoryFilter(Estorbos)).ToList();
+            foreach (FamilyInstance equipo in (equipos ?? Enumerable.Empty<Element>()).OfType<FamilyInstance>())
+            {
+                ClearanceRule criterio = criterios?.FirstOrDefault(c => equipo.Category != null && c.CategoriaId == equipo.Category.Id.IntegerValue);
+                BoundingBoxXYZ caja = equipo.get_BoundingBox(null);
+                if (criterio == null || caja == null) continue;
+                var ficha = new ElementClearance
+                {
+                    Id = equipo.Id,
+                    Nombre = equipo.Name,
+                    Categoria = equipo.Category?.Name ?? string.Empty,
+                    Nivel = (doc.GetElement(equipo.LevelId) as Level)?.Name ?? string.Empty,
+                    Criterio = criterio
+                };
+                XYZ frente = equipo.FacingOrientation ?? XYZ.BasisY;
+                bool haciaX = Math.Abs(frente.X) >= Math.Abs(frente.Y);
+                double signo = (haciaX ? frente.X : frente.Y) >= 0 ? 1 : -1;
+                var zonas = new List<(FaceSide, XYZ, XYZ)>();
+                double f = Pies(criterio.FrenteM), l = Pies(criterio.LadosM), a = Pies(criterio.ArribaM);
+                void Zona(FaceSide cara, bool enX, double lado, double d)
+                {
+                    var (min, max) = Desplazar(caja.Min, caja.Max, enX, lado, d);
+                    zonas.Add((cara, min, max));
+                }
+                if (f > 0) Zona(FaceSide.Frente, haciaX, signo, f);
+                if (l > 0) { Zona(FaceSide.Lado, !haciaX, 1, l); Zona(FaceSide.Lado, !haciaX, -1, l); }
+                if (a > 0) zonas.Add((FaceSide.Arriba, new XYZ(caja.Min.X, caja.Min.Y, caja.Max.Z), new XYZ(caja.Max.X, caja.Max.Y, caja.Max.Z + a)));
+                foreach (Element otro in estorbos)
+                {
+                    if (otro.Id == equipo.Id) continue;
+                    BoundingBoxXYZ suya = otro.get_BoundingBox(null);
+                    if (suya == null) continue;
+                    foreach (var (cara, min, max) in zonas)
+                    {
+                        if (!Solapan(min, max, suya)) continue;
+                        ficha.Invasores.Add(new CeilingFaceInfo { Id = otro.Id, Nombre = otro.Name, Categoria = otro.Category?.Name ?? string.Empty, Cara = cara });
+                        break;
+                    }
+                }
+                resultado.Add(ficha);
+            }
+            return resultado;
+        }
+
+        /// <summary>La franja de ancho d pegada a la caja por el lado indicado del eje X (o Y).</summary>
+        private static (XYZ, XYZ) Desplazar(XYZ min, XYZ max, bool enX, double signo, double d)
+        {
+            if (enX)
+                return signo > 0 ? (new XYZ(max.X, min.Y, min.Z), new XYZ(max.X + d, max.Y, max.Z)) : (new XYZ(min.X - d, min.Y, min.Z), new XYZ(min.X, max.Y, max.Z));
+            return signo > 0 ? (new XYZ(min.X, max.Y, min.Z), new XYZ(max.X, max.Y + d, max.Z)) : (new XYZ(min.X, min.Y - d, min.Z), new XYZ(max.X, min.Y, max.Z));
+        }
+
+        /// <summary>Se solapan si se meten más de TOQUE (en metros) en cada eje: tocarse no invade.</summary>
+        private static bool Solapan(XYZ min, XYZ max, BoundingBoxXYZ otra)
+        {
+            double t = Pies(TOQUE);
+            return otra.Min.X < max.X - t && otra.Max.X > min.X + t
+                && otra.Min.Y < max.Y - t && otra.Max.Y > min.Y + t
+                && otra.Min.Z < max.Z - t && otra.Max.Z > min.Z + t;
+        }
+
+        private static double Pies(double metros) => UnitUtils.ConvertToInternalUnits(metros, UnitTypeId.Meters);
+
         private static readonly BuiltInCategory[] Estorbos = new BuiltInCategory[]
         {
             BuiltInCategory.OST_Walls,

@@ -178,6 +178,43 @@ namespace SelreTix.UI.Views
             _cargandoNorma = false;
         }
 
+        /// <summary>Reúne los equipos del alcance y mira qué invade su espacio de servicio.</summary>
+        private void Cargar()
+        {
+            _elementos = _doc == null
+                ? new List<Element>()
+                : CompletenessChecker.CollectElements(_doc, _uiApp.ActiveUIDocument, Quantifier.Categorias, AlcanceActual);
+            Verificar();
+        }
+
+        private void Verificar()
+        {
+            SellarNorma();
+            List<ElementClearance> equipos = _doc == null ? new List<ElementClearance>() : Quantifier.Check(_doc, _elementos, _criterios);
+            LstEquipos.ItemsSource = equipos.Select(e => new FichaEquipo(e)).ToList();
+            LstInvasores.ItemsSource = null;
+            TxtInvasoresTitulo.Text = Lang.Get("Man_SinSeleccion");
+        }
+
+        private void BtnEjecutar_Click(object sender, RoutedEventArgs e)
+        {
+            using (BusyOverlay.Show(Lang.Get("Busy_Working"))) Verificar();
+        }
+
+        private void Equipo_DobleClic(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            if (LstEquipos.SelectedItem is FichaEquipo ficha)
+                VentanaRevit.Enfocar(_uiApp, new List<ElementId> { ficha.Equipo.Id });
+        }
+
+        private void Invasor_DobleClic(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            if (LstInvasores.SelectedItem is CeilingFaceInfo invasor)
+                VentanaRevit.Enfocar(_uiApp, new List<ElementId> { invasor.Id });
+        }
+
+        private void TitleBar_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) => BarraTitulo.Arrastrar(this, e);
+
         private void BtnRecargar_Click(object sender, RoutedEventArgs e) => Cargar();
 
         private void Alcance_Cambiado(object sender, SelectionChangedEventArgs e)
