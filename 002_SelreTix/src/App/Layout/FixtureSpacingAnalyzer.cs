@@ -32,6 +32,31 @@ namespace App.Layout {
         };
 
         /// <summary>
+        /// Una ficha por rociador con su posición: separaciones a sus vecinos en X e Y, el vecino
+        /// más cercano, el área que cubre y el veredicto frente al perfil de la clase de riesgo.
+        /// Los vecinos se buscan hasta el doble de la separación máxima.
+        /// </summary>
+        public static List<FixtureSpacing> Analyze(Document doc, IEnumerable<Element> rociadores, SpacingRule perfil) {
+            var puntos = new List<(Element, XYZ)>();
+            foreach (Element e in rociadores ?? new List<Element>())
+                if (e.Location is LocationPoint lp && lp.Point != null) puntos.Add((e, lp.Point));
+            double alcance = UnitUtils.ConvertToInternalUnits(perfil.SeparacionMaxM * 2, UnitTypeId.Meters);
+            var fichas = new List<FixtureSpacing>();
+            foreach ((Element e, XYZ p) in puntos) {
+                var f = new FixtureSpacing {
+                    Id = e.Id,
+                    Nombre = e.Name,
+                    Nivel = (doc?.GetElement(e.LevelId) as Level)?.Name ?? App.Text.StringTable.GetString56(),
+                    AreaMaxM2 = perfil.AreaMaxM2
+                };
+                MedirSeparacion(f, p, puntos, alcance);
+                Dictaminar(f, perfil);
+                fichas.Add(f);
+            }
+            return fichas;
+        }
+
+        /// <summary>
         /// The point and the neighbor points are in internal units, and areaMax is compared
         /// directly with distances in those same units.
         /// </summary>

@@ -254,6 +254,39 @@ namespace SelreTix.UI.Views
             _cargandoNorma = false;
         }
 
+        /// <summary>Reúne los rociadores del alcance y los juzga con el criterio de la pantalla.</summary>
+        private void Cargar()
+        {
+            _elementos = _doc == null
+                ? new List<Element>()
+                : CompletenessChecker.CollectElements(_doc, _uiApp.ActiveUIDocument, FixtureSpacingAnalyzer.Categorias, AlcanceActual);
+            Verificar();
+        }
+
+        private void Verificar()
+        {
+            SellarNorma();
+            List<FixtureSpacing> fichas = FixtureSpacingAnalyzer.Analyze(_doc, _elementos, CriterioEnPantalla());
+            LstRociadores.ItemsSource = fichas.Select(FilaRociador.De).ToList();
+            TxtAreaExcedida.Text = fichas.Count(f => f.Veredicto == FixtureVerdict.AreaExcedida).ToString();
+            TxtSepExcesiva.Text = fichas.Count(f => f.Veredicto == FixtureVerdict.SeparacionExcesiva).ToString();
+            TxtJuntos.Text = fichas.Count(f => f.Veredicto == FixtureVerdict.DemasiadoJuntos).ToString();
+            TxtCorrectos.Text = fichas.Count(f => f.Veredicto == FixtureVerdict.Correcto).ToString();
+        }
+
+        private void BtnEjecutar_Click(object sender, RoutedEventArgs e)
+        {
+            using (BusyOverlay.Show(Lang.Get("Busy_Working"))) Verificar();
+        }
+
+        private void Rociador_DobleClic(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            if (LstRociadores.SelectedItem is FilaRociador fila && fila.Id != ElementId.InvalidElementId)
+                VentanaRevit.Enfocar(_uiApp, new List<ElementId> { fila.Id });
+        }
+
+        private void TitleBar_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) => BarraTitulo.Arrastrar(this, e);
+
         private void BtnRecargar_Click(object sender, RoutedEventArgs e) => Cargar();
 
         private void Alcance_Cambiado(object sender, SelectionChangedEventArgs e)
