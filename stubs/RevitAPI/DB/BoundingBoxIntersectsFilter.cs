@@ -8,7 +8,7 @@ namespace Autodesk.Revit.DB
         private readonly double _tolerance;
         public BoundingBoxIntersectsFilter(Outline outline) : this(outline, 0) { }
         public BoundingBoxIntersectsFilter(Outline outline, double tolerance) { _outline = outline; _tolerance = tolerance; }
-        public override bool PassesFilter(Element element)
+        public override bool PassesElement(Element element)
         {
             var bb = element?.get_BoundingBox(null);
             return bb != null && _outline.Intersects(new Outline(bb.Min, bb.Max), _tolerance);
