@@ -11,9 +11,11 @@ namespace HostExample
     {
         private static int Main(string[] args)
         {
+            if (args.Length >= 2 && args[0] == "--navisworks") return NavisworksHost.Run(args[1], args.Length > 2 ? args[2] : null);
+            if (args.Length >= 2 && args[0] == "--etabs") return EtabsHost.Run(args[1]);
             if (args.Length == 0)
             {
-                Console.WriteLine("usage: HostExample <file.addin> [--run <CommandClass>]");
+                Console.WriteLine("usage: HostExample <file.addin> [--run <CommandClass>] | --navisworks <plug-in.dll> [command id] | --etabs <plug-in.dll>");
                 return 2;
             }
             string target = args[0];

@@ -34,22 +34,62 @@ namespace Evvilin.Tests.Structural
         }
 
         [Fact]
-        public void Correction_pulls_a_beam_end_that_runs_into_a_column_back_to_its_face()
+        public void Correction_moves_a_beam_end_that_reaches_a_column_off_centre_onto_it()
         {
             var m = new Modelo();
-            m.Columna(10, 0, 0, 10);
-            var viga = m.Viga(new XYZ(0, 0, 10), new XYZ(10.2, 0, 10));
+            m.Columna(10, 0, 0, 10, lado: 2);
+            var viga = m.Viga(new XYZ(0, 0, 10), new XYZ(9.2, 0, 10));
             var hub = m.Hub();
-
             var elementos = hub.ElementService.ObtenerElementosEstructurales().Value;
+            int sueltosAntes = Sueltos(hub, elementos);
+
             var resultado = hub.CorrectionService.EjecutarCorreccionInteligente(elementos);
 
             Assert.True(resultado.IsSuccess);
             var fin = ((LocationCurve)viga.Location).Curve.GetEndPoint(1);
-            Assert.Equal(9.5, fin.X, 6);
-            Assert.Equal(10, fin.Z, 6);
+            Assert.Equal(10, fin.X, 9);
+            Assert.Equal(10, fin.Z, 9);
             Assert.Contains(resultado.Value.Correcciones, c => c.ElementoId == viga.Id.Value && c.Exitosa);
-            Assert.True(resultado.Value.TotalCorregidos >= 1);
+            hub = m.Hub();
+            Assert.Equal(sueltosAntes - 1, Sueltos(hub, hub.ElementService.ObtenerElementosEstructurales().Value));
+        }
+
+        private static int Sueltos(StructuralServiceHub hub, System.Collections.Generic.List<ElementoEstructural> elementos) =>
+            hub.ValidationService.Validar(elementos, new ConfiguracionValidacionDto()).Value.Hallazgos
+                .Count(h => h.TipoValidacion == TipoValidacion.ConexionVigaColumna && h.Severidad == SeveridadValidacion.Error);
+
+        [Fact]
+        public void Quality_check_warns_of_a_family_without_an_allowed_prefix()
+        {
+            var m = new Modelo();
+            m.Columna(0, 0, 0, 10).Symbol = new FamilySymbol { FamilyName = "Col-Rect", Name = "30x30" };
+            m.Columna(20, 0, 0, 10).Symbol = new FamilySymbol { FamilyName = "STR_Columna", Name = "30x30" };
+            var hub = m.Hub();
+
+            var resultado = hub.BimQualityService.VerificarCalidad(hub.ElementService.ObtenerElementosEstructurales().Value, new ConfiguracionQADto());
+
+            Assert.True(resultado.IsSuccess);
+            var aviso = Assert.Single(resultado.Value.Hallazgos, h => h.TipoQA == TipoCheckQA.NamingConvention && h.Severidad == SeveridadValidacion.Advertencia);
+            Assert.Equal("Col-Rect", aviso.NombreElemento);
+        }
+
+        [Fact]
+        public void Validation_report_is_written_as_csv_with_one_row_per_finding()
+        {
+            var m = new Modelo();
+            m.Columna(0, 0, 0, 10);
+            var hub = m.Hub();
+            var validacion = hub.ValidationService.Validar(hub.ElementService.ObtenerElementosEstructurales().Value, new ConfiguracionValidacionDto()).Value;
+            string ruta = System.IO.Path.GetTempFileName();
+
+            var exportado = hub.ReportService.ExportarValidacion(validacion, FormatoReporte.CSV, ruta);
+
+            Assert.True(exportado.IsSuccess);
+            Assert.Equal(ruta, exportado.Value);
+            var filas = System.IO.File.ReadAllLines(ruta);
+            Assert.Equal(1 + validacion.Hallazgos.Count, filas.Length);
+            Assert.All(validacion.Hallazgos.Zip(filas.Skip(1), (h, f) => (h, f)), x => Assert.StartsWith(x.h.Severidad.ToString(), x.f));
+            System.IO.File.Delete(ruta);
         }
 
         [Fact]
