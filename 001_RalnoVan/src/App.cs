@@ -24,12 +24,15 @@ namespace RalnoVan
         /// <summary>
         /// 许可证校验是否通过。
         /// </summary>
-        public static bool IsActivated { get; private set; } = false;
+        private static bool Activated { get; set; } = false;
+
+        /// <summary>Whether the licence check passed; the commands call this before they run.</summary>
+        public static bool IsActivated() => Activated;
 
         /// <summary>
-        /// The commands ask for the licence state under this name; it is the same state as IsActivated.
+        /// The commands ask for the licence state under this name too; it is the same state.
         /// </summary>
-        public static bool IsServiceActive => IsActivated;
+        public static bool IsServiceActive => Activated;
 
         /// <summary>
         /// 最近一次许可证检查结果。
@@ -61,7 +64,7 @@ namespace RalnoVan
                     // Result and IsActivated are always updated together so callers reading either
                     // see a consistent state.
                     GetLastCheckResult = portal.Result;
-                    IsActivated = GetLastCheckResult.Valid;
+                    Activated = GetLastCheckResult.Valid;
                 }
             }
             catch (Exception)
@@ -92,10 +95,10 @@ namespace RalnoVan
                     GetLastCheckResult = await _core.CheckAsync();
                     // Assumes CheckAsync never returns null; a null result throws here and aborts
                     // ribbon creation.
-                    IsActivated = GetLastCheckResult.Valid;
+                    Activated = GetLastCheckResult.Valid;
                 }).Wait();
 
-                RebarLogger.LogInfo($"许可证检查结果: {(IsActivated ? "授权可用" : "授权不可用")}");
+                RebarLogger.LogInfo($"许可证检查结果: {(Activated ? "授权可用" : "授权不可用")}");
 
                 // 按 Revit 界面语言初始化多语言
                 RalnoVan.Localization.Lang.Init(app.ControlledApplication.Language);

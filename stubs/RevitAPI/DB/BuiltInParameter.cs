@@ -31,5 +31,7 @@ namespace Autodesk.Revit.DB
         SYMBOL_ID_PARAM,
         REBAR_SHAPE_LENGTH = -2,
         REBAR_HOOK_ANGLE = -3,
+        REBAR_ELEM_TOTAL_LENGTH = -4,
+        HOST_VOLUME_COMPUTED = -5,
     }
 }

@@ -64,7 +64,7 @@ namespace RalnoVan.Commands.GenerateRebar
 
                 var config = new BeamRebarConfig();
                 var win = new BeamRebarWindow(config, rebarTypes, rebarShapes, rebarCovers);
-                if (DialogExtensions.ShowDialogWithOwner(win) != true) return Result.Cancelled;
+                if (DialogExtensions.ShowDialogSafe(win) != true) return Result.Cancelled;
 
                 // Validation runs after the dialog closes and before any transaction starts, so
                 // bad settings leave the model untouched.

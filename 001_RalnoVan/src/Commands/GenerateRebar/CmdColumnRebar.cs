@@ -64,7 +64,7 @@ namespace RalnoVan.Commands.GenerateRebar
 
                 var config = new ColumnRebarConfig();
                 var win = new ColumnRebarWindow(config, rebarTypes, rebarShapes, rebarCovers);
-                if (DialogExtensions.ShowDialogWithOwner(win) != true) return Result.Cancelled;
+                if (DialogExtensions.ShowDialogSafe(win) != true) return Result.Cancelled;
 
                 // Validation runs before the transaction starts, so rejected settings leave the
                 // model unchanged.

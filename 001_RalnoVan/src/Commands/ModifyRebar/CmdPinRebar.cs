@@ -40,7 +40,7 @@ public sealed class CmdPinRebar : Autodesk.Revit.UI.IExternalCommand
             global::RalnoVan.UI.Views.PinRebarWindow win = new global::RalnoVan.UI.Views.PinRebarWindow(config, barTypeNames, shapeNames);
             // A dialog closed without OK gives null or false. GetValueOrDefault treats both as
             // cancel.
-            if (!global::RebarPlacement.DialogExtensions.ShowDialogOnTop((System.Windows.Window)win).GetValueOrDefault())
+            if (!global::RebarPlacement.DialogExtensions.ShowDialogSafe((System.Windows.Window)win).GetValueOrDefault())
             {
                 return Autodesk.Revit.UI.Result.Cancelled;
             }

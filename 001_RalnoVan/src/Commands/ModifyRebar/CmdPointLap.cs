@@ -31,7 +31,7 @@ public sealed class CmdPointLap : Autodesk.Revit.UI.IExternalCommand
             // A 0.0394 ft bar gives 12 mm. Without a bar type the value falls back to 12.
             double diaMm = ((curType != null) ? Math.Round(curType.BarNominalDiameter * 304.8, 0) : 12.0);
             global::RalnoVan.UI.Views.PointLapWindow pv = new global::RalnoVan.UI.Views.PointLapWindow(allBarTypes, ((Autodesk.Revit.DB.Element)curType)?.Name ?? "", diaMm);
-            if (!global::RebarPlacement.DialogExtensions.ShowDialogOnTop((System.Windows.Window)pv).GetValueOrDefault())
+            if (!global::RebarPlacement.DialogExtensions.ShowDialogSafe((System.Windows.Window)pv).GetValueOrDefault())
             {
                 return Autodesk.Revit.UI.Result.Cancelled;
             }
@@ -84,7 +84,7 @@ public sealed class CmdPointLap : Autodesk.Revit.UI.IExternalCommand
             Autodesk.Revit.DB.XYZ s2 = intersectPt - barDir * (lapFt / 2.0) + offDir * offsetFt;
             Autodesk.Revit.DB.XYZ e = intersectPt + barDir * (lapFt / 2.0) + offDir * offsetFt;
             // If the chosen type name is not found, the picked bar's own type is used instead.
-            Autodesk.Revit.DB.Structure.RebarBarType barType = global::RebarPlacement.DialogExtensions.GetBarTypeByName(doc, pv.SelectedBarType) ?? curType;
+            Autodesk.Revit.DB.Structure.RebarBarType barType = global::RebarPlacement.DialogExtensions.FindRebarBarType(doc, pv.SelectedBarType) ?? curType;
             if (barType == null)
             {
                 trans.RollBack();

@@ -33,11 +33,11 @@ public sealed class CmdRecPinRebar : Autodesk.Revit.UI.IExternalCommand
             System.Collections.Generic.List<string> barTypeNames = System.Linq.Enumerable.ToList<string>((System.Collections.Generic.IEnumerable<string>)System.Linq.Enumerable.OrderBy<string, string>(System.Linq.Enumerable.Select<Autodesk.Revit.DB.Structure.RebarBarType, string>(System.Linq.Enumerable.Cast<Autodesk.Revit.DB.Structure.RebarBarType>((System.Collections.IEnumerable)new Autodesk.Revit.DB.FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Structure.RebarBarType))), (System.Func<Autodesk.Revit.DB.Structure.RebarBarType, string>)((Autodesk.Revit.DB.Structure.RebarBarType bt) => ((Autodesk.Revit.DB.Element)bt).Name)), (System.Func<string, string>)((string n) => n)));
             System.Collections.Generic.List<string> shapeNames = System.Linq.Enumerable.ToList<string>((System.Collections.Generic.IEnumerable<string>)System.Linq.Enumerable.OrderBy<string, string>(System.Linq.Enumerable.Select<Autodesk.Revit.DB.Structure.RebarShape, string>(System.Linq.Enumerable.Cast<Autodesk.Revit.DB.Structure.RebarShape>((System.Collections.IEnumerable)new Autodesk.Revit.DB.FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Structure.RebarShape))), (System.Func<Autodesk.Revit.DB.Structure.RebarShape, string>)((Autodesk.Revit.DB.Structure.RebarShape s) => ((Autodesk.Revit.DB.Element)s).Name)), (System.Func<string, string>)((string n) => n)));
             global::RalnoVan.UI.Views.RecPinRebarWindow win = new global::RalnoVan.UI.Views.RecPinRebarWindow(barTypeNames, shapeNames);
-            if (!global::RebarPlacement.DialogExtensions.ShowDialogOnTop((System.Windows.Window)win).GetValueOrDefault())
+            if (!global::RebarPlacement.DialogExtensions.ShowDialogSafe((System.Windows.Window)win).GetValueOrDefault())
             {
                 return Autodesk.Revit.UI.Result.Cancelled;
             }
-            Autodesk.Revit.DB.Structure.RebarBarType barType = global::RebarPlacement.DialogExtensions.GetBarTypeByName(doc, win.SelectedBarType);
+            Autodesk.Revit.DB.Structure.RebarBarType barType = global::RebarPlacement.DialogExtensions.FindRebarBarType(doc, win.SelectedBarType);
             if (barType == null)
             {
                 return Autodesk.Revit.UI.Result.Cancelled;
@@ -137,7 +137,7 @@ public sealed class CmdRecPinRebar : Autodesk.Revit.UI.IExternalCommand
                     // The normal is the bar axis, so each rectangle lies in the cross-section
                     // plane.
                     Autodesk.Revit.DB.Structure.Rebar rebar = Autodesk.Revit.DB.Structure.Rebar.CreateFromCurves(doc, Autodesk.Revit.DB.Structure.RebarStyle.StirrupTie, barType, (Autodesk.Revit.DB.Structure.RebarHookType)null, (Autodesk.Revit.DB.Structure.RebarHookType)null, hostElem, dir, loop, Autodesk.Revit.DB.Structure.RebarHookOrientation.Left, Autodesk.Revit.DB.Structure.RebarHookOrientation.Left, true, true);
-                    global::RebarPlacement.DialogExtensions.ApplyShapeByName(rebar, doc, shapeName);
+                    global::RebarPlacement.DialogExtensions.AssignRebarShape(rebar, doc, shapeName);
                 }
                 catch (Autodesk.Revit.Exceptions.InvalidOperationException)
                 {

@@ -49,7 +49,7 @@ public sealed class CmdBBS : IExternalCommand
             }
 
             // Build the BBS
-            var rows = BbsAnalyzer.BuildBbsEntries(doc, pickedRefs);
+            var rows = BbsAnalyzer.BuildRows(doc, pickedRefs);
 
             // An empty result produces a message and Cancelled instead of an empty grid.
             if (rows.Count == 0)
@@ -60,7 +60,7 @@ public sealed class CmdBBS : IExternalCommand
 
             // Show in grid window
             var win = new UI.Views.BBSWindow(rows);
-            DialogExtensions.ShowAsDialog(win);
+            DialogExtensions.ShowDialogSafe(win);
 
             return Result.Succeeded;
         }

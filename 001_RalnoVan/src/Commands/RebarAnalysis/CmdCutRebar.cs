@@ -94,7 +94,7 @@ public sealed class CmdCutRebar : IExternalCommand
 
             // Open the tool window
             var win = new CutRebarWindow(service);
-            DialogExtensions.ShowAsDialog(win);
+            DialogExtensions.ShowDialogSafe(win);
 
             return Result.Succeeded;
         }

@@ -41,7 +41,7 @@ namespace RalnoVan.Commands.RebarAnalysis
                     .Select(s => s.Name).OrderBy(n => n).ToList();
 
                 var win = new LoadRebarWindow(barTypes, shapes);
-                if (!DialogExtensions.ShowOwnedDialog(win).GetValueOrDefault()) return Result.Cancelled;
+                if (!DialogExtensions.ShowDialogSafe(win).GetValueOrDefault()) return Result.Cancelled;
                 // Confirming the dialog with no rows is treated as a cancel, before the host pick
                 // is asked for.
                 if (win.RebarEntries.Count == 0) return Result.Cancelled;
@@ -58,7 +58,7 @@ namespace RalnoVan.Commands.RebarAnalysis
                 {
                     try
                     {
-                        var bt = DialogExtensions.GetRebarBarType(doc, entry.BarTypeName);
+                        var bt = DialogExtensions.FindRebarBarType(doc, entry.BarTypeName);
                         if (bt == null) continue;
 
                         // Entries are in millimetres and Revit works in internal feet, so 3048 mm

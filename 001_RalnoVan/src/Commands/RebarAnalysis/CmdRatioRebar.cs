@@ -57,7 +57,7 @@ namespace RalnoVan.Commands.RebarAnalysis
                         // Total length is in feet; 0.3048 turns it into metres, e.g. 20 ft × 3
                         // bars = 18.288 m.
                         double totalLen = len * 0.3048 * bars;
-                        double weight = Math.Round(DialogExtensions.GetRebarUnitWeight(dia) * totalLen, 2);
+                        double weight = Math.Round(DialogExtensions.CalculateBarWeight(dia) * totalLen, 2);
                         totalSteelWeight += weight;
                         var shapeElem = doc.GetElement(rebar.GetShapeId());
                         string shapeName = shapeElem?.Name ?? "";
@@ -103,7 +103,7 @@ namespace RalnoVan.Commands.RebarAnalysis
                     details);
 
                 var win = new RatioRebarWindow(data);
-                DialogExtensions.ShowOwnedDialog(win);
+                DialogExtensions.ShowDialogSafe(win);
 
                 return Result.Succeeded;
             }

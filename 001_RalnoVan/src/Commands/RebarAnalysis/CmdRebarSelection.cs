@@ -60,7 +60,7 @@ namespace RalnoVan.Commands.RebarAnalysis
                 }).Where(c => !string.IsNullOrEmpty(c)).Distinct().OrderBy(c => c).ToList();
 
                 var win = new RebarSelectionWindow(brands, diams, partitions, categories);
-                if (!DialogExtensions.ShowOwnedDialog(win).GetValueOrDefault()) return Result.Cancelled;
+                if (!DialogExtensions.ShowDialogSafe(win).GetValueOrDefault()) return Result.Cancelled;
 
                 var filtered = rebars.Where(r =>
                 {

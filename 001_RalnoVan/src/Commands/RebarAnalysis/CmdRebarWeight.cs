@@ -52,7 +52,7 @@ namespace RalnoVan.Commands.RebarAnalysis
                         catch (Autodesk.Revit.Exceptions.OperationCanceledException) { return -1; }
                         catch (Exception ex) { TaskDialog.Show("RalnoVan", ex.Message); return -1; }
                     });
-                DialogExtensions.ShowOwnedDialog(win);
+                DialogExtensions.ShowDialogSafe(win);
                 return Result.Succeeded;
             }
             catch (Autodesk.Revit.Exceptions.OperationCanceledException) { return Result.Cancelled; }
@@ -93,7 +93,7 @@ namespace RalnoVan.Commands.RebarAnalysis
                 if (bars < 1) bars = 1;
 
                 // Weight is unit weight for the diameter, times metres, times bar count.
-                totalWeight += DialogExtensions.GetRebarUnitWeight(diamMm) * lengthM * bars;
+                totalWeight += DialogExtensions.CalculateBarWeight(diamMm) * lengthM * bars;
             }
 
             return Math.Round(totalWeight, 2);

@@ -69,7 +69,7 @@ public sealed class CmdRebarColor : IExternalCommand
                     }
                 });
 
-            DialogExtensions.ShowAsDialog(colorWindow);
+            DialogExtensions.ShowDialogSafe(colorWindow);
             // Succeeded is returned however the window closes, because changes are committed per
             // callback and not at close.
             return Result.Succeeded;

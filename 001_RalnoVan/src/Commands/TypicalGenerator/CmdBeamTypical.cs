@@ -31,7 +31,7 @@ public sealed class CmdBeamTypical : IExternalCommand
 
             // Show parameter dialog
             var dialog = new BeamTypicalWindow();
-            if (DialogExtensions.ShowAsDialog(dialog) != true) return Result.Cancelled;
+            if (DialogExtensions.ShowDialogSafe(dialog) != true) return Result.Cancelled;
 
             using var trans = new Transaction(doc, Localization.Lang.Get("Tx_BeamTypical"));
             trans.Start();

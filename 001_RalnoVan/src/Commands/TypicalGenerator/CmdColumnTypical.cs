@@ -29,7 +29,7 @@ public sealed class CmdColumnTypical : IExternalCommand
             }
 
             var dialog = new ColumnTypicalWindow();
-            if (DialogExtensions.ShowAsDialog(dialog) != true) return Result.Cancelled;
+            if (DialogExtensions.ShowDialogSafe(dialog) != true) return Result.Cancelled;
 
             using var trans = new Transaction(doc, Localization.Lang.Get("Tx_ColumnTypical"));
             trans.Start();

@@ -28,7 +28,7 @@ public sealed class CmdRColumnTypical : IExternalCommand
             }
 
             var dialog = new RColumnTypicalWindow();
-            if (DialogExtensions.ShowAsDialog(dialog) != true) return Result.Cancelled;
+            if (DialogExtensions.ShowDialogSafe(dialog) != true) return Result.Cancelled;
 
             using var trans = new Transaction(doc, Localization.Lang.Get("Tx_RColumnTypical"));
             trans.Start();

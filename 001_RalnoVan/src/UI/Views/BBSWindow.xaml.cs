@@ -22,8 +22,8 @@ namespace RalnoVan.UI.Views
             // Items must not be null; an empty list gives totals of 0.00 kg and 0 bars.
             foreach (var item in items)
             {
-                totalWeight += item.TotalWeight;
-                totalBars += item.TotalCount;
+                totalWeight += item.Cost;
+                totalBars += item.Count;
             }
             // F2 rounds the display only, e.g. 12.345 shows as "12.35 kg"; the summed value keeps
             // full precision.
@@ -55,7 +55,7 @@ namespace RalnoVan.UI.Views
         private void BtnCopy_Click(object sender, RoutedEventArgs e)
         {
             // Copies the same list shown in the grid, including any edits made through the grid.
-            string csv = BbsAnalyzer.ToBBSCsv(_items);
+            string csv = BbsAnalyzer.FormatTable(_items);
             // The clipboard can throw if another process holds it open; that exception is not
             // caught here.
             System.Windows.Clipboard.SetText(csv);

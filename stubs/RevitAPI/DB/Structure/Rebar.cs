@@ -40,6 +40,12 @@ namespace Autodesk.Revit.DB.Structure
             BarTerminationsData barTerminationsData, bool useExistingShapeIfPossible, bool createNewShape) =>
             Place(doc, barType, host, style, curves, barTerminationsData);
     
+        /// <summary>Revit's hook-type overload; the stand-in places the bar as the other overload does.</summary>
+        public static Rebar CreateFromCurves(Document doc, RebarStyle style, RebarBarType barType, RebarHookType startHook, RebarHookType endHook,
+            Element host, XYZ norm, IList<Curve> curves, RebarHookOrientation startHookOrient, RebarHookOrientation endHookOrient,
+            bool useExistingShapeIfPossible, bool createNewShape) =>
+            Place(doc, barType, host, style, curves, null);
+
         public static Rebar CreateFromCurvesAndShape(Document doc, RebarShape rebarShape, RebarBarType barType, Element host, XYZ norm, IList<Curve> curves,
             BarTerminationsData barTerminationsData) =>
             Place(doc, barType, host, RebarStyle.Standard, curves, barTerminationsData);

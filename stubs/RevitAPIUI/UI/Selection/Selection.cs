@@ -12,6 +12,10 @@ namespace Autodesk.Revit.UI.Selection
         public void SetElementIds(ICollection<ElementId> elementIds) => _ids = new List<ElementId>(elementIds);
         public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt) =>
             throw new Autodesk.Revit.Exceptions.OperationCanceledException();
+        public Reference PickObject(ObjectType objectType, string statusPrompt) =>
+            throw new Autodesk.Revit.Exceptions.OperationCanceledException();
+        public XYZ PickPoint(string statusPrompt) =>
+            throw new Autodesk.Revit.Exceptions.OperationCanceledException();
         public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt) =>
             throw new Autodesk.Revit.Exceptions.OperationCanceledException();
     }
