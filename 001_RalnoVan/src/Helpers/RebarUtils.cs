@@ -606,6 +606,9 @@ public static class RebarUtils
         return allTypes.OrderBy(bt => bt.BarDiameterFt()).First();
     }
 
+    /// <summary>Shows a window modally over Revit's main window; null when it could not be shown.</summary>
+    public static bool? ShowRevitDialog(this System.Windows.Window dialog) => RebarPlacement.DialogExtensions.ShowDialogSafe(dialog);
+
     /// <summary>Nominal diameter of a bar type, in feet.</summary>
     public static double BarDiameterFt(this RebarBarType barType) => barType.BarNominalDiameter;
 

@@ -51,7 +51,7 @@ namespace RebarPlacement
             int cutBarIndex = (int)Math.Round(barIndexDouble);
             
             // Clamping keeps the cut off the first and last bars, so both parts stay non-empty.
-            cutBarIndex = Math.Clamp(cutBarIndex, 1, originalQuantity - 2);
+            cutBarIndex = Math.Max(1, Math.Min(cutBarIndex, originalQuantity - 2));
             
             int newQuantityB = cutBarIndex + 1;
             double spanA = cutBarIndex * barSpacing;

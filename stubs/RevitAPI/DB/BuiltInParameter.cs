@@ -33,5 +33,6 @@ namespace Autodesk.Revit.DB
         REBAR_HOOK_ANGLE = -3,
         REBAR_ELEM_TOTAL_LENGTH = -4,
         HOST_VOLUME_COMPUTED = -5,
+        NUMBER_PARTITION_PARAM = -6,
     }
 }

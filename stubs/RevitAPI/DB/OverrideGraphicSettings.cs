@@ -18,5 +18,11 @@ namespace Autodesk.Revit.DB
         public OverrideGraphicSettings SetCutForegroundPatternId(ElementId id) { CutForegroundPatternId = id; return this; }
         public OverrideGraphicSettings SetCutLineColor(Color color) { CutLineColor = color; return this; }
         public OverrideGraphicSettings SetHalftone(bool halftone) { Halftone = halftone; return this; }
+        public Color SurfaceBackgroundPatternColor { get; private set; }
+        public ElementId SurfaceBackgroundPatternId { get; private set; } = ElementId.InvalidElementId;
+        public int Transparency { get; private set; }
+        public OverrideGraphicSettings SetSurfaceBackgroundPatternColor(Color color) { SurfaceBackgroundPatternColor = color; return this; }
+        public OverrideGraphicSettings SetSurfaceBackgroundPatternId(ElementId id) { SurfaceBackgroundPatternId = id; return this; }
+        public OverrideGraphicSettings SetSurfaceTransparency(int transparency) { Transparency = transparency; return this; }
     }
 }

@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class ViewSheet : View
     {
+        public bool IsPlaceholder { get; set; }
+        public string SheetNumber { get; set; } = string.Empty;
     }
 }

@@ -1,5 +1,6 @@
 /*
- * Shows a styled modal question and reports which button closed it. Confirm shows the primary
+ * Shows a styled modal message or question and reports which button closed it. Show has only the
+ * primary button, which closes it. Confirm shows the primary
  * button and, if given, the secondary one, and returns true only when the primary closes the
  * dialog. Elegir also shows the tertiary and cancel buttons and returns the choice pressed. Both
  * hide the busy overlay first and turn any exception into a logged warning with a negative answer.
@@ -34,6 +35,18 @@ public partial class EvvilinDialog : Window
             BtnSecondary.Content = secondary;
             BtnSecondary.Visibility = Visibility.Visible;
         }
+    }
+
+    /// <summary>Aviso de un solo botón, que cierra el cuadro.</summary>
+    public static void Show(string title, string body)
+    {
+        try
+        {
+            BusyOverlay.Hide();
+            var dlg = new EvvilinDialog(title, body, null) { BtnPrimary = { Content = RalnoVan.Localization.Lang.Get("About_Close") } };
+            dlg.ShowRevitDialog();
+        }
+        catch (Exception ex) { Log.Warn($"{nameof(EvvilinDialog)}.{nameof(Show)}: {ex.Message}"); }
     }
 
     /// <summary>Pregunta de dos opciones; las etiquetas vienen ya traducidas.</summary>

@@ -57,5 +57,9 @@ namespace Autodesk.Revit.DB.Structure
         public RebarShapeDrivenAccessor ShapeDrivenAccessor { get; } = new RebarShapeDrivenAccessor();
         public bool IsRebarShapeDriven() => true;
         public RebarShapeDrivenAccessor GetShapeDrivenAccessor() => ShapeDrivenAccessor;
+        public RebarLayoutRule LayoutRule => ShapeDrivenAccessor.LayoutRule;
+        /// <summary>The bar's centre line: the stand-in gives back the curves it was made from.</summary>
+        public IList<Curve> GetCenterlineCurves(bool adjustForSelfIntersection, bool suppressHooks, bool suppressBendRadius, MultiplanarOption multiplanarOption, int barPositionIndex) =>
+            new List<Curve>(Curves);
     }
 }
