@@ -1422,7 +1422,7 @@ namespace RalnoVan.Services.IngEstruc.MemoriaCalculo
                 });
         }
 
-        // ── Element diagram: the picture the caller supplies, framed, with its caption ──
+        // ── Element diagram: the picture the caller supplies, across the column, with its caption ──
 
         private static void DrawDiagramaElemento(DS ds, Stream imgStream, string caption)
         {
@@ -1430,17 +1430,12 @@ namespace RalnoVan.Services.IngEstruc.MemoriaCalculo
             {
                 imgStream.Position = 0;
                 var img = XImage.FromStream(imgStream);
-                double iw = Math.Min(CW, 420);
-                double ih = iw * img.PixelHeight / img.PixelWidth;
-                if (ih > 320) { ih = 320; iw = ih * img.PixelWidth / img.PixelHeight; }
-                ds.Check(ih + 30);
-                double ix = ML + (CW - iw) / 2;
-                double iy = ds.Y;
-                ds.G.DrawRectangle(Pen(cBorder, 0.8), Br(cGrayLt), ix - 6, iy - 6, iw + 12, ih + 12);
-                ds.G.DrawImage(img, ix, iy, iw, ih);
-                ds.G.DrawString(caption ?? string.Empty,
-                    F(8, false, true), Br(cGray), new XRect(ix, iy + ih + 6, iw, 14), XStringFormats.TopLeft);
-                ds.Y = iy + ih + 26;
+                double w = CW, h = w * img.PixelHeight / img.PixelWidth;
+                if (h > 300) { w *= 300 / h; h = 300; }
+                ds.Check(h + 24);
+                ds.G.DrawImage(img, ML + (CW - w) / 2, ds.Y, w, h);
+                ds.Y += h + 4;
+                if (!string.IsNullOrEmpty(caption)) Para(ds, caption);
             }
             catch { Para(ds, "[Diagrama del elemento no disponible]"); }
             Sp(ds, 10);
