@@ -34,5 +34,6 @@ namespace Autodesk.Revit.DB
         REBAR_ELEM_TOTAL_LENGTH = -4,
         HOST_VOLUME_COMPUTED = -5,
         NUMBER_PARTITION_PARAM = -6,
+        REBAR_NUMBER = -7,
     }
 }

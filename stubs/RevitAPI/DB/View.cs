@@ -16,5 +16,9 @@ namespace Autodesk.Revit.DB
         public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings) =>
             _overrides[elementId] = overrideGraphicSettings;
         public ViewDiscipline Discipline { get; set; } = ViewDiscipline.Coordination;
+        /// <summary>Elements hidden in this view.</summary>
+        public System.Collections.Generic.HashSet<ElementId> HiddenElementIds { get; } = new System.Collections.Generic.HashSet<ElementId>();
+        public void HideElements(System.Collections.Generic.ICollection<ElementId> elementIdSet) => HiddenElementIds.UnionWith(elementIdSet);
+        public void UnhideElements(System.Collections.Generic.ICollection<ElementId> elementIdSet) => HiddenElementIds.ExceptWith(elementIdSet);
     }
 }

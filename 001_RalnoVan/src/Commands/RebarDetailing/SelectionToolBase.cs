@@ -119,6 +119,18 @@ internal static class SelectionToolBase
     /// <summary>
     /// Filtro para aceptar solo barras.
     /// </summary>
+    /// <summary>Figures of a set of bars, as RebarService.GetStats reports them.</summary>
+    public sealed class RebarStats
+    {
+        public int Sets { get; set; }
+        public int Bars { get; set; }
+        public double TotalLengthM { get; set; }
+        public double WeightKg { get; set; }
+        public Dictionary<double, (int bars, double kg)> ByDiameter { get; } = new Dictionary<double, (int bars, double kg)>();
+        public List<string> Shapes { get; } = new List<string>();
+        public List<string> Marks { get; } = new List<string>();
+    }
+
     private sealed class RebarOnlyFilter : ISelectionFilter
     {
         /// <summary>

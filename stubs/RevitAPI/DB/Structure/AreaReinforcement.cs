@@ -1,0 +1,11 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+namespace Autodesk.Revit.DB.Structure
+{
+    /// <summary>Area reinforcement: a system whose bars are RebarInSystem elements.</summary>
+    public class AreaReinforcement : Element
+    {
+        /// <summary>Turns the system's bars into free Rebar elements and removes the system; returns the new bars.</summary>
+        public static System.Collections.Generic.IList<ElementId> RemoveAreaReinforcementSystem(Document doc, AreaReinforcement system) =>
+            RebarInSystem.FreeBars(doc, system);
+    }
+}
