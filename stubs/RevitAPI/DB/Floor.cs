@@ -17,5 +17,6 @@ namespace Autodesk.Revit.DB
         }
     
         public SlabShapeEditor GetSlabShapeEditor() => new SlabShapeEditor();
+        public SlabShapeEditor SlabShapeEditor { get; } = new SlabShapeEditor();
     }
 }
