@@ -1,11 +1,15 @@
 // Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+using System.Collections.Generic;
+using System.Linq;
+
 namespace Autodesk.Revit.DB
 {
     public class ElementMulticategoryFilter : ElementFilter
     {
-        private readonly System.Collections.Generic.ICollection<BuiltInCategory> _categories;
-        public ElementMulticategoryFilter(System.Collections.Generic.ICollection<BuiltInCategory> categories) { _categories = categories; }
-        public override bool PassesFilter(Element element) =>
-            element?.Category != null && System.Linq.Enumerable.Any(_categories, c => (long)c == element.Category.Id.Value);
+        private readonly HashSet<long> _categories;
+
+        public ElementMulticategoryFilter(ICollection<BuiltInCategory> categories) { _categories = new HashSet<long>(categories.Select(c => (long)c)); }
+
+        public override bool PassesElement(Element element) => element.Category != null && _categories.Contains(element.Category.Id.Value);
     }
 }

@@ -9,5 +9,7 @@ namespace Autodesk.Revit.DB
         public IList<CurveLoop> CurveLoops { get; set; } = new List<CurveLoop>();
         public EdgeArrayArray EdgeLoops { get; } = new EdgeArrayArray();
         public IList<CurveLoop> GetEdgesAsCurveLoops() => CurveLoops;
+        /// <summary>Tessellation is the host's work: an empty mesh.</summary>
+        public Mesh Triangulate() => new Mesh();
     }
 }

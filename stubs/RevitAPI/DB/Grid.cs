@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class Grid : DatumPlane
     {
+        public Curve Curve { get; set; }
     }
 }

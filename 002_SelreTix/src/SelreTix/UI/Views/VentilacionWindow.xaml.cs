@@ -19,6 +19,9 @@ using DrainVent;
 using Electrical.Catalog;
 using SelreTix.Helpers;
 using SelreTix.Localization;
+using PlanState = DrainVent.VentStatus;
+using SetbackOrigin = DrainVent.OpeningCategory;
+using Fixture = DrainVent.Fixture;
 
 namespace SelreTix.UI.Views
 {
@@ -63,7 +66,7 @@ namespace SelreTix.UI.Views
 
             var normas = SizingTables.GetRegionOptions();
             CmbNorma.ItemsSource = normas.Select(n => n.Nombre).ToList();
-            Region por = SizingTables.PorDefecto();
+            Region por = SizingTables.ActiveStandard();
             // If the default region is not among the options, FindIndex returns -1 and the first
             // option is selected instead.
             int indice = normas.FindIndex(n => n.Region == por);
