@@ -57,9 +57,6 @@ namespace Autodesk.Revit.DB.Structure
         public RebarShapeDrivenAccessor ShapeDrivenAccessor { get; } = new RebarShapeDrivenAccessor();
         public bool IsRebarShapeDriven() => true;
         public RebarShapeDrivenAccessor GetShapeDrivenAccessor() => ShapeDrivenAccessor;
-        public static Rebar CreateFromCurves(Document doc, RebarStyle style, RebarBarType barType, RebarHookType startHook, RebarHookType endHook, Element host, XYZ norm, IList<Curve> curves,
-            RebarHookOrientation startHookOrient, RebarHookOrientation endHookOrient, bool useExistingShapeIfPossible, bool createNewShape) =>
-            Place(doc, barType, host, style, curves, null);
         public static Rebar CreateFromCurvesAndShape(Document doc, RebarShape rebarShape, RebarBarType barType, RebarHookType startHook, RebarHookType endHook, Element host, XYZ norm, IList<Curve> curves,
             RebarHookOrientation startHookOrient, RebarHookOrientation endHookOrient) =>
             Place(doc, barType, host, RebarStyle.Standard, curves, null);
