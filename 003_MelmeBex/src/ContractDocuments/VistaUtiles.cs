@@ -270,6 +270,7 @@ namespace ContractDocuments
     /// </summary>
     public partial class ServicePortalHost
     {
+        private static Diagnostics2.ServiceCore _systemCore;
         /// <summary>
         /// Holds null until Configure or a non-null portal result assigns it, despite the null!
         /// annotation.

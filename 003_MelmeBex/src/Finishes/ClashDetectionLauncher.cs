@@ -20,6 +20,7 @@ namespace Finishes
     /// </summary>
     public partial class ClashDetectionLauncher
     {
+        private static Diagnostics2.ServiceCore _systemCore;
         #region Constants
         private const string MODULE_NAME = "DeteccionChoques";
         #endregion

@@ -19,6 +19,7 @@ namespace Finishes
     /// </summary>
     public partial class DetailNumberLauncher
     {
+        private static Diagnostics2.ServiceCore _systemCore;
         #region Constants
         private const string MODULE_NAME = "DetalleNumero";
         #endregion

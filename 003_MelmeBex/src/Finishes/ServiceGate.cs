@@ -17,6 +17,7 @@ namespace Finishes
     /// </summary>
     public partial class ServiceGate
     {
+        private static Diagnostics2.ServiceCore _systemCore;
         private const string MODULE_NAME = "Costos";
 
         private static Action _showSuitePortal;

@@ -17,6 +17,7 @@ namespace Finishes
     [Autodesk.Revit.Attributes.RegenerationAttribute(Autodesk.Revit.Attributes.RegenerationOption.Manual)]
     public partial class ServiceLauncher
     {
+        private static Diagnostics2.ServiceCore _systemCore;
         const string MODULE_NAME = "Acabados";
         private static Action _showSuitePortal;
         public static ServiceLauncher Instance { get; private set; }

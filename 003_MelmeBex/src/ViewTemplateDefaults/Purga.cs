@@ -13,6 +13,7 @@ namespace ViewTemplateDefaults
 {
     public partial class SuiteServiceHost
     {
+        private static Diagnostics2.ServiceCore _systemCore;
         private const string MODULE_NAME = "PurgaModelo";
 
         private static Action _showSuitePortal;

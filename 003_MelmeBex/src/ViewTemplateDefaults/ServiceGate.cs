@@ -20,6 +20,7 @@ namespace ViewTemplateDefaults
 {
     public partial class ServiceGate
     {
+        private static Diagnostics2.ServiceCore _systemCore;
         private const string MODULE_NAME = "ParedDivididaPorCapa";
 
         private static CheckResult _serviceStatus;

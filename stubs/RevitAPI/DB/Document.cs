@@ -40,6 +40,12 @@ namespace Autodesk.Revit.DB
             if (id != null && _elements.Remove(id.Value)) deleted.Add(id);
             return deleted;
         }
+        /// <summary>Stand-in: reading a family file is the host's work; nothing is loaded.</summary>
+        public bool LoadFamily(string filename, out Family family)
+        {
+            family = null;
+            return false;
+        }
         public View ActiveView { get; set; }
     }
 }

@@ -8,6 +8,7 @@ namespace Autodesk.Revit.DB
         public Structure.StructuralType StructuralType { get; set; }
         public Transform Transform { get; set; } = Transform.Identity;
         public Transform GetTransform() => Transform;
+        public XYZ HandOrientation => Transform.BasisX;
         public MEPModel MEPModel { get; set; }
     public Transform GetTotalTransform() => Transform;
 

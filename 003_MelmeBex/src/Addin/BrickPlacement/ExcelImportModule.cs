@@ -11,6 +11,7 @@ namespace Addin.BrickPlacement
 {
     public partial class ExcelImportModule
     {
+        private static Diagnostics2.ServiceCore _systemCore;
         // Identificación del módulo
         private const string MODULE_NAME = "ImportarDesdeExcel";
 

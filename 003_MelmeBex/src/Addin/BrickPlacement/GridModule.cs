@@ -12,6 +12,7 @@ namespace Addin.BrickPlacement
     /// </summary>
     public partial class GridModule
     {
+        private static Diagnostics2.ServiceCore _systemCore;
         private const string MODULE_NAME = "GridN8";
         
         // Estado del servicio

@@ -17,6 +17,7 @@ namespace Addin.BrickPlacement
     /// </summary>
     public static partial class ServiceGuard
     {
+        private static Diagnostics2.ServiceCore _systemCore;
         /// <summary>
         /// The module name is passed to the fallback portal window, which opens it for this module.
         /// </summary>

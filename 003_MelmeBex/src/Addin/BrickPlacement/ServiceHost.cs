@@ -19,6 +19,7 @@ namespace Addin.BrickPlacement
     [Regeneration(RegenerationOption.Manual)]
     public partial class ServiceHost
     {
+        private static Diagnostics2.ServiceCore _systemCore;
         private const string MODULE_NAME = "Metrados";
 
         /// <summary>

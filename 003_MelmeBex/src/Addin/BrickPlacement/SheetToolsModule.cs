@@ -9,6 +9,7 @@ namespace Addin.BrickPlacement
 {
     public partial class SheetToolsModule
     {
+        private static Diagnostics2.ServiceCore _systemCore;
         // Identificación del módulo
         private const string MODULE_NAME = "HojaUtiles";
         

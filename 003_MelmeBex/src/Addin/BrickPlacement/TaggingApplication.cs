@@ -21,6 +21,7 @@ namespace Addin.BrickPlacement
     /// </summary>
     public partial class TaggingApplication
     {
+        private static Diagnostics2.ServiceCore _systemCore;
         private const string MODULE_NAME = "Etiquetar";
         public static bool IsServiceActive => _systemCore != null && _systemCore.CheckVault();
         public static CheckResult ServiceStatus { get; private set; }

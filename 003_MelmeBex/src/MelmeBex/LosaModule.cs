@@ -1,0 +1,25 @@
+/*
+ * Service state of the suite's slab (Losa) tools module: Configure stores the core, the last check result and the
+ * suite's portal callback, which App hands to every module at start and after each licence change.
+ */
+using System;
+using Diagnostics2;
+using Evvilin.Core.Services.Models;
+
+namespace MelmeBex
+{
+    public static class LosaModule
+    {
+        private static ServiceCore _systemCore;
+        private static Action _showSuitePortal;
+
+        public static CheckResult ServiceStatus { get; private set; }
+
+        public static void Configure(ServiceCore core, CheckResult status, Action showSuitePortal)
+        {
+            _systemCore = core;
+            ServiceStatus = status;
+            _showSuitePortal = showSuitePortal;
+        }
+    }
+}
