@@ -61,5 +61,14 @@ namespace Autodesk.Revit.DB.Structure
         /// <summary>The bar's centre line: the stand-in gives back the curves it was made from.</summary>
         public IList<Curve> GetCenterlineCurves(bool adjustForSelfIntersection, bool suppressHooks, bool suppressBendRadius, MultiplanarOption multiplanarOption, int barPositionIndex) =>
             new List<Curve>(Curves);
+        public static Rebar CreateFromCurvesAndShape(Document doc, RebarShape rebarShape, RebarBarType barType, RebarHookType startHook, RebarHookType endHook, Element host, XYZ norm, IList<Curve> curves,
+            RebarHookOrientation startHookOrient, RebarHookOrientation endHookOrient) =>
+            Place(doc, barType, host, RebarStyle.Standard, curves, null);
+        public static Rebar CreateFreeForm(Document doc, RebarBarType barType, Element host, IList<IList<Curve>> curves, out RebarFreeFormValidationResult error)
+        {
+            error = RebarFreeFormValidationResult.Success;
+            return Place(doc, barType, host, RebarStyle.Standard, curves.SelectMany(c => c).ToList(), null);
+        }
+        public RebarHookOrientation GetHookOrientation(int end) => RebarHookOrientation.Left;
     }
 }
