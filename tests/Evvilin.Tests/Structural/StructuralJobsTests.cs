@@ -62,8 +62,8 @@ namespace Evvilin.Tests.Structural
         public void Quality_check_warns_of_a_family_without_an_allowed_prefix()
         {
             var m = new Modelo();
-            m.Columna(0, 0, 0, 10).Symbol = new FamilySymbol { FamilyName = "Col-Rect", Name = "30x30" };
-            m.Columna(20, 0, 0, 10).Symbol = new FamilySymbol { FamilyName = "STR_Columna", Name = "30x30" };
+            m.Columna(0, 0, 0, 10).Symbol = new FamilySymbol { Family = new Family { Name = "Col-Rect" }, Name = "30x30" };
+            m.Columna(20, 0, 0, 10).Symbol = new FamilySymbol { Family = new Family { Name = "STR_Columna" }, Name = "30x30" };
             var hub = m.Hub();
 
             var resultado = hub.BimQualityService.VerificarCalidad(hub.ElementService.ObtenerElementosEstructurales().Value, new ConfiguracionQADto());
