@@ -191,7 +191,7 @@ namespace Finishes
                 // Any exception, including one from Start or Commit, leaves Ok false and hands its
                 // message to the caller; the using block disposes the transaction, which rolls
                 // back uncommitted changes.
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetCachedString6263(), ex.Message, ex);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString6263(), ex.Message, ex);
                 res.Mensaje = ex.Message;
                 return res;
             }

@@ -108,7 +108,7 @@ namespace Finishes
                     if (plana.Area > areaMax) { areaMax = plana.Area; caraInferior = plana; }
                 }
         }
-        catch (Exception ex) { Diagnostics2.ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetCachedString6273(), ex.Message, ex); }
+        catch (Exception ex) { Diagnostics2.ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString6273(), ex.Message, ex); }
         if (caraInferior == null) { error = StringTable.GetCachedString6274(); return false; }
 
         List<List<XYZ>> lazos3d = new List<List<XYZ>>();

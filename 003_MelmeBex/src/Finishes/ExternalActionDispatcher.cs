@@ -46,7 +46,7 @@ namespace Finishes
                     }
                     catch (Exception ex)
                     {
-                        Diagnostics2.ErrorLogger.ErrorLogger(
+                        Diagnostics2.ErrorLogger.LogException(
                             StringTable.GetString2484(),
                             StringTable.GetCachedString5987(),
                             ex.Message,

@@ -57,7 +57,7 @@ namespace Finishes
                     }
                     catch (Exception ex)
                     {
-                        Diagnostics2.ErrorLogger.ErrorLogger(
+                        Diagnostics2.ErrorLogger.LogException(
                             StringTable.DecodedString210(),
                             StringTable.GetCachedString5989(),
                             string.Concat(StringTable.GetCachedString5990(), ex.Message),

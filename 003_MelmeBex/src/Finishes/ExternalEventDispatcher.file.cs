@@ -42,7 +42,7 @@ namespace Finishes
                     }
                     catch (Exception ex)
                     {
-                        ErrorLogger.ErrorLogger(
+                        ErrorLogger.LogException(
                             StringTable.DecodedString259(),
                             StringTable.LookupString6311(),
                             ex.Message,

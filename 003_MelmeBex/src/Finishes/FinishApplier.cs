@@ -375,7 +375,7 @@ namespace Finishes
                     p.Set(valor);
             }
             catch (Exception ex) {
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.LookupString6514(), StringTable.LookupString6515() + ex.Message, ex);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.LookupString6514(), StringTable.LookupString6515() + ex.Message, ex);
             }
         }
 
@@ -444,7 +444,7 @@ namespace Finishes
                 SetStructure(type, cs);
             }
             catch (Exception ex) {
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.LookupString6516(), StringTable.LookupString6517() + ((Autodesk.Revit.DB.Element)type).Name + StringTable.DecodedString368() + ex.Message, ex);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.LookupString6516(), StringTable.LookupString6517() + ((Autodesk.Revit.DB.Element)type).Name + StringTable.DecodedString368() + ex.Message, ex);
             }
 
             // Si el espesor sigue sin coincidir con el pedido, se ajusta el ancho de la capa directamente.
@@ -455,7 +455,7 @@ namespace Finishes
             {
                 try { cs2.SetLayerWidth(0, thicknessFeet); SetStructure(type, cs2); }
                 catch (Exception ex) {
-                    ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.LookupString6516(), StringTable.LookupString6518() + ((Autodesk.Revit.DB.Element)type).Name + StringTable.DecodedString368() + ex.Message, ex);
+                    ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.LookupString6516(), StringTable.LookupString6518() + ((Autodesk.Revit.DB.Element)type).Name + StringTable.DecodedString368() + ex.Message, ex);
                 }
             }
 
@@ -467,7 +467,7 @@ namespace Finishes
             {
                 try { cs3.SetMaterialId(0, mat); SetStructure(type, cs3); }
                 catch (Exception ex) {
-                    ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.LookupString6516(), StringTable.LookupString6519() + ((Autodesk.Revit.DB.Element)type).Name + StringTable.DecodedString368() + ex.Message, ex);
+                    ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.LookupString6516(), StringTable.LookupString6519() + ((Autodesk.Revit.DB.Element)type).Name + StringTable.DecodedString368() + ex.Message, ex);
                 }
             }
 
@@ -540,7 +540,7 @@ namespace Finishes
                 return mat;
             }
             catch (Exception ex) {
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.LookupString6520(), StringTable.LookupString6521() + diseno + StringTable.DecodedString368() + ex.Message, ex);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.LookupString6520(), StringTable.LookupString6521() + diseno + StringTable.DecodedString368() + ex.Message, ex);
                 return Autodesk.Revit.DB.ElementId.InvalidElementId;
             }
         }
@@ -658,7 +658,7 @@ namespace Finishes
                 }
             }
             catch (Exception ex) {
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.LookupString6582(), StringTable.LookupString6583() + diseno + StringTable.DecodedString368() + ex.Message, ex);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.LookupString6582(), StringTable.LookupString6583() + diseno + StringTable.DecodedString368() + ex.Message, ex);
             }
 
             return Autodesk.Revit.DB.ElementId.InvalidElementId;

@@ -127,7 +127,7 @@ namespace Floorplan
                             // tried only while the transaction is still open.
                             if (tx.HasStarted() && !tx.HasEnded()) tx.RollBack();
                             r.Avisos.Add(f.Etiqueta + StringTable.DecodedString180() + ex.Message);
-                            ErrorLogger.ErrorLogger(StringTable.LookupString6596(), StringTable.LookupString6597(), StringTable.LookupString6598() + f.Etiqueta + StringTable.DecodedString180() + ex.Message, ex);
+                            ErrorLogger.LogException(StringTable.LookupString6596(), StringTable.LookupString6597(), StringTable.LookupString6598() + f.Etiqueta + StringTable.DecodedString180() + ex.Message, ex);
                         }
                     }
                 }

@@ -90,7 +90,7 @@ namespace Floorplan
                 try { rooms.Add(BuildRoom(doc, r, familias)); }
                 catch (System.Exception ex)
                 {
-                    ErrorLogger.ErrorLogger("Modeler", "Rooms",
+                    ErrorLogger.LogException("Modeler", "Rooms",
                         "No se pudo extraer el ambiente " + r.Number + ": " + ex.Message, ex);
                 }
             }

@@ -108,19 +108,19 @@ namespace ViewTemplateDefaults
 			}
 			catch (IOException ex)
 			{
-				ErrorLogger.ErrorLogger(Caption, "Excel.Create", ex.Message, ex);
+				ErrorLogger.LogException(Caption, "Excel.Create", ex.Message, ex);
 				r.Mensaje = Lang.Get("exc.IoLocked");
 				return r;
 			}
 			catch (UnauthorizedAccessException ex)
 			{
-				ErrorLogger.ErrorLogger(Caption, "Excel.Create", ex.Message, ex);
+				ErrorLogger.LogException(Caption, "Excel.Create", ex.Message, ex);
 				r.Mensaje = Lang.Get("exc.IoLocked");
 				return r;
 			}
 			catch (Exception ex)
 			{
-				ErrorLogger.ErrorLogger(Caption, "Excel.Create", ex.Message, ex);
+				ErrorLogger.LogException(Caption, "Excel.Create", ex.Message, ex);
 				r.Mensaje = string.Format(CultureInfo.CurrentCulture, Lang.Get("exc.SaveError"), ex.Message);
 				return r;
 			}

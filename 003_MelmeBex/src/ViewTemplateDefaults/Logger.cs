@@ -96,7 +96,7 @@ namespace ViewTemplateDefaults
                 {
                     // Failures go to ErrorLogger rather than being thrown. The flag stays false,
                     // so the next Log call tries initialization again.
-                    ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetString4837(), string.Concat(StringTable.GetString4838(), ex.Message), ex);
+                    ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetString4837(), string.Concat(StringTable.GetString4838(), ex.Message), ex);
                 }
             }
         }
@@ -126,7 +126,7 @@ namespace ViewTemplateDefaults
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetString4839(), string.Concat(StringTable.GetString4840(), ex.Message), ex);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetString4839(), string.Concat(StringTable.GetString4840(), ex.Message), ex);
             }
         }
 

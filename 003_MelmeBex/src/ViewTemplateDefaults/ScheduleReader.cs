@@ -52,7 +52,7 @@ namespace ViewTemplateDefaults
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger(StringTable.GetString4704(), StringTable.GetString4705(), ex.Message, ex);
+                ErrorLogger.LogException(StringTable.GetString4704(), StringTable.GetString4705(), ex.Message, ex);
             }
 
             return lista;
@@ -119,7 +119,7 @@ namespace ViewTemplateDefaults
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger(StringTable.GetString4704(), StringTable.GetString4706(), ex.Message, ex);
+                ErrorLogger.LogException(StringTable.GetString4704(), StringTable.GetString4706(), ex.Message, ex);
             }
 
             if (datos == null)

@@ -224,7 +224,7 @@ namespace ViewTemplateDefaults
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetString4743(), ex.Message, ex);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetString4743(), ex.Message, ex);
                 resultado.Mensaje = ex.Message;
                 return resultado;
             }

@@ -102,44 +102,44 @@ namespace Addin.BrickPlacement
             {
                 // Cancellation is logged with null in place of the exception and shown in a plain
                 // OK dialog rather than through ShowError.
-                Diagnostics2.ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5865(), StringTable.GetString5013(), null);
+                Diagnostics2.ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5865(), StringTable.GetString5013(), null);
                 TaskDialog.Show(StringTable.PooledString5866(), StringTable.PooledString5867(), TaskDialogCommonButtons.Ok);
             }
             catch (Autodesk.Revit.Exceptions.InvalidOperationException ex)
             {
                 // Catch clauses are tried top to bottom, so Revit's own exception types are
                 // handled before the general ones, and the Exception clause must stay last.
-                Diagnostics2.ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5865(), StringTable.PooledString5868() + ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5865(), StringTable.PooledString5868() + ex.Message, ex);
                 ShowError(StringTable.PooledString5869(), StringTable.PooledString5870() + ex.Message);
             }
             catch (Autodesk.Revit.Exceptions.ArgumentException ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5865(), StringTable.PooledString5871() + ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5865(), StringTable.PooledString5871() + ex.Message, ex);
                 ShowError(StringTable.PooledString5872(), StringTable.PooledString5873() + ex.Message);
             }
             catch (UnauthorizedAccessException ex)
             {
                 // This dialog shows fixed text only; the exception message goes to the log but not
                 // to the user.
-                Diagnostics2.ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5865(), StringTable.PooledString5874() + ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5865(), StringTable.PooledString5874() + ex.Message, ex);
                 ShowError(StringTable.PooledString5875(), StringTable.PooledString5876());
             }
             catch (IOException ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5865(), StringTable.PooledString5877() + ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5865(), StringTable.PooledString5877() + ex.Message, ex);
                 ShowError(StringTable.PooledString5878(), StringTable.PooledString5879() + ex.Message);
             }
             catch (NullReferenceException ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5865(), StringTable.PooledString5880() + ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5865(), StringTable.PooledString5880() + ex.Message, ex);
                 ShowError(StringTable.PooledString5881(), StringTable.PooledString5882() + ex.Message);
             }
             catch (Exception ex)
             {
                 // Any other failure is logged twice: once with type name and message, once with
                 // the stack trace.
-                Diagnostics2.ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5865(), StringTable.PooledString5883() + ex.GetType().Name + StringTable.GetString1370() + ex.Message, ex);
-                Diagnostics2.ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5865(), StringTable.PooledString5884() + ex.StackTrace, ex);
+                Diagnostics2.ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5865(), StringTable.PooledString5883() + ex.GetType().Name + StringTable.GetString1370() + ex.Message, ex);
+                Diagnostics2.ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5865(), StringTable.PooledString5884() + ex.StackTrace, ex);
 
                 var errorDialog = new TaskDialog(StringTable.PooledString5885());
                 errorDialog.MainIcon = TaskDialogIcon.TaskDialogIconError;

@@ -67,14 +67,14 @@ internal class ElementExtractor
                 }
                 catch (Exception errorDetails)
                 {
-                    ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetCachedString5922(), StringTable.GetCachedString5923() + item + StringTable.DecodedString180() + errorDetails.Message, errorDetails);
+                    ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString5922(), StringTable.GetCachedString5923() + item + StringTable.DecodedString180() + errorDetails.Message, errorDetails);
                 }
             }
             ErrorLogger.LogException(StringTable.DecodedString268(), string.Format(StringTable.GetCachedString5924(), list.Count));
         }
         catch (Exception errorDetails2)
         {
-            ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetCachedString5922(), StringTable.GetCachedString5925() + errorDetails2.Message, errorDetails2);
+            ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString5922(), StringTable.GetCachedString5925() + errorDetails2.Message, errorDetails2);
         }
         return list;
     }
@@ -126,7 +126,7 @@ internal class ElementExtractor
         }
         catch (Exception errorDetails)
         {
-            ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetCachedString5927(), StringTable.GetCachedString5928() + errorDetails.Message, errorDetails);
+            ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString5927(), StringTable.GetCachedString5928() + errorDetails.Message, errorDetails);
             return new List<string>();
         }
     }
@@ -172,7 +172,7 @@ internal class ElementExtractor
         }
         catch (Exception errorDetails)
         {
-            ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetCachedString5931(), StringTable.GetCachedString5932() + errorDetails.Message, errorDetails);
+            ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString5931(), StringTable.GetCachedString5932() + errorDetails.Message, errorDetails);
             return new List<Parameter>();
         }
     }
@@ -249,7 +249,7 @@ internal class ElementExtractor
                                 }
                                 catch
                                 {
-                                    ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetCachedString5937(), StringTable.GetCachedString5938(), null);
+                                    ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString5937(), StringTable.GetCachedString5938(), null);
                                 }
                                 // Example: 30 becomes 0.30 m, about 0.984 ft in Revit's internal
                                 // units. A column measuring 0.60 m by 0.25 m exceeds this, so it
@@ -351,14 +351,14 @@ internal class ElementExtractor
                 {
                     string text = item?.Category?.Name ?? StringTable.GetCachedString5940();
                     b?.Add(string.Format(StringTable.GetCachedString5941(), text, item?.Id, ex.Message));
-                    ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetCachedString5937(), string.Format(StringTable.GetCachedString5942(), item?.Id, ex.Message), ex);
+                    ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString5937(), string.Format(StringTable.GetCachedString5942(), item?.Id, ex.Message), ex);
                 }
             }
             ErrorLogger.LogException(StringTable.DecodedString268(), string.Format(StringTable.GetCachedString5943(), list.Count));
         }
         catch (Exception errorDetails)
         {
-            ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetCachedString5937(), StringTable.GetCachedString5944() + errorDetails.Message, errorDetails);
+            ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString5937(), StringTable.GetCachedString5944() + errorDetails.Message, errorDetails);
         }
         return list;
     }
@@ -386,7 +386,7 @@ internal class ElementExtractor
         }
         catch (Exception errorDetails)
         {
-            ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetCachedString5945(), StringTable.GetCachedString5946() + errorDetails.Message, errorDetails);
+            ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString5945(), StringTable.GetCachedString5946() + errorDetails.Message, errorDetails);
             return null;
         }
     }
@@ -410,7 +410,7 @@ internal class ElementExtractor
         }
         catch (Exception errorDetails)
         {
-            ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetCachedString5947(), StringTable.GetCachedString5948() + errorDetails.Message, errorDetails);
+            ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString5947(), StringTable.GetCachedString5948() + errorDetails.Message, errorDetails);
             return new List<XYZ>();
         }
     }
@@ -457,14 +457,14 @@ internal class ElementExtractor
                 }
                 catch (Exception errorDetails)
                 {
-                    ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetCachedString5950(), StringTable.GetCachedString5951() + item?.Name + StringTable.DecodedString180() + errorDetails.Message, errorDetails);
+                    ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString5950(), StringTable.GetCachedString5951() + item?.Name + StringTable.DecodedString180() + errorDetails.Message, errorDetails);
                 }
             }
             ErrorLogger.LogException(StringTable.DecodedString268(), string.Format(StringTable.GetCachedString5952(), list.Count, list2.Count));
         }
         catch (Exception errorDetails2)
         {
-            ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetCachedString5950(), StringTable.GetCachedString5953() + errorDetails2.Message, errorDetails2);
+            ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString5950(), StringTable.GetCachedString5953() + errorDetails2.Message, errorDetails2);
         }
         return (gridsHorizontal: list, gridsVertical: list2);
     }
@@ -544,14 +544,14 @@ internal class ElementExtractor
                 }
                 catch (Exception exception)
                 {
-                    ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetCachedString5956(), StringTable.GetCachedString5957() + exception.Message, exception);
+                    ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString5956(), StringTable.GetCachedString5957() + exception.Message, exception);
                 }
             }
             ErrorLogger.LogException(StringTable.DecodedString268(), string.Format(StringTable.GetCachedString5958(), list.Count));
         }
         catch (Exception errorDetails)
         {
-            ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetCachedString5956(), StringTable.GetCachedString5959() + errorDetails.Message, errorDetails);
+            ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString5956(), StringTable.GetCachedString5959() + errorDetails.Message, errorDetails);
         }
         return list;
     }
@@ -588,7 +588,7 @@ internal class ElementExtractor
         }
         catch (Exception errorDetails)
         {
-            ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetCachedString5960(), StringTable.GetCachedString5961() + errorDetails.Message, errorDetails);
+            ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString5960(), StringTable.GetCachedString5961() + errorDetails.Message, errorDetails);
             return null;
         }
     }

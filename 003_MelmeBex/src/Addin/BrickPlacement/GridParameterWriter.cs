@@ -340,7 +340,7 @@ namespace Addin.BrickPlacement
                             {
                                 errosList.Add($"ID {parsedElements[i].Element.Id}: {ex.Message}");
                             }
-                            ErrorLogger.ErrorLogger(StringTable.DecodedString210(), "RENOMEAÇÃO", string.Format(StringTable.PooledString5802(), parsedElements[i].Element.Id, ex.Message), ex);
+                            ErrorLogger.LogException(StringTable.DecodedString210(), "RENOMEAÇÃO", string.Format(StringTable.PooledString5802(), parsedElements[i].Element.Id, ex.Message), ex);
                         }
                     }
 
@@ -358,7 +358,7 @@ namespace Addin.BrickPlacement
                         // wrapped as InvalidOperationException, so the outer handler shows it with
                         // the original as InnerException.
                         transaction.RollBack();
-                        ErrorLogger.ErrorLogger(StringTable.DecodedString210(), "RENOMEAÇÃO", "Transação foi revertida (RollBack)", exTransaction);
+                        ErrorLogger.LogException(StringTable.DecodedString210(), "RENOMEAÇÃO", "Transação foi revertida (RollBack)", exTransaction);
                     }
                     throw new InvalidOperationException(StringTable.PooledString5805(), exTransaction);
                 }
@@ -413,7 +413,7 @@ namespace Addin.BrickPlacement
                         }
                         catch (Exception ex)
                         {
-                            ErrorLogger.ErrorLogger(StringTable.DecodedString210(), "RENOMEAÇÃO", StringTable.PooledString5814() + ex.Message, ex);
+                            ErrorLogger.LogException(StringTable.DecodedString210(), "RENOMEAÇÃO", StringTable.PooledString5814() + ex.Message, ex);
                         }
                     }
                     transaction?.Dispose();
@@ -533,7 +533,7 @@ namespace Addin.BrickPlacement
             {
                 // The fallback logs why the dialog failed and then reports at least the success
                 // and error totals through a simpler message box.
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5833(), StringTable.PooledString5834() + ex.Message, ex);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5833(), StringTable.PooledString5834() + ex.Message, ex);
                 Dialogs.MessageIcon(StringTable.DecodedString268(), string.Format(StringTable.PooledString5835(), sucessos, erros), null);
             }
         }

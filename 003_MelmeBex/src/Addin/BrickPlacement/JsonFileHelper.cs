@@ -58,24 +58,24 @@ namespace Addin.BrickPlacement
                 // Each handler logs the original message, then throws a new exception of the same
                 // type carrying the path, with the original as inner exception so its stack trace
                 // is kept.
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5723(), StringTable.PooledString5724() + b3.Message, b3);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5723(), StringTable.PooledString5724() + b3.Message, b3);
                 throw new UnauthorizedAccessException(StringTable.PooledString5725() + a, b3);
             }
             catch (DirectoryNotFoundException b2)
             {
                 // DirectoryNotFoundException derives from IOException, so this handler must come
                 // before the IOException one or it would never be reached.
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5723(), StringTable.PooledString5726() + b2.Message, b2);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5723(), StringTable.PooledString5726() + b2.Message, b2);
                 throw new DirectoryNotFoundException(StringTable.PooledString5727() + a, b2);
             }
             catch (IOException b1)
             {
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5723(), StringTable.PooledString5728() + b1.Message, b1);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5723(), StringTable.PooledString5728() + b1.Message, b1);
                 throw new IOException(StringTable.PooledString5729() + a, b1);
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5723(), StringTable.PooledString5730() + ex.Message, ex);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5723(), StringTable.PooledString5730() + ex.Message, ex);
                 // Any other failure, for example from the serializer, is rethrown as
                 // InvalidOperationException.
                 throw new InvalidOperationException(StringTable.PooledString5731() + ex.Message, ex);
@@ -104,17 +104,17 @@ namespace Addin.BrickPlacement
             }
             catch (UnauthorizedAccessException b2)
             {
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5733(), StringTable.PooledString5734() + b2.Message, b2);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5733(), StringTable.PooledString5734() + b2.Message, b2);
                 throw new UnauthorizedAccessException(StringTable.PooledString5735() + a, b2);
             }
             catch (IOException b1)
             {
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5733(), StringTable.PooledString5736() + b1.Message, b1);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5733(), StringTable.PooledString5736() + b1.Message, b1);
                 throw new IOException(StringTable.PooledString5729() + a, b1);
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5733(), StringTable.PooledString5737() + ex.Message, ex);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5733(), StringTable.PooledString5737() + ex.Message, ex);
                 throw new InvalidOperationException(StringTable.PooledString5738() + ex.Message, ex);
             }
         }
@@ -165,24 +165,24 @@ namespace Addin.BrickPlacement
             {
                 // This can still happen if the file disappears between the Exists check and the
                 // read.
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5743(), StringTable.PooledString5739() + ex.Message, ex);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5743(), StringTable.PooledString5739() + ex.Message, ex);
                 return null!;
             }
             catch (JsonException ex)
             {
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5743(), StringTable.PooledString5744() + ex.Message, ex);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5743(), StringTable.PooledString5744() + ex.Message, ex);
                 return null!;
             }
             catch (IOException ex)
             {
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5743(), StringTable.PooledString5745() + ex.Message, ex);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5743(), StringTable.PooledString5745() + ex.Message, ex);
                 return null!;
             }
             catch (Exception ex)
             {
                 // The key is part of this message because the indexer on result is among the calls
                 // that can fail in this method.
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5743(), StringTable.PooledString5746() + b + StringTable.DecodedString368() + ex.Message, ex);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5743(), StringTable.PooledString5746() + b + StringTable.DecodedString368() + ex.Message, ex);
                 return null!;
             }
         }
@@ -241,7 +241,7 @@ namespace Addin.BrickPlacement
             }
             catch (JsonException ex)
             {
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5749(), StringTable.PooledString5744() + ex.Message, ex);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5749(), StringTable.PooledString5744() + ex.Message, ex);
                 throw new JsonException(StringTable.PooledString5750() + a, ex);
             }
             catch (IOException ex)
@@ -249,12 +249,12 @@ namespace Addin.BrickPlacement
                 // Failures inside SaveJson arrive already wrapped: its IOException lands here and
                 // its InvalidOperationException in the last handler, so each is wrapped a second
                 // time.
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5749(), StringTable.PooledString5751() + ex.Message, ex);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5749(), StringTable.PooledString5751() + ex.Message, ex);
                 throw new IOException(StringTable.PooledString5752() + a, ex);
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5749(), StringTable.PooledString5753() + b + StringTable.DecodedString368() + ex.Message, ex);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5749(), StringTable.PooledString5753() + b + StringTable.DecodedString368() + ex.Message, ex);
                 throw new InvalidOperationException(StringTable.PooledString5754() + ex.Message, ex);
             }
         }
@@ -271,7 +271,7 @@ namespace Addin.BrickPlacement
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5755(), StringTable.PooledString5756() + ex.Message, ex);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5755(), StringTable.PooledString5756() + ex.Message, ex);
                 return false;
             }
         }
@@ -304,12 +304,12 @@ namespace Addin.BrickPlacement
             }
             catch (JsonException ex)
             {
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5757(), StringTable.PooledString5758() + ex.Message, ex);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5757(), StringTable.PooledString5758() + ex.Message, ex);
                 return default!;
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.PooledString5757(), StringTable.PooledString5759() + ex.Message, ex);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5757(), StringTable.PooledString5759() + ex.Message, ex);
                 return default!;
             }
         }

@@ -176,7 +176,7 @@ namespace Addin.BrickPlacement
                     // On failure the error goes to ErrorLogger instead of the log file, which may
                     // not exist yet.
                     _initialized = false;
-                    ErrorLogger.ErrorLogger(StringTable.DecodedString210(),
+                    ErrorLogger.LogException(StringTable.DecodedString210(),
                         "Failed to initialize logging system", StringTable.PooledString5656() + ex.Message, ex);
                 }
             }
@@ -575,7 +575,7 @@ namespace Addin.BrickPlacement
             }
             catch (Exception ex)
             {
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), "Failed to flush log buffer",
+                ErrorLogger.LogException(StringTable.DecodedString210(), "Failed to flush log buffer",
                     StringTable.PooledString5694() + ex.Message, ex);
             }
         }
@@ -772,7 +772,7 @@ namespace Addin.BrickPlacement
             {
                 // Failures while logging are reported to ErrorLogger and never thrown to the
                 // caller.
-                ErrorLogger.ErrorLogger(StringTable.DecodedString210(), StringTable.GetString4980(),
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetString4980(),
                     StringTable.PooledString5711() + logEx.Message, logEx);
             }
         }

@@ -21,7 +21,7 @@ namespace App.BrickEdges
     public static class BondStrategyRegistry
     {
         /// <summary>Estrategias de aparejo, en orden de preferencia (la primera es el respaldo).</summary>
-        private static readonly List<BondStrategy> Aparejos = new List<BondStrategy>
+        private static readonly List<BrickBondStrategy> Aparejos = new List<BrickBondStrategy>
         {
             new StretcherBond(),
             new HeaderBond(),
@@ -37,14 +37,14 @@ namespace App.BrickEdges
         /// <summary>
         /// Returns the registry list itself, typed as IReadOnlyList, in preference order.
         /// </summary>
-        public static IReadOnlyList<BondStrategy> Estrategias => Aparejos;
+        public static IReadOnlyList<BrickBondStrategy> Estrategias => Aparejos;
 
         /// <summary>Aparejos implementados — lo usa el panel para listarlos.</summary>
         public static IReadOnlyList<BrickBond> ImplementedBonds { get; } =
             Aparejos.Select(a => a.Bond).ToList();
 
         /// <summary>La estrategia de un aparejo, con la primera como respaldo.</summary>
-        public static BondStrategy FindStrategy(BrickBond bond)
+        public static BrickBondStrategy FindStrategy(BrickBond bond)
         {
             // Returns the first strategy whose Bond matches; a bond that is not registered falls
             // back to StretcherBond, the first entry, so the result is not null while the list has
@@ -53,7 +53,7 @@ namespace App.BrickEdges
         }
 
         /// <summary>El motor de muros por defecto, con todas las estrategias registradas.</summary>
-        public static IBondPipeline CreatePipeline()
+        public static IBrickWallEngine CreatePipeline()
         {
             var geometria = new WallGeometryCalculator();
             // The layout engine receives the registry's own list, so it sees exactly these

@@ -260,7 +260,7 @@ namespace App.BrickEdges
                     req.BrickWidth = anchoFt;
                     req.BrickHeight = altoFt;
 
-                    var result = BondStrategyRegistry.CreatePipeline().RunAsync(req, new Progress<EngineProgress>(), CancellationToken.None).GetAwaiter().GetResult();
+                    var result = BondStrategyRegistry.CreatePipeline().BuildAsync(req, new Progress<EngineProgress>(), CancellationToken.None).GetAwaiter().GetResult();
                     if (!result.Success) { t.RollBack(); info = result.Error; return 0; }
                     var lay = result.Value;
 

@@ -25,7 +25,7 @@ namespace App.BrickEdges
         /// <summary>
         /// Set once in the constructor and never null afterwards, so RunAsync needs no null check.
         /// </summary>
-        private readonly IBondPipeline _engine;
+        private readonly IBrickWallEngine _engine;
         /// <summary>
         /// Used as the toothing depth when toothing is switched on while the current depth is zero
         /// or negative.
@@ -47,7 +47,7 @@ namespace App.BrickEdges
         private bool _isBusy;
         private double _progressValue;
 
-        public BrickWallViewModel(IBondPipeline engine)
+        public BrickWallViewModel(IBrickWallEngine engine)
         {
             _engine = engine ?? throw new ArgumentNullException(nameof(engine));
         }
@@ -192,7 +192,7 @@ namespace App.BrickEdges
             set => SetProperty(ref _customHeightM, value);
         }
 
-        public IReadOnlyList<BondStrategy> Aparejos => BondStrategyRegistry.Estrategias;
+        public IReadOnlyList<BrickBondStrategy> Aparejos => BondStrategyRegistry.Estrategias;
 
         public double JointHorizontalCm
         {
@@ -299,7 +299,7 @@ namespace App.BrickEdges
         /// </summary>
         public Task<BrickResult<BrickLayoutResult>> RunAsync(IProgress<EngineProgress>? progress = null,
             CancellationToken ct = default) =>
-            _engine.ModelWallAsync(BuildRequest(), progress ?? new Progress<EngineProgress>(), ct);
+            _engine.BuildAsync(BuildRequest(), progress ?? new Progress<EngineProgress>(), ct);
 
         // ---------------- Ajuste de obra ----------------
 

@@ -26,7 +26,7 @@ namespace App.BrickEdges
                 var action = PendingAction; PendingAction = null;
                 try { action?.Invoke(app); }
                 catch (System.Exception ex)
-                { ErrorLogger.ErrorLogger("ExternalActionHandler", "ExternalEvent", string.Format("Error al ejecutar la accion: {0}", ex), ex); }
+                { ErrorLogger.LogException("ExternalActionHandler", "ExternalEvent", string.Format("Error al ejecutar la accion: {0}", ex), ex); }
             }
         }
         public string GetName() => "MelmeBex Background Action Handler";

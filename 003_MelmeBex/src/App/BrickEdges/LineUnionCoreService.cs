@@ -115,7 +115,7 @@ namespace App.BrickEdges
                     catch (Exception ex)
                     {
                         inf.NoSePudo++;
-                        ErrorLogger.ErrorLogger(StringTable.GetString552(),
+                        ErrorLogger.LogException(StringTable.GetString552(),
                                                 StringTable.GetString570(),
                                                 string.Concat(StringTable.GetString571(), ex.Message),
                                                 ex);
@@ -132,7 +132,7 @@ namespace App.BrickEdges
                 }
                 catch (Exception ex)
                 {
-                    ErrorLogger.ErrorLogger(StringTable.GetString552(),
+                    ErrorLogger.LogException(StringTable.GetString552(),
                                             StringTable.GetString570(),
                                             string.Concat(StringTable.GetString572(), ex.Message),
                                             ex);

@@ -49,7 +49,7 @@ namespace App.BrickEdges
                 catch (Exception ex)
                 {
                     // A failed panel is logged and left out of the set, so it never gets flags.
-                    ErrorLogger.ErrorLogger(d, StringTable.DecodedString178(), string.Concat(StringTable.DecodedString179(), panel.Titulo, StringTable.DecodedString180(), ex.Message), ex);
+                    ErrorLogger.LogException(d, StringTable.DecodedString178(), string.Concat(StringTable.DecodedString179(), panel.Titulo, StringTable.DecodedString180(), ex.Message), ex);
                 }
             }
             Pendientes[b] = creados;

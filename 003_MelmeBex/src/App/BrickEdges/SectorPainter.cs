@@ -288,7 +288,7 @@ namespace App.BrickEdges
                             }
                             catch (Exception ex)
                             {
-                                Diagnostics2.ErrorLogger.ErrorLogger(StringTable.GetString728(), StringTable.GetString729(), ex);
+                                Diagnostics2.ErrorLogger.LogException(StringTable.GetString728(), StringTable.GetString729(), ex);
                             }
                         }
                     }
@@ -302,7 +302,7 @@ namespace App.BrickEdges
             }
             catch (Exception ex)
             {
-                Diagnostics2.ErrorLogger.ErrorLogger(StringTable.GetString728(), StringTable.GetString730(), ex);
+                Diagnostics2.ErrorLogger.LogException(StringTable.GetString728(), StringTable.GetString730(), ex);
                 // The error is logged and rethrown, so the caller still receives the original
                 // exception.
                 throw;
@@ -764,7 +764,7 @@ namespace App.BrickEdges
                 catch (Exception ex)
                 {
                     if (registrar)
-                        Diagnostics2.ErrorLogger.ErrorLogger(StringTable.GetString728(),
+                        Diagnostics2.ErrorLogger.LogException(StringTable.GetString728(),
                             string.Format(StringTable.GetString740(), ModelExtensions.ElementIdToLong(muro.Id)), ex);
                 }
 
@@ -2066,7 +2066,7 @@ namespace App.BrickEdges
                 {
                     // An exception while inspecting failures is treated like an error and rolls
                     // back.
-                    Diagnostics2.ErrorLogger.ErrorLogger(StringTable.GetString728(), StringTable.CachedText7996(), ex);
+                    Diagnostics2.ErrorLogger.LogException(StringTable.GetString728(), StringTable.CachedText7996(), ex);
                     return FailureProcessingResult.ProceedWithRollBack;
                 }
             }

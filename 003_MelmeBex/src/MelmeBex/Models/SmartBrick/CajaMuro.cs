@@ -31,8 +31,6 @@ public readonly struct CajaMuro
     public double Volumen => (MaxS - MinS) * (MaxT - MinT) * (MaxZ - MinZ);
 }
 
-public enum TipoJunta { Horizontal, Vertical }
-
 /// <summary>
 /// Hueco de mortero entre unidades, con las caras del muro (t0/t1) a las que llega.
 /// </summary>
@@ -52,12 +50,12 @@ public readonly struct JuntaMortero
     public bool CaraT1 { get; }
 
     /// <summary>Ancho de la junta: en junta horizontal el ancho va en z; en vertical, en s.</summary>
-    public double Ancho => Tipo == TipoJunta.Horizontal ? Caja.MaxZ - Caja.MinZ : Caja.MaxS - Caja.MinS;
+    public double Ancho => Tipo == TipoJunta.Asiento ? Caja.MaxZ - Caja.MinZ : Caja.MaxS - Caja.MinS;
     /// <summary>
     /// The extent along the joint's run: s for horizontal joints, z for vertical ones. The t
     /// thickness enters neither Ancho nor Largo.
     /// </summary>
-    public double Largo => Tipo == TipoJunta.Horizontal ? Caja.MaxS - Caja.MinS : Caja.MaxZ - Caja.MinZ;
+    public double Largo => Tipo == TipoJunta.Asiento ? Caja.MaxS - Caja.MinS : Caja.MaxZ - Caja.MinZ;
     /// <summary>
     /// Gives 0, 1 or 2, the number of wall faces the joint reaches.
     /// </summary>

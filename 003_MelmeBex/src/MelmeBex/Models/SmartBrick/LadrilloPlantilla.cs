@@ -3,6 +3,7 @@
  * and height plus the PiezaHilada pieces placed along it, each with its start, sizes and
  * Colocacion. Nothing here computes anything, and the piece list starts empty rather than null.
  */
+using System.Collections.Generic;
 using System.Text.Json.Serialization;
 
 namespace MelmeBex.Models.SmartBrick;

@@ -5,6 +5,7 @@
  * Rectangulo or Circulo. From the gross volume it subtracts the corner rounding, the grooves, the
  * holes and the recess. Nothing is cached, so PesoKg rebuilds the whole geometry on every read.
  */
+using System.Collections.Generic;
 using System.Globalization;
 
 namespace MelmeBex.Models.SmartBrick;

@@ -3,6 +3,7 @@
  * Failed factories and then filled in with names, ids, lists and view counts. Omitted also sets
  * Success, so code that must tell a skip from real work has to read Skipped as well.
  */
+using System.Collections.Generic;
 using Autodesk.Revit.DB;
 
 namespace MelmeBex.Models.ViewTemplates;
