@@ -15,6 +15,7 @@ namespace Autodesk.Revit.DB
         public string PathName { get; set; } = string.Empty;
         public bool IsFamilyDocument { get; set; }
         public bool IsReadOnly { get; set; }
+        public bool IsValidObject => true;
         public bool IsModifiable { get; set; }
 
         /// <summary>Elements in the order they were added.</summary>
@@ -38,5 +39,6 @@ namespace Autodesk.Revit.DB
             if (id != null && _elements.Remove(id.Value)) deleted.Add(id);
             return deleted;
         }
+        public View ActiveView { get; set; }
     }
 }

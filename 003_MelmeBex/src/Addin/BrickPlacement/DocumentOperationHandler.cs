@@ -192,7 +192,7 @@ namespace Addin.BrickPlacement
             }
             catch
             {
-                Diagnostics2.Dialogs.MessageIcon(StringTable.PooledString5843(), instruction + StringTable.PooledString5837() + content, null);
+                Diagnostics2.Dialogs.ShowInfo(StringTable.PooledString5843(), instruction + StringTable.PooledString5837() + content, null);
             }
         }
 
@@ -213,7 +213,7 @@ namespace Addin.BrickPlacement
             }
             catch
             {
-                Diagnostics2.Dialogs.MessageIcon(StringTable.PooledString5895(), instruction + StringTable.PooledString5837() + content, null);
+                Diagnostics2.Dialogs.ShowInfo(StringTable.PooledString5895(), instruction + StringTable.PooledString5837() + content, null);
             }
         }
     }

@@ -534,7 +534,7 @@ namespace Addin.BrickPlacement
                 // The fallback logs why the dialog failed and then reports at least the success
                 // and error totals through a simpler message box.
                 ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5833(), StringTable.PooledString5834() + ex.Message, ex);
-                Dialogs.MessageIcon(StringTable.DecodedString268(), string.Format(StringTable.PooledString5835(), sucessos, erros), null);
+                Dialogs.ShowInfo(StringTable.DecodedString268(), string.Format(StringTable.PooledString5835(), sucessos, erros), null);
             }
         }
 
@@ -587,7 +587,7 @@ namespace Addin.BrickPlacement
             catch
             {
                 // Fallback caso TaskDialog falhe
-                Dialogs.MessageIcon("Erro", titulo + StringTable.PooledString5837() + mensagem + StringTable.PooledString5837() + exception.Message, null);
+                Dialogs.ShowInfo("Erro", titulo + StringTable.PooledString5837() + mensagem + StringTable.PooledString5837() + exception.Message, null);
             }
         }
     }

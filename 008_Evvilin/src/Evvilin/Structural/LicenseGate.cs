@@ -20,11 +20,13 @@ namespace Evvilin.Structural
 
         public static bool IsServiceActive => Gate();
 
+        public static void ShowServicePortal() => _showPortal?.Invoke();
+
         private static bool Gate()
         {
             try
             {
-                if (Core.AssemblyIntegrityChecker.IsTampered()) return false;     // signed-file tamper check
+                if (global::Core.AssemblyIntegrityChecker.IsTampered()) return false;     // signed-file tamper check
                 return _isActive?.Invoke() ?? false;
             }
             catch { return false; }
