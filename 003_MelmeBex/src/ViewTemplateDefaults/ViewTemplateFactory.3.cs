@@ -85,7 +85,7 @@ public static partial class ViewTemplateFactory
     }));
     // This is the other CreateDisciplineTemplate overload, taking a VisualStyle and ShadowSettings
     // instead of a number. The HighQuality graphics are passed by name.
-    templateConfigurationList.Add(ViewTemplateFactory.CreateDisciplineTemplate(StringTable.GetString4593(), StringTable.GetString4594(), TemplatePreset.SAN_3D_Full, VisualStyle.ShadedWithEdges, ShadowSettings.Architectural, TemplateDiscipline.Plumbing, ColorRGB.PlumbingBlue, graphics: AdvancedGraphicsSettings.HighQuality));
+    templateConfigurationList.Add(ViewTemplateFactory.CreateDisciplineTemplate(StringTable.GetString4593(), StringTable.GetString4594(), TemplatePreset.SAN_3D_Full, VisualStyle.ShadedWithEdges, ShadowSettings.Architectural, TemplateDiscipline.Plumbing, ColorRGB.PlumbingBlue, advancedGraphics: AdvancedGraphicsSettings.HighQuality));
     // The shadow settings here are built inline: intensity 40, sun azimuth 315, altitude 45. The
     // hot-water 3D preset repeats these values, while drainage uses its own.
     templateConfigurationList.Add(ViewTemplateFactory.AddClassifiedFilters(ViewTemplateFactory.CreateDisciplineTemplate(StringTable.GetString4595(), StringTable.GetString4596(), TemplatePreset.SAN_3D_ColdWater, VisualStyle.ShadedWithEdges, new ShadowSettings(){ CastShadows = true, ShowAmbientShadows = true, SilhouetteEdges = true, ShadowIntensity = 40, SunAzimuth = 315.0, SunAltitude = 45.0 }, TemplateDiscipline.Plumbing, ColorRGB.PlumbingBlue), StringTable.GetString4568(), ViewTemplateFactory.RedDeTuberia, ColorRGB.PlumbingBlue, ViewTemplateFactory.AguaFria, StringTable.GetString4488()));
@@ -171,10 +171,10 @@ public static partial class ViewTemplateFactory
     }));
     // The clash preset is the only coordination 3D view given a colour, Orange, and it uses the
     // Dramatic shadow preset.
-    templateConfigurationList.Add(ViewTemplateFactory.CreateDisciplineTemplate(StringTable.GetString4623(), StringTable.GetString4624(), TemplatePreset.COORD_3D_Clash, VisualStyle.ShadedWithEdges, ShadowSettings.Dramatic, TemplateDiscipline.Coordination, ColorRGB.Orange, graphics: AdvancedGraphicsSettings.HighQuality));
+    templateConfigurationList.Add(ViewTemplateFactory.CreateDisciplineTemplate(StringTable.GetString4623(), StringTable.GetString4624(), TemplatePreset.COORD_3D_Clash, VisualStyle.ShadedWithEdges, ShadowSettings.Dramatic, TemplateDiscipline.Coordination, ColorRGB.Orange, advancedGraphics: AdvancedGraphicsSettings.HighQuality));
     // The all-trades 3D view passes no colour argument and uses the Architectural shadows with
     // HighQuality graphics.
-    templateConfigurationList.Add(ViewTemplateFactory.CreateDisciplineTemplate(StringTable.GetString4625(), StringTable.GetString4626(), TemplatePreset.COORD_3D_AllTrades, VisualStyle.ShadedWithEdges, ShadowSettings.Architectural, TemplateDiscipline.Coordination, graphics: AdvancedGraphicsSettings.HighQuality));
+    templateConfigurationList.Add(ViewTemplateFactory.CreateDisciplineTemplate(StringTable.GetString4625(), StringTable.GetString4626(), TemplatePreset.COORD_3D_AllTrades, VisualStyle.ShadedWithEdges, ShadowSettings.Architectural, TemplateDiscipline.Coordination, advancedGraphics: AdvancedGraphicsSettings.HighQuality));
     // The MEP 3D view hides fifteen categories, so only what is left over stays visible. The array
     // size must equal its initializer count, so adding a name means changing 15 as well.
     templateConfigurationList.Add(ViewTemplateFactory.HideCategories(ViewTemplateFactory.CreateDisciplineTemplate(StringTable.GetString4627(), StringTable.GetString4628(), TemplatePreset.COORD_3D_MEP, VisualStyle.ShadedWithEdges, new ShadowSettings(){ CastShadows = true, ShowAmbientShadows = true, SilhouetteEdges = true, ShadowIntensity = 45, SunAzimuth = 315.0, SunAltitude = 40.0 }, TemplateDiscipline.Coordination), new string[15]

@@ -182,8 +182,8 @@ public static partial class ViewTemplateFactory
                                          StringTable.GetCachedString842(), StringTable.GetCachedString4274(),
                                          StringTable.GetCachedString4282() })
                 t.CategoryOverrides.Add(CategoryOverrideSettings.Hidden(cat));
-            t.CategoryOverrides.Add(CategoryOverrideSettings.ProyeccionOculta(StringTable.GetCachedString4300(), lineweight: 2));
-            t.CategoryOverrides.Add(CategoryOverrideSettings.CorteFino(StringTable.GetCachedString4283(), lineweight: 4));
+            t.CategoryOverrides.Add(CategoryOverrideSettings.ProyeccionOculta(StringTable.GetCachedString4300(), weight: 2));
+            t.CategoryOverrides.Add(CategoryOverrideSettings.CorteFino(StringTable.GetCachedString4283(), weight: 4));
             t.CategoryOverrides.Add(CategoryOverrideSettings.Transparente(StringTable.GetCachedString4301(), 70, 1));
             t.CategoryOverrides.Add(CategoryOverrideSettings.Transparente(StringTable.GetCachedString4306(), 70, 1));
         }
@@ -195,7 +195,7 @@ public static partial class ViewTemplateFactory
             foreach (var c in DisciplineCategories.HalftoneInStructure)
                 t.CategoryOverrides.Add(CategoryOverrideSettings.WithHalftone(c));
             foreach (var c in DisciplineCategories.Structure)
-                t.CategoryOverrides.Add(CategoryOverrideSettings.Concreto(c, lineweight: 5));
+                t.CategoryOverrides.Add(CategoryOverrideSettings.Concreto(c, cutWeight: 5));
         }
 
         // BuildCategoryOverrides(true) is appended only when schedulesVisible is true. With the
@@ -252,7 +252,7 @@ public static partial class ViewTemplateFactory
         foreach (var c in DisciplineCategories.HalftoneInStructure)
             t.CategoryOverrides.Add(CategoryOverrideSettings.WithHalftone(c));
         foreach (var c in DisciplineCategories.Structure)
-            t.CategoryOverrides.Add(CategoryOverrideSettings.Concreto(c, lineweight: 5));
+            t.CategoryOverrides.Add(CategoryOverrideSettings.Concreto(c, cutWeight: 5));
         if (schedulesVisible) t.CategoryOverrides.AddRange(BuildCategoryOverrides(true));
         t.AdvancedFilters.AddRange(BuildAdvancedFilters());
         // Both keys are shared by the preset branches. The three named presets colour them with
@@ -383,7 +383,7 @@ public static partial class ViewTemplateFactory
             t.CategoryOverrides.Add(CategoryOverrideSettings.WithHalftone(c));
         // The colour pass runs after hide and halftone, so coloured entries come last in the list.
         foreach (var c in GetDisciplineCategories(discipline))
-            t.CategoryOverrides.Add(CategoryOverrideSettings.LineasColor(c, color, cutLineweight: 3, projectionLineweight: 4));
+            t.CategoryOverrides.Add(CategoryOverrideSettings.LineasColor(c, color, cutWeight: 3, projWeight: 4));
         return t;
     }
 
@@ -440,7 +440,7 @@ public static partial class ViewTemplateFactory
         // Exactly the caller's categories are coloured, so an empty array leaves only the hide and
         // halftone entries.
         foreach (var c in disciplineCategories)
-            t.CategoryOverrides.Add(CategoryOverrideSettings.LineasColor(c, color, cutLineweight: 4, projectionLineweight: 5));
+            t.CategoryOverrides.Add(CategoryOverrideSettings.LineasColor(c, color, cutWeight: 4, projWeight: 5));
         return t;
     }
 

@@ -698,7 +698,6 @@ namespace ViewTemplateDefaults
         /// </summary>
         private static readonly ColorRGB Tinta = new ColorRGB(25, 25, 25);
         private static readonly ColorRGB Tierra = new ColorRGB(0, 140, 60);
-        private static readonly ColorRGB Neutro = new ColorRGB(110, 110, 110);
 
         internal static AdvancedViewFilter CreateAdvancedViewFilter(string name, string value, string[] categories)
         {

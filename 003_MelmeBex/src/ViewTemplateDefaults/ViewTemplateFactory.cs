@@ -66,7 +66,7 @@ namespace ViewTemplateDefaults
             // Removes every matching entry, not just the first, so these categories have no
             // override until the caller adds new ones.
             configuracion.CategoryOverrides.RemoveAll(
-                accion => set.Contains(accion.Category));
+                accion => set.Contains(accion.CategoryName));
         }
 
         private static ViewTemplateConfiguration HideCategories(
@@ -233,10 +233,7 @@ namespace ViewTemplateDefaults
                 new AdvancedViewFilter(StringTable.GetString4373() + id, todas)
                 {
                     RuleSet = new FilterRuleSet(
-                        reglas.Select(valor => new FilterRule(
-                            propiedadValue,
-                            valor,
-                            FilterCondition.Contains)).ToArray())
+                        reglas.Select(valor => new FilterRule(propiedadValue, FilterRuleOperator.Contains, valor)).ToArray())
                     {
                         // Set to true only on this highlight rule set; the halftone filter below
                         // leaves it unset.
@@ -262,10 +259,7 @@ namespace ViewTemplateDefaults
                     todas)
                 {
                     RuleSet = new FilterRuleSet(
-                        reglas.Select(valor => new FilterRule(
-                            propiedadValue,
-                            valor,
-                            FilterCondition.NotContains)).ToArray()),
+                        reglas.Select(valor => new FilterRule(propiedadValue, FilterRuleOperator.NotContains, valor)).ToArray()),
                     Halftone = true,
                 });
 
@@ -285,14 +279,8 @@ namespace ViewTemplateDefaults
             // Each of the three values is searched on both parameters: three classification rules
             // followed by three system-name rules, six in all.
             FilterRule[] reglas = todas
-                .Select(valor => new FilterRule(
-                    Clasificacion,
-                    valor,
-                    FilterCondition.Contains))
-                .Concat(todas.Select(valor => new FilterRule(
-                    NombreDeSistema,
-                    valor,
-                    FilterCondition.Contains)))
+                .Select(valor => new FilterRule(Clasificacion, FilterRuleOperator.Contains, valor))
+                .Concat(todas.Select(valor => new FilterRule(NombreDeSistema, FilterRuleOperator.Contains, valor)))
                 .ToArray();
 
             // One highlight filter over three categories; unlike AddClassifiedFilters, it sets
@@ -341,7 +329,7 @@ namespace ViewTemplateDefaults
 
             ClearCategoryOverrides(
                 configuracion,
-                overrides.Select(accion => accion.Category));
+                overrides.Select(accion => accion.CategoryName));
 
             // Added after the clear, so each category in the list keeps only these new entries.
             configuracion.CategoryOverrides.AddRange(overrides);

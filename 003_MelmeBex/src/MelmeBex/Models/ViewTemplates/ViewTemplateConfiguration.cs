@@ -9,7 +9,6 @@
  */
 using System;
 using System.Collections.Generic;
-using MelmeBex.Models.CategoryOptions;
 
 namespace MelmeBex.Models.ViewTemplates
 {
