@@ -169,11 +169,11 @@ namespace MelmeBex.Models.EncofraMetal
                     // The whole-panel system decides the piece type first; in the modular system,
                     // a compensator span on either axis makes the piece a compensator.
                     if (o.Sistema == SistemaMetal.PanelCompleto)
-                        p.Pieza = o.Bandejas ? PiezaMetal.Mesa : PiezaMetal.PanelCompleto;
+                        p.Pieza = o.Bandejas ? PiezaMetal.Mesa : PiezaMetal.Panel;
                     else if (tl.Compensador || ta.Compensador)
                         p.Pieza = PiezaMetal.Compensador;
                     else
-                        p.Pieza = o.Bandejas ? PiezaMetal.Bandeja : PiezaMetal.Estandar;
+                        p.Pieza = o.Bandejas ? PiezaMetal.Bandeja : PiezaMetal.Panel;
 
                     piezas.Add(p);
                 }

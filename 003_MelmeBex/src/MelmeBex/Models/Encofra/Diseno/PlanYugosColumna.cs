@@ -222,8 +222,8 @@ namespace MelmeBex.Models.Encofra.Diseno
             {
                 // Crossings naming a side outside the list are dropped silently.
                 if (c.LadoA < 0 || c.LadoA >= _lados.Count || c.LadoB < 0 || c.LadoB >= _lados.Count) continue;
-                var a = Holgura(c.LadoA, _lados[c.LadoA].S(c.Punto));
-                var b = Holgura(c.LadoB, _lados[c.LadoB].S(c.Punto));
+                var a = Holgura(c.LadoA, _lados[c.LadoA].ProyeccionLongitudinal(c.Punto));
+                var b = Holgura(c.LadoB, _lados[c.LadoB].ProyeccionLongitudinal(c.Punto));
                 if (a == null || b == null) continue;
                 // Both sides need the margin before and after the point. With a margin of 0.05 and
                 // a batten from 0 to 0.4, a point at 0.03 leaves 0.03 before it and is rejected.
@@ -348,7 +348,7 @@ namespace MelmeBex.Models.Encofra.Diseno
                         Plano2D.Bloqueos(a.Inicio, a.Direccion, a.Normal, h, esp - h,
                             new[] { f.Poligono }, bloqueos);
                 // Solo los tramos que cubren de verdad una parte del lado.
-                foreach (var t in TramosLibres.Todos(desde, hasta, Significativos(bloqueos), h))
+                foreach ((double d, double h) t in TramosLibres.Todos(desde, hasta, Significativos(bloqueos), h))
                     if (Math.Min(t.h, a.Longitud) - Math.Max(t.d, 0) > h)
                         _tablones[i].Add(new Tramo(t.d, t.h));
             }
@@ -393,7 +393,7 @@ namespace MelmeBex.Models.Encofra.Diseno
                 double dIni = double.IsNaN(a.VueloIni) ? vuelo : Math.Max(0, a.VueloIni);
                 double dFin = double.IsNaN(a.VueloFin) ? vuelo : Math.Max(0, a.VueloFin);
                 bool recortado = false;
-                foreach (var t in TramosLibres.Todos(-dIni, a.Longitud + dFin, Significativos(bloqueos), h))
+                foreach ((double d, double h) t in TramosLibres.Todos(-dIni, a.Longitud + dFin, Significativos(bloqueos), h))
                 {
                     if (Math.Min(t.h, a.Longitud) - Math.Max(t.d, 0) <= h) continue;
                     // A span that covers the side but is shorter than largoMin is dropped, and the

@@ -8,7 +8,6 @@
  * constants.
  */
 using System;
-using MelmeBex.Core;
 
 namespace MelmeBex.Models.Encofra.Diseno
 {
@@ -48,7 +47,7 @@ namespace MelmeBex.Models.Encofra.Diseno
             var solera = SeccionOrientada(e.SoleraDim1Ft, e.SoleraDim2Ft, MinDimSoleraM);
 
             // The sheathing is modelled as a 1.0 m wide strip of thickness forroM. The SoleraDoble
-            // flag chooses between the double-timber and the PerfilCetek waler material.
+            // flag chooses between the double and the single waler material.
             var sistema = new SistemaVertical
             {
                 Forro = new SeccionRectangular(1.0, forroM),
@@ -56,7 +55,7 @@ namespace MelmeBex.Models.Encofra.Diseno
                 Barrote = barrote,
                 MaterialBarrote = MaderaEstructural.GrupoC,
                 Solera = solera,
-                MaterialSoleraDoble = e.SoleraDoble ? MaterialSolera.SoleraDoble : MaterialSolera.PerfilCetek,
+                MaterialSoleraDoble = e.SoleraDoble ? MaterialSolera.Doble : MaterialSolera.Simple,
                 MaterialSoleraMadera = MaderaEstructural.GrupoC,
                 // 0 → valores por defecto (35 kN, L/360).
                 CapacidadTiranteN = e.CapacidadTiranteN <= 0 ? 35000.0 : e.CapacidadTiranteN,

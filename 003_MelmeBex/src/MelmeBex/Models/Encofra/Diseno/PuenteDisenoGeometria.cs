@@ -10,7 +10,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MelmeBex.Models.Structural;
 
 namespace MelmeBex.Models.Encofra.Diseno
 {
