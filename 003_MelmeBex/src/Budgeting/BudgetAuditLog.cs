@@ -74,10 +74,10 @@ namespace Budgeting{
                 if(previa.Unidad!=partida.Unidad) estado.cambios.Add(CreateEntry(MelmeBex.Models.Costos.TipoAuditoriaCostos.ModificarPartida,DescribePartida(partida),App.Resources.StringTable.LookupString1792(),previa.Unidad,partida.Unidad));
                 // A missing APU counts as 0. For example, if the earlier APU was null and the new
                 // total is 12.50, a CrearAPU entry runs from 0 to 12.50. If an APU is removed,
-                // EditarAPU records a new value of 0. A newly created APU with a total of 0
+                // ModificarAPU records a new value of 0. A newly created APU with a total of 0
                 // produces no entry.
                 var apuAntes=previa.APU?.PrecioUnitarioTotal??0m,apuAhora=partida.APU?.PrecioUnitarioTotal??0m;
-                if(apuAntes!=apuAhora) estado.cambios.Add(CreateEntry(previa.APU==null?MelmeBex.Models.Costos.TipoAuditoriaCostos.CrearAPU:MelmeBex.Models.Costos.TipoAuditoriaCostos.EditarAPU,DescribePartida(partida),App.Resources.StringTable.GetString2539(),FormatAmount(apuAntes),FormatAmount(apuAhora)));
+                if(apuAntes!=apuAhora) estado.cambios.Add(CreateEntry(previa.APU==null?MelmeBex.Models.Costos.TipoAuditoriaCostos.CrearAPU:MelmeBex.Models.Costos.TipoAuditoriaCostos.ModificarAPU,DescribePartida(partida),App.Resources.StringTable.GetString2539(),FormatAmount(apuAntes),FormatAmount(apuAhora)));
             }
             return estado.cambios;
         }

@@ -461,6 +461,7 @@ namespace Finishes
 		private static Evvilin.Core.Services.Models.CheckResult aeod;
 		private const string MODULE_NAME = "Contratos";
 		private static Action _showSuitePortal;
+		private static ServiceCore _systemCore;
 		/// <summary>
 		/// False until Initialize has supplied a core; after that the answer comes from the core
 		/// itself.

@@ -7,5 +7,7 @@ namespace Autodesk.Revit.DB
         public string Name { get; set; } = string.Empty;
         public BuiltInCategory BuiltInCategory => (BuiltInCategory)Id.Value;
         public Material Material { get; set; }
+        public CategoryType CategoryType { get; set; } = CategoryType.Model;
+        public bool AllowsBoundParameters { get; set; } = true;
     }
 }

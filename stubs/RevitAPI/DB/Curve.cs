@@ -24,5 +24,11 @@ namespace Autodesk.Revit.DB
     /// <summary>Stand-in: curve intersection is the host's work; reports no contact.</summary>
     public CurveIntersectResult Intersect(Curve curve, CurveIntersectResultOption resultOption) =>
         new CurveIntersectResult(SetComparisonResult.Disjoint, new System.Collections.Generic.List<CurveOverlapPoint>());
+    /// <summary>Stand-in: curve intersection is the host's work; reports no contact.</summary>
+    public SetComparisonResult Intersect(Curve curve, out IntersectionResultArray resultArray)
+    {
+        resultArray = new IntersectionResultArray();
+        return SetComparisonResult.Disjoint;
+    }
     }
 }

@@ -17,6 +17,7 @@ namespace Autodesk.Revit.DB
         public bool IsReadOnly { get; set; }
         public bool IsValidObject => true;
         public bool IsModifiable { get; set; }
+        public Settings Settings { get; } = new Settings();
 
         /// <summary>Elements in the order they were added.</summary>
         internal IEnumerable<Element> Elements => _elements.Values;

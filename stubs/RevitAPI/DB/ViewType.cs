@@ -8,6 +8,7 @@ namespace Autodesk.Revit.DB
         CeilingPlan = 2,
         Elevation = 3,
         ThreeD = 4,
+        Schedule = 5,
         Section = 117,
         EngineeringPlan = 115,
         AreaPlan = 116,

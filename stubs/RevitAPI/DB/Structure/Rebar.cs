@@ -39,6 +39,11 @@ namespace Autodesk.Revit.DB.Structure
         public static Rebar CreateFromCurves(Document doc, RebarStyle style, RebarBarType barType, Element host, XYZ norm, IList<Curve> curves,
             BarTerminationsData barTerminationsData, bool useExistingShapeIfPossible, bool createNewShape) =>
             Place(doc, barType, host, style, curves, barTerminationsData);
+
+        public static Rebar CreateFromCurves(Document doc, RebarStyle style, RebarBarType barType, RebarHookType startHook, RebarHookType endHook,
+            Element host, XYZ norm, IList<Curve> curves, RebarHookOrientation startHookOrient, RebarHookOrientation endHookOrient,
+            bool useExistingShapeIfPossible, bool createNewShape) =>
+            Place(doc, barType, host, style, curves, null);
     
         public static Rebar CreateFromCurvesAndShape(Document doc, RebarShape rebarShape, RebarBarType barType, Element host, XYZ norm, IList<Curve> curves,
             BarTerminationsData barTerminationsData) =>
@@ -51,5 +56,14 @@ namespace Autodesk.Revit.DB.Structure
         public RebarShapeDrivenAccessor ShapeDrivenAccessor { get; } = new RebarShapeDrivenAccessor();
         public bool IsRebarShapeDriven() => true;
         public RebarShapeDrivenAccessor GetShapeDrivenAccessor() => ShapeDrivenAccessor;
+        public static Rebar CreateFromCurvesAndShape(Document doc, RebarShape rebarShape, RebarBarType barType, RebarHookType startHook, RebarHookType endHook, Element host, XYZ norm, IList<Curve> curves,
+            RebarHookOrientation startHookOrient, RebarHookOrientation endHookOrient) =>
+            Place(doc, barType, host, RebarStyle.Standard, curves, null);
+        public static Rebar CreateFreeForm(Document doc, RebarBarType barType, Element host, IList<IList<Curve>> curves, out RebarFreeFormValidationResult error)
+        {
+            error = RebarFreeFormValidationResult.Success;
+            return Place(doc, barType, host, RebarStyle.Standard, curves.SelectMany(c => c).ToList(), null);
+        }
+        public RebarHookOrientation GetHookOrientation(int end) => RebarHookOrientation.Left;
     }
 }

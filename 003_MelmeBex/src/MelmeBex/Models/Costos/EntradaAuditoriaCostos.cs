@@ -1,33 +1,12 @@
 /*
- * Defines one audit-log record of changes in the cost module, and the enum of change kinds. Each
- * record holds who made the change, when, what kind it was, the entity and field affected, and the
- * old and new values as text.
+ * Defines one audit-log record of changes in the cost module; its kinds are TipoAuditoriaCostos,
+ * in CostosDefinitions. Each record holds who made the change, when, what kind it was, the entity
+ * and field affected, and the old and new values as text.
  */
 using System;
 
 namespace MelmeBex.Models.Costos
 {
-    /// <summary>
-    /// Tipo de actividad registrada en la auditoría del módulo de costos.
-    /// </summary>
-    public enum TipoAuditoriaCostos
-    {
-        /// <summary>
-        /// If these kinds are saved as numbers, adding a member anywhere but the end would change
-        /// the meaning of stored entries.
-        /// </summary>
-        PartidaCreada,      // Partida manual dada de alta
-        PartidaModificada,  // Campo de una partida existente
-        PartidaEliminada,   // Partida borrada
-        PresupuestoCreado,
-        PresupuestoModificado,
-        PresupuestoExportado,
-        PresupuestoImportado,
-        AsignacionManual,   // Asignación manual de un insumo a una partida
-        DesasignacionManual,
-        GastosRegenerados   // Gastos generales/indirectos regenerados tras cambios
-    }
-
     /// <summary>
     /// Entrada del registro de auditoría: QUIÉN cambió QUÉ y cuándo, con el valor
     /// anterior y el nuevo donde aplique.

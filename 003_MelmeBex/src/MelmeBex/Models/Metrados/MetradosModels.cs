@@ -34,7 +34,8 @@ namespace MelmeBex.Models.Metrados
         Metal,
         Vidrio,
         Drywall,
-        Aislante
+        Aislante,
+        Contrapiso
     }
     #endregion
 

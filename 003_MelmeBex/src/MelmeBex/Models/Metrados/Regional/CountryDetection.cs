@@ -13,7 +13,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Diagnostics2;
-using Evvilin.Structural.Tables.Steel;
 
 namespace MelmeBex.Models.Metrados.Regional
 {

@@ -5,7 +5,6 @@
  */
 using System;
 using System.Collections.Generic;
-using Evvilin.Structural.Tables.Steel;
 
 namespace MelmeBex.Models.Metrados.Regional
 {

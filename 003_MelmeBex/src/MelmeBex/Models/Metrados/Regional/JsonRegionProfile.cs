@@ -9,8 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using MelmeBex.Models.Metrados.Analisis;
-using MelmeBex.Models.Metrados.Regional.Json;
 
 namespace MelmeBex.Models.Metrados.Regional
 {
@@ -123,10 +121,10 @@ namespace MelmeBex.Models.Metrados.Regional
             return new NormaAcero(
                 codigo: string.IsNullOrWhiteSpace(dto.RebarStandard) ? dto.CountryCode.Trim().ToUpperInvariant() : dto.RebarStandard.Trim(),
                 norma: norma?.Norma ?? (string.IsNullOrWhiteSpace(dto.RebarStandard) ? "Tabla del paquete regional" : dto.RebarStandard.Trim()),
-                gradoPorDefecto: !string.IsNullOrWhiteSpace(dto.RebarGrade) ? dto.RebarGrade! : norma?.GradoPorDefecto ?? "G-60",
+                grado: !string.IsNullOrWhiteSpace(dto.RebarGrade) ? dto.RebarGrade! : norma?.GradoPorDefecto ?? "G-60",
                 longitudComercialM: dto.RebarStockLengthM > 0 ? dto.RebarStockLengthM : norma?.LongitudComercialM ?? 12d,
                 traslapeDiametros: dto.RebarLapDiameters > 0 ? dto.RebarLapDiameters : norma?.TraslapeDiametros ?? 50d,
-                sizes: calibres);
+                barras: calibres);
         }
 
         private sealed class ConfigurableConcrete : IConcreteStandard

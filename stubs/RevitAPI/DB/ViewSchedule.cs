@@ -1,0 +1,13 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+namespace Autodesk.Revit.DB
+{
+    public class ViewSchedule : View
+    {
+        public ScheduleDefinition Definition { get; } = new ScheduleDefinition();
+        private readonly TableData _tableData = new TableData();
+        public TableData GetTableData() => _tableData;
+        /// <summary>Stand-in: the host fills the cells; the text set on the section is read back.</summary>
+        public string GetCellText(SectionType sectionType, int row, int column) => _tableData.GetSectionData(sectionType).GetCellText(row, column);
+        public static ViewSchedule CreateSchedule(Document document, ElementId categoryId) => document.Add(new ViewSchedule { ViewType = ViewType.Schedule });
+    }
+}
