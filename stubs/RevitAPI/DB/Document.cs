@@ -18,6 +18,7 @@ namespace Autodesk.Revit.DB
         public bool IsReadOnly { get; set; }
         public bool IsValidObject => true;
         public bool IsModifiable { get; set; }
+        public Settings Settings { get; } = new Settings();
 
         /// <summary>Elements in the order they were added.</summary>
         internal IEnumerable<Element> Elements => _elements.Values;
@@ -39,6 +40,12 @@ namespace Autodesk.Revit.DB
             var deleted = new List<ElementId>();
             if (id != null && _elements.Remove(id.Value)) deleted.Add(id);
             return deleted;
+        }
+        /// <summary>Stand-in: reading a family file is the host's work; nothing is loaded.</summary>
+        public bool LoadFamily(string filename, out Family family)
+        {
+            family = null;
+            return false;
         }
         public View ActiveView { get; set; }
     }
