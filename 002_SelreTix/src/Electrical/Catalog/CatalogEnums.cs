@@ -34,7 +34,7 @@ namespace Electrical.Catalog
 
     public enum DuctVerdict { Correcto, VelocidadAlta, Subdimensionado, Ambos, SinCaudal }
 
-    public enum DuctShape { Redondo }
+    public enum DuctShape { Redondo, Rectangular }
 
     public enum CeilingKind { Falso, Losa }
 

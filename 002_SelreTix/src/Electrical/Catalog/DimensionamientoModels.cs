@@ -60,6 +60,67 @@ namespace Electrical.Catalog
             return catalogo.Max();
         }
 
+        /// <summary>Pies cúbicos por segundo (unidad interna del caudal) en metros cúbicos por segundo.</summary>
+        private const double M3S_POR_PIE3S = 0.028316846592;
+
+        /// <summary>
+        /// Un diagnóstico por ducto: caudal, sección (redonda o rectangular con su diámetro
+        /// equivalente), velocidad y fricción, frente a la velocidad máxima y la fricción objetivo;
+        /// el diámetro necesario es el estándar que cumple las dos con ese caudal.
+        /// </summary>
+        public static List<SegmentSizing> Evaluate(Document doc, IEnumerable<Element> ductos, double friccionObjetivoPaM, double velocidadMaxMs, IList<double> serieMm)
+        {
+            var resultado = new List<SegmentSizing>();
+            foreach (MEPCurve ducto in (ductos ?? Enumerable.Empty<Element>()).OfType<MEPCurve>())
+            {
+                var t = new SegmentSizing
+                {
+                    Id = ducto.Id,
+                    Nombre = ducto.Name,
+                    Sistema = ducto.MEPSystem?.Name ?? string.Empty,
+                    Nivel = (doc?.GetElement(ducto.LevelId) as Level)?.Name ?? string.Empty,
+                    CaudalM3s = (ducto.get_Parameter(BuiltInParameter.RBS_DUCT_FLOW_PARAM)?.AsDouble() ?? 0) * M3S_POR_PIE3S,
+                    VelocidadMaxMs = velocidadMaxMs,
+                    FriccionObjetivoPaM = friccionObjetivoPaM
+                };
+                double equivalenteM;
+                if (ducto.Diameter > 0)
+                {
+                    t.Forma = DuctShape.Redondo;
+                    equivalenteM = ducto.Diameter * 0.3048;
+                    t.DiametroMm = equivalenteM * 1000;
+                    t.AreaM2 = Math.PI * equivalenteM * equivalenteM / 4;
+                }
+                else
+                {
+                    t.Forma = DuctShape.Rectangular;
+                    double a = ducto.Width * 0.3048, b = ducto.Height * 0.3048;
+                    t.AnchoMm = a * 1000;
+                    t.AltoMm = b * 1000;
+                    t.AreaM2 = a * b;
+                    equivalenteM = a + b > 0 ? 1.3 * Math.Pow(a * b, 0.625) / Math.Pow(a + b, 0.25) : 0;
+                }
+                t.EquivalenteMm = equivalenteM * 1000;
+                if (t.CaudalM3s <= 0 || t.AreaM2 <= 0)
+                {
+                    t.Veredicto = DuctVerdict.SinCaudal;
+                    resultado.Add(t);
+                    continue;
+                }
+                t.VelocidadMs = t.CaudalM3s / t.AreaM2;
+                t.FriccionPaM = FriccionWilliams(t.VelocidadMs, equivalenteM);
+                double porFriccion = friccionObjetivoPaM > 0
+                    ? Math.Pow(0.022243 * Math.Pow(4 * t.CaudalM3s / Math.PI, 1.852) / friccionObjetivoPaM, 1 / 8.677) : 0;
+                double porVelocidad = velocidadMaxMs > 0 ? Math.Sqrt(4 * t.CaudalM3s / (Math.PI * velocidadMaxMs)) : 0;
+                t.DiametroNecesarioMm = TamanoCatalogo(Math.Max(porFriccion, porVelocidad) * 1000, serieMm);
+                bool rapida = velocidadMaxMs > 0 && t.VelocidadMs > velocidadMaxMs;
+                bool friccion = friccionObjetivoPaM > 0 && t.FriccionPaM > friccionObjetivoPaM;
+                t.Veredicto = rapida && friccion ? DuctVerdict.Ambos : rapida ? DuctVerdict.VelocidadAlta : friccion ? DuctVerdict.Subdimensionado : DuctVerdict.Correcto;
+                resultado.Add(t);
+            }
+            return resultado;
+        }
+
         /// <summary>Categorías de conductos que el motor revisa.</summary>
         public static readonly BuiltInCategory[] Categorias =
         {

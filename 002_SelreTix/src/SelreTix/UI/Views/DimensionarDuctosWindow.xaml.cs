@@ -20,6 +20,7 @@ using CompletenessCheck;
 using Electrical.Catalog;
 using SelreTix.Helpers;
 using SelreTix.Localization;
+using PipeSizing = Electrical.Catalog.PipeSizing;
 
 namespace SelreTix.UI.Views;
 
@@ -208,6 +209,49 @@ public partial class DimensionarDuctosWindow : Window
 
         AplicarRegion(norma.Region);
     }
+
+    /// <summary>Reúne los ductos del alcance y los dimensiona.</summary>
+    private void Cargar()
+    {
+        _elementos = _doc == null
+            ? new List<Element>()
+            : CompletenessChecker.CollectElements(_doc, _uiApp.ActiveUIDocument, PipeSizing.Categorias, AlcanceActual);
+        Evaluar();
+    }
+
+    /// <summary>Velocidad y fricción de cada ducto frente a los límites de la pantalla.</summary>
+    private void Evaluar()
+    {
+        _tramos = PipeSizing.Evaluate(_doc, _elementos, Friccion, VelocidadMax, _serie);
+        LstTramos.ItemsSource = _tramos.Select(FilaTramo.De).ToList();
+        TxtAmbos.Text = _tramos.Count(t => t.Veredicto == DuctVerdict.Ambos).ToString();
+        TxtVelocidadAlta.Text = _tramos.Count(t => t.Veredicto == DuctVerdict.VelocidadAlta).ToString();
+        TxtSub.Text = _tramos.Count(t => t.Veredicto == DuctVerdict.Subdimensionado).ToString();
+        SegmentSizing peor = _tramos.Where(t => t.Veredicto != DuctVerdict.SinCaudal).OrderByDescending(t => t.FriccionPaM).FirstOrDefault();
+        TxtPeor.Text = peor == null ? "—" : peor.Nombre + " · " + peor.FriccionTexto;
+    }
+
+    private void BtnEjecutar_Click(object sender, RoutedEventArgs e)
+    {
+        using (BusyOverlay.Show(Lang.Get("Busy_Working"))) Evaluar();
+    }
+
+    /// <summary>Copia la tabla al portapapeles, separada por tabuladores.</summary>
+    private void BtnCopiar_Click(object sender, RoutedEventArgs e)
+    {
+        var texto = new System.Text.StringBuilder();
+        foreach (SegmentSizing t in _tramos)
+            texto.AppendLine(string.Join("\t", t.Nombre, t.Sistema, t.Nivel, t.FormaTexto, t.TamanoTexto, t.CaudalTexto, t.VelocidadTexto, t.FriccionTexto, t.NecesarioTexto));
+        Clipboard.SetText(texto.ToString());
+    }
+
+    private void Tramo_DobleClic(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    {
+        if (LstTramos.SelectedItem is FilaTramo fila && fila.Id != ElementId.InvalidElementId)
+            VentanaRevit.Enfocar(_uiApp, new List<ElementId> { fila.Id });
+    }
+
+    private void TitleBar_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) => BarraTitulo.Arrastrar(this, e);
 
     private void BtnRecargar_Click(object sender, RoutedEventArgs e) => Cargar();
 
