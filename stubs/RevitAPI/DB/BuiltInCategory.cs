@@ -4,6 +4,7 @@ namespace Autodesk.Revit.DB
     public enum BuiltInCategory
     {
         INVALID = -1,
+        OST_DuctTerminalTags,
         OST_CableTrayFitting,
         OST_Casework,
         OST_CommunicationDevices,

@@ -10,10 +10,12 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using EstadoDifusor = App.Layout.FixtureState;
 using System.Windows;
 using System.Windows.Media;
 using App.Layout;
 using SelreTix.Helpers;
+using SelreTix.Localization;
 
 namespace SelreTix.UI.Views
 {
@@ -55,6 +57,74 @@ namespace SelreTix.UI.Views
         }
 
         #region Caja Blanca
+        /// <summary>
+        /// Lee los difusores visibles en la vista activa y si alguna etiqueta de la vista ya los
+        /// nombra, y los tipos de etiqueta de terminales de aire cargados.
+        /// </summary>
+        private void Cargar()
+        {
+            View vista = VistaActiva;
+            bool valida = _doc != null && ViewFilter.IsPlanView(vista);
+            TxtVista.Text = vista?.Name ?? "—";
+            TxtTipoVista.Text = vista?.ViewType.ToString() ?? "";
+            TxtEstadoVista.Text = Lang.Get(valida ? "Tag_VistaOk" : "Tag_VistaNo");
+            PillEstado.Background = valida ? Verde : Rojo;
+            _difusores = new List<FixtureRecord>();
+            if (valida)
+            {
+                var etiquetados = new HashSet<ElementId>(new FilteredElementCollector(_doc, vista.Id).OfClass(typeof(IndependentTag))
+                    .Cast<IndependentTag>().SelectMany(t => t.GetTaggedLocalElementIds()));
+                foreach (Element d in new FilteredElementCollector(_doc, vista.Id).WhereElementIsNotElementType()
+                    .WherePasses(new ElementMulticategoryFilter(ViewFilter.Categorias)))
+                    _difusores.Add(new FixtureRecord
+                    {
+                        Id = d.Id,
+                        Nombre = d.Name,
+                        Sistema = (d as FamilyInstance)?.MEPModel?.ConnectorManager?.Connectors.Cast<Connector>().FirstOrDefault(c => c.MEPSystem != null)?.MEPSystem.Name ?? "",
+                        Caudal = d.get_Parameter(BuiltInParameter.RBS_DUCT_FLOW_PARAM)?.AsValueString() ?? "",
+                        Estado = etiquetados.Contains(d.Id) ? EstadoDifusor.YaTiene : EstadoDifusor.SeEtiqueta
+                    });
+            }
+            LstDifusores.ItemsSource = _difusores.Select(FilaDifusor.De).ToList();
+            CmbTipo.ItemsSource = _doc == null ? new List<ElementChoice>() : new FilteredElementCollector(_doc).OfClass(typeof(FamilySymbol))
+                .Where(t => t.Category != null && t.Category.Id.IntegerValue == (int)BuiltInCategory.OST_DuctTerminalTags)
+                .Select(t => new ElementChoice { Id = t.Id, Nombre = t.Name }).ToList();
+            if (CmbTipo.Items.Count > 0) CmbTipo.SelectedIndex = 0;
+            BtnEjecutar.IsEnabled = valida && CmbTipo.SelectedItem != null && _difusores.Any(d => d.Estado == EstadoDifusor.SeEtiqueta);
+            Marcar();
+        }
+
+        /// <summary>Etiqueta en la vista cada difusor que aún no tiene etiqueta, en su punto.</summary>
+        private void BtnEjecutar_Click(object sender, RoutedEventArgs e)
+        {
+            View vista = VistaActiva;
+            if (_doc == null || vista == null || !(CmbTipo.SelectedItem is ElementChoice tipo)) return;
+            int hechas = 0;
+            using (var t = new Transaction(_doc, Lang.Get("TagsDifusores_Title")))
+            {
+                t.Start();
+                foreach (FixtureRecord d in _difusores.Where(x => x.Estado == EstadoDifusor.SeEtiqueta))
+                {
+                    Element difusor = _doc.GetElement(d.Id);
+                    XYZ punto = (difusor?.Location as LocationPoint)?.Point;
+                    if (punto == null) continue;
+                    IndependentTag.Create(_doc, tipo.Id, vista.Id, new Reference(difusor), ChkLinea.IsChecked == true, TagOrientation.Horizontal, punto);
+                    hechas++;
+                }
+                t.Commit();
+            }
+            Log.Info("TagsDifusores: " + hechas + " etiquetas");
+            Cargar();
+        }
+
+        private void Difusor_DobleClic(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            if (LstDifusores.SelectedItem is FilaDifusor fila && fila.Id != ElementId.InvalidElementId)
+                VentanaRevit.Enfocar(_uiApp, new List<ElementId> { fila.Id });
+        }
+
+        private void TitleBar_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) => BarraTitulo.Arrastrar(this, e);
+
         private void BtnRecargar_Click(object sender, RoutedEventArgs e) => Cargar();
 
         private void CloseButton_Click(object sender, RoutedEventArgs e) => Close();
