@@ -517,6 +517,40 @@ namespace App.Layout
         /// Adds a leg only when it is at least MINIMO_M long. A leg exactly at the minimum is kept,
         /// because only a strictly shorter distance is skipped.
         /// </summary>
+        /// <summary>
+        /// Dibuja el recorrido: un tubo recto por tramo, del tipo elegido, en el sistema y nivel del
+        /// análisis, y un codo entre cada par de tramos seguidos (si Revit no lo puede poner, queda
+        /// contado como fallido).
+        /// </summary>
+        public static CreationReport CreateRoute(Document doc, RouteAnalysis analysis, IList<RouteSegment> tramos, ElementId tipoId)
+        {
+            var informe = new CreationReport();
+            Autodesk.Revit.DB.Plumbing.Pipe anterior = null;
+            foreach (RouteSegment tramo in tramos ?? new List<RouteSegment>())
+            {
+                try
+                {
+                    var tubo = Autodesk.Revit.DB.Plumbing.Pipe.Create(doc, analysis.SistemaId, tipoId, analysis.NivelId, tramo.A, tramo.B);
+                    if (analysis.RadioPies > 0) tubo.Diameter = analysis.RadioPies * 2;
+                    informe.TramosCreados++;
+                    informe.Creados.Add(tubo.Id);
+                    if (anterior != null)
+                    {
+                        try
+                        {
+                            var codo = doc.Create.NewElbowFitting(Conector(anterior, tramo.A), Conector(tubo, tramo.A));
+                            informe.CodosCreados++;
+                            informe.Creados.Add(codo.Id);
+                        }
+                        catch (Exception ex) { informe.CodosFallidos++; informe.Errores.Add(ex.Message); }
+                    }
+                    anterior = tubo;
+                }
+                catch (Exception ex) { informe.Errores.Add(ex.Message); }
+            }
+            return informe;
+        }
+
         /// <summary>The element's first free connector, or its first one when all are joined; null if it has none.</summary>
         internal static Connector Conector(Element elemento)
         {

@@ -59,6 +59,57 @@ public partial class RuteoSugeridoWindow : Window
             ? v
             : _propuesta.CotaSugeridaM;
 
+    /// <summary>Analiza la selección (dos extremos) y propone la cota; el recorrido se calcula aparte.</summary>
+    private void Cargar()
+    {
+        _propuesta = _doc == null ? new RouteAnalysis() : RouteBuilder.AnalyzeSelection(_doc, _uiApp.ActiveUIDocument);
+        _tramos = new List<RouteSegment>();
+        TxtOrigen.Text = _propuesta.Valida ? _propuesta.NombreA : _propuesta.Motivo;
+        TxtDestino.Text = _propuesta.Valida ? _propuesta.NombreB : "—";
+        BorderExtremos.BorderBrush = _propuesta.Valida ? Verde : Ambar;
+        CmbTipo.ItemsSource = _propuesta.Tipos;
+        if (_propuesta.Tipos.Count > 0) CmbTipo.SelectedIndex = 0;
+        TxtCota.Text = _propuesta.CotaSugeridaM.ToString("0.00", CultureInfo.CurrentCulture);
+        BtnCalcular.IsEnabled = _propuesta.Valida;
+        Mostrar();
+    }
+
+    private void Mostrar()
+    {
+        LstTramos.ItemsSource = null;
+        LstTramos.ItemsSource = _tramos;
+        double total = 0;
+        foreach (RouteSegment t in _tramos) total += t.LongitudM;
+        TxtTotal.Text = total.ToString("0.00", CultureInfo.CurrentCulture) + " m";
+        BtnEjecutar.IsEnabled = _propuesta.Valida && _tramos.Count > 0 && CmbTipo.SelectedItem is TypeOption;
+    }
+
+    /// <summary>Recorrido ortogonal entre los dos extremos a la cota de la pantalla.</summary>
+    private void BtnCalcular_Click(object sender, RoutedEventArgs e)
+    {
+        if (!_propuesta.Valida) return;
+        _tramos = RouteBuilder.BuildRouteSegments(_propuesta, Cota);
+        Mostrar();
+    }
+
+    /// <summary>Dibuja el recorrido en una transacción y selecciona lo creado.</summary>
+    private void BtnEjecutar_Click(object sender, RoutedEventArgs e)
+    {
+        if (_doc == null || !(CmbTipo.SelectedItem is TypeOption tipo)) return;
+        CreationReport informe;
+        using (var t = new Transaction(_doc, SelreTix.Localization.Lang.Get("RuteoSugerido_Title")))
+        {
+            t.Start();
+            informe = RouteBuilder.CreateRoute(_doc, _propuesta, _tramos, tipo.Id);
+            t.Commit();
+        }
+        foreach (string error in informe.Errores) Log.Warn("RuteoSugerido: " + error);
+        VentanaRevit.Seleccionar(_uiApp, informe.Creados);
+        Cargar();
+    }
+
+    private void TitleBar_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) => BarraTitulo.Arrastrar(this, e);
+
     private void BtnRecargar_Click(object sender, RoutedEventArgs e) => Cargar();
 
     private void CloseButton_Click(object sender, RoutedEventArgs e) => Close();
