@@ -44,13 +44,13 @@ namespace RebarPlacement
             // A cover as large as the column radius leaves no room for bars.
             if (coreRadius < 0.01) return;
 
-            RebarBarType mainBarType = RebarHelpers.tb(doc, config.MainBarType);
-            RebarBarType spiralBarType = RebarHelpers.tb(doc, config.SpiralBarType);
+            RebarBarType mainBarType = DialogExtensions.FindRebarBarType(doc, config.MainBarType);
+            RebarBarType spiralBarType = DialogExtensions.FindRebarBarType(doc, config.SpiralBarType);
 
             RebarHookType startHookType = null;
             if (config.IsTopColumn)
             {
-                startHookType = RebarHelpers.tb(doc, 90.0, 1.0);
+                startHookType = DialogExtensions.FindHookTypeByAngle(doc, 90.0, 1.0);
             }
 
             if (mainBarType != null && config.NumberOfBars > 0)
@@ -97,13 +97,13 @@ namespace RebarPlacement
                         true
                     );
 
-                    RebarHelpers.tb(rebar, doc, config.MainBarShape);
+                    DialogExtensions.AssignRebarShape(rebar, doc, config.MainBarShape);
                 }
             }
 
             if (spiralBarType != null)
             {
-                var spiralPositions = RebarHelpers.tb(config.StirrupSpacing, config.StirrupBothSides, height, coverFt);
+                var spiralPositions = DialogExtensions.ComputeSpacingPositions(config.StirrupSpacing, config.StirrupBothSides, height, coverFt);
 
                 foreach (var sz in spiralPositions)
                 {
@@ -126,7 +126,7 @@ namespace RebarPlacement
                         true
                     );
                     
-                    RebarHelpers.tb(rebar, doc, config.SpiralShape);
+                    DialogExtensions.AssignRebarShape(rebar, doc, config.SpiralShape);
                 }
             }
         }

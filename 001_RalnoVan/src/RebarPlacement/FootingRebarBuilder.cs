@@ -128,7 +128,7 @@ namespace RebarPlacement
 
         private void PlaceLayer(Element host, List<XYZ> outline, string barDiameter, double spacing, double z, double cover, bool customLeg, double customLegValue, bool isTop, string shape)
         {
-            RebarBarType barType = RebarHelpers.tb(_document, barDiameter);
+            RebarBarType barType = DialogExtensions.FindRebarBarType(_document, barDiameter);
             if (barType == null)
                 return;
             double step = spacing * MmToFeet;
@@ -197,7 +197,7 @@ namespace RebarPlacement
 
         private void PlaceSideRebar(Element host, List<XYZ> outline, string barDiameter, int barCount, double zBottom, double zTop, double cover, string shape)
         {
-            RebarBarType barType = RebarHelpers.tb(_document, barDiameter);
+            RebarBarType barType = DialogExtensions.FindRebarBarType(_document, barDiameter);
             if (barType == null || barCount < 1) return;
             double height = zTop - zBottom;
             if (height <= 0.0) return;
@@ -232,7 +232,7 @@ namespace RebarPlacement
                     Rebar rebar = Rebar.CreateFromCurves(_document, RebarStyle.Standard, barType, null, null, host,
                         inward,
                         new List<Curve> { Line.CreateBound(p1, p2) }, RebarHookOrientation.Left, RebarHookOrientation.Left, true, true);
-                    RebarHelpers.tb(rebar, _document, shape);
+                    DialogExtensions.AssignRebarShape(rebar, _document, shape);
                 }
             }
         }
@@ -262,7 +262,7 @@ namespace RebarPlacement
                 host,
                 normal,
                 curves, RebarHookOrientation.Left, RebarHookOrientation.Left, true, true);
-            RebarHelpers.tb(rebar, _document, shape);
+            DialogExtensions.AssignRebarShape(rebar, _document, shape);
         }
 
         private void PlaceColumnRebar(Element footing, FootingRebarConfig config, BoundingBoxXYZ footingBox)
@@ -271,11 +271,11 @@ namespace RebarPlacement
                 .OfCategory(BuiltInCategory.OST_StructuralColumns)
                 .OfClass(typeof(FamilyInstance))
                 .Cast<FamilyInstance>()
-                .Where(col => RebarHelpers.tb(col, footingBox))
+                .Where(col => DialogExtensions.IsInsideBox(col, footingBox))
                 .ToList();
 
-            RebarBarType mainBarType = RebarHelpers.tb(_document, config.ColumnMainBarDia);
-            RebarBarType stirrupBarType = RebarHelpers.tb(_document, config.ColumnStirrupDia);
+            RebarBarType mainBarType = DialogExtensions.FindRebarBarType(_document, config.ColumnMainBarDia);
+            RebarBarType stirrupBarType = DialogExtensions.FindRebarBarType(_document, config.ColumnStirrupDia);
             // Without a main bar type no column rebar is made at all, not even stirrups.
             if (mainBarType == null) return;
 
@@ -297,7 +297,7 @@ namespace RebarPlacement
                 double ymin = cbb.Min.Y + cover;
                 double ymax = cbb.Max.Y - cover;
 
-                var bars = RebarHelpers.tb(xmin, xmax, ymin, ymax, config.ColumnTotalBars);
+                var bars = DialogExtensions.GetRectanglePoints(xmin, xmax, ymin, ymax, config.ColumnTotalBars);
 
                 // Generate Vertical Bars
                 foreach (var pcb in bars)

@@ -41,7 +41,7 @@ namespace RebarPlacement
 
             if (config.EnableTopLayer)
             {
-                RebarBarType topBarType = RebarHelpers.tb(doc, config.TopDiameter);
+                RebarBarType topBarType = DialogExtensions.FindRebarBarType(doc, config.TopDiameter);
                 if (topBarType != null)
                 {
                     double topSpacingFt = config.TopSpacing * 0.0032808398950131233;
@@ -59,7 +59,7 @@ namespace RebarPlacement
 
             if (config.EnableBottomLayer)
             {
-                RebarBarType botBarType = RebarHelpers.tb(doc, config.BotDiameter);
+                RebarBarType botBarType = DialogExtensions.FindRebarBarType(doc, config.BotDiameter);
                 if (botBarType != null)
                 {
                     double botSpacingFt = config.BotSpacing * 0.0032808398950131233;
@@ -128,7 +128,7 @@ namespace RebarPlacement
                         true
                     );
 
-                    RebarHelpers.tb(rebar, doc, shapeName);
+                    DialogExtensions.AssignRebarShape(rebar, doc, shapeName);
                 }
             }
             else
@@ -162,7 +162,7 @@ namespace RebarPlacement
                         true
                     );
 
-                    RebarHelpers.tb(rebar, doc, shapeName);
+                    DialogExtensions.AssignRebarShape(rebar, doc, shapeName);
                 }
             }
         }

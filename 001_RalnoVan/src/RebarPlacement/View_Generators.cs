@@ -128,7 +128,7 @@ namespace RebarPlacement
 
             // The grid bounds are the bar-centre limits inside the cover, so the outermost marks
             // touch the cover line.
-            var points = RebarHelpers.tb(cover + barR, w - cover - barR, cover + barR, h - cover - barR, barCount);
+            var points = DialogExtensions.GetRectanglePoints(cover + barR, w - cover - barR, cover + barR, h - cover - barR, barCount);
             foreach (XYZ point in points)
             {
                 DrawCircle(view, point.X, point.Y, barR);

@@ -26,7 +26,7 @@ namespace RebarPlacement
             var line = locCurve.Curve as Line;
             if (line == null) return; // Suporta apenas paredes retas
 
-            RebarBarType barType = RebarHelpers.tb(_doc, config.Diameter);
+            RebarBarType barType = DialogExtensions.FindRebarBarType(_doc, config.Diameter);
             if (barType == null) return;
 
             double cover = config.Cover * 0.0032808398950131233; // mm to feet
@@ -94,7 +94,7 @@ namespace RebarPlacement
                         true, true
                     );
                     // Applies the configured shape after each bar is created.
-                    RebarHelpers.tb(rebar, _doc, config.Shape);
+                    DialogExtensions.AssignRebarShape(rebar, _doc, config.Shape);
                 }
 
                 // 2. Barras verticais
@@ -116,7 +116,7 @@ namespace RebarPlacement
                         RebarHookOrientation.Left, RebarHookOrientation.Left,
                         true, true
                     );
-                    RebarHelpers.tb(rebar, _doc, config.Shape);
+                    DialogExtensions.AssignRebarShape(rebar, _doc, config.Shape);
                 }
             }
         }

@@ -35,5 +35,6 @@ namespace Autodesk.Revit.DB
         HOST_VOLUME_COMPUTED = -5,
         NUMBER_PARTITION_PARAM = -6,
         REBAR_NUMBER = -7,
+        WALL_TOP_OFFSET = -8,
     }
 }
