@@ -19,6 +19,8 @@ using CompletenessCheck;
 using Electrical.Catalog;
 using WpfBrushes = System.Windows.Media.Brushes;
 using WpfCanvas = System.Windows.Controls.Canvas;
+using Zone = App.Layout.Zone;
+using Outlet = App.Layout.Outlet;
 
 namespace SelreTix.UI.Controls
 {
@@ -597,7 +599,7 @@ namespace SelreTix.UI.Controls
             }
             finally
             {
-                streamGeometryContext?.Dispose();
+                streamGeometryContext?.Close();
             }
             streamGeometry.Freeze();
             return streamGeometry;
@@ -929,7 +931,7 @@ namespace SelreTix.UI.Controls
             };
             // The preselection is set before SelectionChanged is subscribed, so it does not count
             // as a user choice.
-            combo.SelectedItem = Enumerable.FirstOrDefault(Tipos, (FamilyTypeEntry t) => RevitExtensions.GetElementIdLong(t.Id) == num);
+            combo.SelectedItem = Enumerable.FirstOrDefault(Tipos, (FamilyTypeEntry t) => ElementIdConverter.ToLongId(t.Id) == num);
             Situar(combo, pantalla, 230.0, 24.0);
             combo.SelectionChanged += delegate
             {
@@ -942,7 +944,7 @@ namespace SelreTix.UI.Controls
                 Cambiando?.Invoke(this, EventArgs.Empty);
                 // The index is taken from _elegida when the choice is made; Cambiado is raised
                 // after closing the list whatever SetFixtureType returns.
-                WallPlanner.SetFixtureType(_datos, elegida, RevitExtensions.GetElementIdLong(familiaToma.Id));
+                WallPlanner.SetFixtureType(_datos, elegida, ElementIdConverter.ToLongId(familiaToma.Id));
                 CerrarEditor();
                 Cambiado?.Invoke(this, EventArgs.Empty);
             };
