@@ -1,7 +1,0 @@
-// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
-namespace Autodesk.Revit.DB.Structure
-{
-    public class StripFootingType : ElementType
-    {
-    }
-}
