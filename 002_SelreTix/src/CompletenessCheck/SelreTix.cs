@@ -226,6 +226,97 @@ namespace CompletenessCheck
         /// Asigna prioridad y motivo al choque: estructura, luego gravedad, luego ductos;
         /// el resto queda con prioridad baja.
         /// </summary>
+        /// <summary>Pies cúbicos en litros.</summary>
+        private const double LITROS_POR_PIE3 = 28.316846592;
+
+        /// <summary>
+        /// Interferencias entre los elementos (y la estructura, si se pide): se comparan solo los
+        /// pares que comparten celda, cuyas cajas se solapan y que no están conectados entre sí. El
+        /// volumen es el de la intersección de sus sólidos; si alguno no tiene sólidos, el del
+        /// solape de las cajas. Por debajo de MINIMO_LITROS no cuenta. Se ordenan por prioridad y
+        /// volumen, y se corta en TOPE_PAREJAS comparaciones.
+        /// </summary>
+        public static List<ClashResult> Detect(Autodesk.Revit.DB.Document doc, IEnumerable<Element> elementos, bool incluirEstructura)
+        {
+            var todos = (elementos ?? Enumerable.Empty<Element>()).ToList();
+            if (incluirEstructura)
+                todos.AddRange(new FilteredElementCollector(doc).WhereElementIsNotElementType().WherePasses(new ElementMulticategoryFilter(CategoriasEstructura))
+                    .Where(e => todos.All(t => t.Id != e.Id)));
+            var lista = new List<(ClashElement Datos, Element Elemento)>();
+            foreach (Element e in todos)
+            {
+                BoundingBoxXYZ caja = e.get_BoundingBox(null);
+                if (caja == null) continue;
+                var categoria = e.Category == null ? BuiltInCategory.INVALID : (BuiltInCategory)e.Category.Id.IntegerValue;
+                var datos = new ClashElement
+                {
+                    Id = e.Id,
+                    Nombre = e.Name,
+                    CategoriaNombre = e.Category?.Name ?? StringTable.GetString56(),
+                    Nivel = (doc.GetElement(e.LevelId) as Level)?.Name ?? StringTable.GetString56(),
+                    Caja = caja,
+                    EsEstructura = CategoriasEstructura.Contains(categoria),
+                    EsDucto = categoria == BuiltInCategory.OST_DuctCurves || categoria == BuiltInCategory.OST_FlexDuctCurves || categoria == BuiltInCategory.OST_DuctFitting,
+                    PorGravedad = PorGravedadCat.Contains(categoria)
+                };
+                var gestor = (e as MEPCurve)?.ConnectorManager ?? (e as FamilyInstance)?.MEPModel?.ConnectorManager;
+                if (gestor != null)
+                    foreach (Connector c in gestor.Connectors)
+                        foreach (Connector r in c.AllRefs)
+                            if (r.Owner != null) datos.Conectados.Add(r.Owner.Id);
+                lista.Add((datos, e));
+            }
+            var celdas = new Dictionary<(int, int, int), List<int>>();
+            for (int i = 0; i < lista.Count; i++)
+                foreach (var celda in Celdas(lista[i].Datos))
+                {
+                    if (!celdas.TryGetValue(celda, out var indices)) celdas[celda] = indices = new List<int>();
+                    indices.Add(i);
+                }
+            var vistos = new HashSet<(int, int)>();
+            var choques = new List<ClashResult>();
+            foreach (List<int> indices in celdas.Values)
+                for (int a = 0; a < indices.Count && vistos.Count < TOPE_PAREJAS; a++)
+                    for (int b = a + 1; b < indices.Count; b++)
+                    {
+                        int i = Math.Min(indices[a], indices[b]), j = Math.Max(indices[a], indices[b]);
+                        if (!vistos.Add((i, j))) continue;
+                        ClashElement p = lista[i].Datos, q = lista[j].Datos;
+                        if (p.EsEstructura && q.EsEstructura) continue;
+                        if (p.Conectados.Contains(q.Id) || q.Conectados.Contains(p.Id) || !CajasSeSolapan(p, q)) continue;
+                        double litros = Volumen(lista[i].Elemento, lista[j].Elemento, p, q) * LITROS_POR_PIE3;
+                        if (litros < MINIMO_LITROS) continue;
+                        var choque = new ClashResult { IdA = p.Id, IdB = q.Id, NombreA = p.Nombre, NombreB = q.Nombre, CategoriaA = p.CategoriaNombre, CategoriaB = q.CategoriaNombre, Nivel = p.Nivel, VolumenLitros = litros };
+                        AsignarPrioridad(p, q, choque);
+                        choques.Add(choque);
+                    }
+            return choques.OrderBy(c => c.Prioridad).ThenByDescending(c => c.VolumenLitros).ToList();
+        }
+
+        private static double Volumen(Element a, Element b, ClashElement p, ClashElement q)
+        {
+            var solidosA = new List<Solid>();
+            var solidosB = new List<Solid>();
+            GeometryElement geoA = a.get_Geometry(new Options()), geoB = b.get_Geometry(new Options());
+            if (geoA != null) RecolectarSolidos(geoA, solidosA);
+            if (geoB != null) RecolectarSolidos(geoB, solidosB);
+            if (solidosA.Count == 0 || solidosB.Count == 0)
+            {
+                double dx = Math.Min(p.Caja.Max.X, q.Caja.Max.X) - Math.Max(p.Caja.Min.X, q.Caja.Min.X);
+                double dy = Math.Min(p.Caja.Max.Y, q.Caja.Max.Y) - Math.Max(p.Caja.Min.Y, q.Caja.Min.Y);
+                double dz = Math.Min(p.Caja.Max.Z, q.Caja.Max.Z) - Math.Max(p.Caja.Min.Z, q.Caja.Min.Z);
+                return Math.Max(0, dx) * Math.Max(0, dy) * Math.Max(0, dz);
+            }
+            double volumen = 0;
+            foreach (Solid sa in solidosA)
+                foreach (Solid sb in solidosB)
+                {
+                    try { volumen += BooleanOperationsUtils.ExecuteBooleanOperation(sa, sb, BooleanOperationsType.Intersect)?.Volume ?? 0; }
+                    catch (Autodesk.Revit.Exceptions.InvalidOperationException) { }
+                }
+            return volumen;
+        }
+
         private static void AsignarPrioridad(ClashElement primero, ClashElement segundo, ClashResult resultado)
         {
             // The rules run in order and each one returns, so the first match decides: a gravity

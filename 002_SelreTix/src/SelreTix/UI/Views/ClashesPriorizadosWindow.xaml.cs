@@ -253,6 +253,39 @@ namespace SelreTix.UI.Views
             // Acts only when a row is selected, so double-clicking empty space does nothing.
             if (LstClashes.SelectedItem is FilaClash) BtnSeleccionar_Click(sender, e);
         }
+        /// <summary>Reúne los elementos MEP del alcance y busca sus interferencias.</summary>
+        private void Cargar()
+        {
+            _elementos = _doc == null
+                ? new List<Element>()
+                : CompletenessChecker.CollectElements(_doc, _uiApp.ActiveUIDocument, ClashDetector.CategoriasMep, AlcanceActual);
+            Detectar();
+        }
+
+        private void Detectar()
+        {
+            List<ClashResult> choques = _doc == null ? new List<ClashResult>() : ClashDetector.Detect(_doc, _elementos, ChkEstructura.IsChecked == true);
+            double mayor = choques.Count == 0 ? 0 : choques.Max(c => c.VolumenLitros);
+            _todos = choques.Select(c => FilaClash.FromClash(c, mayor)).ToList();
+            Marcar(choques);
+            Aplicar();
+            PintarChips();
+        }
+
+        private void BtnEjecutar_Click(object sender, RoutedEventArgs e)
+        {
+            using (BusyOverlay.Show(Lang.Get("Busy_Working"))) Detectar();
+        }
+
+        /// <summary>Selecciona los dos elementos de la interferencia elegida y lleva la vista hasta ellos.</summary>
+        private void BtnSeleccionar_Click(object sender, RoutedEventArgs e)
+        {
+            if (LstClashes.SelectedItem is FilaClash fila)
+                VentanaRevit.Enfocar(_uiApp, new List<ElementId> { fila.IdA, fila.IdB });
+        }
+
+        private void TitleBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) => BarraTitulo.Arrastrar(this, e);
+
         private void BtnRecargar_Click(object sender, RoutedEventArgs e) => Cargar();
         private void Alcance_Checked(object sender, RoutedEventArgs e)
         {

@@ -1,0 +1,9 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+namespace Autodesk.Revit.DB
+{
+    public static class BooleanOperationsUtils
+    {
+        /// <summary>Geometry booleans are the host's work: the stand-in answers an empty solid.</summary>
+        public static Solid ExecuteBooleanOperation(Solid solid0, Solid solid1, BooleanOperationsType booleanType) => new Solid();
+    }
+}
