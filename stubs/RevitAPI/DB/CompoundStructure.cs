@@ -11,5 +11,9 @@ namespace Autodesk.Revit.DB
         public int GetFirstCoreLayerIndex() => CoreFirst;
         public int GetLastCoreLayerIndex() => CoreLast;
         public double GetLayerWidth(int layerIdx) => LayerWidths[layerIdx];
+        /// <summary>The layers with their material and function; callers that only give widths get plain structural layers.</summary>
+        public System.Collections.Generic.List<CompoundStructureLayer> Layers { get; } = new System.Collections.Generic.List<CompoundStructureLayer>();
+        public System.Collections.Generic.IList<CompoundStructureLayer> GetLayers() => Layers.Count > 0 ? Layers
+            : LayerWidths.ConvertAll(w => new CompoundStructureLayer(w, MaterialFunctionAssignment.Structure, ElementId.InvalidElementId));
     }
 }

@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class DirectShape : Element
     {
+        public string ApplicationId { get; set; } = string.Empty;
+        public string ApplicationDataId { get; set; } = string.Empty;
     }
 }

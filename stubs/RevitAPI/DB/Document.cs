@@ -15,6 +15,7 @@ namespace Autodesk.Revit.DB
         public string PathName { get; set; } = string.Empty;
         public bool IsFamilyDocument { get; set; }
         public bool IsReadOnly { get; set; }
+        public bool IsLinked { get; set; }
         public bool IsValidObject => true;
         public bool IsModifiable { get; set; }
         public Settings Settings { get; } = new Settings();

@@ -12,6 +12,15 @@ namespace Autodesk.Revit.DB
         public Location Location { get; set; }
         public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
         public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
+        public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
+        public DesignOption DesignOption { get; set; }
+        /// <summary>Material volumes (internal cubic feet) and areas of the element, by material (stand-in: set by callers and tests).</summary>
+        public System.Collections.Generic.Dictionary<ElementId, double> MaterialVolumes { get; } = new System.Collections.Generic.Dictionary<ElementId, double>();
+        public System.Collections.Generic.Dictionary<ElementId, double> MaterialAreas { get; } = new System.Collections.Generic.Dictionary<ElementId, double>();
+        public System.Collections.Generic.ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) =>
+            returnPaintMaterials ? new System.Collections.Generic.List<ElementId>() : new System.Collections.Generic.List<ElementId>(MaterialVolumes.Keys);
+        public double GetMaterialVolume(ElementId materialId) => materialId != null && MaterialVolumes.TryGetValue(materialId, out var v) ? v : 0;
+        public double GetMaterialArea(ElementId materialId, bool usePaintMaterial) => materialId != null && MaterialAreas.TryGetValue(materialId, out var a) ? a : 0;
         public ElementId GetTypeId() => TypeId;
 
         /// <summary>The element's parameters; get_Parameter finds a built-in one by its id (the enum value).</summary>

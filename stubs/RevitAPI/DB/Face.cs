@@ -11,5 +11,8 @@ namespace Autodesk.Revit.DB
         public IList<CurveLoop> GetEdgesAsCurveLoops() => CurveLoops;
         /// <summary>Tessellation is the host's work: an empty mesh.</summary>
         public Mesh Triangulate() => new Mesh();
+        /// <summary>Stand-in: the host gives the face's parameter box and normals; a unit box and +Z here.</summary>
+        public BoundingBoxUV GetBoundingBox() => new BoundingBoxUV(0, 0, 1, 1);
+        public virtual XYZ ComputeNormal(UV point) => new XYZ(0, 0, 1);
     }
 }

@@ -6,6 +6,8 @@ namespace Autodesk.Revit.DB
         public FamilySymbol Symbol { get; set; }
         public Element Host { get; set; }
         public Structure.StructuralType StructuralType { get; set; }
+        public Structure.StructuralMaterialType StructuralMaterialType { get; set; }
+        public FamilyInstance SuperComponent { get; set; }
         public Transform Transform { get; set; } = Transform.Identity;
         public Transform GetTransform() => Transform;
         public MEPModel MEPModel { get; set; }

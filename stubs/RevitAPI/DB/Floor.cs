@@ -6,6 +6,7 @@ namespace Autodesk.Revit.DB
     public class Floor : Element
     {
         public ElementId FloorTypeId { get; set; } = ElementId.InvalidElementId;
+        public FloorType FloorType => Document?.GetElement(FloorTypeId) as FloorType;
         public IList<CurveLoop> Profile { get; private set; } = new List<CurveLoop>();
     
         /// <summary>Stand-in: puts a floor holding its profile into the document.</summary>

@@ -4,5 +4,7 @@ namespace Autodesk.Revit.DB
     public class Material : Element
     {
         public Color Color { get; set; }
+        public string MaterialClass { get; set; } = string.Empty;
+        public ElementId StructuralAssetId { get; set; } = ElementId.InvalidElementId;
     }
 }

@@ -6,6 +6,7 @@ namespace Autodesk.Revit.DB
     public class Mesh : GeometryObject
     {
         public IList<XYZ> Vertices { get; } = new List<XYZ>();
+        public MeshTriangle get_Triangle(int index) => null;
         public int NumTriangles => 0;
     }
 }

@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class StructuralAsset
     {
+        /// <summary>Concrete compressive strength in internal units.</summary>
+        public double ConcreteCompression { get; set; }
     }
 }

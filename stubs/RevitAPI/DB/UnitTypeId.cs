@@ -7,5 +7,11 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Meters => new ForgeTypeId("autodesk.unit.unit:meters-1.0.1");
         public static ForgeTypeId Centimeters => new ForgeTypeId("autodesk.unit.unit:centimeters-1.0.1");
         public static ForgeTypeId Millimeters => new ForgeTypeId("autodesk.unit.unit:millimeters-1.0.1");
+        public static ForgeTypeId SquareMeters => new ForgeTypeId("autodesk.unit.unit:squareMeters-1.0.1");
+        public static ForgeTypeId CubicMeters => new ForgeTypeId("autodesk.unit.unit:cubicMeters-1.0.1");
+        public static ForgeTypeId Kilograms => new ForgeTypeId("autodesk.unit.unit:kilograms-1.0.1");
+        public static ForgeTypeId Megapascals => new ForgeTypeId("autodesk.unit.unit:megapascals-1.0.1");
+        public static ForgeTypeId KilogramsPerMeter => new ForgeTypeId("autodesk.unit.unit:kilogramsPerMeter-1.0.1");
+        public static ForgeTypeId KilogramsPerSquareMeter => new ForgeTypeId("autodesk.unit.unit:kilogramsPerSquareMeter-1.0.1");
     }
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB
 {
-    /// <summary>Length conversions through feet, the host's internal unit.</summary>
+    /// <summary>Conversions through the host's internal units (feet, square and cubic feet, kilograms).</summary>
     public static class UnitUtils
     {
         private static readonly Dictionary<string, double> FeetPerUnit = new Dictionary<string, double>
@@ -12,6 +12,14 @@ namespace Autodesk.Revit.DB
             { UnitTypeId.Meters.TypeId, 1.0 / 0.3048 },
             { UnitTypeId.Centimeters.TypeId, 1.0 / 30.48 },
             { UnitTypeId.Millimeters.TypeId, 1.0 / 304.8 },
+            // Areas and volumes: internal square and cubic feet; masses: internal kilograms.
+            { UnitTypeId.SquareMeters.TypeId, 1.0 / (0.3048 * 0.3048) },
+            { UnitTypeId.CubicMeters.TypeId, 1.0 / (0.3048 * 0.3048 * 0.3048) },
+            { UnitTypeId.Kilograms.TypeId, 1.0 },
+            // Stress: internal kg/(ft·s²); 1 MPa = 1e6 kg/(m·s²).
+            { UnitTypeId.Megapascals.TypeId, 1e6 * 0.3048 },
+            { UnitTypeId.KilogramsPerMeter.TypeId, 0.3048 },
+            { UnitTypeId.KilogramsPerSquareMeter.TypeId, 0.3048 * 0.3048 },
         };
     
         public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) => value * FeetPerUnit[unitTypeId.TypeId];

@@ -9,6 +9,9 @@ namespace Autodesk.Revit.DB
     
         public bool IsTemplate { get; set; }
         public ViewType ViewType { get; set; }
+        public Level GenLevel { get; set; }
+        /// <summary>Stand-in: temporary isolation is host display state; nothing to do here.</summary>
+        public void IsolateElementsTemporary(System.Collections.Generic.ICollection<ElementId> elementIds) { }
         public bool AreGraphicsOverridesAllowed() => !IsTemplate;
     
         public OverrideGraphicSettings GetElementOverrides(ElementId elementId) =>

@@ -149,7 +149,7 @@ namespace App.Quantities
                 bool yaAlbanileria = MaterialVolumes.DominantMaterialClass(capasAlb) == ClaseMaterial.Mamposteria || capasLad.Count > 0;
                 // Capas sin clasificar o solo tarrajeo: decide el nombre del tipo de muro.
                 bool porNombre = !yaAlbanileria &&
-                                 capasAlb.All(c => c.Clase == ClaseMaterial.Desconocido || c.Clase == ClaseMaterial.Tarrajeo) &&
+                                 capasAlb.All(c => c.Clase == ClaseMaterial.Otro || c.Clase == ClaseMaterial.Tarrajeo) &&
                                  ClasificadorMaterial.Clasificar(null, wall.WallType?.Name) == ClaseMaterial.Mamposteria;
                 // Otherwise the wall is kept only when every layer is unknown or plaster and the
                 // type name classifies as masonry; porNombre later also sets the quality note.

@@ -18,6 +18,7 @@ using Autodesk.Revit.UI;
 using MelmeBex.Models.Metrados;
 using Diagnostics2;
 using Excavation;
+using RevitDispatcher2 = Addin.BrickPlacement.RevitDispatcher2;
 
 namespace App.Quantities
 {

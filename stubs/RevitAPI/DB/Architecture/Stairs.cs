@@ -1,0 +1,13 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+namespace Autodesk.Revit.DB.Architecture
+{
+    public class Stairs : Element
+    {
+        public System.Collections.Generic.List<ElementId> Runs { get; } = new System.Collections.Generic.List<ElementId>();
+        public System.Collections.Generic.List<ElementId> Landings { get; } = new System.Collections.Generic.List<ElementId>();
+        public System.Collections.Generic.List<ElementId> Supports { get; } = new System.Collections.Generic.List<ElementId>();
+        public System.Collections.Generic.ICollection<ElementId> GetStairsRuns() => Runs;
+        public System.Collections.Generic.ICollection<ElementId> GetStairsLandings() => Landings;
+        public System.Collections.Generic.ICollection<ElementId> GetStairsSupports() => Supports;
+    }
+}
