@@ -12,6 +12,7 @@ namespace Autodesk.Revit.DB
 
         public Application Application { get; set; } = new Application();
         public string Title { get; set; } = "Stand-in";
+        public Autodesk.Revit.Creation.Document Create => new Autodesk.Revit.Creation.Document(this);
         public string PathName { get; set; } = string.Empty;
         public bool IsFamilyDocument { get; set; }
         public bool IsReadOnly { get; set; }
@@ -40,6 +41,12 @@ namespace Autodesk.Revit.DB
             var deleted = new List<ElementId>();
             if (id != null && _elements.Remove(id.Value)) deleted.Add(id);
             return deleted;
+        }
+        /// <summary>Stand-in: reading a family file is the host's work; nothing is loaded.</summary>
+        public bool LoadFamily(string filename, out Family family)
+        {
+            family = null;
+            return false;
         }
         public View ActiveView { get; set; }
     }

@@ -10,7 +10,10 @@ namespace Autodesk.Revit.DB
         public FamilyInstance SuperComponent { get; set; }
         public Transform Transform { get; set; } = Transform.Identity;
         public Transform GetTransform() => Transform;
+        public XYZ HandOrientation => Transform.BasisX;
         public MEPModel MEPModel { get; set; }
+        public Autodesk.Revit.DB.Mechanical.Space Space { get; set; }
+        public Autodesk.Revit.DB.Architecture.Room Room { get; set; }
     public Transform GetTotalTransform() => Transform;
 
     public bool CanSplit { get; set; } = true;

@@ -95,14 +95,14 @@ namespace App.Layout
         /// axis-aligned box. A point inside a box gets 0. With no obstacles it returns
         /// double.MaxValue, which makes every point tie in FindFixturePosition.
         /// </summary>
-        public static double DistanceToObstacles(Point2D punto, IReadOnlyList<Zone>? obstaculos)
+        public static double DistanceToObstacles(Point2D punto, IReadOnlyList<Electrical.Catalog.Zone>? obstaculos)
         {
             if (obstaculos == null || obstaculos.Count == 0)
             {
                 return double.MaxValue;
             }
             double num = double.MaxValue;
-            foreach (Zone item in obstaculos)
+            foreach (Electrical.Catalog.Zone item in obstaculos)
             {
                 BoundingBox caja = item.Caja;
                 // Gap along X: positive left of the box, positive right of it, and 0 when the
@@ -162,7 +162,7 @@ namespace App.Layout
         /// is returned as EsquinaLibre. Otherwise the best scorer overall is returned as
         /// CentroLibre, and null if no point qualifies. Ties keep the first point in scan order.
         /// </summary>
-        public static (Point2D, PlacementOrigin resultado, double score)? FindFixturePosition(Footprint? contorno, IReadOnlyList<Zone>? obstaculos, ClearanceSettings criterio)
+        public static (Point2D, PlacementOrigin resultado, double score)? FindFixturePosition(Footprint? contorno, IReadOnlyList<Electrical.Catalog.Zone>? obstaculos, ClearanceSettings criterio)
         {
             if (contorno == null)
             {
@@ -224,6 +224,44 @@ namespace App.Layout
                 return (item2, PlacementOrigin.CentroLibre, num3);
             }
             return null;
+        }
+
+        /// <summary>Desnivel del piso desde el que se considera que tiene pendiente (5 mm).</summary>
+        private const double DESNIVEL_MINIMO_M = 0.005;
+
+        /// <summary>
+        /// Sumidero de un ambiente: en el punto más bajo del piso si el piso tiene pendiente; si es
+        /// plano, en la esquina libre (o el centro libre) más lejos de los aparatos. Sin contorno no
+        /// se coloca; en el punto bajo, caer junto a un aparato queda como aviso.
+        /// </summary>
+        private static PlacementCandidate BuildPlan(FloorArea ambiente, ClearanceSettings? criterio)
+        {
+            criterio ??= new ClearanceSettings();
+            var plan = new PlacementCandidate { Ambiente = ambiente, CotaM = ambiente.CotaPisoM };
+            if (ambiente.Contorno == null)
+            {
+                plan.Motivo = PlacementReason.SinContorno;
+                return plan;
+            }
+            plan.DesnivelM = ElevationSpan(ambiente.VerticesPiso);
+            Point3? bajo = plan.DesnivelM >= DESNIVEL_MINIMO_M ? LowestPointWithin(ambiente.Contorno, ambiente.VerticesPiso) : null;
+            if (bajo.HasValue)
+            {
+                plan.Punto = new Point2D(bajo.Value.X, bajo.Value.Y);
+                plan.CotaM = bajo.Value.Z;
+                plan.Origen = PlacementOrigin.PuntoBajo;
+            }
+            else
+            {
+                var libre = FindFixturePosition(ambiente.Contorno, ambiente.Obstaculos, criterio);
+                if (!libre.HasValue) return plan;
+                plan.Punto = libre.Value.Item1;
+                plan.Origen = libre.Value.resultado;
+            }
+            plan.HolguraMuroM = ambiente.Contorno.DistanceToEdge(plan.Punto);
+            plan.DistanciaAparatoM = DistanceToObstacles(plan.Punto, ambiente.Obstaculos);
+            if (plan.DistanciaAparatoM < criterio.HolguraAparatoM) plan.Motivo = PlacementReason.ChocaConAparato;
+            return plan;
         }
 
         /// <summary>
@@ -319,6 +357,115 @@ namespace App.Layout
             }
             string loweredInput = nombre!.ToLowerInvariant();
             return PalabrasSumidero.Any((string p) => loweredInput.Contains(p));
+        }
+
+        /// <summary>
+        /// Los ambientes del modelo como áreas de piso: contorno en planta, vértices del piso que
+        /// tienen debajo (con el piso elegido en pisos), aparatos y muebles como obstáculos, y
+        /// marcados los que tienen nombre de ambiente húmedo.
+        /// </summary>
+        public static List<FloorArea> ReadAreas(Document documento, Dictionary<long, Room> ambientes, Dictionary<long, FloorInfo> pisos)
+        {
+            var areas = new List<FloorArea>();
+            foreach (Room ambiente in new FilteredElementCollector(documento).OfClass(typeof(Room)).Cast<Room>())
+            {
+                Footprint? contorno = ContornoDe(ambiente);
+                double cota = ambiente.Level?.Elevation ?? 0;
+                var area = new FloorArea
+                {
+                    Id = ambiente.Id.Value,
+                    Nombre = ambiente.Name,
+                    Numero = ambiente.Number,
+                    Nivel = ambiente.Level?.Name ?? StringTable.GetString56(),
+                    Marcado = FixtureLayout.IsWetName(ambiente.Name),
+                    Contorno = contorno,
+                    CotaPisoM = ToMeters(cota)
+                };
+                if (contorno != null)
+                {
+                    var puntos = new List<Point3>();
+                    FloorInfo? piso = FindFloorUnderRoom(documento, ambiente, contorno, cota, puntos);
+                    if (piso != null) { pisos[area.Id] = piso; area.VerticesPiso = puntos; area.CotaPisoM = ToMeters(piso.CotaSuperiorPies); }
+                    area.Obstaculos = ObstaculosEn(documento, contorno);
+                }
+                ambientes[area.Id] = ambiente;
+                areas.Add(area);
+            }
+            return areas;
+        }
+
+        /// <summary>Tipos de familia que pueden ser sumidero: los que lo parecen por el nombre van primero.</summary>
+        public static List<FamilyTypeInfo> ListTypes(Document documento) =>
+            new FilteredElementCollector(documento).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>()
+                .Where(t => t.Category != null && CategoriasFamilia.Contains((BuiltInCategory)t.Category.Id.IntegerValue))
+                .Select(t => new FamilyTypeInfo
+                {
+                    Id = t.Id,
+                    Familia = t.FamilyName,
+                    Tipo = t.Name,
+                    Modo = ModeFor(t.Family?.FamilyPlacementType ?? FamilyPlacementType.Invalid),
+                    ModoRevit = (t.Family?.FamilyPlacementType ?? FamilyPlacementType.Invalid).ToString(),
+                    PareceSumidero = IsSinkName(t.FamilyName) || IsSinkName(t.Name)
+                })
+                .OrderByDescending(t => t.PareceSumidero).ThenBy(t => t.Familia).ThenBy(t => t.Tipo)
+                .ToList();
+
+        /// <summary>
+        /// Coloca un sumidero del tipo en cada plan que tiene punto, a la cota del piso en ese punto,
+        /// y devuelve lo colocado.
+        /// </summary>
+        public static global::Electrical.Catalog.PlacementReport Place(Document documento, FamilyTypeInfo tipo, IEnumerable<PlacementCandidate> planes)
+        {
+            var reporte = new global::Electrical.Catalog.PlacementReport();
+            var colocados = new List<PlacementCandidate>();
+            if (!(documento.GetElement(tipo.Id) is FamilySymbol simbolo)) { reporte.Error = tipo.ToString(); return reporte; }
+            if (!simbolo.IsActive) simbolo.Activate();
+            foreach (PlacementCandidate plan in planes.Where(p => p.Coloca))
+            {
+                try
+                {
+                    Level? nivel = new FilteredElementCollector(documento).OfClass(typeof(Level)).Cast<Level>()
+                        .FirstOrDefault(l => l.Name == plan.Ambiente.Nivel);
+                    FamilyInstance instancia = documento.Create.NewFamilyInstance(new XYZ(ToFeet(plan.Punto.X), ToFeet(plan.Punto.Y), ToFeet(plan.CotaM)),
+                        simbolo, nivel, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+                    reporte.Nuevas.Add(instancia.Id);
+                    colocados.Add(plan);
+                    reporte.Colocadas++;
+                }
+                catch (Exception ex)
+                {
+                    reporte.Fallidas++;
+                    reporte.Error = ex.Message;
+                }
+            }
+            AdjustElevations(reporte, documento, colocados);
+            return reporte;
+        }
+
+        private static Footprint? ContornoDe(Room ambiente)
+        {
+            IList<IList<BoundarySegment>> lazos = ambiente.GetBoundarySegments(new SpatialElementBoundaryOptions());
+            if (lazos == null || lazos.Count == 0) return null;
+            List<Point2D> Puntos(IList<BoundarySegment> lazo) =>
+                lazo.Select(s => s.GetCurve().GetEndPoint(0)).Select(p => new Point2D(ToMeters(p.X), ToMeters(p.Y))).ToList();
+            return Footprint.Create(Puntos(lazos[0]), lazos.Skip(1).Select(Puntos).ToList());
+        }
+
+        private static List<global::Electrical.Catalog.Zone> ObstaculosEn(Document documento, Footprint contorno)
+        {
+            var zonas = new List<global::Electrical.Catalog.Zone>();
+            foreach (Element e in new FilteredElementCollector(documento).WhereElementIsNotElementType().WherePasses(new ElementMulticategoryFilter(CategoriasObstaculo)))
+            {
+                BoundingBoxXYZ? caja = e.get_BoundingBox(null);
+                if (caja == null) continue;
+                var zona = new global::Electrical.Catalog.Zone
+                {
+                    Nombre = e.Name,
+                    Caja = new BoundingBox { MinX = ToMeters(caja.Min.X) - MARGEN_APARATO_M, MinY = ToMeters(caja.Min.Y) - MARGEN_APARATO_M, MaxX = ToMeters(caja.Max.X) + MARGEN_APARATO_M, MaxY = ToMeters(caja.Max.Y) + MARGEN_APARATO_M }
+                };
+                if (contorno.ContainsPoint(zona.Caja.Centro)) zonas.Add(zona);
+            }
+            return zonas;
         }
 
         private static PlacementMode ModeFor(FamilyPlacementType tipo)
@@ -429,6 +576,20 @@ namespace App.Layout
                         yield return face;
                     }
                 }
+            }
+        }
+
+        /// <summary>Sube o baja la instancia; false si Revit no deja moverla.</summary>
+        private static bool MoveVertically(FamilyInstance instancia, double deltaPies)
+        {
+            try
+            {
+                ElementTransformUtils.MoveElement(instancia.Document, instancia.Id, new XYZ(0, 0, deltaPies));
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
             }
         }
 

@@ -45,6 +45,7 @@ namespace Autodesk.Revit.DB.Structure
             bool useExistingShapeIfPossible, bool createNewShape) =>
             Place(doc, barType, host, style, curves, null);
     
+
         public static Rebar CreateFromCurvesAndShape(Document doc, RebarShape rebarShape, RebarBarType barType, Element host, XYZ norm, IList<Curve> curves,
             BarTerminationsData barTerminationsData) =>
             Place(doc, barType, host, RebarStyle.Standard, curves, barTerminationsData);
@@ -56,6 +57,10 @@ namespace Autodesk.Revit.DB.Structure
         public RebarShapeDrivenAccessor ShapeDrivenAccessor { get; } = new RebarShapeDrivenAccessor();
         public bool IsRebarShapeDriven() => true;
         public RebarShapeDrivenAccessor GetShapeDrivenAccessor() => ShapeDrivenAccessor;
+        public RebarLayoutRule LayoutRule => ShapeDrivenAccessor.LayoutRule;
+        /// <summary>The bar's centre line: the stand-in gives back the curves it was made from.</summary>
+        public IList<Curve> GetCenterlineCurves(bool adjustForSelfIntersection, bool suppressHooks, bool suppressBendRadius, MultiplanarOption multiplanarOption, int barPositionIndex) =>
+            new List<Curve>(Curves);
         public static Rebar CreateFromCurvesAndShape(Document doc, RebarShape rebarShape, RebarBarType barType, RebarHookType startHook, RebarHookType endHook, Element host, XYZ norm, IList<Curve> curves,
             RebarHookOrientation startHookOrient, RebarHookOrientation endHookOrient) =>
             Place(doc, barType, host, RebarStyle.Standard, curves, null);
