@@ -471,12 +471,12 @@ namespace ViewTemplateDefaults
             List<Snapshot> salida = new List<Snapshot>();
             if (ini == null) return salida;
 
-            foreach (string nombre in ini.__nabfbd10daf8965c8860b3582())
+            foreach (string nombre in ini.ListKeys())
             {
                 // Entries with null or empty names are skipped.
                 if (string.IsNullOrEmpty(nombre)) continue;
 
-                salida.Add(Deserialize(nombre, ini.__nabfbd10daf8965c8860b3582(nombre)));
+                salida.Add(Deserialize(nombre, ini.Load(nombre)));
             }
 
             // Newest first; snapshots with equal times are ordered by name, ignoring case under
@@ -492,7 +492,7 @@ namespace ViewTemplateDefaults
             Fusionar(patron, sellos);
 
             // With a null store, the snapshot is still built and returned but nothing is written.
-            if (ini != null) ini.__nabfbd10daf8965c8860b3582(patron.Nombre, Serialize(patron));
+            if (ini != null) ini.Save(patron.Nombre, Serialize(patron));
             return patron;
         }
 
@@ -504,7 +504,7 @@ namespace ViewTemplateDefaults
         {
             string nombreLimpio = NormalizeName(nombre);
             // A null or empty lookup result gives an empty snapshot to merge into.
-            Snapshot patron = Deserialize(nombreLimpio, ini != null ? ini.__nabfbd10daf8965c8860b3582(nombreLimpio) : null);
+            Snapshot patron = Deserialize(nombreLimpio, ini != null ? ini.Load(nombreLimpio) : null);
             patron.Nombre = nombreLimpio;
 
             int antes = patron.Sellos.Count;
@@ -514,7 +514,7 @@ namespace ViewTemplateDefaults
             sellosNuevos = patron.Sellos.Count - antes;
             // The new save time replaces the stored one even when no key was added.
             patron.Guardada = guardada;
-            if (ini != null) ini.__nabfbd10daf8965c8860b3582(nombreLimpio, Serialize(patron));
+            if (ini != null) ini.Save(nombreLimpio, Serialize(patron));
             return patron;
         }
 
@@ -523,9 +523,9 @@ namespace ViewTemplateDefaults
             string nombreLimpio = NormalizeName(nombre);
             // Returns false and removes nothing when the store is null or the lookup for the
             // normalized name returns null.
-            if (ini == null || ini.__nabfbd10daf8965c8860b3582(nombreLimpio) == null) return false;
+            if (ini == null || ini.Load(nombreLimpio) == null) return false;
 
-            ini.__n52971bcba71a75792dbd36ac(nombreLimpio);
+            ini.DeleteFile(nombreLimpio);
             return true;
         }
 
@@ -533,7 +533,7 @@ namespace ViewTemplateDefaults
         {
             // Existing names are compared ignoring case. With "1" and "2" in use, the result is
             // "3".
-            HashSet<string> usados = new HashSet<string>((ini != null ? ini.__nabfbd10daf8965c8860b3582() : null) ?? Enumerable.Empty<string>(), StringComparer.CurrentCultureIgnoreCase);
+            HashSet<string> usados = new HashSet<string>((ini != null ? ini.ListKeys() : null) ?? Enumerable.Empty<string>(), StringComparer.CurrentCultureIgnoreCase);
             for (int n = 1; n <= MaxRanuras; n++)
             {
                 string nombre = n.ToString(CultureInfo.InvariantCulture);

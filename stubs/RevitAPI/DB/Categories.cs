@@ -3,6 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class Categories : System.Collections.Generic.List<Category>
     {
-        public Category get_Item(BuiltInCategory category) => Find(c => c.BuiltInCategory == category);
+        public Category get_Item(BuiltInCategory categoryId) => Find(c => c.Id.Value == (long)categoryId) ?? Category.GetCategory(null, categoryId);
     }
 }

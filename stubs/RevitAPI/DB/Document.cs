@@ -31,6 +31,12 @@ namespace Autodesk.Revit.DB
             return element;
         }
 
+        public Element GetElement(string uniqueId)
+        {
+            foreach (var e in _elements.Values) if (e.UniqueId == uniqueId) return e;
+            return null;
+        }
+
         public Element GetElement(ElementId id) =>
             id != null && _elements.TryGetValue(id.Value, out var e) ? e : null;
 
