@@ -1,7 +1,8 @@
 /*
- * The start: does the host's part for an add-in and no more. Revit mode reads a .addin manifest,
+ * The start: does the host's part for an add-in or plug-in and no more. Revit mode reads a .addin manifest,
  * creates the named IExternalApplication, calls OnStartup with the stand-in UIControlledApplication,
  * prints the tabs, panels and buttons it made, and with --run runs one command on a stand-in document.
+ * --navisworks and --etabs do the same for the Navisworks and ETABS plug-ins.
  */
 using System;
 

@@ -31,5 +31,6 @@ namespace Autodesk.Revit.DB
         public ElementId ChangeTypeId(ElementId typeId) { TypeId = typeId; return typeId; }
         /// <summary>Stand-in: the host lists the types this element may take; none here.</summary>
         public System.Collections.Generic.ICollection<ElementId> GetValidTypes() => new System.Collections.Generic.List<ElementId>();
+        public bool IsHidden(View view) => view != null && view.HiddenElementIds.Contains(Id);
     }
 }

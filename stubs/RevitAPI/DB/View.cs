@@ -8,6 +8,7 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<ElementId, OverrideGraphicSettings> _overrides = new Dictionary<ElementId, OverrideGraphicSettings>();
     
         public bool IsTemplate { get; set; }
+        public int Scale { get; set; } = 100;
         public ViewType ViewType { get; set; }
         public bool AreGraphicsOverridesAllowed() => !IsTemplate;
     
@@ -15,7 +16,6 @@ namespace Autodesk.Revit.DB
             _overrides.TryGetValue(elementId, out var o) ? o : new OverrideGraphicSettings();
         public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings) =>
             _overrides[elementId] = overrideGraphicSettings;
-        public int Scale { get; set; } = 100;
         public ElementId ViewTemplateId { get; set; } = ElementId.InvalidElementId;
         public ViewDetailLevel DetailLevel { get; set; }
         public DisplayStyle DisplayStyle { get; set; }
@@ -44,8 +44,9 @@ namespace Autodesk.Revit.DB
         public bool CropBoxVisible { get; set; }
         public bool AnnotationCropActive { get; set; }
         public ViewDiscipline Discipline { get; set; } = ViewDiscipline.Coordination;
-        private readonly HashSet<ElementId> _hiddenElements = new HashSet<ElementId>();
-        public void HideElements(ICollection<ElementId> elementIdSet) { foreach (var id in elementIdSet) _hiddenElements.Add(id); }
-        public void UnhideElements(ICollection<ElementId> elementIdSet) { foreach (var id in elementIdSet) _hiddenElements.Remove(id); }
+        /// <summary>Elements hidden in this view.</summary>
+        public System.Collections.Generic.HashSet<ElementId> HiddenElementIds { get; } = new System.Collections.Generic.HashSet<ElementId>();
+        public void HideElements(System.Collections.Generic.ICollection<ElementId> elementIdSet) => HiddenElementIds.UnionWith(elementIdSet);
+        public void UnhideElements(System.Collections.Generic.ICollection<ElementId> elementIdSet) => HiddenElementIds.ExceptWith(elementIdSet);
     }
 }

@@ -62,8 +62,8 @@ namespace Evvilin.Tests.Structural
         public void Quality_check_warns_of_a_family_without_an_allowed_prefix()
         {
             var m = new Modelo();
-            m.Columna(0, 0, 0, 10).Symbol = new FamilySymbol { FamilyName = "Col-Rect", Name = "30x30" };
-            m.Columna(20, 0, 0, 10).Symbol = new FamilySymbol { FamilyName = "STR_Columna", Name = "30x30" };
+            m.Columna(0, 0, 0, 10).Symbol = new FamilySymbol { Family = new Family { Name = "Col-Rect" }, Name = "30x30" };
+            m.Columna(20, 0, 0, 10).Symbol = new FamilySymbol { Family = new Family { Name = "STR_Columna" }, Name = "30x30" };
             var hub = m.Hub();
 
             var resultado = hub.BimQualityService.VerificarCalidad(hub.ElementService.ObtenerElementosEstructurales().Value, new ConfiguracionQADto());
@@ -90,6 +90,37 @@ namespace Evvilin.Tests.Structural
             Assert.Equal(1 + validacion.Hallazgos.Count, filas.Length);
             Assert.All(validacion.Hallazgos.Zip(filas.Skip(1), (h, f) => (h, f)), x => Assert.StartsWith(x.h.Severidad.ToString(), x.f));
             System.IO.File.Delete(ruta);
+        }
+
+        [Fact]
+        public void Stirrups_are_placed_along_a_beam_from_both_ends_inward()
+        {
+            var m = new Modelo();
+            var viga = m.Viga(new XYZ(0, 0, 10), new XYZ(10, 0, 10));
+            var handler = new Evvilin.Structural.Helpers.Viga.StirrupPlacementHandler(m.UiApp.ActiveUIDocument);
+            handler.SetParameters(new Evvilin.Structural.Helpers.Viga.StirrupPlacementHandler.StirrupParameters
+            {
+                SelectedBeams = new System.Collections.Generic.List<Element> { viga },
+                Recubrimiento = 0.05,
+                ZonasEspaciado = { (5, 0.10) },
+                RestoEspaciado = 0.20,
+                TipoBarra = m.Barra(8),
+                AmbosSentidos = true
+            });
+            (bool ok, string detalle) informe = (false, null);
+            handler.OnOperationComplete += (ok, detalle) => informe = (ok, detalle);
+
+            handler.Execute(m.UiApp);
+
+            var estribos = new FilteredElementCollector(m.Doc).OfCategory(BuiltInCategory.OST_Rebar).Cast<Rebar>().ToList();
+            Assert.True(informe.ok);
+            Assert.Equal(estribos.Count.ToString(), informe.detalle);
+            Assert.All(estribos, e => { Assert.Equal(RebarStyle.StirrupTie, e.Style); Assert.Equal(viga.Id, e.GetHostId()); });
+            var xs = estribos.Select(e => e.Curves[0].GetEndPoint(0).X).OrderBy(x => x).ToList();
+            Assert.Equal(19, xs.Count);                            // 5 from each end at 10 cm, 9 between at about 21 cm
+            Assert.Equal(0.05 * 3.28084, xs.First(), 6);           // cover from the start
+            Assert.Equal(10 - 0.05 * 3.28084, xs.Last(), 6);       // and from the end
+            Assert.Equal(0.10 * 3.28084, xs[1] - xs[0], 6);
         }
 
         [Fact]
