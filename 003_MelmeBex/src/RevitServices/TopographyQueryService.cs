@@ -17,6 +17,7 @@ using MelmeBex.Localization;
 using MelmeBex.Models.EVVILIN;
 using ContractDocuments;
 using Finishes;
+using Core;
 
 namespace RevitServices;
 
@@ -33,7 +34,7 @@ public sealed class TopographyQueryService : ITopographyService
         _revitService = revitService ?? throw new ArgumentNullException(nameof(revitService));
     }
 
-    public OperationResult2<List<TopografiaInfo>> BuscarTopografias()
+    public Result2<List<TopografiaInfo>> BuscarTopografias()
     {
         using (Logger.Context("BuscarTopografias"))
         {
@@ -51,18 +52,18 @@ public sealed class TopographyQueryService : ITopographyService
                     if (info != null) topografias.Add(info);
                 }
                 Logger.Information($"Topografias encontradas: {topografias.Count}");
-                return OperationResult2<List<TopografiaInfo>>.Create(topografias);
+                return Result2<List<TopografiaInfo>>.Success(topografias);
             }
             catch (Exception ex)
             {
                 Logger.Error(ex, "Error al buscar topografias");
-                return OperationResult2<List<TopografiaInfo>>.Create($"Error al buscar topografias: {ex.Message}");
+                return Result2<List<TopografiaInfo>>.Failure($"Error al buscar topografias: {ex.Message}");
             }
         }
     }
 
     /// <summary>Muestra dialogo de seleccion de topografia y retorna el elemento elegido.</summary>
-    public OperationResult2<TopografiaInfo> SeleccionarTopografiaInteractiva()
+    public Result2<TopografiaInfo> SeleccionarTopografiaInteractiva()
     {
         try
         {
@@ -80,21 +81,21 @@ public sealed class TopographyQueryService : ITopographyService
             TopografiaInfo? topografia = element is null ? null : MapearTopografia(element);
 
             if (topografia is null)
-                return OperationResult2<TopografiaInfo>.Create(Lang.Get("msg_noTopographyFound"));
+                return Result2<TopografiaInfo>.Failure(Lang.Get("msg_noTopographyFound"));
 
             Logger.Information($"Topografia seleccionada: {topografia.Nombre} ({topografia.Tipo})");
-            return OperationResult2<TopografiaInfo>.Create(topografia);
+            return Result2<TopografiaInfo>.Success(topografia);
         }
         catch (Autodesk.Revit.Exceptions.OperationCanceledException)
         {
             // A user cancel goes through the message overload with an empty text, while real
             // errors below carry ex.Message.
-            return OperationResult2<TopografiaInfo>.Create(string.Empty);
+            return Result2<TopografiaInfo>.Failure(string.Empty);
         }
         catch (Exception ex)
         {
             Logger.Error(ex, "Error al seleccionar topografia");
-            return OperationResult2<TopografiaInfo>.Create(ex.Message);
+            return Result2<TopografiaInfo>.Failure(ex.Message);
         }
     }
 

@@ -28,8 +28,8 @@ namespace MelmeBex.Models.EVVILIN
 
     public interface ITopographyService
     {
-        OperationResult2<List<TopografiaInfo>> BuscarTopografias();
-        OperationResult2<TopografiaInfo> SeleccionarTopografiaInteractiva();
+        global::Core.Result2<List<TopografiaInfo>> BuscarTopografias();
+        global::Core.Result2<TopografiaInfo> SeleccionarTopografiaInteractiva();
     }
 
     public enum NivelLog

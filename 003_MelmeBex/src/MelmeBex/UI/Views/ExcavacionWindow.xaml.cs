@@ -490,7 +490,7 @@ namespace MelmeBex.UI.Views
                 // The panel is hidden while the user picks a surface. The finally block shows it
                 // again even if the pick throws.
                 Hide();
-                OperationResult2<TopografiaInfo> eleccion;
+                global::Core.Result2<TopografiaInfo> eleccion;
                 try
                 {
                     eleccion = ServiceHost.Instance.TopographyService().SeleccionarTopografiaInteractiva();
