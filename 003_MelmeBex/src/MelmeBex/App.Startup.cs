@@ -15,6 +15,7 @@ using App.Resources;
 using Diagnostics2;
 using Evvilin.Core.Services;
 using MelmeBex.Localization;
+using MelmeBex.Mcp;
 
 namespace MelmeBex
 {

@@ -27,6 +27,7 @@ namespace ViewTemplateDefaults
         private static System.Action _showSuitePortal;
         private static ExternalEvent _createTemplatesEvent;
         private static TemplateCreationHandler _templateHandler;
+        private static ServiceCore _systemCore;
         /// <summary>
         /// False until Initialize has supplied a core, and afterwards it follows that core's own
         /// IsActive answer on every read.

@@ -12,5 +12,7 @@ namespace Autodesk.Revit.UI
         public string ToolTip { get; set; }
         public string LongDescription { get; set; }
         public System.Windows.Media.ImageSource ToolTipImage { get => (System.Windows.Media.ImageSource)_toolTipImage; set => _toolTipImage = value; }
+        public ContextualHelp ContextualHelp { get; private set; }
+        public void SetContextualHelp(ContextualHelp contextualHelp) => ContextualHelp = contextualHelp;
     }
 }

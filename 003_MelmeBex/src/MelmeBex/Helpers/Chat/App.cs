@@ -22,6 +22,7 @@ namespace MelmeBex.Helpers.Chat
         private static readonly object _serviceLock = new object();
         private static CheckResult _serviceStatus;
         private static Action _showSuitePortal;
+        private static Diagnostics2.ServiceCore _systemCore;
 
         /// <summary>
         /// Stays false until InitializeFromSuite has stored a non-null core.

@@ -23,6 +23,7 @@ namespace MelmeBex.Helpers.Cuantificacion
 
         #region Service tracking (Evvilin.Core.Services)
         private static Action _showSuitePortal;
+        private static Diagnostics2.ServiceCore _systemCore;
 
         /// <summary>
         /// Indica si el servicio está activo (no caducado)
