@@ -10,6 +10,7 @@ namespace Autodesk.Revit.DB
         public Transform GetTransform() => Transform;
         public XYZ HandOrientation => Transform.BasisX;
         public MEPModel MEPModel { get; set; }
+        public XYZ FacingOrientation { get; set; } = XYZ.BasisY;
         public Autodesk.Revit.DB.Mechanical.Space Space { get; set; }
         public Autodesk.Revit.DB.Architecture.Room Room { get; set; }
     public Transform GetTotalTransform() => Transform;
