@@ -33,6 +33,12 @@ namespace Autodesk.Revit.DB
         public BoundingBoxXYZ get_BoundingBox(View view) => BoundingBox;
         public GeometryElement Geometry { get; set; } = new GeometryElement();
         public GeometryElement get_Geometry(Options options) => Geometry;
+        public string UniqueId => Id.Value.ToString();
+        public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
+        public bool CanBeHidden(View view) => true;
+        public ElementId ChangeTypeId(ElementId typeId) { TypeId = typeId; return typeId; }
+        /// <summary>Stand-in: the host lists the types this element may take; none here.</summary>
+        public System.Collections.Generic.ICollection<ElementId> GetValidTypes() => new System.Collections.Generic.List<ElementId>();
         public bool IsHidden(View view) => view != null && view.HiddenElementIds.Contains(Id);
     }
 }
