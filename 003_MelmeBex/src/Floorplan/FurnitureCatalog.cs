@@ -67,14 +67,12 @@ namespace Floorplan
         }
 
         /// <summary>Copia la pieza y aplica los ajustes a la copia.</summary>
-        private static FurnitureItem Ajustar(FurnitureItem pieza, Action<FurnitureItem> ajuste)
+        private static FurnitureItem Ajustar(FurnitureItem pieza, Func<FurnitureItem, FurnitureItem> ajuste)
         {
             // The lambda runs against the object that Clone returns, and that object is what the
             // caller receives. In every use here, the item passed in is a fresh result of
             // CreateItem that nothing else keeps.
-            var copia = pieza.Clone();
-            ajuste(copia);
-            return copia;
+            return ajuste(pieza with { });
         }
 
         // ---------------------------------------------------------------
@@ -327,11 +325,11 @@ namespace Floorplan
         /// </summary>
         public static readonly FurnitureItem Ducha80 = Ajustar(CreateItem(StringTable.GetString6793(), StringTable.GetString6794(), MelmeBex.Syneno.Motor.Forma.Ducha, StringTable.GetCachedString3945(),
                 0.80, 0.80, 2.00, 0.6, 0, 0, false, MelmeBex.Syneno.Motor.Capa.Normal, 0, 0, Blanco),
-            w => { w.ZonaFrenteAncho = 0.60; w.AnchoMaximo = 1.60; });
+            w => w with { ZonaFrenteAncho = 0.60, AnchoMaximo = 1.60 });
 
         public static readonly FurnitureItem Ducha90 = Ajustar(CreateItem(StringTable.GetString6795(), StringTable.GetString6794(), MelmeBex.Syneno.Motor.Forma.Ducha, StringTable.GetCachedString3945(),
                 0.90, 0.90, 2.00, 0.6, 0, 0, false, MelmeBex.Syneno.Motor.Capa.Normal, 0, 0, Blanco),
-            w => { w.ZonaFrenteAncho = 0.60; w.AnchoMaximo = 1.80; });
+            w => w with { ZonaFrenteAncho = 0.60, AnchoMaximo = 1.80 });
 
         /// <summary>
         /// This shower has only ZonaFrenteAncho set. Its AnchoMaximo keeps whatever value Clone
@@ -339,7 +337,7 @@ namespace Floorplan
         /// </summary>
         public static readonly FurnitureItem Ducha120 = Ajustar(CreateItem(StringTable.GetString6796(), StringTable.GetString6794(), MelmeBex.Syneno.Motor.Forma.Ducha, StringTable.GetCachedString3945(),
                 1.20, 0.80, 2.00, 0.6, 0, 0, false, MelmeBex.Syneno.Motor.Capa.Normal, 0, 0, Blanco),
-            w => { w.ZonaFrenteAncho = 0.60; });
+            w => w with { ZonaFrenteAncho = 0.60 });
 
         public static readonly FurnitureItem Tina150 = CreateItem(StringTable.GetString6797(), StringTable.GetString6798(), MelmeBex.Syneno.Motor.Forma.Tina, StringTable.GetCachedString3945(),
             1.50, 0.70, 0.55, 0.6, 0, 0, false, MelmeBex.Syneno.Motor.Capa.Normal, 0, 0, Blanco);
