@@ -544,11 +544,11 @@ namespace MelmeBex.Models.Ladrillo
             // With no span left, the plan stays empty and its ends stay unclassified.
             if (plan.Luces.Count == 0) return plan;
 
-            // An end with a support is Continuo or Final depending on continuity. An end without
+            // An end with a support is Continuo or Exterior depending on continuity. An end without
             // one is Junta when another joist follows and Libre otherwise.
-            plan.ExtremoIni = inicio != null ? (v.ContinuaAntes ? ExtremoVigueta.Continuo : ExtremoVigueta.Final)
+            plan.ExtremoIni = inicio != null ? (v.ContinuaAntes ? ExtremoVigueta.Continuo : ExtremoVigueta.Exterior)
                               : v.ContinuaAntes ? ExtremoVigueta.Junta : ExtremoVigueta.Libre;
-            plan.ExtremoFin = fin != null ? (v.ContinuaDespues ? ExtremoVigueta.Continuo : ExtremoVigueta.Final)
+            plan.ExtremoFin = fin != null ? (v.ContinuaDespues ? ExtremoVigueta.Continuo : ExtremoVigueta.Exterior)
                               : v.ContinuaDespues ? ExtremoVigueta.Junta : ExtremoVigueta.Libre;
 
             // Las puntas de las barras: hasta el recubrimiento de cada extremo.
