@@ -15,6 +15,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using App.Masonry;
 using MelmeBex.Localization;
 using MelmeBex.Models.SmartBrick;
 
