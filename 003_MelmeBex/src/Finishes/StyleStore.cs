@@ -75,7 +75,7 @@ namespace Finishes
         }
 
         // Escribe los estilos en el archivo.
-        internal static void SaveStyles(IDictionary<string, string> estilos, bool activo, dwa estiloRelleno, dwa estiloBorde)
+        internal static void SaveStyles(IDictionary<string, string> estilos, bool activo, BorderStyle estiloRelleno, BorderStyle estiloBorde)
         {
             try
             {
@@ -111,25 +111,25 @@ namespace Finishes
             }
         }
 
-        internal static dwa GetFillStyle(Dictionary<string, string> estilos)
+        internal static BorderStyle GetFillStyle(Dictionary<string, string> estilos)
         {
-            return ReadStyle(estilos, StringTable.GetCachedString6223(), dwa.Relleno);
+            return ReadStyle(estilos, StringTable.GetCachedString6223(), BorderStyle.Relleno);
         }
 
-        internal static dwa GetBorderStyle(Dictionary<string, string> estilos)
+        internal static BorderStyle GetBorderStyle(Dictionary<string, string> estilos)
         {
-            return ReadStyle(estilos, StringTable.GetCachedString6224(), dwa.BordeMedio);
+            return ReadStyle(estilos, StringTable.GetCachedString6224(), BorderStyle.BordeMedio);
         }
 
         /// <summary>
         /// Falls back to porDefecto when the key is missing or the text does not parse.
         /// Enum.TryParse also accepts a numeric string, so an undefined number yields an undefined
-        /// dwa value, and ToBorderWidth turns that into width 0.
+        /// BorderStyle value, and ToBorderWidth turns that into width 0.
         /// </summary>
-        private static dwa ReadStyle(Dictionary<string, string> estilos, string clave, dwa porDefecto)
+        private static BorderStyle ReadStyle(Dictionary<string, string> estilos, string clave, BorderStyle porDefecto)
         {
             string texto;
-            dwa estilo;
+            BorderStyle estilo;
             return estilos.TryGetValue(clave, out texto)
                    && Enum.TryParse(texto, out estilo)
                 ? estilo
@@ -157,15 +157,15 @@ namespace Finishes
 
     internal static class BorderThicknessExtensions
     {
-        internal static double ToBorderWidth(this dwa estilo)
+        internal static double ToBorderWidth(this BorderStyle estilo)
         {
             // The three border styles map to 1, 2 and 3 units; every other value, Relleno
             // included, gives 0.
             return estilo switch
             {
-                dwa.BordeFino => 1,
-                dwa.BordeMedio => 2,
-                dwa.BordeGrueso => 3,
+                BorderStyle.BordeFino => 1,
+                BorderStyle.BordeMedio => 2,
+                BorderStyle.BordeGrueso => 3,
                 _ => 0,
             };
         }

@@ -239,14 +239,14 @@ namespace Finishes
 
         // Restaura el control y aplica relleno o borde según el estilo.
         // Retorna true si alguna propiedad llegó a pintarse.
-        internal static bool ApplyTheme(FrameworkElement elemento, Color color, dwa estilo)
+        internal static bool ApplyTheme(FrameworkElement elemento, Color color, BorderStyle estilo)
         {
             // Resetting first removes any earlier fill or border, so a switch of style never
             // leaves both painted, and the next save captures the true original.
             ResetElement(elemento);
             // Every style other than Relleno is drawn as a border, with the width taken from
             // ToBorderWidth.
-            return estilo == dwa.Relleno ? ApplyFill(elemento, color)
+            return estilo == BorderStyle.Relleno ? ApplyFill(elemento, color)
                                          : ApplyBorder(elemento, color, BorderThicknessExtensions.ToBorderWidth(estilo));
         }
 

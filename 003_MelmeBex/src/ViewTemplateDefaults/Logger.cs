@@ -15,6 +15,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using App.Resources;
 using Diagnostics2;
+using static Addin.BrickPlacement.Logger2;
 
 namespace ViewTemplateDefaults
 {

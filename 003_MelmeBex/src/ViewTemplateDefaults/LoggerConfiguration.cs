@@ -9,6 +9,7 @@
  */
 using System.Collections.Concurrent;
 using App.Resources;
+using static Addin.BrickPlacement.Logger2;
 
 namespace ViewTemplateDefaults
 {
