@@ -9,5 +9,7 @@ namespace Autodesk.Revit.DB
         public FailureSeverity GetSeverity() => Severity;
         public string GetDescriptionText() => Description;
         public bool HasResolutions() => Resolvable;
+        public System.Collections.Generic.ICollection<ElementId> FailingElementIds { get; set; } = new System.Collections.Generic.List<ElementId>();
+        public System.Collections.Generic.ICollection<ElementId> GetFailingElementIds() => FailingElementIds;
     }
 }

@@ -9,5 +9,6 @@ namespace Autodesk.Revit.DB
         public IList<FailureMessageAccessor> GetFailureMessages() => _messages;
         public void DeleteWarning(FailureMessageAccessor failure) => _messages.Remove(failure);
         public void ResolveFailure(FailureMessageAccessor failure) => _messages.Remove(failure);
+        public void DeleteElements(IList<ElementId> ids) { }
     }
 }
