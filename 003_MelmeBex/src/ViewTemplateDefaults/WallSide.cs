@@ -1,12 +1,7 @@
 /*
- * Which face of a wall its location line follows: left, centre or right.
+ * Which side of the axis between two supports a wall is laid on.
  */
 namespace ViewTemplateDefaults
 {
-    public enum WallSide
-    {
-        Izquierda,
-        Centro,
-        Derecha
-    }
+    public enum WallSide { Izquierda, Centro, Derecha }
 }

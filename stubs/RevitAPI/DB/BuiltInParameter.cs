@@ -4,6 +4,7 @@ namespace Autodesk.Revit.DB
     public enum BuiltInParameter
     {
         INVALID = -1,
+        RBS_DUCT_FLOW_PARAM,
         ALL_MODEL_INSTANCE_COMMENTS,
         ALL_MODEL_MARK,
         ALL_MODEL_TYPE_MARK,
@@ -31,5 +32,9 @@ namespace Autodesk.Revit.DB
         SYMBOL_ID_PARAM,
         REBAR_SHAPE_LENGTH = -2,
         REBAR_HOOK_ANGLE = -3,
+        REBAR_ELEM_TOTAL_LENGTH = -4,
+        HOST_VOLUME_COMPUTED = -5,
+        NUMBER_PARTITION_PARAM = -6,
+        REBAR_NUMBER = -7,
     }
 }
