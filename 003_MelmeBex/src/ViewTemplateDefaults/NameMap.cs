@@ -14,8 +14,6 @@ using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Evvilin.Core.Services;
-using Microsoft.Extensions.DependencyModel;
-using Microsoft.Extensions.Logging;
 
 using App.Resources;
 using RevitApp = Autodesk.Revit.UI.UIApplication;

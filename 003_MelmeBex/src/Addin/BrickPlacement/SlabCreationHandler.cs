@@ -15,7 +15,9 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
-using MelmeBex.Models.Losa.Constants;
+using MelmeBex.Models.Losa;
+using static MelmeBex.Models.Losa.Constants;
+using Finishes;
 using MelmeBex.Localization;
 using App.Resources;
 using Annotations;
@@ -169,7 +171,7 @@ namespace Addin.BrickPlacement
                 // Fails early with a localized reason when the mode's required input is missing,
                 // before any transaction is opened.
                 var validation = ValidateOperation();
-                if (!validation.IsSuccess)
+                if (!validation.Success)
                 {
                     OnOperationComplete?.Invoke(false, validation.Error);
                     return;
@@ -297,41 +299,41 @@ namespace Addin.BrickPlacement
             // Every creation path passes FloorType.Id to the floor factory, so without it no mode
             // can succeed.
             if (parameters.FloorType == null)
-                return OperationResult.Failure(Lang.Get("slab.err.no_floor_type"));
+                return OperationResult.Fail(Lang.Get("slab.err.no_floor_type"));
 
             switch (parameters.CreationMode)
             {
                 case SlabCreationMode.ManualPoints:
                     if (parameters.ManualPoints == null || parameters.ManualPoints.Count < 3)
-                        return OperationResult.Failure(Lang.Get("slab.err.too_few_pts_error"));
+                        return OperationResult.Fail(Lang.Get("slab.err.too_few_pts_error"));
                     break;
 
                 case SlabCreationMode.FromWalls:
                     if (parameters.SelectedWalls == null || parameters.SelectedWalls.Count < 3)
-                        return OperationResult.Failure(Lang.Get("slab.err.too_few_walls"));
+                        return OperationResult.Fail(Lang.Get("slab.err.too_few_walls"));
                     break;
 
                 case SlabCreationMode.FromRoom:
                     if (parameters.SelectedRoom == null)
-                        return OperationResult.Failure(Lang.Get("slab.err.no_room"));
+                        return OperationResult.Fail(Lang.Get("slab.err.no_room"));
                     break;
 
                 case SlabCreationMode.FromModelLines:
                 case SlabCreationMode.FromSketch:
                     if (parameters.SelectedModelLines == null || parameters.SelectedModelLines.Count < 3)
-                        return OperationResult.Failure(Lang.Get("slab.err.too_few_lines"));
+                        return OperationResult.Fail(Lang.Get("slab.err.too_few_lines"));
                     break;
 
                 case SlabCreationMode.FromExistingFloor:
                     if (parameters.ExistingFloor == null)
-                        return OperationResult.Failure(Lang.Get("slab.err.no_existing_floor"));
+                        return OperationResult.Fail(Lang.Get("slab.err.no_existing_floor"));
                     break;
 
                 // Both corners must be set; equal or collinear corners pass here and are rejected
                 // later by the size check.
                 case SlabCreationMode.TwoPointRectangle:
                     if (parameters.RectanglePoint1 == null || parameters.RectanglePoint2 == null)
-                        return OperationResult.Failure(Lang.Get("slab.err.rect2"));
+                        return OperationResult.Fail(Lang.Get("slab.err.rect2"));
                     break;
 
                 // FromBeams is not listed, so it is validated here too: a level is needed unless
@@ -339,15 +341,15 @@ namespace Addin.BrickPlacement
                 case SlabCreationMode.AutoFromStructure:
                 default:
                     if (parameters.Level == null && !parameters.UseElementFace)
-                        return OperationResult.Failure(Lang.Get("slab.err.no_level"));
+                        return OperationResult.Fail(Lang.Get("slab.err.no_level"));
                     // Face mode with no plane cannot choose elements or a height, so it is refused
                     // here.
                     if (parameters.UseElementFace && parameters.FacePlane == null)
-                        return OperationResult.Failure(Lang.Get("slab.err.no_face"));
+                        return OperationResult.Fail(Lang.Get("slab.err.no_face"));
                     break;
             }
 
-            return OperationResult.Success();
+            return OperationResult.Ok(null);
         }
 
         #region Métodos de Creación
