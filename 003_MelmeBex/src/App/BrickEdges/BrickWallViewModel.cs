@@ -361,7 +361,7 @@ namespace App.BrickEdges
             public PatternOption(PatronColocacion p)
             {
                 Patron = p;
-                Nombre = Lang.Get(Lk.PatronPrefix + p.ToString());
+                Nombre = Lang.Get("SmartBrick_Patron_" + p.ToString());
             }
 
             public PatronColocacion Patron { get; }
