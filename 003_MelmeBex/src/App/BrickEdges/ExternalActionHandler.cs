@@ -19,7 +19,7 @@ namespace App.BrickEdges
 
         public void Execute(UIApplication app)
         {
-            using (ExecutionScope.Enter(null, false, 250, false, false))
+            using (ExecutionScope.Begin(null, false, 250, false, false))
             {
                 // Clearing before the call means an action assigned while this one runs is kept
                 // for the next raise instead of being wiped.

@@ -5,7 +5,9 @@
  * Rectangulo or Circulo. From the gross volume it subtracts the corner rounding, the grooves, the
  * holes and the recess. Nothing is cached, so PesoKg rebuilds the whole geometry on every read.
  */
+using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Globalization;
 
 namespace MelmeBex.Models.SmartBrick;
@@ -180,7 +182,7 @@ public sealed class TipoLadrilloMuro
         g.AreaBrutaM2 = bruta;
 
         if (Perforacion
-             != PerforacionLadrillo.Ninguna && HuecosLargo > 0 && HuecosAncho > 0)
+             != PerforacionLadrillo.Macizo && HuecosLargo > 0 && HuecosAncho > 0)
         {
             int n = HuecosLargo;
             int m = HuecosAncho;
