@@ -4,29 +4,29 @@
  */
 using System;
 using Evvilin.Core.Services;
-using Evvilin.Core.Services.Logging;
+using Licensing;
 
 namespace MelmeBex.Mcp;
 
 /// <summary>
-/// Registro del complemento MCP. Reenvía cada mensaje a <see cref="EvvilinLogger"/> con el
+/// Registro del complemento MCP. Reenvía cada mensaje a <see cref="Logger"/> con el
 /// módulo <c>MelmeBex</c>.
 /// </summary>
 internal static class McpLog
 {
     private const string Modulo = "MelmeBex";
 
-    public static void Init() => EvvilinLogger.Info(Modulo, "Registro iniciado");
+    public static void Init() => Logger.LogInfo(Modulo, "Registro iniciado");
     public static void CloseAndFlush() { /* No hay sumidero asíncrono */ }
 
-    public static void Debug(string message) => EvvilinLogger.Debug(Modulo, message);
-    public static void Info(string message) => EvvilinLogger.Info(Modulo, message);
-    public static void Warn(string message) => EvvilinLogger.Warn(Modulo, message);
+    public static void Debug(string message) => Logger.LogInfo(Modulo, message);
+    public static void Info(string message) => Logger.LogInfo(Modulo, message);
+    public static void Warn(string message) => Logger.LogWarning(Modulo, message);
     /// <summary>
     /// Only the exception's message text is passed on, so Warn("Read failed", ex) with message "x"
     /// logs "Read failed: x", while Error forwards the exception object itself.
     /// </summary>
-    public static void Warn(string message, Exception ex) => EvvilinLogger.Warn(Modulo, message + ": " + ex.Message);
-    public static void Error(string message) => EvvilinLogger.Error(Modulo, message);
-    public static void Error(string message, Exception ex) => EvvilinLogger.Error(Modulo, message, ex);
+    public static void Warn(string message, Exception ex) => Logger.LogWarning(Modulo, message + ": " + ex.Message);
+    public static void Error(string message) => Logger.LogError(Modulo, message);
+    public static void Error(string message, Exception ex) => Logger.LogError(Modulo, message, ex);
 }

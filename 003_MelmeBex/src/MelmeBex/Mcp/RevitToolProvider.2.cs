@@ -11,8 +11,6 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using App.BrickEdges;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Analysis;
-using Autodesk.Revit.DB.IFC;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;

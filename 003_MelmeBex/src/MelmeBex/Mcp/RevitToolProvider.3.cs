@@ -13,7 +13,6 @@ using System.Linq;
 using System.Runtime.ExceptionServices;
 using System.Text.Json;
 using Autodesk.Revit.UI;
-using MelmeBex.Managers;
 using App.BrickEdges;
 
 namespace MelmeBex.Mcp

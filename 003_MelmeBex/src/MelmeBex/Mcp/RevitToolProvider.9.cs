@@ -13,7 +13,6 @@ using System.Text.Json;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Structure;
-using MelmeBex.Services.Structural;
 
 namespace MelmeBex.Mcp
 {

@@ -17,7 +17,6 @@ using System.Threading.Tasks;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
-using MelmeBex.Core;
 using Evvilin.Core.Services;
 
 namespace MelmeBex.Helpers.Chat

@@ -14,7 +14,6 @@ using System.Threading.Tasks;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB.Electrical;
-using Evvilin.Core.Services.Chat;
 
 namespace MelmeBex.Helpers.Chat
 {

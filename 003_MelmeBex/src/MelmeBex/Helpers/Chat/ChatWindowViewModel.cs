@@ -15,7 +15,6 @@ using System.Windows;
 using System.Windows.Input;
 using Annotations;
 using MelmeBex.Helpers.Chat;
-using MelmeBex.Helpers.Services;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 

@@ -17,8 +17,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
 using MelmeBex.Services.Chat;
-using MelmeBex.Services.Core;
-using MelmeBex.Features.Chat.TagsManager;
 using Diagnostics2;
 
 namespace MelmeBex.Helpers.Chat

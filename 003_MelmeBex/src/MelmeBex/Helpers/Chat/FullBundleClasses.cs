@@ -14,7 +14,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Autodesk.Revit.ExternalService;
 using Autodesk.Revit.DB.Structure;
 
 namespace MelmeBex.Helpers.Chat

@@ -17,7 +17,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using MelmeBex.Services.Chat;
-using MelmeBex.Observability;
 using Annotations;
 
 namespace MelmeBex.Services.Chat

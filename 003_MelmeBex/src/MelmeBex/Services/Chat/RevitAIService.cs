@@ -13,7 +13,6 @@ using System.Linq;
 using System.Threading;
 using Autodesk.Revit.UI;
 using MelmeBex.Helpers.Chat;
-using MelmeBex.ViewModels;
 
 namespace MelmeBex.Services.Chat
 {
