@@ -8,5 +8,8 @@ namespace Autodesk.Revit.ApplicationServices
         public string VersionName { get; set; } = "Autodesk Revit 2024";
         public string Username { get; set; } = string.Empty;
         public LanguageType Language { get; set; } = LanguageType.English_USA;
+        public string VersionBuild { get; set; } = string.Empty;
+        /// <summary>Stand-in: the documents open in the session; callers and tests add them.</summary>
+        public Autodesk.Revit.DB.DocumentSet Documents { get; } = new Autodesk.Revit.DB.DocumentSet();
     }
 }

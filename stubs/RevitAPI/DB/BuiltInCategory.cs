@@ -5,6 +5,7 @@ namespace Autodesk.Revit.DB
     {
         INVALID = -1,
         OST_Walls = -2000011,
+        OST_Lines = -2000051,
         OST_Floors = -2000032,
         OST_Ceilings = -2000038,
         OST_StructuralFoundation = -2001300,

@@ -7,5 +7,11 @@ namespace Autodesk.Revit.DB
         public string Name { get; set; } = string.Empty;
         public BuiltInCategory BuiltInCategory => (BuiltInCategory)Id.Value;
         public Material Material { get; set; }
+        public CategoryType CategoryType { get; set; } = CategoryType.Model;
+        public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
+        public GraphicsStyle GetGraphicsStyle(GraphicsStyleType graphicsStyleType) => null;
+        /// <summary>Stand-in: the category with that built-in id (the host holds one per document).</summary>
+        public static Category GetCategory(Document document, BuiltInCategory categoryId) => new Category { Id = new ElementId((long)categoryId), Name = categoryId.ToString() };
+        public static Category GetCategory(Document document, ElementId categoryId) => new Category { Id = categoryId, Name = categoryId.ToString() };
     }
 }

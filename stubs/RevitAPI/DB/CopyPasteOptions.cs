@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class CopyPasteOptions
     {
+        public IDuplicateTypeNamesHandler Handler { get; private set; }
+        public void SetDuplicateTypeNamesHandler(IDuplicateTypeNamesHandler handler) => Handler = handler;
     }
 }

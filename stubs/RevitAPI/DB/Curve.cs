@@ -24,5 +24,7 @@ namespace Autodesk.Revit.DB
     /// <summary>Stand-in: curve intersection is the host's work; reports no contact.</summary>
     public CurveIntersectResult Intersect(Curve curve, CurveIntersectResultOption resultOption) =>
         new CurveIntersectResult(SetComparisonResult.Disjoint, new System.Collections.Generic.List<CurveOverlapPoint>());
+        public Reference Reference { get; set; }
+        public Reference GetEndPointReference(int index) => Reference;
     }
 }

@@ -3,5 +3,11 @@ namespace Autodesk.Revit.DB
 {
     public class Dimension : Element
     {
+        public Curve Curve { get; set; }
+        public string ValueString { get; set; }
+        public XYZ TextPosition { get; set; } = XYZ.Zero;
+        public DimensionSegmentArray Segments { get; } = new DimensionSegmentArray();
+        public int NumberOfSegments => Segments.Size;
+        public double? Value { get; set; }
     }
 }

@@ -40,5 +40,20 @@ namespace Autodesk.Revit.DB
             return deleted;
         }
         public View ActiveView { get; set; }
+        public Autodesk.Revit.Creation.Document Create => _create ?? (_create = new Autodesk.Revit.Creation.Document(this));
+        private Autodesk.Revit.Creation.Document _create;
+        public Settings Settings { get; } = new Settings();
+        public bool IsModified { get; set; }
+        public bool IsWorkshared { get; set; }
+        /// <summary>Stand-in: regeneration is the host's work.</summary>
+        public void Regenerate() { }
+        /// <summary>Stand-in: image export is the host's work; nothing is written.</summary>
+        public void ExportImage(ImageExportOptions options) { }
+        public ElementId GetDefaultElementTypeId(ElementTypeGroup defaultTypeId) => ElementId.InvalidElementId;
+        public Element GetElement(Reference reference) => reference == null ? null : GetElement(reference.ElementId);
+        public ICollection<ElementId> Delete(ICollection<ElementId> elementIds) { var deleted = new List<ElementId>(); foreach (var id in elementIds) deleted.AddRange(Delete(id)); return deleted; }
+        /// <summary>Stand-in: warnings are the host's; callers and tests add them.</summary>
+        public IList<FailureMessage> Warnings { get; } = new List<FailureMessage>();
+        public IList<FailureMessage> GetWarnings() => Warnings;
     }
 }

@@ -24,5 +24,12 @@ namespace Autodesk.Revit.DB
         public BoundingBoxXYZ get_BoundingBox(View view) => BoundingBox;
         public GeometryElement Geometry { get; set; } = new GeometryElement();
         public GeometryElement get_Geometry(Options options) => Geometry;
+        public string UniqueId => Id.Value.ToString();
+        public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
+        public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
+        public bool CanBeHidden(View view) => true;
+        public ElementId ChangeTypeId(ElementId typeId) { TypeId = typeId; return typeId; }
+        /// <summary>Stand-in: the host lists the types this element may take; none here.</summary>
+        public System.Collections.Generic.ICollection<ElementId> GetValidTypes() => new System.Collections.Generic.List<ElementId>();
     }
 }

@@ -4,5 +4,7 @@ namespace Autodesk.Revit.DB
     public class ElementType : Element
     {
         public string FamilyName { get; set; } = string.Empty;
+        /// <summary>Stand-in: a copy of the type put into the same document.</summary>
+        public ElementType Duplicate(string name) { var copy = (ElementType)MemberwiseClone(); copy.Name = name; return Document.Add(copy); }
     }
 }

@@ -9,5 +9,6 @@ namespace Autodesk.Revit.DB
         public IList<CurveLoop> CurveLoops { get; set; } = new List<CurveLoop>();
         public EdgeArrayArray EdgeLoops { get; } = new EdgeArrayArray();
         public IList<CurveLoop> GetEdgesAsCurveLoops() => CurveLoops;
+        public Reference Reference { get; set; }
     }
 }

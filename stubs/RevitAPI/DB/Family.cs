@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class Family : Element
     {
+        public bool IsInPlace { get; set; }
     }
 }

@@ -25,5 +25,7 @@ namespace Autodesk.Revit.DB
         }
         return lower.Id;
     }
+        /// <summary>Stand-in: the host gives the family's named references; none here.</summary>
+        public System.Collections.Generic.IList<Reference> GetReferences(FamilyInstanceReferenceType referenceType) => new System.Collections.Generic.List<Reference>();
     }
 }

@@ -5,5 +5,6 @@ namespace Autodesk.Revit.DB
     {
         public bool IsActive { get; set; } = true;
         public void Activate() { IsActive = true; }
+        public Family Family { get; set; }
     }
 }

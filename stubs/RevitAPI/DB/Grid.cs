@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class Grid : DatumPlane
     {
+        public Curve Curve { get; set; }
+        public static Grid Create(Document document, Line line) => document.Add(new Grid { Curve = line });
     }
 }

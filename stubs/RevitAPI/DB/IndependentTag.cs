@@ -9,5 +9,11 @@ namespace Autodesk.Revit.DB
         public List<ElementId> TaggedIds { get; set; } = new List<ElementId>();
         public ICollection<ElementId> GetTaggedLocalElementIds() => TaggedIds;
         public ISet<LinkElementId> GetTaggedElementIds() => new HashSet<LinkElementId>(TaggedIds.Select(i => new LinkElementId(i)));
+        public XYZ TagHeadPosition { get; set; } = XYZ.Zero;
+        public TagOrientation TagOrientation { get; set; }
+        public bool HasLeader { get; set; }
+        public string TagText { get; set; } = string.Empty;
+        public static IndependentTag Create(Document document, ElementId ownerDBViewId, Reference referenceToTag, bool addLeader, TagMode tagMode, TagOrientation tagOrientation, XYZ pnt) => document.Add(new IndependentTag { OwnerViewId = ownerDBViewId, HasLeader = addLeader, TagOrientation = tagOrientation, TagHeadPosition = pnt, TaggedIds = new List<ElementId> { referenceToTag.ElementId } });
+        public static IndependentTag Create(Document document, ElementId tagTypeId, ElementId ownerDBViewId, Reference referenceToTag, bool addLeader, TagOrientation tagOrientation, XYZ pnt) => document.Add(new IndependentTag { TypeId = tagTypeId, OwnerViewId = ownerDBViewId, HasLeader = addLeader, TagOrientation = tagOrientation, TagHeadPosition = pnt, TaggedIds = new List<ElementId> { referenceToTag.ElementId } });
     }
 }

@@ -5,5 +5,6 @@ namespace Autodesk.Revit.DB
     {
         public double Elevation { get; set; }
         public double ProjectElevation => Elevation;
+        public static Level Create(Document document, double elevation) => document.Add(new Level { Elevation = elevation });
     }
 }

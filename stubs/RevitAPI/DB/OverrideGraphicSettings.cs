@@ -18,5 +18,9 @@ namespace Autodesk.Revit.DB
         public OverrideGraphicSettings SetCutForegroundPatternId(ElementId id) { CutForegroundPatternId = id; return this; }
         public OverrideGraphicSettings SetCutLineColor(Color color) { CutLineColor = color; return this; }
         public OverrideGraphicSettings SetHalftone(bool halftone) { Halftone = halftone; return this; }
+        public int ProjectionLineWeight { get; private set; } = -1;
+        public int CutLineWeight { get; private set; } = -1;
+        public OverrideGraphicSettings SetProjectionLineWeight(int lineWeight) { ProjectionLineWeight = lineWeight; return this; }
+        public OverrideGraphicSettings SetCutLineWeight(int lineWeight) { CutLineWeight = lineWeight; return this; }
     }
 }

@@ -27,5 +27,6 @@ namespace Autodesk.Revit.DB
         public bool Set(int value) { if (IsReadOnly) return false; _value = value; return true; }
         public bool Set(string value) { if (IsReadOnly) return false; _value = value; return true; }
         public bool Set(ElementId value) { if (IsReadOnly) return false; _value = value; return true; }
+        public bool SetValueString(string valueString) { if (IsReadOnly) return false; _value = valueString; return true; }
     }
 }

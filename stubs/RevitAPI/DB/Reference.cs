@@ -6,5 +6,8 @@ namespace Autodesk.Revit.DB
         public Reference(Element element) { ElementId = element.Id; }
         public ElementId ElementId { get; }
         public ElementId LinkedElementId { get; set; } = ElementId.InvalidElementId;
+        public string ConvertToStableRepresentation(Document document) => ElementId.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        /// <summary>Stand-in: reads the element id in front of the first colon.</summary>
+        public static Reference ParseFromStableRepresentation(Document document, string representation) { var e = document.GetElement(new ElementId(long.Parse(representation.Split(':')[0], System.Globalization.CultureInfo.InvariantCulture))); return e == null ? null : new Reference(e); }
     }
 }

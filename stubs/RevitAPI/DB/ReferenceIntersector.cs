@@ -3,5 +3,10 @@ namespace Autodesk.Revit.DB
 {
     public class ReferenceIntersector
     {
+        public ReferenceIntersector(View3D view3d) { View = view3d; }
+        public View3D View { get; }
+        public bool FindReferencesInRevitLinks { get; set; }
+        /// <summary>Stand-in: ray casting is the host's work; nothing is hit.</summary>
+        public ReferenceWithContext FindNearest(XYZ origin, XYZ direction) => null;
     }
 }

@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class SchedulableField
     {
+        public string Name { get; set; } = string.Empty;
+        public string GetName(Document document) => Name;
     }
 }

@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class ScheduleSheetInstance : Element
     {
+        public ElementId ScheduleId { get; set; } = ElementId.InvalidElementId;
+        public XYZ Point { get; set; } = XYZ.Zero;
     }
 }

@@ -15,5 +15,37 @@ namespace Autodesk.Revit.DB
             _overrides.TryGetValue(elementId, out var o) ? o : new OverrideGraphicSettings();
         public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings) =>
             _overrides[elementId] = overrideGraphicSettings;
+        public int Scale { get; set; } = 100;
+        public ElementId ViewTemplateId { get; set; } = ElementId.InvalidElementId;
+        public ViewDetailLevel DetailLevel { get; set; }
+        public DisplayStyle DisplayStyle { get; set; }
+        public bool CropBoxActive { get; set; }
+        public BoundingBoxXYZ CropBox { get; set; } = new BoundingBoxXYZ();
+        public XYZ Origin { get; set; } = XYZ.Zero;
+        public XYZ RightDirection { get; set; } = XYZ.BasisX;
+        public XYZ UpDirection { get; set; } = XYZ.BasisY;
+        public XYZ ViewDirection { get; set; } = XYZ.BasisZ;
+        public Level GenLevel { get; set; }
+        public bool AreAnnotationCategoriesHidden { get; set; }
+        public bool CanModifyDetailLevel() => !IsTemplate;
+        public bool CanModifyDisplayStyle() => !IsTemplate;
+        public bool CanViewBeDuplicated(ViewDuplicateOption duplicateOption) => !IsTemplate;
+        /// <summary>Stand-in: the copy goes into the same document and its id is returned.</summary>
+        public ElementId Duplicate(ViewDuplicateOption duplicateOption) { var copy = (View)MemberwiseClone(); copy.Name = Name + " Copy 1"; return Document.Add(copy).Id; }
+        private readonly HashSet<ElementId> _hidden = new HashSet<ElementId>();
+        public bool CanCategoryBeHidden(ElementId categoryId) => !IsTemplate;
+        public bool GetCategoryHidden(ElementId categoryId) => _hidden.Contains(categoryId);
+        public void SetCategoryHidden(ElementId categoryId, bool hide) { if (hide) _hidden.Add(categoryId); else _hidden.Remove(categoryId); }
+        private readonly Dictionary<ElementId, OverrideGraphicSettings> _categoryOverrides = new Dictionary<ElementId, OverrideGraphicSettings>();
+        public OverrideGraphicSettings GetCategoryOverrides(ElementId categoryId) => _categoryOverrides.TryGetValue(categoryId, out var o) ? o : new OverrideGraphicSettings();
+        public void SetCategoryOverrides(ElementId categoryId, OverrideGraphicSettings overrideGraphicSettings) => _categoryOverrides[categoryId] = overrideGraphicSettings;
+        public void SetBackground(ViewDisplayBackground background) { }
+        public ViewCropRegionShapeManager GetCropRegionShapeManager() => new ViewCropRegionShapeManager();
+        public bool CropBoxVisible { get; set; }
+        public bool AnnotationCropActive { get; set; }
+        public ViewDiscipline Discipline { get; set; } = ViewDiscipline.Coordination;
+        private readonly HashSet<ElementId> _hiddenElements = new HashSet<ElementId>();
+        public void HideElements(ICollection<ElementId> elementIdSet) { foreach (var id in elementIdSet) _hiddenElements.Add(id); }
+        public void UnhideElements(ICollection<ElementId> elementIdSet) { foreach (var id in elementIdSet) _hiddenElements.Remove(id); }
     }
 }

@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class ViewFamilyType : ElementType
     {
+        public ViewFamily ViewFamily { get; set; }
     }
 }

@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class ViewSchedule : View
     {
+        public ScheduleDefinition Definition { get; } = new ScheduleDefinition();
+        public static ViewSchedule CreateSchedule(Document document, ElementId categoryId) => document.Add(new ViewSchedule { ViewType = ViewType.Schedule });
     }
 }

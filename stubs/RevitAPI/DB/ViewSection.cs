@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class ViewSection : View
     {
+        public static ViewSection CreateSection(Document document, ElementId viewFamilyTypeId, BoundingBoxXYZ sectionBox) => document.Add(new ViewSection { TypeId = viewFamilyTypeId, CropBox = sectionBox, ViewType = ViewType.Section });
     }
 }

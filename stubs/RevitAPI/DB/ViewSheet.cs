@@ -3,5 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public class ViewSheet : View
     {
+        public string SheetNumber { get; set; } = string.Empty;
+        public System.Collections.Generic.ICollection<ElementId> GetAllViewports() => new System.Collections.Generic.List<ElementId>(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(System.Linq.Enumerable.OfType<Viewport>(Document.Elements), v => v.SheetId == Id), v => v.Id));
+        public static ViewSheet Create(Document document, ElementId titleBlockTypeId) => document.Add(new ViewSheet { ViewType = ViewType.DrawingSheet });
     }
 }

@@ -8,6 +8,13 @@ namespace Autodesk.Revit.DB
         CeilingPlan = 2,
         Elevation = 3,
         ThreeD = 4,
+        Schedule = 5,
+        DrawingSheet = 6,
+        ProjectBrowser = 7,
+        DraftingView = 10,
+        Legend = 11,
         Section = 117,
+        SystemBrowser = 124,
+        Internal = 214,
     }
 }

@@ -10,5 +10,6 @@ namespace Autodesk.Revit.UI
         public Autodesk.Revit.UI.Selection.Selection Selection { get; } = new Autodesk.Revit.UI.Selection.Selection();
         public void RefreshActiveView() { }
         public View ActiveView { get; set; }
+        public UIApplication Application { get; set; }
     }
 }

@@ -55,6 +55,17 @@ namespace MelmeBex.Mcp
             return null;
         }
 
+        /// <summary>A number, or a numeric string read with the invariant culture; null when absent.</summary>
+        public static double? Numero(JsonElement a, string nombre)
+        {
+            JsonElement v;
+            if (a.ValueKind != JsonValueKind.Object || !a.TryGetProperty(nombre, out v)) return null;
+            if (v.ValueKind == JsonValueKind.Number) return v.GetDouble();
+            double p;
+            if (v.ValueKind == JsonValueKind.String && double.TryParse(v.GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out p)) return p;
+            return null;
+        }
+
         /// <summary>
         /// Elements that are not whole numbers or numeric strings are dropped without notice, while
         /// order and duplicates are kept. For example [1,"2","x",3.5,1] gives [1,2,1]. A missing

@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using Autodesk.Revit.DB;
-using MelmeBex.Models;
 
 namespace MelmeBex.Mcp
 {

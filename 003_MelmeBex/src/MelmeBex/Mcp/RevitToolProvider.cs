@@ -18,7 +18,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
-using MelmeBex.UI;
 
 namespace MelmeBex.Mcp
 {

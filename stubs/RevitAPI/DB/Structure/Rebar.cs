@@ -51,5 +51,8 @@ namespace Autodesk.Revit.DB.Structure
         public RebarShapeDrivenAccessor ShapeDrivenAccessor { get; } = new RebarShapeDrivenAccessor();
         public bool IsRebarShapeDriven() => true;
         public RebarShapeDrivenAccessor GetShapeDrivenAccessor() => ShapeDrivenAccessor;
+        public bool CanApplyPresentationMode(Autodesk.Revit.DB.View dBView) => true;
+        public void SetPresentationMode(Autodesk.Revit.DB.View dBView, RebarPresentationMode presentationMode) { }
+        public void SetUnobscuredInView(Autodesk.Revit.DB.View dBView, bool unobscured) { }
     }
 }

@@ -1,0 +1,21 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+using Autodesk.Revit.DB;
+namespace Autodesk.Revit.Creation
+{
+    public class Document
+    {
+        private readonly Autodesk.Revit.DB.Document _document;
+        public Document(Autodesk.Revit.DB.Document document) { _document = document; }
+        public Dimension NewDimension(View view, Line line, ReferenceArray references) => _document.Add(new Dimension { OwnerViewId = view.Id, Curve = line });
+        public Dimension NewDimension(View view, Line line, ReferenceArray references, DimensionType dimensionType) => _document.Add(new Dimension { OwnerViewId = view.Id, Curve = line, TypeId = dimensionType.Id });
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, Autodesk.Revit.DB.Structure.StructuralType structuralType) => _document.Add(new FamilyInstance { Symbol = symbol, TypeId = symbol.Id, LevelId = level?.Id ?? ElementId.InvalidElementId, StructuralType = structuralType, Location = new LocationPoint(location) });
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, Level level, Autodesk.Revit.DB.Structure.StructuralType structuralType) => _document.Add(new FamilyInstance { Symbol = symbol, TypeId = symbol.Id, Host = host, LevelId = level?.Id ?? ElementId.InvalidElementId, StructuralType = structuralType, Location = new LocationPoint(location) });
+        public DetailCurve NewDetailCurve(View view, Curve geometryCurve) => _document.Add(new DetailCurve { OwnerViewId = view.Id, GeometryCurve = geometryCurve });
+        public SpotDimension NewSpotElevation(View view, Reference reference, XYZ origin, XYZ bend, XYZ end, XYZ refPt, bool hasLeader) => _document.Add(new SpotDimension { OwnerViewId = view.Id });
+        public Autodesk.Revit.DB.Architecture.RoomTag NewRoomTag(LinkElementId roomId, UV point, ElementId viewId) => _document.Add(new Autodesk.Revit.DB.Architecture.RoomTag { OwnerViewId = viewId });
+        public Autodesk.Revit.DB.Architecture.Room NewRoom(Level level, UV point) => _document.Add(new Autodesk.Revit.DB.Architecture.Room { Level = level, LevelId = level.Id });
+        public FamilyInstance NewFamilyInstance(XYZ origin, FamilySymbol symbol, View specView) => _document.Add(new FamilyInstance { Symbol = symbol, TypeId = symbol.Id, OwnerViewId = specView.Id, Location = new LocationPoint(origin) });
+        public FamilyInstance NewFamilyInstance(Curve curve, FamilySymbol symbol, Level level, Autodesk.Revit.DB.Structure.StructuralType structuralType) => _document.Add(new FamilyInstance { Symbol = symbol, TypeId = symbol.Id, LevelId = level?.Id ?? ElementId.InvalidElementId, StructuralType = structuralType, Location = new LocationCurve(curve) });
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Autodesk.Revit.DB.Structure.StructuralType structuralType) => _document.Add(new FamilyInstance { Symbol = symbol, TypeId = symbol.Id, StructuralType = structuralType, Location = new LocationPoint(location) });
+    }
+}
