@@ -11,5 +11,6 @@ namespace Autodesk.Revit.ApplicationServices
         public string VersionBuild { get; set; } = string.Empty;
         /// <summary>Stand-in: the documents open in the session; callers and tests add them.</summary>
         public Autodesk.Revit.DB.DocumentSet Documents { get; } = new Autodesk.Revit.DB.DocumentSet();
+        public string SharedParametersFilename { get; set; } = string.Empty;
     }
 }

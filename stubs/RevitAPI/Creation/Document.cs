@@ -1,5 +1,6 @@
 // Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
 using Autodesk.Revit.DB;
+
 namespace Autodesk.Revit.Creation
 {
     public class Document

@@ -10,5 +10,7 @@ namespace Autodesk.Revit.DB
         public EdgeArrayArray EdgeLoops { get; } = new EdgeArrayArray();
         public IList<CurveLoop> GetEdgesAsCurveLoops() => CurveLoops;
         public Reference Reference { get; set; }
+        /// <summary>Tessellation is the host's work: an empty mesh.</summary>
+        public Mesh Triangulate() => new Mesh();
     }
 }

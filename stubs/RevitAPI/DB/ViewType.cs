@@ -16,5 +16,8 @@ namespace Autodesk.Revit.DB
         Section = 117,
         SystemBrowser = 124,
         Internal = 214,
+        EngineeringPlan = 115,
+        AreaPlan = 116,
+        Detail = 118,
     }
 }

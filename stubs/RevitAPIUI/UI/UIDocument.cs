@@ -1,4 +1,5 @@
 // Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+using System.Collections.Generic;
 using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI
@@ -11,5 +12,8 @@ namespace Autodesk.Revit.UI
         public void RefreshActiveView() { }
         public View ActiveView { get; set; }
         public UIApplication Application { get; set; }
+
+        /// <summary>Brings the elements into view; there is no view here.</summary>
+        public void ShowElements(ICollection<ElementId> elementIds) { }
     }
 }

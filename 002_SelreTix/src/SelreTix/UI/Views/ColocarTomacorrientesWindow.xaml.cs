@@ -16,6 +16,7 @@ using SelreTix.Helpers;
 using SelreTix.Localization;
 using SelreTix.UI.Controls;
 using Electrical.Catalog;
+using UndoHistory = App.Layout.UndoHistory;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -119,7 +120,7 @@ namespace SelreTix.UI.Views
             CmbNorma.ItemsSource = SizingTables.GetRegionOptions();
 
             // Se preselecciona la norma propia; si no está en la lista, la primera.
-            Region propia = SizingTables.Propia();
+            Region propia = SizingTables.ActiveStandard();
             CmbNorma.SelectedItem = SizingTables.GetRegionOptions().FirstOrDefault(n => n.Region == propia)
                 ?? CmbNorma.Items[0];
         }
