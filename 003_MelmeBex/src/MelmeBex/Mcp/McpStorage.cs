@@ -21,8 +21,12 @@ namespace MelmeBex.Mcp
     {
         public const string NombreServidor = "revit-evvilin";
 
-        /// <summary>Carpeta de estado. Sustituible en las pruebas; no cambia en el producto.</summary>
-        public static string Carpeta { get; set; } = Path.Combine(
+        /// <summary>
+        /// Carpeta de estado: la que nombra EVVILIN_MCP_CARPETA, la misma que lee el puente, o la
+        /// del perfil del usuario. Sustituible en las pruebas.
+        /// </summary>
+        public static string Carpeta { get; set; } =
+            Environment.GetEnvironmentVariable("EVVILIN_MCP_CARPETA") is string c && c.Length > 0 ? c : Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "Evvilin", "mcp");
 
