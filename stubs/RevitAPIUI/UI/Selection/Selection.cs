@@ -14,5 +14,7 @@ namespace Autodesk.Revit.UI.Selection
             throw new Autodesk.Revit.Exceptions.OperationCanceledException();
         public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt) =>
             throw new Autodesk.Revit.Exceptions.OperationCanceledException();
+        /// <summary>Stand-in: no user picks here, as if the pick were cancelled.</summary>
+        public XYZ PickPoint(string statusPrompt) => throw new Autodesk.Revit.Exceptions.OperationCanceledException();
     }
 }

@@ -72,7 +72,7 @@ namespace MelmeBex.Helpers.Chat
             }
             catch (Exception ex)
             {
-                Core.Services.Logger.Event("Chat", "ApiKeyConfig.ResolveKey",
+                Licensing.Logger.LogError("Chat", "ApiKeyConfig.ResolveKey: " +
                     "[ApiKeyConfig] Error cargando key Gemini desde SecureStorage: " + ex.Message, ex);
             }
 
