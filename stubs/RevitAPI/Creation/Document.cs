@@ -3,15 +3,36 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.Creation
 {
+    /// <summary>The host's element factory: what it makes goes into the document; fittings are the host's work (none here).</summary>
     public class Document
     {
         private readonly Autodesk.Revit.DB.Document _document;
+
         public Document(Autodesk.Revit.DB.Document document) { _document = document; }
+
+        public DetailCurve NewDetailCurve(View view, Curve geometryCurve) =>
+            _document.Add(new DetailCurve { GeometryCurve = geometryCurve, OwnerViewId = view?.Id ?? ElementId.InvalidElementId });
+
+        /// <summary>Places an instance of the type at the point on the level.</summary>
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, Autodesk.Revit.DB.Structure.StructuralType structuralType)
+        {
+            var instance = _document.Add(new FamilyInstance { Symbol = symbol, TypeId = symbol?.Id ?? ElementId.InvalidElementId, LevelId = level?.Id ?? ElementId.InvalidElementId, StructuralType = structuralType });
+            instance.Location = new LocationPoint(location);
+            instance.Category = symbol?.Category;
+            return instance;
+        }
+
+        /// <summary>A reducer between two connectors is the host's work: the stand-in makes none.</summary>
+        public FamilyInstance NewTransitionFitting(Connector connector1, Connector connector2) =>
+            throw new Autodesk.Revit.Exceptions.InvalidOperationException("No fitting can be routed here.");
+
+        /// <summary>Routing a fitting between connectors is the host's work: the stand-in makes none.</summary>
+        public FamilyInstance NewElbowFitting(Connector connector1, Connector connector2) =>
+            throw new Autodesk.Revit.Exceptions.InvalidOperationException("No fitting can be routed here.");
+
         public Dimension NewDimension(View view, Line line, ReferenceArray references) => _document.Add(new Dimension { OwnerViewId = view.Id, Curve = line });
         public Dimension NewDimension(View view, Line line, ReferenceArray references, DimensionType dimensionType) => _document.Add(new Dimension { OwnerViewId = view.Id, Curve = line, TypeId = dimensionType.Id });
-        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, Autodesk.Revit.DB.Structure.StructuralType structuralType) => _document.Add(new FamilyInstance { Symbol = symbol, TypeId = symbol.Id, LevelId = level?.Id ?? ElementId.InvalidElementId, StructuralType = structuralType, Location = new LocationPoint(location) });
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, Level level, Autodesk.Revit.DB.Structure.StructuralType structuralType) => _document.Add(new FamilyInstance { Symbol = symbol, TypeId = symbol.Id, Host = host, LevelId = level?.Id ?? ElementId.InvalidElementId, StructuralType = structuralType, Location = new LocationPoint(location) });
-        public DetailCurve NewDetailCurve(View view, Curve geometryCurve) => _document.Add(new DetailCurve { OwnerViewId = view.Id, GeometryCurve = geometryCurve });
         public SpotDimension NewSpotElevation(View view, Reference reference, XYZ origin, XYZ bend, XYZ end, XYZ refPt, bool hasLeader) => _document.Add(new SpotDimension { OwnerViewId = view.Id });
         public Autodesk.Revit.DB.Architecture.RoomTag NewRoomTag(LinkElementId roomId, UV point, ElementId viewId) => _document.Add(new Autodesk.Revit.DB.Architecture.RoomTag { OwnerViewId = viewId });
         public Autodesk.Revit.DB.Architecture.Room NewRoom(Level level, UV point) => _document.Add(new Autodesk.Revit.DB.Architecture.Room { Level = level, LevelId = level.Id });

@@ -4,6 +4,8 @@ namespace Autodesk.Revit.DB
     public enum BuiltInParameter
     {
         INVALID = -1,
+        RBS_DUCT_FLOW_PARAM,
+        ALL_MODEL_INSTANCE_COMMENTS,
         ALL_MODEL_MARK,
         ALL_MODEL_TYPE_MARK,
         RBS_CABLETRAY_HEIGHT_PARAM,
@@ -28,7 +30,6 @@ namespace Autodesk.Revit.DB
         INSTANCE_REFERENCE_LEVEL_PARAM,
         INSTANCE_SCHEDULE_ONLY_LEVEL_PARAM,
         SYMBOL_ID_PARAM,
-        ALL_MODEL_INSTANCE_COMMENTS,
         FACT_BOTTOM_LEVEL_OFFSET_PARAM,
         FAMILY_BASE_LEVEL_OFFSET_PARAM,
         FAMILY_TOP_LEVEL_OFFSET_PARAM,
@@ -42,5 +43,10 @@ namespace Autodesk.Revit.DB
         VIEWER_BOUND_OFFSET_FAR,
         REBAR_SHAPE_LENGTH = -2,
         REBAR_HOOK_ANGLE = -3,
+        REBAR_ELEM_TOTAL_LENGTH = -4,
+        HOST_VOLUME_COMPUTED = -5,
+        NUMBER_PARTITION_PARAM = -6,
+        REBAR_NUMBER = -7,
+        WALL_TOP_OFFSET = -8,
     }
 }

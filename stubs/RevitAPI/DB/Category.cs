@@ -13,5 +13,6 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in: the category with that built-in id (the host holds one per document).</summary>
         public static Category GetCategory(Document document, BuiltInCategory categoryId) => new Category { Id = new ElementId((long)categoryId), Name = categoryId.ToString() };
         public static Category GetCategory(Document document, ElementId categoryId) => new Category { Id = categoryId, Name = categoryId.ToString() };
+        public bool AllowsBoundParameters { get; set; } = true;
     }
 }

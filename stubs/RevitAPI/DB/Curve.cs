@@ -26,5 +26,11 @@ namespace Autodesk.Revit.DB
         new CurveIntersectResult(SetComparisonResult.Disjoint, new System.Collections.Generic.List<CurveOverlapPoint>());
         public Reference Reference { get; set; }
         public Reference GetEndPointReference(int index) => Reference;
+    /// <summary>Stand-in: curve intersection is the host's work; reports no contact.</summary>
+    public SetComparisonResult Intersect(Curve curve, out IntersectionResultArray resultArray)
+    {
+        resultArray = new IntersectionResultArray();
+        return SetComparisonResult.Disjoint;
+    }
     }
 }

@@ -4,5 +4,6 @@ namespace Autodesk.Revit.DB
     public class Family : Element
     {
         public bool IsInPlace { get; set; }
+        public FamilyPlacementType FamilyPlacementType { get; set; } = FamilyPlacementType.OneLevelBased;
     }
 }

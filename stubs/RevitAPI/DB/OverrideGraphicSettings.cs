@@ -22,5 +22,11 @@ namespace Autodesk.Revit.DB
         public int CutLineWeight { get; private set; } = -1;
         public OverrideGraphicSettings SetProjectionLineWeight(int lineWeight) { ProjectionLineWeight = lineWeight; return this; }
         public OverrideGraphicSettings SetCutLineWeight(int lineWeight) { CutLineWeight = lineWeight; return this; }
+        public Color SurfaceBackgroundPatternColor { get; private set; }
+        public ElementId SurfaceBackgroundPatternId { get; private set; } = ElementId.InvalidElementId;
+        public int Transparency { get; private set; }
+        public OverrideGraphicSettings SetSurfaceBackgroundPatternColor(Color color) { SurfaceBackgroundPatternColor = color; return this; }
+        public OverrideGraphicSettings SetSurfaceBackgroundPatternId(ElementId id) { SurfaceBackgroundPatternId = id; return this; }
+        public OverrideGraphicSettings SetSurfaceTransparency(int transparency) { Transparency = transparency; return this; }
     }
 }

@@ -15,5 +15,7 @@ namespace Autodesk.Revit.DB
         public System.Collections.Generic.IList<Leader> GetLeaders() => _leaders;
         public static TextNote Create(Document document, ElementId viewId, XYZ position, string text, TextNoteOptions options) => document.Add(new TextNote { OwnerViewId = viewId, Coord = position, Text = text, TypeId = options?.TypeId ?? ElementId.InvalidElementId });
         public static TextNote Create(Document document, ElementId viewId, XYZ position, double width, string text, TextNoteOptions options) => document.Add(new TextNote { OwnerViewId = viewId, Coord = position, Width = width, Text = text, TypeId = options?.TypeId ?? ElementId.InvalidElementId });
+        public static TextNote Create(Document document, ElementId viewId, XYZ position, string text, ElementId typeId) =>
+            document.Add(new TextNote { Text = text, Coord = position, OwnerViewId = viewId, TypeId = typeId });
     }
 }

@@ -39,7 +39,13 @@ namespace Autodesk.Revit.DB.Structure
         public static Rebar CreateFromCurves(Document doc, RebarStyle style, RebarBarType barType, Element host, XYZ norm, IList<Curve> curves,
             BarTerminationsData barTerminationsData, bool useExistingShapeIfPossible, bool createNewShape) =>
             Place(doc, barType, host, style, curves, barTerminationsData);
+
+        public static Rebar CreateFromCurves(Document doc, RebarStyle style, RebarBarType barType, RebarHookType startHook, RebarHookType endHook,
+            Element host, XYZ norm, IList<Curve> curves, RebarHookOrientation startHookOrient, RebarHookOrientation endHookOrient,
+            bool useExistingShapeIfPossible, bool createNewShape) =>
+            Place(doc, barType, host, style, curves, null);
     
+
         public static Rebar CreateFromCurvesAndShape(Document doc, RebarShape rebarShape, RebarBarType barType, Element host, XYZ norm, IList<Curve> curves,
             BarTerminationsData barTerminationsData) =>
             Place(doc, barType, host, RebarStyle.Standard, curves, barTerminationsData);
@@ -54,5 +60,18 @@ namespace Autodesk.Revit.DB.Structure
         public bool CanApplyPresentationMode(Autodesk.Revit.DB.View dBView) => true;
         public void SetPresentationMode(Autodesk.Revit.DB.View dBView, RebarPresentationMode presentationMode) { }
         public void SetUnobscuredInView(Autodesk.Revit.DB.View dBView, bool unobscured) { }
+        public RebarLayoutRule LayoutRule => ShapeDrivenAccessor.LayoutRule;
+        /// <summary>The bar's centre line: the stand-in gives back the curves it was made from.</summary>
+        public IList<Curve> GetCenterlineCurves(bool adjustForSelfIntersection, bool suppressHooks, bool suppressBendRadius, MultiplanarOption multiplanarOption, int barPositionIndex) =>
+            new List<Curve>(Curves);
+        public static Rebar CreateFromCurvesAndShape(Document doc, RebarShape rebarShape, RebarBarType barType, RebarHookType startHook, RebarHookType endHook, Element host, XYZ norm, IList<Curve> curves,
+            RebarHookOrientation startHookOrient, RebarHookOrientation endHookOrient) =>
+            Place(doc, barType, host, RebarStyle.Standard, curves, null);
+        public static Rebar CreateFreeForm(Document doc, RebarBarType barType, Element host, IList<IList<Curve>> curves, out RebarFreeFormValidationResult error)
+        {
+            error = RebarFreeFormValidationResult.Success;
+            return Place(doc, barType, host, RebarStyle.Standard, curves.SelectMany(c => c).ToList(), null);
+        }
+        public RebarHookOrientation GetHookOrientation(int end) => RebarHookOrientation.Left;
     }
 }
