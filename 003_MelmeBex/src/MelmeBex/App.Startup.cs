@@ -15,6 +15,7 @@ using App.Resources;
 using Diagnostics2;
 using Evvilin.Core.Services;
 using MelmeBex.Localization;
+using MelmeBex.Mcp;
 
 namespace MelmeBex
 {
@@ -48,6 +49,8 @@ namespace MelmeBex
                 CreatePanelUtilidades1AddIns(application, dll);
 
                 InitializeExternalEvents();
+                // The MCP service needs its Revit-thread dispatcher before anything can start it.
+                McpService.Preparar(application.ControlledApplication.VersionNumber);
                 ArrancarMcpSiCorresponde();
                 return Result.Succeeded;
             }
