@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
-using Evvilin.Core.Services.PuenteVersiones;
 using Annotations;
 using App.BrickEdges;
 

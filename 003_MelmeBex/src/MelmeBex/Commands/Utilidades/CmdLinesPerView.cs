@@ -16,7 +16,6 @@ using Autodesk.Revit.UI;
 using App.BrickEdges;
 using ContractDocuments;
 using MelmeBex.UI.Views;
-using ViewTemplateDefaults;
 
 namespace MelmeBex.Commands.Utilidades
 {

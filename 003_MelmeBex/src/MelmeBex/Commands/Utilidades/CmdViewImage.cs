@@ -14,7 +14,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using MelmeBex.UI.Views;
 using Diagnostics2;
-using Finishes;
 using Lang = MelmeBex.Localization.Lang;
 
 namespace MelmeBex.Commands.Utilidades

@@ -6,7 +6,6 @@
 using Autodesk.Revit.UI;
 using MelmeBex.Localization;
 using MelmeBex.UI.Views;
-using ViewTemplateDefaults;
 using Dialogs = Diagnostics2.Dialogs;
 using MessageIcon = Diagnostics2.Dialogs.MessageIcon;
 

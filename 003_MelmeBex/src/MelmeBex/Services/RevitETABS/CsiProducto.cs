@@ -10,7 +10,6 @@
 using System;
 using MelmeBex.Models.RevitETABS;
 using Evvilin.Bridge;
-using ContractDocuments;
 
 namespace MelmeBex.Services.RevitETABS
 {

@@ -4,7 +4,6 @@
  * throwing.
  */
 using System;
-using Evvilin.Core.Services.RevitETABS;
 using MelmeBex.Helpers.RevitETABS;
 
 namespace MelmeBex.Services.RevitETABS

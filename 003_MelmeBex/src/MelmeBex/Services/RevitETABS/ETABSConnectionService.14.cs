@@ -6,7 +6,6 @@
  * into a result array. A nonzero return code gives an empty array and is not logged. Any exception
  * thrown inside the try block is logged and also gives an empty array.
  */
-using Evvilin.Core.Models;
 using MelmeBex.Helpers.RevitETABS;
 using MelmeBex.Models.RevitETABS;
 using System;

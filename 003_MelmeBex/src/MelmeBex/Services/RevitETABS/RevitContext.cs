@@ -16,7 +16,6 @@ using App.BrickEdges;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.UI;
-using MelmeBex.Models.MultiAddIn;
 using MelmeBex.Models.RevitETABS;
 using Diagnostics2;
 

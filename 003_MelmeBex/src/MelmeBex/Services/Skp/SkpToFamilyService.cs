@@ -14,7 +14,6 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Visual;
 using MelmeBex.Models.Skp;
-using MelmeBex.Services.Logging;
 using MelmeBex.Localization;
 
 namespace MelmeBex.Services.Skp
