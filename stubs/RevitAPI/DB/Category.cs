@@ -9,5 +9,7 @@ namespace Autodesk.Revit.DB
         public Material Material { get; set; }
         public CategoryType CategoryType { get; set; } = CategoryType.Model;
         public bool AllowsBoundParameters { get; set; } = true;
+        /// <summary>The document's category of that built-in category (stand-in: made from its id).</summary>
+        public static Category GetCategory(Document document, BuiltInCategory categoryId) => new Category { Id = new ElementId((long)categoryId), Name = categoryId.ToString() };
     }
 }

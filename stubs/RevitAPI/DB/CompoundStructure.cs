@@ -11,5 +11,8 @@ namespace Autodesk.Revit.DB
         public int GetFirstCoreLayerIndex() => CoreFirst;
         public int GetLastCoreLayerIndex() => CoreLast;
         public double GetLayerWidth(int layerIdx) => LayerWidths[layerIdx];
+        public int StructuralMaterialIndex { get; set; } = -1;
+        public System.Collections.Generic.List<ElementId> LayerMaterialIds { get; } = new System.Collections.Generic.List<ElementId>();
+        public ElementId GetMaterialId(int layerIdx) => layerIdx < LayerMaterialIds.Count ? LayerMaterialIds[layerIdx] : ElementId.InvalidElementId;
     }
 }

@@ -41,5 +41,11 @@ namespace Autodesk.Revit.DB
             return deleted;
         }
         public View ActiveView { get; set; }
+        /// <summary>Stand-in: reading a family file is the host's work; nothing is loaded.</summary>
+        public bool LoadFamily(string filename, out Family family)
+        {
+            family = null;
+            return false;
+        }
     }
 }

@@ -8,5 +8,7 @@ namespace Autodesk.Revit.DB
         public Curve AsCurve() => Curve;
         public double ApproximateLength => Curve?.Length ?? 0;
         public System.Collections.Generic.IList<XYZ> Tessellate() => Curve?.Tessellate() ?? new System.Collections.Generic.List<XYZ>();
+        /// <summary>Stand-in: the edge curve as it is (the host follows the face orientation).</summary>
+        public Curve AsCurveFollowingFace(Face faceForDir) => Curve;
     }
 }

@@ -24,5 +24,6 @@ namespace Autodesk.Revit.DB
         public BoundingBoxXYZ get_BoundingBox(View view) => BoundingBox;
         public GeometryElement Geometry { get; set; } = new GeometryElement();
         public GeometryElement get_Geometry(Options options) => Geometry;
+        public DesignOption DesignOption { get; set; }
     }
 }

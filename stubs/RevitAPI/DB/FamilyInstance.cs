@@ -8,6 +8,7 @@ namespace Autodesk.Revit.DB
         public Structure.StructuralType StructuralType { get; set; }
         public Transform Transform { get; set; } = Transform.Identity;
         public Transform GetTransform() => Transform;
+        public XYZ HandOrientation => Transform.BasisX;
         public MEPModel MEPModel { get; set; }
     public Transform GetTotalTransform() => Transform;
 
@@ -26,5 +27,8 @@ namespace Autodesk.Revit.DB
         }
         return lower.Id;
     }
+        public Structure.StructuralInstanceUsage StructuralUsage { get; set; }
+        public Structure.StructuralMaterialType StructuralMaterialType { get; set; }
+        public ElementId StructuralMaterialId { get; set; } = ElementId.InvalidElementId;
     }
 }

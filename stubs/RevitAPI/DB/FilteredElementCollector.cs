@@ -23,6 +23,11 @@ namespace Autodesk.Revit.DB
             _items = _items.Where(e => e.Category != null && e.Category.Id.Value == (long)category);
             return this;
         }
+        public FilteredElementCollector OfCategoryId(ElementId categoryId)
+        {
+            _items = _items.Where(e => e.Category != null && e.Category.Id.Value == categoryId.Value);
+            return this;
+        }
         public FilteredElementCollector OfClass(Type type)
         {
             _items = _items.Where(e => type.IsInstanceOfType(e));
@@ -43,6 +48,11 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> ToElementIds() => _items.Select(e => e.Id).ToList();
         public int GetElementCount() => _items.Count();
         public Element FirstElement() => _items.FirstOrDefault();
+        public FilteredElementCollector WherePasses(ElementFilter filter)
+        {
+            _items = _items.Where(filter.PassesFilter);
+            return this;
+        }
     
         public IEnumerator<Element> GetEnumerator() => _items.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -4,5 +4,6 @@ namespace Autodesk.Revit.DB
     public class Material : Element
     {
         public Color Color { get; set; }
+        public ElementId StructuralAssetId { get; set; } = ElementId.InvalidElementId;
     }
 }

@@ -7,5 +7,7 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Meters => new ForgeTypeId("autodesk.unit.unit:meters-1.0.1");
         public static ForgeTypeId Centimeters => new ForgeTypeId("autodesk.unit.unit:centimeters-1.0.1");
         public static ForgeTypeId Millimeters => new ForgeTypeId("autodesk.unit.unit:millimeters-1.0.1");
+        public static ForgeTypeId Kilopascals => new ForgeTypeId("autodesk.unit.unit:kilopascals-1.0.1");
+        public static ForgeTypeId KilogramsPerCubicMeter => new ForgeTypeId("autodesk.unit.unit:kilogramsPerCubicMeter-1.0.1");
     }
 }

@@ -15,5 +15,6 @@ namespace Autodesk.Revit.DB
             _overrides.TryGetValue(elementId, out var o) ? o : new OverrideGraphicSettings();
         public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings) =>
             _overrides[elementId] = overrideGraphicSettings;
+        public ViewDiscipline Discipline { get; set; } = ViewDiscipline.Coordination;
     }
 }

@@ -43,6 +43,7 @@ namespace MelmeBex.Helpers.RGNavigator
         }
 
         private static Action _showSuitePortal;
+        private static ServiceCore _systemCore;
 
         public static void InitializeFromSuite(ServiceCore core,
             Evvilin.Core.Services.Models.CheckResult status,

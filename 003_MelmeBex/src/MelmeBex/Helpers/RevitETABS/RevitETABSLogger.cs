@@ -89,6 +89,17 @@ namespace MelmeBex.Helpers.RevitETABS
             WriteLog(Serilog.Events.LogEventLevel.Warning, message);
         }
 
+        public static void Warn(string message, Exception ex)
+        {
+            WriteLog(Serilog.Events.LogEventLevel.Warning, message + " | " + ex.GetType().Name + ": " + ex.Message);
+        }
+
+        /// <summary>Debug entry for a failure the caller tolerates: area, where it happened, and the exception.</summary>
+        public static void DebugException(string area, string origen, Exception ex)
+        {
+            WriteLog(Serilog.Events.LogEventLevel.Debug, $"[{area}] {origen} | {ex.GetType().Name}: {ex.Message}");
+        }
+
         public static void Error(string message)
         {
             WriteLog(Serilog.Events.LogEventLevel.Error, message);

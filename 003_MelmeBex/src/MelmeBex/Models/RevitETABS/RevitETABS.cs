@@ -202,11 +202,11 @@ namespace MelmeBex.Models.RevitETABS
         public ETABSObjectType ETABSType { get; set; }
         public MappingStatus Status { get; set; } = MappingStatus.Pending;
         /// <summary>
-        /// Frame, Column and Beam count as bars, and Wall and Slab as areas. Any other type is
+        /// Column, beam and brace frames count as bars, and wall and floor shells as areas. Any other type is
         /// neither, so both flags are false.
         /// </summary>
-        public bool EsBarra => ETABSType is ETABSObjectType.Frame or ETABSObjectType.Column or ETABSObjectType.Beam;
-        public bool EsArea => ETABSType is ETABSObjectType.Wall or ETABSObjectType.Slab;
+        public bool EsBarra => ETABSType is ETABSObjectType.FrameColumn or ETABSObjectType.FrameBeam or ETABSObjectType.FrameBrace;
+        public bool EsArea => ETABSType is ETABSObjectType.ShellWall or ETABSObjectType.ShellFloor;
     }
 
     public sealed class MaterialMappingEntry

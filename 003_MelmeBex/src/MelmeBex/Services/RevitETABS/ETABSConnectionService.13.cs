@@ -21,7 +21,7 @@ namespace MelmeBex.Services.RevitETABS
         // ── Stories ───────────────────────────────────────────────────────────
 
         /// <summary>Lee los pisos actuales del modelo ETABS.</summary>
-        public (string Name, double ElevationM)[] GetStories()
+        public (string nombre, double cota)[] GetStories()
         {
             EnsureConnected();
             // When the product has no floors, an empty array is returned without touching the
@@ -56,7 +56,7 @@ namespace MelmeBex.Services.RevitETABS
 
                 // The result is sized by nStories, not by the array lengths, and names and
                 // elevations are read in parallel; nStories 3 gives three (name, elevation) pairs.
-                var result = new (string Name, double ElevationM)[nStories];
+                var result = new (string nombre, double cota)[nStories];
                 for (int i = 0; i < nStories; i++)
                     result[i] = (storyNames[i], elevations[i]);
                 return result;

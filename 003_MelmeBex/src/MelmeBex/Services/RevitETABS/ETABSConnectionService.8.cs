@@ -11,7 +11,7 @@ namespace MelmeBex.Services.RevitETABS
 {
     public sealed partial class ETABSConnectionService : IETABSConnection, IDisposable
     {
-        public int AplicarCargas(IReadOnlyCollection<(string Nombre, CargaPuente Carga)> cargas)
+        public int AplicarCargas(IReadOnlyCollection<(string etiqueta, CargaPuente carga)> cargas)
         {
             EnsureConnected();
             if (cargas == null || cargas.Count == 0) return 0;

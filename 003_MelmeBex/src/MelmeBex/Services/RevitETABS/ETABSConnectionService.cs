@@ -70,7 +70,7 @@ namespace MelmeBex.Services.RevitETABS
             _sapModel = null;
         }
 
-        private static void Liberar(object objeto, string origen)
+        private static void Liberar(object objeto, string origen = nameof(ETABSConnectionService) + "." + nameof(Liberar))
         {
             // The IsComObject test applies to what Desenvolver returns, so null or non-COM results
             // return quietly and release errors are logged rather than thrown.
