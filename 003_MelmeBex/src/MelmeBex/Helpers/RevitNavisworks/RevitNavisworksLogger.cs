@@ -4,6 +4,7 @@
  * nothing.
  */
 using System;
+using Serilog;
 using System.IO;
 
 namespace MelmeBex.Helpers.RevitNavisworks

@@ -1,0 +1,91 @@
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
+using Evvilin.Bridge;
+using MelmeBex.Models.RevitETABS;
+using MelmeBex.Services.RevitETABS;
+using MelmeBex.Services.RevitNavisworks;
+using Xunit;
+
+namespace Evvilin.Tests.MelmeBex.Links
+{
+    /// <summary>One test per link job, on stand-in elements (feet), through the code the windows call.</summary>
+    public class LinksJobsTests
+    {
+        private readonly Document _doc = new Document { Title = "Enlaces" };
+
+        private T Poner<T>(T e, BuiltInCategory cat, XYZ min, XYZ max) where T : Element
+        {
+            _doc.Add(e);
+            e.Category = new Category { Id = new ElementId(cat), Name = cat.ToString() };
+            e.BoundingBox = new BoundingBoxXYZ { Min = min, Max = max };
+            return e;
+        }
+
+        private static Parameter Param(BuiltInParameter p, ElementId valor)
+        {
+            var par = new Parameter { Id = new ElementId((long)p) };
+            par.Set(valor);
+            return par;
+        }
+
+        [Fact]
+        public void Etabs_model_takes_a_beam_a_storey_column_and_a_bearing_wall_in_metres()
+        {
+            var n1 = _doc.Add(new Level { Name = "N1", Elevation = 0 });
+            var n2 = _doc.Add(new Level { Name = "N2", Elevation = 10 });
+            var viga = Poner(new FamilyInstance { Name = "V30x50" }, BuiltInCategory.OST_StructuralFraming, new XYZ(0, -0.5, 9), new XYZ(20, 0.5, 10));
+            viga.Location = new LocationCurve(Line.CreateBound(new XYZ(0, 0, 10), new XYZ(20, 0, 10)));
+            var col = Poner(new FamilyInstance { Name = "C40x40" }, BuiltInCategory.OST_StructuralColumns, new XYZ(-1, -1, 0), new XYZ(1, 1, 10));
+            col.Location = new LocationPoint(new XYZ(0, 0, 0));
+            col.Parameters.Add(Param(BuiltInParameter.FAMILY_BASE_LEVEL_PARAM, n1.Id));
+            col.Parameters.Add(Param(BuiltInParameter.FAMILY_TOP_LEVEL_PARAM, n2.Id));
+            var muro = Poner(new Wall { Name = "M25", StructuralUsage = StructuralWallUsage.Bearing }, BuiltInCategory.OST_Walls, new XYZ(0, 10, 0), new XYZ(10, 10, 10));
+            muro.Location = new LocationCurve(Line.CreateBound(new XYZ(0, 10, 0), new XYZ(10, 10, 0)));
+            var tabique = Poner(new Wall { Name = "Tabique" }, BuiltInCategory.OST_Walls, new XYZ(0, 20, 0), new XYZ(10, 20, 10));
+            tabique.Location = new LocationCurve(Line.CreateBound(new XYZ(0, 20, 0), new XYZ(10, 20, 0)));
+
+            var datos = CsiExtractor.Recolectar(_doc, CsiExtractor.Categorias)
+                .Select(e => CsiExtractor.Extraer(e, _ => null)).Where(d => d != null).ToList();
+            var modelo = CsiExtractor.APuente(datos, new long[] { 999 });
+
+            Assert.Equal(2, modelo.Frames.Count);
+            var barraViga = modelo.Frames.Single(f => f.Id == viga.Id.Value);
+            Assert.Equal(20 * 0.3048, barraViga.X2 - barraViga.X1, 6);
+            Assert.Equal("RC30x30", barraViga.Section);
+            var barraCol = modelo.Frames.Single(f => f.Id == col.Id.Value);
+            Assert.Equal(0, barraCol.Z1, 6);
+            Assert.Equal(10 * 0.3048, barraCol.Z2, 6);
+            var area = Assert.Single(modelo.Areas);
+            Assert.Equal(muro.Id.Value, area.Id);
+            Assert.True(area.IsWall);
+            Assert.Equal(4, area.X.Length);
+            Assert.Equal(new long[] { 999 }, modelo.Deleted);
+        }
+
+        [Fact]
+        public void Navisworks_clashes_come_back_as_items_of_this_model_and_unknown_ids_are_dropped()
+        {
+            var a = Poner(new FamilyInstance { Name = "Viga" }, BuiltInCategory.OST_StructuralFraming, new XYZ(-1, -1, -1), new XYZ(1, 1, 1));
+            var b = Poner(new FamilyInstance { Name = "Ducto" }, BuiltInCategory.OST_DuctCurves, new XYZ(1, -1, -1), new XYZ(3, 1, 1));
+            var choques = new[]
+            {
+                new ChoqueNavis { Prueba = "Estr vs MEP", IdA = a.Id.Value, IdB = b.Id.Value, DistanciaM = -0.0123, Estado = "Custom" },
+                new ChoqueNavis { Prueba = "Estr vs MEP", IdA = a.Id.Value, IdB = 424242, DistanciaM = -0.5 },
+                new ChoqueNavis { Prueba = "Estr vs MEP", IdA = b.Id.Value, IdB = a.Id.Value, DistanciaM = 0.02 },
+            };
+
+            var items = new ClashDetectionService(_doc).DesdeNavisworks(choques);
+
+            Assert.Equal(2, items.Count);
+            Assert.Equal(new[] { 1, 2 }, items.Select(i => i.Index));
+            Assert.Equal(a.Id.Value, items[0].ElementIdA);
+            Assert.Equal(b.Id.Value, items[0].ElementIdB);
+            Assert.Equal("Choque", items[0].Severity);
+            Assert.Equal("12 mm", items[0].Distance);
+            Assert.Equal("Custom", items[0].Estado);
+            Assert.Equal(1.0, items[0].CenterPoint.X, 9);
+            Assert.Equal("Holgura", items[1].Severity);
+        }
+    }
+}
