@@ -4,6 +4,7 @@ namespace Autodesk.Revit.DB
     public enum BuiltInParameter
     {
         INVALID = -1,
+        RBS_DUCT_FLOW_PARAM,
         ALL_MODEL_INSTANCE_COMMENTS,
         ALL_MODEL_MARK,
         ALL_MODEL_TYPE_MARK,
@@ -43,5 +44,7 @@ namespace Autodesk.Revit.DB
         STRUCTURAL_SECTION_COMMON_HEIGHT,
         STRUCTURAL_FLOOR_THICKNESS,
         STRUCTURAL_MATERIAL_PARAM,
+        NUMBER_PARTITION_PARAM = -6,
+        REBAR_NUMBER = -7,
     }
 }

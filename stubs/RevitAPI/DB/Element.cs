@@ -25,5 +25,6 @@ namespace Autodesk.Revit.DB
         public GeometryElement Geometry { get; set; } = new GeometryElement();
         public GeometryElement get_Geometry(Options options) => Geometry;
         public DesignOption DesignOption { get; set; }
+        public bool IsHidden(View view) => view != null && view.HiddenElementIds.Contains(Id);
     }
 }

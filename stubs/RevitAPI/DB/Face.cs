@@ -6,6 +6,7 @@ namespace Autodesk.Revit.DB
     public class Face : GeometryObject
     {
         public double Area { get; set; }
+        public Reference Reference { get; set; }
         public IList<CurveLoop> CurveLoops { get; set; } = new List<CurveLoop>();
         public EdgeArrayArray EdgeLoops { get; } = new EdgeArrayArray();
         public IList<CurveLoop> GetEdgesAsCurveLoops() => CurveLoops;

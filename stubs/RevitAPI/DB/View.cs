@@ -8,6 +8,7 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<ElementId, OverrideGraphicSettings> _overrides = new Dictionary<ElementId, OverrideGraphicSettings>();
     
         public bool IsTemplate { get; set; }
+        public int Scale { get; set; } = 100;
         public ViewType ViewType { get; set; }
         public bool AreGraphicsOverridesAllowed() => !IsTemplate;
     
@@ -16,5 +17,9 @@ namespace Autodesk.Revit.DB
         public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings) =>
             _overrides[elementId] = overrideGraphicSettings;
         public ViewDiscipline Discipline { get; set; } = ViewDiscipline.Coordination;
+        /// <summary>Elements hidden in this view.</summary>
+        public System.Collections.Generic.HashSet<ElementId> HiddenElementIds { get; } = new System.Collections.Generic.HashSet<ElementId>();
+        public void HideElements(System.Collections.Generic.ICollection<ElementId> elementIdSet) => HiddenElementIds.UnionWith(elementIdSet);
+        public void UnhideElements(System.Collections.Generic.ICollection<ElementId> elementIdSet) => HiddenElementIds.ExceptWith(elementIdSet);
     }
 }
