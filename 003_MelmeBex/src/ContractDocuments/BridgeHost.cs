@@ -204,7 +204,7 @@ namespace ContractDocuments
                     _porOrigen.TryGetValue(cmd.Source, out var cb);
                     // The completion lambda publishes the result and then notifies subscribers. A
                     // throwing subscriber is logged, so it does not affect the published result.
-                    _executor.Encolar(cmd, cb ?? new HostCallbacks(), respuesta =>
+                    _executor.Enqueue(cmd, cb ?? new HostCallbacks(), respuesta =>
                     {
                         BridgeChannel.PublishResult(respuesta);
                         try { RemoteCommandReceived?.Invoke(cmd.Source, IngresoRevit(cmd)); }

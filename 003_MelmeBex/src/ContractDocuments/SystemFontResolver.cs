@@ -9,7 +9,6 @@ using System;
 using System.IO;
 using System.Linq;
 using App.Resources;
-using MelmeBex.Models.Contratos;
 using Diagnostics2;
 using PdfSharp.Fonts;
 

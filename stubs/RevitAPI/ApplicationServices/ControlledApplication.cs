@@ -7,5 +7,7 @@ namespace Autodesk.Revit.ApplicationServices
         public string VersionNumber { get; set; } = "2024";
         public string VersionName { get; set; } = "Autodesk Revit 2024";
         public LanguageType Language { get; set; } = LanguageType.English_USA;
+        public event System.EventHandler<Autodesk.Revit.DB.Events.DocumentChangedEventArgs> DocumentChanged;
+        public event System.EventHandler<Autodesk.Revit.DB.Events.DocumentSavedEventArgs> DocumentSaved;
     }
 }
