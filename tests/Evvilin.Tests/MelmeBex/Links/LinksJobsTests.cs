@@ -5,6 +5,8 @@ using Evvilin.Bridge;
 using MelmeBex.Models.RevitETABS;
 using MelmeBex.Services.RevitETABS;
 using MelmeBex.Services.RevitNavisworks;
+using MelmeBex.Services.Sectorizar;
+using Autodesk.Revit.DB.Architecture;
 using Xunit;
 
 namespace Evvilin.Tests.MelmeBex.Links
@@ -86,6 +88,36 @@ namespace Evvilin.Tests.MelmeBex.Links
             Assert.Equal("Custom", items[0].Estado);
             Assert.Equal(1.0, items[0].CenterPoint.X, 9);
             Assert.Equal("Holgura", items[1].Severity);
+        }
+
+        [Fact]
+        public void Rooms_get_sectors_from_two_families_of_grids_read_from_the_top_left()
+        {
+            Grid Eje(string nombre, XYZ a, XYZ b) { var g = _doc.Add(new Grid { Curve = Line.CreateBound(a, b) }); g.Name = nombre; return g; }
+            var ejes = new[]
+            {
+                Eje("2", new XYZ(20, 0, 0), new XYZ(20, 30, 0)),
+                Eje("1", new XYZ(10, 30, 0), new XYZ(10, 0, 0)),
+                Eje("A", new XYZ(0, 10, 0), new XYZ(30, 10, 0)),
+            };
+            Room Ambiente(XYZ p) { var r = _doc.Add(new Room()); if (p != null) r.Location = new LocationPoint(p); return r; }
+            var abajoIzq = Ambiente(new XYZ(5, 5, 0));
+            var arribaDer = Ambiente(new XYZ(25, 15, 0));
+            var centro = Ambiente(new XYZ(15, 5, 0));
+            var sinUbicacion = Ambiente(null);
+
+            var plan = SectorEjesService.Planificar(_doc, ejes.Select(g => g.Id).ToList(),
+                new[] { abajoIzq.Id, arribaDer.Id, centro.Id, sinUbicacion.Id }, "S-", out var error);
+
+            Assert.NotNull(plan);
+            Assert.Equal(string.Empty, error);
+            Assert.Equal("1, 2", plan.Columnas);
+            Assert.Equal("A", plan.Filas);
+            Assert.Equal("S-4", plan.Asignacion[abajoIzq.Id]);
+            Assert.Equal("S-5", plan.Asignacion[centro.Id]);
+            Assert.Equal("S-3", plan.Asignacion[arribaDer.Id]);
+            Assert.Equal(1, plan.SinUbicacion);
+            Assert.Equal(new[] { "S-3", "S-4", "S-5" }, plan.Sectores);
         }
     }
 }
