@@ -48,5 +48,8 @@ namespace Autodesk.Revit.DB
             return false;
         }
         public View ActiveView { get; set; }
+        /// <summary>Stand-in: writing CAD files is the host's work; nothing is written and the export reports false.</summary>
+        public bool Export(string folder, string name, System.Collections.Generic.ICollection<ElementId> views, DWGExportOptions options) => false;
+        public bool Export(string folder, string name, System.Collections.Generic.ICollection<ElementId> views, DXFExportOptions options) => false;
     }
 }

@@ -21,5 +21,7 @@ namespace Autodesk.Revit.DB
         public System.Collections.Generic.HashSet<ElementId> HiddenElementIds { get; } = new System.Collections.Generic.HashSet<ElementId>();
         public void HideElements(System.Collections.Generic.ICollection<ElementId> elementIdSet) => HiddenElementIds.UnionWith(elementIdSet);
         public void UnhideElements(System.Collections.Generic.ICollection<ElementId> elementIdSet) => HiddenElementIds.ExceptWith(elementIdSet);
+        public bool CanBePrinted { get; set; } = true;
+        public Level GenLevel { get; set; }
     }
 }

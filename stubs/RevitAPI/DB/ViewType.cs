@@ -8,6 +8,8 @@ namespace Autodesk.Revit.DB
         CeilingPlan = 2,
         Elevation = 3,
         ThreeD = 4,
+        DraftingView = 10,
+        Legend = 11,
         Section = 117,
         EngineeringPlan = 115,
         AreaPlan = 116,

@@ -6,6 +6,8 @@ using MelmeBex.Models.RevitETABS;
 using MelmeBex.Services.RevitETABS;
 using MelmeBex.Services.RevitNavisworks;
 using MelmeBex.Services.Sectorizar;
+using MelmeBex.Services.expCAD;
+using MelmeBex.Models.expCAD;
 using Autodesk.Revit.DB.Architecture;
 using Xunit;
 
@@ -118,6 +120,35 @@ namespace Evvilin.Tests.MelmeBex.Links
             Assert.Equal("S-3", plan.Asignacion[arribaDer.Id]);
             Assert.Equal(1, plan.SinUbicacion);
             Assert.Equal(new[] { "S-3", "S-4", "S-5" }, plan.Sectores);
+        }
+
+        [Fact]
+        public void Cad_export_lists_printable_views_and_sheets_and_files_them_by_discipline()
+        {
+            _doc.Add(new View { Name = "Planta", ViewType = ViewType.FloorPlan, Discipline = ViewDiscipline.Structural });
+            _doc.Add(new View { Name = "Plantilla", ViewType = ViewType.FloorPlan, IsTemplate = true });
+            _doc.Add(new View { Name = "Tabla", ViewType = ViewType.Undefined });
+            _doc.Add(new ViewSheet { Name = "Instalaciones", SheetNumber = "IE-01" });
+            _doc.Add(new ViewSheet { Name = "Reserva", SheetNumber = "X-00", IsPlaceholder = true });
+            var salida = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "expcad-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(salida);
+            try
+            {
+                var items = DwgExportService.ScanExportableItems(_doc);
+                var config = new ExportConfiguration { OutputDirectory = salida, Format = ExportFormat.DXF };
+                var lote = new DwgExportService(_doc, config).ExportBatch(items);
+
+                Assert.Equal(new[] { "Planta", "IE-01 - Instalaciones" }, items.Select(i => i.Name));
+                Assert.Equal(DisciplineClassifier.Estructuras, items[0].Discipline);
+                Assert.Equal(DisciplineClassifier.Electricas, items[1].Discipline);
+                Assert.Equal(salida, lote.OutputDirectory);
+                // The host writes the files; the stand-in host writes none, so each item reports the failure.
+                Assert.Equal(2, lote.FailedCount);
+                Assert.False(lote.Success);
+                Assert.True(System.IO.Directory.Exists(System.IO.Path.Combine(salida, DisciplineClassifier.Estructuras, "Plantas")));
+                Assert.True(System.IO.Directory.Exists(System.IO.Path.Combine(salida, DisciplineClassifier.Electricas, "Planos")));
+            }
+            finally { System.IO.Directory.Delete(salida, true); }
         }
     }
 }

@@ -330,12 +330,12 @@ namespace MelmeBex.Services.expCAD
         };
 
         /// <summary>
-        /// ByLayer and ByElement both use indexed colors. Every other strategy, including
-        /// PreserveRevitColors, uses true color per view.
+        /// ByLayer uses indexed colors. Every other strategy, including PreserveRevitColors, uses
+        /// true color per view.
         /// </summary>
         private static ExportColorMode MapColor(ColorMappingStrategy estrategia) => estrategia switch
         {
-            ColorMappingStrategy.ByLayer or ColorMappingStrategy.ByElement => ExportColorMode.IndexColors,
+            ColorMappingStrategy.ByLayer => ExportColorMode.IndexColors,
             _ => ExportColorMode.TrueColorPerView,
         };
 
