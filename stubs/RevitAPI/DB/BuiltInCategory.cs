@@ -89,5 +89,7 @@ namespace Autodesk.Revit.DB
         OST_StairsRailing = -2000126,
         OST_Planting = -2001360,
         OST_Entourage = -2001370,
+        OST_StairsRuns = -2000925,
+        OST_StairsLandings = -2000926,
     }
 }

@@ -11,5 +11,6 @@ namespace Autodesk.Revit.DB
         public bool AllowsBoundParameters { get; set; } = true;
         /// <summary>The document's category of that built-in category (stand-in: made from its id).</summary>
         public static Category GetCategory(Document document, BuiltInCategory categoryId) => new Category { Id = new ElementId((long)categoryId), Name = categoryId.ToString() };
+        public bool get_AllowsVisibilityControl(View view) => CategoryType == CategoryType.Model || CategoryType == CategoryType.Annotation;
     }
 }

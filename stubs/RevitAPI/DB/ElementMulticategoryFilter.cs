@@ -5,6 +5,10 @@ namespace Autodesk.Revit.DB
     {
         private readonly System.Collections.Generic.ICollection<BuiltInCategory> _categories;
         public ElementMulticategoryFilter(System.Collections.Generic.ICollection<BuiltInCategory> categories) { _categories = categories; }
+        public ElementMulticategoryFilter(System.Collections.Generic.ICollection<ElementId> categoryIds)
+        {
+            _categories = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(categoryIds, id => (BuiltInCategory)id.Value));
+        }
         public override bool PassesFilter(Element element) =>
             element?.Category != null && System.Linq.Enumerable.Any(_categories, c => (long)c == element.Category.Id.Value);
     }

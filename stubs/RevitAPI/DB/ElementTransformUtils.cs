@@ -23,5 +23,8 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in: copying is the host's work; no copy is made.</summary>
         public static System.Collections.Generic.ICollection<ElementId> CopyElement(Document document, ElementId elementToCopy, XYZ translation) =>
             new System.Collections.Generic.List<ElementId>();
+        /// <summary>Stand-in: copying elements between documents is the host's work; nothing is copied.</summary>
+        public static System.Collections.Generic.ICollection<ElementId> CopyElements(Document sourceDocument, System.Collections.Generic.ICollection<ElementId> elementsToCopy, Document destinationDocument, Transform transform, CopyPasteOptions options) =>
+            new System.Collections.Generic.List<ElementId>();
     }
 }

@@ -24,5 +24,6 @@ namespace Autodesk.Revit.DB
         public FailureHandlingOptions GetFailureHandlingOptions() => new FailureHandlingOptions();
         public void SetFailureHandlingOptions(FailureHandlingOptions options) { }
         public void Dispose() { if (_status == TransactionStatus.Started) _status = TransactionStatus.RolledBack; }
+        public TransactionStatus Commit(FailureHandlingOptions options) => Commit();
     }
 }

@@ -18,6 +18,13 @@ namespace Autodesk.Revit.DB
         public bool IsIdentity => Origin.IsZeroLength() && BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
     
         public static Transform CreateTranslation(XYZ vector) => new Transform { Origin = vector };
+        /// <summary>Rotation about an axis through the origin (Rodrigues' formula).</summary>
+        public static Transform CreateRotation(XYZ axis, double angle)
+        {
+            var k = axis.Normalize();
+            XYZ Rot(XYZ v) => v * System.Math.Cos(angle) + k.CrossProduct(v) * System.Math.Sin(angle) + k * (k.DotProduct(v) * (1 - System.Math.Cos(angle)));
+            return new Transform { BasisX = Rot(XYZ.BasisX), BasisY = Rot(XYZ.BasisY), BasisZ = Rot(XYZ.BasisZ) };
+        }
 
     /// <summary>Rotation about an axis through a point (only the Z axis is worked out; other axes give the identity rotation).</summary>
     public static Transform CreateRotationAtPoint(XYZ axis, double angle, XYZ origin)

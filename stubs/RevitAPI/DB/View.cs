@@ -23,5 +23,10 @@ namespace Autodesk.Revit.DB
         public void UnhideElements(System.Collections.Generic.ICollection<ElementId> elementIdSet) => HiddenElementIds.ExceptWith(elementIdSet);
         public bool CanBePrinted { get; set; } = true;
         public Level GenLevel { get; set; }
+        public System.Collections.Generic.Dictionary<ElementId, OverrideGraphicSettings> CategoryOverrides { get; } = new System.Collections.Generic.Dictionary<ElementId, OverrideGraphicSettings>();
+        public void SetCategoryOverrides(ElementId categoryId, OverrideGraphicSettings overrideGraphicSettings) => CategoryOverrides[categoryId] = overrideGraphicSettings;
+        public System.Collections.Generic.HashSet<ElementId> HiddenCategoryIds { get; } = new System.Collections.Generic.HashSet<ElementId>();
+        public bool GetCategoryHidden(ElementId categoryId) => HiddenCategoryIds.Contains(categoryId);
+        public void SetCategoryHidden(ElementId categoryId, bool hide) { if (hide) HiddenCategoryIds.Add(categoryId); else HiddenCategoryIds.Remove(categoryId); }
     }
 }

@@ -3,5 +3,13 @@ namespace Autodesk.Revit.DB
 {
     public class View3D : View
     {
+        public bool IsLocked { get; set; }
+        public bool IsPerspective { get; set; }
+        public void ToggleToPerspective() => IsPerspective = true;
+        public void ToggleToIsometric() => IsPerspective = false;
+        /// <summary>The camera; a new view looks along -Z from 10 ft above the origin.</summary>
+        public ViewOrientation3D Orientation { get; set; } = new ViewOrientation3D(new XYZ(0, 0, 10), XYZ.BasisY, -XYZ.BasisZ);
+        public ViewOrientation3D GetOrientation() => Orientation;
+        public void SetOrientation(ViewOrientation3D newViewOrientation3D) => Orientation = newViewOrientation3D;
     }
 }

@@ -8,6 +8,9 @@ using MelmeBex.Services.RevitNavisworks;
 using MelmeBex.Services.Sectorizar;
 using MelmeBex.Services.expCAD;
 using MelmeBex.Models.expCAD;
+using MelmeBex.Helpers.RGNavigator;
+using Autodesk.Revit.UI;
+using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB.Architecture;
 using Xunit;
 
@@ -149,6 +152,30 @@ namespace Evvilin.Tests.MelmeBex.Links
                 Assert.True(System.IO.Directory.Exists(System.IO.Path.Combine(salida, DisciplineClassifier.Electricas, "Planos")));
             }
             finally { System.IO.Directory.Delete(salida, true); }
+        }
+
+        [Fact]
+        public void Navigator_turns_then_flies_along_the_new_heading_and_writes_the_camera()
+        {
+            var vista = _doc.Add(new View3D { Name = "Recorrido" });
+            vista.SetOrientation(new ViewOrientation3D(new XYZ(0, 0, 10), XYZ.BasisZ, XYZ.BasisY));
+            var uiApp = new UIApplication(new Application()) { ActiveUIDocument = new UIDocument(_doc) { ActiveView = vista } };
+            var ajustes = new RGNavigatorSettings();
+            ajustes.Navigation.ModoVuelo = true;
+            var navegador = new CameraNavigator(uiApp, ajustes);
+
+            navegador.Submit(new CameraIntent { LookYawDeg = 90, MoveForward = 2 });
+            navegador.Submit(new CameraIntent { MoveForward = 1 });
+            navegador.Execute(uiApp);
+
+            var camara = vista.GetOrientation();
+            Assert.Equal(ModoNavegacion.Volar, navegador.Modo);
+            Assert.Equal(0, camara.ForwardDirection.DotProduct(XYZ.BasisY), 6);
+            Assert.Equal(0, camara.ForwardDirection.Z, 6);
+            var paso = camara.EyePosition - new XYZ(0, 0, 10);
+            Assert.Equal(3 / 0.3048, paso.GetLength(), 6);
+            Assert.Equal(1, paso.Normalize().DotProduct(camara.ForwardDirection), 6);
+            Assert.True(vista.IsPerspective);
         }
     }
 }
