@@ -8,9 +8,12 @@ namespace Autodesk.Revit.DB
         public BuiltInCategory BuiltInCategory => (BuiltInCategory)Id.Value;
         public Material Material { get; set; }
         public CategoryType CategoryType { get; set; } = CategoryType.Model;
-        public bool AllowsBoundParameters { get; set; } = true;
-        /// <summary>The document's category of that built-in category (stand-in: made from its id).</summary>
+        public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
+        public GraphicsStyle GetGraphicsStyle(GraphicsStyleType graphicsStyleType) => null;
+        /// <summary>Stand-in: the category with that built-in id (the host holds one per document).</summary>
         public static Category GetCategory(Document document, BuiltInCategory categoryId) => new Category { Id = new ElementId((long)categoryId), Name = categoryId.ToString() };
+        public static Category GetCategory(Document document, ElementId categoryId) => new Category { Id = categoryId, Name = categoryId.ToString() };
+        public bool AllowsBoundParameters { get; set; } = true;
         public bool get_AllowsVisibilityControl(View view) => CategoryType == CategoryType.Model || CategoryType == CategoryType.Annotation;
     }
 }

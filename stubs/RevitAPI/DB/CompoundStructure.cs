@@ -14,5 +14,9 @@ namespace Autodesk.Revit.DB
         public int StructuralMaterialIndex { get; set; } = -1;
         public System.Collections.Generic.List<ElementId> LayerMaterialIds { get; } = new System.Collections.Generic.List<ElementId>();
         public ElementId GetMaterialId(int layerIdx) => layerIdx < LayerMaterialIds.Count ? LayerMaterialIds[layerIdx] : ElementId.InvalidElementId;
+        /// <summary>The layers with their material and function; callers that only give widths get plain structural layers.</summary>
+        public System.Collections.Generic.List<CompoundStructureLayer> Layers { get; } = new System.Collections.Generic.List<CompoundStructureLayer>();
+        public System.Collections.Generic.IList<CompoundStructureLayer> GetLayers() => Layers.Count > 0 ? Layers
+            : LayerWidths.ConvertAll(w => new CompoundStructureLayer(w, MaterialFunctionAssignment.Structure, ElementId.InvalidElementId));
     }
 }

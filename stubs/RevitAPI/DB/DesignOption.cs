@@ -3,6 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class DesignOption : Element
     {
-        public bool IsPrimary { get; set; }
+        public bool IsPrimary { get; set; } = true;
     }
 }

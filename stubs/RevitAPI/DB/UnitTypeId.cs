@@ -9,5 +9,11 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Millimeters => new ForgeTypeId("autodesk.unit.unit:millimeters-1.0.1");
         public static ForgeTypeId Kilopascals => new ForgeTypeId("autodesk.unit.unit:kilopascals-1.0.1");
         public static ForgeTypeId KilogramsPerCubicMeter => new ForgeTypeId("autodesk.unit.unit:kilogramsPerCubicMeter-1.0.1");
+        public static ForgeTypeId SquareMeters => new ForgeTypeId("autodesk.unit.unit:squareMeters-1.0.1");
+        public static ForgeTypeId CubicMeters => new ForgeTypeId("autodesk.unit.unit:cubicMeters-1.0.1");
+        public static ForgeTypeId Kilograms => new ForgeTypeId("autodesk.unit.unit:kilograms-1.0.1");
+        public static ForgeTypeId Megapascals => new ForgeTypeId("autodesk.unit.unit:megapascals-1.0.1");
+        public static ForgeTypeId KilogramsPerMeter => new ForgeTypeId("autodesk.unit.unit:kilogramsPerMeter-1.0.1");
+        public static ForgeTypeId KilogramsPerSquareMeter => new ForgeTypeId("autodesk.unit.unit:kilogramsPerSquareMeter-1.0.1");
     }
 }

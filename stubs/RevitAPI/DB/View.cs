@@ -10,23 +10,46 @@ namespace Autodesk.Revit.DB
         public bool IsTemplate { get; set; }
         public int Scale { get; set; } = 100;
         public ViewType ViewType { get; set; }
+        public Level GenLevel { get; set; }
+        /// <summary>Stand-in: temporary isolation is host display state; nothing to do here.</summary>
+        public void IsolateElementsTemporary(System.Collections.Generic.ICollection<ElementId> elementIds) { }
         public bool AreGraphicsOverridesAllowed() => !IsTemplate;
     
         public OverrideGraphicSettings GetElementOverrides(ElementId elementId) =>
             _overrides.TryGetValue(elementId, out var o) ? o : new OverrideGraphicSettings();
         public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings) =>
             _overrides[elementId] = overrideGraphicSettings;
+        public ElementId ViewTemplateId { get; set; } = ElementId.InvalidElementId;
+        public ViewDetailLevel DetailLevel { get; set; }
+        public DisplayStyle DisplayStyle { get; set; }
+        public bool CropBoxActive { get; set; }
+        public BoundingBoxXYZ CropBox { get; set; } = new BoundingBoxXYZ();
+        public XYZ Origin { get; set; } = XYZ.Zero;
+        public XYZ RightDirection { get; set; } = XYZ.BasisX;
+        public XYZ UpDirection { get; set; } = XYZ.BasisY;
+        public XYZ ViewDirection { get; set; } = XYZ.BasisZ;
+        public bool AreAnnotationCategoriesHidden { get; set; }
+        public bool CanModifyDetailLevel() => !IsTemplate;
+        public bool CanModifyDisplayStyle() => !IsTemplate;
+        public bool CanViewBeDuplicated(ViewDuplicateOption duplicateOption) => !IsTemplate;
+        /// <summary>Stand-in: the copy goes into the same document and its id is returned.</summary>
+        public ElementId Duplicate(ViewDuplicateOption duplicateOption) { var copy = (View)MemberwiseClone(); copy.Name = Name + " Copy 1"; return Document.Add(copy).Id; }
+        private readonly HashSet<ElementId> _hidden = new HashSet<ElementId>();
+        public bool CanCategoryBeHidden(ElementId categoryId) => !IsTemplate;
+        public bool GetCategoryHidden(ElementId categoryId) => _hidden.Contains(categoryId);
+        public void SetCategoryHidden(ElementId categoryId, bool hide) { if (hide) _hidden.Add(categoryId); else _hidden.Remove(categoryId); }
+        private readonly Dictionary<ElementId, OverrideGraphicSettings> _categoryOverrides = new Dictionary<ElementId, OverrideGraphicSettings>();
+        public OverrideGraphicSettings GetCategoryOverrides(ElementId categoryId) => _categoryOverrides.TryGetValue(categoryId, out var o) ? o : new OverrideGraphicSettings();
+        public void SetCategoryOverrides(ElementId categoryId, OverrideGraphicSettings overrideGraphicSettings) => _categoryOverrides[categoryId] = overrideGraphicSettings;
+        public void SetBackground(ViewDisplayBackground background) { }
+        public ViewCropRegionShapeManager GetCropRegionShapeManager() => new ViewCropRegionShapeManager();
+        public bool CropBoxVisible { get; set; }
+        public bool AnnotationCropActive { get; set; }
         public ViewDiscipline Discipline { get; set; } = ViewDiscipline.Coordination;
         /// <summary>Elements hidden in this view.</summary>
         public System.Collections.Generic.HashSet<ElementId> HiddenElementIds { get; } = new System.Collections.Generic.HashSet<ElementId>();
         public void HideElements(System.Collections.Generic.ICollection<ElementId> elementIdSet) => HiddenElementIds.UnionWith(elementIdSet);
         public void UnhideElements(System.Collections.Generic.ICollection<ElementId> elementIdSet) => HiddenElementIds.ExceptWith(elementIdSet);
         public bool CanBePrinted { get; set; } = true;
-        public Level GenLevel { get; set; }
-        public System.Collections.Generic.Dictionary<ElementId, OverrideGraphicSettings> CategoryOverrides { get; } = new System.Collections.Generic.Dictionary<ElementId, OverrideGraphicSettings>();
-        public void SetCategoryOverrides(ElementId categoryId, OverrideGraphicSettings overrideGraphicSettings) => CategoryOverrides[categoryId] = overrideGraphicSettings;
-        public System.Collections.Generic.HashSet<ElementId> HiddenCategoryIds { get; } = new System.Collections.Generic.HashSet<ElementId>();
-        public bool GetCategoryHidden(ElementId categoryId) => HiddenCategoryIds.Contains(categoryId);
-        public void SetCategoryHidden(ElementId categoryId, bool hide) { if (hide) HiddenCategoryIds.Add(categoryId); else HiddenCategoryIds.Remove(categoryId); }
     }
 }

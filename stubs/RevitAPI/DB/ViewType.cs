@@ -10,6 +10,7 @@ namespace Autodesk.Revit.DB
         ThreeD = 4,
         DraftingView = 10,
         Legend = 11,
+        Schedule = 5,
         Section = 117,
         EngineeringPlan = 115,
         AreaPlan = 116,
