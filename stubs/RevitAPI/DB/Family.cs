@@ -3,6 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class Family : Element
     {
+        public bool IsInPlace { get; set; }
         public FamilyPlacementType FamilyPlacementType { get; set; } = FamilyPlacementType.OneLevelBased;
     }
 }

@@ -15,6 +15,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using App.Masonry;
 using MelmeBex.Localization;
 using MelmeBex.Models.SmartBrick;
 
@@ -360,7 +361,7 @@ namespace App.BrickEdges
             public PatternOption(PatronColocacion p)
             {
                 Patron = p;
-                Nombre = Lang.Get(Lk.PatronPrefix + p.ToString());
+                Nombre = Lang.Get("SmartBrick_Patron_" + p.ToString());
             }
 
             public PatronColocacion Patron { get; }
