@@ -83,5 +83,14 @@ namespace Autodesk.Revit.DB
         OST_WallTags = -2009051,
         OST_WindowTags = -2009052,
         OST_Windows = -2009053,
+        OST_StairsTags = -2000919,
+        OST_ElectricalEquipmentTags = -2005012,
+        OST_PipeAccessoryTags = -2008018,
+        OST_Parts = -2002000,
+        OST_StairsRailing = -2000126,
+        OST_Planting = -2001360,
+        OST_Entourage = -2001370,
+        OST_StairsRuns = -2000925,
+        OST_StairsLandings = -2000926,
     }
 }

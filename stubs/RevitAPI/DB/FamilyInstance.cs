@@ -34,5 +34,7 @@ namespace Autodesk.Revit.DB
     }
         /// <summary>Stand-in: the host gives the family's named references; none here.</summary>
         public System.Collections.Generic.IList<Reference> GetReferences(FamilyInstanceReferenceType referenceType) => new System.Collections.Generic.List<Reference>();
+        public Structure.StructuralInstanceUsage StructuralUsage { get; set; }
+        public ElementId StructuralMaterialId { get; set; } = ElementId.InvalidElementId;
     }
 }
