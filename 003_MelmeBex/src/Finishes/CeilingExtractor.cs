@@ -168,7 +168,7 @@ namespace Finishes
             .Where(l => l != lazoExt)
             .Select(l => PolygonGeometry.EnsureCounterClockwise(CleanLoop(l.Select(ProjectPoint).ToList())))
             .Where(h => h.Count >= 3)
-            .ToList();
+            .ToList<IReadOnlyList<PuntoXY>>();
         if (contorno.Count < 3) { error = StringTable.GetCachedString6274(); return false; }
 
         Recinto recinto = new Recinto(contorno, huecos);

@@ -34,7 +34,7 @@ namespace Finishes
         {
             // Draining the whole queue means that several Posts made before one Execute all run in
             // this call; an action that throws is logged and the loop moves on to the next.
-            using (ExecutionScope.Begin(null, false, 250, false, false))
+            using (Diagnostics2.ExecutionScope.Begin(null, false, 250, false, false))
                 while (_cola.TryDequeue(out Action<UIApplication> b))
                     try
                     {

@@ -34,7 +34,7 @@ namespace ViewTemplateDefaults
 
         public void Execute(UIApplication app)
         {
-            using (ExecutionScope.Begin(null, false, 250, false, false))
+            using (Diagnostics2.ExecutionScope.Begin(null, false, 250, false, false))
             {
                 while (_cola.TryDequeue(out var pending))
                 {

@@ -144,7 +144,7 @@ namespace ViewTemplateDefaults
 
                 foreach (var tr in tramos)
                 {
-                    // All pieces of one fin share PosM, T and the ideal InicioTotalM/LargoTotalM,
+                    // All pieces of one fin share PosM, Thickness (t) and the ideal InicioTotalM/LargoTotalM,
                     // so FinAngleAt follows the same arc on a cut fin as on a whole one.
                     r.Aletas.Add(new AletaPerfil
                     {
@@ -159,7 +159,7 @@ namespace ViewTemplateDefaults
                         RotacionGrados = rotacion,
                         TorsionGrados = torsion,
                         Escala = escala,
-                        T = t,
+                        Thickness = t,
                     });
                 }
             }

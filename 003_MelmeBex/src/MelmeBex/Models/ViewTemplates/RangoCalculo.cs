@@ -3,6 +3,8 @@
  * and checks whether a given range is ordered and fits the storey. Calcular and EsCoherente both
  * replace a storey height of 0.01 or less with the default of 3.0, so they judge the same storey.
  */
+using System;
+
 namespace MelmeBex.Models.ViewTemplates;
 
 /// <summary>

@@ -3,6 +3,7 @@
  * numbering prefix from template names. De splits the preset's name on underscores and reads the
  * second part; EsPerspectiva builds on De and then also reads the third part.
  */
+using System;
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
 
