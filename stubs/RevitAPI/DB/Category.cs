@@ -9,5 +9,6 @@ namespace Autodesk.Revit.DB
         public Material Material { get; set; }
         public CategoryType CategoryType { get; set; } = CategoryType.Model;
         public bool AllowsBoundParameters { get; set; } = true;
+        public static Category GetCategory(Document document, BuiltInCategory category) => document?.Settings.Categories.get_Item(category);
     }
 }
