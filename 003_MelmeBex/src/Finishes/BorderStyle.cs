@@ -1,14 +1,7 @@
 /*
- * How a ribbon tab is coloured: filled, or outlined with a thin, medium or thick border
- * (ToBorderWidth gives 1, 2 and 3). StyleStore saves the choice by name.
+ * How a document tab is coloured: filled, or with a thin, medium or thick border.
  */
 namespace Finishes
 {
-    public enum BorderStyle
-    {
-        Relleno,
-        BordeFino,
-        BordeMedio,
-        BordeGrueso
-    }
+    public enum BorderStyle { Relleno, BordeFino, BordeMedio, BordeGrueso }
 }

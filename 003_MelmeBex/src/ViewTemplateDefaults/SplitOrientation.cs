@@ -1,11 +1,7 @@
 /*
- * The direction in which a view or viewport is split.
+ * How a view is split into two on its sheet: side by side or one above the other.
  */
 namespace ViewTemplateDefaults
 {
-    public enum SplitOrientation
-    {
-        Horizontal,
-        Vertical
-    }
+    public enum SplitOrientation { Horizontal, Vertical }
 }

@@ -16,6 +16,7 @@ namespace Autodesk.Revit.DB
         public string PathName { get; set; } = string.Empty;
         public bool IsFamilyDocument { get; set; }
         public bool IsReadOnly { get; set; }
+        public bool IsLinked { get; set; }
         public bool IsValidObject => true;
         public bool IsModifiable { get; set; }
         public Settings Settings { get; } = new Settings();
@@ -30,6 +31,12 @@ namespace Autodesk.Revit.DB
             element.Document = this;
             _elements[element.Id.Value] = element;
             return element;
+        }
+
+        public Element GetElement(string uniqueId)
+        {
+            foreach (var e in _elements.Values) if (e.UniqueId == uniqueId) return e;
+            return null;
         }
 
         public Element GetElement(ElementId id) =>
