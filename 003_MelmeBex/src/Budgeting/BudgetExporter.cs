@@ -2,7 +2,7 @@
  * Writes a budget out as a workbook with five sheets, or as a delimited text file.
  * SaveBudgetWorkbook and ExportBudgetToFile both call PrepararEmpresa first, because the company
  * data and footer it stores in the two fields are read by every sheet writer. Each sheet writer
- * takes the next free row from ExcelHelper.WriteHeader, writes its rows, and passes the row index
+ * takes the next free row from ExcelHelper.SetEncabezadoCorporativo, writes its rows, and passes the row index
  * along through helpers that return the next free row. The APU sheet, the resources sheet and the
  * text export all draw on the same partidas. ConsolidarRecursos merges the APU resources of every
  * partida into one line per code, and both the resources sheet and the text file use that result.
@@ -109,10 +109,10 @@ namespace Budgeting
             // The summary sheet lists only the top-level titles with their share of the direct
             // cost. Below them it writes the cost breakdown down to the total, and then the notes.
             IXLWorksheet hoja = libro.Worksheets.Add(StringTable.DecodedString34());
-            int fila = ExcelHelper.WriteHeader(hoja, _empresa, StringTable.GetString2681(), Subtitulo(presupuesto), 4);
+            int fila = ExcelHelper.SetEncabezadoCorporativo(hoja, _empresa, StringTable.GetString2681(), Subtitulo(presupuesto), 4);
             // WriteInfoRows writes the label and value pairs below the header and returns the row
             // after them. The column headings start on that row.
-            fila = ExcelHelper.WriteInfoRows(hoja, fila, 4, new (string, string)[]
+            fila = ExcelHelper.EscribirParametros(hoja, fila, 4, new (string, string)[]
             {
                 (StringTable.GetString2682(), presupuesto.Nombre),
                 (StringTable.GetString2683(), presupuesto.Cliente),
@@ -128,7 +128,7 @@ namespace Budgeting
             hoja.Cell(fila, 2).Value = StringTable.GetString2690();
             hoja.Cell(fila, 3).Value = StringTable.GetString2691();
             hoja.Cell(fila, 4).Value = StringTable.GetString2692() + CurrencyService.Codigo + StringTable.DecodedString399();
-            ExcelHelper.StyleHeaderRow(hoja.Range(fila, 1, fila, 4));
+            ExcelHelper.EstiloEncabezadoTabla(hoja.Range(fila, 1, fila, 4));
             fila++;
             // First data row. It is used for the zebra striping and for styling the data block
             // once every row is written.
@@ -157,7 +157,7 @@ namespace Budgeting
             }
             // The data block is styled only when at least one title row was written. This keeps
             // the range from running backwards.
-            if (fila > inicio) ExcelHelper.StyleDataRange(hoja.Range(inicio, 1, fila - 1, 4));
+            if (fila > inicio) ExcelHelper.EstiloFilaTabla(hoja.Range(inicio, 1, fila - 1, 4));
             hoja.Range(inicio, 3, fila - 1, 4).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
             // Leaves one blank row between the title list and the totals block.
             fila++;
@@ -179,7 +179,7 @@ namespace Budgeting
             hoja.Range(fila, 2, fila, 3).Merge();
             hoja.Cell(fila, 4).Value = presupuesto.Total;
             hoja.Cell(fila, 4).Style.NumberFormat.Format = StringTable.GetString2552();
-            ExcelHelper.StyleTotalRow(filaTotal);
+            ExcelHelper.EstiloFilaTotales(filaTotal);
             hoja.Cell(fila, 2).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
             hoja.Cell(fila, 4).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
             hoja.Row(fila).Height = 22d;
@@ -192,7 +192,7 @@ namespace Budgeting
             hoja.Column(4).Width = 20d;
             // The footer built in PrepararEmpresa and the heading row are handed to the shared
             // page setup. Every other sheet does the same.
-            ExcelHelper.SetupPage(hoja, 4, filaCabecera, false, _pieDePagina);
+            ExcelHelper.AConfigurableParaImpresion(hoja, 4, filaCabecera, false, _pieDePagina);
         }
 
         /// <summary>
@@ -224,7 +224,7 @@ namespace Budgeting
             // A blank price origin on the budget falls back to PriceSource.ProcedenciaPrecios. The
             // text export uses the same rule.
             string procedencia = string.IsNullOrWhiteSpace(presupuesto.ProcedenciaPrecios) ? PriceSource.ProcedenciaPrecios : presupuesto.ProcedenciaPrecios;
-            fila = ExcelHelper.WriteNote(hoja, fila, columnas, StringTable.GetString2699() + procedencia, false);
+            fila = ExcelHelper.EscribirNota(hoja, fila, columnas, StringTable.GetString2699() + procedencia, false);
             // Only partidas with a positive quantity are counted, so the note's total matches the
             // rows shown on the budget sheet.
             List<Partida> medidas = BudgetBuilder.EnumeratePartidas(presupuesto.Titulos).Where(p => p.Metrado > decimal.Zero).ToList();
@@ -234,10 +234,10 @@ namespace Budgeting
                 // Written only when some quantities are estimated, and passed to WriteNote with
                 // the flag set to true. For example, 3 estimated out of 40 measured partidas are
                 // formatted as 3 and 40.
-                fila = ExcelHelper.WriteNote(hoja, fila, columnas, string.Format(StringTable.GetString2700(), estimadas, medidas.Count) + StringTable.GetString2701(), true);
+                fila = ExcelHelper.EscribirNota(hoja, fila, columnas, string.Format(StringTable.GetString2700(), estimadas, medidas.Count) + StringTable.GetString2701(), true);
             }
             // Last note, built from the Revit project name and the budget's modification date.
-            fila = ExcelHelper.WriteNote(hoja, fila, columnas, StringTable.GetString2702() + presupuesto.RevitProjectName + StringTable.GetString2703() + string.Format(StringTable.GetString2704(), presupuesto.FechaModificacion), false);
+            fila = ExcelHelper.EscribirNota(hoja, fila, columnas, StringTable.GetString2702() + presupuesto.RevitProjectName + StringTable.GetString2703() + string.Format(StringTable.GetString2704(), presupuesto.FechaModificacion), false);
             return fila;
         }
 
@@ -250,7 +250,7 @@ namespace Budgeting
             // Detailed budget sheet. It has seven columns: code, description, unit, quantity, unit
             // price, total and price source. Titles and partidas are nested by indentation.
             IXLWorksheet hoja = libro.Worksheets.Add(StringTable.GetString2532());
-            int fila = ExcelHelper.WriteHeader(hoja, _empresa, StringTable.GetString2705(), Subtitulo(presupuesto), 7);
+            int fila = ExcelHelper.SetEncabezadoCorporativo(hoja, _empresa, StringTable.GetString2705(), Subtitulo(presupuesto), 7);
             int filaCabecera = fila;
             hoja.Cell(fila, 1).Value = StringTable.GetString2689();
             hoja.Cell(fila, 2).Value = StringTable.GetString2690();
@@ -259,7 +259,7 @@ namespace Budgeting
             hoja.Cell(fila, 5).Value = StringTable.GetString2708() + CurrencyService.Codigo + StringTable.DecodedString399();
             hoja.Cell(fila, 6).Value = StringTable.GetString2709() + CurrencyService.Codigo + StringTable.DecodedString399();
             hoja.Cell(fila, 7).Value = StringTable.GetString2710();
-            ExcelHelper.StyleHeaderRow(hoja.Range(fila, 1, fila, 7));
+            ExcelHelper.EstiloEncabezadoTabla(hoja.Range(fila, 1, fila, 7));
             hoja.Row(fila).Height = 28d;
             fila++;
             int inicio = fila;
@@ -270,7 +270,7 @@ namespace Budgeting
             // (unit) is centred and columns 4 to 6 are right-aligned.
             if (fila > inicio)
             {
-                ExcelHelper.StyleDataRange(hoja.Range(inicio, 1, fila - 1, 7));
+                ExcelHelper.EstiloFilaTabla(hoja.Range(inicio, 1, fila - 1, 7));
                 hoja.Range(inicio, 4, fila - 1, 6).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
                 hoja.Range(inicio, 3, fila - 1, 3).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Center);
             }
@@ -281,7 +281,7 @@ namespace Budgeting
             hoja.Cell(fila, 1).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
             hoja.Cell(fila, 6).Value = presupuesto.CostoDirecto;
             hoja.Cell(fila, 6).Style.NumberFormat.SetFormat(StringTable.GetString2552()).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
-            ExcelHelper.StyleTotalRow(hoja.Range(fila, 1, fila, 7));
+            ExcelHelper.EstiloFilaTotales(hoja.Range(fila, 1, fila, 7));
             hoja.Row(fila).Height = 20d;
             hoja.Column(1).Width = 13d;
             hoja.Column(2).Width = 58d;
@@ -290,7 +290,7 @@ namespace Budgeting
             hoja.Column(5).Width = 16d;
             hoja.Column(6).Width = 18d;
             hoja.Column(7).Width = 15d;
-            ExcelHelper.SetupPage(hoja, 7, filaCabecera, false, _pieDePagina);
+            ExcelHelper.AConfigurableParaImpresion(hoja, 7, filaCabecera, false, _pieDePagina);
         }
 
         /// <summary>
@@ -390,7 +390,7 @@ namespace Budgeting
                 .OrderBy(p => p.Codigo)
                 .ToList();
             IXLWorksheet hoja = libro.Worksheets.Add(StringTable.GetString2539());
-            int fila = ExcelHelper.WriteHeader(hoja, _empresa, StringTable.GetString2712(), Subtitulo(presupuesto), 6);
+            int fila = ExcelHelper.SetEncabezadoCorporativo(hoja, _empresa, StringTable.GetString2712(), Subtitulo(presupuesto), 6);
             // This sheet passes the row before the first free row to SetupPage. The other sheets
             // pass the heading row itself.
             int filaCabecera = fila - 1;
@@ -398,10 +398,10 @@ namespace Budgeting
             // widths, so the workbook always keeps its five sheets.
             if (partidas.Count == 0)
             {
-                ExcelHelper.WriteNote(hoja, fila, 6, StringTable.GetString2713(), true);
+                ExcelHelper.EscribirNota(hoja, fila, 6, StringTable.GetString2713(), true);
                 hoja.Column(1).Width = 14d;
                 hoja.Column(2).Width = 50d;
-                ExcelHelper.SetupPage(hoja, 6, filaCabecera, false, _pieDePagina);
+                ExcelHelper.AConfigurableParaImpresion(hoja, 6, filaCabecera, false, _pieDePagina);
             }
             else
             {
@@ -414,7 +414,7 @@ namespace Budgeting
                 hoja.Column(4).Width = 12d;
                 hoja.Column(5).Width = 14d;
                 hoja.Column(6).Width = 16d;
-                ExcelHelper.SetupPage(hoja, 6, filaCabecera, false, _pieDePagina);
+                ExcelHelper.AConfigurableParaImpresion(hoja, 6, filaCabecera, false, _pieDePagina);
             }
         }
 
@@ -454,7 +454,7 @@ namespace Budgeting
             hoja.Cell(fila, 4).Value = StringTable.GetString2720();
             hoja.Cell(fila, 5).Value = StringTable.GetString2721();
             hoja.Cell(fila, 6).Value = StringTable.GetString2709() + CurrencyService.Codigo + StringTable.DecodedString399();
-            ExcelHelper.StyleHeaderRow(hoja.Range(fila, 1, fila, columnas));
+            ExcelHelper.EstiloEncabezadoTabla(hoja.Range(fila, 1, fila, columnas));
             fila++;
             // Start of the resource rows. It is used for styling only if at least one group wrote
             // something.
@@ -465,7 +465,7 @@ namespace Budgeting
             fila = EscribirGrupoRecursos(hoja, fila, columnas, StringTable.GetString2723(), apu.Materiales, apu.TotalMateriales);
             fila = EscribirGrupoRecursos(hoja, fila, columnas, StringTable.GetString2724(), apu.Equipos, apu.TotalEquipos);
             fila = EscribirGrupoRecursos(hoja, fila, columnas, StringTable.GetString2725(), apu.Subcontratos, apu.TotalSubcontratos);
-            if (fila > inicio) ExcelHelper.StyleDataRange(hoja.Range(inicio, 1, fila - 1, columnas));
+            if (fila > inicio) ExcelHelper.EstiloFilaTabla(hoja.Range(inicio, 1, fila - 1, columnas));
             // The unit price row merges its label across every column but the last and shows
             // PrecioUnitarioTotal from the APU. It does not add up the group totals written above.
             hoja.Cell(fila, 1).Value = StringTable.GetString2726() + partida.Unidad;
@@ -473,7 +473,7 @@ namespace Budgeting
             hoja.Cell(fila, 1).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
             hoja.Cell(fila, columnas).Value = apu.PrecioUnitarioTotal;
             hoja.Cell(fila, columnas).Style.NumberFormat.SetFormat(StringTable.GetString2552()).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
-            ExcelHelper.StyleTotalRow(hoja.Range(fila, 1, fila, columnas));
+            ExcelHelper.EstiloFilaTotales(hoja.Range(fila, 1, fila, columnas));
             // Returns three rows further on, which leaves two empty rows before the next analysis
             // block.
             return fila + 3;
@@ -528,7 +528,7 @@ namespace Budgeting
             // Consolidated resources sheet, grouped by type. Each type gets a merged heading row,
             // and a grand total row comes at the end.
             IXLWorksheet hoja = libro.Worksheets.Add(StringTable.GetString2589());
-            int fila = ExcelHelper.WriteHeader(hoja, _empresa, StringTable.GetString2728(), Subtitulo(presupuesto), 6);
+            int fila = ExcelHelper.SetEncabezadoCorporativo(hoja, _empresa, StringTable.GetString2728(), Subtitulo(presupuesto), 6);
             // The list arrives already ordered by type, which the grouping loop below depends on.
             List<ResourceLine> recursos = ConsolidarRecursos(presupuesto);
             int filaCabecera = fila;
@@ -538,15 +538,15 @@ namespace Budgeting
             hoja.Cell(fila, 4).Value = StringTable.GetString2721();
             hoja.Cell(fila, 5).Value = StringTable.GetString2729() + CurrencyService.Codigo + StringTable.DecodedString399();
             hoja.Cell(fila, 6).Value = StringTable.GetString2709() + CurrencyService.Codigo + StringTable.DecodedString399();
-            ExcelHelper.StyleHeaderRow(hoja.Range(fila, 1, fila, 6));
+            ExcelHelper.EstiloEncabezadoTabla(hoja.Range(fila, 1, fila, 6));
             fila++;
             // With no resources, a flagged note stands in for the data, and no total row is
             // written.
             if (recursos.Count == 0)
             {
-                ExcelHelper.WriteNote(hoja, fila, 6, StringTable.GetString2730(), true);
+                ExcelHelper.EscribirNota(hoja, fila, 6, StringTable.GetString2730(), true);
                 hoja.Column(2).Width = 46d;
-                ExcelHelper.SetupPage(hoja, 6, filaCabecera, false, _pieDePagina);
+                ExcelHelper.AConfigurableParaImpresion(hoja, 6, filaCabecera, false, _pieDePagina);
             }
             else
             {
@@ -583,7 +583,7 @@ namespace Budgeting
                 }
                 // The data styling covers both group heading rows and resource rows. The list is
                 // known to be non-empty in this branch.
-                ExcelHelper.StyleDataRange(hoja.Range(inicio, 1, fila - 1, 6));
+                ExcelHelper.EstiloFilaTabla(hoja.Range(inicio, 1, fila - 1, 6));
                 hoja.Cell(fila, 1).Value = StringTable.GetString2731();
                 hoja.Range(fila, 1, fila, 5).Merge();
                 hoja.Cell(fila, 1).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
@@ -591,14 +591,14 @@ namespace Budgeting
                 // each one computed as quantity times unit price.
                 hoja.Cell(fila, 6).Value = recursos.Sum(r => r.Parcial);
                 hoja.Cell(fila, 6).Style.NumberFormat.SetFormat(StringTable.GetString2552()).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
-                ExcelHelper.StyleTotalRow(hoja.Range(fila, 1, fila, 6));
+                ExcelHelper.EstiloFilaTotales(hoja.Range(fila, 1, fila, 6));
                 hoja.Column(1).Width = 16d;
                 hoja.Column(2).Width = 46d;
                 hoja.Column(3).Width = 8d;
                 hoja.Column(4).Width = 15d;
                 hoja.Column(5).Width = 15d;
                 hoja.Column(6).Width = 17d;
-                ExcelHelper.SetupPage(hoja, 6, filaCabecera, false, _pieDePagina);
+                ExcelHelper.AConfigurableParaImpresion(hoja, 6, filaCabecera, false, _pieDePagina);
             }
         }
 
@@ -696,7 +696,7 @@ namespace Budgeting
             // Quantity takeoff sheet. It has the same nested titles as the budget sheet, but with
             // quantity, element count and quantity source instead of prices.
             IXLWorksheet hoja = libro.Worksheets.Add(StringTable.DecodedString266());
-            int fila = ExcelHelper.WriteHeader(hoja, _empresa, StringTable.GetString2735(), Subtitulo(presupuesto), 6);
+            int fila = ExcelHelper.SetEncabezadoCorporativo(hoja, _empresa, StringTable.GetString2735(), Subtitulo(presupuesto), 6);
             int filaCabecera = fila;
             hoja.Cell(fila, 1).Value = StringTable.GetString2736();
             hoja.Cell(fila, 2).Value = StringTable.GetString2690();
@@ -704,7 +704,7 @@ namespace Budgeting
             hoja.Cell(fila, 4).Value = StringTable.GetString2721();
             hoja.Cell(fila, 5).Value = StringTable.GetString2737();
             hoja.Cell(fila, 6).Value = StringTable.GetString2738();
-            ExcelHelper.StyleHeaderRow(hoja.Range(fila, 1, fila, 6));
+            ExcelHelper.EstiloEncabezadoTabla(hoja.Range(fila, 1, fila, 6));
             fila++;
             int inicio = fila;
             // Each top-level title writes itself and its descendants through EscribirTituloMetrado
@@ -712,7 +712,7 @@ namespace Budgeting
             foreach (Titulo titulo in presupuesto.Titulos.OrderBy(t => t.Orden)) fila = EscribirTituloMetrado(hoja, titulo, fila, 0, 6);
             if (fila > inicio)
             {
-                ExcelHelper.StyleDataRange(hoja.Range(inicio, 1, fila - 1, 6));
+                ExcelHelper.EstiloFilaTabla(hoja.Range(inicio, 1, fila - 1, 6));
                 hoja.Range(inicio, 3, fila - 1, 3).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Center);
                 hoja.Range(inicio, 4, fila - 1, 5).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
                 // The autofilter spans from the heading row to the last data row, so the headings
@@ -725,7 +725,7 @@ namespace Budgeting
             hoja.Column(4).Width = 14d;
             hoja.Column(5).Width = 11d;
             hoja.Column(6).Width = 24d;
-            ExcelHelper.SetupPage(hoja, 6, filaCabecera, false, _pieDePagina);
+            ExcelHelper.AConfigurableParaImpresion(hoja, 6, filaCabecera, false, _pieDePagina);
         }
 
         /// <summary>

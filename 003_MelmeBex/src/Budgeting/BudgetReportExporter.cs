@@ -52,9 +52,9 @@ namespace Budgeting
             var empresa = LoadCompanyInfo();
             var ws = libro.Worksheets.Add(StringTable.GetString2543());
 
-            // ExcelHelper.nsu receives the company, a title, the budget name and code, and a width
+            // ExcelHelper.SetEncabezadoCorporativo receives the company, a title, the budget name and code, and a width
             // of six columns. It returns the row used below for the column headers.
-            var inicioDatos = ExcelHelper.nsu(ws, empresa, StringTable.GetString2544(), presupuesto.Nombre + StringTable.GetString2545() + presupuesto.Codigo, 6);
+            var inicioDatos = ExcelHelper.SetEncabezadoCorporativo(ws, empresa, StringTable.GetString2544(), presupuesto.Nombre + StringTable.GetString2545() + presupuesto.Codigo, 6);
             // Saved before inicioDatos advances, so the footer call at the end receives the
             // column-header row.
             int finEncabezado = inicioDatos;
@@ -65,7 +65,7 @@ namespace Budgeting
             ws.Cell(inicioDatos, 4).Value = StringTable.GetString2549() + CurrencyService.Codigo + StringTable.DecodedString399();
             ws.Cell(inicioDatos, 5).Value = StringTable.GetString2550() + CurrencyService.Codigo + StringTable.DecodedString399();
             ws.Cell(inicioDatos, 6).Value = StringTable.GetString2551() + CurrencyService.Codigo + StringTable.DecodedString399();
-            ExcelHelper.nsu(ws.Range(inicioDatos, 1, inicioDatos, 6));
+            ExcelHelper.EstiloEncabezadoTabla(ws.Range(inicioDatos, 1, inicioDatos, 6));
             ws.Row(inicioDatos).Height = 28;
             inicioDatos++;
 
@@ -97,7 +97,7 @@ namespace Budgeting
             // these ranges would restyle it.
             if (inicioDatos > filaInicial)
             {
-                ExcelHelper.nsv(ws.Range(filaInicial, 1, inicioDatos - 1, 6));
+                ExcelHelper.EstiloFilaTabla(ws.Range(filaInicial, 1, inicioDatos - 1, 6));
                 ws.Range(filaInicial, 1, inicioDatos - 1, 1).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Center);
                 ws.Range(filaInicial, 3, inicioDatos - 1, 6).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
             }
@@ -111,7 +111,7 @@ namespace Budgeting
             ws.Cell(inicioDatos, 4).Value = flujo.Sum(r => r.Ingreso);
             ws.Cell(inicioDatos, 5).Value = flujo.Sum(r => r.Saldo);
             ws.Range(inicioDatos, 3, inicioDatos, 6).Style.NumberFormat.SetFormat(StringTable.GetString2552()).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
-            ExcelHelper.nsw(ws.Range(inicioDatos, 1, inicioDatos, 6));
+            ExcelHelper.EstiloFilaTotales(ws.Range(inicioDatos, 1, inicioDatos, 6));
             inicioDatos += 2;
 
             // Min throws on an empty sequence, so an empty flow counts as a zero minimum and
@@ -121,7 +121,7 @@ namespace Budgeting
             {
                 // The warning quotes the deepest deficit as a positive amount: a minimum running
                 // balance of -25,000 is shown as 25,000.
-                ExcelHelper.nsu(ws, inicioDatos, 6,
+                ExcelHelper.EscribirNota(ws, inicioDatos, 6,
                        StringTable.GetString2555() + CurrencyService.FormatAmount(Math.Abs(saldoMinimo)) + StringTable.GetCachedString1038(),
                        true);
             }
@@ -134,7 +134,7 @@ namespace Budgeting
             ws.Column(6).Width = 20;
             // Receives the column count, the saved header row, and a footer text built from the
             // company name, budget code and current time.
-            ExcelHelper.nsu(ws, 6, finEncabezado, false,
+            ExcelHelper.AConfigurableParaImpresion(ws, 6, finEncabezado, false,
                    string.Format(StringTable.GetString2556(),
                        empresa.Nombre, presupuesto.Codigo, DateTime.Now));
 
@@ -408,7 +408,7 @@ namespace Budgeting
 
                 // Hoja 1: curva S valorizada.
                 var wsCurva = libro.Worksheets.Add(StringTable.GetString2559());
-                var inicioDatos = ExcelHelper.nsu(wsCurva, empresa, StringTable.GetString2560(), subtitulo, 6);
+                var inicioDatos = ExcelHelper.SetEncabezadoCorporativo(wsCurva, empresa, StringTable.GetString2560(), subtitulo, 6);
                 int finEncabezado = inicioDatos;
 
                 wsCurva.Cell(inicioDatos, 1).Value = StringTable.GetString2546();
@@ -417,7 +417,7 @@ namespace Budgeting
                 wsCurva.Cell(inicioDatos, 4).Value = StringTable.GetString2562() + CurrencyService.Codigo + StringTable.DecodedString399();
                 wsCurva.Cell(inicioDatos, 5).Value = StringTable.GetString2563();
                 wsCurva.Cell(inicioDatos, 6).Value = StringTable.GetString2564();
-                ExcelHelper.nsu(wsCurva.Range(inicioDatos, 1, inicioDatos, 6));
+                ExcelHelper.EstiloEncabezadoTabla(wsCurva.Range(inicioDatos, 1, inicioDatos, 6));
                 wsCurva.Row(inicioDatos).Height = 28;
                 inicioDatos++;
 
@@ -447,7 +447,7 @@ namespace Budgeting
                 // row is not restyled.
                 if (inicioDatos > filaInicial)
                 {
-                    ExcelHelper.nsv(wsCurva.Range(filaInicial, 1, inicioDatos - 1, 6));
+                    ExcelHelper.EstiloFilaTabla(wsCurva.Range(filaInicial, 1, inicioDatos - 1, 6));
                     wsCurva.Range(filaInicial, 3, inicioDatos - 1, 6).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
                 }
 
@@ -458,7 +458,7 @@ namespace Budgeting
                 // are left blank.
                 wsCurva.Cell(inicioDatos, 3).Value = serie.Sum(a => a.CostoMensual);
                 wsCurva.Cell(inicioDatos, 3).Style.NumberFormat.SetFormat(StringTable.GetString2552()).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
-                ExcelHelper.nsw(wsCurva.Range(inicioDatos, 1, inicioDatos, 6));
+                ExcelHelper.EstiloFilaTotales(wsCurva.Range(inicioDatos, 1, inicioDatos, 6));
 
                 wsCurva.Column(1).Width = 8;
                 wsCurva.Column(2).Width = 18;
@@ -466,13 +466,13 @@ namespace Budgeting
                 wsCurva.Column(4).Width = 22;
                 wsCurva.Column(5).Width = 13;
                 wsCurva.Column(6).Width = 15;
-                ExcelHelper.nsu(wsCurva, 6, finEncabezado, false, piePagina);
+                ExcelHelper.AConfigurableParaImpresion(wsCurva, 6, finEncabezado, false, piePagina);
 
                 // Hoja 2: fases del proyecto y su calendario.
                 var wsFases = libro.Worksheets.Add(StringTable.GetString2567());
                 // This sheet has five columns, so the header helper and the footer call receive 5
                 // instead of 6.
-                var inicioFases = ExcelHelper.nsu(wsFases, empresa, StringTable.GetString2568(), subtitulo, 5);
+                var inicioFases = ExcelHelper.SetEncabezadoCorporativo(wsFases, empresa, StringTable.GetString2568(), subtitulo, 5);
                 int finFasesEncabezado = inicioFases;
 
                 wsFases.Cell(inicioFases, 1).Value = StringTable.GetString2569();
@@ -480,7 +480,7 @@ namespace Budgeting
                 wsFases.Cell(inicioFases, 3).Value = StringTable.GetString2571();
                 wsFases.Cell(inicioFases, 4).Value = StringTable.GetString2572();
                 wsFases.Cell(inicioFases, 5).Value = StringTable.GetString2573();
-                ExcelHelper.nsu(wsFases.Range(inicioFases, 1, inicioFases, 5));
+                ExcelHelper.EstiloEncabezadoTabla(wsFases.Range(inicioFases, 1, inicioFases, 5));
                 inicioFases++;
 
                 int filaFases = inicioFases;
@@ -504,7 +504,7 @@ namespace Budgeting
 
                 if (inicioFases > filaFases)
                 {
-                    ExcelHelper.nsv(wsFases.Range(filaFases, 1, inicioFases - 1, 5));
+                    ExcelHelper.EstiloFilaTabla(wsFases.Range(filaFases, 1, inicioFases - 1, 5));
                     wsFases.Range(filaFases, 1, inicioFases - 1, 1).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Center);
                     wsFases.Range(filaFases, 3, inicioFases - 1, 5).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Center);
                 }
@@ -514,7 +514,7 @@ namespace Budgeting
                 wsFases.Column(3).Width = 14;
                 wsFases.Column(4).Width = 14;
                 wsFases.Column(5).Width = 10;
-                ExcelHelper.nsu(wsFases, 5, finFasesEncabezado, false, piePagina);
+                ExcelHelper.AConfigurableParaImpresion(wsFases, 5, finFasesEncabezado, false, piePagina);
 
                 // Creates the target folder if needed before saving. An existing folder is left as
                 // it is.

@@ -71,7 +71,7 @@ namespace ContractDocuments
             int ultimaCol = Math.Max(4, columnasTotales);
             try
             {
-                hoja.Style.Font.FontName = ReportPdf.FuenteDefecto;
+                hoja.Style.Font.FontName = Fuente;
 
                 // The logo is attempted only when a path is set and the file exists; otherwise the
                 // company name is written as text.
