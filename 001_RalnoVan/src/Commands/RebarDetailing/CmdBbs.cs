@@ -65,7 +65,7 @@ public sealed class CmdBbs : IExternalCommand
             }
 
             // El dialogo se muestra como hijo de la ventana de Revit.
-            var ventana = new BbsWindow(cfg, reader, Resolver);
+            var ventana = new BbsWindow(cfg, new BbsService(reader), Resolver);
             // The dialog result is ignored, so the command reports Succeeded however the window
             // was closed.
             RebarUtils.ShowRevitDialog(ventana);

@@ -47,7 +47,7 @@ public sealed class CmdBvbsExport : IExternalCommand
             // 24 characters.
             if (string.IsNullOrWhiteSpace(cfg.ProjectCode)) cfg.ProjectCode = SafeTitle(doc);
 
-            var reader = new BvbsReader(doc);
+            var reader = new RebarTakeoffReader(doc);
             var numbering = new RebarNumbering(doc);
 
             // The cast relies on BvbsScope and NumberingScope sharing underlying values.
@@ -55,7 +55,7 @@ public sealed class CmdBvbsExport : IExternalCommand
                 => numbering.CollectTakeoffElements(
                     (NumberingScope)scope, uidoc.Selection.GetElementIds(), doc.ActiveView);
 
-            var ventana = new BvbsExportWindow(cfg, reader, Resolver);
+            var ventana = new BvbsExportWindow(cfg, new BvbsService(reader), Resolver);
             // Only true counts as confirmation; false or null end the command as Cancelled after
             // the config save below.
             bool? ok = RebarUtils.ShowRevitDialog(ventana);
