@@ -6,10 +6,13 @@ namespace Autodesk.Revit.DB
         public FamilySymbol Symbol { get; set; }
         public Element Host { get; set; }
         public Structure.StructuralType StructuralType { get; set; }
+        public Structure.StructuralMaterialType StructuralMaterialType { get; set; }
+        public FamilyInstance SuperComponent { get; set; }
         public Transform Transform { get; set; } = Transform.Identity;
         public Transform GetTransform() => Transform;
         public XYZ HandOrientation => Transform.BasisX;
         public MEPModel MEPModel { get; set; }
+        public XYZ FacingOrientation { get; set; } = XYZ.BasisY;
         public Autodesk.Revit.DB.Mechanical.Space Space { get; set; }
         public Autodesk.Revit.DB.Architecture.Room Room { get; set; }
     public Transform GetTotalTransform() => Transform;
