@@ -14,5 +14,6 @@ namespace Autodesk.Revit.UI
 
         /// <summary>Brings the elements into view; there is no view here.</summary>
         public void ShowElements(ICollection<ElementId> elementIds) { }
+        public void ShowElements(ElementId elementId) { }
     }
 }
