@@ -266,8 +266,8 @@ namespace RalnoVan.Helpers
             // A null or invalid host never matches.
             if (host == null || host == ElementId.InvalidElementId) return false;
             var anfitrion = doc.GetElement(host);
-            var catPieza = pieza.Category?.Id.Value();
-            var catHost = anfitrion?.Category?.Id.Value();
+            var catPieza = pieza.Category?.Id.Value;
+            var catHost = anfitrion?.Category?.Id.Value;
             if (catPieza == null || catHost == null) return false;
             // A matching category accepts, for example, a bar hosted by an adjoining piece of the
             // same category.

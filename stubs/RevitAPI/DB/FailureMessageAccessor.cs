@@ -9,6 +9,8 @@ namespace Autodesk.Revit.DB
         public FailureSeverity GetSeverity() => Severity;
         public string GetDescriptionText() => Description;
         public bool HasResolutions() => Resolvable;
+        public FailureResolutionType CurrentResolutionType { get; set; }
+        public FailureResolutionType GetCurrentResolutionType() => CurrentResolutionType;
         public System.Collections.Generic.ICollection<ElementId> FailingElementIds { get; set; } = new System.Collections.Generic.List<ElementId>();
         public System.Collections.Generic.ICollection<ElementId> GetFailingElementIds() => FailingElementIds;
     }

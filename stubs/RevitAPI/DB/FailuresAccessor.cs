@@ -10,5 +10,7 @@ namespace Autodesk.Revit.DB
         public void DeleteWarning(FailureMessageAccessor failure) => _messages.Remove(failure);
         public void ResolveFailure(FailureMessageAccessor failure) => _messages.Remove(failure);
         public void DeleteElements(IList<ElementId> ids) { }
+        public Document Document { get; set; }
+        public Document GetDocument() => Document;
     }
 }

@@ -70,5 +70,6 @@ namespace Autodesk.Revit.DB.Structure
             return Place(doc, barType, host, RebarStyle.Standard, curves.SelectMany(c => c).ToList(), null);
         }
         public RebarHookOrientation GetHookOrientation(int end) => RebarHookOrientation.Left;
+        public bool DoesBarExistAtPosition(int barPosition) => barPosition >= 0 && barPosition < Quantity;
     }
 }

@@ -5,5 +5,6 @@ namespace Autodesk.Revit.DB.Structure
 {
     public class RebarShape : ElementType
     {
+        public RebarStyle RebarStyle { get; set; }
     }
 }
