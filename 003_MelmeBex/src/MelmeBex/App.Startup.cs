@@ -49,6 +49,8 @@ namespace MelmeBex
                 CreatePanelUtilidades1AddIns(application, dll);
 
                 InitializeExternalEvents();
+                // The MCP service needs its Revit-thread dispatcher before anything can start it.
+                McpService.Preparar(application.ControlledApplication.VersionNumber);
                 ArrancarMcpSiCorresponde();
                 return Result.Succeeded;
             }

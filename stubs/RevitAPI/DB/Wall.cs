@@ -9,6 +9,7 @@ namespace Autodesk.Revit.DB
         public StructuralWallUsage StructuralUsage { get; set; }
         public double Width => WallType?.Width ?? 0;
         public XYZ Orientation { get; set; } = XYZ.BasisY;
+        public static Wall Create(Document document, Curve curve, ElementId wallTypeId, ElementId levelId, double height, double offset, bool flip, bool structural) => document.Add(new Wall { TypeId = wallTypeId, WallType = document.GetElement(wallTypeId) as WallType, LevelId = levelId, Location = new LocationCurve(curve) });
 
         /// <summary>Doors, windows and openings hosted by the wall; the stand-in finds the family instances whose Host is it.</summary>
         public System.Collections.Generic.IList<ElementId> FindInserts(bool addRectOpenings, bool includeShadows, bool includeEmbeddedWalls, bool includeSharedEmbeddedInserts) =>
