@@ -42,9 +42,6 @@ namespace Autodesk.Revit.DB
         public Element GetElement(ElementId id) =>
             id != null && _elements.TryGetValue(id.Value, out var e) ? e : null;
 
-        /// <summary>Updates the model after changes; nothing to recompute here.</summary>
-        public void Regenerate() { }
-
         public ICollection<ElementId> Delete(ElementId id)
         {
             var deleted = new List<ElementId>();
