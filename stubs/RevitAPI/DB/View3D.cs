@@ -6,10 +6,13 @@ namespace Autodesk.Revit.DB
         public bool IsPerspective { get; set; }
         public bool IsLocked { get; set; }
         public bool IsSectionBoxActive { get; set; }
-        private ViewOrientation3D _orientation;
         private BoundingBoxXYZ _sectionBox;
-        public ViewOrientation3D GetOrientation() => _orientation ?? new ViewOrientation3D(XYZ.Zero, XYZ.BasisZ, XYZ.BasisY);
-        public void SetOrientation(ViewOrientation3D newViewOrientation3D) => _orientation = newViewOrientation3D;
+        public void ToggleToPerspective() => IsPerspective = true;
+        public void ToggleToIsometric() => IsPerspective = false;
+        /// <summary>The camera; a new view looks along -Z from 10 ft above the origin.</summary>
+        public ViewOrientation3D Orientation { get; set; } = new ViewOrientation3D(new XYZ(0, 0, 10), XYZ.BasisY, -XYZ.BasisZ);
+        public ViewOrientation3D GetOrientation() => Orientation;
+        public void SetOrientation(ViewOrientation3D newViewOrientation3D) => Orientation = newViewOrientation3D;
         public void SetSectionBox(BoundingBoxXYZ boundingBoxXYZ) { _sectionBox = boundingBoxXYZ; IsSectionBoxActive = true; }
         public BoundingBoxXYZ GetSectionBox() => _sectionBox;
         public void Unlock() => IsLocked = false;
