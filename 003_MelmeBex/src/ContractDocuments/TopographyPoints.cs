@@ -37,7 +37,7 @@ public static class TopographyPoints
         }
         catch (Exception ex)
         {
-            Logger.Error("TopographyGeometryExtractor.ObtenerPuntos: " + ex.Message);
+            Licensing.Logger.LogError("TopographyGeometryExtractor", "ObtenerPuntos: " + ex.Message);
         }
         return puntos;
     }
@@ -51,7 +51,7 @@ public static class TopographyPoints
         }
         catch (Exception ex)
         {
-            Logger.Error(ex, "TopographyGeometryExtractor.ObtenerEditorForma");
+            Licensing.Logger.LogError("TopographyGeometryExtractor", "ObtenerEditorForma", ex);
         }
         return null;
     }

@@ -9,5 +9,9 @@ namespace Autodesk.Revit.ApplicationServices
         public string Username { get; set; } = string.Empty;
         public LanguageType Language { get; set; } = LanguageType.English_USA;
         public string SharedParametersFilename { get; set; } = string.Empty;
+        public event System.EventHandler<Autodesk.Revit.DB.Events.DocumentChangedEventArgs> DocumentChanged;
+        public event System.EventHandler<Autodesk.Revit.DB.Events.DocumentClosedEventArgs> DocumentClosed;
+        /// <summary>The appearance library; the stand-in has none.</summary>
+        public System.Collections.Generic.IList<Autodesk.Revit.DB.Visual.Asset> GetAssets(Autodesk.Revit.DB.Visual.AssetType assetType) => new System.Collections.Generic.List<Autodesk.Revit.DB.Visual.Asset>();
     }
 }

@@ -81,5 +81,8 @@ namespace Autodesk.Revit.DB
         OST_WallTags = -2009051,
         OST_WindowTags = -2009052,
         OST_Windows = -2009053,
+        OST_ShaftOpening = -2009060,
+        OST_StairsLandings = -2009061,
+        OST_StairsRuns = -2009062,
     }
 }

@@ -11,5 +11,6 @@ namespace Autodesk.Revit.DB
         public int GetFirstCoreLayerIndex() => CoreFirst;
         public int GetLastCoreLayerIndex() => CoreLast;
         public double GetLayerWidth(int layerIdx) => LayerWidths[layerIdx];
+        public double GetWidth() { double w = 0; foreach (var l in LayerWidths) w += l; return w; }
     }
 }

@@ -30,5 +30,13 @@ namespace Autodesk.Revit.DB
         resultArray = new IntersectionResultArray();
         return SetComparisonResult.Disjoint;
     }
+        /// <summary>The nearest point of the curve, taken along the chord from end 0 to end 1 (parameter in length units).</summary>
+        public IntersectionResult Project(XYZ point)
+        {
+        XYZ a = GetEndPoint(0), d = GetEndPoint(1) - a;
+        double l2 = d.DotProduct(d), t = l2 > 0 ? System.Math.Max(0, System.Math.Min(1, (point - a).DotProduct(d) / l2)) : 0;
+        var p = a + d * t;
+        return new IntersectionResult { XYZPoint = p, Parameter = t * Length, Distance = p.DistanceTo(point) };
+        }
     }
 }

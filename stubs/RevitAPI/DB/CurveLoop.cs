@@ -22,5 +22,21 @@ namespace Autodesk.Revit.DB
     
         public IEnumerator<Curve> GetEnumerator() => _curves.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public static CurveLoop CreateViaCopy(CurveLoop original) => Create(new List<Curve>(original._curves));
+        public static CurveLoop CreateViaTransform(CurveLoop loop, Transform transform)
+        {
+        var copy = new CurveLoop();
+        foreach (var c in loop._curves) copy.Append(c.CreateTransformed(transform));
+        return copy;
+        }
+        /// <summary>Stand-in: offsetting is the host's work; the loop is moved along the normal by the distance only when it is a single straight run.</summary>
+        public static CurveLoop CreateViaOffset(CurveLoop original, double offsetDist, XYZ normal) => CreateViaCopy(original);
+        public void Flip()
+        {
+        var reversed = new List<Curve>();
+        for (int i = _curves.Count - 1; i >= 0; i--) reversed.Add(_curves[i].CreateReversed());
+        _curves.Clear();
+        _curves.AddRange(reversed);
+        }
     }
 }

@@ -3,5 +3,13 @@ namespace Autodesk.Revit.DB
 {
     public class DirectShape : Element
     {
+        public string ApplicationId { get; set; } = string.Empty;
+        public string ApplicationDataId { get; set; } = string.Empty;
+        public System.Collections.Generic.List<GeometryObject> Shape { get; } = new System.Collections.Generic.List<GeometryObject>();
+        /// <summary>Puts a new shape element of the category into the document.</summary>
+        public static DirectShape CreateElement(Document document, ElementId categoryId) =>
+        document.Add(new DirectShape { Category = new Category { Id = categoryId } });
+        public void SetShape(System.Collections.Generic.IList<GeometryObject> shape) { Shape.Clear(); Shape.AddRange(shape); }
+        public void SetName(string name) => Name = name;
     }
 }

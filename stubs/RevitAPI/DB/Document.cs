@@ -41,5 +41,14 @@ namespace Autodesk.Revit.DB
             return deleted;
         }
         public View ActiveView { get; set; }
+        public Autodesk.Revit.Creation.Document Create { get; } = new Autodesk.Revit.Creation.Document();
+        /// <summary>Stand-in: regeneration is the host's work.</summary>
+        public void Regenerate() { }
+        public ICollection<ElementId> Delete(ICollection<ElementId> elementIds)
+        {
+        var deleted = new List<ElementId>();
+        foreach (var id in new List<ElementId>(elementIds)) deleted.AddRange(Delete(id));
+        return deleted;
+        }
     }
 }

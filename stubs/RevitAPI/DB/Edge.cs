@@ -8,5 +8,9 @@ namespace Autodesk.Revit.DB
         public Curve AsCurve() => Curve;
         public double ApproximateLength => Curve?.Length ?? 0;
         public System.Collections.Generic.IList<XYZ> Tessellate() => Curve?.Tessellate() ?? new System.Collections.Generic.List<XYZ>();
+        public Face[] Faces { get; } = new Face[2];
+        public Face GetFace(int index) => Faces[index];
+        public bool IsFlippedOnFace(Face face) => false;
+        public XYZ Evaluate(double param) => Curve?.Evaluate(param, true);
     }
 }

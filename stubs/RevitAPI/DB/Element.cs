@@ -24,5 +24,11 @@ namespace Autodesk.Revit.DB
         public BoundingBoxXYZ get_BoundingBox(View view) => BoundingBox;
         public GeometryElement Geometry { get; set; } = new GeometryElement();
         public GeometryElement get_Geometry(Options options) => Geometry;
+        /// <summary>Stand-in: the host finds the sub-object; the stand-in answers none.</summary>
+        public GeometryObject GetGeometryObjectFromReference(Reference reference) => null;
+        public string UniqueId { get; set; } = System.Guid.NewGuid().ToString();
+        private readonly System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity> _entities = new System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity>();
+        public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => _entities.TryGetValue(schema.GUID, out var e) ? e : new ExtensibleStorage.Entity();
+        public void SetEntity(ExtensibleStorage.Entity entity) => _entities[entity.Schema.GUID] = entity;
     }
 }

@@ -5,5 +5,6 @@ namespace Autodesk.Revit.DB
     {
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) => this;
         public FailureHandlingOptions SetClearAfterRollback(bool clear) => this;
+        public FailureHandlingOptions SetForcedModalHandling(bool value) => this;
     }
 }

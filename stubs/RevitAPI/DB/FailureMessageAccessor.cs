@@ -9,5 +9,12 @@ namespace Autodesk.Revit.DB
         public FailureSeverity GetSeverity() => Severity;
         public string GetDescriptionText() => Description;
         public bool HasResolutions() => Resolvable;
+        public FailureResolutionType CurrentResolutionType { get; set; }
+        public System.Collections.Generic.List<FailureResolutionType> ResolutionTypes { get; } = new System.Collections.Generic.List<FailureResolutionType>();
+        public System.Collections.Generic.List<ElementId> FailingElementIds { get; } = new System.Collections.Generic.List<ElementId>();
+        public FailureResolutionType GetCurrentResolutionType() => CurrentResolutionType;
+        public void SetCurrentResolutionType(FailureResolutionType resolutionType) => CurrentResolutionType = resolutionType;
+        public bool HasResolutionOfType(FailureResolutionType type) => ResolutionTypes.Contains(type);
+        public System.Collections.Generic.ICollection<ElementId> GetFailingElementIds() => FailingElementIds;
     }
 }

@@ -9,5 +9,7 @@ namespace Autodesk.Revit.DB
         public IList<FailureMessageAccessor> GetFailureMessages() => _messages;
         public void DeleteWarning(FailureMessageAccessor failure) => _messages.Remove(failure);
         public void ResolveFailure(FailureMessageAccessor failure) => _messages.Remove(failure);
+        public Document Document { get; set; }
+        public void DeleteElements(IList<ElementId> idsToDelete) { foreach (var id in idsToDelete) Document?.Delete(id); }
     }
 }

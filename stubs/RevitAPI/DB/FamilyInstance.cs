@@ -26,5 +26,6 @@ namespace Autodesk.Revit.DB
         }
         return lower.Id;
     }
+        public XYZ HandOrientation { get; set; } = XYZ.BasisX;
     }
 }

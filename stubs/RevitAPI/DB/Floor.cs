@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB
 {
-    public class Floor : Element
+    public class Floor : HostObject
     {
         public ElementId FloorTypeId { get; set; } = ElementId.InvalidElementId;
         public IList<CurveLoop> Profile { get; private set; } = new List<CurveLoop>();

@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class FloorType : ElementType
     {
+        public CompoundStructure CompoundStructure { get; set; }
+        public CompoundStructure GetCompoundStructure() => CompoundStructure;
     }
 }

@@ -4,5 +4,8 @@ namespace Autodesk.Revit.DB
     public class IntersectionResult
     {
         public XYZ XYZPoint { get; set; }
+        public UV UVPoint { get; set; }
+        public double Parameter { get; set; }
+        public double Distance { get; set; }
     }
 }

@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class IntersectionResultArray : System.Collections.Generic.List<IntersectionResult>
     {
+        public int Size => Count;
     }
 }

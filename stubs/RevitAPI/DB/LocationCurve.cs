@@ -5,5 +5,7 @@ namespace Autodesk.Revit.DB
     {
         public LocationCurve(Curve curve) { Curve = curve; }
         public Curve Curve { get; set; }
+        /// <summary>Stand-in: joins are the host's work; no element is joined at either end.</summary>
+        public ElementArray get_ElementsAtJoin(int end) => new ElementArray();
     }
 }

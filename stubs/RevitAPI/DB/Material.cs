@@ -4,5 +4,11 @@ namespace Autodesk.Revit.DB
     public class Material : Element
     {
         public Color Color { get; set; }
+        public int Transparency { get; set; }
+        public bool UseRenderAppearanceForShading { get; set; }
+        public ElementId AppearanceAssetId { get; set; } = ElementId.InvalidElementId;
+        public string MaterialClass { get; set; } = string.Empty;
+        public static ElementId Create(Document document, string name) => document.Add(new Material { Name = name }).Id;
+        public int Shininess { get; set; }
     }
 }

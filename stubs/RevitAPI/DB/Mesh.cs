@@ -7,5 +7,7 @@ namespace Autodesk.Revit.DB
     {
         public IList<XYZ> Vertices { get; } = new List<XYZ>();
         public int NumTriangles => 0;
+        public IList<MeshTriangle> Triangles { get; } = new List<MeshTriangle>();
+        public MeshTriangle get_Triangle(int idx) => Triangles[idx];
     }
 }

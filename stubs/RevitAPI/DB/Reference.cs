@@ -6,5 +6,9 @@ namespace Autodesk.Revit.DB
         public Reference(Element element) { ElementId = element.Id; }
         public ElementId ElementId { get; }
         public ElementId LinkedElementId { get; set; } = ElementId.InvalidElementId;
+        public XYZ GlobalPoint { get; set; }
+        /// <summary>The reference as seen inside the linked model: its element is the linked one.</summary>
+        public Reference CreateReferenceInLink() => new Reference(LinkedElementId) { GlobalPoint = GlobalPoint };
+        private Reference(ElementId elementId) { ElementId = elementId; }
     }
 }

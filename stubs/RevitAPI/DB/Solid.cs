@@ -11,5 +11,7 @@ namespace Autodesk.Revit.DB
         public EdgeArray Edges { get; } = new EdgeArray();
         /// <summary>Stand-in: geometry booleans are the host's work; reports no segments inside.</summary>
         public SolidCurveIntersection IntersectWithCurve(Curve curve, SolidCurveIntersectionOptions options) => new SolidCurveIntersection();
+        /// <summary>The centre of the solid's box (the host computes the true centroid).</summary>
+        public XYZ ComputeCentroid() => BoundingBox?.Min != null && BoundingBox.Max != null ? (BoundingBox.Min + BoundingBox.Max) / 2 : XYZ.Zero;
     }
 }

@@ -55,5 +55,6 @@ namespace Autodesk.Revit.DB
             BasisZ = OfVector(right.BasisZ)
         };
         public static Transform operator *(Transform left, Transform right) => left.Multiply(right);
+        public Transform ScaleBasis(double scale) => new Transform { Origin = Origin, BasisX = BasisX * scale, BasisY = BasisY * scale, BasisZ = BasisZ * scale };
     }
 }

@@ -3,15 +3,17 @@ using Autodesk.Revit.DB.Structure;
 
 namespace Autodesk.Revit.DB
 {
-    public class Wall : Element
+    public class Wall : HostObject
     {
         public WallType WallType { get; set; }
         public StructuralWallUsage StructuralUsage { get; set; }
         public double Width => WallType?.Width ?? 0;
         public XYZ Orientation { get; set; } = XYZ.BasisY;
-
-        /// <summary>Doors, windows and openings hosted by the wall; the stand-in finds the family instances whose Host is it.</summary>
-        public System.Collections.Generic.IList<ElementId> FindInserts(bool addRectOpenings, bool includeShadows, bool includeEmbeddedWalls, bool includeSharedEmbeddedInserts) =>
-            System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(new FilteredElementCollector(Document).OfClass(typeof(FamilyInstance)), e => ((FamilyInstance)e).Host == this), e => e.Id));
+        /// <summary>Puts a straight wall on the curve into the document.</summary>
+        public static Wall Create(Document document, Curve curve, ElementId wallTypeId, ElementId levelId, double height, double offset, bool flip, bool structural) =>
+        document.Add(new Wall { Location = new LocationCurve(curve), TypeId = wallTypeId, LevelId = levelId, WallType = document.GetElement(wallTypeId) as WallType });
+        /// <summary>Puts a wall drawn by its profile into the document.</summary>
+        public static Wall Create(Document document, System.Collections.Generic.IList<Curve> profile, ElementId wallTypeId, ElementId levelId, bool structural, XYZ normal) =>
+        document.Add(new Wall { Location = profile.Count > 0 ? new LocationCurve(profile[0]) : null, TypeId = wallTypeId, LevelId = levelId, WallType = document.GetElement(wallTypeId) as WallType, Orientation = normal });
     }
 }

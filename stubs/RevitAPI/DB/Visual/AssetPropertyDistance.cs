@@ -3,7 +3,7 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.DB.Visual
 {
-    public class AssetPropertyDistance
+    public class AssetPropertyDistance : AssetProperty
     {
         public double Value { get; set; }
         public ForgeTypeId UnitTypeId { get; set; } = Autodesk.Revit.DB.UnitTypeId.Feet;

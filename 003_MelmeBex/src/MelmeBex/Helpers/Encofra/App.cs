@@ -24,6 +24,7 @@ namespace MelmeBex.Helpers.Encofra
         public static bool IsServiceActive => _systemCore != null && _systemCore.CheckVault();
         public static CheckResult ServiceStatus { get; private set; }
         private static Action _showSuitePortal;
+        private static ServiceCore _systemCore;
 
         private const string MODULE_NAME = "Encofra";
 

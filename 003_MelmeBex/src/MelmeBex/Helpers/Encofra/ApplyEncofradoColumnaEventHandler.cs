@@ -615,7 +615,7 @@ namespace MelmeBex.Helpers.Encofra
 
             Solid tablonSolid = EncofradoUtils.CrearSolidoRectangular(p1, p2, p3, p4, altura, _materialId);
             _writer.Crear(tablonSolid, PiezaEncofrado.Tablon,
-                          dimensiones: DimensionesPieza.De(_parametros.EspesorTablon, ancho, altura));
+                          dims: DimensionesPieza.De(_parametros.EspesorTablon, ancho, altura));
         }
 
         /// <summary>
@@ -632,7 +632,7 @@ namespace MelmeBex.Helpers.Encofra
                 Solid duela = SeccionReal.Extruir(curvo, tramo.Desde, tramo.Hasta, 0, esp, zBase, altura, _materialId);
                 if (duela == null) continue;
                 _writer.Crear(duela, PiezaEncofrado.Tablon, SUBTIPO_DUELA,
-                    dimensiones: DimensionesPieza.De(esp, SeccionReal.LargoMedio(curvo, tramo, 0, esp), altura));
+                    dims: DimensionesPieza.De(esp, SeccionReal.LargoMedio(curvo, tramo, 0, esp), altura));
             }
         }
 
@@ -934,7 +934,7 @@ namespace MelmeBex.Helpers.Encofra
                         }
                         _writer.Crear(barreSolid, PiezaEncofrado.Barrote,
                                       cara.EsGrupoParalelo1 ? SUBTIPO_YUGO_A : SUBTIPO_YUGO_B,
-                                      dimensiones: DimensionesPieza.De(espBarrote, altBarrote, iv.Largo));
+                                      dims: DimensionesPieza.De(espBarrote, altBarrote, iv.Largo));
                     }
                     // Clavos que unen los tablones al barrote.
                     if (_parametros.ColocarHerrajes && intervalos.Count > 0)
@@ -984,7 +984,7 @@ namespace MelmeBex.Helpers.Encofra
                         Solid anillo = SeccionReal.Extruir(curvo, tramo.Desde, tramo.Hasta, esp, esp + espB, z - altB, altB, _materialId);
                         if (anillo == null) continue;
                         _writer.Crear(anillo, PiezaEncofrado.Barrote, SUBTIPO_ANILLO,
-                            dimensiones: DimensionesPieza.De(espB, altB, SeccionReal.LargoMedio(curvo, tramo, esp, esp + espB)));
+                            dims: DimensionesPieza.De(espB, altB, SeccionReal.LargoMedio(curvo, tramo, esp, esp + espB)));
                     }
                     // Every joint point of the plan gets its pair of ears on every level.
                     foreach (double s in curvo.Juntas)
@@ -1040,7 +1040,7 @@ namespace MelmeBex.Helpers.Encofra
                 XYZ p1 = centro, p2 = centro + t * (sg * espB), p3 = p2 + n * aleta, p4 = p1 + n * aleta;
                 Solid aletaS = EncofradoUtils.CrearSolidoRectangular(p1, p2, p3, p4, altB, _materialId);
                 _writer.Crear(aletaS, PiezaEncofrado.Union, "Oreja Anillo",
-                              dimensiones: DimensionesPieza.De(espB, altB, aleta));
+                              dims: DimensionesPieza.De(espB, altB, aleta));
             }
             if (!_parametros.ColocarHerrajes) return;
             ElementId materialEsparrago = _materialAceroId != ElementId.InvalidElementId ? _materialAceroId : _materialId;
@@ -1163,7 +1163,7 @@ namespace MelmeBex.Helpers.Encofra
                     double sesgo = bTopeIni.DistanceTo(bBaseBarroteIni);
                     Solid puntal = EncofradoUtils.CrearPrismaOblicuo(bTopeIni, bTopeFin, bBaseBarrote, bBaseBarroteIni, XYZ.BasisZ, alturaPuntal, _materialId);
                     _writer.Crear(puntal, PiezaEncofrado.Puntal,
-                                  dimensiones: DimensionesPieza.De(anchoPuntal, alturaPuntal, sesgo));
+                                  dims: DimensionesPieza.De(anchoPuntal, alturaPuntal, sesgo));
                     if (_parametros.ColocarHerrajes)
                         ClavarPuntal(bTopeIni, bTopeFin, bBaseBarrote, bBaseBarroteIni, dir, normal, alturaPuntal, hayEstaca);
                 }
@@ -1189,7 +1189,7 @@ namespace MelmeBex.Helpers.Encofra
                     XYZ p4 = p1 + normal * _parametros.LargoEstaca;
                     Solid estacaSolid = EncofradoUtils.CrearEstacaConPunta(p1, p2, p3, p4, alturaCabeza, est.Punta, _materialId);
                     _writer.Crear(estacaSolid, PiezaEncofrado.Estaca, "Estaca",
-                                  dimensiones: DimensionesPieza.De(anchoPuntal, _parametros.LargoEstaca, est.LargoTotal));
+                                  dims: DimensionesPieza.De(anchoPuntal, _parametros.LargoEstaca, est.LargoTotal));
                 }
             }
         }

@@ -1060,7 +1060,7 @@ namespace MelmeBex.Helpers.Encofra
                 // The piece joins the own-piece list only when the writer accepted it, so later
                 // supports collide only with recorded planks.
                 if (_writer.Crear(x, PiezaEncofrado.Tablon, hilada.Cortada ? etiqueta + " al ras" : etiqueta,
-                                  dim, aporte: aporte) != null)
+                                  dim, areaContacto: aporte) != null)
                     Registrar(x, "tablón");
             }
         }
@@ -1100,7 +1100,7 @@ namespace MelmeBex.Helpers.Encofra
             double alto = EncofradoUtils.FeetToMeters(cara.Alto);
             var modo = _parameters.ArriostreSegunAltura
                 ? PlanZapata.Arriostre(alto)
-                : ModoArriostre.Dos;
+                : ModoArriostre.Todas;
 
             // Sólo las caras sobre el terreno llevan tornapunta.
             var moladas = cara.SobreTerreno && _parameters.ModelarTornapuntas

@@ -60,9 +60,9 @@ namespace MelmeBex.Helpers.Encofra
                     // showing the exception text.
                     LogMessage(string.Format("Error en Execute(): {0}", ex.Message), LogLevel.Error);
                     DiagLog.Error("Encofra", "EncofradoEventHandler.Execute", ex.Message, ex);
-                    MsgBox.Show(MelmeBex.Localization.Lang.Get("Btn_Encofrado"),
+                    Diagnostics2.Dialogs.Show(MelmeBex.Localization.Lang.Get("Btn_Encofrado"),
                         string.Format(MelmeBex.Localization.Lang.Get("Encofra_GenericErrorFmt"), ex.Message),
-                        MsgBoxIcon.Error);
+                        Diagnostics2.Dialogs.MessageIcon.Error);
                 }
             }
         }

@@ -1125,7 +1125,7 @@ namespace MelmeBex.Helpers.Encofra
         private static Solid PiramideTessellated(XYZ[] baseRect, XYZ apex, ElementId materialId)
         {
             // Base + las 4 caras laterales (triángulo con el vértice). Orden inverso para la normal hacia afuera.
-            XYZ[] baseInv = baseRect.Reverse().ToArray();
+            XYZ[] baseInv = Enumerable.Reverse(baseRect).ToArray();
             // The given winding is tried first, then the reversed one, and the first that yields a
             // solid above VOLUMEN_MIN wins. Only four base points are used, since indices wrap
             // with % 4.

@@ -46,5 +46,17 @@ namespace MelmeBex.Helpers.EncofraMetal
         /// index.
         /// </summary>
         public string Clave => Host.ClaveAnfitrion + "#" + Indice;
+
+        /// <summary>
+        /// The U of a vertical face at the plan point (x, y), in metres, when the point lies in the
+        /// face's plane (within 2 cm) and inside its U range; null otherwise.
+        /// </summary>
+        public double? PuntoInterior(double x, double y)
+        {
+            if (!Vertical || Region.Vacia) return null;
+            var (u, _, w) = Marco.Local(new XYZ(x, y, Marco.Origen.Z));
+            if (Math.Abs(w) > 0.02 || u < Region.UMin - 0.006 || u > Region.UMax + 0.006) return null;
+            return u;
+        }
     }
 }

@@ -198,10 +198,10 @@ namespace MelmeBex.Helpers.EncofraMetal
                 if (piel != null) brutos.Add(piel);
                 else
                 {
-                    // If the whole outline cannot be extruded, each cell of the region, empty ones
-                    // included, is extruded on its own, so that part of the face can still get a
+                    // If the whole outline cannot be extruded, each cell of the region
+                    // is extruded on its own, so that part of the face can still get a
                     // skin.
-                    foreach (var cel in hueco.Celdas(incluirVacias: true))
+                    foreach (var cel in hueco.Celdas(true))
                     {
                         // la celda real si la hay: la aproximación rectangular corta
                         // tangente a los huecos circulares.

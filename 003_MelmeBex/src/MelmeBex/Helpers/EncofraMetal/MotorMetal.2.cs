@@ -240,7 +240,7 @@ try
 // Each u end is probed 0.003 inside the region, and edges shorter than 0.1 are skipped.
 double uBorde = signo > 0 ? c.Region.UMax : c.Region.UMin;
 var rango = Vertical(c.Region, uBorde - signo * 0.003);
-double v0 = rango.v0, v1 = rango.v1;
+double v0 = rango.min, v1 = rango.max;
 if (v1 - v0 < 0.1) continue;
 XYZ medio = c.Marco.P(uBorde, (v0 + v1) / 2, 0);
 // The partner must face along this face's U direction times the sign and have its plane within
@@ -250,7 +250,7 @@ CaraMetal o = vert.FirstOrDefault(x => x != c
     && System.Math.Abs((medio - x.Marco.Origen).DotProduct(x.Normal)) < 0.013123359580052492);
 // Each pair is recorded only once, whichever face found it first.
 if (o == null || sol.Any(s => (s.A == o && s.B == c) || (s.A == c && s.B == o))) continue;
-double uRival = o.Marco.Local(medio).u;
+double uRival = o.Marco.Local(medio).U;
 // The partner's own matching edge must be its UMax or UMin within 0.006; otherwise the faces only
 // touch mid-face and are not overlapped.
 int signoRival = System.Math.Abs(uRival - o.Region.UMax) < 0.006 ? 1
@@ -258,7 +258,7 @@ int signoRival = System.Math.Abs(uRival - o.Region.UMax) < 0.006 ? 1
 if (signoRival == 0) continue;
 double uRId = signoRival > 0 ? o.Region.UMax : o.Region.UMin;
 var rangoR = Vertical(o.Region, uRId - signoRival * 0.003);
-double rv0 = rangoR.v0, rv1 = rangoR.v1;
+double rv0 = rangoR.min, rv1 = rangoR.max;
 double z0 = System.Math.Max(c.Marco.P(uBorde, v0, 0).Z, o.Marco.P(uRId, rv0, 0).Z);
 double z1 = System.Math.Min(c.Marco.P(uBorde, v1, 0).Z, o.Marco.P(uRId, rv1, 0).Z);
 // Common heights under 0.328 give no overlap.
@@ -362,7 +362,7 @@ private List<PanelPlan> Paneles(CaraMetal c, bool? tumbados, bool bandejas)
 // Panels are planned from the region as it stands, so corner trims and overlaps must already be
 // applied.
 List<PanelPlan> p = Planear(c, tumbados, bandejas);
-Crear(c, p);
+Crear(c, p, System.Array.Empty<Point2D>(), System.Array.Empty<double>());
 return p; }
 private List<PanelPlan> Planear(CaraMetal c, bool? tumbados, bool bandejas)
 {

@@ -116,6 +116,26 @@ namespace MelmeBex.Helpers.EncofraMetal
                 }
         }
 
+        /// <summary>Lo que una cara ya tiene taladrado: los pasos de los tirantes (coordenadas de la cara) y las alturas de los rieles.</summary>
+        private struct HoleLayout
+        {
+            public IReadOnlyList<Point2D> agujeros;
+            public IReadOnlyList<double> niveles;
+        }
+
+        /// <summary>
+        /// A join fits at (u, v) when no tie hole falls under its plate (150 × 80 mm, long side
+        /// across the joint, widened by the hole radius) and, on a vertical joint, no rail runs at
+        /// that height within the plate and the rail flange.
+        /// </summary>
+        private bool IsSlotFree(double u, double v, bool juntaVertical, bool cuna, ref HoleLayout layout)
+        {
+            double radio = options.DiametroBarraMm / 2000.0 + 0.003;
+            double medioU = (juntaVertical ? 0.075 : 0.040) + radio, medioV = (juntaVertical ? 0.040 : 0.075) + radio;
+            if (layout.agujeros != null && layout.agujeros.Any(a => Math.Abs(a.X - u) < medioU && Math.Abs(a.Y - v) < medioV)) return false;
+            return !juntaVertical || layout.niveles == null || layout.niveles.All(n => Math.Abs(n - v) >= medioV - radio + ALA_RIEL / 2);
+        }
+
         /// <summary>Posiciones de las ranuras del perfil a lo largo de la junta; ninguna en paneles recortados.</summary>
         private List<double> Ranura(PanelPlan p, bool aLoAlto) =>
             p.Contorno != null ? new List<double>()
@@ -214,6 +234,15 @@ namespace MelmeBex.Helpers.EncofraMetal
             sol.Add(GeometriaMetal.Prisma(m, new[] { new Point2D(-med, -0.006), new Point2D(MEDIA_CUNA, -0.011), new Point2D(MEDIA_CUNA, 0.011), new Point2D(-med, 0.006) }, 0, 0.008, galv)); // muelle
             return sol;
         }
+
+        /// <summary>Un eje por un punto: las distancias a lo largo de él van en metros.</summary>
+        private struct AxisSegment
+        {
+            public XYZ Center;
+            public XYZ Axis;
+        }
+
+        private static XYZ PointAlongAxis(double metros, ref AxisSegment seg) => seg.Center + seg.Axis * (metros * FT_M);
 
         // ────────────────────── apoyos y geometría del elemento ──────────────────────
 

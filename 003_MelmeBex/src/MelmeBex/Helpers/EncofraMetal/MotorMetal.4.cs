@@ -164,7 +164,7 @@ namespace MelmeBex.Helpers.EncofraMetal
                 // Each stretch is shortened by 5 mm at both ends, leaving a 10 mm gap between
                 // consecutive pieces, and is centred at w0 + alto/2.
                 var s = GeometriaMetal.TuboRectangular(f.Marco.P(u0 + t.Desde + 0.005, v, w0 + alto / 2), f.Marco.P(u0 + t.Hasta - 0.005, v, w0 + alto / 2), 0.06, alto, 0.003, f.Marco.N, acero);
-                if (s == null || !Libre(s)) continue;
+                if (s == null || !Libre(new[] { s })) continue;
                 // Weight is 6.0 kg per metre, so a 2 m piece is 12.0 kg.
                 writer.Crear(new List<Solid> { s }, PiezaMetal.Sopanda, string.Format(CultureInfo.InvariantCulture, "L={0:0.00} m", t.Largo), Lang.Get("EncofraMetal_Rol_Sopanda"), 0, t.Largo * 6.0);
             }
@@ -179,7 +179,7 @@ namespace MelmeBex.Helpers.EncofraMetal
                 var s = GeometriaMetal.TuboRectangular(
                     f.Marco.P(u, v0 + t.Desde + 0.005, w0 + alto / 2), f.Marco.P(u, v0 + t.Hasta - 0.005, w0 + alto / 2),
                     0.08, alto, CHAPA_RIEL, f.Marco.N, acero);
-                if (s == null || !Libre(s)) continue;
+                if (s == null || !Libre(new[] { s })) continue;
                 // The role text is always the portasopanda one, whatever pieza is passed. Weight
                 // is 4.2 kg per metre, e.g. a 3 m piece is 12.6 kg.
                 writer.Crear(new List<Solid> { s }, pieza, string.Format(CultureInfo.InvariantCulture, "L={0:0.00} m", t.Largo), Lang.Get("EncofraMetal_Rol_Portasopanda"), 0, t.Largo * 4.2);
@@ -242,7 +242,7 @@ namespace MelmeBex.Helpers.EncofraMetal
         {
             // Top faces are kept only when their normal has Z below 0.94, i.e. when they are
             // tilted more than about 20 degrees.
-            var caras = Caras(h, null, c => c.Tipo == EncofraTipoCara.Fondo || (c.Tipo == EncofraTipoCara.Lateral && c.Vertical) || (c.Tipo == EncofraTipoCara.Superior && c.N.Z < 0.94));
+            var caras = Caras(h, null, c => c.Tipo == EncofraTipoCara.Fondo || (c.Tipo == EncofraTipoCara.Lateral && c.Vertical) || (c.Tipo == EncofraTipoCara.Superior && c.Normal.Z < 0.94));
             if (caras.Count == 0) { writer.Avisar(string.Format(CultureInfo.CurrentCulture, Lang.Get("EncofraMetal_SinCaras"), ModelExtensions.ElementIdToLong(h.Element.Id))); return; }
             AjustarEsquinas(caras, Thickness);
             var fondos = caras.Where(c => c.Tipo == EncofraTipoCara.Fondo && !c.Region.Vacia).ToList();
@@ -259,10 +259,10 @@ namespace MelmeBex.Helpers.EncofraMetal
             XYZ bajada = null;
             // The largest bottom face whose normal is tilted more than about 10 degrees from
             // straight down sets the reference direction.
-            var dominante = fondos.Where(c => c.N.Z > -0.985).OrderByDescending(c => c.AreaM2).FirstOrDefault();
+            var dominante = fondos.Where(c => c.Normal.Z > -0.985).OrderByDescending(c => c.AreaM2).FirstOrDefault();
             if (dominante != null)
             {
-                var pu = new XYZ(dominante.N.X, dominante.N.Y, 0);
+                var pu = new XYZ(dominante.Normal.X, dominante.Normal.Y, 0);
                 // bajada is the horizontal part of that normal. It stays null when the normal has
                 // no horizontal part.
                 if (pu.GetLength() > 1e-6) bajada = pu.Normalize();
@@ -277,7 +277,7 @@ namespace MelmeBex.Helpers.EncofraMetal
                 // A riser is a stair face at most 0.30 m high and at least 0.30 m long that faces
                 // against bajada within about 25 degrees. Without bajada, orientation is not
                 // checked.
-                bool esTabica = esEscalera && ancho <= 0.30 && decl >= 0.30 && (bajada == null || f.N.DotProduct(bajada) < -0.9);
+                bool esTabica = esEscalera && ancho <= 0.30 && decl >= 0.30 && (bajada == null || f.Normal.DotProduct(bajada) < -0.9);
                 if (esTabica && options.Tabicas) { tabicas.Add(f); continue; }
                 // Risers are dropped entirely when the Tabicas option is off; they never fall back
                 // to plain panels.
@@ -297,7 +297,7 @@ namespace MelmeBex.Helpers.EncofraMetal
             double s = CHAPA_RIEL;
             // Risers are bucketed by normal azimuth in steps of 0.05 rad (about 2.9 degrees), so
             // parallel risers share one stringer.
-            foreach (var grupo in tabicas.GroupBy(t => Math.Round(Math.Atan2(t.N.Y, t.N.X) * 20)))
+            foreach (var grupo in tabicas.GroupBy(t => Math.Round(Math.Atan2(t.Normal.Y, t.Normal.X) * 20)))
             {
                 var lista = grupo.ToList();
                 var pies = new List<XYZ>();
@@ -331,7 +331,7 @@ namespace MelmeBex.Helpers.EncofraMetal
                 // The extensions add 0.6 m to the length. Hanging points 2.0 m apart give L=2.60,
                 // weighed at 12 kg/m, i.e. 31.2 kg.
                 double largo = (der - izq).GetLength() * 0.3048 + 0.6;
-                if (barra != null && Libre(barra)) writer.Crear(new List<Solid> { barra }, PiezaMetal.Zanca, string.Format(CultureInfo.InvariantCulture, "100x100 L={0:0.00}", largo), Lang.Get("EncofraMetal_Rol_Zanca"), 0, largo * 12);
+                if (barra != null && Libre(new[] { barra })) writer.Crear(new List<Solid> { barra }, PiezaMetal.Zanca, string.Format(CultureInfo.InvariantCulture, "100x100 L={0:0.00}", largo), Lang.Get("EncofraMetal_Rol_Zanca"), 0, largo * 12);
                 foreach (var p in pies)
                 {
                     // Projects the hanging point onto the stringer axis to find the stringer's

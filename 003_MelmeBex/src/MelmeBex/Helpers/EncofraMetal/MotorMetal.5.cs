@@ -32,7 +32,7 @@ namespace MelmeBex.Helpers.EncofraMetal
             // Only flat vertical faces are formed; with none, a warning carrying the element id is
             // raised and nothing is created.
             List<CaraMetal> caras = Caras(h, null,
-                c => c.Tipo == TipoCara.Plana && c.Vertical);
+                c => c.Cara.Cara is PlanarFace && c.Vertical);
             if (caras.Count == 0)
             {
                 writer.Avisar(string.Format(CultureInfo.CurrentCulture, Lang.Get("EncofraMetal_SinCaras"), ModelExtensions.ElementIdToLong(h.Element.Id)));
@@ -83,7 +83,7 @@ namespace MelmeBex.Helpers.EncofraMetal
                 foreach (Yugo y in yugos)
                     foreach (CaraMetal c in caras.Where(c => !c.Region.Vacia))
                     {
-                        double v = c.Marco.Local(new XYZ(c.Marco.Origen.X, c.Marco.Origen.Y, y.Z)).v;
+                        double v = c.Marco.Local(new XYZ(c.Marco.Origen.X, c.Marco.Origen.Y, y.Z)).V;
                         if (c == y.A || c == y.B) Sumar(rielesVert[c], v);
                         Sumar(rielesHor[c], v);
                     }
@@ -135,7 +135,7 @@ namespace MelmeBex.Helpers.EncofraMetal
         private static double ValueAtHeight(CaraMetal c, double z)
         {
             Marco m = c.Marco;
-            return m.Local(new XYZ(c.Marco.Origen.X, c.Marco.Origen.Y, z)).v;
+            return m.Local(new XYZ(c.Marco.Origen.X, c.Marco.Origen.Y, z)).V;
         }
 
         // ==================== pasadores pasantes ====================

@@ -61,8 +61,8 @@ namespace MelmeBex.Helpers.EncofraMetal
                     if (signoO == 0) continue;
                     if (!hechas.Add((Math.Min(c.Indice, o.Indice), Math.Max(c.Indice, o.Indice)))) continue;
                     double uo = signoO > 0 ? o.Region.UMax : o.Region.UMin;
-                    var bordeC = planes[c].Where(p => p.UMin < uE - signo * 0.004 && p.UMax > uE - signo * 0.004).ToList();
-                    var bordeO = planes[o].Where(p => p.UMin < uo - signoO * 0.004 && p.UMax > uo - signoO * 0.004).ToList();
+                    var bordeC = planes[c].Where(p => p.U0 < uE - signo * 0.004 && p.U1 > uE - signo * 0.004).ToList();
+                    var bordeO = planes[o].Where(p => p.U0 < uo - signoO * 0.004 && p.U1 > uo - signoO * 0.004).ToList();
                     // Clips the neighbour's spans to this edge's vertical range before they are
                     // crossed with this face's own spans.
                     var tramosO = Tramos(o.Region, uo - signoO * 0.003).Select(s => (Math.Max(s.V0, v0rel), Math.Min(s.V1, v1rel))).ToList();
@@ -85,12 +85,12 @@ namespace MelmeBex.Helpers.EncofraMetal
         {
             // Panel joint heights lying more than 0.05 inside the span become slot positions in
             // the first plate.
-            var estC = bordeC.SelectMany(p => new[] { p.VMin, p.VMax }).Where(x => x > v0 + 0.05 && x < v1 - 0.05).ToList();
+            var estC = bordeC.SelectMany(p => new[] { p.V0, p.V1 }).Where(x => x > v0 + 0.05 && x < v1 - 0.05).ToList();
             // The neighbour's joint heights are reflected about the span's middle; e.g. v0 = 0, v1
             // = 3 and x = 1 give 2.
-            var estO = bordeO.SelectMany(p => new[] { p.VMin, p.VMax }).Select(x => v0 + v1 - x).Where(x => x > v0 + 0.05 && x < v1 - 0.05).ToList();
-            var lotesC = bordeC.SelectMany(p => p.Esquineros).ToList();
-            var lotesO = bordeO.SelectMany(p => p.Esquineros).Select(e => (a: v0 + v1 - e.Item1, b: v0 + v1 - e.Item2)).ToList();
+            var estO = bordeO.SelectMany(p => new[] { p.V0, p.V1 }).Select(x => v0 + v1 - x).Where(x => x > v0 + 0.05 && x < v1 - 0.05).ToList();
+            var lotesC = bordeC.SelectMany(p => Estorbos(p, true)).ToList();
+            var lotesO = bordeO.SelectMany(p => Estorbos(p, true)).Select(e => (a: v0 + v1 - e.Item1, b: e.Item2)).ToList();
             var m = c.Marco;
             // The first plate lies in this face's plane and is shifted back by te when signo is
             // negative. The second stands perpendicular along U * signo and is te thinner, which
@@ -98,11 +98,11 @@ namespace MelmeBex.Helpers.EncofraMetal
             var placas = new List<Solid>
             {
                 GeometriaMetal.PlacaRanurada(
-                    new Marco(m.P(signo > 0 ? uE : uE - te, 0, 0), m.V, m.Normal, m.U),
+                    new Marco(m.P(signo > 0 ? uE : uE - te, 0, 0), m.V, m.N, m.U),
                     v0, v1, 0, t, te,
                     estC.Select(e => new Point2D(e, 0)).ToList(), pin),
                 GeometriaMetal.PlacaRanurada(
-                    new Marco(m.P(uE + signo * te, 0, 0), m.V, m.U * signo, m.Normal),
+                    new Marco(m.P(uE + signo * te, 0, 0), m.V, m.U * signo, m.N),
                     v0, v1, 0, t - te, te,
                     estO.Select(e => new Point2D(e, 0)).ToList(), pin)
             };
@@ -132,7 +132,7 @@ namespace MelmeBex.Helpers.EncofraMetal
                 JuegoDeCunas(m.P(uE, zz, wr), m.U * signo, m.V, tf, te, galv),
                 0.45, "24x6", 1);
             foreach (double zz in puntosO) AlLote(PiezaMetal.Cuna,
-                JuegoDeCunas(m.P(uE + signo * wr, zz, 0), m.Normal, m.V, tf, te, galv),
+                JuegoDeCunas(m.P(uE + signo * wr, zz, 0), m.N, m.V, tf, te, galv),
                 0.45, "24x6", 1);
 
             // Anclaje tras sacar el encofrado: una sobre el dorso de la

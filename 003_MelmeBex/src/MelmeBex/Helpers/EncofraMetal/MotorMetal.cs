@@ -381,7 +381,7 @@ namespace MelmeBex.Helpers.EncofraMetal
                 return r;
             }
             // A failure here does not stop the run; it only adds a warning once the writer exists.
-            var ok = ParametrosMetal.Asegurar(_doc, _uiApp);
+            var ok = EncofradoParameters.Asegurar(_doc, _uiApp);
 
             // Sólidos una sola vez por anfitrión: la búsqueda de obstáculos y la colocación reutilizan
             // los mismos para no recomputar las caras del host.

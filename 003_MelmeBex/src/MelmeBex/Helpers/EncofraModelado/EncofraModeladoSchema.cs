@@ -122,6 +122,6 @@ namespace MelmeBex.Helpers.EncofraModelado
         public static int Secuencia(EncofraTipoCara tipo) => ReglasEncofra.Secuencia(tipo);
 
         public static bool CaraEncofrable(EncofraCategoria categoria, EncofraTipoCara tipo, double nz)
-            => ReglasEncofra.CaraEncofrable(categoria, tipo, nz);
+            => ReglasEncofra.CaraEncofrable(categoria, tipo, nz, false, false);
     }
 }

@@ -233,9 +233,8 @@ namespace MelmeBex.Helpers.EncofraModelado
                 List<Solid> solidos;
                 try
                 {
-                    // Joined geometry is left out, so each element contributes only its own
-                    // solids.
-                    solidos = EncofraCaras.Solidos(elem, incluirUnionadas: false);
+                    // Each element contributes its own solids.
+                    solidos = EncofraCaras.Solidos(elem);
                 }
                 catch (Exception ex)
                 {

@@ -1,0 +1,13 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+namespace Autodesk.Revit.DB.Architecture
+{
+    public class StairsRun : Element
+    {
+        public double BaseElevation { get; set; }
+        public double TopElevation { get; set; }
+        public double ActualRunWidth { get; set; }
+        public int ActualRisersNumber { get; set; }
+        public CurveLoop StairsPath { get; set; } = new CurveLoop();
+        public CurveLoop GetStairsPath() => StairsPath;
+    }
+}

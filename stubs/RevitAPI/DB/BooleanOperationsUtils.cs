@@ -1,0 +1,11 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+namespace Autodesk.Revit.DB
+{
+    public static class BooleanOperationsUtils
+    {
+        /// <summary>Stand-in: geometry booleans are the host's work; the result is an empty solid.</summary>
+        public static Solid ExecuteBooleanOperation(Solid solid0, Solid solid1, BooleanOperationsType booleanType) => new Solid();
+        /// <summary>Stand-in: cutting is the host's work; the solid comes back whole.</summary>
+        public static Solid CutWithHalfSpace(Solid solid, Plane plane) => solid;
+    }
+}

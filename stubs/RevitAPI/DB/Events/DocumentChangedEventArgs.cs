@@ -1,0 +1,13 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+namespace Autodesk.Revit.DB.Events
+{
+    public class DocumentChangedEventArgs : System.EventArgs
+    {
+        public Document Document { get; set; }
+        public System.Collections.Generic.List<ElementId> Modified { get; } = new System.Collections.Generic.List<ElementId>();
+        public System.Collections.Generic.List<ElementId> Deleted { get; } = new System.Collections.Generic.List<ElementId>();
+        public Document GetDocument() => Document;
+        public System.Collections.Generic.ICollection<ElementId> GetModifiedElementIds() => Modified;
+        public System.Collections.Generic.ICollection<ElementId> GetDeletedElementIds() => Deleted;
+    }
+}

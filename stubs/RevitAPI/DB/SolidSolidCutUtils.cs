@@ -1,0 +1,15 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+namespace Autodesk.Revit.DB
+{
+    /// <summary>Stand-in: solid cuts are the host's work; no element may cut another.</summary>
+    public static class SolidSolidCutUtils
+    {
+        public static bool IsAllowedForSolidCut(Element element) => false;
+        public static bool CanElementCutElement(Element cuttingElement, Element cutElement, out CutFailureReason reason)
+        {
+            reason = CutFailureReason.CutFailureNotAllowed;
+            return false;
+        }
+        public static void AddCutBetweenSolids(Document document, Element solidToBeCut, Element cuttingSolid) { }
+    }
+}

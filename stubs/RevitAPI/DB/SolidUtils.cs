@@ -1,0 +1,20 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+using System.Collections.Generic;
+
+namespace Autodesk.Revit.DB
+{
+    public static class SolidUtils
+    {
+        /// <summary>A copy carrying the same measures; the box is moved by the transform.</summary>
+        public static Solid CreateTransformed(Solid solid, Transform transform)
+        {
+            var copy = Clone(solid);
+            if (solid.BoundingBox?.Min != null && solid.BoundingBox.Max != null)
+                copy.BoundingBox = new BoundingBoxXYZ { Min = transform.OfPoint(solid.BoundingBox.Min), Max = transform.OfPoint(solid.BoundingBox.Max) };
+            return copy;
+        }
+        public static Solid Clone(Solid solid) => new Solid { Volume = solid.Volume, SurfaceArea = solid.SurfaceArea, BoundingBox = solid.BoundingBox };
+        /// <summary>Stand-in: splitting is the host's work; the solid comes back whole.</summary>
+        public static IList<Solid> SplitVolumes(Solid solid) => new List<Solid> { solid };
+    }
+}

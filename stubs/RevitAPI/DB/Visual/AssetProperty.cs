@@ -1,0 +1,15 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+namespace Autodesk.Revit.DB.Visual
+{
+    public class AssetProperty
+    {
+        public string Name { get; set; } = string.Empty;
+        public bool IsReadOnly { get; set; }
+        public Asset ConnectedAsset { get; set; }
+        public Asset GetSingleConnectedAsset() => ConnectedAsset;
+        public int NumberOfConnectedProperties => ConnectedAsset == null ? 0 : 1;
+        public void RemoveConnectedAsset() => ConnectedAsset = null;
+        public bool IsValidSchemaIdentifier(string schemaId) => !string.IsNullOrEmpty(schemaId);
+        public void AddConnectedAsset(string schemaId) => ConnectedAsset = new Asset { Name = schemaId };
+    }
+}
