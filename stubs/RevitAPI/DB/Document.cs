@@ -12,9 +12,11 @@ namespace Autodesk.Revit.DB
 
         public Application Application { get; set; } = new Application();
         public string Title { get; set; } = "Stand-in";
+        public Autodesk.Revit.Creation.Document Create => new Autodesk.Revit.Creation.Document(this);
         public string PathName { get; set; } = string.Empty;
         public bool IsFamilyDocument { get; set; }
         public bool IsReadOnly { get; set; }
+        public bool IsLinked { get; set; }
         public bool IsValidObject => true;
         public bool IsModifiable { get; set; }
         public Settings Settings { get; } = new Settings();
@@ -31,6 +33,12 @@ namespace Autodesk.Revit.DB
             return element;
         }
 
+        public Element GetElement(string uniqueId)
+        {
+            foreach (var e in _elements.Values) if (e.UniqueId == uniqueId) return e;
+            return null;
+        }
+
         public Element GetElement(ElementId id) =>
             id != null && _elements.TryGetValue(id.Value, out var e) ? e : null;
 
@@ -40,8 +48,13 @@ namespace Autodesk.Revit.DB
             if (id != null && _elements.Remove(id.Value)) deleted.Add(id);
             return deleted;
         }
+        /// <summary>Stand-in: reading a family file is the host's work; nothing is loaded.</summary>
+        public bool LoadFamily(string filename, out Family family)
+        {
+            family = null;
+            return false;
+        }
         public View ActiveView { get; set; }
-        public Autodesk.Revit.Creation.Document Create { get; } = new Autodesk.Revit.Creation.Document();
         /// <summary>Stand-in: regeneration is the host's work.</summary>
         public void Regenerate() { }
         public ICollection<ElementId> Delete(ICollection<ElementId> elementIds)
@@ -50,5 +63,6 @@ namespace Autodesk.Revit.DB
         foreach (var id in new List<ElementId>(elementIds)) deleted.AddRange(Delete(id));
         return deleted;
         }
+        public BindingMap ParameterBindings { get; } = new BindingMap();
     }
 }

@@ -6,9 +6,15 @@ namespace Autodesk.Revit.DB
         public FamilySymbol Symbol { get; set; }
         public Element Host { get; set; }
         public Structure.StructuralType StructuralType { get; set; }
+        public Structure.StructuralMaterialType StructuralMaterialType { get; set; }
+        public FamilyInstance SuperComponent { get; set; }
         public Transform Transform { get; set; } = Transform.Identity;
         public Transform GetTransform() => Transform;
+        public XYZ HandOrientation => Transform.BasisX;
         public MEPModel MEPModel { get; set; }
+        public XYZ FacingOrientation { get; set; } = XYZ.BasisY;
+        public Autodesk.Revit.DB.Mechanical.Space Space { get; set; }
+        public Autodesk.Revit.DB.Architecture.Room Room { get; set; }
     public Transform GetTotalTransform() => Transform;
 
     public bool CanSplit { get; set; } = true;
@@ -26,6 +32,5 @@ namespace Autodesk.Revit.DB
         }
         return lower.Id;
     }
-        public XYZ HandOrientation { get; set; } = XYZ.BasisX;
     }
 }

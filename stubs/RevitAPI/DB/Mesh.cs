@@ -6,8 +6,7 @@ namespace Autodesk.Revit.DB
     public class Mesh : GeometryObject
     {
         public IList<XYZ> Vertices { get; } = new List<XYZ>();
+        public MeshTriangle get_Triangle(int index) => null;
         public int NumTriangles => 0;
-        public IList<MeshTriangle> Triangles { get; } = new List<MeshTriangle>();
-        public MeshTriangle get_Triangle(int idx) => Triangles[idx];
     }
 }

@@ -34,9 +34,9 @@ namespace Electrical.Catalog
 
     public enum DuctVerdict { Correcto, VelocidadAlta, Subdimensionado, Ambos, SinCaudal }
 
-    public enum DuctShape { Redondo }
+    public enum DuctShape { Redondo, Rectangular }
 
-    public enum CeilingKind { Falso }
+    public enum CeilingKind { Falso, Losa }
 
     public enum PlacementMode { PorAnfitrion, PorCara, PorNivel, NoSoportado }
 }

@@ -1,13 +1,13 @@
 // Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
-using System.Collections.Generic;
-
 namespace Autodesk.Revit.DB.Architecture
 {
     public class Stairs : Element
     {
-        public ICollection<ElementId> StairsRuns { get; } = new List<ElementId>();
-        public ICollection<ElementId> StairsLandings { get; } = new List<ElementId>();
-        public ICollection<ElementId> GetStairsRuns() => StairsRuns;
-        public ICollection<ElementId> GetStairsLandings() => StairsLandings;
+        public System.Collections.Generic.List<ElementId> Runs { get; } = new System.Collections.Generic.List<ElementId>();
+        public System.Collections.Generic.List<ElementId> Landings { get; } = new System.Collections.Generic.List<ElementId>();
+        public System.Collections.Generic.List<ElementId> Supports { get; } = new System.Collections.Generic.List<ElementId>();
+        public System.Collections.Generic.ICollection<ElementId> GetStairsRuns() => Runs;
+        public System.Collections.Generic.ICollection<ElementId> GetStairsLandings() => Landings;
+        public System.Collections.Generic.ICollection<ElementId> GetStairsSupports() => Supports;
     }
 }

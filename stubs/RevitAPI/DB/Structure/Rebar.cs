@@ -39,12 +39,12 @@ namespace Autodesk.Revit.DB.Structure
         public static Rebar CreateFromCurves(Document doc, RebarStyle style, RebarBarType barType, Element host, XYZ norm, IList<Curve> curves,
             BarTerminationsData barTerminationsData, bool useExistingShapeIfPossible, bool createNewShape) =>
             Place(doc, barType, host, style, curves, barTerminationsData);
-    
-        /// <summary>Revit's hook-type overload; the stand-in places the bar as the other overload does.</summary>
+
         public static Rebar CreateFromCurves(Document doc, RebarStyle style, RebarBarType barType, RebarHookType startHook, RebarHookType endHook,
             Element host, XYZ norm, IList<Curve> curves, RebarHookOrientation startHookOrient, RebarHookOrientation endHookOrient,
             bool useExistingShapeIfPossible, bool createNewShape) =>
             Place(doc, barType, host, style, curves, null);
+    
 
         public static Rebar CreateFromCurvesAndShape(Document doc, RebarShape rebarShape, RebarBarType barType, Element host, XYZ norm, IList<Curve> curves,
             BarTerminationsData barTerminationsData) =>
@@ -57,6 +57,10 @@ namespace Autodesk.Revit.DB.Structure
         public RebarShapeDrivenAccessor ShapeDrivenAccessor { get; } = new RebarShapeDrivenAccessor();
         public bool IsRebarShapeDriven() => true;
         public RebarShapeDrivenAccessor GetShapeDrivenAccessor() => ShapeDrivenAccessor;
+        public RebarLayoutRule LayoutRule => ShapeDrivenAccessor.LayoutRule;
+        /// <summary>The bar's centre line: the stand-in gives back the curves it was made from.</summary>
+        public IList<Curve> GetCenterlineCurves(bool adjustForSelfIntersection, bool suppressHooks, bool suppressBendRadius, MultiplanarOption multiplanarOption, int barPositionIndex) =>
+            new List<Curve>(Curves);
         public static Rebar CreateFromCurvesAndShape(Document doc, RebarShape rebarShape, RebarBarType barType, RebarHookType startHook, RebarHookType endHook, Element host, XYZ norm, IList<Curve> curves,
             RebarHookOrientation startHookOrient, RebarHookOrientation endHookOrient) =>
             Place(doc, barType, host, RebarStyle.Standard, curves, null);
