@@ -13,7 +13,14 @@ namespace Autodesk.Revit.DB
                 copy.BoundingBox = new BoundingBoxXYZ { Min = transform.OfPoint(solid.BoundingBox.Min), Max = transform.OfPoint(solid.BoundingBox.Max) };
             return copy;
         }
-        public static Solid Clone(Solid solid) => new Solid { Volume = solid.Volume, SurfaceArea = solid.SurfaceArea, BoundingBox = solid.BoundingBox };
+        /// <summary>A copy with the same measures, faces and edges.</summary>
+        public static Solid Clone(Solid solid)
+        {
+            var copy = new Solid { Volume = solid.Volume, SurfaceArea = solid.SurfaceArea, BoundingBox = solid.BoundingBox };
+            foreach (var f in solid.Faces) copy.Faces.Append(f);
+            foreach (var e in solid.Edges) copy.Edges.Append(e);
+            return copy;
+        }
         /// <summary>Stand-in: splitting is the host's work; the solid comes back whole.</summary>
         public static IList<Solid> SplitVolumes(Solid solid) => new List<Solid> { solid };
     }
