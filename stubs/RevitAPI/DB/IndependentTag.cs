@@ -10,11 +10,11 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> GetTaggedLocalElementIds() => TaggedIds;
         public ISet<LinkElementId> GetTaggedElementIds() => new HashSet<LinkElementId>(TaggedIds.Select(i => new LinkElementId(i)));
         public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
+        public XYZ TagHeadPosition { get; set; } = XYZ.Zero;
+        public TagOrientation TagOrientation { get; set; }
         public bool HasLeader { get; set; }
-
-        /// <summary>Puts a tag of the type on the referenced element in the view.</summary>
-        public static IndependentTag Create(Document document, ElementId symbolId, ElementId ownerDBViewId, Reference referenceToTag,
-            bool addLeader, TagOrientation tagOrientation, XYZ pnt) =>
-            document.Add(new IndependentTag { TypeId = symbolId, OwnerViewId = ownerDBViewId, HasLeader = addLeader, TaggedIds = new List<ElementId> { referenceToTag.ElementId } });
+        public string TagText { get; set; } = string.Empty;
+        public static IndependentTag Create(Document document, ElementId ownerDBViewId, Reference referenceToTag, bool addLeader, TagMode tagMode, TagOrientation tagOrientation, XYZ pnt) => document.Add(new IndependentTag { OwnerViewId = ownerDBViewId, HasLeader = addLeader, TagOrientation = tagOrientation, TagHeadPosition = pnt, TaggedIds = new List<ElementId> { referenceToTag.ElementId } });
+        public static IndependentTag Create(Document document, ElementId tagTypeId, ElementId ownerDBViewId, Reference referenceToTag, bool addLeader, TagOrientation tagOrientation, XYZ pnt) => document.Add(new IndependentTag { TypeId = tagTypeId, OwnerViewId = ownerDBViewId, HasLeader = addLeader, TagOrientation = tagOrientation, TagHeadPosition = pnt, TaggedIds = new List<ElementId> { referenceToTag.ElementId } });
     }
 }

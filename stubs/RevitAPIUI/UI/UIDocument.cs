@@ -11,6 +11,7 @@ namespace Autodesk.Revit.UI
         public Autodesk.Revit.UI.Selection.Selection Selection { get; } = new Autodesk.Revit.UI.Selection.Selection();
         public void RefreshActiveView() { }
         public View ActiveView { get; set; }
+        public UIApplication Application { get; set; }
 
         /// <summary>Brings the elements into view; there is no view here.</summary>
         public void ShowElements(ICollection<ElementId> elementIds) { }
