@@ -8,6 +8,8 @@ namespace Autodesk.Revit.DB
         public Curve AsCurve() => Curve;
         public double ApproximateLength => Curve?.Length ?? 0;
         public System.Collections.Generic.IList<XYZ> Tessellate() => Curve?.Tessellate() ?? new System.Collections.Generic.List<XYZ>();
+        /// <summary>Stand-in: the edge curve as it is (the host follows the face orientation).</summary>
+        public Curve AsCurveFollowingFace(Face faceForDir) => Curve;
         public Face[] Faces { get; } = new Face[2];
         public Face GetFace(int index) => Faces[index];
         public bool IsFlippedOnFace(Face face) => false;

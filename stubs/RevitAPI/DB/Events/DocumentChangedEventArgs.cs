@@ -9,5 +9,9 @@ namespace Autodesk.Revit.DB.Events
         public Document GetDocument() => Document;
         public System.Collections.Generic.ICollection<ElementId> GetModifiedElementIds() => Modified;
         public System.Collections.Generic.ICollection<ElementId> GetDeletedElementIds() => Deleted;
+        public System.Collections.Generic.List<ElementId> Added { get; } = new System.Collections.Generic.List<ElementId>();
+        public System.Collections.Generic.ICollection<ElementId> GetAddedElementIds() => Added;
+        public System.Collections.Generic.List<string> TransactionNames { get; } = new System.Collections.Generic.List<string>();
+        public System.Collections.Generic.IList<string> GetTransactionNames() => TransactionNames;
     }
 }
