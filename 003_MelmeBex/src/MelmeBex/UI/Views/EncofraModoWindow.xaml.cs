@@ -35,7 +35,7 @@ namespace MelmeBex.UI.Views
         private void BtnAceptar_Click(object sender, RoutedEventArgs e)
         {
             // Any state other than Caras being checked, including null, selects SinCaras.
-            var modo = RbCaras.IsChecked == true ? EncofraModo.ConCaras : EncofraModo.SinCaras;
+            var modo = RbCaras.IsChecked == true ? EncofraModo.Caras : EncofraModo.Elementos;
             // Trabajo is started without disabling any button or waiting for a result.
             EncofraFlujo.Trabajo(_uiApp, modo);
         }
