@@ -5,5 +5,7 @@ namespace Autodesk.Revit.DB
     {
         /// <summary>Geometry booleans are the host's work: the stand-in answers an empty solid.</summary>
         public static Solid ExecuteBooleanOperation(Solid solid0, Solid solid1, BooleanOperationsType booleanType) => new Solid();
+        /// <summary>Stand-in: cutting is the host's work; the solid comes back whole.</summary>
+        public static Solid CutWithHalfSpace(Solid solid, Plane plane) => solid;
     }
 }

@@ -40,5 +40,11 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in: the host lists the types this element may take; none here.</summary>
         public System.Collections.Generic.ICollection<ElementId> GetValidTypes() => new System.Collections.Generic.List<ElementId>();
         public bool IsHidden(View view) => view != null && view.HiddenElementIds.Contains(Id);
+        /// <summary>Stand-in: the host finds the sub-object; the stand-in answers none.</summary>
+        public GeometryObject GetGeometryObjectFromReference(Reference reference) => null;
+        private readonly System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity> _entities = new System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity>();
+        public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => _entities.TryGetValue(schema.GUID, out var e) ? e : new ExtensibleStorage.Entity();
+        public void SetEntity(ExtensibleStorage.Entity entity) => _entities[entity.Schema.GUID] = entity;
+        public Parameter get_Parameter(Definition definition) => definition == null ? null : LookupParameter(definition.Name);
     }
 }
