@@ -128,7 +128,7 @@ namespace App.Layout
             return null;
         }
 
-        private static IEnumerable<Connector> Connectors(Element? elemento)
+        internal static IEnumerable<Connector> Connectors(Element? elemento)
         {
             // Family instances expose their connectors through their MEP model, and MEP curves
             // through their own manager. Any other element yields no connectors.

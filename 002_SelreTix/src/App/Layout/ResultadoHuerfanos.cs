@@ -37,6 +37,50 @@ namespace App.Layout {
             BuiltInCategory.OST_Sprinklers,
             BuiltInCategory.OST_MechanicalEquipment
         };
+
+        /// <summary>
+        /// Groups the given elements into networks by following their connectors (through any
+        /// element they reach), and returns, numbered from 1, the networks that are orphans: no
+        /// fixture or no system.
+        /// </summary>
+        public static List<OrphanRun> Buscar(Document doc, IEnumerable<Element> elementos) {
+            var huerfanas = new List<OrphanRun>();
+            var vistos = new HashSet<long>();
+            foreach (Element inicio in elementos) {
+                if (inicio == null || !vistos.Add(inicio.Id.Value)) continue;
+                var red = new OrphanRun();
+                var pendientes = new Queue<Element>();
+                pendientes.Enqueue(inicio);
+                while (pendientes.Count > 0) {
+                    Element e = pendientes.Dequeue();
+                    Anotar(doc, red, e);
+                    foreach (Connector c in ConnectorTracer.Connectors(e)) {
+                        if (!red.TieneSistema && c.MEPSystem != null) { red.TieneSistema = true; red.Sistema = c.MEPSystem.Name; }
+                        if (!c.IsConnected) continue;
+                        foreach (Connector otro in c.AllRefs) {
+                            Element? dueno = otro.Owner;
+                            if (dueno != null && vistos.Add(dueno.Id.Value)) pendientes.Enqueue(dueno);
+                        }
+                    }
+                }
+                if (!red.EsHuerfana) continue;
+                red.Numero = huerfanas.Count + 1;
+                huerfanas.Add(red);
+            }
+            return huerfanas;
+        }
+
+        /// <summary>Adds one element of a network: its id, fixture, system, level and length.</summary>
+        private static void Anotar(Document doc, OrphanRun red, Element e) {
+            red.Ids.Add(e.Id);
+            if (e.Category != null && Aparatos.Contains((BuiltInCategory)e.Category.Id.IntegerValue)) red.TieneAparato = true;
+            if (e is MEPCurve curva) {
+                if (!red.TieneSistema && curva.MEPSystem != null) { red.TieneSistema = true; red.Sistema = curva.MEPSystem.Name; }
+                if (curva.Location is LocationCurve lc && lc.Curve != null)
+                    red.LongitudM += UnitUtils.ConvertFromInternalUnits(lc.Curve.Length, UnitTypeId.Meters);
+            }
+            if (red.Ids.Count == 1 && doc?.GetElement(e.LevelId) is Level nivel) red.Nivel = nivel.Name;
+        }
     }
 
     /// <summary>Elemento suelto del modelo activo.</summary>
