@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class DefinitionGroup
     {
+        public string Name { get; set; } = string.Empty;
+        public Definitions Definitions { get; } = new Definitions();
     }
 }

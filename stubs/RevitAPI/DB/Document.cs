@@ -70,5 +70,6 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in: writing CAD files is the host's work; nothing is written and the export reports false.</summary>
         public bool Export(string folder, string name, System.Collections.Generic.ICollection<ElementId> views, DWGExportOptions options) => false;
         public bool Export(string folder, string name, System.Collections.Generic.ICollection<ElementId> views, DXFExportOptions options) => false;
+        public BindingMap ParameterBindings { get; } = new BindingMap();
     }
 }

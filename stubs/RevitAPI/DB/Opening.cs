@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class Opening : Element
     {
+        public bool IsRectBoundary { get; set; }
+        public CurveArray BoundaryCurves { get; set; } = new CurveArray();
     }
 }
