@@ -66,7 +66,7 @@ namespace Budgeting
             e.SetEntity(ent);
         }
 
-        public static Finishes.ProjectStage? GetProjectStage(Document doc)
+        public static Finishes.UtmZone? GetProjectStage(Document doc)
         {
             var s = Schema.Lookup(GuidProyecto);
             if (s == null) return null;
@@ -74,10 +74,10 @@ namespace Budgeting
             if (ent == null || !ent.IsValid()) return null;
             // Reads the same field name that the terrain schema uses for its type, but from the
             // separate project schema, so the two values never mix.
-            return Finishes.ProjectStage.TryParse(ent.Get<string>(StringTable.GetString2428()), out var k) ? k : (Finishes.ProjectStage?)null;
+            return Finishes.UtmZone.TryParse(ent.Get<string>(StringTable.GetString2428()), out var k) ? k : (Finishes.UtmZone?)null;
         }
 
-        public static void SetProjectStage(Document doc, Finishes.ProjectStage k)
+        public static void SetProjectStage(Document doc, Finishes.UtmZone k)
         {
             var ent = new Entity(SchemaProyecto());
             ent.Set<string>(StringTable.GetString2428(), k.ToString());

@@ -44,5 +44,19 @@ namespace Evvilin.Tests.MelmeBex.Quantities
             Assert.Equal(30.24m, p.MontoIGV);          // 18 % of the 168 profit
             Assert.Equal(2508.24m, p.Total);
         }
+
+        [Fact]
+        public void CashFlowCollectsEachMonthOneMonthLateLessTheAdvance()
+        {
+            var meses = new System.Collections.Generic.List<AvanceMensual>
+            {
+                new AvanceMensual { CostoMensual = 100m }, new AvanceMensual { CostoMensual = 200m }, new AvanceMensual { CostoMensual = 300m },
+            };
+
+            var flujo = new Budgeting.CashFlowCalculator().BuildCashFlow(meses, adelantoDirecto: 20m, duracionMeses: 30);
+
+            Assert.Equal(new[] { 120m, -20m, 200m }, flujo.ConvertAll(f => f.Ingreso));   // advance 20 % of 600, then last month's cost
+            Assert.Equal(new[] { 20m, -200m, -300m }, flujo.ConvertAll(f => f.SaldoAcumulado));
+        }
     }
 }
