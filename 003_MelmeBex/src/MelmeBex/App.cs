@@ -303,6 +303,7 @@ namespace MelmeBex
             Safe(StringTable.DecodedString280(), () => ExcelImportModule.Configure(_systemCore, ServiceStatus, ShowServicePortal));
             Safe(StringTable.DecodedString281(), () => ServiceLauncher3.Initialize(_systemCore, ServiceStatus, ShowServicePortal));
             Safe(StringTable.DecodedString282(), () => TaggingApplication.InitializeFromSuite(_systemCore, ServiceStatus, ShowServicePortal));
+            Safe(nameof(global::Evvilin.Structural.LicenseGate), () => global::Evvilin.Structural.LicenseGate.Configure(() => IsServiceActive, ShowServicePortal));
             }
         }
 
