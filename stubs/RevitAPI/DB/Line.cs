@@ -23,5 +23,14 @@ namespace Autodesk.Revit.DB
         normalized ? _p0 + (_p1 - _p0) * parameter : _p0 + Direction * parameter;
         public override Curve CreateTransformed(Transform transform) => new Line(transform.OfPoint(_p0), transform.OfPoint(_p1));
         public override Curve CreateReversed() => new Line(_p1, _p0);
+
+        /// <summary>Closest point of the segment to the given point.</summary>
+        public IntersectionResult Project(XYZ point)
+        {
+            var d = _p1 - _p0;
+            double t = d.DotProduct(point - _p0) / d.DotProduct(d);
+            t = System.Math.Max(0, System.Math.Min(1, t));
+            return new IntersectionResult { XYZPoint = _p0 + d * t };
+        }
     }
 }

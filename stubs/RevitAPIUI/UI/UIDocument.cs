@@ -15,5 +15,8 @@ namespace Autodesk.Revit.UI
 
         /// <summary>Brings the elements into view; there is no view here.</summary>
         public void ShowElements(ICollection<ElementId> elementIds) { }
+
+        /// <summary>The open view windows; the host draws none here.</summary>
+        public IList<UIView> GetOpenUIViews() => new List<UIView>();
     }
 }
