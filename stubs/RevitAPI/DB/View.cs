@@ -13,6 +13,10 @@ namespace Autodesk.Revit.DB
         public Level GenLevel { get; set; }
         /// <summary>Stand-in: temporary isolation is host display state; nothing to do here.</summary>
         public void IsolateElementsTemporary(System.Collections.Generic.ICollection<ElementId> elementIds) { }
+        public void IsolateCategoriesTemporary(System.Collections.Generic.ICollection<ElementId> categoryIds) { }
+        public void HideElementsTemporary(System.Collections.Generic.ICollection<ElementId> elementIds) { }
+        public void ConvertTemporaryHideIsolateToPermanent() { }
+        public void DisableTemporaryViewMode(TemporaryViewMode mode) { }
         public bool AreGraphicsOverridesAllowed() => !IsTemplate;
     
         public OverrideGraphicSettings GetElementOverrides(ElementId elementId) =>
