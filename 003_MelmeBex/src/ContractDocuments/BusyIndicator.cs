@@ -1,32 +1,21 @@
 /*
- * Marks a stretch of work as busy: while the returned handle lives, the wait cursor shows over the
- * add-in's windows. Handles nest; the cursor comes back when the outermost one is disposed.
+ * Shows the wait cursor while a long piece of work runs; disposing the scope restores the cursor.
  */
 using System;
 using System.Windows.Input;
 
-namespace ContractDocuments
+namespace ContractDocuments;
+
+public static class BusyIndicator
 {
-    public static class BusyIndicator
+    public static IDisposable Begin2(string title, string detail)
     {
-        private static int _abiertos;
+        Mouse.OverrideCursor = Cursors.Wait;
+        return new Scope();
+    }
 
-        public static IDisposable Begin2(string texto, string detalle)
-        {
-            if (_abiertos++ == 0) Mouse.OverrideCursor = Cursors.Wait;
-            return new Fin();
-        }
-
-        private sealed class Fin : IDisposable
-        {
-            private bool _hecho;
-
-            public void Dispose()
-            {
-                if (_hecho) return;
-                _hecho = true;
-                if (--_abiertos == 0) Mouse.OverrideCursor = null;
-            }
-        }
+    private sealed class Scope : IDisposable
+    {
+        public void Dispose() => Mouse.OverrideCursor = null;
     }
 }

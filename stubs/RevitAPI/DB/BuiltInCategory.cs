@@ -92,5 +92,6 @@ namespace Autodesk.Revit.DB
         OST_Entourage = -2001370,
         OST_StairsRuns = -2000925,
         OST_StairsLandings = -2000926,
+        OST_ShaftOpening = -2009060,
     }
 }

@@ -263,7 +263,7 @@ namespace MelmeBex.Helpers.Cuantificacion
             try
             {
                 // Sin Enum.IsDefined: ante un ID desconocido se devuelve null.
-                return _doc.Settings.Categories[(BuiltInCategory)builtInCategoryId];
+                return _doc.Settings.Categories.get_Item((BuiltInCategory)builtInCategoryId);
             }
             catch
             {
