@@ -16,5 +16,8 @@ namespace Autodesk.Revit.UI
         /// <summary>Brings the elements into view; there is no view here.</summary>
         public void ShowElements(ICollection<ElementId> elementIds) { }
         public void ShowElements(ElementId elementId) { }
+
+        /// <summary>The open view windows; the host draws none here.</summary>
+        public IList<UIView> GetOpenUIViews() => new List<UIView>();
     }
 }
