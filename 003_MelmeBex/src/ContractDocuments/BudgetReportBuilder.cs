@@ -33,7 +33,7 @@ namespace ContractDocuments
         /// options.
         /// </summary>
         private readonly ConfigManager _configService;
-        private readonly FileLogger _logger;
+        private readonly Budgeting.FileLogger _logger;
 
         /// <summary>
         /// Budget being rendered, set at the start of RenderBudgetPdf so that ConfigureHeader can
@@ -69,7 +69,7 @@ namespace ContractDocuments
         public BudgetReportBuilder()
         {
             _configService = new ConfigManager();
-            _logger = new FileLogger();
+            _logger = new Budgeting.FileLogger();
             // Called in the constructor so it runs before any document from this instance is
             // rendered.
             SystemFontResolver.RegisterOnce();
