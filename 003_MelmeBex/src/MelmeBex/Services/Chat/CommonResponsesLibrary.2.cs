@@ -20,11 +20,8 @@ namespace MelmeBex.Services.Chat;
 /// </summary>
 public partial class CommonResponsesLibrary
 {
-    /// <summary>
-    /// The key is not used in matching; only the pattern values are scanned.
-    /// </summary>
-    private readonly Dictionary<string, ResponsePattern> _patterns;
-    private readonly Random _random;
+    // _patterns (keys unused in matching; only the values are scanned) and _random are declared in
+    // the other part of this class.
 
     /// <summary>
     /// Finds the best matching response for the given input.

@@ -23,5 +23,14 @@ namespace MelmeBex.Services.Chat
         {
             _patterns = InitializePatterns();
         }
+
+        /// <summary>
+        /// The table of patterns. The shipped phrases are not in the sources, so it starts empty
+        /// and FindResponse finds nothing, which sends every input on to the next stage.
+        /// </summary>
+        private static Dictionary<string, ResponsePattern> InitializePatterns()
+        {
+            return new Dictionary<string, ResponsePattern>();
+        }
     }
 }

@@ -1168,7 +1168,7 @@ namespace MelmeBex.Services.Chat
         {
             // Empty when the parameters are null or hold no "category" value, which selects the
             // "ALL" or "GENERAL" forms below.
-            var category = parameters?.GetValueOrDefault("category", "") ?? "";
+            var category = parameters != null && parameters.TryGetValue("category", out var cat) ? cat ?? "" : "";
             // With category "walls", count_elements becomes "COUNT_WALLS"; with no category it
             // becomes "COUNT_ALL"; an unlisted tool such as "foo_bar" becomes "FOO_BAR".
             return toolCallName switch
