@@ -35,6 +35,7 @@ namespace Autodesk.Revit.DB
         FAMILY_TOP_LEVEL_OFFSET_PARAM,
         FAMILY_HEIGHT_PARAM,
         ROOM_NAME,
+        ROOM_AREA,
         TEXT_SIZE,
         INSTANCE_ELEVATION_PARAM,
         INSTANCE_FREE_HOST_OFFSET_PARAM,

@@ -8,6 +8,8 @@ namespace Autodesk.Revit.DB
         public FailureMessage(string description, ICollection<ElementId> failingElements) { _description = description; _failing = failingElements; }
         private readonly string _description;
         private readonly ICollection<ElementId> _failing;
+        private FailureSeverity _severity = FailureSeverity.Warning;
+        public FailureSeverity GetSeverity() => _severity;
         public string GetDescriptionText() => _description;
         public ICollection<ElementId> GetFailingElements() => _failing;
     }
