@@ -12,5 +12,19 @@ namespace Autodesk.Revit.ApplicationServices
         /// <summary>Stand-in: the documents open in the session; callers and tests add them.</summary>
         public Autodesk.Revit.DB.DocumentSet Documents { get; } = new Autodesk.Revit.DB.DocumentSet();
         public string SharedParametersFilename { get; set; } = string.Empty;
+        public event System.EventHandler<Autodesk.Revit.DB.Events.DocumentChangedEventArgs> DocumentChanged;
+        public event System.EventHandler<Autodesk.Revit.DB.Events.DocumentClosedEventArgs> DocumentClosed;
+        /// <summary>The appearance library; the stand-in has none.</summary>
+        public System.Collections.Generic.IList<Autodesk.Revit.DB.Visual.Asset> GetAssets(Autodesk.Revit.DB.Visual.AssetType assetType) => new System.Collections.Generic.List<Autodesk.Revit.DB.Visual.Asset>();
+        public Autodesk.Revit.Creation.Application Create { get; } = new Autodesk.Revit.Creation.Application();
+        private Autodesk.Revit.DB.DefinitionFile _sharedParameters;
+        /// <summary>The shared-parameter file named by SharedParametersFilename, held in memory; null when none is named.</summary>
+        public Autodesk.Revit.DB.DefinitionFile OpenSharedParameterFile()
+        {
+        if (string.IsNullOrEmpty(SharedParametersFilename)) return null;
+        if (_sharedParameters == null || _sharedParameters.Filename != SharedParametersFilename)
+        _sharedParameters = new Autodesk.Revit.DB.DefinitionFile { Filename = SharedParametersFilename };
+        return _sharedParameters;
+        }
     }
 }

@@ -18,5 +18,6 @@ namespace Autodesk.Revit.DB
         public System.Collections.Generic.List<CompoundStructureLayer> Layers { get; } = new System.Collections.Generic.List<CompoundStructureLayer>();
         public System.Collections.Generic.IList<CompoundStructureLayer> GetLayers() => Layers.Count > 0 ? Layers
             : LayerWidths.ConvertAll(w => new CompoundStructureLayer(w, MaterialFunctionAssignment.Structure, ElementId.InvalidElementId));
+        public double GetWidth() { double w = 0; foreach (var l in LayerWidths) w += l; return w; }
     }
 }

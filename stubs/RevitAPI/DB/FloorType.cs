@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class FloorType : HostObjAttributes
     {
+        public CompoundStructure CompoundStructure { get; set; }
+        public CompoundStructure GetCompoundStructure() => CompoundStructure;
     }
 }

@@ -6,5 +6,6 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Geometry => new ForgeTypeId("autodesk.parameter.group:geometry-1.0.0");
         public static ForgeTypeId Materials => new ForgeTypeId("autodesk.parameter.group:materials-1.0.0");
         public static ForgeTypeId Visibility => new ForgeTypeId("autodesk.parameter.group:visibility-1.0.0");
+        public static ForgeTypeId Data => new ForgeTypeId("autodesk.parameter.group:data-1.0.0");
     }
 }
