@@ -48,6 +48,7 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> ToElementIds() => _items.Select(e => e.Id).ToList();
         public int GetElementCount() => _items.Count();
         public Element FirstElement() => _items.FirstOrDefault();
+        public ElementId FirstElementId() => _items.FirstOrDefault()?.Id ?? ElementId.InvalidElementId;
         public FilteredElementCollector WherePasses(ElementFilter filter)
         {
             _items = _items.Where(filter.PassesFilter);
