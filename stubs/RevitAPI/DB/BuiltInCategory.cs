@@ -25,6 +25,8 @@ namespace Autodesk.Revit.DB
         OST_SpecialityEquipment,
         OST_Sprinklers,
         OST_Walls = -2000011,
+        OST_Grids = -2000220,
+        OST_Levels = -2000240,
         OST_Lines = -2000051,
         OST_Floors = -2000032,
         OST_Ceilings = -2000038,

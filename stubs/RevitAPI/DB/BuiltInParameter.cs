@@ -51,6 +51,7 @@ namespace Autodesk.Revit.DB
         VIEWER_BOUND_ACTIVE_FAR,
         VIEWER_BOUND_OFFSET_FAR,
         VIEWER_VOLUME_OF_INTEREST_CROP,
+        VIEW_PHASE,
         REBAR_SHAPE_LENGTH = -2,
         REBAR_HOOK_ANGLE = -3,
         REBAR_ELEM_TOTAL_LENGTH = -4,

@@ -67,6 +67,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in: warnings are the host's; callers and tests add them.</summary>
         public IList<FailureMessage> Warnings { get; } = new List<FailureMessage>();
         public IList<FailureMessage> GetWarnings() => Warnings;
+        public PlanTopology get_PlanTopology(Level level, Phase phase) => new PlanTopology();
         /// <summary>Stand-in: writing CAD files is the host's work; nothing is written and the export reports false.</summary>
         public bool Export(string folder, string name, System.Collections.Generic.ICollection<ElementId> views, DWGExportOptions options) => false;
         public bool Export(string folder, string name, System.Collections.Generic.ICollection<ElementId> views, DXFExportOptions options) => false;
