@@ -39,7 +39,7 @@ namespace MelmeBex.Helpers.Chat
         /// <summary>
         /// Opciones de creación para Arquitectura
         /// </summary>
-        public (string Name, string Code)[] GetCreateOptions()
+        public (string, string)[] GetCreateOptions()
         {
             // Each tuple pairs a Spanish label with the code a caller sends back; every CREATE_
             // code listed here has a matching case in ExecuteCreateCommandAsync, which also
@@ -62,7 +62,7 @@ namespace MelmeBex.Helpers.Chat
         /// <summary>
         /// Opciones de documentación para Arquitectura
         /// </summary>
-        public (string Name, string Code)[] GetDocumentOptions()
+        public (string, string)[] GetDocumentOptions()
         {
             // Document codes use the DOC_ prefix; none of them matches a case in
             // ExecuteCreateCommandAsync, which would answer them with its unavailable-command
@@ -83,7 +83,7 @@ namespace MelmeBex.Helpers.Chat
         /// <summary>
         /// Opciones de análisis para Arquitectura
         /// </summary>
-        public (string Name, string Code)[] GetAnalyzeOptions()
+        public (string, string)[] GetAnalyzeOptions()
         {
             // The four auto-fix entries are separate codes, one per mode named in the label, so
             // the caller picks the mode by the code it sends.
@@ -102,7 +102,7 @@ namespace MelmeBex.Helpers.Chat
         /// <summary>
         /// Opciones de modificación para Arquitectura
         /// </summary>
-        public (string Name, string Code)[] GetModifyOptions()
+        public (string, string)[] GetModifyOptions()
         {
             // A new array is built on every call, so a caller can alter the returned array without
             // affecting later calls.

@@ -48,7 +48,7 @@ namespace MelmeBex.Helpers.Chat
                 /// here has a case there, and an entry added without a matching case falls to the
                 /// 'not available' failure.
                 /// </summary>
-                public (string Label, string Code)[] GetCreateOptions()
+                public (string, string)[] GetCreateOptions()
                 {
                         return new[]
                         {
@@ -68,7 +68,7 @@ namespace MelmeBex.Helpers.Chat
                 /// which also accepts aliases such as TAG_OUTLETS, TAG_SWITCHES and DIM_LIGHTING
                 /// that this list does not offer.
                 /// </summary>
-                public (string Label, string Code)[] GetDocumentOptions()
+                public (string, string)[] GetDocumentOptions()
                 {
                         return new[]
                         {
@@ -86,7 +86,7 @@ namespace MelmeBex.Helpers.Chat
                 /// model, while the warnings, loads and circuits entries return fixed guidance
                 /// text.
                 /// </summary>
-                public (string Label, string Code)[] GetAnalyzeOptions()
+                public (string, string)[] GetAnalyzeOptions()
                 {
                         return new[]
                         {
@@ -103,7 +103,7 @@ namespace MelmeBex.Helpers.Chat
                 /// voltage and renumber entries read current values and tell the user where to edit
                 /// them.
                 /// </summary>
-                public (string Label, string Code)[] GetModifyOptions()
+                public (string, string)[] GetModifyOptions()
                 {
                         return new[]
                         {

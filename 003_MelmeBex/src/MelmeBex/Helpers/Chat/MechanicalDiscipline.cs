@@ -44,7 +44,7 @@ namespace MelmeBex.Helpers.Chat
         /// Every code here has a matching case in that switch, so renaming one side without the
         /// other sends the command to the default failure branch.
         /// </summary>
-        public (string Label, string Code)[] GetCreateOptions()
+        public (string, string)[] GetCreateOptions()
         {
             return new[]
             {
@@ -61,7 +61,7 @@ namespace MelmeBex.Helpers.Chat
         /// These codes are matched in ExecuteDocumentCommandAsync. That switch also accepts
         /// TAG_HVAC, TAG_MECHANICAL and TAG_DIFFUSERS as aliases, which this menu does not offer.
         /// </summary>
-        public (string Label, string Code)[] GetDocumentOptions()
+        public (string, string)[] GetDocumentOptions()
         {
             return new[]
             {
@@ -78,7 +78,7 @@ namespace MelmeBex.Helpers.Chat
         /// These codes are routed by ExecuteAnalyzeCommandAsync. All five handlers behind them only
         /// read the model and never open a transaction.
         /// </summary>
-        public (string Label, string Code)[] GetAnalyzeOptions()
+        public (string, string)[] GetAnalyzeOptions()
         {
             return new[]
             {
@@ -95,7 +95,7 @@ namespace MelmeBex.Helpers.Chat
         /// model; the size, flow and type handlers report current values and send the user to the
         /// Properties panel.
         /// </summary>
-        public (string Label, string Code)[] GetModifyOptions()
+        public (string, string)[] GetModifyOptions()
         {
             return new[]
             {

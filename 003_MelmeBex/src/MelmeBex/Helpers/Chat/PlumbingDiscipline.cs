@@ -44,7 +44,7 @@ namespace MelmeBex.Helpers.Chat
         // =====================================================
         // OPCIONES DE CREACIÓN
         // =====================================================
-        public (string Label, string Code)[] GetCreateOptions()
+        public (string, string)[] GetCreateOptions()
         {
             // Each pair is a menu label and the command code that ExecuteCreateCommandAsync
             // switches on, so a code added here needs a matching case there. The dispatcher also
@@ -63,7 +63,7 @@ namespace MelmeBex.Helpers.Chat
         // =====================================================
         // OPCIONES DE DOCUMENTACIÓN
         // =====================================================
-        public (string Label, string Code)[] GetDocumentOptions()
+        public (string, string)[] GetDocumentOptions()
         {
             // These codes go to ExecuteDocumentCommandAsync. That dispatcher also accepts
             // TAG_PLUMBING_FIXTURES and TAG_PLUMBING as aliases for equipment tagging, and
@@ -81,7 +81,7 @@ namespace MelmeBex.Helpers.Chat
         // =====================================================
         // OPCIONES DE ANÁLISIS
         // =====================================================
-        public (string Label, string Code)[] GetAnalyzeOptions()
+        public (string, string)[] GetAnalyzeOptions()
         {
             // These codes go to ExecuteAnalyzeCommandAsync, which has exactly one case for each of
             // them and no aliases.
@@ -98,7 +98,7 @@ namespace MelmeBex.Helpers.Chat
         // =====================================================
         // OPCIONES DE MODIFICACIÓN
         // =====================================================
-        public (string Label, string Code)[] GetModifyOptions()
+        public (string, string)[] GetModifyOptions()
         {
             // These codes go to ExecuteModifyCommandAsync. The diameter, elevation and type
             // handlers only report current values and tell the user where to edit them. Only

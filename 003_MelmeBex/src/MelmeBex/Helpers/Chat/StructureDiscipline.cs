@@ -37,7 +37,7 @@ namespace MelmeBex.Helpers.Chat
         /// Each entry pairs the Spanish label shown in chat with the command code returned when it
         /// is picked. A new array is built on every call.
         /// </summary>
-        public (string DisplayName, string Code)[] GetCreateOptions()
+        public (string, string)[] GetCreateOptions()
         {
             return new[]
             {
@@ -56,7 +56,7 @@ namespace MelmeBex.Helpers.Chat
         /// These codes match cases in ExecuteDocumentCommandAsync. That switch also accepts shorter
         /// TAG_ and DIM_ codes that no entry here lists.
         /// </summary>
-        public (string DisplayName, string Code)[] GetDocumentOptions()
+        public (string, string)[] GetDocumentOptions()
         {
             return new[]
             {
@@ -73,7 +73,7 @@ namespace MelmeBex.Helpers.Chat
         /// Every code listed here has a case in ExecuteAnalyzeCommandAsync, so renaming a code
         /// means changing that switch as well.
         /// </summary>
-        public (string DisplayName, string Code)[] GetAnalyzeOptions()
+        public (string, string)[] GetAnalyzeOptions()
         {
             return new[]
             {
@@ -89,7 +89,7 @@ namespace MelmeBex.Helpers.Chat
         /// <summary>
         /// Modify entries use the same label/code tuple shape as the other option lists.
         /// </summary>
-        public (string DisplayName, string Code)[] GetModifyOptions()
+        public (string, string)[] GetModifyOptions()
         {
             return new[]
             {
