@@ -45,6 +45,8 @@ namespace Autodesk.Revit.DB
         OST_DoorTags = -2009011,
         OST_Doors = -2009012,
         OST_DuctCurves = -2009013,
+        OST_MEPSpaces = -2003600,
+        OST_HVAC_Zones = -2008107,
         OST_DuctTags = -2009014,
         OST_ElectricalFixtureTags = -2009015,
         OST_ElectricalFixtures = -2009016,

@@ -56,6 +56,7 @@ namespace Autodesk.Revit.DB
         RBS_PIPE_FLOW_PARAM,
         RBS_PIPE_SLOPE,
         RBS_OFFSET_PARAM,
+        RBS_SYSTEM_CLASSIFICATION_PARAM,
         REBAR_SHAPE_LENGTH = -2,
         REBAR_HOOK_ANGLE = -3,
         REBAR_ELEM_TOTAL_LENGTH = -4,

@@ -10,6 +10,8 @@ namespace Autodesk.Revit.DB
         private XYZ _center = XYZ.Zero;
         public XYZ GetBoxCenter() => _center;
         public void SetBoxCenter(XYZ newCenterPoint) => _center = newCenterPoint;
+        // The host refuses a view already placed on a sheet; here every view may go.
+        public static bool CanAddViewToSheet(Document document, ElementId viewSheetId, ElementId viewId) => true;
         public static Viewport Create(Document document, ElementId viewSheetId, ElementId viewId, XYZ point) => document.Add(new Viewport { SheetId = viewSheetId, ViewId = viewId, _center = point });
     }
 }

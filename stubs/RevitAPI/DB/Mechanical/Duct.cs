@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB.Mechanical
 {
     public class Duct : MEPCurve
     {
+        public static Duct Create(Document document, ElementId systemTypeId, ElementId ductTypeId, ElementId levelId, XYZ startPoint, XYZ endPoint) =>
+            document.Add(new Duct { TypeId = ductTypeId, LevelId = levelId, Location = new LocationCurve(Line.CreateBound(startPoint, endPoint)) });
     }
 }
