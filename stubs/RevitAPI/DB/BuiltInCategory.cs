@@ -89,6 +89,7 @@ namespace Autodesk.Revit.DB
         OST_Windows = -2009053,
         OST_StairsTags = -2000919,
         OST_ElectricalEquipmentTags = -2005012,
+        OST_ElectricalCircuit = -2001040,
         OST_PipeAccessoryTags = -2008018,
         OST_Parts = -2002000,
         OST_StairsRailing = -2000126,
