@@ -33,16 +33,6 @@ namespace RalnoVan.Helpers
                     RequireString(errors, cfg.MainBarType, "Main Bar Type");
                     RequireString(errors, cfg.StirrupBarType, "Stirrup Bar Type");
                     ValidateSpacing(errors, cfg.StirrupSpacing, "Stirrup Spacing");
-                    // Each custom stirrup is checked by bar count: a closed stirrup needs three or
-                    // more bar indices, and any other tie type needs exactly two. For example, a
-                    // tie with 3 indices adds one message. The same loop is repeated in each
-                    // column-like case below.
-                    foreach (var cs in cfg.CustomStirrups)
-                        if (cs.Type == TieType.ClosedStirrup)
-                        {
-                            if (cs.BarIndices.Count < 3) errors.Add("• A closed custom stirrup needs at least 3 bars");
-                        }
-                        else if (cs.BarIndices.Count != 2) errors.Add("• A tie needs exactly 2 bars");
                     break;
                 case BeamRebarConfig cfg:
                     // A beam needs top and bottom main sizes, a stirrup size and a valid stirrup
@@ -53,17 +43,9 @@ namespace RalnoVan.Helpers
                     ValidateSpacing(errors, cfg.StirrupSpacing, "Stirrup Spacing");
                     break;
                 case WallRebarConfig cfg:
-                    RequireString(errors, cfg.LongDiameter, "Longitudinal Diameter");
-                    RequirePositiveDouble(errors, cfg.LongSpacing, "Longitudinal Spacing");
-                    RequireString(errors, cfg.TransDiameter, "Transverse Diameter");
-                    RequirePositiveDouble(errors, cfg.TransSpacing, "Transverse Spacing");
+                    RequireString(errors, cfg.Diameter, "Diameter");
+                    RequirePositiveDouble(errors, cfg.Spacing, "Spacing");
                     RequirePositiveDouble(errors, cfg.Cover, "Cover");
-                    // Stock length and lap length are checked only when automatic splicing is on.
-                    if (cfg.AutoSplice)
-                    {
-                        RequirePositiveDouble(errors, cfg.MaxBarLength, "Stock Length");
-                        RequirePositiveDouble(errors, cfg.LapDiameters, "Lap Length");
-                    }
                     break;
                 case FootingRebarConfig cfg:
                     // Each footing layer is checked only when it is enabled, so a disabled layer
@@ -77,52 +59,23 @@ namespace RalnoVan.Helpers
                     {
                         RequireString(errors, cfg.ColumnMainBarDia, "Column Main Bar Diameter");
                         RequireString(errors, cfg.ColumnStirrupDia, "Column Stirrup Diameter");
-                        ValidateSpacing(errors, cfg.ColumnStirrupSpacing, "Column Stirrup Spacing");
+                        RequirePositiveDouble(errors, cfg.ColumnStirrupSpacing, "Column Stirrup Spacing");
                     }
                     break;
                 case SlabRebarConfig cfg:
                     RequirePositiveDouble(errors, cfg.Cover, "Cover");
-                    // Material strengths only have to be greater than zero; no other bound is
-                    // applied.
-                    RequirePositiveDouble(errors, cfg.FcMpa, "f'c");
-                    RequirePositiveDouble(errors, cfg.FyMpa, "fy");
                     if (cfg.EnableTopLayer)
                     {
                         RequireString(errors, cfg.TopDiameter, "Top Diameter");
-                        RequirePositiveDouble(errors, cfg.TopSpacingX, "Top Spacing X");
-                        RequirePositiveDouble(errors, cfg.TopSpacingY, "Top Spacing Y");
+                        RequirePositiveDouble(errors, cfg.TopSpacing, "Top Spacing");
                     }
                     if (cfg.EnableBottomLayer)
                     {
                         RequireString(errors, cfg.BotDiameter, "Bottom Diameter");
-                        RequirePositiveDouble(errors, cfg.BotSpacingX, "Bottom Spacing X");
-                        RequirePositiveDouble(errors, cfg.BotSpacingY, "Bottom Spacing Y");
+                        RequirePositiveDouble(errors, cfg.BotSpacing, "Bottom Spacing");
                     }
-                    // Top bars (bastones) count as a layer here, so a slab with only top bars
-                    // enabled passes this check.
-                    if (!cfg.EnableTopLayer && !cfg.EnableBottomLayer && !cfg.EnableBastones)
-                        errors.Add("• At least one layer (Top, Bottom or Top bars) must be enabled");
-                    if (cfg.EnableSplicing) RequirePositiveDouble(errors, cfg.MaxBarLength, "Max Bar Length");
-                    // Unlike the other lengths, lap length may be zero, because only negative
-                    // values are rejected.
-                    if (cfg.LapLength < 0) errors.Add("• Lap Length cannot be negative");
-                    if (cfg.EnableBastones)
-                    {
-                        // The top bar diameter is read through DiametroDe for the BastonAlongX
-                        // layer rather than from a plain field.
-                        RequireString(errors, cfg.DiametroDe(SlabLayer.BastonAlongX), "Top Bar Diameter");
-                        RequirePositiveDouble(errors, cfg.BastonSpacing, "Top Bar Spacing");
-                        RequirePositiveDouble(errors, cfg.BastonMaxLength, "Top Bar Max Length");
-                        // The span fraction must lie in (0, 1]: 0 fails, 1 passes and 1.2 fails.
-                        if (cfg.BastonSpanFraction <= 0 || cfg.BastonSpanFraction > 1)
-                            errors.Add("• Span Fraction must be between 0 and 1");
-                        // Equal minimum and maximum are accepted; only a minimum above the maximum
-                        // is reported.
-                        if (cfg.BastonMinLength > cfg.BastonMaxLength)
-                            errors.Add("• Top Bar Minimum cannot exceed Maximum");
-                        if (!cfg.BastonOverBeams && !cfg.BastonOverWalls)
-                            errors.Add("• Top bars need at least Beams or Walls enabled");
-                    }
+                    if (!cfg.EnableTopLayer && !cfg.EnableBottomLayer)
+                        errors.Add("• At least one layer (Top or Bottom) must be enabled");
                     break;
                 case BorePileRebarConfig cfg:
                     RequireString(errors, cfg.MainBarType, "Main Bar Type");
@@ -139,12 +92,6 @@ namespace RalnoVan.Helpers
                     // Round columns check a spiral bar type, but the spacing pattern is still read
                     // from StirrupSpacing.
                     ValidateSpacing(errors, cfg.StirrupSpacing, "Stirrup Spacing");
-                    foreach (var cs in cfg.CustomStirrups)
-                        if (cs.Type == TieType.ClosedStirrup)
-                        {
-                            if (cs.BarIndices.Count < 3) errors.Add("• A closed custom stirrup needs at least 3 bars");
-                        }
-                        else if (cs.BarIndices.Count != 2) errors.Add("• A tie needs exactly 2 bars");
                     break;
                 case TColumnRebarConfig cfg:
                     RequireString(errors, cfg.MainBarType, "Main Bar Type");
@@ -169,10 +116,9 @@ namespace RalnoVan.Helpers
                         else if (cs.BarIndices.Count != 2) errors.Add("• A tie needs exactly 2 bars");
                     break;
                 case PinRebarConfig cfg:
-                    // Pin settings need a bar size, a stirrup pattern and a CoverMm above zero.
+                    // Pin settings need a bar size and a stirrup pattern.
                     RequireString(errors, cfg.BarDiameter, "Bar Diameter");
                     ValidateSpacing(errors, cfg.StirrupSpacing, "Stirrup Spacing");
-                    RequirePositiveDouble(errors, cfg.CoverMm, "Cover");
                     break;
                 case RecPinRebarConfig cfg:
                     RequireString(errors, cfg.BarDiameter, "Bar Diameter");

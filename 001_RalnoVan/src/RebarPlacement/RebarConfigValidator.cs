@@ -46,7 +46,7 @@ public static class RebarConfigValidator
         var errors = new List<string>();
         Val(c.Cover, StringTable.GetStringResource235(), errors);
         Val(c.NumberOfBars, StringTable.GetStringResource236(), errors);
-        Val(c.StirrupSpacing, StringTable.GetStringResource237(), errors);
+        Vs(c.StirrupSpacing, StringTable.GetStringResource237(), errors);
         return errors;
     }
 
@@ -56,7 +56,7 @@ public static class RebarConfigValidator
         Val(c.Cover, StringTable.GetStringResource235(), errors);
         Val(c.TopMainCount, StringTable.GetStringResource238(), errors);
         Val(c.BotMainCount, StringTable.GetStringResource239(), errors);
-        Val(c.StirrupSpacing, StringTable.GetStringResource237(), errors);
+        Vs(c.StirrupSpacing, StringTable.GetStringResource237(), errors);
         return errors;
     }
 
@@ -91,7 +91,7 @@ public static class RebarConfigValidator
         var errors = new List<string>();
         Val(c.Cover, StringTable.GetStringResource235(), errors);
         Val(c.NumberOfBars, StringTable.GetStringResource236(), errors);
-        Val(c.StirrupSpacing, StringTable.GetStringResource237(), errors);
+        Vs(c.StirrupSpacing, StringTable.GetStringResource237(), errors);
         return errors;
     }
 
@@ -125,7 +125,7 @@ public static class RebarConfigValidator
     public static List<string> ValidatePin(PinRebarConfig c)
     {
         var errors = new List<string>();
-        Val(c.StirrupSpacing, StringTable.GetStringResource240(), errors);
+        Vs(c.StirrupSpacing, StringTable.GetStringResource240(), errors);
         return errors;
     }
 
@@ -144,6 +144,15 @@ public static class RebarConfigValidator
         // Spacings must lie between 25 and 2000 inclusive.
         if (v < 25d || v > 2000d)
             errors.Add($"{name}{StringTable.GetStringResource245()}{v}{StringTable.GetStringResource225()}");
+    }
+
+    private static void Vs(string pattern, string name, List<string> errors)
+    {
+        // A stirrup spacing is a pattern such as "4@0.05, R@0.20" in metres: each spacing is
+        // checked in mm, and a pattern with no readable spacing is reported as 0.
+        var segments = RalnoVan.Helpers.RebarUtils.ParseSpacingPattern(pattern);
+        if (segments.Count == 0) Vs(0d, name, errors);
+        foreach (var seg in segments) Vs(seg.SpacingM * 1000d, name, errors);
     }
 
     private static void Val(int v, string name, List<string> errors)
