@@ -132,6 +132,16 @@ namespace MelmeBex.Helpers.Chat
         }
 
         /// <summary>
+        /// Runs an action that returns nothing through the same external event and waits for it.
+        /// </summary>
+        public static Task ExecuteRevitActionAsync(
+            UIApplication uiApp,
+            ExternalEvent externalEvent,
+            RevitExternalEventHandler eventHandler,
+            Action<UIApplication> action)
+            => ExecuteRevitActionAsync<bool>(uiApp, externalEvent, eventHandler, app => { action(app); return true; });
+
+        /// <summary>
         /// Obtiene todos los niveles del documento ordenados por elevación
         /// </summary>
         public static List<Level> GetAllLevels(Document doc)

@@ -28,6 +28,8 @@ namespace MelmeBex.Helpers.Chat
     {
         private sealed partial class DelegateCache
         {
+            internal static readonly DelegateCache Instance = new DelegateCache();
+
             /// <summary>
             /// Crea losas estructurales
             /// </summary>

@@ -64,7 +64,7 @@ internal string TagColumns(UIApplication app)
                 }
                 catch (Exception ex)
                 {
-                    Services.Diagnostics.DiagnosticLogService.Log("Chat", "StructureDiscipline.TagColumnsAsync", "[StructureDiscipline] No se pudo etiquetar una columna; se omite: " + ex.Message, ex);
+                    Diagnostics2.ErrorLogger.Log("Chat", "StructureDiscipline.TagColumnsAsync", "[StructureDiscipline] No se pudo etiquetar una columna; se omite: " + ex.Message, ex);
                 }
             }
             
@@ -134,7 +134,7 @@ internal string TagBeams(UIApplication app)
                 }
                 catch (Exception ex)
                 {
-                    Services.Diagnostics.DiagnosticLogService.Log("Chat", "StructureDiscipline.TagBeamsAsync", "[StructureDiscipline] No se pudo etiquetar una viga; se omite: " + ex.Message, ex);
+                    Diagnostics2.ErrorLogger.Log("Chat", "StructureDiscipline.TagBeamsAsync", "[StructureDiscipline] No se pudo etiquetar una viga; se omite: " + ex.Message, ex);
                 }
             }
             
@@ -393,7 +393,7 @@ internal string BuildFormworkReport(UIApplication app)
                 }
                 catch (Exception ex)
                 {
-                    Services.Diagnostics.DiagnosticLogService.Log("Chat", "StructureDiscipline.TagFoundationsAsync", "[StructureDiscipline] No se pudo etiquetar una cimentación; se omite: " + ex.Message, ex);
+                    Diagnostics2.ErrorLogger.Log("Chat", "StructureDiscipline.TagFoundationsAsync", "[StructureDiscipline] No se pudo etiquetar una cimentación; se omite: " + ex.Message, ex);
                 }
             }
             

@@ -91,7 +91,7 @@ namespace MelmeBex.Helpers.Chat
                                     columnCount++;
                                 }
                             }
-                            catch (Exception ex) { Evvilin.Core.Services.RevitLogger.LogException("Chat", "StructureDiscipline.CalculateFormworkAsync", $"Error calculando columna: {ex.Message}", ex); }
+                            catch (Exception ex) { Diagnostics2.ErrorLogger.LogException("Chat", "StructureDiscipline.CalculateFormworkAsync", $"Error calculando columna: {ex.Message}", ex); }
                         }
 
                         // Calcular encofrado de vigas
@@ -138,7 +138,7 @@ namespace MelmeBex.Helpers.Chat
                                     beamCount++;
                                 }
                             }
-                            catch (Exception ex) { Evvilin.Core.Services.RevitLogger.LogException("Chat", "StructureDiscipline.CalculateFormworkAsync", $"Error calculando viga: {ex.Message}", ex); }
+                            catch (Exception ex) { Diagnostics2.ErrorLogger.LogException("Chat", "StructureDiscipline.CalculateFormworkAsync", $"Error calculando viga: {ex.Message}", ex); }
                         }
 
                         // Calcular encofrado de losas
@@ -186,7 +186,7 @@ namespace MelmeBex.Helpers.Chat
                                     slabCount++;
                                 }
                             }
-                            catch (Exception ex) { Evvilin.Core.Services.RevitLogger.LogException("Chat", "StructureDiscipline.CalculateFormworkAsync", $"Error calculando acero de losa: {ex.Message}", ex); }
+                            catch (Exception ex) { Diagnostics2.ErrorLogger.LogException("Chat", "StructureDiscipline.CalculateFormworkAsync", $"Error calculando acero de losa: {ex.Message}", ex); }
                         }
 
                         // Totales
@@ -234,7 +234,7 @@ namespace MelmeBex.Helpers.Chat
                         // as a collector call. Any partial totals are discarded and this message
                         // replaces the report.
                         response = $"Error en cálculo de encofrados:\n\n{ex.Message}";
-                        Evvilin.Core.Services.RevitLogger.LogException("Chat", "StructureDiscipline.CalculateFormworkAsync", $"ERROR CalculateFormwork: {ex.Message}\n{ex.StackTrace}", ex);
+                        Diagnostics2.ErrorLogger.LogException("Chat", "StructureDiscipline.CalculateFormworkAsync", $"ERROR CalculateFormwork: {ex.Message}\n{ex.StackTrace}", ex);
                     }
 
                     return response;
@@ -246,7 +246,7 @@ namespace MelmeBex.Helpers.Chat
             {
                 // Only exceptions raised by the helper itself, or while awaiting it, arrive here.
                 // They become a Fail result that carries the exception.
-                Evvilin.Core.Services.RevitLogger.LogException("Chat", "StructureDiscipline.CalculateFormworkAsync", $"ERROR EXTERNO CalculateFormworkAsync: {ex.Message}", ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "StructureDiscipline.CalculateFormworkAsync", $"ERROR EXTERNO CalculateFormworkAsync: {ex.Message}", ex);
                 return CommandResult.Fail($"Error al calcular encofrados: {ex.Message}", ex);
             }
         }
@@ -310,7 +310,7 @@ namespace MelmeBex.Helpers.Chat
                                     columnCount++;
                                 }
                             }
-                            catch (Exception ex) { Evvilin.Core.Services.RevitLogger.LogException("Chat", "StructureDiscipline.CalculateSteelAsync", $"Error calculando acero de columna: {ex.Message}", ex); }
+                            catch (Exception ex) { Diagnostics2.ErrorLogger.LogException("Chat", "StructureDiscipline.CalculateSteelAsync", $"Error calculando acero de columna: {ex.Message}", ex); }
                         }
 
                         // Calcular acero de vigas
@@ -356,7 +356,7 @@ namespace MelmeBex.Helpers.Chat
                                     beamCount++;
                                 }
                             }
-                            catch (Exception ex) { Evvilin.Core.Services.RevitLogger.LogException("Chat", "StructureDiscipline.CalculateSteelAsync", $"Error calculando acero de viga: {ex.Message}", ex); }
+                            catch (Exception ex) { Diagnostics2.ErrorLogger.LogException("Chat", "StructureDiscipline.CalculateSteelAsync", $"Error calculando acero de viga: {ex.Message}", ex); }
                         }
 
                         // Calcular acero de losas
@@ -393,7 +393,7 @@ namespace MelmeBex.Helpers.Chat
                                     slabCount++;
                                 }
                             }
-                            catch (Exception ex) { Evvilin.Core.Services.RevitLogger.LogException("Chat", "StructureDiscipline.CalculateSteelAsync", $"Error calculando acero de losa: {ex.Message}", ex); }
+                            catch (Exception ex) { Diagnostics2.ErrorLogger.LogException("Chat", "StructureDiscipline.CalculateSteelAsync", $"Error calculando acero de losa: {ex.Message}", ex); }
                         }
 
                         // Totales
@@ -447,7 +447,7 @@ namespace MelmeBex.Helpers.Chat
                         // Catches failures outside the per-element loops. The report is replaced
                         // by this message, which is still returned as Ok.
                         response = $"Error en cálculo de acero:\n\n{ex.Message}";
-                        Evvilin.Core.Services.RevitLogger.LogException("Chat", "StructureDiscipline.CalculateSteelAsync", $"ERROR CalculateSteel: {ex.Message}\n{ex.StackTrace}", ex);
+                        Diagnostics2.ErrorLogger.LogException("Chat", "StructureDiscipline.CalculateSteelAsync", $"ERROR CalculateSteel: {ex.Message}\n{ex.StackTrace}", ex);
                     }
 
                     return response;
@@ -459,7 +459,7 @@ namespace MelmeBex.Helpers.Chat
             {
                 // Only a throw from the helper call reaches this point; it is logged and turned
                 // into a Fail result.
-                Evvilin.Core.Services.RevitLogger.LogException("Chat", "StructureDiscipline.CalculateSteelAsync", $"ERROR EXTERNO CalculateSteelAsync: {ex.Message}", ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "StructureDiscipline.CalculateSteelAsync", $"ERROR EXTERNO CalculateSteelAsync: {ex.Message}", ex);
                 return CommandResult.Fail($"Error al calcular acero: {ex.Message}", ex);
             }
         }
@@ -519,7 +519,7 @@ namespace MelmeBex.Helpers.Chat
             }
             catch (Exception ex)
             {
-                Evvilin.Core.Services.RevitLogger.LogException("Chat", "StructureDiscipline.EditMaterialsAsync", $"ERROR EXTERNO EditMaterialsAsync: {ex.Message}", ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "StructureDiscipline.EditMaterialsAsync", $"ERROR EXTERNO EditMaterialsAsync: {ex.Message}", ex);
                 return CommandResult.Fail($"Error al editar materiales: {ex.Message}", ex);
             }
         }
@@ -576,7 +576,7 @@ namespace MelmeBex.Helpers.Chat
                             {
                                 // An element that refuses the rotation is logged and skipped, and
                                 // the transaction still commits the others.
-                                Evvilin.Core.Services.RevitLogger.LogException("Chat", "StructureDiscipline.RotateElementsAsync", "[StructureDiscipline] No se pudo rotar un elemento; se omite: " + ex.Message, ex);
+                                Diagnostics2.ErrorLogger.LogException("Chat", "StructureDiscipline.RotateElementsAsync", "[StructureDiscipline] No se pudo rotar un elemento; se omite: " + ex.Message, ex);
                             }
                         }
 
@@ -595,7 +595,7 @@ namespace MelmeBex.Helpers.Chat
             }
             catch (Exception ex)
             {
-                Evvilin.Core.Services.RevitLogger.LogException("Chat", "StructureDiscipline.RotateElementsAsync", $"ERROR EXTERNO RotateElementsAsync: {ex.Message}", ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "StructureDiscipline.RotateElementsAsync", $"ERROR EXTERNO RotateElementsAsync: {ex.Message}", ex);
                 return CommandResult.Fail($"Error al rotar elementos: {ex.Message}", ex);
             }
         }
@@ -637,7 +637,7 @@ namespace MelmeBex.Helpers.Chat
                             {
                                 // A failure is logged and the loop continues, so the commit keeps
                                 // every deletion made before and after it.
-                                Evvilin.Core.Services.RevitLogger.LogException("Chat", "StructureDiscipline.DeleteElementsAsync", "[StructureDiscipline] No se pudo eliminar un elemento; se omite: " + ex.Message, ex);
+                                Diagnostics2.ErrorLogger.LogException("Chat", "StructureDiscipline.DeleteElementsAsync", "[StructureDiscipline] No se pudo eliminar un elemento; se omite: " + ex.Message, ex);
                             }
                         }
 
@@ -651,7 +651,7 @@ namespace MelmeBex.Helpers.Chat
             }
             catch (Exception ex)
             {
-                Evvilin.Core.Services.RevitLogger.LogException("Chat", "StructureDiscipline.DeleteElementsAsync", $"ERROR EXTERNO DeleteElementsAsync: {ex.Message}", ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "StructureDiscipline.DeleteElementsAsync", $"ERROR EXTERNO DeleteElementsAsync: {ex.Message}", ex);
                 return CommandResult.Fail($"Error al eliminar elementos: {ex.Message}", ex);
             }
         }
@@ -752,7 +752,7 @@ namespace MelmeBex.Helpers.Chat
             }
             catch (Exception ex)
             {
-                Evvilin.Core.Services.RevitLogger.LogException("Chat", "StructureDiscipline.CreateColumnsAsync", $"ERROR EXTERNO CreateColumnsAsync: {ex.Message}", ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "StructureDiscipline.CreateColumnsAsync", $"ERROR EXTERNO CreateColumnsAsync: {ex.Message}", ex);
                 return CommandResult.Fail($"Error al crear columna: {ex.Message}", ex);
             }
         }
