@@ -92,7 +92,7 @@ namespace RalnoVan.Commands.Estructura
                 {
                     // The detail shows the first five names of the saved order joined by " > ".
                     // The ellipsis is appended even when there are fewer names.
-                    IEnumerable<string> nombres = ConfigUnion.Cargar().Orden
+                    IEnumerable<string> nombres = RalnoVan.Helpers.Union.UnionSettings.Jerarquia().Orden
                         .Take(5).Select(JerarquiaUnionWindow.NombreDe);
                     opciones.Add((Lang.Get("Union_JerarquiaTitulo"),
                         string.Join(" > ", nombres) + " …"));
