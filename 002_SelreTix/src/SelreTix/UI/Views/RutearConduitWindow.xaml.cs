@@ -150,7 +150,7 @@ public partial class RutearConduitWindow : Window
         if (actual != null && RouteHelper.MatchesKeywords(actual.Nombre, uso)) return;
 
         // Si no, el tipo que corresponde a ese uso.
-        var natural = CircuitSizer.ElegirPorUso(_tipos, uso);
+        var natural = CircuitSizer.BuscarTipo(_tipos, uso);
         // With no type suited to the use, the selection stays as it was.
         if (natural != null) CmbTipo.SelectedItem = natural;
     }
@@ -239,11 +239,62 @@ public partial class RutearConduitWindow : Window
             // Example: with scope Ambas and no type suited to outlets, Tomacorrientes gets the
             // selected type while Iluminacion gets its own suited type.
             mapa[uso] = Alcance == LoadScope.Ambas
-                ? CircuitSizer.ElegirPorUso(_tipos, uso) ?? elegido
+                ? CircuitSizer.BuscarTipo(_tipos, uso) ?? elegido
                 : elegido;
         }
         return mapa;
     }
+
+    /// <summary>Nivel de la vista activa; sin vista con nivel, el nivel más bajo del documento.</summary>
+    private Level? NivelActivo()
+    {
+        if (_doc == null) return null;
+        return _doc.ActiveView?.GenLevel
+            ?? new FilteredElementCollector(_doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation).FirstOrDefault();
+    }
+
+    /// <summary>
+    /// Traza un tramo por salto de cada circuito elegido, agrupa los cercanos cuando el conduit
+    /// admite sus conductores y marca como no ruteados los que chocan con un estorbo.
+    /// </summary>
+    private void BtnCalcular_Click(object sender, RoutedEventArgs e)
+    {
+        using var _busy = BusyOverlay.Show(SelreTix.Localization.Lang.Get("Busy_Working"));
+        if (_doc == null) return;
+        var circuitos = Elegidos();
+        if (circuitos.Count == 0)
+        {
+            MessageBox.Show(string.Format(SelreTix.Localization.Lang.Get("Con_SinCircuitos"), EtiquetaAlcance()), Title);
+            return;
+        }
+        _estorbos = CircuitSizer.Estorbos(_doc, _nivel);
+        var capacidad = _llenado.GetWireCount(DiametroMm, Calibre);
+        var tramos = RouteHelper.AgruparTramos(
+            circuitos.SelectMany(RouteHelper.BuildSegments).ToList(), CercaniaM,
+            (ids, conductores) => conductores <= capacidad);
+        foreach (var t in tramos)
+            t.Estado = EvaluarEstorbo(t) == ObstacleVerdict.Libre ? ObstacleVerdict.Enposicion : ObstacleVerdict.Bloqueado;
+        _preview = new RouteSet { Circuitos = circuitos, Tramos = tramos, SinCircuito = _lectura.Sueltas, CotaM = CotaM };
+        Refrescar();
+    }
+
+    private void BtnCrear_Click(object sender, RoutedEventArgs e)
+    {
+        if (_doc == null || _preview == null) return;
+        if (TipoActual == null) { MessageBox.Show(SelreTix.Localization.Lang.Get("Con_SinTipo"), Title); return; }
+        if (_preview.Creables == 0) { MessageBox.Show(SelreTix.Localization.Lang.Get("Con_SinTramos"), Title); return; }
+        RouteStatistics stats;
+        using (BusyOverlay.Show(SelreTix.Localization.Lang.Get("Busy_Working")))
+            stats = CircuitSizer.Crear(_doc, _nivel, _preview, TiposPorUso(), SelreTix.Localization.Lang.Get("Con_Transaccion"));
+        if (stats.Fallidos > 0) { MessageBox.Show(SelreTix.Localization.Lang.Get("Con_FalloParcial"), Title); return; }
+        var texto = string.Format(SelreTix.Localization.Lang.Get("Con_Creado"), stats.TramosCreados, stats.CodosCreados);
+        if (_preview.NoRuteados > 0) texto += "\n" + string.Format(SelreTix.Localization.Lang.Get("Con_ConNoRuteados"), _preview.NoRuteados);
+        if (_preview.SinCircuito.Count > 0) texto += "\n" + string.Format(SelreTix.Localization.Lang.Get("Con_ConSueltas"), _preview.SinCircuito.Count);
+        MessageBox.Show(texto, Title);
+        Close();
+    }
+
+    private void TitleBar_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) => BarraTitulo.Arrastrar(this, e);
 
     private void BtnRecargar_Click(object sender, RoutedEventArgs e)
     {
@@ -280,7 +331,7 @@ public partial class RutearConduitWindow : Window
 
     /// <summary>Si el tramo choca con algún estorbo del plano.</summary>
     private ObstacleVerdict EvaluarEstorbo(Run tramo)
-        => string.IsNullOrEmpty(RouteHelper.DescribeObstruction(tramo, _estorbos))
+        => string.IsNullOrEmpty(RouteHelper.PrimeraCajaCruzada(tramo, _estorbos))
             ? ObstacleVerdict.Libre
             : ObstacleVerdict.Bloqueado;
 }
