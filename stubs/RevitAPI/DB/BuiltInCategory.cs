@@ -98,5 +98,8 @@ namespace Autodesk.Revit.DB
         OST_StairsRuns = -2000925,
         OST_StairsLandings = -2000926,
         OST_ShaftOpening = -2009060,
+        OST_Areas = -2003200,
+        OST_GenericAnnotation = -2000150,
+        OST_CurtainWallPanelTags = -2000418,
     }
 }

@@ -89,5 +89,6 @@ namespace Autodesk.Revit.DB
         STRUCTURAL_FRAME_CUT_LENGTH = -18,
         INSTANCE_LENGTH_PARAM = -19,
         PHASE_DEMOLISHED = -20,
+        COLUMN_LOCATION_MARK = -21,
     }
 }

@@ -20,6 +20,7 @@ namespace Autodesk.Revit.DB
         public bool IsValidObject => true;
         public bool IsModifiable { get; set; }
         public Settings Settings { get; } = new Settings();
+        public ProjectInfo ProjectInformation { get; set; } = new ProjectInfo();
 
         /// <summary>Elements in the order they were added.</summary>
         internal IEnumerable<Element> Elements => _elements.Values;

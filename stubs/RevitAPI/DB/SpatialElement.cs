@@ -5,6 +5,7 @@ namespace Autodesk.Revit.DB
     {
         public string Number { get; set; } = string.Empty;
         public double Area { get; set; }
+        public double Perimeter { get; set; }
         public Level Level { get; set; }
 
         /// <summary>Stand-in: the outline loops a caller set; the host would compute them.</summary>

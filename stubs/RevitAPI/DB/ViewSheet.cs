@@ -4,6 +4,7 @@ namespace Autodesk.Revit.DB
     public class ViewSheet : View
     {
         public string SheetNumber { get; set; } = string.Empty;
+        public System.Collections.Generic.ISet<ElementId> GetAllPlacedViews() => new System.Collections.Generic.HashSet<ElementId>(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(System.Linq.Enumerable.OfType<Viewport>(Document.Elements), v => v.SheetId == Id), v => v.ViewId));
         public System.Collections.Generic.ICollection<ElementId> GetAllViewports() => new System.Collections.Generic.List<ElementId>(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(System.Linq.Enumerable.OfType<Viewport>(Document.Elements), v => v.SheetId == Id), v => v.Id));
         public static ViewSheet Create(Document document, ElementId titleBlockTypeId) => document.Add(new ViewSheet { ViewType = ViewType.DrawingSheet });
         public bool IsPlaceholder { get; set; }

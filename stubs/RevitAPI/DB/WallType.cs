@@ -5,5 +5,6 @@ namespace Autodesk.Revit.DB
     {
         public WallKind Kind { get; set; } = WallKind.Basic;
         public double Width { get; set; }
+        public WallFunction Function { get; set; } = WallFunction.Interior;
     }
 }

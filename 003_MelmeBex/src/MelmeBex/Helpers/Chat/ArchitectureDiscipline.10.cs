@@ -51,11 +51,7 @@ namespace MelmeBex.Helpers.Chat
                         // so analysisResult is set before Invoke returns. An exception from it
                         // reaches the outer catch.
                         analysisResult = analyzer.AnalyzeModelAsync(
-                            includeGeometry: true,
-                            includeFamilies: false,
-                            includeWorksets: true,
-                            includeWarnings: true,
-                            includeOldVersions: false
+                            includeWarnings: true
                         ).GetAwaiter().GetResult();
                     };
                     eventHandler.RevitAction.Invoke(uiApp);

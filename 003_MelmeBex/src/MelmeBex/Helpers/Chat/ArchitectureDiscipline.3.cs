@@ -146,9 +146,8 @@ namespace MelmeBex.Helpers.Chat
         {
             try
             {
-                // The whole report comes from RevitElementHelpers.AnalyzeRoomAreas; a missing
-                // active document is passed on as null.
-                var resultMessage = await RevitElementHelpers.ExecuteRevitActionAsync(uiApp, _cachedExternalEvent, eventHandler, app => RevitElementHelpers.AnalyzeRoomAreas(app.ActiveUIDocument?.Document));
+                // The whole report comes from DelegateCache.AnalyzeAreas.
+                var resultMessage = await RevitElementHelpers.ExecuteRevitActionAsync(uiApp, _cachedExternalEvent, eventHandler, DelegateCache.Instance.AnalyzeAreas);
                 return CommandResult.Ok(resultMessage);
             }
             catch (Exception ex) { return CommandResult.Fail($"Error: {ex.Message}", ex); }
@@ -175,8 +174,7 @@ namespace MelmeBex.Helpers.Chat
                 // Only warnings, areas and families are analysed; clash and sheet checks are
                 // switched off, so their issues never reach the fixer.
                 var analysisResult = await analyzer.AnalyzeModelAsync(
-                    analyzeWarnings: true, analyzeClashes: false, analyzeAreas: true,
-                    analyzeFamilies: true, analyzeSheets: false);
+                    includeWarnings: true, includeCollisions: false);
 
                 // Each of the four switches defaults to true, so an empty or null parameter
                 // dictionary enables every kind of fix.
@@ -208,9 +206,9 @@ namespace MelmeBex.Helpers.Chat
         {
             try
             {
-                // The highlighting itself is done by RevitElementHelpers.HighlightProblems; this
+                // The highlighting itself is done by DelegateCache.AutoFixVisual; this
                 // routine only carries its message back as a success result.
-                var resultMessage = await RevitElementHelpers.ExecuteRevitActionAsync(uiApp, _cachedExternalEvent, eventHandler, app => RevitElementHelpers.HighlightProblems(app.ActiveUIDocument?.Document));
+                var resultMessage = await RevitElementHelpers.ExecuteRevitActionAsync(uiApp, _cachedExternalEvent, eventHandler, DelegateCache.Instance.AutoFixVisual);
                 return CommandResult.Ok(resultMessage);
             }
             catch (Exception ex) { return CommandResult.Fail($"Error: {ex.Message}", ex); }

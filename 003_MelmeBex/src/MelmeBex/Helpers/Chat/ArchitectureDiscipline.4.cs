@@ -288,14 +288,14 @@ namespace MelmeBex.Helpers.Chat
                             // direction.
                             var alongXGrids = viewGrids
                                 .Where(g => g.Curve is Line gridLine && Math.Abs(gridLine.Direction.X) > Math.Abs(gridLine.Direction.Y))
-                                .OrderBy(GetLineOriginY)
+                                .OrderBy(DelegateCache.Instance.GetLineOriginY)
                                 .ToList();
 
                             // Lines running mostly along Y are ordered with GetLineOriginX for the
                             // same reason.
                             var alongYGrids = viewGrids
                                 .Where(g => g.Curve is Line gridLine && Math.Abs(gridLine.Direction.Y) > Math.Abs(gridLine.Direction.X))
-                                .OrderBy(GetLineOriginX)
+                                .OrderBy(DelegateCache.Instance.GetLineOriginX)
                                 .ToList();
 
                             // Each group contributes at most one dimension; a group with fewer

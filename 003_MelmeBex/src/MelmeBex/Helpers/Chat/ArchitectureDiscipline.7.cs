@@ -26,6 +26,8 @@ namespace MelmeBex.Helpers.Chat
         /// </summary>
         private sealed partial class DelegateCache
         {
+            internal static readonly DelegateCache Instance = new DelegateCache();
+
             /// <summary>
             /// Creates one ceiling per positive-area room on the resolved level, or one rectangular
             /// ceiling from two picked corners when that level has no such rooms. Expects an active

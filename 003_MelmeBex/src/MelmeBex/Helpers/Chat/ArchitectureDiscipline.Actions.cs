@@ -551,7 +551,7 @@ namespace MelmeBex.Helpers.Chat
                     }
                     catch (Exception ex)
                     {
-                        IaLog.Warn($"[ArchitectureDiscipline] No se pudo crear una cota; se omite: {ex.Message}");
+                        MelmeBex.Mcp.McpLog.Warn($"[ArchitectureDiscipline] No se pudo crear una cota; se omite: {ex.Message}");
                     }
                 }
 
@@ -589,13 +589,13 @@ namespace MelmeBex.Helpers.Chat
                     }
                     catch (Exception ex)
                     {
-                        IaLog.Warn($"[ArchitectureDiscipline] No se pudo crear una cota; se omite: {ex.Message}");
+                        MelmeBex.Mcp.McpLog.Warn($"[ArchitectureDiscipline] No se pudo crear una cota; se omite: {ex.Message}");
                     }
                 }
             }
             catch (Exception ex)
             {
-                IaLog.Debug($"[ArchitectureDiscipline] Error creando cotas del ambiente: {ex.Message}");
+                MelmeBex.Mcp.McpLog.Debug($"[ArchitectureDiscipline] Error creando cotas del ambiente: {ex.Message}");
             }
 
             return count;

@@ -155,6 +155,11 @@ namespace MelmeBex.Helpers.Chat
         /// };
         /// </summary>
         public Action<UIApplication> RevitAction { get; set; }
+
+        /// <summary>
+        /// The UIApplication of the last Execute call; null until Revit has run the handler once.
+        /// </summary>
+        public UIApplication UIApp { get; private set; }
         #endregion
 
         #region Public Methods
@@ -171,6 +176,7 @@ namespace MelmeBex.Helpers.Chat
             // Reuses the id of the pending async wait when there is one; otherwise it makes a new
             // 32-character hex id.
             var contextId = _currentContext?.Id ?? Guid.NewGuid().ToString("N");
+            UIApp = app;
 
             try
             {

@@ -14,5 +14,6 @@ namespace MelmeBex.Services.Chat
         public List<ModelIssue> Issues { get; set; } = new List<ModelIssue>();
         public List<AiSuggestion> Suggestions { get; set; } = new List<AiSuggestion>();
         public long DurationMs { get; set; }
+        public ModelAnalysisSummary Summary => new ModelAnalysisSummary(Issues);
     }
 }
