@@ -8,16 +8,9 @@ namespace MelmeBex.Helpers.Chat
     /// </summary>
     public class LevelScheduleHelper
     {
-        private readonly Document _doc;
-        private readonly UIDocument _uidoc;
         private readonly View _view;
 
-        public LevelScheduleHelper(Document doc, UIDocument uidoc, View view)
-        {
-            _doc = doc;
-            _uidoc = uidoc;
-            _view = view;
-        }
+        public LevelScheduleHelper(Document doc, UIDocument uidoc, View view) => _view = view;
 
         /// <summary>
         /// Nivel asociado a la vista (GenLevel); null cuando la vista no tiene nivel,
