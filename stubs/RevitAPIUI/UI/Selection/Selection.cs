@@ -18,5 +18,7 @@ namespace Autodesk.Revit.UI.Selection
             throw new Autodesk.Revit.Exceptions.OperationCanceledException();
         public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt) =>
             throw new Autodesk.Revit.Exceptions.OperationCanceledException();
+        public IList<Reference> PickObjects(ObjectType objectType, string statusPrompt) =>
+            throw new Autodesk.Revit.Exceptions.OperationCanceledException();
     }
 }

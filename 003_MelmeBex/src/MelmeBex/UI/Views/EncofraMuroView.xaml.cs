@@ -63,7 +63,7 @@ namespace MelmeBex.UI.Views
             InitializeComponent();
             // Persiste el estado del desplegable de medidas
             ContractDocuments.ControlStatePersistence.AttachPersistence(this, new[] { "CmbMedidas" });
-            MelmeBex.Helpers.Encofra.Diseno.OpcionesVistaEncofrado.Aplicar(
+            OpcionesVistaEncofrado.Aplicar(
                 this, MelmeBex.Models.Encofra.Diseno.ModuloEncofrado.Muro);
             _selectedWalls = new List<LinkedElementContext>();
             LogMessage("UserControl Muro inicializado", LogLevel.Info);

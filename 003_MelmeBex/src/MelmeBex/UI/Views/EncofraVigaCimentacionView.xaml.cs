@@ -18,6 +18,7 @@
 
     using Autodesk.Revit.DB;
     using Autodesk.Revit.Exceptions;
+    using ArgumentNullException = System.ArgumentNullException;
     using Autodesk.Revit.UI;
     using Autodesk.Revit.UI.Selection;
 

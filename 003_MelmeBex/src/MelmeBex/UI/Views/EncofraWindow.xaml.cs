@@ -1226,7 +1226,7 @@ namespace MelmeBex.UI.Views
                 {
                     // Declining returns before a transaction exists, so the model is left
                     // unchanged.
-                    if (!ContractDocuments.ConfirmDialog.WarnAsking(Lang.Get("Encofra_DeleteFormwork"),
+                    if (!ContractDocuments.ConfirmDialog.Ask(Lang.Get("Encofra_DeleteFormwork"),
                             string.Format(Lang.Get("Encofra_ConfirmDeleteFmt"), total), false))
                         return;
 
