@@ -5,6 +5,7 @@ namespace Autodesk.Revit.DB
     {
         public ScheduleDefinition Definition { get; } = new ScheduleDefinition();
         private readonly TableData _tableData = new TableData();
+        public bool IsTitleblockRevisionSchedule { get; set; }
         public TableData GetTableData() => _tableData;
         /// <summary>Stand-in: the host fills the cells; the text set on the section is read back.</summary>
         public string GetCellText(SectionType sectionType, int row, int column) => _tableData.GetSectionData(sectionType).GetCellText(row, column);
