@@ -111,7 +111,7 @@ namespace MelmeBex.UI.Views
                     ventana.Owner = dueno;
                     ventana.WindowStartupLocation = WindowStartupLocation.CenterOwner;
                 }
-                WindowHelper.Aplicar(ventana);
+                WindowHelper.ApplyRoundedCorners(ventana);
                 // A false or null dialog result becomes -1, so Elegida is used only after a card
                 // click.
                 return ventana.ShowDialog() == true ? ventana.Elegida : -1;
