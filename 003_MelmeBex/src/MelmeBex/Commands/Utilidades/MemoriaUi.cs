@@ -6,6 +6,7 @@
 using Autodesk.Revit.UI;
 using MelmeBex.Localization;
 using MelmeBex.UI.Views;
+using ViewTemplateDefaults;
 using Dialogs = Diagnostics2.Dialogs;
 using MessageIcon = Diagnostics2.Dialogs.MessageIcon;
 
@@ -27,7 +28,7 @@ namespace MelmeBex.Commands.Utilidades
             // must not use uiDoc or doc.
             if (uiDoc is not null && doc is not null) return true;
 
-            Dialogs.Show("Evvilin", Lang.Get("Common_NoDocument"), default(MessageIcon?));
+            Dialogs.ShowPretty("Evvilin", Lang.Get("Common_NoDocument"), default(MessageIcon?));
             return false;
         }
 

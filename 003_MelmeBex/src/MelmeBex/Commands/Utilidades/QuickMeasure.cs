@@ -71,7 +71,7 @@ namespace MelmeBex.Commands.Utilidades
                 Document? doc = uiDoc?.Document;
                 if (doc == null)
                 {
-                    Diagnostics2.Dialogs.Show("Evvilin", Lang.Get("Common_NoDocument"),
+                    Diagnostics2.Dialogs.ShowPretty("Evvilin", Lang.Get("Common_NoDocument"),
                         (Diagnostics2.Dialogs.MessageIcon?)null);
                     return Result.Cancelled;
                 }
