@@ -15,6 +15,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.DB.Structure;
 using RalnoVan.Localization;
+using RalnoVan.UI.Views;
 
 namespace RalnoVan.Helpers
 {

@@ -191,7 +191,7 @@ namespace RalnoVan.Helpers
             {
                 // For example, a step of 0.20 and a diameter of 0.05 give 0.15, while a diameter
                 // of 0.20 or more leaves the step at 0.20.
-                double libre = paso - RebarUtils.GetBarDiameter(tipo);
+                double libre = paso - RebarUtils.BarDiameterFt(tipo);
                 return libre > 1e-6 ? libre : paso;
             }
             catch (Exception) { return paso; }

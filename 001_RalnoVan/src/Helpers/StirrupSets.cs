@@ -161,5 +161,21 @@ namespace RalnoVan.Helpers
             }
             return (0, 2);   // default (Diagonal A)
         }
+
+        /// <summary>
+        /// Hook type for a closed stirrup loop: the 135° seismic hook, or 90° where the model has
+        /// none. Null (no hook) when neither exists or the loop is open.
+        /// </summary>
+        public static RebarHookType? FindRebarHookTypeBest(this Document doc, RebarBarType barType, IList<Curve> loop)
+        {
+            bool cerrado = loop.Count > 2 && loop[0].GetEndPoint(0).IsAlmostEqualTo(loop[loop.Count - 1].GetEndPoint(1));
+            if (!cerrado) return null;
+            return RebarUtils.FindHookType(doc, 135) ?? RebarUtils.FindHookType(doc, 90);
+        }
+
+        /// <summary>
+        /// Left, as every other placer of the add-in gives its stirrups.
+        /// </summary>
+        public static RebarHookOrientation GetBestRebarHookOrientation(this IList<Curve> loop) => RebarHookOrientation.Left;
     }
 }

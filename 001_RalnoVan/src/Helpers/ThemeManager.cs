@@ -89,6 +89,19 @@ namespace RalnoVan.Helpers
         {
         }
 
+        /// <summary>
+        /// Each tick detects the host theme again; a change from the last one seen updates
+        /// CurrentTheme and raises ThemeChanged.
+        /// </summary>
+        private void OnPollTick(object? sender, EventArgs e)
+        {
+            var theme = DetectRevitTheme();
+            if (theme == _lastRevitTheme) return;
+            _lastRevitTheme = theme;
+            CurrentTheme = theme;
+            ThemeChanged?.Invoke(this, theme);
+        }
+
         // ──────────────────────────────────────────────────────────
         //  Detección del tema, cascada de 4 métodos.
         // ──────────────────────────────────────────────────────────

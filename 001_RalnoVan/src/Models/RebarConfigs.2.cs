@@ -177,6 +177,12 @@ namespace RalnoVan.Models
 
         /// <summary>Espaciamiento cuadrado en capa inferior (mm).</summary>
         public double BotSpacing { get; set; } = 200;
+
+        /// <summary>Capas de bastones, en X o en Y.</summary>
+        public static bool EsBaston(SlabLayer capa) => capa == SlabLayer.BastonAlongX || capa == SlabLayer.BastonAlongY;
+
+        /// <summary>Capas superiores, en X o en Y.</summary>
+        public static bool EsSuperior(SlabLayer capa) => capa == SlabLayer.TopAlongX || capa == SlabLayer.TopAlongY;
     }
 
     /// <summary>

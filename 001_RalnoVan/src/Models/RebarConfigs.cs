@@ -51,6 +51,7 @@ namespace RalnoVan.Models
     public class ColumnRebarConfig
     {
         public bool IsTopColumn { get; set; }
+        public bool ExtendToFoundation { get; set; } = true;
         public double Cover { get; set; } = 30;
         public string MainBarType { get; set; } = "";
         public string MainBarShape { get; set; } = "";

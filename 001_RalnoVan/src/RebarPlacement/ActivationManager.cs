@@ -187,8 +187,9 @@ public sealed class ActivationManager
     {
         var raw = $"{Environment.MachineName}{StringTable.GetStringResource210()}{Environment.UserName}{StringTable.GetStringResource210()}{Environment.ProcessorCount}";
 
-        var bytes = SHA256.HashData(Encoding.UTF8.GetBytes(raw));
-        return Convert.ToHexString(bytes)[..16];
+        using var sha = SHA256.Create();
+        var bytes = sha.ComputeHash(Encoding.UTF8.GetBytes(raw));
+        return string.Concat(bytes.Select(b => b.ToString("X2")))[..16];
     }
 
     /// <summary>

@@ -39,6 +39,22 @@ namespace RebarPlacement
         public static readonly BuiltInCategory[] SupportedCategories;
         public static readonly BuiltInCategory[] HostCategories;
 
+        /// <summary>
+        /// Categories ghosted by the rebar focus mode; the first one is the toggle indicator.
+        /// </summary>
+        public static readonly BuiltInCategory[] CategoryIds =
+        {
+            BuiltInCategory.OST_StructuralColumns, BuiltInCategory.OST_StructuralFraming, BuiltInCategory.OST_Floors,
+            BuiltInCategory.OST_Walls, BuiltInCategory.OST_StructuralFoundation, BuiltInCategory.OST_Stairs,
+        };
+
+        /// <summary>Tag categories hidden while the rebar focus mode is on.</summary>
+        public static readonly BuiltInCategory[] HideCategoryIds =
+        {
+            BuiltInCategory.OST_StructuralColumnTags, BuiltInCategory.OST_StructuralFramingTags, BuiltInCategory.OST_FloorTags,
+            BuiltInCategory.OST_WallTags, BuiltInCategory.OST_StructuralFoundationTags, BuiltInCategory.OST_StairsTags,
+        };
+
         /// <summary> 通过名称找钢筋类型 (例如 "12") </summary>
         public static RebarBarType FindRebarBarType(Document doc, string barName)
         {

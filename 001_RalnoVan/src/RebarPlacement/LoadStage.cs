@@ -16,5 +16,11 @@ namespace RebarPlacement
         Loading = 1,
         Ready = 2,
         Failed = 3,
+
+        /// <summary>Licence states of ActivationManager; None is the unset stage.</summary>
+        None = Idle,
+        Valid = 4,
+        Invalid = 5,
+        Expired = 6,
     }
 }

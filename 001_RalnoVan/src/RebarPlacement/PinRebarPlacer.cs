@@ -17,7 +17,7 @@ public class PinRebarPlacer(Document doc)
         Rebar gapBar2,
         RalnoVan.Models.PinRebarConfig cfg)
     {
-        var barType = DialogExtensions.GetBarType(doc, cfg.BarDiameter);
+        var barType = DialogExtensions.FindRebarBarType(doc, cfg.BarDiameter);
         if (barType is null) return;
 
         // Obtain curves
@@ -62,7 +62,7 @@ public class PinRebarPlacer(Document doc)
         var normal = switchDir.CrossProduct(transverseDir).Normalize();
         if (normal.IsZeroLength()) normal = XYZ.BasisZ;
         var overallSpan = overlapMax - overlapMin;
-        var positions = DialogExtensions.CreateBilateralPositions(cfg.StirrupSpacing, cfg.StirrupBothSides, overallSpan, 0d);
+        var positions = DialogExtensions.ComputeSpacingPositions(cfg.StirrupSpacing, cfg.StirrupBothSides, overallSpan, 0d);
 
         foreach (var localT in positions)
         {
@@ -130,7 +130,7 @@ public class PinRebarPlacer(Document doc)
             true,
             true);
 
-        DialogExtensions.ApplySharedParameters(rebar, doc, shapeName);
+        DialogExtensions.AssignRebarShape(rebar, doc, shapeName);
     }
 
     private static (XYZ min, XYZ max) GetBoundingBoxFromCurves(IList<Curve> curves)

@@ -7,6 +7,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Category> _items = new List<Category>();
         public int Size => _items.Count;
+        public bool IsEmpty => _items.Count == 0;
         public bool Insert(Category category) { if (category == null || _items.Contains(category)) return false; _items.Add(category); return true; }
         public bool Contains(Category category) => _items.Contains(category);
         public IEnumerator<Category> GetEnumerator() => _items.GetEnumerator();

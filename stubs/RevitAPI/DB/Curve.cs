@@ -6,6 +6,8 @@ namespace Autodesk.Revit.DB
         public abstract XYZ GetEndPoint(int index);
         public virtual double Length => GetEndPoint(0).DistanceTo(GetEndPoint(1));
         public virtual bool IsBound => true;
+        /// <summary>Raw parameter of an end: the stand-in runs its curves from 0 to their length.</summary>
+        public virtual double GetEndParameter(int index) => index == 0 ? 0 : Length;
         public abstract Curve CreateTransformed(Transform transform);
         public virtual Curve CreateReversed() => this;
         /// <summary>Point at a parameter; the stand-in runs straight from end 0 to end 1 (Arc overrides).</summary>

@@ -7,6 +7,7 @@ namespace Autodesk.Revit.DB
         public string ApplicationDataId { get; set; } = string.Empty;
         public System.Collections.Generic.List<GeometryObject> Shape { get; } = new System.Collections.Generic.List<GeometryObject>();
         /// <summary>Puts a new shape element of the category into the document.</summary>
+        public static bool IsValidCategoryId(ElementId categoryId, Document document) => categoryId != null && categoryId != ElementId.InvalidElementId;
         public static DirectShape CreateElement(Document document, ElementId categoryId) =>
         document.Add(new DirectShape { Category = new Category { Id = categoryId } });
         public void SetShape(System.Collections.Generic.IList<GeometryObject> shape) { Shape.Clear(); Shape.AddRange(shape); }

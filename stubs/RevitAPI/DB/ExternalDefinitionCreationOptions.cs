@@ -4,6 +4,7 @@ namespace Autodesk.Revit.DB
     public class ExternalDefinitionCreationOptions
     {
         public ExternalDefinitionCreationOptions(string name, ForgeTypeId dataType) { Name = name; DataType = dataType; }
+        public ExternalDefinitionCreationOptions(string name, ParameterType parameterType) { Name = name; }
         public string Name { get; set; }
         public ForgeTypeId DataType { get; set; }
         public bool Visible { get; set; } = true;

@@ -5,5 +5,8 @@ namespace Autodesk.Revit.DB
     {
         public FillPattern GetFillPattern() => Pattern;
         public FillPattern Pattern { get; set; } = new FillPattern();
+        public static FillPatternElement GetFillPatternElementByName(Document document, FillPatternTarget target, string name) =>
+            System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<FillPatternElement>(new FilteredElementCollector(document)), e => e.Name == name && e.Pattern.Target == target);
+        public static FillPatternElement Create(Document document, FillPattern fillPattern) => (FillPatternElement)document.Add(new FillPatternElement { Name = fillPattern.Name, Pattern = fillPattern });
     }
 }

@@ -43,7 +43,7 @@ namespace RalnoVan.Commands.GenerateRebar
                 // without a category is rejected and both column categories pass whatever their
                 // family.
                 if (e?.Category == null) return false;
-                long cid = ElementIdCompat.ToLong(e.Category.Id);
+                long cid = IdCompat.Valor(e.Category.Id);
                 return cid == (long)BuiltInCategory.OST_StructuralColumns
                     || cid == (long)BuiltInCategory.OST_Columns;
             }

@@ -222,7 +222,7 @@ namespace RalnoVan.Commands.GenerateRebar
                 };
                 // A run or landing with no parent stair, or a stair already seen, is skipped
                 // without a warning.
-                if (e == null || !vistos.Add(e.Id.GetIdValue())) continue;
+                if (e == null || !vistos.Add(e.Id.Valor())) continue;
 
                 // An element that can hold rebar itself is its own host.
                 if (AnfitrionCercano.EsHost(e))
@@ -233,12 +233,12 @@ namespace RalnoVan.Commands.GenerateRebar
                     // the host's category (or its type name when the category is null) and the
                     // host id.
                     avisos.Add(string.Format(Lang.Get("Stair_HostFallback"),
-                        e.Name, host.Category?.Name ?? host.GetType().Name, host.Id.GetIdValue()));
+                        e.Name, host.Category?.Name ?? host.GetType().Name, host.Id.Valor()));
                     piezas.Add((e, host));
                 }
                 else
                     avisos.Add(string.Format(Lang.Get("Stair_NotHost"),
-                        e.Category?.Name ?? e.GetType().Name, e.Id.GetIdValue()));
+                        e.Category?.Name ?? e.GetType().Name, e.Id.Valor()));
             }
             return piezas;
         }

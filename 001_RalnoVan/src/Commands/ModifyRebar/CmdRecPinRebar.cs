@@ -110,7 +110,7 @@ public sealed class CmdRecPinRebar : Autodesk.Revit.UI.IExternalCommand
                 maxHeight = Math.Max(maxHeight, hProj);
             }
             double barLength = maxAlongDir - minAlongDir;
-            System.Collections.Generic.List<double> stirrupPositions = global::RebarPlacement.DialogExtensions.GenerateStirrupPositions(spacingExpr, bothSides, barLength, 0.0);
+            System.Collections.Generic.List<double> stirrupPositions = global::RebarPlacement.DialogExtensions.ComputeSpacingPositions(spacingExpr, bothSides, barLength, 0.0);
             foreach (double position in stirrupPositions)
             {
                 // The position is measured from the minimum projection on the axis. Width and

@@ -5,6 +5,7 @@
  * EsDeModelo decides which views count as model views.
  */
 using System;
+using System.Linq;
 using System.Windows.Input;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
@@ -63,6 +64,44 @@ public sealed partial class CmdRebarOnOff : IExternalCommand
                || t == ViewType.Elevation || t == ViewType.ThreeD
                || t == ViewType.EngineeringPlan || t == ViewType.AreaPlan
                || t == ViewType.Section || t == ViewType.Detail;
+    }
+
+    /// <summary>
+    /// Oculta las barras en la vista actual o las vuelve a mostrar. Una vista que no es de
+    /// modelo, o cuya plantilla no deja ocultar la categoría, queda igual.
+    /// </summary>
+    private static Result AlternarEnVista(UIApplication uiapp)
+    {
+        Document doc = uiapp.ActiveUIDocument.Document;
+        View vista = doc.ActiveView;
+        var barras = new ElementId(BuiltInCategory.OST_Rebar);
+        if (vista == null || !EsDeModelo(vista) || !vista.CanCategoryBeHidden(barras)) return Result.Cancelled;
+
+        using var t = new Transaction(doc, Lang.Get("Tx_ShowHideRebar"));
+        t.Start();
+        vista.SetCategoryHidden(barras, !vista.GetCategoryHidden(barras));
+        t.Commit();
+        return Result.Succeeded;
+    }
+
+    /// <summary>
+    /// En todas las vistas de modelo a la vez: si alguna muestra barras, se ocultan en todas;
+    /// si ninguna las muestra, se restauran en todas.
+    /// </summary>
+    private static Result AlternarAutomatico(UIApplication uiapp)
+    {
+        Document doc = uiapp.ActiveUIDocument.Document;
+        var barras = new ElementId(BuiltInCategory.OST_Rebar);
+        var vistas = new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>()
+            .Where(v => EsDeModelo(v) && v.CanCategoryBeHidden(barras)).ToList();
+        if (vistas.Count == 0) return Result.Cancelled;
+
+        bool ocultar = vistas.Any(v => !v.GetCategoryHidden(barras));
+        using var t = new Transaction(doc, Lang.Get("Tx_ShowHideRebar"));
+        t.Start();
+        foreach (View v in vistas) v.SetCategoryHidden(barras, ocultar);
+        t.Commit();
+        return Result.Succeeded;
     }
 
 }

@@ -96,7 +96,7 @@ namespace RalnoVan.Services.MuroEspecial
 
                 // Seccion returns 1 or 0 for its single set, while Longitudinales returns how many
                 // pieces it made. So creadas counts sets and pieces, not individual bars.
-                creadas += barra.Forma == TipoBarra.Seccion
+                creadas += barra.Forma == FormaBarra.Seccion
                                 ? Seccion(muro, barra, tipo, anfitrion, resultado, cara)
                                 : Longitudinales(muro, barra, tipo, anfitrion, resultado, libre);
             }

@@ -12,6 +12,8 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public Schema Schema { get; }
         public bool IsValid() => Schema != null;
         public void Set<T>(Field field, T value) => _values[field.FieldName] = value;
+        public void Set<T>(string fieldName, T value) => _values[fieldName] = value;
+        public T Get<T>(string fieldName) => _values.TryGetValue(fieldName, out var v) ? (T)v : default;
         public T Get<T>(Field field) => _values.TryGetValue(field.FieldName, out var v) ? (T)v : default;
     }
 }

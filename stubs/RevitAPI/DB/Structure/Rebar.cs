@@ -18,6 +18,10 @@ namespace Autodesk.Revit.DB.Structure
         public RebarTerminationOrientation TerminationOrientationAtEnd { get; set; }
     
         public ElementId GetHostId() => HostId;
+        public bool IncludeFirstBar { get; set; } = true;
+        public bool IncludeLastBar { get; set; } = true;
+        public ElementId[] HookTypeIds { get; } = { ElementId.InvalidElementId, ElementId.InvalidElementId };
+        public ElementId GetHookTypeId(int end) => HookTypeIds[end];
         public RebarTerminationOrientation GetTerminationOrientation(int end) => end == 0 ? TerminationOrientationAtStart : TerminationOrientationAtEnd;
     
         private static Rebar Place(Document document, RebarBarType barType, Element host, RebarStyle style, IList<Curve> curves, BarTerminationsData data)

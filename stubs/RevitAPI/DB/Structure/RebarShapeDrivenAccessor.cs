@@ -11,6 +11,7 @@ namespace Autodesk.Revit.DB.Structure
         public int Quantity { get; private set; } = 1;
         public double Spacing { get; private set; }
         public double ArrayLength { get; private set; }
+        public bool BarsOnNormalSide { get; private set; } = true;
 
         public void SetLayoutAsSingle() { LayoutRule = RebarLayoutRule.Single; Quantity = 1; }
         public void SetLayoutAsFixedNumber(int numberOfBarPositions, double arrayLength, bool barsOnNormalSide, bool includeFirstBar, bool includeLastBar)
