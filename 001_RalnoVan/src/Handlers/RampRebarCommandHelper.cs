@@ -89,7 +89,7 @@ namespace RalnoVan.Handlers
 
                 // The one loaded instance is handed to the window, saved after the dialog, and
                 // passed to the generator.
-                RampRebarConfig config = AppSettings.Load<RampRebarConfig>();
+                RampRebarConfig config = EvvilinSettings.Load<RampRebarConfig>();
                 // The preview uses the first pair's piece, which exists because an empty list has
                 // already returned. It is built with the stair preview type.
                 LosaInclinadaWindow window = new LosaInclinadaWindow(config, barTypeNames, Lang.Get("Ramp_WindowTitle"))
@@ -100,7 +100,7 @@ namespace RalnoVan.Handlers
                     return Result.Cancelled;
                 // Saving happens only when the dialog is accepted, so a cancel leaves the stored
                 // settings as they were.
-                AppSettings.Save(config);
+                EvvilinSettings.Save(config);
 
                 // 3. Revisar: los ids se derivan de los MISMOS pares que se van a armar,
                 //    así el aviso y la generación no se desalinean.

@@ -10,6 +10,13 @@ namespace Autodesk.Revit.Creation
 
         public Document(Autodesk.Revit.DB.Document document) { _document = document; }
 
+        /// <summary>The older floor factory: a floor of the type on the level, bounded by the curves.</summary>
+        public Floor NewFloor(CurveArray profile, FloorType floorType, Level level, bool structural)
+        {
+            var loop = CurveLoop.Create(System.Linq.Enumerable.ToList(System.Linq.Enumerable.Cast<Curve>(profile)));
+            return Floor.Create(_document, new System.Collections.Generic.List<CurveLoop> { loop }, floorType?.Id ?? ElementId.InvalidElementId, level?.Id ?? ElementId.InvalidElementId);
+        }
+
         public DetailCurve NewDetailCurve(View view, Curve geometryCurve) =>
             _document.Add(new DetailCurve { GeometryCurve = geometryCurve, OwnerViewId = view?.Id ?? ElementId.InvalidElementId });
 

@@ -70,4 +70,7 @@ internal static partial class AnfitrionCercano
 
         return mejor;
     }
+    /// <summary>Un elemento que puede alojar armadura (su RebarHostData es válido).</summary>
+    public static bool EsHost(Element e) =>
+        Autodesk.Revit.DB.Structure.RebarHostData.GetRebarHostData(e)?.IsValidHost() == true;
 }

@@ -25,7 +25,22 @@ namespace RalnoVan.Commands.GenerateRebar
         /// </summary>
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
-            UIDocument uiDoc = commandData.Application.ActiveUIDocument;
+            Result resultado = Abrir<BeamRebarConfig>(commandData.Application, new BeamSelectionFilter(),
+                "Sel_Beams", "Tx_BeamRebar", nameof(CmdBeamRebar), out string error);
+            if (!string.IsNullOrEmpty(error)) message = error;
+            return resultado;
+        }
+
+        /// <summary>
+        /// The whole beam flow for a beam settings class: pick with the filter, fill the settings
+        /// in the beam window, validate and place the bars. <paramref name="error"/> carries the
+        /// exception text when the command fails.
+        /// </summary>
+        internal static Result Abrir<TCfg>(UIApplication uiApp, ISelectionFilter filtro, string claveSeleccion,
+            string claveTransaccion, string nombre, out string error) where TCfg : BeamRebarConfig, new()
+        {
+            error = string.Empty;
+            UIDocument uiDoc = uiApp.ActiveUIDocument;
             Autodesk.Revit.DB.Document doc = uiDoc.Document;
             try
             {
@@ -35,7 +50,7 @@ namespace RalnoVan.Commands.GenerateRebar
                     if (!App.IsActivated()) return Result.Cancelled;
                 }
                 IList<Reference> refs = uiDoc.Selection.PickObjects(ObjectType.Element,
-                    new BeamSelectionFilter(), Lang.Get("Sel_Beams"));
+                    filtro, Lang.Get(claveSeleccion));
                 // An empty pick is treated as a cancel, so the dialog never opens with nothing to
                 // act on.
                 if (refs.Count == 0) return Result.Cancelled;
@@ -62,7 +77,7 @@ namespace RalnoVan.Commands.GenerateRebar
                     .OrderBy(n => n)
                     .ToList();
 
-                var config = new BeamRebarConfig();
+                var config = new TCfg();
                 var win = new BeamRebarWindow(config, rebarTypes, rebarShapes, rebarCovers);
                 if (DialogExtensions.ShowDialogSafe(win) != true) return Result.Cancelled;
 
@@ -76,8 +91,8 @@ namespace RalnoVan.Commands.GenerateRebar
                     return Result.Cancelled;
                 }
 
-                RebarLogger.LogInfo($"CmdBeamRebar: generating for {elementIds.Count} element(s)");
-                using var tx = new Transaction(doc, Lang.Get("Tx_BeamRebar"));
+                RebarLogger.LogInfo($"{nombre}: generating for {elementIds.Count} element(s)");
+                using var tx = new Transaction(doc, Lang.Get(claveTransaccion));
                 tx.Start();
                 var svc = new BeamRebarGenerator(doc);
                 int ok = 0, fail = 0;
@@ -93,21 +108,21 @@ namespace RalnoVan.Commands.GenerateRebar
                     }
                     catch (Exception ex)
                     {
-                        RebarLogger.LogWarning($"CmdBeamRebar: element {id} failed — {ex.Message}");
+                        RebarLogger.LogWarning($"{nombre}: element {id} failed — {ex.Message}");
                         fail++;
                     }
                 }
                 // The commit happens even when every element failed, so the count in the log is
                 // the only record of that.
                 tx.Commit();
-                RebarLogger.LogInfo($"CmdBeamRebar: completed — {ok} ok, {fail} failed");
+                RebarLogger.LogInfo($"{nombre}: completed — {ok} ok, {fail} failed");
                 return Result.Succeeded;
             }
             catch (Autodesk.Revit.Exceptions.OperationCanceledException) { return Result.Cancelled; }
             catch (Exception ex)
             {
-                RebarLogger.LogExceptionWithContext("CmdBeamRebar failed", ex);
-                message = ex.Message;
+                RebarLogger.LogExceptionWithContext($"{nombre} failed", ex);
+                error = ex.Message;
                 return Result.Failed;
             }
         }

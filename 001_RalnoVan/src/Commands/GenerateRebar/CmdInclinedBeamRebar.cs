@@ -88,7 +88,7 @@ namespace RalnoVan.Commands.GenerateRebar
                     // This one instance serves the whole run: the window, ConfigValidator,
                     // ConfigStore.Save and GenerateGroup all receive it, so whatever the window
                     // leaves in it is what gets checked and used.
-                    BeamRebarConfig c = ConfigStore.Load<BeamRebarConfig>();
+                    BeamRebarConfig c = EvvilinSettings.Load<BeamRebarConfig>();
 
                     // ===========================================================
                     // SHOW WPF WINDOW
@@ -150,7 +150,7 @@ namespace RalnoVan.Commands.GenerateRebar
                         return Result.Cancelled;
                     }
 
-                    ConfigStore.Save(c);
+                    EvvilinSettings.Save(c);
 
                     // Revisar can replace beamIds through ref, so the count logged and the beams
                     // generated below come from the reviewed list; false ends the command after

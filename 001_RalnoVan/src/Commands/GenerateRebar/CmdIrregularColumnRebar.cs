@@ -106,7 +106,7 @@ namespace RalnoVan.Commands.GenerateRebar
                         .OrderBy(n => n)
                         .ToList();
 
-                    IrregularColumnRebarConfig cfg = ConfigStore.Load<IrregularColumnRebarConfig>();
+                    IrregularColumnRebarConfig cfg = EvvilinSettings.Load<IrregularColumnRebarConfig>();
                     // calc is created once and shared: the window receives it for its preview, and
                     // the same instance later generates the bars and collects Issues.
                     var calc = new IrregularColumnRebarCalculator(doc);
@@ -137,7 +137,7 @@ namespace RalnoVan.Commands.GenerateRebar
                         return Result.Cancelled;
                     }
 
-                    ConfigStore.Save(cfg);
+                    EvvilinSettings.Save(cfg);
 
                     // Revisar can shorten columnIds through ref; false cancels after the settings
                     // have already been saved.

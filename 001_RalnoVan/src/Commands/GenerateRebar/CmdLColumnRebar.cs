@@ -69,7 +69,7 @@ namespace RalnoVan.Commands.GenerateRebar
                 // The dialog receives this instance and nothing is read back from the window, so
                 // validation, storage and drawing all see whatever the dialog left on this same
                 // object.
-                var config = ConfigStore.Current<LColumnRebarConfig>();
+                var config = EvvilinSettings.Load<LColumnRebarConfig>();
                 var window = new LColumnRebarWindow(config, barTypeNames, typeNames);
                 window.Elemento = RalnoVan.Services.ElementoInfo.Crear(doc, ids, RalnoVan.Services.TipoElemento.Columna);
                 var emisor = new Emisores.EmisorColumna(doc);
@@ -99,7 +99,7 @@ namespace RalnoVan.Commands.GenerateRebar
                 }
                 // Settings are stored only after they pass validation, so an invalid edit never
                 // becomes the next run's starting point.
-                ConfigStore.Current<LColumnRebarConfig>(config);
+                EvvilinSettings.Save(config);
 
                 // Revisar may change the id list through ref, and everything below uses the list
                 // it leaves; false cancels.

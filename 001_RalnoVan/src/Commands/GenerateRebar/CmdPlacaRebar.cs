@@ -68,7 +68,7 @@ namespace RalnoVan.Commands.GenerateRebar
                 // The engine and the window get this same config instance, and Validate, Save and
                 // Apply read it again after the dialog closes, so whatever the window writes into
                 // it is what gets generated.
-                var preview = AppConfigManager.Load<PlacaRebarConfig>();
+                var preview = EvvilinSettings.Load<PlacaRebarConfig>();
 
                 // Una sola preview sobre la placa más larga.
                 var engine = new PlacaRebarEngine(doc) { Preview = preview, Conjunto = placas };
@@ -92,7 +92,7 @@ namespace RalnoVan.Commands.GenerateRebar
                 }
                 // Settings are saved before the review and the transaction, so they persist even
                 // if the run is cancelled or fails afterwards.
-                AppConfigManager.Save(preview);
+                EvvilinSettings.Save(preview);
 
                 // Revisar may replace the wall list through ref, and the loop below uses whatever
                 // list it leaves; false cancels before the transaction starts.

@@ -65,7 +65,7 @@ namespace RalnoVan.Commands.GenerateRebar
                     .Distinct()
                     .OrderBy(n => n)
                     .ToList();
-                var preview = AppConfigManager.Load<TColumnRebarConfig>();
+                var preview = EvvilinSettings.Load<TColumnRebarConfig>();
 
                 var win = new TColumnRebarWindow(preview, barTypeNames, hostTypeNames);
                 win.Elemento = DatosContexto.InfoElemento(doc, idsSeleccionadas, TipoContexto.Columna);
@@ -96,7 +96,7 @@ namespace RalnoVan.Commands.GenerateRebar
                     return Result.Cancelled;
                 }
 
-                AppConfigManager.Save(preview);
+                EvvilinSettings.Save(preview);
 
                 // Revisar may change the ids through ref, and false cancels before the
                 // transaction; the log below reports the count it leaves.

@@ -273,7 +273,7 @@ namespace RalnoVan.Commands.GenerateRebar
         {
             // The settings saved last time for TCfg are loaded. StairType is then overwritten, so
             // whatever value was stored does not matter.
-            var config = ConfiguracionComando.Cargar<TCfg>();
+            var config = EvvilinSettings.Load<TCfg>();
             config.StairType = type;
             var window = new LosaInclinadaWindow(config, barTypes, string.Format(Lang.Get("Stair_WindowTitle"), Lang.Get(titleKey)))
             {
@@ -284,7 +284,7 @@ namespace RalnoVan.Commands.GenerateRebar
             // stored settings unchanged.
             if (RebarUtils.ShowRevitDialog(window) != true)
                 return null;
-            ConfiguracionComando.Guardar(config);
+            EvvilinSettings.Save(config);
             return config;
         }
     }

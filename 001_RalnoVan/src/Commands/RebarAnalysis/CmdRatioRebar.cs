@@ -28,7 +28,7 @@ namespace RalnoVan.Commands.RebarAnalysis
 
                 // Pick one or more elements
                 var refs = uiDoc.Selection.PickObjects(ObjectType.Element,
-                    new RatioSelectionFilter(),
+                    new MultiCategoryFilter(),
                     Localization.Lang.Get("RatioRebar_SelectPrompt"));
                 if (refs == null || refs.Count == 0) return Result.Cancelled;
 
