@@ -226,6 +226,8 @@ public static class LangEn
         ["PinRebar_Spacing"] = "Spacing (mm):",
         ["PinRebar_BtnCreate"] = "Create",
         ["PinRebar_BtnCancel"] = "Cancel",
+        // Spacing patterns: the count that fills the rest of the length, as in R@0.20
+        ["Axis_Unlimited"] = "R",
 
         ["PinRebar_SelFirst"] = "Pick the FIRST rebar",
         ["PinRebar_SelSecond"] = "Pick the SECOND rebar",
