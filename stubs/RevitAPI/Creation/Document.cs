@@ -40,6 +40,13 @@ namespace Autodesk.Revit.Creation
         public FamilyInstance NewFamilyInstance(XYZ origin, FamilySymbol symbol, View specView) => _document.Add(new FamilyInstance { Symbol = symbol, TypeId = symbol.Id, OwnerViewId = specView.Id, Location = new LocationPoint(origin) });
         public FamilyInstance NewFamilyInstance(Curve curve, FamilySymbol symbol, Level level, Autodesk.Revit.DB.Structure.StructuralType structuralType) => _document.Add(new FamilyInstance { Symbol = symbol, TypeId = symbol.Id, LevelId = level?.Id ?? ElementId.InvalidElementId, StructuralType = structuralType, Location = new LocationCurve(curve) });
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Autodesk.Revit.DB.Structure.StructuralType structuralType) => _document.Add(new FamilyInstance { Symbol = symbol, TypeId = symbol.Id, StructuralType = structuralType, Location = new LocationPoint(location) });
+        /// <summary>The older API's floor: one loop of curves, the type and the level.</summary>
+        public Floor NewFloor(CurveArray profile, FloorType floorType, Level level, bool structural)
+        {
+            var loop = new CurveLoop();
+            foreach (Curve c in profile) loop.Append(c);
+            return Floor.Create(_document, new System.Collections.Generic.List<CurveLoop> { loop }, floorType.Id, level.Id);
+        }
         /// <summary>Stand-in: cutting openings is the host's work; an opening element is returned without a document.</summary>
         public Autodesk.Revit.DB.Opening NewOpening(Autodesk.Revit.DB.Wall wall, Autodesk.Revit.DB.XYZ pntStart, Autodesk.Revit.DB.XYZ pntEnd) => new Autodesk.Revit.DB.Opening { IsRectBoundary = true };
     }

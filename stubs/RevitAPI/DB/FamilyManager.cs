@@ -12,5 +12,8 @@ namespace Autodesk.Revit.DB
             Parameters.Add(p);
             return p;
         }
+        /// <summary>The older API's form: the parameter type maps to its spec.</summary>
+        public FamilyParameter AddParameter(string parameterName, BuiltInParameterGroup parameterGroup, ParameterType parameterType, bool isInstance) =>
+            AddParameter(parameterName, (ForgeTypeId)null, parameterType == ParameterType.Length ? SpecTypeId.Length : parameterType == ParameterType.Material ? SpecTypeId.Reference.Material : parameterType == ParameterType.YesNo ? SpecTypeId.Boolean.YesNo : null, isInstance);
     }
 }

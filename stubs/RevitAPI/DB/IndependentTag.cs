@@ -8,6 +8,9 @@ namespace Autodesk.Revit.DB
     {
         public List<ElementId> TaggedIds { get; set; } = new List<ElementId>();
         public ICollection<ElementId> GetTaggedLocalElementIds() => TaggedIds;
+        /// <summary>The older API's single tagged element (the first one).</summary>
+        public ElementId TaggedLocalElementId => TaggedIds.FirstOrDefault() ?? ElementId.InvalidElementId;
+        public LinkElementId TaggedElementId => TaggedIds.Count == 0 ? null : new LinkElementId(TaggedIds[0]);
         public ISet<LinkElementId> GetTaggedElementIds() => new HashSet<LinkElementId>(TaggedIds.Select(i => new LinkElementId(i)));
         public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
         public XYZ TagHeadPosition { get; set; } = XYZ.Zero;

@@ -26,5 +26,9 @@ namespace Autodesk.Revit.DB
         public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value / FeetPerUnit[unitTypeId.TypeId];
         public static double Convert(double value, ForgeTypeId currentUnitTypeId, ForgeTypeId desiredUnitTypeId) =>
             ConvertFromInternalUnits(ConvertToInternalUnits(value, currentUnitTypeId), desiredUnitTypeId);
+        /// <summary>The older API's form: display units map to their unit type ids.</summary>
+        public static double Convert(double value, DisplayUnitType currentDisplayUnit, DisplayUnitType desiredDisplayUnit) =>
+            Convert(value, UnitOf(currentDisplayUnit), UnitOf(desiredDisplayUnit));
+        private static ForgeTypeId UnitOf(DisplayUnitType unit) => unit == DisplayUnitType.DUT_METERS ? UnitTypeId.Meters : UnitTypeId.Feet;
     }
 }

@@ -7,5 +7,7 @@ namespace Autodesk.Revit.DB.Structure
     {
         public double BarModelDiameter { get; set; }
         public double BarNominalDiameter { get; set; }
+        /// <summary>The older API's name for the nominal diameter.</summary>
+        public double BarDiameter { get => BarNominalDiameter; set => BarNominalDiameter = value; }
     }
 }

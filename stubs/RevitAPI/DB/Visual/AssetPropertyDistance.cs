@@ -8,5 +8,6 @@ namespace Autodesk.Revit.DB.Visual
         public double Value { get; set; }
         public ForgeTypeId UnitTypeId { get; set; } = Autodesk.Revit.DB.UnitTypeId.Feet;
         public ForgeTypeId GetUnitTypeId() => UnitTypeId;
+        public DisplayUnitType DisplayUnitType { get; set; } = DisplayUnitType.DUT_METERS;
     }
 }
