@@ -38,6 +38,7 @@ namespace HostExample
             catch (Exception ex)
             {
                 Program.PrintException("OnStartup", ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex);
+                if (Wpf.Missing(ex)) Wpf.Report(ex);
                 Console.WriteLine("ribbon made before that:");
                 code = 1;
             }
@@ -104,6 +105,7 @@ namespace HostExample
             catch (Exception ex)
             {
                 Program.PrintException("Execute", ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex);
+                if (Wpf.Missing(ex)) Wpf.Report(ex);
                 return 1;
             }
         }
