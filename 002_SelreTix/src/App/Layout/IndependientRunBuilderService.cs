@@ -4,9 +4,9 @@
  * exports them as tab-separated text. AnalyzeSelection runs first and fills a RouteAnalysis with
  * connector points, outward directions, system, level and type options. It sets Valida only when
  * every check passes. BuildRouteSegments then turns that analysis and a height in metres into
- * numbered RouteSegment legs. On the summary side, AddElement adds each element into a
- * SectorSummary, BuildTotal sums the sectors, and ToTsv writes the header plus one row per
- * summary.
+ * numbered RouteSegment legs. On the summary side, ByScopeBoxes and ByLevels split the elements
+ * into sectors, AddElement adds each element into a SectorSummary, BuildTotal sums the sectors,
+ * and ToTsv writes the header plus one row per summary.
  */
 using System;
 using System.Collections.Generic;
@@ -831,6 +831,69 @@ namespace App.Layout
             }
 
             return sb.ToString();
+        }
+
+        /// <summary>
+        /// Reparto por cajas de referencia: cada elemento va a la caja que contiene su centro, no a
+        /// la que su caja toca, así un tramo largo no se cuenta dos veces. Una fila por caja, en el
+        /// orden de sus nombres; lo que no cae en ninguna va a "sin sector"; al final, el total.
+        /// </summary>
+        public static List<SectorSummary> ByScopeBoxes(Document doc, IEnumerable<Element> elementos)
+        {
+            var cajas = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_VolumeOfInterest).WhereElementIsNotElementType()
+                .Select(c => (c.Name, Caja: c.get_BoundingBox(null))).Where(c => c.Caja != null)
+                .OrderBy(c => c.Name, StringComparer.CurrentCulture).ToList();
+            return Distribute(elementos, cajas.Select(c => c.Name), e =>
+            {
+                XYZ centro = GetCentre(e);
+                return centro == null ? null : cajas.FirstOrDefault(c => Contains(c.Caja, centro)).Name;
+            });
+        }
+
+        /// <summary>
+        /// Reparto por niveles: una fila por nivel, de abajo arriba; lo que no tiene nivel va a
+        /// "sin sector"; al final, el total.
+        /// </summary>
+        public static List<SectorSummary> ByLevels(Document doc, IEnumerable<Element> elementos)
+        {
+            var niveles = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(n => n.Elevation).Select(n => n.Name);
+            return Distribute(elementos, niveles, e => (doc.GetElement(e.LevelId) as Level)?.Name);
+        }
+
+        private static List<SectorSummary> Distribute(IEnumerable<Element> elementos, IEnumerable<string> sectores, Func<Element, string> sectorDe)
+        {
+            var porNombre = new Dictionary<string, SectorSummary>();
+            var filas = new List<SectorSummary>();
+            foreach (string nombre in sectores)
+            {
+                if (porNombre.ContainsKey(nombre)) continue;
+                porNombre[nombre] = new SectorSummary { Sector = nombre };
+                filas.Add(porNombre[nombre]);
+            }
+            var sinSector = new SectorSummary { Sector = SelreTix.Localization.Lang.Get("Sec_SinSector") };
+            foreach (Element elemento in elementos ?? Enumerable.Empty<Element>())
+            {
+                string nombre = sectorDe(elemento);
+                AddElement(nombre != null && porNombre.TryGetValue(nombre, out SectorSummary fila) ? fila : sinSector, elemento);
+            }
+            if (sinSector.Total > 0) filas.Add(sinSector);
+            filas.Add(BuildTotal(filas));
+            return filas;
+        }
+
+        /// <summary>Centro de la caja del elemento; sin caja, su punto o el medio de su curva.</summary>
+        private static XYZ GetCentre(Element elemento)
+        {
+            BoundingBoxXYZ caja = elemento.get_BoundingBox(null);
+            if (caja != null) return caja.Transform.OfPoint((caja.Min + caja.Max) / 2);
+            if (elemento.Location is LocationPoint punto) return punto.Point;
+            return (elemento.Location as LocationCurve)?.Curve?.Evaluate(0.5, true);
+        }
+
+        private static bool Contains(BoundingBoxXYZ caja, XYZ punto)
+        {
+            XYZ p = caja.Transform.Inverse.OfPoint(punto);
+            return p.X >= caja.Min.X && p.X <= caja.Max.X && p.Y >= caja.Min.Y && p.Y <= caja.Max.Y && p.Z >= caja.Min.Z && p.Z <= caja.Max.Z;
         }
 
         private static System.Double GetLengthMeters(Element elemento)
