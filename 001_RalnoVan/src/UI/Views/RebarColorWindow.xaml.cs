@@ -51,7 +51,7 @@ namespace RalnoVan.UI.Views
             LblHint.Text          = Lang.Get("RebarColor_Hint");
             BtnRandomColor.Content = Lang.Get("RebarColor_BtnRandom");
             BtnReset.Content      = Lang.Get("RebarColor_BtnReset");
-            ObbeLio.Content      = Lang.Get("RebarColor_BtnApply");
+            BtnApply.Content     = Lang.Get("RebarColor_BtnApply");
             BtnClose.Content      = Lang.Get("RebarColor_BtnClose");
         }
 
