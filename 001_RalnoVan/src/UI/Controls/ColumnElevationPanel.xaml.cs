@@ -13,6 +13,7 @@ using System.Windows;
 using System.Windows.Controls;
 using RalnoVan.Helpers;
 using RalnoVan.Models;
+using ColumnPlacer = RalnoVan.Helpers.ColumnPlacer;
 
 namespace RalnoVan.UI.Controls
 {

@@ -18,6 +18,7 @@ using Autodesk.Revit.DB;
 using RalnoVan.Helpers;
 using RalnoVan.Localization;
 using RalnoVan.Models;
+using ColumnPlacer = RalnoVan.Helpers.ColumnPlacer;
 
 namespace RalnoVan.UI.Controls
 {
