@@ -150,6 +150,24 @@ namespace RalnoVan.Helpers.ColumnPlacer
             return p;
         }
 
+        private static readonly string[] Peralte =
+        {
+            "h", "alto", "altura", "peralte", "profundidad", "depth", "height", "hauteur", "höhe", "tiefe"
+        };
+
+        /// <summary>
+        /// Parámetros escribibles de ancho y peralte de una familia rectangular, ordenados por su
+        /// medida actual: el largo primero. Falta el que no se reconoce.
+        /// </summary>
+        public static (string? largo, string? corto) ParametrosRectangulares(IReadOnlyList<ColumnSizeParameter> parametros)
+        {
+            List<ColumnSizeParameter> escribibles = parametros.Where(p => !p.IsReadOnly).ToList();
+            ColumnSizeParameter? b = escribibles.FirstOrDefault(p => Coincide(p.Name, Ancho));
+            ColumnSizeParameter? h = escribibles.FirstOrDefault(p => Coincide(p.Name, Peralte));
+            if (b == null || h == null) return (h?.Name, b?.Name);
+            return h.ValueFt >= b.ValueFt ? (h.Name, b.Name) : (b.Name, h.Name);
+        }
+
         private static bool Coincide(string nombre, string[] pistas)
         {
             string n = nombre.Trim().ToLowerInvariant();

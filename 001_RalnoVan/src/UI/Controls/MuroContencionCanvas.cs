@@ -949,7 +949,7 @@ namespace RalnoVan.UI.Controls
 
             // Only cantilever walls with a footing show fill over the toe. Its height is 18% of
             // the wall height, at most 600 mm.
-            if (c.Tipo == TipoMuro.EnVoladizo && g.TieneZapata)
+            if (c.Tipo == TipoMuro.Contencion && g.TieneZapata)
             {
                 // Relleno encima de la puntera.
                 double alturaCeja = Math.Min(600.0, altura * 0.18);

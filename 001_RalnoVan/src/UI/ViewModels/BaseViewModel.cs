@@ -22,5 +22,14 @@ namespace RalnoVan.UI.ViewModels
             OnPropertyChanged(propertyName);
             return true;
         }
+
+        private bool _isBusy;
+
+        /// <summary>True mientras el view model trabaja; las órdenes no se aceptan entretanto.</summary>
+        public bool IsBusy
+        {
+            get => _isBusy;
+            set => SetProperty(ref _isBusy, value);
+        }
     }
 }

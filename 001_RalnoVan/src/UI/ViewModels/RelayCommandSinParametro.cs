@@ -25,6 +25,9 @@ namespace RalnoVan.UI.ViewModels
             remove => CommandManager.RequerySuggested -= value;
         }
 
+        /// <summary>Asks WPF to query CanExecute again at once.</summary>
+        public void RaiseCanExecuteChanged() => CommandManager.InvalidateRequerySuggested();
+
         public bool CanExecute(object? parameter) => _canExecute?.Invoke() ?? true;
         public void Execute(object? parameter) => _execute();
     }

@@ -686,7 +686,7 @@ namespace RalnoVan.UI.ViewModels
         {
             if (columna.Estado == EstadoColumna.Fallida)
             {
-                columna.Estado = columna.EnModelo ? EstadoColumna.Modificada : EstadoColumna.NoColocada;
+                columna.Estado = columna.EnModelo ? EstadoColumna.Modificada : EstadoColumna.Marcada;
                 columna.Mensaje = null;
             }
             if (columna.EnModelo && _enModelo.TryGetValue(columna.Id, out var original))
@@ -2473,7 +2473,7 @@ namespace RalnoVan.UI.ViewModels
         /// </summary>
         internal static ResizeAnchor AnclaDe(int lado, double componente)
             => lado == 0 ? ResizeAnchor.Center
-                : lado * Math.Sign(componente) < 0 ? ResizeAnchor.Min : ResizeAnchor.Max;
+                : lado * Math.Sign(componente) < 0 ? ResizeAnchor.KeepMin : ResizeAnchor.KeepMax;
 
         /// <summary>Un paso de deshacer: instantanea del lienzo o, si ya se envio a Revit, lo colocado y lo actualizado.</summary>
         private sealed class PasoDeshacer

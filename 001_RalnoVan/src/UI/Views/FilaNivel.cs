@@ -7,6 +7,7 @@
  */
 using System.Windows.Media;
 using RalnoVan.Helpers;
+using NivelesRejillas = RalnoVan.Helpers.NivelesRejillas;
 
 namespace RalnoVan.UI.Views;
 

@@ -4,6 +4,7 @@
  * none.
  */
 using RalnoVan.Helpers;
+using NivelesRejillas = RalnoVan.Helpers.NivelesRejillas;
 using RalnoVan.Localization;
 
 namespace RalnoVan.UI.Views;

@@ -3,6 +3,7 @@
  * its selection raises change notifications for binding.
  */
 using RalnoVan.Helpers;
+using NivelesRejillas = RalnoVan.Helpers.NivelesRejillas;
 using RalnoVan.Localization;
 
 namespace RalnoVan.UI.Views;
