@@ -2,13 +2,13 @@
  * Plan geometry of irregular column stirrups, in feet. StirrupThrough orders a group of bars into a
  * counter-clockwise loop around their centroid; OffsetOutward moves each side of such a loop out by
  * its own clearance and joins the moved sides (null when the result folds over); WrapAround is the
- * fallback: the convex hull of the points moved out by one clearance. Dentro is a point-in-polygon
- * test.
+ * fallback: the convex hull of the points moved out by one clearance. Dentro is the placer's
+ * point-in-polygon test.
  */
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Pt2 = RalnoVan.Helpers.ColumnPlacer.Pt2;
+using RalnoVan.Helpers.ColumnPlacer;
 
 namespace RalnoVan.UI.Controls
 {
@@ -71,18 +71,8 @@ namespace RalnoVan.UI.Controls
             return movido ?? casco;
         }
 
-        /// <summary>True si el punto cae dentro del polígono (par-impar).</summary>
-        public static bool Dentro(IReadOnlyList<Pt2> poligono, Pt2 p)
-        {
-            bool dentro = false;
-            for (int i = 0, j = poligono.Count - 1; i < poligono.Count; j = i++)
-            {
-                Pt2 a = poligono[i], b = poligono[j];
-                if ((a.Y > p.Y) != (b.Y > p.Y) && p.X < (b.X - a.X) * (p.Y - a.Y) / (b.Y - a.Y) + a.X)
-                    dentro = !dentro;
-            }
-            return dentro;
-        }
+        /// <summary>True si el punto cae dentro del polígono.</summary>
+        public static bool Dentro(IReadOnlyList<Pt2> poligono, Pt2 p) => PlantaColumnas.Dentro(poligono, p);
 
         private static (Pt2 Origen, Pt2 Dir) LadoMovido(Pt2 a, Pt2 b, double h)
         {
