@@ -12,4 +12,5 @@ public static class ConfirmDialog
             defaultYes ? MessageBoxResult.Yes : MessageBoxResult.No) == MessageBoxResult.Yes;
 
     public static bool Ask(string title, string message, bool defaultYes) => Show(title, message, defaultYes);
+    public static bool Confirm(string title, string message, bool defaultYes) => Show(title, message, defaultYes);
 }

@@ -7,7 +7,11 @@ namespace Autodesk.Revit.DB
     public class BindingMap
     {
         private readonly Dictionary<Definition, Binding> _map = new Dictionary<Definition, Binding>();
+        [System.Runtime.CompilerServices.IndexerName("BindingItem")]
         public Binding this[Definition key] => key != null && _map.TryGetValue(key, out var b) ? b : null;
+        public Binding get_Item(Definition key) => this[key];
+        public bool Insert(Definition key, Binding item) => Insert(key, item, null);
+        public bool ReInsert(Definition key, Binding item) => ReInsert(key, item, null);
         public bool Insert(Definition key, Binding item, ForgeTypeId groupTypeId) { if (key == null || _map.ContainsKey(key)) return false; _map[key] = item; return true; }
         public bool ReInsert(Definition key, Binding item, ForgeTypeId groupTypeId) { if (key == null) return false; _map[key] = item; return true; }
         public bool Contains(Definition key) => key != null && _map.ContainsKey(key);

@@ -101,5 +101,8 @@ namespace Autodesk.Revit.DB
         OST_Areas = -2003200,
         OST_GenericAnnotation = -2000150,
         OST_CurtainWallPanelTags = -2000418,
+        OST_TextNotes = -2000300,
+        OST_DetailComponents = -2002900,
+        OST_Sheets = -2003100,
     }
 }

@@ -90,5 +90,8 @@ namespace Autodesk.Revit.DB
         INSTANCE_LENGTH_PARAM = -19,
         PHASE_DEMOLISHED = -20,
         COLUMN_LOCATION_MARK = -21,
+        SHEET_CURRENT_REVISION = -22,
+        KEYNOTE_PARAM = -23,
+        DESIGN_OPTION_ID = -24,
     }
 }

@@ -33,6 +33,7 @@ namespace Autodesk.Revit.DB
         return SetComparisonResult.Disjoint;
     }
         /// <summary>The nearest point of the curve, taken along the chord from end 0 to end 1 (parameter in length units).</summary>
+        public double Distance(XYZ point) => Project(point).Distance;
         public IntersectionResult Project(XYZ point)
         {
         XYZ a = GetEndPoint(0), d = GetEndPoint(1) - a;

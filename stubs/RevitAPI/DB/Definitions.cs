@@ -6,7 +6,9 @@ namespace Autodesk.Revit.DB
     public class Definitions : IEnumerable<Definition>
     {
         private readonly List<Definition> _items = new List<Definition>();
+        [System.Runtime.CompilerServices.IndexerName("DefinitionItem")]
         public Definition this[string name] => _items.Find(d => d.Name == name);
+        public Definition get_Item(string name) => this[name];
         public Definition Create(ExternalDefinitionCreationOptions options)
         {
             var d = new ExternalDefinition { Name = options.Name };

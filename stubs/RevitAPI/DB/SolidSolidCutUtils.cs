@@ -11,5 +11,6 @@ namespace Autodesk.Revit.DB
             return false;
         }
         public static void AddCutBetweenSolids(Document document, Element solidToBeCut, Element cuttingSolid) { }
+        public static bool CutExistsBetweenElements(Element first, Element second, out bool firstCutsSecond) { firstCutsSecond = false; return false; }
     }
 }

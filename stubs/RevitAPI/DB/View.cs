@@ -55,5 +55,14 @@ namespace Autodesk.Revit.DB
         public void HideElements(System.Collections.Generic.ICollection<ElementId> elementIdSet) => HiddenElementIds.UnionWith(elementIdSet);
         public void UnhideElements(System.Collections.Generic.ICollection<ElementId> elementIdSet) => HiddenElementIds.ExceptWith(elementIdSet);
         public bool CanBePrinted { get; set; } = true;
+        private readonly List<ElementId> _filters = new List<ElementId>();
+        private readonly Dictionary<ElementId, OverrideGraphicSettings> _filterOverrides = new Dictionary<ElementId, OverrideGraphicSettings>();
+        private readonly HashSet<ElementId> _hiddenFilters = new HashSet<ElementId>();
+        public ICollection<ElementId> GetFilters() => new List<ElementId>(_filters);
+        public void AddFilter(ElementId filterElementId) { if (!_filters.Contains(filterElementId)) _filters.Add(filterElementId); }
+        public OverrideGraphicSettings GetFilterOverrides(ElementId filterElementId) => _filterOverrides.TryGetValue(filterElementId, out var o) ? o : new OverrideGraphicSettings();
+        public void SetFilterOverrides(ElementId filterElementId, OverrideGraphicSettings settings) { AddFilter(filterElementId); _filterOverrides[filterElementId] = settings; }
+        public bool GetFilterVisibility(ElementId filterElementId) => !_hiddenFilters.Contains(filterElementId);
+        public void SetFilterVisibility(ElementId filterElementId, bool visibility) { AddFilter(filterElementId); if (visibility) _hiddenFilters.Remove(filterElementId); else _hiddenFilters.Add(filterElementId); }
     }
 }

@@ -10,6 +10,7 @@ namespace Autodesk.Revit.UI
         public Document Document { get; }
         public Autodesk.Revit.UI.Selection.Selection Selection { get; } = new Autodesk.Revit.UI.Selection.Selection();
         public void RefreshActiveView() { }
+        public void RequestViewChange(View view) { ActiveView = view; }
         public View ActiveView { get; set; }
         public UIApplication Application { get; set; }
 

@@ -3,5 +3,7 @@ namespace Autodesk.Revit.UI.Events
 {
     public class ViewActivatedEventArgs : System.EventArgs
     {
+        public Autodesk.Revit.DB.Document Document { get; set; }
+        public Autodesk.Revit.DB.View CurrentActiveView { get; set; }
     }
 }

@@ -25,14 +25,14 @@ namespace MelmeBex.Commands.Acotar
         {
             // The busy indicator is disposed only when Run returns, so it stays active through
             // point picking and the options dialog as well.
-            using (Progress2.BusyIndicator.Begin2(MelmeBex.Localization.Lang.Get("Busy_Working"), ""))
+            using (ContractDocuments.BusyIndicator.Begin2(MelmeBex.Localization.Lang.Get("Busy_Working"), ""))
             try
             {
                 // Licencia
-                if (!Finishes.UiLicenseCheck.IsServiceActive)
+                if (!ViewTemplateDefaults.SuiteServiceHost.IsServiceActive)
                 {
-                    Finishes.UiLicenseCheck.StartService();
-                    if (!Finishes.UiLicenseCheck.IsServiceActive)
+                    ViewTemplateDefaults.SuiteServiceHost.ShowPortal();
+                    if (!ViewTemplateDefaults.SuiteServiceHost.IsServiceActive)
                     {
                         return Result.Cancelled;
                     }

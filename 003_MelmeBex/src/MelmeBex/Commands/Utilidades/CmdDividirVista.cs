@@ -163,7 +163,7 @@ namespace MelmeBex.Commands.Utilidades
             int hoja = AxisMath.DominantAxis(datos.Mapa, orientacion);
             // The tolerance shrinks as the axis scale grows: with an AxisScale of 100 it is one
             // hundredth of the constant.
-            double tolerancia = 0.006561679790026247 / datos.Mapa.AxisScale(hoja);
+            double tolerancia = 0.006561679790026247 / datos.Mapa.AxisLength(hoja);
 
             var cortes = new List<double>();
             // N parts need N-1 cuts, so partes = 4 keeps asking until three cuts are accepted.

@@ -45,7 +45,7 @@ namespace MelmeBex.Commands.Utilidades
                     Document doc = uiDoc?.Document;
                     if (doc is null)
                     {
-                        Dialogs.Show("Evvilin", Localization.Lang.Get("Common_NoDocument"), default(MessageIcon?));
+                        Dialogs.ShowPretty("Evvilin", Localization.Lang.Get("Common_NoDocument"), default(MessageIcon?));
                         return Result.Cancelled;
                     }
 
@@ -54,7 +54,7 @@ namespace MelmeBex.Commands.Utilidades
                     List<ElementId> selIds = uiDoc.Selection.GetElementIds().ToList();
                     if (selIds.Count == 0)
                     {
-                        Dialogs.Show(Localization.Lang.Get("Util_Replicate"), Localization.Lang.Get("Util_NoSelection"), default(MessageIcon?));
+                        Dialogs.ShowPretty(Localization.Lang.Get("Util_Replicate"), Localization.Lang.Get("Util_NoSelection"), default(MessageIcon?));
                         return Result.Cancelled;
                     }
 

@@ -56,7 +56,7 @@ namespace MelmeBex.Commands.Utilidades
                     // ends as Cancelled.
                     if (uiDoc == null || doc == null)
                     {
-                        Diagnostics2.Dialogs.Show("Evvilin", Lang.Get("Common_NoDocument"),
+                        Diagnostics2.Dialogs.ShowPretty("Evvilin", Lang.Get("Common_NoDocument"),
                                                   default(Diagnostics2.Dialogs.MessageIcon?));
                         return Result.Cancelled;
                     }

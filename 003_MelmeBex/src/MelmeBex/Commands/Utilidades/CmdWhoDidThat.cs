@@ -2,7 +2,7 @@
  * Reports who created, who owns and who last changed elements of a workshared model, for either
  * the current selection or one element the user picks, including elements inside a linked model.
  * Execute checks the service state and the document, Recolectar turns the source into
- * ProjectRecord entries, and ReportBuilder.Resumir groups them into a summary. A single element is
+ * ProjectRecord entries, and ReportBuilder.Analyze groups them into a summary. A single element is
  * shown as a label/value card through UtilUi.Show. Several elements go to a modal table whose row
  * callback and extra button change the Revit selection through Seleccionar while the table is
  * still open.
@@ -56,7 +56,7 @@ namespace MelmeBex.Commands.Utilidades
                     Document doc = uiDoc?.Document;
                     if (uiDoc == null || doc == null)
                     {
-                        Dialogs.Show("Evvilin", Lang.Get("Common_NoDocument"), default(Dialogs.MessageIcon?));
+                        Dialogs.ShowPretty("Evvilin", Lang.Get("Common_NoDocument"), default(Dialogs.MessageIcon?));
                         return Result.Cancelled;
                     }
 
@@ -74,7 +74,7 @@ namespace MelmeBex.Commands.Utilidades
                     List<ProjectRecord> elementos = Recolectar(uiDoc, doc);
                     if (elementos.Count == 0) return Result.Cancelled;
 
-                    ElementSummary resumen = ReportBuilder.Resumir(elementos);
+                    ElementSummary resumen = ReportBuilder.Analyze(elementos);
                     // A single summarised element gets the compact card, and anything more goes to
                     // the table.
                     if (resumen.Elementos.Count == 1)

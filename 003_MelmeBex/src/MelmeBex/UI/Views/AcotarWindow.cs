@@ -91,7 +91,7 @@ namespace MelmeBex.UI.Views
             // DragMove throws when the left button is no longer pressed; that error is logged and
             // the drag is skipped.
             try { DragMove(); }
-            catch (Exception ex) { Logic.Logger.LogError("Views", "AcotarWindow.TitleBar_MouseLeftButtonDown", ex); }
+            catch (Exception ex) { Diagnostics2.ErrorLogger.LogException("Views", "AcotarWindow.TitleBar_MouseLeftButtonDown", ex); }
         }
         private void BtnClose_Click(object sender, RoutedEventArgs e) { DialogResult = false; Close(); }
     }

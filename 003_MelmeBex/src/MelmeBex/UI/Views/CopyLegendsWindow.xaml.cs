@@ -214,7 +214,7 @@ namespace MelmeBex.UI.Views
                 // the target has no legend to rebuild on, and the summary is skipped.
                 if (copiados == 0 && necesitaSemilla)
                 {
-                    Diagnostics2.Dialogs.Show(Lang.Get("Util_CopyLegends"), Lang.Get("Util_CL_NoSeed"), (Diagnostics2.Dialogs.MessageIcon?)null);
+                    Diagnostics2.Dialogs.ShowPretty(Lang.Get("Util_CopyLegends"), Lang.Get("Util_CL_NoSeed"), (Diagnostics2.Dialogs.MessageIcon?)null);
                     Diagnostics2.Dialogs.ShowWarning(Lang.Get("Util_CL_NoLegendsDest"), Title);
                     return;
                 }

@@ -490,7 +490,7 @@ namespace MelmeBex.UI.Views
                 if (int.TryParse(savedLength, out int length))
                 {
                     // Validar que el valor esté en el rango permitido
-                    length = MathUtil.Clamp(length, MIN_COLUMN_LENGTH, MAX_COLUMN_LENGTH);
+                    length = Addin.BrickPlacement.RevitExtensions.Clamp(length, MIN_COLUMN_LENGTH, MAX_COLUMN_LENGTH);
                     tbx_Longitud.Text = length.ToString();
                 }
                 else
@@ -1042,7 +1042,7 @@ namespace MelmeBex.UI.Views
             {
                 if (int.TryParse(tbx_Longitud.Text, out int length))
                 {
-                    length = MathUtil.Clamp(length, MIN_COLUMN_LENGTH, MAX_COLUMN_LENGTH);
+                    length = Addin.BrickPlacement.RevitExtensions.Clamp(length, MIN_COLUMN_LENGTH, MAX_COLUMN_LENGTH);
                     JsonFileHelper.SetJsonProperty(PushButton.jsonPath, "Columna_Longitud", length);
                 }
 

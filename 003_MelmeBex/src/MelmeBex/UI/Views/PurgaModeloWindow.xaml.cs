@@ -18,6 +18,7 @@ using App.BrickEdges;
 using ContractDocuments;
 using Diagnostics2;
 using Excavation;
+using ElementKind2 = Excavation.UnusedKinds.ItemKind;
 
 namespace MelmeBex.UI.Views
 {

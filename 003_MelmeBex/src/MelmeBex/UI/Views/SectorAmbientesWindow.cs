@@ -19,6 +19,7 @@ using MelmeBex.Localization;
 using MelmeBex.Models.SectorAmbientes;
 using ContractDocuments;
 using Diagnostics2;
+using static Diagnostics2.Dialogs;
 using ViewTemplateDefaults;
 
 namespace MelmeBex.UI.Views
