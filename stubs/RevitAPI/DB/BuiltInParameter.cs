@@ -93,5 +93,7 @@ namespace Autodesk.Revit.DB
         SHEET_CURRENT_REVISION = -22,
         KEYNOTE_PARAM = -23,
         DESIGN_OPTION_ID = -24,
+        ELEM_PARTITION_PARAM = -25,
+        VIEWPORT_DETAIL_NUMBER = -26,
     }
 }

@@ -58,6 +58,10 @@ namespace Autodesk.Revit.DB
         public View ActiveView { get; set; }
         public bool IsModified { get; set; }
         public bool IsWorkshared { get; set; }
+        private readonly WorksetTable _worksets = new WorksetTable();
+        public WorksetTable GetWorksetTable() => _worksets;
+        private readonly Units _units = new Units();
+        public Units GetUnits() => _units;
         /// <summary>Stand-in: regeneration is the host's work.</summary>
         public void Regenerate() { }
         /// <summary>Stand-in: image export is the host's work; nothing is written.</summary>

@@ -3,6 +3,10 @@ namespace Autodesk.Revit.DB
 {
     public class PlanViewRange
     {
+        public static readonly ElementId Current = new ElementId(-2L);
+        public static readonly ElementId LevelBelow = new ElementId(-3L);
+        public static readonly ElementId LevelAbove = new ElementId(-4L);
+        public static readonly ElementId Unlimited = new ElementId(-5L);
         private readonly System.Collections.Generic.Dictionary<PlanViewPlane, double> _offsets = new System.Collections.Generic.Dictionary<PlanViewPlane, double>();
         private readonly System.Collections.Generic.Dictionary<PlanViewPlane, ElementId> _levels = new System.Collections.Generic.Dictionary<PlanViewPlane, ElementId>();
         public double GetOffset(PlanViewPlane planViewPlane) => _offsets.TryGetValue(planViewPlane, out var v) ? v : 0;

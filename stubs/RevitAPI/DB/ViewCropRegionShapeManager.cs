@@ -5,5 +5,8 @@ namespace Autodesk.Revit.DB
     {
         /// <summary>Stand-in: the host holds the crop shape; none here.</summary>
         public System.Collections.Generic.IList<CurveLoop> GetCropShape() => new System.Collections.Generic.List<CurveLoop>();
+        public bool ShapeSet => false;
+        public void RemoveCropRegionShape() { }
+        public void SetCropShape(CurveLoop boundary) { }
     }
 }

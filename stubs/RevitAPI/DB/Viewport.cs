@@ -7,6 +7,10 @@ namespace Autodesk.Revit.DB
         public ElementId ViewId { get; set; } = ElementId.InvalidElementId;
         public XYZ LabelOffset { get; set; } = XYZ.Zero;
         public double LabelLineLength { get; set; }
+        public ViewportRotation Rotation { get; set; }
+        /// <summary>Stand-in: the box is a point at its centre; the host measures the real one.</summary>
+        public Outline GetBoxOutline() => new Outline(_center, _center);
+        public Outline GetLabelOutline() => new Outline(_center, _center);
         private XYZ _center = XYZ.Zero;
         public XYZ GetBoxCenter() => _center;
         public void SetBoxCenter(XYZ newCenterPoint) => _center = newCenterPoint;
