@@ -95,5 +95,6 @@ namespace Autodesk.Revit.DB
         DESIGN_OPTION_ID = -24,
         ELEM_PARTITION_PARAM = -25,
         VIEWPORT_DETAIL_NUMBER = -26,
+        LINE_COLOR = -27,
     }
 }

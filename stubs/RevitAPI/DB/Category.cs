@@ -8,6 +8,7 @@ namespace Autodesk.Revit.DB
         public BuiltInCategory BuiltInCategory => (BuiltInCategory)Id.Value;
         public Material Material { get; set; }
         public CategoryType CategoryType { get; set; } = CategoryType.Model;
+        public bool IsTagCategory { get; set; }
         public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
         public GraphicsStyle GetGraphicsStyle(GraphicsStyleType graphicsStyleType) => null;
         /// <summary>Stand-in: the category with that built-in id (the host holds one per document).</summary>

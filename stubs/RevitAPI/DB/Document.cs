@@ -50,6 +50,12 @@ namespace Autodesk.Revit.DB
             return deleted;
         }
         /// <summary>Stand-in: reading a family file is the host's work; nothing is loaded.</summary>
+        public bool LoadFamily(string filename, IFamilyLoadOptions familyLoadOptions, out Family family) => LoadFamily(filename, out family);
+        /// <summary>Stand-in: family editing is the host's; the family document is an empty one owned by the family.</summary>
+        public Document EditFamily(Family loadedFamily) => new Document { IsFamilyDocument = true, OwnerFamily = loadedFamily ?? new Family() };
+        public Family OwnerFamily { get; set; }
+        public void SaveAs(string filepath, SaveAsOptions options) { PathName = filepath; }
+        public bool Close(bool saveModified) => true;
         public bool LoadFamily(string filename, out Family family)
         {
             family = null;

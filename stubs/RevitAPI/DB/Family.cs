@@ -7,6 +7,7 @@ namespace Autodesk.Revit.DB
     public class Family : Element
     {
         public bool IsInPlace { get; set; }
+        public bool IsEditable { get; set; } = true;
         public Category FamilyCategory { get; set; }
         public FamilyPlacementType FamilyPlacementType { get; set; } = FamilyPlacementType.OneLevelBased;
         public ISet<ElementId> GetFamilySymbolIds() =>

@@ -3,6 +3,14 @@ namespace Autodesk.Revit.DB
 {
     public class FillPattern
     {
+        public FillPattern() { }
+        public FillPattern(string name, FillPatternTarget target, FillPatternHostOrientation orientation) { Name = name; Target = target; HostOrientation = orientation; }
+        public string Name { get; set; } = string.Empty;
+        public FillPatternHostOrientation HostOrientation { get; set; }
+        private System.Collections.Generic.IList<FillGrid> _grids = new System.Collections.Generic.List<FillGrid>();
+        public System.Collections.Generic.IList<FillGrid> GetFillGrids() => _grids;
+        public void SetFillGrids(System.Collections.Generic.IList<FillGrid> fillGrids) => _grids = new System.Collections.Generic.List<FillGrid>(fillGrids);
+        public int GridCount => _grids.Count;
         public bool IsSolidFill { get; set; }
         public FillPatternTarget Target { get; set; }
     }

@@ -5,6 +5,7 @@ namespace Autodesk.Revit.DB
     {
         public bool IsPerspective { get; set; }
         public bool IsLocked { get; set; }
+        public bool SaveOrientationAndLock() { IsLocked = true; return true; }
         public bool IsSectionBoxActive { get; set; }
         private BoundingBoxXYZ _sectionBox;
         public void ToggleToPerspective() => IsPerspective = true;

@@ -53,7 +53,7 @@ namespace MelmeBex.Commands.Utilidades
                 List<ViewSchedule> tablas = ScheduleReader.ListSchedules(doc);
                 if (tablas.Count == 0)
                 {
-                    Dialogs.Show(Lang.Get("Util_SchedExcel"), Lang.Get("Util_SchedExcel_None"), default(MessageIcon?));
+                    Dialogs.ShowPretty(Lang.Get("Util_SchedExcel"), Lang.Get("Util_SchedExcel_None"), default(MessageIcon?));
                     return Result.Cancelled;
                 }
 
