@@ -94,5 +94,11 @@ namespace Autodesk.Revit.DB
         STRUCTURAL_SECTION_HEIGHT = -23,
         FLOOR_ATTR_DEFAULT_THICKNESS_PARAM = -24,
         INSTANCE_STRUCT_USAGE_PARAM = -25,
+        SHEET_CURRENT_REVISION = -22,
+        KEYNOTE_PARAM = -23,
+        DESIGN_OPTION_ID = -24,
+        ELEM_PARTITION_PARAM = -25,
+        VIEWPORT_DETAIL_NUMBER = -26,
+        LINE_COLOR = -27,
     }
 }

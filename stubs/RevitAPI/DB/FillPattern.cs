@@ -10,6 +10,7 @@ namespace Autodesk.Revit.DB
         public FillPatternHostOrientation HostOrientation { get; set; }
         public void SetFillGrids(System.Collections.Generic.IList<FillGrid> fillGrids) => _grids = new System.Collections.Generic.List<FillGrid>(fillGrids);
         public System.Collections.Generic.IList<FillGrid> GetFillGrids() => new System.Collections.Generic.List<FillGrid>(_grids);
+        public int GridCount => _grids.Count;
         public bool IsSolidFill { get; set; }
         public FillPatternTarget Target { get; set; }
     }
