@@ -31,6 +31,8 @@ namespace Autodesk.Revit.DB
         INSTANCE_SCHEDULE_ONLY_LEVEL_PARAM,
         ROOM_NAME,
         ROOM_AREA,
+        ROOM_NUMBER,
+        ROOM_LEVEL_ID,
         FAMILY_LEVEL_PARAM,
         FLOOR_HEIGHTABOVELEVEL_PARAM,
         LEVEL_PARAM,

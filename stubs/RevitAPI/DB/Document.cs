@@ -60,6 +60,8 @@ namespace Autodesk.Revit.DB
         public bool IsWorkshared { get; set; }
         /// <summary>Stand-in: regeneration is the host's work.</summary>
         public void Regenerate() { }
+        /// <summary>Stand-in: saving the file is the host's work; nothing is written.</summary>
+        public void Save() { }
         /// <summary>Stand-in: image export is the host's work; nothing is written.</summary>
         public void ExportImage(ImageExportOptions options) { }
         public ElementId GetDefaultElementTypeId(ElementTypeGroup defaultTypeId) => ElementId.InvalidElementId;

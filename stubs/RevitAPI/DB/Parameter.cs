@@ -10,6 +10,7 @@ namespace Autodesk.Revit.DB
         public Definition Definition { get; set; } = new Definition();
         public StorageType StorageType { get; set; }
         public bool IsReadOnly { get; set; }
+        public bool IsShared { get; set; }
         public bool HasValue => _value != null;
         public ElementId Id { get; set; } = ElementId.InvalidElementId;
     

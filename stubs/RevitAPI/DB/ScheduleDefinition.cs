@@ -11,5 +11,7 @@ namespace Autodesk.Revit.DB
         public void AddSortGroupField(ScheduleSortGroupField sortGroupField) { }
         public int GetFieldCount() => _fields.Count;
         public bool IsItemized { get; set; } = true;
+        public ElementId CategoryId { get; set; } = ElementId.InvalidElementId;
+        public ScheduleField GetField(int index) => _fields[index];
     }
 }

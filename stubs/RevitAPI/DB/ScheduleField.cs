@@ -7,5 +7,6 @@ namespace Autodesk.Revit.DB
         public SchedulableField SchedulableField { get; }
         public ScheduleFieldId FieldId { get; }
         public string ColumnHeading { get; set; } = string.Empty;
+        public string GetName() => SchedulableField?.Name ?? ColumnHeading;
     }
 }

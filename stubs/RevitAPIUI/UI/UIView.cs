@@ -10,5 +10,6 @@ namespace Autodesk.Revit.UI
         public ElementId ViewId { get; set; }
         public IList<XYZ> GetZoomCorners() => new List<XYZ>();
         public void ZoomAndCenterRectangle(XYZ viewCorner1, XYZ viewCorner2) { }
+        public void ZoomToFit() { }
     }
 }

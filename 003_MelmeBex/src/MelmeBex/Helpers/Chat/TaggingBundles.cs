@@ -91,8 +91,8 @@ namespace MelmeBex.Helpers.Chat
 
                             result = BundleExecutionResult.Ok(
                                 "Puertas etiquetadas",
-                                elementsModified: tagsCount,
-                                elementsProcessed: tagsCount);
+                                successful: tagsCount,
+                                processed: tagsCount);
                         }
                         catch (Exception ex)
                         {
@@ -226,8 +226,8 @@ namespace MelmeBex.Helpers.Chat
 
                             result = BundleExecutionResult.Ok(
                                 "Ventanas etiquetadas",
-                                elementsModified: tagsCount,
-                                elementsProcessed: tagsCount);
+                                successful: tagsCount,
+                                processed: tagsCount);
                         }
                         catch (Exception ex)
                         {
@@ -351,8 +351,8 @@ namespace MelmeBex.Helpers.Chat
                             // modified and as elements processed.
                             result = BundleExecutionResult.Ok(
                                 "Habitaciones etiquetadas",
-                                elementsModified: tagsCount,
-                                elementsProcessed: tagsCount);
+                                successful: tagsCount,
+                                processed: tagsCount);
                         }
                         catch (Exception ex)
                         {

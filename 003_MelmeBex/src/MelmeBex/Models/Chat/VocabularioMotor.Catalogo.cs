@@ -22,6 +22,10 @@ namespace MelmeBex.Models.Chat
         public static string Nombrar(string codigo) =>
             codigo != null && Nombres.TryGetValue(codigo, out string nombre) ? nombre : codigo;
 
+        /// <summary>The catalogue as the AI's prompt lists it: one visible name a line, in key order.</summary>
+        public static string DescribirParaIA() =>
+            string.Join("\n", Nombres.OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => "- " + p.Value));
+
         /// <summary>A phrase that is a command's visible name, or its key, in any case or accents.</summary>
         private static string ResolverEnRegistro(string texto)
         {

@@ -285,7 +285,7 @@ namespace MelmeBex.Services.Chat
                     if (result.Success && !string.IsNullOrWhiteSpace(result.Text))
                     {
                         _logger.LogInformation("Transcripción exitosa: \"{Text}\" ({Confidence}%)", result.Text, result.Confidence);
-                        SpeechRecognized?.Invoke(result.Text.Trim(), result.Confidence);
+                        SpeechRecognized?.Invoke(this, result.Text.Trim());
                     }
                     else
                     {
@@ -437,7 +437,7 @@ namespace MelmeBex.Services.Chat
 
             // Disposing the writer later finalizes the WAV header lengths before the bytes are
             // read out.
-            var writer = new WaveFileWriter(new NonClosingStreamWrapper(stream), waveIn.WaveFormat);
+            var writer = new WaveFileWriter(new NAudio.Utils.IgnoreDisposeStream(stream), waveIn.WaveFormat);
 
             waveIn.DataAvailable += (sender, e) =>
             {

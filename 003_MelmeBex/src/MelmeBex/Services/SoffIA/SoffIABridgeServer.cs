@@ -86,7 +86,7 @@ namespace MelmeBex.Services.SoffIA
                         try { _ = cliente.SendAsync(latido); }
                         catch
                         {
-                            _clients.TryRemove(cliente.DeviceId, out _);
+                            _clients.TryRemove(cliente.DeviceId, out var _);
                             cliente.Dispose();
                         }
                     }
