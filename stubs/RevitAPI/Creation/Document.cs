@@ -13,6 +13,9 @@ namespace Autodesk.Revit.Creation
         public DetailCurve NewDetailCurve(View view, Curve geometryCurve) =>
             _document.Add(new DetailCurve { GeometryCurve = geometryCurve, OwnerViewId = view?.Id ?? ElementId.InvalidElementId });
 
+        public ModelCurve NewModelCurve(Curve geometryCurve, SketchPlane sketchPlane) =>
+            _document.Add(new ModelCurve { GeometryCurve = geometryCurve });
+
         /// <summary>Places an instance of the type at the point on the level.</summary>
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, Autodesk.Revit.DB.Structure.StructuralType structuralType)
         {

@@ -101,5 +101,9 @@ namespace Autodesk.Revit.DB
         OST_Areas = -2003200,
         OST_GenericAnnotation = -2000150,
         OST_CurtainWallPanelTags = -2000418,
+        OST_RoomSeparationLines = -2000066,
+        OST_Railings = OST_StairsRailing,
+        OST_FurnitureSystems = -2001100,
+        OST_CurtainWallMullions = -2000171,
     }
 }

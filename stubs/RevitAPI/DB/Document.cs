@@ -62,6 +62,10 @@ namespace Autodesk.Revit.DB
         public void Regenerate() { }
         /// <summary>Stand-in: saving the file is the host's work; nothing is written.</summary>
         public void Save() { }
+        /// <summary>Stand-in: painting faces is the host's work; nothing is painted.</summary>
+        public void Paint(ElementId elementId, Face face, ElementId materialId) { }
+        /// <summary>Stand-in: PDF export is the host's work; nothing is written.</summary>
+        public bool Export(string folder, System.Collections.Generic.IList<ElementId> viewIds, PDFExportOptions options) => false;
         /// <summary>Stand-in: image export is the host's work; nothing is written.</summary>
         public void ExportImage(ImageExportOptions options) { }
         public ElementId GetDefaultElementTypeId(ElementTypeGroup defaultTypeId) => ElementId.InvalidElementId;

@@ -26,6 +26,7 @@ namespace Autodesk.Revit.DB
         /// <summary>The element's parameters; get_Parameter finds a built-in one by its id (the enum value).</summary>
         public System.Collections.Generic.List<Parameter> Parameters { get; } = new System.Collections.Generic.List<Parameter>();
         public Parameter LookupParameter(string name) => Parameters.Find(p => p.Definition?.Name == name);
+        public System.Collections.Generic.IList<Parameter> GetParameters(string name) => Parameters.FindAll(p => p.Definition?.Name == name);
         public Parameter get_Parameter(BuiltInParameter parameterId) => Parameters.Find(p => p.Id.Value == (long)parameterId);
 
         /// <summary>Stand-in: the box and geometry hold what a caller put there; the host would compute them.</summary>

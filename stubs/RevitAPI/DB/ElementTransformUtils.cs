@@ -40,5 +40,7 @@ namespace Autodesk.Revit.DB
             foreach (var id in elementsToCopy) { var e = sourceView.Document.GetElement(id); if (e != null) ids.Add(destinationView.Document.Add(new Element { Name = e.Name, Category = e.Category, TypeId = e.TypeId, OwnerViewId = destinationView.Id }).Id); }
             return ids;
         }
+        /// <summary>Stand-in: mirroring is the host's work; no copy is made.</summary>
+        public static System.Collections.Generic.ICollection<ElementId> MirrorElements(Document document, System.Collections.Generic.ICollection<ElementId> elementsToMirror, Plane plane, bool mirrorCopies) => new System.Collections.Generic.List<ElementId>();
     }
 }

@@ -13,6 +13,11 @@ namespace Autodesk.Revit.DB
         public XYZ HandOrientation => Transform.BasisX;
         public MEPModel MEPModel { get; set; }
         public XYZ FacingOrientation { get; set; } = XYZ.BasisY;
+        public bool CanFlipFacing { get; set; }
+        public bool CanFlipHand { get; set; }
+        public bool flipFacing() { if (!CanFlipFacing) return false; FacingOrientation = FacingOrientation.Negate(); return true; }
+        /// <summary>Stand-in: the hand side follows the instance transform; flipping it is the host's work.</summary>
+        public bool flipHand() => CanFlipHand;
         public Autodesk.Revit.DB.Mechanical.Space Space { get; set; }
         public Autodesk.Revit.DB.Architecture.Room Room { get; set; }
     public Transform GetTotalTransform() => Transform;

@@ -32,5 +32,6 @@ namespace Autodesk.Revit.DB
             t = System.Math.Max(0, System.Math.Min(1, t));
             return new IntersectionResult { XYZPoint = _p0 + d * t };
         }
+        public static Line CreateUnbound(XYZ origin, XYZ direction) => new Line(origin, origin + direction.Normalize());
     }
 }

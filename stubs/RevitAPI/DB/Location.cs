@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class Location
     {
+        /// <summary>Stand-in: moving is the host's work; nothing moves.</summary>
+        public virtual bool Move(XYZ translation) => false;
     }
 }

@@ -6,6 +6,7 @@ namespace Autodesk.Revit.DB
         public Color ProjectionLineColor { get; private set; }
         public Color SurfaceForegroundPatternColor { get; private set; }
         public ElementId SurfaceForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
+        public bool IsSurfaceForegroundPatternVisible { get; private set; } = true;
         public Color CutForegroundPatternColor { get; private set; }
         public ElementId CutForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
         public Color CutLineColor { get; private set; }

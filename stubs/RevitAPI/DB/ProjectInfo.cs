@@ -5,5 +5,10 @@ namespace Autodesk.Revit.DB
     {
         public string Number { get; set; } = string.Empty;
         public string ClientName { get; set; } = string.Empty;
+        public string Address { get; set; } = string.Empty;
+        public string Status { get; set; } = string.Empty;
+        public string Author { get; set; } = string.Empty;
+        public string OrganizationName { get; set; } = string.Empty;
+        public string BuildingName { get; set; } = string.Empty;
     }
 }

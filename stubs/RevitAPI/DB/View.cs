@@ -38,6 +38,7 @@ namespace Autodesk.Revit.DB
         public bool CanViewBeDuplicated(ViewDuplicateOption duplicateOption) => !IsTemplate;
         /// <summary>Stand-in: the copy goes into the same document and its id is returned.</summary>
         public ElementId Duplicate(ViewDuplicateOption duplicateOption) { var copy = (View)MemberwiseClone(); copy.Name = Name + " Copy 1"; return Document.Add(copy).Id; }
+        public View CreateViewTemplate() { var template = (View)MemberwiseClone(); template.IsTemplate = true; return Document.Add(template); }
         private readonly HashSet<ElementId> _hidden = new HashSet<ElementId>();
         public bool CanCategoryBeHidden(ElementId categoryId) => !IsTemplate;
         public bool GetCategoryHidden(ElementId categoryId) => _hidden.Contains(categoryId);

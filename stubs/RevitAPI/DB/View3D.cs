@@ -4,6 +4,8 @@ namespace Autodesk.Revit.DB
     public class View3D : View
     {
         public bool IsPerspective { get; set; }
+        public RenderingSettings GetRenderingSettings() => _renderingSettings;
+        private readonly RenderingSettings _renderingSettings = new RenderingSettings();
         public bool IsLocked { get; set; }
         public bool IsSectionBoxActive { get; set; }
         private BoundingBoxXYZ _sectionBox;

@@ -6,6 +6,8 @@ namespace Autodesk.Revit.DB
     public class Wall : HostObject
     {
         public WallType WallType { get; set; }
+        public bool Flipped { get; private set; }
+        public void Flip() { Flipped = !Flipped; }
         /// <summary>Stand-in: null unless a caller set one (the host gives it for curtain walls).</summary>
         public CurtainGrid CurtainGrid { get; set; }
         public StructuralWallUsage StructuralUsage { get; set; }

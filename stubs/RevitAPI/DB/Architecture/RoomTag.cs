@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB.Architecture
 {
     public class RoomTag : Element
     {
+        public Room Room { get; set; }
     }
 }

@@ -1546,6 +1546,8 @@ En que puedo ayudarte?";
         /// Every response built in this class leaves it null.
         /// </summary>
         public string? GeneratedCode { get; set; }
+        /// <summary>Checks the reply failed, one a line in the chat; no path here fills it.</summary>
+        public List<string>? ValidationErrors { get; set; }
         public RoutingMode Mode { get; set; }
         public double Confidence { get; set; }
         /// <summary>

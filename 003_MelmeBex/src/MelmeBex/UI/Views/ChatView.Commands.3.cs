@@ -15,7 +15,6 @@ using System.Linq;
 using System.Windows;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using Annotations2;
 using Diagnostics2;
 
 namespace MelmeBex.UI.Views

@@ -159,7 +159,7 @@ namespace MelmeBex.UI.Views
                 var phaseCollector = new FilteredElementCollector(doc).OfClass(typeof(Phase));
                 // Phases are sorted by GetIndex, so both the printed list and the LastOrDefault
                 // fallback follow that order rather than collector order.
-                var phases = phaseCollector.Cast<Phase>().OrderBy(p => p.GetIndex()).ToList();
+                var phases = phaseCollector.Cast<Phase>().OrderBy(p => p.get_Parameter((BuiltInParameter)(-1012111))?.AsInteger() ?? 0).ToList();
 
                 var report = new StringBuilder();
                 report.AppendLine("GESTIÓN DE FASES");
@@ -284,7 +284,7 @@ namespace MelmeBex.UI.Views
 
                 // Options are grouped by the element id in MainModelElement, and doc.GetElement
                 // turns that id into the element whose name heads each group.
-                var optionsByParent = options.GroupBy(o => o.MainModelElement);
+                var optionsByParent = options.GroupBy(o => o.get_Parameter(BuiltInParameter.OPTION_SET_ID)?.AsElementId() ?? ElementId.InvalidElementId);
                 foreach (var group in optionsByParent)
                 {
                     // When the lookup returns null, "Principal" is printed as the set name.

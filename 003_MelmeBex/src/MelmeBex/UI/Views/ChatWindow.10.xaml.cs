@@ -200,7 +200,7 @@ namespace MelmeBex.UI.Views
             msg.AppendLine(Localization.Lang.Get("Chat_ConfirmContinue"));
             // Returns the dialog's answer directly, so a false return is what the workflow runner
             // treats as a cancel.
-            return ConfirmDialog.Confirm(Localization.Lang.Get("Chat_ConfirmAction"), msg.ToString(), false);
+            return ConfirmDialog.Show(Localization.Lang.Get("Chat_ConfirmAction"), msg.ToString(), false);
         }
         #endregion
 

@@ -12,8 +12,6 @@ namespace MelmeBex.UI.Views
 {
     using MelmeBex.Helpers.Chat;
     using MelmeBex.Services;
-    using MelmeBex.Services.LocalAI;
-    using MelmeBex.Shared.Helpers;
     using Diagnostics2;
     using Microsoft.Web.WebView2.Core;
     using QRCoder;
@@ -52,7 +50,7 @@ namespace MelmeBex.UI.Views
                 // the active theme instead of being fixed colours.
                 RecordingTimer.Foreground = PincelTema("MacOSRed");
                 BtnMicrophone.Background = PincelTema("BadgeRedBg");
-                BtnMicrophone.ToolTip = Localization.Lang.Get("Voz_GrabandoTip");
+                BtnMicrophone.ToolTip = MelmeBex.Localization.Lang.Get("Voz_GrabandoTip");
             }
             else
             {
@@ -402,7 +400,7 @@ namespace MelmeBex.UI.Views
         {
             lock (_vivas) { _vivas.Add(this); }
             InitializeComponent();
-            Title = Localization.Lang.Get("Btn_Chat");
+            Title = MelmeBex.Localization.Lang.Get("Btn_Chat");
         }
 
         /// <summary>
@@ -538,17 +536,9 @@ namespace MelmeBex.UI.Views
             void UpdateAction()
             {
                 var statusInfo = GetAIStatusInfo(aiState);
-                // The state maps directly to the bubble colour, and any unexpected value falls
-                // back to the inactive colour.
-                var burbujaColor = statusInfo.Estado switch
-                {
-                    BurbujasChat.EstadoIA.Activa   => BurbujasChat.ColorIAActiva,
-                    BurbujasChat.EstadoIA.Pausada  => BurbujasChat.ColorIAPausada,
-                    BurbujasChat.EstadoIA.Inactiva => BurbujasChat.ColorIAInactiva,
-                    _ => BurbujasChat.ColorIAInactiva
-                };
-                BurbujasChat.ActualizarIndicadoresIA(AIStatusIcon, AIStatusText, AIStatusIndicator,
-                    statusInfo.Icon, statusInfo.Text, burbujaColor);
+                // The badge takes the state's colours; its text is the state's text.
+                AIStatusText.Text = statusInfo.Text;
+                BurbujasChat.Insignia(AIStatusIndicator, AIStatusText, statusInfo.Estado);
             }
 
             // Invoke runs synchronously on the UI thread, so this method can be called from
@@ -699,7 +689,7 @@ namespace MelmeBex.UI.Views
         /// Muestra un mensaje de error al usuario es su idioma seleccionado usando el diálogo WPF corporativo
         /// </summary>
         private void ShowError(string message)
-            => Dialogs.Show(Localization.Lang.Get("Common_Error"), message, Dialogs.MessageIcon.Error);
+            => Dialogs.Show(MelmeBex.Localization.Lang.Get("Common_Error"), message, Dialogs.MessageIcon.Error);
         #endregion
 
         #region Progress Bar Methods
@@ -753,7 +743,7 @@ namespace MelmeBex.UI.Views
                 // Título
                 var titleText = new TextBlock
                 {
-                    Text = string.Format(Localization.Lang.Get("Chat_ComponentUnavailable"), component),
+                    Text = string.Format(MelmeBex.Localization.Lang.Get("Chat_ComponentUnavailable"), component),
                     FontSize = 14,
                     FontWeight = FontWeights.SemiBold,
                     HorizontalAlignment = HorizontalAlignment.Center,
@@ -807,7 +797,7 @@ namespace MelmeBex.UI.Views
             // indeterminate because no percentage is ever reported.
             Dispatcher.Invoke(() =>
             {
-                ProgressStatusText.Text = statusMessage ?? Localization.Lang.Get("Chat_Executing");
+                ProgressStatusText.Text = statusMessage ?? MelmeBex.Localization.Lang.Get("Chat_Executing");
                 ProgressBarContainer.Visibility = Visibility.Visible;
                 TaskProgressBar.IsIndeterminate = true;
                 StartProgressAnimation();
@@ -924,7 +914,7 @@ namespace MelmeBex.UI.Views
                 if (doc == null)
                 {
                     result.Success = false;
-                    result.Message = Localization.Lang.Get("Chat_NoDocument");
+                    result.Message = MelmeBex.Localization.Lang.Get("Chat_NoDocument");
                     result.Duration = System.DateTime.Now - startTime;
                     _externalEventHandler.SetRevitActionResult(result);
                     return;
@@ -982,7 +972,7 @@ namespace MelmeBex.UI.Views
                     // Exceptions from Start, the command or Commit become a failed result; the
                     // using block has already disposed the transaction by the time this runs.
                     result.Success = false;
-                    result.Message = string.Format(Localization.Lang.Get("Muro_Err_Generic"), ex.Message);
+                    result.Message = string.Format(MelmeBex.Localization.Lang.Get("Muro_Err_Generic"), ex.Message);
                 }
 
                 result.Duration = System.DateTime.Now - startTime;
@@ -1011,7 +1001,7 @@ namespace MelmeBex.UI.Views
                         tcs.TrySetResult(new ExternalEventCommandResult
                         {
                             Success = false,
-                            Message = Localization.Lang.Get("Chat_UnexpectedResult")
+                            Message = MelmeBex.Localization.Lang.Get("Chat_UnexpectedResult")
                         });
                     }
                 }
@@ -1022,7 +1012,7 @@ namespace MelmeBex.UI.Views
                     tcs.TrySetResult(new ExternalEventCommandResult
                     {
                         Success = false,
-                        Message = string.Format(Localization.Lang.Get("Chat_ExternalEventError"), ex.Message)
+                        Message = string.Format(MelmeBex.Localization.Lang.Get("Chat_ExternalEventError"), ex.Message)
                     });
                 }
             });

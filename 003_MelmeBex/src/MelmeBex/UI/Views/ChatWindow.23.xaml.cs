@@ -17,13 +17,9 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Analysis;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
-using MelmeBex.UI.Models;
-using MelmeBex.UI.ViewModels;
 using Microsoft.Win32;
-using Evvilin.Core.Hosting.IPC;
 using MelmeBex.Services.Chat;
 using System.Net.Http;
 using System.Net.Http.Json;
@@ -32,10 +28,6 @@ using Newtonsoft.Json.Linq;
 using System.ComponentModel; // Added for BundlesWindow_Closed
 using System.Windows.Shapes; // Added for Ellipse
 using MelmeBex.Services;
-using MelmeBex.Services.Automation;
-using MelmeBex.Services.Reports;
-using MelmeBex.UI.Services;
-using Evvilin.Structural.Analysis;  // ANÁLISIS PATOLÓGICO
 using Diagnostics2;
 
 // NamespaceAlias para resolver ambigüedad con MigraDoc.DocumentObjectModel

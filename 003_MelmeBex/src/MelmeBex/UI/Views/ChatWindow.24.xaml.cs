@@ -7,7 +7,6 @@
  * options and wiring its events and callbacks back into this window. Speech goes through two voice
  * services in order, dropping to the second when the first is unavailable, muted or throws.
  */
-using MelmeBex.Commands.Chat;
 using MelmeBex.Localization;
 using MelmeBex.Models.Chat;
 using MelmeBex.Services.Chat;

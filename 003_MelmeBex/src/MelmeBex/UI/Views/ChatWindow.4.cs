@@ -24,21 +24,14 @@ using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using ClosedXML.Excel;
-using MelmeBex.Core;
-using MelmeBex.Core.Interfaces;
 using MelmeBex.UI.Controls;
-using MelmeBex.UI.Models;
-using MelmeBex.UI.Services;
 using Forms = System.Windows.Forms;
 using Microsoft.Extensions.Logging;
 using Microsoft.Web.WebView2.Core;
 using NAudio.Wave;
 using Vosk;
-using static MelmeBex.UI.Services.ATSelectionManager;
 using MessageBox = System.Windows.MessageBox;
 using OpenXml = DocumentFormat.OpenXml.Spreadsheet;
-using CategoriaAmbiente = MelmeBex.UI.Models.CategoriaAmbiente;
-using ManejadorAmbientes = MelmeBex.UI.Services.ManejadorAmbientes;
 
 namespace MelmeBex.UI.Views;
 

@@ -16,7 +16,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Text;
-using MelmeBex.Core.Services;
 using Evvilin.Core.Services;
 
 namespace MelmeBex.UI.Views

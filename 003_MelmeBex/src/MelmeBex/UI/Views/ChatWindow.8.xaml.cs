@@ -545,9 +545,9 @@ namespace MelmeBex.UI.Views
                 var categories = new CategorySet();
                 // Walls, doors and rooms are bound only if the document has those categories.
                 // Missing ones are skipped.
-                var cat1 = doc.Settings.Categories[BuiltInCategory.OST_Walls];
-                var cat2 = doc.Settings.Categories[BuiltInCategory.OST_Doors];
-                var cat3 = doc.Settings.Categories[BuiltInCategory.OST_Rooms];
+                var cat1 = doc.Settings.Categories.get_Item(BuiltInCategory.OST_Walls);
+                var cat2 = doc.Settings.Categories.get_Item(BuiltInCategory.OST_Doors);
+                var cat3 = doc.Settings.Categories.get_Item(BuiltInCategory.OST_Rooms);
                 if (cat1 != null) categories.Insert(cat1);
                 if (cat2 != null) categories.Insert(cat2);
                 if (cat3 != null) categories.Insert(cat3);

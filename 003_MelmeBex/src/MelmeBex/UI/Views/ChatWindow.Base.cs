@@ -426,7 +426,7 @@ namespace MelmeBex.UI.Views
                     // The ??= operators fetch the cached backends only when the fields are still
                     // null; instances that already exist are kept.
                     _chatVoiceService ??= VoiceBackends.CachedPython();
-                    _chatVoiceService?.StopActiveSpeech();
+                    _chatVoiceService?.StopSpeaking();
                     _neuralVoiceService ??= VoiceBackends.CachedGemini();
                     _neuralVoiceService?.Stop();
                 }

@@ -13,17 +13,10 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using MelmeBex.CommandCenter.Services;
-using MelmeBex.Core.Logging;
 using MelmeBex.Services.Chat;
-using MelmeBex.UI.Commands;
-using MelmeBex.UI.ViewModels;
-using MelmeBex.Core.Services;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using MelmeBex.UI.Helpers;
 using MelmeBex.Helpers.Chat;
-using MelmeBex.Commands.QAQC;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
 

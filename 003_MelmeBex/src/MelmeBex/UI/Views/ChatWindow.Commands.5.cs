@@ -14,11 +14,8 @@ using System.Windows;
 using Autodesk.Revit.DB;
 using MelmeBex.Helpers.Chat;
 using MelmeBex.Localization;
-using MelmeBex.Modules.AutomatedReinforcement;
-using MelmeBex.Modules.StructuralElements;
 using MelmeBex.Services;
 using MelmeBex.Services.Chat;
-using Evvilin.Core.Services.BackgroundJob;
 using Evvilin.Structural.UI;
 
 namespace MelmeBex.UI.Views

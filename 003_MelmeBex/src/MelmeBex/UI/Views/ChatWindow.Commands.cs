@@ -309,7 +309,7 @@ namespace MelmeBex.UI.Views
                 {
                     var catId = e.Category?.Id;
                     if (catId == null) continue;
-                    var catIdLong = catId.ToLong();
+                    var catIdLong = catId.ElementIdToLong();
                     // The tally is keyed by category id as a long, so the built-in enum values
                     // below can be looked up directly.
                     allCounts[catIdLong] = allCounts.TryGetValue(catIdLong, out int c) ? c + 1 : 1;

@@ -21,7 +21,6 @@ using System.Windows.Threading;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.DB.Electrical;
-using MelmeBex.AI;
 using MelmeBex.Services;
 using Annotations;
 using Diagnostics2;

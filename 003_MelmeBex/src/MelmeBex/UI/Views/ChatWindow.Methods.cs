@@ -23,7 +23,6 @@ using System.Windows.Media.Animation;
 using MelmeBex.Models.Chat;
 using MelmeBex.Services;
 using MelmeBex.Services.Chat;
-using MelmeBex.UI.Services;
 
 namespace MelmeBex.UI.Views
 {

@@ -11,23 +11,6 @@ namespace MelmeBex.UI.Views
 {
     public partial class ChatWindow
     {
-        private async System.Threading.Tasks.Task HandleMobileChatAsync(MelmeBex.Services.SoffIA.SoffIABridgeServer.MobileChatRequest req)
-        {
-            if (req == null) return;
-            var text = req.Text ?? string.Empty;
-            // A null Text is passed on as an empty string. Failures inside the dispatched work are
-            // logged here and are not rethrown to the bridge.
-            await Dispatcher.InvokeAsync(async () =>
-            {
-                try
-                {
-                    // El llamador controla si la IA se invoca: useAi=false respeta el toggle desactivado.
-                    _skipAiThisCall = !req.UseAi;
-                    await ProcessUserInput(text);
-                }
-                catch (System.Exception ex) { Diagnostics2.ErrorLogger.LogException("Chat", "ChatWindow.SoffIA.HandleMobileChatAsync", ex); }
-            });
-        }
 
         private void HandleMobileCallState(bool started, string deviceId)
         {

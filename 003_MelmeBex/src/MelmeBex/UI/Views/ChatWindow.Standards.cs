@@ -27,7 +27,6 @@ using Microsoft.Win32;
 using MelmeBex.Models;
 using MelmeBex.Services;
 using MelmeBex.Commands;
-using MelmeBex.UI.Models;
 using MigraDoc.DocumentObjectModel;
 using MigraDoc.Rendering;
 using System.Speech.Synthesis;

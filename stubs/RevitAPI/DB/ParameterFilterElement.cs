@@ -1,0 +1,13 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+using System.Collections.Generic;
+
+namespace Autodesk.Revit.DB
+{
+    public class ParameterFilterElement : FilterElement
+    {
+        public ICollection<ElementId> GetCategories() => _categories;
+        private ICollection<ElementId> _categories = new List<ElementId>();
+        public static ParameterFilterElement Create(Document document, string name, ICollection<ElementId> categories) =>
+            document.Add(new ParameterFilterElement { Name = name, _categories = new List<ElementId>(categories) });
+    }
+}
