@@ -4,5 +4,7 @@ namespace Autodesk.Revit.DB
     public class Workset
     {
         public string Name { get; set; } = string.Empty;
+        public WorksetId Id { get; set; } = new WorksetId(0);
+        public bool IsOpen { get; set; } = true;
     }
 }

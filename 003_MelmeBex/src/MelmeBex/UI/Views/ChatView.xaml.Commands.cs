@@ -365,8 +365,8 @@ namespace MelmeBex.UI.Views
                 try
                 {
                     // "LevelName" takes precedence over "level"; either one may be missing.
-                    string levelName = ParameterLookup.GetValueOrDefault(parameters, "LevelName")?.ToString()
-                        ?? ParameterLookup.GetValueOrDefault(parameters, "level")?.ToString();
+                    string levelName = parameters.GetValueOrDefault("LevelName")?.ToString()
+                        ?? parameters.GetValueOrDefault("level")?.ToString();
                     // A missing key means false. A value that Convert.ToBoolean cannot read throws
                     // and ends in the failure tuple.
                     bool createAllLevels = parameters.TryGetValue("allLevels", out object? allLevelsObj) && Convert.ToBoolean(allLevelsObj);
@@ -390,8 +390,8 @@ namespace MelmeBex.UI.Views
                     // Prefers a type whose name contains "Floor" or "Planta", and otherwise uses
                     // the first floor plan type found.
                     ViewFamilyType floorPlanType = floorPlanTypes.FirstOrDefault(vft =>
-                        StringMatcher.Contains(vft.Name, "Floor", StringComparison.OrdinalIgnoreCase) ||
-                        StringMatcher.Contains(vft.Name, "Planta", StringComparison.OrdinalIgnoreCase)) ?? floorPlanTypes.First();
+                        (vft.Name.IndexOf("Floor", StringComparison.OrdinalIgnoreCase) >= 0) ||
+                        (vft.Name.IndexOf("Planta", StringComparison.OrdinalIgnoreCase) >= 0)) ?? floorPlanTypes.First();
 
                     // Pre-calcular un set de nombres de viewplans existentes para evitar colisiones
                     HashSet<string> existingViewNames = [.. new FilteredElementCollector(doc)

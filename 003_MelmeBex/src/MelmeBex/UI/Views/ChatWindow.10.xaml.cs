@@ -117,7 +117,7 @@ namespace MelmeBex.UI.Views
         {
             // Passes the exception on to the shared logger, always under the "Chat" category, with
             // the caller's context text.
-            MelmeBex.Services.Logging.SafeExecution.LogException("Chat", context, ex);
+            Diagnostics2.ErrorLogger.LogException("Chat", context, ex);
         }
 
         private void ShowCatalogMenu()

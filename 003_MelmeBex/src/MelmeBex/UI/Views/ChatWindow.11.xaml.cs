@@ -71,8 +71,7 @@ namespace MelmeBex.UI.Views
             var options = handler.GetAnalyzeOptions();
             AddBotResponseWithOptions(
                 $"ANALIZAR - {handler.DisciplineName}\n\nAnaliza tu proyecto:",
-                options,
-                useGrid: false
+                options
             );
         }
 
@@ -88,8 +87,7 @@ namespace MelmeBex.UI.Views
             var options = handler.GetModifyOptions();
             AddBotResponseWithOptions(
                 $"MODIFICAR - {handler.DisciplineName}\n\nModifica elementos existentes:",
-                options,
-                useGrid: false
+                options
             );
         }
 
@@ -220,8 +218,7 @@ namespace MelmeBex.UI.Views
                     ("Plano estructural", "VIEW_STRUCTURAL_PLAN"),
                     ("Region de plano", "VIEW_AREA_PLAN"),
                     ("Plano de area", "VIEW_AREA")
-                },
-                useGrid: false
+                }
             );
         }
 
@@ -260,8 +257,7 @@ namespace MelmeBex.UI.Views
             AddBotResponseWithOptions(
                 $"Selecciona los niveles para {viewTypeName}:\n\n" +
                 $"Tip: Manten presionado Ctrl para seleccionar multiples niveles",
-                levelOptions,
-                useGrid: true
+                levelOptions
             );
 
             // The chosen view type code is stored in the shared command context only after the
@@ -577,9 +573,7 @@ namespace MelmeBex.UI.Views
                 // reply goes through AddBotResponse, which broadcasts it back to the phone.
                 await Dispatcher.InvokeAsync(async () =>
                 {
-                    PushUserMessage(text);
-                    var resp = await ProcessUserIntentionAsync(text);
-                    if (resp != null) AddBotResponse(resp);
+                    await ProcessUserInput(text);
                 });
                 // The string returned to the server is only an acknowledgement; the assistant's
                 // actual answer reaches the phone through the broadcast in AddBotResponse.
@@ -620,7 +614,7 @@ namespace MelmeBex.UI.Views
             // is filled in before it is read below.
             await await Dispatcher.InvokeAsync(async () =>
             {
-                r = await EjecutarCodigoAsync(codigo, parametros, silencioso: true);
+                r = await EjecutarCodigoAsync(codigo, parametros, yaConfirmado: true);
             });
 
             // If the engine reports that the code was not an action, the phone gets null, the same
@@ -801,7 +795,7 @@ namespace MelmeBex.UI.Views
 
                 // Single payload string; marked secure only when a certificate
                 // fingerprint is available.
-                var payload = SoffIAQrHelper.BuildPairingPayload(ip, port, pwd, user, asst, "SoffIA", huella, secure: huella.Length > 0);
+                var payload = SoffIAQrHelper.BuildPairingPayload(ip, port, pwd, user, asst, "SoffIA", huella, tls: huella.Length > 0);
                 if (SoffIAQrImage != null)
                     SoffIAQrImage.Source = SoffIAQrHelper.Generate(payload, 8);
                 // The same payload string drawn in the QR is shown as text, so it can be copied by

@@ -1049,7 +1049,7 @@ namespace MelmeBex.UI.Views
                     // not change the model, since the host refuses changes outside a transaction.
                     var rLectura = ExecuteCommandInternal(doc, uidoc, codigo, parametros ?? new());
                     ErrorLogger.LogException("Motor", $"{codigo} (lectura): {(rLectura.success ? "ok" : "sin exito")} en {sw.ElapsedMilliseconds} ms");
-                    return (rLectura.success, rLectura.message, rLectura.created, rLectura.modified, rLectura.affected);
+                    return (rLectura.success, rLectura.message, rLectura.Item3, rLectura.Item4, rLectura.Item5);
                 }
 
                 using (var trans = new Autodesk.Revit.DB.Transaction(doc, "Evvilin: " + codigo))

@@ -116,10 +116,6 @@ namespace MelmeBex.UI.Views
                 // change to one does not carry over to the other.
                 case "CHECK_WARNINGS": return CheckWarningsInternal(doc);
                 case "FIND_WARNINGS": return FindWarningsInternal(doc);
-                case "CHECK_LEVELS": return CheckLevelsInternal(doc);
-                case "CHECK_ROOMS": return CheckRoomsInternal(doc);
-                case "CEILING_HEIGHTS_CHECK": return CeilingHeightsCheckInternal(doc);
-                case "PURGE_UNUSED": return PurgeUnusedInternal(doc);
                 case "PURGE_UNUSED_FAMILIES": return PurgeUnusedFamiliesInternal(doc);
                 case "DELETE_BACKUP_VIEWS": return DeleteBackupViewsInternal(doc);
                 case "OPTIMIZE_MODEL": return OptimizeModelInternal(doc);

@@ -295,7 +295,7 @@ namespace MelmeBex.UI.Views
     /// Cada entrada: keywords + sustantivos extra + label + descripcion + accion.
     /// Los que necesitan seleccion del usuario manejan su propio flujo.
     /// </summary>
-    private static readonly (string[] Keywords, string[] ExtraNouns, string Label, string Desc, Action<Autodesk.Revit.UI.UIApplication> Action)[] SuiteModules = new[]
+    private static readonly (string[] Keywords, string[] ExtraNouns, string Label, string Desc, Action<Autodesk.Revit.UI.UIApplication> Action)[] SuiteModules = new (string[] Keywords, string[] ExtraNouns, string Label, string Desc, Action<Autodesk.Revit.UI.UIApplication> Action)[]
     {
         // ═══ REFUERZO / ARMADO DE ELEMENTOS (requieren seleccion en Revit) ═══
         (

@@ -320,7 +320,7 @@ namespace MelmeBex.UI.Views
                 AddBotResponse(response);
                 // The total is spoken with priority interruption, so it can cut off speech that is
                 // already playing.
-                SpeakSafely($"Total {calcType} de {catDisplay}: {total:N2} {unit}", priorityInterruption: true);
+                SpeakSafely($"Total {calcType} de {catDisplay}: {total:N2} {unit}");
             }
             catch (Exception ex)
             {

@@ -87,7 +87,7 @@ namespace MelmeBex.UI.Views
                         {
                             // An engine error is only logged, and the next engine in the order is
                             // still tried.
-                            AIService.LogCategorized("Chat", "ChatWindow.Voice.ListenOnceAsync", $"[Voice] Vosk error en ListenOnce: {ex.Message}", ex);
+                            Diagnostics2.ErrorLogger.LogException("Chat", "ChatWindow.Voice.ListenOnceAsync", $"[Voice] Vosk error en ListenOnce: {ex.Message}", ex);
                         }
                     }
 
@@ -133,7 +133,7 @@ namespace MelmeBex.UI.Views
                             _chatVoiceService.RecordingCompleted += ShowTypingAfterRecording;
 
                             // Iniciar grabación sin esperar; el resultado llega por evento
-                            _ = Task.Run(() => _chatVoiceService.StartListeningAsync(15, 3));
+                            _ = Task.Run(() => _chatVoiceService.StartListeningAsync(15));
 
                             // Waits until SpeechRecognized fires or the token is cancelled. The
                             // started listening task itself is not awaited here.
@@ -148,7 +148,7 @@ namespace MelmeBex.UI.Views
                     if (_sttService != null)
                     {
                         // Fallback a servicio Python
-                        var result = await _sttService.StartListeningAsync(maxDurationSeconds: 30, silenceTimeoutSeconds: 5);
+                        var result = await _sttService.StartListeningAsync(maxSeconds: 30, silenceSeconds: 5);
                         await Dispatcher.InvokeAsync(HandleVoiceCallStopped);
                         // A failed result and a null text both become "". For example, Success
                         // true with " abrir nivel " returns "abrir nivel".
@@ -197,7 +197,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                AIService.LogCategorized("Chat", "ChatWindow.MainTabControl_SelectionChanged", $"Error en tab change: {ex.Message}", ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "ChatWindow.MainTabControl_SelectionChanged", $"Error en tab change: {ex.Message}", ex);
             }
         }
 

@@ -67,7 +67,7 @@ namespace MelmeBex.UI.Views
 
                 // The reply is spoken before it is returned, so the caller gets the same text that
                 // was voiced.
-                SpeakSafely(replyText, awaitPlayback: true);
+                SpeakSafely(replyText);
                 return replyText;
             }
             catch (Exception ex)
@@ -81,7 +81,7 @@ namespace MelmeBex.UI.Views
                     ex);
 
                 string fallbackError = GenerateHumanFallbackReply(userText);
-                SpeakSafely(fallbackError, awaitPlayback: true);
+                SpeakSafely(fallbackError);
                 return fallbackError;
             }
         }

@@ -134,7 +134,7 @@ namespace MelmeBex.UI.Views
                     .ToList();
 
                 var backupViews = allViews.Where(v =>
-                    backupPatterns.Any(p => StringMatcher.Contains(v.Name, p, StringComparison.OrdinalIgnoreCase))
+                    backupPatterns.Any(p => (v.Name.IndexOf(p, StringComparison.OrdinalIgnoreCase) >= 0))
                 ).ToList();
 
                 // Returns success with zero records when nothing matches, so an empty result is
@@ -456,7 +456,7 @@ namespace MelmeBex.UI.Views
         {
             try
             {
-                var folderPath = ParameterLookup.GetValueOrDefault(parameters, "FolderPath")?.ToString();
+                var folderPath = parameters.GetValueOrDefault("FolderPath")?.ToString();
                 // A missing or empty FolderPath parameter is a user error, returned as failure
                 // with a prompt to supply the path.
                 if (string.IsNullOrEmpty(folderPath))
@@ -483,7 +483,7 @@ namespace MelmeBex.UI.Views
                     {
                         // An exception from one file is logged as a warning and that file is
                         // skipped, so the remaining files still load.
-                        Evvilin.Core.Services.AppLog.Warn("Chat", "ChatView.Commands.LoadFamiliesFromFolderInternal", $"[ChatView.Commands] No se pudo cargar una familia; se omite: {ex.Message}", ex);
+                        Diagnostics2.ErrorLogger.LogException("Chat", "ChatView.Commands.LoadFamiliesFromFolderInternal", $"[ChatView.Commands] No se pudo cargar una familia; se omite: {ex.Message}", ex);
                     }
                 }
 

@@ -588,7 +588,7 @@ namespace MelmeBex.UI.Views
                 // every level except the source.
                 if (!string.IsNullOrEmpty(targetLevelsStr) && targetLevelsStr != "all")
                 {
-                    targetLevels = levels.Where(lv => StringMatcher.Contains(targetLevelsStr, lv.Name, StringComparison.OrdinalIgnoreCase)).ToList();
+                    targetLevels = levels.Where(lv => (targetLevelsStr.IndexOf(lv.Name, StringComparison.OrdinalIgnoreCase) >= 0)).ToList();
                 }
                 else
                 {

@@ -355,8 +355,7 @@ namespace MelmeBex.UI.Views
                     ("Electricas", "BUNDLES_DISCIPLINE_ELECTRICAL"),
                     ("Sanitarias", "BUNDLES_DISCIPLINE_PLUMBING"),
                     ("Mecanicas", "BUNDLES_DISCIPLINE_MECHANICAL")
-                },
-                addToHistory: false);
+                });
         }
 
         /// <summary>
@@ -383,8 +382,7 @@ namespace MelmeBex.UI.Views
                     ("Colocar", "BUNDLES_ACTION_PLACE"),
                     ("Importar", "BUNDLES_ACTION_IMPORT"),
                     ("Analisis", "BUNDLES_ACTION_ANALYZE")
-                },
-                addToHistory: false);
+                });
         }
 
         /// <summary>
@@ -422,8 +420,7 @@ namespace MelmeBex.UI.Views
             {
                 AddBotResponseWithOptions(
                     $"{actionName.ToUpper()} - BUNDLES DISPONIBLES\n\nSelecciona la operacion que deseas ejecutar:",
-                    bundleOptions,
-                    addToHistory: false);
+                    bundleOptions);
             }
         }
 
@@ -724,8 +721,7 @@ namespace MelmeBex.UI.Views
                     ("Electricas", "DISCIPLINE_ELECTRICAL"),
                     ("Sanitarias", "DISCIPLINE_PLUMBING"),
                     ("Mecanicas", "DISCIPLINE_MECHANICAL")
-                },
-                addToHistory: false);
+                });
         }
 
         /// <summary>
@@ -769,8 +765,7 @@ namespace MelmeBex.UI.Views
                     ("Documentar", "ACTION_DOCUMENT"),
                     ("Analizar", "ACTION_ANALYZE"),
                     ("Modificar", "ACTION_MODIFY")
-                },
-                addToHistory: false);
+                });
         }
 
         /// <summary>
@@ -858,8 +853,7 @@ namespace MelmeBex.UI.Views
             
             AddBotResponseWithOptions(
                 $"CREAR - {handler.DisciplineName}\n\nSelecciona el elemento que deseas crear:",
-                options,
-                addToHistory: false);
+                options);
         }
 
         /// <summary>
@@ -876,8 +870,7 @@ namespace MelmeBex.UI.Views
             
             AddBotResponseWithOptions(
                 $"DOCUMENTAR - {handler.DisciplineName}\n\nGenera documentacion tecnica:",
-                options,
-                addToHistory: false);
+                options);
         }
 
         #endregion

@@ -76,71 +76,10 @@ namespace MelmeBex.UI.Views
 
             if (wantStirrups)
             {
-                ShowTypingTriggered();
+                ShowTypingIndicator();
                 // Runs on Revit's side. Every beam in the model that is a FamilyInstance with a
                 // LocationCurve is processed, not only a selection.
-                _externalEventHandler.RevitAction = app =>
-                {
-                    try
-                    {
-                        string outcome = null;
-                        var uiDoc = app.ActiveUIDocument
-                            ?? throw new InvalidOperationException("No hay documento activo en Revit.");
-                        var doc = uiDoc.Document;
-
-                        var beams = new FilteredElementCollector(doc)
-                            .OfCategory(BuiltInCategory.OST_StructuralFraming)
-                            .WhereElementIsNotElementType()
-                            .Where(e => e is FamilyInstance fi && fi.Location is LocationCurve)
-                            .ToList();
-                        if (beams.Count == 0) throw new InvalidOperationException("No hay vigas en el modelo.");
-
-                        var barTypes = new FilteredElementCollector(doc)
-                            .OfClass(typeof(Autodesk.Revit.DB.Structure.RebarBarType))
-                            .Cast<Autodesk.Revit.DB.Structure.RebarBarType>().ToList();
-                        if (barTypes.Count == 0) throw new InvalidOperationException("No hay tipos de barra de refuerzo cargados en el proyecto.");
-
-                        // Names are compared with spaces removed, so a hint of "#6" matches a type
-                        // named "# 6". With no hint, or no matching name, the first loaded bar
-                        // type is used.
-                        var barType = barHint != null
-                            ? (barTypes.FirstOrDefault(b => b.Name.Replace(" ", "").Contains(barHint.Replace(" ", ""))) ?? barTypes[0])
-                            : barTypes[0];
-
-                        var hookType = new FilteredElementCollector(doc)
-                            .OfClass(typeof(Autodesk.Revit.DB.Structure.RebarHookType))
-                            .Cast<Autodesk.Revit.DB.Structure.RebarHookType>()
-                            .FirstOrDefault();
-
-                        // The parsed spacing is in cm and the options take metres. Without a
-                        // spacing, 20 cm gives RestoEspaciado 0.20.
-                        var restSpacing = (spacing ?? 20.0) / 100.0;
-
-                        var handler = new Evvilin.Structural.Helpers.Viga.StirrupPlacementHandler(uiDoc);
-                        // The handler's completion message, if it raises one, replaces the default
-                        // summary in the result.
-                        handler.OnOperationComplete += (ok, msg) => { outcome = msg; };
-                        handler.SetParameters(new Evvilin.Structural.Helpers.Viga.StirrupPlacementHandler.StirrupPlacementOptions
-                        {
-                            SelectedBeams = beams,
-                            Recubrimiento = 4,
-                            ZonasEspaciado = new List<(int, double)> { (8, 0.10) },
-                            RestoEspaciado = restSpacing,
-                            TipoBarra = barType,
-                            TipoGancho = hookType,
-                            OrientacionGanchoI = Autodesk.Revit.DB.Structure.RebarHookOrientation.Left,
-                            OrientacionGanchoF = Autodesk.Revit.DB.Structure.RebarHookOrientation.Left,
-                            AmbosSentidos = true
-                        });
-                        handler.Execute(app);
-
-                        _externalEventHandler.SetRevitActionResult(outcome ?? $"Estribos colocados con {barType.Name} en {beams.Count} viga(s).");
-                    }
-                    catch (Exception ex)
-                    {
-                        _externalEventHandler.SetRevitActionError(ex);
-                    }
-                };
+                _externalEventHandler.RevitAction = app => ExecuteStirrupPlacement(app, spacing, barHint);
                 // The Revit action has not run yet when this returns true. The chat learns the
                 // outcome only through the handler's result or error.
                 _externalEvent.Raise();
@@ -151,78 +90,8 @@ namespace MelmeBex.UI.Views
             // ----- Foundation rebar (grid of X + Y bars in footings) -----
             if (wantFounding)
             {
-                ShowTypingTriggered();
-                _externalEventHandler.RevitAction = app =>
-                {
-                    try
-                    {
-                        var doc = app.ActiveUIDocument?.Document
-                            ?? throw new InvalidOperationException("No hay documento activo en Revit.");
-
-                        var footings = new FilteredElementCollector(doc)
-                            .OfCategory(BuiltInCategory.OST_StructuralFoundation)
-                            .WhereElementIsNotElementType()
-                            .ToElements();
-                        if (footings.Count == 0) throw new InvalidOperationException("No hay zapatas en el modelo.");
-
-                        // Resolve bar type
-                        var barTypes = new FilteredElementCollector(doc)
-                            .OfClass(typeof(Autodesk.Revit.DB.Structure.RebarBarType))
-                            .Cast<Autodesk.Revit.DB.Structure.RebarBarType>()
-                            .ToList();
-                        if (barTypes.Count == 0) throw new InvalidOperationException("No hay tipos de barra de refuerzo cargados en el proyecto.");
-
-                        var barType = barHint != null
-                            ? (barTypes.FirstOrDefault(b => b.Name.Replace(" ", "").Contains(barHint.Replace(" ", "")))
-                               ?? barTypes[0])
-                            : barTypes[0];
-
-                        var options = new Evvilin.Structural.Helpers.Zapata.RevitUtils.FootingRebarOptions
-                        {
-                            BarType = barType,
-                            IncludeHooks = true,
-                        };
-
-                        // Spacing is applied to both directions only when one was parsed;
-                        // otherwise the option object's own X and Y values stay.
-                        if (spacing.HasValue) { options.SpacingXCm = spacing.Value; options.SpacingYCm = spacing.Value; }
-
-                        int done = 0;
-                        int skipped = 0;
-                        int totalBars = 0;
-                        // All footings share one transaction, whose failures go through
-                        // ChatFailuresPreprocessor. Footings whose geometry cannot be analysed, or
-                        // whose placement fails, are counted as skipped.
-                        using (var t = new Transaction(doc, "Chat: Acero en Zapatas"))
-                        {
-                            var fho = t.GetFailureHandlingOptions();
-                            fho.SetFailuresPreprocessor(new ChatFailuresPreprocessor());
-                            t.SetFailureHandlingOptions(fho);
-                            t.Start();
-                            foreach (var footing in footings)
-                            {
-                                var analysis = Evvilin.Structural.Helpers.Zapata.RevitUtils.AnalyzeFootingGeometry(footing);
-                                if (analysis == null) { skipped++; continue; }
-                                var res = Evvilin.Structural.Helpers.Zapata.RevitUtils.PlaceRebarInFooting(doc, analysis, options);
-                                if (res.Success) { done++; totalBars += res.TotalBarsPlaced; } else skipped++;
-                            }
-                            // The transaction commits if at least one footing was reinforced and
-                            // rolls back otherwise, so a run where every footing fails leaves the
-                            // model untouched.
-                            if (done > 0) t.Commit(); else t.RollBack();
-                        }
-
-                        var msg = done > 0
-                            ? $"Acero colocado con {barType.Name}: {done} zapata(s) reforzada(s), {totalBars} barra(s)."
-                                + (skipped > 0 ? $" {skipped} zapata(s) omitida(s) por geometría no compatible." : "")
-                            : "No pude reforzar ninguna zapata: geometrías no compatibles con el motor de refuerzo.";
-                        _externalEventHandler.SetRevitActionResult(msg);
-                    }
-                    catch (Exception ex)
-                    {
-                        _externalEventHandler.SetRevitActionError(ex);
-                    }
-                };
+                ShowTypingIndicator();
+                _externalEventHandler.RevitAction = app => ExecuteFootingRebar(app, spacing, barHint);
                 _externalEvent.Raise();
 
                 return true;
@@ -231,5 +100,143 @@ namespace MelmeBex.UI.Views
             return false;
         }
 
+        /// <summary>Revit side of the stirrup job: every beam of the model, the bar named in the request
+        /// (else the first loaded), the spacing in cm (else 20); reports through the event handler.</summary>
+        private void ExecuteStirrupPlacement(UIApplication app, double? spacing, string barHint)
+        {
+            try
+            {
+                string outcome = null;
+                var uiDoc = app.ActiveUIDocument
+                    ?? throw new InvalidOperationException("No hay documento activo en Revit.");
+                var doc = uiDoc.Document;
+
+                var beams = new FilteredElementCollector(doc)
+                    .OfCategory(BuiltInCategory.OST_StructuralFraming)
+                    .WhereElementIsNotElementType()
+                    .Where(e => e is FamilyInstance fi && fi.Location is LocationCurve)
+                    .ToList();
+                if (beams.Count == 0) throw new InvalidOperationException("No hay vigas en el modelo.");
+
+                var barTypes = new FilteredElementCollector(doc)
+                    .OfClass(typeof(Autodesk.Revit.DB.Structure.RebarBarType))
+                    .Cast<Autodesk.Revit.DB.Structure.RebarBarType>().ToList();
+                if (barTypes.Count == 0) throw new InvalidOperationException("No hay tipos de barra de refuerzo cargados en el proyecto.");
+
+                // Names are compared with spaces removed, so a hint of "#6" matches a type
+                // named "# 6". With no hint, or no matching name, the first loaded bar
+                // type is used.
+                var barType = barHint != null
+                    ? (barTypes.FirstOrDefault(b => b.Name.Replace(" ", "").Contains(barHint.Replace(" ", ""))) ?? barTypes[0])
+                    : barTypes[0];
+
+                var hookType = new FilteredElementCollector(doc)
+                    .OfClass(typeof(Autodesk.Revit.DB.Structure.RebarHookType))
+                    .Cast<Autodesk.Revit.DB.Structure.RebarHookType>()
+                    .FirstOrDefault();
+
+                // The parsed spacing is in cm and the options take metres. Without a
+                // spacing, 20 cm gives RestoEspaciado 0.20.
+                var restSpacing = (spacing ?? 20.0) / 100.0;
+
+                var handler = new Evvilin.Structural.Helpers.Viga.StirrupPlacementHandler(uiDoc);
+                // The handler's completion message, if it raises one, replaces the default
+                // summary in the result.
+                handler.OnOperationComplete += (ok, msg) => { outcome = msg; };
+                handler.SetParameters(new Evvilin.Structural.Helpers.Viga.StirrupPlacementHandler.StirrupParameters
+                {
+                    SelectedBeams = beams,
+                    Recubrimiento = 4,
+                    ZonasEspaciado = new List<(int, double)> { (8, 0.10) },
+                    RestoEspaciado = restSpacing,
+                    TipoBarra = barType,
+                    TipoGancho = hookType,
+                    OrientacionGanchoI = Autodesk.Revit.DB.Structure.RebarTerminationOrientation.Left,
+                    OrientacionGanchoF = Autodesk.Revit.DB.Structure.RebarTerminationOrientation.Left,
+                    AmbosSentidos = true
+                });
+                handler.Execute(app);
+
+                _externalEventHandler.SetRevitActionResult(outcome ?? $"Estribos colocados con {barType.Name} en {beams.Count} viga(s).");
+            }
+            catch (Exception ex)
+            {
+                _externalEventHandler.SetRevitActionError(ex);
+            }
+        }
+
+        /// <summary>Revit side of the footing job: a grid of bars in every footing, in one transaction;
+        /// reports through the event handler.</summary>
+        private void ExecuteFootingRebar(UIApplication app, double? spacing, string barHint)
+        {
+            try
+            {
+                var doc = app.ActiveUIDocument?.Document
+                    ?? throw new InvalidOperationException("No hay documento activo en Revit.");
+
+                var footings = new FilteredElementCollector(doc)
+                    .OfCategory(BuiltInCategory.OST_StructuralFoundation)
+                    .WhereElementIsNotElementType()
+                    .ToElements();
+                if (footings.Count == 0) throw new InvalidOperationException("No hay zapatas en el modelo.");
+
+                // Resolve bar type
+                var barTypes = new FilteredElementCollector(doc)
+                    .OfClass(typeof(Autodesk.Revit.DB.Structure.RebarBarType))
+                    .Cast<Autodesk.Revit.DB.Structure.RebarBarType>()
+                    .ToList();
+                if (barTypes.Count == 0) throw new InvalidOperationException("No hay tipos de barra de refuerzo cargados en el proyecto.");
+
+                var barType = barHint != null
+                    ? (barTypes.FirstOrDefault(b => b.Name.Replace(" ", "").Contains(barHint.Replace(" ", "")))
+                       ?? barTypes[0])
+                    : barTypes[0];
+
+                var options = new Evvilin.Structural.Helpers.Zapata.RevitUtils.RebarParameters
+                {
+                    BarType = barType,
+                    IncludeHooks = true,
+                };
+
+                // Spacing is applied to both directions only when one was parsed;
+                // otherwise the option object's own X and Y values stay.
+                if (spacing.HasValue) { options.SpacingXCm = spacing.Value; options.SpacingYCm = spacing.Value; }
+
+                int done = 0;
+                int skipped = 0;
+                int totalBars = 0;
+                // All footings share one transaction, whose failures go through
+                // ChatFailuresPreprocessor. Footings whose geometry cannot be analysed, or
+                // whose placement fails, are counted as skipped.
+                using (var t = new Transaction(doc, "Chat: Acero en Zapatas"))
+                {
+                    var fho = t.GetFailureHandlingOptions();
+                    fho.SetFailuresPreprocessor(new ChatFailuresPreprocessor());
+                    t.SetFailureHandlingOptions(fho);
+                    t.Start();
+                    foreach (var footing in footings)
+                    {
+                        var analysis = Evvilin.Structural.Helpers.Zapata.RevitUtils.AnalyzeFootingGeometry(footing);
+                        if (analysis == null) { skipped++; continue; }
+                        var res = Evvilin.Structural.Helpers.Zapata.RevitUtils.PlaceRebarInFooting(doc, analysis, options);
+                        if (res.Success) { done++; totalBars += res.TotalBarsPlaced; } else skipped++;
+                    }
+                    // The transaction commits if at least one footing was reinforced and
+                    // rolls back otherwise, so a run where every footing fails leaves the
+                    // model untouched.
+                    if (done > 0) t.Commit(); else t.RollBack();
+                }
+
+                var msg = done > 0
+                    ? $"Acero colocado con {barType.Name}: {done} zapata(s) reforzada(s), {totalBars} barra(s)."
+                        + (skipped > 0 ? $" {skipped} zapata(s) omitida(s) por geometría no compatible." : "")
+                    : "No pude reforzar ninguna zapata: geometrías no compatibles con el motor de refuerzo.";
+                _externalEventHandler.SetRevitActionResult(msg);
+            }
+            catch (Exception ex)
+            {
+                _externalEventHandler.SetRevitActionError(ex);
+            }
+        }
     }
 }

@@ -153,7 +153,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                RuntimeLogManager.Log("Chat", "ChatWindow.Commands.HandleActivateVoiceCommand", $"Error activando voz: {ex.Message}", ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "ChatWindow.Commands.HandleActivateVoiceCommand", $"Error activando voz: {ex.Message}", ex);
             }
 
             // Returns true even when enabling voice threw, so this value does not show whether it
@@ -203,7 +203,7 @@ namespace MelmeBex.UI.Views
                 // Clearing the field on error makes the next call build a fresh instance through
                 // ??=.
                 _chatVoiceService = null;
-                MelmeBex.Core.Logging.RuntimeLogManager.Log("Chat", "ChatWindow.Base.InitializeAzureSpeechServiceAsync", $"[VoicePython] Exception: {ex.Message}", ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "ChatWindow.Base.InitializeAzureSpeechServiceAsync", $"[VoicePython] Exception: {ex.Message}", ex);
             }
         }
 
@@ -233,7 +233,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                RuntimeLogManager.Log("Chat", "ChatWindow.InitializeMapWebViewAsync", $"Error inicializando mapa: {ex.Message}", ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "ChatWindow.InitializeMapWebViewAsync", $"Error inicializando mapa: {ex.Message}", ex);
                 ShowWebViewError(MapLoadingOverlay, "Mapa", ex.Message);
             }
         }
@@ -280,10 +280,10 @@ namespace MelmeBex.UI.Views
                 }
                 catch (Exception ex)
                 {
-                    MelmeBex.Core.Logging.RuntimeLogManager.Log("Chat", "ChatWindow.Base.InitializeRouterAsync", $"[Router] Servicios offline no disponibles: {ex.Message}", ex);
+                    Diagnostics2.ErrorLogger.LogException("Chat", "ChatWindow.Base.InitializeRouterAsync", $"[Router] Servicios offline no disponibles: {ex.Message}", ex);
                 }
 
-                _router = new IntelligentRouter(_aiRevitService, candidateRouter: candidateRouter);
+                _router = new IntelligentRouter(_aiRevitService, chatModeRouter: candidateRouter);
                 
                 // 3. Sincronizar estados del router con el UI
                 if (_router != null)
@@ -307,7 +307,7 @@ namespace MelmeBex.UI.Views
             }
             catch (Exception ex)
             {
-                MelmeBex.Core.Logging.RuntimeLogManager.Log("Chat", "ChatWindow.Base.InitializeRouterAsync", $"Error inicializando Router: {ex.Message}", ex);
+                Diagnostics2.ErrorLogger.LogException("Chat", "ChatWindow.Base.InitializeRouterAsync", $"Error inicializando Router: {ex.Message}", ex);
                 // Unlike the other initializers, this method logs the error and then rethrows it,
                 // so the caller's await fails.
                 throw;

@@ -272,7 +272,7 @@ namespace MelmeBex.UI.Views
                                     // The executor's message wins when it is non-blank. Otherwise
                                     // the router's text is shown, so an empty result still
                                     // produces a visible reply.
-                                    string finalMsg = string.IsNullOrWhiteSpace(execResult.responseMessage) ? response.ResponseText : execResult.responseMessage;
+                                    string finalMsg = string.IsNullOrWhiteSpace(execResult.mensaje) ? response.ResponseText : execResult.mensaje;
                                     AddBotResponse(finalMsg);
                                     SpeakSafely(finalMsg);
 
@@ -338,7 +338,7 @@ namespace MelmeBex.UI.Views
                         AddBotResponse(nullRouterMsg);
                         // A shorter phrase is spoken than the one displayed, and it is not marked
                         // as an assistant response.
-                        SpeakSafely("Puedes intentar usar el menú de opciones rápidas.", isAssistantResponse: false);
+                        SpeakSafely("Puedes intentar usar el menú de opciones rápidas.");
                     }
                 }
             }
@@ -364,7 +364,7 @@ namespace MelmeBex.UI.Views
                     // The user gets the same message whatever the cause, so details remain only in
                     // the log.
                     AddBotResponse(errorMessage);
-                    SpeakSafely("No te entendí bien. Puedes escribirlo de otra forma?", isAssistantResponse: false);
+                    SpeakSafely("No te entendí bien. Puedes escribirlo de otra forma?");
                 }
                 catch
                 {

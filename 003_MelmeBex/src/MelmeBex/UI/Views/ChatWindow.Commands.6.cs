@@ -133,7 +133,7 @@ namespace MelmeBex.UI.Views
                     appendedAny = true;
                     // Each piece is appended through the dispatcher, and appendedAny is set first
                     // so the error paths know whether text is already visible.
-                    Dispatcher.Invoke(() => AppendToResponse(streamTarget, piece));
+                    Dispatcher.Invoke(() => AppendStreamingText(streamTarget, piece));
                 }, _streamCts.Token);
 
                 // If the model returned nothing and streamed nothing, the empty bubble is removed
@@ -155,7 +155,7 @@ namespace MelmeBex.UI.Views
             {
                 // A cancelled stream counts as handled. The partial text is kept and marked as
                 // stopped.
-                Dispatcher.Invoke(() => AppendToResponse(streamTarget, " …(detenido)"));
+                Dispatcher.Invoke(() => AppendStreamingText(streamTarget, " …(detenido)"));
                 return true;
             }
             catch (Exception ex)

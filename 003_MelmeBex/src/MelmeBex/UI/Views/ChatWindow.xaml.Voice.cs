@@ -194,7 +194,7 @@ namespace MelmeBex.UI.Views
                 StartRecordingTimer();
                 // Listening is capped at 30 seconds overall and ends after 5 seconds of silence.
                 // Both the success flag and the text must hold for the input to be sent.
-                var result = await _sttService.StartListeningAsync(timeoutSeconds: 30, silenceTimeoutSeconds: 5);
+                var result = await _sttService.StartListeningAsync(maxSeconds: 30, silenceSeconds: 5);
                 CleanupVoiceUI();
                 if (result.Success && !string.IsNullOrWhiteSpace(result.RecognizedText))
                 {
@@ -334,7 +334,7 @@ namespace MelmeBex.UI.Views
                          "Para colgar, presiona el botón rojo o di adiós.";
 
             // Hablar saludo, luego iniciar escucha
-            SpeakSafely(saludo, forceSpeak: true);
+            SpeakSafely(saludo);
             // Waiting for speech to finish means the loop starts listening only after the greeting
             // has been spoken.
             await WaitForTtsDone();
