@@ -14,6 +14,7 @@ namespace Autodesk.Revit.ApplicationServices
         public string SharedParametersFilename { get; set; } = string.Empty;
         public event System.EventHandler<Autodesk.Revit.DB.Events.DocumentChangedEventArgs> DocumentChanged;
         public event System.EventHandler<Autodesk.Revit.DB.Events.DocumentClosedEventArgs> DocumentClosed;
+        public event System.EventHandler<Autodesk.Revit.DB.Events.DocumentClosingEventArgs> DocumentClosing;
         /// <summary>The appearance library; the stand-in has none.</summary>
         public System.Collections.Generic.IList<Autodesk.Revit.DB.Visual.Asset> GetAssets(Autodesk.Revit.DB.Visual.AssetType assetType) => new System.Collections.Generic.List<Autodesk.Revit.DB.Visual.Asset>();
         public Autodesk.Revit.Creation.Application Create { get; } = new Autodesk.Revit.Creation.Application();

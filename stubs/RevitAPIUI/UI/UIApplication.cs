@@ -12,6 +12,7 @@ namespace Autodesk.Revit.UI
         public UIDocument ActiveUIDocument { get; set; }
         public IntPtr MainWindowHandle => IntPtr.Zero;
         public event EventHandler<IdlingEventArgs> Idling;
+        public event EventHandler<ViewActivatedEventArgs> ViewActivated;
         /// <summary>Stand-in: the host's ribbon is not reachable from a command here; no panels.</summary>
         public System.Collections.Generic.List<RibbonPanel> GetRibbonPanels(string tabName) => new System.Collections.Generic.List<RibbonPanel>();
     }

@@ -3,5 +3,6 @@ namespace Autodesk.Revit.UI.Events
 {
     public class ViewActivatedEventArgs : System.EventArgs
     {
+        public Autodesk.Revit.DB.Document Document { get; set; }
     }
 }
