@@ -76,7 +76,7 @@ namespace Budgeting{
                 // total is 12.50, a CrearAPU entry runs from 0 to 12.50. If an APU is removed,
                 // ModificarAPU records a new value of 0. A newly created APU with a total of 0
                 // produces no entry.
-                var apuAntes=previa.APU?.PrecioUnitarioTotal??0m,apuAhora=partida.APU?.PrecioUnitarioTotal??0m;
+                decimal apuAntes=previa.APU?.PrecioUnitarioTotal??0m,apuAhora=partida.APU?.PrecioUnitarioTotal??0m;
                 if(apuAntes!=apuAhora) estado.cambios.Add(CreateEntry(previa.APU==null?MelmeBex.Models.Costos.TipoAuditoriaCostos.CrearAPU:MelmeBex.Models.Costos.TipoAuditoriaCostos.ModificarAPU,DescribePartida(partida),App.Resources.StringTable.GetString2539(),FormatAmount(apuAntes),FormatAmount(apuAhora)));
             }
             return estado.cambios;

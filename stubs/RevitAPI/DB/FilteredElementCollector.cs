@@ -7,7 +7,7 @@ using System.Linq;
 namespace Autodesk.Revit.DB
 {
     /// <summary>Filters the elements the stand-in Document holds in memory.</summary>
-    public class FilteredElementCollector : IEnumerable<Element>
+    public class FilteredElementCollector : IEnumerable<Element>, System.IDisposable
     {
         private IEnumerable<Element> _items;
     
@@ -47,6 +47,7 @@ namespace Autodesk.Revit.DB
         public IList<Element> ToElements() => _items.ToList();
         public ICollection<ElementId> ToElementIds() => _items.Select(e => e.Id).ToList();
         public int GetElementCount() => _items.Count();
+        public void Dispose() { }
         public Element FirstElement() => _items.FirstOrDefault();
         public ElementId FirstElementId() => _items.FirstOrDefault()?.Id ?? ElementId.InvalidElementId;
         public FilteredElementCollector WherePasses(ElementFilter filter)

@@ -5,6 +5,7 @@ namespace Autodesk.Revit.DB
     {
         public ForgeTypeId(string typeId) { TypeId = typeId; }
         public string TypeId { get; }
+        public bool Empty() => string.IsNullOrEmpty(TypeId);
         public override bool Equals(object obj) => obj is ForgeTypeId o && o.TypeId == TypeId;
         public override int GetHashCode() => TypeId?.GetHashCode() ?? 0;
     }

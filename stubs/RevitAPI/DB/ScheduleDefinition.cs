@@ -10,6 +10,15 @@ namespace Autodesk.Revit.DB
         public void AddFilter(ScheduleFilter filter) { }
         public void AddSortGroupField(ScheduleSortGroupField sortGroupField) { }
         public int GetFieldCount() => _fields.Count;
+        public ScheduleField AddField(ScheduleFieldType fieldType) => AddField(new SchedulableField { FieldType = fieldType });
+        public System.Collections.Generic.IList<ScheduleFieldId> GetFieldOrder() => _fields.ConvertAll(f => f.FieldId);
+        public ScheduleField GetField(ScheduleFieldId fieldId) => _fields.Find(f => f.FieldId.IntegerValue == fieldId.IntegerValue) ?? throw new System.ArgumentException(nameof(fieldId));
+        public ElementId CategoryId { get; set; } = ElementId.InvalidElementId;
+        public bool ShowHeaders { get; set; } = true;
+        public bool ShowTitle { get; set; } = true;
+        public bool ShowGrandTotal { get; set; }
+        public bool ShowGrandTotalTitle { get; set; }
+        public string GrandTotalTitle { get; set; } = string.Empty;
         public bool IsItemized { get; set; } = true;
     }
 }

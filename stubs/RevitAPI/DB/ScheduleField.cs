@@ -7,5 +7,16 @@ namespace Autodesk.Revit.DB
         public SchedulableField SchedulableField { get; }
         public ScheduleFieldId FieldId { get; }
         public string ColumnHeading { get; set; } = string.Empty;
+        public bool IsHidden { get; set; }
+        public ScheduleHorizontalAlignment HorizontalAlignment { get; set; }
+        public ScheduleFieldDisplayType DisplayType { get; set; }
+        public double GridColumnWidth { get; set; }
+        public ElementId ParameterId => SchedulableField?.ParameterId ?? ElementId.InvalidElementId;
+        public ScheduleFieldType FieldType => SchedulableField?.FieldType ?? ScheduleFieldType.Instance;
+        public string GetName() => SchedulableField?.Name ?? string.Empty;
+        /// <summary>Stand-in: the host knows each parameter's spec; none here.</summary>
+        public ForgeTypeId GetSpecTypeId() => new ForgeTypeId(string.Empty);
+        public FormatOptions FormatOptions { get; private set; }
+        public void SetFormatOptions(FormatOptions formatOptions) { FormatOptions = formatOptions; }
     }
 }

@@ -5,5 +5,7 @@ namespace Autodesk.Revit.DB
     {
         public ElementId ScheduleId { get; set; } = ElementId.InvalidElementId;
         public XYZ Point { get; set; } = XYZ.Zero;
+        public ViewportRotation Rotation { get; set; }
+        public static ScheduleSheetInstance Create(Document document, ElementId viewSheetId, ElementId scheduleId, XYZ origin) => document.Add(new ScheduleSheetInstance { OwnerViewId = viewSheetId, ScheduleId = scheduleId, Point = origin });
     }
 }

@@ -5,5 +5,8 @@ namespace Autodesk.Revit.DB
     {
         public ScheduleSortGroupField(ScheduleFieldId fieldId) { FieldId = fieldId; }
         public ScheduleFieldId FieldId { get; }
+        public bool ShowHeader { get; set; }
+        public bool ShowFooter { get; set; }
+        public bool ShowBlankLine { get; set; }
     }
 }

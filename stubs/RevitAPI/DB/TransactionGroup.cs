@@ -12,6 +12,7 @@ namespace Autodesk.Revit.DB
         public TransactionStatus Commit() => _status = TransactionStatus.Committed;
         public TransactionStatus RollBack() => _status = TransactionStatus.RolledBack;
         public TransactionStatus GetStatus() => _status;
+        public bool HasStarted() => _status == TransactionStatus.Started;
         public void Dispose() { if (_status == TransactionStatus.Started) _status = TransactionStatus.RolledBack; }
     }
 }

@@ -4,6 +4,12 @@ namespace Autodesk.Revit.DB
     public static class UnitTypeId
     {
         public static ForgeTypeId Feet => new ForgeTypeId("autodesk.unit.unit:feet-1.0.1");
+        public static ForgeTypeId CubicYards => new ForgeTypeId("autodesk.unit.unit:cubicYards-1.0.1");
+        public static ForgeTypeId Fixed => new ForgeTypeId("autodesk.unit.unit:fixed-1.0.1");
+        public static ForgeTypeId Inches => new ForgeTypeId("autodesk.unit.unit:inches-1.0.1");
+        public static ForgeTypeId PoundsMass => new ForgeTypeId("autodesk.unit.unit:poundsMass-1.0.1");
+        public static ForgeTypeId SquareFeet => new ForgeTypeId("autodesk.unit.unit:squareFeet-1.0.1");
+        public static ForgeTypeId VoltAmperes => new ForgeTypeId("autodesk.unit.unit:voltAmperes-1.0.1");
         public static ForgeTypeId Meters => new ForgeTypeId("autodesk.unit.unit:meters-1.0.1");
         public static ForgeTypeId Centimeters => new ForgeTypeId("autodesk.unit.unit:centimeters-1.0.1");
         public static ForgeTypeId Millimeters => new ForgeTypeId("autodesk.unit.unit:millimeters-1.0.1");

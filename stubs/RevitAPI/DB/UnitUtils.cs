@@ -26,5 +26,8 @@ namespace Autodesk.Revit.DB
         public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value / FeetPerUnit[unitTypeId.TypeId];
         public static double Convert(double value, ForgeTypeId currentUnitTypeId, ForgeTypeId desiredUnitTypeId) =>
             ConvertFromInternalUnits(ConvertToInternalUnits(value, currentUnitTypeId), desiredUnitTypeId);
+        /// <summary>Stand-in: a spec is measurable when it names one; the host checks its unit tables.</summary>
+        public static bool IsMeasurableSpec(ForgeTypeId specTypeId) => specTypeId != null && !string.IsNullOrEmpty(specTypeId.TypeId);
+        public static bool IsValidUnit(ForgeTypeId specTypeId, ForgeTypeId unitTypeId) => IsMeasurableSpec(specTypeId) && unitTypeId != null;
     }
 }

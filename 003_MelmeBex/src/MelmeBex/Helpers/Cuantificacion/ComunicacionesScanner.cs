@@ -37,31 +37,31 @@ namespace MelmeBex.Helpers.Cuantificacion
             return new List<CategoriaConfig>
             {
                 // 11.02.xx → Partida modelada. Cada una con su unidad de medida.
-                Cat("Dispositivos de Data", "Data Devices", BuiltInCategory.OST_DataDevices,
+                Cat("Dispositivos de Data", "Data Devices", (int)BuiltInCategory.OST_DataDevices,
                     "11.02.01", "DISPOSITIVOS DE DATA / RED ESTRUCTURADA", "und",
                     CampoConfig.Texto("TELVIVIO_PARTIDA", "Partida"),
                     CampoConfig.Agrupacion("Family and Type", "Familia y Tipo"), CampoConfig.Texto("Mark", "Marca"),
                     CampoConfig.Cantidad(), CampoConfig.Texto("Level", "Nivel")),
 
-                Cat("Dispositivos de Comunicacion", "Communication Devices", BuiltInCategory.OST_CommunicationDevices,
+                Cat("Dispositivos de Comunicacion", "Communication Devices", (int)BuiltInCategory.OST_CommunicationDevices,
                     "11.02.02", "DISPOSITIVOS DE COMUNICACION", "und",
                     CampoConfig.Texto("TELVIVIO_PARTIDA", "Partida"),
                     CampoConfig.Agrupacion("Family and Type", "Familia y Tipo"), CampoConfig.Texto("Mark", "Marca"),
                     CampoConfig.Cantidad(), CampoConfig.Texto("Level", "Nivel")),
 
-                Cat("Dispositivos de Telefonia", "Telephone Devices", BuiltInCategory.OST_TelephoneDevices,
+                Cat("Dispositivos de Telefonia", "Telephone Devices", (int)BuiltInCategory.OST_TelephoneDevices,
                     "11.02.03", "DISPOSITIVOS DE TELEFONIA", "und",
                     CampoConfig.Texto("TELVIVIO_PARTIDA", "Partida"),
                     CampoConfig.Agrupacion("Family and Type", "Familia y Tipo"),
                     CampoConfig.Cantidad(), CampoConfig.Texto("Level", "Nivel")),
 
-                Cat("Seguridad Electronica", "Security Devices", BuiltInCategory.OST_SecurityDevices,
+                Cat("Seguridad Electronica", "Security Devices", (int)BuiltInCategory.OST_SecurityDevices,
                     "11.03.01", "SEGURIDAD ELECTRONICA / CCTV", "und",
                     CampoConfig.Texto("TELVIVIO_PARTIDA", "Partida"),
                     CampoConfig.Agrupacion("Family and Type", "Familia y Tipo"), CampoConfig.Texto("Mark", "Marca"),
                     CampoConfig.Cantidad(), CampoConfig.Texto("Level", "Nivel")),
 
-                Cat("Llamada de Enfermeria", "Nurse Call Devices", BuiltInCategory.OST_NurseCallDevices,
+                Cat("Llamada de Enfermeria", "Nurse Call Devices", (int)BuiltInCategory.OST_NurseCallDevices,
                     "11.03.02", "SISTEMA DE LLAMADA DE ENFERMERIA", "und",
                     CampoConfig.Texto("TELVIVIO_PARTIDA", "Partida"),
                     CampoConfig.Agrupacion("Family and Type", "Familia y Tipo"),

@@ -31,14 +31,14 @@ namespace MelmeBex.Helpers.Cuantificacion
             return new List<CategoriaConfig>
             {
                 // 12 Rociadores: partida en unidades
-                Cat("Rociadores (Sprinklers)", "Sprinklers", BuiltInCategory.OST_Sprinklers,
+                Cat("Rociadores (Sprinklers)", "Sprinklers", (int)BuiltInCategory.OST_Sprinklers,
                     "12.01.01", "ROCIADORES AUTOMATICOS (SPRINKLERS)", "und",
                     CampoConfig.Texto("TELVIVIO_PARTIDA", "Partida"),
                     CampoConfig.Agrupacion("Family and Type", "Familia y Tipo"), CampoConfig.Texto("Mark", "Marca"),
                     CampoConfig.Cantidad(), CampoConfig.Texto("Level", "Nivel")),
 
                 // Solo sistemas ContraIncendio.
-                CatFiltrada("Tuberia Contraincendio", "Pipes", BuiltInCategory.OST_PipeCurves,
+                CatFiltrada("Tuberia Contraincendio", "Pipes", (int)BuiltInCategory.OST_PipeCurves,
                     "Sistema|ContraIncendio", "12.01.02", "TUBERIA CONTRAINCENDIO", "ml",
                     CampoConfig.Texto("TELVIVIO_PARTIDA", "Partida"),
                     CampoConfig.Agrupacion("System Type", "Sistema"), CampoConfig.Agrupacion("Size", "Diametro"),
@@ -48,7 +48,7 @@ namespace MelmeBex.Helpers.Cuantificacion
                     CampoConfig.Texto("Reference Level", "Nivel")),
 
                 // 12.02 Sistema de Detección
-                Cat("Deteccion y Alarma", "Fire Alarm Devices", BuiltInCategory.OST_FireAlarmDevices,
+                Cat("Deteccion y Alarma", "Fire Alarm Devices", (int)BuiltInCategory.OST_FireAlarmDevices,
                     "12.02.01", "DETECCION Y ALARMA CONTRAINCENDIO", "und",
                     CampoConfig.Texto("TELVIVIO_PARTIDA", "Partida"),
                     CampoConfig.Agrupacion("Family and Type", "Familia y Tipo"), CampoConfig.Texto("Mark", "Marca"),

@@ -149,8 +149,8 @@ namespace MelmeBex.Helpers.Cuantificacion
             bool cumple;
             switch (c.Operador)
             {
-                case OperadorFiltro.ComienzaCon:
-                case OperadorFiltro.NoComienzaCon:
+                case OperadorFiltro.EmpiezaCon:
+                case OperadorFiltro.NoEmpiezaCon:
                     // Both operators run the same case-insensitive prefix test, and any inversion
                     // comes only from c.Niega; for example, "Bracing-01" starts with "brac".
                     cumple = existe && texto.StartsWith(c.Valor, StringComparison.OrdinalIgnoreCase);

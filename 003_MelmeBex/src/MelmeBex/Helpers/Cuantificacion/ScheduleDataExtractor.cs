@@ -113,7 +113,7 @@ namespace MelmeBex.Helpers.Cuantificacion
                     ? FilteredCollectorHelper.GetElements(doc, bic)
                     : FilteredCollectorHelper.GetElementsWithFilter(doc, bic, cat.FiltroRevit);
                 foreach (var e in elems)
-                    if (nivelId == null || PerteneceANivel(doc, e, nivelId)) vistos[e.Id.GetIdValue()] = e;
+                    if (nivelId == null || PerteneceANivel(doc, e, nivelId)) vistos[e.Id.ElementIdToLong()] = e;
             }
             // With no pipe elements the grouping service is not called at all.
             if (vistos.Count == 0) return new List<FilaTuberiaExport>();
@@ -128,7 +128,7 @@ namespace MelmeBex.Helpers.Cuantificacion
                 Categoria = g.Categoria,
                 Diametro = g.Diametro,
                 Nivel = g.Nivel,
-                Riesgo = g.Clase == SistemaMep.ContraIncendio && g.Riesgo != TipoRiesgoIncendio.Ninguno ? g.Riesgo.ToString() : string.Empty,
+                Riesgo = g.Clase == SistemaMep.ContraIncendio && g.Riesgo != ClaseRiesgo.NoDeterminada ? g.Riesgo.ToString() : string.Empty,
                 Partida = g.Partida().DisplayCompleto,
                 Elementos = g.Elementos,
                 Longitud = g.Longitud
@@ -290,7 +290,7 @@ namespace MelmeBex.Helpers.Cuantificacion
                     Grupos = indicesCategoricos.Select(i => fila[i].ToString()).ToArray(),
                     Cota = CotaDe(elem, cotas),
                     Marca = elem.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString() ?? string.Empty,
-                    Id = elem.Id.GetIdValue()
+                    Id = elem.Id.ElementIdToLong()
                 });
 
                 // Detección de material por categoría
@@ -398,7 +398,7 @@ namespace MelmeBex.Helpers.Cuantificacion
                 if (!nombre.StartsWith("TELVIVIO_", StringComparison.OrdinalIgnoreCase)) return null;
                 // Medida memoizada por ElementId durante la corrida de exportación (el reporte pide
                 // varios campos por elemento).
-                long id = elem.Id.GetIdValue();
+                long id = elem.Id.ElementIdToLong();
                 if (_medidas == null) _medidas = new Dictionary<long, MedidaOrigen>();
                 // OrigenEvvilin.Medir runs at most once per element per run, even when several
                 // TELVIVIO_* fields are read. A null result is cached as well, so it is not retried.
@@ -420,7 +420,7 @@ namespace MelmeBex.Helpers.Cuantificacion
                     // supplies it; other categories simply stay without a value.
                     case "TELVIVIO_VOLUMEN":
                         si = m == null ? default(double?) : m.VolumenPies3;
-                        if (!si.HasValue && elem.Category != null && elem.Category.Id.GetIdValue() == (long)BuiltInCategory.OST_Stairs)
+                        if (!si.HasValue && elem.Category != null && elem.Category.Id.ElementIdToLong() == (long)BuiltInCategory.OST_Stairs)
                             si = OrigenEvvilin.VolumenGeometrico(elem); // parámetro ausente en modelo viejo
                         break;
                     case "TELVIVIO_PESO":
@@ -432,7 +432,7 @@ namespace MelmeBex.Helpers.Cuantificacion
                         if (!si.HasValue)
                         {
                             // Modelo viejo: parámetro Peso ausente.
-                            if (elem.Category != null && elem.Category.Id.GetIdValue() == (long)BuiltInCategory.OST_Rebar)
+                            if (elem.Category != null && elem.Category.Id.ElementIdToLong() == (long)BuiltInCategory.OST_Rebar)
                                 si = OrigenEvvilin.PesoBarra(elem);
                             si = si ?? OrigenEvvilin.MaterialDePieza(elem).Item2;
                         }

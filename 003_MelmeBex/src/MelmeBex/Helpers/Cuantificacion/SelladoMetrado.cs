@@ -258,7 +258,7 @@ namespace MelmeBex.Helpers.Cuantificacion
             {
                 foreach (var c in FiltroCuantificacion.Condiciones(cat.FiltroRevit))
                 {
-                    if (c.Operador != OperadorParametro.Igual) continue;
+                    if (c.Operador != OperadorFiltro.Igual) continue;
                     if (!string.Equals(c.Parametro, parametro,
                         StringComparison.OrdinalIgnoreCase)) continue;
                     set.Add(c.Valor);

@@ -46,6 +46,7 @@ namespace MelmeBex.Models.Cuantificacion
         Angulo = 5,
         Masa = 6,
         Menor = 7,
+        Recuento = 8,
     }
 
     public enum OperadorFiltro

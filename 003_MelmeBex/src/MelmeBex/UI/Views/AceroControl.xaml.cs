@@ -23,7 +23,7 @@ namespace MelmeBex.UI.Views
     public partial class AceroControl : UserControl, IMetradoRefrescable
     {
         private readonly IAceroService _aceroService;
-        private readonly App.Quantities.IRevitService _revitService;
+        private readonly global::App.Quantities.RevitDocumentService _revitService;
 
         private readonly Agrupacion<ElementoAcero> _agrupacion;
         private readonly Facetas<ElementoAcero> _facetas = new Facetas<ElementoAcero>();
@@ -77,7 +77,7 @@ namespace MelmeBex.UI.Views
                 NumberStyles.Float, CultureInfo.InvariantCulture, out var mm) ? mm : double.MaxValue;
         }
 
-        public AceroControl(IAceroService aceroService, App.Quantities.IRevitService revitService)
+        public AceroControl(IAceroService aceroService, global::App.Quantities.RevitDocumentService revitService)
         {
             InitializeComponent();
 

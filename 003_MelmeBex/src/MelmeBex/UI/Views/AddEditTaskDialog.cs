@@ -47,7 +47,7 @@ namespace MelmeBex.UI.Views
         private void BtnOk_Click(object sender, RoutedEventArgs e)
         {
             if (string.IsNullOrWhiteSpace(TbName.Text))
-            { MelmeBex.UI.Theme.CompatDialogs.ShowWarning(MelmeBex.Localization.Lang.Get("Validacion"), MelmeBex.Localization.Lang.Get("Tarea_SinNombre")); return; }
+            { Diagnostics2.Dialogs.ShowWarning(MelmeBex.Localization.Lang.Get("Tarea_SinNombre"), MelmeBex.Localization.Lang.Get("Validacion")); return; }
 
             var start = DpStartDate.SelectedDate ?? DateTime.Today;
             var end = DpEndDate.SelectedDate ?? start.AddDays(5);

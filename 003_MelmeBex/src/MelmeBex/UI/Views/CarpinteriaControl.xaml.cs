@@ -255,7 +255,7 @@ namespace MelmeBex.UI.Views
                 // With nothing listed, only a warning is shown and no file is written.
                 if (_elementos.Count == 0)
                 {
-                    Dialogs.Show(Lang.Get("Common_Warning"), Lang.Get("Costos_NoBudgetToExport"), MessageIcon.Warning);
+                    Dialogs.Show(Lang.Get("Common_Warning"), Lang.Get("Costos_NoBudgetToExport"), Dialogs.MessageIcon.Warning);
                     return;
                 }
 
@@ -356,14 +356,14 @@ namespace MelmeBex.UI.Views
                     // Saves to the chosen path before the workbook is disposed.
                     wb.SaveAs(dlg.FileName);
                     Dialogs.Show(Lang.Get("Common_Success"),
-                        string.Format(Lang.Get("Common_ExportSuccess"), dlg.FileName, _elementos.Count), MessageIcon.Success);
+                        string.Format(Lang.Get("Common_ExportSuccess"), dlg.FileName, _elementos.Count), Dialogs.MessageIcon.Success);
                 }
             }
             catch (Exception ex)
             {
                 // Any failure, including the save, ends in an error dialog with the exception
                 // message.
-                Dialogs.Show(Lang.Get("Common_Error"), string.Format(Lang.Get("Common_ExportError"), ex.Message), MessageIcon.Error);
+                Dialogs.Show(Lang.Get("Common_Error"), string.Format(Lang.Get("Common_ExportError"), ex.Message), Dialogs.MessageIcon.Error);
             }
         }
         #endregion

@@ -6,6 +6,7 @@ using Microsoft.Win32;
 using Budgeting;
 using ContractDocuments;
 using Finishes;
+using FileLogger = Budgeting.FileLogger;
 using MelmeBex.Localization;
 using MelmeBex.Models.Metrados.Regional;
 using Newtonsoft.Json;

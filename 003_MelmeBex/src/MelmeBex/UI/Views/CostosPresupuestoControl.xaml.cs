@@ -16,6 +16,7 @@ using MelmeBex.Models.Costos;
 using ContractDocuments;
 using Budgeting;
 using Finishes;
+using FileLogger = Budgeting.FileLogger;
 using MelmeBex.UI.Views;
 using MelmeBex.Localization;
 using MessageDialogs = Diagnostics2.Dialogs;

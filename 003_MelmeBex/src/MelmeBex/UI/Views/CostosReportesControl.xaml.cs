@@ -21,6 +21,7 @@ using System.Windows.Media;
 using Budgeting;
 using ContractDocuments;
 using Finishes;
+using FileLogger = Budgeting.FileLogger;
 
 namespace MelmeBex.UI.Views
 {

@@ -21,7 +21,7 @@ using Microsoft.Win32;
 using Addin.BrickPlacement;
 using App.Quantities;
 using ContractDocuments;
-using static Diagnostics2;
+using Diagnostics2;
 
 namespace MelmeBex.UI.Views
 {

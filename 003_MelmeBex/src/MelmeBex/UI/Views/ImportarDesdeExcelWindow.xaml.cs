@@ -268,7 +268,7 @@ namespace MelmeBex.UI.Views
                     // A non-numeric id returns null, so the row counts as not found; a parsed
                     // value is converted with ElementIdConverter before the lookup.
                     if (long.TryParse(keyValue, out long id))
-                        return _doc.GetElement(App.BrickEdges.ElementIdConverter.ToElementId(id));
+                        return _doc.GetElement(global::App.BrickEdges.ElementIdConverter.ToElementId(id));
                     return null;
                 case "UniqueId":
                     // The trimmed key text is passed directly to the document's unique id lookup.

@@ -97,7 +97,7 @@ namespace MelmeBex.UI.Views
                 })
                 .Agregar(new Faceta<InstalacionItemDto>("sistema", e => e.Sistema)
                 {
-                    Titulo = Localization.Lang.Get("Met_GroupSystem"), Orden = OrdenMetrado.Sistema
+                    Titulo = Localization.Lang.Get("Met_GroupSystem"), Orden = k => OrdenMetrado.Sistema(k)
                 })
                 .Agregar(new Faceta<InstalacionItemDto>("material", e => string.IsNullOrWhiteSpace(e.Material) ? null : e.Material)
                 {

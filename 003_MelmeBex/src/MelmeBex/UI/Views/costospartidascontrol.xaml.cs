@@ -16,6 +16,7 @@ using System.Windows.Input;
 using MelmeBex.Models.Costos;
 using Budgeting;
 using Finishes;
+using FileLogger = Budgeting.FileLogger;
 
 namespace MelmeBex.UI.Views
 {
