@@ -11,6 +11,7 @@ namespace Autodesk.Revit.DB
         public Autodesk.Revit.DB.Plumbing.PipeSystemType PipeSystemType { get; set; }
         public MEPSystem MEPSystem { get; set; }
         public double Radius { get; set; }
+        public ConnectorProfileType Shape { get; set; } = ConnectorProfileType.Round;
         public Transform CoordinateSystem { get; set; } = Transform.Identity;
         public ConnectorSet AllRefs { get; } = new ConnectorSet();
         public bool IsConnected => AllRefs.Size > 0;

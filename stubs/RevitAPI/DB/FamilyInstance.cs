@@ -4,6 +4,8 @@ namespace Autodesk.Revit.DB
     public class FamilyInstance : Element
     {
         public FamilySymbol Symbol { get; set; }
+        /// <summary>Stand-in: the family's own geometry, before cuts and joins: the element's geometry here.</summary>
+        public GeometryElement GetOriginalGeometry(Options options) => Geometry;
         public Element Host { get; set; }
         public Structure.StructuralType StructuralType { get; set; }
         public Structure.StructuralMaterialType StructuralMaterialType { get; set; }

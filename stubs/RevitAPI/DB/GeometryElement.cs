@@ -12,5 +12,7 @@ namespace Autodesk.Revit.DB
         public GeometryElement(IEnumerable<GeometryObject> objects) { _objects.AddRange(objects); }
         public IEnumerator<GeometryObject> GetEnumerator() => _objects.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        /// <summary>Stand-in: bounding boxes are measured by the host; none here.</summary>
+        public BoundingBoxXYZ GetBoundingBox() => null;
     }
 }

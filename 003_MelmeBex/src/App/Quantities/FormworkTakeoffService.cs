@@ -576,7 +576,7 @@ namespace App.Quantities
                 var caras = KindMapper.FlagsForKind(tipo);
                 // A kind that maps to no faces yields null, so the element drops out of the
                 // takeoff without a log entry.
-                if (caras == FaceFlags.Ninguna) return null;
+                if (caras == FinishSide.Ninguna) return null;
 
                 var medida = GeometryAreas.GetFaceAreas(elem);
                 if (!medida.EsMedida) return null;

@@ -1,8 +1,7 @@
 // Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
 namespace Autodesk.Revit.DB.Plumbing
 {
-    public class PipingSystemType : ElementType
+    public class PipingSystemType : MEPSystemType
     {
-        public MEPSystemClassification SystemClassification { get; set; }
     }
 }

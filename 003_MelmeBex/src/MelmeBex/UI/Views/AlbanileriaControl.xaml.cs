@@ -13,7 +13,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using ClosedXML.Excel;
-using MelmeBex.Modules.Albanileria;
 using MelmeBex.UI.Views.Metrados;
 using Evvilin.Core.Services;
 using MelmeBex.Localization;
