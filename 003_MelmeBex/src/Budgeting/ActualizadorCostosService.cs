@@ -117,7 +117,7 @@ namespace Budgeting
                         var insu = hoja.ReadRange("Casa", 5);
                         // Both sheets must be readable. If either range is null, the code falls
                         // through to reading the saved file.
-                        if (pars is not null && insu is not null) return _ultimaLectura = new BudgetIndex { Partidas = BudgetExcel.ReadSheet(pars, 5), Insumos = BudgetExcel.ReadSheet(insu, 5) };
+                        if (pars is not null && insu is not null) return _ultimaLectura = new BudgetIndex { Partidas = BudgetExcel.ALeerHoja(pars, 5), Insumos = BudgetExcel.ALeerHoja(insu, 5) };
                     }
                 }
                 DateTime ultima = File.GetLastWriteTimeUtc(Ruta);
@@ -217,8 +217,8 @@ namespace Budgeting
                 // rows are remembered too, so their values are not sent again later as cell edits.
                 string codigo = p.Codigo;
                 difiere.Add(() => {
-                    partidas.Remember(new[] { new KeyValuePair<string, decimal>(codigo, precio) });
-                    metrados.Remember(new[] { new KeyValuePair<string, decimal>(codigo, metrado) });
+                    partidas.Registrar(new[] { new KeyValuePair<string, decimal>(codigo, precio) });
+                    metrados.Registrar(new[] { new KeyValuePair<string, decimal>(codigo, metrado) });
                 });
             }
             // Insumos: solo precio unitario (5).
@@ -239,7 +239,7 @@ namespace Budgeting
                 }
                 else if (HasChanged(insumosSync, i.Codigo, precio)) lote.Celdas.Add(("Casa", fExcel, 5, (double)precio));
                 string codigo = i.Codigo;
-                difiere.Add(() => insumosSync.Remember(new[] { new KeyValuePair<string, decimal>(codigo, precio) }));
+                difiere.Add(() => insumosSync.Registrar(new[] { new KeyValuePair<string, decimal>(codigo, precio) }));
             }
             // recordar runs every deferred update in plan order. Calling it once the batch has
             // been applied is the caller's job.

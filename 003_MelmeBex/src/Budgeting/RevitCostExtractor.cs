@@ -76,7 +76,7 @@ namespace Budgeting
             var servicio = new RevitDocumentService(_doc);
             // Preloads the shared scope once; all extractors use it, and its discarded-option and
             // demolished counters are logged at the end.
-            servicio.Scope.Preload();
+            servicio.Scope.ResetCounters();
             var resultados = new List<ElementoRevit>();
 
             // Keyed by element id so the floor pass can skip slabs that already have a structural
@@ -473,7 +473,7 @@ namespace Budgeting
             // Concrete keys and finish ids are merged into one long set, with finish ids widened
             // from int, so one lookup covers both sources.
             var yaIncluidos = new HashSet<long>(concreto.Keys.Concat(acabados.Select(a => (long)a.ElementId)));
-            foreach (Element e in servicio.Scope.GetElements(BuiltInCategory.OST_Floors))
+            foreach (Element e in servicio.Scope.GetElementsByCategory(BuiltInCategory.OST_Floors))
             {
                 if (!(e is Floor piso) || yaIncluidos.Contains(ModelExtensions.ElementIdToLong(e.Id))) continue;
                 // Foundation slabs are skipped here because they belong to the structural pass.
@@ -546,7 +546,7 @@ namespace Budgeting
         {
             // A null exclusion list becomes an empty set, so nothing is skipped.
             var excluidos = new HashSet<int>(excluir ?? Enumerable.Empty<int>());
-            foreach (Element e in servicio.Scope.GetElements(bic))
+            foreach (Element e in servicio.Scope.GetElementsByCategory(bic))
             {
                 if (excluidos.Contains(ModelExtensions.ElementIdToInt(e.Id))) continue;
                 ElementoRevit er = null;
@@ -579,7 +579,7 @@ namespace Budgeting
         {
             foreach (BuiltInCategory cat in categorias)
             {
-                foreach (Element e in servicio.Scope.GetInstances(cat))
+                foreach (Element e in servicio.Scope.GetVisibleElementsByCategory(cat))
                 {
                     ElementoRevit er = null;
                     try

@@ -4,6 +4,7 @@ namespace Autodesk.Revit.DB
     public class FloorType : HostObjAttributes
     {
         public CompoundStructure CompoundStructure { get; set; }
+        public bool IsFoundationSlab { get; set; }
         public CompoundStructure GetCompoundStructure() => CompoundStructure;
     }
 }

@@ -47,7 +47,7 @@ namespace MelmeBex.UI.Views
             else
                 ventana.WindowStartupLocation = WindowStartupLocation.CenterScreen;
 
-            WindowHelper.ApplyToolWindowOwnership(ventana);
+            WindowHelper.ApplyRoundedCorners(ventana);
 
             // Closing the window any other way than Guardar, such as Cancelar or the close box,
             // yields false.

@@ -18,7 +18,7 @@ namespace MelmeBex.UI.Views
         {
             var win = new CostosInformeWindow(titulo, texto);
             if (dueno != null && dueno.IsVisible) win.Owner = dueno; else win.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            WindowHelper.Apply(win);
+            WindowHelper.ApplyRoundedCorners(win);
             win.ShowDialog();
         }
 

@@ -217,7 +217,7 @@ namespace MelmeBex.UI.Views
                     Tag = null,
                     IsEnabled = false,
                     FontSize = 10
-                }.ZDynamicResource("Foreground", "MacOSTextTertiary");
+                }.ApplyBrush("Foreground", "MacOSTextTertiary");
                 item.Items.Add(partidasItem);
             }
 

@@ -38,7 +38,7 @@ namespace MelmeBex.UI.Views
             // screen instead of on its owner.
             if (owner != null && owner.IsVisible) win.Owner = owner;
             else win.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            ContractDocuments.WindowHelper.SetBimBridge(win);
+            ContractDocuments.WindowHelper.ApplyRoundedCorners(win);
             // ShowDialog returns true only after Aceptar has stored a non-null selection, so the
             // result is never a stale value.
             return win.ShowDialog() == true ? win.InsumoSeleccionado : null;

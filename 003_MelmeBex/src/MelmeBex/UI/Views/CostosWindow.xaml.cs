@@ -329,7 +329,7 @@ namespace MelmeBex.UI.Views
         private bool EnContextoRevit(System.Action accion)
         {
             if (this._eventHandler != null)
-                return this._eventHandler.Enqueue(_ => accion());
+                return this._eventHandler.Enqueue(accion);
             accion();
             return true;
         }
@@ -374,7 +374,7 @@ namespace MelmeBex.UI.Views
                     {
                         var auto = new Budgeting.QuantityUpdater();
                         var recon = auto.ComputeChanges(this._presupuesto, this._elementos);
-                        int actualizadas = auto.ApplyChanges(this._presupuesto, recon, forzarActualizacion: !interactivo);
+                        int actualizadas = auto.ApplyChanges(this._presupuesto, recon);
                         if (actualizadas > 0)
                             this._logger.Info($"Tiempo real: {actualizadas} metrados actualizados en presupuesto del usuario");
                     }
@@ -1055,7 +1055,7 @@ namespace MelmeBex.UI.Views
                     new[] { (MelmeBex.Localization.Lang.Get("Costos_SyncAplicar"), MelmeBex.Localization.Lang.Get("Costos_SyncAplicarDetalle")) });
                 if (opcion != 0) return;
                 this._elementos = nuevos; // los metrados nuevos por ElementId
-                int aplicadas = auto.ApplyChanges(this._presupuesto, diferencias, forzarActualizacion: false);
+                int aplicadas = auto.ApplyChanges(this._presupuesto, diferencias);
                 this.PresupuestoEditado(); // persiste, marca manual y refresca el tablero
                 Diagnostics2.Dialogs.Show(
                     MelmeBex.Localization.Lang.Get("Costos_Result"),
