@@ -765,7 +765,7 @@ namespace Excavation
             foreach (string linea in lineas.Skip(1))
             {
                 // Whitespace-only rows are skipped entirely.
-                if (StringChecks.IsNullOrWhiteSpace(linea)) continue;
+                if (string.IsNullOrWhiteSpace(linea)) continue;
 
                 string[] celdas = linea.Split(separador);
                 var act = new Activity4D
@@ -782,7 +782,7 @@ namespace Excavation
                 };
 
                 string predecesoras = LeerCelda(celdas, colPredecesoras);
-                if (!StringChecks.IsNullOrEmpty(predecesoras))
+                if (!string.IsNullOrEmpty(predecesoras))
                 {
                     // Several predecessors may be listed in one cell, separated by commas or
                     // semicolons. With a comma-delimited file a comma inside the cell has already
@@ -790,7 +790,7 @@ namespace Excavation
                     foreach (string parte in predecesoras.Split(',', ';'))
                     {
                         string token = parte.Trim();
-                        if (StringChecks.IsNullOrEmpty(token)) continue;
+                        if (string.IsNullOrEmpty(token)) continue;
 
                         var dep = new Dependency();
                         // The leading digits form the predecessor id, and the rest of the token,
@@ -830,7 +830,7 @@ namespace Excavation
             // When the root has a namespace, it is registered under a prefix and every XPath below
             // is built with that prefix. Without one, the unprefixed paths are used, so the same
             // code reads both kinds of file.
-            if (!StringChecks.IsNullOrEmpty(raiz.NamespaceURI)) ns.AddNamespace(StringTable.GetCachedString922(), raiz.NamespaceURI);
+            if (!string.IsNullOrEmpty(raiz.NamespaceURI)) ns.AddNamespace(StringTable.GetCachedString922(), raiz.NamespaceURI);
             string prefijo = ns.HasNamespace(StringTable.GetCachedString922()) ? StringTable.GetCachedString923() : StringTable.DecodedString195();
 
             System.Xml.XmlNodeList tareas = documento.SelectNodes(StringTable.GetCachedString924() + prefijo + StringTable.GetCachedString925(), ns);
@@ -847,7 +847,7 @@ namespace Excavation
                 string resumen = tarea.SelectSingleNode(prefijo + StringTable.GetCachedString933(), ns)?.InnerText;
                 // Tasks without a name are skipped. Their UIDs can still be referenced by other
                 // tasks' predecessor links.
-                if (StringChecks.IsNullOrEmpty(nombre)) continue;
+                if (string.IsNullOrEmpty(nombre)) continue;
 
                 var act = new Activity4D
                 {
@@ -1671,7 +1671,7 @@ namespace Excavation
             // Returns the index of the first header that contains any of the aliases
             // (case-insensitive substring), or −1. When several columns match, column order
             // decides, not alias order.
-            return Array.FindIndex(cabecera, h => names.Any(n => StringMatcher.Contains(h, n, StringComparison.OrdinalIgnoreCase)));
+            return Array.FindIndex(cabecera, h => names.Any(n => (h?.IndexOf(n, StringComparison.OrdinalIgnoreCase) ?? -1) >= 0));
         }
 
         /// <summary>
@@ -1684,7 +1684,7 @@ namespace Excavation
         private static DateTime ParsearFecha(string valor)
         {
             // Empty or unparseable dates become today's date rather than failing the import.
-            if (StringChecks.IsNullOrWhiteSpace(valor)) return DateTime.Today;
+            if (string.IsNullOrWhiteSpace(valor)) return DateTime.Today;
 
             // Invariant-culture parsing comes first, and the explicit formats are tried only if it
             // fails.
@@ -1707,7 +1707,7 @@ namespace Excavation
 
         private static double ParsearDecimal(string valor)
         {
-            if (StringChecks.IsNullOrWhiteSpace(valor)) return 0;
+            if (string.IsNullOrWhiteSpace(valor)) return 0;
 
             // The text is cleaned by one removal and one replacement before parsing with the
             // invariant culture. Anything still unparseable gives 0.
@@ -1719,7 +1719,7 @@ namespace Excavation
 
         private static int NivelWbsDesdeCodigo(string codigo)
         {
-            if (StringChecks.IsNullOrEmpty(codigo)) return 0;
+            if (string.IsNullOrEmpty(codigo)) return 0;
             // One more than the number of dots: "3" gives 1 and "1.2" gives 2.
             return codigo.Count(c => c == '.') + 1;
         }
@@ -1794,7 +1794,7 @@ namespace Excavation
             // Links without a level name go under one fallback group. Levels are ordered by the
             // lowest elevation among their links, so lower levels are scheduled first.
             var gruposNivel = links
-                .GroupBy(l => StringChecks.IsNullOrEmpty(l.LevelName) ? StringTable.CachedText8001() : l.LevelName)
+                .GroupBy(l => string.IsNullOrEmpty(l.LevelName) ? StringTable.CachedText8001() : l.LevelName)
                 .OrderBy(g => g.Min(l => l.LevelElevation))
                 .ToList();
 
@@ -1822,7 +1822,7 @@ namespace Excavation
                 // Phases run in SecuenciaConstructiva order, with ties and unknown phases ordered
                 // alphabetically. Links without a phase fall back to their category name.
                 var gruposFase = grupoNivel
-                    .GroupBy(l => StringChecks.IsNullOrEmpty(l.ConstructionPhase) ? l.CategoryName : l.ConstructionPhase)
+                    .GroupBy(l => string.IsNullOrEmpty(l.ConstructionPhase) ? l.CategoryName : l.ConstructionPhase)
                     .OrderBy(g => GetConstructionOrder(g.Key))
                     .ThenBy(g => g.Key, StringComparer.OrdinalIgnoreCase);
 

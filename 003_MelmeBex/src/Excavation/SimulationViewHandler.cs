@@ -418,7 +418,7 @@ namespace Excavation
                 if (sp == null) return;
 
                 // Reuses the group if it already exists, otherwise creates it.
-                var group = sp.Groups.get_Item(StringTable.GetCachedString829()) ?? sp.Groups.Create(StringTable.GetCachedString829());
+                var group = sp.Groups[StringTable.GetCachedString829()] ?? sp.Groups.Create(StringTable.GetCachedString829());
                 var cats = new CategorySet();
                 foreach (var bic in new[]
                 {
@@ -442,7 +442,7 @@ namespace Excavation
                 {
                     // Definitions are created only when missing. Created ones are not
                     // user-modifiable and take the text spec.
-                    var def = group.Definitions.get_Item(name);
+                    var def = group.Definitions[name];
                     if (def == null)
                     {
                         var opts = new ExternalDefinitionCreationOptions(name, SpecTypeId.String.Text)

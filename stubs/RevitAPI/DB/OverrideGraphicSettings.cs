@@ -16,6 +16,10 @@ namespace Autodesk.Revit.DB
         public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId id) { SurfaceForegroundPatternId = id; return this; }
         public OverrideGraphicSettings SetCutForegroundPatternColor(Color color) { CutForegroundPatternColor = color; return this; }
         public OverrideGraphicSettings SetCutForegroundPatternId(ElementId id) { CutForegroundPatternId = id; return this; }
+        public Color CutBackgroundPatternColor { get; private set; }
+        public ElementId CutBackgroundPatternId { get; private set; } = ElementId.InvalidElementId;
+        public OverrideGraphicSettings SetCutBackgroundPatternColor(Color color) { CutBackgroundPatternColor = color; return this; }
+        public OverrideGraphicSettings SetCutBackgroundPatternId(ElementId id) { CutBackgroundPatternId = id; return this; }
         public OverrideGraphicSettings SetCutLineColor(Color color) { CutLineColor = color; return this; }
         public OverrideGraphicSettings SetHalftone(bool halftone) { Halftone = halftone; return this; }
         public int ProjectionLineWeight { get; private set; } = -1;

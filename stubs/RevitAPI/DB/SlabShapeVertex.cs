@@ -4,5 +4,6 @@ namespace Autodesk.Revit.DB
     public class SlabShapeVertex
     {
         public XYZ Position { get; set; }
+        public SlabShapeVertexType VertexType { get; set; } = SlabShapeVertexType.Interior;
     }
 }

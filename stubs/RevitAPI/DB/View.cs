@@ -18,6 +18,8 @@ namespace Autodesk.Revit.DB
         public void ConvertTemporaryHideIsolateToPermanent() { }
         public void DisableTemporaryViewMode(TemporaryViewMode mode) { }
         public bool AreGraphicsOverridesAllowed() => !IsTemplate;
+        /// <summary>Stand-in: temporary hide/isolate is a host view mode; never on here.</summary>
+        public bool IsTemporaryHideIsolateActive() => false;
     
         public OverrideGraphicSettings GetElementOverrides(ElementId elementId) =>
             _overrides.TryGetValue(elementId, out var o) ? o : new OverrideGraphicSettings();

@@ -7,5 +7,10 @@ namespace Autodesk.Revit.DB.Architecture
     {
         public IList<XYZ> Points { get; } = new List<XYZ>();
         public IList<XYZ> GetPoints() => Points;
+        /// <summary>Stand-in: boundary points are the host's to find; none here.</summary>
+        public bool IsBoundaryPoint(XYZ point) => false;
+        public void ChangePointElevation(XYZ point, double elevation) { int i = Points.IndexOf(point); if (i >= 0) Points[i] = new XYZ(point.X, point.Y, elevation); }
+        public void DeletePoints(IList<XYZ> points) { foreach (var p in points) Points.Remove(p); }
+        public void AddPoints(IList<XYZ> points) { foreach (var p in points) Points.Add(p); }
     }
 }

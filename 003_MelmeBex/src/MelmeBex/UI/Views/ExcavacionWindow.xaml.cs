@@ -21,7 +21,7 @@ using Autodesk.Revit.UI;
 using Addin.BrickPlacement;
 using MelmeBex.Localization;
 using MelmeBex.Models.EVVILIN;
-using MelmeBex.UI.Notifications;
+using RevitDispatcher2 = Excavation.RevitDispatcher2;
 using ContractDocuments;
 using Excavation;
 using Finishes;
@@ -114,9 +114,9 @@ namespace MelmeBex.UI.Views
             Mostrar(inicial);
 
             // The first entry carries a null value, which Filtrar reads as "no group filter".
-            CmbGrupo.Items.Add(new Opcion<CategoriaPieza?>(null, Lang.Get("Tierras_Todos")));
-            foreach (CategoriaPieza grupo in Enum.GetValues(typeof(CategoriaPieza)))
-                CmbGrupo.Items.Add(new Opcion<CategoriaPieza?>(grupo, Lang.Get("Tierras_Grupo_" + grupo)));
+            CmbGrupo.Items.Add(new Opcion<RouteGroup?>(null, Lang.Get("Tierras_Todos")));
+            foreach (RouteGroup grupo in Enum.GetValues(typeof(RouteGroup)))
+                CmbGrupo.Items.Add(new Opcion<RouteGroup?>(grupo, Lang.Get("Tierras_Grupo_" + grupo)));
             CmbGrupo.SelectedIndex = 0;
 
             // Actual points at the newest window. The Closed handler clears it only if it still
@@ -246,7 +246,7 @@ namespace MelmeBex.UI.Views
         {
             if (_cargando) return;
 
-            CategoriaPieza? grupo = (CmbGrupo.SelectedItem as Opcion<CategoriaPieza?>)?.Valor;
+            RouteGroup? grupo = (CmbGrupo.SelectedItem as Opcion<RouteGroup?>)?.Valor;
             // With no group selected, the view uses _filas itself rather than a filtered copy.
             var visibles = grupo.HasValue
                 ? _filas.Where(f => f.Grupo == grupo.Value).ToList()
@@ -533,8 +533,10 @@ namespace MelmeBex.UI.Views
         /// the error and basic toast types.
         /// </summary>
         private static void Aviso(string titulo, string mensaje, bool error)
-            => MelmeBex.UI.Notifications.ToastHost.Current.Show(
-                titulo, mensaje, error ? ToastType.Error : ToastType.Basic);
+        {
+            if (error) Diagnostics2.Dialogs.ShowError(mensaje, titulo);
+            else Diagnostics2.Dialogs.Show(mensaje, titulo);
+        }
 
         private void TitleBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
@@ -565,7 +567,7 @@ namespace MelmeBex.UI.Views
         {
             private bool _marcada;
 
-            public FilaPieza(CategoriaPieza grupo, string grupoTexto,
+            public FilaPieza(RouteGroup grupo, string grupoTexto,
                 IReadOnlyList<PlatformCandidate> piezas)
             {
                 Grupo = grupo;
@@ -595,7 +597,7 @@ namespace MelmeBex.UI.Views
                     + (piezas.Count > 25 ? Environment.NewLine + "…" : string.Empty);
             }
 
-            public CategoriaPieza Grupo { get; }
+            public RouteGroup Grupo { get; }
             public string GrupoTexto { get; }
             public IReadOnlyList<PlatformCandidate> Piezas { get; }
             public string Texto { get; }
