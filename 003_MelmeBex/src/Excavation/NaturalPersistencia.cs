@@ -82,7 +82,7 @@ public static class ExcavationStorage
 
             return resultado;
         }
-        catch (ApplicationException)
+        catch (Autodesk.Revit.Exceptions.ApplicationException)
         {
             return null;
         }

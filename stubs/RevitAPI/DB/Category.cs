@@ -9,6 +9,7 @@ namespace Autodesk.Revit.DB
         public Material Material { get; set; }
         public CategoryType CategoryType { get; set; } = CategoryType.Model;
         public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
+        public Color LineColor { get; set; }
         public GraphicsStyle GetGraphicsStyle(GraphicsStyleType graphicsStyleType) => null;
         /// <summary>Stand-in: the category with that built-in id (the host holds one per document).</summary>
         public static Category GetCategory(Document document, BuiltInCategory categoryId) => new Category { Id = new ElementId((long)categoryId), Name = categoryId.ToString() };

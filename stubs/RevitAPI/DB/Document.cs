@@ -26,6 +26,11 @@ namespace Autodesk.Revit.DB
         internal IEnumerable<Element> Elements => _elements.Values;
 
         /// <summary>Stand-in: puts an element into the model and gives it a fresh id.</summary>
+        private readonly Dictionary<(long, Face), ElementId> _painted = new Dictionary<(long, Face), ElementId>();
+        public void Paint(ElementId elementId, Face face, ElementId materialId) => _painted[(elementId.Value, face)] = materialId;
+        public bool IsPainted(ElementId elementId, Face face) => _painted.ContainsKey((elementId.Value, face));
+        public ElementId GetPaintedMaterial(ElementId elementId, Face face) => _painted.TryGetValue((elementId.Value, face), out var m) ? m : ElementId.InvalidElementId;
+        public void RemovePaint(ElementId elementId, Face face) => _painted.Remove((elementId.Value, face));
         public T Add<T>(T element) where T : Element
         {
             element.Id = new ElementId(_nextId++);

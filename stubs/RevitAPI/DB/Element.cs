@@ -45,6 +45,9 @@ namespace Autodesk.Revit.DB
         private readonly System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity> _entities = new System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity>();
         public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => _entities.TryGetValue(schema.GUID, out var e) ? e : new ExtensibleStorage.Entity();
         public void SetEntity(ExtensibleStorage.Entity entity) => _entities[entity.Schema.GUID] = entity;
+        public bool DeleteEntity(ExtensibleStorage.Schema schema) => _entities.Remove(schema.GUID);
+        /// <summary>Stand-in: which elements generated a face is the host's geometry record; none here.</summary>
+        public System.Collections.Generic.ICollection<ElementId> GetGeneratingElementIds(GeometryObject geometryObject) => new System.Collections.Generic.List<ElementId>();
         public Parameter get_Parameter(Definition definition) => definition == null ? null : LookupParameter(definition.Name);
     }
 }

@@ -4,6 +4,8 @@ namespace Autodesk.Revit.DB
     public class Material : Element
     {
         public Color Color { get; set; }
+        public Color SurfaceForegroundPatternColor { get; set; }
+        public Color CutForegroundPatternColor { get; set; }
         public string MaterialClass { get; set; } = string.Empty;
         public ElementId StructuralAssetId { get; set; } = ElementId.InvalidElementId;
         public int Transparency { get; set; }
