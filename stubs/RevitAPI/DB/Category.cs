@@ -8,6 +8,7 @@ namespace Autodesk.Revit.DB
         public BuiltInCategory BuiltInCategory => (BuiltInCategory)Id.Value;
         public Material Material { get; set; }
         public CategoryType CategoryType { get; set; } = CategoryType.Model;
+        public bool IsTagCategory { get; set; }
         public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
         public Color LineColor { get; set; }
         public GraphicsStyle GetGraphicsStyle(GraphicsStyleType graphicsStyleType) => null;

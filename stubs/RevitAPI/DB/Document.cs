@@ -55,6 +55,12 @@ namespace Autodesk.Revit.DB
             return deleted;
         }
         /// <summary>Stand-in: reading a family file is the host's work; nothing is loaded.</summary>
+        public bool LoadFamily(string filename, IFamilyLoadOptions familyLoadOptions, out Family family) => LoadFamily(filename, out family);
+        /// <summary>Stand-in: family editing is the host's; the family document is an empty one owned by the family.</summary>
+        public Document EditFamily(Family loadedFamily) => new Document { IsFamilyDocument = true, OwnerFamily = loadedFamily ?? new Family() };
+        public Family OwnerFamily { get; set; }
+        public void SaveAs(string filepath, SaveAsOptions options) { PathName = filepath; }
+        public bool Close(bool saveModified) => true;
         public bool LoadFamily(string filename, out Family family)
         {
             family = null;
@@ -63,6 +69,10 @@ namespace Autodesk.Revit.DB
         public View ActiveView { get; set; }
         public bool IsModified { get; set; }
         public bool IsWorkshared { get; set; }
+        private readonly WorksetTable _worksets = new WorksetTable();
+        public WorksetTable GetWorksetTable() => _worksets;
+        private readonly Units _units = new Units();
+        public Units GetUnits() => _units;
         /// <summary>Stand-in: regeneration is the host's work.</summary>
         public void Regenerate() { }
         /// <summary>Stand-in: image export is the host's work; nothing is written.</summary>

@@ -4,5 +4,6 @@ namespace Autodesk.Revit.UI.Events
     public class ViewActivatedEventArgs : System.EventArgs
     {
         public Autodesk.Revit.DB.Document Document { get; set; }
+        public Autodesk.Revit.DB.View CurrentActiveView { get; set; }
     }
 }
