@@ -4,6 +4,17 @@ namespace Autodesk.Revit.DB
     public enum BuiltInCategory
     {
         INVALID = -1,
+        OST_NurseCallDevices,
+        OST_Parking,
+        OST_PipeInsulations,
+        OST_PlumbingEquipment,
+        OST_Roads,
+        OST_Site,
+        OST_StructuralFramingSystem,
+        OST_StructuralTruss,
+        OST_TelephoneDevices,
+        OST_Toposolid,
+        OST_Wire,
         OST_DuctTerminalTags,
         OST_CableTrayFitting,
         OST_Casework,

@@ -16,6 +16,7 @@ using MelmeBex.Models.Costos;
 using ContractDocuments;
 using Budgeting;
 using Finishes;
+using FileLogger = Budgeting.FileLogger;
 using MelmeBex.UI.Views;
 using MelmeBex.Localization;
 using MessageDialogs = Diagnostics2.Dialogs;
@@ -216,7 +217,7 @@ namespace MelmeBex.UI.Views
                     Tag = null,
                     IsEnabled = false,
                     FontSize = 10
-                }.ZDynamicResource("Foreground", "MacOSTextTertiary");
+                }.ApplyBrush("Foreground", "MacOSTextTertiary");
                 item.Items.Add(partidasItem);
             }
 
