@@ -160,7 +160,7 @@ namespace ViewTemplateDefaults
 
             // Faces within 0.001 of plumb count as straight, and any other tilt counts as
             // inclined.
-            perfil.Forma = Math.Abs(interior.Z) <= 0.001 ? FormaMuro.Recto : FormaMuro.Inclinado;
+            perfil.Forma = Math.Abs(interior.Z) <= 0.001 ? WallFaceShape.Plana : WallFaceShape.Inclinada;
             perfil.EjeU = horizontal;
             perfil.EjeV = vertical;
             perfil.Normal = interior;
@@ -202,7 +202,7 @@ namespace ViewTemplateDefaults
             XYZ referencia = a.Evaluate(new UV(0.5 * (bbox.Min.U + bbox.Max.U), 0.5 * (bbox.Min.V + bbox.Max.V)));
             double radioCara = radioA;
 
-            perfil.Forma = FormaMuro.Curva;
+            perfil.Forma = WallFaceShape.Curva;
             perfil.Centro = centro;
             // The value is +1 when the interior face has the larger radius. Sentido then flips the
             // sign of arc length so that width grows consistently along the face.

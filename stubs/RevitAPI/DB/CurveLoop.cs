@@ -31,6 +31,15 @@ namespace Autodesk.Revit.DB
         }
         /// <summary>Stand-in: offsetting is the host's work; the loop is moved along the normal by the distance only when it is a single straight run.</summary>
         public static CurveLoop CreateViaOffset(CurveLoop original, double offsetDist, XYZ normal) => CreateViaCopy(original);
+        /// <summary>Winding seen from the normal, by the signed area of the polygon through the curves' tessellated points.</summary>
+        public bool IsCounterclockwise(XYZ normal)
+        {
+            var pts = new List<XYZ>();
+            foreach (var c in _curves) { var t = c.Tessellate(); for (int i = 0; i < t.Count - 1; i++) pts.Add(t[i]); }
+            XYZ area = XYZ.Zero;
+            for (int i = 0; i < pts.Count; i++) area = area + pts[i].CrossProduct(pts[(i + 1) % pts.Count]);
+            return area.DotProduct(normal) > 0;
+        }
         public void Flip()
         {
         var reversed = new List<Curve>();

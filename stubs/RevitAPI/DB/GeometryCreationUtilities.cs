@@ -10,5 +10,7 @@ namespace Autodesk.Revit.DB
         public static Solid CreateExtrusionGeometry(IList<CurveLoop> profileLoops, XYZ extrusionDir, double extrusionDist, SolidOptions options) => new Solid();
         public static Solid CreateRevolvedGeometry(Frame coordinateFrame, IList<CurveLoop> profileLoops, double startAngle, double endAngle) => new Solid();
         public static Solid CreateRevolvedGeometry(Frame coordinateFrame, IList<CurveLoop> profileLoops, double startAngle, double endAngle, SolidOptions options) => new Solid();
+        public static Solid CreateLoftGeometry(IList<CurveLoop> profileLoops, SolidOptions options) => new Solid();
+        public static Solid CreateSweptGeometry(CurveLoop sweepPath, int pathAttachmentCrvIdx, double pathAttachmentParam, IList<CurveLoop> profileLoops, SolidOptions options) => new Solid();
     }
 }

@@ -8,5 +8,9 @@ namespace Autodesk.Revit.DB
     {
         public static ICollection<ElementId> GetJoinedElements(Document document, Element element) => new List<ElementId>();
         public static void UnjoinGeometry(Document document, Element firstElement, Element secondElement) { }
+        public static bool AreElementsJoined(Document document, Element firstElement, Element secondElement) => false;
+        public static void JoinGeometry(Document document, Element firstElement, Element secondElement) { }
+        public static bool IsCuttingElementInJoin(Document document, Element firstElement, Element secondElement) => false;
+        public static void SwitchJoinOrder(Document document, Element firstElement, Element secondElement) { }
     }
 }

@@ -10,6 +10,7 @@ namespace Autodesk.Revit.DB
         public void AddFilter(ScheduleFilter filter) { }
         public void AddSortGroupField(ScheduleSortGroupField sortGroupField) { }
         public int GetFieldCount() => _fields.Count;
+        public bool ShowHeaders { get; set; } = true;
         public bool IsItemized { get; set; } = true;
     }
 }

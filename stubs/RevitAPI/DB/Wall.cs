@@ -16,6 +16,9 @@ namespace Autodesk.Revit.DB
         /// <summary>Doors, windows and openings hosted by the wall; the stand-in finds the family instances whose Host is it.</summary>
         public System.Collections.Generic.IList<ElementId> FindInserts(bool addRectOpenings, bool includeShadows, bool includeEmbeddedWalls, bool includeSharedEmbeddedInserts) =>
             System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(new FilteredElementCollector(Document).OfClass(typeof(FamilyInstance)), e => ((FamilyInstance)e).Host == this), e => e.Id));
+        /// <summary>Puts a wall drawn by its profile into the document (normal taken as the profile's plane, unknown here).</summary>
+        public static Wall Create(Document document, System.Collections.Generic.IList<Curve> profile, ElementId wallTypeId, ElementId levelId, bool structural) =>
+        Create(document, profile, wallTypeId, levelId, structural, XYZ.BasisY);
         /// <summary>Puts a wall drawn by its profile into the document.</summary>
         public static Wall Create(Document document, System.Collections.Generic.IList<Curve> profile, ElementId wallTypeId, ElementId levelId, bool structural, XYZ normal) =>
         document.Add(new Wall { Location = profile.Count > 0 ? new LocationCurve(profile[0]) : null, TypeId = wallTypeId, LevelId = levelId, WallType = document.GetElement(wallTypeId) as WallType, Orientation = normal });
