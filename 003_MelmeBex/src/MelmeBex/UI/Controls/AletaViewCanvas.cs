@@ -120,7 +120,7 @@ namespace MelmeBex.UI.Controls
             CanalPerfil.Rotacion => a.RotacionGrados,
             CanalPerfil.Torsion => a.TorsionGrados,
             CanalPerfil.Escala => a.Escala,
-            CanalPerfil.Separacion => CurvaActiva?.Evaluar(a.T) ?? 0,
+            CanalPerfil.Separacion => CurvaActiva?.Evaluar(a.Thickness) ?? 0,
             _ => a.LargoTotalM
         };
 
@@ -785,7 +785,7 @@ namespace MelmeBex.UI.Controls
             if (ajustado) valor = Ajustado(valor);
             // The result of Fijar decides success; on false the event is not raised, and the mouse
             // handlers rebuild instead.
-            if (!curva.Fijar(aleta.T, valor, 0.05, 12)) return false;
+            if (!curva.Fijar(aleta.Thickness, valor, 0.05, 12)) return false;
             Cambiada?.Invoke(this, EventArgs.Empty);
             return true;
         }
@@ -1000,7 +1000,7 @@ namespace MelmeBex.UI.Controls
             // neither accepts is ignored.
             if (!double.TryParse(editor.Text, NumberStyles.Any, CultureInfo.CurrentCulture, out var valor))
                 if (!double.TryParse(editor.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out valor)) return;
-            if (curva.Fijar(aleta.T, valor, 0.05, 12)) Cambiada?.Invoke(this, EventArgs.Empty);
+            if (curva.Fijar(aleta.Thickness, valor, 0.05, 12)) Cambiada?.Invoke(this, EventArgs.Empty);
         }
 
         private bool EsDelEditor(object origen)
