@@ -10,6 +10,14 @@ namespace Autodesk.Revit.Creation
 
         public Document(Autodesk.Revit.DB.Document document) { _document = document; }
 
+        /// <summary>Places a face-based instance at the point on the referenced face (or plane), oriented along the direction.</summary>
+        public FamilyInstance NewFamilyInstance(Reference reference, XYZ location, XYZ referenceDirection, FamilySymbol symbol) =>
+            _document.Add(new FamilyInstance { Symbol = symbol, TypeId = symbol?.Id ?? ElementId.InvalidElementId, Location = new LocationPoint(location) });
+
+        /// <summary>A reference plane through three points; its normal follows the right-hand rule from bubble end to free end to the third point.</summary>
+        public ReferencePlane NewReferencePlane2(XYZ bubbleEnd, XYZ freeEnd, XYZ thirdPnt, View pView) =>
+            _document.Add(new ReferencePlane { BubbleEnd = bubbleEnd, FreeEnd = freeEnd, Normal = (freeEnd - bubbleEnd).CrossProduct(thirdPnt - bubbleEnd).Normalize(), OwnerViewId = pView?.Id ?? ElementId.InvalidElementId });
+
         public DetailCurve NewDetailCurve(View view, Curve geometryCurve) =>
             _document.Add(new DetailCurve { GeometryCurve = geometryCurve, OwnerViewId = view?.Id ?? ElementId.InvalidElementId });
 

@@ -4,5 +4,8 @@ namespace Autodesk.Revit.DB
     public class ReferencePlane : DatumPlane
     {
         public Reference GetReference() => new Reference(this);
+        public XYZ BubbleEnd { get; set; }
+        public XYZ FreeEnd { get; set; }
+        public XYZ Normal { get; set; }
     }
 }
