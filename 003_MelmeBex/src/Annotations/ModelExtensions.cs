@@ -18,6 +18,20 @@ namespace Annotations
         /// <summary>
         /// Returns the integer value; ElementIdToLong widens the same value.
         /// </summary>
+        /// <summary>
+        /// Intersects two curves and returns the comparison result with the intersection points
+        /// (empty when the curves do not meet in points).
+        /// </summary>
+        internal static SetComparisonResult IntersectCurves(Curve a, Curve b, out List<XYZ> puntos)
+        {
+            puntos = new List<XYZ>();
+            SetComparisonResult resultado = a.Intersect(b, out IntersectionResultArray cruces);
+            if (cruces != null)
+                foreach (IntersectionResult cruce in cruces)
+                    puntos.Add(cruce.XYZPoint);
+            return resultado;
+        }
+
         internal static int ElementIdToInt(this ElementId a)
         {
             return a.IntegerValue;

@@ -49,6 +49,8 @@ namespace Autodesk.Revit.Creation
         public FamilyInstance NewFamilyInstance(Curve curve, FamilySymbol symbol, Level level, Autodesk.Revit.DB.Structure.StructuralType structuralType) => _document.Add(new FamilyInstance { Symbol = symbol, TypeId = symbol.Id, LevelId = level?.Id ?? ElementId.InvalidElementId, StructuralType = structuralType, Location = new LocationCurve(curve) });
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Autodesk.Revit.DB.Structure.StructuralType structuralType) => _document.Add(new FamilyInstance { Symbol = symbol, TypeId = symbol.Id, StructuralType = structuralType, Location = new LocationPoint(location) });
         /// <summary>Stand-in: cutting openings is the host's work; an opening element is returned without a document.</summary>
+        /// <summary>An opening cut by a profile through a floor, ceiling or roof.</summary>
+        public Autodesk.Revit.DB.Opening NewOpening(Autodesk.Revit.DB.Element hostElement, Autodesk.Revit.DB.CurveArray profile, bool bPerpendicularFace) => _document.Add(new Autodesk.Revit.DB.Opening());
         public Autodesk.Revit.DB.Opening NewOpening(Autodesk.Revit.DB.Wall wall, Autodesk.Revit.DB.XYZ pntStart, Autodesk.Revit.DB.XYZ pntEnd) => new Autodesk.Revit.DB.Opening { IsRectBoundary = true };
     }
 }

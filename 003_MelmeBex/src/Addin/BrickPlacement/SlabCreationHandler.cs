@@ -22,6 +22,8 @@ using MelmeBex.Localization;
 using App.Resources;
 using Annotations;
 using Diagnostics2;
+using Logger = Core.AppLogger;
+using FailuresPreprocessor = Excavation.FailurePreprocessor;
 
 namespace Addin.BrickPlacement
 {

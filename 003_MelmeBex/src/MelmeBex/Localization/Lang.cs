@@ -40,6 +40,9 @@ public static class Lang
         return $"[{key}]";
     }
 
+    /// <summary>The text for the key with its placeholders filled in.</summary>
+    public static string Format(string key, params object[] args) => string.Format(Get(key), args);
+
     private static string ConImpuestoDelPais(string key, string texto)
     {
         // Only keys starting with Costos_Tax whose text contains IGV are rewritten; all others

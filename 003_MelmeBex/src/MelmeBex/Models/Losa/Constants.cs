@@ -62,11 +62,13 @@ public static class Constants
     #endregion
 
     /// <summary>
-    /// Only a solid slab type is declared, which makes Solid also the default value.
+    /// Solid is the first member, which makes it the default value; None marks a slab with no
+    /// structural type to note.
     /// </summary>
     public enum SlabStructuralType
     {
         Solid,      // Sólida
+        None,
     }
 
     public enum SlabCreationMode
