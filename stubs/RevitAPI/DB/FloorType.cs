@@ -5,5 +5,6 @@ namespace Autodesk.Revit.DB
     {
         public CompoundStructure CompoundStructure { get; set; }
         public CompoundStructure GetCompoundStructure() => CompoundStructure;
+        public bool IsFoundationSlab { get; set; }
     }
 }

@@ -10,6 +10,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in: reads the element id in front of the first colon.</summary>
         public static Reference ParseFromStableRepresentation(Document document, string representation) { var e = document.GetElement(new ElementId(long.Parse(representation.Split(':')[0], System.Globalization.CultureInfo.InvariantCulture))); return e == null ? null : new Reference(e); }
         public XYZ GlobalPoint { get; set; }
+        public ElementReferenceType ElementReferenceType { get; set; } = ElementReferenceType.REFERENCE_TYPE_NONE;
         /// <summary>The reference as seen inside the linked model: its element is the linked one.</summary>
         public Reference CreateReferenceInLink() => new Reference(LinkedElementId) { GlobalPoint = GlobalPoint };
         private Reference(ElementId elementId) { ElementId = elementId; }

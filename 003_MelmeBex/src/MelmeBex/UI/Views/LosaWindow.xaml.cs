@@ -21,17 +21,16 @@ using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using Evvilin.Core.Services;
-using MelmeBex.Job.Models;
 using MelmeBex.Models.Losa;
-using MelmeBex.Models.Losa.Constants;
+using static MelmeBex.Models.Losa.Constants;
 using MelmeBex.Job.Services;
-using MelmeBex.UI.Selection;
 using MelmeBex.UI.Controls;
 using Addin.BrickPlacement;
 using Annotations;
 using ContractDocuments;
 using Dialogs = Diagnostics2.Dialogs;
 using ErrorLogger = Diagnostics2.ErrorLogger;
+using Logger = Core.AppLogger;
 
 namespace MelmeBex.UI.Views
 {
