@@ -264,7 +264,7 @@
 							var huella = SolidBuilder.NormalizeLoops(((Face) plana).GetEdgesAsCurveLoops().Select(l => SolidBuilder.MoveLoopToElevation(l, 0)));
 							if (huella.Count == 0) continue;
 							var poligonos = SolidBuilder.LoopsToPointLists(huella);
-							var area = poligonos.Sum(p => GeometryUtils.CumulativeRanges(p));
+							var area = poligonos.Sum(p => GeometryUtils.SignedArea(p));
 							var perimetro = poligonos.Sum(p => Perimeter(p));
 							if (area < 0.002 || perimetro <= 0) continue;    //casi sin área: no es viga
 							// For a long thin rectangle w by L, 2wL/(2(w+L)) is close to w. A face

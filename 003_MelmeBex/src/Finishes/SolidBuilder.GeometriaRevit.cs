@@ -75,7 +75,7 @@ namespace Finishes
 
         // area total de los CurveLoops (en pies^2).
         public static double TotalArea(IEnumerable<CurveLoop> loops)
-            => LoopsToPointLists(loops).Sum(p => GeometryUtils.CumulativeRanges(p));
+            => LoopsToPointLists(loops).Sum(p => GeometryUtils.SignedArea(p));
 
         /// <summary>
         /// Takes the Z of the first curve's start as the loop's height; for example, a loop at Z 3
@@ -103,7 +103,7 @@ namespace Finishes
 
             // The sign of CumulativeRanges is read as orientation: positive means
             // counterclockwise.
-            List<double> areas = validos.Select(l => GeometryUtils.CumulativeRanges(LoopToPoints(l))).ToList();
+            List<double> areas = validos.Select(l => GeometryUtils.SignedArea(LoopToPoints(l))).ToList();
             // The loop with the largest absolute value is taken as the outer contour; on a tie the
             // earlier one wins.
             int exterior = 0;
@@ -374,7 +374,7 @@ namespace Finishes
                 Point2D[] esquinas = { a, b, c, d };
                 // A negative CumulativeRanges means clockwise, so the corners are reversed to a,
                 // d, c, b to keep the loop counterclockwise.
-                if (GeometryUtils.CumulativeRanges(esquinas) < 0d)
+                if (GeometryUtils.SignedArea(esquinas) < 0d)
                     esquinas = new[] { a, d, c, b };
                 CurveLoop loop = new CurveLoop();
                 for (int i = 0; i < 4; i++)

@@ -6,8 +6,6 @@ using Autodesk.Revit.DB;
 using System.Collections.Generic;
 using MelmeBex.Models.Cuantificacion;
 using MelmeBex.Helpers.Cuantificacion;
-using MelmeBex.Helpers.Ejecucion;
-using MelmeBex.Models.Ejecucion;
 
 namespace Finishes
 {

@@ -5,6 +5,8 @@ namespace Autodesk.Revit.DB
     {
         public FamilySymbol Symbol { get; set; }
         public Element Host { get; set; }
+        /// <summary>Whether the instance geometry differs from its type's (cuts, joins); none here.</summary>
+        public bool HasModifiedGeometry() => false;
         public Structure.StructuralType StructuralType { get; set; }
         public Structure.StructuralMaterialType StructuralMaterialType { get; set; }
         public FamilyInstance SuperComponent { get; set; }
