@@ -12,6 +12,8 @@ namespace Autodesk.Revit.ApplicationServices
         /// <summary>Stand-in: the documents open in the session; callers and tests add them.</summary>
         public Autodesk.Revit.DB.DocumentSet Documents { get; } = new Autodesk.Revit.DB.DocumentSet();
         public string SharedParametersFilename { get; set; } = string.Empty;
+        /// <summary>The shortest curve the host accepts (1/256 ft).</summary>
+        public double ShortCurveTolerance => 0.00256026455729167;
         public event System.EventHandler<Autodesk.Revit.DB.Events.DocumentChangedEventArgs> DocumentChanged;
         public event System.EventHandler<Autodesk.Revit.DB.Events.DocumentClosedEventArgs> DocumentClosed;
         /// <summary>The appearance library; the stand-in has none.</summary>

@@ -101,5 +101,7 @@ namespace Autodesk.Revit.DB
         OST_Areas = -2003200,
         OST_GenericAnnotation = -2000150,
         OST_CurtainWallPanelTags = -2000418,
+        OST_CurtainWallMullions = -2000171,
+        OST_StructConnectionPlates = -2009080,
     }
 }

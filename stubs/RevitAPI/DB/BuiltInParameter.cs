@@ -70,6 +70,8 @@ namespace Autodesk.Revit.DB
         PHASE_CREATED,
         FAMILY_ALWAYS_VERTICAL,
         FAMILY_WORK_PLANE_BASED,
+        WALL_BASE_CONSTRAINT,
+        ROOF_BASE_LEVEL_PARAM,
         REBAR_SHAPE_LENGTH = -2,
         REBAR_HOOK_ANGLE = -3,
         REBAR_ELEM_TOTAL_LENGTH = -4,

@@ -18,6 +18,17 @@ namespace Autodesk.Revit.DB
         public System.Collections.Generic.List<CompoundStructureLayer> Layers { get; } = new System.Collections.Generic.List<CompoundStructureLayer>();
         public System.Collections.Generic.IList<CompoundStructureLayer> GetLayers() => Layers.Count > 0 ? Layers
             : LayerWidths.ConvertAll(w => new CompoundStructureLayer(w, MaterialFunctionAssignment.Structure, ElementId.InvalidElementId));
+        public EndCapCondition EndCap { get; set; }
+        /// <summary>One layer of the given function, width and material, which is also the core.</summary>
+        public static CompoundStructure CreateSingleLayerCompoundStructure(MaterialFunctionAssignment layerFunction, double width, ElementId materialId)
+        {
+            var cs = new CompoundStructure { CoreFirst = 0, CoreLast = 0, StructuralMaterialIndex = 0 };
+            cs.LayerWidths.Add(width);
+            cs.LayerMaterialIds.Add(materialId);
+            return cs;
+        }
+        public void SetLayerWidth(int layerIdx, double width) => LayerWidths[layerIdx] = width;
+        public void SetMaterialId(int layerIdx, ElementId materialId) { while (LayerMaterialIds.Count <= layerIdx) LayerMaterialIds.Add(ElementId.InvalidElementId); LayerMaterialIds[layerIdx] = materialId; }
         public double GetWidth() { double w = 0; foreach (var l in LayerWidths) w += l; return w; }
     }
 }

@@ -11,5 +11,8 @@ namespace Autodesk.Revit.DB
         document.Add(new DirectShape { Category = new Category { Id = categoryId } });
         public void SetShape(System.Collections.Generic.IList<GeometryObject> shape) { Shape.Clear(); Shape.AddRange(shape); }
         public void SetName(string name) => Name = name;
+        /// <summary>Stand-in: shape validation is the host's work; every shape is accepted.</summary>
+        public bool IsValidShape(System.Collections.Generic.IList<GeometryObject> shape) => true;
+        public static bool IsValidCategoryId(ElementId categoryId, Document document) => categoryId != null && categoryId != ElementId.InvalidElementId;
     }
 }

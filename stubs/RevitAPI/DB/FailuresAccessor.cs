@@ -8,6 +8,7 @@ namespace Autodesk.Revit.DB
         private readonly List<FailureMessageAccessor> _messages = new List<FailureMessageAccessor>();
         public IList<FailureMessageAccessor> GetFailureMessages() => _messages;
         public void DeleteWarning(FailureMessageAccessor failure) => _messages.Remove(failure);
+        public void DeleteAllWarnings() => _messages.RemoveAll(m => m.GetSeverity() == FailureSeverity.Warning);
         public void ResolveFailure(FailureMessageAccessor failure) => _messages.Remove(failure);
         public void DeleteElements(IList<ElementId> ids) { }
         public Document Document { get; set; }

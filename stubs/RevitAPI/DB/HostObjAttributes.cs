@@ -6,5 +6,6 @@ namespace Autodesk.Revit.DB
     {
         public CompoundStructure CompoundStructure { get; set; }
         public CompoundStructure GetCompoundStructure() => CompoundStructure;
+        public void SetCompoundStructure(CompoundStructure structure) => CompoundStructure = structure;
     }
 }

@@ -11,5 +11,7 @@ namespace Autodesk.Revit.DB
         public ElementId AppearanceAssetId { get; set; } = ElementId.InvalidElementId;
         public static ElementId Create(Document document, string name) => document.Add(new Material { Name = name }).Id;
         public int Shininess { get; set; }
+        public int Smoothness { get; set; }
+        public Color SurfaceForegroundPatternColor { get; set; }
     }
 }

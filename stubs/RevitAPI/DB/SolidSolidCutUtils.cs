@@ -5,6 +5,7 @@ namespace Autodesk.Revit.DB
     public static class SolidSolidCutUtils
     {
         public static bool IsAllowedForSolidCut(Element element) => false;
+        public static System.Collections.Generic.ICollection<ElementId> GetCuttingSolids(Element element) => new System.Collections.Generic.List<ElementId>();
         public static bool CanElementCutElement(Element cuttingElement, Element cutElement, out CutFailureReason reason)
         {
             reason = CutFailureReason.CutFailureNotAllowed;

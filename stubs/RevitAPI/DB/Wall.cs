@@ -11,6 +11,8 @@ namespace Autodesk.Revit.DB
         public StructuralWallUsage StructuralUsage { get; set; }
         public double Width => WallType?.Width ?? 0;
         public XYZ Orientation { get; set; } = XYZ.BasisY;
+        /// <summary>The profile sketch of a wall drawn by profile; invalid for walls drawn by a line.</summary>
+        public ElementId SketchId { get; set; } = ElementId.InvalidElementId;
         public static Wall Create(Document document, Curve curve, ElementId wallTypeId, ElementId levelId, double height, double offset, bool flip, bool structural) => document.Add(new Wall { TypeId = wallTypeId, WallType = document.GetElement(wallTypeId) as WallType, LevelId = levelId, Location = new LocationCurve(curve) });
 
         /// <summary>Doors, windows and openings hosted by the wall; the stand-in finds the family instances whose Host is it.</summary>
