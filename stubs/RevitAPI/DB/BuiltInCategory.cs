@@ -119,5 +119,6 @@ namespace Autodesk.Revit.DB
         OST_Railings = OST_StairsRailing,
         OST_FurnitureSystems = -2001100,
         OST_CurtainWallMullions = -2000171,
+        OST_StructConnectionPlates = -2009080,
     }
 }
