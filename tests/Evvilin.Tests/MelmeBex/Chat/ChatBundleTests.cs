@@ -1,0 +1,50 @@
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using MelmeBex.Helpers.Chat;
+using Xunit;
+
+namespace Evvilin.Tests.MelmeBex.Chat
+{
+    // The chat's task bundles: registered by their discipline factory, run by the bundle manager
+    // through the external event, as the chat window runs them; the stand-in host runs raised
+    // events as Revit does when idle.
+    public class ChatBundleTests
+    {
+        [Fact]
+        public void TheStructuralViewsBundleMakesOnePlanPerLevel()
+        {
+            StructureBundlesFactory.RegisterAllBundles();
+            Assert.Contains(TasksBundleManager.GetBundlesByDiscipline("DISCIPLINE_STRUCTURE"), b => b.CommandCode == "BUNDLE_STRUCT_CREATE_VIEWS_BY_LEVEL");
+
+            var doc = new Document();
+            doc.Add(new Level { Name = "Nivel 1", Elevation = 0 });
+            doc.Add(new Level { Name = "Nivel 2", Elevation = 10 });
+            var app = new UIApplication(doc.Application) { ActiveUIDocument = new UIDocument(doc) };
+            var handler = new RevitExternalEventHandler();
+            var evento = ExternalEvent.Create(handler);
+
+            BundleExecutionResult resultado;
+            using (var fin = new CancellationTokenSource())
+            {
+                var host = Task.Run(() => { while (!fin.IsCancellationRequested) { ExternalEvent.RunPending(app); Thread.Sleep(20); } });
+                try { resultado = TasksBundleManager.ExecuteBundleAsync("BUNDLE_STRUCT_CREATE_VIEWS_BY_LEVEL", app, evento, handler).GetAwaiter().GetResult(); }
+                finally { fin.Cancel(); host.Wait(); }
+            }
+
+            Assert.True(resultado.Success, resultado.Message);
+            Assert.Equal(2, resultado.SuccessfulItems);
+            Assert.Equal(new[] { "Estructural - Nivel 1", "Estructural - Nivel 2" },
+                new FilteredElementCollector(doc).OfClass(typeof(ViewPlan)).Select(v => v.Name).OrderBy(n => n).ToArray());
+        }
+
+        [Fact]
+        public void ABundleRefusesAModelWithoutLevels()
+        {
+            var validacion = new CreateStructuralViewsByLevelBundle().ValidateAsync(new Document()).GetAwaiter().GetResult();
+            Assert.False(validacion.CanExecute);
+        }
+    }
+}
