@@ -1,0 +1,37 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using MelmeBex.Services.SoffIA;
+using Xunit;
+
+namespace Evvilin.Tests.MelmeBex.Chat
+{
+    // The phone bridge's Revit side: a phone command is mapped to its operation and run in the
+    // host's context through the handler's external event.
+    public class SoffIABridgeTests
+    {
+        [Fact]
+        public void APhoneCommandListsTheLevelsInTheHostContext()
+        {
+            var doc = new Document();
+            doc.Add(new Level { Name = "Techo", Elevation = 20 });
+            doc.Add(new Level { Name = "Planta baja", Elevation = 0 });
+            var app = new UIApplication(doc.Application) { ActiveUIDocument = new UIDocument(doc) };
+            var handler = new SoffIARevitHandler(app);
+
+            var pedido = handler.RequestAsync(SoffIARevitHandler.MapKind("list_levels"), null);
+            // A second request while the first waits for the host is refused, not queued.
+            var segundo = (Dictionary<string, object>)handler.RequestAsync(SoffIARevitHandler.OpKind.GetInfo, null).GetAwaiter().GetResult();
+            Assert.Equal("busy", segundo["error"]);
+
+            ExternalEvent.RunPending(app);
+            var respuesta = (Dictionary<string, object>)pedido.GetAwaiter().GetResult();
+            Assert.Equal(true, respuesta["ok"]);
+            var niveles = ((IEnumerable<object>)respuesta["levels"]).Cast<Dictionary<string, object>>().Select(n => n["name"]).ToArray();
+            Assert.Equal(new object[] { "Planta baja", "Techo" }, niveles);
+        }
+    }
+}
