@@ -105,5 +105,8 @@ namespace Autodesk.Revit.DB
         OST_Railings = OST_StairsRailing,
         OST_FurnitureSystems = -2001100,
         OST_CurtainWallMullions = -2000171,
+        OST_TextNotes = -2000300,
+        OST_DetailComponents = -2002900,
+        OST_Sheets = -2003100,
     }
 }

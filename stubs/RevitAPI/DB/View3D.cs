@@ -7,6 +7,7 @@ namespace Autodesk.Revit.DB
         public RenderingSettings GetRenderingSettings() => _renderingSettings;
         private readonly RenderingSettings _renderingSettings = new RenderingSettings();
         public bool IsLocked { get; set; }
+        public bool SaveOrientationAndLock() { IsLocked = true; return true; }
         public bool IsSectionBoxActive { get; set; }
         private BoundingBoxXYZ _sectionBox;
         public void ToggleToPerspective() => IsPerspective = true;

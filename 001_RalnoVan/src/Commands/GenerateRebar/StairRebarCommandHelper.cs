@@ -222,7 +222,7 @@ namespace RalnoVan.Commands.GenerateRebar
                 };
                 // A run or landing with no parent stair, or a stair already seen, is skipped
                 // without a warning.
-                if (e == null || !vistos.Add(e.Id.GetIdValue())) continue;
+                if (e == null || !vistos.Add(e.Id.Valor())) continue;
 
                 // An element that can hold rebar itself is its own host.
                 if (AnfitrionCercano.EsHost(e))
@@ -233,12 +233,12 @@ namespace RalnoVan.Commands.GenerateRebar
                     // the host's category (or its type name when the category is null) and the
                     // host id.
                     avisos.Add(string.Format(Lang.Get("Stair_HostFallback"),
-                        e.Name, host.Category?.Name ?? host.GetType().Name, host.Id.GetIdValue()));
+                        e.Name, host.Category?.Name ?? host.GetType().Name, host.Id.Valor()));
                     piezas.Add((e, host));
                 }
                 else
                     avisos.Add(string.Format(Lang.Get("Stair_NotHost"),
-                        e.Category?.Name ?? e.GetType().Name, e.Id.GetIdValue()));
+                        e.Category?.Name ?? e.GetType().Name, e.Id.Valor()));
             }
             return piezas;
         }
@@ -273,7 +273,7 @@ namespace RalnoVan.Commands.GenerateRebar
         {
             // The settings saved last time for TCfg are loaded. StairType is then overwritten, so
             // whatever value was stored does not matter.
-            var config = ConfiguracionComando.Cargar<TCfg>();
+            var config = EvvilinSettings.Load<TCfg>();
             config.StairType = type;
             var window = new LosaInclinadaWindow(config, barTypes, string.Format(Lang.Get("Stair_WindowTitle"), Lang.Get(titleKey)))
             {
@@ -284,7 +284,7 @@ namespace RalnoVan.Commands.GenerateRebar
             // stored settings unchanged.
             if (RebarUtils.ShowRevitDialog(window) != true)
                 return null;
-            ConfiguracionComando.Guardar(config);
+            EvvilinSettings.Save(config);
             return config;
         }
     }
