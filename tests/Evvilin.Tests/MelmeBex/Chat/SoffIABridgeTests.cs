@@ -33,5 +33,19 @@ namespace Evvilin.Tests.MelmeBex.Chat
             var niveles = ((IEnumerable<object>)respuesta["levels"]).Cast<Dictionary<string, object>>().Select(n => n["name"]).ToArray();
             Assert.Equal(new object[] { "Planta baja", "Techo" }, niveles);
         }
+        [Fact]
+        public void APairedPhoneTokenHoldsUntilRevokedAndUnknownTokensAreRefused()
+        {
+            var permisos = new SoffIATokenStore();
+            permisos.Emitir("t-1", "movil-ana");
+
+            Assert.True(permisos.EsValido("t-1", out string equipo));
+            Assert.Equal("movil-ana", equipo);
+            Assert.False(permisos.EsValido("t-2"));
+            Assert.False(permisos.EsValido(""));
+
+            permisos.Revocar("t-1");
+            Assert.False(permisos.EsValido("t-1"));
+        }
     }
 }
