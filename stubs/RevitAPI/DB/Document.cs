@@ -73,5 +73,13 @@ namespace Autodesk.Revit.DB
         public bool Export(string folder, string name, System.Collections.Generic.ICollection<ElementId> views, DWGExportOptions options) => false;
         public bool Export(string folder, string name, System.Collections.Generic.ICollection<ElementId> views, DXFExportOptions options) => false;
         public BindingMap ParameterBindings { get; } = new BindingMap();
+        public ProjectLocation ActiveProjectLocation { get; set; } = new ProjectLocation();
+        public PhaseArray Phases { get; } = new PhaseArray();
+        public WorksetTable WorksetTable { get; } = new WorksetTable();
+        public WorksetTable GetWorksetTable() => WorksetTable;
+        /// <summary>Stand-in: no exporter here, so no file is written.</summary>
+        public void Export(string folder, string name, NavisworksExportOptions options) { }
+        public bool Export(string folder, string name, IFCExportOptions options) => false;
+        public bool Export(string folder, string name, ViewSet views, FBXExportOptions options) => false;
     }
 }

@@ -24,7 +24,7 @@ namespace Autodesk.Revit.DB
         public ElementId GetTypeId() => TypeId;
 
         /// <summary>The element's parameters; get_Parameter finds a built-in one by its id (the enum value).</summary>
-        public System.Collections.Generic.List<Parameter> Parameters { get; } = new System.Collections.Generic.List<Parameter>();
+        public ParameterSet Parameters { get; } = new ParameterSet();
         public Parameter LookupParameter(string name) => Parameters.Find(p => p.Definition?.Name == name);
         public Parameter get_Parameter(BuiltInParameter parameterId) => Parameters.Find(p => p.Id.Value == (long)parameterId);
 
@@ -45,6 +45,9 @@ namespace Autodesk.Revit.DB
         private readonly System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity> _entities = new System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity>();
         public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => _entities.TryGetValue(schema.GUID, out var e) ? e : new ExtensibleStorage.Entity();
         public void SetEntity(ExtensibleStorage.Entity entity) => _entities[entity.Schema.GUID] = entity;
+        public bool DeleteEntity(ExtensibleStorage.Schema schema) => _entities.Remove(schema.GUID);
         public Parameter get_Parameter(Definition definition) => definition == null ? null : LookupParameter(definition.Name);
+        public ElementId CreatedPhaseId { get; set; } = ElementId.InvalidElementId;
+        public WorksetId WorksetId { get; set; } = new WorksetId(0);
     }
 }

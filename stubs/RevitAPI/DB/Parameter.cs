@@ -28,5 +28,7 @@ namespace Autodesk.Revit.DB
         public bool Set(string value) { if (IsReadOnly) return false; _value = value; return true; }
         public bool Set(ElementId value) { if (IsReadOnly) return false; _value = value; return true; }
         public bool SetValueString(string valueString) { if (IsReadOnly) return false; _value = valueString; return true; }
+        public ForgeTypeId UnitType { get; set; } = new ForgeTypeId(string.Empty);
+        public ForgeTypeId GetUnitTypeId() => UnitType;
     }
 }

@@ -55,5 +55,7 @@ namespace Autodesk.Revit.DB
         public void HideElements(System.Collections.Generic.ICollection<ElementId> elementIdSet) => HiddenElementIds.UnionWith(elementIdSet);
         public void UnhideElements(System.Collections.Generic.ICollection<ElementId> elementIdSet) => HiddenElementIds.ExceptWith(elementIdSet);
         public bool CanBePrinted { get; set; } = true;
+        public bool CanUseTemporaryVisibilityModes() => !IsTemplate;
+        public bool IsTemporaryHideIsolateActive() => false;
     }
 }

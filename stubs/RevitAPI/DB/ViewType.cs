@@ -13,6 +13,7 @@ namespace Autodesk.Revit.DB
         Schedule = 5,
         DrawingSheet = 6,
         ProjectBrowser = 7,
+        Report = 8,
         Section = 117,
         SystemBrowser = 124,
         Internal = 214,

@@ -14,5 +14,6 @@ namespace Autodesk.Revit.UI
         public event EventHandler<IdlingEventArgs> Idling;
         /// <summary>Stand-in: the host's ribbon is not reachable from a command here; no panels.</summary>
         public System.Collections.Generic.List<RibbonPanel> GetRibbonPanels(string tabName) => new System.Collections.Generic.List<RibbonPanel>();
+        public event EventHandler<ViewActivatedEventArgs> ViewActivated;
     }
 }

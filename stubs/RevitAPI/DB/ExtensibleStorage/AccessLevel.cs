@@ -4,5 +4,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     public enum AccessLevel
     {
         Public,
+        Vendor,
     }
 }

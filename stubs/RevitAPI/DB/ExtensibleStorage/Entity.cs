@@ -13,5 +13,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public bool IsValid() => Schema != null;
         public void Set<T>(Field field, T value) => _values[field.FieldName] = value;
         public T Get<T>(Field field) => _values.TryGetValue(field.FieldName, out var v) ? (T)v : default;
+        public void Set<T>(string fieldName, T value) => _values[fieldName] = value;
+        public T Get<T>(string fieldName) => _values.TryGetValue(fieldName, out var v) ? (T)v : default;
     }
 }

@@ -6,6 +6,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         private readonly Schema _schema;
         public SchemaBuilder(System.Guid guid) { _schema = new Schema(guid); }
         public SchemaBuilder SetSchemaName(string name) { _schema.SchemaName = name; return this; }
+        public SchemaBuilder SetVendorId(string vendorId) => this;
         public SchemaBuilder SetReadAccessLevel(AccessLevel level) => this;
         public SchemaBuilder SetWriteAccessLevel(AccessLevel level) => this;
         public SchemaBuilder AddSimpleField(string fieldName, System.Type fieldType) { _schema.Fields.Add(new Field(fieldName, fieldType)); return this; }

@@ -3,5 +3,8 @@ namespace Autodesk.Revit.UI.Events
 {
     public class ViewActivatedEventArgs : System.EventArgs
     {
+        public Autodesk.Revit.DB.View CurrentActiveView { get; set; }
+        public Autodesk.Revit.DB.View PreviousActiveView { get; set; }
+        public Autodesk.Revit.DB.Document Document { get; set; }
     }
 }

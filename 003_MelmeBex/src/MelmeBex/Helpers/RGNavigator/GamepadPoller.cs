@@ -162,7 +162,7 @@ namespace MelmeBex.Helpers.RGNavigator
                 _ticksDesdeElRastreo = 0;
                 
 
-                for(uint i = 0; i < XInputNative.XUSER_MAX_COUNT; i++) {
+                for(uint i = 0; i < XInputNative.MAX_CONTROLLERS; i++) {
                     if(!XInputNative.TryGetState(i, out xiState)) continue;
                     userIndex = i;
                     backend = BackendKind.XInput;

@@ -27,6 +27,20 @@ namespace MelmeBex.Helpers.RGNavigator
         public const uint JOY_RETURNBUTTONS = 0x00000080;
         public const uint JOY_RETURNALL = 0x000000FF;
 
+        // JOYINFOEX.dwButtons
+        public const uint JOY_BUTTON1 = 0x00000001;
+        public const uint JOY_BUTTON2 = 0x00000002;
+        public const uint JOY_BUTTON3 = 0x00000004;
+        public const uint JOY_BUTTON4 = 0x00000008;
+        public const uint JOY_BUTTON5 = 0x00000010;
+        public const uint JOY_BUTTON6 = 0x00000020;
+        public const uint JOY_BUTTON7 = 0x00000040;
+        public const uint JOY_BUTTON8 = 0x00000080;
+        public const uint JOY_BUTTON9 = 0x00000100;
+        public const uint JOY_BUTTON10 = 0x00000200;
+        public const uint JOY_BUTTON11 = 0x00000400;
+        public const uint JOY_BUTTON12 = 0x00000800;
+
         // Codigos de error
         public const uint JOYERR_NOERROR = 0x00000000;
         public const uint JOYERR_PARMS = 0x000000A5;

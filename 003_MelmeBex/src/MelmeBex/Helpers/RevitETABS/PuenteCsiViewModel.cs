@@ -739,7 +739,7 @@ namespace MelmeBex.Helpers.RevitETABS
                         // that it was sent.
                         BridgeCommand comando = new() { Target = Producto.App, Verb = BridgeVerb.PushAll };
                         comando.Payload["modelPath"] = ruta;
-                        _agent.SendCommand(comando, RespuestaComplemento);
+                        _agent.Enviar(comando, RespuestaComplemento);
                         AddEvent(SyncSeverity.Info, string.Format(Lang.Get("CSI_MsgEnviadoComplemento"), modelo.Count, Producto.Nombre));
                         return;
                     }
@@ -1108,8 +1108,8 @@ namespace MelmeBex.Helpers.RevitETABS
         /// <summary>Color de un recurso del tema, para que el gráfico siga los colores de la ventana.</summary>
         private static OxyColor ColorTema(string clave)
         {
-            Color? color = (Application.Current?.TryFindResource(clave) as SolidColorBrush)?.Color
-                        ?? (Application.Current?.TryFindResource(clave) as Color?);
+            System.Windows.Media.Color? color = (Application.Current?.TryFindResource(clave) as SolidColorBrush)?.Color
+                        ?? (Application.Current?.TryFindResource(clave) as System.Windows.Media.Color?);
             return color is { } c ? OxyColor.FromArgb(c.A, c.R, c.G, c.B) : OxyColors.Automatic;
         }
 
@@ -1198,7 +1198,7 @@ namespace MelmeBex.Helpers.RevitETABS
             {
                 using (BusyIndicator.Begin2(Lang.Get("CSI_BusyReporte"), ""))
                     _reportes.Export(Producto.Nombre, r, s,
-                    dialogo.FilterIndex == 2 ? ReportFormat.Excel : ReportFormat.Pdf,
+                    dialogo.FilterIndex == 2 ? ReportFormat.Excel : ReportFormat.PDF,
                     dialogo.FileName, IsMetric ? UnitSystem.Metric : UnitSystem.Imperial);
                 AddEvent(SyncSeverity.Info, string.Format(Lang.Get("CSI_MsgReporte"), dialogo.FileName));
             }
@@ -1266,9 +1266,9 @@ namespace MelmeBex.Helpers.RevitETABS
             if (ruta.Length == 0) return false;
             BridgeCommand comando = new() { Target = Producto.App, Verb = BridgeVerb.SyncNow };
             comando.Payload["modelPath"] = ruta;
-            // Success means SendCommand returned a non-empty string. The reply itself comes later
+            // Success means Enviar returned a non-empty string. The reply itself comes later
             // through RespuestaComplemento.
-            return _agent.SendCommand(comando, RespuestaComplemento).Length > 0;
+            return _agent.Enviar(comando, RespuestaComplemento).Length > 0;
         }
 
         /// <summary>
@@ -1279,7 +1279,7 @@ namespace MelmeBex.Helpers.RevitETABS
             if (_agent == null || !PluginActivo) return;
             BridgeCommand comando = new() { Target = Producto.App, Verb = BridgeVerb.SelectElements };
             comando.Payload["elementIds"] = string.Join(",", ids);
-            _agent.SendCommand(comando, null);
+            _agent.Enviar(comando, null);
         }
 
         /// <summary>

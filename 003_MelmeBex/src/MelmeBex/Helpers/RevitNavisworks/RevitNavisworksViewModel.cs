@@ -28,6 +28,7 @@ using MelmeBex.Services.RevitETABS;
 using MelmeBex.Services.RevitNavisworks;
 using ContractDocuments;
 using Microsoft.Win32;
+using ReportService = MelmeBex.Services.RevitNavisworks.ReportService;
 
 namespace MelmeBex.Helpers.RevitNavisworks
 {
@@ -393,7 +394,7 @@ namespace MelmeBex.Helpers.RevitNavisworks
                 var agente = _agent;
                 // A live agent also gets RespuestaNavis for the reply. Without an agent, the
                 // command goes through BridgeChannel.Send with no callback.
-                if (agente is not null) { agente.Send(cmd, RespuestaNavis); } else { BridgeChannel.Send(cmd); }
+                if (agente is not null) { agente.Enviar(cmd, RespuestaNavis); } else { BridgeChannel.Send(cmd); }
 
                 WatchedFileCount = ContarArchivos(carpeta);
                 UltimaExportacion = DateTime.Now.ToString("HH:mm:ss");
@@ -434,7 +435,7 @@ namespace MelmeBex.Helpers.RevitNavisworks
         {
             // The busy indicator stays up only while this call runs. If an export is already
             // running, the call returns at once and the request is queued for afterwards.
-            using (BusyIndicator.Begin(Localization.Lang.Get("NAV_BusyExportando")))
+            using (BusyIndicator.Begin2(Localization.Lang.Get("NAV_BusyExportando"), ""))
             {
                 await ExportarAsync();
             }
@@ -476,7 +477,7 @@ namespace MelmeBex.Helpers.RevitNavisworks
             AddEvent(Localization.Lang.Get("NAV_Iniciando"));
             // Arranca Navisworks en segundo plano sin bloquear la interfaz.
             _ = System.Threading.Tasks.Task.Run(() =>
-                ExecutablePaths.StartAndWait("Roamer", ruta, 8000));
+                ExecutablePaths.OpenIfClosed("Roamer", ruta, 8000));
         }
 
         private void OnIdling(object? sender, Autodesk.Revit.UI.Events.IdlingEventArgs e)
@@ -537,7 +538,7 @@ namespace MelmeBex.Helpers.RevitNavisworks
             cmd.Payload["elementIds"] = string.Join(",", ids);
             cmd.Payload["mode"] = enfocar ? "focus" : "select";
             var agente = _agent;
-            if (agente is not null) { agente.Send(cmd, null); } else { BridgeChannel.Send(cmd); }
+            if (agente is not null) { agente.Enviar(cmd, null); } else { BridgeChannel.Send(cmd); }
         }
 
         [RelayCommand]
@@ -614,7 +615,7 @@ namespace MelmeBex.Helpers.RevitNavisworks
             try
             {
                 ClashDetectionService.ClashRunResult run;
-                using (BusyIndicator.Begin(Localization.Lang.Get("NAV_BusyChoques")))
+                using (BusyIndicator.Begin2(Localization.Lang.Get("NAV_BusyChoques"), ""))
                 {
                     run = await _cola.EncolarAsync(_ =>
                         new ClashDetectionService(_doc).Run(
@@ -783,8 +784,8 @@ namespace MelmeBex.Helpers.RevitNavisworks
                 // whatever the file name's extension.
                 var formato = dlg.FilterIndex == 2
                     ? ReportService.ReportFormat.Excel
-                    : ReportService.ReportFormat.Pdf;
-                using (BusyIndicator.Begin(Localization.Lang.Get("NAV_BusyReporte")))
+                    : ReportService.ReportFormat.PDF;
+                using (BusyIndicator.Begin2(Localization.Lang.Get("NAV_BusyReporte"), ""))
                 {
                     // The report runs synchronously on the UI thread, with the busy indicator
                     // shown for its duration.

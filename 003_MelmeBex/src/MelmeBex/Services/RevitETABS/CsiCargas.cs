@@ -14,6 +14,7 @@ using Annotations;
 using App.BrickEdges;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
+using Autodesk.Revit.DB.Structure;
 using MelmeBex.Models.RevitETABS;
 using Diagnostics2;
 

@@ -12,6 +12,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using MelmeBex.Helpers.Cuantificacion;
+using MelmeBex.Models.Cuantificacion;
 using Diagnostics2;
 
 namespace MelmeBex.Services.Sectorizar

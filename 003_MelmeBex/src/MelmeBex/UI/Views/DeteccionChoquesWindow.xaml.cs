@@ -22,6 +22,7 @@ using MelmeBex.Services.RevitNavisworks;
 using ContractDocuments;
 using Finishes;
 using Microsoft.Win32;
+using CategoryFilter = Finishes.CategoryFilter;
 
 namespace MelmeBex.UI.Views
 {

@@ -220,7 +220,7 @@ namespace MelmeBex.UI.Views
             // These three subscriptions are undone in AlCerrar; the view event is removed through
             // the handler.
             uiApp.ViewActivated += AlActivarVista;
-            ThemeSystem.Instance.ThemeChanged += AlCambiarTema;
+            ThemeService.Instance.ThemeChanged += AlCambiarTema;
             Closed += AlCerrar;
         }
 
@@ -418,7 +418,7 @@ namespace MelmeBex.UI.Views
                 Medida = Medida,
                 Ambito = RbModelo.IsChecked == true
                     ? AmbitoSectorizar.Modelo
-                    : RbCurrentSelection.IsChecked == true ? AmbitoSectorizar.Seleccion : AmbitoSectorizar.VistaActiva,
+                    : RbCurrentSelection.IsChecked == true ? AmbitoSectorizar.Seleccion : AmbitoSectorizar.Vista,
                 NivelId = (CmbLevel.SelectedItem as NivelItem)?.Id
             };
         }
@@ -906,7 +906,7 @@ namespace MelmeBex.UI.Views
                 RbActiveView.IsChecked == true || e.Document == null || _doc == null || !e.Document.Equals(_doc)) ProgramarConsulta();
         }
 
-        private void AlCambiarTema(object sender, ThemeChangedEventArgs tema)
+        private void AlCambiarTema(object sender, AppTheme tema)
         {
             // Rebuilt through the dispatcher queue rather than inside the event; ColoresTema then
             // reads the theme brushes again.
@@ -919,7 +919,7 @@ namespace MelmeBex.UI.Views
             // preferences saved and the view subscription removed through the handler.
             _cerrada = true;
             _espera.Stop();
-            ThemeSystem.Instance.ThemeChanged -= AlCambiarTema;
+            ThemeService.Instance.ThemeChanged -= AlCambiarTema;
             _prefs.TipoGrafico = CmbChartType.SelectedIndex;
             _prefs.Guardar();
             _handler.Run(app => app.ViewActivated -= AlActivarVista);

@@ -1,0 +1,9 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+namespace Autodesk.Revit.DB
+{
+    public class ProjectLocation : Element
+    {
+        /// <summary>Stand-in: the project sits at the shared origin, so the transform is the identity.</summary>
+        public Transform GetTotalTransform() => Transform.Identity;
+    }
+}
