@@ -26,6 +26,8 @@ namespace Diagnostics2
         public static void LogError(string module, string context, Exception ex) => LogException(module, context, ex);
         public static void LogError(string module, string context, string message, Exception ex) => LogException(module, context, message, ex);
         public static void Error(string module, string context, string message, Exception ex) => LogException(module, context, message, ex);
+        public static void Error(string module, string context, Exception ex) => LogException(module, context, ex);
+        public static void Info(string module, string message) => Logger.LogInfo(module, message);
         public static void Exception(string module, string context, Exception ex) => LogException(module, context, ex);
         public static void Exception(string module, string context, string message, Exception ex) => LogException(module, context, message, ex);
         public static void Excepcion(string module, string context, Exception ex) => LogException(module, context, ex);

@@ -26,5 +26,9 @@ namespace Autodesk.Revit.ApplicationServices
         _sharedParameters = new Autodesk.Revit.DB.DefinitionFile { Filename = SharedParametersFilename };
         return _sharedParameters;
         }
+        public string FamilyTemplatePath { get; set; } = string.Empty;
+        /// <summary>Stand-in: a new family document in memory, owning an empty family.</summary>
+        public Autodesk.Revit.DB.Document NewFamilyDocument(string templateFileName) =>
+            new Autodesk.Revit.DB.Document { IsFamilyDocument = true, OwnerFamily = new Autodesk.Revit.DB.Family() };
     }
 }

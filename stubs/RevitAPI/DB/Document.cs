@@ -81,5 +81,10 @@ namespace Autodesk.Revit.DB
         public void Export(string folder, string name, NavisworksExportOptions options) { }
         public bool Export(string folder, string name, IFCExportOptions options) => false;
         public bool Export(string folder, string name, ViewSet views, FBXExportOptions options) => false;
+        public Family OwnerFamily { get; set; }
+        public FamilyManager FamilyManager { get; } = new FamilyManager();
+        /// <summary>Stand-in: saving and closing are the host's; nothing is written.</summary>
+        public void SaveAs(string filepath, SaveAsOptions options) => PathName = filepath;
+        public bool Close(bool saveModified) => true;
     }
 }

@@ -12,5 +12,14 @@ namespace Autodesk.Revit.DB
             Parameters.Add(p);
             return p;
         }
+        public FamilyType CurrentType { get; set; }
+        public List<FamilyType> Types { get; } = new List<FamilyType>();
+        public FamilyType NewType(string typeName) { var t = new FamilyType(typeName); Types.Add(t); CurrentType = t; return t; }
+        public FamilyParameter get_Parameter(BuiltInParameter parameterId) => Parameters.Find(p => p.BuiltInParameter == parameterId);
+        public FamilyParameter get_Parameter(string name) => Parameters.Find(p => p.Definition.Name == name);
+        public void Set(FamilyParameter familyParameter, string value) => CurrentType.Values[familyParameter.Definition.Name] = value;
+        public void Set(FamilyParameter familyParameter, double value) => CurrentType.Values[familyParameter.Definition.Name] = value;
+        public void Set(FamilyParameter familyParameter, int value) => CurrentType.Values[familyParameter.Definition.Name] = value;
+        public void Set(FamilyParameter familyParameter, ElementId value) => CurrentType.Values[familyParameter.Definition.Name] = value;
     }
 }

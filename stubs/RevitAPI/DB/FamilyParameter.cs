@@ -7,5 +7,8 @@ namespace Autodesk.Revit.DB
         public Definition Definition { get; }
         public ForgeTypeId SpecTypeId { get; }
         public bool IsInstance { get; }
+        public bool IsReadOnly { get; set; }
+        public StorageType StorageType { get; set; } = StorageType.String;
+        public BuiltInParameter BuiltInParameter { get; set; } = BuiltInParameter.INVALID;
     }
 }

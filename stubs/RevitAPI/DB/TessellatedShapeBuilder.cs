@@ -13,5 +13,6 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in: meshing faces into geometry is the host's work; the result holds none.</summary>
         public void Build() => _result = new TessellatedShapeBuilderResult();
         public TessellatedShapeBuilderResult GetBuildResult() => _result ?? new TessellatedShapeBuilderResult();
+        public bool DoesFaceHaveEnoughLoopsAndVertices(TessellatedFace face) => face != null;
     }
 }

@@ -11,6 +11,7 @@
 using System;
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
+using MelmeBex.Models.Ladrillo;
 using MelmeBex.Models.Skp;
 namespace MelmeBex.Services.Skp
 {
@@ -276,9 +277,9 @@ namespace MelmeBex.Services.Skp
             // Column k of v pairs with values[k].
             vectors = new[]
             {
-                new Vec3(v[0, 0], v[1, 0], v[2, 0]).Normalized(),
-                new Vec3(v[0, 1], v[1, 1], v[2, 1]).Normalized(),
-                new Vec3(v[0, 2], v[1, 2], v[2, 2]).Normalized()
+                new Vec3(v[0, 0], v[1, 0], v[2, 0]).Unitario(),
+                new Vec3(v[0, 1], v[1, 1], v[2, 1]).Unitario(),
+                new Vec3(v[0, 2], v[1, 2], v[2, 2]).Unitario()
             };
             values = new[] { m[0, 0], m[1, 1], m[2, 2] };
         }

@@ -10,6 +10,7 @@
 using System;
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
+using MelmeBex.Models.Ladrillo;
 using MelmeBex.Models.Skp;
 
 namespace MelmeBex.Services.Skp
@@ -314,7 +315,7 @@ namespace MelmeBex.Services.Skp
         private static Vec3 FaceNormal(Vec3 a, Vec3 b, Vec3 c)
         {
             Vec3 n = (b - a).Cross(c - a);
-            return n.Normalized();
+            return n.Unitario();
         }
     }
 }

@@ -9,6 +9,7 @@
  */
 using System;
 using System.Collections.Generic;
+using MelmeBex.Models.Ladrillo;
 using MelmeBex.Models.Skp;
 
 namespace MelmeBex.Services.Skp
@@ -128,7 +129,7 @@ namespace MelmeBex.Services.Skp
         private static SkpPrimitive TryCylinder(Vec3[] p, Vec3 c, Vec3 axisRaw, out double score)
         {
             score = double.MaxValue;
-            var ax = axisRaw.Normalized();
+            var ax = axisRaw.Unitario();
 
             var distAxis = new List<double>(p.Length);
             double tMin = double.MaxValue, tMax = double.MinValue;
@@ -194,7 +195,7 @@ namespace MelmeBex.Services.Skp
         private static SkpPrimitive TryCone(Vec3[] p, Vec3 c, Vec3 axisRaw, out double score)
         {
             score = double.MaxValue;
-            var ax = axisRaw.Normalized();
+            var ax = axisRaw.Unitario();
 
             var tArr = new double[p.Length];
             var dArr = new double[p.Length];

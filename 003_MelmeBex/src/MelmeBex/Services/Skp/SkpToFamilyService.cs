@@ -15,6 +15,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Visual;
 using MelmeBex.Models.Skp;
 using MelmeBex.Localization;
+using ErrorLogService = Diagnostics2.ErrorLogger;
 
 namespace MelmeBex.Services.Skp
 {
