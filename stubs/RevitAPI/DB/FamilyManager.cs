@@ -21,5 +21,8 @@ namespace Autodesk.Revit.DB
         public void Set(FamilyParameter familyParameter, double value) => CurrentType.Values[familyParameter.Definition.Name] = value;
         public void Set(FamilyParameter familyParameter, int value) => CurrentType.Values[familyParameter.Definition.Name] = value;
         public void Set(FamilyParameter familyParameter, ElementId value) => CurrentType.Values[familyParameter.Definition.Name] = value;
+        /// <summary>The older API's form: the parameter type maps to its spec.</summary>
+        public FamilyParameter AddParameter(string parameterName, BuiltInParameterGroup parameterGroup, ParameterType parameterType, bool isInstance) =>
+            AddParameter(parameterName, (ForgeTypeId)null, parameterType == ParameterType.Length ? SpecTypeId.Length : parameterType == ParameterType.Material ? SpecTypeId.Reference.Material : parameterType == ParameterType.YesNo ? SpecTypeId.Boolean.YesNo : null, isInstance);
     }
 }
