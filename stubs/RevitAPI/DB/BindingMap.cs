@@ -12,5 +12,7 @@ namespace Autodesk.Revit.DB
         public bool ReInsert(Definition key, Binding item, ForgeTypeId groupTypeId) { if (key == null) return false; _map[key] = item; return true; }
         public bool Contains(Definition key) => key != null && _map.ContainsKey(key);
         public DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(_map);
+        public bool Insert(Definition key, Binding item) => Insert(key, item, null);
+        public bool ReInsert(Definition key, Binding item) => ReInsert(key, item, null);
     }
 }

@@ -60,6 +60,7 @@ namespace Autodesk.Revit.DB
         OST_IOSSketchGrid = -2009024,
         OST_LightingFixtureTags = -2009025,
         OST_LightingFixtures = -2009026,
+        OST_LightingFixtureSource = -2009061,
         OST_MechanicalEquipment = -2009027,
         OST_MechanicalEquipmentTags = -2009028,
         OST_PathRein = -2009029,

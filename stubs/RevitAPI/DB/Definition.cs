@@ -4,5 +4,7 @@ namespace Autodesk.Revit.DB
     public class Definition
     {
         public string Name { get; set; } = string.Empty;
+        public ForgeTypeId DataType { get; set; } = new ForgeTypeId(string.Empty);
+        public ForgeTypeId GetDataType() => DataType;
     }
 }

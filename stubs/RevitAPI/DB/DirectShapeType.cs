@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class DirectShapeType : ElementType
     {
+        public static DirectShapeType Create(Document document, string name, ElementId categoryId) =>
+            document.Add(new DirectShapeType { Name = name, Category = new Category { Id = categoryId } });
     }
 }

@@ -86,5 +86,6 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in: saving and closing are the host's; nothing is written.</summary>
         public void SaveAs(string filepath, SaveAsOptions options) => PathName = filepath;
         public bool Close(bool saveModified) => true;
+        public Autodesk.Revit.Creation.FamilyItemFactory FamilyCreate => new Autodesk.Revit.Creation.FamilyItemFactory(this);
     }
 }

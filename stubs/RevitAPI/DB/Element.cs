@@ -49,5 +49,6 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(Definition definition) => definition == null ? null : LookupParameter(definition.Name);
         public ElementId CreatedPhaseId { get; set; } = ElementId.InvalidElementId;
         public WorksetId WorksetId { get; set; } = new WorksetId(0);
+        public Parameter get_Parameter(System.Guid guid) => Parameters.Find(p => p.GUID == guid);
     }
 }

@@ -36,5 +36,7 @@ namespace Autodesk.Revit.DB
         public System.Collections.Generic.IList<Reference> GetReferences(FamilyInstanceReferenceType referenceType) => new System.Collections.Generic.List<Reference>();
         public Structure.StructuralInstanceUsage StructuralUsage { get; set; }
         public ElementId StructuralMaterialId { get; set; } = ElementId.InvalidElementId;
+        /// <summary>Stand-in: the symbol's geometry is the element's own, untransformed.</summary>
+        public GeometryElement GetOriginalGeometry(Options options) => get_Geometry(options);
     }
 }

@@ -24,5 +24,12 @@ namespace Autodesk.Revit.DB
         /// <summary>The older API's form: the parameter type maps to its spec.</summary>
         public FamilyParameter AddParameter(string parameterName, BuiltInParameterGroup parameterGroup, ParameterType parameterType, bool isInstance) =>
             AddParameter(parameterName, (ForgeTypeId)null, parameterType == ParameterType.Length ? SpecTypeId.Length : parameterType == ParameterType.Material ? SpecTypeId.Reference.Material : parameterType == ParameterType.YesNo ? SpecTypeId.Boolean.YesNo : null, isInstance);
+        private readonly Dictionary<Parameter, FamilyParameter> _asociados = new Dictionary<Parameter, FamilyParameter>();
+        public bool CanElementParameterBeAssociated(Parameter elementParameter) => elementParameter != null && !elementParameter.IsReadOnly;
+        public void AssociateElementParameterToFamilyParameter(Parameter elementParameter, FamilyParameter familyParameter)
+        {
+            if (familyParameter == null) _asociados.Remove(elementParameter); else _asociados[elementParameter] = familyParameter;
+        }
+        public FamilyParameter GetAssociatedFamilyParameter(Parameter elementParameter) => _asociados.TryGetValue(elementParameter, out var fp) ? fp : null;
     }
 }

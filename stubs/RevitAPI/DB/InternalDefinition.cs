@@ -5,5 +5,7 @@ namespace Autodesk.Revit.DB
     {
         public bool VariesAcrossGroups { get; private set; }
         public void SetAllowVaryBetweenGroups(Document document, bool allowVaryBetweenGroups) => VariesAcrossGroups = allowVaryBetweenGroups;
+        public BuiltInParameter BuiltInParameter { get; set; } = BuiltInParameter.INVALID;
+        public ElementId Id { get; set; } = ElementId.InvalidElementId;
     }
 }

@@ -8,5 +8,6 @@ namespace Autodesk.Revit.DB
         public IList<XYZ> Vertices { get; } = new List<XYZ>();
         public MeshTriangle get_Triangle(int index) => null;
         public int NumTriangles => 0;
+        public ElementId MaterialElementId { get; set; } = ElementId.InvalidElementId;
     }
 }

@@ -30,5 +30,7 @@ namespace Autodesk.Revit.DB
         public bool SetValueString(string valueString) { if (IsReadOnly) return false; _value = valueString; return true; }
         public ForgeTypeId UnitType { get; set; } = new ForgeTypeId(string.Empty);
         public ForgeTypeId GetUnitTypeId() => UnitType;
+        public bool IsShared => GUID != System.Guid.Empty;
+        public System.Guid GUID { get; set; }
     }
 }

@@ -14,5 +14,7 @@ namespace Autodesk.Revit.DB
         var x = (System.Math.Abs(n.Z) < 0.9 ? XYZ.BasisZ : XYZ.BasisX).CrossProduct(n).Normalize();
         return new Plane { Origin = origin, Normal = n, XVec = x, YVec = n.CrossProduct(x) };
         }
+        public static Plane CreateByOriginAndBasis(XYZ origin, XYZ basisX, XYZ basisY) =>
+            new Plane { Origin = origin, XVec = basisX.Normalize(), YVec = basisY.Normalize(), Normal = basisX.CrossProduct(basisY).Normalize() };
     }
 }

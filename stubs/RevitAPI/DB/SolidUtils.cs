@@ -23,5 +23,8 @@ namespace Autodesk.Revit.DB
         }
         /// <summary>Stand-in: splitting is the host's work; the solid comes back whole.</summary>
         public static IList<Solid> SplitVolumes(Solid solid) => new List<Solid> { solid };
+        /// <summary>Stand-in: tessellating a solid is the host's work; the stand-in refuses, as the host does for solids it cannot tessellate.</summary>
+        public static TriangulatedSolidOrShell TessellateSolidOrShell(Solid solidOrShell, SolidOrShellTessellationControls controls) =>
+            throw new Autodesk.Revit.Exceptions.InvalidOperationException("tessellation is not available in the stand-in");
     }
 }

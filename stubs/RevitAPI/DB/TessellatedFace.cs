@@ -6,6 +6,8 @@ namespace Autodesk.Revit.DB
     public class TessellatedFace
     {
         public TessellatedFace(IList<XYZ> outerLoopVertices, ElementId materialId) { Vertices = outerLoopVertices; MaterialId = materialId; }
+        public TessellatedFace(IList<IList<XYZ>> loopVertices, ElementId materialId) { Vertices = loopVertices.Count > 0 ? loopVertices[0] : new List<XYZ>(); Loops = loopVertices; MaterialId = materialId; }
+        public IList<IList<XYZ>> Loops { get; }
         public IList<XYZ> Vertices { get; }
         public ElementId MaterialId { get; }
     }

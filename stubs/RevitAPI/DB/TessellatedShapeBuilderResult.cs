@@ -7,5 +7,6 @@ namespace Autodesk.Revit.DB
     {
         public IList<GeometryObject> GeometricalObjects { get; } = new List<GeometryObject>();
         public IList<GeometryObject> GetGeometricalObjects() => GeometricalObjects;
+        public TessellatedShapeBuilderOutcome Outcome => GeometricalObjects.Count == 0 ? TessellatedShapeBuilderOutcome.Nothing : TessellatedShapeBuilderOutcome.SolidOrShell;
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
 namespace Autodesk.Revit.DB
 {
-    public class TextNote : Element
+    public class TextNote : TextElement
     {
         public string Text { get; set; } = string.Empty;
         public XYZ Coord { get; set; } = XYZ.Zero;

@@ -63,5 +63,7 @@ namespace Autodesk.Revit.DB
         };
         public static Transform operator *(Transform left, Transform right) => left.Multiply(right);
         public Transform ScaleBasis(double scale) => new Transform { Origin = Origin, BasisX = BasisX * scale, BasisY = BasisY * scale, BasisZ = BasisZ * scale };
+        public double Determinant =>
+            BasisX.X * (BasisY.Y * BasisZ.Z - BasisZ.Y * BasisY.Z) - BasisY.X * (BasisX.Y * BasisZ.Z - BasisZ.Y * BasisX.Z) + BasisZ.X * (BasisX.Y * BasisY.Z - BasisY.Y * BasisX.Z);
     }
 }

@@ -30,5 +30,7 @@ namespace Autodesk.Revit.DB
         public static double Convert(double value, DisplayUnitType currentDisplayUnit, DisplayUnitType desiredDisplayUnit) =>
             Convert(value, UnitOf(currentDisplayUnit), UnitOf(desiredDisplayUnit));
         private static ForgeTypeId UnitOf(DisplayUnitType unit) => unit == DisplayUnitType.DUT_METERS ? UnitTypeId.Meters : UnitTypeId.Feet;
+        /// <summary>Stand-in: the measurable specs are those of the "aec" family (length, area, angle ...).</summary>
+        public static bool IsMeasurableSpec(ForgeTypeId specTypeId) => specTypeId != null && specTypeId.TypeId.StartsWith("autodesk.spec.aec");
     }
 }

@@ -164,9 +164,9 @@ namespace MelmeBex.Commands.PuenteVersiones
             return barr;
         }
 
-        private static Autodesk.Revit.DB.CurveArray? BuildContourCurves(ref ElementContext context)
+        private static Autodesk.Revit.DB.CurveArray? BuildContourCurves(ElementoDto e)
         {
-            var contorno = context.Element.Contornos;
+            var contorno = e.Contornos;
             // Only the first contour group is used; null is returned when it is missing or
             // produces no curves.
             if (contorno == null || contorno.Count == 0) return null;
@@ -214,19 +214,19 @@ namespace MelmeBex.Commands.PuenteVersiones
 
         /// <summary>
         /// An exact, case-insensitive name match wins; otherwise the family's first type is
-        /// duplicated under the cleaned name and cached in holder so later calls find it. A blank
+        /// duplicated under the cleaned name and cached in tipos so later calls find it. A blank
         /// name or a failed duplicate returns that first type, and a family with no types returns
         /// null.
         /// </summary>
-        private static ViewFamilyType? FindOrDuplicateViewFamilyType(ViewFamily f, string nombre, ref FamilyTypeHolder holder)
+        private static ViewFamilyType? FindOrDuplicateViewFamilyType(ViewFamily f, string nombre, List<ViewFamilyType> tipos)
         {
-            var tipo = holder.tipos.FirstOrDefault(t => t.ViewFamily == f && string.Equals(t.Name, nombre, StringComparison.OrdinalIgnoreCase));
+            var tipo = tipos.FirstOrDefault(t => t.ViewFamily == f && string.Equals(t.Name, nombre, StringComparison.OrdinalIgnoreCase));
             if (tipo != null) return tipo;
-            var def = holder.tipos.FirstOrDefault(t => t.ViewFamily == f);
+            var def = tipos.FirstOrDefault(t => t.ViewFamily == f);
             if (def == null || string.IsNullOrWhiteSpace(nombre)) return def;
             try
             {
-                if (def.Duplicate(Nombres.Limpio(nombre)) is ViewFamilyType nuevo) { holder.tipos.Add(nuevo); return nuevo; }
+                if (def.Duplicate(Nombres.Limpio(nombre)) is ViewFamilyType nuevo) { tipos.Add(nuevo); return nuevo; }
             }
             catch (Exception ex) { ErrorLogger.LogException("MelmeBex", "Puente.TipoVista", ex); }
             return def;

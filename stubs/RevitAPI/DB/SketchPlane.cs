@@ -1,0 +1,10 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+namespace Autodesk.Revit.DB
+{
+    public class SketchPlane : Element
+    {
+        private Plane _plane;
+        public Plane GetPlane() => _plane;
+        public static SketchPlane Create(Document document, Plane plane) => document.Add(new SketchPlane { _plane = plane });
+    }
+}
