@@ -18,7 +18,5 @@ namespace Autodesk.Revit.DB
         public bool ReInsert(Definition key, Binding item, BuiltInParameterGroup parameterGroup) => ReInsert(key, item, (ForgeTypeId)null);
         public bool Contains(Definition key) => key != null && _map.ContainsKey(key);
         public DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(_map);
-        public bool Insert(Definition key, Binding item) => Insert(key, item, null);
-        public bool ReInsert(Definition key, Binding item) => ReInsert(key, item, null);
     }
 }

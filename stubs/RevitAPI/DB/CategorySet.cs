@@ -12,6 +12,5 @@ namespace Autodesk.Revit.DB
         public bool Contains(Category category) => _items.Contains(category);
         public IEnumerator<Category> GetEnumerator() => _items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-        public bool IsEmpty => _items.Count == 0;
     }
 }

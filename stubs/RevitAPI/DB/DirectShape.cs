@@ -12,7 +12,6 @@ namespace Autodesk.Revit.DB
         document.Add(new DirectShape { Category = new Category { Id = categoryId } });
         public void SetShape(System.Collections.Generic.IList<GeometryObject> shape) { Shape.Clear(); Shape.AddRange(shape); }
         public void SetName(string name) => Name = name;
-        public static bool IsValidCategoryId(ElementId categoryId, Document document) => categoryId != null && categoryId != ElementId.InvalidElementId;
         public void SetTypeId(ElementId typeId) => TypeId = typeId;
     }
 }

@@ -85,17 +85,11 @@ namespace Autodesk.Revit.DB
         public BindingMap ParameterBindings { get; } = new BindingMap();
         public ProjectLocation ActiveProjectLocation { get; set; } = new ProjectLocation();
         public PhaseArray Phases { get; } = new PhaseArray();
-        public WorksetTable WorksetTable { get; } = new WorksetTable();
-        public WorksetTable GetWorksetTable() => WorksetTable;
         /// <summary>Stand-in: no exporter here, so no file is written.</summary>
         public void Export(string folder, string name, NavisworksExportOptions options) { }
         public bool Export(string folder, string name, IFCExportOptions options) => false;
         public bool Export(string folder, string name, ViewSet views, FBXExportOptions options) => false;
-        public Family OwnerFamily { get; set; }
         public FamilyManager FamilyManager { get; } = new FamilyManager();
-        /// <summary>Stand-in: saving and closing are the host's; nothing is written.</summary>
-        public void SaveAs(string filepath, SaveAsOptions options) => PathName = filepath;
-        public bool Close(bool saveModified) => true;
         public Autodesk.Revit.Creation.FamilyItemFactory FamilyCreate => new Autodesk.Revit.Creation.FamilyItemFactory(this);
     }
 }

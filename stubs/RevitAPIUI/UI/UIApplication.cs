@@ -15,6 +15,5 @@ namespace Autodesk.Revit.UI
         public event EventHandler<ViewActivatedEventArgs> ViewActivated;
         /// <summary>Stand-in: the host's ribbon is not reachable from a command here; no panels.</summary>
         public System.Collections.Generic.List<RibbonPanel> GetRibbonPanels(string tabName) => new System.Collections.Generic.List<RibbonPanel>();
-        public event EventHandler<ViewActivatedEventArgs> ViewActivated;
     }
 }

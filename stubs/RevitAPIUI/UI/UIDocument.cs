@@ -20,7 +20,5 @@ namespace Autodesk.Revit.UI
 
         /// <summary>The open view windows; the host draws none here.</summary>
         public IList<UIView> GetOpenUIViews() => new List<UIView>();
-        /// <summary>Stand-in: the requested view becomes the active one.</summary>
-        public void RequestViewChange(View view) => ActiveView = view;
     }
 }

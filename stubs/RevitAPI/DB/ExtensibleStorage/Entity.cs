@@ -15,7 +15,5 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public void Set<T>(string fieldName, T value) => _values[fieldName] = value;
         public T Get<T>(string fieldName) => _values.TryGetValue(fieldName, out var v) ? (T)v : default;
         public T Get<T>(Field field) => _values.TryGetValue(field.FieldName, out var v) ? (T)v : default;
-        public void Set<T>(string fieldName, T value) => _values[fieldName] = value;
-        public T Get<T>(string fieldName) => _values.TryGetValue(fieldName, out var v) ? (T)v : default;
     }
 }
