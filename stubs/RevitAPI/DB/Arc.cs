@@ -11,8 +11,8 @@ namespace Autodesk.Revit.DB
             Center = center; Radius = radius; _start = start; _end = end; XDirection = xAxis.Normalize(); YDirection = yAxis.Normalize();
         }
 
-        private readonly double _start;
-        private readonly double _end;
+        private double _start;
+        private double _end;
 
         public XYZ Center { get; }
         public double Radius { get; }
@@ -45,6 +45,7 @@ namespace Autodesk.Revit.DB
         public override double Length => Radius * Math.Abs(_end - _start);
         public double GetEndParameter(int index) => index == 0 ? _start : _end;
         public override XYZ Evaluate(double parameter, bool normalized) => At(normalized ? _start + (_end - _start) * parameter : parameter);
+        public override void MakeBound(double startParameter, double endParameter) { _start = startParameter; _end = endParameter; }
         public override Curve CreateTransformed(Transform transform) =>
             new Arc(transform.OfPoint(Center), Radius, _start, _end, transform.OfVector(XDirection), transform.OfVector(YDirection));
     }

@@ -10,6 +10,9 @@ namespace Autodesk.Revit.DB
         public virtual double GetEndParameter(int index) => index == 0 ? 0 : Length;
         public abstract Curve CreateTransformed(Transform transform);
         public virtual Curve CreateReversed() => this;
+        public Curve Clone() => (Curve)MemberwiseClone();
+        /// <summary>Stand-in: only arcs change their bounds.</summary>
+        public virtual void MakeBound(double startParameter, double endParameter) { }
         /// <summary>Point at a parameter; the stand-in runs straight from end 0 to end 1 (Arc overrides).</summary>
         public virtual XYZ Evaluate(double parameter, bool normalized)
         {

@@ -158,7 +158,7 @@ public static class PuenteEnSitio
             mejor = new FormaDto
             {
                 Tipo = "Extrusion", Solido = true,
-                PlanoOrigen = PuenteGeometria.P(baseFace.Origin), PlanoX = PuenteGeometria.P(xv), PlanoY = PuenteGeometria.P(yv),
+                PlanoOrigen = PuenteGeometria.ToArray(baseFace.Origin), PlanoX = PuenteGeometria.ToArray(xv), PlanoY = PuenteGeometria.ToArray(yv),
                 Perfil = loops, Inicio = 0, Fin = altura
             };
         }
