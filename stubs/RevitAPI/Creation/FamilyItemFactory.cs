@@ -11,6 +11,6 @@ namespace Autodesk.Revit.Creation
         public FamilyItemFactory(Autodesk.Revit.DB.Document document) { _document = document; }
 
         public Extrusion NewExtrusion(bool isSolid, CurveArrArray profile, SketchPlane sketchPlane, double end) =>
-            _document.Add(new Extrusion { IsSolid = isSolid, Sketch = profile, SketchPlane = sketchPlane, EndOffset = end });
+            _document.Add(new Extrusion { IsSolid = isSolid, Sketch = new Sketch { Profile = profile, SketchPlane = sketchPlane }, EndOffset = end });
     }
 }

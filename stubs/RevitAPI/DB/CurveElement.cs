@@ -6,5 +6,6 @@ namespace Autodesk.Revit.DB
         public Curve GeometryCurve { get; set; }
         public GraphicsStyle LineStyle { get; set; }
         public CurveElementType CurveElementType { get; set; } = CurveElementType.ModelCurve;
+        public SketchPlane SketchPlane { get; set; }
     }
 }

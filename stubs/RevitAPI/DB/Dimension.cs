@@ -9,5 +9,11 @@ namespace Autodesk.Revit.DB
         public DimensionSegmentArray Segments { get; } = new DimensionSegmentArray();
         public int NumberOfSegments => Segments.Size;
         public double? Value { get; set; }
+        public View View { get; set; }
+        public ReferenceArray References { get; } = new ReferenceArray();
+        public FamilyParameter FamilyLabel { get; set; }
+        public XYZ Origin { get; set; }
+        public bool IsLocked { get; set; }
+        public bool AreSegmentsEqual { get; set; }
     }
 }

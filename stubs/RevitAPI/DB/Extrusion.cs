@@ -3,8 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class Extrusion : GenericForm
     {
-        public CurveArrArray Sketch { get; set; }
-        public SketchPlane SketchPlane { get; set; }
+        public Sketch Sketch { get; set; } = new Sketch();
         public double StartOffset { get; set; }
         public double EndOffset { get; set; }
     }

@@ -10,5 +10,9 @@ namespace Autodesk.Revit.DB
         public bool IsReadOnly { get; set; }
         public StorageType StorageType { get; set; } = StorageType.String;
         public BuiltInParameter BuiltInParameter { get; set; } = BuiltInParameter.INVALID;
+        public string Formula { get; set; }
+        public bool IsDeterminedByFormula => !string.IsNullOrEmpty(Formula);
+        public bool IsShared => GUID != System.Guid.Empty;
+        public System.Guid GUID { get; set; }
     }
 }

@@ -5,5 +5,8 @@ namespace Autodesk.Revit.DB
     public class GenericForm : Element
     {
         public bool IsSolid { get; set; } = true;
+        public Category Subcategory { get; set; }
+        public FamilyElementVisibility Visibility { get; set; } = new FamilyElementVisibility();
+        public FamilyElementVisibility GetVisibility() => Visibility;
     }
 }

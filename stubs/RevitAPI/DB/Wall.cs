@@ -19,5 +19,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Puts a wall drawn by its profile into the document.</summary>
         public static Wall Create(Document document, System.Collections.Generic.IList<Curve> profile, ElementId wallTypeId, ElementId levelId, bool structural, XYZ normal) =>
         document.Add(new Wall { Location = profile.Count > 0 ? new LocationCurve(profile[0]) : null, TypeId = wallTypeId, LevelId = levelId, WallType = document.GetElement(wallTypeId) as WallType, Orientation = normal });
+        public bool IsStackedWallMember { get; set; }
+        public bool Flipped { get; set; }
     }
 }

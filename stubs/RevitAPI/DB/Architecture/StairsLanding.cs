@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB.Architecture
 {
     public class StairsLanding : Element
     {
+        public Stairs Stairs { get; set; }
+        public Stairs GetStairs() => Stairs;
     }
 }

@@ -9,5 +9,9 @@ namespace Autodesk.Revit.DB.Architecture
         public int ActualRisersNumber { get; set; }
         public CurveLoop StairsPath { get; set; } = new CurveLoop();
         public CurveLoop GetStairsPath() => StairsPath;
+        public StairsRunStyle StairsRunStyle { get; set; } = StairsRunStyle.Straight;
+        public StairsRunJustification LocationLineJustification { get; set; } = StairsRunJustification.Center;
+        public Stairs Stairs { get; set; }
+        public Stairs GetStairs() => Stairs;
     }
 }
