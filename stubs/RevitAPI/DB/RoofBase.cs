@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class RoofBase : HostObject
     {
+        public CurtainGridSet CurtainGrids { get; set; }
     }
 }

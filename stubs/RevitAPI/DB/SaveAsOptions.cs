@@ -4,5 +4,6 @@ namespace Autodesk.Revit.DB
     public class SaveAsOptions
     {
         public bool OverwriteExistingFile { get; set; }
+        public ElementId PreviewViewId { get; set; } = ElementId.InvalidElementId;
     }
 }
