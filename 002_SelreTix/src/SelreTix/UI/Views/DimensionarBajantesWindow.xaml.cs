@@ -178,7 +178,7 @@ public partial class DimensionarBajantesWindow : Window
         LstCapacidad.ItemsSource = null;
         LstCapacidad.ItemsSource = _capacidad;
 
-        _metodo = SizingTables.GetRegionCategory(region);
+        _metodo = SizingTables.GetRegionCategory(region) == RegionCategory.Europeo ? SizingMethod.CaudalEuropeo : SizingMethod.UnidadesDescarga;
         bool caudal = _metodo == SizingMethod.CaudalEuropeo;
 
         TxtMetodo.Text = caudal ? Lang.Get("Baj_MetodoCaudal") : Lang.Get("Baj_MetodoUD");
@@ -212,7 +212,7 @@ public partial class DimensionarBajantesWindow : Window
         if (sender is not System.Windows.Controls.RadioButton boton) return;
         if (boton.DataContext is not LabeledValue factor) return;
 
-        _k = factor.Value;
+        _k = factor.K;
     }
 
     /// <summary>Muestra cuántos aparatos quedan sin unidades asignadas.</summary>
@@ -259,6 +259,45 @@ public partial class DimensionarBajantesWindow : Window
         CmbNorma.SelectedItem = _normas.First(x => x.Region == Region.Personalizado);
         _cargandoNorma = false;
     }
+
+    /// <summary>Reúne tubos y aparatos del alcance elegido, lista los tipos de aparato y dimensiona.</summary>
+    private void Cargar()
+    {
+        _elementos = _doc == null
+            ? new List<Element>()
+            : CompletenessChecker.CollectElements(_doc, _uiApp.ActiveUIDocument, CompletenessCheck.PipeSizing.Categorias, AlcanceActual);
+        _aparatos = CompletenessCheck.PipeSizing.CountFixtures(_doc, _elementos, _aparatos);
+        LstAparatos.ItemsSource = null;
+        LstAparatos.ItemsSource = _aparatos;
+        Dimensionar();
+    }
+
+    /// <summary>Dimensiona los montantes con la tabla y el método actuales y pinta filas y contadores.</summary>
+    private void Dimensionar()
+    {
+        SellarNorma();
+        RefrescarSinAsignar();
+        int sistema = CmbSistema.SelectedIndex < 0 ? 0 : CmbSistema.SelectedIndex;
+        List<SizingResult> montantes = CompletenessCheck.PipeSizing.SizeStacks(_doc, _elementos, _aparatos, _capacidad, _metodo, sistema, _k);
+        LstMontantes.ItemsSource = montantes.Select(FilaMontante.De).ToList();
+        TxtInsuficientes.Text = montantes.Count(m => m.Veredicto == Verdict.Insuficiente) + " " + Lang.Get("Baj_Insuficiente");
+        TxtJustos.Text = montantes.Count(m => m.Veredicto == Verdict.Justo) + " " + Lang.Get("Baj_Justo");
+        TxtSuficientes.Text = montantes.Count(m => m.Veredicto == Verdict.Suficiente) + " " + Lang.Get("Baj_Suficiente");
+    }
+
+    private void BtnEjecutar_Click(object sender, RoutedEventArgs e)
+    {
+        using (BusyOverlay.Show(Lang.Get("Busy_Working"))) Dimensionar();
+    }
+
+    /// <summary>Doble clic en un montante: selecciona sus tramos y lleva la vista hasta ellos.</summary>
+    private void Montante_DobleClic(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    {
+        if (LstMontantes.SelectedItem is FilaMontante fila && fila.Tramos.Count > 0)
+            VentanaRevit.Enfocar(_uiApp, fila.Tramos);
+    }
+
+    private void TitleBar_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) => BarraTitulo.Arrastrar(this, e);
 
     private void BtnRecargar_Click(object sender, RoutedEventArgs e) => Cargar();
 
