@@ -30,6 +30,10 @@ namespace Autodesk.Revit.Creation
         public FamilyInstance NewElbowFitting(Connector connector1, Connector connector2) =>
             throw new Autodesk.Revit.Exceptions.InvalidOperationException("No fitting can be routed here.");
 
+        /// <summary>A union between two connectors is the host's work: the stand-in makes none.</summary>
+        public FamilyInstance NewUnionFitting(Connector connector1, Connector connector2) =>
+            throw new Autodesk.Revit.Exceptions.InvalidOperationException("No fitting can be routed here.");
+
         public Dimension NewDimension(View view, Line line, ReferenceArray references) => _document.Add(new Dimension { OwnerViewId = view.Id, Curve = line });
         public Dimension NewDimension(View view, Line line, ReferenceArray references, DimensionType dimensionType) => _document.Add(new Dimension { OwnerViewId = view.Id, Curve = line, TypeId = dimensionType.Id });
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, Level level, Autodesk.Revit.DB.Structure.StructuralType structuralType) => _document.Add(new FamilyInstance { Symbol = symbol, TypeId = symbol.Id, Host = host, LevelId = level?.Id ?? ElementId.InvalidElementId, StructuralType = structuralType, Location = new LocationPoint(location) });

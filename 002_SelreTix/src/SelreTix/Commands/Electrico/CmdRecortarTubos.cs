@@ -117,6 +117,13 @@ namespace SelreTix.Commands.Electrico
             }
         }
 
+        /// <summary>Los tubos recortables de la selección actual de Revit.</summary>
+        private static List<ElementId> DeLaSeleccion(UIDocument uiDoc, Document doc)
+        {
+            var filtro = new FiltroTuboCortable();
+            return uiDoc.Selection.GetElementIds().Where(id => filtro.AllowElement(doc.GetElement(id))).ToList();
+        }
+
         /// <summary>Lo ya elegido si sirve, y si no se pide.</summary>
         private static List<ElementId> Elegidos(UIDocument uiDoc, Document doc)
         {
