@@ -142,6 +142,12 @@ public static partial class VentSizing
     }
 
     /// <summary>
+    /// La fila que rige para el diámetro, solo si alguna fila lo cubre; null si ninguna.
+    /// </summary>
+    public static DrainSizeRule? Para(IList<DrainSizeRule>? tabla, double diametroMm)
+        => AnyRuleCovers(tabla, diametroMm) ? FilaCriterio(tabla, diametroMm) : null;
+
+    /// <summary>
     /// El diámetro del venteo: la fracción del desagüe, nunca por debajo del
     /// mínimo, subida al siguiente diámetro comercial. Si ningún comercial
     /// llega, se devuelve el valor calculado.

@@ -115,20 +115,19 @@ namespace SelreTix.UI.Views
             if (limite == null) return salida;
 
             if (!_indice.TryGetValue(aparato.Id, out ElementId id)) return salida;
-            double diametro = PipeConnectorHelpers.DiametroDesagueMm(_doc, id);
 
             // Straight-line distance filters the stacks, nearest first; with a 1.5 m limit, stacks
             // at 1.0 m and 2.0 m leave only the first.
             foreach (var stack in _stacks
-                         .Where(s => aparato.Punto.DistanciaA(s.Punto) <= limite.DistanciaMaxM)
-                         .OrderBy(s => aparato.Punto.DistanciaA(s.Punto)))
+                         .Where(s => aparato.Punto.DistanceTo(s.Punto) <= limite.DistanciaMaxM)
+                         .OrderBy(s => aparato.Punto.DistanceTo(s.Punto)))
             {
                 RouteAnalysis? red = PipeConnectorHelpers.ConstruirRed(_doc, id, ElementIdConverter.ToElementId(stack.Id));
                 // Stacks with no drain network or an empty route are skipped, so a fixture may
                 // have fewer candidates than nearby stacks.
                 if (red == null) continue;
 
-                List<RouteSegment> ruta = RouteBuilder.BuildRouteSegments(red, diametro);
+                List<RouteSegment> ruta = RouteBuilder.BuildRouteSegments(red, red.CotaSugeridaM);
                 if (ruta.Count == 0) continue;
 
                 // A new Stack carries the measured run length, leaving the entry in _stacks
@@ -277,6 +276,69 @@ namespace SelreTix.UI.Views
         // ------------------------------------------------------------------
         // Eventos
         // ------------------------------------------------------------------
+
+        /// <summary>Lee del modelo los aparatos sanitarios y los montantes.</summary>
+        private void Leer()
+        {
+            _aparatos.Clear();
+            _indice.Clear();
+            _stacks.Clear();
+            _aparatos.AddRange(PipeConnectorHelpers.LeerAparatos(_doc, _indice));
+            _stacks.AddRange(PipeConnectorHelpers.LeerStacks(_doc));
+        }
+
+        /// <summary>Rehace el plan con la norma elegida y guarda el trabajo de cada aparato.</summary>
+        private void Recalcular()
+        {
+            if (_iniciando) return;
+            var criterio = Criterio();
+            var rutas = new Dictionary<long, (RouteAnalysis Red, List<RouteSegment> Ruta)>();
+            _preview = VentSizing.Ventilar(_aparatos, a => Candidatos(a, criterio, rutas), criterio);
+            _trabajos = _preview.Planes.Select(p => TrabajoDe(p, rutas)).Where(t => t != null).Select(t => t!.Value).ToList();
+            Refrescar();
+        }
+
+        /// <summary>
+        /// Dibuja cada trabajo con el tipo elegido: el ramal hasta el montante o el venteo propio
+        /// hasta su cota, con el diámetro del venteo.
+        /// </summary>
+        private void BtnAplicar_Click(object sender, RoutedEventArgs e)
+        {
+            if (CmbTipo.SelectedItem is not TypeOption tipo)
+            {
+                MessageBox.Show(Lang.Get("Ven_SinTipo"), Lang.Get("Ven_Title"));
+                return;
+            }
+            int aparatos = 0, tramos = 0, distintos = 0;
+            using (var t = new Transaction(_doc, Lang.Get("Ven_TxVentilar")))
+            {
+                t.Start();
+                foreach (var (plan, desague, ramal) in _trabajos)
+                {
+                    CreationReport informe = RouteBuilder.CreateRoute(_doc, desague, ramal, tipo.Id);
+                    if (informe.TramosCreados > 0) aparatos++;
+                    tramos += informe.TramosCreados;
+                    if (plan.Estado != PlanState.VenteoPropio) continue;
+                    foreach (var tubo in PipeConnectorHelpers.FijarDiametro(_doc, informe.Creados, plan.DiametroVenteoMm))
+                    {
+                        distintos++;
+                        Log.Warn(string.Format(Lang.Get("Ven_DiametroDetalle"), tubo.Id.Value, Milimetros(plan.DiametroVenteoMm), Milimetros(tubo.Diameter * 304.8)));
+                    }
+                }
+                if (t.Commit() != TransactionStatus.Committed)
+                {
+                    MessageBox.Show(Lang.Get("Ven_TxFallo"), Lang.Get("Ven_Title"));
+                    return;
+                }
+            }
+            string texto = tramos == 0 ? Lang.Get("Ven_NoCreo") : string.Format(Lang.Get("Ven_Hecho"), aparatos, tramos);
+            if (distintos > 0) texto += "\n" + string.Format(Lang.Get("Ven_DiametrosDistintos"), distintos);
+            MessageBox.Show(texto, Lang.Get("Ven_Title"));
+            Leer();
+            Recalcular();
+        }
+
+        private void TitleBar_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) => BarraTitulo.Arrastrar(this, e);
 
         private void Campo_Cambiado(object sender, SelectionChangedEventArgs e) => Recalcular();
 
