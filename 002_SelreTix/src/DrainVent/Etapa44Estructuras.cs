@@ -15,6 +15,9 @@ using App.Layout;
 using App.Text;
 using Autodesk.Revit.DB;
 using Microsoft.Extensions.Logging;
+using Autodesk.Revit.DB.Plumbing;
+using Electrical.Catalog;
+using SelreTix.Localization;
 
 namespace DrainVent
 {
@@ -261,5 +264,140 @@ namespace DrainVent
         {
             return UnitUtils.ConvertToInternalUnits(m, UnitTypeId.Meters);
         }
+
+        /// <summary>Tipos de tubería del modelo, ordenados por nombre.</summary>
+        public static List<ElementRef> GetPipeTypes(Document doc)
+            => new FilteredElementCollector(doc).OfClass(typeof(PipeType)).Cast<Element>()
+                .Select(t => new ElementRef { Id = t.Id, Nombre = t.Name })
+                .OrderBy(t => t.Nombre).ToList();
+
+        /// <summary>Diámetros de las tuberías de ese tipo en el modelo; si no hay ninguna, la serie sanitaria.</summary>
+        public static List<PipeSize> GetPipeSizes(Document doc, ElementId tipoId)
+        {
+            SortedSet<double> medidas = new SortedSet<double>();
+            MedidasDeLosTipos(doc, tipoId, medidas);
+            if (medidas.Count == 0) { foreach (double v in SerieSanitaria) medidas.Add(v); }
+            return medidas.Select(v => new PipeSize { Mm = v }).ToList();
+        }
+
+        /// <summary>Pendiente mínima (%) de la norma activa para el diámetro: la primera fila que lo alcanza, o la última.</summary>
+        public static double MinimumSlope(double diametroMm)
+        {
+            List<DrainSlopeRule> reglas = SizingTables.GetSlopeRules(SizingTables.ActiveStandard()).OrderBy(r => r.HastaDiametroMm).ToList();
+            if (reglas.Count == 0) return 0;
+            return (reglas.FirstOrDefault(r => diametroMm <= r.HastaDiametroMm) ?? reglas[reglas.Count - 1]).PendienteMinPct;
+        }
+
+        /// <summary>Niveles del modelo por cota, para la cota de los tramos verticales.</summary>
+        public static List<LevelChoice> GetLevels(Document doc)
+            => new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation)
+                .Select(l => new LevelChoice { Id = l.Id, Nombre = l.Name, CotaM = MetrosDe(l.Elevation) }).ToList();
+
+        /// <summary>Sistemas de tubería del modelo, ordenados por nombre.</summary>
+        public static List<NamedChoice> GetPipingSystems(Document doc)
+            => new FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Plumbing.PipingSystemType)).Cast<Element>()
+                .Select(t => new NamedChoice { Id = t.Id, Nombre = t.Name })
+                .OrderBy(t => t.Nombre).ToList();
+
+        /// <summary>Ejes de la vista en planta: derecha y adelante pegados a los ejes del mundo.</summary>
+        public static ViewAxes EjesDe(View vista)
+            => RouteMath.HorizontalView(new ViewAxes { Derecha = LimpiarPlano(vista.RightDirection), Adelante = LimpiarPlano(vista.UpDirection) });
+
+        /// <summary>El nivel más cercano por debajo de la cota (m); si no hay ninguno debajo, el más bajo.</summary>
+        public static Level NivelMasCercano(Document doc, View vista, double cotaM)
+        {
+            List<Level> niveles = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation).ToList();
+            return niveles.LastOrDefault(l => MetrosDe(l.Elevation) <= cotaM + 1e-6) ?? niveles.FirstOrDefault();
+        }
+
+        /// <summary>El punto de arranque en un equipo: su conector libre, o su punto de inserción.</summary>
+        public static EquipmentLink EquipoADatos(Document doc, ElementId id)
+        {
+            Element equipo = doc.GetElement(id);
+            XYZ punto = RouteBuilder.Conector(equipo)?.Origin ?? (equipo?.Location as LocationPoint)?.Point;
+            return punto == null ? null : new EquipmentLink { Punto = RevitAMetrosXyz(punto), IdEquipo = id.Value };
+        }
+
+        /// <summary>Plano de trabajo horizontal a la cota del nivel de la vista, donde se marcan los puntos.</summary>
+        public static Plane AlcanceQueConvieneEn(Document doc, View vista)
+            => Plane.CreateByNormalAndOrigin(XYZ.BasisZ, new XYZ(0, 0, vista?.GenLevel?.Elevation ?? 0));
+
+        /// <summary>Pone el plano de trabajo en la vista y devuelve el que tenía, para devolverlo al terminar.</summary>
+        public static SketchPlane EmpezarSinVuelos(Document doc, View vista, Plane plano)
+        {
+            SketchPlane previo = vista.SketchPlane;
+            using (Transaction t = new Transaction(doc, Lang.Get("Tub_Plano")))
+            {
+                t.Start();
+                vista.SketchPlane = SketchPlane.Create(doc, plano);
+                t.Commit();
+            }
+            return previo;
+        }
+
+        /// <summary>Devuelve a la vista el plano de trabajo que tenía; nada si no tenía.</summary>
+        public static void ElegirAlcance(Document doc, View vista, SketchPlane previo)
+        {
+            if (previo == null) return;
+            using (Transaction t = new Transaction(doc, Lang.Get("Tub_Plano")))
+            {
+                t.Start();
+                vista.SketchPlane = previo;
+                t.Commit();
+            }
+        }
+
+        /// <summary>
+        /// Crea un tramo: una tubería con su sistema o una bandeja, del tipo y diámetro elegidos, en
+        /// el nivel; lo une al tramo anterior con un codo o, si no se puede, con una caja de paso.
+        /// Sin tramo anterior y arrancando en un equipo, lo engancha al conector del equipo.
+        /// </summary>
+        public static RouteResult CrearTramo(Document doc, Segment tramo, PipeFamily familia, ElementId tipoId, ElementId sistemaId,
+            double diametroMm, Level nivel, MEPCurve anterior, EquipmentLink inicio)
+        {
+            RouteResult r = new RouteResult();
+            XYZ a = MetrosARevitXyz(tramo.Start);
+            try
+            {
+                MEPCurve nuevo = familia == PipeFamily.Tuberia
+                    ? (MEPCurve)Autodesk.Revit.DB.Plumbing.Pipe.Create(doc, sistemaId, tipoId, nivel.Id, a, MetrosARevitXyz(tramo.End))
+                    : Autodesk.Revit.DB.Electrical.CableTray.Create(doc, tipoId, a, MetrosARevitXyz(tramo.End), nivel.Id);
+                if (diametroMm > 0 && familia == PipeFamily.Tuberia) nuevo.Diameter = PiesDe(diametroMm / 1000);
+                else if (diametroMm > 0) nuevo.Width = PiesDe(diametroMm / 1000);
+                r.Conduit = nuevo;
+                r.Nuevos.Add(nuevo.Id);
+                r.Error = string.Empty;
+                if (anterior != null) ConectarCodoYCaja(doc, anterior, nuevo, a, nivel, BuscarCaja(doc), r);
+                else if (inicio != null && inicio.DesdeEquipo) r.Enganchado = Enganchar(doc, nuevo, inicio, a);
+            }
+            catch (Exception ex)
+            {
+                r.Error = ex.Message;
+            }
+            return r;
+        }
+
+        /// <summary>Une el tramo al conector libre del equipo de arranque; false si no se pudo.</summary>
+        private static bool Enganchar(Document doc, MEPCurve nuevo, EquipmentLink inicio, XYZ punto)
+        {
+            Connector ce = RouteBuilder.Conector(doc.GetElement(new ElementId(inicio.IdEquipo)));
+            Connector cn = RouteBuilder.Conector(nuevo, punto);
+            if (ce == null || cn == null) return false;
+            try
+            {
+                ce.ConnectTo(cn);
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>El primer tipo de familia de caja de paso cargado: de las categorías de caja y con una palabra de caja en el nombre.</summary>
+        private static FamilySymbol BuscarCaja(Document doc)
+            => new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>()
+                .FirstOrDefault(s => s.Category != null && CategoriasCaja.Contains((BuiltInCategory)s.Category.Id.IntegerValue)
+                    && PalabrasCaja.Any(p => (s.FamilyName + " " + s.Name).IndexOf(p, StringComparison.CurrentCultureIgnoreCase) >= 0));
     }
 }

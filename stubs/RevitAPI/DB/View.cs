@@ -11,6 +11,7 @@ namespace Autodesk.Revit.DB
         public int Scale { get; set; } = 100;
         public ViewType ViewType { get; set; }
         public Level GenLevel { get; set; }
+        public SketchPlane SketchPlane { get; set; }
         /// <summary>Stand-in: temporary isolation is host display state; nothing to do here.</summary>
         public void IsolateElementsTemporary(System.Collections.Generic.ICollection<ElementId> elementIds) { }
         public void IsolateCategoriesTemporary(System.Collections.Generic.ICollection<ElementId> categoryIds) { }

@@ -61,6 +61,12 @@ namespace Electrical.Catalog
                 .Select(t => new ElementRef { Id = t.Id, Nombre = t.Name })
                 .OrderBy(t => t.Nombre).ToList();
 
+        /// <summary>Tipos de bandeja del documento, ordenados por nombre.</summary>
+        public static List<ElementRef> GetTrayTypes(Document doc)
+            => new FilteredElementCollector(doc).OfClass(typeof(CableTrayType)).Cast<Element>()
+                .Select(t => new ElementRef { Id = t.Id, Nombre = t.Name })
+                .OrderBy(t => t.Nombre).ToList();
+
         /// <summary>Posición en planta, en metros, de un elemento con punto de inserción.</summary>
         private static Point2D? PosicionDe(Element e)
             => e?.Location is LocationPoint lp

@@ -209,6 +209,100 @@ namespace SelreTix.Commands.Electrico
             return new EquipmentLink { Punto = new Point3(AMetros(punto.X), AMetros(punto.Y), AMetros(punto.Z)) };
         }
 
+        /// <summary>Un único equipo con conectores ya seleccionado es el arranque; si no, null.</summary>
+        private static EquipmentLink DePreseleccion(UIDocument uiDoc, Document doc)
+        {
+            var filtro = new FiltroEquipoMep();
+            var equipos = uiDoc.Selection.GetElementIds().Where(id => filtro.AllowElement(doc.GetElement(id))).ToList();
+            return equipos.Count == 1 ? PipeSizing.EquipoADatos(doc, equipos[0]) : null;
+        }
+
+        /// <summary>
+        /// Pide puntos hasta que se termine. Cada punto, pegado al rumbo, es un tramo nuevo unido al
+        /// anterior; una petición de la ventana (tecla, cota, deshacer) suelta la selección y se
+        /// atiende antes de seguir. Un Esc sin petición pendiente termina.
+        /// </summary>
+        private static void Dibujar(UIDocument uiDoc, Document doc, View vista, ModelarTubosWindow ventana, Level nivel,
+            EquipmentLink inicio, System.Collections.Generic.List<RouteResult> pasos)
+        {
+            while (!ventana.Terminado)
+            {
+                if (ventana.TeclaPendiente is not null) { ventana.AtenderTecla(); continue; }
+                if (ventana.DeshacerPendiente) { Deshacer(doc, ventana, pasos); continue; }
+                if (ventana.AlturaPendiente)
+                {
+                    double? cota = ventana.AtenderAltura();
+                    Point3 punta = ventana.Trazo.Punta;
+                    if (ventana.Trazo.EsVertical && cota is double z && Math.Abs(z - punta.Z) >= RouteMath.MINIMO_TRAMO_M)
+                        Agregar(doc, ventana, nivel, inicio, new Point3(punta.X, punta.Y, z), pasos);
+                    continue;
+                }
+
+                XYZ marcado;
+                try
+                {
+                    marcado = uiDoc.Selection.PickPoint(ventana.Aviso());
+                }
+                catch (Autodesk.Revit.Exceptions.OperationCanceledException)
+                {
+                    if (ventana.HayPendiente) continue;
+                    return;
+                }
+                // En vertical la cota llega desde la ventana, no de un punto.
+                if (ventana.Trazo.EsVertical) continue;
+                Point3 destino = ventana.Pegar(new Point3(AMetros(marcado.X), AMetros(marcado.Y), ventana.Trazo.Punta.Z));
+                if (destino.DistanceTo(ventana.Trazo.Punta) >= RouteMath.MINIMO_TRAMO_M)
+                    Agregar(doc, ventana, nivel, inicio, destino, pasos);
+            }
+        }
+
+        /// <summary>Crea en el modelo el tramo de la punta al destino y lo suma al trazo; si falla, no queda nada de él.</summary>
+        private static void Agregar(Document doc, ModelarTubosWindow ventana, Level nivel, EquipmentLink inicio, Point3 destino,
+            System.Collections.Generic.List<RouteResult> pasos)
+        {
+            Route trazo = ventana.Trazo;
+            var tramo = new Segment
+            {
+                Start = trazo.Punta,
+                End = destino,
+                Rumbo = trazo.Rumbo ?? new Point3(destino.X - trazo.Punta.X, destino.Y - trazo.Punta.Y, 0).Normalized(),
+                Vertical = trazo.EsVertical,
+                PendientePct = trazo.EsVertical ? 0 : trazo.PendientePct
+            };
+            using (var t = new Transaction(doc, Localization.Lang.Get("Tub_Transaccion")))
+            {
+                t.Start();
+                RouteResult paso = PipeSizing.CrearTramo(doc, tramo, ventana.Familia, ventana.TipoActual?.Id ?? ElementId.InvalidElementId,
+                    ventana.SistemaId ?? ElementId.InvalidElementId, ventana.DiametroMm, nivel, pasos.LastOrDefault()?.Conduit, inicio);
+                if (!paso.Hecho)
+                {
+                    t.RollBack();
+                    Log.Warn("CmdModelarTubos: " + paso.Error);
+                    return;
+                }
+                t.Commit();
+                pasos.Add(paso);
+            }
+            trazo.Tramos.Add(tramo);
+            ventana.Actualizar();
+        }
+
+        /// <summary>Quita del modelo lo que creó el último tramo y el tramo del trazo.</summary>
+        private static void Deshacer(Document doc, ModelarTubosWindow ventana, System.Collections.Generic.List<RouteResult> pasos)
+        {
+            if (pasos.Count > 0)
+            {
+                using (var t = new Transaction(doc, Localization.Lang.Get("Tub_Deshacer")))
+                {
+                    t.Start();
+                    doc.Delete(pasos[pasos.Count - 1].Nuevos);
+                    t.Commit();
+                }
+                pasos.RemoveAt(pasos.Count - 1);
+            }
+            ventana.AtenderDeshacer();
+        }
+
         /// <summary>
         /// For example, 1 internal foot gives 0.3048.
         /// </summary>

@@ -19,6 +19,7 @@ using SelreTix.UI.Controls;
 using Autodesk.Revit.DB;
 using DrainVent;
 using Electrical.Catalog;
+using PipeSizing = DrainVent.PipeSizing;
 
 namespace SelreTix.UI.Views;
 
@@ -83,6 +84,63 @@ public partial class ModelarTubosWindow : Window
 
     /// <summary>Sistema elegido.</summary>
     public ElementId? SistemaId => (CmbSistema.SelectedItem as NamedChoice)?.Id;
+
+    /// <summary>
+    /// Arranca el trazo en el punto de inicio, con los ejes de la vista, y llena niveles,
+    /// sistemas, tipos y diámetros; las teclas de flecha llegan por el gancho de teclado.
+    /// </summary>
+    public ModelarTubosWindow(Document doc, View vista, EquipmentLink inicio)
+    {
+        InitializeComponent();
+        _doc = doc;
+        _vista = PipeSizing.EjesDe(vista);
+        Trazo.Origen = inicio.Punto;
+        _gancho = new GanchoTeclado(tecla => Dispatcher.Invoke(() => EnTecla(tecla)));
+
+        CmbNivel.ItemsSource = PipeSizing.GetLevels(doc);
+        CmbSistema.ItemsSource = PipeSizing.GetPipingSystems(doc);
+        if (CmbSistema.Items.Count > 0) CmbSistema.SelectedIndex = 0;
+        CmbFamilia.SelectedIndex = 1;
+        CargarTipos();
+        Loaded += (_, _) => Refrescar();
+    }
+
+    /// <summary>
+    /// Aplica al trazo la tecla pedida y la da por atendida; dos toques de adelante o atrás
+    /// seguidos pasan a vertical.
+    /// </summary>
+    public void AtenderTecla()
+    {
+        if (TeclaPendiente is not MoveKey tecla) return;
+        int ahora = Environment.TickCount;
+        RouteMath.ApplyKey(Trazo, tecla, _vista, ahora - _ultimoToque);
+        _ultimoToque = ahora;
+        TeclaPendiente = null;
+        Refrescar();
+    }
+
+    /// <summary>Da por atendida la cota pedida y la devuelve (null sin cota ni nivel).</summary>
+    public double? AtenderAltura()
+    {
+        AlturaPendiente = false;
+        return CotaPedida();
+    }
+
+    /// <summary>Da por atendido el deshacer y quita el último tramo del trazo.</summary>
+    public void AtenderDeshacer()
+    {
+        DeshacerPendiente = false;
+        RouteMath.UndoLastSegment(Trazo);
+        Refrescar();
+    }
+
+    /// <summary>El punto marcado pegado al rumbo del trazo, con su pendiente.</summary>
+    public Point3 Pegar(Point3 cursor) => RouteMath.SnapPoint(Trazo, cursor, _vista);
+
+    /// <summary>Repinta tras un tramo nuevo.</summary>
+    public void Actualizar() => Refrescar();
+
+    private void TitleBar_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) => BarraTitulo.Arrastrar(this, e);
 
     /// <summary>
     /// Fills CmbTipo with pipe or tray types for the current family, selects the first one if there
