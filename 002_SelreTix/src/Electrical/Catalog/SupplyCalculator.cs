@@ -141,6 +141,117 @@ namespace Electrical.Catalog
                     t.UnidadesAcumuladas = c.TryGetValue(t.Id, out double ac) ? ac : 0;
         }
 
+        /// <summary>Aparatos sanitarios del modelo, con su tipo (familia y tipo) y su nivel; sin unidades asignadas.</summary>
+        public static List<Fixture> ReadFixtures(Document doc)
+            => new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_PlumbingFixtures).WhereElementIsNotElementType().ToElements()
+                .Select(e => new Fixture
+                {
+                    Id = e.Id.Value,
+                    Nombre = e.Name,
+                    Tipo = (e as FamilyInstance)?.Symbol is FamilySymbol s ? s.FamilyName + " " + s.Name : doc.GetElement(e.GetTypeId())?.Name ?? e.Name,
+                    Nivel = (doc.GetElement(e.LevelId) as Level)?.Name ?? string.Empty
+                })
+                .ToList();
+
+        /// <summary>
+        /// La red desde la tubería de origen: recorre los conectores unidos (hasta PASOS_MAX
+        /// elementos) y da una ruta por cada aparato de la lista que alcanza, con los tramos de
+        /// tubería que la llevan hasta él, en orden desde el origen.
+        /// </summary>
+        public static List<PipeRun2> Construir(Document doc, ElementId origen, IDictionary<long, Fixture> aparatos)
+        {
+            var rutas = new List<PipeRun2>();
+            Element inicio = doc.GetElement(origen);
+            if (inicio == null) return rutas;
+            var vistos = new HashSet<long> { origen.Value };
+            var cola = new Queue<(Element Elemento, List<PipeSegment> Camino)>();
+            cola.Enqueue((inicio, inicio is Pipe p ? new List<PipeSegment> { Tramo(doc, p, null) } : new List<PipeSegment>()));
+            int pasos = 0;
+            while (cola.Count > 0 && pasos++ < PASOS_MAX)
+            {
+                var (elemento, camino) = cola.Dequeue();
+                if (aparatos != null && aparatos.TryGetValue(elemento.Id.Value, out Fixture aparato))
+                    rutas.Add(new PipeRun2 { Aparato = aparato, Tramos = camino });
+                foreach (Connector c in GetConnectors(elemento))
+                    foreach (Connector otro in c.AllRefs)
+                    {
+                        Element vecino = otro.Owner;
+                        if (vecino == null || !vistos.Add(vecino.Id.Value)) continue;
+                        var siguiente = vecino is Pipe tubo ? new List<PipeSegment>(camino) { Tramo(doc, tubo, otro.Origin) } : camino;
+                        cola.Enqueue((vecino, siguiente));
+                    }
+            }
+            return rutas;
+        }
+
+        /// <summary>Tramo de cálculo de una tubería, entrando por el punto dado (o por su inicio).</summary>
+        private static PipeSegment Tramo(Document doc, Pipe tubo, XYZ entrada)
+        {
+            Curve curva = (tubo.Location as LocationCurve)?.Curve;
+            XYZ a = curva?.GetEndPoint(0) ?? XYZ.Zero, b = curva?.GetEndPoint(1) ?? XYZ.Zero;
+            if (entrada != null && entrada.DistanceTo(b) < entrada.DistanceTo(a)) (a, b) = (b, a);
+            string material = tubo.get_Parameter(BuiltInParameter.RBS_PIPE_MATERIAL_PARAM)?.AsValueString();
+            return new PipeSegment
+            {
+                Id = tubo.Id.Value,
+                Nombre = GetPipeLabel(doc, tubo) + " " + tubo.Id.Value,
+                Material = string.IsNullOrWhiteSpace(material) ? (doc.GetElement(tubo.GetTypeId())?.Name ?? string.Empty) : material,
+                LargoM = ToMeters(curva?.Length ?? 0),
+                DiametroMm = ToMillimeters(GetDiameter(tubo)),
+                CotaInicioM = ToMeters(a.Z),
+                CotaFinM = ToMeters(b.Z)
+            };
+        }
+
+        /// <summary>
+        /// Cálculo de una ruta tramo a tramo: caudal por las unidades acumuladas (Anexo 3),
+        /// velocidad, pérdida de Hazen-Williams con la C del material, y la presión que queda al
+        /// final de cada tramo tras la pérdida y el desnivel.
+        /// </summary>
+        public static PipeRun Calcular(PipeRun2 ruta, PlumbingProject proyecto)
+        {
+            var resultado = new PipeRun();
+            double? presion = proyecto.PresionEntradaM;
+            foreach (PipeSegment t in ruta.Tramos)
+            {
+                PlumbingNorms.LookupResult caudal = PlumbingNorms.LookupPressureHead(t.UnidadesAcumuladas, proyecto.Alimentacion, proyecto.Hunter);
+                double? c = proyecto.CoeficienteC.TryGetValue(t.Material ?? string.Empty, out double valor) ? valor : (double?)null;
+                var calculo = new SegmentCalculation
+                {
+                    Tramo = t,
+                    CaudalLs = caudal.Ls,
+                    CaudalEnRevision = caudal.EnRevision,
+                    SinCoeficienteC = c == null,
+                    VmaxMs = PlumbingNorms.VelocidadMaxima(t.DiametroMm, proyecto.Velocidades),
+                    PresionInicioM = presion
+                };
+                if (caudal.Ls.HasValue)
+                {
+                    calculo.VelocidadMs = PlumbingNorms.FlowVelocity(caudal.Ls.Value, t.DiametroMm);
+                    calculo.PerdidaM = PlumbingNorms.HeadLoss(t.LargoM, caudal.Ls.Value, t.DiametroMm, c);
+                }
+                calculo.PresionFinM = presion - calculo.PerdidaM - t.DesnivelM;
+                presion = calculo.PresionFinM;
+                resultado.Tramos.Add(calculo);
+            }
+            return resultado;
+        }
+
+        /// <summary>
+        /// Reparte las unidades por tramo, calcula cada ruta y devuelve la del punto más
+        /// desfavorable: la de menor presión final; una que no cierra la presión va primero, y a
+        /// igualdad la más larga. Null sin rutas.
+        /// </summary>
+        public static (PipeRun Calculo, PipeRun2 Ruta)? PeorPunto(IList<PipeRun2> rutas, PlumbingProject proyecto)
+        {
+            if (rutas == null || rutas.Count == 0) return null;
+            DistributeFlowUnits(rutas);
+            return rutas.Select(r => (Calculo: Calcular(r, proyecto), Ruta: r))
+                .OrderBy(x => x.Calculo.PresionFinalM ?? double.MinValue)
+                .ThenByDescending(x => x.Ruta.LargoM)
+                .First();
+        }
+
         private static double GetDiameter(Pipe a)
         {
             // Any exception while reading Diameter yields 0.

@@ -13,7 +13,6 @@ using System.Windows;
 using Autodesk.Revit.UI.Selection;
 using SelreTix.Helpers;
 using SelreTix.Localization;
-using SelreTix.UI.ViewModels;
 using Electrical.Catalog;
 
 namespace SelreTix.UI.Views
@@ -96,7 +95,7 @@ namespace SelreTix.UI.Views
                 var red = SupplyCalculator.Construir(_doc, _origen, PorId());
                 // Each material becomes a fresh row, so coefficients typed before a rebuild are
                 // discarded.
-                _coeficientes = SupplyCalculator.Materiales(red)
+                _coeficientes = SupplyCalculator.GetMaterialNames(red)
                     .Select(m => new FilaCoeficiente { Material = m }).ToList();
                 GrdCoef.ItemsSource = _coeficientes;
             }
@@ -226,6 +225,79 @@ namespace SelreTix.UI.Views
             if (double.TryParse(texto, NumberStyles.Any, CultureInfo.InvariantCulture, out v)) return v;
             return porDefecto;
         }
+
+        /// <summary>
+        /// Lee los aparatos sanitarios del modelo y los agrupa por tipo; cada tipo arranca con el
+        /// aparato normativo que mejor encaja con su nombre.
+        /// </summary>
+        private void Leer()
+        {
+            using (BusyOverlay.Show(Lang.Get("Busy_Working"), ""))
+            {
+                _catalogo.Clear();
+                _catalogo.AddRange(PlumbingNorms.FixtureFlowsFor(Uso));
+                _aparatos.Clear();
+                _indice.Clear();
+                foreach (Fixture a in SupplyCalculator.ReadFixtures(_doc))
+                {
+                    _aparatos.Add(a);
+                    _indice[a.Id] = new Autodesk.Revit.DB.ElementId(a.Id);
+                }
+                _tipos = _aparatos.GroupBy(a => a.Tipo, System.StringComparer.CurrentCultureIgnoreCase)
+                    .Select(g => new FilaTipoAparato { Tipo = g.Key, Cantidad = g.Count(), Asignado = SupplyCalculator.MatchFixture(g.Key, _catalogo) })
+                    .OrderBy(t => t.Tipo, System.StringComparer.CurrentCultureIgnoreCase).ToList();
+                ColAsignado.ItemsSource = _catalogo;
+                ColAsignado.DisplayMemberPath = nameof(FixtureLoad.Etiqueta);
+                ColAsignado.SelectedItemBinding = new System.Windows.Data.Binding(nameof(FilaTipoAparato.Asignado));
+                GrdTipos.ItemsSource = _tipos;
+                TxtTiposTitulo.Text = string.Format(Lang.Get("Hid_TiposCuenta"), _tipos.Count);
+            }
+            MostrarOrigen();
+            Refrescar();
+        }
+
+        /// <summary>Pide en el modelo la tubería de origen del cálculo.</summary>
+        private void BtnOrigen_Click(object sender, RoutedEventArgs e)
+        {
+            Hide();
+            try
+            {
+                _origen = _uiApp.ActiveUIDocument.Selection.PickObject(ObjectType.Element, Lang.Get("Hid_PideOrigen")).ElementId;
+            }
+            catch (Autodesk.Revit.Exceptions.OperationCanceledException)
+            {
+            }
+            finally
+            {
+                Show();
+            }
+            MostrarOrigen();
+            Refrescar();
+        }
+
+        /// <summary>Calcula la red desde el origen y muestra el punto más desfavorable.</summary>
+        private void BtnCalcular_Click(object sender, RoutedEventArgs e)
+        {
+            using (BusyOverlay.Show(Lang.Get("Busy_Working"), ""))
+            {
+                List<PipeRun2> red = SupplyCalculator.Construir(_doc, _origen, PorId());
+                var proyecto = new PlumbingProject { Alimentacion = Alimentacion, PresionEntradaM = LeerDecimal(TxtPresion.Text, 0) };
+                foreach (FilaCoeficiente f in _coeficientes)
+                {
+                    double c = LeerDecimal(f.Coefficient, 0);
+                    if (c > 0) proyecto.CoeficienteC[f.Material] = c;
+                }
+                var peor = SupplyCalculator.PeorPunto(red, proyecto);
+                if (peor == null)
+                {
+                    TxtVeredicto.Text = Lang.Get("Hid_SinRed");
+                    return;
+                }
+                Mostrar(peor.Value.Calculo, peor.Value.Ruta, red.Count);
+            }
+        }
+
+        private void TitleBar_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) => BarraTitulo.Arrastrar(this, e);
 
         private void CloseButton_Click(object sender, RoutedEventArgs e) => Close();
     }
