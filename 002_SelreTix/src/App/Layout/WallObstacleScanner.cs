@@ -9,6 +9,7 @@
  */
 using App.Text;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Architecture;
 using CompletenessCheck;
 using Electrical.Catalog;
 using System;
@@ -77,6 +78,83 @@ namespace App.Layout
             // In that example the probe is (1, 0.1); if the contour holds it, (0,1) is kept,
             // otherwise the right-hand normal (0,-1) is returned.
             return contorno.ContainsPoint(prueba) ? normal : new Point2D(direccion.Y, -direccion.X);
+        }
+
+        /// <summary>
+        /// Los paños de muro del ambiente: cada tramo de su contorno que es un muro y mide más
+        /// que PANO_DESPRECIABLE_M, en metros, con su normal hacia el ambiente y los vanos del muro
+        /// marcados como estorbos.
+        /// </summary>
+        public static List<Wall2> PanosEn(Document a, Room ambiente, Footprint? contorno)
+        {
+            List<Wall2> panos = new List<Wall2>();
+            foreach (IList<BoundarySegment> lazo in ambiente.GetBoundarySegments(new SpatialElementBoundaryOptions()) ?? new List<IList<BoundarySegment>>())
+                foreach (BoundarySegment tramo in lazo)
+                {
+                    if (!(a.GetElement(tramo.ElementId) is Wall muro)) continue;
+                    Curve curva = tramo.GetCurve();
+                    Point2D inicio = new Point2D(AMetros(curva.GetEndPoint(0).X), AMetros(curva.GetEndPoint(0).Y));
+                    Point2D fin = new Point2D(AMetros(curva.GetEndPoint(1).X), AMetros(curva.GetEndPoint(1).Y));
+                    if (inicio.DistanceTo(fin) < PANO_DESPRECIABLE_M) continue;
+                    panos.Add(new Wall2 { MuroId = ElementIdConverter.ToLongId(muro.Id), Nombre = NombreDe(muro), Start = inicio, End = fin, Normal = NormalHaciaAfuera(inicio, fin, contorno) });
+                }
+            AgregarVanos(a, panos);
+            return panos;
+        }
+
+        /// <summary>
+        /// Lo que se dibuja del ambiente en planta: sus muros, lo insertado en ellos, el mobiliario
+        /// (marcado además como estorbo del paño al que está pegado) y las columnas.
+        /// </summary>
+        public static List<Solid2> SolidosEn(Document a, Room ambiente, List<Wall2> panos)
+        {
+            List<Solid2> contornos = new List<Solid2>();
+            Options opciones = new Options();
+            AgregarMuros(a, panos, opciones, contornos);
+            AgregarInsertos(a, panos, opciones, contornos);
+            BoundingBoxXYZ caja = ambiente.get_BoundingBox(null);
+            if (caja == null) return contornos;
+            AgregarEstorbos(a, caja, CategoriasMobiliario, panos, opciones, contornos, true);
+            AgregarEstorbos(a, caja, CategoriasEstructura, panos, opciones, contornos, false);
+            return contornos;
+        }
+
+        /// <summary>Tipos de familia de tomacorriente cargados (aparatos eléctricos), con su forma de colocarse.</summary>
+        public static List<FamilyTypeEntry> Disponibles(Document a)
+            => new FilteredElementCollector(a).OfClass(typeof(FamilySymbol)).OfCategory(BuiltInCategory.OST_ElectricalFixtures).Cast<FamilySymbol>()
+                .Select(t => new FamilyTypeEntry
+                {
+                    Id = t.Id,
+                    Familia = t.FamilyName,
+                    Tipo = t.Name,
+                    Modo = ModoDeColocacion(t.Family?.FamilyPlacementType ?? FamilyPlacementType.Invalid),
+                    ModoRevit = (t.Family?.FamilyPlacementType ?? FamilyPlacementType.Invalid).ToString()
+                })
+                .OrderBy(t => t.Familia).ThenBy(t => t.Tipo).ToList();
+
+        /// <summary>
+        /// Coloca las tomas que se colocan de la propuesta, cada una con su tipo (o el elegido) a
+        /// su altura sobre el nivel del ambiente: las de anfitrión en su muro, un poco dentro de
+        /// él; las demás en el nivel. Revisa lo colocado (Revisado) y devuelve los ids nuevos.
+        /// </summary>
+        public static List<ElementId> Colocar(Document a, Room ambiente, Layout2 plan, FamilyTypeEntry tipo, Footprint? contorno)
+        {
+            List<ElementId> nuevos = new List<ElementId>();
+            Level? nivel = ambiente.Level ?? a.GetElement(ambiente.LevelId) as Level;
+            foreach (Outlet toma in plan.Tomas.Where(t => t.SeColoca))
+            {
+                ElementId tipoId = toma.TipoId != 0 ? ElementIdConverter.ToElementId(toma.TipoId) : tipo.Id;
+                if (!(a.GetElement(tipoId) is FamilySymbol simbolo)) continue;
+                if (!simbolo.IsActive) simbolo.Activate();
+                Wall2 pano = plan.Panos[toma.Pano];
+                XYZ punto = new XYZ(DesdeMetros(toma.Position.X), DesdeMetros(toma.Position.Y), (nivel?.Elevation ?? 0) + DesdeMetros(toma.AlturaM));
+                FamilyInstance instancia = ModoDeColocacion(simbolo.Family?.FamilyPlacementType ?? FamilyPlacementType.Invalid) == PlacementMode.PorAnfitrion
+                    ? a.Create.NewFamilyInstance(HaciaDentroDelMuro(punto, pano.Normal), simbolo, a.GetElement(ElementIdConverter.ToElementId(pano.MuroId)), nivel, Autodesk.Revit.DB.Structure.StructuralType.NonStructural)
+                    : a.Create.NewFamilyInstance(punto, simbolo, nivel, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+                nuevos.Add(instancia.Id);
+            }
+            Revisado = RevisarSeleccion(a, nuevos, nivel, contorno);
+            return nuevos;
         }
 
         // Los vanos de cada muro se leen una sola vez y se marcan sobre cada paño con un margen.

@@ -334,6 +334,31 @@ namespace App.Layout
             return opuesto;
         }
 
+        /// <summary>
+        /// La propuesta de tomas de un ambiente: tomas en los huecos de cada paño (y sobre el
+        /// mesón en la cocina); en un baño, solo la del lavatorio; en un dormitorio, además las de
+        /// cabecera y la de TV. Luego se marca el estado de cada toma.
+        /// </summary>
+        public static Layout2 Calcular(Footprint contorno, List<Wall2> panos, RoomKind tipo, PlacementRules reglas, bool hayMobiliario, List<Solid2> solidos)
+        {
+            var amb = new Layout2 { Contorno = contorno, Panos = panos ?? new List<Wall2>(), Solidos = solidos ?? new List<Solid2>(), Tipo = tipo, HuboMobiliario = hayMobiliario };
+            if (tipo == RoomKind.Bano)
+            {
+                ColocarTomaBano(amb, reglas);
+            }
+            else
+            {
+                for (int i = 0; i < amb.Panos.Count; i++) ColocarTomasEn(amb, i, reglas);
+                if (tipo == RoomKind.Dormitorio)
+                {
+                    ColocarTomasCabecera(amb, reglas);
+                    ColocarTomaTv(amb, reglas);
+                }
+            }
+            RefreshFixtureStates(amb);
+            return amb;
+        }
+
         private static void PonerToma(Layout2 amb, int i, double x, double alturaM, FixtureKind motivo)
         {
             // Position is computed from the run only here, so a later change to the panel geometry

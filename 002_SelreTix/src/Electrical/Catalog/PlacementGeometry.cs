@@ -250,6 +250,19 @@ namespace Electrical.Catalog
         }
 
         // Unidades internas de Revit (pies) a metros.
+        /// <summary>El contorno en planta del ambiente, en metros: su primer lazo y los demás como huecos; null sin lazos.</summary>
+        public static Footprint ContornoEn(Room sala)
+        {
+            IList<IList<BoundarySegment>> lazos = sala?.GetBoundarySegments(new SpatialElementBoundaryOptions());
+            if (lazos == null || lazos.Count == 0 || lazos[0].Count < 3) return null;
+            List<Point2D> Puntos(IList<BoundarySegment> lazo) =>
+                lazo.Select(b => b.GetCurve().GetEndPoint(0)).Select(p => new Point2D(PiesAMetros(p.X), PiesAMetros(p.Y))).ToList();
+            return Footprint.Create(Puntos(lazos[0]), lazos.Skip(1).Select(Puntos).ToList());
+        }
+
+        /// <summary>Área del ambiente en m².</summary>
+        public static double Area(Room sala) => UnitUtils.ConvertFromInternalUnits(sala?.Area ?? 0, UnitTypeId.SquareMeters);
+
         private static double PiesAMetros(double pies)
         {
             // For example, 10 feet becomes 3.048 m.

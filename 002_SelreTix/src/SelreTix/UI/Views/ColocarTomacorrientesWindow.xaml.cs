@@ -392,6 +392,47 @@ namespace SelreTix.UI.Views
 
         // ---------------------------------------------------------------- ventana
 
+        /// <summary>
+        /// Coloca en el modelo, en una transacción, las tomas que se colocan de la propuesta y
+        /// cuenta lo que quedó en otro nivel, fuera del ambiente o sin muro anfitrión.
+        /// </summary>
+        private void BtnColocar_Click(object sender, RoutedEventArgs e)
+        {
+            if (_preview == null || TipoActual == null || _doc == null) return;
+            List<ElementId> nuevos;
+            using (var t = new Transaction(_doc, string.Format(Lang.Get("Tom_Transaccion"), _ambiente.Name)))
+            {
+                t.Start();
+                try
+                {
+                    nuevos = WallObstacleScanner.Colocar(_doc, _ambiente, _preview, TipoActual, _contorno);
+                }
+                catch (Exception ex)
+                {
+                    t.RollBack();
+                    Log.Warn("ColocarTomacorrientes: " + ex.Message);
+                    MessageBox.Show(Lang.Get("Tom_FalloParcial"), Lang.Get("Tom_Title"));
+                    return;
+                }
+                if (t.Commit() != TransactionStatus.Committed)
+                {
+                    MessageBox.Show(Lang.Get("Tom_NoGuardado"), Lang.Get("Tom_Title"));
+                    return;
+                }
+            }
+            LevelOptions revision = WallObstacleScanner.Revisado;
+            var partes = new List<string> { string.Format(Lang.Get("Tom_Colocado"), nuevos.Count) + " " + string.Format(Lang.Get("Tom_EnNivel"), revision?.Nivel) };
+            if (revision?.OtroNivel == true) partes.Add(Lang.Get("Tom_OtroNivel"));
+            if (revision?.FueraDelAmbiente > 0) partes.Add(string.Format(Lang.Get("Tom_FueraDelAmbiente"), revision.FueraDelAmbiente));
+            if (revision?.SinAnfitrion == true) partes.Add(Lang.Get("Tom_SinMuroAnfitrion"));
+            VentanaRevit.Seleccionar(_uiApp, nuevos);
+            MessageBox.Show(string.Join(" · ", partes), Lang.Get("Tom_Title"));
+            Close();
+        }
+
+        private void TitleBar_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) => BarraTitulo.Arrastrar(this, e);
+
+
         private void CloseButton_Click(object sender, RoutedEventArgs e) => Close();
 
         private void MinimizeButton_Click(object sender, RoutedEventArgs e)
