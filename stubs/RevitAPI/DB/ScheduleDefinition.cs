@@ -13,5 +13,6 @@ namespace Autodesk.Revit.DB
         public bool IsItemized { get; set; } = true;
         public ElementId CategoryId { get; set; } = ElementId.InvalidElementId;
         public bool ShowHeaders { get; set; } = true;
+        public ScheduleField GetField(int index) => _fields[index];
     }
 }

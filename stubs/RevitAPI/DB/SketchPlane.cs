@@ -6,7 +6,6 @@ namespace Autodesk.Revit.DB
     {
         public Plane GetPlane() => _plane;
         private Plane _plane;
-
         public static SketchPlane Create(Document document, Plane plane) => document.Add(new SketchPlane { _plane = plane });
     }
 }
