@@ -33,6 +33,10 @@ namespace Autodesk.Revit.Creation
         public FamilyInstance NewElbowFitting(Connector connector1, Connector connector2) =>
             throw new Autodesk.Revit.Exceptions.InvalidOperationException("No fitting can be routed here.");
 
+        /// <summary>Places a face-based instance on the face at the point.</summary>
+        public FamilyInstance NewFamilyInstance(Reference reference, XYZ location, XYZ referenceDirection, FamilySymbol symbol) =>
+            _document.Add(new FamilyInstance { Symbol = symbol, TypeId = symbol.Id, Category = symbol.Category, Location = new LocationPoint(location) });
+
         /// <summary>A union between two connectors is the host's work: the stand-in makes none.</summary>
         public FamilyInstance NewUnionFitting(Connector connector1, Connector connector2) =>
             throw new Autodesk.Revit.Exceptions.InvalidOperationException("No fitting can be routed here.");

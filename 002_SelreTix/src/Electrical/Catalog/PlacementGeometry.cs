@@ -249,7 +249,6 @@ namespace Electrical.Catalog
             return resultado;
         }
 
-        // Unidades internas de Revit (pies) a metros.
         /// <summary>El contorno en planta del ambiente, en metros: su primer lazo y los demás como huecos; null sin lazos.</summary>
         public static Footprint ContornoEn(Room sala)
         {
@@ -263,6 +262,81 @@ namespace Electrical.Catalog
         /// <summary>Área del ambiente en m².</summary>
         public static double Area(Room sala) => UnitUtils.ConvertFromInternalUnits(sala?.Area ?? 0, UnitTypeId.SquareMeters);
 
+        /// <summary>Columnas y vigas que caen dentro del ambiente, como cajas en planta (m) con un margen.</summary>
+        public static List<Zone> GetObstacles(Document doc, Room sala)
+        {
+            List<Zone> zonas = new List<Zone>();
+            Footprint contorno = ContornoEn(sala);
+            if (doc == null || contorno == null) return zonas;
+            foreach (Element e in new FilteredElementCollector(doc).WhereElementIsNotElementType().WherePasses(new ElementMulticategoryFilter(CategoriasSolidas)))
+            {
+                BoundingBoxXYZ caja = e.get_BoundingBox(null);
+                if (caja == null) continue;
+                var zona = new Zone
+                {
+                    Nombre = e.Name,
+                    Caja = new BoundingBox
+                    {
+                        MinX = PiesAMetros(caja.Min.X) - MARGEN_SOLIDO_M, MinY = PiesAMetros(caja.Min.Y) - MARGEN_SOLIDO_M,
+                        MaxX = PiesAMetros(caja.Max.X) + MARGEN_SOLIDO_M, MaxY = PiesAMetros(caja.Max.Y) + MARGEN_SOLIDO_M
+                    }
+                };
+                if (contorno.ContainsPoint(zona.Caja.Centro)) zonas.Add(zona);
+            }
+            return zonas;
+        }
+
+        /// <summary>Número y nombre del ambiente para el título.</summary>
+        public static string GetRoomLabel(Room sala)
+            => string.IsNullOrWhiteSpace(sala?.Number) ? sala?.Name ?? string.Empty : sala.Number + " " + sala.Name;
+
+        /// <summary>Altura de la sala en metros (la de reserva si Revit no la da).</summary>
+        public static double GetRoomHeight(Room sala) => AlturaSalaM(sala);
+
+        /// <summary>Tipos de luminaria cargados, con su forma de colocarse.</summary>
+        public static List<PlacementSpec> GetLuminaireTypes(Document doc)
+            => new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).OfCategory(BuiltInCategory.OST_LightingFixtures).Cast<FamilySymbol>()
+                .Select(t => new PlacementSpec
+                {
+                    Id = t.Id,
+                    Familia = t.FamilyName,
+                    Tipo = t.Name,
+                    Modo = ModoDeRevit(t.Family?.FamilyPlacementType ?? FamilyPlacementType.Invalid),
+                    ModoRevit = (t.Family?.FamilyPlacementType ?? FamilyPlacementType.Invalid).ToString()
+                })
+                .OrderBy(t => t.Familia).ThenBy(t => t.Tipo).ToList();
+
+        /// <summary>
+        /// Coloca los puntos que se colocan del plan, cada uno con su tipo: por cara, en la cara del
+        /// techo que le tocó; por anfitrión, en su elemento; por nivel, a la cota de su techo (o a
+        /// la altura de la sala). Devuelve los ids nuevos.
+        /// </summary>
+        public static List<ElementId> Colocar(Document doc, Room sala, LayoutPlan plan, PlacementResult anfitriones, Func<Placement, PlacementSpec> tipoDe)
+        {
+            List<ElementId> nuevos = new List<ElementId>();
+            Level nivel = sala.Level ?? doc.GetElement(sala.LevelId) as Level;
+            double cotaNivel = nivel?.Elevation ?? 0;
+            for (int i = 0; i < plan.Puntos.Count; i++)
+            {
+                Placement punto = plan.Puntos[i];
+                PlacementSpec tipo = tipoDe(punto);
+                if (!punto.SeColoca || tipo == null || !(doc.GetElement(tipo.Id) is FamilySymbol simbolo)) continue;
+                if (!simbolo.IsActive) simbolo.Activate();
+                double cota = anfitriones != null && anfitriones.Cotas.TryGetValue(i, out double c) ? c : cotaNivel + MetrosAPies(AlturaSalaM(sala));
+                XYZ lugar = new XYZ(MetrosAPies(punto.Position.X), MetrosAPies(punto.Position.Y), cota);
+                FamilyInstance instancia;
+                if (tipo.Modo == PlacementMode.PorCara && anfitriones != null && anfitriones.Caras.TryGetValue(i, out Reference cara))
+                    instancia = doc.Create.NewFamilyInstance(cara, lugar, XYZ.BasisX, simbolo);
+                else if (tipo.Modo == PlacementMode.PorAnfitrion && anfitriones != null && anfitriones.Hosts.TryGetValue(i, out ElementId host))
+                    instancia = doc.Create.NewFamilyInstance(lugar, simbolo, doc.GetElement(host), nivel, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+                else
+                    instancia = doc.Create.NewFamilyInstance(lugar, simbolo, nivel, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+                nuevos.Add(instancia.Id);
+            }
+            return nuevos;
+        }
+
+        // Unidades internas de Revit (pies) a metros.
         private static double PiesAMetros(double pies)
         {
             // For example, 10 feet becomes 3.048 m.

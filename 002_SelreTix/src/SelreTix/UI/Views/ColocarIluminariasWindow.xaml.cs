@@ -69,7 +69,7 @@ namespace SelreTix.UI.Views
             // With no active UI document, _doc is null, so obstacles and ceilings become empty
             // collections and no families are loaded.
             _doc = uiApp.ActiveUIDocument?.Document;
-            _contorno = PlacementGeometry.GetFootprint(ambiente);
+            _contorno = PlacementGeometry.ContornoEn(ambiente);
             _obstaculos = _doc == null ? new List<Zone>() : PlacementGeometry.GetObstacles(_doc, ambiente);
             _techos = _doc == null ? new CeilingSet() : PlacementGeometry.GetRoomCeilings(_doc, ambiente);
 
@@ -384,6 +384,40 @@ namespace SelreTix.UI.Views
               Recalcular();
             }
         }
+
+        /// <summary>Coloca en el modelo, en una transacción, los puntos que se colocan del plano.</summary>
+        private void BtnColocar_Click(object sender, RoutedEventArgs e)
+        {
+            if (_preview == null || _doc == null || TipoActual == null) return;
+            List<ElementId> nuevos;
+            using (var t = new Transaction(_doc, String.Format(CultureInfo.CurrentCulture, Lang.Get("Ilu_Transaccion"), _ambiente.Name)))
+            {
+                t.Start();
+                try
+                {
+                    nuevos = PlacementGeometry.Colocar(_doc, _ambiente, _preview, _anfitriones, TipoDe);
+                }
+                catch (Exception ex)
+                {
+                    t.RollBack();
+                    Log.Warn("ColocarIluminarias: " + ex.Message);
+                    MessageBox.Show(Lang.Get("Ilu_FalloParcial"), Lang.Get("Ilu_Title"));
+                    return;
+                }
+                if (t.Commit() != TransactionStatus.Committed)
+                {
+                    MessageBox.Show(Lang.Get("Ilu_NoGuardado"), Lang.Get("Ilu_Title"));
+                    return;
+                }
+            }
+            string texto = String.Format(CultureInfo.CurrentCulture, Lang.Get("Ilu_Colocado"), nuevos.Count);
+            if (_preview.SinAnfitrion > 0) texto += " · " + String.Format(CultureInfo.CurrentCulture, Lang.Get("Ilu_ConSinAnfitrion"), _preview.SinAnfitrion);
+            VentanaRevit.Seleccionar(_uiApp, nuevos);
+            MessageBox.Show(texto, Lang.Get("Ilu_Title"));
+            Close();
+        }
+
+        private void TitleBar_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) => BarraTitulo.Arrastrar(this, e);
 
         private void CloseButton_Click(object sender, RoutedEventArgs e) => Close();
         private void MinimizeButton_Click(object sender, RoutedEventArgs e) => WindowState = WindowState.Minimized;
