@@ -16,6 +16,7 @@ namespace Autodesk.Revit.DB
         public bool ReInsert(Definition key, Binding item, ForgeTypeId groupTypeId) { if (key == null) return false; _map[key] = item; return true; }
         public bool Insert(Definition key, Binding item, BuiltInParameterGroup parameterGroup) => Insert(key, item, (ForgeTypeId)null);
         public bool ReInsert(Definition key, Binding item, BuiltInParameterGroup parameterGroup) => ReInsert(key, item, (ForgeTypeId)null);
+        public bool Remove(Definition key) => key != null && _map.Remove(key);
         public bool Contains(Definition key) => key != null && _map.ContainsKey(key);
         public DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(_map);
     }

@@ -11,7 +11,7 @@ namespace Autodesk.Revit.DB
         public Definition get_Item(string name) => this[name];
         public Definition Create(ExternalDefinitionCreationOptions options)
         {
-            var d = new ExternalDefinition { Name = options.Name };
+            var d = new ExternalDefinition { Name = options.Name, GUID = options.GUID };
             _items.Add(d);
             return d;
         }

@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class ExternalDefinition : Definition
     {
+        public System.Guid GUID { get; set; }
     }
 }

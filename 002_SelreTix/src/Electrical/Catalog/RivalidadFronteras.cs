@@ -267,6 +267,13 @@ namespace Electrical.Catalog
             return (r == null || r.Length < 2) ? (false, string.Empty) : (r[0] == "1", r[1]);
         }
 
+        /// <summary>Abre Cuantificación en la suite; false, con el motivo en warn, si la fachada no lo ofrece.</summary>
+        public static bool OpenQuantities(UIApplication app, out string warn)
+        {
+            Invocar<object>("AbrirCuantificacion", new object[] { app }, out warn);
+            return string.IsNullOrEmpty(warn);
+        }
+
         /// <summary>
         /// Returns the named public static facade method, or null with a localized warning and a
         /// log entry; warn starts empty, so a successful lookup leaves it empty.

@@ -79,6 +79,114 @@ namespace Electrical.Catalog
             return ruta;
         }
 
+        /// <summary>Categorías MEP que se revisan y donde se vincula el Set.</summary>
+        public static readonly BuiltInCategory[] Categorias =
+        {
+            BuiltInCategory.OST_PipeCurves, BuiltInCategory.OST_PipeFitting, BuiltInCategory.OST_PipeAccessory,
+            BuiltInCategory.OST_PlumbingFixtures, BuiltInCategory.OST_DuctCurves, BuiltInCategory.OST_DuctFitting,
+            BuiltInCategory.OST_DuctTerminal, BuiltInCategory.OST_MechanicalEquipment, BuiltInCategory.OST_Conduit,
+            BuiltInCategory.OST_CableTray, BuiltInCategory.OST_ElectricalEquipment, BuiltInCategory.OST_ElectricalFixtures,
+            BuiltInCategory.OST_LightingFixtures, BuiltInCategory.OST_Sprinklers
+        };
+
+        /// <summary>
+        /// Los cambios que pide el alcance: cada parámetro de proyecto vinculado a categorías MEP
+        /// que no es del Set se quita si ningún elemento del alcance tiene valor en él, o se revisa
+        /// si alguno lo tiene (y llega desmarcado); cada parámetro del Set que falta se agrega.
+        /// </summary>
+        public static List<SharedParameterEntry> Analizar(Document doc, IList<Element> elementos)
+        {
+            var cambios = new List<SharedParameterEntry>();
+            var presentes = new HashSet<string>();
+            DefinitionBindingMapIterator it = doc.ParameterBindings.ForwardIterator();
+            it.Reset();
+            while (it.MoveNext())
+            {
+                if (!(it.Current is ElementBinding vinculo)) continue;
+                List<BuiltInCategory> mep = vinculo.Categories.Select(c => (BuiltInCategory)c.Id.IntegerValue).Where(Categorias.Contains).ToList();
+                if (mep.Count == 0) continue;
+                string nombre = it.Key.Name;
+                if (SetProfesional.Any(d => d.Nombre == nombre)) { presentes.Add(nombre); continue; }
+                List<Element> afectados = (elementos ?? new List<Element>()).Where(e => e.Category != null && mep.Contains((BuiltInCategory)e.Category.Id.IntegerValue)).ToList();
+                int conValor = afectados.Count(e => !string.IsNullOrEmpty(e.LookupParameter(nombre)?.AsValueString()));
+                var cambio = new SharedParameterEntry
+                {
+                    Nombre = nombre,
+                    Vinculacion = Lang.Get(vinculo is InstanceBinding ? "Est_Instancia" : "Est_Tipo"),
+                    Accion = conValor > 0 ? ParameterAction.Revisar : ParameterAction.Quitar,
+                    ElementosAfectados = afectados.Count,
+                    ConValor = conValor,
+                    Guid = (it.Key as ExternalDefinition)?.GUID.ToString() ?? string.Empty
+                };
+                cambio.Aplicar = cambio.Accion == ParameterAction.Quitar;
+                cambio.Categorias.AddRange(mep);
+                cambios.Add(cambio);
+            }
+            foreach (ProfessionalDefinition d in SetProfesional.Where(d => !presentes.Contains(d.Nombre)))
+            {
+                var cambio = new SharedParameterEntry { Nombre = d.Nombre, Grupo = d.Grupo, Tipo = d.Tipo, Guid = d.Guid, Vinculacion = Lang.Get("Est_Instancia"), Accion = ParameterAction.Agregar, Aplicar = true };
+                cambio.Categorias.AddRange(Categorias);
+                cambios.Add(cambio);
+            }
+            return cambios;
+        }
+
+        /// <summary>
+        /// Aplica los cambios marcados: guarda antes el respaldo JSON (si falla, lanza y no se toca
+        /// nada), desvincula los que se quitan y vincula a las categorías MEP los del Set que se
+        /// agregan, desde el archivo compartido de la suite, en un solo grupo de deshacer.
+        /// </summary>
+        public static (int Quitados, int Agregados, int Fallidos) Aplicar(Application app, Document doc, IList<SharedParameterEntry> marcados)
+        {
+            Respaldar(doc, marcados);
+            int quitados = 0, agregados = 0, fallidos = 0;
+            using (var grupo = new TransactionGroup(doc, Lang.Get("Est_TxGrupo")))
+            {
+                grupo.Start();
+                using (var t = new Transaction(doc, Lang.Get("Est_TxQuitar")))
+                {
+                    t.Start();
+                    foreach (SharedParameterEntry c in marcados.Where(c => c.Accion != ParameterAction.Agregar))
+                    {
+                        Definition def = Vinculada(doc, c.Nombre);
+                        if (def != null && doc.ParameterBindings.Remove(def)) quitados++; else fallidos++;
+                    }
+                    t.Commit();
+                }
+                List<SharedParameterEntry> nuevos = marcados.Where(c => c.Accion == ParameterAction.Agregar).ToList();
+                if (nuevos.Count > 0)
+                {
+                    ApuntarArchivoCompartido(app);
+                    DefinitionFile archivo = app.OpenSharedParameterFile();
+                    using (var t = new Transaction(doc, Lang.Get("Est_TxAgregar")))
+                    {
+                        t.Start();
+                        DefinitionGroup grupoDef = archivo == null ? null : archivo.Groups[GrupoCompartido] ?? archivo.Groups.Create(GrupoCompartido);
+                        foreach (SharedParameterEntry c in nuevos)
+                        {
+                            Definition def = grupoDef == null ? null : grupoDef.Definitions[c.Nombre] ?? grupoDef.Definitions.Create(new ExternalDefinitionCreationOptions(c.Nombre, TipoRevit(c.Tipo)));
+                            CategorySet categorias = app.Create.NewCategorySet();
+                            foreach (BuiltInCategory bic in c.Categorias) categorias.Insert(doc.Settings.Categories.get_Item(bic));
+                            if (def != null && doc.ParameterBindings.Insert(def, app.Create.NewInstanceBinding(categorias))) agregados++; else fallidos++;
+                        }
+                        t.Commit();
+                    }
+                }
+                grupo.Assimilate();
+            }
+            return (quitados, agregados, fallidos);
+        }
+
+        /// <summary>La definición vinculada en el proyecto con ese nombre; null si no hay.</summary>
+        private static Definition Vinculada(Document doc, string nombre)
+        {
+            DefinitionBindingMapIterator it = doc.ParameterBindings.ForwardIterator();
+            it.Reset();
+            while (it.MoveNext())
+                if (it.Key.Name == nombre) return it.Key;
+            return null;
+        }
+
         private static string DiametroCorto(string? guid)
         {
             // Null or empty input returns a fixed string-table value instead of failing.

@@ -5,6 +5,7 @@
  * each entry's Aplicar flag and rebind the list, so nothing is recomputed.
  */
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -56,7 +57,7 @@ namespace SelreTix.UI.Views
             // Ticks entries whose action is Quitar or Agregar and unticks every other entry, so
             // items to review or keep are cleared even if the user had ticked them.
             foreach (var c in _cambios)
-                c.Aplicar = c.Accion == ParametroAccion.Quitar || c.Accion == ParametroAccion.Agregar;
+                c.Aplicar = c.Accion == ParameterAction.Quitar || c.Accion == ParameterAction.Agregar;
             Refrescar();
         }
 
@@ -74,6 +75,61 @@ namespace SelreTix.UI.Views
             LstCambios.ItemsSource = null;
             LstCambios.ItemsSource = _cambios;
         }
+
+        /// <summary>Reúne los elementos MEP del alcance, calcula los cambios y muestra el resumen.</summary>
+        private void Analizar()
+        {
+            List<Element> elementos = _doc == null
+                ? new List<Element>()
+                : CompletenessChecker.CollectElements(_doc, _uiApp.ActiveUIDocument, SharedParameterManager.Categorias, AlcanceActual);
+            _cambios = _doc == null ? new List<SharedParameterEntry>() : SharedParameterManager.Analizar(_doc, elementos);
+            int agregar = _cambios.Count(c => c.Accion == ParameterAction.Agregar);
+            TxtResumen.Text = string.Format(Localization.Lang.Get("Est_Resumen"),
+                _cambios.Count(c => c.Accion == ParameterAction.Quitar), _cambios.Count(c => c.Accion == ParameterAction.Revisar),
+                agregar, SharedParameterManager.SetProfesional.Count - agregar, elementos.Count);
+            Refrescar();
+        }
+
+        /// <summary>Aplica lo marcado tras confirmarlo (avisando si algo tiene datos) y vuelve a analizar.</summary>
+        private void BtnAplicar_Click(object sender, RoutedEventArgs e)
+        {
+            List<SharedParameterEntry> marcados = _cambios.Where(c => c.Aplicar).ToList();
+            string titulo = Localization.Lang.Get("Est_TxGrupo");
+            if (_doc == null || marcados.Count == 0)
+            {
+                MessageBox.Show(Localization.Lang.Get("Est_NadaMarcado"), titulo);
+                return;
+            }
+            int conDatos = marcados.Count(c => c.ConValor > 0);
+            string pregunta = conDatos > 0
+                ? string.Format(Localization.Lang.Get("Est_ConfirmarConDatos"), marcados.Count, conDatos)
+                : string.Format(Localization.Lang.Get("Est_Confirmar"), marcados.Count);
+            if (!Helpers.VentanaRevit.Preguntar(titulo, pregunta)) return;
+            try
+            {
+                var (quitados, agregados, fallidos) = SharedParameterManager.Aplicar(_uiApp.Application, _doc, marcados);
+                MessageBox.Show(string.Format(Localization.Lang.Get("Est_Aplicado"), quitados, agregados, fallidos), titulo);
+            }
+            catch (System.IO.IOException ex)
+            {
+                Helpers.Log.Warn("EstandarizarParametros: " + ex.Message);
+                MessageBox.Show(Localization.Lang.Get("Est_RespaldoFallo"), titulo);
+            }
+            catch (System.UnauthorizedAccessException ex)
+            {
+                Helpers.Log.Warn("EstandarizarParametros: " + ex.Message);
+                MessageBox.Show(Localization.Lang.Get("Est_RespaldoFallo"), titulo);
+            }
+            Analizar();
+        }
+
+        /// <summary>Abre Cuantificación en la suite; si no está, dice por qué.</summary>
+        private void BtnAbrirCuant_Click(object sender, RoutedEventArgs e)
+        {
+            if (!FacadeBridge.OpenQuantities(_uiApp, out string aviso)) MessageBox.Show(aviso, Localization.Lang.Get("Est_TxGrupo"));
+        }
+
+        private void TitleBar_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) => BarraTitulo.Arrastrar(this, e);
 
         // ── Barra propia de la ventana ──
         private void CloseButton_Click(object sender, RoutedEventArgs e) => Close();
