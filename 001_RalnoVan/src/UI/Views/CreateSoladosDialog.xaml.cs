@@ -1,7 +1,7 @@
 /*
  * Shows the project's floor types in a combo, with the first preselected, and an offset box
- * starting at "0". Cancel closes without creating anything. SelectedFloorType and OffsetMm are
- * left for the caller to read once the dialog closes.
+ * starting at "0". Cancel closes without creating anything; Create checks both fields and sets
+ * SelectedFloorType and OffsetMm, which the caller reads once the dialog closes.
  */
 namespace RalnoVan.UI.Views;
 
@@ -38,6 +38,22 @@ public partial class CreateSoladosDialog : Window
         // With an empty list, index -1 leaves the combo blank rather than pointing at an item that
         // does not exist.
         CmbFloorType.SelectedIndex = floorTypes.Count > 0 ? 0 : -1;
+    }
+
+    /// <summary>
+    /// Valida el tipo y el desplazamiento (coma o punto decimal) y confirma; un dato inválido deja
+    /// el diálogo abierto con un aviso.
+    /// </summary>
+    private void BtnCreate_Click(object sender, RoutedEventArgs e)
+    {
+        if (CmbFloorType.SelectedItem is not FloorType tipo)
+        { EvvilinDialog.Show(Title, Lang.Get("Solados_SelectFloorType")); return; }
+        if (!double.TryParse(TxtOffset.Text.Replace(',', '.'), System.Globalization.NumberStyles.Float,
+                System.Globalization.CultureInfo.InvariantCulture, out var offsetMm))
+        { EvvilinDialog.Show(Title, Lang.Get("Solados_InvalidOffset")); return; }
+        SelectedFloorType = tipo;
+        OffsetMm = offsetMm;
+        DialogResult = true;
     }
 
     /// <summary>Cancela y cierra el diálogo sin crear ningún suelo.</summary>
