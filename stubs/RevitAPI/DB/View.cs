@@ -38,6 +38,7 @@ namespace Autodesk.Revit.DB
         public bool CanViewBeDuplicated(ViewDuplicateOption duplicateOption) => !IsTemplate;
         /// <summary>Stand-in: the copy goes into the same document and its id is returned.</summary>
         public ElementId Duplicate(ViewDuplicateOption duplicateOption) { var copy = (View)MemberwiseClone(); copy.Name = Name + " Copy 1"; return Document.Add(copy).Id; }
+        public View CreateViewTemplate() { var template = (View)MemberwiseClone(); template.IsTemplate = true; return Document.Add(template); }
         private readonly HashSet<ElementId> _hidden = new HashSet<ElementId>();
         public bool CanCategoryBeHidden(ElementId categoryId) => !IsTemplate;
         public bool GetCategoryHidden(ElementId categoryId) => _hidden.Contains(categoryId);
@@ -55,5 +56,22 @@ namespace Autodesk.Revit.DB
         public void HideElements(System.Collections.Generic.ICollection<ElementId> elementIdSet) => HiddenElementIds.UnionWith(elementIdSet);
         public void UnhideElements(System.Collections.Generic.ICollection<ElementId> elementIdSet) => HiddenElementIds.ExceptWith(elementIdSet);
         public bool CanBePrinted { get; set; } = true;
+        public ElementId GetPrimaryViewId() => ElementId.InvalidElementId;
+        public IList<ElementId> GetDependentElements(ElementFilter filter)
+        {
+            var ids = new List<ElementId>();
+            foreach (var e in Document.Elements) if (e.OwnerViewId == Id && (filter == null || filter.PassesFilter(e))) ids.Add(e.Id);
+            return ids;
+        }
+        public BoundingBoxUV Outline { get; set; } = new BoundingBoxUV();
+        private readonly List<ElementId> _filters = new List<ElementId>();
+        private readonly Dictionary<ElementId, OverrideGraphicSettings> _filterOverrides = new Dictionary<ElementId, OverrideGraphicSettings>();
+        private readonly HashSet<ElementId> _hiddenFilters = new HashSet<ElementId>();
+        public ICollection<ElementId> GetFilters() => new List<ElementId>(_filters);
+        public void AddFilter(ElementId filterElementId) { if (!_filters.Contains(filterElementId)) _filters.Add(filterElementId); }
+        public OverrideGraphicSettings GetFilterOverrides(ElementId filterElementId) => _filterOverrides.TryGetValue(filterElementId, out var o) ? o : new OverrideGraphicSettings();
+        public void SetFilterOverrides(ElementId filterElementId, OverrideGraphicSettings settings) { AddFilter(filterElementId); _filterOverrides[filterElementId] = settings; }
+        public bool GetFilterVisibility(ElementId filterElementId) => !_hiddenFilters.Contains(filterElementId);
+        public void SetFilterVisibility(ElementId filterElementId, bool visibility) { AddFilter(filterElementId); if (visibility) _hiddenFilters.Remove(filterElementId); else _hiddenFilters.Add(filterElementId); }
     }
 }
