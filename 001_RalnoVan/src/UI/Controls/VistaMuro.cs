@@ -1,6 +1,5 @@
 /*
- * View drawn by MuroContencionCanvas: the wall's cross-section, its elevation, a 3D view, or the
- * exploded 3D view of its bar groups.
+ * View drawn by MuroContencionCanvas: the wall's cross-section, its elevation or a 3D view.
  */
 namespace RalnoVan.UI.Controls
 {
@@ -8,7 +7,6 @@ namespace RalnoVan.UI.Controls
     {
         Seccion,
         Alzado,
-        TresD,
-        Polvorin
+        TresD
     }
 }

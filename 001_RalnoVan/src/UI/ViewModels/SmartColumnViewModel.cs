@@ -677,7 +677,7 @@ namespace RalnoVan.UI.ViewModels
         private readonly List<FootingItemViewModel> _zapatasSel = new();
 
         /// <summary>
-        /// A failed column drops back to Modificada if placed or NoColocada if not, and its error
+        /// A failed column drops back to Modificada if placed or Marcada (pending) if not, and its error
         /// message is cleared. A placed column is then compared with its model snapshot: the same
         /// design restores the snapshot's state, anything else is Modificada. Columns not in the
         /// model keep their state after the reset.

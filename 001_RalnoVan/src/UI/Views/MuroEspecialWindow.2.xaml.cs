@@ -838,7 +838,7 @@ namespace RalnoVan.UI.Views
             // Lienzo is null until InitializeComponent has created it, so a Checked event raised
             // before that returns here.
             if (Lienzo == null) return;
-            Lienzo.Vista = Rb3D.IsChecked == true ? VistaMuro.Polvorin
+            Lienzo.Vista = Rb3D.IsChecked == true ? VistaMuro.TresD
                          : RbAlzado.IsChecked == true ? VistaMuro.Alzado : VistaMuro.Seccion;
             // The face choice only matters in elevation, so it is shown only there.
             PanelCara.Visibility = Lienzo.Vista == VistaMuro.Alzado
