@@ -9,6 +9,7 @@
  * spacing, tab stops and page measures are in twentieths of a point.
  */
 using System;
+using DocumentFormat.OpenXml.Packaging;
 using System.IO;
 using System.Linq;
 
