@@ -4,8 +4,6 @@ namespace Autodesk.Revit.DB
     public enum BuiltInCategory
     {
         INVALID = -1,
-        OST_CurtainWallMullions,
-        OST_FurnitureSystems,
         OST_NurseCallDevices,
         OST_Parking,
         OST_PipeInsulations,
@@ -117,5 +115,9 @@ namespace Autodesk.Revit.DB
         OST_TextNotes = -2000300,
         OST_DetailComponents = -2002900,
         OST_Sheets = -2003100,
+        OST_RoomSeparationLines = -2000066,
+        OST_Railings = OST_StairsRailing,
+        OST_FurnitureSystems = -2001100,
+        OST_CurtainWallMullions = -2000171,
     }
 }

@@ -15,6 +15,7 @@ namespace Autodesk.Revit.DB
         public ScheduleField GetField(ScheduleFieldId fieldId) => _fields.Find(f => f.FieldId.IntegerValue == fieldId.IntegerValue) ?? throw new System.ArgumentException(nameof(fieldId));
         public ElementId CategoryId { get; set; } = ElementId.InvalidElementId;
         public bool ShowHeaders { get; set; } = true;
+        public ScheduleField GetField(int index) => _fields[index];
         public bool ShowTitle { get; set; } = true;
         public bool ShowGrandTotal { get; set; }
         public bool ShowGrandTotalTitle { get; set; }
