@@ -1,10 +1,8 @@
 /*
  * Records terrain provenance on individual model elements and a single project-stage value on the
- * project information element, both through Revit extensible storage. It also fills title-block
- * settings from the company profile in the configuration. Each storage setter builds its schema on
- * first use, and each reader returns empty or null until that has happened. CreateDefault reads
- * the configuration first, then applies its fallbacks, and finally sets the tax-ID label by
- * country through GetTaxIdLabel.
+ * project information element, both through Revit extensible storage (the title-block settings
+ * that stood here are in TitleBlockSettings.cs). Each storage setter builds its schema on first
+ * use, and each reader returns empty or null until that has happened.
  */
 using System;
 using System.Collections.Generic;

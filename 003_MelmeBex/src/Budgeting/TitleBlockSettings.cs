@@ -1,15 +1,12 @@
 /*
  * Title-block settings of the documents (company, tax id, address, logo), moved out of HelpersTierras
- * so the reports can use them without the terrain storage helpers.
+ * so the reports can use them without the terrain storage helpers. CreateDefault reads the
+ * configuration first, then applies its fallbacks, and finally sets the tax-ID label by country
+ * through GetTaxIdLabel.
  */
 using System;
-using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
-using System.Linq;
 using App.Resources;
-using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.ExtensibleStorage;
 using Diagnostics2;
 
 namespace Budgeting
