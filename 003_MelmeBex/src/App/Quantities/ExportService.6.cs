@@ -25,7 +25,7 @@ namespace App.Quantities
         /// <summary>
         /// Writes up to three sections: conduits, cables, then devices. An empty section is skipped
         /// with its heading, so the rows of later sections shift up. All lengths are summed before
-        /// Localizer.ConvertLength is applied.
+        /// Loc.ConvertLength is applied.
         /// </summary>
         private void AddSanitaryWorksheet(IXLWorkbook workbook, List<ElementoElectrico> items, ConfiguracionExportacionDto config)
         {
@@ -46,7 +46,7 @@ namespace App.Quantities
                 ws.Range(currentRow, 1, currentRow, 6).Merge().Style.Font.SetBold(true).Fill.SetBackgroundColor(XLColor.FromHtml("#C5D9F1"));
                 currentRow++;
 
-                string[] headers = { "N°", "Sistema", "Material", "Diámetro", $"Longitud Total ({Localizer.DimLabel})", "Circuito" };
+                string[] headers = { "N°", "Sistema", "Material", "Diámetro", $"Longitud Total ({Loc.DimLabel})", "Circuito" };
                 for (int i = 0; i < headers.Length; i++) ws.Cell(currentRow, i + 1).Value = headers[i];
                 ws.Range(currentRow, 1, currentRow, headers.Length).Style.Font.SetBold(true).Fill.SetBackgroundColor(XLColor.Yellow);
                 currentRow++;
@@ -62,7 +62,7 @@ namespace App.Quantities
                     ws.Cell(currentRow, 2).Value = grupo.Key.Sistema;
                     ws.Cell(currentRow, 3).Value = grupo.Key.Material;
                     ws.Cell(currentRow, 4).Value = grupo.Key.DiametroTuberia;
-                    ws.Cell(currentRow, 5).Value = Localizer.ConvertLength(grupo.Sum(t => t.Valor));
+                    ws.Cell(currentRow, 5).Value = Loc.ConvertLength(grupo.Sum(t => t.Valor));
                     ws.Cell(currentRow, 5).Style.NumberFormat.Format = StringTable.GetString2552();
                     // Only the first item's circuit is shown for the group. Circuits on the other
                     // items in the group are not written.
@@ -74,7 +74,7 @@ namespace App.Quantities
                 currentRow++;
                 ws.Cell(currentRow, 4).Value = "TOTAL TUBERÍAS (ml):";
                 ws.Cell(currentRow, 4).Style.Font.SetBold(true);
-                ws.Cell(currentRow, 5).Value = Localizer.ConvertLength(tuberias.Sum(x => x.Valor));
+                ws.Cell(currentRow, 5).Value = Loc.ConvertLength(tuberias.Sum(x => x.Valor));
                 ws.Cell(currentRow, 5).Style.Font.SetBold(true).NumberFormat.Format = StringTable.GetString2552();
                 // Skips one blank row after the total so the next section has a gap above it.
                 currentRow += 2;
@@ -89,7 +89,7 @@ namespace App.Quantities
                 ws.Range(currentRow, 1, currentRow, 6).Merge().Style.Font.SetBold(true).Fill.SetBackgroundColor(XLColor.FromHtml("#C5D9F1"));
                 currentRow++;
 
-                string[] headers = { "N°", "Sistema", "Calibre", $"Longitud Total ({Localizer.DimLabel})", "Circuito", "-" };
+                string[] headers = { "N°", "Sistema", "Calibre", $"Longitud Total ({Loc.DimLabel})", "Circuito", "-" };
                 for (int i = 0; i < headers.Length; i++) ws.Cell(currentRow, i + 1).Value = headers[i];
                 ws.Range(currentRow, 1, currentRow, headers.Length).Style.Font.SetBold(true).Fill.SetBackgroundColor(XLColor.Yellow);
                 currentRow++;
@@ -100,7 +100,7 @@ namespace App.Quantities
                     ws.Cell(currentRow, 1).Value = itemNum++;
                     ws.Cell(currentRow, 2).Value = grupo.Key.Sistema;
                     ws.Cell(currentRow, 3).Value = grupo.Key.Calibre;
-                    ws.Cell(currentRow, 4).Value = Localizer.ConvertLength(grupo.Sum(c => c.Valor));
+                    ws.Cell(currentRow, 4).Value = Loc.ConvertLength(grupo.Sum(c => c.Valor));
                     ws.Cell(currentRow, 4).Style.NumberFormat.Format = StringTable.GetString2552();
                     ws.Cell(currentRow, 5).Value = grupo.First().Circuito ?? "N/A";
                     currentRow++;
@@ -164,7 +164,7 @@ namespace App.Quantities
             // ref lets each helper work on this one instance instead of a copy.
             QuantityList items;
             // Layout is read by the code lookups below, so it must be set before any Add call.
-            items.Layout = Localizer;
+            items.Layout = Loc;
             items.lista = new List<ExportRow>();
 
             // Each concrete volume gets its own code, resolved from Layout by element kind.
@@ -255,7 +255,7 @@ namespace App.Quantities
                 sb.AppendLine("# Cliente=" + QuoteText(config.Cliente));
                 sb.AppendLine("# Area_funcional=" + QuoteText(profile.DisplayName));
                 sb.AppendLine("# Moneda=" + QuoteText(profile.Currency.Code));
-                sb.AppendLine("# Codigo_Sistema_Metrado=" + QuoteText(Localizer.CodeSystem));
+                sb.AppendLine("# Codigo_Sistema_Metrado=" + QuoteText(Loc.CodeSystem));
                 sb.AppendLine(string.Format("# Objetos_exportados_revit={0}", r.TotalElementos));
                 sb.AppendLine(string.Format("# Entradas_extraidas_de_elementos={0}", r.Calidad.DesdeModelo));
                 sb.AppendLine(string.Format("# Entradas_por_suposicion_de_ingeniero={0}", r.Calidad.Supuestos));
