@@ -475,7 +475,7 @@ namespace App.BrickEdges
             // copied as entered.
             var cfg = new ContratoConfig
             {
-                Modo = ModoPorNivel ? ContratoScopeMode.PorNivel : ContratoScopeMode.PorModelo,
+                Modo = ModoPorNivel ? ContratoScopeMode.PorNivel : ContratoScopeMode.PorPartidas,
                 NivelesSeleccionados = ModoPorNivel ? Niveles.Where(n => n.IsSelected).Select(n => n.Nombre).ToList() : new List<string>(),
                 PartidasSeleccionadas = seleccion.Select(l => l.Key).ToList(),
                 LanguageCode = IdiomaSeleccionado?.Code ?? Lang.CurrentLang,
