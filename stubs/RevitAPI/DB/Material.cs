@@ -14,5 +14,11 @@ namespace Autodesk.Revit.DB
         public int Smoothness { get; set; }
         public ElementId SurfaceForegroundPatternId { get; set; } = ElementId.InvalidElementId;
         public Color SurfaceForegroundPatternColor { get; set; }
+        public ElementId SurfaceBackgroundPatternId { get; set; } = ElementId.InvalidElementId;
+        public Color SurfaceBackgroundPatternColor { get; set; }
+        public ElementId CutForegroundPatternId { get; set; } = ElementId.InvalidElementId;
+        public Color CutForegroundPatternColor { get; set; }
+        public ElementId CutBackgroundPatternId { get; set; } = ElementId.InvalidElementId;
+        public Color CutBackgroundPatternColor { get; set; }
     }
 }

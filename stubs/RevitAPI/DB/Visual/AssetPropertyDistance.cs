@@ -9,5 +9,6 @@ namespace Autodesk.Revit.DB.Visual
         public ForgeTypeId UnitTypeId { get; set; } = Autodesk.Revit.DB.UnitTypeId.Feet;
         public ForgeTypeId GetUnitTypeId() => UnitTypeId;
         public DisplayUnitType DisplayUnitType { get; set; } = DisplayUnitType.DUT_METERS;
+        public bool IsValidValue(double value) => value >= 0;
     }
 }

@@ -4,5 +4,6 @@ namespace Autodesk.Revit.DB.Visual
     public class AssetPropertyString : AssetProperty
     {
         public string Value { get; set; } = string.Empty;
+        public bool IsValidValue(string value) => value != null;
     }
 }
