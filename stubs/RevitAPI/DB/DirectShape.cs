@@ -13,5 +13,7 @@ namespace Autodesk.Revit.DB
         public void SetShape(System.Collections.Generic.IList<GeometryObject> shape) { Shape.Clear(); Shape.AddRange(shape); }
         public void SetName(string name) => Name = name;
         public void SetTypeId(ElementId typeId) => TypeId = typeId;
+        /// <summary>Stand-in: shape validation is the host's work; every shape is accepted.</summary>
+        public bool IsValidShape(System.Collections.Generic.IList<GeometryObject> shape) => true;
     }
 }

@@ -4,7 +4,11 @@ namespace Autodesk.Revit.DB
     public class FamilyInstance : Element
     {
         public FamilySymbol Symbol { get; set; }
+        /// <summary>Stand-in: the family's own geometry, before cuts and joins: the element's geometry here.</summary>
+        public GeometryElement GetOriginalGeometry(Options options) => Geometry;
         public Element Host { get; set; }
+        /// <summary>Whether the instance geometry differs from its type's (cuts, joins); none here.</summary>
+        public bool HasModifiedGeometry() => false;
         public Structure.StructuralType StructuralType { get; set; }
         public Structure.StructuralMaterialType StructuralMaterialType { get; set; }
         public FamilyInstance SuperComponent { get; set; }
@@ -13,6 +17,11 @@ namespace Autodesk.Revit.DB
         public XYZ HandOrientation => Transform.BasisX;
         public MEPModel MEPModel { get; set; }
         public XYZ FacingOrientation { get; set; } = XYZ.BasisY;
+        public bool CanFlipFacing { get; set; }
+        public bool CanFlipHand { get; set; }
+        public bool flipFacing() { if (!CanFlipFacing) return false; FacingOrientation = FacingOrientation.Negate(); return true; }
+        /// <summary>Stand-in: the hand side follows the instance transform; flipping it is the host's work.</summary>
+        public bool flipHand() => CanFlipHand;
         public Autodesk.Revit.DB.Mechanical.Space Space { get; set; }
         public Autodesk.Revit.DB.Architecture.Room Room { get; set; }
     public Transform GetTotalTransform() => Transform;
@@ -36,7 +45,5 @@ namespace Autodesk.Revit.DB
         public System.Collections.Generic.IList<Reference> GetReferences(FamilyInstanceReferenceType referenceType) => new System.Collections.Generic.List<Reference>();
         public Structure.StructuralInstanceUsage StructuralUsage { get; set; }
         public ElementId StructuralMaterialId { get; set; } = ElementId.InvalidElementId;
-        /// <summary>Stand-in: the symbol's geometry is the element's own, untransformed.</summary>
-        public GeometryElement GetOriginalGeometry(Options options) => get_Geometry(options);
     }
 }

@@ -4,6 +4,8 @@ namespace Autodesk.Revit.DB
     public class Material : Element
     {
         public Color Color { get; set; }
+        public Color SurfaceForegroundPatternColor { get; set; }
+        public Color CutForegroundPatternColor { get; set; }
         public string MaterialClass { get; set; } = string.Empty;
         public ElementId StructuralAssetId { get; set; } = ElementId.InvalidElementId;
         public int Transparency { get; set; }
@@ -13,11 +15,9 @@ namespace Autodesk.Revit.DB
         public int Shininess { get; set; }
         public int Smoothness { get; set; }
         public ElementId SurfaceForegroundPatternId { get; set; } = ElementId.InvalidElementId;
-        public Color SurfaceForegroundPatternColor { get; set; }
         public ElementId SurfaceBackgroundPatternId { get; set; } = ElementId.InvalidElementId;
         public Color SurfaceBackgroundPatternColor { get; set; }
         public ElementId CutForegroundPatternId { get; set; } = ElementId.InvalidElementId;
-        public Color CutForegroundPatternColor { get; set; }
         public ElementId CutBackgroundPatternId { get; set; } = ElementId.InvalidElementId;
         public Color CutBackgroundPatternColor { get; set; }
     }

@@ -6,6 +6,7 @@ namespace Autodesk.Revit.DB
         public Color ProjectionLineColor { get; private set; }
         public Color SurfaceForegroundPatternColor { get; private set; }
         public ElementId SurfaceForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
+        public bool IsSurfaceForegroundPatternVisible { get; private set; } = true;
         public Color CutForegroundPatternColor { get; private set; }
         public ElementId CutForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
         public Color CutLineColor { get; private set; }
@@ -16,6 +17,10 @@ namespace Autodesk.Revit.DB
         public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId id) { SurfaceForegroundPatternId = id; return this; }
         public OverrideGraphicSettings SetCutForegroundPatternColor(Color color) { CutForegroundPatternColor = color; return this; }
         public OverrideGraphicSettings SetCutForegroundPatternId(ElementId id) { CutForegroundPatternId = id; return this; }
+        public Color CutBackgroundPatternColor { get; private set; }
+        public ElementId CutBackgroundPatternId { get; private set; } = ElementId.InvalidElementId;
+        public OverrideGraphicSettings SetCutBackgroundPatternColor(Color color) { CutBackgroundPatternColor = color; return this; }
+        public OverrideGraphicSettings SetCutBackgroundPatternId(ElementId id) { CutBackgroundPatternId = id; return this; }
         public OverrideGraphicSettings SetCutLineColor(Color color) { CutLineColor = color; return this; }
         public OverrideGraphicSettings SetHalftone(bool halftone) { Halftone = halftone; return this; }
         public int ProjectionLineWeight { get; private set; } = -1;
@@ -28,9 +33,5 @@ namespace Autodesk.Revit.DB
         public OverrideGraphicSettings SetSurfaceBackgroundPatternColor(Color color) { SurfaceBackgroundPatternColor = color; return this; }
         public OverrideGraphicSettings SetSurfaceBackgroundPatternId(ElementId id) { SurfaceBackgroundPatternId = id; return this; }
         public OverrideGraphicSettings SetSurfaceTransparency(int transparency) { Transparency = transparency; return this; }
-        public Color CutBackgroundPatternColor { get; private set; }
-        public ElementId CutBackgroundPatternId { get; private set; } = ElementId.InvalidElementId;
-        public OverrideGraphicSettings SetCutBackgroundPatternColor(Color color) { CutBackgroundPatternColor = color; return this; }
-        public OverrideGraphicSettings SetCutBackgroundPatternId(ElementId id) { CutBackgroundPatternId = id; return this; }
     }
 }

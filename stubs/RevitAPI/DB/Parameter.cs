@@ -10,6 +10,7 @@ namespace Autodesk.Revit.DB
         public Definition Definition { get; set; } = new Definition();
         public StorageType StorageType { get; set; }
         public bool IsReadOnly { get; set; }
+        public bool IsShared { get; set; }
         public bool HasValue => _value != null;
         public ElementId Id { get; set; } = ElementId.InvalidElementId;
     
@@ -30,7 +31,6 @@ namespace Autodesk.Revit.DB
         public bool SetValueString(string valueString) { if (IsReadOnly) return false; _value = valueString; return true; }
         public ForgeTypeId UnitType { get; set; } = new ForgeTypeId(string.Empty);
         public ForgeTypeId GetUnitTypeId() => UnitType;
-        public bool IsShared => GUID != System.Guid.Empty;
         public System.Guid GUID { get; set; }
     }
 }

@@ -3,8 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public class SketchPlane : Element
     {
-        private Plane _plane;
         public Plane GetPlane() => _plane;
+        private Plane _plane;
         public static SketchPlane Create(Document document, Plane plane) => document.Add(new SketchPlane { _plane = plane });
     }
 }

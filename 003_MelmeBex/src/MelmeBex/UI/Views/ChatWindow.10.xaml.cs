@@ -117,7 +117,7 @@ namespace MelmeBex.UI.Views
         {
             // Passes the exception on to the shared logger, always under the "Chat" category, with
             // the caller's context text.
-            MelmeBex.Services.Logging.SafeExecution.LogException("Chat", context, ex);
+            Diagnostics2.ErrorLogger.LogException("Chat", context, ex);
         }
 
         private void ShowCatalogMenu()
@@ -200,7 +200,7 @@ namespace MelmeBex.UI.Views
             msg.AppendLine(Localization.Lang.Get("Chat_ConfirmContinue"));
             // Returns the dialog's answer directly, so a false return is what the workflow runner
             // treats as a cancel.
-            return ConfirmDialog.Confirm(Localization.Lang.Get("Chat_ConfirmAction"), msg.ToString(), false);
+            return ConfirmDialog.Show(Localization.Lang.Get("Chat_ConfirmAction"), msg.ToString(), false);
         }
         #endregion
 
