@@ -7,5 +7,6 @@ namespace Autodesk.Revit.DB
         public ElementId ParameterId { get; }
         public string Kind { get; }
         public string Value { get; }
+        public ElementId GetRuleParameter() => ParameterId;
     }
 }

@@ -3,8 +3,10 @@ namespace Autodesk.Revit.DB
 {
     public class LogicalOrFilter : ElementFilter
     {
-        private readonly ElementFilter _first, _second;
-        public LogicalOrFilter(ElementFilter filter1, ElementFilter filter2) { _first = filter1; _second = filter2; }
-        public override bool PassesFilter(Element element) => _first.PassesFilter(element) || _second.PassesFilter(element);
+        private readonly System.Collections.Generic.List<ElementFilter> _filters;
+        public LogicalOrFilter(ElementFilter filter1, ElementFilter filter2) : this(new System.Collections.Generic.List<ElementFilter> { filter1, filter2 }) { }
+        public LogicalOrFilter(System.Collections.Generic.IList<ElementFilter> filters) { _filters = new System.Collections.Generic.List<ElementFilter>(filters); }
+        public System.Collections.Generic.IList<ElementFilter> GetFilters() => _filters;
+        public override bool PassesFilter(Element element) => _filters.Exists(f => f.PassesFilter(element));
     }
 }

@@ -33,5 +33,11 @@ namespace Autodesk.Revit.DB
         public OverrideGraphicSettings SetSurfaceBackgroundPatternColor(Color color) { SurfaceBackgroundPatternColor = color; return this; }
         public OverrideGraphicSettings SetSurfaceBackgroundPatternId(ElementId id) { SurfaceBackgroundPatternId = id; return this; }
         public OverrideGraphicSettings SetSurfaceTransparency(int transparency) { Transparency = transparency; return this; }
+        public ElementId ProjectionLinePatternId { get; private set; } = ElementId.InvalidElementId;
+        public ElementId CutLinePatternId { get; private set; } = ElementId.InvalidElementId;
+        public ViewDetailLevel DetailLevel { get; private set; } = ViewDetailLevel.Undefined;
+        public OverrideGraphicSettings SetProjectionLinePatternId(ElementId id) { ProjectionLinePatternId = id; return this; }
+        public OverrideGraphicSettings SetCutLinePatternId(ElementId id) { CutLinePatternId = id; return this; }
+        public OverrideGraphicSettings SetDetailLevel(ViewDetailLevel detailLevel) { DetailLevel = detailLevel; return this; }
     }
 }

@@ -9,5 +9,9 @@ namespace Autodesk.Revit.DB
         private ICollection<ElementId> _categories = new List<ElementId>();
         public static ParameterFilterElement Create(Document document, string name, ICollection<ElementId> categories) =>
             document.Add(new ParameterFilterElement { Name = name, _categories = new List<ElementId>(categories) });
+        private ElementFilter _filter;
+        public ElementFilter GetElementFilter() => _filter;
+        public bool ElementFilterIsAcceptableForParameterFilterElement(ElementFilter elementFilter) => elementFilter != null;
+        public bool SetElementFilter(ElementFilter elementFilter) { _filter = elementFilter; return true; }
     }
 }

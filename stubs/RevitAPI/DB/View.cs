@@ -76,5 +76,8 @@ namespace Autodesk.Revit.DB
         public void SetFilterOverrides(ElementId filterElementId, OverrideGraphicSettings settings) { AddFilter(filterElementId); _filterOverrides[filterElementId] = settings; }
         public bool GetFilterVisibility(ElementId filterElementId) => !_hiddenFilters.Contains(filterElementId);
         public void SetFilterVisibility(ElementId filterElementId, bool visibility) { AddFilter(filterElementId); if (visibility) _hiddenFilters.Remove(filterElementId); else _hiddenFilters.Add(filterElementId); }
+        public System.Collections.Generic.ICollection<ElementId> NonControlledTemplateParameterIds { get; } = new System.Collections.Generic.List<ElementId>();
+        public System.Collections.Generic.ICollection<ElementId> GetNonControlledTemplateParameterIds() => NonControlledTemplateParameterIds;
+        public bool IsFilterApplied(ElementId filterElementId) => _filters.Contains(filterElementId);
     }
 }
