@@ -27,6 +27,33 @@ namespace SelreTix.Helpers
         public static bool Preguntar(string titulo, string texto) =>
             MessageBox.Show(texto, titulo, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
 
+        /// <summary>
+        /// Coloca en una transacción lo que haga colocar y devuelve los ids nuevos; si falla o
+        /// no se guarda, avisa con el texto que toca y devuelve null.
+        /// </summary>
+        public static List<ElementId> ColocarEnTransaccion(Document doc, string nombre, Func<List<ElementId>> colocar, string titulo, string fallo, string noGuardado)
+        {
+            List<ElementId> nuevos;
+            using (var t = new Transaction(doc, nombre))
+            {
+                t.Start();
+                try
+                {
+                    nuevos = colocar();
+                }
+                catch (Exception ex)
+                {
+                    t.RollBack();
+                    Log.Warn(titulo + ": " + ex.Message);
+                    MessageBox.Show(fallo, titulo);
+                    return null;
+                }
+                if (t.Commit() == TransactionStatus.Committed) return nuevos;
+            }
+            MessageBox.Show(noGuardado, titulo);
+            return null;
+        }
+
         public static void Seleccionar(UIApplication uiApp, ICollection<ElementId> ids)
         {
             uiApp.ActiveUIDocument?.Selection.SetElementIds(ids);

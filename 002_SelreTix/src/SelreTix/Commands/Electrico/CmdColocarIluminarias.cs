@@ -2,13 +2,9 @@
  * Revit command entry point that forwards to OpenFromUiApp and passes the returned message back to
  * Revit only when it is non-empty.
  */
-using System;
-using System.Linq;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using Autodesk.Revit.UI.Selection;
-using Autodesk.Revit.DB.Architecture;
 using SelreTix.Helpers;
 using SelreTix.UI.Views;
 using SelreTix.Localization;
@@ -26,45 +22,9 @@ namespace SelreTix.Commands.Electrico
             return result;
         }
 
-        /// <summary>
-        /// Tras comprobar el servicio y el documento, toma el ambiente seleccionado (o lo pide) y
-        /// abre la ventana de luminarias sobre él.
-        /// </summary>
+        /// <summary>Abre la ventana de luminarias sobre el ambiente seleccionado o pedido.</summary>
         public static Result OpenFromUiApp(UIApplication uiApp, out string message)
-        {
-            message = string.Empty;
-            try
-            {
-                if (!App.IsServiceActive)
-                {
-                    App.ShowServicePortal();
-                    if (!App.IsServiceActive) return Result.Cancelled;
-                }
-                var uiDoc = uiApp.ActiveUIDocument;
-                var doc = uiDoc?.Document;
-                if (uiDoc is null || doc is null)
-                {
-                    Log.Warn("CmdColocarIluminarias: no hay documento activo");
-                    return Result.Cancelled;
-                }
-                var ambiente = uiDoc.Selection.GetElementIds().Select(doc.GetElement).OfType<Room>().FirstOrDefault()
-                    ?? doc.GetElement(uiDoc.Selection.PickObject(ObjectType.Element, new FiltroAmbiente(), Lang.Get("Ilu_PideAmbiente")).ElementId) as Room;
-                if (ambiente is null) return Result.Cancelled;
-
-                Log.Info("CmdColocarIluminarias: abriendo ventana");
-                VentanaRevit.Mostrar(new ColocarIluminariasWindow(uiApp, ambiente));
-                return Result.Succeeded;
-            }
-            catch (Autodesk.Revit.Exceptions.OperationCanceledException)
-            {
-                return Result.Cancelled;
-            }
-            catch (Exception ex)
-            {
-                Log.Error("CmdColocarIluminarias failed", ex);
-                message = ex.Message;
-                return Result.Failed;
-            }
-        }
+            => FiltroAmbiente.AbrirSobreAmbiente(uiApp, "CmdColocarIluminarias", Lang.Get("Ilu_PideAmbiente"),
+                ambiente => new ColocarIluminariasWindow(uiApp, ambiente), out message);
     }
 }

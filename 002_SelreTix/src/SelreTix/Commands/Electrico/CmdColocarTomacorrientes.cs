@@ -26,11 +26,24 @@ namespace SelreTix.Commands.Electrico
             return result;
         }
 
-        /// <summary>
-        /// Tras comprobar el servicio y el documento, toma el ambiente seleccionado (o lo pide) y
-        /// abre la ventana de tomacorrientes sobre él.
-        /// </summary>
+        /// <summary>Abre la ventana de tomacorrientes sobre el ambiente seleccionado o pedido.</summary>
         public static Result OpenFromUiApp(UIApplication uiApp, out string message)
+            => FiltroAmbiente.AbrirSobreAmbiente(uiApp, "CmdColocarTomacorrientes", Lang.Get("Tom_PideAmbiente"),
+                ambiente => new ColocarTomacorrientesWindow(uiApp, ambiente), out message);
+    }
+
+    /// <summary>Filtro que solo deja elegir ambientes.</summary>
+    public sealed class FiltroAmbiente : ISelectionFilter
+    {
+        public bool AllowElement(Element elem) => elem is Room;
+
+        public bool AllowReference(Reference reference, XYZ position) => false;
+
+        /// <summary>
+        /// El flujo de los comandos que trabajan sobre un ambiente: servicio activo, documento
+        /// abierto, el ambiente seleccionado (o, si no hay, pedido) y la ventana abierta sobre él.
+        /// </summary>
+        internal static Result AbrirSobreAmbiente(UIApplication uiApp, string comando, string pide, Func<Room, System.Windows.Window> ventana, out string message)
         {
             message = string.Empty;
             try
@@ -44,15 +57,15 @@ namespace SelreTix.Commands.Electrico
                 var doc = uiDoc?.Document;
                 if (uiDoc is null || doc is null)
                 {
-                    Log.Warn("CmdColocarTomacorrientes: no hay documento activo");
+                    Log.Warn(comando + ": no hay documento activo");
                     return Result.Cancelled;
                 }
                 var ambiente = uiDoc.Selection.GetElementIds().Select(doc.GetElement).OfType<Room>().FirstOrDefault()
-                    ?? doc.GetElement(uiDoc.Selection.PickObject(ObjectType.Element, new FiltroAmbiente(), Lang.Get("Tom_PideAmbiente")).ElementId) as Room;
+                    ?? doc.GetElement(uiDoc.Selection.PickObject(ObjectType.Element, new FiltroAmbiente(), pide).ElementId) as Room;
                 if (ambiente is null) return Result.Cancelled;
 
-                Log.Info("CmdColocarTomacorrientes: abriendo ventana");
-                VentanaRevit.Mostrar(new ColocarTomacorrientesWindow(uiApp, ambiente));
+                Log.Info(comando + ": abriendo ventana");
+                VentanaRevit.Mostrar(ventana(ambiente));
                 return Result.Succeeded;
             }
             catch (Autodesk.Revit.Exceptions.OperationCanceledException)
@@ -61,18 +74,10 @@ namespace SelreTix.Commands.Electrico
             }
             catch (Exception ex)
             {
-                Log.Error("CmdColocarTomacorrientes failed", ex);
+                Log.Error(comando + " failed", ex);
                 message = ex.Message;
                 return Result.Failed;
             }
         }
-    }
-
-    /// <summary>Filtro que solo deja elegir ambientes.</summary>
-    public sealed class FiltroAmbiente : ISelectionFilter
-    {
-        public bool AllowElement(Element elem) => elem is Room;
-
-        public bool AllowReference(Reference reference, XYZ position) => false;
     }
 }

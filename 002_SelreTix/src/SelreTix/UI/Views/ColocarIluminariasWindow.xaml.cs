@@ -389,27 +389,10 @@ namespace SelreTix.UI.Views
         private void BtnColocar_Click(object sender, RoutedEventArgs e)
         {
             if (_preview == null || _doc == null || TipoActual == null) return;
-            List<ElementId> nuevos;
-            using (var t = new Transaction(_doc, String.Format(CultureInfo.CurrentCulture, Lang.Get("Ilu_Transaccion"), _ambiente.Name)))
-            {
-                t.Start();
-                try
-                {
-                    nuevos = PlacementGeometry.Colocar(_doc, _ambiente, _preview, _anfitriones, TipoDe);
-                }
-                catch (Exception ex)
-                {
-                    t.RollBack();
-                    Log.Warn("ColocarIluminarias: " + ex.Message);
-                    MessageBox.Show(Lang.Get("Ilu_FalloParcial"), Lang.Get("Ilu_Title"));
-                    return;
-                }
-                if (t.Commit() != TransactionStatus.Committed)
-                {
-                    MessageBox.Show(Lang.Get("Ilu_NoGuardado"), Lang.Get("Ilu_Title"));
-                    return;
-                }
-            }
+            List<ElementId> nuevos = VentanaRevit.ColocarEnTransaccion(_doc, String.Format(CultureInfo.CurrentCulture, Lang.Get("Ilu_Transaccion"), _ambiente.Name),
+                () => PlacementGeometry.Colocar(_doc, _ambiente, _preview, _anfitriones, TipoDe),
+                Lang.Get("Ilu_Title"), Lang.Get("Ilu_FalloParcial"), Lang.Get("Ilu_NoGuardado"));
+            if (nuevos == null) return;
             string texto = String.Format(CultureInfo.CurrentCulture, Lang.Get("Ilu_Colocado"), nuevos.Count);
             if (_preview.SinAnfitrion > 0) texto += " · " + String.Format(CultureInfo.CurrentCulture, Lang.Get("Ilu_ConSinAnfitrion"), _preview.SinAnfitrion);
             VentanaRevit.Seleccionar(_uiApp, nuevos);

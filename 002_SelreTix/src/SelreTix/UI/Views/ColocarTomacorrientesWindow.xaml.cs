@@ -399,27 +399,10 @@ namespace SelreTix.UI.Views
         private void BtnColocar_Click(object sender, RoutedEventArgs e)
         {
             if (_preview == null || TipoActual == null || _doc == null) return;
-            List<ElementId> nuevos;
-            using (var t = new Transaction(_doc, string.Format(Lang.Get("Tom_Transaccion"), _ambiente.Name)))
-            {
-                t.Start();
-                try
-                {
-                    nuevos = WallObstacleScanner.Colocar(_doc, _ambiente, _preview, TipoActual, _contorno);
-                }
-                catch (Exception ex)
-                {
-                    t.RollBack();
-                    Log.Warn("ColocarTomacorrientes: " + ex.Message);
-                    MessageBox.Show(Lang.Get("Tom_FalloParcial"), Lang.Get("Tom_Title"));
-                    return;
-                }
-                if (t.Commit() != TransactionStatus.Committed)
-                {
-                    MessageBox.Show(Lang.Get("Tom_NoGuardado"), Lang.Get("Tom_Title"));
-                    return;
-                }
-            }
+            List<ElementId> nuevos = VentanaRevit.ColocarEnTransaccion(_doc, string.Format(Lang.Get("Tom_Transaccion"), _ambiente.Name),
+                () => WallObstacleScanner.Colocar(_doc, _ambiente, _preview, TipoActual, _contorno),
+                Lang.Get("Tom_Title"), Lang.Get("Tom_FalloParcial"), Lang.Get("Tom_NoGuardado"));
+            if (nuevos == null) return;
             LevelOptions revision = WallObstacleScanner.Revisado;
             var partes = new List<string> { string.Format(Lang.Get("Tom_Colocado"), nuevos.Count) + " " + string.Format(Lang.Get("Tom_EnNivel"), revision?.Nivel) };
             if (revision?.OtroNivel == true) partes.Add(Lang.Get("Tom_OtroNivel"));
