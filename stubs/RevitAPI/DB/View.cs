@@ -19,6 +19,8 @@ namespace Autodesk.Revit.DB
         public void ConvertTemporaryHideIsolateToPermanent() { }
         public void DisableTemporaryViewMode(TemporaryViewMode mode) { }
         public bool AreGraphicsOverridesAllowed() => !IsTemplate;
+        /// <summary>Stand-in: temporary hide/isolate is a host view mode; never on here.</summary>
+        public bool IsTemporaryHideIsolateActive() => false;
     
         public OverrideGraphicSettings GetElementOverrides(ElementId elementId) =>
             _overrides.TryGetValue(elementId, out var o) ? o : new OverrideGraphicSettings();
@@ -57,6 +59,7 @@ namespace Autodesk.Revit.DB
         public void HideElements(System.Collections.Generic.ICollection<ElementId> elementIdSet) => HiddenElementIds.UnionWith(elementIdSet);
         public void UnhideElements(System.Collections.Generic.ICollection<ElementId> elementIdSet) => HiddenElementIds.ExceptWith(elementIdSet);
         public bool CanBePrinted { get; set; } = true;
+        public bool CanUseTemporaryVisibilityModes() => !IsTemplate;
         public ElementId GetPrimaryViewId() => ElementId.InvalidElementId;
         public IList<ElementId> GetDependentElements(ElementFilter filter)
         {
