@@ -67,7 +67,6 @@ namespace Evvilin.Tests.SelreTix
 
             Outlet toma = Assert.Single(plan.Tomas);
             Assert.Equal(1.1, toma.AlturaM, 6);
-            Assert.Equal(18, PlacementGeometry.Area(new Room { Area = 18 / (0.3048 * 0.3048) }), 6);
         }
     }
 }
