@@ -41,6 +41,7 @@ namespace Autodesk.Revit.Creation
         public FamilyInstance NewElbowFitting(Connector connector1, Connector connector2) =>
             throw new Autodesk.Revit.Exceptions.InvalidOperationException("No fitting can be routed here.");
 
+
         /// <summary>A union between two connectors is the host's work: the stand-in makes none.</summary>
         public FamilyInstance NewUnionFitting(Connector connector1, Connector connector2) =>
             throw new Autodesk.Revit.Exceptions.InvalidOperationException("No fitting can be routed here.");
