@@ -391,7 +391,7 @@ namespace App.Quantities
 
             // The italic note appears only if at least one line has a lap applied. It shows the
             // rule's lap length in diameters, merged across all eight columns.
-            if (resumen.Any(r => r.TraslapeAplicado))
+            if (resumen.Any(r => r.EmpalmesNoModelados > 0))
             {
                 ws.Cell(row, 1).Value = string.Format(StringTable.LazyText8391(), reglamento.TraslapeDiametros) + StringTable.LazyText8392();
                 ws.Range(row, 1, row, 8).Merge().Style.Font.SetItalic(true);

@@ -310,17 +310,17 @@ namespace App.Quantities
             int alt = 0;
             // Groups appear in order of each element type's first occurrence in the list, not
             // sorted.
-            foreach (var g in concreto.GroupBy(c => c.Elemento))
+            foreach (var g in concreto.GroupBy(c => c.TipoEstructura))
             {
                 var r = t.AddRow();
                 if (alt++ % 2 == 1) r.Shading.Color = Colors.WhiteSmoke;
                 r.Cells[0].AddParagraph(g.Key);
                 r.Cells[1].AddParagraph(string.Format(StringTable.LazyText8466(), loc.ConvertVolume(g.Sum(c => c.Volumen))));
-                r.Cells[2].AddParagraph(string.Format(StringTable.LazyText8466(), loc.ConvertVolume(g.Sum(c => c.VolumenTransporte))));
+                r.Cells[2].AddParagraph(string.Format(StringTable.LazyText8466(), loc.ConvertVolume(g.Sum(c => c.VolumenConDesperdicio))));
                 // The last column is the group's average formwork contact area. It is formatted
                 // raw, without localizer conversion, and Average is safe here because every group
                 // has at least one element.
-                r.Cells[3].AddParagraph(string.Format(StringTable.LazyText8467(), g.Average(c => c.AreaContactoEncofrado)));
+                r.Cells[3].AddParagraph(string.Format(StringTable.LazyText8467(), g.Average(c => c.AreaSuperficial)));
             }
             // The totals row sums the whole list, so it matches the group rows. It leaves the
             // average column empty because an average of averages would be misleading. An empty
@@ -328,7 +328,7 @@ namespace App.Quantities
             var r2 = t.AddRow(); r2.Shading.Color = Colors.LightGray;
             r2.Cells[0].AddParagraph(StringTable.GetString2566()).Format.Font.Bold = true;
             r2.Cells[1].AddParagraph(string.Format(StringTable.LazyText8466(), loc.ConvertVolume(concreto.Sum(c => c.Volumen)))).Format.Font.Bold = true;
-            r2.Cells[2].AddParagraph(string.Format(StringTable.LazyText8466(), loc.ConvertVolume(concreto.Sum(c => c.VolumenTransporte)))).Format.Font.Bold = true;
+            r2.Cells[2].AddParagraph(string.Format(StringTable.LazyText8466(), loc.ConvertVolume(concreto.Sum(c => c.VolumenConDesperdicio)))).Format.Font.Bold = true;
             seccionRes.AddParagraph().Format.SpaceAfter = StringTable.GetStringSlot3145();
         }
 
@@ -351,19 +351,19 @@ namespace App.Quantities
             }
             int alt = 0;
             // Groups keep the first-seen order of the element names, as in the concrete table.
-            foreach (var g in acero.GroupBy(e => e.Elemento))
+            foreach (var g in acero.GroupBy(e => e.ElementoHost))
             {
                 var r = t.AddRow();
                 if (alt++ % 2 == 1) r.Shading.Color = Colors.WhiteSmoke;
                 r.Cells[0].AddParagraph(g.Key);
                 r.Cells[1].AddParagraph(string.Format(StringTable.GetStringSlot3144(), loc.ConvertLength(g.Sum(a => a.Longitud))));
-                r.Cells[2].AddParagraph(string.Format(StringTable.GetStringSlot3144(), loc.ConvertMass(g.Sum(a => a.Masa))));
+                r.Cells[2].AddParagraph(string.Format(StringTable.GetStringSlot3144(), loc.ConvertMass(g.Sum(a => a.PesoTotal))));
             }
             // Totals are recomputed from the full list rather than taken from the summary DTO.
             var r2 = t.AddRow(); r2.Shading.Color = Colors.LightGray;
             r2.Cells[0].AddParagraph(StringTable.GetString2566()).Format.Font.Bold = true;
             r2.Cells[1].AddParagraph(string.Format(StringTable.GetStringSlot3144(), loc.ConvertLength(acero.Sum(a => a.Longitud)))).Format.Font.Bold = true;
-            r2.Cells[2].AddParagraph(string.Format(StringTable.GetStringSlot3144(), loc.ConvertMass(acero.Sum(a => a.Masa)))).Format.Font.Bold = true;
+            r2.Cells[2].AddParagraph(string.Format(StringTable.GetStringSlot3144(), loc.ConvertMass(acero.Sum(a => a.PesoTotal)))).Format.Font.Bold = true;
             // Barras comerciales y empalmes no modelados
             if (resumen != null && resumen.Barras.Count > 0 && resumen.LongitudComercialM > 0)
             {

@@ -61,14 +61,14 @@ namespace App.Quantities
             // GroupBy yields groups in the order each Partida first appears, so rows follow the
             // input order, not alphabetical order. For example, items A, B, A produce row A with 2
             // elements, then row B with 1.
-            foreach (var g in elementos.GroupBy(e => e.Partida))
+            foreach (var g in elementos.GroupBy(e => e.PartidaS10))
             {
                 var row = encofTable.AddRow();
                 if (zebra++ % 2 == 1) row.Shading.Color = Colors.WhiteSmoke;
                 row.Cells[0].AddParagraph(g.Key);
                 // Areas are summed in square metres first and converted once per group, not per
                 // element.
-                row.Cells[1].AddParagraph(string.Format(Estilos.F3, regional.ConvertArea(g.Sum(e => e.AreaEncofradaM2))));
+                row.Cells[1].AddParagraph(string.Format(Estilos.F3, regional.ConvertArea(g.Sum(e => e.AreaEncofrado))));
                 row.Cells[2].AddParagraph(string.Format(Estilos.F2, g.Count()));
             }
 
@@ -78,7 +78,7 @@ namespace App.Quantities
             var total = encofTable.AddRow();
             total.Shading.Color = Colors.LightGray;
             total.Cells[0].AddParagraph("TOTAL").Format.Font.Bold = true;
-            total.Cells[1].AddParagraph(string.Format(Estilos.F3, regional.ConvertArea(elementos.Sum(e => e.AreaEncofradaM2)))).Format.Font.Bold = true;
+            total.Cells[1].AddParagraph(string.Format(Estilos.F3, regional.ConvertArea(elementos.Sum(e => e.AreaEncofrado)))).Format.Font.Bold = true;
             total.Cells[2].AddParagraph(string.Format(Estilos.F2, elementos.Count)).Format.Font.Bold = true;
 
             // Empty paragraph used only as vertical spacing before whatever the caller adds next.
@@ -114,16 +114,16 @@ namespace App.Quantities
             }
 
             int zebra = 0;
-            foreach (var g in elementos.GroupBy(e => e.Partida))
+            foreach (var g in elementos.GroupBy(e => e.PartidaS10))
             {
                 var row = albTable.AddRow();
                 if (zebra++ % 2 == 1) row.Shading.Color = Colors.WhiteSmoke;
                 row.Cells[0].AddParagraph(g.Key);
-                row.Cells[1].AddParagraph(string.Format(Estilos.F3, regional.ConvertArea(g.Sum(e => e.AreaNetaM2))));
+                row.Cells[1].AddParagraph(string.Format(Estilos.F3, regional.ConvertArea(g.Sum(e => e.Area))));
                 // Unit counts are summed without conversion; only area and volume go through
                 // Localizer.
-                row.Cells[2].AddParagraph(string.Format(Estilos.F0, g.Sum(e => e.NumeroUnidades)));
-                row.Cells[3].AddParagraph(string.Format(Estilos.F3, regional.ConvertVolume(g.Sum(e => e.VolumenM3))));
+                row.Cells[2].AddParagraph(string.Format(Estilos.F0, g.Sum(e => e.CantidadLadrillos)));
+                row.Cells[3].AddParagraph(string.Format(Estilos.F3, regional.ConvertVolume(g.Sum(e => e.VolumenMortero))));
             }
 
             // Totals again come from the raw list, so area and volume are converted once on the
@@ -131,9 +131,9 @@ namespace App.Quantities
             var total = albTable.AddRow();
             total.Shading.Color = Colors.LightGray;
             total.Cells[0].AddParagraph("TOTAL").Format.Font.Bold = true;
-            total.Cells[1].AddParagraph(string.Format(Estilos.F3, regional.ConvertArea(elementos.Sum(e => e.AreaNetaM2)))).Format.Font.Bold = true;
-            total.Cells[2].AddParagraph(string.Format(Estilos.F0, elementos.Sum(e => e.NumeroUnidades))).Format.Font.Bold = true;
-            total.Cells[3].AddParagraph(string.Format(Estilos.F3, regional.ConvertVolume(elementos.Sum(e => e.VolumenM3)))).Format.Font.Bold = true;
+            total.Cells[1].AddParagraph(string.Format(Estilos.F3, regional.ConvertArea(elementos.Sum(e => e.Area)))).Format.Font.Bold = true;
+            total.Cells[2].AddParagraph(string.Format(Estilos.F0, elementos.Sum(e => e.CantidadLadrillos))).Format.Font.Bold = true;
+            total.Cells[3].AddParagraph(string.Format(Estilos.F3, regional.ConvertVolume(elementos.Sum(e => e.VolumenMortero)))).Format.Font.Bold = true;
 
             section.AddParagraph().Format.SpaceAfter = Estilos.Espacio;
         }
@@ -173,7 +173,7 @@ namespace App.Quantities
                 }
                 catch (Exception ex)
                 {
-                    AppLogger.LogWarning(MelmeBex.Strings.Get("srv_no_se_pudo_cargar_logo_en_header ") + ex.Message);
+                    AppLogger.LogWarning(MelmeBex.Localization.Lang.Get("srv_no_se_pudo_cargar_logo_en_header ") + ex.Message);
                 }
 
                 // A blank Empresa falls back to the application's String.Brand resource. The
@@ -211,13 +211,13 @@ namespace App.Quantities
             footer.Format.AddTabStop(Unit.FromCentimeter(16), TabAlignment.Right);
             // The custom pattern dd/MM/yyyy fixes day, month, year order, while each '/' becomes
             // the culture's date separator. A culture that uses '.' prints day.month.year.
-            footer.AddText(MelmeBex.Strings.Get("srv_fecha ") + config.Fecha.ToString("dd/MM/yyyy", culture));
+            footer.AddText(MelmeBex.Localization.Lang.Get("srv_fecha ") + config.Fecha.ToString("dd/MM/yyyy", culture));
             footer.AddTab();
-            footer.AddText(MelmeBex.Strings.Get("srv_pgina ") );
+            footer.AddText(MelmeBex.Localization.Lang.Get("srv_pgina ") );
             // The page and page-count fields are filled in by MigraDoc at render time, so each
             // page shows its own number against the final count.
             footer.AddPageField();
-            footer.AddText(MelmeBex.Strings.Get("srv_de ") );
+            footer.AddText(MelmeBex.Localization.Lang.Get("srv_de ") );
             footer.AddNumPagesField();
 
             // Trazabilidad de procedencia: debajo de la línea de pie, en gris.
@@ -225,11 +225,11 @@ namespace App.Quantities
             // Each provenance part is added only when present, always in the order source file,
             // extraction date, view.
             if (!string.IsNullOrWhiteSpace(config.ArchivoRvt))
-                procLineas.Add(MelmeBex.Strings.Get("srv_fuente ") + config.ArchivoRvt);
+                procLineas.Add(MelmeBex.Localization.Lang.Get("srv_fuente ") + config.ArchivoRvt);
             if (config.FechaExtraccion.HasValue)
-                procLineas.Add(MelmeBex.Strings.Get("srv_extracci ") + config.FechaExtraccion.Value.ToString("dd/MM/yyyy", culture));
+                procLineas.Add(MelmeBex.Localization.Lang.Get("srv_extracci ") + config.FechaExtraccion.Value.ToString("dd/MM/yyyy", culture));
             if (!string.IsNullOrWhiteSpace(config.VistaModelo))
-                procLineas.Add(MelmeBex.Strings.Get("srv_vista ") + config.VistaModelo);
+                procLineas.Add(MelmeBex.Localization.Lang.Get("srv_vista ") + config.VistaModelo);
             // The grey provenance line appears only if at least one part exists. Parts are joined
             // with ' · ', so a file name and a view without an extraction date give two segments.
             if (procLineas.Count > 0)
@@ -282,7 +282,7 @@ namespace App.Quantities
                     }
                     catch (Exception ex)
                     {
-                        AppLogger.LogWarning(MelmeBex.Strings.Get("srv_no_se_pudo_cargar_logo_empresa ") + ex.Message);
+                        AppLogger.LogWarning(MelmeBex.Localization.Lang.Get("srv_no_se_pudo_cargar_logo_empresa ") + ex.Message);
                     }
                 }
 
@@ -296,7 +296,7 @@ namespace App.Quantities
                     }
                     catch (Exception ex)
                     {
-                        AppLogger.LogWarning(MelmeBex.Strings.Get("srv_no_se_pudo_cargar_logo_del_cli ") + ex.Message);
+                        AppLogger.LogWarning(MelmeBex.Localization.Lang.Get("srv_no_se_pudo_cargar_logo_del_cli ") + ex.Message);
                     }
                 }
 
@@ -314,7 +314,7 @@ namespace App.Quantities
             p1.Format.SpaceBefore = (tieneLogo || tieneLogoCliente) ? (Unit)1 : Unit.FromCentimeter(5);
             p1.Format.SpaceAfter = Unit.FromCentimeter(1);
 
-            var p2 = cover.AddParagraph(MelmeBex.Strings.Get("srv_informe_de_metrados"));
+            var p2 = cover.AddParagraph(MelmeBex.Localization.Lang.Get("srv_informe_de_metrados"));
             p2.Format.Font.Size = 18;
             p2.Format.Alignment = alineacionCentro;
             p2.Format.SpaceAfter = (Unit)1;
@@ -327,11 +327,11 @@ namespace App.Quantities
 
             // A blank Cliente prints only the NotAvailable resource text, without the client
             // label. The project code, standard and document version lines work the same way.
-            AddCoverLine(string.IsNullOrWhiteSpace(config.Cliente) ? System.Windows.Application.Current.Resources["String.NotAvailable"] as string : MelmeBex.Strings.Get("srv_cliente ") + config.Cliente, 12);
+            AddCoverLine(string.IsNullOrWhiteSpace(config.Cliente) ? System.Windows.Application.Current.Resources["String.NotAvailable"] as string : MelmeBex.Localization.Lang.Get("srv_cliente ") + config.Cliente, 12);
             // Ubicacion is printed as given. A null or empty value still yields a paragraph that
             // takes its spacing, as does Revision below.
             AddCoverLine(config.Ubicacion, 11);
-            AddCoverLine(string.IsNullOrWhiteSpace(config.CodigoProyecto) ? System.Windows.Application.Current.Resources["String.NotAvailable"] as string : MelmeBex.Strings.Get("srv_c_digo_de_proyecto ") + config.CodigoProyecto, 11);
+            AddCoverLine(string.IsNullOrWhiteSpace(config.CodigoProyecto) ? System.Windows.Application.Current.Resources["String.NotAvailable"] as string : MelmeBex.Localization.Lang.Get("srv_c_digo_de_proyecto ") + config.CodigoProyecto, 11);
 
             // The render appears only when its file exists. The 3 cm spacer is added inside the
             // try before the image, so it remains even if adding the image throws.
@@ -349,7 +349,7 @@ namespace App.Quantities
                 }
                 catch (Exception ex)
                 {
-                    AppLogger.LogWarning(MelmeBex.Strings.Get("srv_no_se_pudo_cargar_imagen_de_ca ") + ex.Message);
+                    AppLogger.LogWarning(MelmeBex.Localization.Lang.Get("srv_no_se_pudo_cargar_imagen_de_ca ") + ex.Message);
                 }
             }
 
@@ -361,8 +361,8 @@ namespace App.Quantities
             p10.Format.Font.Size = 11;
             p10.Format.Alignment = alineacionCentro;
             p10.Format.SpaceBefore = Unit.FromCentimeter(2);
-            AddCoverLine(string.IsNullOrWhiteSpace(normativa) ? System.Windows.Application.Current.Resources["String.NotAvailable"] as string : MelmeBex.Strings.Get("srv_normativa ") + normativa, 10);
-            AddCoverLine(string.IsNullOrWhiteSpace(config.VersionDocumento) ? System.Windows.Application.Current.Resources["String.NotAvailable"] as string : MelmeBex.Strings.Get("srv_versi_n ") + config.VersionDocumento, 10);
+            AddCoverLine(string.IsNullOrWhiteSpace(normativa) ? System.Windows.Application.Current.Resources["String.NotAvailable"] as string : MelmeBex.Localization.Lang.Get("srv_normativa ") + normativa, 10);
+            AddCoverLine(string.IsNullOrWhiteSpace(config.VersionDocumento) ? System.Windows.Application.Current.Resources["String.NotAvailable"] as string : MelmeBex.Localization.Lang.Get("srv_versi_n ") + config.VersionDocumento, 10);
             AddCoverLine(config.Revision, 10);
 
             // Local helper that captures cover and the centre alignment. It appends after
@@ -458,7 +458,7 @@ namespace App.Quantities
             var vinculos = section.AddParagraph();
             vinculos.Format.SpaceBefore = (Unit)0.4;
             vinculos.Format.Font.Size = 8;
-            vinculos.AddFormattedText(MelmeBex.Strings.Get("srv_v_nculos_rvt "), TextFormat.Bold);
+            vinculos.AddFormattedText(MelmeBex.Localization.Lang.Get("srv_v_nculos_rvt "), TextFormat.Bold);
             vinculos.AddText(resultado.VinculosLeidos > 0
                 ? $"{resultado.VinculosLeidos} leídos. "
                 : "ninguno: piezas que dependen solo de la posición encofradas como si se movieran manualmente en Revit. ");

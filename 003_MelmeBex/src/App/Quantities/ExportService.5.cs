@@ -172,7 +172,7 @@ namespace App.Quantities
 
             // GroupBy keeps the order in which each Rubro first appears. Items of one Rubro
             // separated by other rows are still written together under one heading.
-            foreach (var grupo in computoSanitario.GroupBy(c => c.Rubro))
+            foreach (var grupo in computoSanitario.GroupBy(c => c.Capitulo))
             {
                 writer.WriteLine();
                 writer.WriteLine(StringTable.LazyText8521() + grupo.Key);
@@ -184,10 +184,10 @@ namespace App.Quantities
                         partida.Codigo, partida.Descripcion, partida.Unidad,
                         partida.Metrado.ToString(StringTable.LazyText8523(), culture), partida.Nivel, partida.Elementos.ToString(culture)));
 
-                // After a chapter's items, one subtotal line is written per Sistema within that
-                // chapter. For example, items of 2.5 and 1.5 in system A and 4 in system B give
-                // subtotals of 4 for A and 4 for B, each naming the chapter and the system.
-                foreach (var subgrupo in grupo.GroupBy(c => c.Sistema))
+                // After a chapter's items, one subtotal line is written per unit within that
+                // chapter. For example, items of 2.5 and 1.5 m and 4 und give subtotals of 4 m
+                // and 4 und, each naming the chapter and the unit.
+                foreach (var subgrupo in grupo.GroupBy(c => c.Unidad))
                     writer.WriteLine(StringTable.LazyText8524() + grupo.Key + StringTable.DecodedString180() + subgrupo.Sum(c => c.Metrado).ToString(StringTable.LazyText8523(), culture) + StringTable.DecodedString199() + subgrupo.Key);
             }
 
@@ -238,7 +238,7 @@ namespace App.Quantities
             // The item counter runs on across chapters, so numbering stays continuous, for example
             // 1 to 3 in the first chapter and 4 onward in the next.
             int contadorPartidas = 1;
-            foreach (var grupo in computoSanitario.GroupBy(c => c.Rubro))
+            foreach (var grupo in computoSanitario.GroupBy(c => c.Capitulo))
             {
                 // Only column 3 holds the chapter name, but the bold fill spans all seven header
                 // columns so the heading reads as a band.
@@ -318,7 +318,7 @@ namespace App.Quantities
                 ws.Cell(row, 6).Value = Localizer.ConvertLength(p.Alto); ws.Cell(row, 6).Style.NumberFormat.Format = StringTable.GetString2552();
                 // The group's area is the sum of its Metrado values, so three equal windows of 1.2
                 // each show 3.6 before unit conversion.
-                ws.Cell(row, 7).Value = Localizer.ConvertArea(grupo.Sum(c => c.Metrado));
+                ws.Cell(row, 7).Value = Localizer.ConvertArea(grupo.Sum(c => c.Area));
                 ws.Cell(row, 7).Style.NumberFormat.Format = StringTable.GetString2552(); ws.Cell(row, 8).Value = p.Nivel ?? StringTable.GetString1458(); row++;
             }
 
@@ -327,7 +327,7 @@ namespace App.Quantities
             ws.Cell(row, 6).Style.Font.SetBold(true);
             // The grand total sums every element directly, not the rounded row values. The count
             // beside it is the number of individual elements, not the number of grouped rows.
-            ws.Cell(row, 7).Value = Localizer.ConvertArea(computoCarpinteria.Sum(c => c.Metrado));
+            ws.Cell(row, 7).Value = Localizer.ConvertArea(computoCarpinteria.Sum(c => c.Area));
             ws.Cell(row, 7).Style.Font.SetBold(true).NumberFormat.Format = StringTable.GetString2552();
             ws.Cell(row, 8).Value = string.Format(StringTable.LazyText8540(), computoCarpinteria.Count);
             ws.Cell(row, 8).Style.Font.SetBold(true);
@@ -347,7 +347,7 @@ namespace App.Quantities
             ws.Range(StringTable.LazyText8543()).Merge().Style.Font.SetBold(true).Font.SetFontSize(14).Fill.SetBackgroundColor(XLColor.FromHtml(StringTable.LazyText8544())).Font.SetFontColor(XLColor.White);
 
             int row = 3;
-            var tuberias = computoSanitario.Where(e => e.Categoria == ManejoCategorias.Sanitario.Tuberias).ToList();
+            var tuberias = computoSanitario.Where(e => e.TipoElemento == "Tubería").ToList();
             if (tuberias.Any())
             {
                 ws.Cell(row, 1).Value = StringTable.LazyText8545(); ws.Range(row, 1, row, 6).Merge().Style.Font.SetBold(true).Fill.SetBackgroundColor(XLColor.FromHtml(StringTable.LazyText8546())); row++;
@@ -362,12 +362,12 @@ namespace App.Quantities
                 foreach (var grupo in agrupados)
                 {
                     ws.Cell(row, 1).Value = item++; ws.Cell(row, 2).Value = grupo.Key.Sistema; ws.Cell(row, 3).Value = grupo.Key.Material; ws.Cell(row, 4).Value = grupo.Key.Diametro;
-                    ws.Cell(row, 5).Value = Localizer.ConvertLength(grupo.Sum(e => e.Metrado)); ws.Cell(row, 5).Style.NumberFormat.Format = StringTable.GetString2552();
+                    ws.Cell(row, 5).Value = Localizer.ConvertLength(grupo.Sum(e => e.Longitud)); ws.Cell(row, 5).Style.NumberFormat.Format = StringTable.GetString2552();
                     ws.Cell(row, 6).Value = grupo.First().Nivel ?? StringTable.GetString1458(); row++;
                 }
 
                 row++; ws.Cell(row, 4).Value = StringTable.LazyText8369(); ws.Cell(row, 4).Style.Font.SetBold(true);
-                ws.Cell(row, 5).Value = Localizer.ConvertLength(tuberias.Sum(e => e.Metrado)); ws.Cell(row, 5).Style.Font.SetBold(true).NumberFormat.Format = StringTable.GetString2552();
+                ws.Cell(row, 5).Value = Localizer.ConvertLength(tuberias.Sum(e => e.Longitud)); ws.Cell(row, 5).Style.Font.SetBold(true).NumberFormat.Format = StringTable.GetString2552();
                 // Advancing two rows leaves one blank row between the pipe total and the next
                 // section.
                 row += 2;
@@ -375,7 +375,7 @@ namespace App.Quantities
 
             // Accessories and terminals share one table. Items of both categories with the same
             // name, brand and model merge into one row.
-            var accesorios = computoSanitario.Where(e => e.Categoria == ManejoCategorias.Sanitario.Accesorios || e.Categoria == ManejoCategorias.Sanitario.Terminales).ToList();
+            var accesorios = computoSanitario.Where(e => e.TipoElemento == "Accesorio" || e.TipoElemento == "Aparato").ToList();
             if (accesorios.Any())
             {
                 ws.Cell(row, 1).Value = StringTable.GetString1433(); ws.Range(row, 1, row, 6).Merge().Style.Font.SetBold(true).Fill.SetBackgroundColor(XLColor.FromHtml(StringTable.LazyText8546())); row++;

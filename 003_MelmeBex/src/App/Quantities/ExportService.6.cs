@@ -25,7 +25,7 @@ namespace App.Quantities
         /// <summary>
         /// Writes up to three sections: conduits, cables, then devices. An empty section is skipped
         /// with its heading, so the rows of later sections shift up. All lengths are summed before
-        /// Loc.ConvertLength is applied.
+        /// Localizer.ConvertLength is applied.
         /// </summary>
         private void AddSanitaryWorksheet(IXLWorkbook workbook, List<ElementoElectrico> items, ConfiguracionExportacionDto config)
         {
@@ -39,14 +39,14 @@ namespace App.Quantities
 
             // Conduits whose material is either placeholder text are left out of both the grouped
             // rows and the total below.
-            var tuberias = items.Where(x => x.Categoria == "Conduits" && x.Material != "Sin Datos" && x.Material != "Por Definir").ToList();
+            var tuberias = items.Where(x => x.TipoElemento == "Conduit" && x.Material != "Sin Datos" && x.Material != "Por Definir").ToList();
             if (tuberias.Any())
             {
                 ws.Cell(currentRow, 1).Value = "TUBERÍAS Y CONDUCTOS";
                 ws.Range(currentRow, 1, currentRow, 6).Merge().Style.Font.SetBold(true).Fill.SetBackgroundColor(XLColor.FromHtml("#C5D9F1"));
                 currentRow++;
 
-                string[] headers = { "N°", "Sistema", "Material", "Diámetro", $"Longitud Total ({Loc.DimLabel})", "Circuito" };
+                string[] headers = { "N°", "Sistema", "Material", "Diámetro", $"Longitud Total ({Localizer.DimLabel})", "Circuito" };
                 for (int i = 0; i < headers.Length; i++) ws.Cell(currentRow, i + 1).Value = headers[i];
                 ws.Range(currentRow, 1, currentRow, headers.Length).Style.Font.SetBold(true).Fill.SetBackgroundColor(XLColor.Yellow);
                 currentRow++;
@@ -62,7 +62,7 @@ namespace App.Quantities
                     ws.Cell(currentRow, 2).Value = grupo.Key.Sistema;
                     ws.Cell(currentRow, 3).Value = grupo.Key.Material;
                     ws.Cell(currentRow, 4).Value = grupo.Key.DiametroTuberia;
-                    ws.Cell(currentRow, 5).Value = Loc.ConvertLength(grupo.Sum(t => t.Valor));
+                    ws.Cell(currentRow, 5).Value = Localizer.ConvertLength(grupo.Sum(t => t.Longitud));
                     ws.Cell(currentRow, 5).Style.NumberFormat.Format = StringTable.GetString2552();
                     // Only the first item's circuit is shown for the group. Circuits on the other
                     // items in the group are not written.
@@ -74,7 +74,7 @@ namespace App.Quantities
                 currentRow++;
                 ws.Cell(currentRow, 4).Value = "TOTAL TUBERÍAS (ml):";
                 ws.Cell(currentRow, 4).Style.Font.SetBold(true);
-                ws.Cell(currentRow, 5).Value = Loc.ConvertLength(tuberias.Sum(x => x.Valor));
+                ws.Cell(currentRow, 5).Value = Localizer.ConvertLength(tuberias.Sum(x => x.Longitud));
                 ws.Cell(currentRow, 5).Style.Font.SetBold(true).NumberFormat.Format = StringTable.GetString2552();
                 // Skips one blank row after the total so the next section has a gap above it.
                 currentRow += 2;
@@ -82,14 +82,14 @@ namespace App.Quantities
 
             // The same placeholder exclusion is applied here, but to the gauge rather than to the
             // material.
-            var cables = items.Where(x => x.Categoria == "Cables" && x.Calibre != "Sin Datos" && x.Calibre != "Por Definir").ToList();
+            var cables = items.Where(x => x.TipoElemento == "Cable" && x.Calibre != "Sin Datos" && x.Calibre != "Por Definir").ToList();
             if (cables.Any())
             {
                 ws.Cell(currentRow, 1).Value = "CABLES ELÉCTRICOS (Longitud)";
                 ws.Range(currentRow, 1, currentRow, 6).Merge().Style.Font.SetBold(true).Fill.SetBackgroundColor(XLColor.FromHtml("#C5D9F1"));
                 currentRow++;
 
-                string[] headers = { "N°", "Sistema", "Calibre", $"Longitud Total ({Loc.DimLabel})", "Circuito", "-" };
+                string[] headers = { "N°", "Sistema", "Calibre", $"Longitud Total ({Localizer.DimLabel})", "Circuito", "-" };
                 for (int i = 0; i < headers.Length; i++) ws.Cell(currentRow, i + 1).Value = headers[i];
                 ws.Range(currentRow, 1, currentRow, headers.Length).Style.Font.SetBold(true).Fill.SetBackgroundColor(XLColor.Yellow);
                 currentRow++;
@@ -100,7 +100,7 @@ namespace App.Quantities
                     ws.Cell(currentRow, 1).Value = itemNum++;
                     ws.Cell(currentRow, 2).Value = grupo.Key.Sistema;
                     ws.Cell(currentRow, 3).Value = grupo.Key.Calibre;
-                    ws.Cell(currentRow, 4).Value = Loc.ConvertLength(grupo.Sum(c => c.Valor));
+                    ws.Cell(currentRow, 4).Value = Localizer.ConvertLength(grupo.Sum(c => c.Longitud));
                     ws.Cell(currentRow, 4).Style.NumberFormat.Format = StringTable.GetString2552();
                     ws.Cell(currentRow, 5).Value = grupo.First().Circuito ?? "N/A";
                     currentRow++;
@@ -112,7 +112,7 @@ namespace App.Quantities
 
             // Three category spellings are accepted as devices. Any item in another category
             // appears in none of the three sections.
-            var dispositivos = items.Where(x => x.Categoria == "Dispositivos Electricos" || x.Categoria == "Luminarias" || x.Categoria == "Dispositivos").ToList();
+            var dispositivos = items.Where(x => x.TipoElemento == "Dispositivo" || x.TipoElemento == "Luminaria" || x.TipoElemento == "Equipo").ToList();
             if (dispositivos.Any())
             {
                 ws.Cell(currentRow, 1).Value = "DISPOSITIVOS Y LUMINARIAS";
@@ -135,7 +135,7 @@ namespace App.Quantities
                     ws.Cell(currentRow, 4).Value = grupo.Key.Potencia;
                     // Each value is truncated to an integer before summing. For example, values
                     // 1.9 and 2.9 give 1 + 2 = 3, not 4.
-                    ws.Cell(currentRow, 5).Value = grupo.Sum(d => (int)d.Valor);
+                    ws.Cell(currentRow, 5).Value = grupo.Sum(d => d.Cantidad);
                     // Items with no level are grouped together and shown with the fallback label.
                     ws.Cell(currentRow, 6).Value = grupo.Key.Nivel ?? "Todos";
                     currentRow++;
@@ -164,7 +164,7 @@ namespace App.Quantities
             // ref lets each helper work on this one instance instead of a copy.
             QuantityList items;
             // Layout is read by the code lookups below, so it must be set before any Add call.
-            items.Layout = Loc;
+            items.Layout = Localizer;
             items.lista = new List<ExportRow>();
 
             // Each concrete volume gets its own code, resolved from Layout by element kind.
@@ -255,7 +255,7 @@ namespace App.Quantities
                 sb.AppendLine("# Cliente=" + QuoteText(config.Cliente));
                 sb.AppendLine("# Area_funcional=" + QuoteText(profile.DisplayName));
                 sb.AppendLine("# Moneda=" + QuoteText(profile.Currency.Code));
-                sb.AppendLine("# Codigo_Sistema_Metrado=" + QuoteText(Loc.CodeSystem));
+                sb.AppendLine("# Codigo_Sistema_Metrado=" + QuoteText(Localizer.CodeSystem));
                 sb.AppendLine(string.Format("# Objetos_exportados_revit={0}", r.TotalElementos));
                 sb.AppendLine(string.Format("# Entradas_extraidas_de_elementos={0}", r.Calidad.DesdeModelo));
                 sb.AppendLine(string.Format("# Entradas_por_suposicion_de_ingeniero={0}", r.Calidad.Supuestos));

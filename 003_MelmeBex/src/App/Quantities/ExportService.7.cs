@@ -161,19 +161,19 @@ namespace App.Quantities
         /// Addresses cells by reference instead of by row, so no counter moves; a null value is
         /// written as an empty string.
         /// </summary>
-        private static void WriteCellPair(string d, string c, string a, string? v, ref CellWriter x) { x.ws.Cell(d).Value = c; x.ws.Cell(d).Style.Font.SetBold(true); x.ws.Cell(a).Value = v ?? string.Empty; }
+        private static void WriteCellPair(string d, string c, string a, string? v, IXLWorksheet ws) { ws.Cell(d).Value = c; ws.Cell(d).Style.Font.SetBold(true); ws.Cell(a).Value = v ?? string.Empty; }
 
         /// <summary>
         /// A blank or whitespace value adds no row, so missing data leaves no empty line in the
         /// table.
         /// </summary>
         private static void AddTableRow(string e, string v, ref TableHolder x) { if (string.IsNullOrWhiteSpace(v)) return; var r = x.tabla.AddRow(); r.Cells[0].AddParagraph(e).Format.Font.Bold = true; r.Cells[1].AddParagraph(v); }
-        private static void AddSummaryItem(string codigo, string partida, string unidad, double valor, int elementos, [Optional, DefaultParameterValue("")] string observaciones, ref ItemSummaryState xp)
+        private static void AddSummaryItem(string codigo, string partida, string unidad, double valor, int elementos, [Optional, DefaultParameterValue("")] string observaciones, ref List<ResumenPartidaDto> partidas)
         {
             // An item is skipped only when both the quantity and the element count are
             // non-positive; a zero quantity with elements is still listed.
             if (valor <= 0 && elementos <= 0) return;
-            xp.partidas.Add(new ResumenPartidaDto { CodigoS10 = codigo ?? string.Empty, Partida = partida, Unidad = unidad, Metrado = valor, CantidadElementos = elementos, Observaciones = observaciones });
+            partidas.Add(new ResumenPartidaDto { CodigoS10 = codigo ?? string.Empty, Partida = partida, Unidad = unidad, Metrado = valor, CantidadElementos = elementos, Observaciones = observaciones });
         }
 
         /// <summary>
@@ -185,10 +185,10 @@ namespace App.Quantities
         /// Non-positive volumes are skipped; the stored quantity and unit label come from l.Layout,
         /// not from the raw value.
         /// </summary>
-        private static void AddVolumeItem(string cod, string disc, string desc, double vol, ref QuantityList l) { if (vol <= 0) return; l.lista.Add(new ExportRow { Codigo = cod, Disciplina = disc, Descripcion = desc, Unidad = l.Layout.VolumeLabel, Cantidad = l.Layout.Volume(vol), Magnitud = StringTable.GetCachedString1051() }); }
-        private static void AddAreaItem(string cod, string disc, string desc, double area, ref QuantityList l) { if (area <= 0) return; l.lista.Add(new ExportRow { Codigo = cod, Disciplina = disc, Descripcion = desc, Unidad = l.Layout.AreaLabel, Cantidad = l.Layout.Area(area), Magnitud = StringTable.AreaMagnitude() }); }
-        private static void AddMassItem(string cod, string disc, string desc, double mass, ref QuantityList l) { if (mass <= 0) return; l.lista.Add(new ExportRow { Codigo = cod, Disciplina = disc, Descripcion = desc, Unidad = l.Layout.MassLabel, Cantidad = l.Layout.Mass(mass), Magnitud = StringTable.CachedText8088() }); }
-        private static void AddLengthItem(string cod, string disc, string desc, double len, ref QuantityList l) { if (len <= 0) return; l.lista.Add(new ExportRow { Codigo = cod, Disciplina = disc, Descripcion = desc, Unidad = l.Layout.LengthLabel, Cantidad = l.Layout.Length(len), Magnitud = StringTable.GetString5430() }); }
+        private static void AddVolumeItem(string cod, string disc, string desc, double vol, ref QuantityList l) { if (vol <= 0) return; l.lista.Add(new ExportRow { Codigo = cod, Disciplina = disc, Descripcion = desc, Unidad = l.Layout.VolumeLabel, Cantidad = l.Layout.ConvertVolume(vol), Magnitud = StringTable.GetCachedString1051() }); }
+        private static void AddAreaItem(string cod, string disc, string desc, double area, ref QuantityList l) { if (area <= 0) return; l.lista.Add(new ExportRow { Codigo = cod, Disciplina = disc, Descripcion = desc, Unidad = l.Layout.AreaLabel, Cantidad = l.Layout.ConvertArea(area), Magnitud = StringTable.AreaMagnitude() }); }
+        private static void AddMassItem(string cod, string disc, string desc, double mass, ref QuantityList l) { if (mass <= 0) return; l.lista.Add(new ExportRow { Codigo = cod, Disciplina = disc, Descripcion = desc, Unidad = l.Layout.MassLabel, Cantidad = l.Layout.ConvertMass(mass), Magnitud = StringTable.CachedText8088() }); }
+        private static void AddLengthItem(string cod, string disc, string desc, double len, ref QuantityList l) { if (len <= 0) return; l.lista.Add(new ExportRow { Codigo = cod, Disciplina = disc, Descripcion = desc, Unidad = l.Layout.LengthLabel, Cantidad = l.Layout.ConvertLength(len), Magnitud = StringTable.GetString5430() }); }
         /// <summary>
         /// Counts bypass l.Layout and are stored as the raw integer with a fixed StringTable unit.
         /// </summary>

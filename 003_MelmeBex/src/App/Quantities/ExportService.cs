@@ -54,11 +54,11 @@ namespace App.Quantities
                         // with the same config. Each call passes only its own collection.
                         if (config.PartidasIncluidas.Contains(StringTable.GetStringSlot2942()) &&
                             rc.Concreto?.Any() == true)
-                            AddFlooringSheet(workbook, rc.Concreto, config);
+                            ExportarConcreto(workbook, rc.Concreto, config);
 
                         if (config.PartidasIncluidas.Contains(StringTable.GetCachedString843()) &&
                             rc.Acero?.Any() == true)
-                            AddFlooringSheet(workbook, rc.Acero, config);
+                            ExportarAcero(workbook, rc.Acero, config);
 
                         if (config.PartidasIncluidas.Contains(StringTable.CachedText3346()) &&
                             rc.Encofrado?.Any() == true)

@@ -27,7 +27,7 @@ namespace MelmeBex.Models.Metrados
         public string VersionDocumento { get; set; } = string.Empty;
         public string VersionS10 { get; set; } = string.Empty;
         public DateTime Fecha { get; set; } = DateTime.Now;
-        public DateTime FechaExtraccion { get; set; } = DateTime.Now;
+        public DateTime? FechaExtraccion { get; set; } = DateTime.Now;
 
         public string ElaboradoPor { get; set; } = string.Empty;
         public string Revisado { get; set; } = string.Empty;
