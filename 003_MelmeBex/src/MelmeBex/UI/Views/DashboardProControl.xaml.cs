@@ -21,6 +21,7 @@ using Autodesk.Revit.UI;
 using ClosedXML.Excel;
 using MelmeBex.Models.Metrados;
 using Addin.BrickPlacement;
+using RevitDispatcher2 = Addin.BrickPlacement.RevitDispatcher2;
 using App.Quantities;
 using ContractDocuments;
 using Diagnostics2;

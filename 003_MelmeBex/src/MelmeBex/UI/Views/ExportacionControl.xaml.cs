@@ -9,6 +9,7 @@
  * handlers hand their work to RevitDispatcher2.RunOnRevitThread instead of running it inline.
  */
 using Addin.BrickPlacement;
+using RevitDispatcher2 = Addin.BrickPlacement.RevitDispatcher2;
 using App.Quantities;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -111,7 +112,7 @@ namespace MelmeBex.UI.Views
                 var t = _totales;
                 // The first chip is built inline because it also opens the chapter group with a
                 // title; the Chip helper sets only title, value and accent.
-                Chips.Mostrar(
+                Chips.Mostrar(new[] {
                     new ChipResumen { Titulo = MelmeBex.Localization.Lang.Get("Export_Concrete"), Valor = $"{t.VolumenConcreto:N2} m³",      AcentoClave = "AccentBlue", InicioGrupo = true, GrupoTitulo = MelmeBex.Localization.Lang.Get("Met_GroupChapter") },
                     Chip(MelmeBex.Localization.Lang.Get("Export_Steel"),    $"{t.PesoAcero:N1} kg",        "AccentOrange"),
                     Chip(MelmeBex.Localization.Lang.Get("Export_Formwork"),  $"{t.AreaEncofrado:N2} m²",    "AccentPurple"),
@@ -120,7 +121,7 @@ namespace MelmeBex.UI.Views
                     Chip(MelmeBex.Localization.Lang.Get("Export_Carpentry"), $"{t.UnidadesCarpinteria} und", "AccentGreen"),
                     Chip(MelmeBex.Localization.Lang.Get("Metrados_Plumbing"), $"{t.PuntosSanitarios} pts",  "MacOSBlue"),
                     Chip(MelmeBex.Localization.Lang.Get("Metrados_Electrical"), $"{t.PuntosElectricos} pts", "AccentOrange")
-                );
+                });
 
                 // The quality line is empty when there is no quality data or its Total is zero or
                 // less; otherwise PorcentajeReal is rounded to a whole number, e.g. 87.6 shows as

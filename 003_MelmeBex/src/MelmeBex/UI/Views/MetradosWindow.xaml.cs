@@ -22,6 +22,7 @@ using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
 using App.Quantities;
 using Addin.BrickPlacement;
+using RevitDispatcher2 = Addin.BrickPlacement.RevitDispatcher2;
 using ContractDocuments;
 using Diagnostics2;
 using Excavation;
@@ -388,7 +389,7 @@ namespace MelmeBex.UI.Views
                         // is not.
                         string colorKey = _excelSync?.IsEnabled != true ? "MacOSGray2"
                             : MetradosExcelBridge.IsExcelAlive ? "MacOSGreen" : "MacOSOrange";
-                        BrushHelper.EaseElementColor(DotExcelSync, "Fill", colorKey);
+                        BrushHelper.SetBrush(DotExcelSync, "Fill", colorKey);
                     }
                 }
                 catch (Exception ex) { ErrorLogger.LogException("Views", "MetradosWindow.MostrarEstadoExcel", ex); }
@@ -461,7 +462,7 @@ namespace MelmeBex.UI.Views
             try
             {
                 if (DotTiempoReal != null)
-                    BrushHelper.EaseElementColor(DotTiempoReal, "Fill", brushKey);
+                    BrushHelper.SetBrush(DotTiempoReal, "Fill", brushKey);
             }
             catch (Exception ex) { ErrorLogger.LogException("Views", "MetradosWindow.MostrarEstadoTiempoReal", ex); }
         }
@@ -819,7 +820,7 @@ namespace MelmeBex.UI.Views
                 // Progress<T> created here captures the UI synchronization context, so reports are
                 // posted back to this thread; MostrarProgreso still checks access.
                 var progreso = new Progress<ProgressInfo>(p => MostrarProgreso(p));
-                var resultado = await _orquestador.ExtraerTodoAsync(progreso: progreso);
+                var resultado = await _orquestador.ExtraerTodoAsync(progress: progreso);
 
                 // A failed result shows its error message, or the generic error text when it has
                 // none, and yields null.
