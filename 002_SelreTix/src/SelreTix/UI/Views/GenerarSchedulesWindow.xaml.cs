@@ -11,8 +11,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using SelreTix.Core.Archivos;
 using SelreTix.Core.Schedules;
-using SelreTix.Core.Resources;
-using SelreTix.Services;
 using Electrical.Catalog;
 
 namespace SelreTix.UI.Views
