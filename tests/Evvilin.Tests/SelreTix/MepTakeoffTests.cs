@@ -45,7 +45,7 @@ namespace Evvilin.Tests.SelreTix
         }
 
         [Fact]
-        public void SendingWithoutTheSuiteFacadeFailsWithAWarning()
+        public void SendingFailsWithAWarningWhenTheSuiteOffersNoSealing()
         {
             var (elementos, _, _, _) = FacadeBridge.GetQuantities(null, FacadeBridge.Sanitario, out string aviso);
 
