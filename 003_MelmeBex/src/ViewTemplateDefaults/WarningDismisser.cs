@@ -1,33 +1,19 @@
 /*
- * Written from its callers (CeilingBuilder2, WallFinBuilder, ViewportSplitter, AsistenteViewTemplates,
- * ViewTemplateService): ApplyWarningHandling is called right after Transaction.Start and makes the
- * transaction delete warnings silently, so a batch of changes is not stopped by warning dialogs.
+ * Lets a transaction commit without warning dialogs: the warnings its work raises are deleted
+ * before the commit ends, and errors are left for the host to report.
  */
 using Autodesk.Revit.DB;
 
 namespace ViewTemplateDefaults
 {
-    internal static class WarningDismisser
+    public static class WarningDismisser
     {
         public static void ApplyWarningHandling(Transaction transaction)
         {
-            FailureHandlingOptions options = transaction.GetFailureHandlingOptions();
-            options.SetFailuresPreprocessor(new WarningSwallower());
-            options.SetClearAfterRollback(true);
-            transaction.SetFailureHandlingOptions(options);
-        }
-
-        private sealed class WarningSwallower : IFailuresPreprocessor
-        {
-            public FailureProcessingResult PreprocessFailures(FailuresAccessor a)
-            {
-                foreach (FailureMessageAccessor msg in a.GetFailureMessages())
-                {
-                    if (msg.GetSeverity() == FailureSeverity.Warning)
-                        a.DeleteWarning(msg);
-                }
-                return FailureProcessingResult.Continue;
-            }
+            if (transaction == null) return;
+            FailureHandlingOptions opciones = transaction.GetFailureHandlingOptions();
+            opciones.SetFailuresPreprocessor(new MelmeBex.Helpers.RGNavigator.SuppressAllFailures());
+            transaction.SetFailureHandlingOptions(opciones);
         }
     }
 }

@@ -21,6 +21,9 @@ namespace Autodesk.Revit.Creation
         public DetailCurve NewDetailCurve(View view, Curve geometryCurve) =>
             _document.Add(new DetailCurve { GeometryCurve = geometryCurve, OwnerViewId = view?.Id ?? ElementId.InvalidElementId });
 
+        public ModelCurve NewModelCurve(Curve geometryCurve, SketchPlane sketchPlane) =>
+            _document.Add(new ModelCurve { GeometryCurve = geometryCurve });
+
         /// <summary>Places an instance of the type at the point on the level.</summary>
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, Autodesk.Revit.DB.Structure.StructuralType structuralType)
         {
@@ -48,6 +51,13 @@ namespace Autodesk.Revit.Creation
         public FamilyInstance NewFamilyInstance(XYZ origin, FamilySymbol symbol, View specView) => _document.Add(new FamilyInstance { Symbol = symbol, TypeId = symbol.Id, OwnerViewId = specView.Id, Location = new LocationPoint(origin) });
         public FamilyInstance NewFamilyInstance(Curve curve, FamilySymbol symbol, Level level, Autodesk.Revit.DB.Structure.StructuralType structuralType) => _document.Add(new FamilyInstance { Symbol = symbol, TypeId = symbol.Id, LevelId = level?.Id ?? ElementId.InvalidElementId, StructuralType = structuralType, Location = new LocationCurve(curve) });
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Autodesk.Revit.DB.Structure.StructuralType structuralType) => _document.Add(new FamilyInstance { Symbol = symbol, TypeId = symbol.Id, StructuralType = structuralType, Location = new LocationPoint(location) });
+        /// <summary>The older API's floor: one loop of curves, the type and the level.</summary>
+        public Floor NewFloor(CurveArray profile, FloorType floorType, Level level, bool structural)
+        {
+            var loop = new CurveLoop();
+            foreach (Curve c in profile) loop.Append(c);
+            return Floor.Create(_document, new System.Collections.Generic.List<CurveLoop> { loop }, floorType.Id, level.Id);
+        }
         /// <summary>Stand-in: cutting openings is the host's work; an opening element is returned without a document.</summary>
         /// <summary>An opening cut by a profile through a floor, ceiling or roof.</summary>
         public Autodesk.Revit.DB.Opening NewOpening(Autodesk.Revit.DB.Element hostElement, Autodesk.Revit.DB.CurveArray profile, bool bPerpendicularFace) => _document.Add(new Autodesk.Revit.DB.Opening());

@@ -103,5 +103,11 @@ namespace Autodesk.Revit.DB
         OST_CurtainWallPanelTags = -2000418,
         OST_CurtainWallMullions = -2000171,
         OST_StructConnectionPlates = -2009080,
+        OST_TextNotes = -2000300,
+        OST_DetailComponents = -2002900,
+        OST_Sheets = -2003100,
+        OST_RoomSeparationLines = -2000066,
+        OST_Railings = OST_StairsRailing,
+        OST_FurnitureSystems = -2001100,
     }
 }

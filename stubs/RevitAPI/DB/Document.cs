@@ -50,6 +50,12 @@ namespace Autodesk.Revit.DB
             return deleted;
         }
         /// <summary>Stand-in: reading a family file is the host's work; nothing is loaded.</summary>
+        public bool LoadFamily(string filename, IFamilyLoadOptions familyLoadOptions, out Family family) => LoadFamily(filename, out family);
+        /// <summary>Stand-in: family editing is the host's; the family document is an empty one owned by the family.</summary>
+        public Document EditFamily(Family loadedFamily) => new Document { IsFamilyDocument = true, OwnerFamily = loadedFamily ?? new Family() };
+        public Family OwnerFamily { get; set; }
+        public void SaveAs(string filepath, SaveAsOptions options) { PathName = filepath; }
+        public bool Close(bool saveModified) => true;
         public bool LoadFamily(string filename, out Family family)
         {
             family = null;
@@ -58,8 +64,18 @@ namespace Autodesk.Revit.DB
         public View ActiveView { get; set; }
         public bool IsModified { get; set; }
         public bool IsWorkshared { get; set; }
+        private readonly WorksetTable _worksets = new WorksetTable();
+        public WorksetTable GetWorksetTable() => _worksets;
+        private readonly Units _units = new Units();
+        public Units GetUnits() => _units;
         /// <summary>Stand-in: regeneration is the host's work.</summary>
         public void Regenerate() { }
+        /// <summary>Stand-in: saving the file is the host's work; nothing is written.</summary>
+        public void Save() { }
+        /// <summary>Stand-in: painting faces is the host's work; nothing is painted.</summary>
+        public void Paint(ElementId elementId, Face face, ElementId materialId) { }
+        /// <summary>Stand-in: PDF export is the host's work; nothing is written.</summary>
+        public bool Export(string folder, System.Collections.Generic.IList<ElementId> viewIds, PDFExportOptions options) => false;
         /// <summary>Stand-in: image export is the host's work; nothing is written.</summary>
         public void ExportImage(ImageExportOptions options) { }
         public ElementId GetDefaultElementTypeId(ElementTypeGroup defaultTypeId) => ElementId.InvalidElementId;

@@ -12,5 +12,7 @@ namespace Autodesk.Revit.DB
         public int GetFieldCount() => _fields.Count;
         public bool ShowHeaders { get; set; } = true;
         public bool IsItemized { get; set; } = true;
+        public ElementId CategoryId { get; set; } = ElementId.InvalidElementId;
+        public ScheduleField GetField(int index) => _fields[index];
     }
 }

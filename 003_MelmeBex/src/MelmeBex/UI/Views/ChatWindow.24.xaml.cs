@@ -7,7 +7,6 @@
  * options and wiring its events and callbacks back into this window. Speech goes through two voice
  * services in order, dropping to the second when the first is unavailable, muted or throws.
  */
-using MelmeBex.Commands.Chat;
 using MelmeBex.Localization;
 using MelmeBex.Models.Chat;
 using MelmeBex.Services.Chat;
@@ -68,7 +67,7 @@ namespace MelmeBex.UI.Views
 
                 // The reply is spoken before it is returned, so the caller gets the same text that
                 // was voiced.
-                SpeakSafely(replyText, awaitPlayback: true);
+                SpeakSafely(replyText);
                 return replyText;
             }
             catch (Exception ex)
@@ -82,7 +81,7 @@ namespace MelmeBex.UI.Views
                     ex);
 
                 string fallbackError = GenerateHumanFallbackReply(userText);
-                SpeakSafely(fallbackError, awaitPlayback: true);
+                SpeakSafely(fallbackError);
                 return fallbackError;
             }
         }
