@@ -4,6 +4,9 @@ namespace Autodesk.Revit.DB
     /// <summary>An element of a document; the stand-in Document gives it its id when added.</summary>
     public class Element
     {
+        public static ChangeType GetChangeTypeElementAddition() => new ChangeType("Addition");
+        public static ChangeType GetChangeTypeElementDeletion() => new ChangeType("Deletion");
+        public static ChangeType GetChangeTypeGeometry() => new ChangeType("Geometry");
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
         public Document Document { get; internal set; }
         public virtual string Name { get; set; } = string.Empty;
@@ -46,6 +49,9 @@ namespace Autodesk.Revit.DB
         private readonly System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity> _entities = new System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity>();
         public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => _entities.TryGetValue(schema.GUID, out var e) ? e : new ExtensibleStorage.Entity();
         public void SetEntity(ExtensibleStorage.Entity entity) => _entities[entity.Schema.GUID] = entity;
+        public bool DeleteEntity(ExtensibleStorage.Schema schema) => _entities.Remove(schema.GUID);
+        /// <summary>The schemas of the entities this element carries (for ExtensibleStorageFilter).</summary>
+        internal bool HasEntityOf(System.Guid schemaGuid) => _entities.ContainsKey(schemaGuid);
         public Parameter get_Parameter(Definition definition) => definition == null ? null : LookupParameter(definition.Name);
     }
 }
