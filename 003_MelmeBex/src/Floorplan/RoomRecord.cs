@@ -44,7 +44,7 @@ namespace Floorplan
         /// <summary>
         /// Overwritten by RoomClassifier.ClassifyRoom on the room name inside BuildRoom.
         /// </summary>
-        public TipoAmbiente TipoDetectado { get; set; } = TipoAmbiente.Distribucion;
+        public TipoAmbiente TipoDetectado { get; set; } = TipoAmbiente.SinClasificar;
         /// <summary>
         /// Left as a fresh empty Room2 when no boundary loop had three or more vertices.
         /// </summary>
