@@ -15,7 +15,6 @@ using System.Windows.Input;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
-using MelmeBex.Commands.Muro;
 using MelmeBex.Localization;
 using ContractDocuments;
 using Diagnostics2;
@@ -203,7 +202,7 @@ namespace MelmeBex.UI.Views
                 // and activates it again on every path through the try, including a cancelled
                 // pick.
                 Hide();
-                var filter = new StructuralColumnFilter();
+                var filter = new ColumnSelectionFilter();
                 var ref1 = uiDoc.Selection.PickObject(ObjectType.Element, filter, Lang.Get("Muro_PromptPickColumn1"));
                 var ref2 = uiDoc.Selection.PickObject(ObjectType.Element, filter, Lang.Get("Muro_PromptPickColumn2"));
                 // Picking the same column twice keeps the previous pair and only shows a warning.
