@@ -101,7 +101,7 @@ namespace Finishes
             if (validos.Count == 0)
                 return validos;
 
-            // The sign of CumulativeRanges is read as orientation: positive means
+            // The sign of SignedArea is read as orientation: positive means
             // counterclockwise.
             List<double> areas = validos.Select(l => GeometryUtils.SignedArea(LoopToPoints(l))).ToList();
             // The loop with the largest absolute value is taken as the outer contour; on a tie the
