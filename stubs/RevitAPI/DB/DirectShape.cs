@@ -14,5 +14,6 @@ namespace Autodesk.Revit.DB
         public void SetName(string name) => Name = name;
         /// <summary>Stand-in: shape validation is the host's work; every shape is accepted.</summary>
         public bool IsValidShape(System.Collections.Generic.IList<GeometryObject> shape) => true;
+        public void SetTypeId(ElementId typeId) => TypeId = typeId;
     }
 }

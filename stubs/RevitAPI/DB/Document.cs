@@ -26,6 +26,11 @@ namespace Autodesk.Revit.DB
         internal IEnumerable<Element> Elements => _elements.Values;
 
         /// <summary>Stand-in: puts an element into the model and gives it a fresh id.</summary>
+        private readonly Dictionary<(long, Face), ElementId> _painted = new Dictionary<(long, Face), ElementId>();
+        public void Paint(ElementId elementId, Face face, ElementId materialId) => _painted[(elementId.Value, face)] = materialId;
+        public bool IsPainted(ElementId elementId, Face face) => _painted.ContainsKey((elementId.Value, face));
+        public ElementId GetPaintedMaterial(ElementId elementId, Face face) => _painted.TryGetValue((elementId.Value, face), out var m) ? m : ElementId.InvalidElementId;
+        public void RemovePaint(ElementId elementId, Face face) => _painted.Remove((elementId.Value, face));
         public T Add<T>(T element) where T : Element
         {
             element.Id = new ElementId(_nextId++);
@@ -73,7 +78,6 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in: saving the file is the host's work; nothing is written.</summary>
         public void Save() { }
         /// <summary>Stand-in: painting faces is the host's work; nothing is painted.</summary>
-        public void Paint(ElementId elementId, Face face, ElementId materialId) { }
         /// <summary>Stand-in: PDF export is the host's work; nothing is written.</summary>
         public bool Export(string folder, System.Collections.Generic.IList<ElementId> viewIds, PDFExportOptions options) => false;
         /// <summary>Stand-in: image export is the host's work; nothing is written.</summary>
@@ -89,5 +93,13 @@ namespace Autodesk.Revit.DB
         public bool Export(string folder, string name, System.Collections.Generic.ICollection<ElementId> views, DWGExportOptions options) => false;
         public bool Export(string folder, string name, System.Collections.Generic.ICollection<ElementId> views, DXFExportOptions options) => false;
         public BindingMap ParameterBindings { get; } = new BindingMap();
+        public ProjectLocation ActiveProjectLocation { get; set; } = new ProjectLocation();
+        public PhaseArray Phases { get; } = new PhaseArray();
+        /// <summary>Stand-in: no exporter here, so no file is written.</summary>
+        public void Export(string folder, string name, NavisworksExportOptions options) { }
+        public bool Export(string folder, string name, IFCExportOptions options) => false;
+        public bool Export(string folder, string name, ViewSet views, FBXExportOptions options) => false;
+        public FamilyManager FamilyManager { get; } = new FamilyManager();
+        public Autodesk.Revit.Creation.FamilyItemFactory FamilyCreate => new Autodesk.Revit.Creation.FamilyItemFactory(this);
     }
 }

@@ -27,7 +27,7 @@ namespace Autodesk.Revit.DB
         public ElementId GetTypeId() => TypeId;
 
         /// <summary>The element's parameters; get_Parameter finds a built-in one by its id (the enum value).</summary>
-        public System.Collections.Generic.List<Parameter> Parameters { get; } = new System.Collections.Generic.List<Parameter>();
+        public ParameterSet Parameters { get; } = new ParameterSet();
         public Parameter LookupParameter(string name) => Parameters.Find(p => p.Definition?.Name == name);
         public System.Collections.Generic.IList<Parameter> GetParameters(string name) => Parameters.FindAll(p => p.Definition?.Name == name);
         public Parameter get_Parameter(BuiltInParameter parameterId) => Parameters.Find(p => p.Id.Value == (long)parameterId);
@@ -50,8 +50,13 @@ namespace Autodesk.Revit.DB
         public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => _entities.TryGetValue(schema.GUID, out var e) ? e : new ExtensibleStorage.Entity();
         public void SetEntity(ExtensibleStorage.Entity entity) => _entities[entity.Schema.GUID] = entity;
         public bool DeleteEntity(ExtensibleStorage.Schema schema) => _entities.Remove(schema.GUID);
+        /// <summary>Stand-in: which elements generated a face is the host's geometry record; none here.</summary>
+        public System.Collections.Generic.ICollection<ElementId> GetGeneratingElementIds(GeometryObject geometryObject) => new System.Collections.Generic.List<ElementId>();
         /// <summary>The schemas of the entities this element carries (for ExtensibleStorageFilter).</summary>
         internal bool HasEntityOf(System.Guid schemaGuid) => _entities.ContainsKey(schemaGuid);
         public Parameter get_Parameter(Definition definition) => definition == null ? null : LookupParameter(definition.Name);
+        public ElementId CreatedPhaseId { get; set; } = ElementId.InvalidElementId;
+        public WorksetId WorksetId { get; set; } = new WorksetId(0);
+        public Parameter get_Parameter(System.Guid guid) => Parameters.Find(p => p.GUID == guid);
     }
 }

@@ -4,7 +4,7 @@ namespace Autodesk.Revit.DB
     public class FloorType : HostObjAttributes
     {
         public CompoundStructure CompoundStructure { get; set; }
-        public CompoundStructure GetCompoundStructure() => CompoundStructure;
         public bool IsFoundationSlab { get; set; }
+        public CompoundStructure GetCompoundStructure() => CompoundStructure;
     }
 }

@@ -4,6 +4,8 @@ namespace Autodesk.Revit.DB
     public class Material : Element
     {
         public Color Color { get; set; }
+        public Color SurfaceForegroundPatternColor { get; set; }
+        public Color CutForegroundPatternColor { get; set; }
         public string MaterialClass { get; set; } = string.Empty;
         public ElementId StructuralAssetId { get; set; } = ElementId.InvalidElementId;
         public int Transparency { get; set; }
@@ -13,6 +15,5 @@ namespace Autodesk.Revit.DB
         public int Shininess { get; set; }
         public int Smoothness { get; set; }
         public ElementId SurfaceForegroundPatternId { get; set; } = ElementId.InvalidElementId;
-        public Color SurfaceForegroundPatternColor { get; set; }
     }
 }
