@@ -4,6 +4,9 @@ namespace Autodesk.Revit.DB
     /// <summary>An element of a document; the stand-in Document gives it its id when added.</summary>
     public class Element
     {
+        public static ChangeType GetChangeTypeElementAddition() => new ChangeType("Addition");
+        public static ChangeType GetChangeTypeElementDeletion() => new ChangeType("Deletion");
+        public static ChangeType GetChangeTypeGeometry() => new ChangeType("Geometry");
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
         public Document Document { get; internal set; }
         public virtual string Name { get; set; } = string.Empty;
@@ -49,6 +52,8 @@ namespace Autodesk.Revit.DB
         public bool DeleteEntity(ExtensibleStorage.Schema schema) => _entities.Remove(schema.GUID);
         /// <summary>Stand-in: which elements generated a face is the host's geometry record; none here.</summary>
         public System.Collections.Generic.ICollection<ElementId> GetGeneratingElementIds(GeometryObject geometryObject) => new System.Collections.Generic.List<ElementId>();
+        /// <summary>The schemas of the entities this element carries (for ExtensibleStorageFilter).</summary>
+        internal bool HasEntityOf(System.Guid schemaGuid) => _entities.ContainsKey(schemaGuid);
         public Parameter get_Parameter(Definition definition) => definition == null ? null : LookupParameter(definition.Name);
         public ElementId CreatedPhaseId { get; set; } = ElementId.InvalidElementId;
         public WorksetId WorksetId { get; set; } = new WorksetId(0);
