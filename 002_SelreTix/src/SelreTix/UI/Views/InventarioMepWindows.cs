@@ -26,15 +26,19 @@ namespace SelreTix.UI.Views
     {
         internal static void Mostrar(ListView lista, List<SummaryRow> filas)
         {
-            if (!(lista.View is GridView))
-            {
-                var columnas = new GridView();
-                foreach (var (clave, campo) in new[] { ("Doc_ColDisciplina", "Disciplina"), ("Doc_ColCategoria", "Categoria"),
-                    ("Doc_ColTabla", "NombreTabla"), ("Doc_ColElementos", "Elementos"), ("Doc_ColUnidad", "Unidad") })
-                    columnas.Columns.Add(new GridViewColumn { Header = Lang.Get(clave), DisplayMemberBinding = new System.Windows.Data.Binding(campo) });
-                lista.View = columnas;
-            }
+            Columnas(lista, ("Doc_ColDisciplina", "Disciplina"), ("Doc_ColCategoria", "Categoria"),
+                ("Doc_ColTabla", "NombreTabla"), ("Doc_ColElementos", "Elementos"), ("Doc_ColUnidad", "Unidad"));
             lista.ItemsSource = filas;
+        }
+
+        /// <summary>Pone, la primera vez, una columna por par (clave del título, propiedad mostrada).</summary>
+        internal static void Columnas(ListView lista, params (string clave, string campo)[] pares)
+        {
+            if (lista.View is GridView) return;
+            var columnas = new GridView();
+            foreach (var (clave, campo) in pares)
+                columnas.Columns.Add(new GridViewColumn { Header = Lang.Get(clave), DisplayMemberBinding = new System.Windows.Data.Binding(campo) });
+            lista.View = columnas;
         }
 
         internal static List<SummaryRow> Cargar(UIApplication uiApp)

@@ -2,7 +2,8 @@
  * The halves of the three takeoff windows that their XAML names: Cargar fills the budget lines of
  * the window's discipline (MetradoMep) with the price book's prices, Enviar hands the discipline to
  * the suite's quantities (FacadeBridge.GetQuantities: the first value is the sealed element count,
- * -1 when the call failed) and Cuantificación opens the suite's quantities window.
+ * -1 when the call failed) and Cuantificación opens the suite's
+ * quantities window (VistaInventario.AbrirCuantificacion).
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -24,14 +25,8 @@ namespace SelreTix.UI.Views
             var doc = uiApp.ActiveUIDocument?.Document;
             List<BudgetLine> partidas = doc == null ? new List<BudgetLine>() : MetradoMep.Partidas(doc, disciplina);
             CostSummaryPanel.ApplyPrices(partidas, Licensing.WorkbookReader.LoadPriceBook());
-            if (!(lista.View is GridView))
-            {
-                var columnas = new GridView();
-                foreach (var (clave, campo) in new[] { ("Met_ColCodigo", "Codigo"), ("Met_ColPartida", "Descripcion"), ("Met_ColUnidad", "Unidad"),
-                    ("Met_ColCantidad", "CantidadTexto"), ("Met_ColElementos", "Elementos"), ("Met_ColPrecio", "PrecioTexto"), ("Met_ColParcial", "ParcialTexto") })
-                    columnas.Columns.Add(new GridViewColumn { Header = Lang.Get(clave), DisplayMemberBinding = new System.Windows.Data.Binding(campo) });
-                lista.View = columnas;
-            }
+            VistaInventario.Columnas(lista, ("Met_ColCodigo", "Codigo"), ("Met_ColPartida", "Descripcion"), ("Met_ColUnidad", "Unidad"),
+                ("Met_ColCantidad", "CantidadTexto"), ("Met_ColElementos", "Elementos"), ("Met_ColPrecio", "PrecioTexto"), ("Met_ColParcial", "ParcialTexto"));
             lista.ItemsSource = partidas;
             if (partidas.Count == 0) total.Text = Lang.Get("Met_SinPartidas");
             return partidas;
@@ -48,18 +43,13 @@ namespace SelreTix.UI.Views
             MessageBox.Show(string.Format(Lang.Get("Met_Enviado"), sellados, partidas.Sum(p => p.Elementos),
                 partidas.Select(p => p.Categoria).Distinct().Count()), ventana.Title);
         }
-
-        internal static void AbrirCuantificacion(UIApplication uiApp, Window ventana)
-        {
-            if (!FacadeBridge.OpenQuantities(uiApp, out string aviso)) MessageBox.Show(aviso, ventana.Title);
-        }
     }
 
     public partial class MetradoElectricoWindow
     {
         private void Cargar() => _partidas = VistaMetrado.Cargar(_uiApp, Disciplina, LstPartidas, TxtTotalPrecios);
         private void BtnEnviar_Click(object sender, RoutedEventArgs e) => VistaMetrado.Enviar(_uiApp, Disciplina, _partidas, this);
-        private void BtnAbrirCuant_Click(object sender, RoutedEventArgs e) => VistaMetrado.AbrirCuantificacion(_uiApp, this);
+        private void BtnAbrirCuant_Click(object sender, RoutedEventArgs e) => VistaInventario.AbrirCuantificacion(_uiApp, this);
         private void TitleBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) => BarraTitulo.Arrastrar(this, e);
     }
 
@@ -67,7 +57,7 @@ namespace SelreTix.UI.Views
     {
         private void Cargar() => _partidas = VistaMetrado.Cargar(_uiApp, Disciplina, LstPartidas, TxtTotalPrecios);
         private void BtnEnviar_Click(object sender, RoutedEventArgs e) => VistaMetrado.Enviar(_uiApp, Disciplina, _partidas, this);
-        private void BtnAbrirCuant_Click(object sender, RoutedEventArgs e) => VistaMetrado.AbrirCuantificacion(_uiApp, this);
+        private void BtnAbrirCuant_Click(object sender, RoutedEventArgs e) => VistaInventario.AbrirCuantificacion(_uiApp, this);
         private void TitleBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) => BarraTitulo.Arrastrar(this, e);
     }
 
@@ -75,7 +65,7 @@ namespace SelreTix.UI.Views
     {
         private void Cargar() => _partidas = VistaMetrado.Cargar(_uiApp, Disciplina, LstPartidas, TxtTotalPrecios);
         private void BtnEnviar_Click(object sender, RoutedEventArgs e) => VistaMetrado.Enviar(_uiApp, Disciplina, _partidas, this);
-        private void BtnAbrirCuant_Click(object sender, RoutedEventArgs e) => VistaMetrado.AbrirCuantificacion(_uiApp, this);
+        private void BtnAbrirCuant_Click(object sender, RoutedEventArgs e) => VistaInventario.AbrirCuantificacion(_uiApp, this);
         private void TitleBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) => BarraTitulo.Arrastrar(this, e);
     }
 }
