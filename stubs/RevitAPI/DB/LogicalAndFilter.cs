@@ -10,8 +10,5 @@ namespace Autodesk.Revit.DB
         public LogicalAndFilter(ElementFilter filter1, ElementFilter filter2) : this(new List<ElementFilter> { filter1, filter2 }) { }
         public IList<ElementFilter> GetFilters() => _filters;
         public override bool PassesFilter(Element element) => _filters.TrueForAll(f => f.PassesFilter(element));
-        private readonly ElementFilter _first, _second;
-        public LogicalAndFilter(ElementFilter filter1, ElementFilter filter2) { _first = filter1; _second = filter2; }
-        public override bool PassesFilter(Element element) => _first.PassesFilter(element) && _second.PassesFilter(element);
     }
 }
