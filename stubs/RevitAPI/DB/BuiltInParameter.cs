@@ -96,5 +96,11 @@ namespace Autodesk.Revit.DB
         ELEM_PARTITION_PARAM = -25,
         VIEWPORT_DETAIL_NUMBER = -26,
         LINE_COLOR = -27,
+        ROOM_PHASE = -28,
+        ROOM_PHASE_ID = -29,
+        ALL_MODEL_DESCRIPTION = -30,
+        ROOM_NUMBER = -31,
+        WALL_TOP_IS_ATTACHED = -32,
+        WALL_BOTTOM_IS_ATTACHED = -33,
     }
 }

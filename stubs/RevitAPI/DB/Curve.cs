@@ -14,6 +14,8 @@ namespace Autodesk.Revit.DB
             double t = normalized ? parameter : (Length > 0 ? parameter / Length : 0);
             return GetEndPoint(0) + (GetEndPoint(1) - GetEndPoint(0)) * t;
         }
+        public virtual double GetEndParameter(int index) => index == 0 ? 0 : Length;
+        public virtual double ComputeNormalizedParameter(double rawParameter) => Length > 0 ? rawParameter / Length : 0;
         public virtual Transform ComputeDerivatives(double parameter, bool normalized)
         {
             var t = Transform.CreateTranslation(Evaluate(parameter, normalized));

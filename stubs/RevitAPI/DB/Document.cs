@@ -68,6 +68,17 @@ namespace Autodesk.Revit.DB
         public WorksetTable GetWorksetTable() => _worksets;
         private readonly Units _units = new Units();
         public Units GetUnits() => _units;
+        private readonly Dictionary<(long, Face), ElementId> _paint = new Dictionary<(long, Face), ElementId>();
+        public bool IsPainted(ElementId elementId, Face face) => _paint.ContainsKey((elementId.Value, face));
+        public ElementId GetPaintedMaterial(ElementId elementId, Face face) => _paint.TryGetValue((elementId.Value, face), out var m) ? m : ElementId.InvalidElementId;
+        public void Paint(ElementId elementId, Face face, ElementId materialId) => _paint[(elementId.Value, face)] = materialId;
+        public void RemovePaint(ElementId elementId, Face face) => _paint.Remove((elementId.Value, face));
+        public Autodesk.Revit.DB.Architecture.Room GetRoomAtPoint(XYZ point)
+        {
+            foreach (var e in _elements.Values) if (e is Autodesk.Revit.DB.Architecture.Room r && r.IsPointInRoom(point)) return r;
+            return null;
+        }
+        public Autodesk.Revit.DB.Architecture.Room GetRoomAtPoint(XYZ point, Phase phase) => GetRoomAtPoint(point);
         /// <summary>Stand-in: regeneration is the host's work.</summary>
         public void Regenerate() { }
         /// <summary>Stand-in: image export is the host's work; nothing is written.</summary>

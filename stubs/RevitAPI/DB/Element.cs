@@ -13,6 +13,16 @@ namespace Autodesk.Revit.DB
         public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
         public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
         public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
+        public bool Pinned { get; set; }
+        public ElementId GroupId { get; set; } = ElementId.InvalidElementId;
+        /// <summary>Elements this one owns (those whose owner view is it), as far as the filter lets through.</summary>
+        public System.Collections.Generic.IList<ElementId> GetDependentElements(ElementFilter filter)
+        {
+            var ids = new System.Collections.Generic.List<ElementId>();
+            if (Document == null) return ids;
+            foreach (var e in Document.Elements) if (e.OwnerViewId == Id && (filter == null || filter.PassesFilter(e))) ids.Add(e.Id);
+            return ids;
+        }
         public DesignOption DesignOption { get; set; }
         /// <summary>Material volumes (internal cubic feet) and areas of the element, by material (stand-in: set by callers and tests).</summary>
         public System.Collections.Generic.Dictionary<ElementId, double> MaterialVolumes { get; } = new System.Collections.Generic.Dictionary<ElementId, double>();

@@ -3,5 +3,9 @@ namespace Autodesk.Revit.DB
 {
     public class FilledRegionType : ElementType
     {
+        public ElementId ForegroundPatternId { get; set; } = ElementId.InvalidElementId;
+        public Color ForegroundPatternColor { get; set; }
+        public ElementId BackgroundPatternId { get; set; } = ElementId.InvalidElementId;
+        public bool IsMasking { get; set; }
     }
 }

@@ -10,5 +10,7 @@ namespace Autodesk.Revit.DB
         public static void UnjoinGeometry(Document document, Element firstElement, Element secondElement) { }
         public static void JoinGeometry(Document document, Element firstElement, Element secondElement) { }
         public static bool AreElementsJoined(Document document, Element firstElement, Element secondElement) => false;
+        public static bool IsCuttingElementInJoin(Document document, Element firstElement, Element secondElement) => false;
+        public static void SwitchJoinOrder(Document document, Element firstElement, Element secondElement) { }
     }
 }

@@ -11,5 +11,9 @@ namespace Autodesk.Revit.DB
         public ElementId AppearanceAssetId { get; set; } = ElementId.InvalidElementId;
         public static ElementId Create(Document document, string name) => document.Add(new Material { Name = name }).Id;
         public int Shininess { get; set; }
+        public ElementId SurfaceForegroundPatternId { get; set; } = ElementId.InvalidElementId;
+        public ElementId CutForegroundPatternId { get; set; } = ElementId.InvalidElementId;
+        public Color SurfaceForegroundPatternColor { get; set; }
+        public Color CutForegroundPatternColor { get; set; }
     }
 }

@@ -5,5 +5,6 @@ namespace Autodesk.Revit.DB
     {
         public bool IsRectBoundary { get; set; }
         public CurveArray BoundaryCurves { get; set; } = new CurveArray();
+        public System.Collections.Generic.IList<XYZ> BoundaryRect { get; set; } = new System.Collections.Generic.List<XYZ>();
     }
 }

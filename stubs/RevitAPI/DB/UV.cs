@@ -14,6 +14,7 @@ namespace Autodesk.Revit.DB
         public static UV operator +(UV a, UV b) => new UV(a.U + b.U, a.V + b.V);
         public static UV operator -(UV a, UV b) => new UV(a.U - b.U, a.V - b.V);
         public static UV operator *(UV a, double s) => new UV(a.U * s, a.V * s);
+        public static UV operator /(UV a, double s) => new UV(a.U / s, a.V / s);
         public double DistanceTo(UV o) => Math.Sqrt((U - o.U) * (U - o.U) + (V - o.V) * (V - o.V));
     }
 }

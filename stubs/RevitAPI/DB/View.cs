@@ -55,13 +55,10 @@ namespace Autodesk.Revit.DB
         public void HideElements(System.Collections.Generic.ICollection<ElementId> elementIdSet) => HiddenElementIds.UnionWith(elementIdSet);
         public void UnhideElements(System.Collections.Generic.ICollection<ElementId> elementIdSet) => HiddenElementIds.ExceptWith(elementIdSet);
         public bool CanBePrinted { get; set; } = true;
+        private readonly Dictionary<ElementId, ElementId> _colorSchemes = new Dictionary<ElementId, ElementId>();
+        public ElementId GetColorFillSchemeId(ElementId categoryId) => _colorSchemes.TryGetValue(categoryId, out var id) ? id : ElementId.InvalidElementId;
+        public void SetColorFillSchemeId(ElementId categoryId, ElementId schemeId) => _colorSchemes[categoryId] = schemeId;
         public ElementId GetPrimaryViewId() => ElementId.InvalidElementId;
-        public IList<ElementId> GetDependentElements(ElementFilter filter)
-        {
-            var ids = new List<ElementId>();
-            foreach (var e in Document.Elements) if (e.OwnerViewId == Id && (filter == null || filter.PassesFilter(e))) ids.Add(e.Id);
-            return ids;
-        }
         public BoundingBoxUV Outline { get; set; } = new BoundingBoxUV();
         private readonly List<ElementId> _filters = new List<ElementId>();
         private readonly Dictionary<ElementId, OverrideGraphicSettings> _filterOverrides = new Dictionary<ElementId, OverrideGraphicSettings>();

@@ -9,6 +9,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in: null unless a caller set one (the host gives it for curtain walls).</summary>
         public CurtainGrid CurtainGrid { get; set; }
         public StructuralWallUsage StructuralUsage { get; set; }
+        public bool IsStackedWallMember { get; set; }
         public double Width => WallType?.Width ?? 0;
         public XYZ Orientation { get; set; } = XYZ.BasisY;
         public static Wall Create(Document document, Curve curve, ElementId wallTypeId, ElementId levelId, double height, double offset, bool flip, bool structural) => document.Add(new Wall { TypeId = wallTypeId, WallType = document.GetElement(wallTypeId) as WallType, LevelId = levelId, Location = new LocationCurve(curve) });

@@ -1,0 +1,12 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+using System;
+
+namespace Autodesk.Revit.DB
+{
+    public class ElementClassFilter : ElementFilter
+    {
+        private readonly Type _type;
+        public ElementClassFilter(Type type) { _type = type; }
+        public override bool PassesFilter(Element element) => element != null && _type.IsInstanceOfType(element);
+    }
+}
