@@ -4,6 +4,17 @@ namespace Autodesk.Revit.DB
     public enum BuiltInCategory
     {
         INVALID = -1,
+        OST_NurseCallDevices,
+        OST_Parking,
+        OST_PipeInsulations,
+        OST_PlumbingEquipment,
+        OST_Roads,
+        OST_Site,
+        OST_StructuralFramingSystem,
+        OST_StructuralTruss,
+        OST_TelephoneDevices,
+        OST_Toposolid,
+        OST_Wire,
         OST_DuctTerminalTags,
         OST_CableTrayFitting,
         OST_Casework,
@@ -104,5 +115,9 @@ namespace Autodesk.Revit.DB
         OST_TextNotes = -2000300,
         OST_DetailComponents = -2002900,
         OST_Sheets = -2003100,
+        OST_RoomSeparationLines = -2000066,
+        OST_Railings = OST_StairsRailing,
+        OST_FurnitureSystems = -2001100,
+        OST_CurtainWallMullions = -2000171,
     }
 }

@@ -18,6 +18,8 @@ namespace Autodesk.Revit.DB
         public void ConvertTemporaryHideIsolateToPermanent() { }
         public void DisableTemporaryViewMode(TemporaryViewMode mode) { }
         public bool AreGraphicsOverridesAllowed() => !IsTemplate;
+        /// <summary>Stand-in: temporary hide/isolate is a host view mode; never on here.</summary>
+        public bool IsTemporaryHideIsolateActive() => false;
     
         public OverrideGraphicSettings GetElementOverrides(ElementId elementId) =>
             _overrides.TryGetValue(elementId, out var o) ? o : new OverrideGraphicSettings();
@@ -38,6 +40,7 @@ namespace Autodesk.Revit.DB
         public bool CanViewBeDuplicated(ViewDuplicateOption duplicateOption) => !IsTemplate;
         /// <summary>Stand-in: the copy goes into the same document and its id is returned.</summary>
         public ElementId Duplicate(ViewDuplicateOption duplicateOption) { var copy = (View)MemberwiseClone(); copy.Name = Name + " Copy 1"; return Document.Add(copy).Id; }
+        public View CreateViewTemplate() { var template = (View)MemberwiseClone(); template.IsTemplate = true; return Document.Add(template); }
         private readonly HashSet<ElementId> _hidden = new HashSet<ElementId>();
         public bool CanCategoryBeHidden(ElementId categoryId) => !IsTemplate;
         public bool GetCategoryHidden(ElementId categoryId) => _hidden.Contains(categoryId);

@@ -24,62 +24,32 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using MelmeBex.Constants;
-using MelmeBex.Constants.Chat;
-using MelmeBex.Data.Standards;
-using MelmeBex.Handlers;
 using MelmeBex.Helpers.Chat;
 using Evvilin.Core.Services;
 using MelmeBex.Models.Chat;
-using MelmeBex.UI.ViewModels.Chat;
-using MelmeBex.Events;
 using OxyPlot;
 using CheckBox = System.Windows.Controls.CheckBox;
-using CheckStatus = MelmeBex.Constants.Chat.CheckModel.CheckStatus;
 using Clipboard = System.Windows.Clipboard;
 using TextDataFormat = System.Windows.TextDataFormat;
 using ComboBox = System.Windows.Controls.ComboBox;
-using MelmeBex.Helpers.Chat.Memory;
-using CheckModel = MelmeBex.Constants.Chat.CheckModel;
 using DataGrid = System.Windows.Controls.DataGrid;
 using ListBox = System.Windows.Controls.ListBox;
 using MessageBox = System.Windows.MessageBox;
 using Point = System.Windows.Point;
-using ProjectStandard = MelmeBex.Models.Chat.ProjectStandard;
 using RadioButton = System.Windows.Controls.RadioButton;
-using RuleTask = MelmeBex.Constants.Chat.StandardsRule.RuleTask;
-using ProjectStandardEnum = MelmeBex.Constants.Chat.StandardsProject.ProjectStandardEnum;
-using ResourceModeEnum = MelmeBex.Constants.Chat.StandardsResource.ResourceModeEnum;
-using MelmeBex.Helpers.Chart;
-using MelmeBex.Models.Charts;
-using SearchTextBox = MelmeBex.UI.ViewModels.Chat.SearchTextBox;
-using DimensionObject = Evvilin.Core.Services.DimensionObject;
-using SheetManager = MelmeBex.Helpers.Chat.SheetManager;
-using ColorStatusConverter = MelmeBex.Constants.Chat.ColorStatusConverter;
-using ConfirmationDialog = MelmeBex.Helpers.Chat.ConfirmationDialog;
-using FamilyAnalyzer = MelmeBex.Constants.Chat.FamilyAnalyzer;
-using FileSystemManager = MelmeBex.Helpers.Chat.FileSystemManager;
 using MessageBoxButton = System.Windows.MessageBoxButton;
 using MessageBoxImage = System.Windows.MessageBoxImage;
 using MessageBoxResult = System.Windows.MessageBoxResult;
-using PureWPF = MelmeBex.UI.Objects.PureWPF;
-using ResultCheckColorConverter = MelmeBex.Helpers.Chat.ResultCheckColorConverter;
 using Application = System.Windows.Application;
-using MelmeBex.Helpers.Chat.Export;
-using ExportOptions = MelmeBex.Constants.Chat.Export.ExportOptions;
-using SchedulePanel = MelmeBex.Constants.Chat.SchedulePanel;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
 using ListViewItem = System.Windows.Controls.ListViewItem;
-using Table = Autodesk.Revit.DB.Table;
 using Path = System.IO.Path;
 using TextBox = System.Windows.Controls.TextBox;
 using MelmeBex.Services.SoffIA;
 using MelmeBex.Helpers.Chat;
 using System.Windows.Interop;
 using Color = System.Windows.Media.Color;
-using MelmeBex.Validation;
 using System.Windows.Threading;
-using Length = MelmeBex.Data.Standards.StandardsData.Length;
 using Image = System.Windows.Controls.Image;
 using TextBlock = System.Windows.Controls.TextBlock;
 
@@ -101,8 +71,7 @@ namespace MelmeBex.UI.Views
             var options = handler.GetAnalyzeOptions();
             AddBotResponseWithOptions(
                 $"ANALIZAR - {handler.DisciplineName}\n\nAnaliza tu proyecto:",
-                options,
-                useGrid: false
+                options
             );
         }
 
@@ -118,8 +87,7 @@ namespace MelmeBex.UI.Views
             var options = handler.GetModifyOptions();
             AddBotResponseWithOptions(
                 $"MODIFICAR - {handler.DisciplineName}\n\nModifica elementos existentes:",
-                options,
-                useGrid: false
+                options
             );
         }
 
@@ -250,8 +218,7 @@ namespace MelmeBex.UI.Views
                     ("Plano estructural", "VIEW_STRUCTURAL_PLAN"),
                     ("Region de plano", "VIEW_AREA_PLAN"),
                     ("Plano de area", "VIEW_AREA")
-                },
-                useGrid: false
+                }
             );
         }
 
@@ -290,8 +257,7 @@ namespace MelmeBex.UI.Views
             AddBotResponseWithOptions(
                 $"Selecciona los niveles para {viewTypeName}:\n\n" +
                 $"Tip: Manten presionado Ctrl para seleccionar multiples niveles",
-                levelOptions,
-                useGrid: true
+                levelOptions
             );
 
             // The chosen view type code is stored in the shared command context only after the
@@ -607,9 +573,7 @@ namespace MelmeBex.UI.Views
                 // reply goes through AddBotResponse, which broadcasts it back to the phone.
                 await Dispatcher.InvokeAsync(async () =>
                 {
-                    PushUserMessage(text);
-                    var resp = await ProcessUserIntentionAsync(text);
-                    if (resp != null) AddBotResponse(resp);
+                    await ProcessUserInput(text);
                 });
                 // The string returned to the server is only an acknowledgement; the assistant's
                 // actual answer reaches the phone through the broadcast in AddBotResponse.
@@ -650,7 +614,7 @@ namespace MelmeBex.UI.Views
             // is filled in before it is read below.
             await await Dispatcher.InvokeAsync(async () =>
             {
-                r = await EjecutarCodigoAsync(codigo, parametros, silencioso: true);
+                r = await EjecutarCodigoAsync(codigo, parametros, yaConfirmado: true);
             });
 
             // If the engine reports that the code was not an action, the phone gets null, the same
@@ -831,7 +795,7 @@ namespace MelmeBex.UI.Views
 
                 // Single payload string; marked secure only when a certificate
                 // fingerprint is available.
-                var payload = SoffIAQrHelper.BuildPairingPayload(ip, port, pwd, user, asst, "SoffIA", huella, secure: huella.Length > 0);
+                var payload = SoffIAQrHelper.BuildPairingPayload(ip, port, pwd, user, asst, "SoffIA", huella, tls: huella.Length > 0);
                 if (SoffIAQrImage != null)
                     SoffIAQrImage.Source = SoffIAQrHelper.Generate(payload, 8);
                 // The same payload string drawn in the QR is shown as text, so it can be copied by
