@@ -12,6 +12,8 @@ namespace Autodesk.Revit.ApplicationServices
         /// <summary>Stand-in: the documents open in the session; callers and tests add them.</summary>
         public Autodesk.Revit.DB.DocumentSet Documents { get; } = new Autodesk.Revit.DB.DocumentSet();
         public string SharedParametersFilename { get; set; } = string.Empty;
+        /// <summary>The shortest curve the host accepts (1/256 ft).</summary>
+        public double ShortCurveTolerance => 0.00256026455729167;
         public event System.EventHandler<Autodesk.Revit.DB.Events.DocumentChangedEventArgs> DocumentChanged;
         public event System.EventHandler<Autodesk.Revit.DB.Events.DocumentClosedEventArgs> DocumentClosed;
         public event System.EventHandler<Autodesk.Revit.DB.Events.DocumentClosingEventArgs> DocumentClosing;
@@ -27,5 +29,9 @@ namespace Autodesk.Revit.ApplicationServices
         _sharedParameters = new Autodesk.Revit.DB.DefinitionFile { Filename = SharedParametersFilename };
         return _sharedParameters;
         }
+        public string FamilyTemplatePath { get; set; } = string.Empty;
+        /// <summary>Stand-in: a new family document in memory, owning an empty family.</summary>
+        public Autodesk.Revit.DB.Document NewFamilyDocument(string templateFileName) =>
+            new Autodesk.Revit.DB.Document { IsFamilyDocument = true, OwnerFamily = new Autodesk.Revit.DB.Family() };
     }
 }

@@ -10,6 +10,14 @@ namespace Autodesk.Revit.Creation
 
         public Document(Autodesk.Revit.DB.Document document) { _document = document; }
 
+        /// <summary>Places a face-based instance at the point on the referenced face (or plane), oriented along the direction.</summary>
+        public FamilyInstance NewFamilyInstance(Reference reference, XYZ location, XYZ referenceDirection, FamilySymbol symbol) =>
+            _document.Add(new FamilyInstance { Symbol = symbol, TypeId = symbol?.Id ?? ElementId.InvalidElementId, Location = new LocationPoint(location) });
+
+        /// <summary>A reference plane through three points; its normal follows the right-hand rule from bubble end to free end to the third point.</summary>
+        public ReferencePlane NewReferencePlane2(XYZ bubbleEnd, XYZ freeEnd, XYZ thirdPnt, View pView) =>
+            _document.Add(new ReferencePlane { BubbleEnd = bubbleEnd, FreeEnd = freeEnd, Normal = (freeEnd - bubbleEnd).CrossProduct(thirdPnt - bubbleEnd).Normalize(), OwnerViewId = pView?.Id ?? ElementId.InvalidElementId });
+
         public DetailCurve NewDetailCurve(View view, Curve geometryCurve) =>
             _document.Add(new DetailCurve { GeometryCurve = geometryCurve, OwnerViewId = view?.Id ?? ElementId.InvalidElementId });
 
@@ -33,6 +41,11 @@ namespace Autodesk.Revit.Creation
         public FamilyInstance NewElbowFitting(Connector connector1, Connector connector2) =>
             throw new Autodesk.Revit.Exceptions.InvalidOperationException("No fitting can be routed here.");
 
+
+        /// <summary>A union between two connectors is the host's work: the stand-in makes none.</summary>
+        public FamilyInstance NewUnionFitting(Connector connector1, Connector connector2) =>
+            throw new Autodesk.Revit.Exceptions.InvalidOperationException("No fitting can be routed here.");
+
         public Dimension NewDimension(View view, Line line, ReferenceArray references) => _document.Add(new Dimension { OwnerViewId = view.Id, Curve = line });
         public Dimension NewDimension(View view, Line line, ReferenceArray references, DimensionType dimensionType) => _document.Add(new Dimension { OwnerViewId = view.Id, Curve = line, TypeId = dimensionType.Id });
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, Level level, Autodesk.Revit.DB.Structure.StructuralType structuralType) => _document.Add(new FamilyInstance { Symbol = symbol, TypeId = symbol.Id, Host = host, LevelId = level?.Id ?? ElementId.InvalidElementId, StructuralType = structuralType, Location = new LocationPoint(location) });
@@ -51,6 +64,8 @@ namespace Autodesk.Revit.Creation
             return Floor.Create(_document, new System.Collections.Generic.List<CurveLoop> { loop }, floorType.Id, level.Id);
         }
         /// <summary>Stand-in: cutting openings is the host's work; an opening element is returned without a document.</summary>
+        /// <summary>An opening cut by a profile through a floor, ceiling or roof.</summary>
+        public Autodesk.Revit.DB.Opening NewOpening(Autodesk.Revit.DB.Element hostElement, Autodesk.Revit.DB.CurveArray profile, bool bPerpendicularFace) => _document.Add(new Autodesk.Revit.DB.Opening());
         public Autodesk.Revit.DB.Opening NewOpening(Autodesk.Revit.DB.Wall wall, Autodesk.Revit.DB.XYZ pntStart, Autodesk.Revit.DB.XYZ pntEnd) => new Autodesk.Revit.DB.Opening { IsRectBoundary = true };
     }
 }

@@ -11,6 +11,7 @@ namespace Autodesk.Revit.DB
         public int Scale { get; set; } = 100;
         public ViewType ViewType { get; set; }
         public Level GenLevel { get; set; }
+        public SketchPlane SketchPlane { get; set; }
         /// <summary>Stand-in: temporary isolation is host display state; nothing to do here.</summary>
         public void IsolateElementsTemporary(System.Collections.Generic.ICollection<ElementId> elementIds) { }
         public void IsolateCategoriesTemporary(System.Collections.Generic.ICollection<ElementId> categoryIds) { }
@@ -61,6 +62,7 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<ElementId, ElementId> _colorSchemes = new Dictionary<ElementId, ElementId>();
         public ElementId GetColorFillSchemeId(ElementId categoryId) => _colorSchemes.TryGetValue(categoryId, out var id) ? id : ElementId.InvalidElementId;
         public void SetColorFillSchemeId(ElementId categoryId, ElementId schemeId) => _colorSchemes[categoryId] = schemeId;
+        public bool CanUseTemporaryVisibilityModes() => !IsTemplate;
         public ElementId GetPrimaryViewId() => ElementId.InvalidElementId;
         public BoundingBoxUV Outline { get; set; } = new BoundingBoxUV();
         private readonly List<ElementId> _filters = new List<ElementId>();
