@@ -19,5 +19,7 @@ namespace Autodesk.Revit.DB
         public bool ViewLinksInBlue { get; set; }
         public ZoomType ZoomType { get; set; } = ZoomType.Zoom;
         public int ZoomPercentage { get; set; } = 100;
+        public ExportPaperFormat PaperFormat { get; set; } = ExportPaperFormat.Default;
+        public PageOrientationType PaperOrientation { get; set; } = PageOrientationType.Auto;
     }
 }
