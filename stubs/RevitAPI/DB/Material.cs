@@ -15,6 +15,10 @@ namespace Autodesk.Revit.DB
         public int Shininess { get; set; }
         public int Smoothness { get; set; }
         public ElementId SurfaceForegroundPatternId { get; set; } = ElementId.InvalidElementId;
+        public ElementId SurfaceBackgroundPatternId { get; set; } = ElementId.InvalidElementId;
+        public Color SurfaceBackgroundPatternColor { get; set; }
         public ElementId CutForegroundPatternId { get; set; } = ElementId.InvalidElementId;
+        public ElementId CutBackgroundPatternId { get; set; } = ElementId.InvalidElementId;
+        public Color CutBackgroundPatternColor { get; set; }
     }
 }
