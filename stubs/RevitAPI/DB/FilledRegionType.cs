@@ -6,5 +6,6 @@ namespace Autodesk.Revit.DB
         public ElementId ForegroundPatternId { get; set; } = ElementId.InvalidElementId;
         public Color ForegroundPatternColor { get; set; }
         public ElementId BackgroundPatternId { get; set; } = ElementId.InvalidElementId;
+        public bool IsMasking { get; set; }
     }
 }
