@@ -7,6 +7,9 @@ namespace Autodesk.Revit.DB
     {
         public ICollection<ElementId> GetCategories() => _categories;
         private ICollection<ElementId> _categories = new List<ElementId>();
+        public ElementFilter ElementFilter { get; private set; }
+        public ElementFilter GetElementFilter() => ElementFilter;
+        public bool SetElementFilter(ElementFilter elementFilter) { ElementFilter = elementFilter; return true; }
         public static ParameterFilterElement Create(Document document, string name, ICollection<ElementId> categories) =>
             document.Add(new ParameterFilterElement { Name = name, _categories = new List<ElementId>(categories) });
     }

@@ -77,5 +77,6 @@ namespace Autodesk.Revit.DB
         public void SetFilterOverrides(ElementId filterElementId, OverrideGraphicSettings settings) { AddFilter(filterElementId); _filterOverrides[filterElementId] = settings; }
         public bool GetFilterVisibility(ElementId filterElementId) => !_hiddenFilters.Contains(filterElementId);
         public void SetFilterVisibility(ElementId filterElementId, bool visibility) { AddFilter(filterElementId); if (visibility) _hiddenFilters.Remove(filterElementId); else _hiddenFilters.Add(filterElementId); }
+        public void RemoveFilter(ElementId filterElementId) { _filters.Remove(filterElementId); _filterOverrides.Remove(filterElementId); _hiddenFilters.Remove(filterElementId); }
     }
 }

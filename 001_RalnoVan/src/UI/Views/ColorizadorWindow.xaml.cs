@@ -666,6 +666,13 @@ public partial class ColorizadorWindow : Window
         _eventos.Dispose();
     }
 
+    // Los resultados correctos van al título; avisos y errores, a un diálogo.
+    private void Avisar(string texto, string tono)
+    {
+        if (tono == "ok") Title = Lang.Get("Colz_Titulo") + " — " + texto;
+        else EvvilinDialog.Show(Lang.Get("Colz_Titulo"), texto);
+    }
+
     // Traslada un trabajo contra el modelo hasta el hilo de la interfaz.
     private void EnLaInterfaz(Action accion)
     {

@@ -18,7 +18,7 @@ public abstract class Notificable : INotifyPropertyChanged
     protected void Avisar(string propiedad)
         => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propiedad));
 
-    protected bool Cambiar<T>(ref T campo, T valor, string propiedad)
+    protected bool Cambiar<T>(ref T campo, T valor, [System.Runtime.CompilerServices.CallerMemberName] string propiedad = "")
     {
         // Uses object.Equals, so two nulls count as equal and raise nothing.
         if (Equals(campo, valor)) return false;

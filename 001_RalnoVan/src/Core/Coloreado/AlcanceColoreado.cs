@@ -1,0 +1,9 @@
+namespace RalnoVan.Core.Coloreado;
+
+/// <summary>Elementos que entran en el escaneo.</summary>
+public enum AlcanceColoreado
+{
+    VistaActiva,
+    Modelo,
+    Seleccion
+}
