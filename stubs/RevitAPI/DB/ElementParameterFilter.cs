@@ -1,18 +1,15 @@
 // Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+using System.Collections.Generic;
+
 namespace Autodesk.Revit.DB
 {
+    /// <summary>Stand-in: the rules are kept, not evaluated (that is the host's work), so no element passes.</summary>
     public class ElementParameterFilter : ElementFilter
     {
-        public ElementParameterFilter(FilterRule rule) { Rule = rule; }
-        public FilterRule Rule { get; }
-
-        /// <summary>Equals rules compare the parameter's text; other rule kinds are not evaluated here.</summary>
-        public override bool PassesFilter(Element element)
-        {
-            foreach (var p in element.Parameters)
-                if (p.Id == Rule.ParameterId)
-                    return Rule.Kind == "Equals" && (p.AsString() ?? p.AsValueString()) == Rule.Value;
-            return false;
-        }
+        private readonly List<FilterRule> _rules;
+        public ElementParameterFilter(FilterRule rule) { _rules = new List<FilterRule> { rule }; }
+        public ElementParameterFilter(IList<FilterRule> rules) { _rules = new List<FilterRule>(rules); }
+        public IList<FilterRule> GetRules() => _rules;
+        public override bool PassesFilter(Element element) => false;
     }
 }
