@@ -51,10 +51,10 @@ namespace RalnoVan.UI
         }
 
         public MapaSugerencia Recubrimiento(
-            System.Windows.Controls.Control campo, double valorMm, Norma tipo, Localizacion datos)
+            System.Windows.Controls.Control campo, double valorMm, TipoElemento tipo, DatosBase datos)
             => Poner(campo, valorMm, TextosSugerencia.Recubrimiento(tipo, datos));
 
-        public MapaSugerencia Viga(SugerenciaViga s,
+        public MapaSugerencia Viga(SugerenciaAcero s,
             System.Windows.Controls.Control superior, System.Windows.Controls.Control cantidadSuperior,
             System.Windows.Controls.Control bastonSuperior, System.Windows.Controls.Control cantidadBastonSuperior,
             System.Windows.Controls.Control inferior, System.Windows.Controls.Control cantidadInferior,
@@ -111,7 +111,7 @@ namespace RalnoVan.UI
             return this;
         }
 
-        public MapaSugerencia Columna(SugerenciaColumna s,
+        public MapaSugerencia Columna(SugerenciaAceroColumna s,
             System.Windows.Controls.Control barra, System.Windows.Controls.Control cantidad,
             System.Windows.Controls.Control estribo, System.Windows.Controls.Control distribucion,
             System.Windows.Controls.Control ambos = null,
@@ -133,7 +133,7 @@ namespace RalnoVan.UI
             return this;
         }
 
-        public MapaSugerencia Estribos(SugerenciaEstribos e, BarraRefuerzo longitudinal,
+        public MapaSugerencia Estribos(SugerenciaEstribos e, BarraRebar longitudinal,
             System.Windows.Controls.Control estribo, System.Windows.Controls.Control distribucion,
             System.Windows.Controls.Control ambos, string notaDistribucion)
         {
