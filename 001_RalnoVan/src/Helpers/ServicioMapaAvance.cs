@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
+using RalnoVan.Core.Coloreado;
 
 namespace RalnoVan.Helpers
 {
@@ -120,24 +121,15 @@ namespace RalnoVan.Helpers
         public int Pintar(View vista, ResultadoAvance resultado, bool soloPendientes)
         {
             if (vista == null || !vista.AreGraphicsOverridesAllowed()) return 0;
-            var solido = new FilteredElementCollector(_doc).OfClass(typeof(FillPatternElement))
-                .Cast<FillPatternElement>().FirstOrDefault(f => f.GetFillPattern().IsSolidFill);
+            var solido = Coloreador.Solido(_doc);
             int n = 0;
             foreach (var par in resultado.Estados)
             {
                 if (soloPendientes && par.Value == EstadoAvance.Completo) continue;
-                var color = par.Value == EstadoAvance.Completo ? new Color(40, 170, 70)
-                    : par.Value == EstadoAvance.Parcial ? new Color(240, 170, 20)
-                    : new Color(220, 40, 40);
-                var ogs = new OverrideGraphicSettings()
-                    .SetProjectionLineColor(color)
-                    .SetSurfaceForegroundPatternColor(color)
-                    .SetCutForegroundPatternColor(color);
-                if (solido != null)
-                {
-                    ogs.SetSurfaceForegroundPatternId(solido.Id);
-                    ogs.SetCutForegroundPatternId(solido.Id);
-                }
+                var color = par.Value == EstadoAvance.Completo ? ((byte)40, (byte)170, (byte)70)
+                    : par.Value == EstadoAvance.Parcial ? ((byte)240, (byte)170, (byte)20)
+                    : ((byte)220, (byte)40, (byte)40);
+                var ogs = Coloreador.Sustitucion(color, solido, false);
                 vista.SetElementOverrides(par.Key, ogs);
                 n++;
             }

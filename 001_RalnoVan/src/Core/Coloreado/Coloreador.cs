@@ -127,8 +127,7 @@ public static class Coloreador
         if (vista.ViewTemplateId != ElementId.InvalidElementId)
             r.Plantilla = doc.GetElement(vista.ViewTemplateId)?.Name ?? string.Empty;
 
-        var solido = new FilteredElementCollector(doc).OfClass(typeof(FillPatternElement))
-            .Cast<FillPatternElement>().FirstOrDefault(f => f.GetFillPattern().IsSolidFill);
+        var solido = Solido(doc);
 
         using var t = new Transaction(doc, "Colorizador");
         t.Start();
@@ -155,7 +154,13 @@ public static class Coloreador
         return r;
     }
 
-    private static OverrideGraphicSettings Sustitucion((byte R, byte G, byte B) c, FillPatternElement? solido, bool medioTono)
+    /// <summary>El relleno sólido del modelo, si lo hay.</summary>
+    internal static FillPatternElement? Solido(Document doc) =>
+        new FilteredElementCollector(doc).OfClass(typeof(FillPatternElement))
+            .Cast<FillPatternElement>().FirstOrDefault(f => f.GetFillPattern().IsSolidFill);
+
+    /// <summary>Líneas y relleno (sólido si lo hay) del color dado.</summary>
+    internal static OverrideGraphicSettings Sustitucion((byte R, byte G, byte B) c, FillPatternElement? solido, bool medioTono)
     {
         var color = new Color(c.R, c.G, c.B);
         var ogs = new OverrideGraphicSettings()
