@@ -11,7 +11,7 @@ namespace ContractDocuments
     // ---------------------------------------------------------------------
     public sealed class LayerItem
     {
-        public LayerItem(FilterKind tipo, LayerGroup? grupo = null)
+        public LayerItem(FilterKind tipo, PipeSystem? grupo = null)
         {
             Tipo = tipo;
             Grupo = grupo;
@@ -19,7 +19,7 @@ namespace ContractDocuments
 
         // Identidad
         public FilterKind Tipo { get; }
-        public LayerGroup? Grupo { get; }
+        public PipeSystem? Grupo { get; }
         /// <summary>
         /// Nombre is not stored; every read asks ViewTemplateCatalog.GetFilterLabel again with the
         /// current Tipo and Grupo.

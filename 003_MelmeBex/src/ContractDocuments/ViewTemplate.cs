@@ -1,3 +1,5 @@
+using MelmeBex.Models.ViewTemplates;
+
 using System.Collections.Generic;
 
 namespace ContractDocuments

@@ -5,7 +5,7 @@
  * out in full. The MEP plans go through the four-argument Construir, which adds the MEP context in
  * half tone, and the pipe templates then get seven system filters from AplicarRedDeTuberias.
  * ClassifyPipeSystem, RemoveDiacritics and ContainsAnyRoot sort a pipe system into a PipeSystem
- * value by its group and name, and the label methods turn FilterCategory and PipeSystem values
+ * value by its group and name, and the label methods turn FilterKind and PipeSystem values
  * back into display text.
  */
 using System.Globalization;
@@ -135,7 +135,7 @@ namespace ContractDocuments
         /// Appends one Sistema filter rule. Every call adds a new rule, so applying it twice to a
         /// template leaves two rules for the same system.
         /// </summary>
-        private static void Filtro(ViewTemplate plantilla, PipeSystem sistema, bool visible, ColorRGB colorLinea, int peso, bool discontinua = false) => plantilla.Filtros.Add(new FilterRule2(FilterCategory.Sistema, sistema) { Visible = visible, ColorLinea = colorLinea, Peso = peso, Discontinua = discontinua });
+        private static void Filtro(ViewTemplate plantilla, PipeSystem sistema, bool visible, ColorRGB colorLinea, int peso, bool discontinua = false) => plantilla.Filtros.Add(new LayerItem(FilterKind.Sistema, sistema) { Visible = visible, ColorLinea = colorLinea, Peso = peso, Discontinua = discontinua });
 
         /// <summary>
         /// Adds the same seven system filters in a fixed order, and the two flags switch visibility
@@ -161,7 +161,7 @@ namespace ContractDocuments
         /// Builds a medium-detail 1:50 plan for an MEP discipline. This overload is chosen by its
         /// four arguments; the parameterless one builds the whole catalogue.
         /// </summary>
-        private static ViewTemplate Construir(TemplateKey clave, string nombre, Discipline2 especialidad, string[] visibles)
+        private static ViewTemplate Construir(PlanPurpose clave, string nombre, Discipline2 especialidad, string[] visibles)
         {
             // Visibles is ContextoMep plus the 3988 entry plus the discipline list. MedioTono is
             // ContextoMep minus that list, so a context entry that the discipline also lists stays
@@ -171,17 +171,17 @@ namespace ContractDocuments
             {
                 Clave = clave,
                 Nombre = nombre,
-                Familia = ViewFamily2.Planta,
+                Familia = FamilyKind.Planta,
                 Especialidad = especialidad,
                 Escala = 50,
-                Detalle = DetailLevel.Medio,
+                Detalle = DetailLevelKind.Medio,
                 Subdisciplina = StringTable.GetCachedString4244(),
                 Visibles = Lista(ContextoMep, new[] { StringTable.GetCachedString3988() }, visibles),
                 MedioTono = Lista(System.Linq.Enumerable.Except(ContextoMep, visibles)),
             };
             // Every MEP plan from this builder also half-tones the AcabadosEvvilin filter;
             // sanitariaIso is built directly and does not get it.
-            plantilla.Filtros.Add(new FilterRule2(FilterCategory.AcabadosEvvilin, null) { MedioTono = true });
+            plantilla.Filtros.Add(new LayerItem(FilterKind.AcabadosEvvilin, null) { MedioTono = true });
             return plantilla;
         }
 
@@ -210,24 +210,24 @@ namespace ContractDocuments
         /// Searches in build order. Enumerable.First throws InvalidOperationException when no
         /// template has the key, and returns the earliest when several do.
         /// </summary>
-        public static ViewTemplate FindTemplate(TemplateKey clave) => System.Linq.Enumerable.First(Todas, p => p.Clave == clave);
+        public static ViewTemplate FindTemplate(PlanPurpose clave) => System.Linq.Enumerable.First(Todas, p => p.Clave == clave);
 
         /// <summary>
         /// The four categories with fixed rules return their own label. Any other category, in
         /// practice Sistema, becomes the 4203 prefix followed by the system label, and a null
         /// sistema is treated as Otro, so it gets the default label.
         /// </summary>
-        public static string GetFilterLabel(FilterCategory categoria, System.Nullable<PipeSystem> sistema)
+        public static string GetFilterLabel(FilterKind categoria, System.Nullable<PipeSystem> sistema)
         {
             switch (categoria)
             {
-                case FilterCategory.MurosEstructurales:
+                case FilterKind.MurosEstructurales:
                     return StringTable.GetCachedString4199();
-                case FilterCategory.MurosNoEstructurales:
+                case FilterKind.MurosNoEstructurales:
                     return StringTable.GetCachedString4200();
-                case FilterCategory.SuelosNoEstructurales:
+                case FilterKind.SuelosNoEstructurales:
                     return StringTable.GetCachedString4201();
-                case FilterCategory.AcabadosEvvilin:
+                case FilterKind.AcabadosEvvilin:
                     return StringTable.GetCachedString4202();
                 default:
                     return StringTable.GetCachedString4203() + GetPipeSystemLabel(sistema.GetValueOrDefault(PipeSystem.Otro));
@@ -351,7 +351,7 @@ namespace ContractDocuments
         /// <summary>
         /// Builds an override that sets only the cut fill colour for one category entry.
         /// </summary>
-        private static GraphicOverride Material(string normalizado, ColorRGB relleno) => new GraphicOverride(normalizado) { RellenoCorte = relleno };
+        private static SectionStyle Material(string normalizado, ColorRGB relleno) => new SectionStyle(normalizado) { RellenoCorte = relleno };
 
         /// <summary>
         /// Builds the templates in a fixed order, which is also the order of Todas and of
@@ -366,12 +366,12 @@ namespace ContractDocuments
             // and 3939 entries in half tone.
             var arqPlanta = new ViewTemplate
             {
-                Clave = TemplateKey.ArqPlanta,
+                Clave = PlanPurpose.ArqPlanta,
                 Nombre = StringTable.GetCachedString4243(),
-                Familia = ViewFamily2.Planta,
+                Familia = FamilyKind.Planta,
                 Especialidad = Discipline2.Arquitectura,
                 Escala = 50,
-                Detalle = DetailLevel.Alto,
+                Detalle = DetailLevelKind.Alto,
                 Subdisciplina = StringTable.GetCachedString4244(),
                 Visibles = Lista(Recinto, Interior, Entorno),
                 MedioTono = Lista(new[] { StringTable.GetCachedString3940(), StringTable.GetCachedString3939() }),
@@ -380,44 +380,44 @@ namespace ContractDocuments
             arqPlanta.Graficos.Add(Material(StringTable.GetCachedString3908(), GrisMuro));
             arqPlanta.Graficos.Add(Material(StringTable.GetCachedString3909(), GrisMuro));
             arqPlanta.Graficos.Add(Material(StringTable.GetCachedString3886(), GrisConcreto));
-            arqPlanta.Graficos.Add(new GraphicOverride(StringTable.GetCachedString3924()) { PesoProyeccion = 1 });
-            arqPlanta.Graficos.Add(new GraphicOverride(StringTable.GetCachedString3945()) { ColorProyeccion = GrisAparatos });
+            arqPlanta.Graficos.Add(new SectionStyle(StringTable.GetCachedString3924()) { PesoProyeccion = 1 });
+            arqPlanta.Graficos.Add(new SectionStyle(StringTable.GetCachedString3945()) { ColorProyeccion = GrisAparatos });
             // The 3935, 3936 and 3937 entries share one grey and a thin projection line.
             foreach (string categoria in new[] { StringTable.GetCachedString3935(), StringTable.GetCachedString3936(), StringTable.GetCachedString3937() })
-                arqPlanta.Graficos.Add(new GraphicOverride(categoria) { ColorProyeccion = GrisMobiliario, PesoProyeccion = 1 });
+                arqPlanta.Graficos.Add(new SectionStyle(categoria) { ColorProyeccion = GrisMobiliario, PesoProyeccion = 1 });
             // Structural walls also take the concrete-grey cut fill through a filter, separate
             // from the per-category overrides above.
-            arqPlanta.Filtros.Add(new FilterRule2(FilterCategory.MurosEstructurales, null) { RellenoCorte = GrisConcreto });
+            arqPlanta.Filtros.Add(new LayerItem(FilterKind.MurosEstructurales, null) { RellenoCorte = GrisConcreto });
             plantillas.Add(arqPlanta);
 
             // Ceiling plan with its own short visible list; it sets no half-tone list and adds no
             // filters.
             var arqCieloRaso = new ViewTemplate
             {
-                Clave = TemplateKey.ArqCieloRaso,
+                Clave = PlanPurpose.ArqCieloRaso,
                 Nombre = StringTable.GetCachedString4245(),
-                Familia = ViewFamily2.CieloRaso,
+                Familia = FamilyKind.CieloRaso,
                 Especialidad = Discipline2.Arquitectura,
                 Escala = 50,
-                Detalle = DetailLevel.Medio,
+                Detalle = DetailLevelKind.Medio,
                 Subdisciplina = StringTable.GetCachedString4244(),
                 Visibles = Lista(new[] { StringTable.GetCachedString3908(), StringTable.GetCachedString3916(), StringTable.GetCachedString3909(), StringTable.GetCachedString3886(), StringTable.GetCachedString3925(), StringTable.GetCachedString3910(), StringTable.GetCachedString3911(), StringTable.GetCachedString3967(), StringTable.GetCachedString3960(), StringTable.GetCachedString3953(), StringTable.GetCachedString3944(), StringTable.GetCachedString3988() }),
             };
             arqCieloRaso.Graficos.Add(Material(StringTable.GetCachedString3908(), GrisMuro));
             arqCieloRaso.Graficos.Add(Material(StringTable.GetCachedString3886(), GrisConcreto));
-            arqCieloRaso.Graficos.Add(new GraphicOverride(StringTable.GetCachedString3925()) { PesoProyeccion = 1 });
+            arqCieloRaso.Graficos.Add(new SectionStyle(StringTable.GetCachedString3925()) { PesoProyeccion = 1 });
             plantillas.Add(arqCieloRaso);
 
             // Section that shows the three architectural arrays plus the 3887 and 3888 entries,
             // then drops 3935 and 3936.
             var arqCorte = new ViewTemplate
             {
-                Clave = TemplateKey.ArqCorte,
+                Clave = PlanPurpose.ArqCorte,
                 Nombre = StringTable.GetCachedString4246(),
-                Familia = ViewFamily2.Corte,
+                Familia = FamilyKind.Corte,
                 Especialidad = Discipline2.Arquitectura,
                 Escala = 50,
-                Detalle = DetailLevel.Alto,
+                Detalle = DetailLevelKind.Alto,
                 Subdisciplina = StringTable.GetCachedString4247(),
                 Visibles = Lista(Recinto, Interior, Entorno, new[] { StringTable.GetCachedString3887(), StringTable.GetCachedString3888() }),
             };
@@ -434,12 +434,12 @@ namespace ContractDocuments
             // and 3939 as in the plan.
             var arqElevacion = new ViewTemplate
             {
-                Clave = TemplateKey.ArqElevacion,
+                Clave = PlanPurpose.ArqElevacion,
                 Nombre = StringTable.GetCachedString4248(),
-                Familia = ViewFamily2.Elevacion,
+                Familia = FamilyKind.Elevacion,
                 Especialidad = Discipline2.Arquitectura,
                 Escala = 50,
-                Detalle = DetailLevel.Medio,
+                Detalle = DetailLevelKind.Medio,
                 Subdisciplina = StringTable.GetCachedString4249(),
                 Visibles = Lista(Recinto, Interior, Entorno, new[] { StringTable.GetCachedString3887() }),
                 MedioTono = Lista(new[] { StringTable.GetCachedString3940(), StringTable.GetCachedString3939() }),
@@ -452,13 +452,13 @@ namespace ContractDocuments
             // shaded with edges.
             var arq3D = new ViewTemplate
             {
-                Clave = TemplateKey.Arch3D,
+                Clave = PlanPurpose.Arq3D,
                 Nombre = StringTable.GetCachedString4250(),
-                Familia = ViewFamily2.Vista3D,
+                Familia = FamilyKind.Vista3D,
                 Especialidad = Discipline2.Arquitectura,
                 Escala = 100,
-                Detalle = DetailLevel.Medio,
-                Estilo = DisplayStyle2.SombreadoConBordes,
+                Detalle = DetailLevelKind.Medio,
+                Estilo = DisplayStyleKind.SombreadoConBordes,
                 Subdisciplina = StringTable.GetCachedString4251(),
                 Visibles = Lista(Recinto, Interior, Entorno, new[] { StringTable.GetCachedString3887(), StringTable.GetCachedString3888() }),
             };
@@ -469,102 +469,102 @@ namespace ContractDocuments
             // is dark in cut and concrete grey on the surface, and 3908 takes a concrete cut fill.
             var estCimentacion = new ViewTemplate
             {
-                Clave = TemplateKey.EstCimentacion,
+                Clave = PlanPurpose.EstCimentacion,
                 Nombre = StringTable.GetCachedString4252(),
-                Familia = ViewFamily2.PlantaEstructural,
+                Familia = FamilyKind.PlantaEstructural,
                 Especialidad = Discipline2.Estructuras,
                 Escala = 50,
-                Detalle = DetailLevel.Alto,
+                Detalle = DetailLevelKind.Alto,
                 Subdisciplina = StringTable.GetCachedString4244(),
                 Visibles = Lista(new[] { StringTable.GetCachedString3888(), StringTable.GetCachedString3887(), StringTable.GetCachedString3886(), StringTable.GetCachedString3908(), StringTable.GetCachedString3892() }),
             };
-            estCimentacion.Graficos.Add(new GraphicOverride(StringTable.GetCachedString3888()) { RellenoSuperficie = GrisClaro, RellenoCorte = GrisClaro });
-            estCimentacion.Graficos.Add(new GraphicOverride(StringTable.GetCachedString3887()) { RellenoSuperficie = GrisClaro, RellenoCorte = GrisClaro });
-            estCimentacion.Graficos.Add(new GraphicOverride(StringTable.GetCachedString3886()) { RellenoCorte = GrisOscuro, RellenoSuperficie = GrisConcreto });
+            estCimentacion.Graficos.Add(new SectionStyle(StringTable.GetCachedString3888()) { RellenoSuperficie = GrisClaro, RellenoCorte = GrisClaro });
+            estCimentacion.Graficos.Add(new SectionStyle(StringTable.GetCachedString3887()) { RellenoSuperficie = GrisClaro, RellenoCorte = GrisClaro });
+            estCimentacion.Graficos.Add(new SectionStyle(StringTable.GetCachedString3886()) { RellenoCorte = GrisOscuro, RellenoSuperficie = GrisConcreto });
             estCimentacion.Graficos.Add(Material(StringTable.GetCachedString3908(), GrisConcreto));
             // Non-structural walls and the AcabadosEvvilin filter are hidden rather than
             // half-toned.
-            estCimentacion.Filtros.Add(new FilterRule2(FilterCategory.MurosNoEstructurales, null) { Visible = false });
-            estCimentacion.Filtros.Add(new FilterRule2(FilterCategory.AcabadosEvvilin, null) { Visible = false });
+            estCimentacion.Filtros.Add(new LayerItem(FilterKind.MurosNoEstructurales, null) { Visible = false });
+            estCimentacion.Filtros.Add(new LayerItem(FilterKind.AcabadosEvvilin, null) { Visible = false });
             plantillas.Add(estCimentacion);
 
             // Slab plan; unlike the foundation plan it adds 3924 and 3926 and leaves out 3888.
             var estLosas = new ViewTemplate
             {
-                Clave = TemplateKey.EstLosas,
+                Clave = PlanPurpose.EstLosas,
                 Nombre = StringTable.GetCachedString4253(),
-                Familia = ViewFamily2.PlantaEstructural,
+                Familia = FamilyKind.PlantaEstructural,
                 Especialidad = Discipline2.Estructuras,
                 Escala = 50,
-                Detalle = DetailLevel.Alto,
+                Detalle = DetailLevelKind.Alto,
                 Subdisciplina = StringTable.GetCachedString4244(),
                 Visibles = Lista(new[] { StringTable.GetCachedString3887(), StringTable.GetCachedString3886(), StringTable.GetCachedString3924(), StringTable.GetCachedString3908(), StringTable.GetCachedString3926(), StringTable.GetCachedString3892() }),
             };
             // 3886 gets dark grey on both fills, so it reads darker than 3887.
-            estLosas.Graficos.Add(new GraphicOverride(StringTable.GetCachedString3887()) { RellenoSuperficie = GrisViga, RellenoCorte = GrisViga });
-            estLosas.Graficos.Add(new GraphicOverride(StringTable.GetCachedString3886()) { RellenoCorte = GrisOscuro, RellenoSuperficie = GrisOscuro });
+            estLosas.Graficos.Add(new SectionStyle(StringTable.GetCachedString3887()) { RellenoSuperficie = GrisViga, RellenoCorte = GrisViga });
+            estLosas.Graficos.Add(new SectionStyle(StringTable.GetCachedString3886()) { RellenoCorte = GrisOscuro, RellenoSuperficie = GrisOscuro });
             estLosas.Graficos.Add(Material(StringTable.GetCachedString3908(), GrisMuro));
-            estLosas.Graficos.Add(new GraphicOverride(StringTable.GetCachedString3924()) { PesoProyeccion = 1 });
+            estLosas.Graficos.Add(new SectionStyle(StringTable.GetCachedString3924()) { PesoProyeccion = 1 });
             // Hides non-structural floors instead of non-structural walls, the reverse of
             // estCimentacion.
-            estLosas.Filtros.Add(new FilterRule2(FilterCategory.SuelosNoEstructurales, null) { Visible = false });
-            estLosas.Filtros.Add(new FilterRule2(FilterCategory.AcabadosEvvilin, null) { Visible = false });
+            estLosas.Filtros.Add(new LayerItem(FilterKind.SuelosNoEstructurales, null) { Visible = false });
+            estLosas.Filtros.Add(new LayerItem(FilterKind.AcabadosEvvilin, null) { Visible = false });
             plantillas.Add(estLosas);
 
             // 1:25 section, the finest scale in the catalogue.
             var estCorte = new ViewTemplate
             {
-                Clave = TemplateKey.EstCorte,
+                Clave = PlanPurpose.EstCorte,
                 Nombre = StringTable.GetCachedString4254(),
-                Familia = ViewFamily2.Corte,
+                Familia = FamilyKind.Corte,
                 Especialidad = Discipline2.Estructuras,
                 Escala = 25,
-                Detalle = DetailLevel.Alto,
+                Detalle = DetailLevelKind.Alto,
                 Subdisciplina = StringTable.GetCachedString4247(),
                 Visibles = Lista(Estructura, new[] { StringTable.GetCachedString3892(), StringTable.GetCachedString3992(), StringTable.GetCachedString3993() }),
             };
             // These five entries keep black cut lines but no cut fill.
             foreach (string categoria in new[] { StringTable.GetCachedString3887(), StringTable.GetCachedString3886(), StringTable.GetCachedString3888(), StringTable.GetCachedString3924(), StringTable.GetCachedString3908() })
-                estCorte.Graficos.Add(new GraphicOverride(categoria) { SinRellenoCorte = true, ColorCorte = Negro });
-            estCorte.Graficos.Add(new GraphicOverride(StringTable.GetCachedString3892()) { ColorCorte = Negro, ColorProyeccion = Negro });
-            estCorte.Filtros.Add(new FilterRule2(FilterCategory.SuelosNoEstructurales, null) { Visible = false });
-            estCorte.Filtros.Add(new FilterRule2(FilterCategory.AcabadosEvvilin, null) { Visible = false });
+                estCorte.Graficos.Add(new SectionStyle(categoria) { SinRellenoCorte = true, ColorCorte = Negro });
+            estCorte.Graficos.Add(new SectionStyle(StringTable.GetCachedString3892()) { ColorCorte = Negro, ColorProyeccion = Negro });
+            estCorte.Filtros.Add(new LayerItem(FilterKind.SuelosNoEstructurales, null) { Visible = false });
+            estCorte.Filtros.Add(new LayerItem(FilterKind.AcabadosEvvilin, null) { Visible = false });
             // Non-structural walls stay visible but in half tone, while non-structural floors and
             // AcabadosEvvilin are hidden.
-            estCorte.Filtros.Add(new FilterRule2(FilterCategory.MurosNoEstructurales, null) { MedioTono = true });
+            estCorte.Filtros.Add(new LayerItem(FilterKind.MurosNoEstructurales, null) { MedioTono = true });
             plantillas.Add(estCorte);
 
             // Structural 3D view that hides all three non-structural filter categories.
             var est3D = new ViewTemplate
             {
-                Clave = TemplateKey.Struct3D,
+                Clave = PlanPurpose.Est3D,
                 Nombre = StringTable.GetCachedString4255(),
-                Familia = ViewFamily2.Vista3D,
+                Familia = FamilyKind.Vista3D,
                 Especialidad = Discipline2.Estructuras,
                 Escala = 100,
-                Detalle = DetailLevel.Medio,
-                Estilo = DisplayStyle2.SombreadoConBordes,
+                Detalle = DetailLevelKind.Medio,
+                Estilo = DisplayStyleKind.SombreadoConBordes,
                 Subdisciplina = StringTable.GetCachedString4251(),
                 Visibles = Lista(Estructura, new[] { StringTable.GetCachedString3892() }),
             };
-            est3D.Filtros.Add(new FilterRule2(FilterCategory.MurosNoEstructurales, null) { Visible = false });
-            est3D.Filtros.Add(new FilterRule2(FilterCategory.SuelosNoEstructurales, null) { Visible = false });
-            est3D.Filtros.Add(new FilterRule2(FilterCategory.AcabadosEvvilin, null) { Visible = false });
+            est3D.Filtros.Add(new LayerItem(FilterKind.MurosNoEstructurales, null) { Visible = false });
+            est3D.Filtros.Add(new LayerItem(FilterKind.SuelosNoEstructurales, null) { Visible = false });
+            est3D.Filtros.Add(new LayerItem(FilterKind.AcabadosEvvilin, null) { Visible = false });
             plantillas.Add(est3D);
 
             // The three electrical plans differ only in key, name and discipline list.
-            plantillas.Add(Construir(TemplateKey.IeAlumbrado, StringTable.GetCachedString4256(), Discipline2.Electricas, Alumbrado));
-            plantillas.Add(Construir(TemplateKey.IeTomacorrientes, StringTable.GetCachedString4257(), Discipline2.Electricas, Tomacorrientes));
-            plantillas.Add(Construir(TemplateKey.IeComunicaciones, StringTable.GetCachedString4258(), Discipline2.Electricas, Comunicaciones));
+            plantillas.Add(Construir(PlanPurpose.IeAlumbrado, StringTable.GetCachedString4256(), Discipline2.Electricas, Alumbrado));
+            plantillas.Add(Construir(PlanPurpose.IeTomacorrientes, StringTable.GetCachedString4257(), Discipline2.Electricas, Tomacorrientes));
+            plantillas.Add(Construir(PlanPurpose.IeComunicaciones, StringTable.GetCachedString4258(), Discipline2.Electricas, Comunicaciones));
 
             // Water plan: the water and fire rules are visible, while the drainage and gas rules
             // are hidden.
-            ViewTemplate sanitariaAgua = Construir(TemplateKey.IsAgua, StringTable.GetCachedString4259(), Discipline2.Sanitarias, RedDeTuberias);
+            ViewTemplate sanitariaAgua = Construir(PlanPurpose.IsAgua, StringTable.GetCachedString4259(), Discipline2.Sanitarias, RedDeTuberias);
             AplicarRedDeTuberias(sanitariaAgua, conAgua: true, conDesague: false);
             plantillas.Add(sanitariaAgua);
 
             // Same visible list as the water plan; only the filter flags are swapped.
-            ViewTemplate sanitariaDesague = Construir(TemplateKey.IsDesague, StringTable.GetCachedString4260(), Discipline2.Sanitarias, RedDeTuberias);
+            ViewTemplate sanitariaDesague = Construir(PlanPurpose.IsDesague, StringTable.GetCachedString4260(), Discipline2.Sanitarias, RedDeTuberias);
             AplicarRedDeTuberias(sanitariaDesague, conAgua: false, conDesague: true);
             plantillas.Add(sanitariaDesague);
 
@@ -572,12 +572,12 @@ namespace ContractDocuments
             // on both the water and drainage filters; gas stays hidden.
             var sanitariaIso = new ViewTemplate
             {
-                Clave = TemplateKey.IsIsometrico,
+                Clave = PlanPurpose.IsIsometrico,
                 Nombre = StringTable.GetCachedString4261(),
-                Familia = ViewFamily2.Vista3D,
+                Familia = FamilyKind.Vista3D,
                 Especialidad = Discipline2.Sanitarias,
                 Escala = 50,
-                Detalle = DetailLevel.Bajo,
+                Detalle = DetailLevelKind.Gruesa,
                 Subdisciplina = StringTable.GetCachedString4251(),
                 Visibles = Lista(RedDeTuberias),
             };
@@ -585,7 +585,7 @@ namespace ContractDocuments
             plantillas.Add(sanitariaIso);
 
             // Duct plan, to which no pipe-system filters are added.
-            plantillas.Add(Construir(TemplateKey.MecClimatizacion, StringTable.GetCachedString4262(), Discipline2.Mecanicas, RedDeConductos));
+            plantillas.Add(Construir(PlanPurpose.MecClimatizacion, StringTable.GetCachedString4262(), Discipline2.Mecanicas, RedDeConductos));
 
             return plantillas;
         }

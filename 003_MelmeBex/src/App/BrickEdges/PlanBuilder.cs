@@ -549,8 +549,8 @@ namespace App.BrickEdges
             {
                 // The group comes from the type name and the text of its classification enum;
                 // types placed in Otro are not recorded.
-                LayerGroup grupo = ViewTemplateCatalog.ClassifyPipeSystem(tipo.Name, tipo.SystemClassification.ToString());
-                if (grupo == LayerGroup.Otro) continue;
+                PipeSystem grupo = ViewTemplateCatalog.ClassifyPipeSystem(tipo.Name, tipo.SystemClassification.ToString());
+                if (grupo == PipeSystem.Otro) continue;
 
                 if (!plan.SistemasDeTuberia.TryGetValue(grupo, out List<long>? ids))
                     plan.SistemasDeTuberia[grupo] = ids = new List<long>();
@@ -565,8 +565,8 @@ namespace App.BrickEdges
 
             // Inverts the group lists into a lookup from system type id to group; an id listed
             // under two groups keeps the last one enumerated.
-            Dictionary<long, LayerGroup> grupoDeSistema = new Dictionary<long, LayerGroup>();
-            foreach (KeyValuePair<LayerGroup, List<long>> grupo in plan.SistemasDeTuberia)
+            Dictionary<long, PipeSystem> grupoDeSistema = new Dictionary<long, PipeSystem>();
+            foreach (KeyValuePair<PipeSystem, List<long>> grupo in plan.SistemasDeTuberia)
             {
                 foreach (long tipo in grupo.Value) grupoDeSistema[tipo] = grupo.Key;
             }
@@ -601,7 +601,7 @@ namespace App.BrickEdges
                 // pipe under TuberiaSinSistema; types grouped as Otro were never added, so they
                 // land there too.
                 ElementId? tipo = el.get_Parameter((BuiltInParameter)(-1140334))?.AsElementId();
-                if (tipo != null && grupoDeSistema.TryGetValue(ModelExtensions.ElementIdToLong(tipo), out LayerGroup g))
+                if (tipo != null && grupoDeSistema.TryGetValue(ModelExtensions.ElementIdToLong(tipo), out PipeSystem g))
                 {
                     // A pipe whose group is neither water/fire nor drainage/vent adds to no count.
                     if (ViewTemplateCatalog.IsWaterOrFireLine(g)) k.Agua++;

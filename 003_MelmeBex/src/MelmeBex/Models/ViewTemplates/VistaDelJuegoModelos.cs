@@ -117,8 +117,8 @@ public sealed class PlanDelJuego
     public List<string> Avisos { get; } = new List<string>();
 
     /// <summary>Sistemas de tubería que existen en el documento, con sus ids.</summary>
-    public Dictionary<global::ContractDocuments.LayerGroup, List<long>> SistemasDeTuberia { get; }
-        = new Dictionary<global::ContractDocuments.LayerGroup, List<long>>();
+    public Dictionary<global::ContractDocuments.PipeSystem, List<long>> SistemasDeTuberia { get; }
+        = new Dictionary<global::ContractDocuments.PipeSystem, List<long>>();
 
     /// <summary>Título del documento.</summary>
     public string Documento { get; set; } = string.Empty;

@@ -1,0 +1,12 @@
+/*
+ * Detail level a view template sets.
+ */
+namespace MelmeBex.Models.ViewTemplates
+{
+    public enum DetailLevelKind
+    {
+        Gruesa,
+        Medio,
+        Alto
+    }
+}

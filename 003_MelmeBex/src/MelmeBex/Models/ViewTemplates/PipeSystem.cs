@@ -1,0 +1,17 @@
+/*
+ * Pipe system group a template filter shows (Otro when the system fits none).
+ */
+namespace MelmeBex.Models.ViewTemplates
+{
+    public enum PipeSystem
+    {
+        AguaFria,
+        AguaCaliente,
+        ContraIncendios,
+        Desague,
+        Ventilacion,
+        Pluvial,
+        Gas,
+        Otro
+    }
+}
