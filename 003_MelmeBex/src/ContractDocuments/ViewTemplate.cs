@@ -1,5 +1,3 @@
-using MelmeBex.Models.ViewTemplates;
-
 using System.Collections.Generic;
 
 namespace ContractDocuments

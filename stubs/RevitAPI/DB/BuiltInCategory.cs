@@ -121,5 +121,7 @@ namespace Autodesk.Revit.DB
         OST_FurnitureSystems = -2001100,
         OST_CurtainWallMullions = -2000171,
         OST_StructConnectionPlates = -2009080,
+        OST_StructConnectionAnchors = -2009081,
+        OST_Mass = -2003400,
     }
 }

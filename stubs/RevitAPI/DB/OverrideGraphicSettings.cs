@@ -7,6 +7,11 @@ namespace Autodesk.Revit.DB
         public Color SurfaceForegroundPatternColor { get; private set; }
         public ElementId SurfaceForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
         public bool IsSurfaceForegroundPatternVisible { get; private set; } = true;
+        public OverrideGraphicSettings SetSurfaceForegroundPatternVisible(bool visible) { IsSurfaceForegroundPatternVisible = visible; return this; }
+        public bool IsCutForegroundPatternVisible { get; private set; } = true;
+        public OverrideGraphicSettings SetCutForegroundPatternVisible(bool visible) { IsCutForegroundPatternVisible = visible; return this; }
+        public bool IsCutBackgroundPatternVisible { get; private set; } = true;
+        public OverrideGraphicSettings SetCutBackgroundPatternVisible(bool visible) { IsCutBackgroundPatternVisible = visible; return this; }
         public Color CutForegroundPatternColor { get; private set; }
         public ElementId CutForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
         public Color CutLineColor { get; private set; }

@@ -30,6 +30,7 @@ namespace Autodesk.Revit.DB
         public static FilterRule CreateGreaterOrEqualRule(ElementId parameter, double value, double epsilon) => new FilterDoubleRule(parameter, new FilterNumericGreaterOrEqual(), value, epsilon);
         public static FilterRule CreateLessRule(ElementId parameter, double value, double epsilon) => new FilterDoubleRule(parameter, new FilterNumericLess(), value, epsilon);
         public static FilterRule CreateLessOrEqualRule(ElementId parameter, double value, double epsilon) => new FilterDoubleRule(parameter, new FilterNumericLessOrEqual(), value, epsilon);
+        public static FilterRule CreateEqualsRule(ElementId parameter, ElementId value) => CreateEqualsRule(parameter, value.IntegerValue);
         public static FilterRule CreateEqualsRule(ElementId parameter, int value) => new FilterIntegerRule(parameter, new FilterNumericEquals(), value);
         public static FilterRule CreateNotEqualsRule(ElementId parameter, int value) => new FilterInverseRule(new FilterIntegerRule(parameter, new FilterNumericEquals(), value));
         public static FilterRule CreateGreaterRule(ElementId parameter, int value) => new FilterIntegerRule(parameter, new FilterNumericGreater(), value);

@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class PhaseArray : System.Collections.Generic.List<Phase>
     {
+        public int Size => Count;
     }
 }

@@ -45,7 +45,9 @@ namespace Autodesk.Revit.DB
         private readonly HashSet<ElementId> _hidden = new HashSet<ElementId>();
         public bool CanCategoryBeHidden(ElementId categoryId) => !IsTemplate;
         public bool GetCategoryHidden(ElementId categoryId) => _hidden.Contains(categoryId);
-        public void SetCategoryHidden(ElementId categoryId, bool hide) { if (hide) _hidden.Add(categoryId); else _hidden.Remove(categoryId); }
+        public void SetCategoryHidden(ElementId categoryId, bool hidden) { if (hidden) _hidden.Add(categoryId); else _hidden.Remove(categoryId); }
+        public bool IsCategoryOverridable(ElementId categoryId) => true;
+        public bool IsValidViewTemplate(ElementId templateId) => Document?.GetElement(templateId) is View template && template.IsTemplate;
         private readonly Dictionary<ElementId, OverrideGraphicSettings> _categoryOverrides = new Dictionary<ElementId, OverrideGraphicSettings>();
         public OverrideGraphicSettings GetCategoryOverrides(ElementId categoryId) => _categoryOverrides.TryGetValue(categoryId, out var o) ? o : new OverrideGraphicSettings();
         public void SetCategoryOverrides(ElementId categoryId, OverrideGraphicSettings overrideGraphicSettings) => _categoryOverrides[categoryId] = overrideGraphicSettings;
@@ -72,6 +74,7 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<ElementId, OverrideGraphicSettings> _filterOverrides = new Dictionary<ElementId, OverrideGraphicSettings>();
         private readonly HashSet<ElementId> _hiddenFilters = new HashSet<ElementId>();
         public ICollection<ElementId> GetFilters() => new List<ElementId>(_filters);
+        public void RemoveFilter(ElementId filterElementId) { _filters.Remove(filterElementId); _hiddenFilters.Remove(filterElementId); }
         public void AddFilter(ElementId filterElementId) { if (!_filters.Contains(filterElementId)) _filters.Add(filterElementId); }
         public OverrideGraphicSettings GetFilterOverrides(ElementId filterElementId) => _filterOverrides.TryGetValue(filterElementId, out var o) ? o : new OverrideGraphicSettings();
         public void SetFilterOverrides(ElementId filterElementId, OverrideGraphicSettings settings) { AddFilter(filterElementId); _filterOverrides[filterElementId] = settings; }
@@ -79,6 +82,8 @@ namespace Autodesk.Revit.DB
         public void SetFilterVisibility(ElementId filterElementId, bool visibility) { AddFilter(filterElementId); if (visibility) _hiddenFilters.Remove(filterElementId); else _hiddenFilters.Add(filterElementId); }
         public System.Collections.Generic.ICollection<ElementId> NonControlledTemplateParameterIds { get; } = new System.Collections.Generic.List<ElementId>();
         public System.Collections.Generic.ICollection<ElementId> GetNonControlledTemplateParameterIds() => NonControlledTemplateParameterIds;
+        public System.Collections.Generic.ICollection<ElementId> GetTemplateParameterIds() => new System.Collections.Generic.List<ElementId>();
+        public void SetNonControlledTemplateParameterIds(System.Collections.Generic.ICollection<ElementId> newSet) { NonControlledTemplateParameterIds.Clear(); foreach (ElementId id in newSet) NonControlledTemplateParameterIds.Add(id); }
         public bool IsFilterApplied(ElementId filterElementId) => _filters.Contains(filterElementId);
     }
 }

@@ -122,7 +122,7 @@ namespace App.BrickEdges
                 if (piso.Tipo == TipoPiso.Piso || piso.Tipo == TipoPiso.Azotea)
                 {
                     PropositoPlano propArq = piso.Tipo == TipoPiso.Azotea
-                        ? PropositoPlano.Cubiertas : PropositoPlano.Arquitectonica;
+                        ? PropositoPlano.Azotea : PropositoPlano.Distribucion;
                     AddLevelPlan(plan, existentes, PlanPurpose.ArqPlanta, piso, piso.NivelArquitectura, propArq,
                         ComputeRange(propArq, piso.NivelArquitectura, piso), ++orden,
                         NombresDelJuego.TituloDePlanta(PlanPurpose.ArqPlanta, piso, null));
@@ -461,10 +461,10 @@ namespace App.BrickEdges
                 if (elemento is not Floor firmeza) continue;
                 if (HasTypeWithPrefix(doc, firmeza)) continue;
 
-                // A floor whose parameter reads 1 counts under Cubiertas; any other value or a
-                // missing parameter counts under Forjado.
+                // A floor whose parameter reads 1 counts under LosasEstructurales; any other value or a
+                // missing parameter counts under SuelosArquitectura.
                 bool cubierta = firmeza.get_Parameter((BuiltInParameter)(-1001954))?.AsInteger() == 1;
-                AddSignal(firmeza.LevelId, cubierta ? SenalNivel.Cubiertas : SenalNivel.Forjado, ref s);
+                AddSignal(firmeza.LevelId, cubierta ? SenalNivel.LosasEstructurales : SenalNivel.SuelosArquitectura, ref s);
             }
 
             foreach (Element elemento in CollectElementsByCategory(doc, BuiltInCategory.OST_Ceilings))

@@ -1,7 +1,7 @@
 /*
  * Visual style a view template sets.
  */
-namespace MelmeBex.Models.ViewTemplates
+namespace ContractDocuments
 {
     public enum DisplayStyleKind
     {

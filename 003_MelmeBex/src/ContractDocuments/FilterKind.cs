@@ -1,7 +1,7 @@
 /*
  * Kind of filter row a view template carries; Sistema rows also name their pipe system.
  */
-namespace MelmeBex.Models.ViewTemplates
+namespace ContractDocuments
 {
     public enum FilterKind
     {

@@ -1,7 +1,7 @@
 /*
  * Which plan a view template serves (the template's key in the catalogue); one member per template the catalogue builds.
  */
-namespace MelmeBex.Models.ViewTemplates
+namespace ContractDocuments
 {
     public enum PlanPurpose
     {

@@ -1,7 +1,7 @@
 /*
  * Kind of view a template is applied to.
  */
-namespace MelmeBex.Models.ViewTemplates
+namespace ContractDocuments
 {
     public enum FamilyKind
     {

@@ -2,7 +2,7 @@
  * Specialty a view template belongs to. The values are the host's view discipline numbers: callers cast
  * them to int and store them in (and compare them with) the view's discipline parameter.
  */
-namespace MelmeBex.Models.ViewTemplates
+namespace ContractDocuments
 {
     public enum Discipline2
     {

@@ -1,7 +1,7 @@
 /*
  * Detail level a view template sets.
  */
-namespace MelmeBex.Models.ViewTemplates
+namespace ContractDocuments
 {
     public enum DetailLevelKind
     {

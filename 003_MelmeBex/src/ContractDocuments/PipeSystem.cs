@@ -1,7 +1,7 @@
 /*
  * Pipe system group a template filter shows (Otro when the system fits none).
  */
-namespace MelmeBex.Models.ViewTemplates
+namespace ContractDocuments
 {
     public enum PipeSystem
     {
