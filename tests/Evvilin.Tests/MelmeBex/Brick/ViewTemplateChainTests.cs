@@ -1,0 +1,78 @@
+using System.Linq;
+using App.BrickEdges;
+using Autodesk.Revit.DB;
+using ContractDocuments;
+using MelmeBex.Models.ViewTemplates;
+using Xunit;
+
+namespace Evvilin.Tests.MelmeBex.Brick
+{
+    // The view set chain: catalogue definitions, templates and views made from a plan, and the model analysis.
+    public class ViewTemplateChainTests
+    {
+        private static Document PlanDocument()
+        {
+            var doc = new Document();
+            Level.Create(doc, 0.0);
+            doc.Add(new ViewFamilyType { ViewFamily = ViewFamily.FloorPlan });
+            return doc;
+        }
+
+        [Fact]
+        public void SyncBuildsTheArchitecturalPlanTemplateFromTheCatalogue()
+        {
+            var doc = PlanDocument();
+            var plan = new PlanDelJuego();
+            plan.Vistas.Add(new VistaPropuesta { Plantilla = PlanPurpose.ArqPlanta, Especialidad = Discipline2.Arquitectura, Seleccionada = true, Estado = EstadoPropuesta.Existe });
+
+            TemplateRunStats stats = ViewTemplateBuilder.SyncViewTemplates(doc, plan, new TemplateOptions());
+
+            Assert.Equal(1, stats.PlantillasCreadas);
+            Assert.Equal(0, stats.Errores);
+            View template = new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>().Single(v => v.IsTemplate);
+            ViewTemplate def = ViewTemplateCatalog.FindTemplate(PlanPurpose.ArqPlanta);
+            Assert.Equal(def.Nombre, template.Name);
+            Assert.Equal(ViewDetailLevel.Fine, template.DetailLevel);
+            Assert.Equal(DisplayStyle.HLR, template.DisplayStyle);
+        }
+
+        [Fact]
+        public void ASecondSyncWithoutUpdateReusesTheTemplate()
+        {
+            var doc = PlanDocument();
+            var plan = new PlanDelJuego();
+            plan.Vistas.Add(new VistaPropuesta { Plantilla = PlanPurpose.ArqPlanta, Seleccionada = true, Estado = EstadoPropuesta.Existe });
+            ViewTemplateBuilder.SyncViewTemplates(doc, plan, new TemplateOptions());
+
+            TemplateRunStats again = ViewTemplateBuilder.SyncViewTemplates(doc, plan, new TemplateOptions());
+
+            Assert.Equal(0, again.PlantillasCreadas);
+            Assert.Equal(0, again.PlantillasActualizadas);
+            Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>(), v => v.IsTemplate);
+        }
+
+        [Fact]
+        public void PipeTemplatesCarryOneFilterPerPipeSystemAndDisciplinesKeepTheHostNumbers()
+        {
+            ViewTemplate agua = ViewTemplateCatalog.FindTemplate(PlanPurpose.IsAgua);
+            var sistemas = agua.Filtros.Where(f => f.Tipo == FilterKind.Sistema).ToList();
+            Assert.Equal(7, sistemas.Count);
+            Assert.True(sistemas.Single(f => f.Grupo == PipeSystem.AguaFria).Visible);
+            Assert.False(sistemas.Single(f => f.Grupo == PipeSystem.Desague).Visible);
+            Assert.Equal(1, (int)ViewTemplateCatalog.FindTemplate(PlanPurpose.ArqPlanta).Especialidad);
+            Assert.Equal(2, (int)ViewTemplateCatalog.FindTemplate(PlanPurpose.EstLosas).Especialidad);
+        }
+
+        [Fact]
+        public void AnalysisOfAnEmptyModelCountsNoElements()
+        {
+            var doc = PlanDocument();
+
+            ModelAnalysisReport report = new TemplateAnalyzer(doc).Analyze();
+
+            Assert.True(report.Success);
+            Assert.Equal(0, report.TotalElements);
+            Assert.Equal(0, report.RoomCount);
+        }
+    }
+}
