@@ -71,7 +71,6 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<ElementId, OverrideGraphicSettings> _filterOverrides = new Dictionary<ElementId, OverrideGraphicSettings>();
         private readonly HashSet<ElementId> _hiddenFilters = new HashSet<ElementId>();
         public ICollection<ElementId> GetFilters() => new List<ElementId>(_filters);
-        public void RemoveFilter(ElementId filterElementId) { _filters.Remove(filterElementId); _hiddenFilters.Remove(filterElementId); }
         public void AddFilter(ElementId filterElementId) { if (!_filters.Contains(filterElementId)) _filters.Add(filterElementId); }
         public OverrideGraphicSettings GetFilterOverrides(ElementId filterElementId) => _filterOverrides.TryGetValue(filterElementId, out var o) ? o : new OverrideGraphicSettings();
         public void SetFilterOverrides(ElementId filterElementId, OverrideGraphicSettings settings) { AddFilter(filterElementId); _filterOverrides[filterElementId] = settings; }
