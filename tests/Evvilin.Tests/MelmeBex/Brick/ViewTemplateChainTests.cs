@@ -1,6 +1,8 @@
 using System.Linq;
 using App.BrickEdges;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using MelmeBex.Commands.ViewTemplates;
 using ContractDocuments;
 using MelmeBex.Models.ViewTemplates;
 using Xunit;
@@ -34,6 +36,25 @@ namespace Evvilin.Tests.MelmeBex.Brick
             Assert.Equal(def.Nombre, template.Name);
             Assert.Equal(ViewDetailLevel.Fine, template.DetailLevel);
             Assert.Equal(DisplayStyle.HLR, template.DisplayStyle);
+        }
+
+        [Fact]
+        public void TheHandlerAnalysesTheActiveDocumentIntoAPlan()
+        {
+            var doc = PlanDocument();
+            Level nivel = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().Single();
+            for (int i = 0; i < 3; i++)
+                doc.Add(new FamilyInstance { Category = new Category { Id = new ElementId(BuiltInCategory.OST_Doors) }, LevelId = nivel.Id });
+            PlanDelJuego analizado = null;
+            string error = null;
+            var handler = new JuegoDeVistasHandler { Crear = false, OnAnalizado = p => analizado = p, OnError = e => error = e };
+
+            handler.Execute(new UIApplication(null!) { ActiveUIDocument = new UIDocument(doc) });
+
+            Assert.Null(error);
+            Assert.NotNull(analizado);
+            Assert.Contains(analizado.Vistas, v => v.Plantilla == PlanPurpose.ArqPlanta && v.Estado == EstadoPropuesta.Nueva);
+            Assert.All(analizado.Vistas, v => Assert.Equal(v.Definicion.Especialidad, v.Especialidad));
         }
 
         [Fact]
