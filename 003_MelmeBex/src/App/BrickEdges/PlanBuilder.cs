@@ -122,7 +122,7 @@ namespace App.BrickEdges
                 if (piso.Tipo == TipoPiso.Piso || piso.Tipo == TipoPiso.Azotea)
                 {
                     PropositoPlano propArq = piso.Tipo == TipoPiso.Azotea
-                        ? PropositoPlano.Cubiertas : PropositoPlano.Arquitectonica;
+                        ? PropositoPlano.Azotea : PropositoPlano.Distribucion;
                     AddLevelPlan(plan, existentes, PlanPurpose.ArqPlanta, piso, piso.NivelArquitectura, propArq,
                         ComputeRange(propArq, piso.NivelArquitectura, piso), ++orden,
                         NombresDelJuego.TituloDePlanta(PlanPurpose.ArqPlanta, piso, null));
@@ -461,10 +461,10 @@ namespace App.BrickEdges
                 if (elemento is not Floor firmeza) continue;
                 if (HasTypeWithPrefix(doc, firmeza)) continue;
 
-                // A floor whose parameter reads 1 counts under Cubiertas; any other value or a
-                // missing parameter counts under Forjado.
+                // A floor whose parameter reads 1 counts under LosasEstructurales; any other value or a
+                // missing parameter counts under SuelosArquitectura.
                 bool cubierta = firmeza.get_Parameter((BuiltInParameter)(-1001954))?.AsInteger() == 1;
-                AddSignal(firmeza.LevelId, cubierta ? SenalNivel.Cubiertas : SenalNivel.Forjado, ref s);
+                AddSignal(firmeza.LevelId, cubierta ? SenalNivel.LosasEstructurales : SenalNivel.SuelosArquitectura, ref s);
             }
 
             foreach (Element elemento in CollectElementsByCategory(doc, BuiltInCategory.OST_Ceilings))
@@ -549,8 +549,8 @@ namespace App.BrickEdges
             {
                 // The group comes from the type name and the text of its classification enum;
                 // types placed in Otro are not recorded.
-                LayerGroup grupo = ViewTemplateCatalog.ClassifyPipeSystem(tipo.Name, tipo.SystemClassification.ToString());
-                if (grupo == LayerGroup.Otro) continue;
+                PipeSystem grupo = ViewTemplateCatalog.ClassifyPipeSystem(tipo.Name, tipo.SystemClassification.ToString());
+                if (grupo == PipeSystem.Otro) continue;
 
                 if (!plan.SistemasDeTuberia.TryGetValue(grupo, out List<long>? ids))
                     plan.SistemasDeTuberia[grupo] = ids = new List<long>();
@@ -565,8 +565,8 @@ namespace App.BrickEdges
 
             // Inverts the group lists into a lookup from system type id to group; an id listed
             // under two groups keeps the last one enumerated.
-            Dictionary<long, LayerGroup> grupoDeSistema = new Dictionary<long, LayerGroup>();
-            foreach (KeyValuePair<LayerGroup, List<long>> grupo in plan.SistemasDeTuberia)
+            Dictionary<long, PipeSystem> grupoDeSistema = new Dictionary<long, PipeSystem>();
+            foreach (KeyValuePair<PipeSystem, List<long>> grupo in plan.SistemasDeTuberia)
             {
                 foreach (long tipo in grupo.Value) grupoDeSistema[tipo] = grupo.Key;
             }
@@ -601,7 +601,7 @@ namespace App.BrickEdges
                 // pipe under TuberiaSinSistema; types grouped as Otro were never added, so they
                 // land there too.
                 ElementId? tipo = el.get_Parameter((BuiltInParameter)(-1140334))?.AsElementId();
-                if (tipo != null && grupoDeSistema.TryGetValue(ModelExtensions.ElementIdToLong(tipo), out LayerGroup g))
+                if (tipo != null && grupoDeSistema.TryGetValue(ModelExtensions.ElementIdToLong(tipo), out PipeSystem g))
                 {
                     // A pipe whose group is neither water/fire nor drainage/vent adds to no count.
                     if (ViewTemplateCatalog.IsWaterOrFireLine(g)) k.Agua++;
