@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Evvilin.Tests.RalnoVan
 {
-    /// <summary>Pins between lapped bars (CmdPinRebar), element sections (CmdBeamView), column stacks and the key check.</summary>
+    /// <summary>Pins between lapped bars (CmdPinRebar), element sections (CmdBeamView), the typical column sheet (CmdColumnTypical), column stacks and the key check.</summary>
     public class PlacementTests
     {
         private const double Mm = 1.0 / 304.8;
@@ -95,6 +95,31 @@ namespace Evvilin.Tests.RalnoVan
             Assert.Equal(20 + 2 * offset, across.CropBox.Max.Z * 2, 6);
             Assert.Equal("Beam Section - V-1", along.Name);
             Assert.NotEqual(along.Name, across.Name);
+        }
+
+        [Fact]
+        public void Typical_column_sheet_draws_the_section_its_cover_and_the_bar_grid()
+        {
+            var doc = new Document();
+            Assert.Null(new DraftingViewFactory(doc).CreateDraftingView("Column Typical - 400x400"));
+            doc.Add(new ViewFamilyType { Name = "Drafting", ViewFamily = ViewFamily.Drafting });
+            doc.Add(new TextNoteType { Name = "2.5mm" });
+            var factory = new DraftingViewFactory(doc);
+
+            var view = factory.CreateDraftingView("Column Typical - 400x400");
+            factory.DrawHoleGrid(view, 400, 400, 8, 16, 40);
+
+            Assert.Equal("Column Typical - 400x400", view.Name);
+            Assert.Equal(20, view.Scale);
+            var curves = new FilteredElementCollector(doc).OfClass(typeof(DetailCurve)).Cast<DetailCurve>()
+                .Where(c => c.OwnerViewId == view.Id).Select(c => c.GeometryCurve).ToList();
+            Assert.Equal(8, curves.OfType<Line>().Count());           // concrete outline and cover line
+            var centres = curves.OfType<Arc>().Select(a => a.Center).ToList();
+            Assert.Equal(16, centres.Count);                           // 8 bars, two half arcs each
+            // Corner bars sit on the cover line: 40 mm plus the 6 mm mark radius.
+            Assert.Contains(centres, c => c.IsAlmostEqualTo(new XYZ(46 * Mm, 46 * Mm, 0)));
+            Assert.Contains(centres, c => c.IsAlmostEqualTo(new XYZ(354 * Mm, 354 * Mm, 0)));
+            Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(TextNote)));
         }
 
         [Fact]
