@@ -26,6 +26,7 @@ namespace Autodesk.Revit.DB
         /// <summary>The element's parameters; get_Parameter finds a built-in one by its id (the enum value).</summary>
         public System.Collections.Generic.List<Parameter> Parameters { get; } = new System.Collections.Generic.List<Parameter>();
         public Parameter LookupParameter(string name) => Parameters.Find(p => p.Definition?.Name == name);
+        public System.Collections.Generic.IList<Parameter> GetParameters(string name) => Parameters.FindAll(p => p.Definition?.Name == name);
         public Parameter get_Parameter(BuiltInParameter parameterId) => Parameters.Find(p => p.Id.Value == (long)parameterId);
 
         /// <summary>Stand-in: the box and geometry hold what a caller put there; the host would compute them.</summary>
@@ -45,6 +46,9 @@ namespace Autodesk.Revit.DB
         private readonly System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity> _entities = new System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity>();
         public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => _entities.TryGetValue(schema.GUID, out var e) ? e : new ExtensibleStorage.Entity();
         public void SetEntity(ExtensibleStorage.Entity entity) => _entities[entity.Schema.GUID] = entity;
+        public bool DeleteEntity(ExtensibleStorage.Schema schema) => _entities.Remove(schema.GUID);
+        /// <summary>Stand-in: which elements generated a face is the host's geometry record; none here.</summary>
+        public System.Collections.Generic.ICollection<ElementId> GetGeneratingElementIds(GeometryObject geometryObject) => new System.Collections.Generic.List<ElementId>();
         public Parameter get_Parameter(Definition definition) => definition == null ? null : LookupParameter(definition.Name);
     }
 }
