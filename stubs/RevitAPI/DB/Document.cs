@@ -93,5 +93,13 @@ namespace Autodesk.Revit.DB
         public bool Export(string folder, string name, System.Collections.Generic.ICollection<ElementId> views, DWGExportOptions options) => false;
         public bool Export(string folder, string name, System.Collections.Generic.ICollection<ElementId> views, DXFExportOptions options) => false;
         public BindingMap ParameterBindings { get; } = new BindingMap();
+        public ProjectLocation ActiveProjectLocation { get; set; } = new ProjectLocation();
+        public PhaseArray Phases { get; } = new PhaseArray();
+        /// <summary>Stand-in: no exporter here, so no file is written.</summary>
+        public void Export(string folder, string name, NavisworksExportOptions options) { }
+        public bool Export(string folder, string name, IFCExportOptions options) => false;
+        public bool Export(string folder, string name, ViewSet views, FBXExportOptions options) => false;
+        public FamilyManager FamilyManager { get; } = new FamilyManager();
+        public Autodesk.Revit.Creation.FamilyItemFactory FamilyCreate => new Autodesk.Revit.Creation.FamilyItemFactory(this);
     }
 }

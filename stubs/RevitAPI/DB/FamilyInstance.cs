@@ -7,6 +7,8 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in: the family's own geometry, before cuts and joins: the element's geometry here.</summary>
         public GeometryElement GetOriginalGeometry(Options options) => Geometry;
         public Element Host { get; set; }
+        /// <summary>Whether the instance geometry differs from its type's (cuts, joins); none here.</summary>
+        public bool HasModifiedGeometry() => false;
         public Structure.StructuralType StructuralType { get; set; }
         public Structure.StructuralMaterialType StructuralMaterialType { get; set; }
         public FamilyInstance SuperComponent { get; set; }

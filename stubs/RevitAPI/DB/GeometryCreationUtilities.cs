@@ -12,5 +12,6 @@ namespace Autodesk.Revit.DB
         public static Solid CreateSweptGeometry(CurveLoop sweepPath, int pathAttachmentCrvIdx, double pathAttachmentParam, IList<CurveLoop> profileLoops) => new Solid();
         public static Solid CreateSweptGeometry(CurveLoop sweepPath, int pathAttachmentCrvIdx, double pathAttachmentParam, IList<CurveLoop> profileLoops, SolidOptions options) => new Solid();
         public static Solid CreateRevolvedGeometry(Frame coordinateFrame, IList<CurveLoop> profileLoops, double startAngle, double endAngle, SolidOptions options) => new Solid();
+        public static Solid CreateLoftGeometry(IList<CurveLoop> profileLoops, SolidOptions options) => new Solid();
     }
 }

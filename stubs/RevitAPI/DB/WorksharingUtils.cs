@@ -5,5 +5,7 @@ namespace Autodesk.Revit.DB
     public static class WorksharingUtils
     {
         public static WorksharingTooltipInfo GetWorksharingTooltipInfo(Document document, ElementId elementId) => new WorksharingTooltipInfo();
+        /// <summary>Stand-in: no central model, so nothing is owned by another user.</summary>
+        public static CheckoutStatus GetCheckoutStatus(Document document, ElementId elementId) => CheckoutStatus.NotOwned;
     }
 }
