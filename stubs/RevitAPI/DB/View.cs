@@ -11,6 +11,7 @@ namespace Autodesk.Revit.DB
         public int Scale { get; set; } = 100;
         public ViewType ViewType { get; set; }
         public Level GenLevel { get; set; }
+        public SketchPlane SketchPlane { get; set; }
         /// <summary>Stand-in: temporary isolation is host display state; nothing to do here.</summary>
         public void IsolateElementsTemporary(System.Collections.Generic.ICollection<ElementId> elementIds) { }
         public void IsolateCategoriesTemporary(System.Collections.Generic.ICollection<ElementId> categoryIds) { }
@@ -76,5 +77,8 @@ namespace Autodesk.Revit.DB
         public void SetFilterOverrides(ElementId filterElementId, OverrideGraphicSettings settings) { AddFilter(filterElementId); _filterOverrides[filterElementId] = settings; }
         public bool GetFilterVisibility(ElementId filterElementId) => !_hiddenFilters.Contains(filterElementId);
         public void SetFilterVisibility(ElementId filterElementId, bool visibility) { AddFilter(filterElementId); if (visibility) _hiddenFilters.Remove(filterElementId); else _hiddenFilters.Add(filterElementId); }
+        public System.Collections.Generic.ICollection<ElementId> NonControlledTemplateParameterIds { get; } = new System.Collections.Generic.List<ElementId>();
+        public System.Collections.Generic.ICollection<ElementId> GetNonControlledTemplateParameterIds() => NonControlledTemplateParameterIds;
+        public bool IsFilterApplied(ElementId filterElementId) => _filters.Contains(filterElementId);
     }
 }

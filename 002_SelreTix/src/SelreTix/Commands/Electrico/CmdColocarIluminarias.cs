@@ -21,5 +21,10 @@ namespace SelreTix.Commands.Electrico
             if (!string.IsNullOrEmpty(internalMessage)) message = internalMessage;
             return result;
         }
+
+        /// <summary>Abre la ventana de luminarias sobre el ambiente seleccionado o pedido.</summary>
+        public static Result OpenFromUiApp(UIApplication uiApp, out string message)
+            => FiltroAmbiente.AbrirSobreAmbiente(uiApp, "CmdColocarIluminarias", Lang.Get("Ilu_PideAmbiente"),
+                ambiente => new ColocarIluminariasWindow(uiApp, ambiente), out message);
     }
 }
