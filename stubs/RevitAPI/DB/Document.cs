@@ -73,6 +73,12 @@ namespace Autodesk.Revit.DB
         public WorksetTable GetWorksetTable() => _worksets;
         private readonly Units _units = new Units();
         public Units GetUnits() => _units;
+        public Autodesk.Revit.DB.Architecture.Room GetRoomAtPoint(XYZ point)
+        {
+            foreach (var e in _elements.Values) if (e is Autodesk.Revit.DB.Architecture.Room r && r.IsPointInRoom(point)) return r;
+            return null;
+        }
+        public Autodesk.Revit.DB.Architecture.Room GetRoomAtPoint(XYZ point, Phase phase) => GetRoomAtPoint(point);
         /// <summary>Stand-in: regeneration is the host's work.</summary>
         public void Regenerate() { }
         /// <summary>Stand-in: saving the file is the host's work; nothing is written.</summary>
