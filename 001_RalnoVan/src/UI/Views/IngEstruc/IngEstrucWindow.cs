@@ -1,0 +1,81 @@
+/*
+ * The structural engineering window that CmdIngEstruc opens, built in code: on opening it reads
+ * the document's structural model with RevitModelExtractor and shows it in two tabs, SeismicView
+ * (seismic and live loads) and DiagramsView (member force diagrams). The seismic tab's
+ * «Analizar combinaciones E.060» runs LoadCombinationService.RunAllCombinations on the model and
+ * the diagrams are redrawn from the envelope it leaves active; the status line shows the run's
+ * summary or the error that stopped it.
+ */
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using Autodesk.Revit.DB;
+using RalnoVan.Helpers;
+using RalnoVan.Localization;
+using RalnoVan.Models.IngEstruc;
+using RalnoVan.Services.IngEstruc;
+
+namespace RalnoVan.UI.Views.IngEstruc
+{
+    public sealed class IngEstrucWindow : Window
+    {
+        private readonly Document _doc;
+        private readonly SeismicView _seismic = new SeismicView();
+        private readonly DiagramsView _diagrams = new DiagramsView();
+        private readonly TextBlock _estado = new TextBlock { Margin = new Thickness(8, 4, 8, 4) };
+        private StructuralModel? _model;
+
+        public IngEstrucWindow(Document doc)
+        {
+            _doc = doc;
+            Title = Lang.Get("IngEstruc_IngEstruc");
+            Width = 1100;
+            Height = 760;
+            WindowStartupLocation = WindowStartupLocation.CenterScreen;
+
+            var tabs = new TabControl();
+            tabs.Items.Add(new TabItem { Header = "Sismo y cargas", Content = _seismic });
+            tabs.Items.Add(new TabItem { Header = "Diagramas", Content = _diagrams });
+            _seismic.RunCombinationsRequested += (s, e) => Analizar();
+
+            var raiz = new DockPanel();
+            DockPanel.SetDock(_estado, Dock.Bottom);
+            raiz.Children.Add(_estado);
+            raiz.Children.Add(tabs);
+            Content = raiz;
+
+            Loaded += (s, e) => Importar();
+        }
+
+        private void Importar()
+        {
+            using (BusyOverlay.Show(Lang.Get("Busy_Working")))
+            {
+                _model = new RevitModelExtractor(_doc).Extract();
+                _estado.Text = _model.Status;
+                _seismic.UpdateView(_model);
+                _diagrams.UpdateView(_model, null!);
+            }
+        }
+
+        private void Analizar()
+        {
+            if (_model == null) return;
+            using (BusyOverlay.Show(Lang.Get("Busy_Working")))
+            {
+                try
+                {
+                    var resumen = LoadCombinationService.RunAllCombinations(_model);
+                    _estado.Text = resumen.Message;
+                }
+                catch (InvalidOperationException ex)
+                {
+                    _estado.Text = ex.Message;
+                    MessageBox.Show(ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
+                // The active results are the envelope, which belongs to no single load case.
+                _diagrams.UpdateView(_model, null!);
+            }
+        }
+    }
+}
