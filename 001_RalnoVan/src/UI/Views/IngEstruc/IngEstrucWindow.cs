@@ -1,7 +1,8 @@
 /*
  * The structural engineering window that CmdIngEstruc opens, built in code: on opening it reads
- * the document's structural model with RevitModelExtractor and shows it in two tabs, SeismicView
- * (seismic and live loads) and DiagramsView (member force diagrams). The seismic tab's
+ * the document's structural model with RevitModelExtractor and shows it in tabs: SeismicView
+ * (seismic and live loads), DiagramsView (member force diagrams), SectionsView, DisplacementsView,
+ * DesignRCView and VerificationView. The seismic tab's
  * «Analizar combinaciones E.060» runs LoadCombinationService.RunAllCombinations on the model and
  * the diagrams are redrawn from the envelope it leaves active; the status line shows the run's
  * summary or the error that stopped it.
@@ -22,6 +23,10 @@ namespace RalnoVan.UI.Views.IngEstruc
         private readonly Document _doc;
         private readonly SeismicView _seismic = new SeismicView();
         private readonly DiagramsView _diagrams = new DiagramsView();
+        private readonly SectionsView _sections = new SectionsView();
+        private readonly DisplacementsView _displacements = new DisplacementsView();
+        private readonly DesignRCView _design = new DesignRCView();
+        private readonly VerificationView _verification = new VerificationView();
         private readonly TextBlock _estado = new TextBlock { Margin = new Thickness(8, 4, 8, 4) };
         private StructuralModel? _model;
 
@@ -36,6 +41,10 @@ namespace RalnoVan.UI.Views.IngEstruc
             var tabs = new TabControl();
             tabs.Items.Add(new TabItem { Header = "Sismo y cargas", Content = _seismic });
             tabs.Items.Add(new TabItem { Header = "Diagramas", Content = _diagrams });
+            tabs.Items.Add(new TabItem { Header = "Secciones", Content = _sections });
+            tabs.Items.Add(new TabItem { Header = "Desplazamientos", Content = _displacements });
+            tabs.Items.Add(new TabItem { Header = "Diseño", Content = _design });
+            tabs.Items.Add(new TabItem { Header = "Verificación", Content = _verification });
             _seismic.RunCombinationsRequested += (s, e) => Analizar();
 
             var raiz = new DockPanel();
@@ -55,7 +64,16 @@ namespace RalnoVan.UI.Views.IngEstruc
                 _estado.Text = _model.Status;
                 _seismic.UpdateView(_model);
                 _diagrams.UpdateView(_model, null!);
+                Mostrar();
             }
+        }
+
+        private void Mostrar()
+        {
+            _sections.UpdateView(_model!);
+            _displacements.UpdateView(_model!);
+            _design.UpdateView(_model);
+            _verification.UpdateView(_model!);
         }
 
         private void Analizar()
@@ -75,6 +93,7 @@ namespace RalnoVan.UI.Views.IngEstruc
                 }
                 // The active results are the envelope, which belongs to no single load case.
                 _diagrams.UpdateView(_model, null!);
+                Mostrar();
             }
         }
     }
