@@ -253,6 +253,37 @@ public partial class RoomFinishBuilder
         public bool Cerrado;
     }
 
+    /// <summary>Caja de búsqueda y lista de obstáculos que AddSolidCandidate llena.</summary>
+    private struct ObstacleCollector
+    {
+        public XYZ min;
+        public XYZ max;
+        public List<Obstacle> lista;
+    }
+
+    /// <summary>Aristas y desplazamientos que IntersectEdges lee.</summary>
+    private struct EdgeOffsetContext
+    {
+        public List<Edge2> aristas;
+        public double[] deltas;
+    }
+
+    /// <summary>Círculo del arco desplazado y el ambiente de cuyo nivel toma la cota.</summary>
+    private struct ArcInfo
+    {
+        public SlabProfile boundary;
+        public XYZ centro;
+        public double radio;
+    }
+
+    /// <summary>Marco de la sección de un barrido: origen, dirección horizontal y escala.</summary>
+    private struct PlanMapping
+    {
+        public XYZ origen;
+        public XYZ hacia;
+        public double escala;
+    }
+
     /// <summary>
     /// Descarta los fallos resolubles por construcción (solapes con el acabado que cubrimos).
     /// Si queda alguno ajeno, deja el aviso: no ocultamos lo que no controlamos.
