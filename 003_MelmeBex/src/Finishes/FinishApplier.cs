@@ -235,7 +235,7 @@ namespace Finishes
                 // ──────────────────────────────────────────────────────────────
                 // 5) Aplicar sobre los elementos seleccionados (reemplazando).
                 // ──────────────────────────────────────────────────────────────
-                var engineResult = _finishEngine.ReplaceFinishes(settingsMotor, this.WriteTraceParameters);
+                var engineResult = _finishEngine.Analizar(settingsMotor, this.WriteTraceParameters);
 
                 // Adaptar el resultado del motor al modelo de resultado de la ventana.
                 result.Detalle = engineResult;
@@ -349,10 +349,10 @@ namespace Finishes
         /// <summary>Limpia el texto antes de escribirlo en un parámetro.</summary>
         private static string SanitizeText(string material)
         {
-            // When StringChecks.gev accepts the input, the fixed replacement string is returned.
+            // For a null or empty input, the fixed replacement string is returned.
             // Otherwise four substrings are replaced in turn, each on the output of the previous
             // one.
-            if (StringChecks.gev(material)) return StringTable.DecodedString195();
+            if (string.IsNullOrEmpty(material)) return StringTable.DecodedString195();
             return material.Replace(StringTable.DecodedString199(),  StringTable.DecodedString195())
                            .Replace(StringTable.LookupString6513(),  StringTable.DecodedString195())
                            .Replace(StringTable.DecodedString359(),  StringTable.DecodedString195())
@@ -704,9 +704,9 @@ namespace Finishes
         /// </summary>
         private Autodesk.Revit.DB.ElementId EnsureWallType(MelmeBex.Models.AcabadosManual.FinishLayerSettings layer, ref int typesCreated)
         {
-            // Returns null when layer is null or StringChecks.gew rejects its TypeName, and the
+            // Returns null when layer is null or its TypeName is blank, and the
             // layer is then not applied.
-            if (layer == null || StringChecks.gew(layer.TypeName)) return null;
+            if (layer == null || string.IsNullOrWhiteSpace(layer.TypeName)) return null;
 
             string fullName = this.PrefixName(layer.TypeName);
 
@@ -758,7 +758,7 @@ namespace Finishes
         {
             // Same guard as EnsureWallType: a null layer or a type name rejected by
             // StringChecks.gew yields null.
-            if (layer == null || StringChecks.gew(layer.TypeName)) return null;
+            if (layer == null || string.IsNullOrWhiteSpace(layer.TypeName)) return null;
 
             string fullName = this.PrefixName(layer.TypeName);
 
@@ -800,7 +800,7 @@ namespace Finishes
         private Autodesk.Revit.DB.ElementId EnsureCeilingType(MelmeBex.Models.AcabadosManual.FinishLayerSettings layer, ref int typesCreated)
         {
             // Same guard and flow as the other two type builders, but with ceiling types.
-            if (layer == null || StringChecks.gew(layer.TypeName)) return null;
+            if (layer == null || string.IsNullOrWhiteSpace(layer.TypeName)) return null;
 
             string fullName = this.PrefixName(layer.TypeName);
 

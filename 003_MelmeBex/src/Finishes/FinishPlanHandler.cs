@@ -45,7 +45,7 @@ namespace Finishes
 
             if (!hayMateriales)
             {
-                return engine.ReplaceFinishes(p, null);
+                return engine.Analizar(p, null);
             }
 
             using (var tg = new TransactionGroup(_doc, StringTable.DecodedString259()))
@@ -65,7 +65,7 @@ namespace Finishes
                     txMat.Commit();
                 }
 
-                result = engine.ReplaceFinishes(p, null);
+                result = engine.Analizar(p, null);
                 // Assimilate merges the type transaction and the engine's changes into one undo
                 // step; RollBack also discards any ceiling types made above.
                 if (result.Success)

@@ -166,8 +166,8 @@ namespace Finishes
         /// </summary>
         private Solid ResolveWallBand(Solid banda, List<Obstacle> obstaculos, SlabProfile ambiente)
         {
-            Solid bruta = ClipSolidByObstacles(banda, obstaculos.Where(o => !o.EsAcabado).ToList());
-            Solid neta = ClipSolidByObstacles(bruta, obstaculos.Where(o => o.EsAcabado).ToList());
+            Solid bruta = ClipSolidByObstacles(banda, obstaculos.Where(o => !o.Acabado).ToList());
+            Solid neta = ClipSolidByObstacles(bruta, obstaculos.Where(o => o.Acabado).ToList());
             // Because of short-circuit evaluation, the room key is added to _caraCubierta only
             // when the volume test passes. Add returns false for a repeat, so each room is warned
             // about once.

@@ -202,7 +202,7 @@ namespace Finishes
         {
             // The sets object carries the parameters and the key sets into the update step that
             // runs inside the transaction.
-            var sets = new ParameterSets { Analyzer = this, parameters = parameters };
+            var sets = new ParameterSets { Owner = this, parameters = parameters };
 
             report = new FinishCheckResult();
             // Both sets use ordinal comparison, so matching is exact and case-sensitive.
@@ -433,7 +433,7 @@ namespace Finishes
                     {
                         Seccion = MoldingProfiles.BuildProfile(parameters.ZocaloDiseno, parameters.ZocaloAltura, espesor),
                         Material = parameters.ZocaloMaterialId ?? ElementId.InvalidElementId,
-                        Nombre = BuildProfileName(StringTable.LookupString6397() + MoldingProfiles.GetProfileLabel(parameters.ZocaloDiseno),
+                        Nombre = DescribeLayer(StringTable.LookupString6397() + MoldingProfiles.GetProfileLabel(parameters.ZocaloDiseno),
                             parameters.ZocaloAltura, espesor, parameters.ZocaloMaterialId),
                         Diseno = StringTable.LookupString6397() + MoldingProfiles.GetProfileLabel(parameters.ZocaloDiseno),
                         Alto = parameters.ZocaloAltura,
@@ -455,7 +455,7 @@ namespace Finishes
                 {
                     Seccion = MoldingProfiles.BuildScaledProfile(parameters.MolduraDiseno, parameters.MolduraTamano),
                     Material = parameters.MolduraMaterialId ?? ElementId.InvalidElementId,
-                    Nombre = BuildProfileName(StringTable.LookupString6398() + MoldingProfiles.GetMoldingLabel(parameters.MolduraDiseno),
+                    Nombre = DescribeLayer(StringTable.LookupString6398() + MoldingProfiles.GetMoldingLabel(parameters.MolduraDiseno),
                         parameters.MolduraTamano, parameters.MolduraTamano, parameters.MolduraMaterialId),
                     Diseno = StringTable.LookupString6398() + MoldingProfiles.GetMoldingLabel(parameters.MolduraDiseno),
                     Alto = parameters.MolduraTamano,

@@ -336,27 +336,27 @@ namespace Finishes
                             Edge2 arista = aristas[k];
                             if (!arista.Recta) continue;
 
-                            // GetEdgeExtent gives the parameter range d0 to d1 along the edge for
+                            // GetEdgeLimits gives the parameter range d0 to d1 along the edge for
                             // this layer's offsets, and edges shorter than a centimetre are
                             // dropped.
-                            var (d0, d1) = GetEdgeExtent(aristas, k, sec, grp);
+                            var (d0, d1) = GetEdgeLimits(aristas, k, sec, grp);
                             if (d1 - d0 < CentimetreInFeet) continue;
 
                             // A stretch is kept only where the edge, offset both to the wall axis
                             // and to just past the outer face, lies inside the room polygons.
                             List<(double, double)> tramos = GeometryUtils.IntersectIntervals(
-                                GetInsideIntervals(arista, d0, d1, ef, caras.Poligonos),
-                                GetInsideIntervals(arista, d0, d1, grp + CentimetreInFeet, caras.Poligonos));
+                                GetCoveredIntervals(arista, d0, d1, ef, caras.Poligonos),
+                                GetCoveredIntervals(arista, d0, d1, grp + CentimetreInFeet, caras.Poligonos));
                             // Stretches that fall inside the polygons of the other beams are
                             // removed.
                             foreach (PieceVolume anterior in delante)
-                                tramos = GeometryUtils.SubtractIntervals(tramos, GetInsideIntervals(arista, d0, d1, ef, anterior.Poligonos));
-                            List<(double, double, double)> techos = GetBeamSpans(arista, d0, d1, sec, grp, delante);
+                                tramos = GeometryUtils.SubtractIntervals(tramos, GetCoveredIntervals(arista, d0, d1, ef, anterior.Poligonos));
+                            List<(double, double, double)> techos = GetObstacleRanges(arista, d0, d1, sec, grp, delante);
                             foreach (var (c0, c1) in tramos)
                             {
                                 // Each stretch is split into pieces with their own top height,
                                 // using the spans of the other beams and zt as the default.
-                                foreach (var (t0, t1, tz) in SplitByHeights(c0, c1, zt, techos))
+                                foreach (var (t0, t1, tz) in SplitByLowestObstacle(c0, c1, zt, techos))
                                 {
                                     if (tz - zf < CentimetreInFeet) continue;
                                     // The endpoints are the edge start plus t along its direction
@@ -417,18 +417,18 @@ namespace Finishes
                         if (secciones.Count == 0 || secciones.All(DelegateCache2.Callbacks.SpanIsEmpty)) continue;
                         if (!arista.Recta)
                         {
-                            // Curved edges go to CreateCurvedWall with the combined top limit and
+                            // Curved edges go to CreateArcRuns with the combined top limit and
                             // are not banded.
-                            CreateCurvedWall(arista, secciones, capa, fachada, eje, zBase, Math.Min(techo, tope), esZocalo);
+                            CreateArcRuns(arista, secciones, capa, fachada, eje, zBase, Math.Min(techo, tope), esZocalo);
                             continue;
                         }
 
-                        var (d0, d1) = GetEdgeExtent(aristas, x, s0, s1);
+                        var (d0, d1) = GetEdgeLimits(aristas, x, s0, s1);
                         rango.RangeStart = d0;
                         rango.RangeEnd = d1;
                         if (rango.RangeEnd - rango.RangeStart < CentimetreInFeet) continue;
 
-                        List<(double, double, double)> techosViga = GetBeamSpans(arista, rango.RangeStart, rango.RangeEnd, s0, s1, fachada.Vigas);
+                        List<(double, double, double)> techosViga = GetObstacleRanges(arista, rango.RangeStart, rango.RangeEnd, s0, s1, fachada.Vigas);
                         // Cut positions are the edge ends, each section boundary shifted by
                         // Corrimiento into the offset edge's parameter, and each beam span
                         // boundary.
@@ -457,7 +457,7 @@ namespace Finishes
                             double medio = (u0 + u1) / 2;
                             // The section is looked up at the band midpoint, mapped back to the
                             // original edge parameter.
-                            HeightRange seccion = GetRangeAt(secciones, medio + tramo.Corrimiento, tramo.LargoOriginal);
+                            HeightRange seccion = FindSegment(secciones, medio + tramo.Corrimiento, tramo.LargoOriginal);
                             double alto = Math.Min(techo, tope);
                             // A beam span lowers the top only where it strictly contains the band
                             // midpoint.
@@ -494,7 +494,7 @@ namespace Finishes
                         {
                             foreach (var (z0, z1, tipo) in rangosBanda)
                                 CreateWallSegment(arista.P + arista.D * b0 + arista.N * eje, arista.P + arista.D * b1 + arista.N * eje,
-                                    capa, fachada, z0, z1, RangeLabel(tipo), esZocalo);
+                                    capa, fachada, z0, z1, GetClassLabel(tipo), esZocalo);
                         }
                     }
                 }

@@ -422,7 +422,7 @@ namespace Finishes
                     }
                 }
                 // Bands separated by less than 2 cm are joined.
-                var unidos = GeometryUtils.MergeIntervals(rangos, 2 * CentimetreInFeet);
+                var unidos = GeometryUtils.MergeRangesByPriority(rangos, 2 * CentimetreInFeet);
                 // A segment whose bands match the previous one extends it, so the result only
                 // breaks where the coverage changes.
                 if (segmentos.Count > 0 && SameRanges(segmentos[segmentos.Count - 1].Rangos, unidos))

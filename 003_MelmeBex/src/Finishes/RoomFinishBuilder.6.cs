@@ -4,7 +4,7 @@
  * level index and scale. It then merges runs across short gaps and convex corners and joins runs
  * across the loop seam. BuildFinish lifts a run to an elevation, simplifies it, sweeps the profile
  * and cuts doors or beams. CreateDirectShape then saves the result under a shared shape type.
- * TallyCreatedElements and CheckClashes run afterwards over _r.CreatedElementIds, reading the
+ * TallyCreatedElements and CheckClashes run afterwards over report.CreatedElementIds, reading the
  * _superficie labels and the _zocalos set filled during creation.
  */
 using App.Resources;
@@ -399,7 +399,7 @@ namespace Finishes
 
         /// <summary>
         /// Builds one finish from a run at a given elevation and hands the solids to
-        /// CreateDirectShape. Any failure is added to _r.Errors and logged, so one bad run does not
+        /// CreateDirectShape. Any failure is added to report.Errors and logged, so one bad run does not
         /// stop the others.
         /// </summary>
         private void BuildFinish(SlabProfile slab, FinishProfile profile, CurveChain chain, double elevation)
@@ -483,7 +483,7 @@ namespace Finishes
             }
             catch (Exception ex3)
             {
-                _r.Errors.Add(StringTable.DecodedString221() + slab.Entrada.Etiqueta + StringTable.LookupString6360() + label + StringTable.DecodedString398() + ex3.Message + StringTable.LookupString6361());
+                report.Errors.Add(StringTable.DecodedString221() + slab.Entrada.Etiqueta + StringTable.LookupString6360() + label + StringTable.DecodedString398() + ex3.Message + StringTable.LookupString6361());
                 FileLogger.LogWarning(StringTable.LookupString6362() + label + StringTable.LookupString6370() + slab.Entrada.Etiqueta + StringTable.DecodedString368() + ex3.Message, StringTable.LookupString6434());
             }
         }
@@ -499,7 +499,7 @@ namespace Finishes
                 shape.SetShape(geometry);
                 // A scaled profile (scale below 0.999) gets a type name built from its scaled
                 // height and thickness, so it does not share a type with the full-size profile.
-                string nombre = ((scale < 0.999) ? ComposeTypeName(profile.Diseno, profile.Alto * scale, profile.Espesor * scale, profile.Material) : profile.Nombre);
+                string nombre = ((scale < 0.999) ? DescribeLayer(profile.Diseno, profile.Alto * scale, profile.Espesor * scale, profile.Material) : profile.Nombre);
                 shape.SetTypeId(GetOrCreateShapeType(nombre));
                 // The surface label given here is what TallyCreatedElements later compares against
                 // to tell trim from baseboards.
@@ -555,8 +555,8 @@ namespace Finishes
         /// </summary>
         private void TallyCreatedElements()
         {
-            _r.WallsCreated = (_r.CeilingsCreated = (_r.FloorsCreated = 0));
-            foreach (ElementId item in _r.CreatedElementIds)
+            report.WallsCreated = (report.CeilingsCreated = (report.FloorsCreated = 0));
+            foreach (ElementId item in report.CreatedElementIds)
             {
                 Element element = _doc.GetElement(item);
                 // Ids with no stored label leave surface null, which falls into the default branch
@@ -564,23 +564,23 @@ namespace Finishes
                 _superficie.TryGetValue(item, out var surface);
                 if (element is Ceiling)
                 {
-                    _r.CeilingsCreated++;
-                    _r.CielosRasos++;
+                    report.CeilingsCreated++;
+                    report.CielosRasos++;
                 }
                 else if (element is Floor)
                 {
-                    _r.FloorsCreated++;
+                    report.FloorsCreated++;
                     if (surface == StringTable.GetString1241())
                     {
-                        _r.Techos++;
+                        report.Techos++;
                     }
                     else if (surface == StringTable.GetString1243())
                     {
-                        _r.VigasFondo++;
+                        report.VigasFondo++;
                     }
                     else
                     {
-                        _r.Pisos++;
+                        report.Pisos++;
                     }
                 }
                 else if (element is DirectShape)
@@ -589,11 +589,11 @@ namespace Finishes
                     // other DirectShape counts as a baseboard.
                     if (surface == StringTable.GetString1245())
                     {
-                        _r.Molduras++;
+                        report.Molduras++;
                     }
                     else
                     {
-                        _r.Zocalos++;
+                        report.Zocalos++;
                     }
                 }
                 else
@@ -604,24 +604,24 @@ namespace Finishes
                     {
                         continue;
                     }
-                    _r.WallsCreated++;
+                    report.WallsCreated++;
                     // Walls recorded in _zocalos count as baseboards before their surface label is
                     // checked.
                     if (_zocalos.Contains(item))
                     {
-                        _r.Zocalos++;
+                        report.Zocalos++;
                     }
                     else if (surface == StringTable.GetString1243())
                     {
-                        _r.VigasCostado++;
+                        report.VigasCostado++;
                     }
                     else if (surface == StringTable.GetString1242())
                     {
-                        _r.Columnas++;
+                        report.Columnas++;
                     }
                     else
                     {
-                        _r.Muros++;
+                        report.Muros++;
                     }
                 }
             }
@@ -639,7 +639,7 @@ namespace Finishes
             // Every loop stops once presupuesto is no longer positive. In that case Verificado
             // ends false and a warning is added.
             check.presupuesto = 8000;
-            foreach (IGrouping<SlabProfile, Element> group in _r.CreatedElementIds.Select(new Func<ElementId, Element>(check.ResolveElement)).Where(new Func<Element, bool>(check.IsZoned)).GroupBy(new Func<Element, SlabProfile>(check.GetZone)))
+            foreach (IGrouping<SlabProfile, Element> group in report.CreatedElementIds.Select(new Func<ElementId, Element>(check.ResolveElement)).Where(new Func<Element, bool>(check.IsZoned)).GroupBy(new Func<Element, SlabProfile>(check.GetZone)))
             {
                 SlabProfile key = group.Key;
                 List<ValueTuple<Element, List<Solid>, XYZ, XYZ>> list = new List<ValueTuple<Element, List<Solid>, XYZ, XYZ>>();
@@ -674,7 +674,7 @@ namespace Finishes
                         }
                         if (check.HasSolidOverlap(sorted[i].Item2, sorted[j].Item2))
                         {
-                            _r.CrucesEntreAcabados++;
+                            report.CrucesEntreAcabados++;
                             FileLogger.LogWarning(string.Format(StringTable.LookupString6436(), key.Entrada.Etiqueta, sorted[i].Item1.Id, sorted[j].Item1.Id), StringTable.LookupString6437());
                         }
                     }
@@ -688,18 +688,18 @@ namespace Finishes
                         }
                         if (IsInsideBox(sorted[i].Item3, sorted[i].Item4, cercana.Min, cercana.Max) && check.HasSolidOverlap(sorted[i].Item2, cercana.Solidos))
                         {
-                            _r.CrucesConEstructura++;
+                            report.CrucesConEstructura++;
                             FileLogger.LogWarning(string.Format(StringTable.LookupString6438(), sorted[i].Item1.Id, cercana.Clase, cercana.Elemento.Id, key.Entrada.Etiqueta), StringTable.LookupString6437());
                         }
                     }
                 }
             }
-            _r.Verificado = check.presupuesto > 0;
-            if (!_r.Verificado)
+            report.Verificado = check.presupuesto > 0;
+            if (!report.Verificado)
             {
-                _r.Avisos.Add(StringTable.LookupString6439());
+                report.Avisos.Add(StringTable.LookupString6439());
             }
-            FileLogger.LogInfo(string.Format(StringTable.LookupString6440(), _r.CrucesEntreAcabados, _r.CrucesConEstructura), StringTable.LookupString6437());
+            FileLogger.LogInfo(string.Format(StringTable.LookupString6440(), report.CrucesEntreAcabados, report.CrucesConEstructura), StringTable.LookupString6437());
         }
 
         private CurveLoop NormalizeLoop(CurveLoop loop)

@@ -28,6 +28,42 @@ namespace Finishes
             /// element or solid list.
             /// </summary>
             internal double SecondOfIndexed((Autodesk.Revit.DB.Element, System.Collections.Generic.List<Autodesk.Revit.DB.Solid>, Autodesk.Revit.DB.XYZ, Autodesk.Revit.DB.XYZ) x) => x.Item3.X;
+
+            /// <summary>The one shared instance whose methods the builder passes as delegates.</summary>
+            internal static readonly DelegateCache2 Callbacks = new DelegateCache2();
+
+            /// <summary>The offset distance of an edge's solved section.</summary>
+            internal double SecondOfIndexed((System.Collections.Generic.List<HeightRange>, double) x) => x.Item2;
+
+            internal string SourceLabelOf(RoomEntry s) => s.Etiqueta;
+
+            internal Layer? BeamSideLayerOf(BeamFinish b) => b.Costado;
+
+            internal double LayerThicknessOf(Layer c) => c.Espesor;
+
+            internal double LayerThicknessAlt(Layer c) => c.Espesor;
+
+            internal double LayerThicknessBoth(Layer c) => c.Espesor;
+
+            internal double BeamSideThicknessOf(BeamFinish b) => b.Costado?.Espesor ?? 0;
+
+            internal double BeamFaceThicknessOf(BeamFinish b) => b.Fondo?.Espesor ?? 0;
+
+            internal Edge2 RunEdgeOf(ContourEdge t) => t.Arista;
+
+            internal bool SpanIsEmpty(HeightRange h) => h.Rangos.Count == 0;
+
+            internal double Identity(double x) => x;
+
+            internal bool IsPositive(double d) => d > 0;
+
+            internal bool IsPositiveAlt(double d) => d > 0;
+
+            internal string FormatFeet(double d) => d.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture);
+
+            internal bool IsCurvedEdge(Edge2 a) => !a.Recta;
+
+            internal System.Collections.Generic.IEnumerable<Autodesk.Revit.DB.CurveLoop> LoopsOf(System.Collections.Generic.List<Autodesk.Revit.DB.CurveLoop> parte) => parte;
         }
 
         /// <summary>
@@ -62,7 +98,7 @@ namespace Finishes
             /// </summary>
             internal bool IsClearAt(double a, int b, double c)
             {
-                var t = LocateAlongChain(curvas, largos, a);
+                var t = LocateOnChain(curvas, largos, a);
                 var cu = t.Item1;
                 var pa = t.Item2;
                 var d = cu.ComputeDerivatives(pa, true);
@@ -81,7 +117,7 @@ namespace Finishes
             /// </summary>
             internal (int num, double escala) FindLevelAndScale(double a)
             {
-                var t = LocateAlongChain(curvas, largos, a);
+                var t = LocateOnChain(curvas, largos, a);
                 var cu = t.Item1;
                 var pa = t.Item2;
                 var d = cu.ComputeDerivatives(pa, true);
@@ -164,7 +200,7 @@ namespace Finishes
                 // True only if one merged interval spans the whole band within a millimetre at
                 // each end; separate pieces that leave a gap larger than the merge tolerance do
                 // not count.
-                foreach (var (a0, a1, m) in GeometryUtils.MergeIntervals(tramos, MillimetreInFeet))
+                foreach (var (a0, a1, m) in GeometryUtils.MergeRangesByPriority(tramos, MillimetreInFeet))
                     if (a0 <= inf + MillimetreInFeet && a1 >= sup - MillimetreInFeet) return true;
                 return false;
             }
@@ -294,6 +330,30 @@ namespace Finishes
             internal Autodesk.Revit.DB.Curve ApplyMove(Autodesk.Revit.DB.Curve a) => a.CreateTransformed(mover);
         }
 
+        /// <summary>Cotas y clases de piezas de un perfil (zócalo o moldura) dibujado a una cota.</summary>
+        private sealed class BandContext2
+        {
+            public double floorElevation;
+            public double lowerElevation;
+            public double upperElevation;
+            public PieceClass[] clases;
+
+            /// <summary>A beam counts when it has an envelope and that envelope lies above the profile's floor.</summary>
+            internal bool HasEnvelope(PieceVolume a) => a.PoligonosEnvolvente.Count > 0 && a.ZEnvolvente > floorElevation;
+
+            /// <summary>Inclusive test: an element of one of the classes whose height span meets the profile's band.</summary>
+            internal bool IsInSurfaceRange(ElementBounds a) =>
+                System.Array.IndexOf(clases, a.Clase) >= 0 && a.Max.Z >= lowerElevation && a.Min.Z <= upperElevation;
+        }
+
+        /// <summary>Una viga y la prueba de si su envolvente está a la cota de un grupo.</summary>
+        private sealed class BeamRef
+        {
+            public PieceVolume envelope;
+
+            internal bool IsAtLevel(LevelInfo a) => System.Math.Abs(a.Z - envelope.ZEnvolvente) < CentimetreInFeet;
+        }
+
         private sealed class OpeningContext
         {
             public Autodesk.Revit.DB.Transform mover;
@@ -368,7 +428,7 @@ namespace Finishes
             /// as the other two arguments.
             /// </summary>
             internal void ClearKeys() =>
-                Modeler.Owner.PurgeFinishes(claves, new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal), null);
+                Modeler.Owner.DeleteFinishes(claves, new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal), null);
 
             internal (PlanarFaceInfo, SlabProfile) PairWithZone(PlanarFaceInfo a) => (a, Modeler.Owner.CreateCandidate(a, catalogo));
 
@@ -533,7 +593,7 @@ namespace Finishes
             public SlabProfile Zone;
             public AnalysisActions Parent;
 
-            internal void ColorZone() => Parent.SelectionHolder.Analyzer.ColorFinishes(Zone, Parent.SelectionHolder.pila);
+            internal void ColorZone() => Parent.SelectionHolder.Analyzer.ApplyFloors(Zone, Parent.SelectionHolder.pila);
         }
 
         private sealed class TagActionStep
@@ -541,7 +601,7 @@ namespace Finishes
             public SlabProfile Zone;
             public AnalysisActions Parent;
 
-            internal void TagZone() => Parent.SelectionHolder.Analyzer.TagFinishes(Zone, Parent.SelectionHolder.pila);
+            internal void TagZone() => Parent.SelectionHolder.Analyzer.ApplyProfiles(Zone, Parent.SelectionHolder.pila);
         }
 
         private sealed class ParameterSets
@@ -559,10 +619,10 @@ namespace Finishes
 
             /// <summary>
             /// With porCaras set, the elements overlapping the chosen faces are passed to
-            /// PurgeFinishes; otherwise null is passed as that argument.
+            /// DeleteFinishes; otherwise null is passed as that argument.
             /// </summary>
             internal void ApplyParameters() =>
-                Sets.Owner.PurgeFinishes(Sets.claves, Sets.legado,
+                Sets.Owner.DeleteFinishes(Sets.claves, Sets.legado,
                     porCaras ? Sets.Owner.FindOverlappingElements(Sets.parameters.Caras) : null);
         }
 
@@ -722,7 +782,7 @@ namespace Finishes
             public SlabProfile Zone;
             public double techo;
 
-            internal (System.Collections.Generic.List<HeightRange>, double) SolveSection(Edge2 b) => Analyzer.ComputeSpans(Zone, b, techo);
+            internal (System.Collections.Generic.List<HeightRange>, double) SolveSection(Edge2 b) => Analyzer.AnalyzeEdge(Zone, b, techo);
         }
 
         private sealed class ParamScaler

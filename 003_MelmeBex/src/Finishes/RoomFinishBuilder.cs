@@ -98,7 +98,7 @@ namespace Finishes
                     // removed pieces cannot appear as neighbours.
                     var claves = new HashSet<string>(
                         caras.Select(c => CreateReferenceKey(c.Referencia)), StringComparer.Ordinal);
-                    RunInTransaction(StringTable.LookupString6342(), () => DeleteFinishesByKeys(claves));
+                    RunInTransaction(StringTable.LookupString6342(), () => DeleteFinishes(claves, new HashSet<string>(StringComparer.Ordinal)));
                     var catalogo = PieceCollector.CollectFromDocument(_doc);
                     // Each face is paired with its candidate once, and every pass below reuses
                     // this list.
@@ -185,7 +185,7 @@ namespace Finishes
         private SlabProfile CreateCandidate(PlanarFaceInfo cara, PieceCollector catalogo)
         {
             var curveLoops = cara.GetFaceEdgeLoops();
-            var (min, max) = FindOverlappingElements(curveLoops);
+            var (min, max) = GetLoopsBounds(curveLoops);
 
             // Ceilings search 4 m below the face to reach beams hanging under the slab; other
             // faces search only 0.3 m below.
@@ -348,7 +348,7 @@ namespace Finishes
             var contornos = SolidBuilder.NormalizeLoops(loops.Select(NormalizeLoop));
             if (contornos.Count == 0) return;
 
-            var (min, max) = FindOverlappingElements(loops);
+            var (min, max) = GetLoopsBounds(loops);
             // Obstacles are gathered from 4 m below the face to 1 mm above it, 1 cm wider than the
             // face in plan.
             var obstaculos = CollectObstacles(entrada, cara,
@@ -411,7 +411,7 @@ namespace Finishes
             // Only beam obstacles that are not finishes count. Intersections under 0.0001 ft³ are
             // ignored, as are beams whose top is more than 2 cm below the face and so do not touch
             // the slab.
-            foreach (var o in obstaculos.Where(o => o.EsViga && !o.EsAcabado))
+            foreach (var o in obstaculos.Where(o => o.Clase == PieceClass.Viga && !o.Acabado))
             {
                 var choque = SolidBuilder.ApplyBoolean(prisma, o.S, BooleanOperationsType.Intersect);
                 if (choque == null || choque.Volume < 0.0001) continue;
@@ -423,7 +423,7 @@ namespace Finishes
 
             // A finish whose top lies between 5 cm below and 1 mm above a beam's bottom, and which
             // overlaps that beam in plan, wraps the beam; its own bottom then lowers the result.
-            foreach (var o in obstaculos.Where(o => o.EsAcabado))
+            foreach (var o in obstaculos.Where(o => o.Acabado))
             {
                 foreach (var (bajo, alto) in cajas)
                 {
@@ -449,7 +449,7 @@ namespace Finishes
             var contornos = SolidBuilder.NormalizeLoops(loops.Select(NormalizeBoundary));
             if (contornos.Count == 0) return;
 
-            var (min, max) = FindOverlappingElements(loops);
+            var (min, max) = GetLoopsBounds(loops);
             // The obstacle box runs from 1 mm below the face to 1 cm above the full floor build-up
             // EspesorPiso.
             var obstaculos = CollectObstacles(entrada, cara,
@@ -479,7 +479,7 @@ namespace Finishes
             var contornos = OrientLoopsOuterFirst(cara.GetFaceEdgeLoops(), normal);
             if (contornos.Count == 0) return;
 
-            var (min, max) = FindOverlappingElements(contornos);
+            var (min, max) = GetLoopsBounds(contornos);
             // The plan margin covers the full wall build-up plus 1 cm; vertically the margin is
             // only 1 mm.
             double holgura = pila.EspesorMuro + CentimetreInFeet;
@@ -508,7 +508,7 @@ namespace Finishes
             var contornos = OrientLoopsOuterFirst(cara.GetFaceEdgeLoops(), normal);
             if (contornos.Count == 0) return;
 
-            var (min, max) = FindOverlappingElements(contornos);
+            var (min, max) = GetLoopsBounds(contornos);
             double espesorMuro = pila.EspesorMuro;
             // Depth is the largest of the skirting thickness and the two profile depths, so the
             // obstacle box and trim prism cover the deepest piece.
@@ -532,7 +532,7 @@ namespace Finishes
             // its centre below mid-height raises zPiso to its top; otherwise it lowers zTecho to
             // its bottom. Example: a floor finish topping at 0.05 moves zPiso from 0 to 0.05.
             var franja = ExtrudeCurveLoops(contornos, normal, espesorMuro, 2.0 * CentimetreInFeet);
-            foreach (var o in obstaculos.Where(o => o.EsAcabado && o.EsHorizontal))
+            foreach (var o in obstaculos.Where(o => o.Acabado && o.Horizontal))
             {
                 var choque = SolidBuilder.ApplyBoolean(franja, o.S, BooleanOperationsType.Intersect);
                 if (choque == null || choque.Volume < 1e-7) continue;
@@ -618,8 +618,8 @@ namespace Finishes
                 // existing finishes remove. If finishes leave less than 25% of the free piece, the
                 // face counts as covered: its key is recorded once, one warning is added, and
                 // nothing is built.
-                Solid libre = ClipSolidByObstacles(solido, obstaculos.Where(o => !o.EsAcabado).ToList());
-                solido = ClipSolidByObstacles(libre, obstaculos.Where(o => o.EsAcabado).ToList());
+                Solid libre = ClipSolidByObstacles(solido, obstaculos.Where(o => !o.Acabado).ToList());
+                solido = ClipSolidByObstacles(libre, obstaculos.Where(o => o.Acabado).ToList());
                 if (libre != null && libre.Volume > 1e-9 && (solido?.Volume ?? 0.0) < 0.25 * libre.Volume)
                 {
                     if (_caraCubierta.Add(entrada.Entrada.Clave))

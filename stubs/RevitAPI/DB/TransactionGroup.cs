@@ -13,6 +13,7 @@ namespace Autodesk.Revit.DB
         public TransactionStatus RollBack() => _status = TransactionStatus.RolledBack;
         public TransactionStatus GetStatus() => _status;
         public bool HasStarted() => _status == TransactionStatus.Started;
+        public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
         public void Dispose() { if (_status == TransactionStatus.Started) _status = TransactionStatus.RolledBack; }
     }
 }
