@@ -122,8 +122,8 @@ namespace MelmeBex.UI.Views
 
         private void ShowCatalogMenu()
         {
-            // Opens the catalog screen at its "CAT_INICIO" entry key.
-            MostrarPantallaDelCatalogo("CAT_INICIO");
+            // Opens the start screen of the chip catalogue: the bundles menu.
+            ShowBundlesMenu();
         }
 
         /// <summary>

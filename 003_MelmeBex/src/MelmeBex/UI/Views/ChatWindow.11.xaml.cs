@@ -381,7 +381,7 @@ namespace MelmeBex.UI.Views
             var codigo = VocabularioMotor.Resolver(texto);
             if (codigo == null) return (false, false, null);
             // Runs non-silently, unlike the phone command path, which passes silencioso: true.
-            return await EjecutarCodigoAsync(codigo, parametros, silencioso: false);
+            return await EjecutarCodigoAsync(codigo, parametros, yaConfirmado: false);
         }
 
         // ===================== SoffIA handlers =====================
@@ -657,7 +657,7 @@ namespace MelmeBex.UI.Views
                         ["StartTime"] = started ? (object)DateTime.Now : null,
                         ["DeviceName"] = deviceId ?? ""
                     };
-                    UpdateMobileCallTileElements(data);
+                    HandleMobileCallState(started, deviceId);
                 }));
             }
             catch (Exception ex) { Diagnostics2.ErrorLogger.LogException("Chat", "ChatWindow.SoffIA.HandleMobileCallStateChanged", ex); }

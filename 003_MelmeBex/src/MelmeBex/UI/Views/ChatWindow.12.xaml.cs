@@ -809,10 +809,10 @@ namespace MelmeBex.UI.Views {
         }
 
         /// <summary>
-        /// Moves the recognized text onto the UI thread, where ProcessRecognizedVoice runs.
+        /// Moves the recognized text onto the UI thread, where ProcessUserInput runs.
         /// </summary>
         private async void OnPythonSpeechRecognized(object sender, string recognizedText) {
-            await this.Dispatcher.InvokeAsync(() => ProcessRecognizedVoice(recognizedText));
+            await this.Dispatcher.InvokeAsync(() => ProcessUserInput(recognizedText));
         }
 
         /// <summary>

@@ -339,7 +339,7 @@ namespace MelmeBex.UI.Views
             new[] { "metrados", "metrado" },
             "Metrados",
             "Convoco al especialista de Metrados del proyecto.",
-            app => { MelmeBex.Commands.Metrados.AbrirMetradosCommand.OpenFromUiApp(app, out _); }
+            app => InvokeExternalCommand("MelmeBex", "MelmeBex.Commands.Metrados.AbrirMetradosCommand", app)
         ),
         (
             new[] { "abrir costos", "abre costos", "abrir presupuesto", "abre presupuesto", "hacer el presupuesto" },
@@ -378,14 +378,14 @@ namespace MelmeBex.UI.Views
             new[] { "contratos", "contrato" },
             "Contratos",
             "Convoco al especialista de Contratos de obra.",
-            app => { MelmeBex.Commands.Contratos.Command.OpenFromUiApp(app, out _); }
+            app => InvokeExternalCommand("MelmeBex", "MelmeBex.Commands.Contratos.Command", app)
         ),
         (
             new[] { "plantillas de vista", "abrir plantillas", "aplicar plantillas de vista" },
             new[] { "plantillas" },
             "Plantillas de Vista",
             "Convoco al especialista de Plantillas de Vista.",
-            app => { MelmeBex.Commands.ViewTemplates.App.OpenFromUiApp(app, out _); }
+            app => InvokeExternalCommand("MelmeBex", "MelmeBex.Commands.ViewTemplates.App", app)
         ),
 
         (
@@ -400,7 +400,7 @@ namespace MelmeBex.UI.Views
             new[] { "memoria" },
             "Memoria Descriptiva",
             "Convoco al especialista de Memoria Descriptiva.",
-            app => { MelmeBex.Commands.MemoriaDescriptiva.Command.OpenFromUiApp(app, out _); }
+            app => InvokeExternalCommand("MelmeBex", "MelmeBex.Commands.MemoriaDescriptiva.Command", app)
         ),
         (
             new[] { "abrir 4d", "planificacion 4d", "planificación 4d",
@@ -422,21 +422,21 @@ namespace MelmeBex.UI.Views
             new[] { "ladrillo", "ladrillos" },
             "Ladrillo",
             "Convoco al especialista de Ladrillos. Selecciona la losa en Revit para continuar.",
-            app => { MelmeBex.Commands.Ladrillo.PushButton.OpenFromUiApp(app, out _, false); }
+            app => InvokeExternalCommand("MelmeBex", "MelmeBex.Commands.Ladrillo.PushButton", app)
         ),
         (
             new[] { "abrir muro rapido", "abrir muro rápido", "muro entre columnas" },
             new[] { "muro rapido", "muro rápido" },
             "Muro Rápido",
             "Convoco al especialista de Muro Rápido. Selecciona las dos columnas en Revit.",
-            app => { MelmeBex.Commands.Muro.PushButton.OpenFromUiApp(app, out _); }
+            app => InvokeExternalCommand("MelmeBex", "MelmeBex.Commands.Muro.PushButton", app)
         ),
         (
             new[] { "abrir acabados", "acabados de ambientes", "aplicar acabados" },
             new[] { "acabados" },
             "Acabados",
             "Convoco al especialista de Acabados. Selecciona los ambientes en Revit para continuar.",
-            app => { MelmeBex.Commands.Acabados.PushButton.OpenFromUiApp(app, out _); }
+            app => InvokeExternalCommand("MelmeBex", "MelmeBex.Commands.Acabados.PushButton", app)
         ),
         (
             new[] { "abrir expcad", "exportar cad", "exportar a cad", "exportar dwg pro" },
@@ -464,7 +464,7 @@ namespace MelmeBex.UI.Views
             new[] { "color vistas" },
             "Color de Vistas",
             "Convoco al especialista de Color de Vistas.",
-            app => { MelmeBex.Commands.ColorVistas.PushButton.OpenFromUiApp(app, out _); }
+            app => InvokeExternalCommand("MelmeBex", "MelmeBex.Commands.ColorVistas.PushButton", app)
         ),
         (
             new[] { "abrir etabs", "exportar a etabs", "conectar etabs" },
@@ -485,14 +485,14 @@ namespace MelmeBex.UI.Views
             new[] { "topografia", "topografía", "earbim", "ear bim" },
             "EAR BIM Topografía",
             "Convoco al especialista de Topografía EAR BIM.",
-            app => { MelmeBex.Commands.BIM.PushButton.OpenFromUiApp(app, out _); }
+            app => InvokeExternalCommand("MelmeBex", "MelmeBex.Commands.BIM.PushButton", app)
         ),
         (
             new[] { "excavacion", "excavación", "corte de terreno", "excavar", "relleno de terreno" },
             new[] { "excavacion", "excavación" },
             "Excavación y Relleno",
             "Convoco al especialista de Excavación y Relleno del terreno.",
-            app => { MelmeBex.Commands.EVVILIN.PushButton.OpenFromUiApp(app, out _); }
+            app => InvokeExternalCommand("MelmeBex", "MelmeBex.Commands.EVVILIN.PushButton", app)
         ),
 
         // ═══ SMART BRICK, ACABADOS MANUAL, CARAS AU, INTELIGENCIA ESTRUCTURAL ═══
@@ -536,21 +536,21 @@ namespace MelmeBex.UI.Views
             new[] { "smartbrick", "smart brick" },
             "Muro de Ladrillo Inteligente",
             "Convoco al especialista de Muro de Ladrillo Inteligente. Selecciona el eje/muro en Revit.",
-            app => { MelmeBex.Commands.SmartBrick.SmartBrickWallCommand.OpenFromUiApp(app, out _); }
+            app => InvokeExternalCommand("MelmeBex", "MelmeBex.Commands.SmartBrick.SmartBrickWallCommand", app)
         ),
         (
             new[] { "acabados manual", "acabados manuales", "abrir acabados manual" },
             new[] { "acabados manual" },
             "Acabados Manual",
             "Convoco al especialista de Acabados Manual. Selecciona los ambientes en Revit.",
-            app => { MelmeBex.Commands.AcabadosManual.PushButton.OpenFromUiApp(app, out _); }
+            app => InvokeExternalCommand("MelmeBex", "MelmeBex.Commands.AcabadosManual.PushButton", app)
         ),
         (
             new[] { "caras au", "acabados por caras", "acabado por cara", "acabados en caras" },
             new[] { "caras au" },
             "Caras AU",
             "Convoco al especialista de Acabados por caras. Selecciona las caras en Revit.",
-            app => { MelmeBex.Commands.AcabadosCaras.PushButton.OpenFromUiApp(app, out _); }
+            app => InvokeExternalCommand("MelmeBex", "MelmeBex.Commands.AcabadosCaras.PushButton", app)
         ),
         (
             new[] { "inteligencia estructural", "structural intelligence", "revisar estructura ia", "auditar estructura" },

@@ -60,9 +60,9 @@ namespace MelmeBex.UI.Views
                 {
                     // The UI is updated through the Dispatcher because this method can resume on a
                     // background thread after the engine awaits.
-                    VoiceInputTab.IsSelected = true;
-                    VoiceSubStatusLabel.Text = "🎤 Habla ahora...";
-                    VoiceAmplitudeBar.Value = 0;
+                    if (VoiceInputTab != null) VoiceInputTab.IsSelected = true;
+                    if (VoiceSubStatusLabel != null) VoiceSubStatusLabel.Text = "🎤 Habla ahora...";
+                    if (VoiceAmplitudeBar != null) VoiceAmplitudeBar.Value = 0;
                 });
 
                 try

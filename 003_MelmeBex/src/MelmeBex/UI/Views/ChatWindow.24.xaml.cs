@@ -165,7 +165,7 @@ namespace MelmeBex.UI.Views
             {
                 // The bridge handler is cached from PushButton.SoffIAHandler the first time; if
                 // none exists, the server cannot start.
-                if (_soffIAHandler == null) _soffIAHandler = PushButton.SoffIAHandler;
+                if (_soffIAHandler == null) _soffIAHandler = MelmeBex.Commands.Chat.PushButton.SoffIAHandler;
                 if (_soffIAHandler == null)
                 {
                     Dialogs.Show("SoffIA", Lang.Get("SoffIA_SinPuente"), Dialogs.MessageIcon.Warning);

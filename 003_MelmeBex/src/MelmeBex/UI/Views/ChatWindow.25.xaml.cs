@@ -107,7 +107,7 @@ namespace MelmeBex.UI.Views
                     {
                         // The first await yields the Task<string> that the dispatched call
                         // returns, and the second await unwraps that task to get the reply text.
-                        reply = await await Dispatcher.InvokeAsync(() => SendRawTextToAssistantAsync(recognized));
+                        reply = await await Dispatcher.InvokeAsync(() => ProcessVoiceConversationOnlyForCall(recognized));
                     }
 
                     // Mostrar la respuesta de Copilot en el transcript

@@ -92,6 +92,10 @@ namespace MelmeBex.UI.Views
         internal TextBlock VoiceMasterIcon;
         internal Border YouTubeLoadingOverlay;
         internal WebView2 YouTubeWebView;
+        // The voice tab of another layout: no connection id fills these, so they stay null here.
+        internal TabItem VoiceInputTab;
+        internal TextBlock VoiceSubStatusLabel;
+        internal ProgressBar VoiceAmplitudeBar;
 
         public void InitializeComponent()
         {
