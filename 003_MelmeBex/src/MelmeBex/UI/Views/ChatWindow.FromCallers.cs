@@ -21,6 +21,11 @@ namespace MelmeBex.UI.Views
 {
     public partial class ChatWindow
     {
+        // The voice tab of another layout: no element of the markup carries these, so they stay null.
+        internal System.Windows.Controls.TabItem VoiceInputTab;
+        internal System.Windows.Controls.TextBlock VoiceSubStatusLabel;
+        internal System.Windows.Controls.ProgressBar VoiceAmplitudeBar;
+
         // Built by the router set-up of ChatWindow.Commands.4.cs.
         private AIRevitService _aiRevitService;
 
