@@ -39,7 +39,7 @@ namespace App.Quantities
 
             // Conduits whose material is either placeholder text are left out of both the grouped
             // rows and the total below.
-            var tuberias = items.Where(x => x.Categoria == "Conduits" && x.Material != "Sin Datos" && x.Material != "Por Definir").ToList();
+            var tuberias = items.Where(x => x.TipoElemento == "Conduit" && x.Material != "Sin Datos" && x.Material != "Por Definir").ToList();
             if (tuberias.Any())
             {
                 ws.Cell(currentRow, 1).Value = "TUBERÍAS Y CONDUCTOS";
@@ -62,7 +62,7 @@ namespace App.Quantities
                     ws.Cell(currentRow, 2).Value = grupo.Key.Sistema;
                     ws.Cell(currentRow, 3).Value = grupo.Key.Material;
                     ws.Cell(currentRow, 4).Value = grupo.Key.DiametroTuberia;
-                    ws.Cell(currentRow, 5).Value = Localizer.ConvertLength(grupo.Sum(t => t.Valor));
+                    ws.Cell(currentRow, 5).Value = Localizer.ConvertLength(grupo.Sum(t => t.Longitud));
                     ws.Cell(currentRow, 5).Style.NumberFormat.Format = StringTable.GetString2552();
                     // Only the first item's circuit is shown for the group. Circuits on the other
                     // items in the group are not written.
@@ -74,7 +74,7 @@ namespace App.Quantities
                 currentRow++;
                 ws.Cell(currentRow, 4).Value = "TOTAL TUBERÍAS (ml):";
                 ws.Cell(currentRow, 4).Style.Font.SetBold(true);
-                ws.Cell(currentRow, 5).Value = Localizer.ConvertLength(tuberias.Sum(x => x.Valor));
+                ws.Cell(currentRow, 5).Value = Localizer.ConvertLength(tuberias.Sum(x => x.Longitud));
                 ws.Cell(currentRow, 5).Style.Font.SetBold(true).NumberFormat.Format = StringTable.GetString2552();
                 // Skips one blank row after the total so the next section has a gap above it.
                 currentRow += 2;
@@ -82,7 +82,7 @@ namespace App.Quantities
 
             // The same placeholder exclusion is applied here, but to the gauge rather than to the
             // material.
-            var cables = items.Where(x => x.Categoria == "Cables" && x.Calibre != "Sin Datos" && x.Calibre != "Por Definir").ToList();
+            var cables = items.Where(x => x.TipoElemento == "Cable" && x.Calibre != "Sin Datos" && x.Calibre != "Por Definir").ToList();
             if (cables.Any())
             {
                 ws.Cell(currentRow, 1).Value = "CABLES ELÉCTRICOS (Longitud)";
@@ -100,7 +100,7 @@ namespace App.Quantities
                     ws.Cell(currentRow, 1).Value = itemNum++;
                     ws.Cell(currentRow, 2).Value = grupo.Key.Sistema;
                     ws.Cell(currentRow, 3).Value = grupo.Key.Calibre;
-                    ws.Cell(currentRow, 4).Value = Localizer.ConvertLength(grupo.Sum(c => c.Valor));
+                    ws.Cell(currentRow, 4).Value = Localizer.ConvertLength(grupo.Sum(c => c.Longitud));
                     ws.Cell(currentRow, 4).Style.NumberFormat.Format = StringTable.GetString2552();
                     ws.Cell(currentRow, 5).Value = grupo.First().Circuito ?? "N/A";
                     currentRow++;
@@ -112,7 +112,7 @@ namespace App.Quantities
 
             // Three category spellings are accepted as devices. Any item in another category
             // appears in none of the three sections.
-            var dispositivos = items.Where(x => x.Categoria == "Dispositivos Electricos" || x.Categoria == "Luminarias" || x.Categoria == "Dispositivos").ToList();
+            var dispositivos = items.Where(x => x.TipoElemento == "Dispositivo" || x.TipoElemento == "Luminaria" || x.TipoElemento == "Equipo").ToList();
             if (dispositivos.Any())
             {
                 ws.Cell(currentRow, 1).Value = "DISPOSITIVOS Y LUMINARIAS";
@@ -135,7 +135,7 @@ namespace App.Quantities
                     ws.Cell(currentRow, 4).Value = grupo.Key.Potencia;
                     // Each value is truncated to an integer before summing. For example, values
                     // 1.9 and 2.9 give 1 + 2 = 3, not 4.
-                    ws.Cell(currentRow, 5).Value = grupo.Sum(d => (int)d.Valor);
+                    ws.Cell(currentRow, 5).Value = grupo.Sum(d => d.Cantidad);
                     // Items with no level are grouped together and shown with the fallback label.
                     ws.Cell(currentRow, 6).Value = grupo.Key.Nivel ?? "Todos";
                     currentRow++;

@@ -1,18 +1,14 @@
 /*
- * Opens the formwork (Encofra) window, either from this button's Execute or from any caller holding a
- * UIApplication (the chat's suite-module table), through the static OpenFromUiApp. The suite
- * service is checked first, then an already-open window is brought forward, and only after that
- * is an open model required. The window raises its work through its own external events, so it
- * is shown modeless.
+ * Opens the formwork (Encofra) window from the ribbon or from the AI chat (OpenFromUiApp), keeping
+ * at most one such window alive, in the same order as the other tool commands: service
+ * activation, the existing window, the active document, then a new window.
  */
 using System;
+using System.Windows;
 using Autodesk.Revit.Attributes;
-using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using MelmeBex.Localization;
 using MelmeBex.UI.Views;
 using Diagnostics2;
-using ViewTemplateDefaults;
 
 namespace MelmeBex.Commands.Encofra
 {
@@ -20,56 +16,48 @@ namespace MelmeBex.Commands.Encofra
     [Regeneration(RegenerationOption.Manual)]
     internal class PushButton : IExternalCommand
     {
-        // Referencia a la ventana para evitar duplicados
-        private static EncofraWindow _currentWindow;
+        private static EncofraWindow? _currentWindow;
 
         public Result Execute(ExternalCommandData commandData, ref string message, Autodesk.Revit.DB.ElementSet elements)
         {
-            Result result = OpenFromUiApp(commandData.Application, out string msg);
-            // An empty message from OpenFromUiApp leaves the host's message unchanged.
-            if (!string.IsNullOrEmpty(msg)) message = msg;
+            var result = OpenFromUiApp(commandData.Application, out string? openMessage);
+            if (!string.IsNullOrEmpty(openMessage)) message = openMessage;
             return result;
         }
 
-        public static Result OpenFromUiApp(UIApplication uiApp, out string message)
+        public static Result OpenFromUiApp(UIApplication uiApp, out string? message)
         {
             message = string.Empty;
+            if (!App.IsServiceActive)
+            {
+                App.ShowServicePortal();
+                if (!App.IsServiceActive) return Result.Cancelled;
+            }
+
+            if (_currentWindow != null && _currentWindow.IsLoaded)
+            {
+                _currentWindow.Activate();
+                if (_currentWindow.WindowState == WindowState.Minimized) _currentWindow.WindowState = WindowState.Normal;
+                return Result.Succeeded;
+            }
+
             try
             {
-                if (!SuiteServiceHost.IsServiceActive)
+                if (uiApp.ActiveUIDocument == null)
                 {
-                    SuiteServiceHost.ShowPortal();
-                    if (!SuiteServiceHost.IsServiceActive)
-                    {
-                        return Result.Cancelled;
-                    }
-                }
-
-                // Si la ventana ya existe, traerla al frente
-                if (_currentWindow != null && _currentWindow.IsLoaded)
-                {
-                    _currentWindow.Activate();
-                    if (_currentWindow.WindowState == System.Windows.WindowState.Minimized)
-                        _currentWindow.WindowState = System.Windows.WindowState.Normal;
-                    return Result.Succeeded;
-                }
-
-                if (uiApp.ActiveUIDocument?.Document == null)
-                {
-                    Dialogs.Show("Evvilin", Lang.Get("Common_NoDocument"), null);
+                    Dialogs.ShowWarning(MelmeBex.Localization.Lang.Get("Common_RevitContextUnavail"), "Encofra");
                     return Result.Cancelled;
                 }
-
-                _currentWindow = new EncofraWindow(uiApp);
-                _currentWindow.Closed += (s, e) => _currentWindow = null;
-                _currentWindow.Show();
-
+                var window = new EncofraWindow(uiApp);
+                _currentWindow = window;
+                window.Closed += (s, e) => _currentWindow = null;
+                window.Show();
                 return Result.Succeeded;
             }
             catch (Exception ex)
             {
-                message = ex.Message;
-                Dialogs.Show("Error", "Error:\n" + ex.Message, null);
+                ErrorLogger.LogException("Encofra", "PushButton.OpenFromUiApp", ex);
+                message = $"Error: {ex.Message}";
                 return Result.Failed;
             }
         }

@@ -339,7 +339,7 @@ namespace MelmeBex.UI.Views
             new[] { "metrados", "metrado" },
             "Metrados",
             "Convoco al especialista de Metrados del proyecto.",
-            app => InvokeExternalCommand("MelmeBex", "MelmeBex.Commands.Metrados.AbrirMetradosCommand", app)
+            app => { MelmeBex.Commands.Metrados.AbrirMetradosCommand.OpenFromUiApp(app, out _); }
         ),
         (
             new[] { "abrir costos", "abre costos", "abrir presupuesto", "abre presupuesto", "hacer el presupuesto" },
@@ -378,7 +378,7 @@ namespace MelmeBex.UI.Views
             new[] { "contratos", "contrato" },
             "Contratos",
             "Convoco al especialista de Contratos de obra.",
-            app => InvokeExternalCommand("MelmeBex", "MelmeBex.Commands.Contratos.Command", app)
+            app => { MelmeBex.Commands.Contratos.Command.OpenFromUiApp(app, out _); }
         ),
         (
             new[] { "plantillas de vista", "abrir plantillas", "aplicar plantillas de vista" },
@@ -400,7 +400,7 @@ namespace MelmeBex.UI.Views
             new[] { "memoria" },
             "Memoria Descriptiva",
             "Convoco al especialista de Memoria Descriptiva.",
-            app => InvokeExternalCommand("MelmeBex", "MelmeBex.Commands.MemoriaDescriptiva.Command", app)
+            app => { MelmeBex.Commands.MemoriaDescriptiva.Command.OpenFromUiApp(app, out _); }
         ),
         (
             new[] { "abrir 4d", "planificacion 4d", "planificación 4d",
@@ -429,7 +429,7 @@ namespace MelmeBex.UI.Views
             new[] { "muro rapido", "muro rápido" },
             "Muro Rápido",
             "Convoco al especialista de Muro Rápido. Selecciona las dos columnas en Revit.",
-            app => InvokeExternalCommand("MelmeBex", "MelmeBex.Commands.Muro.PushButton", app)
+            app => { MelmeBex.Commands.Muro.PushButton.OpenFromUiApp(app, out _); }
         ),
         (
             new[] { "abrir acabados", "acabados de ambientes", "aplicar acabados" },
