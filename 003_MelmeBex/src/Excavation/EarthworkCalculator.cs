@@ -58,7 +58,7 @@ public static class EarthworkCalculator
         // Sampling directly is used when nothing cuts the terrain, or when a transaction is
         // already open on the document, because Revit cannot start another transaction then.
         if (excavadores.Count + cortes.Count == 0 || doc.IsModifiable)
-            return ExcavationUtils.SampleTerrain(terreno);
+            return ExcavationUtils.ExtraerMallaTriangulos(terreno);
 
         // La banda se lee retirando los cortes dentro de una transacción que se deshace SIEMPRE.
         using var t = new Transaction(doc, StringTable.GetCachedString1121());
@@ -74,7 +74,7 @@ public static class EarthworkCalculator
         // cached cut shape.
         doc.Regenerate();
 
-        var resultado = ExcavationUtils.SampleTerrain(terreno);
+        var resultado = ExcavationUtils.ExtraerMallaTriangulos(terreno);
 
         // The rollback restores every removed cut, so the model is left exactly as it was; only
         // the sampled mesh is kept.
@@ -640,7 +640,7 @@ public static class EarthworkCalculator
             // On an exception the transaction is rolled back, and the result is either a rethrow
             // or false, depending on lanzar.
             t.RollBack();
-            Logger.Warn(StringTable.GetCachedString1148() + nombre + StringTable.GetCachedString1149() + ex.Message);
+            Logger.Warning(StringTable.GetCachedString1148() + nombre + StringTable.GetCachedString1149() + ex.Message);
             if (lanzar)
                 throw;
             return false;
@@ -655,7 +655,7 @@ public static class EarthworkCalculator
         var detalle = preprocesador.Errores.Count > 0
             ? string.Join(StringTable.GetString442(), preprocesador.Errores)
             : estado.ToString();
-        Logger.Warn(StringTable.GetCachedString1148() + nombre + StringTable.GetCachedString1150() + detalle);
+        Logger.Warning(StringTable.GetCachedString1148() + nombre + StringTable.GetCachedString1150() + detalle);
         if (lanzar)
             throw new InvalidOperationException(nombre + StringTable.DecodedString180() + detalle);
         return false;

@@ -12,6 +12,7 @@ namespace Autodesk.Revit.DB
             return false;
         }
         public static void AddCutBetweenSolids(Document document, Element solidToBeCut, Element cuttingSolid) { }
+        public static void RemoveCutBetweenSolids(Document document, Element first, Element second) { }
         public static bool CutExistsBetweenElements(Element first, Element second, out bool firstCutsSecond) { firstCutsSecond = false; return false; }
     }
 }
