@@ -9,6 +9,7 @@ using Autodesk.Revit.UI;
 using MelmeBex.Models.EVVILIN;
 using Finishes;
 using RevitServices;
+using ViewTemplateDefaults;
 
 namespace ContractDocuments;
 

@@ -286,7 +286,7 @@ namespace MelmeBex
             Safe(StringTable.DecodedString263(), () => Helpers.Cuantificacion.App.InitializeFromSuite(_systemCore, ServiceStatus, ShowServicePortal));
             Safe(StringTable.DecodedString264(), () => DescriptiveReportModule.Configure(_systemCore, ServiceStatus, ShowServicePortal));
             Safe(StringTable.DecodedString265(), () => ServiceGate2.Initialize(_systemCore, ServiceStatus, ShowServicePortal));
-            Safe(StringTable.DecodedString266(), () => ServiceHost.Initialize(_systemCore, ServiceStatus, ShowServicePortal));
+            Safe(StringTable.DecodedString266(), () => global::Addin.BrickPlacement.ServiceHost.Initialize(_systemCore, ServiceStatus, ShowServicePortal));
             Safe(StringTable.DecodedString267(), () => global::Finishes.ServiceGate.Configure(_systemCore, ServiceStatus, ShowServicePortal));
             Safe(StringTable.DecodedString268(), () => GridModule.Configure(_systemCore, ServiceStatus, ShowServicePortal));
             Safe(StringTable.DecodedString269(), () => ViewTemplateManager.Initialize(_systemCore, ServiceStatus, ShowServicePortal));

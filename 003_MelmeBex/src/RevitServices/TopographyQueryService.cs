@@ -18,6 +18,7 @@ using MelmeBex.Models.EVVILIN;
 using ContractDocuments;
 using Finishes;
 using Core;
+using Logger = ViewTemplateDefaults.Logger;
 
 namespace RevitServices;
 

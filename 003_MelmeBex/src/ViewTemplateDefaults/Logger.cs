@@ -19,7 +19,7 @@ using static Addin.BrickPlacement.Logger2;
 
 namespace ViewTemplateDefaults
 {
-    public static class Logger
+    public static partial class Logger
     {
         #region 配置和初始化
 

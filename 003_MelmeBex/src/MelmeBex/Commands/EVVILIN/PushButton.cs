@@ -18,6 +18,8 @@ using ContractDocuments;
 using Diagnostics2;
 using Excavation;
 using Finishes;
+using MelmeBex.UI;
+using ViewTemplateDefaults;
 
 namespace MelmeBex.Commands.EVVILIN
 {

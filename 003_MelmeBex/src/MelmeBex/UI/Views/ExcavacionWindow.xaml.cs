@@ -22,6 +22,8 @@ using Addin.BrickPlacement;
 using MelmeBex.Localization;
 using MelmeBex.Models.EVVILIN;
 using RevitDispatcher2 = Excavation.RevitDispatcher2;
+using EarthworkCalculator = Excavation.EarthworkCalculator;
+using ServiceHost = ContractDocuments.ServiceHost;
 using ContractDocuments;
 using Excavation;
 using Finishes;
@@ -635,15 +637,15 @@ namespace MelmeBex.UI.Views
             // consumed by AddRange in Ejecutar.
             EarthworkResult r = reporte.Resultado;
             SoilParameters p = reporte.Parametros;
-            var conceptos = new (AccionTierra Accion, double M3)[]
+            var conceptos = new (EarthworkType Accion, double M3)[]
             {
-                (AccionTierra.Corte, r.CorteMasivo),
-                (AccionTierra.Relleno, r.RellenoMasivo),
-                (AccionTierra.Zanjas, r.ExcavacionZanjas),
-                (AccionTierra.RellenoZanjas, r.RellenoZanjas),
-                (AccionTierra.BaseGranular, r.BaseGranular),
-                (AccionTierra.Eliminacion, r.BulkedSurplus(p)),
-                (AccionTierra.Prestamo, r.ShortfallVolume(p))
+                (EarthworkType.Corte, r.CorteMasivo),
+                (EarthworkType.Relleno, r.RellenoMasivo),
+                (EarthworkType.Zanjas, r.ExcavacionZanjas),
+                (EarthworkType.RellenoZanjas, r.RellenoZanjas),
+                (EarthworkType.BaseGranular, r.BaseGranular),
+                (EarthworkType.Eliminacion, r.BulkedSurplus(p)),
+                (EarthworkType.Prestamo, r.ShortfallVolume(p))
             };
             foreach (var c in conceptos)
             {
