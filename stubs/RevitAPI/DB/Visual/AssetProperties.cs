@@ -7,6 +7,7 @@ namespace Autodesk.Revit.DB.Visual
         public System.Collections.Generic.List<AssetProperty> Properties { get; } = new System.Collections.Generic.List<AssetProperty>();
         public int Size => Properties.Count;
         public AssetProperty Get(int index) => Properties[index];
+        public AssetProperty this[int index] => Properties[index];
         public AssetProperty FindByName(string name) => Properties.Find(p => p.Name == name);
     }
 }

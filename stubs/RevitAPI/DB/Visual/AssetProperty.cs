@@ -8,6 +8,8 @@ namespace Autodesk.Revit.DB.Visual
         public Asset ConnectedAsset { get; set; }
         public Asset GetSingleConnectedAsset() => ConnectedAsset;
         public int NumberOfConnectedProperties => ConnectedAsset == null ? 0 : 1;
+        public System.Collections.Generic.IList<AssetProperty> GetAllConnectedProperties() =>
+            ConnectedAsset == null ? new System.Collections.Generic.List<AssetProperty>() : new System.Collections.Generic.List<AssetProperty> { ConnectedAsset };
         public void RemoveConnectedAsset() => ConnectedAsset = null;
         public bool IsValidSchemaIdentifier(string schemaId) => !string.IsNullOrEmpty(schemaId);
         public void AddConnectedAsset(string schemaId) => ConnectedAsset = new Asset { Name = schemaId };
