@@ -24,6 +24,22 @@ namespace MelmeBex
         private static ServiceCore _systemCore;
         private static LicenseWatcher _licenseWatcher;
 
+        /// <summary>
+        /// Runs the licence check again, so a session signed in since start-up (by this or another
+        /// add-in of the suite) is taken up. True only when the check now passes.
+        /// </summary>
+        public static bool TryActivateFromSharedSession()
+        {
+            try
+            {
+                _systemCore ??= new ServiceCore(ModuleName);
+                ServiceStatus = Task.Run(() => _systemCore.CheckAsync()).Result;
+                PropagateServiceState();
+            }
+            catch (Exception ex) { ErrorLogger.LogException(ModuleName, nameof(TryActivateFromSharedSession), ex); }
+            return IsServiceActive;
+        }
+
         public Result OnStartup(UIControlledApplication application)
         {
             try

@@ -385,7 +385,7 @@ namespace MelmeBex.Commands.PuenteVersiones
                 {
                     // The export is written to a .tmp file and only then replaces the package, so
                     // a failed export leaves the previous package in place.
-                    var modelo = PuenteExportador.Exportar(doc, _version, conImagenes: true);
+                    var modelo = PuenteExportador.Exportar(doc, _version, definiciones: true);
                     PaqueteIO.Guardar(modelo, tmp);
                     if (File.Exists(paquete)) File.Delete(paquete);
                     File.Move(tmp, paquete);

@@ -738,7 +738,7 @@ internal sealed class PuenteConstructorParametrico
         foreach (MallaDto m in mallas)
         {
             // A mesh that does not become a solid is collected for the tessellated shape instead.
-            Autodesk.Revit.DB.Solid? solido = PuenteGeometria.Solido(m);
+            Autodesk.Revit.DB.Solid? solido = PuenteGeometria.Solido(m, ElementId.InvalidElementId);
             if (solido == null)
             {
                 enBloque.Add(m);
@@ -985,8 +985,7 @@ internal sealed class PuenteConstructorParametrico
     /// Prints the box in whole millimetres with invariant formatting.
     /// </summary>
     private static string Texto((XYZ mn, XYZ mx) c) => FormattableString.Invariant(
-        $"X {c.mn.X * 304.8:0}…{c.mx.X * 304.8:0}, Y {c.mn.Y * 304.8:0}…{c.mx.Y * 304.8:0}, "
-        + $"Z {c.mn.Z * 304.8:0}…{c.mx.Z * 304.8:0}");
+        $"X {c.mn.X * 304.8:0}…{c.mx.X * 304.8:0}, Y {c.mn.Y * 304.8:0}…{c.mx.Y * 304.8:0}, Z {c.mn.Z * 304.8:0}…{c.mx.Z * 304.8:0}");
 
     /// <summary>
     /// La caja de lo que la familia dibuja a Fino: aristas de sus sólidos y

@@ -29,7 +29,7 @@ namespace MelmeBex.Commands.PuenteVersiones
         {
             // Only curves whose kind code is "L" are handled, and only their first two points are
             // read.
-            if ((e.Curva == null) || (e.Curva.K != "L"))
+            if ((e.Curva == null) || (e.Curva.Kind != "L"))
             {
                 return null;
             }
@@ -42,8 +42,8 @@ namespace MelmeBex.Commands.PuenteVersiones
 
             // Both points go straight to the API create calls, so a two-point curve is the minimum
             // this needs.
-            XYZ a = PuenteGeometria.ToXyz(e.Curva.P[0]);
-            XYZ b = PuenteGeometria.ToXyz(e.Curva.P[1]);
+            XYZ a = PuenteGeometria.ToXyz(e.Curva.Points[0]);
+            XYZ b = PuenteGeometria.ToXyz(e.Curva.Points[1]);
             Element el = null;
             switch (e.Clase)
             {
@@ -315,14 +315,14 @@ namespace MelmeBex.Commands.PuenteVersiones
             // Each value is looked up in the source parameters by built-in id. A missing entry
             // yields null and leaves that value unrestored.
             ParamDto DatoDeParametro(BuiltInParameter b) => e.Parametros.FirstOrDefault(pd => pd.BuiltInId == (int)b);
-            int? refNivSup = DatoDeParametro(BuiltInParameter.FAMILY_TOP_LEVEL_PARAM)?.Ref;
+            string? refNivSup = DatoDeParametro(BuiltInParameter.FAMILY_TOP_LEVEL_PARAM)?.Ref;
             double? alturaFin = DatoDeParametro(BuiltInParameter.FAMILY_TOP_LEVEL_OFFSET_PARAM)?.DoubleValue;
             double? alturaBase = DatoDeParametro(BuiltInParameter.FAMILY_BASE_LEVEL_OFFSET_PARAM)?.DoubleValue;
             try
             {
                 // The source reference is matched against the integer ids of the levels in this
                 // document.
-                Level nivelSuperior = (refNivSup == null) ? null : new FilteredElementCollector(_doc).OfClass(typeof(Level)).Cast<Level>().FirstOrDefault(l => l.Id.IntegerValue == refNivSup.Value);
+                Level nivelSuperior = (refNivSup == null) ? null : new FilteredElementCollector(_doc).OfClass(typeof(Level)).Cast<Level>().FirstOrDefault(l => l.Name == refNivSup);
                 // The order matters. The base offset is set to at most zero and the top offset to
                 // 1000 before the top level changes, and the source offsets are restored only
                 // afterwards. If the source has no top offset, the 1000 stays.

@@ -176,16 +176,15 @@ namespace MelmeBex.Commands.PuenteVersiones
                 RunSafely("Rango", () =>
                 {
                     var d = vp.GetViewRange();
-                    // Offsets are written in order of the PlanViewPlane values, at most 8 and
-                    // never beyond the stored array.
-                    for (int i = 0; i < v.Rango.Length && i < 8; i++)
-                        d.SetOffset((PlanViewPlane)i, v.Rango[i]);
-                    // Negative level indices leave that plane's level as it is; otherwise the
-                    // level is looked up among the created elements.
-                    if (v.RangoSuperior >= 0) d.SetLevelId(PlanViewPlane.TopClipPlane, _creados.TryGet(v.RangoSuperior));
-                    if (v.RangoInferior >= 0) d.SetLevelId(PlanViewPlane.BottomClipPlane, _creados.TryGet(v.RangoInferior));
-                    if (v.RangoCorte >= 0) d.SetLevelId(PlanViewPlane.CutPlane, _creados.TryGet(v.RangoCorte));
-                    if (v.RangoVista >= 0) d.SetLevelId(PlanViewPlane.ViewDepthPlane, _creados.TryGet(v.RangoVista));
+                    // Each stored triple is {plane, level id, offset} (PuenteDocumentacion.Vista);
+                    // a negative level id leaves that plane's level as it is, otherwise the level
+                    // is looked up among the created elements.
+                    foreach (double[] r in v.Rango.Where(r => r != null && r.Length >= 3))
+                    {
+                        var plano = (PlanViewPlane)(int)r[0];
+                        if (r[1] >= 0 && _creados.TryGetValue((long)r[1], out ElementId nivel)) d.SetLevelId(plano, nivel);
+                        d.SetOffset(plano, r[2]);
+                    }
                     // The edited range only takes effect when it is written back with
                     // SetViewRange.
                     vp.SetViewRange(d);
@@ -200,10 +199,10 @@ namespace MelmeBex.Commands.PuenteVersiones
             // Graphics and filters are applied before the parameters below, matching the order
             // noted here.
             PuenteVisibilidad.AplicarGraficos(_doc, nueva, v, _filtrosVista, Relleno);      // graphics y filtros en orden
-            // Parameters with these ids, and those with Almacenamiento 2, are left out of the
-            // generic parameter copy.
+            // Parameters with these ids, and those stored as doubles ("D", StorageType 2), are
+            // left out of the generic parameter copy.
             var excluir = new HashSet<int> { -1005112, -1005176, -1005151, -1005152 };
-            _param.Aplicar(nueva, v.Parametros.Where(p => p.Almacenamiento != 2 && !excluir.Contains(p.BipId)).ToList(), "vista:" + v.Id);
+            _param.Aplicar(nueva, v.Parametros.Where(p => p.StorageCode != "D" && !excluir.Contains(p.BuiltInId ?? 0)).ToList(), "vista:" + v.Id);
         }
 
         private static BoundingBoxXYZ Caja(double[] min, double[] max, double[] t)
