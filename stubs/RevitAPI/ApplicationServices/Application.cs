@@ -33,5 +33,9 @@ namespace Autodesk.Revit.ApplicationServices
         /// <summary>Stand-in: a new family document in memory, owning an empty family.</summary>
         public Autodesk.Revit.DB.Document NewFamilyDocument(string templateFileName) =>
             new Autodesk.Revit.DB.Document { IsFamilyDocument = true, OwnerFamily = new Autodesk.Revit.DB.Family() };
+        public string DefaultProjectTemplate { get; set; } = string.Empty;
+        public Autodesk.Revit.DB.Document NewProjectDocument(string templateFileName) => new Autodesk.Revit.DB.Document();
+        public Autodesk.Revit.DB.Document NewProjectDocument(Autodesk.Revit.DB.UnitSystem unitSystem) => new Autodesk.Revit.DB.Document();
+        public System.Collections.Generic.IDictionary<string, string> GetLibraryPaths() => new System.Collections.Generic.Dictionary<string, string>();
     }
 }

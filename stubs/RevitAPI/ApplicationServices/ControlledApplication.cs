@@ -9,5 +9,9 @@ namespace Autodesk.Revit.ApplicationServices
         public LanguageType Language { get; set; } = LanguageType.English_USA;
         public event System.EventHandler<Autodesk.Revit.DB.Events.DocumentChangedEventArgs> DocumentChanged;
         public event System.EventHandler<Autodesk.Revit.DB.Events.DocumentSavedEventArgs> DocumentSaved;
+        public event System.EventHandler<Autodesk.Revit.DB.Events.DocumentSavedAsEventArgs> DocumentSavedAs;
+        public event System.EventHandler<Autodesk.Revit.DB.Events.DocumentSynchronizedWithCentralEventArgs> DocumentSynchronizedWithCentral;
+        public event System.EventHandler<Autodesk.Revit.DB.Events.DocumentOpeningEventArgs> DocumentOpening;
+        public event System.EventHandler<Autodesk.Revit.DB.Events.FailuresProcessingEventArgs> FailuresProcessing;
     }
 }

@@ -67,5 +67,16 @@ namespace Autodesk.Revit.Creation
         /// <summary>An opening cut by a profile through a floor, ceiling or roof.</summary>
         public Autodesk.Revit.DB.Opening NewOpening(Autodesk.Revit.DB.Element hostElement, Autodesk.Revit.DB.CurveArray profile, bool bPerpendicularFace) => _document.Add(new Autodesk.Revit.DB.Opening());
         public Autodesk.Revit.DB.Opening NewOpening(Autodesk.Revit.DB.Wall wall, Autodesk.Revit.DB.XYZ pntStart, Autodesk.Revit.DB.XYZ pntEnd) => new Autodesk.Revit.DB.Opening { IsRectBoundary = true };
+        public ExtrusionRoof NewExtrusionRoof(CurveArray profile, ReferencePlane refPlane, Level level, RoofType roofType, double extrusionStart, double extrusionEnd) => _document.Add(new ExtrusionRoof { TypeId = roofType.Id, LevelId = level.Id });
+        public FootPrintRoof NewFootPrintRoof(CurveArray footPrint, Level level, RoofType roofType, out ModelCurveArray footPrintToModelCurvesMapping) { footPrintToModelCurvesMapping = new ModelCurveArray(); return _document.Add(new FootPrintRoof { TypeId = roofType.Id, LevelId = level.Id }); }
+        public Group NewGroup(System.Collections.Generic.ICollection<ElementId> elementIds) => _document.Add(new Group());
+        public ReferencePlane NewReferencePlane(XYZ bubbleEnd, XYZ freeEnd, XYZ cutVec, View pView) => _document.Add(new ReferencePlane { BubbleEnd = bubbleEnd, FreeEnd = freeEnd, Normal = (freeEnd - bubbleEnd).CrossProduct(cutVec).Normalize(), OwnerViewId = pView?.Id ?? ElementId.InvalidElementId });
+        /// <summary>Boundary lines are the host's sketch work: none are made here.</summary>
+        public ModelCurveArray NewRoomBoundaryLines(SketchPlane sketchPlane, CurveArray curves, View pView) => new ModelCurveArray();
+        public ModelCurveArray NewSpaceBoundaryLines(SketchPlane sketchPlane, CurveArray curves, View pView) => new ModelCurveArray();
+        public Autodesk.Revit.DB.Mechanical.Space NewSpace(Level level, UV point) => _document.Add(new Autodesk.Revit.DB.Mechanical.Space { LevelId = level.Id });
+        public Autodesk.Revit.DB.Opening NewOpening(Level bottomLevel, Level topLevel, CurveArray profile) => _document.Add(new Autodesk.Revit.DB.Opening());
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, XYZ referenceDirection, Element host, Autodesk.Revit.DB.Structure.StructuralType structuralType) => _document.Add(new FamilyInstance { Symbol = symbol, TypeId = symbol.Id, Host = host, StructuralType = structuralType, Location = new LocationPoint(location) });
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, Autodesk.Revit.DB.Structure.StructuralType structuralType) => _document.Add(new FamilyInstance { Symbol = symbol, TypeId = symbol.Id, Host = host, StructuralType = structuralType, Location = new LocationPoint(location) });
     }
 }

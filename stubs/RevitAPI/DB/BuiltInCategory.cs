@@ -121,5 +121,16 @@ namespace Autodesk.Revit.DB
         OST_FurnitureSystems = -2001100,
         OST_CurtainWallMullions = -2000171,
         OST_StructConnectionPlates = -2009080,
+        OST_AreaSchemeLines,
+        OST_CLines,
+        OST_DuctSystem,
+        OST_MEPSpaceSeparationLines,
+        OST_PipingSystem,
+        OST_ProjectInformation,
+        OST_RvtLinks,
+        OST_SketchLines,
+        OST_StairsRailingBaluster,
+        OST_SunStudy,
+        OST_Views,
     }
 }

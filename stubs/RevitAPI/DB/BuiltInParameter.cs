@@ -171,5 +171,14 @@ namespace Autodesk.Revit.DB
         ELEM_PARTITION_PARAM = -25,
         VIEWPORT_DETAIL_NUMBER = -26,
         LINE_COLOR = -27,
+        GEOM_VISIBILITY_PARAM,
+        GRID_HEAD_TAG,
+        IS_VISIBLE_PARAM,
+        LEVEL_HEAD_TAG,
+        TEXT_BACKGROUND,
+        TEXT_FONT,
+        TEXT_STYLE_BOLD,
+        TEXT_STYLE_ITALIC,
+        TEXT_WIDTH_SCALE,
     }
 }

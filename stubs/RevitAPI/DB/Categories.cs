@@ -5,5 +5,6 @@ namespace Autodesk.Revit.DB
     {
         public Category get_Item(BuiltInCategory categoryId) => Find(c => c.Id.Value == (long)categoryId) ?? Category.GetCategory(null, categoryId);
         public Category NewSubcategory(Category parentCategory, string name) { var c = new Category { Name = name }; parentCategory.SubCategories.Add(c); return c; }
+        [System.Runtime.CompilerServices.IndexerName("Entry")] public Category this[BuiltInCategory categoryId] => get_Item(categoryId);
     }
 }

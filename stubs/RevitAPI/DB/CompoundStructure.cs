@@ -30,5 +30,9 @@ namespace Autodesk.Revit.DB
         public void SetLayerWidth(int layerIdx, double width) => LayerWidths[layerIdx] = width;
         public void SetMaterialId(int layerIdx, ElementId materialId) { while (LayerMaterialIds.Count <= layerIdx) LayerMaterialIds.Add(ElementId.InvalidElementId); LayerMaterialIds[layerIdx] = materialId; }
         public double GetWidth() { double w = 0; foreach (var l in LayerWidths) w += l; return w; }
+        public static CompoundStructure CreateSimpleCompoundStructure(System.Collections.Generic.IList<CompoundStructureLayer> layers) { var cs = new CompoundStructure(); foreach (var l in layers) cs.LayerWidths.Add(l.Width); return cs; }
+        private readonly System.Collections.Generic.Dictionary<ShellLayerType, int> _capasCascara = new System.Collections.Generic.Dictionary<ShellLayerType, int>();
+        public int GetNumberOfShellLayers(ShellLayerType shellLayerType) => _capasCascara.TryGetValue(shellLayerType, out var n) ? n : 0;
+        public void SetNumberOfShellLayers(ShellLayerType shellLayerType, int numLayers) => _capasCascara[shellLayerType] = numLayers;
     }
 }

@@ -7,5 +7,6 @@ namespace Autodesk.Revit.DB
         public System.Collections.Generic.ICollection<ElementId> GetUGridLineIds() => UGridLineIds;
         public System.Collections.Generic.List<ElementId> VGridLineIds { get; } = new System.Collections.Generic.List<ElementId>();
         public System.Collections.Generic.ICollection<ElementId> GetVGridLineIds() => VGridLineIds;
+        public CurtainGridLine AddGridLine(bool isUGridLine, XYZ position, bool oneSegmentOnly) => new CurtainGridLine();
     }
 }

@@ -12,5 +12,6 @@ namespace Autodesk.Revit.DB
         public void Append(CurveArray curveArray) => _arrays.Add(curveArray);
         public CurveArray get_Item(int index) => _arrays[index];
         public IEnumerator GetEnumerator() => _arrays.GetEnumerator();
+        [System.Runtime.CompilerServices.IndexerName("Entry")] public CurveArray this[int index] => _arrays[index];
     }
 }

@@ -10,5 +10,6 @@ namespace Autodesk.Revit.DB
         public int Size => _curves.Count;
         public void Append(Curve curve) => _curves.Add(curve);
         public IEnumerator GetEnumerator() => _curves.GetEnumerator();
+        public Curve get_Item(int index) => _curves[index];
     }
 }

@@ -71,7 +71,7 @@ namespace Autodesk.Revit.DB
         public bool IsWorkshared { get; set; }
         private readonly WorksetTable _worksets = new WorksetTable();
         public WorksetTable GetWorksetTable() => _worksets;
-        private readonly Units _units = new Units();
+        private Units _units = new Units();
         public Units GetUnits() => _units;
         /// <summary>Stand-in: regeneration is the host's work.</summary>
         public void Regenerate() { }
@@ -101,5 +101,8 @@ namespace Autodesk.Revit.DB
         public bool Export(string folder, string name, ViewSet views, FBXExportOptions options) => false;
         public FamilyManager FamilyManager { get; } = new FamilyManager();
         public Autodesk.Revit.Creation.FamilyItemFactory FamilyCreate => new Autodesk.Revit.Creation.FamilyItemFactory(this);
+        public void SetUnits(Units units) => _units = units;
+        /// <summary>The stand-in holds no workshared models: no central path.</summary>
+        public ModelPath GetWorksharingCentralModelPath() => null;
     }
 }

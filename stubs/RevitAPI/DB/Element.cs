@@ -53,5 +53,8 @@ namespace Autodesk.Revit.DB
         public ElementId CreatedPhaseId { get; set; } = ElementId.InvalidElementId;
         public WorksetId WorksetId { get; set; } = new WorksetId(0);
         public Parameter get_Parameter(System.Guid guid) => Parameters.Find(p => p.GUID == guid);
+        public ElementId DemolishedPhaseId { get; set; } = ElementId.InvalidElementId;
+        /// <summary>Dependent elements (sketches ...) are the host's bookkeeping: none are listed here.</summary>
+        public System.Collections.Generic.IList<ElementId> GetDependentElements(ElementFilter filter) => new System.Collections.Generic.List<ElementId>();
     }
 }

@@ -6,5 +6,11 @@ namespace Autodesk.Revit.DB
         Default,
         DeleteElements,
         QuitEditMode,
+        DetachElements,
+        FixElements,
+        MoveElements,
+        SaveDocument,
+        SetValue,
+        SkipElements,
     }
 }

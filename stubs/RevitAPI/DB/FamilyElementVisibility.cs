@@ -10,5 +10,8 @@ namespace Autodesk.Revit.DB
         public bool IsShownInFrontBack { get; set; } = true;
         public bool IsShownInLeftRight { get; set; } = true;
         public bool IsShownOnlyWhenCut { get; set; }
+        public FamilyElementVisibility() { }
+        public FamilyElementVisibility(FamilyElementVisibilityType type) { VisibilityType = type; }
+        public FamilyElementVisibilityType VisibilityType { get; }
     }
 }

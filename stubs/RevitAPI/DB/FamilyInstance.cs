@@ -45,5 +45,7 @@ namespace Autodesk.Revit.DB
         public System.Collections.Generic.IList<Reference> GetReferences(FamilyInstanceReferenceType referenceType) => new System.Collections.Generic.List<Reference>();
         public Structure.StructuralInstanceUsage StructuralUsage { get; set; }
         public ElementId StructuralMaterialId { get; set; } = ElementId.InvalidElementId;
+        public bool HandFlipped { get; set; }
+        public bool FacingFlipped { get; set; }
     }
 }

@@ -31,5 +31,11 @@ namespace Autodesk.Revit.DB
             if (familyParameter == null) _asociados.Remove(elementParameter); else _asociados[elementParameter] = familyParameter;
         }
         public FamilyParameter GetAssociatedFamilyParameter(Parameter elementParameter) => _asociados.TryGetValue(elementParameter, out var fp) ? fp : null;
+        public void DeleteCurrentType() { Types.Remove(CurrentType); CurrentType = Types.Count > 0 ? Types[0] : null; }
+        public void RemoveParameter(FamilyParameter familyParameter) => Parameters.Remove(familyParameter);
+        public void RenameCurrentType(string typeName) => CurrentType.Name = typeName;
+        public void RenameParameter(FamilyParameter familyParameter, string name) => familyParameter.Definition.Name = name;
+        public void SetFormula(FamilyParameter familyParameter, string formula) => familyParameter.Formula = formula;
+        public FamilyParameter AddParameter(ExternalDefinition familyDefinition, ForgeTypeId groupTypeId, bool isInstance) { var p = AddParameter(familyDefinition.Name, groupTypeId, familyDefinition.GetDataType(), isInstance); p.GUID = familyDefinition.GUID; return p; }
     }
 }

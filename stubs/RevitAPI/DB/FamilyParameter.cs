@@ -14,5 +14,7 @@ namespace Autodesk.Revit.DB
         public bool IsDeterminedByFormula => !string.IsNullOrEmpty(Formula);
         public bool IsShared => GUID != System.Guid.Empty;
         public System.Guid GUID { get; set; }
+        public ElementId Id { get; } = new ElementId(-System.Threading.Interlocked.Increment(ref _ultimoId));
+        private static long _ultimoId = 1000;
     }
 }

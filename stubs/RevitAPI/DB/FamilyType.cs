@@ -5,7 +5,7 @@ namespace Autodesk.Revit.DB
     public class FamilyType
     {
         public FamilyType(string name) { Name = name; }
-        public string Name { get; }
+        public string Name { get; set; }
         public System.Collections.Generic.Dictionary<string, object> Values { get; } = new System.Collections.Generic.Dictionary<string, object>();
         public bool HasValue(FamilyParameter familyParameter) => Values.ContainsKey(familyParameter.Definition.Name);
         public double? AsDouble(FamilyParameter familyParameter) => Values.TryGetValue(familyParameter.Definition.Name, out var v) && v is double d ? d : (double?)null;

@@ -14,5 +14,9 @@ namespace Autodesk.Revit.DB
         public double get_SlopeAngle(ModelCurve modelCurve) => Slopes.TryGetValue(modelCurve, out var v) ? v : 0;
         public double get_Offset(ModelCurve modelCurve) => Offsets.TryGetValue(modelCurve, out var v) ? v : 0;
         public double get_Overhang(ModelCurve modelCurve) => Overhangs.TryGetValue(modelCurve, out var v) ? v : 0;
+        public void set_DefinesSlope(ModelCurve modelCurve, bool value) { if (value) SlopeEdges.Add(modelCurve); else SlopeEdges.Remove(modelCurve); }
+        public void set_SlopeAngle(ModelCurve modelCurve, double value) => Slopes[modelCurve] = value;
+        public void set_Offset(ModelCurve modelCurve, double value) => Offsets[modelCurve] = value;
+        public void set_Overhang(ModelCurve modelCurve, double value) => Overhangs[modelCurve] = value;
     }
 }

@@ -13,5 +13,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in: the host's unit symbol tables are not here; no unit offers a symbol choice.</summary>
         public static bool CanHaveSymbol(ForgeTypeId unitTypeId) => false;
         public static IList<ForgeTypeId> GetValidSymbols(ForgeTypeId unitTypeId) => new List<ForgeTypeId>();
+        public bool IsValidAccuracy(double accuracy) => accuracy > 0;
+        public ForgeTypeId GetUnitTypeId() => UnitTypeId;
     }
 }

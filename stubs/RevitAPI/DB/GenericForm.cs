@@ -8,5 +8,6 @@ namespace Autodesk.Revit.DB
         public Category Subcategory { get; set; }
         public FamilyElementVisibility Visibility { get; set; } = new FamilyElementVisibility();
         public FamilyElementVisibility GetVisibility() => Visibility;
+        public void SetVisibility(FamilyElementVisibility visibility) => Visibility = visibility;
     }
 }

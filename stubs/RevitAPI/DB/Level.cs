@@ -7,5 +7,6 @@ namespace Autodesk.Revit.DB
         public double ProjectElevation => Elevation;
 
         public static Level Create(Document document, double elevation) => document.Add(new Level { Elevation = elevation });
+        public Reference GetPlaneReference() => new Reference(this);
     }
 }

@@ -5,5 +5,8 @@ namespace Autodesk.Revit.DB
     {
         /// <summary>Stand-in: the project sits at the shared origin, so the transform is the identity.</summary>
         public Transform GetTotalTransform() => Transform.Identity;
+        public ProjectPosition Position { get; set; } = new ProjectPosition(0, 0, 0, 0);
+        public ProjectPosition GetProjectPosition(XYZ point) => Position;
+        public void SetProjectPosition(XYZ point, ProjectPosition position) => Position = position;
     }
 }

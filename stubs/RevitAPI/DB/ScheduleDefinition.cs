@@ -21,5 +21,12 @@ namespace Autodesk.Revit.DB
         public string GrandTotalTitle { get; set; } = string.Empty;
         public bool IsItemized { get; set; } = true;
         public bool ShowHeaders { get; set; } = true;
+        private readonly System.Collections.Generic.List<ScheduleFilter> _filtros = new System.Collections.Generic.List<ScheduleFilter>();
+        private readonly System.Collections.Generic.List<ScheduleSortGroupField> _orden = new System.Collections.Generic.List<ScheduleSortGroupField>();
+        public int GetFilterCount() => _filtros.Count;
+        public ScheduleFilter GetFilter(int index) => _filtros[index];
+        public int GetSortGroupFieldCount() => _orden.Count;
+        public ScheduleSortGroupField GetSortGroupField(int index) => _orden[index];
+        public bool ShowGrandTotalCount { get; set; }
     }
 }

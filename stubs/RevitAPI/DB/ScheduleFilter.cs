@@ -10,5 +10,11 @@ namespace Autodesk.Revit.DB
         public ScheduleFieldId FieldId { get; }
         public ScheduleFilterType FilterType { get; }
         public object Value { get; }
+        public bool IsStringValue => Value is string;
+        public bool IsIntegerValue => Value is int;
+        public bool IsDoubleValue => Value is double;
+        public string GetStringValue() => Value as string;
+        public int GetIntegerValue() => Value is int i ? i : 0;
+        public double GetDoubleValue() => Value is double d ? d : 0;
     }
 }

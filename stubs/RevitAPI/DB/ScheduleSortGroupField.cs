@@ -8,5 +8,7 @@ namespace Autodesk.Revit.DB
         public bool ShowHeader { get; set; }
         public bool ShowFooter { get; set; }
         public bool ShowBlankLine { get; set; }
+        public ScheduleSortGroupField(ScheduleFieldId fieldId, ScheduleSortOrder sortOrder) : this(fieldId) { SortOrder = sortOrder; }
+        public ScheduleSortOrder SortOrder { get; set; }
     }
 }

@@ -3,9 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class TextNote : TextElement
     {
-        public string Text { get; set; } = string.Empty;
-        public XYZ Coord { get; set; } = XYZ.Zero;
-        public double Width { get; set; }
         public TextNoteType TextNoteType => Document?.GetElement(TypeId) as TextNoteType;
         public double GetMinimumAllowedWidth() => 0.002;
         public double GetMaximumAllowedWidth() => 6.0;
@@ -18,5 +15,6 @@ namespace Autodesk.Revit.DB
 
         public static TextNote Create(Document document, ElementId viewId, XYZ position, string text, ElementId typeId) =>
             document.Add(new TextNote { Text = text, Coord = position, OwnerViewId = viewId, TypeId = typeId });
+        public static TextNote Create(Document document, ElementId viewId, XYZ position, double width, string text, ElementId typeId) => document.Add(new TextNote { OwnerViewId = viewId, Coord = position, Width = width, Text = text, TypeId = typeId });
     }
 }

@@ -33,5 +33,6 @@ namespace Autodesk.Revit.DB
         public static double Convert(double value, DisplayUnitType currentDisplayUnit, DisplayUnitType desiredDisplayUnit) =>
             Convert(value, UnitOf(currentDisplayUnit), UnitOf(desiredDisplayUnit));
         private static ForgeTypeId UnitOf(DisplayUnitType unit) => unit == DisplayUnitType.DUT_METERS ? UnitTypeId.Meters : UnitTypeId.Feet;
+        public static System.Collections.Generic.IList<ForgeTypeId> GetAllUnits() => new System.Collections.Generic.List<ForgeTypeId>();
     }
 }

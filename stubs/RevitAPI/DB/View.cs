@@ -80,5 +80,7 @@ namespace Autodesk.Revit.DB
         public System.Collections.Generic.ICollection<ElementId> NonControlledTemplateParameterIds { get; } = new System.Collections.Generic.List<ElementId>();
         public System.Collections.Generic.ICollection<ElementId> GetNonControlledTemplateParameterIds() => NonControlledTemplateParameterIds;
         public bool IsFilterApplied(ElementId filterElementId) => _filters.Contains(filterElementId);
+        public bool IsValidViewTemplate(ElementId templateId) => Document?.GetElement(templateId) is View t && t.IsTemplate;
+        public void SetNonControlledTemplateParameterIds(System.Collections.Generic.ICollection<ElementId> newSet) { NonControlledTemplateParameterIds.Clear(); foreach (var id in newSet) NonControlledTemplateParameterIds.Add(id); }
     }
 }

@@ -19,5 +19,6 @@ namespace Autodesk.Revit.DB
         public static ViewSchedule CreateSchedule(Document document, ElementId categoryId) => document.Add(new ViewSchedule { ViewType = ViewType.Schedule });
         /// <summary>Stand-in: exporting is the host's work; nothing is written.</summary>
         public void Export(string folder, string name, ViewScheduleExportOptions options) { }
+        public bool IsInternalKeynoteSchedule { get; set; }
     }
 }

@@ -10,6 +10,8 @@ namespace Autodesk.Revit.UI
         public UIApplication(Autodesk.Revit.ApplicationServices.Application application) { Application = application; }
         public Autodesk.Revit.ApplicationServices.Application Application { get; }
         public UIDocument ActiveUIDocument { get; set; }
+        /// <summary>Opens the model as the active one; the stand-in opens no file and refuses a missing one.</summary>
+        public UIDocument OpenAndActivateDocument(string fileName) { if (!System.IO.File.Exists(fileName)) throw new System.IO.FileNotFoundException(fileName); return ActiveUIDocument = new UIDocument(new Autodesk.Revit.DB.Document { PathName = fileName }); }
         public IntPtr MainWindowHandle => IntPtr.Zero;
         public event EventHandler<IdlingEventArgs> Idling;
         public event EventHandler<ViewActivatedEventArgs> ViewActivated;

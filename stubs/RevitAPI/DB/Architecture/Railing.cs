@@ -6,5 +6,6 @@ namespace Autodesk.Revit.DB.Architecture
         public System.Collections.Generic.List<Curve> Path { get; } = new System.Collections.Generic.List<Curve>();
         public System.Collections.Generic.IList<Curve> GetPath() => Path;
         public ElementId HostId { get; set; } = ElementId.InvalidElementId;
+        public static Railing Create(Document document, CurveLoop curveLoop, ElementId railingTypeId, ElementId baseLevelId) { var r = document.Add(new Railing { TypeId = railingTypeId, LevelId = baseLevelId }); foreach (Curve c in curveLoop) r.Path.Add(c); return r; }
     }
 }

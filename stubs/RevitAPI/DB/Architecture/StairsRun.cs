@@ -13,5 +13,6 @@ namespace Autodesk.Revit.DB.Architecture
         public StairsRunJustification LocationLineJustification { get; set; } = StairsRunJustification.Center;
         public Stairs Stairs { get; set; }
         public Stairs GetStairs() => Stairs;
+        public static StairsRun CreateStraightRun(Document document, ElementId stairsId, Line locationPath, StairsRunJustification justification) { var run = document.Add(new StairsRun { LocationLineJustification = justification, Stairs = document.GetElement(stairsId) as Stairs }); run.StairsPath.Append(locationPath); run.Stairs?.Runs.Add(run.Id); return run; }
     }
 }

@@ -12,5 +12,6 @@ namespace Autodesk.Revit.DB.Architecture
         public void ChangePointElevation(XYZ point, double elevation) { int i = Points.IndexOf(point); if (i >= 0) Points[i] = new XYZ(point.X, point.Y, elevation); }
         public void DeletePoints(IList<XYZ> points) { foreach (var p in points) Points.Remove(p); }
         public void AddPoints(IList<XYZ> points) { foreach (var p in points) Points.Add(p); }
+        public static TopographySurface Create(Document document, IList<XYZ> points) { var t = document.Add(new TopographySurface()); t.AddPoints(points); return t; }
     }
 }

@@ -13,5 +13,7 @@ namespace Autodesk.Revit.DB.Events
         public System.Collections.Generic.ICollection<ElementId> GetAddedElementIds() => Added;
         public System.Collections.Generic.List<string> TransactionNames { get; } = new System.Collections.Generic.List<string>();
         public System.Collections.Generic.IList<string> GetTransactionNames() => TransactionNames;
+        public System.Collections.Generic.ICollection<ElementId> GetModifiedElementIds(ElementFilter filter) => System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(Modified, id => filter.PassesFilter(Document?.GetElement(id))));
+        public System.Collections.Generic.ICollection<ElementId> GetAddedElementIds(ElementFilter filter) => System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(Added, id => filter.PassesFilter(Document?.GetElement(id))));
     }
 }

@@ -4,5 +4,6 @@ namespace Autodesk.Revit.DB.Events
     public class DocumentSavedEventArgs : System.EventArgs
     {
         public Document Document { get; set; }
+        public RevitAPIEventStatus Status { get; set; }
     }
 }

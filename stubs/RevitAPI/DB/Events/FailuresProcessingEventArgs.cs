@@ -3,5 +3,9 @@ namespace Autodesk.Revit.DB.Events
 {
     public class FailuresProcessingEventArgs : System.EventArgs
     {
+        public FailuresAccessor FailuresAccessor { get; set; } = new FailuresAccessor();
+        public FailuresAccessor GetFailuresAccessor() => FailuresAccessor;
+        public FailureProcessingResult ProcessingResult { get; private set; }
+        public void SetProcessingResult(FailureProcessingResult result) => ProcessingResult = result;
     }
 }

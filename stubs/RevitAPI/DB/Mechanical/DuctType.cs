@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB.Mechanical
 {
     public class DuctType : ElementType
     {
+        public ConnectorProfileType Shape { get; set; } = ConnectorProfileType.Round;
     }
 }

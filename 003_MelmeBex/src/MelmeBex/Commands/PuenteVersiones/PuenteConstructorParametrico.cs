@@ -398,7 +398,7 @@ internal sealed class PuenteConstructorParametrico
                 Paso(fdoc, "cortes", CutVoids);
                 // At least one true parametric form must remain. If the retry left only free-form
                 // or DirectShape elements, the family fails with the batch's reason.
-                if (!formas.Any(f => f is Extrusion or Blend or Revolution or Sweep))
+                if (!formas.Any(f => f is Autodesk.Revit.DB.Extrusion or Blend or Revolution or Sweep))
                 {
                     Etapa = "formas";
                     Motivo = porque;
@@ -411,7 +411,7 @@ internal sealed class PuenteConstructorParametrico
             // referencia queda bloqueada a él, cada una en su propio paso.
             if (!SinRestricciones)
                 foreach (var (vista, plano, cara) in Alineaciones(
-                    formas.Where(f => f is Extrusion or Blend or Revolution).ToList(),
+                    formas.Where(f => f is Autodesk.Revit.DB.Extrusion or Blend or Revolution).ToList(),
                     planos.Values.ToList(), vistas))
                     Paso(fdoc, "bloqueo",
                         () => fdoc.FamilyCreate.NewAlignment(vista, plano, cara).IsLocked = true);

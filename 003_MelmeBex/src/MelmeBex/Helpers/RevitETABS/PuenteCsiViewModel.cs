@@ -32,6 +32,7 @@ using CommunityToolkit.Mvvm.Input;
 using Evvilin.Bridge;
 using MelmeBex.Localization;
 using MelmeBex.Models.RevitETABS;
+using UnitSystem = MelmeBex.Models.RevitETABS.UnitSystem;
 using MelmeBex.Services.RevitETABS;
 using MelmeBex.UI.Views;
 
