@@ -59,14 +59,11 @@ namespace Autodesk.Revit.DB
         public void HideElements(System.Collections.Generic.ICollection<ElementId> elementIdSet) => HiddenElementIds.UnionWith(elementIdSet);
         public void UnhideElements(System.Collections.Generic.ICollection<ElementId> elementIdSet) => HiddenElementIds.ExceptWith(elementIdSet);
         public bool CanBePrinted { get; set; } = true;
+        private readonly Dictionary<ElementId, ElementId> _colorSchemes = new Dictionary<ElementId, ElementId>();
+        public ElementId GetColorFillSchemeId(ElementId categoryId) => _colorSchemes.TryGetValue(categoryId, out var id) ? id : ElementId.InvalidElementId;
+        public void SetColorFillSchemeId(ElementId categoryId, ElementId schemeId) => _colorSchemes[categoryId] = schemeId;
         public bool CanUseTemporaryVisibilityModes() => !IsTemplate;
         public ElementId GetPrimaryViewId() => ElementId.InvalidElementId;
-        public IList<ElementId> GetDependentElements(ElementFilter filter)
-        {
-            var ids = new List<ElementId>();
-            foreach (var e in Document.Elements) if (e.OwnerViewId == Id && (filter == null || filter.PassesFilter(e))) ids.Add(e.Id);
-            return ids;
-        }
         public BoundingBoxUV Outline { get; set; } = new BoundingBoxUV();
         private readonly List<ElementId> _filters = new List<ElementId>();
         private readonly Dictionary<ElementId, OverrideGraphicSettings> _filterOverrides = new Dictionary<ElementId, OverrideGraphicSettings>();
@@ -77,6 +74,7 @@ namespace Autodesk.Revit.DB
         public void SetFilterOverrides(ElementId filterElementId, OverrideGraphicSettings settings) { AddFilter(filterElementId); _filterOverrides[filterElementId] = settings; }
         public bool GetFilterVisibility(ElementId filterElementId) => !_hiddenFilters.Contains(filterElementId);
         public void SetFilterVisibility(ElementId filterElementId, bool visibility) { AddFilter(filterElementId); if (visibility) _hiddenFilters.Remove(filterElementId); else _hiddenFilters.Add(filterElementId); }
+        public void RemoveFilter(ElementId filterElementId) { _filters.Remove(filterElementId); _filterOverrides.Remove(filterElementId); _hiddenFilters.Remove(filterElementId); }
         public System.Collections.Generic.ICollection<ElementId> NonControlledTemplateParameterIds { get; } = new System.Collections.Generic.List<ElementId>();
         public System.Collections.Generic.ICollection<ElementId> GetNonControlledTemplateParameterIds() => NonControlledTemplateParameterIds;
         public bool IsFilterApplied(ElementId filterElementId) => _filters.Contains(filterElementId);
