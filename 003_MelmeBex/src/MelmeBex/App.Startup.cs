@@ -65,6 +65,8 @@ namespace MelmeBex
                 CreatePanelUtilidades1AddIns(application, dll);
 
                 InitializeExternalEvents();
+                // The version bridge hooks the save and open events and makes its own external events.
+                Safe(nameof(Commands.PuenteVersiones.PuenteAutomatico), () => Commands.PuenteVersiones.PuenteAutomatico.Registrar(application));
                 // The MCP service needs its Revit-thread dispatcher before anything can start it.
                 McpService.Preparar(application.ControlledApplication.VersionNumber);
                 ArrancarMcpSiCorresponde();
