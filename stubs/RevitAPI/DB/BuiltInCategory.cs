@@ -132,5 +132,7 @@ namespace Autodesk.Revit.DB
         OST_StairsRailingBaluster = -2099009,
         OST_SunStudy = -2099010,
         OST_Views = -2099011,
+        OST_StructConnectionAnchors = -2009081,
+        OST_Mass = -2003400,
     }
 }
