@@ -24,6 +24,22 @@ namespace MelmeBex
         private static ServiceCore _systemCore;
         private static LicenseWatcher _licenseWatcher;
 
+        /// <summary>
+        /// Runs the licence check again, so a session signed in since start-up (by this or another
+        /// add-in of the suite) is taken up. True only when the check now passes.
+        /// </summary>
+        public static bool TryActivateFromSharedSession()
+        {
+            try
+            {
+                _systemCore ??= new ServiceCore(ModuleName);
+                ServiceStatus = Task.Run(() => _systemCore.CheckAsync()).Result;
+                PropagateServiceState();
+            }
+            catch (Exception ex) { ErrorLogger.LogException(ModuleName, nameof(TryActivateFromSharedSession), ex); }
+            return IsServiceActive;
+        }
+
         public Result OnStartup(UIControlledApplication application)
         {
             try
@@ -49,6 +65,8 @@ namespace MelmeBex
                 CreatePanelUtilidades1AddIns(application, dll);
 
                 InitializeExternalEvents();
+                // The version bridge hooks the save and open events and makes its own external events.
+                Safe(nameof(Commands.PuenteVersiones.PuenteAutomatico), () => Commands.PuenteVersiones.PuenteAutomatico.Registrar(application));
                 // The MCP service needs its Revit-thread dispatcher before anything can start it.
                 McpService.Preparar(application.ControlledApplication.VersionNumber);
                 ArrancarMcpSiCorresponde();

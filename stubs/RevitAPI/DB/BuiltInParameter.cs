@@ -179,5 +179,14 @@ namespace Autodesk.Revit.DB
         ROOM_PHASE_ID = -5029,
         WALL_TOP_IS_ATTACHED = -5032,
         WALL_BOTTOM_IS_ATTACHED = -5033,
+        GEOM_VISIBILITY_PARAM = -5101,
+        GRID_HEAD_TAG = -5102,
+        IS_VISIBLE_PARAM = -5103,
+        LEVEL_HEAD_TAG = -5104,
+        TEXT_BACKGROUND = -5105,
+        TEXT_FONT = -5106,
+        TEXT_STYLE_BOLD = -5107,
+        TEXT_STYLE_ITALIC = -5108,
+        TEXT_WIDTH_SCALE = -5109,
     }
 }

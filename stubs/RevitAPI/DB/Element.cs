@@ -68,5 +68,6 @@ namespace Autodesk.Revit.DB
         public ElementId CreatedPhaseId { get; set; } = ElementId.InvalidElementId;
         public WorksetId WorksetId { get; set; } = new WorksetId(0);
         public Parameter get_Parameter(System.Guid guid) => Parameters.Find(p => p.GUID == guid);
+        public ElementId DemolishedPhaseId { get; set; } = ElementId.InvalidElementId;
     }
 }

@@ -398,7 +398,7 @@ internal sealed class PuenteConstructorParametrico
                 Paso(fdoc, "cortes", CutVoids);
                 // At least one true parametric form must remain. If the retry left only free-form
                 // or DirectShape elements, the family fails with the batch's reason.
-                if (!formas.Any(f => f is Extrusion or Blend or Revolution or Sweep))
+                if (!formas.Any(f => f is Autodesk.Revit.DB.Extrusion or Blend or Revolution or Sweep))
                 {
                     Etapa = "formas";
                     Motivo = porque;
@@ -411,7 +411,7 @@ internal sealed class PuenteConstructorParametrico
             // referencia queda bloqueada a él, cada una en su propio paso.
             if (!SinRestricciones)
                 foreach (var (vista, plano, cara) in Alineaciones(
-                    formas.Where(f => f is Extrusion or Blend or Revolution).ToList(),
+                    formas.Where(f => f is Autodesk.Revit.DB.Extrusion or Blend or Revolution).ToList(),
                     planos.Values.ToList(), vistas))
                     Paso(fdoc, "bloqueo",
                         () => fdoc.FamilyCreate.NewAlignment(vista, plano, cara).IsLocked = true);
@@ -738,7 +738,7 @@ internal sealed class PuenteConstructorParametrico
         foreach (MallaDto m in mallas)
         {
             // A mesh that does not become a solid is collected for the tessellated shape instead.
-            Autodesk.Revit.DB.Solid? solido = PuenteGeometria.Solido(m);
+            Autodesk.Revit.DB.Solid? solido = PuenteGeometria.Solido(m, ElementId.InvalidElementId);
             if (solido == null)
             {
                 enBloque.Add(m);
@@ -985,8 +985,7 @@ internal sealed class PuenteConstructorParametrico
     /// Prints the box in whole millimetres with invariant formatting.
     /// </summary>
     private static string Texto((XYZ mn, XYZ mx) c) => FormattableString.Invariant(
-        $"X {c.mn.X * 304.8:0}…{c.mx.X * 304.8:0}, Y {c.mn.Y * 304.8:0}…{c.mx.Y * 304.8:0}, "
-        + $"Z {c.mn.Z * 304.8:0}…{c.mx.Z * 304.8:0}");
+        $"X {c.mn.X * 304.8:0}…{c.mx.X * 304.8:0}, Y {c.mn.Y * 304.8:0}…{c.mx.Y * 304.8:0}, Z {c.mn.Z * 304.8:0}…{c.mx.Z * 304.8:0}");
 
     /// <summary>
     /// La caja de lo que la familia dibuja a Fino: aristas de sus sólidos y
