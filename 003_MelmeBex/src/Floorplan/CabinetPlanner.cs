@@ -82,7 +82,7 @@ public static partial class CabinetPlanner
                 // anchor's option list are left unchanged. Only the anchor clone gets the extended
                 // options, and the other requirements are reused as they are.
                 var upPedido = new EnvironmentSpec { Tipo = pedido.Tipo };
-                upPedido.Requisitos.Add(ancla.Clone());
+                upPedido.Requisitos.Add(ancla with { });
                 upPedido.Requisitos[0].Opciones = ancla.Opciones.Concat(grande).ToList();
                 upPedido.Requisitos.AddRange(pedido.Requisitos.Skip(1));
                 pedido = upPedido;
@@ -385,11 +385,9 @@ public static partial class CabinetPlanner
         // base of 2.00 m and a maximum of 2.40 m on a 2.374 m wall yield 2.35 m.
         if (m.AnchoMaximo > m.Ancho && ancho > m.Ancho + Paso && ancho <= m.AnchoMaximo)
         {
-            var v = m.Clone();
-            v.Ancho = ancho;
             // The variant gets its own key, built from the base key and the width in centimetres,
             // so it can be told apart from the base model.
-            v.Clave = string.Format(StringTable.GetString9220(), m.Clave, ancho * 100);
+            var v = m with { Ancho = ancho, Clave = string.Format(StringTable.GetString9220(), m.Clave, ancho * 100) };
             yield return v;
         }
     }
@@ -428,7 +426,7 @@ public static partial class CabinetPlanner
     static IEnumerable<PieceGroup> PosicionesLibres(RoomModel mapa, List<PlacedPiece> piezas, Requirement req, FurnitureItem m, Func<Vector2D, double, double, PlacedPiece> pieza)
     {
         var ocupado = mapa.OccupancyFor(piezas);
-        var distancias = mapa.Malla.alwh(ocupado);
+        var distancias = mapa.Malla.DistanceField(ocupado);
         double alcance = Math.Max(m.Ancho, m.Fondo) * 0.5 + (m.Asientos > 0 ? 0.95 : Math.Max(m.ZonaFrente, 0.6));
         var celdas = new List<(int, double)>();
         for (int i = 0; i < distancias.Length; i++)
@@ -436,9 +434,9 @@ public static partial class CabinetPlanner
         var usados = new List<Vector2D>();
         foreach (var (indice, holgura) in celdas.OrderByDescending(c => c.Item2))
         {
-            // The flat cell index is split by Nx into two grid coordinates, which are passed to
-            // alwh to get the centre.
-            var centro = mapa.Malla.alwh(indice % mapa.Malla.Nx, indice / mapa.Malla.Nx);
+            // The flat cell index is split by Columns into two grid coordinates, which are passed to
+            // CellCenter to get the centre.
+            var centro = mapa.Malla.CellCenter(indice % mapa.Malla.Columns, indice / mapa.Malla.Columns);
             // Centres closer than 25 cm to one already used are skipped, which spreads the
             // candidates over the room.
             if (usados.Any(u => Vector2D.Distance(u, centro) < 0.25)) continue;
@@ -698,26 +696,26 @@ public static partial class CabinetPlanner
         // The array returned by OccupancyFor is cloned, so marking the new pieces does not change
         // that original.
         var ocupado = (byte[])mapa.OccupancyFor(existentes).Clone();
-        foreach (var p in nuevas.Where(x => x.Capa == Capa.Normal)) mapa.Malla.alwh(ocupado, p.Caja, 0.28);
-        var alcanzable = mapa.Malla.alwh(ocupado, mapa.Entradas);
+        foreach (var p in nuevas.Where(x => x.Capa == Capa.Normal)) mapa.Malla.MarkBand(ocupado, p.Caja, 0.28);
+        var alcanzable = mapa.Malla.ReachableCells(ocupado, mapa.Entradas);
         foreach (var p in todas.Where(x => x.Capa == Capa.Normal))
         {
             var zonas = ZonasAcceso(p, mapa.Escala).ToList();
             // A piece with no access zones passes. Any other piece needs at least one zone for
-            // which the alwh test on the reachable grid holds.
-            if (zonas.Count > 0 && !zonas.Any(z => mapa.Malla.alwh(alcanzable, z))) return false;
+            // which the HitsMarkedCell test on the reachable grid holds.
+            if (zonas.Count > 0 && !zonas.Any(z => mapa.Malla.HitsMarkedCell(alcanzable, z))) return false;
         }
         return true;
     }
     static double Libre(RoomModel mapa, List<PlacedPiece> piezas)
     {
-        var malla = mapa.Malla.alwh();
-        // total counts the zero cells of the grid returned by alwh. An empty count gives 0 free
+        var malla = mapa.Malla.CopyGrid();
+        // total counts the zero cells of the grid returned by CopyGrid. An empty count gives 0 free
         // space, which avoids a division by zero.
         int total = malla.Count(b => b == 0);
         if (total == 0) return 0;
-        foreach (var p in piezas.Where(x => x.Capa == Capa.Normal)) mapa.Malla.alwh(malla, p.Caja, 0.28);
-        int libres = mapa.Malla.alwh(mapa.Malla.alwh(malla, mapa.Entradas));
+        foreach (var p in piezas.Where(x => x.Capa == Capa.Normal)) mapa.Malla.MarkBand(malla, p.Caja, 0.28);
+        int libres = mapa.Malla.CountMarked(mapa.Malla.ReachableCells(malla, mapa.Entradas));
         double f = (double)libres / total;
         // The free fraction is mapped to a score. Below 0.35 it scales up, so 0.20 gives 0.57;
         // from 0.35 to 0.65 it gives 1; above 0.65 it falls with a floor of 0.5, so 0.80 gives

@@ -70,7 +70,7 @@ namespace Floorplan
         private static void PlaceTrack(List<PlacedPiece> piezas, Requirement req, string grupo, WallSpan tramo, List<FillerSlot> fichas, double[] anchos)
         {
             WallSegment lado = tramo.Lado;
-            double angulo = Math.Atan2(lado.Dir.Y, lado.Dir.X);
+            double angulo = OrientedRect.Heading(lado.Normal);
             double avance = 0;
             for (int i = 0; i < fichas.Count; i++)
             {

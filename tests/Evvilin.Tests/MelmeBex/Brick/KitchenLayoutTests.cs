@@ -32,7 +32,7 @@ namespace Evvilin.Tests.MelmeBex.Brick
             // A 0.8 m door centred at 2.0 m blocks 1.5..2.5 of the 4 m wall: the 1.5 m stretch left of it is too short, and the 1.5 m on the right too.
             var mapa = Kitchen(4.0, 1.0);
             mapa.Planta.Puertas.Add(new Opening2 { Centro = new Vector2D(2.0, 0), Normal = new Vector2D(0, 1), Ancho = 0.8 });
-            Assert.DoesNotContain(LayoutPlanner.BuildLayouts(mapa, new Requirement { Id = "cocina" }), g => g.Piezas.Any(p => p.Caja.Centro.Y < 0.5 && p.Caja.Centro.X > 0.1 && p.Caja.Centro.X < 3.9 && System.Math.Abs(p.Caja.Angulo) < 1e-9));
+            Assert.DoesNotContain(LayoutPlanner.BuildLayouts(mapa, new Requirement { Id = "cocina" }), g => g.Piezas.Any(p => p.Caja.Centro.Y < 0.5 && p.Caja.Centro.X > 0.1 && p.Caja.Centro.X < 3.9 && System.Math.Abs(System.Math.Abs(p.Caja.Angulo) - System.Math.PI) < 1e-9));
         }
     }
 }
