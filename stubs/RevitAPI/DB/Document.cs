@@ -95,6 +95,8 @@ namespace Autodesk.Revit.DB
         public IList<FailureMessage> Warnings { get; } = new List<FailureMessage>();
         public IList<FailureMessage> GetWarnings() => Warnings;
         public PlanTopology get_PlanTopology(Level level, Phase phase) => new PlanTopology();
+        public PlanTopology get_PlanTopology(Level level) => new PlanTopology();
+        public ElementId GetDefaultFamilyTypeId(ElementId familyCategoryId) => ElementId.InvalidElementId;
         /// <summary>Stand-in: writing CAD files is the host's work; nothing is written and the export reports false.</summary>
         public bool Export(string folder, string name, System.Collections.Generic.ICollection<ElementId> views, DWGExportOptions options) => false;
         public bool Export(string folder, string name, System.Collections.Generic.ICollection<ElementId> views, DXFExportOptions options) => false;

@@ -4,5 +4,6 @@ namespace Autodesk.Revit.DB
     public class PlanCircuit
     {
         public bool IsRoomLocated { get; set; }
+        public UV GetPointInside() => new UV(0, 0);
     }
 }
