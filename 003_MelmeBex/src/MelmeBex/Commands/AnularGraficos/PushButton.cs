@@ -21,16 +21,16 @@ namespace MelmeBex.Commands.AnularGraficos
     {
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
-            using (Progress2.BusyIndicator.Begin2(MelmeBex.Localization.Lang.Get("Busy_Working"), ""))
+            using (ContractDocuments.BusyIndicator.Begin2(MelmeBex.Localization.Lang.Get("Busy_Working"), ""))
             try
             {
                 // Licencia
-                if (!Finishes.UiLicenseService.IsServiceActive)
+                if (!App.IsServiceActive)
                 {
                     // Starting the service is tried once. If it is still inactive afterwards, the
                     // command ends as Cancelled without showing any message.
-                    Finishes.UiLicenseService.StartService();
-                    if (!Finishes.UiLicenseService.IsServiceActive)
+                    App.ShowServicePortal();
+                    if (!App.IsServiceActive)
                         return Result.Cancelled;
                 }
 
