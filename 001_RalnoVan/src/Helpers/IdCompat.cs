@@ -8,5 +8,6 @@ namespace RalnoVan.Helpers
     public static class IdCompat
     {
         public static long Valor(this ElementId id) => id.Value;
+        public static ElementId ParaId(this long id) => new ElementId(id);
     }
 }

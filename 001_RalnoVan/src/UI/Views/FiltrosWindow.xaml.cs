@@ -372,7 +372,7 @@ namespace RalnoVan.UI.Views
             try
             {
                 return DocumentService.VistaQueGobierna(_doc, _activa).GetFilters()
-                                      .Count(id => !mios.Contains(id.ComoLong()));
+                                      .Count(id => !mios.Contains(id.Valor()));
             }
             catch { return 0; }
         }
@@ -497,7 +497,7 @@ namespace RalnoVan.UI.Views
                 foreach (ElementId id in _uidoc.Selection.GetElementIds())
                 {
                     Category? c = _doc.GetElement(id)?.Category;
-                    if (c is not null) r.Add(c.Id.ComoLong());
+                    if (c is not null) r.Add(c.Id.Valor());
                 }
             }
             catch (Exception ex) { Log.Debug("CJ_FILTROS seleccion: " + ex.Message); }
@@ -919,7 +919,7 @@ namespace RalnoVan.UI.Views
                 var ids = resultados.Where(r => r.Id > 0 && (r.Creado || r.Actualizado))
                                     .Select(r => r.Id).ToList();
                 if (aplicar && activa is not null && ids.Count > 0)
-                    DocumentService.AplicarAlVistas(_doc, ids, new[] { activa.Id.ComoLong() }, aspecto,
+                    DocumentService.AplicarAlVistas(_doc, ids, new[] { activa.Id.Valor() }, aspecto,
                                                     avisos, ColoresYaUsados(ids));
 
                 // The summary counts created filters, updated ones, existing ones left as they
