@@ -1781,7 +1781,7 @@ namespace DocumentCache
             switch (config.Discipline)
             {
                 case TemplateDiscipline.Structure:
-                    return EsPlantaDeCimentacion(config) ? PropositoPlano.PlanoFundacion : PropositoPlano.PlanoEstructural;
+                    return EsPlantaDeCimentacion(config) ? PropositoPlano.Cimentacion : PropositoPlano.Losa;
                 case TemplateDiscipline.Electrical:
                     return PropositoPlano.Electricas;
                 case TemplateDiscipline.Plumbing:
@@ -1789,7 +1789,7 @@ namespace DocumentCache
                 case TemplateDiscipline.Mechanical:
                     return PropositoPlano.Mecanicas;
                 default:
-                    return (piso?.Tipo != TipoPiso.Azotea) ? PropositoPlano.Coordinacion : PropositoPlano.Azotea;
+                    return (piso?.Tipo != TipoPiso.Azotea) ? PropositoPlano.Distribucion : PropositoPlano.Azotea;
             }
         }
 
@@ -1865,7 +1865,7 @@ namespace DocumentCache
                 else
                 {
                     Level underlayLevel = new FilteredElementCollector(_doc).OfClass(typeof(Level)).Cast<Level>()
-                        .FirstOrDefault(l => StringMatcher.Matches(l.Name, settings.Level, StringComparison.OrdinalIgnoreCase));
+                        .FirstOrDefault(l => StringMatcher.Contains(l.Name, settings.Level, StringComparison.OrdinalIgnoreCase));
                     if (underlayLevel != null)
                     {
                         Parameter exp = view.get_Parameter(BuiltInParameter.VIEW_UNDERLAY_BOTTOM_ID);
@@ -2425,7 +2425,7 @@ namespace DocumentCache
                 List<LinePatternElement> patrones = new FilteredElementCollector(_doc).OfClass(typeof(LinePatternElement)).Cast<LinePatternElement>().ToList();
                 foreach (string nombre in candidatos)
                 {
-                    LinePatternElement patron = patrones.FirstOrDefault(lp => StringMatcher.Matches(lp.Name, nombre, StringComparison.OrdinalIgnoreCase));
+                    LinePatternElement patron = patrones.FirstOrDefault(lp => StringMatcher.Contains(lp.Name, nombre, StringComparison.OrdinalIgnoreCase));
                     if (patron != null) return patron.Id;
                 }
             }

@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class AreaScheme : Element
     {
+        public bool IsGrossBuildingArea { get; set; }
     }
 }

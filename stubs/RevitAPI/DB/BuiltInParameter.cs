@@ -188,5 +188,8 @@ namespace Autodesk.Revit.DB
         TEXT_STYLE_BOLD = -5107,
         TEXT_STYLE_ITALIC = -5108,
         TEXT_WIDTH_SCALE = -5109,
+        SYMBOL_NAME_PARAM = -1002002,
+        VIEW_PHASE_FILTER = -1012101,
+        VIEWER_ANNOTATION_CROP_ACTIVE = -1005163,
     }
 }

@@ -10,6 +10,7 @@ namespace Autodesk.Revit.DB
         private IEnumerable<Workset> _items;
         public FilteredWorksetCollector(Document document) { _items = document.GetWorksetTable().Worksets; }
         public FilteredWorksetCollector OfKind(WorksetKind worksetKind) { _items = _items.Where(w => w.Kind == worksetKind); return this; }
+        public IList<Workset> ToWorksets() => _items.ToList();
         public IEnumerator<Workset> GetEnumerator() => _items.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

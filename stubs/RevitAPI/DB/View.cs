@@ -7,6 +7,21 @@ namespace Autodesk.Revit.DB
     {
         private readonly Dictionary<ElementId, OverrideGraphicSettings> _overrides = new Dictionary<ElementId, OverrideGraphicSettings>();
     
+        private readonly Dictionary<WorksetId, WorksetVisibility> _worksetVisibility = new Dictionary<WorksetId, WorksetVisibility>();
+        private ViewDisplayModel _displayModel = new ViewDisplayModel();
+        private ViewDisplaySketchyLines _sketchyLines = new ViewDisplaySketchyLines();
+        private ViewDisplayDepthCueing _depthCueing = new ViewDisplayDepthCueing();
+        public SunAndShadowSettings SunAndShadowSettings { get; set; }
+        public int SunlightIntensity { get; set; }
+        public int ShadowIntensity { get; set; }
+        public void SetWorksetVisibility(WorksetId worksetId, WorksetVisibility visible) => _worksetVisibility[worksetId] = visible;
+        public ViewDisplayModel GetViewDisplayModel() => _displayModel;
+        public void SetViewDisplayModel(ViewDisplayModel model) => _displayModel = model;
+        public ViewDisplaySketchyLines GetSketchyLines() => _sketchyLines;
+        public void SetSketchyLines(ViewDisplaySketchyLines sketchyLines) => _sketchyLines = sketchyLines;
+        public bool CanUseDepthCueing() => ViewType == ViewType.ThreeD;
+        public ViewDisplayDepthCueing GetDepthCueing() => _depthCueing;
+        public void SetDepthCueing(ViewDisplayDepthCueing depthCueing) => _depthCueing = depthCueing;
         public bool IsTemplate { get; set; }
         public int Scale { get; set; } = 100;
         public ViewType ViewType { get; set; }

@@ -5,7 +5,8 @@ namespace Autodesk.Revit.DB
     {
         public bool IsPerspective { get; set; }
         public RenderingSettings GetRenderingSettings() => _renderingSettings;
-        private readonly RenderingSettings _renderingSettings = new RenderingSettings();
+        private RenderingSettings _renderingSettings = new RenderingSettings();
+        public void SetRenderingSettings(RenderingSettings settings) => _renderingSettings = settings;
         public bool IsLocked { get; set; }
         public bool SaveOrientationAndLock() { IsLocked = true; return true; }
         public bool IsSectionBoxActive { get; set; }

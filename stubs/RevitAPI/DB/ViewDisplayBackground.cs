@@ -3,6 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class ViewDisplayBackground
     {
+        public static ViewDisplayBackground CreateSky() => new ViewDisplayBackground();
         public static ViewDisplayBackground CreateGradient(Color skyColor, Color horizonColor, Color groundColor) => new ViewDisplayBackground();
     }
 }

@@ -8,6 +8,7 @@ namespace Autodesk.Revit.DB
         CeilingPlan = 2,
         Elevation = 3,
         ThreeD = 4,
+        Walkthrough = 124,
         DraftingView = 10,
         Legend = 11,
         Schedule = 5,

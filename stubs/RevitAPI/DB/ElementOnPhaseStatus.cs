@@ -1,0 +1,14 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+namespace Autodesk.Revit.DB
+{
+    public enum ElementOnPhaseStatus
+    {
+        None,
+        Past,
+        Existing,
+        Demolished,
+        New,
+        Future,
+        Temporary
+    }
+}

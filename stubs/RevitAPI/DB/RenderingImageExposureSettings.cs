@@ -1,0 +1,8 @@
+// Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
+namespace Autodesk.Revit.DB
+{
+    public class RenderingImageExposureSettings
+    {
+        public double ExposureValue { get; set; }
+    }
+}
