@@ -823,8 +823,8 @@ namespace MelmeBex.UI.Views
             if (!DocumentoAlDia())
                 return;
 
-            JuegoDeVistasHandler handler = Commands.ViewTemplates.App.JuegoHandler;
-            ExternalEvent evento = Commands.ViewTemplates.App.JuegoEvent;
+            JuegoDeVistasHandler handler = ViewTemplateManager.JuegoHandler;
+            ExternalEvent evento = ViewTemplateManager.JuegoEvent;
             // Handler and event come from static members; if either is missing the analysis is not
             // started.
             if (handler == null || evento == null)
@@ -865,7 +865,7 @@ namespace MelmeBex.UI.Views
             _pisosTexto.Clear();
 
             foreach (Piso piso in plan.Pisos)
-                _pisosTexto.Add(piso.Titulo + " · " + (piso.Tipo == TipoPiso.Jerarquia ? (piso.NivelEstructura ?? piso.NivelArquitectura).Nombre : piso.NivelArquitectura.Nombre));
+                _pisosTexto.Add(piso.Titulo + " · " + (piso.Tipo == TipoPiso.Cimentacion ? (piso.NivelEstructura ?? piso.NivelArquitectura).Nombre : piso.NivelArquitectura.Nombre));
 
             // Groups follow OrdenEspecialidades and empty groups are skipped; the header shows new
             // views over the total, for example 3 new of 8.
@@ -958,8 +958,8 @@ namespace MelmeBex.UI.Views
                 return;
             }
 
-            JuegoDeVistasHandler handler = Commands.ViewTemplates.App.JuegoHandler;
-            ExternalEvent evento = Commands.ViewTemplates.App.JuegoEvent;
+            JuegoDeVistasHandler handler = ViewTemplateManager.JuegoHandler;
+            ExternalEvent evento = ViewTemplateManager.JuegoEvent;
             if (handler == null || evento == null)
             {
                 Dialogs.Show("ViewTemplates", Lang.Get("VTM_CannotCreate"), Dialogs.MessageIcon.Warning);
@@ -1112,8 +1112,8 @@ namespace MelmeBex.UI.Views
 
             // Same shared handler as the apply-to-active action; every field is set below so that
             // a previous run leaves nothing behind.
-            TemplateCreationHandler handler = Commands.ViewTemplates.App.TemplateHandler;
-            ExternalEvent evento = Commands.ViewTemplates.App.CreateTemplatesEvent;
+            TemplateCreationHandler handler = ViewTemplateManager.TemplateHandler;
+            ExternalEvent evento = ViewTemplateManager.CreateTemplatesEvent;
             if (handler == null || evento == null)
             {
                 Dialogs.Show("ViewTemplates", Lang.Get("VTM_CannotCreate"), Dialogs.MessageIcon.Warning);
@@ -1163,8 +1163,8 @@ namespace MelmeBex.UI.Views
                 return;
             }
 
-            TemplateCreationHandler handler = Commands.ViewTemplates.App.TemplateHandler;
-            ExternalEvent evento = Commands.ViewTemplates.App.CreateTemplatesEvent;
+            TemplateCreationHandler handler = ViewTemplateManager.TemplateHandler;
+            ExternalEvent evento = ViewTemplateManager.CreateTemplatesEvent;
             if (handler == null || evento == null)
             {
                 Dialogs.Show("ViewTemplates", Lang.Get("VTM_CannotCreate"), Dialogs.MessageIcon.Warning);
