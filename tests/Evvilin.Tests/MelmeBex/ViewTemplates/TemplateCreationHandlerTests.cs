@@ -32,3 +32,16 @@ namespace Evvilin.Tests.MelmeBex.ViewTemplates
         }
     }
 }
+
+namespace Evvilin.Tests.MelmeBex.ViewTemplates
+{
+    public class ViewTemplateServiceKindTests
+    {
+        [Fact]
+        public void GetViewKind_CountsEngineeringPlansAsPlansAndSkipsTemplates()
+        {
+            Assert.Equal(TipoVista.Planta, DocumentCache.ViewTemplateService.GetViewKind(new View { ViewType = ViewType.EngineeringPlan }));
+            Assert.Null(DocumentCache.ViewTemplateService.GetViewKind(new View { ViewType = ViewType.FloorPlan, IsTemplate = true }));
+        }
+    }
+}
