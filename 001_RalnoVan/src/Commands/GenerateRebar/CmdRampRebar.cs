@@ -7,6 +7,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
+using RalnoVan.Handlers;
 using RalnoVan.Helpers;
 using RalnoVan.Models;
 using RalnoVan.UI.Views;

@@ -132,7 +132,7 @@ namespace RalnoVan.Commands.GenerateRebar
                 piezas = piezas.Where(p => idsPiezas.Contains(p.pieza.Id)).ToList();
 
                 Log.Info(
-                    $"{nameof(CmdStairRebar)}[{stairType}]: generating for "
+                    $"CmdStairRebar[{stairType}]: generating for "
                         + $"{piezas.Count} element(s)"
                 );
 
@@ -152,7 +152,7 @@ namespace RalnoVan.Commands.GenerateRebar
                 ResultadoAcero r = new AceroECuantias(doc).GeneratePorPieza(piezas, config);
                 // Cerrar receives both tx and armado. When it returns false the command fails and
                 // no summary is shown.
-                if (!CierreDeTransaccion.Cerrar(tx, nameof(CmdStairRebar), armado))
+                if (!CierreDeTransaccion.Cerrar(tx, "CmdStairRebar", armado))
                     return Result.Failed;
 
                 // The summary keeps the resolution warnings first, then adds the detection counts
@@ -175,7 +175,7 @@ namespace RalnoVan.Commands.GenerateRebar
                 resumen.AddRange(r.Notas);
                 EvvilinDialog.Show("RalnoVan", string.Join("\n", resumen));
                 Log.Info(
-                    $"{nameof(CmdStairRebar)}[{stairType}]: {r.Tiros} runs ({r.TirosCurvos} curved), {r.Descansos} landings, "
+                    $"CmdStairRebar[{stairType}]: {r.Tiros} runs ({r.TirosCurvos} curved), {r.Descansos} landings, "
                         + $"{r.Barras} bars, {r.Conjuntos} sets, {r.Traslapes} splices, {r.Acopladores} couplers, "
                         + $"{r.Rechazadas} rejected"
                 );
@@ -190,7 +190,7 @@ namespace RalnoVan.Commands.GenerateRebar
             }
             catch (Exception ex)
             {
-                Log.Error($"{nameof(CmdStairRebar)}[{stairType}] failed", ex);
+                Log.Error($"CmdStairRebar[{stairType}] failed", ex);
                 // Any other exception is logged and its text handed back to Revit through message.
                 message = ex.Message;
                 return Result.Failed;
@@ -278,7 +278,7 @@ namespace RalnoVan.Commands.GenerateRebar
             var window = new LosaInclinadaWindow(config, barTypes, string.Format(Lang.Get("Stair_WindowTitle"), Lang.Get(titleKey)))
             {
                 // Elemento is resolved from the sample, which is always the first resolved piece.
-                Elemento = EvvilinConfig.ResolverParaComando(doc, muestra, SeccionEvvilin.Escalera),
+                Elemento = VistaPreviaElemento.Obtener(doc, muestra, TipoElementoPreview.Escalera),
             };
             // Only an explicit true counts as accepted. False or null returns null and leaves the
             // stored settings unchanged.

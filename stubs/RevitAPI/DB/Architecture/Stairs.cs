@@ -10,6 +10,7 @@ namespace Autodesk.Revit.DB.Architecture
         public System.Collections.Generic.ICollection<ElementId> GetStairsLandings() => Landings;
         public System.Collections.Generic.ICollection<ElementId> GetStairsSupports() => Supports;
         public int DesiredRisersNumber { get; set; }
+        public double BaseElevation { get; set; }
         public System.Collections.Generic.ICollection<ElementId> GetAssociatedRailings() => new System.Collections.Generic.List<ElementId>();
     }
 }
