@@ -17,6 +17,10 @@ using Autodesk.Revit.DB.Structure;
 using RalnoVan.Helpers;
 using RalnoVan.Localization;
 using RalnoVan.Models;
+using AjustesDeAmarre = RalnoVan.Services.AmarreConfig;
+using AmarrarA = RalnoVan.Services.AmarreAlambre.TipoAmarre;
+using CaminosCanonicos = RalnoVan.Services.AmarreAlambre;
+using CalibresDeAlambre = RalnoVan.Services.EspecificacionAlambre;
 
 namespace RalnoVan.Services
 {
@@ -272,7 +276,7 @@ namespace RalnoVan.Services
                     var tipo = barra.Document.GetElement(barra.GetTypeId()) as RebarBarType;
                     // Bar diameter in feet converted to a radius in mm; a missing bar type gives
                     // 0, so the bar is dropped below.
-                    radio = tipo != null ? tipo.Diametro() * FtMm / 2.0 : 0.0;
+                    radio = tipo != null ? tipo.BarDiameterFt() * FtMm / 2.0 : 0.0;
                     // A single bar reports at least one position.
                     posiciones = Math.Max(1, barra.NumberOfBarPositions);
                 }

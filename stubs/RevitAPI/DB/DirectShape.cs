@@ -15,5 +15,8 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in: shape validation is the host's work; every shape is accepted.</summary>
         public bool IsValidShape(System.Collections.Generic.IList<GeometryObject> shape) => true;
         public void SetTypeId(ElementId typeId) => TypeId = typeId;
+        /// <summary>Stand-in: an instance of a shape type placed by the transform; its box is the transform's origin.</summary>
+        public static DirectShape CreateElementInstance(Document document, ElementId typeId, ElementId categoryId, string definitionId, Transform trf) =>
+            document.Add(new DirectShape { Category = new Category { Id = categoryId }, TypeId = typeId, BoundingBox = new BoundingBoxXYZ { Min = trf.Origin, Max = trf.Origin } });
     }
 }

@@ -5,5 +5,7 @@ namespace Autodesk.Revit.DB
     {
         public static DirectShapeType Create(Document document, string name, ElementId categoryId) =>
             document.Add(new DirectShapeType { Name = name, Category = new Category { Id = categoryId } });
+        public System.Collections.Generic.List<GeometryObject> Shape { get; } = new System.Collections.Generic.List<GeometryObject>();
+        public void SetShape(System.Collections.Generic.IList<GeometryObject> shape) { Shape.Clear(); Shape.AddRange(shape); }
     }
 }

@@ -51,7 +51,7 @@ namespace RalnoVan.Commands.GenerateRebar
                 var tiposBarra = new FilteredElementCollector(doc)
                     .OfClass(typeof(RebarBarType))
                     .Cast<RebarBarType>()
-                    .Select(t => new TipoBarraMuro(t.Name, Math.Round(Evvilin.RevitCompat.DiametroBarra(t) * 304.8, 1)))
+                    .Select(t => new TipoBarraMuro(t.Name, Math.Round(t.BarDiameterFt() * 304.8, 1)))
                     .OrderBy(t => t.Diametro)
                     .ToList();
 
@@ -72,7 +72,7 @@ namespace RalnoVan.Commands.GenerateRebar
                 var idsMuros = refs
                     .Select(r => doc.GetElement(r.ElementId))
                     .Where(e => e != null)
-                    .GroupBy(e => Evvilin.RevitCompat.IdValor(e.Id))
+                    .GroupBy(e => e.Id.Valor())
                     .Select(g => g.First())
                     .ToList();
 
@@ -162,7 +162,7 @@ namespace RalnoVan.Commands.GenerateRebar
                                 catch (Exception ex)
                                 {
                                     Log.Debug(string.Format("CmdMuroEspecial muro {0}: {1}: {2}",
-                                        Evvilin.RevitCompat.IdValor(detectado.Muro.Id), ex.GetType().Name, ex.Message));
+                                        detectado.Muro.Id.Valor(), ex.GetType().Name, ex.Message));
                                     fallidos++;
                                 }
                             }

@@ -192,26 +192,27 @@ namespace RalnoVan.Services.MuroEspecial
 
         /// <summary>
         ///     Amarres que pone esta herramienta: directshape con su ApplicationId y
-        ///     un DataId que empieza en "Amarre;".
+        ///     un DataId que empieza en "Amarre|".
         /// </summary>
         private IEnumerable<DirectShape> Amarres()
             => new FilteredElementCollector(_doc).OfClass(typeof(DirectShape))
                 .Cast<DirectShape>()
-                .Where(d => d.ApplicationId == "RalnoVan" &&
-                            (d.ApplicationDataId ?? "").StartsWith("Amarre;", StringComparison.Ordinal));
+                .Where(d => d.ApplicationId == WireTieService.Aplicacion &&
+                            (d.ApplicationDataId ?? "").StartsWith(WireTieService.Marca + "|", StringComparison.Ordinal));
 
         /// <summary>
-        ///     Huésped en el formato "host=<id>" que escribe WireTieService.
+        ///     Huésped en el octavo campo del registro que escribe WireTieService.
         /// </summary>
         private static long HostDeAmarre(DirectShape amarre)
         {
-            // Returns the first semicolon-separated token of the form host= whose value parses as
-            // an integer. For example, "Amarre;host=12345;origen=TELVIVIO_MURO" yields 12345.
-            foreach (string tok in (amarre.ApplicationDataId ?? "").Split(';'))
-                if (tok.StartsWith("host=", StringComparison.Ordinal) &&
-                    long.TryParse(tok.Substring(5), NumberStyles.Integer,
-                                  CultureInfo.InvariantCulture, out long id))
-                    return id;
+            // The record is "Amarre|amarre|class|gauge|diameter|m|kg|host|barras|ids", so
+            // "Amarre|amarre|simple|16|1.650|0.350|0.007|12345|barras|7,8;origen=TELVIVIO_MURO"
+            // yields 12345.
+            string[] campos = (amarre.ApplicationDataId ?? "").Split('|');
+            if (campos.Length > 7 &&
+                long.TryParse(campos[7], NumberStyles.Integer,
+                              CultureInfo.InvariantCulture, out long id))
+                return id;
             // With no parsable host token the method returns -1, which BorrarPrevias compares
             // against this wall's host ids.
             return -1;
