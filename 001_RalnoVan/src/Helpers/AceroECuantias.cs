@@ -6,7 +6,8 @@
  * top bars near each end or over the whole length. Each set is one shape-driven bar laid out as a
  * fixed number across the width (or along the slope); bars longer than the stock length are split
  * into lapped pieces (or butted with couplers) when laps are enabled. Landings get a flat bottom
- * mesh. The counts go into a ResultadoAcero for the command's summary.
+ * mesh. Spacings and lapped pieces follow the special wall's rules (PlanArmadoMuro.Repartir,
+ * PlanArmadoMuro.Piezas). The counts go into a ResultadoAcero for the command's summary.
  */
 using System;
 using System.Collections.Generic;
@@ -16,6 +17,7 @@ using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Structure;
 using RalnoVan.Localization;
 using RalnoVan.Models;
+using RalnoVan.Services.MuroEspecial;
 
 namespace RalnoVan.Helpers
 {
@@ -313,32 +315,10 @@ namespace RalnoVan.Helpers
         public static (int cantidad, double paso, double primero) Reparto(double ancho, double rec, double d, double separacion)
         {
             double util = ancho - 2 * rec - d;
-            if (util < 0 || separacion <= 0) return (0, 0, 0);
-            int cantidad = (int)Math.Ceiling(util / separacion - 1e-9) + 1;
-            double paso = cantidad > 1 ? util / (cantidad - 1) : 0;
-            return (cantidad, paso, -util / 2);
-        }
-
-        /// <summary>
-        /// Piezas comerciales de una barra de largo dado: tramos de la longitud comercial que se
-        /// solapan en el traslape (cero con acopladores). Una barra que cabe queda entera.
-        /// </summary>
-        public static List<(double desde, double hasta)> Piezas(double largo, double comercial, double traslape)
-        {
-            var piezas = new List<(double, double)>();
-            if (largo <= comercial || comercial <= traslape)
-            {
-                piezas.Add((0, largo));
-                return piezas;
-            }
-            double a = 0;
-            while (a + comercial < largo)
-            {
-                piezas.Add((a, a + comercial));
-                a += comercial - traslape;
-            }
-            piezas.Add((a, largo));
-            return piezas;
+            if (separacion <= 0) return (0, 0, 0);
+            List<double> pos = PlanArmadoMuro.Repartir(-util / 2, util / 2, separacion);
+            if (pos.Count == 0) return (0, 0, 0);
+            return (pos.Count, pos.Count > 1 ? pos[1] - pos[0] : 0, pos[0]);
         }
 
         private void Crear(Conjunto k, RebarBarType? tipo, Element host, StairRebarConfig c, ResultadoAcero r)
@@ -347,7 +327,9 @@ namespace RalnoVan.Helpers
             double d = tipo.BarDiameterFt();
             double traslape = c.LapType == LapMode.Coupler ? 0
                 : RebarUtils.TensionLapSpliceFt(d, k.Capa == Capa.Superior, c.FcMpa, c.FyMpa);
-            var piezas = c.LapEnabled ? Piezas(k.Largo, c.StockLengthM * 1000 / FtMm, traslape) : Piezas(k.Largo, double.MaxValue, 0);
+            var piezas = c.LapEnabled
+                ? PlanArmadoMuro.Piezas(0, k.Largo, c.StockLengthM * 1000 / FtMm, traslape, 0)
+                : new List<(double A, double B)> { (0, k.Largo) };
             int empalmes = (piezas.Count - 1) * k.Cantidad;
             if (c.LapType == LapMode.Coupler) r.Acopladores += empalmes;
             else r.Traslapes += empalmes;
@@ -355,7 +337,7 @@ namespace RalnoVan.Helpers
             XYZ u = (k.Hasta - k.Desde).Normalize();
             for (int i = 0; i < piezas.Count; i++)
             {
-                XYZ a = k.Desde + u * piezas[i].desde, b = k.Desde + u * piezas[i].hasta;
+                XYZ a = k.Desde + u * piezas[i].A, b = k.Desde + u * piezas[i].B;
                 IList<Curve> curvas = RebarUtils.BuildBarWithHooks(a, b, k.Interior,
                     i == 0 ? k.PataInicio : 0, i == piezas.Count - 1 ? k.PataFin : 0,
                     k.PataMaxima, out _);

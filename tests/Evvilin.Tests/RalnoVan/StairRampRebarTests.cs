@@ -100,10 +100,6 @@ namespace Evvilin.Tests.RalnoVan
         [Fact]
         public void Bars_longer_than_the_stock_length_are_lapped_or_coupled()
         {
-            var lapped = AceroECuantias.Piezas(20, 9, 1);
-            Assert.Equal(new[] { (0.0, 9.0), (8.0, 17.0), (16.0, 20.0) }, lapped);
-            Assert.Single(AceroECuantias.Piezas(8, 9, 1));
-
             var doc = Doc();
             var stairs = doc.Add(new Stairs());
             var run = doc.Add(new StairsRun { Stairs = stairs, TopElevation = 3000 * Mm, ActualRunWidth = 1000 * Mm });
@@ -121,6 +117,14 @@ namespace Evvilin.Tests.RalnoVan
             Assert.Equal(2, r.Conjuntos);
             Assert.Equal(0, r.Traslapes);
             Assert.Equal(r.Barras / 2, r.Acopladores);
+
+            // Traditional laps: the pieces overlap by the class B tension lap of a 12 mm bar.
+            config.LapType = LapMode.Traditional;
+            var lapped = new AceroECuantias(doc).GeneratePorPieza(new List<(Element, Element)> { (stairs, stairs) }, config);
+            Assert.Equal(lapped.Barras / 2, lapped.Traslapes);
+            var bars = Bars(doc).Skip(2).ToList();
+            double overlap = bars[0].Curves.Last().GetEndPoint(1).DistanceTo(bars[1].Curves.First().GetEndPoint(0));
+            Assert.Equal(RebarUtils.TensionLapSpliceFt(12 * Mm), overlap, 6);
         }
 
         [Fact]
