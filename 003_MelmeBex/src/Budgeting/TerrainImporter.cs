@@ -19,6 +19,7 @@ using Finishes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
+using TerrainMesher = Finishes.TerrainMesher;
 
 namespace Budgeting
 {
@@ -149,7 +150,7 @@ namespace Budgeting
                     /* --- 4. Geometría: triangulación recibida si los puntos no se migraron, o recalculada. */
                     var indexes = ReferenceEquals(br, ter.Puntos) && ter.Triangulos != null
                         ? ter.Triangulos
-                        : TerrainMesher.DelaunayTriangles(br, cB);
+                        : TerrainMesher.TriangulateInside(br, cB);
                     // Facetar keeps only the vertices the triangles reference, so the vertex count
                     // reported below can be smaller than the number of input points.
                     var (verts, facets) = Facetar(points, indexes);

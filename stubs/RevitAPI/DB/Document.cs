@@ -102,6 +102,7 @@ namespace Autodesk.Revit.DB
         public bool Export(string folder, string name, System.Collections.Generic.ICollection<ElementId> views, DXFExportOptions options) => false;
         public BindingMap ParameterBindings { get; } = new BindingMap();
         public ProjectLocation ActiveProjectLocation { get; set; } = new ProjectLocation();
+        public SiteLocation SiteLocation { get; } = new SiteLocation();
         public PhaseArray Phases { get; } = new PhaseArray();
         /// <summary>Stand-in: no exporter here, so no file is written.</summary>
         public void Export(string folder, string name, NavisworksExportOptions options) { }

@@ -13,5 +13,7 @@ namespace Autodesk.Revit.DB.Architecture
         public void DeletePoints(IList<XYZ> points) { foreach (var p in points) Points.Remove(p); }
         public void AddPoints(IList<XYZ> points) { foreach (var p in points) Points.Add(p); }
         public static TopographySurface Create(Document document, IList<XYZ> points) { var t = document.Add(new TopographySurface()); t.AddPoints(points); return t; }
+        public static TopographySurface Create(Document document, IList<XYZ> points, IList<PolymeshFacet> facets) { var t = Create(document, points); t.Facets = facets; return t; }
+        public IList<PolymeshFacet> Facets { get; private set; } = new List<PolymeshFacet>();
     }
 }

@@ -26,6 +26,8 @@ using Addin.BrickPlacement;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Budgeting;
+using RevitDispatcher2 = Budgeting.RevitDispatcher2;
+using TerrainMesher = Finishes.TerrainMesher;
 using MelmeBex.Localization;
 using ContractDocuments;
 using Diagnostics2;
@@ -397,7 +399,7 @@ namespace MelmeBex.UI.Views.BIM
                 // The bounding-box centre picks the UTM zone for the polygon and the latitude for
                 // the DEM sample spacing.
                 var (lat, lng) = Centro(_zona);
-                var poligono = SurfaceBuilder.ToPolygon(_zona, UtmZone.FromLongitude(lat, lng));
+                var poligono = SurfaceBuilder.ProjectZone(_zona, UtmZone.FromLongitude(lat, lng));
                 var pasoDem = SurfaceBuilder.CellStepDegrees(lat, DemTiles.SamplesPerDegreeForLatitude(lat));
                 // FitCellSize returns the step and gives the cell count through celdas; a step of
                 // 0 means native spacing, so the DEM step is shown instead.
@@ -483,7 +485,7 @@ namespace MelmeBex.UI.Views.BIM
                 var avance = new Progress<ProgressReport>(p => progreso.Report(p));
                 // Tiles are requested for the zone's bounding box; the token lets cancellation
                 // stop the download.
-                var bajada = await DemTiles.DownloadAsync(fuente,
+                var bajada = await DemTiles.LoadGridAsync(fuente,
                     zona.Min(v => v.Lat), zona.Max(v => v.Lat),
                     zona.Min(v => v.Lng), zona.Max(v => v.Lng),
                     avance, cts.Token);
@@ -869,6 +871,30 @@ namespace MelmeBex.UI.Views.BIM
             }
             catch (Exception ex) { ErrorLogger.LogException("MelmeBex", "EarBimWindow.OnClosed", $"[EarBim] OnClosed dispose: {ex.Message}", ex); }
             base.OnClosed(e);
+        }
+
+        /// <summary>
+        /// The point file's lines and a SHA-256 fingerprint of its bytes, from one read; the
+        /// fingerprint tells a rewrite with the same content from a real change.
+        /// </summary>
+        private static async Task<(string[] Lineas, string Huella)> LeerArchivoAsync(string ruta)
+        {
+            byte[] datos;
+            using (var fs = new FileStream(ruta, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 4096, useAsync: true))
+            {
+                datos = new byte[fs.Length];
+                var leidos = 0;
+                while (leidos < datos.Length)
+                {
+                    var n = await fs.ReadAsync(datos, leidos, datos.Length - leidos);
+                    if (n == 0) break;
+                    leidos += n;
+                }
+            }
+            string huella;
+            using (var sha = SHA256.Create()) huella = Convert.ToBase64String(sha.ComputeHash(datos));
+            var texto = new StreamReader(new MemoryStream(datos), detectEncodingFromByteOrderMarks: true).ReadToEnd();
+            return (texto.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None), huella);
         }
     }
 }
