@@ -389,7 +389,7 @@ internal static class ElementExporter
 					// resolved per face from the face, then the face style, then the solid style,
 					// then the category.
 					var p2 = context.GetMaterialPart(ResolveMaterial(context.doc, face.MaterialElementId, face.GraphicsStyleId, solid.GraphicsStyleId, cat));
-					AddFace(face, tr, (XYZ a) => context.GetVertexIndex(p2, a), p2.Item1.Faces);
+					AddFace(face, tr, (XYZ a) => context.GetVertexIndex(p2, a), p2.Item1.F);
 				}
 				continue;
 			}
@@ -399,14 +399,14 @@ internal static class ElementExporter
 				var p3 = context.GetMaterialPart(ResolveMaterial(context.doc, mesh.MaterialElementId, mesh.GraphicsStyleId, ElementId.InvalidElementId, cat));
 				// Meshes are moved into model space with their accumulated instance transform
 				// before vertices are indexed; solids pass the transform to AddFace instead.
-				AddMesh((tr2 == null) ? mesh : mesh.get_Transformed(tr2), (XYZ a) => context.GetVertexIndex(p3, a), p3.Item1.Faces, null);
+				AddMesh((tr2 == null) ? mesh : mesh.get_Transformed(tr2), (XYZ a) => context.GetVertexIndex(p3, a), p3.Item1.F, null);
 			}
 		}
 		// Parts whose faces were all degenerate or discarded are dropped. If none remain, the
 		// element gives null with SinGeometria.
 		MeshModel malla = new MeshModel
 		{
-			Partes = context.partes.Values.Select((value) => value.Item1).Where((p) => p.Faces.Count > 0)
+			Partes = context.partes.Values.Select((value) => value.Item1).Where((p) => p.F.Count > 0)
 				.ToList()
 		};
 		if (malla.Partes.Count == 0)
@@ -1041,9 +1041,9 @@ internal static class ElementExporter
 			// The new index is the part's current Vertices value, read before the three
 			// coordinates are appended.
 			index = p.Item1.Vertices;
-			p.Item1.Coordinates.Add(Math.Round(punto.X, 4));
-			p.Item1.Coordinates.Add(Math.Round(punto.Y, 4));
-			p.Item1.Coordinates.Add(Math.Round(punto.Z, 4));
+			p.Item1.V.Add(Math.Round(punto.X, 4));
+			p.Item1.V.Add(Math.Round(punto.Y, 4));
+			p.Item1.V.Add(Math.Round(punto.Z, 4));
 			p.Item2[key] = index;
 			return index;
 		}

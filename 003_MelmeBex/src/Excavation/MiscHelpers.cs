@@ -1,7 +1,8 @@
 /*
  * Small text, path and colour helpers used by MaterialConverter when it turns Revit materials into
  * render materials: name clean-up, glass detection, the default grey test, 0..1 colours to bytes,
- * and the path variants tried when a texture file is looked up.
+ * and the path variants tried when a texture file is looked up. The element exporter also takes
+ * its display texts (family, type and name joined once each) and level names from here.
  */
 using System;
 using System.Collections.Generic;
@@ -83,6 +84,43 @@ namespace Excavation
         {
             var invalidos = Path.GetInvalidFileNameChars();
             return new string((nombre ?? string.Empty).Select(c => invalidos.Contains(c) ? '_' : c).ToArray());
+        }
+
+        /// <summary>The non-empty texts, cleaned, each once (ignoring case), joined by " - ".</summary>
+        public static string JoinDistinctTexts(params string[] textos)
+        {
+            var vistos = new List<string>();
+            foreach (var t in textos)
+            {
+                var limpio = NormalizeWhitespace(t ?? string.Empty);
+                if (limpio.Length > 0 && !vistos.Contains(limpio, StringComparer.OrdinalIgnoreCase)) vistos.Add(limpio);
+            }
+            return string.Join(" - ", vistos);
+        }
+
+        /// <summary>
+        /// Levels by rising elevation, one per elevation: a level less than 0.01 ft above the one
+        /// kept before it is dropped.
+        /// </summary>
+        public static List<LevelInfo> SelectRepresentativeLevels(List<LevelInfo> niveles)
+        {
+            var resultado = new List<LevelInfo>();
+            foreach (var n in niveles.OrderBy(n => n.CotaPies))
+                if (resultado.Count == 0 || n.CotaPies - resultado[resultado.Count - 1].CotaPies >= 0.01)
+                    resultado.Add(n);
+            return resultado;
+        }
+
+        /// <summary>
+        /// The element's own level name when it has one; else the highest level at or below its base
+        /// (within the tolerance); else the lowest level; null when there are no levels.
+        /// </summary>
+        public static string ResolveLevelName(string nombre, double cotaPies, List<LevelInfo> niveles, double tolerancia)
+        {
+            if (!string.IsNullOrWhiteSpace(nombre)) return nombre;
+            if (niveles == null || niveles.Count == 0) return null;
+            var debajo = niveles.Where(n => n.CotaPies <= cotaPies + tolerancia).OrderBy(n => n.CotaPies).LastOrDefault();
+            return (debajo ?? niveles.OrderBy(n => n.CotaPies).First()).Nombre;
         }
     }
 }

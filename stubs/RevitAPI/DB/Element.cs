@@ -69,5 +69,25 @@ namespace Autodesk.Revit.DB
         public WorksetId WorksetId { get; set; } = new WorksetId(0);
         public Parameter get_Parameter(System.Guid guid) => Parameters.Find(p => p.GUID == guid);
         public ElementId DemolishedPhaseId { get; set; } = ElementId.InvalidElementId;
+
+        public bool HasPhases() => CreatedPhaseId != ElementId.InvalidElementId;
+
+        /// <summary>The element's status in a phase, from the order of the document's phases.</summary>
+        public ElementOnPhaseStatus GetPhaseStatus(ElementId phaseId)
+        {
+            int Indice(ElementId id)
+            {
+                if (Document == null || id == ElementId.InvalidElementId) return -1;
+                for (int i = 0; i < Document.Phases.Size; i++)
+                    if (Document.Phases[i].Id == id) return i;
+                return -1;
+            }
+            int fase = Indice(phaseId), creada = Indice(CreatedPhaseId), demolida = Indice(DemolishedPhaseId);
+            if (fase < 0 || creada < 0) return ElementOnPhaseStatus.None;
+            if (fase < creada) return ElementOnPhaseStatus.Future;
+            if (demolida >= 0 && fase > demolida) return ElementOnPhaseStatus.Past;
+            if (demolida == fase) return ElementOnPhaseStatus.Demolished;
+            return fase == creada ? ElementOnPhaseStatus.New : ElementOnPhaseStatus.Existing;
+        }
     }
 }

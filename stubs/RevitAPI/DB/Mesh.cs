@@ -11,5 +11,15 @@ namespace Autodesk.Revit.DB
         public MeshTriangle get_Triangle(int index) => Triangles[index];
         public int NumTriangles => Triangles.Count;
         public ElementId MaterialElementId { get; set; } = ElementId.InvalidElementId;
+
+        /// <summary>A copy of the mesh with its vertices and triangles moved by the transform.</summary>
+        public Mesh get_Transformed(Transform transform)
+        {
+            var copia = new Mesh { MaterialElementId = MaterialElementId, GraphicsStyleId = GraphicsStyleId };
+            foreach (var v in Vertices) copia.Vertices.Add(transform.OfPoint(v));
+            foreach (var t in Triangles)
+                copia.Triangles.Add(new MeshTriangle(transform.OfPoint(t.get_Vertex(0)), transform.OfPoint(t.get_Vertex(1)), transform.OfPoint(t.get_Vertex(2))));
+            return copia;
+        }
     }
 }

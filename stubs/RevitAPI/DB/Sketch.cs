@@ -2,7 +2,7 @@
 namespace Autodesk.Revit.DB
 {
     /// <summary>The sketch of a form: its profile loops on a sketch plane.</summary>
-    public class Sketch : Element
+    public class Sketch : SketchBase
     {
         public CurveArrArray Profile { get; set; } = new CurveArrArray();
         public SketchPlane SketchPlane { get; set; }

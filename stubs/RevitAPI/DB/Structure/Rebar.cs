@@ -8,6 +8,8 @@ namespace Autodesk.Revit.DB.Structure
     /// <summary>A bar set; the stand-in keeps the curves it was made from and puts itself into the document.</summary>
     public class Rebar : Element
     {
+        /// <summary>Host work: here the bar's stored geometry.</summary>
+        public GeometryElement GetFullGeometryForView(View view) => get_Geometry(new Options { View = view });
         public ElementId HostId { get; set; } = ElementId.InvalidElementId;
         public RebarStyle Style { get; set; }
         public IList<Curve> Curves { get; set; } = new List<Curve>();
