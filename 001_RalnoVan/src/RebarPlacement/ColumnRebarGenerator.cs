@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
+using RalnoVan.Helpers;
 using RalnoVan.Models;
 
 namespace RebarPlacement
@@ -25,8 +26,8 @@ namespace RebarPlacement
         }
 
         /// <summary>
-        /// Main bars stand on the core rectangle (the box less the cover): one in each corner and
-        /// the rest shared out over the faces. A column that is not the top one gets its bars
+        /// Main bars stand on the core rectangle (the box less the cover), laid out by
+        /// RebarUtils.DistributePerimeterBars: the corners first, the rest in pairs on opposite faces. A column that is not the top one gets its bars
         /// extended 40 diameters above its top for the splice; a top column gets a 90° hook
         /// instead. Ties follow the stirrup spacing pattern over the column height.
         /// </summary>
@@ -53,7 +54,7 @@ namespace RebarPlacement
                 double extension = config.IsTopColumn ? 0 : mainType.BarModelDiameter * 40.0;
                 RebarHookType topHook = config.IsTopColumn ? DialogExtensions.FindHookTypeByAngle(_doc, 90.0, 1.0) : null;
 
-                foreach (XYZ p in BarPositions(xMin, xMax, yMin, yMax, config.NumberOfBars))
+                foreach (XYZ p in RebarUtils.DistributePerimeterBars(xMin, xMax, yMin, yMax, config.NumberOfBars))
                 {
                     IList<Curve> curves = new List<Curve>
                     {
@@ -101,54 +102,6 @@ namespace RebarPlacement
 
                 DialogExtensions.AssignRebarShape(tie, _doc, config.StirrupShape);
             }
-        }
-
-        /// <summary>
-        /// Plan positions of the main bars on the core rectangle. Fewer than four bars go to that
-        /// many corners. Beyond the four corners, bars come in pairs on opposite faces: each pair
-        /// goes to the X faces or the Y faces, whichever then has the wider gap between bars; an
-        /// odd last bar goes into the first gap of the lower (or left) face of that direction.
-        /// </summary>
-        private static List<XYZ> BarPositions(double xMin, double xMax, double yMin, double yMax, int count)
-        {
-            var corners = new List<XYZ>
-            {
-                new XYZ(xMin, yMin, 0), new XYZ(xMax, yMin, 0), new XYZ(xMax, yMax, 0), new XYZ(xMin, yMax, 0)
-            };
-            if (count <= 4) return corners.GetRange(0, count);
-
-            double w = xMax - xMin, d = yMax - yMin;
-            int onX = 0, onY = 0; // intermediate bars per face along X (bottom/top faces) and along Y
-            int rest = count - 4;
-            bool oddOnX = false, oddOnY = false;
-            while (rest > 0)
-            {
-                bool toX = w / (onX + 1) >= d / (onY + 1);
-                if (rest == 1)
-                {
-                    if (toX) oddOnX = true; else oddOnY = true;
-                    break;
-                }
-                if (toX) onX++; else onY++;
-                rest -= 2;
-            }
-
-            var result = new List<XYZ>(corners);
-            for (int i = 1; i <= onX; i++)
-            {
-                double x = xMin + w * i / (onX + 1);
-                result.Add(new XYZ(x, yMin, 0));
-                result.Add(new XYZ(x, yMax, 0));
-            }
-            for (int i = 1; i <= onY; i++)
-            {
-                double y = yMin + d * i / (onY + 1);
-                result.Add(new XYZ(xMin, y, 0));
-                result.Add(new XYZ(xMax, y, 0));
-            }
-            if (oddOnX) result.Add(new XYZ(xMin + w / (2.0 * (onX + 1)), yMin, 0));
-            if (oddOnY) result.Add(new XYZ(xMin, yMin + d / (2.0 * (onY + 1)), 0));
-            return result;
         }
     }
 }

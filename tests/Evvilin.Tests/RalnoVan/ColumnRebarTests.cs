@@ -63,18 +63,19 @@ namespace Evvilin.Tests.RalnoVan
         }
 
         [Fact]
-        public void Top_column_bars_stop_at_the_top_and_an_odd_bar_fills_a_face()
+        public void Top_column_bars_stop_at_the_top_without_the_splice()
         {
             var doc = DocWithBars();
             var col = Column(doc, 500, 500, 3000);
 
             new ColumnRebarGenerator(doc).PlaceColumnRebar(col,
-                new ColumnRebarConfig { Cover = 50, MainBarType = "16M", NumberOfBars = 5, IsTopColumn = true });
+                new ColumnRebarConfig { Cover = 50, MainBarType = "16M", NumberOfBars = 6, IsTopColumn = true });
 
             var mains = Bars(doc, RebarStyle.Standard);
-            Assert.Equal(5, mains.Count);
+            Assert.Equal(6, mains.Count);
             Assert.All(mains, b => Assert.Equal(3000, b.Curves[0].GetEndPoint(1).Z / Mm, 6));
-            Assert.Contains(mains, b => Math.Abs(b.Curves[0].GetEndPoint(0).X / Mm - 250) < 1e-6);
+            // The pair beyond the corners goes to the middle of two opposite faces.
+            Assert.Equal(2, mains.Count(b => Math.Abs(b.Curves[0].GetEndPoint(0).Y / Mm - 250) < 1e-6));
             Assert.Empty(Bars(doc, RebarStyle.StirrupTie));
         }
 

@@ -18,6 +18,7 @@ using RalnoVan.Localization;
 using RalnoVan.UI.Controls;
 using RalnoVan.Helpers;
 using RalnoVan.Models;
+using ColumnPlacer = RalnoVan.Helpers.ColumnPlacer;
 
 namespace RalnoVan.UI.Views;
 
