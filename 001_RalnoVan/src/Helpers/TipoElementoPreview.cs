@@ -5,6 +5,7 @@ namespace RalnoVan.Helpers
 {
     public enum TipoElementoPreview
     {
-        Escalera
+        Escalera,
+        Columna
     }
 }

@@ -18,7 +18,12 @@ namespace RalnoVan.Helpers
             var datos = new ElementoEstructural
             {
                 Nombre = elemento?.Name ?? "",
-                Tipo = tipo == TipoElementoPreview.Escalera ? TipoElemento.Escalera : TipoElemento.Losa,
+                Tipo = tipo switch
+                {
+                    TipoElementoPreview.Escalera => TipoElemento.Escalera,
+                    TipoElementoPreview.Columna => TipoElemento.Columna,
+                    _ => TipoElemento.Losa,
+                },
                 AltoMm = (elemento?.get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM)?.AsDouble() ?? 0) * RebarUtils.FtToMm,
             };
             datos.Barras = new FilteredElementCollector(doc)

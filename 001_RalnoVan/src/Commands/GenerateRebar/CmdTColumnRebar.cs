@@ -68,10 +68,10 @@ namespace RalnoVan.Commands.GenerateRebar
                 var preview = EvvilinSettings.Load<TColumnRebarConfig>();
 
                 var win = new TColumnRebarWindow(preview, barTypeNames, hostTypeNames);
-                win.Elemento = DatosContexto.InfoElemento(doc, idsSeleccionadas, TipoContexto.Columna);
+                win.Elemento = VistaPreviaElemento.Obtener(doc, doc.GetElement(idsSeleccionadas[0]), TipoElementoPreview.Columna);
                 // This engine only drives the preview; generation uses a separate engine, created
                 // inside the transaction, with the same config.
-                var engine = new TColumnRebarEngine(doc);
+                var engine = new Emisores.EmisorColumna(doc);
                 engine.Preview = preview;
 
                 // Smart-stack detection mirrors Apply so the preview geometry
@@ -112,7 +112,7 @@ namespace RalnoVan.Commands.GenerateRebar
                     t.Start();
                     using (BusyOverlay.Show(Localization.Lang.Get("Busy_Working")))
                     {
-                        var gen = new TColumnRebarEngine(doc) { Preview = preview };
+                        var gen = new Emisores.EmisorColumna(doc) { Preview = preview };
                         int success = 0, failed = 0;
 
                         // The stack path needs StackContinuous and at least two ids, so a single
@@ -128,7 +128,7 @@ namespace RalnoVan.Commands.GenerateRebar
                                     // stack's column count goes to failed, while tramos already
                                     // applied stay in the open transaction.
                                     foreach (var (tramo, cfg) in PilasDeColumnas.Tramos(doc, stackList, preview))
-                                        gen.ApplyToStack(tramo, cfg);
+                                        gen.Draw(tramo, cfg);
 
                                     success += stackList.Count;
                                 }
@@ -149,7 +149,7 @@ namespace RalnoVan.Commands.GenerateRebar
                                     // An id that no longer resolves counts as one failure without
                                     // throwing.
                                     if (fs == null) { failed++; continue; }
-                                    gen.Apply(fs, preview);
+                                    gen.Draw(fs, preview);
                                     success++;
                                 }
                                 catch (Exception ex)

@@ -5,6 +5,12 @@
  * (main and top steel: 3h and 400 mm, 10.5.4; distribution steel: 5h and 400 mm, 9.7.3). The
  * smallest available bar that reaches the minimum area at a spacing of at least 100 mm is taken,
  * with spacings rounded down to 25 mm.
+ * For a column: the minimum steel ratio 0.01 of the gross section (10.9.1) met with the smallest
+ * available bar that needs no more than the section's minimum bar count, else the largest bar
+ * with as many bars as it takes; ties of the diameter 7.10.5.1 asks for, at 100 mm or less (8 bar
+ * diameters, half the least dimension) over the confined length at each end (the larger of the
+ * section height and 500 mm, 21.4.5.3) and at 16 bar diameters, 48 tie diameters, the least
+ * dimension and 300 mm at most in the middle (7.10.5.2); 90° hooks of 12 bar diameters (7.1.2).
  */
 using System;
 using System.Linq;
@@ -53,4 +59,48 @@ public static class MotorSugerencias
         }
         return malla;
     }
+
+    private const double CuantiaMinimaColumna = 0.01;
+
+    public static SugerenciaAceroColumna Columna(ElementoEstructural e)
+    {
+        var s = new SugerenciaAceroColumna
+        {
+            RecubrimientoMm = Math.Max(ReglasBase.Recubrimiento(TipoElemento.Columna), e.RecubrimientoMm),
+            AsMinimaCm2 = CuantiaMinimaColumna * e.AreaBrutaMm2 / 100,
+        };
+        var barras = e.Barras.Where(b => b.DiametroMm > 0).OrderBy(b => b.DiametroMm).ToList();
+        if (barras.Count == 0 || e.AreaBrutaMm2 <= 0) return s;
+
+        int minimas = Math.Max(4, e.BarrasMinimas);
+        BarraRebar barra = barras.FirstOrDefault(b => minimas * Area(b) >= s.AsMinimaCm2) ?? barras[barras.Count - 1];
+        s.Longitudinal = barra;
+        s.Cantidad = Math.Max(minimas, (int)Math.Ceiling(s.AsMinimaCm2 / Area(barra) - 1e-9));
+        s.AsColocadaCm2 = s.Cantidad * Area(barra);
+        s.Cuantia = s.AsColocadaCm2 * 100 / e.AreaBrutaMm2;
+        s.PataMm = 12 * barra.DiametroMm;
+
+        double dEstribo = ReglasBase.AMm(barra.DiametroMm);
+        BarraRebar? estribo = barras.FirstOrDefault(b => b.DiametroMm >= dEstribo - 0.5);
+        if (estribo == null) return s;
+        double menor = e.AnchoMm > 0 ? e.AnchoMm : double.MaxValue;
+        double confinado = Math.Floor(Math.Min(Math.Min(8 * barra.DiametroMm, menor / 2), 100) / PasoMm) * PasoMm;
+        double central = Math.Floor(Math.Min(Math.Min(16 * barra.DiametroMm, 48 * estribo.DiametroMm), Math.Min(menor, 300)) / PasoMm) * PasoMm;
+        if (confinado <= 0) confinado = PasoMm;
+        if (central < confinado) central = confinado;
+        double zona = Math.Max(e.AltoMm, 500);
+        int enZona = (int)Math.Ceiling(zona / confinado);
+        s.Estribos = new SugerenciaEstribos
+        {
+            Barra = estribo,
+            ConfinadoMm = confinado,
+            ZonaMm = zona,
+            CentralMm = central,
+            Distribucion = string.Format(System.Globalization.CultureInfo.InvariantCulture,
+                "1@0.05, {0}@{1:0.###}, R@{2:0.###}", enZona, confinado / 1000, central / 1000),
+        };
+        return s;
+    }
+
+    private static double Area(BarraRebar b) => Math.PI * b.DiametroMm * b.DiametroMm / 4 / 100;
 }

@@ -3,6 +3,7 @@ namespace RalnoVan;
 /// <summary>Acero propuesto para una columna; Fuente como en <see cref="SugerenciaAcero"/>.</summary>
 public sealed class SugerenciaAceroColumna
 {
+    public double RecubrimientoMm { get; set; }
     public BarraRebar? Longitudinal { get; set; }
     public int Cantidad { get; set; }
     public double PataMm { get; set; }

@@ -15,6 +15,12 @@ namespace Evvilin.Structural
         public TipoElemento Tipo { get; set; } = TipoElemento.Losa;
         /// <summary>Peralte o espesor (mm).</summary>
         public double AltoMm { get; set; }
+        /// <summary>Menor dimensión de la sección (mm).</summary>
+        public double AnchoMm { get; set; }
+        /// <summary>Área bruta de la sección (mm²).</summary>
+        public double AreaBrutaMm2 { get; set; }
+        /// <summary>Menor número de barras longitudinales que admite la forma de la sección.</summary>
+        public int BarrasMinimas { get; set; } = 4;
         /// <summary>f'c (kgf/cm²); 210 si el modelo no la da.</summary>
         public double FcSegura { get; set; } = 210;
         /// <summary>fy (kgf/cm²); 4200 si el modelo no la da.</summary>

@@ -198,7 +198,7 @@ public sealed class ColumnPreviewHost
         {
             string type = i < canvas.BarTypeOf.Count ? canvas.BarTypeOf[i] : "";
             if (string.IsNullOrWhiteSpace(type) && i < data.BarTypeNames.Count) type = data.BarTypeNames[i];
-            canvas.BarDiameterFtOf.Add(string.IsNullOrWhiteSpace(type) ? 0 : RebarTypeInfo.DiameterFt(_column.Document, type));
+            canvas.BarDiameterFtOf.Add(string.IsNullOrWhiteSpace(type) ? 0 : RebarUtils.FindBarType(_column.Document, type)?.BarDiameterFt() ?? 0);
         }
 
         _section.Show(data, coverMm, hookDirs, hookLengthFt);

@@ -22,7 +22,7 @@ namespace RalnoVan.UI.Views
     public partial class LColumnRebarWindow : Window
     {
         public LColumnRebarConfig Config { get; }
-        public Elementos.ElementoEstructural? Elemento { get; set; }
+        public Evvilin.Structural.ElementoEstructural? Elemento { get; set; }
         /// <summary>
         /// True while EnLote runs a batch of changes; RefreshPreview returns early so the preview
         /// is redrawn once, after the batch.
@@ -36,7 +36,7 @@ namespace RalnoVan.UI.Views
         /// Null when the preview source is not a ColumnaL; bar positions then reach the preview as
         /// null.
         /// </summary>
-        private Evvilin.Structural.Estructurales.ColumnaL? _source;
+        private Emisores.EmisorColumna? _source;
 
         /// <summary>
         /// Bar count left by the last drag in the section view; -1 until a drag happens.
@@ -220,12 +220,12 @@ namespace RalnoVan.UI.Views
             Elemento.AreaBrutaMm2 = aPatin * cPatin + bPatin * dPatin;
             Elemento.BarrasMinimas = 6;
 
-            var sugerido = GestorDTs.Sugerir(Elemento);
+            var sugerido = MotorSugerencias.Columna(Elemento);
             // Maps each suggested value onto its control; the map is returned to the presets bar.
             return new MapaSugerencia()
                 .Tipo(CmbPartition)
                 .Recubrimiento(TxtCover, sugerido.RecubrimientoMm,
-                               Elementos.Tipo.Columna, Elemento)
+                               TipoElemento.Columna, Elemento)
                 .Columna(sugerido, CmbMainBarType, TxtNumBars, CmbStirrupType,
                          TxtStirrupSpacing, ChkBothSides, ChkStartHook, TxtStartHook)
                 .Resultado;
@@ -259,12 +259,12 @@ namespace RalnoVan.UI.Views
             => int.TryParse(text, out var v) ? v : fallback;
 
         // ══════════════════ VISTA PREVIA ═════════════════════════════════
-        public void EnablePreview(Evvilin.Structural.Estructurales.ElementoEstructuralBase source,
+        public void EnablePreview(IColumnSource source,
                                   Autodesk.Revit.DB.Element column,
                                   List<Autodesk.Revit.DB.Element>? stack = null)
         {
             // The cast yields null for any source that is not an L column.
-            _source = source as Evvilin.Structural.Estructurales.ColumnaL;
+            _source = source as Emisores.EmisorColumna;
 
             _preview = new ColumnPreviewHost(this, PanelSection, PanelElevation,
                                              ColPreview, RowSection, BtnVisualize);
@@ -374,7 +374,7 @@ namespace RalnoVan.UI.Views
             var centros = PanelSection.Canvas.Bars;
             // Positions are stored relative to the centre of the bars' bounding box. Example:
             // centre (0.5, 0.5) and a bar at (0.2, 0.8) store (-0.3, 0.3).
-            var c = Geometria.CentroDe(PanelSection.Canvas.BarBounds);
+            var c = Helpers.ColumnPlacer.PlantaColumnas.Centroide(PanelSection.Canvas.BarBounds);
 
             Config.ManualBarX = centros.Select(b => b.X - c.X).ToList();
             Config.ManualBarY = centros.Select(b => b.Y - c.Y).ToList();
@@ -474,6 +474,6 @@ namespace RalnoVan.UI.Views
             => double.TryParse((s ?? "").Trim().Replace(',', '.'),
                    System.Globalization.NumberStyles.Float,
                    System.Globalization.CultureInfo.InvariantCulture, out double v)
-               ? Rango.Acotar(v, 0, 2000) : 0d;
+               ? Math.Max(0, Math.Min(v, 2000)) : 0d;
     }
 }

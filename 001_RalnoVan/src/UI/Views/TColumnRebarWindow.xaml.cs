@@ -11,7 +11,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AlzadoViz = RalnoVan.Engine.Placement.AlzadoColumnaViz;
+using AlzadoViz = RalnoVan.Helpers.ColumnPlacer.PlantaColumnas;
 using System.Globalization;
 using System.Windows;
 using RalnoVan.Helpers;
@@ -37,7 +37,7 @@ namespace RalnoVan.UI.Views
         /// When this is null, Sugerencia returns null, so the presets bar gets no code-based
         /// suggestions.
         /// </summary>
-        public Engine.Analysis.ElementoEstructural? Elemento { get; set; }
+        public Evvilin.Structural.ElementoEstructural? Elemento { get; set; }
         /// <summary>
         /// True while EnLote runs a batch of changes; RefreshPreview returns early while it is set.
         /// </summary>
@@ -55,7 +55,7 @@ namespace RalnoVan.UI.Views
         /// Null when the preview source is not an ElementoDeRevit. RefreshPreview then passes null
         /// bars to the preview.
         /// </summary>
-        private Revit.ElementoDeRevit? _source;
+        private Emisores.EmisorColumna? _source;
 
         /// <summary>
         /// The item lists are set before LoadConfig so that the stored bar types can be selected
@@ -221,10 +221,10 @@ namespace RalnoVan.UI.Views
 
             // The result fills a map from each control to its suggested value, covering partition,
             // cover, bars, stirrups, both-sides and start hook.
-            var sug = Evvilin.Structural.AsignacionDeRefuerzo.alCargarColumna(Elemento);
+            var sug = MotorSugerencias.Columna(Elemento);
             return new MapaSugerencia()
                 .Tipo(CmbPartition)
-                .Recubrimiento(TxtCover, sug.RecubrimientoMm, Evvilin.Structural.TipoRevestimiento.Columna, Elemento)
+                .Recubrimiento(TxtCover, sug.RecubrimientoMm, TipoElemento.Columna, Elemento)
                 .Columna(sug, CmbMainBarType, TxtNumBars, CmbStirrupType, TxtStirrupSpacing,
                          ChkBothSides, ChkStartHook, TxtStartHook)
                 .Resultado;
@@ -266,10 +266,10 @@ namespace RalnoVan.UI.Views
             => int.TryParse(text, out var v) ? v : fallback;
 
         // ── PREVIEW ──
-        public void EnablePreview(Revit.SourceElement source, Element column, List<Element>? stack = null)
+        public void EnablePreview(IColumnSource source, Element column, List<Element>? stack = null)
         {
             // Attach runs before the other preview calls, which act on the attached element.
-            _source  = source as Revit.ElementoDeRevit;
+            _source  = source as Emisores.EmisorColumna;
             _preview = new ColumnPreviewHost(this, PanelSection, PanelElevation, ColPreview, RowSection, BtnVisualize);
             _preview.Attach(source, column, stack);
             // Antes de CablearCampos: el primer refresco ya lleva los traslapes de
@@ -375,7 +375,7 @@ namespace RalnoVan.UI.Views
             var bars   = PanelSection.Canvas.Bars;
             // Offsets are taken from the centre of the bar bounds, so the same layout gives the
             // same offsets wherever the section sits.
-            var centro = AlzadoViz.centro(PanelSection.Canvas.BarBounds);
+            var centro = AlzadoViz.Centroide(PanelSection.Canvas.BarBounds);
             _config.ManualBarX = bars.Select(b => b.X - centro.X).ToList();
             _config.ManualBarY = bars.Select(b => b.Y - centro.Y).ToList();
             _config.NumberOfBars = bars.Count;     // una barra más/menos
@@ -425,7 +425,7 @@ namespace RalnoVan.UI.Views
                 _config.BarTopOffsetFt    = _preview.BarTopOffsetFt;
                 _config.AutoPerimeterStirrup = _preview.AutoPerimeter;
                 // Barras y direcciones vienen materializadas de la sección.
-                var barras = _source?.BarrasDeColumna(
+                var barras = _source?.PosicionarBarras(
                     _preview.Section.Canvas.Bars,
                     _config.HookDirX, _config.HookDirY, _preview.Section.FootingCenter);
                 // Hook off gives 0. A positive length in millimetres is converted to feet at 304.8
