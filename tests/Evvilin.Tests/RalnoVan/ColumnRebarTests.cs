@@ -3,13 +3,17 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
+using Evvilin.Structural;
+using global::RalnoVan;
+using global::RalnoVan.Emisores;
+using global::RalnoVan.Helpers;
 using RalnoVan.Models;
 using RebarPlacement;
 using Xunit;
 
 namespace Evvilin.Tests.RalnoVan
 {
-    /// <summary>Rectangular column bars (CmdColumnRebar) and bored pile bars (CmdBorePileRebar).</summary>
+    /// <summary>Rectangular column bars (CmdColumnRebar), bored pile bars (CmdBorePileRebar), L and T column bars (CmdLColumnRebar, CmdTColumnRebar) and the column suggestion of their windows.</summary>
     public class ColumnRebarTests
     {
         private const double Mm = 1.0 / 304.8;
@@ -28,8 +32,8 @@ namespace Evvilin.Tests.RalnoVan
         private static Document DocWithBars()
         {
             var doc = new Document();
-            doc.Add(new RebarBarType { Name = "16M", BarModelDiameter = 16 * Mm });
-            doc.Add(new RebarBarType { Name = "10M", BarModelDiameter = 10 * Mm });
+            doc.Add(new RebarBarType { Name = "16M", BarModelDiameter = 16 * Mm, BarNominalDiameter = 16 * Mm });
+            doc.Add(new RebarBarType { Name = "10M", BarModelDiameter = 10 * Mm, BarNominalDiameter = 10 * Mm });
             return doc;
         }
 
@@ -128,6 +132,134 @@ namespace Evvilin.Tests.RalnoVan
             });
 
             Assert.Equal(6, new FilteredElementCollector(doc).OfClass(typeof(Rebar)).Count());
+        }
+
+        /// <summary>An L-shaped column 600 x 600 with legs 300 thick, from z = 0 to 3000 mm, its outline on the underside face.</summary>
+        private static Element LColumn(Document doc)
+        {
+            var pts = new[] { (0, 0), (600, 0), (600, 300), (300, 300), (300, 600), (0, 600) }
+                .Select(p => new XYZ(p.Item1 * Mm, p.Item2 * Mm, 0)).ToList();
+            var loop = CurveLoop.Create(pts.Select((p, i) => (Curve)Line.CreateBound(p, pts[(i + 1) % pts.Count])).ToList());
+            var solid = new Solid { Volume = 1 };
+            solid.Faces.Append(new PlanarFace { FaceNormal = -XYZ.BasisZ, CurveLoops = new List<CurveLoop> { loop } });
+            return doc.Add(new FamilyInstance
+            {
+                Name = "CL-1",
+                Category = new Category { Id = new ElementId(BuiltInCategory.OST_StructuralColumns) },
+                BoundingBox = new BoundingBoxXYZ { Min = XYZ.Zero, Max = new XYZ(600 * Mm, 600 * Mm, 3000 * Mm) },
+                Geometry = new GeometryElement(new GeometryObject[] { solid }),
+            });
+        }
+
+        [Fact]
+        public void L_column_gets_bars_in_its_legs_one_tie_per_leg_at_each_height_and_the_splice_above()
+        {
+            var doc = DocWithBars();
+            var col = LColumn(doc);
+            var cfg = new LColumnRebarConfig
+            {
+                Cover = 40, MainBarType = "16M", NumberOfBars = 7, StirrupBarType = "10M",
+                StirrupSpacing = "R@0.20", StirrupBothSides = false, AutoTrimToBeams = false, UseStartHook = false,
+            };
+            var engine = new EmisorColumna(doc) { Preview = cfg };
+
+            engine.Draw(col, cfg);
+
+            var mains = Bars(doc, RebarStyle.Standard);
+            // The distinct corners of the two leg rectangles: the outer corners and the inner ends of each leg.
+            Assert.Equal(7, mains.Count);
+            // Every bar stands inside one leg, one cover in from its faces.
+            Assert.All(mains, b =>
+            {
+                var p = b.Curves[0].GetEndPoint(0);
+                double x = p.X / Mm, y = p.Y / Mm;
+                Assert.True((x >= 40 - 1e-6 && x <= 560 + 1e-6 && y >= 40 - 1e-6 && y <= 260 + 1e-6)
+                         || (x >= 40 - 1e-6 && x <= 260 + 1e-6 && y >= 40 - 1e-6 && y <= 560 + 1e-6), $"bar at {x}, {y}");
+                Assert.Single(b.Curves);
+                Assert.Equal(3000 * Mm + RebarUtils.TensionLapSpliceFt(16 * Mm), b.Curves[0].GetEndPoint(1).Z, 6);
+            });
+            Assert.Contains(mains, b => Math.Abs(b.Curves[0].GetEndPoint(0).X / Mm - 560) < 1e-6);
+            Assert.Contains(mains, b => Math.Abs(b.Curves[0].GetEndPoint(0).Y / Mm - 560) < 1e-6);
+
+            var ties = Bars(doc, RebarStyle.StirrupTie);
+            var heights = engine.ReadOffsets(col);
+            Assert.NotEmpty(heights);
+            // Two tie rectangles (one per leg) at every height the preview shows.
+            Assert.Equal(2 * heights.Count, ties.Count);
+            Assert.Equal(2 * (520 + 220), ties[0].TotalLength / Mm, 6);
+
+            var preview = engine.BuildPreviewData(col)!;
+            Assert.Equal(2, preview.StirrupLoops.Count);
+            Assert.Equal(mains.Select(b => Math.Round(b.Curves[0].GetEndPoint(0).X / Mm, 6)).OrderBy(v => v),
+                preview.Bars.Select(p => Math.Round(p.X / Mm, 6)).OrderBy(v => v));
+            Assert.False(preview.CoverTooLarge);
+        }
+
+        [Fact]
+        public void Dragged_bars_removed_ties_and_hooks_of_a_top_T_column_follow_the_settings()
+        {
+            var doc = DocWithBars();
+            var col = Column(doc, 400, 400, 3000);
+            var cfg = new TColumnRebarConfig
+            {
+                Cover = 50, MainBarType = "16M", NumberOfBars = 2, StirrupBarType = "10M", StirrupSpacing = "R@0.20",
+                StirrupBothSides = false, AutoTrimToBeams = false, IsTopColumn = true, UseStartHook = true, StartHookMm = 150,
+                ManualBarX = new List<double> { -100 * Mm, 100 * Mm }, ManualBarY = new List<double> { 0, 0 },
+                HookDirX = new List<double> { 0, 0 }, HookDirY = new List<double> { 1, 1 },
+            };
+            var engine = new EmisorColumna(doc) { Preview = cfg };
+            var heights = engine.ReadOffsets(col);
+            cfg.RemovedStirrupZ = new List<double> { heights[0] };
+
+            engine.Draw(col, cfg);
+
+            var mains = Bars(doc, RebarStyle.Standard);
+            Assert.Equal(new[] { 100.0, 300.0 }, mains.Select(b => Math.Round(b.Curves[1].GetEndPoint(0).X / Mm, 6)).OrderBy(v => v));
+            Assert.All(mains, b =>
+            {
+                // Bottom leg of 150 mm along the stored direction, the bar, and a top hook of 12 diameters.
+                Assert.Equal(3, b.Curves.Count);
+                Assert.Equal(150, b.Curves[0].Length / Mm, 6);
+                Assert.Equal(200 + 150, b.Curves[0].GetEndPoint(0).Y / Mm, 6);
+                Assert.Equal(3000, b.Curves[1].GetEndPoint(1).Z / Mm, 6);
+                Assert.Equal(12 * 16, b.Curves[2].Length / Mm, 6);
+            });
+            Assert.Equal(heights.Count - 1, Bars(doc, RebarStyle.StirrupTie).Count);
+            Assert.DoesNotContain(Bars(doc, RebarStyle.StirrupTie), t => Math.Abs(t.Curves[0].GetEndPoint(0).Z - heights[0]) < 1e-9);
+
+            // The preview gets the stored hook directions, and toward the footing where none is stored.
+            var dirs = engine.PosicionarBarras(new[] { new global::RalnoVan.Helpers.ColumnPlacer.Pt2(0, 0) }, new List<double>(), new List<double>(), new XYZ(0, 2, 0))!;
+            Assert.Equal(1.0, dirs[0].Y, 9);
+        }
+
+        [Fact]
+        public void Column_suggestion_takes_the_smallest_bar_meeting_one_percent_with_the_minimum_count()
+        {
+            var barras = new[] { 9.5, 12.7, 15.9, 19.1, 25.4 }
+                .Select(d => new BarraRebar { Nombre = d + "mm", Etiqueta = d + "mm", DiametroMm = d }).ToList();
+            // A T of 600 x 200 flange and 300 x 400 web: 240000 mm2, at least 8 bars.
+            var e = new ElementoEstructural { AnchoMm = 200, AltoMm = 600, AreaBrutaMm2 = 240000, BarrasMinimas = 8, Barras = barras };
+
+            var s = MotorSugerencias.Columna(e);
+
+            Assert.Equal(40, s.RecubrimientoMm);
+            Assert.Equal(24, s.AsMinimaCm2, 6);
+            Assert.Equal(25.4, s.Longitudinal!.DiametroMm);
+            Assert.Equal(8, s.Cantidad);
+            Assert.Equal(12 * 25.4, s.PataMm, 6);
+            Assert.Equal(9.5, s.Estribos.Barra!.DiametroMm);
+            Assert.Equal("1@0.05, 6@0.1, R@0.2", s.Estribos.Distribucion);
+        }
+
+        [Fact]
+        public void Column_suggestion_without_bar_types_gives_only_cover_and_minimum_steel()
+        {
+            var s = MotorSugerencias.Columna(new ElementoEstructural { AreaBrutaMm2 = 90000, RecubrimientoMm = 50 });
+
+            Assert.Equal(50, s.RecubrimientoMm);
+            Assert.Equal(9, s.AsMinimaCm2, 6);
+            Assert.Null(s.Longitudinal);
+            Assert.Null(s.Estribos.Barra);
         }
     }
 }
