@@ -1,5 +1,5 @@
 /*
- * Places the reinforcement of a column of orthogonal polygonal section (L, T ...) and feeds the
+ * Places the reinforcement of a column of orthogonal polygonal section (L, T, a placa ...) and feeds the
  * column preview with the same geometry. The section comes from the column's plan profile (its
  * bounding box when the model gives no solid), split into tie rectangles inset by the cover; the
  * main bars stand on those rectangles (RebarUtils.DistributeBarsForProfile) unless the user
@@ -36,13 +36,17 @@ namespace RalnoVan.Emisores
             _doc = doc;
         }
 
-        /// <summary>The settings the preview draws from (the window edits this same object).</summary>
-        public IColumnaApilable? Preview { get; set; }
+        /// <summary>
+        /// The settings the preview draws from (the window edits this same object): an L, T or
+        /// placa configuration.
+        /// </summary>
+        public object? Preview { get; set; }
 
         public void Draw(Element column, LColumnRebarConfig cfg) => Draw(new List<Element> { column }, Armado.De(cfg));
         public void Draw(List<Element> stack, LColumnRebarConfig cfg) => Draw(stack, Armado.De(cfg));
         public void Draw(Element column, TColumnRebarConfig cfg) => Draw(new List<Element> { column }, Armado.De(cfg));
         public void Draw(List<Element> stack, TColumnRebarConfig cfg) => Draw(stack, Armado.De(cfg));
+        public void Draw(Element wall, PlacaRebarConfig cfg) => Draw(new List<Element> { wall }, Armado.De(cfg));
 
         /// <summary>
         /// Hook direction of each bar for the preview: the stored direction where there is one,
@@ -243,7 +247,7 @@ namespace RalnoVan.Emisores
             public double Size;
         }
 
-        /// <summary>The settings the L and T configurations share, read from either.</summary>
+        /// <summary>The settings the L, T and placa configurations share, read from any of them.</summary>
         private sealed class Armado
         {
             public double Cover, FoundationCoverMm, StartHookMm, BarBottomOffsetFt, BarTopOffsetFt;
@@ -254,7 +258,7 @@ namespace RalnoVan.Emisores
                 ManualBarX = new List<double>(), ManualBarY = new List<double>();
             public List<string> BarTypePerBar = new List<string>();
 
-            public static Armado De(IColumnaApilable? cfg) => cfg switch
+            public static Armado De(object? cfg) => cfg switch
             {
                 LColumnRebarConfig l => new Armado
                 {
@@ -275,6 +279,16 @@ namespace RalnoVan.Emisores
                     AutoPerimeterStirrup = t.AutoPerimeterStirrup, UseStartHook = t.UseStartHook, IsTopColumn = t.IsTopColumn,
                     RemovedStirrupZ = t.RemovedStirrupZ, HookDirX = t.HookDirX, HookDirY = t.HookDirY,
                     ManualBarX = t.ManualBarX, ManualBarY = t.ManualBarY, BarTypePerBar = t.BarTypePerBar,
+                },
+                PlacaRebarConfig p => new Armado
+                {
+                    Cover = p.Cover, FoundationCoverMm = p.FoundationCoverMm, StartHookMm = p.StartHookMm,
+                    BarBottomOffsetFt = p.BarBottomOffsetFt, BarTopOffsetFt = p.BarTopOffsetFt,
+                    MainBarType = p.MainBarType, StirrupBarType = p.StirrupBarType, StirrupSpacing = p.StirrupSpacing,
+                    NumberOfBars = p.NumberOfBars, StirrupBothSides = p.StirrupBothSides, AutoTrimToBeams = p.AutoTrimToBeams,
+                    AutoPerimeterStirrup = p.AutoPerimeterStirrup, UseStartHook = p.UseStartHook,
+                    RemovedStirrupZ = p.RemovedStirrupZ, HookDirX = p.HookDirX, HookDirY = p.HookDirY,
+                    ManualBarX = p.ManualBarX, ManualBarY = p.ManualBarY, BarTypePerBar = p.BarTypePerBar,
                 },
                 _ => new Armado(),
             };

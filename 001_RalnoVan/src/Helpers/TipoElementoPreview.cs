@@ -6,6 +6,7 @@ namespace RalnoVan.Helpers
     public enum TipoElementoPreview
     {
         Escalera,
-        Columna
+        Columna,
+        Placa
     }
 }

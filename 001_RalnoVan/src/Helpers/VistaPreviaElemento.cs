@@ -22,6 +22,7 @@ namespace RalnoVan.Helpers
                 {
                     TipoElementoPreview.Escalera => TipoElemento.Escalera,
                     TipoElementoPreview.Columna => TipoElemento.Columna,
+                    TipoElementoPreview.Placa => TipoElemento.Placa,
                     _ => TipoElemento.Losa,
                 },
                 AltoMm = (elemento?.get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM)?.AsDouble() ?? 0) * RebarUtils.FtToMm,

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Evvilin.Tests.RalnoVan
 {
-    /// <summary>Rectangular column bars (CmdColumnRebar), bored pile bars (CmdBorePileRebar), L and T column bars (CmdLColumnRebar, CmdTColumnRebar) and the column suggestion of their windows.</summary>
+    /// <summary>Rectangular column bars (CmdColumnRebar), bored pile bars (CmdBorePileRebar), L and T column bars (CmdLColumnRebar, CmdTColumnRebar), placa bars (CmdPlacaRebar) and the suggestions of their windows.</summary>
     public class ColumnRebarTests
     {
         private const double Mm = 1.0 / 304.8;
@@ -260,6 +260,74 @@ namespace Evvilin.Tests.RalnoVan
             Assert.Equal(9, s.AsMinimaCm2, 6);
             Assert.Null(s.Longitudinal);
             Assert.Null(s.Estribos.Barra);
+        }
+
+        [Fact]
+        public void Placa_gets_its_perimeter_bars_and_a_two_curtain_web_mesh()
+        {
+            var doc = DocWithBars();
+            var wallType = doc.Add(new WallType { Name = "P-25", Width = 250 * Mm });
+            var wall = doc.Add(new Wall
+            {
+                Name = "PL-1", WallType = wallType,
+                Location = new LocationCurve(Line.CreateBound(new XYZ(0, 125 * Mm, 0), new XYZ(2000 * Mm, 125 * Mm, 0))),
+                BoundingBox = new BoundingBoxXYZ { Min = XYZ.Zero, Max = new XYZ(2000 * Mm, 250 * Mm, 3000 * Mm) },
+            });
+            var cfg = new PlacaRebarConfig
+            {
+                Cover = 40, MainBarType = "16M", NumberOfBars = 4, StirrupBarType = "10M", StirrupSpacing = "R@0.20",
+                StirrupBothSides = false, AutoTrimToBeams = false, UseStartHook = false,
+                WebEnabled = true, WebBarType = "10M", WebSpacingMm = 200, WebTwoCurtains = true,
+            };
+            var engine = new PlacaRebarEngine(doc) { Preview = cfg, Conjunto = new List<Element> { wall } };
+
+            engine.Apply(wall, cfg);
+
+            var bars = Bars(doc, RebarStyle.Standard);
+            var t10 = new FilteredElementCollector(doc).OfClass(typeof(RebarBarType)).First(t => t.Name == "10M");
+            var web = bars.Where(b => b.TypeId == t10.Id).ToList();
+            // Per curtain: 1920 mm along at 200 mm (10 steps, 11 verticals) and 2920 mm up at 200 mm (15 steps, 16 horizontals).
+            Assert.Equal(2 * (11 + 16), web.Count);
+            Assert.Equal(4, bars.Count - web.Count);
+            Assert.Equal(new[] { 40.0, 210.0 }, web.Select(b => Math.Round(b.Curves[0].GetEndPoint(0).Y / Mm, 6)).Distinct().OrderBy(v => v));
+            Assert.Equal(engine.ReadOffsets(wall).Count, Bars(doc, RebarStyle.StirrupTie).Count);
+            Assert.Single(engine.Resumen);
+            Assert.Empty(engine.Issues);
+            Assert.Equal(new[] { wall.Id }, engine.ElementosPlaca(wall).Select(e => e.Id));
+        }
+
+        [Fact]
+        public void Placa_web_on_a_wall_without_a_straight_axis_is_reported()
+        {
+            var doc = DocWithBars();
+            var wall = doc.Add(new Wall
+            {
+                Name = "PL-2", WallType = doc.Add(new WallType { Width = 200 * Mm }),
+                BoundingBox = new BoundingBoxXYZ { Min = XYZ.Zero, Max = new XYZ(1000 * Mm, 200 * Mm, 3000 * Mm) },
+            });
+            var engine = new PlacaRebarEngine(doc);
+
+            engine.Apply(wall, new PlacaRebarConfig { WebEnabled = true, WebBarType = "10M", MainBarType = "16M", StirrupBarType = "10M" });
+
+            Assert.Single(engine.Issues);
+            Assert.Equal(4, Bars(doc, RebarStyle.Standard).Count);
+        }
+
+        [Fact]
+        public void Placa_suggestion_gives_a_quarter_percent_web_and_column_like_ends()
+        {
+            var barras = new[] { 9.5, 12.7, 15.9 }
+                .Select(d => new BarraRebar { Nombre = d + "mm", Etiqueta = d + "mm", DiametroMm = d }).ToList();
+
+            var s = MotorSugerencias.Placa(new ElementoEstructural { AnchoMm = 250, AltoMm = 3000, Barras = barras });
+
+            Assert.True(s.DosCortinas);
+            // 0.0025 x 250 mm = 6.25 cm2/m over two curtains: 3/8" at 225 mm (0.713 x 2 / 6.25 m = 228 mm, down to 225).
+            Assert.Equal(9.5, s.Alma.Barra!.DiametroMm);
+            Assert.Equal(225, s.Alma.SeparacionMm);
+            // Ends as a 250 x 250 column: 6.25 cm2 with 4 bars of 5/8".
+            Assert.Equal(15.9, s.Borde!.DiametroMm);
+            Assert.Equal(4, s.BarrasBorde);
         }
     }
 }

@@ -11,6 +11,9 @@
  * diameters, half the least dimension) over the confined length at each end (the larger of the
  * section height and 500 mm, 21.4.5.3) and at 16 bar diameters, 48 tie diameters, the least
  * dimension and 300 mm at most in the middle (7.10.5.2); 90° hooks of 12 bar diameters (7.1.2).
+ * For a placa (structural wall): a web of ratio 0.0025 each way (11.10.7, 11.10.10), in two
+ * curtains from 250 mm of thickness, spaced at most 3 times the thickness and 400 mm; its ends
+ * confined as a column of the wall's thickness squared (the column rule above, at least 4 bars).
  */
 using System;
 using System.Linq;
@@ -99,6 +102,47 @@ public static class MotorSugerencias
             Distribucion = string.Format(System.Globalization.CultureInfo.InvariantCulture,
                 "1@0.05, {0}@{1:0.###}, R@{2:0.###}", enZona, confinado / 1000, central / 1000),
         };
+        return s;
+    }
+
+    /// <summary>Pata de un gancho de 90°: 12 diámetros (mm).</summary>
+    public static double Pata(double diametroMm) => 12 * diametroMm;
+
+    private const double CuantiaAlma = 0.0025;
+
+    public static SugerenciaPlaca Placa(ElementoEstructural e)
+    {
+        double t = Math.Min(e.AnchoMm > 0 ? e.AnchoMm : double.MaxValue, e.AltoMm > 0 ? e.AltoMm : double.MaxValue);
+        var s = new SugerenciaPlaca { RecubrimientoMm = Math.Max(ReglasBase.Recubrimiento(TipoElemento.Placa), e.RecubrimientoMm) };
+        if (t == double.MaxValue) return s;
+        s.DosCortinas = t >= 250;
+        int cortinas = s.DosCortinas ? 2 : 1;
+        var alma = new SugerenciaMalla
+        {
+            SeparacionMaximaMm = Math.Min(3 * t, 400),
+            AsMinimaCm2PorM = CuantiaAlma * 1000 * t / 100,
+        };
+        foreach (BarraRebar b in e.Barras.Where(b => b.DiametroMm > 0).OrderBy(b => b.DiametroMm))
+        {
+            double sep = Math.Min(alma.SeparacionMaximaMm, cortinas * b.AreaCm2 / alma.AsMinimaCm2PorM * 1000);
+            sep = Math.Floor(sep / PasoMm) * PasoMm;
+            if (sep < SeparacionMinimaMm) continue;
+            alma.Barra = b;
+            alma.SeparacionMm = sep;
+            alma.AsColocadaCm2PorM = cortinas * b.AreaCm2 * 1000 / sep;
+            alma.Cuantia = alma.AsColocadaCm2PorM * 100 / (1000 * t);
+            break;
+        }
+        s.Alma = alma;
+
+        var nucleo = Columna(new ElementoEstructural
+        {
+            AnchoMm = t, AltoMm = t, AreaBrutaMm2 = t * t, BarrasMinimas = 4,
+            RecubrimientoMm = e.RecubrimientoMm, Barras = e.Barras,
+        });
+        s.Borde = nucleo.Longitudinal;
+        s.BarrasBorde = nucleo.Cantidad;
+        s.Estribos = nucleo.Estribos;
         return s;
     }
 

@@ -1,6 +1,7 @@
 /*
  * Base detailing rules behind the suggestions (Peruvian concrete code E.060): the minimum clear
- * cover per element type for concrete not exposed to weather or earth (7.7.1), and the minimum
+ * cover per element type for concrete not exposed to weather or earth, 70 mm for concrete cast
+ * against earth (7.7.1), and the minimum
  * stirrup diameter for a longitudinal bar diameter (7.10.5.1).
  */
 namespace RalnoVan;
@@ -12,6 +13,7 @@ public static class ReglasBase
     {
         TipoElemento.Viga => 40,
         TipoElemento.Columna => 40,
+        TipoElemento.Zapata => 70,
         _ => 20
     };
 

@@ -8,5 +8,6 @@ public enum TipoElemento
     Placa,
     Muro,
     Losa,
-    Escalera
+    Escalera,
+    Zapata
 }

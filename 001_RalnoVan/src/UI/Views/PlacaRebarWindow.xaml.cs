@@ -32,7 +32,7 @@ namespace RalnoVan.UI.Views
         /// Stays null unless the caller sets it; then Sugerencia returns null and preset naming
         /// falls back to the partition text.
         /// </summary>
-        public PlacaInfo?              Elemento { get; set; }
+        public Evvilin.Structural.ElementoEstructural?              Elemento { get; set; }
         /// <summary>
         /// Null until EnablePreview runs; every handler that needs the canvas returns early on
         /// null, so the window also works as a plain form.
@@ -42,7 +42,7 @@ namespace RalnoVan.UI.Views
         /// Used only in RefreshPreview to orient the hooks; while it is null no orientation is
         /// passed to the preview.
         /// </summary>
-        private Apilador.Container?    _source;
+        private PlacaRebarEngine?    _source;
 
         /// <summary>
         /// The same list feeds the three bar combos and is handed to the preview for per-bar types.
@@ -149,7 +149,7 @@ namespace RalnoVan.UI.Views
                  NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : def;
 
         /// <summary>Arranca la vista en el cruce con el muro; el resto llega por <paramref name="stack"/>.</summary>
-        public void EnablePreview(Apilador.Container source, Autodesk.Revit.DB.Element muro,
+        public void EnablePreview(PlacaRebarEngine source, Autodesk.Revit.DB.Element muro,
             List<Autodesk.Revit.DB.Element>? stack = null)
         {
             // The preview is attached first; then stored offsets, removed and custom stirrups and
@@ -409,7 +409,7 @@ namespace RalnoVan.UI.Views
             var barras = PanelSection.Canvas.Bars;
             // Offsets are stored from the center of the bars' bounds, not in absolute canvas
             // coordinates.
-            var c = PanelSection.Canvas.BarBounds.Centrado();
+            var c = Helpers.ColumnPlacer.PlantaColumnas.Centroide(PanelSection.Canvas.BarBounds);
             Config.ManualBarX = barras.Select(b => b.X - c.X).ToList();
             Config.ManualBarY = barras.Select(b => b.Y - c.Y).ToList();
             Config.NumberOfBars = barras.Count;
@@ -564,11 +564,11 @@ namespace RalnoVan.UI.Views
         private IDictionary<Control, Sugerido>? Sugerencia()
         {
             if (Elemento is null) return null;
-            var r = Simbologias.Breviario(Elemento);
-            double desarrolloMm = TipoDeAceroService.GanchoLongitud(DimensionesAASHTO.Zapata);
+            var r = MotorSugerencias.Placa(Elemento);
+            double desarrolloMm = ReglasBase.Recubrimiento(TipoElemento.Zapata);
             var mapa = new MapaSugerencia()
                 .Tipo(CmbPartition)
-                .Recubrimiento(TxtCover, r.RecubrimientoMm, DimensionesAASHTO.Placa, Elemento)
+                .Recubrimiento(TxtCover, r.RecubrimientoMm, TipoElemento.Placa, Elemento)
                 .Poner(TxtFoundationCover, desarrolloMm, TextosSugerencia.Recubrimiento(
                     desarrolloMm, Elemento.RecubrimientoMm))
                 .Malla(r.Alma, CmbWebBar, TxtWebSpacing, TextosSugerencia.MallaPlaca(r.Alma))
@@ -581,12 +581,11 @@ namespace RalnoVan.UI.Views
             {
                 // The hook length comes from the bar diameter and is used both to turn the start
                 // hook on and for its length.
-                double patMm = TipoDeAceroService.GanchoLongitud(
-                    TipoDeAceroService.GanchoDiametroMm(borde.DiametroMm));
+                double patMm = MotorSugerencias.Pata(borde.DiametroMm);
                 // Areas use the smaller side in cm: 200 mm gives 20 cm and 400 cm² gross, so the
                 // minimum is 4 cm²; 8 bars of 2 cm² place 16 cm², a ratio of 0.04.
                 mapa.Poner(CmbMainBar, borde.Nombre, TextosSugerencia.AceroColumna(
-                        new CalculadorNsr10.ResultadoResistencia
+                        new SugerenciaAceroColumna
                         {
                             AsColocadaCm2 = r.BarrasBorde * borde.AreaCm2,
                             AsMinimaCm2 = 0.01 * Math.Pow(
