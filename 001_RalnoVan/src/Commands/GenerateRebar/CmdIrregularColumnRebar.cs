@@ -109,7 +109,7 @@ namespace RalnoVan.Commands.GenerateRebar
                     IrregularColumnRebarConfig cfg = EvvilinSettings.Load<IrregularColumnRebarConfig>();
                     // calc is created once and shared: the window receives it for its preview, and
                     // the same instance later generates the bars and collects Issues.
-                    var calc = new IrregularColumnRebarCalculator(doc);
+                    var calc = new RevitService.RebarGenerationService(doc);
                     // A multi-column selection is grouped into its first stack of
                     // overlapping columns; a single column passes no stack.
                     var pileCols = columns.Count > 1
@@ -121,7 +121,7 @@ namespace RalnoVan.Commands.GenerateRebar
                     var win = new IrregularColumnRebarWindow(cfg, calc, columns[0], pileCols, barTypes, columnTypeNames);
                     // Nulls were already removed when columns was built, so this filter leaves the
                     // list unchanged.
-                    win.Elemento = StructuralParamsExtractor.Json(doc, columns.Where(c => c != null).ToList(), WorkflowElementKind.Columna);
+                    win.Elemento = VistaPreviaElemento.Obtener(doc, columns[0], TipoElementoPreview.Columna);
 
                     // A dismissed window, including a null result, ends as Cancelled with nothing
                     // validated or saved.

@@ -71,6 +71,18 @@ namespace RalnoVan.UI.Controls
             return movido ?? casco;
         }
 
+        /// <summary>
+        /// Barras que pide un lazo para no pasar de la separación máxima: una por vértice como
+        /// mínimo, y tantas como vanos de esa separación quepan en su perímetro.
+        /// </summary>
+        public static int SuggestBarCount(IReadOnlyList<Pt2> lazo, double separacionMaxima)
+        {
+            double perimetro = 0;
+            for (int i = 0; i < lazo.Count; i++) perimetro += lazo[i].DistanceTo(lazo[(i + 1) % lazo.Count]);
+            int porSeparacion = separacionMaxima > 0 ? (int)Math.Ceiling(perimetro / separacionMaxima - 1e-9) : 0;
+            return Math.Max(lazo.Count, porSeparacion);
+        }
+
         /// <summary>True si el punto cae dentro del polígono.</summary>
         public static bool Dentro(IReadOnlyList<Pt2> poligono, Pt2 p) => PlantaColumnas.Dentro(poligono, p);
 

@@ -15,6 +15,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Autodesk.Revit.DB;
+using JetBrains.Annotations;
 using RalnoVan.Helpers;
 using RalnoVan.Helpers.ColumnPlacer;
 using RalnoVan.Localization;
@@ -386,7 +387,7 @@ namespace RalnoVan.UI.Views
         private void OnBarsMoved()
         {
             _cfg.BarMode = IrregularBarMode.Manual;
-            var centro = PolygonMath.Centroid(Plan.BarBounds);
+            var centro = PlantaColumnas.Centroide(Plan.BarBounds);
             _cfg.ManualBarX = Plan.Bars.Select(b => b.X - centro.X).ToList();
             _cfg.ManualBarY = Plan.Bars.Select(b => b.Y - centro.Y).ToList();
             // Raising _loading keeps Mode_Changed and BarCount_Changed from reacting to these
@@ -596,7 +597,7 @@ namespace RalnoVan.UI.Views
         /// Set by the caller; while it is null, Sugerencia returns null and the preset name comes
         /// from the partition text.
         /// </summary>
-        [CanBeNull] public RalnoVan.Templates.Elements.Elemento Elemento { get; set; }
+        [CanBeNull] public Evvilin.Structural.ElementoEstructural Elemento { get; set; }
         /// <summary>
         /// Leer saves the form before returning the config. Aplicar copies the preset into _cfg,
         /// clears the plan stirrups so LoadFromConfig does not append duplicates, then reloads the
@@ -656,12 +657,12 @@ namespace RalnoVan.UI.Views
                 Elemento.AltoMm = System.Math.Max(lado1, lado2);
                 Elemento.BarrasMinimas = System.Math.Max(4, perfil.Count);
             }
-            var re = RalnoVan.Helpers.ReglasPorElemento.Para(Elemento);
+            var re = MotorSugerencias.Columna(Elemento);
             // The foundation cover is the minimum cover for the Zapata environment, suggested with
             // a text comparing it to the element's own cover.
-            double recZ = RalnoVan.Helpers.RecubrimientoMinimo.Para(RalnoVan.Helpers.Ambiente.Zapata);
-            var d = new RalnoVan.UI.Controls.MapaSugerencia().Tipo(CmbPartition)
-                .Recubrimiento(TxtCover, re.RecubrimientoMm, RalnoVan.Helpers.Ambiente.Columna, Elemento)
+            double recZ = ReglasBase.Recubrimiento(TipoElemento.Zapata);
+            var d = new RalnoVan.UI.MapaSugerencia().Tipo(CmbPartition)
+                .Recubrimiento(TxtCover, re.RecubrimientoMm, TipoElemento.Columna, Elemento)
                 .Poner(TxtFoundationCover, recZ, RalnoVan.UI.Controls.TextosSugerencia.Recubrimiento(recZ, Elemento.RecubrimientoMm))
                 .Columna(re, CmbBarType, TxtBarCount, CmbStirrupType, TxtStirrupSpacing, ChkBothEnds, ChkHook, TxtHook);
             // Only when the rules define longitudinal steel are Automatic mode and a 300 mm
@@ -670,6 +671,93 @@ namespace RalnoVan.UI.Views
                 d.Poner(RbAuto, true, RalnoVan.UI.Controls.TextosSugerencia.AceroColumna(re))
                  .Poner(TxtMaxSpacing, 300, RalnoVan.UI.Controls.TextosSugerencia.AceroColumna(re));
             return d.Resultado;
+        }
+
+        /// <summary>
+        /// Saves the form, rebuilds the section from the service and redraws the plan and the
+        /// elevation with it: the outline, the tie path (while the perimeter tie is on), the bars
+        /// and their hooks, and in the elevation the tie heights of the whole stack, the crossing
+        /// beams and the bar end offsets. The footing outline shows with the footing scope.
+        /// </summary>
+        private void RefreshPreview()
+        {
+            if (_loading) return;
+            SaveToConfig();
+            _section = _gen.BuildIrregularSection(_reference, _cfg);
+            if (_section == null || _section.StirrupPath.Count < 3)
+            {
+                LblPlanInfo.Text = Lang.Get(_section == null ? "IrrCol_NoProfile" : "IrrCol_CoverTooLarge");
+                return;
+            }
+            var bars = _section.Bars;
+            Plan.BarBounds = _section.StirrupPath;
+            Plan.Footing = CmbScope.SelectedIndex == 1 ? _footingOutline : new List<Pt2>();
+            Plan.SetSection(_section.Profile, _cfg.AutoPerimeterStirrup ? _section.StirrupPath : new List<Pt2>(), bars);
+            if (_cfg.HookDirX.Count == bars.Count && _cfg.HookDirY.Count == bars.Count)
+                Plan.SetHooks(_cfg.HookDirX.Zip(_cfg.HookDirY, (x, y) => new Pt2(x, y)));
+            LblPlanInfo.Text = String.Format(Lang.Get("IrrCol_PlanInfo"), _section.Profile.Count, bars.Count, _cfg.Cover);
+            Plan.InvalidateVisual();
+
+            var pila = _stack.Count > 0 ? _stack : new List<Element> { _reference };
+            var cajas = pila.Select(c => c.get_BoundingBox(null)).Where(b => b != null).ToList();
+            if (cajas.Count == 0) return;
+            Elevation.Profile = _section.Profile;
+            Elevation.StirrupPath = _cfg.AutoPerimeterStirrup ? _section.StirrupPath : new List<Pt2>();
+            Elevation.Bars = bars;
+            Elevation.ZBottom = cajas.Min(b => b.Min.Z);
+            Elevation.ZTop = cajas.Max(b => b.Max.Z);
+            double dbMm = SelectedBarDiameterMm();
+            Elevation.MainDiameterFt = dbMm / 304.8;
+            Elevation.StirrupDiameterFt = string.IsNullOrWhiteSpace(_cfg.StirrupBarType) ? 0 : _gen.ParseTypeDiameterMm(_cfg.StirrupBarType) / 304.8;
+            Elevation.HookLengthFt = !_cfg.UseStartHook ? 0 : _cfg.StartHookMm > 0 ? _cfg.StartHookMm / 304.8 : 12 * dbMm / 304.8;
+            Elevation.HookDirs.Clear();
+            Elevation.HookDirs.AddRange(Plan.HookDirs);
+            Elevation.StirrupZs.Clear();
+            Elevation.Beams.Clear();
+            foreach (var caja in cajas)
+            {
+                var vigas = RebarUtils.GetCrossingBeamIntervals(_reference.Document, caja, caja.Min.Z, caja.Max.Z);
+                Elevation.Beams.AddRange(vigas);
+                Elevation.StirrupZs.AddRange(RebarUtils.ComputeColumnStirrupZsAtBeams(_cfg.StirrupSpacing, _cfg.StirrupsBothEnds,
+                    caja.Min.Z, caja.Max.Z, _cfg.Cover / 304.8, vigas));
+            }
+            Elevation.StirrupBothSides = _cfg.StirrupsBothEnds;
+            Elevation.RemovedStirrups.Clear();
+            for (int i = 0; i < Elevation.StirrupZs.Count; i++)
+                if (_cfg.RemovedStirrupZ.Any(z => Math.Abs(z - Elevation.StirrupZs[i]) < 1e-6)) Elevation.RemovedStirrups.Add(i);
+            Elevation.BarBottomFt = _cfg.BarBottomOffsetFt != 0 ? Elevation.ZBottom + _cfg.BarBottomOffsetFt : double.NaN;
+            Elevation.BarTopFt = _cfg.BarTopOffsetFt != 0 ? Elevation.ZTop + _cfg.BarTopOffsetFt : double.NaN;
+            Elevation.Refresh();
+        }
+
+        /// <summary>The column scope shows the column alone, the footing scope adds the footing outline.</summary>
+        private void CmbScope_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (!_loading) RefreshPreview();
+        }
+
+        /// <summary>Makes a closed stirrup of the selected bars; it needs at least three.</summary>
+        private void BtnAddStirrup_Click(object sender, RoutedEventArgs e)
+        {
+            if (Plan.Selected.Count < 3) return;
+            Plan.Recordar();
+            Plan.CustomStirrups.Add(new IrregularSectionCanvas.CanvasTie
+            {
+                Bars = Plan.Selected.OrderBy(i => i).ToList(),
+                Type = TieType.ClosedStirrup
+            });
+            Plan.ClearSelection();
+            UpdateSelectionLabel();
+            RefreshPreview();
+        }
+
+        /// <summary>Saves the form and closes with true, unless the presets bar holds generation back.</summary>
+        private void BtnGenerate_Click(object sender, RoutedEventArgs e)
+        {
+            if (!Presets.ListoParaGenerar()) return;
+            SaveToConfig();
+            DialogResult = true;
+            Close();
         }
 
         private void BtnCancel_Click(object sender, RoutedEventArgs e)
