@@ -9,7 +9,9 @@
  * above, a top column ends them with a hook toward the section. The bottom hook, when asked for,
  * points along the stored hook direction of the bar, or else toward the footing centre. Ties are
  * laid per column with the spacing pattern, restarted between the beams that cross it when
- * AutoTrimToBeams is set, minus the ones removed in the preview.
+ * AutoTrimToBeams is set, minus the ones removed in the preview. With laps on and bars longer than
+ * the stock length, the bars are cut into stock pieces spliced by one tension lap (or butted at a
+ * coupler), each splice kept out of the beam-column joints; edited splices are taken as placed.
  */
 using System;
 using System.Collections.Generic;
@@ -24,7 +26,7 @@ using Pt2 = RalnoVan.Helpers.ColumnPlacer.Pt2;
 
 namespace RalnoVan.Emisores
 {
-    public sealed class EmisorColumna : IColumnSource
+    public sealed class EmisorColumna : IColumnSource, IColumnLapSource
     {
         /// <summary>Hook leg when none is given: 12 bar diameters.</summary>
         private const double HookDiameters = 12;
@@ -76,10 +78,10 @@ namespace RalnoVan.Emisores
             var boxes = stack.Select(e => e.get_BoundingBox(null)).Where(b => b != null).ToList();
             if (main != null && s.Bars.Count > 0 && boxes.Count > 0)
             {
-                double dia = main.BarDiameterFt();
                 double zBot = boxes.Min(b => b.Min.Z) + a.BarBottomOffsetFt;
                 double zTop = boxes.Max(b => b.Max.Z) + a.BarTopOffsetFt
-                              + (a.IsTopColumn ? 0 : RebarUtils.TensionLapSpliceFt(dia));
+                              + (a.IsTopColumn ? 0 : RebarUtils.TensionLapSpliceFt(main.BarDiameterFt()));
+                var piezas = Piezas(Plan(stack, a, main)!, zBot, zTop);
                 XYZ? footing = new IrregularColumnRebarReader(_doc).ReadFullMat(host, new IrregularColumnRebarConfig { FoundationCover = a.FoundationCoverMm });
                 for (int i = 0; i < s.Bars.Count; i++)
                 {
@@ -89,11 +91,16 @@ namespace RalnoVan.Emisores
                     XYZ p = s.Bars[i];
                     XYZ dir = HookDir(i, p, a.HookDirX, a.HookDirY, footing ?? s.Centre);
                     double leg = a.StartHookMm > 0 ? a.StartHookMm * RebarUtils.MmToFt : d * HookDiameters;
-                    IList<Curve> curves = RebarUtils.BuildBarWithHooks(
-                        new XYZ(p.X, p.Y, zBot), new XYZ(p.X, p.Y, zTop), dir,
-                        a.UseStartHook ? leg : 0, a.IsTopColumn ? d * HookDiameters : 0, s.Size, out XYZ normal);
-                    Rebar.CreateFromCurves(_doc, RebarStyle.Standard, type, null, null, host, normal, curves,
-                        RebarHookOrientation.Left, RebarHookOrientation.Left, true, true);
+                    for (int k = 0; k < piezas.Count; k++)
+                    {
+                        // Only the first piece has the bottom hook and only the last the top one.
+                        IList<Curve> curves = RebarUtils.BuildBarWithHooks(
+                            new XYZ(p.X, p.Y, piezas[k].Desde), new XYZ(p.X, p.Y, piezas[k].Hasta), dir,
+                            k == 0 && a.UseStartHook ? leg : 0, k == piezas.Count - 1 && a.IsTopColumn ? d * HookDiameters : 0,
+                            s.Size, out XYZ normal);
+                        Rebar.CreateFromCurves(_doc, RebarStyle.Standard, type, null, null, host, normal, curves,
+                            RebarHookOrientation.Left, RebarHookOrientation.Left, true, true);
+                    }
                 }
             }
 
@@ -169,6 +176,87 @@ namespace RalnoVan.Emisores
         }
 
         public List<double> ReadOffsets(Element column) => Estribos(column, Armado.De(Preview));
+
+        public ColumnSplicePlan? LeerTraslapes(List<Element> stack)
+        {
+            Armado a = Armado.De(Preview);
+            RebarBarType? main = RebarUtils.FindBarType(_doc, a.MainBarType);
+            return main == null ? null : Plan(stack, a, main);
+        }
+
+        /// <summary>
+        /// The splice plan of a stack: bars from its bottom to its top (plus the lap above when it
+        /// is not the top column), in stock-length pieces. Each splice is a tension lap long (a
+        /// coupler has none), placed as high as the stock allows and lowered below any beam-column
+        /// joint it would fall in; the edited spots replace them when the user moved them.
+        /// </summary>
+        private ColumnSplicePlan? Plan(List<Element> stack, Armado a, RebarBarType main)
+        {
+            var boxes = stack.Select(e => e.get_BoundingBox(null)).Where(b => b != null).ToList();
+            if (boxes.Count == 0) return null;
+            double lap = RebarUtils.TensionLapSpliceFt(main.BarDiameterFt());
+            double zBot = boxes.Min(b => b.Min.Z) + a.BarBottomOffsetFt;
+            double zTop = boxes.Max(b => b.Max.Z) + a.BarTopOffsetFt + (a.IsTopColumn ? 0 : lap);
+            IColumnLapConfig? cfg = a.Lap;
+            bool acoplador = cfg?.LapType == LapMode.Coupler;
+            var plan = new ColumnSplicePlan
+            {
+                Activo = cfg?.LapEnabled == true,
+                Acoplador = acoplador,
+                Editados = cfg?.SplicesEdited == true,
+                StockFt = (cfg?.StockLengthM ?? 0) / 0.3048,
+                ZRef = zBot,
+                LapAutoFt = acoplador ? 0 : lap,
+                PiezaMaxFt = (cfg?.StockLengthM ?? 0) / 0.3048,
+                Barras = Leer(stack[0], a)?.Bars.Count ?? 0,
+            };
+            plan.Nudos = stack.SelectMany(ReadTraslapes).Select(t => (t.Abajo, t.ArribaTope)).ToList();
+            plan.Necesita = plan.StockFt > 0 && zTop - zBot > plan.StockFt;
+            if (!plan.Necesita) return plan;
+
+            if (plan.Editados && cfg!.SpliceSpots.Count > 0)
+            {
+                plan.Empalmes = cfg.SpliceSpots.Select(e => new BeamSplicePreview
+                {
+                    Centro = zBot + e.CentroMm * RebarUtils.MmToFt, Largo = e.LapMm * RebarUtils.MmToFt, Desfase = e.DesfaseMm * RebarUtils.MmToFt,
+                }).OrderBy(e => e.Centro).ToList();
+                return plan;
+            }
+            double largo = plan.LapAutoFt;
+            // A stock no longer than the lap can't be spliced: the bars stay whole.
+            if (plan.StockFt <= largo) return plan;
+            double desde = zBot;
+            while (zTop - desde > plan.StockFt)
+            {
+                double centro = desde + plan.StockFt - largo / 2;
+                foreach (var (abajo, arriba) in plan.Nudos.OrderByDescending(n => n.Item1))
+                    if (centro + largo / 2 > abajo && centro - largo / 2 < arriba) centro = abajo - largo / 2;
+                // A joint too close to the start leaves no room for a piece: the splice stays put.
+                if (centro - largo / 2 <= desde) centro = desde + plan.StockFt - largo / 2;
+                plan.Empalmes.Add(new BeamSplicePreview { Centro = centro, Largo = largo });
+                desde = centro - largo / 2;
+            }
+            return plan;
+        }
+
+        /// <summary>
+        /// Bar pieces (ft) from the plan: one piece without active splices, otherwise pieces that
+        /// overlap over each lap or meet at each coupler.
+        /// </summary>
+        private static List<(double Desde, double Hasta)> Piezas(ColumnSplicePlan plan, double zBot, double zTop)
+        {
+            var piezas = new List<(double, double)>();
+            double desde = zBot;
+            if (plan.Activo && plan.Necesita)
+                foreach (var e in plan.Empalmes.OrderBy(e => e.Centro))
+                {
+                    double medio = plan.Acoplador ? 0 : e.Largo / 2;
+                    piezas.Add((desde, e.Centro + medio));
+                    desde = e.Centro - medio;
+                }
+            piezas.Add((desde, zTop));
+            return piezas;
+        }
 
         public List<(double Abajo, double ArribaTope)> ReadTraslapes(Element column)
         {
@@ -257,6 +345,7 @@ namespace RalnoVan.Emisores
             public List<double> RemovedStirrupZ = new List<double>(), HookDirX = new List<double>(), HookDirY = new List<double>(),
                 ManualBarX = new List<double>(), ManualBarY = new List<double>();
             public List<string> BarTypePerBar = new List<string>();
+            public IColumnLapConfig? Lap;
 
             public static Armado De(object? cfg) => cfg switch
             {
@@ -268,7 +357,7 @@ namespace RalnoVan.Emisores
                     NumberOfBars = l.NumberOfBars, StirrupBothSides = l.StirrupBothSides, AutoTrimToBeams = l.AutoTrimToBeams,
                     AutoPerimeterStirrup = l.AutoPerimeterStirrup, UseStartHook = l.UseStartHook, IsTopColumn = l.IsTopColumn,
                     RemovedStirrupZ = l.RemovedStirrupZ, HookDirX = l.HookDirX, HookDirY = l.HookDirY,
-                    ManualBarX = l.ManualBarX, ManualBarY = l.ManualBarY, BarTypePerBar = l.BarTypePerBar,
+                    ManualBarX = l.ManualBarX, ManualBarY = l.ManualBarY, BarTypePerBar = l.BarTypePerBar, Lap = l,
                 },
                 TColumnRebarConfig t => new Armado
                 {
@@ -278,7 +367,7 @@ namespace RalnoVan.Emisores
                     NumberOfBars = t.NumberOfBars, StirrupBothSides = t.StirrupBothSides, AutoTrimToBeams = t.AutoTrimToBeams,
                     AutoPerimeterStirrup = t.AutoPerimeterStirrup, UseStartHook = t.UseStartHook, IsTopColumn = t.IsTopColumn,
                     RemovedStirrupZ = t.RemovedStirrupZ, HookDirX = t.HookDirX, HookDirY = t.HookDirY,
-                    ManualBarX = t.ManualBarX, ManualBarY = t.ManualBarY, BarTypePerBar = t.BarTypePerBar,
+                    ManualBarX = t.ManualBarX, ManualBarY = t.ManualBarY, BarTypePerBar = t.BarTypePerBar, Lap = t,
                 },
                 PlacaRebarConfig p => new Armado
                 {

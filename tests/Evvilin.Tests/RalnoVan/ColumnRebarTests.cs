@@ -244,6 +244,45 @@ namespace Evvilin.Tests.RalnoVan
         }
 
         [Fact]
+        public void Stacked_T_column_bars_longer_than_the_stock_are_spliced_by_a_lap_or_a_coupler()
+        {
+            // Three 400 x 400 columns of 3 m, one above the other.
+            List<Element> Stack(Document d) => Enumerable.Range(0, 3).Select(i => (Element)d.Add(new FamilyInstance
+            {
+                Name = "C-" + i,
+                Category = new Category { Id = new ElementId(BuiltInCategory.OST_StructuralColumns) },
+                BoundingBox = new BoundingBoxXYZ { Min = new XYZ(0, 0, 3000 * i * Mm), Max = new XYZ(400 * Mm, 400 * Mm, 3000 * (i + 1) * Mm) },
+            })).ToList();
+            var doc = DocWithBars();
+            var stack = Stack(doc);
+            var cfg = new TColumnRebarConfig
+            {
+                Cover = 50, MainBarType = "16M", NumberOfBars = 4, StirrupBarType = "", AutoPerimeterStirrup = false,
+                UseStartHook = false, IsTopColumn = true, LapEnabled = true, StockLengthM = 6,
+            };
+            var engine = new EmisorColumna(doc) { Preview = cfg };
+            double lap = RebarUtils.TensionLapSpliceFt(16 * Mm);
+
+            var plan = engine.LeerTraslapes(stack)!;
+            engine.Draw(stack, cfg);
+
+            Assert.True(plan.Necesita);
+            var splice = Assert.Single(plan.Empalmes);
+            Assert.Equal(6000 * Mm - lap / 2, splice.Centro, 6);
+            var bars = Bars(doc, RebarStyle.Standard);
+            // Two pieces per bar: 0 to 6 m, and from one lap below 6 m up to 9 m.
+            Assert.Equal(8, bars.Count);
+            Assert.Equal(4, bars.Count(b => Math.Abs(b.Curves[0].GetEndPoint(1).Z - 6000 * Mm) < 1e-9));
+            Assert.Equal(4, bars.Count(b => Math.Abs(b.Curves[0].GetEndPoint(0).Z - (6000 * Mm - lap)) < 1e-9));
+
+            cfg.LapType = LapMode.Coupler;
+            var doc2 = DocWithBars();
+            new EmisorColumna(doc2).Draw(Stack(doc2), cfg);
+            Assert.Equal(4, Bars(doc2, RebarStyle.Standard).Count(b => Math.Abs(b.Curves[0].GetEndPoint(1).Z - 6000 * Mm) < 1e-9));
+            Assert.Equal(4, Bars(doc2, RebarStyle.Standard).Count(b => Math.Abs(b.Curves[0].GetEndPoint(0).Z - 6000 * Mm) < 1e-9));
+        }
+
+        [Fact]
         public void Column_suggestion_takes_the_smallest_bar_meeting_one_percent_with_the_minimum_count()
         {
             var barras = new[] { 9.5, 12.7, 15.9, 19.1, 25.4 }
