@@ -1,5 +1,5 @@
 // Stand-in for the Revit host API (see README, 'Stand-ins'): only what the add-ins call.
 namespace Autodesk.Revit.DB
 {
-    public enum DimensionStyleType { Linear }
+    public enum DimensionStyleType { Linear, LinearFixed, Diameter }
 }

@@ -55,7 +55,7 @@ public partial class TypicalSelectionWindow : Window
     /// Estado de las opciones del cuadro (para el diálogo de ajustes automáticos
     /// del despiece típico).
     /// </summary>
-    public OpcionesDespieceTipico Opciones => new(
+    public OpcionesDespiece Opciones => new(
         TargetSheetId, TitleBlockTypeId, ViewTemplateId,
         TextStyleId, DimStyleId, TagStyleId,
         SectionScale, CreatePlanView);
@@ -125,7 +125,7 @@ public partial class TypicalSelectionWindow : Window
             // Must come after every loader, because Seleccionar searches each combo's ItemsSource;
             // an empty combo would leave the stored choice unapplied. The target sheet is not
             // among the stored choices, so it always opens on the new-sheet entry.
-            AplicarPreferencias(PrefsDespieceTipico.Load(_ambito));
+            AplicarPreferencias(PreferenciasDespiece.Cargar(_ambito));
         }
 
         // La lista de tipos recibe un ICollectionView para poder filtrar por texto en vivo.
@@ -243,7 +243,7 @@ public partial class TypicalSelectionWindow : Window
         // Value 0 stands for the automatic option. The remaining entries come from the standard
         // scales, each labelled "1 : n", e.g. 50 gives "1 : 50".
         var items = new List<ScaleOption> { new() { Value = 0, Label = Lang.Get("Typ_ScaleAuto") } };
-        items.AddRange(Constants.EscalasNormalizadas.Select(e => new ScaleOption
+        items.AddRange(EscalasDespiece.EscalasNormalizadas.Select(e => new ScaleOption
         {
             Value = e,
             Label = $"1 : {e}",
@@ -309,7 +309,7 @@ public partial class TypicalSelectionWindow : Window
     /// el proyecto, se queda la de por defecto. La escala se aplica como Value.
     /// </summary>
     /// <param name="prefs">Preferencias previas.</param>
-    private void AplicarPreferencias(PrefsDespieceTipico prefs)
+    private void AplicarPreferencias(PreferenciasDespiece prefs)
     {
         Seleccionar(CmbTitleBlock, prefs.Cajetin);
         Seleccionar(CmbTemplate, prefs.Plantilla);
@@ -349,7 +349,7 @@ public partial class TypicalSelectionWindow : Window
     /// Guarda las opciones actuales como preferencias de la categoría. Se
     /// llama solo al confirmar (al pulsar «Generar»), no al cancelar.
     /// </summary>
-    private void GuardarPreferencias() => new PrefsDespieceTipico
+    private void GuardarPreferencias() => new PreferenciasDespiece
     {
         Cajetin = Etiqueta(CmbTitleBlock),
         Plantilla = Etiqueta(CmbTemplate),
@@ -358,7 +358,7 @@ public partial class TypicalSelectionWindow : Window
         EstiloEtiqueta = Etiqueta(CmbTag),
         Escala = SectionScale,
         CrearPlanta = CreatePlanView,
-    }.Save(_ambito);
+    }.Guardar(_ambito);
 
     /// <summary>Etiqueta de la opción seleccionada de un desplegable de IdLabel.</summary>
     /// <param name="combo">Desplegable.</param>
@@ -408,6 +408,18 @@ public partial class TypicalSelectionWindow : Window
         view.Filter = filtro.Length == 0
             ? null
             : o => o is TypeItem t && t.Label.IndexOf(filtro, StringComparison.CurrentCultureIgnoreCase) >= 0;
+    }
+
+    /// <summary>Selecciona en el modelo las instancias de los tipos marcados.</summary>
+    private void BtnSelectInModel_Click(object sender, RoutedEventArgs e)
+    {
+        var ids = Types.Where(t => t.IsChecked).SelectMany(t => t.InstanceIds).ToList();
+        if (ids.Count == 0)
+        {
+            EvvilinDialog.Show("RalnoVan", Lang.Get("Typ_PickAtLeastOne"));
+            return;
+        }
+        _uidoc.Selection.SetElementIds(ids);
     }
 
     private void BtnAll_Click(object sender, RoutedEventArgs e) => MarcarVisibles(true);
