@@ -203,6 +203,21 @@ public partial class CreateVigasDialog : Window
         if (!anchosDistintos) CmbAlineacion.SelectedIndex = 1; // centro
     }
 
+    /// <summary>Avisa al usuario con el texto de la clave; el diálogo sigue abierto.</summary>
+    private static void Aviso(string clave)
+        => EvvilinDialog.Show(Lang.Get("Vigas_Title"), Lang.Get(clave));
+
+    /// <summary>
+    /// Ancho del tipo de viga en pies: el parámetro estructural de sección, si no
+    /// el de nombre «b»; 0 si el tipo no lo da.
+    /// </summary>
+    private static double AnchoDeSimbolo(FamilySymbol simbolo)
+    {
+        var p = simbolo.get_Parameter(BuiltInParameter.STRUCTURAL_SECTION_COMMON_WIDTH);
+        if (p == null || p.AsDouble() <= 0) p = simbolo.LookupParameter("b");
+        return p != null && p.StorageType == StorageType.Double ? Math.Max(0, p.AsDouble()) : 0.0;
+    }
+
     /// <summary>
     /// Entrada de la lista de símbolos con su nombre completo "Familia — Tipo".
     /// </summary>
