@@ -96,6 +96,13 @@ public sealed class CutRebarService
         return new CutRebarBatch(patterns, stockItems, wasteItems, sortedEntries);
     }
 
+    /// <summary>
+    /// The picked bars as the command collects them (bar size name, diameter in mm, straight
+    /// length in mm, bar count), optimised against 12 m stock: lengths go to metres first.
+    /// </summary>
+    public static CutRebarBatch FromPairs(System.Collections.Generic.List<CutRebarEntry> pairs)
+        => Optimize(pairs.Select(p => p with { Span = System.Math.Round(p.Span / 1000.0, 3) }).ToList());
+
     public static double FeetToMeters(double value) => System.Math.Round(value * 0.3048, 3);
 
     public static string FormatLength(double value) => value.ToString(StringTable.GetStringResource184());

@@ -65,33 +65,33 @@ namespace RalnoVan.UI.Views
         /// </summary>
         private void LoadData()
         {
-            DgPatterns.ItemsSource = _result.Patterns
+            DgPatterns.ItemsSource = _result.CutPlans
                 .Select(p => new
                 {
-                    p.RebarType,
-                    p.PatternId,
-                    p.QtyBars,
-                    CuttingPattern = string.Join(" + ", p.Pieces.Select(v => CutRebarService.MmToCm(v))),
-                    Aperto = CutRebarService.MmToCm(p.UsedMm),
-                    Sobra = CutRebarService.MmToCm(p.WasteMm),
-                    Efficiency = $"{p.EfficiencyPct:0}%"
+                    RebarType = p.Name,
+                    PatternId = p.Number,
+                    QtyBars = p.Count,
+                    CuttingPattern = string.Join(" + ", p.Cuts.Select(v => CutRebarService.FormatLength(v))),
+                    Aperto = CutRebarService.FormatLength(p.Used),
+                    Sobra = CutRebarService.FormatLength(p.Waste),
+                    Efficiency = $"{p.Utilization:0}%"
                 }).ToList();
 
-            DgStock.ItemsSource = _result.TotalStock
-                .Select(s => new { s.RebarType, Diametro = s.DiameterMm.ToString("0"), s.TotalBarsNeeded })
+            DgStock.ItemsSource = _result.SizeSummaries
+                .Select(s => new { RebarType = s.Name, Diametro = s.Length.ToString("0"), TotalBarsNeeded = s.Count })
                 .ToList();
 
-            DgWaste.ItemsSource = _result.WasteAnalysis
+            DgWaste.ItemsSource = _result.WasteSummaries
                 .Select(w => new
                 {
-                    w.RebarType,
-                    Diametro = w.DiameterMm.ToString("0"),
-                    TotalWaste = CutRebarService.MmToCm(w.TotalWasteMm),
-                    WastePct = $"{w.WastePct:0.##}%"
+                    RebarType = w.Name,
+                    Diametro = w.Length.ToString("0"),
+                    TotalWaste = CutRebarService.FormatLength(w.Total),
+                    WastePct = $"{w.Percent:0.##}%"
                 }).ToList();
 
-            DgInput.ItemsSource = _result.RebarNeeds
-                .Select(d => new { d.RebarType, Orig = CutRebarService.MmToCm(d.OriginalMm), d.Qty })
+            DgInput.ItemsSource = _result.Pieces
+                .Select(d => new { RebarType = d.Name, Orig = CutRebarService.FormatLength(d.Span), Qty = d.Quantity })
                 .ToList();
         }
 
@@ -105,29 +105,29 @@ namespace RalnoVan.UI.Views
             var sb = new System.Text.StringBuilder();
             sb.AppendLine("=== CUTTING PATTERNS ===");
             sb.AppendLine("Rebar Type\tPattern ID\tQty (Bars)\tCutting Pattern (m)\tUsed (m)\tWaste (m)\tEfficiency");
-            foreach (var p in _result.Patterns)
+            foreach (var p in _result.CutPlans)
             {
-                var pat = string.Join(" + ", p.Pieces.Select(v => CutRebarService.MmToCm(v)));
-                sb.AppendLine($"{p.RebarType}\t{p.PatternId}\t{p.QtyBars}\t{pat}\t{CutRebarService.MmToCm(p.UsedMm)}\t{CutRebarService.MmToCm(p.WasteMm)}\t{p.EfficiencyPct:0}%");
+                var pat = string.Join(" + ", p.Cuts.Select(v => CutRebarService.FormatLength(v)));
+                sb.AppendLine($"{p.Name}\t{p.Number}\t{p.Count}\t{pat}\t{CutRebarService.FormatLength(p.Used)}\t{CutRebarService.FormatLength(p.Waste)}\t{p.Utilization:0}%");
             }
 
             sb.AppendLine();
             sb.AppendLine("=== TOTAL STOCK NEEDED ===");
             sb.AppendLine("Rebar Type\tDiameter (mm)\tTotal 12m Bars Needed");
-            foreach (var s in _result.TotalStock)
-                sb.AppendLine($"{s.RebarType}\t{s.DiameterMm:0}\t{s.TotalBarsNeeded}");
+            foreach (var s in _result.SizeSummaries)
+                sb.AppendLine($"{s.Name}\t{s.Length:0}\t{s.Count}");
 
             sb.AppendLine();
             sb.AppendLine("=== WASTE ANALYSIS ===");
             sb.AppendLine("Rebar Type\tDiameter (mm)\tTotal Waste (m)\tWaste %");
-            foreach (var w in _result.WasteAnalysis)
-                sb.AppendLine($"{w.RebarType}\t{w.DiameterMm:0}\t{CutRebarService.MmToCm(w.TotalWasteMm)}\t{w.WastePct:0.##}%");
+            foreach (var w in _result.WasteSummaries)
+                sb.AppendLine($"{w.Name}\t{w.Length:0}\t{CutRebarService.FormatLength(w.Total)}\t{w.Percent:0.##}%");
 
             sb.AppendLine();
             sb.AppendLine("=== INPUT DATA ===");
             sb.AppendLine("Type\tOriginal Length (m)\tQty");
-            foreach (var d in _result.RebarNeeds)
-                sb.AppendLine($"{d.RebarType}\t{CutRebarService.MmToCm(d.OriginalMm)}\t{d.Qty}");
+            foreach (var d in _result.Pieces)
+                sb.AppendLine($"{d.Name}\t{CutRebarService.FormatLength(d.Span)}\t{d.Quantity}");
 
             // Clipboard.SetText throws if the clipboard is held by another process, and in that
             // case the confirmation message is never shown.
