@@ -95,6 +95,13 @@ namespace RalnoVan.UI.Views
             Refrescar();
         }
 
+        /// <summary>Una partida cambiada re-evalúa su desglose y la cuenta del botón.</summary>
+        private void AlCambiarPartida(GrupoMetrado g)
+        {
+            PreferenciasDesglose.Reevaluar(g, _partidas.Partidas);
+            Refrescar();
+        }
+
         /// <summary>
         /// Search filter: when the trimmed box text is empty, every row passes. Otherwise a row
         /// passes if its name or its item label contains the text, ignoring case under the current
