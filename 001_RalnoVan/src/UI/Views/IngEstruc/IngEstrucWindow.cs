@@ -1,7 +1,8 @@
 /*
  * The structural engineering window that CmdIngEstruc opens, built in code: on opening it reads
  * the document's structural model with RevitModelExtractor and shows it in tabs: SeismicView
- * (seismic and live loads), DiagramsView (member force diagrams), SectionsView, DisplacementsView,
+ * (seismic and live loads), DiagramsView (member force diagrams), Render3DView (the 3D viewer, third
+ * tab as its own comment places it), SectionsView, DisplacementsView,
  * DesignRCView and VerificationView. The seismic tab's
  * «Analizar combinaciones E.060» runs LoadCombinationService.RunAllCombinations on the model and
  * the diagrams are redrawn from the envelope it leaves active; the status line shows the run's
@@ -23,6 +24,7 @@ namespace RalnoVan.UI.Views.IngEstruc
         private readonly Document _doc;
         private readonly SeismicView _seismic = new SeismicView();
         private readonly DiagramsView _diagrams = new DiagramsView();
+        private readonly Render3DView _render3d = new Render3DView();
         private readonly SectionsView _sections = new SectionsView();
         private readonly DisplacementsView _displacements = new DisplacementsView();
         private readonly DesignRCView _design = new DesignRCView();
@@ -41,6 +43,7 @@ namespace RalnoVan.UI.Views.IngEstruc
             var tabs = new TabControl();
             tabs.Items.Add(new TabItem { Header = "Sismo y cargas", Content = _seismic });
             tabs.Items.Add(new TabItem { Header = "Diagramas", Content = _diagrams });
+            tabs.Items.Add(new TabItem { Header = "3D", Content = _render3d });
             tabs.Items.Add(new TabItem { Header = "Secciones", Content = _sections });
             tabs.Items.Add(new TabItem { Header = "Desplazamientos", Content = _displacements });
             tabs.Items.Add(new TabItem { Header = "Diseño", Content = _design });
@@ -70,6 +73,7 @@ namespace RalnoVan.UI.Views.IngEstruc
 
         private void Mostrar()
         {
+            _render3d.UpdateView(_model);
             _sections.UpdateView(_model!);
             _displacements.UpdateView(_model!);
             _design.UpdateView(_model);
