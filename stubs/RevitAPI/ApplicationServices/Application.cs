@@ -9,6 +9,7 @@ namespace Autodesk.Revit.ApplicationServices
         public string Username { get; set; } = string.Empty;
         public LanguageType Language { get; set; } = LanguageType.English_USA;
         public string VersionBuild { get; set; } = string.Empty;
+        public Autodesk.Revit.DB.AddInId ActiveAddInId { get; set; } = new Autodesk.Revit.DB.AddInId(System.Guid.Empty);
         /// <summary>Stand-in: the documents open in the session; callers and tests add them.</summary>
         public Autodesk.Revit.DB.DocumentSet Documents { get; } = new Autodesk.Revit.DB.DocumentSet();
         public string SharedParametersFilename { get; set; } = string.Empty;

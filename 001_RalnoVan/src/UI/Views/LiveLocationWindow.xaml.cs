@@ -23,6 +23,19 @@ namespace RalnoVan.UI.Views
             this.DataContext = Modelo;
         }
 
+        /// <summary>Muestra un aviso interno del panel, coloreado por su tipo.</summary>
+        public void Mostrar(string texto, NotifyType tipo)
+        {
+            TxtAviso.Text = texto;
+            TxtAviso.Foreground = tipo switch
+            {
+                NotifyType.Error => System.Windows.Media.Brushes.Firebrick,
+                NotifyType.Warning => System.Windows.Media.Brushes.DarkOrange,
+                NotifyType.Success => System.Windows.Media.Brushes.ForestGreen,
+                _ => System.Windows.Media.Brushes.DimGray,
+            };
+        }
+
         private void CustomTitleBar_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             // DragMove is called only for the left button, because it needs the left button held
