@@ -1,8 +1,8 @@
 /*
  * The location panel's bridge to the host: it watches the selection while the host idles and
- * reports each change, and it runs the panel's jobs in the API context through one external event,
- * in the order they were asked. A job that throws is reported with its name and does not stop the
- * others.
+ * reports each change, and it runs the panel's jobs in the API context through the add-in's job
+ * bridge (PuenteRevit), in the order they were asked. A job that throws is reported with its name
+ * and does not stop the others.
  */
 using System;
 using System.Collections.Generic;
@@ -10,14 +10,14 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
+using RalnoVan.UI.Views;
 
 namespace RalnoVan.Commands.ParamLoc
 {
-    public sealed class LiveLocationPanel : IExternalEventHandler, IDisposable
+    public sealed class LiveLocationPanel : IDisposable
     {
         private readonly UIApplication _app;
-        private readonly Queue<(string Nombre, Action<UIApplication> Trabajo)> _cola = new Queue<(string, Action<UIApplication>)>();
-        private ExternalEvent? _evento;
+        private PuenteRevit? _puente;
         private List<ElementId>? _ultima;
 
         public event Action<UIApplication, List<ElementId>>? SeleccionCambio;
@@ -28,7 +28,7 @@ namespace RalnoVan.Commands.ParamLoc
         /// <summary>Crea el evento externo y empieza a vigilar la selección.</summary>
         public void Registrar()
         {
-            _evento ??= ExternalEvent.Create(this);
+            _puente ??= PuenteRevit.Crear();
             _app.Idling += AlIdling;
         }
 
@@ -40,28 +40,11 @@ namespace RalnoVan.Commands.ParamLoc
         }
 
         public void Ejecutar(string nombre, Action<UIApplication> trabajo)
-        {
-            if (_evento == null) return;
-            lock (_cola) _cola.Enqueue((nombre, trabajo));
-            _evento.Raise();
-        }
-
-        public void Execute(UIApplication app)
-        {
-            while (true)
+            => _puente?.Pedir(nombre, app =>
             {
-                (string Nombre, Action<UIApplication> Trabajo) pieza;
-                lock (_cola)
-                {
-                    if (_cola.Count == 0) return;
-                    pieza = _cola.Dequeue();
-                }
-                try { pieza.Trabajo(app); }
-                catch (Exception ex) { TrabajoFallo?.Invoke(pieza.Nombre, ex); }
-            }
-        }
-
-        public string GetName() => "RalnoVan.LiveLocationPanel";
+                try { trabajo(app); }
+                catch (Exception ex) { TrabajoFallo?.Invoke(nombre, ex); }
+            });
 
         private void AlIdling(object? sender, IdlingEventArgs e)
         {
@@ -77,9 +60,8 @@ namespace RalnoVan.Commands.ParamLoc
         public void Dispose()
         {
             _app.Idling -= AlIdling;
-            lock (_cola) _cola.Clear();
-            _evento?.Dispose();
-            _evento = null;
+            _puente?.Dispose();
+            _puente = null;
         }
     }
 }
