@@ -91,5 +91,31 @@ namespace Evvilin.Tests.RalnoVan
             Assert.Equal(1, n);
             Assert.Equal("B01", a.LookupParameter("Mark").AsString());
         }
+    
+
+        [Fact]
+        public void Numbering_restarts_per_pour_partition_in_group_order()
+        {
+            var doc = new Document();
+            Rebar Barra(string particion)
+            {
+                var r = doc.Add(new Rebar());
+                Param(r, "Mark");
+                Param(r, "Partition", particion);
+                return r;
+            }
+            var a = Barra("P1");
+            var b = Barra("P2");
+            var c = Barra("P1");
+            var g1 = new RebarNumberingService.NumberingGroup { Mark = "B1" };
+            g1.Rebars.AddRange(new[] { a, b });
+            var g2 = new RebarNumberingService.NumberingGroup { Mark = "B2" };
+            g2.Rebars.Add(c);
+            var cfg = new RebarNumberingConfig { Prefix = "B", StartNumber = 1, PadWidth = 2, RestartPerPartition = true };
+
+            CmdRebarNumbering.Aplicar(new[] { g1, g2 }, cfg);
+
+            Assert.Equal(new[] { "B01", "B01", "B02" }, new[] { a, b, c }.Select(r => r.LookupParameter("Mark").AsString()));
+        }
     }
 }
