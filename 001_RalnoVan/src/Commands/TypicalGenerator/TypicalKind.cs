@@ -1,0 +1,9 @@
+/*
+ * Which kind of element a typical sheet details.
+ */
+namespace RalnoVan.Commands.TypicalGenerator;
+
+public enum TypicalKind
+{
+    CimientoCorrido
+}
