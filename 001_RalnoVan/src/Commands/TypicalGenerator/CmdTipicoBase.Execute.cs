@@ -5,9 +5,9 @@
  * and the sheet is laid out in one transaction and opened. With nothing readable the user is told
  * and nothing is made.
  */
-using System;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using RalnoVan.Commands.RebarDetailing;
 using RalnoVan.Helpers;
 using RalnoVan.Localization;
 using RalnoVan.UI.Views;
@@ -18,22 +18,9 @@ namespace RalnoVan.Commands.TypicalGenerator;
 public abstract partial class CmdTipicoBase<TTipo>
 {
     public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
-    {
-        UIDocument? uidoc = commandData.Application.ActiveUIDocument;
-        if (uidoc?.Document == null)
+        => SelectionToolBase.Run(commandData, ref message, GetType().Name, (uidoc, svc) =>
         {
-            EvvilinDialog.Show("RalnoVan", Lang.Get("Common_NoDocument"));
-            return Result.Cancelled;
-        }
-        Document doc = uidoc.Document;
-        try
-        {
-            if (!App.IsServiceActive)
-            {
-                App.ShowServicePortal();
-                if (!App.IsServiceActive) return Result.Cancelled;
-            }
-
+            Document doc = uidoc.Document;
             var ventana = new TypicalSelectionWindow(uidoc, Categoria, Lang.Get(ClaveVentana), Filtro);
             if (DialogExtensions.ShowDialogSafe(ventana) != true) return Result.Cancelled;
 
@@ -54,13 +41,5 @@ public abstract partial class CmdTipicoBase<TTipo>
             uidoc.ActiveView = hoja;
             EvvilinDialog.Show(Lang.Get(ClaveVentana), Lang.Get(ClaveHecho) + " " + hoja.SheetNumber);
             return Result.Succeeded;
-        }
-        catch (Autodesk.Revit.Exceptions.OperationCanceledException) { return Result.Cancelled; }
-        catch (Exception ex)
-        {
-            Log.Error(GetType().Name + " failed", ex);
-            message = ex.Message;
-            return Result.Failed;
-        }
-    }
+        });
 }
