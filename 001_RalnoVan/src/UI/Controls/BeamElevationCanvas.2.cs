@@ -93,7 +93,7 @@ namespace RalnoVan.UI.Controls
         public IList<string> TiposBarra { get; set; } = new List<string>();
         private Border _editorCaja = null;
         private TextBox _editor = null;
-        private readonly List<(int, int)> _selBarras = new List<(int, int)>();
+        private readonly List<(int Tramo, int Indice)> _selBarras = new List<(int Tramo, int Indice)>();
         private int _selGrapa = -1;
         private readonly Rect[] _pildoras = { Rect.Empty, Rect.Empty, Rect.Empty };
         private readonly List<(int, int, double, double)> _origenMov = new List<(int, int, double, double)>();

@@ -5,7 +5,7 @@
  * the press started: map, hook, lap or bar end. Model coordinates in feet map to pixels through
  * _origen, _scale and _scaleY with Y flipped, while the Iso view keeps its own _pan3D and _zoom3D.
  * The only visual child is the hook-length editor box built by CrearEditor, and finished hook or
- * bar-end edits raise gcl.
+ * bar-end edits raise TramosCambiados.
  */
 using System;
 using System.Collections.Generic;
@@ -112,8 +112,8 @@ namespace RalnoVan.UI.Controls
             _tramoActivo = -1; _movido = false; _uniendo = false; _ciclar = false;
             if (union) { SoltarUnion(d, uniendoDesde, p); return; }
             if (ciclar) CiclarSeleccion(d, p);
-            // gcl is raised only when a bar end was actually dragged, not on a plain click.
-            if (estiro) gcl?.Invoke(this, EventArgs.Empty);
+            // TramosCambiados is raised only when a bar end was actually dragged, not on a plain click.
+            if (estiro) TramosCambiados?.Invoke(this, EventArgs.Empty);
             // The context menu opens only on a right-button release and only when joins or laps
             // are allowed.
             if (e.ChangedButton == MouseButton.Right && (PermitirUniones || PermitirTraslapes)) MenuContextual(d, p);
@@ -250,8 +250,8 @@ namespace RalnoVan.UI.Controls
         /// </summary>
         private static int Lado(BeamBarRun t) => t.Clase switch
         {
-            BeamRunKind.TopMain or BeamRunKind.TopExtra or BeamRunKind.TopExtension => 1,
-            BeamRunKind.BotMain or BeamRunKind.BotExtra => -1,
+            BeamRunKind.TopMain or BeamRunKind.TopAddLeft or BeamRunKind.TopAddRight => 1,
+            BeamRunKind.BotMain or BeamRunKind.BotAdd => -1,
             _ => 0,
         };
 
@@ -540,7 +540,7 @@ namespace RalnoVan.UI.Controls
                     var ts = d.Tramos[s.Item1];
                     if (d.Ganchos.RemoveAll(h => h.Clase == ts.Clase && h.Vano == ts.Vano && h.Fin == s.Item2) > 0)
                     {
-                        gcl?.Invoke(this, EventArgs.Empty);
+                        TramosCambiados?.Invoke(this, EventArgs.Empty);
                         InvalidateVisual();
                         return;
                     }
@@ -586,7 +586,7 @@ namespace RalnoVan.UI.Controls
             double paso = ((Keyboard.Modifiers & ModifierKeys.Shift) != 0 ? 10 : 50) * 0.0032808398950131233;
             double x = (sel.Item2 ? t.Hasta : t.Desde) + (e.Key == Key.Right ? paso : -paso);
             MoverExtremo(d, t, sel.Item2, x);
-            gcl?.Invoke(this, EventArgs.Empty);
+            TramosCambiados?.Invoke(this, EventArgs.Empty);
             InvalidateVisual();
         }
 
@@ -634,9 +634,9 @@ namespace RalnoVan.UI.Controls
             var g = _ganchoArrastrado;
             _ganchoArrastrado = null;
             if (g is null) return;
-            // A drag that moved the hook raises gcl; a plain click opens the editor on the hook
+            // A drag that moved the hook raises TramosCambiados; a plain click opens the editor on the hook
             // with a copy of its current state.
-            if (_ganchoMovido) gcl?.Invoke(this, EventArgs.Empty); else AbrirEditor(g, g.Copia());
+            if (_ganchoMovido) TramosCambiados?.Invoke(this, EventArgs.Empty); else AbrirEditor(g, g.Copia());
             InvalidateVisual();
         }
     }

@@ -102,7 +102,7 @@ public sealed partial class BeamElevationCanvas : FrameworkElement
         CerrarEditor();
         // Listeners are notified after the editor has closed, and they are notified even when the
         // text did not parse and the length was left unchanged.
-        gcl?.Invoke(this, EventArgs.Empty);
+        TramosCambiados?.Invoke(this, EventArgs.Empty);
         if (devolverFoco) Focus();
     }
 
@@ -264,7 +264,7 @@ public sealed partial class BeamElevationCanvas : FrameworkElement
                 // The join is removed only when the item is clicked; building the menu changes
                 // nothing.
                 d.Enlaces.Remove(enlace);
-                gcl?.Invoke(this, EventArgs.Empty);
+                TramosCambiados?.Invoke(this, EventArgs.Empty);
                 InvalidateVisual();
             };
             menu.Items.Add(separar);
@@ -281,7 +281,7 @@ public sealed partial class BeamElevationCanvas : FrameworkElement
             quitarGancho.Click += (_, _) =>
             {
                 d.Ganchos.Remove(gancho);
-                gcl?.Invoke(this, EventArgs.Empty);
+                TramosCambiados?.Invoke(this, EventArgs.Empty);
                 InvalidateVisual();
             };
             menu.Items.Add(quitarGancho);

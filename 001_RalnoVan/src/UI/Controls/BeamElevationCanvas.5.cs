@@ -5,7 +5,7 @@
  * _selGrapa holds the selected tie or -1. The flags _moviendo, _copiando, _movidoSec and
  * _bandeando, the points _inicioSec and _puntoSec, and the _origenMov snapshot carry a gesture
  * from SeccionAbajo through SeccionMover to SeccionArriba. Edits change BeamPreviewData in place,
- * then invoke gcn and/or gcl and repaint with InvalidateVisual.
+ * then invoke SeleccionCambiada and/or TramosCambiados and repaint with InvalidateVisual.
  */
 using System;
 using System.Collections.Generic;
@@ -42,7 +42,7 @@ namespace RalnoVan.UI.Controls
             // Math.Max keeps a zero-height section from dividing by zero.
             double rel = (u - sec.Abajo) / Math.Max(1e-6, sec.Arriba - sec.Abajo);
             BeamBarRun t = rel > 0.62
-                ? d.Tramos.FirstOrDefault(t0 => t0.Clase == BeamRunKind.Top && !t0.Quitada)
+                ? d.Tramos.FirstOrDefault(t0 => t0.Clase == BeamRunKind.TopMain && !t0.Quitada)
                 : rel < 0.38
                     ? d.Tramos.FirstOrDefault(t0 => t0.Clase == BeamRunKind.BotMain && !t0.Quitada)
                     : null;
@@ -146,8 +146,8 @@ namespace RalnoVan.UI.Controls
                         DistanciaSegmento(p, rect.BottomLeft, rect.TopLeft)));
                     if (dist <= 5) return gi;
                 }
-                else if (DistanciaSegmento(p, APantalla(pts[0].Y, pts[0].V),
-                    APantalla(pts[1].Y, pts[1].V)) <= 5)
+                else if (DistanciaSegmento(p, APantalla(pts[0].Lat, pts[0].Alt),
+                    APantalla(pts[1].Lat, pts[1].Alt)) <= 5)
                     return gi;
             }
             return -1;
@@ -169,7 +169,7 @@ namespace RalnoVan.UI.Controls
                 _corte = i;
                 _selBarras.Clear();
                 _selGrapa = -1;
-                gcn?.Invoke(this, EventArgs.Empty);
+                SeleccionCambiada?.Invoke(this, EventArgs.Empty);
                 InvalidateVisual();
                 return;
             }
@@ -192,7 +192,7 @@ namespace RalnoVan.UI.Controls
                 // collecting bars until AnadirEstriboCerrado is called.
                 if (Herramienta != BeamSectionTool.Cerrado && _selBarras.Count == 2)
                     CrearGrapa(d, TipoDeHerramienta());
-                gcn?.Invoke(this, EventArgs.Empty);
+                SeleccionCambiada?.Invoke(this, EventArgs.Empty);
                 InvalidateVisual();
                 return;
             }
@@ -202,7 +202,7 @@ namespace RalnoVan.UI.Controls
                 if (ctrl)
                 {
                     if (!_selBarras.Remove((ti, bi))) _selBarras.Add((ti, bi));
-                    gcn?.Invoke(this, EventArgs.Empty);
+                    SeleccionCambiada?.Invoke(this, EventArgs.Empty);
                     InvalidateVisual();
                     return;
                 }
@@ -214,7 +214,7 @@ namespace RalnoVan.UI.Controls
                     _selBarras.Add((ti, bi));
                 }
                 // A removed run can be selected but not dragged.
-                if (d.Tramos[ti].Quitada) { gcn?.Invoke(this, EventArgs.Empty); InvalidateVisual(); return; }
+                if (d.Tramos[ti].Quitada) { SeleccionCambiada?.Invoke(this, EventArgs.Empty); InvalidateVisual(); return; }
                 _selBarras.RemoveAll(s => d.Tramos[s.Tramo].Quitada);
                 // Materializar runs before RecordarOrigen reads t.Barras, which skips indices past
                 // the list.
@@ -229,7 +229,7 @@ namespace RalnoVan.UI.Controls
                 // Taken after copying so that the snapshot refers to the copies.
                 RecordarOrigen(d);
                 CaptureMouse();
-                gcn?.Invoke(this, EventArgs.Empty);
+                SeleccionCambiada?.Invoke(this, EventArgs.Empty);
                 InvalidateVisual();
                 return;
             }
@@ -238,7 +238,7 @@ namespace RalnoVan.UI.Controls
             {
                 _selGrapa = gh;
                 _selBarras.Clear();
-                gcn?.Invoke(this, EventArgs.Empty);
+                SeleccionCambiada?.Invoke(this, EventArgs.Empty);
                 InvalidateVisual();
                 return;
             }
@@ -248,7 +248,7 @@ namespace RalnoVan.UI.Controls
             _bandeando = true;
             _inicioSec = _puntoSec = p;
             CaptureMouse();
-            gcn?.Invoke(this, EventArgs.Empty);
+            SeleccionCambiada?.Invoke(this, EventArgs.Empty);
             InvalidateVisual();
         }
 
@@ -305,10 +305,10 @@ namespace RalnoVan.UI.Controls
             if (_moviendo)
             {
                 _moviendo = false;
-                // A shift-press without a drag discards its copies without invoking gcl; otherwise
-                // gcl fires when something moved or was copied.
+                // A shift-press without a drag discards its copies without invoking TramosCambiados; otherwise
+                // TramosCambiados fires when something moved or was copied.
                 if (_copiando && !_movidoSec) QuitarCopias(d);
-                else if (_movidoSec || _copiando) gcl?.Invoke(this, EventArgs.Empty);
+                else if (_movidoSec || _copiando) TramosCambiados?.Invoke(this, EventArgs.Empty);
                 _copiando = false;
                 _movidoSec = false;
                 InvalidateVisual();
@@ -334,7 +334,7 @@ namespace RalnoVan.UI.Controls
                                 && !_selBarras.Contains((ti, k))) _selBarras.Add((ti, k));
                     }
                 }
-                gcn?.Invoke(this, EventArgs.Empty);
+                SeleccionCambiada?.Invoke(this, EventArgs.Empty);
                 InvalidateVisual();
             }
         }
@@ -399,7 +399,7 @@ namespace RalnoVan.UI.Controls
                 t.Cuantas = t.Barras.Count;
             }
             _selBarras.Clear();
-            gcn?.Invoke(this, EventArgs.Empty);
+            SeleccionCambiada?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>
@@ -441,8 +441,8 @@ namespace RalnoVan.UI.Controls
             t.Cuantas = t.Barras.Count;
             _selBarras.Clear();
             _selBarras.Add((d.Tramos.IndexOf(t), t.Barras.Count - 1));
-            gcn?.Invoke(this, EventArgs.Empty);
-            gcl?.Invoke(this, EventArgs.Empty);
+            SeleccionCambiada?.Invoke(this, EventArgs.Empty);
+            TramosCambiados?.Invoke(this, EventArgs.Empty);
             InvalidateVisual();
         }
 
@@ -465,8 +465,8 @@ namespace RalnoVan.UI.Controls
             });
             _selBarras.Clear();
             _selGrapa = d.Grapas.Count - 1;
-            gcn?.Invoke(this, EventArgs.Empty);
-            gcl?.Invoke(this, EventArgs.Empty);
+            SeleccionCambiada?.Invoke(this, EventArgs.Empty);
+            TramosCambiados?.Invoke(this, EventArgs.Empty);
             InvalidateVisual();
         }
 
@@ -497,8 +497,8 @@ namespace RalnoVan.UI.Controls
             if (Data is not { } d || d.Grapas.Count == 0) return;
             d.Grapas.Clear();
             _selGrapa = -1;
-            gcn?.Invoke(this, EventArgs.Empty);
-            gcl?.Invoke(this, EventArgs.Empty);
+            SeleccionCambiada?.Invoke(this, EventArgs.Empty);
+            TramosCambiados?.Invoke(this, EventArgs.Empty);
             InvalidateVisual();
         }
 
@@ -509,8 +509,8 @@ namespace RalnoVan.UI.Controls
             {
                 d.Grapas.RemoveAt(_selGrapa);
                 _selGrapa = -1;
-                gcn?.Invoke(this, EventArgs.Empty);
-                gcl?.Invoke(this, EventArgs.Empty);
+                SeleccionCambiada?.Invoke(this, EventArgs.Empty);
+                TramosCambiados?.Invoke(this, EventArgs.Empty);
                 InvalidateVisual();
                 return;
             }
@@ -540,8 +540,8 @@ namespace RalnoVan.UI.Controls
                 t.Cuantas = t.Barras.Count;
             }
             _selBarras.Clear();
-            gcn?.Invoke(this, EventArgs.Empty);
-            gcl?.Invoke(this, EventArgs.Empty);
+            SeleccionCambiada?.Invoke(this, EventArgs.Empty);
+            TramosCambiados?.Invoke(this, EventArgs.Empty);
             InvalidateVisual();
         }
 
@@ -570,8 +570,8 @@ namespace RalnoVan.UI.Controls
             d.Grapas.RemoveAll(g => g.Barras.Any(b => b.Clase == t.Clase && b.Vano == t.Vano));
             _selBarras.Clear();
             _selGrapa = -1;
-            gcn?.Invoke(this, EventArgs.Empty);
-            gcl?.Invoke(this, EventArgs.Empty);
+            SeleccionCambiada?.Invoke(this, EventArgs.Empty);
+            TramosCambiados?.Invoke(this, EventArgs.Empty);
             InvalidateVisual();
         }
     }

@@ -4,7 +4,7 @@
  * GrapaEn or TraslapeEn into run and item indices. These indices are kept in shared selection
  * fields (_selBarras, _selGrapa, _trasSel, _trasArr), which the drawing code reads to paint halos.
  * A splice drag runs IniciarArrastreTraslape, then ArrastrarTraslape on each move, then
- * SoltarTraslape. Every edit ends by raising ReparticionCambiada and/or HistorialCambio and
+ * SoltarTraslape. Every edit ends by raising TramosCambiados and/or SeleccionCambiada and
  * calling InvalidateVisual, and splice edits also mark the run and every run linked to it as
  * edited.
  */
@@ -42,7 +42,7 @@ public sealed partial class BeamElevationCanvas : FrameworkElement
                 // With nothing to clear, the key is left unhandled.
                 if (_selBarras.Count == 0 && _selGrapa < 0) return false;
                 _selBarras.Clear(); _selGrapa = -1;
-                HistorialCambio?.Invoke(this, EventArgs.Empty);
+                SeleccionCambiada?.Invoke(this, EventArgs.Empty);
                 InvalidateVisual(); e.Handled = true; return true;
             case Key.Return:
                 // Enter is swallowed in every tool but only calls AnadirEstriboCerrado when
@@ -63,7 +63,7 @@ public sealed partial class BeamElevationCanvas : FrameworkElement
                     var barras = BarrasDe(d, t);
                     for (int k = 0; k < barras.Count; k++) _selBarras.Add((i, k));
                 }
-                HistorialCambio?.Invoke(this, EventArgs.Empty);
+                SeleccionCambiada?.Invoke(this, EventArgs.Empty);
                 InvalidateVisual(); e.Handled = true; return true;
             }
             case Key.PageUp or Key.PageDown:
@@ -75,7 +75,7 @@ public sealed partial class BeamElevationCanvas : FrameworkElement
                 VanoActivo = Math.Max(0, Math.Min(vCambio - 1, VanoActivo + (e.Key == Key.PageDown ? 1 : -1)));
                 // Changing span drops both selections and resets _ajustado.
                 _selBarras.Clear(); _selGrapa = -1; _ajustado = false;
-                HistorialCambio?.Invoke(this, EventArgs.Empty);
+                SeleccionCambiada?.Invoke(this, EventArgs.Empty);
                 InvalidateVisual(); e.Handled = true; return true;
             }
             case Key.Left or Key.Right or Key.Up or Key.Down:
@@ -89,10 +89,10 @@ public sealed partial class BeamElevationCanvas : FrameworkElement
                 // la primera tecla materializa las barras en modo manual
                 foreach (var (ti, _) in _selBarras) Materializar(d, d.Tramos[ti]);
                 // RecordarOrigen runs on every step, after materialising; arrow moves raise only
-                // ReparticionCambiada, never HistorialCambio.
+                // TramosCambiados, never SeleccionCambiada.
                 RecordarOrigen(d);
                 DesplazarSeleccion(d, dx, dy, false);
-                ReparticionCambiada?.Invoke(this, EventArgs.Empty);
+                TramosCambiados?.Invoke(this, EventArgs.Empty);
                 e.Handled = true; return true;
             }
         }
@@ -125,7 +125,7 @@ public sealed partial class BeamElevationCanvas : FrameworkElement
             if (t.Quitada)
             {
                 MenuItem rest = new() { Header = Localization.Lang.Get("Beam_RestoreBar") };
-                rest.Click += (_, _) => { t.Quitada = false; ReparticionCambiada?.Invoke(this, EventArgs.Empty); InvalidateVisual(); };
+                rest.Click += (_, _) => { t.Quitada = false; TramosCambiados?.Invoke(this, EventArgs.Empty); InvalidateVisual(); };
                 cm.Items.Add(rest);
             }
             else
@@ -164,19 +164,19 @@ public sealed partial class BeamElevationCanvas : FrameworkElement
                 // tie's current one.
                 string elegido = dia;
                 MenuItem m = new() { Header = "Ø " + dia, IsChecked = dia == g.Diametro };
-                m.Click += (_, _) => { g.Diametro = elegido; ReparticionCambiada?.Invoke(this, EventArgs.Empty); InvalidateVisual(); };
+                m.Click += (_, _) => { g.Diametro = elegido; TramosCambiados?.Invoke(this, EventArgs.Empty); InvalidateVisual(); };
                 cm.Items.Add(m);
             }
             Separar(cm);
             MenuItem del = new() { Header = Localization.Lang.Get("Beam_RemoveTie"), InputGestureText = "Supr" };
             // Removes the tie object from d.Grapas by reference, clears the tie selection and
             // raises both events.
-            del.Click += (_, _) => { d.Grapas.Remove(g); _selGrapa = -1; HistorialCambio?.Invoke(this, EventArgs.Empty); ReparticionCambiada?.Invoke(this, EventArgs.Empty); InvalidateVisual(); };
+            del.Click += (_, _) => { d.Grapas.Remove(g); _selGrapa = -1; SeleccionCambiada?.Invoke(this, EventArgs.Empty); TramosCambiados?.Invoke(this, EventArgs.Empty); InvalidateVisual(); };
             cm.Items.Add(del);
         }
         // Raised before opening because the selection has already changed, whatever item is chosen
         // later.
-        HistorialCambio?.Invoke(this, EventArgs.Empty);
+        SeleccionCambiada?.Invoke(this, EventArgs.Empty);
         InvalidateVisual(); cm.IsOpen = true;
     }
 
@@ -249,7 +249,7 @@ public sealed partial class BeamElevationCanvas : FrameworkElement
         // Warns when the zone overlaps any joint by more than 1e-6 ft; touching edges do not
         // count. Example: centre 3.0 and half length 0.5 give 2.5..3.5, which overlaps a joint
         // 3.4..4.0, so aviso is true.
-        bool aviso = d.Nudos.Any(n => pulso + medio > n.XIni + 1e-6 && pulso - medio < n.XFin - 1e-6);
+        bool aviso = d.Nudos.Any(n => pulso + medio > n.xIni + 1e-6 && pulso - medio < n.xFin - 1e-6);
         // The half opacity pushed for the staggered copy is popped at its early return below; the
         // main copy pushes nothing.
         if (alterno) dc.PushOpacity(0.5);
@@ -457,11 +457,11 @@ public sealed partial class BeamElevationCanvas : FrameworkElement
 
     private void SoltarTraslape()
     {
-        // ReparticionCambiada is raised only if the splice actually moved, so a click that merely
+        // TramosCambiados is raised only if the splice actually moved, so a click that merely
         // selects does not trigger it.
         bool mov = _trasMovido;
         _trasArr = null; _trasMovido = false;
-        if (mov) ReparticionCambiada?.Invoke(this, EventArgs.Empty);
+        if (mov) TramosCambiados?.Invoke(this, EventArgs.Empty);
         InvalidateVisual();
     }
 
@@ -545,7 +545,7 @@ public sealed partial class BeamElevationCanvas : FrameworkElement
             default: return false;
         }
         MarcarTraslapesEditados(d, ti);
-        e.Handled = true; ReparticionCambiada?.Invoke(this, EventArgs.Empty); InvalidateVisual(); return true;
+        e.Handled = true; TramosCambiados?.Invoke(this, EventArgs.Empty); InvalidateVisual(); return true;
     }
 
     /// <summary>
@@ -572,7 +572,7 @@ public sealed partial class BeamElevationCanvas : FrameworkElement
             {
                 MarcarTraslapesEditados(d, ti);
                 t.Traslapes[si] = new BeamSplicePreview { Largo = t.LapAutoFt, Centro = sp.Centro };
-                ReparticionCambiada?.Invoke(this, EventArgs.Empty);
+                TramosCambiados?.Invoke(this, EventArgs.Empty);
             });
         if (BarrasDe(d, t).Count >= 2)    // sin vecina con la que acordar, decalar no aporta nada
         {
@@ -582,13 +582,13 @@ public sealed partial class BeamElevationCanvas : FrameworkElement
             {
                 MarcarTraslapesEditados(d, ti);
                 sp.Desfase = desfasado ? 0 : 0.05 / 0.3048;
-                ReparticionCambiada?.Invoke(this, EventArgs.Empty);
+                TramosCambiados?.Invoke(this, EventArgs.Empty);
             });
         }
         Separar(cm);
         MenuItem borrar = new() { Header = Localization.Lang.Get("Beam_RemoveSplice"), InputGestureText = "Supr" };
         // Removal uses the index captured when the menu opened.
-        borrar.Click += (_, _) => { t.Traslapes.RemoveAt(si); _trasSel = null; HistorialCambio?.Invoke(this, EventArgs.Empty); ReparticionCambiada?.Invoke(this, EventArgs.Empty); InvalidateVisual(); };
+        borrar.Click += (_, _) => { t.Traslapes.RemoveAt(si); _trasSel = null; SeleccionCambiada?.Invoke(this, EventArgs.Empty); TramosCambiados?.Invoke(this, EventArgs.Empty); InvalidateVisual(); };
         cm.Items.Add(borrar);
         AgregarRestablecer(cm, d, ti);
         InvalidateVisual(); cm.IsOpen = true; return true;

@@ -5,7 +5,7 @@
  * onto the canvas. Render3D first fixes the rotation centre, the projected centre and, only once,
  * the fit scale; every later P3 call depends on these. It then paints in a fixed order: supports,
  * stirrups, bars, hooks, links, ties, splices, and last the translucent concrete sections. The
- * menu handlers change the span's splice list and edited flag, raise gcl and repaint.
+ * menu handlers change the span's splice list and edited flag, raise TramosCambiados and repaint.
  */
 using System;
 using System.Collections.Generic;
@@ -56,7 +56,7 @@ public sealed partial class BeamElevationCanvas
             _trasSel = (indice, t.Traslapes.IndexOf(s), false);
             // Marks the span as hand-edited, which makes the reset item appear on the next menu.
             MarcarTraslapesEditados(d, indice, true);
-            gcl?.Invoke(this, EventArgs.Empty);
+            TramosCambiados?.Invoke(this, EventArgs.Empty);
             InvalidateVisual();
         };
         menu.Items.Add(nuevo);
@@ -78,7 +78,7 @@ public sealed partial class BeamElevationCanvas
             // point at an existing splice.
             _trasSel = null;
             MarcarTraslapesEditados(d, indice, false);
-            gcl?.Invoke(this, EventArgs.Empty);
+            TramosCambiados?.Invoke(this, EventArgs.Empty);
             InvalidateVisual();
         };
         menu.Items.Add(item);
@@ -324,7 +324,7 @@ public sealed partial class BeamElevationCanvas
     }
 
     private void Barra3D(DrawingContext dc, Brush pincel, double diaFt, System.Windows.Point a, System.Windows.Point b)
-        => AceroRealista.Barra(dc, a, b, Math.Max(3.0, diaFt * _s3 * _zoom3D), AceroRealista.Tono(pincel, 0.32), sombra: true);
+        => AceroRealista.Barra(dc, a, b, Math.Max(3.0, diaFt * _s3 * _zoom3D), AceroRealista.Tono(pincel, 0.32));
 
     /// <summary>Caras del prisma (índices de vértices) y sus normales.</summary>
     private static readonly int[][] Caras = { new[] { 0, 1, 2, 3 }, new[] { 4, 5, 6, 7 }, new[] { 0, 1, 5, 4 }, new[] { 2, 3, 7, 6 }, new[] { 1, 2, 6, 5 }, new[] { 0, 3, 7, 4 } };

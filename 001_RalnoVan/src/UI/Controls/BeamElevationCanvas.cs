@@ -95,9 +95,9 @@ public sealed partial class BeamElevationCanvas : FrameworkElement
     private Point _inicioSec;
     private Point _puntoSec;
 
-    private (int Trasdós, int Pata, bool Final)? _trasSel;
+    private (int ti, int si, bool b)? _trasSel;
 
-    private (int Trasdós, int Pata, int Extremo)? _trasArr;
+    private (int ti, int si, int b)? _trasArr;
 
     private double _trasAgarre;
 
@@ -340,13 +340,6 @@ public sealed partial class BeamElevationCanvas : FrameworkElement
     /// </summary>
     private double GrosorBarra(double diaFt) => Acotar(diaFt * _scaleY, 3.4, 40);
 
-    /// <summary>
-    /// Does not check that min is at most max; a NaN value fails both tests and is returned
-    /// unchanged.
-    /// </summary>
-    private static double Acotar(double valor, double min, double max) =>
-        valor < min ? min : valor > max ? max : valor;
-
     private void Barra(DrawingContext dc, Brush pincel, double diaFt, Point a, Point b)
         => AceroRealista.Barra(dc, a, b, GrosorBarra(diaFt), AceroRealista.Tono(pincel, 0.32), true);
 
@@ -439,7 +432,7 @@ public sealed partial class BeamElevationCanvas : FrameworkElement
         // Runs with no bars get no label.
         if (n <= 0) return;
 
-        var etq = Formato($"{n}Ø{t.Tipo}", 10.5, t.Quitada ? SutilBrush : TextBrush, bold: false);
+        var etq = Formato($"{n}Ø{t.Tipo}", 10.5, t.Quitada ? SutilBrush : TextBrush, negrita: false);
         int lado = Lado(t);
         // Placement depends on both Lado and the sign of Vano. With Lado 1, Vano below 0 puts the
         // label above the bar and otherwise below; Lado -1 reverses this, and any other side puts
