@@ -9,7 +9,8 @@
  * above, a top column ends them with a hook toward the section. The bottom hook, when asked for,
  * points along the stored hook direction of the bar, or else toward the footing centre. Ties are
  * laid per column with the spacing pattern, restarted between the beams that cross it when
- * AutoTrimToBeams is set, minus the ones removed in the preview. With laps on and bars longer than
+ * AutoTrimToBeams is set, minus the ones removed in the preview: the tie rectangles (while the
+ * perimeter tie is on) and the user's ties through their bars. With laps on and bars longer than
  * the stock length, the bars are cut into stock pieces spliced by one tension lap (or butted at a
  * coupler), each splice kept out of the beam-column joints; edited splices are taken as placed.
  */
@@ -105,22 +106,29 @@ namespace RalnoVan.Emisores
             }
 
             RebarBarType? tie = RebarUtils.FindBarType(_doc, a.StirrupBarType);
-            if (tie == null || !a.AutoPerimeterStirrup) return;
+            if (tie == null) return;
+            // The user's ties go through the bars of the first column's section: a closed loop
+            // round three or more bars, a single leg between two.
+            var propios = a.CustomStirrups
+                .Where(c => c.BarIndices.Count >= 2 && c.BarIndices.All(i => i >= 0 && i < s.Bars.Count))
+                .Select(c => c.BarIndices.Select(i => new Pt2(s.Bars[i].X, s.Bars[i].Y)).ToList())
+                .Select(b => b.Count == 2 ? b : IrregularColumnGeometry.StirrupThrough(b))
+                .ToList();
             foreach (Element column in stack)
             {
                 Seccion? cs = Leer(column, a);
                 if (cs == null) continue;
+                var lazos = a.AutoPerimeterStirrup
+                    ? cs.Rects.Select(r => new List<Pt2> { new Pt2(r.Item1, r.Item2), new Pt2(r.Item3, r.Item2), new Pt2(r.Item3, r.Item4), new Pt2(r.Item1, r.Item4) }).ToList()
+                    : new List<List<Pt2>>();
+                lazos.AddRange(propios);
                 foreach (double z in Estribos(column, a))
-                    foreach (var r in cs.Rects)
+                    foreach (var lazo in lazos)
                     {
-                        XYZ p0 = new XYZ(r.Item1, r.Item2, z), p1 = new XYZ(r.Item3, r.Item2, z);
-                        XYZ p2 = new XYZ(r.Item3, r.Item4, z), p3 = new XYZ(r.Item1, r.Item4, z);
-                        var loop = new List<Curve>
-                        {
-                            Line.CreateBound(p0, p1), Line.CreateBound(p1, p2),
-                            Line.CreateBound(p2, p3), Line.CreateBound(p3, p0),
-                        };
-                        Rebar.CreateFromCurves(_doc, RebarStyle.StirrupTie, tie, null, null, column, XYZ.BasisZ, loop,
+                        int lados = lazo.Count == 2 ? 1 : lazo.Count;
+                        var curvas = Enumerable.Range(0, lados).Select(i => (Curve)Line.CreateBound(
+                            new XYZ(lazo[i].X, lazo[i].Y, z), new XYZ(lazo[(i + 1) % lazo.Count].X, lazo[(i + 1) % lazo.Count].Y, z))).ToList();
+                        Rebar.CreateFromCurves(_doc, RebarStyle.StirrupTie, tie, null, null, column, XYZ.BasisZ, curvas,
                             RebarHookOrientation.Left, RebarHookOrientation.Left, true, true);
                     }
             }
@@ -346,6 +354,7 @@ namespace RalnoVan.Emisores
                 ManualBarX = new List<double>(), ManualBarY = new List<double>();
             public List<string> BarTypePerBar = new List<string>();
             public IColumnLapConfig? Lap;
+            public List<CustomStirrup> CustomStirrups = new List<CustomStirrup>();
 
             public static Armado De(object? cfg) => cfg switch
             {
@@ -357,7 +366,7 @@ namespace RalnoVan.Emisores
                     NumberOfBars = l.NumberOfBars, StirrupBothSides = l.StirrupBothSides, AutoTrimToBeams = l.AutoTrimToBeams,
                     AutoPerimeterStirrup = l.AutoPerimeterStirrup, UseStartHook = l.UseStartHook, IsTopColumn = l.IsTopColumn,
                     RemovedStirrupZ = l.RemovedStirrupZ, HookDirX = l.HookDirX, HookDirY = l.HookDirY,
-                    ManualBarX = l.ManualBarX, ManualBarY = l.ManualBarY, BarTypePerBar = l.BarTypePerBar, Lap = l,
+                    ManualBarX = l.ManualBarX, ManualBarY = l.ManualBarY, BarTypePerBar = l.BarTypePerBar, CustomStirrups = l.CustomStirrups, Lap = l,
                 },
                 TColumnRebarConfig t => new Armado
                 {
@@ -367,7 +376,7 @@ namespace RalnoVan.Emisores
                     NumberOfBars = t.NumberOfBars, StirrupBothSides = t.StirrupBothSides, AutoTrimToBeams = t.AutoTrimToBeams,
                     AutoPerimeterStirrup = t.AutoPerimeterStirrup, UseStartHook = t.UseStartHook, IsTopColumn = t.IsTopColumn,
                     RemovedStirrupZ = t.RemovedStirrupZ, HookDirX = t.HookDirX, HookDirY = t.HookDirY,
-                    ManualBarX = t.ManualBarX, ManualBarY = t.ManualBarY, BarTypePerBar = t.BarTypePerBar, Lap = t,
+                    ManualBarX = t.ManualBarX, ManualBarY = t.ManualBarY, BarTypePerBar = t.BarTypePerBar, CustomStirrups = t.CustomStirrups, Lap = t,
                 },
                 PlacaRebarConfig p => new Armado
                 {
@@ -377,7 +386,7 @@ namespace RalnoVan.Emisores
                     NumberOfBars = p.NumberOfBars, StirrupBothSides = p.StirrupBothSides, AutoTrimToBeams = p.AutoTrimToBeams,
                     AutoPerimeterStirrup = p.AutoPerimeterStirrup, UseStartHook = p.UseStartHook,
                     RemovedStirrupZ = p.RemovedStirrupZ, HookDirX = p.HookDirX, HookDirY = p.HookDirY,
-                    ManualBarX = p.ManualBarX, ManualBarY = p.ManualBarY, BarTypePerBar = p.BarTypePerBar,
+                    ManualBarX = p.ManualBarX, ManualBarY = p.ManualBarY, BarTypePerBar = p.BarTypePerBar, CustomStirrups = p.CustomStirrups,
                 },
                 _ => new Armado(),
             };

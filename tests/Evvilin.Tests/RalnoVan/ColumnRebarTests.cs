@@ -244,6 +244,30 @@ namespace Evvilin.Tests.RalnoVan
         }
 
         [Fact]
+        public void Without_the_perimeter_tie_only_the_users_ties_through_known_bars_are_placed()
+        {
+            var doc = DocWithBars();
+            var col = LColumn(doc);
+            var cfg = new LColumnRebarConfig
+            {
+                Cover = 40, MainBarType = "16M", NumberOfBars = 7, StirrupBarType = "10M", StirrupSpacing = "R@0.20",
+                StirrupBothSides = false, AutoTrimToBeams = false, UseStartHook = false, AutoPerimeterStirrup = false,
+                CustomStirrups = new List<CustomStirrup>
+                {
+                    new CustomStirrup { BarIndices = new List<int> { 0, 1, 2 } },
+                    new CustomStirrup { BarIndices = new List<int> { 0, 99 } },
+                },
+            };
+            var engine = new EmisorColumna(doc) { Preview = cfg };
+
+            engine.Draw(col, cfg);
+
+            var ties = Bars(doc, RebarStyle.StirrupTie);
+            Assert.Equal(engine.ReadOffsets(col).Count, ties.Count);
+            Assert.All(ties, t => Assert.Equal(3, t.Curves.Count));
+        }
+
+        [Fact]
         public void Stacked_T_column_bars_longer_than_the_stock_are_spliced_by_a_lap_or_a_coupler()
         {
             // Three 400 x 400 columns of 3 m, one above the other.
