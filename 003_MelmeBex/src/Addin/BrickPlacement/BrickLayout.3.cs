@@ -468,7 +468,7 @@ namespace Addin.BrickPlacement
             {
                 // One parallel bar on the neighbour makes it Paralela, even if its other bars are
                 // transverse.
-                sentido = sobreVecina.Any(p => p.Paralela) ? SentidoVecina.Paralela : SentidoVecina.Transversal;
+                sentido = sobreVecina.Any(p => p.Paralela) ? SentidoVecina.Igual : SentidoVecina.Otro;
             }
             else
             {

@@ -46,7 +46,7 @@ namespace Addin.BrickPlacement
         /// Bovedilla or Ladrillo, and the requested block width equals the type's width within 1e-4
         /// m. Only in that case does TrimBricks build cut-to-size symbols.
         /// </summary>
-        private bool ConCorteReal => _simbolo == null && _tipo.Cortable && (_tipo.FormaReal == FormaAligerante.Bovedilla || _tipo.FormaReal == FormaAligerante.Ladrillo) && Math.Abs(_params.BrickWidth - _tipo.AnchoM) < 1e-4;
+        private bool ConCorteReal => _simbolo == null && _tipo.Cortable && (_tipo.FormaReal == FormaAligerante.Bovedilla || _tipo.FormaReal == FormaAligerante.Bloque) && Math.Abs(_params.BrickWidth - _tipo.AnchoM) < 1e-4;
         /// <summary>
         /// Long grid axis crossed with the slab normal gives the in-plane direction perpendicular
         /// to the long axis. TrimBricks compares it with the width axis to decide whether cut
@@ -141,7 +141,7 @@ namespace Addin.BrickPlacement
         /// InvalidElementId when none matches.
         /// </summary>
         private ElementId FindMaterialId() => new FilteredElementCollector(_doc).OfClass(typeof(Material)).Cast<Material>()
-                    .FirstOrDefault(IsSlabMaterial)?.Id ?? ElementId.InvalidElementId;
+                    .FirstOrDefault(IsBrickMaterial)?.Id ?? ElementId.InvalidElementId;
 
         /// <summary>
         /// Clears reference planes on every cached cut placer; the cache itself keeps its entries.
@@ -223,7 +223,7 @@ namespace Addin.BrickPlacement
             // Preflight de tamaño espacial: evita reventar el generador con áreas desproporcionadas.
             ValidateSlabSize();
 
-            Logger2.aciv(StringTable.GetString5286(),null);
+            Logger2.StartOperation(StringTable.GetString5286(),null);
             try
             {
                 _simbolo = _params.SimboloFamilia;
@@ -261,11 +261,11 @@ namespace Addin.BrickPlacement
                 Logger2.LogInfo(_simbolo != null
                     ? string.Format(StringTable.GetString5299(), _simbolo.FamilyName, _simbolo.Name, _simbolo.Family?.FamilyPlacementType)
                     : StringTable.GetString5297() + _tipo.Nombre + StringTable.DecodedString398() + _tipo.Material + StringTable.GetString5298() + BrickFamilyBuilder.PrefixedFamilyName(_tipo));
-                Logger2.aciv(StringTable.GetString5286(), true, null);
+                Logger2.EndOperation(StringTable.GetString5286(), true, null);
             }
             catch (Exception ex)
             {
-                Logger2.aciv(StringTable.GetString5286(), false, null);
+                Logger2.EndOperation(StringTable.GetString5286(), false, null);
                 // Any setup failure is logged as a failed step and rethrown as
                 // InvalidOperationException, with the original exception kept as the inner
                 // exception.

@@ -107,14 +107,13 @@ namespace Addin.BrickPlacement
             }
             else
             {
-                // Automatic choice: only obstacles collected with argument 1.0 that start in the
-                // Positive sense and whose centre lies above the slab are offered to PorApoyos as
-                // pairs of 2D tuples.
+                // Automatic choice: only straight obstacles collected with argument 1.0 whose
+                // centre lies under the slab are offered to PorApoyos as pairs of 2D end points.
                 EleccionDireccion decidida = ContinuidadPositivo.PorApoyos(_contornos,
                     CollectObstacles(1.0)
-                        .Where(d => d.Inicio == ContinuidadPositivo.Sentido.Positivo)
+                        .Where(DelegateCache.Instance.IsRectangular)
                         .Where(IsCenterAboveSlab)
-                        .Select(d => ((d.Acero.Item1, d.Acero.Item2), (d.Plano.Item1, d.Plano.Item2))));
+                        .Select(DelegateCache.Instance.GetEndpointsTuple));
                 // The chosen 2D direction is lifted to a horizontal XYZ.
                 _direccion = new XYZ(decidida.Direccion.Item1, decidida.Direccion.Item2, 0);
                 // Axis-aligned directions reuse the axis labels; any other direction is labelled
@@ -297,7 +296,7 @@ namespace Addin.BrickPlacement
             var crono = Stopwatch.StartNew();
             // Every exit path below closes this section, with true on success and false on
             // cancellation or error.
-            Logger2.BeginSection(StringTable.GetString5321(), new Dictionary<string, object> // ABRE sección
+            Logger2.StartOperation(StringTable.GetString5321(), new Dictionary<string, object> // ABRE sección
             {
                 { StringTable.GetString5322(), ModelExtensions.ElementIdToLong(_slab.Id) },
                 { StringTable.GetString5323(), _direccionTexto },
@@ -547,7 +546,7 @@ namespace Addin.BrickPlacement
                 Logger2.LogInfo(resultado.BuildReport());
                 Logger2.LogInfo(_warningSwallower.GetSummary());
                 Logger2.FlushLog();
-                Logger2.EndSection(StringTable.GetString5321(), true, new Dictionary<string, object> // CIERRA sección
+                Logger2.EndOperation(StringTable.GetString5321(), true, new Dictionary<string, object> // CIERRA sección
                 {
                     { StringTable.GetString5358(), resultado.BricksPlaced },
                     { StringTable.GetString5359(), resultado.RebarsPlaced },
@@ -565,7 +564,7 @@ namespace Addin.BrickPlacement
                 resultado.ErrorMessage = StringTable.GetString5013();
                 resultado.Duration = crono.Elapsed;
                 Logger2.LogWarning(StringTable.GetString5013(), null);
-                Logger2.EndSection(StringTable.GetString5321(), false, null);
+                Logger2.EndOperation(StringTable.GetString5321(), false, null);
             }
             catch (Autodesk.Revit.Exceptions.OperationCanceledException)
             {
@@ -574,7 +573,7 @@ namespace Addin.BrickPlacement
                 resultado.ErrorMessage = StringTable.GetString5013();
                 resultado.Duration = crono.Elapsed;
                 Logger2.LogWarning(StringTable.GetString5362(), null);
-                Logger2.EndSection(StringTable.GetString5321(), false, null);
+                Logger2.EndOperation(StringTable.GetString5321(), false, null);
             }
             catch (Exception ex)
             {
@@ -585,7 +584,7 @@ namespace Addin.BrickPlacement
                 resultado.ErrorMessage = ex.Message;
                 resultado.Duration = crono.Elapsed;
                 Logger2.LogError(ex, StringTable.GetString5363());
-                Logger2.EndSection(StringTable.GetString5321(), false, null);
+                Logger2.EndOperation(StringTable.GetString5321(), false, null);
             }
 
             // The method never throws; success or failure is read from resultado.Success.

@@ -509,7 +509,7 @@ namespace Addin.BrickPlacement {
                 }
             }
 
-            _colocadorAU?.hva();
+            _colocadorAU?.ClearReferencePlanes();
             ReleaseCutPlacers();
             ReleaseColocadores();
 

@@ -38,7 +38,6 @@ namespace Addin.BrickPlacement
         private const double AJUSTE_FASE = 0.03280839895013123;
         private const double HOLGURA_LATERAL = 0.04;
         private const int MAXIMO_DE_VECINAS = 12;
-        private double? _faseVigueta;
         private int _cruzadasAjenas;
         private bool _recortadas;
 
@@ -62,7 +61,7 @@ namespace Addin.BrickPlacement
         private readonly BoundingBoxXYZ _worldBounds;
         private readonly SlabRebarSettings _params;
         private readonly TipoLadrillo _tipo;
-        private readonly BrickElementWriter _writer;
+        private BrickElementWriter _writer;
         private FamilySymbol _simbolo;
         private readonly FailureHandler _warningSwallower;
         private readonly CancellationToken _cancellationToken;
@@ -640,7 +639,7 @@ namespace Addin.BrickPlacement
                 }
 
                 // Crossings closer together than AJUSTE_FASE are merged into one support.
-                foreach ((double ini, double fin) in MergeIntervals(cruces, unionMaxima))
+                foreach ((double ini, double fin) in MergeRanges(cruces, unionMaxima))
                 {
                     // A non-blocking support is flagged as running along the joist when its
                     // crossing is longer than its enlarged width. For example, 3 ft against 2.164

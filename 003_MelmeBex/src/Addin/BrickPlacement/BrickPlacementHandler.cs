@@ -92,7 +92,7 @@ namespace Addin.BrickPlacement
             Reset();
             _startTime = DateTime.Now;
             
-            Logger2.LogOperationStart("BrickPatternPlacer", 
+            Logger2.StartOperation("BrickPatternPlacer", 
                 new Dictionary<string, object>
                 {
                     ["MaxRetries"] = MaxRetries,
@@ -288,7 +288,7 @@ namespace Addin.BrickPlacement
             IsCompleted = true;
             var totalDuration = DateTime.Now - _startTime;
             
-            Logger2.LogOperationEnd("BrickPatternPlacer", Result?.Success ?? false, 
+            Logger2.EndOperation("BrickPatternPlacer", Result?.Success ?? false, 
                 new Dictionary<string, object>
                 {
                     [StringTable.GetCachedString930()] = $"Finalizado en {totalDuration.TotalSeconds:F2}s",

@@ -9,5 +9,9 @@ namespace Autodesk.Revit.DB.Structure
         public double BarNominalDiameter { get; set; }
         /// <summary>The older API's name for the nominal diameter.</summary>
         public double BarDiameter { get => BarNominalDiameter; set => BarNominalDiameter = value; }
+        public double StandardBendDiameter { get; set; }
+        public double StandardHookBendDiameter { get; set; }
+        public double StirrupTieBendDiameter { get; set; }
+        public static RebarBarType Create(Document doc) => doc.Add(new RebarBarType());
     }
 }

@@ -24,5 +24,10 @@ namespace MelmeBex.Models.Ladrillo
         public double Ancho => T1 - T0;
 
         public double TMedio => (T0 + T1) / 2.0;
+
+        public double SMedio => (S0 + S1) / 2.0;
+
+        /// <summary>A piece with some length and width left after trimming.</summary>
+        public bool Viable => Largo > 0 && Ancho > 0;
     }
 }

@@ -278,7 +278,7 @@ namespace MelmeBex.UI.Views
             // fills the dimension boxes.
             AjustarAlEspesor(espesor);
             // Apply is enabled only once a slab's bounds are known.
-            ObbeLio.IsEnabled = true;
+            BtnApply.IsEnabled = true;
 
             // Actualizar UI cuando termine de cargar
             Loaded += (s, e) =>
