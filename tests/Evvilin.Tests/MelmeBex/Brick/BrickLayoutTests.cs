@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Addin.BrickPlacement;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using MelmeBex.Models.Ladrillo;
+using Xunit;
+
+namespace Evvilin.Tests.MelmeBex.Brick
+{
+    // The brick slab job as LadrilloWindow runs it: a BrickLayout for the picked floor, built by
+    // BrickPlacementHandler's external event with the host application set.
+    public class BrickLayoutTests
+    {
+        private const double Ft = 3.280839895013123;
+
+        private static (Document, Floor, BoundingBoxXYZ) Slab(double largo, double ancho, double espesor)
+        {
+            var doc = new Document();
+            var nivel = Level.Create(doc, 0);
+            var losa = Floor.Create(doc, new List<CurveLoop>(), ElementId.InvalidElementId, nivel.Id);
+            losa.BoundingBox = new BoundingBoxXYZ { Min = new XYZ(0, 0, -espesor * Ft), Max = new XYZ(largo * Ft, ancho * Ft, 0) };
+            return (doc, losa, losa.BoundingBox);
+        }
+
+        private static TipoLadrillo Arcilla() => CatalogoLadrillo.DeFabrica().Por("LT_ARCILLA");
+
+        private static SlabRebarSettings Settings() => new SlabRebarSettings
+        {
+            DireccionViguetas = DirectionSettings.EjeX, BrickLength = 0.30, BrickWidth = 0.30, BrickHeight = 0.15, JoistSpacing = 0.10
+        };
+
+        private static Family LoadBrickFamily(Document doc, TipoLadrillo tipo)
+        {
+            var familia = doc.Add(new Family { Name = BrickFamilyBuilder.PrefixedFamilyName(tipo) });
+            doc.Add(new FamilySymbol { Name = "h15", Family = familia });
+            return familia;
+        }
+
+        [Fact]
+        public void LayoutLaysTheBricksOfAFlatSlab()
+        {
+            var (doc, losa, caja) = Slab(4.0, 3.0, 0.20);
+            var tipo = Arcilla();
+            var familia = LoadBrickFamily(doc, tipo);
+            // As BrickPlacementHandler runs its placer (its completion goes through WPF, so the
+            // handler itself can't run here).
+            var layout = new BrickLayout(doc, losa, caja, Settings(), tipo) { UIApplication = new UIApplication(new Application()) };
+
+            PlacementReport informe = layout.BuildSlab();
+
+            // 4 × 3 m with 0.30 bricks and 0.10 joists along x: 8 rows of 14 = 112 pieces; the
+            // last row (0.20 wide) and the last column (0.10 long) are edge pieces, 14 + 7.
+            Assert.True(informe.Success, informe.ErrorMessage);
+            Assert.Equal(112, layout.GetPieceCount());
+            Assert.Equal(112, informe.BricksPlaced);
+            Assert.Equal(21, informe.BricksCut);
+            Assert.Equal(112, new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Count());
+            // The narrower last row gets one cut-to-width type of the brick family.
+            Assert.Equal(2, familia.GetFamilySymbolIds().Count);
+        }
+
+        [Fact]
+        public void WithoutTheHostApplicationOrTheBrickFamilyNothingIsPlaced()
+        {
+            var (doc, losa, caja) = Slab(4.0, 3.0, 0.20);
+            var tipo = Arcilla();
+
+            // No UI application: the run stops before the transaction group.
+            var sinUi = new BrickLayout(doc, losa, caja, Settings(), tipo).BuildSlab();
+            Assert.False(sinUi.Success);
+            Assert.False(string.IsNullOrEmpty(sinUi.ErrorMessage));
+
+            // No brick family loaded: the report names the family it looked for.
+            var sinFamilia = new BrickLayout(doc, losa, caja, Settings(), tipo) { UIApplication = new UIApplication(new Application()) }.BuildSlab();
+            Assert.False(sinFamilia.Success);
+            Assert.EndsWith(BrickFamilyBuilder.PrefixedFamilyName(tipo), sinFamilia.ErrorMessage);
+            Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)));
+        }
+
+        [Theory]
+        [InlineData(0.4, 3.0)]
+        [InlineData(60.0, 3.0)]
+        public void SlabsTooSmallOrTooLargeAreRefused(double largo, double ancho)
+        {
+            var (doc, losa, caja) = Slab(largo, ancho, 0.20);
+            Assert.Throws<ArgumentException>(() => new BrickLayout(doc, losa, caja, Settings(), Arcilla()));
+        }
+
+        [Fact]
+        public void ContinuityOfALoneSlabIsRefusedForWantOfNeighbours()
+        {
+            var (doc, losa, caja) = Slab(4.0, 3.0, 0.20);
+
+            ContinuityOptions solo = BrickLayout.Generate(doc, losa, caja, DirectionSettings.EjeX);
+            Assert.False(solo.Continuo);
+            Assert.Equal(MotivoContinuo.SinVecinos, solo.Motivo);
+
+            // A failure while building the layout gives empty options (no reason).
+            ContinuityOptions fallo = BrickLayout.Generate(doc, null, caja, DirectionSettings.EjeX);
+            Assert.False(fallo.Continuo);
+            Assert.Null(fallo.Motivo);
+        }
+    }
+}
