@@ -103,5 +103,32 @@ namespace Evvilin.Tests.MelmeBex.Brick
             Assert.False(fallo.Continuo);
             Assert.Null(fallo.Motivo);
         }
+
+        [Fact]
+        public void AutomaticDirectionRunsTheJoistsBetweenTheBeams()
+        {
+            var s = Settings();
+            s.DireccionViguetas = DirectionSettings.Automatica;
+
+            // No supports: the joists cross the longest edge, along y. Rows every 0.40 m across x
+            // (10), columns every 0.30 m along y (10).
+            var (doc0, losa0, caja0) = Slab(4.0, 3.0, 0.20);
+            Assert.Equal(100, new BrickLayout(doc0, losa0, caja0, s, Arcilla()).GetPieceCount());
+
+            // Two 0.25 × 0.50 beams under the short edges (along y): the joists span between them,
+            // along x, as with EjeX (112 pieces).
+            var (doc, losa, caja) = Slab(4.0, 3.0, 0.20);
+            foreach (double x in new[] { 0.0, 4.0 })
+            {
+                var viga = doc.Add(new FamilyInstance
+                {
+                    Category = new Category { Id = new ElementId(BuiltInCategory.OST_StructuralFraming) },
+                    StructuralType = Autodesk.Revit.DB.Structure.StructuralType.Beam,
+                    Location = new LocationCurve(Line.CreateBound(new XYZ(x * Ft, 0, -0.20 * Ft), new XYZ(x * Ft, 3.0 * Ft, -0.20 * Ft)))
+                });
+                viga.BoundingBox = new BoundingBoxXYZ { Min = new XYZ((x - 0.125) * Ft, 0, -0.70 * Ft), Max = new XYZ((x + 0.125) * Ft, 3.0 * Ft, -0.20 * Ft) };
+            }
+            Assert.Equal(112, new BrickLayout(doc, losa, caja, s, Arcilla()).GetPieceCount());
+        }
     }
 }
