@@ -17,6 +17,10 @@ namespace Autodesk.Revit.DB
             return floor;
         }
     
+        /// <summary>Stand-in: the slope is the host's work; the floor holds its profile only.</summary>
+        public static Floor Create(Document document, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId, bool isStructural, Line slopeArrow, double slope) =>
+            Create(document, profile, floorTypeId, levelId);
+
         public SlabShapeEditor GetSlabShapeEditor() => new SlabShapeEditor();
         public SlabShapeEditor SlabShapeEditor { get; } = new SlabShapeEditor();
     }

@@ -6,6 +6,8 @@ namespace Autodesk.Revit.DB
     {
         public Plane GetPlane() => _plane;
         private Plane _plane;
+        public static SketchPlane Create(Document document, ElementId levelId) =>
+            Create(document, Plane.CreateByNormalAndOrigin(XYZ.BasisZ, new XYZ(0, 0, (document.GetElement(levelId) as Level)?.Elevation ?? 0)));
         public static SketchPlane Create(Document document, Plane plane) => document.Add(new SketchPlane { _plane = plane });
     }
 }

@@ -2,7 +2,7 @@
  * Builds structural beams from the curves on one layer of an imported drawing. The constructor
  * fills the combos from the import's layers, the document's beam family types and its sorted
  * levels. Picking a type loads its parameter names as the width and height choices. Accept reads
- * the chosen layer's curves and pairs each with a width, taken from CadLayerService.FitAll when
+ * the chosen layer's curves and pairs each with a width, taken from CadGeometryService.FitAll when
  * auto-size is on or left at zero otherwise. Inside one transaction it creates a beam per pair,
  * choosing the type through GetBeamType and a shared CatalogBuilder, then can join the new beams
  * before closing the transaction and logging a summary.
@@ -52,11 +52,11 @@ namespace RalnoVan.UI.Views
 
         private void CargarDatos()
         {
-            var layers = CadLayerService.GetLayers(_doc, _import);
+            var layers = CadGeometryService.GetLayerNames(_doc, _import);
             CmbLayer.ItemsSource = layers;
-            CmbLayer.SelectedIndex = CadLayerDefaults.FindDefault(layers, CadLayerDefaults.Vigas);
+            CmbLayer.SelectedIndex = LayerNames.FindIndex(layers, LayerNames.Vigas);
 
-            _beams = CadLayerService.GetGenericModelTypes(_doc);
+            _beams = CadGeometryService.GetSymbols(_doc, BuiltInCategory.OST_StructuralFraming);
             CmbBeam.ItemsSource = _beams
                 .Select(f => f.FamilyName + ": " + f.Name)
                 .ToList();
@@ -64,10 +64,10 @@ namespace RalnoVan.UI.Views
             // parameter combos; with no types the index stays -1 and Accept refuses to run.
             if (_beams.Count > 0) CmbBeam.SelectedIndex = 0;
 
-            _levels = CadLayerService.GetSortedLevels(_doc);
+            _levels = CadGeometryService.GetLevelsSorted(_doc);
             CmbLevel.ItemsSource = _levels.Select(l => l.Name).ToList();
 
-            CmbLevel.SelectedIndex = CadLayerService.FindDefaultLevelIndex(_doc, _levels);
+            CmbLevel.SelectedIndex = CadGeometryService.DefaultLevelIndex(_doc, _levels);
         }
 
         // Al cambiar de viga, cargar los parámetros de ese tipo para elegir ancho y alto.
@@ -79,7 +79,7 @@ namespace RalnoVan.UI.Views
                 // items are being replaced.
                 if (CmbBeam.SelectedIndex < 0 || CmbBeam.SelectedIndex >= _beams.Count) return;
 
-                var paramNames = CadLayerService.GetParameterNames(_beams[CmbBeam.SelectedIndex]);
+                var paramNames = CadGeometryService.GetSymbolParameterNames(_beams[CmbBeam.SelectedIndex]);
                 CmbWidthParam.ItemsSource = paramNames;
                 CmbHeightParam.ItemsSource = paramNames;
 
@@ -110,7 +110,7 @@ namespace RalnoVan.UI.Views
                 }
 
                 string layer = CmbLayer.SelectedItem.ToString();
-                List<Curve> curves = CadLayerService.GetCurves(_doc, _import, layer);
+                List<Curve> curves = CadGeometryService.GetCurvesFromLayer(_doc, _import, layer);
 
                 if (curves.Count == 0)
                 {
@@ -153,7 +153,7 @@ namespace RalnoVan.UI.Views
                     if (autoSize && !string.IsNullOrEmpty(wParam) && !string.IsNullOrEmpty(hParam))
                     {
                         // Fitted pairs are added as returned, with no minimum-length filter.
-                        var items = CadLayerService.FitAll(curves, 3.0);
+                        var items = CadGeometryService.FitAll(curves, 3.0);
                         foreach (var (line, width) in items)
                         {
                             beamsData.Add((line, width));

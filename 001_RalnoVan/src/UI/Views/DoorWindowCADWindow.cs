@@ -2,7 +2,7 @@
  * Loads the linked CAD import's layer names, the project's door and window types and its levels
  * into combo boxes. On OK it places the chosen types on the chosen level inside one Revit
  * transaction. Each category runs only when a real layer and a type are picked, and PlaceOnLayer's
- * placed and skipped counts go into a logged summary. A ColumnCatalogService built per click is
+ * placed and skipped counts go into a logged summary. A CatalogBuilder built per click is
  * shared state: TipoParaAncho finds or creates sized types through it, and its Creados and Avisos
  * feed the summary.
  */
@@ -29,7 +29,7 @@ namespace RalnoVan.UI.Views
         /// Null until BtnOk_Click builds it; TipoParaAncho dereferences it with !, so it must run
         /// only after that.
         /// </summary>
-        private ColumnCatalogService? _catalogo;
+        private CatalogBuilder? _catalogo;
         /// <summary>
         /// These lists keep the order of the items shown in CmbDoor, CmbWin and CmbLevel, so a
         /// SelectedIndex indexes straight into them.
@@ -49,7 +49,7 @@ namespace RalnoVan.UI.Views
 
         private void CargarDatos()
         {
-            var layers = EntornoRevit.GetLayers(_doc, _import);
+            var layers = CadGeometryService.GetLayerNames(_doc, _import);
             // Index 0 is always the localized None entry, so combo indices are one higher than in
             // layers.
             var conCapa = new List<string> { "(" + RalnoVan.Localization.Lang.Get("Common_None") + ")" };
@@ -58,20 +58,20 @@ namespace RalnoVan.UI.Views
             // ToList gives the window combo its own list instead of sharing the door combo's.
             CmbWinLayer.ItemsSource = conCapa.ToList();
             // The +1 skips the None entry; a result of -1 would select None.
-            CmbDoorLayer.SelectedIndex = CadLayerReader.IndexOfLayer(layers, "PUERTA", "DOOR", "TUER") + 1;
-            CmbWinLayer.SelectedIndex = CadLayerReader.IndexOfLayer(layers, "VENTANA", "WINDOW", "MAMPARA", "FENSTER") + 1;
+            CmbDoorLayer.SelectedIndex = LayerNames.FindIndex(layers, "PUERTA", "DOOR", "TUER") + 1;
+            CmbWinLayer.SelectedIndex = LayerNames.FindIndex(layers, "VENTANA", "WINDOW", "MAMPARA", "FENSTER") + 1;
 
-            _doors = EntornoRevit.Familias(_doc, BuiltInCategory.OST_Doors);
-            _windows = EntornoRevit.Familias(_doc, BuiltInCategory.OST_Windows);
+            _doors = CadGeometryService.GetSymbols(_doc, BuiltInCategory.OST_Doors);
+            _windows = CadGeometryService.GetSymbols(_doc, BuiltInCategory.OST_Windows);
             CmbDoor.ItemsSource = _doors.Select(f => f.FamilyName + ": " + f.Name).ToList();
             CmbWin.ItemsSource = _windows.Select(f => f.FamilyName + ": " + f.Name).ToList();
             // With no types, SelectedIndex stays at -1, which BtnOk_Click checks before indexing.
             if (_doors.Count > 0) CmbDoor.SelectedIndex = 0;
             if (_windows.Count > 0) CmbWin.SelectedIndex = 0;
 
-            _levels = EntornoRevit.Niveles(_doc);
+            _levels = CadGeometryService.GetLevelsSorted(_doc);
             CmbLevel.ItemsSource = _levels.Select(l => l.Name).ToList();
-            CmbLevel.SelectedIndex = EntornoRevit.NivelKey(_doc, _levels);
+            CmbLevel.SelectedIndex = CadGeometryService.DefaultLevelIndex(_doc, _levels);
         }
 
         private void BtnClose_Click(object sender, System.Windows.RoutedEventArgs e) => Close();
@@ -89,12 +89,12 @@ namespace RalnoVan.UI.Views
                 // Unparseable text falls back to 500 mm, the XAML default, before conversion to
                 // Revit's internal feet.
                 if (!double.TryParse(TxtRadius.Text, out var tol)) tol = 500;
-                double tolFt = tol / XyzHelper.MM_PER_FT;
+                double tolFt = tol / RebarConstants.FtToMm;
                 var level = _levels[CmbLevel.SelectedIndex];
 
                 int d = 0, w = 0, skipped = 0;
                 // New each click, so Creados and Avisos cover only this run.
-                _catalogo = new ColumnCatalogService(_doc, 1);
+                _catalogo = new CatalogBuilder(_doc, CatalogDimensions.Ancho);
                 using (var tx = new Transaction(_doc, "Puertas y Ventanas desde CAD"))
                 {
                     tx.Start();
@@ -145,6 +145,36 @@ namespace RalnoVan.UI.Views
             }
         }
 
+        /// <summary>
+        /// Places one instance per opening symbol on the layer, hosted by the nearest wall of the
+        /// level within the search radius; symbols with no wall near are skipped.
+        /// </summary>
+        private (int placed, int skipped) PlaceOnLayer(string layer, FamilySymbol sym, Level level, double tolFt, bool isDoor)
+        {
+            var muros = new FilteredElementCollector(_doc).OfClass(typeof(Wall)).Cast<Wall>()
+                .Where(m => m.LevelId == level.Id && m.Location is LocationCurve lc && lc.Curve is Line).ToList();
+            var ejes = muros.Select(m => (Line)((LocationCurve)m.Location).Curve).ToList();
+            int placed = 0, skipped = 0;
+            foreach (var (muro, punto, ancho) in CadGeometryService.DetectarVanos(CadGeometryService.GetCurvesFromLayer(_doc, _import, layer), ejes, tolFt))
+            {
+                if (muro < 0) { skipped++; continue; }
+                try
+                {
+                    var tipo = TipoParaAncho(ancho, 0, sym);
+                    if (!tipo.IsActive) tipo.Activate();
+                    var fi = _doc.Create.NewFamilyInstance(new XYZ(punto.X, punto.Y, level.Elevation), tipo, muros[muro], level,
+                        Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+                    if (fi != null) placed++; else skipped++;
+                }
+                catch (Exception ex)
+                {
+                    skipped++;
+                    Log.Debug($"DoorWindowCAD.PlaceOnLayer ({(isDoor ? "door" : "window")}): {ex.GetType().Name}: {ex.Message}");
+                }
+            }
+            return (placed, skipped);
+        }
+
         // Tipo cuyo ancho (y alto, si se conoce) coincide con el del vano.
         // Si el vano no mide (0), usa el tipo elegido.
         private FamilySymbol TipoParaAncho(double widthFt, double heightFt, FamilySymbol sym)
@@ -160,7 +190,7 @@ namespace RalnoVan.UI.Views
                     new BuiltInParameter[] {BuiltInParameter.WINDOW_WIDTH, BuiltInParameter.DOOR_WIDTH, BuiltInParameter.GENERIC_WIDTH},
                     new[] { "Width", "Ancho" }, widthFt)
             };
-            string etiqueta = _catalogo!.EtiquetaTipo(widthFt).ToString();
+            string etiqueta = _catalogo!.LadoCm(widthFt);
             // Height is added only when measured, and the label becomes the width label, "x", then
             // the height label.
             if (heightFt > 0.1)
@@ -168,7 +198,7 @@ namespace RalnoVan.UI.Views
                 extras.Add(new ParametroPedido(
                     new BuiltInParameter[] {BuiltInParameter.DOOR_HEIGHT, BuiltInParameter.WINDOW_HEIGHT, BuiltInParameter.GENERIC_HEIGHT},
                     new[] { "Height", "Altura" }, heightFt));
-                etiqueta += "x" + _catalogo.EtiquetaTipo(heightFt).ToString();
+                etiqueta += "x" + _catalogo.LadoCm(heightFt);
             }
             return _catalogo!.TipoConDimension(sym, extras, etiqueta);
         }

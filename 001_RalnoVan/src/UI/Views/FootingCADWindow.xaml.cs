@@ -1,7 +1,7 @@
 /*
  * Turns the curves on one layer of an imported CAD instance into footing placements. Each detected
  * shape gives a center, width, length and angle, and one footing instance is placed per shape at
- * the chosen level and offset. With auto-size on, each shape gets a type from FootingCreator whose
+ * the chosen level and offset. With auto-size on, each shape gets a type from CatalogBuilder whose
  * two user-picked parameters are set to that shape's width and length; otherwise the selected type
  * is used as is. Choosing a footing type refills both parameter combos. All placements share one
  * transaction, and a failing shape is counted instead of stopping the run.
@@ -47,7 +47,7 @@ namespace RalnoVan.UI.Views
             CmbLayer.ItemsSource = layers;
             CmbLayer.SelectedIndex = LayerNames.FindIndex(layers, LayerNames.Zapatas);
 
-            _foots = CadGeometryService.GetFootingTypes(_doc);
+            _foots = CadGeometryService.GetSymbols(_doc, BuiltInCategory.OST_StructuralFoundation);
             // Showing "FamilyName: TypeName" keeps types with the same name in different families
             // apart.
             CmbFooting.ItemsSource = _foots.Select(f => $"{f.FamilyName}: {f.Name}").ToList();
@@ -109,7 +109,7 @@ namespace RalnoVan.UI.Views
 
                 // One creator serves the whole run, so its Creados count and Avisos list
                 // accumulate over every footing and feed the summary.
-                var creador = new FootingCreator(_doc);
+                var creador = new CatalogBuilder(_doc, CatalogDimensions.Both);
 
                 using var t = new Transaction(_doc, "Zapatas desde CAD");
                 t.Start();
@@ -126,8 +126,8 @@ namespace RalnoVan.UI.Views
                     try
                     {
                         var typeUsado = autoAjustar
-                            ? creador.GetOrCreateSized(foot, new[] { (widthParam, anchoFt), (lengthParam, largoFt) },
-                                $"{FootingCreator.Format(anchoFt)}x{FootingCreator.Format(largoFt)}")
+                            ? creador.FindOrCreateOverride(foot, new[] { (widthParam, anchoFt), (lengthParam, largoFt) },
+                                $"{creador.LadoCm(anchoFt)}x{creador.LadoCm(largoFt)}")
                             : foot;
                         var instance = _doc.Create.NewFamilyInstance(center, typeUsado, level, StructuralType.Footing);
                         if (instance != null)

@@ -37,9 +37,9 @@ namespace RalnoVan.UI.Views
             // Disposing the overlay at the end of the using block hides it even if loading throws.
             using (BusyOverlay.Show(Lang.Get("Busy_Working")))
             {
-                var layers = LevelModelingEngine.GetLayerNames(_doc, _import);
+                var layers = CadGeometryService.GetLayerNames(_doc, _import);
                 CmbLayer.ItemsSource = layers;
-                CmbLayer.SelectedIndex = LevelModelingEngine.GetSuggestedIndex(layers, LevelModelingEngine.SuggestionType.Niveles);
+                CmbLayer.SelectedIndex = LayerNames.FindIndex(layers, LayerNames.Niveles);
 
                 _levelTypes = LevelModelingEngine.GetLevelTypes(_doc);
                 CmbLevelType.ItemsSource = _levelTypes.Select(lt => lt.Name).ToList();
@@ -53,6 +53,56 @@ namespace RalnoVan.UI.Views
         // ════════════════════════════════════════════════════════════
 
         private void BtnClose_Click(object sender, RoutedEventArgs e) => Close();
+
+        private void BtnOk_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                if (CmbLayer.SelectedIndex < 0 || (ChkCrearTipo.IsChecked != true && CmbLevelType.SelectedIndex < 0))
+                {
+                    EvvilinDialog.Show("Evvilin", Lang.Get("CAD_FillAll"));
+                    return;
+                }
+                string layer = CmbLayer.SelectedItem!.ToString()!;
+                var curves = CadGeometryService.GetCurvesFromLayer(_doc, _import, layer);
+                if (curves.Count == 0) { EvvilinDialog.Show("Evvilin", Lang.Get("CAD_NoCurves")); return; }
+
+                // Millimetres, as the other CAD windows take them; unparsable text keeps 1 m and 50 mm.
+                if (!double.TryParse(TxtMinLength.Text, out double minMm) || minMm <= 0) minMm = 1000;
+                if (!double.TryParse(TxtTolerance.Text, out double tolMm) || tolMm <= 0) tolMm = 50;
+                var elevaciones = LevelModelingEngine.Elevaciones(curves, minMm / 304.8, tolMm / 304.8);
+                if (elevaciones.Count == 0) { EvvilinDialog.Show("Evvilin", Lang.Get("CAD_NoCurves")); return; }
+
+                // Heights an existing level already takes (within the tolerance) are skipped.
+                var existentes = new FilteredElementCollector(_doc).OfClass(typeof(Level)).Cast<Level>().Select(l => l.Elevation).ToList();
+                int creados = 0, omitidos = 0;
+                using var t = new Transaction(_doc, "Niveles desde CAD");
+                t.Start();
+                using (BusyOverlay.Show(Lang.Get("Busy_Working")))
+                {
+                    LevelType? tipo = ChkCrearTipo.IsChecked == true ? CrearTipoParaCapa(layer) : _levelTypes[CmbLevelType.SelectedIndex];
+                    foreach (double z in elevaciones)
+                    {
+                        if (existentes.Any(x => Math.Abs(x - z) <= tolMm / 304.8)) { omitidos++; continue; }
+                        var nivel = Level.Create(_doc, z);
+                        if (tipo != null) nivel.ChangeTypeId(tipo.Id);
+                        if (ChkAutoName.IsChecked == true) nivel.Name = LevelModelingEngine.Nombre(z);
+                        existentes.Add(z);
+                        creados++;
+                    }
+                    if (!CierreDeTransaccion.Cerrar(t, "LevelModeling")) { Close(); EvvilinDialog.Show("Evvilin", Lang.Get("CAD_NotSaved")); return; }
+                }
+                Close();
+                string msg = $"{creados} {Lang.Get("LevelMod_Created")}";
+                if (omitidos > 0) msg += $" | {omitidos} {Lang.Get("LevelMod_Skipped")}";
+                Log.Info("LevelModeling: " + msg);
+            }
+            catch (Exception ex)
+            {
+                Log.Error("LevelModeling", ex);
+                EvvilinDialog.Show(Lang.Get("Common_Error"), ex.Message);
+            }
+        }
 
         private void ChkCrearTipo_Changed(object sender, RoutedEventArgs e)
         {

@@ -58,12 +58,12 @@ namespace RalnoVan.UI.Views
             // three lists load.
             using (BusyOverlay.Show(Lang.Get("Busy_Working"), ""))
             {
-            _curvasPorCapa = EngTools.CurvasPorCapa(_doc, _import);
+            _curvasPorCapa = CadGeometryService.CurvasPorCapa(_doc, _import);
             _capas = _curvasPorCapa.Keys.OrderBy(k => k).ToList();
             // Each entry shows the layer name followed by its curve count, such as "(42)". The
             // text is never parsed back; only the index is used.
             CmbLayer.ItemsSource = _capas.Select(c => $"{c}   ({_curvasPorCapa[c].Count})").ToList();
-            CmbLayer.SelectedIndex = CapasCad.IndiceCapaSugerida(_capas, CapasCad.Luminarias);
+            CmbLayer.SelectedIndex = LayerNames.FindIndex(_capas, LayerNames.Luminarias);
 
             _luminarias = new FilteredElementCollector(_doc)
                 .OfCategory(BuiltInCategory.OST_LightingFixtures)
@@ -76,9 +76,9 @@ namespace RalnoVan.UI.Views
             // no families exist.
             if (_luminarias.Count > 0) CmbFamily.SelectedIndex = 0;
 
-            _levels = EngTools.NivelesOrdenados(_doc);
+            _levels = CadGeometryService.GetLevelsSorted(_doc);
             CmbLevel.ItemsSource = _levels.Select(l => l.Name).ToList();
-            CmbLevel.SelectedIndex = EngTools.IndiceNivelPreferido(_doc, _levels);
+            CmbLevel.SelectedIndex = CadGeometryService.DefaultLevelIndex(_doc, _levels);
             }
         }
 
@@ -161,7 +161,7 @@ namespace RalnoVan.UI.Views
                         // A position is skipped when any existing or already placed fixture lies
                         // closer than minSepFt. With the default of 0.2 m, that is anything within
                         // about 0.656 ft.
-                        if (yaHay.Any(p => EngTools.Distancia(p, centro) < minSepFt)) { saltadas++; continue; }
+                        if (yaHay.Any(p => CadGeometryService.Distancia(p, centro) < minSepFt)) { saltadas++; continue; }
                         // The symbol's angle is passed only when orientation is on; 0 makes
                         // Colocar skip rotation.
                         if (Colocar(centro, tipo, nivel, offsetFt, orientar ? giroSimbolo : 0)) { creadas++; yaHay.Add(centro); }
@@ -250,7 +250,7 @@ namespace RalnoVan.UI.Views
             {
                 // The tolerances are the centimetre values 1, 0.5 and 10, converted to feet by
                 // dividing by 30.48.
-                var circulosYPuntos = EngTools.AgruparCirculos(curvas, 1.0 / 30.48, 0.5 / 30.48, 10.0 / 30.48);
+                var circulosYPuntos = CadGeometryService.AgruparCirculos(curvas, 1.0 / 30.48, 0.5 / 30.48, 10.0 / 30.48);
                 foreach (var p in circulosYPuntos) salida.Add((p.origen, 0));
                 // Once any circle or point is found, every arc is kept out of block grouping,
                 // including arcs that were not matched as circles.
@@ -262,7 +262,7 @@ namespace RalnoVan.UI.Views
             {
                 // The remaining curves are grouped using the gap distance, and each group is taken
                 // as one block symbol.
-                foreach (var grupo in EngTools.AgruparPorProximidad(resto, gapFt))
+                foreach (var grupo in CadGeometryService.AgruparPorProximidad(resto, gapFt))
                 {
                     if (grupo.Count == 0) continue;
                     var centro = CentroideDe(grupo);
@@ -272,7 +272,7 @@ namespace RalnoVan.UI.Views
                     }
                     // A block centre within gapFt of an earlier detection is dropped, so a circle
                     // drawn inside a block yields one fixture.
-                    if (salida.Any(r => EngTools.Distancia(r.centro, centro) < gapFt)) continue; // ya cubierto por otra detección
+                    if (salida.Any(r => CadGeometryService.Distancia(r.centro, centro) < gapFt)) continue; // ya cubierto por otra detección
                     salida.Add((centro, GiroDominante(grupo)));
                 }
             }

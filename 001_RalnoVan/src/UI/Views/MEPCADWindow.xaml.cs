@@ -51,13 +51,13 @@ namespace RalnoVan.UI.Views
         {
             using (BusyOverlay.Show(RalnoVan.Localization.Lang.Get("Busy_Working")))
             {
-                List<string> layers = CadGeometryService.GetLayers(_doc, _import);
+                List<string> layers = CadGeometryService.GetLayerNames(_doc, _import);
                 CmbLayer.ItemsSource = layers;
                 // If the returned index selects no layer, BtnOk_Click later rejects the empty
                 // choice.
-                CmbLayer.SelectedIndex = LayerMatcher.IndexOfBestMatch(layers, LayerMatcher.Tuberias);
+                CmbLayer.SelectedIndex = LayerNames.FindIndex(layers, LayerNames.Tuberias);
 
-                _levels = CadGeometryService.GetLevels(_doc);
+                _levels = CadGeometryService.GetLevelsSorted(_doc);
                 CmbLevel.ItemsSource = _levels.Select(l => l.Name).ToList();
                 CmbLevel.SelectedIndex = CadGeometryService.DefaultLevelIndex(_doc, _levels);
 
@@ -115,7 +115,7 @@ namespace RalnoVan.UI.Views
                 }
 
                 string layer = CmbLayer.SelectedItem.ToString();
-                List<Autodesk.Revit.DB.Curve> allCurves = CadGeometryService.GetCurvesOnLayer(_doc, _import, layer);
+                List<Autodesk.Revit.DB.Curve> allCurves = CadGeometryService.GetCurvesFromLayer(_doc, _import, layer);
                 if (allCurves.Count == 0)
                 {
                     EvvilinDialog.Show("Evvilin", RalnoVan.Localization.Lang.Get("CAD_NoCurves"));
@@ -286,6 +286,34 @@ namespace RalnoVan.UI.Views
             }
             return lines;
         }
+
+        /// <summary>
+        /// Joins the new runs two by two: where an open end of one run meets an open end of another
+        /// (within TolUnionFt) and they are not in line, an elbow is placed. Returns the fittings made.
+        /// </summary>
+        private int ConectarTramos(List<MEPCurve> tramos)
+        {
+            int fittings = 0;
+            for (int i = 0; i < tramos.Count; i++)
+                for (int j = i + 1; j < tramos.Count; j++)
+                {
+                    foreach (Connector a in tramos[i].ConnectorManager.Connectors)
+                        foreach (Connector b in tramos[j].ConnectorManager.Connectors)
+                        {
+                            if (a.IsConnected || b.IsConnected || a.Origin.DistanceTo(b.Origin) > TolUnionFt) continue;
+                            if (Math.Abs(Direccion(tramos[i]).DotProduct(Direccion(tramos[j]))) > 0.999) continue;
+                            try
+                            {
+                                if (_doc.Create.NewElbowFitting(a, b) != null) fittings++;
+                            }
+                            catch (Exception ex) { Log.Debug("MEPCAD.ConectarTramos: " + ex.Message); }
+                        }
+                }
+            return fittings;
+        }
+
+        private static XYZ Direccion(MEPCurve tramo) =>
+            tramo.Location is LocationCurve lc && lc.Curve is Line l ? l.Direction : XYZ.Zero;
 
         private static bool MismoTramo(Autodesk.Revit.DB.Line existente, Autodesk.Revit.DB.XYZ a, Autodesk.Revit.DB.XYZ b)
         {
