@@ -907,6 +907,22 @@ namespace RalnoVan.UI.Views
                     res => Dispatcher.Invoke(() => MostrarResultado(res))));
         }
 
+        private static void Avisar(string mensaje) => EvvilinDialog.Show("Evvilin", mensaje);
+
+        /// <summary>Tally of a generation run: pieces, weight, replaced and failed pieces, the takeoff lines and any warnings.</summary>
+        private void MostrarResultado(NaveGenerationResult res)
+        {
+            var sb = new System.Text.StringBuilder();
+            sb.AppendLine($"{res.Total} {Lang.Get("Naves_PiecesCreated")} — {res.PesoTotalKg.ToString("N1", CultureInfo.InvariantCulture)} kg");
+            if (res.Reemplazados > 0) sb.AppendLine($"{res.Reemplazados} {Lang.Get("Naves_PiecesReplaced")}");
+            if (res.Fallidos > 0) sb.AppendLine($"{res.Fallidos} {Lang.Get("CAD_Failed")}");
+            if (res.Detalle.Length > 0) sb.AppendLine().AppendLine(res.Detalle);
+            foreach (var w in res.Warnings) sb.AppendLine(w);
+            Log.Info("Naves: " + sb.ToString().Replace(Environment.NewLine, " | "));
+            EvvilinDialog.Show("Evvilin", sb.ToString().TrimEnd());
+            RefrescarResumen();
+        }
+
         // ---------------------------------------------------------------------
         //  Resumen en vivo: textos de los botones y bloqueo de los campos que
         //  fija la selección.

@@ -23,7 +23,7 @@ namespace RalnoVan.UI.Views
     {
         private readonly UIApplication _uiApp;
         private readonly NaveEventHandler _handler;
-        private readonly ExpedienteSesion _sesion = new ExpedienteSesion();
+        private readonly NaveTaskSession _sesion = new NaveTaskSession();
         /// <summary>
         /// Holds one entry per NaveTipologia value, all created in the constructor, so every type
         /// already has a config when CargarTipologia runs.
@@ -50,6 +50,22 @@ namespace RalnoVan.UI.Views
             // disposed handler.
             Closed += (_, __) => _handler.Dispose();
             CargarTipologia(inicial);
+        }
+
+        /// <summary>
+        /// Shows the form of one typology: each typology keeps its own form and config, made on first
+        /// use; all share the window's selection session, so a form shown again refreshes its summary.
+        /// </summary>
+        public void CargarTipologia(NaveTipologia tipologia)
+        {
+            if (!_vistas.TryGetValue(tipologia, out var vista))
+            {
+                vista = new NaveConfigView(tipologia, _configs[tipologia], _sesion);
+                vista.Inyectar(_uiApp, _handler);
+                _vistas[tipologia] = vista;
+            }
+            else vista.RefrescarResumen();
+            MainContentHost.Content = vista;
         }
 
         private void OnDosAguasClick(object sender, RoutedEventArgs e) => CargarTipologia(NaveTipologia.DosAguas);
