@@ -37,7 +37,7 @@ namespace Autodesk.Revit.DB
         public ElementId GetTypeId() => TypeId;
 
         /// <summary>The element's parameters; get_Parameter finds a built-in one by its id (the enum value).</summary>
-        public ParameterSet Parameters { get; } = new ParameterSet();
+        public ParameterSet Parameters { get; internal set; } = new ParameterSet();
         public Parameter LookupParameter(string name) => Parameters.Find(p => p.Definition?.Name == name);
         public System.Collections.Generic.IList<Parameter> GetParameters(string name) => Parameters.FindAll(p => p.Definition?.Name == name);
         public Parameter get_Parameter(BuiltInParameter parameterId) => Parameters.Find(p => p.Id.Value == (long)parameterId);

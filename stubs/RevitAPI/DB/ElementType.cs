@@ -5,6 +5,6 @@ namespace Autodesk.Revit.DB
     {
         public string FamilyName { get; set; } = string.Empty;
         /// <summary>Stand-in: a copy of the type put into the same document.</summary>
-        public ElementType Duplicate(string name) { var copy = (ElementType)MemberwiseClone(); copy.Name = name; return Document.Add(copy); }
+        public ElementType Duplicate(string name) { var copy = (ElementType)MemberwiseClone(); copy.Name = name; copy.Parameters = new ParameterSet(); foreach (var p in Parameters) copy.Parameters.Add(p.Copy()); return Document.Add(copy); }
     }
 }
