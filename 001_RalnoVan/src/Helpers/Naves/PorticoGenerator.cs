@@ -1,7 +1,8 @@
 /*
- * The frames of a shed. AlineacionCanonica lays the shed on its supports: the long plan axis of the
- * supports (principal axis) runs along the shed and the other across it; supports within the
- * tolerance along the shed are one row, i.e. one frame; the two extreme rows across are the sides.
+ * The frames of a shed. AlineacionCanonica lays the shed on its supports: of the supports' two
+ * principal plan axes, the one with more rows of supports along it runs along the shed (the longer
+ * one when both have as many); supports within the tolerance along the shed are one row, i.e. one
+ * frame; the two extreme rows across are the sides.
  * Porticos then gives, for every frame, the feet of its two columns and its roof line from eave to
  * eave, by typology: two slopes meeting at mid-span, one slope rising from the first side to the
  * second, or a parabolic arch in SegmentosArco pieces. Three- and four-slope sheds keep two-slope
@@ -30,6 +31,10 @@ namespace RalnoVan.Helpers.Naves
             }
             double ang = 0.5 * Math.Atan2(2 * sxy, sxx - syy);
             var u = new XYZ(Math.Cos(ang), Math.Sin(ang), 0);
+            // Each frame stands on two supports, one per side, while each side holds one per frame: the
+            // length runs along the axis with more rows of supports; with as many rows both ways, along the longer one.
+            var w = new XYZ(-u.Y, u.X, 0);
+            if (Filas(soportes, w, tolFt) > Filas(soportes, u, tolFt)) u = w;
             // Canonical sense: the length axis points to +X (or +Y when it runs along Y).
             if (u.X < -1e-9 || Math.Abs(u.X) <= 1e-9 && u.Y < 0) u = u.Negate();
             var v = new XYZ(-u.Y, u.X, 0);
@@ -58,6 +63,14 @@ namespace RalnoVan.Helpers.Naves
             if (al.AleroLado1Z.HasValue && al.AleroLado2Z.HasValue && Math.Abs(al.AleroLado2Z.Value - al.AleroLado1Z.Value) > tolFt)
                 al.SlopeFromColumnsPct = Math.Abs(al.AleroLado2Z.Value - al.AleroLado1Z.Value) / al.LuzFt * 100;
             return al;
+        }
+
+        private static int Filas(IList<BuildComponentAdapter> soportes, XYZ eje, double tolFt)
+        {
+            int filas = 0; double ultima = double.MinValue;
+            foreach (var a in soportes.Select(s => s.Pie.DotProduct(eje)).OrderBy(a => a))
+                if (a - ultima > tolFt) { filas++; ultima = a; }
+            return filas;
         }
 
         /// <summary>
