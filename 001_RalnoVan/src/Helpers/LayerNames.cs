@@ -12,6 +12,7 @@ namespace RalnoVan.Helpers
         public static readonly string[] Losas = { "LOSA", "SLAB", "FORJADO", "PISO", "FLOOR" };
         public static readonly string[] Zapatas = { "ZAPATA", "FOOTING", "CIMENT", "FOUNDATION" };
         public static readonly string[] Vigas = { "VIGA", "BEAM" };
+        public static readonly string[] Muros = { "MURO", "WALL", "TABIQUE" };
         public static readonly string[] Ejes = { "EJE", "GRID", "AXIS" };
         public static readonly string[] Niveles = { "NIVEL", "LEVEL", "NPT" };
         public static readonly string[] Luminarias = { "LUMIN", "LIGHT", "ILUMIN" };

@@ -52,19 +52,19 @@ namespace RalnoVan.UI.Views
         {
             using (BusyOverlay.Show(Localization.Lang.Get("Busy_Working")))
             {
-                var layers = CadCurveConverter.GetLayers(_doc, _import);
+                var layers = CadGeometryService.GetLayerNames(_doc, _import);
                 CmbLayer.ItemsSource = layers;
-                CmbLayer.SelectedIndex = CadLayerService.FindPreferred(layers, CadLayerService.Vigas);
+                CmbLayer.SelectedIndex = LayerNames.FindIndex(layers, LayerNames.Vigas);
 
                 // _beamTypes is assigned before the combo is filled, because selecting index 0
                 // fires CmbBeamFamily_SelectionChanged, whose bounds check reads this list.
-                _beamTypes = CadCurveConverter.GetStructuralFamilySymbols(_doc);
+                _beamTypes = CadGeometryService.GetSymbols(_doc, BuiltInCategory.OST_StructuralFraming);
                 CmbBeamFamily.ItemsSource = _beamTypes.Select(f => $"{f.FamilyName}: {f.Name}").ToList();
                 if (_beamTypes.Count > 0) CmbBeamFamily.SelectedIndex = 0;
 
-                _levels = CadCurveConverter.GetLevels(_doc);
+                _levels = CadGeometryService.GetLevelsSorted(_doc);
                 CmbLevel.ItemsSource = _levels.Select(l => l.Name).ToList();
-                CmbLevel.SelectedIndex = CadCurveConverter.BestLevelIndex(_doc, _levels);
+                CmbLevel.SelectedIndex = CadGeometryService.DefaultLevelIndex(_doc, _levels);
             }
         }
 
@@ -77,7 +77,7 @@ namespace RalnoVan.UI.Views
             // the using still disposes the overlay.
             if (CmbBeamFamily.SelectedIndex < 0 || CmbBeamFamily.SelectedIndex >= _beamTypes.Count) return;
             var type = _beamTypes[CmbBeamFamily.SelectedIndex];
-            var numericas = CadCurveConverter.GetNumericParameterNames(type);
+            var numericas = CadGeometryService.GetSymbolParameterNames(type);
             CmbWidthParam.ItemsSource = numericas;
             CmbHeightParam.ItemsSource = numericas;
             if (numericas.Count > 0)
@@ -106,7 +106,7 @@ namespace RalnoVan.UI.Views
                 }
 
                 string layer = CmbLayer.SelectedItem?.ToString() ?? "";
-                List<Curve> curvas = CadCurveConverter.GetCurvesFromLayer(_doc, _import, layer);
+                List<Curve> curvas = CadGeometryService.GetCurvesFromLayer(_doc, _import, layer);
                 if (curvas.Count == 0)
                 {
                     EvvilinDialog.Show("Evvilin", Localization.Lang.Get("CAD_NoCurves"));
@@ -156,7 +156,7 @@ namespace RalnoVan.UI.Views
                     int vigasCreadas = 0, omitidas = 0, fallidas = 0;
                     // This resolver is shared across the loop, so its Creados count and Avisos
                     // messages gather over all beams for the summary.
-                    var tipos = new RalnoVan.Services.TipoDinamicoResolver(_doc, RalnoVan.Services.TipoDinamicoResolver.EtiquetaCad);
+                    var tipos = new CatalogBuilder(_doc, CatalogDimensions.Both);
                     var vigasCreadasIds = new List<ElementId>();
                     foreach (var (eje, seccion) in ejes)
                     {
@@ -169,13 +169,13 @@ namespace RalnoVan.UI.Views
                         // Ancho = sección del eje, alto = profundidad indicada.
                         if (autoSize && seccion > 0.05 && profundidadM > 0 && !string.IsNullOrEmpty(widthParam) && !string.IsNullOrEmpty(heightParam))
                         {
-                            // The type name joins tipos.Cm(seccion) with the depth in millimetres;
+                            // The type name joins tipos.LadoCm(seccion) with the depth in millimetres;
                             // a depth of 0.30 m gives "…x300".
-                            usar = tipos.Resolver(sym, new[]
+                            usar = tipos.FindOrCreateOverride(sym, new[]
                             {
                                 (widthParam, seccion),
                                 (heightParam, profundidadFt)
-                            }, string.Format("{0}x{1}", tipos.Cm(seccion), System.Math.Round(profundidadM * 1000.0)));
+                            }, string.Format("{0}x{1}", tipos.LadoCm(seccion), System.Math.Round(profundidadM * 1000.0)));
                         }
 
                         try
@@ -239,7 +239,7 @@ namespace RalnoVan.UI.Views
         private static List<(Line eje, double seccionM)> DetectarEjes(
             List<Curve> curves, bool lineaUnica, double minLargoFt)
         {
-            // Each entry pairs an axis with the second value returned by FromCurvesGrouped, or 0.0
+            // Each entry pairs an axis with the second value returned by FitAll, or 0.0
             // for fallback axes.
             var resultado = new List<(Line, double)>();
 
@@ -249,7 +249,7 @@ namespace RalnoVan.UI.Views
             {
                 // Grouping is skipped when single-line drawing is checked; only lines at least
                 // minLargoFt long are kept, so with 0.984 ft a 0.9 ft line is dropped.
-                foreach (var (ln, con) in CadCurveConverter.FromCurvesGrouped(curves, 4.0))
+                foreach (var (ln, con) in CadGeometryService.FitAll(curves, 4.0))
                 {
                     if (ln.Length >= minLargoFt) resultado.Add((ln, con));
                 }
@@ -259,7 +259,7 @@ namespace RalnoVan.UI.Views
             // filter.
             if (resultado.Count == 0)
             {
-                foreach (var ln in CadCurveConverter.FromAxes(curves, 0.05))
+                foreach (var ln in CadGeometryService.GetLines(curves, 0.05))
                     if (ln.Length >= minLargoFt) resultado.Add((ln, 0.0));
             }
 
@@ -303,8 +303,8 @@ namespace RalnoVan.UI.Views
             const double tol = 0.05 / 0.3048;
             var a0 = a.GetEndPoint(0); var a1 = a.GetEndPoint(1);
             var b0 = b.GetEndPoint(0); var b1 = b.GetEndPoint(1);
-            bool mismoSentido = CadCurveConverter.Distance(a0, b0) < tol && CadCurveConverter.Distance(a1, b1) < tol;
-            bool sentidoInverso = CadCurveConverter.Distance(a0, b1) < tol && CadCurveConverter.Distance(a1, b0) < tol;
+            bool mismoSentido = CadGeometryService.Distancia(a0, b0) < tol && CadGeometryService.Distancia(a1, b1) < tol;
+            bool sentidoInverso = CadGeometryService.Distancia(a0, b1) < tol && CadGeometryService.Distancia(a1, b0) < tol;
             // Both endpoints must match, in the same or reversed order; lines that overlap but end
             // elsewhere count as different axes.
             return mismoSentido || sentidoInverso;
@@ -319,9 +319,9 @@ namespace RalnoVan.UI.Views
             // Ids are resolved again and nulls are dropped, so elements missing from the document
             // are not passed to the join.
             var vigas = ids.Select(id => _doc.GetElement(id)).Where(e => e != null).ToList();
-            var avisos = new RalnoVan.Services.AvisosUniones();
-            RalnoVan.Services.UnionesJoinGeometry.Unir(_doc, vigas, true,
-                RalnoVan.Services.JoinGeometryResolver.Resolver(), avisos, null, true);
+            var avisos = new JoinResult();
+            JoinBatchService.JoinFamiliesMatrixGpt(_doc, vigas, true,
+                JoinRules.Auto(), avisos, null, true);
             // Only the count of joins Revit rejected is logged; those rejections do not stop the
             // beam creation.
             if (avisos.Fallidos > 0)

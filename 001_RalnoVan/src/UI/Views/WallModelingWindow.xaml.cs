@@ -1,6 +1,6 @@
 /*
  * Turns one layer of an imported CAD drawing into Revit walls. LoadData fills the layer, wall-type
- * and level combos from the ConstructorMuros helpers and keeps the type and level lists in fields
+ * and level combos from CadGeometryService and keeps the type and level lists in fields
  * whose order matches the combos, so a selected index maps straight back to its element. On
  * accept, the chosen layer's curves are collapsed into straight segments that carry a width. Each
  * segment becomes a wall inside one transaction, with a type matched to the drawn width and the
@@ -41,22 +41,22 @@ namespace RalnoVan.UI.Views
         {
             using (Helpers.BusyOverlay.Show(Lang.Get("Busy_Working"), ""))
             {
-                var layers = RalnoVan.Acciones.Edificacion.ConstructorMuros.GetLayers(_doc, _import);
+                var layers = Helpers.CadGeometryService.GetLayerNames(_doc, _import);
                 CmbLayer.ItemsSource = layers;
-                CmbLayer.SelectedIndex = RalnoVan.Acciones.Edificacion.ConstructorMuros.SuggestWallLayer(layers);
+                CmbLayer.SelectedIndex = Helpers.LayerNames.FindIndex(layers, Helpers.LayerNames.Muros);
 
-                _wallTypes = RalnoVan.Acciones.Edificacion.ConstructorMuros.GetWallTypes(_doc);
+                _wallTypes = Helpers.CadGeometryService.GetWallTypes(_doc);
                 var typeNames = _wallTypes.Select(w => w.Name).ToList();
                 CmbWallType1.ItemsSource = typeNames;
                 if (_wallTypes.Count > 0) CmbWallType1.SelectedIndex = 0;
 
-                _levels = RalnoVan.Acciones.Edificacion.ConstructorMuros.GetLevels(_doc);
+                _levels = Helpers.CadGeometryService.GetLevelsSorted(_doc);
                 var levelNames = _levels.Select(l => l.Name).ToList();
                 CmbBaseLevel.ItemsSource = levelNames;
                 CmbTopLevel.ItemsSource = levelNames;
                 if (_levels.Count > 0)
                 {
-                    int sug = RalnoVan.Acciones.Edificacion.ConstructorMuros.SuggestBaseLevel(_doc, _levels);
+                    int sug = Helpers.CadGeometryService.DefaultLevelIndex(_doc, _levels);
                     CmbBaseLevel.SelectedIndex = sug;
                     // The top level defaults to the one after the suggested base but stays inside
                     // the list: with three levels and a suggested base index of 2, both combos
@@ -76,15 +76,15 @@ namespace RalnoVan.UI.Views
                 // keep their unconnected height.
                 if (CmbLayer.SelectedIndex < 0 || CmbWallType1.SelectedIndex < 0 || CmbBaseLevel.SelectedIndex < 0)
                 {
-                    Helpers.EvvilinDialog.Show("Evvilin", Lang.Get("CAD_FillAll"));
+                    EvvilinDialog.Show("Evvilin", Lang.Get("CAD_FillAll"));
                     return;
                 }
 
                 string layer = CmbLayer.SelectedItem?.ToString() ?? "";
-                var allCurves = Acciones.Edificacion.ConstructorMuros.GetCurves(_doc, _import, layer);
+                var allCurves = Helpers.CadGeometryService.GetCurvesFromLayer(_doc, _import, layer);
                 if (allCurves.Count == 0)
                 {
-                    Helpers.EvvilinDialog.Show("Evvilin", Lang.Get("CAD_NoCurves"));
+                    EvvilinDialog.Show("Evvilin", Lang.Get("CAD_NoCurves"));
                     return;
                 }
 
@@ -101,7 +101,7 @@ namespace RalnoVan.UI.Views
                 double topOffsetFt = topOffset / 304.8;
 
                 // Segmentos planos colapsados por eje + grosor desde el ancho
-                var segments = RalnoVan.Acciones.Edificacion.ConstructorMuros.CollapseWallSegments(allCurves, 2.0);
+                var segments = Helpers.CadGeometryService.CollapseWallSegments(allCurves, 2.0);
                 if (segments.Count == 0)
                 {
                     EvvilinDialog.Show("Evvilin", Lang.Get("CAD_NoCurves"));
@@ -165,7 +165,7 @@ namespace RalnoVan.UI.Views
                     // The window closes on both paths before any message is shown. If the closing
                     // helper returns false, only the not-saved message appears and no summary is
                     // logged.
-                    if (!Helpers.CierreDeTransaccion.Cerrar(t, "WallModeling")) { Close(); Helpers.EvvilinDialog.Show("Evvilin", Lang.Get("CAD_NotSaved")); return; }
+                    if (!Helpers.CierreDeTransaccion.Cerrar(t, "WallModeling")) { Close(); EvvilinDialog.Show("Evvilin", Lang.Get("CAD_NotSaved")); return; }
                     Close();
                     string msg = $"{created} {Lang.Get("WallMod_Created")}";
                     if (typeResolver.Creados > 0) msg += $"\n{typeResolver.Creados} {Lang.Get("WallMod_TypesCreated")}";
@@ -182,7 +182,7 @@ namespace RalnoVan.UI.Views
                 // Failures outside the per-segment tries, such as reading curves or creating the
                 // transaction, end up here and are shown with their message.
                 Helpers.Log.Error("WallModeling failed", ex);
-                Helpers.EvvilinDialog.Show(Lang.Get("Common_Error"), ex.Message);
+                EvvilinDialog.Show(Lang.Get("Common_Error"), ex.Message);
             }
         }
     }
