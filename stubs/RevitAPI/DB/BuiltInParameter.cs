@@ -181,6 +181,7 @@ namespace Autodesk.Revit.DB
         WALL_BOTTOM_IS_ATTACHED = -5033,
         GEOM_VISIBILITY_PARAM = -5101,
         GRID_HEAD_TAG = -5102,
+        GRID_BUBBLE_SIZE = -5190,
         IS_VISIBLE_PARAM = -5103,
         LEVEL_HEAD_TAG = -5104,
         TEXT_BACKGROUND = -5105,

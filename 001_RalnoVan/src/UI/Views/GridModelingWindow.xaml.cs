@@ -49,11 +49,11 @@ namespace RalnoVan.UI.Views
         {
             using (BusyOverlay.Show(Lang.Get("Busy_Working")))
             {
-                var layers = CadGridService.GetLayerNames(_doc, _import);
+                var layers = CadGeometryService.GetLayerNames(_doc, _import);
                 CmbLayer.ItemsSource     = layers;
-                // The layer combo starts on whatever index CadLayers.FindLayer returns for
-                // CadLayers.Ejes among the drawing's layers.
-                CmbLayer.SelectedIndex   = CadLayers.FindLayer(layers, CadLayers.Ejes);
+                // The layer combo starts on whatever index LayerNames.FindIndex returns for
+                // LayerNames.Ejes among the drawing's layers.
+                CmbLayer.SelectedIndex   = LayerNames.FindIndex(layers, LayerNames.Ejes);
 
                 _gridTypes = CadGridService.GetGridTypes(_doc);
                 CmbGridType.ItemsSource = _gridTypes.Select(gt => gt.Name).ToList();
@@ -64,6 +64,73 @@ namespace RalnoVan.UI.Views
         }
 
         private void BtnClose_Click(object sender, RoutedEventArgs e) => Close();
+
+        /// <summary>
+        /// Reads the layer's lines (at least the minimum length), merges those on one column, splits
+        /// them into the two families (mostly along X, the rest), extends both to the common
+        /// envelope, skips lines an existing grid already covers and creates the rest, named 1, 2, 3…
+        /// across the first family and A, B, C… across the second when auto-naming is on.
+        /// </summary>
+        private void BtnOk_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                if (CmbLayer.SelectedIndex < 0 || (ChkCrearTipo.IsChecked != true && CmbGridType.SelectedIndex < 0))
+                {
+                    EvvilinDialog.Show("Evvilin", Lang.Get("CAD_FillAll"));
+                    return;
+                }
+                string layer = CmbLayer.SelectedItem!.ToString()!;
+                // Millimetres; unparsable text keeps 1 m and 100 mm.
+                if (!double.TryParse(TxtMinLength.Text, out double minMm) || minMm <= 0) minMm = 1000;
+                if (!double.TryParse(TxtTolerance.Text, out double tolMm) || tolMm <= 0) tolMm = 100;
+                double tolFt = tolMm / 304.8;
+                var lineas = CadGeometryService.GetCurvesFromLayer(_doc, _import, layer).OfType<Line>()
+                    .Where(l => l.Length >= minMm / 304.8).ToList();
+                if (lineas.Count == 0) { EvvilinDialog.Show("Evvilin", Lang.Get("CAD_NoCurves")); return; }
+
+                var ejes = DeduplicateGridLines(lineas, tolFt);
+                var verticales = ejes.Where(l => Math.Abs(l.Direction.Y) > Math.Abs(l.Direction.X)).OrderBy(l => GetPerpPosition(l, false)).ToList();
+                var horizontales = ejes.Where(l => Math.Abs(l.Direction.Y) <= Math.Abs(l.Direction.X)).OrderBy(l => GetPerpPosition(l, true)).ToList();
+                ExtenderALaEnvolvente(verticales, horizontales);
+
+                var existentes = new FilteredElementCollector(_doc).OfClass(typeof(Grid)).Cast<Grid>().ToList();
+                int creados = 0, omitidos = 0, fallidos = 0;
+                using var t = new Transaction(_doc, "Ejes desde CAD");
+                t.Start();
+                using (BusyOverlay.Show(Lang.Get("Busy_Working")))
+                {
+                    GridType? tipo = ChkCrearTipo.IsChecked == true ? CrearTipoParaCapa(layer) : _gridTypes[CmbGridType.SelectedIndex];
+                    var nombrados = verticales.Select((l, i) => (l, (i + 1).ToString()))
+                        .Concat(horizontales.Select((l, i) => (l, GetLetterName(i))));
+                    foreach (var (linea, nombre) in nombrados)
+                    {
+                        if (IsDuplicateGrid(linea, existentes, tolFt)) { omitidos++; continue; }
+                        var grid = CreateGrid(linea, tipo);
+                        if (grid == null) { fallidos++; continue; }
+                        if (ChkAutoName.IsChecked == true)
+                        {
+                            // A name another grid already holds is left to Revit's own numbering.
+                            try { grid.Name = nombre; }
+                            catch (Exception ex) { Log.Debug("GridModeling: nombre " + nombre + " — " + ex.Message); }
+                        }
+                        existentes.Add(grid);
+                        creados++;
+                    }
+                    if (!CierreDeTransaccion.Cerrar(t, "GridModeling")) { Close(); EvvilinDialog.Show("Evvilin", Lang.Get("CAD_NotSaved")); return; }
+                }
+                Close();
+                string msg = $"{creados} {Lang.Get("GridMod_Created")}";
+                if (omitidos > 0) msg += $" | {omitidos} {Lang.Get("GridMod_Skipped")}";
+                if (fallidos > 0) msg += $" | {fallidos} {Lang.Get("CAD_Failed")}";
+                Log.Info("GridModeling: " + msg);
+            }
+            catch (Exception ex)
+            {
+                Log.Error("GridModeling", ex);
+                EvvilinDialog.Show(Lang.Get("Common_Error"), ex.Message);
+            }
+        }
 
         /// <summary>
         /// The null checks let this handler run harmlessly if it fires before the named controls
@@ -152,6 +219,25 @@ namespace RalnoVan.UI.Views
 
             ExtenderGrupo(group1, esquinas, margen);
             ExtenderGrupo(group2, esquinas, margen);
+        }
+
+        /// <summary>
+        /// Replaces each line of the group by the same axis running over the whole envelope: from the
+        /// lowest to the highest projection of the envelope's corners on the line, plus the margin at
+        /// both ends, at the line's own height.
+        /// </summary>
+        private static void ExtenderGrupo(List<Line> grupo, XYZ[] esquinas, double margen)
+        {
+            for (int i = 0; i < grupo.Count; i++)
+            {
+                var a = grupo[i].GetEndPoint(0);
+                var dir = new XYZ(grupo[i].Direction.X, grupo[i].Direction.Y, 0).Normalize();
+                var plano = new XYZ(a.X, a.Y, 0);
+                double t0 = esquinas.Min(c => (c - plano).DotProduct(dir)) - margen;
+                double t1 = esquinas.Max(c => (c - plano).DotProduct(dir)) + margen;
+                var p0 = plano + dir * t0; var p1 = plano + dir * t1;
+                grupo[i] = Line.CreateBound(new XYZ(p0.X, p0.Y, a.Z), new XYZ(p1.X, p1.Y, a.Z));
+            }
         }
 
         /// <summary>
