@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
+using RalnoVan.Acciones.Edificacion;
 using RalnoVan.Helpers;
 using RalnoVan.Services;
 using Xunit;
@@ -198,6 +199,46 @@ namespace Evvilin.Tests.RalnoVan
             // Of the six pairs only the boxed beam and the far one do not touch; beams with no box are left to the host.
             Assert.Equal(5, r.Unidos);
             Assert.Equal(0, r.Fallidos);
+        }
+        [Fact]
+        public void Walls_drawn_with_both_faces_get_their_thickness_and_a_type_of_it()
+        {
+            // A 15 cm wall drawn by its two faces, and a partition drawn as a single line.
+            var curvas = new List<Curve> { L(0, 0, 8, 0), L(0, 0.148, 8, 0.148), L(10, 0, 10, 5) };
+            var tramos = CadGeometryService.CollapseWallSegments(curvas, 2.0).OrderByDescending(t => t.WidthMm).ToList();
+            Assert.Equal(2, tramos.Count);
+            Assert.Equal(148, tramos[0].WidthMm, 6);
+            Assert.Equal(0.074, tramos[0].Line.GetEndPoint(0).Y / M, 6);
+            Assert.Equal(0, tramos[1].WidthMm);
+
+            var doc = new Document();
+            var cs = CompoundStructure.CreateSimpleCompoundStructure(new[] {
+                new CompoundStructureLayer(0.02 * M, MaterialFunctionAssignment.Finish1, ElementId.InvalidElementId),
+                new CompoundStructureLayer(0.10 * M, MaterialFunctionAssignment.Structure, ElementId.InvalidElementId),
+                new CompoundStructureLayer(0.02 * M, MaterialFunctionAssignment.Finish2, ElementId.InvalidElementId) });
+            var muro = doc.Add(new WallType { Name = "Ladrillo" });
+            muro.SetCompoundStructure(cs);
+            var tipos = new MuroTypeResolver(doc, 1);
+
+            var t15 = tipos.Resolve(muro, tramos[0].WidthMm);   // 148 mm rounds to 150 mm
+            Assert.Equal("Ladrillo 150 mm", t15.Name);
+            Assert.Equal(0.15, t15.GetCompoundStructure().GetWidth() / M, 6);
+            Assert.Same(t15, tipos.Resolve(muro, 152));
+            Assert.Same(muro, tipos.Resolve(muro, 140));        // the 14 cm type it already is
+            Assert.Same(muro, tipos.Resolve(muro, 30));         // finishes alone are thicker
+            Assert.Equal((1, 1), (tipos.Creados, tipos.Avisos.Count));
+        }
+
+        [Fact]
+        public void Grid_bubble_size_is_the_usual_circle_on_the_layer_at_the_view_scale()
+        {
+            var doc = new Document { ActiveView = new ViewPlan { Scale = 100 } };
+            Arc Circulo(double x, double r) => Arc.Create(P(x, 0), r * M, 0, 2 * Math.PI, XYZ.BasisX, XYZ.BasisY);
+            var import = Dibujo(doc, ("EJES", L(0, 0, 0, 20)), ("EJES", Circulo(0, 0.4)), ("EJES", Circulo(6, 0.4)), ("EJES", Circulo(12, 0.5)),
+                ("COTAS", Circulo(0, 2)));
+
+            Assert.Equal(8.0, CadGridService.GetMarkSizeMeters(doc, import, "EJES") * 304.8, 6);   // 0.8 m at 1:100 is 8 mm on paper
+            Assert.Equal(0, CadGridService.GetMarkSizeMeters(doc, import, "MUROS"));
         }
     }
 }
