@@ -104,5 +104,41 @@ namespace Evvilin.Tests.RalnoVan
             Assert.Equal(7, puntos.Count);
             Assert.Equal(4.0 / 3, puntos[1].Y / M, 6);
         }
+        [Fact]
+        public void Supports_on_one_line_generate_nothing_and_say_why()
+        {
+            var doc = new Document();
+            var res = NaveGenerationRunner.Generar(doc, new[] { Columna(0, 0, 6), Columna(6, 0, 6) }, new NaveIndustrialConfig(), null);
+
+            Assert.Equal(0, res.Total);
+            Assert.Single(res.Warnings);
+            Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(DirectShape)).ToElements());
+        }
+
+        [Fact]
+        public void The_takeoff_sums_the_shed_pieces_by_type_and_leaves_other_shapes_out()
+        {
+            var doc = new Document();
+            DirectShape Pieza(string app, string tipo, double largoM, double kg)
+            {
+                var ds = doc.Add(new DirectShape { ApplicationId = app, ApplicationDataId = "NAVE_DOS_AGUAS|" + tipo });
+                var t = new Parameter("DRAW_TIPO", StorageType.String); t.Set(tipo); ds.Parameters.Add(t);
+                var l = new Parameter("DRAW_LONGITUD", StorageType.Double); l.Set(largoM * M); ds.Parameters.Add(l);
+                var p = new Parameter("DRAW_PESO", StorageType.Double); p.Set(kg); ds.Parameters.Add(p);
+                return ds;
+            }
+            Pieza("EVVILIN_NAVE", "COLUMNA", 7, 270);
+            Pieza("EVVILIN_NAVE", "COLUMNA", 7, 270);
+            Pieza("EVVILIN_NAVE", "CORREA", 12, 55);
+            Pieza("OTRA_APP", "COLUMNA", 3, 100);
+
+            var lineas = NaveModelBuilder.Metrado(doc).Split('\n');
+
+            Assert.Equal(2, lineas.Length);
+            Assert.StartsWith("COLUMNA", lineas[0]);
+            Assert.Contains("14.00 m", lineas[0]);
+            Assert.Contains("540.0 kg", lineas[0]);
+            Assert.Equal("", NaveModelBuilder.Metrado(new Document()));
+        }
     }
 }
