@@ -12,7 +12,7 @@ namespace Autodesk.Revit.DB.Structure
         public RebarStyle Style { get; set; }
         public IList<Curve> Curves { get; set; } = new List<Curve>();
         public int Quantity { get; set; } = 1;
-        public int NumberOfBarPositions => Quantity;
+        public int NumberOfBarPositions => ShapeDrivenAccessor.LayoutRule == RebarLayoutRule.Single ? Quantity : ShapeDrivenAccessor.Quantity;
         public double TotalLength { get; set; }
         public RebarTerminationOrientation TerminationOrientationAtStart { get; set; }
         public RebarTerminationOrientation TerminationOrientationAtEnd { get; set; }
