@@ -16,7 +16,7 @@ using RalnoVan.Services.Nudos;
 namespace RalnoVan.Helpers
 {
     /// <summary>Estribos de nudo viga-columna a partir del estribo de la propia columna.</summary>
-    internal sealed class EmisorNudos
+    public sealed class EmisorNudos
     {
         private const double FtMm = 304.8;
         /// <summary>Tope de la separación automática (mm).</summary>

@@ -5,7 +5,7 @@
 namespace RalnoVan.Helpers
 {
     /// <summary>Las cifras de una tanda de nudos.</summary>
-    internal sealed class ResultadoNudos
+    public sealed class ResultadoNudos
     {
         public int Nudos { get; set; }
         public int Estribos { get; set; }

@@ -5,7 +5,7 @@
 namespace RalnoVan.Helpers
 {
     /// <summary>Las cifras de una tanda de vanos.</summary>
-    internal sealed class ResultadoVanos
+    public sealed class ResultadoVanos
     {
         public int Vanos { get; set; }
         public int Barras { get; set; }

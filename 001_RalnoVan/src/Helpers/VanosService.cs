@@ -17,7 +17,7 @@ using RalnoVan.Acciones.RefuerzoVanos;
 namespace RalnoVan.Helpers
 {
     /// <summary>Barras de borde y diagonales alrededor de huecos en muros y losas.</summary>
-    internal sealed class VanosService
+    public sealed class VanosService
     {
         private const double FtMm = 304.8;
 
