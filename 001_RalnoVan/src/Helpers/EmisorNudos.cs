@@ -1,8 +1,8 @@
 /*
- * Places the stirrups of beam-column joints. For each column the joints are the height bands where
- * beams cross it (RebarUtils.GetCrossingBeamIntervals, merged), the bands the column's own stirrups
- * skip. The column's existing stirrup outside every joint is the template: its bar type and its
- * loop, moved to each height, make the joint stirrups. With Reemplazar, column stirrups lying wholly
+ * Places the stirrups of beam-column joints. For each column the joints are the height bands that
+ * RebarUtils.FindBeamExclusions gives, the bands the column's own stirrups skip. The column's
+ * existing stirrup outside every joint is the template: its bar type and its loop, moved to each
+ * height, make the joint stirrups. With Reemplazar, column stirrups lying wholly
  * inside a joint are deleted first. The spacing is the manual one, or in automatic mode the
  * smallest of the template set's spacing, a quarter of the column's smaller side and 150 mm.
  */
@@ -48,7 +48,7 @@ namespace RalnoVan.Helpers
             BoundingBoxXYZ? caja = columna.get_BoundingBox(null);
             if (caja == null) { resultado.SinViga++; return; }
 
-            var nudos = Nudos(caja);
+            var nudos = RebarUtils.FindBeamExclusions(_doc, columna, caja);
             if (nudos.Count == 0) { resultado.SinViga++; return; }
 
             var estribos = Estribos(columna);
@@ -116,22 +116,6 @@ namespace RalnoVan.Helpers
             var marco = MarcoPieza.De(columna);
             if (marco != null) s = Math.Min(s, Math.Min(marco.LargoX, marco.LargoY) * FtMm / 4);
             return Math.Max(MinimoMm, s);
-        }
-
-        /// <summary>Las franjas de altura donde las vigas cruzan la columna, unidas.</summary>
-        private List<(double Z0, double Z1)> Nudos(BoundingBoxXYZ caja)
-        {
-            var franjas = RebarUtils.GetCrossingBeamIntervals(_doc, caja, caja.Min.Z, caja.Max.Z)
-                .OrderBy(f => f.zMin).ToList();
-            var unidas = new List<(double Z0, double Z1)>();
-            foreach (var (z0, z1) in franjas)
-            {
-                if (unidas.Count > 0 && z0 <= unidas[unidas.Count - 1].Z1 + Tol)
-                    unidas[unidas.Count - 1] = (unidas[unidas.Count - 1].Z0, Math.Max(unidas[unidas.Count - 1].Z1, z1));
-                else
-                    unidas.Add((z0, z1));
-            }
-            return unidas;
         }
 
         private static bool DentroDeAlguno(double z, List<(double Z0, double Z1)> nudos) =>
