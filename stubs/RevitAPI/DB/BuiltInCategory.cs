@@ -134,5 +134,6 @@ namespace Autodesk.Revit.DB
         OST_Views = -2099011,
         OST_StructConnectionAnchors = -2009081,
         OST_Mass = -2003400,
+        OST_ImportObjectStyles = -2000200,
     }
 }

@@ -16,6 +16,8 @@ namespace Autodesk.Revit.DB
         public static Category GetCategory(Document document, BuiltInCategory categoryId) => new Category { Id = new ElementId((long)categoryId), Name = categoryId.ToString() };
         public static Category GetCategory(Document document, ElementId categoryId) => new Category { Id = categoryId, Name = categoryId.ToString() };
         public bool AllowsBoundParameters { get; set; } = true;
+        public bool IsCuttable { get; set; }
+        public bool IsVisibleInUI { get; set; } = true;
         public bool get_AllowsVisibilityControl(View view) => CategoryType == CategoryType.Model || CategoryType == CategoryType.Annotation;
     }
 }

@@ -3,6 +3,10 @@ namespace Autodesk.Revit.DB
 {
     public class OverrideGraphicSettings
     {
+        public OverrideGraphicSettings() { }
+        /// <summary>Stand-in: a copy of every setting of the other.</summary>
+        public OverrideGraphicSettings(OverrideGraphicSettings other) { if (other != null) foreach (var p in typeof(OverrideGraphicSettings).GetProperties()) if (p.CanWrite) p.SetValue(this, p.GetValue(other)); }
+        public bool IsSurfaceBackgroundPatternVisible { get; private set; } = true;
         public Color ProjectionLineColor { get; private set; }
         public Color SurfaceForegroundPatternColor { get; private set; }
         public ElementId SurfaceForegroundPatternId { get; private set; } = ElementId.InvalidElementId;

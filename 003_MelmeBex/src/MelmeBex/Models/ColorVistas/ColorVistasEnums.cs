@@ -9,6 +9,7 @@ namespace MelmeBex.Models.ColorVistas
         Superficie = 1,
         Lineas = 2,
         Filtro = 3,
+        Anotaciones = 4,
     }
 
     public enum PestanaVista

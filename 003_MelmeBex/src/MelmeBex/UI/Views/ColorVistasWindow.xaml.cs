@@ -56,7 +56,7 @@ namespace MelmeBex.UI.Views
         /// Every Revit write (apply and restore) is passed to this handler as a lambda that
         /// receives the application, instead of being run directly from the click.
         /// </summary>
-        private readonly ExternalEventHandler _handler = new();
+        private readonly ExternalActionRunner _handler = new();
         /// <summary>
         /// One channel per id in ViewColorRules.Orden, created once in the constructor and never
         /// rebuilt, so channel state survives view changes.
@@ -135,7 +135,7 @@ namespace MelmeBex.UI.Views
             // Named elements exist only after this call, so it must come before any access to
             // them.
             InitializeComponent();
-            WindowHelper.Attach(this);
+            WindowHelper.ApplyRoundedCorners(this);
             // Restores and saves the search text, both combos and the advanced toggle. A failure
             // here is only logged and the window still opens.
             try { ControlStatePersistence.AttachPersistence(this, ["TxtBuscar", "CmbDetalle", "CmbEstilo", "BtnAvanzado"]); }
@@ -221,7 +221,7 @@ namespace MelmeBex.UI.Views
             // edits made on another view stay pending and are shown again only on a view that can
             // take them.
             bool remap = ViewGraphicsOverrides.CanOverrideGraphics(vista);
-            ObbeLio.IsEnabled = remap;
+            BtnApply.IsEnabled = remap;
             // Restaurar is enabled only when the view already has overrides to remove.
             BtnRestore.IsEnabled = ViewGraphicsOverrides.HasOverridesFor(doc, vista);
             if (remap && _pendiente) MostrarPendiente();
@@ -367,11 +367,11 @@ namespace MelmeBex.UI.Views
             // the click are not part of this apply.
             var perfil = ColorProfileStorage.CloneProfile(_perfil);
             _aplicando = true;
-            ObbeLio.IsEnabled = false;
+            BtnApply.IsEnabled = false;
             IndicadorPendiente.Visibility = System.Windows.Visibility.Collapsed;
             // The lambda reads the active document and view when it runs, which may differ from
             // the view shown when the user clicked.
-            _handler.Execute(app =>
+            _handler.TryRunInRevit(app =>
             {
                 var ui = app.ActiveUIDocument;
                 var doc = ui?.Document;
@@ -419,7 +419,7 @@ namespace MelmeBex.UI.Views
                 {
                     // Runs on every path, including the early return for a view without overrides.
                     _aplicando = false;
-                    ObbeLio.IsEnabled = true;
+                    BtnApply.IsEnabled = true;
                     // La vista del editor puede haber cambiado mientras la cola procesaba:
                     // entonces el pendiente queda y el aviso aparece al reactivarla.
                     IndicadorPendiente.Visibility = _pendiente
@@ -433,7 +433,7 @@ namespace MelmeBex.UI.Views
         /// No _aplicando guard here, so a restore can be queued while an apply is still running.
         /// </summary>
         private void BtnRestore_Click(object sender, RoutedEventArgs e)
-            => _handler.Execute(app => Restaurar(app));
+            => _handler.TryRunInRevit(app => Restaurar(app));
 
         private void Restaurar(UIApplication app)
         {
@@ -542,7 +542,7 @@ namespace MelmeBex.UI.Views
                 // Case-insensitive match on the Tag hex; the first match wins and the loop stops.
                 if (!string.Equals(muestra.Tag as string, _perfil.ColorBase, StringComparison.OrdinalIgnoreCase)) continue;
                 // Bound as a resource so the highlight follows theme changes.
-                BrushHelper.BindResource(muestra, "BorderBrush", "MacOSText");
+                BrushHelper.SetBrush(muestra, "BorderBrush", "MacOSText");
                 muestra.BorderThickness = new Thickness(2.5);
                 _muestraElegida = muestra;
                 break;
@@ -922,11 +922,11 @@ namespace MelmeBex.UI.Views
 
         private void Encabezado(string titulo, string categoria)
         {
-            EditorContenido.Children.Add(BrushHelper.BindResource(new TextBlock
+            EditorContenido.Children.Add(BrushHelper.SetBrush(new TextBlock
             {
                 Text = titulo, FontSize = 13, FontWeight = FontWeights.SemiBold,
             }, "Foreground", "MacOSText"));
-            EditorContenido.Children.Add(BrushHelper.BindResource(new TextBlock
+            EditorContenido.Children.Add(BrushHelper.SetBrush(new TextBlock
             {
                 Text = categoria, FontSize = 11, Margin = new Thickness(0, 1, 0, 12),
                 TextTrimming = System.Windows.TextTrimming.CharacterEllipsis,
@@ -966,7 +966,7 @@ namespace MelmeBex.UI.Views
                 Background = PincelesColorVistas.De(actual), Margin = new Thickness(0, 0, 8, 0),
             };
             // A null or empty color shows a dash instead of a hex value.
-            var texto = BrushHelper.BindResource(new TextBlock
+            var texto = BrushHelper.SetBrush(new TextBlock
             {
                 Text = string.IsNullOrEmpty(actual) ? "—" : "#" + actual,
                 FontFamily = (FontFamily)FindResource("CvMono"), FontSize = 12,
@@ -1029,7 +1029,7 @@ namespace MelmeBex.UI.Views
             // A fixed 72-pixel label column keeps the controls of every field aligned.
             grilla.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(72) });
             grilla.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition());
-            var lbl = BrushHelper.BindResource(new TextBlock { Text = etiqueta, FontSize = 12, VerticalAlignment = System.Windows.VerticalAlignment.Center },
+            var lbl = BrushHelper.SetBrush(new TextBlock { Text = etiqueta, FontSize = 12, VerticalAlignment = System.Windows.VerticalAlignment.Center },
                 "Foreground", "MacOSTextSecondary");
             grilla.Children.Add(lbl);
             System.Windows.Controls.Grid.SetColumn(control, 1);
