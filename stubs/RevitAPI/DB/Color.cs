@@ -7,6 +7,10 @@ namespace Autodesk.Revit.DB
         public byte Red { get; }
         public byte Green { get; }
         public byte Blue { get; }
-        public bool IsValid => true;
+        private Color() { _valid = false; }
+        /// <summary>Stand-in: the unset colour (IsValid false), as settings hold before one is set.</summary>
+        public static Color InvalidColorValue => new Color();
+        public bool IsValid => _valid;
+        private readonly bool _valid = true;
     }
 }
