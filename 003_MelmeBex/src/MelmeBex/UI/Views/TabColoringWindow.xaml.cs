@@ -129,7 +129,7 @@ public partial class TabColoringWindow
 
     private void BtnApply_Click(object sender, RoutedEventArgs e)
     {
-        using (BusyIndicator.Begin2(Lang.Get("Busy_Working")))
+        using (BusyIndicator.Begin2(Lang.Get("Busy_Working"), ""))
         {
             // Saving comes first; AplicarColores receives only the application, not these rows.
             Guardar();
@@ -145,7 +145,7 @@ public partial class TabColoringWindow
     /// <summary>Quita cualquier color, personalizado o automático.</summary>
     private void BtnReset_Click(object sender, RoutedEventArgs e)
     {
-        using (BusyIndicator.Begin2(Lang.Get("Busy_Working")))
+        using (BusyIndicator.Begin2(Lang.Get("Busy_Working"), ""))
         {
             // Flag and rows are cleared before saving, so the stored state matches the reset
             // theme.
