@@ -61,6 +61,8 @@ namespace Autodesk.Revit.DB
         public Family OwnerFamily { get; set; }
         public void SaveAs(string filepath, SaveAsOptions options) { PathName = filepath; }
         public bool Close(bool saveModified) => true;
+        /// <summary>Stand-in: loading a family document into a project is the host's work; nothing is loaded.</summary>
+        public Family LoadFamily(Document targetDocument) => null;
         public bool LoadFamily(string filename, out Family family)
         {
             family = null;

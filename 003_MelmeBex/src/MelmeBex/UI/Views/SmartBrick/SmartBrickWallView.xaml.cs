@@ -203,7 +203,7 @@ namespace MelmeBex.UI.Views.SmartBrick
             // The typical depth is in metres, and multiplying by 1000 gives millimetres: for
             // example 0.0035 m shows as "3.5". The invariant culture makes the point the decimal
             // separator.
-            TxtRehundido.Text = (p.ProfundidadTipica() * 1000).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
+            TxtRehundido.Text = (PerfilesJunta.ProfundidadTipica(p) * 1000).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
             // The box is disabled for the flush profile, but Create_Click still reads its text.
             TxtRehundido.IsEnabled = p != PerfilJunta.Enrasada;
         }
@@ -408,7 +408,7 @@ namespace MelmeBex.UI.Views.SmartBrick
                 BrickResult<BrickLayoutResult> result;
                 // An exception from the computation is shown as its raw message, while an
                 // unsuccessful result goes through TextoDeError.
-                try { result = await _vm.Process(null, default); }
+                try { result = await _vm.RunAsync(null, default); }
                 catch (Exception ex)
                 {
                     Dialogs.Show(Lang.Get("Btn_SmartBrick"), ex.Message);
@@ -457,7 +457,7 @@ namespace MelmeBex.UI.Views.SmartBrick
                 // m. Text that does not parse falls back to the profile's typical depth, already
                 // in metres.
                 _pendingRehundidoM = Double.TryParse((TxtRehundido?.Text ?? "").Replace(",", "."),
-                    NumberStyles.Any, CultureInfo.InvariantCulture, out var cm) ? Math.Max(0, Math.Min(20, cm)) / 1000.0 : _pendingPerfil.ProfundidadTipica();
+                    NumberStyles.Any, CultureInfo.InvariantCulture, out var cm) ? Math.Max(0, Math.Min(20, cm)) / 1000.0 : PerfilesJunta.ProfundidadTipica(_pendingPerfil);
                 // Non-null only for catalogue entries, which tells DoPlace to create the family
                 // before placing.
                 _pendingCatalogo  = _catalogo.TryGetValue(_vm.SelectedFamily, out var cat) ? cat : null;
@@ -529,7 +529,7 @@ namespace MelmeBex.UI.Views.SmartBrick
                 // PlaceBricks returns how many bricks it placed and writes a text summary into
                 // resumen, which is reported on success and on failure; progress goes to
                 // OnPlaceProgress.
-                var colocados = BrickWallBuilder.PlaceBricks(doc, _pendingAxis, _pendingTypeId, _pendingRequest,
+                var colocados = BrickWallBuilder.PlaceBrickWall(doc, _pendingAxis, _pendingTypeId, _pendingRequest,
                     _pendingHostWallId, out var resumen, OnPlaceProgress);
                 var juntaCm        = ""; var carveadosTxt = "";
                 var sinRecorte = 0;
