@@ -111,8 +111,16 @@ namespace RalnoVan.Models
     /// Configuración de columnas circulares.
     /// Barras longitudinales y espiral con su forma y espaciamiento.
     /// </summary>
-    public class RoundColumnRebarConfig
+    public class RoundColumnRebarConfig : IColumnaApilable
     {
+        public double BarBottomOffsetFt { get; set; }
+        public bool StackContinuous { get; set; } = true;
+        public bool UseStartHook { get; set; } = true;
+        public double StartHookMm { get; set; }
+
+        /// <summary>A round column keeps no hand edits of its section: nothing to drop.</summary>
+        public void OlvidarSeccionManual() { }
+
         /// <summary>True = columna superior. False = inferior.</summary>
         public bool IsTopColumn { get; set; } = false;
 
@@ -191,6 +199,8 @@ namespace RalnoVan.Models
     /// </summary>
     public class WallRebarConfig
     {
+        public bool EnableHorizontal { get; set; } = true;
+        public bool EnableVertical { get; set; } = true;
         /// <summary>Cobertura libre a las caras (mm).</summary>
         public double Cover { get; set; } = 25.0;
 

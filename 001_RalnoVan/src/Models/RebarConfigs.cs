@@ -5,6 +5,8 @@ namespace RalnoVan.Models
     /// </summary>
     public class BeamRebarConfig
     {
+        public bool UseCustomLeg { get; set; }
+        public double CustomLegMm { get; set; } = 300;
         public int TopAddCount { get; set; }
         public int BotAddCount { get; set; }
         /// <summary>
@@ -48,8 +50,17 @@ namespace RalnoVan.Models
     /// <summary>
     /// Configuração da armadura de pilares.
     /// </summary>
-    public class ColumnRebarConfig
+    public class ColumnRebarConfig : IColumnaApilable
     {
+        public double BarBottomOffsetFt { get; set; }
+        public bool StackContinuous { get; set; } = true;
+        public bool IncludeLinkedModels { get; set; }
+        public bool UseStartHook { get; set; } = true;
+        public double StartHookMm { get; set; }
+
+        /// <summary>A rectangular column keeps no hand edits of its section: nothing to drop.</summary>
+        public void OlvidarSeccionManual() { }
+
         public bool IsTopColumn { get; set; }
         public bool ExtendToFoundation { get; set; } = true;
         public double Cover { get; set; } = 30;

@@ -24,6 +24,91 @@ namespace RebarPlacement
         }
 
         /// <summary>
+        /// Only reads: measures beams and splits runs, but Generate places nothing.
+        /// </summary>
+        private readonly bool _soloLectura;
+
+        public BeamRebarGenerator(Document doc, bool soloLectura) : this(doc)
+        {
+            _soloLectura = soloLectura;
+        }
+
+        /// <summary>
+        /// Places the bars of every beam of a run with one settings object, beam by beam.
+        /// </summary>
+        public void Generate(List<Element> tramo, BeamRebarConfig config)
+        {
+            if (_soloLectura) return;
+            foreach (Element viga in tramo) PlaceBeamRebar(viga, config);
+        }
+
+        /// <summary>
+        /// Longest bent leg, in mm, that fits in the beam's depth inside the cover at top and
+        /// bottom; 0 when the beam has no bounding box or no room.
+        /// </summary>
+        public double PataMaximaEn(Element viga, BeamRebarConfig config)
+        {
+            BoundingBoxXYZ bbox = viga.get_BoundingBox(null);
+            if (bbox == null) return 0;
+            double pata = (bbox.Max.Z - bbox.Min.Z) / MmToFeet - 2 * config.Cover;
+            return pata > 0 ? pata : 0;
+        }
+
+        /// <summary>
+        /// Splits beams into runs: beams of one section (same type, width and depth within 5 mm)
+        /// whose location lines meet end to end make one run; any other beam stands alone. Runs
+        /// keep the order of the beams given.
+        /// </summary>
+        public static List<List<Element>> PartirPorSeccion(List<Element> vigas)
+        {
+            const double tolerancia = 0.05;
+            var tramos = new List<List<Element>>();
+            foreach (Element viga in vigas)
+            {
+                List<Element> unido = null;
+                for (int i = 0; i < tramos.Count; i++)
+                {
+                    if (!tramos[i].Exists(v => MismaSeccion(v, viga) && SeTocan(v, viga, tolerancia))) continue;
+                    if (unido == null) { tramos[i].Add(viga); unido = tramos[i]; }
+                    // A beam that joins two runs merges them into the first.
+                    else { unido.AddRange(tramos[i]); tramos.RemoveAt(i); i--; }
+                }
+                if (unido == null) tramos.Add(new List<Element> { viga });
+            }
+            return tramos;
+        }
+
+        private static bool MismaSeccion(Element a, Element b)
+        {
+            if (a.GetTypeId() != b.GetTypeId()) return false;
+            BoundingBoxXYZ ba = a.get_BoundingBox(null), bb = b.get_BoundingBox(null);
+            if (ba == null || bb == null) return false;
+            double tol = 5 * MmToFeet;
+            return Math.Abs((ba.Max.Z - ba.Min.Z) - (bb.Max.Z - bb.Min.Z)) <= tol
+                && Math.Abs(Ancho(a, ba) - Ancho(b, bb)) <= tol;
+        }
+
+        /// <summary>Plan extent across the beam's line.</summary>
+        private static double Ancho(Element viga, BoundingBoxXYZ bbox)
+        {
+            Curve c = (viga.Location as LocationCurve)?.Curve;
+            double dx = bbox.Max.X - bbox.Min.X, dy = bbox.Max.Y - bbox.Min.Y;
+            if (c == null) return Math.Min(dx, dy);
+            XYZ eje = c.GetEndPoint(1) - c.GetEndPoint(0);
+            return Math.Abs(eje.X) >= Math.Abs(eje.Y) ? dy : dx;
+        }
+
+        private static bool SeTocan(Element a, Element b, double tolerancia)
+        {
+            Curve ca = (a.Location as LocationCurve)?.Curve, cb = (b.Location as LocationCurve)?.Curve;
+            if (ca == null || cb == null) return false;
+            for (int i = 0; i < 2; i++)
+                for (int j = 0; j < 2; j++)
+                    if (ca.GetEndPoint(i).DistanceTo(cb.GetEndPoint(j)) <= tolerancia) return true;
+            return false;
+        }
+
+        /// <summary>
         /// 為指定梁元素生成鋼筋。
         /// </summary>
         public void PlaceBeamRebar(Element host, BeamRebarConfig config)

@@ -10,7 +10,7 @@ namespace RebarPlacement
     /// Places the longitudinal bars and the spiral of a bored pile from a BorePileRebarConfig, on
     /// the pile's bounding box (the sibling of BeamRebarGenerator and ColumnRebarGenerator).
     /// </summary>
-    public class BorePileRebarGenerator
+    public partial class BorePileRebarGenerator
     {
         /// <summary>
         /// Equals 1/304.8; a 75 mm cover becomes about 0.246 ft.

@@ -11,7 +11,7 @@ namespace RebarPlacement
     /// Places the main bars and rectangular ties of a rectangular column from a ColumnRebarConfig,
     /// on the column's bounding box (the sibling of BeamRebarGenerator).
     /// </summary>
-    public class ColumnRebarGenerator
+    public partial class ColumnRebarGenerator
     {
         /// <summary>
         /// Equals 1/304.8; a 30 mm cover becomes about 0.098 ft.

@@ -22,6 +22,8 @@ using RalnoVan.Helpers;
 using RalnoVan.Localization;
 using RalnoVan.Models;
 using RalnoVan.UI.Views;
+using RebarPlacement;
+using BeamSelectionFilter = RalnoVan.Helpers.BeamSelectionFilter;
 
 namespace RalnoVan.Commands.GenerateRebar
 {
@@ -109,7 +111,7 @@ namespace RalnoVan.Commands.GenerateRebar
         {
             if (e?.Category is null) return Clase.Ninguna;
 
-            long id = e.Id.LongValue();
+            long id = e.Id.Valor();
             return ClasesLeidas.TryGetValue(id, out var hecho) ? hecho : ClasesLeidas[id] = Clasificar(e);
         }
 
@@ -126,7 +128,7 @@ namespace RalnoVan.Commands.GenerateRebar
                 // never classified by its category.
                 if (e is Stairs or StairsRun or StairsLanding) return Clase.Escalera;
 
-                switch ((BuiltInCategory)e.Category!.Id.LongValue())
+                switch ((BuiltInCategory)e.Category!.Id.Valor())
                 {
                     case BuiltInCategory.OST_StructuralColumns:
                         // The circular filter is asked first; a column that passes it never
@@ -408,17 +410,17 @@ namespace RalnoVan.Commands.GenerateRebar
             var doc = ctx.Doc;
 
             // Las preferencias se cargan una vez para todos los tipos.
-            var prefColumna = Preferencias.Cargar<ColumnRebarConfig>();
-            var prefCircular = Preferencias.Cargar<RoundColumnRebarConfig>();
-            var prefViga = Preferencias.Cargar<BeamRebarConfig>();
-            var prefZapata = Preferencias.Cargar<FootingRebarConfig>();
-            var prefLosa = Preferencias.Cargar<SlabRebarConfig>();
-            var prefMuro = Preferencias.Cargar<WallRebarConfig>();
-            var prefL = Preferencias.Cargar<LColumnRebarConfig>();
-            var prefT = Preferencias.Cargar<TColumnRebarConfig>();
-            var prefPlaca = Preferencias.Cargar<PlacaRebarConfig>();
-            var prefPilote = Preferencias.Cargar<BorePileRebarConfig>();
-            var prefEscalera = Preferencias.Cargar<StairStraightConfig>();
+            var prefColumna = EvvilinSettings.Load<ColumnRebarConfig>();
+            var prefCircular = EvvilinSettings.Load<RoundColumnRebarConfig>();
+            var prefViga = EvvilinSettings.Load<BeamRebarConfig>();
+            var prefZapata = EvvilinSettings.Load<FootingRebarConfig>();
+            var prefLosa = EvvilinSettings.Load<SlabRebarConfig>();
+            var prefMuro = EvvilinSettings.Load<WallRebarConfig>();
+            var prefL = EvvilinSettings.Load<LColumnRebarConfig>();
+            var prefT = EvvilinSettings.Load<TColumnRebarConfig>();
+            var prefPlaca = EvvilinSettings.Load<PlacaRebarConfig>();
+            var prefPilote = EvvilinSettings.Load<BorePileRebarConfig>();
+            var prefEscalera = EvvilinSettings.Load<StairStraightConfig>();
 
             // Column generators are created once and shared by every closure of their phase,
             // including closures built again if Ejecutar re-plans.
@@ -796,7 +798,7 @@ namespace RalnoVan.Commands.GenerateRebar
                 {
                     // A new generator is created for each unit, and success needs at least one bar
                     // or one set.
-                    var resultado = new StairRebarGenerator(doc).Generate(una, cfg);
+                    var resultado = new AceroECuantias(doc).GeneratePorPieza(una, cfg);
                     ctx.AvisosDeObra.AddRange(resultado.Notas);
                     return resultado.Barras + resultado.Conjuntos > 0;
                 } });
