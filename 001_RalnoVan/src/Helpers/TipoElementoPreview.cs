@@ -5,6 +5,8 @@ namespace RalnoVan.Helpers
 {
     public enum TipoElementoPreview
     {
-        Escalera
+        Escalera,
+        Columna,
+        Placa
     }
 }
