@@ -1,6 +1,6 @@
 /*
  * Proposes the steel of one piece from its measures and the bar sizes the document holds, by the
- * minimum amounts of ACI 318: columns 1 % of the gross area (piles 0.5 %), beams 14/fy·b·d on each
+ * minimum amounts of ACI 318: columns 1 % of the gross area (piles 0.5 %), beams 1.4/fy·b·d on each
  * face, footings, slabs and stair flights 0.0018 of the thickness, walls 0.0020 horizontal and
  * 0.0012 vertical, plate webs 0.0025 both ways with 1 % in their edges. Bars are taken thinnest
  * first, so the proposal is the lightest one that meets the spacing limits. A piece no bar fits
@@ -15,8 +15,8 @@ namespace RalnoVan.Helpers
 {
     public static class Inferencia
     {
-        /// <summary>Minimum steel ratio of beams, 14/fy with fy = 420 MPa.</summary>
-        private const double CuantiaVigaMin = 14.0 / 420.0;
+        /// <summary>Minimum steel ratio of beams, 1.4/fy with fy = 420 MPa.</summary>
+        private const double CuantiaVigaMin = 1.4 / 420.0;
         private const double CuantiaLosa = 0.0018;
 
         public static ShapeSnapshot? Columna(FormaDeRefuerzo d)
@@ -28,7 +28,7 @@ namespace RalnoVan.Helpers
             // and 6 around a circle.
             int minimo = d.Circular ? 6 : d.Seccion switch { TipoDeSeccion.L => 6, TipoDeSeccion.T => 8, _ => 4 };
             double perimetro = d.Circular ? Math.PI * (d.PeraltoMm - 2 * rec) : 2 * (d.AnchoMm + d.PeraltoMm - 4 * rec);
-            var propuesta = Principal(d.Barras, 0.01 * area, minimo, perimetro, !d.Circular);
+            var propuesta = Principal(d.Barras, 0.01 * area, minimo, perimetro, !d.Circular, 16);
             if (propuesta is null) return null;
             Confinar(propuesta, d.Barras, Math.Min(d.AnchoMm, d.PeraltoMm), 16);
             propuesta.Fuente = "ACI 318 10.6.1";
@@ -108,7 +108,7 @@ namespace RalnoVan.Helpers
             if (d.PeraltoMm <= 0) return null;
             double rec = d.Recubrimiento(TipoDePieza.Pilote);
             double diametro = d.AnchoMm > 0 ? d.AnchoMm : d.PeraltoMm;
-            var pilote = Principal(d.Barras, 0.005 * Math.PI * diametro * diametro / 4, 6, Math.PI * (diametro - 2 * rec), false);
+            var pilote = Principal(d.Barras, 0.005 * Math.PI * diametro * diametro / 4, 6, Math.PI * (diametro - 2 * rec), false, 16);
             if (pilote is null) return null;
             // The spiral keeps its pitch at 150 mm or less.
             Confinar(pilote, d.Barras, 150, 0);
@@ -118,9 +118,9 @@ namespace RalnoVan.Helpers
 
         /// <summary>
         /// Thinnest bar (not under <paramref name="diametroMin"/> mm when such bars exist) whose
-        /// count covers the area with bars no closer than 1.5 diameters (40 mm at least) and no
-        /// farther than 150 mm along <paramref name="recorrido"/>. With none, the thickest bar is
-        /// proposed with a warning.
+        /// count covers the area with a clear gap of 1.5 diameters (40 mm at least; 25 mm or one
+        /// diameter for one face of a beam) along <paramref name="recorrido"/>. Columns and piles
+        /// start at 16 mm bars. With none, the thickest bar is proposed with a warning.
         /// </summary>
         private static ShapeSnapshot? Principal(IReadOnlyList<BarSize> barras, double area, int minimo, double recorrido, bool par, double diametroMin = 12, bool unaCara = false)
         {
