@@ -27,41 +27,27 @@ namespace RalnoVan.Helpers
             => propuestas.Where(p => p is not null).OrderByDescending(p => p!.AreaMm2).FirstOrDefault();
 
         public static ColumnRebarConfig? Configurar(ShapeSnapshot p, ColumnRebarConfig preferencias)
-        {
-            if (!Completa(p)) return null;
-            var cfg = Copia(preferencias);
-            cfg.MainBarType = p.Barra.Name; cfg.NumberOfBars = p.Cantidad;
-            cfg.StirrupBarType = p.Estribo.Name; cfg.StirrupSpacing = Patron(p.PasoMm);
-            return cfg;
-        }
+            => Columna(p, preferencias, (c, barra, n, estribo, patron) => { c.MainBarType = barra; c.NumberOfBars = n; c.StirrupBarType = estribo; c.StirrupSpacing = patron; });
 
         public static RoundColumnRebarConfig? Configurar(ShapeSnapshot p, RoundColumnRebarConfig preferencias)
-        {
-            if (!Completa(p)) return null;
-            var cfg = Copia(preferencias);
-            cfg.MainBarType = p.Barra.Name; cfg.NumberOfBars = p.Cantidad;
-            cfg.SpiralBarType = p.Estribo.Name; cfg.StirrupSpacing = Patron(p.PasoMm);
-            return cfg;
-        }
+            => Columna(p, preferencias, (c, barra, n, espiral, patron) => { c.MainBarType = barra; c.NumberOfBars = n; c.SpiralBarType = espiral; c.StirrupSpacing = patron; });
 
         public static LColumnRebarConfig? Configurar(ShapeSnapshot p, LColumnRebarConfig preferencias)
-        {
-            if (!Completa(p)) return null;
-            var cfg = Copia(preferencias);
-            // Hand edits of another column's section don't carry over to this one.
-            cfg.OlvidarSeccionManual();
-            cfg.MainBarType = p.Barra.Name; cfg.NumberOfBars = p.Cantidad;
-            cfg.StirrupBarType = p.Estribo.Name; cfg.StirrupSpacing = Patron(p.PasoMm);
-            return cfg;
-        }
+            => Columna(p, preferencias, (c, barra, n, estribo, patron) => { c.MainBarType = barra; c.NumberOfBars = n; c.StirrupBarType = estribo; c.StirrupSpacing = patron; });
 
         public static TColumnRebarConfig? Configurar(ShapeSnapshot p, TColumnRebarConfig preferencias)
+            => Columna(p, preferencias, (c, barra, n, estribo, patron) => { c.MainBarType = barra; c.NumberOfBars = n; c.StirrupBarType = estribo; c.StirrupSpacing = patron; });
+
+        /// <summary>
+        /// A copy of the saved column settings with the proposal's bars, tie and pattern. Hand
+        /// edits of another column's section (L and T) don't carry over to this one.
+        /// </summary>
+        private static T? Columna<T>(ShapeSnapshot p, T preferencias, Action<T, string, int, string, string> poner) where T : class, IColumnaApilable, new()
         {
             if (!Completa(p)) return null;
             var cfg = Copia(preferencias);
             cfg.OlvidarSeccionManual();
-            cfg.MainBarType = p.Barra.Name; cfg.NumberOfBars = p.Cantidad;
-            cfg.StirrupBarType = p.Estribo.Name; cfg.StirrupSpacing = Patron(p.PasoMm);
+            poner(cfg, p.Barra.Name, p.Cantidad, p.Estribo.Name, Patron(p.PasoMm));
             return cfg;
         }
 
