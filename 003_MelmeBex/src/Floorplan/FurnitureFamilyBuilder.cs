@@ -5,7 +5,6 @@
  * shape and colour are not modelled: the box carries only its size.
  */
 using System;
-using System.IO;
 using System.Linq;
 using Addin.BrickPlacement;
 using App.Resources;
@@ -36,45 +35,12 @@ namespace Floorplan
             if (existente != null) return existente;
             if (modelo.Ancho <= 0 || modelo.Fondo <= 0 || modelo.Alto <= 0) { nota = modelo.Medidas; return null; }
 
-            string plantilla = VoidFamilyFactory.FindTemplatePath(app, out string error);
-            if (plantilla == null) { nota = error; return null; }
-
-            string ruta = Path.Combine(Path.GetTempPath(), string.Concat(nombre.Split(Path.GetInvalidFileNameChars())) + ".rfa");
-            Document fdoc = null;
-            try
-            {
-                fdoc = app.NewFamilyDocument(plantilla);
-                using (var tx = new Transaction(fdoc, nombre))
-                {
-                    tx.Start();
-                    var cat = fdoc.Settings.Categories.get_Item(ParseBuiltInCategory(modelo.Categoria));
-                    if (cat != null) fdoc.OwnerFamily.FamilyCategory = cat;
-                    // Caja centrada en X, con el frente en Y = 0 y el fondo hacia +Y, elevada su altura base.
-                    double a = modelo.Ancho * MetrosAPies / 2, f = modelo.Fondo * MetrosAPies, z = Math.Max(0, modelo.AlturaBase) * MetrosAPies;
-                    var p = new[] { new XYZ(-a, 0, z), new XYZ(a, 0, z), new XYZ(a, f, z), new XYZ(-a, f, z) };
-                    var perfil = new CurveArray();
-                    for (int i = 0; i < 4; i++) perfil.Append(Line.CreateBound(p[i], p[(i + 1) % 4]));
-                    var perfiles = new CurveArrArray();
-                    perfiles.Append(perfil);
-                    var plano = SketchPlane.Create(fdoc, Plane.CreateByNormalAndOrigin(XYZ.BasisZ, new XYZ(0, 0, z)));
-                    fdoc.FamilyCreate.NewExtrusion(true, perfiles, plano, modelo.Alto * MetrosAPies);
-                    tx.Commit();
-                }
-                fdoc.SaveAs(ruta, new SaveAsOptions { OverwriteExistingFile = true });
-                var simbolo = fdoc.LoadFamily(doc)?.GetFamilySymbolIds().Select(doc.GetElement).OfType<FamilySymbol>().FirstOrDefault();
-                if (simbolo == null) nota = nombre;
-                return simbolo;
-            }
-            catch (Exception ex)
-            {
-                nota = ex.Message;
-                return null;
-            }
-            finally
-            {
-                try { fdoc?.Close(false); } catch (Exception ex) { Diagnostics2.ErrorLogger.LogException("Syneno", "FurnitureFamilyBuilder.ResolveFamilySymbol", ex); }
-                try { if (File.Exists(ruta)) File.Delete(ruta); } catch (IOException) { }
-            }
+            // Caja centrada en X, con el frente en Y = 0 y el fondo hacia +Y, elevada su altura base.
+            double a = modelo.Ancho * MetrosAPies / 2, z = Math.Max(0, modelo.AlturaBase) * MetrosAPies;
+            var simbolo = VoidFamilyFactory.BuildBoxFamily(app, doc, nombre, ParseBuiltInCategory(modelo.Categoria),
+                new XYZ(-a, 0, z), new XYZ(a, modelo.Fondo * MetrosAPies, z + modelo.Alto * MetrosAPies), out string error);
+            if (simbolo == null) nota = error;
+            return simbolo;
         }
     }
 }

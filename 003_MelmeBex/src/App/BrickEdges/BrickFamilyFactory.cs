@@ -6,7 +6,6 @@
  * FindBrickFamilies and the layout read.
  */
 using System;
-using System.IO;
 using System.Linq;
 using Addin.BrickPlacement;
 using Autodesk.Revit.ApplicationServices;
@@ -42,46 +41,12 @@ namespace App.BrickEdges
             if (existente != null) return existente;
             if (t.LargoM <= 0 || t.AnchoM <= 0 || t.AltoM <= 0) { msg = "Medidas del ladrillo no válidas."; return null; }
 
-            string plantilla = VoidFamilyFactory.FindTemplatePath(app, out string error);
-            if (plantilla == null) { msg = error; return null; }
-
-            string ruta = Path.Combine(Path.GetTempPath(), BuildFamilyName(t) + ".rfa");
-            Document fdoc = null;
-            try
-            {
-                fdoc = app.NewFamilyDocument(plantilla);
-                using (var tx = new Transaction(fdoc, "SmartBrick - ladrillo"))
-                {
-                    tx.Start();
-                    var cat = fdoc.Settings.Categories.get_Item(BuiltInCategory.OST_GenericModel);
-                    if (cat != null) fdoc.OwnerFamily.FamilyCategory = cat;
-                    // Caja centrada en el origen a lo largo de X, apoyada en el plano Z = 0.
-                    double l = t.LargoM * MetrosAPies / 2, w = t.AnchoM * MetrosAPies / 2;
-                    var p = new[] { new XYZ(-l, -w, 0), new XYZ(l, -w, 0), new XYZ(l, w, 0), new XYZ(-l, w, 0) };
-                    var perfil = new CurveArray();
-                    for (int i = 0; i < 4; i++) perfil.Append(Line.CreateBound(p[i], p[(i + 1) % 4]));
-                    var perfiles = new CurveArrArray();
-                    perfiles.Append(perfil);
-                    var plano = SketchPlane.Create(fdoc, Plane.CreateByNormalAndOrigin(XYZ.BasisZ, XYZ.Zero));
-                    fdoc.FamilyCreate.NewExtrusion(true, perfiles, plano, t.AltoM * MetrosAPies);
-                    tx.Commit();
-                }
-                fdoc.SaveAs(ruta, new SaveAsOptions { OverwriteExistingFile = true });
-                var familia = fdoc.LoadFamily(doc);
-                var simbolo = familia?.GetFamilySymbolIds().Select(doc.GetElement).OfType<FamilySymbol>().FirstOrDefault();
-                if (simbolo == null) msg = "La familia no se cargó en el proyecto.";
-                return simbolo;
-            }
-            catch (Exception ex)
-            {
-                msg = ex.Message;
-                return null;
-            }
-            finally
-            {
-                try { fdoc?.Close(false); } catch (Exception ex) { Diagnostics2.ErrorLogger.LogException("SmartBrick", "BrickFamilyFactory.LoadFamilySymbol", ex); }
-                try { if (File.Exists(ruta)) File.Delete(ruta); } catch (IOException) { }
-            }
+            // Caja centrada en el origen a lo largo de X, apoyada en el plano Z = 0.
+            double l = t.LargoM * MetrosAPies / 2, w = t.AnchoM * MetrosAPies / 2;
+            var simbolo = VoidFamilyFactory.BuildBoxFamily(app, doc, BuildFamilyName(t), BuiltInCategory.OST_GenericModel,
+                new XYZ(-l, -w, 0), new XYZ(l, w, t.AltoM * MetrosAPies), out string error);
+            if (simbolo == null) msg = error;
+            return simbolo;
         }
     }
 }
