@@ -180,7 +180,7 @@ namespace MelmeBex.Syneno.UI
                     {
                         // An unknown type, or an outline with fewer than three points, gives an
                         // empty list without calling the planner.
-                        lista = tipo == TipoAmbiente.Desconocido || fila.Ambiente.Planta.Contorno.Count < 3
+                        lista = tipo == TipoAmbiente.SinClasificar || fila.Ambiente.Planta.Contorno.Count < 3
                             ? new List<LayoutCandidate>()
                             : CabinetPlanner.GenerateLayouts(fila.Ambiente.Planta,
                                 RoomPlanner.CreateRoomPlan(tipo, fila.Ambiente.Planta.Area), variantes);

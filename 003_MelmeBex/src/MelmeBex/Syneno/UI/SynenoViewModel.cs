@@ -35,7 +35,7 @@ namespace MelmeBex.Syneno.UI
             // Aplicar nor fires TipoCambiado before the callbacks are set.
             _tipo = ambiente.TipoDetectado;
             // Un ambiente que ya trae muebles tuyos no se redistribuye sin avisar.
-            _aplicar = ambiente.TipoDetectado != TipoAmbiente.Ninguno &&
+            _aplicar = ambiente.TipoDetectado != TipoAmbiente.SinClasificar &&
                        ambiente.Planta.Contorno.Count >= 3 && MueblesExistentes == 0;
         }
 
@@ -64,8 +64,8 @@ namespace MelmeBex.Syneno.UI
                 if (_tipo == value) return;
                 _tipo = value;
                 // Goes through the property rather than the field, so a type change also fires
-                // Cambiado and refreshes the totals; picking Ninguno turns applying off.
-                Aplicar = value != TipoAmbiente.Ninguno;   // elegir tipo implica amueblar
+                // Cambiado and refreshes the totals; picking SinClasificar turns applying off.
+                Aplicar = value != TipoAmbiente.SinClasificar;   // elegir tipo implica amueblar
                 OnPropertyChanged();
                 // Raised last, after Tipo and Aplicar are already updated, so a handler reading
                 // the row sees the new state.
@@ -139,7 +139,7 @@ namespace MelmeBex.Syneno.UI
                 if (Calculando) return Lang.Get("Syneno_FilaCalculando");
                 if (!string.IsNullOrEmpty(Estado)) return Estado;   // error de cálculo, etc.
                 if (!string.IsNullOrEmpty(Ambiente.Aviso)) return Ambiente.Aviso;
-                if (Tipo == TipoAmbiente.Ninguno) return Lang.Get("Syneno_TipoSinClasificar");
+                if (Tipo == TipoAmbiente.SinClasificar) return Lang.Get("Syneno_TipoSinClasificar");
                 if (Seleccionada == null) return Lang.Get("Syneno_SinDistribucion");
                 if (Seleccionada.Faltantes.Count > 0)
                     return string.Format(Lang.Get("Syneno_Faltan"), string.Join(", ", Seleccionada.Faltantes));

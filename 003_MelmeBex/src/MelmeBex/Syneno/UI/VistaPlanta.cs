@@ -141,7 +141,7 @@ namespace MelmeBex.Syneno.UI
                 // Pieces come sorted Suelo, Normal, Pared, then any other layer, so floor pieces
                 // paint lowest. Despite its name, this brush is the fill: the accent for floor
                 // pieces, the model's RGB colour otherwise.
-                Brush borde = pieza.Capa == Capa.Suelo ? acento : new SolidColorBrush(Color.FromRgb(pieza.Modelo.R, pieza.Modelo.G, pieza.Modelo.B));
+                Brush borde = pieza.Capa == Capa.Suelo ? acento : new SolidColorBrush(Color.FromRgb(pieza.Modelo.Red, pieza.Modelo.Green, pieza.Modelo.Blue));
                 // Floor pieces stay faint at 0.18 so the outline and zones drawn earlier show
                 // through them.
                 double op = pieza.Capa == Capa.Suelo ? 0.18 : pieza.Capa == Capa.Normal ? 0.85 : 0.95;
