@@ -7,6 +7,7 @@ namespace RalnoVan.Helpers
     {
         Escalera,
         Columna,
-        Placa
+        Placa,
+        Viga
     }
 }

@@ -23,6 +23,7 @@ namespace RalnoVan.Helpers
                     TipoElementoPreview.Escalera => TipoElemento.Escalera,
                     TipoElementoPreview.Columna => TipoElemento.Columna,
                     TipoElementoPreview.Placa => TipoElemento.Placa,
+                    TipoElementoPreview.Viga => TipoElemento.Viga,
                     _ => TipoElemento.Losa,
                 },
                 AltoMm = (elemento?.get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM)?.AsDouble() ?? 0) * RebarUtils.FtToMm,

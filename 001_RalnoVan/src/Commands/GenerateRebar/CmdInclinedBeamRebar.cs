@@ -118,7 +118,7 @@ namespace RalnoVan.Commands.GenerateRebar
                         beamTypeNames,
                         autoMinSpacing)
                     {
-                        Elemento = StructuralParamsExtractor.Json(doc, beamIds, WorkflowElementKind.Viga)
+                        Elemento = VistaPreviaElemento.Obtener(doc, doc.GetElement(beamIds[0]), TipoElementoPreview.Viga)
                     };
                     // Live 3-D preview of the bar cage over the beam group.
                     var beamForPreview = doc.GetElement(beamIds[0]);

@@ -54,6 +54,52 @@ namespace RalnoVan.UI.Views
             LoadConfig();
         }
 
+        /// <summary>
+        /// The sloped-beam form: no shape list, the beam type names as partitions, and the
+        /// suggested minimum clear spacing (mm) shown beside the spacing hint.
+        /// </summary>
+        public BeamRebarWindow(BeamRebarConfig config, List<string> barTypes, List<string> partitions, double minSpacingMm)
+            : this(config, barTypes, new List<string>(), partitions)
+        {
+            MostrarEspaciadoMinimo(minSpacingMm);
+        }
+
+        /// <summary>The picked element the suggestions read; null when none was read.</summary>
+        public Evvilin.Structural.ElementoEstructural? Elemento { get; set; }
+
+        private string? _hintBase;
+
+        private void MostrarEspaciadoMinimo(double minSpacingMm)
+        {
+            _hintBase ??= LblSpacingHint.Text;
+            LblSpacingHint.Text = minSpacingMm > 0 ? $"{_hintBase} (s min = {minSpacingMm:F0} mm)" : _hintBase;
+        }
+
+        /// <summary>
+        /// Ties the minimum-spacing hint to the main-bar combos: each change recomputes it with the
+        /// engine on the group's first beam.
+        /// </summary>
+        public void EnablePreview(RalnoVan.Services.RebarCalcEngine engine, List<Autodesk.Revit.DB.Element> group)
+        {
+            if (engine == null || group == null || group.Count == 0) return;
+            void Refrescar()
+            {
+                var tmp = new BeamRebarConfig
+                {
+                    TopMainDiameter = CmbTopMainDia.SelectedItem?.ToString() ?? "",
+                    TopAddDiameter = CmbTopAddDia.SelectedItem?.ToString() ?? "",
+                    BotMainDiameter = CmbBotMainDia.SelectedItem?.ToString() ?? "",
+                    BotAddDiameter = CmbBotAddDia.SelectedItem?.ToString() ?? "",
+                };
+                MostrarEspaciadoMinimo(engine.CalcularEspaciadoMinimo(group[0], tmp));
+            }
+            CmbTopMainDia.SelectionChanged += (_, __) => Refrescar();
+            CmbTopAddDia.SelectionChanged += (_, __) => Refrescar();
+            CmbBotMainDia.SelectionChanged += (_, __) => Refrescar();
+            CmbBotAddDia.SelectionChanged += (_, __) => Refrescar();
+            Refrescar();
+        }
+
         private void ApplyLocalization()
         {
             Title = Lang.Get("Beam_Title");
