@@ -10,6 +10,8 @@ namespace RalnoVan.Helpers
     public static class LayerNames
     {
         public static readonly string[] Losas = { "LOSA", "SLAB", "FORJADO", "PISO", "FLOOR" };
+        public static readonly string[] Plateas = { "PLATEA", "RAFT", "LOSA CIM", "LOSA_CIM", "CIMENT", "FOUNDATION" };
+        public static readonly string[] Pilotes = { "PILOT", "PILE", "CAISSON" };
         public static readonly string[] Zapatas = { "ZAPATA", "FOOTING", "CIMENT", "FOUNDATION" };
         public static readonly string[] Vigas = { "VIGA", "BEAM" };
         public static readonly string[] Muros = { "MURO", "WALL", "TABIQUE" };

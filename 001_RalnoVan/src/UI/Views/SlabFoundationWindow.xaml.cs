@@ -41,22 +41,22 @@ namespace RalnoVan.UI.Views
         {
             using (BusyOverlay.Show(Lang.Get("Busy_Working")))
             {
-                var layers = SlabFoundation.ObtenerCapasCAD(_doc, _import);
+                var layers = CadGeometryService.GetLayerNames(_doc, _import);
                 CmbLayer.ItemsSource = layers;
-                CmbLayer.SelectedIndex = PatronesCapa.BuscarIndice(layers, PatronesCapa.Plateas);
+                CmbLayer.SelectedIndex = LayerNames.FindIndex(layers, LayerNames.Plateas);
 
-                _slabTypes = SlabFoundation.ObtenerTiposLosa(_doc);
+                _slabTypes = CadGeometryService.GetFloorTypes(_doc).Where(f => f.IsFoundationSlab).ToList();
                 // When the first query returns no types, the wider query fills the list so the
                 // combo can still offer a choice.
-                if (_slabTypes.Count == 0) _slabTypes = SlabFoundation.ObtenerTiposLosaTodos(_doc);
+                if (_slabTypes.Count == 0) _slabTypes = CadGeometryService.GetFloorTypes(_doc);
                 CmbSlabType.ItemsSource = _slabTypes.Select(f => f.Name).ToList();
                 // With no types at all, the index stays -1 and BtnOk_Click stops at the fill-all
                 // check.
                 if (_slabTypes.Count > 0) CmbSlabType.SelectedIndex = 0;
 
-                _levels = SlabFoundation.ObtenerNiveles(_doc);
+                _levels = CadGeometryService.GetLevelsSorted(_doc);
                 CmbLevel.ItemsSource = _levels.Select(l => l.Name).ToList();
-                CmbLevel.SelectedIndex = SlabFoundation.BuscarIndiceNivelCota0(_doc, _levels);
+                CmbLevel.SelectedIndex = CadGeometryService.DefaultLevelIndex(_doc, _levels);
             }
         }
 
@@ -73,11 +73,11 @@ namespace RalnoVan.UI.Views
                     EvvilinDialog.Show("Evvilin", Lang.Get("CAD_FillAll")); return;
                 }
                 string selectedLayer = CmbLayer.SelectedItem?.ToString() ?? "";
-                var curves = SlabFoundation.ReadCADCurves(_doc, _import, selectedLayer);
+                var curves = CadGeometryService.GetCurvesFromLayer(_doc, _import, selectedLayer);
                 if (curves.Count == 0) { EvvilinDialog.Show("Evvilin", Lang.Get("CAD_NoCurves")); return; }
                 // Curves that form no closed loop are dropped here. Each loop that is found
                 // becomes its own floor.
-                var loops = SlabFoundation.GroupIntoClosedLoops(curves);
+                var loops = CadGeometryService.ChainCurvesIntoLoops(curves);
                 if (loops.Count == 0) { EvvilinDialog.Show("Evvilin", Lang.Get("CAD_NoLoops")); return; }
                 var selectedType = _slabTypes[CmbSlabType.SelectedIndex];
                 var selectedLevel = _levels[CmbLevel.SelectedIndex];
@@ -94,7 +94,7 @@ namespace RalnoVan.UI.Views
                             // loops are still tried. count only grows for non-null floors.
                             try
                             {
-                                Floor floor = FloorCompat.Create(_doc, new List<CurveLoop> { loop }, selectedType.Id, selectedLevel.Id);
+                                Floor floor = Floor.Create(_doc, new List<CurveLoop> { loop }, selectedType.Id, selectedLevel.Id);
                                 if (floor != null) count++;
                             }
                             catch (Exception ex) { Log.Debug($"SlabFoundationWindow.BtnOk_Click: {ex.GetType().Name}: {ex.Message}"); }

@@ -67,7 +67,7 @@ namespace RalnoVan.UI.Views
         {
             using (BusyOverlay.Show(Lang.Get("Busy_Working"), ""))
             {
-                _curvasPorCapa = CadService.GetCurvasPorCapa(_doc, _import);
+                _curvasPorCapa = CadGeometryService.CurvasPorCapa(_doc, _import);
                 _capas = _curvasPorCapa.Keys.OrderBy(k => k).ToList();
                 // Each entry shows the curve count next to the name, so the display text is never
                 // used as a key; lookups go through _capas by index.
@@ -75,9 +75,9 @@ namespace RalnoVan.UI.Views
                     .Select(c => $"{c}   ({_curvasPorCapa[c].Count})").ToList();
                 // The preselected index is into the sorted _capas list, matching the order of the
                 // displayed items.
-                CmbLayer.SelectedIndex = Schema.IndiceDeCapa(_capas, Schema.Pilotes);
+                CmbLayer.SelectedIndex = LayerNames.FindIndex(_capas, LayerNames.Pilotes);
 
-                _foundationTypes = CadService.GetFoundationTypes(_doc);
+                _foundationTypes = CadGeometryService.GetSymbols(_doc, BuiltInCategory.OST_StructuralFoundation);
                 var nombres = _foundationTypes.Select(f => $"{f.FamilyName}: {f.Name}").ToList();
                 CmbRectPileFamily.ItemsSource = nombres;
                 CmbCircPileFamily.ItemsSource = nombres;
@@ -90,11 +90,11 @@ namespace RalnoVan.UI.Views
                     CmbRectPileFamily.SelectedIndex = 0;
                 }
 
-                _levels = CadService.GetLevels(_doc);
+                _levels = CadGeometryService.GetLevelsSorted(_doc);
                 CmbBaseLevel.ItemsSource = _levels.Select(l => l.Name).ToList();
                 // CmbBaseLevel indices map one-to-one onto _levels, which BtnOk_Click relies on
                 // when it reads the chosen level.
-                CmbBaseLevel.SelectedIndex = CadService.GetLevelIndex(_doc, _levels);
+                CmbBaseLevel.SelectedIndex = CadGeometryService.DefaultLevelIndex(_doc, _levels);
             }
         }
 
@@ -105,7 +105,7 @@ namespace RalnoVan.UI.Views
                 // Guards against -1 (no selection) or a stale index before _foundationTypes is
                 // indexed.
                 if (CmbRectPileFamily.SelectedIndex < 0 || CmbRectPileFamily.SelectedIndex >= _foundationTypes.Count) return;
-                var nums = CadService.GetNumericParamNames(_foundationTypes[CmbRectPileFamily.SelectedIndex]);
+                var nums = CadGeometryService.GetSymbolParameterNames(_foundationTypes[CmbRectPileFamily.SelectedIndex]);
                 CmbWidthParam.ItemsSource = nums;
                 CmbHeightParam.ItemsSource = nums;
                 CmbRectLengthParam.ItemsSource = nums;
@@ -123,7 +123,7 @@ namespace RalnoVan.UI.Views
             using (BusyOverlay.Show(Lang.Get("Busy_Working"), ""))
             {
                 if (CmbCircPileFamily.SelectedIndex < 0 || CmbCircPileFamily.SelectedIndex >= _foundationTypes.Count) return;
-                var nums = CadService.GetNumericParamNames(_foundationTypes[CmbCircPileFamily.SelectedIndex]);
+                var nums = CadGeometryService.GetSymbolParameterNames(_foundationTypes[CmbCircPileFamily.SelectedIndex]);
                 CmbDiamParam.ItemsSource = nums;
                 CmbCircLengthParam.ItemsSource = nums;
                 // A family with no matching name still gets index 0, so the user always sees a
@@ -173,16 +173,18 @@ namespace RalnoVan.UI.Views
                 // The tolerance arguments are metre values converted to feet, Revit's internal
                 // length unit. Each result is a centre point with a diameter.
                 var circulos = circulares
-                    ? CadService.GetCirculosAtInsertion(curvas, 0.01 / 0.3048, 0.005 / 0.3048, TolMezclaFt)
+                    ? CadGeometryService.AgruparCirculos(curvas, TolMezclaFt, 0.005 / 0.3048, double.MaxValue)
+                        .Select(c => (c.origen, 2 * c.radio)).ToList()
                     : new List<(XYZ, double)>();
                 var rectangulos = rectangulares
-                    ? CadService.GetRectangulosAtInsertion(curvas, 0.32, 32.8, 0.5)
+                    ? CadGeometryService.CurvesToFootingDimensions(curvas)
+                        .Where(r => r.Ancho >= 0.32 && r.Largo <= 32.8).ToList()
                     : new List<(XYZ, double, double, double)>();
                 // Circles take priority: a rectangle whose centre lies within TolMezclaFt of any
                 // circle centre is removed. For example, 0.08 m apart is dropped, while 0.12 m
                 // apart is kept.
                 rectangulos = rectangulos
-                    .Where(r => !circulos.Any(c => CadService.Distancia(c.Item1, r.Item1) < TolMezclaFt))
+                    .Where(r => !circulos.Any(c => CadGeometryService.Distancia(c.Item1, r.Item1) < TolMezclaFt))
                     .ToList();
                 if (circulos.Count == 0 && rectangulos.Count == 0)
                 { EvvilinDialog.Show("Evvilin", Lang.Get("Pile_NoneDetected")); return; }
@@ -222,7 +224,7 @@ namespace RalnoVan.UI.Views
                     trans.Start();
                     using (BusyOverlay.Show(Lang.Get("Busy_Working"), ""))
                     {
-                        var creador = new ColumnTypeCreator(_doc, 1);
+                        var creador = new CatalogBuilder(_doc, CatalogDimensions.Ancho);
                         var tipoCirc = CmbCircPileFamily.SelectedIndex >= 0 && CmbCircPileFamily.SelectedIndex < _foundationTypes.Count
                             ? _foundationTypes[CmbCircPileFamily.SelectedIndex] : null;
                         var tipoRect = CmbRectPileFamily.SelectedIndex >= 0 && CmbRectPileFamily.SelectedIndex < _foundationTypes.Count
@@ -246,7 +248,7 @@ namespace RalnoVan.UI.Views
                             if (autoSize && !string.IsNullOrEmpty(paramDiam))
                             {
                                 sizeParams.Add((paramDiam, diametro));
-                                nameParts.Add("D" + creador.ToMm(diametro));
+                                nameParts.Add("D" + Math.Round(diametro * 304.8));
                             }
                             if (profundFt > 0 && !string.IsNullOrEmpty(paramCircProf))
                             {
@@ -256,7 +258,7 @@ namespace RalnoVan.UI.Views
                             // With nothing to set, the chosen type is placed unchanged instead of
                             // deriving a new one.
                             FamilySymbol tipo = sizeParams.Count > 0
-                                ? creador.Create(tipoCirc, sizeParams, string.Join("_", nameParts))
+                                ? creador.FindOrCreateOverride(tipoCirc, sizeParams, string.Join("_", nameParts))
                                 : tipoCirc;
 
                             // Circles get no rotation. A successful centre is recorded so that
@@ -280,7 +282,7 @@ namespace RalnoVan.UI.Views
                             {
                                 sizeParams.Add((paramRectAncho, ancho));
                                 sizeParams.Add((paramRectLargo, largo));
-                                nameParts.Add($"{creador.ToMm(ancho)}x{creador.ToMm(largo)}");
+                                nameParts.Add($"{Math.Round(ancho * 304.8)}x{Math.Round(largo * 304.8)}");
                             }
                             if (profundFt > 0 && !string.IsNullOrEmpty(paramRectProf))
                             {
@@ -288,7 +290,7 @@ namespace RalnoVan.UI.Views
                                 nameParts.Add($"L{Math.Round(profundMm)}");
                             }
                             FamilySymbol tipo = sizeParams.Count > 0
-                                ? creador.Create(tipoRect, sizeParams, string.Join("_", nameParts))
+                                ? creador.FindOrCreateOverride(tipoRect, sizeParams, string.Join("_", nameParts))
                                 : tipoRect;
 
                             // The rectangle's detected rotation is passed through; Colocar ignores
@@ -408,6 +410,6 @@ namespace RalnoVan.UI.Views
         /// tolerance distance counts as free.
         /// </summary>
         private static bool YaOcupado(List<XYZ> ocupadas, XYZ punto)
-            => ocupadas.Any(p => CadService.Distancia(p, punto) < TolDuplicadoFt);
+            => ocupadas.Any(p => CadGeometryService.Distancia(p, punto) < TolDuplicadoFt);
     }
 }
