@@ -37,6 +37,9 @@ namespace RalnoVan.Helpers
         /// <summary>A length in whole centimetres, as type labels show it: 0.984 ft gives "30".</summary>
         public string LadoCm(double ft) => Math.Round(ft * 30.48).ToString(CultureInfo.InvariantCulture);
 
+        /// <summary>A length in whole millimetres, as type labels show it: 0.984 ft gives "300".</summary>
+        public string Milimetros(double ft) => Math.Round(ft * 304.8).ToString(CultureInfo.InvariantCulture);
+
         /// <summary>Sized type from (parameter name, value in feet) pairs; a pair with no name is skipped.</summary>
         public FamilySymbol FindOrCreateOverride(FamilySymbol baseSymbol, IEnumerable<(string? Nombre, double ValorFt)> valores, string etiqueta) =>
             TipoConDimension(baseSymbol,

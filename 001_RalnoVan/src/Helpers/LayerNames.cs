@@ -12,6 +12,7 @@ namespace RalnoVan.Helpers
         public static readonly string[] Losas = { "LOSA", "SLAB", "FORJADO", "PISO", "FLOOR" };
         public static readonly string[] Plateas = { "PLATEA", "RAFT", "LOSA CIM", "LOSA_CIM", "CIMENT", "FOUNDATION" };
         public static readonly string[] Pilotes = { "PILOT", "PILE", "CAISSON" };
+        public static readonly string[] Columnas = { "COLUMNA", "COLUMN", "PILAR" };
         public static readonly string[] Zapatas = { "ZAPATA", "FOOTING", "CIMENT", "FOUNDATION" };
         public static readonly string[] Vigas = { "VIGA", "BEAM" };
         public static readonly string[] Muros = { "MURO", "WALL", "TABIQUE" };

@@ -46,7 +46,7 @@ namespace RalnoVan.UI.Views
         private List<Level> _levels = new List<Level>();
 
         // Busca o crea los tipos con el tamano del plano.
-        private CatalogoAcero _catalogo;
+        private CatalogBuilder _catalogo;
 
         // Corrige el giro y la posicion de las columnas ya colocadas.
         private Ajustee _ajuste;
@@ -82,14 +82,14 @@ namespace RalnoVan.UI.Views
             using (BusyOverlay.Show(Lang.Get("Busy_Working"), ""))
             {
                 // Capas
-                var layers = CadHelper.ObtenerCapasCAD(_doc, _import);
+                var layers = CadGeometryService.GetLayerNames(_doc, _import);
                 CmbLayer.ItemsSource = layers;
                 // FeelingPlan.Indice picks the starting layer from the list, and its result goes
                 // straight to SelectedIndex.
-                CmbLayer.SelectedIndex = FeelingPlan.Indice(layers, FeelingPlan.Columnas);
+                CmbLayer.SelectedIndex = LayerNames.FindIndex(layers, LayerNames.Columnas);
 
                 // Tipos de columna
-                _columnTypes = CadHelper.ObtenerFamiliasColumna(_doc);
+                _columnTypes = CadGeometryService.GetSymbols(_doc, BuiltInCategory.OST_StructuralColumns);
                 // Labels read "Family: Type"; this list stays parallel to _columnTypes, which
                 // GetOrCreateColumnType relies on when it indexes by SelectedIndex.
                 var typeNames = _columnTypes.Select(f => f.FamilyName + ": " + f.Name).ToList();
@@ -110,7 +110,7 @@ namespace RalnoVan.UI.Views
                 }
 
                 // Niveles
-                _levels = CadHelper.ObtenerNiveles(_doc);
+                _levels = CadGeometryService.GetLevelsSorted(_doc);
                 var levelNames = _levels.Select(l => l.Name).ToList();
                 CmbBaseLevel.ItemsSource = levelNames;
                 CmbTopLevel.ItemsSource = levelNames;
@@ -120,7 +120,7 @@ namespace RalnoVan.UI.Views
                     // The top level is the next one in the list after the base, clamped to the
                     // last. Example: with 4 levels and base 1 the top is 2; with base 3 the top is
                     // also 3.
-                    int baseIdx = CadHelper.ObtenerIndiceComienzo(_doc, _levels);
+                    int baseIdx = CadGeometryService.DefaultLevelIndex(_doc, _levels);
                     CmbBaseLevel.SelectedIndex = baseIdx;
                     CmbTopLevel.SelectedIndex = Math.Min(baseIdx + 1, _levels.Count - 1);
                 }
@@ -162,7 +162,7 @@ namespace RalnoVan.UI.Views
 
             var type = _columnTypes[familyCmb.SelectedIndex];
             // Every combo of the shape gets the same list of the type's double parameters.
-            var paramNames = CadHelper.ObtenerParametrosDouble(type);
+            var paramNames = CadGeometryService.GetSymbolParameterNames(type);
             param1.ItemsSource = paramNames;
             if (param2 != null) param2.ItemsSource = paramNames;
             if (param3 != null) param3.ItemsSource = paramNames;
@@ -240,7 +240,7 @@ namespace RalnoVan.UI.Views
                 string layerName = CmbLayer.SelectedItem?.ToString() ?? "";
 
                 // Only curves on the chosen layer are read.
-                var curves = CadHelper.ObtenerCurvas(_doc, _import, layerName);
+                var curves = CadGeometryService.GetCurvesFromLayer(_doc, _import, layerName);
                 if (curves.Count == 0)
                 {
                     EvvilinDialog.Show("Evvilin", Lang.Get("CAD_NoCurves"));
@@ -251,7 +251,7 @@ namespace RalnoVan.UI.Views
                 int descartadas;
                 // Delimitar groups the curves into closed outlines and reports through descartadas
                 // how many it set aside; that count goes into the final summary.
-                delimitados = CadHelper.Delimitar(curves, out descartadas);
+                delimitados = FeelingArmature.Delimitar(curves, out descartadas);
                 if (delimitados.Count == 0)
                 {
                     EvvilinDialog.Show("Evvilin", Lang.Get("CAD_NoCurves"));
@@ -275,7 +275,7 @@ namespace RalnoVan.UI.Views
 
                 // A fresh catalogue per run, so its warnings and created-type count cover only
                 // this run.
-                _catalogo = new CatalogoAcero(_doc, 1);
+                _catalogo = new CatalogBuilder(_doc, CatalogDimensions.Ancho);
                 // Cleared per run because a failed check above leaves the window open for another
                 // try.
                 _sinFamiliaDeForma.Clear();
@@ -503,7 +503,7 @@ namespace RalnoVan.UI.Views
                     double diametro = Math.Max(col.WidthFt, col.HeightFt);
                     // Example: a 0.98 by 1.02 ft outline gets a diameter of 1.02 ft and a label of
                     // "D" followed by that size in millimetres from Milimetros.
-                    return _catalogo.ObtenerTipo(tipoC, new[] { (CmbDiamParam.SelectedItem?.ToString(), diametro) }, "D" + _catalogo.Milimetros(diametro));
+                    return _catalogo.FindOrCreateOverride(tipoC, new[] { (CmbDiamParam.SelectedItem?.ToString(), diametro) }, "D" + _catalogo.Milimetros(diametro));
                 case FormaColumna.LShape:
                     if (CmbLFamily.SelectedIndex < 0) break;
                     return ConBrazos(col, _columnTypes[CmbLFamily.SelectedIndex], CmbLWidthParam, CmbLHeightParam, CmbLArmAncho, CmbLArmAlto);
@@ -574,7 +574,7 @@ namespace RalnoVan.UI.Views
             if (_catalogo == null) return null;
             // The type's name comes from EtiquetaDe, so the label and the pairs sent share the
             // same 0.01 ft arm threshold.
-            return _catalogo.ObtenerTipo(baseType, MedidasConBrazos(col, ancho, alto, brazoAncho, brazoAlto), EtiquetaDe(col));
+            return _catalogo.FindOrCreateOverride(baseType, MedidasConBrazos(col, ancho, alto, brazoAncho, brazoAlto), EtiquetaDe(col));
         }
 
         /// <summary>
@@ -586,7 +586,7 @@ namespace RalnoVan.UI.Views
 
             // Sends width then height in that order, labelled "WxH" in millimetres; L and T
             // outlines falling back here arrive through the same call.
-            return _catalogo.ObtenerTipo(baseType, new[] { (ancho.SelectedItem?.ToString(), col.WidthFt), (peralte.SelectedItem?.ToString(), col.HeightFt), }, $"{_catalogo.Milimetros(col.WidthFt)}x{_catalogo.Milimetros(col.HeightFt)}");
+            return _catalogo.FindOrCreateOverride(baseType, new[] { (ancho.SelectedItem?.ToString(), col.WidthFt), (peralte.SelectedItem?.ToString(), col.HeightFt), }, $"{_catalogo.Milimetros(col.WidthFt)}x{_catalogo.Milimetros(col.HeightFt)}");
         }
     }
 }
