@@ -24,7 +24,7 @@ namespace RalnoVan.Helpers
         {
             [papel.Ancho] = (new[] { "ancho", "width", "base" }, new[] { "b" }),
             [papel.Alto] = (new[] { "alto", "peralte", "height", "depth", "largo" }, new[] { "h" }),
-            [papel.Diametro] = (new[] { "diam", "Ø" }, new[] { "d" }),
+            [papel.Diametro] = (new[] { "diam", "diám", "Ø" }, new[] { "d" }),
             [papel.BrazoAncho] = (new[] { "brazo ancho", "arm width", "espesor 1", "alma", "web" }, new[] { "e1", "t1", "tw" }),
             [papel.BrazoAlto] = (new[] { "brazo alto", "arm height", "espesor 2", "ala", "flange" }, new[] { "e2", "t2", "tf" }),
         };
