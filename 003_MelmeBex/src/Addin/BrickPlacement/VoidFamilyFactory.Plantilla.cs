@@ -1,5 +1,5 @@
 /*
- * The family template the add-in builds its own families from (openings, bricks, furniture): the
+ * The family template the add-in builds its own families from (openings, bricks): the
  * metric generic-model template under the host's family template folder; and a box family built
  * from it, saved to the temp folder and loaded into the project.
  */
