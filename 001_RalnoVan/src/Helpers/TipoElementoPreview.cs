@@ -5,6 +5,9 @@ namespace RalnoVan.Helpers
 {
     public enum TipoElementoPreview
     {
-        Escalera
+        Escalera,
+        Columna,
+        Placa,
+        Viga
     }
 }

@@ -37,7 +37,7 @@ namespace Autodesk.Revit.DB
         public ElementId GetTypeId() => TypeId;
 
         /// <summary>The element's parameters; get_Parameter finds a built-in one by its id (the enum value).</summary>
-        public ParameterSet Parameters { get; } = new ParameterSet();
+        public ParameterSet Parameters { get; internal set; } = new ParameterSet();
         public Parameter LookupParameter(string name) => Parameters.Find(p => p.Definition?.Name == name);
         public System.Collections.Generic.IList<Parameter> GetParameters(string name) => Parameters.FindAll(p => p.Definition?.Name == name);
         public Parameter get_Parameter(BuiltInParameter parameterId) => Parameters.Find(p => p.Id.Value == (long)parameterId);
@@ -69,5 +69,25 @@ namespace Autodesk.Revit.DB
         public WorksetId WorksetId { get; set; } = new WorksetId(0);
         public Parameter get_Parameter(System.Guid guid) => Parameters.Find(p => p.GUID == guid);
         public ElementId DemolishedPhaseId { get; set; } = ElementId.InvalidElementId;
+
+        public bool HasPhases() => CreatedPhaseId != ElementId.InvalidElementId;
+
+        /// <summary>The element's status in a phase, from the order of the document's phases.</summary>
+        public ElementOnPhaseStatus GetPhaseStatus(ElementId phaseId)
+        {
+            int Indice(ElementId id)
+            {
+                if (Document == null || id == ElementId.InvalidElementId) return -1;
+                for (int i = 0; i < Document.Phases.Size; i++)
+                    if (Document.Phases[i].Id == id) return i;
+                return -1;
+            }
+            int fase = Indice(phaseId), creada = Indice(CreatedPhaseId), demolida = Indice(DemolishedPhaseId);
+            if (fase < 0 || creada < 0) return ElementOnPhaseStatus.None;
+            if (fase < creada) return ElementOnPhaseStatus.Future;
+            if (demolida >= 0 && fase > demolida) return ElementOnPhaseStatus.Past;
+            if (demolida == fase) return ElementOnPhaseStatus.Demolished;
+            return fase == creada ? ElementOnPhaseStatus.New : ElementOnPhaseStatus.Existing;
+        }
     }
 }
