@@ -20,7 +20,7 @@ namespace Evvilin.Tests.RalnoVan
             new List<Curve> { L(x0, y0, x1, y0), L(x1, y0, x1, y1), L(x1, y1, x0, y1), L(x0, y1, x0, y0) };
 
         /// <summary>A drawing whose curves sit on the named layers, inside one block instance as an imported DWG gives them.</summary>
-        private static ImportInstance Dibujo(Document doc, params (string capa, GeometryObject obj)[] objetos)
+        internal static ImportInstance Dibujo(Document doc, params (string capa, GeometryObject obj)[] objetos)
         {
             var estilos = new Dictionary<string, GraphicsStyle>();
             foreach (var (capa, obj) in objetos)

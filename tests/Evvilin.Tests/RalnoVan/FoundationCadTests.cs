@@ -14,17 +14,7 @@ namespace Evvilin.Tests.RalnoVan
         private static XYZ P(double x, double y) => new XYZ(x * M, y * M, 0);
         private static Line L(double x0, double y0, double x1, double y1) => Line.CreateBound(P(x0, y0), P(x1, y1));
 
-        private static ImportInstance Dibujo(Document doc, params (string capa, GeometryObject obj)[] objetos)
-        {
-            var estilos = new Dictionary<string, GraphicsStyle>();
-            foreach (var (capa, obj) in objetos)
-            {
-                if (!estilos.TryGetValue(capa, out var gs))
-                    estilos[capa] = gs = doc.Add(new GraphicsStyle { GraphicsStyleCategory = new Category { Name = capa } });
-                obj.GraphicsStyleId = gs.Id;
-            }
-            return doc.Add(new ImportInstance { Geometry = new GeometryElement(objetos.Select(o => o.obj)) });
-        }
+        private static ImportInstance Dibujo(Document doc, params (string capa, GeometryObject obj)[] objetos) => CadToModelTests.Dibujo(doc, objetos);
 
         [Fact]
         public void Raft_layer_is_preselected_and_each_closed_outline_becomes_a_foundation_slab()
