@@ -14,6 +14,8 @@ namespace Autodesk.Revit.UI.Selection
             throw new Autodesk.Revit.Exceptions.OperationCanceledException();
         public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt) =>
             throw new Autodesk.Revit.Exceptions.OperationCanceledException();
+        public PickedBox PickBox(PickBoxStyle style, string statusPrompt) =>
+            throw new Autodesk.Revit.Exceptions.OperationCanceledException();
         public XYZ PickPoint(string statusPrompt) =>
             throw new Autodesk.Revit.Exceptions.OperationCanceledException();
         public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt) =>
