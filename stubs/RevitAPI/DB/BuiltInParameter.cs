@@ -95,6 +95,7 @@ namespace Autodesk.Revit.DB
         OPTION_SET_ID,
         PHASE_CREATED,
         VIEW_DETAIL_LEVEL,
+        VIEW_SCALE,
         VIEW_SHOWN_DESIGN_OPTION,
         FAMILY_LEVEL_PARAM,
         FLOOR_HEIGHTABOVELEVEL_PARAM,
