@@ -1,10 +1,14 @@
 // The Navisworks host's part (see README, 'Start'): creates the plug-ins of an assembly, lists their ribbon commands
-// from the attributes, asks CanExecuteCommand for each and runs one command id through ExecuteCommand.
+// from the attributes, asks CanExecuteCommand for each and runs one command id through ExecuteCommand; an event-watcher
+// plug-in is loaded on the active document, runs a few ticks of the host's dispatcher and is unloaded.
 using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Windows.Threading;
+using Autodesk.Navisworks.Api;
 using Autodesk.Navisworks.Api.Plugins;
+using Evvilin.Bridge;
 
 namespace HostExample
 {
@@ -22,6 +26,7 @@ namespace HostExample
             {
                 var p = type.GetCustomAttribute<PluginAttribute>();
                 Console.WriteLine($"plugin {p.Name}.{p.DeveloperId} \"{p.DisplayName}\" ({type.FullName} : {type.BaseType?.Name})");
+                if (typeof(EventWatcherPlugin).IsAssignableFrom(type)) { rc |= Vigilar(type); continue; }
                 if (!typeof(CommandHandlerPlugin).IsAssignableFrom(type)) continue;
 
                 var layout = type.GetCustomAttribute<RibbonLayoutAttribute>();
@@ -49,7 +54,7 @@ namespace HostExample
                 }
                 catch (Exception ex) when (Wpf.Missing(ex))
                 {
-                    // ExecuteCommand shows its outcome in a WPF message box.
+                    // ExecuteCommand's catch names MessageBox (WPF): under Mono it stops before any of its code runs.
                     Wpf.Report(ex);
                 }
                 catch (Exception ex)
@@ -59,6 +64,44 @@ namespace HostExample
                 }
             }
             return rc;
+        }
+
+        /// <summary>Seconds of the host's dispatcher a watcher runs: its one-second timers tick this many times.</summary>
+        private const int Ticks = 3;
+
+        /// <summary>
+        /// The host's part for an event-watcher plug-in: the host always has an active document; OnLoaded, then the
+        /// host's dispatcher runs (the plug-in's timers tick on it), then OnUnloading. Prints the document's models and
+        /// the bridge results written meanwhile.
+        /// </summary>
+        private static int Vigilar(Type type)
+        {
+            var doc = Application.ActiveDocument ?? (Application.ActiveDocument = new Document());
+            DateTime desde = DateTime.UtcNow;
+            try
+            {
+                var plugin = (EventWatcherPlugin)Activator.CreateInstance(type);
+                plugin.OnLoaded();
+                Console.WriteLine($"  OnLoaded; {Ticks} ticks of the host's dispatcher");
+                var frame = new DispatcherFrame();
+                var fin = new DispatcherTimer { Interval = TimeSpan.FromSeconds(Ticks + 0.5) };
+                fin.Tick += (s, e) => { fin.Stop(); frame.Continue = false; };
+                fin.Start();
+                Dispatcher.PushFrame(frame);
+                plugin.OnUnloading();
+                Console.WriteLine("  OnUnloading");
+            }
+            catch (Exception ex)
+            {
+                Program.PrintException("  the watcher", ex);
+                return 1;
+            }
+            foreach (Model m in doc.Models) Console.WriteLine("  model " + m.FileName);
+            string resultados = Path.Combine(BridgeChannel.RootFolder, "results");
+            foreach (string f in Directory.Exists(resultados) ? Directory.GetFiles(resultados) : new string[0])
+                if (File.GetLastWriteTimeUtc(f) >= desde)
+                    Console.WriteLine("  result " + f + ": " + File.ReadAllText(f).Replace(Environment.NewLine, " "));
+            return 0;
         }
 
         private static string Estado(CommandHandlerPlugin plugin, string id)
