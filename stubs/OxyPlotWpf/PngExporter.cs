@@ -3,12 +3,14 @@ using System.IO;
 
 namespace OxyPlot.Wpf
 {
-    /// <summary>Rendering a plot to PNG is the real library's work: this one writes nothing.</summary>
+    /// <summary>Draws the plot to PNG through the served OxyPlot.SkiaSharp exporter (the WPF one does not run here).</summary>
     public class PngExporter
     {
+        /// <summary>Width and height of the image in pixels; Resolution in dots per inch.</summary>
         public int Width { get; set; }
         public int Height { get; set; }
         public double Resolution { get; set; } = 96;
-        public void Export(IPlotModel model, Stream stream) { }
+        public void Export(IPlotModel model, Stream stream)
+            => new OxyPlot.SkiaSharp.PngExporter { Width = Width, Height = Height, Dpi = (float)Resolution }.Export(model, stream);
     }
 }
