@@ -3,6 +3,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using RalnoVan.Commands.RebarDetailing;
+using RalnoVan.Helpers;
 using RalnoVan.Models;
 using RalnoVan.Services;
 using Xunit;
@@ -48,6 +49,18 @@ namespace Evvilin.Tests.RalnoVan
             Assert.Equal(1, CmdRebarPartition.Aplicar(doc, new[] { bar }, cfg));
             Assert.Equal("N1-S2", bar.LookupParameter("Partition").AsString());
             Assert.Equal("2026-03-01", bar.LookupParameter("Comments").AsString());
+        }
+
+        [Fact]
+        public void The_default_target_reaches_the_built_in_partition_the_schedule_groups_by()
+        {
+            var (doc, host) = Host("S1");
+            var bar = doc.Add(new Rebar { HostId = host.Id });
+            Param(bar, "Partición").Id = new ElementId(BuiltInParameter.NUMBER_PARTITION_PARAM);   // a host not in English
+
+            Assert.Equal(1, CmdRebarPartition.Aplicar(doc, new[] { bar }, new RebarPartitionConfig()));
+            var report = new BbsService(new RebarTakeoffReader(doc)).Build(new List<Rebar> { bar }, new BbsConfig { GroupBy = BbsGroupBy.Partition });
+            Assert.Equal("N1", report.Rows[0].Group);
         }
 
         [Fact]

@@ -58,7 +58,9 @@ public sealed partial class CmdRebarPartition
         int n = 0;
         foreach (var r in barras)
         {
-            Parameter? destino = r.LookupParameter(cfg.TargetParameter);
+            Parameter? destino = cfg.TargetParameter == "Partition"
+                ? r.get_Parameter(BuiltInParameter.NUMBER_PARTITION_PARAM) ?? r.LookupParameter(cfg.TargetParameter)
+                : r.LookupParameter(cfg.TargetParameter);
             if (destino == null || destino.IsReadOnly) continue;
             if (!cfg.Overwrite && !string.IsNullOrEmpty(Valor(destino))) continue;
             string? nombre = Particion(doc, r, cfg);
