@@ -25,8 +25,27 @@ namespace RalnoVan.Commands.GenerateRebar
         /// </summary>
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
-            UIDocument uiDoc = commandData.Application.ActiveUIDocument;
-            Autodesk.Revit.DB.Document doc = uiDoc.Document;
+            Result r = OpenFromUiApp(commandData.Application, out string msg);
+            if (!string.IsNullOrEmpty(msg)) message = msg;
+            return r;
+        }
+
+        public static Result OpenFromUiApp(UIApplication uiApp, out string message)
+            => Abrir<ColumnRebarConfig>(uiApp, new ColumnSelectionFilter(), "Sel_Columns", "Tx_ColumnRebar", nameof(CmdColumnRebar),
+                (c, tipos, formas, nombres) => DialogExtensions.ShowDialogSafe(new ColumnRebarWindow(c, tipos, formas, nombres)),
+                RebarConfigValidator.ValidateColumn, doc => new ColumnRebarGenerator(doc).PlaceColumnRebar, out message);
+
+        /// <summary>
+        /// The flow of the rebar commands that generate on picked hosts: licence check, pick with
+        /// the filter, the settings window (<paramref name="mostrar"/>), validation, then one
+        /// transaction placing the bars host by host.
+        /// </summary>
+        internal static Result Abrir<TCfg>(UIApplication uiApp, ISelectionFilter filtro, string claveSeleccion,
+            string claveTransaccion, string nombre, Func<TCfg, List<string>, List<string>, List<string>, bool?> mostrar,
+            Func<TCfg, List<string>> validar, Func<Document, Action<Element, TCfg>> colocador, out string message)
+            where TCfg : new()
+        {
+            message = string.Empty;
             try
             {
                 if (!App.IsActivated())
@@ -34,8 +53,10 @@ namespace RalnoVan.Commands.GenerateRebar
                     RalnoVan.App.ShowServicePortal();
                     if (!App.IsActivated()) return Result.Cancelled;
                 }
+                UIDocument uiDoc = uiApp.ActiveUIDocument;
+                Autodesk.Revit.DB.Document doc = uiDoc.Document;
                 IList<Reference> refs = uiDoc.Selection.PickObjects(ObjectType.Element,
-                    new ColumnSelectionFilter(), Lang.Get("Sel_Columns"));
+                    filtro, Lang.Get(claveSeleccion));
                 // An empty pick is treated as a cancel, so the dialog never opens with nothing to
                 // act on.
                 if (refs.Count == 0) return Result.Cancelled;
@@ -62,13 +83,12 @@ namespace RalnoVan.Commands.GenerateRebar
                     .OrderBy(n => n)
                     .ToList();
 
-                var config = new ColumnRebarConfig();
-                var win = new ColumnRebarWindow(config, rebarTypes, rebarShapes, rebarCovers);
-                if (DialogExtensions.ShowDialogSafe(win) != true) return Result.Cancelled;
+                var config = new TCfg();
+                if (mostrar(config, rebarTypes, rebarShapes, rebarCovers) != true) return Result.Cancelled;
 
                 // Validation runs before the transaction starts, so rejected settings leave the
                 // model unchanged.
-                var errors = RebarConfigValidator.ValidateColumn(config);
+                var errors = validar(config);
                 if (errors.Count > 0)
                 {
                     TaskDialog.Show(Lang.Get("Validation_Title"),
@@ -76,10 +96,10 @@ namespace RalnoVan.Commands.GenerateRebar
                     return Result.Cancelled;
                 }
 
-                RebarLogger.LogInfo($"CmdColumnRebar: generating for {elementIds.Count} element(s)");
-                using var tx = new Transaction(doc, Lang.Get("Tx_ColumnRebar"));
+                RebarLogger.LogInfo($"{nombre}: generating for {elementIds.Count} element(s)");
+                using var tx = new Transaction(doc, Lang.Get(claveTransaccion));
                 tx.Start();
-                var svc = new ColumnRebarGenerator(doc);
+                var colocar = colocador(doc);
                 int ok = 0, fail = 0;
                 // Each column is caught on its own, so one failure neither halts the loop nor
                 // rolls back columns already done in this transaction.
@@ -88,25 +108,25 @@ namespace RalnoVan.Commands.GenerateRebar
                     try
                     {
                         Element elem = doc.GetElement(id);
-                        svc.PlaceColumnRebar(elem, config);
+                        colocar(elem, config);
                         ok++;
                     }
                     catch (Exception ex)
                     {
-                        RebarLogger.LogWarning($"CmdColumnRebar: element {id} failed — {ex.Message}");
+                        RebarLogger.LogWarning($"{nombre}: element {id} failed — {ex.Message}");
                         fail++;
                     }
                 }
                 // The commit happens even when every column failed; only the log counts record
                 // that.
                 tx.Commit();
-                RebarLogger.LogInfo($"CmdColumnRebar: completed — {ok} ok, {fail} failed");
+                RebarLogger.LogInfo($"{nombre}: completed — {ok} ok, {fail} failed");
                 return Result.Succeeded;
             }
             catch (Autodesk.Revit.Exceptions.OperationCanceledException) { return Result.Cancelled; }
             catch (Exception ex)
             {
-                RebarLogger.LogExceptionWithContext("CmdColumnRebar failed", ex);
+                RebarLogger.LogExceptionWithContext($"{nombre} failed", ex);
                 message = ex.Message;
                 return Result.Failed;
             }
