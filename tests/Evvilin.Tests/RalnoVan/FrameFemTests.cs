@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using RalnoVan.Models.IngEstruc;
+using RalnoVan.Services.IngEstruc;
 using RalnoVan.Services.IngEstruc.FEM;
 using Xunit;
 
@@ -44,6 +45,24 @@ namespace Evvilin.Tests.RalnoVan
             Assert.True(uz < 0, "the tip moves down under a downward load");
             Assert.InRange(Math.Abs(uz), expected * 0.97, expected * 1.05);
             Assert.Equal(10.0, r.NodeReac[0][2], 1);
+        }
+
+        [Fact]
+        public void Reanalysis_after_a_section_change_gives_new_results()
+        {
+            // What «Aplicar y re-analizar» leaves before the window runs its analysis again: the
+            // model's own section resized and the model marked not analysed.
+            var model = Cantilever(3000.0, 10.0);
+            LoadCombinationService.RunAllCombinations(model);
+            double before = model.Nodes[1].DispUz;
+
+            model.Sections[0].H = 600;
+            model.IsAnalyzed = false;
+            LoadCombinationService.RunAllCombinations(model);
+
+            Assert.True(model.IsAnalyzed);
+            // Twice the depth, an eighth of the tip deflection.
+            Assert.Equal(before / 8, model.Nodes[1].DispUz, 3);
         }
 
         [Fact]

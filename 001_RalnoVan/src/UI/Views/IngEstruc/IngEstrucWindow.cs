@@ -6,7 +6,9 @@
  * DesignRCView and VerificationView. The seismic tab's
  * «Analizar combinaciones E.060» runs LoadCombinationService.RunAllCombinations on the model and
  * the diagrams are redrawn from the envelope it leaves active; the status line shows the run's
- * summary or the error that stopped it.
+ * summary or the error that stopped it. «Aplicar y re-analizar» in the sections tab runs the same
+ * analysis; loads applied in the seismic tab refresh the views; a bar picked in the 3D viewer
+ * becomes the diagrams tab's element.
  */
 using System;
 using System.Windows;
@@ -49,6 +51,9 @@ namespace RalnoVan.UI.Views.IngEstruc
             tabs.Items.Add(new TabItem { Header = "Diseño", Content = _design });
             tabs.Items.Add(new TabItem { Header = "Verificación", Content = _verification });
             _seismic.RunCombinationsRequested += (s, e) => Analizar();
+            _seismic.ModelLoadsChanged += (s, e) => Mostrar();
+            _sections.ReanalyzeRequested += (s, e) => Analizar();
+            _render3d.ElementSelected += (s, id) => _diagrams.SelectElement(id);
 
             var raiz = new DockPanel();
             DockPanel.SetDock(_estado, Dock.Bottom);
