@@ -96,7 +96,7 @@ namespace RalnoVan.Handlers
                 // already returned. It is built with the stair preview type.
                 LosaInclinadaWindow window = new LosaInclinadaWindow(config, barTypeNames, Lang.Get("Ramp_WindowTitle"))
                 {
-                    Elemento = VistaPreviaElemento.Obtener(doc, pares[0].Item1, TipoElementoPreview.Escalera)
+                    Elemento = VistaPreviaElemento.Obtener(doc, pares[0].Item1, TipoElementoPreview.Escalera, pares.Select(p => p.Item1))
                 };
                 if (RebarUtils.ShowRevitDialog(window) != true)
                     return Result.Cancelled;

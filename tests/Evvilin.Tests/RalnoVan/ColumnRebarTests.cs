@@ -405,6 +405,52 @@ namespace Evvilin.Tests.RalnoVan
         }
 
         [Fact]
+        public void Picked_placa_is_read_with_its_thickness_length_and_modelled_cover_so_its_suggestion_has_web_and_edge_steel()
+        {
+            var doc = DocWithBars();
+            var cover = RebarCoverType.Create(doc, "Muro 50", 50 * Mm);
+            var wall = doc.Add(new Wall
+            {
+                Name = "P-25", WallType = doc.Add(new WallType { Name = "P-25", Width = 250 * Mm }),
+                Location = new LocationCurve(Line.CreateBound(new XYZ(0, 125 * Mm, 0), new XYZ(2000 * Mm, 125 * Mm, 0))),
+                BoundingBox = new BoundingBoxXYZ { Min = XYZ.Zero, Max = new XYZ(2000 * Mm, 250 * Mm, 3000 * Mm) },
+            });
+            var p = new Parameter { Id = new ElementId(BuiltInParameter.CLEAR_COVER_EXTERIOR) };
+            p.Set(cover.Id);
+            wall.Parameters.Add(p);
+
+            var e = VistaPreviaElemento.Obtener(doc, wall, TipoElementoPreview.Placa);
+            var s = MotorSugerencias.Placa(e);
+
+            Assert.Equal(250, e.AnchoMm, 6);
+            Assert.Equal(2000, e.AltoMm, 6);
+            Assert.Equal(50, s.RecubrimientoMm, 6);
+            // 0.0025 x 250 mm = 6.25 cm2/m over two curtains of 10 mm (0.785 cm2): 250 mm; ends as a 250 x 250 column.
+            Assert.True(s.DosCortinas);
+            Assert.Equal("10M", s.Alma.Barra!.Nombre);
+            Assert.Equal(250, s.Alma.SeparacionMm);
+            Assert.Equal("16M", s.Borde!.Nombre);
+            Assert.Equal(4, s.BarrasBorde);
+        }
+
+        [Fact]
+        public void Selection_of_several_wall_types_carries_its_sections_for_the_mixed_selection_warning()
+        {
+            var doc = DocWithBars();
+            Wall Muro(string tipo) => doc.Add(new Wall { Name = tipo, WallType = doc.Add(new WallType { Name = tipo, Width = 250 * Mm }) });
+            var a = Muro("P-25");
+            var b = Muro("P-30");
+            var c = Muro("P-25");
+
+            // The preset bar warns when the window's Elemento, a ContextoElemento, names two sections or more.
+            ContextoElemento mezcla = VistaPreviaElemento.Obtener(doc, a, TipoElementoPreview.Placa, new Element[] { a, b, c });
+            ContextoElemento igual = VistaPreviaElemento.Obtener(doc, a, TipoElementoPreview.Placa, new Element[] { a, c });
+
+            Assert.Equal(new[] { "P-25", "P-30" }, mezcla.SeccionesSeleccion);
+            Assert.Single(igual.SeccionesSeleccion);
+        }
+
+        [Fact]
         public void Triangular_column_gets_its_bars_on_the_inset_outline_and_a_three_leg_tie_at_each_height()
         {
             var doc = DocWithBars();

@@ -121,7 +121,7 @@ namespace RalnoVan.Commands.GenerateRebar
                     var win = new IrregularColumnRebarWindow(cfg, calc, columns[0], pileCols, barTypes, columnTypeNames);
                     // Nulls were already removed when columns was built, so this filter leaves the
                     // list unchanged.
-                    win.Elemento = VistaPreviaElemento.Obtener(doc, columns[0], TipoElementoPreview.Columna);
+                    win.Elemento = VistaPreviaElemento.Obtener(doc, columns[0], TipoElementoPreview.Columna, columns);
 
                     // A dismissed window, including a null result, ends as Cancelled with nothing
                     // validated or saved.

@@ -71,7 +71,8 @@ namespace RalnoVan.Commands.GenerateRebar
                 // object.
                 var config = EvvilinSettings.Load<LColumnRebarConfig>();
                 var window = new LColumnRebarWindow(config, barTypeNames, typeNames);
-                window.Elemento = VistaPreviaElemento.Obtener(doc, doc.GetElement(ids[0]), TipoElementoPreview.Columna);
+                window.Elemento = VistaPreviaElemento.Obtener(doc, doc.GetElement(ids[0]), TipoElementoPreview.Columna,
+                    ids.Select(id => doc.GetElement(id)));
                 var emisor = new Emisores.EmisorColumna(doc);
                 emisor.Preview = config;
                 // The preview uses the stack with the most columns: with stacks of 3, 2 and 1

@@ -78,7 +78,7 @@ namespace RalnoVan.Commands.GenerateRebar
                         m => (m.Location as LocationCurve)?.Curve?.Length ?? 0).First();
 
                 var win = new PlacaRebarWindow(preview, barTypeNames, wallTypeNames);
-                win.Elemento = VistaPreviaElemento.Obtener(doc, target, TipoElementoPreview.Placa);
+                win.Elemento = VistaPreviaElemento.Obtener(doc, target, TipoElementoPreview.Placa, placas);
                 win.EnablePreview(engine, target);
 
                 if (RebarUtils.ShowRevitDialog(win) != true) return Result.Cancelled;

@@ -68,7 +68,8 @@ namespace RalnoVan.Commands.GenerateRebar
                 var preview = EvvilinSettings.Load<TColumnRebarConfig>();
 
                 var win = new TColumnRebarWindow(preview, barTypeNames, hostTypeNames);
-                win.Elemento = VistaPreviaElemento.Obtener(doc, doc.GetElement(idsSeleccionadas[0]), TipoElementoPreview.Columna);
+                win.Elemento = VistaPreviaElemento.Obtener(doc, doc.GetElement(idsSeleccionadas[0]), TipoElementoPreview.Columna,
+                    idsSeleccionadas.Select(id => doc.GetElement(id)));
                 // This engine only drives the preview; generation uses a separate engine, created
                 // inside the transaction, with the same config.
                 var engine = new Emisores.EmisorColumna(doc);

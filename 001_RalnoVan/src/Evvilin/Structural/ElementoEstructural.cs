@@ -1,7 +1,8 @@
 /*
  * The picked element's data the sloped-slab window's suggestions read: its name, its depth in
  * millimetres (a thickness typed in the window overrides it), the concrete and steel strengths in
- * kgf/cm² with safe defaults when the model gives none, and the bar types the project holds.
+ * kgf/cm² with safe defaults when the model gives none, and the bar types the project holds. As a
+ * ContextoElemento it also carries the selection's sections the preset bar warns about.
  */
 using System.Collections.Generic;
 using RalnoVan;
@@ -9,7 +10,7 @@ using RalnoVan;
 namespace Evvilin.Structural
 {
     /// <summary>Datos del elemento elegido para las sugerencias de armado.</summary>
-    public sealed class ElementoEstructural : DatosBase
+    public sealed class ElementoEstructural : ContextoElemento
     {
         public string Nombre { get; set; } = "";
         public TipoElemento Tipo { get; set; } = TipoElemento.Losa;
