@@ -26,10 +26,16 @@ namespace Evvilin.Tests.RalnoVan
 
             // No document is open: an opener reading it before the licence check would fail on it.
             // The refused licence opens the licence window, which can't load under Mono: the opener
-            // ends there and reports it.
+            // ends there and reports it (or, where its own body names a window, Mono can't compile it).
             var args = new object?[] { new UIApplication(new Application()), null };
-            Assert.Equal(Result.Failed, method!.Invoke(null, args));
-            Assert.Contains("PresentationFramework", (string)args[1]!);
+            string fin;
+            try
+            {
+                Assert.Equal(Result.Failed, method!.Invoke(null, args));
+                fin = (string)args[1]!;
+            }
+            catch (TargetInvocationException ex) { fin = ex.InnerException!.Message; }
+            Assert.Contains("PresentationFramework", fin);
         }
     }
 }
