@@ -2,10 +2,10 @@
  * Registers the add-in's ribbon and tracks license status. ConstruirRibbon declares every panel
  * and button as data: localized labels and tooltips come from Lang keys, command classes are named
  * by string, and icons are loaded by base name through a cache. It hands the whole list to
- * RibbonPanelBuilder. When the license is revoked, OnLicenseRevoked stores the new status,
- * notifies the core, and queues a ribbon rebuild on the UI dispatcher. Icons are read first from a
- * packed resource path, then from a resources\icons folder next to the assembly, and are null when
- * neither works.
+ * RibbonPanelBuilder. When the license watcher started in OnStartup finds the license revoked,
+ * OnLicenseRevoked stores the new status, notifies the core, and queues a ribbon rebuild on the UI
+ * dispatcher. Icons are read first from a packed resource path, then from a resources\icons folder
+ * next to the assembly, and are null when neither works.
  */
 using System;
 using System.Collections.Generic;
@@ -19,6 +19,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using App.Text;
 using CompletenessCheck;
+using Diagnostics2;
 using Evvilin.Core.Services;
 using Evvilin.Core.Services.Models;
 using SelreTix.Helpers;
@@ -48,6 +49,8 @@ namespace SelreTix
         private static Dispatcher _uiDispatcher;
         /// <summary>Núcleo de licencia compartido; null hasta que arranca el complemento.</summary>
         private static SystemCore _systemCore;
+        /// <summary>Vuelve a comprobar la licencia mientras corre el complemento; llama a OnLicenseRevoked.</summary>
+        private static LicenseWatcher _licenseWatcher;
         /// <summary>Cinta y pestaña creadas al arrancar, para reconstruirla cuando cambia la licencia.</summary>
         private static UIControlledApplication _uiControlledApp;
         private static string _tabName;
@@ -98,6 +101,14 @@ namespace SelreTix
                 _systemCore = new SystemCore(MODULE_NAME);
                 try { ServiceStatus = System.Threading.Tasks.Task.Run(() => _systemCore.CheckAsync()).Result; }
                 catch (Exception ex) { Log.Warn("OnStartup: comprobación de licencia fallida: " + ex.Message); }
+                try
+                {
+                    // Como en MelmeBex: una reactivación vuelve a habilitar la cinta.
+                    _licenseWatcher = new LicenseWatcher(_systemCore, TimeSpan.FromMinutes(20), OnLicenseRevoked, null,
+                        status => _uiDispatcher?.BeginInvoke(new Action(TryRebuildRibbonForStatus)));
+                    _licenseWatcher.Start();
+                }
+                catch (Exception ex) { Log.Warn("OnStartup: vigilancia de licencia: " + ex.Message); }
 
                 ConstruirRibbon(application, _tabName, Assembly.GetExecutingAssembly().Location);
                 WindowIconManager.Initialize();
@@ -111,7 +122,12 @@ namespace SelreTix
             }
         }
 
-        public Result OnShutdown(UIControlledApplication application) => Result.Succeeded;
+        public Result OnShutdown(UIControlledApplication application)
+        {
+            try { _licenseWatcher?.Dispose(); }
+            catch (Exception ex) { Log.Warn("OnShutdown: " + ex.Message); }
+            return Result.Succeeded;
+        }
 
         /// <summary>Abre el portal de servicio (inicio de sesión y licencia) y guarda su resultado.</summary>
         public static void ShowServicePortal()

@@ -13,7 +13,7 @@ namespace Diagnostics2
 {
     public sealed class LicenseWatcher : IDisposable
     {
-        private readonly ServiceCore _core;
+        private readonly LicenseClient _core;
         private readonly TimeSpan _interval;
         private readonly Action<CheckResult> _onRevoked;
         private readonly Action<CheckResult>? _onChecked;
@@ -22,7 +22,7 @@ namespace Diagnostics2
         private bool _wasActive;
         private int _running;
 
-        public LicenseWatcher(ServiceCore core, TimeSpan interval, Action<CheckResult> onRevoked,
+        public LicenseWatcher(LicenseClient core, TimeSpan interval, Action<CheckResult> onRevoked,
             Action<CheckResult>? onChecked, Action<CheckResult>? onReactivated)
         {
             _core = core ?? throw new ArgumentNullException(nameof(core));

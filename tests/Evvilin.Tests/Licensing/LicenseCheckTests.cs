@@ -100,6 +100,26 @@ namespace Evvilin.Tests.Licensing
             Assert.Equal(StringTable.StringAt1195(), paid.Msg);
             Assert.Equal(StringTable.GetString170(), await core.CreateCheckoutAsync("annual"));
         }
+
+        [Fact]
+        public async Task WatcherOverTheAddinsCoreRevokesNothingWhileTheRefusedLicenceGetsNoAnswer()
+        {
+            // SelreTix.App.OnStartup's watcher (the App class itself holds a WPF field and does
+            // not load under Mono): its core, OnLicenseRevoked's place, a reactivation callback.
+            var core = new SystemCore("SelreTix");
+            Assert.False((await core.CheckAsync()).Valid);
+            int revocada = 0, reactivada = 0;
+
+            using (var watcher = new LicenseWatcher(core, TimeSpan.FromMinutes(20), _ => revocada++, null, _ => reactivada++))
+            {
+                watcher.Start();
+                watcher.Tick();
+            }
+
+            Assert.Equal(0, revocada);
+            Assert.Equal(0, reactivada);
+            Assert.False(ServiceSuspension.IsActive());
+        }
     }
 }
 
