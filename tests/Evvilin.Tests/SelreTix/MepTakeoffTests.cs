@@ -1,14 +1,19 @@
 using System.Linq;
+using System.Runtime.CompilerServices;
+using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
+using Autodesk.Revit.UI;
 using Electrical.Catalog;
+using MelmeBex.Services.Cuantificacion;
 using SelreTix.Utils;
 using Xunit;
 
 namespace Evvilin.Tests.SelreTix
 {
     // Takeoff lines of the discipline windows: grouped by category and type, runs in metres, and
-    // pipes split between sanitary and fire protection by their system classification.
+    // pipes split between sanitary and fire protection by their system classification; "send to
+    // quantities" stamps the discipline's elements through the suite's facade.
     public class MepTakeoffTests
     {
         private static Pipe Tubo(Document doc, ElementId tipo, double pies, string clase)
@@ -45,12 +50,51 @@ namespace Evvilin.Tests.SelreTix
         }
 
         [Fact]
-        public void SendingFailsWithAWarningWhenTheSuiteOffersNoSealing()
+        public void FireLinesCarryTheHazardClassTheirSystemNames()
         {
-            var (elementos, _, _, _) = FacadeBridge.GetQuantities(null, FacadeBridge.Sanitario, out string aviso);
+            var doc = new Document();
+            ElementId acero = doc.Add(new PipeType { Name = "Acero 2\"" }).Id;
+            Sistema(Tubo(doc, acero, 3, "Fire Protection Wet"), "Rociadores Riesgo Ordinario");
+            Sistema(Tubo(doc, acero, 3, "Fire Protection Wet"), "Sprinkler Light Hazard");
+            Sistema(Tubo(doc, acero, 3, "Fire Protection Wet"), "FP-01");
 
-            Assert.Equal(-1, elementos);
-            Assert.False(string.IsNullOrEmpty(aviso));
+            var riesgos = MetradoMep.Partidas(doc, FacadeBridge.ContraIncendios).Select(p => p.Riesgo).ToList();
+
+            Assert.Equal(new[] { "", "LEVE", "MEDIO" }, riesgos);
+        }
+
+        [Fact]
+        public void SendingStampsTheBudgetItemOnTheDisciplinesElementsAndCountsThem()
+        {
+            var doc = new Document();
+            ElementId pvc = doc.Add(new PipeType { Name = "PVC 4\"" }).Id;
+            Pipe[] sanitarios = { Partida(Tubo(doc, pvc, 10, "Sanitary")), Partida(Tubo(doc, pvc, 5, "Sanitary")) };
+            Pipe incendio = Partida(Tubo(doc, pvc, 7, "Fire Protection Wet"));
+            // FacadeBridge finds the suite among the loaded assemblies, as in Revit.
+            RuntimeHelpers.RunClassConstructor(typeof(MetradoMepFacade).TypeHandle);
+            var uiApp = new UIApplication(new Application()) { ActiveUIDocument = new UIDocument(doc) };
+
+            var (sellados, partidas, _, _) = FacadeBridge.GetQuantities(uiApp, FacadeBridge.Sanitario, out string aviso);
+
+            Assert.Equal(string.Empty, aviso);
+            Assert.Equal(2, sellados);
+            Assert.Equal(1, partidas);
+            Assert.All(sanitarios, t => Assert.Equal("08.01.01 - TUBERIA SANITARIA", t.LookupParameter("TELVIVIO_PARTIDA").AsString()));
+            Assert.Null(incendio.LookupParameter("TELVIVIO_PARTIDA").AsString());
+        }
+
+        private static Pipe Partida(Pipe tubo)
+        {
+            // The TELVIVIO_* parameters as bound on the pipe category.
+            tubo.Parameters.Add(new Parameter("TELVIVIO_PARTIDA", StorageType.String));
+            return tubo;
+        }
+
+        private static void Sistema(Pipe tubo, string nombre)
+        {
+            var sistema = new Parameter("System Name", StorageType.String) { Id = new ElementId(BuiltInParameter.RBS_SYSTEM_NAME_PARAM) };
+            sistema.Set(nombre);
+            tubo.Parameters.Add(sistema);
         }
     }
 }

@@ -3,7 +3,8 @@
  * discipline's elements grouped by category and type, measured in metres for runs (conduit,
  * tray, wire, pipe) and in units otherwise. Pipe network elements go to fire protection when
  * their system classification is a fire one, to sanitary otherwise. The line's code is the type's
- * keynote, which the price book is looked up by.
+ * keynote, which the price book is looked up by. Fire protection lines are split further by the
+ * hazard class their system name names (Riesgo: LEVE, MEDIO, GRAVE; empty when it names none).
  */
 using System;
 using System.Collections.Generic;
@@ -46,23 +47,26 @@ namespace SelreTix.Utils
         public static List<BudgetLine> Partidas(Document doc, string disciplina)
         {
             var partidas = new List<BudgetLine>();
+            bool incendios = disciplina == FacadeBridge.ContraIncendios;
             foreach (BuiltInCategory bic in Categorias(disciplina))
             {
                 bool lineal = Lineales.Contains(bic);
                 string categoria = Category.GetCategory(doc, bic)?.Name ?? bic.ToString();
                 IEnumerable<Element> elementos = new FilteredElementCollector(doc).OfCategory(bic).WhereElementIsNotElementType()
-                    .Where(e => !Tuberia.Contains(bic) || EsContraIncendios(e) == (disciplina == FacadeBridge.ContraIncendios));
-                foreach (var grupo in elementos.GroupBy(e => doc.GetElement(e.GetTypeId())?.Name ?? e.Name).OrderBy(g => g.Key, StringComparer.CurrentCulture))
+                    .Where(e => !Tuberia.Contains(bic) || EsContraIncendios(e) == incendios);
+                foreach (var grupo in elementos.GroupBy(e => (Tipo: doc.GetElement(e.GetTypeId())?.Name ?? e.Name, Riesgo: incendios ? Riesgo(e) : string.Empty))
+                    .OrderBy(g => g.Key.Tipo, StringComparer.CurrentCulture).ThenBy(g => g.Key.Riesgo, StringComparer.Ordinal))
                 {
                     Element tipo = doc.GetElement(grupo.First().GetTypeId());
                     partidas.Add(new BudgetLine
                     {
                         Codigo = tipo?.get_Parameter(BuiltInParameter.KEYNOTE_PARAM)?.AsString() ?? string.Empty,
-                        Descripcion = categoria + " - " + grupo.Key,
+                        Descripcion = categoria + " - " + grupo.Key.Tipo,
                         Unidad = lineal ? "m" : "und",
                         Cantidad = lineal ? grupo.Sum(Metros) : grupo.Count(),
                         Elementos = grupo.Count(),
-                        Categoria = categoria
+                        Categoria = categoria,
+                        Riesgo = grupo.Key.Riesgo
                     });
                 }
             }
@@ -73,6 +77,16 @@ namespace SelreTix.Utils
         {
             string clase = e.get_Parameter(BuiltInParameter.RBS_SYSTEM_CLASSIFICATION_PARAM)?.AsString() ?? string.Empty;
             return clase.IndexOf("Fire", StringComparison.OrdinalIgnoreCase) >= 0;
+        }
+
+        /// <summary>La clase de riesgo que nombra el sistema: ordinario MEDIO, ligero LEVE, extra o alto GRAVE.</summary>
+        private static string Riesgo(Element e)
+        {
+            string sistema = (e.get_Parameter(BuiltInParameter.RBS_SYSTEM_NAME_PARAM)?.AsString() ?? string.Empty).ToUpperInvariant();
+            if (sistema.Contains("ORDINARIO") || sistema.Contains("ORDINARY")) return "MEDIO";
+            if (sistema.Contains("LIGERO") || sistema.Contains("LIGHT")) return "LEVE";
+            if (sistema.Contains("EXTRA") || sistema.Contains("ALTO")) return "GRAVE";
+            return string.Empty;
         }
 
         private static double Metros(Element e)

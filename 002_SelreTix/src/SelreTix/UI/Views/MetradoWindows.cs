@@ -2,8 +2,8 @@
  * The halves of the three takeoff windows that their XAML names: Cargar fills the budget lines of
  * the window's discipline (MetradoMep) with the price book's prices, Enviar hands the discipline to
  * the suite's quantities (FacadeBridge.GetQuantities: the first value is the sealed element count,
- * -1 when the call failed) and Cuantificación opens the suite's
- * quantities window (VistaInventario.AbrirCuantificacion).
+ * -1 when the call failed; fire protection lines with no hazard class are counted in the message)
+ * and Cuantificación opens the suite's quantities window (VistaInventario.AbrirCuantificacion).
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -40,8 +40,11 @@ namespace SelreTix.UI.Views
                 MessageBox.Show(Lang.Get("Met_EnvioFallo") + (string.IsNullOrEmpty(aviso) ? string.Empty : "\n" + aviso), ventana.Title);
                 return;
             }
-            MessageBox.Show(string.Format(Lang.Get("Met_Enviado"), sellados, partidas.Sum(p => p.Elementos),
-                partidas.Select(p => p.Categoria).Distinct().Count()), ventana.Title);
+            int total = partidas.Sum(p => p.Elementos);
+            int sinClase = disciplina == FacadeBridge.ContraIncendios ? partidas.Where(p => string.IsNullOrEmpty(p.Riesgo)).Sum(p => p.Elementos) : 0;
+            MessageBox.Show(sinClase > 0
+                ? string.Format(Lang.Get("Met_EnviadoSinClase"), sellados, total, sinClase)
+                : string.Format(Lang.Get("Met_Enviado"), sellados, total, partidas.Select(p => p.Categoria).Distinct().Count()), ventana.Title);
         }
     }
 

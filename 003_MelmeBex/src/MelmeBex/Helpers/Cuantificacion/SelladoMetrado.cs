@@ -3,7 +3,8 @@
  * categories and filter conditions of the current query. Sellar first reads from the query's
  * equality conditions which origins and which DRAW_ELEMENTO values are wanted. It stamps
  * TELVIVIO_ORIGEN on every recognised candidate and measures only those whose origin is wanted. It
- * then stamps rebar weight, formwork pieces and stair volumes when those were asked for. The write
+ * then stamps rebar weight, formwork pieces and stair volumes when those were asked for.
+ * SellarPartidas stamps the budget item (TELVIVIO_PARTIDA) on a discipline's elements. The write
  * helpers only change a parameter that exists, is writable, has a fitting storage type and holds a
  * different value, so their bool result counts real changes. Any exception rolls everything back
  * and is rethrown.
@@ -211,6 +212,52 @@ namespace MelmeBex.Helpers.Cuantificacion
                       $"{resultado.Escritos} actualizados, {resultado.Barras} barras con peso, " +
                       $"{resultado.Escaleras} escaleras con volumen, " +
                       $"{resultado.PiezasEncofrado} piezas de encofrado con pies tablares o kilos.");
+            return resultado;
+        }
+
+        /// <summary>
+        /// Sella TELVIVIO_PARTIDA en los elementos de las categorias dadas (las de una
+        /// disciplina que envia SelreTix): la partida de la categoria donde el parametro esta
+        /// vacio y es escribible, sin pisar la que ya tenga, como al generar las tablas.
+        /// Reconocidos cuenta los elementos que quedan con partida, PorOrigen los cuenta por
+        /// partida y Escritos los que se sellan ahora.
+        /// </summary>
+        public static ResultadoSellado SellarPartidas(
+            Document doc,
+            IEnumerable<CategoriaConfig> categorias,
+            ILogService log)
+        {
+            var resultado = new ResultadoSellado();
+            using (var trans = new Transaction(doc, "EVVILIN — Sellar partidas MEP"))
+            {
+                trans.Start();
+                try
+                {
+                    foreach (var cat in categorias ?? Enumerable.Empty<CategoriaConfig>())
+                    {
+                        var partida = PartidaResolver.Resolver(cat).DisplayCompleto;
+                        foreach (var e in FilteredCollectorHelper.GetElementsWithFilter(
+                            doc, (BuiltInCategory)cat.BuiltInCategoryId, cat.FiltroRevit))
+                        {
+                            if (TextoSiVacio(e, "TELVIVIO_PARTIDA", partida)) resultado.Escritos++;
+                            var sello = e.LookupParameter("TELVIVIO_PARTIDA")?.AsString();
+                            if (string.IsNullOrEmpty(sello)) continue;
+                            resultado.Reconocidos++;
+                            resultado.PorOrigen[sello] = resultado.PorOrigen
+                                .TryGetValue(sello, out int n) ? n + 1 : 1;
+                        }
+                    }
+                    trans.Commit();
+                }
+                catch
+                {
+                    if (trans.HasStarted()) trans.RollBack();
+                    throw;
+                }
+            }
+
+            log?.Info($"Sellado de partidas: {resultado.Reconocidos} elementos con partida " +
+                      $"({resultado.PorOrigen.Count} partidas), {resultado.Escritos} sellados ahora.");
             return resultado;
         }
 
