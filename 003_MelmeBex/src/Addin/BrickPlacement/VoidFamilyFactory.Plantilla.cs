@@ -1,7 +1,7 @@
 /*
  * The family template the add-in builds its own families from (openings, bricks): the
- * metric generic-model template under the host's family template folder; and a box family built
- * from it, saved to the temp folder and loaded into the project.
+ * metric generic-model template under the host's family template folder; and a family built
+ * from it (a box, or the geometry a caller makes), saved to the temp folder and loaded into the project.
  */
 using System;
 using System.IO;
@@ -46,7 +46,24 @@ namespace Addin.BrickPlacement
         /// Una familia de caja de min a max (pies) en la categoría, construida desde la plantilla y
         /// cargada en el proyecto; devuelve su primer tipo, o null con el motivo en error.
         /// </summary>
-        internal static FamilySymbol BuildBoxFamily(Application app, Document doc, string nombre, BuiltInCategory categoria, XYZ min, XYZ max, out string error)
+        internal static FamilySymbol BuildBoxFamily(Application app, Document doc, string nombre, BuiltInCategory categoria, XYZ min, XYZ max, out string error) =>
+            BuildFamily(app, doc, nombre, categoria, fdoc =>
+            {
+                var p = new[] { new XYZ(min.X, min.Y, min.Z), new XYZ(max.X, min.Y, min.Z), new XYZ(max.X, max.Y, min.Z), new XYZ(min.X, max.Y, min.Z) };
+                var perfil = new CurveArray();
+                for (int i = 0; i < 4; i++) perfil.Append(Line.CreateBound(p[i], p[(i + 1) % 4]));
+                var perfiles = new CurveArrArray();
+                perfiles.Append(perfil);
+                var plano = SketchPlane.Create(fdoc, Plane.CreateByNormalAndOrigin(XYZ.BasisZ, new XYZ(0, 0, min.Z)));
+                fdoc.FamilyCreate.NewExtrusion(true, perfiles, plano, max.Z - min.Z);
+            }, out error);
+
+        /// <summary>
+        /// Una familia de la categoría cuya geometría hace <paramref name="crear"/> en el documento de
+        /// familia (dentro de su transacción), construida desde la plantilla y cargada en el proyecto;
+        /// devuelve su primer tipo, o null con el motivo en error.
+        /// </summary>
+        internal static FamilySymbol BuildFamily(Application app, Document doc, string nombre, BuiltInCategory categoria, Action<Document> crear, out string error)
         {
             string plantilla = FindTemplatePath(app, out error);
             if (plantilla == null) return null;
@@ -60,13 +77,7 @@ namespace Addin.BrickPlacement
                     tx.Start();
                     var cat = fdoc.Settings.Categories.get_Item(categoria);
                     if (cat != null) fdoc.OwnerFamily.FamilyCategory = cat;
-                    var p = new[] { new XYZ(min.X, min.Y, min.Z), new XYZ(max.X, min.Y, min.Z), new XYZ(max.X, max.Y, min.Z), new XYZ(min.X, max.Y, min.Z) };
-                    var perfil = new CurveArray();
-                    for (int i = 0; i < 4; i++) perfil.Append(Line.CreateBound(p[i], p[(i + 1) % 4]));
-                    var perfiles = new CurveArrArray();
-                    perfiles.Append(perfil);
-                    var plano = SketchPlane.Create(fdoc, Plane.CreateByNormalAndOrigin(XYZ.BasisZ, new XYZ(0, 0, min.Z)));
-                    fdoc.FamilyCreate.NewExtrusion(true, perfiles, plano, max.Z - min.Z);
+                    crear(fdoc);
                     tx.Commit();
                 }
                 fdoc.SaveAs(ruta, new SaveAsOptions { OverwriteExistingFile = true });

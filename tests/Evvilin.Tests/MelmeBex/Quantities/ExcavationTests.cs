@@ -1,5 +1,9 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using Addin.BrickPlacement;
+using Autodesk.Revit.DB;
+using ExcavationBuilder = Excavation.ExcavationBuilder;
 using ViewTemplateDefaults;
 using Xunit;
 
@@ -30,6 +34,70 @@ namespace Evvilin.Tests.MelmeBex.Quantities
             Assert.Equal(0.0, result.CorteMasivo, 6);
             // Nothing buried: the pit is backfilled with all it gave.
             Assert.Equal(result.ExcavacionZanjas - result.VolumenEstructuraEnterrada, result.RellenoZanjas, 6);
+        }
+    
+        private static TriangleMesh2 FlatGround(double z)
+        {
+            var pts = new List<Vertex3D>();
+            for (int i = 0; i <= 20; i++)
+                for (int j = 0; j <= 20; j++)
+                    pts.Add(new Vertex3D(i, j, z));
+            return TriangleMesh2.FromScatteredPoints(pts);
+        }
+
+        private static Solid Box(double zMinM, double zMaxM) => new Solid
+        {
+            Volume = 1.0,
+            BoundingBox = new BoundingBoxXYZ { Min = new XYZ(9 / 0.3048, 9 / 0.3048, zMinM / 0.3048), Max = new XYZ(11 / 0.3048, 11 / 0.3048, zMaxM / 0.3048) },
+        };
+
+        [Fact]
+        public void OnlyStructureSolidsReachingBelowTheLevelledGroundAreCut()
+        {
+            var ground = FlatGround(0.0);
+            // A footing under the ground goes to the host's half-space cut; a canopy above it, or a
+            // solid off the mesh, has nothing to cut.
+            Assert.NotNull(ExcavationBuilder.CutBelowSurface(Box(-1.5, 0.5), ground));
+            Assert.Null(ExcavationBuilder.CutBelowSurface(Box(0.5, 3.0), ground));
+            Assert.Null(ExcavationBuilder.CutBelowSurface(new Solid { Volume = 1.0, BoundingBox = new BoundingBoxXYZ { Min = new XYZ(100, 100, -5), Max = new XYZ(101, 101, 0) } }, ground));
+        }
+
+        [Fact]
+        public void VoidFamiliesAreMadeFromTheTemplateAndLoadedThroughTheHost()
+        {
+            string carpeta = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(carpeta);
+            try
+            {
+                var doc = new Document();
+                doc.Application.FamilyTemplatePath = carpeta;
+                var solidos = new List<Solid> { Box(-1.5, 0.0) };
+
+                // Without the generic-model template no family can be made.
+                Assert.Null(ExcavationBuilder.BuildFamilyGroups(doc, new Element(), solidos, out var sinPlantilla));
+                Assert.Contains(carpeta, sinPlantilla);
+
+                // With it, the void family is built and handed to the host to load (the stand-in loads nothing).
+                File.WriteAllText(Path.Combine(carpeta, "Metric Generic Model.rft"), "");
+                Assert.Null(ExcavationBuilder.BuildFamilyGroups(doc, new Element(), solidos, out var sinCargar));
+                Assert.Contains(ExcavationBuilder.Prefijo, sinCargar);
+            }
+            finally { Directory.Delete(carpeta, true); }
+        }
+
+        [Fact]
+        public void ATrenchIsBuiltByTheHostOnlyWhereGroundRisesAboveItsFloor()
+        {
+            var ground = FlatGround(0.0);
+            var avisos = new List<string>();
+            var buried = new Platform { Nombre = "Z-2", Elevation = 0.5 };
+            var dug = new Platform { Nombre = "Z-1", Elevation = -1.5, TaludCorte = 0.0 };
+
+            Assert.Null(ExcavationBuilder.BuildTrenchSolid(buried, Polygon2D.FromRectangle(9, 9, 11, 11), ground, 0.0, avisos));
+            // The stand-in's extrusion is empty: the trench is asked of the host, and its empty answer is reported.
+            Assert.Null(ExcavationBuilder.BuildTrenchSolid(dug, Polygon2D.FromRectangle(9, 9, 11, 11), ground, 0.0, avisos));
+            Assert.Equal(2, avisos.Count);
+            Assert.NotEqual(avisos[0].Replace("Z-2", ""), avisos[1].Replace("Z-1", ""));
         }
     }
 }
