@@ -1,7 +1,7 @@
 /*
  * The shared override lists that several ViewTemplateFactory builders append: BuildCategoryOverrides
  * gives one entry per architecture category with the visibility asked for, and
- * CreateSubcategoryOverrides the subcategory entries (none are named by the catalog). CommonWorkSets
+ * CreateSubcategoryOverrides the door, window, wall and stair subcategory entries. CommonWorkSets
  * names the MEP worksets the classified filters key on.
  */
 using System.Collections.Generic;
@@ -19,7 +19,13 @@ namespace ViewTemplateDefaults
 
         private static List<SubcategoryOverride> CreateSubcategoryOverrides()
         {
-            return new List<SubcategoryOverride>();
+            return new List<SubcategoryOverride>
+            {
+                SubcategoryOverride.DoorFrame(), SubcategoryOverride.DoorPanel(), SubcategoryOverride.DoorGlass(),
+                SubcategoryOverride.WindowFrame(), SubcategoryOverride.WindowGlass(), SubcategoryOverride.WindowSill(),
+                SubcategoryOverride.WallSweep(), SubcategoryOverride.WallReveal(),
+                SubcategoryOverride.StairRiser(), SubcategoryOverride.StairTread(), SubcategoryOverride.StairStringer(),
+            };
         }
     }
 

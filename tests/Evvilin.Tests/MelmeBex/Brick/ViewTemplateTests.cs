@@ -34,5 +34,16 @@ namespace Evvilin.Tests.MelmeBex.Brick
             Assert.NotEmpty(filtered);
             Assert.All(filtered, c => Assert.Contains(cold.CategoryOverrides, o => o.CategoryName == c && o.Projection.Lines.Color.Equals(ColorRGB.LightGray)));
         }
+    
+        [Fact]
+        public void AssemblyDetailCarriesTheDoorWindowWallAndStairSubcategoryOverrides()
+        {
+            var assembly = ViewTemplateFactory.GetTemplatesForDiscipline(TemplateDiscipline.Architecture).First(t => t.Preset == TemplatePreset.ARQ_Detail_Assembly);
+
+            Assert.Equal(new[] { "Puertas", "Ventanas", "Muros", "Escaleras" }, assembly.SubcategoryOverrides.Select(o => o.ParentCategory).Distinct());
+            Assert.Equal(11, assembly.SubcategoryOverrides.Count);
+            Assert.Contains(assembly.SubcategoryOverrides, o => o.SubcategoryName == "Vidrio" && o.Ids.Contains("OST_WindowsGlassCut"));
+            Assert.All(assembly.SubcategoryOverrides, o => Assert.True(o.Visible && o.Ids.Count > 0));
+        }
     }
 }
