@@ -2,7 +2,8 @@
  * The start and end of the add-in, which Revit calls through IExternalApplication. OnStartup sets
  * the interface language, keeps the UI dispatcher, checks the licence once (the check runs off the
  * UI thread and may refuse), hands the result to every module, starts the licence watcher, builds
- * the suite tab and the Add-Ins panels, registers the external events and starts the MCP service
+ * the suite tab and the Add-Ins panels, registers the external events and the SmartBrick wall
+ * updater (unregistered in OnShutdown) and starts the MCP service
  * when the user asked for it. The ribbon is built whatever the licence says: each command asks
  * IsServiceActive itself.
  */
@@ -65,6 +66,8 @@ namespace MelmeBex
                 CreatePanelUtilidades1AddIns(application, dll);
 
                 InitializeExternalEvents();
+                // SmartBrick walls re-cut their bricks when a door or window is added, moved or deleted.
+                Safe(nameof(BrickWallManager), () => BrickWallManager.RegisterUpdater(application.ActiveAddInId));
                 // The version bridge hooks the save and open events and makes its own external events.
                 Safe(nameof(Commands.PuenteVersiones.PuenteAutomatico), () => Commands.PuenteVersiones.PuenteAutomatico.Registrar(application));
                 // The MCP service needs its Revit-thread dispatcher before anything can start it.
@@ -86,6 +89,7 @@ namespace MelmeBex
             try { McpService.Detener(); }
             catch (Exception ex) { ErrorLogger.LogException(ModuleName, nameof(OnShutdown), ex); }
             CleanupExternalEvents();
+            Safe(nameof(BrickWallManager), BrickWallManager.UnregisterUpdater);
             return Result.Succeeded;
         }
 

@@ -20,6 +20,7 @@ namespace Autodesk.Revit.UI
 
         public ControlledApplication ControlledApplication { get; } = new ControlledApplication();
         public IntPtr MainWindowHandle => IntPtr.Zero;
+        public Autodesk.Revit.DB.AddInId ActiveAddInId { get; set; } = new Autodesk.Revit.DB.AddInId(Guid.Empty);
         public event EventHandler<IdlingEventArgs> Idling;
 
         /// <summary>Stand-in: the tabs made so far, in order (Add-Ins first when it holds panels).</summary>
