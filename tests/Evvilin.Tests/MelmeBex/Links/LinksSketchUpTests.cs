@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.UI;
+using MelmeBex.Localization;
 using MelmeBex.Models.Skp;
 using MelmeBex.Services.Skp;
 using Xunit;
@@ -53,6 +54,21 @@ namespace Evvilin.Tests.MelmeBex.Links
             var (rfa, vacio) = Convertir(new SkpJob { SkpPath = "no-se-lee.skp", Preloaded = new SkpFile { Name = "Vacio" } });
             Assert.Null(rfa);
             Assert.IsType<InvalidOperationException>(vacio);
+        }
+    
+        [Fact]
+        public void Without_the_sdk_library_beside_the_add_in_reading_stops_with_the_no_sdk_message()
+        {
+            string skp = Path.GetTempFileName();
+            try
+            {
+                var lector = new SkpReaderService();
+                Assert.False(lector.SdkAvailable);
+                Assert.Equal("SketchUpAPI.dll", Path.GetFileName(lector.ExpectedSdkPath));
+                var error = Assert.Throws<InvalidOperationException>(() => lector.Read(skp));
+                Assert.Equal(string.Format(Lang.Get("Skp_Err_SinSdk"), Path.GetDirectoryName(lector.ExpectedSdkPath)), error.Message);
+            }
+            finally { File.Delete(skp); }
         }
     }
 }
