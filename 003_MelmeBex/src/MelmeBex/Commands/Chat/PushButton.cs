@@ -9,6 +9,7 @@ using System;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using MelmeBex.Agent.Interop;
 using MelmeBex.Helpers.Chat;
 using MelmeBex.Localization;
 using MelmeBex.Services.SoffIA;
@@ -51,6 +52,9 @@ namespace MelmeBex.Commands.Chat
                         return Result.Cancelled;
                     }
                 }
+
+                // The chat reads the model's levels off the host's thread, so they are cached here.
+                ChatBotContextOptimizer.Instance.UpdateFromDocument(uiApp.ActiveUIDocument?.Document);
 
                 // Si la ventana ya existe (oculta o minimizada), traerla al frente
                 if (_currentWindow != null)

@@ -21,7 +21,14 @@ namespace MelmeBex.Commands.ViewTemplates
     {
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
-            var uiApp = commandData.Application;
+            var result = OpenFromUiApp(commandData.Application, out var m);
+            if (!string.IsNullOrEmpty(m)) message = m;
+            return result;
+        }
+
+        public static Result OpenFromUiApp(UIApplication uiApp, out string message)
+        {
+            message = string.Empty;
             if (!MelmeBex.App.IsServiceActive) { MelmeBex.App.ShowServicePortal(); if (!MelmeBex.App.IsServiceActive) return Result.Cancelled; }
             if (uiApp?.ActiveUIDocument?.Document == null)
             {

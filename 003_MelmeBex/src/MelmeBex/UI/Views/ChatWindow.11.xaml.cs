@@ -573,6 +573,9 @@ namespace MelmeBex.UI.Views
                 // reply goes through AddBotResponse, which broadcasts it back to the phone.
                 await Dispatcher.InvokeAsync(async () =>
                 {
+                    // The phone decides whether the online AI is used: UseAi false skips it for
+                    // this one request.
+                    _skipAiThisCall = !req.UseAi;
                     await ProcessUserInput(text);
                 });
                 // The string returned to the server is only an acknowledgement; the assistant's

@@ -1,5 +1,5 @@
 /*
- * Chat window logic that reports floor-plan creation for a level and runs typed commands against
+ * Chat window logic that creates the floor plan of a level and runs typed commands against
  * the open model. ExecuteDirectCommand first asks for confirmation on destructive commands. It
  * then tries three routes in a fixed order: a direct command map run through an external event,
  * Roslyn code execution, and finally a discipline handler picked from the command's prefix. Every
@@ -33,19 +33,16 @@ namespace MelmeBex.UI.Views
     public partial class ChatWindow : Window
     {
         /// <summary>
-        /// Posts a start message and waits about a second in total. It then posts a success message
-        /// for the given level, and any exception is logged and shown as an error reply instead.
+        /// Posts a start message and creates the level's plan as the multi-select path does
+        /// (CreateFloorPlanForLevel). It then posts a success message for the given level, and any
+        /// exception is logged and shown as an error reply instead.
         /// </summary>
         private async Task ExecuteCreateFloorPlan(string levelName)
         {
             AddBotResponse($"Creando plano de planta para nivel: {levelName}.. .");
             try
             {
-                // The first 200 ms wait runs on a thread-pool thread and the 800 ms delay does not
-                // block the UI thread. After each await the code resumes on the UI context, so
-                // AddBotResponse is called from there.
-                await Task.Run(() => { System.Threading.Thread.Sleep(200); });
-                await Task.Delay(800);
+                await CreateFloorPlanForLevel(levelName);
                 AddBotResponse($"Plano de planta creado exitosamente para {levelName}");
             }
             catch (Exception ex)
