@@ -99,7 +99,7 @@ namespace RalnoVan.Commands.GenerateRebar
                     stairType,
                     barTypes,
                     doc,
-                    piezas[0].pieza
+                    piezas.Select(p => p.pieza).ToList()
                 );
                 // Null covers both a cancelled window and a stair type that OpenWindowForType does
                 // not map.
@@ -251,15 +251,15 @@ namespace RalnoVan.Commands.GenerateRebar
             StairRebarType type,
             List<string> barTypes,
             Document doc,
-            Element muestra
+            List<Element> muestras
         ) =>
             type switch
             {
-                StairRebarType.Straight => Run<StairStraightConfig>(barTypes, type, "Stair_TypeStraight", doc, muestra),
-                StairRebarType.WinderU => Run<StairWinderUConfig>(barTypes, type, "Stair_TypeWinderU", doc, muestra),
-                StairRebarType.WinderL => Run<StairWinderLConfig>(barTypes, type, "Stair_TypeWinderL", doc, muestra),
-                StairRebarType.SpiralFull => Run<StairSpiralFullConfig>(barTypes, type, "Stair_TypeSpiralFull", doc, muestra),
-                StairRebarType.SpiralCenter => Run<StairSpiralCenterConfig>(barTypes, type, "Stair_TypeSpiralCenter", doc, muestra),
+                StairRebarType.Straight => Run<StairStraightConfig>(barTypes, type, "Stair_TypeStraight", doc, muestras),
+                StairRebarType.WinderU => Run<StairWinderUConfig>(barTypes, type, "Stair_TypeWinderU", doc, muestras),
+                StairRebarType.WinderL => Run<StairWinderLConfig>(barTypes, type, "Stair_TypeWinderL", doc, muestras),
+                StairRebarType.SpiralFull => Run<StairSpiralFullConfig>(barTypes, type, "Stair_TypeSpiralFull", doc, muestras),
+                StairRebarType.SpiralCenter => Run<StairSpiralCenterConfig>(barTypes, type, "Stair_TypeSpiralCenter", doc, muestras),
                 _ => null,
             };
 
@@ -268,7 +268,7 @@ namespace RalnoVan.Commands.GenerateRebar
             StairRebarType type,
             string titleKey,
             Document doc,
-            Element muestra)
+            List<Element> muestras)
             where TCfg : StairRebarConfig, new()
         {
             // The settings saved last time for TCfg are loaded. StairType is then overwritten, so
@@ -277,8 +277,9 @@ namespace RalnoVan.Commands.GenerateRebar
             config.StairType = type;
             var window = new LosaInclinadaWindow(config, barTypes, string.Format(Lang.Get("Stair_WindowTitle"), Lang.Get(titleKey)))
             {
-                // Elemento is resolved from the sample, which is always the first resolved piece.
-                Elemento = VistaPreviaElemento.Obtener(doc, muestra, TipoElementoPreview.Escalera),
+                // Elemento is resolved from the sample, which is always the first resolved piece;
+                // the other pieces' sections count for the mixed-selection warning.
+                Elemento = VistaPreviaElemento.Obtener(doc, muestras[0], TipoElementoPreview.Escalera, muestras),
             };
             // Only an explicit true counts as accepted. False or null returns null and leaves the
             // stored settings unchanged.
