@@ -1,8 +1,8 @@
 /*
- * The opening steps shared by the modal windows of the sheet tools, detail numbering, Excel import
- * and tagging modules: the module's own licence gate, showing its portal when shut; an open model;
- * then the window, modal as it runs its own transactions. A failure to open comes back as the
- * message with Failed.
+ * The opening steps shared by the windows of the sheet tools, detail numbering, Excel import and
+ * tagging modules, the block library and the MCP server: the module's own licence gate (the suite's
+ * for the last two), showing its portal when shut; an open model; then the window, modal where it
+ * runs its own transactions. A failure to open comes back as the message with Failed.
  */
 using System;
 using System.Windows;

@@ -70,5 +70,22 @@ namespace Evvilin.Tests.MelmeBex.Chat
             var e = Assert.Throws<TargetInvocationException>(() => abrir.Invoke(null, new object[] { app, null }));
             Assert.True(e.InnerException is FileNotFoundException || e.InnerException is TypeLoadException, e.InnerException.ToString());
         }
+
+        // The Familias panel's block buttons and the MCP panel's settings button.
+        [Theory]
+        [InlineData("MelmeBex.Commands.Blocks.PushButton")]
+        [InlineData("MelmeBex.Commands.Mcp.PushButton")]
+        public void ASuiteOpenerFoundByNameStopsAtTheSuitesLicence(string clase)
+        {
+            var doc = new Document();
+            var app = new UIApplication(doc.Application) { ActiveUIDocument = new UIDocument(doc) };
+            var abrir = Abridor(clase);
+            Assert.NotNull(abrir);
+
+            // The suite's gate is MelmeBex.App, whose WPF icon field keeps it from loading here: the
+            // opener stops there, before the document and the window (whose failure it would catch).
+            var e = Assert.Throws<TargetInvocationException>(() => abrir.Invoke(null, new object[] { app, null }));
+            Assert.Contains("MelmeBex.App", e.InnerException.Message);
+        }
     }
 }

@@ -39,6 +39,35 @@ namespace Evvilin.Tests.MelmeBex.Links
         }
 
         [Fact]
+        public void A_starred_family_is_saved_until_unstarred_and_the_last_placed_heads_the_recent()
+        {
+            string raiz = Path.Combine(Path.GetTempPath(), "blocks-" + Guid.NewGuid().ToString("N"));
+            var antes = BlocksSettingsStore.Load();
+            try
+            {
+                Directory.CreateDirectory(raiz);
+                string puerta = Path.Combine(raiz, "Puerta.rfa"), mesa = Path.Combine(raiz, "Mesa.rfa");
+                File.WriteAllBytes(puerta, new byte[] { 1 });
+                File.WriteAllBytes(mesa, new byte[] { 1 });
+                BlocksSettingsStore.Save(new BlocksSettings());
+
+                Assert.True(BlocksSettingsStore.AlternarFavorito(puerta));
+                Assert.True(Assert.Single(BlocksLibraryService.GetFamilies(BlocksLibraryService.FavoritesSource)).IsFavorite);
+                Assert.False(BlocksSettingsStore.AlternarFavorito(puerta));
+                Assert.Empty(BlocksLibraryService.GetFamilies(BlocksLibraryService.FavoritesSource));
+
+                foreach (var placed in new[] { mesa, puerta, mesa }) BlocksSettingsStore.AddHistory(placed);
+                Assert.Equal(new[] { "Mesa", "Puerta" },
+                    BlocksLibraryService.GetFamilies(BlocksLibraryService.HistorySource).Select(f => f.Name));
+            }
+            finally
+            {
+                BlocksSettingsStore.Save(antes);
+                Directory.Delete(raiz, true);
+            }
+        }
+
+        [Fact]
         public void Cache_paths_are_safe_file_names_and_a_family_file_without_preview_gives_none()
         {
             Assert.Equal(Path.Combine(BlocksCacheManager.FamiliesDir, "A_B.rfa"), BlocksCacheManager.FamilyPath("A/B", "door"));

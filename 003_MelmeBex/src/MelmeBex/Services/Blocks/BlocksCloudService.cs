@@ -4,13 +4,15 @@
  * the last good copy when the download fails. Family files and thumbnails are fetched from their
  * URL, resolved against the catalog's base URL when relative, into BlocksCacheManager's folders.
  * An encrypted family (Enc) needs a key the add-in does not hold, so it is refused; a family whose
- * file does not match its published SHA-256 is discarded.
+ * file does not match its published SHA-256 is discarded. IsCatalogReachableAsync tells whether the
+ * catalog downloads now.
  */
 using System;
 using System.IO;
 using System.Net;
 using System.Security.Cryptography;
 using System.Threading;
+using System.Threading.Tasks;
 using MelmeBex.Models.Blocks;
 using Newtonsoft.Json;
 
@@ -39,6 +41,21 @@ namespace MelmeBex.Services.Blocks
             {
                 BlocksLog.Warn($"Catálogo no descargado {catalogUrl}: {ex.Message}");
                 return File.Exists(BlocksCacheManager.CatalogFile) ? Leer(File.ReadAllText(BlocksCacheManager.CatalogFile)) : null;
+            }
+        }
+
+        public static async Task<bool> IsCatalogReachableAsync(string catalogUrl)
+        {
+            if (string.IsNullOrWhiteSpace(catalogUrl)) return false;
+            try
+            {
+                using (var wc = new WebClient()) await wc.DownloadStringTaskAsync(catalogUrl);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                BlocksLog.Warn($"Catálogo no alcanzable {catalogUrl}: {ex.Message}");
+                return false;
             }
         }
 

@@ -1,6 +1,7 @@
 /*
  * Keeps the block library's settings in %APPDATA%\Evvilin\MelmeBex\blocks.json; AddHistory puts a
- * placed family's path first in the history list (once) and saves.
+ * placed family's path first in the history list (once) and saves; AlternarFavorito adds a family's
+ * key to the favourites or takes it out, saves, and answers whether it is a favourite now.
  */
 using System;
 using System.Collections.Generic;
@@ -38,6 +39,15 @@ namespace MelmeBex.Services.Blocks
             settings.History.RemoveAll(p => string.Equals(p, path, StringComparison.OrdinalIgnoreCase));
             settings.History.Insert(0, path);
             Save(settings);
+        }
+
+        public static bool AlternarFavorito(string clave)
+        {
+            var settings = Load();
+            bool quitado = settings.Favorites.RemoveAll(p => string.Equals(p, clave, StringComparison.OrdinalIgnoreCase)) > 0;
+            if (!quitado) settings.Favorites.Add(clave);
+            Save(settings);
+            return !quitado;
         }
     }
 }

@@ -133,7 +133,7 @@ namespace MelmeBex.UI.Views.Blocks.Pages
             {
                 // The library read runs off the UI thread. The await resumes on the calling
                 // dispatcher thread, which is why the controls can be updated below.
-                lista = await Task.Run(() => BlocksLibraryService.GetFamilies(_source, term, includeThumb: true));
+                lista = await Task.Run(() => BlocksLibraryService.GetFamilies(_source, term, true));
             }
             catch (Exception ex)
             {
