@@ -98,9 +98,10 @@ public sealed class CmdPointLap : Autodesk.Revit.UI.IExternalCommand
                 return Autodesk.Revit.UI.Result.Cancelled;
             }
             System.Collections.Generic.IList<Autodesk.Revit.DB.Curve> lapCurves = new System.Collections.Generic.List<Autodesk.Revit.DB.Curve> { Autodesk.Revit.DB.Line.CreateBound(s2, e) };
-            // The bar is created with no hooks and with Z as its plane normal, which suits bars
-            // lying in a horizontal plane.
-            Autodesk.Revit.DB.Structure.Rebar.CreateFromCurves(doc, Autodesk.Revit.DB.Structure.RebarStyle.Standard, barType, (Autodesk.Revit.DB.Structure.RebarHookType)null, (Autodesk.Revit.DB.Structure.RebarHookType)null, hostElem, basisZ, lapCurves, Autodesk.Revit.DB.Structure.RebarHookOrientation.Left, Autodesk.Revit.DB.Structure.RebarHookOrientation.Left, true, true);
+            // The bar is created with no hooks and with a plane normal perpendicular to the bar,
+            // which is Z for bars lying in a horizontal plane.
+            Autodesk.Revit.DB.XYZ barNormal = offDir.CrossProduct(barDir).Normalize();
+            Autodesk.Revit.DB.Structure.Rebar.CreateFromCurves(doc, Autodesk.Revit.DB.Structure.RebarStyle.Standard, barType, (Autodesk.Revit.DB.Structure.RebarHookType)null, (Autodesk.Revit.DB.Structure.RebarHookType)null, hostElem, barNormal, lapCurves, Autodesk.Revit.DB.Structure.RebarHookOrientation.Left, Autodesk.Revit.DB.Structure.RebarHookOrientation.Left, true, true);
             trans.Commit();
             global::RebarPlacement.RebarLogger.LogInfo("CmdPointLap: completed");
             return Autodesk.Revit.UI.Result.Succeeded;
