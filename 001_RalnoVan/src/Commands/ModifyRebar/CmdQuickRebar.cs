@@ -56,9 +56,11 @@ public sealed class CmdQuickRebar : Autodesk.Revit.UI.IExternalCommand
             trans.Start();
             System.Collections.Generic.IList<Autodesk.Revit.DB.Curve> curves = new System.Collections.Generic.List<Autodesk.Revit.DB.Curve> { Autodesk.Revit.DB.Line.CreateBound(startPt, endPt) };
             Autodesk.Revit.DB.XYZ dir = (endPt - startPt).Normalize();
-            // The plane normal has to be non-parallel to the bar. Steep bars, where |Z| > 0.7
-            // (about 44° or more from horizontal), use X as the normal. Flatter bars use Z.
-            Autodesk.Revit.DB.XYZ normal = (Math.Abs(dir.Z) > 0.7) ? Autodesk.Revit.DB.XYZ.BasisX : Autodesk.Revit.DB.XYZ.BasisZ;
+            // The plane normal has to be perpendicular to the bar. Steep bars, where |Z| > 0.7
+            // (about 44° or more from horizontal), take X as the base axis. Flatter bars take Z.
+            // The part of that axis along the bar is removed, leaving a normal square to the bar.
+            Autodesk.Revit.DB.XYZ axis = (Math.Abs(dir.Z) > 0.7) ? Autodesk.Revit.DB.XYZ.BasisX : Autodesk.Revit.DB.XYZ.BasisZ;
+            Autodesk.Revit.DB.XYZ normal = (axis - dir.Multiply(dir.DotProduct(axis))).Normalize();
             Autodesk.Revit.DB.Structure.Rebar.CreateFromCurves(doc, Autodesk.Revit.DB.Structure.RebarStyle.Standard, barType, (Autodesk.Revit.DB.Structure.RebarHookType)null, (Autodesk.Revit.DB.Structure.RebarHookType)null, hostElem, normal, curves, Autodesk.Revit.DB.Structure.RebarHookOrientation.Left, Autodesk.Revit.DB.Structure.RebarHookOrientation.Left, true, true);
             trans.Commit();
             global::RebarPlacement.RebarLogger.LogInfo("CmdQuickRebar: completed");
