@@ -89,13 +89,15 @@ public sealed class CmdRecPinRebar : Autodesk.Revit.UI.IExternalCommand
                 maxAlongDir = Math.Max(maxAlongDir, proj);
             }
             Autodesk.Revit.DB.XYZ basisZ = Autodesk.Revit.DB.XYZ.BasisZ;
-            // The width runs across the axis and horizontal. Height is measured on Z. For a
-            // vertical axis the cross product with Z is zero, so X is used instead.
+            // The width runs across the axis and horizontal. Height runs across both the axis
+            // and the width. For a vertical axis the cross product with Z is zero, so X is used
+            // instead.
             Autodesk.Revit.DB.XYZ widthDir = dir.CrossProduct(basisZ).Normalize();
             if (widthDir.IsZeroLength())
             {
                 widthDir = Autodesk.Revit.DB.XYZ.BasisX.CrossProduct(dir).Normalize();
             }
+            Autodesk.Revit.DB.XYZ heightDir = widthDir.CrossProduct(dir).Normalize();
             double minWidth = double.MaxValue;
             double maxWidth = double.MinValue;
             double minHeight = double.MaxValue;
@@ -103,7 +105,7 @@ public sealed class CmdRecPinRebar : Autodesk.Revit.UI.IExternalCommand
             foreach (Autodesk.Revit.DB.XYZ v in allVertices)
             {
                 double wProj = v.DotProduct(widthDir);
-                double hProj = v.DotProduct(basisZ);
+                double hProj = v.DotProduct(heightDir);
                 minWidth = Math.Min(minWidth, wProj);
                 maxWidth = Math.Max(maxWidth, wProj);
                 minHeight = Math.Min(minHeight, hProj);
@@ -123,10 +125,10 @@ public sealed class CmdRecPinRebar : Autodesk.Revit.UI.IExternalCommand
                     // dot products supply the perpendicular position, since the three directions
                     // are orthogonal.
                     Autodesk.Revit.DB.XYZ center = dir * relDist;
-                    Autodesk.Revit.DB.XYZ p1 = center + widthDir * minWidth + basisZ * minHeight;
-                    Autodesk.Revit.DB.XYZ p2 = center + widthDir * maxWidth + basisZ * minHeight;
-                    Autodesk.Revit.DB.XYZ p3 = center + widthDir * maxWidth + basisZ * maxHeight;
-                    Autodesk.Revit.DB.XYZ p4 = center + widthDir * minWidth + basisZ * maxHeight;
+                    Autodesk.Revit.DB.XYZ p1 = center + widthDir * minWidth + heightDir * minHeight;
+                    Autodesk.Revit.DB.XYZ p2 = center + widthDir * maxWidth + heightDir * minHeight;
+                    Autodesk.Revit.DB.XYZ p3 = center + widthDir * maxWidth + heightDir * maxHeight;
+                    Autodesk.Revit.DB.XYZ p4 = center + widthDir * minWidth + heightDir * maxHeight;
                     System.Collections.Generic.IList<Autodesk.Revit.DB.Curve> loop = new System.Collections.Generic.List<Autodesk.Revit.DB.Curve>
                     {
                         Autodesk.Revit.DB.Line.CreateBound(p1, p2),
