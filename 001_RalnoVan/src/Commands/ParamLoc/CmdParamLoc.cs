@@ -148,6 +148,8 @@ namespace RalnoVan.Commands.ParamLoc
                 EvvilinDialog.Show(encabezado, string.Format(Lang.Get("ParamLoc_Failed"), ex.Message));
                 // Cerrar also runs on failure, so a partly built bridge is disposed and the next
                 // press starts clean.
+                try { _ventana?.Close(); }
+                catch (Exception cierre) { Log.Debug($"CJ_PARAMLOC cerrar ventana: {cierre.Message}"); }
                 Cerrar();
                 return Autodesk.Revit.UI.Result.Failed;
             }
