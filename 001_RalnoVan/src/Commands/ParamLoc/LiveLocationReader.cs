@@ -123,7 +123,7 @@ namespace RalnoVan.Commands.ParamLoc
             if (_doc.GetElement(hostId) is Element host && _doc.GetElement(host.LevelId) is Level delHost)
                 return (delHost, OrigenNivel.Anfitrion);
             if (punto == null || _niveles.Count == 0) return (null, OrigenNivel.Ninguno);
-            Level porCota = _niveles.LastOrDefault(l => l.Elevation <= punto.Z + 1e-6) ?? _niveles[0];
+            Level porCota = _niveles.LastOrDefault(l => l.ProjectElevation <= punto.Z + 1e-6) ?? _niveles[0];
             return (porCota, OrigenNivel.Elevacion);
         }
 

@@ -774,13 +774,13 @@ namespace RalnoVan.Commands.Procesos
         {
             var niveles = new FilteredElementCollector(doc)
                 .OfClass(typeof(Level)).Cast<Level>()
-                .OrderBy(l => l.Elevation).ToList();
+                .OrderBy(l => l.ProjectElevation).ToList();
             // A document with no levels makes the element count as failed.
             if (niveles.Count == 0) return null;
             // Picks the highest level at or below the elevation, with a 1e-6 tolerance, and the
             // lowest level when all are above it. Levels at 0, 3 and 6 ft give the 3 ft level for
             // cota 4 and the 0 ft level for cota −1.5.
-            return niveles.LastOrDefault(l => l.Elevation <= cota + 1e-6) ?? niveles.First();
+            return niveles.LastOrDefault(l => l.ProjectElevation <= cota + 1e-6) ?? niveles.First();
         }
 
         private static Floor CrearPiso(Document doc, FloorType floorType, Level level,
@@ -789,10 +789,10 @@ namespace RalnoVan.Commands.Procesos
             if (aros.Count == 0) return null;
             // The floor's offset from its level: with the level at 0 ft and zAbajo = −1.5 ft it is
             // −1.5, placing the floor at the element's underside elevation.
-            double depthRel = zAbajo - level.Elevation;
+            double depthRel = zAbajo - level.ProjectElevation;
 
             // El contorno del piso es el aro exterior, el de mayor área; los
-            // huecos interiores no se usan.
+            // huecos interiores se abren después en el piso.
             CurveLoop exterior = aros.OrderByDescending(l => Math.Abs(AreaFirmada(l))).First();
 
             var curveArray = new CurveArray();
@@ -805,6 +805,15 @@ namespace RalnoVan.Commands.Procesos
             Parameter pDepth = floor.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM);
             // If the parameter is missing, the floor stays at its level's elevation.
             pDepth?.Set(depthRel);
+
+            foreach (var hueco in aros)
+            {
+                if (ReferenceEquals(hueco, exterior)) continue;
+                var huecoArray = new CurveArray();
+                foreach (Curve c in hueco)
+                    huecoArray.Append(c);
+                doc.Create.NewOpening(floor, huecoArray, false);
+            }
             return floor;
         }
     }

@@ -111,7 +111,7 @@ namespace RalnoVan.Commands.Procesos
                     {
                         IdValue = l.Id.Value,
                         Name = l.Name,
-                        ElevationFt = l.Elevation,
+                        ElevationFt = l.ProjectElevation,
                     }).ToList();
 
                 // A new orchestrator is built on every run. JobFailed only logs a warning, so a

@@ -157,7 +157,7 @@ namespace RalnoVan.Helpers.ColumnPlacer
                 var niveles = LevelCollector.Sorted(doc);
                 Level? nivel = o.BaseLevelIdValue != 0
                     ? doc.GetElement(new ElementId(o.BaseLevelIdValue)) as Level
-                    : niveles.LastOrDefault(l => l.Elevation <= o.BaseElevationFt + 1e-6) ?? niveles.FirstOrDefault();
+                    : niveles.LastOrDefault(l => l.ProjectElevation <= o.BaseElevationFt + 1e-6) ?? niveles.FirstOrDefault();
                 if (nivel == null) throw new InvalidOperationException(Lang.Get("SmartCol_NoLevel"));
 
                 FamilyInstance fi;
@@ -175,7 +175,7 @@ namespace RalnoVan.Helpers.ColumnPlacer
                 }
                 Girar(doc, fi, o.RotacionRad);
                 fi.get_Parameter(BuiltInParameter.FAMILY_BASE_LEVEL_PARAM)?.Set(nivel.Id);
-                fi.get_Parameter(BuiltInParameter.FAMILY_BASE_LEVEL_OFFSET_PARAM)?.Set(o.BaseElevationFt - nivel.Elevation);
+                fi.get_Parameter(BuiltInParameter.FAMILY_BASE_LEVEL_OFFSET_PARAM)?.Set(o.BaseElevationFt - nivel.ProjectElevation);
                 if (o.TopLevelIdValue != 0)
                 {
                     fi.get_Parameter(BuiltInParameter.FAMILY_TOP_LEVEL_PARAM)?.Set(new ElementId(o.TopLevelIdValue));

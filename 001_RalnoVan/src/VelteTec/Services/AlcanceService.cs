@@ -219,7 +219,7 @@ namespace RalnoVan.VelteTec.Services
                     // In a plan view the vertical range is replaced: a level at 10 ft with the
                     // next at 20 ft gives Z from 9.84 to 20 ft. Without a level the first click's
                     // Z is the base.
-                    double cota = plan.GenLevel?.Elevation ?? a.Z;
+                    double cota = plan.GenLevel?.ProjectElevation ?? a.Z;
                     double alto = AltoDelNivel(doc, activa);
                     min = new XYZ(min.X, min.Y, cota - HolguraPies);
                     max = new XYZ(max.X, max.Y, cota + alto);

@@ -142,7 +142,7 @@ namespace RalnoVan.VelteTec.Services
             if (tandas.Count == 0) return false;
             // Plan chains are placed at the elevation of the plan's level, or at the Z of the
             // first grid's start point when there is no level.
-            double cota = (view as ViewPlan)?.GenLevel?.Elevation ?? datos[0].P0.Z;
+            double cota = (view as ViewPlan)?.GenLevel?.ProjectElevation ?? datos[0].P0.Z;
             foreach (List<int> tanda in tandas)
             {
                 List<Dato> grupo = tanda.Select(i => datos[i]).ToList();
