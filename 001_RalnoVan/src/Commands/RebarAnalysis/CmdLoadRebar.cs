@@ -75,9 +75,11 @@ namespace RalnoVan.Commands.RebarAnalysis
 
                         var curves = new List<Curve> { Line.CreateBound(p1, p2) } as IList<Curve>;
                         XYZ direction = (p2 - p1).Normalize();
-                        // The normal must not be parallel to the bar, so near-vertical bars (|Z|
-                        // over 0.7) use the X axis and others use Z.
+                        // The normal must be perpendicular to the bar, so near-vertical bars (|Z|
+                        // over 0.7) start from the X axis and others from Z, with the part along
+                        // the bar removed.
                         XYZ normal = Math.Abs(direction.Z) > 0.7 ? XYZ.BasisX : XYZ.BasisZ;
+                        normal = (normal - direction * normal.DotProduct(direction)).Normalize();
 
                         // A failed entry throws InvalidOperationException, which skips only that
                         // entry and lets the rest be created.
