@@ -50,13 +50,9 @@ namespace RalnoVan.Commands.RebarAnalysis
                         double dia = Math.Round((barType?.BarNominalDiameter ?? 0) * 304.8, 0);
                         var lenP = rebar.get_Parameter(BuiltInParameter.REBAR_ELEM_TOTAL_LENGTH);
                         double len = lenP?.AsDouble() ?? 0;
-                        int bars = rebar.NumberOfBarPositions;
-                        // A rebar reporting no bar positions is still counted as one bar so its
-                        // length is not dropped.
-                        if (bars < 1) bars = 1;
-                        // Total length is in feet; 0.3048 turns it into metres, e.g. 20 ft × 3
-                        // bars = 18.288 m.
-                        double totalLen = len * 0.3048 * bars;
+                        // Total length is in feet and already covers every bar; 0.3048 turns it
+                        // into metres, e.g. 60 ft = 18.288 m.
+                        double totalLen = len * 0.3048;
                         double weight = Math.Round(DialogExtensions.CalculateBarWeight(dia) * totalLen, 2);
                         totalSteelWeight += weight;
                         var shapeElem = doc.GetElement(rebar.GetShapeId());

@@ -88,12 +88,9 @@ namespace RalnoVan.Commands.RebarAnalysis
                 double lengthFt = lengthParam?.AsDouble() ?? 0;
                 double lengthM = lengthFt * 0.3048;
 
-                int bars = rebar.NumberOfBarPositions;
-                // A bar set with no positions still counts as one bar.
-                if (bars < 1) bars = 1;
-
-                // Weight is unit weight for the diameter, times metres, times bar count.
-                totalWeight += DialogExtensions.CalculateBarWeight(diamMm) * lengthM * bars;
+                // Weight is unit weight for the diameter times metres; the total length already
+                // covers every bar of the set.
+                totalWeight += DialogExtensions.CalculateBarWeight(diamMm) * lengthM;
             }
 
             return Math.Round(totalWeight, 2);
