@@ -67,7 +67,8 @@ namespace RalnoVan.Helpers.ColumnPlacer
         /// </summary>
         public bool Equals(Pt2 other) => Math.Abs(X - other.X) < 1e-7 && Math.Abs(Y - other.Y) < 1e-7;
         public override bool Equals(object? obj) => obj is Pt2 o && Equals(o);
-        public override int GetHashCode() => (X, Y).GetHashCode();
+        // Equality is tolerance-based and not transitive, so every point shares one hash code.
+        public override int GetHashCode() => 0;
         public override string ToString() => $"({X:F4}, {Y:F4})";
     }
 
