@@ -179,7 +179,7 @@ namespace RalnoVan.Helpers
                 if (type == null) return 0.0;
                 // The order matters: a name earlier in the list wins over any later one on the
                 // same type.
-                foreach (var name in new[] { "b", "h", "Height", "Altura", "Peralte", "Alto",
+                foreach (var name in new[] { "h", "Height", "Altura", "Peralte", "Alto",
                                              "Canto", "Canto Total", "d", "Depth", "Profundidad",
                                              "Section Height" })
                 {
@@ -265,6 +265,7 @@ namespace RalnoVan.Helpers
             Document hostDoc, BoundingBoxXYZ colBb, double zBottom, bool includeLinks, double coverFt)
         {
             double bestZ = double.NaN;
+            double bestBottom = double.NaN;
             bool foundAny = false;
             XYZ heroCenter = null;
             double colH  = colBb.Max.Z - colBb.Min.Z;
@@ -294,11 +295,12 @@ namespace RalnoVan.Helpers
                 if (bb.Max.Z > zBottom + 0.5) continue;
                 if (bb.Max.Z < zBottom - zTol) continue;
 
-                // The second returned value is the lowest bottom Z among accepted candidates, and
-                // heroCenter is that candidate's plan centre.
-                if (double.IsNaN(bestZ) || bb.Min.Z < bestZ)
+                // The second returned value is the top Z of the accepted candidate with the lowest
+                // bottom Z, and heroCenter is that candidate's plan centre.
+                if (double.IsNaN(bestBottom) || bb.Min.Z < bestBottom)
                 {
-                    bestZ = bb.Min.Z;
+                    bestBottom = bb.Min.Z;
+                    bestZ = bb.Max.Z;
                     heroCenter = new XYZ((bb.Min.X + bb.Max.X) * 0.5, (bb.Min.Y + bb.Max.Y) * 0.5, 0);
                 }
                 foundAny = true;
@@ -306,10 +308,15 @@ namespace RalnoVan.Helpers
 
             if (includeLinks)
             {
-                // Link candidates are searched with the column box itself padded by XyTolFt, then
-                // checked with the same rules after mapping the two box corners to host
-                // coordinates.
-                var linkCands = CollectFromLinks(hostDoc, BuiltInCategory.OST_StructuralFoundation, colBb, XyTolFt);
+                // Link candidates are searched with the column plan extended down to the same depth
+                // as the host query and padded by XyTolFt, then checked with the same rules after
+                // mapping the two box corners to host coordinates.
+                var linkSearchBb = new BoundingBoxXYZ
+                {
+                    Min = new XYZ(colBb.Min.X, colBb.Min.Y, zBottom - BeamPrismPadFt),
+                    Max = new XYZ(colBb.Max.X, colBb.Max.Y, zBottom)
+                };
+                var linkCands = CollectFromLinks(hostDoc, BuiltInCategory.OST_StructuralFoundation, linkSearchBb, XyTolFt);
                 foreach (var (elem, xform) in linkCands)
                 {
                     var bb = elem.get_BoundingBox(null);
@@ -326,9 +333,10 @@ namespace RalnoVan.Helpers
                     if (lb_max_Y < colBb.Min.Y - XyTolFt || lb_min_Y > colBb.Max.Y + XyTolFt) continue;
                     if (lb_max_Z > zBottom + 0.5) continue;
                     if (lb_max_Z < zBottom - zTol) continue;
-                    if (double.IsNaN(bestZ) || lb_min_Z < bestZ)
+                    if (double.IsNaN(bestBottom) || lb_min_Z < bestBottom)
                     {
-                        bestZ = lb_min_Z;
+                        bestBottom = lb_min_Z;
+                        bestZ = lb_max_Z;
                         heroCenter = new XYZ((lb_min_X + lb_max_X) * 0.5, (lb_min_Y + lb_max_Y) * 0.5, 0);
                     }
                     foundAny = true;
