@@ -213,7 +213,7 @@ public sealed class NaveWriter
             return null;
         }
 
-        DirectShape ds;
+        DirectShape? ds = null;
         try
         {
             // CategoriaDe falls back to Generic Model, so the category choice itself does not
@@ -230,6 +230,11 @@ public sealed class NaveWriter
         catch (System.Exception ex)
         {
             Log.Warn($"NaveWriter: no se pudo crear {NaveSchema.Key(pieza)} — {ex.Message}");
+            if (ds is not null)
+            {
+                try { _doc.Delete(ds.Id); }
+                catch (System.Exception exBorrar) { Log.Debug($"NaveWriter.Crear: {exBorrar.Message}"); }
+            }
             Fallidos++;
             return null;
         }
@@ -264,7 +269,7 @@ public sealed class NaveWriter
             return null;
         }
 
-        DirectShape ds;
+        DirectShape? ds = null;
         try
         {
             ds = DirectShape.CreateElement(_doc, CategoriaDe(pieza));
@@ -276,6 +281,11 @@ public sealed class NaveWriter
         catch (System.Exception ex)
         {
             Log.Warn($"NaveWriter: no se pudo crear {NaveSchema.Key(pieza)} — {ex.Message}");
+            if (ds is not null)
+            {
+                try { _doc.Delete(ds.Id); }
+                catch (System.Exception exBorrar) { Log.Debug($"NaveWriter.CrearPano: {exBorrar.Message}"); }
+            }
             Fallidos++;
             return null;
         }
@@ -340,7 +350,7 @@ public sealed class NaveWriter
             return null;
         }
 
-        DirectShape ds;
+        DirectShape? ds = null;
         try
         {
             ds = DirectShape.CreateElement(_doc, CategoriaDe(pieza));
@@ -354,6 +364,11 @@ public sealed class NaveWriter
         catch (System.Exception ex)
         {
             Log.Warn($"NaveWriter: no se pudo crear {NaveSchema.Key(pieza)} — {ex.Message}");
+            if (ds is not null)
+            {
+                try { _doc.Delete(ds.Id); }
+                catch (System.Exception exBorrar) { Log.Debug($"NaveWriter.CrearConjunto: {exBorrar.Message}"); }
+            }
             Fallidos++;
             return null;
         }
