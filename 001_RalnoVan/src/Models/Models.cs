@@ -84,10 +84,10 @@ namespace RalnoVan.Models
 
         /// <summary>
         /// Compares by reference, so a different instance with the same code still counts as a
-        /// change. Notifications go out for Partida, Unidad and Codigo, in that order, before
-        /// PartidaCambio fires.
+        /// change. Notifications go out for Partida, Unidad, Codigo and MagnitudTexto, in that
+        /// order, before PartidaCambio fires.
         /// </summary>
-        public Partida           Partida { get => _partida; set { if (!ReferenceEquals(_partida, value)) { _partida = value; Avisar(); Avisar(nameof(Unidad)); Avisar(nameof(Codigo)); PartidaCambio?.Invoke(this); } } }
+        public Partida           Partida { get => _partida; set { if (!ReferenceEquals(_partida, value)) { _partida = value; Avisar(); Avisar(nameof(Unidad)); Avisar(nameof(Codigo)); Avisar(nameof(MagnitudTexto)); PartidaCambio?.Invoke(this); } } }
         public string            Codigo  => _partida?.Codigo ?? string.Empty;
         public string            Unidad  => _partida?.Unidad ?? string.Empty;
 
