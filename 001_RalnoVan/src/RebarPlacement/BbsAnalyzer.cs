@@ -137,7 +137,7 @@ namespace RebarPlacement
 
             sb.AppendLine(new string('─', 120));
             sb.AppendLine(
-                $"{StringTable.GetStringResource181(),-62}"
+                $"{StringTable.GetStringResource181(),-54}"
               + $"{"-",-6}"
               + $"{"-",-12}"
               + $"{"-",-8}"
