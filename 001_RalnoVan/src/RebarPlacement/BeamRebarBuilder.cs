@@ -52,9 +52,11 @@ namespace RebarPlacement
 
             double width = bbox.Max.X - bbox.Min.X;
             double depth = bbox.Max.Y - bbox.Min.Y;
-            // The smaller plan extent of the world-aligned bounding box is taken as the section
-            // width. Example: 300 mm width and 25 mm cover give 125 mm.
-            double innerStirrupHalf = Math.Min(width, depth) / 2.0 - cover;
+            // The section width is the beam's extent across its axis in plan, limited by the
+            // smaller plan extent of the bounding box. Example: 300 mm width and 25 mm cover give 125 mm.
+            XYZ midPerpendicular = beamCurve.ComputeDerivatives(0.5, true).BasisX.CrossProduct(XYZ.BasisZ).Normalize();
+            double sectionWidth = Math.Min(Math.Min(width, depth), GetExtentAlong(beam, midPerpendicular));
+            double innerStirrupHalf = sectionWidth / 2.0 - cover;
 
             // Top main bars: at maxZ - cover
             double topMainZ = maxZ - cover;
@@ -120,6 +122,38 @@ namespace RebarPlacement
                     DialogExtensions.AssignRebarShape(stirrup, doc, config.StirrupShape);
                 }
             }
+        }
+
+        private static double GetExtentAlong(Element element, XYZ dir)
+        {
+            double min = double.MaxValue, max = double.MinValue;
+            var stack = new Stack<GeometryElement>();
+            GeometryElement? root = element.get_Geometry(new Options());
+            if (root is not null)
+                stack.Push(root);
+            while (stack.Count > 0)
+            {
+                foreach (GeometryObject obj in stack.Pop())
+                {
+                    if (obj is GeometryInstance inst)
+                    {
+                        stack.Push(inst.GetInstanceGeometry());
+                        continue;
+                    }
+                    if (obj is not Solid solid)
+                        continue;
+                    foreach (Edge edge in solid.Edges)
+                    {
+                        foreach (XYZ p in edge.Tessellate())
+                        {
+                            double d = p.DotProduct(dir);
+                            min = Math.Min(min, d);
+                            max = Math.Max(max, d);
+                        }
+                    }
+                }
+            }
+            return max >= min ? max - min : double.MaxValue;
         }
 
         private void CreateMainBars(Element beam, RebarBarType barType, Curve beamCurve, double planarZ, double halfWidthY, int barCount, double cover, string shape)
