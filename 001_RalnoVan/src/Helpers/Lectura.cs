@@ -89,7 +89,7 @@ namespace RalnoVan.Helpers
                     datos.AnchoMm = menor; datos.PeraltoMm = mayor; datos.LargoMm = dz;
                     break;
                 case TipoDePieza.Viga:
-                    datos.AnchoMm = menor; datos.PeraltoMm = dz; datos.LargoMm = largoEje;
+                    datos.AnchoMm = Math.Min(menor, MarcoPieza.De(pieza)?.LargoY * FtToMm ?? menor); datos.PeraltoMm = dz; datos.LargoMm = largoEje;
                     break;
                 case TipoDePieza.Zapata:
                 case TipoDePieza.Losa:

@@ -95,7 +95,7 @@ namespace RebarPlacement
             double dx = bbox.Max.X - bbox.Min.X, dy = bbox.Max.Y - bbox.Min.Y;
             if (c == null) return Math.Min(dx, dy);
             XYZ eje = c.GetEndPoint(1) - c.GetEndPoint(0);
-            return Math.Abs(eje.X) >= Math.Abs(eje.Y) ? dy : dx;
+            return GetLateralExtent(viga, eje.CrossProduct(XYZ.BasisZ).Normalize(), Math.Abs(eje.X) >= Math.Abs(eje.Y) ? dy : dx);
         }
 
         private static bool SeTocan(Element a, Element b, double tolerancia)
@@ -144,9 +144,10 @@ namespace RebarPlacement
             double depth = bboxMaxY - bboxMinY;
             double height = bboxMaxZ - bboxMinZ;
 
-            // The box extent across the beam is read from the axis perpendicular to the beam's
-            // dominant plan direction.
-            double xRangeFt = Math.Abs(longAxis.X) > Math.Abs(longAxis.Y) ? depth : width;
+            // The extent across the beam is measured from the element geometry along the lateral
+            // direction; the box extent on the axis perpendicular to the dominant plan direction
+            // is used when no solid geometry is found.
+            double xRangeFt = GetLateralExtent(host, lateral, Math.Abs(longAxis.X) > Math.Abs(longAxis.Y) ? depth : width);
             XYZ midPoint = (pt1 + pt2) / 2;
             // Outer bar centres sit one cover inside each side face.
             double lateralHalf = xRangeFt / 2 - coverFt;
@@ -255,6 +256,40 @@ namespace RebarPlacement
                         true, true);
 
                     DialogExtensions.AssignRebarShape(stirrup, _doc, config.StirrupShape);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Width of the element's solid geometry measured along the lateral direction.
+        /// </summary>
+        private static double GetLateralExtent(Element host, XYZ lateral, double fallback)
+        {
+            double min = double.MaxValue, max = double.MinValue;
+            CollectLateral(host.get_Geometry(new Options()), lateral, ref min, ref max);
+            return max > min ? max - min : fallback;
+        }
+
+        private static void CollectLateral(GeometryElement geom, XYZ lateral, ref double min, ref double max)
+        {
+            if (geom == null) return;
+            foreach (GeometryObject obj in geom)
+            {
+                if (obj is Solid solid)
+                {
+                    foreach (Edge edge in solid.Edges)
+                    {
+                        foreach (XYZ p in edge.Tessellate())
+                        {
+                            double d = p.DotProduct(lateral);
+                            if (d < min) min = d;
+                            if (d > max) max = d;
+                        }
+                    }
+                }
+                else if (obj is GeometryInstance gi)
+                {
+                    CollectLateral(gi.GetInstanceGeometry(), lateral, ref min, ref max);
                 }
             }
         }
