@@ -683,7 +683,8 @@ public static class RebarUtils
         // Interior bars are shared by length: nright bars go on each of the bottom and top sides,
         // and ntop on each of the left and right sides. For a 1 × 1 square with total 8, remaining
         // is 4, nright = round(4·1/4) = 1 and ntop = ceil((4 − 2)/2) = 1, giving 4 corners plus 2
-        // + 2 bars. Each count is placed on two opposite sides, so interior bars come in pairs.
+        // + 2 bars. Each count is placed on two opposite sides, so interior bars come in pairs;
+        // with an odd total the last bar on the right side is left out.
         int nright = Math.Max(0, (int)Math.Round(remaining * lenX / perimeter));
         int ntop = Math.Max(0, (int)Math.Ceiling((remaining - 2 * nright) / 2.0));
 
@@ -715,7 +716,7 @@ public static class RebarUtils
         {
             double y = yMin + lenY * i / (ntop + 1);
             pts.Add(new XYZ(xMin, y, 0));
-            pts.Add(new XYZ(xMax, y, 0));
+            if (pts.Count < total) pts.Add(new XYZ(xMax, y, 0));
         }
 
         return pts;

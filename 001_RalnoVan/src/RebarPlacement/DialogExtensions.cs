@@ -105,7 +105,7 @@ namespace RebarPlacement
             int currentTotal = (2 * hInterior) + (2 * vInterior);
             if (currentTotal < interiorCount)
             {
-                // If the remainder is odd, its extra point goes to the horizontal sides.
+                // If the remainder is odd, its extra point goes to the bottom side only.
                 int remainder = interiorCount - currentTotal;
                 hInterior += (remainder + 1) / 2;
                 vInterior += remainder / 2;
@@ -124,7 +124,7 @@ namespace RebarPlacement
                 // added.
                 double x = minX + (width * i) / (hInterior + 1);
                 pts.Add(new XYZ(x, minZ, 0));
-                pts.Add(new XYZ(x, maxZ, 0));
+                if (pts.Count < num - 2 * vInterior) pts.Add(new XYZ(x, maxZ, 0));
             }
             // 垂直内部点
             for (int i = 1; i <= vInterior; i++)
