@@ -206,9 +206,9 @@ namespace RebarPlacement
             }
 
             // OrderBy is stable, so among equal Z values the first point in curve order wins for
-            // both min and max.
+            // min and the last point in curve order wins for max.
             XYZ min = points.OrderBy(p => p.Z).First();
-            XYZ max = points.OrderByDescending(p => p.Z).First();
+            XYZ max = points.OrderBy(p => p.Z).Last();
             return (min, max);
         }
 
