@@ -63,6 +63,9 @@ namespace RebarPlacement
             // bar sits where the next original bar was.
             XYZ copyVector = barDirection * (newQuantityB * barSpacing);
             RebarLayoutRule layoutRule = rebar.LayoutRule;
+            double layoutSpacing = barSpacing;
+            if (layoutRule == RebarLayoutRule.MinimumClearSpacing && doc.GetElement(rebar.GetTypeId()) is RebarBarType barType)
+                layoutSpacing = barSpacing - barType.BarModelDiameter;
 
             var newIds = ElementTransformUtils.CopyElement(doc, rebar.Id, copyVector);
             if (!newIds.Any()) return false;
@@ -74,7 +77,7 @@ namespace RebarPlacement
 
             // The original is shortened only after copying, so the copy still carries the full
             // layout before it is relaid.
-            ApplyLayoutRule(accessor, layoutRule, barSpacing, newQuantityB, spanA);
+            ApplyLayoutRule(accessor, layoutRule, layoutSpacing, newQuantityB, spanA);
 
             // A single remaining bar cannot take a spacing-based layout.
             if (newQuantityA <= 1)
@@ -84,7 +87,7 @@ namespace RebarPlacement
             else
             {
                 double spanB = (newQuantityA - 1) * barSpacing;
-                ApplyLayoutRule(accessorB, layoutRule, barSpacing, newQuantityA, spanB);
+                ApplyLayoutRule(accessorB, layoutRule, layoutSpacing, newQuantityA, spanB);
             }
 
             return true;
