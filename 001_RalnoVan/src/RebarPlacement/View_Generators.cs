@@ -294,11 +294,11 @@ namespace RebarPlacement
             {
                 // Elemento linear (ex.: viga)
                 Curve curve = locationCurve.Curve;
-                // The view direction follows the curve's start-to-end direction, and the width
+                // The view direction follows the curve's start-to-end direction, and the depth
                 // covers the full curve length plus the offset at each end.
                 axis = (curve.GetEndPoint(1) - curve.GetEndPoint(0)).Normalize();
-                halfWidth = curve.Length / 2 + offset;
-                depth = Math.Max(sizeX, sizeY) + 2 * offset;
+                halfWidth = Math.Min(sizeX, sizeY) / 2 + offset;
+                depth = curve.Length + 2 * offset;
             }
             else
             {
@@ -367,9 +367,9 @@ namespace RebarPlacement
             Transform transform = Transform.Identity;
             transform.Origin = center;
             transform.BasisX = XYZ.BasisX;
-            transform.BasisY = XYZ.BasisY;
-            // Flipping Z gives a view that looks downward; X × Y = Z would make the frame
-            // left-handed with this flipped axis.
+            transform.BasisY = XYZ.BasisY.Negate();
+            // Flipping Z gives a view that looks downward; Y is flipped too so that X × Y = Z
+            // keeps the frame right-handed.
             transform.BasisZ = XYZ.BasisZ.Negate();
             sectionBox.Transform = transform;
 

@@ -86,13 +86,13 @@ namespace Evvilin.Tests.RalnoVan
             var across = factory.CreateSectionAligned(beam, "Beam Section - V-1", 500, false);
 
             double offset = 500 * Mm;
-            // Along: looks across the beam axis (+Y), 10 ft either side plus the offset.
+            // Along: looks down the beam axis (+Y); the width across it is the beam's, 0.5 ft either side plus the offset.
             Assert.True(along.CropBox.Transform.BasisX.IsAlmostEqualTo(new XYZ(1, 0, 0)));
-            Assert.Equal(10 + offset, along.CropBox.Max.X, 6);
+            Assert.Equal(0.5 + offset, along.CropBox.Max.X, 6);
             Assert.Equal(1 + offset, along.CropBox.Max.Y, 6);
             // Across: the axis turns 90° in plan and width and depth swap.
             Assert.True(across.CropBox.Transform.BasisX.IsAlmostEqualTo(new XYZ(0, 1, 0)));
-            Assert.Equal(20 + 2 * offset, across.CropBox.Max.Z * 2, 6);
+            Assert.Equal(1 + 2 * offset, across.CropBox.Max.Z * 2, 6);
             Assert.Equal("Beam Section - V-1", along.Name);
             Assert.NotEqual(along.Name, across.Name);
         }
