@@ -42,9 +42,10 @@ namespace RebarPlacement
             XYZ normal = new XYZ(-direction.Y, direction.X, 0).Normalize();
 
             double thickness = wall.WallType.Width;
-            // The height comes from the top-offset parameter rather than the wall geometry; a
-            // missing parameter or a height below 0.1 ft places nothing.
-            double height = wall.get_Parameter(BuiltInParameter.WALL_TOP_OFFSET)?.AsDouble() ?? 0;
+            // The height comes from the wall's bounding box; a missing box or a height below
+            // 0.1 ft places nothing.
+            BoundingBoxXYZ wallBox = wall.get_BoundingBox(null);
+            double height = wallBox != null ? wallBox.Max.Z - wallBox.Min.Z : 0;
             if (height < 0.1) return;
 
             double zBase = wall.get_BoundingBox(null)?.Min.Z ?? 0;
