@@ -84,12 +84,12 @@ namespace RebarPlacement
                 if (z > zMax - cover + 1e-9) break;   // 铅直条带不超过墙体
 
                 // 一侧端点及弯折
-                XYZ p0 = wallEnd + normal * (halfW - cover);
+                XYZ p0 = wallEnd + outDir * cover + normal * (halfW - cover);
                 p0 = new XYZ(p0.X, p0.Y, z);
                 XYZ p1 = p0 + outDir * bend;
 
                 // 另一侧端点及弯折
-                XYZ p2c = wallEnd - normal * (halfW - cover);
+                XYZ p2c = wallEnd + outDir * cover - normal * (halfW - cover);
                 p2c = new XYZ(p2c.X, p2c.Y, z);
                 XYZ p3 = p2c + outDir * bend;
 
