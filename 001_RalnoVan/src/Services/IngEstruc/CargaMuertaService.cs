@@ -49,9 +49,7 @@ namespace RalnoVan.Services.IngEstruc
         public static Reparto ApplyToModel(StructuralModel model)
         {
             var res = new Reparto();
-            // With no areas the method returns before touching the load case, so earlier dead
-            // distributed loads stay in place.
-            if (model?.Areas == null || model.Areas.Count == 0) return res;
+            if (model == null) return res;
 
             var dead = model.LoadCases.FirstOrDefault(c => c.Type == LoadCaseType.Dead);
             if (dead == null)
@@ -63,11 +61,17 @@ namespace RalnoVan.Services.IngEstruc
 
             // Quitar las cargas repartidas anteriormente: el caso Muerta se recalcula desde las áreas.
             model.DistLoads.RemoveAll(d => d.CaseId == dead.Id);
+            // With no areas the earlier dead distributed loads are removed and nothing is added.
+            if (model.Areas == null || model.Areas.Count == 0) return res;
 
             var pisos = SeismicService.DetectStories(model);
             // This return comes after the old loads were removed, so the dead case is left with no
             // distributed loads.
-            if (pisos.Count == 0) return res;
+            if (pisos.Count == 0)
+            {
+                foreach (var a in model.Areas.Where(a => a.PesoKN > 0)) { res.AreasSinPiso++; res.PesoSinPisoKN += a.PesoKN; }
+                return res;
+            }
 
             // Vigas agrupadas por cota de piso.
             var vigasPorPiso = new Dictionary<int, List<StructuralElement>>();
