@@ -440,7 +440,7 @@ namespace RalnoVan.Services.IngEstruc.FEM
                 int gd = (nd.Id * NDOF) + (int)load.Direction;
                 int fid = gd < freeDOF.Length ? freeDOF[gd] : -1;
                 if (fid < 0) continue;
-                F[fid] += load.Value * KN_TO_N;
+                F[fid] += load.Value * ((int)load.Direction < 3 ? KN_TO_N : 1_000_000.0);
             }
 
             foreach (var el in model.Elements)
@@ -694,7 +694,7 @@ namespace RalnoVan.Services.IngEstruc.FEM
                 if (dIdx < 0 || dIdx > 5) continue;
                 if (!pointReactions.TryGetValue(load.NodeId, out var pr))
                     pointReactions[load.NodeId] = pr = new double[6];
-                pr[dIdx] += load.Value * KN_TO_N;
+                pr[dIdx] += load.Value * (dIdx < 3 ? KN_TO_N : 1_000_000.0);
             }
 
             var results = new Dictionary<int, double[]>();
