@@ -32,11 +32,12 @@ namespace RalnoVan.Services.IngEstruc
         /// </summary>
         public static List<LoadCombination> StandardE060(StructuralModel model)
         {
-            // If the model has no Dead case, the factor is keyed to Id 1 (Id 2 when there is no
-            // Live case). When that Id has no solved result, RunAllCombinations skips the term
-            // instead of failing.
-            int idMuerta = model.LoadCases.FirstOrDefault(c => c.Type == LoadCaseType.Dead)?.Id ?? 1;
-            int idViva = model.LoadCases.FirstOrDefault(c => c.Type == LoadCaseType.Live)?.Id ?? 2;
+            // If the model has no Dead case, the factor is keyed to an Id that no case uses (and
+            // likewise when there is no Live case). When that Id has no solved result,
+            // RunAllCombinations skips the term instead of failing.
+            int idLibre = model.LoadCases.Count == 0 ? 1 : model.LoadCases.Max(c => c.Id) + 1;
+            int idMuerta = model.LoadCases.FirstOrDefault(c => c.Type == LoadCaseType.Dead)?.Id ?? idLibre;
+            int idViva = model.LoadCases.FirstOrDefault(c => c.Type == LoadCaseType.Live)?.Id ?? idLibre + 1;
             // Un caso es LATERAL por su tipo (Sísmico / Viento), no por su nombre.
             var sismos = model.LoadCases
                 .Where(c => c.Type == LoadCaseType.Seismic)
