@@ -440,13 +440,15 @@ namespace RalnoVan.Services.IngEstruc.MemoriaCalculo
                     // end is still read from its start.
                     logoImg.Position = 0;
                     var img = XImage.FromStream(logoImg);
-                    // The model image is at most 380 pt wide and 180 pt tall, with aspect kept.
-                    // For example, 1200×900 px gives 380 × 285, capped to 240 × 180, and it is
+                    // The model image is at most 380 pt wide and 180 pt tall, and never so tall
+                    // that it or its caption reaches the bottom strip, with aspect kept. For
+                    // example, 1200×900 px gives 380 × 285, capped to about 204 × 153, and it is
                     // centred across CW at y 635.
                     double maxW = Math.Min(CW, 380);
                     double iw = maxW;
                     double ih = iw * img.PixelHeight / img.PixelWidth;
-                    if (ih > 180) { ih = 180; iw = ih * img.PixelWidth / img.PixelHeight; }
+                    double maxH = Math.Min(180, PH - 36 - 635 - 18);
+                    if (ih > maxH) { ih = maxH; iw = ih * img.PixelWidth / img.PixelHeight; }
                     double ix = ML + (CW - iw) / 2;
                     double iy = 635;
                     g.DrawRectangle(Pen(cBorder, 0.5), Br(cGrayLt), ix - 4, iy - 4, iw + 8, ih + 8);
@@ -549,7 +551,8 @@ namespace RalnoVan.Services.IngEstruc.MemoriaCalculo
 
         private static void Para(DS ds, string text, double indent = 0)
         {
-            ds.Check(22);
+            int lines = Math.Max(1, (int)Math.Ceiling(text.Length / 85.0));
+            ds.Check(Math.Max(22, lines * 13 + 4));
             XGraphics g = ds.G;
             double y = ds.Y;
             // XTextFormatter wraps the text inside CW − indent, in a box up to 200 pt tall. The
@@ -559,7 +562,6 @@ namespace RalnoVan.Services.IngEstruc.MemoriaCalculo
             // The estimate assumes about 85 characters per line at 13 pt per line. For example,
             // 200 characters give ceil(2.35) = 3 lines, and y advances 3 × 13 + 4 = 43 pt. Empty
             // text still counts as one line.
-            int lines = Math.Max(1, (int)Math.Ceiling(text.Length / 85.0));
             ds.Y = y + lines * 13 + 4;
         }
 
