@@ -120,14 +120,14 @@ namespace RalnoVan.Services.IngEstruc
             summary.Combos = LoadCombinationService.RunAllCombinations(model, progress, ct);
             summary.Avisos.AddRange(summary.Combos.Warnings);
 
-            // The wind part of the text and the gravity-only tag look at Vx only. Example: V =
-            // 850.4 with Vx = 0 gives "… · V_sismo = 850 kN · envolvente activa".
+            // The wind part of the text and the gravity-only tag look at both Vx and Vy. Example: V =
+            // 850.4 with Vx = Vy = 0 gives "… · V_sismo = 850 kN · envolvente activa".
             summary.Message =
                 $"Análisis realista: {summary.Combos.BaseCasesRun} caso(s) + "
                 + $"{summary.Combos.CombinationsRun} combinación(es)"
                 + (seismic.V > 0 ? $" · V_sismo = {seismic.V:F0} kN" : "")
-                + (wind.VxTotalkN > 0 ? $" · V_viento = {wind.VxTotalkN:F0} kN" : "")
-                + ((seismic.V <= 0 && wind.VxTotalkN <= 0) ? " · solo gravedad" : "")
+                + ((wind.VxTotalkN > 0 || wind.VyTotalkN > 0) ? $" · V_viento = {Math.Max(wind.VxTotalkN, wind.VyTotalkN):F0} kN" : "")
+                + ((seismic.V <= 0 && wind.VxTotalkN <= 0 && wind.VyTotalkN <= 0) ? " · solo gravedad" : "")
                 + " · envolvente activa";
             return summary;
         }
