@@ -33,9 +33,11 @@ namespace RalnoVan.Services.IngEstruc
         public static double? FcMPa(string nombre)
         {
             if (string.IsNullOrWhiteSpace(nombre)) return null;
-            // Decimal commas become points and accent or curly quotes become apostrophes, so "f´c
-            // = 27,5" is read as f'c = 27.5.
-            string t = nombre.Replace(',', '.').Replace('´', '\'').Replace('’', '\'').Replace('`', '\'');
+            // A thousands comma before psi is dropped first, so "4,000 psi" is read as 4000 psi.
+            // Other commas become decimal points and accent or curly quotes become apostrophes, so
+            // "f´c = 27,5" is read as f'c = 27.5.
+            string t = Regex.Replace(nombre, @"(?<=\d),(?=\d{3}\s*psi)", "", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)
+                .Replace(',', '.').Replace('´', '\'').Replace('’', '\'').Replace('`', '\'');
 
             Match m = ConUnidad.Match(t);
             if (m.Success && Numero(m.Groups["v"].Value) is double v)
