@@ -1105,11 +1105,28 @@ namespace RalnoVan.Services.IngEstruc
                 double minU = double.MaxValue, maxU = double.MinValue;
                 double minV = double.MaxValue, maxV = double.MinValue;
                 int count = 0;
+                Curve? curva = (fi.Location as LocationCurve)?.Curve;
+                if (curva is Line) curva = null;
                 var opciones = new Options { DetailLevel = ViewDetailLevel.Medium, ComputeReferences = false };
                 foreach (XYZ pt in Vertices(fi.get_Geometry(opciones)))
                 {
                     double u = pt.DotProduct(uc);
                     double v = pt.DotProduct(vc);
+                    // For a curved member each vertex is measured from its nearest point on the
+                    // location curve, in the plane normal to the curve at that point.
+                    IntersectionResult? ir = curva?.Project(pt);
+                    if (ir != null)
+                    {
+                        XYZ tl = curva!.ComputeDerivatives(ir.Parameter, false).BasisX;
+                        XYZ ul = seed.CrossProduct(tl);
+                        if (ul.GetLength() > 1e-9 && tl.GetLength() > 1e-9)
+                        {
+                            ul = ul.Normalize();
+                            XYZ d = pt - ir.XYZPoint;
+                            u = d.DotProduct(ul);
+                            v = d.DotProduct(tl.Normalize().CrossProduct(ul));
+                        }
+                    }
                     if (u < minU) minU = u;
                     if (u > maxU) maxU = u;
                     if (v < minV) minV = v;
