@@ -237,9 +237,11 @@ namespace RalnoVan.Services.MuroEspecial
                 // The top mat is narrowed by half of both diameters so its bars fall inside the
                 // bottom mat's end bars.
                 double uDerS = uDer - (ZI.Activo ? (ZI.Diametro + ZS.Diametro) / 2 : 0);
-                // Its downward hook stops above the bottom longitudinals, or above the bottom mat
-                // when that is inactive; otherwise it uses pataZapata.
-                double pataZs = Math.Min(pataZapata, Math.Max(0, vZs - (ZI.Activo ? vLi + LI.Diametro : vZi)));
+                // Its downward hook stops above the bottom longitudinals, whether they rest on the
+                // bottom mat or on the bottom cover, or at the bottom mat level when neither bottom
+                // group is active; otherwise it uses pataZapata.
+                double pataZs = Math.Min(pataZapata, Math.Max(0, vZs - (ZI.Activo ? vLi + LI.Diametro
+                    : LI.Activo ? g.FondoZapata + c.RecZapataInferior + LI.Diametro * 1.5 : vZi)));
                 if (ZS.Activo && uDerS > uIzqS)
                 {
                     p.Barras.Add(new BarraPlan {
