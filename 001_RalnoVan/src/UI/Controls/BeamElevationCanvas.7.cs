@@ -236,9 +236,8 @@ public sealed partial class BeamElevationCanvas
         {
             int mejor = Enumerable.Range(0, b.Count).Where(i => !usadas.Contains(i)).OrderBy(i => Math.Abs(b[i].Lat - pa.Lat)).First();
             usadas.Add(mejor);
-            // The far end keeps the first span's lateral offset and takes only its height from the
-            // matched bar.
-            Barra3D(dc, PincelDe(ta), ta.DiametroFt, P3(xa, lateralA + pa.Lat, za + pa.Dz), P3(xb, lateralB + pa.Lat, zb + b[mejor].Dz));
+            // The far end takes its lateral offset and height from the matched bar.
+            Barra3D(dc, PincelDe(ta), ta.DiametroFt, P3(xa, lateralA + pa.Lat, za + pa.Dz), P3(xb, lateralB + b[mejor].Lat, zb + b[mejor].Dz));
         }
     }
 
