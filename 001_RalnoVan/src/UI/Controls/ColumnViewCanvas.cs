@@ -490,6 +490,22 @@ namespace RalnoVan.UI.Controls
             Cursor = Cursors.Hand;
         }
 
+        protected override void OnLostMouseCapture(MouseEventArgs e)
+        {
+            base.OnLostMouseCapture(e);
+            // Ends any drag still active when capture goes away without a button release.
+            bool activo = TerminarEmpalme() | TerminarArrastreNiveles() | _dragging | _orbitando;
+            if (_estirando != 0)
+            {
+                _estirando = 0;
+                activo = true;
+                BarsStretched?.Invoke(this, EventArgs.Empty);
+            }
+            _dragging = false;
+            _orbitando = false;
+            if (activo) Cursor = Cursors.Arrow;
+        }
+
         /// <summary>
         /// Inverse of ScreenUV in the vertical direction. Example: _cv 5 ft, scale·zoom 50 px/ft,
         /// no pan, pointer 100 px above centre gives 5 + 2 = 7 ft.
@@ -812,7 +828,7 @@ namespace RalnoVan.UI.Controls
                     d = d.Normalized();
                     double uBase = Project(Bars[i].X, Bars[i].Y, ZBottom).Item1;
                     double uPie = Project(Bars[i].X + d.X * HookLengthFt, Bars[i].Y + d.Y * HookLengthFt, ZBottom).Item1;
-                    AceroRealista.Barra(dc, ScreenUV(uBase, ZBottom), ScreenUV(uPie, ZBottom), barPx, hookCol, true);
+                    AceroRealista.Barra(dc, ScreenUV(uBase, zLo2), ScreenUV(uPie, zLo2), barPx, hookCol, true);
                 }
             }
             // The host label is placed 18 px above the column rectangle.

@@ -1623,6 +1623,15 @@ namespace RalnoVan.UI.Controls
                 SelectionChanged?.Invoke(this, EventArgs.Empty);
             }
         }
+
+        protected override void OnLostMouseCapture(MouseEventArgs e)
+        {
+            base.OnLostMouseCapture(e);
+            // Capture lost without a release (e.g. the window is deactivated mid-drag) ends the
+            // gesture as the release would.
+            if (_cutIndex >= 0 || _ganchoTie >= 0 || _nodoIndice >= 0 || _panning || _tieIndex >= 0 || _hookIndex >= 0 || _dragIndex >= 0)
+                OnMouseLeftButtonUp(new MouseButtonEventArgs(e.MouseDevice, e.Timestamp, MouseButton.Left));
+        }
         #endregion
         #region Transformaciones geometricas
         /// <summary>

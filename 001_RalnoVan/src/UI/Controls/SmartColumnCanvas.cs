@@ -1108,6 +1108,14 @@ namespace RalnoVan.UI.Controls
             Sobrevolar(e.GetPosition(this));
         }
 
+        protected override void OnLostMouseCapture(MouseEventArgs e)
+        {
+            base.OnLostMouseCapture(e);
+            // Capture lost without a release (e.g. the window is deactivated mid-drag) cancels the
+            // gesture, as Escape does.
+            if (_arrastre != Arrastre.Nada) CancelarArrastre();
+        }
+
         private void TerminarVentana()
         {
             var r = new Rect(_inicio, _ventanaFin);
