@@ -984,11 +984,15 @@ namespace RalnoVan.UI.Controls
             // Se quitan todos los estribos que tocaban alguna barra borrada.
             var quitados = new HashSet<int>(Selected);
             var vivos = new List<CanvasTie>();
+            int viejo = 0, elegido = -1, nodo = -1;
             foreach (var g in CustomStirrups)
             {
+                int i0 = viejo++;
                 // A stirrup referencing any deleted bar is dropped whole rather than left with a
                 // gap.
                 if (g.Bars.Any(quitados.Contains)) continue;
+                if (i0 == EstriboElegido) elegido = vivos.Count;
+                if (i0 == _nodoEstribo) nodo = vivos.Count;
                 vivos.Add(new CanvasTie
                 {
                     Bars = g.Bars.Select(i => i - quitados.Count(q => q < i)).ToList(),
@@ -1002,6 +1006,9 @@ namespace RalnoVan.UI.Controls
             }
             CustomStirrups.Clear();
             CustomStirrups.AddRange(vivos);
+            EstriboElegido = elegido;
+            if (nodo < 0) SalirDeNodos();
+            else _nodoEstribo = nodo;
             Selected.Clear();
             InvalidateVisual();
             BarsMoved?.Invoke(this, EventArgs.Empty);
@@ -1293,6 +1300,7 @@ namespace RalnoVan.UI.Controls
                 if (nd >= 0)
                 {
                     Recordar();
+                    _moved = false;
                     _nodoIndice = nd;
                     _nodoElegido = nd;
                     CaptureMouse();
@@ -1322,6 +1330,7 @@ namespace RalnoVan.UI.Controls
                     }
                     // Arrastre de la holgura del estribo; con Shift, solo del lado mas cercano.
                     Recordar();
+                    _moved = false;
                     _tieIndex = ei;
                     EstriboElegido = ei;
                     _tiePaso = PasoDe(grp);
@@ -1375,6 +1384,9 @@ namespace RalnoVan.UI.Controls
                 if (tramo >= 0)
                 {
                     Tramos.RemoveAt(tramo);
+                    var zonas = ZonasConBarras.Where(z => z != tramo).Select(z => z > tramo ? z - 1 : z).ToList();
+                    ZonasConBarras.Clear();
+                    ZonasConBarras.UnionWith(zonas);
                     InvalidateVisual();
                     CutsChanged?.Invoke(this, EventArgs.Empty);
                     e.Handled = true;
@@ -1446,6 +1458,7 @@ namespace RalnoVan.UI.Controls
                 {
                     // Nodes follow the cursor freely, with no clamp to BarBounds.
                     nod[_nodoIndice] = ToWorld(e.GetPosition(this));
+                    _moved = true;
                     InvalidateVisual();
                 }
                 return;
@@ -1465,6 +1478,7 @@ namespace RalnoVan.UI.Controls
                     g.HolguraLado[_tieLado] = hol;
                 }
                 else g.Holgura = hol;
+                _moved = true;
                 InvalidateVisual();
                 return;
             }
@@ -1549,7 +1563,8 @@ namespace RalnoVan.UI.Controls
                 _nodoIndice = -1;
                 ReleaseMouseCapture();
                 Cursor = Cursors.Arrow;
-                EstribosCambiados?.Invoke(this, EventArgs.Empty);
+                if (_moved) EstribosCambiados?.Invoke(this, EventArgs.Empty);
+                else OlvidarUltimo();
                 return;
             }
             if (_panning)
@@ -1572,7 +1587,8 @@ namespace RalnoVan.UI.Controls
                 _tieLado = -1;
                 ReleaseMouseCapture();
                 Cursor = Cursors.Arrow;
-                EstribosCambiados?.Invoke(this, EventArgs.Empty);
+                if (_moved) EstribosCambiados?.Invoke(this, EventArgs.Empty);
+                else OlvidarUltimo();
                 return;
             }
             if (_hookIndex >= 0)
