@@ -257,7 +257,7 @@ namespace RalnoVan.UI.Controls
             // El recálculo crea manijas nuevas: la arrastrada se busca en el plan nuevo.
             if (_manija != null)
                 _manija = plan.Manijas.FirstOrDefault(m =>
-                    m.Parametro == _manija.Parametro && m.Grupo == _manija.Grupo);
+                    m.Parametro == _manija.Parametro && m.Grupo == _manija.Grupo) ?? _manija;
 
             // Either path only invalidates. The actual fit happens in the next OnRender.
             if (encuadrar) Encuadrar();
@@ -617,6 +617,23 @@ namespace RalnoVan.UI.Controls
             Resaltado = null;
             _manijaSobre = null;
             ResaltadoCambiado?.Invoke(this, EventArgs.Empty);
+            InvalidateVisual();
+        }
+
+        /// <summary>
+        /// Losing the capture ends any handle drag, rotation or pan in progress; a handle drag is
+        /// confirmed at its last value, as a release would.
+        /// </summary>
+        protected override void OnLostMouseCapture(MouseEventArgs e)
+        {
+            base.OnLostMouseCapture(e);
+            if (_manija == null && !_rotando && _panInicio == null) return;
+            ManijaPlan? manija = _manija;
+            _manija = null;
+            _rotando = false;
+            _panInicio = null;
+            if (manija != null && Math.Abs(_valorVivo - _valorInicio) > 0.5)
+                ParametroConfirmado?.Invoke(this, new ParametroMuroEventArgs(manija.Parametro, _valorVivo));
             InvalidateVisual();
         }
 
