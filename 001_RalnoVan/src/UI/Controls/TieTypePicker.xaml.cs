@@ -62,15 +62,18 @@ public partial class TieTypePicker : UserControl
     /// <summary>Se acopla al panel actual; al cambiar de pestaña el lienzo nuevo toma el color activo.</summary>
     public void Attach(ColumnSectionPanel target)
     {
+        if (_target != null) _target.Canvas.SelectionChanged -= Target_SelectionChanged;
         _target = target;
+        _target.Canvas.SelectionChanged += Target_SelectionChanged;
+        UpdateSelectionLabel();
+    }
+
+    private void Target_SelectionChanged(object? sender, EventArgs e)
+    {
         // Each selection change refreshes the count label before trying an automatic tie, so the
         // label also reflects selections too small to form one.
-        _target.Canvas.SelectionChanged += (_, _) =>
-        {
-            UpdateSelectionLabel();
-            TryAutoTie();
-        };
         UpdateSelectionLabel();
+        TryAutoTie();
     }
 
     /// <summary>El ToggleButton elegido pinta el tipo pendiente: las selecciones nuevas salen de ese color.</summary>
