@@ -970,6 +970,7 @@ namespace RalnoVan.UI.ViewModels
             if (!EsValida(zapata, prueba)) return;
             columna.Centro = prueba.Centro;
             ActualizarEstado(columna);
+            ContadoresCambiaron();
             RefrescarCampos();
             Invalidar();
         }
