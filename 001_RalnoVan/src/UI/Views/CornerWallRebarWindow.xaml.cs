@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Windows;
 
 namespace RalnoVan.UI.Views
@@ -43,9 +44,9 @@ namespace RalnoVan.UI.Views
             // cannot be edited.
             TxtLegLength.IsEnabled = !Config.AutoLegLength;
             SelectCombo(CmbRebarType, Config.RebarType);
-            // This runs after SelectCombo because it reads the selected bar type. It overwrites
-            // Config.LegLength with the 40×diameter value.
-            UpdateAutoLegLength();
+            // This runs after SelectCombo because it reads the selected bar type. In auto mode it
+            // overwrites Config.LegLength with the 40×diameter value.
+            if (Config.AutoLegLength) UpdateAutoLegLength();
         }
 
         private void SaveConfig()
@@ -100,7 +101,7 @@ namespace RalnoVan.UI.Views
                 if (char.IsDigit(c) || (c == '.' && found)) { numStr += c; found = true; }
                 else if (found) break;
             }
-            return double.TryParse(numStr, out double v) ? v : 10;
+            return double.TryParse(numStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : 10;
         }
 
         private void BtnCreate_Click(object sender, RoutedEventArgs e)

@@ -106,7 +106,7 @@ namespace RalnoVan.UI.Views
 
         /// <summary>
         /// Takes the first run of digits, counting dots only after a digit, e.g. "T12.5 bar" gives
-        /// 12.5. With no digits the result is 10. Parsing uses the current culture.
+        /// 12.5. With no digits the result is 10. Parsing uses the invariant culture.
         /// </summary>
         private static double ExtractDiameterFromName(string name)
         {
@@ -119,7 +119,8 @@ namespace RalnoVan.UI.Views
                 else if (foundNum)
                     break;
             }
-            return double.TryParse(digits, out var d) ? d : 10;
+            return double.TryParse(digits, System.Globalization.NumberStyles.Float,
+                System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : 10;
         }
 
         private void BtnCreate_Click(object sender, RoutedEventArgs e)
