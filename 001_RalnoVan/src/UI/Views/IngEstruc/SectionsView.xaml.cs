@@ -45,7 +45,7 @@ namespace RalnoVan.UI.Views.IngEstruc
             if (model == null || model.Sections.Count == 0)
             {
                 _rows = new ObservableCollection<SectionRow>();
-                DgSections.ItemsSource = null;
+                DgSections.ItemsSource = _rows;
                 EmptyState.Visibility  = Visibility.Visible;
                 return;
             }
@@ -90,6 +90,7 @@ namespace RalnoVan.UI.Views.IngEstruc
             };
             _model.Sections.Add(s);
             _rows.Add(new SectionRow { Section = s, UsedBy = "—" });
+            EmptyState.Visibility = Visibility.Collapsed;
             _dirty = true;
         }
 
