@@ -55,6 +55,9 @@ namespace RalnoVan.UI.Views.IngEstruc
             using (BusyOverlay.Show(RalnoVan.Localization.Lang.Get("Busy_Working")))
             {
             _model = model;
+            _lastResult = null;
+            BtnAplicarSismo.IsEnabled = false;
+            DgPisos.ItemsSource = null;
           
             LoadParams();
             // Reuses the Auto button handler to fill hn only when the box is empty, so a value
