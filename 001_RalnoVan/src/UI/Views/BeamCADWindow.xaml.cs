@@ -228,8 +228,8 @@ namespace RalnoVan.UI.Views
                         return;
                     }
 
-                    // The window closes before the summary is built, and the summary is written
-                    // only to the log.
+                    // The window closes before the summary is built, and the summary is logged
+                    // and shown.
                     Close();
 
                     // For example, 3 created and 1 failed gives two lines, logged as "3 … | 1 …"
@@ -239,6 +239,7 @@ namespace RalnoVan.UI.Views
                     if (catalog.Creados > 0) resumen += $"\n{catalog.Creados} {Lang.Get("FootingCAD_TypesCreated")}";
                     foreach (string avisoSeccion in catalog.Avisos) resumen += "\n" + avisoSeccion;
                     RalnoVan.Helpers.Log.Info($"BeamCAD: {resumen.Replace("\n", " | ")}");
+                    EvvilinDialog.Show("Evvilin", resumen);
                 }
             }
             catch (Exception ex)

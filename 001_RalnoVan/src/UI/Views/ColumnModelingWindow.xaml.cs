@@ -470,6 +470,7 @@ namespace RalnoVan.UI.Views
                         foreach (var aviso in avisos)
                             message += $"\n{aviso}";
                         Log.Info($"ColumnModeling: {message.Replace("\n", " | ")}");
+                        EvvilinDialog.Show("Evvilin", message);
                     }
                 }
             }

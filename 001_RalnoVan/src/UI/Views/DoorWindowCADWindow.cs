@@ -134,6 +134,7 @@ namespace RalnoVan.UI.Views
                     foreach (var a in _catalogo.Avisos) msg += "\n" + a;
                     // Newlines become " | " so the summary fits one log line.
                     Log.Info("DoorWindowCAD: " + msg.Replace("\n", " | "));
+                    EvvilinDialog.Show("Evvilin", msg);
                     }
                 }
             }

@@ -163,11 +163,12 @@ namespace RalnoVan.UI.Views
                 }
 
                 Close();
-                // The success summary, e.g. "3 …" plus an openings line when any exist, goes only
-                // to the log.
+                // The success summary, e.g. "3 …" plus an openings line when any exist, is logged
+                // and shown.
                 string msg = $"{count} {Lang.Get("FloorMod_Created")}";
                 if (huecosCount > 0) msg += $"\n{huecosCount} {Lang.Get("FloorMod_Openings")}";
                 Log.Info($"FloorModeling: {msg.Replace("\n", " | ")}");
+                EvvilinDialog.Show("Evvilin", msg);
             }
             catch (Exception ex)
             {

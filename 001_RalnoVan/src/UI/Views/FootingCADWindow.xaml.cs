@@ -163,12 +163,13 @@ namespace RalnoVan.UI.Views
 
                 Close();
                 // The summary lists created, failed and new-type counts plus each creator warning,
-                // and goes only to the log.
+                // and is logged and shown.
                 string msg = $"{count} {Lang.Get("FootingCAD_Created")}";
                 if (fallidas > 0) msg += $"\n{fallidas} {Lang.Get("CAD_Failed")}";
                 if (creador.Creados > 0) msg += $"\n{creador.Creados} {Lang.Get("FootingCAD_TypesCreated")}";
                 foreach (var av in creador.Avisos) msg += $"\n{av}";
                 Log.Info($"FootingCAD: {msg.Replace("\n", " | ")}");
+                EvvilinDialog.Show("Evvilin", msg);
             }
             catch (Exception ex) { Log.Error("FootingCAD", ex); EvvilinDialog.Show(Lang.Get("Common_Error"), ex.Message); }
         }

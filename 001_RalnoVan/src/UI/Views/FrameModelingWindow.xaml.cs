@@ -219,6 +219,7 @@ namespace RalnoVan.UI.Views
                     if (fallidas > 0) msg += $"\n{fallidas} {Localization.Lang.Get("FrameMod_Failed")}";
                     // Line breaks become " | " so the whole summary fits on one log line.
                     Log.Info("FrameModeling: " + msg.Replace("\n", " | "));
+                    EvvilinDialog.Show("Evvilin", msg);
                     }
                 }
             }

@@ -124,6 +124,7 @@ namespace RalnoVan.UI.Views
                 if (omitidos > 0) msg += $" | {omitidos} {Lang.Get("GridMod_Skipped")}";
                 if (fallidos > 0) msg += $" | {fallidos} {Lang.Get("CAD_Failed")}";
                 Log.Info("GridModeling: " + msg);
+                EvvilinDialog.Show("Evvilin", msg);
             }
             catch (Exception ex)
             {

@@ -96,6 +96,7 @@ namespace RalnoVan.UI.Views
                 string msg = $"{creados} {Lang.Get("LevelMod_Created")}";
                 if (omitidos > 0) msg += $" | {omitidos} {Lang.Get("LevelMod_Skipped")}";
                 Log.Info("LevelModeling: " + msg);
+                EvvilinDialog.Show("Evvilin", msg);
             }
             catch (Exception ex)
             {

@@ -170,8 +170,8 @@ namespace RalnoVan.UI.Views
                     // If CierreDeTransaccion.Cerrar returns false, the window closes and a
                     // not-saved message is shown in place of the totals.
                     if (!CierreDeTransaccion.Cerrar(tx, "LightingCAD")) { Close(); EvvilinDialog.Show("Evvilin", Lang.Get("CAD_NotSaved")); return; }
-                    // The window closes before the summary is built, and the summary is written
-                    // only to the log.
+                    // The window closes before the summary is built, and the summary is logged
+                    // and shown.
                     Close();
 
                     string msg = $"{creadas} {Lang.Get("Light_Created")}";
@@ -179,6 +179,7 @@ namespace RalnoVan.UI.Views
                     if (falladas > 0) msg += $"\n{falladas} {Lang.Get("Light_Failed")}";
                     // Line breaks become separators so that the log entry stays on one line.
                     Log.Info("LightingCAD: " + msg.Replace("\n", " | "));
+                    EvvilinDialog.Show("Evvilin", msg);
                     }
                 }
             }

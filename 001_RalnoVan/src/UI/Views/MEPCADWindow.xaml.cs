@@ -245,6 +245,7 @@ namespace RalnoVan.UI.Views
                         if (skipped > 0) msg += "\n" + skipped + " " + RalnoVan.Localization.Lang.Get("Mep_Skipped");
                         if (failed > 0) msg += "\n" + failed + " " + RalnoVan.Localization.Lang.Get("Mep_Failed");
                         Log.Info("MEPCAD: " + msg.Replace("\n", " | "));
+                        EvvilinDialog.Show("Evvilin", msg);
                     }
                 }
             }

@@ -171,9 +171,10 @@ namespace RalnoVan.UI.Views
                     if (typeResolver.Creados > 0) msg += $"\n{typeResolver.Creados} {Lang.Get("WallMod_TypesCreated")}";
                     foreach (string aviso in typeResolver.Avisos) msg += "\n" + aviso;
                     // The summary lists walls created, then types created when there are any, then
-                    // each warning. It is logged on one line, with its line breaks turned into " |
-                    // ".
+                    // each warning. It is shown, and logged on one line with its line breaks turned
+                    // into " | ".
                     Helpers.Log.Info("WallModeling: " + msg.Replace("\n", " | "));
+                    EvvilinDialog.Show("Evvilin", msg);
                     }
                 }
             }
