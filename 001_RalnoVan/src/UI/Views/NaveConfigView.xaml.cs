@@ -965,6 +965,7 @@ namespace RalnoVan.UI.Views
             // without a selection.
             if (alineacion == null)
             {
+                _config.UsarPosicionesReales = false;
                 Desbloquear();
                 return;
             }
