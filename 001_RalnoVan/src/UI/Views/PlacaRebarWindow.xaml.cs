@@ -52,6 +52,9 @@ namespace RalnoVan.UI.Views
         /// <summary>Cantidad de barras del último arrastre; si cambia, se olvidan las posiciones a mano.</summary>
         private int _barrasAlArrastrar = -1;
 
+        /// <summary>True while LoadConfig copies Config into the controls.</summary>
+        private bool _cargando;
+
         /// <summary>
         /// With an empty barTypes list and no stored main bar, MainBarType stays blank and the
         /// combos are empty.
@@ -90,7 +93,9 @@ namespace RalnoVan.UI.Views
             ComboDefaults.Elegir(CmbStirrupType,  Config.StirrupBarType, "3/8");
             ComboDefaults.Elegir(CmbWebBar,       Config.WebBarType,    "5/8");
             ComboDefaults.Elegir(CmbPartition,    Config.Partition,     "");
+            _cargando = true;
             ChkManual        .IsChecked = Config.ManualSegments;
+            _cargando = false;
             ChkBothSides     .IsChecked = Config.StirrupBothSides;
             ChkWireTies      .IsChecked = Config.PlaceWireTies;
             ChkStartHook     .IsChecked = Config.UseStartHook;
@@ -230,12 +235,13 @@ namespace RalnoVan.UI.Views
         }
 
         /// <summary>
-        /// Turning manual mode on starts from a blank state in both Config and the canvas; turning
-        /// it off keeps the data and only updates the panels and the preview.
+        /// Turning manual mode on starts from a blank state in both Config and the canvas, except
+        /// while LoadConfig sets the box from Config; turning it off keeps the data and only
+        /// updates the panels and the preview.
         /// </summary>
         private void ChkManual_Changed(object sender, System.Windows.RoutedEventArgs e)
         {
-            if (ChkManual.IsChecked == true)
+            if (ChkManual.IsChecked == true && !_cargando)
             {
                 Config.Segmentos.Clear();
                 Config.ZonasConBarras.Clear();
@@ -483,16 +489,28 @@ namespace RalnoVan.UI.Views
                 double gancho = !Config.UseStartHook ? 0
                               : Config.StartHookMm > 0 ? Config.StartHookMm / 304.8   // mm → pies
                               : -1;                                                   // automático
-                // These values are cleared in Config before drawing.
+                // These values are cleared in Config for drawing and restored afterwards.
+                int    barras = Config.NumberOfBars;
+                string patron = Config.StirrupSpacing;
+                bool   alma   = Config.WebEnabled;
                 if (Presets.HayVacios)
                 {
                     Config.NumberOfBars = 0;
                     Config.StirrupSpacing = "";
                     Config.WebEnabled = false;
                 }
-                _preview.Refresh(Config.Cover, doblados, gancho);
-                PanelElevation.Canvas.StirrupPattern  = Config.StirrupSpacing;
-                PanelElevation.Canvas.StirrupBothSides = Config.StirrupBothSides;
+                try
+                {
+                    _preview.Refresh(Config.Cover, doblados, gancho);
+                    PanelElevation.Canvas.StirrupPattern  = Config.StirrupSpacing;
+                    PanelElevation.Canvas.StirrupBothSides = Config.StirrupBothSides;
+                }
+                finally
+                {
+                    Config.NumberOfBars   = barras;
+                    Config.StirrupSpacing = patron;
+                    Config.WebEnabled     = alma;
+                }
                 // Sin medida a mano, el pie arranca del corte real y se queda entero.
                 if (Config.UseStartHook && Config.StartHookMm <= 0 && _preview.HookLengthFt > 0)
                 {
