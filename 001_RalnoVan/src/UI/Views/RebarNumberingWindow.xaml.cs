@@ -139,8 +139,9 @@ namespace RalnoVan.UI.Views
             }
             catch (Exception ex)
             {
-                // If collecting or planning fails, Groups keeps the previous preview; the error is
-                // logged and the count shows a dash.
+                // If collecting or planning fails, Groups is emptied; the error is logged and the
+                // count shows a dash.
+                Groups = new List<RebarNumberingService.NumberingGroup>();
                 Log.Error("RebarNumberingWindow.Preview", ex);
                 LblCounts.Text = "—";
             }
