@@ -335,10 +335,12 @@ namespace RalnoVan.UI.Views
                                     continue;
 
                                 // The ?. skips any parameter the instance does not expose, leaving
-                                // its default value.
-                                inst.get_Parameter(BuiltInParameter.FAMILY_TOP_LEVEL_PARAM)?.Set(topLevel.Id);
+                                // its default value. The top keeps its default too when the chosen
+                                // top would not lie above the base.
+                                bool conTope = topLevel.Elevation + topOffsetFt > baseLevel.Elevation + baseOffsetFt;
+                                if (conTope) inst.get_Parameter(BuiltInParameter.FAMILY_TOP_LEVEL_PARAM)?.Set(topLevel.Id);
                                 inst.get_Parameter(BuiltInParameter.FAMILY_BASE_LEVEL_OFFSET_PARAM)?.Set(baseOffsetFt);
-                                inst.get_Parameter(BuiltInParameter.FAMILY_TOP_LEVEL_OFFSET_PARAM)?.Set(topOffsetFt);
+                                if (conTope) inst.get_Parameter(BuiltInParameter.FAMILY_TOP_LEVEL_OFFSET_PARAM)?.Set(topOffsetFt);
 
                                 // Angles under 1e-6 rad count as none. A failed rotation is only
                                 // logged, and the column stays placed without it.

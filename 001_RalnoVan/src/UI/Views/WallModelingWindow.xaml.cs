@@ -133,9 +133,9 @@ namespace RalnoVan.UI.Views
                             // si difiere del tipo elegido, se usa (o crea) un tipo del mismo
                             // familia con ese grosor exacto.
                             var resolvedType = createdWidthMm > 0.05 ? typeResolver.Resolve(wallType, createdWidthMm) : wallType;
-                            // The 10.0 unconnected height remains only when no top level is
-                            // selected. Otherwise the height-type parameter below ties the wall
-                            // top to that level.
+                            // The 10.0 unconnected height remains when no top level is selected
+                            // or the chosen top would not lie above the base. Otherwise the
+                            // height-type parameter below ties the wall top to that level.
                             Wall wall = Wall.Create(_doc, line, resolvedType.Id, baseLevel.Id, 10.0, 0.0, false, isStructural);
                             if (wall != null)
                             {
@@ -143,7 +143,8 @@ namespace RalnoVan.UI.Views
                                 wall.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET)?.Set(baseOffsetFt);
 
                                 // Top constraint
-                                if (CmbTopLevel.SelectedIndex >= 0)
+                                if (CmbTopLevel.SelectedIndex >= 0
+                                    && _levels[CmbTopLevel.SelectedIndex].Elevation + topOffsetFt > baseLevel.Elevation + baseOffsetFt)
                                 {
                                     var topLevel = _levels[CmbTopLevel.SelectedIndex];
                                     // Setting the height-type parameter to a level id makes the
