@@ -318,6 +318,7 @@ namespace RalnoVan.UI.Views
                         if (omitidos > 0) msg += $"\n{omitidos} {Lang.Get("Pile_Skipped")}";
                         if (fallidos > 0) msg += $"\n{fallidos} {Lang.Get("Pile_Failed")}";
                         Log.Info("PileFoundation: " + msg.Replace("\n", " | "));
+                        EvvilinDialog.Show("Evvilin", msg);
                     }
                 }
             }
