@@ -165,9 +165,10 @@ namespace RalnoVan.VelteTec.Services
 
             double centroVertical = (minVertical + maxVertical) / 2.0;
             double centroProfundo = (minProfundo + maxProfundo) / 2.0;
-            // The centre moves only vertically and in depth; along the mark it stays at the mark
-            // midpoint, even when the elements sit off to one side.
-            alcance.Centro = centroMarca + vertical * centroVertical + normal * centroProfundo;
+            // Along the mark the centre follows the elements when the width comes from them;
+            // otherwise it stays at the mark midpoint.
+            double centroLateral = alcance.AnchoPies == anchoEdificio ? (minLateral + maxLateral) / 2.0 : 0.0;
+            alcance.Centro = centroMarca + horizontal * centroLateral + vertical * centroVertical + normal * centroProfundo;
 
             _logger.Information("AlcanceService",
                 $"Alcance: {ids.Count} elemento(s), ancho={alcance.AnchoM:F2}m alto={alcance.AltoM:F2}m fondo={alcance.FondoM:F2}m");
