@@ -52,7 +52,7 @@ namespace RalnoVan.VelteTec.Services
             {
                 // True only when the parameter exists and holds a valid element id; any exception
                 // reads as false.
-                Parameter p = view.get_Parameter(BuiltInParameter.VIEWER_BOUND_ACTIVE);
+                Parameter p = view.get_Parameter(BuiltInParameter.VIEWER_VOLUME_OF_INTEREST_CROP);
                 ElementId id = p?.AsElementId();
                 return id != null && id != ElementId.InvalidElementId;
             }
