@@ -35,7 +35,9 @@ namespace RalnoVan.VelteTec.Utilities
         /// </summary>
         public static ViewDetailLevel Detalle(ViewDiscipline d)
         {
-            // Any building-services flag gives Medium, even when combined with other disciplines.
+            // Coordination gives Fine; otherwise any building-services flag gives Medium, even when
+            // combined with other disciplines.
+            if (d.HasFlag(ViewDiscipline.Coordination)) return ViewDetailLevel.Fine;
             if (d.HasFlag(ViewDiscipline.Mechanical) || d.HasFlag(ViewDiscipline.Electrical) || d.HasFlag(ViewDiscipline.Plumbing))
                 return ViewDetailLevel.Medium;
             return ViewDetailLevel.Fine;
