@@ -219,10 +219,10 @@ namespace RalnoVan.VelteTec.ViewModels
         /// <summary>Profundidad que cubre el alcance: todo lo detectado, con un mínimo visible.</summary>
         private void AplicarProfundidadAutomatica()
         {
-            // Example: FondoM 0.013 is below 0.02 and becomes 0.2, while FondoM 1.234 stays and is
+            // Example: FondoM 0.013 is below 0.2 and becomes 0.2, while FondoM 1.234 stays and is
             // rounded to 1.23.
             var fondo = _alcance.FondoM;
-            if (fondo < 0.02) fondo = 0.2; // mínimo visible en alzados de pocos elementos
+            if (fondo < 0.2) fondo = 0.2; // mínimo visible en alzados de pocos elementos
 
             // The finally clears the flag even if setting CropDepth throws, so later manual edits
             // are still recognized.

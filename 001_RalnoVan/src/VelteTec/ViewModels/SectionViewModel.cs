@@ -240,10 +240,10 @@ namespace RalnoVan.VelteTec.ViewModels
         /// <summary>Medidas del alcance, con un mínimo para que nunca quede a cero.</summary>
         private void AplicarMedidasAutomaticas()
         {
-            // Example: FondoM 0.01 is below 0.02, so Depth becomes 0.2; AltoM 2.876 passes the 0.1
+            // Example: FondoM 0.01 is below 0.2, so Depth becomes 0.2; AltoM 2.876 passes the 0.1
             // check and becomes Height 2.88 after rounding to two decimals.
             double ancho = _alcance.FondoM;
-            if (ancho < 0.02) ancho = 0.2;
+            if (ancho < 0.2) ancho = 0.2;
             double alto = _alcance.AltoM;
             if (alto < 0.1) alto = 3.0;
             // The flag is cleared in finally, so a throwing setter cannot leave later manual edits
