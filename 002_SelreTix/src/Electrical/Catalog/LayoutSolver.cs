@@ -389,14 +389,14 @@ namespace Electrical.Catalog
                     bool demasiadoCerca = plan.Puntos.Any(otro => !ReferenceEquals(otro, actual) && otro.SeColoca && otro.Position.DistanceTo(actual.Position) < distanciaMinM - 0.0001);
                     if (demasiadoCerca) actual.Estado = PlacementState.MuyJunta;
                 }
-                // Spacing and the flag are then taken from the placed positions, which include
-                // displacements; with fewer than two placed points the grid values stay.
-                double sep2 = MinPairDistance(colocados);
-                if (sep2 != double.MaxValue)
-                {
-                    plan.SeparacionM = sep2;
-                    plan.DistanciaIncumplida = sep2 < distanciaMinM - 0.0001;
-                }
+            }
+            // Spacing and the flag are then taken from the placed positions, which include
+            // displacements; with fewer than two placed points the grid values stay.
+            double sep2 = MinPairDistance(colocados);
+            if (sep2 != double.MaxValue)
+            {
+                plan.SeparacionM = sep2;
+                plan.DistanciaIncumplida = distanciaMinM > 0.0 && sep2 < distanciaMinM - 0.0001;
             }
             return plan;
         }
@@ -543,7 +543,7 @@ namespace Electrical.Catalog
                 // Desplazada, and everything else, such as a Bloqueada point moved clear, becomes
                 // Enposicion. No new free spot is searched.
                 punto.Estado = (ObstaculoEn(plan.Obstaculos, punto.Position) ? PlacementState.Bloqueada
-                    : !punto.Manual && punto.Estado == PlacementState.Desplazada ? PlacementState.Desplazada
+                    : !punto.Manual && punto.Position.DistanceTo(punto.Malla) > EPS ? PlacementState.Desplazada
                     : PlacementState.Enposicion);
             }
 
