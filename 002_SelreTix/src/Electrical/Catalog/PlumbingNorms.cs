@@ -92,8 +92,8 @@ namespace Electrical.Catalog
         {
             // Holds the demand units for private buildings, one row per fixture and supply type.
             // Total is the combined figure, and Fria and Caliente are the cold and hot shares
-            // where given. Two rows share Aparato Fregadero and Tipo Caliente/Frio with different
-            // totals, so a match on those two keys alone finds both.
+            // where given. Each pair of Aparato and Tipo appears once, so a match on those two keys
+            // finds a single row.
             return new List<FixtureLoad>
             {
                 new FixtureLoad { Aparato = "Lavatorio", Tipo = "Total", Total = 1.5, Fria = 1.5, Fuente = FUENTE_UG_PRIVADO },
@@ -108,7 +108,7 @@ namespace Electrical.Catalog
                 new FixtureLoad { Aparato = "Fregadero", Tipo = "Frio", Total = 3.0, Fria = 3.0, Fuente = FUENTE_UG_PRIVADO },
                 new FixtureLoad { Aparato = "Fregadero", Tipo = "A/F", Total = 5.0, Fria = 5.0, Fuente = FUENTE_UG_PRIVADO },
                 new FixtureLoad { Aparato = "Fregadero", Tipo = "Caliente/Frio", Total = 2.5, Fria = 2.5, Fuente = FUENTE_UG_PRIVADO },
-                new FixtureLoad { Aparato = "Fregadero", Tipo = "Caliente/Frio", Total = 3.0, Fria = 3.0, Fuente = FUENTE_UG_PRIVADO },
+                new FixtureLoad { Aparato = "Fregadero", Tipo = "Lavadero", Total = 3.0, Fria = 3.0, Fuente = FUENTE_UG_PRIVADO },
             };
         }
 
