@@ -354,7 +354,7 @@ namespace SelreTix
             {
                 var image = new BitmapImage();
                 image.BeginInit();
-                image.UriSource = new Uri("Resources/Icons/" + name);
+                image.UriSource = new Uri("pack://application:,,,/" + typeof(App).Assembly.GetName().Name + ";component/Resources/Icons/" + name, UriKind.Absolute);
                 // OnLoad reads the whole image during EndInit, so no file or stream stays open
                 // afterwards.
                 image.CacheOption = BitmapCacheOption.OnLoad;
