@@ -1671,6 +1671,8 @@ namespace RalnoVan.UI.Controls
 
             _cotaEditada = cota;
             _editor.Text = Fmt(valor);
+            // The shown text is kept, so closing the box untouched leaves the value unrounded.
+            _editor.Tag = _editor.Text;
             _editorCaja.Visibility = Visibility.Visible;
             // Re-measure and re-arrange so ArrangeOverride moves the box over the label.
             InvalidateMeasure();
@@ -1691,7 +1693,7 @@ namespace RalnoVan.UI.Controls
 
             // A comma is accepted as the decimal separator. Non-numeric, zero or negative entries
             // are dropped silently.
-            if (aplicar && _vm != null
+            if (aplicar && _vm != null && !Equals(_editor.Tag, _editor.Text)
                 && double.TryParse(_editor.Text.Replace(',', '.'), NumberStyles.Float,
                     CultureInfo.InvariantCulture, out double valor) && valor > 0)
             {

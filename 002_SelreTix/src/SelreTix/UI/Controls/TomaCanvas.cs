@@ -831,7 +831,8 @@ namespace SelreTix.UI.Controls
 
         /// <summary>
         /// Opens a 62×22 height box over the selected socket, showing the current height with two
-        /// decimals and all text selected. Enter or loss of focus applies it; Escape discards it.
+        /// decimals and all text selected. Enter, or loss of focus after an edit, applies it;
+        /// Escape discards it.
         /// </summary>
         private void AbrirAltura(Point pantalla)
         {
@@ -864,8 +865,14 @@ namespace SelreTix.UI.Controls
                     ev.Handled = true;
                 }
             };
+            string inicial = textBox.Text;
             textBox.LostKeyboardFocus += delegate
             {
+                if (textBox.Text == inicial)
+                {
+                    CerrarEditor();
+                    return;
+                }
                 AplicarAltura(textBox.Text);
             };
             Children.Add(textBox);
@@ -889,7 +896,7 @@ namespace SelreTix.UI.Controls
             CerrarEditor();
             // Current culture is tried first, then the invariant culture. Text that parses in
             // neither leaves the height unchanged and raises no events.
-            if (!double.TryParse(texto, NumberStyles.Any, CultureInfo.CurrentCulture, out var result) && !double.TryParse(texto, NumberStyles.Any, CultureInfo.InvariantCulture, out result))
+            if (!double.TryParse(texto, NumberStyles.Float, CultureInfo.CurrentCulture, out var result) && !double.TryParse(texto, NumberStyles.Float, CultureInfo.InvariantCulture, out result))
             {
                 return;
             }

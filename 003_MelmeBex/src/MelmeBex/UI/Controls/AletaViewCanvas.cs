@@ -971,6 +971,8 @@ namespace MelmeBex.UI.Controls
                 Width = 60, Height = 20, FontSize = 11, Padding = new Thickness(3, 0, 3, 0),
                 VerticalContentAlignment = VerticalAlignment.Center
             };
+            // The shown text is kept, so closing the box untouched leaves the value unrounded.
+            _editor.Tag = _editor.Text;
             // Placed 30 px left of and 26 px above the click, clamped inside the control.
             SetLeft(_editor, Math.Max(2, Math.Min(ActualWidth - 62, pantalla.X - 30)));
             SetTop(_editor, Math.Max(2, Math.Min(ActualHeight - 22, pantalla.Y - 26)));
@@ -995,7 +997,7 @@ namespace MelmeBex.UI.Controls
             if (editor is null) return;
             Children.Remove(editor);
             var curva = CurvaActiva; var aleta = Seleccionada();
-            if (!aplicar || curva is null || aleta is null) return;
+            if (!aplicar || Equals(editor.Tag, editor.Text) || curva is null || aleta is null) return;
             // Parses with the current culture first, then with the invariant culture; text that
             // neither accepts is ignored.
             if (!double.TryParse(editor.Text, NumberStyles.Any, CultureInfo.CurrentCulture, out var valor))

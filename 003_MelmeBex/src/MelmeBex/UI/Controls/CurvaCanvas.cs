@@ -226,6 +226,8 @@ namespace MelmeBex.UI.Controls
                 Width = 54, Height = 19, FontSize = 10, Padding = new Thickness(2, 0, 2, 0),
                 VerticalContentAlignment = VerticalAlignment.Center
             };
+            // The shown text is kept, so closing the box untouched leaves the value unrounded.
+            _editor.Tag = _editor.Text;
             double x = XEnPantalla(p.Position), y = YEnPantalla(p.Value);
             // The 54-pixel box is centred on the handle (x - 27) and kept inside the canvas edges.
             SetLeft(_editor, Math.Max(1, Math.Min(ActualWidth - 55, x - 27)));
@@ -254,7 +256,7 @@ namespace MelmeBex.UI.Controls
             if (caja == null) return;
             Children.Remove(caja);
             CurvaPerfil? c = _curva;
-            if (!aplicar || c == null || indice < 0 || indice >= c.Puntos.Count) return;
+            if (!aplicar || Equals(caja.Tag, caja.Text) || c == null || indice < 0 || indice >= c.Puntos.Count) return;
             // Tries the current culture first, then invariant, so both '1,80' and '1.80' style
             // input can parse. Text that neither accepts leaves the value unchanged, with no
             // redraw and no event.
