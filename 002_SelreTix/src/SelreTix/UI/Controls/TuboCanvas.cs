@@ -223,7 +223,7 @@ namespace SelreTix.UI.Controls
         /// "+3.46".
         /// </summary>
         private static string Cota(double metros)
-            => "+" + metros.ToString("0.00", CultureInfo.CurrentCulture);
+            => metros.ToString("+0.00;-0.00;+0.00", CultureInfo.CurrentCulture);
 
         /// <summary>
         /// A frozen brush is immutable, so each static instance can be shared by every canvas and
