@@ -135,14 +135,14 @@ namespace SelreTix.UI.Controls
             // stays the same whether or not the pipe moved.
             foreach (var t in Tramos(d))
             {
-                // Each tramo adds its start lowered and its end raised by half its thickness, with
-                // a floor of 0.02, so the box holds the drawn thickness. Example: thickness 0.1
+                // Each tramo adds the lower of its end Ys lowered and the higher raised by half its
+                // thickness, with a floor of 0.02, so the box holds the drawn thickness. Example: thickness 0.1
                 // from (0,0) to (2,0) adds (0,-0.05) and (2,0.05).
                 var r = Math.Max(t.Grueso, 0.02) / 2;
                 var a = vista.ToLocal(t.A);
                 var b = vista.ToLocal(t.B);
-                puntos.Add(new Point2D(a.X, a.Y - r));
-                puntos.Add(new Point2D(b.X, b.Y + r));
+                puntos.Add(new Point2D(a.X, Math.Min(a.Y, b.Y) - r));
+                puntos.Add(new Point2D(b.X, Math.Max(a.Y, b.Y) + r));
             }
 
             // Neighbour points are included so that no marker falls outside the canvas.
