@@ -234,7 +234,7 @@ namespace SelreTix.UI.Views
             // them.
             var seccion = SeccionBase;
             foreach (var c in _circuitos) c.SeccionMm2 = seccion;
-            LstCircuitos.ItemsSource = null;
+            Evaluar();
         }
 
         private void Norma_Cambiada(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
