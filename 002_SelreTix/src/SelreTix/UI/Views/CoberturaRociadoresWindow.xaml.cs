@@ -64,7 +64,8 @@ namespace SelreTix.UI.Views
             /// <summary>
             /// Copies the result's texts and replaces a blank level with a placeholder. The bar is
             /// 0 when the area is not positive; otherwise it is Ocupacion times 88 with a 2-pixel
-            /// minimum. For example, 0.5 gives 44 and 0.01 gives 0.88, which is raised to 2. Any
+            /// minimum and an 88-pixel maximum. For example, 0.5 gives 44 and 0.01 gives 0.88,
+            /// which is raised to 2, while 1.5 gives 132, which is lowered to 88. Any
             /// verdict outside the four listed ones is grey.
             /// </summary>
             public static FilaRociador De(FixtureSpacing r) => new()
@@ -78,7 +79,7 @@ namespace SelreTix.UI.Views
                 CercanoTexto = r.CercanoTexto,
                 AreaTexto = r.AreaTexto,
                 MaxTexto = r.MaxTexto,
-                AnchoBarra = r.AreaM2 <= 0 ? 0 : Math.Max(2, r.Ocupacion * AnchoMax),
+                AnchoBarra = r.AreaM2 <= 0 ? 0 : Math.Min(AnchoMax, Math.Max(2, r.Ocupacion * AnchoMax)),
                 Color = r.Veredicto switch
                 {
                     FixtureVerdict.AreaExcedida => Rojo,
