@@ -420,11 +420,11 @@ namespace SelreTix.UI.Views
 
         private static double LeerDecimal(string texto, double porDefecto)
         {
-            // NumberStyles.Any is tried in the current culture first; the invariant parse runs
+            // NumberStyles.Float is tried in the current culture first; the invariant parse runs
             // only if that fails, and the default applies when both fail.
-            if (Double.TryParse(texto, NumberStyles.Any, CultureInfo.CurrentCulture, out double v)) return v;
+            if (Double.TryParse(texto, NumberStyles.Float, CultureInfo.CurrentCulture, out double v)) return v;
             // A veces se escribe con punto aunque Windows esté en español.
-            if (Double.TryParse(texto, NumberStyles.Any, CultureInfo.InvariantCulture, out v)) return v;
+            if (Double.TryParse(texto, NumberStyles.Float, CultureInfo.InvariantCulture, out v)) return v;
             return porDefecto;
         }
     }

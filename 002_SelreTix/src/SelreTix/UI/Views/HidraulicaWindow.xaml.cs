@@ -221,8 +221,8 @@ namespace SelreTix.UI.Views
         /// </summary>
         private static double LeerDecimal(string texto, double porDefecto)
         {
-            if (double.TryParse(texto, NumberStyles.Any, CultureInfo.CurrentCulture, out double v)) return v;
-            if (double.TryParse(texto, NumberStyles.Any, CultureInfo.InvariantCulture, out v)) return v;
+            if (double.TryParse(texto, NumberStyles.Float, CultureInfo.CurrentCulture, out double v)) return v;
+            if (double.TryParse(texto, NumberStyles.Float, CultureInfo.InvariantCulture, out v)) return v;
             return porDefecto;
         }
 

@@ -249,8 +249,8 @@ namespace SelreTix.UI.Views
             // The current culture is tried first and the invariant culture second. Text that is
             // negative or unparsable under both yields porDefecto, so "abc" in the wall box gives
             // 0.15.
-            if (double.TryParse(texto, NumberStyles.Any, CultureInfo.CurrentCulture, out var v) && v >= 0) return v;
-            return double.TryParse(texto, NumberStyles.Any, CultureInfo.InvariantCulture, out v) && v >= 0 ? v : porDefecto;
+            if (double.TryParse(texto, NumberStyles.Float, CultureInfo.CurrentCulture, out var v) && v >= 0) return v;
+            return double.TryParse(texto, NumberStyles.Float, CultureInfo.InvariantCulture, out v) && v >= 0 ? v : porDefecto;
         }
 
         private void CloseButton_Click(object sender, RoutedEventArgs e) => Close();

@@ -286,8 +286,8 @@ namespace SelreTix.UI.Views
         // CurrentCulture primero, luego InvariantCulture; si ninguna lee, el valor por defecto.
         private static double LeerDecimal(string texto, double porDefecto)
         {
-            if (double.TryParse(texto, NumberStyles.Any, CultureInfo.CurrentCulture, out var d)) return d;
-            if (double.TryParse(texto, NumberStyles.Any, CultureInfo.InvariantCulture, out d)) return d;
+            if (double.TryParse(texto, NumberStyles.Float, CultureInfo.CurrentCulture, out var d)) return d;
+            if (double.TryParse(texto, NumberStyles.Float, CultureInfo.InvariantCulture, out d)) return d;
             return porDefecto;
         }
     }

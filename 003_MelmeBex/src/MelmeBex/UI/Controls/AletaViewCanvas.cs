@@ -1000,8 +1000,8 @@ namespace MelmeBex.UI.Controls
             if (!aplicar || Equals(editor.Tag, editor.Text) || curva is null || aleta is null) return;
             // Parses with the current culture first, then with the invariant culture; text that
             // neither accepts is ignored.
-            if (!double.TryParse(editor.Text, NumberStyles.Any, CultureInfo.CurrentCulture, out var valor))
-                if (!double.TryParse(editor.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out valor)) return;
+            if (!double.TryParse(editor.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out var valor))
+                if (!double.TryParse(editor.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out valor)) return;
             if (curva.Fijar(aleta.Thickness, valor, 0.05, 12)) Cambiada?.Invoke(this, EventArgs.Empty);
         }
 

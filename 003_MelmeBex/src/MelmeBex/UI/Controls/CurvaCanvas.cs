@@ -260,8 +260,8 @@ namespace MelmeBex.UI.Controls
             // Tries the current culture first, then invariant, so both '1,80' and '1.80' style
             // input can parse. Text that neither accepts leaves the value unchanged, with no
             // redraw and no event.
-            if (!double.TryParse(caja.Text, NumberStyles.Any, CultureInfo.CurrentCulture, out double v)
-                && !double.TryParse(caja.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out v)) return;
+            if (!double.TryParse(caja.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out double v)
+                && !double.TryParse(caja.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out v)) return;
             c.Puntos[indice].Value = Recortar(v, c.Minimo, c.Maximo);
             Redibujar();
             Cambiada?.Invoke(this, EventArgs.Empty);

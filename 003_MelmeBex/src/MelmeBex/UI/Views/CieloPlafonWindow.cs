@@ -247,8 +247,8 @@ namespace MelmeBex.UI.Views
         {
             // Parsing uses the current culture first; the invariant culture is tried only when
             // that fails. If both fail, the default is returned.
-            if (!double.TryParse(texto, NumberStyles.Any, CultureInfo.CurrentCulture, out double v)
-                && !double.TryParse(texto, NumberStyles.Any, CultureInfo.InvariantCulture, out v))
+            if (!double.TryParse(texto, NumberStyles.Float, CultureInfo.CurrentCulture, out double v)
+                && !double.TryParse(texto, NumberStyles.Float, CultureInfo.InvariantCulture, out v))
                 return porDefecto;
             // NaN and infinities that parse successfully are replaced by the default, since
             // clamping would not catch NaN.

@@ -317,8 +317,8 @@ namespace MelmeBex.UI.Views
         private static double Numero(string texto, double porDefecto, double min, double max)
         {
             double v;
-            if (!double.TryParse(texto, NumberStyles.Any, CultureInfo.CurrentCulture, out v)
-                && !double.TryParse(texto, NumberStyles.Any, CultureInfo.InvariantCulture, out v)) return porDefecto;
+            if (!double.TryParse(texto, NumberStyles.Float, CultureInfo.CurrentCulture, out v)
+                && !double.TryParse(texto, NumberStyles.Float, CultureInfo.InvariantCulture, out v)) return porDefecto;
             if (double.IsNaN(v) || double.IsInfinity(v)) return porDefecto;
             return v < min ? min : (v > max ? max : v);
         }

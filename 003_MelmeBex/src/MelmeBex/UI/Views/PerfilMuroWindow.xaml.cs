@@ -374,8 +374,8 @@ namespace MelmeBex.UI.Views
             double v;
             // The text is parsed with the current culture first and with the invariant culture
             // only if that fails. Empty or unreadable text gives porDefecto.
-            if (!double.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out v) &&
-                !double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out v))
+            if (!double.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out v) &&
+                !double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out v))
                 return porDefecto;
             if (double.IsNaN(v) || double.IsInfinity(v))
                 return porDefecto;
