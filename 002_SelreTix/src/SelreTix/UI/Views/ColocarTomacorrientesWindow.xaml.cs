@@ -431,10 +431,10 @@ namespace SelreTix.UI.Views
         private static double LeerDecimal(string texto, double porDefecto)
         {
             // Coma o punto decimal: primero la cultura actual, luego la invariante.
-            if (double.TryParse(texto, NumberStyles.Any, CultureInfo.CurrentCulture, out var valor)) return valor;
-            // NumberStyles.Any also accepts signs and group separators, and no range is checked,
+            if (double.TryParse(texto, NumberStyles.Float, CultureInfo.CurrentCulture, out var valor)) return valor;
+            // NumberStyles.Float also accepts signs, and no range is checked,
             // so zero or negative values reach the rules as typed.
-            if (double.TryParse(texto, NumberStyles.Any, CultureInfo.InvariantCulture, out valor)) return valor;
+            if (double.TryParse(texto?.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out valor)) return valor;
             return porDefecto;
         }
     }
