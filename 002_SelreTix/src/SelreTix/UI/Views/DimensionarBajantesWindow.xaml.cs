@@ -199,6 +199,7 @@ public partial class DimensionarBajantesWindow : Window
         // show the values for the new system.
         LstAparatos.ItemsSource = null;
         LstAparatos.ItemsSource = _aparatos;
+        RefrescarSinAsignar();
     }
 
     /// <summary>
