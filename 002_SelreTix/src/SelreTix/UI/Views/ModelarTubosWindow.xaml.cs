@@ -257,13 +257,13 @@ public partial class ModelarTubosWindow : Window
     private double? CotaPedida()
     {
         if (!string.IsNullOrWhiteSpace(TxtCota.Text)
-            && double.TryParse(TxtCota.Text, NumberStyles.Any,
+            && double.TryParse(TxtCota.Text, NumberStyles.Float,
                 CultureInfo.CurrentCulture, out double metros))
             return metros;
 
         // Se prueba también el punto decimal.
         if (!string.IsNullOrWhiteSpace(TxtCota.Text)
-            && double.TryParse(TxtCota.Text, NumberStyles.Any,
+            && double.TryParse(TxtCota.Text, NumberStyles.Float,
                 CultureInfo.InvariantCulture, out metros))
             return metros;
 
@@ -397,9 +397,9 @@ public partial class ModelarTubosWindow : Window
     /// </summary>
     private static double LeerDecimal(string texto, double porDefecto)
     {
-        // NumberStyles.Any in both attempts, current culture before invariant.
-        if (double.TryParse(texto, NumberStyles.Any, CultureInfo.CurrentCulture, out double v)) return v;
-        if (double.TryParse(texto, NumberStyles.Any, CultureInfo.InvariantCulture, out v)) return v;
+        // NumberStyles.Float in both attempts, current culture before invariant.
+        if (double.TryParse(texto, NumberStyles.Float, CultureInfo.CurrentCulture, out double v)) return v;
+        if (double.TryParse(texto, NumberStyles.Float, CultureInfo.InvariantCulture, out v)) return v;
         return porDefecto;
     }
 }
