@@ -323,9 +323,9 @@ public partial class RutearConduitWindow : Window
     {
         // Text the current culture rejects gets a second try with the invariant culture, then the
         // default.
-        if (double.TryParse(texto, NumberStyles.Any, CultureInfo.CurrentCulture, out var v)) return v;
+        if (double.TryParse(texto, NumberStyles.Float, CultureInfo.CurrentCulture, out var v)) return v;
         // Y con la coma o el punto al revés — el eléctrico teclea los dos.
-        if (double.TryParse(texto, NumberStyles.Any, CultureInfo.InvariantCulture, out v)) return v;
+        if (double.TryParse(texto, NumberStyles.Float, CultureInfo.InvariantCulture, out v)) return v;
         return porDefecto;
     }
 
