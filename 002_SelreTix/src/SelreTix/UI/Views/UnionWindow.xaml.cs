@@ -187,6 +187,8 @@ namespace SelreTix.UI.Views
             }
             else
             {
+                // Ya abierta: conserva el tamaño que el usuario haya dado antes de reaplicarlo.
+                if (ColLienzo.Width.Value > 0 && ActualWidth > 286) { _anchoTrabajo = ActualWidth; _altoTrabajo = ActualHeight; }
                 ColLienzo.Width = new GridLength(1, GridUnitType.Star);
                 // Working mode raises the minimum size to 620×380 and restores the remembered
                 // size.
