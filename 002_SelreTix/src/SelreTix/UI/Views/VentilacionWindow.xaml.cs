@@ -149,9 +149,9 @@ namespace SelreTix.UI.Views
         }
 
         /// <summary>
-        /// Combines both ids into one key: fixture 2 with stack 5 gives 2 × 1000003 + 5 = 2000011.
+        /// Combines both ids into one key: fixture 2 with stack 5 gives 2 × 2^32 + 5 = 8589934597.
         /// </summary>
-        private static long Clave(long aparato, long stack) => aparato * 1000003L + stack;
+        private static long Clave(long aparato, long stack) => (aparato << 32) ^ (stack & 0xFFFFFFFFL);
 
         private (VentPlan Plan, RouteAnalysis Desague, List<RouteSegment> Ramal)? TrabajoDe(
             VentPlan plan,
