@@ -446,8 +446,8 @@ namespace Addin.BrickPlacement
                     // ═══════ ARMADO DE ACERO ═══════
                     if (_params.PlacePositive || _params.PlaceNegative || _params.PlaceTemperature)
                     {
-                        // Any steel-stage error other than cancellation is only logged, so the
-                        // pieces already committed stay in the group and the run still succeeds.
+                        // Any steel-stage error other than cancellation is logged and added as a
+                        // warning, so the pieces already committed stay in the group and the run still succeeds.
                         try
                         {
                             _cancellationToken.ThrowIfCancellationRequested();
@@ -506,6 +506,7 @@ namespace Addin.BrickPlacement
                         catch (Exception exAcero)
                         {
                             Logger2.LogError(exAcero, StringTable.GetString5354());
+                            resultado.Avisos.Add(StringTable.GetString5354() + exAcero.Message);
                         }
                     }
 
