@@ -215,7 +215,7 @@ namespace Addin.BrickPlacement {
             // cannot roll back another.
             foreach (var rechazado in candidatos.Where(id => rechazados.Contains(ModelExtensions.ElementIdToLong(id)))) {
                 _cancellationToken.ThrowIfCancellationRequested();
-                if (AddVoidCutsForBricks(new List<ElementId> { rechazado }, ref motivo).Count > 0) parcheados++;
+                if (AddVoidCutsForBricks(new List<ElementId> { rechazado }, ref motivo).Count == 0) parcheados++;
             }
 
             var reales = new HashSet<long>(_placedBricks.Select(id => ModelExtensions.ElementIdToLong(id)));
