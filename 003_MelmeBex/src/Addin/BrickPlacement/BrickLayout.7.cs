@@ -228,7 +228,7 @@ namespace Addin.BrickPlacement
             {
                 // The same spacing picks which lines are used and, within each line, which
                 // crossings get a block.
-                List<int> elegidas = DadoRecubrimiento.Elegir(lineas.Select(l => l.Eje).ToList(), separacion);
+                List<int> elegidas = DadoRecubrimiento.Elegir(lineas.Select(l => l.Eje).ToList(), separacion * METERS_TO_FEET);
                 foreach (int indice in elegidas)
                 {
                     var puntos = lineas[indice].Cruces;
