@@ -302,6 +302,7 @@ namespace Addin.BrickPlacement
         
         private void NotifyCompletion()
         {
+            bool callbackStarted = false;
             try
             {
                 var dispatcher = System.Windows.Application.Current?.Dispatcher;
@@ -309,16 +310,18 @@ namespace Addin.BrickPlacement
                 // application, or when already on that thread, it is called directly.
                 if (dispatcher != null && !dispatcher.CheckAccess())
                 {
-                    dispatcher.Invoke(() => OnCompleted?.Invoke(Result));
+                    dispatcher.Invoke(() => { callbackStarted = true; OnCompleted?.Invoke(Result); });
                 }
                 else
                 {
+                    callbackStarted = true;
                     OnCompleted?.Invoke(Result);
                 }
             }
             catch (Exception ex)
             {
                 Logger2.LogWarning("Error al notificar completación: " + ex.Message, null);
+                if (callbackStarted) return;
                 // Intento directo como fallback
                 try
                 {
