@@ -145,7 +145,8 @@ namespace Addin.BrickPlacement
 
                 if (DistanceToContour(contorno, ax, ay) < settings.MargenContorno) return;
 
-                puntos.Add(new Vertex3D(ax, ay, nivelacion.ResolveHeight(ax, ay, av)));
+                double rehecha = nivelacion.ResolveHeight(ax, ay, av);
+                puntos.Add(new Vertex3D(ax, ay, double.IsNaN(rehecha) ? av : rehecha));
             }
         }
 
