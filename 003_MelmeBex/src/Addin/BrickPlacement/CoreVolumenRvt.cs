@@ -329,10 +329,12 @@ namespace Addin.BrickPlacement
             {
                 // With both flags set the top replaces the terrain. For example, base 103 and top
                 // 100 give 100. With only Corta the result is min(103, 100) = 100, but a base of
-                // 97 stays at 97. The remaining case takes the maximum.
+                // 97 stays at 97. With only Rellena it takes the maximum, and with neither flag
+                // the base stays.
                 return dentro.Corta && dentro.Rellena ? mejorDentro
                     : dentro.Corta ? Math.Min(baseLocal, mejorDentro)  // corta → excava
-                    : Math.Max(baseLocal, mejorDentro);                // rellena → levanta
+                    : dentro.Rellena ? Math.Max(baseLocal, mejorDentro) // rellena → levanta
+                    : baseLocal;
             }
 
             // These sentinels mean that when no platform is within reach, the final clamp returns
