@@ -293,7 +293,11 @@ namespace Addin.BrickPlacement
                                 // The stored text is a string-table prefix, then the vertical
                                 // label, then a string-table separator, then the horizontal label.
                                 // Both labels were checked non-empty above.
-                                targetParam.Set(StringTable.PooledString5798() + nomeVertical + StringTable.PooledString5799() + nomeHorizontal);
+                                if (!targetParam.Set(StringTable.PooledString5798() + nomeVertical + StringTable.PooledString5799() + nomeHorizontal))
+                                {
+                                    erros++;
+                                    continue;
+                                }
                                 sucessos++;
                             }
                             else
@@ -325,8 +329,13 @@ namespace Addin.BrickPlacement
                                 // If the vertical Set succeeds and the horizontal Set throws, the
                                 // vertical value stays in the transaction. The element is then
                                 // counted as an error, not a success.
-                                verticalParam.Set(novosNomes[i][0]);
-                                horizontalParam.Set(novosNomes[i][1]);
+                                bool okVertical = verticalParam.Set(novosNomes[i][0]);
+                                bool okHorizontal = horizontalParam.Set(novosNomes[i][1]);
+                                if (!okVertical || !okHorizontal)
+                                {
+                                    erros++;
+                                    continue;
+                                }
                                 sucessos++;
                             }
                         }
