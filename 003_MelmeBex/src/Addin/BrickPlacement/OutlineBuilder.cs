@@ -99,7 +99,13 @@ namespace Addin.BrickPlacement
                     // Mitre point: the normals summed and scaled by distance / (1 + cos). A
                     // 90-degree corner with distance 0.3 moves 0.3 along each normal, about 0.42 m
                     // from the vertex.
-                    var scale = distance / (1.0 + (prevNormalX * normalX) + (prevNormalY * normalY));
+                    var denominator = 1.0 + (prevNormalX * normalX) + (prevNormalY * normalY);
+                    if (denominator < 1e-09)
+                    {
+                        return null;
+                    }
+
+                    var scale = distance / denominator;
                     var cornerX = xs[index] + ((prevNormalX + normalX) * scale);
                     var cornerY = ys[index] + ((prevNormalY + normalY) * scale);
                     endX[previous] = cornerX;
