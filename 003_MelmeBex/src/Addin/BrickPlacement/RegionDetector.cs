@@ -16,7 +16,7 @@ namespace Addin.BrickPlacement
 {
     public static class RegionDetector
     {
-        private static bool _done;
+        private static volatile bool _done;
 
         public static string PacksFolder
         {
@@ -36,8 +36,7 @@ namespace Addin.BrickPlacement
             lock (_lock)
             {
                 if (_done) return;
-                // _done is set before the work runs, so a failed attempt is never retried.
-                _done = true;
+                // _done is set once the work has run, even if it failed, so a failed attempt is never retried.
                 try
                 {
                     // Cargar packs de pais locales.
@@ -70,6 +69,10 @@ namespace Addin.BrickPlacement
                     AppLogger.LogWarning("Fallback Peru por error de region: " + ex.Message);
                     RegionProfileContext.ResetToPeru();
                     Last = new CountryDetection { CountryCode = "PE", Source = "fallback" };
+                }
+                finally
+                {
+                    _done = true;
                 }
             }
         }
