@@ -44,14 +44,17 @@ namespace Addin.BrickPlacement
 
         public static void Enqueue(Action<UIApplication> accion)
         {
-            if (_instance == null || _externalEvent == null)
+            lock (_lock)
             {
-                throw new InvalidOperationException("RevitExecutionService no ha sido inicializado.");
-            }
+                if (_instance == null || _externalEvent == null)
+                {
+                    throw new InvalidOperationException("RevitExecutionService no ha sido inicializado.");
+                }
 
-            // The action is queued before Raise, so it is already present when Execute drains.
-            _instance._actionQueue.Enqueue(accion);
-            _externalEvent.Raise();
+                // The action is queued before Raise, so it is already present when Execute drains.
+                _instance._actionQueue.Enqueue(accion);
+                _externalEvent.Raise();
+            }
         }
 
         // Método auxiliar para ejecutar Action normal (sin parámetros)
