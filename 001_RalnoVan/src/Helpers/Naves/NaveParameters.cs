@@ -193,7 +193,7 @@ namespace RalnoVan.Helpers.Naves
             }
             finally
             {
-                if (intercambiado && !string.IsNullOrEmpty(rutaOriginal) && File.Exists(rutaOriginal))
+                if (intercambiado)
                 {
                     try { app.SharedParametersFilename = rutaOriginal; }
                     catch (Exception ex) { Log.Warn("NaveParameters: no se restauró el archivo original — " + ex.Message); }

@@ -177,9 +177,9 @@ namespace Addin.BrickPlacement
             {
                 try
                 {
-                    // The original path is restored only when it was non-empty and its file still
-                    // exists. Otherwise the application keeps the temporary path.
-                    if (app != null && !string.IsNullOrEmpty(originalPath) && File.Exists(originalPath))
+                    // The original path is restored whenever it was read, even when it was empty
+                    // or its file no longer exists.
+                    if (app != null && originalPath != null)
                     {
                         app.SharedParametersFilename = originalPath;
                     }

@@ -196,7 +196,7 @@ namespace MelmeBex.Helpers.Cuantificacion
             }
             finally
             {
-                if (sharedParamFileSwitched && !string.IsNullOrEmpty(originalSharedParamFile) && System.IO.File.Exists(originalSharedParamFile))
+                if (sharedParamFileSwitched)
                 {
                     try
                     {
