@@ -1068,16 +1068,18 @@ namespace Addin.BrickPlacement
 
                     // Remover curvas usadas
                     var usedCurves = new HashSet<int>();
-                    // Each loop curve is matched to a remaining curve with the same start and end
-                    // within TOLERANCE; an index is used once at most, and a curve added reversed
-                    // or as a bridge has no such twin.
+                    // Each loop curve is matched to a remaining curve with the same end points, in
+                    // either order, within TOLERANCE; an index is used once at most, and a curve
+                    // added as a bridge has no such twin.
                     foreach (var curve in loop)
                     {
                         for (int i = 0; i < remainingCurves.Count; i++)
                         {
                             if (!usedCurves.Contains(i) &&
-                                remainingCurves[i].GetEndPoint(0).DistanceTo(curve.GetEndPoint(0)) < TOLERANCE &&
-                                remainingCurves[i].GetEndPoint(1).DistanceTo(curve.GetEndPoint(1)) < TOLERANCE)
+                                ((remainingCurves[i].GetEndPoint(0).DistanceTo(curve.GetEndPoint(0)) < TOLERANCE &&
+                                  remainingCurves[i].GetEndPoint(1).DistanceTo(curve.GetEndPoint(1)) < TOLERANCE) ||
+                                 (remainingCurves[i].GetEndPoint(0).DistanceTo(curve.GetEndPoint(1)) < TOLERANCE &&
+                                  remainingCurves[i].GetEndPoint(1).DistanceTo(curve.GetEndPoint(0)) < TOLERANCE)))
                             {
                                 usedCurves.Add(i);
                                 break;
@@ -2737,7 +2739,8 @@ namespace Addin.BrickPlacement
 
                     // The contour goes to the factory as its only loop; no holes are added on this
                     // path.
-                    floor = FloorFactory.CreateFloor(doc, new List<CurveLoop> { loop }, parameters.FloorType.Id, parameters.Level.Id);
+                    Level nivel = parameters.Level ?? GetLevelByElevation(elevation);
+                    floor = FloorFactory.CreateFloor(doc, new List<CurveLoop> { loop }, parameters.FloorType.Id, nivel.Id);
                     if (floor != null)
                     {
                         ConfigureSlabProperties(floor);
