@@ -412,6 +412,9 @@ namespace Addin.BrickPlacement
 			catch (IndexOutOfRangeException)
 			{
 			}
+			catch (OverflowException)
+			{
+			}
 			return null;
 		}
 
