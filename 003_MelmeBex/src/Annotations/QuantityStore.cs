@@ -76,8 +76,13 @@ namespace Annotations
         /// </summary>
         public static Dictionary<long, PartidaContrato> LoadItems(string modeloRuta)
         {
-            // Created outside the try so the catch can still return it; lines parsed before an
-            // exception stay in the map, so a partial read returns partial data.
+            return LoadItems(modeloRuta, false);
+        }
+
+        private static Dictionary<long, PartidaContrato> LoadItems(string modeloRuta, bool propagarErrores)
+        {
+            // Created outside the try so the catch can still return it; the catch empties it, so
+            // a partial read returns an empty map.
             Dictionary<long, PartidaContrato> mapa = new Dictionary<long, PartidaContrato>();
             try
             {
@@ -128,6 +133,8 @@ namespace Annotations
             catch
             {
                 // Presupuesto ilegible => mapa vacio.
+                if (propagarErrores) throw;
+                mapa.Clear();
             }
             return mapa;
         }
@@ -145,8 +152,16 @@ namespace Annotations
             if (partidas == null) return 0;
 
             // Loading first keeps every stored line that is not in partidas. An unreadable file
-            // loads as empty, so the rewrite then holds only the incoming lines.
-            Dictionary<long, PartidaContrato> mapa = LoadItems(modeloRuta);
+            // returns 0 and leaves the file untouched.
+            Dictionary<long, PartidaContrato> mapa;
+            try
+            {
+                mapa = LoadItems(modeloRuta, true);
+            }
+            catch
+            {
+                return 0;
+            }
             // One timestamp is taken for the whole batch, so every line merged in a single call
             // carries the same ActualizadoUtc.
             string actualizadoUtc = DateTime.UtcNow.ToString(StringTable.DecodedString169(), CultureInfo.InvariantCulture);
@@ -271,10 +286,12 @@ namespace Annotations
             if (string.IsNullOrWhiteSpace(modeloRuta))
                 return StringTable.DecodedString173();
             string nombre = modeloRuta.Trim();
-            // The last dot decides, and punto > 0 keeps a name that starts with a dot whole.
-            // Example: "C:\m\casa.rvt" becomes "C:\m\casa".
+            // The last dot of the file name decides; a dot only in a folder name, or a file name
+            // that starts with a dot, keeps the path whole. Example: "C:\m\casa.rvt" becomes
+            // "C:\m\casa", and "C:\m.1\casa" stays as it is.
             int punto = nombre.LastIndexOf('.');
-            return punto > 0 ? nombre.Substring(0, punto) : nombre;
+            int barra = nombre.LastIndexOfAny(new char[] { '\\', '/' });
+            return punto > barra + 1 ? nombre.Substring(0, punto) : nombre;
         }
 
         // -------------------------------------------------------------
