@@ -483,14 +483,10 @@ namespace App.BrickEdges
                 if (embebido && (huecos.Count > 0 || partidos.Count > 0))
                 {
                     onProgress?.Invoke(0.68, StringTable.GetString688());
-                    var vents = huecos.Where(h => !borrados.Contains(h.hueco) && h.z2 - h.z1 >= 0.01 && h.s2 - h.s1 >= 0.01).Select(h => (h.s1, h.s2, h.z1, h.z2)).ToList();
-
                     onProgress?.Invoke(0.85, StringTable.GetString688());
                     using (var tx = new Transaction(doc, Lang.Get(StringTable.GetString677())))
                     {
                         tx.Start(); ConfigureFailureHandling(tx);
-                        if (vents.Count > 0)
-                            CreateOpenings(doc, host, axis, vents, onProgress);
                         if (partidos.Count > 0)
                         {
                             doc.Regenerate();
@@ -510,12 +506,15 @@ namespace App.BrickEdges
                                 }
                                 if (!iz)
                                 {
-                                    try { doc.Delete(idp); n--; omitidos++; }
+                                    try { doc.Delete(idp); borrados.Add(idp); n--; omitidos++; }
                                     catch (Exception e) { ErrorLogger.LogException(StringTable.GetString670(), StringTable.GetString686(), e); }
                                 }
                             }
                             if (omitidos > 0) info = string.Format(Lang.Get(StringTable.GetString687()), omitidos);
                         }
+                        var vents = huecos.Where(h => !borrados.Contains(h.hueco) && h.z2 - h.z1 >= 0.01 && h.s2 - h.s1 >= 0.01).Select(h => (h.s1, h.s2, h.z1, h.z2)).ToList();
+                        if (vents.Count > 0)
+                            CreateOpenings(doc, host, axis, vents, onProgress);
                         tx.Commit();
                     }
                 }
