@@ -457,7 +457,7 @@ namespace App.BrickEdges
                         // Remainders smaller than half a cubic centimetre are dropped as slivers.
                         if (resto != null && resto.Volume > 0.5 * Cm3) restos.Add(resto);
                     }
-                    catch (Exception ex) { ErrorLogger.LogException(StringTable.GetString582(), StringTable.CachedText7993(), ex); }
+                    catch (Exception ex) { ErrorLogger.LogException(StringTable.GetString582(), StringTable.CachedText7993(), ex); return; }
                 }
                 // A piece overlapping the opening by less than half a cubic centimetre is left
                 // untouched.
