@@ -53,13 +53,14 @@ namespace App.BrickEdges
         }
 
         /// <summary>
-        /// True only when always-vertical reads 1 and work-plane-based is not 1; a null family or a
-        /// missing always-vertical parameter gives false.
+        /// True only when always-vertical reads 0 and work-plane-based reads 1, since only a
+        /// work-plane-based family can be hosted on a reference plane; a null family or a missing
+        /// parameter gives false.
         /// </summary>
         public static bool CanFamilyTilt(Family family)
         {
-            return family?.get_Parameter(BuiltInParameter.FAMILY_ALWAYS_VERTICAL)?.AsInteger() == 1
-                && family.get_Parameter(BuiltInParameter.FAMILY_WORK_PLANE_BASED)?.AsInteger() != 1;
+            return family?.get_Parameter(BuiltInParameter.FAMILY_ALWAYS_VERTICAL)?.AsInteger() == 0
+                && family.get_Parameter(BuiltInParameter.FAMILY_WORK_PLANE_BASED)?.AsInteger() == 1;
         }
 
         public static FamilyPlacer CreateOnLevel(Document doc, FamilySymbol simbolo, Level nivel)
