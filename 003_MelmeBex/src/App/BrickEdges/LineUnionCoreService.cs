@@ -57,7 +57,7 @@ namespace App.BrickEdges
             inf.Grupos = grupos.Count;
 
             var idsEliminar = new List<ElementId>();
-            var nuevasGeo = new List<Tuple<XYZ, XYZ, ElementId>>();
+            var nuevasGeo = new List<Tuple<XYZ, XYZ, ElementId, List<ElementId>>>();
 
             foreach (LineGroup cl in grupos)
             {
@@ -76,7 +76,7 @@ namespace App.BrickEdges
                     // and run 0 to 4 give (0,5,0) and (4,5,0).
                     XYZ p1 = cl.Origen + cl.Direccion.Multiply(seg.Desde);
                     XYZ p2 = cl.Origen + cl.Direccion.Multiply(seg.Hasta);
-                    nuevasGeo.Add(Tuple.Create(p1, p2, cl.Estilo));
+                    nuevasGeo.Add(Tuple.Create(p1, p2, cl.Estilo, seg.Origen.Select(o => o.Elemento.Id).ToList()));
                     inf.Fusionadas++;
                 }
             }
@@ -115,6 +115,7 @@ namespace App.BrickEdges
                     catch (Exception ex)
                     {
                         inf.NoSePudo++;
+                        foreach (ElementId id in geo.Item4) idsEliminar.Remove(id);
                         ErrorLogger.LogException(StringTable.GetString552(),
                                                 StringTable.GetString570(),
                                                 string.Concat(StringTable.GetString571(), ex.Message),
@@ -127,7 +128,7 @@ namespace App.BrickEdges
                     // Eliminadas takes the count of ids Revit reports as deleted, which can
                     // include dependent elements. It falls back to the requested count when the
                     // result is null.
-                    ICollection<ElementId> eliminados = doc.Delete(idsEliminar);
+                    ICollection<ElementId> eliminados = idsEliminar.Count > 0 ? doc.Delete(idsEliminar) : new List<ElementId>();
                     inf.Eliminadas = eliminados != null ? eliminados.Count : idsEliminar.Count;
                 }
                 catch (Exception ex)
