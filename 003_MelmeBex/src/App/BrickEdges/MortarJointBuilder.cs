@@ -197,7 +197,7 @@ namespace App.BrickEdges
                 // Panel origin: anchor shifted to the wall's base elevation, then along dir to the
                 // start of the span, then across onto the wall centre.
                 vec = new XYZ(ancla.X, ancla.Y, num4 * M2F) + dir * (num3 * M2F) + nor * num5;
-                medio = b.Width + 0.006561679790026246;
+                medio = Math.Max(0.002, b.Width * F2M - 2.0 * e.ProfundidadUsada) * M2F;
             }
             // Panels under 5 cm in either direction return null without touching any previous
             // shape.
