@@ -27,12 +27,13 @@ namespace App.BrickEdges
         public static string ExportPlotToPng(PlotModel model, int width = 900, int height = 380, double resolution = 96d)
         {
             if (model == null) return null;
+            string ruta = null;
 
             try
             {
                 // A new Guid in the file name keeps concurrent exports from writing to the same
                 // file.
-                string ruta = Path.Combine(Path.GetTempPath(), string.Format(StringTable.GetString452(), Guid.NewGuid()));
+                ruta = Path.Combine(Path.GetTempPath(), string.Format(StringTable.GetString452(), Guid.NewGuid()));
                 var exporter = new PngExporter { Width = width, Height = height, Resolution = resolution };
 
                 // Disposing the stream before returning flushes the PNG, so the returned path
@@ -51,6 +52,7 @@ namespace App.BrickEdges
             }
             catch
             {
+                DeleteTempFile(ruta);
                 return null;
             }
         }
