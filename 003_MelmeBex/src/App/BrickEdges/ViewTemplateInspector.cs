@@ -275,10 +275,10 @@ namespace App.BrickEdges
             // so the positive side is deeper and farOff is 8 + 2 = 10.
             bool haciaElPositivo = prof >= profAtras;
             // BasisZ is right × up. So right −X gives +Y, +X gives −Y, +Y gives +X, and −Y gives
-            // −X. This way the box depth, running from 0 to the far offset along BasisZ, points
-            // toward the deeper side.
-            XYZ vistaDir = longitudinal ? (haciaElPositivo ? XYZ.BasisX.Negate() : XYZ.BasisX)
-                                        : (haciaElPositivo ? XYZ.BasisY : XYZ.BasisY.Negate());
+            // −X. The view looks along −BasisZ, so the box depth, running from 0 back to minus the
+            // far offset, points toward the deeper side.
+            XYZ vistaDir = longitudinal ? (haciaElPositivo ? XYZ.BasisX : XYZ.BasisX.Negate())
+                                        : (haciaElPositivo ? XYZ.BasisY.Negate() : XYZ.BasisY);
             double farOff = (haciaElPositivo ? prof : profAtras) + CropMargin();
             Transform t = Transform.Identity;
             // Up is always world Z, so the section is vertical and the three axes form an
@@ -289,8 +289,8 @@ namespace App.BrickEdges
             var bb = new BoundingBoxXYZ
             {
                 Transform = t,
-                Min = new XYZ(-UnitConversion2.ToFeet(halfAncho), UnitConversion2.ToFeet(cota), 0),
-                Max = new XYZ(UnitConversion2.ToFeet(halfAncho), UnitConversion2.ToFeet(top), UnitConversion2.ToFeet(Math.Max(1, farOff)))
+                Min = new XYZ(-UnitConversion2.ToFeet(halfAncho), UnitConversion2.ToFeet(cota), -UnitConversion2.ToFeet(Math.Max(1, farOff))),
+                Max = new XYZ(UnitConversion2.ToFeet(halfAncho), UnitConversion2.ToFeet(top), 0)
             };
             var seccion = ViewSection.CreateSection(_doc, fam.Id, bb);
             // A crop failure is logged and the section is still returned.
