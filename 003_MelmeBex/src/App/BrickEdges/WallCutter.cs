@@ -256,7 +256,13 @@ namespace App.BrickEdges
                 }
                 // This equals walls.Count, because every wall, valid or not, advanced wallsDone.
                 r.WallsProcessed = wallsDone;
-                t.Commit();
+                if (t.Commit() != TransactionStatus.Committed)
+                {
+                    // The whole transaction was rolled back, so none of its changes remain.
+                    r.WallsCut = 0;
+                    r.CutsMade = 0;
+                    r.Unjoined = 0;
+                }
                 return r;
             }
             finally
