@@ -25,12 +25,12 @@ namespace App.Masonry
     public sealed class WallGeometryCalculator : IWallGeometryCalculator
     {
         /// <summary>
-        /// Both ends are flattened to anchorZ, but direction and length come from the unflattened
-        /// difference, so a sloping start-to-end line keeps its 3D length.
+        /// Both ends are flattened to anchorZ, and direction and length come from the horizontal
+        /// difference, so a sloping start-to-end line is measured in plan.
         /// </summary>
         public WallAxis BuildWallAxis(Pt3 start, Pt3 end, double anchorZ, Pt3 normal)
         {
-            var d = end - start;
+            var d = new Pt3(end.X - start.X, end.Y - start.Y, 0);
             var length = d.Length;
             var dir = d.Normalized();
             // A near-zero normal falls back to the direction turned 90° in the horizontal plane;
@@ -113,7 +113,7 @@ namespace App.Masonry
                 // mid-height fits. Example with limit 1.0, height 0.05 and joint 0.01: the course
                 // at 0.97 is kept (0.995 ≤ 1.0), and the one at 1.03 stops the loop.
                 bool dentro = r.EmbedInHostWall
-                    ? (juntaV < espesor + pat.Alto)
+                    ? (juntaV < espesor)
                     : (juntaV + pat.Alto / 2.0 <= espesor + 1e-9);
                 if (!dentro) break;
 
