@@ -72,7 +72,7 @@ namespace App.Quantities
                 // Leaves one blank row before the total. The total sums every filtered conduit, so
                 // it equals the sum of the group rows above.
                 currentRow++;
-                ws.Cell(currentRow, 4).Value = "TOTAL TUBERÍAS (ml):";
+                ws.Cell(currentRow, 4).Value = $"TOTAL TUBERÍAS ({Localizer.DimLabel}):";
                 ws.Cell(currentRow, 4).Style.Font.SetBold(true);
                 ws.Cell(currentRow, 5).Value = Localizer.ConvertLength(tuberias.Sum(x => x.Longitud));
                 ws.Cell(currentRow, 5).Style.Font.SetBold(true).NumberFormat.Format = StringTable.GetString2552();
@@ -130,8 +130,8 @@ namespace App.Quantities
                 foreach (var grupo in groupedDispositivos)
                 {
                     ws.Cell(currentRow, 1).Value = itemNum++;
-                    ws.Cell(currentRow, 2).Value = grupo.Key.TipoElemento;
-                    ws.Cell(currentRow, 3).Value = grupo.Key.Sistema;
+                    ws.Cell(currentRow, 2).Value = grupo.Key.Sistema;
+                    ws.Cell(currentRow, 3).Value = grupo.Key.TipoElemento;
                     ws.Cell(currentRow, 4).Value = grupo.Key.Potencia;
                     // Each value is truncated to an integer before summing. For example, values
                     // 1.9 and 2.9 give 1 + 2 = 3, not 4.

@@ -41,7 +41,7 @@ namespace Evvilin.Tests.MelmeBex.Quantities
                     Assert.Equal("BT", fila.Cell(2).GetString());
                     Assert.Equal(20.0, fila.Cell(5).GetDouble(), 6);
                     // The luminaires are counted, not measured.
-                    var lum = ws.RowsUsed().Single(r => r.Cell(2).GetString() == "Luminaria");
+                    var lum = ws.RowsUsed().Single(r => r.Cell(3).GetString() == "Luminaria");
                     Assert.Equal(4, lum.Cell(5).GetDouble(), 6);
                 }
             }
