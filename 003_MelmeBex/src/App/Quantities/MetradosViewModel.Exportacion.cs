@@ -501,11 +501,11 @@ namespace App.Quantities
             if (rc != null)
             {
                 var dic = new List<(string, double)> {
-            (StringTable.GetCachedString837(), rc.VolumenColumnas),
-            (StringTable.GetCachedString838(), rc.VolumenVigas),
-            (StringTable.GetCachedString840(), rc.VolumenLosas),
-            (StringTable.LazyText8348(), rc.VolumenPlacas),
-            (StringTable.LazyText8349(), rc.VolumenZapatas) };
+            (StringTable.GetCachedString837(), loc.ConvertVolume(rc.VolumenColumnas)),
+            (StringTable.GetCachedString838(), loc.ConvertVolume(rc.VolumenVigas)),
+            (StringTable.GetCachedString840(), loc.ConvertVolume(rc.VolumenLosas)),
+            (StringTable.LazyText8348(), loc.ConvertVolume(rc.VolumenPlacas)),
+            (StringTable.LazyText8349(), loc.ConvertVolume(rc.VolumenZapatas)) };
                 AddBarChart(section, StringTable.LazyText8447() + loc.VolumeLabel + StringTable.DecodedString399(), dic, loc.VolumeLabel);
             }
             // The level summary table runs for every report, with or without a concrete summary,
