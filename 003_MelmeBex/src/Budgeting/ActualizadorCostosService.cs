@@ -145,8 +145,8 @@ namespace Budgeting
             try {
                 if (!File.Exists(Ruta)) return false;
                 // The plan is compared against _ultimaLectura, the index from the last read. Rows
-                // appended by the plan are registered in that index at once, before the write
-                // below runs.
+                // appended by the plan are registered in that index only by recordar, after the
+                // write below succeeds.
                 PendingEdits lote = BuildSyncPlan(presupuesto, insumos, _ultimaLectura, _partidas, _insumos, _metrados, out Action recordar);
                 // An empty batch counts as success with zero changes, and nothing is remembered.
                 if (lote.Vacio) return true; // nada cambió desde la última lectura
@@ -183,8 +183,8 @@ namespace Budgeting
         /// Lote de celdas y filas nuevas que lleva el Excel vinculado al estado del presupuesto y sus
         /// insumos. Solo se tocan las celdas cuyo valor difiere del último escrito: partidas → metrado
         /// (col. 4) y precio unitario (col. 5); insumos → precio unitario (col. 5). Partidas e insumos
-        /// que no están en el archivo se anexan como filas nuevas al final y se registran en
-        /// <paramref name="estado"/>. <paramref name="recordar"/> guarda lo escrito una vez aplicado el lote.
+        /// que no están en el archivo se anexan como filas nuevas al final y <paramref name="recordar"/> las
+        /// registra en <paramref name="estado"/> y guarda lo escrito una vez aplicado el lote.
         /// </summary>
         public static PendingEdits BuildSyncPlan(MelmeBex.Models.Costos.Presupuesto presupuesto, IEnumerable<MelmeBex.Models.Costos.Insumo> insumos, BudgetIndex estado, PriceCache partidas, PriceCache insumosSync, PriceCache metrados, out Action recordar) {
             var lote = new PendingEdits();
@@ -202,10 +202,10 @@ namespace Budgeting
                     // 42, in budget order.
                     fExcel = ++fila; // orden del presupuesto
                     lote.FilasNuevas.Add(("Costos", fExcel, BudgetExcel.BuildPartidaRow(new BudgetLine { Codigo = p.Codigo, Descripcion = p.Descripcion, Unidad = p.Unidad, Metrado = metrado, Precio = precio, Fuente = p.FuentePrecio, PrecioCalculado = !PriceImporter.LacksPrice(p) }, fExcel)));
-                    // Registering the row in estado right away means a later plan against the same
-                    // index edits this row's cells instead of appending it again.
-                    estado.Partidas.Filas[p.Codigo] = fExcel;
-                    estado.Partidas.UltimaFila = fExcel;
+                    // Registering the row in estado once the batch is applied means a later plan
+                    // against the same index edits this row's cells instead of appending it again.
+                    string codigoNuevo = p.Codigo; int filaNueva = fExcel;
+                    difiere.Add(() => { estado.Partidas.Filas[codigoNuevo] = filaNueva; estado.Partidas.UltimaFila = filaNueva; });
                 }
                 else {
                     // Existing rows get only the cells whose value differs from the cache, written
@@ -234,8 +234,8 @@ namespace Budgeting
                     // row of the Casa sheet.
                     fExcel = ++fInsumo;
                     lote.FilasNuevas.Add(("Casa", fExcel, BudgetExcel.BuildInsumoRow(new BudgetLine { Codigo = i.Codigo, Descripcion = i.Descripcion, Unidad = i.Unidad, Tipo = i.TipoAbreviado, Precio = precio })));
-                    estado.Insumos.Filas[i.Codigo] = fExcel;
-                    estado.Insumos.UltimaFila = fExcel;
+                    string codigoNuevo = i.Codigo; int filaNueva = fExcel;
+                    difiere.Add(() => { estado.Insumos.Filas[codigoNuevo] = filaNueva; estado.Insumos.UltimaFila = filaNueva; });
                 }
                 else if (HasChanged(insumosSync, i.Codigo, precio)) lote.Celdas.Add(("Casa", fExcel, 5, (double)precio));
                 string codigo = i.Codigo;
