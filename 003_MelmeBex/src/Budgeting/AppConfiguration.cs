@@ -64,7 +64,7 @@ namespace Budgeting
         /// <summary>
         /// JornadaHoras truncates, so 8.5 hours reads back as 8.
         /// </summary>
-        public int JornadaHoras { get => (int)JornadaHorasDefecto; set => JornadaHorasDefecto = (decimal)value; }
+        public int JornadaHoras { get => (int)JornadaHorasDefecto; set { if ((int)JornadaHorasDefecto != value) JornadaHorasDefecto = (decimal)value; } }
 
         // Extracción de elementos
         public bool ExtraerColumnas { get; set; } = true;
