@@ -60,8 +60,9 @@ namespace Budgeting
                     if (line.StartsWith("#") || line.StartsWith("//")) continue; // comentario
                     // The separator is chosen per line, in the order semicolon, then tab, then
                     // comma, so one file may mix separators line by line.
-                    char sep = line.Contains(';') ? ';' : line.Contains('\t') ? '\t' : ',';
-                    var cols = line.Split(sep).Select(c => c.Trim().Trim('"')).ToArray();
+                    var unquoted = Regex.Replace(line, "\"[^\"]*\"", string.Empty);
+                    char sep = unquoted.Contains(';') ? ';' : unquoted.Contains('\t') ? '\t' : ',';
+                    var cols = SplitCsvLine(line, sep).Select(c => c.Trim().Trim('"')).ToArray();
                     if (cols.Length == 0) continue;
 
                     // Metadata keys are compared in upper case, so "nombre" and "NOMBRE" both
@@ -106,8 +107,8 @@ namespace Budgeting
                             Codigo = codigo,
                             Descripcion = cols[1],
                             Unidad = cols[2],
-                            Metrado = decimal.TryParse(cols[3], System.Globalization.NumberStyles.Any, inv, out var m) ? m : 0m,
-                            PrecioUnitario = decimal.TryParse(cols[4], System.Globalization.NumberStyles.Any, inv, out var pu) ? pu : 0m,
+                            Metrado = ParseDecimal(cols[3]),
+                            PrecioUnitario = ParseDecimal(cols[4]),
                             Orden = tit.Partidas.Count + 1
                         };
                         tit.Partidas.Add(partida);
@@ -152,6 +153,22 @@ namespace Budgeting
                 padre.SubTitulos.Add(titulo);
             }
             return titulo;
+        }
+        private static string[] SplitCsvLine(string line, char sep)
+        {
+            var cols = new List<string>();
+            var sb = new System.Text.StringBuilder();
+            bool quoted = false;
+            foreach (var ch in line)
+            {
+                // A quote opens a quoted field only at the start of a field, so an inch mark such
+                // as 1/2" inside a description is kept as text.
+                if (ch == '"' && (quoted || sb.ToString().Trim().Length == 0)) quoted = !quoted;
+                else if (ch == sep && !quoted) { cols.Add(sb.ToString()); sb.Clear(); }
+                else sb.Append(ch);
+            }
+            cols.Add(sb.ToString());
+            return cols.ToArray();
         }
         // --- FIN CSV ---
 
@@ -219,7 +236,12 @@ namespace Budgeting
                     var codigo = row.Cell(colCodigo).GetString().Trim();
                     var descripcion = row.Cell(colDescripcion).GetString().Trim();
                     if (string.IsNullOrWhiteSpace(codigo)) continue;
-                    if (regexP.IsMatch(codigo))
+                    // A dotted code with neither unit nor price, where the sheet has either column,
+                    // is a sub-heading; an item with a unit and no price yet stays an item.
+                    bool sinDatos = (colUnidad > 0 || colPU > 0)
+                        && (colUnidad == 0 || string.IsNullOrWhiteSpace(row.Cell(colUnidad).GetString()))
+                        && (colPU == 0 || string.IsNullOrWhiteSpace(row.Cell(colPU).GetString()));
+                    if (regexP.IsMatch(codigo) && !sinDatos)
                     {
                         // Same rule as the text path: the item goes under the heading made of its
                         // first two code segments.
@@ -256,6 +278,8 @@ namespace Budgeting
         {
             if (string.IsNullOrWhiteSpace(value)) return 0m;
             value = value.Replace(" ", string.Empty).Replace("S/", string.Empty).Replace("$", string.Empty);
+            var cc = System.Globalization.CultureInfo.CurrentCulture;
+            if (cc.NumberFormat.NumberDecimalSeparator == "," && value.Contains(',') && decimal.TryParse(value, System.Globalization.NumberStyles.Any, cc, out var loc)) return loc;
             if (decimal.TryParse(value, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var inv)) return inv;
             if (decimal.TryParse(value, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out var cur)) return cur;
             return 0m;
