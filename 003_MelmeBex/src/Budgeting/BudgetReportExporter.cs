@@ -518,7 +518,9 @@ namespace Budgeting
 
                 // Creates the target folder if needed before saving. An existing folder is left as
                 // it is.
-                Directory.CreateDirectory(Path.GetDirectoryName(ruta) ?? StringTable.GetCachedString1038());
+                string carpeta = Path.GetDirectoryName(ruta);
+                if (carpeta != string.Empty)
+                    Directory.CreateDirectory(carpeta ?? StringTable.GetCachedString1038());
                 libro.SaveAs(ruta);
                 return ruta;
             }
