@@ -203,7 +203,9 @@ public static partial class DemTiles
         // Only Copernicus mode tries Copernicus; any other mode goes straight to SRTM.
         if (fuente == PointSourceMode.Copernicus)
         {
-            var cuadro = await LoadCopernicusAsync(top, oeste, rango, nombre, n, total, progreso, ct).ConfigureAwait(false);
+            // Columns are passed in arc-seconds (3600 per degree); LoadCopernicusAsync maps them to the file's own pixels.
+            var cuadro = await LoadCopernicusAsync(top, oeste, (rango.FilaMin, rango.FilaMax, (int)((long)rango.ColMin * 3600 / porGradoLng),
+                (int)(((long)rango.ColMax * 3600 + porGradoLng - 1) / porGradoLng)), nombre, n, total, progreso, ct).ConfigureAwait(false);
             if (cuadro != null) return cuadro;
         }
 
@@ -258,10 +260,12 @@ public static partial class DemTiles
 
         // Teselitas que cubren el rectángulo
         var bloques = new Dictionary<int, float[]>();
-        // Converts the pixel range into block indices, clamped to the block grid. For example,
-        // with 1024-pixel blocks, ColMin=1000 and ColMax=3599 give block columns 0 to 3.
-        var columnaMin = rango.ColMin / cabecera.AnchoTesela;
-        var columnaMax = Math.Min(cabecera.TeselasPorFila - 1, rango.ColMax / cabecera.AnchoTesela);
+        // Converts the arc-second column range into the file's pixels and then into block indices,
+        // clamped to the block grid. For example, with 1024-pixel blocks and 3600 pixels per
+        // degree, ColMin=1000 and ColMax=3599 give block columns 0 to 3.
+        var porGradoNativo = (int)Math.Round(1 / cabecera.PasoX);
+        var columnaMin = (int)((long)rango.ColMin * porGradoNativo / 3600) / cabecera.AnchoTesela;
+        var columnaMax = Math.Min(cabecera.TeselasPorFila - 1, (int)(((long)rango.ColMax * porGradoNativo + 3599) / 3600) / cabecera.AnchoTesela);
         var filaMin = rango.FilaMin / cabecera.AltoTesela;
         var filaMax = Math.Min((cabecera.Alto - 1) / cabecera.AltoTesela, rango.FilaMax / cabecera.AltoTesela);
         var totalTeselitas = (columnaMax - columnaMin + 1) * (filaMax - filaMin + 1);
