@@ -68,8 +68,9 @@ namespace Budgeting
         public void Add(ElementRecord marca)
         {
             // If a record with this Id is already present but linked to another element, that old
-            // element's reverse entry is dropped first, so it stops resolving to this Id.
-            if (_porId.TryGetValue(marca.Id, out ElementRecord previa) && previa.ElementId != marca.ElementId)
+            // element's reverse entry is dropped first if it still points here, so it stops resolving to this Id.
+            if (_porId.TryGetValue(marca.Id, out ElementRecord previa) && previa.ElementId != marca.ElementId
+                && _porElemento.TryGetValue(previa.ElementId, out string dueno) && dueno == marca.Id)
                 _porElemento.Remove(previa.ElementId);
             _porId[marca.Id] = marca;
             // If the new ElementId was mapped to some other Id, that entry is overwritten and now
@@ -84,7 +85,7 @@ namespace Budgeting
             _porId.Remove(id);
             // Removing an ElementId that is absent from the reverse map, such as InvalidElementId,
             // does nothing in Dictionary.Remove.
-            _porElemento.Remove(marca.ElementId);
+            if (_porElemento.TryGetValue(marca.ElementId, out string dueno) && dueno == id) _porElemento.Remove(marca.ElementId);
             return marca;
         }
 
