@@ -2111,7 +2111,7 @@ namespace Budgeting
                 {
                     _vinculos.Remove(id);
                     doc.Delete(el.Id);
-                    CrearObjeto(doc, o, id, t, geo, mat, nombre, malla, material, res);
+                    CrearObjeto(doc, o, id, destino, geo, mat, nombre, malla, material, res);
                     return;
                 }
 
