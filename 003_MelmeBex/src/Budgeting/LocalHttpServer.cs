@@ -214,14 +214,19 @@ namespace Budgeting
         private static async Task<JsonDocument> ReadBodyAsync(HttpListenerRequest req)
         {
             // ContentLength64 is -1 when no length is declared, so this early check only rejects
-            // bodies that announce more than 512 MiB (536,870,912 bytes). The check after copying
-            // applies to bodies with no declared length.
+            // bodies that announce more than 512 MiB (536,870,912 bytes). The check in the copy
+            // loop stops bodies with no declared length before they pass the cap.
             if (req.ContentLength64 > MaxCuerpoBytes)
                 throw new InvalidOperationException(StringTable.GetString9101());
             using var mem = new MemoryStream();
-            await req.InputStream.CopyToAsync(mem).ConfigureAwait(false);
-            if (mem.Length > MaxCuerpoBytes)
-                throw new InvalidOperationException(StringTable.GetString9101());
+            var buffer = new byte[81920];
+            int leidos;
+            while ((leidos = await req.InputStream.ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(false)) > 0)
+            {
+                if (mem.Length + leidos > MaxCuerpoBytes)
+                    throw new InvalidOperationException(StringTable.GetString9101());
+                mem.Write(buffer, 0, leidos);
+            }
             // Rewinds the buffer so parsing starts at the first byte.
             mem.Position = 0;
             // Nesting deeper than 64 levels makes Parse throw. The caller owns the returned
