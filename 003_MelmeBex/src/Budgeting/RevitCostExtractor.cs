@@ -920,7 +920,8 @@ namespace Budgeting
 
         /// <summary>
         /// Doubles are taken raw with no unit conversion, and integers as they are. Text is parsed
-        /// with the current culture first and the invariant culture second. Text that parses in
+        /// without group separators in the current culture, then the invariant culture, and last
+        /// with group separators in the current culture. Text that parses in
         /// neither, element-id parameters and read errors all give 0.
         /// </summary>
         private static decimal ValorNumerico(Parameter p)
@@ -936,8 +937,10 @@ namespace Budgeting
                         return p.AsInteger();
                     case StorageType.String:
                         string texto = p.AsString();
-                        if (decimal.TryParse(texto, NumberStyles.Any, CultureInfo.CurrentCulture, out decimal valor)) return valor;
-                        if (decimal.TryParse(texto, NumberStyles.Any, CultureInfo.InvariantCulture, out valor)) return valor;
+                        NumberStyles sinMiles = NumberStyles.Any & ~NumberStyles.AllowThousands;
+                        if (decimal.TryParse(texto, sinMiles, CultureInfo.CurrentCulture, out decimal valor)) return valor;
+                        if (decimal.TryParse(texto, sinMiles, CultureInfo.InvariantCulture, out valor)) return valor;
+                        if (decimal.TryParse(texto, NumberStyles.Any, CultureInfo.CurrentCulture, out valor)) return valor;
                         break;
                 }
             }
