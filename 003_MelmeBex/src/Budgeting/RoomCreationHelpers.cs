@@ -589,6 +589,11 @@ namespace Budgeting
                 return null;
             }
 
+            // Uses the same numbering rule as bulk creation, with the used numbers read fresh from
+            // the document before the new room takes its automatic number.
+            var contador = PrefijoDeNivel(doc, nivel);
+            var usados = GetExistingRoomNumbers(doc);
+
             using var t = new Transaction(doc, Lang.Get("NewRoom_Txn_Area"));
             t.Start();
             TolerarWarnings(t);
@@ -606,10 +611,7 @@ namespace Budgeting
                 return null;
             }
 
-            // Uses the same numbering rule as bulk creation, with the used numbers read fresh from
-            // the document.
-            var contador = PrefijoDeNivel(doc, nivel);
-            nuevo.Number = SiguienteCodigo(ref contador, GetExistingRoomNumbers(doc));
+            nuevo.Number = SiguienteCodigo(ref contador, usados);
 
             // The tag map covers only this view; the tag goes at the given point.
             var porRoom = EtiquetasPorRoom(doc, vista);
@@ -695,8 +697,8 @@ namespace Budgeting
         {
             var doc = uidoc.Document;
             var vista = ambiente.VistaId != null ? doc.GetElement(ambiente.VistaId) as View : null;
-            // A view change is requested only when the room's view is not already active.
-            if (vista != null && uidoc.ActiveView.Id != vista.Id) uidoc.RequestViewChange(vista);
+            // The view is activated only when the room's view is not already active.
+            if (vista != null && uidoc.ActiveView.Id != vista.Id) uidoc.ActiveView = vista;
 
             var seleccion = new List<ElementId>();
             // The selection is always replaced; if the room no longer exists, the selection is
