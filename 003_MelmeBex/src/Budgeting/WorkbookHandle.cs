@@ -74,7 +74,7 @@ namespace Budgeting {
 
 
         /// <summary>
-        /// Returns null on any error. The collection object fetched on the way is released, so only
+        /// Returns null when the sheet is absent; other errors propagate. The collection object fetched on the way is released, so only
         /// the sheet reference reaches the caller.
         /// </summary>
         object? GetSheet(string a) {
@@ -83,7 +83,7 @@ namespace Budgeting {
             try {
                 hojas = GetProperty(_libro!, StringTable.GetString2667());
                 return hojas == null ? null : GetProperty(hojas, StringTable.GetString2668(), a);
-            } catch {
+            } catch (Exception ex) when ((ex.InnerException ?? ex).HResult == unchecked((int)0x8002000B)) {
                 return null;
             } finally {
                 Release(hojas);
