@@ -149,10 +149,12 @@ namespace ContractDocuments
                     section.AddPageBreak();
                 }
 
-                // The detailed budget adds no trailing break; AgregarAnalisisPrecios starts with
-                // its own page break, which separates the two blocks.
+                // The detailed budget has no empty case, so it always ends with a page break.
                 if (options.IncluirPresupuestoDetallado)
+                {
                     AgregarPresupuestoDetallado(section, presupuesto);
+                    section.AddPageBreak();
+                }
 
                 // Short-circuit evaluation means the builder runs only when its option is on, and
                 // the page break is added only when the builder reports that it wrote content.
@@ -737,10 +739,6 @@ namespace ContractDocuments
 
             if (partidasConAPU.Count == 0) return false;
 
-            // The page break comes before the title because the detailed budget that usually
-            // precedes this block ends without one.
-            section.AddPageBreak();
-
             Paragraph titulo = section.AddParagraph(StringTable.GetString2712());
             titulo.Style = "Title";
             titulo.Format.Alignment = ParagraphAlignment.Left;
@@ -1059,7 +1057,7 @@ namespace ContractDocuments
             chart.YAxis.HasMajorGridlines = true;
             chart.DataLabel.Type = DataLabelType.Value;
             chart.DataLabel.Position = DataLabelPosition.OutsideEnd;
-            chart.DataLabel.Format = "0.0%";
+            chart.DataLabel.Format = "#,##0.00";
             
             return true;
         }
