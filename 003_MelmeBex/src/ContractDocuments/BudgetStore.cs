@@ -78,8 +78,8 @@ namespace ContractDocuments
 
 
         /// <summary>
-        /// A file that parses to null or fails to parse leaves an empty index; a rebuild happens
-        /// only when index.json is absent, never when it is merely unreadable.
+        /// A file that parses to null leaves an empty index; a rebuild happens when index.json is
+        /// absent or cannot be read or parsed.
         /// </summary>
         private void LoadIndex()
         {
@@ -98,7 +98,7 @@ namespace ContractDocuments
             catch (Exception ex)
             {
                 _logger.Error("Error cargando index.json: " + ex.Message);
-                _index = new Dictionary<string, BudgetIndexEntry>();
+                RebuildIndex();
             }
         }
 
@@ -307,7 +307,7 @@ namespace ContractDocuments
                     Version = nextVersion,
                     ArchivoPath = filePath
                 };
-                SaveIndex();
+                GuardarArchivoAtomico(_indexPath, JsonConvert.SerializeObject(_index, Formatting.Indented));
 
                 // ============================================================
                 // PASO 3: Auditoría de Historial
