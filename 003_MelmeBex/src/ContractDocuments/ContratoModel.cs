@@ -373,7 +373,7 @@ namespace ContractDocuments
         /// <summary>
         /// Indexed by the hundreds digit. Exactly 100 is handled separately as "cien".
         /// </summary>
-        private static readonly string[] Centenas = { "", "ciento", "doscientos", "trescientos", "cuatrocientos", "quinientos", "seiscientos", "setecientos", "ochocientos", "nuevecientos" };
+        private static readonly string[] Centenas = { "", "ciento", "doscientos", "trescientos", "cuatrocientos", "quinientos", "seiscientos", "setecientos", "ochocientos", "novecientos" };
 
         /// <summary>
         /// Maps currency codes to the currency names used in the words. Lookup is ordinal and
@@ -432,20 +432,26 @@ namespace ContractDocuments
             if (sinEnt >= 1000000)
             {
                 long mill = sinEnt / 1000000;
-                partes.Add(mill == 1 ? "un millon" : CardinalMillones(mill) + " millones");
+                partes.Add(mill == 1 ? "un millon" : Apocope(CardinalMillones(mill)) + " millones");
                 sinEnt %= 1000000;
             }
             if (sinEnt >= 1000)
             {
                 long mil = sinEnt / 1000;
                 // One thousand is plain "mil" without a leading "uno".
-                partes.Add(mil == 1 ? "mil" : CardinalMillones(mil) + " mil");
+                partes.Add(mil == 1 ? "mil" : Apocope(CardinalMillones(mil)) + " mil");
                 sinEnt %= 1000;
             }
             // The cast selects the int overload, which spells the final 1–999 part.
             if (sinEnt > 0) partes.Add(CardinalMillones((int)sinEnt));
             return string.Join(" ", partes);
         }
+
+        /// <summary>
+        /// Shortens a trailing "uno" to "un" before "mil" or "millones".
+        /// </summary>
+        private static string Apocope(string s) =>
+            s.EndsWith("uno", StringComparison.Ordinal) ? s.Substring(0, s.Length - 1) : s;
 
         private static string CardinalMillones(int n)
         {
