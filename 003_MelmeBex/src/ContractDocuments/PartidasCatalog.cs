@@ -127,9 +127,9 @@ namespace Budgeting
                     return null;
                 }
 
-                // Tries the wrapped shape first, an object whose Partidas list carries the items;
-                // Version and FechaActualizacion are read but never used.
-                var root = JsonConvert.DeserializeObject<CatalogFile>(json);
+                // Unless the text is an array, tries the wrapped shape first, an object whose
+                // Partidas list carries the items; Version and FechaActualizacion are read but never used.
+                var root = json.TrimStart().StartsWith("[") ? null : JsonConvert.DeserializeObject<CatalogFile>(json);
                 if (root?.Partidas is { Count: > 0 })
                 {
                     return root.Partidas;
