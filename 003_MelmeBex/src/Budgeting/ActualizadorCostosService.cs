@@ -264,7 +264,7 @@ namespace Budgeting
             pack.AsOf = DateTime.Today.ToString("yyyy-MM-dd");
             // Keying the existing seeds by code, ignoring case, lets budget items replace seeds
             // with the same code while seeds the budget lacks are kept.
-            var pars = pack.Partidas.ToDictionary(x => x.Codigo, StringComparer.OrdinalIgnoreCase);
+            var pars = pack.Partidas.GroupBy(x => x.Codigo, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
             foreach (var p in PriceImporter.FlattenPartidas(presupuesto.Titulos)) {
                 // Items with no code, or with a zero or negative effective price, are left out, so
                 // an unpriced item never replaces a stored seed.
@@ -275,7 +275,7 @@ namespace Budgeting
                 };
             }
             pack.Partidas = pars.Values.ToList();
-            var insus = pack.Insumos.ToDictionary(x => x.Codigo, StringComparer.OrdinalIgnoreCase);
+            var insus = pack.Insumos.GroupBy(x => x.Codigo, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
             foreach (var i in insumos ?? Enumerable.Empty<MelmeBex.Models.Costos.Insumo>()) {
                 // Materials are kept whatever their price; Verified is true only when the price is
                 // positive.

@@ -145,7 +145,7 @@ namespace ContractDocuments
                 ? null
                 : pack.Partidas
                     .Where(p => !string.IsNullOrWhiteSpace(p.Codigo))
-                    .GroupBy(p => p.Codigo)
+                    .GroupBy(p => p.Codigo, StringComparer.OrdinalIgnoreCase)
                     .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
             return _cachePartidas;
         }
