@@ -423,6 +423,8 @@ public sealed class ThemeService : INotifyPropertyChanged, IDisposable
 
     private void StartPolling()
     {
+        if (_disposed)
+            return;
         // Background priority means ticks run only after higher-priority dispatcher work, such as
         // input and rendering.
         _pollTimer = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Background)
