@@ -528,10 +528,10 @@ namespace ContractDocuments
         {
             // Al re-tonalizar se parte del original, si lo hay; si no, de cero.
             OverrideGraphicSettings oGS = (g.Recolorear && original != null) ? RecolorOverrides(original, g) : new OverrideGraphicSettings();
-            if (!g.Recolorear)
+            if (!g.Recolorear || original == null)
             {
-                // Line colours are set here only when Recolorear is false; an empty string leaves
-                // that colour as it is.
+                // Line colours are set here only when no recoloured original was used; an empty
+                // string leaves that colour as it is.
                 if (g.LineaColor.Length > 0) oGS.SetProjectionLineColor(ParseColor(g.LineaColor));
                 if (g.CorteColor.Length > 0) oGS.SetCutLineColor(ParseColor(g.CorteColor));
             }
