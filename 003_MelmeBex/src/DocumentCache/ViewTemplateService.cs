@@ -294,13 +294,13 @@ namespace DocumentCache
         private void LimpiarMarcadoresPendientes()
         {
             // Runs inside the caller's open transaction. Each id is deleted only if it still
-            // resolves to an ElevationMarker, and a failed deletion is logged without stopping the
-            // others.
+            // resolves to an ElevationMarker that hosts no elevation, and a failed deletion is
+            // logged without stopping the others.
             foreach (ElementId id in _pendingMarkerCleanup)
             {
                 try
                 {
-                    if (_doc.GetElement(id) is ElevationMarker)
+                    if (_doc.GetElement(id) is ElevationMarker marcador && !marcador.HasElevations())
                         _doc.Delete(id);
                 }
                 catch (Exception ex)
@@ -1251,7 +1251,8 @@ namespace DocumentCache
                 }
 
                 // The marker is queued even when CreateElevation returned null;
-                // LimpiarMarcadoresPendientes deletes it before the transaction commits.
+                // LimpiarMarcadoresPendientes deletes it before the transaction commits once it
+                // hosts no elevation.
                 _pendingMarkerCleanup.Add(marcador.Id);
                 return alzado;
             }

@@ -14,5 +14,6 @@ namespace Autodesk.Revit.DB
             return view;
         }
         public ElementId GetViewId(int index) => _views[index];
+        public bool HasElevations() => System.Array.Exists(_views, id => id != ElementId.InvalidElementId && Document?.GetElement(id) != null);
     }
 }
