@@ -2,8 +2,8 @@
  * Keeps a history of volume take-offs for each project in a JSON file under the user's application
  * data folder. Archivo maps a project id to a file path. Load reads the whole list, LoadLatest
  * picks the newest entry by Fecha, and Save rewrites the file after merging in a snapshot for
- * today. Because Save starts from Load, a missing or unreadable file is treated as an empty
- * history and is overwritten on the next save.
+ * today. A missing file is treated as an empty history, while a file that cannot be read
+ * makes Save log the error and leave the stored history untouched.
  */
 using System;
 using System.Collections.Generic;
@@ -86,7 +86,11 @@ namespace Excavation
             if (metrados is null || metrados.Count == 0) return;
             try
             {
-                var lista = Load(proyectoInternoId);
+                string arch = Archivo(proyectoInternoId);
+                var lista = File.Exists(arch)
+                    ? JsonSerializer.Deserialize<List<VolumeSnapshot>>(File.ReadAllText(arch))
+                      ?? new List<VolumeSnapshot>()
+                    : new List<VolumeSnapshot>();
                 // Dropping every snapshot dated today before adding the new one keeps a single
                 // snapshot per day, so repeated saves on the same day overwrite each other.
                 lista.RemoveAll(c => c.Fecha.Date == DateTime.Today);
