@@ -86,7 +86,8 @@ namespace Excavation
             AgregarGrupos<ElementoAcero>(StringTable.GetString1459(),
                 a.Acero?.Where(z =>
                     z.TipoAcero == StringTable.GetString1365()),
-                e => new System.ValueTuple<string, string>(e.Diametro, e.Grado),
+                e => new System.ValueTuple<string, string, string>(e.Diametro, e.Grado,
+                    Normalizar(e.ElementoHost ?? StringTable.GetCachedString4211())),
                 g => StringTable.LazyText8260() + Normalizar(g.First().Grado) + StringTable.PooledString5576() + g.First().Diametro
                      + StringTable.GetString1370() + Normalizar(g.First().ElementoHost ?? StringTable.GetCachedString4211()),
                 StringTable.GetCachedString844(), e => e.PesoTotal);
