@@ -123,7 +123,8 @@ public static class CostCalculator {
         }
         // A summary adds up only its direct children, meaning activities whose ParentId equals its
         // Id. Its own quantity is reset to 0 because the units of mixed children don't add up.
-        foreach (var resumen in proyecto.Activities.Where(x => x.Type == ActivityType.Summary)) {
+        // Summaries run from last to first, so a nested summary is rolled up before its parent.
+        foreach (var resumen in proyecto.Activities.Where(x => x.Type == ActivityType.Summary).Reverse()) {
             var hijos = proyecto.Activities.Where(x => x.ParentId == resumen.Id).ToList();
             resumen.Quantity = 0d;
             resumen.TotalCost = Math.Round(hijos.Sum(x => x.TotalCost), 2);

@@ -1105,8 +1105,9 @@ namespace Excavation
             }
 
             // This step runs after all leaf activities are updated, so summaries aggregate the new
-            // values. Only direct children (ParentId match) are counted.
-            foreach (Activity4D resumen in proyecto.Activities.Where(a => a.Type == ActivityType.Summary))
+            // values. Only direct children (ParentId match) are counted; summaries run from last to
+            // first, so a nested summary is updated before the parent listed ahead of it.
+            foreach (Activity4D resumen in proyecto.Activities.Where(a => a.Type == ActivityType.Summary).Reverse())
             {
                 var hijas = proyecto.Activities.Where(a => a.ParentId == resumen.Id).ToList();
                 if (hijas.Count == 0) continue;
