@@ -96,7 +96,7 @@ namespace Excavation
                 DateTime es = esBase;
                 foreach (var dep in act.Predecessors)
                 {
-                    if (!porId.ContainsKey(dep.PredecessorId)) continue;
+                    if (!esPorId.ContainsKey(dep.PredecessorId)) continue;
                     DateTime esPre = esPorId[dep.PredecessorId];
                     DateTime efPre = efPorId[dep.PredecessorId];
                     // Each type gives a candidate ES. FS starts the working day after the
@@ -145,6 +145,7 @@ namespace Excavation
                 DateTime lfBase = finProyecto;
                 foreach (var sucesora in sucesorasPorId[act.Id])
                 {
+                    if (!lsPorId.ContainsKey(sucesora.Id)) continue;
                     // Only the first dependency on act found in the successor's list is used, even
                     // if the successor lists act more than once.
                     var depHacia = sucesora.Predecessors.First(p => p.PredecessorId == act.Id);
@@ -158,7 +159,7 @@ namespace Excavation
                         DependencyType.FS => AddWorkingDays(lsPorId[sucesora.Id], -(1 + depHacia.LagDays), calendar),
                         DependencyType.SS => AddWorkingDays(lsPorId[sucesora.Id], -depHacia.LagDays + (duracion - 1), calendar),
                         DependencyType.FF => AddWorkingDays(lfPorId[sucesora.Id], -depHacia.LagDays, calendar),
-                        DependencyType.SF => AddWorkingDays(lfPorId[sucesora.Id], -(1 + depHacia.LagDays) + (sucDur - 1), calendar),
+                        DependencyType.SF => AddWorkingDays(lfPorId[sucesora.Id], -depHacia.LagDays + (duracion - 1), calendar),
                         _ => AddWorkingDays(lsPorId[sucesora.Id], -(1 + depHacia.LagDays), calendar)
                     };
                     // The earliest candidate over all successors is the binding one.
