@@ -65,7 +65,7 @@ namespace Excavation
             _handler.FrameApplied += OnFrameApplied;
             _handler.ViewRestored  += OnViewRestored;
             // Forwards the handler's messages to this class's own LogMessage listeners.
-            _handler.LogMessage    += msg => LogMessage?.Invoke(msg);
+            _handler.LogMessage    += OnHandlerLog;
         }
 
         // ── Carga ──────────────────────────────────────────────────────
@@ -95,6 +95,7 @@ namespace Excavation
                 return;
             }
 
+            _timer?.Stop();
             _isPlaying  = true;
             _isPaused   = false;
             _currentFrameIndex = 0;
@@ -211,14 +212,20 @@ namespace Excavation
             LogMessage?.Invoke("↩ Estado original restaurado.");
         }
 
+        private void OnHandlerLog(string msg)
+        {
+            LogMessage?.Invoke(msg);
+        }
+
         public void Dispose()
         {
             // Stops ticking so no more frames are requested after disposal, then detaches from the
-            // handler's frame and restore events.
+            // handler's frame, restore and log events.
             _timer?.Stop();
             _timer = null;
             _handler.FrameApplied -= OnFrameApplied;
             _handler.ViewRestored  -= OnViewRestored;
+            _handler.LogMessage    -= OnHandlerLog;
         }
     }
 }
