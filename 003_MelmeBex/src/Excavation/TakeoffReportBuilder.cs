@@ -291,8 +291,8 @@ namespace Excavation
             var materiales = new HashSet<string>();
 
             var tuberias  = RecolectarMetrado(doc, BuiltInCategory.OST_PipeCurves,       niveles, materiales);
-            var accesorios= RecolectarMetrado(doc, BuiltInCategory.OST_PlumbingFixtures, niveles, materiales);
-            var aparatos  = RecolectarMetrado(doc, BuiltInCategory.OST_PipeFitting,      niveles, materiales);
+            var accesorios= RecolectarMetrado(doc, BuiltInCategory.OST_PipeFitting,      niveles, materiales);
+            var aparatos  = RecolectarMetrado(doc, BuiltInCategory.OST_PlumbingFixtures, niveles, materiales);
 
             // Only the pipe category contributes run length; the other two categories are counted
             // as pieces.
@@ -331,7 +331,7 @@ namespace Excavation
                 esp.Cuadro.Add(new MetradoRow("Circuitos y alimentadores", units.LengthLabel, units.LengthFromM(lenEl * FtToM)));
             AgregarFila(esp, "Tableros eléctricos", tableros.Count);
             AgregarFila(esp, "Salidas y artefactos", salidas.Count);
-            AgregarFila(esp, "Canalizaciones", canalizac.Count);
+            AgregarFila(esp, "Luminarias", canalizac.Count);
 
             esp.TotalElementos = circuitos.Count + tableros.Count + salidas.Count + canalizac.Count;
 
@@ -349,8 +349,8 @@ namespace Excavation
             var materiales = new HashSet<string>();
 
             var ductos     = RecolectarMetrado(doc, BuiltInCategory.OST_DuctCurves,          niveles, materiales);
-            var accesorios = RecolectarMetrado(doc, BuiltInCategory.OST_MechanicalEquipment, niveles, materiales);
-            var equipos    = RecolectarMetrado(doc, BuiltInCategory.OST_DuctTerminal,        niveles, materiales);
+            var accesorios = RecolectarMetrado(doc, BuiltInCategory.OST_DuctTerminal,        niveles, materiales);
+            var equipos    = RecolectarMetrado(doc, BuiltInCategory.OST_MechanicalEquipment, niveles, materiales);
 
             // Only the duct category contributes run length; the other two categories are counted
             // as pieces.
