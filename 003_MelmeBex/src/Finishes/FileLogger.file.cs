@@ -68,7 +68,13 @@ namespace Finishes
                 // The current time goes into the file name, so the name changes with each call to
                 // this method.
                 string c = string.Format(StringTable.LookupString6313(), DateTime.Now);
-                FileLogger._logFilePath = Path.Combine(b, c);
+                lock (FileLogger._lock)
+                {
+                    StreamWriter w = FileLogger._writer;
+                    FileLogger._writer = null;
+                    w?.Dispose();
+                    FileLogger._logFilePath = Path.Combine(b, c);
+                }
                 FileLogger._initialized = true;
             }
             catch
