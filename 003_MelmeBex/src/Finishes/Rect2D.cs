@@ -60,13 +60,13 @@ namespace Finishes
         }
 
         /// <summary>
-        /// Moves every side inward by margen. Because the constructor re-sorts, an inset wider than
-        /// the rectangle does not give a negative size: width 3 inset by 2 gives edges at X0+2 and
-        /// X1−2, re-sorted to width 1.
+        /// Moves every side inward by margen. An inset wider than the rectangle does not give a
+        /// negative size: crossing edges stop at the centre, so width 3 inset by 2 gives width 0.
         /// </summary>
         public Rect2D Inset(double margen)
         {
-            return new Rect2D(X0 + margen, Y0 + margen, X1 - margen, Y1 - margen);
+            return new Rect2D(Math.Min(X0 + margen, CentroX), Math.Min(Y0 + margen, CentroY),
+                Math.Max(X1 - margen, CentroX), Math.Max(Y1 - margen, CentroY));
         }
 
         public bool IsLargeEnough(double minimo = 0.05)
