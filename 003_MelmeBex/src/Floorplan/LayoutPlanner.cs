@@ -361,7 +361,7 @@ namespace Floorplan
             {
                 // Without a fridge, a sink-to-stove distance of 0.9 to 2.4 is capped at 0.85. The
                 // score scales up linearly below 0.9 and falls to 0 at 4.4 above 2.4.
-                triangulo = distancia < 0.9 ? distancia / 0.9 : distancia > 2.4 ? Math.Max(0, 1 - (distancia - 2.4) / 2.0) : 0.85;
+                triangulo = 0.85 * (distancia < 0.9 ? distancia / 0.9 : distancia > 2.4 ? Math.Max(0, 1 - (distancia - 2.4) / 2.0) : 1);
             }
 
             // A room with no windows scores 0.7 for light. A sink under a window scores 1, any
