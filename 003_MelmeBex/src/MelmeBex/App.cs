@@ -600,10 +600,12 @@ namespace MelmeBex
                 // Last source: a ResourceManager whose base name is the assembly name plus a fixed
                 // suffix, read from this add-in's own assembly.
                 var manager = new ResourceManager(assemblyName + StringTable.DecodedString365(), typeof(App).Assembly);
-                var image = manager.GetObject(resourceName) as Image;
-                // A missing resource, or one that is not an Image, gives null. Icon caches that
-                // null, so a missing icon is not searched for again.
-                return image == null ? null : ConvertImage(image, size);
+                using (var image = manager.GetObject(resourceName) as Image)
+                {
+                    // A missing resource, or one that is not an Image, gives null. Icon caches that
+                    // null, so a missing icon is not searched for again.
+                    return image == null ? null : ConvertImage(image, size);
+                }
             }
             catch (Exception ex)
             {
