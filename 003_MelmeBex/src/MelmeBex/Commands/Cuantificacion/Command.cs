@@ -189,7 +189,10 @@ namespace MelmeBex.Commands.Cuantificacion
                 // letter case counts as the same model.
                 string pathDoc = e.Document?.PathName;
                 if (string.Equals(pathDoc, _docPathAbierto, StringComparison.OrdinalIgnoreCase))
+                {
+                    _window.MarcarDocumentoDistinto(false);
                     return; // mismo modelo: nada que señalar
+                }
 
                 // The window is only marked; it stays open and bound to the original document.
                 _window.MarcarDocumentoDistinto(true);
