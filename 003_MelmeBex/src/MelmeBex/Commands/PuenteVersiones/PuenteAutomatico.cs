@@ -746,13 +746,22 @@ namespace MelmeBex.Commands.PuenteVersiones
                     }
                     catch (Exception exC) { ErrorLogger.LogException("MelmeBex", "Cerebro.CarpetaProyecto", exC); }
                     try { carpetasProyecto.AddRange(app.GetLibraryPaths().Values); } catch (Exception exB) { ErrorLogger.LogException("MelmeBex", "Cerebro.Bibliotecas", exB); }
-                    var importador = new PuenteImportador(nuevo, app, modelo, carpetasProyecto);
-                    importador.Ejecutar();
-                    // Set only around SaveAs, so saving the rebuilt copy neither prompts nor
-                    // queues an export of it.
-                    PuenteAutomatico.Reconstruyendo = true;
-                    try { nuevo.SaveAs(destino, new SaveAsOptions { OverwriteExistingFile = false }); }
-                    finally { PuenteAutomatico.Reconstruyendo = false; }
+                    PuenteImportador importador;
+                    try
+                    {
+                        importador = new PuenteImportador(nuevo, app, modelo, carpetasProyecto);
+                        importador.Ejecutar();
+                        // Set only around SaveAs, so saving the rebuilt copy neither prompts nor
+                        // queues an export of it.
+                        PuenteAutomatico.Reconstruyendo = true;
+                        try { nuevo.SaveAs(destino, new SaveAsOptions { OverwriteExistingFile = false }); }
+                        finally { PuenteAutomatico.Reconstruyendo = false; }
+                    }
+                    catch
+                    {
+                        try { nuevo.Close(false); } catch (Exception exN) { ErrorLogger.LogException("MelmeBex", "Cerebro.CerrarNuevo", exN); }
+                        throw;
+                    }
                     // Closed here and reopened in the UI below through OpenAndActivateDocument.
                     nuevo.Close(false);
                     informe = importador.InformeCompleto(sw.Elapsed);
