@@ -676,11 +676,11 @@ namespace MelmeBex.Commands.PuenteVersiones
             if (base0 is null)
                 return ElementId.InvalidElementId;
             // The name encodes the font, the size in millimetres (Revit stores lengths in feet,
-            // ×304.8), the bold, italic and background digits, and the colour. Invariant
+            // ×304.8), the bold, italic and background digits, the colour and the width factor. Invariant
             // formatting keeps the decimal point stable, so equal formatting always yields the
             // same name.
             string nombre = FormattableString.Invariant(
-                $"Evvilin {td.Fuente} {(td.Tam * 304.8):0.##} {td.Negrita}{td.Cursiva}{td.Fondo} {td.Color}");
+                $"Evvilin {td.Fuente} {(td.Tam * 304.8):0.##} {td.Negrita}{td.Cursiva}{td.Fondo} {td.Color} {td.FactorAncho}");
             // The search is limited to the base type's own class, so label types and text note
             // types with the same name are kept apart.
             ElementType existente = new FilteredElementCollector(fd)
