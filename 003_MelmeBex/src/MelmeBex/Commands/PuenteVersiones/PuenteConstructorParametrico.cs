@@ -504,7 +504,7 @@ internal sealed class PuenteConstructorParametrico
             var igual = false;
             // The instance values and the active type set while checking are committed along with
             // the check.
-            Paso(fdoc, "comprobar", () => igual = Comprobar(fdoc, fm, formas, variantes, fps));
+            igual = Paso(fdoc, "comprobar", () => igual = Comprobar(fdoc, fm, formas, variantes, fps)) && igual;
             // Motivo is only filled if Comprobar or Paso gave no reason of their own.
             if (!igual && Motivo.Length == 0)
                 Motivo = "Revit no pudo regenerar la familia con los valores de sus tipos";
@@ -1003,6 +1003,7 @@ internal sealed class PuenteConstructorParametrico
         {
             // Las ocultas no cuentan.
             if (f.get_Parameter(BuiltInParameter.GEOM_VISIBILITY_PARAM)?.AsInteger() == 0) continue;
+            if (f.get_Parameter(BuiltInParameter.IS_VISIBLE_PARAM)?.AsInteger() == 0) continue;
 
             // Los huecos tampoco.
             if (f is GenericForm g1 && !g1.IsSolid) continue;
