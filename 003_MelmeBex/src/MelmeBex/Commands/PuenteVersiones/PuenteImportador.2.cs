@@ -420,6 +420,7 @@ namespace MelmeBex.Commands.PuenteVersiones
             // t[9..11]; a Z axis with z-component 1, such as (0,0,1), counts as upright and takes
             // the level-based branch.
             bool orientada = Math.Abs(t[11] - 1) > 1e-6;
+            bool primera = false;
             using (var sub = new SubTransaction(_doc))
             {
                 sub.Start();
@@ -431,7 +432,7 @@ namespace MelmeBex.Commands.PuenteVersiones
                     // Add returns true only the first time a symbol is seen, so its type
                     // parameters are written once; the set is part of the snapshot, so after a
                     // rollback they can be written again.
-                    if (_simbolosConParametros.Add(fs.Id) && _tipos.TryGetValue(e.TipoId, out var tt)) _param.Aplicar(fs, tt.Parametros, "tipo:" + tt.Id);
+                    if ((primera = _simbolosConParametros.Add(fs.Id)) && _tipos.TryGetValue(e.TipoId, out var tt)) _param.Aplicar(fs, tt.Parametros, "tipo:" + tt.Id);
                     var origen = new XYZ(t[0], t[1], t[2]);
                     FamilyInstance fi;
                     if (orientada)
@@ -495,6 +496,7 @@ namespace MelmeBex.Commands.PuenteVersiones
                 catch (Exception ex)
                 {
                     sub.RollBack();
+                    if (primera) _simbolosConParametros.Remove(fs.Id);
                     result.Detalle.Add(string.Format("{0} {1} (familia recreada): {2}",
                         e.Categoria, e.Id, ex.Message));
                     return false;
