@@ -430,7 +430,7 @@ namespace MelmeBex.Commands.PuenteVersiones
                         {
                             // A folder that cannot be listed is logged and skipped, and the other
                             // folders are still indexed.
-                            rutas = System.IO.Directory.EnumerateFiles(carpeta, "*.rfa", profundidad <= 3 ? System.IO.SearchOption.TopDirectoryOnly : System.IO.SearchOption.AllDirectories);
+                            rutas = System.IO.Directory.EnumerateFiles(carpeta, "*.rfa", profundidad <= 3 ? System.IO.SearchOption.TopDirectoryOnly : System.IO.SearchOption.AllDirectories).ToList();
                         }
                         catch (Exception ex)
                         {
@@ -585,12 +585,12 @@ namespace MelmeBex.Commands.PuenteVersiones
             }
         }
         /// <summary>
-        /// Reverses the counter that creation raised: family instances against `Familias`, every
-        /// other class against `Nativos`.
+        /// Reverses the counter that creation raised: family instances against `Familias`, rooms
+        /// and spaces against `Habitaciones`, every other class against `Nativos`.
         /// </summary>
         private void Descontar(ElementoDto e)
         {
-            if (e.Clase == "FamilyInstance") result.Familias--; else result.Nativos--;
+            if (e.Clase == "FamilyInstance") result.Familias--; else if (e.Clase is "Room" or "Space") result.Habitaciones--; else result.Nativos--;
         }
         /// <summary>
         /// Unjoins the element from everything joined to it, logging failures and carrying on. For
