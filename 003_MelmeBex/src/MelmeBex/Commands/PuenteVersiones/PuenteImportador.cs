@@ -281,8 +281,9 @@ namespace MelmeBex.Commands.PuenteVersiones
                     {
                         ElementId nivelId = Nivel(e);
                         if (nivelId == ElementId.InvalidElementId || e.Curva == null) { sub.RollBack(); continue; }
-                        // Plans are found once per level and cached, provisional ones included, so
-                        // a second separation on the same level reuses the same view.
+                        // Plans are cached per level once a separation on it commits, provisional
+                        // ones included, so a second separation on the same level reuses the view.
+                        bool provisional = false;
                         if (!vistas.TryGetValue(nivelId, out ViewPlan vista))
                         {
                             vista = new FilteredElementCollector(_doc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
@@ -290,10 +291,9 @@ namespace MelmeBex.Commands.PuenteVersiones
                             if (vista == null && vft != null)
                             {
                                 vista = ViewPlan.Create(_doc, vft.Id, nivelId);
-                                provisionales.Add(vista.Id);
+                                provisional = true;
                             }
                             if (vista == null) { sub.RollBack(); continue; }
-                            vistas[nivelId] = vista;
                         }
                         SketchPlane sk = PlanoDe(e);
                         CurveArray perfil = new CurveArray();
@@ -311,6 +311,11 @@ namespace MelmeBex.Commands.PuenteVersiones
                             result.Nativos++;
                         }
                         sub.Commit();
+                        if (!vistas.ContainsKey(nivelId))
+                        {
+                            vistas[nivelId] = vista;
+                            if (provisional) provisionales.Add(vista.Id);
+                        }
                     }
                     catch (Exception ex)
                     {
