@@ -43,9 +43,9 @@ namespace MelmeBex.Commands.PuenteVersiones
 
         private static string Clave(Document doc, Family f)
         {
-            // Uses the title only when PathName is null. Pairing it with the UniqueId, as in
+            // Uses the title only when PathName is null or empty. Pairing it with the UniqueId, as in
             // "path|uid", gives the same family in two documents separate cache entries.
-            return (doc.PathName ?? doc.Title) + "|" + f.UniqueId;
+            return (string.IsNullOrEmpty(doc.PathName) ? doc.Title : doc.PathName) + "|" + f.UniqueId;
         }
 
         /// <summary>
