@@ -8,5 +8,6 @@ namespace Autodesk.Revit.DB
             SpecTypeId.Length, SpecTypeId.Area, SpecTypeId.Volume, SpecTypeId.Angle, SpecTypeId.Number, SpecTypeId.Mass,
             SpecTypeId.String.Text, SpecTypeId.Int.Integer, SpecTypeId.Boolean.YesNo,
         };
+        public static bool IsSpec(ForgeTypeId typeId) => typeId?.TypeId?.StartsWith("autodesk.spec") == true;
     }
 }

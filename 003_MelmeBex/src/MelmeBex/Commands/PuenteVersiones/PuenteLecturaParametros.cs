@@ -1,10 +1,10 @@
 /*
  * Converts Revit element parameters into ParamDto records and collects the document's
  * parameter-to-category bindings as VinculoParamDto. Leer keeps a per-document cache of bound
- * definition ids in two static fields. The cache is rebuilt only when an element from a different
- * document arrives, and it decides IsUnbound. Each parameter or binding is read inside its own try
- * block, so a failure is logged and only that entry is skipped. ClaveCategoria and
- * EspecificacionDe supply category keys and spec ids used by both readers.
+ * definition ids in two static fields. The cache is rebuilt when an element from a different
+ * document arrives, takes in ids bound since, and decides IsUnbound. Each parameter or binding is
+ * read inside its own try block, so a failure is logged and only that entry is skipped.
+ * ClaveCategoria and EspecificacionDe supply category keys and spec ids used by both readers.
  */
 using System;
 using System.Collections.Generic;
@@ -90,7 +90,7 @@ internal static class PuenteLecturaParametros
             if (t == SpecTypeId.Boolean.YesNo || t == SpecTypeId.Int.Integer
                 || t == SpecTypeId.Int.NumberOfPoles)
                 return "I";
-            return UnitUtils.IsMeasurableSpec(t) ? "D" : "E";
+            return SpecUtils.IsSpec(t) && UnitUtils.IsMeasurableSpec(t) ? "D" : "E";
         }
         catch (Exception ex)
         {
@@ -130,10 +130,15 @@ internal static class PuenteLecturaParametros
                     dto.BuiltInId = (int)def.BuiltInParameter;
                 if (p.IsShared)
                     dto.Guid = p.GUID.ToString();
-                // Example: a non-built-in parameter whose id is absent from _deProyecto is marked
-                // unbound.
+                // Example: a non-built-in parameter whose id is absent from _deProyecto and from the
+                // document's current bindings is marked unbound.
                 if (dto.BuiltInId == null && !_deProyecto.Contains(p.Id))
-                    dto.IsUnbound = true;
+                {
+                    if (!doc.IsFamilyDocument && doc.ParameterBindings.Contains(p.Definition))
+                        _deProyecto.Add(p.Id);
+                    else
+                        dto.IsUnbound = true;
+                }
                 switch (p.StorageType)
                 {
                     case StorageType.Double:
