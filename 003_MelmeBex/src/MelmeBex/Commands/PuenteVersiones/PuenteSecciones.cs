@@ -167,7 +167,7 @@ namespace MelmeBex.Commands.PuenteVersiones
 
                     // Una familia con varias secciones nace con tipos de plantilla que
                     // sobran: se borran los que no corresponden a ninguna sección.
-                    var nombres = new HashSet<string>(secciones.Select(s => s.Tipo.Nombre), StringComparer.OrdinalIgnoreCase);
+                    var nombres = new HashSet<string>(secciones.Select(s => string.IsNullOrWhiteSpace(s.Tipo.Nombre) ? "Tipo" : s.Tipo.Nombre), StringComparer.OrdinalIgnoreCase);
                     // The list is built first so that deleting types does not disturb the
                     // enumeration. A type that cannot be deleted is only logged.
                     foreach (var ft in fm.Types.Cast<FamilyType>().Where(x => !nombres.Contains(x.Name)).ToList())
@@ -543,6 +543,11 @@ namespace MelmeBex.Commands.PuenteVersiones
                 var pm = forma.get_Parameter(BuiltInParameter.MATERIAL_ID_PARAM);
                 var fm = fdoc.FamilyManager; var fpm = fm.get_Parameter(BuiltInParameter.STRUCTURAL_MATERIAL_PARAM);
                 if (pm != null && fpm != null) fm.AssociateElementParameterToFamilyParameter(pm, fpm);
+                if (nombre != null && fpm != null)
+                {
+                    var id = _material(fdoc, nombre);
+                    if (id != null && id != ElementId.InvalidElementId) fm.Set(fpm, id);
+                }
             }
             catch (Exception ex) { ErrorLogger.LogException("MelmeBex", "PuenteSecciones.Material", ex); }
         }
