@@ -276,6 +276,7 @@ namespace MelmeBex.Commands.PuenteVersiones
                 if (mapa.ContainsKey(fd.Nombre)) continue;
                 try
                 {
+                    if (mapa.TryGetValue(Nombres.Limpio(fd.Nombre), out ElementId existente)) { mapa[fd.Nombre] = existente; continue; }
                     // Categories that do not exist in the target are dropped; if none remain, no
                     // filter is made and no error is recorded.
                     var cats = fd.Categorias.Select(c => ElementIdConverter.ToElementId(c)).Where(id => Category.GetCategory(doc, id) != null).ToList();
