@@ -215,9 +215,9 @@ namespace MelmeBex.Commands.Utilidades
                     }
 
                     ErrorLogger.LogException("Utilidades", $"Eliminar CAD: {borrados} dibujo(s), {tipos} archivo(s) fuera del proyecto" + (noBorrados > 0 ? $", {noBorrados} sin poder borrar" : ""));
-                    // The headline figure is the number of CAD types removed, not the number of
-                    // drawings.
-                    ShowResult(uiApp, tipos.ToString(), Lang.Get("Util_RemoveCAD_Done"));
+                    // The headline figure is the number of drawings removed plus the number of
+                    // CAD types removed on their own.
+                    ShowResult(uiApp, (borrados + tipos).ToString(), Lang.Get("Util_RemoveCAD_Done"));
                     return Result.Succeeded;
                 }
                 catch (Exception ex) { message = ex.Message; return Result.Failed; }
