@@ -111,6 +111,7 @@ namespace MelmeBex.Commands.Utilidades
                 double angulo = s.Angle;                              // recta sin signo: se lleva a [0, π)
                 // Direction does not matter for a hatch line. A line drawn right to left has Atan2
                 // = π, which becomes 0; one drawn downward, at −π/2, becomes π/2.
+                bool invertida = angulo < 0 || angulo >= System.Math.PI;
                 if (angulo < 0) angulo += System.Math.PI;
                 if (angulo >= System.Math.PI) angulo -= System.Math.PI;
 
@@ -128,12 +129,14 @@ namespace MelmeBex.Commands.Utilidades
 
                 if (offset <= Eps) { degenerate++; continue; }       // sin avance transversal posible
 
-                // Origin is the segment start relative to the box corner, scaled like the box, so
-                // the first dash begins where the drawn line starts.
+                // Origin is the segment end the folded direction starts from, relative to the box
+                // corner and scaled like the box, so the first dash lies on the drawn line.
                 var fg = new FillGrid
                 {
                     Angle = angulo,
-                    Origin = new UV((s.X1 - minX) / scale, (s.Y1 - minY) / scale),
+                    Origin = invertida
+                        ? new UV((s.X2 - minX) / scale, (s.Y2 - minY) / scale)
+                        : new UV((s.X1 - minX) / scale, (s.Y1 - minY) / scale),
                     Offset = offset,
                     Shift = shift,
                 };
