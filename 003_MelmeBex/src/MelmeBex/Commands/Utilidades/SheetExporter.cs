@@ -42,14 +42,14 @@ namespace MelmeBex.Commands.Utilidades
             try
             {
                 // In combined mode one call exports all sheets, so done is either every sheet or,
-                // if the call throws, 0 with the message in error.
+                // if the call throws or reports failure, 0 with the message in error.
                 if (cfg.Combine)
                 {
                     var o = BuildOptions(cfg);
                     o.Combine = true;
                     o.FileName = SanitizeFileName(cfg.BaseName);
-                    doc.Export(cfg.Folder, ordered.Select(s => s.Id).ToList(), o);
-                    done = ordered.Count;
+                    if (doc.Export(cfg.Folder, ordered.Select(s => s.Id).ToList(), o)) done = ordered.Count;
+                    else error = "PDF export did not complete.";
                 }
                 else
                 {
@@ -60,9 +60,9 @@ namespace MelmeBex.Commands.Utilidades
                         var o = BuildOptions(cfg);
                         o.Combine = false;
                         o.FileName = SanitizeFileName(sheet.SheetNumber + " - " + sheet.Name);
-                        // A sheet that fails is logged and skipped, so done counts only the sheets
-                        // that exported, and error stays empty.
-                        try { doc.Export(cfg.Folder, new List<ElementId> { sheet.Id }, o); done++; }
+                        // A sheet that fails is skipped, and logged when it throws, so done counts
+                        // only the sheets that exported, and error stays empty.
+                        try { if (doc.Export(cfg.Folder, new List<ElementId> { sheet.Id }, o)) done++; }
                         catch (Exception ex) { Diagnostics2.ErrorLogger.LogException("MelmeBex", "CmdPrintSheets.Export", "[PrintSheets] " + sheet.SheetNumber + ": " + ex.Message, ex); }
                     }
                 }

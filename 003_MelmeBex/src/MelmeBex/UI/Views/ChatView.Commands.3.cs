@@ -440,11 +440,12 @@ namespace MelmeBex.UI.Views
 
                 var viewIds = new List<ElementId> { activeView.Id };
                 var sheet = activeView as ViewSheet;
+                if (!doc.Export(outputDir, viewIds, pdfOptions))
+                    return (false, "Error al exportar PDF: la exportación no se completó", 0, 0, 0);
                 // Sheets and other views are exported the same way; the branch only changes the
                 // message, which shows the sheet number and name.
                 if (sheet != null)
                 {
-                    doc.Export(outputDir, viewIds, pdfOptions);
                     return (true, $"PDF exportado exitosamente\n" +
                                $"Archivo: {fileName}.pdf\n" +
                                $"Ubicación: {outputDir}\n" +
@@ -452,7 +453,6 @@ namespace MelmeBex.UI.Views
                                $"Calidad: 300 DPI, Color", 1, 0, 1);
                 }
 
-                doc.Export(outputDir, viewIds, pdfOptions);
                 return (true, $"PDF exportado exitosamente\n" +
                            $"Archivo: {fileName}.pdf\n" +
                            $"Ubicación: {outputDir}\n" +

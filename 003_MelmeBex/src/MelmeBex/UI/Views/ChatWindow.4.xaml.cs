@@ -24,8 +24,8 @@ namespace MelmeBex.UI.Views
     {
         /// <summary>
         /// Returns the sheet count in both the count and totalConflicts slots and always 0 for
-        /// totalArea; success is false when there are no non-placeholder sheets or when anything
-        /// throws.
+        /// totalArea; success is false when there are no non-placeholder sheets, when the export
+        /// reports failure or when anything throws.
         /// </summary>
         private (bool success, string message, int count, int totalArea, int totalConflicts) BatchPrintInternal(Autodesk.Revit.DB.Document doc)
         {
@@ -90,7 +90,8 @@ namespace MelmeBex.UI.Views
                 var sheetIds = sheets.Select(s => s.Id).ToList();
 
                 // Exportar usando el método Export
-                doc.Export(exportFolder, sheetIds, pdfOptions);
+                if (!doc.Export(exportFolder, sheetIds, pdfOptions))
+                    return (false, "Error en batch print: la exportación PDF no se completó", 0, 0, 0);
 
                 // Lista de láminas en el mensaje
                 var sheetList = new StringBuilder();
