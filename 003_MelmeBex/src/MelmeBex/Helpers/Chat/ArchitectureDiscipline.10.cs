@@ -243,11 +243,12 @@ namespace MelmeBex.Helpers.Chat
 
                             t.Commit();
                         }
-                        catch
+                        catch (Exception ex)
                         {
                             // If Commit itself throws, the whole transaction is rolled back, and
-                            // the summary below is still returned with the count reached so far.
+                            // the error text is returned in place of the summary.
                             t.RollBack();
+                            return $"Error: {ex.Message}";
                         }
                     }
 
