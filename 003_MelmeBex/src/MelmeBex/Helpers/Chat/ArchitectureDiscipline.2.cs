@@ -69,9 +69,9 @@ namespace MelmeBex.Helpers.Chat
                     case "TAG_FOUNDATIONS": return await TagElementsByCategoryAsync(uiApp, eventHandler, BuiltInCategory.OST_StructuralFoundation, "Fundaciones");
                     case "TAG_LIGHTING_FIXTURES": return await TagElementsByCategoryAsync(uiApp, eventHandler, BuiltInCategory.OST_LightingFixtures, "Luminarias");
                     case "TAG_ELECTRICAL_FIXTURES": return await TagElementsByCategoryAsync(uiApp, eventHandler, BuiltInCategory.OST_ElectricalFixtures, "Tomacorrientes");
-                    // TAG_SWITCHES and TAG_ELECTRICAL_FIXTURES pass the same
-                    // OST_ElectricalFixtures category and differ only in the label.
-                    case "TAG_SWITCHES": return await TagElementsByCategoryAsync(uiApp, eventHandler, BuiltInCategory.OST_ElectricalFixtures, "Interruptores");
+                    // TAG_SWITCHES passes the OST_LightingDevices category, which holds
+                    // switches, rather than OST_ElectricalFixtures.
+                    case "TAG_SWITCHES": return await TagElementsByCategoryAsync(uiApp, eventHandler, BuiltInCategory.OST_LightingDevices, "Interruptores");
                     case "TAG_PANELS": return await TagElementsByCategoryAsync(uiApp, eventHandler, BuiltInCategory.OST_ElectricalEquipment, "Tableros");
                     case "TAG_PLUMBING_FIXTURES": return await TagElementsByCategoryAsync(uiApp, eventHandler, BuiltInCategory.OST_PlumbingFixtures, "Sanitarios");
                     case "TAG_HVAC": return await TagElementsByCategoryAsync(uiApp, eventHandler, BuiltInCategory.OST_MechanicalEquipment, "HVAC");
