@@ -231,7 +231,7 @@ namespace MelmeBex.Helpers.Chat
 
                             trans.Commit();
                         }
-                        catch { trans.RollBack(); }
+                        catch (Exception ex) { trans.RollBack(); return $"Error: {ex.Message}"; }
                     }
 
                     // Total ejes counts every grid collected in the view, including any skipped by
@@ -305,7 +305,7 @@ namespace MelmeBex.Helpers.Chat
 
                             trans.Commit();
                         }
-                        catch { trans.RollBack(); }
+                        catch (Exception ex) { trans.RollBack(); return $"Error: {ex.Message}"; }
                     }
 
                     return "Acotado de ejes completado\n\n" +

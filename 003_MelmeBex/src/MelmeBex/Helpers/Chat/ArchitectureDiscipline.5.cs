@@ -494,16 +494,16 @@ namespace MelmeBex.Helpers.Chat
                     // Wall and grid dimensions share this single commit.
                     trans.Commit();
                 }
-                catch
+                catch (Exception ex)
                 {
-                    // This bare catch rolls back both wall and grid dimensions without recording
-                    // the error.
+                    // This catch rolls back both wall and grid dimensions and reports the error
+                    // instead of the summary.
                     trans.RollBack();
+                    return "Error: " + ex.Message;
                 }
             }
 
-            // The counters are read after the transaction block, whether it committed or rolled
-            // back.
+            // The counters are read after the transaction block, only once it has committed.
             return $"Acotado de muros y ejes completado\n\n" +
                    $"Cotas de muros: {wallsDimensioned}\n" +
                    $"Cotas de ejes: {gridsDimensioned}\n" +
