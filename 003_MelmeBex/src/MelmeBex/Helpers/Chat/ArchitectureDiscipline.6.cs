@@ -30,6 +30,8 @@ namespace MelmeBex.Helpers.Chat
             // When the view has no level, the wall goes on the first level the helper returns.
             Document doc = app.ActiveUIDocument?.Document;
             var uidoc = app.ActiveUIDocument;
+            if (doc == null)
+                return "No hay ningún documento abierto.";
             string resultado = "";
 
             // The transaction is opened before picking. Each early return below rolls it back
@@ -107,6 +109,9 @@ namespace MelmeBex.Helpers.Chat
             // named from the count.
             Document doc = app.ActiveUIDocument?.Document;
             string resultado = "";
+
+            if (doc == null)
+                return "No hay ningún documento abierto.";
 
             using (Transaction trans = new Transaction(doc, "Crear Niveles"))
             {
