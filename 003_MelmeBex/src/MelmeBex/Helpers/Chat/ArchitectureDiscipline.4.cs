@@ -622,7 +622,7 @@ namespace MelmeBex.Helpers.Chat
                             }
                             trans.Commit();
                         }
-                        catch { trans.RollBack(); }
+                        catch (Exception ex) { trans.RollBack(); return $"Error: {ex.Message}"; }
                     }
                     return $"{taggedCount} {categoryName} etiquetados";
                 });

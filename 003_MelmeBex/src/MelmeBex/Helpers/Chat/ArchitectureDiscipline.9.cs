@@ -675,11 +675,12 @@ namespace MelmeBex.Helpers.Chat
 
                         tx.Commit();
                     }
-                    catch
+                    catch (Exception ex)
                     {
-                        // An outer failure is swallowed after rollback, so the report below is
-                        // still returned with the counts reached.
+                        // An outer failure rolls back every tag in this run, and the error text
+                        // is returned instead of the report.
                         tx.RollBack();
+                        return $"Error: {ex.Message}";
                     }
                 }
 
