@@ -390,18 +390,18 @@ namespace MelmeBex.Helpers.Chat
                                 if (face is PlanarFace pf)
                                 {
                                     // A face qualifies when its normal lies within roughly 26
-                                    // degrees of the Y axis (horizontal case) or the X axis, since
-                                    // 0.9 is the cosine limit. For example, a normal of (0.1,
-                                    // 0.995, 0) passes in the horizontal case. Only the first two
+                                    // degrees of the X axis (horizontal case) or the Y axis, since
+                                    // 0.9 is the cosine limit. For example, a normal of (0.995,
+                                    // 0.1, 0) passes in the horizontal case. Only the first two
                                     // qualifying faces are kept, in the order the solid lists
                                     // them.
                                     XYZ normal = pf.FaceNormal;
-                                    if (isHorizontal && Math.Abs(normal.Y) > 0.9)
+                                    if (isHorizontal && Math.Abs(normal.X) > 0.9)
                                     {
                                         refArray.Append(face.Reference);
                                         if (refArray.Size >= 2) break;
                                     }
-                                    else if (!isHorizontal && Math.Abs(normal.X) > 0.9)
+                                    else if (!isHorizontal && Math.Abs(normal.Y) > 0.9)
                                     {
                                         refArray.Append(face.Reference);
                                         if (refArray.Size >= 2) break;
