@@ -332,9 +332,11 @@ namespace MelmeBex.Helpers.Chat
                                 }
 
                                 // Crear la puerta
+                                if (!wallType.IsActive) wallType.Activate();
                                 var door = doc.Create.NewFamilyInstance(
                                     point,
                                     wallType,
+                                    FindNearestWall(doc, point),
                                     Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
 
                                 // Coordinates are printed raw from the XYZ in Revit's internal
@@ -417,9 +419,11 @@ namespace MelmeBex.Helpers.Chat
                                     return result;
                                 }
 
+                                if (!windowType.IsActive) windowType.Activate();
                                 var window = doc.Create.NewFamilyInstance(
                                     point,
                                     windowType,
+                                    FindNearestWall(doc, point),
                                     Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
 
                                 result = $"Ventana creada exitosamente\n" +
@@ -612,6 +616,15 @@ namespace MelmeBex.Helpers.Chat
             {
                 return CommandResult.Fail($"Error: {ex.Message}", ex);
             }
+        }
+
+        private static Wall FindNearestWall(Document doc, XYZ point)
+        {
+            return new FilteredElementCollector(doc)
+                .OfClass(typeof(Wall))
+                .Cast<Wall>()
+                .OrderBy(w => (w.Location as LocationCurve)?.Curve.Distance(point) ?? double.MaxValue)
+                .FirstOrDefault();
         }
 
         #endregion
