@@ -118,13 +118,13 @@ namespace MelmeBex.Helpers.Chat
                     return ParseResult.Success(bestMatch, $"Comando reconocido (similar a '{bestMatch}')", confidence);
                 }
                 
-                // Si hay muchas coincidencias similares, pedir aclaración
-                if (partialMatches.Count > 1)
+                // Si hay coincidencias similares, pedir aclaración
+                if (partialMatches.Count >= 1)
                 {
                     // Example: 'vistas' scores 0.5 against 'vistas habitacion' and 1/3 or 1/4
                     // against the rest, so it returns 'vistas habitacion', 'crear vistas nivel'
-                    // and 'vistas por nivel'. A single weak candidate skips this branch and falls
-                    // through to the keyword search.
+                    // and 'vistas por nivel'. A single weak candidate is offered as the only
+                    // suggestion.
                     var suggestions = partialMatches.Take(3).ToList();
                     return ParseResult.Ambiguous(suggestions);
                 }
