@@ -164,17 +164,18 @@ namespace MelmeBex.Helpers.Chat
             var message = aiResponse.Message ?? string.Empty;
             // Example: Message "Done" with suggestions ["a","b"] gives "Done", a blank line, then
             // "Suggestions: a|b"; at most five suggestions are shown.
-            var hasSuggestions = aiResponse.Suggestions != null && aiResponse.Suggestions.Any();
+            var suggestions = ((object)aiResponse.Suggestions as System.Collections.IEnumerable)?.Cast<object>().ToList();
+            var hasSuggestions = suggestions != null && suggestions.Any();
             return hasSuggestions
-                ? $"{message}\n\nSuggestions: {string.Join("|", aiResponse.Suggestions.Take(5))}"
+                ? $"{message}\n\nSuggestions: {string.Join("|", suggestions.Take(5))}"
                 : (string)message;
         }
 
         private async Task<System.Collections.Generic.Dictionary<string, object>> GetRevitContextAsync()
         {
-            // Collection runs inside Task.Run. The result is null when no document is open or any
+            // Collection runs on the calling thread. The result is null when no document is open or any
             // helper call throws, so the AI request gets either the full dictionary or nothing.
-            return await Task.Run(() =>
+            return await Task.FromResult(new Func<System.Collections.Generic.Dictionary<string, object>>(() =>
             {
                 var doc = _uiApp?.ActiveUIDocument?.Document;
                 if (doc == null) return null;
@@ -223,7 +224,7 @@ namespace MelmeBex.Helpers.Chat
                 {
                     return null;
                 }
-            });
+            })());
         }
 
         private bool IsDatasetTelemetryRequest(string lowerInput)
