@@ -103,7 +103,7 @@ namespace MelmeBex.Helpers.Chat
                     var walls = new FilteredElementCollector(doc)
                         .OfCategory(BuiltInCategory.OST_Walls)
                         .WhereElementIsNotElementType()
-                        .Cast<Wall>()
+                        .OfType<Wall>()
                         .ToList();
 
                     double totalWallAreaFt = 0;

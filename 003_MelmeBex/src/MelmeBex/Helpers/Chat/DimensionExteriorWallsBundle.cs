@@ -60,7 +60,7 @@ namespace MelmeBex.Helpers.Chat
                                 var walls = new FilteredElementCollector(doc, view.Id)
                                     .OfCategory(BuiltInCategory.OST_Walls)
                                     .WhereElementIsNotElementType()
-                                    .Cast<Wall>()
+                                    .OfType<Wall>()
                                     .Where(w => w.WallType.Function == WallFunction.Exterior)
                                     .ToList();
 
@@ -103,7 +103,7 @@ namespace MelmeBex.Helpers.Chat
             var walls = new FilteredElementCollector(doc)
                 .OfCategory(BuiltInCategory.OST_Walls)
                 .WhereElementIsNotElementType()
-                .Cast<Wall>()
+                .OfType<Wall>()
                 .Where(w => w.WallType.Function == WallFunction.Exterior)
                 .ToList();
             return walls.Count;

@@ -85,7 +85,7 @@ namespace MelmeBex.Helpers.Chat
             var walls = new FilteredElementCollector(doc)
                 .OfCategory(BuiltInCategory.OST_Walls)
                 .WhereElementIsNotElementType()
-                .Cast<Wall>()
+                .OfType<Wall>()
                 .Where(w => w.WallType.Function == WallFunction.Interior)
                 .ToList();
             return walls.Count;

@@ -511,7 +511,7 @@ namespace MelmeBex.Helpers.Chat
                     var walls = new FilteredElementCollector(doc)
                         .OfCategory(BuiltInCategory.OST_Walls)
                         .WhereElementIsNotElementType()
-                        .Cast<Autodesk.Revit.DB.Wall>()
+                        .OfType<Autodesk.Revit.DB.Wall>()
                         .Where(w => w.StructuralUsage != StructuralWallUsage.NonBearing).Count();
 
                     return "RESUMEN PARA CÁLCULOS ESTRUCTURALES\n\n" +

@@ -632,7 +632,7 @@ namespace MelmeBex.UI.Views
 
                 var walls = new FilteredElementCollector(doc, plan.Id)
                     .OfCategory(BuiltInCategory.OST_Walls)
-                    .WhereElementIsNotElementType().Cast<Wall>().Where(w => w.Location is LocationCurve).ToList();
+                    .WhereElementIsNotElementType().OfType<Wall>().Where(w => w.Location is LocationCurve).ToList();
                 if (!walls.Any())
                     return (false, "No hay muros en la vista activa.", 0, 0, 0);
 
