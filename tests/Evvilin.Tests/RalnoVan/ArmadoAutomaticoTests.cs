@@ -149,6 +149,25 @@ namespace Evvilin.Tests.RalnoVan
         }
 
         [Fact]
+        public void Wall_gets_bars_over_its_whole_height_in_both_directions_and_curtains()
+        {
+            var doc = DocWithBars();
+            var wall = doc.Add(new Wall
+            {
+                WallType = new WallType { Width = 200 * Mm },
+                Location = new LocationCurve(Line.CreateBound(XYZ.Zero, new XYZ(3000 * Mm, 0, 0))),
+                BoundingBox = new BoundingBoxXYZ { Min = new XYZ(0, -100 * Mm, 0), Max = new XYZ(3000 * Mm, 100 * Mm, 3000 * Mm) },
+            });
+
+            var r = new WallRebarGenerator(doc).Generate(wall, new WallRebarConfig { Diameter = "10M", Cover = 25, Spacing = 200, TwoLayers = true });
+
+            // 3000 mm less two covers at 200 mm: 15 bars each way in each of the two curtains.
+            Assert.True(r.Ok);
+            Assert.Equal((30, 30, 2, 2), (r.LongBars, r.TransBars, r.LongCurtains, r.TransCurtains));
+            Assert.Equal(2975 * Mm, Bars(doc, RebarStyle.Standard).Max(b => b.GetCenterlineCurves(false, true, true, MultiplanarOption.IncludeOnlyPlanarCurves, 0)[0].GetEndPoint(1).Z), 6);
+        }
+
+        [Fact]
         public void Plate_walls_are_the_batch_walls_joined_end_to_end()
         {
             var doc = new Document();

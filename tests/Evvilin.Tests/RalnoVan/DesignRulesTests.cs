@@ -29,6 +29,20 @@ namespace Evvilin.Tests.RalnoVan
         }
 
         [Fact]
+        public void E060_combinations_without_a_live_case_keep_a_seismic_case_out_of_gravity_and_service()
+        {
+            var model = new StructuralModel();
+            model.LoadCases.Add(LoadCase.DeadLoad());
+            model.LoadCases.Add(new LoadCase { Id = 2, Name = "Sismo", Type = LoadCaseType.Seismic, Symbol = "S" });
+
+            var combos = LoadCombinationService.StandardE060(model);
+
+            Assert.DoesNotContain(2, combos.First().Factors.Keys);
+            Assert.DoesNotContain(2, combos.Last().Factors.Keys);
+            Assert.Equal(new[] { 1.0, 1.0, -1.0, -1.0 }, combos.Skip(1).Take(4).Select(c => c.Factors[2]));
+        }
+
+        [Fact]
         public void Span_keys_group_a_sequence_with_its_mirror()
         {
             Assert.Equal("60-60-80", NotacionDespiece.ClaveDeTramos(new[] { 0.8, 0.6, 0.6 }));

@@ -48,6 +48,21 @@ namespace Evvilin.Tests.RalnoVan
         }
 
         [Fact]
+        public void A_tip_moment_in_kNm_rotates_the_cantilever_ML_over_EI_and_the_support_takes_it()
+        {
+            var model = Cantilever(3000.0, 0.0);
+            // Components 3 to 5 of a point load are the moments about X, Y and Z, in kN·m.
+            model.PointLoads.Add(new PointLoad { NodeId = 1, CaseId = LoadCase.LiveLoad().Id, Direction = (LoadDirection)4, Value = 10.0 });
+            var r = new FrameFEMEngine().AnalyzeCases(model, model.LoadCases)[LoadCase.LiveLoad().Id];
+
+            double e = 25000;                          // N/mm^2
+            double i = 300 * Math.Pow(300, 3) / 12.0;  // mm^4
+            double expected = 10.0e6 * 3000.0 / (e * i);   // rad
+            Assert.InRange(Math.Abs(r.NodeDisp[1][4]), expected * 0.97, expected * 1.05);
+            Assert.Equal(10.0, Math.Abs(r.NodeReac[0][4]), 1);
+        }
+
+        [Fact]
         public void Reanalysis_after_a_section_change_gives_new_results()
         {
             // What «Aplicar y re-analizar» leaves before the window runs its analysis again: the
