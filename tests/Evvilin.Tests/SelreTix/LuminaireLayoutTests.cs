@@ -37,5 +37,26 @@ namespace Evvilin.Tests.SelreTix
             Assert.True(nuevos.Count > 0);
             Assert.All(nuevos, id => Assert.Equal(2.8, ((LocationPoint)doc.GetElement(id).Location).Point.Z * 0.3048, 6));
         }
+
+        [Fact]
+        public void ALightMovedOffAColumnSetsTheSpacingAndStaysDisplacedAfterAnEdit()
+        {
+            Footprint sala = Footprint.Create(new List<Point2D> { new Point2D(0, 0), new Point2D(6, 0), new Point2D(6, 4), new Point2D(0, 4) }, null);
+            var columna = new List<Zone> { new Zone { Caja = new BoundingBox { MinX = 1.0, MinY = 0.6, MaxX = 2.5, MaxY = 1.5 } } };
+
+            // Without a minimum distance the spacing still comes from where the lights end up.
+            LayoutPlan libre = LayoutSolver.BuildLayout(sala, columna, 4, 0.0, 0.5);
+            Assert.Equal(PlacementState.Desplazada, libre.Puntos[0].Estado);
+            Assert.Equal(libre.Puntos[0].Position.DistanceTo(libre.Puntos[2].Position), libre.SeparacionM, 6);
+            Assert.True(libre.SeparacionM < 1.5);
+
+            // Too close at first; once its neighbour is moved away it is shown as displaced again.
+            LayoutPlan plan = LayoutSolver.BuildLayout(sala, columna, 4, 1.3, 0.5);
+            Assert.Equal(PlacementState.MuyJunta, plan.Puntos[0].Estado);
+            Assert.True(LayoutSolver.MovePoint(plan, 2, new Point2D(1.75, 3.2)));
+            LayoutSolver.RefreshStates(plan, 1.3);
+            Assert.Equal(PlacementState.Desplazada, plan.Puntos[0].Estado);
+            Assert.Equal(PlacementState.Enposicion, plan.Puntos[2].Estado);
+        }
     }
 }
