@@ -84,6 +84,29 @@ namespace Evvilin.Tests.MelmeBex.Brick
             Assert.Equal(2, (int)ViewTemplateCatalog.FindTemplate(PlanPurpose.EstLosas).Especialidad);
         }
 
+        [Theory]
+        [InlineData(VistaEspecial.CorteLongitudinal)]
+        [InlineData(VistaEspecial.CorteTransversal)]
+        public void SectionProposalsCutThroughTheBuildingAndLookIntoIt(VistaEspecial especial)
+        {
+            // A 20 × 12 m building with no stair: both sections cut through its centre.
+            const double Ft = 3.280839895013123;
+            var doc = PlanDocument();
+            doc.Add(new ViewFamilyType { ViewFamily = ViewFamily.Section });
+            var plan = new PlanDelJuego { Caja = new CajaEdificio(0, 0, 0, 20, 12, 6) };
+            var p = new VistaPropuesta { Plantilla = PlanPurpose.ArqCorte, Especial = especial, Nombre = "CORTE" };
+
+            BoundingBoxXYZ caja = new ViewBuilder(doc, plan).CreateView(p, null).CropBox;
+
+            // The cut plane (the box's near face) passes through the centre, and the far face lies
+            // beyond the building on the side the view looks to.
+            XYZ corte = caja.Transform.OfPoint(new XYZ(0, 0, caja.Max.Z));
+            XYZ lejos = caja.Transform.OfPoint(new XYZ(0, 0, caja.Min.Z));
+            Assert.Equal(10 * Ft, corte.X, 6);
+            Assert.Equal(6 * Ft, corte.Y, 6);
+            Assert.True(lejos.X < 0 || lejos.X > 20 * Ft || lejos.Y < 0 || lejos.Y > 12 * Ft, $"far face at ({lejos.X / Ft:F2}, {lejos.Y / Ft:F2}) m");
+        }
+
         [Fact]
         public void AnalysisOfAnEmptyModelCountsNoElements()
         {
