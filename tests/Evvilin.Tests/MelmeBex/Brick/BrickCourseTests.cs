@@ -36,5 +36,19 @@ namespace Evvilin.Tests.MelmeBex.Brick
             Assert.Equal(-0.125, lay.CoursesList[1].Units[0].Origin.X, 6);
             Assert.Equal(0.11, lay.CoursesList[1].Elevation, 6);
         }
+
+        [Fact]
+        public void EmbeddedWallLaysNoCourseStartingAboveTheHeightLimit()
+        {
+            // 1.0 m high with a 0.10 m course pitch from 0.01: courses start at 0.01 … 0.91; the next
+            // one would start at 1.01, above the limit.
+            var r = Request(2.6, 1.0, BrickBond.Soga);
+            r.EmbedInHostWall = true;
+            var result = BondStrategyRegistry.CreatePipeline().BuildAsync(r, null, CancellationToken.None).Result;
+
+            Assert.True(result.Success, result.Error);
+            Assert.Equal(10, result.Value.Quantities.Courses);
+            Assert.All(result.Value.CoursesList, c => Assert.True(c.Elevation < 1.0, $"course at {c.Elevation}"));
+        }
     }
 }
