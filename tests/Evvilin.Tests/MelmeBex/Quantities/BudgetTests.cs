@@ -1,3 +1,4 @@
+using System.Linq;
 using MelmeBex.Models.Costos;
 using Xunit;
 
@@ -57,6 +58,44 @@ namespace Evvilin.Tests.MelmeBex.Quantities
 
             Assert.Equal(new[] { 120m, -20m, 200m }, flujo.ConvertAll(f => f.Ingreso));   // advance 20 % of 600, then last month's cost
             Assert.Equal(new[] { 20m, -200m, -300m }, flujo.ConvertAll(f => f.SaldoAcumulado));
+        }
+
+        [Fact]
+        public void SyncRetryAfterAFailedWriteAppendsTheNewRowAgain()
+        {
+            var p = Budget(taxOnProfitOnly: false);
+            var estado = new Budgeting.BudgetIndex();
+            var precios = new ContractDocuments.PriceCache();
+            var insumos = new ContractDocuments.PriceCache();
+            var metrados = new ContractDocuments.PriceCache();
+
+            // The first batch is never written (the workbook was locked), so its recordar is not called.
+            var primero = Budgeting.BudgetFile.BuildSyncPlan(p, null, estado, precios, insumos, metrados, out _);
+            var reintento = Budgeting.BudgetFile.BuildSyncPlan(p, null, estado, precios, insumos, metrados, out var recordar);
+
+            Assert.Equal(2, primero.FilasNuevas.Count);
+            Assert.Equal(primero.FilasNuevas.Select(f => f.FilaMatriz), reintento.FilasNuevas.Select(f => f.FilaMatriz));   // rows 5 and 6 again
+            Assert.Empty(reintento.Celdas);
+            recordar();
+            Assert.True(Budgeting.BudgetFile.BuildSyncPlan(p, null, estado, precios, insumos, metrados, out _).Vacio);
+        }
+
+        [Fact]
+        public void ImportedTextKeepsAQuotedDescriptionWithTheSeparatorInOneColumn()
+        {
+            string ruta = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "presupuesto-" + System.Guid.NewGuid().ToString("N") + ".csv");
+            System.IO.File.WriteAllLines(ruta, new[] { "01;OBRAS PROVISIONALES", "01.01;\"Cerco; malla\";m;40;12.5", "01.02;Tubo PVC 1/2\" SAP;m;10;3" });
+            try
+            {
+                var p = new Budgeting.BudgetImporter().ReadBudget(ruta);
+
+                var partidas = p!.Titulos.Single().SubTitulos.SelectMany(t => t.Partidas).ToList();
+                Assert.Equal(new[] { "Cerco; malla", "Tubo PVC 1/2\" SAP" }, partidas.Select(x => x.Descripcion));
+                Assert.Equal(new[] { "m", "m" }, partidas.Select(x => x.Unidad));
+                Assert.Equal(new[] { 40m, 10m }, partidas.Select(x => x.Metrado));
+                Assert.Equal(new[] { 12.5m, 3m }, partidas.Select(x => x.PrecioUnitario));
+            }
+            finally { System.IO.File.Delete(ruta); }
         }
     }
 }

@@ -69,5 +69,12 @@ namespace Evvilin.Tests.MelmeBex.Quantities
             Assert.All(tabla.Rows, r => Assert.Equal(6, r.Count));
             Assert.Equal("S/ " + 2100.0.ToString("0.00", System.Globalization.CultureInfo.GetCultureInfo("es-PE")), tabla.Rows.Last()[5]); // 12.5 x 80 + 10 x 110
         }
+
+        [Fact]
+        public void PaymentClauseSpellsNineHundredAndShortensUnoBeforeMilAndMillones()
+        {
+            Assert.Equal("veintiun mil novecientos cincuenta 00/100 XYZ", AmountWords.ToWords(21950, "XYZ"));
+            Assert.Equal("treinta y un millones 50/100 XYZ", AmountWords.ToWords(31000000.5, "XYZ"));
+        }
     }
 }
