@@ -44,5 +44,52 @@ namespace Evvilin.Tests.MelmeBex.Quantities
             Assert.True(byId[1].IsCriticalPath && byId[2].IsCriticalPath && byId[3].IsCriticalPath);
             Assert.False(byId[4].IsCriticalPath);
         }
+
+        [Fact]
+        public void ActivitiesLinkedInACycleAreStillScheduled()
+        {
+            var project = new Project4D
+            {
+                ProjectStart = new DateTime(2026, 1, 5),   // a Monday
+                Calendar = new WorkCalendar { WorkSaturday = false, WorkSunday = false },
+            };
+            // Cimentacion and Muros wait for each other: the cycle is broken in list order.
+            project.Activities.Add(Act(1, "Excavacion", 3));
+            project.Activities.Add(Act(2, "Cimentacion", 4, 1, 3));
+            project.Activities.Add(Act(3, "Muros", 5, 2));
+
+            var result = ProjectScheduler.Schedule(project);
+
+            var byId = project.Activities.ToDictionary(a => a.Id);
+            Assert.Equal(new DateTime(2026, 1, 8), byId[2].PlannedStart.Date);
+            Assert.Equal(new DateTime(2026, 1, 14), byId[3].PlannedStart.Date);
+            Assert.Equal(new DateTime(2026, 1, 20), result.FinDeProyecto.Date);
+        }
+
+        [Fact]
+        public void StartToFinishLinkGivesThePredecessorTheFloatOfItsSuccessor()
+        {
+            var project = new Project4D
+            {
+                ProjectStart = new DateTime(2026, 1, 5),   // a Monday
+                Calendar = new WorkCalendar { WorkSaturday = false, WorkSunday = false },
+            };
+            project.Activities.Add(Act(1, "Excavacion", 3));
+            // Encofrado must finish 5 working days after Excavacion starts.
+            var encofrado = Act(2, "Encofrado", 2);
+            encofrado.Predecessors.Add(new Dependency { PredecessorId = 1, Type = DependencyType.SF, LagDays = 5 });
+            project.Activities.Add(encofrado);
+            project.Activities.Add(Act(3, "Acero", 10));
+
+            var result = ProjectScheduler.Schedule(project);
+
+            var byId = project.Activities.ToDictionary(a => a.Id);
+            Assert.Equal(new DateTime(2026, 1, 12), byId[2].PlannedEnd.Date);
+            Assert.Equal(new DateTime(2026, 1, 16), result.FinDeProyecto.Date);
+            // Encofrado may finish 4 working days later, and Excavacion may start 4 days later.
+            Assert.Equal(4, result.HolguraDias[2]);
+            Assert.Equal(4, result.HolguraDias[1]);
+            Assert.False(byId[1].IsCriticalPath);
+        }
     }
 }
