@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using App.Quantities;
 using Autodesk.Revit.DB;
@@ -99,6 +102,33 @@ namespace Evvilin.Tests.MelmeBex.Quantities
             Assert.Equal(2.7, m.Altura, 6);
             Assert.Equal(0.13, m.Espesor, 6);
             Assert.Equal(10.8, service.ObtenerResumen(items).AreaTotal, 6);
+        }
+
+        [Fact]
+        public void SavingATakeoffLeavesAHistoryItCannotReadAsItIs()
+        {
+            // The history lives under the user's application data folder, pointed here at a temp folder.
+            string raiz = Path.Combine(Path.GetTempPath(), "evvilin-hist-" + Guid.NewGuid().ToString("N"));
+            string antes = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", raiz);
+            try
+            {
+                Excavation.VolumeHistoryStore.Save("Vivienda", new Dictionary<string, double> { ["Concreto"] = 12.5 });
+                string archivo = Directory.GetFiles(raiz, "Vivienda.json", SearchOption.AllDirectories).Single();
+                // Two earlier days, the second one with a date that does not parse.
+                string historia = "[{\"Fecha\":\"2025-03-01T10:00:00\",\"Metrados\":{\"Concreto\":10}},"
+                                + "{\"Fecha\":\"2025-03-0\",\"Metrados\":{\"Concreto\":11}}]";
+                File.WriteAllText(archivo, historia);
+
+                Excavation.VolumeHistoryStore.Save("Vivienda", new Dictionary<string, double> { ["Concreto"] = 13 });
+
+                Assert.Equal(historia, File.ReadAllText(archivo));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", antes);
+                if (Directory.Exists(raiz)) Directory.Delete(raiz, true);
+            }
         }
     }
 }
