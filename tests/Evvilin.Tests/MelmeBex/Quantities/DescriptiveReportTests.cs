@@ -27,5 +27,19 @@ namespace Evvilin.Tests.MelmeBex.Quantities
             Assert.Equal("Ana", vm.Reporte.ClientName);
             Assert.NotEmpty(vm.Reporte.Sections);
         }
+
+        [Fact]
+        public void SanitaryTakeoffCountsFixturesAsFixturesAndFittingsAsFittings()
+        {
+            var (doc, level, _) = TakeoffTests.Model();
+            foreach (var cat in new[] { BuiltInCategory.OST_PlumbingFixtures, BuiltInCategory.OST_PlumbingFixtures, BuiltInCategory.OST_PipeFitting })
+                doc.Add(new FamilyInstance { LevelId = level.Id, Category = new Category { Id = new ElementId(cat) } });
+
+            var modelo = new Excavation.TakeoffReportBuilder().BuildReport(doc, null);
+
+            var cuadro = modelo.Especialidades.Single(e => e.Disciplina == DocumentDiscipline.Instalaciones_Sanitarias).Cuadro;
+            Assert.Equal(2, cuadro.Single(r => r.Descripcion == "Aparatos sanitarios").Cantidad);
+            Assert.Equal(1, cuadro.Single(r => r.Descripcion == "Accesorios de tubería").Cantidad);
+        }
     }
 }
