@@ -46,5 +46,19 @@ namespace Evvilin.Tests.MelmeBex.Chat
             var validacion = new CreateStructuralViewsByLevelBundle().ValidateAsync(new Document()).GetAwaiter().GetResult();
             Assert.False(validacion.CanExecute);
         }
+
+        [Fact]
+        public void TheWallEstimatesCountWallsBesideAnInPlaceWall()
+        {
+            var muros = new Category { Id = new ElementId(BuiltInCategory.OST_Walls) };
+            var doc = new Document();
+            doc.Add(new Wall { Category = muros, WallType = new WallType { Function = WallFunction.Exterior } });
+            doc.Add(new Wall { Category = muros, WallType = new WallType { Function = WallFunction.Interior } });
+            // A wall modelled in place is a family instance in the walls category.
+            doc.Add(new FamilyInstance { Category = muros });
+
+            Assert.Equal(1, new DimensionExteriorWallsBundle().EstimateWorkloadAsync(doc).GetAwaiter().GetResult());
+            Assert.Equal(1, new DimensionInteriorWallsBundle().EstimateWorkloadAsync(doc).GetAwaiter().GetResult());
+        }
     }
 }

@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
+using Autodesk.Revit.UI;
+using MelmeBex.Helpers.Chat;
 using MelmeBex.Services.Chat;
 using Xunit;
 
@@ -64,6 +67,29 @@ namespace Evvilin.Tests.MelmeBex.Chat
             // With the local model gone too, the offline route reports its failure.
             var sinModelo = router.ProcessQueryAsync("¿cuántos muros hay?").GetAwaiter().GetResult();
             Assert.False(sinModelo.IsSuccess);
+        }
+
+        /// <summary>An AI service that answers every message with the given reply.</summary>
+        private sealed class ServicioIA : IAIService
+        {
+            public AIResponse Respuesta;
+            public Dictionary<string, object> GetDatasetTelemetry() => new Dictionary<string, object>();
+            public Task<AIResponse> ProcessIntelligentMessageAsync(string input, string context, Dictionary<string, object> metadata) => Task.FromResult(Respuesta);
+            public bool IsAIMode => true;
+            public void SetMode(bool aiMode) { }
+            public string GetCurrentModeDescription() => "";
+            public void Dispose() { }
+        }
+
+        [Fact]
+        public void TheChatShowsTheAIReplyWithItsSuggestions()
+        {
+            var ia = new ServicioIA { Respuesta = new AIResponse { Message = "Listo", Suggestions = { "crear vistas por nivel", "crear leyendas" } } };
+            var chat = new ChatWindowViewModel(ia, new UIApplication(new Autodesk.Revit.ApplicationServices.Application()));
+
+            chat.ProcessInputAsync("muros del tercer piso").GetAwaiter().GetResult();
+
+            Assert.Equal("Listo\n\nSuggestions: crear vistas por nivel|crear leyendas", chat.Messages.Last().Text);
         }
     }
 }
