@@ -179,16 +179,21 @@ namespace MelmeBex.Helpers.Chat
                                 // A failure on one level is logged and skipped so the other levels
                                 // still get views. The outer transaction still commits whatever
                                 // succeeded.
+                                ViewPlan view = null;
                                 try
                                 {
-                                    var view = ViewPlan.Create(doc, viewFamilyType, level.Id);
+                                    view = ViewPlan.Create(doc, viewFamilyType, level.Id);
                                     // Revit rejects a view name that is already in use. Running
                                     // this bundle again on the same model therefore ends up in the
                                     // catch block for those levels.
                                     view.Name = "Eléctrico - " + level.Name;
                                     createdViews.Add(view);
                                 }
-                                catch (Exception ex) { ErrorLogger.LogException("Chat", "ElectricalBundlesFactory.ExecuteAsync", ex); }
+                                catch (Exception ex)
+                                {
+                                    if (view != null) doc.Delete(view.Id);
+                                    ErrorLogger.LogException("Chat", "ElectricalBundlesFactory.ExecuteAsync", ex);
+                                }
                             }
                             tx.Commit();
                             // Reports the number of levels attempted against the number of views
@@ -264,7 +269,11 @@ namespace MelmeBex.Helpers.Chat
                                 BuiltInCategory.OST_LightingFixtures);
                             // One transaction covers all views, so a failure anywhere discards
                             // every tag placed in this run.
-                            tx.Commit();
+                            if (tx.Commit() != TransactionStatus.Committed)
+                            {
+                                result = BundleExecutionResult.Fail("No se pudieron guardar las etiquetas de luminarias");
+                                return;
+                            }
                             result = BundleExecutionResult.Ok("Luminarias etiquetadas", tagged, tagged);
                         }
                         catch (Exception ex)
