@@ -940,10 +940,11 @@ namespace MelmeBex.Helpers.Chat
                                                                 var line = Line.CreateBound(rowFixtures.First().Point, rowFixtures.Last().Point);
                                                                 foreach (var fixture in rowFixtures)
                                                                 {
-                                                                        // A fixture whose reference cannot be made is logged
+                                                                        // A fixture without a center left/right reference is
+                                                                        // left out, and one whose reference throws is logged
                                                                         // and left out; the row still gets a dimension if at
                                                                         // least two references remain.
-                                                                        try { var reference = new Reference(fixture.Element); refArray.Append(reference); }
+                                                                        try { var reference = (fixture.Element as FamilyInstance)?.GetReferences(FamilyInstanceReferenceType.CenterLeftRight).FirstOrDefault(); if (reference != null) refArray.Append(reference); }
                                                                         catch (System.Exception ex)
                                                                         {
                                                                                 Diagnostics2.ErrorLogger.LogException("Chat", "ElectricalDiscipline.DimensionLightingAsync", $"[ElectricalDiscipline] No se pudo agregar una referencia para la cota; se omite: {ex.Message}", ex);
@@ -1356,11 +1357,13 @@ namespace MelmeBex.Helpers.Chat
                                                                         var existingView = new FilteredElementCollector(doc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>().FirstOrDefault((v) => v.GenLevel?.Id == level.Id && v.Name.ToLower().Contains("elec"));
                                                                         if (existingView != null) continue;
                                                                         // Revit requires view names to be unique, so if the
-                                                                        // new name clashes with an existing view, the
-                                                                        // exception goes to the per-level catch and that
-                                                                        // level is skipped.
+                                                                        // new name clashes with an existing view, the new
+                                                                        // view is deleted, the exception goes to the
+                                                                        // per-level catch and that level is skipped.
                                                                         var newView = ViewPlan.Create(doc, viewType.Id, level.Id);
-                                                                        newView.Name = $"Eléctrica - {level.Name}"; if (template != null) newView.ViewTemplateId = template.Id;
+                                                                        try { newView.Name = $"Eléctrica - {level.Name}"; }
+                                                                        catch { doc.Delete(newView.Id); throw; }
+                                                                        if (template != null) newView.ViewTemplateId = template.Id;
                                                                         // The bottom-offset parameter is set to 8 only when
                                                                         // the view has it and it is writable; otherwise the
                                                                         // view keeps its default.
@@ -1558,10 +1561,9 @@ namespace MelmeBex.Helpers.Chat
                                         {
                                                 var elem = doc.GetElement(id);
                                                 var voltParam = elem.get_Parameter(BuiltInParameter.RBS_ELEC_VOLTAGE);
-                                                // Prints the parameter's raw AsDouble value rounded
-                                                // to a whole number with 'V' appended; no unit
-                                                // conversion is applied here.
-                                                if (voltParam != null) sb.AppendLine($"• {elem.Name}: {voltParam.AsDouble():F0}V");
+                                                // Prints the parameter's value formatted by Revit in
+                                                // the project's display units.
+                                                if (voltParam != null) sb.AppendLine($"• {elem.Name}: {voltParam.AsValueString()}");
                                         }
                                         return $"VOLTAJES ACTUALES\n\n{sb}\nModifica el parámetro 'Voltage' en Propiedades.";
                                 });
