@@ -67,20 +67,22 @@ namespace MelmeBex.Helpers.Chat
                             if (levels.Any())
                             {
                                 // The view type is the document's default for the
-                                // ViewTypeStructuralPlan group, and every view in the loop reuses
+                                // ViewTypeFloorPlan group, and every view in the loop reuses
                                 // it.
-                                var viewType = doc.GetDefaultElementTypeId(ElementTypeGroup.ViewTypeStructuralPlan);
+                                var viewType = doc.GetDefaultElementTypeId(ElementTypeGroup.ViewTypeFloorPlan);
                                 var level = levels.First();
 
                                 string[] categories = { "Muros", "Puertas", "Ventanas", "Mobiliario" };
                                 foreach (var cat in categories)
                                 {
                                     // A failure here, such as a duplicate view name, skips only
-                                    // this label, and the loop continues.
+                                    // this label, and the loop continues; a view whose rename
+                                    // fails is deleted again.
                                     try
                                     {
                                         var view = ViewPlan.Create(doc, viewType, level.Id);
-                                        view.Name = $"Vista {cat} - {level.Name}";
+                                        try { view.Name = $"Vista {cat} - {level.Name}"; }
+                                        catch { doc.Delete(view.Id); throw; }
                                         createdViews.Add(view);
                                     }
                                     catch (Exception ex) { Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureAdvancedBundles.ExecuteAsync", ex); }
