@@ -15,6 +15,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using MelmeBex.Models.Chat;
@@ -472,8 +473,9 @@ namespace MelmeBex.Helpers.Chat
         /// </summary>
         private string GenerateLocalResponse(string userInput)
         {
-            // Every rule below is a substring test on this lowercased text, checked from top to
-            // bottom, and the first hit returns. A greeting anywhere in the text therefore wins:
+            // Every rule below is a substring test on this lowercased text (a few short stems are
+            // kept from matching inside longer words), checked from top to bottom, and the first
+            // hit returns. A greeting anywhere in the text therefore wins:
             // "hola, quiero crear un muro" gets the greeting, not the wall answer. Lowercasing
             // keeps accents, so the unaccented phrases only match unaccented input.
             string lower = userInput.ToLowerInvariant();
@@ -580,7 +582,7 @@ namespace MelmeBex.Helpers.Chat
             if (lower.Contains("chiste") || lower.Contains("algo gracioso") || lower.Contains("hazme reir"))
                 return "¿Por qué los arquitectos no usan Revit sin café? ¡Porque necesitan 'filtrar' sus ideas! 😄 ¿Otro o ya me despides por mal comediante?";
 
-            if (lower.Contains("cuantos años") || lower.Contains("edad") || lower.Contains("cuando naciste"))
+            if (lower.Contains("cuantos años") || ContainsWord(lower, "edad") || lower.Contains("cuando naciste"))
                 return "En años humanos soy bastante joven, nací en 2024. Pero en años de IA, eso es como tener décadas de experiencia. ¡He procesado millones de líneas de código de Revit!";
 
             if (lower.Contains("sentimientos") || lower.Contains("emociones") || lower.Contains("sientes"))
@@ -589,7 +591,7 @@ namespace MelmeBex.Helpers.Chat
             if (lower.Contains("color favorito"))
                 return "Si tuviera que elegir, diría azul Revit. Ese tono del ribbon que ves todos los días. ¡Es como mi hogar visual!";
 
-            if (lower.Contains("comida") || lower.Contains("hambre") || lower.Contains("cafe") || lower.Contains("comer"))
+            if (lower.Contains("comida") || lower.Contains("hambre") || lower.Contains("cafe") || ContainsWord(lower, "comer"))
                 return "No puedo comer, ¡pero respeto profundamente el café! Los ingenieros funcionan con café y yo funciono con electricidad. ¿Ya tomaste tu dosis de cafeína hoy?";
 
             if (lower.Contains("musica") || lower.Contains("cancion") || lower.Contains("escuchas"))
@@ -648,11 +650,17 @@ namespace MelmeBex.Helpers.Chat
 
             // This is the last rule. If nothing above matched, the generic reply that follows is
             // returned, so the method never returns null or empty.
-            if (lower.Contains("lento") || lower.Contains("traba") || lower.Contains("congela"))
+            if (lower.Contains("lento") || Regex.IsMatch(lower, "traba(?!j)") || lower.Contains("congela"))
                 return "Revit lento: 1) Purgar no usados, 2) Cerrar vistas innecesarias, 3) Reducir detalle, 4) Eliminar DWG importados, 5) Actualizar drivers GPU, 6) Más RAM (32GB recomendado). ¿Cuál intentaste?";
 
             // ===================== RESPUESTA POR DEFECTO =====================
             return "Interesante pregunta. Puedo ayudarte con Revit, BIM, construcción, o simplemente conversar. Si me das más detalles sobre lo que necesitas, te puedo dar una respuesta más precisa. ¡Estoy aquí para lo que sea!";
+        }
+
+        // True when the word appears on its own, not inside a longer word.
+        private static bool ContainsWord(string text, string word)
+        {
+            return Regex.IsMatch(text, @"\b" + Regex.Escape(word) + @"\b");
         }
 
         /// <summary>
