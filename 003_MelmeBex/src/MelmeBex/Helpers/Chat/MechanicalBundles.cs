@@ -70,9 +70,10 @@ namespace MelmeBex.Helpers.Chat
                             {
                                 // A failure on one level is logged and skipped, so the remaining
                                 // levels still get their views.
+                                ViewPlan vp = null;
                                 try
                                 {
-                                    var vp = ViewPlan.Create(doc, vtid, level.Id);
+                                    vp = ViewPlan.Create(doc, vtid, level.Id);
                                     // View names must be unique, so a level whose name is already
                                     // taken throws here and is handled by the catch below.
                                     vp.Name = "Mecánico - " + level.Name;
@@ -80,6 +81,8 @@ namespace MelmeBex.Helpers.Chat
                                 }
                                 catch (Exception ex)
                                 {
+                                    if (vp != null)
+                                        doc.Delete(vp.Id);
                                     Diagnostics2.ErrorLogger.LogException("Chat", "MechanicalBundlesFactory.ExecuteAsync", ex);
                                 }
                             }
@@ -159,7 +162,11 @@ namespace MelmeBex.Helpers.Chat
                             // The helper returns a single count, which is passed as both processed
                             // and successful, so FailedItems is always 0 for this bundle.
                             int total = BulkOperationsHelper.TagElementsInMultipleViews(doc, views.Cast<View>().ToList(), BuiltInCategory.OST_MechanicalEquipment);
-                            trans.Commit();
+                            if (trans.Commit() != TransactionStatus.Committed)
+                            {
+                                result = BundleExecutionResult.Fail("No se pudieron guardar las etiquetas de equipos HVAC");
+                                return;
+                            }
                             result = BundleExecutionResult.Ok("Equipos HVAC etiquetados", total, total);
                         }
                         catch (Exception ex)
