@@ -732,10 +732,11 @@ namespace MelmeBex.Helpers.Chat
                                             Line dimLine = Line.CreateBound(locPoint.Point, wallPoint);
 
                                             // The dimension measures between the two references:
-                                            // the fixture instance and the wall.
+                                            // the fixture's front/back centre plane and the wall's
+                                            // interior face.
                                             ReferenceArray refArray = new ReferenceArray();
-                                            refArray.Append(new Reference(instance));
-                                            refArray.Append(new Reference(nearestWall));
+                                            refArray.Append(instance.GetReferences(FamilyInstanceReferenceType.CenterFrontBack).FirstOrDefault());
+                                            refArray.Append(HostObjectUtils.GetSideFaces(nearestWall, ShellLayerType.Interior).FirstOrDefault());
 
                                             // A failed dimension is logged and skipped without
                                             // rolling back the others.
@@ -1650,8 +1651,9 @@ namespace MelmeBex.Helpers.Chat
         }
 
         /// <summary>
-        /// Sums the raw RBS_PIPE_FLOW_PARAM value over pipes whose value is above zero, labels the
-        /// sum as GPM, and shows it converted to L/min. It is read-only.
+        /// Sums the RBS_PIPE_FLOW_PARAM value, converted from internal cubic feet per second to
+        /// GPM, over pipes whose value is above zero, and shows it converted to L/min. It is
+        /// read-only.
         /// </summary>
         private async Task<CommandResult> AnalyzeFlowsAsync(UIApplication uiApp, RevitExternalEventHandler eventHandler)
         {
@@ -1677,7 +1679,7 @@ namespace MelmeBex.Helpers.Chat
                             var flowParam = pipe.get_Parameter(BuiltInParameter.RBS_PIPE_FLOW_PARAM);
                             if (flowParam != null)
                             {
-                                double flow = flowParam.AsDouble();
+                                double flow = flowParam.AsDouble() * 448.831;
                                 // Zero and negative flows count neither toward the sum nor toward
                                 // "Tuberías con flujo". For example, flows of 5, 0 and 3 give a
                                 // total of 8 from 2 pipes.
