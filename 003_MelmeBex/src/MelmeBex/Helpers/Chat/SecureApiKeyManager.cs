@@ -108,8 +108,8 @@ namespace MelmeBex.Helpers.Chat
             }
             catch (Exception ex)
             {
-                // Any failure, including one from reading the file, is logged and returned as
-                // null, the same as a missing key.
+                // Any failure is logged and returned as null, the same as a missing key; a file
+                // that cannot be read was already treated as holding no key.
                 _logger.Error($"Error getting API key '{keyName}'", ex);
                 return null;
             }
@@ -183,10 +183,13 @@ namespace MelmeBex.Helpers.Chat
         private string GetStoredKey(string keyName)
         {
             // Taken on reads too, so a read in this process does not see the file while another
-            // thread is rewriting it.
+            // thread is rewriting it. A file that cannot be read counts as holding no key here,
+            // so GetApiKey still falls back to the environment.
             lock (_lockObj)
             {
-                var keys = LoadAllKeys();
+                Dictionary<string, string> keys;
+                try { keys = LoadAllKeys(); }
+                catch { return null; }
                 if (keys.TryGetValue(keyName, out var encrypted))
                 {
                     // Decrypt returns null on bad Base64 or a failed Unprotect, which makes
@@ -202,8 +205,8 @@ namespace MelmeBex.Helpers.Chat
             if (!File.Exists(_storagePath))
                 return new Dictionary<string, string>();
             
-            // Any read or parse error gives an empty dictionary, so a later StoreApiKey rewrites
-            // the file with only its own entry and the unreadable contents are lost.
+            // Any read or parse error is passed to the caller, so a store or removal fails
+            // instead of rewriting the file without the entries it could not read.
             try
             {
                 string encryptedJson = File.ReadAllText(_storagePath);
@@ -222,8 +225,8 @@ namespace MelmeBex.Helpers.Chat
             }
             catch
             {
-                // Si el fitxer està malmès, retornar buit
-                return new Dictionary<string, string>();
+                // Si el fitxer està malmès o bloquejat, propagar l'error
+                throw;
             }
         }
 
