@@ -92,7 +92,8 @@ namespace MelmeBex.Helpers.Chat
                                     // The name comes from the level, e.g. level "Nivel 1" gives
                                     // "Estructural - Nivel 1"; the view is counted in createdViews
                                     // only after this rename succeeds.
-                                    newView.Name = $"Estructural - {level.Name}";
+                                    try { newView.Name = $"Estructural - {level.Name}"; }
+                                    catch { doc.Delete(newView.Id); throw; }
                                     createdViews.Add(newView);
                                 }
                                 catch (Exception ex) { Diagnostics2.ErrorLogger.LogException("Chat", "StructureBundlesFactory.ExecuteAsync", ex); } // Vista ya existe, continuar
@@ -199,7 +200,11 @@ namespace MelmeBex.Helpers.Chat
                             // not assignable to that type in C#; all tagging for every view
                             // happens inside this one transaction.
                             int taggedCount = BulkOperationsHelper.TagElementsInMultipleViews(doc, plans.Cast<Autodesk.Revit.DB.View>().ToList(), BuiltInCategory.OST_StructuralColumns);
-                            trans.Commit();
+                            if (trans.Commit() != TransactionStatus.Committed)
+                            {
+                                result = BundleExecutionResult.Fail("No se pudieron guardar las etiquetas de columnas");
+                                return;
+                            }
                             // taggedCount fills both counts, so the result reports only what the
                             // helper counted as tagged.
                             result = BundleExecutionResult.Ok($"Columnas etiquetadas", taggedCount, taggedCount);
@@ -228,11 +233,12 @@ namespace MelmeBex.Helpers.Chat
         /// Counts placed columns; WhereElementIsNotElementType drops family types so only instances
         /// count. The round trip through int leaves the category unchanged.
         /// </summary>
-        public async Task<int> EstimateWorkloadAsync(Document doc) => await Task.Run(() =>
+        public async Task<int> EstimateWorkloadAsync(Document doc)
         {
+            await Task.CompletedTask;
             var cat = (int)BuiltInCategory.OST_StructuralColumns;
             return new FilteredElementCollector(doc).OfCategory((BuiltInCategory)cat).WhereElementIsNotElementType().ToList().Count;
-        });
+        }
         
         public async Task<BundleValidationResult> ValidateAsync(Document doc)
         {
@@ -287,7 +293,11 @@ namespace MelmeBex.Helpers.Chat
                             // OST_StructuralFraming covers every framing instance, beams and
                             // braces alike, so all of them in the plans are candidates for tags.
                             int taggedCount = BulkOperationsHelper.TagElementsInMultipleViews(doc, plans.Cast<Autodesk.Revit.DB.View>().ToList(), BuiltInCategory.OST_StructuralFraming);
-                            trans.Commit();
+                            if (trans.Commit() != TransactionStatus.Committed)
+                            {
+                                result = BundleExecutionResult.Fail("No se pudieron guardar las etiquetas de vigas");
+                                return;
+                            }
                             // The single tag count is reported as both figures.
                             result = BundleExecutionResult.Ok($"Vigas etiquetadas", taggedCount, taggedCount);
                         }
@@ -307,14 +317,15 @@ namespace MelmeBex.Helpers.Chat
         }
         
         /// <summary>
-        /// Counts placed framing instances, excluding family types, run through Task.Run like the
+        /// Counts placed framing instances, excluding family types, synchronously like the
         /// column estimate.
         /// </summary>
-        public async Task<int> EstimateWorkloadAsync(Document doc) => await Task.Run(() =>
+        public async Task<int> EstimateWorkloadAsync(Document doc)
         {
+            await Task.CompletedTask;
             var cat = (int)BuiltInCategory.OST_StructuralFraming;
             return new FilteredElementCollector(doc).OfCategory((BuiltInCategory)cat).WhereElementIsNotElementType().ToList().Count;
-        });
+        }
         
         public async Task<BundleValidationResult> ValidateAsync(Document doc)
         {
@@ -368,7 +379,11 @@ namespace MelmeBex.Helpers.Chat
                             // category is the only input that changes.
                             int taggedCount = BulkOperationsHelper.TagElementsInMultipleViews(doc, plans.Cast<Autodesk.Revit.DB.View>().ToList(), BuiltInCategory.OST_StructuralFoundation);
                             
-                            trans.Commit();
+                            if (trans.Commit() != TransactionStatus.Committed)
+                            {
+                                result = BundleExecutionResult.Fail("No se pudieron guardar las etiquetas de fundaciones");
+                                return;
+                            }
                             // The tag count fills both figures of the Ok result.
                             result = BundleExecutionResult.Ok($"Fundaciones etiquetadas", taggedCount, taggedCount);
                         }
@@ -388,8 +403,8 @@ namespace MelmeBex.Helpers.Chat
         }
         
         /// <summary>
-        /// Unlike the column and beam estimates, this one counts foundation instances synchronously
-        /// without Task.Run.
+        /// Like the column and beam estimates, this one counts foundation instances synchronously
+        /// on the calling thread.
         /// </summary>
         public async Task<int> EstimateWorkloadAsync(Document doc)
         {
@@ -454,7 +469,10 @@ namespace MelmeBex.Helpers.Chat
                                 .FirstOrDefault(vft => vft.ViewFamily == ViewFamily.StructuralPlan);
                             
                             if (planViewFamilyType == null)
+                            {
+                                result = BundleExecutionResult.Fail("No hay tipo de vista de planta estructural en el proyecto");
                                 return;
+                            }
 
                             // Counts only views whose creation, crop assignment and rename all
                             // succeeded.
@@ -488,10 +506,11 @@ namespace MelmeBex.Helpers.Chat
 
                                     // The name comes from the scope box, e.g. box "Zona A" gives
                                     // "Estructural - Zona A".
-                                    newView.Name = $"Estructural - {scopeBox.Name}";
+                                    try { newView.Name = $"Estructural - {scopeBox.Name}"; }
+                                    catch { doc.Delete(newView.Id); throw; }
                                     createdViews++;
                                 }
-                                catch (Exception ex) { Microsoft.Extensions.Logging.LoggerExtensions.LogDebug(Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance, ex, "{Operation}", "StructureBundlesFactory..ctor"); } // Vista ya existe, continuar
+                                catch (Exception ex) { Diagnostics2.ErrorLogger.LogException("Chat", "StructureBundlesFactory.ExecuteAsync", ex); } // Vista ya existe, continuar
                             }
 
                             // Commit runs once after all boxes, so the new views enter the model
@@ -521,11 +540,12 @@ namespace MelmeBex.Helpers.Chat
         /// <summary>
         /// Counts placed scope boxes, one view expected per box.
         /// </summary>
-        public async Task<int> EstimateWorkloadAsync(Document doc) => await Task.Run(() =>
+        public async Task<int> EstimateWorkloadAsync(Document doc)
         {
+            await Task.CompletedTask;
             var cat = (int)BuiltInCategory.OST_VolumeOfInterest;
             return new FilteredElementCollector(doc).OfCategory((BuiltInCategory)cat).WhereElementIsNotElementType().ToList().Count;
-        });
+        }
         
         public async Task<BundleValidationResult> ValidateAsync(Document doc)
         {
@@ -614,11 +634,12 @@ namespace MelmeBex.Helpers.Chat
         /// Counts placed columns, not views, so the estimate does not grow with the number of
         /// plans.
         /// </summary>
-        public async Task<int> EstimateWorkloadAsync(Document doc) => await Task.Run(() =>
+        public async Task<int> EstimateWorkloadAsync(Document doc)
         {
+            await Task.CompletedTask;
             var cat = (int)BuiltInCategory.OST_StructuralColumns;
             return new FilteredElementCollector(doc).OfCategory((BuiltInCategory)cat).WhereElementIsNotElementType().ToList().Count;
-        });
+        }
         
         public async Task<BundleValidationResult> ValidateAsync(Document doc)
         {
@@ -697,13 +718,14 @@ namespace MelmeBex.Helpers.Chat
         }
         
         /// <summary>
-        /// Counts placed foundation instances through Task.Run.
+        /// Counts placed foundation instances on the calling thread.
         /// </summary>
-        public async Task<int> EstimateWorkloadAsync(Document doc) => await Task.Run(() =>
+        public async Task<int> EstimateWorkloadAsync(Document doc)
         {
+            await Task.CompletedTask;
             var cat = (int)BuiltInCategory.OST_StructuralFoundation;
             return new FilteredElementCollector(doc).OfCategory((BuiltInCategory)cat).WhereElementIsNotElementType().ToList().Count;
-        });
+        }
         
         public async Task<BundleValidationResult> ValidateAsync(Document doc)
         {
@@ -782,12 +804,13 @@ namespace MelmeBex.Helpers.Chat
             });
         }
         
-        public async Task<int> EstimateWorkloadAsync(Document doc) => await Task.Run(() =>
+        public async Task<int> EstimateWorkloadAsync(Document doc)
         {
+            await Task.CompletedTask;
             // Counts grid instances, excluding types.
             var cat = (int)BuiltInCategory.OST_Grids;
             return new FilteredElementCollector(doc).OfCategory((BuiltInCategory)cat).WhereElementIsNotElementType().ToList().Count;
-        });
+        }
         
         public async Task<BundleValidationResult> ValidateAsync(Document doc)
         {
@@ -865,12 +888,13 @@ namespace MelmeBex.Helpers.Chat
             });
         }
         
-        public async Task<int> EstimateWorkloadAsync(Document doc) => await Task.Run(() =>
+        public async Task<int> EstimateWorkloadAsync(Document doc)
         {
+            await Task.CompletedTask;
             // Counts placed generic model instances.
             var cat = (int)BuiltInCategory.OST_GenericModel;
             return new FilteredElementCollector(doc).OfCategory((BuiltInCategory)cat).WhereElementIsNotElementType().ToList().Count;
-        });
+        }
         
         public async Task<BundleValidationResult> ValidateAsync(Document doc)
         {
