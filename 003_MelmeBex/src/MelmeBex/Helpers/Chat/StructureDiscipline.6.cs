@@ -6,8 +6,8 @@
  * lengths from feet to metres, add up quantities per category and format a Spanish report using
  * fixed unit rates. The selection methods read the current selection ids: rotation and deletion
  * each change the model inside a single transaction, while the material listing only reads. Column
- * placement opens a transaction, takes the first column type and a level, asks the user for a
- * point and commits only when an instance was created. Every method wraps its work in an outer
+ * placement asks the user for a point, then opens a transaction, takes the first column type and
+ * a level and commits only when an instance was created. Every method wraps its work in an outer
  * catch that logs the error and returns a failed CommandResult, so callers always receive a result
  * rather than an exception.
  */
@@ -64,10 +64,11 @@ namespace MelmeBex.Helpers.Chat
                             try
                             {
                                 // Tries the parameter named b first and falls back to Width; depth
-                                // works the same way with h and then Depth. A family that has
-                                // neither name for a dimension is skipped without being counted.
-                                var width = col.LookupParameter("b") ?? col.LookupParameter("Width");
-                                var depth = col.LookupParameter("h") ?? col.LookupParameter("Depth");
+                                // works the same way with h and then Depth, on the instance and
+                                // then on its type. A family that has neither name for a dimension
+                                // is skipped without being counted.
+                                var width = col.LookupParameter("b") ?? col.LookupParameter("Width") ?? col.Symbol?.LookupParameter("b") ?? col.Symbol?.LookupParameter("Width");
+                                var depth = col.LookupParameter("h") ?? col.LookupParameter("Depth") ?? col.Symbol?.LookupParameter("h") ?? col.Symbol?.LookupParameter("Depth");
                                 // Column height comes from the instance length built-in parameter
                                 // rather than from levels.
                                 var height = col.get_Parameter(BuiltInParameter.INSTANCE_LENGTH_PARAM);
@@ -112,8 +113,8 @@ namespace MelmeBex.Helpers.Chat
                         {
                             try
                             {
-                                var width = beam.LookupParameter("b") ?? beam.LookupParameter("Width");
-                                var height = beam.LookupParameter("h") ?? beam.LookupParameter("Depth");
+                                var width = beam.LookupParameter("b") ?? beam.LookupParameter("Width") ?? beam.Symbol?.LookupParameter("b") ?? beam.Symbol?.LookupParameter("Width");
+                                var height = beam.LookupParameter("h") ?? beam.LookupParameter("Depth") ?? beam.Symbol?.LookupParameter("h") ?? beam.Symbol?.LookupParameter("Depth");
 
                                 // Beam length is taken from the location curve. A beam without one
                                 // reaches continue before any total or count changes.
@@ -284,8 +285,8 @@ namespace MelmeBex.Helpers.Chat
                             {
                                 // En modelos estructurales simplificados, no hay info de acero
                                 // Calculamos estimado basado en volumen y porcentaje típico
-                                var width = col.LookupParameter("b") ?? col.LookupParameter("Width");
-                                var depth = col.LookupParameter("h") ?? col.LookupParameter("Depth");
+                                var width = col.LookupParameter("b") ?? col.LookupParameter("Width") ?? col.Symbol?.LookupParameter("b") ?? col.Symbol?.LookupParameter("Width");
+                                var depth = col.LookupParameter("h") ?? col.LookupParameter("Depth") ?? col.Symbol?.LookupParameter("h") ?? col.Symbol?.LookupParameter("Depth");
                                 var height = col.get_Parameter(BuiltInParameter.INSTANCE_LENGTH_PARAM);
 
                                 if (width != null && depth != null && height != null)
@@ -328,8 +329,8 @@ namespace MelmeBex.Helpers.Chat
                         {
                             try
                             {
-                                var width = beam.LookupParameter("b") ?? beam.LookupParameter("Width");
-                                var height = beam.LookupParameter("h") ?? beam.LookupParameter("Depth");
+                                var width = beam.LookupParameter("b") ?? beam.LookupParameter("Width") ?? beam.Symbol?.LookupParameter("b") ?? beam.Symbol?.LookupParameter("Width");
+                                var height = beam.LookupParameter("h") ?? beam.LookupParameter("Depth") ?? beam.Symbol?.LookupParameter("h") ?? beam.Symbol?.LookupParameter("Depth");
 
                                 var locationCurve = beam.Location as LocationCurve;
                                 // As in the formwork pass, beams without a location curve are
@@ -672,8 +673,17 @@ namespace MelmeBex.Helpers.Chat
                     var doc = app.ActiveUIDocument?.Document;
                     var uidoc = app.ActiveUIDocument;
                     
-                    // The transaction is opened before any checks, so each early exit below rolls
-                    // it back to leave the model untouched.
+                    // The point is picked before the transaction opens, since the host refuses
+                    // interactive picks while one is open. A null point means cancellation.
+                    var point = RevitElementHelpers.PickPoint(uidoc, "Selecciona ubicación de la columna");
+                    if (point == null)
+                    {
+                        resultMessage = "Operación cancelada.";
+                        return;
+                    }
+                    
+                    // The transaction is opened before the type and level checks, so each early
+                    // exit below rolls it back to leave the model untouched.
                     using (Transaction t = new Transaction(doc, "Crear Columnas"))
                     {
                         t.Start();
@@ -712,16 +722,6 @@ namespace MelmeBex.Helpers.Chat
                                 return;
                             }
                             
-                            // A null point is how cancellation is recognised. The rollback then
-                            // also undoes any type activation made above.
-                            var point = RevitElementHelpers.PickPoint(uidoc, "Selecciona ubicación de la columna");
-                            if (point == null)
-                            {
-                                resultMessage = "Operación cancelada.";
-                                t.RollBack();
-                                return;
-                            }
-                            
                             // Placed as StructuralType.Column at the picked point on the chosen
                             // level.
                             var column = doc.Create.NewFamilyInstance(point, columnType, level, StructuralType.Column);
@@ -738,7 +738,7 @@ namespace MelmeBex.Helpers.Chat
                         }
                         catch (Exception ex)
                         {
-                            // Any failure during lookup, picking or placement rolls back the whole
+                            // Any failure during lookup or placement rolls back the whole
                             // transaction and is reported only as message text, without logging.
                             resultMessage = $"Error: {ex.Message}";
                             t.RollBack();
