@@ -87,7 +87,11 @@ namespace MelmeBex.Helpers.Chat
 
                             // Commit comes before the result is built, so an Ok result always
                             // means the tags were saved.
-                            trans.Commit();
+                            if (trans.Commit() != TransactionStatus.Committed)
+                            {
+                                result = BundleExecutionResult.Fail("No se pudieron guardar las etiquetas de puertas");
+                                return;
+                            }
 
                             result = BundleExecutionResult.Ok(
                                 "Puertas etiquetadas",
@@ -201,8 +205,8 @@ namespace MelmeBex.Helpers.Chat
 
                 eventHandler.RevitAction = (app) =>
                 {
-                    // A null active document flows straight into the Transaction constructor,
-                    // because nothing checks for it in between.
+                    // The handler runs this action only when Revit has an active document
+                    // (ValidateUIApplication), so doc is never null here.
                     Document doc = app.ActiveUIDocument?.Document;
                     using (Transaction trans = new Transaction(doc, "Etiquetar Ventanas"))
                     {
@@ -222,7 +226,11 @@ namespace MelmeBex.Helpers.Chat
                             int tagsCount = Services.Chat.BulkOperationsHelper.TagElementsInMultipleViews(
                                 doc, views.Cast<View>().ToList(), BuiltInCategory.OST_Windows);
 
-                            trans.Commit();
+                            if (trans.Commit() != TransactionStatus.Committed)
+                            {
+                                result = BundleExecutionResult.Fail("No se pudieron guardar las etiquetas de ventanas");
+                                return;
+                            }
 
                             result = BundleExecutionResult.Ok(
                                 "Ventanas etiquetadas",
@@ -345,7 +353,11 @@ namespace MelmeBex.Helpers.Chat
                             int tagsCount = Services.Chat.BulkOperationsHelper.TagElementsInMultipleViews(
                                 doc, views.Cast<View>().ToList(), BuiltInCategory.OST_Rooms);
 
-                            trans.Commit();
+                            if (trans.Commit() != TransactionStatus.Committed)
+                            {
+                                result = BundleExecutionResult.Fail("No se pudieron guardar las etiquetas de habitaciones");
+                                return;
+                            }
 
                             // As with the other commands, one count is reported both as elements
                             // modified and as elements processed.
