@@ -625,7 +625,7 @@ namespace MelmeBex.Helpers.Cuantificacion
                 // fill.
                 var textColor = IsLightColor(hex) ? XLColor.FromHtml("#1D1D1F") : XLColor.White;
 
-                var elementos = disc.Categorias.Sum(c => c.TotalElementos);
+                var elementos = disc.Categorias?.Sum(c => c.TotalElementos) ?? 0;
 
                 ws.Cell(r, 1).Value = disc.Nombre;
                 ws.Cell(r, 1).Style.Font.SetBold(true)
@@ -634,7 +634,7 @@ namespace MelmeBex.Helpers.Cuantificacion
 
                 // Empty partida codes are dropped and duplicates removed. The rest are sorted with
                 // ComparadorCodigoNormativo and listed comma-separated in one cell.
-                var partidasDistintas = disc.Categorias
+                var partidasDistintas = (disc.Categorias ?? Enumerable.Empty<CategoriaExportData>())
                     .Select(c => c.Partida().Codigo)
                     .Where(x => !string.IsNullOrEmpty(x))
                     .Distinct()
@@ -642,11 +642,11 @@ namespace MelmeBex.Helpers.Cuantificacion
                     .ToList();
                 ws.Cell(r, 2).Value = string.Join(", ", partidasDistintas);
 
-                ws.Cell(r, 3).Value = disc.Categorias.Count;
+                ws.Cell(r, 3).Value = disc.Categorias?.Count ?? 0;
                 ws.Cell(r, 4).Value = elementos;
                 // CON DATOS counts only the categories that have at least one data row, while
                 // CATEGORIAS counts all of them.
-                ws.Cell(r, 5).Value = disc.Categorias.Count(c => c.Filas.Count > 0);
+                ws.Cell(r, 5).Value = disc.Categorias?.Count(c => c.Filas.Count > 0) ?? 0;
                 ws.Cell(r, 6).Value = hex;
                 ws.Cell(r, 6).Style.Fill.SetBackgroundColor(XLColor.FromHtml(hex))
                     .Font.SetFontColor(textColor).Font.SetFontSize(8);
@@ -690,7 +690,7 @@ namespace MelmeBex.Helpers.Cuantificacion
             // Partida() and MetradoPartida.Calcular. Rows are ordered by partida code with
             // ComparadorCodigoNormativo, then by category name ignoring case.
             var filas = request.Disciplinas
-                .SelectMany(d => d.Categorias
+                .SelectMany(d => (d.Categorias ?? Enumerable.Empty<CategoriaExportData>())
                     .Where(c => c.Filas.Count > 0)
                     .Select(c => new { Disc = d, Cat = c }))
                 .Select(x => new
