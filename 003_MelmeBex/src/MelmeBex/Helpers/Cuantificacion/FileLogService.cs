@@ -65,9 +65,9 @@ namespace MelmeBex.Helpers.Cuantificacion
         private void Write(string level, string message)
         {
             // Tras Dispose se ignoran los mensajes.
-            if (_disposed) return;
             lock (_lock)
             {
+                if (_disposed) return;
                 // The timestamp is taken when the message is queued, not when it is written, so a
                 // line keeps its real time even if it is flushed much later.
                 _buffer.Add($"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] [{level}] {message}");
@@ -146,11 +146,14 @@ namespace MelmeBex.Helpers.Cuantificacion
         /// <inheritdoc/>
         public void Dispose()
         {
-            if (_disposed) return;
-            // The flag is set only after flushing, so the remaining lines are written first; after
-            // that Write ignores every new message.
-            Flush();
-            _disposed = true;
+            lock (_lock)
+            {
+                if (_disposed) return;
+                // The flag is set only after flushing, so the remaining lines are written first; after
+                // that Write ignores every new message.
+                FlushInterno();
+                _disposed = true;
+            }
         }
     }
 }
