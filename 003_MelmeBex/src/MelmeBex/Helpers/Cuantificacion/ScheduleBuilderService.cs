@@ -1527,6 +1527,7 @@ namespace MelmeBex.Helpers.Cuantificacion
         {
             if (string.IsNullOrEmpty(name)) return false;
             string lower = name.ToLowerInvariant();
+            if (lower.Contains("offset") || lower.Contains("desfase")) return false;   // desfases: longitudes, no niveles
             return lower.Contains("level")  ||
                    lower.Contains("nivel")  ||
                    lower.Contains("constraint") ||
