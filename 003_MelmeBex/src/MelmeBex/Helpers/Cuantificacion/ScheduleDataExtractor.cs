@@ -492,7 +492,7 @@ namespace MelmeBex.Helpers.Cuantificacion
             { "Slope", new BuiltInParameter[] { BuiltInParameter.ROOF_SLOPE, BuiltInParameter.STRUCTURAL_FRAME_CUT_PITCH } },
             { "Size", new BuiltInParameter[] { BuiltInParameter.RBS_CALCULATED_SIZE } },
             { "System Type", new BuiltInParameter[] { BuiltInParameter.RBS_SYSTEM_CLASSIFICATION_PARAM, BuiltInParameter.RBS_DUCT_SYSTEM_TYPE_PARAM } },
-            { "Structural Usage", new BuiltInParameter[] { BuiltInParameter.STRUCTURAL_FAMILY_USAGE_PARAM, BuiltInParameter.STRUCTURAL_MATERIAL_PARAM } },
+            { "Structural Usage", new BuiltInParameter[] { BuiltInParameter.STRUCTURAL_FAMILY_USAGE_PARAM } },
             { "Column Location Mark", new BuiltInParameter[] { BuiltInParameter.COLUMN_LOCATION_MARK } },
             { "Bar Diameter", new BuiltInParameter[] { BuiltInParameter.REBAR_BAR_DIAMETER } },
             { "Total Bar Length", new BuiltInParameter[] { BuiltInParameter.REBAR_ELEM_TOTAL_LENGTH } },
