@@ -327,10 +327,11 @@ namespace MelmeBex.Helpers.Encofra
             // Fallback a BaseElevation si falla la detección.
             try
             {
-                // BaseElevation wins only when it is more than 0.01 ft above the stair's base
-                // level. Example: level at 0 and BaseElevation 5 gives 5. A run starting at the
-                // base level keeps the level height.
-                double be = run.BaseElevation;
+                // The run's BaseElevation is relative to the stair's base, so it is added to it.
+                // It wins only when it is more than 0.01 ft above the stair's base level. Example:
+                // level at 0 and BaseElevation 5 gives 5. A run starting at the base level keeps
+                // the level height.
+                double be = stairs.BaseElevation + run.BaseElevation;
                 return be > fallback + 0.01 ? be : fallback;
             }
             catch { return fallback; }
@@ -854,8 +855,9 @@ namespace MelmeBex.Helpers.Encofra
         {
             try
             {
-                double baseZ = run.BaseElevation;
-                double topZ = run.TopElevation;
+                double stairsBaseZ = run.GetStairs().BaseElevation;
+                double baseZ = stairsBaseZ + run.BaseElevation;
+                double topZ = stairsBaseZ + run.TopElevation;
                 double width = run.ActualRunWidth;
                 int risers = run.ActualRisersNumber;
                 if (width <= TOLERANCE || risers <= 0) return null;
@@ -2409,7 +2411,8 @@ namespace MelmeBex.Helpers.Encofra
                 if (puntalesGrid == null || puntalesGrid.Count < 2) return;
 
                 // Braces lie in a vertical plane along the row. Their width axis is the run
-                // lateral, or world Y when no run frame is given (the face-based grid).
+                // lateral, or the horizontal perpendicular to each brace when no run frame is
+                // given (the face-based grid).
                 XYZ wAxis = (info != null ? info.Lateral : null) ?? XYZ.BasisY;
                 double grosor = Math.Max(_params.GrosorTornapunta, 0.05);
                 // An AlturaTornapunta of zero means automatic height. A set value is raised to at
@@ -2436,7 +2439,8 @@ namespace MelmeBex.Helpers.Encofra
                         double z = Math.Min(pieA.Z, pieB.Z) + (alturaAuto ? altMin * 0.6 : Math.Min(alturaFija, altMin * 0.9));
                         XYZ p1 = new XYZ(pieA.X, pieA.Y, z);
                         XYZ p2 = new XYZ(pieB.X, pieB.Y, z);
-                        if (CrearDiagonalEntrePuntos(p1, p2, wAxis, grosor, $"Arriostre_{i}_{j}", "ESCALERA_Arriostre")) creados++;
+                        XYZ wBrace = info != null ? wAxis : XYZ.BasisZ.CrossProduct(p2 - p1);
+                        if (CrearDiagonalEntrePuntos(p1, p2, wBrace, grosor, $"Arriostre_{i}_{j}", "ESCALERA_Arriostre")) creados++;
                     }
                 }
                 EncofradoUtils.Log(LOG_PREFIX, $"Arriostres horizontales: {creados}", EncofradoUtils.LogLevel.Info);
