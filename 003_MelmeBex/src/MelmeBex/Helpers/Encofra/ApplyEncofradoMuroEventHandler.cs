@@ -466,6 +466,7 @@ namespace MelmeBex.Helpers.Encofra
             bool paramsQuant = EncofradoParameters.Asegurar(_document, app);
 
             _categoryId = new ElementId(BuiltInCategory.OST_GenericModel);
+            _campoTerreno = null;
 
             // One transaction for the whole selection: every piece created, trimmed and replaced
             // below commits or rolls back together.
@@ -2130,7 +2131,7 @@ namespace MelmeBex.Helpers.Encofra
                     cabeza - e * t + hacia * (esp * 0.5)
                 };
                 EncofradoUtils.AgregarClavos(_writer, origen, hacia.Negate(),
-                    largoUtil, _parametros.ClavoVuelo, diam, _materialId, "Clavo Tornapunta");
+                    largoUtil, _parametros.ClavoVuelo, diam, MaterialAcero, "Clavo Tornapunta");
             }
             catch (Exception ex)
             {
@@ -2392,8 +2393,8 @@ namespace MelmeBex.Helpers.Encofra
         /// <summary>Cota del terreno bajo un punto, interpolada desde los puntos del terreno</summary>
         private double CotaTerrenoEn(double x, double y, double fallback)
         {
-            // Built on first use from all topography points and kept in the field, so later walls
-            // and later runs reuse the same points.
+            // Built on first use in each run from all topography points and kept in the field, so
+            // later walls of the same run reuse the same points.
             if (_campoTerreno == null)
                 _campoTerreno = ContractDocuments.InverseDistanceInterpolator.Create(RecolectarPuntosTerreno(), fallback);
             // With no terrain points the caller's fallback, the wall base, is returned.
