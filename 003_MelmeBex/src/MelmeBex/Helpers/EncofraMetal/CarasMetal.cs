@@ -546,11 +546,13 @@ namespace MelmeBex.Helpers.EncofraMetal
             {
                 var u = BooleanOperationsUtils.ExecuteBooleanOperation(a, b, BooleanOperationsType.Intersect);
                 // Only an overlap above 1e-6 counts as a clash, so faces that just touch do not.
-                // Any engine failure is reported as no clash.
+                // An engine failure is logged and reported as no clash, as Penetra in MotorMetal
+                // does: it happens most with coincident faces, that is with pieces that only touch.
                 return u != null && u.Volume > 1e-6;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ErrorLogger.LogException("EncofraMetal", "CarasMetal.Choca", ex);
                 return false;
             }
         }
