@@ -98,7 +98,7 @@ namespace MelmeBex.Helpers.EncofraMetal
             // element is created and null is returned.
             var sols = solidos.Where(s => s != null && s.Volume > 1e-12).Cast<GeometryObject>().ToList();
             if (sols.Count == 0) return null;
-            DirectShape ds;
+            DirectShape ds = null;
             // A failure while creating or setting up the shape logs a warning and returns null
             // before any total changes, so the summary counts only shapes that reached this point.
             try
@@ -114,6 +114,8 @@ namespace MelmeBex.Helpers.EncofraMetal
             catch (Exception ex)
             {
                 EncofradoUtils.Log("EscritorMetal", $"No se pudo crear {pieza}: {ex.Message}", EncofradoUtils.LogLevel.Warning);
+                try { if (ds != null && ds.IsValidObject) _doc.Delete(ds.Id); }
+                catch (Exception ex2) { ErrorLogger.LogException("EncofraMetal", "EscritorMetal.Crear", ex2); }
                 return null;
             }
 
