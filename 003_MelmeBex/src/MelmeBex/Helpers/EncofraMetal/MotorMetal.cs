@@ -430,11 +430,18 @@ namespace MelmeBex.Helpers.EncofraMetal
                         .Select(d => d.Id).ToList();
                     if (previos.Count > 0)
                     {
-                        // If deletion fails, this is only logged and the run continues alongside
-                        // the old pieces.
+                        // If deletion fails, this is logged and the whole group is rolled back.
                         try { _doc.Delete(previos); r.Reemplazadas = previos.Count; }
-                        catch (Exception ex) { EncofradoUtils.Log("MotorMetal",
-                            "No se pudo borrar el encofrado previo: " + ex.Message, EncofradoUtils.LogLevel.Warning); }
+                        catch (Exception ex)
+                        {
+                            EncofradoUtils.Log("MotorMetal",
+                                "No se pudo borrar el encofrado previo: " + ex.Message, EncofradoUtils.LogLevel.Warning);
+                            tx.RollBack();
+                            tg.RollBack();
+                            r.Reemplazadas = 0;
+                            r.Mensaje = Lang.Get("Encofra_RolledBack");
+                            return r;
+                        }
                     }
 
                     foreach (var h in hosts)
