@@ -53,11 +53,14 @@ namespace MelmeBex.Helpers.EncofraModelado
             bool resuelto = false;
             foreach (FailureMessageAccessor fallo in accessor.GetFailureMessages())
             {
-                // An exception while handling one message is logged, and the loop moves on with
-                // that message left as it was.
+                // An exception while handling an error is logged, recorded in ErrorAjeno and Motivo,
+                // and the transaction is rolled back; a warning that cannot be deleted is left as it
+                // was and the loop moves on.
+                bool aviso = false;
                 try
                 {
-                    if (fallo.GetSeverity() == FailureSeverity.Warning)
+                    aviso = fallo.GetSeverity() == FailureSeverity.Warning;
+                    if (aviso)
                     {
                         accessor.DeleteWarning(fallo);
                         resuelto = true;
@@ -107,7 +110,13 @@ namespace MelmeBex.Helpers.EncofraModelado
                     return FailureProcessingResult.ProceedWithRollBack;
                 }
                 catch (Exception ex)
-                { ErrorLogger.LogException("EncofraModelado", "EncofraFallos.PreprocessFailures", ex); }
+                {
+                    ErrorLogger.LogException("EncofraModelado", "EncofraFallos.PreprocessFailures", ex);
+                    if (aviso) continue;
+                    ErrorAjeno = true;
+                    Motivo = Texto(fallo);
+                    return FailureProcessingResult.ProceedWithRollBack;
+                }
             }
             // Returns ProceedWithCommit when anything was deleted or resolved, and Continue when
             // there were no failures or nothing was handled.
