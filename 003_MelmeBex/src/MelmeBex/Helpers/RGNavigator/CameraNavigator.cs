@@ -103,6 +103,10 @@ namespace MelmeBex.Helpers.RGNavigator
         /// listed id, then clears both lists.
         /// </summary>
         private readonly List<ElementId> _elementosConRayosX = new List<ElementId>();
+        /// <summary>
+        /// View the current X-ray overrides were applied to, so removal targets that view while it still exists.
+        /// </summary>
+        private View3D _vistaConRayosX;
 
         /// <summary>Se dispara cuando cambia el modo (caminar/volar) por el hotkey.</summary>
         public event Action<ModoNavegacion> ModoCambiado;
@@ -717,7 +721,7 @@ namespace MelmeBex.Helpers.RGNavigator
         public void AlternarRayosX (View3D v3d)
         {
             // The choice rests only on RayosXActivos, not on what the view currently shows.
-            if (RayosXActivos) QuitarRayosX(v3d);
+            if (RayosXActivos) QuitarRayosX(_vistaConRayosX?.IsValidObject == true ? _vistaConRayosX : v3d);
             else PonerRayosX(v3d);
         }
         public void PonerRayosX(View3D v3d)
@@ -794,6 +798,7 @@ namespace MelmeBex.Helpers.RGNavigator
                     // The state flips and the event fires only after a successful commit. An
                     // exception leaves RayosXActivos as it was.
                     tx.Commit(opts);
+                    _vistaConRayosX = v3d;
                     RayosXActivos = true;
                     RayosXCambiaron?.Invoke(true);
                 }
