@@ -203,6 +203,7 @@ namespace MelmeBex.Helpers.RGNavigator
            
             // Always refreshed, so a slot change within the same backend is picked up.
             _activeUserIndex = userIndex;
+            DeviceName = descripcion;
 
             if(_backend == BackendKind.WinMM) {
                 PollWinMM(userIndex);
