@@ -352,9 +352,12 @@ namespace MelmeBex.Helpers.RevitETABS
                 var indep = r.BaseReactions.Where(b => !combos.Contains(b.LoadCase)).ToList();
                 var caso = indep.Where(b => CasoMuerto.IsMatch(b.LoadCase.Trim())).ToList();
                 var peso = caso.Count > 0 ? caso : indep;
-                // Largest |Fz| among the chosen rows. If every reaction belongs to a combination,
-                // the list is empty and the weight is 0.
-                s.TotalWeightKN = peso.Select(b => Math.Abs(b.FzKN)).DefaultIfEmpty(0).Max();
+                // Sum of |Fz| over the dead-load cases (largest row per case), or else the largest
+                // |Fz| among the chosen rows. If every reaction belongs to a combination, the list
+                // is empty and the weight is 0.
+                s.TotalWeightKN = caso.Count > 0
+                    ? caso.GroupBy(b => b.LoadCase.Trim(), StringComparer.OrdinalIgnoreCase).Sum(g => g.Max(b => Math.Abs(b.FzKN)))
+                    : peso.Select(b => Math.Abs(b.FzKN)).DefaultIfEmpty(0).Max();
             }
             if (r.MemberForces.Count > 0)
             {
