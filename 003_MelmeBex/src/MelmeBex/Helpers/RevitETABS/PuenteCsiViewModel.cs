@@ -795,6 +795,8 @@ namespace MelmeBex.Helpers.RevitETABS
             }
 
             CsiDiferencias dif;
+            try
+            {
             using (BusyIndicator.Begin2(string.Format(Lang.Get("CSI_BusyComparando"), Producto.Nombre), ""))
             {
                 // Revit elements are collected first. Frames and shell labels are then read in one
@@ -811,6 +813,12 @@ namespace MelmeBex.Helpers.RevitETABS
                 // The result splits into Distintos, SinVincular, BorradosEnCsi and NuevosEnCsi,
                 // which drive the options below.
                 dif = CsiRevision.Calcular(datos, barras, placas, _mapping);
+            }
+            }
+            catch (Exception ex)
+            {
+                AddEvent(SyncSeverity.Error, ex.Message);
+                return;
             }
 
             // Counters take the comparison's numbers even if the user later dismisses the dialog.
