@@ -53,6 +53,7 @@ namespace MelmeBex.Helpers.RevitETABS
                 _fileLogger = new LoggerConfiguration()
                     .MinimumLevel.Debug()
                     .Enrich.FromLogContext()
+                    .Enrich.With(new ThreadIdEnricher())
                     .WriteTo.File(
                         path: path,
                         rollingInterval: RollingInterval.Day,
@@ -134,6 +135,14 @@ namespace MelmeBex.Helpers.RevitETABS
                 case Serilog.Events.LogEventLevel.Error:
                     _fileLogger?.Error(message);
                     break;
+            }
+        }
+
+        private sealed class ThreadIdEnricher : Serilog.Core.ILogEventEnricher
+        {
+            public void Enrich(Serilog.Events.LogEvent logEvent, Serilog.Core.ILogEventPropertyFactory propertyFactory)
+            {
+                logEvent.AddPropertyIfAbsent(propertyFactory.CreateProperty("ThreadId", Thread.CurrentThread.ManagedThreadId));
             }
         }
     }
