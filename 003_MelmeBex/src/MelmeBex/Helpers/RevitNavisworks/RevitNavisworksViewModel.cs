@@ -569,8 +569,8 @@ namespace MelmeBex.Helpers.RevitNavisworks
         /// </summary>
         private void SeleccionarEnRevit(System.Collections.Generic.IReadOnlyCollection<long> ids, bool enfocar)
         {
-            // Set before queuing. By the time the new selection shows up in Idling, it matches
-            // this set and is not sent back.
+            // Set before queuing, then narrowed to the ids actually applied. By the time the new
+            // selection shows up in Idling, it matches this set and is not sent back.
             _recibidaDeNavis = new System.Collections.Generic.HashSet<long>(ids);
 
             _ = _cola.EncolarAsync(app =>
@@ -585,6 +585,8 @@ namespace MelmeBex.Helpers.RevitNavisworks
                 var elementos = ids.Select(id => ElementIdConverter.ToElementId(id))
                                    .Where(id => _doc.GetElement(id) is not null)
                                    .ToList();
+                _recibidaDeNavis = new System.Collections.Generic.HashSet<long>(
+                    elementos.Select(id => ModelExtensions.ElementIdToLong(id)));
                 uiDoc.Selection.SetElementIds(elementos);
                 if (enfocar && elementos.Count > 0)
                 {
