@@ -57,6 +57,7 @@ namespace MelmeBex.Mcp
             "System.Runtime.CompilerServices.CallSite",
             "System.Type",
             "System.Activator",
+            "System.AppDomain",
         };
 
         // Miembros de Type y MemberInfo que sí se admiten: solo leen el nombre o
