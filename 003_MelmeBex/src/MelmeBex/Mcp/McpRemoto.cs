@@ -127,9 +127,10 @@ public sealed class McpRemoto
         while (!ct.IsCancellationRequested)
         {
             Cambiar(EstadoRemoto.Conectando);
+            WebSocket? ws = null;
             try
             {
-                var ws = await _conectar(Rele, ct).ConfigureAwait(false);
+                ws = await _conectar(Rele, ct).ConfigureAwait(false);
                 // A null socket means connection is not allowed. The loop then waits a fixed
                 // minute and leaves the growing wait unchanged.
                 if (ws == null)
@@ -155,10 +156,10 @@ public sealed class McpRemoto
             }
             finally
             {
-                // The socket is disposed however the attempt ended, and the field is cleared so
-                // sends fail fast until the next connect.
-                try { _ws?.Dispose(); } catch (Exception) { }
-                _ws = null;
+                // This attempt's socket is disposed however the attempt ended, and the field is
+                // cleared only if it still holds that socket, so sends fail fast until the next connect.
+                try { ws?.Dispose(); } catch (Exception) { }
+                Interlocked.CompareExchange(ref _ws, null, ws);
             }
 
             if (ct.IsCancellationRequested) return;
