@@ -99,7 +99,7 @@ namespace MelmeBex.Mcp
         /// cuyo hilo acaso no exista (caso de Revit abierto desde el backstage de la nube).
         /// </summary>
         public static System.Collections.Generic.IReadOnlyList<ToolDefinition> Herramientas() =>
-            new RevitToolProvider(_despachador ?? new RevitDispatcher(), () => true).ListTools();
+            new RevitToolProvider(_despachador ?? new RevitDispatcher(), () => EscrituraEfectiva).ListTools();
 
         /// <summary>Levanta el servidor. No hace nada si ya está en marcha.</summary>
         public static void Iniciar()
