@@ -90,6 +90,7 @@ namespace MelmeBex.Mcp
             }
             catch (Exception x)
             {
+                if (x is TargetInvocationException tie && tie.InnerException != null) x = tie.InnerException;
                 IEnumerable<string> lineasScript = (x.StackTrace ?? string.Empty).Split('\n')
                     .Where(l => l.Contains("McpScript")).Take(3).Select(l => l.Trim());
                 error = McpPrivacidad.LimpiarError(x.GetType().Name + ": " + x.Message
@@ -114,7 +115,7 @@ namespace MelmeBex.Mcp
                     w.WriteEndArray();
                     ListaDeTextos(w, "warnings", avisos);
                 }
-                double mscmp = Math.Round((reloj.ElapsedMilliseconds - msCompilar) / 100.0) / 10.0, mscomp = Math.Round(msCompilar / 100.0) / 10.0; w.WriteNumber("compile_ms", mscomp); w.WriteNumber("run_ms", mscmp);
+                double mscmp = reloj.ElapsedMilliseconds - msCompilar, mscomp = msCompilar; w.WriteNumber("compile_ms", mscomp); w.WriteNumber("run_ms", mscmp);
                 w.WriteEndObject();
             });
         }
