@@ -490,10 +490,11 @@ namespace MelmeBex.Mcp
                             var pAlt = col.get_Parameter(BuiltInParameter.FAMILY_HEIGHT_PARAM)
                                       ?? col.get_Parameter(BuiltInParameter.INSTANCE_LENGTH_PARAM);
                             if (pAlt == null || pAlt.IsReadOnly) throw new InvalidOperationException("No se pudo fijar la altura (no hay nivel superior ni parámetro de altura editable).");
-                            // The value written is base elevation plus base offset plus height_m,
-                            // all in feet. For example, a level at 0, no offset and height_m 3
+                            // The value written is height_m in feet. For example, height_m 3
                             // gives about 9.84 ft.
-                            pAlt.Set(baseN.Elevation + dBase + Numero(v, "height_m", double.NaN) * PiesPorMetro);
+                            double alto = Numero(v, "height_m", double.NaN);
+                            if (double.IsNaN(alto)) throw new InvalidOperationException("Falta height_m.");
+                            pAlt.Set(alto * PiesPorMetro);
                         }
                         // GirarSobreZ turns the column about the insertion point, using the shared
                         // rotation_deg.
