@@ -39,7 +39,7 @@ namespace MelmeBex.Models.Chat
             // upper bound and the builder never has to grow.
             StringBuilder sin_acentos = new StringBuilder(descompuesto.Length);
             // Each char is either dropped (a combining mark), kept in lowercase (a letter or
-            // digit), or turned into at most one separating space.
+            // digit other than the sharp s), or turned into at most one separating space.
             foreach (char c in descompuesto)
             {
                 // Combining marks are skipped before the separator branch, so an accent never
@@ -51,7 +51,7 @@ namespace MelmeBex.Models.Chat
                 // not a space. Leading punctuation therefore disappears and runs of separators
                 // collapse to one space. Example: "3D-Ansicht  erstellen!" becomes "3d ansicht
                 // erstellen " before the trim and then matches the key "3d ansicht erstellen".
-                if (char.IsLetterOrDigit(c)) sin_acentos.Append(char.ToLowerInvariant(c));
+                if (char.IsLetterOrDigit(c) && char.ToLowerInvariant(c) != 'ß') sin_acentos.Append(char.ToLowerInvariant(c));
                 else if (sin_acentos.Length > 0 && sin_acentos[sin_acentos.Length - 1] != ' ') sin_acentos.Append(' ');
             }
             // Because of the loop above, the string can only end in one extra space and never
