@@ -140,6 +140,7 @@ namespace MelmeBex.Models.Costos.Regional
             if (errors.Count > 0) return false;
             // The country code is normalised only after validation succeeds.
             p.CountryCode = p.CountryCode.Trim().ToUpperInvariant();
+            if (p.Partidas == null) p.Partidas = new List<PartidaSeed>();
             pack = p; return true;
         }
 
