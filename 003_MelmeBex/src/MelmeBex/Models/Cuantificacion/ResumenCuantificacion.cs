@@ -140,10 +140,9 @@ namespace MelmeBex.Models.Cuantificacion
         {
             var salida = new List<List<CeldaExport>>();
             if (campos == null || filas == null) return salida;
-            // Son claves los campos agrupados, los ordenados y los de nivel.
+            // Son claves los campos agrupados y los ordenados.
             var claves = Enumerable.Range(0, campos.Count)
-                                   .Where(i => campos[i].EsAgrupacion || campos[i].EsOrden
-                                        || EsCampoNivel(campos[i].NombreRevit)).ToArray();
+                                   .Where(i => campos[i].EsAgrupacion || campos[i].EsOrden).ToArray();
             // Totalizable columns and count columns are added up across merged rows; every other
             // column is either a key or must agree.
             var sumables = new HashSet<int>(Enumerable.Range(0, campos.Count)
@@ -154,7 +153,7 @@ namespace MelmeBex.Models.Cuantificacion
                 if (fila == null) continue;
                 // Key cells are joined with the ASCII unit separator so that different splits of
                 // the same text do not collide; a row shorter than a key index contributes an
-                // empty string. Level fields are keys here by name, whatever their flags.
+                // empty string. Level fields are keys here only when their flags say so.
                 string clave = string.Join("\u001F", claves.Select(i => i < fila.Count ? fila[i].ToString() : string.Empty));
                 if (!indice.TryGetValue(clave, out var acum))
                 {
