@@ -104,8 +104,8 @@ namespace MelmeBex.Models.Encofra.Diseno
             double wPcf = c.DensidadKgM3 * PcfPorKgM3;   // densidad → lb/ft³
             double rFth = c.VelocidadVaciadoMH * FthPorMh;   // velocidad → ft/h
             double tF = CtoF(c.TemperaturaC);              // °C → °F
-            // Height enters only through the liquid-head value ρ·g·h, not through the rate
-            // formulas.
+            // Height enters through the liquid-head value ρ·g·h and, for walls, through the
+            // choice of rate formula.
             double hFt = c.AlturaVaciadoM / 0.3048;          // m → ft
 
             double cw = CoefDensidad(wPcf);
@@ -138,15 +138,15 @@ namespace MelmeBex.Models.Encofra.Diseno
             TipoFormaVaciado forma, double rFth, double tF, double wPcf, double hFt, double cw, double cc)
         {
             double hidro = wPcf * hFt;
-            // The floor scales with Cw and is applied last, so it overrides every other limit. A 1
-            // m pour at 149.8 pcf has a liquid head of about 492 psf, yet the method returns 600
-            // psf labelled as the minimum.
+            // The floor scales with Cw and is applied before the liquid-head cap, which it never
+            // exceeds. A 1 m pour at 149.8 pcf has a liquid head of about 492 psf, so the method
+            // returns that value.
             double minimo = 600.0 * cw;
             double presion;
             string formula;
 
             // Columns use the rate-over-temperature formula at every pour rate; only walls switch
-            // formula by rate.
+            // formula by rate and height.
             if (forma == TipoFormaVaciado.Columna)
             {
                 presion = cw * cc * (150 + 9000 * rFth / tF);
@@ -155,7 +155,7 @@ namespace MelmeBex.Models.Encofra.Diseno
             }
             else
             {
-                if (rFth <= 7.0)
+                if (rFth <= 7.0 && hFt <= 14.0)
                 {
                     presion = cw * cc * (150 + 9000 * rFth / tF);
                     formula = FormattableString.Invariant(
@@ -175,14 +175,14 @@ namespace MelmeBex.Models.Encofra.Diseno
                 }
             }
 
-            // The caps run in the order code maximum, liquid head, minimum. Each cap that fires
+            // The caps run in the order code maximum, minimum, liquid head. Each cap that fires
             // overwrites gobierna, so the label names the last limit applied.
             double maximo = forma == TipoFormaVaciado.Columna ? 3000.0 : 2000.0;  // tope del código
             double psf = presion;
             string gobierna = "fórmula";
             if (psf > maximo) { psf = maximo; gobierna = FormattableString.Invariant($"tope código ({maximo:0} psf)"); }
-            if (psf > hidro) { psf = hidro; gobierna = "carga líquida ρgh"; }
             if (psf < minimo) { psf = minimo; gobierna = "mínimo 600·Cw"; }
+            if (psf > hidro) { psf = hidro; gobierna = "carga líquida ρgh"; }
 
             return (psf, formula, gobierna);
         }
