@@ -163,7 +163,7 @@ namespace MelmeBex.Models.Encofra.Diseno
         public static bool Coherente(
             IReadOnlyList<IReadOnlyList<Punto2>> seccion, IReadOnlyList<LadoColumna> lados, double sonda)
         {
-            if (seccion == null || seccion.Count == 0 || lados == null) return false;
+            if (seccion == null || seccion.Count == 0 || lados == null || lados.Count == 0) return false;
             foreach (var l in lados)
             {
                 // The probe starts at half the side's length, on the face itself.
