@@ -172,7 +172,7 @@ namespace MelmeBex.Models.Ladrillo
 
             double mitad = ancho / 2;
             double h = alto;
-            double alaAncho = s.AlaAncho;
+            double alaAncho = s.AlaAlto > 0 ? s.AlaAncho : 0;
             double alaAlto = s.AlaAlto;
 
             // El perfil exterior: centrado en el ancho, con la base en Y=0.
