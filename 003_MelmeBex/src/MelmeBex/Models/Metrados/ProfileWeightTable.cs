@@ -28,7 +28,7 @@ namespace MelmeBex.Models.Metrados
     {
         /// <summary>
         /// Keys are stored already normalized: uppercase, no spaces or hyphens, X as the separator.
-        /// The substring pass in Resolve uses case-sensitive Contains, so a lowercase key would
+        /// The substring pass in Resolve uses a case-sensitive ordinal match, so a lowercase key would
         /// only be reachable by the case-insensitive exact lookup. ClavesPorLongitud is built from
         /// these keys once, when the type is first used, so entries added to this public dictionary
         /// afterwards are found only by exact match.
@@ -109,6 +109,19 @@ namespace MelmeBex.Models.Metrados
             return n;
         }
 
+        // True when clave occurs in n and is not followed directly by another digit.
+        private static bool ContieneClave(string n, string clave)
+        {
+            int i = n.IndexOf(clave, StringComparison.Ordinal);
+            while (i >= 0)
+            {
+                int fin = i + clave.Length;
+                if (fin >= n.Length || !char.IsDigit(n[fin])) return true;
+                i = n.IndexOf(clave, i + 1, StringComparison.Ordinal);
+            }
+            return false;
+        }
+
         /// <summary>Busca el peso por metro por coincidencia exacta primero y
         /// por subcadena después (p. ej. "IPE 200 S275" contiene "IPE200").
         /// Si no hay coincidencia devuelve <c>null</c>.</summary>
@@ -149,7 +162,7 @@ namespace MelmeBex.Models.Metrados
                     // Longer keys are checked first so the most specific contained key wins. For
                     // example, "IPE 200 S275" becomes "IPE200S275" and matches "IPE200", returning
                     // 22.4.
-                    if (n.Contains(clave))
+                    if (ContieneClave(n, clave))
                         return KgPorMetro[clave];
                 }
             }
