@@ -143,8 +143,14 @@ namespace MelmeBex.Models.Metrados.Regional
                 // HTTP statuses all throw and end as null, which sends DetectAsync on to the OS
                 // region.
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(2.5) };
-                var json = await http.GetStringAsync(GeoEndpoint).ConfigureAwait(false);
+                using var response = await http.GetAsync(GeoEndpoint, ct).ConfigureAwait(false);
+                response.EnsureSuccessStatusCode();
+                var json = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 return ParseGeoResponse(json);
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                throw;
             }
             catch
             {
