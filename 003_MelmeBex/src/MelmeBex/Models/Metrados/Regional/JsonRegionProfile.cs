@@ -188,11 +188,11 @@ namespace MelmeBex.Models.Metrados.Regional
             public double UnitsPerM2(string unitName, string aparejo, double fallback)
             {
                 var u = Find(unitName);
-                // A known unit without the requested bond returns the first entry of its table, or
-                // 0 when that table is empty, because ?? applies only when no unit matched. Only
-                // an unknown unit name returns fallback.
+                // A known unit without the requested bond returns the first entry of its table,
+                // as the built-in profiles do; an empty table or an unknown unit name returns
+                // fallback.
                 if (u != null && u.UnitsPerM2.TryGetValue(aparejo, out var v)) return v;
-                return u?.UnitsPerM2.Values.FirstOrDefault() ?? fallback;
+                return u != null && u.UnitsPerM2.Count > 0 ? u.UnitsPerM2.Values.First() : fallback;
             }
             public double MortarM3PerM2(string aparejo, double fallback)
             {
