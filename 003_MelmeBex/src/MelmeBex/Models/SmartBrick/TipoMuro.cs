@@ -141,6 +141,13 @@ public sealed class TipoLadrilloMuro
     private static string
         Cm(double m) => (m * 100).ToString("0.##", CultureInfo.InvariantCulture);
 
+    /// <summary>Fracción del rectángulo w×h centrado en (cx, cy) que cae dentro de ±rx, ±ry.</summary>
+    private static double Dentro(double cx, double cy, double w, double h, double rx, double ry) =>
+        w > 0 && h > 0
+            ? Math.Max(0, Math.Min(cx + w / 2, rx) - Math.Max(cx - w / 2, -rx))
+              * Math.Max(0, Math.Min(cy + h / 2, ry) - Math.Max(cy - h / 2, -ry)) / (w * h)
+            : 0;
+
     /// <summary>
     /// Geometría plana calculada a mano. Con perforación horizontal se dibuja
     /// la sección, con sus rayas; si no, la cara, con su rebaje.
@@ -180,6 +187,8 @@ public sealed class TipoLadrilloMuro
         double neta = bruta - (4 - System.Math.PI) * r * r
                             - (2 * hx.Count + 2 * vy.Count) * RayaAnchoM * RayaProfundidadM;
         g.AreaBrutaM2 = bruta;
+        double rx = (x1 - x0) / 2 - RebajeBordeLargoM, ry = (y1 - y0) / 2 - RebajeBordeAnchoM;
+        double huecosRebaje = 0;
 
         if (Perforacion
              != PerforacionLadrillo.Macizo && HuecosLargo > 0 && HuecosAncho > 0)
@@ -201,6 +210,7 @@ public sealed class TipoLadrilloMuro
                     double d = Math.Min(hw, hh);
                     g.Huecos.Add(Circulo(cx, cy, d / 2));
                     g.AreaHuecosM2 += System.Math.PI * d * d / 4;
+                    huecosRebaje += System.Math.PI * d * d / 4 * Dentro(cx, cy, d, d, rx, ry);
                 }
                 else
                 {
@@ -210,6 +220,7 @@ public sealed class TipoLadrilloMuro
                     if (rh < 0.0015) rh = 0;
                     g.Huecos.Add(Rectangulo(cx, cy, hw, hh, rh));
                     g.AreaHuecosM2 += hw * hh - (4 - System.Math.PI) * rh * rh;
+                    huecosRebaje += (hw * hh - (4 - System.Math.PI) * rh * rh) * Dentro(cx, cy, hw, hh, rx, ry);
                 }
             }
         }
@@ -221,14 +232,14 @@ public sealed class TipoLadrilloMuro
         if (!seccion && RebajeM > 0)
         {
             // The recess is a centred rectangle inset by the border margins, with corners of up to
-            // 8 mm; with the defaults, a 0.24×0.115 face gives 0.17×0.065, and that area times
-            // RebajeM is subtracted once.
+            // 8 mm; with the defaults, a 0.24×0.115 face gives 0.17×0.065, and that area, less the
+            // holes already taken under it, times RebajeM is subtracted once.
             double hw = x1 - x0 - 2 * RebajeBordeLargoM;
             double hh = y1 - y0 - 2 * RebajeBordeAnchoM;
             double rh = Math.Min(0.008, Math.Min(hw, hh) / 2 - 0.0005);
             g.Rebaje.AddRange(Rectangulo(0, 0, hw, hh, rh));
             g.RebajeProfundidadM = RebajeM;
-            g.VolumenNetoM3 -= (hw * hh - (4 - System.Math.PI) * rh * rh) * RebajeM;
+            g.VolumenNetoM3 -= (hw * hh - (4 - System.Math.PI) * rh * rh - huecosRebaje) * RebajeM;
         }
         return g;
     }
