@@ -280,10 +280,11 @@ namespace MelmeBex.Services.Chat
 
         /// <summary>
         /// Any move word claims the text; no element, direction or distance is read from it.
+        /// "mover" and "move" must start a word, so "remover" is not taken as a move.
         /// </summary>
         private async Task<(bool IsAction, string Message)> TryMoveElement(string input)
         {
-            if (!ContainsAny(input, "mover", "desplazar", "move", "trasladar")) return (false, string.Empty);
+            if (!ContainsAny(" " + input, " mover", "desplazar", " move", "trasladar")) return (false, string.Empty);
 
             return await ExecuteCommand("MOVE_ELEMENT", "Moviendo elemento...");
         }
@@ -432,14 +433,13 @@ namespace MelmeBex.Services.Chat
         }
 
         /// <summary>
-        /// "etiquetar" is in this list and this matcher runs before TryTagElements, so text with
-        /// that word is claimed here as numbering; for example, "etiquetar puertas" gives category
-        /// "puertas". TryTagElements only receives tag requests worded without any of these
-        /// numbering words.
+        /// Tag words are not in this list, so "etiquetar puertas" passes on to TryTagElements,
+        /// which runs later; for example, "numerar puertas" gives category "puertas".
+        /// TryTagElements only receives tag requests worded without any of these numbering words.
         /// </summary>
         private async Task<(bool IsAction, string Message)> TryNumberElements(string input)
         {
-            if (!ContainsAny(input, "numerar", "enumerar", "number", "etiquetar")) return (false, string.Empty);
+            if (!ContainsAny(input, "numerar", "enumerar", "number")) return (false, string.Empty);
 
             string category = DetectCategory(input);
             var parameters = new Dictionary<string, object> { { "category", category } };
@@ -923,6 +923,14 @@ namespace MelmeBex.Services.Chat
                     "techos" or "roofs" => BuiltInCategory.OST_Roofs,
                     "rejillas" or "grids" => BuiltInCategory.OST_Grids,
                     "niveles" or "levels" => BuiltInCategory.OST_Levels,
+                    "escaleras" or "stairs" => BuiltInCategory.OST_Stairs,
+                    "rampas" or "ramps" => BuiltInCategory.OST_Ramps,
+                    "habitaciones" or "rooms" => BuiltInCategory.OST_Rooms,
+                    "vigas" or "beams" => BuiltInCategory.OST_StructuralFraming,
+                    "fundaciones" or "foundations" => BuiltInCategory.OST_StructuralFoundation,
+                    "barandillas" or "railings" => BuiltInCategory.OST_StairsRailing,
+                    "tuberias" or "pipes" => BuiltInCategory.OST_PipeCurves,
+                    "ductos" or "ducts" => BuiltInCategory.OST_DuctCurves,
                     _ => BuiltInCategory.OST_Walls
                 };
 
@@ -938,9 +946,9 @@ namespace MelmeBex.Services.Chat
         }
 
         /// <summary>
-        /// Makes a floor plan for each level that has no non-template plan of any kind yet, so a
-        /// level that already has a ceiling or structural plan is also skipped. Levels are visited
-        /// from lowest to highest, using the first floor-plan view family type found.
+        /// Makes a floor plan for each level that has no non-template floor plan yet; a ceiling or
+        /// structural plan does not count. Levels are visited from lowest to highest, using the
+        /// first floor-plan view family type found.
         /// </summary>
         private (bool Success, string Message) CreateAllFloorPlansInternal(Autodesk.Revit.DB.Document doc)
         {
@@ -966,7 +974,7 @@ namespace MelmeBex.Services.Chat
                     var existingView = new FilteredElementCollector(doc)
                         .OfClass(typeof(ViewPlan))
                         .Cast<ViewPlan>()
-                        .FirstOrDefault(v => !v.IsTemplate && v.GenLevel?.Id == level.Id);
+                        .FirstOrDefault(v => !v.IsTemplate && v.GenLevel?.Id == level.Id && v.ViewType == ViewType.FloorPlan);
 
                     if (existingView == null)
                     {
@@ -1021,8 +1029,7 @@ namespace MelmeBex.Services.Chat
                 if (viewFamilyType == null)
                     return (false, "No se encontro el tipo de familia de vista de planta");
 
-                // Here only a true floor plan counts as existing, whereas
-                // CreateAllFloorPlansInternal skips a level that has any plan.
+                // Only a true floor plan counts as existing, as in CreateAllFloorPlansInternal.
                 var existingView = new FilteredElementCollector(doc)
                     .OfClass(typeof(ViewPlan))
                     .Cast<ViewPlan>()
@@ -1155,10 +1162,15 @@ namespace MelmeBex.Services.Chat
                     .ToList();
 
                 int created = 0;
-                // Numbering restarts at 1 on every run and advances only for sheets actually
-                // created, so three new levels give A001, A002 and A003; D3 pads to three digits,
+                // Numbering starts at 1 on every run, skips numbers already held by a sheet and
+                // advances only for sheets actually created, so three new levels in a project
+                // without sheets give A001, A002 and A003; D3 pads to three digits,
                 // so 12 gives A012. If an assignment throws, the catch turns the whole run into a
                 // failure and the caller rolls back every sheet from it.
+                var usedNumbers = new HashSet<string>(new FilteredElementCollector(doc)
+                    .OfClass(typeof(ViewSheet))
+                    .Cast<ViewSheet>()
+                    .Select(s => s.SheetNumber));
                 int sheetNum = 1;
 
                 foreach (var level in levels)
@@ -1173,6 +1185,8 @@ namespace MelmeBex.Services.Chat
 
                     var sheet = ViewSheet.Create(doc, titleBlockType.Id);
                     sheet.Name = $"Plano - {level.Name}";
+                    while (usedNumbers.Contains($"A{sheetNum:D3}"))
+                        sheetNum++;
                     sheet.SheetNumber = $"A{sheetNum:D3}";
                     sheetNum++;
                     created++;
@@ -1416,7 +1430,7 @@ namespace MelmeBex.Services.Chat
                 if (existing3D != null)
                 {
                     if (uiApp.ActiveUIDocument != null)
-                        uiApp.ActiveUIDocument.ActiveView = existing3D;
+                        uiApp.ActiveUIDocument.RequestViewChange(existing3D);
                     return (true, $"Vista 3D '{existing3D.Name}' activada");
                 }
 
@@ -1471,8 +1485,8 @@ namespace MelmeBex.Services.Chat
 
         /// <summary>
         /// Stores its own lambda on the shared handler and waits on a local TaskCompletionSource
-        /// instead of the handler's result. There is no time limit, so the await finishes only
-        /// after the host runs the lambda. The transaction is opened in ExecuteTagInternal, not
+        /// instead of the handler's result. The await gives up after 30 seconds when the host has
+        /// not run the lambda by then. The transaction is opened in ExecuteTagInternal, not
         /// here.
         /// </summary>
         private async Task<(bool IsAction, string Message)> ExecuteTagCommand(string commandType, string progressMessage)
@@ -1515,6 +1529,9 @@ namespace MelmeBex.Services.Chat
                 _externalEvent.Raise();
 
                 // Esperar resultado
+                var completed = await Task.WhenAny(tcs.Task, Task.Delay(TimeSpan.FromSeconds(30)));
+                if (completed != tcs.Task)
+                    return (true, "Timeout: Revit no respondio al etiquetado.");
                 string message = await tcs.Task;
                 return (true, message);
             }
