@@ -50,7 +50,10 @@ namespace MelmeBex.Services.Chat
                     response = cached.Response;
                     // Counts the reads served from this entry; GetStatistics sums these for live
                     // entries only.
-                    cached.HitCount++;
+                    lock (cached)
+                    {
+                        cached.HitCount++;
+                    }
                     return true;
                 }
                 else
