@@ -225,8 +225,9 @@ namespace MelmeBex.Services.Chat
         private string? InferToolNameFromInput(string input)
         {
             // Lowercases first and then folds Spanish accents and ñ, so "CREÁ MURO" becomes "crea
-            // muro" and matches the same keywords as the unaccented form.
-            var s = input.ToLowerInvariant()
+            // muro" and matches the same keywords as the unaccented form. The leading space lets
+            // " move" match only at the start of a word, so "remover" is not read as move.
+            var s = " " + input.ToLowerInvariant()
                 .Replace("á", "a").Replace("é", "e").Replace("í", "i")
                 .Replace("ó", "o").Replace("ú", "u").Replace("ñ", "n");
 
@@ -264,7 +265,7 @@ namespace MelmeBex.Services.Chat
                 (new[]{"exportar pdf","imprimir pdf"},                             "export_pdf_batch"),
                 (new[]{"exportar ifc"},                                             "export_ifc"),
                 (new[]{"warnings","advertencias","errores del modelo"},           "find_warnings"),
-                (new[]{"mover elementos","move"},                                   "move_elements"),
+                (new[]{"mover elementos"," move"},                                  "move_elements"),
                 (new[]{"copiar elementos","copy"},                                  "copy_elements"),
                 (new[]{"colocar vistas","vistas en hojas"},                        "place_views_on_sheets"),
                 (new[]{"renumerar"},                                                "renumber_elements"),
