@@ -334,6 +334,13 @@ namespace MelmeBex.Services.Chat
                         }
                     }
                 }
+                if (new FilteredElementCollector(_document)
+                    .OfClass(typeof(ScheduleSheetInstance))
+                    .Cast<ScheduleSheetInstance>()
+                    .Any(s => s.ScheduleId == view.Id))
+                {
+                    return true;
+                }
                 return false;
             }
             catch
@@ -364,6 +371,10 @@ namespace MelmeBex.Services.Chat
                     // All remaining ids go to one Delete call; if it throws, the catch below
                     // returns a failure record instead of propagating.
                     _document.Delete(idsToDelete);
+                }
+                else
+                {
+                    idsToDelete.Clear();
                 }
 
                 // The reported count and ModifiedElementIds are taken from idsToDelete as it
@@ -513,12 +524,14 @@ namespace MelmeBex.Services.Chat
                 // MEP - Luminarias - comparar con BuiltInCategory.OST_LightingFixtures (-2001120)
                 if (categoryName.Contains("lighting") || 
                     categoryName.Contains("luminaria") ||
-                    categoryName.Contains("fixture") ||
+                    (categoryName.Contains("fixture") && !categoryName.Contains("plumbing") &&
+                     !categoryName.Contains("sanitario") && builtInCategory != BuiltInCategory.OST_PlumbingFixtures) ||
                     builtInCategory == BuiltInCategory.OST_LightingFixtures)
                     return OverlapType.LightingFixtureOverlap;
 
                 // MEP - Tuberías - comparar con BuiltInCategory.OST_PipeCurves (-2008044) y OST_FlexPipeCurves (-2008050)
-                if (categoryName.Contains("pipe") || 
+                if ((categoryName.Contains("pipe") && !categoryName.Contains("accessor") &&
+                     builtInCategory != BuiltInCategory.OST_PipeAccessory) || 
                     categoryName.Contains("tuberia") ||
                     builtInCategory == BuiltInCategory.OST_PipeCurves ||
                     builtInCategory == BuiltInCategory.OST_FlexPipeCurves)
@@ -1718,7 +1731,7 @@ namespace MelmeBex.Services.Chat
                 var allViews = new FilteredElementCollector(_document)
                     .OfClass(typeof(Autodesk.Revit.DB.View))
                     .Cast<Autodesk.Revit.DB.View>()
-                    .Where(v => !v.IsTemplate && !IsViewOnSheet(v) && v.CanBePrinted)
+                    .Where(v => !v.IsTemplate && !(v is ViewSheet) && !IsViewOnSheet(v) && v.CanBePrinted)
                     .ToList();
 
                 // No transaction is opened when there are no candidates, so an unchanged model
