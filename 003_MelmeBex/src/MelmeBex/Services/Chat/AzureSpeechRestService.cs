@@ -130,8 +130,10 @@ namespace MelmeBex.Services.Chat
                 }
                 else
                 {
-                    // A non-success status falls through to empty text without logging.
+                    // A non-success status is logged and falls through to empty text.
                     var errorText = await response.Content.ReadAsStringAsync();
+                    var statusMessage = $"[AzureREST-STT] Status {(int)response.StatusCode}: {errorText}";
+                    Diagnostics2.ErrorLogger.LogException("Chat", "AzureSpeechRestService.RecognizeSpeechAsync", statusMessage, new HttpRequestException(statusMessage));
                 }
 
                 return string.Empty;
