@@ -224,9 +224,14 @@ public class ChatModeRouter : IChatModeRouter
             {
                 result.Value.ProcessingTimeMs = sw.Elapsed.TotalMilliseconds;
                 System.Threading.Interlocked.Increment(ref _successfulQueries);
-                System.Threading.Interlocked.Exchange(
-                    ref _totalProcessingTime,
-                    _totalProcessingTime + sw.Elapsed.TotalMilliseconds);
+                double initialTime, updatedTime;
+                do
+                {
+                    initialTime = System.Threading.Volatile.Read(ref _totalProcessingTime);
+                    updatedTime = initialTime + sw.Elapsed.TotalMilliseconds;
+                }
+                while (System.Threading.Interlocked.CompareExchange(
+                    ref _totalProcessingTime, updatedTime, initialTime) != initialTime);
             }
 
             // The query is logged truncated: a 100-character query shows its first 60 characters
@@ -362,8 +367,13 @@ public class ChatModeRouter : IChatModeRouter
                 : null;
 
             // Delegar al servicio cloud
-            var aiResult = await _onlineService.ChatAsync(query, context)
-                .ConfigureAwait(false);
+            var chatTask = _onlineService.ChatAsync(query, context);
+            if (await Task.WhenAny(chatTask, Task.Delay(Timeout.Infinite, cts.Token))
+                .ConfigureAwait(false) != chatTask)
+            {
+                throw new TaskCanceledException();
+            }
+            var aiResult = await chatTask.ConfigureAwait(false);
 
             // A null or unsuccessful reply becomes ONLINE_FAILED, and the service's own response
             // text is used as the error message when there is one.
