@@ -255,8 +255,9 @@ namespace MelmeBex.Services.Chat
 
             // A second call cancels the previous loop's token before starting its own.
             _recordingCts?.Cancel();
-            _recordingCts = new CancellationTokenSource();
-            var ct = _recordingCts.Token;
+            var loopCts = new CancellationTokenSource();
+            _recordingCts = loopCts;
+            var ct = loopCts.Token;
 
             IsListening = true;
 
@@ -304,11 +305,19 @@ namespace MelmeBex.Services.Chat
                 {
                     _logger.LogWarning(ex, "Error en bucle de escucha, reintentando...");
                     RecordingCompleted?.Invoke();
-                    await Task.Delay(TimeSpan.FromSeconds(1), ct);
+                    try
+                    {
+                        await Task.Delay(TimeSpan.FromSeconds(1), ct);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        break;
+                    }
                 }
             }
 
-            IsListening = false;
+            if (ReferenceEquals(_recordingCts, loopCts))
+                IsListening = false;
         }
 
         /// <summary>
@@ -549,7 +558,16 @@ namespace MelmeBex.Services.Chat
             };
 
             waveIn.RecordingStopped += (s, e) => tcs.TrySetResult(true);
-            waveIn.StartRecording();
+            try
+            {
+                waveIn.StartRecording();
+            }
+            catch
+            {
+                waveIn.Dispose();
+                writer.Dispose();
+                throw;
+            }
 
             _logger.LogInformation("GRABACIÓN — máx {Max}s | silencio: {Sil}s | umbral base: {Rms} (se calibrará)",
                 maxSeconds, SilenceTimeoutSeconds, DefaultSilenceThresholdRms);
@@ -657,7 +675,7 @@ namespace MelmeBex.Services.Chat
                     _logger.LogWarning("STT devolvió resultado nulo (intento {Attempt})", attempt + 1);
                     lastException = new InvalidOperationException("Resultado STT nulo");
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
                     // Propagates to StartListeningAsync, which ends its loop.
                     throw; // No reintentar si el usuario canceló
