@@ -30,11 +30,13 @@ public partial class CommonResponsesLibrary
     public ResponseMatch? FindResponse(string userInput)
     {
         // Input made only of stripped marks, such as "¿?", passes this check but normalizes to
-        // empty. Every trigger contains the empty string, so each one then scores 0.8.
+        // empty, so it is rejected again after normalizing.
         if (string.IsNullOrWhiteSpace(userInput))
             return null;
 
         var normalized = NormalizeText(userInput);
+        if (normalized.Length == 0)
+            return null;
         ResponseMatch? bestMatch = null;
         double bestScore = 0;
 
@@ -126,6 +128,8 @@ public partial class CommonResponsesLibrary
 
         var matches = new List<ResponseMatch>();
         var normalized = NormalizeText(userInput);
+        if (normalized.Length == 0)
+            return matches;
 
         foreach (var kvp in _patterns)
         {
