@@ -670,7 +670,8 @@ namespace MelmeBex.Services.Chat
 
             // Iniciar profiling si está habilitado
             OperationScope? profileScope = null;
-            // The scope opened here is disposed in the finally block of the main processing try.
+            // The scope opened here is disposed before each early return, or in the finally block
+            // of the main processing try.
             if (_profilingEnabled)
             {
                 // The operation is recorded under the name "ProcessRequest" with the method name
@@ -685,6 +686,7 @@ namespace MelmeBex.Services.Chat
             // Null, empty and whitespace-only input return an error response before any routing.
             if (string.IsNullOrWhiteSpace(userInput))
             {
+                profileScope?.Dispose();
                 return CreateErrorResponse("No se recibió ningún mensaje");
             }
 
@@ -700,6 +702,7 @@ namespace MelmeBex.Services.Chat
                 // Control-word replies return immediately, so none of them are quality-scored,
                 // timed into metrics or counted as successes.
                 var response = await ActivateAIModeAsync(speakResponse);
+                profileScope?.Dispose();
                 return response;
             }
 
@@ -708,6 +711,7 @@ namespace MelmeBex.Services.Chat
             {
                 // "not" switches back to offline handling and always succeeds.
                 var response = await DeactivateAIModeAsync(speakResponse);
+                profileScope?.Dispose();
                 return response;
             }
 
@@ -716,6 +720,7 @@ namespace MelmeBex.Services.Chat
             {
                 // Both the English and Spanish words show the status report.
                 var response = await GetSystemStatusAsync(speakResponse);
+                profileScope?.Dispose();
                 return response;
             }
 
@@ -724,6 +729,7 @@ namespace MelmeBex.Services.Chat
             {
                 // Returns the analyzer's report without speaking it, unlike the other control
                 // words.
+                profileScope?.Dispose();
                 return GetQualityReportResponse();
             }
 
