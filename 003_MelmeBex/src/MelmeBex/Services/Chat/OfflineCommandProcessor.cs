@@ -10,6 +10,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 
@@ -85,14 +86,14 @@ namespace MelmeBex.Services.Chat
             // number may sit in any group of these patterns.
             commands["renumber_doors"] = new CommandPattern
             {
-                Patterns = new[] { "renumerar\\s+(las? )?puerta(s)?", "numerar\\s+(las? )?puerta(s)?", "(re)?enumerar\\s+(las? )?puerta(s)?\\s+(del? )?(nivel|piso)\\s+(\\d+)" },
+                Patterns = new[] { "(re)?enumerar\\s+(las? )?puerta(s)?\\s+(del? )?(nivel|piso)\\s+(\\d+)", "renumerar\\s+(las? )?puerta(s)?", "numerar\\s+(las? )?puerta(s)?" },
                 CommandType = RevitCommandType.RenumberDoors,
                 ParameterExtractor = ExtractRenumberParameters,
                 Description = "Renumera puertas por nivel o proyecto completo"
             };
             commands["renumber_windows"] = new CommandPattern
             {
-                Patterns = new[] { "renumerar\\s+(las? )?ventana(s)?", "numerar\\s+(las? )?ventana(s)?", "(re)?enumerar\\s+(las? )?ventana(s)?\\s+(del? )?(nivel|piso)\\s+(\\d+)" },
+                Patterns = new[] { "(re)?enumerar\\s+(las? )?ventana(s)?\\s+(del? )?(nivel|piso)\\s+(\\d+)", "renumerar\\s+(las? )?ventana(s)?", "numerar\\s+(las? )?ventana(s)?" },
                 CommandType = RevitCommandType.RenumberWindows,
                 ParameterExtractor = ExtractRenumberParameters,
                 Description = "Renumera ventanas"
@@ -662,11 +663,11 @@ namespace MelmeBex.Services.Chat
                 ParameterExtractor = null,
                 Description = "Exporta información del modelo a Excel"
             };
-            // The object group is optional, so 'voltear' followed by any whitespace is enough to
-            // match. That includes 'voltear puertas', which flip_elements also accepts.
+            // The object group is optional, so a verb followed by any whitespace is enough to
+            // match, except that 'voltear puertas' and 'voltear ventanas' are left to flip_elements.
             commands["mirror_elements"] = new CommandPattern
             {
-                Patterns = new[] { "(espejo|mirror|reflejar|voltear)\\s+(elementos?|selecci(o|ó)n)?", "hacer\\s+espejo" },
+                Patterns = new[] { "(espejo|mirror|reflejar|voltear(?!\\s+(puertas?|ventanas?)))\\s+(elementos?|selecci(o|ó)n)?", "hacer\\s+espejo" },
                 CommandType = RevitCommandType.MirrorElements,
                 ParameterExtractor = null,
                 Description = "Crea espejo de elementos"
@@ -686,10 +687,11 @@ namespace MelmeBex.Services.Chat
                 Description = "Voltea la orientación de elementos"
             };
             // The object group is optional, so 'mover' followed by whitespace is enough to match.
-            // 'mover a workset' therefore fits here as well as workset_assign.
+            // 'mover a workset' therefore fits here as well as workset_assign. The verb must start
+            // a word, so 'remover muros' is not taken as a move.
             commands["move_elements"] = new CommandPattern
             {
-                Patterns = new[] { "(mover|move|desplazar)\\s+(elementos?|selecci(o|ó)n)?", "(elementos?|selecci(o|ó)n)\\s+(mover|desplazar)" },
+                Patterns = new[] { "\\b(mover|move|desplazar)\\s+(elementos?|selecci(o|ó)n)?", "(elementos?|selecci(o|ó)n)\\s+(mover|desplazar)" },
                 CommandType = RevitCommandType.MoveElements,
                 ParameterExtractor = null,
                 Description = "Mueve los elementos seleccionados"
@@ -910,11 +912,11 @@ namespace MelmeBex.Services.Chat
             if (match.Groups.Count > 3)
             {
                 double height;
-                // double.TryParse without a culture argument uses the current culture's number
-                // format. For 'crear muro de 3 metros', group 3 is '3' and Height becomes 3.0.
+                // double.TryParse with the invariant culture reads the point as the decimal
+                // separator. For 'crear muro de 3 metros', group 3 is '3' and Height becomes 3.0.
                 // Unit is always meters, because every unit alternative in the patterns is a form
                 // of metre.
-                if (double.TryParse(match.Groups[3].Value, out height))
+                if (double.TryParse(match.Groups[3].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out height))
                 {
                     parameters["Height"] = height;
                     parameters["Unit"] = "meters";
@@ -971,7 +973,7 @@ namespace MelmeBex.Services.Chat
         }
 
         /// <summary>
-        /// Fills ParameterName and NewValue from groups 3 and 5 only when the match has at least
+        /// Fills ParameterName and NewValue from groups 2 and 4 only when the match has at least
         /// five groups, counting group 0. The first update_parameters pattern has two capturing
         /// groups, three in all, so a match on it returns an empty dictionary.
         /// </summary>
@@ -980,8 +982,8 @@ namespace MelmeBex.Services.Chat
             var parameters = new Dictionary<string, object>();
             if (match.Groups.Count >= 5)
             {
-                parameters["ParameterName"] = match.Groups[3].Value;
-                parameters["NewValue"] = match.Groups[5].Value;
+                parameters["ParameterName"] = match.Groups[2].Value;
+                parameters["NewValue"] = match.Groups[4].Value;
             }
             return parameters;
         }
@@ -1040,12 +1042,17 @@ namespace MelmeBex.Services.Chat
         }
 
         /// <summary>
-        /// Copies group 3 exactly as typed, without mapping it to a category.
+        /// Copies the element word, group 3 or group 2 in the level pattern, exactly as typed,
+        /// without mapping it to a category.
         /// </summary>
         private Dictionary<string, object> ExtractSelectionParameters(Match match)
         {
             var parameters = new Dictionary<string, object>();
-            if (match.Groups.Count > 3)
+            if (match.Groups.Count > 4)
+            {
+                parameters["ElementType"] = match.Groups[2].Value;
+            }
+            else if (match.Groups.Count > 3)
             {
                 parameters["ElementType"] = match.Groups[3].Value;
             }
@@ -1069,9 +1076,8 @@ namespace MelmeBex.Services.Chat
 
         /// <summary>
         /// Starts from TestType All with a report, then narrows TestType by the first keyword
-        /// found, checking structural, then MEP, then architectural words. Only match.Value is
-        /// inspected, the matched span of the normalized input, so words typed outside that span
-        /// play no part.
+        /// found, checking structural, then MEP, then architectural words. The whole normalized
+        /// input is inspected, so words typed outside the matched span also count.
         /// </summary>
         private Dictionary<string, object> ExtractClashDetectionParameters(Match match)
         {
@@ -1080,9 +1086,9 @@ namespace MelmeBex.Services.Chat
                 ["TestType"] = "All",
                 ["ShowReport"] = true
             };
-            // match.Value is already lowercase and accent-free because the match ran on normalized
+            // The text is already lowercase and accent-free because the match ran on normalized
             // input, which is why the keywords below carry no accents.
-            string text = match.Value.ToLowerInvariant();
+            string text = match.Result("$`$&$'").ToLowerInvariant();
             if (text.Contains("estructura") || text.Contains("structural"))
                 parameters["TestType"] = "Structural";
             else if (text.Contains("mep") || text.Contains("mecanico"))
@@ -1094,8 +1100,8 @@ namespace MelmeBex.Services.Chat
 
         /// <summary>
         /// The defaults cover all categories, CSV output and grouping by level. The first keyword
-        /// found in the matched span sets Categories, checked in the order walls, floors, columns,
-        /// doors, windows, so a span that names both muro and puerta gives Walls.
+        /// found in the normalized input sets Categories, checked in the order walls, floors,
+        /// columns, doors, windows, so an input that names both muro and puerta gives Walls.
         /// </summary>
         private Dictionary<string, object> ExtractQuantityParameters(Match match)
         {
@@ -1105,7 +1111,7 @@ namespace MelmeBex.Services.Chat
                 ["ExportFormat"] = "CSV",
                 ["GroupByLevel"] = true
             };
-            string text = match.Value.ToLowerInvariant();
+            string text = match.Result("$`$&$'").ToLowerInvariant();
             if (text.Contains("muro") || text.Contains("wall"))
                 parameters["Categories"] = "Walls";
             else if (text.Contains("piso") || text.Contains("floor"))
