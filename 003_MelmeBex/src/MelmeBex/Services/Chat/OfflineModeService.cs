@@ -253,6 +253,7 @@ namespace MelmeBex.Services.Chat
                 // Runs "python" as found on the PATH, with the script path wrapped in quotes and
                 // any quotes inside it backslash-escaped. UseShellExecute must be false for the
                 // output streams to be redirected.
+                _serverProcess?.Dispose();
                 _serverProcess = new Process
                 {
                     StartInfo = new ProcessStartInfo
@@ -267,7 +268,18 @@ namespace MelmeBex.Services.Chat
                     EnableRaisingEvents = true
                 };
 
-                _serverProcess.Start();
+                try
+                {
+                    _serverProcess.Start();
+                }
+                catch
+                {
+                    _serverProcess.Dispose();
+                    _serverProcess = null;
+                    throw;
+                }
+                _serverProcess.BeginOutputReadLine();
+                _serverProcess.BeginErrorReadLine();
                 _logger?.LogInformation("Inference server started (PID {Pid})", _serverProcess.Id);
 
                 // Poll for readiness (up to 30 s)
