@@ -132,13 +132,16 @@ namespace MelmeBex.Services.Chat
                     // The same entry can receive concurrent updates, because AddOrUpdate runs this
                     // delegate outside any lock. For example, entries of 100, 200 and 0 ms give
                     // TotalCalls 3, TotalTimeMs 300, MinTimeMs 0 and MaxTimeMs 200.
-                    existing.TotalCalls++;
-                    existing.TotalTimeMs += elapsedMs;
-                    existing.MinTimeMs = Math.Min(existing.MinTimeMs, elapsedMs);
-                    existing.MaxTimeMs = Math.Max(existing.MaxTimeMs, elapsedMs);
-                    existing.LastExecutionTime = DateTime.Now;
-                    if (success) existing.SuccessCount++;
-                    else existing.FailureCount++;
+                    lock (existing)
+                    {
+                        existing.TotalCalls++;
+                        existing.TotalTimeMs += elapsedMs;
+                        existing.MinTimeMs = Math.Min(existing.MinTimeMs, elapsedMs);
+                        existing.MaxTimeMs = Math.Max(existing.MaxTimeMs, elapsedMs);
+                        existing.LastExecutionTime = DateTime.Now;
+                        if (success) existing.SuccessCount++;
+                        else existing.FailureCount++;
+                    }
                     return existing;
                 });
 
@@ -283,6 +286,7 @@ namespace MelmeBex.Services.Chat
             // queued sees it and returns.
             _isMonitoring = false;
             _monitoringTimer?.Dispose();
+            _currentProcess?.Dispose();
 
             _logger?.LogInformation("PerformanceProfiler disposed");
         }
