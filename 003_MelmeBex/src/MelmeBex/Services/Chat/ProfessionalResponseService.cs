@@ -211,9 +211,10 @@ namespace MelmeBex.Services.Chat
         {
             var lowerInput = input.ToLowerInvariant();
             
-            // The patterns have no word boundaries, so a term inside a longer word also matches.
+            // Apart from "ya", which must stand as a whole word, the patterns have no word
+            // boundaries, so a term inside a longer word also matches.
             // High is checked before Low, so "por favor, urgente" is High.
-            if (Regex.IsMatch(lowerInput, @"(urgente|ya|rápido|ahora|inmediato|prisa|deadline)"))
+            if (Regex.IsMatch(lowerInput, @"(urgente|\bya\b|rápido|ahora|inmediato|prisa|deadline)"))
                 return UrgencyLevel.High;
             
             // Polite phrasing counts as Low only when no high-urgency term appears anywhere in the
@@ -234,10 +235,10 @@ namespace MelmeBex.Services.Chat
             // The checks run in order and the first hit wins. "gracias, pero hay un error" is
             // Positive. "estoy frustrado, ayuda" is Negative, because "ayuda" is tested before the
             // frustration words.
-            if (Regex.IsMatch(lowerInput, @"(gracias|genial|perfecto|excelente|increíble|bien)"))
+            if (Regex.IsMatch(lowerInput, @"(gracias|genial|perfecto|excelente|increíble|\bbien\b)"))
                 return SentimentType.Positive;
             
-            if (Regex.IsMatch(lowerInput, @"(error|problema|mal|no funciona|falla|bug|ayuda)"))
+            if (Regex.IsMatch(lowerInput, @"(error|problema|\bmal|no funciona|falla|bug|ayuda)"))
                 return SentimentType.Negative;
             
             // Frustrated is reached only when no positive or negative term appears, as in "estoy
