@@ -90,6 +90,10 @@ namespace MelmeBex.Services.Chat
                     // The front entry is the oldest request in the hour, and the wait lasts until
                     // it turns an hour old. For example, with the oldest at 10:05:00 and now at
                     // 10:50:00, the wait is 15 minutes.
+                    if (_requests.Count == 0)
+                    {
+                        return TimeSpan.MaxValue;
+                    }
                     var oldest = _requests.Peek();
                     return oldest.AddHours(1) - now;
                 }
@@ -100,6 +104,10 @@ namespace MelmeBex.Services.Chat
                 // under the same lock and with the same now, so both passes see the same entries.
                 if (recentRequests.Count() >= _maxRequestsPerMinute)
                 {
+                    if (!recentRequests.Any())
+                    {
+                        return TimeSpan.MaxValue;
+                    }
                     var oldestRecent = recentRequests.Min();
                     // For example, with a cap of 10 per minute and the oldest of ten recent
                     // requests 20 seconds ago, the wait is 40 seconds.
