@@ -52,6 +52,7 @@ namespace MelmeBex.Services.Chat
         /// being recomputed from history.
         /// </summary>
         private double _averageQualityScore = 0;
+        private readonly object _statsLock = new object();
 
         public ResponseQualityAnalyzer(ILogger<ResponseQualityAnalyzer>? logger = null)
         {
@@ -108,8 +109,11 @@ namespace MelmeBex.Services.Chat
                 RecordMetrics(context.ToString(), result);
                 // Must run before UpdateAverageScore, which divides by the new count; with the
                 // count at 1 the old mean is multiplied by zero.
-                _totalAnalyzed++;
-                UpdateAverageScore(result.OverallScore);
+                lock (_statsLock)
+                {
+                    _totalAnalyzed++;
+                    UpdateAverageScore(result.OverallScore);
+                }
 
                 _logger?.LogDebug("Response analyzed: Score={Score:F2}, Grade={Grade}", 
                     result.OverallScore, result.Grade);
@@ -595,10 +599,13 @@ namespace MelmeBex.Services.Chat
                 {
                     // The existing ResponseMetrics object is modified in place and returned, so
                     // the dictionary keeps the same instance.
-                    existing.TotalAnalyzed++;
-                    existing.TotalScore += result.OverallScore;
-                    existing.BestScore = Math.Max(existing.BestScore, result.OverallScore);
-                    existing.WorstScore = Math.Min(existing.WorstScore, result.OverallScore);
+                    lock (existing)
+                    {
+                        existing.TotalAnalyzed++;
+                        existing.TotalScore += result.OverallScore;
+                        existing.BestScore = Math.Max(existing.BestScore, result.OverallScore);
+                        existing.WorstScore = Math.Min(existing.WorstScore, result.OverallScore);
+                    }
                     return existing;
                 });
 
@@ -647,7 +654,7 @@ namespace MelmeBex.Services.Chat
 
             // Quality trend
             var recentScores = _qualityHistory.Values
-                .SelectMany(list => list)
+                .SelectMany(list => { lock (list) { return list.ToList(); } })
                 .OrderByDescending(s => s.Timestamp)
                 .Take(50)
                 .ToList();
@@ -718,7 +725,7 @@ namespace MelmeBex.Services.Chat
         private static int CountEmojis(string text)
         {
             var emojis = new[] { "😀", "😃", "😄", "😁", "😆", "😅", "😂", "🤣", "😊", "😇", "🙂", "🙃", "😉", "😌", "😍", "🥰", "😘", "😗", "😙", "😚", "😋", "😛", "😜", "😝", "🤪", "🤨", "🧐", "🤓", "😎", "🥸", "🤩", "🥳", "😏", "😒", "😞", "😔", "😟", "😕", "🙁", "☹️", "😣", "😖", "😫", "😩", "🥺", "😢", "😭", "😤", "😠", "😡", "🤬", "🤯", "😳", "🥵", "🥶", "😱", "😨", "😰", "😥", "😓", "🤗", "🤔", "🤭", "🤫", "🤥", "😶", "😐", "😑", "😬", "🙄", "😮", "💧", "😪", "🤤", "😴", "😷", "🤒", "🤕", "🤢", "🤮", "🤧", "🥵", "🥶", "🥴", "😵", "🤯", "🤠", "🥳", "🥸", "😎" };
-            return emojis.Sum(emoji => text.Split(new[] { emoji }, StringSplitOptions.None).Length - 1);
+            return emojis.Distinct().Sum(emoji => text.Split(new[] { emoji }, StringSplitOptions.None).Length - 1);
         }
 
         /// <summary>
