@@ -231,7 +231,8 @@ namespace MelmeBex.Services.Chat
 
         /// <summary>
         /// Drives the session from a polling loop and returns the first stop condition it meets;
-        /// only the caller's finally block actually stops the recognizer.
+        /// time and silence stops halt the recognizer before the result is built, otherwise the
+        /// caller's finally block stops it.
         /// </summary>
         private async Task<RecognitionResult> MonitorRecordingAsync(int maxSeconds, int silenceSeconds)
         {
@@ -255,6 +256,7 @@ namespace MelmeBex.Services.Chat
                 if (_recordingTimer.Elapsed.TotalSeconds >= maxSeconds)
                 {
                     Console.WriteLine($"Tiempo maximo alcanzado: {maxSeconds}s");
+                    await StopListeningAsync();
                     return CreateResult(RecognitionStopReason.MaxTimeReached);
                 }
 
@@ -263,6 +265,7 @@ namespace MelmeBex.Services.Chat
                     !string.IsNullOrWhiteSpace(_recognizedText))
                 {
                     Console.WriteLine($"Silencio detectado: {silenceSeconds}s");
+                    await StopListeningAsync();
                     return CreateResult(RecognitionStopReason.SilenceDetected);
                 }
 
