@@ -195,7 +195,9 @@ namespace MelmeBex.Services.Chat
                 }
                 // Extracts into the base folder, where the archive is expected to create the
                 // model's own folder; that is why success is judged below by whether modelPath
-                // exists.
+                // exists. A partial model folder left by an earlier failed extraction is removed
+                // first, since extraction throws on files that already exist.
+                if (Directory.Exists(modelPath)) Directory.Delete(modelPath, true);
                 ZipFile.ExtractToDirectory(zip, baseDir);
                 // A failed delete is only logged, since the model is already extracted.
                 try { File.Delete(zip); } catch (Exception delEx) { Diagnostics2.ErrorLogger.LogException("Chat", "VoskVoiceService.DownloadModelAsync", delEx); }
