@@ -66,6 +66,12 @@ namespace MelmeBex.Services.RevitETABS
         /// of those same names is ignored.
         /// </summary>
         private HashSet<string> _ultimaCsi = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Guards _ultimaCsi and _versionCsi between the idle handler and the timer.</summary>
+        private readonly object _cerrojoCsi = new object();
+        /// <summary>Raised by OnIdling each time it records names to send.</summary>
+        private int _versionCsi;
+        /// <summary>Sends started by OnIdling that have not yet finished.</summary>
+        private int _enviosPendientes;
 
         /// <summary>
         /// When false, both directions skip their work, but the idle hook and the timer stay in
@@ -149,11 +155,23 @@ namespace MelmeBex.Services.RevitETABS
 
             // Recorded before sending, so when the timer reads back these same names they are not
             // turned into a Revit selection.
-            _ultimaCsi = new HashSet<string>(barras.Concat(areas), StringComparer.OrdinalIgnoreCase);
+            lock (_cerrojoCsi)
+            {
+                _ultimaCsi = new HashSet<string>(barras.Concat(areas), StringComparer.OrdinalIgnoreCase);
+                _versionCsi++;
+                Interlocked.Increment(ref _enviosPendientes);
+            }
 
             // The send runs on a thread-pool task under the program lock, so the idle handler
             // never waits for the program. The task is not awaited.
-            Task.Run(() => { lock (_etabs.Cerrojo) _etabs.Seleccionar(barras, areas); });
+            Task.Run(() =>
+            {
+                lock (_etabs.Cerrojo)
+                {
+                    try { _etabs.Seleccionar(barras, areas); }
+                    finally { Interlocked.Decrement(ref _enviosPendientes); }
+                }
+            });
         }
 
         #endregion
@@ -168,14 +186,18 @@ namespace MelmeBex.Services.RevitETABS
                 return;
             try
             {
+                int version;
+                lock (_cerrojoCsi) version = _versionCsi;
                 // Si el programa está ocupado en otra llamada, se salta esta lectura.
                 if (!Monitor.TryEnter(_etabs.Cerrojo)) return;
                 Models.RevitETABS.CsiSeleccion sel;
+                bool pendiente;
                 try
                 {
                     // Only the read itself runs under the lock. The comparison and mapping lookups
                     // below run after the lock is released.
                     sel = _etabs.LeerSeleccion();
+                    pendiente = Volatile.Read(ref _enviosPendientes) > 0;
                 }
                 finally
                 {
@@ -186,8 +208,13 @@ namespace MelmeBex.Services.RevitETABS
                     sel.Barras.Concat(sel.Areas), StringComparer.OrdinalIgnoreCase);
                 // A selection identical to the last one ends here, including the names OnIdling
                 // just sent. An empty program selection is remembered but not applied to Revit.
-                if (todos.SetEquals(_ultimaCsi)) return;
-                _ultimaCsi = todos;
+                // A read taken while a send from Revit was pending, or overtaken by a newer one,
+                // is stale and is dropped.
+                lock (_cerrojoCsi)
+                {
+                    if (pendiente || version != _versionCsi || todos.SetEquals(_ultimaCsi)) return;
+                    _ultimaCsi = todos;
+                }
                 if (todos.Count == 0) return;
 
                 // Names with no mapped Revit id are dropped. For example, three names of which one
