@@ -39,11 +39,11 @@ namespace CSiAPIv1
         }
 
         public int StoryForces(ref int NumberResults, ref string[] StoryName, ref string[] LoadCase, ref string[] StepType, ref double[] StepNum,
-            ref double[] P, ref double[] VX, ref double[] VY, ref double[] T, ref double[] MX, ref double[] MY, ref double[] MZ)
+            ref string[] Location, ref double[] P, ref double[] VX, ref double[] VY, ref double[] T, ref double[] MX, ref double[] MY)
         {
             NumberResults = 0;
-            StoryName = LoadCase = StepType = Array.Empty<string>();
-            StepNum = P = VX = VY = T = MX = MY = MZ = Array.Empty<double>();
+            StoryName = LoadCase = StepType = Location = Array.Empty<string>();
+            StepNum = P = VX = VY = T = MX = MY = Array.Empty<double>();
             return 0;
         }
     }

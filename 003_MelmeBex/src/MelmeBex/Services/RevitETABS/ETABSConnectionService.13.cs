@@ -156,18 +156,18 @@ namespace MelmeBex.Services.RevitETABS
                 string[] storyNames = Array.Empty<string>();
                 string[] caseNames  = Array.Empty<string>();
                 string[] stepTypes  = Array.Empty<string>();
-                double[] discarded  = Array.Empty<double>();
                 double[] vx = Array.Empty<double>(), vy = Array.Empty<double>();
                 double[] mx = Array.Empty<double>(), my = Array.Empty<double>();
                 double[] mz = Array.Empty<double>(), p  = Array.Empty<double>();
                 double[] stepNums   = Array.Empty<double>();
+                string[] locations  = Array.Empty<string>();
 
-                // Arguments are positional: p comes before vx and vy, and the output between vy
-                // and mx goes into discarded.
+                // Arguments are positional: the location output comes before p, p comes before
+                // vx and vy, and the torsion output between vy and mx goes into mz.
                 int ret = ((dynamic)_sapModel).Results.StoryForces(
                     ref noResults, ref storyNames, ref caseNames, ref stepTypes,
-                    ref stepNums, ref p, ref vx, ref vy, ref discarded,
-                    ref mx, ref my, ref mz);
+                    ref stepNums, ref locations, ref p, ref vx, ref vy, ref mz,
+                    ref mx, ref my);
 
                 if (ret != 0) return Array.Empty<StoryForceResult>();
 
