@@ -163,9 +163,12 @@ namespace MelmeBex.Services.RevitETABS
                 return false;
             }
 
+            object creado = null;
+            bool entregado = false;
             try
             {
-                dynamic csi = CsiDinamico.Envolver((object)helper.CreateObject(ruta));
+                creado = (object)helper.CreateObject(ruta);
+                dynamic csi = CsiDinamico.Envolver(creado);
                 if (csi == null)
                 {
                     Anotar("CreateObject sin instancia");
@@ -184,6 +187,8 @@ namespace MelmeBex.Services.RevitETABS
                 // without adding a note.
                 if (!TryBind(csi, "CreateObject"))
                     return false;
+                // From here on the instance belongs to the link.
+                entregado = true;
 
                 // Runs only after a successful bind, so the model is prepared on a live link.
                 AsegurarModelo();
@@ -193,6 +198,12 @@ namespace MelmeBex.Services.RevitETABS
             {
                 Anotar("CreateObject: " + ex.Message);
                 return false;
+            }
+            finally
+            {
+                if (!entregado && creado != null)
+                    Liberar(creado, nameof(ETABSConnectionService) + "." + nameof(IniciarConHelper));
+                Liberar((object)helper, nameof(ETABSConnectionService) + "." + nameof(IniciarConHelper));
             }
         }
 
