@@ -68,7 +68,7 @@ namespace MelmeBex.Services.RevitETABS
             _syncEngine = syncEngine;
 
             // Tras sincronizar desde Revit, rehacer la foto para no avisar de cambios propios.
-            _syncEngine.SyncCompleted += _ => TakeSnapshot();
+            _syncEngine.SyncCompleted += _ => { if (!_disposed) TakeSnapshot(); };
         }
 
         /// <summary>Activo mientras dure el sondeo.</summary>
