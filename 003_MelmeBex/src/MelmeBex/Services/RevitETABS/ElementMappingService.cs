@@ -546,7 +546,7 @@ namespace MelmeBex.Services.RevitETABS
                 (m.MaterialType == StructuralMaterial.Concrete || m.MaterialType == StructuralMaterial.Steel))
             {
                 // The first call marks the key and asks ETABS. Later calls return the name
-                // straight away, without checking or creating it again.
+                // straight away, unless creating it failed, in which case the key is released.
                 if (Asegurado("M|" + m.ETABSMaterialName) || _etabs.MaterialExists(m.ETABSMaterialName))
                     return m.ETABSMaterialName;
 
@@ -565,6 +565,10 @@ namespace MelmeBex.Services.RevitETABS
                         m.PoissonRatio);
                 if (creado)
                     return m.ETABSMaterialName;
+                lock (_asegurados)
+                {
+                    _asegurados.Remove("M|" + m.ETABSMaterialName);
+                }
             }
 
             // El material del tipo puede estar en ETABS aunque Revit no declare material
