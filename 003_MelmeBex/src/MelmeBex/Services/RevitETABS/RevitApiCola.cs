@@ -89,6 +89,7 @@ namespace MelmeBex.Services.RevitETABS
             // one failing operation does not stop the rest of the queue from draining.
             _pendientes.Enqueue(app =>
             {
+                if (app == null) { tcs.TrySetCanceled(); return; }
                 try { tcs.TrySetResult(trabajo(app)); }
                 catch (Exception ex) { tcs.TrySetException(ex); }
             });
@@ -143,6 +144,8 @@ namespace MelmeBex.Services.RevitETABS
             // The flag is set before disposing the event so later calls cancel instead of
             // queueing. A failure while disposing the event is logged rather than thrown.
             _cerrada = true;
+            while (_pendientes.TryDequeue(out var pendiente))
+                pendiente(null);
             try { _evento.Dispose(); }
             catch (Exception ex) { RevitETABSLogger.Warn("RevitApiCola.Dispose", ex); }
         }
