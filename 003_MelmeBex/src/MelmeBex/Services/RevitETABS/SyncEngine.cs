@@ -265,7 +265,7 @@ public sealed class SyncEngine : IDisposable
                 PendingChanged?.Invoke(0);
                 SetStatus(SyncStatus.Idle);
                 RaiseEvent(SyncSeverity.Info, string.Format(Lang.Get("CSI_EngCompletaFin"), _mappingService.MappedCount, _etabs.Producto.Nombre));
-                SyncCompleted?.Invoke(new SyncResult { Success = true, SuccessCount = datos.Count });
+                SyncCompleted?.Invoke(new SyncResult { Success = true, SuccessCount = mapped });
                 return mapped;
             }
             catch (Exception ex)
@@ -321,6 +321,7 @@ public sealed class SyncEngine : IDisposable
 
         var sw = Stopwatch.StartNew();
         var result = new SyncResult();
+        List<ElementDiff>? sinAplicar = null;
 
         try
         {
@@ -331,6 +332,7 @@ public sealed class SyncEngine : IDisposable
             // queued again as new entries.
             var lote = Tomar();
             if (lote.Count == 0) return result;
+            sinAplicar = lote;
 
             SetStatus(SyncStatus.Syncing);
 
@@ -384,6 +386,7 @@ public sealed class SyncEngine : IDisposable
                     }
                 }
 
+                sinAplicar = null;
                 // The view is refreshed once per batch, still under the lock.
                 _etabs.RefreshView();
             }
@@ -395,6 +398,7 @@ public sealed class SyncEngine : IDisposable
         catch (Exception ex)
         {
             // Reached on errors outside the per-diff loop, such as AsegurarModelo throwing.
+            if (sinAplicar is not null) Devolver(sinAplicar);
             result.Success = false;
             SetStatus(SyncStatus.Error);
             RaiseEvent(SyncSeverity.Error, ex.Message);
@@ -430,7 +434,10 @@ public sealed class SyncEngine : IDisposable
         var datos = lote.Where(d => d.TransferData is not null).Select(d => d.TransferData!);
         var borrados = lote.Where(d => d.Operation == DiffOperation.Delete).Select(d => d.RevitElementId);
 
-        if (!canal(CsiExtractor.APuente(datos, borrados)))
+        bool aceptado;
+        try { aceptado = canal(CsiExtractor.APuente(datos, borrados)); }
+        catch { Devolver(lote); throw; }
+        if (!aceptado)
         {
             Devolver(lote);                                // no cayó al buzón: va en la próxima vuelta
             SetStatus(SyncStatus.Pending);
@@ -454,8 +461,10 @@ public sealed class SyncEngine : IDisposable
         // raised as a warning instead of mensajeOk.
         result.Success = result.FailureCount == 0;
         // Status goes back to Pending while diffs are still queued, such as the rest of a queue
-        // larger than MaxBatchSize.
+        // larger than MaxBatchSize; with auto sync on, the debounce timer is armed again for them.
         SetStatus(PendingCount > 0 ? SyncStatus.Pending : SyncStatus.Idle);
+        if (!_disposed && PendingCount > 0 && Settings.AutoSyncEnabled)
+            _debounceTimer?.Change(Settings.DebounceMs, System.Threading.Timeout.Infinite);
         RaiseEvent(result.Success ? SyncSeverity.Info : SyncSeverity.Warning,
                    result.Success
                        ? mensajeOk
