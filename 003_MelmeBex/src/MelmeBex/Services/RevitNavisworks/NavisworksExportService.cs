@@ -1,6 +1,6 @@
 /*
  * Exports the document for coordination by trying NWC, then IFC, then FBX, and returns the first
- * format that leaves a non-empty file on disk. Each attempt writes folder/fileName plus its
+ * format that leaves a newly written, non-empty file on disk. Each attempt writes folder/fileName plus its
  * extension, checks the file size and times itself. It turns any exception into a failed result,
  * so only a bad folder argument or a failure to create the folder escapes Export. Ok and Fail
  * build the two result shapes.
@@ -29,6 +29,13 @@ namespace MelmeBex.Services.RevitNavisworks
         {
             _doc = doc ?? throw new ArgumentNullException(nameof(doc));
         }
+
+        /// <summary>
+        /// Last write time of the file, or DateTime.MinValue when there is none, so a file left by
+        /// an earlier run does not count as the output of this one.
+        /// </summary>
+        private static DateTime Escrito(string path) =>
+            File.Exists(path) ? File.GetLastWriteTimeUtc(path) : DateTime.MinValue;
 
         private static string SanitizeFileName(string name)
         {
@@ -97,13 +104,15 @@ namespace MelmeBex.Services.RevitNavisworks
                     DivideFileIntoLevels = true,
                     Parameters = NavisworksParameters.All
                 };
+                string outputPath = Path.Combine(folder, fileName + ".nwc");
+                var antes = Escrito(outputPath);
                 _doc.Export(folder, fileName, opts);
                 sw.Stop();
 
-                string outputPath = Path.Combine(folder, fileName + ".nwc");
                 // Success is judged by the file on disk, because the export call can return
-                // without writing one. A missing or zero-byte file moves on to IFC.
-                long size = File.Exists(outputPath) ? new FileInfo(outputPath).Length : 0;
+                // without writing one. A missing or zero-byte file, or one left unchanged by an
+                // earlier run, moves on to IFC.
+                long size = Escrito(outputPath) != antes ? new FileInfo(outputPath).Length : 0;
                 if (size == 0)
                 {
                     Helpers.RevitNavisworks.RevitNavisworksLogger.Info(
@@ -135,11 +144,12 @@ namespace MelmeBex.Services.RevitNavisworks
                     FileVersion = IFCVersion.IFC2x3CV2,
                     ExportBaseQuantities = true
                 };
+                string outputPath = Path.Combine(folder, fileName + ".ifc");
+                var antes = Escrito(outputPath);
                 _doc.Export(folder, fileName, opts);
                 sw.Stop();
 
-                string outputPath = Path.Combine(folder, fileName + ".ifc");
-                long size = File.Exists(outputPath) ? new FileInfo(outputPath).Length : 0;
+                long size = Escrito(outputPath) != antes ? new FileInfo(outputPath).Length : 0;
                 // Same on-disk check as for NWC. A zero size falls through to FBX.
                 if (size == 0) return Fail("IFC produced no file");
 
@@ -173,12 +183,13 @@ namespace MelmeBex.Services.RevitNavisworks
                 viewSet.Insert(view3d);
 
                 var opts = new FBXExportOptions();
+                string outputPath = Path.Combine(folder, fileName + ".fbx");
+                var antes = Escrito(outputPath);
                 // The FBX export needs a view set, so this overload receives the single view.
                 _doc.Export(folder, fileName, viewSet, opts);
                 sw.Stop();
 
-                string outputPath = Path.Combine(folder, fileName + ".fbx");
-                long size = File.Exists(outputPath) ? new FileInfo(outputPath).Length : 0;
+                long size = Escrito(outputPath) != antes ? new FileInfo(outputPath).Length : 0;
                 // An empty or missing FBX file leads Export to its generic failure message.
                 if (size == 0) return Fail("FBX produced no file");
 
