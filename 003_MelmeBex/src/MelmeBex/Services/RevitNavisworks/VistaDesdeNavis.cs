@@ -57,9 +57,11 @@ namespace MelmeBex.Services.RevitNavisworks
             // becomes (0,1,0).
             arriba = arriba - direccion.Multiply(arriba.DotProduct(direccion));
             // When up was parallel to the direction almost nothing is left, so world Z with its
-            // part along the direction removed is used instead.
+            // part along the direction removed is used instead, or world Y when Z is parallel too.
             if (arriba.GetLength() < 1e-6)
                 arriba = XYZ.BasisZ - direccion.Multiply(direccion.Z);
+            if (arriba.GetLength() < 1e-6)
+                arriba = XYZ.BasisY - direccion.Multiply(direccion.Y);
             arriba = arriba.Normalize();
 
             // Always the same cleaned name for a given viewpoint, so repeating it finds the
@@ -82,7 +84,7 @@ namespace MelmeBex.Services.RevitNavisworks
                     if (tipo == null) { tx.RollBack(); return string.Empty; }
 
                     // El nombre viejo no se toca: borrarlo rompería una vista abierta.
-                    if (existente != null) nombre = NombreValido(nombre + " " + DateTime.Now.ToString("HHmmss"));
+                    if (existente != null) nombre = NombreValido(nombre.Substring(0, Math.Min(nombre.Length, 113)) + " " + DateTime.Now.ToString("HHmmss"));
 
                     existente = v.Perspectiva
                         ? View3D.CreatePerspective(doc, tipo.Id)
