@@ -410,11 +410,11 @@ namespace MelmeBex.Services.Skp
                 // rather than one element per mesh.
                 DirectShape ds = DirectShape.CreateElement(famDoc, new ElementId(BuiltInCategory.OST_GenericModel));
                 try { ds.SetShape(directShapeObjects); }
-                catch (Exception ex) { ErrorLogService.Error("MelmeBex", "SkpToFamilyService.BuildGeometry", "[SkpToFamily] DirectShape: " + ex.Message, ex); }
+                catch (Exception ex) { ErrorLogService.Error("MelmeBex", "SkpToFamilyService.BuildGeometry", "[SkpToFamily] DirectShape: " + ex.Message, ex); directShapeObjects.Clear(); }
             }
 
-            // Fails only when nothing at all was produced: no FreeFormElement and no object queued
-            // for the DirectShape.
+            // Fails only when nothing at all was produced: no FreeFormElement and no object accepted
+            // by the DirectShape.
             if (solidsPrimitivos == 0 && directShapeObjects.Count == 0)
                 throw new InvalidOperationException(Lang.Get("Skp_Err_MallasRechazadas"));
             string summary = stats.Describe();
