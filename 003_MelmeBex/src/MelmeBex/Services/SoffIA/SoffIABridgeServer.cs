@@ -202,7 +202,7 @@ namespace MelmeBex.Services.SoffIA
                 while (pos < cl)
                 {
                     int n = await s.ReadAsync(body, pos, cl - pos, ct).ConfigureAwait(false);
-                    if (n <= 0) break;
+                    if (n <= 0) return null;
                     pos += n;
                 }
                 req.Body = body;
@@ -224,6 +224,7 @@ namespace MelmeBex.Services.SoffIA
                 case 403: return "Forbidden";
                 case 404: return "Not Found";
                 case 500: return "Internal Server Error";
+                case 501: return "Not Implemented";
                 default: return "OK";
             }
         }
