@@ -135,7 +135,7 @@ internal static class SoffIACertificate
             // between the PC and the phone can never invalidate it.
             using (X509Certificate2 signed = req.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(ANIOS)))
             {
-                // Export and re-import so the key set is persisted and usable by the listener.
+                // Export and re-import so the key set is usable by the listener.
                 byte[] pfx = signed.Export(X509ContentType.Pfx, CLAVE_PFX);
                 try
                 {
@@ -159,12 +159,12 @@ internal static class SoffIACertificate
 
     private static X509Certificate2 Importar(byte[] pfx)
     {
-        // Keys go to the user key set, stay exportable and are persisted rather than kept only for
-        // the lifetime of this object.
+        // Keys go to the user key set, stay exportable and are kept only for the lifetime of this
+        // object.
         return new X509Certificate2(
             pfx,
             CLAVE_PFX,
-            X509KeyStorageFlags.UserKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+            X509KeyStorageFlags.UserKeySet | X509KeyStorageFlags.Exportable);
     }
 
     /// <summary>
