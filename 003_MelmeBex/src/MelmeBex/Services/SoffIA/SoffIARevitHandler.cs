@@ -47,18 +47,17 @@ public sealed class SoffIARevitHandler : IExternalEventHandler
     /// </summary>
     public Task<object> RequestAsync(OpKind kind, Dictionary<string, object> args, int timeoutMs = 15000)
     {
+        TaskCompletionSource<object> tcs;
         lock (_gate)
         {
             if (_tcs != null && !_tcs.Task.IsCompleted)
                 return Task.FromResult<object>(OK("ok", false, "error", "busy"));
-            _tcs         = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
+            _tcs = tcs   = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
             _pendingKind = kind;
             _pendingArgs = args;
         }
 
         _event.Raise();
-
-        var tcs = _tcs;
         _ = Task.Delay(timeoutMs).ContinueWith(_ =>
         {
             if (!tcs.Task.IsCompleted) tcs.TrySetResult(OK("ok", false, "error", "timeout"));
@@ -261,11 +260,12 @@ public sealed class SoffIARevitHandler : IExternalEventHandler
         int filas    = cuerpo.NumberOfRows;
         int columnas = cuerpo.NumberOfColumns;
 
+        int inicio = tabla.Definition.ShowHeaders ? 1 : 0;
         var encabezados = new List<object>();
-        for (int c = 0; c < columnas; c++) encabezados.Add(Texto(tabla, SectionType.Header, 0, c, columnas, cuerpo, c));
+        for (int c = 0; c < columnas; c++) encabezados.Add(Texto(tabla, SectionType.Body, 0, c, columnas, cuerpo, c));
 
         var filasDatos = new List<object>();
-        for (int r = 0; r < filas && filasDatos.Count < max; r++)
+        for (int r = inicio; r < filas && filasDatos.Count < max; r++)
         {
             var fila = new List<object>();
             bool algo = false;
@@ -278,18 +278,19 @@ public sealed class SoffIARevitHandler : IExternalEventHandler
             if (algo) filasDatos.Add(fila);
         }
         return OK("ok", true, "name", tabla.Name, "columns", encabezados, "rows", filasDatos,
-                  "total", filas, "shown", filasDatos.Count);
+                  "total", filas - inicio, "shown", filasDatos.Count);
     }
 
     /// <summary>El texto de una celda; si viene vacío, cae al nombre del campo.</summary>
     private static string Texto(ViewSchedule tabla, SectionType seccion, int fila, int columna,
                                 int columnas, TableSectionData cuerpo, int indice)
     {
-        string v = Celda(tabla, seccion, fila, columna);
+        string v = tabla.Definition.ShowHeaders ? Celda(tabla, seccion, fila, columna) : "";
         if (!string.IsNullOrWhiteSpace(v)) return v;
         try
         {
-            var f = tabla.Definition.GetField(indice);
+            var f = tabla.Definition.GetFieldOrder().Select(i => tabla.Definition.GetField(i))
+                         .Where(x => !x.IsHidden).ElementAtOrDefault(indice);
             if (f != null) return f.GetName();
         }
         catch (Exception ex) { Diagnostics2.ErrorLogger.LogException("SoffIA", nameof(Texto), ex); }
