@@ -38,6 +38,10 @@ namespace MelmeBex.Services.expCAD
         /// pattern and discipline folders.
         /// </summary>
         private readonly ExportConfiguration _config;
+        /// <summary>
+        /// Output paths already written in the current batch, so two items never share one file.
+        /// </summary>
+        private readonly HashSet<string> _usedOutputPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// Both arguments are required, so a null throws here and not later in the middle of an
@@ -57,6 +61,7 @@ namespace MelmeBex.Services.expCAD
             Action<int, int, string> onProgress = null)
         {
             var stopwatch = Stopwatch.StartNew();
+            _usedOutputPaths.Clear();
             // The output directory is resolved once and shared by every item. ProjectName falls
             // back to "Proyecto" when the document has no title, while file names use "Untitled"
             // in the same case.
@@ -248,6 +253,14 @@ namespace MelmeBex.Services.expCAD
 
                     if (!Directory.Exists(targetOutputDir))
                         Directory.CreateDirectory(targetOutputDir);
+                }
+
+                // A name already used in this batch gets the element Id appended.
+                var plannedExtension = _config.Format == ExportFormat.DWG ? ".dwg" : ".dxf";
+                if (!_usedOutputPaths.Add(Path.Combine(targetOutputDir, $"{fileName}{plannedExtension}")))
+                {
+                    fileName = $"{fileName}_{item.ElementId}";
+                    _usedOutputPaths.Add(Path.Combine(targetOutputDir, $"{fileName}{plannedExtension}"));
                 }
 
                 // Export gets a single Id, so each view or sheet becomes its own file.
