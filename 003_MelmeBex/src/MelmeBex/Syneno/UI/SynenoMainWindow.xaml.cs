@@ -239,8 +239,6 @@ namespace MelmeBex.Syneno.UI
                 // Rows are marked furnished only once placement returns without throwing.
                 foreach (var f in marcadas) f.Estado = Localization.Lang.Get("Syneno_EstadoAmoblado");
 
-                Dialogs.Show(string.Format(Localization.Lang.Get("Syneno_Aplicado"), resultado.Ambientes, resultado.Colocados), Title);
-
                 var mensaje = string.Format(Localization.Lang.Get("Syneno_Aplicado"), resultado.Ambientes, resultado.Colocados);
                 if (resultado.DeMisFamilias > 0)
                     mensaje += "\n" + string.Format(Localization.Lang.Get("Syneno_DeMisFamilias"), resultado.DeMisFamilias);
