@@ -107,9 +107,8 @@ namespace MelmeBex.Syneno.UI
         public bool Calculando
         {
             get => _calculando;
-            // No equality check: every assignment re-raises Calculando and Notas, but not
-            // PuntajeTexto, which PonerVariantes raises itself.
-            set { _calculando = value; OnPropertyChanged(); OnPropertyChanged(nameof(Notas)); }
+            // No equality check: every assignment re-raises Calculando, Notas and PuntajeTexto.
+            set { _calculando = value; OnPropertyChanged(); OnPropertyChanged(nameof(Notas)); OnPropertyChanged(nameof(PuntajeTexto)); }
         }
 
         private string _estado = "";
@@ -177,7 +176,7 @@ namespace MelmeBex.Syneno.UI
         {
             get
             {
-                int conTipo = Filas.Count;
+                int conTipo = Filas.Count(f => f.Tipo != TipoAmbiente.SinClasificar);
                 // Counts rows set to apply whose variant has at least one piece; a null selection
                 // makes the lifted comparison false. With applied variants of 4 and 0 pieces plus
                 // one row not applied, this gives 1 and the sum below gives 4.
