@@ -196,6 +196,10 @@ namespace MelmeBex.UI.Controls
                     // Removes the children of the affected items at their position.
                     RemoveInternalChildRange(args.Position.Index, args.ItemUICount);
                     break;
+                case NotifyCollectionChangedAction.Move:
+                    // Removes the children of the moved items at their old position.
+                    RemoveInternalChildRange(args.OldPosition.Index, args.ItemUICount);
+                    break;
                 case NotifyCollectionChangedAction.Reset:
                     // A reset scrolls back to the top and removes every child.
                     _offset.Y = 0;
