@@ -1076,7 +1076,7 @@ namespace MelmeBex.UI.Views
                 NumberStyles.Any, CultureInfo.InvariantCulture, out double zocaloAlt))
             {
                 // For example, "12,5" gives 12.5 cm, which is about 0.41 ft.
-                p.ZocaloAltura = zocaloAlt / 0.3048; // cm → feet
+                p.ZocaloAltura = zocaloAlt / 30.48; // cm → feet
             }
             else
             {
@@ -1088,7 +1088,7 @@ namespace MelmeBex.UI.Views
                 NumberStyles.Any, CultureInfo.InvariantCulture, out double offset))
             {
                 // The offset is taken as typed, sign included; unreadable text means no offset.
-                p.CieloRasoOffset = offset / 0.3048; // cm → feet
+                p.CieloRasoOffset = offset / 30.48; // cm → feet
             }
             else
             {
