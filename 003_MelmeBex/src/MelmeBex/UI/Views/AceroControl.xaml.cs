@@ -253,7 +253,7 @@ namespace MelmeBex.UI.Views
                 if (dialog.ShowDialog() != true)
                     return;
 
-                var workbook = new ClosedXML.Excel.XLWorkbook();
+                using var workbook = new ClosedXML.Excel.XLWorkbook();
                 var worksheet = workbook.AddWorksheet("Metrado Acero");
 
                 worksheet.Cell(1, 1).Value = "METRADO DE ACERO - EVVILIN";
