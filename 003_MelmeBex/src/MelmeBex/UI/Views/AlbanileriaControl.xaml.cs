@@ -66,7 +66,7 @@ namespace MelmeBex.UI.Views
                 Resumen = l => string.Format("{0} · {1:N2} m² · {2:N0} und",
                     MetradosUi.Conteo(l.Count),
                     l.Where(m => m.FuenteCantidad != "Sin dato").Sum(m => m.Area),
-                    l.Sum(m => m.CantidadLadrillos)),
+                    l.Where(m => m.FuenteCantidad != "Sin dato").Sum(m => m.CantidadLadrillos)),
                 Orden = OrdenMetrado.Por<AlbanileriaItemDto>(
                     m => _ordenNivel(m.Nivel),
                     m => m.Clase,
@@ -75,8 +75,8 @@ namespace MelmeBex.UI.Views
             };
 
             // The grouping above reads _ordenNivel through a lambda, so sorting always uses the
-            // level order stored by the latest load. Its summary adds area only for rows whose
-            // FuenteCantidad is not "Sin dato", but adds bricks over all rows.
+            // level order stored by the latest load. Its summary adds area and bricks only for
+            // rows whose FuenteCantidad is not "Sin dato".
             MetradosUi.ConfigurarTabla(GridAlbanileria, _revitService, o => ((AlbanileriaItemDto)o).ElementoId,
                 "FuenteCantidad", "NotaCalidad");
 
