@@ -798,13 +798,15 @@ namespace MelmeBex.UI.Views.BIM
 
             // Reemplaza el mismo terreno, con el mismo origen local.
             var r = await ImportarArchivoAsync(ruta, _terrenoSeguido, _origenSeguido, enVivo: true);
+            // The last import is updated even if following stopped meanwhile, so a later restart
+            // replaces the current terrain.
+            if (r != null && _ultimoArchivo == ruta) _ultimoTerreno = r;
             // Skipped if following stopped or switched to another file during the import.
             if (r != null && _archivoSeguido == ruta)
             {
                 // Se sigue el NUEVO: la re-medida reemplaza al anterior, así que
                 // el Id viejo podría quedar colgando.
                 _terrenoSeguido = r.ElementId;
-                _ultimoTerreno = r;
             }
         }
 
