@@ -266,16 +266,22 @@ namespace MelmeBex.UI.Views
                 int count = Convert.ToInt32(parameters.GetValueOrDefault("Count", 1));
                 string prefix = parameters.GetValueOrDefault("Prefix", "A")?.ToString();
 
+                var usedNumbers = new HashSet<string>(new FilteredElementCollector(doc)
+                    .OfClass(typeof(ViewSheet))
+                    .Cast<ViewSheet>()
+                    .Select(s => s.SheetNumber), StringComparer.OrdinalIgnoreCase);
+
                 int created = 0;
+                int n = 0;
                 for (int i = 1; i <= count; i++)
                 {
                     var sheet = ViewSheet.Create(doc, titleblock.Id);
                     // The D2 format pads to two digits. With prefix "A", sheet 3 becomes "A03" and
-                    // sheet 100 becomes "A100". Numbering starts at 1 on every call. Revit
-                    // requires unique sheet numbers, so an existing number throws and the catch
-                    // returns zero counts.
-                    sheet.SheetNumber = $"{prefix}{i:D2}";
-                    sheet.Name = $"Lámina {i}";
+                    // sheet 100 becomes "A100". Numbers already used in the document are skipped,
+                    // so a later call continues after the existing sheets.
+                    do { n++; } while (usedNumbers.Contains($"{prefix}{n:D2}"));
+                    sheet.SheetNumber = $"{prefix}{n:D2}";
+                    sheet.Name = $"Lámina {n}";
                     created++;
                 }
 
@@ -402,14 +408,17 @@ namespace MelmeBex.UI.Views
                 // 1 m.
                 double halfSize = 0.5 / 0.3048;
 
-                // The corners are listed counter-clockwise in the plane z = 0, around the model
-                // origin rather than the visible part of the view.
+                // The corners are listed counter-clockwise in the view plane, around the point of
+                // that plane nearest the model origin rather than the visible part of the view.
+                var right = activeView.RightDirection;
+                var up = activeView.UpDirection;
+                var center = activeView.ViewDirection.Multiply(activeView.ViewDirection.DotProduct(activeView.Origin));
                 var pts = new XYZ[]
                 {
-                    new XYZ(-halfSize, -halfSize, 0),
-                    new XYZ(halfSize, -halfSize, 0),
-                    new XYZ(halfSize, halfSize, 0),
-                    new XYZ(-halfSize, halfSize, 0)
+                    center - right * halfSize - up * halfSize,
+                    center + right * halfSize - up * halfSize,
+                    center + right * halfSize + up * halfSize,
+                    center - right * halfSize + up * halfSize
                 };
 
                 var curveLoop = new CurveLoop();
@@ -602,15 +611,14 @@ namespace MelmeBex.UI.Views
                 var createdViews = new List<string>();
                 var existingViews = new List<string>();
 
-                // Every non-template ViewPlan counts toward its level, whatever its plan family.
-                // This means a level that has only a ceiling or area plan is treated as already
-                // covered.
+                // Only non-template floor plans count toward their level. A level that has only a
+                // ceiling or area plan therefore still gets a floor plan.
                 var floorPlansByLevel = new Dictionary<ElementId, ViewPlan>();
                 foreach (var plan in new FilteredElementCollector(doc)
                     .OfClass(typeof(ViewPlan))
                     .Cast<ViewPlan>())
                 {
-                    if (plan.IsTemplate)
+                    if (plan.IsTemplate || plan.ViewType != ViewType.FloorPlan)
                         continue;
 
                     // Plans with no associated level give null here and are skipped, so they never
