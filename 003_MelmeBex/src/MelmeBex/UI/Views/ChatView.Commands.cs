@@ -11,6 +11,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Diagnostics2;
@@ -149,10 +150,10 @@ namespace MelmeBex.UI.Views
                 // 5. Ajustar posición para evitar conflictos con otras aberturas en el muro
                 if (parameters.ContainsKey("Position"))
                 {
-                    // The requested position is parsed with the current culture's number format
+                    // The requested position is parsed with the invariant culture's number format
                     // and clamped to 0.1–0.9, so 1.5 becomes 0.9 and -2 becomes 0.1; a value that
                     // does not parse leaves 0.5.
-                    if (double.TryParse(parameters["Position"]?.ToString(), out double pos))
+                    if (double.TryParse(parameters["Position"]?.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out double pos))
                         position = Math.Max(0.1, Math.Min(0.9, pos));
                 }
 
@@ -347,13 +348,13 @@ namespace MelmeBex.UI.Views
                 {
                     // Parsed without clamping, so any number that parses is passed on to the sill
                     // parameter.
-                    if (double.TryParse(parameters["SillHeight"]?.ToString(), out double sill))
+                    if (double.TryParse(parameters["SillHeight"]?.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out double sill))
                         sillHeight = sill;
                 }
 
                 if (parameters.ContainsKey("Position"))
                 {
-                    if (double.TryParse(parameters["Position"]?.ToString(), out double pos))
+                    if (double.TryParse(parameters["Position"]?.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out double pos))
                         position = Math.Max(0.1, Math.Min(0.9, pos));
                 }
 
