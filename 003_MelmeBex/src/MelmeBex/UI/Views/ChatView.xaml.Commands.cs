@@ -54,7 +54,7 @@ namespace MelmeBex.UI.Views
                     // offset parameter is set in later.
                     double height = 2.7;
                     if (parameters.TryGetValue("height", out object? heightObj) && heightObj != null)
-                        height = Convert.ToDouble(heightObj);
+                        height = Convert.ToDouble(heightObj, System.Globalization.CultureInfo.InvariantCulture);
                     height /= 0.3048;
 
                     // The type is picked in this order: a name match on "type", then the type used
@@ -158,9 +158,9 @@ namespace MelmeBex.UI.Views
                         double length = 5.0;
 
                         if (parameters.TryGetValue("width", out object? widthObj) && widthObj != null)
-                            width = Convert.ToDouble(widthObj);
+                            width = Convert.ToDouble(widthObj, System.Globalization.CultureInfo.InvariantCulture);
                         if (parameters.TryGetValue("length", out object? lengthObj) && lengthObj != null)
-                            length = Convert.ToDouble(lengthObj);
+                            length = Convert.ToDouble(lengthObj, System.Globalization.CultureInfo.InvariantCulture);
 
                         width /= 0.3048;
                         length /= 0.3048;
@@ -309,7 +309,7 @@ namespace MelmeBex.UI.Views
                         // (0.667, -0.667, -0.333). The forward direction is its negation, about
                         // (-0.667, 0.667, 0.333).
                         XYZ mainDirection = new XYZ(1, -1, -0.5).Normalize();
-                        XYZ upDirection = XYZ.BasisZ;
+                        XYZ upDirection = mainDirection.CrossProduct(XYZ.BasisZ).CrossProduct(mainDirection).Normalize();
                         XYZ viewDirection = mainDirection.Negate();
 
                         // The eye is placed at the center of the box. If the orientation is
