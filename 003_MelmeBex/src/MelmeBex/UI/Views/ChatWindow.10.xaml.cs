@@ -162,8 +162,8 @@ namespace MelmeBex.UI.Views
             // Uppercases first, then turns spaces into underscores and adds the prefix. For
             // example, "muros basicos" becomes "BUNDLE_MUROS_BASICOS".
             string normalized = text.ToUpperInvariant();
-            normalized = normalized.Replace(" ", "_").Replace("á", "A").Replace("é", "E")
-                .Replace("í", "I").Replace("ó", "O").Replace("ú", "U");
+            normalized = normalized.Replace(" ", "_").Replace("Á", "A").Replace("É", "E")
+                .Replace("Í", "I").Replace("Ó", "O").Replace("Ú", "U");
             return $"BUNDLE_{normalized}";
         }
 
