@@ -428,11 +428,11 @@ namespace MelmeBex.UI.Views {
                 opciones = new[] { "Buena pregunta. Ahora mismo estoy en modo offline, así que no tengo respuesta completa, pero si activas la inteligencia artificial te respondo con detalle.",
                                    "Mmm, eso lo respondo mejor con la inteligencia artificial conectada. ¿Quieres que te explique cómo activarla?",
                                    "Te entiendo. Para responderte a fondo necesito la IA conectada. Mientras tanto, ¿quieres que te ayude con algún comando de Revit?" };
-            else if (Contains(low, "si", "claro", "vale", "ok", "okay", "de acuerdo", "perfecto", "dale"))
+            else if (ContainsWord(low, "si", "claro", "vale", "ok", "okay", "de acuerdo", "perfecto", "dale"))
                 opciones = new[] { "Perfecto. Cuéntame, ¿qué quieres hacer ahora?",
                                    "Genial. ¿Por dónde empezamos?",
                                    "Vale, te escucho." };
-            else if (Contains(low, "no", "para nada", "ni en broma", "negativo"))
+            else if (ContainsWord(low, "no", "para nada", "ni en broma", "negativo"))
                 opciones = new[] { "Entendido. ¿Hay algo más que sí quieras hacer?",
                                    "Vale, sin problema. Dime cuando quieras intentar otra cosa.",
                                    "Anotado. Estoy aquí para lo que necesites." };
@@ -468,6 +468,12 @@ namespace MelmeBex.UI.Views {
         /// </summary>
         private static bool Contains(string haystack, params string[] needles) {
             foreach (string n in needles) if (haystack.IndexOf(n, StringComparison.OrdinalIgnoreCase) >= 0) return true;
+            return false;
+        }
+
+        // Coincide solo con palabras o frases completas.
+        private static bool ContainsWord(string haystack, params string[] words) {
+            foreach (string w in words) if (Regex.IsMatch(haystack, "\\b" + Regex.Escape(w) + "\\b", RegexOptions.IgnoreCase)) return true;
             return false;
         }
 
@@ -704,11 +710,11 @@ namespace MelmeBex.UI.Views {
         // ── Botones del overlay de llamada ──
 
         private void BtnCallSpeaker_Click(object sender, RoutedEventArgs e) {
-            // The speaker toggle flips _voiceEnabled and sets the service's IsMuted to its
-            // opposite when a service exists; the status text update is queued on the dispatcher.
+            // The speaker toggle flips _voiceEnabled and mutes the service while the speaker is
+            // off or the microphone is muted; the status text update is queued on the dispatcher.
             _voiceEnabled = !_voiceEnabled;
             // Sincronizar con el servicio de voz
-            if (_chatVoiceService != null) _chatVoiceService.IsMuted = !_voiceEnabled;
+            if (_chatVoiceService != null) _chatVoiceService.IsMuted = !_voiceEnabled || _callMicMuted;
 
             this.Dispatcher.BeginInvoke(new Action(() => {
                 CallStatusText.Text = _voiceEnabled ? "En llamada" : "Altavoz desactivado";
@@ -716,13 +722,14 @@ namespace MelmeBex.UI.Views {
         }
 
         /// <summary>
-        /// Toggles _callMicMuted and copies it to the voice service when one exists. The status
-        /// text is then set directly, since a click handler already runs on the UI thread.
+        /// Toggles _callMicMuted and, when a voice service exists, keeps it muted while the
+        /// microphone is muted or the speaker is off. The status text is then set directly, since
+        /// a click handler already runs on the UI thread.
         /// </summary>
         private void BtnCallMute_Click(object sender, RoutedEventArgs e) {
             _callMicMuted = !_callMicMuted;
             // Sincronizar con el servicio de voz
-            if (_chatVoiceService != null) _chatVoiceService.IsMuted = _callMicMuted;
+            if (_chatVoiceService != null) _chatVoiceService.IsMuted = _callMicMuted || !_voiceEnabled;
 
             CallStatusText.Text = _callMicMuted ? "Micrófono silenciado" : "En llamada";
         }
