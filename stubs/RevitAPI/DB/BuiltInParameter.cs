@@ -88,6 +88,7 @@ namespace Autodesk.Revit.DB
         INSTANCE_SCHEDULE_ONLY_LEVEL_PARAM,
         ROOM_NAME,
         ROOM_AREA,
+        ROOM_VOLUME,
         ROOM_NUMBER,
         ROOM_LEVEL_ID,
         CEILING_HEIGHTABOVELEVEL_PARAM,

@@ -110,6 +110,7 @@ namespace MelmeBex.UI.Views
 
                 // Obtener bundle desde el gestor de bundles si existe
                 var bundle = TasksBundleManager.GetBundle(commandText);
+                string bundleKey = commandText;
 
                 // Si no encontramos, intentar convertir texto → código de bundle (fallback inteligente)
                 if (bundle == null)
@@ -120,6 +121,7 @@ namespace MelmeBex.UI.Views
                     if (!string.IsNullOrEmpty(mapped))
                     {
                         bundle = TasksBundleManager.GetBundle(mapped);
+                        bundleKey = mapped;
                     }
                 }
 
@@ -161,10 +163,16 @@ namespace MelmeBex.UI.Views
                 }
 
                 // Ejecutar el bundle usando el gestor del plugin
-                var execution = await TasksBundleManager.ExecuteBundleAsync(commandText, _uiApp, _externalEvent, _externalEventHandler);
+                var execution = await TasksBundleManager.ExecuteBundleAsync(bundleKey, _uiApp, _externalEvent, _externalEventHandler);
 
                 // Mostrar resultados
                 RemoveTypingIndicator();
+
+                if (execution == null)
+                {
+                    await ExecuteBundleSimulation(bundleKey);
+                    return;
+                }
 
                 // On success the summary is shown, and speech reports the item counts, for example
                 // "Done. Se procesaron 12 elementos con 10 exitosos."
@@ -253,7 +261,7 @@ namespace MelmeBex.UI.Views
                 {
                     case "habitaciones":
                     case "rooms":
-                        // Rooms always sum ROOM_AREA, whatever calcType is.
+                        // Rooms sum ROOM_AREA for areas and ROOM_VOLUME otherwise.
                         var rooms = new FilteredElementCollector(doc)
                             .OfCategory(BuiltInCategory.OST_Rooms)
                             .WhereElementIsNotElementType()
@@ -261,10 +269,10 @@ namespace MelmeBex.UI.Views
 
                         foreach (var room in rooms)
                         {
-                            var areaParam = room.get_Parameter(BuiltInParameter.ROOM_AREA);
-                            // Revit returns areas in square feet; the factor gives square metres,
-                            // so 100 ft² adds 9.29 m².
-                            if (areaParam != null) total += areaParam.AsDouble() * 0.092903;
+                            var areaParam = room.get_Parameter(calcType == "areas" ? BuiltInParameter.ROOM_AREA : BuiltInParameter.ROOM_VOLUME);
+                            // Revit returns areas in square feet and volumes in cubic feet; the
+                            // factors give metric units, so 100 ft² adds 9.29 m².
+                            if (areaParam != null) total += areaParam.AsDouble() * (calcType == "areas" ? 0.092903 : 0.0283168);
                         }
                         catDisplay = "habitaciones";
                         break;
@@ -310,7 +318,7 @@ namespace MelmeBex.UI.Views
                         // Other categories become a command code, for example "volumes" with
                         // "puertas" becomes CALC_VOLUMES_PUERTAS, and that command handles its own
                         // reply.
-                        await ExecuteDirectCommand($"CALC_{calcType.ToUpperInvariant()}_{category.ToUpperInvariant()}", $"Calcular {calcType} {category}");
+                        await ExecuteDirectCommand($"CALC_{calcType.ToUpperInvariant()}_{category?.ToUpperInvariant()}", $"Calcular {calcType} {category}");
                         return;
                 }
 
