@@ -173,6 +173,8 @@ namespace MelmeBex.UI.Views
                     // several elements are selected.
                     var refElement = doc.GetElement(selectedIds.First());
                     var refTypeId = refElement.GetTypeId();
+                    if (refTypeId == ElementId.InvalidElementId)
+                        return (false, "El elemento seleccionado no tiene tipo", 0, 0, 0);
                     var category = refElement.Category; // ← CAPTURAR CATEGORÍA AQUÍ
 
                     // Scans every non-type element in the whole document, not just the active
