@@ -159,11 +159,11 @@ public partial class ChatWindow : Window, IComponentConnector
 			double value3 = 1.0;
 			if (parameters.TryGetValue("Spacing", out var value4) && value4 != null)
 			{
-				value3 = Convert.ToDouble(value4);
+				value3 = Convert.ToDouble(value4, System.Globalization.CultureInfo.InvariantCulture);
 			}
 			if (parameters.TryGetValue("spacing", out var value5) && value5 != null)
 			{
-				value3 = Convert.ToDouble(value5);
+				value3 = Convert.ToDouble(value5, System.Globalization.CultureInfo.InvariantCulture);
 			}
 			// An unrecognized direction string still falls to the X axis in the switch, but the
 			// raw text is what the summary prints.
@@ -186,7 +186,7 @@ public partial class ChatWindow : Window, IComponentConnector
 			}
 			if (parameters.TryGetValue("rowSpacing", out var value9) && value9 != null)
 			{
-				num3 = Convert.ToDouble(value9);
+				num3 = Convert.ToDouble(value9, System.Globalization.CultureInfo.InvariantCulture);
 			}
 			// Spacings arrive in meters and are turned into feet for the Revit API. A negative
 			// spacing reverses the direction of the copies.
@@ -246,7 +246,7 @@ public partial class ChatWindow : Window, IComponentConnector
 				return new ValueTuple<bool, string, int, int, int>(item1: false, "Seleccione al menos 2 elementos para alinear", item3: 0, item4: 0, item5: 0);
 			}
 			// The center of each element is the midpoint of its bounding box. Elements without a
-			// box are dropped here, but the summary still divides by the full selection count.
+			// box are dropped here, and the summary counts only the elements that remain.
 			List<(ElementId ElementId, XYZ GeomCenter, BoundingBoxXYZ BoundingBox)> list2 = new List<(ElementId ElementId, XYZ GeomCenter, BoundingBoxXYZ BoundingBox)>();
 			foreach (ElementId item in list)
 			{
@@ -309,7 +309,7 @@ public partial class ChatWindow : Window, IComponentConnector
 				}
 			}
 			string arg = text2;
-			return new ValueTuple<bool, string, int, int, int>(item1: true, "Elementos alineados exitosamente\nReferencia: " + arg + "\nEje de alineación: " + text + "\n" + $"Elementos alineados: {num3} de {list.Count - 1}", 0, num3, num3);
+			return new ValueTuple<bool, string, int, int, int>(item1: true, "Elementos alineados exitosamente\nReferencia: " + arg + "\nEje de alineación: " + text + "\n" + $"Elementos alineados: {num3} de {list2.Count - 1}", 0, num3, num3);
 		}
 		catch (Exception ex)
 		{
