@@ -128,7 +128,8 @@ namespace MelmeBex.UI.Views
                         if (_chatVoiceService.IsInitialized)
                         {
                             // Suscribirse a eventos
-                            _chatVoiceService.SpeechRecognized += (sender, text) => listeningTcs.TrySetResult(text);
+                            void OnSpeechRecognized(object sender, string text) => listeningTcs.TrySetResult(text);
+                            _chatVoiceService.SpeechRecognized += OnSpeechRecognized;
                             _chatVoiceService.RecordingTick += OnPythonRecordingTick;
                             _chatVoiceService.RecordingCompleted += ShowTypingAfterRecording;
 
@@ -137,9 +138,18 @@ namespace MelmeBex.UI.Views
 
                             // Waits until SpeechRecognized fires or the token is cancelled. The
                             // started listening task itself is not awaited here.
-                            var result = await listeningTcs.Task;
-                            await Dispatcher.InvokeAsync(CancelVoiceRecording);
-                            return result;
+                            try
+                            {
+                                var result = await listeningTcs.Task;
+                                await Dispatcher.InvokeAsync(CancelVoiceRecording);
+                                return result;
+                            }
+                            finally
+                            {
+                                _chatVoiceService.SpeechRecognized -= OnSpeechRecognized;
+                                _chatVoiceService.RecordingTick -= OnPythonRecordingTick;
+                                _chatVoiceService.RecordingCompleted -= ShowTypingAfterRecording;
+                            }
                         }
                     }
 
