@@ -135,10 +135,10 @@ namespace MelmeBex.UI.Views
                                 modified++;
                                 break;
                             case Autodesk.Revit.DB.StorageType.Double:
-                                // double.TryParse uses the current culture, so "2.5" parses only
-                                // where the culture's decimal separator is a point; a failure
-                                // leaves the element unmodified and uncounted.
-                                if (double.TryParse(paramValue, out var dblVal))
+                                // Parsed with the invariant culture, so "2.5" is 2.5 whatever
+                                // the machine's culture; a failure leaves the element unmodified
+                                // and uncounted.
+                                if (double.TryParse(paramValue, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var dblVal))
                                 {
                                     param.Set(dblVal);
                                     modified++;
@@ -619,7 +619,7 @@ namespace MelmeBex.UI.Views
 
         /// <summary>
         /// Adds one dimension beside each of the first 15 walls in the active plan view. It uses as
-        /// references those wall faces whose normal is nearly perpendicular to the wall's line.
+        /// references those wall faces whose normal is nearly parallel to the wall's line.
         /// When no dimension can be built it still returns Ok, with the wall count in Datos and a
         /// hint to dimension by hand.
         /// </summary>
@@ -666,10 +666,10 @@ namespace MelmeBex.UI.Views
                             {
                                 if (f.Reference == null) continue;
                                 var n = f.ComputeNormal(new UV(0.5, 0.5));
-                                // |dot| < 0.1 keeps normals within about 84 to 96 degrees of the
-                                // wall direction. The normal is sampled once at the face's UV
+                                // |cross| < 0.1 keeps normals within about 6 degrees of the wall
+                                // direction, either way. The normal is sampled once at the face's UV
                                 // midpoint.
-                                if (Math.Abs(n.DotProduct(wl.Direction)) < 0.1) refs.Append(f.Reference);
+                                if (n.CrossProduct(wl.Direction).GetLength() < 0.1) refs.Append(f.Reference);
                             }
                         }
                         // A dimension needs at least two references, so walls yielding fewer are
