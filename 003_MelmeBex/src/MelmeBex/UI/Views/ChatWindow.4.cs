@@ -127,7 +127,7 @@ public partial class ChatWindow
             // Bold markers and emoji split the written reply into architecture, structure,
             // services, documentation and warning sections.
             var systemMessage = new StringBuilder();
-            systemMessage.AppendLine($"**📊 Resumen del Modelo: {projectInfo.Name}**");
+            systemMessage.AppendLine($"**📊 Resumen del Modelo: {projectInfo?.Name ?? doc.Title}**");
             systemMessage.AppendLine();
             systemMessage.AppendLine("**🏗️ Arquitectura:**");
             systemMessage.AppendLine($"  • {wallCount} muros | {doorCount} puertas | {windowCount} ventanas");
