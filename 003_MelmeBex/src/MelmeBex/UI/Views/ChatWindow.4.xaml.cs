@@ -415,7 +415,7 @@ namespace MelmeBex.UI.Views
                 var walls = new Autodesk.Revit.DB.FilteredElementCollector(doc)
                     .OfCategory(Autodesk.Revit.DB.BuiltInCategory.OST_Walls)
                     .WhereElementIsNotElementType()
-                    .Cast<Autodesk.Revit.DB.Wall>()
+                    .OfType<Autodesk.Revit.DB.Wall>()
                     .ToList();
 
                 report.AppendLine("MUROS:");
