@@ -168,7 +168,7 @@ namespace MelmeBex.UI.Views
                         {
                             // A failed delete is recorded and the loop continues, so one failure
                             // never stops the rest of the batch.
-                            errores.Add(v.Name + ": " + ex.Message);
+                            errores.Add((v.IsValidObject ? v.Name : v.Id.ToString()) + ": " + ex.Message);
                         }
                     }
                 }
@@ -264,8 +264,10 @@ namespace MelmeBex.UI.Views
                     .Distinct()
                     .ToHashSet();
 
-                // Project browser views are left out, since they are never placed on sheets.
-                var viewsNoUsadas = views.Count(v => !viewsInSheets.Contains(v.Id) && v.ViewType != ViewType.ProjectBrowser);
+                // Project browser views, sheets and schedules are left out, since they never
+                // appear among the placed views of a sheet.
+                var viewsNoUsadas = views.Count(v => !viewsInSheets.Contains(v.Id) && v.ViewType != ViewType.ProjectBrowser
+                    && v.ViewType != ViewType.DrawingSheet && v.ViewType != ViewType.Schedule);
 
                 if (viewsNoUsadas > 50)
                 {
@@ -337,12 +339,13 @@ namespace MelmeBex.UI.Views
             try
             {
                 var modelLines = new FilteredElementCollector(doc)
-                    .OfClass(typeof(ModelLine))
-                    .Cast<ModelLine>()
+                    .OfClass(typeof(CurveElement))
+                    .OfType<ModelLine>()
                     .ToList();
                 
                 var detailLines = new FilteredElementCollector(doc)
-                    .OfClass(typeof(DetailLine))
+                    .OfClass(typeof(CurveElement))
+                    .OfType<DetailLine>()
                     .ToList();
                 
                 // Curve length is in feet, so multiplying by 0.3048 gives metres, and 0.01 m is
