@@ -372,9 +372,15 @@ namespace MelmeBex.UI.Views
                         .ToList();
 
                     // The chosen elements are those whose current override reports the surface
-                    // foreground pattern as not visible.
+                    // foreground pattern as not visible, or carries a line or surface colour.
                     var elementsWithOverrides = allElements
-                        .Where(e => !view.GetElementOverrides(e.Id).IsSurfaceForegroundPatternVisible)
+                        .Where(e =>
+                        {
+                            var o = view.GetElementOverrides(e.Id);
+                            return !o.IsSurfaceForegroundPatternVisible
+                                || o.ProjectionLineColor.IsValid
+                                || o.SurfaceForegroundPatternColor.IsValid;
+                        })
                         .Select(e => e.Id)
                         .ToList();
 
