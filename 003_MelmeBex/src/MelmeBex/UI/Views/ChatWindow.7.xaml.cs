@@ -168,7 +168,7 @@ namespace MelmeBex.UI.Views
                 var muros = new Autodesk.Revit.DB.FilteredElementCollector(doc)
                     .OfCategory(Autodesk.Revit.DB.BuiltInCategory.OST_Walls)
                     .WhereElementIsNotElementType()
-                    .Cast<Autodesk.Revit.DB.Wall>()
+                    .OfType<Autodesk.Revit.DB.Wall>()
                     .ToList();
 
                 if (!muros.Any())
@@ -195,9 +195,9 @@ namespace MelmeBex.UI.Views
 
                 foreach (var g in muroStats)
                 {
-                    double totalK = g.Sum(w => w.LookupParameter("Area")?.AsDouble() ?? 0);
-                    double lenK = g.Sum(w => w.LookupParameter("Length")?.AsDouble() ?? 0);
-                    double volK = g.Sum(w => w.LookupParameter("Volume")?.AsDouble() ?? 0);
+                    double totalK = UnitUtils.ConvertFromInternalUnits(g.Sum(w => w.LookupParameter("Area")?.AsDouble() ?? 0), UnitTypeId.SquareMeters);
+                    double lenK = UnitUtils.ConvertFromInternalUnits(g.Sum(w => w.LookupParameter("Length")?.AsDouble() ?? 0), UnitTypeId.Meters);
+                    double volK = UnitUtils.ConvertFromInternalUnits(g.Sum(w => w.LookupParameter("Volume")?.AsDouble() ?? 0), UnitTypeId.CubicMeters);
 
                     totalArea += totalK;
                     totalLength += lenK;
@@ -218,19 +218,19 @@ namespace MelmeBex.UI.Views
 
                 foreach (var g in porTipo)
                 {
-                    double adborTipo = g.Sum(w => w.LookupParameter("Area")?.AsDouble() ?? 0);
+                    double adborTipo = UnitUtils.ConvertFromInternalUnits(g.Sum(w => w.LookupParameter("Area")?.AsDouble() ?? 0), UnitTypeId.SquareMeters);
                     text.AppendLine($"{g.Key}: {g.Count()} muros, {adborTipo:F2} m²");
                 }
 
                 text.AppendLine();
                 text.AppendLine("POR NIVEL");
-                // Level is read as a string parameter; when the parameter is missing or its string
-                // is null, the wall is listed under "Sin Nivel".
-                var porNivel = muros.GroupBy(w => w.LookupParameter("Level")?.AsString() ?? "Sin Nivel");
+                // Level is taken from the wall's LevelId; when no level element is found, the wall
+                // is listed under "Sin Nivel".
+                var porNivel = muros.GroupBy(w => doc.GetElement(w.LevelId)?.Name ?? "Sin Nivel");
 
                 foreach (var g in porNivel.OrderBy(l => l.Key))
                 {
-                    double nivelTotal = g.Sum(w => w.LookupParameter("Area")?.AsDouble() ?? 0);
+                    double nivelTotal = UnitUtils.ConvertFromInternalUnits(g.Sum(w => w.LookupParameter("Area")?.AsDouble() ?? 0), UnitTypeId.SquareMeters);
                     text.AppendLine($"{g.Key}: {g.Count()} muros, {nivelTotal:F2} m²");
                 }
 
@@ -265,7 +265,7 @@ namespace MelmeBex.UI.Views
                 var pisos = new Autodesk.Revit.DB.FilteredElementCollector(doc)
                     .OfCategory(Autodesk.Revit.DB.BuiltInCategory.OST_Floors)
                     .WhereElementIsNotElementType()
-                    .Cast<Autodesk.Revit.DB.Floor>()
+                    .OfType<Autodesk.Revit.DB.Floor>()
                     .ToList();
 
                 if (!pisos.Any())
@@ -286,8 +286,8 @@ namespace MelmeBex.UI.Views
 
                 foreach (var g in floorTypes)
                 {
-                    double adborK = g.Sum(f => f.LookupParameter("Area")?.AsDouble() ?? 0);
-                    double volK = g.Sum(f => f.LookupParameter("Volume")?.AsDouble() ?? 0);
+                    double adborK = UnitUtils.ConvertFromInternalUnits(g.Sum(f => f.LookupParameter("Area")?.AsDouble() ?? 0), UnitTypeId.SquareMeters);
+                    double volK = UnitUtils.ConvertFromInternalUnits(g.Sum(f => f.LookupParameter("Volume")?.AsDouble() ?? 0), UnitTypeId.CubicMeters);
 
                     totalArea += adborK;
                     totalVolume += volK;
@@ -299,13 +299,13 @@ namespace MelmeBex.UI.Views
 
                 text.AppendLine();
                 text.AppendLine("POR NIVEL");
-                // Same level rule as for walls: a missing or null Level string groups under "Sin
+                // Same level rule as for walls: a floor with no level element groups under "Sin
                 // Nivel".
-                var porNivel = pisos.GroupBy(f => f.LookupParameter("Level")?.AsString() ?? "Sin Nivel");
+                var porNivel = pisos.GroupBy(f => doc.GetElement(f.LevelId)?.Name ?? "Sin Nivel");
 
                 foreach (var g in porNivel.OrderBy(l => l.Key))
                 {
-                    double nivelTotal = g.Sum(f => f.LookupParameter("Area")?.AsDouble() ?? 0);
+                    double nivelTotal = UnitUtils.ConvertFromInternalUnits(g.Sum(f => f.LookupParameter("Area")?.AsDouble() ?? 0), UnitTypeId.SquareMeters);
                     text.AppendLine($"{g.Key}: {g.Count()} pisos, {nivelTotal:F2} m²");
                 }
 
@@ -366,7 +366,7 @@ namespace MelmeBex.UI.Views
                 var losas = new Autodesk.Revit.DB.FilteredElementCollector(doc)
                     .OfCategory(Autodesk.Revit.DB.BuiltInCategory.OST_Floors)
                     .WhereElementIsNotElementType()
-                    .Cast<Autodesk.Revit.DB.Floor>()
+                    .OfType<Autodesk.Revit.DB.Floor>()
                     .Where(f => !f.FloorType.IsFoundationSlab)
                     .ToList();
 
@@ -436,7 +436,7 @@ namespace MelmeBex.UI.Views
 
                 // Slab formwork is the summed Area parameter, counted once as the underside only;
                 // edges are not added.
-                var losasm2 = losas.Sum(l => l.LookupParameter("Area")?.AsDouble() ?? 0.0);
+                var losasm2 = UnitUtils.ConvertFromInternalUnits(losas.Sum(l => l.LookupParameter("Area")?.AsDouble() ?? 0.0), UnitTypeId.SquareMeters);
                 totalm2 += losasm2;
 
                 text.AppendLine($"área de encofrado (fondo): {losasm2:F2} m²");
