@@ -57,7 +57,7 @@ namespace MelmeBex.UI.Views
                 List<Floor> slabs = new FilteredElementCollector(doc)
                     .OfCategory(BuiltInCategory.OST_Floors)
                     .WhereElementIsNotElementType()
-                    .Cast<Floor>()
+                    .OfType<Floor>()
                     .Where(f => !f.FloorType.IsFoundationSlab)
                     .ToList();
 
@@ -316,12 +316,14 @@ namespace MelmeBex.UI.Views
                         // for example "abc" for an integer, the arm falls to the string overload,
                         // and whatever that returns or throws is counted as failed. Doubles are
                         // set in internal units, so "3" on a length parameter means 3 feet.
-                        // Parsing uses the current culture.
+                        // A double with a decimal point reads the same in every culture; other
+                        // text is read in the current culture.
                         bool success = param.StorageType switch
                         {
                             StorageType.String => param.Set(paramValue ?? ""),
                             StorageType.Integer when int.TryParse(paramValue, out int intVal) => param.Set(intVal),
-                            StorageType.Double when double.TryParse(paramValue, out double dblVal) => param.Set(dblVal),
+                            StorageType.Double when double.TryParse(paramValue, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double dblVal)
+                                || double.TryParse(paramValue, out dblVal) => param.Set(dblVal),
                             _ => param.Set(paramValue ?? "")
                         };
 
