@@ -263,7 +263,7 @@ namespace MelmeBex.UI.Views
         /// <summary>
         /// Matches lowercase Spanish or English synonyms to fixed codes, so "Muros" or "walls"
         /// gives TAG_WALLS. An unknown name is uppercased after "TAG_", so "sillas" gives
-        /// TAG_SILLAS, and a null category gives TAG_ALL.
+        /// TAG_SILLAS, and a null or empty category gives TAG_ALL.
         /// </summary>
         private static string MapTagToolToCode(string category)
         {
@@ -288,13 +288,13 @@ namespace MelmeBex.UI.Views
                 "tuberias" or "pipes" => "TAG_PIPES",
                 "ductos" or "ducts" => "TAG_DUCTS",
                 "equipos" or "equipment" => "TAG_EQUIPMENT",
-                _ => "TAG_" + (category?.ToUpperInvariant() ?? "ALL")
+                _ => "TAG_" + (string.IsNullOrEmpty(category) ? "ALL" : category.ToUpperInvariant())
             };
         }
 
         /// <summary>
         /// Works like the tag mapping with a smaller table; "exterior" gives DIM_EXTERIOR_WALLS, an
-        /// unknown name is uppercased after "DIM_", and a null category gives DIM_WALLS.
+        /// unknown name is uppercased after "DIM_", and a null or empty category gives DIM_WALLS.
         /// </summary>
         private static string MapDimToolToCode(string category)
         {
@@ -312,7 +312,7 @@ namespace MelmeBex.UI.Views
                 "fundaciones" or "foundations" => "DIM_FOUNDATIONS",
                 "vigas" or "beams" => "DIM_BEAMS",
                 "sanitarios" => "DIM_PLUMBING",
-                _ => "DIM_" + (category?.ToUpperInvariant() ?? "WALLS")
+                _ => "DIM_" + (string.IsNullOrEmpty(category) ? "WALLS" : category.ToUpperInvariant())
             };
         }
 
