@@ -592,7 +592,7 @@ namespace MelmeBex.UI.Views
                 }
                 else
                 {
-                    targetLevels = levels.Where(lv => lv.Id != currentLevelId).ToList();
+                    targetLevels = levels.Where(lv => lv.Id != sourceLevel.Id).ToList();
                 }
 
                 var report = new StringBuilder();
