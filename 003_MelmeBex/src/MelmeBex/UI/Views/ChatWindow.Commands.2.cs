@@ -437,6 +437,9 @@ namespace MelmeBex.UI.Views
             if (string.IsNullOrEmpty(discipline))
                 return Array.Empty<(string, string)>();
             
+            if (actionCode == "BUNDLES_ACTION_ANALYZE")
+                return GetExampleBundles(discipline, actionCode);
+            
             // Obtener bundles desde TasksBundleManager
             BundleCategory category = actionCode switch
             {
