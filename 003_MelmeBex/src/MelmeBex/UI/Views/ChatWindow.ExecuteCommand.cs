@@ -173,7 +173,7 @@ namespace MelmeBex.UI.Views
                     if (activeView?.GenLevel != null)
                     {
                         baseLevel = activeView.GenLevel;
-                        int baseIndex = levels.IndexOf(baseLevel);
+                        int baseIndex = levels.FindIndex(l => l.Id == baseLevel.Id);
                         // If the view's level is the highest, topLevel is left as it was.
                         if (baseIndex < levels.Count - 1)
                         {
@@ -185,10 +185,13 @@ namespace MelmeBex.UI.Views
                 if (baseLevel == null)
                     baseLevel = levels.First();
 
-                // The default top is the second-lowest level. With a single level the column gets
-                // no top constraint, and the summary reports a nominal 3.0 m height.
+                // The default top is the level just above the base. When the base is the highest
+                // level the column gets no top constraint, and the summary reports a nominal 3.0 m height.
                 if (topLevel == null)
-                    topLevel = levels.Count > 1 ? levels[1] : null;
+                {
+                    int baseLevelIndex = levels.FindIndex(l => l.Id == baseLevel.Id);
+                    topLevel = baseLevelIndex >= 0 && baseLevelIndex < levels.Count - 1 ? levels[baseLevelIndex + 1] : null;
+                }
 
                 // 5. Determinar ubicación
                 XYZ location = XYZ.Zero;
@@ -196,8 +199,8 @@ namespace MelmeBex.UI.Views
 
                 // Inputs are in metres, and dividing by 0.3048 gives feet, so x = 3 becomes about
                 // 9.843 ft. Both x and y must be present for explicit placement.
-                double? x = parameters.TryGetValue("x", out object xObj) && xObj != null ? Convert.ToDouble(xObj) / 0.3048 : (double?)null;
-                double? y = parameters.TryGetValue("y", out object yObj) && yObj != null ? Convert.ToDouble(yObj) / 0.3048 : (double?)null;
+                double? x = parameters.TryGetValue("x", out object xObj) && xObj != null ? ParseNumber(xObj) / 0.3048 : (double?)null;
+                double? y = parameters.TryGetValue("y", out object yObj) && yObj != null ? ParseNumber(yObj) / 0.3048 : (double?)null;
 
                 if (x.HasValue && y.HasValue)
                 {
@@ -413,19 +416,19 @@ namespace MelmeBex.UI.Views
 
                 // Parámetros opcionales para dimensiones
                 if (parameters.TryGetValue("width", out object wObj) && wObj != null)
-                    width = Convert.ToDouble(wObj);
+                    width = ParseNumber(wObj);
                 if (parameters.TryGetValue("length", out object lObj) && lObj != null)
-                    length = Convert.ToDouble(lObj);
+                    length = ParseNumber(lObj);
                 // "size" is applied after width and length, so it overrides both. For example,
                 // size = 4 gives a 4 × 4 m floor.
                 if (parameters.TryGetValue("size", out object sObj) && sObj != null)
                 {
-                    width = length = Convert.ToDouble(sObj);
+                    width = length = ParseNumber(sObj);
                 }
                 if (parameters.TryGetValue("offsetX", out object oxObj) && oxObj != null)
-                    offsetX = Convert.ToDouble(oxObj);
+                    offsetX = ParseNumber(oxObj);
                 if (parameters.TryGetValue("offsetY", out object oyObj) && oyObj != null)
-                    offsetY = Convert.ToDouble(oyObj);
+                    offsetY = ParseNumber(oyObj);
 
                 // Convertir a pies
                 width = width / 0.3048;
@@ -536,7 +539,7 @@ namespace MelmeBex.UI.Views
                 double thickness = 0;
                 // Thickness comes from the type's parameter, converted from feet to centimetres.
                 // It stays 0 when the parameter is absent.
-                Parameter thicknessParam = floorType.get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM);
+                Parameter thicknessParam = floorType.get_Parameter(BuiltInParameter.FLOOR_ATTR_DEFAULT_THICKNESS_PARAM);
                 if (thicknessParam != null)
                 {
                     thickness = thicknessParam.AsDouble() * 0.3048 * 100; // pies a cm
@@ -560,5 +563,11 @@ namespace MelmeBex.UI.Views
             }
         }
 
+        // A number given with a decimal point reads the same in every culture; other text is
+        // read in the current culture and still throws when it is no number.
+        private static double ParseNumber(object value) =>
+            double.TryParse(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture),
+                System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double v)
+                ? v : Convert.ToDouble(value);
     }
 }
