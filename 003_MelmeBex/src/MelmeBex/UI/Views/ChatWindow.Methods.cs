@@ -14,6 +14,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -38,10 +39,10 @@ namespace MelmeBex.UI.Views
                 ? PincelTema("MacOSBlue")
                 : PincelTema("MacOSTextTertiary");
 
-            // IsMuted is kept as the inverse of _voiceEnabled, and this step is skipped while the
-            // service does not exist.
+            // IsMuted is kept as the inverse of _voiceEnabled, and stays set while a call's
+            // microphone is muted; this step is skipped while the service does not exist.
             if (_chatVoiceService != null)
-                _chatVoiceService.IsMuted = !_voiceEnabled;
+                _chatVoiceService.IsMuted = !_voiceEnabled || (_isVoiceCallMode && _callMicMuted);
 
             if (!_voiceEnabled)
             {
@@ -178,10 +179,11 @@ namespace MelmeBex.UI.Views
                         _ => ""
                     };
                     // For example, a URL ending in ?q=x with index 1 becomes ?q=x&layer=satellite.
-                    // A URL that already contains layer= is left unchanged.
-                    if (!currentUrl.Contains("layer="))
+                    // A URL that already contains layer= has that setting replaced.
+                    var baseUrl = Regex.Replace(currentUrl, "&layer=[^&]*", "");
+                    if (baseUrl + typeParam != currentUrl)
                     {
-                        MapaWebView.Source = new Uri(currentUrl + typeParam);
+                        MapaWebView.Source = new Uri(baseUrl + typeParam);
                     }
                 }
             }
