@@ -56,7 +56,7 @@ namespace MelmeBex.UI.Views
                 var walls = new Autodesk.Revit.DB.FilteredElementCollector(doc)
                     .OfCategory(Autodesk.Revit.DB.BuiltInCategory.OST_Walls)
                     .WhereElementIsNotElementType()
-                    .Cast<Autodesk.Revit.DB.Wall>()
+                    .OfType<Autodesk.Revit.DB.Wall>()
                     .ToList();
 
                 // LookupParameter searches by the display name "Altura", so a wall with no
@@ -82,7 +82,7 @@ namespace MelmeBex.UI.Views
 
                 // Only the exact name "Room" is treated as a default name; any other text counts
                 // as named.
-                var roomsWithoutName = rooms.Count(r => string.IsNullOrWhiteSpace(r.Name) || r.Name == "Room");
+                var roomsWithoutName = rooms.Count(r => { var n = r.get_Parameter(Autodesk.Revit.DB.BuiltInParameter.ROOM_NAME)?.AsString(); return string.IsNullOrWhiteSpace(n) || n == "Room"; });
                 if (roomsWithoutName > 0)
                     issues.Add(("Ambientes", $"{roomsWithoutName} sin nombre definido", "MEDIO"));
 
