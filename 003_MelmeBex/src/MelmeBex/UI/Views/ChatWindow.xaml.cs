@@ -396,15 +396,15 @@ namespace MelmeBex.UI.Views
                 double deltaX = 0, deltaY = 0, deltaZ = 0;
 
                 if (parameters.TryGetValue("X", out var xObj) && xObj != null)
-                    deltaX = Convert.ToDouble(xObj);
+                    deltaX = ParseNumber(xObj);
                 if (parameters.TryGetValue("Y", out var yObj) && yObj != null)
-                    deltaY = Convert.ToDouble(yObj);
+                    deltaY = ParseNumber(yObj);
                 if (parameters.TryGetValue("Z", out var zObj) && zObj != null)
-                    deltaZ = Convert.ToDouble(zObj);
+                    deltaZ = ParseNumber(zObj);
                 // "distance" is applied after "X" and replaces it, so it always moves along X.
                 if (parameters.TryGetValue("distance", out var distObj) && distObj != null)
                 {
-                    deltaX = Convert.ToDouble(distObj);
+                    deltaX = ParseNumber(distObj);
                 }
 
                 // Convertir de metros a pies
@@ -474,11 +474,11 @@ namespace MelmeBex.UI.Views
                 // "angle" over "Angle". With none of them the angle stays 90°, which is π/2 ≈
                 // 1.5708 rad.
                 if (parameters.TryGetValue("Angle", out var angleObj) && angleObj != null)
-                    angle = Convert.ToDouble(angleObj);
+                    angle = ParseNumber(angleObj);
                 if (parameters.TryGetValue("angle", out var angle2Obj) && angle2Obj != null)
-                    angle = Convert.ToDouble(angle2Obj);
+                    angle = ParseNumber(angle2Obj);
                 if (parameters.TryGetValue("degrees", out var degreesObj) && degreesObj != null)
-                    angle = Convert.ToDouble(degreesObj);
+                    angle = ParseNumber(degreesObj);
 
                 // Convertir a radianes
                 double angleRad = angle * Math.PI / 180.0;
@@ -523,10 +523,10 @@ namespace MelmeBex.UI.Views
                 {
                     // A custom centre needs both centerX and centerY. Values are metres and become
                     // feet here, for example 5 → 16.404 ft.
-                    double cx = Convert.ToDouble(cxObj) / 0.3048;
-                    double cy = Convert.ToDouble(cyObj) / 0.3048;
+                    double cx = ParseNumber(cxObj) / 0.3048;
+                    double cy = ParseNumber(cyObj) / 0.3048;
                     // When centerZ is missing, the Z of the bounding-box centre is kept.
-                    double cz = parameters.TryGetValue("centerZ", out var czObj) ? Convert.ToDouble(czObj) / 0.3048 : center.Z;
+                    double cz = parameters.TryGetValue("centerZ", out var czObj) ? ParseNumber(czObj) / 0.3048 : center.Z;
                     center = new Autodesk.Revit.DB.XYZ(cx, cy, cz);
                 }
 
@@ -575,13 +575,13 @@ namespace MelmeBex.UI.Views
                 // Offsets use the same key rules as move: "distance" overrides "X", and missing
                 // keys mean 0.
                 if (parameters.TryGetValue("X", out var xObj) && xObj != null)
-                    deltaX = Convert.ToDouble(xObj);
+                    deltaX = ParseNumber(xObj);
                 if (parameters.TryGetValue("Y", out var yObj) && yObj != null)
-                    deltaY = Convert.ToDouble(yObj);
+                    deltaY = ParseNumber(yObj);
                 if (parameters.TryGetValue("Z", out var zObj) && zObj != null)
-                    deltaZ = Convert.ToDouble(zObj);
+                    deltaZ = ParseNumber(zObj);
                 if (parameters.TryGetValue("distance", out var distObj) && distObj != null)
-                    deltaX = Convert.ToDouble(distObj);
+                    deltaX = ParseNumber(distObj);
 
                 // Número de copias (array)
                 int copies = 1;
