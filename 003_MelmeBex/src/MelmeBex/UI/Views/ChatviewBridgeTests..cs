@@ -9,6 +9,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -179,15 +180,15 @@ namespace MelmeBex.UI.Views
 
                 if (parameters.ContainsKey("Length"))
                 {
-                    // TryParse uses the current culture and does no range check. Text that cannot
-                    // be parsed keeps the default of 5 m instead of failing.
-                    if (double.TryParse(parameters["Length"]?.ToString(), out double l))
+                    // Parsing tries the invariant culture first, then the current one, and does no
+                    // range check. Text that cannot be parsed keeps the default of 5 m instead of failing.
+                    if (TryParseMeters(parameters["Length"], out double l))
                         length = l;
                 }
 
                 if (parameters.ContainsKey("Height"))
                 {
-                    if (double.TryParse(parameters["Height"]?.ToString(), out double h))
+                    if (TryParseMeters(parameters["Height"], out double h))
                         height = h;
                 }
 
@@ -229,9 +230,9 @@ namespace MelmeBex.UI.Views
                     // bad value means no shift on that axis.
                     double offsetX = 0, offsetY = 0;
                     if (parameters.ContainsKey("OffsetX"))
-                        double.TryParse(parameters["OffsetX"]?.ToString(), out offsetX);
+                        TryParseMeters(parameters["OffsetX"], out offsetX);
                     if (parameters.ContainsKey("OffsetY"))
-                        double.TryParse(parameters["OffsetY"]?.ToString(), out offsetY);
+                        TryParseMeters(parameters["OffsetY"], out offsetY);
 
                     // Example: OffsetX = 2 shifts both ends by 2 / 0.3048 ≈ 6.562 ft.
                     var offset = new XYZ(offsetX / 0.3048, offsetY / 0.3048, 0);
@@ -267,6 +268,13 @@ namespace MelmeBex.UI.Views
                 return (false, "Error al crear muro: " + ex.Message,
                     0, 0, 0);
             }
+        }
+
+        private static bool TryParseMeters(object? value, out double result)
+        {
+            var text = Convert.ToString(value, CultureInfo.InvariantCulture);
+            return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out result)
+                || double.TryParse(text, out result);
         }
     }
 }
