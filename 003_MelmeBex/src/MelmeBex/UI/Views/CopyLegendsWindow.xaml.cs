@@ -318,14 +318,16 @@ namespace MelmeBex.UI.Views
                     // One list is reused and its only slot is overwritten, so each element is
                     // copied by itself and failed ones are skipped after logging.
                     List<ElementId> uno = new List<ElementId> { ElementId.InvalidElementId };
+                    bool algunaCopia = false;
                     foreach (ElementId id in anot)
                     {
                         uno[0] = id;
-                        try { ElementTransformUtils.CopyElements(src, uno, dup, Transform.Identity, opts); }
+                        try { ElementTransformUtils.CopyElements(src, uno, dup, Transform.Identity, opts); algunaCopia = true; }
                         catch (Exception ex) { Diagnostics2.ErrorLogger.LogException("Views", "CopyLegendsWindow.CopyOneLegend", ex); }
                     }
+                    if (!algunaCopia) return CopyResult.Failed;
                 }
-                // Returns Ok even when some or all single copies failed.
+                // Returns Ok even when some single copies failed.
                 return CopyResult.Ok;
             }
             catch (Exception ex)
