@@ -95,7 +95,7 @@ namespace MelmeBex.UI.Views
         /// <summary>
         /// Builds a new catalog on each call and takes its supplies, then refreshes the grid and
         /// the totals in that order, using the current filter fields. If this fails, both lists are
-        /// emptied, so later filtering and exports see no supplies.
+        /// emptied, the grid and totals are redrawn empty, and the error goes on to the caller.
         /// </summary>
         private void CargarDatos()
         {
@@ -113,6 +113,9 @@ namespace MelmeBex.UI.Views
                     ErrorLogger.LogException("MelmeBex", "CostosInsumosControl.CargarDatos", "Error cargando datos: " + ex.Message, ex);
                     _todosInsumos = new List<Insumo>();
                     _insumosFiltrados = new List<Insumo>();
+                    AplicarFiltros();
+                    ActualizarEstadisticas();
+                    throw;
                 }
             }
         }
