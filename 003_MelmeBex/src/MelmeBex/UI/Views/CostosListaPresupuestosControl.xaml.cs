@@ -128,8 +128,14 @@ namespace MelmeBex.UI.Views
                     
                 // Example: two records with Codigo A, one modified earlier and one later, leave
                 // only the later one; records with a null Codigo fall into a single group too. The
-                // filtered list then restarts as the full list, whatever text TxtBuscar holds.
-                _presupuestosFiltrados = new List<Presupuesto>(_presupuestos);
+                // filtered list then restarts from the full list, keeping the text TxtBuscar holds.
+                string filtro = TxtBuscar?.Text?.ToLower() ?? "";
+                _presupuestosFiltrados = string.IsNullOrWhiteSpace(filtro)
+                    ? new List<Presupuesto>(_presupuestos)
+                    : _presupuestos.Where(p =>
+                        (p.Codigo?.ToLower().Contains(filtro) ?? false) ||
+                        (p.Nombre?.ToLower().Contains(filtro) ?? false) ||
+                        (p.Cliente?.ToLower().Contains(filtro) ?? false)).ToList();
                 // Order matters: sort first, then compute stats, then draw the cards in the sorted
                 // order.
                 AplicarOrden();
@@ -492,9 +498,12 @@ namespace MelmeBex.UI.Views
                 // Example: Codigo P-01 with a localized copy word of Copia becomes P-01-COPIA, and
                 // the name gets (Copia) appended. Codigo is the key loading deduplicates on. Only
                 // the fields set here carry over, and both dates restart at now.
+                var codigoBase = $"{original.Codigo}-{Lang.Get("Costos_Copia").ToUpperInvariant()}";
+                var codigoCopia = codigoBase;
+                for (int n = 2; _presupuestos.Any(p => p.Codigo == codigoCopia); n++) codigoCopia = $"{codigoBase}-{n}";
                 var copia = new Presupuesto
                 {
-                    Codigo = $"{original.Codigo}-{Lang.Get("Costos_Copia").ToUpperInvariant()}",
+                    Codigo = codigoCopia,
                     Nombre = $"{original.Nombre} ({Lang.Get("Costos_Copia")})",
                     Cliente = original.Cliente,
                     Ubicacion = original.Ubicacion,
