@@ -53,15 +53,15 @@ namespace MelmeBex.UI.Views
             TxtNombre.Text = _presupuesto.Nombre;
             TxtCliente.Text = _presupuesto.Cliente;
             TxtUbicacion.Text = _presupuesto.Ubicacion;
-            // "N1" shows one decimal in the current culture, so a stored 18.26 appears as 18.3,
-            // and saving writes 18.3 back even if the box was not touched.
-            TxtJornada.Text = _presupuesto.Jornada.ToString("N1");
-            TxtGastosGenerales.Text = _presupuesto.GastosGenerales.ToString("N1");
-            TxtUtilidad.Text = _presupuesto.Utilidad.ToString("N1");
-            TxtIGV.Text = _presupuesto.IGV.ToString("N1");
+            // The default format keeps every stored decimal in the current culture, so a stored
+            // 18.26 appears as 18.26 and saving an untouched box writes the same value back.
+            TxtJornada.Text = _presupuesto.Jornada.ToString();
+            TxtGastosGenerales.Text = _presupuesto.GastosGenerales.ToString();
+            TxtUtilidad.Text = _presupuesto.Utilidad.ToString();
+            TxtIGV.Text = _presupuesto.IGV.ToString();
             DpInicioObra.SelectedDate = _presupuesto.FechaInicioObra;
             TxtPlazoMeses.Text = _presupuesto.PlazoMeses.ToString();
-            TxtAdelanto.Text = _presupuesto.AdelantoDirectoPct.ToString("N1");
+            TxtAdelanto.Text = _presupuesto.AdelantoDirectoPct.ToString();
             TxtDiasCobro.Text = _presupuesto.DiasCobroValorizacion.ToString();
             // An empty or null project name shows a localized placeholder instead of a blank box.
             TxtRevitProject.Text = string.IsNullOrEmpty(_presupuesto.RevitProjectName)
