@@ -393,6 +393,7 @@ namespace MelmeBex.UI.Views
 
             try
             {
+                var presupuesto = _presupuestoActual;
                 // Determine file extension based on format
                 string filter, extension;
                 // When neither PDF nor Excel is checked, the format is treated as CSV.
@@ -415,7 +416,7 @@ namespace MelmeBex.UI.Views
                 var dialog = new Microsoft.Win32.SaveFileDialog
                 {
                     Filter = filter,
-                    FileName = $"{_presupuestoActual.Codigo}_{ObtenerTipoReporteSeleccionado()}_{DateTime.Now:yyyyMMdd}",
+                    FileName = $"{presupuesto.Codigo}_{ObtenerTipoReporteSeleccionado()}_{DateTime.Now:yyyyMMdd}",
                     Title = Localization.Lang.Get("Costos_SaveReport")
                 };
 
@@ -444,15 +445,15 @@ namespace MelmeBex.UI.Views
                             // Called from the worker thread; it marshals its own control reads
                             // back to the UI thread.
                             var opciones = ObtenerOpcionesExportacion();
-                            _pdfService.ExportBudgetWithOptions(_presupuestoActual, dialog.FileName, opciones);
+                            _pdfService.ExportBudgetWithOptions(presupuesto, dialog.FileName, opciones);
                         }
                         else if (exportarExcel)
                         {
-                            _exportService.SaveBudgetWorkbook(_presupuestoActual, dialog.FileName);
+                            _exportService.SaveBudgetWorkbook(presupuesto, dialog.FileName);
                         }
                         else
                         {
-                            _exportService.ExportBudget(_presupuestoActual, dialog.FileName);
+                            _exportService.ExportBudget(presupuesto, dialog.FileName);
                         }
                     });
 
