@@ -33,7 +33,7 @@ namespace MelmeBex.UI.Views
         public static Insumo? Elegir(DependencyObject? origen, List<Insumo> insumos)
         {
             var win = new CostosSelectorInsumoWindow(insumos);
-            var owner = Window.GetWindow(origen);
+            var owner = origen != null ? Window.GetWindow(origen) : null;
             // The owner is attached only when it is visible. Otherwise the window centres on the
             // screen instead of on its owner.
             if (owner != null && owner.IsVisible) win.Owner = owner;
