@@ -141,19 +141,21 @@ namespace MelmeBex.UI.Views
                             }
                         }
                         LogMessage($"Total de losas seleccionadas: {_selectedSlabs.Count}");
-                        // The button label is refreshed only when at least one reference came
-                        // back.
+                        // The button label is refreshed after every pick, including empty or
+                        // cancelled ones.
                         ActualizarStatusSeleccion();
                     }
                     else
                     {
                         LogMessage("No se seleccionaron losas");
+                        ActualizarStatusSeleccion();
                     }
                     window?.Show();
                 }
                 catch (Autodesk.Revit.Exceptions.OperationCanceledException)
                 {
                     LogMessage("Seleccion de losas cancelada por el usuario");
+                    ActualizarStatusSeleccion();
                     window?.Show();
                 }
             }
@@ -239,9 +241,10 @@ namespace MelmeBex.UI.Views
                 foreach (TextBox tb in required)
                 {
                     if (string.IsNullOrWhiteSpace(tb.Text)) return false;
-                    // TryParse here uses the current culture and accepts zero but rejects
-                    // negatives, for example "0" passes and "-1" fails.
-                    if (!double.TryParse(tb.Text, out double v) || v < 0) return false;
+                    // TryParse here uses the invariant culture without thousands separators, as
+                    // RecopilarParametros does, and accepts zero but rejects negatives, for
+                    // example "0" passes and "-1" fails.
+                    if (!double.TryParse(tb.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double v) || v < 0) return false;
                 }
                 return true;
             }
