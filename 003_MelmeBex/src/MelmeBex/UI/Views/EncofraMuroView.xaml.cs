@@ -380,7 +380,9 @@ namespace MelmeBex.UI.Views
                     TxtEspesorSoleras, TxtAnchoSoleras, TxtDistanciaSoleras, TxtOffsetPrimeraSolera,
                     TxtEspesorPies, TxtAnchoPies, TxtDistanciaPies, TxtDiametroTirante,
                     TxtDistanciaTirantes, TxtEspesorPuntales, TxtAnchoPuntales,
-                    TxtSeparacionBase, TxtAlturaApoyo, TxtDistanciaPuntales
+                    TxtSeparacionBase, TxtAlturaApoyo, TxtDistanciaPuntales,
+                    TxtClavoDiam, TxtClavoLargo, TxtClavoVueloCm, TxtPuntaEstacaCm,
+                    TxtEstacaSobresaleCm, TxtEstacaEnterradaMaxCm, TxtAmarreDiam
                 };
 
                 foreach (var control in controlesDouble)
