@@ -122,6 +122,19 @@ public partial class EncofraRampaView : UserControl
                     new RampaSelectionFilter(_document),
                     Lang.Get("Encofra_Pick_Rampas"));
 
+                // Element picking only returns the link instance itself, so when a link was clicked
+                // the elements inside linked models are picked in a second step.
+                if (refs != null && refs.Any(r => _document.GetElement(r.ElementId) is RevitLinkInstance))
+                {
+                    var linkedRefs = _uiApp.ActiveUIDocument.Selection.PickObjects(
+                        ObjectType.LinkedElement,
+                        new RampaSelectionFilter(_document),
+                        Lang.Get("Encofra_Pick_Rampas"));
+                    refs = refs.Where(r => !(_document.GetElement(r.ElementId) is RevitLinkInstance))
+                        .Concat(linkedRefs ?? new List<Reference>())
+                        .ToList();
+                }
+
                 // An empty result leaves the previous selection in place, and a cancelled pick
                 // throws before reaching here, so it does too.
                 if (refs is { Count: > 0 })
