@@ -130,6 +130,19 @@ namespace MelmeBex.UI.Views
                         new WallSelectionFilter(_document),
                         Lang.Get("Encofra_Pick_Sobrecimientos"));
 
+                    // Element picking only returns the link instance itself, so when a link was
+                    // clicked the walls inside linked models are picked in a second step.
+                    if (refs != null && refs.Any(r => _document.GetElement(r.ElementId) is RevitLinkInstance))
+                    {
+                        var linkedRefs = _uiApp.ActiveUIDocument.Selection.PickObjects(
+                            ObjectType.LinkedElement,
+                            new WallSelectionFilter(_document),
+                            Lang.Get("Encofra_Pick_Sobrecimientos"));
+                        refs = refs.Where(r => !(_document.GetElement(r.ElementId) is RevitLinkInstance))
+                            .Concat(linkedRefs ?? new List<Reference>())
+                            .ToList();
+                    }
+
                     if (refs != null && refs.Count > 0)
                     {
                         foreach (var r in refs)
@@ -163,6 +176,7 @@ namespace MelmeBex.UI.Views
                 {
                     // Cancelling the pick, for example with Esc, is not treated as an error; the
                     // window is just shown again.
+                    ActualizarStatusSeleccionVigas();
                     window?.Show();
                 }
             }
@@ -225,6 +239,7 @@ namespace MelmeBex.UI.Views
                 catch (Autodesk.Revit.Exceptions.OperationCanceledException)
                 {
                     // Usuario canceló
+                    BtnSelectarElementos.Content = Lang.Get("Common_Select");
                     window?.Show();
                 }
             }
@@ -309,14 +324,14 @@ namespace MelmeBex.UI.Views
         {
             try
             {
-                // Only these nineteen fields are checked. The rest are read in
-                // RecopilarParametros, where ParseDouble turns bad text into 0 and double.Parse
-                // throws into OnApplyClick's catch.
+                // Only these twenty-one fields, the ones double.Parse reads strictly in
+                // RecopilarParametros, are checked; the rest are read there through ParseDouble,
+                // which turns bad text into 0.
                 var textBoxes = new[]
                 {
                     TxtEspesorTablon, TxtAnchoTablon, TxtLargoCabezal, TxtEspesorCabezal,
-                    TxtOffsetCabezal, TxtAnchoPieDerecho, TxtDistanciaPieDerecho,
-                    TxtLargoUnion, TxtAlturaUnion, TxtAnchoBarrote, TxtEspaciadoBarrote,
+                    TxtOffsetCabezal, TxtAnchoPieDerecho, TxtLargoPieDerecho, TxtDistanciaPieDerecho,
+                    TxtLargoUnion, TxtAlturaUnion, TxtAnchoBarrote, TxtLargoBarrote, TxtEspaciadoBarrote,
                     TxtEspesorSoleraSuper, TxtAlturaSoleraSuper, TxtEspesorSoleraInf,
                     TxtAlturaSoleraInf, TxtAlturaTornapunta, TxtEspesorTornapunta,
                     TxtLongitudTornapunta, TxtAlturaVerticalTornapunta
@@ -334,9 +349,9 @@ namespace MelmeBex.UI.Views
                 // Validar que sean números válidos >= 0
                 foreach (var textBox in textBoxes)
                 {
-                    // This TryParse uses the current culture; negative values fail and zero
+                    // This TryParse uses the invariant culture; negative values fail and zero
                     // passes.
-                    if (!double.TryParse(textBox.Text, out double val) || val < 0)
+                    if (!double.TryParse(textBox.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double val) || val < 0)
                         return false;
                 }
 
