@@ -98,12 +98,26 @@
                     // The old selection is cleared before the pick starts, so cancelling the pick
                     // leaves no beams selected.
                     _selectedBeams.Clear();
+                    ActualizarStatusSeleccionVigas();
                     // Picking goes through FoundationBeamSelectionFilter, which decides which
                     // elements and linked references the user can click.
                     var references = _uiApp.ActiveUIDocument?.Selection.PickObjects(
                         ObjectType.Element,
                         new FoundationBeamSelectionFilter(_document),
                         Lang.Get("Encofra_Pick_VigasCim"));
+
+                    // Element picking only returns the link instance itself, so when a link was
+                    // clicked the beams inside linked models are picked in a second step.
+                    if (references != null && references.Any(r => _document.GetElement(r.ElementId) is RevitLinkInstance))
+                    {
+                        var linkedRefs = _uiApp.ActiveUIDocument.Selection.PickObjects(
+                            ObjectType.LinkedElement,
+                            new FoundationBeamSelectionFilter(_document),
+                            Lang.Get("Encofra_Pick_VigasCim"));
+                        references = references.Where(r => !(_document.GetElement(r.ElementId) is RevitLinkInstance))
+                            .Concat(linkedRefs ?? new List<Reference>())
+                            .ToList();
+                    }
 
                     if (references != null && references.Count > 0)
                     {
@@ -125,7 +139,7 @@
                                 _selectedBeams.Add(LinkedElementContext.FromHost(rooted));
                             }
                         }
-                        // The button label is refreshed only when something was picked.
+                        // The button label is refreshed again with the picked count.
                         ActualizarStatusSeleccionVigas();
                     }
                     window?.Show();
@@ -256,10 +270,12 @@
                 TxtEspesorCabezal,
                 TxtOffsetCabezal,
                 TxtAnchoPieDerecho,
+                TxtLargoPieDerecho,
                 TxtDistanciaPieDerecho,
                 TxtLargoUnion,
                 TxtAlturaUnion,
                 TxtAnchoBarrote,
+                TxtLargoBarrote,
                 TxtEspaciadoBarrote,
                 TxtEspesorSoleraSuper,
                 TxtAlturaSoleraSuper,
@@ -287,7 +303,7 @@
                 {
                     // Zero passes and negatives fail. For example, "0" is accepted and "-2" is
                     // rejected and logged with the field name.
-                    if (!double.TryParse(txt.Text, out double valor) || valor < 0)
+                    if (!double.TryParse(txt.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double valor) || valor < 0)
                     {
                         LogMessage($"Valor inválido en {txt.Name}: {txt.Text}", LogLevel.Warning);
                         return false;
