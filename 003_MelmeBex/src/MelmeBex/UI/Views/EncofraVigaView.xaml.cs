@@ -117,6 +117,7 @@ namespace MelmeBex.UI.Views
                     // therefore leaves no beams selected, and apply will then refuse with the
                     // select-beam warning.
                     _selectedBeams.Clear();
+                    ActualizarStatusSeleccionVigas();
 
                     // BeamSelectionFilter limits the pick to structural framing and to references
                     // inside linked models.
@@ -124,6 +125,19 @@ namespace MelmeBex.UI.Views
                         ObjectType.Element,
                         new BeamSelectionFilter(_document),
                         Lang.Get("Encofra_Pick_Vigas"));
+
+                    // Element picking only returns the link instance itself, so when a link was
+                    // clicked the beams inside linked models are picked in a second step.
+                    if (references != null && references.Any(r => _document.GetElement(r.ElementId) is RevitLinkInstance))
+                    {
+                        var linkedRefs = _uiApp.ActiveUIDocument.Selection.PickObjects(
+                            ObjectType.LinkedElement,
+                            new BeamSelectionFilter(_document),
+                            Lang.Get("Encofra_Pick_Vigas"));
+                        references = references.Where(r => !(_document.GetElement(r.ElementId) is RevitLinkInstance))
+                            .Concat(linkedRefs ?? new List<Reference>())
+                            .ToList();
+                    }
 
                     if (references != null && references.Count > 0)
                     {
@@ -198,6 +212,7 @@ namespace MelmeBex.UI.Views
                 try
                 {
                     _selectedElements.Clear();
+                    ActualizarStatusSeleccionElementos();
 
                     // No filter is passed here, unlike the beam pick.
                     IList<Reference> references = _uiApp.ActiveUIDocument?.Selection.PickObjects(
@@ -315,9 +330,10 @@ namespace MelmeBex.UI.Views
         }
 
         /// <summary>
-        /// Checks only the 19 listed text boxes. The hardware and ACI boxes, and the boxes missing
-        /// from this array, are not checked here. Zero passes and negatives fail: "0" is accepted,
-        /// "-2" is rejected, and "abc" is rejected.
+        /// Checks only the 21 listed text boxes, those read strictly by RecopilarParametros; the
+        /// boxes read leniently through ParseDouble, such as the hardware and ACI ones, are not
+        /// checked here. Zero passes and negatives fail: "0" is accepted, "-2" is rejected, and
+        /// "abc" is rejected.
         /// </summary>
         private bool ValidarParametros()
         {
@@ -327,9 +343,9 @@ namespace MelmeBex.UI.Views
                 var textBoxes = new[]
                 {
                     TxtEspesorTablon, TxtAnchoTablon, TxtLargoCabezal, TxtEspesorCabezal,
-                    TxtOffsetCabezal, TxtAnchoPieDerecho, TxtDistanciaPieDerecho, TxtLargoUnion,
-                    TxtAlturaUnion, TxtAnchoBarrote, TxtEspaciadoBarrote, TxtEspesorSoleraSuper,
-                    TxtAlturaSoleraSuper, TxtEspesorSoleraInf, TxtAlturaSoleraInf,
+                    TxtOffsetCabezal, TxtAnchoPieDerecho, TxtLargoPieDerecho, TxtDistanciaPieDerecho,
+                    TxtLargoUnion, TxtAlturaUnion, TxtAnchoBarrote, TxtLargoBarrote, TxtEspaciadoBarrote,
+                    TxtEspesorSoleraSuper, TxtAlturaSoleraSuper, TxtEspesorSoleraInf, TxtAlturaSoleraInf,
                     TxtAlturaTornapunta, TxtEspesorTornapunta, TxtLongitudTornapunta, TxtAlturaVerticalTornapunta
                 };
 
@@ -349,7 +365,7 @@ namespace MelmeBex.UI.Views
                 {
                     // The first failing box ends the check. Only that one is logged, and
                     // OnApplyClick then shows the generic complete-parameters warning.
-                    if (!double.TryParse(textBox.Text, out double valor) || valor < 0)
+                    if (!double.TryParse(textBox.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double valor) || valor < 0)
                     {
                         LogMessage($"Valor inválido en {textBox.Name}: {textBox.Text}", LogLevel.Warning);
                         return false;
