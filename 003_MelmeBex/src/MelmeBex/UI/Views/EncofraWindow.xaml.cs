@@ -710,9 +710,10 @@ namespace MelmeBex.UI.Views
                 var headerBorder = FindName("HeaderBorder") as Border;
                 if (headerBorder == null) return;
 
-                // Keeps whatever brush is showing now, so the timer can put it back after the
-                // flash.
-                var originalBrush = headerBorder.Background;
+                // Keeps the header's resting brush, falling back to the one showing now, so the
+                // timer can put it back after the flash.
+                var originalBrush = headerBorder.TryFindResource("HeaderBackgroundBrush") as System.Windows.Media.Brush
+                                    ?? headerBorder.Background;
                 var flashColor = Color.FromArgb(255, 240, 248, 255);
                 var flashBrush = CreateLinearGradientBrush(
                     flashColor,
