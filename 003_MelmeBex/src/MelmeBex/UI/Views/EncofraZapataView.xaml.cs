@@ -136,15 +136,19 @@ namespace MelmeBex.UI.Views
                     Agrupar(linked);
                     return;
                 }
-                // _ultima holds a reference to another view's _tipos, so it is copied through
-                // Vigente rather than reused. Later edits here then cannot change that list.
+                // _ultima holds the _tipos of the view that last showed this document, which may
+                // be this very view, so it is copied through Vigente into a new list before _tipos
+                // is refilled. Later edits here then cannot change that list.
                 if (!_ultima.TryGetValue(_document, out var ultima)) return;
 
                 // Misma lista viva entre abrir-cerrar — siempre refrescando Element
                 // y descartando tipos sin piezas vigentes.
-                _tipos.AddRange(ultima
+                var vigentes = ultima
                     .Select(Vigente)
-                    .Where(t => t.Elementos.Count > 0));
+                    .Where(t => t.Elementos.Count > 0)
+                    .ToList();
+                _tipos.Clear();
+                _tipos.AddRange(vigentes);
                 MostrarTipos();
             }
             catch (Exception ex)
@@ -193,6 +197,19 @@ namespace MelmeBex.UI.Views
                     ObjectType.Element,
                     new FootingSelectionFilter(_document),
                     Localization.Lang.Get("Encofra_Pick_Zapatas"));
+
+                // Element picking only returns the link instance itself, so when a link was
+                // clicked the footings inside linked models are picked in a second step.
+                if (refs != null && refs.Any(r => _document.GetElement(r.ElementId) is RevitLinkInstance))
+                {
+                    var linkedRefs = sel.PickObjects(
+                        ObjectType.LinkedElement,
+                        new FootingSelectionFilter(_document),
+                        Localization.Lang.Get("Encofra_Pick_Zapatas"));
+                    refs = refs.Where(r => !(_document.GetElement(r.ElementId) is RevitLinkInstance))
+                        .Concat(linkedRefs ?? new List<Reference>())
+                        .ToList();
+                }
 
                 var elegidas = new List<LinkedElementContext>();
                 foreach (var r in refs ?? new List<Reference>())
