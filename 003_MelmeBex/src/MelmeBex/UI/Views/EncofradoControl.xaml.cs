@@ -59,6 +59,10 @@ namespace MelmeBex.UI.Views
         /// Holds the current reuse count, always 1 or more, which divides the gross area.
         /// </summary>
         private int _numeroUsos = 1;
+        /// <summary>
+        /// Holds the unrounded gross area of each row, in the same order as _todos.
+        /// </summary>
+        private List<double> _areasCrudas = new();
 
         public EncofradoControl(IEncofradoService encofradoService, RevitDocumentService revitService)
         {
@@ -127,7 +131,8 @@ namespace MelmeBex.UI.Views
                 // Reads the reuse count before mapping, so every new row gets the value currently
                 // chosen in the combo.
                 _numeroUsos = ObtenerNumeroUsos();
-                var extraidos = _encofradoService?.ExtraerElementos(null);
+                var extraidos = _encofradoService?.ExtraerElementos(null)?.ToList();
+                _areasCrudas = extraidos?.Select(e => e.AreaEncofrado).ToList() ?? new List<double>();
                 // A null result from the service gives an empty list. A missing level gets a
                 // localized placeholder. The gross area is rounded to 2 decimals. The net area
                 // uses the unrounded area divided by at least 1, for example 12.5 / 3 = 4.1667,
@@ -199,13 +204,14 @@ namespace MelmeBex.UI.Views
             if (sender == CmbNumeroUsos)
             {
                 _numeroUsos = ObtenerNumeroUsos();
-                foreach (var item in _todos)
+                for (int i = 0; i < _todos.Count; i++)
                 {
+                    var item = _todos[i];
                     item.NumeroUsos = _numeroUsos;
-                    // Uses the rounded gross area. For example, gross 10.00 with 4 reuses gives a
-                    // net area of 2.50. The divisor comes from ObtenerNumeroUsos, so it is at
-                    // least 1.
-                    item.AreaNeta = Math.Round(item.AreaBruta / _numeroUsos, 2);
+                    // Uses the unrounded gross area, as the load does. For example, gross 10.00
+                    // with 4 reuses gives a net area of 2.50. The divisor comes from
+                    // ObtenerNumeroUsos, so it is at least 1.
+                    item.AreaNeta = Math.Round(_areasCrudas[i] / _numeroUsos, 2);
                 }
             }
             Aplicar();
