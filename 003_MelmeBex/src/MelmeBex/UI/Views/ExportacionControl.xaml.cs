@@ -199,9 +199,9 @@ namespace MelmeBex.UI.Views
             catch (Exception ex)
             {
                 AppLogger.LogWarning("Error preparando datos de exportación: " + ex.Message);
-                // Any failure while building the report yields the same empty report, and only a
-                // warning is logged; the user sees no error at this stage.
-                return new TakeoffReport { NombreProyecto = TxtProyecto.Text, FechaExportacion = DateTime.Now };
+                // Any failure while building the report is logged as a warning and passed on to
+                // the calling export, which shows the error to the user.
+                throw;
             }
         }
 
