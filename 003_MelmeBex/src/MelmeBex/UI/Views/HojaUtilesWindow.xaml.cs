@@ -355,7 +355,7 @@ namespace MelmeBex.UI.Views
             }
             // Planificaciones colocadas en la hoja (las del cajetín de revisiones no se copian).
             var tablas = new FilteredElementCollector(_doc, origen.Id)
-                .OfClass(typeof(ScheduleSheetInstance)).Cast<ScheduleSheetInstance>();
+                .OfClass(typeof(ScheduleSheetInstance)).Cast<ScheduleSheetInstance>().ToList();
             foreach (var tabla in tablas)
             {
                 try
