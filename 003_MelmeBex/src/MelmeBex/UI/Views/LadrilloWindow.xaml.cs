@@ -536,7 +536,15 @@ namespace MelmeBex.UI.Views
             {
                 // The factory catalogue is replaced only when Cargar returns; if it throws, the
                 // factory catalogue stays in place.
-                _catalogo = CatalogoLadrillo.Cargar();
+                try
+                {
+                    _catalogo = CatalogoLadrillo.Cargar();
+                }
+                catch (Exception exCarga)
+                {
+                    Logger2.LogError(exCarga, "No se pudo cargar el catálogo de aligerantes");
+                    Dialogs.ShowWarning("No se pudo cargar el catálogo de aligerantes", Title, null);
+                }
 
                 // Filling under the guard keeps each Add from triggering AplicarTipo.
                 _rellenando = true;
@@ -905,7 +913,7 @@ namespace MelmeBex.UI.Views
                     }
 
                     // Pisos sin compuesto: el espesor que declara el tipo
-                    var param = ((Element)floor.FloorType)?.get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM);
+                    var param = ((Element)floor.FloorType)?.get_Parameter(BuiltInParameter.FLOOR_ATTR_DEFAULT_THICKNESS_PARAM);
                     if (param != null)
                     {
                         var metros = param.AsDouble() * FEET_TO_METERS;
