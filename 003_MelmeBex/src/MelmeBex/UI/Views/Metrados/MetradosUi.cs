@@ -291,6 +291,7 @@ namespace MelmeBex.UI.Views.Metrados
                 var partes = rutas.Split('|');
                 string fuente = Leer(value, partes[0]);
                 string nota = partes.Length > 1 ? Leer(value, partes[1]) : null;
+                if (string.IsNullOrEmpty(fuente)) return string.IsNullOrEmpty(nota) ? null : nota;
                 // This uses the same three-way split as ColorOrigen, so the tooltip matches the
                 // dot's colour. The raw source follows in parentheses and the quality note, if
                 // any, on a new line.
