@@ -267,7 +267,7 @@ namespace MelmeBex.UI.Views
             // El vínculo Excel avanza en vivo mientras la ventana de Metrados está abierta: corre siempre
             // que LiveSync esté encendido, aunque el tiempo real de la ventana esté apagado.
             if (_excelSync?.IsEnabled == true)
-                RevitDispatcher2.RunOnRevitThread(() => _excelSync.PushDelta());
+                RevitDispatcher2.RunOnRevitThread(() => _excelSync?.PushDelta());
 
             // Only the window's own refresh remains past this point, and the real-time checkbox
             // switches it off independently of Excel.
