@@ -99,7 +99,7 @@ namespace MelmeBex.UI.Views
         private void DoReselect(Autodesk.Revit.UI.UIApplication app)
         {
             var uiDoc = app.ActiveUIDocument;
-            if (uiDoc == null) return;
+            if (uiDoc == null || !uiDoc.Document.Equals(_doc)) return;
             try
             {
                 // The window is hidden while the user picks in the model; the finally block shows
