@@ -988,9 +988,10 @@ namespace MelmeBex.UI.Views
                 InvalidarSimulacion();
 
                 // The project end comes from the activities after fitting, so it may differ from
-                // the picked date when the deadline is too short; the picker itself is not reset.
+                // the picked date when the deadline is too short; the picker is set to that end.
                 var maxFin = _project.Activities.Max(a => a.PlannedEnd);
                 _project.ProjectEnd = maxFin;
+                FijarFechas(null, maxFin);
                 RefreshAllGrids();
 
                 if (aplicado)
@@ -1778,8 +1779,9 @@ namespace MelmeBex.UI.Views
             // --- EV: cada actividad vale lo que lleva REALIZADO.
             double porcEV = leaves.Sum(a => peso(a) * Math.Min(100, a.ActualProgress) / 100.0) / pesoTotal * 100;
 
-            // Fecha de corte: hoy, limitado al rango del programa.
-            DateTime hoy = DateTime.Today < ini ? ini : DateTime.Today > fin ? fin : DateTime.Today;
+            // Fecha de corte: la simulada si la hay, si no hoy, limitada al rango del programa.
+            DateTime corte = _fechaDeCorte ?? DateTime.Today;
+            DateTime hoy = corte < ini ? ini : corte > fin ? fin : corte;
 
             // EV is one dashed segment from 0 at the start to the current EV percent at the
             // cut-off, not a history. Weights 300 and 700 at 100 % and 10 % give (300 + 70) / 1000
