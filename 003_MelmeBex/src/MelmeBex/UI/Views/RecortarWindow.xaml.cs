@@ -67,6 +67,7 @@ namespace MelmeBex.UI.Views
             // Raise only queues the handler for Revit to run later, so the click handler returns
             // at once and results arrive through the callbacks above.
             _event = ExternalEvent.Create(_handler);
+            Closed += (s, e) => _event.Dispose();
             _listo = true;
         }
 
