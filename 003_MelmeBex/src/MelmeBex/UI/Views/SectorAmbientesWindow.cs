@@ -98,7 +98,7 @@ namespace MelmeBex.UI.Views
 
             // Actual points at the newest instance and is cleared when that instance closes.
             Actual = this;
-            Closed += (s, e) => Actual = null;
+            Closed += (s, e) => { if (Actual == this) Actual = null; };
         }
 
         /// <summary>
