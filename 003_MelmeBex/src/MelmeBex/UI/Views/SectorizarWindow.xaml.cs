@@ -1602,7 +1602,7 @@ namespace MelmeBex.UI.Views
 
         private void InsertarLeyenda()
         {
-            // La imagen del gráfico se genera antes de pasar a Revit y se borra
+            // La imagen del gráfico se genera ya dentro de Revit y se borra
             // al terminar la inserción.
             var filas = Marcadas().Take(MaxFilasLeyenda).ToList();
             // Each legend row reads category · type in type mode or the group name otherwise,
@@ -1610,15 +1610,15 @@ namespace MelmeBex.UI.Views
             bool tipo = Modo == ModoAgrupacion.Tipo;
             var datos = filas.Select(f =>
                 ((tipo ? f.Categoria + " · " + f.Tipo : f.Grupo) + $"   {f.MagnitudTexto}   ({f.Cantidad})", f.Color)).ToList();
-            // The PNG is written before the Revit call; the finally inside the work deletes it
-            // whether the insertion succeeds or not.
-            string imagen = PlotImageFiles.ExportPlotToPng(ConstruirGrafico(filas, CmbChartType.SelectedIndex, ColoresImpresion),
-                1100, 700, 96);
+            // The PNG is written inside the work, once the document checks have passed; the
+            // finally there deletes it whether the insertion succeeds or not.
+            var grafico = ConstruirGrafico(filas, CmbChartType.SelectedIndex, ColoresImpresion);
             string titulo = Titulo();
             string subtitulo = Subtitulo();
 
             CorrerEnRevit("SectorizarWindow.InsertarLeyenda", (app, doc) =>
             {
+                string imagen = PlotImageFiles.ExportPlotToPng(grafico, 1100, 700, 96);
                 try
                 {
                     var legend = ColorizeService.InsertarLeyenda(doc, titulo, subtitulo, datos, imagen);
