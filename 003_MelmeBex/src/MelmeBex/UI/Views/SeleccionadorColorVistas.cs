@@ -182,7 +182,7 @@ namespace MelmeBex.UI.Views
             // Only the lengths of #RRGGBB (7) and #AARRGGBB (9) are taken; while typing, and when
             // the box is cleared ("#" has length 1), HexElegido keeps its last value, so only the
             // "Sin color" button sets it to "".
-            if (hex.Length is 7 or 9)
+            if (hex.Length is 7 or 9 && hex.Skip(1).All(Uri.IsHexDigit))
             {
                 HexElegido = hex;
                 PintarVista(hex);
