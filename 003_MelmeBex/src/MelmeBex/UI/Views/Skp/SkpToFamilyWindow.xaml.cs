@@ -113,6 +113,7 @@ namespace MelmeBex.UI.Views.Skp
         /// read, and it is passed to the job as Preloaded.
         /// </summary>
         private SkpFile _current;
+        private string _currentPath;
 
         public SkpToFamilyWindow()
         {
@@ -194,6 +195,7 @@ namespace MelmeBex.UI.Views.Skp
                 using (BusyIndicator.Begin2(Lang.Get("Busy_Working"), Path.GetFileName(ruta)))
                     file = await Task.Run(() => new SkpReaderService().Read(ruta));
                 _current = file;
+                _currentPath = ruta;
                 UpdatePreview();
                 // A name the user already typed is kept, and only an empty box gets the file name
                 // without its extension.
@@ -237,7 +239,7 @@ namespace MelmeBex.UI.Views.Skp
                 SkpPath = ruta,
                 FamilyName = familyName,
                 Category = category,
-                Preloaded = _current,
+                Preloaded = string.Equals(_currentPath, ruta, StringComparison.OrdinalIgnoreCase) ? _current : null,
                 OnSuccess = rfa => Dispatcher.Invoke(() => AlCrear(rfa, category.Display, ruta, colocar)),
                 OnError = (_, ex) => Dispatcher.Invoke(() =>
                 {
