@@ -384,9 +384,9 @@ namespace MelmeBex.UI.Views
                 || !_recomendadas.TryGetValue((_currentDiscipline, _tipoVistaActiva.Value), out TemplatePreset preset))
                 return;
 
-            // If the factory list for this discipline lacks the recommended preset, nothing is
+            // If the recommended preset is missing or hidden by the current filter, nothing is
             // selected.
-            TemplateDisplayItem item = _templates.FirstOrDefault(t => t.Configuration.Preset == preset);
+            TemplateDisplayItem item = Visibles().FirstOrDefault(t => t.Configuration.Preset == preset);
             if (item == null)
                 return;
 
@@ -425,6 +425,9 @@ namespace MelmeBex.UI.Views
             // rebuilt before LoadLevels queries levels; the template reload last refreshes
             // counters and the active-view label. The type filter is left as it was.
             _doc = doc;
+            _plan = null;
+            _filas.Clear();
+            _pisosTexto.Clear();
             _service = new ViewTemplateService(_uiApp);
             LoadLevels();
             RecordarVista(_doc.ActiveView);
