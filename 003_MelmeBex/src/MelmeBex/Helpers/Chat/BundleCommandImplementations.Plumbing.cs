@@ -67,11 +67,13 @@ namespace MelmeBex.Helpers.Chat
                             foreach (var level in levels)
                             {
                                 // An exception for one level is logged and skipped, so the
-                                // remaining levels still get views within the same transaction.
+                                // remaining levels still get views within the same transaction;
+                                // a view whose rename fails is deleted again.
                                 try
                                 {
                                     var view = ViewPlan.Create(doc, viewType, level.Id);
-                                    view.Name = $"Sanitario - {level.Name}";
+                                    try { view.Name = $"Sanitario - {level.Name}"; }
+                                    catch { doc.Delete(view.Id); throw; }
                                     views.Add(view);
                                 }
                                 catch (Exception ex) { Diagnostics2.ErrorLogger.LogException("Chat", "PlumbingBundlesFactory.ExecuteAsync", ex); }
