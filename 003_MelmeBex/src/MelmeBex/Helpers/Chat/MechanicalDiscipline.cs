@@ -1445,9 +1445,11 @@ namespace MelmeBex.Helpers.Chat
 
                                         var view = ViewPlan.Create(doc, viewFamilyType.Id, level.Id);
                                         // View names must be unique in a document, so if "HVAC -
-                                        // <level>" is already taken this assignment throws, and
-                                        // the catch logs and skips the level.
-                                        view.Name = $"HVAC - {level.Name}";
+                                        // <level>" is already taken this assignment throws, the
+                                        // new view is deleted, and the catch logs and skips the
+                                        // level.
+                                        try { view.Name = $"HVAC - {level.Name}"; }
+                                        catch { doc.Delete(view.Id); throw; }
 
                                         // The template is assigned only when a matching one was
                                         // found above.
