@@ -247,10 +247,12 @@ namespace MelmeBex.Helpers.Chat
             var viewFamilyType = GetViewFamilyTypeId(doc, ViewFamily.FloorPlan);
             var view = ViewPlan.Create(doc, viewFamilyType, level.Id);
 
-            // Without a name, the view keeps the name Revit assigns when it is created.
+            // Without a name, the view keeps the name Revit assigns when it is created. A name
+            // already in use throws, and the view is deleted again before the caller sees it.
             if (!string.IsNullOrEmpty(viewName))
             {
-                view.Name = viewName;
+                try { view.Name = viewName; }
+                catch { doc.Delete(view.Id); throw; }
             }
 
             return view;
@@ -267,7 +269,8 @@ namespace MelmeBex.Helpers.Chat
 
             if (!string.IsNullOrEmpty(viewName))
             {
-                view.Name = viewName;
+                try { view.Name = viewName; }
+                catch { doc.Delete(view.Id); throw; }
             }
 
             return view;
