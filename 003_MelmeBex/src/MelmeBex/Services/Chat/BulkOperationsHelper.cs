@@ -153,14 +153,16 @@ namespace MelmeBex.Services.Chat
                     ReferenceArray referenceArray = new ReferenceArray();
                     // Take(10) caps the references per dimension. For example, a type with 14
                     // instances, 3 of them among its first ten not point-based, gives a dimension
-                    // through 7 references.
+                    // through 7 references. Each instance gives its center left/right plane, which
+                    // lies across the dimension line; one without that plane is left out.
                     foreach (Element item2 in item.Take(10))
                     {
                         try
                         {
-                            if (item2.Location is LocationPoint)
+                            Reference reference = (item2 as FamilyInstance)?.GetReferences(FamilyInstanceReferenceType.CenterLeftRight).FirstOrDefault();
+                            if (item2.Location is LocationPoint && reference != null)
                             {
-                                referenceArray.Append(new Reference(item2));
+                                referenceArray.Append(reference);
                             }
                         }
                         catch (Exception ex)
