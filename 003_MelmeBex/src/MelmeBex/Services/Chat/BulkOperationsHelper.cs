@@ -71,17 +71,21 @@ namespace MelmeBex.Services.Chat
 
         /// <summary>
         /// Creates one sheet per level with the given title block type, numbered from A-100 upward
-        /// in the order of the levels.
+        /// in the order of the levels, skipping numbers already held by a sheet.
         /// </summary>
         public static List<ViewSheet> CreateSheetsByLevels(Document doc, List<Level> levels, ElementId titleBlockId)
         {
             List<ViewSheet> list = new List<ViewSheet>();
+            HashSet<string> usedNumbers = new HashSet<string>(new FilteredElementCollector(doc).OfClass(typeof(ViewSheet))
+                .Cast<ViewSheet>().Select(s => s.SheetNumber));
             int num = 100;
             foreach (Level level in levels)
             {
                 try
                 {
                     ViewSheet viewSheet = ViewSheet.Create(doc, titleBlockId);
+                    while (usedNumbers.Contains($"A-{num}"))
+                        num++;
                     viewSheet.SheetNumber = $"A-{num}";
                     viewSheet.Name = "Planta - " + level.Name;
                     list.Add(viewSheet);
@@ -100,11 +104,14 @@ namespace MelmeBex.Services.Chat
 
         /// <summary>
         /// Makes one sheet per distinct level among all instances of the category in the whole
-        /// document, numbered prefix-100, prefix-101 and so on.
+        /// document, numbered prefix-100, prefix-101 and so on, skipping numbers already held by a
+        /// sheet.
         /// </summary>
         public static List<ViewSheet> CreateSheetsByCategory(Document doc, BuiltInCategory category, ElementId titleBlockId, string prefix = "A")
         {
             List<ViewSheet> list = new List<ViewSheet>();
+            HashSet<string> usedNumbers = new HashSet<string>(new FilteredElementCollector(doc).OfClass(typeof(ViewSheet))
+                .Cast<ViewSheet>().Select(s => s.SheetNumber));
             IList<Element> source = new FilteredElementCollector(doc).OfCategory(category).WhereElementIsNotElementType()
                 .ToElements();
             // Grouping by LevelId puts every element without a level under one key. For that key
@@ -123,6 +130,8 @@ namespace MelmeBex.Services.Chat
                     // becomes the first part of the sheet name.
                     string labelFor = LabelUtils.GetLabelFor(category);
                     ViewSheet viewSheet = ViewSheet.Create(doc, titleBlockId);
+                    while (usedNumbers.Contains($"{prefix}-{num}"))
+                        num++;
                     viewSheet.SheetNumber = $"{prefix}-{num}";
                     viewSheet.Name = labelFor + " - " + (level?.Name ?? "Sin Nivel");
                     list.Add(viewSheet);
