@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
@@ -32,6 +33,26 @@ namespace Evvilin.Tests.MelmeBex.Chat
             Assert.Equal(new[] { copia.Id.IntegerValue }, arreglo.ModifiedElementIds.ToArray());
             Assert.NotNull(doc.GetElement(primero.Id));
             Assert.Null(doc.GetElement(copia.Id));
+        }
+
+        [Fact]
+        public void UnusedViewRemovalKeepsSheetsAndWhatTheyShow()
+        {
+            var doc = new Document();
+            var hoja = doc.Add(new ViewSheet { Name = "Planta", SheetNumber = "A101", ViewType = ViewType.DrawingSheet });
+            var colocada = doc.Add(new ViewPlan { Name = "Nivel 1" });
+            doc.Add(new Viewport { SheetId = hoja.Id, ViewId = colocada.Id });
+            var tabla = doc.Add(new ViewSchedule { Name = "Puertas", ViewType = ViewType.Schedule });
+            doc.Add(new ScheduleSheetInstance { ScheduleId = tabla.Id, OwnerViewId = hoja.Id });
+            var suelta = doc.Add(new ViewPlan { Name = "Nivel 2" });
+
+            new AutoFixService(doc, new UIApplication(new Application())).ApplyAutoFixesAsync(new List<ModelIssue>(),
+                fixWarnings: false, fixDuplicates: false, fixUnusedViews: true, purgeUnused: false).GetAwaiter().GetResult();
+
+            Assert.NotNull(doc.GetElement(hoja.Id));
+            Assert.NotNull(doc.GetElement(colocada.Id));
+            Assert.NotNull(doc.GetElement(tabla.Id));
+            Assert.Null(doc.GetElement(suelta.Id));
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using MelmeBex.Services.Chat;
 using Xunit;
 
@@ -21,6 +22,27 @@ namespace Evvilin.Tests.MelmeBex.Chat
             Assert.Null(procesador.ProcessCommand("   "));
             Assert.Null(procesador.ProcessCommand("qué hora es"));
             Assert.Contains(procesador.FindSimilarCommands("crear un muro"), m => m.CommandName == "create_wall" && !m.Matched);
+        }
+
+        [Fact]
+        public void OfflineProcessorReadsAPointDecimalAndTheLevelToRenumber()
+        {
+            var procesador = new OfflineCommandProcessor();
+            var cultura = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("es-ES");
+                Assert.Equal(2.5, procesador.ProcessCommand("crear muro de 2.5 metros").Parameters["Height"]);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = cultura;
+            }
+
+            CommandMatch puertas = procesador.ProcessCommand("renumerar puertas del nivel 2");
+            Assert.Equal("renumber_doors", puertas.CommandName);
+            Assert.Equal(2, puertas.Parameters["Level"]);
+            Assert.NotEqual("move_elements", procesador.ProcessCommand("remover muros")?.CommandName);
         }
 
         [Fact]
