@@ -353,6 +353,8 @@ namespace MelmeBex.UI.Controls
             if (c == null) return;
             // Rejects the endpoints as well as out-of-range indices.
             if (indice <= 0 || indice >= c.Puntos.Count - 1) return;
+            // Any pending typed value is committed before indices shift.
+            CerrarEditor(aplicar: true);
             c.Puntos.RemoveAt(indice);
             Redibujar();
             Cambiada?.Invoke(this, EventArgs.Empty);
