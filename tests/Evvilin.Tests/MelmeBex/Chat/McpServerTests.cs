@@ -86,6 +86,13 @@ namespace Evvilin.Tests.MelmeBex.Chat
                 string llamada = ConHost(() => Post("{\"jsonrpc\":\"2.0\",\"id\":3,\"method\":\"tools/call\",\"params\":{\"name\":\"revit_list_levels\",\"arguments\":{}}}", token, sesion, out _, out _));
                 Assert.Contains("Nivel 2", llamada);
                 Assert.DoesNotContain("\"isError\":true", llamada);
+
+                // A script that throws reports its own exception, and its times are milliseconds.
+                string script = ConHost(() => Post("{\"jsonrpc\":\"2.0\",\"id\":4,\"method\":\"tools/call\",\"params\":{\"name\":\"revit_execute_code\",\"arguments\":{\"code\":\"throw new InvalidOperationException(\\\"sin muros\\\");\"}}}", token, sesion, out _, out _));
+                string texto = System.Text.Json.JsonDocument.Parse(script).RootElement.GetProperty("result").GetProperty("content")[0].GetProperty("text").GetString();
+                var salida = System.Text.Json.JsonDocument.Parse(texto).RootElement;
+                Assert.Contains("InvalidOperationException: sin muros", salida.ToString());
+                Assert.True(salida.GetProperty("compile_ms").GetDouble() >= 10, texto);
             }
             finally { McpService.Detener(); McpPoliticas.Fuente = null; }
         }
