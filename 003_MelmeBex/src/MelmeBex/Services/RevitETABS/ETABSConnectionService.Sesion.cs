@@ -60,13 +60,18 @@ namespace MelmeBex.Services.RevitETABS
                 {
                     dynamic csi = CsiDinamico.Envolver((object)helper.GetObject(progId));
                     if (csi == null) { Anotar($"GetObject({progId}) sin instancia"); continue; }
-                    if (TryBind(csi, "GetObject " + progId)) return true;
+                    if (TryBind(csi, "GetObject " + progId))
+                    {
+                        Liberar((object)helper, nameof(ETABSConnectionService) + "." + nameof(TryAttachRunning));
+                        return true;
+                    }
                 }
                 catch (Exception ex)
                 {
                     Anotar($"GetObject({progId}): {ex.Message}");
                 }
             }
+            Liberar((object)helper, nameof(ETABSConnectionService) + "." + nameof(TryAttachRunning));
             return false;
         }
 
