@@ -872,13 +872,12 @@ namespace LanviRen.TELVIVIO
         /// <summary>Selecciona (y opcionalmente enfoca) los elementos pedidos. Devuelve cuántos se encontraron.</summary>
         public static int Seleccionar(Autodesk.Navisworks.Api.Document doc, System.Collections.Generic.IEnumerable<long> ids, bool enfocar)
         {
-            // The ids are materialised once because they are used three times. RecibidaDeRevit is
-            // replaced before the lookup, so it holds every requested id, including those not
-            // found.
+            // The ids are materialised once because they are used three times. RecibidaDeRevit
+            // holds only the requested ids found here, the ones the selection will show.
             var lista = ids.ToList();
-            RecibidaDeRevit = new System.Collections.Generic.HashSet<long>(lista);
 
             var indice = Indice(doc);
+            RecibidaDeRevit = new System.Collections.Generic.HashSet<long>(lista.Where(indice.ContainsKey));
             var encontrados = new Autodesk.Navisworks.Api.ModelItemCollection();
             foreach (var id in lista)
             {
