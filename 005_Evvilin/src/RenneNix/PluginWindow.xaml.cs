@@ -473,19 +473,21 @@ namespace RenneNix
             // The previous selection is cleared so the result matches exactly what Revit sent.
             _sapModel.SelectObj.ClearSelection();
             int seleccionados = 0;
+            var hallados = new List<string>();
             foreach (var nombre in nombres)
             {
                 // Un nombre solo existe en la lista de su tipo: barras o áreas.
-                if (_sapModel.FrameObj.SetSelected(nombre, true) == 0) seleccionados++;
-                else if (_sapModel.AreaObj.SetSelected(nombre, true) == 0) seleccionados++;
+                if (_sapModel.FrameObj.SetSelected(nombre, true) == 0) { seleccionados++; hallados.Add(nombre); }
+                else if (_sapModel.AreaObj.SetSelected(nombre, true) == 0) { seleccionados++; hallados.Add(nombre); }
             }
 
             // A failed view refresh is ignored because the selection is already set.
             try { _sapModel.View.RefreshView(0, false); } catch { }
 
-            // Anotar para el eco: lo que entró de Revit no se le devuelve.
-            _recibidaDeRevit = new HashSet<string>(nombres, StringComparer.OrdinalIgnoreCase);
-            // Both sets take the received names, so the next SeguirSeleccion sees no change and
+            // Anotar para el eco: lo que entró de Revit no se le devuelve. Only the names found
+            // here count, since they are all the selection will show.
+            _recibidaDeRevit = new HashSet<string>(hallados, StringComparer.OrdinalIgnoreCase);
+            // Both sets take the names selected, so the next SeguirSeleccion sees no change and
             // does not send them back.
             _ultimaSeleccion = new HashSet<string>(_recibidaDeRevit, StringComparer.OrdinalIgnoreCase);
             return seleccionados;
