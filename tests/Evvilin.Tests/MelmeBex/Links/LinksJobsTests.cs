@@ -71,6 +71,68 @@ namespace Evvilin.Tests.MelmeBex.Links
         }
 
         [Fact]
+        public void Etabs_changes_stay_queued_until_the_bridge_takes_them_and_go_out_batch_after_batch()
+        {
+            FamilyInstance Viga(double y)
+            {
+                var v = Poner(new FamilyInstance { Name = "V30x50" }, BuiltInCategory.OST_StructuralFraming, new XYZ(0, y - 0.5, 9), new XYZ(20, y + 0.5, 10));
+                v.Location = new LocationCurve(Line.CreateBound(new XYZ(0, y, 10), new XYZ(20, y, 10)));
+                return v;
+            }
+            var vigas = new[] { Viga(0), Viga(10) };
+            // With no program connected, the engine hands its batches to the bridge channel.
+            var etabs = new ETABSConnectionService(CsiProducto.ETABS);
+            var revit = new RevitContext(new UIApplication(new Application()), _doc, CsiProducto.ETABS);
+            using var motor = new SyncEngine(new ElementMappingService(revit, etabs), revit, etabs);
+            motor.Settings.MaxBatchSize = 1;
+            motor.Settings.DebounceMs = 10;
+            bool caido = true;
+            int paquetes = 0;
+            motor.EnvioPorPuente = m =>
+            {
+                if (caido) throw new System.IO.IOException("bridge folder not reachable");
+                System.Threading.Interlocked.Increment(ref paquetes);
+                return true;
+            };
+            foreach (var v in vigas) motor.EnqueueChange(v.Id.Value, DiffOperation.Add, RevitElementCategory.StructuralBeam);
+
+            Assert.False(motor.SyncNowAsync().Result.Success);
+            Assert.Equal(2, motor.PendingCount);
+
+            caido = false;
+            motor.Start();
+            motor.Reanudar();
+            var plazo = System.DateTime.UtcNow.AddSeconds(10);
+            while (System.Threading.Volatile.Read(ref paquetes) < 2 && System.DateTime.UtcNow < plazo) System.Threading.Thread.Sleep(20);
+            Assert.Equal(2, paquetes);
+            Assert.Equal(0, motor.PendingCount);
+
+            // Closing the link ends Revit work still waiting in its queue instead of leaving the caller hanging.
+            var seleccion = revit.SeleccionarAsync(new[] { vigas[0].Id.Value }, false);
+            revit.Dispose();
+            Assert.True(seleccion.IsCanceled);
+        }
+
+        [Fact]
+        public void Navisworks_export_does_not_pass_off_files_of_an_earlier_run_as_new()
+        {
+            var carpeta = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "nwexp-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(carpeta);
+            try
+            {
+                foreach (var ext in new[] { ".nwc", ".ifc" })
+                    System.IO.File.WriteAllText(System.IO.Path.Combine(carpeta, "Torre" + ext), "earlier run");
+
+                // The stand-in host's exporters write no file.
+                var r = new NavisworksExportService(_doc).Export(carpeta, "Torre", includeLinks: false, exportElementIds: true);
+
+                Assert.False(r.Success);
+                Assert.True(System.IO.File.Exists(System.IO.Path.Combine(carpeta, "Torre.nwc")));
+            }
+            finally { System.IO.Directory.Delete(carpeta, true); }
+        }
+
+        [Fact]
         public void Navisworks_clashes_come_back_as_items_of_this_model_and_unknown_ids_are_dropped()
         {
             var a = Poner(new FamilyInstance { Name = "Viga" }, BuiltInCategory.OST_StructuralFraming, new XYZ(-1, -1, -1), new XYZ(1, 1, 1));

@@ -75,6 +75,28 @@ namespace Evvilin.Tests.MelmeBex.Links
         }
 
         [Fact]
+        public void Total_weight_adds_up_the_dead_load_cases_and_leaves_out_combinations()
+        {
+            var r = new AnalysisResultSet
+            {
+                LoadCases =
+                {
+                    new LoadCaseInfo { Name = "Dead" }, new LoadCaseInfo { Name = "SDead" },
+                    new LoadCaseInfo { Name = "Live" }, new LoadCaseInfo { Name = "1.4D", IsCombination = true },
+                },
+                BaseReactions =
+                {
+                    new BaseReaction { LoadCase = "Dead", FzKN = 1000 },
+                    new BaseReaction { LoadCase = "SDead", FzKN = 400 },
+                    new BaseReaction { LoadCase = "Live", FzKN = 300 },
+                    new BaseReaction { LoadCase = "1.4D", FzKN = 1960 },
+                },
+            };
+
+            Assert.Equal(1400, CsiResultados.Resumen(r).TotalWeightKN, 6);
+        }
+
+        [Fact]
         public void Sector_bands_count_cuts_at_or_below_and_names_read_from_the_top_left()
         {
             var cortes = new List<double> { 0.25, 0.5, 0.75 };
