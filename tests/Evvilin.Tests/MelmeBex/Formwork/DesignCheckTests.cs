@@ -26,11 +26,12 @@ namespace Evvilin.Tests.MelmeBex.Formwork
         }
 
         [Fact]
-        public void LowPourGetsTheMinimumPressure()
+        public void LowPourIsCappedAtTheLiquidHead()
         {
-            // 1 m pour: the liquid head (about 492 psf) is below the 600·Cw psf floor, which governs: 28.73 kPa.
+            // 1 m pour: the liquid head (about 492 psf) is below the 600·Cw psf floor; the pressure
+            // is never more than the liquid head, which governs: 23.54 kPa.
             var r = PuenteDisenoEncofrado.Vertical(Muro(1.0));
-            Assert.Equal(28.73, r.PresionKPa, 2);
+            Assert.Equal(23.54, r.PresionKPa, 2);
         }
 
         [Fact]
