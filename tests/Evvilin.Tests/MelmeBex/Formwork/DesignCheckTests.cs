@@ -26,6 +26,15 @@ namespace Evvilin.Tests.MelmeBex.Formwork
         }
 
         [Fact]
+        public void TallWallUsesTheTallWallFormula()
+        {
+            // 5 m wall (16.4 ft, over 14 ft) at 2 m/h and 20 °C: 150 + 43400/68 + 2800·6.56/68 ≈ 1058 psf
+            // ≈ 50.68 kPa, not the short-wall 1018 psf.
+            var r = PuenteDisenoEncofrado.Vertical(Muro(5.0));
+            Assert.Equal(50.68, r.PresionKPa, 2);
+        }
+
+        [Fact]
         public void LowPourIsCappedAtTheLiquidHead()
         {
             // 1 m pour: the liquid head (about 492 psf) is below the 600·Cw psf floor; the pressure

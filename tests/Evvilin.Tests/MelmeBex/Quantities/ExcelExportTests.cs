@@ -54,5 +54,34 @@ namespace Evvilin.Tests.MelmeBex.Quantities
             }
             finally { File.Delete(ruta); }
         }
+
+        [Fact]
+        public void DisciplineWithoutCategoryListStillExports()
+        {
+            // A discipline whose category list is null gets no sheet but still a summary row.
+            string ruta = Path.Combine(Path.GetTempPath(), "quant-excel-" + System.Guid.NewGuid().ToString("N") + ".xlsx");
+            var categoria = new CategoriaExportData
+            {
+                Nombre = "Muros", TotalElementos = 1, PartidaCodigo = "03.01", Unidad = "m3",
+                CamposConfig = new List<CampoConfig> { CampoConfig.Medida("Volume", "Volumen", MagnitudTipo.Volumen) },
+            };
+            categoria.Encabezados.Add("Volumen (m³)");
+            categoria.Filas.Add(new List<CeldaExport> { CeldaExport.DeNumero(1.5, MagnitudTipo.Volumen) });
+            var request = new FullExportRequest { RutaArchivo = ruta, NombreProyecto = "Vivienda" };
+            request.Disciplinas.Add(new DisciplinaExportData { Tipo = DisciplinaType.Estructura, Nombre = "Estructuras", Categorias = { categoria } });
+            request.Disciplinas.Add(new DisciplinaExportData { Tipo = DisciplinaType.Arquitectura, Nombre = "Arquitectura", Categorias = null });
+
+            using (var log = new FileLogService())
+            {
+                var result = new ExcelExportService(log).GenerarExcel(request);
+                Assert.True(result.IsSuccess, result.Error);
+            }
+            try
+            {
+                using (var wb = new XLWorkbook(ruta))
+                    Assert.Contains(wb.Worksheets.SelectMany(ws => ws.CellsUsed()), c => c.GetString() == "Arquitectura");
+            }
+            finally { File.Delete(ruta); }
+        }
     }
 }

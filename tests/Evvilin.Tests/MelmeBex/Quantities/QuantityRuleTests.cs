@@ -35,6 +35,14 @@ namespace Evvilin.Tests.MelmeBex.Quantities
             Assert.Equal(System.Math.PI * 0.007 * 0.007 * 7850, w, 6);
         }
 
+        [Fact]
+        public void SectionWeightIsNotTakenFromAShorterSectionName()
+        {
+            Assert.Equal(22.4, ProfileWeightTable.Resolve("IPE 200 S275", null).Value, 6);
+            // A W12x190 is not in the table: the W12x19 key inside its name must not give 28.3 kg/m.
+            Assert.Null(ProfileWeightTable.Resolve("W12X190", null));
+        }
+
         [Theory]
         [InlineData(true, 5.0, 0.05, 0.05)]     // a percentage is read as such
         [InlineData(true, 0.07, 0.05, 0.07)]    // a fraction stays a fraction
