@@ -51,7 +51,7 @@ namespace MelmeBex.Helpers.Cuantificacion
                 int generados = 0;
                 foreach (var disc in request.Disciplinas)
                 {
-                    foreach (var cat in disc.Categorias)
+                    foreach (var cat in disc.Categorias ?? Enumerable.Empty<CategoriaExportData>())
                     {
                         // Categories without rows get no file of their own but still appear in the
                         // summary, which loops over every category.
@@ -164,7 +164,7 @@ namespace MelmeBex.Helpers.Cuantificacion
 
             foreach (var disc in request.Disciplinas)
             {
-                foreach (var cat in disc.Categorias)
+                foreach (var cat in disc.Categorias ?? Enumerable.Empty<CategoriaExportData>())
                 {
                     var part = cat.Partida();
                     // Metrado stays blank when MetradoPartida.Calcular returns no value, while
