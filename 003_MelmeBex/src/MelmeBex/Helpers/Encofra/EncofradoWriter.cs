@@ -363,11 +363,12 @@ namespace MelmeBex.Helpers.Encofra
             // counted.
             if (solid == null || solid.Volume <= 1e-9) return null;
 
-            DirectShape ds;
+            DirectShape ds = null;
             try
             {
                 // Creating the element, its shape, its name and its tag share one try. If any of
-                // them throws, null is returned and the piece is neither counted nor recorded.
+                // them throws, the element already created is deleted, null is returned and the
+                // piece is neither counted nor recorded.
                 ds = DirectShape.CreateElement(_doc, _categoryId);
                 // Orienta la veta de la madera en la forma.
                 ds.SetShape(new GeometryObject[] { ConVeta(solid) });
@@ -383,6 +384,8 @@ namespace MelmeBex.Helpers.Encofra
             {
                 EncofradoUtils.Log("EncofradoWriter", $"No se pudo crear {EncofradoSchema.Key(pieza)} de {EncofradoSchema.Key(_elemento)}: {ex.Message}",
                     EncofradoUtils.LogLevel.Warning);
+                try { if (ds != null && ds.IsValidObject) _doc.Delete(ds.Id); }
+                catch (Exception ex2) { ErrorLogger.LogException("Encofra", "EncofradoWriter.Crear", ex2); }
                 return null;
             }
             // Parameters and material go on after the element exists. Each swallows its own
