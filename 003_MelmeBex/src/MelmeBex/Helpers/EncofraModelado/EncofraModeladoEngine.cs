@@ -1159,9 +1159,10 @@ namespace MelmeBex.Helpers.EncofraModelado
         private List<Element> Generico(Solid neto, EncofraCara cara, ElementId material)
         {
             var creados = new List<Element>();
+            DirectShape forma = null;
             try
             {
-                DirectShape forma = DirectShape.CreateElement(_doc, new ElementId(BuiltInCategory.OST_GenericModel));
+                forma = DirectShape.CreateElement(_doc, new ElementId(BuiltInCategory.OST_GenericModel));
                 forma.SetShape(new GeometryObject[] { neto });
                 forma.SetName("Encofrado " + EncofraModeladoSchema.Clave(cara.Categoria));
                 forma.ApplicationId = "EVVILIN.ENCOFRA";
@@ -1177,6 +1178,9 @@ namespace MelmeBex.Helpers.EncofraModelado
             catch (Exception ex)
             {
                 ErrorLogger.LogException("EncofraModelado", "EncofraModeladoEngine.Generico", ex.Message, ex);
+                // A shape created before the failure is deleted, so no empty, untagged shape is left.
+                try { if (forma != null && forma.IsValidObject && creados.Count == 0) _doc.Delete(forma.Id); }
+                catch (Exception ex2) { ErrorLogger.LogException("EncofraModelado", "EncofraModeladoEngine.Generico", ex2); }
             }
             return creados;
         }
