@@ -115,6 +115,20 @@ namespace MelmeBex.UI.Views
                         new SlabSelectionFilter(_document),
                         Localization.Lang.Get("Encofra_Pick_Losas")
                     );
+
+                    // Element picking only returns the link instance itself, so when a link was
+                    // clicked the slabs inside linked models are picked in a second step.
+                    if (refs != null && refs.Any(r => _document.GetElement(r.ElementId) is RevitLinkInstance))
+                    {
+                        var linkedRefs = selection.PickObjects(
+                            ObjectType.LinkedElement,
+                            new SlabSelectionFilter(_document),
+                            Localization.Lang.Get("Encofra_Pick_Losas"));
+                        refs = refs.Where(r => !(_document.GetElement(r.ElementId) is RevitLinkInstance))
+                            .Concat(linkedRefs ?? new List<Reference>())
+                            .ToList();
+                    }
+
                     if (refs != null && refs.Count > 0)
                     {
                         foreach (Reference r in refs)
