@@ -154,6 +154,19 @@ namespace MelmeBex.UI.Views
                         new WallSelectionFilter(_document),
                         MelmeBex.Localization.Lang.Get("Encofra_Pick_Muros"));
 
+                    // Element picking only returns the link instance itself, so when a link was
+                    // clicked the walls inside linked models are picked in a second step.
+                    if (pickedRefs != null && pickedRefs.Any(r => _document.GetElement(r.ElementId) is RevitLinkInstance))
+                    {
+                        var linkedRefs = selection.PickObjects(
+                            ObjectType.LinkedElement,
+                            new WallSelectionFilter(_document),
+                            MelmeBex.Localization.Lang.Get("Encofra_Pick_Muros"));
+                        pickedRefs = pickedRefs.Where(r => !(_document.GetElement(r.ElementId) is RevitLinkInstance))
+                            .Concat(linkedRefs ?? new List<Reference>())
+                            .ToList();
+                    }
+
                     if (pickedRefs != null && pickedRefs.Count > 0)
                     {
                         foreach (var reference in pickedRefs)
