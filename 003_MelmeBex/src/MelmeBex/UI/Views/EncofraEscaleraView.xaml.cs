@@ -112,6 +112,19 @@ namespace MelmeBex.UI.Views
                         new StairsSelectionFilter(_document),
                         Localization.Lang.Get("Encofra_Pick_Escaleras")
                     );
+
+                    // Element picking only returns the link instance itself, so when a link was
+                    // clicked the stairs inside linked models are picked in a second step.
+                    if (pickedRefs != null && pickedRefs.Any(r => _document.GetElement(r.ElementId) is RevitLinkInstance))
+                    {
+                        var linkedRefs = _uiApp.ActiveUIDocument.Selection.PickObjects(
+                            ObjectType.LinkedElement,
+                            new StairsSelectionFilter(_document),
+                            Localization.Lang.Get("Encofra_Pick_Escaleras"));
+                        pickedRefs = pickedRefs.Where(r => !(_document.GetElement(r.ElementId) is RevitLinkInstance))
+                            .Concat(linkedRefs ?? new List<Reference>())
+                            .ToList();
+                    }
                 
                     // An empty or null result leaves the earlier selection and button label
                     // untouched.
