@@ -120,6 +120,19 @@ namespace MelmeBex.UI.Views
                     new ColumnSelectionFilter(_doc),
                     Lang.Get("Encofra_Pick_Columnas"));
 
+                // Element picking only returns the link instance itself, so when a link was clicked
+                // the columns inside linked models are picked in a second step.
+                if (refs != null && refs.Any(r => _doc?.GetElement(r.ElementId) is RevitLinkInstance))
+                {
+                    var linkedRefs = _uidoc.Selection.PickObjects(
+                        Autodesk.Revit.UI.Selection.ObjectType.LinkedElement,
+                        new ColumnSelectionFilter(_doc),
+                        Lang.Get("Encofra_Pick_Columnas"));
+                    refs = refs.Where(r => !(_doc?.GetElement(r.ElementId) is RevitLinkInstance))
+                        .Concat(linkedRefs ?? new List<Reference>())
+                        .ToList();
+                }
+
                 // An empty result leaves the previous selection and button label unchanged; only a
                 // non-empty pick clears and rebuilds the list.
                 if (refs != null && refs.Count > 0)
