@@ -287,6 +287,18 @@ namespace MelmeBex.UI.Views
                     ObjectType.Element,
                     new SeleccionMetal.Filtro(_doc, _modulo),
                     Lang.Get("EncofraMetal_Sel_" + _modulo));
+                // Element picking only returns the link instance itself, so when a link was clicked
+                // the elements inside linked models are picked in a second step.
+                if (refs != null && refs.Any(r => _doc.GetElement(r.ElementId) is RevitLinkInstance))
+                {
+                    var linkedRefs = _uiApp.ActiveUIDocument.Selection.PickObjects(
+                        ObjectType.LinkedElement,
+                        new SeleccionMetal.Filtro(_doc, _modulo),
+                        Lang.Get("EncofraMetal_Sel_" + _modulo));
+                    refs = refs.Where(r => !(_doc.GetElement(r.ElementId) is RevitLinkInstance))
+                        .Concat(linkedRefs ?? new List<Reference>())
+                        .ToList();
+                }
                 var elementos = new List<LinkedElementContext>();
                 foreach (var reference in refs ?? new List<Reference>())
                 {
