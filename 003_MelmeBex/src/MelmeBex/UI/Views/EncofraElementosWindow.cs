@@ -11,6 +11,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using Autodesk.Revit.DB;
@@ -199,6 +200,17 @@ namespace MelmeBex.UI.Views
                     refs = _uiDoc.Selection.PickObjects(
                         ObjectType.Element, filtro,
                         Lang.Get("EncofraM_PickElementsPrompt"));
+                    // Element picking only returns the link instance itself, so when a link was
+                    // clicked the elements inside linked models are picked in a second step.
+                    if (refs != null && refs.Any(r => _doc.GetElement(r.ElementId) is RevitLinkInstance))
+                    {
+                        var linkedRefs = _uiDoc.Selection.PickObjects(
+                            ObjectType.LinkedElement, filtro,
+                            Lang.Get("EncofraM_PickElementsPrompt"));
+                        refs = refs.Where(r => !(_doc.GetElement(r.ElementId) is RevitLinkInstance))
+                            .Concat(linkedRefs ?? new List<Reference>())
+                            .ToList();
+                    }
                 }
                 catch (Autodesk.Revit.Exceptions.OperationCanceledException)
                 {
