@@ -61,7 +61,11 @@ namespace MelmeBex.Helpers.Chat
 
                             // Commit is reached only if tagging threw nothing; otherwise the catch
                             // rolls back every tag added in this transaction.
-                            trans.Commit();
+                            if (trans.Commit() != TransactionStatus.Committed)
+                            {
+                                result = BundleExecutionResult.Fail("No se pudieron guardar las etiquetas de difusores");
+                                return;
+                            }
                             // The same tagged count is passed for both numeric arguments.
                             result = BundleExecutionResult.Ok($"Difusores etiquetados", tagged, tagged);
                         }
