@@ -45,7 +45,7 @@ namespace MelmeBex.Helpers.Chat
                                 .OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
                                 .Where(v => !v.IsTemplate).ToList();
                             int tagged = BulkOperationsHelper.TagElementsInMultipleViews(doc, viewIds.Cast<View>().ToList(), BuiltInCategory.OST_ElectricalFixtures);
-                            t.Commit();
+                            if (t.Commit() != TransactionStatus.Committed) { result = BundleExecutionResult.Fail("No se pudieron guardar las etiquetas de tomacorrientes"); return; }
                             result = BundleExecutionResult.Ok("Tomacorrientes etiquetados", tagged, tagged);
                         }
                         catch (System.Exception ex) { t.RollBack(); result = BundleExecutionResult.Fail($"Error: {ex.Message}"); }
