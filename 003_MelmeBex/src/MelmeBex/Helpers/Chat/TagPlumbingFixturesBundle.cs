@@ -66,7 +66,11 @@ namespace MelmeBex.Helpers.Chat
                                 doc, views.Cast<View>().ToList(),
                                 BuiltInCategory.OST_PlumbingFixtures);
 
-                            trans.Commit();
+                            if (trans.Commit() != TransactionStatus.Committed)
+                            {
+                                resultado = BundleExecutionResult.Fail("No se pudieron guardar las etiquetas de equipos sanitarios");
+                                return;
+                            }
                             resultado = BundleExecutionResult.Ok($"Equipos sanitarios etiquetados", count, count);
                         }
                         catch (System.Exception ex)
