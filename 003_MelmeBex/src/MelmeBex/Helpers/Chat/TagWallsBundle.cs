@@ -63,7 +63,11 @@ namespace MelmeBex.Helpers.Chat
                                 viewCollector.Cast<View>().ToList(),
                                 BuiltInCategory.OST_Walls);
 
-                            transaction.Commit();
+                            if (transaction.Commit() != TransactionStatus.Committed)
+                            {
+                                result = BundleExecutionResult.Fail("No se pudieron guardar las etiquetas de muros");
+                                return;
+                            }
                             result = BundleExecutionResult.Ok(
                                 "Muros etiquetados exitosamente", tagsCreated, tagsCreated);
                         }
