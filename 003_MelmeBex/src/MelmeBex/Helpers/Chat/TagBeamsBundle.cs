@@ -66,7 +66,11 @@ namespace MelmeBex.Helpers.Chat
 
                             // Reached only if tagging threw nothing, so a partial batch is never
                             // committed.
-                            trans.Commit();
+                            if (trans.Commit() != TransactionStatus.Committed)
+                            {
+                                result = BundleExecutionResult.Fail("No se pudieron guardar las etiquetas de vigas");
+                                return;
+                            }
                             result = BundleExecutionResult.Ok(
                                 "Vigas etiquetadas", tagsCreated, tagsCreated);
                         }
