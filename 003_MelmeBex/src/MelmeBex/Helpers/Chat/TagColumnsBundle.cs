@@ -67,7 +67,11 @@ namespace MelmeBex.Helpers.Chat
 
                             // Commit happens only after the helper returns, so the tags are kept
                             // only if the whole run succeeds.
-                            trans.Commit();
+                            if (trans.Commit() != TransactionStatus.Committed)
+                            {
+                                result = BundleExecutionResult.Fail("No se pudieron guardar las etiquetas de columnas");
+                                return;
+                            }
                             result = BundleExecutionResult.Ok(
                                 $"Columnas etiquetadas", tagsCreated, tagsCreated);
                         }
