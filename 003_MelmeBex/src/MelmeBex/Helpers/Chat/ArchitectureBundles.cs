@@ -151,7 +151,11 @@ namespace MelmeBex.Helpers.Chat
                             // which is used for both numbers in the result.
                             int count = BulkOperationsHelper.TagElementsInMultipleViews(doc,
                                 views.Cast<View>().ToList(), BuiltInCategory.OST_CurtainWallPanels);
-                            trans.Commit();
+                            if (trans.Commit() != TransactionStatus.Committed)
+                            {
+                                result = BundleExecutionResult.Fail("No se pudieron guardar las etiquetas de paneles de muro cortina");
+                                return;
+                            }
                             result = BundleExecutionResult.Ok("Paneles de muro cortina etiquetados", count, count);
                         }
                         catch (Exception ex)
