@@ -140,7 +140,11 @@ namespace MelmeBex.Helpers.Chat
                             // The cast to View matches the helper's list type; its return value is
                             // used as the tag count.
                             var tagged = BulkOperationsHelper.TagElementsInMultipleViews(doc, allViews.Cast<View>().ToList(), BuiltInCategory.OST_ElectricalFixtures);
-                            trans.Commit();
+                            if (trans.Commit() != TransactionStatus.Committed)
+                            {
+                                result = BundleExecutionResult.Fail("No se pudieron guardar las etiquetas de interruptores");
+                                return;
+                            }
                             // The same tag count fills both numeric slots, so 120 tags yields Ok
                             // with 120 and 120.
                             result = BundleExecutionResult.Ok($"Interruptores etiquetados", tagged, tagged);
@@ -225,7 +229,11 @@ namespace MelmeBex.Helpers.Chat
                             // Passes the ElectricalEquipment category; the returned tag count is
                             // reported as the result.
                             var tagged = BulkOperationsHelper.TagElementsInMultipleViews(doc, allViews.Cast<View>().ToList(), BuiltInCategory.OST_ElectricalEquipment);
-                            trans.Commit();
+                            if (trans.Commit() != TransactionStatus.Committed)
+                            {
+                                result = BundleExecutionResult.Fail("No se pudieron guardar las etiquetas de tableros");
+                                return;
+                            }
                             result = BundleExecutionResult.Ok($"Tableros etiquetados", tagged, tagged);
                         }
                         catch (Exception ex)
