@@ -176,7 +176,7 @@ namespace ViewTemplateDefaults
                     r.Message = string.Format(MelmeBex.Localization.Lang.Get("Closure_created"), creados, omitidos, unidos) +
                         (segExistentes > 0 ? " • " + string.Format(MelmeBex.Localization.Lang.Get("All_walls_existed"), segExistentes) : "");
                     if (rz.Avisos > 0)
-                        Logger.Info(string.Format("Columns_lost_join", rz.Avisos));
+                        Logger.Info(string.Format(MelmeBex.Localization.Lang.Get("Columns_lost_join"), rz.Avisos));
                 }
             }
             catch (Exception ex)
