@@ -325,9 +325,12 @@ namespace ViewTemplateDefaults
 			// A leading zero followed by a digit or letter marks a code such as "007" and keeps it
 			// as text; "0", "0.5" and "0,5" still parse as numbers.
 			if (x.Length > 1 && x[0] == '0' && x[1] != '.' && x[1] != ',') return false; // no robar códigos con cero a la izquierda
-			// Tries the user's culture first and the invariant culture second, so both "1,5" in a
-			// comma-decimal locale and "1.5" are accepted.
-			return double.TryParse(x, NumberStyles.Any, CultureInfo.CurrentCulture, out v)
+			// Tries plain numbers in the user's culture, then in the invariant culture, before
+			// allowing group separators, so both "1,5" in a comma-decimal locale and "1.5" are
+			// accepted.
+			return double.TryParse(x, NumberStyles.Float, CultureInfo.CurrentCulture, out v)
+				|| double.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out v)
+				|| double.TryParse(x, NumberStyles.Any, CultureInfo.CurrentCulture, out v)
 				|| double.TryParse(x, NumberStyles.Any, CultureInfo.InvariantCulture, out v);
 		}
 
