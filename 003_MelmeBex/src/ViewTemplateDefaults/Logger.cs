@@ -34,7 +34,8 @@ namespace ViewTemplateDefaults
         private static bool _isInitialized = false;
         /// <summary>
         /// Bytes this process counts in the current file. It is seeded from the file's length at
-        /// startup, reset to 0 on rotation and compared against MaxFileSizeMB before each append.
+        /// startup, set to the new file's existing length (0 if absent) on rotation and compared
+        /// against MaxFileSizeMB before each append.
         /// </summary>
         private static long _currentFileSize = 0;
         /// <summary>
@@ -111,14 +112,14 @@ namespace ViewTemplateDefaults
 
             try
             {
-                // Cancel comes before CompleteAdding so the worker's consuming loop throws
-                // OperationCanceledException and flushes what it buffered. The wait is capped at
-                // five seconds so a slow write cannot hang shutdown.
+                // CompleteAdding comes before Cancel so the worker drains the queued entries and
+                // flushes what it buffered. The wait is capped at five seconds so a slow write
+                // cannot hang shutdown, and the token is cancelled after it.
                 if (_config.EnableAsyncLogging)
                 {
-                    _cancellationTokenSource?.Cancel();
                     _logQueue?.CompleteAdding();
                     _loggingTask?.Wait(TimeSpan.FromSeconds(5));
+                    _cancellationTokenSource?.Cancel();
                     _logQueue?.Dispose();
                     _cancellationTokenSource?.Dispose();
                 }
@@ -229,8 +230,15 @@ namespace ViewTemplateDefaults
             {
                 // TryAdd without a timeout returns false at once when 1000 entries are waiting, so
                 // the entry is discarded instead of blocking the caller. If the queue was never
-                // created, the null-conditional also drops it.
-                _logQueue?.TryAdd(entry);
+                // created, the null-conditional also drops it. After Shutdown has completed adding
+                // or disposed the queue, the entry is dropped as well.
+                try
+                {
+                    _logQueue?.TryAdd(entry);
+                }
+                catch (InvalidOperationException)
+                {
+                }
             }
             else
             {
@@ -247,7 +255,7 @@ namespace ViewTemplateDefaults
             // The bound of 1000 entries caps memory use when the writer falls behind.
             _logQueue = new BlockingCollection<LogEntry2>(boundedCapacity: 1000);
             _cancellationTokenSource = new CancellationTokenSource();
-            // Runs on a thread-pool thread until Shutdown cancels the token.
+            // Runs on a thread-pool thread until Shutdown completes adding and the queue is drained.
             _loggingTask = Task.Run(() => ProcessLogQueue(_cancellationTokenSource.Token));
         }
 
@@ -261,9 +269,9 @@ namespace ViewTemplateDefaults
 
             try
             {
-                // GetConsumingEnumerable blocks until an entry arrives and throws
-                // OperationCanceledException once the token is cancelled, which is how this loop
-                // ends.
+                // GetConsumingEnumerable blocks until an entry arrives. The loop ends once adding
+                // is completed and the queue is empty, or throws OperationCanceledException when
+                // the token is cancelled.
                 foreach (var entry in _logQueue.GetConsumingEnumerable(cancellationToken))
                 {
                     buffer.AppendLine(FormatLogEntry(entry));
@@ -271,16 +279,18 @@ namespace ViewTemplateDefaults
                     // 缓冲区满或时间间隔到达时刷新
                     if (buffer.Length > 8192 || 
                         (DateTime.Now - lastFlush).TotalMilliseconds >= _config.FlushIntervalMs ||
-                        entry.Level >= LogLevel2.Error)
+                        entry.Level >= LogLevel2.Error ||
+                        _logQueue.Count == 0)
                     {
                         // Flushes when the buffer passes 8192 characters, when FlushIntervalMs has
-                        // passed since the last flush, or at once for Error and Critical. Example
-                        // with the default 1000 ms: Info entries arriving 400 ms apart after a
-                        // flush are written together with the third one, at 1200 ms.
+                        // passed since the last flush, when no further entry is waiting, or at once
+                        // for Error and Critical. Entries arriving together in a burst are written
+                        // in one flush.
                         FlushLogBuffer(buffer);
                         lastFlush = DateTime.Now;
                     }
                 }
+                FlushLogBuffer(buffer);
             }
             catch (OperationCanceledException)
             {
@@ -335,7 +345,7 @@ namespace ViewTemplateDefaults
                     CheckAndRotateLogFile();
                     string logLine = FormatLogEntry(entry);
                     File.AppendAllText(_logFilePath, logLine + Environment.NewLine);
-                    _currentFileSize += Encoding.UTF8.GetByteCount(logLine);
+                    _currentFileSize += Encoding.UTF8.GetByteCount(logLine + Environment.NewLine);
 
                     // 输出到控制台和调试器
                     OutputLog(logLine);
@@ -527,7 +537,7 @@ namespace ViewTemplateDefaults
                 // Only the path and the counter change. The next append creates the file if it is
                 // missing, and the previous file is left as it is.
                 _logFilePath = Path.Combine(_logDirectory, newFileName);
-                _currentFileSize = 0;
+                _currentFileSize = File.Exists(_logFilePath) ? new FileInfo(_logFilePath).Length : 0;
             }
             catch (Exception ex)
             {

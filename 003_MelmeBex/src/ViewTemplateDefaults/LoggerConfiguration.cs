@@ -101,8 +101,8 @@ namespace ViewTemplateDefaults
 
         /// <summary>
         /// Milliseconds between buffered flushes on the queue path. The gap is checked only when a
-        /// new entry arrives, so a quiet queue holds its text until the next entry, an
-        /// Error-or-above entry, 8192 buffered characters or shutdown.
+        /// new entry arrives; the text is also written once no further entry is waiting, at an
+        /// Error-or-above entry, at 8192 buffered characters and at shutdown.
         /// </summary>
         public int FlushIntervalMs
         {
