@@ -109,14 +109,18 @@ namespace ViewTemplateDefaults {
                         // Each frame is isolated: an exception adds a localized error plus a
                         // warning naming both column ids, and the loop continues with the next
                         // frame.
+                        using (SubTransaction st = new SubTransaction(_doc))
                         try {
+                            st.Start();
                             PorticoResult cr = CreateClosureForPortico(portico, resolved);
+                            st.Commit();
                             result.ColumnsCreated += cr.ColumnsCreated;
                             result.BeamsCreated += cr.BeamsCreated;
                             result.WallsCreated += cr.WallsCreated;
                             result.Existentes += cr.Existentes;
                             result.CreatedElementIds.AddRange(cr.ElementIds);
                         } catch (Exception ex) {
+                            if (st.GetStatus() == TransactionStatus.Started) st.RollBack();
                             result.Errors.Add(string.Format(Lang.Get(StringTable.GetString4868()), ex.Message));
                             Logger.Warning(string.Format(StringTable.GetString4869(), portico.Column1Id, portico.Column2Id, ex.Message));
                         }
