@@ -3,8 +3,8 @@
  * RequestPortico overload, validates the request and stores it under a lock, replacing any request
  * not yet run. Execute takes the stored request and dispatches on Mode to PorticoBuilder or
  * WallBuilder. It logs a header and the result, then hands the result to the matching callback.
- * Exceptions become a failure result for that callback, and the stored request is always cleared
- * afterwards, so each submission runs at most once.
+ * Exceptions become a failure result for that callback, and the request it ran is always cleared
+ * afterwards (a newer one submitted meanwhile stays), so each submission runs at most once.
  */
 using System;
 using Autodesk.Revit.DB;
@@ -117,7 +117,8 @@ namespace ViewTemplateDefaults
                 // Cleared in finally, so a failed run isn't repeated on the next event.
                 lock (_configLock)
                 {
-                    _config = null;
+                    if (ReferenceEquals(_config, config))
+                        _config = null;
                 }
             }
         }
