@@ -355,14 +355,14 @@ namespace ViewTemplateDefaults
                 // The profile overload builds the wall from the closed outline on the chosen
                 // level, as non-structural.
                 muro = Wall.Create(doc, lados, tipo, nivel.Id, false);
-                // sin restricción superior: la altura se fija con el desfase
+                // sin restricción superior: la altura se fija con la altura desconectada
                 muro.get_Parameter(BuiltInParameter.WALL_HEIGHT_TYPE)?.Set(ElementId.InvalidElementId);
                 // Base elevation is the level elevation plus the base offset that Revit assigned;
                 // a missing parameter counts as 0.
                 double baseNivel = nivel.Elevation + (muro.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET)?.AsDouble() ?? 0);
-                // Top offset is the highest top minus that base. For example, a level at 10 ft
+                // Unconnected height is the highest top minus that base. For example, a level at 10 ft
                 // with offset 0 and TopeMax 22 gives 12.
-                muro.get_Parameter(BuiltInParameter.WALL_TOP_OFFSET)?.Set(tramo.TopeMax - baseNivel);
+                muro.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM)?.Set(tramo.TopeMax - baseNivel);
             }
             else
             {
