@@ -236,7 +236,7 @@ namespace ViewTemplateDefaults
             list.Add(
                 ColorLineCategories(
                     CreateDisciplineColoredView("SPD RETORNO", "CLIMA_SPD_RETORNO", TemplatePreset.MEC_Ceiling_Distribution, 50, TemplateDiscipline.Mechanical, ColorRGB.MechanicalCyan),
-                    ColorRGB.MechanicalGreen,
+                    ColorRGB.MechanicalCyan,
                     3,
                     4,
                     new[] { AireSuministro[2] }));
