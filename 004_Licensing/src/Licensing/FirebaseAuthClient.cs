@@ -1149,7 +1149,7 @@ internal sealed class FirebaseAuthClient : IDisposable
         // repeated inside the lock stops a second waiter from refreshing a token the first one
         // just renewed. With an expiry at 12:00, calls before 11:55 return at once and later ones
         // refresh.
-        if (DateTime.UtcNow < _tokenExpiration.AddMinutes(-TokenRefreshMarginMinutes))
+        if (DateTime.UtcNow.AddMinutes(TokenRefreshMarginMinutes) < _tokenExpiration)
         {
             return;
         }
@@ -1158,7 +1158,7 @@ internal sealed class FirebaseAuthClient : IDisposable
 
         try
         {
-            if (DateTime.UtcNow < _tokenExpiration.AddMinutes(-TokenRefreshMarginMinutes))
+            if (DateTime.UtcNow.AddMinutes(TokenRefreshMarginMinutes) < _tokenExpiration)
             {
                 return;
             }
