@@ -222,8 +222,15 @@ internal static class GoogleSignIn
             client.ReceiveTimeout = 5000;
             using NetworkStream stream = client.GetStream();
 
-            // Read the request line (Google's loopback GET has no body).
-            string requestLine = await ReadLineAsync(stream).ConfigureAwait(false);
+            // Read the request line (Google's loopback GET has no body). The read is bounded by
+            // the receive timeout and the overall deadline; a silent connection is dropped.
+            Task<string> readTask = ReadLineAsync(stream);
+            TimeSpan readWait = TimeSpan.FromMilliseconds(client.ReceiveTimeout);
+            TimeSpan left = deadline - DateTime.UtcNow;
+            if (left < readWait) readWait = left < TimeSpan.Zero ? TimeSpan.Zero : left;
+            Task readDone = await Task.WhenAny(readTask, Task.Delay(readWait, ct)).ConfigureAwait(false)!;
+            if (!ReferenceEquals(readDone, readTask)) continue;
+            string requestLine = await readTask.ConfigureAwait(false);
 
             // requestLine == "GET /?code=4/0A...&state=...  HTTP/1.1"
             Dictionary<string, string> query = ParseQueryString(requestLine);
