@@ -51,7 +51,10 @@ namespace Licensing
 
             // Consulta periódica: no se consulta si la anterior es reciente.
             if (DateTime.UtcNow - _ultimaConsultaUtc < TimeSpan.FromHours(HorasEntreConsultas))
+            {
+                System.Threading.Interlocked.Exchange(ref _fired, 0);
                 return;
+            }
 
             _ = Task.Run(async () =>
             {
