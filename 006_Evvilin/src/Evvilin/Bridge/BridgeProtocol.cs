@@ -449,20 +449,20 @@ namespace Evvilin.Bridge
  if (p >= 0)
  {
  int lb = json.IndexOf('{', p);
- // Takes the text up to the first closing brace after the opening one, treating the payload as a
+ // Takes the text up to the first closing brace outside a quoted string, treating the payload as a
  // flat object.
- int rb = lb >= 0 ? json.IndexOf('}', lb) : -1;
+ int rb = lb >= 0 ? IndexOfOutside(json, new[] { '}' }, lb + 1) : -1;
  if (lb >= 0 && rb > lb)
  {
  string body = json.Substring(lb + 1, rb - lb - 1);
  // Example: the line "k": "v" is split at the first ": and has its quotes and spaces trimmed,
  // giving key k and value v.
- foreach (string pair in body.Split(new[] { ',', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries))
+ foreach (string pair in SplitOutside(body, new[] { ',', '\n', '\r' }))
  {
  string[] kv = pair.Split(new[] { "\":" }, 2, StringSplitOptions.None);
  if (kv.Length != 2) continue;
- string key = Unesc(kv[0].Trim().Trim('"', ' '));
- string value = Unesc(kv[1].Trim().Trim('"', ' ', ','));
+ string key = Unesc(Unquote(kv[0] + "\""));
+ string value = Unesc(Unquote(kv[1]));
  // A later duplicate key overwrites the earlier one, and pairs with an empty key are dropped.
  if (!string.IsNullOrEmpty(key)) c.Payload[key] = value;
  }
@@ -516,8 +516,9 @@ namespace Evvilin.Bridge
  int end = start + 1;
  while (end < json.Length)
  {
- // A quote preceded by a backslash is escaped and does not end the string.
- if (json[end] == '"' && json[end - 1] != '\\') break;
+ // A backslash escapes the next character, so an escaped quote does not end the string.
+ if (json[end] == '\\') { end += 2; continue; }
+ if (json[end] == '"') break;
  end++;
  }
  if (end > json.Length) return string.Empty;
@@ -528,6 +529,40 @@ namespace Evvilin.Bridge
  int stop = json.IndexOfAny(new[] { ',', '\n', '\r', '}' }, start);
  if (stop < 0) stop = json.Length;
  return json.Substring(start, stop - start).Trim();
+ }
+
+ // Index of the first of chars at or after start that lies outside a quoted string, or -1.
+ private static int IndexOfOutside(string s, char[] chars, int start)
+ {
+ bool inStr = false;
+ for (int i = start; i < s.Length; i++)
+ {
+ if (inStr && s[i] == '\\') { i++; continue; }
+ if (s[i] == '"') inStr = !inStr;
+ else if (!inStr && Array.IndexOf(chars, s[i]) >= 0) return i;
+ }
+ return -1;
+ }
+
+ // Splits s at separators that lie outside quoted strings.
+ private static List<string> SplitOutside(string s, char[] seps)
+ {
+ var parts = new List<string>();
+ int from = 0, at;
+ while ((at = IndexOfOutside(s, seps, from)) >= 0) { parts.Add(s.Substring(from, at - from)); from = at + 1; }
+ parts.Add(s.Substring(from));
+ return parts;
+ }
+
+ // Trims the spaces around s, then drops one opening quote and one closing quote that is not escaped.
+ private static string Unquote(string s)
+ {
+ string t = s.Trim();
+ if (t.StartsWith("\"", StringComparison.Ordinal)) t = t.Substring(1);
+ int n = 0;
+ while (n < t.Length - 1 && t[t.Length - 2 - n] == '\\') n++;
+ if (t.EndsWith("\"", StringComparison.Ordinal) && n % 2 == 0) t = t.Substring(0, t.Length - 1);
+ return t;
  }
 
  private static string GetString(string json, string key) { return Unesc(GetRaw(json, key)); }
