@@ -122,7 +122,18 @@ namespace LanviRen.TELVIVIO
 
                 // Commands run before the folder scan. A pushed file loaded here already has its
                 // path and stamp recorded, so the scan skips it.
-                foreach (var cmd in BridgeChannel.Receive(BridgeApp.Navisworks)) HandleCommand(cmd);
+                foreach (var cmd in BridgeChannel.Receive(BridgeApp.Navisworks))
+                {
+                    try { HandleCommand(cmd); }
+                    catch (Exception ex)
+                    {
+                        Registrar(cmd.Verb + " -> Error: " + ex.Message);
+                        BridgeChannel.PublishResult(new BridgeCommandResult
+                        {
+                            CommandId = cmd.Id, Success = false, Message = "Error: " + ex.Message, ItemsAffected = 0
+                        });
+                    }
+                }
 
                 RevisarCarpeta();
 
