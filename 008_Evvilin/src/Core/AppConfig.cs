@@ -23,7 +23,7 @@ namespace Core
         /// Created on first use by Instance; with a private constructor, this is the only object of
         /// the class.
         /// </summary>
-        private static AppSettings _instance = null;
+        private static volatile AppSettings _instance = null;
         private static readonly object _lock = new object();
 
         /// <summary>
@@ -57,10 +57,11 @@ namespace Core
                         // null before locking still create only one object.
                         if (_instance == null)
                         {
-                            _instance = new AppSettings();
-                            // Loading happens before the first return, so the first caller already
-                            // sees any saved values.
-                            _instance.LoadSettings();
+                            var settings = new AppSettings();
+                            // Loading happens before the object is published, so every caller
+                            // already sees any saved values.
+                            settings.LoadSettings();
+                            _instance = settings;
                         }
                     }
                 }
