@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.IO;
+using System.Net;
 using App.Resources;
 using Evvilin.Structural.Models.StructuralIntelligence;
 
@@ -190,9 +191,9 @@ public sealed partial class ReportExportService : IReportExportService
             sb.AppendLine(ResourceStrings.GetString393());
             foreach(var item in porHost)
             {
-                // Only the host name is sanitized. A null NivelHost interpolates as an empty
+                // Name, category and level are sanitized. A null NivelHost interpolates as an empty
                 // field.
-                sb.AppendLine($"{Sanitize(item.NombreHost)}{ResourceStrings.GetString391()}{item.CategoriaHost}{ResourceStrings.GetString391()}{item.NivelHost}{ResourceStrings.GetString391()}{item.CantidadBarras}{ResourceStrings.GetString391()}{item.PesoTotalKg.ToString(ResourceStrings.GetString175())}");
+                sb.AppendLine($"{Sanitize(item.NombreHost)}{ResourceStrings.GetString391()}{Sanitize(item.CategoriaHost)}{ResourceStrings.GetString391()}{(string.IsNullOrEmpty(item.NivelHost) ? item.NivelHost : Sanitize(item.NivelHost))}{ResourceStrings.GetString391()}{item.CantidadBarras}{ResourceStrings.GetString391()}{item.PesoTotalKg.ToString(ResourceStrings.GetString175())}");
             }
         }
         
@@ -220,7 +221,7 @@ public sealed partial class ReportExportService : IReportExportService
 
         sb.AppendLine($"{ResourceStrings.GetString405()}{resultado.Operacion}{ResourceStrings.GetString406()}");
         sb.AppendLine(ResourceStrings.GetString407());
-        sb.AppendLine($"{ResourceStrings.GetString408()}{_docService.NombreProyecto}{ResourceStrings.GetString409()}{resultado.FechaInicio.ToString(ResourceStrings.GetString410())}{ResourceStrings.GetString411()}");
+        sb.AppendLine($"{ResourceStrings.GetString408()}{WebUtility.HtmlEncode(_docService.NombreProyecto)}{ResourceStrings.GetString409()}{resultado.FechaInicio.ToString(ResourceStrings.GetString410())}{ResourceStrings.GetString411()}");
         sb.AppendLine($"{ResourceStrings.GetString412()}{resultado.TotalElementosProcesados}{ResourceStrings.GetString413()}{resultado.Errores}{ResourceStrings.GetString414()}{resultado.Advertencias}{ResourceStrings.GetString415()}{resultado.Infos}{ResourceStrings.GetString416()}");
 
         sb.AppendLine(ResourceStrings.GetString417());
@@ -238,7 +239,7 @@ public sealed partial class ReportExportService : IReportExportService
             
             // A null element name or recommendation is replaced by a resource string, but an empty
             // one is kept as it is.
-            sb.AppendLine($"{ResourceStrings.GetString423()}{claseCSS}{ResourceStrings.GetString424()}{hallazgo.SeveridadTexto}{ResourceStrings.GetString425()}{hallazgo.CategoriaTexto}{ResourceStrings.GetString426()}{ResourceStrings.GetString427()}{hallazgo.Mensaje}{ResourceStrings.GetString425()}{hallazgo.NombreElemento ?? ResourceStrings.GetString23()}{ResourceStrings.GetString425()}{hallazgo.Recomendacion ?? ResourceStrings.GetString23()}{ResourceStrings.GetString428()}");
+            sb.AppendLine($"{ResourceStrings.GetString423()}{claseCSS}{ResourceStrings.GetString424()}{hallazgo.SeveridadTexto}{ResourceStrings.GetString425()}{hallazgo.CategoriaTexto}{ResourceStrings.GetString426()}{ResourceStrings.GetString427()}{WebUtility.HtmlEncode(hallazgo.Mensaje)}{ResourceStrings.GetString425()}{WebUtility.HtmlEncode(hallazgo.NombreElemento) ?? ResourceStrings.GetString23()}{ResourceStrings.GetString425()}{WebUtility.HtmlEncode(hallazgo.Recomendacion) ?? ResourceStrings.GetString23()}{ResourceStrings.GetString428()}");
         }
         sb.AppendLine(ResourceStrings.GetString429());
         sb.AppendLine(ResourceStrings.GetString430());
@@ -271,7 +272,7 @@ public sealed partial class ReportExportService : IReportExportService
         sb.AppendLine(ResourceStrings.GetString434());
 
         // Date is taken at generation time.
-        sb.AppendLine($"{ResourceStrings.GetString408()}{_docService.NombreProyecto}{ResourceStrings.GetString409()}{DateTime.Now.ToString(ResourceStrings.GetString410())}{ResourceStrings.GetString411()}");
+        sb.AppendLine($"{ResourceStrings.GetString408()}{WebUtility.HtmlEncode(_docService.NombreProyecto)}{ResourceStrings.GetString409()}{DateTime.Now.ToString(ResourceStrings.GetString410())}{ResourceStrings.GetString411()}");
         
         sb.AppendLine(ResourceStrings.GetString435());
         sb.AppendLine(ResourceStrings.GetString436());
@@ -296,7 +297,7 @@ public sealed partial class ReportExportService : IReportExportService
             // the default string comparer, hosts with a null level come first.
             foreach (var host in porHost.OrderBy(h => h.NivelHost).ThenBy(h => h.NombreHost))
             {
-                sb.AppendLine($"{ResourceStrings.GetString437()}{host.NombreHost}{ResourceStrings.GetString425()}{host.CategoriaHost}{ResourceStrings.GetString425()}{host.NivelHost}{ResourceStrings.GetString425()}{host.CantidadBarras}{ResourceStrings.GetString425()}{host.PesoTotalKg.ToString(ResourceStrings.GetString175())}{ResourceStrings.GetString440()}");
+                sb.AppendLine($"{ResourceStrings.GetString437()}{WebUtility.HtmlEncode(host.NombreHost)}{ResourceStrings.GetString425()}{WebUtility.HtmlEncode(host.CategoriaHost)}{ResourceStrings.GetString425()}{WebUtility.HtmlEncode(host.NivelHost)}{ResourceStrings.GetString425()}{host.CantidadBarras}{ResourceStrings.GetString425()}{host.PesoTotalKg.ToString(ResourceStrings.GetString175())}{ResourceStrings.GetString440()}");
             }
             sb.AppendLine(ResourceStrings.GetString429());
         }
