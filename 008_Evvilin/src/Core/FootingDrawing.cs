@@ -315,7 +315,7 @@ public class FootingDrawing
         // on the bottom and left.
         var ts = 9.0;
         DrawText(dc, "L (Length)", x + w + 12, y + h / 2 - 5, ts, AxisBrush, true);
-        DrawText(dc, "H (Height)", x + w / 2, y - 16, ts, AxisBrush, true);
+        DrawText(dc, "B (Width)", x + w / 2, y - 16, ts, AxisBrush, true);
     }
 
     // ==================== SECTION VIEW ====================
