@@ -93,8 +93,8 @@ namespace Core
                         Estado = EstadoProcesamiento.EnProceso
                     });
 
-                    // Elements without an underlying Revit element are skipped here, but the
-                    // counts in the messages still use the full input size.
+                    // Elements without an underlying Revit element are skipped here, and the
+                    // counts in the messages use only the elements checked.
                     var hallazgosParametros = VerificarParametros(elementos, configuracion.ParametrosRequeridos);
                     resultado.Hallazgos.AddRange(hallazgosParametros);
                 }
@@ -310,6 +310,7 @@ namespace Core
                 faltantesPorParametro[parametro] = 0;
             }
 
+            int elementosVerificados = 0;
             // Every element is checked against every required name, so cost is elements ×
             // parameters lookups.
             foreach (var elemento in elementos)
@@ -318,6 +319,7 @@ namespace Core
                 // anything.
                 if (elemento.ElementoRevit == null)
                     continue;
+                elementosVerificados++;
 
                 // Each required name is looked up by its name, so a parameter with a different
                 // spelling counts as missing.
@@ -355,9 +357,9 @@ namespace Core
                     // gaps give Advertencia and 3 gaps give Info.
                     hallazgos.Add(new HallazgoValidacion
                     {
-                        Severidad = kvp.Value > elementos.Count / 2 ? SeveridadValidacion.Advertencia : SeveridadValidacion.Info,
+                        Severidad = kvp.Value > elementosVerificados / 2 ? SeveridadValidacion.Advertencia : SeveridadValidacion.Info,
                         TipoQA = TipoCheckQA.ParametroFaltante,
-                        Mensaje = $"Parámetro \"{kvp.Key}\" está vacío o no existe en {kvp.Value} de {elementos.Count} elementos",
+                        Mensaje = $"Parámetro \"{kvp.Key}\" está vacío o no existe en {kvp.Value} de {elementosVerificados} elementos",
                         Recomendacion = $"Completar el parámetro \"{kvp.Key}\" en todos los elementos estructurales"
                     });
                 }
