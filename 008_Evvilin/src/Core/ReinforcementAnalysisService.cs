@@ -204,7 +204,7 @@ namespace Core
             };
 
             var parametroDiametro = elemento.LookupParameter(SIConstants.ParametroRebarBarDiameter)
-                ?? elemento.LookupParameter(SIConstants.ParametroRebarBarDiameter);
+                ?? elemento.get_Parameter(BuiltInParameter.REBAR_BAR_DIAMETER);
 
             if (parametroDiametro != null)
             {
