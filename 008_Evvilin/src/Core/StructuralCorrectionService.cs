@@ -222,6 +222,8 @@ namespace Core
                 .GroupBy(h => h.ElementoId!.Value)
                 .ToList();
 
+            int inicioCorrecciones = resultado.Correcciones.Count();
+
             try
             {
                 // One transaction wraps every beam in this pass, so all trims are committed
@@ -388,12 +390,19 @@ namespace Core
                 }
 
                 // Commit runs only after every group has been processed. An exception from any
-                // beam skips it, and the outer catch only logs a warning.
+                // beam skips it, and the outer catch logs a warning and marks this pass's entries
+                // as not successful.
                 tx.Commit();
             }
             catch (Exception ex)
             {
                 FileLogger.WriteWarning($"{ResourceStrings.GetString480()}{ex.Message}");
+                foreach (var c in resultado.Correcciones.Skip(inicioCorrecciones).Where(c => c.Exitosa).ToList())
+                {
+                    c.Exitosa = false;
+                    c.AccionRealizada = ResourceStrings.GetString477();
+                    c.Nota = ResourceStrings.GetString479();
+                }
             }
         }
 
