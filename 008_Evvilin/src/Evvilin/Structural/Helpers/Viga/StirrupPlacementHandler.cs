@@ -3,8 +3,8 @@
  * beam's cross-section. Positions come from zones, each a stirrup count and a spacing in meters.
  * They are laid from the start cover, or mirrored from both covers, and
  * CalculateSmartSpacingPositions fills the remaining stretch with a spacing adjusted to fit.
- * ObtenerSeccionViga takes the section size from the bounding box, and CrearEstriboEnPosicion
- * places one stirrup at a given distance along the beam line.
+ * ObtenerSeccionViga takes the section size from the geometry and the bounding box, and
+ * CrearEstriboEnPosicion places one stirrup at a given distance along the beam line.
  */
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
@@ -49,12 +49,15 @@ namespace Evvilin.Structural.Helpers.Viga
 
             // In both-ends mode the same zones are laid inward from each cover. For example, a 20
             // ft beam with 0.2 ft cover and zone (3, 0.10 m) gives 0.2, 0.528 and 0.856 on the
-            // left, and 19.8, 19.472 and 19.144 on the right.
+            // left, and 19.8, 19.472 and 19.144 on the right. The left run stops at mid-beam and
+            // the right one a spacing (less 0.01 ft) short of the left run's last stirrup.
             if (ambosSentidos)
             {
                 var posLeft = new List<double>();
                 double currentLeft = startFt;
                 bool first = false;
+                double midFt = (startFt + endFt) / 2;
+                bool lleno = false;
                 foreach (var zona in zonas)
                 {
                     if (zona.cantidad <= 0 || zona.espaciadoM <= 0) continue;
@@ -65,14 +68,16 @@ namespace Evvilin.Structural.Helpers.Viga
                         // the cover. Every later one, including a new zone's first, adds that
                         // zone's spacing.
                         if (!first) { posLeft.Add(currentLeft); first = true; }
-                        else { currentLeft += espFt; posLeft.Add(currentLeft); }
+                        else { if (currentLeft + espFt > midFt) { lleno = true; break; } currentLeft += espFt; posLeft.Add(currentLeft); }
                     }
+                    if (lleno) break;
                 }
                 double midCorrectedLeft = currentLeft;
 
                 var posRight = new List<double>();
                 double currentRight = endFt;
                 first = false;
+                lleno = false;
                 foreach (var zona in zonas)
                 {
                     if (zona.cantidad <= 0 || zona.espaciadoM <= 0) continue;
@@ -80,8 +85,9 @@ namespace Evvilin.Structural.Helpers.Viga
                     for (int i = 0; i < zona.cantidad; i++)
                     {
                         if (!first) { posRight.Add(currentRight); first = true; }
-                        else { currentRight -= espFt; posRight.Add(currentRight); }
+                        else { if (currentRight - espFt < midCorrectedLeft + espFt - 0.01) { lleno = true; break; } currentRight -= espFt; posRight.Add(currentRight); }
                     }
+                    if (lleno) break;
                 }
                 double midCorrectedRight = currentRight;
 
@@ -197,8 +203,9 @@ namespace Evvilin.Structural.Helpers.Viga
         }
 
         /// <summary>
-        /// Projects the bounding-box diagonal onto the beam's local Y and Z axes to get the section
-        /// width and height in feet. Throws when the element has no model bounding box.
+        /// Measures the solid geometry along the beam's local Y axis for the width, and projects the
+        /// bounding-box diagonal onto local Z for the height (and onto Y when there is no solid), in
+        /// feet. Throws when the element has no model bounding box.
         /// </summary>
         private (double width, double height, XYZ center) ObtenerSeccionViga(FamilyInstance fi)
         {
@@ -208,10 +215,39 @@ namespace Evvilin.Structural.Helpers.Viga
             XYZ basisZ = t.BasisZ.Normalize();
 
             XYZ delta = bb.Max - bb.Min;
-            double width = Math.Abs(delta.DotProduct(basisY));
+            double width = ExtensionEnEje(fi, basisY) ?? Math.Abs(delta.DotProduct(basisY));
             double height = Math.Abs(delta.DotProduct(basisZ));
             XYZ center = (bb.Min + bb.Max) * 0.5;
             return (width, height, center);
+        }
+
+        private static double? ExtensionEnEje(FamilyInstance fi, XYZ eje)
+        {
+            double min = double.MaxValue, max = double.MinValue;
+            AcumularExtension(fi.get_Geometry(new Options()), eje, ref min, ref max);
+            return max >= min ? max - min : (double?)null;
+        }
+
+        private static void AcumularExtension(GeometryElement geo, XYZ eje, ref double min, ref double max)
+        {
+            if (geo == null) return;
+            foreach (GeometryObject obj in geo)
+            {
+                if (obj is Solid s)
+                {
+                    foreach (Edge e in s.Edges)
+                        foreach (XYZ p in e.Tessellate())
+                        {
+                            double d = p.DotProduct(eje);
+                            min = Math.Min(min, d);
+                            max = Math.Max(max, d);
+                        }
+                }
+                else if (obj is GeometryInstance gi)
+                {
+                    AcumularExtension(gi.GetInstanceGeometry(), eje, ref min, ref max);
+                }
+            }
         }
 
         private bool CrearEstriboEnPosicion(FamilyInstance fi, Line lineaViga, double posicionFt, (double width, double height, XYZ center) seccion, double recubrimientoFt)
