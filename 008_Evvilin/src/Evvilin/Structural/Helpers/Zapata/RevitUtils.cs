@@ -200,6 +200,7 @@ namespace Evvilin.Structural.Helpers.Zapata
                         double swap = geometry.Length;
                         geometry.Length = geometry.Width;
                         geometry.Width = swap;
+                        geometry.RotationAngle += System.Math.PI / 2.0;
                     }
 
                     // Irregularity here depends only on the solid's face count, not on the plan
