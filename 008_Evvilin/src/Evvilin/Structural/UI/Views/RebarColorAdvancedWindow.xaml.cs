@@ -100,8 +100,8 @@ namespace Evvilin.Structural.UI.Views
             ControlStateStore.Attach(this, new[] { "cbSettings", "cbRebarParameter" });
             dgRebarColors.ItemsSource = _items;
 
-            // Al cerrar con la casilla marcada se devuelven los gráficos anteriores.
-            Closing += (_, _) => { if (chkKeepOverrides.IsChecked == true) RestaurarPrevios(); };
+            // Al cerrar sin la casilla marcada se devuelven los gráficos anteriores.
+            Closing += (_, _) => { if (chkKeepOverrides.IsChecked != true) RestaurarPrevios(); };
 
             CargarConfiguraciones();
             CargarParametros(null);
