@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using Addin.BrickPlacement;
 using Autodesk.Revit.DB;
 using ExcavationBuilder = Excavation.ExcavationBuilder;
@@ -98,6 +100,44 @@ namespace Evvilin.Tests.MelmeBex.Quantities
             Assert.Null(ExcavationBuilder.BuildTrenchSolid(dug, Polygon2D.FromRectangle(9, 9, 11, 11), ground, 0.0, avisos));
             Assert.Equal(2, avisos.Count);
             Assert.NotEqual(avisos[0].Replace("Z-2", ""), avisos[1].Replace("Z-1", ""));
+        }
+
+        // The earthworks log (ViewTemplateDefaults.Logger), started on a folder of its own; the lines it holds.
+        private static Func<int> StartLog(string carpeta)
+        {
+            ViewTemplateDefaults.Logger.Shutdown();
+            ViewTemplateDefaults.Logger.Initialize(new LoggerConfiguration { LogDirectory = carpeta });
+            return () => Directory.GetFiles(carpeta).Sum(f => File.ReadAllLines(f).Length);
+        }
+
+        [Fact]
+        public void ALoneLogEntryReachesTheFileWithoutWaitingForAnother()
+        {
+            string carpeta = Path.Combine(Path.GetTempPath(), "excav-log-" + Guid.NewGuid().ToString("N"));
+            var lineas = StartLog(carpeta);
+            try
+            {
+                ViewTemplateDefaults.Logger.Info("inicio");
+                for (int i = 0; i < 60 && lineas() < 2; i++) Thread.Sleep(50);
+                // The start entry and this one.
+                Assert.Equal(2, lineas());
+            }
+            finally { ViewTemplateDefaults.Logger.Shutdown(); Directory.Delete(carpeta, true); }
+        }
+
+        [Fact]
+        public void EntriesStillQueuedAtShutdownAreWritten()
+        {
+            string carpeta = Path.Combine(Path.GetTempPath(), "excav-log-" + Guid.NewGuid().ToString("N"));
+            var lineas = StartLog(carpeta);
+            try
+            {
+                for (int i = 0; i < 200; i++) ViewTemplateDefaults.Logger.Error("fallo " + i);
+                ViewTemplateDefaults.Logger.Shutdown();
+                // The start entry and the 200 errors, none lost with the queue.
+                Assert.Equal(201, lineas());
+            }
+            finally { ViewTemplateDefaults.Logger.Shutdown(); Directory.Delete(carpeta, true); }
         }
     }
 }
