@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using ClosedXML.Excel;
@@ -82,6 +83,25 @@ namespace Evvilin.Tests.MelmeBex.Quantities
                     Assert.Contains(wb.Worksheets.SelectMany(ws => ws.CellsUsed()), c => c.GetString() == "Arquitectura");
             }
             finally { File.Delete(ruta); }
+        }
+
+        [Fact]
+        public void ScheduleCellWithAPeriodDecimalKeepsItsValueInACommaDecimalCulture()
+        {
+            // The schedule export (ExcelExporter) on a machine whose culture writes "1,5".
+            string ruta = Path.Combine(Path.GetTempPath(), "schedule-excel-" + System.Guid.NewGuid().ToString("N") + ".xlsx");
+            var tabla = new ViewTemplateDefaults.ScheduleData { Nombre = "Muros" };
+            tabla.Encabezados.Add("Area");
+            tabla.Filas.Add(new[] { "1.5" });
+            var cultura = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("es-ES");
+            try
+            {
+                Assert.True(ViewTemplateDefaults.ExcelExporter.Export(new[] { tabla }, ruta, null).Exito);
+                using (var wb = new XLWorkbook(ruta))
+                    Assert.Equal(1.5, wb.Worksheet("Muros").Cell(3, 1).GetDouble(), 6);
+            }
+            finally { CultureInfo.CurrentCulture = cultura; File.Delete(ruta); }
         }
     }
 }
