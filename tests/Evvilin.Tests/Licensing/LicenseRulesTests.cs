@@ -1,4 +1,9 @@
 using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using Evvilin.Core.Services.Models;
 using Licensing;
 using Xunit;
@@ -42,6 +47,31 @@ namespace Evvilin.Tests.Licensing
         {
             Assert.Equal("AB-12C", FirebaseAuthClient.NormalizePaymentId(" ab-12_c "));
             Assert.Equal(40, FirebaseAuthClient.NormalizePaymentId(new string('a', 50)).Length);
+        }
+
+        [Fact]
+        public async Task TokenRefreshOfANewSessionIsAttemptedWithoutThrowing()
+        {
+            // A new session's expiry is DateTime.MinValue; the refresh is tried (and fails here).
+            await new FirebaseAuthClient().EnsureFreshTokenAsync();
+        }
+
+        [Fact]
+        public async Task SilentLoopbackConnectionDoesNotHoldGoogleSignInPastItsTimeout()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                using var silent = new TcpClient();
+                silent.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+                var accept = (Task<string>)typeof(FirebaseAuthClient).Assembly.GetType("Licensing.GoogleSignIn")
+                    .GetMethod("AcceptOneCallbackAsync", BindingFlags.NonPublic | BindingFlags.Static)
+                    .Invoke(null, new object[] { listener, "s", TimeSpan.FromSeconds(1), CancellationToken.None });
+                Assert.Same(accept, await Task.WhenAny(accept, Task.Delay(10000)));
+                Assert.Equal(StringTable.StringAt1096(), await accept);
+            }
+            finally { listener.Stop(); }
         }
     }
 }
