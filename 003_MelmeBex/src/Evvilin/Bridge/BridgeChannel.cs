@@ -616,10 +616,10 @@ namespace Evvilin.Bridge
                 int payloadIdx = json.IndexOf("\"payload\"", StringComparison.Ordinal);
                 if (payloadIdx >= 0)
                 {
-                    // The payload holds only flat string pairs, so the first '}' after its opening
-                    // brace ends it.
+                    // The payload is written last and its values may hold braces, so the last '}'
+                    // before the one that closes the command ends it.
                     int open = json.IndexOf('{', payloadIdx);
-                    int close = open >= 0 ? json.IndexOf('}', open) : -1;
+                    int close = open >= 0 ? json.LastIndexOf('}', Math.Max(json.LastIndexOf('}') - 1, 0)) : -1;
                     if (open >= 0 && close > open)
                     {
                         string body = json.Substring(open + 1, close - open - 1);
@@ -634,10 +634,12 @@ namespace Evvilin.Bridge
                             string[] par = segmento.Split(new string[] { "\":" }, 2, StringSplitOptions.None);
                             if (par.Length != 2)
                                 continue;
-                            // Trimming quotes and spaces before Unesc turns the example into key
-                            // ruta and value C:\x.
+                            // Trimming quotes and spaces from the key, and the trailing comma and
+                            // one quote at each end from the value, before Unesc turns the example
+                            // into key ruta and value C:\x.
                             string key = Unesc(par[0].Trim().Trim(new char[] { '"', ' ' }));
-                            string val = Unesc(par[1].Trim().Trim(new char[] { '"', ' ', ',' }));
+                            string val = par[1].Trim().TrimEnd(',');
+                            val = Unesc(val.Length > 1 && val[0] == '"' && val[val.Length - 1] == '"' ? val.Substring(1, val.Length - 2) : val);
                             // Segments with an empty key are skipped, and a repeated key keeps its
                             // last value.
                             if (!string.IsNullOrEmpty(key))
@@ -709,14 +711,16 @@ namespace Evvilin.Bridge
             if (start >= json.Length)
                 return string.Empty;
 
-            // A quoted value runs to the next quote not preceded by a backslash; the escapes are
-            // returned raw for Unesc.
+            // A quoted value runs to the next quote that is not escaped (a backslash escapes the
+            // character after it); the escapes are returned raw for Unesc.
             if (json[start] == '"')
             {
                 int end = start + 1;
                 while (end < json.Length)
                 {
-                    if (json[end] == '"' && json[end - 1] != '\\')
+                    if (json[end] == '\\')
+                        end++;
+                    else if (json[end] == '"')
                         break;
                     end++;
                 }
