@@ -78,6 +78,16 @@ namespace Evvilin.Tests.Bridge
         }
 
         [Fact]
+        public void BracesSpacesQuotesAndATrailingBackslashComeBackAsSent()
+        {
+            var id = BridgeChannel.Send(new BridgeCommand { Target = BridgeApp.Revit, Source = BridgeApp.Navisworks, Payload = { ["nota"] = " {a} \"b\"" } });
+            Assert.Equal(" {a} \"b\"", BridgeChannel.Receive(BridgeApp.Revit).Single(c => c.Id == id).Payload["nota"]);
+
+            BridgeChannel.PublishResult(new BridgeCommandResult { CommandId = id, Success = true, Message = "C:\\modelos\\" });
+            Assert.Equal("C:\\modelos\\", BridgeChannel.ReadResult(id).Message);
+        }
+
+        [Fact]
         public void ReceiveDropsExpiredCommandsAndTakesEachOnlyOnce()
         {
             BridgeChannel.EnsureFolders();
