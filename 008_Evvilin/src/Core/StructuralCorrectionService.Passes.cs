@@ -84,6 +84,7 @@ namespace Core
             }
             if (cambios.Count == 0) return;
 
+            int inicioCorrecciones = resultado.Correcciones.Count;
             try
             {
                 using var tx = new Transaction(doc, SIConstants.TxCorrecion);
@@ -104,6 +105,7 @@ namespace Core
             catch (Exception ex)
             {
                 FileLogger.WriteWarning(ex.Message);
+                foreach (var c in resultado.Correcciones.Skip(inicioCorrecciones)) c.Exitosa = false;
             }
         }
 
