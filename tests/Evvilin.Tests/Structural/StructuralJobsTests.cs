@@ -93,6 +93,18 @@ namespace Evvilin.Tests.Structural
         }
 
         [Fact]
+        public void Rebar_html_report_writes_host_names_as_text()
+        {
+            var hub = new Modelo().Hub();
+            var porHost = new System.Collections.Generic.List<ArmaduraPorHostDto> { new ArmaduraPorHostDto { NombreHost = "V-101 <25x50>", NivelHost = "N1" } };
+            string ruta = System.IO.Path.GetTempFileName();
+
+            Assert.True(hub.ReportService.ExportarArmaduras(new System.Collections.Generic.List<ResumenArmaduraDto>(), porHost, FormatoReporte.HTML, ruta).IsSuccess);
+            Assert.Contains("V-101 &lt;25x50&gt;", System.IO.File.ReadAllText(ruta));
+            System.IO.File.Delete(ruta);
+        }
+
+        [Fact]
         public void Stirrups_are_placed_along_a_beam_from_both_ends_inward()
         {
             var m = new Modelo();
