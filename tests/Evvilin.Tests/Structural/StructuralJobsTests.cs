@@ -136,6 +136,43 @@ namespace Evvilin.Tests.Structural
         }
 
         [Fact]
+        public void Stirrups_from_both_ends_meet_once_when_the_zones_pass_mid_beam()
+        {
+            var m = new Modelo();
+            var xs = Estribos(m, m.Viga(new XYZ(0, 0, 10), new XYZ(1 / 0.3048, 0, 10)), 20, true)
+                .Select(e => e.Curves[0].GetEndPoint(0).X).OrderBy(x => x).ToList();
+            Assert.Equal(10, xs.Count);                            // 90 cm between the covers: every 10 cm, none twice
+            Assert.All(xs.Zip(xs.Skip(1), (a, b) => b - a), d => Assert.Equal(0.10 * 3.28084, d, 6));
+        }
+
+        [Fact]
+        public void Stirrup_of_a_beam_drawn_at_an_angle_spans_the_beam_width()
+        {
+            var m = new Modelo();
+            XYZ a = new XYZ(0, 0, 10), b = new XYZ(10, 10, 10), y = new XYZ(-1, 1, 0).Normalize();
+            var viga = m.Viga(a, b);
+            viga.Transform = new Transform { BasisX = (b - a).Normalize(), BasisY = y };
+            viga.BoundingBox = new BoundingBoxXYZ { Min = new XYZ(-0.36, -0.36, 9), Max = new XYZ(10.36, 10.36, 10) };
+            var solido = new Solid { Volume = 1 };
+            foreach (double lado in new[] { -0.5, 0.5 }) solido.Edges.Append(new Edge { Curve = Line.CreateBound(a + y * lado, b + y * lado) });
+            viga.Geometry = new GeometryElement(new GeometryObject[] { solido });
+
+            var estribo = Assert.Single(Estribos(m, viga, 1, false));
+            Assert.Equal(1 - 2 * 0.05 * 3.28084, estribo.Curves[0].Length, 6);   // 1 ft wide less the cover each side
+        }
+
+        private static System.Collections.Generic.List<Rebar> Estribos(Modelo m, FamilyInstance viga, int cantidad, bool ambos)
+        {
+            var handler = new Evvilin.Structural.Helpers.Viga.StirrupPlacementHandler(m.UiApp.ActiveUIDocument);
+            handler.SetParameters(new Evvilin.Structural.Helpers.Viga.StirrupPlacementHandler.StirrupParameters
+            {
+                SelectedBeams = { viga }, Recubrimiento = 0.05, ZonasEspaciado = { (cantidad, 0.10) }, TipoBarra = m.Barra(8), AmbosSentidos = ambos
+            });
+            handler.Execute(m.UiApp);
+            return new FilteredElementCollector(m.Doc).OfCategory(BuiltInCategory.OST_Rebar).Cast<Rebar>().ToList();
+        }
+
+        [Fact]
         public void Reinforcement_summary_groups_bars_by_diameter_and_host()
         {
             var m = new Modelo();
