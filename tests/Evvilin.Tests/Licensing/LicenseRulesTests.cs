@@ -53,7 +53,7 @@ namespace Evvilin.Tests.Licensing
         public async Task TokenRefreshOfANewSessionIsAttemptedWithoutThrowing()
         {
             // A new session's expiry is DateTime.MinValue; the refresh is tried (and fails here).
-            await new FirebaseAuthClient().EnsureFreshTokenAsync();
+            Assert.Null(await Record.ExceptionAsync(() => new FirebaseAuthClient().EnsureFreshTokenAsync()));
         }
 
         [Fact]
