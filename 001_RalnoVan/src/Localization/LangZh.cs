@@ -47,7 +47,7 @@ public static class LangZh
         ["Btn_About"]                   = "关于\nRalnoVan",
         ["Btn_Validate"]                = "许可证\n验证",
 
-        // ── New Ribbon Buttons (Phase 2) ─────────────────────────────────────
+        // ── New Ribbon Buttons ───────────────────────────────────────────────
         ["Btn_BorePileRebar"]           = "灌注桩\n配筋",
         ["Btn_RoundColumnRebar"]        = "圆柱\n配筋",
         ["Btn_CurveBeamRebar"]          = "弧梁\n配筋",
@@ -63,7 +63,7 @@ public static class LangZh
         ["Btn_BBS"]                     = "BBS",
         ["Btn_LoadRebar"]               = "钢筋\n导入",
 
-        // ── Ribbon Panels (Phase 2) ──────────────────────────────────────────
+        // ── Ribbon Panels ────────────────────────────────────────────────────
         ["Panel_ViewGenerator"]         = "视图生成器",
         ["Panel_TypicalGenerator"]      = "标准图生成器",
 

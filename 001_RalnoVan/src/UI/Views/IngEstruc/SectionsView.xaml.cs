@@ -15,7 +15,7 @@ using RalnoVan.Models.IngEstruc;
 namespace RalnoVan.UI.Views.IngEstruc
 {
     /// <summary>
-    /// #008-22B 3.a — Biblioteca de secciones: el ingeniero crea o duplica secciones, edita su b×h
+    /// Biblioteca de secciones: el ingeniero crea o duplica secciones, edita su b×h
     /// y la grilla le muestra al instante el área Ax y la inercia Ix de cada sección.
     /// «Aplicar y re-analizar» pide un nuevo análisis del modelo.
     /// </summary>
