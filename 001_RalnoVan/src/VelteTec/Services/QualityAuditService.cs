@@ -222,25 +222,25 @@ namespace RalnoVan.VelteTec.Services
         {
             // The sequence is materialised once, so it is not enumerated again for the count, the
             // names and the ids.
-            var lista2 = lista != null ? lista.ToList() : null;
-            if (lista2 == null || lista2.Count == 0) return;
+            var elementos = lista != null ? lista.ToList() : null;
+            if (elementos == null || elementos.Count == 0) return;
 
             // A null selector falls back to the element's own name.
             nombre = nombre ?? SafeName;
             // Blank names are dropped after taking the first six, so the detail may list fewer
             // than six names.
             string nombres = string.Join(", ",
-                lista2.Take(MaxNombres).Select(nombre).Where(n => !string.IsNullOrWhiteSpace(n)));
-            if (lista2.Count > MaxNombres) nombres += "…";
+                elementos.Take(MaxNombres).Select(nombre).Where(n => !string.IsNullOrWhiteSpace(n)));
+            if (elementos.Count > MaxNombres) nombres += "…";
 
             // For example, 8 views give "8: n1, …, n6…"; if all six names are blank, the detail is
             // just "8".
-            string detalle = string.IsNullOrEmpty(nombres) ? lista2.Count.ToString()
-                : $"{lista2.Count}: {nombres}";
+            string detalle = string.IsNullOrEmpty(nombres) ? elementos.Count.ToString()
+                : $"{elementos.Count}: {nombres}";
 
             // The count in the detail is the full total, while the ids stop at MaxIds.
             items.Add(new SmartReportItem(grupo, detalle, severidad,
-                lista2.Take(MaxIds).Select(e => e.Id)));
+                elementos.Take(MaxIds).Select(e => e.Id)));
         }
 
         // ------------------------------------------------------------------

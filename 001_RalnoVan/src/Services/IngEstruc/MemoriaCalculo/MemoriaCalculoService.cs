@@ -1517,11 +1517,11 @@ namespace RalnoVan.Services.IngEstruc.MemoriaCalculo
                 double barMax = barW;
                 // The bar length is proportional to |val| / max, and the colour shows the sign.
                 // For example, with a maximum of 200 kN, −50 kN draws a red bar 100.5 pt long.
-                double val2 = barMax * Math.Abs(val) / maxVal;
+                double barLen = barMax * Math.Abs(val) / maxVal;
                 XColor col = val >= 0 ? XColor.FromArgb(30, 136, 229) : XColor.FromArgb(229, 57, 53);
                 ds.G.DrawString(label, F(7.0), Br(cDark), new XRect(ML, y + 2, 40, 12), XStringFormats.TopLeft);
-                ds.G.DrawRectangle(Br(col), ML + 44, y, val2, 12);
-                ds.G.DrawString(val.ToString("F1"), F(6.5), Br(cDark), new XRect(ML + 44 + val2 + 3, y + 2, 50, 12), XStringFormats.TopLeft);
+                ds.G.DrawRectangle(Br(col), ML + 44, y, barLen, 12);
+                ds.G.DrawString(val.ToString("F1"), F(6.5), Br(cDark), new XRect(ML + 44 + barLen + 3, y + 2, 50, 12), XStringFormats.TopLeft);
                 y += 14;
             }
             ds.Y = y + 4;
