@@ -22,8 +22,8 @@ public sealed class CmdPinRebar : Autodesk.Revit.UI.IExternalCommand
             }
             // Both picks go through the rebar selection filter. Pressing Escape throws
             // OperationCanceledException, which the catch below turns into Cancelled.
-            Autodesk.Revit.DB.Reference firstRef = uiDoc.Selection.PickObject(Autodesk.Revit.UI.Selection.ObjectType.Element, (Autodesk.Revit.UI.Selection.ISelectionFilter)new global::RebarPlacement.RebarSelectionFilter(), RalnoVan.Localization.Lang.Get("PinRebar_SelFirst"));
-            Autodesk.Revit.DB.Reference secondRef = uiDoc.Selection.PickObject(Autodesk.Revit.UI.Selection.ObjectType.Element, (Autodesk.Revit.UI.Selection.ISelectionFilter)new global::RebarPlacement.RebarSelectionFilter(), RalnoVan.Localization.Lang.Get("PinRebar_SelSecond"));
+            Autodesk.Revit.DB.Reference firstRef = uiDoc.Selection.PickObject(Autodesk.Revit.UI.Selection.ObjectType.Element, new global::RebarPlacement.RebarSelectionFilter(), RalnoVan.Localization.Lang.Get("PinRebar_SelFirst"));
+            Autodesk.Revit.DB.Reference secondRef = uiDoc.Selection.PickObject(Autodesk.Revit.UI.Selection.ObjectType.Element, new global::RebarPlacement.RebarSelectionFilter(), RalnoVan.Localization.Lang.Get("PinRebar_SelSecond"));
             Autodesk.Revit.DB.Structure.Rebar rebar1 = doc.GetElement(firstRef.ElementId) as Autodesk.Revit.DB.Structure.Rebar;
             Autodesk.Revit.DB.Structure.Rebar rebar2 = doc.GetElement(secondRef.ElementId) as Autodesk.Revit.DB.Structure.Rebar;
             // The filter limits picks, but the cast can still give null. Either bar missing ends
@@ -34,13 +34,13 @@ public sealed class CmdPinRebar : Autodesk.Revit.UI.IExternalCommand
             }
             // Bar type and shape names are sorted by name so the dialog lists them in a fixed
             // order.
-            System.Collections.Generic.List<string> barTypeNames = System.Linq.Enumerable.ToList<string>((System.Collections.Generic.IEnumerable<string>)System.Linq.Enumerable.OrderBy<string, string>(System.Linq.Enumerable.Select<Autodesk.Revit.DB.Structure.RebarBarType, string>(System.Linq.Enumerable.Cast<Autodesk.Revit.DB.Structure.RebarBarType>((System.Collections.IEnumerable)new Autodesk.Revit.DB.FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Structure.RebarBarType))), (System.Func<Autodesk.Revit.DB.Structure.RebarBarType, string>)((Autodesk.Revit.DB.Structure.RebarBarType bt) => ((Autodesk.Revit.DB.Element)bt).Name)), (System.Func<string, string>)((string n) => n)));
-            System.Collections.Generic.List<string> shapeNames = System.Linq.Enumerable.ToList<string>((System.Collections.Generic.IEnumerable<string>)System.Linq.Enumerable.OrderBy<string, string>(System.Linq.Enumerable.Select<Autodesk.Revit.DB.Structure.RebarShape, string>(System.Linq.Enumerable.Cast<Autodesk.Revit.DB.Structure.RebarShape>((System.Collections.IEnumerable)new Autodesk.Revit.DB.FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Structure.RebarShape))), (System.Func<Autodesk.Revit.DB.Structure.RebarShape, string>)((Autodesk.Revit.DB.Structure.RebarShape s) => ((Autodesk.Revit.DB.Element)s).Name)), (System.Func<string, string>)((string n) => n)));
+            System.Collections.Generic.List<string> barTypeNames = System.Linq.Enumerable.ToList<string>(System.Linq.Enumerable.OrderBy<string, string>(System.Linq.Enumerable.Select<Autodesk.Revit.DB.Structure.RebarBarType, string>(System.Linq.Enumerable.Cast<Autodesk.Revit.DB.Structure.RebarBarType>(new Autodesk.Revit.DB.FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Structure.RebarBarType))), ((Autodesk.Revit.DB.Structure.RebarBarType bt) => ((Autodesk.Revit.DB.Element)bt).Name)), ((string n) => n)));
+            System.Collections.Generic.List<string> shapeNames = System.Linq.Enumerable.ToList<string>(System.Linq.Enumerable.OrderBy<string, string>(System.Linq.Enumerable.Select<Autodesk.Revit.DB.Structure.RebarShape, string>(System.Linq.Enumerable.Cast<Autodesk.Revit.DB.Structure.RebarShape>(new Autodesk.Revit.DB.FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Structure.RebarShape))), ((Autodesk.Revit.DB.Structure.RebarShape s) => ((Autodesk.Revit.DB.Element)s).Name)), ((string n) => n)));
             global::RalnoVan.Models.PinRebarConfig config = new global::RalnoVan.Models.PinRebarConfig();
             global::RalnoVan.UI.Views.PinRebarWindow win = new global::RalnoVan.UI.Views.PinRebarWindow(config, barTypeNames, shapeNames);
             // A dialog closed without OK gives null or false. GetValueOrDefault treats both as
             // cancel.
-            if (!global::RebarPlacement.DialogExtensions.ShowDialogSafe((System.Windows.Window)win).GetValueOrDefault())
+            if (!global::RebarPlacement.DialogExtensions.ShowDialogSafe(win).GetValueOrDefault())
             {
                 return Autodesk.Revit.UI.Result.Cancelled;
             }

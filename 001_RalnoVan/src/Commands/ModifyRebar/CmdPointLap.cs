@@ -18,26 +18,26 @@ public sealed class CmdPointLap : Autodesk.Revit.UI.IExternalCommand
                     return Autodesk.Revit.UI.Result.Cancelled;
                 }
             }
-            Autodesk.Revit.DB.Reference rebarRef = uiDoc.Selection.PickObject(Autodesk.Revit.UI.Selection.ObjectType.Element, (Autodesk.Revit.UI.Selection.ISelectionFilter)new global::RebarPlacement.RebarSelectionFilter(), RalnoVan.Localization.Lang.Get("PointLap_SelRebar"));
+            Autodesk.Revit.DB.Reference rebarRef = uiDoc.Selection.PickObject(Autodesk.Revit.UI.Selection.ObjectType.Element, new global::RebarPlacement.RebarSelectionFilter(), RalnoVan.Localization.Lang.Get("PointLap_SelRebar"));
             Autodesk.Revit.DB.Structure.Rebar rebar = doc.GetElement(rebarRef.ElementId) as Autodesk.Revit.DB.Structure.Rebar;
             if ((object)rebar == null)
             {
                 return Autodesk.Revit.UI.Result.Cancelled;
             }
             Autodesk.Revit.DB.XYZ pickedPoint = uiDoc.Selection.PickPoint(RalnoVan.Localization.Lang.Get("PointLap_PickPoint"));
-            System.Collections.Generic.List<string> allBarTypes = System.Linq.Enumerable.ToList<string>((System.Collections.Generic.IEnumerable<string>)System.Linq.Enumerable.OrderBy<string, string>(System.Linq.Enumerable.Select<Autodesk.Revit.DB.Structure.RebarBarType, string>(System.Linq.Enumerable.Cast<Autodesk.Revit.DB.Structure.RebarBarType>((System.Collections.IEnumerable)new Autodesk.Revit.DB.FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Structure.RebarBarType))), (System.Func<Autodesk.Revit.DB.Structure.RebarBarType, string>)((Autodesk.Revit.DB.Structure.RebarBarType bt) => ((Autodesk.Revit.DB.Element)bt).Name)), (System.Func<string, string>)((string n) => n)));
+            System.Collections.Generic.List<string> allBarTypes = System.Linq.Enumerable.ToList<string>(System.Linq.Enumerable.OrderBy<string, string>(System.Linq.Enumerable.Select<Autodesk.Revit.DB.Structure.RebarBarType, string>(System.Linq.Enumerable.Cast<Autodesk.Revit.DB.Structure.RebarBarType>(new Autodesk.Revit.DB.FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Structure.RebarBarType))), ((Autodesk.Revit.DB.Structure.RebarBarType bt) => ((Autodesk.Revit.DB.Element)bt).Name)), ((string n) => n)));
             Autodesk.Revit.DB.Structure.RebarBarType curType = doc.GetElement(((Autodesk.Revit.DB.Element)rebar).GetTypeId()) as Autodesk.Revit.DB.Structure.RebarBarType;
             // Revit stores lengths in feet, so 304.8 converts to millimetres, rounded to whole mm.
             // A 0.0394 ft bar gives 12 mm. Without a bar type the value falls back to 12.
             double diaMm = ((curType != null) ? Math.Round(curType.BarNominalDiameter * 304.8, 0) : 12.0);
             global::RalnoVan.UI.Views.PointLapWindow pv = new global::RalnoVan.UI.Views.PointLapWindow(allBarTypes, ((Autodesk.Revit.DB.Element)curType)?.Name ?? "", diaMm);
-            if (!global::RebarPlacement.DialogExtensions.ShowDialogSafe((System.Windows.Window)pv).GetValueOrDefault())
+            if (!global::RebarPlacement.DialogExtensions.ShowDialogSafe(pv).GetValueOrDefault())
             {
                 return Autodesk.Revit.UI.Result.Cancelled;
             }
             // The lap length is the chosen multiplier times the bar diameter. For example, 40 × 12
             // mm = 480 mm, and × 0.0032808 gives about 1.575 ft.
-            double lapMm = (double)pv.LapMultiplier * diaMm;
+            double lapMm = pv.LapMultiplier * diaMm;
             double lapFt = lapMm * 0.0032808398950131233;
             double offsetMm = pv.OffsetMm;
             double offsetFt = offsetMm * 0.0032808398950131233;

@@ -34,9 +34,9 @@ public sealed class CmdQuickRebar : Autodesk.Revit.UI.IExternalCommand
             {
                 return Autodesk.Revit.UI.Result.Cancelled;
             }
-            System.Collections.Generic.List<string> barTypeNames = System.Linq.Enumerable.ToList<string>((System.Collections.Generic.IEnumerable<string>)System.Linq.Enumerable.OrderBy<string, string>(System.Linq.Enumerable.Select<Autodesk.Revit.DB.Structure.RebarBarType, string>(System.Linq.Enumerable.Cast<Autodesk.Revit.DB.Structure.RebarBarType>((System.Collections.IEnumerable)new Autodesk.Revit.DB.FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Structure.RebarBarType))), (System.Func<Autodesk.Revit.DB.Structure.RebarBarType, string>)((Autodesk.Revit.DB.Structure.RebarBarType bt) => ((Autodesk.Revit.DB.Element)bt).Name)), (System.Func<string, string>)((string n) => n)));
+            System.Collections.Generic.List<string> barTypeNames = System.Linq.Enumerable.ToList<string>(System.Linq.Enumerable.OrderBy<string, string>(System.Linq.Enumerable.Select<Autodesk.Revit.DB.Structure.RebarBarType, string>(System.Linq.Enumerable.Cast<Autodesk.Revit.DB.Structure.RebarBarType>(new Autodesk.Revit.DB.FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Structure.RebarBarType))), ((Autodesk.Revit.DB.Structure.RebarBarType bt) => ((Autodesk.Revit.DB.Element)bt).Name)), ((string n) => n)));
             global::RalnoVan.UI.Views.QuickRebarWindow win = new global::RalnoVan.UI.Views.QuickRebarWindow(barTypeNames);
-            if (!global::RebarPlacement.DialogExtensions.ShowDialogSafe((System.Windows.Window)win).GetValueOrDefault())
+            if (!global::RebarPlacement.DialogExtensions.ShowDialogSafe(win).GetValueOrDefault())
             {
                 return Autodesk.Revit.UI.Result.Cancelled;
             }

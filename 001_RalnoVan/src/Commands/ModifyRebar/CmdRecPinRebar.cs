@@ -18,22 +18,22 @@ public sealed class CmdRecPinRebar : Autodesk.Revit.UI.IExternalCommand
                     return Autodesk.Revit.UI.Result.Cancelled;
                 }
             }
-            System.Collections.Generic.IList<Autodesk.Revit.DB.Reference> refs = uIDocument.Selection.PickObjects(Autodesk.Revit.UI.Selection.ObjectType.Element, (Autodesk.Revit.UI.Selection.ISelectionFilter)new global::RebarPlacement.RebarSelectionFilter(), RalnoVan.Localization.Lang.Get("RecPin_SelBars"));
+            System.Collections.Generic.IList<Autodesk.Revit.DB.Reference> refs = uIDocument.Selection.PickObjects(Autodesk.Revit.UI.Selection.ObjectType.Element, new global::RebarPlacement.RebarSelectionFilter(), RalnoVan.Localization.Lang.Get("RecPin_SelBars"));
             // At least two bars are needed to outline a cage. Null casts are dropped, and the
             // count is checked again afterwards.
             if (refs.Count < 2)
             {
                 return Autodesk.Revit.UI.Result.Cancelled;
             }
-            System.Collections.Generic.List<Autodesk.Revit.DB.Structure.Rebar> bars = System.Linq.Enumerable.ToList<Autodesk.Revit.DB.Structure.Rebar>(System.Linq.Enumerable.Where<Autodesk.Revit.DB.Structure.Rebar>(System.Linq.Enumerable.Select<Autodesk.Revit.DB.Reference, Autodesk.Revit.DB.Structure.Rebar>((System.Collections.Generic.IEnumerable<Autodesk.Revit.DB.Reference>)refs, (System.Func<Autodesk.Revit.DB.Reference, Autodesk.Revit.DB.Structure.Rebar>)((Autodesk.Revit.DB.Reference r) => doc.GetElement(r.ElementId) as Autodesk.Revit.DB.Structure.Rebar)), (System.Func<Autodesk.Revit.DB.Structure.Rebar, bool>)((Autodesk.Revit.DB.Structure.Rebar r) => (object)r != null)));
+            System.Collections.Generic.List<Autodesk.Revit.DB.Structure.Rebar> bars = System.Linq.Enumerable.ToList<Autodesk.Revit.DB.Structure.Rebar>(System.Linq.Enumerable.Where<Autodesk.Revit.DB.Structure.Rebar>(System.Linq.Enumerable.Select<Autodesk.Revit.DB.Reference, Autodesk.Revit.DB.Structure.Rebar>(refs, ((Autodesk.Revit.DB.Reference r) => doc.GetElement(r.ElementId) as Autodesk.Revit.DB.Structure.Rebar)), ((Autodesk.Revit.DB.Structure.Rebar r) => (object)r != null)));
             if (bars.Count < 2)
             {
                 return Autodesk.Revit.UI.Result.Cancelled;
             }
-            System.Collections.Generic.List<string> barTypeNames = System.Linq.Enumerable.ToList<string>((System.Collections.Generic.IEnumerable<string>)System.Linq.Enumerable.OrderBy<string, string>(System.Linq.Enumerable.Select<Autodesk.Revit.DB.Structure.RebarBarType, string>(System.Linq.Enumerable.Cast<Autodesk.Revit.DB.Structure.RebarBarType>((System.Collections.IEnumerable)new Autodesk.Revit.DB.FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Structure.RebarBarType))), (System.Func<Autodesk.Revit.DB.Structure.RebarBarType, string>)((Autodesk.Revit.DB.Structure.RebarBarType bt) => ((Autodesk.Revit.DB.Element)bt).Name)), (System.Func<string, string>)((string n) => n)));
-            System.Collections.Generic.List<string> shapeNames = System.Linq.Enumerable.ToList<string>((System.Collections.Generic.IEnumerable<string>)System.Linq.Enumerable.OrderBy<string, string>(System.Linq.Enumerable.Select<Autodesk.Revit.DB.Structure.RebarShape, string>(System.Linq.Enumerable.Cast<Autodesk.Revit.DB.Structure.RebarShape>((System.Collections.IEnumerable)new Autodesk.Revit.DB.FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Structure.RebarShape))), (System.Func<Autodesk.Revit.DB.Structure.RebarShape, string>)((Autodesk.Revit.DB.Structure.RebarShape s) => ((Autodesk.Revit.DB.Element)s).Name)), (System.Func<string, string>)((string n) => n)));
+            System.Collections.Generic.List<string> barTypeNames = System.Linq.Enumerable.ToList<string>(System.Linq.Enumerable.OrderBy<string, string>(System.Linq.Enumerable.Select<Autodesk.Revit.DB.Structure.RebarBarType, string>(System.Linq.Enumerable.Cast<Autodesk.Revit.DB.Structure.RebarBarType>(new Autodesk.Revit.DB.FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Structure.RebarBarType))), ((Autodesk.Revit.DB.Structure.RebarBarType bt) => ((Autodesk.Revit.DB.Element)bt).Name)), ((string n) => n)));
+            System.Collections.Generic.List<string> shapeNames = System.Linq.Enumerable.ToList<string>(System.Linq.Enumerable.OrderBy<string, string>(System.Linq.Enumerable.Select<Autodesk.Revit.DB.Structure.RebarShape, string>(System.Linq.Enumerable.Cast<Autodesk.Revit.DB.Structure.RebarShape>(new Autodesk.Revit.DB.FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Structure.RebarShape))), ((Autodesk.Revit.DB.Structure.RebarShape s) => ((Autodesk.Revit.DB.Element)s).Name)), ((string n) => n)));
             global::RalnoVan.UI.Views.RecPinRebarWindow win = new global::RalnoVan.UI.Views.RecPinRebarWindow(barTypeNames, shapeNames);
-            if (!global::RebarPlacement.DialogExtensions.ShowDialogSafe((System.Windows.Window)win).GetValueOrDefault())
+            if (!global::RebarPlacement.DialogExtensions.ShowDialogSafe(win).GetValueOrDefault())
             {
                 return Autodesk.Revit.UI.Result.Cancelled;
             }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
+using RalnoVan.Helpers;
 using RalnoVan.Localization;
 
 namespace RalnoVan.UI.Views
@@ -14,8 +15,6 @@ namespace RalnoVan.UI.Views
         /// </summary>
         public double LapMultiplier { get; private set; } = 40.0;
         public double OffsetMm { get; private set; } = 0.0;
-
-        private static int RebarUtils_LapMultiplier => 40;
 
         /// <summary>
         /// The preview uses the fixed multiplier, for example 40 × 16 mm = 640 mm.
@@ -33,10 +32,10 @@ namespace RalnoVan.UI.Views
             CmbBarType.SelectedIndex = selectedIndex >= 0 ? selectedIndex : 0;
 
             // Thiet lap gia tri mac dinh
-            TxtLapMultiplier.Text = RebarUtils_LapMultiplier.ToString();
+            TxtLapMultiplier.Text = RebarUtils.LapMultiplier.ToString();
 
             // Vi du: Hien thi gia tri noi co tinh toan duoc
-            LblInfo.Text = $"Lap = {RebarUtils_LapMultiplier} × {diaMm} mm = {RebarUtils_LapMultiplier * diaMm} mm";
+            LblInfo.Text = $"Lap = {RebarUtils.LapMultiplier} × {diaMm} mm = {RebarUtils.LapMultiplier * diaMm} mm";
 
             ApplyLocalization();
         }
