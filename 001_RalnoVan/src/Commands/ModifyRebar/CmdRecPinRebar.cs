@@ -6,8 +6,8 @@ public sealed class CmdRecPinRebar : Autodesk.Revit.UI.IExternalCommand
 {
     public Autodesk.Revit.UI.Result Execute(Autodesk.Revit.UI.ExternalCommandData commandData, ref string message, Autodesk.Revit.DB.ElementSet elements)
     {
-        Autodesk.Revit.UI.UIDocument uIDocument = commandData.Application.ActiveUIDocument;
-        Autodesk.Revit.DB.Document doc = uIDocument.Document;
+        Autodesk.Revit.UI.UIDocument uiDoc = commandData.Application.ActiveUIDocument;
+        Autodesk.Revit.DB.Document doc = uiDoc.Document;
         try
         {
             if (!global::RalnoVan.App.IsActivated())
@@ -18,7 +18,7 @@ public sealed class CmdRecPinRebar : Autodesk.Revit.UI.IExternalCommand
                     return Autodesk.Revit.UI.Result.Cancelled;
                 }
             }
-            System.Collections.Generic.IList<Autodesk.Revit.DB.Reference> refs = uIDocument.Selection.PickObjects(Autodesk.Revit.UI.Selection.ObjectType.Element, new global::RebarPlacement.RebarSelectionFilter(), RalnoVan.Localization.Lang.Get("RecPin_SelBars"));
+            System.Collections.Generic.IList<Autodesk.Revit.DB.Reference> refs = uiDoc.Selection.PickObjects(Autodesk.Revit.UI.Selection.ObjectType.Element, new global::RebarPlacement.RebarSelectionFilter(), RalnoVan.Localization.Lang.Get("RecPin_SelBars"));
             // At least two bars are needed to outline a cage. Null casts are dropped, and the
             // count is checked again afterwards.
             if (refs.Count < 2)
