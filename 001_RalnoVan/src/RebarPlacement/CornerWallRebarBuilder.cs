@@ -189,8 +189,7 @@ namespace RebarPlacement
             if (toMid.GetLength() <= 1e-9)
             {
                 // Fallback: use line direction
-                XYZ lineDir = (ep1 - ep0).Normalize();
-                return lineDir;
+                return (ep1 - ep0).Normalize();
             }
 
             return toMid.Normalize();

@@ -307,8 +307,7 @@ namespace RalnoVan.VelteTec.Selection
             {
                 // Any exception from GeometryUtils gives 0, so a result of 0 can mean either no
                 // distance or a failure.
-                double distance = GeometryUtils.GetDistance(point1, point2);
-                return distance;
+                return GeometryUtils.GetDistance(point1, point2);
             }
             catch (Exception ex)
             {
