@@ -11,10 +11,10 @@ namespace RebarPlacement
     /// Places U-shaped bars at the chosen ends of a straight wall, stacked up the height; each bar
     /// crosses the wall thickness, and its two legs run back along the wall.
     /// </summary>
-    public class WallRebarPlacer2
+    public class EndWallRebarPlacer
     {
         private readonly Document _doc;
-        public WallRebarPlacer2(Document doc) => _doc = doc;
+        public EndWallRebarPlacer(Document doc) => _doc = doc;
 
         public void PlaceEndWallRebar(
     Autodesk.Revit.DB.Wall wall,
