@@ -21,10 +21,6 @@ using SelreTix.Localization;
 
 namespace DrainVent
 {
-    // ============================================================
-    //  ETAPA 44 - ESTRUCTURAS COMPARTIDAS  (parte 1 de 2)
-    // ============================================================
-
     /// <summary>Nivel de Revit al que se cuelgan los conduits nuevos.</summary>
     public sealed class LevelChoice
     {

@@ -17,10 +17,6 @@ using SelreTix.Localization;
 
 namespace DrainVent
 {
-    // ============================================================
-    //  ETAPA 44 - ESTRUCTURAS COMPARTIDAS  (parte 2 de 2)
-    // ============================================================
-
     /// <summary>
     /// Un equipo del árbol de expansión: un cuadro con los subcuadros que alimenta.
     /// </summary>
