@@ -101,22 +101,22 @@ namespace App.Layout
             {
                 return double.MaxValue;
             }
-            double num = double.MaxValue;
+            double minima = double.MaxValue;
             foreach (Electrical.Catalog.Zone item in obstaculos)
             {
                 BoundingBox caja = item.Caja;
                 // Gap along X: positive left of the box, positive right of it, and 0 when the
                 // point lies within the box's X range. The same rule is applied to Y on the next
                 // line.
-                double num2 = Math.Max(caja.MinX - punto.X, Math.Max(0.0, punto.X - caja.MaxX));
-                double num3 = Math.Max(caja.MinY - punto.Y, Math.Max(0.0, punto.Y - caja.MaxY));
-                double num4 = Math.Sqrt(num2 * num2 + num3 * num3);
-                if (num4 < num)
+                double dx = Math.Max(caja.MinX - punto.X, Math.Max(0.0, punto.X - caja.MaxX));
+                double dy = Math.Max(caja.MinY - punto.Y, Math.Max(0.0, punto.Y - caja.MaxY));
+                double distancia = Math.Sqrt(dx * dx + dy * dy);
+                if (distancia < minima)
                 {
-                    num = num4;
+                    minima = distancia;
                 }
             }
-            return num;
+            return minima;
         }
 
         /// <summary>
@@ -150,8 +150,8 @@ namespace App.Layout
             {
                 return 0.0;
             }
-            double num = puntos.Min((Point3 p) => p.Z);
-            return puntos.Max((Point3 p) => p.Z) - num;
+            double minZ = puntos.Min((Point3 p) => p.Z);
+            return puntos.Max((Point3 p) => p.Z) - minZ;
         }
 
         /// <summary>
@@ -170,58 +170,58 @@ namespace App.Layout
             }
             // The step is floored at 0.02 m so a zero or negative setting cannot stall the loops.
             // A setting of 0.1 gives 0.1 m steps.
-            double val = Math.Max(0.02, criterio.PasoRejillaM);
+            double paso = Math.Max(0.02, criterio.PasoRejillaM);
             // Upper edge of the wall-side band. With HolguraMuroM = 0.15 the band runs from 0.15 m
             // to 0.45 m from the edge.
-            double num = criterio.HolguraMuroM + HOLGURA_APARATO_M;
-            Point2D item = default(Point2D);
-            double num2 = double.MinValue;
-            bool flag = false;
-            Point2D item2 = default(Point2D);
-            double num3 = double.MinValue;
-            bool flag2 = false;
+            double limiteBanda = criterio.HolguraMuroM + HOLGURA_APARATO_M;
+            Point2D mejorEsquina = default(Point2D);
+            double scoreEsquina = double.MinValue;
+            bool hayEsquina = false;
+            Point2D mejorCentro = default(Point2D);
+            double scoreCentro = double.MinValue;
+            bool hayCentro = false;
             // EPS lets the last row and column at MaxX/MaxY be visited despite rounding in the
             // repeated additions.
-            for (double num4 = contorno.MinX; num4 <= contorno.MaxX + EPS; num4 += val)
+            for (double x = contorno.MinX; x <= contorno.MaxX + EPS; x += paso)
             {
-                for (double num5 = contorno.MinY; num5 <= contorno.MaxY + EPS; num5 += val)
+                for (double y = contorno.MinY; y <= contorno.MaxY + EPS; y += paso)
                 {
-                    Point2D point = new Point2D(num4, num5);
+                    Point2D point = new Point2D(x, y);
                     if (!contorno.ContainsPoint(point))
                     {
                         continue;
                     }
-                    double num6 = contorno.DistanceToEdge(point);
-                    if (!(num6 < criterio.HolguraMuroM))
+                    double distanciaBorde = contorno.DistanceToEdge(point);
+                    if (!(distanciaBorde < criterio.HolguraMuroM))
                     {
-                        double num7 = DistanceToObstacles(point, obstaculos);
-                        if (!(num7 < criterio.HolguraAparatoM))
+                        double distanciaObstaculos = DistanceToObstacles(point, obstaculos);
+                        if (!(distanciaObstaculos < criterio.HolguraAparatoM))
                         {
-                            if (num7 > num3)
+                            if (distanciaObstaculos > scoreCentro)
                             {
-                                num3 = num7;
-                                item2 = point;
-                                flag2 = true;
+                                scoreCentro = distanciaObstaculos;
+                                mejorCentro = point;
+                                hayCentro = true;
                             }
                             // Only points inside the wall-side band compete for the preferred
                             // EsquinaLibre result.
-                            if (!(num6 > num) && num7 > num2)
+                            if (!(distanciaBorde > limiteBanda) && distanciaObstaculos > scoreEsquina)
                             {
-                                num2 = num7;
-                                item = point;
-                                flag = true;
+                                scoreEsquina = distanciaObstaculos;
+                                mejorEsquina = point;
+                                hayEsquina = true;
                             }
                         }
                     }
                 }
             }
-            if (flag)
+            if (hayEsquina)
             {
-                return (item, PlacementOrigin.EsquinaLibre, num2);
+                return (mejorEsquina, PlacementOrigin.EsquinaLibre, scoreEsquina);
             }
-            if (flag2)
+            if (hayCentro)
             {
-                return (item2, PlacementOrigin.CentroLibre, num3);
+                return (mejorCentro, PlacementOrigin.CentroLibre, scoreCentro);
             }
             return null;
         }
@@ -489,68 +489,68 @@ namespace App.Layout
         /// </summary>
         private static FloorInfo? FindFloorUnderRoom(Document documento, Room ambiente, Footprint contorno, double cota, List<Point3> puntos)
         {
-            BoundingBoxXYZ boundingBox = ambiente.get_BoundingBox(null);
-            if (boundingBox == null)
+            BoundingBoxXYZ cajaAmbiente = ambiente.get_BoundingBox(null);
+            if (cajaAmbiente == null)
             {
                 return null;
             }
-            double num = ToFeet(BUSQUEDA_PISO_M);
+            double margenPies = ToFeet(BUSQUEDA_PISO_M);
             Options options = new Options
             {
                 ComputeReferences = false,
                 DetailLevel = ViewDetailLevel.Fine
             };
             FloorInfo? floorInfo = null;
-            double num2 = 0.0;
-            foreach (Floor item in new FilteredElementCollector(documento).OfClass(typeof(Floor)).WhereElementIsNotElementType().Cast<Floor>())
+            double mejorArea = 0.0;
+            foreach (Floor piso in new FilteredElementCollector(documento).OfClass(typeof(Floor)).WhereElementIsNotElementType().Cast<Floor>())
             {
-                BoundingBoxXYZ boundingBox2 = item.get_BoundingBox(null);
-                if (boundingBox2 != null && !(boundingBox2.Max.X < boundingBox.Min.X) && !(boundingBox2.Min.X > boundingBox.Max.X) && !(boundingBox2.Max.Y < boundingBox.Min.Y) && !(boundingBox2.Min.Y > boundingBox.Max.Y) && !(boundingBox2.Max.Z < cota - num) && !(boundingBox2.Min.Z > cota + num))
+                BoundingBoxXYZ cajaPiso = piso.get_BoundingBox(null);
+                if (cajaPiso != null && !(cajaPiso.Max.X < cajaAmbiente.Min.X) && !(cajaPiso.Min.X > cajaAmbiente.Max.X) && !(cajaPiso.Max.Y < cajaAmbiente.Min.Y) && !(cajaPiso.Min.Y > cajaAmbiente.Max.Y) && !(cajaPiso.Max.Z < cota - margenPies) && !(cajaPiso.Min.Z > cota + margenPies))
                 {
-                    List<Point3> list = new List<Point3>();
-                    double num3 = double.MinValue;
-                    double num4 = 0.0;
-                    foreach (Face item2 in EnumerateFaces(item, options))
+                    List<Point3> puntosPiso = new List<Point3>();
+                    double cotaMaximaPies = double.MinValue;
+                    double areaTotal = 0.0;
+                    foreach (Face cara in EnumerateFaces(piso, options))
                     {
-                        Mesh mesh = item2.Triangulate();
+                        Mesh mesh = cara.Triangulate();
                         if (mesh == null)
                         {
                             continue;
                         }
                         foreach (XYZ vertice in mesh.Vertices)
                         {
-                            Point2D obj = new Point2D(ToMeters(vertice.X), ToMeters(vertice.Y));
+                            Point2D puntoPlano = new Point2D(ToMeters(vertice.X), ToMeters(vertice.Y));
                             // Accepting vertices up to 0.02 m outside the edge keeps floor points
                             // that sit exactly on the room boundary.
-                            if (contorno.ContainsPoint(obj) || !(contorno.DistanceToEdge(obj) > 0.02))
+                            if (contorno.ContainsPoint(puntoPlano) || !(contorno.DistanceToEdge(puntoPlano) > 0.02))
                             {
-                                list.Add(new Point3(obj.X, obj.Y, ToMeters(vertice.Z)));
-                                if (vertice.Z > num3)
+                                puntosPiso.Add(new Point3(puntoPlano.X, puntoPlano.Y, ToMeters(vertice.Z)));
+                                if (vertice.Z > cotaMaximaPies)
                                 {
                                     // The maximum is kept in feet, unlike the stored points, and
                                     // becomes CotaSuperiorPies.
-                                    num3 = vertice.Z;
+                                    cotaMaximaPies = vertice.Z;
                                 }
                             }
                         }
                         // A face whose triangulation is null is skipped before this line, so its
                         // area is not counted. The sum covers every face of the solid, not only
                         // the top one.
-                        num4 += item2.Area;
+                        areaTotal += cara.Area;
                     }
                     // Floors contributing no vertices under the footprint never win, whatever
                     // their area.
-                    if (list.Count == 0 || (floorInfo != null && num4 <= num2))
+                    if (puntosPiso.Count == 0 || (floorInfo != null && areaTotal <= mejorArea))
                     {
                         continue;
                     }
 
-                    num2 = num4;
+                    mejorArea = areaTotal;
                     floorInfo = new FloorInfo();
-                    floorInfo.Id = item.Id;
-                    floorInfo.CotaSuperiorPies = num3;
+                    floorInfo.Id = piso.Id;
+                    floorInfo.CotaSuperiorPies = cotaMaximaPies;
                     puntos.Clear();
-                    puntos.AddRange(list);
+                    puntos.AddRange(puntosPiso);
                 }
             }
             return floorInfo;
@@ -600,7 +600,7 @@ namespace App.Layout
         /// </summary>
         private static int AdjustElevations(global::Electrical.Catalog.PlacementReport reporte, Document documento, List<PlacementCandidate> candidatos)
         {
-            int num = 0;
+            int movidas = 0;
             for (int i = 0; i < reporte.Nuevas.Count && i < candidatos.Count; i++)
             {
                 FamilyInstance? instance = documento.GetElement(reporte.Nuevas[i]) as FamilyInstance;
@@ -610,16 +610,16 @@ namespace App.Layout
                     continue;
                 }
 
-                double num2 = ToFeet(candidatos[i].CotaM);
-                double num3 = num2 - location.Point.Z;
+                double cotaPies = ToFeet(candidatos[i].CotaM);
+                double deltaPies = cotaPies - location.Point.Z;
                 // Differences under 1 mm are ignored. An instance is counted only when
                 // MoveVertically reports success.
-                if (!(Math.Abs(num3) < ToFeet(0.001)) && MoveVertically(instance, num3))
+                if (!(Math.Abs(deltaPies) < ToFeet(0.001)) && MoveVertically(instance, deltaPies))
                 {
-                    num++;
+                    movidas++;
                 }
             }
-            return num;
+            return movidas;
         }
 
         /// <summary>

@@ -272,9 +272,9 @@ namespace SelreTix.UI.Controls
             }
             // Width and height are floored at 1E-6 so a degenerate outline does not divide by
             // zero.
-            double num = Math.Max(contorno.Ancho, 1E-6);
-            double minValue = Math.Max(contorno.Alto, 1E-6);
-            _escala = Math.Min((base.ActualWidth - 36.0) / num, (base.ActualHeight - 36.0) / minValue);
+            double ancho = Math.Max(contorno.Ancho, 1E-6);
+            double alto = Math.Max(contorno.Alto, 1E-6);
+            _escala = Math.Min((base.ActualWidth - 36.0) / ancho, (base.ActualHeight - 36.0) / alto);
             if (_escala <= 0.0)
             {
                 return false;
@@ -283,8 +283,8 @@ namespace SelreTix.UI.Controls
             {
                 return false;
             }
-            _despX = (base.ActualWidth - num * _escala) / 2.0;
-            _despY = (base.ActualHeight - minValue * _escala) / 2.0;
+            _despX = (base.ActualWidth - ancho * _escala) / 2.0;
+            _despY = (base.ActualHeight - alto * _escala) / 2.0;
             return true;
         }
 
@@ -371,8 +371,8 @@ namespace SelreTix.UI.Controls
                 {
                     continue;
                 }
-                bool num = solido.Clase == SolidClass.Muro || solido.Clase == SolidClass.Vano;
-                if (num != muros)
+                bool esMuroOVano = solido.Clase == SolidClass.Muro || solido.Clase == SolidClass.Vano;
+                if (esMuroOVano != muros)
                 {
                     continue;
                 }
@@ -385,7 +385,7 @@ namespace SelreTix.UI.Controls
                 {
                     // Counters get their own fill and outline only in a kitchen; in any other room
                     // type they are drawn like furniture.
-                    bool flag = d.Tipo == RoomKind.Cocina && solido.Clase == SolidClass.Meson;
+                    bool esMeson = d.Tipo == RoomKind.Cocina && solido.Clase == SolidClass.Meson;
                     System.Windows.Media.Brush brush;
                     switch (solido.Clase)
                     {
@@ -399,10 +399,9 @@ namespace SelreTix.UI.Controls
                         brush = Columna;
                         break;
                     default:
-                        brush = (flag ? Meson : Mueble);
+                        brush = (esMeson ? Meson : Mueble);
                         break;
                     }
-                    System.Windows.Media.Brush brush2 = brush;
                     System.Windows.Media.Pen pen;
                     switch (solido.Clase)
                     {
@@ -416,11 +415,10 @@ namespace SelreTix.UI.Controls
                         pen = _columna;
                         break;
                     default:
-                        pen = (flag ? _meson : _mueble);
+                        pen = (esMeson ? _meson : _mueble);
                         break;
                     }
-                    System.Windows.Media.Pen pen2 = pen;
-                    dc.DrawGeometry(brush2, pen2, geometryGroup);
+                    dc.DrawGeometry(brush, pen, geometryGroup);
                 }
             }
         }
@@ -457,7 +455,7 @@ namespace SelreTix.UI.Controls
         /// </summary>
         private void DibujarOcupado(System.Windows.Media.DrawingContext dc, Layout2 d)
         {
-            bool flag = d.Tipo == RoomKind.Cocina;
+            bool esCocina = d.Tipo == RoomKind.Cocina;
             foreach (Wall2 pano in d.Panos)
             {
                 foreach (Zone estorbo in pano.Estorbos)
@@ -466,15 +464,15 @@ namespace SelreTix.UI.Controls
                     {
                         continue;
                     }
-                    if (flag && estorbo.Clase == ObstacleKind.Meson)
+                    if (esCocina && estorbo.Clase == ObstacleKind.Meson)
                     {
                         continue;
                     }
-                    double num = Math.Max(0.0, estorbo.Desde);
-                    double num2 = Math.Min(pano.Largo, estorbo.Hasta);
-                    if (!(num2 - num < 0.0001))
+                    double desde = Math.Max(0.0, estorbo.Desde);
+                    double hasta = Math.Min(pano.Largo, estorbo.Hasta);
+                    if (!(hasta - desde < 0.0001))
                     {
-                        dc.DrawLine(_ocupado, AlLienzo(pano.PointAt(num)), AlLienzo(pano.PointAt(num2)));
+                        dc.DrawLine(_ocupado, AlLienzo(pano.PointAt(desde)), AlLienzo(pano.PointAt(hasta)));
                     }
                 }
             }
@@ -491,7 +489,7 @@ namespace SelreTix.UI.Controls
         {
             Outlet toma = d.Tomas[indice];
             Point point = AlLienzo(toma.Position);
-            System.Windows.Media.Brush brush2;
+            System.Windows.Media.Brush fondo;
             if (toma.Estado != ItemState.Bloqueada)
             {
                 System.Windows.Media.Brush brush;
@@ -510,30 +508,29 @@ namespace SelreTix.UI.Controls
                     brush = Toma;
                     break;
                 }
-                brush2 = brush;
+                fondo = brush;
             }
             else
             {
-                brush2 = System.Windows.Media.Brushes.Transparent;
+                fondo = System.Windows.Media.Brushes.Transparent;
             }
-            System.Windows.Media.Brush brush3 = brush2;
             System.Windows.Media.Pen pen = ((toma.Estado == ItemState.Bloqueada) ? _falloBorde : _tomaBorde);
             System.Windows.Rect rect = new System.Windows.Rect(point.X - 4.6, point.Y - 4.6, 9.2, 9.2);
-            dc.DrawRectangle(brush3, pen, rect);
+            dc.DrawRectangle(fondo, pen, rect);
             if (toma.Estado == ItemState.Bloqueada)
             {
                 // 3.22 is 0.7 × 4.6, so the X arms end inside the square.
-                double num = 3.2199999999999998;
-                dc.DrawLine(pen, new Point(point.X - num, point.Y - num), new Point(point.X + num, point.Y + num));
-                dc.DrawLine(pen, new Point(point.X + num, point.Y - num), new Point(point.X - num, point.Y + num));
+                double brazo = 3.2199999999999998;
+                dc.DrawLine(pen, new Point(point.X - brazo, point.Y - brazo), new Point(point.X + brazo, point.Y + brazo));
+                dc.DrawLine(pen, new Point(point.X + brazo, point.Y - brazo), new Point(point.X - brazo, point.Y + brazo));
             }
             if (toma.TipoId != 0L && toma.TipoId != TipoPorDefecto)
             {
-                dc.DrawRectangle((System.Windows.Media.Brush)null, _seleccion, System.Windows.Rect.Inflate(rect, 2.6, 2.6));
+                dc.DrawRectangle(null, _seleccion, System.Windows.Rect.Inflate(rect, 2.6, 2.6));
             }
             if (indice == _elegida)
             {
-                dc.DrawRectangle((System.Windows.Media.Brush)null, _seleccion, System.Windows.Rect.Inflate(rect, 5.0, 5.0));
+                dc.DrawRectangle(null, _seleccion, System.Windows.Rect.Inflate(rect, 5.0, 5.0));
             }
             if (VerAlturas)
             {
@@ -567,13 +564,13 @@ namespace SelreTix.UI.Controls
             {
                 return;
             }
-            double num = base.ActualHeight - 10.0;
-            double num2 = MARGEN;
-            dc.DrawLine(_cota, new Point(num2, num), new Point(num2 + escala, num));
-            dc.DrawLine(_cota, new Point(num2, num - 3.0), new Point(num2, num + 3.0));
-            dc.DrawLine(_cota, new Point(num2 + escala, num - 3.0), new Point(num2 + escala, num + 3.0));
+            double baseY = base.ActualHeight - 10.0;
+            double inicioX = MARGEN;
+            dc.DrawLine(_cota, new Point(inicioX, baseY), new Point(inicioX + escala, baseY));
+            dc.DrawLine(_cota, new Point(inicioX, baseY - 3.0), new Point(inicioX, baseY + 3.0));
+            dc.DrawLine(_cota, new Point(inicioX + escala, baseY - 3.0), new Point(inicioX + escala, baseY + 3.0));
             System.Windows.Media.FormattedText formattedText = new System.Windows.Media.FormattedText("1 m", CultureInfo.CurrentCulture, System.Windows.FlowDirection.LeftToRight, new System.Windows.Media.Typeface("Segoe UI"), 10.0, Cota, System.Windows.Media.VisualTreeHelper.GetDpi(this).PixelsPerDip);
-            dc.DrawText(formattedText, new Point(num2 + escala + 5.0, num - formattedText.Height / 2.0));
+            dc.DrawText(formattedText, new Point(inicioX + escala + 5.0, baseY - formattedText.Height / 2.0));
         }
 
         /// <summary>
@@ -724,13 +721,13 @@ namespace SelreTix.UI.Controls
                 return;
             }
             Point position = e.GetPosition(this);
-            int num = Localizar(position);
-            if (num < 0)
+            int indice = Localizar(position);
+            if (indice < 0)
             {
                 CerrarEditor();
                 return;
             }
-            _elegida = num;
+            _elegida = indice;
             AbrirFamilia(position);
         }
 
@@ -757,15 +754,15 @@ namespace SelreTix.UI.Controls
                 return;
             }
             Point position = e.GetPosition(this);
-            int num = Localizar(position);
-            if (num < 0)
+            int indice = Localizar(position);
+            if (indice < 0)
             {
                 _elegida = -1;
                 InvalidateVisual();
             }
             else
             {
-                _elegida = num;
+                _elegida = indice;
                 AbrirAltura(position);
             }
         }
@@ -815,14 +812,14 @@ namespace SelreTix.UI.Controls
                 return -1;
             }
             int result = -1;
-            double num = 11.0;
+            double mejorDistancia = 11.0;
             for (int i = 0; i < datos.Tomas.Count; i++)
             {
                 Point point = AlLienzo(datos.Tomas[i].Position);
-                double num2 = Math.Sqrt((point.X - pos.X) * (point.X - pos.X) + (point.Y - pos.Y) * (point.Y - pos.Y));
-                if (!(num2 > num))
+                double distancia = Math.Sqrt((point.X - pos.X) * (point.X - pos.X) + (point.Y - pos.Y) * (point.Y - pos.Y));
+                if (!(distancia > mejorDistancia))
                 {
-                    num = num2;
+                    mejorDistancia = distancia;
                     result = i;
                 }
             }
@@ -888,8 +885,8 @@ namespace SelreTix.UI.Controls
         /// </summary>
         private void AplicarAltura(string texto)
         {
-            int num = _elegida;
-            if (_editor == null || num < 0)
+            int indice = _elegida;
+            if (_editor == null || indice < 0)
             {
                 return;
             }
@@ -904,10 +901,10 @@ namespace SelreTix.UI.Controls
             // the socket index captured at the start, follow only when SetFixtureHeight reports
             // success.
             Cambiando?.Invoke(this, EventArgs.Empty);
-            if (WallPlanner.SetFixtureHeight(_datos, num, result))
+            if (WallPlanner.SetFixtureHeight(_datos, indice, result))
             {
                 Cambiado?.Invoke(this, EventArgs.Empty);
-                AlturaEditada?.Invoke(this, num);
+                AlturaEditada?.Invoke(this, indice);
             }
         }
 
@@ -928,7 +925,7 @@ namespace SelreTix.UI.Controls
                 return;
             }
             CerrarEditor();
-            long num = ((datos.Tomas[_elegida].TipoId != 0L) ? datos.Tomas[_elegida].TipoId : TipoPorDefecto);
+            long tipoActual = ((datos.Tomas[_elegida].TipoId != 0L) ? datos.Tomas[_elegida].TipoId : TipoPorDefecto);
             System.Windows.Controls.ComboBox combo = new System.Windows.Controls.ComboBox
             {
                 ItemsSource = Tipos,
@@ -938,7 +935,7 @@ namespace SelreTix.UI.Controls
             };
             // The preselection is set before SelectionChanged is subscribed, so it does not count
             // as a user choice.
-            combo.SelectedItem = Enumerable.FirstOrDefault(Tipos, (FamilyTypeEntry t) => ElementIdConverter.ToLongId(t.Id) == num);
+            combo.SelectedItem = Enumerable.FirstOrDefault(Tipos, (FamilyTypeEntry t) => ElementIdConverter.ToLongId(t.Id) == tipoActual);
             Situar(combo, pantalla, 230.0, 24.0);
             combo.SelectionChanged += delegate
             {
