@@ -43,12 +43,12 @@ namespace CompletenessCheck
             // the result is 0 instead of a division by zero.
             get
             {
-                double num = Math.Max(ImpulsionLs, SalidaLs);
-                if (!(num > 0.0))
+                double referencia = Math.Max(ImpulsionLs, SalidaLs);
+                if (!(referencia > 0.0))
                 {
                     return 0.0;
                 }
-                return DiferenciaLs / num * 100.0;
+                return DiferenciaLs / referencia * 100.0;
             }
         }
         public AirVerdict Veredicto { get; set; }
@@ -80,10 +80,8 @@ namespace CompletenessCheck
                 }
                 // A prefix string is picked by sign: one for zero or positive differences, another
                 // for negative ones.
-                string text = ((DiferenciaLs >= 0.0) ? StringTable.GetString284() : StringTable.GetString56());
-                string text2 = text;
-                double num = DiferenciaLs;
-                return text2 + num.ToString(StringTable.GetString285(), CultureInfo.CurrentCulture);
+                string signo = ((DiferenciaLs >= 0.0) ? StringTable.GetString284() : StringTable.GetString56());
+                return signo + DiferenciaLs.ToString(StringTable.GetString285(), CultureInfo.CurrentCulture);
             }
         }
         public string PorcentajeTexto
@@ -95,16 +93,14 @@ namespace CompletenessCheck
                 {
                     return StringTable.GetString268();
                 }
-                string text = ((DiferenciaPct >= 0.0) ? StringTable.GetString284() : StringTable.GetString56());
-                string text2 = text;
-                double num = DiferenciaPct;
-                return text2 + num.ToString(StringTable.GetString271(), CultureInfo.CurrentCulture) + StringTable.GetString286();
+                string signo = ((DiferenciaPct >= 0.0) ? StringTable.GetString284() : StringTable.GetString56());
+                return signo + DiferenciaPct.ToString(StringTable.GetString271(), CultureInfo.CurrentCulture) + StringTable.GetString286();
             }
         }
         /// <summary>
         /// Zero or negative flows display the placeholder instead of a number.
         /// </summary>
-        private static string FormatFlow(double a) => (a <= 0.0) ? StringTable.GetString268() : a.ToString(StringTable.GetString285(), CultureInfo.CurrentCulture);
+        private static string FormatFlow(double caudal) => (caudal <= 0.0) ? StringTable.GetString268() : caudal.ToString(StringTable.GetString285(), CultureInfo.CurrentCulture);
         public double Desvio
         {
             // Fraction from 0 to 1: the absolute percentage divided by 100, capped at 1. Example:

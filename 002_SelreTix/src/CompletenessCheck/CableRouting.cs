@@ -158,7 +158,7 @@ public static class CableRouting
 
 	private static double GetMinSeparationMm(IList<SystemPairRule> reglas, EndpointKind origen, EndpointKind destino)
 	{
-		double? val = null;
+		double? maximo = null;
 		foreach (SystemPairRule item in reglas)
 		{
 			if (item.FromSystem == EndpointKind.Otro && item.ToSystem == EndpointKind.Otro)
@@ -170,14 +170,14 @@ public static class CableRouting
 			{
 				continue;
 			}
-			if (!val.HasValue || item.MinMm > val.Value)
+			if (!maximo.HasValue || item.MinMm > maximo.Value)
 			{
-				val = item.MinMm;
+				maximo = item.MinMm;
 			}
 		}
-		if (val.HasValue)
+		if (maximo.HasValue)
 		{
-			return val.Value;
+			return maximo.Value;
 		}
 		return reglas.FirstOrDefault((SystemPairRule regla) => regla.FromSystem == EndpointKind.Otro && regla.ToSystem == EndpointKind.Otro)?.MinMm ?? 0.0;
 	}

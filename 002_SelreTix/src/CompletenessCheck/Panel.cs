@@ -41,12 +41,12 @@ namespace CompletenessCheck
                 {
                     return 0.0;
                 }
-                double val = 0.0;
+                double desviacion = 0.0;
                 for (int i = 0; i < NumeroDeFases; i++)
                 {
-                    val = Math.Max(val, Math.Abs(PorFase[i] - media));
+                    desviacion = Math.Max(desviacion, Math.Abs(PorFase[i] - media));
                 }
-                return val / media * 100.0;
+                return desviacion / media * 100.0;
             }
         }
         public double LimitePct { get; set; } = 10.0;
@@ -66,7 +66,7 @@ namespace CompletenessCheck
         {
             get => SinCarga ? StringTable.GetString268() : (DesbalancePct.ToString(StringTable.GetString271(), CultureInfo.CurrentCulture) + StringTable.GetString286());
         }
-        public string FormatPhase(int a) => PorFase[a].ToString(StringTable.GetString285(), CultureInfo.CurrentCulture);
+        public string FormatPhase(int fase) => PorFase[fase].ToString(StringTable.GetString285(), CultureInfo.CurrentCulture);
         /// <summary>
         /// Fraction of the total carried by phase a. It is 0 when the panel has no load.
         /// </summary>
@@ -83,15 +83,15 @@ namespace CompletenessCheck
         {
             // Starts at phase 0 and replaces it only on a strict improvement, so ties go to the
             // lowest index. With one phase or none, the result is 0.
-            int num = 0;
+            int extremo = 0;
             for (int i = 1; i < NumeroDeFases; i++)
             {
-                if (highest ? (PorFase[i] > PorFase[num]) : (PorFase[i] < PorFase[num]))
+                if (highest ? (PorFase[i] > PorFase[extremo]) : (PorFase[i] < PorFase[extremo]))
                 {
-                    num = i;
+                    extremo = i;
                 }
             }
-            return num;
+            return extremo;
         }
     }
 }

@@ -13,11 +13,11 @@ namespace CompletenessCheck
     {
         private const string MODULO = "SelreTix";
 
-        public static string PhaseName(int a)
+        public static string PhaseName(int fase)
         {
             // Index 0 and index 1 each have a name. Every other index, including negative ones,
             // gets the third name.
-            switch (a)
+            switch (fase)
             {
                 case 0:
                     return StringTable.GetString300();

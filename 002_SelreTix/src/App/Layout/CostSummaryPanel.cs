@@ -34,30 +34,30 @@ namespace App.Layout
         private string _ruta = StringTable.GetString56();
         private DateTime _guardado = DateTime.MinValue;
 
-        private CostSummaryPanel(ListView a, TextBlock c, Func<List<BudgetLine>> d)
+        private CostSummaryPanel(ListView lista, TextBlock total, Func<List<BudgetLine>> partidas)
         {
-            _lista = a;
-            _total = c;
-            _partidas = d;
+            _lista = lista;
+            _total = total;
+            _partidas = partidas;
         }
 
         /// <summary>
         /// Crea el panel, arranca la revisión periódica (cada 3 s) y la detiene al cerrarse la ventana.
         /// </summary>
-        public static CostSummaryPanel Create(Window a, ListView c, TextBlock d, Func<List<BudgetLine>> e)
+        public static CostSummaryPanel Create(Window ventana, ListView lista, TextBlock total, Func<List<BudgetLine>> partidas)
         {
-            CostSummaryPanel f = new CostSummaryPanel(c, d, e);
-            f._reloj = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
-            f._reloj.Tick += (g, o) => f.Refresh();
-            f._reloj.Start();
+            CostSummaryPanel panel = new CostSummaryPanel(lista, total, partidas);
+            panel._reloj = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
+            panel._reloj.Tick += (sender, args) => panel.Refresh();
+            panel._reloj.Start();
             // Stopping and dropping the timer on close ends the ticks; a running DispatcherTimer
             // otherwise keeps firing after the window is gone.
-            a.Closed += (g, o) =>
+            ventana.Closed += (sender, args) =>
             {
-                f._reloj?.Stop();
-                f._reloj = null;
+                panel._reloj?.Stop();
+                panel._reloj = null;
             };
-            return f;
+            return panel;
         }
 
         /// <summary>
@@ -78,43 +78,43 @@ namespace App.Layout
         }
 
         /// <summary>Asigna a cada partida el precio de su código y la moneda del catálogo.</summary>
-        public static void ApplyPrices(IEnumerable<BudgetLine> a, Licensing.Budget c)
+        public static void ApplyPrices(IEnumerable<BudgetLine> partidas, Licensing.Budget libro)
         {
             // Every line is overwritten, including codes the catalog has no price for, which get
             // whatever GetPrice returns for them.
-            foreach (BudgetLine e in a)
+            foreach (BudgetLine partida in partidas)
             {
-                e.PrecioUnitario = c.GetPrice(e.Codigo);
-                e.Moneda = c.Moneda;
+                partida.PrecioUnitario = libro.GetPrice(partida.Codigo);
+                partida.Moneda = libro.Moneda;
             }
         }
 
-        private void ShowTotals(Licensing.Budget a)
+        private void ShowTotals(Licensing.Budget libro)
         {
-            List<BudgetLine> c = _partidas.Invoke();
+            List<BudgetLine> partidas = _partidas.Invoke();
             // With no catalog available, the text shows the placeholder for an empty list or a
             // notice otherwise, and the tooltip is cleared.
-            if (!a.Disponible)
+            if (!libro.Disponible)
             {
-                _total.Text = c.Count == 0 ? StringTable.GetString56() : Lang.Get(StringTable.CachedString652());
+                _total.Text = partidas.Count == 0 ? StringTable.GetString56() : Lang.Get(StringTable.CachedString652());
                 _total.ToolTip = null;
                 return;
             }
-            int d = c.Count(x => x.PrecioUnitario != null);
+            int conPrecio = partidas.Count(x => x.PrecioUnitario != null);
             // Lines without a subtotal count as zero: three lines with two priced at 10 and 5 give
             // a total of 15, reported with 2 of 3 priced.
-            decimal e = c.Sum(x => x.Parcial ?? 0m);
-            _total.Text = string.Format(Lang.Get(StringTable.CachedString653()), FormatMoney(a.Moneda, e), d, c.Count);
-            _total.ToolTip = string.Format(Lang.Get(StringTable.CachedString654()), Path.GetFileName(a.Ruta),
-                a.Guardado.ToLocalTime().ToString(StringTable.CachedString655(), System.Globalization.CultureInfo.CurrentCulture));
+            decimal suma = partidas.Sum(x => x.Parcial ?? 0m);
+            _total.Text = string.Format(Lang.Get(StringTable.CachedString653()), FormatMoney(libro.Moneda, suma), conPrecio, partidas.Count);
+            _total.ToolTip = string.Format(Lang.Get(StringTable.CachedString654()), Path.GetFileName(libro.Ruta),
+                libro.Guardado.ToLocalTime().ToString(StringTable.CachedString655(), System.Globalization.CultureInfo.CurrentCulture));
         }
 
         /// <summary>
         /// A blank currency prints only the amount; otherwise the currency comes first, then the
         /// separator string, then the amount.
         /// </summary>
-        internal static string FormatMoney(string a, decimal c) =>
-            string.IsNullOrWhiteSpace(a) ? c.ToString(StringTable.CachedString549(), System.Globalization.CultureInfo.CurrentCulture)
-                                         : a + StringTable.GetString60() + c.ToString(StringTable.CachedString549(), System.Globalization.CultureInfo.CurrentCulture);
+        internal static string FormatMoney(string moneda, decimal monto) =>
+            string.IsNullOrWhiteSpace(moneda) ? monto.ToString(StringTable.CachedString549(), System.Globalization.CultureInfo.CurrentCulture)
+                                         : moneda + StringTable.GetString60() + monto.ToString(StringTable.CachedString549(), System.Globalization.CultureInfo.CurrentCulture);
     }
 }

@@ -22,17 +22,17 @@ namespace App.Layout
         public static List<DrainSlopeRule> GetSlopeTable() => SizingTables.GetSlopeRules(SizingTables.ActiveStandard());
 
         /// <summary>Pendiente mínima para un diámetro: la del primer tramo que lo cubre; si ninguno lo cubre, la del último.</summary>
-        private static double GetMinimumSlope(IList<DrainSlopeRule> a, double c)
+        private static double GetMinimumSlope(IList<DrainSlopeRule> tabla, double diametroMm)
         {
-            foreach (DrainSlopeRule e in a)
+            foreach (DrainSlopeRule regla in tabla)
             {
                 // The bound is inclusive, so a diameter equal to HastaDiametroMm belongs to that
                 // rule.
-                if (c <= e.HastaDiametroMm)
-                    return e.PendienteMinPct;
+                if (diametroMm <= regla.HastaDiametroMm)
+                    return regla.PendienteMinPct;
             }
             // An empty table yields 1.0.
-            return a.Count > 0 ? a[a.Count - 1].PendienteMinPct : 1.0;
+            return tabla.Count > 0 ? tabla[tabla.Count - 1].PendienteMinPct : 1.0;
         }
 
         /// <summary>
