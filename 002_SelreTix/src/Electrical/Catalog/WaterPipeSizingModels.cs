@@ -565,16 +565,14 @@ namespace Electrical.Catalog
         {
             get
             {
-                bool flag = this.Tramos.Count == 0;
                 double? result;
-                if (flag)
+                if (this.Tramos.Count == 0)
                 {
                     result = default(double?);
                 }
                 else
                 {
-                    List<SegmentCalculation> list = this.Tramos;
-                    result = list[list.Count - 1].PresionFinM;
+                    result = this.Tramos[this.Tramos.Count - 1].PresionFinM;
                 }
                 return result;
             }
