@@ -23,8 +23,7 @@ namespace Licensing {
     /// <summary>Reordena los botones de minimizar, maximizar y cerrar de la barra de título de las ventanas.</summary>
     public static class TitleBarButtonLayout {
         /// <summary>Instala la compatibilidad para todas las ventanas que cargue el complemento indicado.</summary>
-        public static void RegisterAssembly(Assembly b) {
-            Assembly complemento = b;
+        public static void RegisterAssembly(Assembly complemento) {
             // The set is shared across calls and HashSet is not thread-safe, so access is locked.
             // A duplicate full name makes Add return false, so the class handler is registered at
             // most once per assembly.
@@ -46,8 +45,7 @@ namespace Licensing {
         }
 
         /// <summary>Revisa una ventana y agrupa sus botones de barra de título según su contenedor real.</summary>
-        public static void ArrangeWindowButtons(Window b) {
-            Window ventana = b;
+        public static void ArrangeWindowButtons(Window ventana) {
             try {
                 // The weak table remembers handled windows without keeping them alive, so a window
                 // that raises Loaded again is not rearranged twice.
@@ -65,16 +63,15 @@ namespace Licensing {
         }
 
         /// <summary>Deja los botones agrupados, en orden visual y sin centrarlos.</summary>
-        private static void ArrangePanelButtons(Panel b, List<Button> c) {
-            Panel original = b;
+        private static void ArrangePanelButtons(Panel original, List<Button> botones) {
             DependencyObject? padre = original.Parent;
             Grid? rejilla = original as Grid;
             // The in-place path applies only to a Grid that is not inside a DockPanel and directly
             // holds every button in the group.
-            if (rejilla != null && !(padre is DockPanel) && c.All(boton => boton.Parent == rejilla)) {
+            if (rejilla != null && !(padre is DockPanel) && botones.All(boton => boton.Parent == rejilla)) {
                 // Descending kind puts close (2) first, so it receives the smallest right margin
                 // and sits rightmost.
-                List<Button> orden = c.OrderByDescending(boton => GetButtonKind(boton)).ToList();
+                List<Button> orden = botones.OrderByDescending(boton => GetButtonKind(boton)).ToList();
                 double desplazamiento = 6;
                 foreach (Button boton in orden) {
                     boton.HorizontalAlignment = HorizontalAlignment.Right;
@@ -87,7 +84,7 @@ namespace Licensing {
                 // Other right-aligned children in the grid are pushed left by the final offset so
                 // they do not overlap the buttons.
                 foreach (UIElement elemento in rejilla.Children)
-                    if (elemento is FrameworkElement campos && (elemento is not Button boton || !c.Contains(boton)) && campos.HorizontalAlignment == HorizontalAlignment.Right)
+                    if (elemento is FrameworkElement campos && (elemento is not Button boton || !botones.Contains(boton)) && campos.HorizontalAlignment == HorizontalAlignment.Right)
                         campos.Margin = new Thickness(campos.Margin.Left, campos.Margin.Top, campos.Margin.Right + desplazamiento, campos.Margin.Bottom);
                 return;
             }
@@ -95,7 +92,7 @@ namespace Licensing {
             if (padre is not Grid && padre is not DockPanel) return;
             // Ascending kind lays out minimize, maximize and close from left to right inside the
             // new StackPanel.
-            List<Button> ordenados = c.OrderBy(boton => GetButtonKind(boton)).ToList();
+            List<Button> ordenados = botones.OrderBy(boton => GetButtonKind(boton)).ToList();
             StackPanel nuevo = new StackPanel {
                 Orientation = Orientation.Horizontal,
                 HorizontalAlignment = HorizontalAlignment.Right,
@@ -139,22 +136,21 @@ namespace Licensing {
             }
         }
 
-        private static bool IsInTitleBar(Window b, Button c) {
-            Window ventana = b;
+        private static bool IsInTitleBar(Window ventana, Button boton) {
             try {
                 // The button counts as title-bar only if its top-left corner is within 48 units of
                 // the window's top. TransformToAncestor throws when the button is not under the
                 // window, and that case yields false.
-                Point posicionRelativa = c.TransformToAncestor(ventana).Transform(new Point(0, 0));
+                Point posicionRelativa = boton.TransformToAncestor(ventana).Transform(new Point(0, 0));
                 return posicionRelativa.Y < 48;
             }
             catch (Exception) { return false; }
         }
 
-        private static int GetButtonKind(Button b) {
+        private static int GetButtonKind(Button boton) {
             // Geometries are compared as invariant-culture strings, normalized the same way as the
             // three fields, so differences in markup formatting do not matter.
-            string? datos = (b.Content as Path)?.Data?.ToString(CultureInfo.InvariantCulture);
+            string? datos = (boton.Content as Path)?.Data?.ToString(CultureInfo.InvariantCulture);
             if (datos == null) return -1;
             if (datos == Minimizar) return 0;
             if (datos == Maximizar) return 1;
@@ -163,8 +159,7 @@ namespace Licensing {
         }
 
         /// <summary>Recorre el árbol visual en profundidad y devuelve todos los descendientes, sin incluir la raíz.</summary>
-        private static IEnumerable<DependencyObject> EnumerateDescendants(DependencyObject b) {
-            DependencyObject raiz = b;
+        private static IEnumerable<DependencyObject> EnumerateDescendants(DependencyObject raiz) {
             Stack<DependencyObject> pendientes = new Stack<DependencyObject>();
             pendientes.Push(raiz);
             while (pendientes.Count > 0) {
