@@ -69,18 +69,18 @@ namespace Electrical.Catalog
         public double Alto => MaxY - MinY;
 
         /// <summary>Construye el modelo a partir del exterior y los huecos, o null si resulta degenerado.</summary>
-        public static Footprint Create(List<Point2D> a, List<List<Point2D>> huecos)
+        public static Footprint Create(List<Point2D> exterior, List<List<Point2D>> huecos)
         {
             // An exterior with fewer than three vertices cannot enclose an area, so it returns
             // null.
-            if (a == null || a.Count < 3) return null;
+            if (exterior == null || exterior.Count < 3) return null;
             // A null hole list becomes an empty one, so the loops over Huecos never enumerate
             // null; individual null holes are skipped by AddEdges, SignedArea and PointInPolygon.
-            var c = new Footprint { Exterior = a, Huecos = huecos ?? new List<List<Point2D>>() };
-            c.ComputeExtents();
+            var contorno = new Footprint { Exterior = exterior, Huecos = huecos ?? new List<List<Point2D>>() };
+            contorno.ComputeExtents();
             // A flat outline, such as points all on one horizontal line, has a height of 0 and is
             // rejected.
-            return c.Ancho <= 1e-6 || c.Alto <= 1e-6 ? null : c;
+            return contorno.Ancho <= 1e-6 || contorno.Alto <= 1e-6 ? null : contorno;
         }
 
         private void ComputeExtents()
@@ -111,18 +111,18 @@ namespace Electrical.Catalog
         {
             // Math.Abs makes the result independent of winding direction; holes are subtracted,
             // and the total is clamped at 0 if they exceed the exterior.
-            double a = Math.Abs(SignedArea(Exterior));
-            foreach (List<Point2D> h in Huecos) a -= Math.Abs(SignedArea(h));
-            return Math.Max(0, a);
+            double area = Math.Abs(SignedArea(Exterior));
+            foreach (List<Point2D> h in Huecos) area -= Math.Abs(SignedArea(h));
+            return Math.Max(0, area);
         }
 
-        private static double SignedArea(List<Point2D> a)
+        private static double SignedArea(List<Point2D> anillo)
         {
-            if (a == null || a.Count < 3) return 0;
+            if (anillo == null || anillo.Count < 3) return 0;
             double area = 0;
-            for (int c = 0; c < a.Count; c++)
+            for (int i = 0; i < anillo.Count; i++)
             {
-                Point2D p = a[c], q = a[(c + 1) % a.Count];
+                Point2D p = anillo[i], q = anillo[(i + 1) % anillo.Count];
                 // Shoelace sum: for the unit square (0,0),(1,0),(1,1),(0,1) the terms add up to 2,
                 // giving an area of 1, while clockwise order gives -1.
                 area += p.X * q.Y - q.X * p.Y;
@@ -131,10 +131,10 @@ namespace Electrical.Catalog
         }
 
         /// <summary>Dentro del exterior y fuera de todo hueco.</summary>
-        public bool ContainsPoint(Point2D a)
+        public bool ContainsPoint(Point2D punto)
         {
-            if (!PointInPolygon(Exterior, a)) return false;
-            foreach (List<Point2D> h in Huecos) if (PointInPolygon(h, a)) return false;
+            if (!PointInPolygon(Exterior, punto)) return false;
+            foreach (List<Point2D> h in Huecos) if (PointInPolygon(h, punto)) return false;
             return true;
         }
 
@@ -209,12 +209,12 @@ namespace Electrical.Catalog
         public List<Point2D> Exterior { get; set; } = new List<Point2D>();
         public List<List<Point2D>> Huecos { get; set; } = new List<List<Point2D>>();
 
-        public bool ContainsPoint(Point2D a)
+        public bool ContainsPoint(Point2D punto)
         {
             // Unlike Footprint, this reads the live lists, so edits to Exterior or Huecos take
             // effect immediately.
-            if (!PointInPolygon(Exterior, a)) return false;
-            foreach (List<Point2D> h in Huecos) if (PointInPolygon(h, a)) return false;
+            if (!PointInPolygon(Exterior, punto)) return false;
+            foreach (List<Point2D> h in Huecos) if (PointInPolygon(h, punto)) return false;
             return true;
         }
 

@@ -30,11 +30,11 @@ namespace Electrical.Catalog
         /// Busca en el catálogo el aparato que corresponde a un nombre de familia Revit, por palabras clave.
         /// Devuelve null si nada encaja con claridad.
         /// </summary>
-        public static FixtureLoad MatchFixture(string a, IList<FixtureLoad> catalogo)
+        public static FixtureLoad MatchFixture(string nombreFamilia, IList<FixtureLoad> catalogo)
         {
             // A null or blank name, or a null catalogue, returns null before any scoring.
-            if (string.IsNullOrWhiteSpace(a) || catalogo == null) return null;
-            string asNorm = NormalizeText(a);
+            if (string.IsNullOrWhiteSpace(nombreFamilia) || catalogo == null) return null;
+            string asNorm = NormalizeText(nombreFamilia);
             FixtureLoad mejor = null;
             int mejorScore = 0;
             foreach (FixtureLoad ap in catalogo)
@@ -58,13 +58,13 @@ namespace Electrical.Catalog
             return mejorScore >= 2 ? mejor : null;
         }
 
-        private static string NormalizeText(string a)
+        private static string NormalizeText(string texto)
         {
             // FormD splits accented letters into a base letter plus a combining mark, and the
             // NonSpacingMark filter below drops the marks, so "Ó" ends up as "o".
-            string b = a.Normalize(System.Text.NormalizationForm.FormD);
-            var sb = new System.Text.StringBuilder(b.Length);
-            foreach (char c in b)
+            string descompuesto = texto.Normalize(System.Text.NormalizationForm.FormD);
+            var sb = new System.Text.StringBuilder(descompuesto.Length);
+            foreach (char c in descompuesto)
             {
                 // Periods are removed entirely, so "W.C." and "wc" normalise to the same text.
                 if (c == '.') continue;
@@ -85,16 +85,16 @@ namespace Electrical.Catalog
         }
 
         /// <summary>Sistema de tuberías del tramo o, si no consta, el nombre de su tipo.</summary>
-        public static string GetPipeLabel(Document a, Pipe c)
+        public static string GetPipeLabel(Document doc, Pipe tubo)
         {
             try
             {
-                Parameter d = c.get_Parameter(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM);
+                Parameter sistema = tubo.get_Parameter(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM);
                 // AsValueString gives the displayed system name; if it is blank, the element type
                 // name is used instead.
-                string e = d?.AsValueString();
-                if (!string.IsNullOrWhiteSpace(e)) return e;
-                return (a.GetElement(c.GetTypeId()) as ElementType)?.Name ?? StringTable.GetString56();
+                string nombre = sistema?.AsValueString();
+                if (!string.IsNullOrWhiteSpace(nombre)) return nombre;
+                return (doc.GetElement(tubo.GetTypeId()) as ElementType)?.Name ?? StringTable.GetString56();
             }
             catch (Exception) { return StringTable.GetString56(); }
         }
@@ -113,15 +113,15 @@ namespace Electrical.Catalog
             .ToList();
 
         /// <summary>Unidades de gasto acumuladas por tramo, sumando los aparatos de todas las rutas que lo recorren.</summary>
-        public static void DistributeFlowUnits(IList<PipeRun2> a)
+        public static void DistributeFlowUnits(IList<PipeRun2> rutas)
         {
             // A null list does nothing, and segments keep whatever UnidadesAcumuladas they already
             // had.
-            if (a == null) return;
+            if (rutas == null) return;
             // Totals are keyed by segment id rather than by object, so the same segment listed in
             // several runs accumulates into one entry.
-            var c = new Dictionary<long, double>();
-            foreach (PipeRun2 r in a)
+            var acumuladas = new Dictionary<long, double>();
+            foreach (PipeRun2 r in rutas)
             {
                 // A run with no fixture adds 0, but its segments still get an entry and end up
                 // with a defined total.
@@ -130,15 +130,15 @@ namespace Electrical.Catalog
                 {
                     // On first sight TryGetValue leaves def at 0. For example, segment 7 in two
                     // runs carrying 1.5 and 2 units totals 3.5.
-                    c.TryGetValue(t.Id, out double def);
-                    c[t.Id] = def + unidades;
+                    acumuladas.TryGetValue(t.Id, out double def);
+                    acumuladas[t.Id] = def + unidades;
                 }
             }
             // This second pass runs only after every sum is complete, so every occurrence of a
             // segment gets the final total rather than a partial one.
-            foreach (PipeRun2 r in a)
+            foreach (PipeRun2 r in rutas)
                 foreach (PipeSegment t in r.Tramos)
-                    t.UnidadesAcumuladas = c.TryGetValue(t.Id, out double ac) ? ac : 0;
+                    t.UnidadesAcumuladas = acumuladas.TryGetValue(t.Id, out double ac) ? ac : 0;
         }
 
         /// <summary>Aparatos sanitarios del modelo, con su tipo (familia y tipo) y su nivel; sin unidades asignadas.</summary>
@@ -252,10 +252,10 @@ namespace Electrical.Catalog
                 .First();
         }
 
-        private static double GetDiameter(Pipe a)
+        private static double GetDiameter(Pipe tubo)
         {
             // Any exception while reading Diameter yields 0.
-            try { return a.Diameter; } catch (Exception) { return 0; }
+            try { return tubo.Diameter; } catch (Exception) { return 0; }
         }
 
         private static double ToMeters(double a) =>
