@@ -18,7 +18,7 @@ using Evvilin.Bridge;
 namespace LanviRen.TELVIVIO
 {
     /// <summary>
-    /// TimeLiner por API (#157/#1433): las tareas-puente del cronograma
+    /// TimeLiner por API: las tareas-puente del cronograma
     /// del proyecto se vuelven tareas del TimeLiner de Navis con sus
     /// elementos asociados, para simular el avance en 4D sobre el modelo.
     ///
