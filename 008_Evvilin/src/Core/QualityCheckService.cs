@@ -463,7 +463,7 @@ namespace Core
                                     Mensaje = "Elemento duplicado detectado",
                                     NombreElemento = $"{elementosGrupo[j]}{ResourceStrings.GetString317()}{elementosGrupo[i]}{ResourceStrings.GetString127()}",
                                     ElementoId = elementosGrupo[j].ElementoId,
-                                    Ubicacion = elementosGrupo[j].CentroGeometrico is null ? Loc.GEN_LblSinUbicacion : $"({elementosGrupo[j].CentroGeometrico!.X * 0.3048:F1}, {elementosGrupo[j].CentroGeometrico!.Y * 0.3048:F1}, {elementosGrupo[j].CentroGeometrico!.Z * 0.3048:F1}) m",
+                                    Ubicacion = elementosGrupo[j].CentroGeometrico is null ? Loc.GEN_LblSinUbicacion : $"({elementosGrupo[j].CentroGeometrico!.X * SIConstants.PiesAMetros:F1}, {elementosGrupo[j].CentroGeometrico!.Y * SIConstants.PiesAMetros:F1}, {elementosGrupo[j].CentroGeometrico!.Z * SIConstants.PiesAMetros:F1}) m",
                                     Recomendacion = "Verificar si ambos elementos son necesarios o eliminar el duplicado"
                                 });
                             }

@@ -33,8 +33,8 @@ namespace Core
                 NombreHost = host?.Name ?? barra.Name,
                 CategoriaHost = host?.Category?.Name ?? string.Empty,
                 NivelHost = host != null ? (doc.GetElement(host.LevelId) as Level)?.Name : null,
-                DiametroMm = tipo != null ? RedondearAIsoc(tipo.BarNominalDiameter * 0.3048 * 1000) : 0,
-                LongitudM = longitudTotalFt * 0.3048 / cantidad,
+                DiametroMm = tipo != null ? RedondearAIsoc(tipo.BarNominalDiameter * SIConstants.PiesAMetros * 1000) : 0,
+                LongitudM = longitudTotalFt * SIConstants.PiesAMetros / cantidad,
                 Cantidad = cantidad,
                 Forma = tipo?.Name
             };

@@ -212,7 +212,7 @@ namespace Core
                 var diametroPies = parametroDiametro.AsDouble();
                 // The parameter value is in feet, so multiplying by 0.3048 and then by 1000 gives
                 // millimetres. For example, 0.0394 ft becomes about 12.01 mm, which rounds to 12.
-                info.DiametroMm = diametroPies * 0.3048 * 1000;
+                info.DiametroMm = diametroPies * SIConstants.PiesAMetros * 1000;
                 info.DiametroMm = RedondearAIsoc(info.DiametroMm);
             }
 

@@ -15,6 +15,7 @@ using System.Collections.Generic;
 using Autodesk.Revit.DB.Structure.StructuralSections;
 using App.Resources;
 using Core;
+using Evvilin.Structural.Models.Viga;
 
 namespace Evvilin.Structural.Helpers.Viga
 {
@@ -43,7 +44,7 @@ namespace Evvilin.Structural.Helpers.Viga
         /// </summary>
         private List<double> CalcularPosicionesCorrectas(double longitudVigaFt, double recubrimientoFt, List<(int cantidad, double espaciadoM)> zonas, double restoEspaciadoM, bool ambosSentidos)
         {
-            double restoEspaciadoFt = restoEspaciadoM * 3.28084;
+            double restoEspaciadoFt = restoEspaciadoM * Constants.METERS_TO_FEET;
             double startFt = recubrimientoFt;
             double endFt = longitudVigaFt - recubrimientoFt;
 
@@ -61,7 +62,7 @@ namespace Evvilin.Structural.Helpers.Viga
                 foreach (var zona in zonas)
                 {
                     if (zona.cantidad <= 0 || zona.espaciadoM <= 0) continue;
-                    double espFt = zona.espaciadoM * 3.28084;
+                    double espFt = zona.espaciadoM * Constants.METERS_TO_FEET;
                     for (int i = 0; i < zona.cantidad; i++)
                     {
                         // The first flag spans all zones, so only the very first stirrup sits at
@@ -81,7 +82,7 @@ namespace Evvilin.Structural.Helpers.Viga
                 foreach (var zona in zonas)
                 {
                     if (zona.cantidad <= 0 || zona.espaciadoM <= 0) continue;
-                    double espFt = zona.espaciadoM * 3.28084;
+                    double espFt = zona.espaciadoM * Constants.METERS_TO_FEET;
                     for (int i = 0; i < zona.cantidad; i++)
                     {
                         if (!first) { posRight.Add(currentRight); first = true; }
@@ -117,7 +118,7 @@ namespace Evvilin.Structural.Helpers.Viga
                 foreach (var zona in zonas)
                 {
                     if (zona.cantidad <= 0 || zona.espaciadoM <= 0) continue;
-                    double espFt = zona.espaciadoM * 3.28084;
+                    double espFt = zona.espaciadoM * Constants.METERS_TO_FEET;
                     for (int i = 0; i < zona.cantidad; i++)
                     {
                         // A position at or past endFt is not added and ends both loops, which also
@@ -152,7 +153,7 @@ namespace Evvilin.Structural.Helpers.Viga
             if (availableLength < 0.01)
                 return positions;
 
-            double nominalSpacingFt = nominalSpacingM * 3.28084;
+            double nominalSpacingFt = nominalSpacingM * Constants.METERS_TO_FEET;
             double minSpacingM = nominalSpacingM * 0.85;
             double maxSpacingM = nominalSpacingM * 1.15;
 
@@ -162,7 +163,7 @@ namespace Evvilin.Structural.Helpers.Viga
                 return positions;
 
             double remainingLength = availableLength - (estimatedCount * nominalSpacingFt);
-            double remainingM = remainingLength * 0.3048;
+            double remainingM = remainingLength * Constants.FEET_TO_METERS;
             // For example, a 1 m stretch with a nominal 0.3 m fits 3 steps with 0.1 m left over,
             // giving 0.3 + 0.1/3 = 0.333 m, which is within 0.255 to 0.345 m.
             double calculatedSpacing = nominalSpacingM + (remainingM / estimatedCount);
@@ -173,7 +174,7 @@ namespace Evvilin.Structural.Helpers.Viga
             if (calculatedSpacing > maxSpacingM && estimatedCount > 0)
             {
                 estimatedCount++;
-                calculatedSpacing = availableLength * 0.3048 / estimatedCount;
+                calculatedSpacing = availableLength * Constants.FEET_TO_METERS / estimatedCount;
             }
 
             if (calculatedSpacing < minSpacingM)
@@ -181,7 +182,7 @@ namespace Evvilin.Structural.Helpers.Viga
             else if (calculatedSpacing > maxSpacingM)
                 calculatedSpacing = maxSpacingM;
 
-            double finalSpacingFt = calculatedSpacing * 3.28084;
+            double finalSpacingFt = calculatedSpacing * Constants.METERS_TO_FEET;
             double currentPos = startFt;
 
             for (int i = 0; i < estimatedCount; i++)
