@@ -16,15 +16,15 @@ namespace Core
             {
                 return null;
             }
-            List<CurveLoop> list = new List<CurveLoop>
+            List<CurveLoop> profile = new List<CurveLoop>
             {
                 outerLoop
             };
             if (openings != null)
             {
-                list.AddRange(openings);
+                profile.AddRange(openings);
             }
-            return CreateFloor(document, list, floorTypeId, levelId);
+            return CreateFloor(document, profile, floorTypeId, levelId);
         }
     }
 }

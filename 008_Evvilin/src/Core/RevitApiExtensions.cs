@@ -157,17 +157,17 @@ namespace Core
 
         internal static Rebar CreateFreeFormRebar(Document document, RebarBarType barType, global::Autodesk.Revit.DB.Element host, IList<IList<Curve>> curveGroups, System.Action<string> motivo = null)
         {
-            List<CurveLoop> list = new List<CurveLoop>();
-            foreach (IList<Curve> list2 in curveGroups)
+            List<CurveLoop> loops = new List<CurveLoop>();
+            foreach (IList<Curve> curveGroup in curveGroups)
             {
                 CurveLoop curveLoop = new CurveLoop();
-                foreach (Curve curve in list2)
+                foreach (Curve curve in curveGroup)
                 {
                     curveLoop.Append(curve);
                 }
-                list.Add(curveLoop);
+                loops.Add(curveLoop);
             }
-            RebarFreeFormCreationResult rebarFreeFormCreationResult = Rebar.CreateFreeForm(document, barType, host, list, RebarStyle.Standard);
+            RebarFreeFormCreationResult rebarFreeFormCreationResult = Rebar.CreateFreeForm(document, barType, host, loops, RebarStyle.Standard);
             return (rebarFreeFormCreationResult != null) ? rebarFreeFormCreationResult.Rebar : null;
         }
 

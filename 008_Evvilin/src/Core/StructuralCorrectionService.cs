@@ -376,13 +376,13 @@ namespace Core
                         // If an applied change has no description, a generic resource text is used
                         // as the action.
                         bool cambioAplicado = issueInicio ? aplicarCambioInicio : aplicarCambioFin;
-                        string? accionStrippd = issueInicio ? cambioInicio : cambioFin;
+                        string? accionDelLado = issueInicio ? cambioInicio : cambioFin;
 
                         resultado.Correcciones.Add(new CorreccionAplicada
                         {
                             ElementoId       = issue.ElementoId!.Value,
                             NombreElemento   = elemento.Nombre,
-                            AccionRealizada  = cambioAplicado ? (accionStrippd ?? ResourceStrings.GetString478()) : ResourceStrings.GetString477(),
+                            AccionRealizada  = cambioAplicado ? (accionDelLado ?? ResourceStrings.GetString478()) : ResourceStrings.GetString477(),
                             Exitosa          = cambioAplicado,
                             Nota             = cambioAplicado ? null : ResourceStrings.GetString479()
                         });
