@@ -7,14 +7,12 @@ namespace Core
     {
         public static byte[] ComputeSha256(byte[] data)
         {
-            byte[] hash = SHA256.Create().ComputeHash(data);
-            return hash;
+            return SHA256.Create().ComputeHash(data);
         }
 
         public static string ToHexString(byte[] data)
         {
-            string hex = BitConverter.ToString(data).Replace("-", string.Empty);
-            return hex;
+            return BitConverter.ToString(data).Replace("-", string.Empty);
         }
     }
 }
