@@ -7,7 +7,7 @@ using Xunit;
 namespace Evvilin.Tests.RalnoVan
 {
     /// <summary>The location panel's reading of an element: its level and its nearest grids.</summary>
-    public class Ui3ParamLocTests
+    public class ParamLocTests
     {
         private static Document Modelo()
         {

@@ -8,7 +8,7 @@ using Xunit;
 namespace Evvilin.Tests.RalnoVan
 {
     /// <summary>The grid tool (CmdCrearRejillas): reads the model's axes and builds the grid from the given spacings.</summary>
-    public class Ui2RejillasTests
+    public class RejillasTests
     {
         private const double Pie = 0.3048;
 

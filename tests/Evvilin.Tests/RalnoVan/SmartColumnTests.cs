@@ -6,7 +6,7 @@ using Xunit;
 namespace Evvilin.Tests.RalnoVan
 {
     /// <summary>Smart Column's reading of the picked footings and of the columns already standing on them.</summary>
-    public class Ui3SmartColumnTests
+    public class SmartColumnTests
     {
         private static Category Cat(BuiltInCategory c) => new Category { Id = new ElementId(c) };
 

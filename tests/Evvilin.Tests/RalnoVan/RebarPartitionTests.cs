@@ -11,7 +11,7 @@ using Xunit;
 namespace Evvilin.Tests.RalnoVan
 {
     /// <summary>Rebar numbering and pour partitions as the two commands write them.</summary>
-    public class Ui3RebarPartitionTests
+    public class RebarPartitionTests
     {
         private static Parameter Param(Element e, string name, string? value = null)
         {

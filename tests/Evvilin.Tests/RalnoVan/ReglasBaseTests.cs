@@ -4,7 +4,7 @@ using Xunit;
 namespace Evvilin.Tests.RalnoVan
 {
     /// <summary>The base rules the reinforcement suggestions cite: minimum cover and minimum stirrup diameter.</summary>
-    public class Ui2ReglasBaseTests
+    public class ReglasBaseTests
     {
         [Theory]
         [InlineData(15.9, 8.0)]

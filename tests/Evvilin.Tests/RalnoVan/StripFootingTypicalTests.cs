@@ -8,7 +8,7 @@ using Xunit;
 namespace Evvilin.Tests.RalnoVan
 {
     /// <summary>The strip-footing typical sheet: footings read and grouped by b x h, and the sheet laid out.</summary>
-    public class Ui3StripFootingTypicalTests
+    public class StripFootingTypicalTests
     {
         private const double Mm = 1 / 304.8;
 

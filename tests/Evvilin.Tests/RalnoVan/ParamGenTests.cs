@@ -6,7 +6,7 @@ using Xunit;
 namespace Evvilin.Tests.RalnoVan
 {
     /// <summary>The budget-item mapping's breakdown: a concrete item brings its chapter's formwork and steel items.</summary>
-    public class Ui3ParamGenTests
+    public class ParamGenTests
     {
         private static Partida P(string codigo, string desc) => new Partida { Codigo = codigo, Descripcion = desc };
 

@@ -6,7 +6,7 @@ using Xunit;
 namespace Evvilin.Tests.RalnoVan
 {
     /// <summary>The cut-rebar command's optimisation of the picked bars (millimetres) against 12 m stock.</summary>
-    public class Ui3CutRebarTests
+    public class CutRebarTests
     {
         [Fact]
         public void Picked_lengths_in_mm_pack_into_12_m_bars_with_their_waste()

@@ -7,7 +7,7 @@ using Xunit;
 namespace Evvilin.Tests.RalnoVan
 {
     /// <summary>The progress map (CmdMapaAvance): each element's reinforcement state, counted per category and painted.</summary>
-    public class Ui2MapaAvanceTests
+    public class MapaAvanceTests
     {
         private static FamilyInstance Pieza(Document doc, BuiltInCategory cat, string nombre) =>
             doc.Add(new FamilyInstance { Category = new Category { Id = new ElementId(cat), Name = nombre } });

@@ -9,7 +9,7 @@ using Xunit;
 namespace Evvilin.Tests.RalnoVan
 {
     /// <summary>Rebar numbering's plan: bars of one shape, diameter and length (within the tolerance) share a mark.</summary>
-    public class Ui2RebarNumberingTests
+    public class RebarNumberingTests
     {
         private static Rebar Barra(Document doc, RebarBarType tipo, RebarShape forma, double largoMm, string? marca = null)
         {

@@ -10,7 +10,7 @@ using Xunit;
 namespace Evvilin.Tests.RalnoVan
 {
     /// <summary>The Colorizador's core: groups the bars of a category by a parameter and paints the groups in the view.</summary>
-    public class Ui2ColorizadorTests
+    public class ColorizadorTests
     {
         private static readonly Category Armadura = new Category { Id = new ElementId(BuiltInCategory.OST_Rebar), Name = "Armadura estructural" };
 

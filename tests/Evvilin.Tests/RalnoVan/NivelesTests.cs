@@ -6,7 +6,7 @@ using Xunit;
 namespace Evvilin.Tests.RalnoVan
 {
     /// <summary>The levels window's model side: a planned table of levels applied to the model with its plan views.</summary>
-    public class Ui2NivelesTests
+    public class NivelesTests
     {
         [Fact]
         public void Planned_levels_are_moved_created_deleted_and_get_their_missing_views()
