@@ -344,15 +344,15 @@ namespace LanviRen.TELVIVIO
                 .Select(t => { long n; return long.TryParse(t, out n) ? n : 0L; })
                 .Where(id => id > 0).ToList();
 
-            int n2 = NavisPuente.Seleccionar(doc, lista,
+            int seleccionados = NavisPuente.Seleccionar(doc, lista,
                 string.Equals(modo, "focus", StringComparison.OrdinalIgnoreCase));
             // Recording the requested ids lets SeguirSeleccion ignore this Revit-driven selection
             // when the selected ids match the list.
             _ultimaSeleccion = new HashSet<long>(lista);
 
-            if (n2 <= 0)
+            if (seleccionados <= 0)
                 return (false, "Los elementos no están en el modelo cargado (exporte con Element ID).", 0);
-            return (true, n2 + " elementos seleccionados", n2);
+            return (true, seleccionados + " elementos seleccionados", seleccionados);
         }
 
         private (bool ok, string message, int modelos) LoadModel(string path)
