@@ -10,7 +10,7 @@ using MelmeBex.Models.Metrados.Regional;
 namespace Excavation
 {
     /// <summary>
-    /// Fase 11.2 — Fachada sobre IRegionProfile.
+    /// Fachada sobre IRegionProfile.
     /// Cada propiedad delega al profile inyectado en lugar de hardcodear
     /// "m3"/"PEN"/"03.19.12.". Codigo UI/VM NO debe llamar a Format manual
     /// nunca mas — usa estos wrappers normalizados.
@@ -55,7 +55,7 @@ namespace Excavation
         public string FormworkCode(ElementKind kind) => _p.CostCodes.Encofrado(kind);
         public string SteelCode(ElementKind kind) => _p.CostCodes.Acero(kind);
 
-        /// <summary>Convenience: codigo por disciplina+elemento (Fase 11.3 multi-disciplina).</summary>
+        /// <summary>Convenience: codigo por disciplina+elemento (multi-disciplina).</summary>
         public string MappedCode(Discipline discipline, ElementKind kind)
         {
             // Map is keyed by the element's name from ElementKindNames, not by the enum itself.

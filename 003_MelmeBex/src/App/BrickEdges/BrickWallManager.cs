@@ -276,7 +276,7 @@ namespace App.BrickEdges
             if (e1 != null && muro.GetEntity(e1)?.IsValid() == true) muro.DeleteEntity(e1);
         }
 
-        // ── Motor param&#233;trico ────────────────────────────────────────────────
+        // ── Motor paramétrico ────────────────────────────────────────────────
 
         private static void Procesar(Document doc, UpdaterData data)
         {
