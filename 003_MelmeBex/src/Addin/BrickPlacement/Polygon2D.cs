@@ -28,48 +28,42 @@ public sealed class Polygon2D
 
   /// <summary>
   /// A point is skipped when it lies within 1E-07 of the previously kept point on both axes;
-  /// entries of b beyond a.Count are ignored.
+  /// entries of ys beyond xs.Count are ignored.
   /// </summary>
-  public Polygon2D(IReadOnlyList<double> a, IReadOnlyList<double> b)
+  public Polygon2D(IReadOnlyList<double> xs, IReadOnlyList<double> ys)
   {
-    List<double> doubleList1 = new List<double>(a.Count);
-    List<double> doubleList2 = new List<double>(b.Count);
-    for (int index = 0; index < a.Count; ++index)
+    List<double> keptX = new List<double>(xs.Count);
+    List<double> keptY = new List<double>(ys.Count);
+    for (int index = 0; index < xs.Count; ++index)
     {
-      if (doubleList1.Count <= 0 || Math.Abs(a[index] - doubleList1[doubleList1.Count - 1]) >= 1E-07 || Math.Abs(b[index] - doubleList2[doubleList2.Count - 1]) >= 1E-07)
+      if (keptX.Count <= 0 || Math.Abs(xs[index] - keptX[keptX.Count - 1]) >= 1E-07 || Math.Abs(ys[index] - keptY[keptY.Count - 1]) >= 1E-07)
       {
-        doubleList1.Add(a[index]);
-        doubleList2.Add(b[index]);
+        keptX.Add(xs[index]);
+        keptY.Add(ys[index]);
       }
     }
     // Strips closing points that coincide with the first one, so an explicitly closed input
     // (0,0),(1,0),(1,1),(0,0) keeps only three vertices.
-    while (doubleList1.Count > 1 && Math.Abs(doubleList1[0] - doubleList1[doubleList1.Count - 1]) < 1E-07 && Math.Abs(doubleList2[0] - doubleList2[doubleList2.Count - 1]) < 1E-07)
+    while (keptX.Count > 1 && Math.Abs(keptX[0] - keptX[keptX.Count - 1]) < 1E-07 && Math.Abs(keptY[0] - keptY[keptY.Count - 1]) < 1E-07)
     {
-      List<double> doubleList3;
-      List<double> doubleList4;
-      int index1 = (doubleList3 = doubleList1).Count - 1;
-      doubleList3.RemoveAt(index1);
-      int index2 = (doubleList4 = doubleList2).Count - 1;
-      doubleList4.RemoveAt(index2);
+      keptX.RemoveAt(keptX.Count - 1);
+      keptY.RemoveAt(keptY.Count - 1);
     }
     // Reversing both lists makes the stored order have non-negative signed area, whatever
     // direction the caller supplied.
-    if (Polygon2D.ComputeSignedArea((IReadOnlyList<double>) doubleList1, (IReadOnlyList<double>) doubleList2) < 0.0)
+    if (Polygon2D.ComputeSignedArea(keptX, keptY) < 0.0)
     {
-      doubleList1.Reverse();
-      doubleList2.Reverse();
+      keptX.Reverse();
+      keptY.Reverse();
     }
-    this._x = doubleList1.ToArray();
-    this._y = doubleList2.ToArray();
+    this._x = keptX.ToArray();
+    this._y = keptY.ToArray();
     // With no vertices left the minimums stay at +infinity and the maximums at -infinity, so
     // ContainsPoint returns false for every point.
-    double positiveInfinity1;
-    this._minY = positiveInfinity1 = double.PositiveInfinity;
-    this._minX = positiveInfinity1;
-    double positiveInfinity2;
-    this._maxY = positiveInfinity2 = double.NegativeInfinity;
-    this._maxX = positiveInfinity2;
+    this._minY = double.PositiveInfinity;
+    this._minX = double.PositiveInfinity;
+    this._maxY = double.NegativeInfinity;
+    this._maxX = double.NegativeInfinity;
     for (int index = 0; index < this._x.Length; ++index)
     {
       this._minX = Math.Min(this.MinX, this._x[index]);
@@ -80,31 +74,31 @@ public sealed class Polygon2D
   }
 
   /// <summary>
-  /// Corners go (a,b),(c,b),(c,d),(a,d); if c &lt; a or d &lt; b that runs clockwise and the
+  /// Corners go (x0,y0),(x1,y0),(x1,y1),(x0,y1); if x1 &lt; x0 or y1 &lt; y0 that runs clockwise and the
   /// constructor reverses it.
   /// </summary>
-  public static Polygon2D FromRectangle(double a, double b, double c, double d)
+  public static Polygon2D FromRectangle(double x0, double y0, double x1, double y1)
   {
-    return new Polygon2D((IReadOnlyList<double>) new double[4]
+    return new Polygon2D(new double[4]
     {
-      a,
-      c,
-      c,
-      a
-    }, (IReadOnlyList<double>) new double[4]
+      x0,
+      x1,
+      x1,
+      x0
+    }, new double[4]
     {
-      b,
-      b,
-      d,
-      d
+      y0,
+      y0,
+      y1,
+      y1
     });
   }
 
   public int Cantidad => this._x.Length;
 
-  public double GetVertexX(int a) => this._x[a];
+  public double GetVertexX(int index) => this._x[index];
 
-  public double GetVertexY(int a) => this._y[a];
+  public double GetVertexY(int index) => this._y[index];
 
   public double MinX => this._minX;
 
@@ -122,7 +116,7 @@ public sealed class Polygon2D
 
   public double Area
   {
-    get => Math.Abs(Polygon2D.ComputeSignedArea((IReadOnlyList<double>) this._x, (IReadOnlyList<double>) this._y));
+    get => Math.Abs(Polygon2D.ComputeSignedArea(this._x, this._y));
   }
 
   public double Perimetro
@@ -132,8 +126,8 @@ public sealed class Polygon2D
       double perimetro = 0.0;
       for (int index = 0; index < this._x.Length; ++index)
       {
-        int num = (index + 1) % this._x.Length;
-        perimetro += Math.Sqrt(Polygon2D.Square(this._x[num] - this._x[index]) + Polygon2D.Square(this._y[num] - this._y[index]));
+        int next = (index + 1) % this._x.Length;
+        perimetro += Math.Sqrt(Polygon2D.Square(this._x[next] - this._x[index]) + Polygon2D.Square(this._y[next] - this._y[index]));
       }
       return perimetro;
     }
@@ -143,83 +137,83 @@ public sealed class Polygon2D
   /// Even-odd ray test: counts the edges crossed by a ray from the point in the +X direction, and
   /// an odd count means inside.
   /// </summary>
-  public bool ContainsPoint(double a, double b)
+  public bool ContainsPoint(double x, double y)
   {
-    if (a < this.MinX || a > this.MaxX || b < this.MinY || b > this.MaxY)
+    if (x < this.MinX || x > this.MaxX || y < this.MinY || y > this.MaxY)
       return false;
-    bool flag = false;
+    bool inside = false;
     int index1 = 0;
     int index2 = this._x.Length - 1;
     for (; index1 < this._x.Length; index2 = index1++)
     {
       // The first test requires the edge to straddle the line y = b, which also means the division
       // never runs on a horizontal edge.
-      if (this._y[index1] > b != this._y[index2] > b && a < (this._x[index2] - this._x[index1]) * (b - this._y[index1]) / (this._y[index2] - this._y[index1]) + this._x[index1])
-        flag = !flag;
+      if (this._y[index1] > y != this._y[index2] > y && x < (this._x[index2] - this._x[index1]) * (y - this._y[index1]) / (this._y[index2] - this._y[index1]) + this._x[index1])
+        inside = !inside;
     }
-    return flag;
+    return inside;
   }
 
   /// <summary>
-  /// Returns the shortest distance from (a,b) to any edge and writes the nearest boundary point to
-  /// c and d; an empty polygon throws because vertex 0 is read.
+  /// Returns the shortest distance from (x,y) to any edge and writes the nearest boundary point to
+  /// nearestX and nearestY; an empty polygon throws because vertex 0 is read.
   /// </summary>
-  public double DistanceToBoundary(double a, double b, out double c, out double d)
+  public double DistanceToBoundary(double x, double y, out double nearestX, out double nearestY)
   {
-    double num1 = double.PositiveInfinity;
-    c = this._x[0];
-    d = this._y[0];
+    double minDistSq = double.PositiveInfinity;
+    nearestX = this._x[0];
+    nearestY = this._y[0];
     for (int index = 0; index < this._x.Length; ++index)
     {
-      int num2 = (index + 1) % this._x.Length;
-      double num3 = this._x[index];
-      double num4 = this._y[index];
-      double num5 = this._x[num2] - num3;
-      double num6 = this._y[num2] - num4;
-      double num7 = num5 * num5 + num6 * num6;
+      int next = (index + 1) % this._x.Length;
+      double x0 = this._x[index];
+      double y0 = this._y[index];
+      double dx = this._x[next] - x0;
+      double dy = this._y[next] - y0;
+      double lengthSq = dx * dx + dy * dy;
       // Projects the point onto the edge as a parameter t clamped to [0,1], and a zero-length edge
       // uses its start vertex. Example: edge (0,0)-(2,0) with point (3,1) gives t = 1.5, clamped
       // to 1, so the nearest point is (2,0) at squared distance 2.
-      double num8 = num7 <= 0.0 ? 0.0 : ((a - num3) * num5 + (b - num4) * num6) / num7;
-      if (num8 < 0.0)
-        num8 = 0.0;
-      else if (num8 > 1.0)
-        num8 = 1.0;
-      double num9 = num3 + num8 * num5;
-      double num10 = num4 + num8 * num6;
-      double num11 = Polygon2D.Square(a - num9) + Polygon2D.Square(b - num10);
-      if (num11 < num1)
+      double t = lengthSq <= 0.0 ? 0.0 : ((x - x0) * dx + (y - y0) * dy) / lengthSq;
+      if (t < 0.0)
+        t = 0.0;
+      else if (t > 1.0)
+        t = 1.0;
+      double px = x0 + t * dx;
+      double py = y0 + t * dy;
+      double distSq = Polygon2D.Square(x - px) + Polygon2D.Square(y - py);
+      if (distSq < minDistSq)
       {
-        num1 = num11;
-        c = num9;
-        d = num10;
+        minDistSq = distSq;
+        nearestX = px;
+        nearestY = py;
       }
     }
-    return Math.Sqrt(num1);
+    return Math.Sqrt(minDistSq);
   }
 
-  public double SignedDistanceToBoundary(double a, double b, out double c, out double d)
+  public double SignedDistanceToBoundary(double x, double y, out double nearestX, out double nearestY)
   {
-    double num = this.DistanceToBoundary(a, b, out c, out d);
+    double distance = this.DistanceToBoundary(x, y, out nearestX, out nearestY);
     // Negative inside, positive outside or on a miss of the ray test, using the same magnitude as
     // DistanceToBoundary.
-    return this.ContainsPoint(a, b) ? -num : num;
+    return this.ContainsPoint(x, y) ? -distance : distance;
   }
 
   /// <summary>
   /// Shoelace sum, positive for counter-clockwise order with Y up. For the square
   /// (0,0),(1,0),(1,1),(0,1) the terms are 0, 1, 1, 0, so the sum 2 gives area 1.
   /// </summary>
-  public static double ComputeSignedArea(IReadOnlyList<double> a, IReadOnlyList<double> b)
+  public static double ComputeSignedArea(IReadOnlyList<double> xs, IReadOnlyList<double> ys)
   {
-    double num1 = 0.0;
-    int count = a.Count;
+    double sum = 0.0;
+    int count = xs.Count;
     for (int index = 0; index < count; ++index)
     {
-      int num2 = (index + 1) % count;
-      num1 += a[index] * b[num2] - a[num2] * b[index];
+      int next = (index + 1) % count;
+      sum += xs[index] * ys[next] - xs[next] * ys[index];
     }
-    return num1 / 2.0;
+    return sum / 2.0;
   }
 
   private static double Square(double a) => a * a;
