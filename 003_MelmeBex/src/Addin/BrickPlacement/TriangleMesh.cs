@@ -35,24 +35,24 @@ public sealed class TriangleMesh
   /// </summary>
   public int CountBoundaryEdges()
   {
-    Dictionary<(int, int), int> dictionary = new Dictionary<(int, int), int>();
+    Dictionary<(int, int), int> edgeUses = new Dictionary<(int, int), int>();
     for (int index = 0; index < this.Triangulos.Count; index += 3)
     {
-      for (int key1 = 0; key1 < 3; ++key1)
+      for (int corner = 0; corner < 3; ++corner)
       {
-        int key2 = this.Triangulos[index + key1];
-        int num = this.Triangulos[index + (key1 + 1) % 3];
-        (int, int) key3 = key2 < num ? (key2, num) : (num, key2);
-        dictionary[key3] = dictionary.TryGetValue(key3, out int count) ? count + 1 : 1;
+        int v0 = this.Triangulos[index + corner];
+        int v1 = this.Triangulos[index + (corner + 1) % 3];
+        (int, int) edge = v0 < v1 ? (v0, v1) : (v1, v0);
+        edgeUses[edge] = edgeUses.TryGetValue(edge, out int count) ? count + 1 : 1;
       }
     }
-    int num1 = 0;
-    foreach (int num2 in dictionary.Values)
+    int openEdges = 0;
+    foreach (int uses in edgeUses.Values)
     {
-      if (num2 != 2)
-        ++num1;
+      if (uses != 2)
+        ++openEdges;
     }
-    return num1;
+    return openEdges;
   }
 
   public List<TriangleMesh> SplitIntoComponents()
@@ -65,55 +65,55 @@ public sealed class TriangleMesh
     int[] padre = new int[cantidadTriangulos];
     for (int index = 0; index < cantidadTriangulos; ++index)
       padre[index] = index;
-    Dictionary<(int, int), List<int>> dictionary = new Dictionary<(int, int), List<int>>();
+    Dictionary<(int, int), List<int>> edgeTriangles = new Dictionary<(int, int), List<int>>();
     for (int index = 0; index < cantidadTriangulos; ++index)
     {
       for (int index2 = 0; index2 < 3; ++index2)
       {
-        int num1 = this.Triangulos[3 * index + index2];
-        int num2 = this.Triangulos[3 * index + (index2 + 1) % 3];
-        (int, int) key = num1 < num2 ? (num1, num2) : (num2, num1);
-        List<int> intList;
-        if (!dictionary.TryGetValue(key, out intList))
-          dictionary[key] = intList = new List<int>(2);
-        intList.Add(index);
+        int v0 = this.Triangulos[3 * index + index2];
+        int v1 = this.Triangulos[3 * index + (index2 + 1) % 3];
+        (int, int) key = v0 < v1 ? (v0, v1) : (v1, v0);
+        List<int> triangles;
+        if (!edgeTriangles.TryGetValue(key, out triangles))
+          edgeTriangles[key] = triangles = new List<int>(2);
+        triangles.Add(index);
       }
     }
     // Only edges shared by exactly two triangles join them, so border edges and edges with three
     // or more triangles connect nothing, and such meshes come out split.
-    foreach (List<int> intList in dictionary.Values)
+    foreach (List<int> triangles in edgeTriangles.Values)
     {
-      if (intList.Count == 2)
-        Union(intList[0], intList[1]);
+      if (triangles.Count == 2)
+        Union(triangles[0], triangles[1]);
     }
     // For each root this keeps the component mesh and a map from old to new vertex index, so a
     // vertex is copied once into every component that uses it.
-    Dictionary<int, TriangleMesh> dictionary1 = new Dictionary<int, TriangleMesh>();
-    Dictionary<int, Dictionary<int, int>> dictionary2 = new Dictionary<int, Dictionary<int, int>>();
+    Dictionary<int, TriangleMesh> components = new Dictionary<int, TriangleMesh>();
+    Dictionary<int, Dictionary<int, int>> vertexMaps = new Dictionary<int, Dictionary<int, int>>();
     for (int index3 = 0; index3 < cantidadTriangulos; ++index3)
     {
       int key = Find(index3);
       TriangleMesh component;
-      if (!dictionary1.TryGetValue(key, out component))
+      if (!components.TryGetValue(key, out component))
       {
-        dictionary1[key] = component = new TriangleMesh();
-        dictionary2[key] = new Dictionary<int, int>();
+        components[key] = component = new TriangleMesh();
+        vertexMaps[key] = new Dictionary<int, int>();
       }
-      Dictionary<int, int> dictionary3 = dictionary2[key];
+      Dictionary<int, int> vertexMap = vertexMaps[key];
       for (int index4 = 0; index4 < 3; ++index4)
       {
-        int num = this.Triangulos[3 * index3 + index4];
-        int index5;
-        if (!dictionary3.TryGetValue(num, out index5))
+        int oldIndex = this.Triangulos[3 * index3 + index4];
+        int newIndex;
+        if (!vertexMap.TryGetValue(oldIndex, out newIndex))
         {
-          index5 = component.Vertices.Count;
-          component.Vertices.Add(this.Vertices[num]);
-          dictionary3[num] = index5;
+          newIndex = component.Vertices.Count;
+          component.Vertices.Add(this.Vertices[oldIndex]);
+          vertexMap[oldIndex] = newIndex;
         }
-        component.Triangulos.Add(index5);
+        component.Triangulos.Add(newIndex);
       }
     }
-    return new List<TriangleMesh>((IEnumerable<TriangleMesh>) dictionary1.Values);
+    return new List<TriangleMesh>(components.Values);
 
     // Path halving: each step points the node at its grandparent, which shortens later lookups.
     int Find(int A)
@@ -126,11 +126,11 @@ public sealed class TriangleMesh
     // No rank is kept; the first root is simply hung under the second.
     void Union(int A, int B)
     {
-      int num1 = Find(A);
-      int num2 = Find(B);
-      if (num1 == num2)
+      int rootA = Find(A);
+      int rootB = Find(B);
+      if (rootA == rootB)
         return;
-      padre[num1] = num2;
+      padre[rootA] = rootB;
     }
   }
 
@@ -144,112 +144,112 @@ public sealed class TriangleMesh
   public void SeparateNonManifoldVertices()
   {
     int cantidadTriangulos = this.CantidadTriangulos;
-    Dictionary<int, List<int>> dictionary = new Dictionary<int, List<int>>();
-    for (int key1 = 0; key1 < cantidadTriangulos; ++key1)
+    Dictionary<int, List<int>> vertexTriangles = new Dictionary<int, List<int>>();
+    for (int triangle = 0; triangle < cantidadTriangulos; ++triangle)
     {
       for (int index = 0; index < 3; ++index)
       {
-        int key2 = this.Triangulos[3 * key1 + index];
-        List<int> intList;
-        if (!dictionary.TryGetValue(key2, out intList))
-          dictionary[key2] = intList = new List<int>(6);
-        intList.Add(key1);
+        int vertexIndex = this.Triangulos[3 * triangle + index];
+        List<int> triangles;
+        if (!vertexTriangles.TryGetValue(vertexIndex, out triangles))
+          vertexTriangles[vertexIndex] = triangles = new List<int>(6);
+        triangles.Add(triangle);
       }
     }
-    foreach (KeyValuePair<int, List<int>> keyValuePair in dictionary)
+    foreach (KeyValuePair<int, List<int>> vertexEntry in vertexTriangles)
     {
-      int key1 = keyValuePair.Key;
-      List<int> related = keyValuePair.Value;
+      int vertexIndex = vertexEntry.Key;
+      List<int> related = vertexEntry.Value;
       if (related.Count >= 2)
       {
-        Dictionary<int, int> dictionary1 = new Dictionary<int, int>();
-        int num1 = 0;
-        foreach (int key2 in related)
+        Dictionary<int, int> groupOf = new Dictionary<int, int>();
+        int groupCount = 0;
+        foreach (int seed in related)
         {
-          if (!dictionary1.ContainsKey(key2))
+          if (!groupOf.ContainsKey(seed))
           {
             Stack<int> intStack = new Stack<int>();
-            intStack.Push(key2);
-            dictionary1[key2] = num1;
+            intStack.Push(seed);
+            groupOf[seed] = groupCount;
             while (intStack.Count > 0)
             {
               int tri = intStack.Pop();
-              foreach (int num2 in related)
+              foreach (int other in related)
               {
-                if (!dictionary1.ContainsKey(num2))
+                if (!groupOf.ContainsKey(other))
                 {
-                  // A second shared vertex means the two triangles share an edge ending at key1.
-                  int key3 = this.FindSharedVertex(tri, num2, key1);
-                  if (key3 >= 0)
+                  // A second shared vertex means the two triangles share an edge ending at vertexIndex.
+                  int sharedVertex = this.FindSharedVertex(tri, other, vertexIndex);
+                  if (sharedVertex >= 0)
                   {
-                    // Counting the triangles around key1 that hold that other vertex keeps an edge
+                    // Counting the triangles around vertexIndex that hold that other vertex keeps an edge
                     // with three or more triangles from merging groups.
-                    int num3 = 0;
-                    foreach (int num4 in related)
+                    int sharing = 0;
+                    foreach (int candidate in related)
                     {
-                      if (this.ContainsVertex(num4, key3))
-                        ++num3;
+                      if (this.ContainsVertex(candidate, sharedVertex))
+                        ++sharing;
                     }
-                    if (num3 == 2)
+                    if (sharing == 2)
                     {
-                      dictionary1[num2] = num1;
-                      intStack.Push(num2);
+                      groupOf[other] = groupCount;
+                      intStack.Push(other);
                     }
                   }
                 }
               }
             }
-            ++num1;
+            ++groupCount;
           }
         }
         // Only when two or more groups exist is anything changed; a single fan around the vertex
         // is left as it is.
-        if (num1 >= 2)
+        if (groupCount >= 2)
         {
-          int[] numArray = new int[num1];
-          numArray[0] = key1;
-          Vertex3D vert = this.Vertices[key1];
-          for (int index1 = 1; index1 < num1; ++index1)
+          int[] groupVertex = new int[groupCount];
+          groupVertex[0] = vertexIndex;
+          Vertex3D vert = this.Vertices[vertexIndex];
+          for (int index1 = 1; index1 < groupCount; ++index1)
           {
-            double num2 = 0.0;
-            double num3 = 0.0;
-            double num4 = 0.0;
-            int num5 = 0;
-            foreach (KeyValuePair<int, int> keyValuePair1 in dictionary1)
+            double sumX = 0.0;
+            double sumY = 0.0;
+            double sumZ = 0.0;
+            int cornerCount = 0;
+            foreach (KeyValuePair<int, int> groupEntry in groupOf)
             {
-              if (keyValuePair1.Value == index1)
+              if (groupEntry.Value == index1)
               {
                 for (int index2 = 0; index2 < 3; ++index2)
                 {
-                  Vertex3D vertex = this.Vertices[this.Triangulos[3 * keyValuePair1.Key + index2]];
-                  num2 += vertex.X;
-                  num3 += vertex.Y;
-                  num4 += vertex.Z;
-                  ++num5;
+                  Vertex3D vertex = this.Vertices[this.Triangulos[3 * groupEntry.Key + index2]];
+                  sumX += vertex.X;
+                  sumY += vertex.Y;
+                  sumZ += vertex.Z;
+                  ++cornerCount;
                 }
               }
             }
-            double num6 = num2 / (double) num5 - vert.X;
-            double num7 = num3 / (double) num5 - vert.Y;
-            double num8 = num4 / (double) num5 - vert.Z;
-            double num9 = Math.Sqrt(num6 * num6 + num7 * num7 + num8 * num8);
+            double dx = sumX / (double) cornerCount - vert.X;
+            double dy = sumY / (double) cornerCount - vert.Y;
+            double dz = sumZ / (double) cornerCount - vert.Z;
+            double distance = Math.Sqrt(dx * dx + dy * dy + dz * dz);
             // The offset length is min(0.003, distance/3) toward the group's average corner.
             // Example: an average 0.03 away moves the copy by min(0.003, 0.01) = 0.003. An average
             // within 1E-09 gives no offset, so the copy lands exactly on the original.
-            double num10 = num9 > 1E-09 ? Math.Min(0.003, num9 / 3.0) / num9 : 0.0;
-            numArray[index1] = this.Vertices.Count;
-            this.Vertices.Add(new Vertex3D(vert.X + num6 * num10, vert.Y + num7 * num10, vert.Z + num8 * num10));
+            double scale = distance > 1E-09 ? Math.Min(0.003, distance / 3.0) / distance : 0.0;
+            groupVertex[index1] = this.Vertices.Count;
+            this.Vertices.Add(new Vertex3D(vert.X + dx * scale, vert.Y + dy * scale, vert.Z + dz * scale));
           }
-          // Rewrites key1 to the group's new index in every triangle outside group 0; group 0
+          // Rewrites vertexIndex to the group's new index in every triangle outside group 0; group 0
           // keeps the original index.
-          foreach (KeyValuePair<int, int> keyValuePair1 in dictionary1)
+          foreach (KeyValuePair<int, int> groupEntry in groupOf)
           {
-            if (keyValuePair1.Value != 0)
+            if (groupEntry.Value != 0)
             {
               for (int index = 0; index < 3; ++index)
               {
-                if (this.Triangulos[3 * keyValuePair1.Key + index] == key1)
-                  this.Triangulos[3 * keyValuePair1.Key + index] = numArray[keyValuePair1.Value];
+                if (this.Triangulos[3 * groupEntry.Key + index] == vertexIndex)
+                  this.Triangulos[3 * groupEntry.Key + index] = groupVertex[groupEntry.Value];
               }
             }
           }
@@ -266,15 +266,15 @@ public sealed class TriangleMesh
   /// </summary>
   public double ComputeVolume()
   {
-    double num = 0.0;
+    double sum = 0.0;
     for (int index = 0; index < this.Triangulos.Count; index += 3)
     {
       Vertex3D vertex1 = this.Vertices[this.Triangulos[index]];
       Vertex3D vertex2 = this.Vertices[this.Triangulos[index + 1]];
       Vertex3D vertex3 = this.Vertices[this.Triangulos[index + 2]];
-      num += vertex1.X * (vertex2.Y * vertex3.Z - vertex2.Z * vertex3.Y) - vertex1.Y * (vertex2.X * vertex3.Z - vertex2.Z * vertex3.X) + vertex1.Z * (vertex2.X * vertex3.Y - vertex2.Y * vertex3.X);
+      sum += vertex1.X * (vertex2.Y * vertex3.Z - vertex2.Z * vertex3.Y) - vertex1.Y * (vertex2.X * vertex3.Z - vertex2.Z * vertex3.X) + vertex1.Z * (vertex2.X * vertex3.Y - vertex2.Y * vertex3.X);
     }
-    return num / 6.0;
+    return sum / 6.0;
   }
 
   private bool ContainsVertex(int tri, int idx)
@@ -290,13 +290,13 @@ public sealed class TriangleMesh
   {
     for (int index1 = 0; index1 < 3; ++index1)
     {
-      int num = this.Triangulos[3 * t1 + index1];
-      if (num != exclude)
+      int vertex = this.Triangulos[3 * t1 + index1];
+      if (vertex != exclude)
       {
         for (int index2 = 0; index2 < 3; ++index2)
         {
-          if (this.Triangulos[3 * t2 + index2] == num)
-            return num;
+          if (this.Triangulos[3 * t2 + index2] == vertex)
+            return vertex;
         }
       }
     }
