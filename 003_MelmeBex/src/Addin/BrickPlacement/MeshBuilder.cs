@@ -17,43 +17,43 @@ public static class MeshBuilder
   /// Pieces with fewer than three points are skipped. The fan from point 0 covers a piece exactly
   /// only when the piece is convex in plan.
   /// </summary>
-  public static TriangleMesh BuildMesh(IReadOnlyList<SurfacePiece> a, double b = 0.0015)
+  public static TriangleMesh BuildMesh(IReadOnlyList<SurfacePiece> pieces, double tolerance = 0.0015)
   {
     TriangleMesh output = new TriangleMesh();
-    MeshBuilder.VertexHashGrid comparer = new MeshBuilder.VertexHashGrid(output.Vertices, b);
+    MeshBuilder.VertexHashGrid comparer = new MeshBuilder.VertexHashGrid(output.Vertices, tolerance);
     List<int[]> faces = new List<int[]>();
-    foreach (SurfacePiece valor in a)
+    foreach (SurfacePiece piece in pieces)
     {
-      int num1 = valor.X.Length;
-      if (num1 >= 3)
+      int vertexCount = piece.X.Length;
+      if (vertexCount >= 3)
       {
         // Pieces with negative signed area are read backwards, so every Arriba fan winds
         // counter-clockwise seen from above and every Abajo fan, with its order swapped, winds the
         // other way.
-        bool flag = MeshBuilder.SignedArea(valor.X, valor.Y) > 0.0;
-        int[] numArray1 = new int[num1];
-        int[] numArray2 = new int[num1];
-        for (int index = 0; index < num1; ++index)
+        bool counterClockwise = MeshBuilder.SignedArea(piece.X, piece.Y) > 0.0;
+        int[] top = new int[vertexCount];
+        int[] bottom = new int[vertexCount];
+        for (int index = 0; index < vertexCount; ++index)
         {
-          int num2 = flag ? index : num1 - 1 - index;
+          int source = counterClockwise ? index : vertexCount - 1 - index;
           // Welding gives one index to a point shared by neighbouring pieces, and also to a point
           // whose Arriba and Abajo heights lie within the tolerance.
-          numArray1[index] = comparer.GetOrAddVertex(valor.X[num2], valor.Y[num2], valor.Arriba[num2]);
-          numArray2[index] = comparer.GetOrAddVertex(valor.X[num2], valor.Y[num2], valor.Abajo[num2]);
+          top[index] = comparer.GetOrAddVertex(piece.X[source], piece.Y[source], piece.Arriba[source]);
+          bottom[index] = comparer.GetOrAddVertex(piece.X[source], piece.Y[source], piece.Abajo[source]);
         }
-        for (int index = 1; index + 1 < num1; ++index)
+        for (int index = 1; index + 1 < vertexCount; ++index)
         {
           faces.Add(new int[3]
           {
-            numArray1[0],
-            numArray1[index],
-            numArray1[index + 1]
+            top[0],
+            top[index],
+            top[index + 1]
           });
           faces.Add(new int[3]
           {
-            numArray2[0],
-            numArray2[index + 1],
-            numArray2[index]
+            bottom[0],
+            bottom[index + 1],
+            bottom[index]
           });
         }
       }
@@ -66,93 +66,93 @@ public static class MeshBuilder
     faces = MeshBuilder.RemoveOppositePairs(faces);
     // Directed edges: in a closed, consistently wound surface every edge (u,v) has a twin (v,u).
     HashSet<(int, int)> edges = new HashSet<(int, int)>();
-    foreach (int[] numArray in faces)
+    foreach (int[] face in faces)
     {
       for (int index = 0; index < 3; ++index)
-        edges.Add((numArray[index], numArray[(index + 1) % 3]));
+        edges.Add((face[index], face[(index + 1) % 3]));
     }
-    List<int[]> intArrayList = new List<int[]>();
+    List<int[]> patches = new List<int[]>();
     foreach ((int, int) key in edges)
     {
-      int item1 = key.Item1;
-      int item2 = key.Item2;
+      int u = key.Item1;
+      int v = key.Item2;
       // An edge without its reverse is an open border. The gap is closed with up to two triangles
       // when one end has a lower vertex at the same plan spot and the lowered edge (bottom of v,
       // bottom of u) exists.
-      if (!edges.Contains((item2, item1)))
+      if (!edges.Contains((v, u)))
       {
-        int a1 = comparer.FindBottomVertex(item1);
-        int num = comparer.FindBottomVertex(item2);
-        if (a1 != item1 || num != item2)
+        int bottomU = comparer.FindBottomVertex(u);
+        int bottomV = comparer.FindBottomVertex(v);
+        if (bottomU != u || bottomV != v)
         {
-          if (edges.Contains((num, a1)))
+          if (edges.Contains((bottomV, bottomU)))
           {
             // When one end is already its own bottom vertex the quad collapses, and one triangle
             // is enough.
-            if (a1 != item1)
-              intArrayList.Add(new int[3]
+            if (bottomU != u)
+              patches.Add(new int[3]
               {
-                item1,
-                a1,
-                num
+                u,
+                bottomU,
+                bottomV
               });
-            if (num != item2)
-              intArrayList.Add(new int[3]
+            if (bottomV != v)
+              patches.Add(new int[3]
               {
-                item1,
-                num,
-                item2
+                u,
+                bottomV,
+                v
               });
           }
         }
       }
     }
-    faces.AddRange((IEnumerable<int[]>) intArrayList);
+    faces.AddRange(patches);
     // Patch triangles can still repeat a vertex, so they are filtered as the faces are copied.
-    foreach (int[] a2 in faces)
+    foreach (int[] face in faces)
     {
-      if (!MeshBuilder.IsDegenerate(a2))
+      if (!MeshBuilder.IsDegenerate(face))
       {
-        output.Triangulos.Add(a2[0]);
-        output.Triangulos.Add(a2[1]);
-        output.Triangulos.Add(a2[2]);
+        output.Triangulos.Add(face[0]);
+        output.Triangulos.Add(face[1]);
+        output.Triangulos.Add(face[2]);
       }
     }
     return output;
   }
 
-  private static bool IsDegenerate(int[] a) => a[0] == a[1] || a[1] == a[2] || a[0] == a[2];
+  private static bool IsDegenerate(int[] face) => face[0] == face[1] || face[1] == face[2] || face[0] == face[2];
 
   /// <summary>
   /// Groups faces by their sorted vertex triple. Within each group, every face is paired with the
   /// first later unpaired face of opposite winding, and both are marked for removal. Duplicates
   /// with the same winding and an unpaired odd face stay.
   /// </summary>
-  private static List<int[]> RemoveOppositePairs(List<int[]> a)
+  private static List<int[]> RemoveOppositePairs(List<int[]> faces)
   {
-    Dictionary<(int, int, int), List<int>> dictionary = new Dictionary<(int, int, int), List<int>>();
-    for (int index = 0; index < a.Count; ++index)
+    Dictionary<(int, int, int), List<int>> groups = new Dictionary<(int, int, int), List<int>>();
+    for (int index = 0; index < faces.Count; ++index)
     {
-      (int, int, int) key = MeshBuilder.SortedKey(a[index]);
-      List<int> intList;
-      if (!dictionary.TryGetValue(key, out intList))
-        dictionary[key] = intList = new List<int>(2);
-      intList.Add(index);
+      (int, int, int) key = MeshBuilder.SortedKey(faces[index]);
+      List<int> group;
+      if (!groups.TryGetValue(key, out group))
+        groups[key] = group = new List<int>(2);
+      group.Add(index);
     }
-    bool[] flagArray = new bool[a.Count];
-    foreach (List<int> intList1 in dictionary.Values)
+    bool[] removed = new bool[faces.Count];
+    foreach (List<int> group in groups.Values)
     {
-      if (intList1.Count >= 2)
+      if (group.Count >= 2)
       {
-        for (int index1 = 0; index1 < intList1.Count; ++index1)
+        for (int index1 = 0; index1 < group.Count; ++index1)
         {
-          if (!flagArray[intList1[index1]])
+          if (!removed[group[index1]])
           {
-            for (int index2 = index1 + 1; index2 < intList1.Count; ++index2)
+            for (int index2 = index1 + 1; index2 < group.Count; ++index2)
             {
-              if (!flagArray[intList1[index2]] && MeshBuilder.AreOpposite(a[intList1[index1]], a[intList1[index2]]))
+              if (!removed[group[index2]] && MeshBuilder.AreOpposite(faces[group[index1]], faces[group[index2]]))
               {
-                flagArray[intList1[index1]] = flagArray[intList1[index2]] = true;
+                removed[group[index1]] = removed[group[index2]] = true;
                 break;
               }
             }
@@ -160,42 +160,42 @@ public static class MeshBuilder
         }
       }
     }
-    List<int[]> intArrayList = new List<int[]>(a.Count);
-    for (int index = 0; index < a.Count; ++index)
+    List<int[]> kept = new List<int[]>(faces.Count);
+    for (int index = 0; index < faces.Count; ++index)
     {
-      if (!flagArray[index])
-        intArrayList.Add(a[index]);
+      if (!removed[index])
+        kept.Add(faces[index]);
     }
-    return intArrayList;
+    return kept;
   }
 
   /// <summary>
   /// Three compare-swaps sort ascending: (9,5,2) becomes (5,9,2), then (5,2,9), then (2,5,9).
   /// </summary>
-  private static (int, int, int) SortedKey(int[] c)
+  private static (int, int, int) SortedKey(int[] face)
   {
-    int num1 = c[0];
-    int num2 = c[1];
-    int num3 = c[2];
-    if (num1 > num2)
+    int first = face[0];
+    int second = face[1];
+    int third = face[2];
+    if (first > second)
     {
-      int num4 = num2;
-      num2 = num1;
-      num1 = num4;
+      int swap = second;
+      second = first;
+      first = swap;
     }
-    if (num2 > num3)
+    if (second > third)
     {
-      int num5 = num3;
-      num3 = num2;
-      num2 = num5;
+      int swap = third;
+      third = second;
+      second = swap;
     }
-    if (num1 > num2)
+    if (first > second)
     {
-      int num6 = num2;
-      num2 = num1;
-      num1 = num6;
+      int swap = second;
+      second = first;
+      first = swap;
     }
-    return (num1, num2, num3);
+    return (first, second, third);
   }
 
   /// <summary>
@@ -215,15 +215,15 @@ public static class MeshBuilder
   /// <summary>
   /// Same shoelace sum as Polygon2D.ComputeSignedArea, taken over arrays.
   /// </summary>
-  private static double SignedArea(double[] a, double[] b)
+  private static double SignedArea(double[] xs, double[] ys)
   {
-    double num = 0.0;
-    for (int index = 0; index < a.Length; ++index)
+    double sum = 0.0;
+    for (int index = 0; index < xs.Length; ++index)
     {
-      int index1 = (index + 1) % a.Length;
-      num += a[index] * b[index1] - a[index1] * b[index];
+      int next = (index + 1) % xs.Length;
+      sum += xs[index] * ys[next] - xs[next] * ys[index];
     }
-    return num / 2.0;
+    return sum / 2.0;
   }
 
   /// <summary>
@@ -238,10 +238,10 @@ public static class MeshBuilder
     private readonly List<Vertex3D> _vertices;
     private readonly double _tol;
 
-    public VertexHashGrid(List<Vertex3D> a, double b)
+    public VertexHashGrid(List<Vertex3D> vertices, double tolerance)
     {
-      this._vertices = a;
-      this._tol = b;
+      this._vertices = vertices;
+      this._tol = tolerance;
     }
 
     /// <summary>
@@ -250,77 +250,77 @@ public static class MeshBuilder
     /// distance 1E-06 ≤ 2.25E-06. Matching is not transitive, so a later point at 0.002 gets its
     /// own index.
     /// </summary>
-    public int GetOrAddVertex(double a, double b, double c)
+    public int GetOrAddVertex(double x, double y, double z)
     {
-      long num1 = (long) Math.Floor(a / this._tol);
-      long num2 = (long) Math.Floor(b / this._tol);
-      long num3 = (long) Math.Floor(c / this._tol);
-      double num4 = this._tol * this._tol;
-      for (long key1 = num1 - 1L; key1 <= num1 + 1L; ++key1)
+      long cx = (long) Math.Floor(x / this._tol);
+      long cy = (long) Math.Floor(y / this._tol);
+      long cz = (long) Math.Floor(z / this._tol);
+      double tolSq = this._tol * this._tol;
+      for (long i = cx - 1L; i <= cx + 1L; ++i)
       {
-        for (long key2 = num2 - 1L; key2 <= num2 + 1L; ++key2)
+        for (long j = cy - 1L; j <= cy + 1L; ++j)
         {
-          for (long key3 = num3 - 1L; key3 <= num3 + 1L; ++key3)
+          for (long k = cz - 1L; k <= cz + 1L; ++k)
           {
-            List<int> intList;
-            if (this._celdas.TryGetValue((key1, key2, key3), out intList))
+            List<int> bucket;
+            if (this._celdas.TryGetValue((i, j, k), out bucket))
             {
-              foreach (int key4 in intList)
+              foreach (int candidate in bucket)
               {
-                Vertex3D vertex = this._vertices[key4];
-                if ((vertex.X - a) * (vertex.X - a) + (vertex.Y - b) * (vertex.Y - b) + (vertex.Z - c) * (vertex.Z - c) <= num4)
-                  return key4;
+                Vertex3D vertex = this._vertices[candidate];
+                if ((vertex.X - x) * (vertex.X - x) + (vertex.Y - y) * (vertex.Y - y) + (vertex.Z - z) * (vertex.Z - z) <= tolSq)
+                  return candidate;
               }
             }
           }
         }
       }
       int count = this._vertices.Count;
-      this._vertices.Add(new Vertex3D(a, b, c));
-      MeshBuilder.VertexHashGrid.AddToCell<(long, long, long)>(this._celdas, (num1, num2, num3), count);
-      MeshBuilder.VertexHashGrid.AddToCell<(long, long)>(this._planta, (num1, num2), count);
+      this._vertices.Add(new Vertex3D(x, y, z));
+      MeshBuilder.VertexHashGrid.AddToCell<(long, long, long)>(this._celdas, (cx, cy, cz), count);
+      MeshBuilder.VertexHashGrid.AddToCell<(long, long)>(this._planta, (cx, cy), count);
       return count;
     }
 
     /// <summary>
-    /// Among vertices within _tol of vertex a in plan, returns the one with the smallest Z, or a
-    /// itself when nothing is strictly lower.
+    /// Among vertices within _tol of vertex vertexIndex in plan, returns the one with the smallest Z, or
+    /// vertexIndex itself when nothing is strictly lower.
     /// </summary>
-    public int FindBottomVertex(int a)
+    public int FindBottomVertex(int vertexIndex)
     {
-      Vertex3D vertex1 = this._vertices[a];
-      long num1 = (long) Math.Floor(vertex1.X / this._tol);
-      long num2 = (long) Math.Floor(vertex1.Y / this._tol);
-      double num3 = this._tol * this._tol;
-      int key1 = a;
-      for (long key2 = num1 - 1L; key2 <= num1 + 1L; ++key2)
+      Vertex3D origin = this._vertices[vertexIndex];
+      long cx = (long) Math.Floor(origin.X / this._tol);
+      long cy = (long) Math.Floor(origin.Y / this._tol);
+      double tolSq = this._tol * this._tol;
+      int lowest = vertexIndex;
+      for (long i = cx - 1L; i <= cx + 1L; ++i)
       {
-        for (long key3 = num2 - 1L; key3 <= num2 + 1L; ++key3)
+        for (long j = cy - 1L; j <= cy + 1L; ++j)
         {
-          List<int> intList;
-          if (this._planta.TryGetValue((key2, key3), out intList))
+          List<int> bucket;
+          if (this._planta.TryGetValue((i, j), out bucket))
           {
-            foreach (int index in intList)
+            foreach (int index in bucket)
             {
-              Vertex3D vertex2 = this._vertices[index];
-              if ((vertex2.X - vertex1.X) * (vertex2.X - vertex1.X) + (vertex2.Y - vertex1.Y) * (vertex2.Y - vertex1.Y) <= num3)
+              Vertex3D other = this._vertices[index];
+              if ((other.X - origin.X) * (other.X - origin.X) + (other.Y - origin.Y) * (other.Y - origin.Y) <= tolSq)
               {
-                if (vertex2.Z < this._vertices[key1].Z)
-                  key1 = index;
+                if (other.Z < this._vertices[lowest].Z)
+                  lowest = index;
               }
             }
           }
         }
       }
-      return key1;
+      return lowest;
     }
 
-    private static void AddToCell<T>(Dictionary<T, List<int>> a, T b, int c)
+    private static void AddToCell<T>(Dictionary<T, List<int>> cells, T key, int index)
     {
-      List<int> intList;
-      if (!a.TryGetValue(b, out intList))
-        a[b] = intList = new List<int>(2);
-      intList.Add(c);
+      List<int> bucket;
+      if (!cells.TryGetValue(key, out bucket))
+        cells[key] = bucket = new List<int>(2);
+      bucket.Add(index);
     }
   }
 }
