@@ -262,17 +262,17 @@ namespace ContractDocuments
                     GraficoCategoria g = ViewColorRules.BuildCategoryGraphics(perfil, entrada.Info);
                     // Filter rows carry their single filter id at Ids[0]; every other row goes
                     // through ApplyCategory with the category and all its subcategories.
-                    int num = (entrada.Info.Pestana == PestanaVista.Filtros) ? ApplyFilter(vista, entrada.Ids[0], g, recursos, sesion) : ApplyCategory(vista, entrada.Ids, g, recursos, sesion);
+                    int cambios = (entrada.Info.Pestana == PestanaVista.Filtros) ? ApplyFilter(vista, entrada.Ids[0], g, recursos, sesion) : ApplyCategory(vista, entrada.Ids, g, recursos, sesion);
                     // A negative count means nothing could be changed. TemplateBlocked is ORed, so
                     // one blocked row is enough to report it, and the row adds nothing to the
                     // counts. Example: counts 3, -1, 0 give CategoriesAffected 2 and Cambios 3.
-                    if (num < 0) // no se pudo modificar; puede que la plantilla de vista la cierre
+                    if (cambios < 0) // no se pudo modificar; puede que la plantilla de vista la cierre
                     {
                         resultado.TemplateBlocked |= IsLockedByTemplate(vista);
                         continue;
                     }
                     resultado.CategoriesAffected++;
-                    resultado.Cambios += num;
+                    resultado.Cambios += cambios;
                 }
                 // Commit is reached only if no exception escaped the loop. Otherwise the finally
                 // block disposes the transaction without committing, and Segundos stays unset.
@@ -298,7 +298,7 @@ namespace ContractDocuments
             if (!_sesiones.TryGetValue(doc, out sesion)) return 0;
 
             ElementId id = vista.Id;
-            int num = 0;
+            int restauradas = 0;
             Transaction transaction = new Transaction(doc, Lang.Get(StringTable.GetCachedString4003()));
             try
             {
@@ -315,7 +315,7 @@ namespace ContractDocuments
                         vista.SetCategoryOverrides(par.Key.Item2, par.Value);
                     }, StringTable.GetCachedString4004());
                     sesion.Categorias.Remove(par.Key);
-                    num++;
+                    restauradas++;
                 }
                 // Hidden states are restored but not counted. The result counts one per saved
                 // category or subcategory id and one per filter; for example, a category with two
@@ -338,7 +338,7 @@ namespace ContractDocuments
                         vista.SetFilterVisibility(par3.Key.Item2, par3.Value.Item2);
                     }, StringTable.GetCachedString4006());
                     sesion.Filtros.Remove(par3.Key);
-                    num++;
+                    restauradas++;
                 }
                 // El mismo criterio que en las categorías: revertir solo si tengo memoria del valor inicial
                 if (sesion.Vistas.TryGetValue(id, out System.ValueTuple<ViewDetailLevel, DisplayStyle> original))
@@ -359,7 +359,7 @@ namespace ContractDocuments
                 }
 
                 transaction.Commit();
-                return num;
+                return restauradas;
             }
             finally
             {
@@ -406,9 +406,9 @@ namespace ContractDocuments
         /// </summary>
         private static int ApplyCategory(View vista, List<ElementId> ids, GraficoCategoria row, PatternLookup recursos, ViewSession sesion)
         {
-            // num starts at -1 and becomes 0 once any id gets past reading its current overrides.
+            // cambios starts at -1 and becomes 0 once any id gets past reading its current overrides.
             // So -1 is returned only when every id threw before that point.
-            int num = -1;
+            int cambios = -1;
             // One override object and its signature are built once and shared by all ids.
             // Categories pass no original, so they never start from the existing graphics.
             OverrideGraphicSettings ogs = BuildOverrides(row, recursos, null);
@@ -422,14 +422,14 @@ namespace ContractDocuments
                     // El original se guarda solo la primera vez.
                     OverrideGraphicSettings original = vista.GetCategoryOverrides(eid);
                     if (!sesion.Categorias.ContainsKey(kvp)) sesion.Categorias[kvp] = original;
-                    if (num < 0) num = 0;
-                    // Writing only when the signature differs keeps num equal to real changes.
+                    if (cambios < 0) cambios = 0;
+                    // Writing only when the signature differs keeps cambios equal to real changes.
                     // Example: a subcategory that already matches adds nothing, while a parent
                     // still at defaults adds 1.
                     if (Signature(original) != firma)
                     {
                         vista.SetCategoryOverrides(eid, ogs);
-                        num++;
+                        cambios++;
                     }
                     // Visibility is handled only for index 0, the parent category, and only when
                     // the view allows hiding it.
@@ -444,11 +444,11 @@ namespace ContractDocuments
                     // The category ends hidden if it was hidden originally or the row is not
                     // visible, so the profile can hide a category but never shows one that started
                     // hidden. Example: originally shown with Visible false gives true, hidden.
-                    bool flag = visible || !row.Visible;
-                    if (vista.GetCategoryHidden(eid) != flag)
+                    bool oculta = visible || !row.Visible;
+                    if (vista.GetCategoryHidden(eid) != oculta)
                     {
-                        vista.SetCategoryHidden(eid, flag);
-                        num++;
+                        vista.SetCategoryHidden(eid, oculta);
+                        cambios++;
                     }
                 }
                 catch (Exception e)
@@ -457,7 +457,7 @@ namespace ContractDocuments
                     ErrorLogger.LogException(StringTable.DecodedString277(), StringTable.GetCachedString4011(), e);
                 }
             }
-            return num;
+            return cambios;
         }
 
         /// <summary>Un único filtro: sustituye sus gráficos y su visibilidad. Devuelve los cambios hechos, o -1 si falla.</summary>
@@ -465,7 +465,7 @@ namespace ContractDocuments
         {
             try
             {
-                int num = 0;
+                int cambios = 0;
                 (ElementId, ElementId) kvp = (vista.Id, id);
                 // El original se guarda solo la primera vez.
                 if (!sesion.Filtros.TryGetValue(kvp, out System.ValueTuple<OverrideGraphicSettings, bool> original))
@@ -483,7 +483,7 @@ namespace ContractDocuments
                 if (Signature(vista.GetFilterOverrides(id)) != Signature(value))
                 {
                     vista.SetFilterOverrides(id, value);
-                    num++;
+                    cambios++;
                 }
                 // También la visibilidad del filtro.
                 bool visible = original.Item2 && row.Visible;
@@ -492,9 +492,9 @@ namespace ContractDocuments
                 if (vista.GetFilterVisibility(id) != visible)
                 {
                     vista.SetFilterVisibility(id, visible);
-                    num++;
+                    cambios++;
                 }
-                return num;
+                return cambios;
             }
             catch (Exception e)
             {
@@ -657,20 +657,20 @@ namespace ContractDocuments
                 // When names repeat ignoring case, the first element found keeps the name.
                 if (!lookup.Lineas.ContainsKey(item.Name)) lookup.Lineas[item.Name] = item.Id;
             }
-            foreach (FillPatternElement item2 in new FilteredElementCollector(doc).OfClass(typeof(FillPatternElement)).Cast<FillPatternElement>())
+            foreach (FillPatternElement patron in new FilteredElementCollector(doc).OfClass(typeof(FillPatternElement)).Cast<FillPatternElement>())
             {
-                FillPattern fillPattern = item2.GetFillPattern();
+                FillPattern fillPattern = patron.GetFillPattern();
                 if (fillPattern.IsSolidFill)
                 {
                     // The first solid fill found is kept until a drafting solid fill turns up and
                     // replaces it. With several drafting solids, the last one found wins.
-                    if (lookup.RellenoSolido == ElementId.InvalidElementId || fillPattern.Target == FillPatternTarget.Drafting) lookup.RellenoSolido = item2.Id;
+                    if (lookup.RellenoSolido == ElementId.InvalidElementId || fillPattern.Target == FillPatternTarget.Drafting) lookup.RellenoSolido = patron.Id;
                 }
-                else if (fillPattern.Target == FillPatternTarget.Drafting && !lookup.Rellenos.ContainsKey(item2.Name))
+                else if (fillPattern.Target == FillPatternTarget.Drafting && !lookup.Rellenos.ContainsKey(patron.Name))
                 {
                     // Only drafting, non-solid fills can be resolved by name, which is the same
                     // set LoadPatternCatalog lists.
-                    lookup.Rellenos[item2.Name] = item2.Id;
+                    lookup.Rellenos[patron.Name] = patron.Id;
                 }
             }
             return lookup;

@@ -115,15 +115,15 @@ namespace Finishes
                         // when DirectShape does not accept it.
                         ElementId categoria = ResolveCategory(doc, grupo.Value.Item1);
                         List<GeometryObject> solidos = grupo.Value.Item2;
-                        // Walks the group in slices of SolidosPorElemento; num is the index of the
+                        // Walks the group in slices of SolidosPorElemento; inicio is the index of the
                         // slice's first solid.
-                        int num = 0;
-                        while (num < solidos.Count)
+                        int inicio = 0;
+                        while (inicio < solidos.Count)
                         {
                             DirectShape directShape = DirectShape.CreateElement(doc, categoria);
                             if (directShape != null)
                             {
-                                directShape.SetShape(solidos.Skip(num).Take(SolidosPorElemento).ToList<GeometryObject>());
+                                directShape.SetShape(solidos.Skip(inicio).Take(SolidosPorElemento).ToList<GeometryObject>());
                                 // These two ids are what FindShapes matches, so they tie the shape
                                 // to this builder and to the region.
                                 directShape.ApplicationId = StringTable.GetCachedString6258();
@@ -151,7 +151,7 @@ namespace Finishes
                                 // Counted only once the shape was created and its geometry set.
                                 res.Elementos++;
                             }
-                            num += SolidosPorElemento;
+                            inicio += SolidosPorElemento;
                         }
                     }
                     // If no shape was made, the rollback also undoes the deletion of the region's
@@ -334,30 +334,30 @@ namespace Finishes
         {
             // Thickness in feet; e.g. arribaM 0.10 and abajoM 0.15 give 0.05 × 3.2808 ≈ 0.164 ft.
             // A reversed pair gives a negative value, which is rejected below.
-            double num = (abajoM - arribaM) * PiesPorMetro;
-            if (num < 0.0001)
+            double espesor = (abajoM - arribaM) * PiesPorMetro;
+            if (espesor < 0.0001)
                 return null;
             List<CurveLoop> list = new List<CurveLoop>();
-            // flag stays true until the first loop is accepted: a failed first loop aborts the
+            // esPrimero stays true until the first loop is accepted: a failed first loop aborts the
             // solid, while a failed later loop is simply dropped.
-            bool flag = true;
+            bool esPrimero = true;
             foreach (Lazo lazo in lazos)
             {
                 CurveLoop curveLoop = CreateLoop(region, lazo, abajoM, tolerancia);
                 if (curveLoop == null)
                 {
-                    if (flag)
+                    if (esPrimero)
                         return null;
                 }
                 else
                 {
                     // Makes the first loop counterclockwise about Z and every later loop
                     // clockwise, so holes run opposite to the outer boundary.
-                    bool flag2 = curveLoop.IsCounterclockwise(XYZ.BasisZ);
-                    if (flag2 != flag)
+                    bool antihorario = curveLoop.IsCounterclockwise(XYZ.BasisZ);
+                    if (antihorario != esPrimero)
                         curveLoop.Flip();
                     list.Add(curveLoop);
-                    flag = false;
+                    esPrimero = false;
                 }
             }
             if (list.Count == 0)
@@ -367,7 +367,7 @@ namespace Finishes
             var solidOptions = material != ElementId.InvalidElementId ? new SolidOptions(material, ElementId.InvalidElementId) : new SolidOptions(ElementId.InvalidElementId, ElementId.InvalidElementId);
             try
             {
-                return GeometryCreationUtilities.CreateExtrusionGeometry(list, XYZ.BasisZ, num, solidOptions);
+                return GeometryCreationUtilities.CreateExtrusionGeometry(list, XYZ.BasisZ, espesor, solidOptions);
             }
             catch (Exception ex)
             {
@@ -381,7 +381,7 @@ namespace Finishes
                         return GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop>()
                         {
                             list[0]
-                        }, XYZ.BasisZ, num, solidOptions);
+                        }, XYZ.BasisZ, espesor, solidOptions);
                     }
                     catch (Exception ex2)
                     {
