@@ -270,29 +270,29 @@ public sealed class ThemeService : INotifyPropertyChanged, IDisposable
             Assembly assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(x => string.Equals(x.GetName().Name, assemblyName, StringComparison.OrdinalIgnoreCase));
             if (assembly == null)
                 return new AppTheme?();
-            foreach (string name1 in typeNames)
+            foreach (string typeName in typeNames)
             {
-                Type type = assembly.GetType(name1);
+                Type type = assembly.GetType(typeName);
                 if (type == null)
                     continue;
-                foreach (string name2 in propertyNames)
+                foreach (string propertyName in propertyNames)
                 {
-                    PropertyInfo property = type.GetProperty(name2, BindingFlags.Static | BindingFlags.Public);
+                    PropertyInfo property = type.GetProperty(propertyName, BindingFlags.Static | BindingFlags.Public);
                     if (property == null)
                         continue;
                     try
                     {
-                        object obj = property.GetValue(null);
-                        if (obj == null)
+                        object value = property.GetValue(null);
+                        if (value == null)
                             continue;
-                        string str = obj.ToString() ?? string.Empty;
-                        if (StringMatcher.Contains(str, StringTable.GetCachedString4182(), StringComparison.OrdinalIgnoreCase))
+                        string text = value.ToString() ?? string.Empty;
+                        if (StringMatcher.Contains(text, StringTable.GetCachedString4182(), StringComparison.OrdinalIgnoreCase))
                             return new AppTheme?(AppTheme.Dark);
-                        if (StringMatcher.Contains(str, StringTable.GetCachedString4183(), StringComparison.OrdinalIgnoreCase))
+                        if (StringMatcher.Contains(text, StringTable.GetCachedString4183(), StringComparison.OrdinalIgnoreCase))
                             return new AppTheme?(AppTheme.Light);
-                        if (StringMatcher.Contains(str, StringTable.GetCachedString4184(), StringComparison.OrdinalIgnoreCase))
+                        if (StringMatcher.Contains(text, StringTable.GetCachedString4184(), StringComparison.OrdinalIgnoreCase))
                             return new AppTheme?(AppTheme.Dark);
-                        if (StringMatcher.Contains(str, StringTable.GetCachedString4185(), StringComparison.OrdinalIgnoreCase))
+                        if (StringMatcher.Contains(text, StringTable.GetCachedString4185(), StringComparison.OrdinalIgnoreCase))
                             return new AppTheme?(AppTheme.Light);
                         try
                         {
@@ -300,10 +300,10 @@ public sealed class ThemeService : INotifyPropertyChanged, IDisposable
                             // matches no marker and converts to 1 gives Dark, and 0 gives Light.
                             // Any other number, or a failed conversion (which is logged), moves on
                             // to the next property.
-                            int num = Convert.ToInt32(obj);
-                            if (num == 1)
+                            int number = Convert.ToInt32(value);
+                            if (number == 1)
                                 return new AppTheme?(AppTheme.Dark);
-                            if (num == 0)
+                            if (number == 0)
                                 return new AppTheme?(AppTheme.Light);
                         }
                         catch (Exception ex)
@@ -337,37 +337,37 @@ public sealed class ThemeService : INotifyPropertyChanged, IDisposable
             System.Windows.Application application = System.Windows.Application.Current;
             if (application == null)
                 return new AppTheme?();
-            bool flag1 = false;
-            bool flag2 = false;
+            bool matched = false;
+            bool dark = false;
             foreach (ResourceDictionary mergedDictionary in application.Resources.MergedDictionaries)
             {
-                string str = mergedDictionary.Source?.ToString() ?? string.Empty;
-                if (str.Length == 0)
+                string source = mergedDictionary.Source?.ToString() ?? string.Empty;
+                if (source.Length == 0)
                     continue;
-                if (StringMatcher.Contains(str, StringTable.GetCachedString4187(), StringComparison.OrdinalIgnoreCase))
+                if (StringMatcher.Contains(source, StringTable.GetCachedString4187(), StringComparison.OrdinalIgnoreCase))
                     continue;
                 // This exclusion marker is the same string-table value that this class uses as its
                 // log category.
-                if (StringMatcher.Contains(str, StringTable.DecodedString210(), StringComparison.OrdinalIgnoreCase))
+                if (StringMatcher.Contains(source, StringTable.DecodedString210(), StringComparison.OrdinalIgnoreCase))
                     continue;
                 // The first of these markers is the same value as the second assembly name tried
                 // in DetectRevitTheme.
-                bool flag3 = StringMatcher.Contains(str, StringTable.GetCachedString4177(), StringComparison.OrdinalIgnoreCase)
-                    || StringMatcher.Contains(str, StringTable.GetString670(), StringComparison.OrdinalIgnoreCase)
-                    || StringMatcher.Contains(str, StringTable.ResourceString2179(), StringComparison.OrdinalIgnoreCase);
-                if (flag3)
+                bool isThemeSource = StringMatcher.Contains(source, StringTable.GetCachedString4177(), StringComparison.OrdinalIgnoreCase)
+                    || StringMatcher.Contains(source, StringTable.GetString670(), StringComparison.OrdinalIgnoreCase)
+                    || StringMatcher.Contains(source, StringTable.ResourceString2179(), StringComparison.OrdinalIgnoreCase);
+                if (isThemeSource)
                 {
-                    flag1 = true;
-                    if (StringMatcher.Contains(str, StringTable.GetCachedString4188(), StringComparison.OrdinalIgnoreCase))
-                        flag2 = true;
+                    matched = true;
+                    if (StringMatcher.Contains(source, StringTable.GetCachedString4188(), StringComparison.OrdinalIgnoreCase))
+                        dark = true;
                 }
             }
             // Returns null when no source matched, so that DetectRevitTheme falls through to the
             // registry. Otherwise the result is Dark if any matching source also contains the
             // further marker. For example, two matching sources with the marker in only one still
             // give Dark.
-            if (flag1)
-                return new AppTheme?(flag2 ? AppTheme.Dark : AppTheme.Light);
+            if (matched)
+                return new AppTheme?(dark ? AppTheme.Dark : AppTheme.Light);
         }
         catch (Exception ex)
         {
@@ -382,10 +382,10 @@ public sealed class ThemeService : INotifyPropertyChanged, IDisposable
         {
             using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(StringTable.GetCachedString4190()))
             {
-                object obj = registryKey?.GetValue(StringTable.GetCachedString4191());
+                object value = registryKey?.GetValue(StringTable.GetCachedString4191());
                 // Only an int of 0 gives Dark. A missing key, a missing value, a non-int value or
                 // any other number gives Light.
-                if (obj is int num && num == 0)
+                if (value is int number && number == 0)
                     return AppTheme.Dark;
             }
         }
