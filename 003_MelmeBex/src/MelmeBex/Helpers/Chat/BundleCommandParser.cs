@@ -12,7 +12,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 
 // ============================================================================
-// AC: US-025 — Parser Robusto para Reconocimiento de Comandos en Bundle
+// Parser Robusto para Reconocimiento de Comandos en Bundle
 // Ubicación: MelmeBex/Helpers/Chat/BundleCommandParser.cs
 // ============================================================================
 
@@ -20,11 +20,11 @@ namespace MelmeBex.Helpers.Chat
 {
     /// <summary>
     /// Parser robusto para reconocer comandos del bundle con tolerancia a errores.
-    /// AC: US-025 — Entender el comando aunque el usuario cometa errores menores.
+    /// Entender el comando aunque el usuario cometa errores menores.
     /// </summary>
     public class BundleCommandParser
     {
-        // AC: US-025 — Lista completa de comandos del bundle
+        // Lista completa de comandos del bundle
         private static readonly List<string> _commandList = new List<string>
         {
             // Crear vistas
@@ -47,7 +47,7 @@ namespace MelmeBex.Helpers.Chat
             "leyendas"
         };
 
-        // AC: US-025 — Diccionario de palabras clave por categoría
+        // Diccionario de palabras clave por categoría
         private static readonly Dictionary<string, List<string>> _categoryKeywords = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase)
         {
             // Verbos de acción
@@ -68,7 +68,7 @@ namespace MelmeBex.Helpers.Chat
 
         /// <summary>
         /// Intenta reconocer el comando del usuario con alta tolerancia a errores.
-        /// AC: US-025 — Usar coincidencia flexible para entender lo que el usuario quiso decir.
+        /// Usar coincidencia flexible para entender lo que el usuario quiso decir.
         /// </summary>
         /// <param name="userInput">Texto ingresado por el usuario.</param>
         /// <returns>Resultado del reconocimiento (éxito, ambiguo o fallido).</returns>
@@ -79,10 +79,10 @@ namespace MelmeBex.Helpers.Chat
             if (string.IsNullOrWhiteSpace(userInput))
                 return ParseResult.Failed("Comando vacío");
 
-            // AC: US-025 — Paso 1: Normalizar el texto (sin tildes, minúsculas, sin espacios extra)
+            // Paso 1: Normalizar el texto (sin tildes, minúsculas, sin espacios extra)
             var normalized = NormalizeText(userInput);
 
-            // AC: US-025 — Paso 2: Intentar coincidencia exacta primero
+            // Paso 2: Intentar coincidencia exacta primero
             var exactMatch = _commandList.FirstOrDefault(cmd => 
                 NormalizeText(cmd) == normalized);
             
@@ -94,7 +94,7 @@ namespace MelmeBex.Helpers.Chat
                 return ParseResult.Success(exactMatch, "Comando reconocido (exacto)", 1.0);
             }
 
-            // AC: US-025 — Paso 3: Buscar coincidencias parciales (sin palabras extra)
+            // Paso 3: Buscar coincidencias parciales (sin palabras extra)
             var partialMatches = _commandList
                 .Where(cmd => normalized.Contains(NormalizeText(cmd)) || NormalizeText(cmd).Contains(normalized))
                 .OrderByDescending(cmd => CalculateSimilarity(normalized, NormalizeText(cmd)))
@@ -130,14 +130,14 @@ namespace MelmeBex.Helpers.Chat
                 }
             }
 
-            // AC: US-025 — Paso 4: Buscar por palabras clave de categoría
+            // Paso 4: Buscar por palabras clave de categoría
             var keywordResult = SearchByKeywords(normalized);
             // A null here means the keyword step inferred nothing, which leads to the failure
             // result below.
             if (keywordResult != null)
                 return keywordResult;
 
-            // AC: US-025 — Paso 5: No se puede reconocer
+            // Paso 5: No se puede reconocer
             return ParseResult.Failed($"No se reconoció el comando: '{userInput}'");
         }
 

@@ -14,7 +14,7 @@ using System.Text.Json.Serialization;
 using Diagnostics2;
 
 // ============================================================================
-// AC: US-USER-MANUAL-BUNDLE-001 — Memoria del Asistente (Persistencia)
+// Memoria del Asistente (Persistencia)
 // Ubicación: MelmeBex/Helpers/Chat/ChatMemoryStore.cs
 // ============================================================================
 
@@ -22,7 +22,7 @@ namespace MelmeBex.Helpers.Chat
 {
     /// <summary>
     /// Persistencia simple de historial de chat (JSONL).
-    /// AC: Restaurar la conversación al reabrir la ventana y entender referencias implícitas.
+    /// Restaurar la conversación al reabrir la ventana y entender referencias implícitas.
     /// </summary>
     public static class ChatMemoryStore
     {
@@ -30,7 +30,7 @@ namespace MelmeBex.Helpers.Chat
         /// <summary>
         /// Counts file lines, blank ones included, and is checked after every append.
         /// </summary>
-        private const int MaxEntries = 600; // AC: US-EXP-001 — límite de entradas para no crecer indefinidamente
+        private const int MaxEntries = 600; // límite de entradas para no crecer indefinidamente
 
         public sealed class Entry
         {
@@ -50,7 +50,7 @@ namespace MelmeBex.Helpers.Chat
         {
             get
             {
-                // AC: US-USER-CHAT-LIMITS-POLICIES-001 — memoria separada del chat temporal
+                // Memoria separada del chat temporal
                 // Se guarda en %LocalAppData%\\EVVILIN\\Chat\\history.jsonl
                 var appData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
                 var dir = Path.Combine(appData, "EVVILIN", "Chat");

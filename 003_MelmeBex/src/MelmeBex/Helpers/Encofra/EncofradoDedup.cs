@@ -20,7 +20,7 @@ namespace MelmeBex.Helpers.Encofra
     // ──────────────────────────────────────────────────────────────────────
     public static class EncofradoDedup
     {
-        /// <summary>Tolerancia geométrica de "misma cota" = CotaMismoPlanoMm en pies (deep refactor v1.7): 20 mm → 0.0656168 ft.</summary>
+        /// <summary>Tolerancia geométrica de "misma cota" = CotaMismoPlanoMm en pies: 20 mm → 0.0656168 ft.</summary>
         public const double TOL_Z_MISMO_PLANO = 0.06561679790026247;
 
         /// <summary>

@@ -11,7 +11,7 @@ using System.Linq;
 namespace MelmeBex.Helpers.Encofra
 {
     /// <summary>
-    /// v2.0.6 — Cota del nivel INFERIOR del modelo, para auto-marcar encofrado FAKE
+    /// Cota del nivel INFERIOR del modelo, para auto-marcar encofrado FAKE
     /// en los TOPES de puntal que llegan hasta ahí (un tope cuyo valor coincide con
     /// el nivel inferior no tiene perfil a recibir: lleva el sello DI=0 FAKE). Mismo
     /// criterio para soleras (husillo) y pilares.
@@ -22,12 +22,12 @@ namespace MelmeBex.Helpers.Encofra
         /// A level must lie more than this margin below the reference, so a level at the reference,
         /// or just under it, is skipped.
         /// </summary>
-        private const double MARGEN = 0.05; // v2.1.1: 0.05 pie ≈ 1.5 cm de tolerancia bajo la cota de referencia
+        private const double MARGEN = 0.05; // 0.05 pie ≈ 1.5 cm de tolerancia bajo la cota de referencia
 
         /// <summary>
         /// Cota (pies) del nivel más alto que queda más de MARGEN (0.05 pie) POR DEBAJO de
         /// <paramref name="zRef"/> (p. ej. el tope de un puntal, el reborde de una losa): el
-        /// criterio ORIGINAL del encofrado «inferior» (COP-0003) — los tramos de puntal con
+        /// criterio ORIGINAL del encofrado «inferior» — los tramos de puntal con
         /// cabeza limpia se extienden hasta el nivel inferior. Si no hay nivel por debajo, o
         /// no se pueden leer los niveles, devuelve <paramref name="zRef"/> − <paramref name="alturaFallback"/>
         /// (conducta previa: no extender).

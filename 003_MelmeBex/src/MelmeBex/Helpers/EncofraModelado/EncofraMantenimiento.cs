@@ -23,7 +23,7 @@ using Diagnostics2;
 namespace MelmeBex.Helpers.EncofraModelado
 {
     /// <summary>
-    /// P2·P8 — MANTENIMIENTO del modelo encofrado: los tres actos que se hacen DESPUÉS de
+    /// MANTENIMIENTO del modelo encofrado: los tres actos que se hacen DESPUÉS de
     /// encofrar.
     /// <list type="bullet">
     ///   <item><description><b>Recargar</b>: el modelado de verdad es el volumen del sólido; los

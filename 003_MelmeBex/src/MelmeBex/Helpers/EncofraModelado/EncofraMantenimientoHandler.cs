@@ -14,7 +14,7 @@ using Diagnostics2;
 namespace MelmeBex.Helpers.EncofraModelado
 {
     /// <summary>
-    /// P2·P8 — handler de MANTENIMIENTO: Recargar / Enviar / Borrar y, tras cualquiera de
+    /// Handler de MANTENIMIENTO: Recargar / Enviar / Borrar y, tras cualquiera de
     /// los tres, re-preparar.
     /// </summary>
     public sealed class EncofraMantenimientoHandler : IExternalEventHandler

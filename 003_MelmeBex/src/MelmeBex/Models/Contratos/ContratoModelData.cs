@@ -11,7 +11,7 @@ namespace MelmeBex.Models.Contratos
 {
     /// <summary>
     /// Una medición del modelo BIM, en unidades canónicas internas (métrico):
-    /// un fragmento de cantidad extraída del modelo Revit (RNF-001).
+    /// un fragmento de cantidad extraída del modelo Revit.
     /// </summary>
     public sealed class PartidaMedida
     {
@@ -24,14 +24,14 @@ namespace MelmeBex.Models.Contratos
         /// <summary>Cantidad en unidad canónica (m³/m²/kg/m): la unidad de la partida.</summary>
         public double Cantidad { get; set; }
 
-        /// <summary>Cuantos elementos Revit contribuyeron (RNF-001).</summary>
+        /// <summary>Cuantos elementos Revit contribuyeron.</summary>
         public int Elementos { get; set; }
     }
 
     /// <summary>
     /// Medición del modelo BIM (métrico canónico): cantidades por clave de partida,
     /// sumadas sobre los elementos del modelo Revit que aportan a esa clave y
-    /// agrupadas por nivel (RNF-001, RNF-002).
+    /// agrupadas por nivel.
     /// </summary>
     public sealed class ContratoModelData
     {

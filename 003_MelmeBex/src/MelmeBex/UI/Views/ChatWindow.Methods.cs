@@ -58,7 +58,7 @@ namespace MelmeBex.UI.Views
                     }
                 if (_isRecordingVoice) await StopVoiceRecording();
 
-                // v85.78R: matar también el overlay y salir del modo llamada.
+                // Matar también el overlay y salir del modo llamada.
                 if (_isVoiceCallMode)
                 {
                     // This clears the call inline rather than through EndVoiceCallMode, so no
@@ -144,7 +144,7 @@ namespace MelmeBex.UI.Views
             if (!_historyLoaded)
             {
                 _historyLoaded = true;
-                try { loadedFromDisk = LoadChatHistory(40); } // v85.52R-fix: 40 restaurados = 20 turnos
+                try { loadedFromDisk = LoadChatHistory(40); } // 40 restaurados = 20 turnos
                 catch (Exception hex)
                 {
                     Diagnostics2.ErrorLogger.Log("Chat", "ChatWindow.Base.ChatWindow_Loaded",
@@ -209,16 +209,16 @@ namespace MelmeBex.UI.Views
     {
         #region Ejecucion y Voz Chat
 
-        // v83.5: ejecuta un comando de planos `{codigo}` con confirmacion + ExternalEvent.
+        // Ejecuta un comando de planos `{codigo}` con confirmacion + ExternalEvent.
         // Devuelve (confirmadoPorUsuario, exito, mensajeParaUsuario).
         internal async Task<(bool confirmado, bool exito, string mensaje)> EjecutarCodigoAsync(
             string codigo, Dictionary<string, object> parametros = null, bool yaConfirmado = false)
         {
-            // v85.24R: un código fuera del inventario (alucinación, p.ej. "show_code") NO se ejecuta.
+            // Un código fuera del inventario (alucinación, p.ej. "show_code") NO se ejecuta.
             if (!Models.Chat.VocabularioMotor.Conoce(codigo))
                 return (false, false, null);
 
-            // v85.47R: etiqueta en lenguaje del usuario (el mensaje sale del propio comando).
+            // Etiqueta en lenguaje del usuario (el mensaje sale del propio comando).
             string etiqueta = Models.Chat.VocabularioMotor.Nombrar(codigo);
 
             // If the user declines, the result still carries true in the first slot, with exito

@@ -21,7 +21,7 @@ namespace MelmeBex.UI.Views
 {
     public partial class ChatWindow
     {
-        // v79.22R: termina el modo llamada (detiene STT continuo y limpia estado).
+        // Termina el modo llamada (detiene STT continuo y limpia estado).
         // Centralizado para que volver al estado base deje estable el chat.
         private async Task EndVoiceCallMode()
         {
@@ -42,9 +42,9 @@ namespace MelmeBex.UI.Views
             if (_chatVoiceService?.IsSpeaking == true)
                 _chatVoiceService.StopSpeaking();
 
-            ShowCallOverlay(false);       // v85.78R: apagar overlay con el modo llamada
+            ShowCallOverlay(false);       // apagar overlay con el modo llamada
             CleanupVoiceUI();
-            DumpCallTranscriptToChat();   // v85.78R: la llamada queda guardada como conversación
+            DumpCallTranscriptToChat();   // la llamada queda guardada como conversación
 
             // The transcript is dumped first so that this closing message follows the call's
             // content in the chat.

@@ -14,7 +14,7 @@ using Finishes;
 namespace MelmeBex.UI.Views
 {
     /// <summary>
-    /// Modal de propiedades de un presupuesto (Fase B.5): código, nombre,
+    /// Modal de propiedades de un presupuesto: código, nombre,
     /// cliente, ubicación, jornada legal y los tres porcentajes del
     /// resumen. Al confirmar escribe los cambios en la entidad recibida —
     /// la persistencia a disco la realiza la vista al cerrar el diálogo.
@@ -167,7 +167,7 @@ namespace MelmeBex.UI.Views
             _presupuesto.Utilidad = decimal.Parse(TxtUtilidad.Text);
             _presupuesto.IGV = decimal.Parse(TxtIGV.Text);
 
-            // Cronograma y adelanto (Fase C.4).
+            // Cronograma y adelanto.
             _presupuesto.FechaInicioObra = (DpInicioObra.SelectedDate ?? DateTime.Today).Date;
             // The cast cannot drop a fraction because validation allowed only whole numbers from 1
             // to 120.

@@ -46,7 +46,7 @@ namespace MelmeBex.UI.Views
         private ApplyEncofradoColumnaEventHandler? _eventHandler;
 
         // Selected Elements — host columns or linked-structure columns (Modelado
-        // Completo B.3.P7: columnas auto-extraídas del modelo vinculado).
+        // Completo: columnas auto-extraídas del modelo vinculado).
         private List<LinkedElementContext> _columnasSeleccionadas = new List<LinkedElementContext>();
 
         /// <summary>
@@ -113,7 +113,7 @@ namespace MelmeBex.UI.Views
                     parentWindow.Hide();
                 }
 
-                // Modelado Completo (B.3.P7): se permite seleccionar columnas en
+                // Modelado Completo: se permite seleccionar columnas en
                 // el host o dentro de modelos DE ESTRUCTURA vinculados.
                 IList<Reference> refs = _uidoc.Selection.PickObjects(
                     Autodesk.Revit.UI.Selection.ObjectType.Element,
@@ -367,7 +367,7 @@ namespace MelmeBex.UI.Views
     /// <summary>
     /// Filtro de selección de columnas. Acepta columnas/elementos del host y de
     /// vínculos DE ESTRUCTURA (para usar columnas de un modelo vinculado como base
-    /// del encofrado — B.3.P7). Se conserva el nombre ColumnSelectionFilter para
+    /// del encofrado). Se conserva el nombre ColumnSelectionFilter para
     /// no romper referencias externas.
     /// </summary>
     public class ColumnSelectionFilter : ISelectionFilter

@@ -318,7 +318,7 @@ namespace MelmeBex.UI.Views
                 ["ClavoDiam"]              = ParseDouble(TxtClavoDiam.Text),
                 ["ClavoLargo"]             = ParseDouble(TxtClavoLargo.Text),
                 ["ClavoVueloCm"]           = ParseDouble(TxtClavoVueloCm.Text),
-                // --- Refuerzo Fase 2 (Crucetas, Cuñas, Durmientes) ---
+                // --- Refuerzo (Crucetas, Cuñas, Durmientes) ---
                 ["ModelarCruceta"]         = ChkModelarCruceta.IsChecked == true,
                 ["CrucetaEspesorIn"]       = ParseDouble(TxtCrucetaEspesor.Text),
                 ["CrucetaAnchoIn"]         = ParseDouble(TxtCrucetaAncho.Text),

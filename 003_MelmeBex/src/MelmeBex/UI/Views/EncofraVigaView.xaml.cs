@@ -491,7 +491,7 @@ namespace MelmeBex.UI.Views
                 { "AmarreDiam", ParseDouble(TxtAmarreDiam.Text) },
                 { "EsparragoRoscado", ChkEsparragoRoscado.IsChecked ?? false },
 
-                // FASE 5: Rigor ACI 347 / estanqueidad total (opt-in)
+                // Rigor ACI 347 / estanqueidad total (opt-in)
                 { "UsarCalculoACI", ChkUsarCalculoACI.IsChecked ?? false },
                 { "VelocidadVaciadoMH", ParseDouble(TxtVelocidadVaciado.Text) },
                 { "TemperaturaC", ParseDouble(TxtTemperatura.Text) },

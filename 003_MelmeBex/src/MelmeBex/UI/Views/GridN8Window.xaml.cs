@@ -571,7 +571,7 @@ namespace MelmeBex.UI.Views
 
         #endregion
 
-        #region Phase 3: Category Management
+        #region Category Management
 
         /// <summary>
         /// Ignored during the initial loading. Afterwards each tick saves the full selection,
@@ -876,7 +876,7 @@ namespace MelmeBex.UI.Views
 
         #endregion
 
-        #region Phase 3: Parameter Selection
+        #region Parameter Selection
 
         /// <summary>
         /// Makes the two mode checkboxes act as a pair: checking one unchecks the other, switches
@@ -1016,7 +1016,7 @@ namespace MelmeBex.UI.Views
 
         #endregion
 
-        #region Phase 3: Length Management
+        #region Length Management
 
         /// <summary>
         /// Each typed input is accepted only if it parses as an integer, which rejects letters,
@@ -1105,7 +1105,7 @@ namespace MelmeBex.UI.Views
 
         #endregion
 
-        #region Phase 3: Execute and Validation
+        #region Execute and Validation
 
         /// <summary>
         /// Validates with dialogs, then disables the button, shows the progress bar and raises the
@@ -1265,7 +1265,7 @@ namespace MelmeBex.UI.Views
 
         #endregion
 
-        #region Phase 3: UX Improvements
+        #region UX Improvements
 
         /// <summary>
         /// Opens the help as a modal window owned by this one and centred on it, so the settings

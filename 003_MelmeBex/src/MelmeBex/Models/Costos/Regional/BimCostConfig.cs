@@ -6,7 +6,7 @@
 namespace MelmeBex.Models.Costos.Regional
 {
     /// <summary>
-    /// Configuración de resolución de precios (RNF-002): parámetros de precio que se
+    /// Configuración de resolución de precios: parámetros de precio que se
     /// consultan en orden y uso del costo incorporado del tipo.
     /// </summary>
     public sealed class BimCostConfig
@@ -35,7 +35,7 @@ namespace MelmeBex.Models.Costos.Regional
         public static BimCostConfig Default { get; set; } = new BimCostConfig();
     }
 
-    /// <summary>Un candidato de precio junto con su procedencia (RNF-002, RNF-005).</summary>
+    /// <summary>Un candidato de precio junto con su procedencia.</summary>
     public readonly struct CandidatoPrecio
     {
         public string Fuente { get; }
@@ -44,7 +44,7 @@ namespace MelmeBex.Models.Costos.Regional
     }
 
     /// <summary>
-    /// Resolución de precios del país (RNF-002, RNF-004, RNF-005). La lógica es pura (sin API de
+    /// Resolución de precios del país. La lógica es pura (sin API de
     /// Revit) para correr sin instancia Revit.
     /// </summary>
     public static class BimCostResolver

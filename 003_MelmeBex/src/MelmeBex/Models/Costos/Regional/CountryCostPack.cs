@@ -18,7 +18,7 @@ namespace MelmeBex.Models.Costos.Regional
 {
     /// <summary>
     /// Insumo de referencia de un pack: código + unidad + precio de referencia en la moneda
-    /// del país (RNF-005). <see cref="Verified"/>=false marca el insumo como no verificado.
+    /// del país. <see cref="Verified"/>=false marca el insumo como no verificado.
     /// </summary>
     public sealed class InsumoSeed
     {
@@ -39,7 +39,7 @@ namespace MelmeBex.Models.Costos.Regional
     }
 
     /// <summary>
-    /// Partida de referencia de un pack: código + unidad + precio unitario de referencia (RNF-005).
+    /// Partida de referencia de un pack: código + unidad + precio unitario de referencia.
     /// </summary>
     public sealed class PartidaSeed
     {
@@ -51,7 +51,7 @@ namespace MelmeBex.Models.Costos.Regional
     }
 
     /// <summary>
-    /// Pack de costos externalizado por país (RNF-002, RNF-005). Carga desde
+    /// Pack de costos externalizado por país. Carga desde
     /// <c>%AppData%\EVVILIN\Costos\costpacks\{countryCode}.json</c>.
     /// El JSON se deserializa a esta clase con System.Text.Json.
     /// </summary>
@@ -73,12 +73,12 @@ namespace MelmeBex.Models.Costos.Regional
             ? "Pack " + CountryCode
             : Source + " · v" + Version + " · vigencia " + AsOf;
 
-        /// <summary>RNF-005: partidas/insumos sin Verified=true visibles como no verificados.</summary>
+        /// <summary>Partidas/insumos sin Verified=true visibles como no verificados.</summary>
         public int UnverifiedCount()
             => Insumos.Count(i => !i.Verified) + Partidas.Count(p => !p.Verified);
     }
 
-    /// <summary>Carga y parseo del pack del país (RNF-002).</summary>
+    /// <summary>Carga y parseo del pack del país.</summary>
     public static class CostPackRegistry
     {
         /// <summary>
