@@ -31,7 +31,7 @@ internal sealed class SilenciadorFamilia : IFailuresPreprocessor
 
 	public FailureProcessingResult PreprocessFailures(FailuresAccessor fa)
 	{
-		bool flag = false;
+		bool hayError = false;
 		foreach (FailureMessageAccessor failureMessage in fa.GetFailureMessages())
 		{
 			if (failureMessage.GetSeverity() == FailureSeverity.Warning)
@@ -41,7 +41,7 @@ internal sealed class SilenciadorFamilia : IFailuresPreprocessor
 				fa.DeleteWarning(failureMessage);
 				continue;
 			}
-			flag = true;
+			hayError = true;
 			if (Error == null)
 			{
 				// Reading the description can throw. In that case a fixed fallback text is stored,
@@ -56,7 +56,7 @@ internal sealed class SilenciadorFamilia : IFailuresPreprocessor
 				}
 			}
 		}
-		if (!flag)
+		if (!hayError)
 		{
 			return FailureProcessingResult.Continue;
 		}
@@ -101,21 +101,21 @@ internal static class PuenteDocumentacion
 		// only elements owned by one of these views. Elements in templates, sheets, schedules or
 		// views whose Vista call threw are therefore left out, since Add runs only after Vista
 		// returns.
-		HashSet<long> hashSet = new HashSet<long>();
-		foreach (View item in new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>())
+		HashSet<long> vistasLeidas = new HashSet<long>();
+		foreach (View vista in new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>())
 		{
 			try
 			{
 				// Templates go to Plantillas and are never added to the id set. Schedule templates
 				// fall through here, because their view type is not in TiposVista.
-				if (item.IsTemplate)
+				if (vista.IsTemplate)
 				{
-					if (TiposVista.Contains(item.ViewType))
+					if (TiposVista.Contains(vista.ViewType))
 					{
-						paq.Plantillas.Add(Vista(doc, item, paq));
+						paq.Plantillas.Add(Vista(doc, vista, paq));
 					}
 				}
-				else if (item is ViewSchedule vs)
+				else if (vista is ViewSchedule vs)
 				{
 					// Tabla returns null for revision and keynote schedules, and those are not
 					// added.
@@ -125,43 +125,43 @@ internal static class PuenteDocumentacion
 						paq.Tablas.Add(tablaDto);
 					}
 				}
-				else if (TiposVista.Contains(item.ViewType))
+				else if (TiposVista.Contains(vista.ViewType))
 				{
-					paq.Vistas.Add(Vista(doc, item, paq));
-					hashSet.Add(item.Id.ElementIdToLong());
+					paq.Vistas.Add(Vista(doc, vista, paq));
+					vistasLeidas.Add(vista.Id.ElementIdToLong());
 				}
 			}
 			catch (Exception ex)
 			{
-				Diagnostics2.ErrorLogger.LogException("MelmeBex", "PuenteDocumentacion.Vista", "[Puente] " + item.Name + ": " + ex.Message, ex);
+				Diagnostics2.ErrorLogger.LogException("MelmeBex", "PuenteDocumentacion.Vista", "[Puente] " + vista.Name + ": " + ex.Message, ex);
 			}
 		}
 		// Sheets are read in a second pass. The IsTemplate filter keeps only real sheets, and a
 		// failing sheet is logged by its number.
-		foreach (ViewSheet item2 in from s in new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
-			where !((View)s).IsTemplate
+		foreach (ViewSheet hoja in from s in new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
+			where !s.IsTemplate
 			select s)
 		{
 			try
 			{
-				paq.Planos.Add(Plano(doc, item2));
+				paq.Planos.Add(Plano(doc, hoja));
 			}
 			catch (Exception ex2)
 			{
-				Diagnostics2.ErrorLogger.LogException("MelmeBex", "PuenteDocumentacion.Plano", "[Puente] " + item2.SheetNumber + ": " + ex2.Message, ex2);
+				Diagnostics2.ErrorLogger.LogException("MelmeBex", "PuenteDocumentacion.Plano", "[Puente] " + hoja.SheetNumber + ": " + ex2.Message, ex2);
 			}
 		}
 		// Scans every instance element in the document. Only view-specific elements owned by an
 		// exported view are converted; unsupported kinds come back null and are dropped.
-		foreach (Autodesk.Revit.DB.Element item3 in new FilteredElementCollector(doc).WhereElementIsNotElementType())
+		foreach (Autodesk.Revit.DB.Element elemento in new FilteredElementCollector(doc).WhereElementIsNotElementType())
 		{
-			if (!item3.ViewSpecific || item3.OwnerViewId == null || !hashSet.Contains(item3.OwnerViewId.ElementIdToLong()))
+			if (!elemento.ViewSpecific || elemento.OwnerViewId == null || !vistasLeidas.Contains(elemento.OwnerViewId.ElementIdToLong()))
 			{
 				continue;
 			}
 			try
 			{
-				AnotacionDto anotacionDto = Anotacion(doc, item3);
+				AnotacionDto anotacionDto = Anotacion(doc, elemento);
 				if (anotacionDto != null)
 				{
 					paq.Anotaciones.Add(anotacionDto);
@@ -172,18 +172,18 @@ internal static class PuenteDocumentacion
 				Diagnostics2.ErrorLogger.LogException("MelmeBex", "PuenteDocumentacion.Anotacion", ex3);
 			}
 		}
-		foreach (Group item4 in new FilteredElementCollector(doc).OfClass(typeof(Group)).Cast<Group>())
+		foreach (Group grupo in new FilteredElementCollector(doc).OfClass(typeof(Group)).Cast<Group>())
 		{
 			// Only model groups that have a type are kept. Their members are stored as id numbers
 			// of this source document.
-			if (item4.ViewSpecific || item4.GroupType == null)
+			if (grupo.ViewSpecific || grupo.GroupType == null)
 			{
 				continue;
 			}
 			paq.Grupos.Add(new GrupoDto
 			{
-				Tipo = item4.GroupType.Name,
-				Miembros = item4.GetMemberIds().Select((ElementId id) => id.ElementIdToLong()).ToList()
+				Tipo = grupo.GroupType.Name,
+				Miembros = grupo.GetMemberIds().Select((ElementId id) => id.ElementIdToLong()).ToList()
 			});
 		}
 	}

@@ -10,16 +10,16 @@ public static class DeadZoneFilter {
         public static (float x, float y) ApplyRadial(float x, float y, float dz) {
             if (dz <= 0f) { return (Clamp(x), Clamp(y)); }
 
-            double num = Math.Sqrt(x * x + y * y);
-            if (num < dz) { return (0f, 0f); }
+            double magnitude = Math.Sqrt(x * x + y * y);
+            if (magnitude < dz) { return (0f, 0f); }
 
             // Rescales so the dead-zone edge maps to 0 and full deflection to 1, keeping
             // direction: dz 0.12 and x 0.56 give 0.5.
-            double num2 = (num - dz) / (1.0 - dz);
-            if (num2 > 1.0) { num2 = 1.0; }
+            double scaled = (magnitude - dz) / (1.0 - dz);
+            if (scaled > 1.0) { scaled = 1.0; }
 
-            double num3 = num2 / num;
-            return ((float)(x * num3), (float)(y * num3));
+            double factor = scaled / magnitude;
+            return ((float)(x * factor), (float)(y * factor));
         }
 
         public static float ApplyScalar(float v, float dz) {
@@ -27,8 +27,8 @@ public static class DeadZoneFilter {
 
             if (v > 1f) { return 1f; }
 
-            float num = (v - dz) / (1f - dz);
-            return (!(num > 1f)) ? num : 1f;
+            float scaled = (v - dz) / (1f - dz);
+            return (!(scaled > 1f)) ? scaled : 1f;
         }
 
         public static float Smooth(float prev, float value, float alpha) {

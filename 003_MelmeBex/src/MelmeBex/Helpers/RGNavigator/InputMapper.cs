@@ -35,30 +35,30 @@ namespace MelmeBex.Helpers.RGNavigator
             RGNavigatorSettings.MapeoSettings mapeo = this._settings.Mapeo;
             double responseExpo = this._settings.Navigation.ResponseExpo;
             
-            double num = Curva(state.Eje(mapeo.Avanzar), responseExpo);
-            double num2 = Curva(state.Eje(mapeo.Girar), responseExpo);
-            double num3 = Curva(state.Eje(mapeo.Lateral), responseExpo);
-            double num4 = Curva(state.Eje(mapeo.Altura), responseExpo);
-            if (this._settings.Navigation.InvertY) { num4 = 0.0 - num4; }
+            double avanzar = Curva(state.Eje(mapeo.Avanzar), responseExpo);
+            double girar = Curva(state.Eje(mapeo.Girar), responseExpo);
+            double lateral = Curva(state.Eje(mapeo.Lateral), responseExpo);
+            double altura = Curva(state.Eje(mapeo.Altura), responseExpo);
+            if (this._settings.Navigation.InvertY) { altura = 0.0 - altura; }
 
-            bool num5 = state.Held(mapeo.Correr);
-            bool num6 = state.Held(mapeo.Despacio);
+            bool correr = state.Held(mapeo.Correr);
+            bool despacio = state.Held(mapeo.Despacio);
             // Correr wins when both speed buttons are held. For example, BaseSpeed 5, boost 3 and
             // dt 1/60 give a step of 0.25.
-            double num7 = ((!num5) ? (num6 ? this._settings.Navigation.SlowMultiplier : 1.0) : this._settings.Navigation.SpeedBoostMultiplier);
-            double num8 = this._settings.Navigation.BaseSpeed * num7 * dtSeconds;
-            cameraIntent.MoveForward = num * num8;
-            cameraIntent.MoveRight = num3 * num8;
-            cameraIntent.LookYawDeg = num2 * GiroGradosPorSegundo * dtSeconds;
-            if (this.Modo == ModoNavegacion.Volar) { cameraIntent.MoveUp = num4 * num8; }
-            else { cameraIntent.LookPitchDeg = num4 * CabeceoGradosPorSegundo * dtSeconds; }
+            double multiplicador = ((!correr) ? (despacio ? this._settings.Navigation.SlowMultiplier : 1.0) : this._settings.Navigation.SpeedBoostMultiplier);
+            double paso = this._settings.Navigation.BaseSpeed * multiplicador * dtSeconds;
+            cameraIntent.MoveForward = avanzar * paso;
+            cameraIntent.MoveRight = lateral * paso;
+            cameraIntent.LookYawDeg = girar * GiroGradosPorSegundo * dtSeconds;
+            if (this.Modo == ModoNavegacion.Volar) { cameraIntent.MoveUp = altura * paso; }
+            else { cameraIntent.LookPitchDeg = altura * CabeceoGradosPorSegundo * dtSeconds; }
 
             // Each mask pair yields -1, 0 or +1, and holding both buttons of a pair cancels out.
             // The fine step is 0.4 of the stick step.
-            double num9 = Convert.ToDouble(state.IsButtonHeld(8)) - Convert.ToDouble(state.IsButtonHeld(4));
-            double num10 = Convert.ToDouble(state.IsButtonHeld(1)) - Convert.ToDouble(state.IsButtonHeld(2));
-            cameraIntent.MoveForward += num10 * num8 * PasoFinoCruceta;
-            cameraIntent.MoveRight += num9 * num8 * PasoFinoCruceta;
+            double crucetaLateral = Convert.ToDouble(state.IsButtonHeld(8)) - Convert.ToDouble(state.IsButtonHeld(4));
+            double crucetaAvance = Convert.ToDouble(state.IsButtonHeld(1)) - Convert.ToDouble(state.IsButtonHeld(2));
+            cameraIntent.MoveForward += crucetaAvance * paso * PasoFinoCruceta;
+            cameraIntent.MoveRight += crucetaLateral * paso * PasoFinoCruceta;
             if (state.Pressed(mapeo.Modo)) { cameraIntent.RequestModeToggle = true; }
 
             if (state.Pressed(mapeo.RayosX)) { cameraIntent.RequestXrayToggle = true; }
@@ -75,10 +75,10 @@ namespace MelmeBex.Helpers.RGNavigator
             // raised, so 0.5 with exponent 1.6 becomes about 0.33.
             if (expo <= 1.0001) { return v; }
 
-            double num = Math.Abs(v);
-            if (num < 1e-6) { return 0.0; }
+            double magnitud = Math.Abs(v);
+            if (magnitud < 1e-6) { return 0.0; }
 
-            return Math.Sign(v) * Math.Pow(num, expo);
+            return Math.Sign(v) * Math.Pow(magnitud, expo);
         }
     }
 }

@@ -78,21 +78,21 @@ namespace MelmeBex.Services.Chat
             List<ViewSheet> list = new List<ViewSheet>();
             HashSet<string> usedNumbers = new HashSet<string>(new FilteredElementCollector(doc).OfClass(typeof(ViewSheet))
                 .Cast<ViewSheet>().Select(s => s.SheetNumber));
-            int num = 100;
+            int sheetNumber = 100;
             foreach (Level level in levels)
             {
                 try
                 {
                     ViewSheet viewSheet = ViewSheet.Create(doc, titleBlockId);
-                    while (usedNumbers.Contains($"A-{num}"))
-                        num++;
-                    viewSheet.SheetNumber = $"A-{num}";
+                    while (usedNumbers.Contains($"A-{sheetNumber}"))
+                        sheetNumber++;
+                    viewSheet.SheetNumber = $"A-{sheetNumber}";
                     viewSheet.Name = "Planta - " + level.Name;
                     list.Add(viewSheet);
                     // The counter moves only after the number and name are set, so a failing level
                     // uses no number: with three levels where the second throws, the sheets made
                     // are.
-                    num++;
+                    sheetNumber++;
                 }
                 catch (Exception ex)
                 {
@@ -116,26 +116,26 @@ namespace MelmeBex.Services.Chat
                 .ToElements();
             // Grouping by LevelId puts every element without a level under one key. For that key
             // GetElement yields no Level, so the sheet name falls back to "Sin Nivel".
-            var enumerable = from e in source
+            var levelGroups = from e in source
                 group e by e.LevelId;
-            int num = 100;
+            int sheetNumber = 100;
             // Groups come in the order their first element appears in the collector, so sheet
             // numbers follow that order rather than level elevation.
-            foreach (var item in enumerable)
+            foreach (var levelGroup in levelGroups)
             {
                 try
                 {
-                    Level level = doc.GetElement(item.Key) as Level;
+                    Level level = doc.GetElement(levelGroup.Key) as Level;
                     // LabelUtils gives the category's display name as Revit shows it, which
                     // becomes the first part of the sheet name.
                     string labelFor = LabelUtils.GetLabelFor(category);
                     ViewSheet viewSheet = ViewSheet.Create(doc, titleBlockId);
-                    while (usedNumbers.Contains($"{prefix}-{num}"))
-                        num++;
-                    viewSheet.SheetNumber = $"{prefix}-{num}";
+                    while (usedNumbers.Contains($"{prefix}-{sheetNumber}"))
+                        sheetNumber++;
+                    viewSheet.SheetNumber = $"{prefix}-{sheetNumber}";
                     viewSheet.Name = labelFor + " - " + (level?.Name ?? "Sin Nivel");
                     list.Add(viewSheet);
-                    num++;
+                    sheetNumber++;
                 }
                 catch (Exception ex)
                 {
@@ -155,21 +155,21 @@ namespace MelmeBex.Services.Chat
             try
             {
                 // Scoping the collector to view.Id limits it to elements visible in that view.
-                IList<Element> list2 = new FilteredElementCollector(doc, view.Id).OfCategory(category).WhereElementIsNotElementType()
+                IList<Element> elements = new FilteredElementCollector(doc, view.Id).OfCategory(category).WhereElementIsNotElementType()
                     .ToElements();
-                foreach (IGrouping<ElementId, Element> item in list2.GroupBy((Element e) => e.GetTypeId()))
+                foreach (IGrouping<ElementId, Element> typeGroup in elements.GroupBy((Element e) => e.GetTypeId()))
                 {
                     ReferenceArray referenceArray = new ReferenceArray();
                     // Take(10) caps the references per dimension. For example, a type with 14
                     // instances, 3 of them among its first ten not point-based, gives a dimension
                     // through 7 references. Each instance gives its center left/right plane, which
                     // lies across the dimension line; one without that plane is left out.
-                    foreach (Element item2 in item.Take(10))
+                    foreach (Element element in typeGroup.Take(10))
                     {
                         try
                         {
-                            Reference reference = (item2 as FamilyInstance)?.GetReferences(FamilyInstanceReferenceType.CenterLeftRight).FirstOrDefault();
-                            if (item2.Location is LocationPoint && reference != null)
+                            Reference reference = (element as FamilyInstance)?.GetReferences(FamilyInstanceReferenceType.CenterLeftRight).FirstOrDefault();
+                            if (element.Location is LocationPoint && reference != null)
                             {
                                 referenceArray.Append(reference);
                             }
@@ -190,8 +190,8 @@ namespace MelmeBex.Services.Chat
                         // Every dimension uses this same line, from the origin 10 feet along X
                         // (Revit's internal unit is the foot), whatever the elements' positions.
                         Line line = Line.CreateBound(new XYZ(0.0, 0.0, 0.0), new XYZ(10.0, 0.0, 0.0));
-                        Dimension item3 = doc.Create.NewDimension(view, line, referenceArray);
-                        list.Add(item3);
+                        Dimension dimension = doc.Create.NewDimension(view, line, referenceArray);
+                        list.Add(dimension);
                     }
                     catch (Exception ex)
                     {
@@ -217,21 +217,21 @@ namespace MelmeBex.Services.Chat
             List<IndependentTag> list = new List<IndependentTag>();
             try
             {
-                IList<Element> list2 = new FilteredElementCollector(doc, view.Id).OfCategory(category).WhereElementIsNotElementType()
+                IList<Element> elements = new FilteredElementCollector(doc, view.Id).OfCategory(category).WhereElementIsNotElementType()
                     .ToElements();
-                foreach (Element item2 in list2)
+                foreach (Element element in elements)
                 {
                     try
                     {
                         // Elements placed by a curve or with no location give null here and get no
                         // tag.
-                        XYZ xYZ = (item2.Location as LocationPoint)?.Point;
-                        if (xYZ != null)
+                        XYZ point = (element.Location as LocationPoint)?.Point;
+                        if (point != null)
                         {
                             // The tag head sits at the element's own insertion point; an element
                             // whose tag creation throws is skipped and the rest still get tags.
-                            IndependentTag item = IndependentTag.Create(doc, view.Id, new Reference(item2), addLeader: false, TagMode.TM_ADDBY_CATEGORY, TagOrientation.Horizontal, xYZ);
-                            list.Add(item);
+                            IndependentTag tag = IndependentTag.Create(doc, view.Id, new Reference(element), addLeader: false, TagMode.TM_ADDBY_CATEGORY, TagOrientation.Horizontal, point);
+                            list.Add(tag);
                         }
                     }
                     catch (Exception ex)
@@ -253,13 +253,13 @@ namespace MelmeBex.Services.Chat
         /// </summary>
         public static int TagElementsInMultipleViews(Document doc, List<View> views, BuiltInCategory category)
         {
-            int num = 0;
+            int total = 0;
             foreach (View view in views)
             {
                 List<IndependentTag> list = TagElementsByCategory(doc, view, category);
-                num += list.Count;
+                total += list.Count;
             }
-            return num;
+            return total;
         }
 
         /// <summary>
@@ -268,20 +268,20 @@ namespace MelmeBex.Services.Chat
         /// </summary>
         public static int PlaceViewsOnSheets(Document doc, List<ViewSheet> sheets, List<View> views)
         {
-            int num = 0;
-            int num2 = 0;
+            int placed = 0;
+            int sheetIndex = 0;
             foreach (View view in views)
             {
                 // Stops once the sheets run out, leaving any further views unplaced.
-                if (num2 >= sheets.Count)
+                if (sheetIndex >= sheets.Count)
                 {
                     break;
                 }
                 try
                 {
-                    ViewSheet viewSheet = sheets[num2];
+                    ViewSheet viewSheet = sheets[sheetIndex];
                     // Other view kinds, such as schedules or legends, are passed over without
-                    // using up a sheet, since num2 moves only after a viewport is made.
+                    // using up a sheet, since sheetIndex moves only after a viewport is made.
                     if (view is ViewPlan || view is View3D || view is ViewSection)
                     {
                         // A viewport is placed only if the document holds at least one title block
@@ -292,9 +292,9 @@ namespace MelmeBex.Services.Chat
                             // If Viewport.Create throws, for example because the view is already
                             // on a sheet, the sheet index does not advance and the next view tries
                             // the same sheet.
-                            Viewport viewport = Viewport.Create(doc, viewSheet.Id, view.Id, new XYZ(1.0, 1.0, 0.0));
-                            num++;
-                            num2++;
+                            Viewport.Create(doc, viewSheet.Id, view.Id, new XYZ(1.0, 1.0, 0.0));
+                            placed++;
+                            sheetIndex++;
                         }
                     }
                 }
@@ -303,7 +303,7 @@ namespace MelmeBex.Services.Chat
                     ErrorLogger.LogException("Chat", "BulkOperationsHelper.PlaceViewsOnSheets", "Error colocando vista en hoja: " + ex.Message, ex);
                 }
             }
-            return num;
+            return placed;
         }
 
         /// <summary>
@@ -324,12 +324,12 @@ namespace MelmeBex.Services.Chat
         {
             List<ViewPlan> list = new List<ViewPlan>();
             ElementId elementId = doc.GetDefaultElementTypeId(ElementTypeGroup.FloorPlanType);
-            List<Level> list2 = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>()
+            List<Level> levels = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>()
                 .OrderBy((Level l) => l.Elevation)
                 .ToList();
             foreach (Element scopeBox in scopeBoxes)
             {
-                foreach (Level level in list2)
+                foreach (Level level in levels)
                 {
                     try
                     {
@@ -362,25 +362,25 @@ namespace MelmeBex.Services.Chat
         {
             List<ViewPlan> list = new List<ViewPlan>();
             ElementId elementId = doc.GetDefaultElementTypeId(ElementTypeGroup.FloorPlanType);
-            IEnumerable<Autodesk.Revit.DB.Architecture.Room> source = (from r in new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Rooms).WhereElementIsNotElementType()
+            IEnumerable<Autodesk.Revit.DB.Architecture.Room> rooms = (from r in new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Rooms).WhereElementIsNotElementType()
                     .Cast<Autodesk.Revit.DB.Architecture.Room>()
                 where r.Area > 0.0
                 select r).ToList();
-            foreach (Autodesk.Revit.DB.Architecture.Room item in source)
+            foreach (Autodesk.Revit.DB.Architecture.Room room in rooms)
             {
                 try
                 {
-                    Level level = doc.GetElement(item.LevelId) as Level;
+                    Level level = doc.GetElement(room.LevelId) as Level;
                     // A room whose level is not found is skipped without a log entry.
                     if (level == null)
                     {
                         continue;
                     }
                     ViewPlan viewPlan = ViewPlan.Create(doc, elementId, level.Id);
-                    viewPlan.Name = "Habitacion - " + item.Number + " " + item.Name;
+                    viewPlan.Name = "Habitacion - " + room.Number + " " + room.Name;
                     // Passing null asks for the room's model-space bounding box rather than one
                     // tied to a view.
-                    BoundingBoxXYZ boundingBoxXYZ = item.get_BoundingBox(null);
+                    BoundingBoxXYZ boundingBoxXYZ = room.get_BoundingBox(null);
                     if (boundingBoxXYZ != null)
                     {
                         // A room with no bounding box keeps the full, uncropped level view.

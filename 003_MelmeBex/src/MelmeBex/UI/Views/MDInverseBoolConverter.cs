@@ -11,20 +11,20 @@ public sealed class MDInverseBoolConverter : IValueConverter
 {
 public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
 {
-if (!(value is bool flag))
+if (!(value is bool boolValue))
 {
 return true;
 }
-return !flag;
+return !boolValue;
 }
 
 public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
 {
-if (!(value is bool flag))
+if (!(value is bool boolValue))
 {
 return false;
 }
-return !flag;
+return !boolValue;
 }
 }
 }
