@@ -997,7 +997,7 @@ namespace MelmeBex.Helpers.Encofra
         {
             try
             {
-                int num = Math.Max(1, _params.NumSoleras);
+                int numSoleras = Math.Max(1, _params.NumSoleras);
                 double espesor = Math.Max(_params.EspesorSolera, 0.005);
                 double ancho = Math.Max(_params.AnchoSolera, 0.005);
                 double desnivel = info.ZHigh - info.ZLow;
@@ -1010,9 +1010,9 @@ namespace MelmeBex.Helpers.Encofra
                 // the downward normal.
                 XYZ bajoForro = normal * _params.EspesorFondo;
 
-                for (int i = 0; i < num; i++)
+                for (int i = 0; i < numSoleras; i++)
                 {
-                    double frac = num <= 1 ? 0.0 : (double)i / (num - 1) - 0.5;
+                    double frac = numSoleras <= 1 ? 0.0 : (double)i / (numSoleras - 1) - 0.5;
                     XYZ desplazamiento = info.DirLateral * (frac * Math.Max(0.0, info.Width - ancho));
                     XYZ inicio = info.CenterLow + desplazamiento + bajoForro;
                     XYZ fin = info.CenterHigh + desplazamiento + bajoForro;
@@ -1173,11 +1173,11 @@ namespace MelmeBex.Helpers.Encofra
         {
             if (!HayClavos) return;
 
-            int num = Math.Max(1, _params.NumSoleras);
+            int numSoleras = Math.Max(1, _params.NumSoleras);
             var puntos = new List<XYZ>();
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < numSoleras; i++)
             {
-                double frac = num <= 1 ? 0.0 : (double)i / (num - 1) - 0.5;
+                double frac = numSoleras <= 1 ? 0.0 : (double)i / (numSoleras - 1) - 0.5;
                 XYZ p = centerAlong + info.DirLateral * (frac * Math.Max(0.0, info.Width - _params.AnchoSolera));
                 puntos.Add(new XYZ(p.X, p.Y, zTopCab + _params.EspesorSolera));
             }

@@ -94,12 +94,12 @@ BtnAceptar.IsEnabled = _modo != ModoRanura.Leer || _filas.Count > 0;
 
 private void Aceptar()
 {
-string text = ((_modo != ModoRanura.Leer) ? TxtNombre.Text : ((Tabla.SelectedItem as FilaRanura)?.Nombre ?? string.Empty));
+string nombre = ((_modo != ModoRanura.Leer) ? TxtNombre.Text : ((Tabla.SelectedItem as FilaRanura)?.Nombre ?? string.Empty));
 // Only restore mode refuses an empty name; in save and append, empty text is still normalized and
 // accepted.
-if (!(_modo == ModoRanura.Leer && string.IsNullOrEmpty(text)))
+if (!(_modo == ModoRanura.Leer && string.IsNullOrEmpty(nombre)))
 {
-RanuraElegida = SlotNaming.NormalizeName(text);
+RanuraElegida = SlotNaming.NormalizeName(nombre);
 base.DialogResult = true;
 Close();
 }
