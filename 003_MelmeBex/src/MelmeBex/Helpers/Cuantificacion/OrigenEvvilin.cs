@@ -129,7 +129,7 @@ namespace MelmeBex.Helpers.Cuantificacion
                             // DatosAmarre receives null when the element is not a DirectShape. A
                             // length of 1.524 m becomes 1.524 / 0.3048 = 5 ft.
                             var datos = FirmaOrigen.DatosAmarre(ds?.ApplicationDataId);
-                            double? pies = datos.longitudM.HasValue ? datos.longitudM.Value / 0.3048 : null;
+                            double? pies = datos.longitudM.HasValue ? datos.longitudM.Value / Constants.FEET_TO_METERS : null;
                             m.Piezas = 1;
                             // Without a stored length, LongitudPies keeps its default, while the
                             // weight is copied even when it is null.
@@ -238,7 +238,7 @@ namespace MelmeBex.Helpers.Cuantificacion
                 var lP = e.LookupParameter(P_DRAW_LONGITUD);
                 // The length is converted from feet to metres; a missing length passes 0, and a
                 // null board-feet result drops to the volume route.
-                double lm = lP != null && lP.HasValue && lP.StorageType == StorageType.Double ? lP.AsDouble() * 0.3048 : 0;   // interno (pie) -> m
+                double lm = lP != null && lP.HasValue && lP.StorageType == StorageType.Double ? lP.AsDouble() * Constants.FEET_TO_METERS : 0;   // interno (pie) -> m
                 var pt = MaterialEncofrado.PiesTablares(e.LookupParameter(P_DRAW_SECCION)?.AsString(), lm);
                 if (pt.HasValue) return (pt, null);
             }

@@ -249,7 +249,7 @@ namespace MelmeBex.Services.RevitETABS
                 .OfClass(typeof(Level))
                 .Cast<Level>()
                 .OrderBy(l => l.ProjectElevation)
-                .Select(l => (l.Name, l.ProjectElevation * 0.3048))
+                .Select(l => (l.Name, l.ProjectElevation * Config.FeetToMeters))
                 .ToList(), new List<(string, double)>());
 
         // ------------------------------------------------------------------
