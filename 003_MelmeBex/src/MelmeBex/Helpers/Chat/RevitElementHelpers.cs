@@ -221,8 +221,7 @@ namespace MelmeBex.Helpers.Chat
             var line = Line.CreateBound(startPoint, endPoint);
             // The height of 10.0 and the offset of 0.0 are in internal units (feet). The two false
             // flags mean the wall is not flipped and is not structural.
-            var wall = Wall.Create(doc, line, wallType.Id, level.Id, 10.0, 0.0, false, false);
-            return wall;
+            return Wall.Create(doc, line, wallType.Id, level.Id, 10.0, 0.0, false, false);
         }
 
         /// <summary>

@@ -141,8 +141,7 @@ namespace MelmeBex.Helpers.Chat
         public async Task<int> EstimateWorkloadAsync(Document doc)
         {
             await Task.CompletedTask;
-            var levels = new FilteredElementCollector(doc).OfClass(typeof(Level)).Count();
-            return levels;
+            return new FilteredElementCollector(doc).OfClass(typeof(Level)).Count();
         }
         
         public async Task<BundleValidationResult> ValidateAsync(Document doc)

@@ -13,8 +13,7 @@ namespace MelmeBex.Helpers.Encofra
 
         public static bool Completo(IDictionary<string, object> parametros)
         {
-            bool completo = parametros != null && parametros.TryGetValue(ModeladoCompleto, out var o) && o is bool v && v;
-            return completo;
+            return parametros != null && parametros.TryGetValue(ModeladoCompleto, out var o) && o is bool v && v;
         }
     }
 }

@@ -280,8 +280,7 @@ namespace MelmeBex.Services.Chat
             try
             {
                 // Resolves to the transcript on recognized, or null on error or nomatch.
-                var result = await tcs.Task.ConfigureAwait(false);
-                return result;
+                return await tcs.Task.ConfigureAwait(false);
             }
             catch (OperationCanceledException) { return null; }
             finally { reg.Dispose(); }

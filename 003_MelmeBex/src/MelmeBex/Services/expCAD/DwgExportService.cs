@@ -454,8 +454,7 @@ namespace MelmeBex.Services.expCAD
                 ? Environment.GetFolderPath(Environment.SpecialFolder.Desktop)
                 : Path.GetDirectoryName(_doc.PathName);
 
-            var outputDir = Path.Combine(docDir, "DWG Export");
-            return outputDir;
+            return Path.Combine(docDir, "DWG Export");
         }
 
         /// <summary>
