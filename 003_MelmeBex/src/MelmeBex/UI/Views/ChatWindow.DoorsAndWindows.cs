@@ -18,7 +18,7 @@ using Diagnostics2;
 #nullable disable
 namespace MelmeBex.UI.Views
 {
-    // ── ChatView.Commands.cs — Internal Commands para Puertas y Ventanas ──
+    // ── ChatWindow.DoorsAndWindows.cs — Internal Commands para Puertas y Ventanas ──
     public partial class ChatWindow
     {
         /// <summary>
