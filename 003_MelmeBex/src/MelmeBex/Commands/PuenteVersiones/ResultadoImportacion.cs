@@ -1,7 +1,7 @@
 /*
  * The result record of an import, whose public counters and two read-only text lists (detail and
  * timing notes) gather what an import reports. The states an imported element can end in are
- * declared with the import report, in PuenteImportador.7.
+ * declared with the import report, in PuenteImportador.TablasEInforme.
  */
 #pragma warning disable CS0436
 using System.Collections.Generic;
