@@ -1,8 +1,0 @@
-using System.Windows;
-
-namespace MelmeBex.UI.Views
-{
-    public partial class ChatWindow : Window
-    {
-    }
-}
