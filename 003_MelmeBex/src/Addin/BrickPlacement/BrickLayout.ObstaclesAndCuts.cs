@@ -22,7 +22,7 @@ namespace Addin.BrickPlacement {
         /// obstáculo se recorta al mayor trozo libre que quepa a un lado; devuelve
         /// false si no queda ninguno.
         /// </summary>
-        private bool TrimAgainstObstacles(PiezaAligerante a) {
+        private bool TrimAgainstObstacles(PiezaAligerante pieza) {
             // Asegurar la cache antes del bucle.
             LoadObstacleCache();
             // With an empty cache there is nothing to collide with, so the piece is kept at its
@@ -36,11 +36,11 @@ namespace Addin.BrickPlacement {
             for (int intento = 0; intento < 6; intento++) {
                 // Se recorta y se vuelve a medir con la nueva forma, varias veces
                 // si hiciera falta.
-                Solid solido = BuildBrickSolid(a);
+                Solid solido = BuildBrickSolid(pieza);
                 // The second body is the same prism with its base lowered by APOYO_BAJO_LADRILLO
                 // and its height raised by the same amount, so its top stays put. For example,
                 // with a height of 0.5 and a sink of 0.1 it spans -0.1 to 0.5 along the normal.
-                Solid apretado = BuildBrickSolid(a, APOYO_BAJO_LADRILLO);
+                Solid apretado = BuildBrickSolid(pieza, APOYO_BAJO_LADRILLO);
                 // A failed main body leaves the piece untouched and accepted. A failed sunk body
                 // only means every obstacle is tested with the plain body.
                 if (solido == null) return true;
@@ -79,10 +79,10 @@ namespace Addin.BrickPlacement {
                     // to 1.5 gives 0 to 1.2 on the left and 1.5 to 2 on the right. An overlap
                     // reaching past S1 makes the right option zero or negative in length.
                     var opciones = new[] {
-                        (a.S0, System.Math.Min(outMin, a.S1), a.T0, a.T1),   // a la izquierda
-                        (System.Math.Max(outMax, a.S0), a.S1, a.T0, a.T1),   // a la derecha
-                        (a.S0, a.S1, a.T0, System.Math.Min(outTMin, a.T1)),  // arriba
-                        (a.S0, a.S1, System.Math.Max(outTMax, a.T0), a.T1),  // abajo
+                        (pieza.S0, System.Math.Min(outMin, pieza.S1), pieza.T0, pieza.T1),   // a la izquierda
+                        (System.Math.Max(outMax, pieza.S0), pieza.S1, pieza.T0, pieza.T1),   // a la derecha
+                        (pieza.S0, pieza.S1, pieza.T0, System.Math.Min(outTMin, pieza.T1)),  // arriba
+                        (pieza.S0, pieza.S1, System.Math.Max(outTMax, pieza.T0), pieza.T1),  // abajo
                     };
                     // Among the options that pass FitsMinimumSize, the largest s-by-t area wins.
                     // When none passes, FirstOrDefault yields an all-zero tuple, which the next
@@ -91,8 +91,8 @@ namespace Addin.BrickPlacement {
                     if (mejor.Item2 <= mejor.Item1) return false;
                     // The piece is trimmed in place and marked Borde, which PlaceBricks later
                     // counts as near an edge.
-                    a.S0 = mejor.Item1; a.S1 = mejor.Item2; a.T0 = mejor.Item3; a.T1 = mejor.Item4;
-                    a.Estado = EstadoPieza.Borde;
+                    pieza.S0 = mejor.Item1; pieza.S1 = mejor.Item2; pieza.T0 = mejor.Item3; pieza.T1 = mejor.Item4;
+                    pieza.Estado = EstadoPieza.Borde;
                     topado = true;
                 }
                 // A pass with no trim means the current shape clears every obstacle.
@@ -106,11 +106,11 @@ namespace Addin.BrickPlacement {
         /// Construye el cuerpo del aligerado: el prisma de la pieza, opcionalmente
         /// hundido '<paramref name="bajo"/>'. Devuelve null si la geometría falla.
         /// </summary>
-        private Solid BuildBrickSolid(PiezaAligerante a, double bajo = 0) {
+        private Solid BuildBrickSolid(PiezaAligerante pieza, double bajo = 0) {
             try {
                 // The corners come from the grid and are shifted against the slab normal by bajo.
                 // The extrusion then runs along the normal for the piece height plus bajo.
-                var v = _malla.Esquinas(a); XYZ n = _slabNormal;
+                var v = _malla.Esquinas(pieza); XYZ n = _slabNormal;
                 var pts = v.Select(q => ToXyz(q) - n * bajo).ToList();
                 // Aseguramos CCW respecto de la normal
                 if ((pts[1] - pts[0]).CrossProduct(pts[3] - pts[0]).DotProduct(n) < 0) pts.Reverse();
@@ -174,18 +174,18 @@ namespace Addin.BrickPlacement {
         /// Returns how many placed instances end up cutting the slab, and adds a warning to the
         /// report for any shortfall.
         /// </summary>
-        private int CutSlabWithBricks(PlacementReport a) {
+        private int CutSlabWithBricks(PlacementReport report) {
             // A slab that cannot take void cuts is reported and left uncut, and the method returns
             // 0.
             if (!Autodesk.Revit.DB.InstanceVoidCutUtils.CanBeCutWithVoid(_slab)) {
                 Logger2.LogWarning(StringTable.GetString5372(), null);
-                a.Avisos.Add(StringTable.GetString5373());
+                report.Avisos.Add(StringTable.GetString5373());
                 return 0;
             }
 
             if (!CortaConVacio) {
                 if (_simbolo != null && !_anfitrion)
-                    a.Avisos.Add(StringTable.GetString5367() + _simbolo.FamilyName + StringTable.GetString5374());
+                    report.Avisos.Add(StringTable.GetString5367() + _simbolo.FamilyName + StringTable.GetString5374());
                 // En modo anfitrión los vacíos ya se colocaron con las bloquetas y
                 // aquí sólo se cuentan.
                 return _anfitrion ? _placedBricks.Count : 0;
@@ -226,7 +226,7 @@ namespace Addin.BrickPlacement {
             // The warning gives the number of uncut candidates, with the first recorded failure
             // reason appended when there is one.
             if (colocados < candidatos.Count)
-                a.Avisos.Add(string.Format(StringTable.GetString5377(), candidatos.Count - colocados) +
+                report.Avisos.Add(string.Format(StringTable.GetString5377(), candidatos.Count - colocados) +
                     (motivo.Length > 0 ? StringTable.DecodedString180() + motivo : StringTable.GetCachedString1038()));
             return colocados;
         }
@@ -524,10 +524,10 @@ namespace Addin.BrickPlacement {
         /// <summary>
         /// Devuelve el RebarBarType más próximo al diámetro indicado en pies (cacheado por mm).
         /// </summary>
-        private Autodesk.Revit.DB.Structure.RebarBarType FindRebarBarType(double a) {
+        private Autodesk.Revit.DB.Structure.RebarBarType FindRebarBarType(double diametro) {
             // Feet become millimetres rounded to 0.1, with FEET_TO_METERS as the feet-to-metres
             // factor, so the key matches the cache. For example, 0.0328084 ft gives 10.0 mm.
-            double diamMM = Math.Round(a * FEET_TO_METERS * 1000, 1);
+            double diamMM = Math.Round(diametro * FEET_TO_METERS * 1000, 1);
             if (_rebarTypeCache.TryGetValue(diamMM, out var t)) return t;
             // Without an exact key, the cached type whose nominal diameter in mm is nearest wins,
             // so 11.4 mm picks a 12 mm type over a 10 mm one. An empty cache returns null.
