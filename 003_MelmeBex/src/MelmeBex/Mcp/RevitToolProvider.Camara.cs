@@ -89,8 +89,8 @@ namespace MelmeBex.Mcp
                     // a ray hits nothing, and the candidate with the highest score (the most open
                     // space ahead) wins.
                     XYZ vector = (mira - p).Normalize();
-                    double num = double.MaxValue;
-                    foreach (double item in new double[5]
+                    double despejeMinimo = double.MaxValue;
+                    foreach (double grados in new double[5]
                     {
                         -35.0,
                         -17.0,
@@ -99,18 +99,18 @@ namespace MelmeBex.Mcp
                         35.0
                     })
                     {
-                        double num2 = item * Math.PI / 180.0;
-                        double x2 = Math.Cos(num2);
-                        double y2 = Math.Sin(num2);
+                        double angulo = grados * Math.PI / 180.0;
+                        double coseno = Math.Cos(angulo);
+                        double seno = Math.Sin(angulo);
                         // Rotates the direction about the vertical axis and keeps its Z; at 17°
                         // the direction (1, 0, z) becomes (cos 17°, sin 17°, z).
-                        XYZ direccion2 = new XYZ(vector.X * x2 - vector.Y * y2, vector.X * y2 + vector.Y * x2, vector.Z);
+                        XYZ direccion2 = new XYZ(vector.X * coseno - vector.Y * seno, vector.X * seno + vector.Y * coseno, vector.Z);
                         ReferenceWithContext referenceWithContext = referenceIntersector.FindNearest(p, direccion2);
-                        num = Math.Min(num, referenceWithContext?.Proximity ?? 50.0);
+                        despejeMinimo = Math.Min(despejeMinimo, referenceWithContext?.Proximity ?? 50.0);
                     }
                     // Capping the score by the distance to the target means a spot never scores
                     // more than it lies from the target.
-                    return Math.Min(num, p.DistanceTo(mira));
+                    return Math.Min(despejeMinimo, p.DistanceTo(mira));
                 })
                 .FirstOrDefault();
             // When no candidate is inside the room, the eye stands inset from the Min X side at
@@ -149,15 +149,15 @@ namespace MelmeBex.Mcp
         {
             // The cut sits 3.937 above the level's elevation and is an error when at or below the
             // box bottom; Math.Min only ever lowers the top, never raises it.
-            double num = nivel.Elevation + 3.9370078740157477;
-            if (num <= caja.Min.Z)
+            double tope = nivel.Elevation + 3.9370078740157477;
+            if (tope <= caja.Min.Z)
             {
                 throw new InvalidOperationException("El nivel " + ((Element)nivel).Name + " está por debajo del modelo.");
             }
             return new BoundingBoxXYZ
             {
                 Min = caja.Min,
-                Max = new XYZ(caja.Max.X, caja.Max.Y, Math.Min(caja.Max.Z, num))
+                Max = new XYZ(caja.Max.X, caja.Max.Y, Math.Min(caja.Max.Z, tope))
             };
         }
 
@@ -165,12 +165,12 @@ namespace MelmeBex.Mcp
         {
             // Dividing by 0.3048 turns the 0.5 or 2.0 margin into feet. The bottom always drops by
             // 1.64, and a cut box gets no top margin so the cut stays at the level.
-            double num = (cortada ? 0.5 : 2.0) / 0.3048;
+            double margen = (cortada ? 0.5 : 2.0) / 0.3048;
             v.IsSectionBoxActive = true;
             v.SetSectionBox(new BoundingBoxXYZ
             {
-                Min = caja.Min - new XYZ(num, num, 1.6404199475065615),
-                Max = caja.Max + new XYZ(num, num, cortada ? 0.0 : num)
+                Min = caja.Min - new XYZ(margen, margen, 1.6404199475065615),
+                Max = caja.Max + new XYZ(margen, margen, cortada ? 0.0 : margen)
             });
             Autodesk.Revit.DB.Category cat = global::Autodesk.Revit.DB.Category.GetCategory(doc, BuiltInCategory.OST_SectionBox);
             if (cat != null && v.CanCategoryBeHidden(cat.Id))
@@ -208,51 +208,51 @@ namespace MelmeBex.Mcp
             // With 50 or more boxes the 2nd and 98th percentiles replace the true extremes, so a
             // few stray elements cannot stretch the bounds; fewer boxes use the plain minimum and
             // maximum.
-            double num = ((cajas.Count >= 50) ? 0.02 : 0.0);
-            XYZ xYZ = new XYZ(Percentil(from b in cajas
-                                        select b.Min.X, num), Percentil(from b in cajas
-                                                                        select b.Min.Y, num), Percentil(from b in cajas
-                                                                                                        select b.Min.Z, num));
-            XYZ xYZ2 = new XYZ(Percentil(from b in cajas
-                                         select b.Max.X, 1.0 - num), Percentil(from b in cajas
-                                                                               select b.Max.Y, 1.0 - num), Percentil(from b in cajas
-                                                                                                                      select b.Max.Z, 1.0 - num));
+            double percentil = ((cajas.Count >= 50) ? 0.02 : 0.0);
+            XYZ minimo = new XYZ(Percentil(from b in cajas
+                                        select b.Min.X, percentil), Percentil(from b in cajas
+                                                                        select b.Min.Y, percentil), Percentil(from b in cajas
+                                                                                                        select b.Min.Z, percentil));
+            XYZ maximo = new XYZ(Percentil(from b in cajas
+                                         select b.Max.X, 1.0 - percentil), Percentil(from b in cajas
+                                                                               select b.Max.Y, 1.0 - percentil), Percentil(from b in cajas
+                                                                                                                      select b.Max.Z, 1.0 - percentil));
             // The tolerance is 15% of the percentile diagonal, at least 10, so a diagonal of 200
             // allows 30. Only boxes lying wholly inside this enlarged box contribute to the exact
             // union below.
-            double num2 = Math.Max(10.0, 0.15 * xYZ.DistanceTo(xYZ2));
-            XYZ xYZ3 = xYZ - new XYZ(num2, num2, num2);
-            XYZ xYZ4 = xYZ2 + new XYZ(num2, num2, num2);
-            double num3 = double.MaxValue;
-            double num4 = double.MaxValue;
-            double num5 = double.MaxValue;
-            double num6 = double.MinValue;
-            double num7 = double.MinValue;
-            double num8 = double.MinValue;
-            foreach (BoundingBoxXYZ item2 in cajas)
+            double tolerancia = Math.Max(10.0, 0.15 * minimo.DistanceTo(maximo));
+            XYZ limiteMin = minimo - new XYZ(tolerancia, tolerancia, tolerancia);
+            XYZ limiteMax = maximo + new XYZ(tolerancia, tolerancia, tolerancia);
+            double minX = double.MaxValue;
+            double minY = double.MaxValue;
+            double minZ = double.MaxValue;
+            double maxX = double.MinValue;
+            double maxY = double.MinValue;
+            double maxZ = double.MinValue;
+            foreach (BoundingBoxXYZ caja in cajas)
             {
-                if (!(item2.Min.X < xYZ3.X) && !(item2.Min.Y < xYZ3.Y) && !(item2.Min.Z < xYZ3.Z) && !(item2.Max.X > xYZ4.X) && !(item2.Max.Y > xYZ4.Y) && !(item2.Max.Z > xYZ4.Z))
+                if (!(caja.Min.X < limiteMin.X) && !(caja.Min.Y < limiteMin.Y) && !(caja.Min.Z < limiteMin.Z) && !(caja.Max.X > limiteMax.X) && !(caja.Max.Y > limiteMax.Y) && !(caja.Max.Z > limiteMax.Z))
                 {
-                    num3 = Math.Min(num3, item2.Min.X);
-                    num4 = Math.Min(num4, item2.Min.Y);
-                    num5 = Math.Min(num5, item2.Min.Z);
-                    num6 = Math.Max(num6, item2.Max.X);
-                    num7 = Math.Max(num7, item2.Max.Y);
-                    num8 = Math.Max(num8, item2.Max.Z);
+                    minX = Math.Min(minX, caja.Min.X);
+                    minY = Math.Min(minY, caja.Min.Y);
+                    minZ = Math.Min(minZ, caja.Min.Z);
+                    maxX = Math.Max(maxX, caja.Max.X);
+                    maxY = Math.Max(maxY, caja.Max.Y);
+                    maxZ = Math.Max(maxZ, caja.Max.Z);
                 }
             }
-            // num3 <= num6 holds only when at least one box passed the filter; otherwise the
+            // minX <= maxX holds only when at least one box passed the filter; otherwise the
             // percentile box is returned.
-            if (num3 <= num6)
+            if (minX <= maxX)
             {
                 BoundingBoxXYZ boundingBoxXYZ = new BoundingBoxXYZ();
-                boundingBoxXYZ.Min = new XYZ(num3, num4, num5);
-                boundingBoxXYZ.Max = new XYZ(num6, num7, num8);
+                boundingBoxXYZ.Min = new XYZ(minX, minY, minZ);
+                boundingBoxXYZ.Max = new XYZ(maxX, maxY, maxZ);
                 return boundingBoxXYZ;
             }
             BoundingBoxXYZ boundingBoxXYZ2 = new BoundingBoxXYZ();
-            boundingBoxXYZ2.Min = xYZ;
-            boundingBoxXYZ2.Max = xYZ2;
+            boundingBoxXYZ2.Min = minimo;
+            boundingBoxXYZ2.Max = maximo;
             return boundingBoxXYZ2;
         }
 
@@ -315,41 +315,41 @@ namespace MelmeBex.Mcp
         {
             // Builds right and up axes the same way Camara does, so the fit matches the
             // orientation that view will get.
-            XYZ vector = adelante.CrossProduct(XYZ.BasisZ).Normalize();
-            XYZ vector2 = vector.CrossProduct(adelante).Normalize();
-            XYZ xYZ = (caja.Min + caja.Max) / 2.0;
-            double num = 0.0;
-            foreach (double item in new double[2]
+            XYZ derecha = adelante.CrossProduct(XYZ.BasisZ).Normalize();
+            XYZ arriba = derecha.CrossProduct(adelante).Normalize();
+            XYZ centro = (caja.Min + caja.Max) / 2.0;
+            double retroceso = 0.0;
+            foreach (double x in new double[2]
             {
                 caja.Min.X,
                 caja.Max.X
             })
             {
-                foreach (double item2 in new double[2]
+                foreach (double y in new double[2]
                 {
                     caja.Min.Y,
                     caja.Max.Y
                 })
                 {
-                    foreach (double item3 in new double[2]
+                    foreach (double z in new double[2]
                     {
                         caja.Min.Z,
                         caja.Max.Z
                     })
                     {
-                        XYZ p = new XYZ(item, item2, item3) - xYZ;
-                        double num2 = p.DotProduct(adelante);
+                        XYZ p = new XYZ(x, y, z) - centro;
+                        double profundidad = p.DotProduct(adelante);
                         // For each of the eight corners, the eye must sit back from the centre by
                         // its lateral offset divided by the tangent, minus how far that corner
                         // lies ahead. A corner 10 to the right with depth 0 and tanH 0.5 needs 20.
-                        num = Math.Max(num, Math.Abs(p.DotProduct(vector)) / tanH - num2);
-                        num = Math.Max(num, Math.Abs(p.DotProduct(vector2)) / tanV - num2);
+                        retroceso = Math.Max(retroceso, Math.Abs(p.DotProduct(derecha)) / tanH - profundidad);
+                        retroceso = Math.Max(retroceso, Math.Abs(p.DotProduct(arriba)) / tanV - profundidad);
                     }
                 }
             }
             // The eye moves back along the forward direction by the largest requirement plus 2%
             // extra.
-            return xYZ - adelante * (num * 1.02);
+            return centro - adelante * (retroceso * 1.02);
         }
 
         private static string ExportarRender(Document doc, View vista, string carpeta, int pixeles)

@@ -646,10 +646,10 @@ namespace MelmeBex.Mcp
                 // Strings are used as they are. Numbers and booleans use their raw JSON text, so
                 // 0.3 becomes "0.3", and true becomes "true", which fails int.TryParse and is
                 // passed to SetValueString.
-                string val = prop.Value.ValueKind == JsonValueKind.String
+                string valor = prop.Value.ValueKind == JsonValueKind.String
                              ? prop.Value.GetString() ?? ""
                              : prop.Value.GetRawText();
-                if (!AplicarParametro(p, val)) errores.Add($"{prop.Name}: Revit no aceptó \"{val}\"");
+                if (!AplicarParametro(p, valor)) errores.Add($"{prop.Name}: Revit no aceptó \"{valor}\"");
             }
             return errores;
         }
