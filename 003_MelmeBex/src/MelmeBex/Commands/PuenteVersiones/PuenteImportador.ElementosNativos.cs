@@ -242,14 +242,14 @@ namespace MelmeBex.Commands.PuenteVersiones
                 Transform instalado = fi.GetTotalTransform();
                 // A mirrored instance has a negative determinant, so X is negated to bring the
                 // placed frame back to right-handed before comparing.
-                XYZ xYZ = (instalado.Determinant < 0.0) ? (instalado.BasisX.Negate()) : (instalado.BasisX);
+                XYZ x = (instalado.Determinant < 0.0) ? (instalado.BasisX.Negate()) : (instalado.BasisX);
                 XYZ z = instalado.BasisZ;
-                XYZ origenDeseado = new XYZ(t[3], t[4], t[5]);
+                XYZ xDeseado = new XYZ(t[3], t[4], t[5]);
                 XYZ zdeseado = new XYZ(t[9], t[10], t[11]);
                 // Both frames are built as X, Z×X and Z. Elements 3–5 of the array serve as the
                 // desired X direction and 9–11 as the desired Z direction.
-                XYZ[] vsRef = { xYZ, z.CrossProduct(xYZ), z };
-                XYZ[] vsDes = { origenDeseado, zdeseado.CrossProduct(origenDeseado), zdeseado };
+                XYZ[] vsRef = { x, z.CrossProduct(x), z };
+                XYZ[] vsDes = { xDeseado, zdeseado.CrossProduct(xDeseado), zdeseado };
                 double[,] r = new double[3, 3];
                 for (int i = 0; i < 3; i++)
                 {
@@ -639,16 +639,16 @@ namespace MelmeBex.Commands.PuenteVersiones
             try
             {
                 _doc.Regenerate();
-                BoundingBoxXYZ xYZ = wall.get_BoundingBox(null);
-                if (xYZ == null)
+                BoundingBoxXYZ caja = wall.get_BoundingBox(null);
+                if (caja == null)
                 {
                     return;
                 }
 
                 // Gaps under 0.01 or over 10 are left alone. For example, a source top of 12.0 and
                 // a wall top of 11.5 give +0.5.
-                double num = e.CajaMax[2] - xYZ.Max.Z;
-                if (Math.Abs(num) < 0.01 || Math.Abs(num) > 10.0)
+                double diferencia = e.CajaMax[2] - caja.Max.Z;
+                if (Math.Abs(diferencia) < 0.01 || Math.Abs(diferencia) > 10.0)
                 {
                     return;
                 }
@@ -659,7 +659,7 @@ namespace MelmeBex.Commands.PuenteVersiones
                 Parameter parameter = ((id != null) && (id != ElementId.InvalidElementId)) ? (wall.get_Parameter(BuiltInParameter.WALL_TOP_OFFSET)) : (wall.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM));
                 if (parameter != null && !parameter.IsReadOnly)
                 {
-                    parameter.Set(parameter.AsDouble() + num);
+                    parameter.Set(parameter.AsDouble() + diferencia);
                 }
             }
             catch (Exception ex)
@@ -678,34 +678,34 @@ namespace MelmeBex.Commands.PuenteVersiones
                 return false;
             }
 
-            BoundingBoxXYZ xYZ = muro.get_BoundingBox(null);
-            if (xYZ == null)
+            BoundingBoxXYZ caja = muro.get_BoundingBox(null);
+            if (caja == null)
             {
                 return false;
             }
 
             // Bottom and top must each lie within 0.15 of the source.
-            if (Math.Abs(xYZ.Min.Z - e.CajaMin[2]) > 0.15 || Math.Abs(xYZ.Max.Z - e.CajaMax[2]) > 0.15)
+            if (Math.Abs(caja.Min.Z - e.CajaMin[2]) > 0.15 || Math.Abs(caja.Max.Z - e.CajaMax[2]) > 0.15)
             {
                 return false;
             }
 
-            double val = muro.Width;
-            XYZ xYZ2 = PuenteGeometria.ToXyz(e.CajaMin);
-            XYZ xYZ3 = PuenteGeometria.ToXyz(e.CajaMax);
+            double ancho = muro.Width;
+            XYZ origenMin = PuenteGeometria.ToXyz(e.CajaMin);
+            XYZ origenMax = PuenteGeometria.ToXyz(e.CajaMax);
             // The plan tolerance is the larger of the width plus 0.1 and 2% of the box diagonal.
             // With width 0.5, a diagonal of 30 gives 0.6 and a diagonal of 100 gives 2.0.
-            double num = Math.Max(val + 0.1, 0.02 * xYZ2.DistanceTo(xYZ3));
-            if (Math.Abs(xYZ.Min.X - xYZ2.X) > num || Math.Abs(xYZ.Min.Y - xYZ2.Y) > num || Math.Abs(xYZ.Max.X - xYZ3.X) > num || Math.Abs(xYZ.Max.Y - xYZ3.Y) > num)
+            double tolerancia = Math.Max(ancho + 0.1, 0.02 * origenMin.DistanceTo(origenMax));
+            if (Math.Abs(caja.Min.X - origenMin.X) > tolerancia || Math.Abs(caja.Min.Y - origenMin.Y) > tolerancia || Math.Abs(caja.Max.X - origenMax.X) > tolerancia || Math.Abs(caja.Max.Y - origenMax.Y) > tolerancia)
             {
                 return false;
             }
 
-            double? num2 = e.Parametros.FirstOrDefault(p => p.BuiltInId == (int)BuiltInParameter.HOST_AREA_COMPUTED)?.DoubleValue;
-            double? num3 = muro.get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED)?.AsDouble();
+            double? areaOrigen = e.Parametros.FirstOrDefault(p => p.BuiltInId == (int)BuiltInParameter.HOST_AREA_COMPUTED)?.DoubleValue;
+            double? areaMuro = muro.get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED)?.AsDouble();
             // If either area is unknown or the source area is about zero, the box checks alone
             // decide.
-            if (!((num2.HasValue && num3.HasValue) && num2.Value > 1E-06))
+            if (!((areaOrigen.HasValue && areaMuro.HasValue) && areaOrigen.Value > 1E-06))
             {
                 return true;
             }
@@ -713,8 +713,8 @@ namespace MelmeBex.Commands.PuenteVersiones
             // Only extra area is limited, by the larger of 15% of the source area and twice the
             // width times the height. A source of 200 with width 0.5 and height 10 allows up to
             // 230, and any smaller area passes.
-            double num4 = Math.Max(0.15 * num2.Value, 2.0 * val * (xYZ3.Z - xYZ2.Z));
-            return num3.Value <= (num2.Value + num4);
+            double exceso = Math.Max(0.15 * areaOrigen.Value, 2.0 * ancho * (origenMax.Z - origenMin.Z));
+            return areaMuro.Value <= (areaOrigen.Value + exceso);
         }
     }
 }
