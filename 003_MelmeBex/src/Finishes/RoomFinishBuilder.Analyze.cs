@@ -379,12 +379,12 @@ namespace Finishes
         /// Contorno de un Room por sus BoundarySegments (borde de acabado), transformado con tf
         /// cuando se indica uno.
         /// </summary>
-        private static List<CurveLoop> GetRoomLoops(Room a, Autodesk.Revit.DB.Transform tf)
+        private static List<CurveLoop> GetRoomLoops(Room room, Autodesk.Revit.DB.Transform tf)
         {
             var loops = new List<CurveLoop>();
             // The Finish location takes boundaries at the finish face of bounding elements rather
             // than at their core or centre.
-            IList<IList<BoundarySegment>> segs = a.GetBoundarySegments(new SpatialElementBoundaryOptions
+            IList<IList<BoundarySegment>> segs = room.GetBoundarySegments(new SpatialElementBoundaryOptions
             {
                 SpatialElementBoundaryLocation = SpatialElementBoundaryLocation.Finish
             });

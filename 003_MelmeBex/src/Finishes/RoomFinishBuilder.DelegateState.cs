@@ -83,7 +83,7 @@ namespace Finishes
             /// Only the first entry is read here, by MatchesFirstReading, which therefore needs at
             /// least one entry.
             /// </summary>
-            public (int num, double escala)[] lecturas;
+            public (int nivel, double escala)[] lecturas;
             public System.Collections.Generic.List<double> convexos;
             /// <summary>
             /// Used by IsNearConvex as the length of the closed chain, so positions near 0 and near
@@ -92,13 +92,13 @@ namespace Finishes
             public double total;
 
             /// <summary>
-            /// Checks at arc length a whether structure backs a finish of level index b with height
-            /// scale c. The normal is the tangent rotated a quarter turn about Z, as in
+            /// Checks at arc length posicion whether structure backs a finish of level index nivel with height
+            /// scale escala. The normal is the tangent rotated a quarter turn about Z, as in
             /// FindLevelAndScale.
             /// </summary>
-            internal bool IsClearAt(double a, int b, double c)
+            internal bool IsClearAt(double posicion, int nivel, double escala)
             {
-                var t = LocateOnChain(curvas, largos, a);
+                var t = LocateOnChain(curvas, largos, posicion);
                 var cu = t.Item1;
                 var pa = t.Item2;
                 var d = cu.ComputeDerivatives(pa, true);
@@ -106,18 +106,18 @@ namespace Finishes
                 // clear.
                 if (d.BasisX.GetLength() < 1e-9) return false;
                 return HasBeamClearance(d.Origin,
-                    Autodesk.Revit.DB.XYZ.BasisZ.CrossProduct(d.BasisX.Normalize()), b, c);
+                    Autodesk.Revit.DB.XYZ.BasisZ.CrossProduct(d.BasisX.Normalize()), nivel, escala);
             }
 
             /// <summary>
-            /// Finds the level index and height scale a finish should use at arc length a, or (-1,
+            /// Finds the level index and height scale a finish should use at arc length posicion, or (-1,
             /// 1) when the position is rejected. Skirtings always keep level 0 and scale 1. Other
             /// finishes may be switched to a beam's level and shortened to the depth the beam
             /// leaves, and either case must still pass HasBeamClearance.
             /// </summary>
-            internal (int num, double escala) FindLevelAndScale(double a)
+            internal (int nivel, double escala) FindLevelAndScale(double posicion)
             {
-                var t = LocateOnChain(curvas, largos, a);
+                var t = LocateOnChain(curvas, largos, posicion);
                 var cu = t.Item1;
                 var pa = t.Item2;
                 var d = cu.ComputeDerivatives(pa, true);
@@ -128,7 +128,7 @@ namespace Finishes
                 // giving the side normal used for both the beam probe and the clearance test.
                 var n = Autodesk.Revit.DB.XYZ.BasisZ.CrossProduct(f);
                 var p = d.Origin;
-                int num = 0;
+                int nivel = 0;
                 double escala = 1;
                 if (!perfil.EsZocalo)
                 {
@@ -145,7 +145,7 @@ namespace Finishes
                         {
                             if (System.Math.Abs(GeometryUtils.Dot(v, dir)) < 0.9) continue;
                             if (!GeometryUtils.IsInsideRegions(q, r.PoligonosEnvolvente)) continue;
-                            if (niveles[i].Z < niveles[num].Z) { num = i; viga = r; }
+                            if (niveles[i].Z < niveles[nivel].Z) { nivel = i; viga = r; }
                         }
                     // The beam's polygons are sampled along n for 1.5 times fondo; only an inside
                     // interval starting at the outline point counts as room left beside the beam.
@@ -163,7 +163,7 @@ namespace Finishes
                         if (escala < EscalaMinima) return (-1, 1);
                     }
                 }
-                return HasBeamClearance(p, n, num, escala) ? (num, escala) : (-1, 1);
+                return HasBeamClearance(p, n, nivel, escala) ? (nivel, escala) : (-1, 1);
             }
 
             /// <summary>
@@ -209,21 +209,21 @@ namespace Finishes
             /// A reading with a negative index never matches, so rejected positions (-1) are never
             /// grouped with the first reading.
             /// </summary>
-            internal bool MatchesFirstReading((int num, double escala) x) => x.num >= 0 && x.num == lecturas[0].num;
+            internal bool MatchesFirstReading((int nivel, double escala) x) => x.nivel >= 0 && x.nivel == lecturas[0].nivel;
 
             /// <summary>
-            /// Bisects ten times between a and b, keeping the half where FindLevelAndScale still
-            /// returns level c at the low end. Callers pass a on the c side and b off it; the
-            /// result is the midpoint of the final bracket, within (b - a)/1024 of the change.
+            /// Bisects ten times between dentro and fuera, keeping the half where FindLevelAndScale still
+            /// returns level nivel at the low end. Callers pass dentro on the nivel side and fuera off it; the
+            /// result is the midpoint of the final bracket, within (fuera - dentro)/1024 of the change.
             /// </summary>
-            internal double BisectHeight(double a, double b, int c)
+            internal double BisectHeight(double dentro, double fuera, int nivel)
             {
                 for (int i = 0; i < 10; i++)
                 {
-                    double m = 0.5 * (a + b);
-                    if (FindLevelAndScale(m).num == c) a = m; else b = m;
+                    double m = 0.5 * (dentro + fuera);
+                    if (FindLevelAndScale(m).nivel == nivel) dentro = m; else fuera = m;
                 }
-                return 0.5 * (a + b);
+                return 0.5 * (dentro + fuera);
             }
 
             /// <summary>
@@ -433,22 +433,22 @@ namespace Finishes
             internal (PlanarFaceInfo, SlabProfile) PairWithZone(PlanarFaceInfo a) => (a, Modeler.Owner.CreateCandidate(a, catalogo));
 
             /// <summary>
-            /// Runs one orientation's work items in a single transaction named a. Each item is sent
-            /// to InvokeSafely separately under label c, and orientations with no items open no
+            /// Runs one orientation's work items in a single transaction named transaccion. Each item is sent
+            /// to InvokeSafely separately under label etiqueta, and orientations with no items open no
             /// transaction.
             /// </summary>
-            internal void AddGroupAction(string a, FaceOrientation b, string c, System.Action<SlabProfile, PlanarFaceInfo> d)
+            internal void AddGroupAction(string transaccion, FaceOrientation orientacion, string etiqueta, System.Action<SlabProfile, PlanarFaceInfo> modelar)
             {
                 var grupo = new OrientationGroup
                 {
                     Parent = this,
-                    orientacion = b,
-                    etiqueta = c,
-                    modelar = d
+                    orientacion = orientacion,
+                    etiqueta = etiqueta,
+                    modelar = modelar
                 };
                 grupo.deEsta = trabajo.Where(grupo.MatchesOrientation).ToList();
                 if (grupo.deEsta.Count == 0) return;
-                Modeler.Owner.RunInTransaction(a, grupo.RunActions);
+                Modeler.Owner.RunInTransaction(transaccion, grupo.RunActions);
             }
         }
 

@@ -59,24 +59,24 @@ namespace Finishes
         }
 
         /// <summary>Dibuja sobre una arista curva los tramos de altura del segmento central, con el arco desplazado segun la holgura.</summary>
-        private void CreateArcRuns(Edge2 a, List<HeightRange> gridArista, Layer b, SlabProfile piso, double holgura,
+        private void CreateArcRuns(Edge2 arista, List<HeightRange> gridArista, Layer capa, SlabProfile piso, double holgura,
                                    double z0, double z1, bool saltarColumnasAltas)
         {
             var cara = new ArcInfo();
             cara.boundary = piso;
             // Only true arcs are handled; any other curve is left without a finish.
-            if (!(a.Curva is Arc arco))
+            if (!(arista.Curva is Arc arco))
                 return;
 
             // The height bands are taken from the segment at the arc's middle, so one set of bands
             // is used for the whole arc.
-            var segmento = FindSegment(gridArista, a.L / 2, a.L);
+            var segmento = FindSegment(gridArista, arista.L / 2, arista.L);
 
             cara.centro = arco.Center;
             XYZ medio = arco.Evaluate(0.5, true);
 
             // el arco se desplaza hacia el lado de la normal de la arista
-            double hacia = GeometryUtils.Dot((SolidBuilder.ToPoint2D(cara.centro) - SolidBuilder.ToPoint2D(medio)), a.N) > 0 ? -1 : 1;
+            double hacia = GeometryUtils.Dot((SolidBuilder.ToPoint2D(cara.centro) - SolidBuilder.ToPoint2D(medio)), arista.N) > 0 ? -1 : 1;
             cara.radio = arco.Radius + hacia * holgura;
             if (cara.radio < CentimetreInFeet)                    // a este radio el arco serio degenerado a punto
                 return;
@@ -108,10 +108,10 @@ namespace Finishes
                 try {
                     // A failure on one band is recorded in the report and the loop goes on with
                     // the remaining bands.
-                    CreateWall(curva, b, cara.boundary, u0, u1, GetClassLabel(clase), saltarColumnasAltas);
+                    CreateWall(curva, capa, cara.boundary, u0, u1, GetClassLabel(clase), saltarColumnasAltas);
                 } catch (Exception ex) {
                     report.Errors.Add(StringTable.DecodedString221() + cara.boundary.Entrada.Etiqueta + StringTable.DecodedString368()
-                                  + b.Nombre + StringTable.LookupString6428() + ex.Message + StringTable.LookupString6361());
+                                  + capa.Nombre + StringTable.LookupString6428() + ex.Message + StringTable.LookupString6361());
                 }
             }
         }
@@ -211,7 +211,7 @@ namespace Finishes
         /// <summary>
         /// Tramos de la arista, entre s0 y s1 y desplazada segun su normal, que caen dentro de los poligonos.
         /// </summary>
-        private static List<(double UIni, double UFin)> GetCoveredIntervals(Edge2 a, double s0, double s1, double offset,
+        private static List<(double UIni, double UFin)> GetCoveredIntervals(Edge2 arista, double s0, double s1, double offset,
                                                            IReadOnlyList<IReadOnlyList<Point2D>> poligonosEnvolvente)
         {
             var w = new ParamScaler();
@@ -219,8 +219,8 @@ namespace Finishes
             w.End = s1;
             // Both ends lie on the edge line between s0 and s1, moved sideways by offset along the
             // normal.
-            Point2D left = a.P + a.D * w.Start + a.N * offset;
-            Point2D right = a.P + a.D * w.End + a.N * offset;
+            Point2D left = arista.P + arista.D * w.Start + arista.N * offset;
+            Point2D right = arista.P + arista.D * w.End + arista.N * offset;
             // Each inside span found on that probe segment is mapped back through ScaleRange,
             // which was set to the s0 to s1 span.
             return GeometryUtils.SegmentInsideIntervals(left, right, poligonosEnvolvente).Select(w.ScaleRange).ToList();
@@ -230,7 +230,7 @@ namespace Finishes
         /// Tramos de una arista, entre s0 y s1, cubiertos por cada volumen a los dos desplazamientos dados,
         /// con la cota de la envolvente del volumen.
         /// </summary>
-        private static List<(double, double, double)> GetObstacleRanges(Edge2 a, double s0, double s1, double desplazamiento,
+        private static List<(double, double, double)> GetObstacleRanges(Edge2 arista, double s0, double s1, double desplazamiento,
                                          double grosor, IEnumerable<PieceVolume> poligonos)
         {
             var tramos = new List<(double, double, double)>();
@@ -239,8 +239,8 @@ namespace Finishes
                 // the band, and the two results are merged with zero gap so that a cover at either
                 // depth counts.
                 var intervalos = GeometryUtils.MergeIntervals(
-                    GetCoveredIntervals(a, s0, s1, desplazamiento + 0.5 * MillimetreInFeet, e.PoligonosEnvolvente)
-                        .Concat(GetCoveredIntervals(a, s0, s1, grosor - 0.5 * MillimetreInFeet, e.PoligonosEnvolvente)),
+                    GetCoveredIntervals(arista, s0, s1, desplazamiento + 0.5 * MillimetreInFeet, e.PoligonosEnvolvente)
+                        .Concat(GetCoveredIntervals(arista, s0, s1, grosor - 0.5 * MillimetreInFeet, e.PoligonosEnvolvente)),
                     0);
                 // Every span carries the envelope height of its own volume; spans from different
                 // volumes are not merged.

@@ -196,11 +196,11 @@ namespace Finishes
         /// beam reaching within 2 cm of the soffit, then subtracts the ceiling drop. For example,
         /// soffit 10, roof 0.1, beam envelope 9.2 and drop 0.3 give 8.9.
         /// </summary>
-        private static double GetCeilingSurfaceZ(SlabProfile a, BuildSettings capa)
+        private static double GetCeilingSurfaceZ(SlabProfile zona, BuildSettings capa)
         {
-            double zs = a.ZTecho.Value;
+            double zs = zona.ZTecho.Value;
             double z0 = zs - capa.EspesorTecho;
-            foreach (PieceVolume viga in a.Vigas)
+            foreach (PieceVolume viga in zona.Vigas)
                 if (viga.ZTope > zs - 2 * CentimetreInFeet && viga.ZEnvolvente < z0) z0 = viga.ZEnvolvente;
             return z0 - capa.CieloDescuelgue;
         }
@@ -504,9 +504,9 @@ namespace Finishes
         /// <summary>
         /// Falls back to ZTopeSinTecho when the zone has no soffit.
         /// </summary>
-        private static double GetLayerKindOffset(SlabProfile a)
+        private static double GetLayerKindOffset(SlabProfile zona)
         {
-            return a.ZTecho ?? a.ZTopeSinTecho;
+            return zona.ZTecho ?? zona.ZTopeSinTecho;
         }
 
         private FaceData BuildFaceSet(SlabProfile fachada, BuildSettings nivel)
