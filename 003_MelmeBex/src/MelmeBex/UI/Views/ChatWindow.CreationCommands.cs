@@ -190,16 +190,16 @@ namespace MelmeBex.UI.Views
                     .ToList();
 
                 // Nombre según orientación: "Sección Transversal N" o "Sección Longitudinal N"
-                int num = 1;
-                string newName = isTransverse ? $"Sección Transversal {num}" : $"Sección Longitudinal {num}";
+                int numero = 1;
+                string newName = isTransverse ? $"Sección Transversal {numero}" : $"Sección Longitudinal {numero}";
                 // List.Contains compares names exactly, including case. For example, if "Sección
                 // Longitudinal 1" and "Sección Longitudinal 2" already exist, the loop settles on
                 // 3. The list includes the section just created, which still has Revit's default
                 // name.
                 while (existingSections.Contains(newName))
                 {
-                    num++;
-                    newName = isTransverse ? $"Sección Transversal {num}" : $"Sección Longitudinal {num}";
+                    numero++;
+                    newName = isTransverse ? $"Sección Transversal {numero}" : $"Sección Longitudinal {numero}";
                 }
 
                 // A rename failure is logged but not fatal, so the section stays in the document

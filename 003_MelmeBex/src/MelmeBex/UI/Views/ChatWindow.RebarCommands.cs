@@ -66,9 +66,9 @@ namespace MelmeBex.UI.Views
                 @"(?:a|cada|espaciad[oa]s?(?:\s+de)?|de)\s*(\d+(?:[.,]\d+)?)\s*(cm|centímetros?|centimetros?|m\b|metros?)");
             if (spM.Success)
             {
-                var val = double.Parse(spM.Groups[1].Value.Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture);
+                var valor = double.Parse(spM.Groups[1].Value.Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture);
                 var unit = spM.Groups[2].Value;
-                var meters = unit.StartsWith("cm") || unit.StartsWith("centi") ? val / 100.0 : val;
+                var meters = unit.StartsWith("cm") || unit.StartsWith("centi") ? valor / 100.0 : valor;
                 // Values at or below 0.02 m or at or above 1.5 m are ignored. "a 1 cm" (0.01 m)
                 // leaves spacing null, so the defaults apply.
                 if (meters > 0.02 && meters < 1.5) spacing = meters * 100.0; // back to cm
