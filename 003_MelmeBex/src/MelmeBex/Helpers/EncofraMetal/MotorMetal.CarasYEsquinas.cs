@@ -134,10 +134,10 @@ return true;
 Floor fl = e as Floor;
 if (fl != null)
 return fl.get_Parameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL)?.AsInteger() == 1
-|| (fl.get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM)?.AsDouble() ?? 0.0) / 3.280839895013123 > 0.105;
+|| (fl.get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM)?.AsDouble() ?? 0.0) / FT_M > 0.105;
 Wall w = e as Wall;
 if (w != null)
-return (o.Caja.Max.Z - o.Caja.Min.Z) / 3.280839895013123 <= 1.2
+return (o.Caja.Max.Z - o.Caja.Min.Z) / FT_M <= 1.2
     && (w.StructuralUsage != StructuralWallUsage.NonBearing
     || ((Element)w).get_Parameter(BuiltInParameter.WALL_STRUCTURAL_SIGNIFICANT)?.AsInteger() == 1);
 }
@@ -166,7 +166,7 @@ private (double, double) AlturaJunto(EncofraObstaculo o, BoundingBoxXYZ caja)
 {
 // The host box is widened horizontally by this margin but keeps its full height, so the joint
 // found is the part of the obstacle lying within reach of the faces.
-double holg = (Thickness + 0.01) * 3.280839895013123;
+double holg = (Thickness + 0.01) * FT_M;
 try
 {
 Solid caja3 = CajaSolida(

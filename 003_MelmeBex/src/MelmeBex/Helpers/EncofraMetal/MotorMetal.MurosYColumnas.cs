@@ -3,7 +3,7 @@
  * for each face, then either places through-ties for a wall or yokes for a column. It turns those
  * into horizontal rail heights and contact points for each face, and passes them to Crear before
  * the ties, yokes, rails, braces or stakes are written. Geometry is kept as u,v coordinates in
- * each face's Marco. Lengths are handled in metres and multiplied by 3.280839895013123 (feet per
+ * each face's Marco. Lengths are handled in metres and multiplied by FT_M (feet per
  * metre) whenever they become model points. Rails, bars, nuts and yokes are emitted through AlLote
  * or writer.Crear, each with a label and weight.
  */
@@ -207,12 +207,12 @@ namespace MelmeBex.Helpers.EncofraMetal
                     {
                         // Signed distance from pa to face b's plane, negated and converted to
                         // metres. Only gaps from 0.05 to 1.6 m are accepted as a wall thickness.
-                        double d = ((pa - b.Marco.Origen).DotProduct(b.Normal)) * -1 / 3.280839895013123;
+                        double d = ((pa - b.Marco.Origen).DotProduct(b.Normal)) * -1 / FT_M;
                         if (d < 0.05 || d > 1.6) continue;      // muy cerca o grosor absurdo
                         // Moving pa back along a's normal by d lands on b's plane, because the
                         // normals are antiparallel. The tie is kept only if that point falls
                         // inside b's region, and the first opposite face that fits wins.
-                        XYZ pb = pa - a.Normal * d * 3.280839895013123;
+                        XYZ pb = pa - a.Normal * d * FT_M;
                         (double u, double v, double w) eb = b.Marco.Local(pb);
                         if (!b.Region.Contiene(new Point2D(eb.u, eb.v))) continue;
                         amarres.Add(new Amarre { A = a, B = b, EnA = new Point2D(u, v), EnB = new Point2D(eb.u, eb.v), Pa = pa, Pb = pb });
@@ -242,32 +242,32 @@ namespace MelmeBex.Helpers.EncofraMetal
             foreach (Amarre am in amarres)
             {
                 XYZ dir = am.A.Normal;
-                double espesor = am.Pa.DistanceTo(am.Pb) / 3.280839895013123;      // distancia entre alineadores
+                double espesor = am.Pa.DistanceTo(am.Pb) / FT_M;      // distancia entre alineadores
                 // La barra sobresale por fuera de cada tuerca.
                 double sobre = cara + 0.058 + 0.1;
 
                 // The bar runs from pa outward by sobre to pb outward by sobre; its weight is its
                 // length times 1.56.
-                AlLote(PiezaMetal.Barra, new[] { GeometriaMetal.Cilindro(am.Pa + dir * sobre * 3.280839895013123,
-                    am.Pb - dir * sobre * 3.280839895013123, radio, matBarra, 0) },
+                AlLote(PiezaMetal.Barra, new[] { GeometriaMetal.Cilindro(am.Pa + dir * sobre * FT_M,
+                    am.Pb - dir * sobre * FT_M, radio, matBarra, 0) },
                     (espesor + 2 * sobre) * 1.56, tamano, 1);
 
                 // Tubo de PVC dentro del muro, con holgura respecto a la barra.
-                AlLote(PiezaMetal.Tubo, new[] { GeometriaMetal.Cilindro(am.Pa - dir * 0.03 * 3.280839895013123, am.Pb + dir * 0.03 * 3.280839895013123, 0.0115, matPvc, 0.0095) },
+                AlLote(PiezaMetal.Tubo, new[] { GeometriaMetal.Cilindro(am.Pa - dir * 0.03 * FT_M, am.Pb + dir * 0.03 * FT_M, 0.0115, matPvc, 0.0095) },
                     espesor * 0.15, "PVC Ø22", 1);
 
                 // Conos huecos de PVC, uno en cada cara.
                 AlLote(PiezaMetal.Cono, new[]
                 {
-                    GeometriaMetal.ConoHueco(am.Pa, am.Pa - dir * TACO_CONO * 3.280839895013123, 0.022, 0.013, 0.0095, matPvc),
-                    GeometriaMetal.ConoHueco(am.Pb, am.Pb + dir * TACO_CONO * 3.280839895013123, 0.022, 0.013, 0.0095, matPvc)
+                    GeometriaMetal.ConoHueco(am.Pa, am.Pa - dir * TACO_CONO * FT_M, 0.022, 0.013, 0.0095, matPvc),
+                    GeometriaMetal.ConoHueco(am.Pb, am.Pb + dir * TACO_CONO * FT_M, 0.022, 0.013, 0.0095, matPvc)
                 }, ALA_RIEL, "Ø22/44", 2);
 
                 // Tuercas de mariposa en cada extremo.
                 var tornillería = new List<Solid>();
                 // Each nut sits cara beyond its tie point and faces outward from its own face.
-                tornillería.AddRange(GeometriaMetal.TuercaMariposa(am.Pa + dir * cara * 3.280839895013123, dir, matTuerca));
-                tornillería.AddRange(GeometriaMetal.TuercaMariposa(am.Pb - dir * cara * 3.280839895013123, -dir, matTuerca));
+                tornillería.AddRange(GeometriaMetal.TuercaMariposa(am.Pa + dir * cara * FT_M, dir, matTuerca));
+                tornillería.AddRange(GeometriaMetal.TuercaMariposa(am.Pb - dir * cara * FT_M, -dir, matTuerca));
                 AlLote(PiezaMetal.Tuerca, tornillería, 1.8, tamano, 2);
             }
         }
@@ -371,7 +371,7 @@ namespace MelmeBex.Helpers.EncofraMetal
             double zzMin = validas.Min(c => Alturas(c).min), zzMax = validas.Max(c => Alturas(c).max);
             // Column height goes from feet to metres for the pressure and level rules; yoke
             // heights are converted back to feet.
-            double alturaC = (zzMax - zzMin) / 3.280839895013123;
+            double alturaC = (zzMax - zzMin) / FT_M;
             double presC = ReglasMetal.PresionKPa(alturaC, true, conditions);
             List<double> niveles = ReglasMetal.NivelesYugo(alturaC, presC, conditions, family);
             for (int k = 0; k < 2; k++)
@@ -387,7 +387,7 @@ namespace MelmeBex.Helpers.EncofraMetal
                     // Levels under 0.08 m are dropped.
                     if (nivel < 0.08) continue;
                     yugos.Add(new Yugo { A = par.Item1, B = par.Item2,
-                        Z = zzMin + nivel * 3.280839895013123 });
+                        Z = zzMin + nivel * FT_M });
                 }
             }
             return yugos;
@@ -410,7 +410,7 @@ namespace MelmeBex.Helpers.EncofraMetal
             if (ha.uMax - ha.uMin < 0.1 || hb.uMax - hb.uMin < 0.1) return;
 
             // Separación entre las dos caras enfrentadas.
-            double huelo = Math.Abs((y.B.Marco.Origen - y.A.Marco.Origen).DotProduct(y.A.Normal)) / 3.280839895013123;
+            double huelo = Math.Abs((y.B.Marco.Origen - y.A.Marco.Origen).DotProduct(y.A.Normal)) / FT_M;
             double fondo = FondoRiel;
             // Rails overhang the contact span by the panel thickness plus HOLGURA_NERVIO on each
             // side.
@@ -440,9 +440,9 @@ namespace MelmeBex.Helpers.EncofraMetal
                 // pa is on the back of A's rail. pb is the matching point behind B's rail, across
                 // the column's two panels, two rail depths and the gap.
                 XYZ pa = y.A.Marco.P(u, zA, Thickness + fondo);
-                XYZ pb = pa - n * (2 * (Thickness + fondo) + huelo) * 3.280839895013123;
+                XYZ pb = pa - n * (2 * (Thickness + fondo) + huelo) * FT_M;
                 // Each bar end passes its nut by sobre − Thickness − fondo, which is 0.118.
-                Solid barra = GeometriaMetal.Cilindro(pa + n * (sobre - Thickness - fondo) * 3.280839895013123, pb - n * (sobre - Thickness - fondo) * 3.280839895013123, 0.008, matBarra, 0);
+                Solid barra = GeometriaMetal.Cilindro(pa + n * (sobre - Thickness - fondo) * FT_M, pb - n * (sobre - Thickness - fondo) * FT_M, 0.008, matBarra, 0);
                 if (barra != null) herrajes.Add(barra);
                 herrajes.AddRange(GeometriaMetal.TuercaMariposa(pa, n, matTuerca));
                 herrajes.AddRange(GeometriaMetal.TuercaMariposa(pb, -n, matTuerca));
@@ -454,7 +454,7 @@ namespace MelmeBex.Helpers.EncofraMetal
             // 2·sobre at 1.56 each, plus 2 × 1.8.
             double kg = 2 * largoRiel * 2 * (fondo + 0.08) * CHAPA_RIEL * 7850 + 2 * (huelo + 2 * sobre) * 1.56 + 2 * 1.8;
             // The label gives the yoke height in metres above the bottom of face A.
-            writer.Crear(herrajes, PiezaMetal.Yugo, string.Format(CultureInfo.InvariantCulture, "z={0:0.00}", (y.Z - Alturas(y.A).min) / 3.280839895013123),
+            writer.Crear(herrajes, PiezaMetal.Yugo, string.Format(CultureInfo.InvariantCulture, "z={0:0.00}", (y.Z - Alturas(y.A).min) / FT_M),
                 Lang.Get("EncofraMetal_Rol_Yugo"), 0, kg, 1, 7850);
         }
     }
