@@ -151,10 +151,10 @@ namespace Addin.BrickPlacement
             {
                 // The type's minimum section width in meters is converted to feet (3.2808...) and
                 // never drops below MIN_BRICK_SIZE_FT. Example: 0.05 m gives 0.164 ft.
-                _minAncho = System.Math.Max(MIN_BRICK_SIZE_FT, SeccionAligerante.AnchoMinimo(_tipo, _params.BrickHeight) * 3.280839895013123);
+                _minAncho = System.Math.Max(MIN_BRICK_SIZE_FT, SeccionAligerante.AnchoMinimo(_tipo, _params.BrickHeight) * METERS_TO_FEET);
                 // For non-cuttable types both minimums become the nominal size less TOLERANCE, so
                 // a slot shorter or narrower than a whole piece receives no piece.
-                if (!_tipo.Cortable) { _minLargo = (_params.BrickLength - TOLERANCE) * 3.280839895013123; _minAncho = (_params.BrickWidth - TOLERANCE) * 3.280839895013123; } // no cortables: se encajan enteros
+                if (!_tipo.Cortable) { _minLargo = (_params.BrickLength - TOLERANCE) * METERS_TO_FEET; _minAncho = (_params.BrickWidth - TOLERANCE) * METERS_TO_FEET; } // no cortables: se encajan enteros
             }
 
             // Every brick and spacing parameter is held in meters and converted to feet here.
@@ -163,7 +163,7 @@ namespace Addin.BrickPlacement
             (
                 _contornos, new Vec3(x0, y0, superior0), ToVector3D(_slabNormal),
                 ((double, double))(_direccion.X, _direccion.Y),
-                _params.BrickLength * 3.280839895013123, _params.BrickWidth * 3.280839895013123, _params.BrickHeight * 3.280839895013123, _params.JoistSpacing * 3.280839895013123,
+                _params.BrickLength * METERS_TO_FEET, _params.BrickWidth * METERS_TO_FEET, _params.BrickHeight * METERS_TO_FEET, _params.JoistSpacing * METERS_TO_FEET,
                 HOLGURA_BORDE, _minLargo, _minAncho,
                 AJUSTE_FASE, RETIRO_CORTE,
                 _faseVigueta, AJUSTE_FASE

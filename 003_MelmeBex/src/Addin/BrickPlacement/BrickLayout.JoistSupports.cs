@@ -657,14 +657,14 @@ namespace Addin.BrickPlacement
                     avanzo = true;
                 }
 
-                (double, double)? tuple = FindBreakPoint(transversal, limite + sentido * 0.2, sentido, quebrada);
+                (double, double)? quiebre = FindBreakPoint(transversal, limite + sentido * 0.2, sentido, quebrada);
                 // A break point probed 0.2 beyond the limit moves it only when further out; depth
                 // resets to 0 and the break's sine is used.
-                if (tuple.HasValue && (tuple.Value.Item1 - limite) * sentido > 0.0001)
+                if (quiebre.HasValue && (quiebre.Value.Item1 - limite) * sentido > 0.0001)
                 {
-                    limite = tuple.Value.Item1;
+                    limite = quiebre.Value.Item1;
                     fondo = 0.0;
-                    seno = tuple.Value.Item2;
+                    seno = quiebre.Value.Item2;
                     avanzo = true;
                 }
 
