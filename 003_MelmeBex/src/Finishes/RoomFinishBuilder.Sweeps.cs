@@ -49,7 +49,7 @@ namespace Finishes
             context.lecturas = new ValueTuple<int, double>[samples + 1];
             for (int j = 0; j <= samples; j++)
             {
-                context.lecturas[j] = context.FindLevelAndScale(context.total * (double)j / (double)samples);
+                context.lecturas[j] = context.FindLevelAndScale(context.total * j / samples);
             }
             // When every reading matches the first, the whole loop becomes one closed chain of
             // cloned curves with the smallest scale seen.
@@ -84,8 +84,8 @@ namespace Finishes
                 }
                 else
                 {
-                    double low = context.total * (double)(k - 1) / (double)samples;
-                    double high = context.total * (double)k / (double)samples;
+                    double low = context.total * (k - 1) / samples;
+                    double high = context.total * k / samples;
                     double boundary = context.BisectHeight(low, high, currentLevel);
                     if (currentLevel >= 0)
                     {
@@ -153,7 +153,7 @@ namespace Finishes
                 bool clear = true;
                 for (int m = 0; m <= steps && clear; m++)
                 {
-                    double position = start + (end - start) * (double)m / (double)steps;
+                    double position = start + (end - start) * m / steps;
                     double wrapped = ((position >= context.total) ? (position - context.total) : position);
                     // Each sample must lie near a convex corner or be clear at the neighbour
                     // level. The first failing sample ends the check.
@@ -451,9 +451,9 @@ namespace Finishes
                     }
                 }
                 List<GeometryObject> geometry = new List<GeometryObject>();
-                foreach (Solid item2 in solids)
+                foreach (Solid swept in solids)
                 {
-                    Solid piece = item2;
+                    Solid piece = swept;
                     // Baseboards have door solids cut out. Other profiles have the volume of each
                     // beam that passes IsBelowTop subtracted. A failed boolean (null) keeps the
                     // solid unchanged.
@@ -468,7 +468,7 @@ namespace Finishes
                             // The beam cutter is an extrusion of the beam's envelope loops. It is
                             // given ZEnvolvente less 1/30.48 and a height that depends on the
                             // finish elevation.
-                            piece = SolidBuilder.ApplyBoolean(piece, SolidBuilder.ExtrudeLoops(beam.Envolvente, beam.ZEnvolvente - 1.0 / 30.48, shift.Elevation - beam.ZEnvolvente + 0.2 / 3.048), BooleanOperationsType.Difference) ?? piece;
+                            piece = SolidBuilder.ApplyBoolean(piece, SolidBuilder.ExtrudeLoops(beam.Envolvente, beam.ZEnvolvente - CentimetreInFeet, shift.Elevation - beam.ZEnvolvente + 0.2 / 3.048), BooleanOperationsType.Difference) ?? piece;
                         }
                     }
                     // Solids with no real volume left after cutting are dropped.
@@ -528,9 +528,9 @@ namespace Finishes
             foreach (Element item in doors)
             {
                 Element door = item;
-                foreach (Solid item2 in SolidBuilder.GetElementSolids(door, null))
+                foreach (Solid doorSolid in SolidBuilder.GetElementSolids(door, null))
                 {
-                    solid = SolidBuilder.ApplyBoolean(solid, item2, BooleanOperationsType.Difference) ?? solid;
+                    solid = SolidBuilder.ApplyBoolean(solid, doorSolid, BooleanOperationsType.Difference) ?? solid;
                 }
             }
             return solid;
@@ -652,7 +652,7 @@ namespace Finishes
                     }
                     // Each box is shrunk by 1/304.8 ft (one millimetre) per side, so finishes that
                     // only touch are not treated as candidates.
-                    XYZ shrink = new XYZ(1d / 304.8, 1d / 304.8, 1d / 304.8);
+                    XYZ shrink = new XYZ(MillimetreInFeet, MillimetreInFeet, MillimetreInFeet);
                     list.Add(new ValueTuple<Element, List<Solid>, XYZ, XYZ>(element, SolidBuilder.GetElementSolids(element, null), box.Min + shrink, box.Max - shrink));
                 }
                 // Sorting by min X allows a sweep. Once a later element starts at or beyond
