@@ -88,7 +88,7 @@ namespace MelmeBex.Mcp
                     // direction to the target. Its score is the shortest hit distance, or 50 when
                     // a ray hits nothing, and the candidate with the highest score (the most open
                     // space ahead) wins.
-                    XYZ vector = (mira - p).Normalize();
+                    XYZ haciaMira = (mira - p).Normalize();
                     double despejeMinimo = double.MaxValue;
                     foreach (double grados in new double[5]
                     {
@@ -104,8 +104,8 @@ namespace MelmeBex.Mcp
                         double seno = Math.Sin(angulo);
                         // Rotates the direction about the vertical axis and keeps its Z; at 17°
                         // the direction (1, 0, z) becomes (cos 17°, sin 17°, z).
-                        XYZ direccion2 = new XYZ(vector.X * coseno - vector.Y * seno, vector.X * seno + vector.Y * coseno, vector.Z);
-                        ReferenceWithContext referenceWithContext = referenceIntersector.FindNearest(p, direccion2);
+                        XYZ direccionRayo = new XYZ(haciaMira.X * coseno - haciaMira.Y * seno, haciaMira.X * seno + haciaMira.Y * coseno, haciaMira.Z);
+                        ReferenceWithContext referenceWithContext = referenceIntersector.FindNearest(p, direccionRayo);
                         despejeMinimo = Math.Min(despejeMinimo, referenceWithContext?.Proximity ?? 50.0);
                     }
                     // Capping the score by the distance to the target means a spot never scores
@@ -250,10 +250,10 @@ namespace MelmeBex.Mcp
                 boundingBoxXYZ.Max = new XYZ(maxX, maxY, maxZ);
                 return boundingBoxXYZ;
             }
-            BoundingBoxXYZ boundingBoxXYZ2 = new BoundingBoxXYZ();
-            boundingBoxXYZ2.Min = minimo;
-            boundingBoxXYZ2.Max = maximo;
-            return boundingBoxXYZ2;
+            BoundingBoxXYZ cajaPercentil = new BoundingBoxXYZ();
+            cajaPercentil.Min = minimo;
+            cajaPercentil.Max = maximo;
+            return cajaPercentil;
         }
 
         private static double Percentil(IEnumerable<double> valores, double p)
@@ -263,7 +263,7 @@ namespace MelmeBex.Mcp
                                  select x).ToList();
             // The index truncates p × (n − 1) and is clamped to the list. With 100 values and p
             // 0.02, 1.98 truncates to index 1.
-            return list[Math.Min(list.Count - 1, Math.Max(0, (int)(p * (double)(list.Count - 1))))];
+            return list[Math.Min(list.Count - 1, Math.Max(0, (int)(p * (list.Count - 1))))];
         }
 
         private static ViewOrientation3D Camara(XYZ adelante, XYZ ojo)

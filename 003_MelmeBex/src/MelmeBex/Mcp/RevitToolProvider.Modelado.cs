@@ -239,17 +239,17 @@ namespace MelmeBex.Mcp
             // Axes that are not given default to 0 metres before conversion to feet.
             double dx = Numero(a, "dx_m", 0) * PiesPorMetro, dy = Numero(a, "dy_m", 0) * PiesPorMetro,
                    dz = Numero(a, "dz_m", 0) * PiesPorMetro;
-            var vector = new XYZ(dx, dy, dz);
+            var desplazamiento = new XYZ(dx, dy, dz);
             // A vector shorter than 1e-6 ft is rejected before any transaction, so a call with
             // every offset at 0 fails up front.
-            if (vector.GetLength() < 1e-6) throw new InvalidOperationException("El desplazamiento es cero.");
+            if (desplazamiento.GetLength() < 1e-6) throw new InvalidOperationException("El desplazamiento es cero.");
             var nuevos = new List<long>();
             EnTransaccion(doc, (copiar ? "copiar " : "mover ") + ids.Count + " elemento(s)", () =>
             {
                 // CopyElements returns the ids of the new elements, which are reported as new_ids.
                 // A move keeps the original ids, which are returned under ids.
-                if (copiar) nuevos.AddRange(ElementTransformUtils.CopyElements(doc, ids, vector).Select(ToLongId));
-                else ElementTransformUtils.MoveElements(doc, ids, vector);
+                if (copiar) nuevos.AddRange(ElementTransformUtils.CopyElements(doc, ids, desplazamiento).Select(ToLongId));
+                else ElementTransformUtils.MoveElements(doc, ids, desplazamiento);
             });
             return copiar ? RespuestaIds("new_ids", nuevos, null) : RespuestaIds("ids", ids.Select(ToLongId), null);
         }

@@ -419,7 +419,7 @@ namespace MelmeBex.Mcp
             // gives 120 ft, a 4 ft one gives 30 ft.
             double lejos = Math.Max(caja.Min.DistanceTo(caja.Max), 10.0) * 3;
             // 1/0.3048 ≈ 3.28 ft, so the box grows by about 1 m on every side.
-            var holgura = new XYZ(1.0 / 0.3048, 1.0 / 0.3048, 1.0 / 0.3048); // 1 m en pies de Revit
+            var holgura = new XYZ(PiesPorMetro, PiesPorMetro, PiesPorMetro); // 1 m en pies de Revit
             // The enlarged box is only used to frame perspectives; the section box itself stays at
             // caja.
             var cajaCon = new BoundingBoxXYZ { Min = caja.Min - holgura, Max = caja.Max + holgura };

@@ -653,7 +653,7 @@ namespace MelmeBex.Mcp
                     List<JsonElement> refs = ListaObligatoria(d, "refs");
                     if (refs.Count < 2)
                         throw new InvalidOperationException("hacen falta al menos dos referencias");
-                    ReferenceArray array = new ReferenceArray();
+                    ReferenceArray referencias = new ReferenceArray();
                     for (int i = 0; i < refs.Count; i++)
                     {
                         // Each reference is resolved with the item's position for messages, so an
@@ -669,7 +669,7 @@ namespace MelmeBex.Mcp
                             if (deInstancia != null)
                                 r = deInstancia;
                         }
-                        array.Append(r);
+                        referencias.Append(r);
                     }
                     // line holds six numbers, the two points in feet. For example, [0,5,0, 10,5,0]
                     // gives a line along X at y = 5.
@@ -686,8 +686,8 @@ namespace MelmeBex.Mcp
                     // NewDimension overload with no type.
                     DimensionType tipo = TipoDeCota(doc, Args.Texto(d, "dimension_type")) ?? tipoGeneral;
                     Dimension dim = tipo == null
-                        ? doc.Create.NewDimension(v, geom, array)
-                        : doc.Create.NewDimension(v, geom, array, tipo);
+                        ? doc.Create.NewDimension(v, geom, referencias)
+                        : doc.Create.NewDimension(v, geom, referencias, tipo);
                     if (dim == null)
                         throw new InvalidOperationException("Revit no creó la cota");
                     // A dimension whose Value is null is counted as a failure and is not added to
@@ -767,7 +767,7 @@ namespace MelmeBex.Mcp
                     XYZ equina = TopeDeCaja(b.Min, b.Max, v, ejeVertical);
                     // The offset argument wins. Otherwise the default is read from Parametros
                     // under X_espacio_entre_etiquetas, falling back to 0.32 feet.
-                    double desplazamiento = Args.Numero(t, "offset") ?? (double)Parametros.PorDefecto("X_espacio_entre_etiquetas", 0.32);
+                    double desplazamiento = Args.Numero(t, "offset") ?? Parametros.PorDefecto("X_espacio_entre_etiquetas", 0.32);
                     XYZ ejeX = EjeDeLaVista(v, b, ejeVertical, true);
                     XYZ ejeY = EjeDeLaVista(v, b, ejeVertical, false);
                     // With no point, no x and no offset, avance is that default (0.32) and arriba
