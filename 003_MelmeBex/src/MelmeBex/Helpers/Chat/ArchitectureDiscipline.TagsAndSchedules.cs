@@ -342,11 +342,11 @@ namespace MelmeBex.Helpers.Chat
                     var geom = grid.get_Geometry(options);
                     if (geom != null)
                     {
-                        foreach (var obj in geom)
+                        foreach (var geomObj in geom)
                         {
                             // Only the first referenced Line of each grid is taken, so each grid
                             // adds at most one reference to the chain.
-                            if (obj is Line line && line.Reference != null)
+                            if (geomObj is Line line && line.Reference != null)
                             {
                                 refArray.Append(line.Reference);
                                 break;
