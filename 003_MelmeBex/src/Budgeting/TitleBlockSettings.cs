@@ -1,5 +1,5 @@
 /*
- * Title-block settings of the documents (company, tax id, address, logo), moved out of HelpersTierras
+ * Title-block settings of the documents (company, tax id, address, logo), moved out of ProjectStorage
  * so the reports can use them without the terrain storage helpers. CreateDefault reads the
  * configuration first, then applies its fallbacks, and finally sets the tax-ID label by country
  * through GetTaxIdLabel.

@@ -1,5 +1,5 @@
 /*
- * The small states the ExportService helpers take by ref (declared in ExportService.7): a sheet
+ * The small states the ExportService helpers take by ref (declared in ExportService.IfcAndHelpers): a sheet
  * with its next row, the cover section with its
  * alignment, the export row list with the region's units, and the IFC writer's id counter, text,
  * owner-history id and element ids. Estilos: the heading style and number formats of the PDF

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Evvilin.Tests.MelmeBex.Core
 {
-    // Cutting walls with structural elements (PurgeExternalHandler in RevitPurgeMod, WallCutter).
+    // Cutting walls with structural elements (PurgeExternalHandler, WallCutter).
     public class WallCutTests
     {
         private static (UIApplication app, Document doc) Session()

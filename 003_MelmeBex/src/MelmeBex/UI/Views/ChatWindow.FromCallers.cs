@@ -26,7 +26,7 @@ namespace MelmeBex.UI.Views
         internal System.Windows.Controls.TextBlock VoiceSubStatusLabel;
         internal System.Windows.Controls.ProgressBar VoiceAmplitudeBar;
 
-        // Built by the router set-up of ChatWindow.Commands.4.cs.
+        // Built by the router set-up of ChatWindow.SuggestionsAndSetup.cs.
         private AIRevitService _aiRevitService;
 
         private async void InputTextBox_KeyDown(object sender, KeyEventArgs e)
