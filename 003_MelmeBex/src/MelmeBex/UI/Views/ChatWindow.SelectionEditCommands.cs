@@ -21,67 +21,67 @@ public partial class ChatWindow : Window, IComponentConnector
 	{
 		try
 		{
-			List<ElementId> list = uidoc.Selection.GetElementIds().ToList();
-			if (!list.Any())
+			List<ElementId> selectedIds = uidoc.Selection.GetElementIds().ToList();
+			if (!selectedIds.Any())
 			{
 				return new ValueTuple<bool, string, int, int, int>(item1: false, "Seleccione elementos para reflejar", item3: 0, item4: 0, item5: 0);
 			}
 			// These six values start at the opposite extremes so that the first bounding box seen
 			// replaces them, building the union box of every selected element.
-			double value = double.MaxValue;
-			double value2 = double.MaxValue;
-			double value3 = double.MaxValue;
-			double value4 = double.MinValue;
-			double value5 = double.MinValue;
-			double value6 = double.MinValue;
-			Dictionary<string, int> dictionary = new Dictionary<string, int>();
-			foreach (ElementId item in list)
+			double minX = double.MaxValue;
+			double minY = double.MaxValue;
+			double minZ = double.MaxValue;
+			double maxX = double.MinValue;
+			double maxY = double.MinValue;
+			double maxZ = double.MinValue;
+			Dictionary<string, int> countByCategory = new Dictionary<string, int>();
+			foreach (ElementId id in selectedIds)
 			{
-				Element element = doc.GetElement(item);
+				Element element = doc.GetElement(id);
 				BoundingBoxXYZ boundingBoxXYZ = element?.get_BoundingBox(null);
 				// Elements without a bounding box add nothing to the box but are still counted by
 				// category below.
 				if (boundingBoxXYZ != null)
 				{
-					value = Math.Min(value, boundingBoxXYZ.Min.X);
-					value2 = Math.Min(value2, boundingBoxXYZ.Min.Y);
-					value3 = Math.Min(value3, boundingBoxXYZ.Min.Z);
-					value4 = Math.Max(value4, boundingBoxXYZ.Max.X);
-					value5 = Math.Max(value5, boundingBoxXYZ.Max.Y);
-					value6 = Math.Max(value6, boundingBoxXYZ.Max.Z);
+					minX = Math.Min(minX, boundingBoxXYZ.Min.X);
+					minY = Math.Min(minY, boundingBoxXYZ.Min.Y);
+					minZ = Math.Min(minZ, boundingBoxXYZ.Min.Z);
+					maxX = Math.Max(maxX, boundingBoxXYZ.Max.X);
+					maxY = Math.Max(maxY, boundingBoxXYZ.Max.Y);
+					maxZ = Math.Max(maxZ, boundingBoxXYZ.Max.Z);
 				}
 				string key = element?.Category?.Name ?? "Otros";
-				if (!dictionary.ContainsKey(key))
+				if (!countByCategory.ContainsKey(key))
 				{
-					dictionary[key] = 0;
+					countByCategory[key] = 0;
 				}
-				dictionary[key]++;
+				countByCategory[key]++;
 			}
 			// The minimum X stays at MaxValue only if no element had a bounding box, so there is
 			// no center to mirror around.
-			if (value == double.MaxValue)
+			if (minX == double.MaxValue)
 			{
 				return new ValueTuple<bool, string, int, int, int>(item1: false, "No se pudo determinar la geometría de los elementos", item3: 0, item4: 0, item5: 0);
 			}
-			XYZ xYZ = new XYZ((value + value4) / 2.0, (value2 + value5) / 2.0, (value3 + value6) / 2.0);
-			double num = value4 - value;
-			double num2 = value5 - value2;
+			XYZ center = new XYZ((minX + maxX) / 2.0, (minY + maxY) / 2.0, (minZ + maxZ) / 2.0);
+			double widthX = maxX - minX;
+			double widthY = maxY - minY;
 			// The plane's normal follows the wider horizontal extent, so the mirror line crosses
 			// the group's long side. For a box 10 ft wide in X and 4 ft in Y, the normal is BasisX
 			// and the copies are reflected across the YZ plane through the center. A tie also
 			// picks X.
-			XYZ normal = ((!(num >= num2)) ? XYZ.BasisY : XYZ.BasisX);
-			Plane plane = Plane.CreateByNormalAndOrigin(normal, xYZ);
+			XYZ normal = ((!(widthX >= widthY)) ? XYZ.BasisY : XYZ.BasisX);
+			Plane plane = Plane.CreateByNormalAndOrigin(normal, center);
 			// The final argument asks Revit to keep the originals and create mirrored copies; the
 			// returned ids are those copies.
-			ICollection<ElementId> collection = ElementTransformUtils.MirrorElements(doc, list, plane, true);
+			ICollection<ElementId> copies = ElementTransformUtils.MirrorElements(doc, selectedIds, plane, true);
 			// The selection is replaced with the new copies, so a following command acts on them.
-			uidoc.Selection.SetElementIds(collection.ToList());
-			string value7 = (normal.IsAlmostEqualTo(XYZ.BasisX) ? "YZ (vertical)" : "XZ (horizontal)");
-			string value8 = string.Join(",", dictionary.Select<KeyValuePair<string, int>, string>((KeyValuePair<string, int> kv) => $"{kv.Value} {kv.Key}"));
+			uidoc.Selection.SetElementIds(copies.ToList());
+			string planeName = (normal.IsAlmostEqualTo(XYZ.BasisX) ? "YZ (vertical)" : "XZ (horizontal)");
+			string categorySummary = string.Join(",", countByCategory.Select<KeyValuePair<string, int>, string>((KeyValuePair<string, int> kv) => $"{kv.Value} {kv.Key}"));
 			// Revit's internal length unit is the foot, so multiplying by 0.3048 shows the center
 			// in meters.
-			return new ValueTuple<bool, string, int, int, int>(item1: true, "Elementos reflejados exitosamente\n" + $"Originales: {list.Count} | Copiados: {collection.Count}\n" + "Plano de espejo: " + value7 + "\n" + $"Centro: ({xYZ.X * 0.3048:F2}m, {xYZ.Y * 0.3048:F2}m)\n" + "Tipos: " + value8, collection.Count, 0, collection.Count);
+			return new ValueTuple<bool, string, int, int, int>(item1: true, "Elementos reflejados exitosamente\n" + $"Originales: {selectedIds.Count} | Copiados: {copies.Count}\n" + "Plano de espejo: " + planeName + "\n" + $"Centro: ({center.X * 0.3048:F2}m, {center.Y * 0.3048:F2}m)\n" + "Tipos: " + categorySummary, copies.Count, 0, copies.Count);
 		}
 		catch (Exception ex)
 		{
@@ -93,15 +93,15 @@ public partial class ChatWindow : Window, IComponentConnector
 	{
 		try
 		{
-			List<ElementId> list = uidoc.Selection.GetElementIds().ToList();
-			if (!list.Any())
+			List<ElementId> selectedIds = uidoc.Selection.GetElementIds().ToList();
+			if (!selectedIds.Any())
 			{
 				return new ValueTuple<bool, string, int, int, int>(item1: false, "Seleccione elementos para voltear", item3: 0, item4: 0, item5: 0);
 			}
-			int num = 0;
-			foreach (ElementId item in list)
+			int flippedCount = 0;
+			foreach (ElementId id in selectedIds)
 			{
-				Element element = doc.GetElement(item);
+				Element element = doc.GetElement(id);
 				// A family instance gets a facing flip when it supports one, and a hand flip only
 				// as a fallback. An instance that supports neither is skipped without being
 				// counted.
@@ -110,12 +110,12 @@ public partial class ChatWindow : Window, IComponentConnector
 					if (familyInstance.CanFlipFacing)
 					{
 						familyInstance.flipFacing();
-						num++;
+						flippedCount++;
 					}
 					else if (familyInstance.CanFlipHand)
 					{
 						familyInstance.flipHand();
-						num++;
+						flippedCount++;
 					}
 					continue;
 				}
@@ -124,10 +124,10 @@ public partial class ChatWindow : Window, IComponentConnector
 				if (element is Wall wall)
 				{
 					wall.Flip();
-					num++;
+					flippedCount++;
 				}
 			}
-			return new ValueTuple<bool, string, int, int, int>(item1: true, $"{num} elemento(s) volteado(s)", 0, num, num);
+			return new ValueTuple<bool, string, int, int, int>(item1: true, $"{flippedCount} elemento(s) volteado(s)", 0, flippedCount, flippedCount);
 		}
 		catch (Exception ex)
 		{
@@ -139,96 +139,95 @@ public partial class ChatWindow : Window, IComponentConnector
 	{
 		try
 		{
-			List<ElementId> list = uidoc.Selection.GetElementIds().ToList();
-			if (!list.Any())
+			List<ElementId> selectedIds = uidoc.Selection.GetElementIds().ToList();
+			if (!selectedIds.Any())
 			{
 				return new ValueTuple<bool, string, int, int, int>(item1: false, "Seleccione elementos para crear matriz", item3: 0, item4: 0, item5: 0);
 			}
-			int num = 5;
+			int count = 5;
 			// Lowercase keys are checked after the capitalized ones, so when both are present the
 			// lowercase value wins. The count is clamped to between 2 and 100. A value that
 			// Convert cannot parse throws, which lands in the catch.
-			if (parameters.TryGetValue("Count", out var value) && value != null)
+			if (parameters.TryGetValue("Count", out var countValue) && countValue != null)
 			{
-				num = Math.Max(2, Math.Min(100, Convert.ToInt32(value)));
+				count = Math.Max(2, Math.Min(100, Convert.ToInt32(countValue)));
 			}
-			if (parameters.TryGetValue("count", out var value2) && value2 != null)
+			if (parameters.TryGetValue("count", out var countValueLower) && countValueLower != null)
 			{
-				num = Math.Max(2, Math.Min(100, Convert.ToInt32(value2)));
+				count = Math.Max(2, Math.Min(100, Convert.ToInt32(countValueLower)));
 			}
-			double value3 = 1.0;
-			if (parameters.TryGetValue("Spacing", out var value4) && value4 != null)
+			double spacing = 1.0;
+			if (parameters.TryGetValue("Spacing", out var spacingValue) && spacingValue != null)
 			{
-				value3 = Convert.ToDouble(value4, System.Globalization.CultureInfo.InvariantCulture);
+				spacing = Convert.ToDouble(spacingValue, System.Globalization.CultureInfo.InvariantCulture);
 			}
-			if (parameters.TryGetValue("spacing", out var value5) && value5 != null)
+			if (parameters.TryGetValue("spacing", out var spacingValueLower) && spacingValueLower != null)
 			{
-				value3 = Convert.ToDouble(value5, System.Globalization.CultureInfo.InvariantCulture);
+				spacing = Convert.ToDouble(spacingValueLower, System.Globalization.CultureInfo.InvariantCulture);
 			}
 			// An unrecognized direction string still falls to the X axis in the switch, but the
 			// raw text is what the summary prints.
-			string text = "X";
-			if (parameters.TryGetValue("Direction", out var value6) && value6 != null)
+			string direction = "X";
+			if (parameters.TryGetValue("Direction", out var directionValue) && directionValue != null)
 			{
-				text = value6.ToString().ToUpper();
+				direction = directionValue.ToString().ToUpper();
 			}
-			if (parameters.TryGetValue("direction", out var value7) && value7 != null)
+			if (parameters.TryGetValue("direction", out var directionValueLower) && directionValueLower != null)
 			{
-				text = value7.ToString().ToUpper();
+				direction = directionValueLower.ToString().ToUpper();
 			}
-			int num2 = 1;
+			int rows = 1;
 			// Row spacing defaults to the column spacing. It is copied before the meter-to-foot
 			// conversion below, so both values are converted exactly once.
-			double num3 = value3;
-			if (parameters.TryGetValue("rows", out var value8) && value8 != null)
+			double rowSpacing = spacing;
+			if (parameters.TryGetValue("rows", out var rowsValue) && rowsValue != null)
 			{
-				num2 = Math.Max(1, Math.Min(50, Convert.ToInt32(value8)));
+				rows = Math.Max(1, Math.Min(50, Convert.ToInt32(rowsValue)));
 			}
-			if (parameters.TryGetValue("rowSpacing", out var value9) && value9 != null)
+			if (parameters.TryGetValue("rowSpacing", out var rowSpacingValue) && rowSpacingValue != null)
 			{
-				num3 = Convert.ToDouble(value9, System.Globalization.CultureInfo.InvariantCulture);
+				rowSpacing = Convert.ToDouble(rowSpacingValue, System.Globalization.CultureInfo.InvariantCulture);
 			}
 			// Spacings arrive in meters and are turned into feet for the Revit API. A negative
 			// spacing reverses the direction of the copies.
-			value3 /= 0.3048;
-			num3 /= 0.3048;
-			XYZ xYZ;
-			switch (text)
+			spacing /= 0.3048;
+			rowSpacing /= 0.3048;
+			XYZ axis;
+			switch (direction)
 			{
 			default:
-				xYZ = XYZ.BasisX;
+				axis = XYZ.BasisX;
 				break;
 			case "Y":
-				xYZ = XYZ.BasisY;
+				axis = XYZ.BasisY;
 				break;
 			case "Z":
-				xYZ = XYZ.BasisZ;
+				axis = XYZ.BasisZ;
 				break;
 			}
-			XYZ xYZ2 = xYZ;
 			// Rows run perpendicular to the main direction: along Y for X or Z, and along X for Y.
-			XYZ xYZ3 = ((text == "Y") ? XYZ.BasisX : XYZ.BasisY);
-			List<ElementId> list2 = new List<ElementId>();
-			for (int i = 0; i < num2; i++)
+			XYZ rowAxis = ((direction == "Y") ? XYZ.BasisX : XYZ.BasisY);
+			List<ElementId> createdIds = new List<ElementId>();
+			for (int i = 0; i < rows; i++)
 			{
 				// The first row starts at column 1 because column 0 of that row is the original
 				// selection itself. Later rows start at 0. With count 3 and rows 2, row 0 makes
 				// copies at columns 1 and 2 and row 1 at columns 0 to 2, giving five copy
 				// operations of the whole selection.
-				int num4 = ((i == 0) ? 1 : 0);
-				for (int j = num4; j < num; j++)
+				int firstColumn = ((i == 0) ? 1 : 0);
+				for (int j = firstColumn; j < count; j++)
 				{
 					// Each copy is offset by its column times the spacing along the main axis plus
 					// its row times the row spacing along the cross axis.
-					XYZ translation = xYZ2 * value3 * j + xYZ3 * num3 * i;
-					ICollection<ElementId> collection = ElementTransformUtils.CopyElements(doc, list, translation);
-					list2.AddRange(collection);
+					XYZ translation = axis * spacing * j + rowAxis * rowSpacing * i;
+					ICollection<ElementId> copies = ElementTransformUtils.CopyElements(doc, selectedIds, translation);
+					createdIds.AddRange(copies);
 				}
 			}
-			uidoc.Selection.SetElementIds(list2);
-			string text2 = ((num2 > 1) ? $"2D ({num}x{num2})" : $"lineal ({num})");
-			string text3 = ((num2 > 1) ? $"Espaciado: {value3 * 0.3048:F2}m x {num3 * 0.3048:F2}m" : $"Espaciado: {value3 * 0.3048:F2}m");
-			return new ValueTuple<bool, string, int, int, int>(item1: true, "Matriz creada exitosamente\nTipo: " + text2 + " en dirección " + text + "\n" + $"Elementos originales: {list.Count}\n" + $"Elementos creados: {list2.Count}\n" + text3, list2.Count, 0, list2.Count);
+			uidoc.Selection.SetElementIds(createdIds);
+			string arrayKind = ((rows > 1) ? $"2D ({count}x{rows})" : $"lineal ({count})");
+			string spacingText = ((rows > 1) ? $"Espaciado: {spacing * 0.3048:F2}m x {rowSpacing * 0.3048:F2}m" : $"Espaciado: {spacing * 0.3048:F2}m");
+			return new ValueTuple<bool, string, int, int, int>(item1: true, "Matriz creada exitosamente\nTipo: " + arrayKind + " en dirección " + direction + "\n" + $"Elementos originales: {selectedIds.Count}\n" + $"Elementos creados: {createdIds.Count}\n" + spacingText, createdIds.Count, 0, createdIds.Count);
 		}
 		catch (Exception ex)
 		{
@@ -240,76 +239,75 @@ public partial class ChatWindow : Window, IComponentConnector
 	{
 		try
 		{
-			List<ElementId> list = uidoc.Selection.GetElementIds().ToList();
-			if (list.Count < 2)
+			List<ElementId> selectedIds = uidoc.Selection.GetElementIds().ToList();
+			if (selectedIds.Count < 2)
 			{
 				return new ValueTuple<bool, string, int, int, int>(item1: false, "Seleccione al menos 2 elementos para alinear", item3: 0, item4: 0, item5: 0);
 			}
 			// The center of each element is the midpoint of its bounding box. Elements without a
 			// box are dropped here, and the summary counts only the elements that remain.
-			List<(ElementId ElementId, XYZ GeomCenter, BoundingBoxXYZ BoundingBox)> list2 = new List<(ElementId ElementId, XYZ GeomCenter, BoundingBoxXYZ BoundingBox)>();
-			foreach (ElementId item in list)
+			List<(ElementId ElementId, XYZ GeomCenter, BoundingBoxXYZ BoundingBox)> centers = new List<(ElementId ElementId, XYZ GeomCenter, BoundingBoxXYZ BoundingBox)>();
+			foreach (ElementId id in selectedIds)
 			{
-				BoundingBoxXYZ boundingBoxXYZ = doc.GetElement(item)?.get_BoundingBox(null);
+				BoundingBoxXYZ boundingBoxXYZ = doc.GetElement(id)?.get_BoundingBox(null);
 				if (boundingBoxXYZ != null)
 				{
-					XYZ value = new XYZ((boundingBoxXYZ.Min.X + boundingBoxXYZ.Max.X) / 2.0, (boundingBoxXYZ.Min.Y + boundingBoxXYZ.Max.Y) / 2.0, (boundingBoxXYZ.Min.Z + boundingBoxXYZ.Max.Z) / 2.0);
-					list2.Add((item, value, boundingBoxXYZ));
+					XYZ center = new XYZ((boundingBoxXYZ.Min.X + boundingBoxXYZ.Max.X) / 2.0, (boundingBoxXYZ.Min.Y + boundingBoxXYZ.Max.Y) / 2.0, (boundingBoxXYZ.Min.Z + boundingBoxXYZ.Max.Z) / 2.0);
+					centers.Add((id, center, boundingBoxXYZ));
 				}
 			}
-			if (list2.Count < 2)
+			if (centers.Count < 2)
 			{
 				return new ValueTuple<bool, string, int, int, int>(item1: false, "No se pudieron obtener posiciones de los elementos", item3: 0, item4: 0, item5: 0);
 			}
-			(ElementId, XYZ, BoundingBoxXYZ) tuple = list2.First();
-			double num = list2.Max(e => e.GeomCenter.X) - list2.Min(e => e.GeomCenter.X);
-			double num2 = list2.Max(e => e.GeomCenter.Y) - list2.Min(e => e.GeomCenter.Y);
-			int num3 = 0;
-			string text;
+			(ElementId, XYZ, BoundingBoxXYZ) reference = centers.First();
+			double spreadX = centers.Max(e => e.GeomCenter.X) - centers.Min(e => e.GeomCenter.X);
+			double spreadY = centers.Max(e => e.GeomCenter.Y) - centers.Min(e => e.GeomCenter.Y);
+			int alignedCount = 0;
+			string axis;
 			// The axis with the smaller spread of centers is chosen, so elements roughly in a
 			// column along Y are lined up in X. A tie picks X.
-			if (num <= num2)
+			if (spreadX <= spreadY)
 			{
-				text = "X";
-				foreach (var item2 in list2.Skip(1))
+				axis = "X";
+				foreach (var other in centers.Skip(1))
 				{
-					double num4 = tuple.Item2.X - item2.Item2.X;
+					double offsetX = reference.Item2.X - other.Item2.X;
 					// Offsets under 0.001 ft are treated as already aligned and are neither moved
 					// nor counted.
-					if (Math.Abs(num4) > 0.001)
+					if (Math.Abs(offsetX) > 0.001)
 					{
-						ElementTransformUtils.MoveElement(doc, item2.Item1, new XYZ(num4, 0.0, 0.0));
-						num3++;
+						ElementTransformUtils.MoveElement(doc, other.Item1, new XYZ(offsetX, 0.0, 0.0));
+						alignedCount++;
 					}
 				}
 			}
 			else
 			{
-				text = "Y";
-				foreach (var item3 in list2.Skip(1))
+				axis = "Y";
+				foreach (var other in centers.Skip(1))
 				{
-					double num5 = tuple.Item2.Y - item3.Item2.Y;
-					if (Math.Abs(num5) > 0.001)
+					double offsetY = reference.Item2.Y - other.Item2.Y;
+					if (Math.Abs(offsetY) > 0.001)
 					{
-						ElementTransformUtils.MoveElement(doc, item3.Item1, new XYZ(0.0, num5, 0.0));
-						num3++;
+						ElementTransformUtils.MoveElement(doc, other.Item1, new XYZ(0.0, offsetY, 0.0));
+						alignedCount++;
 					}
 				}
 			}
 			// The summary names the reference by category, then by element name, and finally by a
 			// fixed label.
-			Element element = doc.GetElement(tuple.Item1);
-			string text2 = element?.Category?.Name;
-			if (text2 == null)
+			Element element = doc.GetElement(reference.Item1);
+			string referenceName = element?.Category?.Name;
+			if (referenceName == null)
 			{
-				text2 = element?.Name;
-				if (text2 == null)
+				referenceName = element?.Name;
+				if (referenceName == null)
 				{
-					text2 = "elemento de referencia";
+					referenceName = "elemento de referencia";
 				}
 			}
-			string arg = text2;
-			return new ValueTuple<bool, string, int, int, int>(item1: true, "Elementos alineados exitosamente\nReferencia: " + arg + "\nEje de alineación: " + text + "\n" + $"Elementos alineados: {num3} de {list2.Count - 1}", 0, num3, num3);
+			return new ValueTuple<bool, string, int, int, int>(item1: true, "Elementos alineados exitosamente\nReferencia: " + referenceName + "\nEje de alineación: " + axis + "\n" + $"Elementos alineados: {alignedCount} de {centers.Count - 1}", 0, alignedCount, alignedCount);
 		}
 		catch (Exception ex)
 		{
@@ -321,54 +319,54 @@ public partial class ChatWindow : Window, IComponentConnector
 	{
 		try
 		{
-			List<ElementId> list = uidoc.Selection.GetElementIds().ToList();
-			if (list.Count < 3)
+			List<ElementId> selectedIds = uidoc.Selection.GetElementIds().ToList();
+			if (selectedIds.Count < 3)
 			{
 				return new ValueTuple<bool, string, int, int, int>(item1: false, "Seleccione al menos 3 elementos para distribuir equidistantemente", item3: 0, item4: 0, item5: 0);
 			}
-			List<(ElementId ElementId, XYZ Center)> list2 = new List<(ElementId ElementId, XYZ Center)>();
-			foreach (ElementId item in list)
+			List<(ElementId ElementId, XYZ Center)> centers = new List<(ElementId ElementId, XYZ Center)>();
+			foreach (ElementId id in selectedIds)
 			{
-				BoundingBoxXYZ boundingBoxXYZ = doc.GetElement(item)?.get_BoundingBox(null);
+				BoundingBoxXYZ boundingBoxXYZ = doc.GetElement(id)?.get_BoundingBox(null);
 				if (boundingBoxXYZ != null)
 				{
-					XYZ value = new XYZ((boundingBoxXYZ.Min.X + boundingBoxXYZ.Max.X) / 2.0, (boundingBoxXYZ.Min.Y + boundingBoxXYZ.Max.Y) / 2.0, (boundingBoxXYZ.Min.Z + boundingBoxXYZ.Max.Z) / 2.0);
-					list2.Add((item, value));
+					XYZ center = new XYZ((boundingBoxXYZ.Min.X + boundingBoxXYZ.Max.X) / 2.0, (boundingBoxXYZ.Min.Y + boundingBoxXYZ.Max.Y) / 2.0, (boundingBoxXYZ.Min.Z + boundingBoxXYZ.Max.Z) / 2.0);
+					centers.Add((id, center));
 				}
 			}
-			if (list2.Count < 3)
+			if (centers.Count < 3)
 			{
 				return new ValueTuple<bool, string, int, int, int>(item1: false, "No se pudieron obtener posiciones de los elementos", item3: 0, item4: 0, item5: 0);
 			}
-			double num = list2.Max(e => e.Center.X) - list2.Min(e => e.Center.X);
-			double num2 = list2.Max(e => e.Center.Y) - list2.Min(e => e.Center.Y);
+			double spreadX = centers.Max(e => e.Center.X) - centers.Min(e => e.Center.X);
+			double spreadY = centers.Max(e => e.Center.Y) - centers.Min(e => e.Center.Y);
 			// The spread that is larger or equal decides the axis, the opposite of the rule used
 			// for alignment. Elements are then sorted along that axis.
-			bool flag = num >= num2;
-			string arg = (flag ? "X" : "Y");
-			list2 = (flag ? list2.OrderBy(e => e.Center.X).ToList() : list2.OrderBy(e => e.Center.Y).ToList());
-			double num3 = (flag ? list2.First().Center.X : list2.First().Center.Y);
-			double num4 = (flag ? list2.Last().Center.X : list2.Last().Center.Y);
+			bool alongX = spreadX >= spreadY;
+			string axis = (alongX ? "X" : "Y");
+			centers = (alongX ? centers.OrderBy(e => e.Center.X).ToList() : centers.OrderBy(e => e.Center.Y).ToList());
+			double start = (alongX ? centers.First().Center.X : centers.First().Center.Y);
+			double end = (alongX ? centers.Last().Center.X : centers.Last().Center.Y);
 			// The first and last elements stay where they are, and the interior ones are placed at
 			// equal steps between them. For centers at 0, 1, 7 and 10 the step is 10/3. The
 			// element at 1 moves by about +2.33 and the one at 7 moves by about −0.33.
-			double num5 = (num4 - num3) / (double)(list2.Count - 1);
-			int num6 = 0;
-			for (int i = 1; i < list2.Count - 1; i++)
+			double step = (end - start) / (centers.Count - 1);
+			int movedCount = 0;
+			for (int i = 1; i < centers.Count - 1; i++)
 			{
-				double num7 = num3 + num5 * (double)i;
-				double num8 = (flag ? list2[i].Center.X : list2[i].Center.Y);
-				double num9 = num7 - num8;
-				if (Math.Abs(num9) > 0.001)
+				double target = start + step * i;
+				double current = (alongX ? centers[i].Center.X : centers[i].Center.Y);
+				double offset = target - current;
+				if (Math.Abs(offset) > 0.001)
 				{
 					// Only the chosen axis changes, so positions on the other axis and in height
 					// are kept.
-					XYZ translation = (flag ? new XYZ(num9, 0.0, 0.0) : new XYZ(0.0, num9, 0.0));
-					ElementTransformUtils.MoveElement(doc, list2[i].ElementId, translation);
-					num6++;
+					XYZ translation = (alongX ? new XYZ(offset, 0.0, 0.0) : new XYZ(0.0, offset, 0.0));
+					ElementTransformUtils.MoveElement(doc, centers[i].ElementId, translation);
+					movedCount++;
 				}
 			}
-			return new ValueTuple<bool, string, int, int, int>(item1: true, "Elementos distribuidos equidistantemente\nEje de distribución: " + arg + "\n" + $"Espaciado resultante: {num5 * 0.3048:F2}m\n" + $"Distancia total: {(num4 - num3) * 0.3048:F2}m\n" + $"Elementos movidos: {num6} de {list2.Count - 2}", 0, num6, num6);
+			return new ValueTuple<bool, string, int, int, int>(item1: true, "Elementos distribuidos equidistantemente\nEje de distribución: " + axis + "\n" + $"Espaciado resultante: {step * 0.3048:F2}m\n" + $"Distancia total: {(end - start) * 0.3048:F2}m\n" + $"Elementos movidos: {movedCount} de {centers.Count - 2}", 0, movedCount, movedCount);
 		}
 		catch (Exception ex)
 		{
@@ -380,21 +378,21 @@ public partial class ChatWindow : Window, IComponentConnector
 	{
 		try
 		{
-			List<ElementId> list = uidoc.Selection.GetElementIds().ToList();
-			if (list.Count < 2)
+			List<ElementId> selectedIds = uidoc.Selection.GetElementIds().ToList();
+			if (selectedIds.Count < 2)
 			{
 				return new ValueTuple<bool, string, int, int, int>(item1: false, "Seleccione al menos 2 elementos para unir geometría", item3: 0, item4: 0, item5: 0);
 			}
-			int num = 0;
+			int joinedCount = 0;
 			// Every other selected element is joined to the first selected one; the others are not
 			// joined to each other.
-			Element element = doc.GetElement(list.First());
-			foreach (ElementId item in list.Skip(1))
+			Element first = doc.GetElement(selectedIds.First());
+			foreach (ElementId id in selectedIds.Skip(1))
 			{
-				Element element2 = doc.GetElement(item);
+				Element other = doc.GetElement(id);
 				// Pairs that are already joined are skipped and do not count toward the number of
 				// new joins.
-				if (JoinGeometryUtils.AreElementsJoined(doc, element, element2))
+				if (JoinGeometryUtils.AreElementsJoined(doc, first, other))
 				{
 					continue;
 				}
@@ -402,19 +400,19 @@ public partial class ChatWindow : Window, IComponentConnector
 				// The method still reports success with the number of joins that worked.
 				try
 				{
-					JoinGeometryUtils.JoinGeometry(doc, element, element2);
-					num++;
+					JoinGeometryUtils.JoinGeometry(doc, first, other);
+					joinedCount++;
 				}
 				catch (Exception ex)
 				{
 					global::Diagnostics2.ErrorLogger.LogException("Chat", "ChatView.Commands.JoinGeometryInternal", ex);
 				}
 			}
-			return new ValueTuple<bool, string, int, int, int>(item1: true, $"{num} unión(es) de geometría creada(s)", 0, num, num);
+			return new ValueTuple<bool, string, int, int, int>(item1: true, $"{joinedCount} unión(es) de geometría creada(s)", 0, joinedCount, joinedCount);
 		}
-		catch (Exception ex2)
+		catch (Exception ex)
 		{
-			return new ValueTuple<bool, string, int, int, int>(item1: false, "Error: " + ex2.Message, item3: 0, item4: 0, item5: 0);
+			return new ValueTuple<bool, string, int, int, int>(item1: false, "Error: " + ex.Message, item3: 0, item4: 0, item5: 0);
 		}
 	}
 }
