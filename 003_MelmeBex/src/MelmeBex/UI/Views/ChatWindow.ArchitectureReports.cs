@@ -218,8 +218,8 @@ namespace MelmeBex.UI.Views
 
                 foreach (var g in porTipo)
                 {
-                    double adborTipo = UnitUtils.ConvertFromInternalUnits(g.Sum(w => w.LookupParameter("Area")?.AsDouble() ?? 0), UnitTypeId.SquareMeters);
-                    text.AppendLine($"{g.Key}: {g.Count()} muros, {adborTipo:F2} m²");
+                    double areaTipo = UnitUtils.ConvertFromInternalUnits(g.Sum(w => w.LookupParameter("Area")?.AsDouble() ?? 0), UnitTypeId.SquareMeters);
+                    text.AppendLine($"{g.Key}: {g.Count()} muros, {areaTipo:F2} m²");
                 }
 
                 text.AppendLine();
@@ -286,15 +286,15 @@ namespace MelmeBex.UI.Views
 
                 foreach (var g in floorTypes)
                 {
-                    double adborK = UnitUtils.ConvertFromInternalUnits(g.Sum(f => f.LookupParameter("Area")?.AsDouble() ?? 0), UnitTypeId.SquareMeters);
+                    double areaK = UnitUtils.ConvertFromInternalUnits(g.Sum(f => f.LookupParameter("Area")?.AsDouble() ?? 0), UnitTypeId.SquareMeters);
                     double volK = UnitUtils.ConvertFromInternalUnits(g.Sum(f => f.LookupParameter("Volume")?.AsDouble() ?? 0), UnitTypeId.CubicMeters);
 
-                    totalArea += adborK;
+                    totalArea += areaK;
                     totalVolume += volK;
 
                     string key = g.Key.Length > 39 ? g.Key.Substring(0, 36) + "..." : g.Key;
 
-                    text.AppendLine($"{key,-40} {g.Count(),-6} {adborK,-12:F2} {volK:F2}");
+                    text.AppendLine($"{key,-40} {g.Count(),-6} {areaK,-12:F2} {volK:F2}");
                 }
 
                 text.AppendLine();

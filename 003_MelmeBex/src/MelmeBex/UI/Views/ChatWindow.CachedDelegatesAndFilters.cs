@@ -450,8 +450,8 @@ namespace MelmeBex.UI.Views
             /// FirstOrDefault on a tuple sequence yields a default tuple when no module's second
             /// field contains the action, so the result is then null.
             /// </summary>
-            internal string FindSuiteModuleAction(string a) =>
-                SuiteModules.FirstOrDefault(m => m.Item2.Contains(a)).Item3;
+            internal string FindSuiteModuleAction(string action) =>
+                SuiteModules.FirstOrDefault(m => m.Item2.Contains(action)).Item3;
 
             internal bool HasText(string n) => !string.IsNullOrEmpty(n);
 

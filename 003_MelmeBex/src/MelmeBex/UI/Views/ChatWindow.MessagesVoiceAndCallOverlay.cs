@@ -297,12 +297,11 @@ namespace MelmeBex.UI.Views {
                 if (command.Key == baseCommand) {
                     continue;
                 }
-                string[] value = command.Value;
-                foreach (string variation in value) {
-                    string value2 = NormalizeText(variation);
+                foreach (string variation in command.Value) {
+                    string normalizedVariation = NormalizeText(variation);
                     // Unlike the first pass in TryRecognizeVoiceCommand, this check has no minimum
                     // length, so a short variation still adds its key here.
-                    if (fullInput.Contains(value2) && !commands.Contains(command.Key)) {
+                    if (fullInput.Contains(normalizedVariation) && !commands.Contains(command.Key)) {
                         commands.Add(command.Key);
                         // One matching variation is enough for a key, so the inner loop stops.
                         break;

@@ -272,7 +272,7 @@ namespace MelmeBex.UI.Views
 
                 int renamed = 0;
                 char alpha = 'A';
-                int num = 1;
+                int nextNumber = 1;
 
                 var report = new StringBuilder();
                 report.AppendLine(" RENUMERACIÓN DE REJILLAS");
@@ -284,7 +284,7 @@ namespace MelmeBex.UI.Views
                     var oldName = grid.Name;
                     // The number is taken before the rename is tried, so a failed rename leaves a
                     // gap in the sequence instead of shifting later grids.
-                    var newName = $"{num++}";
+                    var newName = $"{nextNumber++}";
                     try
                     {
                         // Setting a name another grid still holds throws. That grid is reported as

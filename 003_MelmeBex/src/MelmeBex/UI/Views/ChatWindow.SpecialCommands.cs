@@ -518,12 +518,12 @@ namespace MelmeBex.UI.Views
         {
             // Lists only windows whose root visual is a WPF Window and is visible at the moment of
             // the call. Hidden windows are left out.
-            var list = new List<Window>();
+            var windows = new List<Window>();
             // PresentationSource.CurrentSources covers the presentation sources open in the
             // current AppDomain.
             foreach (PresentationSource ps in PresentationSource.CurrentSources)
-                if (ps?.RootVisual is Window w && w.IsVisible) list.Add(w);
-            return list;
+                if (ps?.RootVisual is Window w && w.IsVisible) windows.Add(w);
+            return windows;
         }
 
         /// <summary>
