@@ -35,98 +35,97 @@ namespace App.BrickEdges
 
         /// <summary>
         /// Scans every family instance in the document and keeps the ids of those whose type id
-        /// equals b, with no spatial filter.
+        /// equals typeId, with no spatial filter.
         /// </summary>
-        public static HashSet<ElementId> CollectInstanceIdsOfType(Document a, ElementId b)
+        public static HashSet<ElementId> CollectInstanceIdsOfType(Document doc, ElementId typeId)
         {
             return new HashSet<ElementId>(
-                from c in new FilteredElementCollector(a).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>()
-                where c.GetTypeId().Equals(b)
-                select c.Id);
+                from instancia in new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>()
+                where instancia.GetTypeId().Equals(typeId)
+                select instancia.Id);
         }
 
         /// <summary>
         /// Con Aparejo != null usa la geometria guardada (anclada).
         /// </summary>
-        public static JointResult? BuildWallJoints(Document a, Wall b, ICollection<ElementId> c, AjusteJunta d, ElementId? anterior)
+        public static JointResult? BuildWallJoints(Document doc, Wall wall, ICollection<ElementId> tipos, AjusteJunta ajuste, ElementId? anterior)
         {
-            AjusteJunta e = d;
             // Only walls located by a straight line are handled; a curved or unlocated wall
             // returns null before anything is committed, so any earlier shape is left as it was.
-            if (!(b.Location is LocationCurve locationCurve && locationCurve.Curve is Line line)) return null;
-            if (e.Aparejo != null)
+            if (!(wall.Location is LocationCurve locationCurve && locationCurve.Curve is Line line)) return null;
+            if (ajuste.Aparejo != null)
             {
-                return BuildAnchoredJoints(a, b, line, c, d, anterior);
+                return BuildAnchoredJoints(doc, wall, line, tipos, ajuste, anterior);
             }
             // The wall frame starts at the line's start point flattened to Z = 0. dir is the
             // horizontal direction of travel, and bisector is dir turned 90° to the left, so
             // positive T lies to the left of the wall.
-            XYZ vec = line.GetEndPoint(0);
-            XYZ punto = new XYZ(vec.X, vec.Y, 0.0);
-            XYZ xyz = new XYZ(line.Direction.X, line.Direction.Y, 0.0);
-            if (xyz.GetLength() < 1e-09) return null;
-            xyz = xyz.Normalize();
-            XYZ bisector = new XYZ(-xyz.Y, xyz.X, 0.0);
-            BoundingBoxXYZ mbr = b.get_BoundingBox(null);
+            XYZ inicio = line.GetEndPoint(0);
+            XYZ punto = new XYZ(inicio.X, inicio.Y, 0.0);
+            XYZ dir = new XYZ(line.Direction.X, line.Direction.Y, 0.0);
+            if (dir.GetLength() < 1e-09) return null;
+            dir = dir.Normalize();
+            XYZ bisector = new XYZ(-dir.Y, dir.X, 0.0);
+            BoundingBoxXYZ mbr = wall.get_BoundingBox(null);
             if (mbr == null) return null;
-            Level level = a.GetElement(b.LevelId) as Level;
+            Level level = doc.GetElement(wall.LevelId) as Level;
             // Base elevation in metres is (level elevation + base offset) in feet times F2M; a
             // missing level or parameter counts as zero.
             double baseZ = ((level != null ? level.Elevation : 0.0)
-                            + (b.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET)?.AsDouble() ?? 0.0)) * F2M;
+                            + (wall.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET)?.AsDouble() ?? 0.0)) * F2M;
             double topeZ = mbr.Max.Z * F2M;
             // Half-width of the search band in metres: half the wall thickness plus the joint
             // depth plus 3 cm. For example, a 0.14 m wall with a 0.01 m depth gives 0.07 + 0.01 +
             // 0.03 = 0.11 m.
-            double medio = b.Width * F2M / 2.0 + e.ProfundidadUsada + 0.03;
+            double medio = wall.Width * F2M / 2.0 + ajuste.ProfundidadUsada + 0.03;
             double largo = line.Length * F2M;
             // Keeps only bricks whose centre lies within 5 cm of the wall's length and height
             // range and within the band across it, and whose own thickness is under twice the
             // band. This drops bricks that belong to crossing or neighbouring walls.
-            List<CajaMuro> list = new List<CajaMuro>((IEnumerable<CajaMuro>)CollectNearbyBoxes(a, mbr, c, punto, xyz, bisector).Where<CajaMuro>((Func<CajaMuro, bool>)(cajaMuro =>
+            List<CajaMuro> cajas = new List<CajaMuro>((IEnumerable<CajaMuro>)CollectNearbyBoxes(doc, mbr, tipos, punto, dir, bisector).Where<CajaMuro>((Func<CajaMuro, bool>)(cajaMuro =>
             {
-                double num = (cajaMuro.MinS + cajaMuro.MaxS) / 2.0;
-                double num2 = (cajaMuro.MinT + cajaMuro.MaxT) / 2.0;
-                double num3 = (cajaMuro.MinZ + cajaMuro.MaxZ) / 2.0;
-                return num > -0.05 && num < largo + 0.05 && num3 > baseZ - 0.05 && num3 < topeZ + 0.05 && Math.Abs(num2) < medio && cajaMuro.MaxT - cajaMuro.MinT < 2.0 * medio;
+                double centroS = (cajaMuro.MinS + cajaMuro.MaxS) / 2.0;
+                double centroT = (cajaMuro.MinT + cajaMuro.MaxT) / 2.0;
+                double centroZ = (cajaMuro.MinZ + cajaMuro.MaxZ) / 2.0;
+                return centroS > -0.05 && centroS < largo + 0.05 && centroZ > baseZ - 0.05 && centroZ < topeZ + 0.05 && Math.Abs(centroT) < medio && cajaMuro.MaxT - cajaMuro.MinT < 2.0 * medio;
             })));
 
             // Discards degenerate joints thinner than 1 mm along the wall, 2 mm across it or 1 mm
             // in height before any solid is built.
-            List<JuntaMortero> list2 = new List<JuntaMortero>((IEnumerable<JuntaMortero>)((IEnumerable<JuntaMortero>)MorteroJuntas.Calcular(list, new double?(baseZ), e.JuntaMaxM)).Where<JuntaMortero>((Func<JuntaMortero, bool>)(juntaMortero => juntaMortero.Caja.MaxS - juntaMortero.Caja.MinS >= 0.001 && juntaMortero.Caja.MaxT - juntaMortero.Caja.MinT >= 0.002 && juntaMortero.Caja.MaxZ - juntaMortero.Caja.MinZ >= 0.001)));
+            List<JuntaMortero> juntas = new List<JuntaMortero>((IEnumerable<JuntaMortero>)((IEnumerable<JuntaMortero>)MorteroJuntas.Calcular(cajas, new double?(baseZ), ajuste.JuntaMaxM)).Where<JuntaMortero>((Func<JuntaMortero, bool>)(juntaMortero => juntaMortero.Caja.MaxS - juntaMortero.Caja.MinS >= 0.001 && juntaMortero.Caja.MaxT - juntaMortero.Caja.MinT >= 0.002 && juntaMortero.Caja.MaxZ - juntaMortero.Caja.MinZ >= 0.001)));
             JointResult mortero = new JointResult
             {
-                LargoM = MorteroJuntas.LargoVisto(list2),
-                AnchoM = MorteroJuntas.AnchoMedio(list2),
-                ProfundidadM = ((list2.Count != 0) ? list2.Max<JuntaMortero>((Func<JuntaMortero, double>)((JuntaMortero hjm) => PerfilesJunta.Profundidad(hjm, e.Perfil, e.ProfundidadUsada))) : 0.0)
+                LargoM = MorteroJuntas.LargoVisto(juntas),
+                AnchoM = MorteroJuntas.AnchoMedio(juntas),
+                ProfundidadM = ((juntas.Count != 0) ? juntas.Max<JuntaMortero>((Func<JuntaMortero, double>)((JuntaMortero hjm) => PerfilesJunta.Profundidad(hjm, ajuste.Perfil, ajuste.ProfundidadUsada))) : 0.0)
             };
-            List<GeometryObject> list3 = new List<GeometryObject>();
-            if (list2.Count > 0)
+            List<GeometryObject> solidos = new List<GeometryObject>();
+            if (juntas.Count > 0)
             {
-                SolidOptions solidOptions = new SolidOptions(GetOrCreateMortarMaterial(a), ElementId.InvalidElementId);
+                SolidOptions solidOptions = new SolidOptions(GetOrCreateMortarMaterial(doc), ElementId.InvalidElementId);
                 // CollectJointObstacles calls Min and Max on the joint list, which would throw on
                 // an empty list; the Count check above keeps it from being reached with none.
-                List<ValueTuple<Solid, BoundingBoxXYZ>> list4 = CollectJointObstacles(a, list2, punto, xyz, bisector);
+                List<ValueTuple<Solid, BoundingBoxXYZ>> obstaculos = CollectJointObstacles(doc, juntas, punto, dir, bisector);
                 // Opening cutters reach 5 cm past the search band so they pass through the whole
                 // joint depth.
-                list4.AddRange(CollectOpeningCutters(a, b, line, medio + 0.05));
-                foreach (JuntaMortero jm in list2)
+                obstaculos.AddRange(CollectOpeningCutters(doc, wall, line, medio + 0.05));
+                foreach (JuntaMortero jm in juntas)
                 {
                     try
                     {
-                        Solid solid = CreateJointSolid(jm, e, punto, xyz, bisector, solidOptions);
+                        Solid solid = CreateJointSolid(jm, ajuste, punto, dir, bisector, solidOptions);
                         if (solid == null)
                         {
                             continue;
                         }
                         // Subtraction runs after extrusion. A joint that is fully consumed, or
                         // that ends below 1e-9 cubic feet, is left out and not counted.
-                        solid = SubtractObstacles(solid, list4);
+                        solid = SubtractObstacles(solid, obstaculos);
                         if (solid == null || solid.Volume < 1e-09)
                         {
                             continue;
                         }
-                        list3.Add(solid);
+                        solidos.Add(solid);
                         // Solid volume is in cubic feet; F2M cubed converts it, so 1 ft³ adds
                         // about 0.0283 m³.
                         mortero.VolumenM3 += solid.Volume * F2M * F2M * F2M;
@@ -142,19 +141,19 @@ namespace App.BrickEdges
             }
             // Called even when no solid was made, so a previous shape given by anterior is deleted
             // rather than left stale.
-            return CommitShape(a, list3, mortero, anterior, e, c);
+            return CommitShape(doc, solidos, mortero, anterior, ajuste, tipos);
         }
 
         /// <summary>
         /// Solidos de junta siguiendo el aparejo guardado del muro.
         /// </summary>
-        private static JointResult? BuildAnchoredJoints(Document a, Wall b, Line c, ICollection<ElementId> d, AjusteJunta e, ElementId? anterior)
+        private static JointResult? BuildAnchoredJoints(Document doc, Wall wall, Line line, ICollection<ElementId> tipos, AjusteJunta ajuste, ElementId? anterior)
         {
             // The saved bond stores its anchor, direction and panel in metres. Positions are
             // scaled to feet by M2F, and distances handed to the pattern are scaled back by F2M.
-            AparejoGuardado aparejoGuardado = e.Aparejo;
+            AparejoGuardado aparejoGuardado = ajuste.Aparejo;
             XYZ dir = new XYZ(aparejoGuardado.Direccion.X, aparejoGuardado.Direccion.Y, 0.0);
-            BoundingBoxXYZ mbr = b.get_BoundingBox(null);
+            BoundingBoxXYZ mbr = wall.get_BoundingBox(null);
             // A zero horizontal direction or a wall without a bounding box returns null and
             // commits nothing.
             if (dir.GetLength() < 1e-09 || mbr == null) return null;
@@ -166,38 +165,38 @@ namespace App.BrickEdges
             AnchorFrame marco = new AnchorFrame { ancla = ancla, dir = dir };
             double panoAncho;
             double panoAlto;
-            XYZ? vec = null;
+            XYZ? panoOrigen = null;
             double medio;
             // With saved panel sizes, the extrusion thickness in feet is the saved thickness minus
             // the joint depth on both faces, floored at 2 mm. For example, 0.14 − 2·0.01 = 0.12 m
             // gives about 0.394 ft.
             if (aparejoGuardado.PanoAncho > 0.0 && aparejoGuardado.PanoAlto > 0.0)
             {
-                vec = new XYZ(aparejoGuardado.PanoOrigen.X, aparejoGuardado.PanoOrigen.Y, aparejoGuardado.PanoOrigen.Z) * M2F;
+                panoOrigen = new XYZ(aparejoGuardado.PanoOrigen.X, aparejoGuardado.PanoOrigen.Y, aparejoGuardado.PanoOrigen.Z) * M2F;
                 panoAncho = aparejoGuardado.PanoAncho;
                 panoAlto = aparejoGuardado.PanoAlto;
-                medio = Math.Max(0.002, aparejoGuardado.Espesor - 2.0 * e.ProfundidadUsada) * M2F;
+                medio = Math.Max(0.002, aparejoGuardado.Espesor - 2.0 * ajuste.ProfundidadUsada) * M2F;
             }
             else
             {
                 // Without a saved panel, the wall line is projected onto the anchor direction. Its
                 // span gives the panel width in metres, and the smaller projection marks where the
                 // panel starts.
-                double num = ProjectOnAnchor(((Curve)c).GetEndPoint(0), ref marco);
-                double num2 = ProjectOnAnchor(((Curve)c).GetEndPoint(1), ref marco);
-                double num3 = Math.Min(num, num2);
-                panoAncho = Math.Abs(num2 - num);
-                Level level = a.GetElement(b.LevelId) as Level;
-                double num4 = ((level != null ? level.Elevation : 0.0)
-                            + (b.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET)?.AsDouble() ?? 0.0)) * F2M;
-                panoAlto = mbr.Max.Z * F2M - num4;
+                double proyInicio = ProjectOnAnchor(((Curve)line).GetEndPoint(0), ref marco);
+                double proyFin = ProjectOnAnchor(((Curve)line).GetEndPoint(1), ref marco);
+                double proyMin = Math.Min(proyInicio, proyFin);
+                panoAncho = Math.Abs(proyFin - proyInicio);
+                Level level = doc.GetElement(wall.LevelId) as Level;
+                double baseZ = ((level != null ? level.Elevation : 0.0)
+                            + (wall.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET)?.AsDouble() ?? 0.0)) * F2M;
+                panoAlto = mbr.Max.Z * F2M - baseZ;
                 // Offset across the wall, in feet, from the anchor to the midpoint of the wall
                 // line; it moves the panel origin onto the wall centre.
-                double num5 = (((Curve)c).Evaluate(0.5, true) - ancla).DotProduct(nor);
+                double desfaseCentro = (((Curve)line).Evaluate(0.5, true) - ancla).DotProduct(nor);
                 // Panel origin: anchor shifted to the wall's base elevation, then along dir to the
                 // start of the span, then across onto the wall centre.
-                vec = new XYZ(ancla.X, ancla.Y, num4 * M2F) + dir * (num3 * M2F) + nor * num5;
-                medio = Math.Max(0.002, b.Width * F2M - 2.0 * e.ProfundidadUsada) * M2F;
+                panoOrigen = new XYZ(ancla.X, ancla.Y, baseZ * M2F) + dir * (proyMin * M2F) + nor * desfaseCentro;
+                medio = Math.Max(0.002, wall.Width * F2M - 2.0 * ajuste.ProfundidadUsada) * M2F;
             }
             // Panels under 5 cm in either direction return null without touching any previous
             // shape.
@@ -205,62 +204,62 @@ namespace App.BrickEdges
             // The anchor's position relative to the panel origin, along dir and in Z in metres, is
             // passed to the pattern so the bond stays registered to the anchor whatever the
             // panel's extent.
-            XYZ xyz = ancla - vec;
-            AparejoPano patron = PatronesLadrillo.Colocar(aparejoGuardado.Patron, aparejoGuardado.Largo, aparejoGuardado.Alto, aparejoGuardado.JuntaH, aparejoGuardado.JuntaV, panoAncho, panoAlto, xyz.DotProduct(dir) * F2M, xyz.Z * F2M);
+            XYZ anclaRel = ancla - panoOrigen;
+            AparejoPano patron = PatronesLadrillo.Colocar(aparejoGuardado.Patron, aparejoGuardado.Largo, aparejoGuardado.Alto, aparejoGuardado.JuntaH, aparejoGuardado.JuntaV, panoAncho, panoAlto, anclaRel.DotProduct(dir) * F2M, anclaRel.Z * F2M);
             JointResult mortero = new JointResult
             {
-                ProfundidadM = e.ProfundidadUsada
+                ProfundidadM = ajuste.ProfundidadUsada
             };
             // Two opposite horizontal corners of the panel footprint, spanning its length and
             // ±medio across. The obstacle search outline takes their min and max, runs from panel
             // base to top, and grows by the margin on every side.
-            XYZ[] array = new XYZ[2]
+            XYZ[] esquinas = new XYZ[2]
             {
-                vec - nor * medio, vec + dir * (panoAncho * M2F) + nor * medio
+                panoOrigen - nor * medio, panoOrigen + dir * (panoAncho * M2F) + nor * medio
             };
             XYZ offset = new XYZ(0.32808398950131235, 0.32808398950131235, 0.32808398950131235);
-            List<ValueTuple<Solid, BoundingBoxXYZ>> list = CollectObstacles(a, new Outline(new XYZ(array.Min((XYZ xyz2) => xyz2.X), array.Min((XYZ xyz2) => xyz2.Y), vec.Z) - offset, new XYZ(array.Max((XYZ xyz2) => xyz2.X), array.Max((XYZ xyz2) => xyz2.Y), vec.Z + panoAlto * M2F) + offset));
+            List<ValueTuple<Solid, BoundingBoxXYZ>> obstaculos = CollectObstacles(doc, new Outline(new XYZ(esquinas.Min((XYZ xyz2) => xyz2.X), esquinas.Min((XYZ xyz2) => xyz2.Y), panoOrigen.Z) - offset, new XYZ(esquinas.Max((XYZ xyz2) => xyz2.X), esquinas.Max((XYZ xyz2) => xyz2.Y), panoOrigen.Z + panoAlto * M2F) + offset));
             // medio is a full thickness in feet, so half of it in metres plus 5 cm gives the
             // cutter half-depth. Plain openings are cut only when the pattern is not Celosia;
             // doors, windows and embedded walls are always cut.
-            list.AddRange(CollectOpeningCutters(a, b, c, medio / 2.0 * F2M + 0.05, !(aparejoGuardado.Patron == PatronColocacion.Celosia)));
-            SolidOptions solidOptions = new SolidOptions(GetOrCreateMortarMaterial(a), ElementId.InvalidElementId);
-            List<GeometryObject> list2 = new List<GeometryObject>();
-            double num6 = 0.0;
-            double num7 = 0.0;
-            foreach (JuntaPatron item in patron.Juntas)
+            obstaculos.AddRange(CollectOpeningCutters(doc, wall, line, medio / 2.0 * F2M + 0.05, !(aparejoGuardado.Patron == PatronColocacion.Celosia)));
+            SolidOptions solidOptions = new SolidOptions(GetOrCreateMortarMaterial(doc), ElementId.InvalidElementId);
+            List<GeometryObject> solidos = new List<GeometryObject>();
+            double areaTotal = 0.0;
+            double anchoPorArea = 0.0;
+            foreach (JuntaPatron junta in patron.Juntas)
             {
                 try
                 {
-                    List<XYZ> list3 = new List<XYZ>();
-                    foreach (ValueTuple<double, double> item2 in item.Contorno)
+                    List<XYZ> puntos = new List<XYZ>();
+                    foreach (ValueTuple<double, double> punto in junta.Contorno)
                     {
                         // Pattern contour points (metres along dir and up) become world points on
                         // the face shifted back by half the thickness, so extruding medio along
                         // nor centres the joint on the panel.
-                        XYZ xyz2 = vec + dir * (item2.Item1 * M2F) + XYZ.BasisZ * (item2.Item2 * M2F) - nor * (medio / 2.0);
+                        XYZ puntoMundo = panoOrigen + dir * (punto.Item1 * M2F) + XYZ.BasisZ * (punto.Item2 * M2F) - nor * (medio / 2.0);
                         // Consecutive points closer than the tolerance are merged. A closing point
                         // that repeats the first is removed below, so Line.CreateBound never gets
                         // a zero-length segment.
-                        if (list3.Count == 0 || xyz2.DistanceTo(list3[list3.Count - 1]) > 0.0016404199475065614)
+                        if (puntos.Count == 0 || puntoMundo.DistanceTo(puntos[puntos.Count - 1]) > 0.0016404199475065614)
                         {
-                            list3.Add(xyz2);
+                            puntos.Add(puntoMundo);
                         }
                     }
-                    if (list3.Count > 1 && list3[0].DistanceTo(list3[list3.Count - 1]) <= 0.0016404199475065614)
+                    if (puntos.Count > 1 && puntos[0].DistanceTo(puntos[puntos.Count - 1]) <= 0.0016404199475065614)
                     {
-                        list3.RemoveAt(list3.Count - 1);
+                        puntos.RemoveAt(puntos.Count - 1);
                     }
                     // Contours that collapse below three points cannot form a loop and are
                     // skipped.
-                    if (list3.Count < 3)
+                    if (puntos.Count < 3)
                     {
                         continue;
                     }
                     CurveLoop curveLoop = new CurveLoop();
-                    for (int i = 0; i < list3.Count; i++)
+                    for (int i = 0; i < puntos.Count; i++)
                     {
-                        curveLoop.Append((Curve)Line.CreateBound(list3[i], list3[(i + 1) % list3.Count]));
+                        curveLoop.Append((Curve)Line.CreateBound(puntos[i], puntos[(i + 1) % puntos.Count]));
                     }
                     // The loop is oriented counterclockwise about nor, the direction it is
                     // extruded in.
@@ -271,31 +270,31 @@ namespace App.BrickEdges
                     Solid solid = SubtractObstacles(GeometryCreationUtilities.CreateExtrusionGeometry((IList<CurveLoop>)new List<CurveLoop>
                     {
                         curveLoop
-                    }, nor, medio, solidOptions), list);
+                    }, nor, medio, solidOptions), obstaculos);
                     if (solid == null || solid.Volume < 1e-09)
                     {
                         continue;
                     }
-                    list2.Add(solid);
+                    solidos.Add(solid);
                     mortero.VolumenM3 += solid.Volume * F2M * F2M * F2M;
                     mortero.Juntas++;
                     // Length is each surviving joint's area divided by its width, with the width
                     // floored at 0.0001 to avoid division by zero. For example, 0.01 m² at 0.01 m
                     // wide adds 1 m.
-                    mortero.LargoM += item.Area / Math.Max(0.0001, item.Ancho);
-                    // num6 sums joint areas and num7 sums width times area. Their ratio becomes
+                    mortero.LargoM += junta.Area / Math.Max(0.0001, junta.Ancho);
+                    // areaTotal sums joint areas and anchoPorArea sums width times area. Their ratio becomes
                     // the area-weighted mean width set after the loop, or 0 when nothing was
                     // added.
-                    num6 += item.Area;
-                    num7 += item.Ancho * item.Area;
+                    areaTotal += junta.Area;
+                    anchoPorArea += junta.Ancho * junta.Area;
                 }
                 catch (Exception ex)
                 {
                     ErrorLogger.LogException(StringTable.GetString582(), StringTable.GetString624(), ex);
                 }
             }
-            mortero.AnchoM = ((num6 > 0.0) ? (num7 / num6) : 0.0);
-            return CommitShape(a, list2, mortero, anterior, e, d);
+            mortero.AnchoM = ((areaTotal > 0.0) ? (anchoPorArea / areaTotal) : 0.0);
+            return CommitShape(doc, solidos, mortero, anterior, ajuste, tipos);
         }
 
         /// <summary>
@@ -304,105 +303,105 @@ namespace App.BrickEdges
         /// Generic Model DirectShape when needed and tags it with the application and data ids that
         /// CollectNearbyBoxes filters on.
         /// </summary>
-        private static JointResult CommitShape(Document a, List<GeometryObject> b, JointResult c, ElementId? anterior, AjusteJunta d, ICollection<ElementId> e)
+        private static JointResult CommitShape(Document doc, List<GeometryObject> geometria, JointResult mortero, ElementId? anterior, AjusteJunta ajuste, ICollection<ElementId> tipos)
         {
-            DirectShape directShape = ((anterior != null && anterior != ElementId.InvalidElementId) ? (a.GetElement(anterior) as DirectShape) : null);
-            if (b.Count == 0)
+            DirectShape existente = ((anterior != null && anterior != ElementId.InvalidElementId) ? (doc.GetElement(anterior) as DirectShape) : null);
+            if (geometria.Count == 0)
             {
-                if (directShape != null)
+                if (existente != null)
                 {
-                    a.Delete(directShape.Id);
+                    doc.Delete(existente.Id);
                 }
-                return c;
+                return mortero;
             }
-            DirectShape directShape2 = directShape ?? DirectShape.CreateElement(a, new ElementId(BuiltInCategory.OST_GenericModel));
-            directShape2.ApplicationId = StringTable.GetString588();
-            directShape2.ApplicationDataId = StringTable.GetString625();
+            DirectShape forma = existente ?? DirectShape.CreateElement(doc, new ElementId(BuiltInCategory.OST_GenericModel));
+            forma.ApplicationId = StringTable.GetString588();
+            forma.ApplicationDataId = StringTable.GetString625();
             // When the whole set fails validation, each solid is tested alone. The list named
-            // rejected holds the solids that pass; the others are dropped, and their volume and
+            // validos holds the solids that pass; the others are dropped, and their volume and
             // count are removed from the totals.
-            if (!directShape2.IsValidShape((IList<GeometryObject>)b))
+            if (!forma.IsValidShape((IList<GeometryObject>)geometria))
             {
-                List<GeometryObject> rejected = b.Where((GeometryObject b2) => directShape2.IsValidShape((IList<GeometryObject>)new List<GeometryObject> {
-                    b2
+                List<GeometryObject> validos = geometria.Where((GeometryObject g) => forma.IsValidShape((IList<GeometryObject>)new List<GeometryObject> {
+                    g
                 })).ToList();
 
-                c.VolumenM3 -= ((IEnumerable<GeometryObject>)b.Except(rejected)).OfType<Solid>().Sum((Func<Solid, double>)((Solid s) => s.Volume)) * F2M * F2M * F2M;
-                c.Juntas -= b.Count - rejected.Count;
-                b = rejected;
+                mortero.VolumenM3 -= ((IEnumerable<GeometryObject>)geometria.Except(validos)).OfType<Solid>().Sum((Func<Solid, double>)((Solid s) => s.Volume)) * F2M * F2M * F2M;
+                mortero.Juntas -= geometria.Count - validos.Count;
+                geometria = validos;
             }
             // SetShape replaces any geometry a reused shape had before.
-            directShape2.SetShape((IList<GeometryObject>)b);
-            WriteShapeParameters(a, directShape2, d, c, e);
-            c.ShapeId = directShape2.Id;
-            return c;
+            forma.SetShape((IList<GeometryObject>)geometria);
+            WriteShapeParameters(doc, forma, ajuste, mortero, tipos);
+            mortero.ShapeId = forma.Id;
+            return mortero;
         }
         /// <summary>
-        /// b is a depth in metres. Depths of 0.5 mm or more are formatted in millimetres (0.01
+        /// profundidadM is a depth in metres. Depths of 0.5 mm or more are formatted in millimetres (0.01
         /// becomes 10); smaller depths use the fixed prefix with only the profile name.
         /// </summary>
-        public static string BuildJointName(AjusteJunta a, double b)
+        public static string BuildJointName(AjusteJunta ajuste, double profundidadM)
         {
-            string item = PerfilesJunta.Nombre(a.Perfil).ToLowerInvariant();
-            if (!(b * 1000.0 < 0.5))
+            string perfil = PerfilesJunta.Nombre(ajuste.Perfil).ToLowerInvariant();
+            if (!(profundidadM * 1000.0 < 0.5))
             {
-                return string.Format(StringTable.GetString626(), item, b * 1000.0);
+                return string.Format(StringTable.GetString626(), perfil, profundidadM * 1000.0);
             }
-            return StringTable.GetString627() + item;
+            return StringTable.GetString627() + perfil;
         }
 
-        private static void WriteShapeParameters(Document a, DirectShape b, AjusteJunta c, JointResult d, ICollection<ElementId> e)
+        private static void WriteShapeParameters(Document doc, DirectShape forma, AjusteJunta ajuste, JointResult mortero, ICollection<ElementId> tipos)
         {
-            string text = BuildJointName(c, d.ProfundidadM);
+            string nombreJunta = BuildJointName(ajuste, mortero.ProfundidadM);
             // Family name of the first listed type that resolves to a family, with a fixed prefix
             // stripped; empty when none resolves.
-            string text2 = e.Select((ElementId id) => (a.GetElement(id) as FamilySymbol)?.Family?.Name)
+            string familia = tipos.Select((ElementId id) => (doc.GetElement(id) as FamilySymbol)?.Family?.Name)
                             .FirstOrDefault((string p) => !string.IsNullOrEmpty(p)) ?? string.Empty;
-            if (text2.StartsWith(StringTable.GetString598(), StringComparison.OrdinalIgnoreCase))
+            if (familia.StartsWith(StringTable.GetString598(), StringComparison.OrdinalIgnoreCase))
             {
-                text2 = text2.Substring(StringTable.GetString598().Length).Trim();
+                familia = familia.Substring(StringTable.GetString598().Length).Trim();
             }
             try
             {
                 // A naming failure is logged and does not stop the parameters from being written.
-                b.SetName(StringTable.GetString628() + text);
+                forma.SetName(StringTable.GetString628() + nombreJunta);
             }
             catch (Exception ex)
             {
                 ErrorLogger.LogException(StringTable.GetString582(), StringTable.GetString629(), ex);
             }
-            SetBuiltInText(b, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, string.Format(StringTable.GetString630(), new object[4]
+            SetBuiltInText(forma, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, string.Format(StringTable.GetString630(), new object[4]
             {
-                text2,
-                text.ToLowerInvariant(),
-                d.Juntas,
-                d.VolumenM3
+                familia,
+                nombreJunta.ToLowerInvariant(),
+                mortero.Juntas,
+                mortero.VolumenM3
             }));
-            SetText(b, StringTable.GetString631(), StringTable.GetString632());
+            SetText(forma, StringTable.GetString631(), StringTable.GetString632());
 
-            SetText(b, StringTable.GetString633(), text);
-            SetText(b, StringTable.GetString634(), StringTable.GetString635());
-            SetText(b, StringTable.GetString636(), text2);
+            SetText(forma, StringTable.GetString633(), nombreJunta);
+            SetText(forma, StringTable.GetString634(), StringTable.GetString635());
+            SetText(forma, StringTable.GetString636(), familia);
             // Lengths are stored in metres in the result and converted to feet by M2F, and volume
             // by M2F cubed, because Revit parameters hold internal units.
-            SetNumber(b, StringTable.GetString637(), d.LargoM * M2F);
-            SetNumber(b, StringTable.GetString638(), d.AnchoM * M2F);
-            SetNumber(b, StringTable.GetString639(), d.ProfundidadM * M2F);
-            SetNumber(b, StringTable.GetString640(), d.VolumenM3 * M2F * M2F * M2F);
+            SetNumber(forma, StringTable.GetString637(), mortero.LargoM * M2F);
+            SetNumber(forma, StringTable.GetString638(), mortero.AnchoM * M2F);
+            SetNumber(forma, StringTable.GetString639(), mortero.ProfundidadM * M2F);
+            SetNumber(forma, StringTable.GetString640(), mortero.VolumenM3 * M2F * M2F * M2F);
         }
 
         /// <summary>
         /// SetText, SetNumber and SetBuiltInText share one rule: a missing or read-only parameter
         /// is skipped silently, and a failed Set is logged without being rethrown.
         /// </summary>
-        private static void SetText(Element a, string b, string c)
+        private static void SetText(Element elemento, string nombre, string valor)
         {
             try
             {
-                Parameter parameter = a.LookupParameter(b);
+                Parameter parameter = elemento.LookupParameter(nombre);
                 if (parameter != null && !parameter.IsReadOnly)
                 {
-                    parameter.Set(c);
+                    parameter.Set(valor);
                 }
             }
             catch (Exception ex)
@@ -411,14 +410,14 @@ namespace App.BrickEdges
             }
         }
 
-        private static void SetNumber(Element a, string b, double c)
+        private static void SetNumber(Element elemento, string nombre, double valor)
         {
             try
             {
-                Parameter parameter = a.LookupParameter(b);
+                Parameter parameter = elemento.LookupParameter(nombre);
                 if (parameter != null && !parameter.IsReadOnly)
                 {
-                    parameter.Set(c);
+                    parameter.Set(valor);
                 }
             }
             catch (Exception ex)
@@ -427,14 +426,14 @@ namespace App.BrickEdges
             }
         }
 
-        private static void SetBuiltInText(Element a, BuiltInParameter b, string c)
+        private static void SetBuiltInText(Element elemento, BuiltInParameter parametroId, string valor)
         {
             try
             {
-                Parameter parameter = a.get_Parameter(b);
+                Parameter parameter = elemento.get_Parameter(parametroId);
                 if (parameter != null && !parameter.IsReadOnly)
                 {
-                    parameter.Set(c);
+                    parameter.Set(valor);
                 }
             }
             catch (Exception ex)
@@ -492,18 +491,18 @@ namespace App.BrickEdges
         /// Maps the section's (u, p) segments into world space and extrudes them over the joint's
         /// own extent in its box.
         /// </summary>
-        private static Solid? CreateJointSolid(JuntaMortero a, AjusteJunta b, XYZ c, XYZ d, XYZ e, SolidOptions f)
+        private static Solid? CreateJointSolid(JuntaMortero junta, AjusteJunta ajuste, XYZ origen, XYZ dir, XYZ normal, SolidOptions opciones)
         {
             ProfileFrame marco;
-            marco.origen = c;
-            marco.dir = d;
-            marco.normal = e;
+            marco.origen = origen;
+            marco.dir = dir;
+            marco.normal = normal;
             // Joints under 3 mm wide always get the Enrasada profile, whatever profile the
             // settings choose.
-            PerfilJunta perfilJunta = ((a.Ancho < 0.003) ? PerfilJunta.Enrasada : b.Perfil);
-            List<PerfilesJunta.Tramo> tramos = PerfilesJunta.Seccion(a, perfilJunta, b.ProfundidadUsada);
-            marco.asiento = a.Tipo == TipoJunta.Asiento;
-            marco.boxBounds = a.Caja;
+            PerfilJunta perfilJunta = ((junta.Ancho < 0.003) ? PerfilJunta.Enrasada : ajuste.Perfil);
+            List<PerfilesJunta.Tramo> tramos = PerfilesJunta.Seccion(junta, perfilJunta, ajuste.ProfundidadUsada);
+            marco.asiento = junta.Tipo == TipoJunta.Asiento;
+            marco.boxBounds = junta.Caja;
             CurveLoop curveLoop = new CurveLoop();
             foreach (PerfilesJunta.Tramo tramo in tramos)
             {
@@ -526,42 +525,42 @@ namespace App.BrickEdges
             // Bed joints (Asiento) lie in the vertical plane across the wall and extrude along dir
             // over their S length. All other joints lie in the horizontal plane and extrude up
             // over their Z height.
-            XYZ vec = (marco.asiento ? marco.dir : XYZ.BasisZ);
+            XYZ direccion = (marco.asiento ? marco.dir : XYZ.BasisZ);
             double largo = (marco.asiento ? (marco.boxBounds.MaxS - marco.boxBounds.MinS) : (marco.boxBounds.MaxZ - marco.boxBounds.MinZ)) * M2F;
-            if (!curveLoop.IsCounterclockwise(vec))
+            if (!curveLoop.IsCounterclockwise(direccion))
             {
                 curveLoop.Flip();
             }
-            return GeometryCreationUtilities.CreateExtrusionGeometry((IList<CurveLoop>)new List<CurveLoop> { curveLoop }, vec, largo, f);
+            return GeometryCreationUtilities.CreateExtrusionGeometry((IList<CurveLoop>)new List<CurveLoop> { curveLoop }, direccion, largo, opciones);
         }
 
         /// <summary>
         /// Takes the union of all joint boxes, maps its four S/T corners to world points, and adds
         /// the margin on every side to get one search outline. The joint list must not be empty.
         /// </summary>
-        private static List<ValueTuple<Solid, BoundingBoxXYZ>> CollectJointObstacles(Document a, List<JuntaMortero> b, XYZ c, XYZ d, XYZ e)
+        private static List<ValueTuple<Solid, BoundingBoxXYZ>> CollectJointObstacles(Document doc, List<JuntaMortero> juntas, XYZ origen, XYZ dir, XYZ nor)
         {
-            double num = b.Min((JuntaMortero hjm) => hjm.Caja.MinS);
-            double num2 = b.Max((JuntaMortero hjm) => hjm.Caja.MaxS);
-            double num3 = b.Min((JuntaMortero hjm) => hjm.Caja.MinT);
-            double num4 = b.Max((JuntaMortero hjm) => hjm.Caja.MaxT);
-            double num5 = b.Min((JuntaMortero hjm) => hjm.Caja.MinZ);
-            double num6 = b.Max((JuntaMortero hjm) => hjm.Caja.MaxZ);
-            List<XYZ> list = (from par in new (double, double)[4]
+            double minS = juntas.Min((JuntaMortero hjm) => hjm.Caja.MinS);
+            double maxS = juntas.Max((JuntaMortero hjm) => hjm.Caja.MaxS);
+            double minT = juntas.Min((JuntaMortero hjm) => hjm.Caja.MinT);
+            double maxT = juntas.Max((JuntaMortero hjm) => hjm.Caja.MaxT);
+            double minZ = juntas.Min((JuntaMortero hjm) => hjm.Caja.MinZ);
+            double maxZ = juntas.Max((JuntaMortero hjm) => hjm.Caja.MaxZ);
+            List<XYZ> esquinas = (from par in new (double, double)[4]
             {
-                (num, num3),
-                (num2, num3),
-                (num2, num4),
-                (num, num4)
+                (minS, minT),
+                (maxS, minT),
+                (maxS, maxT),
+                (minS, maxT)
             }
-            select c + d * (par.Item1 * M2F) + e * (par.Item2 * M2F)).ToList();
-            double num7 = 0.32808398950131235;
-            return CollectObstacles(a, new Outline(new XYZ(list.Min((XYZ xyz) => xyz.X) - num7, list.Min((XYZ xyz) => xyz.Y) - num7, num5 * M2F - num7), new XYZ(list.Max((XYZ xyz) => xyz.X) + num7, list.Max((XYZ xyz) => xyz.Y) + num7, num6 * M2F + num7)));
+            select origen + dir * (par.Item1 * M2F) + nor * (par.Item2 * M2F)).ToList();
+            double margen = 0.32808398950131235;
+            return CollectObstacles(doc, new Outline(new XYZ(esquinas.Min((XYZ xyz) => xyz.X) - margen, esquinas.Min((XYZ xyz) => xyz.Y) - margen, minZ * M2F - margen), new XYZ(esquinas.Max((XYZ xyz) => xyz.X) + margen, esquinas.Max((XYZ xyz) => xyz.Y) + margen, maxZ * M2F + margen)));
         }
 
-        private static List<ValueTuple<Solid, BoundingBoxXYZ>> CollectObstacles(Document a, Outline b)
+        private static List<ValueTuple<Solid, BoundingBoxXYZ>> CollectObstacles(Document doc, Outline zona)
         {
-            List<ValueTuple<Solid, BoundingBoxXYZ>> list = new List<ValueTuple<Solid, BoundingBoxXYZ>>();
+            List<ValueTuple<Solid, BoundingBoxXYZ>> obstaculos = new List<ValueTuple<Solid, BoundingBoxXYZ>>();
             List<BuiltInCategory> categorias = new List<BuiltInCategory>
             {
                 BuiltInCategory.OST_StructuralColumns,
@@ -572,7 +571,7 @@ namespace App.BrickEdges
             };
             // Only instances are scanned. Geometry is read at Fine detail, and each solid is
             // stored with its world box so SubtractObstacles can skip it cheaply.
-            foreach (Element element in new FilteredElementCollector(a).WherePasses(new ElementMulticategoryFilter(categorias)).WherePasses(new BoundingBoxIntersectsFilter(b)).WhereElementIsNotElementType())
+            foreach (Element element in new FilteredElementCollector(doc).WherePasses(new ElementMulticategoryFilter(categorias)).WherePasses(new BoundingBoxIntersectsFilter(zona)).WhereElementIsNotElementType())
             {
                 GeometryElement geometryElement = element.get_Geometry(new Options
                 {
@@ -584,10 +583,10 @@ namespace App.BrickEdges
                 }
                 foreach (Solid solid in EnumerateSolids(geometryElement))
                 {
-                    list.Add(new ValueTuple<Solid, BoundingBoxXYZ>(solid, GetWorldBox(solid)));
+                    obstaculos.Add(new ValueTuple<Solid, BoundingBoxXYZ>(solid, GetWorldBox(solid)));
                 }
             }
-            return list;
+            return obstaculos;
         }
 
         /// <summary>
@@ -601,7 +600,7 @@ namespace App.BrickEdges
             rayo.inicio = ((Curve)linea).GetEndPoint(0);
             rayo.dir = new XYZ(linea.Direction.X, linea.Direction.Y, 0.0).Normalize();
             rayo.normal = new XYZ(-rayo.dir.Y, rayo.dir.X, 0.0);
-            double num = medioM * M2F;
+            double medioPies = medioM * M2F;
             foreach (ElementId elementId in ((HostObject)wall).FindInserts(true, false, true, true))
             {
                 Element element = doc.GetElement(elementId);
@@ -611,40 +610,39 @@ namespace App.BrickEdges
                 {
                     continue;
                 }
-                ValueTuple<double, double, double, double>? valueTuple = BrickWallManager.GetOpeningBounds(doc, element, linea);
-                if (valueTuple == null)
+                ValueTuple<double, double, double, double>? hallados = BrickWallManager.GetOpeningBounds(doc, element, linea);
+                if (hallados == null)
                 {
                     continue;
                 }
-                ValueTuple<double, double, double, double> valueTuple2 = valueTuple.Value;
-                double item = valueTuple2.Item1;
-                double item2 = valueTuple2.Item2;
+                ValueTuple<double, double, double, double> limites = hallados.Value;
+                double desde = limites.Item1;
+                double hasta = limites.Item2;
                 BaseHeight altura;
-                altura.baseZ2 = valueTuple2.Item3;
-                double z2 = valueTuple2.Item4;
+                altura.baseZ2 = limites.Item3;
+                double topeZ = limites.Item4;
                 // The bounds are used directly with the unit direction, so they are feet measured
                 // from the line's start. Only medioM is converted.
-                XYZ[] array = new XYZ[4]
+                XYZ[] esquinas = new XYZ[4]
                 {
-                    MapLinePoint(item, 0.0 - num, ref rayo, ref altura),
-                    MapLinePoint(item2, 0.0 - num, ref rayo, ref altura),
-                    MapLinePoint(item2, num, ref rayo, ref altura),
-                    MapLinePoint(item, num, ref rayo, ref altura)
+                    MapLinePoint(desde, 0.0 - medioPies, ref rayo, ref altura),
+                    MapLinePoint(hasta, 0.0 - medioPies, ref rayo, ref altura),
+                    MapLinePoint(hasta, medioPies, ref rayo, ref altura),
+                    MapLinePoint(desde, medioPies, ref rayo, ref altura)
                 };
                 CurveLoop curveLoop = new CurveLoop();
                 for (int i = 0; i < 4; i++)
                 {
-                    curveLoop.Append((Curve)Line.CreateBound(array[i], array[(i + 1) % 4]));
+                    curveLoop.Append((Curve)Line.CreateBound(esquinas[i], esquinas[(i + 1) % 4]));
                 }
                 Solid solid = null;
                 try
                 {
-                    CurveLoop item3 = curveLoop;
-                    List<CurveLoop> obj = new List<CurveLoop>();
-                    obj.Add(item3);
+                    List<CurveLoop> bucles = new List<CurveLoop>();
+                    bucles.Add(curveLoop);
                     // A failed extrusion, such as a top not above the base, is logged and that
                     // insert is skipped.
-                    solid = GeometryCreationUtilities.CreateExtrusionGeometry(obj, XYZ.BasisZ, z2 - altura.baseZ2);
+                    solid = GeometryCreationUtilities.CreateExtrusionGeometry(bucles, XYZ.BasisZ, topeZ - altura.baseZ2);
                 }
                 catch (Exception arg)
                 {
@@ -661,16 +659,16 @@ namespace App.BrickEdges
         /// Maps the solid's box corners through its transform and re-sorts each coordinate so that
         /// Min stays at or below Max.
         /// </summary>
-        private static BoundingBoxXYZ GetWorldBox(Solid a)
+        private static BoundingBoxXYZ GetWorldBox(Solid solid)
         {
-            BoundingBoxXYZ boundingBox = a.GetBoundingBox();
+            BoundingBoxXYZ boundingBox = solid.GetBoundingBox();
             Transform transform = boundingBox.Transform;
-            XYZ xYZ = transform.OfPoint(boundingBox.Min);
-            XYZ xYZ2 = transform.OfPoint(boundingBox.Max);
+            XYZ minMundo = transform.OfPoint(boundingBox.Min);
+            XYZ maxMundo = transform.OfPoint(boundingBox.Max);
             return new BoundingBoxXYZ
             {
-                Min = new XYZ(Math.Min(xYZ.X, xYZ2.X), Math.Min(xYZ.Y, xYZ2.Y), Math.Min(xYZ.Z, xYZ2.Z)),
-                Max = new XYZ(Math.Max(xYZ.X, xYZ2.X), Math.Max(xYZ.Y, xYZ2.Y), Math.Max(xYZ.Z, xYZ2.Z))
+                Min = new XYZ(Math.Min(minMundo.X, maxMundo.X), Math.Min(minMundo.Y, maxMundo.Y), Math.Min(minMundo.Z, maxMundo.Z)),
+                Max = new XYZ(Math.Max(minMundo.X, maxMundo.X), Math.Max(minMundo.Y, maxMundo.Y), Math.Max(minMundo.Z, maxMundo.Z))
             };
         }
 
@@ -678,9 +676,9 @@ namespace App.BrickEdges
         /// Recurses into nested geometry instances, yielding their transformed geometry and
         /// skipping solids with no volume.
         /// </summary>
-        private static IEnumerable<Solid> EnumerateSolids(GeometryElement a)
+        private static IEnumerable<Solid> EnumerateSolids(GeometryElement geometria)
         {
-            foreach (GeometryObject geometryObject in a)
+            foreach (GeometryObject geometryObject in geometria)
             {
                 Solid solid = geometryObject as Solid;
                 if (solid != null && solid.Volume > 1e-09)
@@ -693,35 +691,35 @@ namespace App.BrickEdges
                 {
                     continue;
                 }
-                foreach (Solid item in EnumerateSolids(geometryInstance.GetInstanceGeometry()))
+                foreach (Solid anidado in EnumerateSolids(geometryInstance.GetInstanceGeometry()))
                 {
-                    yield return item;
+                    yield return anidado;
                 }
             }
         }
 
         /// <summary>Diferencia de solidos con los obstaculos que solapan su caja.</summary>
-        private static Solid? SubtractObstacles(Solid a, List<ValueTuple<Solid, BoundingBoxXYZ>> obstaculos)
+        private static Solid? SubtractObstacles(Solid original, List<ValueTuple<Solid, BoundingBoxXYZ>> obstaculos)
         {
             // The joint's box is taken once, so later obstacles are tested against the uncut
             // joint's extent.
-            BoundingBoxXYZ boundingBoxXYZ = GetWorldBox(a);
-            Solid solid = a;
-            foreach (ValueTuple<Solid, BoundingBoxXYZ> item in obstaculos)
+            BoundingBoxXYZ cajaJunta = GetWorldBox(original);
+            Solid solid = original;
+            foreach (ValueTuple<Solid, BoundingBoxXYZ> obstaculo in obstaculos)
             {
-                Solid item2 = item.Item1;
-                BoundingBoxXYZ item3 = item.Item2;
+                Solid solidoObstaculo = obstaculo.Item1;
+                BoundingBoxXYZ cajaObstaculo = obstaculo.Item2;
                 if (solid == null)
                 {
                     break;
                 }
-                if (item3.Max.X < boundingBoxXYZ.Min.X || item3.Min.X > boundingBoxXYZ.Max.X || item3.Max.Y < boundingBoxXYZ.Min.Y || item3.Min.Y > boundingBoxXYZ.Max.Y || item3.Max.Z < boundingBoxXYZ.Min.Z || item3.Min.Z > boundingBoxXYZ.Max.Z)
+                if (cajaObstaculo.Max.X < cajaJunta.Min.X || cajaObstaculo.Min.X > cajaJunta.Max.X || cajaObstaculo.Max.Y < cajaJunta.Min.Y || cajaObstaculo.Min.Y > cajaJunta.Max.Y || cajaObstaculo.Max.Z < cajaJunta.Min.Z || cajaObstaculo.Min.Z > cajaJunta.Max.Z)
                 {
                     continue;
                 }
                 try
                 {
-                    solid = BooleanOperationsUtils.ExecuteBooleanOperation(solid, item2, BooleanOperationsType.Difference);
+                    solid = BooleanOperationsUtils.ExecuteBooleanOperation(solid, solidoObstaculo, BooleanOperationsType.Difference);
                 }
                 catch (Exception ex)
                 {
@@ -734,9 +732,9 @@ namespace App.BrickEdges
 
 
         /// <summary>Lee propiedades del elemento/documento; sin efectos colaterales relevantes.</summary>
-        internal static CajaMuro? TryGetInstanceBox(FamilyInstance a, XYZ b, XYZ c, XYZ d)
+        internal static CajaMuro? TryGetInstanceBox(FamilyInstance instancia, XYZ origen, XYZ dir, XYZ nor)
         {
-            FamilySymbol symbol = a.Symbol;
+            FamilySymbol symbol = instancia.Symbol;
             // Uses the type's geometry box at Fine detail, falling back to Coarse when it is
             // missing or flat in X or Z. If both fail, no box is returned.
             BoundingBoxXYZ boundingBoxXYZ = ((symbol != null) ? ((Element)symbol).get_Geometry(new Options
@@ -745,7 +743,7 @@ namespace App.BrickEdges
             }) : null)?.GetBoundingBox();
             if (boundingBoxXYZ == null || boundingBoxXYZ.Max.X - boundingBoxXYZ.Min.X < 0.0001 || boundingBoxXYZ.Max.Z - boundingBoxXYZ.Min.Z < 0.0001)
             {
-                FamilySymbol symbol2 = a.Symbol;
+                FamilySymbol symbol2 = instancia.Symbol;
                 boundingBoxXYZ = ((symbol2 != null) ? ((Element)symbol2).get_Geometry(new Options
                 {
                     DetailLevel = ViewDetailLevel.Coarse
@@ -755,26 +753,26 @@ namespace App.BrickEdges
             {
                 return null;
             }
-            Transform transform = a.GetTransform();
+            Transform transform = instancia.GetTransform();
             List<XYZ> puntos = new List<XYZ>();
             // All eight corners of the type box are moved by the instance transform, so a rotated
             // brick still gets a box that encloses it in the wall frame.
-            foreach (double item in new double[2] { boundingBoxXYZ.Min.X, boundingBoxXYZ.Max.X })
+            foreach (double x in new double[2] { boundingBoxXYZ.Min.X, boundingBoxXYZ.Max.X })
             {
-                foreach (double item2 in new double[2] { boundingBoxXYZ.Min.Y, boundingBoxXYZ.Max.Y })
+                foreach (double y in new double[2] { boundingBoxXYZ.Min.Y, boundingBoxXYZ.Max.Y })
                 {
-                    foreach (double item3 in new double[2] { boundingBoxXYZ.Min.Z, boundingBoxXYZ.Max.Z })
+                    foreach (double z in new double[2] { boundingBoxXYZ.Min.Z, boundingBoxXYZ.Max.Z })
                     {
-                        puntos.Add(transform.OfPoint(new XYZ(item, item2, item3)));
+                        puntos.Add(transform.OfPoint(new XYZ(x, y, z)));
                     }
                 }
             }
-            return ProjectBox(puntos, b, c, d);
+            return ProjectBox(puntos, origen, dir, nor);
         }
 
-        private static CajaMuro? TryGetElementBox(Element a, XYZ b, XYZ c, XYZ d)
+        private static CajaMuro? TryGetElementBox(Element elemento, XYZ origen, XYZ dir, XYZ nor)
         {
-            GeometryElement geometryElement = a.get_Geometry(new Options
+            GeometryElement geometryElement = elemento.get_Geometry(new Options
             {
                 DetailLevel = ViewDetailLevel.Fine
             });
@@ -782,73 +780,73 @@ namespace App.BrickEdges
             {
                 return null;
             }
-            List<XYZ> list = new List<XYZ>();
+            List<XYZ> puntos = new List<XYZ>();
             // Gathers the tessellated edge points of every solid; a shape without solids yields no
             // box.
-            foreach (Solid item in EnumerateSolids(geometryElement))
+            foreach (Solid solido in EnumerateSolids(geometryElement))
             {
-                foreach (Edge edge in item.Edges)
+                foreach (Edge edge in solido.Edges)
                 {
-                    list.AddRange(edge.Tessellate());
+                    puntos.AddRange(edge.Tessellate());
                 }
             }
-            if (list.Count == 0)
+            if (puntos.Count == 0)
             {
                 return null;
             }
-            return ProjectBox(list, b, c, d);
+            return ProjectBox(puntos, origen, dir, nor);
         }
 
         /// <summary>
-        /// S and T are the offsets from b along c and d, and Z is the absolute height, all in
-        /// metres. For example, a point 1 ft along c gives S = 0.3048. An empty input would leave
+        /// S and T are the offsets from origen along dir and nor, and Z is the absolute height, all in
+        /// metres. For example, a point 1 ft along dir gives S = 0.3048. An empty input would leave
         /// the extremes at MaxValue and MinValue.
         /// </summary>
-        private static CajaMuro ProjectBox(IEnumerable<XYZ> a, XYZ b, XYZ c, XYZ d)
+        private static CajaMuro ProjectBox(IEnumerable<XYZ> puntos, XYZ origen, XYZ dir, XYZ nor)
         {
-            double num = double.MaxValue;
-            double num2 = double.MinValue;
-            double num3 = double.MaxValue;
-            double num4 = double.MinValue;
-            double num5 = double.MaxValue;
-            double num6 = double.MinValue;
-            foreach (XYZ item in a)
+            double minS = double.MaxValue;
+            double maxS = double.MinValue;
+            double minT = double.MaxValue;
+            double maxT = double.MinValue;
+            double minZ = double.MaxValue;
+            double maxZ = double.MinValue;
+            foreach (XYZ punto in puntos)
             {
-                XYZ xYZ = item - b;
-                double num7 = xYZ.DotProduct(c) * F2M;
-                double num8 = xYZ.DotProduct(d) * F2M;
-                double num9 = item.Z * F2M;
-                num = Math.Min(num, num7);
-                num2 = Math.Max(num2, num7);
-                num3 = Math.Min(num3, num8);
-                num4 = Math.Max(num4, num8);
-                num5 = Math.Min(num5, num9);
-                num6 = Math.Max(num6, num9);
+                XYZ rel = punto - origen;
+                double s = rel.DotProduct(dir) * F2M;
+                double t = rel.DotProduct(nor) * F2M;
+                double z = punto.Z * F2M;
+                minS = Math.Min(minS, s);
+                maxS = Math.Max(maxS, s);
+                minT = Math.Min(minT, t);
+                maxT = Math.Max(maxT, t);
+                minZ = Math.Min(minZ, z);
+                maxZ = Math.Max(maxZ, z);
             }
-            return new CajaMuro(num, num2, num3, num4, num5, num6);
+            return new CajaMuro(minS, maxS, minT, maxT, minZ, maxZ);
         }
 
-        internal static ElementId GetOrCreateMortarMaterial(Document a)
+        internal static ElementId GetOrCreateMortarMaterial(Document doc)
         {
             // Looks the material up by name, ignoring case. Otherwise it creates one with a grey
             // colour and, where possible, an appearance asset copied from the first library asset
             // matching either of two names.
-            Material material = new FilteredElementCollector(a).OfClass(typeof(Material)).Cast<Material>().FirstOrDefault((Func<Material, bool>)((Material ide) => string.Equals(ide.Name, StringTable.GetString635(), StringComparison.OrdinalIgnoreCase)));
+            Material material = new FilteredElementCollector(doc).OfClass(typeof(Material)).Cast<Material>().FirstOrDefault((Func<Material, bool>)((Material ide) => string.Equals(ide.Name, StringTable.GetString635(), StringComparison.OrdinalIgnoreCase)));
             if (material != null)
             {
                 return material.Id;
             }
-            ElementId elementId = Material.Create(a, StringTable.GetString635());
-            Material material2 = a.GetElement(elementId) as Material;
+            ElementId elementId = Material.Create(doc, StringTable.GetString635());
+            Material material2 = doc.GetElement(elementId) as Material;
             if (material2 != null)
             {
                 material2.Color = new Color(196, 194, 188);
                 try
                 {
-                    foreach (Autodesk.Revit.DB.Visual.Asset asset in a.Application.GetAssets(Autodesk.Revit.DB.Visual.AssetType.Appearance))
+                    foreach (Autodesk.Revit.DB.Visual.Asset asset in doc.Application.GetAssets(Autodesk.Revit.DB.Visual.AssetType.Appearance))
                         if (((Autodesk.Revit.DB.Visual.AssetProperty)asset).Name == StringTable.GetString643() || ((Autodesk.Revit.DB.Visual.AssetProperty)asset).Name == StringTable.GetString644())
                         {
-                            material2.AppearanceAssetId = ((Element)AppearanceAssetElement.Create(a, StringTable.GetString635(), asset)).Id;
+                            material2.AppearanceAssetId = ((Element)AppearanceAssetElement.Create(doc, StringTable.GetString635(), asset)).Id;
                             break;
                         }
                 }
@@ -863,23 +861,23 @@ namespace App.BrickEdges
         }
 
         /// <summary>
-        /// Horizontal distance in metres of a from the anchor along the anchor direction; height is
+        /// Horizontal distance in metres of punto from the anchor along the anchor direction; height is
         /// ignored.
         /// </summary>
-        private static double ProjectOnAnchor(XYZ a, ref AnchorFrame b) => ((a.X - b.ancla.X) * b.dir.X + (a.Y - b.ancla.Y) * b.dir.Y) * F2M;
+        private static double ProjectOnAnchor(XYZ punto, ref AnchorFrame marco) => ((punto.X - marco.ancla.X) * marco.dir.X + (punto.Y - marco.ancla.Y) * marco.dir.Y) * F2M;
 
         /// <summary>
         /// u is the offset inside the box: up from MinZ for bed joints, along from MinS for the
         /// others. p is the offset across the wall along the normal. Both are in metres.
         /// </summary>
-        private static XYZ MapProfilePoint(double a, double b, ref ProfileFrame c) => c.asiento
-            ? c.origen + c.dir * (c.boxBounds.MinS * M2F) + c.normal * (b * M2F) + XYZ.BasisZ * ((c.boxBounds.MinZ + a) * M2F)
-            : c.origen + c.dir * ((c.boxBounds.MinS + a) * M2F) + c.normal * (b * M2F) + XYZ.BasisZ * (c.boxBounds.MinZ * M2F);
+        private static XYZ MapProfilePoint(double u, double p, ref ProfileFrame marco) => marco.asiento
+            ? marco.origen + marco.dir * (marco.boxBounds.MinS * M2F) + marco.normal * (p * M2F) + XYZ.BasisZ * ((marco.boxBounds.MinZ + u) * M2F)
+            : marco.origen + marco.dir * ((marco.boxBounds.MinS + u) * M2F) + marco.normal * (p * M2F) + XYZ.BasisZ * (marco.boxBounds.MinZ * M2F);
 
         /// <summary>
         /// All arguments here are already in feet.
         /// </summary>
-        private static XYZ MapLinePoint(double a, double b, ref LineFrame c, ref BaseHeight d) => new XYZ(c.inicio.X, c.inicio.Y, d.baseZ2) + c.dir * a + c.normal * b;
+        private static XYZ MapLinePoint(double s, double t, ref LineFrame rayo, ref BaseHeight altura) => new XYZ(rayo.inicio.X, rayo.inicio.Y, altura.baseZ2) + rayo.dir * s + rayo.normal * t;
 
         /// <summary>
         /// Metric totals for one wall. ShapeId stays unset when no shape was committed.
