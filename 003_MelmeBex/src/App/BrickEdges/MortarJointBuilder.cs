@@ -82,22 +82,22 @@ namespace App.BrickEdges
             // Keeps only bricks whose centre lies within 5 cm of the wall's length and height
             // range and within the band across it, and whose own thickness is under twice the
             // band. This drops bricks that belong to crossing or neighbouring walls.
-            List<CajaMuro> cajas = new List<CajaMuro>((IEnumerable<CajaMuro>)CollectNearbyBoxes(doc, mbr, tipos, punto, dir, bisector).Where<CajaMuro>((Func<CajaMuro, bool>)(cajaMuro =>
+            List<CajaMuro> cajas = new List<CajaMuro>(CollectNearbyBoxes(doc, mbr, tipos, punto, dir, bisector).Where<CajaMuro>(cajaMuro =>
             {
                 double centroS = (cajaMuro.MinS + cajaMuro.MaxS) / 2.0;
                 double centroT = (cajaMuro.MinT + cajaMuro.MaxT) / 2.0;
                 double centroZ = (cajaMuro.MinZ + cajaMuro.MaxZ) / 2.0;
                 return centroS > -0.05 && centroS < largo + 0.05 && centroZ > baseZ - 0.05 && centroZ < topeZ + 0.05 && Math.Abs(centroT) < medio && cajaMuro.MaxT - cajaMuro.MinT < 2.0 * medio;
-            })));
+            }));
 
             // Discards degenerate joints thinner than 1 mm along the wall, 2 mm across it or 1 mm
             // in height before any solid is built.
-            List<JuntaMortero> juntas = new List<JuntaMortero>((IEnumerable<JuntaMortero>)((IEnumerable<JuntaMortero>)MorteroJuntas.Calcular(cajas, new double?(baseZ), ajuste.JuntaMaxM)).Where<JuntaMortero>((Func<JuntaMortero, bool>)(juntaMortero => juntaMortero.Caja.MaxS - juntaMortero.Caja.MinS >= 0.001 && juntaMortero.Caja.MaxT - juntaMortero.Caja.MinT >= 0.002 && juntaMortero.Caja.MaxZ - juntaMortero.Caja.MinZ >= 0.001)));
+            List<JuntaMortero> juntas = new List<JuntaMortero>(MorteroJuntas.Calcular(cajas, new double?(baseZ), ajuste.JuntaMaxM).Where<JuntaMortero>(juntaMortero => juntaMortero.Caja.MaxS - juntaMortero.Caja.MinS >= 0.001 && juntaMortero.Caja.MaxT - juntaMortero.Caja.MinT >= 0.002 && juntaMortero.Caja.MaxZ - juntaMortero.Caja.MinZ >= 0.001));
             JointResult mortero = new JointResult
             {
                 LargoM = MorteroJuntas.LargoVisto(juntas),
                 AnchoM = MorteroJuntas.AnchoMedio(juntas),
-                ProfundidadM = ((juntas.Count != 0) ? juntas.Max<JuntaMortero>((Func<JuntaMortero, double>)((JuntaMortero hjm) => PerfilesJunta.Profundidad(hjm, ajuste.Perfil, ajuste.ProfundidadUsada))) : 0.0)
+                ProfundidadM = ((juntas.Count != 0) ? juntas.Max<JuntaMortero>((JuntaMortero hjm) => PerfilesJunta.Profundidad(hjm, ajuste.Perfil, ajuste.ProfundidadUsada)) : 0.0)
             };
             List<GeometryObject> solidos = new List<GeometryObject>();
             if (juntas.Count > 0)
@@ -182,8 +182,8 @@ namespace App.BrickEdges
                 // Without a saved panel, the wall line is projected onto the anchor direction. Its
                 // span gives the panel width in metres, and the smaller projection marks where the
                 // panel starts.
-                double proyInicio = ProjectOnAnchor(((Curve)line).GetEndPoint(0), ref marco);
-                double proyFin = ProjectOnAnchor(((Curve)line).GetEndPoint(1), ref marco);
+                double proyInicio = ProjectOnAnchor(line.GetEndPoint(0), ref marco);
+                double proyFin = ProjectOnAnchor(line.GetEndPoint(1), ref marco);
                 double proyMin = Math.Min(proyInicio, proyFin);
                 panoAncho = Math.Abs(proyFin - proyInicio);
                 Level level = doc.GetElement(wall.LevelId) as Level;
@@ -192,7 +192,7 @@ namespace App.BrickEdges
                 panoAlto = mbr.Max.Z * F2M - baseZ;
                 // Offset across the wall, in feet, from the anchor to the midpoint of the wall
                 // line; it moves the panel origin onto the wall centre.
-                double desfaseCentro = (((Curve)line).Evaluate(0.5, true) - ancla).DotProduct(nor);
+                double desfaseCentro = (line.Evaluate(0.5, true) - ancla).DotProduct(nor);
                 // Panel origin: anchor shifted to the wall's base elevation, then along dir to the
                 // start of the span, then across onto the wall centre.
                 panoOrigen = new XYZ(ancla.X, ancla.Y, baseZ * M2F) + dir * (proyMin * M2F) + nor * desfaseCentro;
@@ -259,7 +259,7 @@ namespace App.BrickEdges
                     CurveLoop curveLoop = new CurveLoop();
                     for (int i = 0; i < puntos.Count; i++)
                     {
-                        curveLoop.Append((Curve)Line.CreateBound(puntos[i], puntos[(i + 1) % puntos.Count]));
+                        curveLoop.Append(Line.CreateBound(puntos[i], puntos[(i + 1) % puntos.Count]));
                     }
                     // The loop is oriented counterclockwise about nor, the direction it is
                     // extruded in.
@@ -267,7 +267,7 @@ namespace App.BrickEdges
                     {
                         curveLoop.Flip();
                     }
-                    Solid solid = SubtractObstacles(GeometryCreationUtilities.CreateExtrusionGeometry((IList<CurveLoop>)new List<CurveLoop>
+                    Solid solid = SubtractObstacles(GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop>
                     {
                         curveLoop
                     }, nor, medio, solidOptions), obstaculos);
@@ -320,18 +320,18 @@ namespace App.BrickEdges
             // When the whole set fails validation, each solid is tested alone. The list named
             // validos holds the solids that pass; the others are dropped, and their volume and
             // count are removed from the totals.
-            if (!forma.IsValidShape((IList<GeometryObject>)geometria))
+            if (!forma.IsValidShape(geometria))
             {
-                List<GeometryObject> validos = geometria.Where((GeometryObject g) => forma.IsValidShape((IList<GeometryObject>)new List<GeometryObject> {
+                List<GeometryObject> validos = geometria.Where((GeometryObject g) => forma.IsValidShape(new List<GeometryObject> {
                     g
                 })).ToList();
 
-                mortero.VolumenM3 -= ((IEnumerable<GeometryObject>)geometria.Except(validos)).OfType<Solid>().Sum((Func<Solid, double>)((Solid s) => s.Volume)) * F2M * F2M * F2M;
+                mortero.VolumenM3 -= geometria.Except(validos).OfType<Solid>().Sum((Solid s) => s.Volume) * F2M * F2M * F2M;
                 mortero.Juntas -= geometria.Count - validos.Count;
                 geometria = validos;
             }
             // SetShape replaces any geometry a reused shape had before.
-            forma.SetShape((IList<GeometryObject>)geometria);
+            forma.SetShape(geometria);
             WriteShapeParameters(doc, forma, ajuste, mortero, tipos);
             mortero.ShapeId = forma.Id;
             return mortero;
@@ -531,7 +531,7 @@ namespace App.BrickEdges
             {
                 curveLoop.Flip();
             }
-            return GeometryCreationUtilities.CreateExtrusionGeometry((IList<CurveLoop>)new List<CurveLoop> { curveLoop }, direccion, largo, opciones);
+            return GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { curveLoop }, direccion, largo, opciones);
         }
 
         /// <summary>
@@ -597,11 +597,11 @@ namespace App.BrickEdges
         private static IEnumerable<ValueTuple<Solid, BoundingBoxXYZ>> CollectOpeningCutters(Document doc, Wall wall, Line linea, double medioM, bool conHuecos = true)
         {
             LineFrame rayo;
-            rayo.inicio = ((Curve)linea).GetEndPoint(0);
+            rayo.inicio = linea.GetEndPoint(0);
             rayo.dir = new XYZ(linea.Direction.X, linea.Direction.Y, 0.0).Normalize();
             rayo.normal = new XYZ(-rayo.dir.Y, rayo.dir.X, 0.0);
             double medioPies = medioM * M2F;
-            foreach (ElementId elementId in ((HostObject)wall).FindInserts(true, false, true, true))
+            foreach (ElementId elementId in wall.FindInserts(true, false, true, true))
             {
                 Element element = doc.GetElement(elementId);
                 // Skips elements that are none of: doors or windows, Opening elements when
@@ -633,7 +633,7 @@ namespace App.BrickEdges
                 CurveLoop curveLoop = new CurveLoop();
                 for (int i = 0; i < 4; i++)
                 {
-                    curveLoop.Append((Curve)Line.CreateBound(esquinas[i], esquinas[(i + 1) % 4]));
+                    curveLoop.Append(Line.CreateBound(esquinas[i], esquinas[(i + 1) % 4]));
                 }
                 Solid solid = null;
                 try
@@ -737,14 +737,14 @@ namespace App.BrickEdges
             FamilySymbol symbol = instancia.Symbol;
             // Uses the type's geometry box at Fine detail, falling back to Coarse when it is
             // missing or flat in X or Z. If both fail, no box is returned.
-            BoundingBoxXYZ boundingBoxXYZ = ((symbol != null) ? ((Element)symbol).get_Geometry(new Options
+            BoundingBoxXYZ boundingBoxXYZ = ((symbol != null) ? symbol.get_Geometry(new Options
             {
                 DetailLevel = ViewDetailLevel.Fine
             }) : null)?.GetBoundingBox();
             if (boundingBoxXYZ == null || boundingBoxXYZ.Max.X - boundingBoxXYZ.Min.X < 0.0001 || boundingBoxXYZ.Max.Z - boundingBoxXYZ.Min.Z < 0.0001)
             {
                 FamilySymbol symbol2 = instancia.Symbol;
-                boundingBoxXYZ = ((symbol2 != null) ? ((Element)symbol2).get_Geometry(new Options
+                boundingBoxXYZ = ((symbol2 != null) ? symbol2.get_Geometry(new Options
                 {
                     DetailLevel = ViewDetailLevel.Coarse
                 }) : null)?.GetBoundingBox();
@@ -831,7 +831,7 @@ namespace App.BrickEdges
             // Looks the material up by name, ignoring case. Otherwise it creates one with a grey
             // colour and, where possible, an appearance asset copied from the first library asset
             // matching either of two names.
-            Material material = new FilteredElementCollector(doc).OfClass(typeof(Material)).Cast<Material>().FirstOrDefault((Func<Material, bool>)((Material ide) => string.Equals(ide.Name, StringTable.GetString635(), StringComparison.OrdinalIgnoreCase)));
+            Material material = new FilteredElementCollector(doc).OfClass(typeof(Material)).Cast<Material>().FirstOrDefault((Material ide) => string.Equals(ide.Name, StringTable.GetString635(), StringComparison.OrdinalIgnoreCase));
             if (material != null)
             {
                 return material.Id;
@@ -846,7 +846,7 @@ namespace App.BrickEdges
                     foreach (Autodesk.Revit.DB.Visual.Asset asset in doc.Application.GetAssets(Autodesk.Revit.DB.Visual.AssetType.Appearance))
                         if (((Autodesk.Revit.DB.Visual.AssetProperty)asset).Name == StringTable.GetString643() || ((Autodesk.Revit.DB.Visual.AssetProperty)asset).Name == StringTable.GetString644())
                         {
-                            material2.AppearanceAssetId = ((Element)AppearanceAssetElement.Create(doc, StringTable.GetString635(), asset)).Id;
+                            material2.AppearanceAssetId = AppearanceAssetElement.Create(doc, StringTable.GetString635(), asset).Id;
                             break;
                         }
                 }
