@@ -32,71 +32,71 @@ internal class ElementExtractor
     /// BuiltInCategory are ignored silently. TryParse is case-sensitive here, and a repeated name
     /// adds the same elements twice. A null document or an empty name list returns an empty list.
     /// </summary>
-    public static List<Element> GetElementsByCategoryNames(Document a, List<string> b)
+    public static List<Element> GetElementsByCategoryNames(Document doc, List<string> categoryNames)
     {
-        List<Element> list = new List<Element>();
+        List<Element> elements = new List<Element>();
         try
         {
-            if (a == null)
+            if (doc == null)
             {
                 ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5851());
-                return list;
+                return elements;
             }
-            if (b == null || !b.Any())
+            if (categoryNames == null || !categoryNames.Any())
             {
                 ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.GetCachedString5920());
-                return list;
+                return elements;
             }
-            foreach (string item in b)
+            foreach (string categoryName in categoryNames)
             {
                 // Caught per name so that a failure while collecting one category still lets the
                 // remaining names be collected.
                 try
                 {
-                    if (Enum.TryParse<BuiltInCategory>(item, out var result))
+                    if (Enum.TryParse<BuiltInCategory>(categoryName, out var builtInCategory))
                     {
-                        List<Element> list2 = (from e in new FilteredElementCollector(a).OfCategory(result).WhereElementIsNotElementType()
+                        List<Element> found = (from e in new FilteredElementCollector(doc).OfCategory(builtInCategory).WhereElementIsNotElementType()
                             where IsPrimaryOptionElement(e)
                             select e).ToList();
-                        if (list2.Count > 0)
+                        if (found.Count > 0)
                         {
-                            list.AddRange(list2);
-                            ErrorLogger.LogException(StringTable.DecodedString268(), string.Format(StringTable.GetCachedString5921(), item, list2.Count));
+                            elements.AddRange(found);
+                            ErrorLogger.LogException(StringTable.DecodedString268(), string.Format(StringTable.GetCachedString5921(), categoryName, found.Count));
                         }
                     }
                 }
                 catch (Exception errorDetails)
                 {
-                    ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString5922(), StringTable.GetCachedString5923() + item + StringTable.DecodedString180() + errorDetails.Message, errorDetails);
+                    ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString5922(), StringTable.GetCachedString5923() + categoryName + StringTable.DecodedString180() + errorDetails.Message, errorDetails);
                 }
             }
-            ErrorLogger.LogException(StringTable.DecodedString268(), string.Format(StringTable.GetCachedString5924(), list.Count));
+            ErrorLogger.LogException(StringTable.DecodedString268(), string.Format(StringTable.GetCachedString5924(), elements.Count));
         }
         catch (Exception errorDetails2)
         {
             ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString5922(), StringTable.GetCachedString5925() + errorDetails2.Message, errorDetails2);
         }
-        return list;
+        return elements;
     }
 
     /// <summary>
     /// Keeps an element only if it is valid, is not in a non-primary design option, and has a
     /// DESIGN_OPTION_ID parameter that is absent, empty or holds InvalidElementId.
     /// </summary>
-    private static bool IsPrimaryOptionElement(Element a)
+    private static bool IsPrimaryOptionElement(Element element)
     {
-        if (a == null || !a.IsValidObject)
+        if (element == null || !element.IsValidObject)
         {
             return false;
         }
-        if (a.DesignOption != null && !a.DesignOption.IsPrimary)
+        if (element.DesignOption != null && !element.DesignOption.IsPrimary)
         {
             return false;
         }
         // The property pattern matches a non-null parameter whose HasValue is true. Any real
         // option id stored there rejects the element, even after the DesignOption check above has
         // passed.
-        if (a.get_Parameter(BuiltInParameter.DESIGN_OPTION_ID) is Parameter { HasValue: not false } parameter && parameter.AsElementId() != ElementId.InvalidElementId)
+        if (element.get_Parameter(BuiltInParameter.DESIGN_OPTION_ID) is Parameter { HasValue: not false } parameter && parameter.AsElementId() != ElementId.InvalidElementId)
         {
             return false;
         }
@@ -108,21 +108,21 @@ internal class ElementExtractor
     /// without a category. Grouping is by category Id, so two categories sharing a display name
     /// would both appear.
     /// </summary>
-    public static List<string> GetSortedCategoryNames(List<Element> a)
+    public static List<string> GetSortedCategoryNames(List<Element> elements)
     {
         try
         {
-            if (a == null || !a.Any())
+            if (elements == null || !elements.Any())
             {
                 ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.GetCachedString5926());
                 return new List<string>();
             }
             // Only the first element of each category group is kept, and only to read its name.
-            List<Element> source = (from g in a.Where((Element e) => e?.Category != null).GroupBy((Element e) => e.Category.Id)
+            List<Element> source = (from g in elements.Where((Element e) => e?.Category != null).GroupBy((Element e) => e.Category.Id)
                 select g.First()).ToList();
-            return (from c in source.Select((Element e) => e.Category.Name)
-                orderby c
-                select c).ToList();
+            return (from name in source.Select((Element e) => e.Category.Name)
+                orderby name
+                select name).ToList();
         }
         catch (Exception errorDetails)
         {
@@ -138,37 +138,37 @@ internal class ElementExtractor
     /// Comments parameter can be returned, and only if it is writable text. A null first element
     /// throws, and the catch returns an empty list.
     /// </summary>
-    public static List<Parameter> GetElementsByCategoryNames(Document a, List<Element> b)
+    public static List<Parameter> GetElementsByCategoryNames(Document doc, List<Element> elements)
     {
         try
         {
-            if (b == null || b.Count == 0)
+            if (elements == null || elements.Count == 0)
             {
                 ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.GetCachedString5929());
                 return new List<Parameter>();
             }
-            HashSet<string> parametersName = new HashSet<string>(from p in b.First().Parameters.Cast<Parameter>()
+            HashSet<string> parametersName = new HashSet<string>(from p in elements.First().Parameters.Cast<Parameter>()
                 where p?.Definition != null
                 select p.Definition.Name);
             // Null elements after the first are skipped rather than emptying the intersection.
-            foreach (Element item in b.Skip(1))
+            foreach (Element element in elements.Skip(1))
             {
-                if (item == null)
+                if (element == null)
                 {
                     continue;
                 }
-                HashSet<string> other = new HashSet<string>(from p in item.Parameters.Cast<Parameter>()
+                HashSet<string> other = new HashSet<string>(from p in element.Parameters.Cast<Parameter>()
                     where p?.Definition != null
                     select p.Definition.Name);
                 parametersName.IntersectWith(other);
             }
             // The names come from the intersection, but the storage-type and read-only checks look
             // only at the first element's parameter.
-            List<Parameter> list = (from p in b.First().Parameters.Cast<Parameter>()
+            List<Parameter> parameters = (from p in elements.First().Parameters.Cast<Parameter>()
                 where p?.Definition != null && parametersName.Contains(p.Definition.Name) && p.StorageType == StorageType.String && !p.IsReadOnly
                 select p).ToList();
-            ErrorLogger.LogException(StringTable.DecodedString268(), string.Format(StringTable.GetCachedString5930(), list.Count));
-            return list;
+            ErrorLogger.LogException(StringTable.DecodedString268(), string.Format(StringTable.GetCachedString5930(), parameters.Count));
+            return parameters;
         }
         catch (Exception errorDetails)
         {
@@ -181,70 +181,70 @@ internal class ElementExtractor
     /// Turns each element into an ElementLocation holding its plan geometry: two end points for a
     /// curve-based element, one point for a point-based element, and up to four extreme points from
     /// the solid or bounding box for anything else. Elements that fail are skipped, and a message
-    /// with the category and id is appended to b when b is not null.
+    /// with the category and id is appended to errors when errors is not null.
     /// </summary>
-    public static List<ElementLocation> GetElementOutlines(List<Element> a, List<string> b)
+    public static List<ElementLocation> GetElementOutlines(List<Element> elements, List<string> errors)
     {
-        List<ElementLocation> list = new List<ElementLocation>();
+        List<ElementLocation> locations = new List<ElementLocation>();
         try
         {
-            if (a == null || !a.Any())
+            if (elements == null || !elements.Any())
             {
                 ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.GetCachedString5933());
-                return list;
+                return locations;
             }
-            foreach (Element item in a)
+            foreach (Element element in elements)
             {
                 try
                 {
-                    if (item?.Location == null)
+                    if (element?.Location == null)
                     {
-                        ErrorLogger.LogException(StringTable.DecodedString268(), string.Format(StringTable.GetCachedString5934(), item?.Id));
+                        ErrorLogger.LogException(StringTable.DecodedString268(), string.Format(StringTable.GetCachedString5934(), element?.Id));
                         continue;
                     }
                     // Holds either a single XYZ or a List<XYZ>; downstream code tells the shapes
                     // apart by type and count.
-                    object list2 = null;
-                    if (item.Location is LocationCurve locationCurve)
+                    object location = null;
+                    if (element.Location is LocationCurve locationCurve)
                     {
                         // End points are flattened to Z = 0 so that only plan position counts.
                         Curve curve = locationCurve.Curve;
-                        XYZ endPoint = curve.GetEndPoint(0);
-                        XYZ endPoint2 = curve.GetEndPoint(1);
-                        list2 = new List<XYZ>
+                        XYZ startPoint = curve.GetEndPoint(0);
+                        XYZ endPoint = curve.GetEndPoint(1);
+                        location = new List<XYZ>
                         {
-                            new XYZ(endPoint.X, endPoint.Y, 0.0),
-                            new XYZ(endPoint2.X, endPoint2.Y, 0.0)
+                            new XYZ(startPoint.X, startPoint.Y, 0.0),
+                            new XYZ(endPoint.X, endPoint.Y, 0.0)
                         };
                     }
-                    else if (item.Location is LocationPoint locationPoint)
+                    else if (element.Location is LocationPoint locationPoint)
                     {
                         // Only structural columns get outline handling; other point-based families
                         // always collapse to their insertion point.
-                        if (item.Category != null && CategoryExtensions.GetBuiltInCategory(item.Category) == BuiltInCategory.OST_StructuralColumns)
+                        if (element.Category != null && CategoryExtensions.GetBuiltInCategory(element.Category) == BuiltInCategory.OST_StructuralColumns)
                         {
                             // A null view requests the model bounding box rather than a
                             // view-specific one.
-                            BoundingBoxXYZ boundingBoxXYZ = item.get_BoundingBox((View)null);
+                            BoundingBoxXYZ boundingBoxXYZ = element.get_BoundingBox((View)null);
                             if (boundingBoxXYZ != null)
                             {
                                 XYZ min = boundingBoxXYZ.Min;
                                 XYZ max = boundingBoxXYZ.Max;
-                                double num = Math.Abs(min.X - max.X);
-                                double num2 = Math.Abs(min.Y - max.Y);
+                                double sizeX = Math.Abs(min.X - max.X);
+                                double sizeY = Math.Abs(min.Y - max.Y);
                                 // The longer plan side decides whether the column is treated as a
                                 // slender, wall-like shape.
-                                double num3 = Math.Max(num, num2);
+                                double longSide = Math.Max(sizeX, sizeY);
                                 // Default threshold of 30, read as centimetres, used when the
                                 // setting is missing or unreadable. The JSON file is read again
                                 // for every column.
-                                int num4 = 30;
+                                int thresholdCm = 30;
                                 try
                                 {
-                                    dynamic obj = JsonFileHelper.ReadJson(PushButton.jsonPath, StringTable.GetCachedString5935());
-                                    if (obj != null)
+                                    dynamic setting = JsonFileHelper.ReadJson(PushButton.jsonPath, StringTable.GetCachedString5935());
+                                    if (setting != null)
                                     {
-                                        num4 = Convert.ToInt32(obj);
+                                        thresholdCm = Convert.ToInt32(setting);
                                     }
                                 }
                                 catch
@@ -254,41 +254,41 @@ internal class ElementExtractor
                                 // Example: 30 becomes 0.30 m, about 0.984 ft in Revit's internal
                                 // units. A column measuring 0.60 m by 0.25 m exceeds this, so it
                                 // is represented by two points along its long X side at mid Y.
-                                double num5 = UnitUtils.ConvertToInternalUnits((double)num4 / 100.0, UnitTypeId.Meters);
-                                if (num3 > num5)
+                                double threshold = UnitUtils.ConvertToInternalUnits(thresholdCm / 100.0, UnitTypeId.Meters);
+                                if (longSide > threshold)
                                 {
-                                    XYZ item2;
-                                    XYZ item3;
+                                    XYZ firstPoint;
+                                    XYZ secondPoint;
                                     // When both sides are equal, the X branch is taken because
-                                    // num3 then equals num.
-                                    if (num3 == num)
+                                    // longSide then equals sizeX.
+                                    if (longSide == sizeX)
                                     {
-                                        item2 = new XYZ(min.X, (min.Y + max.Y) / 2.0, 0.0);
-                                        item3 = new XYZ(max.X, (min.Y + max.Y) / 2.0, 0.0);
+                                        firstPoint = new XYZ(min.X, (min.Y + max.Y) / 2.0, 0.0);
+                                        secondPoint = new XYZ(max.X, (min.Y + max.Y) / 2.0, 0.0);
                                     }
                                     else
                                     {
-                                        item2 = new XYZ((min.X + max.X) / 2.0, min.Y, 0.0);
-                                        item3 = new XYZ((min.X + max.X) / 2.0, max.Y, 0.0);
+                                        firstPoint = new XYZ((min.X + max.X) / 2.0, min.Y, 0.0);
+                                        secondPoint = new XYZ((min.X + max.X) / 2.0, max.Y, 0.0);
                                     }
-                                    list2 = new List<XYZ> { item2, item3 };
+                                    location = new List<XYZ> { firstPoint, secondPoint };
                                 }
                                 else
                                 {
                                     XYZ point = locationPoint.Point;
-                                    list2 = new XYZ(point.X, point.Y, 0.0);
+                                    location = new XYZ(point.X, point.Y, 0.0);
                                 }
                             }
                             else
                             {
-                                XYZ point2 = locationPoint.Point;
-                                list2 = new XYZ(point2.X, point2.Y, 0.0);
+                                XYZ point = locationPoint.Point;
+                                location = new XYZ(point.X, point.Y, 0.0);
                             }
                         }
                         else
                         {
-                            XYZ point3 = locationPoint.Point;
-                            list2 = new XYZ(point3.X, point3.Y, 0.0);
+                            XYZ point = locationPoint.Point;
+                            location = new XYZ(point.X, point.Y, 0.0);
                         }
                     }
                     else
@@ -297,21 +297,21 @@ internal class ElementExtractor
                         // largest solid.
                         try
                         {
-                            Solid solid2 = GetLargestSolid(item);
-                            if (solid2 != null && solid2.Volume > 0.0)
+                            Solid solid = GetLargestSolid(element);
+                            if (solid != null && solid.Volume > 0.0)
                             {
-                                List<XYZ> list4 = GetSolidVertices(solid2);
-                                if (list4 != null && list4.Any())
+                                List<XYZ> vertices = GetSolidVertices(solid);
+                                if (vertices != null && vertices.Any())
                                 {
                                     // The point order is min X, max X, min Y, max Y, and
                                     // BuildGridDimensionRows relies on it: indices 0 and 1 are
                                     // measured against vertical grids, and indices 2 and 3 against
                                     // horizontal grids. These points keep their Z value.
-                                    XYZ item8 = list4.OrderByDescending((XYZ p) => p.X).First();
-                                    XYZ item9 = list4.OrderBy((XYZ p) => p.X).First();
-                                    XYZ item10 = list4.OrderByDescending((XYZ p) => p.Y).First();
-                                    XYZ item11 = list4.OrderBy((XYZ p) => p.Y).First();
-                                    list2 = new List<XYZ> { item9, item8, item11, item10 };
+                                    XYZ maxX = vertices.OrderByDescending((XYZ p) => p.X).First();
+                                    XYZ minX = vertices.OrderBy((XYZ p) => p.X).First();
+                                    XYZ maxY = vertices.OrderByDescending((XYZ p) => p.Y).First();
+                                    XYZ minY = vertices.OrderBy((XYZ p) => p.Y).First();
+                                    location = new List<XYZ> { minX, maxX, minY, maxY };
                                 }
                             }
                         }
@@ -321,66 +321,66 @@ internal class ElementExtractor
                         }
                         // Reached when no solid was found or vertex extraction failed. The
                         // bounding box here is taken in the current document's active view.
-                        if (list2 == null)
+                        if (location == null)
                         {
-                            BoundingBoxXYZ boundingBoxXYZ3 = item.get_BoundingBox(PushButton.doc?.ActiveView);
-                            if (boundingBoxXYZ3 != null)
+                            BoundingBoxXYZ viewBox = element.get_BoundingBox(PushButton.doc?.ActiveView);
+                            if (viewBox != null)
                             {
-                                XYZ min3 = boundingBoxXYZ3.Min;
-                                XYZ max3 = boundingBoxXYZ3.Max;
-                                list2 = new List<XYZ>
+                                XYZ min = viewBox.Min;
+                                XYZ max = viewBox.Max;
+                                location = new List<XYZ>
                                 {
-                                    new XYZ(min3.X, min3.Y, 0.0),
-                                    new XYZ(max3.X, min3.Y, 0.0),
-                                    new XYZ(min3.X, min3.Y, 0.0),
-                                    new XYZ(min3.X, max3.Y, 0.0)
+                                    new XYZ(min.X, min.Y, 0.0),
+                                    new XYZ(max.X, min.Y, 0.0),
+                                    new XYZ(min.X, min.Y, 0.0),
+                                    new XYZ(min.X, max.Y, 0.0)
                                 };
                             }
                         }
                     }
-                    if (list2 != null)
+                    if (location != null)
                     {
-                        list.Add(new ElementLocation(item, list2));
+                        locations.Add(new ElementLocation(element, location));
                     }
                     else
                     {
-                        ErrorLogger.LogException(StringTable.DecodedString268(), string.Format(StringTable.GetCachedString5939(), item.Id));
+                        ErrorLogger.LogException(StringTable.DecodedString268(), string.Format(StringTable.GetCachedString5939(), element.Id));
                     }
                 }
                 catch (Exception ex)
                 {
-                    string text = item?.Category?.Name ?? StringTable.GetCachedString5940();
-                    b?.Add(string.Format(StringTable.GetCachedString5941(), text, item?.Id, ex.Message));
-                    ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString5937(), string.Format(StringTable.GetCachedString5942(), item?.Id, ex.Message), ex);
+                    string categoryName = element?.Category?.Name ?? StringTable.GetCachedString5940();
+                    errors?.Add(string.Format(StringTable.GetCachedString5941(), categoryName, element?.Id, ex.Message));
+                    ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString5937(), string.Format(StringTable.GetCachedString5942(), element?.Id, ex.Message), ex);
                 }
             }
-            ErrorLogger.LogException(StringTable.DecodedString268(), string.Format(StringTable.GetCachedString5943(), list.Count));
+            ErrorLogger.LogException(StringTable.DecodedString268(), string.Format(StringTable.GetCachedString5943(), locations.Count));
         }
         catch (Exception errorDetails)
         {
             ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString5937(), StringTable.GetCachedString5944() + errorDetails.Message, errorDetails);
         }
-        return list;
+        return locations;
     }
 
     /// <summary>
     /// Reads default geometry, expands instance geometry one level, and returns the solid with the
     /// largest positive volume. Returns null when there is no such solid or reading fails.
     /// </summary>
-    private static Solid GetLargestSolid(Element a)
+    private static Solid GetLargestSolid(Element element)
     {
         try
         {
-            if (a == null)
+            if (element == null)
             {
                 return null;
             }
-            GeometryElement geometryElement = a.get_Geometry(new Options());
+            GeometryElement geometryElement = element.get_Geometry(new Options());
             if (geometryElement == null)
             {
                 return null;
             }
-            return (from s in geometryElement.OfType<GeometryObject>().SelectMany((GeometryObject obj) => (obj is GeometryInstance geometryInstance) ? geometryInstance.GetInstanceGeometry().OfType<Solid>() : ((obj is Solid solid) ? new List<Solid> { solid } : new List<Solid>())).Where((Solid s) => s != null && s.Volume > 0.0)
+            return (from s in geometryElement.OfType<GeometryObject>().SelectMany((GeometryObject geometryObject) => (geometryObject is GeometryInstance geometryInstance) ? geometryInstance.GetInstanceGeometry().OfType<Solid>() : ((geometryObject is Solid solid) ? new List<Solid> { solid } : new List<Solid>())).Where((Solid s) => s != null && s.Volume > 0.0)
                 orderby s.Volume descending
                 select s).FirstOrDefault();
         }
@@ -395,15 +395,15 @@ internal class ElementExtractor
     /// Gathers points from every edge of every face loop by tessellation, so curved edges
     /// contribute intermediate points as well as their ends.
     /// </summary>
-    private static List<XYZ> GetSolidVertices(Solid a)
+    private static List<XYZ> GetSolidVertices(Solid solid)
     {
         try
         {
-            if (a == null)
+            if (solid == null)
             {
                 return new List<XYZ>();
             }
-            return a.Faces.OfType<Face>().SelectMany((Face f) => f.EdgeLoops.Cast<EdgeArray>()).SelectMany((EdgeArray l) => l.Cast<Edge>())
+            return solid.Faces.OfType<Face>().SelectMany((Face f) => f.EdgeLoops.Cast<EdgeArray>()).SelectMany((EdgeArray l) => l.Cast<Edge>())
                 .SelectMany((Edge e) => e.Tessellate())
                 .Distinct()
                 .ToList();
@@ -419,100 +419,101 @@ internal class ElementExtractor
     /// Splits grids into horizontal and vertical lists by the direction of each grid curve at its
     /// midpoint. Grids without a curve, or that throw, are left out of both lists.
     /// </summary>
-    public static (List<Grid> gridsHorizontal, List<Grid> gridsVertical) GetSortedCategoryNames(List<Grid> a)
+    public static (List<Grid> gridsHorizontal, List<Grid> gridsVertical) GetSortedCategoryNames(List<Grid> grids)
     {
-        List<Grid> list = new List<Grid>();
-        List<Grid> list2 = new List<Grid>();
+        List<Grid> horizontal = new List<Grid>();
+        List<Grid> vertical = new List<Grid>();
         try
         {
-            if (a == null || !a.Any())
+            if (grids == null || !grids.Any())
             {
                 ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.GetCachedString5949());
-                return (gridsHorizontal: list, gridsVertical: list2);
+                return (gridsHorizontal: horizontal, gridsVertical: vertical);
             }
-            foreach (Grid item in a)
+            foreach (Grid grid in grids)
             {
                 try
                 {
-                    if (item?.Curve == null)
+                    if (grid?.Curve == null)
                     {
                         continue;
                     }
                     // A normalized parameter of 0.5 gives the tangent at mid-length, which is
                     // BasisX of the derivatives.
-                    XYZ xYZ = item.Curve.ComputeDerivatives(0.5, true).BasisX.Normalize();
+                    XYZ tangent = grid.Curve.ComputeDerivatives(0.5, true).BasisX.Normalize();
                     // AngleTo returns 0 to 180 degrees, so the curve's direction sign does not
                     // matter. Example: tangent (1,1,0) gives 45 and counts as horizontal; (0,1,0)
                     // gives 90 and counts as vertical; (-1,0.2,0) gives about 168.7 and counts as
                     // horizontal.
-                    double num = Math.Round(xYZ.AngleTo(XYZ.BasisX) * 180.0 / Math.PI, 2);
-                    if (num <= 45.0 || num >= 135.0)
+                    double angle = Math.Round(tangent.AngleTo(XYZ.BasisX) * 180.0 / Math.PI, 2);
+                    if (angle <= 45.0 || angle >= 135.0)
                     {
-                        list.Add(item);
+                        horizontal.Add(grid);
                     }
                     else
                     {
-                        list2.Add(item);
+                        vertical.Add(grid);
                     }
                 }
                 catch (Exception errorDetails)
                 {
-                    ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString5950(), StringTable.GetCachedString5951() + item?.Name + StringTable.DecodedString180() + errorDetails.Message, errorDetails);
+                    ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString5950(), StringTable.GetCachedString5951() + grid?.Name + StringTable.DecodedString180() + errorDetails.Message, errorDetails);
                 }
             }
-            ErrorLogger.LogException(StringTable.DecodedString268(), string.Format(StringTable.GetCachedString5952(), list.Count, list2.Count));
+            ErrorLogger.LogException(StringTable.DecodedString268(), string.Format(StringTable.GetCachedString5952(), horizontal.Count, vertical.Count));
         }
         catch (Exception errorDetails2)
         {
             ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString5950(), StringTable.GetCachedString5953() + errorDetails2.Message, errorDetails2);
         }
-        return (gridsHorizontal: list, gridsVertical: list2);
+        return (gridsHorizontal: horizontal, gridsVertical: vertical);
     }
 
     /// <summary>
-    /// Produces one row per usable item in a, each with two cells: nearest horizontal grids from b,
-    /// then nearest vertical grids from c. When d is true, each label includes the distance in
-    /// metres rounded to two places; otherwise it holds only the grid name. Items that are neither
-    /// XYZ nor List&lt;XYZ&gt; are skipped, so the row count can be smaller than the item count.
+    /// Produces one row per usable item in locations, each with two cells: nearest horizontal grids
+    /// from horizontalGrids, then nearest vertical grids from verticalGrids. When withDistance is
+    /// true, each label includes the distance in metres rounded to two places; otherwise it holds
+    /// only the grid name. Items that are neither XYZ nor List&lt;XYZ&gt; are skipped, so the row
+    /// count can be smaller than the item count.
     /// </summary>
-    public static List<List<string>> BuildGridDimensionRows(List<object> a, List<Grid> b, List<Grid> c, bool d = true)
+    public static List<List<string>> BuildGridDimensionRows(List<object> locations, List<Grid> horizontalGrids, List<Grid> verticalGrids, bool withDistance = true)
     {
         // A null GridDistance, from an empty or failed search, becomes an empty label.
-        string FormatGridDistance(GridDistance gridDistance) => gridDistance == null ? string.Empty : (d ? string.Format(StringTable.GetCachedString5962(), gridDistance.NameGrid, Math.Round(UnitUtils.ConvertFromInternalUnits(gridDistance.Distance, UnitTypeId.Meters), 2)) : gridDistance.NameGrid);
+        string FormatGridDistance(GridDistance gridDistance) => gridDistance == null ? string.Empty : (withDistance ? string.Format(StringTable.GetCachedString5962(), gridDistance.NameGrid, Math.Round(UnitUtils.ConvertFromInternalUnits(gridDistance.Distance, UnitTypeId.Meters), 2)) : gridDistance.NameGrid);
 
-        List<List<string>> list = new List<List<string>>();
+        List<List<string>> rows = new List<List<string>>();
         try
         {
-            if (a == null)
+            if (locations == null)
             {
                 ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.GetCachedString5954());
-                return list;
+                return rows;
             }
             // Both grid sets must be non-empty; otherwise no rows are produced at all.
-            if (b == null || !b.Any() || c == null || !c.Any())
+            if (horizontalGrids == null || !horizontalGrids.Any() || verticalGrids == null || !verticalGrids.Any())
             {
                 ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.GetCachedString5955());
-                return list;
+                return rows;
             }
-            foreach (object item in a)
+            foreach (object location in locations)
             {
                 try
                 {
-                    if (item is List<XYZ> list2)
+                    if (location is List<XYZ> points)
                     {
-                        string text = string.Empty;
-                        string text2 = string.Empty;
+                        string horizontalLabels = string.Empty;
+                        string verticalLabels = string.Empty;
                         // Two points, from a curve or a long column: each point is matched against
                         // both grid sets, giving two labels per cell.
-                        if (list2.Count == 2)
+                        if (points.Count == 2)
                         {
-                            foreach (XYZ item2 in list2)
+                            foreach (XYZ point in points)
                             {
-                                text = text + FormatGridDistance(FindNearestGrid(b, item2)) + StringTable.DecodedString359();
-                                text2 = text2 + FormatGridDistance(FindNearestGrid(c, item2)) + StringTable.DecodedString359();
+                                horizontalLabels = horizontalLabels + FormatGridDistance(FindNearestGrid(horizontalGrids, point)) + StringTable.DecodedString359();
+                                verticalLabels = verticalLabels + FormatGridDistance(FindNearestGrid(verticalGrids, point)) + StringTable.DecodedString359();
                             }
                         }
-                        else if (list2.Count >= 4)
+                        else if (points.Count >= 4)
                         {
                             // Four-point outlines: points 2 and 3 (the Y extremes) go to
                             // horizontal grids, and points 0 and 1 (the X extremes) go to vertical
@@ -520,26 +521,26 @@ internal class ElementExtractor
                             // empty.
                             for (int i = 0; i < 2; i++)
                             {
-                                text = text + FormatGridDistance(FindNearestGrid(b, list2[i + 2])) + StringTable.DecodedString359();
-                                text2 = text2 + FormatGridDistance(FindNearestGrid(c, list2[i])) + StringTable.DecodedString359();
+                                horizontalLabels = horizontalLabels + FormatGridDistance(FindNearestGrid(horizontalGrids, points[i + 2])) + StringTable.DecodedString359();
+                                verticalLabels = verticalLabels + FormatGridDistance(FindNearestGrid(verticalGrids, points[i])) + StringTable.DecodedString359();
                             }
                         }
                         // TrimEnd strips any trailing '/' characters left after the last label.
-                        list.Add(new List<string>
+                        rows.Add(new List<string>
                         {
-                            text.TrimEnd('/'),
-                            text2.TrimEnd('/')
+                            horizontalLabels.TrimEnd('/'),
+                            verticalLabels.TrimEnd('/')
                         });
                     }
-                    else if (item is XYZ xyz)
+                    else if (location is XYZ xyz)
                     {
                         // A single point gives one label per cell, with no separator.
-                        List<string> item3 = new List<string>
+                        List<string> row = new List<string>
                         {
-                            FormatGridDistance(FindNearestGrid(b, xyz)),
-                            FormatGridDistance(FindNearestGrid(c, xyz))
+                            FormatGridDistance(FindNearestGrid(horizontalGrids, xyz)),
+                            FormatGridDistance(FindNearestGrid(verticalGrids, xyz))
                         };
-                        list.Add(item3);
+                        rows.Add(row);
                     }
                 }
                 catch (Exception exception)
@@ -547,13 +548,13 @@ internal class ElementExtractor
                     ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString5956(), StringTable.GetCachedString5957() + exception.Message, exception);
                 }
             }
-            ErrorLogger.LogException(StringTable.DecodedString268(), string.Format(StringTable.GetCachedString5958(), list.Count));
+            ErrorLogger.LogException(StringTable.DecodedString268(), string.Format(StringTable.GetCachedString5958(), rows.Count));
         }
         catch (Exception errorDetails)
         {
             ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.GetCachedString5956(), StringTable.GetCachedString5959() + errorDetails.Message, errorDetails);
         }
-        return list;
+        return rows;
     }
 
     /// <summary>
@@ -561,27 +562,27 @@ internal class ElementExtractor
     /// internal units. On ties the earlier grid wins because the comparison is strict. Returns null
     /// when the list is empty, the point is null, or no grid has a curve.
     /// </summary>
-    private static GridDistance FindNearestGrid(List<Grid> a, XYZ b)
+    private static GridDistance FindNearestGrid(List<Grid> grids, XYZ point)
     {
         try
         {
-            if (a == null || !a.Any() || b == null)
+            if (grids == null || !grids.Any() || point == null)
             {
                 return null;
             }
             GridDistance result = null;
-            double num = double.MaxValue;
-            foreach (Grid item in a)
+            double bestDistance = double.MaxValue;
+            foreach (Grid grid in grids)
             {
-                if (item?.Curve == null)
+                if (grid?.Curve == null)
                 {
                     continue;
                 }
-                double num2 = DistanceToCurve(item.Curve, b);
-                if (num2 < num)
+                double distance = DistanceToCurve(grid.Curve, point);
+                if (distance < bestDistance)
                 {
-                    num = num2;
-                    result = new GridDistance(((Element)item).Name ?? StringTable.CachedText3360(), num2);
+                    bestDistance = distance;
+                    result = new GridDistance(((Element)grid).Name ?? StringTable.CachedText3360(), distance);
                 }
             }
             return result;
@@ -600,16 +601,16 @@ internal class ElementExtractor
     /// remainder (0,3,0) and distance 3. Other curve types use the API's own point-to-curve
     /// distance.
     /// </summary>
-    private static double DistanceToCurve(Curve a, XYZ b)
+    private static double DistanceToCurve(Curve curve, XYZ point)
     {
-        if (a is Line line)
+        if (curve is Line line)
         {
             XYZ endPoint = line.GetEndPoint(0);
             XYZ direction = line.Direction;
-            XYZ xYZ = b - endPoint;
-            double num = xYZ.DotProduct(direction);
-            return (xYZ - direction * num).GetLength();
+            XYZ offset = point - endPoint;
+            double projection = offset.DotProduct(direction);
+            return (offset - direction * projection).GetLength();
         }
-        return a.Distance(b);
+        return curve.Distance(point);
     }
 }
