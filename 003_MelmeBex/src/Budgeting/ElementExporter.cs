@@ -163,14 +163,14 @@ internal static class ElementExporter
 		}
 		// Every level is recorded twice: in Niveles for elevation lookup and in NombreNivel for
 		// lookup by id.
-		foreach (Level item in new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>())
+		foreach (Level nivel in new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>())
 		{
 			settings.Niveles.Add(new LevelInfo
 			{
-				Nombre = MiscHelpers.NormalizeWhitespace(item.Name),
-				CotaPies = item.Elevation
+				Nombre = MiscHelpers.NormalizeWhitespace(nivel.Name),
+				CotaPies = nivel.Elevation
 			});
-			settings.NombreNivel[item.Id] = MiscHelpers.NormalizeWhitespace(item.Name);
+			settings.NombreNivel[nivel.Id] = MiscHelpers.NormalizeWhitespace(nivel.Name);
 		}
 		// Only Niveles is reduced to representative levels; NombreNivel keeps every level, so
 		// ResolveLevel can still name an element's own level.
@@ -185,26 +185,26 @@ internal static class ElementExporter
 		// In view scope the collector only yields elements visible in that view; otherwise it
 		// scans the whole document.
 		FilteredElementCollector filteredElementCollector = ((settings.Alcance == ExportScope.VistaActual && settings.Vista != null) ? new FilteredElementCollector(settings.Doc, settings.Vista.Id) : new FilteredElementCollector(settings.Doc));
-		List<Element> list = new List<Element>();
-		foreach (Element item in filteredElementCollector.WhereElementIsNotElementType())
+		List<Element> elementos = new List<Element>();
+		foreach (Element elemento in filteredElementCollector.WhereElementIsNotElementType())
 		{
 			// Elements failing IsExportable are dropped without a record; only those with a
 			// SkipReason are added to omitidos for the report.
-			if (!IsExportable(item))
+			if (!IsExportable(elemento))
 			{
 				continue;
 			}
-			SkipReason? motivo = GetSkipReason(settings, item);
+			SkipReason? motivo = GetSkipReason(settings, elemento);
 			if (motivo.HasValue)
 			{
-				omitidos.Add((item, motivo.Value));
+				omitidos.Add((elemento, motivo.Value));
 			}
 			else
 			{
-				list.Add(item);
+				elementos.Add(elemento);
 			}
 		}
-		return list;
+		return elementos;
 	}
 
 	// Pertenencia a la misma población que CollectElements, sin exportar.
@@ -346,24 +346,24 @@ internal static class ElementExporter
 			motivo = SkipReason.FalloLectura;
 			return null;
 		}
-		List<(GeometryObject, Transform?)> list = new List<(GeometryObject, Transform?)>();
+		List<(GeometryObject, Transform?)> piezas = new List<(GeometryObject, Transform?)>();
 		context.simbolo = null;
 		context.doc = e.Document;
 		// When the element's geometry is one family instance placed exactly at the element frame,
 		// the symbol geometry is already in local coordinates. simbolo is then set, and
 		// ToModelPoint only scales points instead of applying the inverse.
-		if (e is FamilyInstance && GetSingleInstance(geom) is GeometryInstance geometryInstance2 && MatchesTransform(geometryInstance2.Transform, t))
+		if (e is FamilyInstance && GetSingleInstance(geom) is GeometryInstance instancia && MatchesTransform(instancia.Transform, t))
 		{
 			context.simbolo = Transform.Identity;
-			CollectPieces(context.doc, geometryInstance2.GetSymbolGeometry(), null, list);
+			CollectPieces(context.doc, instancia.GetSymbolGeometry(), null, piezas);
 		}
 		else
 		{
-			CollectPieces(context.doc, geom, null, list);
+			CollectPieces(context.doc, geom, null, piezas);
 		}
 		// PanelVacio is reported only when a Panel yields no pieces; other elements keep
 		// SinGeometria.
-		if (list.Count == 0)
+		if (piezas.Count == 0)
 		{
 			if (e is Panel)
 			{
@@ -378,28 +378,26 @@ internal static class ElementExporter
 		// The category material is resolved once and used as the last fallback for every face and
 		// mesh.
 		ElementId cat = GetCategoryMaterial(e.Category);
-		foreach (var (obj, tf) in list)
+		foreach (var (pieza, tf) in piezas)
 		{
-			if (obj is Solid solid)
+			if (pieza is Solid solid)
 			{
-				Transform? tr = tf;
 				foreach (Face face in solid.Faces)
 				{
 					// Each face of a solid may land in a different part, because its material is
 					// resolved per face from the face, then the face style, then the solid style,
 					// then the category.
-					var p2 = context.GetMaterialPart(ResolveMaterial(context.doc, face.MaterialElementId, face.GraphicsStyleId, solid.GraphicsStyleId, cat));
-					AddFace(face, tr, (XYZ a) => context.GetVertexIndex(p2, a), p2.Item1.F);
+					var parte = context.GetMaterialPart(ResolveMaterial(context.doc, face.MaterialElementId, face.GraphicsStyleId, solid.GraphicsStyleId, cat));
+					AddFace(face, tf, (XYZ a) => context.GetVertexIndex(parte, a), parte.Item1.F);
 				}
 				continue;
 			}
-			if (obj is Mesh mesh)
+			if (pieza is Mesh mesh)
 			{
-				Transform? tr2 = tf;
-				var p3 = context.GetMaterialPart(ResolveMaterial(context.doc, mesh.MaterialElementId, mesh.GraphicsStyleId, ElementId.InvalidElementId, cat));
+				var parte = context.GetMaterialPart(ResolveMaterial(context.doc, mesh.MaterialElementId, mesh.GraphicsStyleId, ElementId.InvalidElementId, cat));
 				// Meshes are moved into model space with their accumulated instance transform
 				// before vertices are indexed; solids pass the transform to AddFace instead.
-				AddMesh((tr2 == null) ? mesh : mesh.get_Transformed(tr2), (XYZ a) => context.GetVertexIndex(p3, a), p3.Item1.F, null);
+				AddMesh((tf == null) ? mesh : mesh.get_Transformed(tf), (XYZ a) => context.GetVertexIndex(parte, a), parte.Item1.F, null);
 			}
 		}
 		// Parts whose faces were all degenerate or discarded are dropped. If none remain, the
@@ -453,22 +451,22 @@ internal static class ElementExporter
 		GeometryInstance? geometryInstance = null;
 		// Curves, empty solids and empty meshes are ignored. Any second instance, or any solid or
 		// mesh with content, rules out the single-instance case.
-		foreach (GeometryObject item in geom)
+		foreach (GeometryObject geometryObject in geom)
 		{
-			if (item is GeometryInstance geometryInstance2)
+			if (geometryObject is GeometryInstance instancia)
 			{
 				if (geometryInstance != null)
 				{
 					return null;
 				}
-				geometryInstance = geometryInstance2;
+				geometryInstance = instancia;
 				continue;
 			}
-			if (item is Solid solid && solid.Faces.Size > 0)
+			if (geometryObject is Solid solid && solid.Faces.Size > 0)
 			{
 				return null;
 			}
-			if (item is Mesh mesh && mesh.NumTriangles > 0)
+			if (geometryObject is Mesh mesh && mesh.NumTriangles > 0)
 			{
 				return null;
 			}
@@ -476,16 +474,16 @@ internal static class ElementExporter
 		return geometryInstance;
 	}
 
-	private static bool MatchesTransform(Transform a, double[] b)
+	private static bool MatchesTransform(Transform transform, double[] marco)
 	{
-		return TransformMath.AreEqual(TransformMath.FromTransform(a), b);
+		return TransformMath.AreEqual(TransformMath.FromTransform(transform), marco);
 	}
 
 	private static void CollectPieces(Document doc, GeometryElement geom, Transform? tr, List<(GeometryObject, Transform?)> piezas)
 	{
-		foreach (GeometryObject item in geom)
+		foreach (GeometryObject geometryObject in geom)
 		{
-			switch (item)
+			switch (geometryObject)
 			{
 			case Solid solid:
 				// Empty solids and meshes are skipped, and so is geometry drawn with the excluded
@@ -561,7 +559,7 @@ internal static class ElementExporter
 		}
 	}
 
-	private static ElementId ResolveMaterial(Document doc, ElementId explicito, ElementId aristas, ElementId caras, ElementId categoria)
+	private static ElementId ResolveMaterial(Document doc, ElementId explicito, ElementId estiloCara, ElementId estiloSolido, ElementId categoria)
 	{
 		// An explicit face or mesh material always wins over any style or category material.
 		if (explicito != ElementId.InvalidElementId)
@@ -570,8 +568,8 @@ internal static class ElementExporter
 		}
 		// The second argument is tried before the third, and the first style whose category has a
 		// material decides. In BuildGeometry these are the face style, then the solid style.
-		ElementId[] array = new ElementId[2] { aristas, caras };
-		foreach (ElementId elementId in array)
+		ElementId[] estilos = new ElementId[2] { estiloCara, estiloSolido };
+		foreach (ElementId elementId in estilos)
 		{
 			if (elementId == ElementId.InvalidElementId)
 			{
@@ -600,32 +598,32 @@ internal static class ElementExporter
 	{
 		// A planar face with a usable outer loop is written as one polygon. Anything else, such as
 		// a curved face or a face with holes, is triangulated.
-		if (face is PlanarFace pf && GetOuterLoop(pf, tr) is List<XYZ> list)
+		if (face is PlanarFace pf && GetOuterLoop(pf, tr) is List<XYZ> contorno)
 		{
-			List<int> list2 = new List<int>(list.Count);
-			foreach (XYZ item in list)
+			List<int> indices = new List<int>(contorno.Count);
+			foreach (XYZ punto in contorno)
 			{
-				int num = addPunto(item);
+				int indice = addPunto(punto);
 				// Consecutive points that snap to the same vertex index are merged, so very short
 				// edges do not create repeated indices.
-				if (list2.Count == 0 || list2[list2.Count - 1] != num)
+				if (indices.Count == 0 || indices[indices.Count - 1] != indice)
 				{
-					list2.Add(num);
+					indices.Add(indice);
 				}
 			}
 			// A closing index equal to the first is dropped. For example, indices 4,7,9,4 become
 			// 4,7,9.
-			if (list2.Count > 2 && list2[0] == list2[list2.Count - 1])
+			if (indices.Count > 2 && indices[0] == indices[indices.Count - 1])
 			{
-				list2.RemoveAt(list2.Count - 1);
+				indices.RemoveAt(indices.Count - 1);
 			}
-			if (list2.Count >= 3)
+			if (indices.Count >= 3)
 			{
 				// Each face is written as the marker 1, then the vertex count, then the indices. A
 				// quad on vertices 0,1,2,3 appends 1,4,0,1,2,3.
 				f.Add(1);
-				f.Add(list2.Count);
-				f.AddRange(list2);
+				f.Add(indices.Count);
+				f.AddRange(indices);
 			}
 			return;
 		}
@@ -653,33 +651,33 @@ internal static class ElementExporter
 	// Nombre mostrado: familia y tipo, seguidos del id del elemento.
 	public static string GetDisplayName(Element e)
 	{
-		string text;
+		string nombre;
 		try
 		{
 			if (e is FamilyInstance familyInstance)
 			{
 				// For family instances the name comes from the symbol's family and type names,
 				// joined by a fixed separator.
-				text = familyInstance.Symbol.FamilyName + StringTable.DecodedString180() + familyInstance.Symbol.Name;
+				nombre = familyInstance.Symbol.FamilyName + StringTable.DecodedString180() + familyInstance.Symbol.Name;
 			}
 			else if (e.Document.GetElement(e.GetTypeId()) is ElementType elementType)
 			{
-				text = ((!string.IsNullOrEmpty(elementType.FamilyName)) ? (elementType.FamilyName + StringTable.DecodedString180() + elementType.Name) : elementType.Name);
+				nombre = ((!string.IsNullOrEmpty(elementType.FamilyName)) ? (elementType.FamilyName + StringTable.DecodedString180() + elementType.Name) : elementType.Name);
 			}
 			else
 			{
-				text = e.Name;
+				nombre = e.Name;
 			}
 		}
 		catch
 		{
 			// If reading the type fails, the category name is used, or a fixed string when there
 			// is no category.
-			text = e.Category?.Name ?? StringTable.DecodedString195();
+			nombre = e.Category?.Name ?? StringTable.DecodedString195();
 		}
 		// The element id is always appended between two fixed strings, so names stay distinct even
 		// for elements of the same type.
-		return text + StringTable.ResourceString2223() + ModelExtensions.ElementIdToLong(e.Id) + StringTable.GetString567();
+		return nombre + StringTable.ResourceString2223() + ModelExtensions.ElementIdToLong(e.Id) + StringTable.GetString567();
 	}
 
 	// Definición = familia y tipo reales, teclee lo que teclee el usuario en el Revit.
@@ -729,7 +727,7 @@ internal static class ElementExporter
 
 	private static string? ResolveLevel(SkpImportSettings settings, Element e)
 	{
-		string? text = null;
+		string? nombreNivel = null;
 		try
 		{
 			// The element's LevelId comes first; the parameters below are tried only when it is
@@ -739,7 +737,7 @@ internal static class ElementExporter
 			{
 				// Parameters are tried in this order, and the first one stored as an ElementId
 				// with a valid value wins.
-				BuiltInParameter[] array = new BuiltInParameter[6]
+				BuiltInParameter[] parametros = new BuiltInParameter[6]
 				{
 					(BuiltInParameter)(-1001107),
 					(BuiltInParameter)(-1001350),
@@ -748,7 +746,7 @@ internal static class ElementExporter
 					(BuiltInParameter)(-1007200),
 					(BuiltInParameter)(-1114000)
 				};
-				foreach (BuiltInParameter builtInParameter in array)
+				foreach (BuiltInParameter builtInParameter in parametros)
 				{
 					Parameter parameter = e.get_Parameter(builtInParameter);
 					if (parameter != null && parameter.StorageType == StorageType.ElementId && parameter.AsElementId() != ElementId.InvalidElementId)
@@ -761,8 +759,8 @@ internal static class ElementExporter
 			if (elementId != ElementId.InvalidElementId)
 			{
 				// The name is looked up in NombreNivel, which holds every level. An unknown id
-				// leaves text null.
-				settings.NombreNivel.TryGetValue(elementId, out text);
+				// leaves nombreNivel null.
+				settings.NombreNivel.TryGetValue(elementId, out nombreNivel);
 			}
 		}
 		catch (Exception exception)
@@ -786,7 +784,7 @@ internal static class ElementExporter
 		}
 		// The level name found, the base elevation, the representative levels and a tolerance of
 		// 0.1 all go to ResolveLevelName, which decides the final level.
-		return MiscHelpers.ResolveLevelName(text, cotaPies, settings.Niveles, 0.1);
+		return MiscHelpers.ResolveLevelName(nombreNivel, cotaPies, settings.Niveles, 0.1);
 	}
 
 	// Ejes locales unitarios [origen, X, Y, Z] del elemento: la transformada de la
@@ -804,10 +802,10 @@ internal static class ElementExporter
 			}
 			if (e.Location is LocationPoint locationPoint)
 			{
-				double num = 0.0;
+				double rotacion = 0.0;
 				try
 				{
-					num = locationPoint.Rotation;
+					rotacion = locationPoint.Rotation;
 				}
 				catch
 				{
@@ -815,26 +813,26 @@ internal static class ElementExporter
 				// The frame is rotated about Z by the point's rotation. For a rotation of π/2, X
 				// becomes (0,1,0) and Y becomes (-1,0,0). If the rotation cannot be read, 0 is
 				// used.
-				return TransformMath.FromBasis(locationPoint.Point, new XYZ(Math.Cos(num), Math.Sin(num), 0.0), new XYZ(0.0 - Math.Sin(num), Math.Cos(num), 0.0), XYZ.BasisZ);
+				return TransformMath.FromBasis(locationPoint.Point, new XYZ(Math.Cos(rotacion), Math.Sin(rotacion), 0.0), new XYZ(0.0 - Math.Sin(rotacion), Math.Cos(rotacion), 0.0), XYZ.BasisZ);
 			}
 			if (e.Location is LocationCurve locationCurve)
 			{
-				if (locationCurve.Curve is Line line && ((Curve)line).IsBound && ((Curve)line).Length > 1E-06)
+				if (locationCurve.Curve is Line line && line.IsBound && line.Length > 1E-06)
 				{
-					XYZ xYZ = line.Direction.Normalize();
+					XYZ ejeX = line.Direction.Normalize();
 					// For a line, X follows the line and Y is Z×X, a horizontal perpendicular.
 					// Direction (1,0,0) gives Y=(0,1,0) and Z=(0,0,1). For nearly vertical lines
 					// (|Z| above 0.999), that cross product would be close to zero, so BasisY with
 					// its X component removed is used instead.
-					XYZ vector = ((!(Math.Abs(xYZ.Z) > 0.999)) ? XYZ.BasisZ.CrossProduct(xYZ).Normalize() : (XYZ.BasisY - xYZ * xYZ.DotProduct(XYZ.BasisY)).Normalize());
-					return TransformMath.FromBasis(((Curve)line).GetEndPoint(0), xYZ, vector, xYZ.CrossProduct(vector).Normalize());
+					XYZ vector = ((!(Math.Abs(ejeX.Z) > 0.999)) ? XYZ.BasisZ.CrossProduct(ejeX).Normalize() : (XYZ.BasisY - ejeX * ejeX.DotProduct(XYZ.BasisY)).Normalize());
+					return TransformMath.FromBasis(line.GetEndPoint(0), ejeX, vector, ejeX.CrossProduct(vector).Normalize());
 				}
 				if (locationCurve.Curve is Arc arc)
 				{
-					XYZ xYZ2 = arc.XDirection.Normalize();
+					XYZ ejeX = arc.XDirection.Normalize();
 					XYZ yDirection = arc.YDirection.Normalize();
 					// Arcs use the center as origin and the arc's own X and Y directions as axes.
-					return TransformMath.FromBasis(arc.Center, xYZ2, yDirection, xYZ2.CrossProduct(yDirection).Normalize());
+					return TransformMath.FromBasis(arc.Center, ejeX, yDirection, ejeX.CrossProduct(yDirection).Normalize());
 				}
 			}
 			BoundingBoxXYZ boundingBoxXYZ = e.get_BoundingBox(null);
@@ -855,63 +853,63 @@ internal static class ElementExporter
 
 	// Puntos (en pies) del borde externo antihorario si la cara es planar de un único
 	// contorno y al menos triángulo; null en cualquier otro caso (curva, hueco, error).
-	private static List<XYZ>? GetOuterLoop(PlanarFace a, Transform? tr)
+	private static List<XYZ>? GetOuterLoop(PlanarFace cara, Transform? tr)
 	{
-		IList<CurveLoop> list;
+		IList<CurveLoop> bucles;
 		try
 		{
-			list = a.GetEdgesAsCurveLoops();
+			bucles = cara.GetEdgesAsCurveLoops();
 		}
 		catch
 		{
 			return null;
 		}
-		if (list.Count != 1)
+		if (bucles.Count != 1)
 		{
 			return null;
 		}
-		List<XYZ> list2 = new List<XYZ>();
-		foreach (Curve item in list[0])
+		List<XYZ> puntos = new List<XYZ>();
+		foreach (Curve curva in bucles[0])
 		{
 			// The last point of each curve is dropped because the next curve in the loop starts at
 			// the same point.
-			IList<XYZ> list3 = item.Tessellate();
-			for (int i = 0; i < list3.Count - 1; i++)
+			IList<XYZ> teselado = curva.Tessellate();
+			for (int i = 0; i < teselado.Count - 1; i++)
 			{
-				list2.Add((tr != null) ? tr.OfPoint(list3[i]) : list3[i]);
+				puntos.Add((tr != null) ? tr.OfPoint(teselado[i]) : teselado[i]);
 			}
 		}
-		if (list2.Count < 3)
+		if (puntos.Count < 3)
 		{
 			return null;
 		}
-		XYZ xYZ = ((tr != null) ? tr.OfVector(a.FaceNormal) : a.FaceNormal);
-		XYZ zero = XYZ.Zero;
+		XYZ normal = ((tr != null) ? tr.OfVector(cara.FaceNormal) : cara.FaceNormal);
+		XYZ suma = XYZ.Zero;
 		// Newell's method adds up a normal from the polygon edges. If it points against the face
 		// normal, the points run clockwise and are reversed.
-		for (int j = 0; j < list2.Count; j++)
+		for (int j = 0; j < puntos.Count; j++)
 		{
-			XYZ xYZ2 = list2[j];
-			XYZ xYZ3 = list2[(j + 1) % list2.Count];
-			zero += new XYZ((xYZ2.Y - xYZ3.Y) * (xYZ2.Z + xYZ3.Z), (xYZ2.Z - xYZ3.Z) * (xYZ2.X + xYZ3.X), (xYZ2.X - xYZ3.X) * (xYZ2.Y + xYZ3.Y));
+			XYZ actual = puntos[j];
+			XYZ siguiente = puntos[(j + 1) % puntos.Count];
+			suma += new XYZ((actual.Y - siguiente.Y) * (actual.Z + siguiente.Z), (actual.Z - siguiente.Z) * (actual.X + siguiente.X), (actual.X - siguiente.X) * (actual.Y + siguiente.Y));
 		}
-		if (zero.DotProduct(xYZ) < 0.0)
+		if (suma.DotProduct(normal) < 0.0)
 		{
-			list2.Reverse();
+			puntos.Reverse();
 		}
-		return list2;
+		return puntos;
 	}
 
 	// Triángulos → caras de tres índices; las aristas que comparte más de un triángulo
 	// se marcan con el índice negativo (-i - 1). Los triángulos degenerados (índices
 	// repetidos) se descartan.
-	private static void AddMesh(Mesh a, Func<XYZ, int> addPunto, List<int> f, XYZ? normal)
+	private static void AddMesh(Mesh malla, Func<XYZ, int> addPunto, List<int> f, XYZ? normal)
 	{
-		List<int[]> list = new List<int[]>(a.NumTriangles);
-		for (int i = 0; i < a.NumTriangles; i++)
+		List<int[]> triangulos = new List<int[]>(malla.NumTriangles);
+		for (int i = 0; i < malla.NumTriangles; i++)
 		{
-			MeshTriangle triangle = a.get_Triangle(i);
-			int[] array = new int[3]
+			MeshTriangle triangle = malla.get_Triangle(i);
+			int[] indices = new int[3]
 			{
 				addPunto(triangle.get_Vertex(0)),
 				addPunto(triangle.get_Vertex(1)),
@@ -919,7 +917,7 @@ internal static class ElementExporter
 			};
 			// Triangles that collapse after vertex snapping are discarded before edges are
 			// counted.
-			if (array[0] == array[1] || array[1] == array[2] || array[2] == array[0])
+			if (indices[0] == indices[1] || indices[1] == indices[2] || indices[2] == indices[0])
 			{
 				continue;
 			}
@@ -932,39 +930,39 @@ internal static class ElementExporter
 				XYZ v3 = triangle.get_Vertex(2);
 				if ((v2 - v).CrossProduct(v3 - v).DotProduct(normal) < 0.0)
 				{
-					int num = array[1];
-					array[1] = array[2];
-					array[2] = num;
+					int segundo = indices[1];
+					indices[1] = indices[2];
+					indices[2] = segundo;
 				}
 			}
-			list.Add(array);
+			triangulos.Add(indices);
 		}
 		// Edges are counted with the smaller index first, so edge (5,3) and edge (3,5) count as
 		// the same edge.
-		Dictionary<(int, int), int> dictionary = new Dictionary<(int, int), int>();
-		foreach (int[] item in list)
+		Dictionary<(int, int), int> usosArista = new Dictionary<(int, int), int>();
+		foreach (int[] triangulo in triangulos)
 		{
 			for (int j = 0; j < 3; j++)
 			{
-				int num2 = item[j];
-				int num3 = item[(j + 1) % 3];
-				(int, int) tuple = ((num2 < num3) ? (num2, num3) : (num3, num2));
+				int desde = triangulo[j];
+				int hasta = triangulo[(j + 1) % 3];
+				(int, int) arista = ((desde < hasta) ? (desde, hasta) : (hasta, desde));
 				int value;
-				dictionary[tuple] = (dictionary.TryGetValue(tuple, out value) ? (value + 1) : 1);
+				usosArista[arista] = (usosArista.TryGetValue(arista, out value) ? (value + 1) : 1);
 			}
 		}
-		foreach (int[] item2 in list)
+		foreach (int[] triangulo in triangulos)
 		{
 			f.Add(1);
 			f.Add(3);
 			for (int k = 0; k < 3; k++)
 			{
-				int num4 = item2[k];
-				int num5 = item2[(k + 1) % 3];
+				int desde = triangulo[k];
+				int hasta = triangulo[(k + 1) % 3];
 				// An edge shared by more than one triangle is written as the negated start index
 				// minus one. Index 5 becomes -6, and index 0 becomes -1, so 0 remains
 				// distinguishable.
-				f.Add((dictionary[((num4 < num5) ? (num4, num5) : (num5, num4))] > 1) ? (-num4 - 1) : num4);
+				f.Add((usosArista[((desde < hasta) ? (desde, hasta) : (hasta, desde))] > 1) ? (-desde - 1) : desde);
 			}
 		}
 	}
