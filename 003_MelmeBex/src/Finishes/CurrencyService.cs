@@ -134,8 +134,8 @@ namespace Finishes
 			}
 			// Trims and upper-cases, so " usd " is looked up as "USD" and any fallback currency
 			// below carries an upper-case code.
-			string text = code.Trim().ToUpperInvariant();
-			if (_currencies.TryGetValue(text, out var value))
+			string normalizedCode = code.Trim().ToUpperInvariant();
+			if (_currencies.TryGetValue(normalizedCode, out var value))
 			{
 				return value;
 			}
@@ -143,9 +143,9 @@ namespace Finishes
 			// whose code, symbol and name are all "XYZ" with 2 decimals. It is not registered, so
 			// IsSupported still returns false and every call builds a fresh instance, equal to the
 			// others by code. char.IsLetter also accepts non-ASCII letters.
-			if (text.Length == 3 && text.All(char.IsLetter))
+			if (normalizedCode.Length == 3 && normalizedCode.All(char.IsLetter))
 			{
-				return new Currency2(text, text, text, 2, StringTable.DecodedString195());
+				return new Currency2(normalizedCode, normalizedCode, normalizedCode, 2, StringTable.DecodedString195());
 			}
 			// Anything else, such as "US1" or "EURO", throws with the caller's original, untrimmed
 			// input appended to the message.
@@ -159,11 +159,11 @@ namespace Finishes
 		/// </summary>
 		public static Currency2 Create(string code, string symbol, string name, int decimals, string culture)
 		{
-			string text = (string.IsNullOrWhiteSpace(code) ? StringTable.CachedText3532() : code.Trim().ToUpperInvariant());
-			string text2 = ((!string.IsNullOrWhiteSpace(symbol)) ? symbol.Trim() : text);
-			string text3 = ((!string.IsNullOrWhiteSpace(name)) ? name.Trim() : text);
+			string normalizedCode = (string.IsNullOrWhiteSpace(code) ? StringTable.CachedText3532() : code.Trim().ToUpperInvariant());
+			string resolvedSymbol = ((!string.IsNullOrWhiteSpace(symbol)) ? symbol.Trim() : normalizedCode);
+			string resolvedName = ((!string.IsNullOrWhiteSpace(name)) ? name.Trim() : normalizedCode);
 			int decimalPlaces = ((decimals < 0) ? 2 : decimals);
-			return new Currency2(text, text2, text3, decimalPlaces, culture ?? StringTable.DecodedString195());
+			return new Currency2(normalizedCode, resolvedSymbol, resolvedName, decimalPlaces, culture ?? StringTable.DecodedString195());
 		}
 		/// <summary>
 		/// The out value is USD only when the input is blank and false is returned; for a non-blank
@@ -412,11 +412,11 @@ namespace Finishes
 		/// </summary>
 		public static ValueTuple<int, int> FindCategoryIndices(IReadOnlyList<Category> cats)
 		{
-			int num = IndexOfFirstMatch(StructuralCats, cats);
-			int num2 = IndexOfFirstMatch(MepCats, cats);
-			if (num >= 0 && num2 >= 0 && num != num2)
+			int structuralIndex = IndexOfFirstMatch(StructuralCats, cats);
+			int mepIndex = IndexOfFirstMatch(MepCats, cats);
+			if (structuralIndex >= 0 && mepIndex >= 0 && structuralIndex != mepIndex)
 			{
-				return new ValueTuple<int, int>(num, num2);
+				return new ValueTuple<int, int>(structuralIndex, mepIndex);
 			}
 			return new ValueTuple<int, int>((cats.Count > 0) ? 0 : (-1), (cats.Count > 1) ? 1 : 0);
 		}

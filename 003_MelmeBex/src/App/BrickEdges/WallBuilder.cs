@@ -306,15 +306,15 @@ namespace App.BrickEdges
             AparejoPano aparejo = PatronesLadrillo.Colocar(bajo.Patron, bajo.Largo, bajo.Alto, bajo.JuntaH, bajo.JuntaV, pano.Ancho, pano.Alto, sLocal, zLocal);
             // Regenerates so the newly created wall has geometry before openings are cut in it.
             doc.Regenerate();
-            foreach ((double, double, double, double) tuple in aparejo.Huecos)
+            foreach ((double, double, double, double) hueco in aparejo.Huecos)
             {
-                double num = tuple.Item1;
-                double num2 = tuple.Item2;
-                double num3 = tuple.Item3;
-                double num4 = tuple.Item4;
+                double s0 = hueco.Item1;
+                double z0 = hueco.Item2;
+                double s1 = hueco.Item3;
+                double z1 = hueco.Item4;
                 try
                 {
-                    doc.Create.NewOpening(muro, PuntoEnPano(num, num2, ref dato), PuntoEnPano(num3, num4, ref dato));
+                    doc.Create.NewOpening(muro, PuntoEnPano(s0, z0, ref dato), PuntoEnPano(s1, z1, ref dato));
                 }
                 catch (Exception ex)
                 {
