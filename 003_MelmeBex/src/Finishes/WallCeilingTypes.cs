@@ -20,79 +20,79 @@ namespace Finishes
         // Tipo de piso para el plafón de un tipo de MURO: su espesor y el primer material
         // con grosor de su estructura. Se reutiliza por nombre o se duplica de un tipo de
         // piso existente; re-correr re-ajusta su estructura.
-        public static ElementId FindOrCreateCeilingType(Document doc, ElementId a)
+        public static ElementId FindOrCreateCeilingType(Document doc, ElementId tipoMuroId)
         {
-            WallType e = null;
-            bool u;
-            if (a != null)
+            WallType tipoMuro = null;
+            bool sinTipo;
+            if (tipoMuroId != null)
             {
-                e = doc.GetElement(a) as WallType;
-                u = e == null;
+                tipoMuro = doc.GetElement(tipoMuroId) as WallType;
+                sinTipo = tipoMuro == null;
             }
             else
             {
-                u = true;
+                sinTipo = true;
             }
-            if (u)
+            if (sinTipo)
                 return null;
             // A null id, an id that is not a wall type, or a width under 1E-06 all return null
             // before anything changes.
-            double num = e.Width;
-            if (num < 1E-06)
+            double ancho = tipoMuro.Width;
+            if (ancho < 1E-06)
                 return null;
-            ElementId elementId = ElementId.InvalidElementId;
-            CompoundStructure compoundStructure = e.GetCompoundStructure();
+            ElementId materialId = ElementId.InvalidElementId;
+            CompoundStructure compoundStructure = tipoMuro.GetCompoundStructure();
             if (compoundStructure != null)
             {
-                foreach (CompoundStructureLayer m in compoundStructure.GetLayers())
+                foreach (CompoundStructureLayer capa in compoundStructure.GetLayers())
                 {
                     // Zero-width layers are skipped; if no layer qualifies, the invalid id is kept
                     // and the new layer has no material.
-                    if (!(m.Width <= 1E-09) && m.MaterialId != ElementId.InvalidElementId)
+                    if (!(capa.Width <= 1E-09) && capa.MaterialId != ElementId.InvalidElementId)
                     {
-                        elementId = m.MaterialId;
+                        materialId = capa.MaterialId;
                         break;
                     }
                 }
             }
-            string nombre = e.Name + StringTable.LookupString6316();
+            string nombre = tipoMuro.Name + StringTable.LookupString6316();
             // The name match ignores case, so an existing type that differs only in case is
             // reused.
-            FloorType obj = new FilteredElementCollector(doc)
+            FloorType tipoPiso = new FilteredElementCollector(doc)
                 .OfClass(typeof(FloorType))
                 .Cast<FloorType>()
                 .FirstOrDefault(t => string.Equals(t.Name, nombre, StringComparison.OrdinalIgnoreCase));
-            if (obj == null)
+            if (tipoPiso == null)
             {
                 FloorType floorType = new FilteredElementCollector(doc)
                     .OfClass(typeof(FloorType))
                     .Cast<FloorType>()
                     .FirstOrDefault(t => !t.IsFoundationSlab && t.GetCompoundStructure() != null);
-                obj = ((floorType != null) ? floorType.Duplicate(nombre) as FloorType : null);
-                if (obj == null)
+                tipoPiso = ((floorType != null) ? floorType.Duplicate(nombre) as FloorType : null);
+                if (tipoPiso == null)
                     return null;
             }
-            CompoundStructure compoundStructure2 = obj.GetCompoundStructure();
+            CompoundStructure estructuraPiso = tipoPiso.GetCompoundStructure();
             // The structure is rewritten unless it is already one layer of the wall's width,
             // within 1E-06, with the same material, so rerunning after the wall type changes
             // updates the type in place. Example: a 0.5 ft wall whose first thick layer has
             // material M yields one 0.5 ft structural layer of M.
             if (
-                (compoundStructure2 == null
-                || compoundStructure2.LayerCount != 1
-                || !(Math.Abs(compoundStructure2.GetWidth() - num) <= 1E-06))
-                || compoundStructure2.GetMaterialId(0) != elementId
+                (estructuraPiso == null
+                || estructuraPiso.LayerCount != 1
+                || !(Math.Abs(estructuraPiso.GetWidth() - ancho) <= 1E-06))
+                || estructuraPiso.GetMaterialId(0) != materialId
             )
             {
-                CompoundStructure compoundStructure3 = CompoundStructure.CreateSingleLayerCompoundStructure(
+                CompoundStructure estructuraNueva = CompoundStructure.CreateSingleLayerCompoundStructure(
                     MaterialFunctionAssignment.Structure,
-                    num,
-                    elementId
+                    ancho,
+                    materialId
                 );
-                compoundStructure3.EndCap = EndCapCondition.NoEndCap;
-                obj.SetCompoundStructure(compoundStructure3);
+                estructuraNueva.EndCap = EndCapCondition.NoEndCap;
+                tipoPiso.SetCompoundStructure(estructuraNueva);
             }
-            return obj.Id;
+            return tipoPiso.Id;
         }
     }
 }
