@@ -659,14 +659,14 @@ namespace Addin.BrickPlacement
 
                 // The first solid that has an upward planar face decides the result; later solids
                 // are not looked at.
-                foreach (GeometryObject obj in geom)
+                foreach (GeometryObject geometryObject in geom)
                 {
                     Solid sol = null;
                     // Zero-volume solids are skipped; a GeometryInstance contributes its first
                     // solid with volume, in model coordinates.
-                    if (obj is Solid s && s.Volume > 0)
+                    if (geometryObject is Solid s && s.Volume > 0)
                         sol = s;
-                    else if (obj is GeometryInstance inst)
+                    else if (geometryObject is GeometryInstance inst)
                     {
                         foreach (GeometryObject go in inst.GetInstanceGeometry())
                         {
@@ -1632,13 +1632,13 @@ namespace Addin.BrickPlacement
             double zSuperior = double.MinValue;
 
             // Solids from instance geometry are read in model coordinates.
-            foreach (GeometryObject obj in geom)
+            foreach (GeometryObject geometryObject in geom)
             {
                 Solid sol = null;
                 // The first solid with volume per geometry object, as elsewhere in the class.
-                if (obj is Solid s && s.Volume > 0)
+                if (geometryObject is Solid s && s.Volume > 0)
                     sol = s;
-                else if (obj is GeometryInstance inst)
+                else if (geometryObject is GeometryInstance inst)
                 {
                     foreach (GeometryObject go in inst.GetInstanceGeometry())
                     {
@@ -1856,12 +1856,12 @@ namespace Addin.BrickPlacement
                 GeometryElement geom = element.get_Geometry(options);
                 if (geom == null) return null;
 
-                foreach (GeometryObject obj in geom)
+                foreach (GeometryObject geometryObject in geom)
                 {
                     // Direct solids are checked before the contents of an instance.
-                    if (obj is Solid s && s.Volume > 0 && s.Faces.Size > 0) return s;
+                    if (geometryObject is Solid s && s.Volume > 0 && s.Faces.Size > 0) return s;
 
-                    if (obj is GeometryInstance inst)
+                    if (geometryObject is GeometryInstance inst)
                     {
                         foreach (GeometryObject go in inst.GetInstanceGeometry())
                         {
@@ -3662,12 +3662,12 @@ namespace Addin.BrickPlacement
                 GeometryElement geom = element.get_Geometry(opt);
                 if (geom == null) return null;
 
-                foreach (GeometryObject obj in geom)
+                foreach (GeometryObject geometryObject in geom)
                 {
                     Solid sol = null;
-                    if (obj is Solid s && s.Volume > 0)
+                    if (geometryObject is Solid s && s.Volume > 0)
                         sol = s;
-                    else if (obj is GeometryInstance inst)
+                    else if (geometryObject is GeometryInstance inst)
                     {
                         foreach (GeometryObject go in inst.GetInstanceGeometry())
                         {
