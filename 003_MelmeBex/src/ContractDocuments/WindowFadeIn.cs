@@ -48,8 +48,8 @@ internal static class WindowFadeIn
         // type comes from an assembly whose name does not start with the string-table prefix.
         if (!(window != null && !window.AllowsTransparency) || !IsOwnWindow(window))
             return;
-        object obj = window.GetValue(AtendidaProperty);
-        if (obj is bool && (bool)obj)
+        object atendida = window.GetValue(AtendidaProperty);
+        if (atendida is bool && (bool)atendida)
             return;
         window.SetValue(AtendidaProperty, (object)true);
         DoubleAnimation doubleAnimation = new DoubleAnimation(0.0, 1.0, Entrada)

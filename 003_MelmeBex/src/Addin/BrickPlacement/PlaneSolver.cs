@@ -22,15 +22,15 @@ internal static class PlaneSolver
     out double k,
     out double l)
   {
-    double num = (d - a) * (h - b) - (g - a) * (e - b);
-    if (Math.Abs(num) < 1E-14)
+    double det = (d - a) * (h - b) - (g - a) * (e - b);
+    if (Math.Abs(det) < 1E-14)
     {
       j = k = 0.0;
       l = (c + f + i) / 3.0;
       return false;
     }
-    j = ((f - c) * (h - b) - (i - c) * (e - b)) / num;
-    k = ((d - a) * (i - c) - (g - a) * (f - c)) / num;
+    j = ((f - c) * (h - b) - (i - c) * (e - b)) / det;
+    k = ((d - a) * (i - c) - (g - a) * (f - c)) / det;
     l = c - j * a - k * b;
     return true;
   }

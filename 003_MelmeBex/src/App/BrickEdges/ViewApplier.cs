@@ -377,11 +377,11 @@ namespace App.BrickEdges
                     {
                         continue;
                     }
-                    bool flag = visibles.Contains(category.Id);
+                    bool visible = visibles.Contains(category.Id);
                     // Every hideable model category not in the whitelist is hidden, so on an
                     // update a category missing from the definition becomes hidden.
-                    plantilla.SetCategoryHidden(category.Id, !flag);
-                    if (!flag)
+                    plantilla.SetCategoryHidden(category.Id, !visible);
+                    if (!visible)
                     {
                         continue;
                     }

@@ -64,8 +64,8 @@ namespace MelmeBex.Helpers.Cuantificacion
             if (i < 0) return null;
             i += antes.Length;
             int j = datoAplicacion.IndexOf(despues, i, StringComparison.Ordinal);
-            string num = j < 0 ? datoAplicacion.Substring(i) : datoAplicacion.Substring(i, j - i);
-            return double.TryParse(num, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : (double?)null;
+            string volumen = j < 0 ? datoAplicacion.Substring(i) : datoAplicacion.Substring(i, j - i);
+            return double.TryParse(volumen, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : (double?)null;
         }
 
         /// <summary>Nombre sin el id numérico final que le agregan sus creadores ("Terreno_123" → "Terreno").</summary>

@@ -2728,11 +2728,11 @@ namespace MelmeBex.Helpers.Encofra
                 XYZ v2 = poly[(i + 1) % n];
                 double sx = v2.X - v1.X;
                 double sy = v2.Y - v1.Y;
-                double num = dir.X * (-sy) - dir.Y * (-sx);
-                if (Math.Abs(num) < 1e-10) continue;
+                double denom = dir.X * (-sy) - dir.Y * (-sx);
+                if (Math.Abs(denom) < 1e-10) continue;
                 double dx = v1.X - p0.X, dy = v1.Y - p0.Y;
-                double tL   = (dx * (-sy) - dy * (-sx)) / num;
-                double tEdge = (dx * dir.Y - dy * dir.X) / -num;
+                double tL   = (dx * (-sy) - dy * (-sx)) / denom;
+                double tEdge = (dx * dir.Y - dy * dir.X) / -denom;
                 if (tL > -0.0001 && tL < len + 0.0001 && tEdge > -1e-6 && tEdge < 1.000001)
                     ts.Add(Math.Max(0.0, Math.Min(len, tL)));
             }

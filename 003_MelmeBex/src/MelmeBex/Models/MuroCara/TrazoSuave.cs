@@ -487,16 +487,16 @@ namespace MelmeBex.Models.MuroCara
             // + b·XY + c·Y² = -f.
             double f  = (d * xc + e * yc) / 2 - 1;
 
-            // Rotating by theta removes the cross term, and num1 and num2 are the coefficients
+            // Rotating by theta removes the cross term, and coef1 and coef2 are the coefficients
             // along the rotated axes.
             double theta = 0.5 * Math.Atan2(b, a - c);
             double ct = Math.Cos(theta), st = Math.Sin(theta);
-            double num1 = a * ct * ct + b * ct * st + c * st * st;
-            double num2 = a * st * st - b * ct * st + c * ct * ct;
-            if (Math.Abs(num1) < 1e-15 || Math.Abs(num2) < 1e-15) return false;
+            double coef1 = a * ct * ct + b * ct * st + c * st * st;
+            double coef2 = a * st * st - b * ct * st + c * ct * ct;
+            if (Math.Abs(coef1) < 1e-15 || Math.Abs(coef2) < 1e-15) return false;
 
             // A non-positive ratio leaves no real ellipse along that axis.
-            double r1 = -f / num1, r2 = -f / num2;
+            double r1 = -f / coef1, r2 = -f / coef2;
             if (r1 <= 0 || r2 <= 0) return false;
 
             // Semi-axes are scaled back by escala and the centre is shifted back by the centroid,
