@@ -69,7 +69,7 @@ namespace CompletenessCheck
 		/// Stays subscribed and does nothing until IsWiringReady returns true. Unsubscribing works
 		/// only when the sender is a UIApplication.
 		/// </summary>
-		private static void OnIdling(object? sender, Autodesk.Revit.UI.Events.IdlingEventArgs a)
+		private static void OnIdling(object? sender, Autodesk.Revit.UI.Events.IdlingEventArgs e)
 		{
 			if (!IsWiringReady()) return;
 			_esperando = false;

@@ -120,20 +120,20 @@ namespace App.Layout
         {
             get
             {
-                double a = Largo;
-                return (a < 1e-9) ? new Point2D(1, 0) : new Point2D((End.X - Start.X) / a, (End.Y - Start.Y) / a);
+                double largo = Largo;
+                return (largo < 1e-9) ? new Point2D(1, 0) : new Point2D((End.X - Start.X) / largo, (End.Y - Start.Y) / largo);
             }
         }
 
         /// <summary>
-        /// Walks a along Direccion without clamping, so a negative a, or one past Largo, lands on
-        /// the wall's line beyond its ends. With Direccion (0.6, 0.8), PointAt(2.5) gives Start
-        /// plus (1.5, 2).
+        /// Walks distancia along Direccion without clamping, so a negative distancia, or one past
+        /// Largo, lands on the wall's line beyond its ends. With Direccion (0.6, 0.8), PointAt(2.5)
+        /// gives Start plus (1.5, 2).
         /// </summary>
-        public Point2D PointAt(double a)
+        public Point2D PointAt(double distancia)
         {
-            Point2D c = Direccion;
-            return new Point2D(Start.X + c.X * a, Start.Y + c.Y * a);
+            Point2D dir = Direccion;
+            return new Point2D(Start.X + dir.X * distancia, Start.Y + dir.Y * distancia);
         }
 
         /// <summary>
@@ -141,20 +141,20 @@ namespace App.Layout
         /// For the (0,0)-(3,4) wall, point (6,8) gives 10, which is clamped to 5, the end. A
         /// zero-length wall always yields 0.
         /// </summary>
-        public double Project(Point2D a)
+        public double Project(Point2D punto)
         {
-            Point2D c = Direccion;
-            double d = (a.X - Start.X) * c.X + (a.Y - Start.Y) * c.Y;
-            return Math.Max(0, Math.Min(Largo, d));
+            Point2D dir = Direccion;
+            double proyeccion = (punto.X - Start.X) * dir.X + (punto.Y - Start.Y) * dir.Y;
+            return Math.Max(0, Math.Min(Largo, proyeccion));
         }
 
         /// <summary>
         /// Measures to the nearest point on the segment, not on the infinite line. Point (0,5)
         /// projects to 4, PointAt(4) is (2.4, 3.2), and a Euclidean DistanceTo then gives 3.
         /// </summary>
-        public double DistanceFromPoint(Point2D a)
+        public double DistanceFromPoint(Point2D punto)
         {
-            return a.DistanceTo(PointAt(Project(a)));
+            return punto.DistanceTo(PointAt(Project(punto)));
         }
 
         public Wall2()
