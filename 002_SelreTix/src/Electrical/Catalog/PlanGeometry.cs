@@ -18,11 +18,11 @@ namespace Electrical.Catalog
     {
         public double X { get; }
         public double Y { get; }
-        public Point2D(double a, double c) { X = a; Y = c; }
+        public Point2D(double x, double y) { X = x; Y = y; }
         /// <summary>
         /// Euclidean distance; for example, (0,0) to (3,4) gives 5.
         /// </summary>
-        public double DistanceTo(Point2D a) { double c = X - a.X, d = Y - a.Y; return Math.Sqrt(c * c + d * d); }
+        public double DistanceTo(Point2D otro) { double dx = X - otro.X, dy = Y - otro.Y; return Math.Sqrt(dx * dx + dy * dy); }
     }
 
     /// <summary>Caja delimitadora 2D.</summary>
@@ -43,12 +43,12 @@ namespace Electrical.Catalog
         /// <summary>
         /// The bounds are inclusive, so a point lying exactly on an edge counts as inside.
         /// </summary>
-        public bool Contains(Point2D a) => a.X >= MinX && a.X <= MaxX && a.Y >= MinY && a.Y <= MaxY;
+        public bool Contains(Point2D punto) => punto.X >= MinX && punto.X <= MaxX && punto.Y >= MinY && punto.Y <= MaxY;
         /// <summary>
-        /// The margin c widens each side by c; for example, a box from 0 to 10 with c = 0.5 accepts
-        /// x = 10.4, and a negative c shrinks the box instead.
+        /// The margin widens each side by margen; for example, a box from 0 to 10 with margen = 0.5
+        /// accepts x = 10.4, and a negative margen shrinks the box instead.
         /// </summary>
-        public bool ContainsWithMargin(Point2D a, double c) => a.X >= MinX - c && a.X <= MaxX + c && a.Y >= MinY - c && a.Y <= MaxY + c;
+        public bool ContainsWithMargin(Point2D punto, double margen) => punto.X >= MinX - margen && punto.X <= MaxX + margen && punto.Y >= MinY - margen && punto.Y <= MaxY + margen;
     }
 
     /// <summary>
@@ -98,12 +98,12 @@ namespace Electrical.Catalog
 
         private (Point2D, Point2D)[] _tramos;
 
-        private static void AddEdges(List<(Point2D, Point2D)> destino, List<Point2D> a)
+        private static void AddEdges(List<(Point2D, Point2D)> destino, List<Point2D> anillo)
         {
-            if (a == null || a.Count < 2) return;
-            // The modulo closes the ring: four vertices give four edges, the last one being (a[3],
-            // a[0]).
-            for (int b = 0; b < a.Count; b++) destino.Add((a[b], a[(b + 1) % a.Count]));
+            if (anillo == null || anillo.Count < 2) return;
+            // The modulo closes the ring: four vertices give four edges, the last one being
+            // (anillo[3], anillo[0]).
+            for (int i = 0; i < anillo.Count; i++) destino.Add((anillo[i], anillo[(i + 1) % anillo.Count]));
         }
 
         /// <summary>Área total restando los huecos.</summary>
@@ -138,54 +138,54 @@ namespace Electrical.Catalog
             return true;
         }
 
-        private static bool PointInPolygon(List<Point2D> a, Point2D c)
+        private static bool PointInPolygon(List<Point2D> anillo, Point2D punto)
         {
-            if (a == null || a.Count < 3) return false;
-            bool d = false;
-            // f trails e by one, starting at the last vertex, so the first edge checked is (a[0],
-            // a[n-1]).
-            for (int e = 0, f = a.Count - 1; e < a.Count; f = e++)
+            if (anillo == null || anillo.Count < 3) return false;
+            bool dentro = false;
+            // j trails i by one, starting at the last vertex, so the first edge checked is
+            // (anillo[0], anillo[n-1]).
+            for (int i = 0, j = anillo.Count - 1; i < anillo.Count; j = i++)
             {
-                Point2D g = a[e], h = a[f];
+                Point2D p = anillo[i], q = anillo[j];
                 // An edge counts only if it straddles the horizontal line through the point, which
-                // also keeps h.Y - g.Y nonzero in the division; each crossing to the right of the
-                // point flips d, so an odd count means inside.
-                if ((g.Y > c.Y) != (h.Y > c.Y) && c.X < (h.X - g.X) * (c.Y - g.Y) / (h.Y - g.Y) + g.X) d = !d;
+                // also keeps q.Y - p.Y nonzero in the division; each crossing to the right of the
+                // point flips dentro, so an odd count means inside.
+                if ((p.Y > punto.Y) != (q.Y > punto.Y) && punto.X < (q.X - p.X) * (punto.Y - p.Y) / (q.Y - p.Y) + p.X) dentro = !dentro;
             }
-            return d;
+            return dentro;
         }
 
         /// <summary>
         /// Distancia mínima del punto al borde, contando exterior y huecos (un aparato junto a una columna
         /// también debe contar como pegado). Devuelve 0 si no hay aristas.
         /// </summary>
-        public double DistanceToEdge(Point2D a)
+        public double DistanceToEdge(Point2D punto)
         {
-            (Point2D, Point2D)[] t = _tramos;
+            (Point2D, Point2D)[] tramos = _tramos;
             // A Footprint built with new rather than Create has a null edge array, and 0 is
             // returned for it.
-            if (t == null || t.Length == 0) return 0;
+            if (tramos == null || tramos.Length == 0) return 0;
             double mejor = double.MaxValue;
-            for (int b = 0; b < t.Length; b++)
+            for (int i = 0; i < tramos.Length; i++)
             {
-                double d = DistanceToSegment(a, t[b].Item1, t[b].Item2);
+                double d = DistanceToSegment(punto, tramos[i].Item1, tramos[i].Item2);
                 if (d < mejor) mejor = d;
             }
             return mejor;
         }
 
-        private static double DistanceToSegment(Point2D a, Point2D c, Point2D d)
+        private static double DistanceToSegment(Point2D punto, Point2D inicio, Point2D fin)
         {
-            // g is the squared length of the segment; a near-zero length is treated as a single
-            // point.
-            double e = d.X - c.X, f = d.Y - c.Y, g = e * e + f * f;
-            if (g < 1e-12) return a.DistanceTo(c);
-            // h is the projection of the point onto the segment, clamped to [0,1]. For (5,3)
-            // against (0,0)-(10,0), h = 0.5 and the distance is 3; for (-2,0), h clamps to 0 and
+            // largo2 is the squared length of the segment; a near-zero length is treated as a
+            // single point.
+            double dx = fin.X - inicio.X, dy = fin.Y - inicio.Y, largo2 = dx * dx + dy * dy;
+            if (largo2 < 1e-12) return punto.DistanceTo(inicio);
+            // t is the projection of the point onto the segment, clamped to [0,1]. For (5,3)
+            // against (0,0)-(10,0), t = 0.5 and the distance is 3; for (-2,0), t clamps to 0 and
             // the distance is 2.
-            double h = ((a.X - c.X) * e + (a.Y - c.Y) * f) / g;
-            if (h < 0) h = 0; else if (h > 1) h = 1;
-            return a.DistanceTo(new Point2D(c.X + h * e, c.Y + h * f));
+            double t = ((punto.X - inicio.X) * dx + (punto.Y - inicio.Y) * dy) / largo2;
+            if (t < 0) t = 0; else if (t > 1) t = 1;
+            return punto.DistanceTo(new Point2D(inicio.X + t * dx, inicio.Y + t * dy));
         }
     }
 
@@ -218,17 +218,17 @@ namespace Electrical.Catalog
             return true;
         }
 
-        private static bool PointInPolygon(List<Point2D> a, Point2D c)
+        private static bool PointInPolygon(List<Point2D> anillo, Point2D punto)
         {
-            if (a == null || a.Count < 3) return false;
-            bool d = false;
-            for (int e = 0, f = a.Count - 1; e < a.Count; f = e++)
+            if (anillo == null || anillo.Count < 3) return false;
+            bool dentro = false;
+            for (int i = 0, j = anillo.Count - 1; i < anillo.Count; j = i++)
             {
-                Point2D g = a[e], h = a[f];
-                if ((g.Y > c.Y) != (h.Y > c.Y) &&
-                    c.X < (h.X - g.X) * (c.Y - g.Y) / (h.Y - g.Y) + g.X) d = !d;
+                Point2D p = anillo[i], q = anillo[j];
+                if ((p.Y > punto.Y) != (q.Y > punto.Y) &&
+                    punto.X < (q.X - p.X) * (punto.Y - p.Y) / (q.Y - p.Y) + p.X) dentro = !dentro;
             }
-            return d;
+            return dentro;
         }
     }
 
