@@ -183,10 +183,10 @@ namespace App.Layout
         private static void ColocarTomaBano(Layout2 amb, PlacementRules reglas)
         {
             // Takes the first obstacle, in panel order, whose name passes EsLavatorio and keeps
-            // its panel index; E is null when none does.
+            // its panel index; Estorbo is null when none does.
             var lavatorio = amb.Panos
-                .SelectMany((p, i) => p.Estorbos.Select(e => (Pano: i, E: e)))
-                .FirstOrDefault(x => EsLavatorio(x.E.Nombre));
+                .SelectMany((p, i) => p.Estorbos.Select(e => (Pano: i, Estorbo: e)))
+                .FirstOrDefault(x => EsLavatorio(x.Estorbo.Nombre));
             int mejorPano = -1;
             double mejorX = 0;
             double mejorCosto = double.MaxValue;
@@ -201,18 +201,18 @@ namespace App.Layout
                     // they collapse to its midpoint when the gap is narrower than both setbacks.
                     double lo = Clampear(desde, desde, hasta, reglas.RetiroEsquinaM);
                     double hi = Clampear(hasta, desde, hasta, reglas.RetiroEsquinaM);
-                    double x = lavatorio.E == null
+                    double x = lavatorio.Estorbo == null
                         ? (lo + hi) / 2
                         : Math.Max(lo, Math.Min(hi, RecorridoLavatorio(amb, h, lavatorio)));
                     // The lowest cost wins. With no washbasin the cost is the negated usable
                     // width, so the widest span wins with its middle; with one, the cost is the
                     // distance to the washbasin centre projected onto this panel.
-                    double costo = lavatorio.E == null
+                    double costo = lavatorio.Estorbo == null
                         ? -(hi - lo)
                         : Math.Abs(x - RecorridoLavatorio(amb, h, lavatorio));
                     // The 1000 penalty makes any usable gap on the washbasin's own panel beat the
                     // gaps on other panels, which are used only when that panel has none.
-                    if (lavatorio.E != null && lavatorio.Pano != h) costo += 1000;
+                    if (lavatorio.Estorbo != null && lavatorio.Pano != h) costo += 1000;
                     if (hi - lo > anchoMax)
                     {
                         anchoMax = hi - lo;
@@ -236,16 +236,16 @@ namespace App.Layout
             // no outlet.
             if (mejorPano < 0) return;
             PonerToma(amb, mejorPano, mejorX, reglas.AlturaBanoM,
-                lavatorio.E == null ? FixtureKind.Muro : FixtureKind.Lavatorio);
+                lavatorio.Estorbo == null ? FixtureKind.Muro : FixtureKind.Lavatorio);
         }
 
         // Recorrido, sobre el paño i, de la proyección del centro del lavatorio (sin lavatorio: el medio del paño).
-        private static double RecorridoLavatorio(Layout2 amb, int i, (int Pano, Zone E) lavatorio)
+        private static double RecorridoLavatorio(Layout2 amb, int i, (int Pano, Zone Estorbo) lavatorio)
         {
-            if (lavatorio.E == null) return amb.Panos[i].Largo / 2;
+            if (lavatorio.Estorbo == null) return amb.Panos[i].Largo / 2;
             // The centre is taken on the washbasin's own panel and then projected, so the same
             // call serves that panel and every other one.
-            var centro = amb.Panos[lavatorio.Pano].PointAt((lavatorio.E.Desde + lavatorio.E.Hasta) / 2);
+            var centro = amb.Panos[lavatorio.Pano].PointAt((lavatorio.Estorbo.Desde + lavatorio.Estorbo.Hasta) / 2);
             return amb.Panos[i].Project(centro);
         }
 
@@ -256,14 +256,14 @@ namespace App.Layout
             var cama = MayorCama(amb);
             if (cama.Pano < 0) return;
             var pano = amb.Panos[cama.Pano];
-            foreach (var x in new[] { cama.E.Desde - RETIRO_CABECERA_M, cama.E.Hasta + RETIRO_CABECERA_M })
+            foreach (var x in new[] { cama.Estorbo.Desde - RETIRO_CABECERA_M, cama.Estorbo.Hasta + RETIRO_CABECERA_M })
             {
                 // Each side is checked on its own, so a bed near a corner or beside another
                 // obstacle can get one outlet or none.
                 if (x < reglas.RetiroEsquinaM || x > pano.Largo - reglas.RetiroEsquinaM) continue;
                 // The bed itself is excluded from the check, while any other obstacle covering x,
                 // edges included within EPS, blocks that side.
-                if (Ocupado(pano, x, cama.E)) continue;
+                if (Ocupado(pano, x, cama.Estorbo)) continue;
                 PonerToma(amb, cama.Pano, x, reglas.AlturaConvencionalM, FixtureKind.Cabecera);
             }
         }
@@ -279,7 +279,7 @@ namespace App.Layout
         }
 
         // La cama más larga del ambiente (por nombre del estorbo) y el paño que la lleva.
-        private static (int Pano, Zone E) MayorCama(Layout2 amb)
+        private static (int Pano, Zone Estorbo) MayorCama(Layout2 amb)
         {
             // largo starts at 0 and the comparison is strict, so zero-length beds are ignored and
             // the first of equally long beds is kept; with no bed the result is (-1, null).
@@ -315,9 +315,9 @@ namespace App.Layout
         {
             if (amb == null || amb.Panos.Count == 0) return -1;
             var cama = MayorCama(amb);
-            if (cama.Pano < 0 || cama.E == null)
+            if (cama.Pano < 0 || cama.Estorbo == null)
                 return amb.Panos.IndexOf(amb.Panos.OrderByDescending(p => p.Largo).First());
-            var centro = amb.Panos[cama.Pano].PointAt((cama.E.Desde + cama.E.Hasta) / 2);
+            var centro = amb.Panos[cama.Pano].PointAt((cama.Estorbo.Desde + cama.Estorbo.Hasta) / 2);
             int opuesto = -1;
             double mayor = -1;
             for (int i = 0; i < amb.Panos.Count; i++)
