@@ -38,6 +38,6 @@ public static class Lang
 	public static string Get(string key)
 	{
 		// Missing keys come back as "[key]", which makes them visible in the interface.
-		return _strings.TryGetValue(key, out var value) ? value : (LangEn.Strings.TryGetValue(key, out var value2) ? value2 : ("[" + key + "]"));
+		return _strings.TryGetValue(key, out var value) ? value : (LangEn.Strings.TryGetValue(key, out var english) ? english : ("[" + key + "]"));
 	}
 }
