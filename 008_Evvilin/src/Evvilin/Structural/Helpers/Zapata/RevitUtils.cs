@@ -16,6 +16,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using App.Resources;
 using Core;
+using Evvilin.Structural.Models.Zapata;
 
 namespace Evvilin.Structural.Helpers.Zapata
 {
@@ -401,9 +402,9 @@ namespace Evvilin.Structural.Helpers.Zapata
             try
             {
                 // 0.0328084 ft per cm, so the default 7.5 cm cover becomes about 0.246 ft.
-                double coverFt = parameters.CoverCm * 0.0328084;
-                double spacingXFt = parameters.SpacingXCm * 0.0328084;
-                double spacingYFt = parameters.SpacingYCm * 0.0328084;
+                double coverFt = parameters.CoverCm * Constants.CM_TO_FEET;
+                double spacingXFt = parameters.SpacingXCm * Constants.CM_TO_FEET;
+                double spacingYFt = parameters.SpacingYCm * Constants.CM_TO_FEET;
                 // Bar size comes from the bar type, not from the user parameters, so the same fit
                 // and spacing checks adapt to each type chosen.
                 double diametroVarillaFt = RevitApiExtensions.GetNominalDiameter(parameters.BarType);
@@ -427,7 +428,7 @@ namespace Evvilin.Structural.Helpers.Zapata
                 // limit back to centimetres with 30.48 cm per ft.
                 if (spacingXFt < diametroVarillaFt * 1.5 || spacingYFt < diametroVarillaFt * 1.5)
                 {
-                    result.ErrorMessage = $"Separación menor a 1.5× el diámetro nominal ({diametroVarillaFt * 1.5 * 30.48:F0} cm)";
+                    result.ErrorMessage = $"Separación menor a 1.5× el diámetro nominal ({diametroVarillaFt * 1.5 * Constants.FEET_TO_CM:F0} cm)";
                     return result;
                 }
 
@@ -864,9 +865,9 @@ namespace Evvilin.Structural.Helpers.Zapata
             public BoundingBoxXYZ BoundingBox { get; set; }
             public SlabFootprint Frame { get; set; }
 
-            public double LengthCm => Length * 30.48;
-            public double WidthCm => Width * 30.48;
-            public double HeightCm => Height * 30.48;
+            public double LengthCm => Length * Constants.FEET_TO_CM;
+            public double WidthCm => Width * Constants.FEET_TO_CM;
+            public double HeightCm => Height * Constants.FEET_TO_CM;
         }
 
         /// <summary>
