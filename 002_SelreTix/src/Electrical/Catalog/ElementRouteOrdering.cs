@@ -36,9 +36,9 @@ namespace Electrical.Catalog
         /// Keeps only active rules, in their given order; duplicate categories are not merged, and
         /// an empty or all-inactive list gives an empty array.
         /// </summary>
-        public static BuiltInCategory[] ToBuiltInCategories(IEnumerable<CategoryLabelSetting> a)
+        public static BuiltInCategory[] ToBuiltInCategories(IEnumerable<CategoryLabelSetting> reglas)
         {
-            return a.Where(c => c.Activo).Select(c => c.Categoria).ToArray();
+            return reglas.Where(c => c.Activo).Select(c => c.Categoria).ToArray();
         }
 
         /// <summary>
@@ -109,16 +109,16 @@ namespace Electrical.Catalog
             return caja == null ? null : (caja.Min + caja.Max) / 2.0;
         }
 
-        private static List<Element> OrderElements(List<Element> a, RouteOrder c)
+        private static List<Element> OrderElements(List<Element> elementos, RouteOrder orden)
         {
             // Elements whose center is null are dropped here and gathered by the next statement in
             // their original order, so each element lands in exactly one of the two lists.
-            List<(Element, XYZ)> d = a.Select(x => (x, GetCenterPoint(x))).Where(x => x.Item2 != null).ToList();
-            List<Element> e = a.Where(x => GetCenterPoint(x) == null).ToList();
+            List<(Element, XYZ)> conCentro = elementos.Select(x => (x, GetCenterPoint(x))).Where(x => x.Item2 != null).ToList();
+            List<Element> sinCentro = elementos.Where(x => GetCenterPoint(x) == null).ToList();
             // Any order other than Recorrido falls through to the band sweep.
-            List<Element> f = c == RouteOrder.Recorrido ? OrderByNearestNeighbor(d) : OrderInBands(d);
-            f.AddRange(e);
-            return f;
+            List<Element> ordenados = orden == RouteOrder.Recorrido ? OrderByNearestNeighbor(conCentro) : OrderInBands(conCentro);
+            ordenados.AddRange(sinCentro);
+            return ordenados;
         }
 
         /// <summary>
@@ -128,7 +128,7 @@ namespace Electrical.Catalog
         /// </summary>
         private static List<Element> OrderInBands(List<(Element elem, XYZ centro)> puntos)
         {
-            List<Element> a = new List<Element>();
+            List<Element> ordenados = new List<Element>();
 
             // Bandas de mayor a menor Y; dentro de cada banda se alterna el sentido sobre X.
             List<IGrouping<int, (Element elem, XYZ centro)>> bandas =
@@ -139,16 +139,16 @@ namespace Electrical.Catalog
             // The topmost band runs toward increasing X and each following band flips direction,
             // giving a serpentine path; elements that share a band and an X keep their input order
             // because OrderBy is stable.
-            bool p = true;
+            bool ascendente = true;
             foreach (IGrouping<int, (Element elem, XYZ centro)> banda in bandas)
             {
-                IOrderedEnumerable<(Element elem, XYZ centro)> o = p
+                IOrderedEnumerable<(Element elem, XYZ centro)> enBanda = ascendente
                     ? banda.OrderBy(x => x.centro.X)
                     : banda.OrderByDescending(x => x.centro.X);
-                a.AddRange(o.Select(x => x.elem));
-                p = !p;
+                ordenados.AddRange(enBanda.Select(x => x.elem));
+                ascendente = !ascendente;
             }
-            return a;
+            return ordenados;
         }
 
         /// <summary>
@@ -157,45 +157,45 @@ namespace Electrical.Catalog
         /// </summary>
         private static List<Element> OrderByNearestNeighbor(List<(Element elem, XYZ centro)> puntos)
         {
-            List<Element> a = new List<Element>();
-            if (puntos.Count == 0) return a;
+            List<Element> ordenados = new List<Element>();
+            if (puntos.Count == 0) return ordenados;
 
             // Works on a copy so the removals below leave the caller's list untouched.
-            List<(Element elem, XYZ centro)> c = new List<(Element, XYZ)>(puntos);
+            List<(Element elem, XYZ centro)> pendientes = new List<(Element, XYZ)>(puntos);
 
-            int d = 0;
-            for (int g = 1; g < c.Count; g++)
+            int inicio = 0;
+            for (int i = 1; i < pendientes.Count; i++)
             {
                 // Strict less-than makes the earliest point win a tie on X + Y.
-                if (c[g].centro.X + c[g].centro.Y < c[d].centro.X + c[d].centro.Y)
-                    d = g;
+                if (pendientes[i].centro.X + pendientes[i].centro.Y < pendientes[inicio].centro.X + pendientes[inicio].centro.Y)
+                    inicio = i;
             }
 
-            var e = c[d];
-            a.Add(e.elem);
-            c.RemoveAt(d);
+            var actual = pendientes[inicio];
+            ordenados.Add(actual.elem);
+            pendientes.RemoveAt(inicio);
 
-            while (c.Count > 0)
+            while (pendientes.Count > 0)
             {
-                int m = 0;
-                double n = double.MaxValue;
-                for (int o = 0; o < c.Count; o++)
+                int cercano = 0;
+                double menorDistancia = double.MaxValue;
+                for (int i = 0; i < pendientes.Count; i++)
                 {
                     // DistanceTo measures in 3D, so a difference in Z also counts; ties go to the
                     // earliest remaining point.
-                    double p = e.centro.DistanceTo(c[o].centro);
-                    if (p < n)
+                    double distancia = actual.centro.DistanceTo(pendientes[i].centro);
+                    if (distancia < menorDistancia)
                     {
-                        n = p;
-                        m = o;
+                        menorDistancia = distancia;
+                        cercano = i;
                     }
                 }
-                e = c[m];
-                a.Add(e.elem);
-                c.RemoveAt(m);
+                actual = pendientes[cercano];
+                ordenados.Add(actual.elem);
+                pendientes.RemoveAt(cercano);
             }
 
-            return a;
+            return ordenados;
         }
     }
 }
