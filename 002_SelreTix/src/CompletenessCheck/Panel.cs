@@ -68,9 +68,9 @@ namespace CompletenessCheck
         }
         public string FormatPhase(int fase) => PorFase[fase].ToString(StringTable.GetString285(), CultureInfo.CurrentCulture);
         /// <summary>
-        /// Fraction of the total carried by phase a. It is 0 when the panel has no load.
+        /// Fraction of the total carried by phase fase. It is 0 when the panel has no load.
         /// </summary>
-        public double PhaseShare(int a) => (!(Total > 0.0)) ? 0.0 : (PorFase[a] / Total);
+        public double PhaseShare(int fase) => (!(Total > 0.0)) ? 0.0 : (PorFase[fase] / Total);
         public int FaseMasCargada
         {
             get => ExtremePhase(true);

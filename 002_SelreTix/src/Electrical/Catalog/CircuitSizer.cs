@@ -35,14 +35,14 @@ namespace Electrical.Catalog
 
         /// <summary>Circuito de un sistema para un uso (uno por uso de cada
         /// sistema).</summary>
-        private static Circuit2 CircuitoDe(ElectricalSystem a, LoadUsage uso)
+        private static Circuit2 CircuitoDe(ElectricalSystem sistema, LoadUsage uso)
             => new Circuit2
             {
-                Id = ElementIdConverter.ToLongId(a.Id) * 2L
+                Id = ElementIdConverter.ToLongId(sistema.Id) * 2L
                      + (int)uso,
-                SistemaId = ElementIdConverter.ToLongId(a.Id),
-                Panel = a.PanelName ?? StringTable.GetString56(),
-                Nombre = a.Name ?? StringTable.GetString56(),
+                SistemaId = ElementIdConverter.ToLongId(sistema.Id),
+                Panel = sistema.PanelName ?? StringTable.GetString56(),
+                Nombre = sistema.Name ?? StringTable.GetString56(),
                 Awg = 12,
                 Categoria = uso
             };

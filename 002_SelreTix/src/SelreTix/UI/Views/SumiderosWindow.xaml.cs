@@ -111,14 +111,14 @@ namespace SelreTix.UI.Views
             Estado(p);
         }
 
-        private FilaSumidero Fila(FloorArea a, PlacementCandidate plan)
+        private FilaSumidero Fila(FloorArea ambiente, PlacementCandidate plan)
         {
             var fila = new FilaSumidero
             {
-                Ambiente = a,
-                Nombre = string.IsNullOrWhiteSpace(a.Numero) ? a.Nombre : a.Numero + " · " + a.Nombre,
-                Nivel = a.Nivel,
-                Area = a.AreaM2.ToString("0.0", CultureInfo.CurrentCulture)
+                Ambiente = ambiente,
+                Nombre = string.IsNullOrWhiteSpace(ambiente.Numero) ? ambiente.Nombre : ambiente.Numero + " · " + ambiente.Nombre,
+                Nivel = ambiente.Nivel,
+                Area = ambiente.AreaM2.ToString("0.0", CultureInfo.CurrentCulture)
             };
 
             if (plan == null) { fila.Origen = "—"; return fila; }
