@@ -41,9 +41,9 @@ namespace App.Layout
         public Layout2 Pop()
         {
             if (_pila.Count == 0) return null;
-            Layout2 a = _pila[_pila.Count - 1];
+            Layout2 ultimo = _pila[_pila.Count - 1];
             _pila.RemoveAt(_pila.Count - 1);
-            return a;
+            return ultimo;
         }
 
         public UndoHistory()

@@ -446,17 +446,17 @@ namespace App.Layout
             return Math.Sqrt(Math.Pow(b.X - a.X, 2.0) + Math.Pow(b.Y - a.Y, 2.0)) / 2.0;
         }
 
-        // El tramo que ocupan sobre el paño las cuatro esquinas del rectángulo BC.
-        private static bool ProyectarSobrePano(Wall2 pano, Point2D b, Point2D c, out double desde, out double hasta)
+        // El tramo que ocupan sobre el paño las cuatro esquinas del rectángulo de esquina a opuesta.
+        private static bool ProyectarSobrePano(Wall2 pano, Point2D esquina, Point2D opuesta, out double desde, out double hasta)
         {
             // Both remaining corners are rebuilt from the two opposite points, so the whole
             // rectangle is projected whatever the panel's angle.
             Point2D[] esquinas = new Point2D[]
             {
-                new Point2D(b.X, b.Y),
-                new Point2D(c.X, b.Y),
-                new Point2D(c.X, c.Y),
-                new Point2D(b.X, c.Y)
+                new Point2D(esquina.X, esquina.Y),
+                new Point2D(opuesta.X, esquina.Y),
+                new Point2D(opuesta.X, opuesta.Y),
+                new Point2D(esquina.X, opuesta.Y)
             };
             // The span is the minimum and maximum Project value over the corners. If Project gives
             // the distance along a panel running +X from the origin, then (0,0)-(1,0.5) yields 0,
