@@ -9,9 +9,9 @@ namespace Annotations
 {
     internal static class CeilingFactory
     {
-        public static Ceiling? CreateCeiling(Document a, IList<CurveLoop> b, ElementId c, ElementId d)
+        public static Ceiling? CreateCeiling(Document doc, IList<CurveLoop> profile, ElementId ceilingTypeId, ElementId levelId)
         {
-            return Ceiling.Create(a, b, c, d);
+            return Ceiling.Create(doc, profile, ceilingTypeId, levelId);
         }
     }
 }

@@ -8,20 +8,20 @@ namespace Annotations
 {
     internal static class FloorFactory
     {
-        public static Floor? CreateFloor(Document a, IList<CurveLoop> b, ElementId c, ElementId d)
+        public static Floor? CreateFloor(Document doc, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId)
         {
-            return Floor.Create(a, b, c, d);
+            return Floor.Create(doc, profile, floorTypeId, levelId);
         }
-        public static Floor? CreateFloorFromLoops(Document a, CurveLoop b, IList<CurveLoop>? c, ElementId d, ElementId e)
+        public static Floor? CreateFloorFromLoops(Document doc, CurveLoop outerLoop, IList<CurveLoop>? extraLoops, ElementId floorTypeId, ElementId levelId)
         {
             // A null outer loop returns null without calling Revit.
-            if (b == null)
+            if (outerLoop == null)
                 return null;
             // The outer loop comes first, then any extra loops in their given order.
-            var loops = new List<CurveLoop> { b };
-            if (c != null)
-                loops.AddRange(c);
-            return CreateFloor(a, loops, d, e);
+            var loops = new List<CurveLoop> { outerLoop };
+            if (extraLoops != null)
+                loops.AddRange(extraLoops);
+            return CreateFloor(doc, loops, floorTypeId, levelId);
         }
     }
 }

@@ -32,132 +32,132 @@ namespace Annotations
             return resultado;
         }
 
-        internal static int ElementIdToInt(this ElementId a)
+        internal static int ElementIdToInt(this ElementId id)
         {
-            return a.IntegerValue;
+            return id.IntegerValue;
         }
-        internal static int WorksetIdToInt(this WorksetId a)
+        internal static int WorksetIdToInt(this WorksetId id)
         {
-            return a.IntegerValue;
+            return id.IntegerValue;
         }
         /// <summary>
         /// Yields nothing for a null tag and skips null and invalid ids; because this is an
         /// iterator, the null check runs on first enumeration, not at the call.
         /// </summary>
-        internal static IEnumerable<ElementId> EnumerateTaggedLocalElementIds(this IndependentTag a)
+        internal static IEnumerable<ElementId> EnumerateTaggedLocalElementIds(this IndependentTag tag)
         {
-            if (a == null)
+            if (tag == null)
                 yield break;
-            foreach (ElementId id in a.GetTaggedLocalElementIds())
+            foreach (ElementId id in tag.GetTaggedLocalElementIds())
             {
                 if (id != null && id != ElementId.InvalidElementId)
                     yield return id;
             }
         }
         /// <summary>
-        /// b selects the bar end, 0 or 1, whose hook orientation is read.
+        /// end selects the bar end, 0 or 1, whose hook orientation is read.
         /// </summary>
-        internal static RebarHookOrientation GetRebarHookOrientation(this Rebar a, int b)
+        internal static RebarHookOrientation GetRebarHookOrientation(this Rebar rebar, int end)
         {
-            return a.GetHookOrientation(b);
+            return rebar.GetHookOrientation(end);
         }
-        internal static long ElementIdToLong(this ElementId a)
+        internal static long ElementIdToLong(this ElementId id)
         {
-            return a.IntegerValue;
+            return id.IntegerValue;
         }
         /// <summary>
         /// The false argument makes the rule case-insensitive, as in all the string rules below.
         /// </summary>
-        internal static FilterRule CreateBeginsWithFilter(ElementId a, string b)
+        internal static FilterRule CreateBeginsWithFilter(ElementId parameterId, string value)
         {
-            return ParameterFilterRuleFactory.CreateBeginsWithRule(a, b, false);
+            return ParameterFilterRuleFactory.CreateBeginsWithRule(parameterId, value, false);
         }
-        internal static FilterRule CreateNotBeginsWithFilter(ElementId a, string b)
+        internal static FilterRule CreateNotBeginsWithFilter(ElementId parameterId, string value)
         {
-            return ParameterFilterRuleFactory.CreateNotBeginsWithRule(a, b, false);
+            return ParameterFilterRuleFactory.CreateNotBeginsWithRule(parameterId, value, false);
         }
-        internal static FilterRule CreateEndsWithFilter(ElementId a, string b)
+        internal static FilterRule CreateEndsWithFilter(ElementId parameterId, string value)
         {
-            return ParameterFilterRuleFactory.CreateEndsWithRule(a, b, false);
+            return ParameterFilterRuleFactory.CreateEndsWithRule(parameterId, value, false);
         }
-        internal static FilterRule CreateContainsFilter(ElementId a, string b)
+        internal static FilterRule CreateContainsFilter(ElementId parameterId, string value)
         {
-            return ParameterFilterRuleFactory.CreateContainsRule(a, b, false);
+            return ParameterFilterRuleFactory.CreateContainsRule(parameterId, value, false);
         }
-        internal static FilterRule CreateNotContainsFilter(ElementId a, string b)
+        internal static FilterRule CreateNotContainsFilter(ElementId parameterId, string value)
         {
-            return ParameterFilterRuleFactory.CreateNotContainsRule(a, b, false);
+            return ParameterFilterRuleFactory.CreateNotContainsRule(parameterId, value, false);
         }
-        internal static FilterRule CreateEqualsFilter(ElementId a, string b)
+        internal static FilterRule CreateEqualsFilter(ElementId parameterId, string value)
         {
-            return ParameterFilterRuleFactory.CreateEqualsRule(a, b, false);
+            return ParameterFilterRuleFactory.CreateEqualsRule(parameterId, value, false);
         }
-        internal static FilterRule CreateNotEqualsFilter(ElementId a, string b)
+        internal static FilterRule CreateNotEqualsFilter(ElementId parameterId, string value)
         {
-            return ParameterFilterRuleFactory.CreateNotEqualsRule(a, b, false);
+            return ParameterFilterRuleFactory.CreateNotEqualsRule(parameterId, value, false);
         }
-        internal static double GetBarModelDiameter(this RebarBarType a)
+        internal static double GetBarModelDiameter(this RebarBarType barType)
         {
-            return a.BarModelDiameter;
+            return barType.BarModelDiameter;
         }
-        internal static double GetBarNominalDiameter(this RebarBarType a)
+        internal static double GetBarNominalDiameter(this RebarBarType barType)
         {
-            return a.BarNominalDiameter;
+            return barType.BarNominalDiameter;
         }
         /// <summary>
         /// The bool is passed as the instance flag; false adds a type parameter.
         /// </summary>
-        internal static FamilyParameter AddLengthParameter(this FamilyManager a, string b, bool c)
+        internal static FamilyParameter AddLengthParameter(this FamilyManager familyManager, string name, bool isInstance)
         {
-            return a.AddParameter(b, GroupTypeId.Geometry, SpecTypeId.Length, c);
+            return familyManager.AddParameter(name, GroupTypeId.Geometry, SpecTypeId.Length, isInstance);
         }
-        internal static FamilyParameter AddMaterialParameter(this FamilyManager a, string b, bool c)
+        internal static FamilyParameter AddMaterialParameter(this FamilyManager familyManager, string name, bool isInstance)
         {
-            return a.AddParameter(b, GroupTypeId.Materials, SpecTypeId.Reference.Material, c);
+            return familyManager.AddParameter(name, GroupTypeId.Materials, SpecTypeId.Reference.Material, isInstance);
         }
-        internal static FamilyParameter AddYesNoParameter(this FamilyManager a, string b, bool c)
+        internal static FamilyParameter AddYesNoParameter(this FamilyManager familyManager, string name, bool isInstance)
         {
-            return a.AddParameter(b, GroupTypeId.Visibility, SpecTypeId.Boolean.YesNo, c);
+            return familyManager.AddParameter(name, GroupTypeId.Visibility, SpecTypeId.Boolean.YesNo, isInstance);
         }
         /// <summary>
         /// Converts a metre value into the asset property's own unit, so 0.5 becomes 500 when that
         /// unit is millimetres.
         /// </summary>
-        internal static double ConvertMetersToAssetUnits(this AssetPropertyDistance a, double b)
+        internal static double ConvertMetersToAssetUnits(this AssetPropertyDistance property, double meters)
         {
-            return UnitUtils.Convert(b, UnitTypeId.Meters, a.GetUnitTypeId());
+            return UnitUtils.Convert(meters, UnitTypeId.Meters, property.GetUnitTypeId());
         }
         /// <summary>
         /// Writes one value to both the nominal and the model diameter.
         /// </summary>
-        internal static void SetBarDiameter(this RebarBarType a, double b)
+        internal static void SetBarDiameter(this RebarBarType barType, double diameter)
         {
-            a.BarNominalDiameter = b;
-            a.BarModelDiameter = b;
+            barType.BarNominalDiameter = diameter;
+            barType.BarModelDiameter = diameter;
         }
-        internal static IEnumerable<LinkElementId> EnumerateTaggedLinkElementIds(this IndependentTag a)
+        internal static IEnumerable<LinkElementId> EnumerateTaggedLinkElementIds(this IndependentTag tag)
         {
             // Yields every id the tag reports, with no filtering.
-            foreach (LinkElementId id in a.GetTaggedElementIds())
+            foreach (LinkElementId id in tag.GetTaggedElementIds())
                 yield return id;
         }
-        internal static Rebar CreateRebarFromCurves(Document a, RebarStyle b, RebarBarType c, RebarHookType? startHook, RebarHookType? endHook, Element d, XYZ e, IList<Curve> f, RebarHookOrientation g, RebarHookOrientation h, bool i, bool j)
+        internal static Rebar CreateRebarFromCurves(Document doc, RebarStyle style, RebarBarType barType, RebarHookType? startHook, RebarHookType? endHook, Element host, XYZ norm, IList<Curve> curves, RebarHookOrientation startHookOrient, RebarHookOrientation endHookOrient, bool useExistingShapeIfPossible, bool createNewShape)
         {
             // Arguments are forwarded in the same order; the two bools follow the hook
             // orientations.
-            return Rebar.CreateFromCurves(a, b, c, startHook, endHook, d, e, f, g, h, i, j);
+            return Rebar.CreateFromCurves(doc, style, barType, startHook, endHook, host, norm, curves, startHookOrient, endHookOrient, useExistingShapeIfPossible, createNewShape);
         }
-        internal static Rebar CreateRebarFromCurvesAndShape(Document a, RebarShape b, RebarBarType c, RebarHookType? startHook, RebarHookType? endHook, Element d, XYZ e, IList<Curve> f, RebarHookOrientation g, RebarHookOrientation h)
+        internal static Rebar CreateRebarFromCurvesAndShape(Document doc, RebarShape rebarShape, RebarBarType barType, RebarHookType? startHook, RebarHookType? endHook, Element host, XYZ norm, IList<Curve> curves, RebarHookOrientation startHookOrient, RebarHookOrientation endHookOrient)
         {
-            return Rebar.CreateFromCurvesAndShape(a, b, c, startHook, endHook, d, e, f, g, h);
+            return Rebar.CreateFromCurvesAndShape(doc, rebarShape, barType, startHook, endHook, host, norm, curves, startHookOrient, endHookOrient);
         }
         /// <summary>
         /// Returns the rebar only when validation succeeds; otherwise it reports the result name
         /// through motivo, deletes any rebar Revit still returned, and returns null.
         /// </summary>
-        internal static Rebar? CreateFreeFormRebar(Document a, RebarBarType b, Element c, IList<IList<Curve>> d, Action<string>? motivo = null)
+        internal static Rebar? CreateFreeFormRebar(Document doc, RebarBarType barType, Element host, IList<IList<Curve>> curves, Action<string>? motivo = null)
         {
-            Rebar rebar = Rebar.CreateFreeForm(a, b, c, d, out RebarFreeFormValidationResult result);
+            Rebar rebar = Rebar.CreateFreeForm(doc, barType, host, curves, out RebarFreeFormValidationResult result);
             if (result == RebarFreeFormValidationResult.Success)
                 return rebar;
             motivo?.Invoke(result.ToString());
@@ -166,7 +166,7 @@ namespace Annotations
                 try
                 {
                     // A failure to delete is swallowed so the caller still gets null.
-                    a.Delete(rebar.Id);
+                    doc.Delete(rebar.Id);
                 }
                 catch
                 {
@@ -174,16 +174,16 @@ namespace Annotations
             }
             return null;
         }
-        internal static SetComparisonResult IntersectPoints(this Curve a, Curve b, out List<XYZ> c)
+        internal static SetComparisonResult IntersectPoints(this Curve a, Curve b, out List<XYZ> puntos)
         {
             // The out list is always created and is filled only when the result is Overlap, so any
             // other result leaves it empty.
-            c = new List<XYZ>();
+            puntos = new List<XYZ>();
             SetComparisonResult result = a.Intersect(b, out IntersectionResultArray results);
             if (result == SetComparisonResult.Overlap && results != null)
             {
                 foreach (IntersectionResult item in results)
-                    c.Add(item.XYZPoint);
+                    puntos.Add(item.XYZPoint);
             }
             return result;
         }

@@ -12,13 +12,13 @@ public sealed class FailurePreprocessor : IFailuresPreprocessor
 {
     public List<string> Errores => _errores;
 
-    public FailureProcessingResult PreprocessFailures(FailuresAccessor a)
+    public FailureProcessingResult PreprocessFailures(FailuresAccessor failuresAccessor)
     {
         bool tieneFallo = false;
-        foreach (FailureMessageAccessor msg in a.GetFailureMessages())
+        foreach (FailureMessageAccessor msg in failuresAccessor.GetFailureMessages())
         {
             if (msg.GetSeverity() == FailureSeverity.Warning)
-                a.DeleteWarning(msg);
+                failuresAccessor.DeleteWarning(msg);
             else
             {
                 tieneFallo = true;

@@ -217,10 +217,10 @@ namespace Floorplan
         /// </summary>
         private sealed class FailureWarningSuppressor : IFailuresPreprocessor
         {
-            public FailureProcessingResult PreprocessFailures(FailuresAccessor a)
+            public FailureProcessingResult PreprocessFailures(FailuresAccessor failuresAccessor)
             {
-                foreach (var f in a.GetFailureMessages())
-                    if (f.GetSeverity() == FailureSeverity.Warning) a.DeleteWarning(f);
+                foreach (var f in failuresAccessor.GetFailureMessages())
+                    if (f.GetSeverity() == FailureSeverity.Warning) failuresAccessor.DeleteWarning(f);
                 return FailureProcessingResult.Continue;
             }
         }

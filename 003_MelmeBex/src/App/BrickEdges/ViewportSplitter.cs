@@ -40,12 +40,12 @@ namespace App.BrickEdges
         /// Returns null on success with datos filled, or a message string with datos left null, so
         /// callers must test the return value before using datos.
         /// </summary>
-        public static string TryPrepareSplit(Document a, Viewport b, out ViewportPlacement datos)
+        public static string TryPrepareSplit(Document doc, Viewport ventana, out ViewportPlacement datos)
         {
             datos = null;
-            var fuente = a.GetElement(b.ViewId) as View;
+            var fuente = doc.GetElement(ventana.ViewId) as View;
             ViewSheet plano;
-            if (fuente == null || (plano = a.GetElement(b.SheetId) as ViewSheet) == null)
+            if (fuente == null || (plano = doc.GetElement(ventana.SheetId) as ViewSheet) == null)
                 return StringTable.GetString548();
             if (fuente.IsTemplate || !Admitidas.Contains(fuente.ViewType))
                 return StringTable.GetString548();
@@ -57,7 +57,7 @@ namespace App.BrickEdges
             ElementId primario = fuente.GetPrimaryViewId();
             View pv;
             if (primario != ElementId.InvalidElementId &&
-                (pv = a.GetElement(primario) as View) != null)
+                (pv = doc.GetElement(primario) as View) != null)
                 ed = pv;
             bool dependiente = ed.CanViewBeDuplicated(ViewDuplicateOption.AsDependent);
             if (!dependiente)
@@ -71,7 +71,7 @@ namespace App.BrickEdges
             if (recorte == null) return StringTable.GetString548();
             // The frame maps crop-box coordinates to sheet coordinates; an invalid frame means no
             // usable mapping, so the view is rejected.
-            var m = BuildViewFrame(b, fuente, recorte.Transform);
+            var m = BuildViewFrame(ventana, fuente, recorte.Transform);
             if (!m.EsValido) return StringTable.GetString548();
 
             double minU, maxU, minV, maxV;
@@ -84,7 +84,7 @@ namespace App.BrickEdges
             }
             else
             {
-                var o = b.GetBoxOutline();
+                var o = ventana.GetBoxOutline();
                 // All four outline corners are inverted because a rotated viewport can swap or
                 // flip the axes; taking the min and max of the four gives the extents in any
                 // orientation.
@@ -102,35 +102,35 @@ namespace App.BrickEdges
             // inverted ones.
             if (!(maxU > minU) || !(maxV > minV)) return StringTable.GetString548();
 
-            datos = new ViewportPlacement(b, fuente, ed, dependiente, plano, recorte, m, minU, maxU, minV, maxV);
+            datos = new ViewportPlacement(ventana, fuente, ed, dependiente, plano, recorte, m, minU, maxU, minV, maxV);
             return null;
         }
 
-        public static ViewportElementIds SplitViewport(Document a, ViewportPlacement b, IList<double> c, SplitOrientation d, string e)
+        public static ViewportElementIds SplitViewport(Document doc, ViewportPlacement datos, IList<double> cortes, SplitOrientation orientacion, string etiquetaParte)
         {
             // k selects the crop-box axis the cuts run across, 0 for X (U) and 1 for Y (V); 1 - k
             // is the axis each piece keeps in full.
-            int k = AxisMath.DominantAxis(b.Mapa, d);
+            int k = AxisMath.DominantAxis(datos.Mapa, orientacion);
             // Minimum interval size: 2 mm in Revit's internal feet (304.8 mm per foot), divided by
             // the frame's length along axis k.
-            double precision = 2.0 / 304.800 / b.Mapa.AxisLength(k);
+            double precision = 2.0 / 304.800 / datos.Mapa.AxisLength(k);
             var piezas = AxisMath.OrientIntervals(
-                AxisMath.BuildIntervals(b.GetMinCoordinate(k), b.GetMaxCoordinate(k), c, precision), b.Mapa, k, d);
-            double desde = b.GetMinCoordinate(1 - k);
-            double hasta = b.GetMaxCoordinate(1 - k);
+                AxisMath.BuildIntervals(datos.GetMinCoordinate(k), datos.GetMaxCoordinate(k), cortes, precision), datos.Mapa, k, orientacion);
+            double desde = datos.GetMinCoordinate(1 - k);
+            double hasta = datos.GetMaxCoordinate(1 - k);
 
             // Center, type, rotation and detail number are read now because the original viewport
             // is deleted before the new ones are placed.
-            var ventana = b.Ventana;
-            var plano = b.Plano;
+            var ventana = datos.Ventana;
+            var plano = datos.Plano;
             var centro = ventana.GetBoxCenter();
             var tipo = ventana.GetTypeId();
             ViewportRotation giro = ventana.Rotation;
             string numero = ventana.get_Parameter(BuiltInParameter.VIEWPORT_DETAIL_NUMBER)?.AsString();
-            var recorteTransform = b.Recorte.Transform;
+            var recorteTransform = datos.Recorte.Transform;
 
             var res = new ViewportElementIds();
-            using (var tr = new Transaction(a, StringTable.GetString549()))
+            using (var tr = new Transaction(doc, StringTable.GetString549()))
             {
                 // Warning handling is attached before Start so it also covers warnings raised
                 // while the transaction runs.
@@ -142,32 +142,32 @@ namespace App.BrickEdges
                     var creadas = new List<View>();
                     // Dependent duplicates are not renamed, so the set of existing names is only
                     // collected when duplicating with detailing.
-                    var nombresUsados = b.ComoDependiente ? null : CollectViewNames(a);
+                    var nombresUsados = datos.ComoDependiente ? null : CollectViewNames(doc);
                     for (int i = 0; i < piezas.Count; i++)
                     {
-                        var fila = a.GetElement(b.Fuente.Duplicate(
-                            b.ComoDependiente ? ViewDuplicateOption.AsDependent
+                        var fila = doc.GetElement(datos.Fuente.Duplicate(
+                            datos.ComoDependiente ? ViewDuplicateOption.AsDependent
                                               : ViewDuplicateOption.WithDetailing)) as View;
                         if (nombresUsados != null)
                             fila.Name = MakeUniqueName(nombresUsados,
-                                string.Format(StringTable.GetString550(), b.Vista.Name, e, creadas.Count + 1));
-                        ApplyCropRange(fila, b, k, piezas[i]);
+                                string.Format(StringTable.GetString550(), datos.Vista.Name, etiquetaParte, creadas.Count + 1));
+                        ApplyCropRange(fila, datos, k, piezas[i]);
                         creadas.Add(fila);
                     }
-                    TrimDatums(a, b, k, piezas, creadas);
-                    HideNewViewers(a, b.Vista, creadas);
+                    TrimDatums(doc, datos, k, piezas, creadas);
+                    HideNewViewers(doc, datos.Vista, creadas);
 
                     // The original viewport is deleted before any new one is placed; on a sheet,
                     // detail numbers must be unique, so this frees its number for the first piece.
-                    a.Delete(ventana.Id);
-                    a.Regenerate();
+                    doc.Delete(ventana.Id);
+                    doc.Regenerate();
 
                     var nuevas = new List<Viewport>();
                     foreach (var v in creadas)
                     {
                         // Every piece is first placed at the original center; the real offsets are
                         // computed only after regeneration, once outlines are up to date.
-                        var ins = Viewport.Create(a, plano.Id, v.Id, centro);
+                        var ins = Viewport.Create(doc, plano.Id, v.Id, centro);
                         if (tipo != ElementId.InvalidElementId && ins.GetTypeId() != tipo)
                             ins.ChangeTypeId(tipo);
                         if (ins.Rotation != giro) ins.Rotation = giro;
@@ -175,7 +175,7 @@ namespace App.BrickEdges
                     }
                     // Only the first piece receives the original detail number.
                     SetDetailNumber(nuevas[0], numero);
-                    a.Regenerate();
+                    doc.Regenerate();
 
                     var delta = new List<(double dx, double dy)>();
                     var huecos = new List<Bounds>();
@@ -186,17 +186,17 @@ namespace App.BrickEdges
                         // onto the original's, so its model content sits exactly where it was
                         // shown before.
                         var cm = BuildViewFrame(nuevas[i], creadas[i], recorteTransform);
-                        double dx = b.Mapa.OriginX - cm.OriginX, dy = b.Mapa.OriginY - cm.OriginY;
+                        double dx = datos.Mapa.OriginX - cm.OriginX, dy = datos.Mapa.OriginY - cm.OriginY;
                         delta.Add((dx, dy));
                         // Bounds are measured after that shift so the spacing calculation sees
                         // where each piece will actually end up.
                         huecos.Add(GetViewportBounds(nuevas[i]).Translate(dx, dy));
-                        limites.Add(AxisMath.EdgeCoordinate(AxisMath.ProjectIntervalBounds(b.Mapa, k, piezas[i], desde, hasta), d));
+                        limites.Add(AxisMath.EdgeCoordinate(AxisMath.ProjectIntervalBounds(datos.Mapa, k, piezas[i], desde, hasta), orientacion));
                     }
                     // ComputeOffsets receives the shifted bounds, each piece's sheet edge
                     // coordinate and a spacing constant, and returns extra per-piece offsets that
                     // pull the pieces apart.
-                    var ajustes = AxisMath.ComputeOffsets(huecos, limites, d, 4.0 / 203.2);
+                    var ajustes = AxisMath.ComputeOffsets(huecos, limites, orientacion, 4.0 / 203.2);
 
                     for (int i = 0; i < nuevas.Count; i++)
                     {
@@ -226,9 +226,9 @@ namespace App.BrickEdges
         /// Names are compared without regard to case, so names that differ only in case count as
         /// taken.
         /// </summary>
-        private static HashSet<string> CollectViewNames(Document a) =>
+        private static HashSet<string> CollectViewNames(Document doc) =>
             new HashSet<string>(
-                new FilteredElementCollector(a).OfClass(typeof(View)).Cast<View>()
+                new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>()
                     .Select(v => v.Name), StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
@@ -236,64 +236,64 @@ namespace App.BrickEdges
         /// found. For example, if the base is taken, the name built with 2 is used if free. The
         /// chosen name is added to the set so later pieces in the same run cannot reuse it.
         /// </summary>
-        private static string MakeUniqueName(HashSet<string> usados, string b)
+        private static string MakeUniqueName(HashSet<string> usados, string nombreBase)
         {
-            string q = b;
-            for (int i = 2; usados.Contains(q); i++) q = string.Format(StringTable.GetString551(), b, i);
+            string q = nombreBase;
+            for (int i = 2; usados.Contains(q); i++) q = string.Format(StringTable.GetString551(), nombreBase, i);
             usados.Add(q);
             return q;
         }
 
-        private static void ApplyCropRange(View a, ViewportPlacement b, int c, Interval d)
+        private static void ApplyCropRange(View vista, ViewportPlacement datos, int eje, Interval pieza)
         {
-            var csm = a.GetCropRegionShapeManager();
+            var csm = vista.GetCropRegionShapeManager();
             // A non-rectangular crop shape is removed first so the rectangular crop box below
             // takes effect.
             if (csm != null && csm.ShapeSet) csm.RemoveCropRegionShape();
 
-            // Only axis c takes the piece's range; the other axis keeps the full extent. For
-            // example, with c = 0 and a piece from 2 to 5, X spans 2..5 and Y spans MinV..MaxV.
-            double i0 = c == 0 ? d.Desde : b.MinU, i1 = c == 0 ? d.Hasta : b.MaxU;
-            double j0 = c == 1 ? d.Desde : b.MinV, j1 = c == 1 ? d.Hasta : b.MaxV;
+            // Only axis eje takes the piece's range; the other axis keeps the full extent. For
+            // example, with eje = 0 and a piece from 2 to 5, X spans 2..5 and Y spans MinV..MaxV.
+            double i0 = eje == 0 ? pieza.Desde : datos.MinU, i1 = eje == 0 ? pieza.Hasta : datos.MaxU;
+            double j0 = eje == 1 ? pieza.Desde : datos.MinV, j1 = eje == 1 ? pieza.Hasta : datos.MaxV;
 
-            a.CropBoxActive = true;
+            vista.CropBoxActive = true;
             // The original transform and Z range are kept, so the piece looks into the same space
             // as the original, only narrower.
-            a.CropBox = new BoundingBoxXYZ
+            vista.CropBox = new BoundingBoxXYZ
             {
-                Transform = b.Recorte.Transform,
-                Min = new XYZ(i0, j0, b.Recorte.Min.Z),
-                Max = new XYZ(i1, j1, b.Recorte.Max.Z)
+                Transform = datos.Recorte.Transform,
+                Min = new XYZ(i0, j0, datos.Recorte.Min.Z),
+                Max = new XYZ(i1, j1, datos.Recorte.Max.Z)
             };
         }
 
-        private static void TrimDatums(Document a, ViewportPlacement b, int c, IReadOnlyList<Interval> d, IReadOnlyList<View> e)
+        private static void TrimDatums(Document doc, ViewportPlacement datos, int eje, IReadOnlyList<Interval> piezas, IReadOnlyList<View> vistas)
         {
-            var marco = b.Recorte.Transform;
+            var marco = datos.Recorte.Transform;
             Transform inverso = marco.Inverse;
             var columnas = new ElementMulticlassFilter(new List<Type>
                 { typeof(Grid), typeof(Level) });
 
             foreach (DatumPlane datum in new FilteredElementCollector(
-                         a, b.Vista.Id).WherePasses(columnas).Cast<DatumPlane>().ToList())
+                         doc, datos.Vista.Id).WherePasses(columnas).Cast<DatumPlane>().ToList())
             {
                 try
                 {
                     // Datums with neither end view-specific in the original view are skipped; only
                     // view-specific extents are copied and trimmed.
-                    if (datum.GetDatumExtentTypeInView(DatumEnds.End0, b.Vista) !=
+                    if (datum.GetDatumExtentTypeInView(DatumEnds.End0, datos.Vista) !=
                             DatumExtentType.ViewSpecific &&
-                        datum.GetDatumExtentTypeInView(DatumEnds.End1, b.Vista) !=
+                        datum.GetDatumExtentTypeInView(DatumEnds.End1, datos.Vista) !=
                             DatumExtentType.ViewSpecific)
                         continue;
-                    var tramos = datum.GetCurvesInView(DatumExtentType.ViewSpecific, b.Vista);
+                    var tramos = datum.GetCurvesInView(DatumExtentType.ViewSpecific, datos.Vista);
                     // Only a datum shown as exactly one straight line is handled.
                     if (tramos.Count != 1 || !(tramos[0] is Line recta)) continue;
 
                     var p0 = inverso.OfPoint(recta.GetEndPoint(0));
                     var p1 = inverso.OfPoint(recta.GetEndPoint(1));
-                    double e0 = c == 0 ? p0.X : p0.Y, e1 = c == 0 ? p1.X : p1.Y;
-                    double altura0 = c == 0 ? p0.Y : p0.X, altura1 = c == 0 ? p1.Y : p1.X;
+                    double e0 = eje == 0 ? p0.X : p0.Y, e1 = eje == 0 ? p1.X : p1.Y;
+                    double altura0 = eje == 0 ? p0.Y : p0.X, altura1 = eje == 0 ? p1.Y : p1.X;
                     // Datums that run more across the other axis than along the split axis are
                     // left as duplicated, since the cuts do not shorten them. This test also
                     // guarantees e1 differs from e0 for the division below.
@@ -303,12 +303,12 @@ namespace App.BrickEdges
                     // to model space.
                     XYZ EnPunto(double v) => marco.OfPoint(p0 + (p1 - p0) * ((v - e0) / (e1 - e0)));
 
-                    for (int i = 0; i < e.Count; i++)
+                    for (int i = 0; i < vistas.Count; i++)
                     {
-                        var fila = e[i];
+                        var fila = vistas[i];
                         try
                         {
-                            var parte = AxisMath.ClipToInterval(e0, e1, b.GetMinCoordinate(c), b.GetMaxCoordinate(c), d[i]);
+                            var parte = AxisMath.ClipToInterval(e0, e1, datos.GetMinCoordinate(eje), datos.GetMaxCoordinate(eje), piezas[i]);
                             // A datum with no overlap with this piece is hidden in that piece's
                             // view, where possible.
                             if (parte == null)
@@ -342,18 +342,18 @@ namespace App.BrickEdges
         }
 
         private static void HideNewViewers(
-            Document a, View b, IEnumerable<View> c)
+            Document doc, View vistaOriginal, IEnumerable<View> vistasNuevas)
         {
             // Viewer markers that belong to the original view, and those belonging to any new
             // view; when either list is empty there is nothing to mirror.
-            var propios = GetViewerIds(b)
-                .Select(a.GetElement).Where(e => e != null).ToList();
-            var heredados = c
+            var propios = GetViewerIds(vistaOriginal)
+                .Select(doc.GetElement).Where(e => e != null).ToList();
+            var heredados = vistasNuevas
                 .SelectMany(v => GetViewerIds(v))
                 .ToList();
             if (propios.Count == 0 || heredados.Count == 0) return;
 
-            foreach (View otra in new FilteredElementCollector(a).OfClass(typeof(View))
+            foreach (View otra in new FilteredElementCollector(doc).OfClass(typeof(View))
                          .Cast<View>())
             {
                 // A view is treated as one that hides the original's markers when at least one of
@@ -363,7 +363,7 @@ namespace App.BrickEdges
                 try
                 {
                     var ocultar = heredados
-                        .Where(id => a.GetElement(id)?.CanBeHidden(otra) == true)
+                        .Where(id => doc.GetElement(id)?.CanBeHidden(otra) == true)
                         .ToList();
                     if (ocultar.Count > 0) otra.HideElements(ocultar);
                 }
@@ -374,17 +374,17 @@ namespace App.BrickEdges
             }
         }
 
-        private static IList<ElementId> GetViewerIds(View a) =>
-            a.GetDependentElements(new ElementCategoryFilter(BuiltInCategory.OST_Viewers));
+        private static IList<ElementId> GetViewerIds(View vista) =>
+            vista.GetDependentElements(new ElementCategoryFilter(BuiltInCategory.OST_Viewers));
 
-        private static void SetDetailNumber(Viewport a, string numero)
+        private static void SetDetailNumber(Viewport ventana, string numero)
         {
             // Null or empty numbers leave the viewport's own number in place; an unwritable
             // parameter is skipped, and a failure is logged rather than thrown.
             if (string.IsNullOrEmpty(numero)) return;
             try
             {
-                var p = a.get_Parameter(BuiltInParameter.VIEWPORT_DETAIL_NUMBER);
+                var p = ventana.get_Parameter(BuiltInParameter.VIEWPORT_DETAIL_NUMBER);
                 if (p != null && !p.IsReadOnly) p.Set(numero);
             }
             catch (Exception ex)
@@ -393,16 +393,16 @@ namespace App.BrickEdges
             }
         }
 
-        private static Bounds GetViewportBounds(Viewport a)
+        private static Bounds GetViewportBounds(Viewport ventana)
         {
-            var o = a.GetBoxOutline();
+            var o = ventana.GetBoxOutline();
             var caja = new Bounds(o.MinimumPoint.X, o.MinimumPoint.Y,
                                o.MaximumPoint.X, o.MaximumPoint.Y);
             try
             {
                 // The title label outline is merged in so spacing accounts for the label as well
                 // as the box; if it cannot be read, the box alone is used.
-                var rotulo = a.GetLabelOutline();
+                var rotulo = ventana.GetLabelOutline();
                 if (rotulo != null && !rotulo.IsEmpty)
                     caja = caja.Union(new Bounds(rotulo.MinimumPoint.X, rotulo.MinimumPoint.Y,
                                             rotulo.MaximumPoint.X, rotulo.MaximumPoint.Y));

@@ -412,9 +412,9 @@ namespace App.BrickEdges
         /// </summary>
         private sealed class FailureWarningSuppressor : IFailuresPreprocessor
         {
-            public FailureProcessingResult PreprocessFailures(FailuresAccessor a)
+            public FailureProcessingResult PreprocessFailures(FailuresAccessor failuresAccessor)
             {
-                try { a.DeleteAllWarnings(); }
+                try { failuresAccessor.DeleteAllWarnings(); }
                 catch (Exception ex) { Diagnostics2.ErrorLogger.LogException(StringTable.GetString764(), StringTable.CachedText7999(), ex); }
                 return FailureProcessingResult.Continue;
             }
