@@ -1078,9 +1078,9 @@ namespace MelmeBex.Helpers.Encofra
                 UV UVde(double na, double nb) => alongU
                     ? new UV(u0c + dU * na, v0c + dV * nb)
                     : new UV(u0c + dU * nb, v0c + dV * na);
-                XYZ Pt(double a, double b)
+                XYZ Pt(double na, double nb)
                 {
-                    UV uv = UVde(a, b);
+                    UV uv = UVde(na, nb);
                     try { return f.IsInside(uv) ? f.Evaluate(uv) : null; } catch { return null; }
                 }
 
@@ -2290,9 +2290,9 @@ namespace MelmeBex.Helpers.Encofra
                     ? new UV(u0c + dU * na, v0c + dV * nb)
                     : new UV(u0c + dU * nb, v0c + dV * na);
                 // Punto sobre la superficie de la cara, o null si cae fuera.
-                XYZ Pt(double a, double b)
+                XYZ Pt(double na, double nb)
                 {
-                    UV uv = UVde(a, b);
+                    UV uv = UVde(na, nb);
                     try { return bf.IsInside(uv) ? bf.Evaluate(uv) : null; } catch { return null; }
                 }
 

@@ -97,7 +97,7 @@ namespace MelmeBex.Helpers.Encofra
         private DirectShape DS(Solid s, PiezaEncofrado pieza, string subtipo = null, DimensionesPieza? dims = null)
             => _writer.Crear(s, pieza, subtipo, dims, null, null);
 
-        public void SetExternalEvent(ExternalEvent e) => _externalEvent = e;
+        public void SetExternalEvent(ExternalEvent externalEvent) => _externalEvent = externalEvent;
 
         /// <summary>
         /// Runs on the caller's thread: claims the busy flag, captures the request and raises the

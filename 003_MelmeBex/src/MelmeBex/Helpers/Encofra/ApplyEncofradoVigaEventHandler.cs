@@ -1753,10 +1753,10 @@ namespace MelmeBex.Helpers.Encofra
         /// <summary>
         /// Altura de un costado curvo: la de la cara vertical más cercana a su punto medio.
         /// </summary>
-        private (double zLo, double zHi) AlturaLado(Solid solido, LadoCurvo c, double zBot, double zTop)
+        private (double zLo, double zHi) AlturaLado(Solid solido, LadoCurvo curvo, double zBot, double zTop)
         {
             // Sample at the side's midpoint and at mid-height.
-            var muestra = A3(c.Punto(c.Longitud * 0.5), (zBot + zTop) * 0.5);
+            var muestra = A3(curvo.Punto(curvo.Longitud * 0.5), (zBot + zTop) * 0.5);
             Face cara = null;
             // Only faces within 0.05 ft of the sample count.
             double mejor = 0.05;
@@ -1792,10 +1792,10 @@ namespace MelmeBex.Helpers.Encofra
 
         /// <summary>Vanos libres de un lado curvo: se muestrea cada 0,05 ft y se descartan
         /// los tramos dentro de columnas; con selección delimitada se recortan a ella.</summary>
-        private List<Tramo> TramosCurva(LadoCurvo c, double y)
+        private List<Tramo> TramosCurva(LadoCurvo curvo, double y)
         {
             // Free spans of a curved side, as distances along its curve at offset y.
-            double largo = c.Longitud;
+            double largo = curvo.Longitud;
             var res = new List<Tramo>();
             if (largo < TOL) return res;
             // One sample every 0.05 ft, between 20 and 4000 samples; a 10 ft side gives 200.
@@ -1812,7 +1812,7 @@ namespace MelmeBex.Helpers.Encofra
                     bool dentro = false;
                     if (k <= n)
                     {
-                        var p = c.En(largo * k / n, y);
+                        var p = curvo.En(largo * k / n, y);
                         dentro = p.X > bb.Min.X && p.X < bb.Max.X && p.Y > bb.Min.Y && p.Y < bb.Max.Y;
                     }
                     if (dentro && ini < 0) ini = k;
@@ -1840,7 +1840,7 @@ namespace MelmeBex.Helpers.Encofra
                     })
                     {
                         // Corner parameters are clamped to the curve.
-                        double par = Math.Max(0, Math.Min(largo, RepartoViga.Parametro(c, esq)));
+                        double par = Math.Max(0, Math.Min(largo, RepartoViga.Parametro(curvo, esq)));
                         lo = Math.Min(lo, par);
                         hi = Math.Max(hi, par);
                     }

@@ -1470,23 +1470,23 @@ namespace MelmeBex.Helpers.Encofra
         /// El anillo de una cara curva entre dos distancias a la pared y dos posiciones a lo
         /// largo de ella, extruido en vertical.
         /// </summary>
-        private Solid AnilloCurvo(CaraCurva c, double n0, double n1, double s0, double s1, double z, double alto)
+        private Solid AnilloCurvo(CaraCurva curva, double n0, double n1, double s0, double s1, double z, double alto)
         {
             try
             {
                 // Offsets are radial: with an outward normal they add to the radius, with an
                 // inward one they subtract. A radius of 1e-4 ft or less gives no ring.
-                double rA = c.R + c.Signo * n0;
-                double rB = c.R + c.Signo * n1;
+                double rA = curva.R + curva.Signo * n0;
+                double rB = curva.R + curva.Signo * n1;
                 double r0 = Math.Min(rA, rB);
                 double r1 = Math.Max(rA, rB);
                 if (r0 <= 1e-4) return null;
 
                 // Arc length becomes angle through s/R. Example: R 2 ft and s 3.14 ft give an
                 // angle π/2 past A0.
-                double angIni = c.A0 + s0 / c.R;
-                double angFin = c.A0 + s1 / c.R;
-                var centro = new XYZ(c.C.X, c.C.Y, z);
+                double angIni = curva.A0 + s0 / curva.R;
+                double angFin = curva.A0 + s1 / curva.R;
+                var centro = new XYZ(curva.C.X, curva.C.Y, z);
                 Curve exterior = Arc.Create(centro, r1, angIni, angFin, XYZ.BasisX, XYZ.BasisY);
                 Curve interior = Arc.Create(centro, r0, angIni, angFin, XYZ.BasisX, XYZ.BasisY);
                 // Loop order: outer arc forward, across at the end, inner arc backward, back

@@ -203,7 +203,7 @@ namespace MelmeBex.Helpers.Encofra
         /// Extruye un tramo con su sección real: un sector de corona si el lado es
         /// un arco, o el contorno poligonal del tramo en otro caso.
         /// </summary>
-        public static Solid Extruir(LadoCurvo c,
+        public static Solid Extruir(LadoCurvo curvo,
             double s0, double s1, double y0, double y1,
             double z, double alto,
             ElementId materialId)
@@ -212,24 +212,24 @@ namespace MelmeBex.Helpers.Encofra
             {
                 CurveLoop lazo;
 
-                if (c.EsArco)
+                if (curvo.EsArco)
                 {
                     // Depths are added to the radius on a convex side and subtracted on a concave
                     // one. With Radio 10, y0 1 and y1 1.5, convex gives 11 and 11.5 while concave
                     // gives 8.5 and 9. In both cases rInt exceeds rExt only when y1 is greater
                     // than y0; otherwise the method returns null.
-                    double rExt = c.Convexo ? c.Radio + y0 : c.Radio - y1;
-                    double rInt = c.Convexo ? c.Radio + y1 : c.Radio - y0;
+                    double rExt = curvo.Convexo ? curvo.Radio + y0 : curvo.Radio - y1;
+                    double rInt = curvo.Convexo ? curvo.Radio + y1 : curvo.Radio - y0;
 
                     if (rExt <= 0.0001 || rInt - rExt <= 0.0001) return null;
 
-                    double a0 = c.Angulo(s0), a1 = c.Angulo(s1);
+                    double a0 = curvo.Angulo(s0), a1 = curvo.Angulo(s1);
                     // The angles are sorted so both arcs run counterclockwise from ang0 to ang1 in
                     // the XY plane, whatever the order of s0 and s1.
                     double ang0 = Math.Min(a0, a1), ang1 = Math.Max(a0, a1);
                     if (ang1 - ang0 <= 1e-6) return null;
 
-                    XYZ centro = new XYZ(c.Centro.X, c.Centro.Y, z);
+                    XYZ centro = new XYZ(curvo.Centro.X, curvo.Centro.Y, z);
 
                     Curve exterior = Arc.Create(centro, rInt, ang0, ang1, XYZ.BasisX, XYZ.BasisY);
                     Curve interior = Arc.Create(centro, rExt, ang0, ang1, XYZ.BasisX, XYZ.BasisY);
@@ -249,8 +249,8 @@ namespace MelmeBex.Helpers.Encofra
                     // For a non-arc stretch, the outline comes from Contorno with a tolerance of a
                     // two-hundredth of the side length, never under 0.02: length 10 gives 0.05 and
                     // length 2 gives 0.02.
-                    Punto2[] puntos = c.Contorno(s0, s1, y0, y1,
-                        Math.Max(c.Longitud / 200.0, 0.02));
+                    Punto2[] puntos = curvo.Contorno(s0, s1, y0, y1,
+                        Math.Max(curvo.Longitud / 200.0, 0.02));
 
                     List<Curve> lineas = new List<Curve>();
 

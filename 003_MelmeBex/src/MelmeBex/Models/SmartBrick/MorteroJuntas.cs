@@ -56,10 +56,10 @@ public static class MorteroJuntas
         }
 
         // Mortero entre hiladas consecutivas, en los tramos que las dos hiladas tienen en común.
-        for (int a = 0; a + 1 < hiladas.Count; a++)
+        for (int i = 0; i + 1 < hiladas.Count; i++)
         {
-            var baja = hiladas[a];
-            var alta = hiladas[a + 1];
+            var baja = hiladas[i];
+            var alta = hiladas[i + 1];
             double z0 = baja.Max(l => l.MaxZ);
             double z1 = alta.Min(l => l.MinZ);
             if (z1 - z0 < 0.001) continue; // Se tocan: no queda hueco que rellenar.
@@ -203,19 +203,19 @@ public static class MorteroJuntas
             // Each box spans the strip and the course's full height. Example with a limit of
             // 0.015: a free gap of 0.01 on a face strip becomes a head joint, while a free 0.5 m
             // on that strip is dropped.
-            foreach (var (a, b) in cajas)
-                yield return new JuntaMortero(new CajaMuro(a, b, ta, tb, z0, z1), tipo, cara0, cara1);
+            foreach (var (desde, hasta) in cajas)
+                yield return new JuntaMortero(new CajaMuro(desde, hasta, ta, tb, z0, z1), tipo, cara0, cara1);
         }
     }
 
     private static List<double> Cortes(IEnumerable<double> valores, double min, double max)
     {
         // Keeps values strictly inside the bounds, adds both bounds and sorts.
-        var c = valores.Where(v => v > min + Tol && v < max - Tol).Append(min).Append(max).OrderBy(v => v).ToList();
+        var ordenados = valores.Where(v => v > min + Tol && v < max - Tol).Append(min).Append(max).OrderBy(v => v).ToList();
         var r = new List<double>();
         // A value within 0.00001 of the last kept cut is dropped, so near-duplicate brick ends
         // produce no sliver cells.
-        foreach (double v in c) if (r.Count == 0 || v - r[r.Count - 1] > 0.00001) r.Add(v);
+        foreach (double v in ordenados) if (r.Count == 0 || v - r[r.Count - 1] > 0.00001) r.Add(v);
         return r;
     }
 }

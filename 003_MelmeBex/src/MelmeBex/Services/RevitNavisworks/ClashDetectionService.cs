@@ -234,7 +234,7 @@ namespace MelmeBex.Services.RevitNavisworks
         }
 
         /// <summary>Elementos de B cuya caja (ampliada por la tolerancia) toca la de A.</summary>
-        private ICollection<ElementId> Candidatos(Element a, BoundingBoxXYZ cajaA,
+        private ICollection<ElementId> Candidatos(Element elementoA, BoundingBoxXYZ cajaA,
                                                   IList<ElementId> idsB, double tolerancia)
         {
             try
@@ -251,7 +251,7 @@ namespace MelmeBex.Services.RevitNavisworks
             }
             catch (Exception ex)
             {
-                Helpers.RevitNavisworks.RevitNavisworksLogger.Info($"Filtro rápido sobre {a.Id.ElementIdToLong()}: {ex.Message}");
+                Helpers.RevitNavisworks.RevitNavisworksLogger.Info($"Filtro rápido sobre {elementoA.Id.ElementIdToLong()}: {ex.Message}");
                 // An empty list makes the caller skip this A element.
                 return new List<ElementId>();
             }
