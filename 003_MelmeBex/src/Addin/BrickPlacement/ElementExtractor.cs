@@ -138,7 +138,7 @@ internal class ElementExtractor
     /// Comments parameter can be returned, and only if it is writable text. A null first element
     /// throws, and the catch returns an empty list.
     /// </summary>
-    public static List<Parameter> GetElementsByCategoryNames(Document doc, List<Element> elements)
+    public static List<Parameter> GetCommonWritableTextParameters(Document doc, List<Element> elements)
     {
         try
         {
@@ -419,7 +419,7 @@ internal class ElementExtractor
     /// Splits grids into horizontal and vertical lists by the direction of each grid curve at its
     /// midpoint. Grids without a curve, or that throw, are left out of both lists.
     /// </summary>
-    public static (List<Grid> gridsHorizontal, List<Grid> gridsVertical) GetSortedCategoryNames(List<Grid> grids)
+    public static (List<Grid> gridsHorizontal, List<Grid> gridsVertical) SplitGridsByDirection(List<Grid> grids)
     {
         List<Grid> horizontal = new List<Grid>();
         List<Grid> vertical = new List<Grid>();

@@ -139,18 +139,18 @@ namespace Addin.BrickPlacement
 
                 // Both groups must be non-empty, because every label pairs one name from each. A
                 // project with grids running in only one direction stops at the next check.
-                var (classificadasV, classificadasH) = ElementExtractor.GetSortedCategoryNames(beams);
+                var (classificadasH, classificadasV) = ElementExtractor.SplitGridsByDirection(beams);
 
-                if (!classificadasV.Any() || !classificadasH.Any())
+                if (!classificadasH.Any() || !classificadasV.Any())
                 {
-                    TaskDialog.Show("Erro", StringTable.PooledString5774() + string.Format(StringTable.PooledString5775(), classificadasV.Count) + string.Format(StringTable.PooledString5776(), classificadasH.Count), TaskDialogCommonButtons.Ok);
+                    TaskDialog.Show("Erro", StringTable.PooledString5774() + string.Format(StringTable.PooledString5775(), classificadasH.Count) + string.Format(StringTable.PooledString5776(), classificadasV.Count), TaskDialogCommonButtons.Ok);
                     return;
                 }
 
                 // ========================================================================
                 // 5. CALCULAR NOMES PELOS EIXOS
                 // ========================================================================
-                ErrorLogger.LogException(StringTable.DecodedString268(), string.Format(StringTable.PooledString5777(), classificadasV.Count, classificadasH.Count));
+                ErrorLogger.LogException(StringTable.DecodedString268(), string.Format(StringTable.PooledString5777(), classificadasH.Count, classificadasV.Count));
 
                 // Only the location of each parsed element is passed on, boxed as object. Row i of
                 // the result therefore matches parsedElements[i], and the write loop depends on
@@ -165,8 +165,8 @@ namespace Addin.BrickPlacement
 
                 var novosNomes = ElementExtractor.BuildGridDimensionRows(
                     virtualInputs,
-                    classificadasV,
                     classificadasH,
+                    classificadasV,
                     !skipComposite
                 );
 

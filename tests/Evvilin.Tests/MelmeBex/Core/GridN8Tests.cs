@@ -22,7 +22,7 @@ namespace Evvilin.Tests.MelmeBex.Core
                 new Grid { Name = "sin curva" },
             };
 
-            var (horizontales, verticales) = ElementExtractor.GetSortedCategoryNames(grids);
+            var (horizontales, verticales) = ElementExtractor.SplitGridsByDirection(grids);
             Assert.Equal(new[] { "A", "B" }, horizontales.ConvertAll(g => g.Name));
             Assert.Equal(new[] { "1", "2" }, verticales.ConvertAll(g => g.Name));
 

@@ -815,7 +815,7 @@ namespace MelmeBex.UI.Views
                         .ToList();
 
                     // Obtener parámetros de los elementos seleccionados
-                    var selectedParams = ElementExtractor.GetElementsByCategoryNames(PushButton.doc, selectedElements);
+                    var selectedParams = ElementExtractor.GetCommonWritableTextParameters(PushButton.doc, selectedElements);
 
                     // Used when the cache holds nothing: the names of the parameters
                     // ElementExtractor returns for the ticked categories' elements, without
@@ -1541,7 +1541,7 @@ namespace MelmeBex.UI.Views
 
                 // Deconstructs the result into two lists; the sheets label the first "H" and the
                 // second "V".
-                var (gridsH, gridsV) = ElementExtractor.GetSortedCategoryNames(allGrids);
+                var (gridsH, gridsV) = ElementExtractor.SplitGridsByDirection(allGrids);
 
                 var sfd = new Microsoft.Win32.SaveFileDialog
                 {
