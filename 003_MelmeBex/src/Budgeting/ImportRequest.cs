@@ -54,14 +54,14 @@ namespace Budgeting
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
         private Vertex3D? mna;
 
-        public ImportRequest(InterpolatedSurface a, SurfaceSource b, bool c, string d)
+        public ImportRequest(InterpolatedSurface terreno, SurfaceSource origen, bool coordenadasReales, string fuente)
         {
             // The four constructor inputs go into readonly fields exposed only through getters, so
             // they cannot change once the request exists. Null arguments are stored as given.
-            mmr = a;
-            mms = b;
-            mmt = c;
-            mmu = d;
+            mmr = terreno;
+            mms = origen;
+            mmt = coordenadasReales;
+            mmu = fuente;
         }
 
         public InterpolatedSurface Terreno { get => mmr; }

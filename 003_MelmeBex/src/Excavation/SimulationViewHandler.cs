@@ -67,7 +67,7 @@ namespace Excavation
         /// <summary>
         /// Stores the frame and settings that ApplyFrame will read on the next Execute.
         /// </summary>
-        public void QueueApplyFrame(SimulationFrame a, SimulationSettings b) { _pendingFrame = a; _settings = b; _pendingAction = ViewAction.ApplyFrame; IsReady = false; }
+        public void QueueApplyFrame(SimulationFrame frame, SimulationSettings settings) { _pendingFrame = frame; _settings = settings; _pendingAction = ViewAction.ApplyFrame; IsReady = false; }
         public void QueueRestoreView() { _pendingAction = ViewAction.RestoreView; IsReady = false; }
         /// <summary>
         /// This overload stores activities for WriteParams and queues that action. Only the int

@@ -42,34 +42,34 @@ namespace Finishes
         /// <summary>
         /// Clave del Room: el campo Number y, si hay nombre, «Number + separador + Name».
         /// </summary>
-        public static string GetRoomLabel(Room a)
+        public static string GetRoomLabel(Room room)
         {
-            if (a == null) return string.Empty;
+            if (room == null) return string.Empty;
             try
             {
-                string d = a.Number?.Trim() ?? string.Empty;
+                string numero = room.Number?.Trim() ?? string.Empty;
                 // The name comes from the ROOM_NAME parameter and falls back to Room.Name only
                 // when that parameter or its value is null; a parameter holding an empty string
                 // gives an empty name and skips the fallback.
-                string l = a.get_Parameter(BuiltInParameter.ROOM_NAME)?.AsString()?.Trim() ?? a.Name?.Trim() ?? string.Empty;
+                string nombre = room.get_Parameter(BuiltInParameter.ROOM_NAME)?.AsString()?.Trim() ?? room.Name?.Trim() ?? string.Empty;
                 // Example: number " 101 " and name "Kitchen" give "101", the separator string,
                 // then "Kitchen"; with an empty number only "Kitchen" is returned, and with both
                 // empty the result is empty.
-                if (d.Length > 0 && l.Length > 0) return d + StringTable.GetString1370() + l;
-                return d.Length > 0 ? d : l;
+                if (numero.Length > 0 && nombre.Length > 0) return numero + StringTable.GetString1370() + nombre;
+                return numero.Length > 0 ? numero : nombre;
             }
             catch { return string.Empty; }
         }
 
         /// <summary>¿El elemento ya trae AMBIENTE (= quedó asociado a un ambiente de acabado)?</summary>
-        public static bool HasFinishMark(Element a)
+        public static bool HasFinishMark(Element elemento)
         {
             try
             {
                 // Checks the same parameter name that StoreFinishParams writes first; a missing
                 // parameter, no value or whitespace-only text all count as unmarked, and a null
                 // element ends as false through the null-conditional.
-                Parameter p = a?.LookupParameter(StringTable.GetString1237());
+                Parameter p = elemento?.LookupParameter(StringTable.GetString1237());
                 return p != null && p.HasValue && !string.IsNullOrWhiteSpace(p.AsString());
             }
             catch { return false; }
@@ -79,37 +79,37 @@ namespace Finishes
         /// ¿Es un «acabado»? Muro, piso, cielo o DirectShape que ya trae AMBIENTE o CLAVE
         /// de Room, o cuyo Mark o nombre de tipo llevan el prefijo de acabados.
         /// </summary>
-        public static bool IsFinishElement(Element a)
+        public static bool IsFinishElement(Element elemento)
         {
-            if (a == null) return false;
+            if (elemento == null) return false;
             // Any other element class is rejected before any parameter or storage lookup, so the
             // prefix tests below only ever run on these four kinds.
-            if (!(a is Wall || a is Floor || a is Ceiling || a is DirectShape)) return false;
+            if (!(elemento is Wall || elemento is Floor || elemento is Ceiling || elemento is DirectShape)) return false;
             // ReadRoomKey returns null when no schema with this GUID is available, so on such
             // documents only the parameter test and the prefix checks can match.
-            if (HasFinishMark(a) || ReadRoomKey(a) != null) return true;            // ya es acabado y lleva su AMBIENTE
+            if (HasFinishMark(elemento) || ReadRoomKey(elemento) != null) return true;            // ya es acabado y lleva su AMBIENTE
             try
             {
-                Parameter pt = a.get_Parameter(BuiltInParameter.ALL_MODEL_MARK);
+                Parameter pt = elemento.get_Parameter(BuiltInParameter.ALL_MODEL_MARK);
                 // Prefix comparisons are ordinal and case-sensitive; a null Mark gives null from
                 // AsString, which does not equal true, so the check falls through to the type-name
                 // test.
                 if (pt != null && pt.AsString()?.StartsWith(StringTable.GetString1235(), System.StringComparison.Ordinal) == true) return true;   // su Mark es de acabados
                 // An element without a type gives an invalid type id, GetElement returns null and
                 // the method returns false.
-                Element et = a.Document.GetElement(a.GetTypeId());
+                Element et = elemento.Document.GetElement(elemento.GetTypeId());
                 return et?.Name?.StartsWith(StringTable.GetString462(), System.StringComparison.Ordinal) == true;      // nombre de tipo de acabados
             }
             catch { return false; }
         }
 
         /// <summary>Mark para PISO/MURO/CIELO: el UniqueId del Room con su prefijo.</summary>
-        public static string GetRoomUniqueKey(Room a) => StringTable.GetCachedString6291() + a.UniqueId;
+        public static string GetRoomUniqueKey(Room room) => StringTable.GetCachedString6291() + room.UniqueId;
 
         /// <summary>
         /// Mark de un elemento desacoplado (zócalo/moldura): el Id del elemento y un sufijo, con su prefijo.
         /// </summary>
-        public static string BuildLinkKey(ElementId a, string b) => StringTable.GetCachedString6292() + ModelExtensions.ElementIdToLong(a).ToString() + StringTable.GetString459() + b;
+        public static string BuildLinkKey(ElementId elementoId, string sufijo) => StringTable.GetCachedString6292() + ModelExtensions.ElementIdToLong(elementoId).ToString() + StringTable.GetString459() + sufijo;
 
         /// <summary>
         /// Schema que guarda, dentro de los propios elementos del modelo, la CLAVE
@@ -125,38 +125,38 @@ namespace Finishes
         /// </summary>
         private static Schema GetOrCreateSchema()
         {
-            Schema a = Schema.Lookup(EsquemaGuid);
-            if (a != null) return a;
-            SchemaBuilder b = new SchemaBuilder(EsquemaGuid);
-            b.SetSchemaName(StringTable.LookupString6293());
-            b.SetReadAccessLevel(AccessLevel.Public);
-            b.SetWriteAccessLevel(AccessLevel.Public);
-            b.AddSimpleField(StringTable.LookupString6294(), typeof(string));
-            return b.Finish();
+            Schema schema = Schema.Lookup(EsquemaGuid);
+            if (schema != null) return schema;
+            SchemaBuilder builder = new SchemaBuilder(EsquemaGuid);
+            builder.SetSchemaName(StringTable.LookupString6293());
+            builder.SetReadAccessLevel(AccessLevel.Public);
+            builder.SetWriteAccessLevel(AccessLevel.Public);
+            builder.AddSimpleField(StringTable.LookupString6294(), typeof(string));
+            return builder.Finish();
         }
 
         /// <summary>Graba la CLAVE del Room de origen como entidad del elemento.</summary>
-        public static void StoreRoomKey(Element a, string b)
+        public static void StoreRoomKey(Element elemento, string clave)
         {
             // A null element or an empty key writes nothing, so this method never overwrites an
             // existing entity with an empty value.
-            if (a == null || string.IsNullOrEmpty(b)) return;
+            if (elemento == null || string.IsNullOrEmpty(clave)) return;
             try
             {
                 Schema s = GetOrCreateSchema();
                 // A new entity replaces any entity of the same schema already on the element, so
                 // each element holds one key, the latest one written.
                 Entity e = new Entity(s);
-                e.Set(s.GetField(StringTable.LookupString6294()), b);
+                e.Set(s.GetField(StringTable.LookupString6294()), clave);
                 // SetEntity changes the document and needs an open transaction; without one the
                 // exception is caught and logged, and the element keeps its previous key.
-                a.SetEntity(e);
+                elemento.SetEntity(e);
             }
             catch (System.Exception ex) { ErrorLogger.LogException(StringTable.DecodedString259(), StringTable.LookupString6295(), ex); }
         }
 
         /// <summary>Lee la CLAVE guardada en la entidad del elemento, o null si no trae.</summary>
-        public static string ReadRoomKey(Element a)
+        public static string ReadRoomKey(Element elemento)
         {
             try
             {
@@ -167,7 +167,7 @@ namespace Finishes
                 // GetEntity on an element without this schema's data returns an invalid entity,
                 // which the IsValid test turns into null; a null element throws and the catch
                 // returns null.
-                Entity e = a.GetEntity(s);
+                Entity e = elemento.GetEntity(s);
                 if (e == null || !e.IsValid()) return null;
                 string v = e.Get<string>(s.GetField(StringTable.LookupString6294()));
                 // An empty stored string is reported as null, the same as no key, so callers can
@@ -181,29 +181,29 @@ namespace Finishes
         /// Escribe los tres parámetros del acabado (AMBIENTE / ACABADO / NIVEL). NIVEL
         /// SIEMPRE se escribe (aunque "") para limpiar valores viejos.
         /// </summary>
-        public static void StoreFinishParams(Element a, string b, string c, string d)
+        public static void StoreFinishParams(Element elemento, string superficie, string etiquetaAmbiente, string nivel)
         {
-            if (a == null) return;
+            if (elemento == null) return;
             // Each value goes through SetTextParameter, which writes empty text for null, so
             // passing null clears a parameter instead of skipping it; a missing, read-only or
             // non-text parameter is skipped silently.
-            FinishHelpers.SetTextParameter(a, StringTable.GetString1237(), b);
-            FinishHelpers.SetTextParameter(a, StringTable.GetString1252(), c);
-            FinishHelpers.SetTextParameter(a, StringTable.GetString1253(), d);
+            FinishHelpers.SetTextParameter(elemento, StringTable.GetString1237(), superficie);
+            FinishHelpers.SetTextParameter(elemento, StringTable.GetString1252(), etiquetaAmbiente);
+            FinishHelpers.SetTextParameter(elemento, StringTable.GetString1253(), nivel);
         }
 
         // Sobrecarga cómoda: usa la CLAVE del Room y el nivel del elemento.
-        public static void StoreRoomInfo(Element a, string b, Room c, Document d) => FinishHelpers.StoreFinishParams(a, b, FinishHelpers.GetRoomLabel(c), FinishHelpers.GetLevelName(a, d));
+        public static void StoreRoomInfo(Element elemento, string superficie, Room room, Document doc) => FinishHelpers.StoreFinishParams(elemento, superficie, FinishHelpers.GetRoomLabel(room), FinishHelpers.GetLevelName(elemento, doc));
 
         /// <summary>Nombre del nivel del elemento, o cadena vacía.</summary>
-        public static string GetLevelName(Element a, Document b)
+        public static string GetLevelName(Element elemento, Document doc)
         {
-            if (a == null || b == null) return string.Empty;
+            if (elemento == null || doc == null) return string.Empty;
             try
             {
                 // Elements with no level carry an invalid LevelId, GetElement returns null and the
                 // result is empty; a null level name also becomes empty text.
-                Level lv = b.GetElement(a.LevelId) as Level;
+                Level lv = doc.GetElement(elemento.LevelId) as Level;
                 return (lv != null ? lv.Name?.Trim() : null) ?? string.Empty;
             }
             catch { return string.Empty; }
@@ -211,30 +211,30 @@ namespace Finishes
 
 
         // Escribe el valor en el parámetro numérico si existe y admite escritura.
-        public static void SetHeightParameter(Element a, double b)
+        public static void SetHeightParameter(Element elemento, double largo)
         {
             try
             {
                 // Looks up the parameter by the same name that ParameterSetup registers as the
                 // length parameter on generic models; the value is in the document's internal
                 // length units, since Parameter.Set stores doubles unconverted.
-                Parameter p = a?.LookupParameter(StringTable.LookupString6296());
+                Parameter p = elemento?.LookupParameter(StringTable.LookupString6296());
                 // Only a writable Double parameter is set, so on elements without it the call does
                 // nothing and throws nothing.
-                if (p != null && !p.IsReadOnly && p.StorageType == StorageType.Double) p.Set(b);
+                if (p != null && !p.IsReadOnly && p.StorageType == StorageType.Double) p.Set(largo);
             }
             catch (System.Exception ex) { ErrorLogger.LogException(StringTable.DecodedString259(), StringTable.LookupString6297(), ex); }
         }
 
         // Escritura defensiva en un parámetro de texto (StorageType String).
-        private static void SetTextParameter(Element a, string b, string c)
+        private static void SetTextParameter(Element elemento, string nombre, string valor)
         {
             try
             {
                 // A null element throws here, and the catch logs it instead of passing it on.
-                var p = a.LookupParameter(b);
+                var p = elemento.LookupParameter(nombre);
                 if (p != null && !p.IsReadOnly && p.StorageType == StorageType.String)
-                    p.Set(c ?? string.Empty);
+                    p.Set(valor ?? string.Empty);
             }
             catch (Exception ex) { ErrorLogger.LogException(StringTable.DecodedString259(), StringTable.LookupString6298(), ex); }
         }

@@ -25,53 +25,53 @@ namespace Addin.BrickPlacement
     public class JsonFileHelper
     {
         /// <summary>
-        /// Writes b as indented JSON to path a only when no file exists there yet; an existing file
+        /// Writes value as indented JSON to path only when no file exists there yet; an existing file
         /// is left untouched and only logged, so values already on disk are kept.
         /// </summary>
-        public static void SaveJsonIfMissing<T>(string a, T b)
+        public static void SaveJsonIfMissing<T>(string path, T value)
         {
             try
             {
                 // For a bare name such as "settings.json" GetDirectoryName returns an empty
                 // string, so no folder is created and the write goes to the current working
                 // directory.
-                string c = Path.GetDirectoryName(a);
-                if (!string.IsNullOrEmpty(c) && !Directory.Exists(c))
+                string folder = Path.GetDirectoryName(path);
+                if (!string.IsNullOrEmpty(folder) && !Directory.Exists(folder))
                 {
-                    Directory.CreateDirectory(c);
-                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5720() + c);
+                    Directory.CreateDirectory(folder);
+                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5720() + folder);
                 }
 
-                if (!File.Exists(a))
+                if (!File.Exists(path))
                 {
-                    string d = JsonConvert.SerializeObject(b, Formatting.Indented);
-                    File.WriteAllText(a, d);
-                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5721() + a);
+                    string json = JsonConvert.SerializeObject(value, Formatting.Indented);
+                    File.WriteAllText(path, json);
+                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5721() + path);
                 }
                 else
                 {
-                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5722() + a);
+                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5722() + path);
                 }
             }
-            catch (UnauthorizedAccessException b3)
+            catch (UnauthorizedAccessException ex)
             {
                 // Each handler logs the original message, then throws a new exception of the same
                 // type carrying the path, with the original as inner exception so its stack trace
                 // is kept.
-                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5723(), StringTable.PooledString5724() + b3.Message, b3);
-                throw new UnauthorizedAccessException(StringTable.PooledString5725() + a, b3);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5723(), StringTable.PooledString5724() + ex.Message, ex);
+                throw new UnauthorizedAccessException(StringTable.PooledString5725() + path, ex);
             }
-            catch (DirectoryNotFoundException b2)
+            catch (DirectoryNotFoundException ex)
             {
                 // DirectoryNotFoundException derives from IOException, so this handler must come
                 // before the IOException one or it would never be reached.
-                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5723(), StringTable.PooledString5726() + b2.Message, b2);
-                throw new DirectoryNotFoundException(StringTable.PooledString5727() + a, b2);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5723(), StringTable.PooledString5726() + ex.Message, ex);
+                throw new DirectoryNotFoundException(StringTable.PooledString5727() + path, ex);
             }
-            catch (IOException b1)
+            catch (IOException ex)
             {
-                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5723(), StringTable.PooledString5728() + b1.Message, b1);
-                throw new IOException(StringTable.PooledString5729() + a, b1);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5723(), StringTable.PooledString5728() + ex.Message, ex);
+                throw new IOException(StringTable.PooledString5729() + path, ex);
             }
             catch (Exception ex)
             {
@@ -82,35 +82,35 @@ namespace Addin.BrickPlacement
             }
         }
         /// <summary>
-        /// Always overwrites a with the serialized b. It has no handler for
+        /// Always overwrites path with the serialized value. It has no handler for
         /// DirectoryNotFoundException, so that exception falls into the IOException branch.
         /// </summary>
-        public static void SaveJson<T>(string a, T b)
+        public static void SaveJson<T>(string path, T value)
         {
             try
             {
-                string c = Path.GetDirectoryName(a);
-                if (!string.IsNullOrEmpty(c) && !Directory.Exists(c))
+                string folder = Path.GetDirectoryName(path);
+                if (!string.IsNullOrEmpty(folder) && !Directory.Exists(folder))
                 {
-                    Directory.CreateDirectory(c);
-                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5720() + c);
+                    Directory.CreateDirectory(folder);
+                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5720() + folder);
                 }
 
                 // Serializing before writing means a serializer failure leaves the existing file
                 // as it was.
-                string d = JsonConvert.SerializeObject(b, Formatting.Indented);
-                File.WriteAllText(a, d);
-                ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5732() + a);
+                string json = JsonConvert.SerializeObject(value, Formatting.Indented);
+                File.WriteAllText(path, json);
+                ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5732() + path);
             }
-            catch (UnauthorizedAccessException b2)
+            catch (UnauthorizedAccessException ex)
             {
-                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5733(), StringTable.PooledString5734() + b2.Message, b2);
-                throw new UnauthorizedAccessException(StringTable.PooledString5735() + a, b2);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5733(), StringTable.PooledString5734() + ex.Message, ex);
+                throw new UnauthorizedAccessException(StringTable.PooledString5735() + path, ex);
             }
-            catch (IOException b1)
+            catch (IOException ex)
             {
-                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5733(), StringTable.PooledString5736() + b1.Message, b1);
-                throw new IOException(StringTable.PooledString5729() + a, b1);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5733(), StringTable.PooledString5736() + ex.Message, ex);
+                throw new IOException(StringTable.PooledString5729() + path, ex);
             }
             catch (Exception ex)
             {
@@ -120,31 +120,31 @@ namespace Addin.BrickPlacement
         }
 
         /// <summary>
-        /// Returns the value stored under top-level key b in file a. It returns null when the file
+        /// Returns the value stored under top-level key in file path. It returns null when the file
         /// is missing or blank, holds the literal null, lacks the key, or cannot be read or parsed;
         /// errors are logged rather than thrown.
         /// </summary>
-        public static object? ReadJson(string a, string b)
+        public static object? ReadJson(string path, string key)
         {
             try
             {
-                if (!File.Exists(a))
+                if (!File.Exists(path))
                 {
-                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5739() + a);
+                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5739() + path);
                     return null;
                 }
 
-                string c = File.ReadAllText(a);
-                if (string.IsNullOrWhiteSpace(c))
+                string json = File.ReadAllText(path);
+                if (string.IsNullOrWhiteSpace(json))
                 {
-                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5740() + a);
+                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5740() + path);
                     return null;
                 }
 
                 // Deserializing to dynamic yields a Json.NET token (a JObject for an object root),
-                // so the indexer below looks up b as a property name; for {"Rows": 4} and b =
+                // so the indexer below looks up key as a property name; for {"Rows": 4} and key =
                 // "Rows" the result is a token wrapping 4 rather than a plain int.
-                var result = JsonConvert.DeserializeObject<dynamic>(c);
+                var result = JsonConvert.DeserializeObject<dynamic>(json);
 
                 if (result == null)
                 {
@@ -152,11 +152,11 @@ namespace Addin.BrickPlacement
                     return null;
                 }
 
-                var value = result[b];
+                var value = result[key];
                 // A missing key is only logged; null is still returned by the next statement.
                 if (value == null)
                 {
-                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5742() + b);
+                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5742() + key);
                 }
 
                 return value;
@@ -182,67 +182,67 @@ namespace Addin.BrickPlacement
             {
                 // The key is part of this message because the indexer on result is among the calls
                 // that can fail in this method.
-                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5743(), StringTable.PooledString5746() + b + StringTable.DecodedString368() + ex.Message, ex);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5743(), StringTable.PooledString5746() + key + StringTable.DecodedString368() + ex.Message, ex);
                 return null!;
             }
         }
 
         /// <summary>
-        /// Sets top-level key b to c in file a. When the file is missing it is created with just
+        /// Sets top-level key to value in file path. When the file is missing it is created with just
         /// that key; otherwise the key is replaced or added and all other properties are kept.
         /// </summary>
-        public static void SetJsonProperty(string a, string b, object c)
+        public static void SetJsonProperty(string path, string key, object value)
         {
             try
             {
-                if (!File.Exists(a))
+                if (!File.Exists(path))
                 {
-                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5747() + a);
-                    JObject d = new JObject();
+                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5747() + path);
+                    JObject newRoot = new JObject();
                     // A sequence of strings, such as a List<string>, is stored as a JSON array;
                     // any other value goes through JToken.FromObject, so numbers, bools and
-                    // objects keep their JSON types. For c = new[] {"A", "B"} the key gets ["A",
+                    // objects keep their JSON types. For value = new[] {"A", "B"} the key gets ["A",
                     // "B"].
-                    if (c is IEnumerable<string> && !(c is string))
+                    if (value is IEnumerable<string> && !(value is string))
                     {
-                        d[b] = JArray.FromObject(c);
+                        newRoot[key] = JArray.FromObject(value);
                     }
                     else
                     {
-                        d[b] = JToken.FromObject(c);
+                        newRoot[key] = JToken.FromObject(value);
                     }
 
                     // SaveJson creates any missing folder. The early return skips the success log
                     // further down; the missing-file message logged above is the only log entry
                     // for this path.
-                    SaveJson(a, d);
+                    SaveJson(path, newRoot);
                     return;
                 }
 
-                string e = File.ReadAllText(a);
+                string json = File.ReadAllText(path);
                 // JObject.Parse throws JsonReaderException for empty text, malformed JSON or a
                 // root that is not an object, and the JsonException handler rethrows it with the
                 // path.
-                JObject f = JObject.Parse(e);
+                JObject root = JObject.Parse(json);
 
-                if (c is IEnumerable<string> && !(c is string))
+                if (value is IEnumerable<string> && !(value is string))
                 {
-                    f[b] = JArray.FromObject(c);
+                    root[key] = JArray.FromObject(value);
                 }
                 else
                 {
-                    f[b] = JToken.FromObject(c);
+                    root[key] = JToken.FromObject(value);
                 }
 
                 // The whole file is rewritten, so its original formatting is replaced by indented
                 // output.
-                SaveJson(a, f);
-                ErrorLogger.LogException(StringTable.DecodedString268(), string.Format(StringTable.PooledString5748(), b, c));
+                SaveJson(path, root);
+                ErrorLogger.LogException(StringTable.DecodedString268(), string.Format(StringTable.PooledString5748(), key, value));
             }
             catch (JsonException ex)
             {
                 ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5749(), StringTable.PooledString5744() + ex.Message, ex);
-                throw new JsonException(StringTable.PooledString5750() + a, ex);
+                throw new JsonException(StringTable.PooledString5750() + path, ex);
             }
             catch (IOException ex)
             {
@@ -250,11 +250,11 @@ namespace Addin.BrickPlacement
                 // its InvalidOperationException in the last handler, so each is wrapped a second
                 // time.
                 ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5749(), StringTable.PooledString5751() + ex.Message, ex);
-                throw new IOException(StringTable.PooledString5752() + a, ex);
+                throw new IOException(StringTable.PooledString5752() + path, ex);
             }
             catch (Exception ex)
             {
-                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5749(), StringTable.PooledString5753() + b + StringTable.DecodedString368() + ex.Message, ex);
+                ErrorLogger.LogException(StringTable.DecodedString210(), StringTable.PooledString5749(), StringTable.PooledString5753() + key + StringTable.DecodedString368() + ex.Message, ex);
                 throw new InvalidOperationException(StringTable.PooledString5754() + ex.Message, ex);
             }
         }
@@ -263,11 +263,11 @@ namespace Addin.BrickPlacement
         /// Returns false instead of throwing; File.Exists itself also reports false for null, empty
         /// or inaccessible paths.
         /// </summary>
-        public static bool FileExists(string a)
+        public static bool FileExists(string path)
         {
             try
             {
-                return File.Exists(a);
+                return File.Exists(path);
             }
             catch (Exception ex)
             {
@@ -277,30 +277,30 @@ namespace Addin.BrickPlacement
         }
 
         /// <summary>
-        /// Deserializes the whole file a into T0. It returns null when the file is missing or
+        /// Deserializes the whole file path into T0. It returns null when the file is missing or
         /// blank, contains the literal null, or does not fit T0; failures are logged, never thrown.
         /// The class constraint is what makes default mean null here.
         /// </summary>
-        public static T0? LoadJson<T0>(string a) where T0 : class
+        public static T0? LoadJson<T0>(string path) where T0 : class
         {
             try
             {
-                if (!File.Exists(a))
+                if (!File.Exists(path))
                 {
-                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5739() + a);
+                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5739() + path);
                     return default!;
                 }
 
-                string b = File.ReadAllText(a);
-                if (string.IsNullOrWhiteSpace(b))
+                string json = File.ReadAllText(path);
+                if (string.IsNullOrWhiteSpace(json))
                 {
-                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5740() + a);
+                    ErrorLogger.LogException(StringTable.DecodedString268(), StringTable.PooledString5740() + path);
                     return default!;
                 }
 
                 // A type mismatch, for example an array where T0 expects an object, raises
                 // JsonSerializationException, which is caught by the JsonException handler below.
-                return JsonConvert.DeserializeObject<T0>(b);
+                return JsonConvert.DeserializeObject<T0>(json);
             }
             catch (JsonException ex)
             {

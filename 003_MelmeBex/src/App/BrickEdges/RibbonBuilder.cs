@@ -33,15 +33,15 @@ namespace App.BrickEdges
         /// one; the latest registration wins.
         /// </summary>
         private static string _modulo = string.Empty;
-        public static void RegisterRibbons(UIControlledApplication a, string b, IEnumerable<RibbonPanelSpec> c, string d)
+        public static void RegisterRibbons(UIControlledApplication application, string tabName, IEnumerable<RibbonPanelSpec> paneles, string modulo)
         {
-            _modulo = d;
+            _modulo = modulo;
             var creados = new HashSet<string>();
-            foreach (RibbonPanelSpec panel in c)
+            foreach (RibbonPanelSpec panel in paneles)
             {
                 try
                 {
-                    RibbonPanel ribbonPanel = a.CreateRibbonPanel(b, panel.Titulo);
+                    RibbonPanel ribbonPanel = application.CreateRibbonPanel(tabName, panel.Titulo);
                     foreach (RibbonItemSpec[] columna in panel.Columnas)
                         AddColumn(ribbonPanel, columna);
                     creados.Add(panel.Titulo);
@@ -49,32 +49,32 @@ namespace App.BrickEdges
                 catch (Exception ex)
                 {
                     // A failed panel is logged and left out of the set, so it never gets flags.
-                    ErrorLogger.LogException(d, StringTable.DecodedString178(), string.Concat(StringTable.DecodedString179(), panel.Titulo, StringTable.DecodedString180(), ex.Message), ex);
+                    ErrorLogger.LogException(modulo, StringTable.DecodedString178(), string.Concat(StringTable.DecodedString179(), panel.Titulo, StringTable.DecodedString180(), ex.Message), ex);
                 }
             }
-            Pendientes[b] = creados;
+            Pendientes[tabName] = creados;
             if (TryApplyPending() || _esperando)
                 return;
             _esperando = true;
-            a.Idling += OnIdling;
+            application.Idling += OnIdling;
         }
-        private static void AddColumn(RibbonPanel a, RibbonItemSpec[] b)
+        private static void AddColumn(RibbonPanel ribbonPanel, RibbonItemSpec[] columna)
         {
             // One spec is added alone; two or three are stacked, and specs past the third are
             // dropped, so a column of four stacks the first three.
-            if (b.Length == 1)
+            if (columna.Length == 1)
             {
-                b[0].PopulatePulldown(a.AddItem(b[0].CreateItemData()));
+                columna[0].PopulatePulldown(ribbonPanel.AddItem(columna[0].CreateItemData()));
                 return;
             }
-            List<RibbonItemData> list = b.Take(3).Select(x => x.CreateItemData()).ToList();
+            List<RibbonItemData> list = columna.Take(3).Select(x => x.CreateItemData()).ToList();
             IList<RibbonItem> items = list.Count == 2
-                ? a.AddStackedItems(list[0], list[1])
-                : a.AddStackedItems(list[0], list[1], list[2]);
+                ? ribbonPanel.AddStackedItems(list[0], list[1])
+                : ribbonPanel.AddStackedItems(list[0], list[1], list[2]);
             for (int i = 0; i < items.Count && i < list.Count; i++)
-                b[i].PopulatePulldown(items[i]);
+                columna[i].PopulatePulldown(items[i]);
         }
-        private static void OnIdling(object? sender, IdlingEventArgs a)
+        private static void OnIdling(object? sender, IdlingEventArgs e)
         {
             if (!TryApplyPending())
                 return;
@@ -122,22 +122,22 @@ namespace App.BrickEdges
                 return true;
             }
         }
-        private static void ApplyPanelFlags(object a, HashSet<string> b)
+        private static void ApplyPanelFlags(object panel, HashSet<string> titulos)
         {
-            object? source = a.GetType().GetProperty(StringTable.DecodedString188())?.GetValue(a);
+            object? source = panel.GetType().GetProperty(StringTable.DecodedString188())?.GetValue(panel);
             string? titulo = source?.GetType().GetProperty(StringTable.DecodedString185())?.GetValue(source) as string;
-            if (titulo == null || !b.Contains(titulo))
+            if (titulo == null || !titulos.Contains(titulo))
                 return;
-            PropertyInfo? property = a.GetType().GetProperty(StringTable.DecodedString189());
+            PropertyInfo? property = panel.GetType().GetProperty(StringTable.DecodedString189());
             if (property == null || !property.PropertyType.IsEnum)
                 return;
             Type enumType = property.PropertyType;
             // ORs two named enum members into the current value: a current value of 1 with members
             // 2 and 4 gives 7, and repeating this changes nothing.
-            long value = Convert.ToInt64(property.GetValue(a))
+            long value = Convert.ToInt64(property.GetValue(panel))
                 | Convert.ToInt64(Enum.Parse(enumType, StringTable.DecodedString190()))
                 | Convert.ToInt64(Enum.Parse(enumType, StringTable.DecodedString191()));
-            property.SetValue(a, Enum.ToObject(enumType, value));
+            property.SetValue(panel, Enum.ToObject(enumType, value));
         }
     }
 }
