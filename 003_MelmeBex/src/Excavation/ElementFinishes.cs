@@ -32,34 +32,34 @@ namespace Excavation
     /// ¿El elemento es acabado AU? Prueba por capas: la marca, el nombre del tipo y el
     /// parámetro de la plantilla.
     /// </summary>
-    public static bool HasFinish(Element a)
+    public static bool HasFinish(Element elemento)
     {
       // True whenever any of the three probes in FindFinishSource matched and no exception was
       // raised.
-      return FindFinishSource(a) is object;
+      return FindFinishSource(elemento) is object;
     }
     /// <summary>
     /// Returns the source text of the first probe that matches, or null when none match or when
     /// reading the element throws.
     /// </summary>
-    public static string FindFinishSource(Element a)
+    public static string FindFinishSource(Element elemento)
     {
       try
       {
-        var d = a.get_Parameter(BuiltInParameter.ALL_MODEL_MARK);
+        var d = elemento.get_Parameter(BuiltInParameter.ALL_MODEL_MARK);
         // GetValueOrDefault turns a missing mark parameter or a null mark into false, so such
         // elements fall through to the type check.
         bool k = (d?.AsString()?.StartsWith(StringTable.GetString1235(), StringComparison.Ordinal)).GetValueOrDefault();
         if (k) return StringTable.GetString1236();
         // The type is null for elements without one, and the null-conditional chain then yields
         // false.
-        var c = a.Document.GetElement(a.GetTypeId());
+        var c = elemento.Document.GetElement(elemento.GetTypeId());
         bool o = (c?.Name?.StartsWith(StringTable.GetString462(), StringComparison.Ordinal)).GetValueOrDefault();
 
         if (o) return StringTable.GetString1236();
         // This third probe returns a different source value than the mark and type probes, so
         // callers can tell them apart.
-        if (!string.IsNullOrWhiteSpace(GetTextParameter(a, StringTable.GetString1237()))) return StringTable.DecodedString259();
+        if (!string.IsNullOrWhiteSpace(GetTextParameter(elemento, StringTable.GetString1237()))) return StringTable.DecodedString259();
       }
       catch (Exception e)
       {Diagnostics2.ErrorLogger.LogException(StringTable.DecodedString266(), StringTable.GetString1238(), e);}
@@ -69,11 +69,11 @@ namespace Excavation
     }
 
     /// <summary>Nombre del tipo sin su prefijo.</summary>
-    public static string GetTypeName(Element a)
+    public static string GetTypeName(Element elemento)
     {
       // Falls back from the type name to the element name and then to a fixed string, so the
       // result is never null.
-      string b = a.Document.GetElement(a.GetTypeId())?.Name ?? a.Name ?? StringTable.DecodedString195();
+      string b = elemento.Document.GetElement(elemento.GetTypeId())?.Name ?? elemento.Name ?? StringTable.DecodedString195();
       // Strips the prefix only when it is at the very start, compared ordinally: "prefix" +
       // "Paint" gives "Paint", while "xprefixPaint" stays unchanged.
       return b.StartsWith(StringTable.GetString462(), StringComparison.Ordinal) ? b.Substring(StringTable.GetString462().Length) : b;
@@ -82,11 +82,11 @@ namespace Excavation
     /// Categoría del acabado: la declara el parámetro de la plantilla, la tercera parte del
     /// comentario o, si no, el nombre del tipo y la clase del elemento.
     /// </summary>
-    public static string GetFinishCategory(Element a)
+    public static string GetFinishCategory(Element elemento)
     {
       // Trimming and upper-casing make the comparisons ignore case and surrounding spaces. Several
       // parameter values map to the same category, for example the second and sixth checks.
-      string d = GetTextParameter(a, StringTable.GetString1237())?.Trim().ToUpperInvariant();
+      string d = GetTextParameter(elemento, StringTable.GetString1237())?.Trim().ToUpperInvariant();
       if (d == StringTable.GetString1239()) return StringTable.GetString1246();
       if (d == StringTable.GetString1240()) return StringTable.GetString1247();
       if (d == StringTable.GetString1241()) return StringTable.GetString1248();
@@ -95,7 +95,7 @@ namespace Excavation
       if (d == StringTable.GetString1244()) return StringTable.GetString1247();
       if (d == StringTable.GetString1245()) return StringTable.GetString1248();
 
-      string e = GetFinishComment(a);
+      string e = GetFinishComment(elemento);
       if (e is object)
       {
         // The separator is matched as a whole string. The text before the first colon in the third
@@ -110,10 +110,10 @@ namespace Excavation
         }
       }
 
-      string c2 = ClasificadorMaterial.Normalizar(GetTypeName(a));
+      string c2 = ClasificadorMaterial.Normalizar(GetTypeName(elemento));
       // A name keyword overrides the element class and gives the same result a ceiling gets.
       if (c2.Contains(StringTable.GetString666()) || c2.Contains(StringTable.GetString1251())) return StringTable.GetString1248();
-      return a switch
+      return elemento switch
       {
         Autodesk.Revit.DB.Wall _    => StringTable.GetString1247(),
         Autodesk.Revit.DB.Ceiling _ => StringTable.GetString1248(),
@@ -121,11 +121,11 @@ namespace Excavation
       };
     }
 
-    public static string GetFinishDetail(Element a)
+    public static string GetFinishDetail(Element elemento)
     {
-      string d = GetTextParameter(a, StringTable.GetString1252());
+      string d = GetTextParameter(elemento, StringTable.GetString1252());
       if (!string.IsNullOrWhiteSpace(d)) return d.Trim();
-      string c = GetFinishComment(a);
+      string c = GetFinishComment(elemento);
       if (c is null) return null;
       string[] split = c.Split(new string[] {StringTable.GetString442()}, StringSplitOptions.None);
       // The detail is the trimmed second part of the comment. It is null when there are fewer than
@@ -133,26 +133,26 @@ namespace Excavation
       return !(split.Length < 2 || split[1].Trim().Length <= 0) ? split[1].Trim() : null;
     }
     /// <summary>Etiqueta del acabado leída del parámetro de la plantilla.</summary>
-    public static string GetFinishLabel(Element a)
+    public static string GetFinishLabel(Element elemento)
     {
-      string b = GetTextParameter(a, StringTable.GetString1253());
+      string b = GetTextParameter(elemento, StringTable.GetString1253());
       return string.IsNullOrWhiteSpace(b) ? null : b.Trim();
     }
     /// <summary>
     /// Checks run in a fixed order and the first hit wins, so a name containing keywords from two
     /// groups takes the earlier group's result.
     /// </summary>
-    public static System.ValueTuple<FinishKind, string> ResolveFinish(Element a, ClaseMaterial b)
+    public static System.ValueTuple<FinishKind, string> ResolveFinish(Element elemento, ClaseMaterial claseMaterial)
     {
-      string normalizedName = ClasificadorMaterial.Normalizar(GetTypeName(a));
+      string normalizedName = ClasificadorMaterial.Normalizar(GetTypeName(elemento));
       // The local function captures normalizedName, and string.Contains compares ordinally.
       bool ContainsAny(string[] claves) => System.Linq.Enumerable.Any(claves, normalizedName.Contains);
 
       // Ceilings skip every name test and are always plaster.
-      if (a is Ceiling) return new System.ValueTuple<FinishKind, string>(FinishKind.Tarrajeo, StringTable.GetString1254());
+      if (elemento is Ceiling) return new System.ValueTuple<FinishKind, string>(FinishKind.Tarrajeo, StringTable.GetString1254());
       // DirectShapes get only two keyword tests and default to flooring, so they never reach the
       // material-class switch.
-      if (a is DirectShape)
+      if (elemento is DirectShape)
       {
         if (ContainsAny(new string[] {StringTable.GetString1255(), StringTable.GetString1256()}))
           return new System.ValueTuple<FinishKind, string>(FinishKind.Tarrajeo, StringTable.GetString1257());
@@ -183,7 +183,7 @@ namespace Excavation
         return new System.ValueTuple<FinishKind, string>(FinishKind.Tarrajeo, StringTable.GetString1254());
       // Used only when no name keyword matched. Material classes other than these three fall
       // through.
-      switch (b)
+      switch (claseMaterial)
       {
       case ClaseMaterial.Pintura:
         return new System.ValueTuple<FinishKind, string>(FinishKind.Pintura, StringTable.GetString1270());
@@ -195,32 +195,32 @@ namespace Excavation
 
       // Any other material class that counts as a floor finish gives flooring with the generic
       // category text as its product.
-      if (ClasificadorMaterial.EsAcabadoDePiso(b)) return new System.ValueTuple<FinishKind, string>(FinishKind.Piso, StringTable.GetString1246());
+      if (ClasificadorMaterial.EsAcabadoDePiso(claseMaterial)) return new System.ValueTuple<FinishKind, string>(FinishKind.Piso, StringTable.GetString1246());
       // As a last resort, elements whose category resolves to the default non-wall, non-ceiling
       // value become flooring and all others plaster. A category taken from a comment never equals
       // that value, so it always gives plaster.
-      bool b16 = GetFinishCategory(a) == StringTable.GetString1246();
-      return !b16 ? new System.ValueTuple<FinishKind, string>(FinishKind.Tarrajeo, StringTable.GetString1299()) : new System.ValueTuple<FinishKind, string>(FinishKind.Piso, StringTable.GetString1246());
+      bool esCategoriaPorDefecto = GetFinishCategory(elemento) == StringTable.GetString1246();
+      return !esCategoriaPorDefecto ? new System.ValueTuple<FinishKind, string>(FinishKind.Tarrajeo, StringTable.GetString1299()) : new System.ValueTuple<FinishKind, string>(FinishKind.Piso, StringTable.GetString1246());
     }
 
-    private static string GetFinishComment(Element a)
+    private static string GetFinishComment(Element elemento)
     {
       // Only comments that start with the required prefix count. Others return null, so category
       // and detail fall through to their later steps.
-      string b = a.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.AsString();
-      return !(b is object && b.StartsWith(StringTable.GetString1303(), StringComparison.Ordinal))
+      string comentario = elemento.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.AsString();
+      return !(comentario is object && comentario.StartsWith(StringTable.GetString1303(), StringComparison.Ordinal))
         ? null
-        : b;
+        : comentario;
     }
 
-    private static string GetTextParameter(Element a, string b)
+    private static string GetTextParameter(Element elemento, string nombre)
     {
-      Parameter c = a.LookupParameter(b);
+      Parameter parametro = elemento.LookupParameter(nombre);
       // Returns null for a missing parameter, one without a value, or one whose storage is not
       // text, so a numeric parameter with the same name is ignored.
-      return !(c is object) || !c.HasValue || !(c.StorageType is StorageType.String)
+      return !(parametro is object) || !parametro.HasValue || !(parametro.StorageType is StorageType.String)
         ? null
-        : c.AsString();
+        : parametro.AsString();
     }
   }
 }

@@ -26,11 +26,11 @@ namespace Finishes
         /// Rejects any null argument; if it throws, fields already assigned earlier in this call
         /// stay assigned.
         /// </summary>
-        public void Initialize(Document a, FinishParameters b, Action<FinishCheckResult> c)
+        public void Initialize(Document doc, FinishParameters parameters, Action<FinishCheckResult> callback)
         {
-            _doc = a ?? throw new ArgumentNullException(StringTable.GetString454());
-            _parameters = b ?? throw new ArgumentNullException(StringTable.GetString4827());
-            _callback = c ?? throw new ArgumentNullException(StringTable.LookupString6445());
+            _doc = doc ?? throw new ArgumentNullException(StringTable.GetString454());
+            _parameters = parameters ?? throw new ArgumentNullException(StringTable.GetString4827());
+            _callback = callback ?? throw new ArgumentNullException(StringTable.LookupString6445());
         }
 
         private FinishCheckResult RunEngine(RoomFinishBuilder engine)

@@ -28,41 +28,41 @@ namespace Finishes
         /// Deja los parámetros del acabado listos en el documento.
         /// Idempotente por documento (compuerta de sesión).
         /// </summary>
-        public static bool EnsureParameters(Document a, UIApplication b)
+        public static bool EnsureParameters(Document doc, UIApplication uiApp)
         {
-            if (a == null || b == null)
+            if (doc == null || uiApp == null)
                 return false;
             // ConditionalWeakTable holds documents weakly, so a closed document can be collected
             // and leaves the table without a call to ReleaseDocument.
-            if (_listos.TryGetValue(a, out object _))
+            if (_listos.TryGetValue(doc, out object _))
                 return true;
             // This test comes after the cache check, so a document already prepared still returns
             // true when read-only; an unprepared read-only document returns false and nothing is
             // logged.
-            if (a.IsReadOnly)
+            if (doc.IsReadOnly)
                 return false;
             try
             {
-                MelmeBex.Helpers.Cuantificacion.RevitParameterManager c = new MelmeBex.Helpers.Cuantificacion.RevitParameterManager(
-                    a,
-                    b,
+                MelmeBex.Helpers.Cuantificacion.RevitParameterManager manager = new MelmeBex.Helpers.Cuantificacion.RevitParameterManager(
+                    doc,
+                    uiApp,
                     new MelmeBex.Helpers.Cuantificacion.FileLogService()
                 );
-                Result<MelmeBex.Models.Cuantificacion.ParameterCreationResult> d = c.CrearParametros(
+                Result<MelmeBex.Models.Cuantificacion.ParameterCreationResult> resultado = manager.CrearParametros(
                     ParameterSetup.BuildParameterConfigs()
                 );
                 // On failure nothing is cached, so the next call tries the whole creation again.
-                if (!d.IsSuccess)
+                if (!resultado.IsSuccess)
                 {
                     FileLogger.LogWarning(
-                        StringTable.LookupString6300() + d.Error,
+                        StringTable.LookupString6300() + resultado.Error,
                         StringTable.LookupString6301()
                     );
                     return false;
                 }
                 // Reached only on success; the stored object is just a marker, and only the key
                 // matters.
-                _listos.Add(a, new object());
+                _listos.Add(doc, new object());
                 return true;
             }
             catch (Exception ex)
@@ -77,26 +77,26 @@ namespace Finishes
         /// <summary>
         /// Fuerza re-ratificación en el próximo Acabados.
         /// </summary>
-        public static void ReleaseDocument(Document a)
+        public static void ReleaseDocument(Document doc)
         {
-            if (a != null)
-                ParameterSetup._listos.Remove(a);
+            if (doc != null)
+                ParameterSetup._listos.Remove(doc);
         }
 
         private static List<MelmeBex.Models.Cuantificacion.ParametroConfig> BuildParameterConfigs()
         {
-            List<MelmeBex.Models.Cuantificacion.ParametroConfig> a =
+            List<MelmeBex.Models.Cuantificacion.ParametroConfig> configs =
                 new List<MelmeBex.Models.Cuantificacion.ParametroConfig>();
             // Los tres parámetros de texto del acabado, de instancia, en cada categoría.
-            int[] d = new int[] { -2000011, -2000032, -2000038, -2000151 };   // muro, piso, techo, modelo genérico
-            foreach (int e in d) {
-                a.Add(CreateTextConfig(StringTable.GetString1237(), StringTable.LookupString6303(), e, StringTable.LookupString6304()));
-                a.Add(CreateTextConfig(StringTable.GetString1252(), StringTable.LookupString6305(), e, StringTable.LookupString6306()));
-                a.Add(CreateTextConfig(StringTable.GetString1253(), StringTable.LookupString6307(), e, StringTable.LookupString6308()));
+            int[] categorias = new int[] { -2000011, -2000032, -2000038, -2000151 };   // muro, piso, techo, modelo genérico
+            foreach (int categoria in categorias) {
+                configs.Add(CreateTextConfig(StringTable.GetString1237(), StringTable.LookupString6303(), categoria, StringTable.LookupString6304()));
+                configs.Add(CreateTextConfig(StringTable.GetString1252(), StringTable.LookupString6305(), categoria, StringTable.LookupString6306()));
+                configs.Add(CreateTextConfig(StringTable.GetString1253(), StringTable.LookupString6307(), categoria, StringTable.LookupString6308()));
             }
             // The length parameter goes only on the generic model category, making 13 entries in
             // all; SetHeightParameter looks it up by this name.
-            a.Add(
+            configs.Add(
                 new MelmeBex.Models.Cuantificacion.ParametroConfig
                 {
                     Nombre = StringTable.LookupString6296(),
@@ -109,24 +109,24 @@ namespace Finishes
                     EsInstancia = true
                 }
             );
-            return a;
+            return configs;
         }
 
         private static MelmeBex.Models.Cuantificacion.ParametroConfig CreateTextConfig(
-            string a,
-            string b,
-            int c,
-            string d
+            string nombre,
+            string guid,
+            int categoriaId,
+            string descripcion
         )
         {
             // Every text parameter is per instance, so each element carries its own value.
             return new MelmeBex.Models.Cuantificacion.ParametroConfig
             {
-                Nombre = a,
-                Guid = b,
-                Descripcion = d,
+                Nombre = nombre,
+                Guid = guid,
+                Descripcion = descripcion,
                 TipoParametro = MelmeBex.Models.Cuantificacion.ParametroType.Texto,
-                BuiltInCategoryId = c,
+                BuiltInCategoryId = categoriaId,
                 EsInstancia = true
             };
         }
