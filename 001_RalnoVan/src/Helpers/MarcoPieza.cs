@@ -17,7 +17,7 @@ namespace RalnoVan.Helpers
         private const double TolEje = 1e-4;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private readonly Curve? nve;
+        private readonly Curve? _eje;
 
         public XYZ Centro { get; }
 
@@ -33,7 +33,7 @@ namespace RalnoVan.Helpers
 
         public double ZMax { get; }
 
-        public Curve? Eje => nve;
+        public Curve? Eje => _eje;
 
         public double Alto => ZMax - ZMin;
 
@@ -47,7 +47,7 @@ namespace RalnoVan.Helpers
             LargoY = largoY;
             ZMin = zMin;
             ZMax = zMax;
-            nve = eje;
+            _eje = eje;
         }
 
         /// <summary>

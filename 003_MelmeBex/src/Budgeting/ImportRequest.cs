@@ -17,150 +17,150 @@ namespace Budgeting
     public sealed class ImportRequest
     {
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private readonly InterpolatedSurface mmr;
+        private readonly InterpolatedSurface _terreno;
 
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private readonly SurfaceSource mms;
+        private readonly SurfaceSource _origen;
 
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private readonly bool mmt;
+        private readonly bool _coordenadasReales;
 
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private readonly string mmu;
+        private readonly string _fuente;
 
         /// <summary>
         /// Huso, Lat, Lng and OrigenLocal start as null and stay null until a caller assigns them,
         /// so readers must treat null as "not supplied".
         /// </summary>
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private UtmZone? mmv;
+        private UtmZone? _huso;
 
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private double? mmw;
+        private double? _lat;
 
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private double? mmx;
+        private double? _lng;
 
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private string mmy = StringTable.DecodedString195();
+        private string _archivo = StringTable.DecodedString195();
 
         /// <summary>
         /// Reemplazar starts at -1 and keeps that value unless a caller assigns another. Nothing
         /// here checks the number against any element.
         /// </summary>
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private long mmz = -1;
+        private long _reemplazar = -1;
 
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private Vertex3D? mna;
+        private Vertex3D? _origenLocal;
 
         public ImportRequest(InterpolatedSurface terreno, SurfaceSource origen, bool coordenadasReales, string fuente)
         {
             // The four constructor inputs go into readonly fields exposed only through getters, so
             // they cannot change once the request exists. Null arguments are stored as given.
-            mmr = terreno;
-            mms = origen;
-            mmt = coordenadasReales;
-            mmu = fuente;
+            _terreno = terreno;
+            _origen = origen;
+            _coordenadasReales = coordenadasReales;
+            _fuente = fuente;
         }
 
-        public InterpolatedSurface Terreno { get => mmr; }
+        public InterpolatedSurface Terreno { get => _terreno; }
 
-        public SurfaceSource Origen { get => mms; }
+        public SurfaceSource Origen { get => _origen; }
 
         /// <summary>
         /// This copy of the coordinate flag is fixed for the life of the request, unlike the
         /// settable CoordenadasReales in PluginSettings.
         /// </summary>
-        public bool CoordenadasReales { get => mmt; }
+        public bool CoordenadasReales { get => _coordenadasReales; }
 
-        public string Fuente { get => mmu; }
+        public string Fuente { get => _fuente; }
 
-        public UtmZone? Huso { get => mmv; set => mmv = value; }
+        public UtmZone? Huso { get => _huso; set => _huso = value; }
 
-        public double? Lat { get => mmw; set => mmw = value; }
+        public double? Lat { get => _lat; set => _lat = value; }
 
-        public double? Lng { get => mmx; set => mmx = value; }
+        public double? Lng { get => _lng; set => _lng = value; }
 
-        public string Archivo { get => mmy; set => mmy = value; }
+        public string Archivo { get => _archivo; set => _archivo = value; }
 
-        public long Reemplazar { get => mmz; set => mmz = value; }
+        public long Reemplazar { get => _reemplazar; set => _reemplazar = value; }
 
-        public Vertex3D? OrigenLocal { get => mna; set => mna = value; }
+        public Vertex3D? OrigenLocal { get => _origenLocal; set => _origenLocal = value; }
     }
 
     /// <summary>Resultado de una operación del API de Revit.</summary>
     public sealed class ImportResult
     {
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private long mnb;
+        private long _elementId;
 
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private int mnc;
+        private int _puntos;
 
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private int mnd;
+        private int _reemplazados;
 
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private bool mne;
+        private bool _georreferenciado;
 
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private bool mnf;
+        private bool _compartidas;
 
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private double mng;
+        private double _esteOrigen;
 
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private double mnh;
+        private double _norteOrigen;
 
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private double mni;
+        private double _cotaOrigen;
 
         /// <summary>
         /// Huso here is a string, while the request's Huso is a nullable UtmZone. Turning one into
         /// the other is left to whoever builds the result.
         /// </summary>
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private string mnj = StringTable.DecodedString195();
+        private string _huso = StringTable.DecodedString195();
 
         /// <summary>
         /// The warning list is created with the object and its property has no setter. Avisos is
         /// therefore never null, and callers add to this one instance.
         /// </summary>
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private readonly global::System.Collections.Generic.List<string> mnl = new global::System.Collections.Generic.List<string>();
+        private readonly global::System.Collections.Generic.List<string> _avisos = new global::System.Collections.Generic.List<string>();
 
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private Vertex3D? mnk;
+        private Vertex3D? _origenLocal;
 
         /// <summary>
         /// Every other result member has a public setter and starts at its type's zero value, so a
         /// result nobody filled reads as zeros, false or null rather than failing.
         /// </summary>
-        public long ElementId { get => mnb; set => mnb = value; }
+        public long ElementId { get => _elementId; set => _elementId = value; }
 
-        public int Puntos { get => mnc; set => mnc = value; }
+        public int Puntos { get => _puntos; set => _puntos = value; }
 
-        public int Reemplazados { get => mnd; set => mnd = value; }
+        public int Reemplazados { get => _reemplazados; set => _reemplazados = value; }
 
-        public bool Georreferenciado { get => mne; set => mne = value; }
+        public bool Georreferenciado { get => _georreferenciado; set => _georreferenciado = value; }
 
-        public bool Compartidas { get => mnf; set => mnf = value; }
+        public bool Compartidas { get => _compartidas; set => _compartidas = value; }
 
-        public double EsteOrigen { get => mng; set => mng = value; }
+        public double EsteOrigen { get => _esteOrigen; set => _esteOrigen = value; }
 
-        public double NorteOrigen { get => mnh; set => mnh = value; }
+        public double NorteOrigen { get => _norteOrigen; set => _norteOrigen = value; }
 
-        public double CotaOrigen { get => mni; set => mni = value; }
+        public double CotaOrigen { get => _cotaOrigen; set => _cotaOrigen = value; }
 
-        public string Huso { get => mnj; set => mnj = value; }
+        public string Huso { get => _huso; set => _huso = value; }
 
         /// <summary>
         /// OrigenLocal stays null unless the producer copies a vertex in, for example from the
         /// request's OrigenLocal.
         /// </summary>
-        public Vertex3D? OrigenLocal { get => mnk; set => mnk = value; }
+        public Vertex3D? OrigenLocal { get => _origenLocal; set => _origenLocal = value; }
 
-        public global::System.Collections.Generic.List<string> Avisos { get => mnl; }
+        public global::System.Collections.Generic.List<string> Avisos { get => _avisos; }
     }
 }

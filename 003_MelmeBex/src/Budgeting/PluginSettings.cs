@@ -15,80 +15,80 @@ namespace Budgeting
     public class PluginSettings
     {
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private bool mmp;
+        private bool _seguirArchivo;
 
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private List<double[]> mmd = new List<double[]>();
+        private List<double[]> _zona = new List<double[]>();
 
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private int mme = 30;
+        private int _resolution = 30;
 
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private string mmf = StringTable.GetString2407();
+        private string _dataSource = StringTable.GetString2407();
 
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private string mmg = StringTable.GetString2408();
+        private string _capa = StringTable.GetString2408();
 
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private double mmh = 13d;
+        private double _lastZoom = 13d;
 
         /// <summary>
         /// LastZoom, LastCenterLat and LastCenterLng keep these fixed starting numbers until a
         /// loaded file or a caller replaces them. Nothing in this class limits their ranges.
         /// </summary>
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private double mmi = -8.118;
+        private double _lastCenterLat = -8.118;
 
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private double mmj = -79.033;
+        private double _lastCenterLng = -79.033;
 
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private bool mmk = true;
+        private bool _suavizarCurvas = true;
 
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private bool mml = true;
+        private bool _coordenadasReales = true;
 
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private string mmm = StringTable.GetString2409();
+        private string _formatoPuntos = StringTable.GetString2409();
 
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private bool mmn = true;
+        private bool _densificarPuntos = true;
 
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private double mmo = 2d;
+        private double _densidadPuntos = 2d;
 
         /// <summary>
         /// The setter keeps the given list by reference and accepts null, so assigning null here
         /// makes Zona return null from then on.
         /// </summary>
-        public List<double[]> Zona { get => mmd; set => mmd = value; }
+        public List<double[]> Zona { get => _zona; set => _zona = value; }
 
-        public int Resolution { get => mme; set => mme = value; }
+        public int Resolution { get => _resolution; set => _resolution = value; }
 
-        public string DataSource { get => mmf; set => mmf = value; }
+        public string DataSource { get => _dataSource; set => _dataSource = value; }
 
-        public string Capa { get => mmg; set => mmg = value; }
+        public string Capa { get => _capa; set => _capa = value; }
 
-        public double LastZoom { get => mmh; set => mmh = value; }
+        public double LastZoom { get => _lastZoom; set => _lastZoom = value; }
 
-        public double LastCenterLat { get => mmi; set => mmi = value; }
+        public double LastCenterLat { get => _lastCenterLat; set => _lastCenterLat = value; }
 
-        public double LastCenterLng { get => mmj; set => mmj = value; }
+        public double LastCenterLng { get => _lastCenterLng; set => _lastCenterLng = value; }
 
-        public bool SuavizarCurvas { get => mmk; set => mmk = value; }
+        public bool SuavizarCurvas { get => _suavizarCurvas; set => _suavizarCurvas = value; }
 
-        public bool CoordenadasReales { get => mml; set => mml = value; }
+        public bool CoordenadasReales { get => _coordenadasReales; set => _coordenadasReales = value; }
 
-        public string FormatoPuntos { get => mmm; set => mmm = value; }
+        public string FormatoPuntos { get => _formatoPuntos; set => _formatoPuntos = value; }
 
-        public bool DensificarPuntos { get => mmn; set => mmn = value; }
+        public bool DensificarPuntos { get => _densificarPuntos; set => _densificarPuntos = value; }
 
         /// <summary>
         /// DensidadPuntos and DensificarPuntos are stored independently; nothing here links the
         /// density value to whether densifying is switched on.
         /// </summary>
-        public double DensidadPuntos { get => mmo; set => mmo = value; }
+        public double DensidadPuntos { get => _densidadPuntos; set => _densidadPuntos = value; }
 
-        public bool SeguirArchivo { get => mmp; set => mmp = value; }
+        public bool SeguirArchivo { get => _seguirArchivo; set => _seguirArchivo = value; }
     }
 }
