@@ -46,17 +46,17 @@ namespace Excavation
     {
       try
       {
-        var d = elemento.get_Parameter(BuiltInParameter.ALL_MODEL_MARK);
+        var parametroMarca = elemento.get_Parameter(BuiltInParameter.ALL_MODEL_MARK);
         // GetValueOrDefault turns a missing mark parameter or a null mark into false, so such
         // elements fall through to the type check.
-        bool k = (d?.AsString()?.StartsWith(StringTable.GetString1235(), StringComparison.Ordinal)).GetValueOrDefault();
-        if (k) return StringTable.GetString1236();
+        bool marcaAu = (parametroMarca?.AsString()?.StartsWith(StringTable.GetString1235(), StringComparison.Ordinal)).GetValueOrDefault();
+        if (marcaAu) return StringTable.GetString1236();
         // The type is null for elements without one, and the null-conditional chain then yields
         // false.
-        var c = elemento.Document.GetElement(elemento.GetTypeId());
-        bool o = (c?.Name?.StartsWith(StringTable.GetString462(), StringComparison.Ordinal)).GetValueOrDefault();
+        var tipo = elemento.Document.GetElement(elemento.GetTypeId());
+        bool tipoAu = (tipo?.Name?.StartsWith(StringTable.GetString462(), StringComparison.Ordinal)).GetValueOrDefault();
 
-        if (o) return StringTable.GetString1236();
+        if (tipoAu) return StringTable.GetString1236();
         // This third probe returns a different source value than the mark and type probes, so
         // callers can tell them apart.
         if (!string.IsNullOrWhiteSpace(GetTextParameter(elemento, StringTable.GetString1237()))) return StringTable.DecodedString259();
@@ -73,10 +73,10 @@ namespace Excavation
     {
       // Falls back from the type name to the element name and then to a fixed string, so the
       // result is never null.
-      string b = elemento.Document.GetElement(elemento.GetTypeId())?.Name ?? elemento.Name ?? StringTable.DecodedString195();
+      string nombreTipo = elemento.Document.GetElement(elemento.GetTypeId())?.Name ?? elemento.Name ?? StringTable.DecodedString195();
       // Strips the prefix only when it is at the very start, compared ordinally: "prefix" +
       // "Paint" gives "Paint", while "xprefixPaint" stays unchanged.
-      return b.StartsWith(StringTable.GetString462(), StringComparison.Ordinal) ? b.Substring(StringTable.GetString462().Length) : b;
+      return nombreTipo.StartsWith(StringTable.GetString462(), StringComparison.Ordinal) ? nombreTipo.Substring(StringTable.GetString462().Length) : nombreTipo;
     }
     /// <summary>
     /// Categoría del acabado: la declara el parámetro de la plantilla, la tercera parte del
@@ -86,33 +86,33 @@ namespace Excavation
     {
       // Trimming and upper-casing make the comparisons ignore case and surrounding spaces. Several
       // parameter values map to the same category, for example the second and sixth checks.
-      string d = GetTextParameter(elemento, StringTable.GetString1237())?.Trim().ToUpperInvariant();
-      if (d == StringTable.GetString1239()) return StringTable.GetString1246();
-      if (d == StringTable.GetString1240()) return StringTable.GetString1247();
-      if (d == StringTable.GetString1241()) return StringTable.GetString1248();
-      if (d == StringTable.GetString1242()) return StringTable.GetString1249();
-      if (d == StringTable.GetString1243()) return StringTable.GetString1250();
-      if (d == StringTable.GetString1244()) return StringTable.GetString1247();
-      if (d == StringTable.GetString1245()) return StringTable.GetString1248();
+      string valorParametro = GetTextParameter(elemento, StringTable.GetString1237())?.Trim().ToUpperInvariant();
+      if (valorParametro == StringTable.GetString1239()) return StringTable.GetString1246();
+      if (valorParametro == StringTable.GetString1240()) return StringTable.GetString1247();
+      if (valorParametro == StringTable.GetString1241()) return StringTable.GetString1248();
+      if (valorParametro == StringTable.GetString1242()) return StringTable.GetString1249();
+      if (valorParametro == StringTable.GetString1243()) return StringTable.GetString1250();
+      if (valorParametro == StringTable.GetString1244()) return StringTable.GetString1247();
+      if (valorParametro == StringTable.GetString1245()) return StringTable.GetString1248();
 
-      string e = GetFinishComment(elemento);
-      if (e is object)
+      string comentario = GetFinishComment(elemento);
+      if (comentario is object)
       {
         // The separator is matched as a whole string. The text before the first colon in the third
         // part is the category, so parts "A", "B", "Wall: 12" give "Wall".
-        string[] split = e.Split(new string[] {StringTable.GetString442()}, StringSplitOptions.None);
+        string[] split = comentario.Split(new string[] {StringTable.GetString442()}, StringSplitOptions.None);
         // With fewer than three parts, or an empty third part, the comment is ignored and
         // classification falls through to the type name.
         if (!(split.Length < 3))
         {
-          string b4 = split[2].Split(':') [0].Trim();
-          if (b4.Length > 0) return b4;
+          string categoriaComentario = split[2].Split(':') [0].Trim();
+          if (categoriaComentario.Length > 0) return categoriaComentario;
         }
       }
 
-      string c2 = ClasificadorMaterial.Normalizar(GetTypeName(elemento));
+      string nombreTipo = ClasificadorMaterial.Normalizar(GetTypeName(elemento));
       // A name keyword overrides the element class and gives the same result a ceiling gets.
-      if (c2.Contains(StringTable.GetString666()) || c2.Contains(StringTable.GetString1251())) return StringTable.GetString1248();
+      if (nombreTipo.Contains(StringTable.GetString666()) || nombreTipo.Contains(StringTable.GetString1251())) return StringTable.GetString1248();
       return elemento switch
       {
         Autodesk.Revit.DB.Wall _    => StringTable.GetString1247(),
@@ -123,11 +123,11 @@ namespace Excavation
 
     public static string GetFinishDetail(Element elemento)
     {
-      string d = GetTextParameter(elemento, StringTable.GetString1252());
-      if (!string.IsNullOrWhiteSpace(d)) return d.Trim();
-      string c = GetFinishComment(elemento);
-      if (c is null) return null;
-      string[] split = c.Split(new string[] {StringTable.GetString442()}, StringSplitOptions.None);
+      string detalle = GetTextParameter(elemento, StringTable.GetString1252());
+      if (!string.IsNullOrWhiteSpace(detalle)) return detalle.Trim();
+      string comentario = GetFinishComment(elemento);
+      if (comentario is null) return null;
+      string[] split = comentario.Split(new string[] {StringTable.GetString442()}, StringSplitOptions.None);
       // The detail is the trimmed second part of the comment. It is null when there are fewer than
       // two parts or that part is blank.
       return !(split.Length < 2 || split[1].Trim().Length <= 0) ? split[1].Trim() : null;
@@ -135,8 +135,8 @@ namespace Excavation
     /// <summary>Etiqueta del acabado leída del parámetro de la plantilla.</summary>
     public static string GetFinishLabel(Element elemento)
     {
-      string b = GetTextParameter(elemento, StringTable.GetString1253());
-      return string.IsNullOrWhiteSpace(b) ? null : b.Trim();
+      string etiqueta = GetTextParameter(elemento, StringTable.GetString1253());
+      return string.IsNullOrWhiteSpace(etiqueta) ? null : etiqueta.Trim();
     }
     /// <summary>
     /// Checks run in a fixed order and the first hit wins, so a name containing keywords from two
