@@ -21,17 +21,17 @@ namespace Budgeting {
     [SuppressMessage("Style", "IDE0063:Use simple 'using' statement")]
     public sealed class WorkbookHandle : IDisposable {
         object? _libro;
-        private WorkbookHandle(object a) => _libro = a;
+        private WorkbookHandle(object libro) => _libro = libro;
 
 
         /// <summary>
         /// Opening with FileShare.None fails with IOException while another process holds the file,
         /// which counts as locked. A missing file or an access refusal counts as not locked.
         /// </summary>
-        public static bool IsFileLocked(string a) {
+        public static bool IsFileLocked(string ruta) {
             try {
-                if (!File.Exists(a)) return false;
-                using var _ = new FileStream(a, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+                if (!File.Exists(ruta)) return false;
+                using var _ = new FileStream(ruta, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
                 return false;
             } catch (IOException) { return true; } catch (UnauthorizedAccessException) { return false; }
         }
@@ -42,12 +42,12 @@ namespace Budgeting {
         /// is running. BindToMoniker then fetches the object already running for that path, and any
         /// failure is logged rather than thrown.
         /// </summary>
-        public static WorkbookHandle? Attach(string a) {
-            if (!IsFileLocked(a)) return null;
+        public static WorkbookHandle? Attach(string ruta) {
+            if (!IsFileLocked(ruta)) return null;
 
             try {
                 if (Process.GetProcessesByName(StringTable.GetString2664()).Length == 0) return null;
-                object objeto = Marshal.BindToMoniker(a);
+                object objeto = Marshal.BindToMoniker(ruta);
                 return objeto == null ? null : new WorkbookHandle(objeto);
             } catch (Exception ex) {
                 Diagnostics2.ErrorLogger.LogException(StringTable.DecodedString267(), StringTable.GetString2665(), ex);
@@ -56,17 +56,17 @@ namespace Budgeting {
         }
 
 
-        static object? GetProperty(object a, string b, params object[] args) => a.GetType().InvokeMember(b, System.Reflection.BindingFlags.GetProperty, null, a, args);
-        static void SetProperty(object a, string b, object c) => a.GetType().InvokeMember(b, System.Reflection.BindingFlags.SetProperty, null, a, new object[] { c });
+        static object? GetProperty(object objeto, string propiedad, params object[] args) => objeto.GetType().InvokeMember(propiedad, System.Reflection.BindingFlags.GetProperty, null, objeto, args);
+        static void SetProperty(object objeto, string propiedad, object valor) => objeto.GetType().InvokeMember(propiedad, System.Reflection.BindingFlags.SetProperty, null, objeto, new object[] { valor });
 
 
         /// <summary>
         /// Skips null and non-COM objects, and logs a failed release instead of throwing, so it can
         /// run in finally blocks.
         /// </summary>
-        static void Release(object? a) {
+        static void Release(object? objeto) {
             try {
-                if (a != null && Marshal.IsComObject(a)) Marshal.ReleaseComObject(a);
+                if (objeto != null && Marshal.IsComObject(objeto)) Marshal.ReleaseComObject(objeto);
             } catch (Exception ex) {
                 Diagnostics2.ErrorLogger.LogException(StringTable.DecodedString267(), StringTable.GetString2666(), ex);
             }
@@ -77,12 +77,12 @@ namespace Budgeting {
         /// Returns null when the sheet is absent; other errors propagate. The collection object fetched on the way is released, so only
         /// the sheet reference reaches the caller.
         /// </summary>
-        object? GetSheet(string a) {
+        object? GetSheet(string nombreHoja) {
             object? hojas = null;
 
             try {
                 hojas = GetProperty(_libro!, StringTable.GetString2667());
-                return hojas == null ? null : GetProperty(hojas, StringTable.GetString2668(), a);
+                return hojas == null ? null : GetProperty(hojas, StringTable.GetString2668(), nombreHoja);
             } catch (Exception ex) when ((ex.InnerException ?? ex).HResult == unchecked((int)0x8002000B)) {
                 return null;
             } finally {
@@ -95,18 +95,18 @@ namespace Budgeting {
         /// Returns an empty list when the sheet is absent and null when reading throws, so callers
         /// can tell the two apart.
         /// </summary>
-        public List<(int _, object __, object ___)>? ReadRange(string a, int b) {
+        public List<(int _, object __, object ___)>? ReadRange(string nombreHoja, int columnaValor) {
             object? hoja = null;
             object? rangoUsado = null;
 
             try {
-                hoja = GetSheet(a);
+                hoja = GetSheet(nombreHoja);
 
                 if (hoja == null) return [];
 
-                // Maps the column count to one letter, e.g. b = 3 gives 'C', which bounds the
+                // Maps the column count to one letter, e.g. columnaValor = 3 gives 'C', which bounds the
                 // range that starts at row 5 and ends at row 6000.
-                string columnaFinal = ((char)('A' + b - 1)).ToString();
+                string columnaFinal = ((char)('A' + columnaValor - 1)).ToString();
                 rangoUsado = GetProperty(hoja, StringTable.GetString2669(), string.Format(StringTable.GetString2670(), 5, columnaFinal, 6_000));
                 object[,]? valores = rangoUsado == null ? null : GetProperty(rangoUsado, StringTable.GetString2671()) as object[,];
                 List<(int _, object __, object ___)> filas = [];
@@ -120,8 +120,8 @@ namespace Budgeting {
                     if (nombre == null) continue;
                     // Converts the array index back to a sheet row: the first array row is row 5,
                     // so two rows below it is row 7. Each tuple holds that row, the first column's
-                    // value and the value in column b.
-                    filas.Add((5 + fila - primeraFila, nombre, valores[fila, primeraColumna + b - 1]));
+                    // value and the value in column columnaValor.
+                    filas.Add((5 + fila - primeraFila, nombre, valores[fila, primeraColumna + columnaValor - 1]));
                 }
 
                 return filas;
@@ -140,16 +140,16 @@ namespace Budgeting {
         /// its later edits are skipped without another lookup. Edits written before an exception
         /// stay in the workbook, and the method then returns false.
         /// </summary>
-        public bool WriteChanges(PendingEdits a) {
+        public bool WriteChanges(PendingEdits cambios) {
             Dictionary<string, object> hojas = new(StringComparer.Ordinal);
 
             try {
-                foreach (var (hoja, fila, columna, valor) in a.Celdas) {
+                foreach (var (hoja, fila, columna, valor) in cambios.Celdas) {
                     object? worksheet = GetCachedSheet(hoja, ref hojas);
                     if (worksheet != null) WriteCell(worksheet, fila, columna, valor);
                 }
 
-                foreach (var (hoja, fila, valores) in a.FilasNuevas) {
+                foreach (var (hoja, fila, valores) in cambios.FilasNuevas) {
                     object? worksheet = GetCachedSheet(hoja, ref hojas);
                     if (worksheet == null) continue;
 
@@ -172,14 +172,14 @@ namespace Budgeting {
         /// Has no catch, so a failed write propagates to WriteChanges, which logs it. Cell and
         /// collection objects are released in either case.
         /// </summary>
-        static void WriteCell(object a, int b, int c, object d) {
+        static void WriteCell(object hoja, int fila, int columna, object valor) {
             object? celdas = null;
             object? celda = null;
 
             try {
-                celdas = GetProperty(a, StringTable.GetString2674());
-                celda = GetProperty(celdas!, StringTable.GetString2668(), b, c);
-                SetProperty(celda!, d is string texto && texto.StartsWith(StringTable.GetString2675(), StringComparison.Ordinal) ? StringTable.GetString2676() : StringTable.GetString2671(), d);
+                celdas = GetProperty(hoja, StringTable.GetString2674());
+                celda = GetProperty(celdas!, StringTable.GetString2668(), fila, columna);
+                SetProperty(celda!, valor is string texto && texto.StartsWith(StringTable.GetString2675(), StringComparison.Ordinal) ? StringTable.GetString2676() : StringTable.GetString2671(), valor);
             } finally {
                 Release(celda);
                 Release(celdas);
@@ -196,6 +196,6 @@ namespace Budgeting {
         }
 
 
-        object? GetCachedSheet(string a, ref Dictionary<string, object> b) => b.TryGetValue(a, out object? worksheet) ? worksheet : b[a] = GetSheet(a)!;
+        object? GetCachedSheet(string nombreHoja, ref Dictionary<string, object> hojas) => hojas.TryGetValue(nombreHoja, out object? worksheet) ? worksheet : hojas[nombreHoja] = GetSheet(nombreHoja)!;
     }
 }
