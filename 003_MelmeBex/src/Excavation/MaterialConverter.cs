@@ -36,43 +36,43 @@ namespace Excavation {
             _generico = null;
         }
 
-        public static string SanitizeMaterialName(Material a) => MiscHelpers.NormalizeWhitespace(a.Name);
+        public static string SanitizeMaterialName(Material material) => MiscHelpers.NormalizeWhitespace(material.Name);
 
         /// <summary>
         /// Returns the cached spec when this material id was already converted; otherwise it builds
         /// one from the appearance asset, then applies the transparency and color fallbacks.
         /// </summary>
-        public static TextureSpec BuildRenderMaterial(Material a) {
-            if (_leidos.TryGetValue(ModelExtensions.ElementIdToLong(a.Id), out var y)) return y;
-            var r = new TextureSpec { Nombre = SanitizeMaterialName(a) };
+        public static TextureSpec BuildRenderMaterial(Material material) {
+            if (_leidos.TryGetValue(ModelExtensions.ElementIdToLong(material.Id), out var y)) return y;
+            var r = new TextureSpec { Nombre = SanitizeMaterialName(material) };
 
             // El color difuso y la textura se leen del asset visual; la transparencia parte de la del material.
             double[] difuso = null;
             // Clamped to 0..100 and scaled to 0..1, so 40 becomes 0.4, 150 becomes 1.0 and -5
             // becomes 0.
-            double transp = Math.Max(0, Math.Min(100, a.Transparency)) / 100.0;
+            double transp = Math.Max(0, Math.Min(100, material.Transparency)) / 100.0;
             string claseTextura = null;
             try {
                 // Any failure while reading the asset is only logged. Conversion continues with
                 // whatever was read, and the material color covers a missing diffuse.
-                if (a.Document.GetElement(a.AppearanceAssetId) is AppearanceAssetElement apa && apa.GetRenderingAsset() is Asset asset) {
+                if (material.Document.GetElement(material.AppearanceAssetId) is AppearanceAssetElement apa && apa.GetRenderingAsset() is Asset asset) {
                     claseTextura = asset.Name;
-                    ReadAssetAppearance(asset, a.Document, r, ref difuso);
+                    ReadAssetAppearance(asset, material.Document, r, ref difuso);
                     // The asset's own transparency value is used only when the material has none
                     // and a name matches a keyword. Values of 0.01 or less are ignored, so 0.005
                     // leaves it at 0.
-                    bool cristal = MiscHelpers.MatchesKnownKeyword(claseTextura) || MiscHelpers.MatchesKnownKeyword(a.Name);
+                    bool cristal = MiscHelpers.MatchesKnownKeyword(claseTextura) || MiscHelpers.MatchesKnownKeyword(material.Name);
                     if (transp <= 0 && cristal
                         && asset.FindByName(StringTable.ResourceString2171()) is AssetPropertyDouble d1 && d1.Value > 0.01)
                         transp = d1.Value;
                 }
-            } catch (Exception e) { ErrorLogger.LogException(StringTable.DecodedString239(), StringTable.ResourceString2172() + a.Name, e); }
+            } catch (Exception e) { ErrorLogger.LogException(StringTable.DecodedString239(), StringTable.ResourceString2172() + material.Name, e); }
 
             // Un vidrio que sigue sin transparencia se exporta con 0.6 para que no quede opaco.
             if (transp <= 0 && MiscHelpers.MatchesKnownKeyword(claseTextura)) transp = 0.6;
 
             // Si el asset sólo trae el gris por defecto y no hay textura, manda el color del Material.
-            var xp = a.Color;
+            var xp = material.Color;
             // Applies only when no texture was found. A default-gray diffuse is dropped in favor
             // of a valid material color, but an all-black material color (sum 0) keeps the gray.
             if (difuso != null && r.Textura == null && MiscHelpers.IsDefaultGray(difuso[0], difuso[1], difuso[2])
@@ -80,7 +80,7 @@ namespace Excavation {
 
             if (difuso != null) r.FillColor = MiscHelpers.ToByteColor(difuso[0], difuso[1], difuso[2], transp);
             else {
-                var col = a.Color;
+                var col = material.Color;
                 // Byte channels are scaled to 0..1, e.g. 255,128,0 becomes 1.0, about 0.502 and 0.
                 // A null or invalid color falls back to light gray 0.80.
                 r.FillColor = (col != null && col.IsValid)
@@ -89,20 +89,20 @@ namespace Excavation {
             }
             // Stored even when reading the asset failed, so later calls return the fallback result
             // without retrying.
-            _leidos[ModelExtensions.ElementIdToLong(a.Id)] = r;
+            _leidos[ModelExtensions.ElementIdToLong(material.Id)] = r;
             return r;
         }
 
         /// <summary>
-        /// Fills color only while it arrives null, and fills the texture fields of c. A resolved
+        /// Fills color only while it arrives null, and fills the texture fields of spec. A resolved
         /// texture stops further bitmap searching.
         /// </summary>
-        static void ReadAssetAppearance(Asset a, Autodesk.Revit.DB.Document b, TextureSpec c, ref double[] color) {
+        static void ReadAssetAppearance(Asset asset, Autodesk.Revit.DB.Document doc, TextureSpec spec, ref double[] color) {
             // Se recogen las propiedades difusas conocidas y las que tienen conexiones. El difuso se toma
             // de la primera que lo traiga y la textura del primer bitmap conectado que se encuentre en disco.
-            var props = new List<AssetProperty>(MiscHelpers.PropiedadesDifusas.Select(a.FindByName).Where(p => p != null));
-            for (int i = 0; i < a.Size; i++) {
-                var p = a[i];
+            var props = new List<AssetProperty>(MiscHelpers.PropiedadesDifusas.Select(asset.FindByName).Where(p => p != null));
+            for (int i = 0; i < asset.Size; i++) {
+                var p = asset[i];
                 // Other properties join only if they have connected assets and pass
                 // IsExcludedCategory. The Contains check keeps a known property from being listed
                 // twice.
@@ -116,27 +116,27 @@ namespace Excavation {
                     if (v != null && v.Count >= 3) color = new[] { v[0], v[1], v[2] };
                 }
                 // Once a texture is set, the remaining properties are scanned only for color.
-                if (c.Textura != null || p.NumberOfConnectedProperties == 0) continue;
+                if (spec.Textura != null || p.NumberOfConnectedProperties == 0) continue;
                 foreach (Asset conectado in p.GetAllConnectedProperties().OfType<Asset>()) {
                     var s = conectado.FindByName(UnifiedBitmap.UnifiedbitmapBitmap) as AssetPropertyString;
                     if (s == null || string.IsNullOrWhiteSpace(s.Value)) continue;
-                    string picada = ResolveTexturePath(s.Value, b);
+                    string picada = ResolveTexturePath(s.Value, doc);
                     // Only the first unresolved path is remembered as missing, and the next
                     // connected asset is still tried.
-                    if (picada == null) { if (c.TexturaFaltante == null) c.TexturaFaltante = s.Value; continue; }
-                    c.Textura = picada;
+                    if (picada == null) { if (spec.TexturaFaltante == null) spec.TexturaFaltante = s.Value; continue; }
+                    spec.Textura = picada;
                     // A texture found later clears the missing-texture marker.
-                    c.TexturaFaltante = null;
+                    spec.TexturaFaltante = null;
                     // Tamaño del motivo en pulgadas; si falta un lado se toma el otro, y si faltan ambos, 12.
-                    c.AnchoPulg = ReadTextureSizeInches(conectado, UnifiedBitmap.TextureRealWorldScaleX);
-                    c.AltoPulg = ReadTextureSizeInches(conectado, UnifiedBitmap.TextureRealWorldScaleY);
+                    spec.AnchoPulg = ReadTextureSizeInches(conectado, UnifiedBitmap.TextureRealWorldScaleX);
+                    spec.AltoPulg = ReadTextureSizeInches(conectado, UnifiedBitmap.TextureRealWorldScaleY);
                     // Example: width 0 and height 24 give 24 by 24; both missing give 12 by 12.
-                    if (c.AnchoPulg <= 0) c.AnchoPulg = c.AltoPulg > 0 ? c.AltoPulg : 12;
-                    if (c.AltoPulg <= 0) c.AltoPulg = c.AnchoPulg;
+                    if (spec.AnchoPulg <= 0) spec.AnchoPulg = spec.AltoPulg > 0 ? spec.AltoPulg : 12;
+                    if (spec.AltoPulg <= 0) spec.AltoPulg = spec.AnchoPulg;
                     break;
                 }
                 // Stops scanning once both color and texture are known.
-                if (c.Textura != null && color != null) break;
+                if (spec.Textura != null && color != null) break;
             }
         }
 
@@ -145,9 +145,9 @@ namespace Excavation {
         /// value divided by the asset units for one meter gives meters, which are then converted to
         /// inches.
         /// </summary>
-        static double ReadTextureSizeInches(Asset a, string b) {
+        static double ReadTextureSizeInches(Asset bitmap, string propiedad) {
             try {
-                if (a.FindByName(b) is AssetPropertyDistance d && d.Value > 0) {
+                if (bitmap.FindByName(propiedad) is AssetPropertyDistance d && d.Value > 0) {
                     double um = ModelExtensions.ConvertMetersToAssetUnits(d, 1);
                     if (um > 0) return MiscHelpers.MetersToInches(d.Value / um);
                 }
@@ -166,23 +166,23 @@ namespace Excavation {
         /// existing file wins. It then looks up each bare file name in the index, and returns null
         /// when neither step finds a file.
         /// </summary>
-        static string ResolveTexturePath(string a, Autodesk.Revit.DB.Document b) {
+        static string ResolveTexturePath(string rutaGuardada, Autodesk.Revit.DB.Document doc) {
             // ToList makes a copy, so adding the document folder never alters the cached root
             // list.
             var raices = GetTextureRoots().ToList();
             try {
-                var d = !string.IsNullOrEmpty(b.PathName)
-                    ? Path.GetDirectoryName(b.PathName) ?? StringTable.DecodedString195()
+                var d = !string.IsNullOrEmpty(doc.PathName)
+                    ? Path.GetDirectoryName(doc.PathName) ?? StringTable.DecodedString195()
                     : StringTable.DecodedString195();
                 // Only a non-empty folder is added; an unsaved document has no PathName.
                 if (d.Length > 0) raices.Add(d);
             }
             catch (Exception e) { ErrorLogger.LogException(StringTable.DecodedString239(), StringTable.ResourceString2174(), e); }
-            foreach (var c in MiscHelpers.ExpandPathVariants(a, raices)) if (File.Exists(c)) return c;
+            foreach (var c in MiscHelpers.ExpandPathVariants(rutaGuardada, raices)) if (File.Exists(c)) return c;
             var p = GetTextureIndex();
             // The stored value may hold several paths separated by '|'. Each is normalized to its
             // file name and looked up case-insensitively.
-            foreach (var j in a.Split('|'))
+            foreach (var j in rutaGuardada.Split('|'))
                 if (p.TryGetValue(MiscHelpers.GetFileNameSegment(MiscHelpers.NormalizePath(j)), out string r))
                     return r;
             return null;
@@ -244,27 +244,27 @@ namespace Excavation {
         }
 
         /// <summary>
-        /// c is the material name, d holds at least four RGBA bytes, and e and f are the texture
-        /// width and height in inches. It changes the document, so a Revit transaction must be
-        /// open.
+        /// nombre is the material name, rgba holds at least four RGBA bytes, and anchoPulg and altoPulg
+        /// are the texture width and height in inches. It changes the document, so a Revit transaction
+        /// must be open.
         /// </summary>
-        public static Autodesk.Revit.DB.Material CreateMaterial(Autodesk.Revit.DB.Document a, Application b, string c, byte[] d, string textura, double e, double f) {
+        public static Autodesk.Revit.DB.Material CreateMaterial(Autodesk.Revit.DB.Document doc, Application app, string nombre, byte[] rgba, string textura, double anchoPulg, double altoPulg) {
             // Matching is case-insensitive, so an existing material with that name is overwritten
             // rather than duplicated.
-            var m = new Autodesk.Revit.DB.FilteredElementCollector(a).OfClass(typeof(Autodesk.Revit.DB.Material)).Cast<Autodesk.Revit.DB.Material>()
-                   .FirstOrDefault(x => string.Equals(x.Name, c, StringComparison.OrdinalIgnoreCase))
-                   ?? (Autodesk.Revit.DB.Material)a.GetElement(Autodesk.Revit.DB.Material.Create(a, c));
-            m.Color = new Autodesk.Revit.DB.Color(d[0], d[1], d[2]);
+            var m = new Autodesk.Revit.DB.FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Material)).Cast<Autodesk.Revit.DB.Material>()
+                   .FirstOrDefault(x => string.Equals(x.Name, nombre, StringComparison.OrdinalIgnoreCase))
+                   ?? (Autodesk.Revit.DB.Material)doc.GetElement(Autodesk.Revit.DB.Material.Create(doc, nombre));
+            m.Color = new Autodesk.Revit.DB.Color(rgba[0], rgba[1], rgba[2]);
             // Alpha maps to transparency percent: 255 gives 0, 0 gives 100, and 128 gives
             // round(49.8) = 50.
-            m.Transparency = (int)Math.Round((1 - d[3] / 255.0) * 100);
+            m.Transparency = (int)Math.Round((1 - rgba[3] / 255.0) * 100);
             // Without an existing texture file, only color and transparency are set.
             if (string.IsNullOrEmpty(textura) || !File.Exists(textura)) return m;
             // La textura y su tamaño se escriben en un asset visual propio del material.
             try {
-                var apa = GetOrCreateAppearance(a, b, m);
+                var apa = GetOrCreateAppearance(doc, app, m);
                 if (apa == null) return m;
-                using (var t = new AppearanceAssetEditScope(a)) {
+                using (var t = new AppearanceAssetEditScope(doc)) {
                     var asset = t.Start(apa.Id);
                     if (asset.FindByName(StringTable.ResourceString2187()) is AssetProperty dif) {   // se cuelga la textura del difuso
                         // A bitmap asset is connected only when the diffuse has none; an existing
@@ -273,9 +273,9 @@ namespace Excavation {
                         if (dif.GetAllConnectedProperties().OfType<Asset>().FirstOrDefault() is Asset bmpAsset) {
                             if (bmpAsset.FindByName(UnifiedBitmap.UnifiedbitmapBitmap) is AssetPropertyString path
                                 && !path.IsReadOnly) path.Value = textura;
-                            WriteTextureSize(bmpAsset, UnifiedBitmap.TextureRealWorldScaleX, e);                     // ancho del motivo, en pulgadas
+                            WriteTextureSize(bmpAsset, UnifiedBitmap.TextureRealWorldScaleX, anchoPulg);                     // ancho del motivo, en pulgadas
                             // Height falls back to width when not positive.
-                            WriteTextureSize(bmpAsset, UnifiedBitmap.TextureRealWorldScaleY, f > 0 ? f : e);         // alto del motivo, en pulgadas
+                            WriteTextureSize(bmpAsset, UnifiedBitmap.TextureRealWorldScaleY, altoPulg > 0 ? altoPulg : anchoPulg);         // alto del motivo, en pulgadas
                         }
                     }
                     t.Commit(true);
@@ -284,7 +284,7 @@ namespace Excavation {
                 // appearance.
                 m.AppearanceAssetId = apa.Id;
                 m.UseRenderAppearanceForShading = true;
-            } catch (Exception err) { ErrorLogger.LogException(StringTable.DecodedString239(), StringTable.ResourceString2189(), StringTable.ResourceString2190() + c + StringTable.DecodedString180() + err.Message, err); }
+            } catch (Exception err) { ErrorLogger.LogException(StringTable.DecodedString239(), StringTable.ResourceString2189(), StringTable.ResourceString2190() + nombre + StringTable.DecodedString180() + err.Message, err); }
             return m;
         }
 
@@ -292,28 +292,28 @@ namespace Excavation {
         /// Sizes that are not positive are skipped. Inches become meters by 0.0254 (12 in is 0.3048
         /// m), then the property's units.
         /// </summary>
-        static void WriteTextureSize(Asset a, string b, double c) {
-            if (c <= 0) return;
-            try { if (a.FindByName(b) is AssetPropertyDistance d && !d.IsReadOnly) d.Value = ModelExtensions.ConvertMetersToAssetUnits(d, c * 0.0254); }
+        static void WriteTextureSize(Asset bitmap, string propiedad, double pulgadas) {
+            if (pulgadas <= 0) return;
+            try { if (bitmap.FindByName(propiedad) is AssetPropertyDistance d && !d.IsReadOnly) d.Value = ModelExtensions.ConvertMetersToAssetUnits(d, pulgadas * 0.0254); }
             catch (Exception e) { ErrorLogger.LogException(StringTable.DecodedString239(), StringTable.ResourceString2191(), e); }
         }
 
         // Apariencia a la que se cuelga la textura y su tamaño: la propia del material si ya existe;
         // si no, se duplica una plantilla del documento o, en último término, se crea desde un asset
         // de la biblioteca de la aplicación.
-        static AppearanceAssetElement GetOrCreateAppearance(Autodesk.Revit.DB.Document a, Application b, Autodesk.Revit.DB.Material c) {
+        static AppearanceAssetElement GetOrCreateAppearance(Autodesk.Revit.DB.Document doc, Application app, Autodesk.Revit.DB.Material material) {
             // The prefix plus the sanitized material name marks an appearance owned by this
             // material.
-            var nombre = StringTable.ResourceString2192() + MiscHelpers.SanitizeFileName(c.Name);
+            var nombre = StringTable.ResourceString2192() + MiscHelpers.SanitizeFileName(material.Name);
             // The current appearance is reused only if its name carries that owned prefix;
             // otherwise a shared appearance would be edited.
-            if (a.GetElement(c.AppearanceAssetId) is AppearanceAssetElement actual && actual.Name.StartsWith(nombre, StringComparison.OrdinalIgnoreCase)) return actual;
-            var existente = new Autodesk.Revit.DB.FilteredElementCollector(a).OfClass(typeof(AppearanceAssetElement)).Cast<AppearanceAssetElement>()
+            if (doc.GetElement(material.AppearanceAssetId) is AppearanceAssetElement actual && actual.Name.StartsWith(nombre, StringComparison.OrdinalIgnoreCase)) return actual;
+            var existente = new Autodesk.Revit.DB.FilteredElementCollector(doc).OfClass(typeof(AppearanceAssetElement)).Cast<AppearanceAssetElement>()
                             .FirstOrDefault(x => string.Equals(x.Name, nombre, StringComparison.OrdinalIgnoreCase));
             if (existente != null) return existente;
             // A template is found by its rendering asset name, and an element whose asset throws
             // counts as no match.
-            var plantilla = new Autodesk.Revit.DB.FilteredElementCollector(a).OfClass(typeof(AppearanceAssetElement)).Cast<AppearanceAssetElement>()
+            var plantilla = new Autodesk.Revit.DB.FilteredElementCollector(doc).OfClass(typeof(AppearanceAssetElement)).Cast<AppearanceAssetElement>()
                             .FirstOrDefault(x => { try { return x.GetRenderingAsset()?.Name == StringTable.GetString9049(); } catch { return false; } });
             // The template is duplicated under the owned name, so the template itself is never
             // edited.
@@ -321,13 +321,13 @@ namespace Excavation {
             // The application library asset is looked up once, trying the first name before the
             // second, and is cached until ClearCaches.
             if (_generico == null) {
-                var tipos = b.GetAssets(AssetType.Appearance);
+                var tipos = app.GetAssets(AssetType.Appearance);
                 _generico = tipos?.FirstOrDefault(x => x.Name == StringTable.GetString9050())
                             ?? tipos?.FirstOrDefault(x => x.Name == StringTable.GetString9049());
             }
             // Returns null when the library has neither asset, and CreateMaterial then leaves the
             // texture off.
-            return _generico != null ? AppearanceAssetElement.Create(a, nombre, _generico) : null;
+            return _generico != null ? AppearanceAssetElement.Create(doc, nombre, _generico) : null;
         }
 
         static Asset _generico;
