@@ -774,8 +774,8 @@ namespace App.Quantities
         /// and otherwise convert from internal units to meters or millimeters. Callers treat 0 as
         /// no value.
         /// </summary>
-        private static double ObtenerLongitudM(Element a, BuiltInParameter b) { var p = a.get_Parameter(b); return p != null && p.HasValue && p.StorageType == StorageType.Double ? UnitUtils.ConvertFromInternalUnits(p.AsDouble(), UnitTypeId.Meters) : 0.0; }
-        private static double ObtenerDiametroMm(Element a, BuiltInParameter b) { var p = a.get_Parameter(b); return p != null && p.HasValue && p.StorageType == StorageType.Double ? UnitUtils.ConvertFromInternalUnits(p.AsDouble(), UnitTypeId.Millimeters) : 0.0; }
+        private static double ObtenerLongitudM(Element elemento, BuiltInParameter parametro) { var p = elemento.get_Parameter(parametro); return p != null && p.HasValue && p.StorageType == StorageType.Double ? UnitUtils.ConvertFromInternalUnits(p.AsDouble(), UnitTypeId.Meters) : 0.0; }
+        private static double ObtenerDiametroMm(Element elemento, BuiltInParameter parametro) { var p = elemento.get_Parameter(parametro); return p != null && p.HasValue && p.StorageType == StorageType.Double ? UnitUtils.ConvertFromInternalUnits(p.AsDouble(), UnitTypeId.Millimeters) : 0.0; }
 
         /// <summary>
         /// Reads a parameter as trimmed text, first from the element and then from its family type,
@@ -784,15 +784,15 @@ namespace App.Quantities
         /// source, and read errors are logged before the next source is tried. Returns null when
         /// neither source has a non-blank value.
         /// </summary>
-        private static string ObtenerParametroTexto(Element a, BuiltInParameter b)
+        private static string ObtenerParametroTexto(Element elemento, BuiltInParameter parametro)
         {
-            var fuentes = new Element[] { a, (a as FamilyInstance)?.Symbol };
+            var fuentes = new Element[] { elemento, (elemento as FamilyInstance)?.Symbol };
             foreach (var fuente in fuentes)
             {
                 if (fuente == null) continue;
                 try
                 {
-                    var p = fuente.get_Parameter(b);
+                    var p = fuente.get_Parameter(parametro);
                     if (p == null || !p.HasValue) continue;
                     string valor = p.StorageType == StorageType.String ? p.AsString() : p.AsValueString();
                     if (!string.IsNullOrWhiteSpace(valor)) return valor.Trim();
@@ -806,9 +806,9 @@ namespace App.Quantities
         /// Returns the apparent load converted to volt-amperes, or 0 when the parameter is missing,
         /// not a double or throws.
         /// </summary>
-        private static double ObtenerPotencia(FamilyInstance a)
+        private static double ObtenerPotencia(FamilyInstance instancia)
         {
-            try { var p = a.get_Parameter(BuiltInParameter.RBS_ELEC_APPARENT_LOAD); if (p != null && p.HasValue && p.StorageType == StorageType.Double) return UnitUtils.ConvertFromInternalUnits(p.AsDouble(), UnitTypeId.VoltAmperes); }
+            try { var p = instancia.get_Parameter(BuiltInParameter.RBS_ELEC_APPARENT_LOAD); if (p != null && p.HasValue && p.StorageType == StorageType.Double) return UnitUtils.ConvertFromInternalUnits(p.AsDouble(), UnitTypeId.VoltAmperes); }
             catch (Exception ex) { ErrorLogger.LogException(StringTable.DecodedString266(), StringTable.PowerReadErrorText(), ex); }
             return 0.0;
         }
@@ -820,13 +820,13 @@ namespace App.Quantities
         /// try block that has a catch clause. The lookup runs on first enumeration, not at the
         /// call.
         /// </summary>
-        private static IEnumerable<Connector> ExtraerConectores(Element a)
+        private static IEnumerable<Connector> ExtraerConectores(Element elemento)
         {
             ConnectorSet cs = null;
             try
             {
-                var fi = a as FamilyInstance;
-                MEPCurve mc = a as MEPCurve;
+                var fi = elemento as FamilyInstance;
+                MEPCurve mc = elemento as MEPCurve;
                 cs = fi != null ? fi.MEPModel?.ConnectorManager?.Connectors : mc != null ? mc.ConnectorManager?.Connectors : null;
             }
             catch (Exception ex) { ErrorLogger.LogException(StringTable.DecodedString266(), StringTable.GetCachedText9407(), ex); }
@@ -845,10 +845,10 @@ namespace App.Quantities
         /// type maps to no label are ignored, and an error on one connector is logged without
         /// stopping the rest. The result is sorted by OrdenSistema.
         /// </summary>
-        private static List<string> ExtraerSistemasConectores(Element a)
+        private static List<string> ExtraerSistemasConectores(Element elemento)
         {
             var s = new List<string>();
-            foreach (var c in ExtraerConectores(a))
+            foreach (var c in ExtraerConectores(elemento))
             {
                 try
                 {
@@ -1178,7 +1178,7 @@ namespace App.Quantities
         /// A null filter, or a null or empty Niveles list, lets everything through. Otherwise Nivel
         /// must be in the list, with a null Nivel compared as an empty string.
         /// </summary>
-        private static bool CoincideConFiltro(ElementoBase e, FiltroMetradoDto f) { return (f == null || !(f.Niveles?.Any() == true)) || f.Niveles.Contains(e.Nivel ?? string.Empty); }
+        private static bool CoincideConFiltro(ElementoBase elemento, FiltroMetradoDto filtro) { return (filtro == null || !(filtro.Niveles?.Any() == true)) || filtro.Niveles.Contains(elemento.Nivel ?? string.Empty); }
 
         /// <summary>
         /// Builds the summary for both disciplines. A null argument triggers a full unfiltered
