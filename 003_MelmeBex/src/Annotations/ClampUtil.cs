@@ -1,13 +1,13 @@
 /*
- * Limits a to the range b to c: Clamp(15, 0, 10) gives 10 and Clamp(-3, 0, 10) gives 0.
+ * Limits value to the range min to max: Clamp(15, 0, 10) gives 10 and Clamp(-3, 0, 10) gives 0.
  */
 namespace Annotations
 {
     internal static class ClampUtil
     {
-        public static int Clamp(int a, int b, int c) => a < b ? b : a > c ? c : a;
-        public static long Clamp(long a, long b, long c) => a < b ? b : a > c ? c : a;
-        public static float Clamp(float a, float b, float c) => a < b ? b : a > c ? c : a;
-        public static double Clamp(double a, double b, double c) => a < b ? b : a > c ? c : a;
+        public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
+        public static long Clamp(long value, long min, long max) => value < min ? min : value > max ? max : value;
+        public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
+        public static double Clamp(double value, double min, double max) => value < min ? min : value > max ? max : value;
     }
 }

@@ -304,14 +304,14 @@ namespace App.Quantities
         }
 
         /// <summary>
-        /// Placeholders in b are expanded, and a is returned only when the expanded text is empty
-        /// or whitespace. b must be non-null, because Replace is called on it directly.
+        /// Placeholders in valor are expanded, and respaldo is returned only when the expanded text is empty
+        /// or whitespace. valor must be non-null, because Replace is called on it directly.
         /// </summary>
-        private static string ValueOrFallback(string a, string b)
+        private static string ValueOrFallback(string respaldo, string valor)
         {
-            var x = b.Replace("{CODE_SYSTEM}", StringTable.GetCachedString941())
+            var x = valor.Replace("{CODE_SYSTEM}", StringTable.GetCachedString941())
                      .Replace("{PUC}", StringTable.GetCachedString940());
-            return string.IsNullOrWhiteSpace(x) ? a : x;
+            return string.IsNullOrWhiteSpace(x) ? respaldo : x;
         }
 
         public ResultadoOperacionDto ExportarFiebdc3(ConfiguracionExportacionDto config, object datosMetrados)
