@@ -216,7 +216,7 @@ public sealed class InverseDistanceInterpolator
         acum += peso * zPunto;
     }
 
-    private static int Distancia(int a, int b, int c) => a < b ? b - a : (a > c ? a - c : 0);
+    private static int Distancia(int celda, int minimo, int maximo) => celda < minimo ? minimo - celda : (celda > maximo ? celda - maximo : 0);
     private static int AlEntero(double v, double lado) => (int)Math.Floor(v / lado);
     /// <summary>
     /// Cell x fills the high 32 bits and cell y, cast to unsigned, fills the low 32 bits, so a

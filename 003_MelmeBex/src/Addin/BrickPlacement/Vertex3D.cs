@@ -16,11 +16,11 @@ public readonly struct Vertex3D
   [DebuggerBrowsable(DebuggerBrowsableState.Never)]
   private readonly double _z;
 
-  public Vertex3D(double a, double b, double c)
+  public Vertex3D(double x, double y, double z)
   {
-    this._x = a;
-    this._y = b;
-    this._z = c;
+    this._x = x;
+    this._y = y;
+    this._z = z;
   }
 
   public double X => this._x;

@@ -85,11 +85,11 @@ namespace MelmeBex.Helpers.Encofra
         /// listones). Las horizontales se ordenan e insertan por su dim3 (espesor), de
         /// modo que siempren llevan la dim3 más estrecha.
         /// </summary>
-        public static DimensionesPieza De(double a, double b, double c)
+        public static DimensionesPieza De(double medida1, double medida2, double medida3)
         {
             // Math.Abs runs before sorting, so a negative extent from a reversed axis sorts by its
             // size and not its sign: (-0.125, 0.5, 0.25) becomes 0.125, 0.25, 0.5.
-            double[] partes = { Math.Abs(a), Math.Abs(b), Math.Abs(c) };
+            double[] partes = { Math.Abs(medida1), Math.Abs(medida2), Math.Abs(medida3) };
             // The ascending sort fixes the mapping: index 0 (smallest) becomes Espesor, index 1
             // becomes Altura and index 2 becomes Longitud. Equal sizes need no tie rule, since
             // only the values are stored.
