@@ -20,16 +20,16 @@ namespace Finishes
 
         public List<Solid> Solidos => _solidos ?? (_solidos = SolidBuilder.GetElementSolids(Elemento, Transformada));
 
-        public bool IsNearBox(double a, double b, double c)
+        public bool IsNearBox(double x, double y, double margen)
         {
-            // Checks X and Y only, widened by the margin c, and ignores Z. Example: Min (0,0), Max
-            // (10,5) and c 1 accept the point (10.5, 6).
-            return a >= Min.X - c && a <= Max.X + c && b >= Min.Y - c && b <= Max.Y + c;
+            // Checks X and Y only, widened by margen, and ignores Z. Example: Min (0,0), Max
+            // (10,5) and margen 1 accept the point (10.5, 6).
+            return x >= Min.X - margen && x <= Max.X + margen && y >= Min.Y - margen && y <= Max.Y + margen;
         }
 
-        public bool IntersectsBox(XYZ a, XYZ b)
+        public bool IntersectsBox(XYZ minimo, XYZ maximo)
         {
-            return Max.X >= a.X && Min.X <= b.X && Max.Y >= a.Y && Min.Y <= b.Y && Max.Z >= a.Z && Min.Z <= b.Z;
+            return Max.X >= minimo.X && Min.X <= maximo.X && Max.Y >= minimo.Y && Min.Y <= maximo.Y && Max.Z >= minimo.Z && Min.Z <= maximo.Z;
         }
     }
 }
