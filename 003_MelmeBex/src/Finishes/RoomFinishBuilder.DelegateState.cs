@@ -15,13 +15,13 @@ namespace Finishes
     {
         private sealed partial class DelegateCache2
         {
-            internal Autodesk.Revit.DB.Curve CloneCurve(Autodesk.Revit.DB.Curve a) => a.Clone();
+            internal Autodesk.Revit.DB.Curve CloneCurve(Autodesk.Revit.DB.Curve curva) => curva.Clone();
 
-            internal bool IsNotLine(Autodesk.Revit.DB.Curve a) => !(a is Autodesk.Revit.DB.Line);
+            internal bool IsNotLine(Autodesk.Revit.DB.Curve curva) => !(curva is Autodesk.Revit.DB.Line);
 
-            internal Point2D StartPoint2D(Autodesk.Revit.DB.Curve a) => SolidBuilder.ToPoint2D(a.GetEndPoint(0));
+            internal Point2D StartPoint2D(Autodesk.Revit.DB.Curve curva) => SolidBuilder.ToPoint2D(curva.GetEndPoint(0));
 
-            internal double CurveLength(Autodesk.Revit.DB.Curve a) => a.Length;
+            internal double CurveLength(Autodesk.Revit.DB.Curve curva) => curva.Length;
 
             /// <summary>
             /// Returns the X coordinate of the tuple's first XYZ (Item3), not anything from the
@@ -61,7 +61,7 @@ namespace Finishes
 
             internal string FormatFeet(double d) => d.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture);
 
-            internal bool IsCurvedEdge(Edge2 a) => !a.Recta;
+            internal bool IsCurvedEdge(Edge2 arista) => !arista.Recta;
 
             internal System.Collections.Generic.IEnumerable<Autodesk.Revit.DB.CurveLoop> LoopsOf(System.Collections.Generic.List<Autodesk.Revit.DB.CurveLoop> parte) => parte;
         }
@@ -250,7 +250,7 @@ namespace Finishes
             /// <summary>
             /// True within a centimetre of the run's start or end, inclusive.
             /// </summary>
-            internal bool IsAtEnds(double a) => a <= primero.Item1 + CentimetreInFeet || a >= ultimo.Item2 - CentimetreInFeet;
+            internal bool IsAtEnds(double posicion) => posicion <= primero.Item1 + CentimetreInFeet || posicion >= ultimo.Item2 - CentimetreInFeet;
         }
 
         private sealed class LevelShift
@@ -261,10 +261,10 @@ namespace Finishes
             /// Moves the curve vertically so its start point lands exactly on Elevation. Curves
             /// that are not level keep their slope, with the start used as the reference.
             /// </summary>
-            internal Autodesk.Revit.DB.Curve ShiftCurveToLevel(Autodesk.Revit.DB.Curve a) =>
-                a.CreateTransformed(Autodesk.Revit.DB.Transform.CreateTranslation(new Autodesk.Revit.DB.XYZ(0, 0, Elevation - a.GetEndPoint(0).Z)));
+            internal Autodesk.Revit.DB.Curve ShiftCurveToLevel(Autodesk.Revit.DB.Curve curva) =>
+                curva.CreateTransformed(Autodesk.Revit.DB.Transform.CreateTranslation(new Autodesk.Revit.DB.XYZ(0, 0, Elevation - curva.GetEndPoint(0).Z)));
 
-            internal bool IsBelowTop(PieceVolume a) => a.ZEnvolvente < Elevation - MillimetreInFeet;
+            internal bool IsBelowTop(PieceVolume pieza) => pieza.ZEnvolvente < Elevation - MillimetreInFeet;
         }
 
         /// <summary>
@@ -276,9 +276,9 @@ namespace Finishes
             public string nombre;
             public Autodesk.Revit.DB.ElementId categoria;
 
-            internal bool MatchesShapeType(Autodesk.Revit.DB.DirectShapeType a) =>
-                string.Equals(a.Name, nombre, System.StringComparison.OrdinalIgnoreCase)
-                && a.Category != null && a.Category.Id == categoria;
+            internal bool MatchesShapeType(Autodesk.Revit.DB.DirectShapeType tipo) =>
+                string.Equals(tipo.Name, nombre, System.StringComparison.OrdinalIgnoreCase)
+                && tipo.Category != null && tipo.Category.Id == categoria;
         }
 
         /// <summary>
@@ -313,21 +313,21 @@ namespace Finishes
                 return false;
             }
 
-            internal Autodesk.Revit.DB.Element ResolveElement(Autodesk.Revit.DB.ElementId a) => Owner._doc.GetElement(a);
+            internal Autodesk.Revit.DB.Element ResolveElement(Autodesk.Revit.DB.ElementId id) => Owner._doc.GetElement(id);
 
-            internal bool IsZoned(Autodesk.Revit.DB.Element a) => a != null && Owner._ambienteDe.ContainsKey(a.Id);
+            internal bool IsZoned(Autodesk.Revit.DB.Element elemento) => elemento != null && Owner._ambienteDe.ContainsKey(elemento.Id);
 
             /// <summary>
             /// Indexes _ambienteDe directly, so it is called only for elements that passed IsZoned.
             /// </summary>
-            internal SlabProfile GetZone(Autodesk.Revit.DB.Element a) => Owner._ambienteDe[a.Id];
+            internal SlabProfile GetZone(Autodesk.Revit.DB.Element elemento) => Owner._ambienteDe[elemento.Id];
         }
 
         private sealed class BandContext
         {
             public Autodesk.Revit.DB.Transform mover;
 
-            internal Autodesk.Revit.DB.Curve ApplyMove(Autodesk.Revit.DB.Curve a) => a.CreateTransformed(mover);
+            internal Autodesk.Revit.DB.Curve ApplyMove(Autodesk.Revit.DB.Curve curva) => curva.CreateTransformed(mover);
         }
 
         /// <summary>Cotas y clases de piezas de un perfil (zócalo o moldura) dibujado a una cota.</summary>
@@ -339,11 +339,11 @@ namespace Finishes
             public PieceClass[] clases;
 
             /// <summary>A beam counts when it has an envelope and that envelope lies above the profile's floor.</summary>
-            internal bool HasEnvelope(PieceVolume a) => a.PoligonosEnvolvente.Count > 0 && a.ZEnvolvente > floorElevation;
+            internal bool HasEnvelope(PieceVolume viga) => viga.PoligonosEnvolvente.Count > 0 && viga.ZEnvolvente > floorElevation;
 
             /// <summary>Inclusive test: an element of one of the classes whose height span meets the profile's band.</summary>
-            internal bool IsInSurfaceRange(ElementBounds a) =>
-                System.Array.IndexOf(clases, a.Clase) >= 0 && a.Max.Z >= lowerElevation && a.Min.Z <= upperElevation;
+            internal bool IsInSurfaceRange(ElementBounds elemento) =>
+                System.Array.IndexOf(clases, elemento.Clase) >= 0 && elemento.Max.Z >= lowerElevation && elemento.Min.Z <= upperElevation;
         }
 
         /// <summary>Una viga y la prueba de si su envolvente está a la cota de un grupo.</summary>
@@ -351,14 +351,14 @@ namespace Finishes
         {
             public PieceVolume envelope;
 
-            internal bool IsAtLevel(LevelInfo a) => System.Math.Abs(a.Z - envelope.ZEnvolvente) < CentimetreInFeet;
+            internal bool IsAtLevel(LevelInfo nivel) => System.Math.Abs(nivel.Z - envelope.ZEnvolvente) < CentimetreInFeet;
         }
 
         private sealed class OpeningContext
         {
             public Autodesk.Revit.DB.Transform mover;
 
-            internal Autodesk.Revit.DB.XYZ MovePoint(Autodesk.Revit.DB.XYZ a) => mover.OfPoint(a);
+            internal Autodesk.Revit.DB.XYZ MovePoint(Autodesk.Revit.DB.XYZ punto) => mover.OfPoint(punto);
         }
 
         private sealed class LoopFrame
@@ -370,16 +370,16 @@ namespace Finishes
             /// Both distance methods return the same dot product along Direction from Origin. It is
             /// a true distance only when Direction is a unit vector.
             /// </summary>
-            internal double SignedDistance(Autodesk.Revit.DB.XYZ a) => (a - Origin).DotProduct(Direction);
+            internal double SignedDistance(Autodesk.Revit.DB.XYZ punto) => (punto - Origin).DotProduct(Direction);
 
-            internal double ProjectedDistance(Autodesk.Revit.DB.XYZ a) => (a - Origin).DotProduct(Direction);
+            internal double ProjectedDistance(Autodesk.Revit.DB.XYZ punto) => (punto - Origin).DotProduct(Direction);
         }
 
         private sealed class CurveLoopMover
         {
             public Autodesk.Revit.DB.Transform mover;
 
-            internal Autodesk.Revit.DB.CurveLoop TransformLoop(Autodesk.Revit.DB.CurveLoop a) => Autodesk.Revit.DB.CurveLoop.CreateViaTransform(a, mover);
+            internal Autodesk.Revit.DB.CurveLoop TransformLoop(Autodesk.Revit.DB.CurveLoop lazo) => Autodesk.Revit.DB.CurveLoop.CreateViaTransform(lazo, mover);
         }
 
         private sealed class LoopArea
@@ -390,7 +390,7 @@ namespace Finishes
             /// Takes the absolute value so the loop's winding relative to Normal does not flip the
             /// sign of the area.
             /// </summary>
-            internal double ComputeArea(Autodesk.Revit.DB.CurveLoop a) => System.Math.Abs(ComputeLoopArea(a, Normal));
+            internal double ComputeArea(Autodesk.Revit.DB.CurveLoop lazo) => System.Math.Abs(ComputeLoopArea(lazo, Normal));
         }
 
         private sealed class BuildContext
@@ -403,17 +403,17 @@ namespace Finishes
             /// as an Action over a zone and face. ApplyDefault calls ApplyCeilings, ApplyGroup
             /// calls ApplyWalls, ApplyDetail calls ApplyFloors and ApplyPlanar calls ApplyWallBase.
             /// </summary>
-            internal string ReferenceText(PlanarFaceInfo a) => Owner.CreateReferenceKey(a.Referencia);
+            internal string ReferenceText(PlanarFaceInfo cara) => Owner.CreateReferenceKey(cara.Referencia);
 
-            internal void ApplyDefault(SlabProfile a, PlanarFaceInfo b) => Owner.ApplyCeilings(a, b, pila);
+            internal void ApplyDefault(SlabProfile zona, PlanarFaceInfo cara) => Owner.ApplyCeilings(zona, cara, pila);
 
-            internal void ApplyGroup(SlabProfile a, PlanarFaceInfo b) => Owner.ApplyWalls(a, b, pila);
+            internal void ApplyGroup(SlabProfile zona, PlanarFaceInfo cara) => Owner.ApplyWalls(zona, cara, pila);
 
-            internal void ApplyDetail(SlabProfile a, PlanarFaceInfo b) => Owner.ApplyFloors(a, b, pila);
+            internal void ApplyDetail(SlabProfile zona, PlanarFaceInfo cara) => Owner.ApplyFloors(zona, cara, pila);
 
-            internal void ApplyPlanar(SlabProfile a, PlanarFaceInfo b) => Owner.ApplyWallBase(a, b, pila);
+            internal void ApplyPlanar(SlabProfile zona, PlanarFaceInfo cara) => Owner.ApplyWallBase(zona, cara, pila);
 
-            internal bool ElementExists(Autodesk.Revit.DB.ElementId a) => Owner._doc.GetElement(a) != null;
+            internal bool ElementExists(Autodesk.Revit.DB.ElementId id) => Owner._doc.GetElement(id) != null;
         }
 
         private sealed class TransactionState
@@ -430,7 +430,7 @@ namespace Finishes
             internal void ClearKeys() =>
                 Modeler.Owner.DeleteFinishes(claves, new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal), null);
 
-            internal (PlanarFaceInfo, SlabProfile) PairWithZone(PlanarFaceInfo a) => (a, Modeler.Owner.CreateCandidate(a, catalogo));
+            internal (PlanarFaceInfo, SlabProfile) PairWithZone(PlanarFaceInfo cara) => (cara, Modeler.Owner.CreateCandidate(cara, catalogo));
 
             /// <summary>
             /// Runs one orientation's work items in a single transaction named transaccion. Each item is sent
@@ -498,7 +498,7 @@ namespace Finishes
 
             internal void ApplySelection() => Analyzer.BuildRoomGroups(seleccion);
 
-            internal bool ElementExists(Autodesk.Revit.DB.ElementId a) => Analyzer._doc.GetElement(a) != null;
+            internal bool ElementExists(Autodesk.Revit.DB.ElementId id) => Analyzer._doc.GetElement(id) != null;
         }
 
         private sealed class AnalysisActions
@@ -651,21 +651,21 @@ namespace Finishes
             /// Accepts levels up to one centimetre above zBase, so a level at the base height still
             /// passes despite rounding.
             /// </summary>
-            internal bool IsAtOrBelowBase(Autodesk.Revit.DB.Level a) => a.Elevation <= zBase + CentimetreInFeet;
+            internal bool IsAtOrBelowBase(Autodesk.Revit.DB.Level nivel) => nivel.Elevation <= zBase + CentimetreInFeet;
 
             /// <summary>
             /// Absolute gap from zBase, used to rank levels by nearness regardless of side.
             /// </summary>
-            internal double ElevationDelta(Autodesk.Revit.DB.Level a) => System.Math.Abs(a.Elevation - zBase);
+            internal double ElevationDelta(Autodesk.Revit.DB.Level nivel) => System.Math.Abs(nivel.Elevation - zBase);
         }
 
         private sealed class FinishKindState
         {
             public FinishKind Role;
 
-            internal bool MatchesRole(Layer a) => a.Rol == Role;
+            internal bool MatchesRole(Layer capa) => capa.Rol == Role;
 
-            internal bool IsRole(Layer a) => a.Rol == Role;
+            internal bool IsRole(Layer capa) => capa.Rol == Role;
         }
 
         private sealed class LevelBelowFilter
@@ -675,7 +675,7 @@ namespace Finishes
             /// <summary>
             /// Accepts levels up to one millimetre above Elevation.
             /// </summary>
-            internal bool IsAtOrBelowLevel(Autodesk.Revit.DB.Level a) => a.Elevation <= Elevation + MillimetreInFeet;
+            internal bool IsAtOrBelowLevel(Autodesk.Revit.DB.Level nivel) => nivel.Elevation <= Elevation + MillimetreInFeet;
         }
 
         private sealed class RoofSlabContext
@@ -688,15 +688,15 @@ namespace Finishes
             /// Keeps pieces whose ZFondo lies below ZoneStart by more than the fixed tolerance;
             /// pieces at or within it are excluded.
             /// </summary>
-            internal bool IsBelowZoneStart(PieceVolume a) => a.ZFondo < ZoneStart - 0.016404199475065617;
+            internal bool IsBelowZoneStart(PieceVolume pieza) => pieza.ZFondo < ZoneStart - 0.016404199475065617;
 
             /// <summary>
             /// Walls and columns whose vertical extent overlaps the open band from ZoneBase to
             /// ZoneBase + alto. Elements only touching either edge do not count.
             /// </summary>
-            internal bool MatchesWallOverlap(ElementBounds a) =>
-                (a.Clase == PieceClass.Muro || a.Clase == PieceClass.Columna)
-                && a.Min.Z < ZoneBase + alto && a.Max.Z > ZoneBase;
+            internal bool MatchesWallOverlap(ElementBounds elemento) =>
+                (elemento.Clase == PieceClass.Muro || elemento.Clase == PieceClass.Columna)
+                && elemento.Min.Z < ZoneBase + alto && elemento.Max.Z > ZoneBase;
         }
 
         private sealed class RoleBelowFilter
@@ -707,7 +707,7 @@ namespace Finishes
             /// Null layers are rejected; otherwise only roles strictly before Role in the enum
             /// order pass.
             /// </summary>
-            internal bool IsBelowRole(Layer a) => a != null && a.Rol < Role;
+            internal bool IsBelowRole(Layer capa) => capa != null && capa.Rol < Role;
         }
 
         private sealed class RoleAtMostFilter
@@ -717,7 +717,7 @@ namespace Finishes
             /// <summary>
             /// Inclusive of Role itself. There is no null check, so callers pass non-null layers.
             /// </summary>
-            internal bool IsAtMostRole(Layer a) => a.Rol <= Role;
+            internal bool IsAtMostRole(Layer capa) => capa.Rol <= Role;
         }
 
         private sealed class CeilingContext
@@ -728,7 +728,7 @@ namespace Finishes
             /// Keeps pieces whose ZEnvolvente lies more than a millimetre below the ceiling
             /// elevation.
             /// </summary>
-            internal bool IsBelowCeiling(PieceVolume a) => a.ZEnvolvente < CeilingElevation - MillimetreInFeet;
+            internal bool IsBelowCeiling(PieceVolume pieza) => pieza.ZEnvolvente < CeilingElevation - MillimetreInFeet;
         }
 
         private sealed class BeamIndexFilter
@@ -738,7 +738,7 @@ namespace Finishes
             /// <summary>
             /// Uses the index overload of Where to drop the single piece at ExcludedIndex.
             /// </summary>
-            internal bool IsNotExcluded(PieceVolume a, int b) => b != ExcludedIndex;
+            internal bool IsNotExcluded(PieceVolume pieza, int indice) => indice != ExcludedIndex;
         }
 
         private sealed class RangeFilter
@@ -749,7 +749,7 @@ namespace Finishes
             /// <summary>
             /// Inclusive at both ends.
             /// </summary>
-            internal bool IsInRange(double a) => a >= RangeStart && a <= RangeEnd;
+            internal bool IsInRange(double valor) => valor >= RangeStart && valor <= RangeEnd;
         }
 
         private sealed class FaceContext
@@ -767,13 +767,13 @@ namespace Finishes
             /// Shrinks the point toward centro to 80% of its distance, e.g. a corner 1.0 from the
             /// centre moves to 0.8.
             /// </summary>
-            internal Autodesk.Revit.DB.XYZ ScaleAroundCenter(Autodesk.Revit.DB.XYZ a) => centro + (a - centro) * 0.8;
+            internal Autodesk.Revit.DB.XYZ ScaleAroundCenter(Autodesk.Revit.DB.XYZ punto) => centro + (punto - centro) * 0.8;
 
             /// <summary>
             /// Pushes the point along the reference face's normal by frente; a negative frente
             /// moves it the other way.
             /// </summary>
-            internal Autodesk.Revit.DB.XYZ OffsetFromFace(Autodesk.Revit.DB.XYZ a) => a + Holder.Reference.Normal * frente;
+            internal Autodesk.Revit.DB.XYZ OffsetFromFace(Autodesk.Revit.DB.XYZ punto) => punto + Holder.Reference.Normal * frente;
         }
 
         private sealed class FaceContext2
@@ -782,7 +782,7 @@ namespace Finishes
             public SlabProfile Zone;
             public double techo;
 
-            internal (System.Collections.Generic.List<HeightRange>, double) SolveSection(Edge2 b) => Analyzer.AnalyzeEdge(Zone, b, techo);
+            internal (System.Collections.Generic.List<HeightRange>, double) SolveSection(Edge2 arista) => Analyzer.AnalyzeEdge(Zone, arista, techo);
         }
 
         private sealed class ParamScaler
@@ -807,12 +807,12 @@ namespace Finishes
             /// <summary>
             /// Slab-class elements are always excluded, even if their box intersects.
             /// </summary>
-            internal bool IsInBox(ElementBounds a) => a.Clase != PieceClass.Losa && a.IntersectsBox(minimo, maximo);
+            internal bool IsInBox(ElementBounds elemento) => elemento.Clase != PieceClass.Losa && elemento.IntersectsBox(minimo, maximo);
 
             /// <summary>
             /// Clamps a distance to the section's length, e.g. with L 5: -1 becomes 0, 7 becomes 5.
             /// </summary>
-            internal double ClampToSection(double a) => System.Math.Max(0, System.Math.Min(Section.L, a));
+            internal double ClampToSection(double distancia) => System.Math.Max(0, System.Math.Min(Section.L, distancia));
         }
 
         private sealed class ZSpanFilter
@@ -822,7 +822,7 @@ namespace Finishes
             /// <summary>
             /// Inclusive test: an element whose bottom or top sits exactly at Elevation counts.
             /// </summary>
-            internal bool SpansElevation(ElementBounds a) => a.Min.Z <= Elevation && a.Max.Z >= Elevation;
+            internal bool SpansElevation(ElementBounds elemento) => elemento.Min.Z <= Elevation && elemento.Max.Z >= Elevation;
         }
 
         private sealed class FootprintFilter
@@ -832,7 +832,7 @@ namespace Finishes
             /// <summary>
             /// Zero margin, so the element's plan box must contain the point itself.
             /// </summary>
-            internal bool IsOverPoint(ElementBounds a) => a.IsNearBox(Point.X, Point.Y, 0);
+            internal bool IsOverPoint(ElementBounds elemento) => elemento.IsNearBox(Point.X, Point.Y, 0);
         }
 
         private sealed class MidPoint
@@ -849,9 +849,9 @@ namespace Finishes
             /// Unlike FootprintFilter, allows a fixed plan margin around the midpoint, and it also
             /// requires the element to span Elevation inclusively.
             /// </summary>
-            internal bool IsAtPointLevel(ElementBounds a) =>
-                a.IsNearBox(PointHolder.punto.X, PointHolder.punto.Y, 0.09842519685039369)
-                && a.Min.Z <= Elevation && a.Max.Z >= Elevation;
+            internal bool IsAtPointLevel(ElementBounds elemento) =>
+                elemento.IsNearBox(PointHolder.punto.X, PointHolder.punto.Y, 0.09842519685039369)
+                && elemento.Min.Z <= Elevation && elemento.Max.Z >= Elevation;
         }
     }
 }
