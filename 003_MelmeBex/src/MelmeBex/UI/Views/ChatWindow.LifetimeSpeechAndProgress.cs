@@ -431,6 +431,10 @@ namespace MelmeBex.UI.Views
                     ErrorLogger.LogException("Views", "ChatWindow.CerrarDeVerdad", ex);
                 }
             }
+
+            // Each Close above ran its OnClosing already, so the flag is cleared again and a chat
+            // window opened later hides on close instead of closing for real.
+            CerrandoDeVerdad = false;
         }
 
         protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
