@@ -100,8 +100,9 @@ namespace MelmeBex.UI.Views
                     string reply = null;
                     if (_voiceCallSubMode == VoiceCallSubMode.RevitCommands)
                     {
-                        // In command mode the recognized text is not passed to SendMessageAsync.
-                        await Dispatcher.InvokeAsync(() => SendMessageAsync());
+                        // In command mode the recognized text goes through the chat's input path,
+                        // and the second await waits for that command to finish before listening.
+                        await await Dispatcher.InvokeAsync(() => ProcessUserInput(recognized));
                     }
                     else
                     {
