@@ -42,8 +42,8 @@ namespace MelmeBex.UI.Views
             try
             {
                 _cargandoConfig = true;
-                // Cargar configuración actual
-                _config = _configService.ReadConfig();
+                // Cargar configuración actual, salvo la que ya dejaron restaurar o importar
+                _config ??= _configService.ReadConfig();
 
                 // Moneda — combo + interruptor, según la configuración guardada
                 if (cmbMoneda != null)
