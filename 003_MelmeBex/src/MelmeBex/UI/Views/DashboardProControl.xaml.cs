@@ -268,12 +268,17 @@ namespace MelmeBex.UI.Views
 
         private void BtnExtraerTodo_Click(object sender, RoutedEventArgs e)
         {
+            // Extraction reads the Revit model, so it runs on the Revit thread as on load, and the
+            // splash follows it there.
+            RevitDispatcher2.RunOnRevitThread(() =>
+            {
             try
             {
-                // CargarDatos catches its own exceptions. When extraction fails or returns null,
-                // the splash below reports whatever _totales already held: the previous
-                // extraction, or the initial empty instance.
+                // CargarDatos catches its own exceptions and keeps the previous takeoff when
+                // extraction fails or returns null, so an unchanged _datos means nothing was read.
+                var anterior = _datos;
                 CargarDatos();
+                if (ReferenceEquals(_datos, anterior)) { Dialogs.ShowPremiumSplash(Localization.Lang.Get("Common_Error"), "No se pudo extraer el metrado del modelo.", Dialogs.MessageIcon.Error); return; }
                 var kpi = _totales;
                 Dialogs.ShowPremiumSplash(Localization.Lang.Get("Dashboard_ExtractTitle"),
                     string.Format(Localization.Lang.Get("Dashboard_ExtractSummary"),
@@ -287,6 +292,7 @@ namespace MelmeBex.UI.Views
                 Dialogs.ShowPremiumSplash(Localization.Lang.Get("Common_Error"),
                     $"Error: {ex.Message}", Dialogs.MessageIcon.Error);
             }
+            });
         }
 
         /// <summary>Datos para exportar: los ya cargados o, si no hay, una extracción nueva.</summary>
