@@ -373,6 +373,7 @@ namespace MelmeBex.UI.Views
             if (_preview.EnVanos > 0) lineas.Add(string.Format(CultureInfo.CurrentCulture, Lang.Get("PM_StatOpenings"), _preview.EnVanos));
             if (_preview.Truncado) lineas.Add(string.Format(CultureInfo.CurrentCulture, Lang.Get("PM_Truncated"), 4000));
             if (_cfg.Desvanecer && _cfg.Origen == OrigenDesvanecido.Imagen && _cfg.Imagen == null) lineas.Add(Lang.Get("PM_ImageMissing"));
+            LblEstadistica.Text = string.Join(Environment.NewLine, lineas);
             Dibujar();
         }
 
