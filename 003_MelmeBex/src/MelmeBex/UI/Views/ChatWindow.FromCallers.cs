@@ -174,9 +174,6 @@ namespace MelmeBex.UI.Views
             }
         }
 
-        /// <summary>In command mode of a voice call: sends what stands in the input box.</summary>
-        private Task SendMessageAsync() => ProcessUserInput(InputTextBox.Text);
-
         /// <summary>
         /// An engine code that names a command class of another add-in of the suite
         /// ("RalnoVan.Commands...", "SelreTix.Commands...") is opened there; the result is filled
