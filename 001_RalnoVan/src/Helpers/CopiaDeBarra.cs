@@ -81,7 +81,7 @@ namespace RalnoVan.Helpers
         {
             // Parametro copies only non-empty, string-stored values into writable targets, so
             // either pair is skipped when it does not meet those conditions.
-            Parametro(origen.get_Parameter(BuiltInParameter.REBAR_ELEM_LAYOUT_RULE), nueva.get_Parameter(BuiltInParameter.REBAR_ELEM_LAYOUT_RULE));
+            Parametro(origen.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS), nueva.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS));
             Parametro(origen.LookupParameter("Partition"), nueva.LookupParameter("Partition"));
         }
 

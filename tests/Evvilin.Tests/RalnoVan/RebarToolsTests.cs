@@ -144,6 +144,25 @@ namespace Evvilin.Tests.RalnoVan
         }
 
         [Fact]
+        public void A_rebuilt_bar_takes_the_comments_of_the_bar_it_replaces()
+        {
+            Rebar Barra(string? comentario)
+            {
+                var r = new Rebar();
+                var p = new Parameter("Comments", StorageType.String) { Id = new ElementId(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS) };
+                if (comentario != null) p.Set(comentario);
+                r.Parameters.Add(p);
+                return r;
+            }
+            var origen = Barra("V-101 eje B");
+            var nueva = Barra(null);
+
+            CopiaDeBarra.Datos(origen, nueva);
+
+            Assert.Equal("V-101 eje B", nueva.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS).AsString());
+        }
+
+        [Fact]
         public void Review_flags_thin_cover_missing_stirrups_low_column_ratio_and_bare_hosts()
         {
             var doc = new Document();
