@@ -116,6 +116,18 @@ namespace Evvilin.Tests.RalnoVan
         }
 
         [Fact]
+        public void A_gutter_assembled_in_its_own_finish_weighs_as_pvc_not_steel()
+        {
+            var doc = new Document();
+            var writer = new NaveWriter(doc, NaveTipologia.DosAguas, new NaveMateriales(doc, "A36"), "N1");
+            var canaleta = new Solid { Volume = 0.01 / (0.3048 * 0.3048 * 0.3048) };   // 0.01 m³
+
+            writer.CrearConjunto(new (Solid?, NaveAcabado)[] { (canaleta, NaveAcabado.Pieza) }, NavePieza.Canaleta, 1, "PVC 100", "");
+
+            Assert.Equal(14.0, writer.PesoKg(NavePieza.Canaleta), 6);   // 0.01 m³ × 1400 kg/m³
+        }
+
+        [Fact]
         public void The_takeoff_sums_the_shed_pieces_by_type_and_leaves_other_shapes_out()
         {
             var doc = new Document();

@@ -376,8 +376,10 @@ public sealed class NaveWriter
         // Cubic feet, summed over only the kept parts.
         double volumen = bien.Sum(p => p.solid!.Volume);
         // A supplied real weight takes precedence; otherwise each part weighs volume × Ft3ToM3 ×
-        // the density of its finish, summed.
-        double peso = pesoRealKg ?? bien.Sum(p => p.solid!.Volume * Ft3ToM3 * NaveMateriales.Densidad(p.acabado));
+        // the density of its finish, summed. A part left with the per-piece finish weighs as Peso
+        // weighs the piece, since it is drawn in the piece's own material.
+        double peso = pesoRealKg ?? bien.Sum(p => p.acabado == NaveAcabado.Pieza ? Peso(p.solid!, pieza, null, 0)
+            : p.solid!.Volume * Ft3ToM3 * NaveMateriales.Densidad(p.acabado));
 
         try
         {
