@@ -29,9 +29,10 @@ namespace RalnoVan.UI.Controls
 
         /// <summary>
         /// Converts a click into a new bar's model position and target run, chosen by relative
-        /// height in the section. For example, with Abajo 0, Arriba 2 and u 1.5, rel is 0.75, which
-        /// is above 0.62, so the first non-removed Top run is chosen. Below 0.38 the bottom main
-        /// run is chosen; the middle band falls back to a Side run.
+        /// height in the section among the runs visible at the current cut. For example, with
+        /// Abajo 0, Arriba 2 and u 1.5, rel is 0.75, which is above 0.62, so the first non-removed
+        /// Top run is chosen. Below 0.38 the bottom main run is chosen; the middle band falls back
+        /// to a Side run.
         /// </summary>
         private (double Lat, double U, BeamBarRun Tramo) DestinoBarraNueva(
             BeamPreviewData d, BeamSpanSection sec, Point p)
@@ -41,14 +42,16 @@ namespace RalnoVan.UI.Controls
             double u = (_origen.Y - p.Y) / _scaleY;
             // Math.Max keeps a zero-height section from dividing by zero.
             double rel = (u - sec.Abajo) / Math.Max(1e-6, sec.Arriba - sec.Abajo);
+            int vano = VanoSeccion(d);
+            double xc = XCorte(d, vano);
             BeamBarRun t = rel > 0.62
-                ? d.Tramos.FirstOrDefault(t0 => t0.Clase == BeamRunKind.TopMain && !t0.Quitada)
+                ? d.Tramos.FirstOrDefault(t0 => t0.Clase == BeamRunKind.TopMain && !t0.Quitada && VisibleEnCorte(t0, vano, xc))
                 : rel < 0.38
-                    ? d.Tramos.FirstOrDefault(t0 => t0.Clase == BeamRunKind.BotMain && !t0.Quitada)
+                    ? d.Tramos.FirstOrDefault(t0 => t0.Clase == BeamRunKind.BotMain && !t0.Quitada && VisibleEnCorte(t0, vano, xc))
                     : null;
             // This fallback does not skip removed runs and can still yield null, in which case
             // AnadirBarra creates a new Side run.
-            t ??= d.Tramos.FirstOrDefault(t0 => t0.Clase == BeamRunKind.Side);
+            t ??= d.Tramos.FirstOrDefault(t0 => t0.Clase == BeamRunKind.Side && VisibleEnCorte(t0, vano, xc));
             // The clamp radius comes from the target run, or from DiametroNuevo when there is no
             // run.
             double rad = (t?.DiametroFt ?? DiametroDe(d, DiametroNuevo)) / 2;
