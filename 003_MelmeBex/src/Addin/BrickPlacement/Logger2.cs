@@ -1,7 +1,7 @@
 /*
  * Writes levelled diagnostic lines to a per-day log file and keeps running timing statistics,
- * which are summarised in the log and appended to a CSV. Initialize builds the paths, deletes old
- * logs and writes a header. Every log call initializes on demand if needed, filters by level,
+ * which are summarised in the log and appended to a CSV. Initialize builds the paths, writes a
+ * header and deletes old logs. Every log call initializes on demand if needed, filters by level,
  * formats one line and appends it through a single buffered StreamWriter, which is rotated once
  * the file passes the size limit. StartOperation and EndOperation share a stack of timing scopes
  * and feed the same metrics dictionary as LogMetric. Shutdown appends the session report, closes
@@ -41,7 +41,7 @@ namespace Addin.BrickPlacement
         /// </summary>
         private static LogLevel2 _minLevel = LogLevel2.Debug;
         /// <summary>
-        /// Set only after the paths exist and old logs are cleaned; it stays false after a failed
+        /// Set only after the paths exist, before old logs are cleaned; it stays false after a failed
         /// Initialize, so every later log call tries again.
         /// </summary>
         private static bool _initialized = false;
@@ -161,15 +161,16 @@ namespace Addin.BrickPlacement
                     // the same day append to them.
                     _metricsPath = Path.Combine(logDir, $"AH_METRICS_{DateTime.Now:yyyyMMdd}.csv");
 
-                    // Clean old logs
-                    CleanOldLogs(logDir);
-
                     // Set before the header is written, so a header failure, which is only
                     // reported, does not leave the logger uninitialized.
                     _initialized = true;
 
                     // Write session header
                     WriteSessionHeader();
+
+                    // Clean old logs; after the flag is set, so its own log line does not
+                    // initialize again.
+                    CleanOldLogs(logDir);
                 }
                 catch (Exception ex)
                 {

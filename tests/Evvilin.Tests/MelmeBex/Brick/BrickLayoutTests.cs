@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using Addin.BrickPlacement;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
@@ -129,6 +131,32 @@ namespace Evvilin.Tests.MelmeBex.Brick
                 viga.BoundingBox = new BoundingBoxXYZ { Min = new XYZ((x - 0.125) * Ft, 0, -0.70 * Ft), Max = new XYZ((x + 0.125) * Ft, 3.0 * Ft, -0.20 * Ft) };
             }
             Assert.Equal(112, new BrickLayout(doc, losa, caja, s, Arcilla()).GetPieceCount());
+        }
+
+        [Fact]
+        public void StartingTheLogBesideALogOlderThanThirtyDaysWritesOneHeader()
+        {
+            // The layout's log (Logger2) starts again for a new session while a log last written
+            // 40 days ago lies in its folder.
+            FieldInfo Campo(string nombre) => typeof(Logger2).GetField(nombre, BindingFlags.NonPublic | BindingFlags.Static);
+            Logger2.Initialize();
+            string ruta = (string)Campo("_logPath").GetValue(null);
+            string viejo = Path.Combine(Path.GetDirectoryName(ruta), "AH_" + Guid.NewGuid().ToString("N") + ".log");
+            File.WriteAllText(viejo, "");
+            File.SetLastWriteTime(viejo, DateTime.Now.AddDays(-40));
+            lock (Campo("_lock").GetValue(null))
+            {
+                ((StreamWriter)Campo("_logWriter").GetValue(null))?.Dispose();
+                Campo("_logWriter").SetValue(null, null);
+                Campo("_initialized").SetValue(null, false);
+            }
+            int Cabeceras() => File.ReadAllText(ruta).Split(new[] { "NUEVA SESIÓN" }, StringSplitOptions.None).Length - 1;
+            int antes = Cabeceras();
+
+            Logger2.Initialize();
+
+            Assert.False(File.Exists(viejo));
+            Assert.Equal(antes + 1, Cabeceras());
         }
     }
 }
