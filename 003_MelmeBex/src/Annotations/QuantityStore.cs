@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Security.Cryptography;
 using System.Text;
 using App.Resources;
 
@@ -64,7 +65,7 @@ namespace Annotations
         public static string GetFilePath(string modeloRuta)
         {
             // Null or blank paths all map to one shared fallback name. Two paths that agree in
-            // their first 60 characters after substitution resolve to the same file.
+            // their first 51 characters after substitution still get their own files.
             string nombre = SafeFileName(modeloRuta);
             return Path.Combine(Carpeta, nombre + StringTable.DecodedString167());
         }
@@ -378,9 +379,10 @@ namespace Annotations
             }
 
             string nombre = sb.ToString();
-            // Only the first 60 characters are kept, so a long path keeps its drive and folders
-            // and may lose the model name.
-            return nombre.Length > 60 ? nombre.Substring(0, 60) : nombre;
+            // A longer name keeps its first 51 characters and ends in 8 hex digits of a hash of
+            // the whole name, so two paths sharing a long prefix still get their own files.
+            return nombre.Length > 60 ? nombre.Substring(0, 51) + "_"
+                + BitConverter.ToString(new SHA1CryptoServiceProvider().ComputeHash(Encoding.UTF8.GetBytes(nombre)), 0, 4).Replace("-", "") : nombre;
         }
     }
 }

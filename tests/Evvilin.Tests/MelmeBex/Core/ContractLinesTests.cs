@@ -30,5 +30,12 @@ namespace Evvilin.Tests.MelmeBex.Core
                 QuantityStore.DeleteItems(modelo);
             }
         }
+
+        [Fact]
+        public void TwoModelsInOneLongFolderKeepTheirOwnFiles()
+        {
+            string carpeta = "/proyectos/Edificio Multifamiliar Los Olivos/Modelos Revit 2024/";
+            Assert.NotEqual(QuantityStore.GetFilePath(carpeta + "Arquitectura.rvt"), QuantityStore.GetFilePath(carpeta + "Estructuras.rvt"));
+        }
     }
 }
