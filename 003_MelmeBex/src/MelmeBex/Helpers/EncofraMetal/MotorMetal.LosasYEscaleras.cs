@@ -296,8 +296,9 @@ namespace MelmeBex.Helpers.EncofraMetal
             var pinturaFn = MaterialOf(AcabadoMetal.Pintura);
             double s = CHAPA_RIEL;
             // Risers are bucketed by normal azimuth in steps of 0.05 rad (about 2.9 degrees), so
-            // parallel risers share one stringer.
-            foreach (var grupo in tabicas.GroupBy(t => Math.Round(Math.Atan2(t.Normal.Y, t.Normal.X) * 20)))
+            // parallel risers share one stringer. The buckets at +pi and -pi (63 and -63) are one,
+            // so risers facing -X share it whichever sign the noise in their Y has.
+            foreach (var grupo in tabicas.GroupBy(t => (Math.Round(Math.Atan2(t.Normal.Y, t.Normal.X) * 20) + 126) % 126))
             {
                 var lista = grupo.ToList();
                 var pies = new List<XYZ>();
