@@ -1,6 +1,9 @@
+using System;
+using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
+using MelmeBex.Models.Costos;
 using Xunit;
 
 namespace Evvilin.Tests.MelmeBex.Quantities
@@ -22,6 +25,28 @@ namespace Evvilin.Tests.MelmeBex.Quantities
             var linea = Assert.Single(lineas.Where(l => l.ElementId == (int)col.Id.Value));
             Assert.Equal(0.27m, decimal.Round(linea.Volumen, 6));
             Assert.Equal("PISO 1", linea.Nivel);
+        }
+
+        [Fact]
+        public void SmoothCementFloorTakesTheSmoothFloorCode()
+        {
+            // The code rules live under the user's application data folder, pointed here at a temp folder.
+            string raiz = Path.Combine(Path.GetTempPath(), "evvilin-reglas-" + Guid.NewGuid().ToString("N"));
+            string antes = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", raiz);
+            try
+            {
+                var mapeo = new Budgeting.CodeMapper();
+                var piso = new ElementoRevit { CategoriaSimple = "Piso", TipoFamilia = "Piso de cemento liso", Material = "Cemento" };
+
+                Assert.Equal("2.08.02", mapeo.ResolveCode(piso, "0.00"));
+                Assert.Equal("2.08.01", mapeo.ResolveCode(new ElementoRevit { CategoriaSimple = "Piso", Material = "Concreto" }, "0.00"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", antes);
+                if (Directory.Exists(raiz)) Directory.Delete(raiz, true);
+            }
         }
     }
 }
