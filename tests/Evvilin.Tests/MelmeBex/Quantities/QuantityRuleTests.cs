@@ -77,5 +77,12 @@ namespace Evvilin.Tests.MelmeBex.Quantities
             Assert.Equal(MagnitudTipo.Masa, UnidadesMetrado.MagnitudDe("KG"));
             Assert.Null(UnidadesMetrado.MagnitudDe("glb"));
         }
+
+        [Fact]
+        public void CpvcPipeMaterialIsLabelledCpvc()
+        {
+            var tuberia = new PartidaInfo { Codigo = "04.01.01", Descripcion = "TUBERIA DE AGUA FRIA", Unidad = "ml" };
+            Assert.Equal("TUBERIA DE AGUA FRIA — CPVC", PartidaResolver.RefinarPorMaterial(tuberia, "Tubería CPVC 3/4\"").Descripcion);
+        }
     }
 }
