@@ -84,5 +84,12 @@ namespace Evvilin.Tests.MelmeBex.Quantities
             var tuberia = new PartidaInfo { Codigo = "04.01.01", Descripcion = "TUBERIA DE AGUA FRIA", Unidad = "ml" };
             Assert.Equal("TUBERIA DE AGUA FRIA — CPVC", PartidaResolver.RefinarPorMaterial(tuberia, "Tubería CPVC 3/4\"").Descripcion);
         }
+
+        [Fact]
+        public void StainlessSteelMaterialIsLabelledStainless()
+        {
+            var baranda = new PartidaInfo { Codigo = "05.03.01", Descripcion = "BARANDA", Unidad = "ml" };
+            Assert.Equal("BARANDA — ACERO INOXIDABLE", PartidaResolver.RefinarPorMaterial(baranda, "Metal - Stainless Steel").Descripcion);
+        }
     }
 }
