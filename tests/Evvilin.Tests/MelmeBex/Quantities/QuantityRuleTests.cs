@@ -91,5 +91,11 @@ namespace Evvilin.Tests.MelmeBex.Quantities
             var baranda = new PartidaInfo { Codigo = "05.03.01", Descripcion = "BARANDA", Unidad = "ml" };
             Assert.Equal("BARANDA — ACERO INOXIDABLE", PartidaResolver.RefinarPorMaterial(baranda, "Metal - Stainless Steel").Descripcion);
         }
+
+        [Fact]
+        public void PolishedPorcelainFinishIsPorcelain()
+        {
+            Assert.Equal(ClaseMaterial.Porcelanato, ClasificadorMaterial.Clasificar("Ceramic", "Porcelanato pulido 60x60"));
+        }
     }
 }

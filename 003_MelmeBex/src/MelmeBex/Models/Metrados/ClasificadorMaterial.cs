@@ -21,8 +21,8 @@ namespace MelmeBex.Models.Metrados
         // materiales que el nombre no pudo clasificar.
         private static readonly (ClaseMaterial clase, string[] claves)[] Reglas =
         {
-            (ClaseMaterial.CementoPulido, new[] { "pulido", "polished", "semipulido", "frotachado" }),
             (ClaseMaterial.Porcelanato,   new[] { "porcelanato", "porcelain" }),
+            (ClaseMaterial.CementoPulido, new[] { "pulido", "polished", "semipulido", "frotachado" }),
             (ClaseMaterial.Ceramico,      new[] { "ceramic", "ceramica", "mayolica", "azulejo", "gres", "tile", "baldosa", "loseta" }),
             (ClaseMaterial.Drywall,       new[] { "drywall", "gypsum board", "placa de yeso", "carton yeso",
                                                    "cartonyeso", "superboard", "fibrocemento", "plasterboard",
