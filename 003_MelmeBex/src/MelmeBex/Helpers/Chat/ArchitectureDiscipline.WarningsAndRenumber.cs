@@ -1,11 +1,11 @@
 /*
  * Runs architecture commands against the active Revit document and turns each outcome into a chat
  * reply: a model health report, a floor area total, wall dimensions, category tags and renumbered
- * marks. Each method builds a delegate, stores it in the shared RevitAction property of the event
- * handler, and immediately invokes it on the thread-pool thread started by Task.Run. The caller
- * awaits that task. Because every method overwrites the same RevitAction, the methods must not
- * overlap on one handler. Results leave the delegate through a captured local that is read after
- * Invoke returns.
+ * marks. Each method builds a delegate and, from the thread-pool thread started by Task.Run, hands it
+ * to RevitElementHelpers.ExecuteRevitActionAsync, which raises _cachedExternalEvent so that Revit runs
+ * it in its API context. The caller awaits that task. Because every method overwrites the same
+ * RevitAction, the methods must not overlap on one handler. Results leave the delegate through a
+ * captured local or its return value once the event has run it.
  */
 using System;
 using System.Linq;
@@ -30,8 +30,8 @@ namespace MelmeBex.Helpers.Chat
         #region AnalyzeWarningsAsync
         /// <summary>
         /// Produces a text health report, or a failed CommandResult when no analysis result was
-        /// produced or any exception is thrown. Unlike the other methods, it invokes the action
-        /// with the uiApp argument rather than eventHandler.UIApp.
+        /// produced or any exception is thrown. Unlike the other methods, it passes the uiApp argument
+        /// rather than eventHandler.UIApp.
         /// </summary>
         private async Task<CommandResult> AnalyzeWarningsAsync(UIApplication uiApp, RevitExternalEventHandler eventHandler)
         {
@@ -41,20 +41,19 @@ namespace MelmeBex.Helpers.Chat
 
                 await Task.Run(() =>
                 {
-                    eventHandler.RevitAction = (app) =>
+                    return RevitElementHelpers.ExecuteRevitActionAsync(uiApp, _cachedExternalEvent, eventHandler, (app) =>
                     {
                         var doc = app.ActiveUIDocument?.Document;
                         var analyzer = new ModelAnalyzer(doc, app);
 
                         // Geometry, worksets and warnings are analysed; families and old versions
                         // are excluded. GetAwaiter().GetResult() blocks until the analysis ends,
-                        // so analysisResult is set before Invoke returns. An exception from it
+                        // so analysisResult is set before the event's run ends. An exception from it
                         // reaches the outer catch.
                         analysisResult = analyzer.AnalyzeModelAsync(
                             includeWarnings: true
                         ).GetAwaiter().GetResult();
-                    };
-                    eventHandler.RevitAction.Invoke(uiApp);
+                    });
                 });
 
                 // Null here means the delegate never assigned a result.
@@ -101,7 +100,7 @@ namespace MelmeBex.Helpers.Chat
             // IMPORTANTE: FilteredElementCollector debe ejecutarse en el thread de Revit
             await Task.Run(() =>
             {
-                eventHandler.RevitAction = (app) =>
+                return RevitElementHelpers.ExecuteRevitActionAsync(eventHandler.UIApp, _cachedExternalEvent, eventHandler, (app) =>
                 {
                     var doc = app.ActiveUIDocument?.Document;
                     var floors = new FilteredElementCollector(doc)
@@ -127,9 +126,7 @@ namespace MelmeBex.Helpers.Chat
                             System.Diagnostics.Debug.WriteLine($"[ArchitectureDiscipline] No se pudo leer el área de un piso; se omite del total: {ex.Message}");
                         }
                     }
-                };
-                eventHandler.RevitAction.Invoke(eventHandler.UIApp);
-
+                });
             });
 
             // Conversion happens once on the total rather than per floor. For example, 1000 and
@@ -152,7 +149,6 @@ namespace MelmeBex.Helpers.Chat
         {
             return await Task.Run(() =>
             {
-                string result = null;
                 Func<UIApplication, string> action = (app) =>
                 {
                     var doc = app.ActiveUIDocument?.Document;
@@ -257,11 +253,7 @@ namespace MelmeBex.Helpers.Chat
                            $"Muros {tipoMuro} encontrados: {walls.Count}\n" +
                            $"Vista: {activeView.Name}";
                 };
-                // The wrapper stores the string in the captured result, because RevitAction is
-                // assigned a delegate that returns nothing.
-                eventHandler.RevitAction = (app) => result = action(app);
-                eventHandler.RevitAction.Invoke(eventHandler.UIApp);
-                return result;
+                return RevitElementHelpers.ExecuteRevitActionAsync(eventHandler.UIApp, _cachedExternalEvent, eventHandler, action);
             });
         }
         #endregion
@@ -275,7 +267,6 @@ namespace MelmeBex.Helpers.Chat
         {
             return await Task.Run(() =>
             {
-                string result = null;
                 Func<UIApplication, string> action = (app) =>
                 {
                     var doc = app.ActiveUIDocument?.Document;
@@ -350,9 +341,7 @@ namespace MelmeBex.Helpers.Chat
                         ? $"{categoryName} etiquetados: {taggedCount}"
                         : $"No se encontraron {categoryName} en la vista activa.";
                 };
-                eventHandler.RevitAction = (app) => result = action(app);
-                eventHandler.RevitAction.Invoke(eventHandler.UIApp);
-                return result;
+                return RevitElementHelpers.ExecuteRevitActionAsync(eventHandler.UIApp, _cachedExternalEvent, eventHandler, action);
             });
         }
         #endregion
@@ -366,7 +355,6 @@ namespace MelmeBex.Helpers.Chat
         {
             return await Task.Run(() =>
             {
-                string result = null;
                 Func<UIApplication, string> action = (app) =>
                 {
                     var doc = app.ActiveUIDocument?.Document;
@@ -422,9 +410,7 @@ namespace MelmeBex.Helpers.Chat
 
                     return $"{categoryName} renumeradas: {renumbered} (formato: {prefix}1, {prefix}2...)";
                 };
-                eventHandler.RevitAction = (app) => result = action(app);
-                eventHandler.RevitAction.Invoke(eventHandler.UIApp);
-                return result;
+                return RevitElementHelpers.ExecuteRevitActionAsync(eventHandler.UIApp, _cachedExternalEvent, eventHandler, action);
             });
         }
 
