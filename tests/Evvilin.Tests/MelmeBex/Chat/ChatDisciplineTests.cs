@@ -36,5 +36,23 @@ namespace Evvilin.Tests.MelmeBex.Chat
             Assert.True(resultado.Success, resultado.Message);
             Assert.Equal(1, corridas);
         }
+
+        [Fact]
+        public void TheArchitectureColumnDimensionsGoToTheColumnsNotTheWalls()
+        {
+            StructureBundlesFactory.RegisterAllBundles();
+            var doc = new Document();
+            var planta = doc.Add(new ViewPlan { Name = "Nivel 1" });
+            doc.ActiveView = planta;
+            doc.Add(new Wall { Category = new Category { Id = new ElementId(BuiltInCategory.OST_Walls) }, WallType = new WallType { Function = WallFunction.Interior } });
+            doc.Add(new FamilyInstance { Category = new Category { Id = new ElementId(BuiltInCategory.OST_StructuralColumns) }, Location = new LocationPoint(XYZ.Zero) });
+            var app = new UIApplication(doc.Application) { ActiveUIDocument = new UIDocument(doc) };
+            var handler = new RevitExternalEventHandler();
+
+            var resultado = Run(app, handler, evento => new ArchitectureDiscipline().ExecuteDocumentCommandAsync("DIM_COLUMNS", null, app, evento, handler));
+
+            Assert.True(resultado.Success, resultado.Message);
+            Assert.DoesNotContain("Muros", resultado.Message);
+        }
     }
 }

@@ -80,7 +80,7 @@ namespace MelmeBex.Helpers.Chat
                     case "TAG_ROOMS_WITH_AREA": return await TagRoomsWithAreaAsync(uiApp, eventHandler);
                     case "TAG_STRUCTURAL_ELEMENTS": return await TagStructuralElementsAsync(uiApp, eventHandler);
                     case "TAG_MEP_ELEMENTS": return await TagMepElementsAsync(uiApp, eventHandler);
-                    case "DIM_COLUMNS": return await DimensionFilteredWallsAsync(uiApp, eventHandler, false);
+                    case "DIM_COLUMNS": return await ExecuteBundleAsDisciplineAsync("BUNDLE_STRUCT_DIM_COLUMNS", uiApp, _cachedExternalEvent, eventHandler);
                     case "DIMENSION_ALL_WALLS_AND_GRIDS": return await DimensionWallsAndGridsAsync(uiApp, eventHandler);
                     // Unknown codes fail without touching the document, and the code is echoed
                     // back in the message.
