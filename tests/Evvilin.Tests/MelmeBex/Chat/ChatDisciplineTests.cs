@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Autodesk.Revit.DB;
@@ -53,6 +54,32 @@ namespace Evvilin.Tests.MelmeBex.Chat
 
             Assert.True(resultado.Success, resultado.Message);
             Assert.DoesNotContain("Muros", resultado.Message);
+        }
+
+        [Fact]
+        public void TheGridDimensionRunsFromTheLowestToTheHighestOfTheParallelGrids()
+        {
+            var doc = new Document();
+            doc.ActiveView = doc.Add(new ViewPlan { Name = "Nivel 1" });
+            doc.Add(new DimensionType { StyleType = DimensionStyleType.Linear });
+            // Three grids along X; the one that starts furthest left is the highest.
+            foreach (var (inicio, fin) in new[] { (new XYZ(0, 0, 0), new XYZ(100, 0, 0)), (new XYZ(-50, 20, 0), new XYZ(100, 20, 0)), (new XYZ(10, 10, 0), new XYZ(100, 10, 0)) })
+            {
+                var linea = Line.CreateBound(inicio, fin);
+                var eje = doc.Add(new Grid { Curve = linea });
+                linea.Reference = new Reference(eje);
+                eje.Geometry = new GeometryElement(new GeometryObject[] { linea });
+            }
+            var app = new UIApplication(doc.Application) { ActiveUIDocument = new UIDocument(doc) };
+            var handler = new RevitExternalEventHandler();
+
+            var resultado = Run(app, handler, evento => new ArchitectureDiscipline().ExecuteDocumentCommandAsync("DIM_WALLS_GRIDS", null, app, evento, handler));
+
+            Assert.True(resultado.Success, resultado.Message);
+            var cota = Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(Dimension)).Cast<Dimension>());
+            // From the grid at Y 0 to the grid at Y 20, both shifted 3 along the first grid's normal.
+            Assert.Equal(3, cota.Curve.GetEndPoint(0).Y, 6);
+            Assert.Equal(23, cota.Curve.GetEndPoint(1).Y, 6);
         }
     }
 }

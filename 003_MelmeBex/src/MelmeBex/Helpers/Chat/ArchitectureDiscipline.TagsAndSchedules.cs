@@ -209,19 +209,19 @@ namespace MelmeBex.Helpers.Chat
                         try
                         {
                             // A grid whose line direction is mostly along X lands in this group
-                            // and is ordered by its start point's X; arc grids fail the Line test
+                            // and is ordered by its start point's Y; arc grids fail the Line test
                             // and grids at exactly 45 degrees, where |X| equals |Y|, belong to
                             // neither group.
                             var verticalGrids = grids
                                 .Where(g => g.Curve is Line line && Math.Abs(line.Direction.X) > Math.Abs(line.Direction.Y))
-                                .OrderBy(g => ((Line)g.Curve).GetEndPoint(0).X)
+                                .OrderBy(g => ((Line)g.Curve).GetEndPoint(0).Y)
                                 .ToList();
 
                             // The mirror test: lines running mostly along Y, ordered by start
-                            // point Y, so the references are appended in positional order.
+                            // point X, so the references are appended in positional order.
                             var horizontalGrids = grids
                                 .Where(g => g.Curve is Line line && Math.Abs(line.Direction.Y) > Math.Abs(line.Direction.X))
-                                .OrderBy(g => ((Line)g.Curve).GetEndPoint(0).Y)
+                                .OrderBy(g => ((Line)g.Curve).GetEndPoint(0).X)
                                 .ToList();
 
                             // Each call returns 0 or 1, so dimsCreated ends between 0 and 2
@@ -247,7 +247,7 @@ namespace MelmeBex.Helpers.Chat
         }
 
         /// <summary>
-        /// Same flow as DimensionWallsAndGridsAsync, but it refuses non-plan views and orders each
+        /// Same flow as DimensionWallsAndGridsAsync, but it refuses non-plan views; it orders each
         /// direction group with GetLineOriginY and GetLineOriginX.
         /// </summary>
         private async Task<CommandResult> DimensionGridsAsync(UIApplication uiApp, RevitExternalEventHandler eventHandler)
