@@ -374,9 +374,10 @@ namespace MelmeBex.Helpers.Chat
 
                         foreach (Level level in levels)
                         {
+                            ViewSheet sheet = null;
                             try
                             {
-                                ViewSheet sheet = ViewSheet.Create(doc, titleBlock.Id);
+                                sheet = ViewSheet.Create(doc, titleBlock.Id);
                                 sheet.Name = $"Planta - {level.Name}";
                                 // The number comes from the count of sheets completed so far, so a
                                 // level that fails does not leave a gap. For example, with levels
@@ -386,6 +387,9 @@ namespace MelmeBex.Helpers.Chat
                             }
                             catch (Exception ex)
                             {
+                                // A sheet that was made but could not be named or numbered, for
+                                // example because A-100 is already taken, is removed again.
+                                if (sheet != null) doc.Delete(sheet.Id);
                                 Diagnostics2.ErrorLogger.LogException("Chat", "ArchitectureDiscipline.CreateSheetsByLevelAsync", "[ArchitectureDiscipline] No se pudo crear una hoja; se omite: " + ex.Message, ex);
                             }
                         }
