@@ -1173,7 +1173,7 @@ namespace MelmeBex.Helpers.Chat
                             {
                                 // If creation throws, the catch rolls back and the exception
                                 // message becomes the result text.
-                                var duct = Duct.Create(doc, ElementId.InvalidElementId, ductTypes.Id, level.Id, startPoint, endPoint);
+                                var duct = Duct.Create(doc, new FilteredElementCollector(doc).OfClass(typeof(MechanicalSystemType)).FirstElementId(), ductTypes.Id, level.Id, startPoint, endPoint);
                                 result = $"Ducto creado exitosamente\n\nTipo: {ductTypes.Name}\nNivel: {level.Name}";
                                 trans.Commit();
                             }
