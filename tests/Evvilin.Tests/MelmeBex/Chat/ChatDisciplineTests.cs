@@ -81,5 +81,24 @@ namespace Evvilin.Tests.MelmeBex.Chat
             Assert.Equal(3, cota.Curve.GetEndPoint(0).Y, 6);
             Assert.Equal(23, cota.Curve.GetEndPoint(1).Y, 6);
         }
+
+        [Fact]
+        public void TheExteriorWallDimensionsTakeOnlyTheExteriorWallsOfTheActivePlan()
+        {
+            var doc = new Document();
+            doc.ActiveView = doc.Add(new ViewPlan { Name = "Nivel 1" });
+            doc.Add(new DimensionType { StyleType = DimensionStyleType.Linear });
+            var exterior = doc.Add(new WallType { Function = WallFunction.Exterior });
+            var interior = doc.Add(new WallType { Function = WallFunction.Interior });
+            doc.Add(new Wall { TypeId = exterior.Id, Location = new LocationCurve(Line.CreateBound(new XYZ(0, 0, 0), new XYZ(10, 0, 0))) });
+            doc.Add(new Wall { TypeId = interior.Id, Location = new LocationCurve(Line.CreateBound(new XYZ(0, 5, 0), new XYZ(10, 5, 0))) });
+            var app = new UIApplication(doc.Application) { ActiveUIDocument = new UIDocument(doc) };
+            var handler = new RevitExternalEventHandler();
+
+            var resultado = Run(app, handler, evento => new ArchitectureDiscipline().ExecuteDocumentCommandAsync("DIM_EXTERIOR_WALLS", null, app, evento, handler));
+
+            Assert.True(resultado.Success, resultado.Message);
+            Assert.Contains("Muros exteriores encontrados: 1", resultado.Message);
+        }
     }
 }

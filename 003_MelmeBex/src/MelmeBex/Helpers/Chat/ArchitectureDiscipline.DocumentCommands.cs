@@ -52,11 +52,11 @@ namespace MelmeBex.Helpers.Chat
                     case "DIM_ROOMS": return await DimensionRoomsAsync(uiApp, eventHandler);
                     case "DOC_CREATE_LEGENDS": case "CREATE_LEGENDS": return await CreateLegendsAsync(uiApp, eventHandler);
                     case "DOC_AREA_SCHEDULES": return await CreateAreaSchedulesAsync(uiApp, eventHandler);
-                    // The boolean handed to DimensionFilteredWallsAsync is the only difference
-                    // between the exterior and interior wall commands: true for
+                    // The label and boolean handed to DimensionFilteredWallsAsync are the only
+                    // difference between the exterior and interior wall commands: true for
                     // DIM_EXTERIOR_WALLS, false for DIM_INTERIOR_WALLS.
-                    case "DIM_EXTERIOR_WALLS": return await DimensionFilteredWallsAsync(uiApp, eventHandler, true);
-                    case "DIM_INTERIOR_WALLS": return await DimensionFilteredWallsAsync(uiApp, eventHandler, false);
+                    case "DIM_EXTERIOR_WALLS": return CommandResult.Ok(await DimensionFilteredWallsAsync("exteriores", true, eventHandler));
+                    case "DIM_INTERIOR_WALLS": return CommandResult.Ok(await DimensionFilteredWallsAsync("interiores", false, eventHandler));
                     case "DIM_WALLS_GRIDS": return await DimensionWallsAndGridsAsync(uiApp, eventHandler);
                     case "DIM_GRIDS": return await DimensionGridsAsync(uiApp, eventHandler);
                     case "TAG_CURTAIN_PANELS": return await TagCurtainPanelsAsync(uiApp, eventHandler);
