@@ -120,11 +120,15 @@ namespace MelmeBex.Helpers.Chat
                 }
             };
 
+            // The wait starts before the event is raised, so a run that ends at once still finds
+            // its completion source, as the handler asks.
+            var wait = eventHandler.WaitForRevitActionResult();
+
             // Raise event (async trigger)
             externalEvent.Raise();
 
             // Wait for execution to complete and get result
-            var result = await eventHandler.WaitForRevitActionResult();
+            var result = await wait;
             // A result of another type becomes default(T). For example, a null result with T = int
             // returns 0, and a string result with T = Wall returns null. A timeout in the wait
             // surfaces here as a TimeoutException after the handler's default of 30 seconds.
