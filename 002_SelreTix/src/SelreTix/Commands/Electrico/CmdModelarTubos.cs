@@ -160,7 +160,9 @@ namespace SelreTix.Commands.Electrico
             }
             finally
             {
-                // Releases the group on every path, including an exception thrown by Dibujar.
+                // Releases the group on every path, including an exception thrown by Dibujar; such
+                // an exception skips the Close above, so the window is closed here if still shown.
+                if (ventana.IsVisible) ventana.Close();
                 grupo?.Dispose();
             }
         }
