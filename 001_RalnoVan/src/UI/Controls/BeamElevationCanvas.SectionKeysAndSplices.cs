@@ -587,8 +587,9 @@ public sealed partial class BeamElevationCanvas : FrameworkElement
         }
         Separar(cm);
         MenuItem borrar = new() { Header = Localization.Lang.Get("Beam_RemoveSplice"), InputGestureText = "Supr" };
-        // Removal uses the index captured when the menu opened.
-        borrar.Click += (_, _) => { t.Traslapes.RemoveAt(si); _trasSel = null; SeleccionCambiada?.Invoke(this, EventArgs.Empty); TramosCambiados?.Invoke(this, EventArgs.Empty); InvalidateVisual(); };
+        // Removal uses the index captured when the menu opened and, like the Delete key, marks the
+        // run and its linked runs as edited.
+        borrar.Click += (_, _) => { MarcarTraslapesEditados(d, ti); t.Traslapes.RemoveAt(si); _trasSel = null; SeleccionCambiada?.Invoke(this, EventArgs.Empty); TramosCambiados?.Invoke(this, EventArgs.Empty); InvalidateVisual(); };
         cm.Items.Add(borrar);
         AgregarRestablecer(cm, d, ti);
         InvalidateVisual(); cm.IsOpen = true; return true;
