@@ -245,10 +245,10 @@ namespace MelmeBex.UI.Views
         /// disparatado no llegan al motor.</summary>
         private static double Numero(string texto, double porDefecto, double min, double max)
         {
-            // Parsing uses the current culture first; the invariant culture is tried only when
-            // that fails. If both fail, the default is returned.
+            // Parsing uses the current culture first; when that fails, the invariant culture is
+            // tried with a comma read as a point. If both fail, the default is returned.
             if (!double.TryParse(texto, NumberStyles.Float, CultureInfo.CurrentCulture, out double v)
-                && !double.TryParse(texto, NumberStyles.Float, CultureInfo.InvariantCulture, out v))
+                && !double.TryParse(texto?.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out v))
                 return porDefecto;
             // NaN and infinities that parse successfully are replaced by the default, since
             // clamping would not catch NaN.
