@@ -382,6 +382,10 @@ namespace MelmeBex.UI.Views
                     if (porPlantilla > 0)
                         this._logger.Info($"Precios de la plantilla Excel aplicados a {porPlantilla} partida(s) del presupuesto");
                     this.RefrescarTablero();
+                    // Las pestañas abiertas pasan al presupuesto regenerado, no al descartado.
+                    this._partidasControl?.CargarPresupuesto(this._presupuesto);
+                    this._presupuestoControl?.CargarPresupuesto(this._presupuesto);
+                    this._reportesControl?.SetPresupuesto(this._presupuesto);
                     if (!interactivo)
                         this.MostrarEstadoTiempoReal(
                             string.Format(MelmeBex.Localization.Lang.Get("Costos_RealTimeUpdated"),
