@@ -973,6 +973,9 @@ namespace MelmeBex.UI.Views
                     this._presupuesto = resultado.PresupuestoImportado;
                     this._presupuestoEsAutomatico = false;
                     this.RefrescarTablero();
+                    this._partidasControl?.CargarPresupuesto(this._presupuesto);
+                    this._presupuestoControl?.CargarPresupuesto(this._presupuesto);
+                    this._reportesControl?.SetPresupuesto(this._presupuesto);
                 }
             }
             catch (System.Exception ex)
