@@ -100,5 +100,49 @@ namespace Evvilin.Tests.MelmeBex.Chat
             Assert.True(resultado.Success, resultado.Message);
             Assert.Contains("Muros exteriores encontrados: 1", resultado.Message);
         }
+
+        // A supply terminal of one cubic foot per second, the host's internal flow unit, and its
+        // classification.
+        private static FamilyInstance Terminal(Document doc)
+        {
+            var terminal = doc.Add(new FamilyInstance { Name = "Difusor", Category = new Category { Id = new ElementId(BuiltInCategory.OST_DuctTerminal) } });
+            var flujo = new Parameter("Flow", StorageType.Double) { Id = new ElementId((long)BuiltInParameter.RBS_DUCT_FLOW_PARAM) };
+            flujo.Set(1.0);
+            var sistema = new Parameter("System Classification", StorageType.String) { Id = new ElementId((long)BuiltInParameter.RBS_SYSTEM_CLASSIFICATION_PARAM) };
+            sistema.Set("Supply Air");
+            terminal.Parameters.Add(flujo);
+            terminal.Parameters.Add(sistema);
+            return terminal;
+        }
+
+        [Fact]
+        public void TheAirflowAnalysisReportsTheTerminalsFlowInCubicMetersPerHour()
+        {
+            var doc = new Document();
+            Terminal(doc);
+            var app = new UIApplication(doc.Application) { ActiveUIDocument = new UIDocument(doc) };
+            var handler = new RevitExternalEventHandler();
+
+            var resultado = Run(app, handler, evento => new MechanicalDiscipline().ExecuteAnalyzeCommandAsync("ANALYZE_AIRFLOW", null, app, evento, handler));
+
+            Assert.True(resultado.Success, resultado.Message);
+            // 1 ft³/s is 101.94 m³/h.
+            Assert.Contains("Flujo total: 102 m³/h", resultado.Message);
+        }
+
+        [Fact]
+        public void TheFlowCommandShowsTheSelectedTerminalsFlowInCfm()
+        {
+            var doc = new Document();
+            var terminal = Terminal(doc);
+            var app = new UIApplication(doc.Application) { ActiveUIDocument = new UIDocument(doc) };
+            app.ActiveUIDocument.Selection.SetElementIds(new[] { terminal.Id });
+            var handler = new RevitExternalEventHandler();
+
+            var resultado = Run(app, handler, evento => new MechanicalDiscipline().ExecuteModifyCommandAsync("MODIFY_FLOW", null, app, evento, handler));
+
+            Assert.True(resultado.Success, resultado.Message);
+            Assert.Contains("Difusor: 60 CFM", resultado.Message);
+        }
     }
 }

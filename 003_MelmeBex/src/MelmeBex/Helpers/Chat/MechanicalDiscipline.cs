@@ -995,9 +995,9 @@ namespace MelmeBex.Helpers.Chat
                                 if (flowParam != null)
                                 {
                                     double currentFlow = flowParam.AsDouble();
-                                    // The value from AsDouble is printed as is, rounded to a whole
-                                    // number by the F0 format.
-                                    sb.AppendLine($"• {elem.Name}: {currentFlow:F0} CFM");
+                                    // AsDouble gives cubic feet per second, the host's internal
+                                    // unit; times 60 it is CFM, rounded to a whole number by F0.
+                                    sb.AppendLine($"• {elem.Name}: {currentFlow * 60:F0} CFM");
                                     modifiedCount++;
                                 }
                             }
@@ -1752,8 +1752,9 @@ namespace MelmeBex.Helpers.Chat
 
         /// <summary>
         /// Sorts duct terminals into supply and return by the text of their system classification
-        /// and sums their flow values. Both sums are scaled by 1.699 for the m³/h display, and the
-        /// result is called balanced when the difference is under 10% of supply.
+        /// and sums their flow values. Both sums, in the host's internal cubic feet per second, are
+        /// scaled by 101.94 for the m³/h display, and the result is called balanced when the
+        /// difference is under 10% of supply.
         /// </summary>
         private async Task<CommandResult> AnalyzeAirflowAsync(UIApplication uiApp, RevitExternalEventHandler eventHandler)
         {
@@ -1802,15 +1803,15 @@ namespace MelmeBex.Helpers.Chat
                             }
                         }
 
-                        // Both sums use the same factor, so the balance equals the raw difference
-                        // times 1.699.
-                        double totalFlowM3h = totalFlowSupply * 1.699;
-                        double returnFlowM3h = totalFlowReturn * 1.699;
+                        // One cubic foot per second is 101.94 m³/h. Both sums use the same factor,
+                        // so the balance equals the raw difference times 101.94.
+                        double totalFlowM3h = totalFlowSupply * 101.94;
+                        double returnFlowM3h = totalFlowReturn * 101.94;
                         double balance = totalFlowM3h - returnFlowM3h;
 
                         // The result is balanced when |supply − return| < 10% of supply. For
-                        // example, supply 100 and return 95 give 169.9 and 161.4 m³/h, a
-                        // difference of 8.5 against a limit of 17.0, so "Balanceado". With zero
+                        // example, supply 1 and return 0.95 give 101.9 and 96.8 m³/h, a
+                        // difference of 5.1 against a limit of 10.2, so "Balanceado". With zero
                         // supply the limit is 0 and the strict test never holds, so even 0 against
                         // 0 prints "Revisar balance".
                         string result = $"ANALISIS DE FLUJO DE AIRE\n\n" +
