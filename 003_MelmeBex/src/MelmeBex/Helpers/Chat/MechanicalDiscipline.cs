@@ -1237,9 +1237,6 @@ namespace MelmeBex.Helpers.Chat
                             return "No hay familias de ventiladores/equipos disponibles.\nCarga familias de equipos mecánicos.";
                         }
 
-                        if (!fanType.IsActive)
-                            fanType.Activate();
-
                         var level = doc.ActiveView.GenLevel ?? new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().FirstOrDefault();
                         // The pick happens before the transaction starts. A null point returns the
                         // cancel text without opening one.
@@ -1251,6 +1248,11 @@ namespace MelmeBex.Helpers.Chat
                             trans.Start();
                             try
                             {
+                                // Activating the type changes the document, so it happens inside
+                                // the open transaction.
+                                if (!fanType.IsActive)
+                                    fanType.Activate();
+
                                 var fan = doc.Create.NewFamilyInstance(location, fanType, level, StructuralType.NonStructural);
                                 result = $"Ventilador creado exitosamente\n\nTipo: {fanType.Name}\nNivel: {level.Name}";
                                 trans.Commit();
