@@ -164,9 +164,9 @@ namespace MelmeBex.Helpers.Chat
 
         /// <summary>
         /// Places one instance of the first mechanical-equipment type the collector yields, at a
-        /// point the user picks, on the active view's level. The transaction opens before the pick,
-        /// so a missing type or a cancelled pick rolls it back and returns a message instead of
-        /// committing.
+        /// point the user picks, on the active view's level. The pick comes before the transaction
+        /// opens, since Revit allows no pick inside one; a missing type or a cancelled pick rolls the
+        /// transaction back and returns a message instead of committing.
         /// </summary>
         private async Task<CommandResult> CreateHVACAsync(
             System.Collections.Generic.Dictionary<string, object> parameters,
@@ -188,6 +188,10 @@ namespace MelmeBex.Helpers.Chat
                         var doc = app.ActiveUIDocument?.Document;
                         var uidoc = app.ActiveUIDocument;
                         string result = "";
+
+                        // Picked before the transaction starts: Revit refuses a pick while one is
+                        // open.
+                        XYZ location = RevitElementHelpers.PickPoint(uidoc, "Selecciona ubicación del equipo HVAC");
 
                         using (Transaction trans = new Transaction(doc, "Crear Equipos HVAC"))
                         {
@@ -226,7 +230,6 @@ namespace MelmeBex.Helpers.Chat
                                 // level, such as 3D views or sheets, fall back to the first level
                                 // returned by GetAllLevels.
                                 var level = doc.ActiveView.GenLevel ?? RevitElementHelpers.GetAllLevels(doc).FirstOrDefault();
-                                XYZ location = RevitElementHelpers.PickPoint(uidoc, "Selecciona ubicación del equipo HVAC");
 
                                 // A null point is treated as a cancelled pick, not as an error.
                                 if (location == null)
@@ -271,9 +274,9 @@ namespace MelmeBex.Helpers.Chat
         }
 
         /// <summary>
-        /// Follows the same steps as CreateHVACAsync for the duct-terminal category: first terminal
-        /// type, level of the active view or first level, a picked point, one instance, then
-        /// commit.
+        /// Follows the same steps as CreateHVACAsync for the duct-terminal category: a point picked
+        /// before the transaction, first terminal type, level of the active view or first level, one
+        /// instance, then commit.
         /// </summary>
         private async Task<CommandResult> CreateDiffusersAsync(
             System.Collections.Generic.Dictionary<string, object> parameters,
@@ -293,6 +296,8 @@ namespace MelmeBex.Helpers.Chat
                         var doc = app.ActiveUIDocument?.Document;
                         var uidoc = app.ActiveUIDocument;
                         string result = "";
+
+                        XYZ location = RevitElementHelpers.PickPoint(uidoc, "Selecciona ubicación del difusor");
 
                         using (Transaction trans = new Transaction(doc, "Crear Difusores"))
                         {
@@ -320,7 +325,6 @@ namespace MelmeBex.Helpers.Chat
                                     diffuserSymbol.Activate();
 
                                 var level = doc.ActiveView.GenLevel ?? RevitElementHelpers.GetAllLevels(doc).FirstOrDefault();
-                                XYZ location = RevitElementHelpers.PickPoint(uidoc, "Selecciona ubicación del difusor");
 
                                 if (location == null)
                                 {
@@ -381,6 +385,8 @@ namespace MelmeBex.Helpers.Chat
                         var uidoc = app.ActiveUIDocument;
                         string result = "";
 
+                        XYZ location = RevitElementHelpers.PickPoint(uidoc, "Selecciona ubicación de la rejilla");
+
                         using (Transaction trans = new Transaction(doc, "Crear Rejillas"))
                         {
                             trans.Start();
@@ -404,7 +410,6 @@ namespace MelmeBex.Helpers.Chat
                                     grilleSymbol.Activate();
 
                                 var level = doc.ActiveView.GenLevel ?? RevitElementHelpers.GetAllLevels(doc).FirstOrDefault();
-                                XYZ location = RevitElementHelpers.PickPoint(uidoc, "Selecciona ubicación de la rejilla");
 
                                 if (location == null)
                                 {
