@@ -4,7 +4,7 @@
  * cache that is built once. It places the survivors and records their ids in _placedBricks and
  * _piezaDe. CutSlabWithBricks then cuts the slab with those instances, in batched transactions
  * with retries for the rejected ones. ClearBrickElements removes earlier pieces, cutting voids and
- * marked bars around the slab, and FindRebarBarType picks the closest bar type from a cache keyed
+ * the slab's marked bars, and FindRebarBarType picks the closest bar type from a cache keyed
  * by millimetres.
  */
 using System;
@@ -295,9 +295,10 @@ namespace Addin.BrickPlacement {
             var cortadores = Autodesk.Revit.DB.InstanceVoidCutUtils.GetCuttingVoidInstances(_slab)
                 .Where(id => _doc.GetElement(id)?.Name?.IndexOf(StringTable.GetString5380(), StringComparison.OrdinalIgnoreCase) >= 0).ToList();
             var marcas = new HashSet<string> { StringTable.GetString5247(), StringTable.GetString5248(), StringTable.GetString5244(), StringTable.GetString5245(), StringTable.GetString5253() };
-            // Bars are searched across the whole document by mark, not only within the slab area.
+            // Bars are searched across the whole document by mark, and only those hosted by this
+            // slab are taken, so other slabs keep the bars with the same marks.
             var alambres = new FilteredElementCollector(_doc).OfClass(typeof(Autodesk.Revit.DB.Structure.Rebar)).Cast<Autodesk.Revit.DB.Structure.Rebar>()
-                .Where(r => marcas.Contains(r?.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString()))
+                .Where(r => r?.GetHostId() == _slab.Id && marcas.Contains(r.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString()))
                 .Select(r => r.Id).ToList();
 
             // The host family name is compared with a fixed substring removed from both sides, so

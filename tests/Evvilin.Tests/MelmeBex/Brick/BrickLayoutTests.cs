@@ -4,8 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Addin.BrickPlacement;
+using App.Resources;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using MelmeBex.Models.Ladrillo;
 using Xunit;
@@ -62,6 +64,26 @@ namespace Evvilin.Tests.MelmeBex.Brick
             Assert.Equal(112, new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Count());
             // The narrower last row gets one cut-to-width type of the brick family.
             Assert.Equal(2, familia.GetFamilySymbolIds().Count);
+        }
+
+        [Fact]
+        public void LayingASlabAgainKeepsTheBarsOfAnotherSlab()
+        {
+            var (doc, losa, caja) = Slab(4.0, 3.0, 0.20);
+            var tipo = Arcilla();
+            LoadBrickFamily(doc, tipo);
+            // Another slab, 10 m away, already holds a positive bar with the layout's mark.
+            var otra = Floor.Create(doc, new List<CurveLoop>(), ElementId.InvalidElementId, losa.LevelId);
+            otra.BoundingBox = new BoundingBoxXYZ { Min = new XYZ(14 * Ft, 0, -0.20 * Ft), Max = new XYZ(18 * Ft, 3 * Ft, 0) };
+            var barra = doc.Add(new Rebar { HostId = otra.Id });
+            var marca = new Parameter { Id = new ElementId(BuiltInParameter.ALL_MODEL_MARK), StorageType = StorageType.String };
+            marca.Set(StringTable.GetString5247());
+            barra.Parameters.Add(marca);
+
+            PlacementReport informe = new BrickLayout(doc, losa, caja, Settings(), tipo) { UIApplication = new UIApplication(new Application()) }.BuildSlab();
+
+            Assert.True(informe.Success, informe.ErrorMessage);
+            Assert.NotNull(doc.GetElement(barra.Id));
         }
 
         [Fact]
