@@ -36,6 +36,26 @@ namespace Evvilin.Tests.MelmeBex.Chat
         }
 
         [Fact]
+        public void SheetsAndTheSchedulesOnThemAreNotReportedAsUnusedViews()
+        {
+            // Eleven sheets, each showing one plan through a viewport and one schedule.
+            var doc = new Document();
+            for (int i = 1; i <= 11; i++)
+            {
+                var hoja = doc.Add(new ViewSheet { Name = "Hoja " + i, SheetNumber = "A" + (100 + i), ViewType = ViewType.DrawingSheet });
+                var planta = doc.Add(new ViewPlan { Name = "Nivel " + i });
+                doc.Add(new Viewport { SheetId = hoja.Id, ViewId = planta.Id });
+                var tabla = doc.Add(new ViewSchedule { Name = "Tabla " + i, ViewType = ViewType.Schedule });
+                doc.Add(new ScheduleSheetInstance { ScheduleId = tabla.Id, OwnerViewId = hoja.Id });
+            }
+
+            var analisis = new ModelAnalyzer(doc, new UIApplication(new Application())).AnalyzeModelAsync(includePerformance: true, includeStandards: false)
+                .GetAwaiter().GetResult();
+
+            Assert.DoesNotContain(analisis.Issues, i => i.Title.EndsWith("vistas no utilizadas"));
+        }
+
+        [Fact]
         public void UnusedViewRemovalKeepsSheetsAndWhatTheyShow()
         {
             var doc = new Document();

@@ -327,10 +327,11 @@ namespace MelmeBex.Services.Chat
                 var viewCollector = new FilteredElementCollector(_document)
                     .OfClass(typeof(View))
                     .Cast<View>()
-                    .Where(v => !v.IsTemplate && !IsViewOnSheet(v));
+                    .Where(v => !v.IsTemplate && !(v is ViewSheet) && !IsViewOnSheet(v));
                 
-                // A view counts as unused when no viewport on any sheet shows it. IsViewOnSheet
-                // scans all sheets again for each view.
+                // A view other than a sheet counts as unused when no viewport on any sheet shows
+                // it and, for a schedule, no schedule instance places it. IsViewOnSheet scans all
+                // sheets again for each view.
                 var unusedViews = viewCollector.ToList();
                 
                 // The threshold is strict: 10 unused views produce no issue, while 11 produce one
@@ -418,6 +419,13 @@ namespace MelmeBex.Services.Chat
                             return true;
                         }
                     }
+                }
+                if (new FilteredElementCollector(_document)
+                    .OfClass(typeof(ScheduleSheetInstance))
+                    .Cast<ScheduleSheetInstance>()
+                    .Any(s => s.ScheduleId == view.Id))
+                {
+                    return true;
                 }
                 
                 return false;
