@@ -69,6 +69,18 @@ namespace Evvilin.Tests.MelmeBex.Chat
             Assert.False(sinModelo.IsSuccess);
         }
 
+        [Fact]
+        public void ACorrectReplyWithCommonWordsIsNotMarkedForSpelling()
+        {
+            // The reply quality the intelligent router gives each answer.
+            var analisis = new ResponseQualityAnalyzer().AnalyzeResponse("¿cuántos muros hay?",
+                "Hay 12 muros en el nivel 1; de hecho, ninguno se halla fuera de la rejilla. ¿Necesitas algo más?", ResponseContext.Information);
+
+            Assert.DoesNotContain(analisis.RuleViolations, v => v.RuleName == "SpellingIssues");
+            Assert.Contains(new ResponseQualityAnalyzer().AnalyzeResponse("¿y los pilares?", "Tanbien hay 4 pilares.", ResponseContext.Information)
+                .RuleViolations, v => v.RuleName == "SpellingIssues");
+        }
+
         /// <summary>An AI service that answers every message with the given reply.</summary>
         private sealed class ServicioIA : IAIService
         {

@@ -418,7 +418,7 @@ namespace MelmeBex.Services.Chat
                 {
                     Name = "SpellingIssues",
                     Description = "Posibles errores ortográficos",
-                    Check = r => Regex.IsMatch(r, @"\b(tanbien|aver|ahi|hay|halla|haya|echo|hecho)\b", RegexOptions.IgnoreCase),
+                    Check = r => Regex.IsMatch(r, @"\b(tanbien|aver|ahi)\b", RegexOptions.IgnoreCase),
                     Severity = RuleSeverity.Error
                 },
                 new QualityRule
