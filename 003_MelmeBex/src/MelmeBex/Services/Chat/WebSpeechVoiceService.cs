@@ -4,7 +4,7 @@
  * on the dispatcher thread, loads an inline page and completes a shared init task when the page
  * posts its ready message or an 8-second wait runs out. RecognizeOnceAsync queues a pending task,
  * calls the page's start function and waits, while OnWebMessageReceived parses each posted
- * message, completes the oldest queued task and raises the matching event. All window and WebView2
+ * message, completes the oldest queued task still waiting and raises the matching event. All window and WebView2
  * access goes through the stored dispatcher, and Dispose tears both down there.
  */
 using System;
@@ -77,7 +77,8 @@ namespace MelmeBex.Services.Chat
 
         /// <summary>
         /// Waiting recognitions in call order. Each recognized, error or nomatch message completes
-        /// the oldest entry, so two overlapping calls are answered first-in, first-out.
+        /// the oldest entry still waiting, dropping those already cancelled or failed, so two
+        /// overlapping calls are answered first-in, first-out.
         /// </summary>
         private readonly ConcurrentQueue<TaskCompletionSource<string>> _pendingRecognitions
             = new ConcurrentQueue<TaskCompletionSource<string>>();
@@ -337,9 +338,9 @@ namespace MelmeBex.Services.Chat
                         if (root.TryGetProperty("text", out var t))
                         {
                             var text = t.GetString();
-                            // The recognized text goes both to the oldest waiting call and to the
-                            // event.
-                            if (_pendingRecognitions.TryDequeue(out var tcs)) tcs.TrySetResult(text);
+                            // The recognized text goes both to the oldest call still waiting and
+                            // to the event; entries of cancelled or failed calls are dropped.
+                            while (_pendingRecognitions.TryDequeue(out var tcs) && !tcs.TrySetResult(text)) { }
                             SpeechRecognized?.Invoke(this, text);
                         }
                         break;
@@ -347,16 +348,16 @@ namespace MelmeBex.Services.Chat
                         if (root.TryGetProperty("error", out var err))
                         {
                             var error = err.GetString();
-                            // The waiting call gets null while the error text goes only to the
-                            // event.
-                            if (_pendingRecognitions.TryDequeue(out var tcs)) tcs.TrySetResult(null);
+                            // The oldest call still waiting gets null while the error text goes
+                            // only to the event.
+                            while (_pendingRecognitions.TryDequeue(out var tcs) && !tcs.TrySetResult(null)) { }
                             SpeechError?.Invoke(this, error);
                         }
                         break;
                     case "nomatch":
-                        // No match completes the oldest waiting call with null and raises no
-                        // event.
-                        if (_pendingRecognitions.TryDequeue(out var tcs2)) tcs2.TrySetResult(null);
+                        // No match completes the oldest call still waiting with null and raises
+                        // no event.
+                        while (_pendingRecognitions.TryDequeue(out var tcs2) && !tcs2.TrySetResult(null)) { }
                         break;
                 }
             }
