@@ -96,16 +96,17 @@ namespace MelmeBex.Helpers.EncofraMetal
                 foreach (var pl in planes)
                 {
                     // Each primary sits in from the panel ends by 22 % of the width, capped at
-                    // 0.30 m: a 1.0 m panel gives 0.22, a 2.0 m panel 0.30.
+                    // 0.30 m: a 1.0 m panel gives 0.22, a 2.0 m panel 0.30. It starts at
+                    // Thickness + 0.06, directly under the 0.06 m joists that cross it.
                     var extremos = new[] { pl.U0 + Math.Min(0.30, pl.Ancho * 0.22), pl.U1 - Math.Min(0.30, pl.Ancho * 0.22) };
                     foreach (var u in extremos)
                     {
-                        Primaria(f, u, pl.V0 + 0.05, pl.V1 - 0.05, Thickness, 0.16, pinturaFn, PiezaMetal.Portasopanda);
+                        Primaria(f, u, pl.V0 + 0.05, pl.V1 - 0.05, Thickness + 0.06, 0.16, pinturaFn, PiezaMetal.Portasopanda);
                         foreach (var v in new[] { pl.V0 + Math.Min(0.45, pl.Alto * 0.2), pl.V1 - Math.Min(0.45, pl.Alto * 0.2) })
                         {
-                            // The prop top is at Thickness + 0.16, the underside of the 0.16 m
+                            // The prop top is at Thickness + 0.22, the underside of the 0.16 m
                             // primary placed just above.
-                            var c = f.Marco.P(u, v, Thickness + 0.16);
+                            var c = f.Marco.P(u, v, Thickness + 0.06 + 0.16);
                             Puntal(new XYZ(c.X, c.Y, ApoyoBajo(c, 0.05)), c, PiezaMetal.Puntal, Lang.Get("EncofraMetal_Rol_PataMesa"), 0.030, 0.024, true, n);
                         }
                     }
