@@ -144,5 +144,39 @@ namespace Evvilin.Tests.MelmeBex.Chat
             Assert.True(resultado.Success, resultado.Message);
             Assert.Contains("Difusor: 60 CFM", resultado.Message);
         }
+
+        [Fact]
+        public void ARectangularRoomGetsItsWidthAndDepthDimensionedToTheWallsFacingIt()
+        {
+            var doc = new Document();
+            doc.ActiveView = doc.Add(new ViewPlan { Name = "Nivel 1" });
+            doc.Add(new DimensionType { StyleType = DimensionStyleType.Linear });
+            // A room 10 by 8 enclosed by four walls; each wall shows the room the face it bounds it with.
+            var esquinas = new[] { new XYZ(0, 0, 0), new XYZ(10, 0, 0), new XYZ(10, 8, 0), new XYZ(0, 8, 0) };
+            var normales = new[] { XYZ.BasisY, -XYZ.BasisX, -XYZ.BasisY, XYZ.BasisX };
+            var lazo = new System.Collections.Generic.List<BoundarySegment>();
+            for (int i = 0; i < 4; i++)
+            {
+                var muro = doc.Add(new Wall());
+                var solido = new Solid();
+                solido.Faces.Append(new PlanarFace { FaceNormal = normales[i], Origin = esquinas[i], Reference = new Reference(muro) });
+                muro.Geometry = new GeometryElement(new GeometryObject[] { solido });
+                lazo.Add(new BoundarySegment(Line.CreateBound(esquinas[i], esquinas[(i + 1) % 4])) { ElementId = muro.Id });
+            }
+            doc.Add(new Autodesk.Revit.DB.Architecture.Room
+            {
+                Category = new Category { Id = new ElementId(BuiltInCategory.OST_Rooms) },
+                Area = 80,
+                BoundingBox = new BoundingBoxXYZ { Min = XYZ.Zero, Max = new XYZ(10, 8, 10) },
+                Boundary = { lazo }
+            });
+            var app = new UIApplication(doc.Application) { ActiveUIDocument = new UIDocument(doc) };
+            var handler = new RevitExternalEventHandler();
+
+            var resultado = Run(app, handler, evento => new ArchitectureDiscipline().ExecuteDocumentCommandAsync("DIM_ROOMS", null, app, evento, handler));
+
+            Assert.True(resultado.Success, resultado.Message);
+            Assert.Equal(2, new FilteredElementCollector(doc).OfClass(typeof(Dimension)).Count());
+        }
     }
 }

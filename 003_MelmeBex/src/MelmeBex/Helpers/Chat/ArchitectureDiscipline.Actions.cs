@@ -6,7 +6,7 @@
  * back and turn the exception into result text. Anything thrown by the queue or the await becomes
  * CommandResult.Fail instead. The wall-height, material, deletion and tagging actions reuse shared
  * delegates from DelegateCache.Instance, and private helpers compute midpoints and build dimension
- * reference arrays from wall faces or room boundary curves.
+ * reference arrays from wall faces or the faces that bound a room's boundary segments.
  */
 using System;
 using System.Collections.Generic;
@@ -535,11 +535,12 @@ namespace MelmeBex.Helpers.Chat
                         ReferenceArray refArray = new ReferenceArray();
 
                         // Crear referencias desde los segmentos
-                        Reference leftRef = leftSegment.GetCurve().Reference;
-                        Reference rightRef = rightSegment.GetCurve().Reference;
+                        Reference leftRef = GetSegmentReference(doc, view, leftSegment);
+                        Reference rightRef = GetSegmentReference(doc, view, rightSegment);
 
-                        // A null curve reference is skipped. Any missing reference leaves fewer
-                        // than two entries, and the dimension is then omitted without an error.
+                        // A segment without a bounding face is skipped. Any missing reference
+                        // leaves fewer than two entries, and the dimension is then omitted without
+                        // an error.
                         if (leftRef != null) refArray.Append(leftRef);
                         if (rightRef != null) refArray.Append(rightRef);
 
@@ -575,8 +576,8 @@ namespace MelmeBex.Helpers.Chat
 
                         ReferenceArray refArray = new ReferenceArray();
 
-                        Reference topRef = topSegment.GetCurve().Reference;
-                        Reference bottomRef = bottomSegment.GetCurve().Reference;
+                        Reference topRef = GetSegmentReference(doc, view, topSegment);
+                        Reference bottomRef = GetSegmentReference(doc, view, bottomSegment);
 
                         if (topRef != null) refArray.Append(topRef);
                         if (bottomRef != null) refArray.Append(bottomRef);
@@ -609,6 +610,20 @@ namespace MelmeBex.Helpers.Chat
         {
             Curve curve = segment.GetCurve();
             return curve.Evaluate(0.5, true);
+        }
+
+        /// <summary>
+        /// A boundary segment's curve carries no reference, so the dimension takes the vertical
+        /// planar face of the segment's bounding element that the segment lies on, read with
+        /// references as in CreateWallDimension. Returns null when there is none, for example for
+        /// a room separation line.
+        /// </summary>
+        private Reference GetSegmentReference(Document doc, View view, BoundarySegment segment)
+        {
+            XYZ mid = GetSegmentMidpoint(segment);
+            GeometryElement geo = doc.GetElement(segment.ElementId)?.get_Geometry(new Options { ComputeReferences = true, View = view });
+            return geo?.OfType<Solid>().SelectMany(s => s.Faces.Cast<Face>()).OfType<PlanarFace>()
+                .FirstOrDefault(f => f.Reference != null && Math.Abs(f.FaceNormal.Z) < 0.1 && Math.Abs((mid - f.Origin).DotProduct(f.FaceNormal)) < 0.01)?.Reference;
         }
 
         /// <summary>
