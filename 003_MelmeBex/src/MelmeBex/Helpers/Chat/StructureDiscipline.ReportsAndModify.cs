@@ -335,9 +335,6 @@ namespace MelmeBex.Helpers.Chat
 
                     // When several types match, the first one in collector order is used.
                     var trussType = trussTypes.First();
-                    // NewFamilyInstance needs an active symbol, so an inactive type is activated
-                    // first.
-                    if (!trussType.IsActive) trussType.Activate();
 
                     // The level comes from the active view. Views with no GenLevel, such as 3D
                     // views or sections, fall back to the first Level the collector returns.
@@ -362,6 +359,10 @@ namespace MelmeBex.Helpers.Chat
                         trans.Start();
                         try
                         {
+                            // NewFamilyInstance needs an active symbol, so an inactive type is
+                            // activated first; activating changes the model, so it waits for the
+                            // transaction.
+                            if (!trussType.IsActive) trussType.Activate();
                             var line = Autodesk.Revit.DB.Line.CreateBound(startPoint, endPoint);
                             // Transforming by the identity leaves the line as it is. The instance
                             // is placed along the line on the chosen level as a Beam.
