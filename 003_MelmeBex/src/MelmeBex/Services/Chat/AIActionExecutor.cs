@@ -543,7 +543,9 @@ namespace MelmeBex.Services.Chat
                                     break;
                                 case "CREATE_SHEETS":
                                 case "CREATE_SHEETS_BY_LEVEL":
-                                    var sheetResult = CreateSheetsInternal(doc);
+                                    // The count comes from the request, for example 3 for "crear
+                                    // 3 hojas"; without one every level gets its sheet.
+                                    var sheetResult = CreateSheetsInternal(doc, parameters.ContainsKey("count") ? Convert.ToInt32(parameters["count"]) : int.MaxValue);
                                     resultSuccess = sheetResult.Success;
                                     resultMessage = sheetResult.Message;
                                     break;
@@ -1139,11 +1141,11 @@ namespace MelmeBex.Services.Chat
         }
 
         /// <summary>
-        /// Creates one sheet per level with the first title block type found. A level is skipped
-        /// when any sheet name already contains its name, and that is a substring test: a sheet
-        /// named for "Nivel 10" also counts for "Nivel 1".
+        /// Creates one sheet per level, up to count sheets, with the first title block type found.
+        /// A level is skipped when any sheet name already contains its name, and that is a
+        /// substring test: a sheet named for "Nivel 10" also counts for "Nivel 1".
         /// </summary>
-        private (bool Success, string Message) CreateSheetsInternal(Autodesk.Revit.DB.Document doc)
+        private (bool Success, string Message) CreateSheetsInternal(Autodesk.Revit.DB.Document doc, int count)
         {
             try
             {
@@ -1175,6 +1177,9 @@ namespace MelmeBex.Services.Chat
 
                 foreach (var level in levels)
                 {
+                    if (created >= count)
+                        break;
+
                     var existingSheet = new FilteredElementCollector(doc)
                         .OfClass(typeof(ViewSheet))
                         .Cast<ViewSheet>()
