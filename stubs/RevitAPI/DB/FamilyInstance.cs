@@ -41,8 +41,9 @@ namespace Autodesk.Revit.DB
         }
         return lower.Id;
     }
-        /// <summary>Stand-in: the host gives the family's named references; none here.</summary>
-        public System.Collections.Generic.IList<Reference> GetReferences(FamilyInstanceReferenceType referenceType) => new System.Collections.Generic.List<Reference>();
+        /// <summary>Stand-in: the host gives the family's named references; here those a caller put in References (none by default).</summary>
+        public System.Collections.Generic.IList<Reference> References { get; set; } = new System.Collections.Generic.List<Reference>();
+        public System.Collections.Generic.IList<Reference> GetReferences(FamilyInstanceReferenceType referenceType) => new System.Collections.Generic.List<Reference>(References);
         public Structure.StructuralInstanceUsage StructuralUsage { get; set; }
         public ElementId StructuralMaterialId { get; set; } = ElementId.InvalidElementId;
         public bool HandFlipped { get; set; }

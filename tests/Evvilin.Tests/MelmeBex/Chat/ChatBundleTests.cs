@@ -60,5 +60,33 @@ namespace Evvilin.Tests.MelmeBex.Chat
             Assert.Equal(1, new DimensionExteriorWallsBundle().EstimateWorkloadAsync(doc).GetAwaiter().GetResult());
             Assert.Equal(1, new DimensionInteriorWallsBundle().EstimateWorkloadAsync(doc).GetAwaiter().GetResult());
         }
+
+        [Fact]
+        public void TheWholeStructureDimensionBundleAlsoDimensionsTheFoundations()
+        {
+            StructureBundlesFactory.RegisterAllBundles();
+            var doc = new Document();
+            doc.Add(new ViewPlan { Name = "Cimentación" });
+            var zapata = doc.Add(new FamilySymbol());
+            foreach (var punto in new[] { new XYZ(0, 0, 0), new XYZ(20, 0, 0) })
+            {
+                var cimiento = doc.Add(new FamilyInstance { Category = new Category { Id = new ElementId(BuiltInCategory.OST_StructuralFoundation) }, TypeId = zapata.Id, Location = new LocationPoint(punto) });
+                cimiento.References.Add(new Reference(cimiento));
+            }
+            var app = new UIApplication(doc.Application) { ActiveUIDocument = new UIDocument(doc) };
+            var handler = new RevitExternalEventHandler();
+            var evento = ExternalEvent.Create(handler);
+
+            BundleExecutionResult resultado;
+            using (var fin = new CancellationTokenSource())
+            {
+                var host = Task.Run(() => { while (!fin.IsCancellationRequested) { ExternalEvent.RunPending(app); Thread.Sleep(20); } });
+                try { resultado = TasksBundleManager.ExecuteBundleAsync("BUNDLE_STRUCT_DIM_ALL", app, evento, handler).GetAwaiter().GetResult(); }
+                finally { fin.Cancel(); host.Wait(); }
+            }
+
+            Assert.True(resultado.Success, resultado.Message);
+            Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(Dimension)));
+        }
     }
 }

@@ -952,10 +952,11 @@ namespace MelmeBex.Helpers.Chat
                             int dimensionedCount = 0;
                             foreach (var plan in plans)
                             {
-                                // Each selected plan is passed to the same helper and category as
-                                // DimensionColumnsBundle.
+                                // Each selected plan is passed to the same helper and categories
+                                // as DimensionColumnsBundle and DimensionFoundationsBundle.
                                 var dims = BulkOperationsHelper.DimensionElementsByCategory(doc, plan, BuiltInCategory.OST_StructuralColumns);
                                 dimensionedCount += dims.Count;
+                                dimensionedCount += BulkOperationsHelper.DimensionElementsByCategory(doc, plan, BuiltInCategory.OST_StructuralFoundation).Count;
                             }
 
                             trans.Commit();
