@@ -13,6 +13,18 @@ namespace Evvilin.Tests.MelmeBex.Chat
     // events as Revit does when idle.
     public class ChatBundleTests
     {
+        private static BundleExecutionResult Run(string bundle, UIApplication app)
+        {
+            var handler = new RevitExternalEventHandler();
+            var evento = ExternalEvent.Create(handler);
+            using (var fin = new CancellationTokenSource())
+            {
+                var host = Task.Run(() => { while (!fin.IsCancellationRequested) { ExternalEvent.RunPending(app); Thread.Sleep(20); } });
+                try { return TasksBundleManager.ExecuteBundleAsync(bundle, app, evento, handler).GetAwaiter().GetResult(); }
+                finally { fin.Cancel(); host.Wait(); }
+            }
+        }
+
         [Fact]
         public void TheStructuralViewsBundleMakesOnePlanPerLevel()
         {
@@ -23,16 +35,7 @@ namespace Evvilin.Tests.MelmeBex.Chat
             doc.Add(new Level { Name = "Nivel 1", Elevation = 0 });
             doc.Add(new Level { Name = "Nivel 2", Elevation = 10 });
             var app = new UIApplication(doc.Application) { ActiveUIDocument = new UIDocument(doc) };
-            var handler = new RevitExternalEventHandler();
-            var evento = ExternalEvent.Create(handler);
-
-            BundleExecutionResult resultado;
-            using (var fin = new CancellationTokenSource())
-            {
-                var host = Task.Run(() => { while (!fin.IsCancellationRequested) { ExternalEvent.RunPending(app); Thread.Sleep(20); } });
-                try { resultado = TasksBundleManager.ExecuteBundleAsync("BUNDLE_STRUCT_CREATE_VIEWS_BY_LEVEL", app, evento, handler).GetAwaiter().GetResult(); }
-                finally { fin.Cancel(); host.Wait(); }
-            }
+            var resultado = Run("BUNDLE_STRUCT_CREATE_VIEWS_BY_LEVEL", app);
 
             Assert.True(resultado.Success, resultado.Message);
             Assert.Equal(2, resultado.SuccessfulItems);
@@ -74,16 +77,7 @@ namespace Evvilin.Tests.MelmeBex.Chat
                 cimiento.References.Add(new Reference(cimiento));
             }
             var app = new UIApplication(doc.Application) { ActiveUIDocument = new UIDocument(doc) };
-            var handler = new RevitExternalEventHandler();
-            var evento = ExternalEvent.Create(handler);
-
-            BundleExecutionResult resultado;
-            using (var fin = new CancellationTokenSource())
-            {
-                var host = Task.Run(() => { while (!fin.IsCancellationRequested) { ExternalEvent.RunPending(app); Thread.Sleep(20); } });
-                try { resultado = TasksBundleManager.ExecuteBundleAsync("BUNDLE_STRUCT_DIM_ALL", app, evento, handler).GetAwaiter().GetResult(); }
-                finally { fin.Cancel(); host.Wait(); }
-            }
+            var resultado = Run("BUNDLE_STRUCT_DIM_ALL", app);
 
             Assert.True(resultado.Success, resultado.Message);
             Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(Dimension)));
