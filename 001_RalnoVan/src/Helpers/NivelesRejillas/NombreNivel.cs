@@ -35,7 +35,7 @@ namespace RalnoVan.Helpers.NivelesRejillas
         public string NombreOriginal { get; set; } = ""; // para detectar si se tocó el texto
         public double Cota { get; set; }
         /// <summary>
-        /// Until something sets it, this holds the enum's first member, Valido.
+        /// Until something sets it, this holds the enum's first member, Existente.
         /// </summary>
         public EstadoNivel Estado { get; set; }
 
@@ -53,7 +53,7 @@ namespace RalnoVan.Helpers.NivelesRejillas
     public sealed class PropuestaNiveles
     {
         /// <summary>
-        /// Until something sets it, this holds Vacio, the first member.
+        /// Until something sets it, this holds Existentes, the first member.
         /// </summary>
         public OrigenPropuesta Tipo { get; set; }
 

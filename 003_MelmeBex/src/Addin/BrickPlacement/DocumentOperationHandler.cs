@@ -4,7 +4,7 @@
  * working on a model with no saved path. It then hands the document to
  * GridParameterWriter.ApplyGridParameters. A failed check records a step, shows an error or
  * warning dialog and returns without changes. Exceptions from the checks and the writer are caught
- * by type, logged through Diagnostics2.ErrorLogger.ErrorLogger and shown to the user.
+ * by type, logged through Diagnostics2.ErrorLogger.LogException and shown to the user.
  */
 using System;
 using System.IO;

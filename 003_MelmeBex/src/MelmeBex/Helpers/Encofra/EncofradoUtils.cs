@@ -1606,7 +1606,7 @@ namespace MelmeBex.Helpers.Encofra
             }
             catch (Exception ex)
             {
-                // Exceptions are passed to Diagnostics2.ErrorLogger.ErrorLogger, and the result is
+                // Exceptions are passed to Diagnostics2.ErrorLogger.LogException, and the result is
                 // null.
                 Diagnostics2.ErrorLogger.LogException("MelmeBex", "EncofradoUtils.CrearCilindroTessellated",
                     "[EncofradoUtils] No se pudo extraer el sólido de la geometría; se devuelve null: " + ex.Message, ex);
